@@ -1,0 +1,30 @@
+namespace GalvaRia.Interface.Capabilities.Trade;
+
+using System.ComponentModel;
+
+/// <summary>读取当前会话委托的能力请求。</summary>
+public sealed class GetOrdersCapabilityRequest
+{
+    /// <summary>证券账户标识；为空时使用默认交易账户。</summary>
+    public string? AccountId { get; set; }
+
+    /// <summary>证券代码过滤。</summary>
+    public string? Symbol { get; set; }
+
+    /// <summary>生命周期状态过滤。</summary>
+    public string? Status { get; set; }
+
+    /// <summary>一页最大委托记录数。</summary>
+    [DefaultValue(20)]
+    [System.ComponentModel.Description("委托列表单页条数，默认 20，最大 100；使用 collection.nextPage 续读")]
+    [System.ComponentModel.DataAnnotations.Range(1, 100)]
+    public int PageSize { get; set; } = 20;
+    /// <summary>委托列表页码，从 1 开始。</summary>
+    [DefaultValue(1)]
+    [System.ComponentModel.Description("委托列表页码，从 1 开始，默认 1")]
+    [System.ComponentModel.DataAnnotations.Range(1, 10_000)]
+    public int Page { get; set; } = 1;
+
+    /// <summary>读取模式；默认强制登录后刷新，合法值为 live_required（受保护交易只允许 live_required）。</summary>
+    public string FreshnessMode { get; set; } = "live_required";
+}

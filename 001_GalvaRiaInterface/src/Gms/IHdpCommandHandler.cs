@@ -1,0 +1,11 @@
+using GalvaRia.Model.Gms;
+
+namespace GalvaRia.Interface.Gms;
+
+public interface IHdpCommandHandler
+{
+    /// <summary>
+    /// key selects the command; extra may be null.
+    /// </summary>
+    Task<HdpCommandOutcome> ExecuteAsync(string key, string? extra, CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+namespace GalvaRia.Interface.Push;
+
+public interface IApplePushRegistrar
+{
+    void InitializeNotificationResponseHandling();
+
+    void Start();
+}

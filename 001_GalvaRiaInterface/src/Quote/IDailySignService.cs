@@ -1,0 +1,8 @@
+using GalvaRia.Model;
+
+namespace GalvaRia.Interface.Quote;
+
+public interface IDailySignService
+{
+    Task<DailySignSnapshot> GetTodayAsync(CancellationToken cancellationToken = default);
+}

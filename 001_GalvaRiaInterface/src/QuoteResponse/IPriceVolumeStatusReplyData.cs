@@ -1,0 +1,11 @@
+using GalvaRia.Model;
+
+namespace GalvaRia.Interface.QuoteResponse;
+
+public interface IPriceVolumeStatusReplyData
+{
+    /// <summary>
+    /// Holds one dictionary per row, keyed by QuoteField.
+    /// </summary>
+    List<Dictionary<QuoteField, FieldValue>> data { get; }
+}

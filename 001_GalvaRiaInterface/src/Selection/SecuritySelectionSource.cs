@@ -1,0 +1,21 @@
+namespace GalvaRia.Interface.Selection;
+
+public enum SecuritySelectionSource
+{
+    /// <summary>
+    /// Unknown is 0 and is the dispatcher's default source.
+    /// </summary>
+    Unknown,
+    UserInteraction,
+    SearchSelection,
+    PanelLinkageSync,
+    TradeContextSync,
+    VisibilityRestore,
+    AutoSelectFirstRow,
+    RestoreSelection,
+    DefaultSeed,
+    PageInternalSelection,
+    ExternalNavigation,
+    InitialSelection,
+    ReferenceNavigation
+}

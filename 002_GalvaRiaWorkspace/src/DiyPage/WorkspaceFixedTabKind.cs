@@ -1,0 +1,9 @@
+namespace GalvaRia.Workspace.DiyPage;
+public enum WorkspaceFixedTabKind
+{
+    /// <summary>
+    /// LayoutHost is zero, so an unset kind means LayoutHost.
+    /// </summary>
+    LayoutHost,
+    ContentHost,
+}

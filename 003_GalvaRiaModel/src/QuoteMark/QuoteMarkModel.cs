@@ -1,0 +1,22 @@
+namespace GalvaRia.Model.QuoteMark;
+
+public sealed class QuoteMarkModel
+{
+    public string SecurityKey { get; set; } = string.Empty;
+    /// <summary>
+    /// -1 means no mark; HasAnyMark is true once either index is zero or more.
+    /// </summary>
+    public int NumberMarkIndex { get; set; } = -1;
+    public int ColorMarkIndex { get; set; } = -1;
+    public bool HasAnyMark => NumberMarkIndex >= 0 || ColorMarkIndex >= 0;
+
+    public QuoteMarkModel Copy()
+    {
+        return new QuoteMarkModel
+        {
+            SecurityKey = SecurityKey,
+            NumberMarkIndex = NumberMarkIndex,
+            ColorMarkIndex = ColorMarkIndex
+        };
+    }
+}

@@ -1,0 +1,170 @@
+using App.QuoteAdapters;
+using GalvaRia.Http;
+using GalvaRia.Interface;
+using GalvaRia.Interface.Header;
+using GalvaRia.Interface.Quote;
+using GalvaRia.Interface.QuoteResponse;
+using GalvaRia.Logging;
+using GalvaRia.Model;
+using GalvaRia.QuoteCenter.Diagnostics;
+using GalvaRia.QuoteCenter.Protocols;
+using GalvaRia.QuoteCenter.ReplyData;
+using GalvaRia.QuoteCenter.Sockets;
+using GalvaRia.QuoteCenter.Utility.DQJAgent.Parser;
+using GalvaRia.QuoteCenter.Utility.Log;
+using GalvaRia.QuoteCore.Protocols;
+using GalvaRia.ServiceBase.MarketData;
+using General.Utilities;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Linq.Expressions;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading.Tasks;
+
+
+namespace GalvaRia.QuoteCenter.Data;
+
+public partial class DataCenter : IQuoteDataCore,
+                          IQuoteDiagnosticsSource,
+                          IQuoteConnectionSiteService,
+                          IQuoteReconnectNotificationService,
+                          IQuoteKickUserNotificationService,
+                          IQuoteMarketInitializationNotificationService,
+                          IQuoteMarketCacheInvalidationService
+{
+    /// <summary>
+    /// Tagged requests go to RequestV3Tagged, while untagged ones go to RequestV32.
+    /// </summary>
+    public async Task<DataResponseV3> RequestDataV3Async(string v3Command, string tag)
+    {
+        GalvaRia.QuoteCenter.Protocols.DataResponseV3 response = await subscriptionManager.RequestV3Tagged(v3Command, tag);
+        return response;
+    }
+
+    public async Task<DataResponseV3> RequestDataV3Async(string v3Command)
+    {
+        GalvaRia.QuoteCenter.Protocols.DataResponseV3 response = await subscriptionManager.RequestV32(v3Command);
+        return response;
+    }
+
+    public async Task<string> RequestHttpAgentBodyAsync()
+    {
+        string method = "method=httpagent";
+        string action = "action=query";
+        string request = BuildV3Request(method, action);
+        // The pass-through query goes through the untagged V3 request and returns only the reply
+        // body as text.
+        DataResponseV3 response = await RequestDataV3Async(request);
+        string body = response.AsBodyString();
+        return body;
+    }
+
+    public async Task<IDataResponseV2> RequestFutureLinkedSecuritiesDataAsync(IEnumerable<Security> tgts)
+    {
+        string v2Command = ProtocolV2RequestBuilders.FutureLinkedSecurities(SecurityConverter.ToCodeStrings(tgts));
+
+        DataResponseV2 response = await RequestDataV2Async(v2Command);
+        return response;
+    }
+
+    public async Task<IDataResponseV2> RequestFutureStockRelativeContentAsync()
+    {
+        return await RequestDataV2Async(ProtocolV2RequestBuilders.FutureStockRelativeContent());
+    }
+
+    public async Task<IFutureWatchAssistDataV3> RequestFutureWatchAssistDataAsync(Market market, string codeBegin, string codeEnd)
+    {
+        string marketText;
+        // Markets that are not new are sent by their numeric OldID as decimal text, so the server
+        // sees an id rather than a name for them.
+        if (MarketEx.IsNewMarket(market) == false) {
+            short id = MarketEx.Info(market).OldID;
+            marketText = id.ToString();
+        }
+        else {
+            // New markets are sent by the first three characters of the enum name; this throws if
+            // the name is shorter than three characters.
+            marketText = market.ToString().Substring(0, 3);
+        }
+
+        string v3Command = ProtocolV3RequestBuilders.FuturesWatchAssist(marketText, codeBegin, codeEnd);
+        DataResponseV3 response = await RequestDataV3Async(v3Command);
+
+        // The single response is wrapped in a one-element collection, which the watch data type
+        // accepts.
+        return new FutureWatchAssistDataV3([response]);
+    }
+
+    public async Task<ISearchLikeSecurityReplyData> RequestFuzzySecurityAsync(IEnumerable<string> codes)
+    {
+        DataResponseV2 response = await RequestDataV2Async(ProtocolV2RequestBuilders.FuzzySecurity(codes));
+        return new SearchLikeSecurityReplyData(response);
+    }
+
+    public async Task<IDataResponseV2> RequestIndustryNameAsync(IEnumerable<Security> targets)
+    {
+        string v2Command = ProtocolV2RequestBuilders.IndustryName(SecurityConverter.ToCodeStrings(targets));
+        DataResponseV2 response = await RequestDataV2Async(v2Command);
+        return response;
+    }
+
+    public async Task<IInfoReplyData> RequestInfoAsync(Security security, DateTime dateBegin, DateTime dateEnd)
+    {
+        // The info tree is loaded once before the first news request; later calls reuse
+        // CurrentInfoTree until something clears it.
+        if (CurrentInfoTree is null) {
+            await RequestInfoTreeV2();
+        }
+
+        string id = "id=1005";
+        string infoid = "infoid=2053";
+        string market = $"market={security.Market}";
+        string code = $"code={security.Code}";
+        // Both ends of the range are sent as whole days, so a dateBegin of 2024-03-05 14:30 is
+        // sent as start=20240305 and the time of day is dropped.
+        string start = $"start={dateBegin.ToString("yyyyMMdd")}";
+        string end = $"end={dateEnd.ToString("yyyyMMdd")}";
+        DataResponseV2 response = await RequestDataV2Async(BuildV2Request(id, infoid, market, code, start, end));
+
+        return new InfoReplyData(response);
+    }
+
+    public async Task<IInfoServerFileReplyData> RequestInfoServerFile(string urlbase64)
+    {
+        string id = "id=1007";
+        // The encoded address is inserted as given, with no further encoding, so the caller must
+        // pass text already in the form the server expects.
+        string filepath = $"urlbase64={urlbase64}";
+        string request = BuildV2Request(id, filepath);
+        DataResponseV2 response = await RequestDataV2Async(request);
+        return new InfoServerFileReplyData(response);
+    }
+
+    public async Task<IInfoServerFileReplyData> RequestInfoServerFileByUrl(string url)
+    {
+        string id = "id=1007";
+        // The plain address is inserted as given; characters such as '&' or '=' in it are not
+        // escaped here.
+        string filepath = $"URL={url}";
+        string request = BuildV2Request(id, filepath);
+        DataResponseV2 response = await RequestDataV2Async(request);
+        return new InfoServerFileReplyData(response);
+    }
+
+    public async Task<IInfoServerFileReplyData> RequestInfoServerFile(uint reqId)
+    {
+        // Fetching by request id uses a different request id from the two address forms, and it
+        // always sends downloadcrc=0.
+        string id = "id=101";
+        string downloadcrc = "downloadcrc=0";
+        string filepath = $"reqid={reqId}";
+        string request = BuildV2Request(id, downloadcrc, filepath);
+        DataResponseV2 response = await RequestDataV2Async(request);
+        return new InfoServerFileReplyData(response);
+    }
+}

@@ -1,0 +1,146 @@
+using GalvaRia.Http;
+using GalvaRia.QuoteCenter.ReplyData;
+using GalvaRia.QuoteCenter.ReplyData.Parsing;
+using GalvaRia.Util;
+using GalvaRia.Util.TelnetMessage;
+using GalvaRia.QuoteCore.Protocols;
+using System.Collections;
+using System.Text.Json;
+using GalvaRia.Interface.Quote;
+using GalvaRia.Interface.QuoteResponse;
+using GalvaRia.Logging;
+using GalvaRia.Model;
+using GalvaRia.QuoteCenter.Diagnostics;
+using GalvaRia.QuoteCenter.Protocols;
+using GalvaRia.QuoteCenter.Security;
+using GalvaRia.ServiceBase.MarketData;
+using App.QuoteAdapters;
+
+namespace GalvaRia.QuoteCenter.Data;
+
+public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuoteConnectionSiteService, IQuoteReconnectNotificationService, IQuoteKickUserNotificationService, IQuoteMarketInitializationNotificationService, IQuoteMarketCacheInvalidationService
+{
+    /// <summary>
+    /// Every reply carries full_code, whatever fields the caller passed.
+    /// </summary>
+    public async Task<IRealTimeReplyData> RequestRealTimeDataAsync(Market market, IEnumerable<Code> code, IEnumerable<QuoteField> fields)
+    {
+        // The request works on a copy, so the caller's field sequence is never modified, and the
+        // same list goes to the reply so it matches what was requested.
+        List<QuoteField> effectiveFields = fields.ToList();
+        // full_code is appended only when missing, so it is never requested twice.
+        if (effectiveFields.IndexOf(QuoteFields.full_code) < 0)
+        {
+            effectiveFields.Add(QuoteFields.full_code);
+        }
+
+        IReadOnlyList<DataResponseV2> responses = await RequestMarketCodeQuotesAsync(market, code, effectiveFields);
+        return new RealtimeReplyData(responses, effectiveFields);
+    }
+
+    private async Task<IReadOnlyList<DataResponseV2>> RequestMarketCodeQuotesAsync(Market market, IEnumerable<Code> code, IEnumerable<QuoteField> fields)
+    {
+        string v = BuildPair("id", "202");
+        string v2 = BuildPair("market", market.ToString());
+        string v3 = BuildPairList("codelist", code.Select((Code t) => t.ToHEX()));
+        string v4 = BuildPairList("datatype", fields.Select((QuoteField t) => t.ToHEX()));
+        // Option markets also ask for extended data, but only for fields that can extend it; if
+        // none can, the extdatatype list is empty and is still sent.
+        if (market.IsOption())
+        {
+            List<QuoteField> source = fields.Where((QuoteField t) => t.CanExtendData()).ToList();
+            string v5 = BuildPairList("extdatatype", source.Select((QuoteField t) => t.ExtDataTypeHEX()));
+            string v6 = BuildPair("extmod", "shopt");
+            return await subscriptionManager.RequestV2Batch(BuildV2Request(new[] { v, v2, v3, v4, v5, v6 }));
+        }
+
+        return await subscriptionManager.RequestV2Batch(BuildV2Request(new[] { v, v2, v3, v4 }));
+    }
+
+    public async Task<IFutureWatchAssistDataV3> RequestWatchAssistData(Market market, string head, string strike, int side)
+    {
+        // New markets send the first three characters of their own name as the parent; older
+        // markets send their parent's numeric OldID, and the child id below follows the same
+        // split.
+        string text = (MarketEx.IsNewMarket(market) ? market.ToString().Substring(0, 3) : MarketEx.Info(MarketEx.GetParentMarket(market)).OldID.ToString());
+        string text2 = (MarketEx.IsNewMarket(market) ? market.ToString() : MarketEx.Info(market).OldID.ToString());
+        string reqV3 = ProtocolV3RequestBuilders.OptionWatchAssist(text, text2, head, strike, side);
+        DataResponseV3 dataResponseV = await RequestDataV3Async(reqV3);
+        return new FutureWatchAssistDataV3(new DataResponseV3[1] { dataResponseV });
+    }
+
+    public async Task<IPriceVolumeStatusReplyData> RequestPriceVolumeStatusDataAsync(Security stock, IEnumerable<QuoteField> fields)
+    {
+        string str = ProtocolV2RequestBuilders.PriceVolumeDistribution(SecurityConverter.ToProtocolRef(stock), SecurityConverter.ToCodeStrings(fields));
+        DataResponseV2 item = await RequestDataV2Async(str);
+        return new PriceVolumeStatusReplyData(item);
+    }
+
+    public async Task<ICodeListReplyData> RequestCodeListFromTwseAsync(string type)
+    {
+        string v = "id=8";
+        string v2 = "pattern=" + type;
+        string req_body = BuildV2Request(new[] { v, v2 });
+        DataResponseV2 response = await RequestDataV2Async(req_body);
+        return new CodeListReplyData(response);
+    }
+
+    public async Task<ICodeListReplyData> RequestCodeBySearch(string type, string code)
+    {
+        string req_body = ProtocolV2RequestBuilders.QuerySecuritiesWithMarket(type, code);
+        DataResponseV2 response = await RequestDataV2Async(req_body);
+        return new CodeListReplyData(response);
+    }
+
+    public async Task<IInfoReplyData> RequestSecurityInfoFromTwse(Security code)
+    {
+        // The info tree is loaded once, on the first call that finds it null, before any info
+        // request goes out; the same check appears in all three info requests below.
+        if (DataCenter.CurrentInfoTree == null)
+        {
+            await RequestInfoTreeV2();
+        }
+
+        string v = "id=1006";
+        string v2 = "infoid=2054";
+        string v3 = $"market={code.Market}";
+        string v4 = $"code={code.Code}";
+        // The start bound is seconds since 1970-01-01 taken from local time, not UTC, minus 86400,
+        // so it reaches back one day; TotalSeconds is a double, so the value may carry a
+        // fractional part.
+        TimeSpan timeSpan = DateTime.Now - new DateTime(1970, 1, 1);
+        string v5 = $"start={timeSpan.TotalSeconds - 86400.0}";
+        string v6 = "end=-1";
+        return new InfoReplyData(await RequestDataV2Async(BuildV2Request(new[] { v, v2, v3, v4, v5, v6 })));
+    }
+
+    public async Task<IInfoReplyData> RequestSecurityINFOFromTwse(Security code)
+    {
+        if (DataCenter.CurrentInfoTree == null)
+        {
+            await RequestInfoTreeV2();
+        }
+
+        string v = "id=1002";
+        string v2 = $"market={code.Market}";
+        string v3 = $"code={code.Code}";
+        // Requests from 186 units before the reference point up to it (end=0), unlike the
+        // open-ended end=-1 of the request above.
+        string v4 = "start=-186";
+        string v5 = "end=0";
+        return new InfoReplyData(await RequestDataV2Async(BuildV2Request(new[] { v, v2, v3, v4, v5 })));
+    }
+
+    public async Task<IInfoReplyData> RequestSecurityMINFOFromTwse(Security code)
+    {
+        if (DataCenter.CurrentInfoTree == null)
+        {
+            await RequestInfoTreeV2();
+        }
+
+        string v = "id=1003";
+        string v2 = $"market={code.Market}";
+        string v3 = $"code={code.Code}";
+        return new InfoReplyData(await RequestDataV2Async(BuildV2Request(new[] { v, v2, v3 })));
+    }
+}

@@ -1,0 +1,324 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Threading.Channels;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using App.QuoteAdapters;
+using GalvaRia.Interface.Quote;
+using GalvaRia.Interface.QuoteResponse;
+using GalvaRia.Model;
+using GalvaRia.QuoteCenter.Diagnostics;
+using GalvaRia.QuoteCenter.Protocols;
+using GalvaRia.QuoteCenter.ReplyData;
+using GalvaRia.QuoteCenter.ReplyData.MarketChartData;
+using GalvaRia.QuoteCenter.Transport;
+using GalvaRia.QuoteCore;
+using GalvaRia.QuoteCore.Protocols;
+using GalvaRia.Http;
+using GalvaRia.Logging;
+using GalvaRia.ServiceBase.MarketData;
+using GalvaRia.ServiceBase;
+using GalvaRia.Util;
+
+using Timer = System.Threading.Timer;
+namespace GalvaRia.QuoteCenter.Data;
+
+
+public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuoteConnectionSiteService, IQuoteReconnectNotificationService, IQuoteKickUserNotificationService, IQuoteMarketInitializationNotificationService, IQuoteMarketCacheInvalidationService
+{
+    /// <summary>
+    /// Builds a ranked-list request (id=7) for one block; the blockid travels in hex, so block 26
+    /// is sent as "blockid=1A".
+    /// </summary>
+    private async Task<ISortedCollectionData> TaSortedCollectionV2Async(SortArgs sort_args, int blockId)
+    {
+        var sort_by = sort_args.sort_by;
+        var rank = sort_args.order;
+        string[] cmds = new string[10];
+        cmds[0] = ("id=7");
+        string blockPart = ($"blockid={blockId:X}");
+        cmds[1] = (blockPart);
+        string flagPart = ($"reqflag=blockserver");
+        cmds[2] = (flagPart);
+        string beginPart = ($"sortbegin={sort_args.begin}");
+        cmds[3] = (beginPart);
+        string countPart = ($"sortcount={sort_args.count}");
+        cmds[4] = (countPart);
+        string sortIdPart = ($"sortid={sort_by.FieldID}");
+        cmds[5] = (sortIdPart);
+        // Only Descending maps to "D"; any other SortOrder value is sent as ascending "A".
+        string orderPart = ($"sortorder=" + (rank == SortOrder.Descending ? "D" : "A"));
+        cmds[6] = (orderPart);
+        // Sort fields found in coreFields also get FuncPeriod=28673 appended; other fields are
+        // sent without a period pair.
+        if (coreFields.IndexOf(sort_by) >= 0)
+        {
+            string periodPair = BuildPair("FuncPeriod", "28673");
+            string request = BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5], cmds[6], periodPair);
+            cmds[7] = (request);
+        }
+        else
+        {
+            string request = BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5], cmds[6]);
+            cmds[7] = (request);
+        }
+        DataResponseV2 response = await RequestDataV2Async(cmds[7]);
+        ISortedCollectionData result = new SortedCollectionReplyData(response, sort_args, false);
+        return result;
+    }
+
+    /// <summary>
+    /// Same ranked-list request, but for an explicit set of securities sent as blockcodelist
+    /// instead of a block id, and without reqflag=blockserver.
+    /// </summary>
+    private async Task<ISortedCollectionData> TaSortedCollectionV2Async(SortArgs sort_args, IEnumerable<Security> security_list)
+    {
+        var sort_by = sort_args.sort_by;
+        var rank = sort_args.order;
+        string[] cmds = new string[10];
+        cmds[0] = ("id=7");
+        // Securities are grouped by market so each market contributes one entry to the code list,
+        // and the entries are joined with ";".
+        var groups = security_list.GroupBy(DelegateCache.Instance.SecurityMarketOf);
+        // ToDictionary throws if two groups share a key, so GroupKey must stay unique across the
+        // market groups.
+        var dict = groups.ToDictionary(DelegateCache.Instance.GroupKey, DelegateCache.Instance.GroupCodeList);
+        // An empty security_list yields an empty code list, and the request still goes out as
+        // "blockcodelist=".
+        string codeList = string.Join(";", dict.Select(DelegateCache.Instance.FormatMarketCodes));
+        string codeListPart = ($"blockcodelist=" + codeList);
+        cmds[1] = (codeListPart);
+        string beginPart = ($"sortbegin={sort_args.begin}");
+        cmds[2] = (beginPart);
+        string countPart = ($"sortcount={sort_args.count}");
+        cmds[3] = (countPart);
+        string sortIdPart = ($"sortid={sort_by.FieldID}");
+        cmds[4] = (sortIdPart);
+        string orderPart = ($"sortorder=" + (rank == SortOrder.Descending ? "D" : "A"));
+        cmds[5] = (orderPart);
+        // The same coreFields rule as the block overload decides whether FuncPeriod=28673 is
+        // added.
+        if (coreFields.IndexOf(sort_by) >= 0)
+        {
+            string periodPair = BuildPair("FuncPeriod", "28673");
+            string request = BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5], periodPair);
+            cmds[6] = (request);
+        }
+        else
+        {
+            string request = BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]);
+            cmds[6] = (request);
+        }
+        DataResponseV2 response = await RequestDataV2Async(cmds[6]);
+        ISortedCollectionData result = new SortedCollectionReplyData(response, sort_args, false);
+        return result;
+    }
+
+    /// <summary>
+    /// Asks for stocklink.ini with downloadcrc=0, and the reply is wrapped as returned.
+    /// </summary>
+    public async Task<IInfoServerFileReplyData> TaInfoServerFileV3Async()
+    {
+        string[] cmds = new string[10];
+        string request = (("id=103&reqid=19&filename=stocklink.ini&downloadcrc=0"));
+        cmds[0] = (request);
+        DataResponseV2 response = await RequestDataV2Async(cmds[0]);
+        IInfoServerFileReplyData result = new InfoServerFileReplyData(response);
+        return result;
+    }
+
+    /// <summary>
+    /// The V3 capital-flow request takes the market's OldID rather than the Market value itself,
+    /// and the reply comes back unwrapped as IDataResponseV3.
+    /// </summary>
+    public async Task<IDataResponseV3> TaSuperCashV3Async(Market market, IEnumerable<Code> codes, int period = 31745)
+    {
+        string[] cmds = new string[10];
+        string marketId = (market.Info().OldID.ToString());
+        cmds[0] = (marketId);
+        string request = (ProtocolV3RequestBuilders.SuperCash(cmds[0], SecurityConverter.JoinCodes(codes), period));
+        cmds[1] = (request);
+        IDataResponseV3 result = await RequestDataV3Async(cmds[1]);
+        return result;
+    }
+
+    /// <summary>
+    /// Returns today's trading-hours reply as raw text; callers parse it themselves.
+    /// </summary>
+    private async Task<string> TaTodayTimeInfoAsync(Security security)
+    {
+        var cmd0 = ProtocolV2RequestBuilders.TodayTimeInfo(SecurityConverter.ToProtocolRef(security));
+        var cmd_resp = await RequestDataV2Async(cmd0);
+        return cmd_resp.AsString();
+    }
+
+    /// <summary>
+    /// Converts startOn to Unix seconds in the security's time zone and daylight setting, then
+    /// delegates to the delta overload with that value.
+    /// </summary>
+    public async Task<IHistoryTradeReplyData> QaHistoryTradeV2(Security security, DateTime startOn, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
+    {
+        string[] cmds = new string[10];
+        long timestamp = 0;
+        int timezone = PublicDictionary.instance.get_time_zone(security);
+        bool display_daylights = PublicDictionary.instance.get_time_daylights(security);
+        // DateTime.MinValue means no start, so the timestamp stays 0.
+        if (!startOn.Equals(DateTime.MinValue))
+        {
+            timestamp = startOn.ToUnixSeconds(timezone, display_daylights);
+        }
+        // The long timestamp is narrowed to int, so seconds beyond Int32.MaxValue do not fit in
+        // the request.
+        var qt = await RequestTradeHistoryV2(security, (int)timestamp, period, fields, market_id, onlyTradePrice, code);
+        return qt;
+    }
+
+    public async Task<IHistoryTradeReplyData> QaHistoryTradeV2(Security security, int delta, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
+    {
+        var cmd0 = ProtocolV2RequestBuilders.TradeHistory(SecurityConverter.ToProtocolRef(security), delta, period, SecurityConverter.ToCodeStrings(fields), market_id, onlyTradePrice, code);
+        var cmd_resp = await RequestDataV2Async(cmd0);
+        var data = new TradeHistoryReplyData(cmd_resp);
+        return data;
+    }
+
+    /// <summary>
+    /// Asks for transaction details (id=220) for a time window given as legacy Unix seconds.
+    /// </summary>
+    private async Task<ITransactionDetailReplyData> TaTransactionV2Async(Security security, DateTime startOn, DateTime endOn, IEnumerable<QuoteField> datatype)
+    {
+        var sMarket = $"market={security.Market}";
+        var sCode = $"code={security.Code}";
+        long start = startOn.ToLegacyUnixSeconds();
+        long end = endOn.ToLegacyUnixSeconds();
+        // The three foreign-exchange markets shift both bounds by 28800 s (8 h). For example, a
+        // start of 1000 is sent as 29800. Other markets are sent unshifted.
+        if (security.Market == Markets.BasicForeignExchange || security.Market == Markets.ReverseForeignExchange || security.Market == Markets.CrossForeignExchange)
+        {
+            start += 28800;
+            end += 28800;
+        }
+        var sStart = $"start={start}";
+        var sEnd = $"end={end}";
+        string[] cmds = new string[10];
+        string idPart = (("id=220"));
+        cmds[0] = (idPart);
+        string marketPart = (sMarket);
+        cmds[1] = (marketPart);
+        string codePart = (sCode);
+        cmds[2] = (codePart);
+        string startPart = (sStart);
+        cmds[3] = (startPart);
+        string endPart = (sEnd);
+        cmds[4] = (endPart);
+        // This overload labels datatype entries with FieldIdText2; the other two overloads use
+        // different label delegates.
+        string datatypePart = (this.BuildPairList("datatype", datatype.Select(DelegateCache.Instance.FieldIdText2)));
+        cmds[5] = (datatypePart);
+        string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
+        cmds[6] = (request);
+        DataResponseV2 response = await RequestDataV2Async(cmds[6]);
+        ITransactionDetailReplyData result = new TransactionDetailReplyData(response);
+        return result;
+    }
+
+    /// <summary>
+    /// Asks for the last limitCount transactions up to endOn. The count is sent as a negative
+    /// start, so 50 becomes "start=-50".
+    /// </summary>
+    private async Task<ITransactionDetailReplyData> TaTransactionV2Async(Security security, int limitCount, DateTime endOn, IEnumerable<QuoteField> datatype)
+    {
+        var sMarket = $"market={security.Market}";
+        var sCode = $"code={security.Code}";
+        var sStart = $"start={-limitCount}";
+        string sEnd;
+        // DateTime.MinValue is sent as end=0 with no time conversion.
+        if (endOn.Equals(DateTime.MinValue))
+        {
+            sEnd = ("end=0");
+        }
+        else
+        {
+            long end = endOn.ToLegacyUnixSeconds();
+            // Foreign-exchange markets get the same 28800 s shift on end only, because start here
+            // is a count and not a time.
+            if (security.Market == Markets.BasicForeignExchange || security.Market == Markets.ReverseForeignExchange || security.Market == Markets.CrossForeignExchange)
+            {
+                end += 28800;
+            }
+            sEnd = $"end={end}";
+        }
+        string[] cmds = new string[10];
+        string idPart = (("id=220"));
+        cmds[0] = (idPart);
+        string marketPart = (sMarket);
+        cmds[1] = (marketPart);
+        string codePart = (sCode);
+        cmds[2] = (codePart);
+        string startPart = (sStart);
+        cmds[3] = (startPart);
+        string endPart = (sEnd);
+        cmds[4] = (endPart);
+        string datatypePart = (this.BuildPairList("datatype", datatype.Select(DelegateCache.Instance.FieldIdLabel)));
+        cmds[5] = (datatypePart);
+        string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
+        cmds[6] = (request);
+        DataResponseV2 response = await RequestDataV2Async(cmds[6]);
+        ITransactionDetailReplyData result = new TransactionDetailReplyData(response);
+        return result;
+    }
+
+    /// <summary>
+    /// Takes start and end already in server seconds and passes them through unchanged, with no
+    /// foreign-exchange shift applied.
+    /// </summary>
+    private async Task<ITransactionDetailReplyData> TaTransactionV2Async(Security security, long start, long end, IEnumerable<QuoteField> datatype)
+    {
+        var sMarket = $"market={security.Market}";
+        var sCode = $"code={security.Code}";
+        var sStart = $"start={start}";
+        var sEnd = $"end={end}";
+        string[] cmds = new string[10];
+        string idPart = (("id=220"));
+        cmds[0] = (idPart);
+        string marketPart = (sMarket);
+        cmds[1] = (marketPart);
+        string codePart = (sCode);
+        cmds[2] = (codePart);
+        string startPart = (sStart);
+        cmds[3] = (startPart);
+        string endPart = (sEnd);
+        cmds[4] = (endPart);
+        string datatypePart = (this.BuildPairList("datatype", datatype.Select(DelegateCache.Instance.FieldIdValue2)));
+        cmds[5] = (datatypePart);
+        string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
+        cmds[6] = (request);
+        DataResponseV2 response = await RequestDataV2Async(cmds[6]);
+        ITransactionDetailReplyData result = new TransactionDetailReplyData(response);
+        return result;
+    }
+
+    /// <summary>
+    /// Builds an intraday trend request and turns the reply's content into a trend reply for the
+    /// given period.
+    /// </summary>
+    private async Task<ITrendReplyData> TaTrendV2Async(int period, Security security, string StartPos, IEnumerable<QuoteField> datatype)
+    {
+        string[] cmds = new string[10];
+        string CMD = (ProtocolV2RequestBuilders.Trends(security, period, StartPos, datatype));
+        cmds[0] = (CMD);
+        ITrendReplyData PERIOD_TRENDS;
+        // For market values 0x0001 and 0x0015, the security data is initialised first when the
+        // market is closed, so this await must come before the request is sent.
+        if ((int)(security.Market) == 0x0001 || (int)(security.Market) == 0x0015)
+        {
+            await ServiceBase.MarketData.MarketDataController.instance.init_security_data_if_notif_mkt_is_close(security.Market);
+        }
+        DataResponseV2 RESPONSE = await RequestDataV2Async(cmds[0]);
+        cmds[1] = (RESPONSE.Content);
+        PERIOD_TRENDS = DataResponseV2.GetTrendReply(period, cmds[1]);
+        return PERIOD_TRENDS;
+    }
+}

@@ -1,0 +1,28 @@
+using GalvaRia.Model;
+
+namespace GalvaRia.ServiceBase.MarketData;
+
+public class RightConverter
+{
+    /// <summary>
+    /// None maps to the empty string. Any value not listed throws ArgumentException.
+    /// </summary>
+    public static string ToProtocolString(RightStatus rights)
+    {
+        return rights switch
+        {
+            RightStatus.After => "B",
+            RightStatus.Before => "Q",
+            RightStatus.None => "",
+            _ => throw new ArgumentException()
+        };
+    }
+
+    public static string VolumeToProtocolString(bool is_volume_fuquan)
+    {
+        if (is_volume_fuquan)
+            return "V";
+        else
+            return string.Empty;
+    }
+}

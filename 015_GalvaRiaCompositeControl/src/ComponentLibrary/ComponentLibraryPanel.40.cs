@@ -1,0 +1,72 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using GalvaRia.Business.Appearance;
+using GalvaRia.Business.CommonCode;
+using GalvaRia.Business.CommonCode.Dto;
+using GalvaRia.Business.ExclusionReporting;
+using GalvaRia.Business.Fonts;
+using System.Collections.Generic;
+
+namespace GalvaRia.CompositeControl.ComponentLibrary;
+
+internal sealed partial class ComponentLibraryPanel : Border
+{
+    private sealed record ComponentFontFamilyOption(
+        string DisplayName,
+        string FontFamily,
+        bool IsDefault,
+        bool IsCustom);
+
+    /// <summary>
+    /// Equality compares ResourceKeys by reference, not by its elements.
+    /// </summary>
+    private sealed record ComponentFontFamilyTarget(
+        string DisplayName,
+        string Description,
+        string PreviewText,
+        string PreviewResourceKey,
+        string[] ResourceKeys);
+
+    private sealed record WorkspaceNavigationItem(
+        string Title,
+        string Description,
+        string IconKey,
+        int Index);
+
+    /// <summary>
+    /// Record equality compares these dictionaries by reference, so two snapshots with identical
+    /// contents are unequal unless they share the same instances. Each pending override keeps its
+    /// light and dark values together.
+    /// </summary>
+    private sealed record WorkbenchSnapshot(
+        AppearanceSettingsConfig Config,
+        Dictionary<string, string> LocalColorTokenValues,
+        Dictionary<string, (string Light, string Dark)> PendingColorOverrides,
+        string SelectedPreviewTokenName,
+        string SelectedPreviewTokenDescription);
+
+    /// <summary>
+    /// Holds the state on both sides of one labelled change.
+    /// </summary>
+    private sealed record WorkbenchHistoryEntry(
+        string Label,
+        WorkbenchSnapshot Before,
+        WorkbenchSnapshot After);
+
+    private sealed record TokenDiagnosticItem(
+        string Level,
+        string Title,
+        string Detail,
+        string AccentKey);
+
+    private sealed record ClientImpactItem(
+        string Scene,
+        string Detail,
+        int WorkspaceIndex,
+        string IconKey);
+}

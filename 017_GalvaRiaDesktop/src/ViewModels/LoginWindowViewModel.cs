@@ -1,0 +1,31 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Media;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using GalvaRia.Business.Paths;
+using GalvaRia.CompositeControl.Controls;
+using GalvaRia.Business.ProbeLogs;
+using GalvaRia.Business.QuoteSource;
+using GalvaRia.Logging;
+
+using GalvaRia.Model;
+using GalvaRia.Product;
+using GalvaRia.Product.Shell;
+using GalvaRia.Util.Configuration.Bridge;
+using GalvaRia.Util.Log.SessionLog;
+
+namespace GalvaRia.Desktop.ViewModels
+{
+    public partial class LoginWindowViewModel : ViewModelBase
+    {
+        public string Greeting { get; } = "Welcome to Avalonia!";
+
+        [RelayCommand]
+        private void OnLogin()
+        {
+            FuturesShellBootstrapper futuresShellBootstrapper = new FuturesShellBootstrapper();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace GalvaRia.Business.Managers;
+
+/// <summary>
+/// String keys for list heads. Several values differ in case from their names: ID is "id" and
+/// IsChanged is "isChanged".
+/// </summary>
+internal class ListHeadConstStrings
+{
+    public static readonly string Alignment = "Alignment";
+    public static readonly string name = "name";
+    public static readonly string ID = "id";
+    public static readonly string color = "color";
+    public static readonly string scheme = "scheme";
+
+    public static readonly string IsChanged = "isChanged";
+    public static readonly string Item = "item";
+    public static readonly string format = "format";
+
+    public static readonly string width = "width";
+    public static readonly string count = "count";
+}

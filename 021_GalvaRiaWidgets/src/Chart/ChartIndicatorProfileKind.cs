@@ -1,0 +1,10 @@
+namespace GalvaRia.Widgets.Chart;
+
+/// <summary>
+/// Chooses which indicator profile the selector edits, candle or trend.
+/// </summary>
+public enum ChartIndicatorProfileKind
+{
+    Candle,
+    Trend
+}

@@ -1,0 +1,21 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Media;
+using GalvaRia.CompositeControl;
+using GalvaRia.Widgets.OptionT;
+using GalvaRia.Business;
+using GalvaRia.Interface.Layout;
+using GalvaRia.Interface.Messages;
+using GalvaRia.Interface.QuoteMessage;
+using GalvaRia.Interface.Service;
+using GalvaRia.Model;
+using GalvaRia.Util;
+using GalvaRia.Widgets.Controls;
+using GalvaRia.Widgets.FutureSecurityList;
+using GalvaRia.Widgets.QuoteCollapsableList;
+
+namespace GalvaRia.Widgets.QuoteRangeList;

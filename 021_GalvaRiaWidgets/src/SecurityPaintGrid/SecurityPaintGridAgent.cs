@@ -1,0 +1,30 @@
+using CommunityToolkit.Mvvm.Messaging;
+
+using GalvaRia.Interface.SecurityPaintGrid;
+
+namespace GalvaRia.Widgets.SecurityPaintGrid
+{
+    /// <summary>
+    /// 行情表格 Widget 工厂。
+    /// </summary>
+    public class SecurityPaintGridAgent : IPaintGridAgent
+    {
+        /// <summary>
+        /// Unknown grid types return null, and callers must handle that.
+        /// </summary>
+        public ISecurityGrid CreateSecurityPaintGrid(PaintGridType paintGridType)
+        {
+            switch (paintGridType)
+            {
+                case PaintGridType.Normal:
+                    return new SecurityPaintGridBaseWidget();
+                case PaintGridType.OptionSetHoldVolTOT:
+                    return new OptionRankSecurityGridWidget();
+                case PaintGridType.OptionTendency:
+                    return new OptionWatchSecurityGridWidget();
+                default:
+                    return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using GalvaRia.Business;
+using GalvaRia.Business.Layout;
+
+namespace GalvaRia.Widgets.StockAnalysis;
+
+public sealed class MarketOverviewModule : ViewableModule
+{
+    public override string WidgetKey => WidgetKeys.MarketOverview;
+
+    /// <summary>
+    /// Builds a new widget on every call; nothing here caches or reuses it.
+    /// </summary>
+    public override Widget CreateWidget() => new MarketInfoWidget("market-overview");
+}

@@ -1,0 +1,27 @@
+using Avalonia.Layout;
+using Avalonia.Controls.Primitives;
+using GalvaRia.UI;
+using System.Collections.Concurrent;
+using Avalonia.Input;
+using Avalonia.Media;
+using GalvaRia.Infrastructure.DependencyInjection;
+using GalvaRia.Interface.MarketNavigation;
+using GalvaRia.Interface.Workbench;
+using GalvaRia.Interface.WorkSuite;
+using GalvaRia.ServiceBase;
+using GalvaRia.Util;
+using GalvaRia.Workspace.Settings;
+using GalvaRia.Interface.Console;
+using GalvaRia.Interface.Diagnostics;
+using GalvaRia.Interface.Security;
+using GalvaRia.Trade.Abstractions;
+using Avalonia.Collections;
+using GalvaRia.Model;
+
+namespace GalvaRia.Product.Pages;
+
+internal sealed partial class HushenjingListsPage
+{
+    #region 构造：同一个 HushenjingListsPage 按 TabButton 取值设主菜单
+    #endregion
+}

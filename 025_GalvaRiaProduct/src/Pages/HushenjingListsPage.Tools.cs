@@ -1,0 +1,18 @@
+using Avalonia.Collections;
+using GalvaRia.Business;
+using GalvaRia.Interface.Datasets;
+using GalvaRia.Interface.Security;
+using GalvaRia.UI;
+using GalvaRia.Http;
+using GalvaRia.Model;
+using GalvaRia.Util;
+using GalvaRia.Workspace.MarketListEditing;
+
+namespace GalvaRia.Product.Pages;
+
+internal sealed partial class HushenjingListsPage
+{
+    #region 工具栏按钮回调修订
+
+    #endregion
+}

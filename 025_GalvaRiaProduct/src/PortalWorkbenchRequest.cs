@@ -1,0 +1,3 @@
+namespace GalvaRia.Product;
+
+public sealed record PortalWorkbenchRequest(string Action, Guid WorkspacePageId, string? LayoutHash);

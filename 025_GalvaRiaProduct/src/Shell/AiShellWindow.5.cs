@@ -1,0 +1,448 @@
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using GalvaRia.CompositeControl.KeyboardElf;
+using GalvaRia.CompositeControl.Overlays.Popup;
+using GalvaRia.Interface.CloudWarn;
+using GalvaRia.Interface.Copilot;
+using GalvaRia.Interface.Help;
+using GalvaRia.Interface.Messaging;
+using GalvaRia.Interface.MessageCenter;
+using GalvaRia.Interface.Settings;
+using GalvaRia.Interface.Rail;
+using GalvaRia.Model.Alerting;
+using GalvaRia.Model.MessageCenter;
+using GalvaRia.Product.Login;
+using GalvaRia.Product.Shell.Copilot;
+using GalvaRia.Product.Shell.Infrastructure;
+using GalvaRia.Product.Shell.Messaging;
+using GalvaRia.Product.Shell.Navigation;
+using GalvaRia.Util;
+using GalvaRia.UI;
+
+namespace GalvaRia.Product.Shell;
+
+public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISystemSettingsHost
+{
+    public AiShellWindow(Control webView, bool webOwnsNavigation = true)
+    {
+        ArgumentNullException.ThrowIfNull(webView);
+        _webView = webView;
+        _webOwnsNavigation = webOwnsNavigation;
+        _shellThemeResources = new AiShellThemeResources();
+        Title = ShellTitle;
+        Width = 1091;
+        Height = 836;
+        MinWidth = 980;
+        MinHeight = 680;
+        CanResize = true;
+        // On macOS the window opens at the fixed size, centered. On other platforms it opens
+        // maximized.
+        if (!OperatingSystem.IsMacOS())
+        {
+            WindowState = WindowState.Maximized;
+        }
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        AppIconProvider.ApplyTo(this);
+
+        WindowDecorations = WindowDecorations.Full;
+        TransparencyLevelHint = [WindowTransparencyLevel.None];
+        ExtendClientAreaToDecorationsHint = true;
+        ExtendClientAreaTitleBarHeightHint = TitleBarHeight;
+        ContentControlExtension.SetBackgroundKey(this, "Brush.SurfacePrimary");
+        ContentControlExtension.SetForegroundKey(this, "Brush.TextPrimary");
+        ThemeMetricAutoBinder.EnableFor(this, _contentCard, _contentCardOutline, _chatCardOutline, _nativeCard, _nativeCardOutline, _webView);
+
+        _nativeHeader = BuildNativeHeader();
+        InitializeCopilotLayoutVisuals();
+        // The outline is laid over the card and must share its margin to line up. It is added
+        // after the card, so it draws on top.
+        _contentCardOutline.Margin = _contentCard.Margin;
+        _contentCard.Child = _body;
+        GridExtension.SetBackgroundKey(_nativeContent, "Brush.Transparent");
+        GridExtension.SetBackgroundKey(_nativePanel, "Brush.Transparent");
+        _nativeHost.BorderThickness = new Thickness();
+        BorderExtension.SetBackgroundKey(_nativeHost, "Brush.Transparent");
+        Grid.SetColumn(_nativeHeader, NativeColumn);
+        _body.Children.Add(_nativeHeader);
+        _nativeHost.Child = _nativeContent;
+        _nativeWorkspaceLayer.Children.Add(_nativeHost);
+        _nativeWorkspaceLayer.Children.Add(BuildChartDrawerOverlay());
+        _nativePanel.Children.Add(_nativeWorkspaceLayer);
+        _nativePanel.Children.Add(_articleHost);
+        // ZIndex 300 keeps toasts above the workspace and the article host.
+        _nativePanel.Children.Add(new GalvaRiaToastHost { ZIndex = 300 });
+        // Row 0 holds the native header added above, and its height is set to zero here.
+        _body.RowDefinitions[0].Height = new GridLength(0);
+        _nativeCard.Child = _nativePanel;
+        Grid.SetColumn(_nativeCard, NativeColumn);
+        Grid.SetRow(_nativeCard, 1);
+        Grid.SetColumn(_nativeCardOutline, NativeColumn);
+        Grid.SetRow(_nativeCardOutline, 1);
+        _body.Children.Add(_nativeCard);
+        _body.Children.Add(_nativeCardOutline);
+        CompleteCopilotLayoutInitialization();
+
+        // The rail column is 56 wide, the title row 44 high and the bottom bar row 32 high.
+        // Content sits in cell (1,1).
+        _layoutRoot = new FxGrid
+        {
+            ColumnDefinitions = new ColumnDefinitions("56,*"),
+            RowDefinitions = new RowDefinitions("44,*,32"),
+        };
+        Grid.SetColumn(_contentCard, 1);
+        Grid.SetRow(_contentCard, 1);
+        _layoutRoot.Children.Add(_contentCard);
+        Grid.SetColumn(_contentCardOutline, 1);
+        Grid.SetRow(_contentCardOutline, 1);
+        _layoutRoot.Children.Add(_contentCardOutline);
+        BorderExtension.SetBackgroundKey(_bottomBarHost, "Brush.SurfacePrimary");
+        Grid.SetRow(_bottomBarHost, 2);
+        Grid.SetColumn(_bottomBarHost, 1);
+        _layoutRoot.Children.Add(_bottomBarHost);
+
+        BuildIconRail();
+        BuildTitleBar();
+        BuildWorkspaceTabs();
+
+        _startupSurface.IsVisible = false;
+        TextBlockExtension.SetFontSizeKey(_startupMessage, FontKeys.Normal);
+        _startupMessage.BindForegroundBrush("Brush.TextSecondary");
+        _startupSurface.BindBackgroundBrush("Brush.SurfaceTertiary");
+        var startupContent = new FxStackPanel
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            Spacing = TabIconSize,
+        };
+        var startupActions = new FxStackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Spacing = 12,
+        };
+        AutomationProperties.SetName(_startupRetry, "重试");
+        AutomationProperties.SetName(_startupDismiss, "关闭");
+        startupActions.Children.Add(_startupRetry);
+        startupActions.Children.Add(_startupDismiss);
+        startupContent.Children.Add(_startupMessage);
+        startupContent.Children.Add(startupActions);
+        // Retry clears the dismissal and the native-page choice before returning to the pending
+        // state. Only then does it invoke the retry hook.
+        _startupRetry.Click += (_, _) => { _startupErrorDismissed = false; _startupDismissedError = null; _startupNativePageSelected = false; SetStartupState(false); RetryStartupAction?.Invoke(); };
+        _startupDismiss.Click += (_, _) => DismissStartupError();
+        _startupSurface.Child = startupContent;
+
+        var root = new FxGrid();
+        root.Children.Add(_layoutRoot);
+        root.Children.Add(_startupSurface);
+        if (IsManualAcceptance)
+        {
+            var observation = new NewsRefreshObservation(this, navigateAfterFirstPublication: true);
+            // The observation is disposed when the window closes.
+            Closed += (_, _) => observation.Dispose();
+        }
+        else if (AiLoginPreferences.IsBackgroundAcceptance)
+        {
+            var buildMetadata = AiAppVersionInfo.Current().FormatBuildLine();
+            // The second Auto row places the build line and the observation panel below the shell.
+            // The layout root and the startup surface stay in row 0.
+            root.RowDefinitions = new RowDefinitions("*,Auto");
+            var versionLabel = new TextBlock
+            {
+                Text = $"关于本次构建 · {buildMetadata}",
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(0, 3),
+            };
+            versionLabel.BindForegroundBrush("Brush.TextPrimary");
+            var observation = new NewsRefreshObservation(this, false);
+            var evidence = new StackPanel();
+            evidence.Children.Add(versionLabel);
+            evidence.Children.Add(observation.Panel);
+            Grid.SetRow(evidence, 1);
+            root.Children.Add(evidence);
+            Closed += (_, _) => observation.Dispose();
+        }
+        Content = root;
+        WireSearch();
+        InitializeHomeHistoryPeek();
+        Closed += OnClosed;
+        // This starts in the pending state: nativeExpanded layout with the startup surface hidden.
+        SetStartupState(false);
+    }
+
+    public Action? RetryStartupAction { get; set; }
+
+    public void BeginWebStartup()
+    {
+        if (_closed) return;
+        // This is a restart after a completed startup. It remembers whether the native page was in
+        // front and marks the interrupted history target as unavailable.
+        if (_startupCompleted)
+        {
+            _startupNativePageSelected = _layoutMode == "nativeExpanded";
+            if (_pendingHistoryEntry?.Context is { } interruptedWebPage)
+            {
+                _unavailableWebTargets.Add(interruptedWebPage);
+            }
+            // The pending page is reused only when no history replay was pending. Otherwise the
+            // active web page is reused, but only in aiExpanded.
+            _queuedStartupWebPage = (_pendingHistoryEntry == null ? _pendingWebPage : null)
+                ?? (_layoutMode == "aiExpanded" && AiShellPages.IsWebPage(_activeShellPage) ? _activeShellPage : null);
+            // Plugin pages are not requeued because the plugin catalog is reset below.
+            if (AiShellPages.IsPluginPage(_queuedStartupWebPage))
+            {
+                _queuedStartupWebPage = null;
+            }
+            _pendingHistoryEntry = null;
+            _historyReplayTimeout?.Dispose();
+            _historyReplayTimeout = null;
+            ClearPendingWebPage();
+        }
+        _startupCompleted = false;
+        SetStartupState(false);
+        // An active plugin page falls back to the native page for the workspace's current key,
+        // since the plugins are about to be reset.
+        if (AiShellPages.IsPluginPage(_activeShellPage))
+        {
+            _activeShellPage = AiShellPages.NativePageForKey(_workspace?.CurrentPageKey);
+        }
+        ResetRailPluginCatalog();
+        _webView.IsVisible = true;
+    }
+
+    public void DismissStartupError()
+    {
+        // Dismissing is only possible while a failure is shown. The dismissed text is stored so an
+        // identical repeat stays hidden. Queued copilot work is dropped so it never fires on a
+        // later success.
+        if (_closed || !_startupFailed) return;
+        _startupErrorDismissed = true;
+        _startupDismissedError = _startupError;
+        _queuedStartupCopilot = false;
+        _queuedStartupDraft = null;
+        _startupSurface.IsVisible = false;
+    }
+
+    private void RevealStartupFailure()
+    {
+        // This shows the failure again even after a dismissal, but only when there is a non-empty
+        // message.
+        if (_closed || !_startupFailed || string.IsNullOrEmpty(_startupError)) return;
+        _startupErrorDismissed = false;
+        _startupDismissedError = null;
+        _startupMessage.Text = _startupError;
+        _startupRetry.IsVisible = _startupCanRetry;
+        _startupDismiss.IsVisible = true;
+        _startupSurface.IsVisible = true;
+    }
+
+    public void SetStartupState(bool ready, string? error = null, bool canRetry = false)
+    {
+        // Once startup has completed, calls without an error are ignored, so only a failure can
+        // reopen the startup state. BeginWebStartup clears _startupCompleted first so that a
+        // restart can run again.
+        if (_closed || (_startupCompleted && string.IsNullOrEmpty(error))) return;
+        _webContentReady = ready;
+        // Both the web content and the native workspace are needed. If ready is true while
+        // _workspace is null, startup stays pending and the layout stays nativeExpanded.
+        var available = ready && _workspace != null;
+        _startupCompleted = available;
+        _startupPending = !available;
+        _startupFailed = !string.IsNullOrEmpty(error);
+        if (available)
+        {
+            _startupError = null;
+            _startupCanRetry = false;
+            _startupErrorDismissed = false;
+            _startupDismissedError = null;
+        }
+        else if (_startupFailed)
+        {
+            _startupError = error;
+            _startupCanRetry = canRetry;
+            // A dismissal is kept only while the same error text (ordinal match) recurs. A
+            // different error clears it, so the surface shows again.
+            if (!(_startupErrorDismissed && string.Equals(_startupDismissedError, error, StringComparison.Ordinal)))
+            {
+                _startupErrorDismissed = false;
+                _startupDismissedError = null;
+            }
+            // A failure drops any queued web page so it is not opened after a later recovery.
+            _queuedStartupWebPage = null;
+        }
+        else
+        {
+            _startupError = null;
+            _startupCanRetry = false;
+        }
+        // A queued copilot start takes precedence over a queued web page, and only one of the two
+        // is started.
+        var startQueuedCopilot = available && _queuedStartupCopilot;
+        var startQueuedWebPage = available && !startQueuedCopilot ? _queuedStartupWebPage : null;
+        // The queued page is opened only if something subscribes to WebPageRequested and the page
+        // is enabled in _availableWebPages.
+        var startQueuedWeb = WebPageRequested != null && startQueuedWebPage != null
+            && AiShellPages.IsEnabled(startQueuedWebPage, _availableWebPages);
+        // Split is chosen only when startup is available and either a copilot start is queued, or
+        // no web page, plugin restore, native-page choice or hidden chat applies. Pending and
+        // failed states always use nativeExpanded.
+        SetLayoutMode(available
+            && (startQueuedCopilot || (!startQueuedWeb && _pluginPageToRestore == null
+                && !_startupNativePageSelected && !StartupChatHidden))
+            ? "split" : "nativeExpanded");
+        // The web view stays visible in nativeExpanded while a detached copilot, AI dialog or
+        // native history overlay still needs it.
+        if (available && _layoutMode == "nativeExpanded"
+            && !_copilotDetached && !_aiDialogOpen && !IsNativeHistoryOverlay)
+        {
+            _webView.IsVisible = false;
+        }
+        var showStartupSurface = !available && _startupFailed && !_startupErrorDismissed;
+        _startupSurface.IsVisible = showStartupSurface;
+        _startupMessage.Text = _startupError ?? string.Empty;
+        _startupRetry.IsVisible = showStartupSurface && _startupCanRetry;
+        _startupDismiss.IsVisible = showStartupSurface;
+        RefreshShellNavigationState();
+        // The queues are cleared after the layout is decided so each runs only once. The draft is
+        // prefilled only if the layout actually ended up split.
+        if (available)
+        {
+            _queuedStartupWebPage = null;
+            _queuedStartupCopilot = false;
+            var draft = startQueuedCopilot ? _queuedStartupDraft : null;
+            _queuedStartupDraft = null;
+            if (draft != null && LayoutMode == "split")
+            {
+                PrefillCopilotDraftAction?.Invoke(draft);
+            }
+            if (startQueuedWeb && startQueuedWebPage != null)
+            {
+                var page = startQueuedWebPage;
+                NavigateShellPage(page, false);
+            }
+        }
+    }
+
+    public (Color Base, Color Outline) ContentCardColors =>
+        (AiShellThemeResources.GetColor("Brush.AiShell.R117.RailBackground"),
+            AiShellThemeResources.GetColor("Brush.AiShell.R150.ContentCardBorder"));
+
+    public Window Window => this;
+
+    public Func<Control, string, bool>? TitleSearchTextInterceptor { get; set; }
+
+    public event Action<Control, string>? TitleSearchFocused;
+
+    public event Action<Control, string>? TitleSearchLostFocus;
+
+    public event Action<Control, string>? TitleSearchTextChanged;
+
+    public event Action<Control, string, KeyEventArgs>? TitleSearchKeyDown;
+
+    public Func<CloudWarnTriggerNotification, Task<bool>>? OpenCloudWarnAnalysisAsync { get; set; }
+
+    public Action? OpenSystemSettingsAction { get; set; }
+
+    public Func<Guid?>? CreateNewPageAction { get; set; }
+
+    public Action? OpenUserFeedbackAction { get; set; }
+
+    public Action<MessageCenterMessage>? OpenMessageCenterMessageAction { get; set; }
+
+    public Action? OpenAboutAction { get; set; }
+
+    public Action? OpenUserAgreementAction { get; set; }
+
+    public Action? OpenCircleForumAction { get; set; }
+
+    public Action? SwitchAccountAction { get; set; }
+
+    public IImage? TitleUserAvatar
+    {
+        get => _titleUserAvatar;
+        set
+        {
+            _titleUserAvatar = value;
+            RefreshAccountButton();
+        }
+    }
+
+    public string TitleUserDisplayName
+    {
+        get => _userName;
+        set
+        {
+            _userName = value;
+            RefreshAccountButton();
+        }
+    }
+
+    public string TitleSearchText
+    {
+        get => _search.Text ?? string.Empty;
+        set
+        {
+            // The flag lets the search handlers tell a programmatic change from typing. The
+            // finally block clears it even if the assignment throws.
+            _suppressSearchChanges = true;
+            try
+            {
+                _search.Text = value;
+            }
+            finally
+            {
+                _suppressSearchChanges = false;
+            }
+        }
+    }
+
+    private void OnPortalWorkbenchRequested(PortalWorkbenchRequest request)
+    {
+        SetLayoutMode("split");
+    }
+
+    public bool TryValidatePortalWorkbenchComponents(IReadOnlyDictionary<string, string> components, out string? failure)
+    {
+        var workspace = _workspace;
+        if (workspace == null)
+        {
+            // Validation reports a missing workspace through failure instead of throwing.
+            // UpdatePortalWorkbenchContent throws in the same case.
+            return FailUnavailable(out failure);
+        }
+        return workspace.TryValidatePortalWorkbenchComponents(components, out failure);
+    }
+
+    private static bool FailUnavailable(out string failure)
+    {
+        failure = "工作台宿主尚未就绪。";
+        return false;
+    }
+
+    public int UpdatePortalWorkbenchContent(Guid pageId, IReadOnlyDictionary<string, string> components)
+    {
+        // This throws InvalidOperationException once the window is closed or while no workspace
+        // exists.
+        if (_closed || _workspace == null)
+        {
+            throw new InvalidOperationException("工作台宿主尚未就绪。");
+        }
+        return _workspace.UpdatePortalWorkbenchContent(pageId, components);
+    }
+
+    private readonly FxGrid _layoutRoot;
+    private List<Control> _navMenuFocusables = [];
+    private AiShellRailPlugin[] _railPlugins = [];
+    private readonly Dictionary<string, Geometry> _railPluginGlyphs = new(StringComparer.Ordinal);
+    private readonly AiNavHistory _navHistory = new(10);
+    private readonly HashSet<string> _unavailableWebTargets = [];
+    private readonly AiShellUnreadState _unread = new();
+}
