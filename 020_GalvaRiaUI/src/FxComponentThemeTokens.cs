@@ -1,5 +1,18 @@
 namespace GalvaRia.UI;
 
+/// <summary>
+/// One resolved color token for a component property; it carries both a color key and a brush key,
+/// plus a default reference and a fallback brush key.
+/// </summary>
+public readonly record struct FxComponentColorTokenDefinition(
+    string ComponentKey,
+    string PropertyName,
+    string TokenName,
+    string ColorKey,
+    string BrushKey,
+    string DefaultReferenceKey,
+    string FallbackBrushKey);
+
 public static partial class FxComponentThemeTokens
 {
     /// <summary>

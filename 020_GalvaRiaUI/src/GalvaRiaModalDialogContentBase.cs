@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace GalvaRia.UI;
 
 /// <summary>

@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+
 namespace GalvaRia.UI;
 
 /// <summary>

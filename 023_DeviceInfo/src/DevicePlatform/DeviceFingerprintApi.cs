@@ -343,14 +343,14 @@ public static class DeviceFingerprintApi
     {
         if (!data.TryGetProperty("pass_code", out var passCodeElem) || passCodeElem.ValueKind != JsonValueKind.String)
         {
-            ret = data.TryGetProperty("pass_code", out _) ? DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonDataError : DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonLackerror;
+            ret = data.TryGetProperty("pass_code", out _) ? DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonTyperror : DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonLackerror;
             payload.AddEntry("element", "pass_code");
             return;
         }
 
         if (!data.TryGetProperty("device_code", out var deviceCodeElem) || deviceCodeElem.ValueKind != JsonValueKind.String)
         {
-            ret = data.TryGetProperty("device_code", out _) ? DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonDataError : DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonLackerror;
+            ret = data.TryGetProperty("device_code", out _) ? DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonTyperror : DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonLackerror;
             payload.AddEntry("element", "device_code");
             return;
         }
@@ -359,7 +359,7 @@ public static class DeviceFingerprintApi
             expiresTimeElem.ValueKind != JsonValueKind.Number ||
             !expiresTimeElem.TryGetUInt32(out var expiresTime))
         {
-            ret = data.TryGetProperty("expires_time", out _) ? DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonDataError : DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonLackerror;
+            ret = data.TryGetProperty("expires_time", out _) ? DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonTyperror : DeviceRet.DeviceRetErrorReqDevicecodeReplyJsonLackerror;
             payload.AddEntry("element", "expires_time");
             return;
         }
