@@ -163,7 +163,7 @@ public sealed class HostControlSession : IDisposable
         lock (_sync)
         {
             if (_disposed || (_themeId == themeId && _nativeThemeId == nativeThemeId && _jalsavanThemeId == jalsavanThemeId)) return;
-            if (_themeRevision == HostControlProtocol.MaxSafeInteger)
+            if (_themeRevision == HostControlProtocol.MaxJsonSafeInteger)
                 throw new InvalidOperationException("Theme revision exceeds JSON safe integer range.");
             _themeId = themeId;
             _nativeThemeId = nativeThemeId;
@@ -211,7 +211,7 @@ public sealed class HostControlSession : IDisposable
             {
                 return;
             }
-            if (_windowRevision == HostControlProtocol.MaxSafeInteger)
+            if (_windowRevision == HostControlProtocol.MaxJsonSafeInteger)
                 throw new InvalidOperationException("Window state revision exceeds JSON safe integer range.");
             HostControlWindowState state = new(
                 mode,
@@ -235,7 +235,7 @@ public sealed class HostControlSession : IDisposable
             (!HostControlShellContract.Layouts.Contains(shell.Layout) ||
              !double.IsFinite(shell.SidebarWidthDip) ||
              shell.SidebarWidthDip is < 0 or > 8192 ||
-             shell.Revision is < 0 or > HostControlProtocol.MaxSafeInteger ||
+             shell.Revision is < 0 or > HostControlProtocol.MaxJsonSafeInteger ||
              shell.DockSide is not null and not ("left" or "right") ||
              (shell.WorkspaceCopilotVisible == true && shell.Layout != "ai-expanded")))
             throw new ArgumentException("Invalid shell state.", nameof(shell));
@@ -246,7 +246,7 @@ public sealed class HostControlSession : IDisposable
             else _shellStates[surfaceId] = shell;
             if (!_windowStates.TryGetValue(surfaceId, out HostControlWindowState? state)
                 || state.Shell == shell) return;
-            if (_windowRevision == HostControlProtocol.MaxSafeInteger)
+            if (_windowRevision == HostControlProtocol.MaxJsonSafeInteger)
                 throw new InvalidOperationException("Window state revision exceeds JSON safe integer range.");
             HostControlWindowState updated = state with
             {
@@ -283,7 +283,7 @@ public sealed class HostControlSession : IDisposable
         HostControlWindowState? main =
             _windowStates.GetValueOrDefault("main");
         if (main?.Role == "main" &&
-            _windowRevision == HostControlProtocol.MaxSafeInteger)
+            _windowRevision == HostControlProtocol.MaxJsonSafeInteger)
             throw new InvalidOperationException(
                 "Window state revision exceeds JSON safe integer range.");
         _pluginExternalSitesNegotiated = true;
@@ -312,7 +312,7 @@ public sealed class HostControlSession : IDisposable
             if (_disposed || epoch != _epoch
                 || _accountKey is null || _windowStates.ContainsKey(windowId))
                 return false;
-            if (_windowRevision == HostControlProtocol.MaxSafeInteger)
+            if (_windowRevision == HostControlProtocol.MaxJsonSafeInteger)
                 throw new InvalidOperationException(
                     "Window state revision exceeds JSON safe integer range.");
             if (capabilities.Any(capability => capability is "external-site.plugin"
@@ -1108,7 +1108,7 @@ public sealed class HostControlSession : IDisposable
         {
             long previous = Interlocked.Read(ref _lastProcessEpoch);
             long next = Math.Max(previous + 1, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-            if (next > HostControlProtocol.MaxSafeInteger)
+            if (next > HostControlProtocol.MaxJsonSafeInteger)
                 throw new InvalidOperationException("Host control epoch exceeds JSON safe integer range.");
             if (Interlocked.CompareExchange(ref _lastProcessEpoch, next, previous) == previous)
                 return next;

@@ -101,6 +101,25 @@ public readonly partial record struct UnixFileIdentity(
             string.Equals(CanonicalPath(path), canonicalPath, StringComparison.Ordinal);
     }
 
+    /// <summary>
+    /// The path the kernel records for the descriptor, read with proc_pidfdinfo
+    /// (PROC_PIDFDVNODEPATHINFO); the path field starts at byte 176 of the 1200-byte answer.
+    /// </summary>
+    private static string DescriptorPath(SafeFileHandle handle)
+    {
+        var buffer = Marshal.AllocHGlobal(ProcVnodeInfoSize);
+        try
+        {
+            if (ProcPidFdInfo(Environment.ProcessId, handle.DangerousGetHandle().ToInt32(),
+                    ProcPidFdVnodePathInfo, buffer, ProcVnodeInfoSize) < ProcVnodeInfoSize)
+                throw new IOException("Cannot resolve file descriptor path.");
+            return Marshal.PtrToStringUTF8(buffer + ProcVnodePathOffset) is { Length: > 0 } path
+                ? path
+                : throw new IOException("Cannot resolve file descriptor path.");
+        }
+        finally { Marshal.FreeHGlobal(buffer); }
+    }
+
     public static string CanonicalPath(string path)
     {
         // With a null buffer, realpath allocates the result, which is copied and then released

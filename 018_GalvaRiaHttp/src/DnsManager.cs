@@ -174,26 +174,26 @@ internal sealed class DomainResolverManaged : IDomainResolver
 {
     public void SetHostOverrideEnabledState(HostOverrideEnabledState hostOverrideEnabledState)
     {
-        Jalsavan.DomainResolver.JalsavanDomainResolver.SetHostOverrideEnabledState(hostOverrideEnabledState);
+        Jalsavan.DomainResolver.JalnoMex.SetHostOverrideEnabledState((Jalsavan.DomainResolver.HostOverrideEnabledState)hostOverrideEnabledState);
     }
 
     public AcquireHostConfigurationResult AcquireHostConfiguration(string appId, string appVersion, string userId)
     {
-        return Jalsavan.DomainResolver.JalsavanDomainResolver.AcquireHostConfiguration(appId, appVersion, userId);
+        return (AcquireHostConfigurationResult)Jalsavan.DomainResolver.JalnoMex.AcquireHostConfiguration(appId, appVersion, userId);
     }
 
     public string GetOverrideURL(string originalURL)
     {
-        return Jalsavan.DomainResolver.JalsavanDomainResolver.GetOverrideURL(originalURL);
+        return Jalsavan.DomainResolver.JalnoMex.GetOverrideURL(originalURL);
     }
 
     public string GetAcquireDiagnostic()
     {
-        return Jalsavan.DomainResolver.JalsavanDomainResolver.GetLastAcquireDiagnostic();
+        return Jalsavan.DomainResolver.JalnoMex.GetLastAcquireDiagnostic();
     }
 
     public string GetOverrideDiagnostic()
     {
-        return Jalsavan.DomainResolver.JalsavanDomainResolver.GetLastOverrideDiagnostic();
+        return Jalsavan.DomainResolver.JalnoMex.GetLastOverrideDiagnostic();
     }
 }

@@ -8,6 +8,31 @@ internal static class DohRouteResolver
     private static readonly TimeSpan ResolveTimeout = TimeSpan.FromMilliseconds(1500);
 
     /// <summary>
+    /// Reads the answer that PrepareDohRouteAsync stored on the request. It is used only for the
+    /// same host: exactHostHit is true when the names match to the letter, false when they match
+    /// only after trimming, dropping a trailing dot and ignoring case.
+    /// </summary>
+    internal static bool TryGetCachedAnswer(HttpRequestMessage request, string host, out DnsDohAnswer? answer, out bool exactHostHit)
+    {
+        answer = null;
+        exactHostHit = false;
+        if (!request.Options.TryGetValue(HttpClientFactory.DohAnswerKey, out var prepared)
+            || !string.Equals(Normalize(prepared.Host), Normalize(host), StringComparison.Ordinal))
+            return false;
+        answer = prepared.Answer;
+        exactHostHit = string.Equals(prepared.Host, host, StringComparison.Ordinal);
+        return true;
+    }
+
+    /// <summary>
+    /// The system-DNS fallback, under the same budget and fallback rules as ResolveAsync.
+    /// </summary>
+    internal static Task<DnsDohAnswer?> ResolveSystemAsync(string host, ushort qtype, Func<CancellationToken, Task<DnsDohAnswer?>> resolve, CancellationToken requestToken)
+        => ResolveAsync(host, qtype, resolve, requestToken);
+
+    private static string Normalize(string host) => host.Trim().TrimEnd('.').ToLowerInvariant();
+
+    /// <summary>
     /// Returns null to send the caller to normal resolution; throws only when requestToken itself
     /// is cancelled.
     /// </summary>

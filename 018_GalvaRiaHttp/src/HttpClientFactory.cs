@@ -20,7 +20,7 @@ namespace GalvaRia.Http
         private static readonly object _clientCacheLock = new object();
         private static readonly Dictionary<(int Timeout, bool AllowAutoRedirect), CachedClient> _clientCache = new Dictionary<(int Timeout, bool AllowAutoRedirect), CachedClient>();
         private static readonly Dictionary<(int Timeout, bool AllowAutoRedirect), DohClientEntry> _dohClientCache = new Dictionary<(int Timeout, bool AllowAutoRedirect), DohClientEntry>();
-        private static readonly HttpRequestOptionsKey<(string Host, DnsDohAnswer Answer)> DohAnswerKey = new HttpRequestOptionsKey<(string Host, DnsDohAnswer Answer)>("GalvaRia.DohAnswer");
+        internal static readonly HttpRequestOptionsKey<(string Host, DnsDohAnswer Answer)> DohAnswerKey = new HttpRequestOptionsKey<(string Host, DnsDohAnswer Answer)>("GalvaRia.DohAnswer");
 
         static HttpClientFactory()
         {
@@ -228,9 +228,9 @@ namespace GalvaRia.Http
             // still propagates as OperationCanceledException.
             try
             {
-                // For any non-direct type, the proxy is given the IP string, not the host name.
-                // The proxy therefore connects to the address chosen here.
-                var stream = proxy.Type == ProxyType.Direct ? await ConnectToAddressAsync(address, context, attemptBudget.Token).ConfigureAwait(false)
+                // None and System dial the address directly. For Http and Socks5, the proxy is
+                // given the IP string, not the host name, so it connects to the address chosen here.
+                var stream = proxy.Type is ProxyType.None or ProxyType.System ? await ConnectToAddressAsync(address, context, attemptBudget.Token).ConfigureAwait(false)
                     : (await SocksProxyConnector.ConnectAsync(proxy, address.ToString(), context.DnsEndPoint.Port, 1500, attemptBudget.Token)
                         .ConfigureAwait(false)).GetStream();
                 LogHelper.Quote.LogInfo($"[DoH.SDK] event=http.connected host={context.DnsEndPoint.Host} ip={address} port={context.DnsEndPoint.Port} userProxy={proxy.Type}");

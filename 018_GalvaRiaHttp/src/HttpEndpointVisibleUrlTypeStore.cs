@@ -126,6 +126,15 @@ internal static partial class HttpEndpointVisibleUrlTypeStore
     }
 
     /// <summary>
+    /// True only for a file that still holds the previous built-in order: today's defaults without
+    /// UrlGetConditionSDKSupport. A list the user has reordered or edited is left as it is.
+    /// </summary>
+    private static bool ShouldUpgradePreviousDefaultConfiguration(IReadOnlyList<UrlType> visibleUrlTypes)
+    {
+        return visibleUrlTypes.SequenceEqual(DefaultVisibleUrlTypes.Where(urlType => urlType != UrlType.UrlGetConditionSDKSupport));
+    }
+
+    /// <summary>
     /// A null key list yields an empty list, which hides every entry.
     /// </summary>
     private static List<UrlType> ParseConfiguredKeys(IEnumerable<string>? configuredKeys)

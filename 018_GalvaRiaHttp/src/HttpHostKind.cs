@@ -139,4 +139,54 @@ internal enum HttpHostKind
 	/// Negotiates the SocketIO realtime push channel for the QuoteCenter pips.
 	/// </summary>
 	Push,
+
+	/// <summary>
+	/// Market statistics host.
+	/// </summary>
+	HqStats,
+
+	/// <summary>
+	/// Search host.
+	/// </summary>
+	Iwencai,
+
+	/// <summary>
+	/// Data fetch service host.
+	/// </summary>
+	Dataq,
+
+	/// <summary>
+	/// Stock AI analysis host.
+	/// </summary>
+	StockAi,
+
+	/// <summary>
+	/// Stock news host.
+	/// </summary>
+	StockNews,
+
+	/// <summary>
+	/// Stock news timeline host.
+	/// </summary>
+	StockFlow,
+
+	/// <summary>
+	/// Equity data host.
+	/// </summary>
+	Eq,
+
+	/// <summary>
+	/// Cloud storage host.
+	/// </summary>
+	StockCloud,
+
+	/// <summary>
+	/// Stock F10 data host.
+	/// </summary>
+	StockData,
+
+	/// <summary>
+	/// Fund F10 host.
+	/// </summary>
+	Fund,
 }

@@ -3,7 +3,7 @@ namespace GalvaRia.Http;
 /// <summary>
 /// Normalized HTTP failure kind.
 /// </summary>
-internal enum HttpRequestErrorKind
+public enum HttpRequestErrorKind
 {
 	/// <summary>Request failed before network I/O (invalid URI / bad option value).</summary>
 	InvalidRequest,
@@ -18,5 +18,11 @@ internal enum HttpRequestErrorKind
 	HttpStatus,
 
 	/// <summary>Unexpected internal exception outside the above categories.</summary>
-	Unexpected
+	Unexpected,
+
+	/// <summary>Response body exceeded the caller's byte limit.</summary>
+	ResponseTooLarge,
+
+	/// <summary>Response arrived but its body could not be decoded.</summary>
+	InvalidResponse
 }

@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using GalvaRia.Http.Proxy;
 using GalvaRia.Logging;
-using BrivoRix.DomainResolver;
+using Jalsavan.DomainResolver;
 
 namespace GalvaRia.Http;
 
@@ -437,6 +437,42 @@ public sealed partial class WebViewDohProxy : IDisposable
                 LogHelper.Quote.LogDebug($"{Trace(id)} event=connection.closed host={host} targetPort={targetPort} stage={stage} outcome={outcome} elapsedMs={(long)Stopwatch.GetElapsedTime(started).TotalMilliseconds} relayMs={relayMs} idleMs={idleMs} uploadBytes={uploadProgress.Bytes} downloadBytes={downloadProgress.Bytes} uploadEnd={uploadProgress.End} downloadEnd={downloadProgress.End} uploadOperation={uploadProgress.Operation} downloadOperation={downloadProgress.Operation} businessResult=unknown");
             }
         }
+    }
+
+    /// <summary>
+    /// A host chosen by useDoh is dialed at the addresses the SDK resolves (A, then AAAA), through
+    /// the user's proxy where one applies; when none of them connects, the SDK's system-DNS answers
+    /// are tried. A host the SDK does not manage, and every other host, takes the normal route.
+    /// </summary>
+    private async Task<UpstreamConnection> ConnectAsync(long id, Uri target, bool tunnel, CancellationToken token)
+    {
+        var host = target.IdnHost;
+        if (!_useDoh(host))
+            return await ConnectNormalRouteAsync(id, target, tunnel, token).ConfigureAwait(false);
+        var proxy = GetNormalProxy(target, tunnel);
+        LogHelper.Quote.LogDebug($"{Trace(id)} event=connection.route host={host} route=doh userProxy={proxy.Type}");
+        Exception? last = null;
+        var tried = new HashSet<IPAddress>();
+        foreach (var systemOnly in new[] { false, true })
+        {
+            foreach (var type in new ushort[] { 1, 28 })
+            {
+                var answer = await ResolveWithLogAsync(id, host, type, systemOnly, token).ConfigureAwait(false);
+                if (answer.Status == "not_managed")
+                    return await ConnectNormalRouteAsync(id, target, tunnel, token).ConfigureAwait(false);
+                foreach (var value in answer.Addresses)
+                {
+                    if (!IPAddress.TryParse(value, out var address) || !tried.Add(address)) continue;
+                    try
+                    {
+                        return new UpstreamConnection(await ConnectAddressAsync(id, host, address, target.Port,
+                            answer.Source, token, proxy).ConfigureAwait(false));
+                    }
+                    catch (Exception ex) when (ex is SocketException or ProxyTargetConnectException) { last = ex; }
+                }
+            }
+        }
+        throw new IOException("No reachable DoH address", last);
     }
 
     private async Task<UpstreamConnection> ConnectNormalRouteAsync(long id, Uri target, bool tunnel,

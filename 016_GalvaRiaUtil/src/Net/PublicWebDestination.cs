@@ -47,7 +47,12 @@ public static class PublicWebDestination
                && !host.EndsWith(".internal", StringComparison.Ordinal);
     }
 
-    private static bool IsPublicAddress(IPAddress address)
+    /// <summary>
+    /// False for loopback, private, shared (100.64/10), link-local, multicast, reserved and
+    /// unspecified IPv4 addresses and for loopback, unspecified, link-local, site-local, unique
+    /// local and multicast IPv6 ones; an IPv4-mapped IPv6 address is judged as IPv4.
+    /// </summary>
+    public static bool IsPublicAddress(IPAddress address)
     {
         if (address.IsIPv4MappedToIPv6)
         {

@@ -3,7 +3,14 @@ using System.Text;
 
 namespace DnsDohSdk;
 
-public sealed record DnsDohAnswer(string Status, IReadOnlyList<string> Addresses, uint TtlSeconds, string Source, string? EndpointId);
+public sealed record DnsDohAnswer(string Status, IReadOnlyList<string> Addresses, uint TtlSeconds, string Source, string? EndpointId) {
+    /// <summary>The IPv4 entries of Addresses, in their order.</summary>
+    public string[] IPv4Addresses => OfFamily(System.Net.Sockets.AddressFamily.InterNetwork);
+    /// <summary>The IPv6 entries of Addresses, in their order.</summary>
+    public string[] IPv6Addresses => OfFamily(System.Net.Sockets.AddressFamily.InterNetworkV6);
+    private string[] OfFamily(System.Net.Sockets.AddressFamily family) =>
+        Addresses.Where(value => System.Net.IPAddress.TryParse(value, out var address) && address.AddressFamily == family).ToArray();
+}
 
 /// <summary>Thread-safe wrapper around the native DoH discovery SDK.</summary>
 public sealed class DnsDohClient : IDisposable {
