@@ -461,9 +461,9 @@ namespace GalvaRia.QuoteCore.Protocols
             ArgumentNullException.ThrowIfNull(value);
             // Segments ["A","B"] give "V1.0_A_B".
             string path = "V1.0_" + string.Join("_", value.PathSegments);
-            if (value.Kind == ProtocolCbasEventKind.Operation)
+            if (value.Kind == ProtocolCbasEventKind.Action)
             {
-                // For Operation events the last '_' becomes '/': "V1.0_A_B" becomes "V1.0_A/B",
+                // For Action events the last '_' becomes '/': "V1.0_A_B" becomes "V1.0_A/B",
                 // and with no segments "V1.0_" becomes "V1.0/".
                 int lastIndex = path.LastIndexOf('_');
                 path = path.Substring(0, lastIndex) + "/" + path.Substring(lastIndex + 1);
@@ -488,7 +488,7 @@ namespace GalvaRia.QuoteCore.Protocols
                 ProtocolCbasWheelDirection.Up => 1,
                 _ => 0
             };
-            // Every other kind, Operation included, encodes as "SO".
+            // Every other kind, Action included, encodes as "SO".
             string text2 = value.Kind switch
             {
                 ProtocolCbasEventKind.Status => "SW",

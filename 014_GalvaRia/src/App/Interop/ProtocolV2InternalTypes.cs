@@ -175,7 +175,7 @@ namespace App.Interop
         [System.Runtime.CompilerServices.UnsafeValueType]
         public struct PaddedBlock16
         {
-            public byte Data;
+            public byte Start;
         }
     }
 

@@ -32,7 +32,7 @@ internal static partial class RawQuoteDecoder
                 fieldId,
                 FieldKinds.IsDateOrPairField(fieldId)
                     ? typeof(long)
-                    : ColumnTypeMapper.Map(field.DataType),
+                    : ColumnTypeResolver.Resolve(field.DataType),
                 FieldKinds.IsDateOrPairField(fieldId)));
         }
 
@@ -75,7 +75,7 @@ internal static partial class RawQuoteDecoder
         string target,
         List<QuoteDecodedRow> output)
     {
-        List<FieldDescriptor> fields = definition.Fields;
+        List<TableColumn> fields = definition.Fields;
         int fieldCount = fields.Count;
         int rowStart = definition.GetRowOffset(sourceIndex);
 
@@ -86,7 +86,7 @@ internal static partial class RawQuoteDecoder
                 QuoteDecodedValue[] values = new QuoteDecodedValue[fieldCount];
                 for (int column = 0; column < fieldCount; column++)
                 {
-                    FieldDescriptor field = fields[column];
+                    TableColumn field = fields[column];
                     values[column] = field.Size == 0
                         ? QuoteDecodedValue.DbNull()
                         : DecodeValue(source + rowStart, field, options);

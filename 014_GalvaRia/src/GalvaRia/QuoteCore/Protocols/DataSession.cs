@@ -236,6 +236,15 @@ namespace GalvaRia.QuoteCore.Protocols
         {
             return CreateSubscription(request.RequireMatchingVersion<DataRequestT>());
         }
+
+        // The same four calls for callers that hold the request text itself.
+        public Task<DataResponseT> RequestDataAsync(string requestString) => RequestByStringAsync(requestString);
+
+        public Task<DataResponseT> RequestDataAsync(string requestString, string json) => RequestJsonAsync(requestString, json);
+
+        public Task<IReadOnlyList<DataResponseT>> RequestDataBatchAsync(string requestString) => RequestBatchByStringAsync(requestString);
+
+        public DataPushJobT SubscribeDataAsync(string requestString) => CreateSubscription(requestString);
         #region RequestQueryHelper
 
         internal async Task<DataResponseT> RequestByStringAsync(string request)

@@ -205,7 +205,9 @@ namespace GalvaRia.QuoteCore.Protocols
 
                 if (string_length > 0)
                 {
-                    return TextEncodings.Encoding.GetString(payload, 4, string_length);
+                    return ShouldReadStringAsUtf8()
+                        ? System.Text.Encoding.UTF8.GetString(payload, 4, string_length)
+                        : TextEncodings.Encoding.GetString(payload, 4, string_length);
                 }
 
                 return string.Empty;
@@ -213,6 +215,11 @@ namespace GalvaRia.QuoteCore.Protocols
         }
 
         public override String AsProtocolString() => AsString();
+
+        /// <summary>
+        /// Lets a derived response read compressed text as UTF-8 instead of the protocol encoding.
+        /// </summary>
+        protected virtual Boolean ShouldReadStringAsUtf8() => false;
 
         protected Byte[] GetDecompressedBytes() => DecompressedPayload;
 
@@ -347,8 +354,8 @@ namespace GalvaRia.QuoteCore.Protocols
                 return false;
             }
 
-            // Pushes are read with full authorization, replies with record-level authorization.
-            OrderSide permission = IsPushResponse ? OrderSide.FullAuthorized : OrderSide.RecordAuthorized;
+            // Pushes are read with the push value rules (Buy), replies with the reply rules (Sell).
+            OrderSide permission = IsPushResponse ? OrderSide.Buy : OrderSide.Sell;
             // With the limit on, at most V2RecordCount candidate records are tried. A count of 0
             // still allows one, and a negative count returns false at the first candidate.
             var remaining = limitToRecordCount ? V2RecordCount : int.MaxValue;
@@ -383,6 +390,30 @@ namespace GalvaRia.QuoteCore.Protocols
                 if (limitToRecordCount && --remaining <= 0)
                 {
                     break;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// The first non-empty full code among the table's rows, read with the given value rules.
+        /// </summary>
+        private static unsafe Boolean TryReadHxFullCode(HxFileBlock header, OrderSide permission, out String fullCode)
+        {
+            fullCode = string.Empty;
+
+            fixed (Byte* bytes = header.Data)
+            {
+                foreach (var valueOffset in header.FullCode)
+                {
+                    if (ValueReader.TryRead(header.FullCodeColumn!, bytes + valueOffset, permission, false, out var tag) &&
+                        tag.Category == OrderState.Timeout &&
+                        !string.IsNullOrEmpty(tag.Label))
+                    {
+                        fullCode = tag.Label;
+                        return true;
+                    }
                 }
             }
 

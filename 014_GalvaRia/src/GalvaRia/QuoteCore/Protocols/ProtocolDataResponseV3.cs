@@ -101,6 +101,10 @@ public abstract class ProtocolDataResponseV3 : DataResponse
     internal Dictionary<string, string> Headers => _v3Reader?.jN ?? [];
     internal string Command => _v3Reader?.jn ?? string.Empty;
 
+    protected string V3Method => Command;
+
+    protected IReadOnlyDictionary<string, string> V3ResponseInfo => Headers;
+
     internal QuoteFieldKind BodyFormat => _v3Reader?.jO ?? QuoteFieldKind.Unknown;
 
     internal IReadOnlyList<int> BodyOffsets => _v3Reader != null ? _v3Reader.jp : Array.Empty<int>();

@@ -218,7 +218,9 @@ internal static class ProtocolZlibHelper
 	}
 }
 
-internal static class ProtocolLog
+// Named ProtocolLog in the first commit, which hid App.Interop.ProtocolLog (the logger the built
+// code writes to and ProtocolHostServices sets) from this namespace; only left-out copies call this one.
+internal static class ProtocolLogRelay
 {
 	private static IProtocolLogger _logger = new NullLogger();
 

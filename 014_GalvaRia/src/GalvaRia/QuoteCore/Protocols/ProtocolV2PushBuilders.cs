@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
 using System.Net.Sockets;
 using App.Interop;
-using GalvaRia.QuoteCore.Connection;
 using GalvaRia.QuoteCore.Metadata;
 using GalvaRia.QuoteCore.Snappy;
 
