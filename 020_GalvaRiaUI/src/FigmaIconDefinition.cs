@@ -18,4 +18,22 @@ public sealed record FigmaIconDefinition(
     string FileKey,
     double Size,
     bool IsSingleColor,
-    double FrameSize = 0.0);
+    double FrameSize = 0.0)
+{
+    /// <summary>
+    /// Catalog form: <paramref name="rawSize"/> is the frame size and <paramref name="recolorable"/>
+    /// tells whether the single-color themed brush applies.
+    /// </summary>
+    public FigmaIconDefinition(
+        string resourceKey,
+        string figmaName,
+        string nodeId,
+        string pageNodeId,
+        string fileKey,
+        double size,
+        double rawSize,
+        bool recolorable = true)
+        : this(resourceKey, figmaName, nodeId, pageNodeId, fileKey, size, recolorable, rawSize)
+    {
+    }
+}

@@ -197,7 +197,7 @@ public static class FxComponentThemeBinder
         SetPreserveComponentProperties(control, FontFamilyProperties, value);
     }
 
-    public static void PreserveComponentProperty(Control control, AvaloniaProperty property)
+    public static void PreserveComponentProperty(this Control control, AvaloniaProperty property)
         => SetPreserveComponentProperty(control, property, true);
 
     public static void ApplyComponentDefault<T>(Control target, AvaloniaProperty<T> property, T value, bool preserveExplicit = false)

@@ -264,40 +264,34 @@ public class FxMenuItem : MenuItem
         }
         else
         {
-            FxComponentThemeBinder.ApplyComponentDefault(popupBorder, Layoutable.WidthProperty, submenuWidth, includeDescendants: false);
-            FxComponentThemeBinder.ApplyComponentDefault(popupBorder, Layoutable.MinWidthProperty, submenuWidth, includeDescendants: false);
+            FxComponentThemeBinder.ApplyComponentDefault(popupBorder, Layoutable.WidthProperty, submenuWidth);
+            FxComponentThemeBinder.ApplyComponentDefault(popupBorder, Layoutable.MinWidthProperty, submenuWidth);
         }
 
         FxComponentThemeBinder.ApplyComponentDefault(
             popupBorder,
             Decorator.PaddingProperty,
-            new Thickness(0, submenuPadding),
-            includeDescendants: false);
+            new Thickness(0, submenuPadding));
         FxComponentThemeBinder.ApplyComponentDefault(
             popupBorder,
             Border.CornerRadiusProperty,
-            new CornerRadius(submenuRadius),
-            includeDescendants: false);
+            new CornerRadius(submenuRadius));
         FxComponentThemeBinder.ApplyComponentDefault(
             popupBorder,
             Border.BorderThicknessProperty,
-            new Thickness(0.5),
-            includeDescendants: false);
+            new Thickness(0.5));
         FxComponentThemeBinder.ApplyComponentDefault(
             popupBorder,
             Border.BackgroundProperty,
-            ResolveContextMenuBrush(componentKey, "background", "Brush.Menu.Background", Brushes.Transparent),
-            includeDescendants: false);
+            ResolveContextMenuBrush(componentKey, "background", "Brush.Menu.Background", Brushes.Transparent));
         FxComponentThemeBinder.ApplyComponentDefault(
             popupBorder,
             Border.BorderBrushProperty,
-            ResolveContextMenuBrush(componentKey, "border", "Brush.Border12", Brushes.Transparent),
-            includeDescendants: false);
+            ResolveContextMenuBrush(componentKey, "border", "Brush.Border12", Brushes.Transparent));
         FxComponentThemeBinder.ApplyComponentDefault(
             popupBorder,
             Border.BoxShadowProperty,
-            CreateSubmenuPopupShadow(),
-            includeDescendants: false);
+            CreateSubmenuPopupShadow());
         // The positive gap assumes the submenu opens to the right;
         // AdjustSubmenuOffsetForActualSide corrects the sign after opening.
         _submenuPopup.SetCurrentValue(Popup.HorizontalOffsetProperty, gap);

@@ -14,13 +14,11 @@ internal static class FxLayoutControlDefaults
         FxComponentThemeBinder.ApplyComponentDefault(
             border,
             Border.BackgroundProperty,
-            Brushes.Transparent,
-            isStyled: false);
+            Brushes.Transparent);
         FxComponentThemeBinder.ApplyComponentDefault(
             border,
             Border.BorderThicknessProperty,
-            new Avalonia.Thickness(0),
-            isStyled: false);
+            new Avalonia.Thickness(0));
     }
 
     public static void Apply(Panel panel)
@@ -28,7 +26,6 @@ internal static class FxLayoutControlDefaults
         FxComponentThemeBinder.ApplyComponentDefault(
             panel,
             Panel.BackgroundProperty,
-            Brushes.Transparent,
-            isStyled: false);
+            Brushes.Transparent);
     }
 }

@@ -301,15 +301,16 @@ public class FxPopover : Avalonia.Controls.Primitives.Popup
     private string ResolveAutomationHelpText()
     {
         return GalvaRiaOverlayInteractionPolicy.ResolveCloseHelpText(
-            resourceName: "浮层",
-            closeOnEscape: CloseOnEscape,
-            closeOnLightDismiss: CloseOnLightDismiss);
+            "浮层",
+            CloseOnEscape,
+            CloseOnLightDismiss,
+            "点击浮层外");
     }
 
     private KeyboardNavigationMode ResolveEffectiveTabNavigationMode()
     {
         return GalvaRiaOverlayInteractionPolicy.ResolveEffectiveTabNavigationMode(
             trapFocus: TrapFocus,
-            tabNavigationMode: TabNavigationMode);
+            requestedMode: TabNavigationMode);
     }
 }

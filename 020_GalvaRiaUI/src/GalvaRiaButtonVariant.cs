@@ -14,4 +14,5 @@ public enum GalvaRiaButtonVariant
     TextTrailingIcon,// Text action with a trailing functional icon, label, and no background.
     TextLeadingIcon,// Text low-emphasis action with a leading icon: a disabled state is not required yet.
     Icon,// Icon-only action; do not add text, background, border, or extra padding.
+    Ghost,// Quiet action with text: no background or border until hovered.
 }

@@ -279,7 +279,7 @@ public static class GalvaRiaDialogService
         protected override bool UseOwnerOnlyBackdrop => _useOwnerOnlyBackdrop;
 
         public ModalConfirmDialog(string title, string message, GalvaRiaOverlayTone tone, bool useOwnerOnlyBackdrop)
-            : base(title, null, ConfirmDialogWidth, 300, closeMode: GalvaRiaWindowCloseMode.Dispose, useSurfaceBackdrop: true)
+            : base(title, null, ConfirmDialogWidth, 300, closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
             _useOwnerOnlyBackdrop = useOwnerOnlyBackdrop;
             MinWidth = ConfirmDialogWidth;
@@ -311,7 +311,7 @@ public static class GalvaRiaDialogService
         private readonly ModalPromptDialogContent _content;
 
         public ModalPromptDialog(string title, string message, string initialText)
-            : base(title, null, PromptDialogWidth, 300, closeMode: GalvaRiaWindowCloseMode.Dispose, useSurfaceBackdrop: true)
+            : base(title, null, PromptDialogWidth, 300, closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
             MinWidth = PromptDialogWidth;
             MaxWidth = PromptDialogWidth;
@@ -351,7 +351,7 @@ public static class GalvaRiaDialogService
             int maxLength,
             Func<string, Task<string?>>? validateOnConfirmAsync,
             Action<string?>? onValidationFailed)
-            : base(title, null, CompactPromptDialogWidth, CompactPromptDialogHeight, closeMode: GalvaRiaWindowCloseMode.Dispose, useSurfaceBackdrop: true)
+            : base(title, null, CompactPromptDialogWidth, CompactPromptDialogHeight, closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
             // 固定尺寸：禁止 SizeToContent 让窗口因内容撑大
             MinWidth = CompactPromptDialogWidth;
@@ -382,17 +382,16 @@ public static class GalvaRiaDialogService
                             "取消",
                             GalvaRiaButtonVariant.Secondary,
                             GalvaRiaModalDialogActionBehavior.Cancel,
-                            Width: CompactPromptButtonWidth),
+                            minWidth: CompactPromptButtonWidth),
                         new GalvaRiaModalDialogActionConfig(
                             "确定",
                             GalvaRiaButtonVariant.Primary,
                             GalvaRiaModalDialogActionBehavior.Confirm,
-                            Width: CompactPromptButtonWidth)
+                            minWidth: CompactPromptButtonWidth)
                     ],
-                    GalvaRiaModalDialogFooterStyle.Default,
-                    IsFooterFullWidth: false,
-                    ButtonHeight: CompactPromptButtonHeight,
-                    ButtonFontWeight: FontWeight.Medium),
+                    GalvaRiaModalDialogFooterStyle.Inline,
+                    buttonHeight: CompactPromptButtonHeight,
+                    buttonFontWeight: FontWeight.Medium),
                 _content);
         }
 
@@ -413,7 +412,7 @@ public static class GalvaRiaDialogService
     private sealed class ModalInfoDialog : GalvaRiaModalDialogWindow
     {
         public ModalInfoDialog(string title, string message, string buttonText, GalvaRiaOverlayTone tone)
-            : base(title, null, ConfirmDialogWidth, 300, closeMode: GalvaRiaWindowCloseMode.Dispose, useSurfaceBackdrop: true)
+            : base(title, null, ConfirmDialogWidth, 300, closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
             MinWidth = ConfirmDialogWidth;
             MaxWidth = ConfirmDialogWidth;
@@ -429,7 +428,7 @@ public static class GalvaRiaDialogService
                     null,
                     false,
                     GalvaRiaControlSize.Medium,
-                    ButtonWidth: 84),
+                    buttonMinWidth: 84),
                 content);
             ApplyToneToContent(content, tone);
         }
@@ -444,7 +443,7 @@ public static class GalvaRiaDialogService
             string openFolderText,
             string confirmText,
             GalvaRiaOverlayTone tone)
-            : base(title, null, 460, 300, closeMode: GalvaRiaWindowCloseMode.Dispose, useSurfaceBackdrop: true)
+            : base(title, null, 460, 300, closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
             MinWidth = 460;
             MaxWidth = 460;
@@ -472,12 +471,11 @@ public static class GalvaRiaDialogService
                             confirmText,
                             GalvaRiaButtonVariant.Primary,
                             GalvaRiaModalDialogActionBehavior.Confirm,
-                            Width: 84)
+                            minWidth: 84)
                     ],
-                    GalvaRiaModalDialogFooterStyle.Default,
-                    IsFooterFullWidth: false,
-                    ButtonHeight: 32,
-                    ButtonFontWeight: FontWeight.Regular),
+                    GalvaRiaModalDialogFooterStyle.Inline,
+                    buttonHeight: 32,
+                    buttonFontWeight: FontWeight.Regular),
                 content);
             ApplyToneToContent(content, tone);
         }

@@ -126,7 +126,7 @@ public abstract class GalvaRiaFloatingToastWindow : Window
         var start = Position;
         // The exit slides right by the scaled slide distance while fading from the current opacity
         // to zero.
-        var target = start with { X = start.X + GetToastScreenSlideDistance() };
+        var target = new PixelPoint(start.X + GetToastScreenSlideDistance(), start.Y);
 
         await AnimateWindowAsync(start, target, Opacity, 0, ExitDuration, version);
 

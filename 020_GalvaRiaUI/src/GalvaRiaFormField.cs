@@ -241,7 +241,7 @@ public class GalvaRiaFormField : GalvaRiaTemplatedControl
 
         if (_root is { } root)
         {
-            root.SetGridSpacingMetric(row: ComponentMetricKeys.GapXs, column: ComponentMetricKeys.GapSm);
+            root.SetGridSpacingMetric(rowMetricKey: ComponentMetricKeys.GapXs, columnMetricKey: ComponentMetricKeys.GapSm);
         }
 
         if (_labelPanel is { } labelPanel)

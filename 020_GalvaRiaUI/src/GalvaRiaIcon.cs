@@ -40,47 +40,47 @@ namespace GalvaRia.UI
             {
                 [FigmaIconKeys.SpecialEmptyState80] = new[]
                 {
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationAccent,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationAccent,
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationStrong
                 },
                 [FigmaIconKeys.SpecialNoNetworkEmptyState80] = new[]
                 {
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationSecondary
                 },
                 [FigmaIconKeys.SpecialSearchHistoryEmptyState80] = new[]
                 {
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationAccent,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationAccent,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationStrong
                 },
                 [FigmaIconKeys.SpecialNoNetworkEmptyState80] = new[]
                 {
                     string.Empty,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationPrimary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationStrong,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary,
-                    AppResourceKeys.Brush.EmptyStateIllustrationSecondary
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationPrimary,
+                    BrushKeys.EmptyStateIllustrationStrong,
+                    BrushKeys.EmptyStateIllustrationSecondary,
+                    BrushKeys.EmptyStateIllustrationSecondary
                 }
             };
         /// <summary>
@@ -90,8 +90,8 @@ namespace GalvaRia.UI
         private static readonly object _drawingCacheLock = new();
 
         public static readonly StyledProperty<string> IconKeyProperty = AvaloniaProperty.Register<GalvaRiaIcon, string>(nameof(IconKey),String.Empty);
-        public static readonly StyledProperty<string> FillColorKeyProperty = AvaloniaProperty.Register<GalvaRiaIcon, string>(nameof(FillColorKey),AppResourceKeys.Brush.IconSecondary);
-        public static readonly StyledProperty<string> HoverColorKeyProperty = AvaloniaProperty.Register<GalvaRiaIcon, string>(nameof(HoverFillResourceKey), AppResourceKeys.Brush.IconActive);
+        public static readonly StyledProperty<string> FillColorKeyProperty = AvaloniaProperty.Register<GalvaRiaIcon, string>(nameof(FillColorKey),BrushKeys.IconSecondary);
+        public static readonly StyledProperty<string> HoverColorKeyProperty = AvaloniaProperty.Register<GalvaRiaIcon, string>(nameof(HoverFillResourceKey), BrushKeys.IconActive);
         public static readonly StyledProperty<bool> NormalizeSourceOpacityProperty =
             AvaloniaProperty.Register<GalvaRiaIcon, bool>(nameof(NormalizeSourceOpacity));
 

@@ -22,7 +22,7 @@ internal sealed class GalvaRiaToastModalOverlayWindow : GalvaRiaWindow
     {
         _modalDialog = modalDialog;
         _positionAnchor = positionAnchor;
-        _toastHost = new GalvaRiaToastHost(isTopmost: false, usesOffsetPosition: true);
+        _toastHost = new GalvaRiaToastHost(registerAsCurrentHost: false);
         _toastHost.ActiveStateChanged += OnToastHostActiveStateChanged;
 
         WindowContent = _toastHost;

@@ -209,7 +209,7 @@ public static class ThemeMetricExtension
     /// "SpacingMd + 2" equals the SpacingMd token plus 2, and "4+4" equals 8. A null or whitespace
     /// expression gives 0, and empty terms are skipped.
     /// </summary>
-    public static double EvaluateMetricExpression(string expression)
+    public static double EvaluateMetricExpression(this string expression)
     {
         if (string.IsNullOrWhiteSpace(expression))
             return 0;

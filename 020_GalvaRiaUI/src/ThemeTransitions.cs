@@ -82,7 +82,7 @@ internal static class ThemeTransitions
     /// blank keys fall back to the normal duration and ease-out easing.
     /// </summary>
     public static void BindBrushTransitions(
-        TemplatedControl control,
+        this TemplatedControl control,
         string? durationKey = null,
         string? easingKey = null)
     {

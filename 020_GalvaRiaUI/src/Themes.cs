@@ -85,7 +85,7 @@ namespace GalvaRia.UI
             Geometries.Reset();
             LinearGradientBrushes.Reset();
 
-            object? sender = Application.Current ?? typeof(Themes);
+            object? sender = (object?)Application.Current ?? typeof(Themes);
             NewThemeColorChanged?.Invoke(sender, EventArgs.Empty);
         }
     }

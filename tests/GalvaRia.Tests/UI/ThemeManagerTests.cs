@@ -1,0 +1,37 @@
+using System.Reflection;
+using Avalonia;
+using GalvaRia.UI;
+using Xunit;
+
+namespace GalvaRia.Tests.UI;
+
+public class ThemeManagerTests
+{
+    [Fact]
+    public void EveryBuiltInThemeLoadsAndDefinesEveryBrushKey()
+    {
+        HeadlessSession.Run(() =>
+        {
+            var app = Application.Current!;
+            ThemeManager.Current.Initialize(app);
+            var keys = typeof(BrushKeys).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => f.IsLiteral && f.FieldType == typeof(string))
+                .Select(f => (string)f.GetValue(null)!)
+                .ToArray();
+
+            Assert.Equal(8, ThemeManager.Current.RegisteredThemes.Count);
+            foreach (var theme in ThemeManager.Current.RegisteredThemes)
+            {
+                Assert.True(ThemeManager.Current.SetTheme(theme.Id));
+                Assert.Equal(theme.Id, ThemeManager.Current.CurrentThemeId);
+                var missing = keys.Where(k => !app.TryGetResource(k, app.ActualThemeVariant, out var value) || value is null).ToArray();
+                Assert.True(missing.Length == 0, theme.Id + " lacks " + string.Join(", ", missing.Take(10)));
+            }
+
+            // An unknown id leaves the current theme as it is.
+            var current = ThemeManager.Current.CurrentThemeId;
+            Assert.False(ThemeManager.Current.SetTheme("NoSuchTheme"));
+            Assert.Equal(current, ThemeManager.Current.CurrentThemeId);
+        });
+    }
+}
