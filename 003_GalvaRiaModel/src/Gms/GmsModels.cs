@@ -148,6 +148,21 @@ public sealed class GmsAuthInfoModel
     public string ExtendedInfo { get; set; } = string.Empty;
 }
 
+public sealed class GmsLoginInfo
+{
+    [JsonPropertyName("user_id")]
+    public string UserId { get; set; } = string.Empty;
+
+    [JsonPropertyName("session_token")]
+    public string SessionToken { get; set; } = string.Empty;
+
+    [JsonPropertyName("passport")]
+    public string Passport { get; set; } = string.Empty;
+
+    [JsonPropertyName("signature")]
+    public string Signature { get; set; } = string.Empty;
+}
+
 public sealed class GmsDeviceInfo
 {
     [JsonPropertyName("sys_name")]
@@ -323,5 +338,47 @@ public sealed class GmsPushEnvelope
     /// <summary>
     /// Always starts as an empty dictionary, so it is never null unless a caller assigns null.
     /// </summary>
+    public Dictionary<string, string> ClientUploadCustomize { get; set; } = new();
+}
+
+public sealed class GmsMsgReplayModel
+{
+    [JsonPropertyName("user_id")]
+    public string UserId { get; set; } = string.Empty;
+
+    [JsonPropertyName("device_id")]
+    public string DeviceId { get; set; } = string.Empty;
+
+    [JsonPropertyName("app_id")]
+    public string AppId { get; set; } = string.Empty;
+
+    [JsonPropertyName("app_type")]
+    public string AppType { get; set; } = string.Empty;
+
+    [JsonPropertyName("receipt_list")]
+    public List<GmsReceiptModel> ReceiptList { get; set; } = [];
+}
+
+public sealed class GmsReceiptModel
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("key")]
+    public string Key { get; set; } = string.Empty;
+
+    [JsonPropertyName("time")]
+    public long Time { get; set; }
+
+    [JsonPropertyName("receipt_type")]
+    public int ReceiptType { get; set; }
+
+    [JsonPropertyName("log_type")]
+    public string LogType { get; set; } = string.Empty;
+
+    [JsonPropertyName("push_type")]
+    public int PushType { get; set; }
+
+    [JsonPropertyName("client_upload_customize")]
     public Dictionary<string, string> ClientUploadCustomize { get; set; } = new();
 }

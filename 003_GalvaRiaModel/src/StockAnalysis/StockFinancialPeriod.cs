@@ -1,4 +1,3 @@
-using GalvaRia.Quote;
 
 namespace GalvaRia.Model.StockAnalysis;
 

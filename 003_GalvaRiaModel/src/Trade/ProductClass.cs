@@ -1,0 +1,15 @@
+namespace GalvaRia.Model;
+
+/// <summary>
+/// Product class of a contract. All is the query filter for every class.
+/// </summary>
+public enum ProductClass
+{
+    None,
+    Futures,
+    Option,
+    Arbitrage,
+    Stock,
+    StockOption,
+    All,
+}

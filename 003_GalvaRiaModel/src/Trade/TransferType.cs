@@ -1,0 +1,12 @@
+namespace GalvaRia.Model;
+
+/// <summary>
+/// Direction of a bank-futures transfer.
+/// </summary>
+public enum TransferType
+{
+    None,
+    BankToFuture,
+    FutureToBank,
+    QueryBalance,
+}
