@@ -1,6 +1,5 @@
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Json;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

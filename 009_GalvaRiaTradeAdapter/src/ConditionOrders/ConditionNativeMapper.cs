@@ -360,13 +360,13 @@ namespace GalvaRia.TradeAdapter.ConditionOrders
         }
 
         /// <summary>
-        /// Anything other than the option marker, including empty, is treated as Stock.
+        /// Anything other than the option marker, including empty, is treated as Future.
         /// </summary>
         internal static ConditionInstrumentType ParseInstrumentType(string value)
         {
             return value == "InstrumentType_Option"
                 ? ConditionInstrumentType.Option
-                : ConditionInstrumentType.Stock;
+                : ConditionInstrumentType.Future;
         }
 
         private static string ReadString(JsonNode node, string name)

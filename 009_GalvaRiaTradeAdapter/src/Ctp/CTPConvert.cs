@@ -301,22 +301,22 @@ namespace GalvaRia.TradeAdapter.Ctp
         }
         public static Offset GetOffset(string arg)
         {
-            // Only the first character is used. Null or blank input gives Unknown.
-            return string.IsNullOrWhiteSpace(arg) ? Offset.Unknown : GetOffset((sbyte)arg.First());
+            // Only the first character is used. Null or blank input gives None.
+            return string.IsNullOrWhiteSpace(arg) ? Offset.None : GetOffset((sbyte)arg.First());
         }
         public static Offset GetOffset(sbyte arg)
         {
-            var offset = Offset.Unknown;
+            var offset = Offset.None;
             switch (arg)
             {
                 case (sbyte)'1':
                     offset = Offset.Close;
                     break;
                 case (sbyte)'3':
-                    offset = Offset.CloseT;
+                    offset = Offset.CloseToday;
                     break;
                 case (sbyte)'4':
-                    offset = Offset.CloseY;
+                    offset = Offset.CloseYesterday;
                     break;
                 case (sbyte)'0':
                     offset = Offset.Open;
@@ -364,15 +364,15 @@ namespace GalvaRia.TradeAdapter.Ctp
 
         /// <summary>
         /// 两腿组合单腿2开平：取腿2标志的首字符解析；
-        /// 非两腿形状返回 Unknown。形状判定走 ArbitrageHelper.TryGetLegFlags。
+        /// 非两腿形状返回 None。形状判定走 ArbitrageHelper.TryGetLegFlags。
         /// </summary>
         public static Offset GetLegSecondOffset(string arg)
         {
             if (!ArbitrageHelper.TryGetLegFlags(arg, out _, out var leg2))
             {
-                return Offset.Unknown;
+                return Offset.None;
             }
-            // Unlike the hedge variant below, a string that is not two-legged gives Unknown here,
+            // Unlike the hedge variant below, a string that is not two-legged gives None here,
             // not a parse of the whole string.
             return GetOffset((sbyte)leg2.First());
         }
@@ -394,7 +394,7 @@ namespace GalvaRia.TradeAdapter.Ctp
 
         public static EnumOffsetFlagType ToOffset(Offset offset)
         {
-            // Any Offset not listed, including Unknown, is sent as Open.
+            // Any Offset not listed, including None, is sent as Open.
             var offsetFlag = EnumOffsetFlagType.Open;
             switch (offset)
             {
@@ -404,10 +404,10 @@ namespace GalvaRia.TradeAdapter.Ctp
                 case Offset.Close:
                     offsetFlag = EnumOffsetFlagType.Close;
                     break;
-                case Offset.CloseT:
+                case Offset.CloseToday:
                     offsetFlag = EnumOffsetFlagType.CloseToday;
                     break;
-                case Offset.CloseY:
+                case Offset.CloseYesterday:
                     offsetFlag = EnumOffsetFlagType.CloseYesterday;
                     break;
                 case Offset.ForceClose:
@@ -507,8 +507,8 @@ namespace GalvaRia.TradeAdapter.Ctp
         }
         public static OrderStatus ConvertOrderStatus(EnumOrderStatusType arg, EnumOrderSubmitStatusType submit)
         {
-            // Statuses not listed fall through as Accepted, not Unknown.
-            var status = OrderStatus.Accepted;
+            // Statuses not listed fall through as Submitted, not Unknown.
+            var status = OrderStatus.Submitted;
             switch (arg)
             {
                 case EnumOrderStatusType.AllTraded:
@@ -523,30 +523,30 @@ namespace GalvaRia.TradeAdapter.Ctp
                     }
                     else
                     {
-                        status = OrderStatus.Cancelled;
+                        status = OrderStatus.Canceled;
                     }
                     break;
                 case EnumOrderStatusType.NoTradeNotQueueing:
                     status = OrderStatus.Rejected;
                     break;
                 case EnumOrderStatusType.Touched:
-                    status = OrderStatus.Submitted;
+                    status = OrderStatus.Submitting;
                     break;
                 case EnumOrderStatusType.NoTradeQueueing:
-                    // Resting orders with a cancel request in flight are reported as PendingCancel
+                    // Resting orders with a cancel request in flight are reported as Canceling
                     // until the next status update.
                     if (submit == EnumOrderSubmitStatusType.CancelSubmitted)
-                        status = OrderStatus.PendingCancel;
+                        status = OrderStatus.Canceling;
                     else
-                        status = OrderStatus.Accepted;
+                        status = OrderStatus.Submitted;
                     break;
                 case EnumOrderStatusType.NotTouched:
-                    status = OrderStatus.Pending;
+                    status = OrderStatus.Submitting;
                     break;
-                // Part-filled and no longer queueing is reported as Cancelled, so the partial fill
+                // Part-filled and no longer queueing is reported as Canceled, so the partial fill
                 // is not reflected in the status.
                 case EnumOrderStatusType.PartTradedNotQueueing:
-                    status = OrderStatus.Cancelled;
+                    status = OrderStatus.Canceled;
                     break;
                 case EnumOrderStatusType.PartTradedQueueing:
                     status = OrderStatus.PartialFilled;
@@ -555,7 +555,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                     switch (submit)
                     {
                         case EnumOrderSubmitStatusType.InsertSubmitted:
-                            status = OrderStatus.Submitted;
+                            status = OrderStatus.Submitting;
                             break;
                         default:
                             status = OrderStatus.Unknown;
@@ -569,25 +569,25 @@ namespace GalvaRia.TradeAdapter.Ctp
         }
         public static ProductClass GetProductClass(sbyte arg)
         {
-            var val = ProductClass.Unknown;
+            var val = ProductClass.None;
             switch (arg)
             {
-                // '1' and '7' both map to Future, and '2' and '6' both map to Option. Other codes
-                // give Unknown.
+                // '1' and '7' both map to Futures, and '2' and '6' both map to Option. Other codes
+                // give None.
                 case (sbyte)'1':
-                    val = ProductClass.Future;
+                    val = ProductClass.Futures;
                     break;
                 case (sbyte)'2':
                     val = ProductClass.Option;
                     break;
                 case (sbyte)'3':
-                    val = ProductClass.Combination;
+                    val = ProductClass.Arbitrage;
                     break;
                 case (sbyte)'6':
                     val = ProductClass.Option;
                     break;
                 case (sbyte)'7':
-                    val = ProductClass.Future;
+                    val = ProductClass.Futures;
                     break;
                 default:
                     break;
@@ -647,11 +647,11 @@ namespace GalvaRia.TradeAdapter.Ctp
         public static ActionType GetActionType(EnumActionType actionType)
         {
             // Every value except Exex maps to Abandon.
-            return actionType == EnumActionType.Exex ? ActionType.Exec : ActionType.Abandon;
+            return actionType == EnumActionType.Exex ? ActionType.Execute : ActionType.Abandon;
         }
         public static EnumActionType ToActionType(ActionType actionType)
         {
-            return actionType == ActionType.Exec ? EnumActionType.Exex : EnumActionType.Abandon;
+            return actionType == ActionType.Execute ? EnumActionType.Exex : EnumActionType.Abandon;
         }
         public static ExecOrderStatus ConvertExecOrderStatus(EnumOrderSubmitStatusType submit, EnumExecResult result)
         {
@@ -665,12 +665,12 @@ namespace GalvaRia.TradeAdapter.Ctp
                     break;
                 case EnumExecResult.Canceled:
                     if (submit == EnumOrderSubmitStatusType.Accepted)
-                        status = ExecOrderStatus.Cancelled;
+                        status = ExecOrderStatus.Canceled;
                     else
                         status = ExecOrderStatus.Rejected;
                     break;
                 case EnumExecResult.OK:
-                    status = ExecOrderStatus.Executed;
+                    status = ExecOrderStatus.Filled;
                     break;
                 case EnumExecResult.Unknown:
                     if (submit == EnumOrderSubmitStatusType.InsertSubmitted)

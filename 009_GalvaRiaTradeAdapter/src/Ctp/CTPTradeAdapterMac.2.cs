@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using GalvaRia.Model;
-using GalvaRia.TradeAdapter.Ctp.Converter;
 using GalvaRia.TradeAdapter.Ctp.Mac;
 using GalvaRia.TradeAdapter.Helpers;
 

@@ -133,9 +133,9 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable, ITradeCach
             if (orderData.FrontId == _frontID && orderData.SessionId == _sessionID)
             {
                 // A pending insert completes once the exchange assigns an OrderID while the order
-                // is still submitting, or when the order is canceled. Other states only update
+                // is submitted, or when the order is canceled. Other states only update
                 // listeners.
-                if ((orderInfo.Status == OrderStatus.Submitting && !string.IsNullOrEmpty(orderInfo.OrderID)) || (orderInfo.Status == OrderStatus.Canceled))
+                if ((orderInfo.Status == OrderStatus.Submitted && !string.IsNullOrEmpty(orderInfo.OrderID)) || (orderInfo.Status == OrderStatus.Canceled))
                 {
                     _waitFor.AddWhole(orderData.RequestId.ToString(), 0, "OK", orderInfo.OrderID);
                 }
@@ -309,7 +309,7 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable, ITradeCach
             var position = CtpconvertMac.ConvertToPositionInfo(positionData, contract);
             // Option positions get an extra diagnostic log comparing raw broker fields with the
             // converted values.
-            if (contract is { ProductClass: ProductClass.Options })
+            if (contract is { ProductClass: ProductClass.Option })
             {
                 LogInfo($"[对锁诊断] CTP原始持仓 symbol={positionData.InstrumentId} posiDir={positionData.PosiDirection} Position={positionData.Position} UseMargin={positionData.UseMargin:F2} PositionProfit={positionData.PositionProfit:F2} OpenCost={positionData.OpenCost:F2} => PosSide={position.PosSide} Margin={position.Margin:F2} Rolty={position.OptionInfo.Rolty:F2}");
             }
@@ -601,7 +601,7 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable, ITradeCach
             OrderID = string.Empty,
             OrderSide = CtpconvertMac.GetOrderSide((EnumDirectionType)errOrder.Direction),
             OrderType = CtpconvertMac.GetOrderType((EnumOrderPriceTypeType)errOrder.OrderPriceType),
-            Status = OrderStatus.Abnormal,
+            Status = OrderStatus.Rejected,
             Note = errorMsg,
             SessionID = _sessionID.ToString(),
             FrontID = _frontID,
@@ -730,8 +730,8 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable, ITradeCach
             _waitFor.AddWhole<BrokerTradingParams?>(requestId.ToString(), -1, msg, null);
             return;
         }
-        // The ProfitAlgorithm.Empty initialiser is overwritten on the next line.
-        var result = new BrokerTradingParams { ProfitAlgorithm = ProfitAlgorithm.Empty };
+        // The ProfitAlgorithm.None initialiser is overwritten on the next line.
+        var result = new BrokerTradingParams { ProfitAlgorithm = ProfitAlgorithm.None };
 
         result.ProfitAlgorithm = CtpconvertMac.GetAlgorithmType((EnumAlgorithmType)tradingParams.Algorithm);
         _waitFor.AddWhole(requestId.ToString(), 0, "OK", result);
@@ -869,7 +869,7 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable, ITradeCach
                 info.TransferType = TransferType.QueryBalance;
                 break;
             default:
-                info.TransferType = TransferType.Unknown;
+                info.TransferType = TransferType.None;
                 break;
         }
         info.BankID = transferSerial.BankId;
@@ -885,7 +885,7 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable, ITradeCach
         info.PlateSerialID = transferSerial.PlateSerial.ToString();
         info.TradeTime = ConvertHelper.ConvertDateTime(transferSerial.TradeDate, transferSerial.TradeTime);
         // A nonzero ErrorId marks that transfer as failed. The query itself still succeeds.
-        info.EntrustStatus = transferSerial.ErrorId == 0 ? EntrustStatus.Success : EntrustStatus.Fail;
+        info.EntrustStatus = transferSerial.ErrorId == 0 ? EntrustStatus.Success : EntrustStatus.Failed;
         info.ErrorNo = transferSerial.ErrorId;
         info.ErrorMsg = transferSerial.ErrorMsg;
 

@@ -162,15 +162,15 @@ namespace GalvaRia.TradeAdapter.Ctp
                     if (execOrder.RequestID != 0)
                     {
                         // Accepted only counts once the exchange has assigned a system id, because
-                        // that id is returned as the result; Executed completes even without it.
+                        // that id is returned as the result; Filled completes even without it.
                         // Other statuses leave the waiter open until a later notification or its
                         // timeout.
                         if ((execOrderInfo.Status == ExecOrderStatus.Accepted && !string.IsNullOrEmpty(execOrderInfo.OrderID))
-                            || (execOrderInfo.Status == ExecOrderStatus.Executed))
+                            || (execOrderInfo.Status == ExecOrderStatus.Filled))
                         {
                             _waitFor.AddWhole(execOrder.RequestID.ToString(), 0, "OK", execOrderInfo.OrderID);
                         }
-                        else if (execOrderInfo.Status == ExecOrderStatus.Error)
+                        else if (execOrderInfo.Status == ExecOrderStatus.Rejected)
                         {
                             _waitFor.AddWhole<string>(execOrder.RequestID.ToString(), -1, execOrderInfo.Note, null);
                         }
@@ -226,7 +226,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                     Symbol = orderField.InstrumentId,
                     Exchange = ConvertHelper.GetExchange(orderField.ExchangeId),
                     Quantity = orderField.Volume,
-                    Status = ExecOrderStatus.Error,
+                    Status = ExecOrderStatus.Rejected,
                     ActionType = CtpconvertMac.GetActionType((EnumActionType)orderField.ActionType),
                     PosSide = CtpconvertMac.GetPosSide((EnumPosiDirectionType)orderField.PosiDirection),
                     HedgeFlag = CtpconvertMac.GetHedgeFlag((sbyte)orderField.HedgeFlag),

@@ -33,7 +33,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                     position.Symbol = combine.InstrumentId;
                     position.Exchange = ConvertHelper.GetExchange(combine.ExchangeId);
                     position.ExecutionID = combine.TradeId;
-                    if (ContractDict.TryGetValue(position.Symbol, out var contractInfo) && position.Exchange == Exchange_F.Override)
+                    if (ContractDict.TryGetValue(position.Symbol, out var contractInfo) && position.Exchange == Exchange_F.NONE)
                     {
                         position.Exchange = contractInfo!.Exchange;
                     }

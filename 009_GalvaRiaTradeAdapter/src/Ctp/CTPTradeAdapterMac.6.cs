@@ -72,7 +72,7 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable ,ITradeCach
             var list = new List<TransactionInfo>() { trade };
             var tradeMsg = new TradeMsg()
             {
-                MsgType = TradeMsgType.OnRtnTrade,
+                MsgType = TradeMsgType.Trade,
                 Data = list,
                 MsgID = _requestID,
                 IsLast = true,
@@ -353,22 +353,22 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable ,ITradeCach
                 price = arg.Price;
             }
 
-            // Default command values 51 and 49; limit and immediate orders switch the price type
-            // to 49, immediate orders also change the time condition to 51, and FAK switches the
-            // price type to 50.
+            // These two go out as the time and volume conditions: GFD (51) and any volume (49) by
+            // default; FAK and FOK send IOC (49), FOK also needs the whole volume (51), and GIS
+            // sends good-for-section (50).
             sbyte orderPriceType = 51;
             sbyte timeCondition = 49;
 
-            if (arg.OrderCommand == OrderCommand.LimitOrder || arg.OrderCommand == OrderCommand.ImmediateOrder)
+            if (arg.OrderCommand == OrderCommand.FAK || arg.OrderCommand == OrderCommand.FOK)
             {
                 orderPriceType = 49;
-                if (arg.OrderCommand == OrderCommand.ImmediateOrder)
+                if (arg.OrderCommand == OrderCommand.FOK)
                 {
                     timeCondition = 51;
                 }
             }
 
-            if (arg.OrderCommand == OrderCommand.FAK)
+            if (arg.OrderCommand == OrderCommand.GIS)
             {
                 orderPriceType = 50;
             }

@@ -3,7 +3,7 @@ using GalvaRia.TradeAdapter.Ctp.Mac;
 using GalvaRia.TradeAdapter.Helpers;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using static GalvaRia.TradeAdapter.Ctp.Mac.CtpWrapper;
+using static GalvaRia.TradeAdapter.Ctp.CtpWrapper;
 #pragma warning disable CS0169, CS0414, CS8632
 
 namespace GalvaRia.TradeAdapter.Ctp

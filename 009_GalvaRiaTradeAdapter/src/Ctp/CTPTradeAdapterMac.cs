@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using GalvaRia.Model;
 using GalvaRia.TradeAdapter.Helpers;
 using GalvaRia.TradeAdapter.Ctp.Mac;
+using GalvaRia.TradeAdapter.Native.CtpNative;
 
 namespace GalvaRia.TradeAdapter.Ctp
 {

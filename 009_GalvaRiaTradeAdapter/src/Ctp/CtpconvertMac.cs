@@ -216,25 +216,25 @@ namespace GalvaRia.TradeAdapter.Ctp
         }
 
         /// <summary>
-        /// Codes '6' and '7' fold into Options and Futures. Any unlisted code, including a
-        /// combination of the two, gives Normal.
+        /// Codes '6' and '7' fold into Option and Futures. Any unlisted code, including a
+        /// combination of the two, gives None.
         /// </summary>
         public static ProductClass GetProductClass(sbyte arg)
         {
-            ProductClass value = ProductClass.Normal;
+            ProductClass value = ProductClass.None;
             switch (arg)
             {
                 case (sbyte)'1':
                     value = ProductClass.Futures;
                     break;
                 case (sbyte)'2':
-                    value = ProductClass.Options;
+                    value = ProductClass.Option;
                     break;
                 case (sbyte)'3':
-                    value = ProductClass.Combination;
+                    value = ProductClass.Arbitrage;
                     break;
                 case (sbyte)'6':
-                    value = ProductClass.Options;
+                    value = ProductClass.Option;
                     break;
                 case (sbyte)'7':
                     value = ProductClass.Futures;
@@ -298,7 +298,7 @@ namespace GalvaRia.TradeAdapter.Ctp
 
         public static EnumActionType ToActionType(ActionType actionType)
         {
-            if (actionType == ActionType.Exec)
+            if (actionType == ActionType.Execute)
             {
                 return EnumActionType.Exex;
             }
@@ -309,7 +309,7 @@ namespace GalvaRia.TradeAdapter.Ctp
         {
             if (actionType == EnumActionType.Exex)
             {
-                return ActionType.Exec;
+                return ActionType.Execute;
             }
             return ActionType.Abandon;
         }
@@ -364,8 +364,8 @@ namespace GalvaRia.TradeAdapter.Ctp
         /// <summary>
         /// Maps the broker order status to the app status. The submit status is also needed because
         /// a Canceled status caused by a rejected insert, cancel or modify is reported as Rejected.
-        /// A queued order with a pending cancel is reported as WaitingCancel. An unknown status
-        /// while the insert is still pending is WaitingTransmit.
+        /// A queued order with a pending cancel is reported as Canceling. An unknown status
+        /// while the insert is still pending is Submitting.
         /// </summary>
         public static OrderStatus ConvertOrderStatus(EnumOrderStatusType arg, EnumOrderSubmitStatusType submit)
         {
@@ -373,21 +373,21 @@ namespace GalvaRia.TradeAdapter.Ctp
             switch (arg)
             {
                 case EnumOrderStatusType.AllTraded:
-                    value = OrderStatus.TotalFilled;
+                    value = OrderStatus.Filled;
                     break;
                 case EnumOrderStatusType.Canceled:
                     value = (submit == EnumOrderSubmitStatusType.InsertRejected
                         || submit == EnumOrderSubmitStatusType.CancelRejected
-                        || submit == EnumOrderSubmitStatusType.ModifyRejected) ? OrderStatus.Rejected : OrderStatus.Cancel;
+                        || submit == EnumOrderSubmitStatusType.ModifyRejected) ? OrderStatus.Rejected : OrderStatus.Canceled;
                     break;
                 case EnumOrderStatusType.NoTradeNotQueueing:
                     value = OrderStatus.Rejected;
                     break;
                 case EnumOrderStatusType.Touched:
-                    value = OrderStatus.WaitingTransmit;
+                    value = OrderStatus.Submitting;
                     break;
                 case EnumOrderStatusType.NoTradeQueueing:
-                    value = (submit == EnumOrderSubmitStatusType.CancelSubmitted) ? OrderStatus.WaitingCancel : OrderStatus.Submitted;
+                    value = (submit == EnumOrderSubmitStatusType.CancelSubmitted) ? OrderStatus.Canceling : OrderStatus.Submitted;
                     break;
                 case EnumOrderStatusType.NotTouched:
                     value = default(OrderStatus);
@@ -395,13 +395,13 @@ namespace GalvaRia.TradeAdapter.Ctp
                 // A partly traded order that is no longer queueing is treated as cancelled. The
                 // filled count is carried separately in OrderInfo.Filled.
                 case EnumOrderStatusType.PartTradedNotQueueing:
-                    value = OrderStatus.Cancel;
+                    value = OrderStatus.Canceled;
                     break;
                 case EnumOrderStatusType.PartTradedQueueing:
-                    value = OrderStatus.PartitialFilled;
+                    value = OrderStatus.PartialFilled;
                     break;
                 case EnumOrderStatusType.Unknown:
-                    value = (submit == EnumOrderSubmitStatusType.InsertSubmitted) ? OrderStatus.WaitingTransmit : OrderStatus.Unknown;
+                    value = (submit == EnumOrderSubmitStatusType.InsertSubmitted) ? OrderStatus.Submitting : OrderStatus.Unknown;
                     break;
             }
             return value;
@@ -471,7 +471,7 @@ namespace GalvaRia.TradeAdapter.Ctp
 
         public static ProfitAlgorithm GetAlgorithmType(EnumAlgorithmType algorithmType)
         {
-            var result = ProfitAlgorithm.WinnerOffsetLoss;
+            var result = ProfitAlgorithm.OnlyLost;
             switch (algorithmType)
             {
                 case EnumAlgorithmType.None:
@@ -481,7 +481,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                     result = ProfitAlgorithm.All;
                     break;
                 case EnumAlgorithmType.OnlyLost:
-                    result = ProfitAlgorithm.WinnerOffsetLoss;
+                    result = ProfitAlgorithm.OnlyLost;
                     break;
                 default:
                     break;
@@ -491,7 +491,7 @@ namespace GalvaRia.TradeAdapter.Ctp
 
         public static TradeStatus GetContractStatus(EnumInstrumentStatus instrumentStatus)
         {
-            var result = TradeStatus.Initializing;
+            var result = TradeStatus.Unknown;
             switch (instrumentStatus)
             {
                 case EnumInstrumentStatus.BeforeTrading:
@@ -501,7 +501,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                     result = TradeStatus.NoTrading;
                     break;
                 case EnumInstrumentStatus.Continous:
-                    result = TradeStatus.Continous;
+                    result = TradeStatus.Continuous;
                     break;
                 case EnumInstrumentStatus.AuctionOrdering:
                     result = TradeStatus.AuctionOrdering;
@@ -607,8 +607,8 @@ namespace GalvaRia.TradeAdapter.Ctp
             }
 
             // Once the exchange has assigned an ID, the order is past transmission, so
-            // WaitingTransmit is raised to Submitted.
-            if (ctpOrder.Status == OrderStatus.WaitingTransmit && !string.IsNullOrEmpty(ctpOrder.OrderID))
+            // Submitting is raised to Submitted.
+            if (ctpOrder.Status == OrderStatus.Submitting && !string.IsNullOrEmpty(ctpOrder.OrderID))
             {
                 ctpOrder.Status = OrderStatus.Submitted; // 应用程序引入延时
             }
@@ -626,7 +626,7 @@ namespace GalvaRia.TradeAdapter.Ctp
             }
 
             // Time condition '1' with volume condition '3' maps to FOK, and any other volume
-            // condition maps to FAK. Time condition '2' maps to Limit. Any other code leaves
+            // condition maps to FAK. Time condition '2' maps to GIS. Any other code leaves
             // Command at its default.
             if (order.TimeCondition == '1')
             {
@@ -634,7 +634,7 @@ namespace GalvaRia.TradeAdapter.Ctp
             }
             if (order.TimeCondition == '2')
             {
-                ctpOrder.Command = OrderCommand.Limit;
+                ctpOrder.Command = OrderCommand.GIS;
             }
             return ctpOrder;
         }
@@ -665,8 +665,8 @@ namespace GalvaRia.TradeAdapter.Ctp
         /// <summary>
         /// Builds a position from a broker position record. The contract is optional: without it,
         /// short options keep a positive market value, average prices and option premium stay
-        /// unset, and an unrecognised exchange code is kept as SHFE. With it, an
-        /// InternationalExchange result is replaced by the contract's exchange.
+        /// unset, and an unrecognised exchange code is kept as SHFE. With it, a
+        /// NONE result is replaced by the contract's exchange.
         /// </summary>
         public static PositionInfo ConvertToPositionInfo(InvestorPositionField position, ContractInfo contract = null)
         {
@@ -680,9 +680,9 @@ namespace GalvaRia.TradeAdapter.Ctp
                 Margin = position.UseMargin,
             };
 
-            // ParseExchange never returns InternationalExchange, so this branch depends on the
+            // ParseExchange never returns NONE, so this branch depends on the
             // enum or the parser changing.
-            if (contract != null && positionInfo.Exchange == Exchange_F.InternationalExchange)
+            if (contract != null && positionInfo.Exchange == Exchange_F.NONE)
             {
                 positionInfo.Exchange = contract.Exchange;
             }
@@ -737,7 +737,7 @@ namespace GalvaRia.TradeAdapter.Ctp
             if (contract != null)
             {
                 // A short option is a liability, so its market value is made negative.
-                if (contract.ProductClass == ProductClass.Options && positionInfo.PosSide == PosSide.Short)
+                if (contract.ProductClass == ProductClass.Option && positionInfo.PosSide == PosSide.Short)
                 {
                     positionInfo.MarketValue *= -1;
                 }
@@ -751,7 +751,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                 positionInfo.HoldAvgPrice = Math.Round(cost - position.TasPositionCost, 6)
                     .Divide(contract.Lots * openPositionNum , 0);
 
-                if (contract.ProductClass == ProductClass.Options)
+                if (contract.ProductClass == ProductClass.Option)
                 {
                     // The option premium is the average open price times quantity times the
                     // multiplier. It is negative for a long holder, who paid it, and positive for
@@ -971,12 +971,12 @@ namespace GalvaRia.TradeAdapter.Ctp
         {
             return status switch
             {
-                (byte)'0' => OrderStatus.TotalFilled,
-                (byte)'1' => OrderStatus.PartitialFilled,
-                (byte)'2' => OrderStatus.PartitialFilled,
+                (byte)'0' => OrderStatus.Filled,
+                (byte)'1' => OrderStatus.PartialFilled,
+                (byte)'2' => OrderStatus.PartialFilled,
                 (byte)'3' => OrderStatus.Submitted,
-                (byte)'4' => OrderStatus.Cancel,
-                (byte)'5' => OrderStatus.Cancel,
+                (byte)'4' => OrderStatus.Canceled,
+                (byte)'5' => OrderStatus.Canceled,
                 _ => OrderStatus.Unknown
             };
         }
@@ -989,9 +989,9 @@ namespace GalvaRia.TradeAdapter.Ctp
             return productClass switch
             {
                 (byte)'1' => ProductClass.Futures,
-                (byte)'2' => ProductClass.Options,
-                (byte)'3' => ProductClass.Combination,
-                _ => ProductClass.Normal
+                (byte)'2' => ProductClass.Option,
+                (byte)'3' => ProductClass.Arbitrage,
+                _ => ProductClass.None
             };
         }
 

@@ -1488,7 +1488,7 @@ public class SimTradeAdapter2 : ITradeAdapter, IDisposable, ITradeCache, IOptTra
     public ResultInfo<BrokerTradingParams> QryBrokerTradingParams()
     {
         //模拟SB8.25版本的SDK中不支持了这个功能点
-        return new ResultInfo<BrokerTradingParams>(0, "OK", new BrokerTradingParams() { ProfitAlgorithm = ProfitAlgorithm.Closed });
+        return new ResultInfo<BrokerTradingParams>(0, "OK", new BrokerTradingParams() { ProfitAlgorithm = ProfitAlgorithm.None });
     }
     /// <summary>
     /// 获取登录信息

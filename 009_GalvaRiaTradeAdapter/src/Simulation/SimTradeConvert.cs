@@ -131,11 +131,11 @@ internal class SimTradeConvert
 
         // Frozen volume is taken from the opposite side's field: a long position reads
         // short_frozen, a short position reads long_frozen.
-        if (positionInfo.PosSide == PosSide.Buy)
+        if (positionInfo.PosSide == PosSide.Long)
         {
             positionInfo.Frozen = dic["short_frozen"].ToInt();
         }
-        else if (positionInfo.PosSide == PosSide.Sell)
+        else if (positionInfo.PosSide == PosSide.Short)
         {
             positionInfo.Frozen = dic["long_frozen"].ToInt();
         }
@@ -189,8 +189,8 @@ internal class SimTradeConvert
 
         orderInfo.Status = ConvertOrderStatus(dic["order_status"], dic["order_submit_status"]);
 
-        // status_msg is decoded only for invalid orders; other statuses leave Note untouched.
-        if (orderInfo.Status == OrderStatus.Invalid)
+        // status_msg is decoded only for rejected orders; other statuses leave Note untouched.
+        if (orderInfo.Status == OrderStatus.Rejected)
         {
             orderInfo.Note = DecodeBase64(dic["status_msg"]);
         }
@@ -303,7 +303,7 @@ internal class SimTradeConvert
         contractInfo.EndDelivDate = dic["end_deliv_date"].Trim().Replace("-", "").ToInt();
 
         // Always marked as a future, even when the record describes an option.
-        contractInfo.ProductClass = ProductClass.Future;
+        contractInfo.ProductClass = ProductClass.Futures;
         return contractInfo;
     }
 
@@ -399,8 +399,8 @@ internal class SimTradeConvert
         entrust.TradeAmount = dic["trade_amount"].ToDouble();
         entrust.PlateSerialID = dic["plate_serial"];
         var error = dic["error_id"].ToInt();
-        // Any nonzero error_id marks the transfer rejected; zero is success.
-        entrust.EntrustStatus = error == 0 ? EntrustStatus.Success : EntrustStatus.Rejected;
+        // Any nonzero error_id marks the transfer failed; zero is success.
+        entrust.EntrustStatus = error == 0 ? EntrustStatus.Success : EntrustStatus.Failed;
         entrust.ErrorNo = error;
         entrust.ErrorMsg = dic["error_msg"];
         return entrust;
@@ -415,7 +415,7 @@ internal class SimTradeConvert
         {
             "TransDirection_BankToFuture" => TransferType.BankToFuture,
             "TransDirection_FutureToBank" => TransferType.FutureToBank,
-            "TransDirection_BankBalance" => TransferType.BankBalance,
+            "TransDirection_BankBalance" => TransferType.QueryBalance,
             _ => TransferType.None,
         };
     }
@@ -457,9 +457,9 @@ internal class SimTradeConvert
         {
             case "PosiDirectionType_Short":
             case "ActionType_SELL":
-                return PosSide.Sell;
+                return PosSide.Short;
             default:
-                return PosSide.Buy;
+                return PosSide.Long;
         }
     }
 
@@ -519,7 +519,7 @@ internal class SimTradeConvert
     /// </summary>
     private static OrderStatus ConvertOrderStatus(string value, string submitStatus)
     {
-        OrderStatus orderStatus = OrderStatus.None;
+        OrderStatus orderStatus = OrderStatus.Unknown;
         switch (value)
         {
             //全部成交
@@ -528,60 +528,60 @@ internal class SimTradeConvert
                 break;
             //部分成交
             case "OrderStatusType_PART_TRADED":
-                orderStatus = OrderStatus.PartiallyFilled;
+                orderStatus = OrderStatus.PartialFilled;
                 break;
             //未初始化
             case "OrderStatusType_INIT":
-                orderStatus = OrderStatus.New;
+                orderStatus = OrderStatus.Submitting;
                 break;
             //正在处理中
             case "OrderStatusType_PROCESSING":
-                orderStatus = OrderStatus.Accepted;
+                orderStatus = OrderStatus.Submitting;
                 break;
             //已经报入交易所未成交
             case "OrderStatusType_READY":
-                orderStatus = OrderStatus.Received;
+                orderStatus = OrderStatus.Submitted;
                 break;
             //委托无效
             case "OrderStatusType_INVALID":
-                orderStatus = OrderStatus.Invalid;
+                orderStatus = OrderStatus.Rejected;
                 break;
             //部分撤单
             case "OrderStatusType_PART_CANCELLED":
-                orderStatus = OrderStatus.AllCanceled;
+                orderStatus = OrderStatus.Canceled;
                 break;
             //全部撤单
             case "OrderStatusType_ALL_CANCELLED":
             //内部撤单
             case "OrderStatusType_INTERNAL_CANCELLED":
-                // When the submit status is 4, 5 or 6 a cancelled order is reported as invalid
+                // When the submit status is 4, 5 or 6 a cancelled order is reported as rejected
                 // rather than canceled.
                 if (submitStatus == "4" || submitStatus == "5" || submitStatus == "6")
                 {
-                    orderStatus = OrderStatus.Invalid;
+                    orderStatus = OrderStatus.Rejected;
                 }
                 else
                 {
-                    orderStatus = OrderStatus.AllCanceled;
+                    orderStatus = OrderStatus.Canceled;
                 }
                 break;
             //条件单尚未被触发
             case "OrderStatusType_NotTouched":
-                orderStatus = OrderStatus.New;
+                orderStatus = OrderStatus.Submitting;
                 break;
             //条件单已经被触发
             case "OrderStatusType_Touched":
-                orderStatus = OrderStatus.Accepted;
+                orderStatus = OrderStatus.Submitting;
                 break;
             case "OrderStatusType_Unknown":
                 //未知
                 if (submitStatus == "0")
                 {
-                    orderStatus = OrderStatus.Accepted;
+                    orderStatus = OrderStatus.Submitting;
                 }
                 else
                 {
-                    orderStatus = OrderStatus.None;
+                    orderStatus = OrderStatus.Unknown;
                 }
                 break;
             default:
@@ -596,7 +596,7 @@ internal class SimTradeConvert
     private static Exchange_F GetExchange(string value)
     {
         // Accepts either the name or a numeric code; GFEX has only its name. Unknown values give
-        // None, which makes GetSymbol pass the code through.
+        // NONE, which makes GetSymbol pass the code through.
         switch (value)
         {
             case "INE":
@@ -617,7 +617,7 @@ internal class SimTradeConvert
             case "GFEX":
                 return Exchange_F.GFEX;
             default:
-                return Exchange_F.None;
+                return Exchange_F.NONE;
         }
     }
 
@@ -686,36 +686,36 @@ internal class SimTradeConvert
         }
         rst.Quantity = dic["volume_total_original"].ToInt();
         // Always speculator; the record's hedge flag is not read.
-        rst.HedgeFlag = HedgeFlag.Speculator;
+        rst.HedgeFlag = HedgeFlag.Speculation;
         rst.ConfirmID = dic["order_sys_id"];
         // Any direction other than ActionType_EXECUTE is treated as abandon.
         rst.ActionType = dic["direction"] == "ActionType_EXECUTE" ? ActionType.Execute : ActionType.Abandon;
 
 
-        // Statuses not listed below, including filled and init, stay None.
-        rst.Status = ExecOrderStatus.None;
+        // Statuses not listed below, including filled and init, stay Unknown.
+        rst.Status = ExecOrderStatus.Unknown;
         var status = dic["order_status"];
         var subStatus = dic["order_submit_status"];
         switch (status)
         {
             // 正在处理中
             case "OrderStatusType_PROCESSING":
-                rst.Status = ExecOrderStatus.Accepted;
+                rst.Status = ExecOrderStatus.Submitted;
                 break;
 
             // 已经报入交易所未成交
             case "OrderStatusType_READY":
-                rst.Status = ExecOrderStatus.Received;
+                rst.Status = ExecOrderStatus.Accepted;
                 break;
 
             // 委托无效
             case "OrderStatusType_INVALID":
-                rst.Status = ExecOrderStatus.Invalid;
+                rst.Status = ExecOrderStatus.Rejected;
                 break;
 
             // 部分撤单
             case "OrderStatusType_PART_CANCELLED":
-                rst.Status = ExecOrderStatus.AllCanceled;
+                rst.Status = ExecOrderStatus.Canceled;
                 break;
 
             // 全部撤单
@@ -724,15 +724,15 @@ internal class SimTradeConvert
             case "OrderStatusType_INTERNAL_CANCELLED":
                 if (subStatus is "4" or "5" or "6")
                 {
-                    rst.Status = ExecOrderStatus.Invalid;
+                    rst.Status = ExecOrderStatus.Rejected;
                     break;
                 }
-                rst.Status = ExecOrderStatus.AllCanceled;
+                rst.Status = ExecOrderStatus.Canceled;
                 break;
 
             // 条件单已经被触发
             case "OrderStatusType_Touched":
-                rst.Status = ExecOrderStatus.Accepted;
+                rst.Status = ExecOrderStatus.Submitted;
                 break;
 
             default:

@@ -5,6 +5,7 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
 {
     // --- Auth & Login ---
 
+#if CTP_MAC_REPEATS // repeat of RspAuthenticateField; the copy built is the one in TraderApi.cs
     /// <summary>
     /// 客户端认证信息
     /// 用于客户端向交易服务器进行身份认证和鉴权操作
@@ -73,8 +74,10 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
         /// </summary>
         public string AppId { get => StringHelper.GetString(appId); set => appId = StringHelper.ToBytes(value, 16); }
     }
+#endif
 
 
+#if CTP_MAC_REPEATS // repeat of RspUserLogoutField; the copy built is the one in CtpStructsMac.cs
     /// <summary>
     /// 用户登出请求
     /// </summary>
@@ -102,6 +105,7 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
         /// </summary>
         public string UserId { get => StringHelper.GetString(userId); set => userId = StringHelper.ToBytes(value, 16); }
     }
+#endif
 
 
     /// <summary>
@@ -506,6 +510,7 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
     }
 
 
+#if CTP_MAC_REPEATS // repeat of UserSystemInfoField; the copy built is the one in Structs.cs
     /// <summary>
     /// 用户系统信息
     /// </summary>
@@ -569,6 +574,7 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
         public string ClientHDInfo { get => StringHelper.GetString(clientHDInfo); set => clientHDInfo = StringHelper.ToBytes(value, 17); }
         public string ClientProductId { get => StringHelper.GetString(clientProductId); set => clientProductId = StringHelper.ToBytes(value, 16); }
     }
+#endif
 
 
     /// <summary>
@@ -749,6 +755,7 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
     }
 
 
+#if CTP_MAC_REPEATS // repeat of ErrOrderActionField; the copy built is the one in ThostFtdcUserStructs.cs
     /// <summary>
     /// 错误报单操作的应答
     /// </summary>
@@ -885,8 +892,10 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
         public string ExchangeInstId { get => StringHelper.GetString(exchangeInstId); set => exchangeInstId = StringHelper.ToBytes(value, 81); }
         public string IpAddress { get => StringHelper.GetString(ipAddress); set => ipAddress = StringHelper.ToBytes(value, 16); }
     }
+#endif
 
 
+#if CTP_MAC_REPEATS // repeat of RspRepealField; the copy built is the one in Structures.cs
     /// <summary>
     /// 期货发起银行资金转期货通知
     /// </summary>
@@ -937,6 +946,7 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
         public string BankRepealSerial { get => StringHelper.GetString(bankRepealSerial); set => bankRepealSerial = StringHelper.ToBytes(value, 13); }
         public string BrokerRepealSerial { get => StringHelper.GetString(brokerRepealSerial); set => brokerRepealSerial = StringHelper.ToBytes(value, 11); }
     }
+#endif
 
 
     /// <summary>
