@@ -13,6 +13,13 @@ public interface IAIWorkspaceHost
     AIWorkspaceSecuritySnapshot? CurrentSecurity { get; }
 
     /// <summary>
+    /// Code and name of CurrentSecurity, for callers that read them on their own.
+    /// </summary>
+    string? CurrentSecurityCode => CurrentSecurity?.Code;
+
+    string? CurrentSecurityName => CurrentSecurity?.Name;
+
+    /// <summary>
     /// One current natural-dock 协作 controller. The host projects this controller's
     /// observable state and never becomes the workbench-state writer.
     /// </summary>

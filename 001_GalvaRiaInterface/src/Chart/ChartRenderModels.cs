@@ -1,4 +1,3 @@
-using GalvaRia.Interface.Data;
 using GalvaRia.Model;
 using Avalonia;
 using Avalonia.Media;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Avalonia.Media;
-using GalvaRia.Model.Enum;
-using GalvaRia.Interface.UserControls;
 
 namespace GalvaRia.Interface.Chart;
 

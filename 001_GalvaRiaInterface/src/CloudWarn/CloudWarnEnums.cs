@@ -31,6 +31,10 @@ public enum CloudWarnRunningState
     Running = 0,
     Closed = 1,
     Expired = 2,
+    /// <summary>
+    /// State not known; a drawing price warn in this state does not send it.
+    /// </summary>
+    Unknown = 3,
 }
 
 /// <summary>预警触发记录状态</summary>

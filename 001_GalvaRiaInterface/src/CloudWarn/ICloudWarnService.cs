@@ -21,6 +21,11 @@ public interface ICloudWarnService
     event Action? CloudWarnDataAltered;
 
     /// <summary>
+    /// Holds the reason for the most recent failed drawing price alert call.
+    /// </summary>
+    string LastDrawingPriceWarnFailureReason { get; }
+
+    /// <summary>
     /// displayName may be null, openAddWarn defaults to false and themeMode defaults to "dark".
     /// </summary>
     string BuildManageUrl(Security security, string? displayName = null, bool openAddWarn = false, string themeMode = "dark");

@@ -41,6 +41,7 @@ public interface IQuoteDataCore
     Task<string> DeleteDiyArbitrageAsyncV3(string contractCode);
     Task<string> RequestDiyArbitrageListAsyncV3();
     Task<ITrendReplyData> RequestTrendSnapshotV2(Security security,string date,IEnumerable<QuoteField> fields);
+    Task<ITrendReplyData> RequestTrendV2(int reuqest_id, Security security, string date, IEnumerable<QuoteField> fields);
     Task<IEnumerable<ITrendReplyData>> RequestTrendV2(Security security,string date,IEnumerable<QuoteField> fields);
     Task<IAuctionReplyData> RequestAuctionV2(Security security,string start,string end,IEnumerable<QuoteField> fields );
     /// <summary>

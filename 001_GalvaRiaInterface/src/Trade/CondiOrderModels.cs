@@ -14,7 +14,7 @@ public sealed class AttachedStopDraft
     /// <summary>
     /// 获取或设置附加单类型，<c>CST_NONE</c> 表示不附加。
     /// </summary>
-    public StopOrderType StopOrderType { get; set; } = StopOrderType.AttachTypeNone;
+    public StopOrderType StopOrderType { get; set; } = StopOrderType.None;
 
     /// <summary>
     /// 获取或设置止损手数，由资金计算或价位推算。
@@ -45,7 +45,7 @@ public sealed class AttachedStopDraft
     /// 获取一个值，指示是否启用附加单。
     /// </summary>
     /// <returns><c>true</c> 表示类型不为 <c>CST_NONE</c>。</returns>
-    public bool IsEnabled => StopOrderType != StopOrderType.AttachTypeNone;
+    public bool IsEnabled => StopOrderType != StopOrderType.None;
 }
 
 /// <summary>
@@ -106,7 +106,7 @@ public sealed class AttachedStopContext
     /// <summary>
     /// 获取或设置平仓开平标志。
     /// </summary>
-    public Offset CloseOffset { get; set; } = Offset.CLOSE;
+    public Offset CloseOffset { get; set; } = Offset.Close;
 
     /// <summary>
     /// 获取或设置触发价基准。
@@ -158,7 +158,7 @@ public static class AttachedStopBuilder
             if (draft.DynamicTrackUnit > 0)
             {
                 // 动态止损：团队规约中 TriggerPriceType=LST_PriceDifference(2)。
-                lossCmd.TriggerPriceType = TriggerPriceType.AdvancedOrderLimitedPrice;
+                lossCmd.TriggerPriceType = TriggerPriceType.DynamicTrack;
                 // The dynamic branch stores the magnitude only, so the sign worked out above is
                 // dropped here.
                 lossCmd.PriceDifference = Math.Abs(diff);
@@ -167,7 +167,7 @@ public static class AttachedStopBuilder
             else
             {
                 // 普通限价止损：TriggerPriceType=LST_LastPrice(1)。
-                lossCmd.TriggerPriceType = TriggerPriceType.AdvancedOrderLastPrice;
+                lossCmd.TriggerPriceType = TriggerPriceType.LimitPrice;
                 // The plain limit loss keeps the signed difference, which is how ToDraft later
                 // reads it back through Math.Abs.
                 lossCmd.PriceDifference = diff;
@@ -181,7 +181,7 @@ public static class AttachedStopBuilder
             var profitCmd = CreateBase(context, StopType.StopProfit);
             profitCmd.OrderType = context.ProfitOrderType;
             profitCmd.BasePrice = context.BasePrice;
-            profitCmd.TriggerPriceType = TriggerPriceType.AdvancedOrderLastPrice; // LST_LastPrice
+            profitCmd.TriggerPriceType = TriggerPriceType.LimitPrice; // LST_LastPrice
             // The profit sign is the mirror of the loss sign, so a buy opening gets a positive
             // difference above the reference price.
             profitCmd.PriceDifference = context.OpenSide == OrderSide.Buy ? draft.ProfitTicks * step : -draft.ProfitTicks * step;
@@ -189,7 +189,7 @@ public static class AttachedStopBuilder
         }
 
         // 触价止损 / 止盈 / 双边 / 动态止损
-        if (draft.StopOrderType == StopOrderType.StopLoss || draft.StopOrderType == StopOrderType.StopLossAndStopProfit)
+        if (draft.StopOrderType == StopOrderType.PriceStopLoss || draft.StopOrderType == StopOrderType.PriceStopOrder)
         {
             // A trigger price of zero or below counts as not set, so no command is added for that
             // side.
@@ -201,7 +201,7 @@ public static class AttachedStopBuilder
             }
         }
 
-        if (draft.StopOrderType == StopOrderType.StopProfit || draft.StopOrderType == StopOrderType.StopLossAndStopProfit)
+        if (draft.StopOrderType == StopOrderType.PriceStopProfit || draft.StopOrderType == StopOrderType.PriceStopOrder)
         {
             if (draft.ProfitTriggerPrice > 0)
             {
@@ -214,7 +214,7 @@ public static class AttachedStopBuilder
 
         // This branch needs a positive track unit; a dynamic type with zero builds nothing and the
         // list stays empty.
-        if (draft.StopOrderType == StopOrderType.AttachTypeDynamicStop && draft.DynamicTrackUnit > 0)
+        if (draft.StopOrderType == StopOrderType.DynamicTrack && draft.DynamicTrackUnit > 0)
         {
             // 动态止损单（止损方向）：TriggerPriceType=LST_PriceDifference(2)，DynamicTrackUnit 必须为正。
             var cmd = CreateBase(context, StopType.StopLoss);
@@ -222,7 +222,7 @@ public static class AttachedStopBuilder
             // LossOrderType that CreateBase set.
             cmd.OrderType = context.ProfitOrderType;
             cmd.BasePrice = context.BasePrice;
-            cmd.TriggerPriceType = TriggerPriceType.AdvancedOrderLimitedPrice;
+            cmd.TriggerPriceType = TriggerPriceType.DynamicTrack;
             cmd.PriceDifference = draft.DynamicTrackUnit;
             cmd.DynamicTrackUnit = draft.DynamicTrackUnit;
             list.Add(cmd);
@@ -242,7 +242,7 @@ public static class AttachedStopBuilder
     public static AttachedStopDraft ToDraft(IReadOnlyList<StopOrderInfo> stops, double priceStep)
     {
         var draft = new AttachedStopDraft();
-        // A null or empty list gives a draft of type AttachTypeNone, which is disabled.
+        // A null or empty list gives a draft of type None, which is disabled.
         if (stops is null || stops.Count == 0)
         {
             return draft;
@@ -250,31 +250,31 @@ public static class AttachedStopBuilder
 
         double step = priceStep > 0 ? priceStep : 1.0;
 
-        // A BidStopPrice stop is taken as the loss leg only when no StopLoss entry exists.
-        var lossLimit = Find(stops, StopType.StopLoss) ?? Find(stops, StopType.BidStopPrice);
+        // A trailing stop is taken as the loss leg only when no StopLoss entry exists.
+        var lossLimit = Find(stops, StopType.StopLoss) ?? Find(stops, StopType.Trailing);
         var profitLimit = Find(stops, StopType.StopProfit);
 
         // 优先判定动态止损：止损附加单为 LST_PriceDifference 类型时
-        var dynamicChecker = (lossLimit != null && lossLimit.TriggerPriceType == TriggerPriceType.AdvancedOrderLimitedPrice) ? lossLimit : null;
+        var dynamicChecker = (lossLimit != null && lossLimit.TriggerPriceType == TriggerPriceType.DynamicTrack) ? lossLimit : null;
 
         // A dynamic loss leg wins over everything else, and any profit leg is ignored in the
         // rebuilt draft.
         if (dynamicChecker != null)
         {
-            draft.StopOrderType = StopOrderType.AttachTypeDynamicStop;
+            draft.StopOrderType = StopOrderType.DynamicTrack;
             // The track unit is preferred; when it is zero the absolute price difference is used
             // instead, matching Build, which writes the same magnitude to both.
             draft.DynamicTrackUnit = Math.Abs(dynamicChecker.DynamicTrackUnit) > double.Epsilon ? Math.Abs(dynamicChecker.DynamicTrackUnit) : Math.Abs(dynamicChecker.PriceDifference);
             return draft;
         }
 
-        bool hasLossLimit = lossLimit != null && lossLimit.TriggerPriceType == TriggerPriceType.AdvancedOrderLastPrice;
-        bool hasProfitLimit = profitLimit != null && profitLimit.TriggerPriceType == TriggerPriceType.AdvancedOrderLastPrice;
+        bool hasLossLimit = lossLimit != null && lossLimit.TriggerPriceType == TriggerPriceType.LimitPrice;
+        bool hasProfitLimit = profitLimit != null && profitLimit.TriggerPriceType == TriggerPriceType.LimitPrice;
         if (hasLossLimit || hasProfitLimit)
         {
             // Either limit leg alone still maps to the combined limit type, with the missing side
             // left at zero ticks.
-            draft.StopOrderType = StopOrderType.LimitStopLossAndProfit;
+            draft.StopOrderType = StopOrderType.LimitStopOrder;
             if (hasLossLimit)
             {
                 // Ticks are rounded half away from zero, so a difference of 1.25 with step 0.5
@@ -294,7 +294,7 @@ public static class AttachedStopBuilder
         // side's price becomes 0.
         if (lossLimit != null || profitLimit != null)
         {
-            draft.StopOrderType = StopOrderType.StopLossAndStopProfit;
+            draft.StopOrderType = StopOrderType.PriceStopOrder;
             draft.LossTriggerPrice = lossLimit?.TriggerPrice ?? 0;
             draft.ProfitTriggerPrice = profitLimit?.TriggerPrice ?? 0;
         }
@@ -320,12 +320,12 @@ public static class AttachedStopBuilder
 
     private static bool IsLimitLoss(StopOrderType type)
     {
-        return type == StopOrderType.LimitStopLossAndProfit || type == StopOrderType.LimitStopLoss;
+        return type == StopOrderType.LimitStopOrder || type == StopOrderType.LimitStopLoss;
     }
 
     private static bool IsLimitProfit(StopOrderType type)
     {
-        return type == StopOrderType.LimitStopLossAndProfit || type == StopOrderType.LimitStopProfit;
+        return type == StopOrderType.LimitStopOrder || type == StopOrderType.LimitStopProfit;
     }
 
     private static StopOrderCommand CreateBase(AttachedStopContext context, StopType stopType)

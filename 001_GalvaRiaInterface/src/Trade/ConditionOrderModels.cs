@@ -75,7 +75,7 @@ public static class ConditionTriggerRules
     /// </summary>
     public static bool IsPriceConditionReached(ConditionDraft? condition, double lastPrice)
     {
-        if (condition == null || condition.Type != ConditionType.PriceCondition || !IsUsablePrice(lastPrice))
+        if (condition == null || condition.Type != ConditionType.Price || !IsUsablePrice(lastPrice))
         {
             return false;
         }

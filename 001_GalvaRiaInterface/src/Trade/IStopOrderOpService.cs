@@ -71,7 +71,7 @@ namespace GalvaRia.Interface.Trade
         /// 查询条件单（仅马来西亚类；category: 0-条件列表/1-持仓止盈止损/2-单腿止盈止损）
         /// </summary>
         Task<ResultInfo<IReadOnlyList<StopOrderInfo>>> QueryAsync(BrokerAccount account,
-            ConditionListCategory category = ConditionListCategory.ConditionList,
+            ConditionListCategory category = default,
             CancellationToken cancellationToken = default);
 
         /// <summary>

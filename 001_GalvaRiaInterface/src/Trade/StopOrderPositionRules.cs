@@ -24,7 +24,7 @@ public static class StopOrderPositionRules
     /// </summary>
     public static Offset ResolveOffset(Exchange_F exchange, bool isSimulationAccount, bool closeTodayPriority)
     {
-        bool exchangeRequiresCloseToday = exchange == Exchange_F.中金所 || exchange == Exchange_F.郑州商品期货交易所;
+        bool exchangeRequiresCloseToday = exchange == Exchange_F.CFFEX || exchange == Exchange_F.CZCE;
         // Simulation accounts, and close-today priority, both fall back to a plain Close.
         return exchangeRequiresCloseToday && !isSimulationAccount && !closeTodayPriority ? Offset.CloseToday : Offset.Close;
     }

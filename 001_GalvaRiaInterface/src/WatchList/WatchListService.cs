@@ -13,6 +13,11 @@ namespace GalvaRia.Interface.WatchList
         event Action<WatchListType, WatchListMutationResult>? WatchListChanged;
 
         Task<WatchListQueryResult> QueryAsync();
+
+        /// <summary>
+        /// The filtering form; a service that keeps one list answers it with QueryAsync().
+        /// </summary>
+        Task<WatchListQueryResult> QueryAsync(bool? futuresOnly) => QueryAsync();
         Task<WatchListQueryResult> QueryAllAsync();
         WatchListQueryResult GetLoadedSnapshot();
         /// <summary>

@@ -486,7 +486,9 @@ namespace GalvaRia.Model.Models
         [System.ComponentModel.Description("止损")]
         StopLoss,
         [System.ComponentModel.Description("保本")]
-        BreakEvent
+        BreakEvent,
+        [System.ComponentModel.Description("追踪止损")]
+        Trailing
     }
 
     /// <summary>

@@ -25,4 +25,13 @@ public sealed record WorkspaceWidgetDragResult(
 /// </summary>
 public sealed record CandleBarSnapshot(string DateTime, double Open, double High, double Low, double Close, double? Volume, double? Position, double? Amount = null);
 
-public sealed record CandleSeriesSnapshot(IReadOnlyList<double> Closes, IReadOnlyList<double> Highs, IReadOnlyList<double> Lows, IReadOnlyList<string> DateTimes);
+public sealed record CandleSeriesSnapshot(IReadOnlyList<double> Closes, IReadOnlyList<double> Highs, IReadOnlyList<double> Lows, IReadOnlyList<string> DateTimes)
+{
+    /// <summary>
+    /// For producers without bar times; DateTimes is then empty.
+    /// </summary>
+    public CandleSeriesSnapshot(IReadOnlyList<double> Closes, IReadOnlyList<double> Highs, IReadOnlyList<double> Lows)
+        : this(Closes, Highs, Lows, Array.Empty<string>())
+    {
+    }
+}

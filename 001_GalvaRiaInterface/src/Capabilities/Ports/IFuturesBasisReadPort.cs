@@ -12,7 +12,7 @@ public interface IFuturesBasisReadPort
     /// <summary>
     /// Spot index and scope are optional, while range and frequency must always be given.
     /// </summary>
-    Task<IReadOnlyList<FuturesBasisPoint>> GetFuturesBasisSeriesAsync(
+    Task<IReadOnlyList<FuturesSpotBasisPoint>> GetFuturesBasisSeriesAsync(
         long future2024Id,
         long? spotIndexId,
         string? requestedScope,

@@ -5,26 +5,6 @@ using GalvaRia.Model;
 namespace GalvaRia.Interface.Capabilities.Ports;
 
 /// <summary>
-/// K 线历史快照。
-/// </summary>
-public sealed record CandleBarSnapshot(
-    string DateTime,
-    double Open,
-    double High,
-    double Low,
-    double Close,
-    double? Volume,
-    double? Position);
-
-/// <summary>
-/// K 线序列摘要。
-/// </summary>
-public sealed record CandleSeriesSnapshot(
-    IReadOnlyList<double> Closes,
-    IReadOnlyList<double> Highs,
-    IReadOnlyList<double> Lows);
-
-/// <summary>
 /// 技术指标计算结果快照。
 /// </summary>
 public sealed record IndicatorCalculationSnapshot(

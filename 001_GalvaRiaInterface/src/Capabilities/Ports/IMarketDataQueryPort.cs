@@ -1,4 +1,3 @@
-using GalvaRia.Interface.KLine;
 using GalvaRia.Model;
 
 namespace GalvaRia.Interface.Capabilities.Ports;

@@ -7,7 +7,7 @@ namespace GalvaRia.Interface.Capabilities.Ports;
 /// WorkspaceLayoutMutationResult instead of throwing, so the outcome and message can be passed back
 /// to the tool as they are.
 /// </summary>
-public interface IWorkspaceLayoutPort
+public partial interface IWorkspaceLayoutPort
 {
     /// <summary>
     /// The tool description limits these calls to explicit user requests, because the assistant

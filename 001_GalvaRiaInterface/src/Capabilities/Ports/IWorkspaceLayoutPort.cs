@@ -4,7 +4,7 @@ namespace GalvaRia.Interface.Capabilities.Ports;
 /// Snapshot, validate, preview and list return raw strings; every mutating call returns
 /// WorkspaceLayoutMutationResult.
 /// </summary>
-public interface IWorkspaceLayoutPort
+public partial interface IWorkspaceLayoutPort
 {
     Task<string> GetLayoutSnapshotAsync(
         string pageKey,

@@ -15,7 +15,7 @@ public sealed record QuotePriceVolumeStatisticsSummary(
     double BuyPercent,
     double SellPercent,
     IReadOnlyList<QuoteTurnoverBucket> Turnover,
-    int ClassifiedTradeCount);
+    int ClassifiedTradeCount = 0);
 
 public sealed record QuotePriceVolumeStatisticsDetail(
     DateTime Time,
