@@ -49,7 +49,7 @@ public sealed class GetOptionChainCapability
         SecurityResolveResult resolved = await _securityResolverPort.ResolveAsync(
             new SecurityResolveRequest(request.Keyword, request.Code, request.Market, true),
             cancellationToken).ConfigureAwait(false);
-        if (!resolved.Success || Security.IsNullOrBad(resolved.Security))
+        if (!resolved.Success || Model.Security.IsNullOrBad(resolved.Security))
         {
             return CapabilityResult.Fail(
                 resolved.ErrorCode ?? "security_not_found",
@@ -59,7 +59,7 @@ public sealed class GetOptionChainCapability
         QuoteDataEnvelope<OptionChainSummary, OptionChainRowSnapshot> chain =
             await _optionAnalysisPort.GetChainAsync(
                 resolved.Security!,
-                scanCount: ScanAllContracts,
+                maxContracts: ScanAllContracts,
                 cancellationToken).ConfigureAwait(false);
 
         // Only "unavailable" aborts. Any other non-complete status continues and yields a partial
@@ -148,18 +148,20 @@ public sealed class GetOptionChainCapability
             warnings);
 
         string message = $"已获取期权链：目录 {chain.Summary.TotalContractCount} 个，扫描 {chain.Summary.ScannedContractCount} 个，匹配 {matchedRows.Count} 个，无法判定 {unevaluableCount} 个，返回 {returnedRows.Count} 条明细";
-        CapabilityContextMetadata metadata = new();
-        metadata.ResultClass = "ephemeral_evidence";
-        metadata.StateKind = "option.chain";
-        metadata.ScopeId = resolved.ScopeId;
-        metadata.ObservedAtMs = chain.AsOf.ToUnixTimeMilliseconds();
-        metadata.Source = "origin_query";
-        metadata.Freshness = "fresh";
-        metadata.Coverage = attemptStatus == "partial" ? "partial" : "complete";
-        // Counts are non-negative, so the casts to ulong do not wrap.
-        metadata.ReturnedCount = (ulong)collection.ReturnedCount;
-        // A null total passes through as null.
-        metadata.TotalCount = collection.TotalCount.HasValue ? (ulong)collection.TotalCount.Value : null;
+        CapabilityContextMetadata metadata = new()
+        {
+            ResultClass = "ephemeral_evidence",
+            StateKind = "option.chain",
+            ScopeId = resolved.ScopeId,
+            ObservedAtMs = chain.AsOf.ToUnixTimeMilliseconds(),
+            Source = "origin_query",
+            Freshness = "fresh",
+            Coverage = attemptStatus == "partial" ? "partial" : "complete",
+            // Counts are non-negative, so the casts to ulong do not wrap.
+            ReturnedCount = (ulong)collection.ReturnedCount,
+            // A null total passes through as null.
+            TotalCount = collection.TotalCount.HasValue ? (ulong)collection.TotalCount.Value : null
+        };
         return CapabilityResult.Ok(message, payload, metadata);
     }
 
@@ -570,9 +572,9 @@ public sealed class GetOptionChainCapability
             selection.Rows.Count,
             retryActions.Count > 0,
             retryActions,
-            page: query.DetailMode == "query" ? query.Page : null,
-            pageSize: query.DetailMode == "query" ? query.PageSize : null,
-            nextPage: selection.NextPage);
+            Page: query.DetailMode == "query" ? query.Page : null,
+            PageSize: query.DetailMode == "query" ? query.PageSize : null,
+            NextPage: selection.NextPage);
     }
 
     private static IReadOnlyList<string> BuildWarnings(

@@ -20,10 +20,10 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
 
     public override CapabilityDescriptor Descriptor { get; } =
         new(
-            Name: "quote_get_security_summaries",
+            Id: "quote_get_security_summaries",
             DisplayName: "集合行情摘要",
-            TargetDomain: "quote",
-            Risk: CapabilityRisk.Safe,
+            Category: "quote",
+            Risk: CapabilityRisk.ReadOnly,
             RequiresConfirmation: false,
             Description: "一次读取调用开始时冻结的当前自选或最多 100 个明确标的的最新行情摘要，逐项返回行情有效时点、成交量、成交额、涨跌基准、触板状态和缺失字段。自选涨跌排名仍使用 market_rank_securities；单个标的仍使用 quote_get_security_summary。",
             Examples:
@@ -31,7 +31,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
                 "列出自选中每个标的的最新价、涨跌和触板状态",
                 "同时查看沪金、沪银和原油的完整当前行情"
             ],
-            InputSchemaJson: """
+            OutputSchema: """
                 {
                   "type": "object",
                   "additionalProperties": false,
@@ -49,13 +49,13 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
                   }
                 }
                 """,
-            ExposureKind: CapabilityExposureKind.ReasoningAnalytical,
-            EvidenceCapability: new EvidenceCapabilityDescriptor(
-                ProducedStateKinds: ["market.quote.collection"],
-                AllowedResultClasses: ["aggregated"],
-                SchemaCoverage: ["complete", "partial", "no_match", "unknown"],
-                MarketCoverage: ["CN", "GLOBAL"],
-                SubjectKinds: ["security", "fund", "index", "future", "option", "bond", "forex"]),
+            ExposureKind: CapabilityExposureKind.AtomicTool,
+            Evidence: new EvidenceCapabilityDescriptor(
+                StateKinds: ["market.quote.collection"],
+                PossibleSourceGrades: ["aggregated"],
+                PossibleCoverages: ["complete", "partial", "no_match", "unknown"],
+                SupportedMarkets: ["CN", "GLOBAL"],
+                SupportedInstrumentTypes: ["security", "fund", "index", "future", "option", "bond", "forex"]),
             DataSensitivity: CapabilityDataSensitivity.Public);
 
     public GetSecuritySummariesCapability(
@@ -88,7 +88,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
             return CreateUnavailableResult(frozen, frozen.CommonFailure, request);
         }
 
-        IReadOnlyDictionary<Security, QuoteSummarySnapshot> summaries;
+        IReadOnlyDictionary<Model.Security, QuoteSummarySnapshot> summaries;
         try
         {
             summaries = await _quoteSummaryPort.GetSummariesAsync(
@@ -102,7 +102,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
         }
         catch (Exception)
         {
-            summaries = new Dictionary<Security, QuoteSummarySnapshot>();
+            summaries = new Dictionary<Model.Security, QuoteSummarySnapshot>();
         }
         // The timestamp is taken after the quote read finishes, not at the start of the call.
         var asOf = DateTimeOffset.UtcNow;
@@ -144,7 +144,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
             0);
         // The total is all quoted items, while the returned count is only this page. A next page
         // number is set only when more items remain.
-        var page = new CollectionQuotePage(
+        var page = new CapabilityCollectionInfo(
             items.Count,
             pageItems.Length,
             hasNextPage,
@@ -281,7 +281,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
                 cancellationToken).ConfigureAwait(false);
             // A failed item keeps the trimmed input code and market with no canonical id. A
             // resolved item takes code and market from the resolved Security.
-            if (!resolved.Success || Security.IsNullOrBad(resolved.Security))
+            if (!resolved.Success || Model.Security.IsNullOrBad(resolved.Security))
             {
                 failures.Add(new CapabilityCollectionItemFailure(
                     new CapabilityCollectionSecurity(target.Code.Trim(), target.Market.Trim(), null),
@@ -412,7 +412,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
             ReturnedCount = (ulong)payload.Collection.ReturnedCount,
             TotalCount = (ulong)payload.Collection.TotalCount,
             SourceId = SourceId,
-            ProvenanceKind = CapabilityContextProvenanceKind.LicensedAggregator
+            ProvenanceKind = CapabilityEvidenceProvenanceKinds.LicensedAggregator
         };
     }
 
@@ -432,7 +432,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
             "galvaria-quote-collection",
             new CapabilityCollectionScopeIdentity(frozen.ScopeId, frozen.SelectorKind, 0, 0),
             new CapabilityCollectionCoverage(0, 0, 0, 1, 0),
-            new CollectionQuotePage(0, 0, false, Array.Empty<string>(), request.Page, request.PageSize, null),
+            new CapabilityCollectionInfo(0, 0, false, Array.Empty<string>(), request.Page, request.PageSize, null),
             Array.Empty<CollectionQuoteSummaryItem>(),
             [failure],
             [failure.Message]);
@@ -453,7 +453,7 @@ public sealed class GetSecuritySummariesCapability : ClientCapabilityBase<GetSec
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(canonical))).AsSpan(0, 24).ToString();
     }
 
-    private sealed record ResolvedQuoteTarget(Security Security, CapabilityCollectionSecurity Identity);
+    private sealed record ResolvedQuoteTarget(Model.Security Security, CapabilityCollectionSecurity Identity);
 
     private sealed record FrozenQuoteTargetSet(
         string SelectorKind,

@@ -20,10 +20,10 @@ public sealed class SearchNewsCapabilityRequest
 public sealed class SearchNewsCapability(INewsSearchPort news) : ClientCapabilityBase<SearchNewsCapabilityRequest>
 {
     private readonly INewsSearchPort _news = news;
-    public override CapabilityDescriptor Descriptor { get; } = new("news_search", "搜索资讯", "news", CapabilityRisk.Informational, false,
+    public override CapabilityDescriptor Descriptor { get; } = new("news_search", "搜索资讯", "news", CapabilityRisk.ReadOnly, false,
         "按事件、机构、政策或公司关键词搜索新闻与公共网页，支持发布时间范围和分页。公共事件及相关资讯不足时可直接调用，无需证券代码。返回搜索源的标题、摘要、来源和原文链接；命中不等于事实已核验，未命中不等于事件未发生，不替代行情或官方原文核验。",
-        SearchHints: ["搜索今天中央汇金增持的公开报道", "补查同花顺今日相关新闻"],
-        OutputSchemaJson: """
+        Examples: ["搜索今天中央汇金增持的公开报道", "补查同花顺今日相关新闻"],
+        OutputSchema: """
 {
   "type": "object", "additionalProperties": false,
   "required": ["query", "status", "asOf", "source", "collection", "details", "warnings"],

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using GalvaRia.Interface.Abstractions;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;

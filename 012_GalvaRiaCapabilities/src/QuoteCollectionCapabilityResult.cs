@@ -24,7 +24,7 @@ public sealed record QuoteCollectionCapabilityResult(
     [property: JsonPropertyName("source")] string Source,
     [property: JsonPropertyName("scopeIdentity")] CapabilityCollectionScopeIdentity ScopeIdentity,
     [property: JsonPropertyName("coverage")] CapabilityCollectionCoverage Coverage,
-    [property: JsonPropertyName("collection")] CollectionQuotePage Collection,
+    [property: JsonPropertyName("collection")] CapabilityCollectionInfo Collection,
     [property: JsonPropertyName("items")] IReadOnlyList<CollectionQuoteSummaryItem> Items,
     [property: JsonPropertyName("itemFailures")] IReadOnlyList<CapabilityCollectionItemFailure> ItemFailures,
     [property: JsonPropertyName("warnings")] IReadOnlyList<string> Warnings);

@@ -114,7 +114,7 @@ public class ArbitrageContract
                 var arg = new DiyArbitrageLegArg
                 {
                     Leg = new DiyLeg(sec.Market.ToString(), sec.Code.ToString()),
-                    OrderSide = dic[sec] > 0 ? OrderSide.Bid : OrderSide.Offer,
+                    OrderSide = dic[sec] > 0 ? OrderSide.Buy : OrderSide.Sell,
                     Quantity = Math.Abs(dic[sec]),
                     HedgeFlag = HedgeFlag.Speculation,
                     OrderCommand = OrderCommand.CombPosition,

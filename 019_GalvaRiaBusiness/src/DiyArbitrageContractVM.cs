@@ -85,7 +85,7 @@ public class DiyArbitrageContractVM : NotifyPropertyChanged
         [OrderType.Market] = OrderType.Market.GetEnumDescription(),
         [OrderType.Best] = OrderType.Best.GetEnumDescription(),
         [OrderType.UpDown] = "涨跌停价",
-        [OrderType.SelfBest] = OrderType.SelfBest.GetEnumDescription(),
+        [OrderType.LineUp] = OrderType.LineUp.GetEnumDescription(),
     };
 
     private OrderType _allOrderType = OrderType.Limit;
@@ -108,7 +108,7 @@ public class DiyArbitrageContractVM : NotifyPropertyChanged
     {
         [OrderType.Limit] = OrderType.Limit.GetEnumDescription(),
         [OrderType.Market] = OrderType.Market.GetEnumDescription(),
-        [OrderType.OtherBest] = OrderType.OtherBest.GetEnumDescription(),
+        [OrderType.CounterParty] = OrderType.CounterParty.GetEnumDescription(),
     };
 
     private OrderType _initiativeOrderType = OrderType.Limit;
@@ -118,10 +118,10 @@ public class DiyArbitrageContractVM : NotifyPropertyChanged
         set
         {
             OnPropertyChanged(value, ref _initiativeOrderType);
-            // Market and OtherBest orders on the active leg force the follow type to
+            // Market and CounterParty orders on the active leg force the follow type to
             // PartialFillNoFollow, so loading or choosing one of these overwrites any follow rule
             // set earlier.
-            if (_initiativeOrderType == OrderType.Market || _initiativeOrderType == OrderType.OtherBest)
+            if (_initiativeOrderType == OrderType.Market || _initiativeOrderType == OrderType.CounterParty)
             {
                 InitiativeFollow = InitiativeFollowType.PartialFillNoFollow;
             }

@@ -131,7 +131,7 @@ internal interface IWatchListStore
     GalvaRia.Interface.WatchList.WatchListType WatchListType { get; }
     bool CanMutate { get; }
     System.Threading.Tasks.Task<WatchListStoreSnapshot> DownloadAsync();
-    System.Threading.Tasks.Task<WatchListStoreUploadResult> UploadAsync(WatchListStoreSnapshot snapshot, System.Collections.Generic.IReadOnlyList<GalvaRia.Model.Security> securities);
+    System.Threading.Tasks.Task<WatchListStoreUploadResult> UploadAsync(WatchListStoreSnapshot snapshot, System.Collections.Generic.IReadOnlyList<GalvaRia.Model.Security> securities, string expectedLockKey);
     bool TryGetWriteLockKey(out string lockKey, out string errorMessage);
 }
 

@@ -11,10 +11,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Model;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Equity;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// 获取单只 A 股公司深度研究所需的结构化证据。
@@ -89,17 +89,17 @@ public sealed class GetEquityDeepResearchEvidenceCapability
     /// </summary>
     public override CapabilityDescriptor Descriptor { get; } = new(
         Id: "equity_get_deep_research_evidence",
-        Title: "A 股深度研究证据集",
-        Domain: "equity-research",
+        DisplayName: "A 股深度研究证据集",
+        Category: "equity-research",
         Risk: CapabilityRisk.ReadOnly,
-        Confirmation: false,
+        RequiresConfirmation: false,
         Description: "一次读取单只 A 股公司深度研究的结构化证据：标的身份、8 至 10 年财务、最新报告期、业务分部、长期行情、估值与可比公司、行业驱动、股东和资本动作及一手来源缺口。每个叶字段保留 locator、期间、单位和来源 URL；来源不足时返回 partial，不生成投资结论。",
-        CallPhrases:
+        Examples:
         [
             "获取同花顺深度研究证据",
             "获取贵州茅台近十年财务和同业估值证据"
         ],
-        InputSchema: """
+        OutputSchema: """
         {
           "type": "object",
           "additionalProperties": false,
@@ -222,15 +222,15 @@ public sealed class GetEquityDeepResearchEvidenceCapability
           }
         }
         """,
-        OutputCanBeUsedAsContext: true,
-        DataSensitivity: CapabilityDataSensitivity.Aggregated,
-        DataExposureKind: CapabilityExposureKind.Derived,
+        RequiresExplicitSecurityTarget: true,
+        DataSensitivity: CapabilityDataSensitivity.Public,
+        ExposureKind: CapabilityExposureKind.AtomicTool,
         Evidence: new EvidenceCapabilityDescriptor(
-            Claims: new[] { "equity.deep_research" },
-            EvidenceGrades: new[] { "aggregated", "primary" },
-            AdmissionStates: new[] { "complete", "partial" },
-            Markets: new[] { "CN" },
-            ObjectKinds: new[] { "security" }));
+            StateKinds: new[] { "equity.deep_research" },
+            PossibleSourceGrades: new[] { "aggregated", "primary" },
+            PossibleCoverages: new[] { "complete", "partial" },
+            SupportedMarkets: new[] { "CN" },
+            SupportedInstrumentTypes: new[] { "security" }));
 
     public GetEquityDeepResearchEvidenceCapability(
         ISecurityResolverPort securityResolverPort,

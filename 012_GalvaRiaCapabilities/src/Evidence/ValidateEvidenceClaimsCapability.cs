@@ -13,18 +13,18 @@ namespace GalvaRia.Capabilities.Evidence
         private readonly IResearchEvidenceReceiptPort _evidenceReceiptPort;
 
         public override CapabilityDescriptor Descriptor { get; } = new CapabilityDescriptor(
-            id: "evidence_validate_claims",
-            name: "结构化证据校验",
-            kind: "evidence",
-            risk: CapabilityRisk.ReadOnly,
-            requiresConfirmation: false,
-            description: "确定性校验 claims 的数值、单位、期间、生效时点与标的是否与可信证据一致。reference.evidenceId 引用 futures_get_market_evidence 或 equity_get_deep_research_evidence（issueEvidenceId=true）签发的 sourceEvidenceId，locator 沿用叶级 locator。claims[].unit 省略或 null 表示不声明；来源也未声明时只比较原值并标 unitStatus=source_undeclared。证据缺失、过期或不属于当前调用方时返回 unverified。不校验自由正文，不访问网络，不写状态。",
-            examples: new[]
+            Id: "evidence_validate_claims",
+            DisplayName: "结构化证据校验",
+            Category: "evidence",
+            Risk: CapabilityRisk.ReadOnly,
+            RequiresConfirmation: false,
+            Description: "确定性校验 claims 的数值、单位、期间、生效时点与标的是否与可信证据一致。reference.evidenceId 引用 futures_get_market_evidence 或 equity_get_deep_research_evidence（issueEvidenceId=true）签发的 sourceEvidenceId，locator 沿用叶级 locator。claims[].unit 省略或 null 表示不声明；来源也未声明时只比较原值并标 unitStatus=source_undeclared。证据缺失、过期或不属于当前调用方时返回 unverified。不校验自由正文，不访问网络，不写状态。",
+            Examples: new[]
             {
                 "核对报告中螺纹主力最新价 3521 是否与刚取得的行情证据一致",
                 "校验深度研究报告里的营业收入数值与证据 locator 是否一致"
             },
-            schema: "{\n" +
+            OutputSchema: "{\n" +
                 "  \"type\": \"object\",\n" +
                 "  \"required\": [\"status\", \"claims\", \"errors\", \"gaps\"],\n" +
                 "  \"properties\": {\n" +

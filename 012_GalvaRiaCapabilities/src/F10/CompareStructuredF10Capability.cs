@@ -5,6 +5,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.F10;
+using Security = GalvaRia.Model.Security;
 
 public sealed class CompareStructuredF10Capability(
     ISecurityResolverPort securityResolverPort,
@@ -43,14 +44,14 @@ public sealed class CompareStructuredF10Capability(
         }
         """,
         false,
-        CapabilityExposureKind.Canonical,
+        CapabilityExposureKind.AtomicTool,
         new EvidenceCapabilityDescriptor(
             ["instrument.f10.comparison"],
             ["aggregated"],
             ["complete", "partial", "unknown"],
             ["CN"],
             ["security"]),
-        CapabilityDataSensitivity.External);
+        CapabilityDataSensitivity.Public);
 
     public override async Task<CapabilityResult> ExecuteAsync(
         CompareStructuredF10CapabilityRequest request,

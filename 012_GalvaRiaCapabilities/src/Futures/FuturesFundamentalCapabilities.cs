@@ -5,6 +5,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Futures;
+using Security = GalvaRia.Model.Security;
 
 public sealed class ListFuturesFundamentalDatasetsCapabilityRequest
 {
@@ -76,14 +77,14 @@ public sealed class ListFuturesFundamentalDatasetsCapability(
     """;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        name: "futures_list_fundamental_datasets",
-        title: "期货产业基本面数据集目录",
-        category: "futures",
-        risk: CapabilityRisk.ReadOnly,
-        allowTelemetry: false,
-        description: "发现一个明确国内商品期货品种当前真实可用的供需、产业库存、产量、产能、开工率、利润和进出口数据集，并返回适合后续读取的精简目录及稳定 datasetId。字段口径、单位、更新时间和来源由选定序列返回；调用方不得按关键词猜接口。",
-        examples: ["列出沪铜有哪些产业基本面数据", "螺纹钢可以查询哪些产量、库存、开工率和利润指标"],
-        outputSchema: OutputSchema);
+        Id: "futures_list_fundamental_datasets",
+        DisplayName: "期货产业基本面数据集目录",
+        Category: "futures",
+        Risk: CapabilityRisk.ReadOnly,
+        RequiresConfirmation: false,
+        Description: "发现一个明确国内商品期货品种当前真实可用的供需、产业库存、产量、产能、开工率、利润和进出口数据集，并返回适合后续读取的精简目录及稳定 datasetId。字段口径、单位、更新时间和来源由选定序列返回；调用方不得按关键词猜接口。",
+        Examples: ["列出沪铜有哪些产业基本面数据", "螺纹钢可以查询哪些产量、库存、开工率和利润指标"],
+        OutputSchema: OutputSchema);
 
     public override async Task<CapabilityResult> ExecuteAsync(
         ListFuturesFundamentalDatasetsCapabilityRequest request,
@@ -142,7 +143,7 @@ public sealed class ListFuturesFundamentalDatasetsCapability(
     {
         // ExactOnly makes the resolver match the target exactly rather than settle on a near
         // match.
-        var request = new SecurityResolveRequest(keyword, code, market, ExactOnly: true);
+        var request = new SecurityResolveRequest(keyword, code, market) { RequireUnambiguousMatch = true };
         var result = await resolver.ResolveAsync(request, cancellationToken).ConfigureAwait(false);
         if (result.Success)
         {
@@ -234,14 +235,14 @@ public sealed class GetFuturesFundamentalSeriesCapability(
     """;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        name: "futures_get_fundamental_series",
-        title: "期货产业基本面序列",
-        category: "futures",
-        risk: CapabilityRisk.ReadOnly,
-        allowTelemetry: false,
-        description: "读取数据集目录已确认的单个期货产业基本面序列，保留日期、指标键、单位、频率、更新时间和来源。用于供需、产业库存、产量、产能、开工率、产业利润及进出口证据，不生成投资结论。",
-        examples: ["读取沪铜全国铜精矿产量序列", "读取螺纹钢高炉产能利用率最近两年数据"],
-        outputSchema: OutputSchema);
+        Id: "futures_get_fundamental_series",
+        DisplayName: "期货产业基本面序列",
+        Category: "futures",
+        Risk: CapabilityRisk.ReadOnly,
+        RequiresConfirmation: false,
+        Description: "读取数据集目录已确认的单个期货产业基本面序列，保留日期、指标键、单位、频率、更新时间和来源。用于供需、产业库存、产量、产能、开工率、产业利润及进出口证据，不生成投资结论。",
+        Examples: ["读取沪铜全国铜精矿产量序列", "读取螺纹钢高炉产能利用率最近两年数据"],
+        OutputSchema: OutputSchema);
 
     public override async Task<CapabilityResult> ExecuteAsync(
         GetFuturesFundamentalSeriesCapabilityRequest request,

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 
 namespace GalvaRia.Capabilities.Futures;
+using Security = GalvaRia.Model.Security;
 
 public sealed class GetFuturesWarehouseReceiptsCapabilityRequest
 {
@@ -116,14 +117,14 @@ public sealed class GetFuturesSpotBasisCapability : ClientCapabilityBase<GetFutu
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "futures_get_spot_basis",
-        Title: "期货现货与基差",
+        Id: "futures_get_spot_basis",
+        DisplayName: "期货现货与基差",
         Category: "futures",
         Risk: CapabilityRisk.ReadOnly,
-        AffectsState: false,
+        RequiresConfirmation: false,
         Description: "读取一个明确国内期货合约的现货指数、可比现货价、期货收盘/结算价、基差、基差率及历史序列。返回可用现货源供调用方选择；不读取 WebView DOM，不混合不同现货口径，也不输出投资结论。",
         Examples: ["查看沪铜主力的现货价格和基差", "查询螺纹钢最近一年的基差率走势"],
-        RequiresApproval: true,
+        RequiresExplicitSecurityTarget: true,
         OutputSchema: OutputSchema);
 
     public override async Task<CapabilityResult> ExecuteAsync(GetFuturesSpotBasisCapabilityRequest request, CapabilityExecutionContext context, CancellationToken cancellationToken = default)
@@ -215,14 +216,14 @@ public sealed class GetFuturesWarehouseReceiptsCapability : ClientCapabilityBase
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "futures_get_warehouse_receipts",
-        Title: "期货仓单",
+        Id: "futures_get_warehouse_receipts",
+        DisplayName: "期货仓单",
         Category: "futures",
         Risk: CapabilityRisk.ReadOnly,
-        AffectsState: false,
+        RequiresConfirmation: false,
         Description: "读取一个明确国内商品期货品种的交易所仓单当前值、日变化、5 日变化及历史序列。数据直接来自结构化接口，不读取 WebView DOM，不推断接口未声明的计量单位，也不输出投资结论。",
         Examples: ["查看螺纹钢当前仓单和最近三个月变化", "查询沪铜主力对应品种的仓单趋势"],
-        RequiresApproval: true,
+        RequiresExplicitSecurityTarget: true,
         OutputSchema: OutputSchema);
 
     public override async Task<CapabilityResult> ExecuteAsync(GetFuturesWarehouseReceiptsCapabilityRequest request, CapabilityExecutionContext context, CancellationToken cancellationToken = default)

@@ -65,7 +65,7 @@ public sealed class GetFuturesMemberPositionRankingCapability : ClientCapability
         "futures_get_member_position_ranking",
         "期货公司持仓龙虎榜",
         "futures",
-        CapabilityRisk.Low,
+        CapabilityRisk.ReadOnly,
         false,
         "读取明确商品期货合约在交易所官方公布的会员成交量、买持仓量和卖持仓量前 20 排名及日增减。" +
         "三组排名是独立序列，缺失不解释为零。目前稳定覆盖上期所和郑商所。",

@@ -1,10 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Globalization;
-using GalvaRia.Capabilities.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Security;
-using GalvaRia.Model.Security;
 
 namespace GalvaRia.Capabilities.Market;
 

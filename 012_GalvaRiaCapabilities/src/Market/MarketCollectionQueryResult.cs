@@ -41,7 +41,7 @@ public sealed record MarketCollectionQueryResult(
 	[property: JsonPropertyName("collection")] MarketCollectionDescriptorSnapshot Collection,
 	[property: JsonPropertyName("sortBy")] string SortBy,
 	[property: JsonPropertyName("order")] string Order,
-	[property: JsonPropertyName("page")] CollectionQuotePage Page,
+	[property: JsonPropertyName("page")] CapabilityCollectionInfo Page,
 	[property: JsonPropertyName("quoteCoverage")] CapabilityCollectionCoverage QuoteCoverage,
 	[property: JsonPropertyName("items")] IReadOnlyList<MarketCollectionQuoteItem> Items,
 	[property: JsonPropertyName("warnings")] IReadOnlyList<string> Warnings);

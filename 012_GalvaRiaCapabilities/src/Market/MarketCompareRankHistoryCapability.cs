@@ -46,7 +46,7 @@ public sealed class MarketCompareRankHistoryCapability : ClientCapabilityBase<Ma
         foreach (string keyword in keywords)
         {
             Interface.Capabilities.Ports.SecurityResolveResult result =
-                await _securityResolverPort.ResolveAsync(new Interface.Capabilities.Ports.SecurityResolveRequest(keyword), cancellationToken).ConfigureAwait(false);
+                await _securityResolverPort.ResolveAsync(new Interface.Capabilities.Ports.SecurityResolveRequest(keyword, null, null), cancellationToken).ConfigureAwait(false);
             if (!result.Success || GalvaRia.Model.Security.IsNullOrBad(result.Security))
             {
                 unresolved.Add(keyword);

@@ -143,11 +143,11 @@ public sealed class MarketExplainMoversCapability : ClientCapabilityBase<MarketE
             StateKind = "market.movers",
             ObservedAtMs = observedAtMs,
             Source = "derived",
-            Freshness = "unknown"
+            Freshness = "unknown",
+            Coverage = collection.Truncated ? "partial" : "complete",
+            ReturnedCount = (ulong)pageItems.Length,
+            TotalCount = collection.TotalCount is null ? null : (ulong)collection.TotalCount.Value
         };
-        metadata.Coverage = collection.Truncated ? "partial" : "complete";
-        metadata.ReturnedCount = (ulong)pageItems.Length;
-        metadata.TotalCount = collection.TotalCount is null ? null : (ulong)collection.TotalCount.Value;
         return CapabilityResult.Ok($"解释异动合约第 {page} 页 {pageItems.Length} 个", fact, metadata);
     }
 }

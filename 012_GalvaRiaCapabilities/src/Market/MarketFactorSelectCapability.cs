@@ -62,7 +62,7 @@ namespace GalvaRia.Capabilities.Market
             var requestedFields = MarketCapabilityMath.ParseCsv(request.FieldsCsv);
             // Requests one contract beyond the limit so that a longer pool can be detected as
             // truncated, while only the first maxContracts are scanned.
-            var snapshots = await _marketUniversePort.ResolveUniverseAsync(request.Universe, maxContracts + 1, cancellationToken: cancellationToken)
+            var snapshots = await _marketUniversePort.ResolveUniverseAsync(request.Universe, maxContracts + 1, null, null, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             if (snapshots.Count == 0)
                 return CapabilityResult.Fail("universe_empty", "没有可参与选合约的合约池");
@@ -76,7 +76,7 @@ namespace GalvaRia.Capabilities.Market
                 var available = 0;
                 foreach (var period in periods)
                 {
-                    var bars = await _marketDataQueryPort.GetCandleBarsAsync(candidate.Security, period, count, cancellationToken: cancellationToken)
+                    var bars = await _marketDataQueryPort.GetCandleBarsAsync(candidate.Security, period, count, null, null, cancellationToken: cancellationToken)
                         .ConfigureAwait(false);
                     // A period with fewer than two bars counts as unavailable.
                     if (bars is not { Count: >= 2 })
@@ -101,7 +101,7 @@ namespace GalvaRia.Capabilities.Market
                     missingFilterFieldsCount++;
                     continue;
                 }
-                if (evaluation == FactorConditionEvaluation.Rejected)
+                if (evaluation == FactorConditionEvaluation.NoMatch)
                     continue;
                 var score = MarketCapabilityMath.EvaluateScoreFormula(request.ScoreFormula, factors);
                 selected.Add(new FactorSelectionItem(candidate, factors, explanations, score));

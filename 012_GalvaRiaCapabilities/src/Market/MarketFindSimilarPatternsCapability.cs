@@ -8,6 +8,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Market;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// A 股 / 通用市场相似走势搜索能力。
@@ -48,6 +49,8 @@ public sealed class MarketFindSimilarPatternsCapability : ClientCapabilityBase<M
             target.Security,
             request.Period,
             count,
+            null,
+            null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         // Target history below five bars is rejected even though count is clamped to at least
         // five.
@@ -67,6 +70,8 @@ public sealed class MarketFindSimilarPatternsCapability : ClientCapabilityBase<M
         var universe = await _marketUniversePort.ResolveUniverseAsync(
             request.Universe,
             maxContracts + 1,
+            null,
+            null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         var universeTruncated = universe.Count > maxContracts;
         var securities = universe.Take(maxContracts).ToArray();
@@ -85,6 +90,8 @@ public sealed class MarketFindSimilarPatternsCapability : ClientCapabilityBase<M
                 item.Security,
                 request.Period,
                 count,
+                null,
+                null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             // A candidate needs at least one bar more than the target's return vector has entries.
             // Shorter histories are counted as missing observations instead of being compared on
@@ -146,10 +153,10 @@ public sealed class MarketFindSimilarPatternsCapability : ClientCapabilityBase<M
             TotalCount: candidatesIncomplete ? null : rankedItems.Length,
             ReturnedCount: rows.Length,
             Truncated: warningCodes.Count > 0,
-            WarningCodes: warningCodes,
+            Continuation: warningCodes,
             Page: page,
             PageSize: pageSize,
-            NextCursor: nextCursor);
+            NextPage: nextCursor);
         var observedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var metadata = new GalvaRia.Interface.Capabilities.CapabilityContextMetadata
         {

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using GalvaRia.Capabilities.Generated;
-using GalvaRia.Capabilities.Internal;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
 
@@ -86,7 +85,7 @@ public sealed class MarketListCollectionsCapability : ClientCapabilityBase<Marke
         ["列出可分析的 A 股和板块集合", "有哪些行业或概念指数集合可以查询"],
         "{\"type\":\"object\",\"additionalProperties\":false,\"required\":[\"status\",\"source\",\"collections\"],\"properties\":{\"status\":{\"type\":\"string\",\"enum\":[\"complete\",\"no_match\"]},\"source\":{\"type\":\"string\"},\"collections\":{\"type\":\"array\",\"items\":{\"type\":\"object\"}}}}",
         false,
-        CapabilityExposureKind.Client,
+        CapabilityExposureKind.AtomicTool,
         new EvidenceCapabilityDescriptor(
             ["market.collection.catalog"],
             ["discovery"],

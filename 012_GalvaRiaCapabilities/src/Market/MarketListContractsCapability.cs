@@ -14,7 +14,7 @@ public sealed class MarketListContractsCapability : ClientCapabilityBase<MarketL
         "market_list_contracts",
         "列出可分析合约池",
         "market",
-        CapabilityRisk.Public,
+        CapabilityRisk.ReadOnly,
         false,
         "列出可分析的合约候选池并按 keyword/exchange 过滤；universe 支持 main、futures、options、arbitrage、stockOption、stock、bonds、forex、watchlist、all 等。它只返回合约目录，不读取实时行情，也不替代市场排行；期权到期日排行应使用 option_rank。",
         new[] { "列出主力合约", "列出全部债券", "列出可研究外汇品种", "列出全部期权合约" },

@@ -1,10 +1,10 @@
 using GalvaRia.Capabilities;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Model;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Market;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// 市场实时行情集合分页能力。集合身份与成员之外的行情字段分别来自不同只读源端口。
@@ -22,21 +22,22 @@ public sealed class MarketQueryCollectionCapability : ClientCapabilityBase<Marke
   /// TryValidateRequest.
   /// </summary>
   public override CapabilityDescriptor Descriptor { get; } = new(
-    name: "market_query_collection",
-    title: "查询市场集合",
-    domain: "market",
-    riskLevel: CapabilityRisk.Low,
-    description:
+    Id: "market_query_collection",
+    DisplayName: "查询市场集合",
+    Category: "market",
+    Risk: CapabilityRisk.ReadOnly,
+    RequiresConfirmation: false,
+    Description:
       "按 market_list_collections 返回的稳定 collectionKey 读取 A 股、指数或板块指数集合的一页实时行情。排序支持代码、涨跌幅、成交量和成交额，返回来源总数、nextPage、行情有效时点及缺失字段；可逐页覆盖完整市场，不接受任意 block ID，也不把单页结果表述为全市场。",
-    examples: ["按成交额列出沪深 A 股第一页", "查询涨幅最高的行业指数", "逐页读取概念指数行情"],
-    outputSchema:
+    Examples: ["按成交额列出沪深 A 股第一页", "查询涨幅最高的行业指数", "逐页读取概念指数行情"],
+    OutputSchema:
       @"{""type"":""object"",""additionalProperties"":false,""required"":[""status"",""source"",""collection"",""sortBy"",""order"",""page"",""quoteCoverage"",""items"",""warnings""],""properties"":{""status"":{""type"":""string"",""enum"":[""complete"",""partial""]},""source"":{""type"":""string""},""collection"":{""type"":""object""},""sortBy"":{""type"":""string""},""order"":{""type"":""string"",""enum"":[""asc"",""desc""]},""page"":{""type"":""object""},""quoteCoverage"":{""type"":""object""},""items"":{""type"":""array"",""maxItems"":100},""warnings"":{""type"":""array"",""items"":{""type"":""string""}}}}",
-    evidence: new EvidenceCapabilityDescriptor(
+    Evidence: new EvidenceCapabilityDescriptor(
       StateKinds: ["market.collection.quote"],
-      Completeness: ["aggregated"],
-      CoverageStatuses: ["complete", "partial"],
-      Locales: ["CN"],
-      SubjectTypes: ["security", "index"]));
+      PossibleSourceGrades: ["aggregated"],
+      PossibleCoverages: ["complete", "partial"],
+      SupportedMarkets: ["CN"],
+      SupportedInstrumentTypes: ["security", "index"]));
 
   public MarketQueryCollectionCapability(IMarketCollectionPort marketCollectionPort, IQuoteSummaryPort quoteSummaryPort) {
     _marketCollectionPort = marketCollectionPort;
@@ -113,14 +114,14 @@ public sealed class MarketQueryCollectionCapability : ClientCapabilityBase<Marke
       ? Array.Empty<string>() as IReadOnlyList<string>
       : ["next_page"];
     // The positional argument is true when more pages remain.
-    var coverage = new CollectionQuotePage(
+    var coverage = new CapabilityCollectionInfo(
       TotalCount: page.TotalCount,
-      PageItemCount: page.Securities.Count,
+      ReturnedCount: page.Securities.Count,
       !isLastPage,
-      NextPage: nextPage,
+      Continuation: nextPage,
       Page: request.Page,
       PageSize: request.PageSize,
-      NextPageNumber: isLastPage ? null : request.Page + 1);
+      NextPage: isLastPage ? null : request.Page + 1);
     var warnings = new List<string>();
     if (unavailableItemCount > 0) {
       warnings.Add("部分集合成员没有当前行情；成员仍保留，缺失字段不得按零值补齐。");

@@ -31,7 +31,7 @@ public sealed class MarketRankHistoryCapability : ClientCapabilityBase<MarketRan
         var maxContracts = MarketCapabilityMath.Clamp(request.MaxContracts, 1, 200);
         // One extra contract is requested beyond the cap, so a result longer than maxContracts
         // shows that the universe was truncated without loading it all.
-        var resolved = await _marketUniversePort.ResolveUniverseAsync(request.Universe, maxContracts + 1, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var resolved = await _marketUniversePort.ResolveUniverseAsync(request.Universe, maxContracts + 1, null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (resolved.Count == 0)
             return CapabilityResult.Fail("universe_empty", "没有可参与排行的合约池");
         var boundedUniverse = resolved.Count > maxContracts;

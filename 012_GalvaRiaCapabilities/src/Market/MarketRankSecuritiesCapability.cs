@@ -99,10 +99,14 @@ public sealed class MarketRankSecuritiesCapability(
                 resolveLimit,
                 request.Metric,
                 ascending,
+                null,
+                null,
                 cancellationToken: cancellationToken).ConfigureAwait(false)
             : await marketUniversePort.ResolveUniverseAsync(
                 request.Universe,
-                limit: resolveLimit,
+                maxCount: resolveLimit,
+                keyword: null,
+                exchange: null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         if (universe.Count == 0)
         {
@@ -145,6 +149,8 @@ public sealed class MarketRankSecuritiesCapability(
                 info.Security,
                 request.Period,
                 count,
+                null,
+                null,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             // Fewer than two bars leaves nothing to compare, so the contract counts as a missing
             // observation.
@@ -385,14 +391,14 @@ public sealed class MarketRankSecuritiesCapability(
                 snapshot.RisePercent.Value,
                 request.Metric,
                 new CandleBarSnapshot(
-                    EffectiveLocal: snapshot.EffectiveAt?.ToString("O", CultureInfo.InvariantCulture) ?? string.Empty,
+                    DateTime: snapshot.EffectiveAt?.ToString("O", CultureInfo.InvariantCulture) ?? string.Empty,
                     Open: snapshot.Open,
                     High: snapshot.High,
                     Low: snapshot.Low,
                     Close: snapshot.Latest,
                     Volume: snapshot.Volume,
-                    OpenInterest: snapshot.Position,
-                    Turnover: null),
+                    Position: snapshot.Position,
+                    Amount: null),
                 null,
                 snapshot));
         }
@@ -560,7 +566,7 @@ public sealed class MarketRankSecuritiesCapability(
             ObservedAtMs = observedAtMs,
             Source = "origin_query",
             Freshness = CapabilityContextFreshness.Fresh,
-            Coverage = incomplete ? CapabilityContextCoverage.Partial : CapabilityContextCoverage.Complete,
+            Coverage = incomplete ? CapabilityEvidenceCoverages.Partial : CapabilityEvidenceCoverages.Complete,
             ReturnedCount = (ulong)returnedCount,
             TotalCount = totalCount.HasValue ? (ulong)totalCount.Value : null,
             SourceId = "galvaria.quote",
@@ -721,12 +727,12 @@ public sealed class MarketRankSecuritiesCapability(
         // The total stays unknown (null) when candidates were cut or observations or filter fields
         // were missing. Truncated is true when any hint applies, including a plain next page.
         return new CapabilityCollectionInfo(
-            AvailableCount: candidateTruncated
+            TotalCount: candidateTruncated
                 || missingObservationCount > 0
                 || unevaluableFilterCount > 0 ? null : availableCount,
             ReturnedCount: returnedCount,
             Truncated: continuationHints.Count > 0,
-            ContinuationHints: continuationHints,
+            Continuation: continuationHints,
             Page: page,
             PageSize: pageSize,
             NextPage: hasNextPage);

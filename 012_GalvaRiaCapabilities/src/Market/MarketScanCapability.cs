@@ -43,7 +43,7 @@ public sealed class MarketScanCapability : ClientCapabilityBase<MarketScanCapabi
         // One contract beyond the cap is requested so that universe.Count > maxContracts can
         // reveal further candidates. With maxContracts 50, a 51-entry result sets hasMore.
         var universe = await _marketUniversePort
-            .ResolveUniverseAsync(request.Universe, maxContracts + 1, cancellationToken: cancellationToken)
+            .ResolveUniverseAsync(request.Universe, maxContracts + 1, null, null, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
         // An empty pool is reported as a failure, not as an empty complete result.
         if (universe.Count == 0)
@@ -58,7 +58,7 @@ public sealed class MarketScanCapability : ClientCapabilityBase<MarketScanCapabi
         foreach (var candidate in candidates)
         {
             var bars = await _marketDataQueryPort
-                .GetCandleBarsAsync(candidate.Security, request.Period, count, cancellationToken: cancellationToken)
+                .GetCandleBarsAsync(candidate.Security, request.Period, count, null, null, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             // Fewer than two bars leave no window to measure. Such candidates count as skipped and
             // trigger retry_missing_observations.
@@ -131,8 +131,8 @@ public sealed class MarketScanCapability : ClientCapabilityBase<MarketScanCapabi
         var collection = new CapabilityCollectionInfo(
             TotalCount: isPartial ? null : picks.Count,
             ReturnedCount: picks.Count,
-            IsPartial: isPartial,
-            FollowUps: followUps);
+            Truncated: isPartial,
+            Continuation: followUps);
         var result = new
         {
             coverage = isPartial ? "partial" : "complete",

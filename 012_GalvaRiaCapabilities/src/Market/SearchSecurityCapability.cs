@@ -2,7 +2,6 @@ using System.Text;
 using GalvaRia.Capabilities.Security;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Model.Market;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 
@@ -36,14 +35,14 @@ public sealed class SearchSecurityCapability(
         ],
         "{\"type\":\"object\",\"properties\":{\"matches\":{\"type\":\"array\",\"items\":{\"type\":\"object\",\"properties\":{\"code\":{\"type\":\"string\",\"description\":\"GalvaRia 内部路由代码，可能是同花顺专属代码\"},\"name\":{\"type\":\"string\"},\"market\":{\"type\":\"string\",\"description\":\"GalvaRia 内部市场代码\"},\"securityId\":{\"type\":\"string\"},\"scopeId\":{\"type\":\"string\"},\"displayCode\":{\"type\":[\"string\",\"null\"]},\"tradeCode\":{\"type\":[\"string\",\"null\"]}}}}}}",
         false,
-        CapabilityExposureKind.Leaf,
+        CapabilityExposureKind.AtomicTool,
         new EvidenceCapabilityDescriptor(
             ["security_search"],
             ["aggregated"],
             ["partial", "no_match"],
             ["CN", "GLOBAL"],
             ["security", "fund", "index", "future", "option", "bond", "forex"]),
-        CapabilityDataSensitivity.NonSensitive);
+        CapabilityDataSensitivity.Public);
 
     /// <inheritdoc/>
     public override async Task<CapabilityResult> ExecuteAsync(
@@ -93,7 +92,7 @@ public sealed class SearchSecurityCapability(
                 // Catalog hits are kept only if their code or display code equals the keyword.
                 // They are placed ahead of the provider items, so they survive the Take cap first.
                 var canonicalMatches = (await _marketUniversePort
-                    .ResolveUniverseAsync("stock", SecurityCatalogLimit, keyword, cancellationToken: cancellationToken)
+                    .ResolveUniverseAsync("stock", SecurityCatalogLimit, keyword, null, cancellationToken: cancellationToken)
                     .ConfigureAwait(false))
                     .Where(item => IsExactCode(keyword, item.Security.Code.ToString(), item.DisplayCode))
                     .Select(item => new SearchCandidate(item.Security.Code.ToString(), item.Name, item.Security.Market.ToString(),
@@ -134,7 +133,7 @@ public sealed class SearchSecurityCapability(
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 canonicalRanked = await _marketUniversePort
-                    .ResolveUniverseAsync("all", SecurityCatalogLimit, queryVariant, cancellationToken: cancellationToken)
+                    .ResolveUniverseAsync("all", SecurityCatalogLimit, queryVariant, null, cancellationToken: cancellationToken)
                     .ConfigureAwait(false);
                 if (canonicalRanked.Count > 0)
                 {
@@ -228,10 +227,9 @@ public sealed class SearchSecurityCapability(
         foreach (var candidate in candidates)
         {
             var resolved = await _securityResolverPort.ResolveAsync(new SecurityResolveRequest(
-                CanonicalSecurityId: null,
-                SourceCode: candidate.Code,
-                MarketHint: candidate.Market,
-                AllowAmbiguityError: true), cancellationToken).ConfigureAwait(false);
+                Keyword: null,
+                Code: candidate.Code,
+                Market: candidate.Market) { RequireUnambiguousMatch = true }, cancellationToken).ConfigureAwait(false);
             // Candidates without a canonical ID and a scope ID are dropped, so the output can be
             // shorter than the input.
             if (!resolved.Success || resolved.CanonicalSecurityId is null || resolved.ScopeId is null)

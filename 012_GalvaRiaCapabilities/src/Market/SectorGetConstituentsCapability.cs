@@ -15,14 +15,14 @@ public sealed class SectorGetConstituentsCapability : ClientCapabilityBase<Secto
     private readonly ISectorQueryPort _sectorQueryPort;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "sector_get_constituents",
-        Title: "读取板块/行业成分合约",
-        Planes: "sector",
+        Id: "sector_get_constituents",
+        DisplayName: "读取板块/行业成分合约",
+        Category: "sector",
         Risk: CapabilityRisk.ReadOnly,
-        RequiresAuthentication: false,
+        RequiresConfirmation: false,
         Description: "按板块或行业名称分页返回完整成分目录，期货行业返回该行业覆盖的期货合约，股票板块返回板块成分股；使用 collection.nextPage 稳定续读，不会把单页数量冒充总数。它只返回合约目录不含行情；要行情排行请把返回的合约交给 market_rank_securities 或 quote_get_security_summary。板块名不确定时先用 sector_list；返回 sector_ambiguous 时说明名字同时命中多个分类，直接从回执给出的候选名里挑一个完整名称重试或补上 taxonomy。",
-        ExampleUtterances: ["黑色板块有哪些期货合约", "半导体板块的成分股", "有色金属行业包含哪些品种"],
-        OutputSchemaJson: """{"type":"object","properties":{"sectorName":{"type":"string"},"collection":{"type":"object","properties":{"totalCount":{"type":["integer","null"]},"returnedCount":{"type":"integer"},"truncated":{"type":"boolean"},"continuation":{"type":"array","items":{"type":"string"}},"page":{"type":["integer","null"]},"pageSize":{"type":["integer","null"]},"nextPage":{"type":["integer","null"]}}},"items":{"type":"array"}}}""");
+        Examples: ["黑色板块有哪些期货合约", "半导体板块的成分股", "有色金属行业包含哪些品种"],
+        OutputSchema: """{"type":"object","properties":{"sectorName":{"type":"string"},"collection":{"type":"object","properties":{"totalCount":{"type":["integer","null"]},"returnedCount":{"type":"integer"},"truncated":{"type":"boolean"},"continuation":{"type":"array","items":{"type":"string"}},"page":{"type":["integer","null"]},"pageSize":{"type":["integer","null"]},"nextPage":{"type":["integer","null"]}}},"items":{"type":"array"}}}""");
 
     public SectorGetConstituentsCapability(ISectorQueryPort sectorQueryPort)
     {

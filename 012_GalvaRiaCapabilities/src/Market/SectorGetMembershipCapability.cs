@@ -22,14 +22,14 @@ public sealed class SectorGetMembershipCapability : ClientCapabilityBase<SectorG
     private readonly ISectorQueryPort _sectorQueryPort;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "sector_get_membership",
-        Title: "读取合约所属板块/行业",
-        Planes: "sector",
+        Id: "sector_get_membership",
+        DisplayName: "读取合约所属板块/行业",
+        Category: "sector",
         Risk: CapabilityRisk.ReadOnly,
-        RequiresAuthentication: false,
+        RequiresConfirmation: false,
         Description: "返回单个合约归属的板块与行业标签，期货合约给出行业分类，股票给出所属行业/概念/地域等板块。优先传 keyword；仅在确知合约代码和市场时才传 code + market。它不返回板块成分也不返回行情。",
-        ExampleUtterances: ["螺纹钢属于哪个板块", "这只股票在哪些概念里", "当前合约的行业分类是什么"],
-        OutputSchemaJson: """{"type":"object","properties":{"resolvedCode":{"type":"string"},"sectors":{"type":"array"}}}""",
+        Examples: ["螺纹钢属于哪个板块", "这只股票在哪些概念里", "当前合约的行业分类是什么"],
+        OutputSchema: """{"type":"object","properties":{"resolvedCode":{"type":"string"},"sectors":{"type":"array"}}}""",
         true);
 
     public SectorGetMembershipCapability(

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using GalvaRia.Capabilities.Market.Abstract;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Interface.WatchList;
@@ -15,6 +14,7 @@ using GalvaRia.Model;
 using SectorTaxonomy = System.String;
 
 namespace GalvaRia.Capabilities.Market;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Groups a frozen set of securities into sector buckets in one call. A security can sit in several
@@ -37,16 +37,16 @@ public sealed class SectorGroupSecuritiesCapability : ClientCapabilityBase<Secto
     private readonly ISectorQueryPort _sectorQueryPort;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "sector_group_securities",
+        Id: "sector_group_securities",
         DisplayName: "集合行业与概念分组",
         Category: "sector",
         Risk: CapabilityRisk.ReadOnly,
-        RequiresTrustedUser: false,
-        ReadsSensitiveData: false,
+        RequiresConfirmation: false,
+        RequiresExplicitSecurityTarget: false,
         Description: "一次按期货行业、股票行业、概念或地域对当前自选或最多 100 个明确证券分组。保留多重归属、每桶成员、未分类目标、逐项失败和覆盖率；不得逐标的调用 sector_get_membership 后由模型统计。",
         Examples: ["我的自选分布在哪些行业和概念", "按地域分组这 100 只股票"],
-        InputSchemaJson: """{"type":"object","additionalProperties":false,"required":["status","asOf","source","scopeIdentity","coverage","taxonomies","buckets","multiMembershipSecurities","unclassifiedSecurities","itemFailures","warnings"],"properties":{"status":{"type":"string","enum":["complete","partial","unavailable"]},"asOf":{"type":"string"},"source":{"type":"string"},"scopeIdentity":{"type":"object"},"coverage":{"type":"object"},"taxonomies":{"type":"array","maxItems":4},"buckets":{"type":"array"},"multiMembershipSecurities":{"type":"array","maxItems":100},"unclassifiedSecurities":{"type":"array","maxItems":100},"itemFailures":{"type":"array","maxItems":100},"warnings":{"type":"array","items":{"type":"string"}}}}""",
-        EvidenceDescriptor: new EvidenceCapabilityDescriptor(
+        OutputSchema: """{"type":"object","additionalProperties":false,"required":["status","asOf","source","scopeIdentity","coverage","taxonomies","buckets","multiMembershipSecurities","unclassifiedSecurities","itemFailures","warnings"],"properties":{"status":{"type":"string","enum":["complete","partial","unavailable"]},"asOf":{"type":"string"},"source":{"type":"string"},"scopeIdentity":{"type":"object"},"coverage":{"type":"object"},"taxonomies":{"type":"array","maxItems":4},"buckets":{"type":"array"},"multiMembershipSecurities":{"type":"array","maxItems":100},"unclassifiedSecurities":{"type":"array","maxItems":100},"itemFailures":{"type":"array","maxItems":100},"warnings":{"type":"array","items":{"type":"string"}}}}""",
+        Evidence: new EvidenceCapabilityDescriptor(
             ["sector.grouping"],
             ["aggregated"],
             ["complete", "partial", "no_match", "unknown"],
@@ -85,7 +85,7 @@ public sealed class SectorGroupSecuritiesCapability : ClientCapabilityBase<Secto
 
         // Runs only once targets are frozen. This call is not wrapped, so its exceptions leave
         // ExecuteAsync instead of becoming item failures.
-        var categories = await _sectorQueryPort.ListCategoriesAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
+        var categories = await _sectorQueryPort.ListCategoriesAsync(null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         // The same category name can be listed under several taxonomies, so a name maps to an
         // array.
         var taxonomyByName = categories

@@ -60,6 +60,7 @@ public sealed class SectorRankPerformanceCapability(
 
         var categories = await sectorQueryPort.ListCategoriesAsync(
             "futuresIndustry",
+            null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         if (categories.Count == 0)
             return CapabilityResult.Fail(

@@ -22,14 +22,14 @@ public sealed class SectorRankValuationCapability : ClientCapabilityBase<SectorR
     private readonly ISectorQueryPort _sectorQueryPort;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "sector_rank_valuation",
-        Title: "股票行业板块市净率横截面排行",
-        Planes: "sector",
+        Id: "sector_rank_valuation",
+        DisplayName: "股票行业板块市净率横截面排行",
+        Category: "sector",
         Risk: CapabilityRisk.ReadOnly,
-        RequiresAuthentication: false,
+        RequiresConfirmation: false,
         Description: "按实时市净率分页返回股票行业指数横截面排行，sortOrder=asc 可看低 PB，desc 可看高 PB；使用 collection.nextPage 继续读取。这只是当前 PB 横截面对比，不是历史分位或内在价值判断。当前行情 provider 没有可验证的 URFI 行业指数动态 PE，本工具不用成分股均值或其他口径伪造 PE。无需先调用 sector_list、market_rank_securities 或逐个查询 F10。",
-        ExampleUtterances: ["哪些老登板块市净率较低", "当前哪些传统行业 PB 较低", "行业板块市净率最低的是哪些"],
-        OutputSchemaJson: """{"type":"object","properties":{"taxonomy":{"type":"string"},"valuationMetric":{"type":"string"},"sortOrder":{"type":"string"},"observedAtMs":{"type":"integer"},"coverage":{"type":"object"},"collection":{"type":"object","properties":{"totalCount":{"type":["integer","null"]},"returnedCount":{"type":"integer"},"truncated":{"type":"boolean"},"continuation":{"type":"array","items":{"type":"string"}},"page":{"type":["integer","null"]},"pageSize":{"type":["integer","null"]},"nextPage":{"type":["integer","null"]}}},"items":{"type":"array"},"evidenceBoundary":{"type":"object"}}}""");
+        Examples: ["哪些老登板块市净率较低", "当前哪些传统行业 PB 较低", "行业板块市净率最低的是哪些"],
+        OutputSchema: """{"type":"object","properties":{"taxonomy":{"type":"string"},"valuationMetric":{"type":"string"},"sortOrder":{"type":"string"},"observedAtMs":{"type":"integer"},"coverage":{"type":"object"},"collection":{"type":"object","properties":{"totalCount":{"type":["integer","null"]},"returnedCount":{"type":"integer"},"truncated":{"type":"boolean"},"continuation":{"type":"array","items":{"type":"string"}},"page":{"type":["integer","null"]},"pageSize":{"type":["integer","null"]},"nextPage":{"type":["integer","null"]}}},"items":{"type":"array"},"evidenceBoundary":{"type":"object"}}}""");
 
     public SectorRankValuationCapability(ISectorQueryPort sectorQueryPort)
     {

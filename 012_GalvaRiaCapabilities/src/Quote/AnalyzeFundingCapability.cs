@@ -3,6 +3,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Quote;
+using Security = GalvaRia.Model.Security;
 
 public sealed class AnalyzeFundingCapability : ClientCapabilityBase<AnalyzeFundingCapabilityRequest>
 {

@@ -7,6 +7,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Quote;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Resolves one contract, loads its candles, computes one indicator and compares the last close

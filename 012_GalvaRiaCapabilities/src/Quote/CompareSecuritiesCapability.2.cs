@@ -3,6 +3,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Quote;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// 比较多个标的的区间表现与收益相关性
@@ -21,7 +22,7 @@ public sealed class CompareSecuritiesCapability : ClientCapabilityBase<CompareSe
         "quote_compare_securities", "比较多个合约区间表现", "quote", CapabilityRisk.ReadOnly, false,
         "比较 2 到 4 个标的在各自 K 线窗口的收益、振幅及未年化收益波动率。优先提供代码和市场。每对标的按行情时间标签交集构造相同起止的收益区间，计算 Pearson 相关性并返回样本数和区间。逐项返回标的解析与数据失败。",
         Examples: ["计算燃料油和低硫燃料油近 100 根日线的相关系数", "比较螺纹和铁矿最近 20 根日线"],
-        OutputSchemaJson: """{"type":"object","properties":{"status":{"type":"string"},"period":{"type":"string"},"requestedObservationCount":{"type":"integer"},"sameObservationCount":{"type":"boolean"},"sameDataWindow":{"type":"boolean"},"alignmentBasis":{"type":"string"},"items":{"type":"array"},"itemFailures":{"type":"array"},"returnCorrelations":{"type":"array"}}}""");
+        OutputSchema: """{"type":"object","properties":{"status":{"type":"string"},"period":{"type":"string"},"requestedObservationCount":{"type":"integer"},"sameObservationCount":{"type":"boolean"},"sameDataWindow":{"type":"boolean"},"alignmentBasis":{"type":"string"},"items":{"type":"array"},"itemFailures":{"type":"array"},"returnCorrelations":{"type":"array"}}}""");
 
     /// <summary>
     /// 构造多标的比较能力实例
@@ -77,7 +78,7 @@ public sealed class CompareSecuritiesCapability : ClientCapabilityBase<CompareSe
                 // Failed resolution is reported under the input's code or keyword, falling back to
                 // empty text.
                 failures.Add(new CapabilityCollectionItemFailure(
-                    new CapabilityCollectionSecurity(input.Code ?? input.Keyword ?? string.Empty, input.Market ?? string.Empty),
+                    new CapabilityCollectionSecurity(input.Code ?? input.Keyword ?? string.Empty, input.Market ?? string.Empty, null),
                     resolved.ErrorCode ?? "security_not_found", resolved.Message ?? "标的无法解析。"));
                 continue;
             }

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Model;
-using GalvaRia.Model.Data.Market;
 
 namespace GalvaRia.Capabilities.Quote;
 

@@ -3,6 +3,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Quote;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>读取指定合约和周期的历史 K 线。</summary>
 public sealed class GetHistoryBarsCapability(
@@ -18,13 +19,13 @@ public sealed class GetHistoryBarsCapability(
         "security_get_history_bars",
         "读取历史 K 线",
         "market",
-        CapabilityRisk.Read,
+        CapabilityRisk.ReadOnly,
         false,
         "读取单个明确合约的原始历史 K 线（OHLC、成交量、成交额、持仓量），支持分钟线等周期、日期范围和字段裁剪，用于趋势、技术结构、支撑位与阻力位分析；外部 AI 调用不能省略目标，内部调用仍可使用当前聚焦合约。不负责指标计算、跨合约排行或实时盘口。",
         ["读取螺纹主力最近 60 根日线", "获取 PVC 主力最近 100 根 5 分钟 K 线"],
         /*lang=json,strict*/ "{\"type\":\"object\",\"additionalProperties\":false,\"required\":[\"resolvedCode\",\"resolvedMarket\",\"securityId\",\"scopeId\",\"period\",\"count\",\"selectedOrdinals\",\"collection\",\"bars\"],\"properties\":{\"resolvedCode\":{\"type\":\"string\"},\"resolvedMarket\":{\"type\":\"string\"},\"securityId\":{\"type\":\"string\"},\"scopeId\":{\"type\":\"string\"},\"period\":{\"type\":\"string\"},\"count\":{\"type\":\"integer\",\"minimum\":1},\"selectedOrdinals\":{\"type\":\"array\",\"maxItems\":16,\"items\":{\"type\":\"integer\",\"minimum\":1}},\"collection\":{\"type\":\"object\",\"additionalProperties\":false,\"required\":[\"totalCount\",\"returnedCount\",\"truncated\",\"continuation\"],\"properties\":{\"totalCount\":{\"type\":\"integer\",\"minimum\":0},\"returnedCount\":{\"type\":\"integer\",\"minimum\":0},\"truncated\":{\"type\":\"boolean\"},\"continuation\":{\"type\":\"array\",\"items\":{\"type\":\"string\"}}}},\"bars\":{\"type\":\"array\",\"items\":{\"type\":\"object\",\"additionalProperties\":false,\"required\":[\"ordinal\",\"dateTime\"],\"properties\":{\"ordinal\":{\"type\":\"integer\",\"minimum\":1},\"dateTime\":{\"type\":\"string\"},\"open\":{\"type\":[\"number\",\"null\"]},\"high\":{\"type\":[\"number\",\"null\"]},\"low\":{\"type\":[\"number\",\"null\"]},\"close\":{\"type\":[\"number\",\"null\"]},\"volume\":{\"type\":[\"number\",\"null\"]},\"amount\":{\"type\":[\"number\",\"null\"]},\"position\":{\"type\":[\"number\",\"null\"]}}}}}}",
         true,
-        CapabilityExposureKind.Primary,
+        CapabilityExposureKind.AtomicTool,
         new EvidenceCapabilityDescriptor(
             ["market.history"],
             ["aggregated"],

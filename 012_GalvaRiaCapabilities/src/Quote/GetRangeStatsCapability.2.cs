@@ -24,7 +24,7 @@ public sealed class GetRangeStatsCapability(
         "对单个明确合约的历史 K 线窗口汇总收益率、最高最低、振幅、均价和波动率，并单独返回当前行情的 previousClose。startPrice 始终是统计窗口第一根 K 线的收盘价，不是上一交易日收盘价；外部 AI 调用不能省略目标，内部调用仍可使用当前聚焦合约。不返回逐根 K 线，也不用于横截面排行。",
         ["统计螺纹主力最近 100 根 5 分钟的区间表现", "看一下铁矿主力近 20 日日线振幅"],
         """{"type":"object","properties":{"resolvedCode":{"type":"string"},"resolvedMarket":{"type":"string"},"startPrice":{"type":"number","description":"统计窗口第一根 K 线收盘价，不是上一交易日收盘价"},"previousClose":{"type":"number","description":"上一交易日收盘价"},"returnPercent":{"type":"number"},"amplitudePercent":{"type":"number"},"volatilityPercent":{"type":"number"}}}""",
-        ReadOnly: true,
+        RequiresExplicitSecurityTarget: true,
         Evidence: new EvidenceCapabilityDescriptor(
             ["market.history"],
             ["aggregated"],

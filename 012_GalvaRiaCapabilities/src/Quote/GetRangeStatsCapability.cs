@@ -3,8 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using GalvaRia.Interface;
 using GalvaRia.Interface.Capabilities;
-using GalvaRia.Model.Domain.Quotes;
-using GalvaRia.Model.Messages.Quotes;
 
 namespace GalvaRia.Capabilities.Quote;
 

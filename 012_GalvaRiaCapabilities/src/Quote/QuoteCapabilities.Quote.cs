@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace GalvaRia.Capabilities.Quote;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Fetches one price field for 2 to 20 securities, keeps only the timestamps every usable series
@@ -19,22 +20,22 @@ public sealed class GetAlignedSeriesCapability : ClientCapabilityBase<GetAligned
     private readonly IMarketDataQueryPort _marketDataQueryPort;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "quote_get_aligned_series",
-        Title: "多标的对齐历史序列",
+        Id: "quote_get_aligned_series",
+        DisplayName: "多标的对齐历史序列",
         Category: "quote",
         Risk: CapabilityRisk.ReadOnly,
-        IsUserVisible: false,
+        RequiresConfirmation: false,
         Description: "一次读取 2 到 20 个明确标的的同周期历史字段，在数据生产边界按原始时间标签求交集，并可确定性计算一个证券对的逐日比值。返回各自样本数、共同样本数、窗口、缺失日期和零分母状态；不向模型注入多份未对齐 K 线。聚合收益与相关性仍使用 quote_compare_securities。",
         Examples: ["对齐沪金和沪银近 30 个交易日收盘价并计算每日比值", "列出三个品种共同日期的逐日收盘价"],
-        InputSchemaJson: """
+        OutputSchema: """
         {"type":"object","additionalProperties":false,"required":["status","asOf","source","scopeIdentity","coverage","period","field","requestedObservationCount","commonSampleCount","securities","rows","itemFailures","warnings"],"properties":{"status":{"type":"string","enum":["complete","partial","unavailable"]},"asOf":{"type":"string"},"source":{"type":"string"},"scopeIdentity":{"type":"object"},"coverage":{"type":"object"},"period":{"type":"string"},"field":{"type":"string"},"requestedObservationCount":{"type":"integer"},"commonSampleCount":{"type":"integer"},"windowStart":{"type":["string","null"]},"windowEnd":{"type":["string","null"]},"ratioNumeratorIndex":{"type":["integer","null"]},"ratioDenominatorIndex":{"type":["integer","null"]},"securities":{"type":"array","maxItems":20},"rows":{"type":"array","maxItems":500},"itemFailures":{"type":"array","maxItems":20},"warnings":{"type":"array","items":{"type":"string"}}}}
         """,
-        EvidenceCombination: new EvidenceCapabilityDescriptor(
+        Evidence: new EvidenceCapabilityDescriptor(
             StateKinds: ["market.history.aligned"],
-            ResultClasses: ["derived"],
-            Coverage: ["complete", "partial", "unknown"],
-            Markets: ["CN", "GLOBAL"],
-            Securities: ["security", "fund", "index", "future", "option", "bond", "forex"]));
+            PossibleSourceGrades: ["derived"],
+            PossibleCoverages: ["complete", "partial", "unknown"],
+            SupportedMarkets: ["CN", "GLOBAL"],
+            SupportedInstrumentTypes: ["security", "fund", "index", "future", "option", "bond", "forex"]));
 
     public GetAlignedSeriesCapability(ISecurityResolverPort securityResolverPort, IMarketDataQueryPort marketDataQueryPort)
     {
@@ -76,7 +77,7 @@ public sealed class GetAlignedSeriesCapability : ClientCapabilityBase<GetAligned
             if (!resolve.Success || Security.IsNullOrBad(resolve.Security))
             {
                 failures.Add(new CapabilityCollectionItemFailure(
-                    new CapabilityCollectionSecurity(requestedTarget.Code ?? requestedTarget.Keyword ?? string.Empty, requestedTarget.Market ?? string.Empty),
+                    new CapabilityCollectionSecurity(requestedTarget.Code ?? requestedTarget.Keyword ?? string.Empty, requestedTarget.Market ?? string.Empty, null),
                     resolve.ErrorCode ?? "security_not_found",
                     resolve.Message ?? "标的无法解析"));
                 continue;
@@ -203,7 +204,8 @@ public sealed class GetAlignedSeriesCapability : ClientCapabilityBase<GetAligned
                 request.Securities.Count,
                 resolved.Count,
                 available.Length,
-                failures.Count),
+                failures.Count,
+                0),
             period,
             field,
             rowLimit,

@@ -66,4 +66,48 @@ internal static class QuoteCapabilityMath
             ? Array.Empty<string>()
             : csv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
+
+    /// <summary>
+    /// Reads a bar label or request date ("yyyyMMdd", "yyyy-MM-dd" or a date-time) as local time.
+    /// Blank or unreadable text gives null.
+    /// </summary>
+    public static DateTimeOffset? ParseEvidenceTime(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return null;
+        }
+
+        var text = value.Trim();
+        if (DateTime.TryParseExact(text, ["yyyyMMdd", "yyyy-MM-dd"], CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var date))
+        {
+            return new DateTimeOffset(date);
+        }
+
+        return DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var parsed)
+            ? parsed
+            : null;
+    }
+
+    /// <summary>
+    /// The observation labels present in every series, in ordinal order. No series gives an empty
+    /// array.
+    /// </summary>
+    public static string[] IntersectObservationTimes(params IEnumerable<IEnumerable<string>> series)
+    {
+        HashSet<string>? common = null;
+        foreach (var times in series)
+        {
+            if (common is null)
+            {
+                common = new HashSet<string>(times, StringComparer.Ordinal);
+            }
+            else
+            {
+                common.IntersectWith(times);
+            }
+        }
+
+        return common is null ? [] : common.Order(StringComparer.Ordinal).ToArray();
+    }
 }

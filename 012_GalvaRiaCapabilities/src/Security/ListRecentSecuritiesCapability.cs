@@ -12,7 +12,7 @@ public sealed class ListRecentSecuritiesCapability(IRecentSecuritiesService rece
     private readonly IRecentSecuritiesService _recentSecuritiesService = recentSecuritiesService;
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "security_list_recent",
+        Id: "security_list_recent",
         DisplayName: "读取最近浏览合约",
         Category: "security",
         Risk: CapabilityRisk.ReadOnly,
@@ -24,7 +24,7 @@ public sealed class ListRecentSecuritiesCapability(IRecentSecuritiesService rece
             "上一个我看的是什么品种",
             "打开我刚才看过的合约"
         ],
-        OutputSchemaJson: """{"type":"object","properties":{"securities":{"type":"array"},"totalCount":{"type":"integer"}}}""");
+        OutputSchema: """{"type":"object","properties":{"securities":{"type":"array"},"totalCount":{"type":"integer"}}}""");
 
     public override Task<CapabilityResult> ExecuteAsync(
         ListRecentSecuritiesCapabilityRequest request,

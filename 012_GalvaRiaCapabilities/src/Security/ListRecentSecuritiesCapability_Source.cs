@@ -1,5 +1,4 @@
 using GalvaRia.Interface.Capabilities;
-using GalvaRia.Interface.Controls;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Security;

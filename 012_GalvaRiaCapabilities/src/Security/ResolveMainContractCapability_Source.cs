@@ -6,6 +6,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Security;
+using Security = GalvaRia.Model.Security;
 
 public sealed class ResolveMainContractCapabilityRequest
 {
@@ -45,22 +46,23 @@ public sealed class ResolveMainContractCapability(
 ) : ClientCapabilityBase<ResolveMainContractCapabilityRequest>
 {
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "security_resolve_main_contract",
+        Id: "security_resolve_main_contract",
         DisplayName: "解析主力合约",
         Category: "security",
         Risk: CapabilityRisk.ReadOnly,
-        Exposure: CapabilityExposureKind.Direct,
+        RequiresConfirmation: false,
+        ExposureKind: CapabilityExposureKind.AtomicTool,
         Description: "将品种或明确合约解析为当前真实主力合约，返回后续行情工具可绑定的 canonical code/market；keyword 必须保留用户给出的地域、交易所或品种限定（沪铜不能简写为铜）；不修改当前合约、不读取账户，也不替代行情读取。",
         Examples: ["解析燃油主力", "把 fu2609 转成当前主力合约"],
-        OutputSchemaJson: """
+        OutputSchema: """
 {"type":"object","properties":{"code":{"type":"string"},"market":{"type":"string"},"assetClass":{"type":"string"},"isMainContract":{"type":"boolean"},"securityId":{"type":"string"},"scopeId":{"type":"string"}}}
 """,
         Evidence: new EvidenceCapabilityDescriptor(
             StateKinds: ["security.main_contract"],
-            Sources: ["aggregated"],
-            Coverages: ["complete"],
-            Jurisdictions: ["CN", "HK"],
-            AssetClasses: ["future"]));
+            PossibleSourceGrades: ["aggregated"],
+            PossibleCoverages: ["complete"],
+            SupportedMarkets: ["CN", "HK"],
+            SupportedInstrumentTypes: ["future"]));
 
     public override async Task<CapabilityResult> ExecuteAsync(
         ResolveMainContractCapabilityRequest request,

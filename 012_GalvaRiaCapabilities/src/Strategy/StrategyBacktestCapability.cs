@@ -5,6 +5,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Strategy;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Parameters must be comma-separated positive integers, not JSON. Dates are optional bounds on the

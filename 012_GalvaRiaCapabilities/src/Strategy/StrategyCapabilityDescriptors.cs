@@ -79,4 +79,18 @@ internal static class StrategyCapabilityDescriptors
         ],
         "{\"type\":\"object\",\"properties\":{\"signal\":{\"type\":\"string\"},\"reason\":{\"type\":\"string\"},\"state\":{\"type\":\"object\"}}}",
         true);
+
+    /// <summary>
+    /// The description says planned sub-tools are not executed, which matches the workflow
+    /// capability returning only data.
+    /// </summary>
+    public static CapabilityDescriptor ResearchWorkflow { get; } = new(
+        "strategy.research-workflow",
+        "策略研究闭环",
+        "strategy",
+        CapabilityRisk.ReadOnly,
+        false,
+        "生成包含假设、选池、回测、参数优化、纸面运行和复盘的研究计划；只返回计划和评估指标，不自动执行计划中的子工具，也不产生交易。",
+        ["围绕趋势跟踪生成完整策略研究闭环", "为铁矿主力设计从筛选到回测的研究流程"],
+        "{\"type\":\"object\",\"properties\":{\"workflow\":{\"type\":\"array\"},\"toolPlan\":{\"type\":\"array\"},\"evaluationMetrics\":{\"type\":\"array\"}}}");
 }

@@ -5,6 +5,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Strategy;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// TopN is bounded both by the Range attribute and by the Clamp in the capability, so an
@@ -46,6 +47,8 @@ public sealed class StrategyOptimizeParametersCapability(ISecurityResolverPort s
             resolved.Security,
             request.Period,
             StrategyCapabilityMath.Clamp(request.Count, 30, 500),
+            null,
+            null,
             cancellationToken: cancellationToken).ConfigureAwait(false);
         if (bars is null || bars.Count < 30) return CapabilityResult.Fail("candle_unavailable", "参数优化至少需要 30 根 K 线数据");
 

@@ -3,6 +3,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Strategy;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Computes one long-only paper signal from recent bars. It places no orders and keeps no state
@@ -31,7 +32,7 @@ public sealed class StrategyPaperRunCapability : ClientCapabilityBase<StrategyPa
         }
 
         // The count is kept within 30..500, so 10 becomes 30 and 1000 becomes 500.
-        var candles = await _marketDataQueryPort.GetCandleBarsAsync(resolved.Security!, request.Period, StrategyCapabilityMath.Clamp(request.Count, 30, 500), cancellationToken: cancellationToken).ConfigureAwait(false);
+        var candles = await _marketDataQueryPort.GetCandleBarsAsync(resolved.Security!, request.Period, StrategyCapabilityMath.Clamp(request.Count, 30, 500), null, null, cancellationToken: cancellationToken).ConfigureAwait(false);
         // The provider may return fewer bars than requested, and both this bar and the one before
         // must exist.
         if (candles is null || candles.Count < 30)

@@ -71,7 +71,7 @@ namespace GalvaRia.Capabilities.Strategy
 					// Backtest and optimize take one argument object per candidate, while
 					// paper-run uses only the first candidate.
 					order = 1,
-					toolName = "strategy.generate",
+					toolName = "strategy_generate",
 					arguments = new
 					{
 						goal = request.Goal,
@@ -83,7 +83,7 @@ namespace GalvaRia.Capabilities.Strategy
 				new
 				{
 					order = 2,
-					toolName = "market.factor-select",
+					toolName = "market_factor_select",
 					arguments = new
 					{
 						universe = request.Universe,
@@ -95,7 +95,7 @@ namespace GalvaRia.Capabilities.Strategy
 				new
 				{
 					order = 3,
-					toolName = "strategy.backtest",
+					toolName = "strategy_backtest",
 					arguments = candidates.Select((string strategy) => new
 					{
 						strategy = strategy,
@@ -106,7 +106,7 @@ namespace GalvaRia.Capabilities.Strategy
 				new
 				{
 					order = 4,
-					toolName = "strategy.optimize-parameters",
+					toolName = "strategy_optimize_parameters",
 					arguments = candidates.Select((string strategy) => new
 					{
 						strategy = strategy,
@@ -117,7 +117,7 @@ namespace GalvaRia.Capabilities.Strategy
 				new
 				{
 					order = 5,
-					toolName = "strategy.paper-run",
+					toolName = "strategy_paper_run",
 					arguments = new
 					{
 						strategy = candidates[0],

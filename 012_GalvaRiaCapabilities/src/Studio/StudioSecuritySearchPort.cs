@@ -86,7 +86,7 @@ public sealed class StudioSecuritySearchPort : IStudioSecuritySearchPort
                 // With CanFallback, an unresolved item falls back to its raw market and code
                 // below.
                 var resolved = await _securityResolverPort.ResolveAsync(
-                    new SecurityResolveRequest(null, Code: item.CodeStr, Market: item.MarketStr, CanFallback: true),
+                    new SecurityResolveRequest(null, Code: item.CodeStr, Market: item.MarketStr, AllowCurrentSecurityFallback: true),
                     cancellationToken).ConfigureAwait(false);
                 var security = resolved.Success && !Security.IsNullOrBad(resolved.Security)
                     ? resolved.Security
@@ -134,7 +134,7 @@ public sealed class StudioSecuritySearchPort : IStudioSecuritySearchPort
         CancellationToken cancellationToken)
     {
         var resolved = await _securityResolverPort.ResolveAsync(
-            new SecurityResolveRequest(query, Code: null, Market: null, CanFallback: false),
+            new SecurityResolveRequest(query, Code: null, Market: null, AllowCurrentSecurityFallback: false),
             cancellationToken).ConfigureAwait(false);
         if (!resolved.Success || Security.IsNullOrBad(resolved.Security))
             return Array.Empty<StudioSecurityCandidate>();
@@ -160,7 +160,7 @@ public sealed class StudioSecuritySearchPort : IStudioSecuritySearchPort
                 canonicalMarket,
                 displayName,
                 assetClass,
-                IsExactMatch: true)
+                Exact: true)
         ];
     }
 
@@ -204,7 +204,7 @@ public sealed class StudioSecuritySearchPort : IStudioSecuritySearchPort
         CancellationToken cancellationToken)
     {
         var resolved = await _securityResolverPort.ResolveAsync(
-            new SecurityResolveRequest(query, Code: null, Market: null, CanFallback: false),
+            new SecurityResolveRequest(query, Code: null, Market: null, AllowCurrentSecurityFallback: false),
             cancellationToken).ConfigureAwait(false);
         if (!resolved.Success || Security.IsNullOrBad(resolved.Security))
             return Array.Empty<StudioSecurityCandidate>();
@@ -229,7 +229,7 @@ public sealed class StudioSecuritySearchPort : IStudioSecuritySearchPort
                 market,
                 displayName,
                 "futures",
-                IsExactMatch: true)
+                Exact: true)
         ];
     }
 

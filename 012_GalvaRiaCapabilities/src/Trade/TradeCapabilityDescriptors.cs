@@ -23,7 +23,7 @@ internal static class TradeCapabilityDescriptors
         ["看一下当前账户资金", "还有多少可用资金"],
         "{\"type\":\"object\",\"properties\":{\"currentBalance\":{\"type\":\"number\"},\"available\":{\"type\":\"number\"}}}",
         false,
-        dataSensitivity: CapabilityDataSensitivity.Account);
+        DataSensitivity: CapabilityDataSensitivity.Account);
     public static CapabilityDescriptor GetPositionSummary { get; } = new(
         "portfolio_get_position_summary",
         "读取持仓摘要",
@@ -34,7 +34,7 @@ internal static class TradeCapabilityDescriptors
         ["看一下当前持仓", "我现在持有哪些铁矿仓位"],
         "{\"type\":\"object\",\"properties\":{\"totalPosition\":{\"type\":\"integer\"},\"items\":{\"type\":\"array\"}}}",
         false,
-        dataSensitivity: CapabilityDataSensitivity.Account);
+        DataSensitivity: CapabilityDataSensitivity.Account);
     public static CapabilityDescriptor GetOrders { get; } = new(
         "account_get_orders",
         "读取委托列表",
@@ -45,7 +45,7 @@ internal static class TradeCapabilityDescriptors
         ["今天有哪些未成交委托", "查看 PVC 的委托状态"],
         "{\"type\":\"object\",\"properties\":{\"totalCount\":{\"type\":\"integer\"},\"openCount\":{\"type\":\"integer\"},\"collection\":" + PagedCollectionSchema + ",\"items\":{\"type\":\"array\"}}}",
         false,
-        dataSensitivity: CapabilityDataSensitivity.Account);
+        DataSensitivity: CapabilityDataSensitivity.Account);
     public static CapabilityDescriptor GetTransactions { get; } = new(
         "account_get_transactions",
         "读取成交列表",
@@ -56,7 +56,7 @@ internal static class TradeCapabilityDescriptors
         ["今天成交了哪些", "查看今天铁矿的成交记录"],
         "{\"type\":\"object\",\"properties\":{\"totalCount\":{\"type\":\"integer\"},\"totalVolume\":{\"type\":\"integer\"},\"collection\":" + PagedCollectionSchema + ",\"items\":{\"type\":\"array\"}}}",
         false,
-        dataSensitivity: CapabilityDataSensitivity.Account);
+        DataSensitivity: CapabilityDataSensitivity.Account);
     /// <summary>
     /// Only this descriptor passes true for the flag after the output schema. It still checks a
     /// draft and never submits it.
@@ -71,5 +71,5 @@ internal static class TradeCapabilityDescriptors
         ["买一手螺纹需要多少保证金", "检查这笔期货订单是否可提交"],
         "{\"type\":\"object\",\"properties\":{\"valid\":{\"type\":\"boolean\"},\"estimatedMargin\":{\"type\":\"number\"}}}",
         true,
-        dataSensitivity: CapabilityDataSensitivity.Account);
+        DataSensitivity: CapabilityDataSensitivity.Account);
 }

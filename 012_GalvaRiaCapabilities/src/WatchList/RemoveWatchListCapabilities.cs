@@ -14,14 +14,14 @@ public sealed class AddWatchListCapability : ClientCapabilityBase<AddWatchListCa
     /// This changes user data, so it is marked Caution and requires confirmation.
     /// </summary>
     public override Interface.Capabilities.CapabilityDescriptor Descriptor { get; } = new(
-        Name: "watchlist_add",
-        Title: "添加自选",
+        Id: "watchlist_add",
+        DisplayName: "添加自选",
         Category: "watchlist",
-        Risk: Interface.Capabilities.CapabilityRisk.Caution,
+        Risk: Interface.Capabilities.CapabilityRisk.PreferenceMutation,
         RequiresConfirmation: true,
         Description: "将一个明确合约添加到用户自选列表，各市场统一保存到自选，支持是否置顶；需要确认。它只修改自选数据，不切换页面、不新增组件，也不代表已完成交易。",
         Examples: ["把螺纹加到自选", "把生猪加入股票自选", "把贵州茅台加入股票自选", "把沪深300ETF加入股票自选", "把苹果 AAPL 加入股票自选"],
-        OutputSchemaJson: "{\"type\":\"object\",\"properties\":{\"status\":{\"type\":\"string\"},\"totalCount\":{\"type\":\"integer\"}}}",
+        OutputSchema: "{\"type\":\"object\",\"properties\":{\"status\":{\"type\":\"string\"},\"totalCount\":{\"type\":\"integer\"}}}",
         true);
 
     public AddWatchListCapability(
@@ -48,7 +48,7 @@ public sealed class AddWatchListCapability : ClientCapabilityBase<AddWatchListCa
         }
 
         // Every market is saved to the same Security list, as the descriptor promises.
-        const Interface.WatchList.WatchListType watchListType = Interface.WatchList.WatchListType.Security;
+        const Interface.WatchList.WatchListType watchListType = Interface.WatchList.WatchListType.StockWatchList;
         // When AddToBegin is true, the contract is added at the top instead of the end.
         var result = await _watchListService.AddAsync(resolved.Security, watchListType, request.AddToBegin)
             .ConfigureAwait(false);
@@ -80,14 +80,14 @@ public sealed class ListWatchListCapability : ClientCapabilityBase<ListWatchList
     /// Read-only, so no confirmation is required.
     /// </summary>
     public override Interface.Capabilities.CapabilityDescriptor Descriptor { get; } = new(
-        Name: "watchlist_list",
-        Title: "读取自选列表",
+        Id: "watchlist_list",
+        DisplayName: "读取自选列表",
         Category: "watchlist",
-        Risk: Interface.Capabilities.CapabilityRisk.SafeControl,
+        Risk: Interface.Capabilities.CapabilityRisk.ReadOnly,
         RequiresConfirmation: false,
         Description: "读取用户当前自选列表内容，按列表顺序返回序号、合约代码、市场、名称、最新价、涨跌幅、涨跌停状态与行情业务时点；统一读取自选的全部市场。涨跌基准由 changeReferenceKind 声明，不一定是昨收。effectiveAtMs 是该合约行情的业务时点而非查询时刻，各交易所时段不同所以按条返回。lastPrice 为 null 表示该合约当前没有报价（盘前、停牌或无行情），不是 0；quoteStatus=unavailable 表示整批行情源不可用。只读，不负责筛选、切换页面或新增组件；需要单个合约的完整行情用 quote_get_security_summary。",
         Examples: ["我自选里都有什么", "我的自选今天涨跌怎么样", "股票自选列表第一个是什么合约", "列出自选", "列出我的股票自选里有哪些股票和 ETF", "沪深300ETF 在我的自选里吗", "查看股票自选里的苹果 AAPL"],
-        OutputSchemaJson: "{\"type\":\"object\",\"properties\":{\"securities\":{\"type\":\"array\"},\"totalCount\":{\"type\":\"integer\"},\"quoteStatus\":{\"type\":\"string\"}}}",
+        OutputSchema: "{\"type\":\"object\",\"properties\":{\"securities\":{\"type\":\"array\"},\"totalCount\":{\"type\":\"integer\"},\"quoteStatus\":{\"type\":\"string\"}}}",
         false);
 
     public ListWatchListCapability(
@@ -159,16 +159,16 @@ public sealed class ReorderWatchListCapability : ClientCapabilityBase<ReorderWat
     private readonly Interface.WatchList.IWatchListService _watchListService;
 
     public override Interface.Capabilities.CapabilityDescriptor Descriptor { get; } = new(
-        Name: "watchlist_reorder",
-        Title: "调整自选顺序",
+        Id: "watchlist_reorder",
+        DisplayName: "调整自选顺序",
         Category: "watchlist",
-        Risk: Interface.Capabilities.CapabilityRisk.Caution,
+        Risk: Interface.Capabilities.CapabilityRisk.PreferenceMutation,
         RequiresConfirmation: true,
         Description: "调整自选列表中一个明确合约的顺序，支持 move-to-top、move-to-bottom 和 move-to-index（targetIndex 从 0 开始）；需要确认。只改变自选列表顺序，不改变页面布局或行情排序。",
         Examples: ["把螺纹主力置顶到自选第一位", "把 PVC 移到自选第 3 位", "把贵州茅台移到股票自选第一位", "把沪深300ETF置顶到股票自选", "把苹果 AAPL 在股票自选中移到第 3 位"],
-        OutputSchemaJson: "{\"type\":\"object\",\"properties\":{\"status\":{\"type\":\"string\"},\"totalCount\":{\"type\":\"integer\"}}}",
+        OutputSchema: "{\"type\":\"object\",\"properties\":{\"status\":{\"type\":\"string\"},\"totalCount\":{\"type\":\"integer\"}}}",
         true,
-        Exposure: Interface.Capabilities.CapabilityExposureKind.ActionExecutor);
+        ExposureKind: Interface.Capabilities.CapabilityExposureKind.AtomicTool);
 
     public ReorderWatchListCapability(
         Interface.Capabilities.Ports.ISecurityResolverPort securityResolverPort,
@@ -193,7 +193,7 @@ public sealed class ReorderWatchListCapability : ClientCapabilityBase<ReorderWat
             return Interface.Capabilities.CapabilityResult.Fail(resolved.ErrorCode ?? "security_not_found", resolved.Message ?? "没有找到要调整顺序的合约");
         }
 
-        const Interface.WatchList.WatchListType watchListType = Interface.WatchList.WatchListType.Security;
+        const Interface.WatchList.WatchListType watchListType = Interface.WatchList.WatchListType.StockWatchList;
         // Trimming and lowercasing let "Move-To-Top " match. The Chinese aliases pass through
         // unchanged.
         var operation = request.Operation.Trim().ToLowerInvariant();
@@ -261,16 +261,16 @@ public sealed class ReplaceWatchListContractsCapability : ClientCapabilityBase<R
     private readonly Interface.WatchList.IWatchListService _watchListService;
 
     public override Interface.Capabilities.CapabilityDescriptor Descriptor { get; } = new(
-        Name: "watchlist_replace_contracts",
-        Title: "批量替换自选合约",
+        Id: "watchlist_replace_contracts",
+        DisplayName: "批量替换自选合约",
         Category: "watchlist",
-        Risk: Interface.Capabilities.CapabilityRisk.Caution,
+        Risk: Interface.Capabilities.CapabilityRisk.PreferenceMutation,
         RequiresConfirmation: true,
         Description: "把一组已明确解析的自选合约按原位置批量替换为目标合约；任一标的无法解析或源自选已变化时整批不修改。",
         Examples: ["把自选中的 2609 合约批量替换为对应 2701 合约"],
-        OutputSchemaJson: "{\"type\":\"object\",\"properties\":{\"replacements\":{\"type\":\"array\"},\"totalCount\":{\"type\":\"integer\"}}}",
+        OutputSchema: "{\"type\":\"object\",\"properties\":{\"replacements\":{\"type\":\"array\"},\"totalCount\":{\"type\":\"integer\"}}}",
         true,
-        Exposure: Interface.Capabilities.CapabilityExposureKind.ActionExecutor);
+        ExposureKind: Interface.Capabilities.CapabilityExposureKind.AtomicTool);
 
     public ReplaceWatchListContractsCapability(
         Interface.Capabilities.Ports.ISecurityResolverPort securityResolverPort,
@@ -339,7 +339,7 @@ public sealed class ReplaceWatchListContractsCapability : ClientCapabilityBase<R
 
         var result = await _watchListService.ReplaceManyAsync(
                 resolvedPairs.Select(pair => new Interface.WatchList.WatchListSecurityReplacement(pair.Source, pair.Target)).ToArray(),
-                Interface.WatchList.WatchListType.Security)
+                Interface.WatchList.WatchListType.StockWatchList)
             .ConfigureAwait(false);
         if (!result.IsSuccess)
         {
@@ -395,14 +395,14 @@ public sealed class RemoveWatchListCapability : ClientCapabilityBase<RemoveWatch
     private readonly Interface.WatchList.IWatchListService _watchListService;
 
     public override Interface.Capabilities.CapabilityDescriptor Descriptor { get; } = new(
-        Name: "watchlist_remove",
-        Title: "移除自选",
+        Id: "watchlist_remove",
+        DisplayName: "移除自选",
         Category: "watchlist",
-        Risk: Interface.Capabilities.CapabilityRisk.Caution,
+        Risk: Interface.Capabilities.CapabilityRisk.PreferenceMutation,
         RequiresConfirmation: true,
         Description: "将一个明确合约从用户自选列表移除，需要确认；只修改自选数据，不关闭页面、不删除组件，也不撤销交易。",
         Examples: ["从自选删除螺纹", "把生猪移出自选"],
-        OutputSchemaJson: "{\"type\":\"object\",\"properties\":{\"status\":{\"type\":\"string\"},\"totalCount\":{\"type\":\"integer\"}}}",
+        OutputSchema: "{\"type\":\"object\",\"properties\":{\"status\":{\"type\":\"string\"},\"totalCount\":{\"type\":\"integer\"}}}",
         true);
 
     public RemoveWatchListCapability(

@@ -15,7 +15,7 @@ public sealed class AddWidgetCapability : ClientCapabilityBase<AddWidgetCapabili
         "layout_add_widget",
         "添加组件",
         "layout",
-        CapabilityRisk.LayoutWrite,
+        CapabilityRisk.UiMutation,
         true,
         "在合约、自定义、市场、账户页面或自选页右侧图表区增加一个 Widget；自选页左侧期货/股票/套利来源列表和发现页不是组件布局区。该能力只负责请求宿主添加组件，WidgetKey 校验与真实创建由工作区宿主完成。",
         ["添加一个 K 线图"],

@@ -4,6 +4,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Workspace;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Inserts a combo chart bound to a resolved contract and period in one confirmed step, instead of
@@ -23,14 +24,14 @@ public sealed class InsertChartCapability : ClientCapabilityBase<InsertChartCapa
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "workspace_insert_chart",
+        Id: "workspace_insert_chart",
         DisplayName: "插入图表",
-        CategoryKey: "layout",
-        DefaultRisk: CapabilityRisk.Low,
-        DefaultRequiresConfirmation: true,
+        Category: "layout",
+        Risk: CapabilityRisk.UiMutation,
+        RequiresConfirmation: true,
         Description: "仅在用户明确要求插入、新增或放到指定方向时，在当前或指定页面插入组合图表，并在一次已确认动作中绑定合约和周期。用户说‘看下/查看某合约的图’时不要调用此能力，应切换当前已有图表；不要用添加组件、切换合约和设置周期三个工具替代。合约页是固定结构，新增失败时应提示切换到自定义页。",
-        ExampleUtterances: new[] { "在右侧插入螺纹主力的日线图" },
-        OutputSchemaJson: """{"type":"object","properties":{"resolvedCode":{"type":"string"},"resolvedMarket":{"type":"string"},"period":{"type":"string"},"position":{"type":"string"},"message":{"type":"string"}}}""");
+        Examples: new[] { "在右侧插入螺纹主力的日线图" },
+        OutputSchema: """{"type":"object","properties":{"resolvedCode":{"type":"string"},"resolvedMarket":{"type":"string"},"period":{"type":"string"},"position":{"type":"string"},"message":{"type":"string"}}}""");
 
     public override async Task<CapabilityResult> ExecuteAsync(
         InsertChartCapabilityRequest request,
@@ -41,7 +42,7 @@ public sealed class InsertChartCapability : ClientCapabilityBase<InsertChartCapa
             request.Keyword,
             request.Code,
             request.Market,
-            SkipInactive: false), cancellationToken).ConfigureAwait(false);
+            AllowCurrentSecurityFallback: false), cancellationToken).ConfigureAwait(false);
 
         if (!resolved.Success || Security.IsNullOrBad(resolved.Security))
             return CapabilityResult.Fail(resolved.ErrorCode ?? "security_not_found", resolved.Message ?? "没有可显示的目标合约");

@@ -13,7 +13,7 @@ public sealed class LayoutPreviewTemplateCapability : ClientCapabilityBase<Layou
         "layout_preview_template",
         "预览布局模板",
         "layout",
-        CapabilityRisk.Readonly,
+        CapabilityRisk.ReadOnly,
         false,
         "预览布局模板将创建或修改的组件、位置、固定结构冲突和影响范围，不修改页面；适用于在 apply 前检查模板风险。",
         ["预览交易布局模板", "预览这个布局 JSON 会怎么改页面"]);
@@ -53,7 +53,7 @@ public sealed class LayoutSaveTemplateAsCapability : ClientCapabilityBase<Layout
         "layout_save_template_as",
         "模板另存为",
         "layout",
-        CapabilityRisk.Confirm,
+        CapabilityRisk.PreferenceMutation,
         true,
         "把当前自定义页另存为新的用户模板；适用于保留原模板并创建新名称，不会切换页面，需要确认。",
         ["把当前自定义页面保存为日内模板"]);
@@ -101,7 +101,7 @@ public sealed class LayoutSaveCurrentTemplateCapability : ClientCapabilityBase<L
         "layout_save_current_template",
         "保存当前模板",
         "layout",
-        CapabilityRisk.Confirm,
+        CapabilityRisk.PreferenceMutation,
         true,
         "把当前自定义页的布局保存为其绑定的用户模板；只适用于自定义页，会覆盖当前模板定义，需要确认。",
         ["保存当前自定义页面为模板"]);
@@ -142,7 +142,7 @@ public sealed class LayoutGetCurrentCapability : ClientCapabilityBase<LayoutGetC
         "layout_get_current",
         "读取布局",
         "layout",
-        CapabilityRisk.Readonly,
+        CapabilityRisk.ReadOnly,
         false,
         "读取当前或指定页面的布局树和面板结构；适用于准备布局编辑、确认面板层级和 Tab 关系。不包含真实渲染 bounds/截图，精细定位使用 layout_inspect。",
         ["读取当前自定义页面布局", "看看当前页面有哪些面板"]);
@@ -168,7 +168,7 @@ public sealed class LayoutInspectCapability : ClientCapabilityBase<LayoutInspect
         "layout_inspect",
         "读取真实布局",
         "layout",
-        CapabilityRisk.Readonly,
+        CapabilityRisk.ReadOnly,
         false,
         "只读读取当前或指定页面的布局树、真实展示控件、渲染 bounds、截图和布局诊断告警；用于判断拥挤、遮挡、控件实际位置和选择 instanceHint，不修改页面。",
         ["检查当前自定义页面布局是否拥挤", "看看盘口现在在什么位置"]);
@@ -202,7 +202,7 @@ public sealed class LayoutListTemplatesCapability : ClientCapabilityBase<LayoutL
         "layout_list_templates",
         "列出布局模板",
         "layout",
-        CapabilityRisk.Readonly,
+        CapabilityRisk.ReadOnly,
         false,
         "列出内置和用户保存的布局模板及其可用范围；只读，不应用、不修改模板。",
         ["有哪些布局模板", "列出我保存的布局模板"]);
@@ -230,7 +230,7 @@ public sealed class LayoutSaveTemplateCapability : ClientCapabilityBase<LayoutSa
         "layout_save_template",
         "保存布局模板",
         "layout",
-        CapabilityRisk.Confirm,
+        CapabilityRisk.PreferenceMutation,
         true,
         "按名称保存一份 GalvaRia Layout DSL 用户模板；适用于已有模板 JSON 的落盘，不会自动应用到页面，需要确认。",
         ["保存当前布局为我的模板"]);
@@ -280,7 +280,7 @@ public sealed class LayoutDuplicateTemplateCapability : ClientCapabilityBase<Lay
         "layout_duplicate_template",
         "复制布局模板",
         "layout",
-        CapabilityRisk.Confirm,
+        CapabilityRisk.PreferenceMutation,
         true,
         "复制一个系统模板或用户模板为新的用户模板；适用于保留原模板并继续编辑，不会直接应用到页面，需要确认。",
         ["复制普通交易模板为我的交易模板"]);
@@ -330,7 +330,7 @@ public sealed class LayoutRenameTemplateCapability : ClientCapabilityBase<Layout
         "layout_rename_template",
         "重命名布局模板",
         "layout",
-        CapabilityRisk.Confirm,
+        CapabilityRisk.PreferenceMutation,
         true,
         "重命名一个用户布局模板；系统模板不支持重命名，只改变模板名称，不修改已打开页面，需要确认。",
         ["把普通交易模板改名为日用模板"]);
@@ -381,13 +381,13 @@ public sealed class LayoutEditCapability : ClientCapabilityBase<LayoutEditCapabi
         "layout_edit",
         "编辑布局",
         "layout",
-        CapabilityRisk.Low,
+        CapabilityRisk.UiMutation,
         true,
         "对当前或指定支持布局的页面做增量编辑。支持 dock-widget、move-panel、stack-as-tabs、set-split-ratio、set-active-tab、set-group、remove-panel；适用于停靠、移动、合并 Tab、比例、分组和删除已有面板，不用于新增组件或切换合约。set-group 需要 targetPanelId/targetIndex，只修改目标面板当前激活 Tab 的分组；groupName 支持 1-9，空字符串取消分组。需要确认。",
         ["把盘口停靠到右边", "把 K 线和分时叠成 tab", "把右侧交易栏调宽一点", "把大单和成交明细都改为 2 组", "把右侧螺纹钢的图表删除"],
         null,
         false,
-        CapabilityExposureKind.Primary);
+        CapabilityExposureKind.AtomicTool);
 
     public LayoutEditCapability(IWorkspaceLayoutPort workspaceLayoutPort)
     {
@@ -458,7 +458,7 @@ public sealed class LayoutUndoCapability : ClientCapabilityBase<LayoutUndoCapabi
         "layout_undo",
         "撤销布局变更",
         "layout",
-        CapabilityRisk.Low,
+        CapabilityRisk.UiMutation,
         true,
         "撤销当前页面最近一次 AI 布局变更；只回滚布局编辑历史，不撤销自选、行情、交易或模板保存操作，需要确认。",
         ["撤销刚才的布局调整"]);
@@ -495,7 +495,7 @@ public sealed class LayoutRenamePageCapability : ClientCapabilityBase<LayoutRena
         "layout_rename_page",
         "重命名页面",
         "layout",
-        CapabilityRisk.Low,
+        CapabilityRisk.UiMutation,
         true,
         "重命名当前自定义页页签；只改变页面名称，不改变布局和组件，需要确认。",
         ["把当前自定义页面改名成螺纹日内"]);
@@ -535,7 +535,7 @@ public sealed class LayoutDuplicatePageCapability : ClientCapabilityBase<LayoutD
         "layout_duplicate_page",
         "复制页面",
         "layout",
-        CapabilityRisk.Low,
+        CapabilityRisk.UiMutation,
         true,
         "复制当前自定义页页签并生成新的工作页；只适用于自定义页，不复制固定产品页，需要确认。",
         ["复制当前自定义页面"]);

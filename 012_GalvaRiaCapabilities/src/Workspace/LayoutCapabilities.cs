@@ -37,10 +37,10 @@ public sealed class LayoutApplyNamedTemplateCapability : ClientCapabilityBase<La
     /// binds to.
     /// </summary>
     public override CapabilityDescriptor Descriptor { get; } = new(
-        CapabilityName: "layout_apply_named_template",
+        Id: "layout_apply_named_template",
         DisplayName: "应用命名布局模板",
         "layout",
-        Risk: CapabilityRisk.ClientWrite,
+        Risk: CapabilityRisk.UiMutation,
         RequiresConfirmation: true,
         Description: "按名称应用系统模板或用户模板到支持布局的页面；适用于整体切换模板，不适用于单个控件微调。固定页面必须保留宿主核心结构，自定义页签管理仍只属于自定义页；需要确认。",
         Examples: ["把普通交易模板应用到当前自定义页", "把我的日内模板应用到当前自定义页"]);
@@ -95,10 +95,10 @@ public sealed class LayoutApplyTemplateCapability : ClientCapabilityBase<LayoutA
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        CapabilityName: "layout_apply_template",
+        Id: "layout_apply_template",
         DisplayName: "应用布局模板",
         "layout",
-        Risk: CapabilityRisk.ClientWrite,
+        Risk: CapabilityRisk.UiMutation,
         RequiresConfirmation: true,
         Description: "应用 GalvaRia Layout DSL 到支持布局的页面；适用于已有 JSON 模板的整体布局变更，建议先用 layout_validate_template 或 layout_preview_template。固定页面必须保留宿主核心布局，需要确认。",
         Examples: ["应用一个交易模板到自定义页", "把这个布局 JSON 应用到当前自定义页"]);
@@ -142,10 +142,10 @@ public sealed class LayoutCloseAllPagesCapability : ClientCapabilityBase<LayoutC
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        CapabilityName: "layout_close_all_pages",
+        Id: "layout_close_all_pages",
         DisplayName: "关闭所有页面",
         "layout",
-        Risk: CapabilityRisk.ClientWrite,
+        Risk: CapabilityRisk.UiMutation,
         RequiresConfirmation: true,
         Description: "关闭当前自定义页下的全部工作页，仅保留模板选择页；只适用于自定义页，不会关闭固定的合约、行情、交易等产品页，需要确认。",
         Examples: ["关闭当前自定义页下所有工作页"]);
@@ -182,10 +182,10 @@ public sealed class LayoutClosePageCapability : ClientCapabilityBase<LayoutClose
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        CapabilityName: "layout_close_page",
+        Id: "layout_close_page",
         DisplayName: "关闭页面",
         "layout",
-        Risk: CapabilityRisk.ClientWrite,
+        Risk: CapabilityRisk.UiMutation,
         RequiresConfirmation: true,
         Description: "关闭当前或按名称指定的自定义页页签；在自定义页语义下等同于删除该页面，只适用于自定义页，不用于关闭固定产品页，需要确认。",
         Examples: ["关闭当前自定义页面", "删除自定义页面夜盘观察"]);
@@ -224,10 +224,10 @@ public sealed class LayoutDeleteTemplateCapability : ClientCapabilityBase<Layout
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        CapabilityName: "layout_delete_template",
+        Id: "layout_delete_template",
         DisplayName: "删除布局模板",
         "layout",
-        Risk: CapabilityRisk.Destructive,
+        Risk: CapabilityRisk.PreferenceMutation,
         RequiresConfirmation: true,
         Description: "删除一个用户布局模板；系统模板不可删除。它只删除模板定义，不影响已经打开的页面，需要确认。",
         Examples: ["删除刚才保存的布局模板"]);

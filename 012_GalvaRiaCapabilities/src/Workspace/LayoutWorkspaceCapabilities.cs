@@ -1,6 +1,5 @@
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Layout;
 using System.Text.Json;
 
 namespace GalvaRia.Capabilities.Workspace;
@@ -13,7 +12,7 @@ public sealed class LayoutValidateTemplateCapability : ClientCapabilityBase<Layo
         "layout_validate_template",
         "校验布局模板",
         "layout",
-        CapabilityRisk.Read,
+        CapabilityRisk.ReadOnly,
         false,
         "校验 GalvaRia Layout DSL 的结构、组件和固定页面约束，不修改页面；适用于 apply 前发现模板错误。",
         ["校验这个布局模板", "检查这段布局 JSON 是否有效"]);

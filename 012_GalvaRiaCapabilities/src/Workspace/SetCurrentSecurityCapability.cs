@@ -4,6 +4,7 @@ using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Workspace;
+using Security = GalvaRia.Model.Security;
 
 /// <summary>
 /// Focuses the workspace on a contract found by keyword or by code plus market. It reports success
@@ -23,14 +24,14 @@ public sealed class SetCurrentSecurityCapability : ClientCapabilityBase<SetCurre
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "security_set_current",
+        Id: "security_set_current",
         DisplayName: "切换当前合约",
-        CategoryKey: "security",
-        DefaultRisk: CapabilityRisk.Low,
-        DefaultRequiresConfirmation: true,
+        Category: "security",
+        Risk: CapabilityRisk.UiMutation,
+        RequiresConfirmation: true,
         Description: "将主工作区当前上下文切换到指定合约。该操作只改变当前页面和聚焦标的，不下单、不改仓位、不修改布局或持久化配置。优先传 keyword（品种名或合约代码），系统自动匹配市场；仅在确知合约代码和市场时才传 code + market。用户只是查看某合约图表时，切换现有图表即可，不要因此新增组件。",
-        ExampleUtterances: new[] { "切到螺纹主力" },
-        OutputSchemaJson: """{"type":"object","properties":{"resolvedCode":{"type":"string"},"resolvedMarket":{"type":"string"},"message":{"type":"string"}}}""");
+        Examples: new[] { "切到螺纹主力" },
+        OutputSchema: """{"type":"object","properties":{"resolvedCode":{"type":"string"},"resolvedMarket":{"type":"string"},"message":{"type":"string"}}}""");
 
     public override async Task<CapabilityResult> ExecuteAsync(
         SetCurrentSecurityCapabilityRequest request,
@@ -41,7 +42,7 @@ public sealed class SetCurrentSecurityCapability : ClientCapabilityBase<SetCurre
             request.Keyword,
             request.Code,
             request.Market,
-            SkipInactive: false), cancellationToken).ConfigureAwait(false);
+            AllowCurrentSecurityFallback: false), cancellationToken).ConfigureAwait(false);
 
         // The resolver's own error code and message win. The defaults apply only when the resolver
         // leaves them null.

@@ -18,14 +18,14 @@ public sealed class SwitchPageCapability : ClientCapabilityBase<SwitchPageCapabi
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "workspace_switch_page",
+        Id: "workspace_switch_page",
         DisplayName: "切换页面",
-        CategoryKey: "workspace",
-        DefaultRisk: CapabilityRisk.Low,
-        DefaultRequiresConfirmation: true,
+        Category: "workspace",
+        Risk: CapabilityRisk.UiMutation,
+        RequiresConfirmation: true,
         Description: "切换 GalvaRia 主工作区的当前页面；只用于用户明确要求进入某个已有页面，不创建页面、不修改页面布局，也不切换当前合约。自定义页的创建/复制/关闭使用 layout_* 页面能力。",
-        ExampleUtterances: new[] { "切到自定义页面", "打开行情页" },
-        OutputSchemaJson: """{"type":"object","properties":{"message":{"type":"string"}}}""");
+        Examples: new[] { "切到自定义页面", "打开行情页" },
+        OutputSchema: """{"type":"object","properties":{"message":{"type":"string"}}}""");
 
     public override async Task<CapabilityResult> ExecuteAsync(
         SwitchPageCapabilityRequest request,

@@ -16,14 +16,14 @@ public sealed class WidgetGetStateCapability : ClientCapabilityBase<WidgetGetSta
     }
 
     public override CapabilityDescriptor Descriptor { get; } = new(
-        Name: "widget_get_state",
+        Id: "widget_get_state",
         DisplayName: "读取控件状态",
-        CategoryKey: "widget",
-        DefaultRisk: CapabilityRisk.Read,
-        DefaultRequiresConfirmation: false,
+        Category: "widget",
+        Risk: CapabilityRisk.ReadOnly,
+        RequiresConfirmation: false,
         Description: "读取当前或指定页面的 Widget 类型、实例和控件自身状态，用于确认目标控件、周期或 instanceHint；不返回底层行情、交易、完整布局几何或表格业务数据，精细布局使用 layout_inspect。",
-        ExampleUtterances: new[] { "读取当前页面所有 Widget 状态", "确认当前页面有几个 ComboChart" },
-        OutputSchemaJson: """{"type":"object","properties":{"widgets":{"type":"array","items":{"type":"object"}}}}""");
+        Examples: new[] { "读取当前页面所有 Widget 状态", "确认当前页面有几个 ComboChart" },
+        OutputSchema: """{"type":"object","properties":{"widgets":{"type":"array","items":{"type":"object"}}}}""");
 
     public override async Task<CapabilityResult> ExecuteAsync(
         WidgetGetStateCapabilityRequest request,

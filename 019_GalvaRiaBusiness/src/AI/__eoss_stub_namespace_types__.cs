@@ -41,14 +41,6 @@ namespace GalvaRia.Business.AI.CallaTro {
     }
 }
 
-namespace GalvaRia.Business.AI.CallaTro.Models {
-    public enum CallaTroEvalSuiteRunStatus {
-        Running,
-        Completed,
-        Error
-    }
-}
-
 namespace GalvaRia.Business.AI.Capabilities {
     public enum CapabilityKind {
         Read,

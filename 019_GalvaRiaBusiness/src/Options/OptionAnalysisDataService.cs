@@ -404,7 +404,7 @@ public sealed class OptionAnalysisDataService
     private static bool TryResolveFuturesVariety(Security security, out VarietyInfo? variety)
     {
         // Only the code text is used to derive the variety, and the exchange is left as NULL.
-        var futuresCode = new Code_F(security.Code.ToString(), Exchange_F.NULL);
+        var futuresCode = new Code_F(security.Code.ToString(), Exchange_F.NONE);
         var varietyCode = futuresCode.GetVarietyCode();
         if (string.IsNullOrWhiteSpace(varietyCode))
         {

@@ -271,6 +271,15 @@ public static class AppPaths
     public static string GetDrawLineV2SyncStatePath(string accountOrUserName)
         => Path.Combine(GetDrawLineV2DataDir(accountOrUserName), "sync-state.json");
 
+    public static string GetAiAgentConfigDir()
+        => EnsureDirectory(Path.Combine(ConfigDir, "ai-agent"));
+
+    public static string GetAiAgentRuntimeSettingsPath()
+        => Path.Combine(GetAiAgentConfigDir(), "ai-agent-runtime.json");
+
+    public static string GetCallaTroAgentDataDir(string accountOrUserName)
+        => EnsureDirectory(Path.Combine(GetUserFeatureDir(accountOrUserName, "ai-agent"), "callatro"));
+
     public static string GetDeviceFingerprintPath()
         => Path.Combine(AuthConfigDir, "device-fingerprint.json");
 
@@ -442,6 +451,21 @@ public static class AppPaths
 
     public static string GetMarketDecimalRulesPath()
         => Path.Combine(GetCodeDecimalDir(), "market-decimal-rules.json");
+
+    public static string GetAiConfigDir()
+        => EnsureDirectory(Path.Combine(ConfigDir, "ai"));
+
+    public static string GetAiClientSettingsPath()
+        => Path.Combine(GetAiConfigDir(), "ai-client-settings.json");
+
+    public static string GetAiSecretStorePath()
+        => Path.Combine(GetAiConfigDir(), "ai-secret-store.json");
+
+    public static string GetAiLayoutTemplatePath()
+        => Path.Combine(GetAiConfigDir(), "ai-layout-templates.json");
+
+    public static string GetAiAssistantPromptsPath()
+        => Path.Combine(GetAiConfigDir(), "ai-assistant-prompts.json");
 
     public static string GetCommunityConfigDir()
         => EnsureDirectory(Path.Combine(ConfigDir, "community"));

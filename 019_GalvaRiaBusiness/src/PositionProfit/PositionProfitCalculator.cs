@@ -91,7 +91,7 @@ namespace GalvaRia.Business.PositionProfit {
 							match.OpenAvgPrice * match.Position - trade.Price * trade.Volume + trade.Fee,
 							match.Position - trade.Volume);
 						match.Position -= trade.Volume;
-					} else if (trade.Offset != Offset.Unknown) {
+					} else if (trade.Offset != Offset.None) {
 						// This undoes a close by adding the volume back, folding its price, close
 						// profit and fee into the average.
 						match.OpenAvgPrice = SafeDivide(

@@ -4,7 +4,7 @@ namespace GalvaRia.Business.TradeSettings;
 
 public sealed class TradeConditionOrderSettings
 {
-    public OrderType DefaultOrderPriceType { get; set; } = OrderType.BestOpponent;
+    public OrderType DefaultOrderPriceType { get; set; } = OrderType.CounterParty;
 
     public string Validity { get; set; } = "永久有效";
 

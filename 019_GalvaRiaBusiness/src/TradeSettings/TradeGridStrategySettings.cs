@@ -4,7 +4,7 @@ namespace GalvaRia.Business.TradeSettings;
 
 public sealed class TradeGridStrategySettings
 {
-    public OrderType CloseOrderPriceType { get; set; } = OrderType.BestOpponent;
+    public OrderType CloseOrderPriceType { get; set; } = OrderType.CounterParty;
 
     public bool AutoClosePosition { get; set; }
 

@@ -5,7 +5,7 @@ namespace GalvaRia.Business.TradeSettings;
 
 public sealed class TradeOverPriceSettings
 {
-    public OrderType BasePriceType { get; set; } = OrderType.BestOpponent;
+    public OrderType BasePriceType { get; set; } = OrderType.CounterParty;
 
     public int DefaultBuyTicks { get; set; } = 1;
 

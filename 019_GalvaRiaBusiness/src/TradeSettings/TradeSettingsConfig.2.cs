@@ -134,7 +134,7 @@ public class TradeDefaultQuantitySettings
         var map = productClass switch
         {
             ProductClass.Futures => FuturesVarietyDefaultQty,
-            ProductClass.Options or ProductClass.WarrantsOption => OptionsVarietyDefaultQty,
+            ProductClass.Option or ProductClass.StockOption => OptionsVarietyDefaultQty,
             ProductClass.Arbitrage => ArbitrageVarietyDefaultQty,
             _ => null
         };

@@ -10,9 +10,9 @@ public sealed class TradeStopOrderSettings
     /// </summary>
     public LimitStopBasePrice BasePrice { get; set; }
 
-    public OrderType LossOrderPriceType { get; set; } = OrderType.BestOpponent;
+    public OrderType LossOrderPriceType { get; set; } = OrderType.CounterParty;
 
-    public OrderType ProfitOrderPriceType { get; set; } = OrderType.BestOpponent;
+    public OrderType ProfitOrderPriceType { get; set; } = OrderType.CounterParty;
 
     public string Validity { get; set; } = "永久有效";
 

@@ -21,12 +21,22 @@ namespace App.QuoteAdapters
         {
             return SessionRouter.Route(request, SessionDictionary);
         }
+
+        public override DataSessionV2? FindSession(ProtocolRequest request)
+        {
+            return GalvaRia.QuoteCenter.Data.QuoteSessionRoutingPolicy.PickV2(request, SessionDictionary).Session;
+        }
     }
     internal class SessionRouterV3 : DataSessionDispatcher<DataRequestV3, DataResponseV3, DataSubscriptionV3, DataPushJob, DataSessionV3>
     {
         public override SessionRouter.SessionRouteResult<DataSessionV3> FindSession(string request)
         {
             return SessionRouter.Route(request, SessionDictionary);
+        }
+
+        public override DataSessionV3? FindSession(ProtocolRequest request)
+        {
+            return GalvaRia.QuoteCenter.Data.QuoteSessionRoutingPolicy.PickV3(request, SessionDictionary).Session;
         }
     }
     /// <summary>

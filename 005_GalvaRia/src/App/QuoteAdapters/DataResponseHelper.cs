@@ -20,19 +20,19 @@ namespace App.QuoteAdapters
         {
             switch (value.Kind)
             {
-                case QuoteDecodedValueKind.Int:
+                case QuoteDecodedValueKind.Int32:
                     return value.Int32Value;
-                case QuoteDecodedValueKind.Long:
+                case QuoteDecodedValueKind.Int64:
                     return value.Int64Value;
                 case QuoteDecodedValueKind.Double:
                     return value.DoubleValue;
                 case QuoteDecodedValueKind.String:
                     return value.StringValue ?? string.Empty;
-                case QuoteDecodedValueKind.Security:
+                case QuoteDecodedValueKind.SecurityRef:
                     // Security values are flattened to their string form, so they read back
                     // through ValueAsString like a full_code.
                     return ToSecurity(value).ToString();
-                case QuoteDecodedValueKind.Null:
+                case QuoteDecodedValueKind.DbNull:
                     return DBNull.Value;
                 default:
                     return DBNull.Value;
@@ -41,7 +41,7 @@ namespace App.QuoteAdapters
 
         internal static Security ToSecurity(in QuoteDecodedValue value)
         {
-            if (value.Kind == QuoteDecodedValueKind.Security)
+            if (value.Kind == QuoteDecodedValueKind.SecurityRef)
                 return new Security(MarketEx.ParseFromOldID((short)value.OldMarketId), value.StringValue ?? string.Empty);
 
             // A string value is parsed as a full code only when non-empty; anything else gives

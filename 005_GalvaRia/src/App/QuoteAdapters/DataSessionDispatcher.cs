@@ -70,6 +70,11 @@ internal abstract class DataSessionDispatcher<T, U, R, P, S>
 
     public abstract SessionRouter.SessionRouteResult<S> FindSession(string serviceMarker);
 
+    /// <summary>
+    /// Routes a request built by the QuoteCore builders, whose text is not readable here.
+    /// </summary>
+    public abstract S? FindSession(ProtocolRequest request);
+
     internal async Task<bool> LoginAllAsync(Func<QuoteServer, bool>? shouldAwaitSessionLogin = null, string label = "startup")
     {
         // Clearing drops the old sessions from the dictionary without detaching their event
@@ -171,6 +176,30 @@ internal abstract class DataSessionDispatcher<T, U, R, P, S>
         if (session == null)
             return new U();
         return await session.RequestDataAsync(dataName, requestArgument);
+    }
+
+    internal async Task<U> RequestAsync(ProtocolRequest request)
+    {
+        var session = FindSession(request);
+        if (session == null)
+            return new U();
+        return await session.RequestDataAsync(request);
+    }
+
+    internal async Task<IReadOnlyList<U>> RequestBatchAsync(ProtocolRequest request)
+    {
+        var session = FindSession(request);
+        if (session == null)
+            return Array.Empty<U>();
+        return await session.RequestDataBatchAsync(request);
+    }
+
+    internal P SubscribeData(ProtocolRequest request)
+    {
+        var session = FindSession(request);
+        if (session == null)
+            return new P { IsBad = true };
+        return session.SubscribeDataAsync(request);
     }
 
     internal P SubscribeData(string sp)

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using GalvaRia.QuoteCenter.Protocols;
 
 namespace App.QuoteAdapters;
 
@@ -12,20 +13,20 @@ namespace App.QuoteAdapters;
 /// </summary>
 internal sealed class FieldCell
 {
-    public SlotIndex Kind;
+    public QuoteValueKind Kind;
     public long Bits;
     public object? ObjectValue;
 
     public void SetDouble(double value)
     {
-        Kind        = SlotIndex.Third;
+        Kind        = QuoteValueKind.Double;
         Bits        = BitConverter.DoubleToInt64Bits(value);
         ObjectValue = null;
     }
 
     public void SetInt(int value)
     {
-        Kind        = SlotIndex.Second;
+        Kind        = QuoteValueKind.Int32;
         // The int is widened to long here and narrowed back with a plain cast in GetObject, so the
         // round trip is exact.
         Bits        = value;
@@ -34,21 +35,21 @@ internal sealed class FieldCell
 
     public void SetString(string? value)
     {
-        Kind        = SlotIndex.Fourth;
+        Kind        = QuoteValueKind.String;
         Bits        = 0;
         ObjectValue = value;
     }
 
     public void SetEmpty()
     {
-        Kind        = SlotIndex.Fifth;
+        Kind        = QuoteValueKind.DbNull;
         Bits        = 0;
         ObjectValue = DBNull.Value;
     }
 
     public void SetObject(object? value)
     {
-        Kind        = SlotIndex.Sixth;
+        Kind        = QuoteValueKind.Other;
         Bits        = 0;
         ObjectValue = value;
     }
@@ -75,7 +76,7 @@ internal sealed class FieldCell
     {
         switch (Kind)
         {
-            case SlotIndex.Third:
+            case QuoteValueKind.Double:
             {
                 // 若已经是装箱对象直接返回，否则从 Bits 恢复、缓存到 ObjectValue 避免重复装箱。
                 if (ObjectValue is double dObj) return dObj;
@@ -83,16 +84,16 @@ internal sealed class FieldCell
                 ObjectValue = value;
                 return value;
             }
-            case SlotIndex.Second:
+            case QuoteValueKind.Int32:
             {
                 if (ObjectValue is int iObj) return iObj;
                 object value = (int)Bits;
                 ObjectValue = value;
                 return value;
             }
-            case SlotIndex.Fourth: return ObjectValue;
-            case SlotIndex.Fifth: return DBNull.Value;
-            case SlotIndex.Sixth: return ObjectValue;
+            case QuoteValueKind.String: return ObjectValue;
+            case QuoteValueKind.DbNull: return DBNull.Value;
+            case QuoteValueKind.Other: return ObjectValue;
             // A cell never set keeps the default Kind and returns null.
             default: return null;
         }
@@ -101,7 +102,7 @@ internal sealed class FieldCell
     /// <summary>不装箱直接读 double（供热路径使用）。</summary>
     public bool TryGetDouble(out double value)
     {
-        if (Kind == SlotIndex.Third)
+        if (Kind == QuoteValueKind.Double)
         {
             // Reads Bits directly without boxing or touching the ObjectValue cache.
             value = BitConverter.Int64BitsToDouble(Bits);

@@ -2,10 +2,8 @@ using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCenter.Auth;
 using GalvaRia.QuoteCenter.Data;
 using GalvaRia.QuoteCore.Protocols;
-using GalvaRia.ServiceBase.Application;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.Model;
-using GalvaRia.Interface.QuoteRequest;
 using GalvaRia.Logging;
 using System.Net;
 using System.Net.Sockets;
@@ -56,7 +54,7 @@ internal static class TcpConnectHelper
         var settings = ProxyManager.Current;
         // An HTTP or SOCKS5 proxy type with incomplete settings fails here rather than quietly
         // falling back to a direct connection.
-        if (settings.Type is ProxyType.HttpProxy or ProxyType.Socks5Proxy && !settings.IsValid())
+        if (settings.Type is ProxyType.Http or ProxyType.Socks5 && !settings.IsValid())
             throw new InvalidOperationException($"Configured {settings.Type} proxy is incomplete.");
 
         // A null result means no usable proxy, so the connection goes direct. For the system
@@ -66,8 +64,8 @@ internal static class TcpConnectHelper
         // The route label only feeds the log lines. It separates a resolved system proxy from a
         // configured custom one, and a bypassed system proxy from a plain direct route.
         var routeKind = connectionSettings?.IsEnabled == true && connectionSettings.IsValid()
-            ? settings.Type == ProxyType.SystemProxy ? "system-proxy-resolved" : "custom-proxy-configured"
-            : settings.Type == ProxyType.SystemProxy ? "system-proxy-bypassed" : "direct";
+            ? settings.Type == ProxyType.System ? "system-proxy-resolved" : "custom-proxy-configured"
+            : settings.Type == ProxyType.System ? "system-proxy-bypassed" : "direct";
         // The log shows the settings actually used. For a system proxy, these are the resolved
         // settings, not the "system" placeholder.
         var selectedSettings = connectionSettings?.IsEnabled == true && connectionSettings.IsValid()
@@ -243,9 +241,9 @@ internal static class TcpConnectHelper
     {
         return settings.Type switch
         {
-            ProxyType.Direct => null,
-            ProxyType.HttpProxy or ProxyType.Socks5Proxy => settings.IsValid() ? settings : null,
-            ProxyType.SystemProxy => SystemProxyResolver.ResolveForTcpTarget(host, port),
+            ProxyType.None => null,
+            ProxyType.Http or ProxyType.Socks5 => settings.IsValid() ? settings : null,
+            ProxyType.System => SystemProxyResolver.ResolveForTcpTarget(host, port),
             _ => null,
         };
     }

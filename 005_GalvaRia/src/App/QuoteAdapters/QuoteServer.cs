@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using GalvaRia.Http;
 using GalvaRia.Logging;
 using GalvaRia.Model;
+using GalvaRia.QuoteCenter.Data;
 using GalvaRia.QuoteCore.Protocols;
 
 namespace App.QuoteAdapters;
@@ -27,8 +28,8 @@ internal sealed class QuoteServer : IProtocolSessionTarget
     /// assigns one.
     /// </summary>
     private string[] serviceTags = [string.Empty];
-    private PairState priority;
-    private ToggleState groupType;
+    private DataServerGroupPriority priority;
+    private DataServerGroupType groupType;
     private string hostOrIp = string.Empty;
     private string tagString = string.Empty;
     private short port;
@@ -39,13 +40,13 @@ internal sealed class QuoteServer : IProtocolSessionTarget
         set => serviceTags = value;
     }
 
-    public PairState Priority
+    public DataServerGroupPriority Priority
     {
         get => priority;
         set => priority = value;
     }
 
-    public ToggleState GroupType
+    public DataServerGroupType GroupType
     {
         get => groupType;
         set => groupType = value;
@@ -126,7 +127,7 @@ internal sealed class QuoteServer : IProtocolSessionTarget
     {
         // Only off-mode servers with a host name and DoH enabled fall back, and at most once every
         // 30 seconds per server.
-        if (GroupType == ToggleState.Off &&
+        if (GroupType == DataServerGroupType.V2 &&
             DohDnsIntegration.Enabled &&
             resolver.CanRetryV2WithSystemDns &&
             !IPAddress.TryParse(HostOrIp, out _) &&

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Xml.Linq;
 using GalvaRia.Logging;
+using GalvaRia.QuoteCenter.Data;
 
 namespace App.QuoteAdapters;
 
@@ -62,8 +63,8 @@ internal static class ServerConfigParser
                 HostOrIp = text3,
                 Port = result,
                 ServiceTags = array3,
-                Priority = PairState.Disabled,
-                GroupType = ToggleState.Off
+                Priority = DataServerGroupPriority.Primary,
+                GroupType = DataServerGroupType.V2
             };
             list.Add(QuoteGroupData);
             LogHelper.Quote.LogInfo($"ParseAuthServerGroupsV2: index={list.Count - 1}, host={QuoteGroupData.HostOrIp}, port={QuoteGroupData.Port}, tags={JoinTags(array3)}, record={text2}");
@@ -124,8 +125,8 @@ internal static class ServerConfigParser
                 HostOrIp = text3,
                 Port = result,
                 ServiceTags = array3,
-                Priority = PairState.Disabled,
-                GroupType = ToggleState.On
+                Priority = DataServerGroupPriority.Primary,
+                GroupType = DataServerGroupType.V3
             };
             // Only a literal IP is seeded here; a host name is left for DNS to add addresses
             // later.
@@ -174,7 +175,7 @@ internal static class ServerConfigParser
         return list;
     }
 
-    internal static List<QuoteServer> ParseConfiguredServers(IEnumerable<XElement> items, ToggleState groupType)
+    internal static List<QuoteServer> ParseConfiguredServers(IEnumerable<XElement> items, DataServerGroupType groupType)
     {
         List<QuoteServer> list = [];
         foreach (XElement item in items)
@@ -191,7 +192,7 @@ internal static class ServerConfigParser
             }
 
             // Priority is left at its default here, unlike the V2 and V3 parsers that set
-            // Disabled.
+            // Primary.
             list.Add(new QuoteServer()
             {
                 HostOrIp = value,

@@ -44,7 +44,7 @@ namespace GalvaRia.QuoteCenter
             var configured = ProxyManager.Current;
             // An incomplete SOCKS5 or HTTP CONNECT proxy fails here. Otherwise
             // ResolveEffectiveProxy would return null and the connect would silently go direct.
-            if (configured.Type is ProxyType.Socks5 or ProxyType.HttpConnect && !configured.IsValid())
+            if (configured.Type is ProxyType.Socks5 or ProxyType.Http && !configured.IsValid())
                 throw new InvalidOperationException($"Configured {configured.Type} proxy is incomplete.");
 
             var effective = ResolveEffectiveProxy(configured, host, port);
@@ -159,7 +159,7 @@ namespace GalvaRia.QuoteCenter
             return configured.Type switch
             {
                 ProxyType.None => null,
-                ProxyType.Socks5 or ProxyType.HttpConnect => configured.IsValid() ? configured : null,
+                ProxyType.Socks5 or ProxyType.Http => configured.IsValid() ? configured : null,
                 ProxyType.System => SystemProxyResolver.ResolveForTcpTarget(host, port),
                 _ => null
             };

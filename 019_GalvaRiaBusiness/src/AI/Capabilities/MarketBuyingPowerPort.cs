@@ -146,8 +146,8 @@ public sealed class MarketBuyingPowerPort : IMarketBuyingPowerPort
         var normalized = value?.Trim().ToLowerInvariant() ?? string.Empty;
         return normalized switch
         {
-            "sell" or "short" or "卖" or "卖出" => OrderSide.short_,
-            _ => OrderSide.buy,
+            "sell" or "short" or "卖" or "卖出" => OrderSide.Sell,
+            _ => OrderSide.Buy,
         };
     }
 
@@ -159,10 +159,10 @@ public sealed class MarketBuyingPowerPort : IMarketBuyingPowerPort
         var normalized = value?.Trim().ToLowerInvariant() ?? string.Empty;
         return normalized switch
         {
-            "arbitrage" or "套利" => HedgeFlag.arbitrage,
-            "hedge" or "套保" => HedgeFlag.hedge,
-            "market_maker" or "marketmaker" or "做市商" => HedgeFlag.market_maker,
-            _ => HedgeFlag.speculation,
+            "arbitrage" or "套利" => HedgeFlag.Arbitrage,
+            "hedge" or "套保" => HedgeFlag.Hedge,
+            "market_maker" or "marketmaker" or "做市商" => HedgeFlag.MarketMaker,
+            _ => HedgeFlag.Speculation,
         };
     }
 

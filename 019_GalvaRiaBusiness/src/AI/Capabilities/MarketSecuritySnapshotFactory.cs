@@ -77,9 +77,9 @@ internal static class MarketSecuritySnapshotFactory
          return ("Forex", "外汇");
       }
 
-      // Only the generic FinancialInstrument class is refined by market lookup. An unrecognised
+      // Only the generic class (None) is refined by market lookup. An unrecognised
       // instrument type keeps the generic class.
-      if (productClass == ProductClass.FinancialInstrument &&
+      if (productClass == ProductClass.None &&
           CapabilityMarketInstrumentTypes.TryResolve(market.ToString(), out var instrumentType))
       {
          switch (instrumentType)
@@ -108,14 +108,14 @@ internal static class MarketSecuritySnapshotFactory
 
       if (market.IsOption())
       {
-         return ProductClass.FuturesOption;
+         return ProductClass.Option;
       }
 
       if (market.IsChinaStock())
       {
-         return ProductClass.ChinaStock;
+         return ProductClass.Stock;
       }
 
-      return ProductClass.FinancialInstrument;
+      return ProductClass.None;
    }
 }

@@ -329,10 +329,10 @@ public sealed class MarketUniversePort : IMarketUniversePort
         // An unknown universe maps to no product classes, which gives an empty local list.
         return normalizedUniverse switch
         {
-            "futures" or "future" or "期货" => [ProductClass.Future],
-            "options" or "option" or "期权" => [ProductClass.Option, ProductClass.Option2],
-            "stockoption" or "stock_option" or "股票期权" => [ProductClass.Option2],
-            "套利" or "arbitrage" => [ProductClass.SpreadOption],
+            "futures" or "future" or "期货" => [ProductClass.Futures],
+            "options" or "option" or "期权" => [ProductClass.Option, ProductClass.StockOption],
+            "stockoption" or "stock_option" or "股票期权" => [ProductClass.StockOption],
+            "套利" or "arbitrage" => [ProductClass.Arbitrage],
             "证券" or "基金" or "fund" or "stock" => [ProductClass.Stock],
             _ => Array.Empty<ProductClass>()
         };

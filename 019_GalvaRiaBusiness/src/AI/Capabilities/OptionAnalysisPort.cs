@@ -434,7 +434,7 @@ public sealed class OptionAnalysisPort : IOptionAnalysisPort
 
         if (!Security.IsNullOrBad(targetSecurity) && targetSecurity.Market.IsOnlyChinaFutures())
         {
-            var futuresCode = new Code_F(targetSecurity.Code.ToString()!, Exchange_F.UNKNOWN);
+            var futuresCode = new Code_F(targetSecurity.Code.ToString()!, Exchange_F.NONE);
             if (!string.IsNullOrWhiteSpace(futuresCode.InstrumentId)
                 && VarietyManager.VarietyInfos.TryGetValue(futuresCode.GetVarietyCode(), out var variety)
                 && variety.PriceStep > 0)

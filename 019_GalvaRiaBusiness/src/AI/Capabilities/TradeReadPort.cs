@@ -503,9 +503,9 @@ public sealed class TradeReadPort : ITradeReadPort
         return normalized switch
         {
             "open" or "active" or "可撤" or "未完成" => orders.Where(item => item.IsOpen()),
-            "已撤" or "cancelled" or "canceled" => orders.Where(item => item.Status == OrderStatus.Cancelled),
+            "已撤" or "cancelled" or "canceled" => orders.Where(item => item.Status == OrderStatus.Canceled),
             "filled" or "已成" or "成交" => orders.Where(item => item.Status == OrderStatus.PartialFilled || item.Status == OrderStatus.Filled),
-            "failed" or "失败" or "拒绝" or "rejected" => orders.Where(item => item.Status == OrderStatus.ParkedFail || item.Status == OrderStatus.InvalidOrder),
+            "failed" or "失败" or "拒绝" or "rejected" => orders.Where(item => item.Status == OrderStatus.Rejected),
             _ => orders
         };
     }
@@ -555,7 +555,7 @@ public sealed class TradeReadPort : ITradeReadPort
         {
             "arbitrage" or "套利" => HedgeFlag.Arbitrage,
             "套保" or "hedge" => HedgeFlag.Hedge,
-            "marketmaker" or "market_maker" or "做市商" => HedgeFlag.MarketMarker,
+            "marketmaker" or "market_maker" or "做市商" => HedgeFlag.MarketMaker,
             _ => HedgeFlag.Speculation
         };
     }

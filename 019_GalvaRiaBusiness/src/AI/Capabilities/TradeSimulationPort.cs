@@ -99,7 +99,7 @@ public sealed class TradeSimulationPort : ITradeSimulationPort
         var margin = 0d;
         // Margin is only estimated for opening orders with a positive price; for closes, or when
         // no price could be found, estimatedMargin stays 0 in the result.
-        if (offset == Offset.OPEN && price > 0d)
+        if (offset == Offset.Open && price > 0d)
         {
             margin = await _marginService.GetMarginForSideAsync(
                 account,
@@ -120,11 +120,11 @@ public sealed class TradeSimulationPort : ITradeSimulationPort
 
         // Close, close-today and close-yesterday are all checked against the same pooled position
         // total; today and prior-day holdings are not separated here.
-        if (offset != Offset.OPEN)
+        if (offset != Offset.Open)
         {
             // Closing a buy (BID) consumes short positions and closing a sell consumes long ones,
             // so the side is flipped to find which holdings this order would close.
-            var requiredSide = side == OrderSide.BID ? PosSide.SHORT : PosSide.LONG;
+            var requiredSide = side == OrderSide.Buy ? PosSide.Short : PosSide.Long;
             // Only unfrozen quantity counts as closable; Math.Max keeps a position whose frozen
             // amount exceeds its size from lowering the total, e.g. 3 held with 5 frozen adds 0,
             // not -2.
@@ -237,7 +237,7 @@ public sealed class TradeSimulationPort : ITradeSimulationPort
     private static OrderSide ParseOrderSide(string? value)
     {
         var text = value?.Trim().ToLowerInvariant() ?? string.Empty;
-        return text is "sell" or "short" or "卖" or "卖出" ? OrderSide.SELL : OrderSide.BID;
+        return text is "sell" or "short" or "卖" or "卖出" ? OrderSide.Sell : OrderSide.Buy;
     }
 
     /// <summary>
@@ -248,10 +248,10 @@ public sealed class TradeSimulationPort : ITradeSimulationPort
         var text = value?.Trim().ToLowerInvariant() ?? string.Empty;
         return text switch
         {
-            "close" or "平" or "平仓" => Offset.CLOSE,
-            "平今" or "closetoday" or "close_today" => Offset.CLOSETODAY,
-            "平昨" or "closeyesterday" or "close_yesterday" => Offset.CLOSEYESTERDAY,
-            _ => Offset.OPEN
+            "close" or "平" or "平仓" => Offset.Close,
+            "平今" or "closetoday" or "close_today" => Offset.CloseToday,
+            "平昨" or "closeyesterday" or "close_yesterday" => Offset.CloseYesterday,
+            _ => Offset.Open
         };
     }
 
@@ -263,10 +263,10 @@ public sealed class TradeSimulationPort : ITradeSimulationPort
         var text = value?.Trim().ToLowerInvariant() ?? string.Empty;
         return text switch
         {
-            "arbitrage" or "套利" => HedgeFlag.ARBITRAGE,
-            "套保" or "hedge" => HedgeFlag.HEDGE,
-            "marketmaker" or "market_maker" or "做市商" => HedgeFlag.MARKETMAKER,
-            _ => HedgeFlag.SPECULATION
+            "arbitrage" or "套利" => HedgeFlag.Arbitrage,
+            "套保" or "hedge" => HedgeFlag.Hedge,
+            "marketmaker" or "market_maker" or "做市商" => HedgeFlag.MarketMaker,
+            _ => HedgeFlag.Speculation
         };
     }
 }

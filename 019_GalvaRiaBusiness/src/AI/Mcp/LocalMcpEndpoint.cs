@@ -5,9 +5,11 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Interface.AI;
 using GalvaRia.Util;
+using Microsoft.AspNetCore.Http;
 
 namespace GalvaRia.Business.AI.Mcp;
 
@@ -24,6 +26,7 @@ internal sealed class LocalMcpEndpoint
     private readonly IAIAuditTrail _auditTrail;
     private readonly McpSessionRegistry _sessions = new();
     private readonly McpRequestBudget _budget = new();
+    private IReadOnlyDictionary<string, ExportedTool>? _toolExports;
 
     public LocalMcpEndpoint(
         IAICommandCatalog commandCatalog,
@@ -37,34 +40,61 @@ internal sealed class LocalMcpEndpoint
         _auditTrail = auditTrail;
     }
 
-    public async Task HandleAsync(HttpListenerContext context, LocalMcpAdapterOptions options)
+    /// <summary>
+    /// Null or empty exports keep every catalog tool under its own name. Otherwise each export is
+    /// resolved and its schema projected now, so a bad schema fails the start rather than a call;
+    /// exports whose internal tool is not in the catalog are left out.
+    /// </summary>
+    public void ConfigureToolExports(IReadOnlyList<LocalMcpToolExport>? exports)
     {
-        var method = context.Request.HttpMethod.ToUpperInvariant();
+        if (exports is null || exports.Count == 0)
+        {
+            _toolExports = null;
+            return;
+        }
+
+        var resolved = new Dictionary<string, ExportedTool>(StringComparer.Ordinal);
+        foreach (var export in exports)
+        {
+            var descriptor = _commandCatalog.Find(export.InternalName);
+            if (descriptor == null)
+            {
+                continue;
+            }
+
+            var inputSchema = export.ProjectInputSchema?.Invoke(descriptor.InputSchema) ?? descriptor.InputSchema;
+            resolved[export.ExternalName] = new ExportedTool(export, inputSchema);
+        }
+
+        _toolExports = resolved;
+    }
+
+    public async Task HandleAsync(HttpContext context, LocalMcpAdapterOptions options, CancellationToken cancellationToken)
+    {
+        var method = context.Request.Method.ToUpperInvariant();
         if (method == "POST")
         {
-            await HandlePostAsync(context, options).ConfigureAwait(false);
+            await HandlePostAsync(context, options, cancellationToken).ConfigureAwait(false);
             return;
         }
 
         if (method == "DELETE")
         {
-            var deleteSessionId = context.Request.Headers["Mcp-Session-Id"] ?? string.Empty;
+            var deleteSessionId = context.Request.Headers["Mcp-Session-Id"].ToString();
             _sessions.Remove(deleteSessionId);
             context.Response.StatusCode = (int)HttpStatusCode.NoContent;
-            context.Response.ContentLength64 = 0;
-            context.Response.Close();
+            context.Response.ContentLength = 0;
             return;
         }
 
         context.Response.Headers["Allow"] = "POST, DELETE";
         context.Response.StatusCode = (int)HttpStatusCode.MethodNotAllowed;
-        context.Response.ContentLength64 = 0;
-        context.Response.Close();
+        context.Response.ContentLength = 0;
     }
 
-    private async Task HandlePostAsync(HttpListenerContext context, LocalMcpAdapterOptions options)
+    private async Task HandlePostAsync(HttpContext context, LocalMcpAdapterOptions options, CancellationToken cancellationToken)
     {
-        var body = await ReadBodyAsync(context, options.MaxRequestBodyBytes).ConfigureAwait(false);
+        var body = await ReadBodyAsync(context, options.MaxRequestBodyBytes, cancellationToken).ConfigureAwait(false);
         if (body == null)
         {
             return;
@@ -131,8 +161,7 @@ internal sealed class LocalMcpEndpoint
                 if (responses.Count == 0)
                 {
                     context.Response.StatusCode = (int)HttpStatusCode.Accepted;
-                    context.Response.ContentLength64 = 0;
-                    context.Response.Close();
+                    context.Response.ContentLength = 0;
                     return;
                 }
 
@@ -146,8 +175,7 @@ internal sealed class LocalMcpEndpoint
             if (response2 == null)
             {
                 context.Response.StatusCode = (int)HttpStatusCode.Accepted;
-                context.Response.ContentLength64 = 0;
-                context.Response.Close();
+                context.Response.ContentLength = 0;
                 return;
             }
 
@@ -156,7 +184,7 @@ internal sealed class LocalMcpEndpoint
     }
 
     private async Task<object?> DispatchSingleAsync(
-        HttpListenerContext context,
+        HttpContext context,
         LocalMcpAdapterOptions options,
         JsonElement msg,
         bool isBatch)
@@ -197,7 +225,7 @@ internal sealed class LocalMcpEndpoint
 
         // Every request except initialize must carry the Mcp-Session-Id issued by initialize. In a
         // batch, all items share the same header.
-        var sessionId = context.Request.Headers["Mcp-Session-Id"] ?? string.Empty;
+        var sessionId = context.Request.Headers["Mcp-Session-Id"].ToString();
         var session = _sessions.Touch(sessionId);
         if (session == null)
         {
@@ -220,13 +248,13 @@ internal sealed class LocalMcpEndpoint
             "ping" => McpJsonRpc.Success(id, new { }),
             "tools/list" => HandleToolsList(id, options),
             "tools/call" => await HandleToolsCallAsync(session, id, parameters, options).ConfigureAwait(false),
-            "resources/list" => HandleResourcesList(id, options),
-            "resources/read" => await HandleResourcesReadAsync(id, parameters, options).ConfigureAwait(false),
+            "resources/list" when options.ExposeResourceMethods => HandleResourcesList(id, options),
+            "resources/read" when options.ExposeResourceMethods => await HandleResourcesReadAsync(id, parameters, options).ConfigureAwait(false),
             _ => McpJsonRpc.Error(id, -32601, "不支持的方法: " + method)
         };
     }
 
-    private object HandleInitialize(HttpListenerContext context, JsonElement id, JsonElement parameters, LocalMcpAdapterOptions options)
+    private object HandleInitialize(HttpContext context, JsonElement id, JsonElement parameters, LocalMcpAdapterOptions options)
     {
         var requestedVersion = "2025-03-26";
         string? clientName = null;
@@ -284,11 +312,11 @@ internal sealed class LocalMcpEndpoint
     /// Only notifications/initialized has an effect. Other notifications, or an unknown session id,
     /// are ignored without any reply.
     /// </summary>
-    private void HandleNotification(HttpListenerContext context, string method)
+    private void HandleNotification(HttpContext context, string method)
     {
         if (method == "notifications/initialized")
         {
-            var sessionId = context.Request.Headers["Mcp-Session-Id"] ?? string.Empty;
+            var sessionId = context.Request.Headers["Mcp-Session-Id"].ToString();
             var session = _sessions.Touch(sessionId);
             if (session != null)
             {
@@ -300,21 +328,28 @@ internal sealed class LocalMcpEndpoint
     private object HandleToolsList(JsonElement id, LocalMcpAdapterOptions options)
     {
         // 先挑出当前配置允许暴露的工具，避免声明一个实际无法调用的面。
-        var tools = _commandCatalog.List()
-            .Where(tool => options.AllowMutatingTools || !tool.IsMutating)
-            .Where(tool => options.AllowSensitiveReads || !IsSensitiveTool(tool))
+        // With exports configured, only exported tools are listed, under their external names and
+        // projected schemas.
+        var exports = _toolExports;
+        var tools = (exports == null
+                ? _commandCatalog.List().Select(tool => (Name: tool.Name, Tool: tool, InputSchema: tool.InputSchema))
+                : exports.Select(pair => (Name: pair.Key, Tool: _commandCatalog.Find(pair.Value.Export.InternalName), InputSchema: pair.Value.InputSchema))
+                    .Where(entry => entry.Tool != null)
+                    .Select(entry => (entry.Name, Tool: entry.Tool!, entry.InputSchema)))
+            .Where(entry => options.AllowMutatingTools || !entry.Tool.IsMutating)
+            .Where(entry => options.AllowSensitiveReads || !IsSensitiveTool(entry.Tool))
             .ToArray();
 
         // 工具名本身必须保持 AI 指令名称稳定；标题使用 MCP 标准 title 或从描述前缀安全推断。
         var mcpTools = new List<object>(tools.Length);
-        foreach (var tool in tools)
+        foreach (var (toolName, tool, inputSchema) in tools)
         {
             var item = new Dictionary<string, object?>
             {
-                ["name"] = tool.Name,
+                ["name"] = toolName,
                 ["title"] = ResolveToolTitle(tool),
                 ["description"] = BuildToolDescription(tool),
-                ["inputSchema"] = ParseJsonOrEmpty(tool.InputSchema),
+                ["inputSchema"] = ParseJsonOrEmpty(inputSchema),
                 ["annotations"] = BuildToolAnnotations(tool)
             };
             // outputSchema is emitted only when it parses as a JSON object. A blank, broken or
@@ -345,7 +380,16 @@ internal sealed class LocalMcpEndpoint
             return McpJsonRpc.Error(id, -32602, "缺少 name 字段。");
         }
 
-        var descriptor = _commandCatalog.Find(name);
+        // With exports configured, the name must be an exported external name; the call goes to
+        // its internal tool.
+        ExportedTool? exported = null;
+        var exports = _toolExports;
+        if (exports != null && !exports.TryGetValue(name, out exported))
+        {
+            return McpJsonRpc.Error(id, -32601, "未找到工具: " + name);
+        }
+
+        var descriptor = _commandCatalog.Find(exported?.Export.InternalName ?? name);
         if (descriptor == null)
         {
             return McpJsonRpc.Error(id, -32601, "未找到工具: " + name);
@@ -378,6 +422,19 @@ internal sealed class LocalMcpEndpoint
         if (sensitiveRead && !_budget.TryAcquireSensitiveRequests(1, options.MaxSensitiveRequestsPerMinute, out var retryAfterSeconds))
         {
             return McpJsonRpc.Error(id, -32000, "敏感读取频率超出本地安全限制，请稍后重试。", new { code = "sensitive_rate_limit_exceeded", retryAfterSeconds });
+        }
+
+        // An exported tool checks its arguments against the tool's original input schema first.
+        if (exported?.Export.ValidateArguments is { } validate)
+        {
+            using var emptyArguments = JsonDocument.Parse("{}");
+            var validationError = validate(
+                descriptor.InputSchema,
+                arguments.ValueKind == JsonValueKind.Undefined ? emptyArguments.RootElement : arguments);
+            if (validationError != null)
+            {
+                return McpJsonRpc.Error(id, -32602, validationError);
+            }
         }
 
         // Arguments that are not an object or an array, including missing ones, are passed on as
@@ -663,7 +720,7 @@ internal sealed class LocalMcpEndpoint
         };
     }
 
-    private async Task<object?> RespondErrorAsync(HttpListenerContext context, int statusCode, JsonElement id, int code, string message)
+    private async Task<object?> RespondErrorAsync(HttpContext context, int statusCode, JsonElement id, int code, string message)
     {
         // A default id has ValueKind Undefined and is written as null. An id that is present is
         // echoed back.
@@ -675,11 +732,11 @@ internal sealed class LocalMcpEndpoint
         return null;
     }
 
-    private static async Task<string?> ReadBodyAsync(HttpListenerContext context, int maxBytes)
+    private static async Task<string?> ReadBodyAsync(HttpContext context, int maxBytes, CancellationToken cancellationToken)
     {
         // This is a fast rejection based on the declared length. The streaming check below still
         // catches chunked or mislabeled bodies.
-        if (context.Request.ContentLength64 > maxBytes)
+        if (context.Request.ContentLength > maxBytes)
         {
             await WriteJsonAsync(context.Response, (int)HttpStatusCode.RequestEntityTooLarge,
                 McpJsonRpc.ErrorWithoutId(-32600, $"MCP 请求体不能超过 {maxBytes} 字节。")).ConfigureAwait(false);
@@ -692,7 +749,7 @@ internal sealed class LocalMcpEndpoint
         var chunk = new byte[8192];
         while (true)
         {
-            var bytesRead = await context.Request.InputStream.ReadAsync(chunk).ConfigureAwait(false);
+            var bytesRead = await context.Request.Body.ReadAsync(chunk, cancellationToken).ConfigureAwait(false);
             if (bytesRead == 0)
             {
                 break;
@@ -714,16 +771,18 @@ internal sealed class LocalMcpEndpoint
         return Encoding.UTF8.GetString(buffer.ToArray());
     }
 
-    private static async Task WriteJsonAsync(HttpListenerResponse response, int statusCode, object payload)
+    private static async Task WriteJsonAsync(HttpResponse response, int statusCode, object payload)
     {
-        // Every writer closes the response, so nothing may write to it afterwards.
+        // Every writer completes the response, so nothing may write to it afterwards.
         var bytes = JsonSerializer.SerializeToUtf8Bytes(payload, McpJsonRpc.Options);
         response.StatusCode = statusCode;
         response.ContentType = "application/json; charset=utf-8";
-        response.ContentLength64 = bytes.Length;
-        await response.OutputStream.WriteAsync(bytes).ConfigureAwait(false);
-        response.Close();
+        response.ContentLength = bytes.Length;
+        await response.Body.WriteAsync(bytes).ConfigureAwait(false);
+        await response.CompleteAsync().ConfigureAwait(false);
     }
+
+    private sealed record ExportedTool(LocalMcpToolExport Export, string InputSchema);
 }
 
 internal static class McpJsonRpc

@@ -316,4 +316,11 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
     private static bool IsDeleteAllTargetPeriod(string? candidatePeriod, string? normalPeriod) =>
         string.Equals(candidatePeriod, normalPeriod, StringComparison.Ordinal) ||
         string.Equals(candidatePeriod, "69632", StringComparison.Ordinal);
+    /// <summary>
+    /// Market and code compare case-insensitively here, while period compares ordinally.
+    /// </summary>
+    private static bool IsSameDeleteAllScope(DrawLineCloudDeleteAllScope left, DrawLineCloudDeleteAllScope right) =>
+        string.Equals(left.Market, right.Market, StringComparison.OrdinalIgnoreCase) &&
+        string.Equals(left.Code, right.Code, StringComparison.OrdinalIgnoreCase) &&
+        string.Equals(left.Period, right.Period, StringComparison.Ordinal);
 }

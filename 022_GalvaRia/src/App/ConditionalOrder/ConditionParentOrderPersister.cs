@@ -4,10 +4,11 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using GalvaRia.Interface.Trade;
 using GalvaRia.ServiceBase.Configuration;
+using GalvaRia.TradeCenter.ConditionOrders;
 
 namespace App.ConditionalOrder;
 
-internal sealed class ConditionParentOrderPersister : UserJsonConfigPersister<ParentOrderSnapshot>
+internal sealed class ConditionParentOrderPersister : UserJsonConfigPersister<CondiParentOrderListModel>
 {
     private const string FileName = "condition-parent-orders.json";
 
@@ -24,12 +25,12 @@ internal sealed class ConditionParentOrderPersister : UserJsonConfigPersister<Pa
     {
     }
 
-    protected override ParentOrderSnapshot CreateDefault()
+    protected override CondiParentOrderListModel CreateDefault()
     {
-        return new ParentOrderSnapshot();
+        return new CondiParentOrderListModel();
     }
 
-    protected override void NormalizeAfterLoad(ParentOrderSnapshot config, JsonObject? source)
+    protected override void NormalizeAfterLoad(CondiParentOrderListModel config, JsonObject? source)
     {
         // An entry without ParentOrderId or ChildOrderNos is dropped, and the order of the
         // remaining entries stays as loaded.

@@ -7,10 +7,8 @@ using GalvaRia.Trade.Abstractions;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.TradeAdapter.Helpers;
-using GalvaRia.Model.Comparers;
 using GalvaRia.Util;
 using GalvaRia.Logging;
-using TradeCallerManager = GalvaRia.TradeAdapter.TradeCallerManager;
 
 using GalvaRia.Interface.Trade;
 using System.Threading.Tasks;

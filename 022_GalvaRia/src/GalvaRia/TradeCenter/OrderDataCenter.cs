@@ -1,7 +1,6 @@
 using GalvaRia.Interface.Trade;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Swap;
 using GalvaRia.Model.Quote;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.Instruments;

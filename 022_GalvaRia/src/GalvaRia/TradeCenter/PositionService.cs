@@ -8,7 +8,6 @@ using GalvaRia.Trade.Abstractions;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.TradeAdapter;
-using GalvaRia.TradeAdapter.TradeCalls;
 using GalvaRia.Util;
 
 

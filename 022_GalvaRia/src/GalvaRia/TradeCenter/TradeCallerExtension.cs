@@ -64,7 +64,7 @@ public static class TradeCallerExtension
     /// </summary>
     /// <param name="symbol">合约</param>
     /// <param name="exchange">交易所</param>
-    public static async Task<MarginInfo> GetMargin(this TradeCaller tradeCaller, string symbol, Exchange_F exchange, double price, int volume, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<MarginInfo> GetMargin(this TradeCaller tradeCaller, string symbol, Exchange_F exchange, double price, int volume, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         var code = new Code_F(symbol, exchange);
         return await GetMargin(tradeCaller, code, price, volume, hedgeFlag).ConfigureAwait(false);
@@ -74,7 +74,7 @@ public static class TradeCallerExtension
     /// </summary>
     /// <param name="symbol">合约</param>
     /// <param name="exchange">交易所</param>
-    public static async Task<MarginInfo> GetMargin(this TradeCaller tradeCaller, Code_F code, double price, int volume, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<MarginInfo> GetMargin(this TradeCaller tradeCaller, Code_F code, double price, int volume, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         MarginInfo marginEntity = new();
         if (tradeCaller == null)
@@ -163,7 +163,7 @@ public static class TradeCallerExtension
     /// <summary>
     /// 合约的保证金
     /// </summary>
-    public static async Task<ContractMargin?> GetContractMargin(this TradeCaller tradeCaller,  Code_F code, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<ContractMargin?> GetContractMargin(this TradeCaller tradeCaller,  Code_F code, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         var result = await tradeCaller.GetContractMargin(new()
         {
@@ -245,7 +245,7 @@ public static class TradeCallerExtension
     /// </summary>
     /// <param name="code"></param>
     /// <returns></returns>
-    public static async Task<MarginInfo> GetOptionMarginAsync(TradeCaller tradeCaller, Code_F code, double price, double optionPreSettlementPx, double futurePreSettlementPx, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<MarginInfo> GetOptionMarginAsync(TradeCaller tradeCaller, Code_F code, double price, double optionPreSettlementPx, double futurePreSettlementPx, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         if (!Discovery.VarietyInfos.TryGetValue(code.GetVarietyCode(), out VarietyInfo? variety))
         {
@@ -272,7 +272,7 @@ public static class TradeCallerExtension
     /// </summary>
     /// <param name="code"></param>
     /// <returns></returns>
-    public static async Task<MarginInfo> GetCFFEXOptionMarginAsync(TradeCaller tradeCaller, string symbol, Exchange_F exchange, double price, double optionPreSettlementPx, double futurePreClosePx, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<MarginInfo> GetCFFEXOptionMarginAsync(TradeCaller tradeCaller, string symbol, Exchange_F exchange, double price, double optionPreSettlementPx, double futurePreClosePx, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         MarginInfo marginEntity = new();
         var code = new Code_F(symbol, exchange);
@@ -447,7 +447,7 @@ public static class TradeCallerExtension
     /// </summary>
     /// <param name="code"></param>
     /// <returns></returns>
-    public static async Task<MarginInfo> GetOptionMargin(TradeCaller tradeCaller, Code_F code, double price, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<MarginInfo> GetOptionMargin(TradeCaller tradeCaller, Code_F code, double price, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         MarginInfo result = new();
         //计算保证金
@@ -497,7 +497,7 @@ public static class TradeCallerExtension
     /// <param name="exchange"></param>
     /// <param name="price">委托价格</param>
     /// <returns></returns>
-    public static async Task<MarginInfo> GetCFFEXOptionMargin(TradeCaller tradeCaller, string symbol, Exchange_F exchange, double price, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+    public static async Task<MarginInfo> GetCFFEXOptionMargin(TradeCaller tradeCaller, string symbol, Exchange_F exchange, double price, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
     {
         MarginInfo marginEntity = new();
         var code = new Code_F(symbol, exchange);

@@ -2,7 +2,6 @@ using GalvaRia.Interface.Trade;
 using GalvaRia.Interface.TradeConnect;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Exceptions;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.TradeAdapter;

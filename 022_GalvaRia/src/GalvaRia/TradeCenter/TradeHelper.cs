@@ -236,7 +236,7 @@ namespace GalvaRia.TradeCenter
             return orderArgs;
         }
 
-        public ResultInfo<PosSide> GetTwoLegArbitrageClosePosSide(BrokerAccount account, string symbol, Exchange_F exchange, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+        public ResultInfo<PosSide> GetTwoLegArbitrageClosePosSide(BrokerAccount account, string symbol, Exchange_F exchange, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
         {
             if (account == null || string.IsNullOrEmpty(symbol) || !new Code_F(symbol, exchange).TryGetLegCodes(out var leftLeg, out var rightRleg))
                 return new ResultInfo<PosSide>(-1, "组合合约腿信息获取失败", PosSide.empty);
@@ -258,7 +258,7 @@ namespace GalvaRia.TradeCenter
             return new ResultInfo<PosSide>(-1, "该合约未建仓，无法进行平仓操作！", PosSide.empty);
         }
 
-        public int GetTwoLegArbitrageEnableVolume(BrokerAccount account, string symbol, Exchange_F exchange, HedgeFlag hedgeFlag = HedgeFlag.Spec)
+        public int GetTwoLegArbitrageEnableVolume(BrokerAccount account, string symbol, Exchange_F exchange, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
         {
             if (account == null || string.IsNullOrEmpty(symbol) || !IsTwoLegArbitrageExchange(exchange))
                 return 0;
@@ -284,7 +284,7 @@ namespace GalvaRia.TradeCenter
 
         public List<SendOrderArg> CloseTwoLegArbitrageOrderArgs(BrokerAccount account, string symbol, Exchange_F exchange,
             PosSide posSide, int volume, double price, OrderType orderType = OrderType.Limit,
-            HedgeFlag hedgeFlag = HedgeFlag.Spec)
+            HedgeFlag hedgeFlag = HedgeFlag.Speculation)
         {
             var orderArgs = new List<SendOrderArg>();
             if (account == null || volume <= 0 || string.IsNullOrEmpty(symbol) || !IsTwoLegArbitrageExchange(exchange))

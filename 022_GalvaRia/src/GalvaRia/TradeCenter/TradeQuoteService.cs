@@ -18,7 +18,7 @@ namespace GalvaRia.TradeCenter;
 public sealed class TradeQuoteService : ITradeQuoteService
 {
     /// <summary>
-    /// Value equality on exchange and symbol, so a symbol under Exchange_F.Unknown is a different
+    /// Value equality on exchange and symbol, so a symbol under Exchange_F.NONE is a different
     /// key from the same symbol under a real exchange.
     /// </summary>
     private readonly record struct QuoteKey(Exchange_F Exchange, string Symbol)
@@ -149,7 +149,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
     }
 
     /// <inheritdoc />
-    public async Task<QuoteInfo?> GetRealTimeQuote(string symbol, Exchange_F exchange = Exchange_F.Unknown)
+    public async Task<QuoteInfo?> GetRealTimeQuote(string symbol, Exchange_F exchange = Exchange_F.NONE)
     {
         if (string.IsNullOrWhiteSpace(symbol))
         {
@@ -307,8 +307,8 @@ public sealed class TradeQuoteService : ITradeQuoteService
     /// <inheritdoc />
     public void QuoteRequestUnSub(int requestID, string symbol)
     {
-        // Matches only keys that were subscribed with Exchange_F.Unknown.
-        QuoteRequestUnSub(requestID, symbol, Exchange_F.Unknown);
+        // Matches only keys that were subscribed with Exchange_F.NONE.
+        QuoteRequestUnSub(requestID, symbol, Exchange_F.NONE);
     }
 
     /// <inheritdoc />
@@ -351,7 +351,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
     /// <inheritdoc />
     public void QuoteRequestUnSub(string symbol)
     {
-        QuoteRequestUnSub(symbol, Exchange_F.Unknown);
+        QuoteRequestUnSub(symbol, Exchange_F.NONE);
     }
 
     private void SubscribeQuotes(List<QuoteKey> keys)
@@ -405,7 +405,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
 
     /// <summary>
     /// Null for non-arbitrage markets. The caller's symbol and exchange are kept so the cache key
-    /// matches the subscription; with Exchange_F.Unknown the exchange is parsed from the symbol.
+    /// matches the subscription; with Exchange_F.NONE the exchange is parsed from the symbol.
     /// </summary>
     private static QuoteKey? GetArbitrageQuoteKey(Security security, string symbol, Exchange_F exchange)
     {
@@ -414,7 +414,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
             return null;
         }
 
-        if (exchange != Exchange_F.Unknown)
+        if (exchange != Exchange_F.NONE)
         {
             return new QuoteKey(exchange, symbol);
         }
@@ -639,7 +639,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
             // When the market yields no code model, the code is parsed again without an exchange.
             if (code.CodeModel is null)
             {
-                var upperCampCode = new Code_F(security.Code.ToString(), Exchange_F.Unknown);
+                var upperCampCode = new Code_F(security.Code.ToString(), Exchange_F.NONE);
                 if (upperCampCode.CodeModel is not null && !upperCampCode.IsBad)
                 {
                     code = upperCampCode;
@@ -802,7 +802,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
                 price = orderSide == OrderSide.Buy ? quote.BidPrice1 : quote.AskPrice1;
                 break;
             case OrderType.XJ_BJ:
-                var code = new Code_F(symbol, Exchange_F.Unknown);
+                var code = new Code_F(symbol, Exchange_F.NONE);
                 if (VarietyManager.VarietyInfos.TryGetValue(code.GetVarietyCode(), out VarietyInfo varietyInfo))
                 {
                     // One tick inside the spread. Example: bid 3500 with tick 1 gives a buy price
@@ -828,7 +828,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
                 decimal middlePrice = quote.AskPrice1.ToDecimal() + quote.BidPrice1.ToDecimal();
                 middlePrice /= 2;
                 decimal order_price_middle = middlePrice;
-                var code1 = new Code_F(symbol, Exchange_F.Unknown);
+                var code1 = new Code_F(symbol, Exchange_F.NONE);
                 if (VarietyManager.VarietyInfos.TryGetValue(code1.GetVarietyCode(), out VarietyInfo varietyInfo1))
                 {
                     if (middlePrice % varietyInfo1.PriceStep.ToDecimal() != 0)
@@ -842,7 +842,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
                 price = (double)order_price_middle;
                 break;
             case OrderType.QH_K:
-                price = GetOverPrice(new Code_F(symbol, Exchange_F.Unknown), orderSide);
+                price = GetOverPrice(new Code_F(symbol, Exchange_F.NONE), orderSide);
                 break;
 
             default:

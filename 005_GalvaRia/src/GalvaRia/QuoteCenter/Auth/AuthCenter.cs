@@ -1,5 +1,6 @@
 using GalvaRia.AuthCore;
 using GalvaRia.AuthCore.DeviceFingerprinting;
+using DevicePlatform;
 using GalvaRia.Http;
 using GalvaRia.Http.Proxy;
 using GalvaRia.Interface.Auth;
@@ -438,8 +439,8 @@ public class AuthCenter : IAuthenticationService, IQuoteAuthRuntime
 		string result = string.Empty;
 		try
 		{
-			Encoding encoding = ((requestType != DeviceRequestType.GARVITIA) ? EncodingHelper.GbkEncoding : Encoding.UTF8);
-			if (requestMethod == HttpRequestMethod.HttpGet)
+			Encoding encoding = ((requestType != DeviceRequestType.DeviceRequestTypeData) ? EncodingHelper.GbkEncoding : Encoding.UTF8);
+			if (requestMethod == HttpRequestMethod.HttpRequestMethodGet)
 			{
 				if (url.Contains(DeviceFingerprintManaged.Instance.AuthHost))
 				{

@@ -20,7 +20,7 @@ public static class CalculatorCenter
     {
         calcobjs = new ConcurrentDictionary<uint, ICalculatorInterface>();
         RegisterCalculator(new App.QuoteAdapters.CalculatorPositionIncreaseDaily());
-        RegisterCalculator(new App.QuoteAdapters.CalculatorPositionIncreaseDailyPercent());
+        RegisterCalculator(new CalculatorPositionIncreaseDailyPercent());
         RegisterCalculator(new App.QuoteAdapters.CalculatorFuturesSpotPrice());
         RegisterCalculator(new App.QuoteAdapters.CalculatorFuturesPriceDiff());
         RegisterCalculator(new CalculatorAmplitude());
@@ -40,7 +40,7 @@ public static class CalculatorCenter
         RegisterCalculator(new CalculatorUsaAfterRisePercentage());
         RegisterCalculator(new CalculatorSecurityBidCount());
         RegisterCalculator(new CalculatorSecurityAskCount());
-        RegisterCalculator(new App.QuoteAdapters.CalculatorNewInVolume());
+        RegisterCalculator(new CalculatorNewInVolume());
     }
 
     public static void RegisterCalculator(ICalculatorInterface calc)

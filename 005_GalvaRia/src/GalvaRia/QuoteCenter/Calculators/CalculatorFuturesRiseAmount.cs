@@ -41,7 +41,7 @@ namespace GalvaRia.QuoteCenter.Calculators
                         IsDouble(prevClose) ? (double)prevClose : double.NaN,
                         settlement,
                         double.NaN,
-                        RiseFallReferenceStrategy.PriorityPreSettlementThenPrevClose);
+                        RiseFallReferenceStrategy.SettlementPreferred);
                     double _ltp = (double)ltp;
                     // NaN when neither settlement nor close is available, e.g. latest 105,
                     // settlement NaN, close 100 gives 5.

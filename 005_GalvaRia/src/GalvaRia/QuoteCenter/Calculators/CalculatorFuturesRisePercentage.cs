@@ -38,7 +38,7 @@ namespace GalvaRia.QuoteCenter.Calculators
                         IsDouble(prevClose) ? (double)prevClose : double.NaN,
                         settlement,
                         double.NaN,
-                        RiseFallReferenceStrategy.PriorityPreSettlementThenPrevClose);
+                        RiseFallReferenceStrategy.SettlementPreferred);
                     double _ltp = (double)ltp;
                     // NaN reference fails both comparisons and falls through to the final NaN; a
                     // zero reference returns NaN to avoid division by zero.

@@ -1,7 +1,6 @@
 using App.QuoteAdapters;
 using GalvaRia.Http;
 using GalvaRia.Interface;
-using GalvaRia.Interface.Header;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Logging;
@@ -9,12 +8,8 @@ using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Diagnostics;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCenter.ReplyData;
-using GalvaRia.QuoteCenter.Sockets;
-using GalvaRia.QuoteCenter.Utility.DQJAgent.Parser;
-using GalvaRia.QuoteCenter.Utility.Log;
 using GalvaRia.QuoteCore.Protocols;
 using GalvaRia.ServiceBase.MarketData;
-using General.Utilities;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -52,6 +47,11 @@ public partial class DataCenter : IQuoteDataCore,
         return response;
     }
 
+    public async Task<DataResponseV3> RequestDataV3Async(ProtocolRequest v3Command)
+    {
+        return await subscriptionManager.RequestV32(v3Command);
+    }
+
     public async Task<string> RequestHttpAgentBodyAsync()
     {
         string method = "method=httpagent";
@@ -64,15 +64,15 @@ public partial class DataCenter : IQuoteDataCore,
         return body;
     }
 
-    public async Task<IDataResponseV2> RequestFutureLinkedSecuritiesDataAsync(IEnumerable<Security> tgts)
+    public async Task<IDataResponseV2> RequestFutureLinkedSecuritiesV2(IEnumerable<Security> tgts)
     {
-        string v2Command = ProtocolV2RequestBuilders.FutureLinkedSecurities(SecurityConverter.ToCodeStrings(tgts));
+        var v2Command = ProtocolV2RequestBuilders.FutureLinkedSecurities(SecurityConverter.ToCodeStrings(tgts));
 
         DataResponseV2 response = await RequestDataV2Async(v2Command);
         return response;
     }
 
-    public async Task<IDataResponseV2> RequestFutureStockRelativeContentAsync()
+    public async Task<IDataResponseV2> RequestFutureStockRelativeContentV2()
     {
         return await RequestDataV2Async(ProtocolV2RequestBuilders.FutureStockRelativeContent());
     }
@@ -92,7 +92,7 @@ public partial class DataCenter : IQuoteDataCore,
             marketText = market.ToString().Substring(0, 3);
         }
 
-        string v3Command = ProtocolV3RequestBuilders.FuturesWatchAssist(marketText, codeBegin, codeEnd);
+        var v3Command = ProtocolV3RequestBuilders.FuturesWatchAssist(marketText, codeBegin, codeEnd);
         DataResponseV3 response = await RequestDataV3Async(v3Command);
 
         // The single response is wrapped in a one-element collection, which the watch data type
@@ -100,20 +100,20 @@ public partial class DataCenter : IQuoteDataCore,
         return new FutureWatchAssistDataV3([response]);
     }
 
-    public async Task<ISearchLikeSecurityReplyData> RequestFuzzySecurityAsync(IEnumerable<string> codes)
+    public async Task<ISearchLikeSecurityReplyData> RequestFuzzySecurityV2(IEnumerable<string> codes)
     {
         DataResponseV2 response = await RequestDataV2Async(ProtocolV2RequestBuilders.FuzzySecurity(codes));
         return new SearchLikeSecurityReplyData(response);
     }
 
-    public async Task<IDataResponseV2> RequestIndustryNameAsync(IEnumerable<Security> targets)
+    public async Task<IDataResponseV2> RequestIndustryNameV2(IEnumerable<Security> targets)
     {
-        string v2Command = ProtocolV2RequestBuilders.IndustryName(SecurityConverter.ToCodeStrings(targets));
+        var v2Command = ProtocolV2RequestBuilders.IndustryName(SecurityConverter.ToCodeStrings(targets));
         DataResponseV2 response = await RequestDataV2Async(v2Command);
         return response;
     }
 
-    public async Task<IInfoReplyData> RequestInfoAsync(Security security, DateTime dateBegin, DateTime dateEnd)
+    public async Task<IInfoReplyData> RequestInfoMinesHistoryDetailV2(Security security, DateTime dateBegin, DateTime dateEnd)
     {
         // The info tree is loaded once before the first news request; later calls reuse
         // CurrentInfoTree until something clears it.
@@ -134,7 +134,7 @@ public partial class DataCenter : IQuoteDataCore,
         return new InfoReplyData(response);
     }
 
-    public async Task<IInfoServerFileReplyData> RequestInfoServerFile(string urlbase64)
+    public async Task<IInfoServerFileReplyData> RequestInfoServerFileBase64V2(string urlbase64)
     {
         string id = "id=1007";
         // The encoded address is inserted as given, with no further encoding, so the caller must
@@ -145,7 +145,7 @@ public partial class DataCenter : IQuoteDataCore,
         return new InfoServerFileReplyData(response);
     }
 
-    public async Task<IInfoServerFileReplyData> RequestInfoServerFileByUrl(string url)
+    public async Task<IInfoServerFileReplyData> RequestInfoServerFileV2(string url)
     {
         string id = "id=1007";
         // The plain address is inserted as given; characters such as '&' or '=' in it are not
@@ -156,7 +156,7 @@ public partial class DataCenter : IQuoteDataCore,
         return new InfoServerFileReplyData(response);
     }
 
-    public async Task<IInfoServerFileReplyData> RequestInfoServerFile(uint reqId)
+    public async Task<IInfoServerFileReplyData> RequestInfoServerFileV2(uint reqId)
     {
         // Fetching by request id uses a different request id from the two address forms, and it
         // always sends downloadcrc=0.

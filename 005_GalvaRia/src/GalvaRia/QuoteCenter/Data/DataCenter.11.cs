@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using App.QuoteAdapters;
+using GalvaRia.Model;
+using GalvaRia.QuoteCenter.Protocols;
 
 namespace GalvaRia.QuoteCenter.Data
 {
@@ -55,27 +57,27 @@ namespace GalvaRia.QuoteCenter.Data
             return DataCenter.CurrentInfoTree;
         }
 
-        private async Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestLevel2DataAsync(int levelKind, GalvaRia.Model.Security targetSecurity, string options)
+        public async Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestLevel2Data(Level2DataKind levelKind, GalvaRia.Model.Security targetSecurity, string options)
         {
             // Asks for level-2 data for a single security, with 10u as the only numeric argument
             // and the caller's options.
             return await this.RequestDataV2Async(
                 GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
-                    Level2Data(levelKind, SecurityConverter.ToProtocolRef(targetSecurity), [10u], options));
+                    Level2Data(QuoteProtocolAdapter.ToProtocolLevel2Kind(levelKind), QuoteProtocolAdapter.ToProtocolSecurityRef(targetSecurity), [10u], options));
         }
 
-        private async System.Threading.Tasks.Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestLevel2FieldsAsync(int levelKind, GalvaRia.Model.Security targetSecurity, System.Collections.Generic.ICollection<GalvaRia.Model.QuoteField> fields)
+        private async System.Threading.Tasks.Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestLevel2FieldsAsync(Level2DataKind levelKind, GalvaRia.Model.Security targetSecurity, System.Collections.Generic.ICollection<GalvaRia.Model.QuoteField> fields)
         {
             // Same request as the overload above, but with the given fields as code strings and
             // empty options.
             return await this.RequestDataV2Async(
                 GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
-                    Level2Data(levelKind, SecurityConverter.ToProtocolRef(targetSecurity), SecurityConverter.ToCodeStrings(fields), ""));
+                    Level2Data(QuoteProtocolAdapter.ToProtocolLevel2Kind(levelKind), QuoteProtocolAdapter.ToProtocolSecurityRef(targetSecurity), QuoteProtocolAdapter.ToFieldIds(fields), ""));
         }
 
         private async Task<GalvaRia.Interface.QuoteResponse.ILevel2OrderData> RequestLevel2OrderAsync(GalvaRia.Model.Security targetSecurity, System.Collections.Generic.ICollection<GalvaRia.Model.QuoteField> fields, bool reversed)
         {
-            string msg = GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
+            var msg = GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
                 Level2Order(SecurityConverter.ToProtocolRef(targetSecurity), SecurityConverter.ToCodeStrings(fields), reversed);
             var replay = await this.RequestDataV2Async(msg);
 
@@ -101,7 +103,7 @@ namespace GalvaRia.QuoteCenter.Data
             string live = useCloseSuffix ?
                 $"/quote/auction/{targetSecurity.Market.ToString().Substring(0, 3)}/{targetSecurity.Market.ToString()}_CLOSE_{targetSecurity.Code}.dat"
                 : $"/quote/auction/{targetSecurity.Market.ToString().Substring(0, 3)}/{targetSecurity.Market.ToString()}_{targetSecurity.Code}.dat";
-            string msg = GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
+            var msg = GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
                 MarketIndexAuction(targetSecurity.Market.ToString(), live);
             var replay = await this.RequestDataV2Async(msg);
             // The auction file comes back as a string; the response status is not checked here.
@@ -122,7 +124,7 @@ namespace GalvaRia.QuoteCenter.Data
         /// Requests one page of the market's securities, starting at beginIndex, with pageSize
         /// rows, sorted by sortField.
         /// </summary>
-        private async Task<GalvaRia.Interface.QuoteResponse.ISortedCollectionData> RequestMarketSecurityListAsync(GalvaRia.Model.Market targetMarket, int beginIndex, int pageSize, GalvaRia.Model.QuoteField sortField, GalvaRia.Model.SortOrder sortDirection)
+        public async Task<GalvaRia.Interface.QuoteResponse.ISortedCollectionData> RequestMarketSecurityListV2(GalvaRia.Model.Market targetMarket, int beginIndex, int pageSize, GalvaRia.Model.QuoteField sortField, GalvaRia.Model.SortOrder sortDirection)
         {
             string idArg = "id=6";
             string marketArg = "market=" + targetMarket.ToString();
@@ -146,7 +148,7 @@ namespace GalvaRia.QuoteCenter.Data
             return new GalvaRia.QuoteCenter.ReplyData.MarketListReplyData(replay);
         }
 
-        public async Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestBlockCodeListAsync(System.Collections.Generic.List<GalvaRia.Model.Market> markets, int beginIndex, int pageSize, GalvaRia.Model.QuoteField sortField, GalvaRia.Model.SortOrder sortDirection)
+        public async Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestMarketsSecurityListV2Async(System.Collections.Generic.List<GalvaRia.Model.Market> markets, int beginIndex, int pageSize, GalvaRia.Model.QuoteField sortField, GalvaRia.Model.SortOrder sortDirection)
         {
             string idArg = "id=7";
             string blockArg = "blockcodelist=";
@@ -174,7 +176,7 @@ namespace GalvaRia.QuoteCenter.Data
             return replay;
         }
 
-        private async Task<GalvaRia.Interface.QuoteResponse.IRealTimeReplyData> RequestSecuritiesQuoteAsync(IEnumerable<GalvaRia.Model.Security> securities, IEnumerable<GalvaRia.Model.QuoteField> fields)
+        public async Task<GalvaRia.Interface.QuoteResponse.IRealTimeReplyData> RequestOptionArg(IEnumerable<GalvaRia.Model.Security> securities, IEnumerable<GalvaRia.Model.QuoteField> fields)
         {
             // Securities are grouped by market because each request carries a single market; the
             // original sequence is still passed to the reply unchanged.

@@ -1,8 +1,6 @@
 using GalvaRia.Http;
 using GalvaRia.QuoteCenter.ReplyData;
-using GalvaRia.QuoteCenter.ReplyData.Parsing;
 using GalvaRia.Util;
-using GalvaRia.Util.TelnetMessage;
 using GalvaRia.QuoteCore.Protocols;
 using System.Collections;
 using System.Text.Json;
@@ -12,7 +10,6 @@ using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Diagnostics;
 using GalvaRia.QuoteCenter.Protocols;
-using GalvaRia.QuoteCenter.Security;
 using GalvaRia.ServiceBase.MarketData;
 using App.QuoteAdapters;
 
@@ -23,7 +20,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// <summary>
     /// Every reply carries full_code, whatever fields the caller passed.
     /// </summary>
-    public async Task<IRealTimeReplyData> RequestRealTimeDataAsync(Market market, IEnumerable<Code> code, IEnumerable<QuoteField> fields)
+    public async Task<IRealTimeReplyData> RequestOptionArg(Market market, IEnumerable<Code> code, IEnumerable<QuoteField> fields)
     {
         // The request works on a copy, so the caller's field sequence is never modified, and the
         // same list goes to the reply so it matches what was requested.
@@ -64,19 +61,19 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         // split.
         string text = (MarketEx.IsNewMarket(market) ? market.ToString().Substring(0, 3) : MarketEx.Info(MarketEx.GetParentMarket(market)).OldID.ToString());
         string text2 = (MarketEx.IsNewMarket(market) ? market.ToString() : MarketEx.Info(market).OldID.ToString());
-        string reqV3 = ProtocolV3RequestBuilders.OptionWatchAssist(text, text2, head, strike, side);
+        var reqV3 = ProtocolV3RequestBuilders.OptionWatchAssist(text, text2, head, strike, side);
         DataResponseV3 dataResponseV = await RequestDataV3Async(reqV3);
         return new FutureWatchAssistDataV3(new DataResponseV3[1] { dataResponseV });
     }
 
-    public async Task<IPriceVolumeStatusReplyData> RequestPriceVolumeStatusDataAsync(Security stock, IEnumerable<QuoteField> fields)
+    public async Task<IPriceVolumeStatusReplyData> RequestPriceVolumeDistributionV2(Security stock, IEnumerable<QuoteField> fields)
     {
-        string str = ProtocolV2RequestBuilders.PriceVolumeDistribution(SecurityConverter.ToProtocolRef(stock), SecurityConverter.ToCodeStrings(fields));
+        var str = ProtocolV2RequestBuilders.PriceVolumeDistribution(SecurityConverter.ToProtocolRef(stock), SecurityConverter.ToCodeStrings(fields));
         DataResponseV2 item = await RequestDataV2Async(str);
         return new PriceVolumeStatusReplyData(item);
     }
 
-    public async Task<ICodeListReplyData> RequestCodeListFromTwseAsync(string type)
+    public async Task<ICodeListReplyData> RequestQuerySecuritiesV2(string type)
     {
         string v = "id=8";
         string v2 = "pattern=" + type;
@@ -85,14 +82,14 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         return new CodeListReplyData(response);
     }
 
-    public async Task<ICodeListReplyData> RequestCodeBySearch(string type, string code)
+    public async Task<ICodeListReplyData> RequestQuerySecuritiesWithMarketV2(string type, string code)
     {
-        string req_body = ProtocolV2RequestBuilders.QuerySecuritiesWithMarket(type, code);
+        var req_body = ProtocolV2RequestBuilders.QuerySecuritiesWithMarket(type, code);
         DataResponseV2 response = await RequestDataV2Async(req_body);
         return new CodeListReplyData(response);
     }
 
-    public async Task<IInfoReplyData> RequestSecurityInfoFromTwse(Security code)
+    public async Task<IInfoReplyData> RequestRealtimeInfoMinesDetailsV2(Security code)
     {
         // The info tree is loaded once, on the first call that finds it null, before any info
         // request goes out; the same check appears in all three info requests below.
@@ -114,7 +111,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         return new InfoReplyData(await RequestDataV2Async(BuildV2Request(new[] { v, v2, v3, v4, v5, v6 })));
     }
 
-    public async Task<IInfoReplyData> RequestSecurityINFOFromTwse(Security code)
+    public async Task<IInfoReplyData> RequestRealtimeInfoMinesHistoryV2(Security code)
     {
         if (DataCenter.CurrentInfoTree == null)
         {
@@ -131,7 +128,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         return new InfoReplyData(await RequestDataV2Async(BuildV2Request(new[] { v, v2, v3, v4, v5 })));
     }
 
-    public async Task<IInfoReplyData> RequestSecurityMINFOFromTwse(Security code)
+    public async Task<IInfoReplyData> RequestRealtimeInfoMinesV2(Security code)
     {
         if (DataCenter.CurrentInfoTree == null)
         {

@@ -2,7 +2,6 @@ using GalvaRia.Http;
 using GalvaRia.Model;
 using GalvaRia.Util;
 using GalvaRia.Logging;
-using GalvaRia.QuoteCenter.Infrastructure;
 using GalvaRia.QuoteCenter.ReplyData;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCore.Protocols;
@@ -10,9 +9,6 @@ using GalvaRia.Interface.QuoteResponse;
 using App.QuoteAdapters;
 
 using Security = GalvaRia.Model.Security;
-using QuoteResponseSecurity = GalvaRia.Interface.QuoteResponse.Security;
-using QuoteResponseSecurityList = GalvaRia.Interface.QuoteResponse.SecurityList;
-using QuoteResponseSecurityType = GalvaRia.Interface.QuoteResponse.SecurityType;
 
 namespace GalvaRia.QuoteCenter.Data;
 
@@ -25,7 +21,7 @@ public partial class DataCenter
     , GalvaRia.Interface.Quote.IQuoteMarketInitializationNotificationService
     , GalvaRia.Interface.Quote.IQuoteMarketCacheInvalidationService
 {
-    public async Task<IRealTimeReplyData> InternalRequestRealtimeV2(Security security, IEnumerable<QuoteField> fields)
+    public async Task<IRealTimeReplyData> RequestRealtimeV2(Security security, IEnumerable<QuoteField> fields)
     {
         // Materialized once so the field order handed to the reply matches the order the caller
         // gave, even if the source enumerable is lazy.
@@ -60,7 +56,7 @@ public partial class DataCenter
         return reply;
     }
 
-    public async Task<IRealTimeReplyData> InternalRequestRealtimeV2(IEnumerable<Security> securities, IEnumerable<QuoteField> fields)
+    public async Task<IRealTimeReplyData> RequestRealtimeV2(IEnumerable<Security> securities, IEnumerable<QuoteField> fields)
     {
         var orderedFields = fields.ToList();
         var fieldList = new List<QuoteField>(orderedFields);
@@ -103,7 +99,7 @@ public partial class DataCenter
         return data;
     }
 
-    public async Task<ISortedCollectionData> InternalRequestSortedV2(Security security, int begin, int count, QuoteField field, SortOrder order)
+    public async Task<ISortedCollectionData> RequestRelatedSecuritiesV2(Security security, int begin, int count, QuoteField field, SortOrder order)
     {
         var idItem = "id=7";
         var linkCodeItem = $"linkcode={security}";
@@ -130,7 +126,7 @@ public partial class DataCenter
         return data;
     }
 
-    public async Task<IDataResponseV2> InternalRequestSecurityBlockInfoV2(Security security)
+    public async Task<IDataResponseV2> RequestSecurityBlockNamesV2(Security security)
     {
         var response = await RequestDataV2Async(ProtocolV2RequestBuilders.SecurityBlockNames(SecurityConverter.ToProtocolRef(security)));
         return response;
@@ -178,7 +174,7 @@ public partial class DataCenter
         return reply;
     }
 
-    public async Task<IUnusualEventReplyData> InternalRequestUnusualEventsV2(Market market, int endSeq)
+    public async Task<IUnusualEventReplyData> RequestShortTermEventsV2(Market market, int endSeq)
     {
         // Joins a single Market value, so the market list sent holds exactly one entry.
         var resp = await RequestDataV2Async(ProtocolV2RequestBuilders.ShortTermEvents(string.Join(",", market), endSeq));
@@ -187,7 +183,7 @@ public partial class DataCenter
         return reply;
     }
 
-    public async Task<IDataResponseV2> RequestBlockDataV2(int blockID, int begin, int count, QuoteField field, SortOrder order)
+    public async Task<IDataResponseV2> RequestSortedBlockContentV2(int blockID, int begin, int count, QuoteField field, SortOrder order)
     {
         var idItem = "id=7";
         // The block ID is sent as uppercase hexadecimal without prefix, e.g. 255 becomes "FF".

@@ -13,8 +13,6 @@ using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Diagnostics;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCenter.ReplyData;
-using GalvaRia.QuoteCenter.ReplyData.MarketChartData;
-using GalvaRia.QuoteCenter.Transport;
 using GalvaRia.QuoteCore;
 using GalvaRia.QuoteCore.Protocols;
 using GalvaRia.Http;
@@ -33,7 +31,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// Builds a ranked-list request (id=7) for one block; the blockid travels in hex, so block 26
     /// is sent as "blockid=1A".
     /// </summary>
-    private async Task<ISortedCollectionData> TaSortedCollectionV2Async(SortArgs sort_args, int blockId)
+    public async Task<ISortedCollectionData> RequestSortedCollectionV2(int blockId, SortArgs sort_args)
     {
         var sort_by = sort_args.sort_by;
         var rank = sort_args.order;
@@ -74,7 +72,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// Same ranked-list request, but for an explicit set of securities sent as blockcodelist
     /// instead of a block id, and without reqflag=blockserver.
     /// </summary>
-    private async Task<ISortedCollectionData> TaSortedCollectionV2Async(SortArgs sort_args, IEnumerable<Security> security_list)
+    public async Task<ISortedCollectionData> RequestSortedSecuritiesV2(IEnumerable<Security> security_list, SortArgs sort_args)
     {
         var sort_by = sort_args.sort_by;
         var rank = sort_args.order;
@@ -120,7 +118,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// <summary>
     /// Asks for stocklink.ini with downloadcrc=0, and the reply is wrapped as returned.
     /// </summary>
-    public async Task<IInfoServerFileReplyData> TaInfoServerFileV3Async()
+    public async Task<IInfoServerFileReplyData> RequestStockLinkV2()
     {
         string[] cmds = new string[10];
         string request = (("id=103&reqid=19&filename=stocklink.ini&downloadcrc=0"));
@@ -148,7 +146,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// <summary>
     /// Returns today's trading-hours reply as raw text; callers parse it themselves.
     /// </summary>
-    private async Task<string> TaTodayTimeInfoAsync(Security security)
+    public async Task<string> RequestTodayTimeInfoV2(Security security)
     {
         var cmd0 = ProtocolV2RequestBuilders.TodayTimeInfo(SecurityConverter.ToProtocolRef(security));
         var cmd_resp = await RequestDataV2Async(cmd0);
@@ -159,7 +157,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// Converts startOn to Unix seconds in the security's time zone and daylight setting, then
     /// delegates to the delta overload with that value.
     /// </summary>
-    public async Task<IHistoryTradeReplyData> QaHistoryTradeV2(Security security, DateTime startOn, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
+    public async Task<IHistoryTradeReplyData> RequestTradeHistoryV2(Security security, DateTime startOn, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
     {
         string[] cmds = new string[10];
         long timestamp = 0;
@@ -168,7 +166,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         // DateTime.MinValue means no start, so the timestamp stays 0.
         if (!startOn.Equals(DateTime.MinValue))
         {
-            timestamp = startOn.ToUnixSeconds(timezone, display_daylights);
+            timestamp = TimeHelper.ToUnixSeconds(startOn, timezone, display_daylights);
         }
         // The long timestamp is narrowed to int, so seconds beyond Int32.MaxValue do not fit in
         // the request.
@@ -176,7 +174,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         return qt;
     }
 
-    public async Task<IHistoryTradeReplyData> QaHistoryTradeV2(Security security, int delta, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
+    public async Task<IHistoryTradeReplyData> RequestTradeHistoryV2(Security security, int delta, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
     {
         var cmd0 = ProtocolV2RequestBuilders.TradeHistory(SecurityConverter.ToProtocolRef(security), delta, period, SecurityConverter.ToCodeStrings(fields), market_id, onlyTradePrice, code);
         var cmd_resp = await RequestDataV2Async(cmd0);
@@ -187,12 +185,12 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// <summary>
     /// Asks for transaction details (id=220) for a time window given as legacy Unix seconds.
     /// </summary>
-    private async Task<ITransactionDetailReplyData> TaTransactionV2Async(Security security, DateTime startOn, DateTime endOn, IEnumerable<QuoteField> datatype)
+    public async Task<ITransactionDetailReplyData> RequestTransactionDetailV2(Security security, IEnumerable<QuoteField> datatype, DateTime startOn, DateTime endOn)
     {
         var sMarket = $"market={security.Market}";
         var sCode = $"code={security.Code}";
-        long start = startOn.ToLegacyUnixSeconds();
-        long end = endOn.ToLegacyUnixSeconds();
+        long start = TimeHelper.ToLegacyUnixSeconds(startOn);
+        long end = TimeHelper.ToLegacyUnixSeconds(endOn);
         // The three foreign-exchange markets shift both bounds by 28800 s (8 h). For example, a
         // start of 1000 is sent as 29800. Other markets are sent unshifted.
         if (security.Market == Markets.BasicForeignExchange || security.Market == Markets.ReverseForeignExchange || security.Market == Markets.CrossForeignExchange)
@@ -228,7 +226,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// Asks for the last limitCount transactions up to endOn. The count is sent as a negative
     /// start, so 50 becomes "start=-50".
     /// </summary>
-    private async Task<ITransactionDetailReplyData> TaTransactionV2Async(Security security, int limitCount, DateTime endOn, IEnumerable<QuoteField> datatype)
+    public async Task<ITransactionDetailReplyData> RequestTransactionDetailV2(Security security, IEnumerable<QuoteField> datatype, int limitCount, DateTime endOn)
     {
         var sMarket = $"market={security.Market}";
         var sCode = $"code={security.Code}";
@@ -241,7 +239,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         }
         else
         {
-            long end = endOn.ToLegacyUnixSeconds();
+            long end = TimeHelper.ToLegacyUnixSeconds(endOn);
             // Foreign-exchange markets get the same 28800 s shift on end only, because start here
             // is a count and not a time.
             if (security.Market == Markets.BasicForeignExchange || security.Market == Markets.ReverseForeignExchange || security.Market == Markets.CrossForeignExchange)
@@ -274,7 +272,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     /// Takes start and end already in server seconds and passes them through unchanged, with no
     /// foreign-exchange shift applied.
     /// </summary>
-    private async Task<ITransactionDetailReplyData> TaTransactionV2Async(Security security, long start, long end, IEnumerable<QuoteField> datatype)
+    public async Task<ITransactionDetailReplyData> RequestTransactionDetailV2(Security security, IEnumerable<QuoteField> datatype, long start, long end)
     {
         var sMarket = $"market={security.Market}";
         var sCode = $"code={security.Code}";

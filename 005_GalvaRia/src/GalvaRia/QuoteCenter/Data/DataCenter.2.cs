@@ -1,20 +1,13 @@
 using App.QuoteAdapters;
 using GalvaRia.Http;
-using GalvaRia.Http.Facade;
 using GalvaRia.Interface.Cbas;
-using GalvaRia.Interface.Common;
-using GalvaRia.Interface.DataSync;
-using GalvaRia.Interface.PublishSubscribe;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Auth;
-using GalvaRia.QuoteCenter.Configuration;
 using GalvaRia.QuoteCenter.Diagnostics;
-using GalvaRia.QuoteCenter.Models;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCore.Protocols;
-using GalvaRia.ServiceBase.Cbas;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Util;
@@ -304,71 +297,6 @@ namespace GalvaRia.QuoteCenter.Data
             }
 
             return $"站点切换失败：{endPoint}";
-        }
-
-        /// <summary>
-        /// Asks the server at the given address for the endpoint to use and parses the "host:port"
-        /// found in data/url of the XML reply.
-        /// </summary>
-        private static async Task<IPEndPoint> ResolveEndpointAsync(string address, int port)
-        {
-            using HttpClient client = HttpClientFactory.CreateWithoutProxy(TimeSpan.FromSeconds(10));
-            // The Host header is set on purpose because the request goes to a bare IP.
-            client.DefaultRequestHeaders.Host = HttpClientFactory.QuoteHost;
-            client.DefaultRequestHeaders.Add("Req", "QuoteCenter");
-
-            string target = IpFormat(address, port);
-            using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, $"http://{target}/plugin.php?id=addrlookup:addrlookup&cmd=getaddrinfo");
-
-            try
-            {
-                HttpResponseMessage response = await client.SendAsync(request);
-                string content = await response.Content.ReadAsStringAsync();
-
-                // 解析XML响应：<url><code>200</code><data><url/><mkt>150</mkt></data></url>
-                XDocument document = XDocument.Parse(content);
-                XElement root = document.Element("url");
-                if (root == null)
-                {
-                    throw new Exception("XML根元素'url'不存在");
-                }
-
-                string code = root.Element("code")?.Value;
-                if (code != "200")
-                {
-                    throw new Exception("服务器返回错误代码: " + code);
-                }
-
-                XElement data = root.Element("data");
-                if (data == null)
-                {
-                    throw new Exception("'data'元素不存在");
-                }
-
-                string url = data.Element("url")?.Value;
-                if (string.IsNullOrEmpty(url))
-                {
-                    throw new Exception("'url'元素不存在");
-                }
-
-                // Empty pieces are removed, so exactly two parts are required; an IPv6 address or
-                // an extra colon fails this check and ends in the format error.
-                string[] parts = url.Split([':'], StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length == 2)
-                {
-                    string host = parts[0];
-                    // int.Parse and IPAddress.Parse throw on bad input, and the catch below wraps
-                    // that in the same failure message.
-                    int resolvedPort = int.Parse(parts[1]);
-                    return new IPEndPoint(IPAddress.Parse(host), resolvedPort);
-                }
-
-                throw new Exception("无效的地址格式");
-            }
-            catch (Exception e)
-            {
-                throw new Exception("地址解析失败: " + e.Message);
-            }
         }
 
         private void InvokeRecoveryAction()
@@ -798,7 +726,7 @@ namespace GalvaRia.QuoteCenter.Data
                 return report.OccurredAtUnixTimeSeconds;
             }
 
-            return DateTimeService.ServerTime.ToLegacyUnixSeconds();
+            return TimeHelper.ToLegacyUnixSeconds(DateTimeService.ServerTime);
         }
 
         private static string AppendAppVersion(string clientId)
@@ -891,6 +819,31 @@ namespace GalvaRia.QuoteCenter.Data
         {
             add { marketInitNotified += value; }
             remove { marketInitNotified -= value; }
+        }
+
+        /// <summary>
+        /// Raised with the endpoint (or host) of an auxiliary V2 session, one outside the core
+        /// group, once it is online.
+        /// </summary>
+        public event Action<string> AuxiliaryRequestRouteAvailable;
+
+        /// <summary>
+        /// Online stock link: a V2 session online whose server group carries the stock market
+        /// tags "16" and "32".
+        /// </summary>
+        public bool IsStockQuoteConnected => isRunning && SessionDispatcherV2.Sessions.Any(session =>
+            session.IsOnline && session.CurrentDataServerGroup?.HasStandardTags() == true);
+
+        private void RaiseAuxiliaryRequestRoutes()
+        {
+            QuoteServer activeGroup = SelectActiveServerGroup();
+            foreach (DataSessionV2 session in SessionDispatcherV2.OnlinedSessions)
+            {
+                if (!IsSameServerGroup(session.CurrentDataServerGroup, activeGroup))
+                {
+                    AuxiliaryRequestRouteAvailable?.Invoke(session.ConnectedEndPoint?.ToString() ?? session.CurrentDataServerGroup?.HostOrIp ?? session.TagString);
+                }
+            }
         }
 
         /// <summary>
@@ -1030,42 +983,6 @@ namespace GalvaRia.QuoteCenter.Data
             shouldShowTip = false;
         }
 
-        /// <summary>
-        /// Reconnects offline V2 sessions first and then V3; errors are logged and never passed up.
-        /// </summary>
-        private async Task RecoverHealthStateAsync(bool forceRefresh, HealthState target)
-        {
-            try
-            {
-                int v2OfflineBefore = SessionDispatcherV2.OfflinedSessions.Count();
-                int v3OfflineBefore = SessionDispatcherV3.OfflinedSessions.Count();
-                await SessionDispatcherV2.ReconnectAllOfflineSessions();
-                await SessionDispatcherV3.ReconnectAllOfflineSessions();
-                if (forceRefresh)
-                {
-                    await connectionController.h();
-                }
-
-                HealthState healthAfter = GetQuoteHealth();
-                if (shouldShowTip)
-                {
-                    await connectionController.e();
-                }
-
-                int v2OfflineAfter = SessionDispatcherV2.OfflinedSessions.Count();
-                int v3OfflineAfter = SessionDispatcherV3.OfflinedSessions.Count();
-                LogHelper.Quote.LogInfo($"Connection watchdog reconnect batch: v2OfflineBefore={v2OfflineBefore}, v2OfflineAfter={v2OfflineAfter}, v3OfflineBefore={v3OfflineBefore}, v3OfflineAfter={v3OfflineAfter}, healthBefore={target}, healthAfter={healthAfter}, quoteConnected={IsQuoteConnected}, requestServerInfo={forceRefresh}, adjunctOfflineAfter={AdjunctOfflineSessionCount}");
-                if (forceRefresh)
-                {
-                    await connectionController.h();
-                }
-            }
-            catch (Exception e)
-            {
-                LogHelper.Quote.LogError("连接的守护程序运行出现问题: " + e.Message, e);
-            }
-        }
-
         private void LogReconnectBatchSummary(int v2OfflineBefore, int v3OfflineBefore, TimeSpan elapsed, HealthState healthBefore)
         {
             if (v2OfflineBefore <= 0 && v3OfflineBefore <= 0)
@@ -1090,26 +1007,6 @@ namespace GalvaRia.QuoteCenter.Data
             }
 
             LogHelper.Quote.LogInfo($"Connection watchdog resume gap skipped ResumeRecovered: gapMs={(long)gap.TotalMilliseconds}, localNetwork={localNetwork}, health={health}, quoteConnected={IsQuoteConnected}");
-        }
-
-        private async Task RecoverAfterGapAsync(bool localNetwork, bool isCoreFlow)
-        {
-            try
-            {
-                if (isCoreFlow || (!localNetwork && shouldShowTip))
-                {
-                    await connectionController.e();
-                }
-
-                if (!localNetwork)
-                {
-                    this.RaiseReconnectTip(isCoreFlow);
-                }
-            }
-            catch (Exception e)
-            {
-                LogHelper.Quote.LogError("连接的守护程序运行出现问题: " + e.Message, e);
-            }
         }
 
         private async Task ReconnectAsync(bool enabled)

@@ -1,16 +1,11 @@
 using App.QuoteAdapters;
 using GalvaRia.Http;
-using GalvaRia.Interface.HttpRequest;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.QuoteRequest;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Calculators;
 using GalvaRia.QuoteCenter.Diagnostics;
-using GalvaRia.QuoteCenter.Network;
 using GalvaRia.QuoteCenter.Protocols;
-using GalvaRia.QuoteCenter.Requests;
-using GalvaRia.QuoteCenter.Requests.Jobs;
 using GalvaRia.QuoteCore;
 using GalvaRia.QuoteCore.Protocols;
 using GalvaRia.ServiceBase.MarketData;
@@ -612,33 +607,6 @@ namespace GalvaRia.QuoteCenter.Data
                 return realTimeResult.Realtimes[0].DateTime.ToString();
             }
             return string.Empty;
-        }
-
-        /// <summary>
-        /// If the first reply has no minutes, one more request is made and the two replies are
-        /// combined. The result is then cut down to the market and code of the first minute, so
-        /// rows from other securities are dropped.
-        /// </summary>
-        public async Task<ITrendReplyData> RequestTrendV2(int reuqest_id, Security security, string date, IEnumerable<QuoteField> fields)
-        {
-            var trendReply1 = await InternalRequestTrendV2(reuqest_id++, security, date, fields);
-            if (trendReply1.TrendMinutes == null || trendReply1.TrendMinutes.Length == 0)
-            {
-                var trendReply2 = await InternalRequestTrendV2(reuqest_id++, security, date, fields);
-                var trendReply3 = QuotePacketUtils.CombineTrendData(trendReply1, trendReply2);
-                if (trendReply3.TrendMinutes != null && trendReply3.TrendMinutes.Length > 0)
-                {
-                    var m1 = trendReply3.TrendMinutes[0].Market;
-                    var c1 = trendReply3.TrendMinutes[0].Code;
-                    trendReply3.TrendMinutes = trendReply3.TrendMinutes.Where(a => a.Market == m1 && a.Code == c1).ToArray();
-                }
-                return trendReply3;
-            }
-            else
-            {
-                return trendReply1;
-            }
-
         }
 
         /// <summary>

@@ -5,24 +5,18 @@ using System.Net.Sockets;
 using System.Runtime;
 using System.Text;
 using App.QuoteAdapters;
-using GalvaRia.Http.SocketClient;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Diagnostics;
-using GalvaRia.QuoteCenter.Metrics;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCenter.ReplyData;
-using GalvaRia.QuoteCenter.Setting;
 using GalvaRia.QuoteCore;
 using GalvaRia.QuoteCore.Protocols;
 using GalvaRia.ServiceBase;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.Time;
 using GalvaRia.Util;
-using GalvaRia.Util.Location;
-using GalvaRia.Util.Security;
 using System.Threading.Channels;
 
 namespace GalvaRia.QuoteCenter.Data;
@@ -36,29 +30,19 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     public async Task<IInfoReplyData> RequestSecurityInfoListV2(
         Security security, InfoType info_field)
     {
-        string req = ProtocolV2Builders.SecurityInfo(security, info_field);
-        return await RequestV2(security.Market, req);
-    }
-
-    public async Task<IInfoReplyData> RequestSecurityInfoListV2(
-        Security security, InfoType info_field, DateTime start, int summary = 0)
-    {
-        string req = ProtocolV2Builders.SecurityInfoWithRange(security, info_field, start, summary);
-        return await RequestV2(security.Market, req);
+        return await InternalRequestSecurityShortInfoV2(security, info_field);
     }
 
     public async Task<ILevel2OrderData> RequestLevel2OredrV2(Security security,
         ICollection<QuoteField> fields, bool isCheckNew = false)
     {
-        string req = ProtocolV2Builders.Level2Order(security, fields, isCheckNew);
-        return await RequestV2(security.Market, req);
+        return await RequestLevel2OrderAsync(security, fields, isCheckNew);
     }
 
-    public async Task<IDataResponseV2> RequestLevel2OneByeOneV2(int requestId,
+    public async Task<IDataResponseV2> RequestLevel2OneByeOneV2(Level2DataKind kind,
         Security security, ICollection<QuoteField> fields)
     {
-        string req = ProtocolV2Builders.Level2Bbo(requestId, security, fields);
-        return await RequestV2(security.Market, req);
+        return await RequestLevel2FieldsAsync(kind, security, fields);
     }
 
     public ITrendReplyData CreateTrendData(List<TrendReplyDataItem> data, Dictionary<QuoteField, FieldValue> data_ex)
@@ -68,27 +52,25 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
     
     public async Task<IInfoTree> RequestInfoTreeV2()
     {
-        // The info tree is requested against Market.INFO_TREE with a fixed request string and no
-        // security.
-        return await RequestV2<InfoTree>(Market.INFO_TREE, "%3d");
+        return await LoadInfoTreeAsync();
     }
 
     public IPushJob<IHistoryTradeReplyData> SubscribeTradeHistoryV2(Security sec,
         IEnumerable<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.TradeHistory(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.TradeHistory(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToHistoryTradePushJob(SubscribeDataV2Async(kv));
     }
 
     public IPushJob<ITrendPushData> SubscribeTrendV2(Security security, ICollection<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.Trend(SecurityConverter.ToProtocolRef(security), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.Trend(SecurityConverter.ToProtocolRef(security), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToTrendPushJob(SubscribeDataV2Async(kv));
     }
 
     public IPushJob<IDataResponseV2> SubscribeBidV2(Security security, ICollection<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.Bid(SecurityConverter.ToProtocolRef(security), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.Bid(SecurityConverter.ToProtocolRef(security), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
@@ -155,6 +137,39 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         return jobs;
     }
 
+    /// <summary>
+    /// Subscribes like SubscribeRealtimeV2 for a list, and returns each job with the security that
+    /// stands for its group: the first security of each market, then the first of each calculator
+    /// group.
+    /// </summary>
+    public IReadOnlyList<RealtimeSubscriptionGroupResult> SubscribeRealtimeGroupsV2(IEnumerable<Security> securities,
+        IEnumerable<QuoteField> fields)
+    {
+        var req_list = fields.ToList();
+        List<QuoteField> requestFields = new(req_list);
+        if (!requestFields.Contains(QuoteFields.full_code))
+        {
+            requestFields.Add(QuoteFields.full_code);
+        }
+
+        var calculatorGroups = ResolveCalculatorFields(requestFields, true);
+        List<RealtimeSubscriptionGroupResult> groups = [];
+        foreach (var marketGroup in securities.GroupBy(security => security.Market))
+        {
+            var job = SubscribeRealtimeByMarket(marketGroup.Key, marketGroup.Select(s => s.Code), requestFields, req_list);
+            groups.Add(new RealtimeSubscriptionGroupResult(marketGroup.First(), job));
+        }
+
+        foreach (var item in calculatorGroups)
+        {
+            var representative = item.Securities.First();
+            var job = SubscribeRealtimeByMarket(representative.Market, item.Securities.Select(sec => sec.Code), item.QuoteFields, req_list);
+            groups.Add(new RealtimeSubscriptionGroupResult(representative, job));
+        }
+
+        return groups;
+    }
+
     public IPushJob<IRealTimePushData> SubscribeRealtimeV2(Security sec, IEnumerable<QuoteField> req_fields)
     {
         //本地维护一份原始请求需求，用于查询
@@ -191,7 +206,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         ICollection<QuoteField>? req_fields = null)
     {
         var field_list = fields.ToList();
-        string param = ProtocolV2SubscriptionBuilders.Realtime(r.ToString(), SecurityConverter.ToCodeStrings(codes),
+        var param = ProtocolV2SubscriptionBuilders.Realtime(r.ToString(), SecurityConverter.ToCodeStrings(codes),
             SecurityConverter.ToCodeStrings(field_list));
         // The push job interprets data by the original request fields when they are given, and
         // falls back to the field list actually sent otherwise.
@@ -200,45 +215,45 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
 
     public IPushJob<IDataResponseV2> SubscribeCapitalFlowV2(Security sec, IEnumerable<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.CapitalFlow(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.CapitalFlow(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
     public IPushJob<IDataResponseV3> SubscribeBigTradeV3(Market market,
         IEnumerable<Code> codes,
-        string action,
+        bool isSubscribe,
         int LowerLimit)
     {
         int instanceId = InstanceIDProvider.GetNext();
 
         // The V3 big-trade subscription identifies the market by its OldID rather than by its
         // name. Each call takes a fresh instance id from InstanceIDProvider.
-        string marketId = MarketEx.Info(market).OldID.ToString();
-        string kv = ProtocolV3SubscriptionBuilders.BigTrade(instanceId, marketId, SecurityConverter.JoinCodes(codes), action, LowerLimit);
+        ProtocolMarketRef marketId = QuoteProtocolAdapter.ToProtocolMarketRef(market);
+        var kv = ProtocolV3SubscriptionBuilders.BigTrade(instanceId, marketId, QuoteProtocolAdapter.ToCodeStrings(codes), isSubscribe, LowerLimit);
         return ProtocolRequests.ToV3PushJob(SubscribeDataV3Async(kv));
     }
 
-    public IPushJob<IDataResponseV2> SubscribeLevel2RankV2(int requestid, Security sec)
+    public IPushJob<IDataResponseV2> SubscribeLevel2RankV2(Level2DataKind kind, Security sec)
     {
-        string kv = ProtocolV2SubscriptionBuilders.Level2Rank(requestid, SecurityConverter.ToProtocolRef(sec));
+        var kv = ProtocolV2SubscriptionBuilders.Level2Rank(QuoteProtocolAdapter.ToProtocolLevel2Kind(kind), QuoteProtocolAdapter.ToProtocolSecurityRef(sec));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
     public IPushJob<IDataResponseV2> SubscribeTASTradeHistoryV2(Security sec, IEnumerable<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.TasTradeHistory(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.TasTradeHistory(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
     public IPushJob<IDataResponseV2> SubscribeTraderDetailV2(Security sec, IEnumerable<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.TraderDetail(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.TraderDetail(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
     public IPushJob<IDataResponseV2> SubscribeBidAsk500Rank(Security sec, IEnumerable<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.BidAsk500Rank(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.BidAsk500Rank(SecurityConverter.ToProtocolRef(sec), SecurityConverter.ToCodeStrings(fields));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
@@ -249,42 +264,37 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
 
     public async Task<IDataResponseV3> RequestSuperCashV3(Market market, IEnumerable<Code> codes, int LowerLimit)
     {
-        string req = ProtocolV3Builders.SuperCash(market, codes, LowerLimit);
-        return await RequestV3(req);
+        return await TaSuperCashV3Async(market, codes, LowerLimit);
     }
 
     public async Task<IDataResponseV3> RequsetOrderDetailV3(Security sec, long orderbumb)
     {
-        string req = ProtocolV3Builders.OrderDetail(sec.Market, sec.Code, orderbumb);
-        return await RequestV3(req);
+        return await RequestOrderDetail(sec, orderbumb);
     }
 
-    public IPushJob<IDataResponseV2> SubscribeLevel2Order(int SubscribeId, Security security,
+    public IPushJob<IDataResponseV2> SubscribeLevel2Order(Level2DataKind kind, Security security,
         ICollection<QuoteField> fields)
     {
-        string kv = ProtocolV2SubscriptionBuilders.Level2Order(SubscribeId, SecurityConverter.ToProtocolRef(security), SecurityConverter.ToCodeStrings(fields));
+        var kv = ProtocolV2SubscriptionBuilders.Level2Order(QuoteProtocolAdapter.ToProtocolLevel2Kind(kind), QuoteProtocolAdapter.ToProtocolSecurityRef(security), QuoteProtocolAdapter.ToFieldIds(fields));
         return ProtocolRequests.ToV2PushJob(SubscribeDataV2Async(kv));
     }
 
     public async Task<IFutureWatchAssistDataV3> RequestFuturesWatchAssistV3(Market market, string startTime, string endTime)
     {
-        string req = ProtocolV3Builders.FuturesWatchAssist(market, startTime, endTime);
-        return await RequestV3<FutureWatchAssistData>(req);
+        return await RequestFutureWatchAssistDataAsync(market, startTime, endTime);
     }
 
     public async Task<IFutureWatchAssistDataV3> RequestOptionWatchAssistV3Async(Market market, string startTime,
         string endTime, int maxCount)
     {
-        string req = ProtocolV3Builders.OptionWatchAssist(market, startTime, endTime, maxCount);
-        return await RequestV3<FutureWatchAssistData>(req);
+        return await RequestWatchAssistData(market, startTime, endTime, maxCount);
     }
 
     public IPushJob<IDataResponseV3> SubscribeFuturesWatchAssistEventsV3(Market market, bool isSub)
     {
-        // New-style markets are sent as the first three characters of their name, and other
-        // markets as their OldID. A new-style market name shorter than three characters would make
-        // Substring throw.
-        string marketString = MarketEx.IsNewMarket(market) ? $"{market}".Substring(0, 3) : $"{MarketEx.Info(market).OldID}";
+        // New-style markets are sent by their name and other markets by their OldID; the market
+        // reference carries both.
+        ProtocolMarketRef marketString = QuoteProtocolAdapter.ToProtocolMarketRef(market);
         return ProtocolRequests.ToV3PushJob(SubscribeDataV3Async(ProtocolV3SubscriptionBuilders.FuturesWatchAssistEvents(marketString, isSub)));
     }
 
@@ -294,15 +304,13 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
 
     public async Task<IDataResponseV2> RequestV2(string reqinfo)
     {
-        // Generic V2 requests go to Market.MARKET_COMMON, so they use the common server group
-        // rather than one chosen for a security's market.
-        DataResponseV2 res = await RequestV2<DataResponseV2>(Market.MARKET_COMMON, reqinfo);
+        DataResponseV2 res = await RequestDataV2Async(reqinfo);
         return (IDataResponseV2)res;
     }
 
     public async Task<IDataResponseV3> RequestV3(string reqinfo)
     {
-        DataResponseV3 res = await RequestV3<DataResponseV3>(reqinfo);
+        DataResponseV3 res = await RequestDataV3Async(reqinfo);
         return (IDataResponseV3)res;
     }
 
@@ -373,9 +381,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
 
     private void ForwardResponse(DataResponse response)
     {
-        // This passes the response to the request handler, not the response handler, because
-        // DataResponse is accepted where DataRequest is expected.
-        RaiseRequest(response);
+        RaiseMarketInitialNotifications(response);
     }
 
     private void RaiseKickUser(string userId, string message)
@@ -397,8 +403,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
 
     private void ForwardResponseAlt(DataResponse response)
     {
-        // Like ForwardResponse, this sends the response through the request handler.
-        RaiseRequest(response);
+        RaiseMarketInitialNotifications(response);
     }
 
     private sealed partial class ConnectionController
@@ -419,8 +424,8 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         {
             DataCenterManager.Instance.ReloadConfig();
             owner.IsAuthTest = DataCenterManager.Instance.IsAuthTest;
-            owner.LoadServerGroupsV2(DataCenterManager.Instance.DataServerGroupsV2);
-            owner.LoadServerGroupsV3(DataCenterManager.Instance.DataServerGroupsV3);
+            owner.SetServerGroupsV2(DataCenterManager.Instance.DataServerGroupsV2);
+            owner.SetServerGroupsV3(DataCenterManager.Instance.DataServerGroupsV3);
             owner.InvokeRecoveryAction();
         }
 
@@ -432,8 +437,8 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         {
             List<QuoteConnectionSiteInfo> sites = new();
             QuoteServer activeGroup = owner.SelectActiveServerGroup();
-            owner.AppendSiteInfos(owner.SessionDispatcherV2.DataServerGroups, GroupTypeV2, sites, activeGroup);
-            owner.AppendSiteInfos(owner.SessionDispatcherV3.DataServerGroups, GroupTypeV3, sites, null);
+            owner.AppendConnectionSites(owner.SessionDispatcherV2.DataServerGroups, GroupTypeV2, sites, activeGroup);
+            owner.AppendConnectionSites(owner.SessionDispatcherV3.DataServerGroups, GroupTypeV3, sites, null);
             return sites;
         }
 

@@ -67,6 +67,7 @@ namespace GalvaRia.QuoteCenter.Data;
  owner.UpdateHealthState("connect-async", true);
  owner.InvokeRecoveryAction();
  FireQuoteSessionEstablishedIfNeeded();
+ owner.RaiseAuxiliaryRequestRoutes();
  }
  return owner.IsM_hqViceOnlined;
  }
@@ -168,6 +169,74 @@ namespace GalvaRia.QuoteCenter.Data;
  return new DataResponseV2();
  }
  return await dataCenter.SessionDispatcherV2.RequestAsync(request);
+ }
+
+ /// <summary>
+ /// Requests built by the QuoteCore builders pass the same guard through ProtocolRequest.TryValidate.
+ /// </summary>
+ internal async Task<DataResponseV2> RequestV22(ProtocolRequest request)
+ {
+ if (!request.TryValidate("v2-request", out string? invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V2 request: reason=" + invalidReason);
+ return new DataResponseV2();
+ }
+ return await dataCenter.SessionDispatcherV2.RequestAsync(request);
+ }
+
+ internal async Task<DataResponseV3> RequestV32(ProtocolRequest request)
+ {
+ if (!request.TryValidate("v3-request", out string? invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V3 request: reason=" + invalidReason);
+ return new DataResponseV3();
+ }
+ return await dataCenter.SessionDispatcherV3.RequestAsync(request);
+ }
+
+ internal DataPushJob SubscribeV2(ProtocolRequest request)
+ {
+ if (!request.TryValidate("v2-subscription", out string? invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V2 subscription: reason=" + invalidReason);
+ return new DataPushJob { IsBad = true };
+ }
+ return dataCenter.SessionDispatcherV2.SubscribeData(request);
+ }
+
+ internal DataPushJob SubscribeV3(ProtocolRequest request)
+ {
+ if (!request.TryValidate("v3-subscription", out string? invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V3 subscription: reason=" + invalidReason);
+ return new DataPushJob { IsBad = true };
+ }
+ return dataCenter.SessionDispatcherV3.SubscribeData(request);
+ }
+
+ internal async Task<DataResponseV3> RequestV32(string request)
+ {
+ string invalidReason;
+ if (!QuoteRequestGuard.TryValidateOutgoingRequest(request, "v3-request", out invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V3 request: reason=" + invalidReason);
+ return new DataResponseV3();
+ }
+ return await dataCenter.SessionDispatcherV3.RequestAsync(request);
+ }
+
+ /// <summary>
+ /// The second argument travels with the request as its JSON body.
+ /// </summary>
+ internal async Task<DataResponseV3> RequestV3Tagged(string request, string json)
+ {
+ string invalidReason;
+ if (!QuoteRequestGuard.TryValidateOutgoingRequest(request, "v3-request", out invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V3 request: reason=" + invalidReason);
+ return new DataResponseV3();
+ }
+ return await dataCenter.SessionDispatcherV3.RequestWithArgsAsync(request, json);
  }
 
  internal async Task<IReadOnlyList<DataResponseV2>> RequestV2Batch(string request)

@@ -7,13 +7,9 @@ using GalvaRia.Http;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.QuoteCenter.Config;
 using GalvaRia.QuoteCenter.Diagnostics;
-using GalvaRia.QuoteCenter.Network;
 using GalvaRia.QuoteCenter.Protocols;
-using GalvaRia.QuoteCenter.SubPushers;
 using GalvaRia.QuoteCore.Protocols;
-using GalvaRia.ServiceBase.Helpers;
 using GalvaRia.Util;
 
 namespace GalvaRia.QuoteCenter.Data;
@@ -118,6 +114,7 @@ public partial class DataCenter :
         }
 
         InvokeRecoveryAction();
+        RaiseAuxiliaryRequestRoutes();
 
         // Only the core flow drives the reconnect tip. The adjunct flow just logs what is left.
         if (!isCoreFlow) {

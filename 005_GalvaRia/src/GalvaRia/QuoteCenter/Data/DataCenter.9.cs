@@ -44,13 +44,13 @@ public async Task ReportCbasEventAsync(CbasEventReport report)
 await sessionWatcher.ReportCbasAsync2(report);
 }
 
-public async Task<IDataResponseV2> RequestAhRelativeSecurityAsV2Async(Security security)
+public async Task<IDataResponseV2> RequestAHRelativeSecurityV2(Security security)
 {
 var dataResponse = await RequestDataV2Async(ProtocolV2RequestBuilders.AhRelativeSecurity(SecurityConverter.ToProtocolRef(security)));
 return dataResponse;
 }
 
-public async Task<IAuctionReplyData> RequestOnceAuctionAsync(Security security, string auctionType, string orderType,
+public async Task<IAuctionReplyData> RequestAuctionV2(Security security, string auctionType, string orderType,
         IEnumerable<QuoteField> fields)
 {
 return new AuctionReplyData(
@@ -58,7 +58,7 @@ return new AuctionReplyData(
         SecurityConverter.ToCodeStrings(fields))));
 }
 
-public async Task<IDataResponseV2> RequestBlockAsV2Async(IEnumerable<Security> securities)
+public async Task<IDataResponseV2> RequestBelongIndustryNameV2(IEnumerable<Security> securities)
 {
 var dataResponse =
     await RequestDataV2Async(
@@ -69,7 +69,7 @@ return dataResponse;
 /// <summary>
 /// 순위 데이터
 /// </summary>
-public async Task<IAllRankOrderReplyDataV2> RequestAllRankOrderV2Async(Security security)
+public async Task<IAllRankOrderReplyDataV2> RequestBidAsk500Rank(Security security)
 {
 // Builds the rank request from raw key=value pairs instead of a request builder; the id value
 // selects the ranking request.
@@ -77,19 +77,19 @@ string json = BuildV2Request(new string[] { "id=226", $"market={security.Market}
 return new AllRankOrderReplyDataV2(await RequestDataV2Async(json));
 }
 
-public async Task<IDataResponseV2> RequestBlockContentAsV2Async(uint blockNumber)
+public async Task<IDataResponseV2> RequestBlockContentV2(uint blockNumber)
 {
 var dataResponse = await RequestDataV2Async(ProtocolV2RequestBuilders.BlockContent(blockNumber));
 return dataResponse;
 }
 
-public async Task<IDataResponseV2> RequestBlockIdAsV2Async(string blockId)
+public async Task<IDataResponseV2> RequestBlockIDV2(string blockId)
 {
 var dataResponse = await RequestDataV2Async(ProtocolV2RequestBuilders.BlockId(blockId));
 return dataResponse;
 }
 
-public async Task<ICandleReplyData> RequestCandleAsync(Security security, Period period, long refYmd, string reqCount,
+public async Task<ICandleReplyData> RequestCandleV2(Security security, Period period, long refYmd, string reqCount,
 IEnumerable<QuoteField> fields, RightArgs args)
 {
 // reqCount must be a numeric string; Convert.ToInt64 throws FormatException on text and
@@ -103,10 +103,10 @@ return new CandleReplyDataV2(await RequestCandleDataV2Async(security, (uint)peri
 }
 
 /// <summary>
-/// Unlike RequestCandleAsync, the reference date and count are passed through as strings without
+/// Unlike the overload above, the reference date and count are passed through as strings without
 /// numeric conversion.
 /// </summary>
-public async Task<ICandleReplyData> RequestCandleCondAsync(Security security, Period period, string refDate,
+public async Task<ICandleReplyData> RequestCandleV2(Security security, Period period, string refDate,
     string reqCount, IEnumerable<QuoteField> fields, RightArgs args)
 {
 var status = RightConverter.ToProtocolString(args.Status);
@@ -114,7 +114,7 @@ var isVolumeExclude = RightConverter.VolumeToProtocolString(args.IsVolumeExclude
 return new CandleReplyDataV2(await RequestCandleDataV2Async(security, (uint)period.GetRealId(), refDate, reqCount, fields, status, isVolumeExclude), period, null);
 }
 
-public async Task<IContributionReplyData> RequestContributionAsync(Security security, int maxHogaIndex,
+public async Task<IContributionReplyData> RequestContributionV2(Security security, int maxHogaIndex,
         string protocol, int desc, int targetQuote, long from, long to, IEnumerable<QuoteField> fields)
 {
 return new ContributionReplyData(
@@ -126,6 +126,11 @@ return new ContributionReplyData(
 /// Every V2 request in this class goes through the subscription manager.
 /// </summary>
 public async Task<DataResponseV2> RequestDataV2Async(string request)
+{
+return await subscriptionManager.RequestV22(request);
+}
+
+public async Task<DataResponseV2> RequestDataV2Async(ProtocolRequest request)
 {
 return await subscriptionManager.RequestV22(request);
 }

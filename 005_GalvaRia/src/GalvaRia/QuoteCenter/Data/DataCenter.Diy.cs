@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using GalvaRia.AuthCore;
 using GalvaRia.Interface;
 using GalvaRia.Interface.Quote;
-using GalvaRia.QuoteCenter.Night;
 using GalvaRia.Model;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCore;

@@ -457,14 +457,14 @@ namespace GalvaRia.QuoteCenter.Data
             return connectionController.IsLogined();
         }
 
-        public async System.Threading.Tasks.Task<DataResponseV2> RequestDataV2Async(string request_string)
-        {
-            return await GetDataV2Async(request_string);
-        }
-
         public DataPushJob SubscribeDataV2Async(string request_string)
         {
             return subscriptionManager.SubscribeV2(request_string);
+        }
+
+        public DataPushJob SubscribeDataV2Async(ProtocolRequest request)
+        {
+            return subscriptionManager.SubscribeV2(request);
         }
 
         static IPushJob<IDataResponseV2> ToDataV2PushJob(DataPushJob source)
@@ -492,19 +492,14 @@ namespace GalvaRia.QuoteCenter.Data
             return ProtocolRequests.ToRealTimePushJob(source, marketFieldIds);
         }
 
-        public async System.Threading.Tasks.Task<DataResponseV3> RequestDataV3Async(string request_string)
-        {
-            return await GetDataV3Async(request_string);
-        }
-
-        public async System.Threading.Tasks.Task<DataResponseV3> RequestDataV3Async(string request_string, string JsonString)
-        {
-            return await GetDataV3Async(request_string, JsonString);
-        }
-
         public DataPushJob SubscribeDataV3Async(string request_string)
         {
             return subscriptionManager.SubscribeV3(request_string);
+        }
+
+        public DataPushJob SubscribeDataV3Async(ProtocolRequest request)
+        {
+            return subscriptionManager.SubscribeV3(request);
         }
 
         public string GetSubscriptionStatus()

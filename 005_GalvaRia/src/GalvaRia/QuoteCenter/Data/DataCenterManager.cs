@@ -96,16 +96,16 @@ namespace GalvaRia.QuoteCenter.Data
                 // leaves the list unchanged.
                 if (sessionV2?.Attribute("IsOverwritten")?.Value == "true")
                 {
-                    // V2 servers are parsed with ToggleState.Off and V3 servers with
-                    // ToggleState.On.
-                    DataServerGroupsV2 = ServerConfigParser.ParseConfiguredServers(sessionV2.Elements("EndPoint"), ToggleState.Off);
+                    // V2 servers are parsed with DataServerGroupType.V2 and V3 servers with
+                    // DataServerGroupType.V3.
+                    DataServerGroupsV2 = ServerConfigParser.ParseConfiguredServers(sessionV2.Elements("EndPoint"), DataServerGroupType.V2);
                 }
 
                 // 加载 V3 分片
                 XElement? sessionV3 = sessions.FirstOrDefault(x => x.Attribute("Type")?.Value == "QuoteV3");
                 if (sessionV3?.Attribute("IsOverwritten")?.Value == "true")
                 {
-                    DataServerGroupsV3 = ServerConfigParser.ParseConfiguredServers(sessionV3.Elements("EndPoint"), ToggleState.On);
+                    DataServerGroupsV3 = ServerConfigParser.ParseConfiguredServers(sessionV3.Elements("EndPoint"), DataServerGroupType.V3);
                 }
             }
             catch (Exception e)

@@ -9,12 +9,12 @@ internal static class DataServerGroupParser
     /// <summary>
     /// Auth-supplied V2 groups are all kept; only V3 groups go through the tag filter below.
     /// </summary>
-    internal static List<DataServerGroup> ParseAuthServerGroupsV2(string rawValue)
+    internal static List<App.QuoteAdapters.QuoteServer> ParseAuthServerGroupsV2(string rawValue)
         => ProtocolServerGroupDecoder.ParseV2(rawValue)
             .Select(group => ToRuntimeGroup(group, DataServerGroupType.V2))
             .ToList();
 
-    internal static List<DataServerGroup> ParseAuthServerGroupsV3(string rawValue)
+    internal static List<App.QuoteAdapters.QuoteServer> ParseAuthServerGroupsV3(string rawValue)
         => ProtocolServerGroupDecoder.ParseV3(rawValue)
             .Where(group => !ShouldSkipV3ServerGroup(group.ServiceTags))
             .Select(group => ToRuntimeGroup(group, DataServerGroupType.V3))
@@ -24,9 +24,9 @@ internal static class DataServerGroupParser
     /// Groups from authorisation data always get Primary priority; their addresses are appended to
     /// the new group's own list instead of sharing the source list.
     /// </summary>
-    private static DataServerGroup ToRuntimeGroup(ProtocolServerGroup source, DataServerGroupType type)
+    private static App.QuoteAdapters.QuoteServer ToRuntimeGroup(ProtocolServerGroup source, DataServerGroupType type)
     {
-        var group = new DataServerGroup
+        var group = new App.QuoteAdapters.QuoteServer
         {
             HostOrIp = source.HostOrIp,
             Port = source.Port,
@@ -38,9 +38,9 @@ internal static class DataServerGroupParser
         return group;
     }
 
-    internal static List<DataServerGroup> ParseConfiguredServerGroups(IEnumerable<XElement> endPointNodes, DataServerGroupType groupType)
+    internal static List<App.QuoteAdapters.QuoteServer> ParseConfiguredServerGroups(IEnumerable<XElement> endPointNodes, DataServerGroupType groupType)
     {
-        var result = new List<DataServerGroup>();
+        var result = new List<App.QuoteAdapters.QuoteServer>();
         foreach (var endPointNode in endPointNodes)
         {
             var hostOrIp = endPointNode.Attribute("IpOrUrl")?.Value.Trim();
@@ -57,7 +57,7 @@ internal static class DataServerGroupParser
             }
 
             // Configured groups leave Priority at its default.
-            result.Add(new DataServerGroup
+            result.Add(new App.QuoteAdapters.QuoteServer
             {
                 HostOrIp = hostOrIp,
                 Port = port,

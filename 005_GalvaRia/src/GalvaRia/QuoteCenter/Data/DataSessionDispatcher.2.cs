@@ -1,6 +1,5 @@
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCore.Protocols;
-using GalvaRia.QuoteCore.Data;
 using GalvaRia.Logging;
 using GalvaRia.Util;
 using System.Diagnostics.CodeAnalysis;
@@ -12,14 +11,14 @@ namespace GalvaRia.QuoteCenter.Data
     /// Routes V2 requests. Realtime subscriptions are split into field fragments, and each fragment
     /// goes to its own lane session. Lane 0 is the primary session itself.
     /// </summary>
-    internal class DataSessionDispatcherV2 : DataSessionDispatcher<DataRequestV2, DataResponseV2, ProtocolSubscriptionV2, DataPushJob, DataSessionV2>
+    internal class DataSessionDispatcherV2 : DataSessionDispatcher<DataRequestV2, DataResponseV2, DataSubscriptionV2, DataPushJob, DataSessionV2>
     {
         /// <summary>
         /// One gate guards the budgets, leases, lane maps, _closed and _generation. Async logins
         /// take it again after each await.
         /// </summary>
         private readonly Lock _allocationGate = new();
-        private readonly Dictionary<(DataServerGroup Group, string Market), RealtimeSessionFieldBudget> _budgets = new();
+        private readonly Dictionary<(App.QuoteAdapters.QuoteServer Group, string Market), RealtimeSessionFieldBudget> _budgets = new();
         private readonly HashSet<DataPushJob> _leases = [];
         private readonly Dictionary<DataSessionV2, HashSet<DataPushJob>> _laneJobs = new();
         private readonly Dictionary<DataPushJob, ProtocolRequest> _laneRequests = new();
@@ -114,7 +113,7 @@ namespace GalvaRia.QuoteCenter.Data
             }
         }
 
-        private DataSessionV2 GetOrCreateLane(DataSessionV2 primary, DataServerGroup group, int lane, out bool created)
+        private DataSessionV2 GetOrCreateLane(DataSessionV2 primary, App.QuoteAdapters.QuoteServer group, int lane, out bool created)
         {
             created = false;
             // Lane 0 needs no extra connection.
@@ -331,7 +330,7 @@ namespace GalvaRia.QuoteCenter.Data
             => QuoteSessionRoutingPolicy.PickV2(request_string, RoutingSessions);
     }
 
-    internal class DataSessionDispatcherV3 : DataSessionDispatcher<DataRequestV3, DataResponseV3, ProtocolSubscriptionV3, DataPushJob, DataSessionV3>
+    internal class DataSessionDispatcherV3 : DataSessionDispatcher<DataRequestV3, DataResponseV3, DataSubscriptionV3, DataPushJob, DataSessionV3>
     {
         public override QuoteSessionRoutingPolicy.SessionRouteResult<DataSessionV3> PickSession(ProtocolRequest request_string)
             => QuoteSessionRoutingPolicy.PickV3(request_string, RoutingSessions);

@@ -31,7 +31,7 @@ internal abstract class DataSessionDispatcher<DataRequestT, DataResponseT, DataS
    /// <summary>
    /// 数据服务器组列表（主/备服务器配置）
    /// </summary>
-   public List<DataServerGroup> DataServerGroups { get; set; } = [];
+   public List<App.QuoteAdapters.QuoteServer> DataServerGroups { get; set; } = [];
 
    /// <summary>
    /// Acquires request session.
@@ -227,7 +227,7 @@ internal abstract class DataSessionDispatcher<DataRequestT, DataResponseT, DataS
    /// 启动 DataSessions
    /// </summary>
    internal async Task<bool> TryStartAllSessionsAsync(
-      Func<DataServerGroup, bool>? shouldAwaitSessionLogin = null,
+      Func<App.QuoteAdapters.QuoteServer, bool>? shouldAwaitSessionLogin = null,
       string startupLabel = "startup")
    {
       // Close first: CloseSessions logs off whatever is still in SessionDictionary. Clearing first
@@ -328,7 +328,7 @@ internal abstract class DataSessionDispatcher<DataRequestT, DataResponseT, DataS
 
    private async Task<LoginResult> ConnectRoundAsync(DataSessionT session, CancellationToken token)
    {
-      var group = session.CurrentServerGroup as DataServerGroup;
+      var group = session.CurrentServerGroup as App.QuoteAdapters.QuoteServer;
       if (group is null)
       {
          return new LoginResult(null);
@@ -502,7 +502,7 @@ internal abstract class DataSessionDispatcher<DataRequestT, DataResponseT, DataS
    }
 
    internal void ScheduleReconnects(
-      Func<DataServerGroup, bool> isMainGroup,
+      Func<App.QuoteAdapters.QuoteServer, bool> isMainGroup,
       Func<bool> canReconnect,
       Func<CancellationToken, Task> refreshPassport,
       Action onRoundCompleted)
@@ -517,7 +517,7 @@ internal abstract class DataSessionDispatcher<DataRequestT, DataResponseT, DataS
             continue;
          }
 
-         if (session.CurrentServerGroup is not DataServerGroup group)
+         if (session.CurrentServerGroup is not App.QuoteAdapters.QuoteServer group)
          {
             continue;
          }

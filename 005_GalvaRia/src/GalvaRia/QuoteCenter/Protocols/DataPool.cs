@@ -201,7 +201,7 @@ public static class DataPool
     internal static void EndWrite() => RwLock.ExitWriteLock();
 
     /// <summary>取（不存在则创建）证券的数据行。调用方必须已持有写锁。</summary>
-    internal static QuoteRow GetOrCreateRow(Security security, string code)
+    internal static App.QuoteAdapters.QuoteRow GetOrCreateRow(Security security, string code)
     {
         // A market's container is created on first write, so MarketChanged removing it lets later
         // writes start from empty rows.
@@ -214,7 +214,7 @@ public static class DataPool
         return dataPoolItem.GetOrCreateRow(code);
     }
 
-    internal static void PushValue(QuoteRow row, Security security, QuoteField field, object? value,
+    internal static void PushValue(App.QuoteAdapters.QuoteRow row, Security security, QuoteField field, object? value,
         bool preventNoUpdatePushDataFlowIn, string code)
     {
         if (preventNoUpdatePushDataFlowIn)
@@ -239,7 +239,7 @@ public static class DataPool
     }
     /// <summary>写单个解码字段的公共逻辑（DBNull.Value / string / int / long / double / 市场代码）。</summary>
     internal static void PushDecodedValue(
-        QuoteRow row,
+        App.QuoteAdapters.QuoteRow row,
         Security security,
         QuoteField field,
         in global::GalvaRia.QuoteCore.Protocols.QuoteDecodedValue decodedValue,
@@ -291,7 +291,7 @@ public static class DataPool
     }
 
     /// <summary>仅供读锁块内调用：不再自己锁，由 GetFieldValues 等外层保证锁生命周期。</summary>
-    private static bool TryGetDataPoolRow(Security security, out QuoteRow? row)
+    private static bool TryGetDataPoolRow(Security security, out App.QuoteAdapters.QuoteRow? row)
     {
         row = null;
         if (!_dataPoolByMarket.TryGetValue(security.Market, out var dataPoolItem))

@@ -794,7 +794,7 @@ namespace GalvaRia.QuoteCenter.Protocols
                             writing = true;
                         }
 
-                        QuoteRow quoteRow = DataPool.GetOrCreateRow(security, code);
+                        App.QuoteAdapters.QuoteRow quoteRow = DataPool.GetOrCreateRow(security, code);
                         for (int i = 0; i < decodedFile.FieldIds.Count && i < row.Values.Length; i++)
                         {
                             DataPool.PushDecodedValue(quoteRow, security, QuoteFieldIds.GetQuoteField(decodedFile.FieldIds[i]),

@@ -40,14 +40,14 @@ namespace GalvaRia.QuoteCenter.Protocols
                 QuoteDecodedValueKind.Double => value.DoubleValue,
                 QuoteDecodedValueKind.String => value.StringValue ?? string.Empty,
                 QuoteDecodedValueKind.DbNull => DBNull.Value,
-                QuoteDecodedValueKind.Security => ToSecurity(value).ToString(),
+                QuoteDecodedValueKind.SecurityRef => ToSecurity(value).ToString(),
                 _ => DBNull.Value
             };
         }
 
         internal static Security ToSecurity(in QuoteDecodedValue value)
         {
-            if (value.Kind == QuoteDecodedValueKind.Security)
+            if (value.Kind == QuoteDecodedValueKind.SecurityRef)
                 return new Security(MarketEx.ParseFromOldID((short)value.OldMarketId), value.StringValue ?? string.Empty);
 
             if (value.Kind == QuoteDecodedValueKind.String && !string.IsNullOrEmpty(value.StringValue))

@@ -52,7 +52,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                 // shared with the response rather than copied.
                 if (result.ContainsKey(QuoteFields.date_time))
                 {
-                    item.date_time = result[QuoteFields.date_time].ValueAsInt64().FromUnixSeconds(time_zone, isDayLight);
+                    item.date_time = TimeHelper.FromUnixSeconds(result[QuoteFields.date_time].ValueAsInt64(), time_zone, isDayLight);
                     item.values = result;
                     rows.Add(item);
                 }

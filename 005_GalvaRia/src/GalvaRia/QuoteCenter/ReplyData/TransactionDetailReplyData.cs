@@ -44,7 +44,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                 {
                     // Trade times use the legacy conversion with no per-market time zone, unlike
                     // trade history.
-                    rows.Add(new TransactionDetailReplyItem(result[QuoteFields.trade_time].ValueAsInt64().FromLegacyUnixSeconds(), result, false));
+                    rows.Add(new TransactionDetailReplyItem(TimeHelper.FromLegacyUnixSeconds(result[QuoteFields.trade_time].ValueAsInt64()), result, false));
                 }
             }
 

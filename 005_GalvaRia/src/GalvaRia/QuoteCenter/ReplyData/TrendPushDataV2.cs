@@ -55,7 +55,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                     DateTime date_time;
                     if (convertTimeArg == null)
                     {
-                        date_time = (result[QuoteFields.date_time].ValueAsInt64()).FromUnixSeconds(time_zone, isDayLight);
+                        date_time = TimeHelper.FromUnixSeconds(result[QuoteFields.date_time].ValueAsInt64(), time_zone, isDayLight);
                     }
                     else
                     {

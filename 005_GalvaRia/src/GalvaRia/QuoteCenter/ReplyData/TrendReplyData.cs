@@ -123,7 +123,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                         }
                         else
                         {
-                            item.date_time = (row[QuoteFields.date_time].ValueAsInt64()).FromLegacyUnixSeconds();
+                            item.date_time = TimeHelper.FromLegacyUnixSeconds(row[QuoteFields.date_time].ValueAsInt64());
                         }
                         item.field_values = row;
                         item.is_push_item = false;

@@ -28,7 +28,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                 var date_time = DateTime.MinValue;
                 if (row.TryGetValue(QuoteFields.date_time, out var value))
                 {
-                    date_time = value.ValueAsInt64().FromLegacyUnixSeconds();
+                    date_time = TimeHelper.FromLegacyUnixSeconds(value.ValueAsInt64());
                 }
 
                 var item = new UnusualEventReplyDataItem(date_time, row);
@@ -49,7 +49,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                 var date_time = DateTime.MinValue;
                 if (row.TryGetValue(QuoteFields.date_time, out var value))
                 {
-                    date_time = value.ValueAsInt64().FromLegacyUnixSeconds();
+                    date_time = TimeHelper.FromLegacyUnixSeconds(value.ValueAsInt64());
                 }
 
                 var item = new UnusualEventReplyDataItem(date_time, row);

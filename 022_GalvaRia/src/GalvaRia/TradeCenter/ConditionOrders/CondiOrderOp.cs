@@ -373,7 +373,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         /// 查询结果按 <paramref name="category"/> 分栏整栏替换缓存；
         /// <paramref name="productClass"/> 为商品类型过滤。
         /// </summary>
-        public async Task<ResultInfo<IReadOnlyList<CondiOrderInfo>>> QueryAsync(BrokerAccount account, ConditionListCategory category = ConditionListCategory.Active, ProductClass productClass = ProductClass.All, CancellationToken cancellationToken = default)
+        public async Task<ResultInfo<IReadOnlyList<CondiOrderInfo>>> QueryAsync(BrokerAccount account, ConditionListCategory category = ConditionListCategory.Pending, ProductClass productClass = ProductClass.All, CancellationToken cancellationToken = default)
         {
             if (account == null)
                 return new ResultInfo<IReadOnlyList<CondiOrderInfo>>(-1, "未指定交易账户", null);

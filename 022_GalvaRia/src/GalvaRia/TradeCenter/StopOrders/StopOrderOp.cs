@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Logging;
-using GalvaRia.Interface.Account;
 using GalvaRia.Interface.Trade;
 using GalvaRia.Model;
 using GalvaRia.Model.Models;
@@ -189,7 +188,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
 
     /// <inheritdoc />
     public async Task<ResultInfo<IReadOnlyList<StopOrderInfo>>> QueryAsync(BrokerAccount account,
-        ConditionListCategory category = ConditionListCategory.All, CancellationToken cancellationToken = default)
+        ConditionListCategory category = ConditionListCategory.Pending, CancellationToken cancellationToken = default)
     {
         if (account == null)
             return new ResultInfo<IReadOnlyList<StopOrderInfo>>(-1, "未指定交易账户");
