@@ -115,4 +115,16 @@ public sealed class CapabilityContextMetadata
     /// This starts as an empty list, so readers see no null unless an initializer sets one.
     /// </summary>
     public IReadOnlyList<string> LineageEvidenceRefs { get; init; } = [];
+
+    public string? BaseRevision { get; init; }
+
+    public string? FocusTargetId { get; init; }
+
+    public long? SourceTimeMs { get; init; }
+
+    public long? IngestedAtMs { get; init; }
+
+    public string? MutationEventId { get; init; }
+
+    public string? TimelineCursor { get; init; }
 }
