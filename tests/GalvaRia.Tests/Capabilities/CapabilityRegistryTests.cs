@@ -1,0 +1,44 @@
+using GalvaRia.Capabilities;
+using GalvaRia.Interface.Capabilities;
+using Xunit;
+
+namespace GalvaRia.Tests.Capabilities;
+
+public class CapabilityRegistryTests
+{
+    // The AI terminal registers every public capability of the assembly by reflection, so the
+    // registry it builds must accept them all.
+    private static IClientCapability[] AllCapabilities() =>
+        typeof(CapabilityRegistry).Assembly.GetTypes()
+            .Where(t => t.IsPublic && !t.IsAbstract && typeof(IClientCapability).IsAssignableFrom(t))
+            .Select(t =>
+            {
+                var ctor = t.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+                return (IClientCapability)ctor.Invoke(ctor.GetParameters().Select(p => (object?)null).ToArray());
+            })
+            .ToArray();
+
+    [Fact]
+    public void EveryBuiltCapabilityRegistersUnderItsOwnIdFoundIgnoringCase()
+    {
+        var capabilities = AllCapabilities();
+        var registry = new CapabilityRegistry(capabilities);
+
+        Assert.NotEmpty(capabilities);
+        foreach (var capability in capabilities)
+            Assert.Same(capability, registry.Find(capability.Descriptor.Id.ToUpperInvariant()));
+        Assert.Null(registry.Find("no_such_capability"));
+    }
+
+    [Fact]
+    public async Task InvokerRefusesUnknownAndUnconfirmedCapabilities()
+    {
+        var capabilities = AllCapabilities();
+        var invoker = new CapabilityInvoker(new CapabilityRegistry(capabilities));
+        var context = CapabilityExecutionContext.FromAi(isConfirmed: false);
+
+        Assert.Equal("capability_not_found", (await invoker.InvokeAsync("no_such_capability", null, context)).ErrorCode);
+        var confirmed = capabilities.First(c => c.Descriptor.RequiresConfirmation);
+        Assert.Equal("capability_confirmation_required", (await invoker.InvokeAsync(confirmed.Descriptor.Id, null, context)).ErrorCode);
+    }
+}
