@@ -212,7 +212,7 @@ public static class FuturesWebDataHelper
         try
         {
             // Never cached and has no fallback; null means the version is unknown.
-            var response = await GetFuturesDataFromWebAsync(HttpEndpoints.Resolve(UrlType.UrlGetCompanyConfigInfoVersion))
+            var response = await GetFuturesDataFromWebAsync(HttpEndpoints.Resolve(UrlType.UrlVersion))
                 .ConfigureAwait(false);
             // response 非法时返回 null
             if (!ValidFuturesResponse(response, FuturesDataType.COMPANYVERSION))

@@ -113,14 +113,14 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
             {
                 LogHelper.Quote.LogError("[GMS] 无法获取鉴权快照：IAuthenticationService 未注册。");
                 APMQuoteBusiness.GMSAuthAddLog("GMSAuthSnapshotMissing", "鉴权快照缺失", "IAuthenticationService 未注册。");
-                SetState(GmsChannelState.Error, "IAuthenticationService 未注册。");
+                SetState(GmsChannelState.Faulted, "IAuthenticationService 未注册。");
                 return false;
             }
             if (!authenticationService.TryGetCurrentGmsAuthSnapshot(out var snapshot, out var snapshotErrorMessage))
             {
                 LogHelper.Quote.LogError($"[GMS] 无法获取鉴权快照：{snapshotErrorMessage}");
                 APMQuoteBusiness.GMSAuthAddLog("GMSAuthSnapshotMissing", "鉴权快照缺失", snapshotErrorMessage);
-                SetState(GmsChannelState.Error, snapshotErrorMessage);
+                SetState(GmsChannelState.Faulted, snapshotErrorMessage);
                 return false;
             }
             // The device id is attached before registration because CreateAuthInfo copies it into
@@ -209,13 +209,13 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
         catch (Exception exception)
         {
             LogHelper.Quote.LogError($"[GMS] Create log directory failed: {logDirectoryPath}, error={exception.Message}");
-            SetState(GmsChannelState.Error, exception.Message);
+            SetState(GmsChannelState.Faulted, exception.Message);
             return false;
         }
         if (!_interop.TryInitializeSdk(1, HdpLogLevel.Trace, _logNotifyHandler, logDirectoryPath, out var errorMessage))
         {
             LogHelper.Quote.LogError($"[GMS] InitSDK failed: {errorMessage}");
-            SetState(GmsChannelState.Error, errorMessage);
+            SetState(GmsChannelState.Faulted, errorMessage);
             return false;
         }
         _sdkInitialized = true;
@@ -229,7 +229,7 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
         {
             LogHelper.Quote.LogError($"[GMS] RegisterLicense failed: {errorMessage}");
             APMQuoteBusiness.GMSAuthAddLog("GMSRegisterLicenseFailed", "注册通行证失败", errorMessage);
-            SetState(GmsChannelState.Error, errorMessage);
+            SetState(GmsChannelState.Faulted, errorMessage);
             return false;
         }
         return true;
@@ -248,7 +248,7 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
         if (!_interop.TrySetDnsResolverCallback(_dnsResolverHandler, out var errorMessage))
         {
             LogHelper.Quote.LogError($"[GMS] SetDnsResolverCallback failed: {errorMessage}");
-            SetState(GmsChannelState.Error, errorMessage);
+            SetState(GmsChannelState.Faulted, errorMessage);
             return false;
         }
 
@@ -274,7 +274,7 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
             out var errorMessage))
         {
             LogHelper.Quote.LogError($"[GMS] SetCommonCallback failed: {errorMessage}");
-            SetState(GmsChannelState.Error, errorMessage);
+            SetState(GmsChannelState.Faulted, errorMessage);
             return false;
         }
         _callbacksRegistered = true;
@@ -289,7 +289,7 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
         if (!_interop.TryStartChannel(
             channel: ChannelIndex,
             channelType: HdpChannelType.Gms,
-            serverList: serverListText,
+            addressList: serverListText,
             connectTimeout: ConnectTimeoutMilliseconds,
             reconnectMax: ReconnectMax,
             reconnectInterval: ReconnectIntervalMilliseconds,
@@ -300,14 +300,14 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
             // Clear running on failure so no reconnect is scheduled for a channel that never
             // opened.
             _running = false;
-            SetState(GmsChannelState.Error, errorMessage);
+            SetState(GmsChannelState.Faulted, errorMessage);
             return false;
         }
         if (startCode != HdpStartChannelCode.Ok)
         {
             LogHelper.Quote.LogError($"[GMS] StartChannel returned {startCode}.");
             _running = false;
-            SetState(GmsChannelState.Error, startCode.ToString());
+            SetState(GmsChannelState.Faulted, startCode.ToString());
             return false;
         }
         SetState(GmsChannelState.Connecting, $"GMS 正在连接：{serverListText}");
@@ -508,7 +508,7 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
             channel: channel,
             contextId: contextId,
             serviceType: serviceType,
-            timeout: RequestTimeoutMilliseconds,
+            timeoutMilliseconds: RequestTimeoutMilliseconds,
             traceId: traceId,
             body: body,
             out var requestCode,

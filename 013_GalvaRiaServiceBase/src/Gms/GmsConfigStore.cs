@@ -106,7 +106,7 @@ internal sealed class GmsConfigStore
         var (host, port) = environment switch
         {
             GmsEnvironment.Production => ("push.gms.example", 9000),
-            GmsEnvironment.Testing => ("10.217.0.107", 80),
+            GmsEnvironment.Test => ("10.217.0.107", 80),
             _ => throw new ArgumentOutOfRangeException(nameof(environment), environment, "不支持的 GMS 环境。")
         };
 

@@ -63,7 +63,7 @@ namespace GalvaRia.ServiceBase.Instruments
             Code_F code = new Code_F(symbol, exchange);
             // Only Zhengzhou commodity futures codes are converted; bad codes, empty symbols and
             // other exchanges pass through unchanged.
-            if (code.IsBad || string.IsNullOrEmpty(symbol) || exchange != Exchange_F.郑州_商品期货) return symbol;
+            if (code.IsBad || string.IsNullOrEmpty(symbol) || exchange != Exchange_F.CZCE) return symbol;
             if (code.ProductClass == ProductClass.Arbitrage)
             {
                 return ProcessArbitrageToFour(symbol, exchange, tradeTime);
@@ -154,7 +154,7 @@ namespace GalvaRia.ServiceBase.Instruments
             string type;
             switch (exchange)
             {
-                case GalvaRia.Model.Exchange_F.郑州_商品期货:
+                case GalvaRia.Model.Exchange_F.CZCE:
                     type = leftVariety == rightVariety ? "SPD" : "IPS";
                     break;
                 default:

@@ -326,7 +326,7 @@ namespace GalvaRia.ServiceBase.Instruments
 
             // 1.交易所一定要相同
             // 2.没有指定交易所就取第1个
-            if (exchange != Exchange_F.None)
+            if (exchange != Exchange_F.NONE)
             {
                 // Every row is checked, and the last one whose variety maps to the requested
                 // exchange wins. Rows whose variety code is not in VarietyInfos are skipped. The
@@ -390,7 +390,7 @@ namespace GalvaRia.ServiceBase.Instruments
                 // market that fails to parse leaves ProductClass as None and the code as stored.
                 if (!market.IsBad && market.IsOption() && !market.IsStockOption())
                 {
-                    productClass = ProductClass.OPT;
+                    productClass = ProductClass.Option;
                     // 期权品种要去掉后面的O
                     if (!market.IsOneOf(Markets.IndexOption) && oriVarietyCode.EndsWith('O'))
                     {
@@ -402,7 +402,7 @@ namespace GalvaRia.ServiceBase.Instruments
                 }
                 else if (!market.IsBad && market.IsArbitrageMarket())
                 {
-                    productClass = ProductClass.ArbitrageType;
+                    productClass = ProductClass.Arbitrage;
                     // For these overseas spread markets, only the second space-separated word is
                     // lower-cased. A code without a space stays as stored.
                     if (market.IsOneOf(Markets.UDFM, Markets.UGAM, Markets.USAM, Markets.UNAM))
@@ -419,17 +419,17 @@ namespace GalvaRia.ServiceBase.Instruments
                 {
                     // Zhengzhou and index futures are upper-cased; other China futures are
                     // lower-cased.
-                    productClass = ProductClass.FU;
+                    productClass = ProductClass.Futures;
                     // 整个品种小写、除了郑州、沪深指数
                     varietyCode = market.IsOneOf(Markets.ZhengZhouFutures, Markets.IndexFuture) ? oriVarietyCode.ToUpper() : oriVarietyCode.ToLower();
                 }
                 else if (!market.IsBad && market.IsStockOption())
                 {
-                    productClass = ProductClass.ETF_OPT;
+                    productClass = ProductClass.StockOption;
                 }
                 else if (!market.IsBad && market.IsStock())
                 {
-                    productClass = ProductClass.EQUITIES;
+                    productClass = ProductClass.Stock;
                 }
 
                 var executePrice =0d;

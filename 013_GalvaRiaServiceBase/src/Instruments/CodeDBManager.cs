@@ -13,7 +13,6 @@ using GalvaRia.Interface;
 using GalvaRia.Http;
 using GalvaRia.Logging;
 using GalvaRia.ServiceBase.Infrastructure;
-using GalvaRia.ServiceBase.Trade;
 using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.ServiceBase.MarketData;
 
@@ -93,7 +92,7 @@ namespace GalvaRia.ServiceBase.Instruments
         };
 
 
-        private static CircuitBreaker _circuitBreaker = new CircuitBreaker(failureThreshold: 1000, failureResetSeconds: 3, durationSeconds: 3000);
+        private static CircuitBreaker _circuitBreaker = new CircuitBreaker(1000, 3, 3000);
         #endregion
 
 
@@ -139,7 +138,7 @@ namespace GalvaRia.ServiceBase.Instruments
         public static CodeModel? GetCodeModel(string code, Exchange_F exchange)
         {
             if (string.IsNullOrEmpty(code)) return null;
-            if (exchange == Exchange_F.BadValue) return GetCodeModel(code);
+            if (exchange == Exchange_F.NONE) return GetCodeModel(code);
 
             CodeModel? codeModel = null;
 
@@ -231,7 +230,7 @@ namespace GalvaRia.ServiceBase.Instruments
 
                 if (codeModel == null)
                 {
-                    codeModel = CodeDB.GetCodeModel(code, Exchange_F.BadValue);
+                    codeModel = CodeDB.GetCodeModel(code, Exchange_F.NONE);
                     if (codeModel != null)
                     {
                         _codesDic.AddOrUpdate(code, codeModel, (k, oldValue) => codeModel);
@@ -282,7 +281,7 @@ namespace GalvaRia.ServiceBase.Instruments
             {
                 string updatetime = File.ReadAllText(Path.Combine(FilePath, _versionPath));
 
-                string responseJson = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.GetCodeInfoUpdateByVersion, updatetime, "v2"));
+                string responseJson = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.UpdateCodeInofUrl, updatetime, "v2"));
 
                 if (string.IsNullOrEmpty(responseJson))
                     return new ResultInfo(-1, "request update code failed");
@@ -412,7 +411,7 @@ namespace GalvaRia.ServiceBase.Instruments
 
         private static async Task GetAllCodeInfo()
         {
-            string responseJson = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.GetCodeInfo));
+            string responseJson = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.AllCodeInofUrl));
 
             if (string.IsNullOrEmpty(responseJson))
                 throw new Exception("requeset codeinfo failed");
@@ -499,6 +498,22 @@ namespace GalvaRia.ServiceBase.Instruments
         public static async Task<List<CodeModel>?> GetCodeModelByKeyAsync(string key, int maxResults = 30)
         {
             return await Task.Run(() => CodeDB.QueryByKey(key, _allSupportedFuturesMarket, _allSupportedOptionMarket, maxResults));
+        }
+
+        /// <summary>
+        /// 全市场按名称/简拼/代码搜索（含指数、境外等市场）
+        /// </summary>
+        public static async Task<List<CodeModel>> GetAllMarketCodeModelsByKeyAsync(string key, int maxResults = 30)
+        {
+            return await Task.Run(() => CodeDB.QueryAllMarketsByKey(key, maxResults));
+        }
+
+        /// <summary>
+        /// 码表中的全部合约
+        /// </summary>
+        public static List<CodeModel> GetAllCatalogCodeModels()
+        {
+            return CodeDB.QueryAll();
         }
 
         /// <summary>

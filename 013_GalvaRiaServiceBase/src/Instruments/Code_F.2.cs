@@ -63,7 +63,7 @@ namespace GalvaRia.ServiceBase.Instruments
 
         public string DisplayCode => this._displayCode;
 
-        public ProductClass ProductClass { get; private set; } = ProductClass.future;
+        public ProductClass ProductClass { get; private set; } = ProductClass.Futures;
 
         public CodeModel? CodeModel { get; private set; }
 
@@ -102,7 +102,7 @@ namespace GalvaRia.ServiceBase.Instruments
             {
                 this.InstrumentId = this.CodeModel.TradeCode;
                 this._displayCode = this.CodeModel.DisplayCode;
-                if (this.CodeModel.ProductClass == ProductClass.option ||
+                if (this.CodeModel.ProductClass == ProductClass.Option ||
                     this.CodeModel.ProductClass == ProductClass.StockOption)
                 {
                     // The option's underlying is built with no exchange, so that nested Code_F
@@ -128,16 +128,16 @@ namespace GalvaRia.ServiceBase.Instruments
                 this._exchange = varietyInfo.Market;
             }
 
-            if (this._exchange == Exchange_F.CFFEX && this.ProductClass == ProductClass.option)
+            if (this._exchange == Exchange_F.CFFEX && this.ProductClass == ProductClass.Option)
             {
                 this.TargetContract = QuerySupport.GetCFFEXOptionTarget(this.GetFutureVarietyCode());
             }
 
             // Zhengzhou codes keep a display form and a trading form. Only outright futures and
             // options are converted here; combos pass through unchanged.
-            if (this._exchange == Exchange_F.CZCE && this.ProductClass != ProductClass.combo)
+            if (this._exchange == Exchange_F.CZCE && this.ProductClass != ProductClass.Arbitrage)
             {
-                if (this.ProductClass == ProductClass.option)
+                if (this.ProductClass == ProductClass.Option)
                 {
                     string varietyCode = Regex.Replace(code, @"[0-9]", "");
                     // Digits are stripped first, so a code like "XX509MSC3000" leaves the letters
@@ -244,7 +244,7 @@ namespace GalvaRia.ServiceBase.Instruments
                     this._exchange = varietyInfo.Market;
                 }
 
-                if (this.ProductClass == ProductClass.option ||
+                if (this.ProductClass == ProductClass.Option ||
                     this.ProductClass == ProductClass.StockOption)
                 {
                     this.ExecutePrice = this.CodeModel.ExecutePrice;
@@ -259,7 +259,7 @@ namespace GalvaRia.ServiceBase.Instruments
             // is the code with the digits removed, spaces included.
             if (this._displayCode.Contains(" ") && this._displayCode.Contains("&"))
             {
-                this.ProductClass = ProductClass.combo;
+                this.ProductClass = ProductClass.Arbitrage;
                 this._varietyCode = Regex.Replace(this._displayCode, @"[0-9]", "");
                 return this._varietyCode;
             }
@@ -307,7 +307,7 @@ namespace GalvaRia.ServiceBase.Instruments
                         // A leading '-' marks an option variety; GetFutureVarietyCode strips it
                         // off again.
                         this._varietyCode = "-" + this._varietyCode;
-                        this.ProductClass = ProductClass.option;
+                        this.ProductClass = ProductClass.Option;
                         string targetCode = _displayCode.Substring(0, i).Trim('-');
                         if (targetCode.EndsWith("MS") && targetCode.Length > 2)
                         {
@@ -374,7 +374,7 @@ namespace GalvaRia.ServiceBase.Instruments
             }
 
             // For options and combos with no code model, the display code serves as the name.
-            if (this.ProductClass == ProductClass.option || this.ProductClass == ProductClass.combo)
+            if (this.ProductClass == ProductClass.Option || this.ProductClass == ProductClass.Arbitrage)
             {
                 // 期权合约名就是代码
                 return this._displayCode;
@@ -455,7 +455,7 @@ namespace GalvaRia.ServiceBase.Instruments
         public string? GetLegSymbol(int index)
         {
             string? result = null;
-            if (this.ProductClass == ProductClass.combo)
+            if (this.ProductClass == ProductClass.Arbitrage)
             {
                 // This assumes a combo trading code of the form "PREFIX leg1&leg2". An
                 // out-of-range index returns null.

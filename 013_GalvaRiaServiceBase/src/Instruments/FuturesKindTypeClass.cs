@@ -54,7 +54,7 @@ namespace GalvaRia.ServiceBase.Instruments
         /// </summary>
         private async Task InitCache()
         {
-            string src = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.GetKindTypeUrl));
+            string src = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.CMEKindTypeUrl));
             if (string.IsNullOrEmpty(src))
             {
                 return;
@@ -156,7 +156,7 @@ namespace GalvaRia.ServiceBase.Instruments
 
         public static string GetHomeSecurityTypeStr(string codeStr)
         {
-            CodeModel? codeModel = CodeDBManager.GetCodeModel(codeStr, Exchange_F.Null);
+            CodeModel? codeModel = CodeDBManager.GetCodeModel(codeStr, Exchange_F.NONE);
             if (codeModel != null)
             {
                 // A main-contract entry for the original variety takes precedence over the text

@@ -133,7 +133,7 @@ namespace GalvaRia.ServiceBase.Instruments
                 try
                 {
                     var response = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(
-                        HttpEndpoints.Resolve(UrlType.FuturesMainContractAsync),
+                        HttpEndpoints.Resolve(UrlType.MaincontractUrl),
                         FuturesDataType.MAINCONTRACT).ConfigureAwait(false);
                     var securities = ParseInfoObjToSecurities(response);
                     // An empty parse counts as a failure: the old snapshot is kept and the
@@ -282,7 +282,7 @@ namespace GalvaRia.ServiceBase.Instruments
                 try
                 {
                     var response = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(
-                        HttpEndpoints.Resolve(UrlType.FuturesMainContractList),
+                        HttpEndpoints.Resolve(UrlType.MaincontractDetatilUrl),
                         FuturesDataType.MAINCONTRACTDETAIL).ConfigureAwait(false);
                     var details = ParseInfoObjToContractDetatil(response);
                     // An empty parse keeps the previous detail snapshot and starts the one-minute
@@ -476,7 +476,7 @@ namespace GalvaRia.ServiceBase.Instruments
                         // Futures types from these two exchanges are upper-cased and all other
                         // futures types lower-cased; the variety map compares case-insensitively
                         // anyway.
-                        var type = variety.Market == Exchange_F.XSGE || variety.Market == Exchange_F.WXZX ? variety.Type.ToUpperInvariant() : variety.Type.ToLowerInvariant();
+                        var type = variety.Market == Exchange_F.CZCE || variety.Market == Exchange_F.CFFEX ? variety.Type.ToUpperInvariant() : variety.Type.ToLowerInvariant();
                         kindInfos.Add(new KindInfo { Type = type, Name = variety.Name });
                     }
                 }

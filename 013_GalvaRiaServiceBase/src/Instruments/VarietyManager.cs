@@ -106,7 +106,7 @@ public class VarietyManager
     {
         try
         {
-            string resultJson = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(HttpEndpoints.Resolve(UrlType.GetAllVarietyInfo),
+            string resultJson = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(HttpEndpoints.Resolve(UrlType.VarietyInfoUrl),
                 FuturesDataType.AllVarietyInfo);
             if (string.IsNullOrEmpty(resultJson))
             {
@@ -148,35 +148,35 @@ public class VarietyManager
     /// </summary>
     private static readonly HashSet<Exchange_F> MarketFutSet = new HashSet<Exchange_F>
     {
-        Exchange_F.ShangQi,
-        Exchange_F.ShangQiB,
-        Exchange_F.DaLian,
-        Exchange_F.DaLianB,
-        Exchange_F.ZhengZhou,
-        Exchange_F.GuangZhou
+        Exchange_F.SHFE,
+        Exchange_F.INE,
+        Exchange_F.CZCE,
+        Exchange_F.DCE,
+        Exchange_F.CFFEX,
+        Exchange_F.GFEX
     };
 
 
     private static readonly HashSet<Exchange_F> MarketOptionSet = new HashSet<Exchange_F>
     {
-        Exchange_F.ShangQi,
-        Exchange_F.ShangQiB,
-        Exchange_F.DaLian,
-        Exchange_F.DaLianB,
-        Exchange_F.ZhengZhou,
-        Exchange_F.GuangZhou
+        Exchange_F.SHFE,
+        Exchange_F.INE,
+        Exchange_F.CZCE,
+        Exchange_F.DCE,
+        Exchange_F.CFFEX,
+        Exchange_F.GFEX
     };
 
     /// <summary>
-    /// Arbitrage excludes ZhengZhou, unlike the futures and option sets.
+    /// Arbitrage excludes CFFEX, unlike the futures and option sets.
     /// </summary>
     private static readonly HashSet<Exchange_F> MarketArbitrageSet = new HashSet<Exchange_F>
     {
-        Exchange_F.ShangQiB,
-        Exchange_F.DaLianB,
-        Exchange_F.GuangZhou,
-        Exchange_F.ShangQi,
-        Exchange_F.DaLian
+        Exchange_F.INE,
+        Exchange_F.DCE,
+        Exchange_F.GFEX,
+        Exchange_F.SHFE,
+        Exchange_F.CZCE
     };
     /// <summary>
     /// 初始化期货品种
@@ -212,10 +212,10 @@ public class VarietyManager
                         UnitName = data.trade_unit.Replace("/手", ""),
                         PriceStep = data.min_change
                     };
-                    // The key casing follows the exchange: DaLian and ZhengZhou codes are
+                    // The key casing follows the exchange: CZCE and CFFEX codes are
                     // upper-case, all others lower-case. Lookups through GetVarietyCode must use
                     // the same convention.
-                    varietyInfo.Type = (varietyInfo.Market == Exchange_F.DaLian || varietyInfo.Market == Exchange_F.ZhengZhou) ? varietyInfo.Type.ToUpper() : varietyInfo.Type.ToLower();
+                    varietyInfo.Type = (varietyInfo.Market == Exchange_F.CZCE || varietyInfo.Market == Exchange_F.CFFEX) ? varietyInfo.Type.ToUpper() : varietyInfo.Type.ToLower();
                     if (data.trade_time != null && data.trade_time.Count > 0)
                     {
                         varietyInfo.TradeTimeList = new List<TradeTimeSpan>();
@@ -325,10 +325,10 @@ public class VarietyManager
     private static void ChangeVarietyInfoType(VarietyInfo varietyInfo)
     {
         // 上期所套利品种特殊处理 S D价差
-        if (varietyInfo.Market == Exchange_F.ShangQiB
-            || varietyInfo.Market == Exchange_F.ShangQi
-            || varietyInfo.Market == Exchange_F.GuangZhou
-            || varietyInfo.Market == Exchange_F.DaLianB)
+        if (varietyInfo.Market == Exchange_F.INE
+            || varietyInfo.Market == Exchange_F.SHFE
+            || varietyInfo.Market == Exchange_F.GFEX
+            || varietyInfo.Market == Exchange_F.DCE)
         {
             // Spread codes look like "<prefix> <legs>". Only the part after the first space is
             // lower-cased, and any third part is dropped. Example: "SP A B" becomes "SP a".
@@ -357,13 +357,13 @@ public class VarietyManager
                 {
                     if (!Enum.TryParse<Exchange_F>(data.market_code, out var market) || !MarketOptionSet.Contains(market))
                         continue;
-                    // Non-ZhengZhou option codes carry a trailing "O" that is stripped, so the
+                    // Non-CFFEX option codes carry a trailing "O" that is stripped, so the
                     // base variety code matches the futures key.
-                    if (market != Exchange_F.ZhengZhou && data.variety_code.EndsWith("O"))
+                    if (market != Exchange_F.CFFEX && data.variety_code.EndsWith("O"))
                     {
                         data.variety_code = data.variety_code.Substring(0, data.variety_code.Length - 1);
                     }
-                    data.variety_code = (market == Exchange_F.DaLian || market == Exchange_F.ZhengZhou) ? data.variety_code.ToUpper() : data.variety_code.ToLower();
+                    data.variety_code = (market == Exchange_F.CZCE || market == Exchange_F.CFFEX) ? data.variety_code.ToUpper() : data.variety_code.ToLower();
                     // Option keys are the variety code prefixed with "-", which keeps them apart
                     // from futures keys with the same code.
                     string varietyType = "-" + data.variety_code;

@@ -64,7 +64,7 @@ namespace GalvaRia.ServiceBase.MarketData
             {
                 // Display name falls back to the known field's name even when its trade class
                 // differs, and to an empty string when the id is unknown.
-                quoteField = new QuoteField(id, GetQuoteFieldDisplayName(id), FieldDataType.scStr, tradeclass);
+                quoteField = new QuoteField(id, GetQuoteFieldDisplayName(id), FieldDataType.Text, tradeclass);
                 OtherQuoteFields[tradeclass].Add(id, quoteField);
             }
             return quoteField;
@@ -85,7 +85,7 @@ namespace GalvaRia.ServiceBase.MarketData
             foreach (XElement fieldElement in root.Elements())
             {
                 string name = GetDisplayText(fieldElement.Element("Name"));
-                QuoteField fieldId = new QuoteField(Convert.ToUInt32(fieldElement.Attribute("id").Value), name, FieldDataType.scStr, 1);
+                QuoteField fieldId = new QuoteField(Convert.ToUInt32(fieldElement.Attribute("id").Value), name, FieldDataType.Text, 1);
                 try
                 {
                     PrivotecFieldInfo fieldInfo = new PrivotecFieldInfo() { Name = name };

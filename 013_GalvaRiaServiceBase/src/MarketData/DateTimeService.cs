@@ -93,7 +93,7 @@ namespace GalvaRia.ServiceBase.MarketData
             {
                 TimeSpan ts = new TimeSpan(0);
                 DateTime wtvDT = DateTime.Now;
-                string content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.WEB_TIME_GetServerTime));
+                string content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.SystemTimeUrl));
                 var JBshopTimeModel = JsonHelper.ParseObject(content);
 
                 if (JBshopTimeModel == null || !long.TryParse(JBshopTimeModel["data"]?.ToString(), out long s1Time))

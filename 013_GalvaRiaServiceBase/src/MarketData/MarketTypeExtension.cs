@@ -64,6 +64,15 @@ public static class MarketTypeExtension
     }
 
     /// <summary>
+    /// 是否股票市场：沪深、港股和美股（含 Bats 与 USTM）
+    /// </summary>
+    public static bool IsEquityStockMarket(this Market market)
+    {
+        return market.IsChinaStock() || market.IsOneOfHongkong() || market.IsOneOfUsa()
+            || market.IsOneOf(Markets.UsaBatsNyse, Markets.UsaBatsNsdq, Markets.USTM);
+    }
+
+    /// <summary>
     /// 是否属于沪深市场的股票
     /// </summary>
     public static bool IsChinaStock(this Market market)

@@ -7,7 +7,6 @@ using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Util.Extension;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.SecurityData;

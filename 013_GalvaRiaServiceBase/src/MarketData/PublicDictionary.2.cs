@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using GalvaRia.ServiceBase.Session;
 using GalvaRia.Model;
-using GalvaRia.Util.Extension;
 using GalvaRia.ServiceBase.SecurityData;
 namespace GalvaRia.ServiceBase.MarketData
 {

@@ -26,7 +26,7 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// 现手
         /// </summary>
-        public static QuoteField latest_transaction_volume_shou = new QuoteField(49, "现手", FieldDataType.INT32, 1);
+        public static QuoteField latest_transaction_volume_shou = new QuoteField(49, "现手", FieldDataType.Integer, 1);
 
         /// <summary>
         /// 用于集合竞价现货价格统一(对应field_code 2011)
@@ -144,12 +144,12 @@ namespace GalvaRia.ServiceBase.MarketData
         /// object as transaction_volume. Any reference comparison against it depends on which of
         /// the three a caller used.
         /// </summary>
-        public static QuoteField transaction_volume_shou { get; } = new QuoteField(13, "总手", FieldDataType.INT32, 1);
+        public static QuoteField transaction_volume_shou { get; } = new QuoteField(13, "总手", FieldDataType.Integer, 1);
         /// <summary>
         /// This is a third object with code 13, labelled 成交量. It is kept separate so its display
         /// label can differ from 总手.
         /// </summary>
-        public static QuoteField TransactionVolume { get; } = new QuoteField(13, "成交量", FieldDataType.INT32, 1);
+        public static QuoteField TransactionVolume { get; } = new QuoteField(13, "成交量", FieldDataType.Integer, 1);
         /// <summary>
         /// Outer and inner volume use codes 14 and 15. new_in_volume uses a separate code and is
         /// not derived from these two here.
@@ -982,7 +982,7 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// 前台表格头
         /// </summary>
-        public static QuoteField futures_rise_grid_head { get; } = new QuoteField(527527, "涨速", FieldDataType.INT32, 1);
+        public static QuoteField futures_rise_grid_head { get; } = new QuoteField(527527, "涨速", FieldDataType.Integer, 1);
 
         /// <summary>
         /// 涨速科音增幅(3分钟)(源头)
@@ -1256,7 +1256,7 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// TAS成交
         /// </summary>
-        public static QuoteField TASVolume { get; } = new QuoteField(74, "TAS成交", FieldDataType.INT32, 1);
+        public static QuoteField TASVolume { get; } = new QuoteField(74, "TAS成交", FieldDataType.Integer, 1);
 
         /// <summary>
         /// 买几单变化
@@ -1342,7 +1342,7 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// This is a locally built field at 6000220, above the bid and ask change ranges.
         /// </summary>
-        public static QuoteField PanHouTransferState { get; } = new QuoteField(6000220, "状态", FieldDataType.INT32, 1);
+        public static QuoteField PanHouTransferState { get; } = new QuoteField(6000220, "状态", FieldDataType.Integer, 1);
 
         /// <summary>
         /// NOrderHeader_item uses code 53.
@@ -1656,7 +1656,7 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// This is a locally built field with code 195, labelled 做市商数量.
         /// </summary>
-        public static QuoteField ZSSSL { get; } = new QuoteField(195, "做市商数量", FieldDataType.INT32, 1);
+        public static QuoteField ZSSSL { get; } = new QuoteField(195, "做市商数量", FieldDataType.Integer, 1);
         /// <summary>
         /// ZQJB uses code 100.
         /// </summary>
@@ -1688,11 +1688,11 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// This is a locally built field with code 185, labelled 上年每股收益.
         /// </summary>
-        public static QuoteField SNMGSY { get; } = new QuoteField(185, "上年每股收益", FieldDataType.INT32, 1);
+        public static QuoteField SNMGSY { get; } = new QuoteField(185, "上年每股收益", FieldDataType.Integer, 1);
         /// <summary>
         /// This is a locally built field with code 196, labelled 涨跌2.
         /// </summary>
-        public static QuoteField ZD2 { get; } = new QuoteField(196, "涨跌2", FieldDataType.INT32, 1);
+        public static QuoteField ZD2 { get; } = new QuoteField(196, "涨跌2", FieldDataType.Integer, 1);
         /// <summary>
         /// MonthRiseFall uses code 593109.
         /// </summary>
@@ -1723,23 +1723,23 @@ namespace GalvaRia.ServiceBase.MarketData
         /// The US pre- and after-market amount and percentage and UsaTime are built locally with
         /// empty labels at 900016–900020.
         /// </summary>
-        public static QuoteField USaBeforeRiseAmount { get; } = new QuoteField(900016, "", FieldDataType.INT32, 1);
+        public static QuoteField USaBeforeRiseAmount { get; } = new QuoteField(900016, "", FieldDataType.Integer, 1);
         /// <summary>
         /// USaBeforeRisePercentage uses 900017.
         /// </summary>
-        public static QuoteField USaBeforeRisePercentage { get; } = new QuoteField(900017, "", FieldDataType.INT32, 1);
+        public static QuoteField USaBeforeRisePercentage { get; } = new QuoteField(900017, "", FieldDataType.Integer, 1);
         /// <summary>
         /// UsaAfterRiseAmount uses 900018.
         /// </summary>
-        public static QuoteField UsaAfterRiseAmount { get; } = new QuoteField(900018, "", FieldDataType.INT32, 1);
+        public static QuoteField UsaAfterRiseAmount { get; } = new QuoteField(900018, "", FieldDataType.Integer, 1);
         /// <summary>
         /// UsaAfterRisePercentage uses 900019.
         /// </summary>
-        public static QuoteField UsaAfterRisePercentage { get; } = new QuoteField(900019, "", FieldDataType.INT32, 1);
+        public static QuoteField UsaAfterRisePercentage { get; } = new QuoteField(900019, "", FieldDataType.Integer, 1);
         /// <summary>
         /// UsaTime uses 900020.
         /// </summary>
-        public static QuoteField UsaTime { get; } = new QuoteField(900020, "", FieldDataType.INT32, 1);
+        public static QuoteField UsaTime { get; } = new QuoteField(900020, "", FieldDataType.Integer, 1);
 
         /// <summary>
         /// 是否协议正股
@@ -1757,50 +1757,50 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// 没什么用，用CODE来代替
         /// </summary>
-        public static QuoteField Empty { get; } = new QuoteField(900100, "", FieldDataType.INT32, 1);
+        public static QuoteField Empty { get; } = new QuoteField(900100, "", FieldDataType.Integer, 1);
 
         /// <summary>
         /// Codes 900110–900119 are built locally. Several have empty labels.
         /// </summary>
-        public static QuoteField calltype { get; } = new QuoteField(900110, "", FieldDataType.INT32, 1);
+        public static QuoteField calltype { get; } = new QuoteField(900110, "", FieldDataType.Integer, 1);
         /// <summary>
         /// exerciseprice uses 900111.
         /// </summary>
-        public static QuoteField exerciseprice { get; } = new QuoteField(900111, "行权价", FieldDataType.INT32, 1);
+        public static QuoteField exerciseprice { get; } = new QuoteField(900111, "行权价", FieldDataType.Integer, 1);
         /// <summary>
         /// puttype uses 900112.
         /// </summary>
-        public static QuoteField puttype { get; } = new QuoteField(900112, "", FieldDataType.INT32, 1);
+        public static QuoteField puttype { get; } = new QuoteField(900112, "", FieldDataType.Integer, 1);
         /// <summary>
         /// yz_rise_limit_count uses 900113.
         /// </summary>
-        public static QuoteField yz_rise_limit_count { get; } = new QuoteField(900113, "", FieldDataType.INT32, 1);
+        public static QuoteField yz_rise_limit_count { get; } = new QuoteField(900113, "", FieldDataType.Integer, 1);
         /// <summary>
         /// fyz_rise_limit_count uses 900114.
         /// </summary>
-        public static QuoteField fyz_rise_limit_count { get; } = new QuoteField(900114, "", FieldDataType.INT32, 1);
+        public static QuoteField fyz_rise_limit_count { get; } = new QuoteField(900114, "", FieldDataType.Integer, 1);
 
         /// <summary>
         /// hgt_money uses 900115.
         /// </summary>
-        public static QuoteField hgt_money { get; } = new QuoteField(900115, "", FieldDataType.INT32, 1);
+        public static QuoteField hgt_money { get; } = new QuoteField(900115, "", FieldDataType.Integer, 1);
 
         /// <summary>
         /// sgt_money uses 900116.
         /// </summary>
-        public static QuoteField sgt_money { get; } = new QuoteField(900116, "", FieldDataType.INT32, 1);
+        public static QuoteField sgt_money { get; } = new QuoteField(900116, "", FieldDataType.Integer, 1);
         /// <summary>
         /// lgt_money uses 900117.
         /// </summary>
-        public static QuoteField lgt_money { get; } = new QuoteField(900117, "", FieldDataType.INT32, 1);
+        public static QuoteField lgt_money { get; } = new QuoteField(900117, "", FieldDataType.Integer, 1);
         /// <summary>
         /// 涨跌幅限制(伪)
         /// </summary>
-        public static QuoteField FundLimitTip { get; } = new QuoteField(900118, "涨跌幅限制", FieldDataType.INT32, 1);
+        public static QuoteField FundLimitTip { get; } = new QuoteField(900118, "涨跌幅限制", FieldDataType.Integer, 1);
         /// <summary>
         /// 套利公式
         /// </summary>
-        public static QuoteField ArbitrageExp { get; } = new QuoteField(900119, "套利公式", FieldDataType.INT32, 1);
+        public static QuoteField ArbitrageExp { get; } = new QuoteField(900119, "套利公式", FieldDataType.Integer, 1);
 
         #region 国际市场索引
         /// <summary>
@@ -1865,7 +1865,7 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// This is a locally built field with code 2558408 and an empty label.
         /// </summary>
-        public static QuoteField kzhangdie { get; } = new QuoteField(2558408, "", FieldDataType.INT32, 1);
+        public static QuoteField kzhangdie { get; } = new QuoteField(2558408, "", FieldDataType.Integer, 1);
 
         /// <summary>
         /// HSGB and HGBL use 900021 and 900022.
@@ -1890,11 +1890,11 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// 伪周涨跌幅，实际上用的是zhangdiefu_fiveday(源头)
         /// </summary>
-        public static QuoteField WeekRiseFall { get; } = new QuoteField(900002, "周涨跌幅", FieldDataType.INT32, 1);
+        public static QuoteField WeekRiseFall { get; } = new QuoteField(900002, "周涨跌幅", FieldDataType.Integer, 1);
         /// <summary>
         /// 缩略图伪字段
         /// </summary>
-        public static QuoteField MiniTrend { get; } = new QuoteField(900003, "缩略图", FieldDataType.INT32, 1);
+        public static QuoteField MiniTrend { get; } = new QuoteField(900003, "缩略图", FieldDataType.Integer, 1);
         /// <summary>
         /// 买1到买10，需要3.44以上的刷新才有(源头)
         /// </summary>
@@ -2324,11 +2324,11 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// 发行方式
         /// </summary>
-        public static QuoteField IssuingBusiness { get; } = new QuoteField(8000101, "发行方式", FieldDataType.INT32, 1);
+        public static QuoteField IssuingBusiness { get; } = new QuoteField(8000101, "发行方式", FieldDataType.Integer, 1);
         /// <summary>
         /// 投票权差异
         /// </summary>
-        public static QuoteField VoteRightDifference { get; } = new QuoteField(8000102, "投票权差异", FieldDataType.INT32, 1);
+        public static QuoteField VoteRightDifference { get; } = new QuoteField(8000102, "投票权差异", FieldDataType.Integer, 1);
 
         /// <summary>
         /// 首日涨幅(源头)
@@ -2344,37 +2344,37 @@ namespace GalvaRia.ServiceBase.MarketData
         /// <summary>
         /// 行情交易杠杆
         /// </summary>
-        public static QuoteField trade_lever { get; } = new QuoteField(777001, "杠杆", FieldDataType.INT32, 1);
+        public static QuoteField trade_lever { get; } = new QuoteField(777001, "杠杆", FieldDataType.Integer, 1);
         /// <summary>
         /// 行情交易权利金
         /// </summary>
-        public static QuoteField trade_power { get; } = new QuoteField(777002, "权利金", FieldDataType.INT32, 1);
+        public static QuoteField trade_power { get; } = new QuoteField(777002, "权利金", FieldDataType.Integer, 1);
         /// <summary>
         /// 行情交易保证金
         /// </summary>
-        public static QuoteField trade_margin { get; } = new QuoteField(777003, "保证金", FieldDataType.INT32, 1);
+        public static QuoteField trade_margin { get; } = new QuoteField(777003, "保证金", FieldDataType.Integer, 1);
         /// <summary>
         /// 行情交易当前余额
         /// </summary>
-        public static QuoteField TradeCurrentBalance { get; } = new QuoteField(777004, "交易当前权益", FieldDataType.INT32, 1);
+        public static QuoteField TradeCurrentBalance { get; } = new QuoteField(777004, "交易当前权益", FieldDataType.Integer, 1);
 
         /// <summary>
         /// 行情交易收益金额
         /// </summary>
-        public static QuoteField TradeProfitAmount { get; } = new QuoteField(777005, "交易收益金额", FieldDataType.INT32, 1);
+        public static QuoteField TradeProfitAmount { get; } = new QuoteField(777005, "交易收益金额", FieldDataType.Integer, 1);
         /// <summary>
         /// 行情交易收益百分比
         /// </summary>
-        public static QuoteField TradeProfitRatio { get; } = new QuoteField(777006, "交易收益率", FieldDataType.INT32, 1);
+        public static QuoteField TradeProfitRatio { get; } = new QuoteField(777006, "交易收益率", FieldDataType.Integer, 1);
         /// <summary>
         /// 今日期初权益
         /// </summary>
-        public static QuoteField TradePreBalance { get; } = new QuoteField(777007, "交易期初权益", FieldDataType.INT32, 1);
+        public static QuoteField TradePreBalance { get; } = new QuoteField(777007, "交易期初权益", FieldDataType.Integer, 1);
 
 
         /// <summary>
         /// ETF净值
         /// </summary>
-        public static QuoteField ETF_ZJZ { get; } = new QuoteField(900027, "", FieldDataType.INT32, 1);
+        public static QuoteField ETF_ZJZ { get; } = new QuoteField(900027, "", FieldDataType.Integer, 1);
     }
 }

@@ -5,15 +5,15 @@ namespace GalvaRia.ServiceBase.MarketData;
 public class RightConverter
 {
     /// <summary>
-    /// None maps to the empty string. Any value not listed throws ArgumentException.
+    /// Exclude (no adjustment) maps to the empty string. Any value not listed throws ArgumentException.
     /// </summary>
     public static string ToProtocolString(RightStatus rights)
     {
         return rights switch
         {
-            RightStatus.After => "B",
-            RightStatus.Before => "Q",
-            RightStatus.None => "",
+            RightStatus.Backward => "B",
+            RightStatus.Forward => "Q",
+            RightStatus.Exclude => "",
             _ => throw new ArgumentException()
         };
     }

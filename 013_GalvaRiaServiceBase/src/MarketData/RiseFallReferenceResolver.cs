@@ -100,8 +100,8 @@ public static class RiseFallReferenceResolver
         {
             return mode switch
             {
-                RiseFallModeType.上证优先 => RiseFallReferenceStrategy.SettlementPreferred,
-                RiseFallModeType.开盘优先 => RiseFallReferenceStrategy.OpenPreferred,
+                RiseFallModeType.SettlementPrice => RiseFallReferenceStrategy.SettlementPreferred,
+                RiseFallModeType.OpenPrice => RiseFallReferenceStrategy.OpenPreferred,
                 _ => RiseFallReferenceStrategy.PreviousCloseOnly
             };
         }
@@ -449,7 +449,7 @@ public static class RiseFallReferenceResolver
 
     private static double GetFieldPrice(Dictionary<QuoteField, FieldValue> currentData, QuoteField field)
     {
-        if (!currentData.TryGetValue(field, out FieldValue? value))
+        if (!currentData.TryGetValue(field, out FieldValue value))
             return double.NaN;
 
         return value.ValueAsDouble();

@@ -217,7 +217,7 @@ namespace GalvaRia.ServiceBase.MarketData
 
             try
             {
-                FuturesResponse result = JsonHelper.DeserializeObjectByString<FuturesResponse>(await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.GetTradeDate, dateTime.Year, dateTime.Month), "application/x-www-form-urlencoded", 4000));
+                FuturesResponse result = JsonHelper.DeserializeObjectByString<FuturesResponse>(await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.TradeCalendarUrl, dateTime.Year, dateTime.Month), "application/x-www-form-urlencoded", 4000));
                 if (result == null)
                 {
                     return null;

@@ -104,7 +104,7 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var receive = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(HttpEndpoints.Resolve(UrlType.GetOpotKind), FuturesDataType.OPTION);
+                var receive = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(HttpEndpoints.Resolve(UrlType.OptionKindInfoUrl), FuturesDataType.OPTION);
                 // An empty response leaves the existing cache untouched.
                 if (string.IsNullOrEmpty(receive))
                 {

@@ -50,22 +50,22 @@ namespace GalvaRia.ServiceBase.SecurityData
 
         static readonly Dictionary<string, Exchange_F> MarketStockDic = new Dictionary<string, Exchange_F>
         {
-            { Markets.ShanghaiFund.ToString(), Exchange_F.SS },
-            { Markets.ShenzhenFund.ToString(), Exchange_F.SZ },
+            { Markets.ShanghaiFund.ToString(), Exchange_F.SSE },
+            { Markets.ShenzhenFund.ToString(), Exchange_F.SZSE },
             { Markets.ShanghaiIndex.ToString(), Exchange_F.SSIndex},
             { Markets.ShenzhenIndex.ToString(),Exchange_F.SZIndex}
         };
 
         public static readonly Dictionary<Exchange_F, string> MarketFutDic = new Dictionary<Exchange_F, string>
         {
-            { Exchange_F.IndexFuture, Markets.IndexFuture.ToString() },
+            { Exchange_F.CFFEX, Markets.IndexFuture.ToString() },
             { Exchange_F.CZCE, Markets.ZhengZhouFutures.ToString() },
             { Exchange_F.DCE, Markets.DaLianFutures.ToString() },
             { Exchange_F.INE, Markets.ShangHaiFutures.ToString() },
             { Exchange_F.SHFE, Markets.ShangHaiFutures.ToString() },
-            { Exchange_F.SS, "" },
-            { Exchange_F.SZ, "" },
-            { Exchange_F.UNKNOW, "" },
+            { Exchange_F.SSE, "" },
+            { Exchange_F.SZSE, "" },
+            { Exchange_F.NONE, "" },
             { Exchange_F.GFEX, Markets.GuangZhouFutures.ToString() },
             { Exchange_F.SSIndex, Markets.ShanghaiIndex.ToString() },
             { Exchange_F.SZIndex, Markets.ShenzhenIndex.ToString() }
@@ -73,14 +73,14 @@ namespace GalvaRia.ServiceBase.SecurityData
 
         public static readonly Dictionary<Exchange_F, List<string>> MarketOptionDic = new Dictionary<Exchange_F, List<string>>
         {
-            { Exchange_F.IndexFuture, new List<string>(){ Markets.IndexOption.ToString() }},
+            { Exchange_F.CFFEX, new List<string>(){ Markets.IndexOption.ToString() }},
             { Exchange_F.CZCE, new List<string>(){ Markets.ZZOption.ToString(), Markets.ZZSOption.ToString()} },
             { Exchange_F.DCE, new List<string>(){ Markets.DLOption.ToString(), Markets.DLSOption.ToString() }},
             { Exchange_F.INE, new List<string>(){ Markets.SHOption.ToString() }},
             { Exchange_F.SHFE, new List<string>(){ Markets.SHOption.ToString() }},
-            { Exchange_F.SS, new List<string>(){ "" }},
-            { Exchange_F.SZ, new List<string>(){ ""  }},
-            { Exchange_F.UNKNOW, new List<string>(){ ""  }},
+            { Exchange_F.SSE, new List<string>(){ "" }},
+            { Exchange_F.SZSE, new List<string>(){ ""  }},
+            { Exchange_F.NONE, new List<string>(){ ""  }},
             { Exchange_F.GFEX, new List<string>(){ Markets.GZOption.ToString() }}
         };
 
@@ -132,7 +132,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             {
                 strCode = codeTemp.CodeModel.Code;
             }
-            else if (codeTemp.ProductClass == ProductClass.CONTRACT_OPT)
+            else if (codeTemp.ProductClass == ProductClass.Option)
             {
                 var option = OptionCodes.Find(x => x.TradeCode.Equals(codeTemp.InstrumentId));
                 if (option != null)
@@ -348,12 +348,12 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.FUTURE);
+                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.Futures);
                 var contractInfos = new List<ContractInfo>();
 
                 listCodeModels.ForEach(codeModel =>
                 {
-                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.FUTURE);
+                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.Futures);
                     if (temp is not null)
                     {
                         contractInfos.Add(temp);
@@ -377,12 +377,12 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.CONTRACT_OPT);
+                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.Option);
                 var contractInfos = new List<ContractInfo>();
 
                 listCodeModels.ForEach(codeModel =>
                 {
-                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.CONTRACT_OPT);
+                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.Option);
                     if (temp is not null)
                     {
                         contractInfos.Add(temp);
@@ -406,12 +406,12 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.STOCK_OPT);
+                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.StockOption);
                 var contractInfos = new List<ContractInfo>();
 
                 listCodeModels.ForEach(codeModel =>
                 {
-                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.STOCK_OPT);
+                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.StockOption);
                     if (temp is not null)
                     {
                         contractInfos.Add(temp);
@@ -435,12 +435,12 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.STOCK);
+                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.Stock);
                 var contractInfos = new List<ContractInfo>();
 
                 listCodeModels.ForEach(codeModel =>
                 {
-                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.STOCK);
+                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.Stock);
                     if (temp is not null)
                     {
                         contractInfos.Add(temp);
@@ -464,12 +464,12 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.COMBINATION);
+                var listCodeModels = CodeDBManager.GetCodeModelsByProductClass(ProductClass.Arbitrage);
                 var contractInfos = new List<ContractInfo>();
 
                 listCodeModels.ForEach(codeModel =>
                 {
-                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.COMBINATION);
+                    var temp = ConvertCodelModelToContractInfo(codeModel, ProductClass.Arbitrage);
                     if (temp is not null)
                     {
                         contractInfos.Add(temp);
@@ -485,7 +485,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             }
         }
 
-        public static ContractInfo? ConvertCodelModelToContractInfo(CodeModel codeModel, ProductClass productClass = ProductClass.FUTURE)
+        public static ContractInfo? ConvertCodelModelToContractInfo(CodeModel codeModel, ProductClass productClass = ProductClass.Futures)
         {
             try
             {
@@ -498,15 +498,15 @@ namespace GalvaRia.ServiceBase.SecurityData
                 contractInfo.DisplayCode = codeModel.DisplayCode;
                 contractInfo.VarietyCode = codeModel.VarietyCode;
 
-                if (productClass != ProductClass.STOCK)
+                if (productClass != ProductClass.Stock)
                 {
-                    if (!VarietyManager.VarietyInfos.TryGetValue(codeModel.VarietyCode, out var varietyInfo) || productClass == ProductClass.STOCK)
+                    if (!VarietyManager.VarietyInfos.TryGetValue(codeModel.VarietyCode, out var varietyInfo) || productClass == ProductClass.Stock)
                     {
                         return null;
                     }
 
                     // 期权特殊处理
-                    if (productClass == ProductClass.STOCK_OPT)
+                    if (productClass == ProductClass.StockOption)
                     {
                         //日频行情中提供大部分期权的最小变动价位
                         contractInfo.PricStep = varietyInfo.PriceStep; //最小变动价位 anyprice
@@ -537,7 +537,7 @@ namespace GalvaRia.ServiceBase.SecurityData
 
             try
             {
-                var content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.WebFuturesPlatformQuotesUrl));
+                var content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.ContractExpirationDate));
                 if (!string.IsNullOrEmpty(content))
                 {
                     var wr = JsonHelper.DeserializeObjectByString<WebResult<FutureTradeContract>>(content);
@@ -572,7 +572,7 @@ namespace GalvaRia.ServiceBase.SecurityData
 
             try
             {
-                var content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.WebInactiveContractPlatformQuotesUrl));
+                var content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.InactiveContractInfo));
                 if (!string.IsNullOrEmpty(content))
                 {
                     var rsp = JsonHelper.DeserializeObjectByString<InactiveContractInfoRsp>(content);
@@ -680,7 +680,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             return DateTime.MinValue;
         }
 
-        public static ContractInfo ConvertSecurityToContractInfo(Security security, ProductClass productClass = ProductClass.FUTURE)
+        public static ContractInfo ConvertSecurityToContractInfo(Security security, ProductClass productClass = ProductClass.Futures)
         {
             try
             {
@@ -751,7 +751,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             try
             {
                 CompanyInfos.Clear();
-                var content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.CompanyInfoUrl));
+                var content = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.UrlCompanyInfo));
                 if (!string.IsNullOrEmpty(content))
                 {
                     CompanyInfos = JsonHelper.DeserializeObjectByString<WebResult<CompanyInfo>>(content)?.data ?? new List<CompanyInfo>();
@@ -769,7 +769,7 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             OptionCodes.Clear();
             LoadQuoteOptionList();
-            foreach (var codeModel in CodeDBManager.GetCodeModelsByProductClass(ProductClass.CONTRACT_OPT))
+            foreach (var codeModel in CodeDBManager.GetCodeModelsByProductClass(ProductClass.Option))
             {
                 var optionCode = new JALSAVANOptionCode();
                 optionCode.JALSAVANCode = codeModel.Code;
@@ -787,7 +787,7 @@ namespace GalvaRia.ServiceBase.SecurityData
 
         public static Exchange_F GetExchange_F(string code, Market market)
         {
-            var exchange = Exchange_F.UNKNOW;
+            var exchange = Exchange_F.NONE;
             var codeModel = CodeDBManager.GetCodeModel(code, market);
             if (codeModel != null)
             {
@@ -806,7 +806,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             var option = OptionKindClass.Getinstance().OptionKinds.Find(x => { return x.link_code == stockCode; });
             if (option == null)
             {
-                return Exchange_F.UNKNOW;
+                return Exchange_F.NONE;
             }
 
             return GetExchangeByMarketCode(option.market_code);
@@ -828,7 +828,7 @@ namespace GalvaRia.ServiceBase.SecurityData
         /// <returns></returns>
         public static Exchange_F GetExchangeByMarketCode(string marketName)
         {
-            var exchange = Exchange_F.UNKNOW;
+            var exchange = Exchange_F.NONE;
             foreach (var v in MarketStockDic)
             {
                 if (v.Key == marketName)
@@ -944,14 +944,14 @@ namespace GalvaRia.ServiceBase.SecurityData
                     LogHelper.Trade.LogInfo($"localVersion:{version}, remoteVersion:{remoteVersion}, Get All Companies");
                     isNeedGetCompaniesFromWeb = true;
                 }
-                list = await FuturesWebDataHelper.GetFuturesCompaniesAsync(HttpEndpoints.Resolve(UrlType.WebCompanyPlatformQuotesUrl), isNeedGetCompaniesFromWeb, remoteVersion).ConfigureAwait(false);
+                list = await FuturesWebDataHelper.GetFuturesCompaniesAsync(HttpEndpoints.Resolve(UrlType.UrlFuturesCompanyDetail), isNeedGetCompaniesFromWeb, remoteVersion).ConfigureAwait(false);
                 companies = list;
                 return companies;
             }
             catch (Exception ex)
             {
                 LogHelper.Trade.LogError(ex.ToString());
-                return await FuturesWebDataHelper.GetFuturesCompaniesAsync(HttpEndpoints.Resolve(UrlType.WebCompanyPlatformQuotesUrl), true, "").ConfigureAwait(false);
+                return await FuturesWebDataHelper.GetFuturesCompaniesAsync(HttpEndpoints.Resolve(UrlType.UrlFuturesCompanyDetail), true, "").ConfigureAwait(false);
             }
         }
 
@@ -998,7 +998,7 @@ namespace GalvaRia.ServiceBase.SecurityData
                 }
                 if (File.Exists(fileFullName))
                     return true;
-                var fileByteArray = await HttpHelper.GetBytesAsync(HttpEndpoints.Resolve(UrlType.WebCounterAuthPlatformQuotesUrl, fileKey));
+                var fileByteArray = await HttpHelper.GetBytesAsync(HttpEndpoints.Resolve(UrlType.UrlFileInfoDownloadV2, fileKey));
                 if (!Directory.Exists(filePath))
                 {
                     Directory.CreateDirectory(filePath);
@@ -1033,7 +1033,7 @@ namespace GalvaRia.ServiceBase.SecurityData
         {
             try
             {
-                var json = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.WebCounterAuthPlatformQuotesUrl_Info, fileKey));
+                var json = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.UrlGetFileInfo, fileKey));
                 if (string.IsNullOrEmpty(json))
                 {
                     LogHelper.Trade.LogError("GetWebFileInfo is null:" + fileKey);
@@ -1080,7 +1080,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             if (code.CodeModel != null) return code.CodeModel.Code;
 
             string strCode = code.DisplayCode;
-            if (code.ProductClass == ProductClass.CONTRACT_OPT)
+            if (code.ProductClass == ProductClass.Option)
             {
                 var option = OptionCodes.Find(x => x.TradeCode.Equals(code.InstrumentId));
                 if (option != null)
