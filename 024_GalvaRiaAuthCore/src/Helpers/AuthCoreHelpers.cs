@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 
@@ -6,8 +7,16 @@ namespace GalvaRia.AuthCore.Helpers;
 /// <summary>
 /// Byte, text and XML helpers shared by the passport, public-key and session parsers.
 /// </summary>
-internal static class AuthCoreHelpers
+public static class AuthCoreHelpers
 {
+    /// <summary>
+    /// 客户端随机串（crnd）：16 位小写十六进制，每次调用重新生成。
+    /// </summary>
+    public static string GetCord()
+    {
+        return Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(8));
+    }
+
     public static byte[] ConcatBytes(params byte[][] parts)
     {
         var result = new byte[parts.Sum(p => p.Length)];

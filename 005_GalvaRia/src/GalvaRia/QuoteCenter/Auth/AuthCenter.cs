@@ -189,7 +189,7 @@ public class AuthCenter : IAuthenticationService, IQuoteAuthRuntime
 	{
 		Password = password;
 		UserName = userName;
-		bool useSaltAuth = loginType == LoginType.Password;
+		bool useSaltAuth = loginType == LoginType.Normal;
 		string authPlatform = GetPlatformInfo().Name;
 		RightDown reduceLevel = RightDownManager.Instance.GetReduceLevel(userName);
 		LogHelper.Quote.LogInfo($"AuthCenter.AuthAsync: user={Summarize(userName)}, loginType={loginType}, useSaltAuth={useSaltAuth}, authPlatform={authPlatform}, hasRightDown={reduceLevel != null}, rightDownList={FormatRightDownList(reduceLevel)}");
@@ -711,7 +711,7 @@ public class AuthCenter : IAuthenticationService, IQuoteAuthRuntime
 		{
 			list.Add("disposeid");
 		}
-		if (string.IsNullOrWhiteSpace(HttpEndpoints.Resolve(UrlType.RiskVerification)))
+		if (string.IsNullOrWhiteSpace(HttpEndpoints.Resolve(UrlType.LoginRisk)))
 		{
 			list.Add("riskUrl");
 		}
@@ -721,7 +721,7 @@ public class AuthCenter : IAuthenticationService, IQuoteAuthRuntime
 			return false;
 		}
 		string value = EncodingHelper.UrlEncode(CurrentToken.AuthSession.ErrorMessage ?? string.Empty);
-		url = HttpEndpoints.Resolve(UrlType.RiskVerification, DeviceFingerprintManaged.Instance.DevicePass, DeviceFingerprintManaged.Instance.DeviceFingerprint, DeviceFingerprintManaged.Instance.DeviceUKey, ApplicationHelper.GetExeVersion(), CurrentToken.AuthSession.Disposeid, value);
+		url = HttpEndpoints.Resolve(UrlType.LoginRisk, DeviceFingerprintManaged.Instance.DevicePass, DeviceFingerprintManaged.Instance.DeviceFingerprint, DeviceFingerprintManaged.Instance.DeviceUKey, ApplicationHelper.GetExeVersion(), CurrentToken.AuthSession.Disposeid, value);
 		LogHelper.Quote.LogInfo($"AuthCenter.TryGetRiskVerificationUrl: 风控页地址已生成。user={Summarize(UserName)}, disposeid={Summarize(CurrentToken.AuthSession.Disposeid)}, hasFingerprint={!string.IsNullOrWhiteSpace(DeviceFingerprintManaged.Instance.DeviceFingerprint)}");
 		return true;
 	}
@@ -1155,6 +1155,6 @@ public class AuthCenter : IAuthenticationService, IQuoteAuthRuntime
 	{
 		public static readonly AuthPlatformInfo DefaultPlatform = new AuthPlatformInfo("Default", DefaultProductName, Kc9AuthPlatform.Default);
 
-		public static readonly AuthPlatformInfo MacPlatform = new AuthPlatformInfo("macOS", MacProductName, Kc9AuthPlatform.Mac);
+		public static readonly AuthPlatformInfo MacPlatform = new AuthPlatformInfo("macOS", MacProductName, Kc9AuthPlatform.MacOs);
 	}
 }

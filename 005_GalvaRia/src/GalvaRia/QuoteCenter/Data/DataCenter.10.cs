@@ -52,7 +52,7 @@ public partial class DataCenter : IQuoteDataCore,
         return await subscriptionManager.RequestV32(v3Command);
     }
 
-    public async Task<string> RequestHttpAgentBodyAsync()
+    public async Task<string> RequestDiyArbitrageListAsyncV3()
     {
         string method = "method=httpagent";
         string action = "action=query";
@@ -92,7 +92,7 @@ public partial class DataCenter : IQuoteDataCore,
             marketText = market.ToString().Substring(0, 3);
         }
 
-        var v3Command = ProtocolV3RequestBuilders.FuturesWatchAssist(marketText, codeBegin, codeEnd);
+        var v3Command = ProtocolV3RequestBuilders.FuturesWatchAssist(QuoteProtocolAdapter.ToProtocolMarketRef(market), codeBegin, codeEnd);
         DataResponseV3 response = await RequestDataV3Async(v3Command);
 
         // The single response is wrapped in a one-element collection, which the watch data type

@@ -86,7 +86,7 @@ namespace GalvaRia.QuoteCenter.Data
             return new GalvaRia.QuoteCenter.ReplyData.Level2OrderData(replay);
         }
 
-        private async System.Threading.Tasks.Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestMarketCheckAsync(string timeIndexDay, string marketCode)
+        public async System.Threading.Tasks.Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestMarketCheck(string marketCode, string timeIndexDay)
         {
             // Market check request (id=260) for one market and trading day; the response is
             // returned as is.
@@ -104,13 +104,13 @@ namespace GalvaRia.QuoteCenter.Data
                 $"/quote/auction/{targetSecurity.Market.ToString().Substring(0, 3)}/{targetSecurity.Market.ToString()}_CLOSE_{targetSecurity.Code}.dat"
                 : $"/quote/auction/{targetSecurity.Market.ToString().Substring(0, 3)}/{targetSecurity.Market.ToString()}_{targetSecurity.Code}.dat";
             var msg = GalvaRia.QuoteCore.Protocols.ProtocolV2RequestBuilders.
-                MarketIndexAuction(targetSecurity.Market.ToString(), live);
+                MarketIndexAuction(QuoteProtocolAdapter.ToProtocolSecurityRef(targetSecurity), useCloseSuffix);
             var replay = await this.RequestDataV2Async(msg);
             // The auction file comes back as a string; the response status is not checked here.
             return replay.AsString();
         }
 
-        private async Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestMarketIniAsync(GalvaRia.Model.Market targetMarket, int fileId)
+        public async Task<GalvaRia.Interface.QuoteResponse.IDataResponseV2> RequestMarketIniFileV2(GalvaRia.Model.Market targetMarket, int fileId = 0)
         {
             // Fetches the setup file with the given id for the market; the response is returned
             // without a check.

@@ -37,21 +37,9 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
 
     private async Task<IReadOnlyList<DataResponseV2>> RequestMarketCodeQuotesAsync(Market market, IEnumerable<Code> code, IEnumerable<QuoteField> fields)
     {
-        string v = BuildPair("id", "202");
-        string v2 = BuildPair("market", market.ToString());
-        string v3 = BuildPairList("codelist", code.Select((Code t) => t.ToHEX()));
-        string v4 = BuildPairList("datatype", fields.Select((QuoteField t) => t.ToHEX()));
-        // Option markets also ask for extended data, but only for fields that can extend it; if
-        // none can, the extdatatype list is empty and is still sent.
-        if (market.IsOption())
-        {
-            List<QuoteField> source = fields.Where((QuoteField t) => t.CanExtendData()).ToList();
-            string v5 = BuildPairList("extdatatype", source.Select((QuoteField t) => t.ExtDataTypeHEX()));
-            string v6 = BuildPair("extmod", "shopt");
-            return await subscriptionManager.RequestV2Batch(BuildV2Request(new[] { v, v2, v3, v4, v5, v6 }));
-        }
-
-        return await subscriptionManager.RequestV2Batch(BuildV2Request(new[] { v, v2, v3, v4 }));
+        // Option markets also ask for extended data; the QuoteCore builder adds that part.
+        return await subscriptionManager.RequestV2Batch(ProtocolV2RequestBuilders.OptionArguments(market.ToString(),
+            QuoteProtocolAdapter.ToCodeStrings(code), QuoteProtocolAdapter.ToFieldIds(fields), market.IsOption()));
     }
 
     public async Task<IFutureWatchAssistDataV3> RequestWatchAssistData(Market market, string head, string strike, int side)
@@ -61,7 +49,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         // split.
         string text = (MarketEx.IsNewMarket(market) ? market.ToString().Substring(0, 3) : MarketEx.Info(MarketEx.GetParentMarket(market)).OldID.ToString());
         string text2 = (MarketEx.IsNewMarket(market) ? market.ToString() : MarketEx.Info(market).OldID.ToString());
-        var reqV3 = ProtocolV3RequestBuilders.OptionWatchAssist(text, text2, head, strike, side);
+        var reqV3 = ProtocolV3RequestBuilders.OptionWatchAssist(QuoteProtocolAdapter.ToProtocolMarketRef(market), head, strike, side);
         DataResponseV3 dataResponseV = await RequestDataV3Async(reqV3);
         return new FutureWatchAssistDataV3(new DataResponseV3[1] { dataResponseV });
     }

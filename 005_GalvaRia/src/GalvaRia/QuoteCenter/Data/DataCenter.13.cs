@@ -84,21 +84,6 @@ public partial class DataCenter
         return reply;
     }
 
-    public async Task<ISortedCollectionData> InternalRequestSortedV2(SortArgs args, int begin, int count)
-    {
-        var request = QuoteCore.Protocols.ProtocolV2RequestBuilders.Sorted(
-            args.Market,
-            args.Code,
-            begin,
-            count,
-            args.Field.FieldID,
-            args.Order,
-            args.HasFinanceFuncId ? args.FinanceFuncId?.ToString() : null);
-        var res = await this.RequestDataV2Async(request);
-        var data = new SortedCollectionReplyData(res);
-        return data;
-    }
-
     public async Task<ISortedCollectionData> RequestRelatedSecuritiesV2(Security security, int begin, int count, QuoteField field, SortOrder order)
     {
         var idItem = "id=7";
@@ -177,7 +162,7 @@ public partial class DataCenter
     public async Task<IUnusualEventReplyData> RequestShortTermEventsV2(Market market, int endSeq)
     {
         // Joins a single Market value, so the market list sent holds exactly one entry.
-        var resp = await RequestDataV2Async(ProtocolV2RequestBuilders.ShortTermEvents(string.Join(",", market), endSeq));
+        var resp = await RequestDataV2Async(ProtocolV2RequestBuilders.ShortTermEvents([market.ToString()], endSeq));
         var replyData = new UnusualEventReplyData(resp);
         IUnusualEventReplyData reply = replyData;
         return reply;

@@ -80,13 +80,13 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         cmds[0] = ("id=7");
         // Securities are grouped by market so each market contributes one entry to the code list,
         // and the entries are joined with ";".
-        var groups = security_list.GroupBy(DelegateCache.Instance.SecurityMarketOf);
+        var groups = security_list.GroupBy(security => security.Market);
         // ToDictionary throws if two groups share a key, so GroupKey must stay unique across the
         // market groups.
-        var dict = groups.ToDictionary(DelegateCache.Instance.GroupKey, DelegateCache.Instance.GroupCodeList);
+        var dict = groups.ToDictionary(group => group.Key, group => string.Join(",", group.Select(security => security.Code)));
         // An empty security_list yields an empty code list, and the request still goes out as
         // "blockcodelist=".
-        string codeList = string.Join(";", dict.Select(DelegateCache.Instance.FormatMarketCodes));
+        string codeList = string.Join(";", dict.Select(pair => $"{pair.Key}({pair.Value})"));
         string codeListPart = ($"blockcodelist=" + codeList);
         cmds[1] = (codeListPart);
         string beginPart = ($"sortbegin={sort_args.begin}");
@@ -137,9 +137,8 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         string[] cmds = new string[10];
         string marketId = (market.Info().OldID.ToString());
         cmds[0] = (marketId);
-        string request = (ProtocolV3RequestBuilders.SuperCash(cmds[0], SecurityConverter.JoinCodes(codes), period));
-        cmds[1] = (request);
-        IDataResponseV3 result = await RequestDataV3Async(cmds[1]);
+        var request = (ProtocolV3RequestBuilders.SuperCash(QuoteProtocolAdapter.ToProtocolMarketRef(market), QuoteProtocolAdapter.ToCodeStrings(codes), period));
+        IDataResponseV3 result = await RequestDataV3Async(request);
         return result;
     }
 
@@ -211,9 +210,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         cmds[3] = (startPart);
         string endPart = (sEnd);
         cmds[4] = (endPart);
-        // This overload labels datatype entries with FieldIdText2; the other two overloads use
-        // different label delegates.
-        string datatypePart = (this.BuildPairList("datatype", datatype.Select(DelegateCache.Instance.FieldIdText2)));
+        string datatypePart = (this.BuildPairList("datatype", datatype.Select(field => field.FieldID.ToString())));
         cmds[5] = (datatypePart);
         string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
         cmds[6] = (request);
@@ -259,7 +256,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         cmds[3] = (startPart);
         string endPart = (sEnd);
         cmds[4] = (endPart);
-        string datatypePart = (this.BuildPairList("datatype", datatype.Select(DelegateCache.Instance.FieldIdLabel)));
+        string datatypePart = (this.BuildPairList("datatype", datatype.Select(field => field.FieldID.ToString())));
         cmds[5] = (datatypePart);
         string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
         cmds[6] = (request);
@@ -289,7 +286,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         cmds[3] = (startPart);
         string endPart = (sEnd);
         cmds[4] = (endPart);
-        string datatypePart = (this.BuildPairList("datatype", datatype.Select(DelegateCache.Instance.FieldIdValue2)));
+        string datatypePart = (this.BuildPairList("datatype", datatype.Select(field => field.FieldID.ToString())));
         cmds[5] = (datatypePart);
         string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
         cmds[6] = (request);
@@ -298,25 +295,4 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         return result;
     }
 
-    /// <summary>
-    /// Builds an intraday trend request and turns the reply's content into a trend reply for the
-    /// given period.
-    /// </summary>
-    private async Task<ITrendReplyData> TaTrendV2Async(int period, Security security, string StartPos, IEnumerable<QuoteField> datatype)
-    {
-        string[] cmds = new string[10];
-        string CMD = (ProtocolV2RequestBuilders.Trends(security, period, StartPos, datatype));
-        cmds[0] = (CMD);
-        ITrendReplyData PERIOD_TRENDS;
-        // For market values 0x0001 and 0x0015, the security data is initialised first when the
-        // market is closed, so this await must come before the request is sent.
-        if ((int)(security.Market) == 0x0001 || (int)(security.Market) == 0x0015)
-        {
-            await ServiceBase.MarketData.MarketDataController.instance.init_security_data_if_notif_mkt_is_close(security.Market);
-        }
-        DataResponseV2 RESPONSE = await RequestDataV2Async(cmds[0]);
-        cmds[1] = (RESPONSE.Content);
-        PERIOD_TRENDS = DataResponseV2.GetTrendReply(period, cmds[1]);
-        return PERIOD_TRENDS;
-    }
 }

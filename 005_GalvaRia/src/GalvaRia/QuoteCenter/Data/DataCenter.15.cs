@@ -5,6 +5,7 @@ using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Logging;
 using GalvaRia.Model;
+using GalvaRia.QuoteCenter.Calculators;
 using GalvaRia.QuoteCenter.Diagnostics;
 using GalvaRia.QuoteCenter.Protocols;
 using GalvaRia.QuoteCenter.ReplyData;
@@ -64,7 +65,7 @@ namespace GalvaRia.QuoteCenter.Data
                     fields.Add(QuoteFields.date_time);
                 }
             }
-            var request = ProtocolV2RequestBuilders.Trend(id, SecurityConverter.ToProtocolRef(security), range, SecurityConverter.ToCodeStrings(fields));
+            var request = ProtocolV2RequestBuilders.Trend(QuoteProtocolAdapter.ToProtocolFieldSource(id), SecurityConverter.ToProtocolRef(security), range, SecurityConverter.ToCodeStrings(fields));
             return new TrendReplyData(await RequestDataV2Async(request), null);
         }
 
@@ -108,7 +109,7 @@ namespace GalvaRia.QuoteCenter.Data
                 "id=305",
                 $"market={security.Market}",
                 $"code={security.Code}",
-                BuildPairList("datatype", fields.Select(field => field.Id.ToString())),
+                BuildPairList("datatype", fields.Select(field => field.FieldID.ToString())),
                 "start=" + startTime,
                 "end=" + endTime
             });
@@ -176,8 +177,8 @@ namespace GalvaRia.QuoteCenter.Data
         /// <returns>V3 应答</returns>
         public async Task<IDataResponseV3> RequestOrderDetail(Security security, long orderId)
         {
-            // The market is sent by its OldID, not by security.Market itself.
-            return await RequestDataV3Async(ProtocolV3RequestBuilders.OrderDetail(MarketEx.Info(security.Market).OldID.ToString(), security.Code.ToString(), orderId));
+            // The market reference carries its OldID, which is what gets sent.
+            return await RequestDataV3Async(ProtocolV3RequestBuilders.OrderDetail(QuoteProtocolAdapter.ToProtocolMarketRef(security.Market), security.Code.ToString(), orderId));
         }
 
         /// <summary>
@@ -328,12 +329,12 @@ namespace GalvaRia.QuoteCenter.Data
         private void UpdateHealthState(string reason, bool forceResumeRecovered = false)
         {
             HealthState state = GetQuoteHealth();
-            bool currentAvailable = state != HealthState.Unavailable;
+            bool currentAvailable = state != HealthState.CoreUnavailable;
             bool recovered = false;
             bool unavailable = false;
             if (hasHealthState)
             {
-                bool previousAvailable = lastHealthState != HealthState.Unavailable;
+                bool previousAvailable = lastHealthState != HealthState.CoreUnavailable;
                 recovered = currentAvailable && (!previousAvailable || forceResumeRecovered);
                 unavailable = previousAvailable && !currentAvailable;
             }
@@ -376,7 +377,7 @@ namespace GalvaRia.QuoteCenter.Data
         private void RaiseResumeRecoveredEvent(string reason, TimeSpan gap, HealthState currentState, bool observedLocalNetworkAvailable)
         {
             GalvaRia.Logging.LogHelper.Quote.LogInfo($"QuoteCore ResumeRecovered event raised: reason={reason}, gapMs={(long)gap.TotalMilliseconds}, health={currentState}, quoteConnected={IsQuoteConnected}, viceOnline={IsM_hqViceOnlined}, adjunctOffline={AdjunctOfflineSessionCount}, observedLocalNetwork={observedLocalNetworkAvailable}, cachedLocalNetwork={isRunning}");
-            Dk?.Invoke();
+            kickNotified?.Invoke();
         }
 
         /// <summary>
@@ -385,7 +386,7 @@ namespace GalvaRia.QuoteCenter.Data
         /// </summary>
         private static bool IsCoreAvailable(bool previousLocalNetworkAvailable, HealthState currentState)
         {
-            return previousLocalNetworkAvailable && currentState != HealthState.Unavailable;
+            return previousLocalNetworkAvailable && currentState != HealthState.CoreUnavailable;
         }
 
         private void RaiseOfflinedEvent(string reason, HealthState state)
@@ -445,7 +446,7 @@ namespace GalvaRia.QuoteCenter.Data
                 List<Task<IEnumerable<DataResponseV2>>> calcTasks = [];
                 foreach (QuoteFieldGroup calcRequestInfo in calcRequestInfos)
                 {
-                    calcTasks.Add(this.InternalRequestRealtimeV2(RequestHQID++, calcRequestInfo.Securities, calcRequestInfo.QuoteFields));
+                    calcTasks.Add(this.InternalRequestRealtimeV2(calcRequestInfo.GroupId, calcRequestInfo.Securities, calcRequestInfo.QuoteFields));
                 }
 
                 var result = await Task.WhenAll(calcTasks);
@@ -471,17 +472,17 @@ namespace GalvaRia.QuoteCenter.Data
             return response;
         }
 
-        private string BuildRealtimeRequest(int areaId, Market market, IEnumerable<Code> codes, IEnumerable<QuoteField> fields)
+        private ProtocolRequest? BuildRealtimeRequest(int areaId, Market market, IEnumerable<Code> codes, IEnumerable<QuoteField> fields)
         {
-            // Returns an empty request for a bad market or an empty code list, so callers must
-            // treat an empty string as nothing to send.
+            // Returns no request for a bad market or an empty code list, so callers must treat
+            // null as nothing to send.
             var codeArray = codes as Code[] ?? codes.ToArray();
             if (Market.IsNullOrBad(market) || codeArray.Length == 0)
             {
-                return string.Empty;
+                return null;
             }
 
-            List<string> fieldIds = new List<string>();
+            List<uint> fieldIds = new List<uint>();
             HashSet<uint> uniqueFieldIds = new HashSet<uint>();
             int totalFields = 0;
             bool hasOptionFields = false;
@@ -496,7 +497,7 @@ namespace GalvaRia.QuoteCenter.Data
                 }
                 if (uniqueFieldIds.Add(field.FieldID))
                 {
-                    fieldIds.Add(field.FieldID.ToString());
+                    fieldIds.Add(field.FieldID);
                 }
             }
 
@@ -507,7 +508,7 @@ namespace GalvaRia.QuoteCenter.Data
                                hasOptionFields;
 
             return ProtocolV2RequestBuilders.Realtime(
-                areaId,
+                QuoteProtocolAdapter.ToProtocolFieldSource(areaId),
                 market.ToString(),
                 SecurityConverter.ToCodeStrings(codeArray),
                 fieldIds,
@@ -684,7 +685,7 @@ namespace GalvaRia.QuoteCenter.Data
         private List<QuoteFieldGroup> ResolveCalculatorFields(List<QuoteField> fields, bool isSecurities = false)
         {
             List<QuoteFieldGroup> requestInfos = [];
-            List<QuoteField> calcRequestIds = fields.Where(f1 => f1.IsCalculator()).ToList();
+            List<QuoteField> calcRequestIds = fields.Where(f1 => CalculatorCenter.IsCalclatorId(f1)).ToList();
             if (calcRequestIds.Any())
             {
                 foreach (var calcId in calcRequestIds)

@@ -110,22 +110,13 @@ namespace GalvaRia.QuoteCenter.Data
         }
 
         /// <summary>
-        /// Prefers a group whose main session is online, then one online only through the vice
-        /// session, then one with both offline, then the first group; returns null only when the
-        /// list is empty.
+        /// Prefers a group whose session is online, then the first group; returns null only when
+        /// the list is empty.
         /// </summary>
         private QuoteServer SelectActiveServerGroup()
         {
             return ServerGroupsV2.FirstOrDefault(group =>
-                       group.IsM_hqMainOnlined
-                   )
-                   ?? ServerGroupsV2.FirstOrDefault(group =>
-                       !group.IsM_hqMainOnlined
-                       && group.IsM_hqViceOnlined
-                   )
-                   ?? ServerGroupsV2.FirstOrDefault(group =>
-                       !group.IsM_hqMainOnlined
-                       && !group.IsM_hqViceOnlined
+                       FindSessionByTags(JoinServiceTags(group.ServiceTags)) is DataSessionV2 { IsOnline: true }
                    )
                    ?? ServerGroupsV2.FirstOrDefault();
         }
@@ -220,9 +211,10 @@ namespace GalvaRia.QuoteCenter.Data
             QuoteServer coreGroup = this.SelectActiveServerGroup();
             int coreIndex = coreGroup == null ? -1 : ServerGroupsV2.IndexOf(coreGroup);
             string coreText = coreGroup == null ? "none" : DescribeServerGroup(coreGroup, coreIndex, "core");
-            // Counts offline V2 sessions whose site tag is not "hq_main".
+            // Counts offline V2 sessions whose site tag, the first service tag of their group, is
+            // not "hq_main".
             int nonCoreOfflineCount = SessionDispatcherV2.OfflinedSessions.Count(session =>
-                !string.Equals(session.SiteTag, "hq_main", StringComparison.Ordinal)
+                !string.Equals(session.CurrentDataServerGroup?.ServiceTags.FirstOrDefault(), "hq_main", StringComparison.Ordinal)
             );
 
             return $"isSign={isPrimarySiteActive}, v2GroupCount={ServerGroupsV2.Count}, mainOnline={IsM_hqMainOnlined}, coreOnline={IsM_hqViceOnlined}, nonCoreOfflineCount={nonCoreOfflineCount}, mainGroup={mainText}, coreGroup={coreText}";
@@ -323,7 +315,7 @@ namespace GalvaRia.QuoteCenter.Data
             string line = BuildCbasLine(report);
             if (string.IsNullOrWhiteSpace(line))
             {
-                GalvaRia.Logging.LogHelper.Send.LogWarning($"C13路径无效:tabTitle={report.TabTitle ?? string.Empty};header={report.HeaderTitle ?? string.Empty};text={report.CurrentText ?? string.Empty};kind={report.Kind}");
+                GalvaRia.Logging.LogHelper.Quote.LogWarn($"C13路径无效:path={string.Join("/", report.PathSegments)};kind={report.Kind}");
                 return;
             }
 
@@ -342,24 +334,7 @@ namespace GalvaRia.QuoteCenter.Data
             {
                 if (payload != null && payload.Length > 0)
                 {
-                    // An online V3 session is preferred; V2 is used only when no V3 session is
-                    // online.
-                    DataSessionV3 sessionV3 = SessionDispatcherV3.SessionDictionary.Values.FirstOrDefault(session =>
-                        session.IsOnline
-                    );
-                    if (sessionV3 != null)
-                    {
-                        await sessionV3.SendCbas(payload);
-                        return;
-                    }
-
-                    DataSessionV2 sessionV2 = SessionDispatcherV2.SessionDictionary.Values.FirstOrDefault(session =>
-                        session.IsOnline
-                    );
-                    if (sessionV2 != null)
-                    {
-                        await sessionV2.SendCbas(payload);
-                    }
+                    await RequestDataV2Async(ProtocolV2PushBuilders.Cbas(payload));
                 }
             }
         }
@@ -417,8 +392,7 @@ namespace GalvaRia.QuoteCenter.Data
         }
 
         /// <summary>
-        /// Sends a single pre-built line right away without batching; a V2 session needs the
-        /// payload re-encoded because only V3 has a dedicated C13 send.
+        /// Sends a single pre-built line right away without batching, GBK-encoded as a C13 push.
         /// </summary>
         public async Task PushCbasC13(string value)
         {
@@ -428,28 +402,14 @@ namespace GalvaRia.QuoteCenter.Data
             {
                 if (payload != null && payload.Length > 0)
                 {
-                    DataSessionV3 sessionV3 = SessionDispatcherV3.SessionDictionary.Values.FirstOrDefault(session =>
-                        session.IsOnline
-                    );
-                    if (sessionV3 != null)
-                    {
-                        await sessionV3.SendCbasC13(payload);
-                        return;
-                    }
-
-                    DataSessionV2 sessionV2 = SessionDispatcherV2.SessionDictionary.Values.FirstOrDefault(session =>
-                        session.IsOnline
-                    );
-                    if (sessionV2 != null)
-                    {
-                        await sessionV2.SendCbas(EncodeCbasC13ForV2(payload));
-                    }
+                    await RequestDataV2Async(ProtocolV2PushBuilders.CbasC13(payload));
                 }
             }
         }
 
         /// <summary>
-        /// Hardware reports go only to a V3 session; when none is online the report is dropped.
+        /// Hardware reports go through the push handler's batch; while the vice side is offline the
+        /// report is dropped.
         /// </summary>
         public async Task PushHardwareCbas(string value, bool isRightNow)
         {
@@ -458,17 +418,11 @@ namespace GalvaRia.QuoteCenter.Data
                 return;
             }
 
-            DataSessionV3 sessionV3 = SessionDispatcherV3.SessionDictionary.Values.FirstOrDefault(session =>
-                session.IsOnline
-            );
-            if (sessionV3 != null)
-            {
-                await sessionV3.SendHardwareCbas(value);
-            }
+            await sessionWatcher.FlushHardwareCbasAsync(value, isRightNow);
         }
 
         /// <summary>
-        /// Null or empty buffers are ignored; V3 is tried first, then V2.
+        /// Null or empty buffers are ignored.
         /// </summary>
         public async Task PushC8Cbas(byte[] bufferBytes)
         {
@@ -477,22 +431,7 @@ namespace GalvaRia.QuoteCenter.Data
                 return;
             }
 
-            DataSessionV3 sessionV3 = SessionDispatcherV3.SessionDictionary.Values.FirstOrDefault(session =>
-                session.IsOnline
-            );
-            if (sessionV3 != null)
-            {
-                await sessionV3.SendC8Cbas(bufferBytes);
-                return;
-            }
-
-            DataSessionV2 sessionV2 = SessionDispatcherV2.SessionDictionary.Values.FirstOrDefault(session =>
-                session.IsOnline
-            );
-            if (sessionV2 != null)
-            {
-                await sessionV2.SendC8Cbas(bufferBytes);
-            }
+            await RequestDataV2Async(ProtocolV2PushBuilders.C8Cbas(bufferBytes));
         }
 
         /// <summary>
@@ -662,10 +601,8 @@ namespace GalvaRia.QuoteCenter.Data
         {
             return action switch
             {
-                CbasMouseLeftAction.SingleClick => 1,
+                CbasMouseLeftAction.Click => 1,
                 CbasMouseLeftAction.DoubleClick => 2,
-                CbasMouseLeftAction.Drag => 3,
-                CbasMouseLeftAction.LayoutExchange => 4,
                 _ => 0
             };
         }
@@ -684,9 +621,9 @@ namespace GalvaRia.QuoteCenter.Data
         {
             return kind switch
             {
-                CbasEventKind.Switch => "sta",
-                CbasEventKind.Open => "show",
-                CbasEventKind.Close => "dis",
+                CbasEventKind.Status => "sta",
+                CbasEventKind.Show => "show",
+                CbasEventKind.Display => "dis",
                 _ => "act"
             };
         }
@@ -855,18 +792,18 @@ namespace GalvaRia.QuoteCenter.Data
 
         public void CloseAllOnlineSession()
         {
-            this.connectionController.C();
+            this.connectionController.CloseAllSessions();
         }
 
         public async Task<LoginResult> ManuSwitchSession(string tag_string, IPEndPoint point)
         {
-            LoginResult result = await this.connectionController.DV(tag_string, point);
+            LoginResult result = await this.connectionController.SwitchQuoteServerAsync(tag_string, point);
             return result;
         }
 
         public Task StartCheckConectionOnline()
         {
-            return connectionController.c();
+            return connectionController.StartNetworkMonitor();
         }
 
         public bool TryNotifyForegroundResumeRecovered(TimeSpan inactiveDuration)
@@ -911,7 +848,7 @@ namespace GalvaRia.QuoteCenter.Data
                             if (health == HealthState.CoreUnavailable)
                             {
                                 LogHelper.Quote.LogInfo("Connection watchdog detected main quote core offline while local network is available, switching site.");
-                                bool switched = await connectionController.d();
+                                bool switched = await connectionController.ConnectAsync();
                                 if (switched)
                                 {
                                     return true;
@@ -957,7 +894,7 @@ namespace GalvaRia.QuoteCenter.Data
             }
             catch (Exception e)
             {
-                LogHelper.Quote.LogError("连接的守护程序运行出现问题: " + e.Message, e);
+                LogHelper.Quote.LogError("连接的守护程序运行出现问题: " + e);
                 return false;
             }
             finally
@@ -1009,53 +946,18 @@ namespace GalvaRia.QuoteCenter.Data
             LogHelper.Quote.LogInfo($"Connection watchdog resume gap skipped ResumeRecovered: gapMs={(long)gap.TotalMilliseconds}, localNetwork={localNetwork}, health={health}, quoteConnected={IsQuoteConnected}");
         }
 
+        /// <summary>
+        /// Logs the offline V3 sessions in again; errors are logged and never passed up.
+        /// </summary>
         private async Task ReconnectAsync(bool enabled)
         {
             try
             {
-                await connectionController.h();
-                if (!string.IsNullOrEmpty(Config.Owner.RecentLoginResult))
-                {
-                    LoginResult recentResult = ResultCodeParser.Parse(Config.Owner.RecentLoginResult);
-                    int verifyCode = GetVerifyCode(recentResult);
-                    if (verifyCode == 200)
-                    {
-                        await SessionDispatcherV3.ReconnectAllOfflineSessions();
-                        await connectionController.e();
-                    }
-                    else
-                    {
-                        IPEndPoint endPoint = await connectionController.a(false);
-                        if (endPoint != null)
-                        {
-                            await connectionController.DV(null, endPoint);
-                        }
-                    }
-                }
-                else
-                {
-                    IPEndPoint endPoint = await connectionController.a(false);
-                    if (endPoint != null)
-                    {
-                        await connectionController.DV(null, endPoint);
-                    }
-                }
-
-                // V3 sessions are reconnected again whatever the login path above did, then the
-                // code waits for server info before checking the tip.
-                await SessionDispatcherV3.ReconnectAllOfflineSessions();
-                await Task.Delay(3000);
-                await connectionController.h();
-                await Task.Delay(connectionController.dQ * 1000);
-
-                if (shouldShowTip)
-                {
-                    await connectionController.e();
-                }
+                await OfflineSessions(false);
             }
             catch (Exception e)
             {
-                LogHelper.Quote.LogError("连接的守护程序运行出现问题: " + e.Message, e);
+                LogHelper.Quote.LogError("连接的守护程序运行出现问题: " + e);
             }
         }
 

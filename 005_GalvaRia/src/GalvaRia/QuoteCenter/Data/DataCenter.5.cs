@@ -66,7 +66,6 @@ namespace GalvaRia.QuoteCenter.Data;
  {
  owner.UpdateHealthState("connect-async", true);
  owner.InvokeRecoveryAction();
- FireQuoteSessionEstablishedIfNeeded();
  owner.RaiseAuxiliaryRequestRoutes();
  }
  return owner.IsM_hqViceOnlined;
@@ -182,6 +181,16 @@ namespace GalvaRia.QuoteCenter.Data;
  return new DataResponseV2();
  }
  return await dataCenter.SessionDispatcherV2.RequestAsync(request);
+ }
+
+ internal async Task<IReadOnlyList<DataResponseV2>> RequestV2Batch(ProtocolRequest request)
+ {
+ if (!request.TryValidate("v2-batch-request", out string? invalidReason))
+ {
+ LogHelper.Quote.LogError("QuoteCenter request guard rejected V2 batch request: reason=" + invalidReason);
+ return Array.Empty<DataResponseV2>();
+ }
+ return await dataCenter.SessionDispatcherV2.RequestBatchAsync(request);
  }
 
  internal async Task<DataResponseV3> RequestV32(ProtocolRequest request)

@@ -63,15 +63,13 @@ namespace GalvaRia.QuoteCenter.Data
                     return;
                 }
 
-                string payload = Convert.ToBase64String(Snappy.Compress(bytes));
-                await owner.RequestDataV2Async(ProtocolV2PushBuilders.Cbas(payload));
+                await owner.RequestDataV2Async(ProtocolV2PushBuilders.Cbas(bytes));
             }
 
             internal async Task SendGbkCbasAsync(string text)
             {
-                // This variant encodes the text as GBK rather than UTF-8 before compressing it.
-                string payload = Convert.ToBase64String(Snappy.Compress(EncodingHelper.GbkEncoding.GetBytes(text)));
-                await owner.RequestDataV2Async(ProtocolV2PushBuilders.CbasC13(payload));
+                // This variant encodes the text as GBK rather than UTF-8; the builder compresses it.
+                await owner.RequestDataV2Async(ProtocolV2PushBuilders.CbasC13(EncodingHelper.GbkEncoding.GetBytes(text)));
             }
 
             /// <summary>
@@ -131,9 +129,8 @@ namespace GalvaRia.QuoteCenter.Data
                     return;
                 }
 
-                // The UTF-8 text is Snappy-compressed and then Base64-encoded for the V2 push.
-                string payload = Convert.ToBase64String(Snappy.Compress(bytes));
-                await owner.RequestDataV2Async(ProtocolV2PushBuilders.HardwareCbas(payload));
+                // The builder Snappy-compresses and Base64-encodes the UTF-8 text for the V2 push.
+                await owner.RequestDataV2Async(ProtocolV2PushBuilders.HardwareCbas(bytes));
                 // The builder is cleared only after the send completes. Until then, its text stays
                 // in place between the two locked sections.
                 lock (PendingLogLock)
@@ -144,9 +141,8 @@ namespace GalvaRia.QuoteCenter.Data
 
             internal async Task SendCbasBytesAsync(byte[] bytes)
             {
-                // These bytes are only Base64-encoded, with no Snappy compression.
-                string payload = Convert.ToBase64String(bytes);
-                await owner.RequestDataV2Async(ProtocolV2PushBuilders.C8Cbas(payload));
+                // The builder only Base64-encodes these bytes, with no Snappy compression.
+                await owner.RequestDataV2Async(ProtocolV2PushBuilders.C8Cbas(bytes));
             }
 
             private void OnMonitorPushed(DataResponse response)

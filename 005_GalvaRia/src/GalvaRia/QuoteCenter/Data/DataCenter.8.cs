@@ -71,7 +71,7 @@ public partial class DataCenter :
 
         tagName = string.Join("; ", sessionList.Select(x => x.TagString));
         LogHelper.Quote.LogInfo($"ReconnectV2 batch start: localNetwork={isNetworkAvailable}, coreFlow={isCoreFlow}, sessionCount={sessionList.Count}, coreTag={JoinServiceTags(coreServerGroup?.ServiceTags)}, sessions={tagName}");
-        var reconnectTasks = sessionList.Select(s => s.ReconnectQuoteServerAsync()).ToList();
+        var reconnectTasks = sessionList.Select(s => s.ReconnectLogin(isNetworkAvailable)).ToList();
         await Task.WhenAll([.. reconnectTasks]);
         // Failures are only counted when the local network is up. Otherwise every counter is
         // reset, so a local outage never pushes a group towards the DNS fallback.
@@ -141,12 +141,12 @@ public partial class DataCenter :
     }
 
     /// <summary>
-    /// An empty request URL gives an empty list and sends no request.
+    /// No request gives an empty list and sends nothing.
     /// </summary>
     private async Task<IReadOnlyList<DataResponseV2>> RequestRealtimeBatchAsync(int num, Market market, IEnumerable<Code> codes, IEnumerable<QuoteField> fields)
     {
         var requestUrl = BuildRealtimeRequest(num, market, codes, fields);
-        if (string.IsNullOrEmpty(requestUrl)) {
+        if (requestUrl is null) {
             return Array.Empty<DataResponseV2>();
         }
 
@@ -155,10 +155,10 @@ public partial class DataCenter :
 
     public async Task<LoginResult> ReconnectDataCenter(string ip, IPEndPoint port)
     {
-        return await connectionController.A(ip, port);
+        return await connectionController.SwitchQuoteServerAsync(ip, port);
     }
 
-    public async Task<string> QuoteUpdate(
+    public async Task<string> ModifyDiyArbitrageAsyncV3(
         string code,
         string details,
         string name,

@@ -29,7 +29,7 @@ public async Task OfflineSessions(bool exceptCandle)
 var sessions = SessionDispatcherV3.OfflinedSessions.ToList();
 // With no offline sessions nothing is awaited and the recovery action is not invoked.
 if(sessions.Count > 0) {
-var task = sessions.Select(dss => dss.YN(exceptCandle)).ToList();
+var task = sessions.Select(dss => dss.ReconnectLogin(exceptCandle)).ToList();
 List<Task<LoginResult>> list = new List<Task<LoginResult>>();
 list.AddRange(task);
 await Task.WhenAll(list);
@@ -99,7 +99,7 @@ var status = RightConverter.ToProtocolString(args.Status);
 var isVolumeExclude = RightConverter.VolumeToProtocolString(args.IsVolumeExclude);
 // The period is narrowed to its real protocol id (cast to uint), while the original Period object
 // is kept in the reply for interpreting the candles.
-return new CandleReplyDataV2(await RequestCandleDataV2Async(security, (uint)period.GetRealId(), refYmd, timeBase, fields, status, isVolumeExclude), period, null);
+return new CandleReplyDataV2(await QueryHistoryAsync(fields, security, (uint)period.GetRealId(), refYmd, timeBase, status, isVolumeExclude), period, null);
 }
 
 /// <summary>
@@ -111,7 +111,7 @@ public async Task<ICandleReplyData> RequestCandleV2(Security security, Period pe
 {
 var status = RightConverter.ToProtocolString(args.Status);
 var isVolumeExclude = RightConverter.VolumeToProtocolString(args.IsVolumeExclude);
-return new CandleReplyDataV2(await RequestCandleDataV2Async(security, (uint)period.GetRealId(), refDate, reqCount, fields, status, isVolumeExclude), period, null);
+return new CandleReplyDataV2(await QueryHistoryAsync(fields, security, (uint)period.GetRealId(), refDate, reqCount, status, isVolumeExclude), period, null);
 }
 
 public async Task<IContributionReplyData> RequestContributionV2(Security security, int maxHogaIndex,

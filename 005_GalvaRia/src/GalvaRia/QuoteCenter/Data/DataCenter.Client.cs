@@ -8,7 +8,7 @@ namespace GalvaRia.QuoteCenter.Data;
 
 public partial class DataCenter
 {
-    public async Task<string> AddAutoSubscrFutOptAsync(string contractDetails, string contractName, uint spread)
+    public async Task<string> AddDiyArbitrageAsyncV3(string contractDetails, string contractName, uint spread)
     {
         var model = "method=httpagent";
         var action = "action=add";
@@ -20,7 +20,7 @@ public partial class DataCenter
         var model_action = BuildV3Request(new[] { model, action, contract_details, contract_name, symbol_spread });
         return (await RequestDataV3Async(model_action)).AsBodyString();
     }
-    public async Task<string> DelAutoSubscrFutOptAsync(string contractDetails)
+    public async Task<string> DeleteDiyArbitrageAsyncV3(string contractDetails)
     {
         var model = "method=httpagent";
         var action = "action=del";
@@ -37,9 +37,9 @@ public partial class DataCenter
                                                                 IEnumerable<QuoteField> quoteFields)
     {
         var model_action = BuildRealtimeRequest(contractNo, market, codes, quoteFields);
-        // An empty request string means there is nothing to ask for, so an empty response is
+        // No request means there is nothing to ask for, so an empty response is
         // returned without a network call.
-        if (string.IsNullOrEmpty(model_action))
+        if (model_action is null)
             return new DataResponseV2();
         return await RequestDataV2Async(model_action);
     }
@@ -93,8 +93,8 @@ public partial class DataCenter
         var needPrecalculate = !security.Market.IsFutureOrSpot() && !security.Market.IsOption() && !security.Market.IsOneOf(Markets.VIX);
         // The count is negated before sending, so dateCount 100 becomes "-100" in the start slot,
         // meaning the 100 bars back from stopDate rather than a date.
-        var model_action = ProtocolV2RequestBuilders.Candle(contractNo, SecurityConverter.ToProtocolRef(security), (-dateCount).ToString(), stopDate.ToString(), precision,
-                                                  SecurityConverter.ToCodeStrings(quoteFields), contractNo1, contractNo2, needPrecalculate);
+        var model_action = ProtocolV2RequestBuilders.Candle(QuoteProtocolAdapter.ToProtocolFieldSource(contractNo), SecurityConverter.ToProtocolRef(security), (-dateCount).ToString(), stopDate.ToString(), precision,
+                                                  SecurityConverter.ToCodeStrings(quoteFields), ToProtocolAdjustment(contractNo1), !string.IsNullOrEmpty(contractNo2), needPrecalculate);
         return await RequestDataV2Async(model_action);
     }
 
@@ -108,10 +108,22 @@ public partial class DataCenter
                                                                      string contractNo2)
     {
         var needPrecalculate = !security.Market.IsFutureOrSpot() && !security.Market.IsOption() && !security.Market.IsOneOf(Markets.VIX);
-        var model_action = ProtocolV2RequestBuilders.Candle(contractNo, SecurityConverter.ToProtocolRef(security), startDate, stopDate, precision,
-                                                  SecurityConverter.ToCodeStrings(quoteFields), contractNo1, contractNo2, needPrecalculate);
+        var model_action = ProtocolV2RequestBuilders.Candle(QuoteProtocolAdapter.ToProtocolFieldSource(contractNo), SecurityConverter.ToProtocolRef(security), startDate, stopDate, precision,
+                                                  SecurityConverter.ToCodeStrings(quoteFields), ToProtocolAdjustment(contractNo1), !string.IsNullOrEmpty(contractNo2), needPrecalculate);
         return await RequestDataV2Async(model_action);
     }
+
+    /// <summary>
+    /// The rights text is RightConverter's: "Q" forward, "B" backward, anything else unadjusted.
+    /// A non-empty volume text ("V") asks for adjusted volume too.
+    /// </summary>
+    private static ProtocolAdjustment ToProtocolAdjustment(string rights)
+        => rights switch
+        {
+            "Q" => ProtocolAdjustment.Forward,
+            "B" => ProtocolAdjustment.Backward,
+            _ => ProtocolAdjustment.None
+        };
 
     public async Task<IEnumerable<DataResponseV2>> QueryHistoryAsync(IEnumerable<QuoteField> quoteFields,
                                                                      Security security,

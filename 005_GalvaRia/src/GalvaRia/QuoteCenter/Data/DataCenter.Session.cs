@@ -3,11 +3,10 @@ namespace GalvaRia.QuoteCenter.Data;
 public partial class DataCenter
 {
     /// <summary>
-    /// Readiness is decided entirely by the connection controller; this method adds no check of its
-    /// own.
+    /// Ready means a user is logged in and the quote link is connected.
     /// </summary>
-    public async Task<bool> IsClientReadyAsync()
+    public Task<bool> IsClientReadyAsync()
     {
-        return await connectionController.a();
+        return Task.FromResult(connectionController.HasUser() && IsQuoteConnected);
     }
 }

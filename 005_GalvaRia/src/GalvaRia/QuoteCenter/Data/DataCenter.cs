@@ -195,7 +195,7 @@ namespace GalvaRia.QuoteCenter.Data
 
         public void ReloadWorkspaceConfig()
         {
-            connectionController.ReloadWorkspaceConfig();
+            connectionController.ReloadConfig();
         }
 
         #region Business logic
@@ -422,17 +422,12 @@ namespace GalvaRia.QuoteCenter.Data
         }
 
         /// <summary>
-        /// Vice is attempted only after master succeeds. A master failure returns false without
-        /// trying vice.
+        /// The connection controller logs in the core V2 group and reports whether the vice line
+        /// is online.
         /// </summary>
         public async System.Threading.Tasks.Task<bool> ConnectAsync()
         {
-            if (!await ConnectMasterAsync())
-            {
-                return false;
-            }
-
-            return await ConnectViceAsync();
+            return await connectionController.ConnectAsync();
         }
 
         public IReadOnlyList<QuoteConnectionSiteInfo> GetConnectionSites()
@@ -440,21 +435,14 @@ namespace GalvaRia.QuoteCenter.Data
             return connectionController.GetConnectionSites();
         }
 
-        /// <summary>
-        /// The plan normalizes the key, group type and endpoint. The result echoes the plan's
-        /// values rather than the caller's raw arguments.
-        /// </summary>
         public async System.Threading.Tasks.Task<QuoteConnectionSiteSwitchResult> SwitchConnectionSiteAsync(string sessionKey, string address, int port)
         {
-            var switchPlan = connectionController.BuildConnectionSwitchPlan(sessionKey, address, port);
-            var switchResult = await ReplacePreferredLineAsync(switchPlan.SessionKey, switchPlan.GroupType, switchPlan.Address, switchPlan.Port, true, switchPlan.SkipIfCurrent);
-
-            return connectionController.BuildSwitchResult(switchResult.Success, switchResult.AppliedToRuntime, switchPlan.SessionKey, switchPlan.GroupType, switchPlan.Address, switchPlan.Port, switchPlan.SkipIfCurrent, switchResult.Message);
+            return await connectionController.SwitchSiteAsync(sessionKey, address, port);
         }
 
         public bool IsLogined()
         {
-            return connectionController.IsLogined();
+            return connectionController.HasUser();
         }
 
         public DataPushJob SubscribeDataV2Async(string request_string)

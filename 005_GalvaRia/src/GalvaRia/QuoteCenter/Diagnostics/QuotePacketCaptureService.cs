@@ -182,7 +182,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                 }
                 descriptors.Add(new QuoteBusinessDescriptor
                 {
-                    Protocol = QuotePacketProtocol.Hq,
+                    Protocol = QuotePacketProtocol.V2,
                     Id = pair.Key.RequestID,
                     Key = info.Key ?? string.Empty,
                     Remarks = info.Remarks ?? string.Empty,
@@ -210,7 +210,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                 var entry = new CaptureEntry(record, null);
                 // Subscriptions and requests without a positive InstanceId are never paired; any
                 // reply to them is recorded as a separate orphan record.
-                if (record.InstanceId > 0 && record.Kind != QuotePacketKind.Subscription)
+                if (record.InstanceId > 0 && record.Kind != QuotePacketKind.Register)
                 {
                     _pendingRequests[record.InstanceId] = entry;
                 }
@@ -238,7 +238,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                 int instanceId = response.InstanceID;
                 QuotePacketStatus status = response.IsTimeOutResponse
                     ? QuotePacketStatus.Timeout
-                    : (response.IsBad ? QuotePacketStatus.Failed : QuotePacketStatus.Success);
+                    : (response.IsBad ? QuotePacketStatus.Bad : QuotePacketStatus.Ok);
                 (QuotePacketStructure structure, bool isCompressed, int size) = PeekSummary(response);
 
                 CaptureEntry entry;
@@ -270,11 +270,11 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                     return;
                 }
 
-                // Only DataResponseV3 maps to the Sz protocol; every other response type,
-                // including unknown ones, is labelled Hq.
+                // Only DataResponseV3 maps to the V3 protocol; every other response type,
+                // including unknown ones, is labelled V2.
                 QuotePacketProtocol protocol = response is DataResponseV3
-                    ? QuotePacketProtocol.Sz
-                    : QuotePacketProtocol.Hq;
+                    ? QuotePacketProtocol.V3
+                    : QuotePacketProtocol.V2;
                 (uint businessId, string businessKey, string businessName, string signature)
                     = ResolveResponseBusiness(response, protocol);
                 // An unmatched reply still gets Kind Request so it appears among requests, but it
@@ -316,12 +316,12 @@ namespace GalvaRia.QuoteCenter.Diagnostics
             try
             {
                 QuotePacketProtocol protocol = response is DataResponseV3
-                    ? QuotePacketProtocol.Sz
-                    : QuotePacketProtocol.Hq;
+                    ? QuotePacketProtocol.V3
+                    : QuotePacketProtocol.V2;
                 (uint businessId, string businessKey, string businessName, string signature)
                     = ResolvePushBusiness(response, protocol);
                 (QuotePacketStructure structure, bool isCompressed, int size) = PeekSummary(response);
-                QuotePacketStatus status = response.IsBad ? QuotePacketStatus.Failed : QuotePacketStatus.Success;
+                QuotePacketStatus status = response.IsBad ? QuotePacketStatus.Bad : QuotePacketStatus.Ok;
 
                 var record = new QuotePacketRecord
                 {
@@ -362,7 +362,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
 
             if (request is DataRequestV2 v2)
             {
-                protocol = QuotePacketProtocol.Hq;
+                protocol = QuotePacketProtocol.V2;
                 RequestTypeV2 requestType = v2.RequestType;
                 businessId = requestType.RequestID;
                 RequestTypeV2Info info = requestType.Info;
@@ -376,7 +376,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
             }
             else if (request is DataRequestV3 v3)
             {
-                protocol = QuotePacketProtocol.Sz;
+                protocol = QuotePacketProtocol.V3;
                 businessName = v3.method_name;
                 businessKey = businessName;
                 urlKey = "v3_req_" + businessName;
@@ -394,7 +394,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
             return new QuotePacketRecord
             {
                 Sequence = Interlocked.Increment(ref _sequence),
-                Kind = isSubscription ? QuotePacketKind.Subscription : QuotePacketKind.Request,
+                Kind = isSubscription ? QuotePacketKind.Register : QuotePacketKind.Request,
                 Protocol = protocol,
                 InstanceId = request.InstanceID,
                 BusinessId = businessId,
@@ -513,7 +513,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
             DataResponse response,
             QuotePacketProtocol protocol)
         {
-            if (protocol == QuotePacketProtocol.Hq
+            if (protocol == QuotePacketProtocol.V2
                 && response.Request is DataRequestV2 v2Request)
             {
                 RequestTypeV2 requestType = v2Request.RequestType;
@@ -524,7 +524,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                     info?.Remarks ?? string.Empty,
                     "v2_resp_" + requestType.RequestID);
             }
-            if (protocol == QuotePacketProtocol.Sz
+            if (protocol == QuotePacketProtocol.V3
                 && response.Request is DataRequestV3 v3Request)
             {
                 // A null method name is shown as "v3", giving the signature "v3_resp_v3".
@@ -546,7 +546,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                 string businessName = pushKey?.Remarks ?? string.Empty;
                 uint businessId = 0;
                 string businessKey = string.Empty;
-                if (protocol == QuotePacketProtocol.Hq && sharedKey.StartsWith("v2_push_", StringComparison.Ordinal))
+                if (protocol == QuotePacketProtocol.V2 && sharedKey.StartsWith("v2_push_", StringComparison.Ordinal))
                 {
                     // For a key like v2_push_1234_x, splitting on '_' puts the request id in
                     // segments[2], 1234 here.
@@ -566,7 +566,7 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                         }
                     }
                 }
-                else if (protocol == QuotePacketProtocol.Sz)
+                else if (protocol == QuotePacketProtocol.V3)
                 {
                     businessKey = sharedKey;
                     if (string.IsNullOrEmpty(businessName))
@@ -602,16 +602,16 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                     // flag and size.
                     if (!v2.IsBad)
                     {
-                        if (v2.IsHxFile) { structure = QuotePacketStructure.HxFile; }
-                        else if (v2.IsString) { structure = QuotePacketStructure.Message; }
+                        if (v2.IsHxFile) { structure = QuotePacketStructure.Table; }
+                        else if (v2.IsString) { structure = QuotePacketStructure.String; }
                         else if (v2.IsBinary) { structure = QuotePacketStructure.Binary; }
                     }
                     return (structure, v2.IsCompress, v2.Size);
                 }
                 if (response is DataResponseV3 v3)
                 {
-                    // V3 responses are always classed as HxFile and uncompressed.
-                    return (QuotePacketStructure.HxFile, false, v3.Size);
+                    // V3 responses are always classed as Table and uncompressed.
+                    return (QuotePacketStructure.Table, false, v3.Size);
                 }
             }
             catch (Exception ex)

@@ -278,7 +278,7 @@ public static class DataPool
                 if (isFullCodeField) { row.SetValue(full_code, code); return; }
                 row.SetValue(field, decodedValue.StringValue);
                 break;
-            case global::GalvaRia.QuoteCore.Protocols.QuoteDecodedValueKind.MarketCodeDigitsBE:
+            case global::GalvaRia.QuoteCore.Protocols.QuoteDecodedValueKind.SecurityRef:
                 if (isFullCodeField) { row.SetValue(full_code, code); return; }
                 row.SetValue(field, ValueConverter.ToRawValue(in decodedValue).ToString());
                 break;

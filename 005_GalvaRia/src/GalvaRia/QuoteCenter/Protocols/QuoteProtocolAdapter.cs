@@ -27,9 +27,9 @@ namespace GalvaRia.QuoteCenter.Protocols
         internal static ProtocolAdjustment ToProtocolAdjustment(RightStatus status)
             => status switch
             {
-                RightStatus.Before => ProtocolAdjustment.Before,
-                RightStatus.After => ProtocolAdjustment.After,
-                RightStatus.Real => ProtocolAdjustment.Real,
+                RightStatus.Forward => ProtocolAdjustment.Forward,
+                RightStatus.Backward => ProtocolAdjustment.Backward,
+                RightStatus.Exclude => ProtocolAdjustment.None,
                 _ => throw new ArgumentOutOfRangeException(nameof(status))
             };
 
@@ -48,18 +48,28 @@ namespace GalvaRia.QuoteCenter.Protocols
         }
 
         /// <summary>
-        /// One-to-one mapping. A new Level2DataKind needs a case here or this throws.
+        /// Request and push families are named by their pack ids: realtime 200-202, realtime with
+        /// close 210-213 and trend 207-208 each name a field source.
+        /// </summary>
+        internal static ProtocolFieldSource ToProtocolFieldSource(int packId)
+            => packId switch
+            {
+                200 or 207 or 210 => ProtocolFieldSource.Basic,
+                201 or 208 or 211 => ProtocolFieldSource.Financial,
+                202 or 212 => ProtocolFieldSource.Calculated,
+                213 => ProtocolFieldSource.PreviousClose,
+                _ => throw new ArgumentOutOfRangeException(nameof(packId))
+            };
+
+        /// <summary>
+        /// Maps the kinds that QuoteCore names too. Queue, TransactionToOrder, ArbitrageNo,
+        /// TransactionOneByOne and OrderOneByOne have no QuoteCore kind and throw.
         /// </summary>
         internal static ProtocolLevel2Kind ToProtocolLevel2Kind(Level2DataKind kind)
             => kind switch
             {
-                Level2DataKind.Order => ProtocolLevel2Kind.Order,
-                Level2DataKind.Queue => ProtocolLevel2Kind.Queue,
-                Level2DataKind.Transaction => ProtocolLevel2Kind.Transaction,
-                Level2DataKind.TransactionToOrder => ProtocolLevel2Kind.TransactionToOrder,
-                Level2DataKind.ArbitrageNo => ProtocolLevel2Kind.ArbitrageNo,
-                Level2DataKind.TransactionOneByOne => ProtocolLevel2Kind.TransactionOneByOne,
-                Level2DataKind.OrderOneByOne => ProtocolLevel2Kind.OrderOneByOne,
+                Level2DataKind.Order => ProtocolLevel2Kind.Orders,
+                Level2DataKind.Transaction => ProtocolLevel2Kind.Trades,
                 _ => throw new ArgumentOutOfRangeException(nameof(kind))
             };
     }

@@ -32,6 +32,19 @@ namespace GalvaRia.QuoteCenter.ReplyData
 
         public Market Market => market;
 
+        /// <summary>
+        /// The code is shown as it is, and the market is parsed from its raw text.
+        /// </summary>
+        public CodeListItem(string name, string marketStr, string code, string marketDisplay)
+        {
+            this.name = name;
+            market_str = marketStr;
+            this.code = code;
+            market_display = marketDisplay;
+            code_display = code;
+            market = Market.Parse(marketStr);
+        }
+
         public override bool Equals(object obj)
         {
             if (obj == null) return false;
