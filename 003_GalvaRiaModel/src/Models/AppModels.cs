@@ -488,7 +488,9 @@ namespace GalvaRia.Model.Models
         [System.ComponentModel.Description("保本")]
         BreakEvent,
         [System.ComponentModel.Description("追踪止损")]
-        Trailing
+        Trailing,
+        [System.ComponentModel.Description("二选一")]
+        Oco
     }
 
     /// <summary>

@@ -17,4 +17,5 @@ public enum Exchange_F
     SSIndex,
     SZIndex,
     HKEX,
+    UDFutures,
 }

@@ -12,4 +12,5 @@ public enum ExecOrderStatus
     Filled,
     Canceled,
     Rejected,
+    PartTradedNotQueuing,
 }

@@ -1,7 +1,7 @@
 namespace GalvaRia.Model;
 
 /// <summary>
-/// Status of an order.
+/// Status of an order; OrderCancelFailed marks a cancel request the counter refused.
 /// </summary>
 public enum OrderStatus
 {
@@ -14,4 +14,5 @@ public enum OrderStatus
     Canceling,
     Canceled,
     Rejected,
+    OrderCancelFailed,
 }

@@ -15,7 +15,7 @@ namespace TradeAdapters
             }
 
             // The License field carries the Kc9 password hash, not a license key.
-            tradeAdapterCfg.License = Kc9Router.GetTradeLoginMaterial(Kc9TradeLoginMaterialKind.PasswordHash);
+            tradeAdapterCfg.License = Kc9Router.GetTradeLoginMaterial(Kc9TradeLoginMaterialKind.SimulationWindowsLicense);
         }
     }
 }

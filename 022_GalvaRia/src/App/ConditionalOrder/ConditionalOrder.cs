@@ -164,11 +164,11 @@ namespace App.ConditionalOrder {
     internal static class OffsetResolver {
         public static string ResolveOffsetFlag(BrokerAccount account, string symbol, string exchangeId, Offset offset) {
             // Opening orders skip the exchange and close-today lookup entirely.
-            if (offset == Offset.GalvaRia_Open) return GalvaRia.TradeCenter.ConditionOrders.ConditionProtocolMapper.ToOffsetFlag(offset);
+            if (offset == Offset.Open) return GalvaRia.TradeCenter.ConditionOrders.ConditionProtocolMapper.ToOffsetFlag(offset);
 
             // An exchange id that does not parse (case-insensitive) falls back to kFTNull instead
             // of failing.
-            var exchange = Enum.TryParse<Exchange_F>(exchangeId, true, out var parsed) ? parsed : Exchange_F.kFTNull;
+            var exchange = Enum.TryParse<Exchange_F>(exchangeId, true, out var parsed) ? parsed : Exchange_F.NONE;
             var isSimulated = GalvaRia.ServiceBase.Instruments.CompanyCollection.IsMoNi(account);
             var closeToday = false;
             // For simulated accounts, the parsed exchange is passed through unchanged and
@@ -179,7 +179,7 @@ namespace App.ConditionalOrder {
                 // caller's id.
                 exchange = code.Exchange;
                 // Close-today is considered only for the kFTDCE and kFTDCenms exchanges.
-                closeToday = (exchange == Exchange_F.kFTDCE || exchange == Exchange_F.kFTDCenms) && GalvaRia.TradeCenter.TradeHelper.ShouldCloseToday2(code);
+                closeToday = (exchange == Exchange_F.DCE || exchange == Exchange_F.INE) && GalvaRia.TradeCenter.TradeHelper.ShouldPreferCloseToday(code);
             }
 
             return GalvaRia.TradeCenter.ConditionOrders.ConditionProtocolMapper.ToOffsetFlag(GalvaRia.Interface.Trade.StopOrderPositionRules.ResolveOffset(exchange, isSimulated, closeToday));

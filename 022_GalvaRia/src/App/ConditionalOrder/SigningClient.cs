@@ -47,7 +47,7 @@ namespace App.ConditionalOrder
             // The argument order must match the placeholders of the GetStatus endpoint template;
             // swapping two of them sends the values under the wrong names.
             string url = HttpEndpoints.Resolve(
-                UrlType.Url_CondOrder_User_GetStatus,
+                UrlType.UrlConditionSignStatus,
                 EncodeParam(_context.UserId),
                 EncodeParam(_context.TradeAccount),
                 EncodeParam(_context.CompanyId),
@@ -78,7 +78,7 @@ namespace App.ConditionalOrder
             // Unlike the string values, authType is passed unencoded. An empty mail gives an empty
             // parameter rather than omitting it.
             string url = HttpEndpoints.Resolve(
-                UrlType.Url_CondOrder_User_Sign,
+                UrlType.UrlConditionSignSubmit,
                 EncodeParam(_context.UserId),
                 EncodeParam(_context.TradeAccount),
                 EncodeParam(_context.CompanyId),
@@ -106,7 +106,7 @@ namespace App.ConditionalOrder
             // Only Bind sends UserAccount. The order here differs from the other two endpoints and
             // must follow this template.
             string url = HttpEndpoints.Resolve(
-                UrlType.Url_CondOrder_User_Bind,
+                UrlType.UrlConditionSignBind,
                 EncodeParam(_context.UserId),
                 EncodeParam(_context.UserAccount),
                 EncodeParam(_context.TradeAccount),

@@ -44,7 +44,7 @@ namespace GalvaRia.TradeCenter
                 {
                     using (TradeCaller tradeCaller = new TradeCaller())
                     {
-                        tradeCaller.Load(_counter.CounterType);
+                        tradeCaller.Load(_counter.CounterType, null);
                         tradeCaller.OnConnected += Adapter_OnConnected;
                         tradeCaller.AdapterCfg = new TradeAdapterCfg()
                         {
@@ -104,7 +104,7 @@ namespace GalvaRia.TradeCenter
             {
                 var tradeCaller = new TradeCaller();
                 tradeCallers.Add(tradeCaller);
-                tradeCaller.Load(_counter.CounterType);
+                tradeCaller.Load(_counter.CounterType, null);
                 tradeCaller.OnConnected += Adapter_OnConnected1;
 
                 tradeCaller.AdapterCfg = new TradeAdapterCfg()

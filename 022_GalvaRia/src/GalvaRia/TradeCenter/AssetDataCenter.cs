@@ -225,7 +225,7 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
         }
         else
         {
-            opbalance = positionInfos.FindAll((x) => x.ProductClass == ProductClass.Stock_Option)?.Select((x) => x.MarketValue).Sum() ?? 0;
+            opbalance = positionInfos.FindAll((x) => x.ProductClass == ProductClass.StockOption)?.Select((x) => x.MarketValue).Sum() ?? 0;
         }
 
         assetInfo.OptionBalance = opbalance;
@@ -238,16 +238,16 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
         var tradeCaller = TradeCallerManager.Instance.Get(account) as TradeCaller;
         var available = current - asset.Margin - asset.FrozenMargin - asset.FrozenBalance - asset.FrozenCommission;
         // With no TradeCaller, Type3 is used.
-        var algorithm = tradeCaller == null ? ProfitAlgorithm.Type3 : tradeCaller.AdapterCfg.ProfitAlgorithm;
+        var algorithm = tradeCaller == null ? ProfitAlgorithm.OnlyGain : tradeCaller.AdapterCfg.ProfitAlgorithm;
         // With available 90000: Type1 gives 89500 for a profit of 500 and 90300 for -300. Type3
         // gives 89500 and 90000, so losses are not added back. Other types keep the figure
         // unchanged.
         switch (algorithm)
         {
-            case ProfitAlgorithm.Type1:
+            case ProfitAlgorithm.All:
                 available = available - profitDrop;
                 break;
-            case ProfitAlgorithm.Type3:
+            case ProfitAlgorithm.OnlyGain:
                 available = available - Math.Max(0, profitDrop);
                 break;
         }
@@ -281,9 +281,9 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
 
     private async Task HandleEffectOrderChangedAsync(BrokerAccount account, OrderInfo obj)
     {
-        // New, accepted, canceling and error states are ignored, as are orders that already have a
+        // Unknown, submitting, canceling and rejected states are ignored, as are orders that already have a
         // fill or final cancel.
-        if (obj.Status == OrderStatus.Error || obj.Status == OrderStatus.New || obj.Status == OrderStatus.Accepted || obj.Status == OrderStatus.Canceling
+        if (obj.Status == OrderStatus.Rejected || obj.Status == OrderStatus.Submitting || obj.Status == OrderStatus.Unknown || obj.Status == OrderStatus.Canceling
             || _overedOrderIds.ContainsKey(obj.OrderID)
             || TradeCallerManager.Instance.Get(account) == null)
         {
@@ -299,7 +299,7 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
         else
         {
             var code = new Code_F(obj.Symbol, obj.Exchange);
-            if (obj.ProductClass == ProductClass.Option || obj.ProductClass == ProductClass.Stock_Option) // 期权需要主动查询，触发账户接口查询，因QueryAsset不会被触发
+            if (obj.ProductClass == ProductClass.Option || obj.ProductClass == ProductClass.StockOption) // 期权需要主动查询，触发账户接口查询，因QueryAsset不会被触发
             {
                 await Request(account, $"{code.InstrumentId} OnEffectOrderChanged");
             }
@@ -307,7 +307,7 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
             {
                 await Request(account, $"{code.InstrumentId} OnEffectOrderChanged");
             }
-            else if (obj.Status == OrderStatus.PartCanceled)
+            else if (obj.Status == OrderStatus.Submitted)
             {
                 await UpdateAssetWhenAccepted(account, obj).ConfigureAwait(false);
             }

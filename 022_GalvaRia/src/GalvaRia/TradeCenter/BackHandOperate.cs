@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Instruments;
-using GalvaRia.ServiceBase.Models.Params;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.Infrastructure;
@@ -113,7 +112,7 @@ namespace GalvaRia.TradeCenter
                 return new ResultInfo(-1, position.BrokerAccount.AccountID + "交易账号已退出！");
             }
 
-            var closePosSendOrderArgs = TradeHelper.Instance.CloseOrderArgs(position, enableVol, price, OrderType.NumberQuoteX);
+            var closePosSendOrderArgs = TradeHelper.Instance.CloseOrderArgs(position, enableVol, price, OrderType.Limit);
 
             // Every returned argument is sent and tracked on its own. A failure returns at once,
             // and the orders sent before it stay live and tracked.
@@ -234,7 +233,7 @@ namespace GalvaRia.TradeCenter
         private async void OnTransactionDataChanged(BrokerAccount account, TransactionInfo info)
         {
             // Any offset other than Open or NotDefine counts as a close fill.
-            if (info == null || info.Offset == Offset.Open || info.Offset == Offset.NotDefine)
+            if (info == null || info.Offset == Offset.Open || info.Offset == Offset.None)
             {
                 return;
             }
@@ -275,7 +274,7 @@ namespace GalvaRia.TradeCenter
                             Offset = Offset.Open,
                             OrderSide = info.OrderSide,
                             HedgeFlag = info.HedgeFlag,
-                            OrderType = OrderType.NumberQuoteX,
+                            OrderType = OrderType.Limit,
                             Price = local.Price,
                             Quantity = info.Volume,
                         };

@@ -7,10 +7,10 @@ namespace GalvaRia.TradeCenter
 		public void ApplyStableMaterials(GalvaRia.Model.TradeAdapterCfg adapterCfg, GalvaRia.Model.CounterType counterType)
 		{
 			// Other counter types and a null config leave License unchanged.
-			if (adapterCfg == null || counterType != GalvaRia.Model.CounterType.KC9)
+			if (adapterCfg == null || counterType != GalvaRia.Model.CounterType.Kc9)
 				return;
 
-			adapterCfg.License = Kc9Router.GetTradeLoginMaterial(Kc9TradeLoginMaterialKind.ClientCookie);
+			adapterCfg.License = Kc9Router.GetTradeLoginMaterial(Kc9TradeLoginMaterialKind.SimulationWindowsLicense);
 		}
 	}
 }

@@ -431,7 +431,7 @@ public class LoginTrader : ILoginTrader
 
         if (result.ErrorNo == 0)
         {
-            APMTradeLogin.MarkLoginStep(TradeLoginStep.TradeAuthenticated, _company.CompanyID, _company.CompanyName, _counter.CounterType.GetEnumDescription(), _counter.CounterName, cfg.Address);
+            APMTradeLogin.MarkLoginStep(TradeLoginStep.CounterInited, _company.CompanyID, _company.CompanyName, _counter.CounterType.GetEnumDescription(), _counter.CounterName, cfg.Address);
             // This is not awaited, so ReqLogin returns once counter auth succeeds. Contract
             // readiness arrives later through Adapter_HasInited.
             InitVarietyAndContract(trade).ConfigureAwait(false);
@@ -471,7 +471,7 @@ public class LoginTrader : ILoginTrader
 
             if (trade != null)
             {
-                APMTradeLogin.MarkLoginStep(TradeLoginStep.ContractsReady, _company.CompanyID, _company.CompanyName, _counter.CounterType.GetEnumDescription(), _counter.CounterName);
+                APMTradeLogin.MarkLoginStep(TradeLoginStep.ContractInited, _company.CompanyID, _company.CompanyName, _counter.CounterType.GetEnumDescription(), _counter.CounterName);
                 Adapter_HasInited(trade.BrokerAccount, succeed);
             }
         }

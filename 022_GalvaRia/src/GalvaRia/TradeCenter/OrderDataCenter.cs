@@ -262,7 +262,7 @@ namespace GalvaRia.TradeCenter
             {
                 _quoteService.QuoteRequestUnSub(subQuoteID, r.InstrumentId, r.Exchange);
             });
-            _quoteService.QuoteRequestSub(subQuoteID, subCodeList);
+            _quoteService.QuoteRequestSub(subQuoteID, subCodeList, null);
         }
         #endregion
 
@@ -297,7 +297,7 @@ namespace GalvaRia.TradeCenter
 
         private void TradeAdapter_OnOrderChanged(BrokerAccount account, OrderInfo obj)
         {
-            if (obj != null && obj.Status == OrderStatus.ReportRejected)
+            if (obj != null && obj.Status == OrderStatus.Rejected)
             {
                 LogMessage(account, obj);
             }
@@ -307,7 +307,7 @@ namespace GalvaRia.TradeCenter
                 LogHelper.Trade.LogInfo($"OnOrderChanged: status={obj.Status}, hasOrderId=true");
                 // PartialFilledActive pushes are not queued. Partial-fill state comes only from
                 // the fill path.
-                if (obj.Status != OrderStatus.PartialFilledActive)
+                if (obj.Status != OrderStatus.PartialFilled)
                 {
                     _orderChangedQueue.Writer.TryWrite((account, obj));
                 }
@@ -380,18 +380,18 @@ namespace GalvaRia.TradeCenter
                     // from those fills. For example, with Quantity 10 and fills of 4 and 3, Filled
                     // becomes 7 and the status PartialFilledActive. Fills of 6 and 6 cap Filled at
                     // 10, giving Filled.
-                    if (order.Status == OrderStatus.InsertSubmitted
+                    if (order.Status == OrderStatus.Submitted
                         && transactions != null && transactions.Count > 0)
                     {
                         order.Filled = Math.Min(transactions.Sum(x => x.Volume), order.Quantity);
-                        order.Status = order.Filled >= order.Quantity ? OrderStatus.Filled : OrderStatus.PartialFilledActive;
+                        order.Status = order.Filled >= order.Quantity ? OrderStatus.Filled : OrderStatus.PartialFilled;
                     }
 
                     LockUpdateOrder(account, order);
                 }
                 // Fill-driven states are left out here. They are reported through
                 // TransactionOrderDataChanged from the fill path.
-                if (order.Status != OrderStatus.Filled && order.Status != OrderStatus.PartialFilledActive)
+                if (order.Status != OrderStatus.Filled && order.Status != OrderStatus.PartialFilled)
                 {
                     OnEffectOrderChanged?.Invoke(account, order);
                     LogMessage(account, order);
@@ -461,7 +461,7 @@ namespace GalvaRia.TradeCenter
                     // and the status Filled.
                     found = foundedOrder.DeepCopy();
                     found.Filled = Math.Min(found.Filled + trade.Volume, found.Quantity);
-                    found.Status = found.Quantity - found.Filled > 0 ? OrderStatus.PartialFilledActive : OrderStatus.Filled;
+                    found.Status = found.Quantity - found.Filled > 0 ? OrderStatus.PartialFilled : OrderStatus.Filled;
 
                     LockUpdateOrder(account, found);
 
@@ -498,7 +498,7 @@ namespace GalvaRia.TradeCenter
                     return;
                 }
             }
-            if (order.Status == OrderStatus.Filled || order.Status == OrderStatus.Cancelled || order.Status == OrderStatus.ReportRejected)
+            if (order.Status == OrderStatus.Filled || order.Status == OrderStatus.Canceled || order.Status == OrderStatus.Rejected)
             {
                 if (!_closedOrderID.TryGetValue(account, out var ids))
                 {

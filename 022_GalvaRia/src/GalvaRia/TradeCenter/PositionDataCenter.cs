@@ -143,7 +143,7 @@ namespace GalvaRia.TradeCenter
                 // Checked under the lock, so leg subscriptions are resynced only when this account
                 // held combination positions.
                 hadArbitrageLegs = this._positionInfos.TryRemove(trader.BrokerAccount, out var combinePos)
-                    && combinePos.Exists(position => position.ProductClass == ProductClass.SP_Arbitrage);
+                    && combinePos.Exists(position => position.ProductClass == ProductClass.Arbitrage);
             }
             this._positionDetails.TryRemove(trader.BrokerAccount, out var _);
             if (hadArbitrageLegs)
@@ -308,7 +308,7 @@ namespace GalvaRia.TradeCenter
         {
             // Only a fully traded exercise, or one partly traded and no longer queuing, reloads
             // positions along with assets. Not awaited.
-            if (obj.Status == ExecOrderStatus.AllTraded || obj.Status == ExecOrderStatus.PartTradedNotQueuing)
+            if (obj.Status == ExecOrderStatus.Filled || obj.Status == ExecOrderStatus.PartTradedNotQueuing)
             {
                 this.Request(account, "OnExecOrderChanged", true, false, false);
             }
@@ -345,7 +345,7 @@ namespace GalvaRia.TradeCenter
             }
             else
             {
-                if (obj.Offset != Offset.Open && obj.Offset != Offset.Unkown)
+                if (obj.Offset != Offset.Open && obj.Offset != Offset.None)
                 {
                     RefreshArbitragePosition(account, obj);
                 }
@@ -398,12 +398,12 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private bool TryApplyShfeCloseTrade(BrokerAccount account, TransactionInfo trade, bool ignoreDuplicateExecution)
         {
-            if (account == null || trade == null || trade.Volume <= 0 || trade.Offset == Offset.Open || trade.Offset == Offset.Unkown)
+            if (account == null || trade == null || trade.Volume <= 0 || trade.Offset == Offset.Open || trade.Offset == Offset.None)
             {
                 return false;
             }
 
-            if (trade.ProductClass == ProductClass.SP_Arbitrage)
+            if (trade.ProductClass == ProductClass.Arbitrage)
             {
                 return false;
             }
@@ -508,11 +508,11 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private void TradeAdapter_OnOrderChanged(BrokerAccount account, OrderInfo obj)
         {
-            if (obj.ProductClass != ProductClass.SP_Arbitrage)
+            if (obj.ProductClass != ProductClass.Arbitrage)
             {
                 return;
             }
-            if (obj.Status == OrderStatus.Created)
+            if (obj.Status == OrderStatus.Submitted)
             {
                 if (!this._arbitrageOrderIdsAccounts.TryGetValue(account, out var dicOrderIds))
                 {
@@ -546,16 +546,16 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private void OnEffectOrderChanged(BrokerAccount account, OrderInfo order)
         {
-            if (order.Offset == Offset.Open || order.Offset == Offset.Unkown)
+            if (order.Offset == Offset.Open || order.Offset == Offset.None)
             {
                 return;
             }
             var traderCaller = TradeCallerManager.Instance.Get(account) as TradeCaller;
             if (traderCaller.CounterType == CounterType.UFX)
             {
-                Request(account, "OnEffectOrderChanged UFX", false, order.ProductClass == ProductClass.SP_Arbitrage);
+                Request(account, "OnEffectOrderChanged UFX", false, order.ProductClass == ProductClass.Arbitrage);
             }
-            else if (order.Status == OrderStatus.Created|| order.Status == OrderStatus.Canceled)
+            else if (order.Status == OrderStatus.Submitted|| order.Status == OrderStatus.Canceled)
             {
                 if (this.UpdatePositionInfo(account, order))
                 {
@@ -579,7 +579,7 @@ namespace GalvaRia.TradeCenter
                     foreach (var info in list)
                     {
                         Code_F info1 = new Code_F(info.Symbol, info.Exchange);
-                        if (info1.ProductClass == ProductClass.SP_Option && dicGreeks.TryGetValue(info1, out var greekInfo))
+                        if (info1.ProductClass == ProductClass.Option && dicGreeks.TryGetValue(info1, out var greekInfo))
                         {
                             if (_quoteService.GetQuoteInfo(info1.TargetContract.InstrumentId, info1.TargetContract.Exchange, out var quoteInfo))
                             {
@@ -728,8 +728,8 @@ namespace GalvaRia.TradeCenter
                         // cache with Frozen already taken from open orders.
                         this.UpdateCombinePositionFrozen(account, positions);
                     }
-                    lay1Positions.RemoveAll(x => requestArbitrage ? x.ProductClass == ProductClass.SP_Arbitrage : x.ProductClass != ProductClass.SP_Arbitrage);
-                    lay1Positions.AddRange(positions.FindAll(x => requestArbitrage ? x.ProductClass == ProductClass.SP_Arbitrage : x.ProductClass != ProductClass.SP_Arbitrage));
+                    lay1Positions.RemoveAll(x => requestArbitrage ? x.ProductClass == ProductClass.Arbitrage : x.ProductClass != ProductClass.Arbitrage);
+                    lay1Positions.AddRange(positions.FindAll(x => requestArbitrage ? x.ProductClass == ProductClass.Arbitrage : x.ProductClass != ProductClass.Arbitrage));
 
                 }
                 else
@@ -756,7 +756,7 @@ namespace GalvaRia.TradeCenter
                 {
                     // Unlike UpdatePositionInfos, the whole batch is appended, not only the class
                     // that was removed.
-                    lay1Positions.RemoveAll(x => requestArbitrage ? x.ProductClass == ProductClass.SP_Arbitrage : x.ProductClass != ProductClass.SP_Arbitrage);
+                    lay1Positions.RemoveAll(x => requestArbitrage ? x.ProductClass == ProductClass.Arbitrage : x.ProductClass != ProductClass.Arbitrage);
                     lay1Positions.AddRange(positions);
                 }
                 else
@@ -771,7 +771,7 @@ namespace GalvaRia.TradeCenter
         private async Task SubQuote(BrokerAccount account, List<PositionInfo> positions)
         {
             //如果持仓中包含该交易所期权,需要先更新期权品种列表
-            if (positions.Exists(p => p.ProductClass == ProductClass.SP_Option && p.Exchange == Exchange_F.SSE))
+            if (positions.Exists(p => p.ProductClass == ProductClass.Option && p.Exchange == Exchange_F.SSE))
             {
                 _ = await OptionKindClass.Getinstance().GetOptionKindList().ConfigureAwait(false);
             }
@@ -785,7 +785,7 @@ namespace GalvaRia.TradeCenter
             {
                 var info = new Code_F(item.Symbol, item.Exchange);
                 subList1.Add(info);
-                if (info.ProductClass == ProductClass.SP_Option || info.ProductClass == ProductClass.SP_StockOption)
+                if (info.ProductClass == ProductClass.Option || info.ProductClass == ProductClass.StockOption)
                 {
                     subList3.Add(info);
                     if (!info.TargetContract.IsBad)
@@ -826,7 +826,7 @@ namespace GalvaRia.TradeCenter
                     {
                         arbitrageLegInfos = _positionInfos.Values
                             .SelectMany(positions => positions)
-                            .Where(position => position.ProductClass == ProductClass.SP_Arbitrage && position.Position > 0)
+                            .Where(position => position.ProductClass == ProductClass.Arbitrage && position.Position > 0)
                             .Select(position => (position.Symbol, position.Exchange))
                             .Distinct()
                             .ToList();
@@ -896,7 +896,7 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private void OnQuoteChanged(string symbol, QuoteInfo quote)
         {
-            Code_F code = new Code_F(symbol);
+            Code_F code = new Code_F(symbol, Exchange_F.NONE);
             VarietyManager.VarietyInfos.TryGetValue(code.GetVarietyCode(), out var varietyInfo);
             List<PositionInfo> updatePositions = new List<PositionInfo>();
             var updateList = this.UpdateProfitByQuote(symbol, quote,varietyInfo, updatePositions);
@@ -943,7 +943,7 @@ namespace GalvaRia.TradeCenter
                     var isOpenTrading = false;
                     foreach (var pos in kv.Value)
                     { 
-                        isOpenTrading |= pos.ProductClass != ProductClass.SP_Arbitrage && pos.Symbol == symbol;
+                        isOpenTrading |= pos.ProductClass != ProductClass.Arbitrage && pos.Symbol == symbol;
                         //更新配对持仓
                         var item = (pos.Symbol,pos.Exchange);
                         if (!dic.TryGetValue(item, out var code))
@@ -951,7 +951,7 @@ namespace GalvaRia.TradeCenter
                             code = new Code_F(pos.Symbol, pos.Exchange);
                             dic.Add(item, code);
                         }
-                        if (pos.ProductClass == ProductClass.SP_Arbitrage)
+                        if (pos.ProductClass == ProductClass.Arbitrage)
                         {
                             if (this.UpdateArbitrageProfitByQuote(pos, code, symbol))
                             {
@@ -965,7 +965,7 @@ namespace GalvaRia.TradeCenter
                             }
                             continue;
                         }
-                        if (code.ProductClass == ProductClass.SP_Option && code.TargetContract.InstrumentId == symbol)
+                        if (code.ProductClass == ProductClass.Option && code.TargetContract.InstrumentId == symbol)
                         {
                             //计算希腊字母SP_Option
                             if (this.UpdateOptionDollarGreeksByQuote(code, pos, quote))
@@ -1001,7 +1001,7 @@ namespace GalvaRia.TradeCenter
                 if (this._quoteService.GetQuoteInfo(pos.Symbol, pos.Exchange, out var quote))
                 {
                     var code = new Code_F(pos.Symbol, pos.Exchange);
-                    if(pos.ProductClass == ProductClass.SP_Arbitrage)
+                    if(pos.ProductClass == ProductClass.Arbitrage)
                     {
                         pos.PositionInfoEx.FundRatio = BaseTypeExtensions.Divide(pos.Margin, DataCenterManger.AssestCenter.Get(account).CurrentBalance);
 
@@ -1013,7 +1013,7 @@ namespace GalvaRia.TradeCenter
                          VarietyManager.VarietyInfos.TryGetValue(code.GetVarietyCode(), out var varietyInfo);
                         this.UpdateProfitByQuote(pos, quote, varietyInfo, account);
                         //计算希腊字母
-                        if (code.ProductClass == ProductClass.SP_Option && this._quoteService.GetQuoteInfo(code.TargetContract.InstrumentId, code.TargetContract.Exchange, out var targetContractQuote))
+                        if (code.ProductClass == ProductClass.Option && this._quoteService.GetQuoteInfo(code.TargetContract.InstrumentId, code.TargetContract.Exchange, out var targetContractQuote))
                         {
                             this.UpdateOptionDollarGreeksByQuote(code, pos, targetContractQuote);
                         }
@@ -1056,7 +1056,7 @@ namespace GalvaRia.TradeCenter
             position.PositionInfoEx.FundRatio = fundRatio;
             if (quote == null) return false;
             double lastPrice = double.IsNaN(quote.LastPrice) || quote.LastPrice == 0 ? quote.PreClosePx : quote.LastPrice;
-            if (double.IsNaN(lastPrice) || (lastPrice == 0 && position.ProductClass != ProductClass.SP_Arbitrage))
+            if (double.IsNaN(lastPrice) || (lastPrice == 0 && position.ProductClass != ProductClass.Arbitrage))
             {
                 return false;
             }
@@ -1074,7 +1074,7 @@ namespace GalvaRia.TradeCenter
             //市值
             var marketvalue = (!UseSettlementPx(variety) ? quote.LastPrice : !double.IsNaN(quote.SettlementPx) && quote.SettlementPx != 0 ? quote.SettlementPx : double.IsNaN(quote.LastPrice) || quote.LastPrice == 0 ? quote.PreSettlementPx : quote.LastPrice) * position.Volume * VarietyManager.GetTradeCoefficient(new Code_F(position.Symbol, position.Exchange));
 
-            if (position.ProductClass == ProductClass.SP_Option && position.PosSide == PosSide.Short)
+            if (position.ProductClass == ProductClass.Option && position.PosSide == PosSide.Short)
             {
                 marketvalue = marketvalue * -1;
             }
@@ -1101,19 +1101,19 @@ namespace GalvaRia.TradeCenter
             position.PositionInfoEx.FundRatio = fundRatio;
             // The fund ratio is refreshed even when no quote is given.
             if (quote == null) return false;
-            if (position.ProductClass == ProductClass.SP_Stock)
+            if (position.ProductClass == ProductClass.Stock)
             {
                 return UpdateStockProfitByQuote(position, quote, asset);
             }
             double realtimeProfitPrice = ResolveRealtimeProfitPrice(quote);
             // A zero price is accepted only for combination positions; for others it means there
             // is no usable price.
-            if (double.IsNaN(realtimeProfitPrice) || (realtimeProfitPrice == 0 && position.ProductClass != ProductClass.SP_Arbitrage))
+            if (double.IsNaN(realtimeProfitPrice) || (realtimeProfitPrice == 0 && position.ProductClass != ProductClass.Arbitrage))
             {
                 return false;
             }
             double markToMarketPrice = ResolveMarkToMarketPrice(quote, variety);
-            if (double.IsNaN(markToMarketPrice) || (markToMarketPrice == 0 && position.ProductClass != ProductClass.SP_Arbitrage))
+            if (double.IsNaN(markToMarketPrice) || (markToMarketPrice == 0 && position.ProductClass != ProductClass.Arbitrage))
             {
                 return false;
             }
@@ -1138,7 +1138,7 @@ namespace GalvaRia.TradeCenter
             //市值
             var marketvalue = markToMarketPrice * position.Position * VarietyManager.GetTradeCoefficient(new Code_F(position.Symbol, position.Exchange));
 
-            if (position.ProductClass == ProductClass.SP_Option || position.ProductClass == ProductClass.SP_StockOption)
+            if (position.ProductClass == ProductClass.Option || position.ProductClass == ProductClass.StockOption)
             {
                 if (position.PosSide == PosSide.Short)
                 {
@@ -1459,7 +1459,7 @@ namespace GalvaRia.TradeCenter
                 }
                 var posInfo = infos[index];
                 var combineVolume = order.Quantity - order.Filled;
-                if (order.Status == OrderStatus.Created && order.OrderSide == OrderSide.Sell)
+                if (order.Status == OrderStatus.Submitted && order.OrderSide == OrderSide.Sell)
                 {
                     posInfo.Frozen += order.Quantity;
                     if (posInfo.TodayEnablePosition < 0) posInfo.TodayEnablePosition = 0;
@@ -1501,14 +1501,14 @@ namespace GalvaRia.TradeCenter
                 }
                 result |= UpdatePositionInfo(account, order, infos, order.Symbol, posSide, order.Offset, order.HedgeFlag);
                 var code = new Code_F(order.Symbol, order.Exchange);
-                if (code.ProductClass == ProductClass.SP_Arbitrage)
+                if (code.ProductClass == ProductClass.Arbitrage)
                 {
                     var firstSymbol = code.GetLegSymbol(0);
                     result |= UpdatePositionInfo(account, order, infos, firstSymbol, posSide, order.Offset, order.HedgeFlag);
 
                     var secondSymbol = code.GetLegSymbol(1);
                     var secondPosSide = posSide == PosSide.Short ? PosSide.Long : PosSide.Short;
-                    var useSecondLegSide = order.LegSecondOffset != Offset.Unkown;
+                    var useSecondLegSide = order.LegSecondOffset != Offset.None;
                     var secondOffset = useSecondLegSide ? order.LegSecondOffset : order.Offset;
                     var secondHedgeFlag = useSecondLegSide ? order.LegSecondHedgeFlag : order.HedgeFlag;
                     result |= UpdatePositionInfo(account, order, infos, secondSymbol, secondPosSide, secondOffset, secondHedgeFlag);
@@ -1567,7 +1567,7 @@ namespace GalvaRia.TradeCenter
             // Created freezes the full order quantity, capped at Position. Canceled releases only
             // the unfilled remainder. allowClose is recomputed from the position as it stands at
             // each event, not carried over from creation.
-            if (order.Status == OrderStatus.Created)
+            if (order.Status == OrderStatus.Submitted)
             {
                 posInfo.TodayEnablePosition -= allowClose;
                 posInfo.Frozen += order.Quantity;
@@ -1614,7 +1614,7 @@ namespace GalvaRia.TradeCenter
                     return;
                 }
 
-                var combinePositions = positions.FindAll(x => x.ProductClass == ProductClass.SP_Arbitrage);
+                var combinePositions = positions.FindAll(x => x.ProductClass == ProductClass.Arbitrage);
                 foreach (var x in combinePositions)
                 {
                     var firstOpSide = x.PosSide == PosSide.Long ? OrderSide.Sell : OrderSide.Buy;
@@ -1653,14 +1653,14 @@ namespace GalvaRia.TradeCenter
             {
                 return;
             }
-            var orderInfos = DataCenterManger.OrderCenter.Get(account).FindAll(r => r.IsOpen() && r.Offset != Offset.Open && r.Offset != Offset.Unkown);
-            if(!orderInfos.Any(r => r.ProductClass == ProductClass.SP_Arbitrage))
+            var orderInfos = DataCenterManger.OrderCenter.Get(account).FindAll(r => r.IsOpen() && r.Offset != Offset.Open && r.Offset != Offset.None);
+            if(!orderInfos.Any(r => r.ProductClass == ProductClass.Arbitrage))
             {
                 return;
             }
             foreach (var combinePos in combinePositions)
             {
-                if (combinePos.ProductClass != ProductClass.SP_Arbitrage)
+                if (combinePos.ProductClass != ProductClass.Arbitrage)
                 {
                     continue;
                 }

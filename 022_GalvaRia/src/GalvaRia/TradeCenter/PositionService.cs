@@ -126,7 +126,7 @@ public class PositionService : IPositionService
             {
                 Symbol = pos.Symbol,
                 Exchange = pos.Exchange,
-                Offset = Offset.CloseYd,
+                Offset = Offset.CloseYesterday,
                 OrderSide = side,
                 OrderType = OrderType.Limit,
                 Price = price,
@@ -271,7 +271,7 @@ public class PositionService : IPositionService
             {
                 Symbol = position.Symbol,
                 Exchange = position.Exchange,
-                Offset = Offset.CloseYd,
+                Offset = Offset.CloseYesterday,
                 OrderSide = side,
                 OrderType = OrderType.Limit,
                 Price = price,

@@ -215,7 +215,7 @@ public class TradeAccountManager : ITradeAccountService
         }
 
         // The event receives the caller's own object, which is now the stored instance.
-        AccountChanged?.Invoke(account, MutliTradeAccountOperate.Add);
+        AccountChanged?.Invoke(account, MutliTradeAccountOperate.AddAccount);
 
         return new ResultInfo();
     }
@@ -290,7 +290,7 @@ public class TradeAccountManager : ITradeAccountService
         }
 
         // data is the stored instance, so handlers see the new OrderShare.
-        AccountChanged?.Invoke(data, MutliTradeAccountOperate.UpdateShare);
+        AccountChanged?.Invoke(data, MutliTradeAccountOperate.SetAccountUserOrderShare);
 
         return new ResultInfo();
     }
@@ -343,7 +343,7 @@ public class TradeAccountManager : ITradeAccountService
             SaveFile();
         }
 
-        AccountChanged?.Invoke(data, MutliTradeAccountOperate.UpdateName);
+        AccountChanged?.Invoke(data, MutliTradeAccountOperate.ModifyAccountUserName);
 
         return new ResultInfo();
     }
@@ -456,7 +456,7 @@ public class TradeAccountManager : ITradeAccountService
         // Everything from here on runs outside the lock, after the account is already gone from
         // Accounts and saved.
         RemoveAccountOrders(account.BrokerAccount, account.GroupID);
-        AccountChanged?.Invoke(account, MutliTradeAccountOperate.Remove);
+        AccountChanged?.Invoke(account, MutliTradeAccountOperate.RemoveAccount);
         // An empty new group together with the old group tells handlers the account left its
         // group.
         AccountGroupChanged?.Invoke(account.BrokerAccount, string.Empty, account.GroupID);
@@ -506,7 +506,7 @@ public class TradeAccountManager : ITradeAccountService
         }
 
         RemoveAccountOrders(account, oldGroupID);
-        AccountChanged?.Invoke(target, MutliTradeAccountOperate.SetGroup);
+        AccountChanged?.Invoke(target, MutliTradeAccountOperate.ChangeAccountGroup);
         if (promoted is not null)
         {
             // UpTop takes the lock again, saves a second time and raises its own UpdateSequence
@@ -562,7 +562,7 @@ public class TradeAccountManager : ITradeAccountService
             target = currentInfo;
         }
 
-        AccountChanged?.Invoke(target, MutliTradeAccountOperate.UpdateSequence);
+        AccountChanged?.Invoke(target, MutliTradeAccountOperate.UpAccountToTop);
 
         return true;
     }

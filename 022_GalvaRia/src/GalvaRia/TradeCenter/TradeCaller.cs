@@ -27,9 +27,9 @@ namespace GalvaRia.TradeCenter
         /// Each lookup has its own breaker, so a failing margin query does not block commission or
         /// option margin queries.
         /// </summary>
-        private CircuitBreaker _circuitBreakerContractMargin = new CircuitBreaker(minBreakTimeMilliSeconds: 1000, maxFailCount: 3, retryInterval: 3000);
-        private CircuitBreaker _circuitBreakerOptionContractMargin = new CircuitBreaker(minBreakTimeMilliSeconds: 1000, maxFailCount: 3, retryInterval: 3000);
-        private CircuitBreaker _circuitBreakerContractCommision = new CircuitBreaker(minBreakTimeMilliSeconds: 1000, maxFailCount: 3, retryInterval: 3000);
+        private CircuitBreaker _circuitBreakerContractMargin = new CircuitBreaker(errorTime: 1000, errorCount: 3, recoveryTime: 3000);
+        private CircuitBreaker _circuitBreakerOptionContractMargin = new CircuitBreaker(errorTime: 1000, errorCount: 3, recoveryTime: 3000);
+        private CircuitBreaker _circuitBreakerContractCommision = new CircuitBreaker(errorTime: 1000, errorCount: 3, recoveryTime: 3000);
 
         /// <summary>
         /// Shared by all callers. When null, no capture records are written.
@@ -176,6 +176,12 @@ namespace GalvaRia.TradeCenter
         }
 
         /// <summary>
+        /// Connects the adapter to AdapterCfg's address without logging in; OnConnected reports
+        /// the connection. The gateway speed test uses this.
+        /// </summary>
+        public void Connect() => _adapter?.Connect();
+
+        /// <summary>
         /// The runtime hooks are set before the injected adapter is bound, as in CreateAdapter.
         /// </summary>
         internal void LoadWith(ITradeAdapter adapter, CounterType counterType, BrokerAccount account)
@@ -263,7 +269,7 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private void Adapter_Notify(TradeMsg msg)
         {
-            if (msg.MsgType == TradeMsgType.ContractStatusChanged)
+            if (msg.MsgType == TradeMsgType.InstrumentStatus)
             {
                 SaveContractStatus(msg.Data);
             }
@@ -380,7 +386,7 @@ namespace GalvaRia.TradeCenter
             }
 
             var init = await RunTradeCallAsync(
-                BusinessType.TradeInitSend,
+                BusinessType.Init,
                 adapter => adapter.Init(),
                 () => new ResultInfo(-1, "账号已退出")).ConfigureAwait(false);
 
@@ -504,7 +510,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<List<ContractInfo>>> GetContractInfo(GetContractArg arg)
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryTradeContractInfo,
+                BusinessType.GetContractInfo,
                 (adapter, value) => adapter.GetContractInfo(value),
                 arg,
                 () => new ResultInfo<List<ContractInfo>>(-1, "账号已退出")).ConfigureAwait(false);
@@ -521,9 +527,9 @@ namespace GalvaRia.TradeCenter
             // whole list is returned.
             if (arg == null) { return new ResultInfo<List<ContractInfo>>(-1, "参数为空"); }
             var infos = GalvaRia.ServiceBase.SecurityData.QuerySupport.ContractInfosFromQuotes;
-            if (infos.Count > 0 && arg.Exchange == Exchange_F.Null)
+            if (infos.Count > 0 && arg.Exchange == Exchange_F.NONE)
             {
-                if (arg.ProductClass == ProductClass.Unknown)
+                if (arg.ProductClass == ProductClass.None)
                 {
                     return new ResultInfo<List<ContractInfo>>(0, "OK", infos);
                 }
@@ -661,7 +667,7 @@ namespace GalvaRia.TradeCenter
                         var oldSymbol = arg.Symbol;
                         arg.Symbol = arg.Symbol.Replace("TAS", "");
 
-                        var rsp = CommonCallService<ResultInfo<List<ContractMargin>>, GetContractMarginArg>(BusinessType.QueryTradeMargin, GetContractMarginByCounterSymbol, arg);
+                        var rsp = CommonCallService<ResultInfo<List<ContractMargin>>, GetContractMarginArg>(BusinessType.GetContractMargin, GetContractMarginByCounterSymbol, arg);
                         if (rsp.IsError || rsp.Data == null || rsp.Data.Count == 0)
                         {
                             return rsp;
@@ -691,7 +697,7 @@ namespace GalvaRia.TradeCenter
                     }
                     else
                     {
-                        var tradeRsp = CommonCallService<ResultInfo<List<ContractMargin>>, GetContractMarginArg>(BusinessType.QueryTradeMargin, GetContractMarginByCounterSymbol, arg);
+                        var tradeRsp = CommonCallService<ResultInfo<List<ContractMargin>>, GetContractMarginArg>(BusinessType.GetContractMargin, GetContractMarginByCounterSymbol, arg);
                         // Only replies with ErrorNo 0 fill the cache. Any other reply counts
                         // toward the margin breaker.
                         if (tradeRsp.ErrorNo == 0)
@@ -770,7 +776,7 @@ namespace GalvaRia.TradeCenter
             // the same time. Rows are cached whenever data comes back, without checking ErrorNo.
             return await Task.Run(() =>
             {
-                var formTradeRsp = CommonCallService(BusinessType.QueryOptionMargin, optAdapter.GetOptTradeCost, arg);
+                var formTradeRsp = CommonCallService(BusinessType.GetOptionTradeCost, optAdapter.GetOptionTradeCost, arg);
                 if (formTradeRsp.Data != null)
                 {
                     formTradeRsp.Data.ForEach(x =>
@@ -829,7 +835,7 @@ namespace GalvaRia.TradeCenter
                     var oldSymbol = arg.Symbol;
                     arg.Symbol = arg.Symbol.Replace("TAS", "");
 
-                    var rsp = CommonCallService<ResultInfo<List<ContractCommision>>, GetContractCommisionArg>(BusinessType.QueryTradeCommision, GetContractCommisionByCounterSymbol, arg);
+                    var rsp = CommonCallService<ResultInfo<List<ContractCommision>>, GetContractCommisionArg>(BusinessType.GetContractCommision, GetContractCommisionByCounterSymbol, arg);
                     if (rsp.IsError || rsp.Data == null || rsp.Data.Count == 0)
                     {
                         return rsp;
@@ -855,7 +861,7 @@ namespace GalvaRia.TradeCenter
                 }
                 else
                 {
-                    var commisionRsp = CommonCallService<ResultInfo<List<ContractCommision>>, GetContractCommisionArg>(BusinessType.QueryTradeCommision, GetContractCommisionByCounterSymbol, arg);
+                    var commisionRsp = CommonCallService<ResultInfo<List<ContractCommision>>, GetContractCommisionArg>(BusinessType.GetContractCommision, GetContractCommisionByCounterSymbol, arg);
                     if (commisionRsp.ErrorNo == 0)
                     {
                         if (commisionRsp.Data != null)
@@ -881,7 +887,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<List<QueryCustomizedRateRsp>>> GetCustomizedRate(GetCustomizedRateArg arg)
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryCustomizedRate,
+                BusinessType.GetCustomizedRate,
                 (adapter, value) => adapter.GetCustomizedRate(value),
                 arg,
                 () => new ResultInfo<List<QueryCustomizedRateRsp>>(-1, "账号已退出")).ConfigureAwait(false);
@@ -932,7 +938,7 @@ namespace GalvaRia.TradeCenter
                         return new ResultInfo<List<TransactionInfo>>(-1, "账号已退出");
                     }
 
-                    var rsp = CommonCallService(BusinessType.QueryTradeTransaction, _adapter.GetTransactionInfo);
+                    var rsp = CommonCallService(BusinessType.GetTradeInfo, _adapter.GetTransactionInfo);
                     rsp.Data?.ForEach(x => x.ProductClass = new Code_F(x.Symbol, x.Exchange).ProductClass);
                     if (rsp.Data != null)
                     {
@@ -974,7 +980,7 @@ namespace GalvaRia.TradeCenter
                         return new ResultInfo<AssetInfo>(-1, "账号已退出");
                     }
 
-                    var rsp = CommonCallService(BusinessType.QueryAsset, _adapter.GetAssestInfo);
+                    var rsp = CommonCallService(BusinessType.GetAssestInfo, _adapter.GetAssestInfo);
                     _qryAssetCount--;
                     return rsp;
                 }
@@ -1005,7 +1011,7 @@ namespace GalvaRia.TradeCenter
                         return new ResultInfo<List<OrderInfo>>(-1, "账号已退出");
                     }
 
-                    var rsp = CommonCallService(BusinessType.QueryOrder, _adapter.GetOrderInfo);
+                    var rsp = CommonCallService(BusinessType.GetOrderInfo, _adapter.GetOrderInfo);
 
                     rsp.Data?.ForEach(x =>
                     {
@@ -1070,7 +1076,7 @@ namespace GalvaRia.TradeCenter
                         return new ResultInfo<List<PositionInfo>>(-1, "账号已退出");
                     }
 
-                    var rsp = CommonCallService(BusinessType.QueryPosition, _adapter.GetPositionInfo);
+                    var rsp = CommonCallService(BusinessType.GetPosition, () => _adapter.GetPositionInfo(false));
                     rsp.Data?.ForEach(x => x.ProductClass = new Code_F(x.Symbol, x.Exchange).ProductClass);
                     _qryPositionCount--;
                     return rsp;
@@ -1116,7 +1122,7 @@ namespace GalvaRia.TradeCenter
 
                 // The true only fills the TArg slot of the generic CommonCallService. The lambda
                 // ignores it, but it is still serialized into the capture record as the request.
-                var rsp = CommonCallService(BusinessType.QueryPositionDetail, a => _adapter.GetPositionDetail(isRequestArbitrage), true);
+                var rsp = CommonCallService(BusinessType.GetPositionDetail, a => _adapter.GetPositionDetail(isRequestArbitrage), true);
                 _qryPositionDetailCount--;
                 return rsp;
             }, TaskCreationOptions.LongRunning).ConfigureAwait(false);
@@ -1146,7 +1152,7 @@ namespace GalvaRia.TradeCenter
 
                     // Combined positions are recorded under QueryPosition, so their metrics and
                     // captures merge with plain position queries.
-                    var rsp = CommonCallService(BusinessType.QueryPosition, a => _adapter.GetPositionInfo(true));
+                    var rsp = CommonCallService(BusinessType.GetPosition, () => _adapter.GetPositionInfo(true));
                     _qryCombinePositionCount--;
                     return rsp;
                 }
@@ -1157,7 +1163,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<List<string>>> GetNoticeInfo()
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryNotice,
+                BusinessType.GetNoticeInfo,
                 adapter => adapter.GetNoticeInfo(),
                 () => new ResultInfo<List<string>>(-1, "账号已退出")).ConfigureAwait(false);
         }
@@ -1170,7 +1176,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<string>> GetSettlementInfo(GetSettlementInfoArg arg)
         {
             return await RunTradeCallAsync(
-                BusinessType.QuerySettlementInfo,
+                BusinessType.GetSettlementInfo,
                 (adapter, value) => adapter.GetSettlementInfo(value),
                 arg,
                 () => new ResultInfo<string>(-1, "账号已退出")).ConfigureAwait(false);
@@ -1215,7 +1221,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<double>> GetBankBalance(GetBankBalanceArg arg)
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryBankBalance,
+                BusinessType.GetBankBalance,
                 (adapter, value) => adapter.GetBankBalance(value),
                 arg,
                 () => new ResultInfo<double>(-1, "账号已退出", 0)).ConfigureAwait(false);
@@ -1224,7 +1230,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<List<ContractBank>>> GetContractBanks()
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryContractBanks,
+                BusinessType.GetContractBanks,
                 adapter => adapter.GetContractBanks(),
                 () => new ResultInfo<List<ContractBank>>(-1, "账号已退出")).ConfigureAwait(false);
         }
@@ -1232,7 +1238,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<List<TransferSerial>>> GetTransferSerial(GetTransferSerialArg arg)
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryTransferSerial,
+                BusinessType.GetTransferSerial,
                 (adapter, value) => adapter.GetTransferSerial(value),
                 arg,
                 () => new ResultInfo<List<TransferSerial>>(-1, "账号已退出")).ConfigureAwait(false);
@@ -1250,14 +1256,14 @@ namespace GalvaRia.TradeCenter
                 {
                     return new ResultInfo<InvestorInfo>(-1, "账号已退出");
                 }
-                var rsp = CommonCallService(BusinessType.QueryInvestorInfo, x =>
+                var rsp = CommonCallService(BusinessType.GetInvestorInfo, x =>
                 {
-                    var ad = _adapter as IInvestorQuery;
+                    var ad = _adapter as ITradeAdapter;
                     if (ad != null)
                     {
                         return ad.GetInvestorInfo();
                     }
-                    return default(InvestorInfo);
+                    return default(ResultInfo<InvestorInfo>);
 
                 }, true);
 
@@ -1268,7 +1274,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo> ModifyFundAccountPassword(ModifyPasswordArg arg)
         {
             return await RunTradeCallAsync(
-                BusinessType.ModifyAccountPassword,
+                BusinessType.ModifyFundAccountPassword,
                 (adapter, value) => adapter.ModifyFundAccountPassword(value),
                 arg,
                 () => new ResultInfo(-1, "账号已退出")).ConfigureAwait(false);
@@ -1310,7 +1316,7 @@ namespace GalvaRia.TradeCenter
             // The symbol is converted for SIMNOW before sending. Only failures are published to
             // the user trade log.
             var rsp = await RunTradeCallAsync(
-                BusinessType.TradeSendOrder,
+                BusinessType.SendOrder,
                 (adapter, value) => SendOrderByCounterSymbol(value),
                 arg,
                 () => new ResultInfo<string>(-1, "账号已退出")).ConfigureAwait(false);
@@ -1374,7 +1380,7 @@ namespace GalvaRia.TradeCenter
         {
 
             var rsp = await RunTradeCallAsync(
-                BusinessType.TradeSendCancel,
+                BusinessType.CancelOrder,
                 (adapter, value) => adapter.CancelOrder(value),
                 arg,
                 () => new ResultInfo(-1, "账号已退出")).ConfigureAwait(false);
@@ -1417,7 +1423,7 @@ namespace GalvaRia.TradeCenter
         public async Task<ResultInfo<CFMMCTradingAccount>> GetCFMMCTradingAccountToken()
         {
             return await RunTradeCallAsync(
-                BusinessType.QueryCFMMCTradingAccountToken,
+                BusinessType.GetCFMMCTradingAccountToken,
                 adapter => adapter.GetCFMMCTradingAccountToken(),
                 () => new ResultInfo<CFMMCTradingAccount>(-1, "账号已退出")).ConfigureAwait(false);
         }
@@ -1449,7 +1455,7 @@ namespace GalvaRia.TradeCenter
                     return new ResultInfo<List<ExecOrderInfo>>(-1, "账号已退出");
                 }
 
-                return CommonCallService(BusinessType.TradeQueryExecOrder, optTrade.GetExecOrder); ;
+                return CommonCallService(BusinessType.GetExecOrder, optTrade.GetExecOrder); ;
             }).ConfigureAwait(continueOnCapturedContext: false);
         }
 
@@ -1472,7 +1478,7 @@ namespace GalvaRia.TradeCenter
 
             return await Task.Run(() =>
             {
-                return CommonCallService<ResultInfo<string>, SendExecOrderArg>(BusinessType.TradeSendExecOrder, a => SendExecOrderByCounterSymbol(optTrade, a), arg);
+                return CommonCallService<ResultInfo<string>, SendExecOrderArg>(BusinessType.SendExecOrder, a => SendExecOrderByCounterSymbol(optTrade, a), arg);
             }).ConfigureAwait(continueOnCapturedContext: false);
         }
         /// <summary>
@@ -1494,7 +1500,7 @@ namespace GalvaRia.TradeCenter
 
             return await Task.Run(() =>
             {
-                return CommonCallService<ResultInfo, CancelExecOrderArg>(BusinessType.TradeSendExecCancel, a => CancelExecOrderByCounterSymbol(optTrade, a), arg);
+                return CommonCallService<ResultInfo, CancelExecOrderArg>(BusinessType.CancelExecOrder, a => CancelExecOrderByCounterSymbol(optTrade, a), arg);
             }).ConfigureAwait(continueOnCapturedContext: false);
         }
 
@@ -1516,7 +1522,7 @@ namespace GalvaRia.TradeCenter
             }
             return await Task.Run(() =>
             {
-                return CommonCallService<ResultInfo, SymbolInfo>(BusinessType.TradeForQuote, a => optTrade.SendForQuote(arg), arg);
+                return CommonCallService<ResultInfo, SymbolInfo>(BusinessType.SendForQuote, a => optTrade.SendForQuote(arg), arg);
             }).ConfigureAwait(continueOnCapturedContext: false);
         }
         /// <summary>
@@ -1536,7 +1542,7 @@ namespace GalvaRia.TradeCenter
             }
             return await Task.Run(() =>
             {
-                return CommonCallService(BusinessType.TradeQueryForQuote, optTrade.GetForQuote);
+                return CommonCallService(BusinessType.GetForQuote, optTrade.GetForQuote);
             }).ConfigureAwait(continueOnCapturedContext: false);
         }
 
@@ -1751,7 +1757,7 @@ namespace GalvaRia.TradeCenter
             if (captureId >= 0)
             {
                 var result = TradeCaptureHelper.ParseResult(rsp);
-                captureSink.EndRequest(captureId, result.isSuccess, result.message, TradeCaptureHelper.SafeSerialize(rsp), stopwatch.ElapsedMilliseconds);
+                captureSink.EndRequest(captureId, result.IsOk, result.ErrorMessage, TradeCaptureHelper.SafeSerialize(rsp), stopwatch.ElapsedMilliseconds);
             }
             return rsp;
         }
@@ -1796,7 +1802,7 @@ namespace GalvaRia.TradeCenter
             if (captureId >= 0)
             {
                 var result = TradeCaptureHelper.ParseResult(rsp);
-                captureSink.EndRequest(captureId, result.isSuccess, result.message, TradeCaptureHelper.SafeSerialize(rsp), stopwatch.ElapsedMilliseconds);
+                captureSink.EndRequest(captureId, result.IsOk, result.ErrorMessage, TradeCaptureHelper.SafeSerialize(rsp), stopwatch.ElapsedMilliseconds);
             }
             return rsp;
         }
@@ -1849,9 +1855,9 @@ namespace GalvaRia.TradeCenter
                 case ProductClass.Futures:
                     return "期货";
                 case ProductClass.Option:
-                case ProductClass.Until:
+                case ProductClass.StockOption:
                     return "期权";
-                case ProductClass.Combination:
+                case ProductClass.Arbitrage:
                     return "套利";
                 default:
                     return "未知";

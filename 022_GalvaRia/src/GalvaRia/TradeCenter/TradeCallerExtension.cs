@@ -96,11 +96,11 @@ public static class TradeCallerExtension
             return marginEntity;
         }
         // Listed products always get zero margin here.
-        if (code.ProductClass == ProductClass.Listed)
+        if (code.ProductClass == ProductClass.Stock)
         {
             return marginEntity;
         }
-        if (code.ProductClass == ProductClass.Options)
+        if (code.ProductClass == ProductClass.Option)
         {
             // CFFEX options go through the counter or simulated CFFEX path, while options on other
             // exchanges are computed from quotes and the underlying futures margin.
@@ -635,7 +635,7 @@ public static class TradeCallerExtension
             default:
                 // When isCloseToday is true, close-today rates apply even for an Offset.Close
                 // fill. Offset.Today always uses them.
-                if (isCloseToday == true || offset == Offset.Today)
+                if (isCloseToday == true || offset == Offset.CloseToday)
                 {
                     return vol * (commision.CloseTodayRatioByVolume + price * Discovery.GetTradeCoefficient(code) * commision.CloseTodayRatioByMoney);
                 }
@@ -663,7 +663,7 @@ public static class TradeCallerExtension
     public static OptionMoneyType GetOptionMoneyType(Code_F code, double price)
     {
         // Non-option products are always reported as out of the money.
-        if (code.ProductClass != ProductClass.Options && code.ProductClass != ProductClass.StockOption)
+        if (code.ProductClass != ProductClass.Option && code.ProductClass != ProductClass.StockOption)
         {
             return OptionMoneyType.Out;
         }

@@ -79,7 +79,7 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         public bool? GetLoginStatus(string groupID)
         {
-            var accounts = AccountService.GetAccounts(groupID, checkVisiable: true);
+            var accounts = AccountService.GetAccounts(groupID, sortDefault: true);
             // A group with no visible accounts counts as logged out.
             if (accounts == null || accounts.Count == 0) return false;
             var logined = accounts.Count(x => TradeCallerManager.Instance.Exists(x.BrokerAccount));
@@ -88,7 +88,7 @@ namespace GalvaRia.TradeCenter
 
         public bool IsAllAccountsChecked(string groupID)
         {
-            var accounts = AccountService.GetAccounts(groupID, checkHasChecked: false, checkVisiable: true);
+            var accounts = AccountService.GetAccounts(groupID, isChecked: false, sortDefault: true);
             // A null result counts the same as an empty one.
             return accounts == null || accounts.Count == 0;
         }
@@ -125,7 +125,7 @@ namespace GalvaRia.TradeCenter
 
             // Listeners get copies, so they cannot change the stored group.
             AddTradeGroupEvent?.Invoke(Copy(added));
-            return Task.FromResult(new ResultInfo<TradeGroup>(Code.Success, "OK", Copy(added)));
+            return Task.FromResult(new ResultInfo<TradeGroup>(0, "OK", Copy(added)));
         }
 
         public Task<ResultInfo> RemoveGroup(string groupID)
@@ -227,7 +227,7 @@ namespace GalvaRia.TradeCenter
                 return 0;
             }
 
-            var allAccounts = AccountService.GetAccounts(group, checkVisiable: true);
+            var allAccounts = AccountService.GetAccounts(group, sortDefault: true);
             // The first visible account is the main account. The ratio strategies scale against
             // it.
             var mainAccount = allAccounts?.FirstOrDefault();

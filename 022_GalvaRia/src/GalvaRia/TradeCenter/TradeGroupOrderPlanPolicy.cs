@@ -18,7 +18,7 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         public static PosSide GetClosePosSide(OrderSide orderSide)
         {
-            return orderSide == OrderSide.In ? PosSide.Short : PosSide.Long;
+            return orderSide == OrderSide.Buy ? PosSide.Short : PosSide.Long;
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace GalvaRia.TradeCenter
                         rtn = OrderType.Market;
                         break;
                     case "对手价":
-                        rtn = OrderType.Counterparty;
+                        rtn = OrderType.CounterParty;
                         break;
                     case "排队价":
                         rtn = OrderType.LineUp;
@@ -176,7 +176,7 @@ namespace GalvaRia.TradeCenter
                 return orderArgs;
 
             Code_F code = new(position.Symbol, position.Exchange);
-            var side = position.PosSide == PosSide.BuyHold ? OrderSide.Bid : OrderSide.Ask;
+            var side = position.PosSide == PosSide.Long ? OrderSide.Buy : OrderSide.Sell;
 
             // Exchanges other than INE and CZCE get one Close order for the whole requested
             // volume, with no today/earlier split and no check against available volume.
@@ -199,7 +199,7 @@ namespace GalvaRia.TradeCenter
                 if (code.IsStockOptionSubject())
                 {
                     orderArgs?.ForEach(o => o.Offset = Offset.Open);
-                    orderArgs?.ForEach(o => o.OrderSide = OrderSide.Bid);
+                    orderArgs?.ForEach(o => o.OrderSide = OrderSide.Buy);
                 }
                 return orderArgs;
             }
@@ -239,23 +239,23 @@ namespace GalvaRia.TradeCenter
         public ResultInfo<PosSide> GetTwoLegArbitrageClosePosSide(BrokerAccount account, string symbol, Exchange_F exchange, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
         {
             if (account == null || string.IsNullOrEmpty(symbol) || !new Code_F(symbol, exchange).TryGetLegCodes(out var leftLeg, out var rightRleg))
-                return new ResultInfo<PosSide>(-1, "组合合约腿信息获取失败", PosSide.empty);
+                return new ResultInfo<PosSide>(-1, "组合合约腿信息获取失败", PosSide.None);
 
             // A BuyHold combo means a long left leg and a short right leg, and both legs need
             // unfrozen volume. When both directions qualify, an error is returned rather than a
             // chosen direction.
-            var buyLeft = HasEnableLegPosition(account, hedgeFlag, leftLeg, PosSide.BuyHold)
-                && HasEnableLegPosition(account, hedgeFlag, rightRleg, PosSide.SellHold);
-            var sellLeft = HasEnableLegPosition(account, hedgeFlag, leftLeg, PosSide.SellHold)
-                && HasEnableLegPosition(account, hedgeFlag, rightRleg, PosSide.BuyHold);
+            var buyLeft = HasEnableLegPosition(account, hedgeFlag, leftLeg, PosSide.Long)
+                && HasEnableLegPosition(account, hedgeFlag, rightRleg, PosSide.Short);
+            var sellLeft = HasEnableLegPosition(account, hedgeFlag, leftLeg, PosSide.Short)
+                && HasEnableLegPosition(account, hedgeFlag, rightRleg, PosSide.Long);
             if (buyLeft && sellLeft)
-                return new ResultInfo<PosSide>(-1, "两腿存在双向持仓，无法判断组合平仓方向", PosSide.empty);
+                return new ResultInfo<PosSide>(-1, "两腿存在双向持仓，无法判断组合平仓方向", PosSide.None);
             if (buyLeft)
-                return new ResultInfo<PosSide>(0, "ok", PosSide.BuyHold);
+                return new ResultInfo<PosSide>(0, "ok", PosSide.Long);
             if (sellLeft)
-                return new ResultInfo<PosSide>(0, "ok", PosSide.SellHold);
+                return new ResultInfo<PosSide>(0, "ok", PosSide.Short);
 
-            return new ResultInfo<PosSide>(-1, "该合约未建仓，无法进行平仓操作！", PosSide.empty);
+            return new ResultInfo<PosSide>(-1, "该合约未建仓，无法进行平仓操作！", PosSide.None);
         }
 
         public int GetTwoLegArbitrageEnableVolume(BrokerAccount account, string symbol, Exchange_F exchange, HedgeFlag hedgeFlag = HedgeFlag.Speculation)
@@ -270,7 +270,7 @@ namespace GalvaRia.TradeCenter
                 return 0;
 
             var posSide = posSideResult.Data;
-            var rightPosSide = posSide == PosSide.BuyHold ? PosSide.SellHold : PosSide.BuyHold;
+            var rightPosSide = posSide == PosSide.Long ? PosSide.Short : PosSide.Long;
             var leftEnable = GetLegEnableVolume(FindLegPosition(account, hedgeFlag, leftLeg, posSide));
             var rightEnable = GetLegEnableVolume(FindLegPosition(account, hedgeFlag, rightRleg, rightPosSide));
             // The tradable combo volume is the smaller leg. Example: left 5, right 3 gives 3.
@@ -290,7 +290,7 @@ namespace GalvaRia.TradeCenter
             if (account == null || volume <= 0 || string.IsNullOrEmpty(symbol) || !IsTwoLegArbitrageExchange(exchange))
                 return orderArgs;
 
-            var side = posSide == PosSide.BuyHold ? OrderSide.Bid : OrderSide.Ask;
+            var side = posSide == PosSide.Long ? OrderSide.Buy : OrderSide.Sell;
             // The bool result is ignored, so a failed leg split simply yields an empty list.
             TryBuildArbitrageCloseArgsCore(account, new Code_F(symbol, exchange), posSide, hedgeFlag,
                 volume, price, orderType, side, -1, out orderArgs);
@@ -323,7 +323,7 @@ namespace GalvaRia.TradeCenter
                 return false;
             }
 
-            var rightPosSide = posSide == PosSide.BuyHold ? PosSide.SellHold : PosSide.BuyHold;
+            var rightPosSide = posSide == PosSide.Long ? PosSide.Short : PosSide.Long;
             var leftPosition = FindLegPosition(account, hedgeFlag, leftLeg, posSide);
             var rightPosition = FindLegPosition(account, hedgeFlag, rightRleg, rightPosSide);
             // Only a pair of missing legs falls back. With one leg missing, its enable volume
@@ -453,7 +453,7 @@ namespace GalvaRia.TradeCenter
         {
             return ServiceBase.Infrastructure.ServiceLocator
                 .TryGetService<ITradeSettingsAccessor>()
-                .ShouldCloseTodayForContract(code);
+                .ShouldCloseToday(code.GetVarietyCode());
         }
 
         private static void AddCloseOrderArg(List<SendOrderArg> orderArgs, PositionInfo position, ref int remainingVolume, int availableVolume, double price, OrderType orderType, OrderSide orderSide, Offset offset)
@@ -549,7 +549,7 @@ namespace GalvaRia.TradeCenter
                 // and 10.05. Bid then returns 10.10 and Ask returns 10.05.
                 int tj = (int)(price / priceStep);
                 decimal result = StepD * tj;
-                if (orderSide == OrderSide.Bid)
+                if (orderSide == OrderSide.Buy)
                     return result + StepD;
                 return result;
             }
@@ -557,14 +557,14 @@ namespace GalvaRia.TradeCenter
 
         public double GetOverPrice(ICodeF code, PosSide posSid)
         {
-            var orderSide = posSid == PosSide.BuyHold ? OrderSide.Bid : OrderSide.Ask;
+            var orderSide = posSid == PosSide.Long ? OrderSide.Buy : OrderSide.Sell;
 
             return ServiceLocator.GetService<ITradeQuoteService>().GetOverPrice(code as Code_F, orderSide);
         }
 
         public ResultInfo TryGetOverPrice(ICodeF code, PosSide posSid, out double overPrice)
         {
-            var orderSide = posSid == PosSide.BuyHold ? OrderSide.Bid : OrderSide.Ask;
+            var orderSide = posSid == PosSide.Long ? OrderSide.Buy : OrderSide.Sell;
             return TryGetOverPrice(code, orderSide, out overPrice);
         }
 
@@ -584,7 +584,7 @@ namespace GalvaRia.TradeCenter
                 return new ResultInfo(-1, "不支持的合约");
             }
             double priceStep = varietyInfo.PriceStep;
-            overPrice = (double)(orderSide == OrderSide.Ask ? price.ToDecimal() + tickCount * priceStep.ToDecimal() : price.ToDecimal() - tickCount * priceStep.ToDecimal());
+            overPrice = (double)(orderSide == OrderSide.Sell ? price.ToDecimal() + tickCount * priceStep.ToDecimal() : price.ToDecimal() - tickCount * priceStep.ToDecimal());
             return new ResultInfo(0, "ok");
         }
 
@@ -597,11 +597,11 @@ namespace GalvaRia.TradeCenter
         public OptionMoneyType GetOptionMoneyType(ICodeF code, double price)
         {
             // Non-option codes, NaN and zero prices give Unknown.
-            if ((code.ProductClass != ProductClass.Option && code.ProductClass != ProductClass.MintyOptions) || double.IsNaN(price) || price == 0)
+            if ((code.ProductClass != ProductClass.Option && code.ProductClass != ProductClass.StockOption) || double.IsNaN(price) || price == 0)
                 return OptionMoneyType.Unknown;
             // Exact double equality with no tolerance.
             if (code.ExecutePrice == price)
-                return OptionMoneyType.One;
+                return OptionMoneyType.Flat;
             if (code.OptionSide == OptionSide.Call)
                 return price > code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Unknown;
             if (code.OptionSide == OptionSide.Put)

@@ -166,7 +166,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
         int overboxPriceNum = 0;
         // OrderType.XJ is not a case in GetOrderTypePrice, so this takes the last price and does
         // not recurse back into QH_K. With no cached quote the price stays 0.
-        GetOrderQuote(code.InstrumentId, code.Exchange, OrderType.XJ, orderSide, out double db_price_limit);
+        GetOrderQuote(code.InstrumentId, code.Exchange, OrderType.Limit, orderSide, out double db_price_limit);
 
         string varietyCode = code.GetVarietyCode();
         if (!VarietyManager.VarietyInfos.TryGetValue(varietyCode, out VarietyInfo varietyInfo))
@@ -751,7 +751,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
 
         qi.AskPrice1 = GetQuoteDicValue(data, QuoteFields.ask_price_1, old.AskPrice1, isRealtimePush);
         qi.BidPrice1 = GetQuoteDicValue(data, QuoteFields.bid_price_1, old.BidPrice1, isRealtimePush);
-        if (key.Exchange is Exchange_F.DaLian or Exchange_F.UDFutures || isLevel2)
+        if (key.Exchange is Exchange_F.DCE or Exchange_F.UDFutures || isLevel2)
         {
             qi.AskPrice2 = GetQuoteDicValue(data, QuoteFields.ask_price_2, old.AskPrice2, isPush);
             qi.AskPrice3 = GetQuoteDicValue(data, QuoteFields.ask_price_3, old.AskPrice3, isPush);
@@ -798,10 +798,10 @@ public sealed class TradeQuoteService : ITradeQuoteService
         price = 0;
         switch (orderType)
         {
-            case OrderType.SJ_JJ:
+            case OrderType.LineUp:
                 price = orderSide == OrderSide.Buy ? quote.BidPrice1 : quote.AskPrice1;
                 break;
-            case OrderType.XJ_BJ:
+            case OrderType.Best:
                 var code = new Code_F(symbol, Exchange_F.NONE);
                 if (VarietyManager.VarietyInfos.TryGetValue(code.GetVarietyCode(), out VarietyInfo varietyInfo))
                 {
@@ -810,13 +810,13 @@ public sealed class TradeQuoteService : ITradeQuoteService
                     price = orderSide == OrderSide.Buy ? quote.BidPrice1 + varietyInfo.PriceStep : quote.AskPrice1 - varietyInfo.PriceStep;
                 }
                 break;
-            case OrderType.SJ_SJ:
+            case OrderType.CounterParty:
                 price = orderSide == OrderSide.Buy ? quote.AskPrice1 : quote.BidPrice1;
                 break;
-            case OrderType.SJ_ZDJ:
+            case OrderType.Market:
                 price = orderSide == OrderSide.Buy ? quote.UpperLimitPx : quote.LowerLimitPx;
                 break;
-            case OrderType.XJ_CJ:
+            case OrderType.Middle:
                 if (double.IsNaN(quote.AskPrice1) || double.IsNaN(quote.BidPrice1))
                 {
                     price = double.NaN;
@@ -841,7 +841,7 @@ public sealed class TradeQuoteService : ITradeQuoteService
                 }
                 price = (double)order_price_middle;
                 break;
-            case OrderType.QH_K:
+            case OrderType.OverPrice:
                 price = GetOverPrice(new Code_F(symbol, Exchange_F.NONE), orderSide);
                 break;
 
@@ -856,13 +856,13 @@ public sealed class TradeQuoteService : ITradeQuoteService
 
     private static double GetRisePrice(Market market, QuoteInfo hq)
     {
-        double referencePrice = market.GetDisplayReferencePrice(hq);
+        double referencePrice = RiseFallReferenceResolver.GetDisplayReferencePrice(market, hq);
         return hq.LastPrice - referencePrice;
     }
 
     private static double GetRisePercent(Market market, QuoteInfo hq)
     {
-        double referencePrice = market.GetDisplayReferencePrice(hq);
+        double referencePrice = RiseFallReferenceResolver.GetDisplayReferencePrice(market, hq);
         // Math.Abs keeps the percent's sign the same as Rise.
         return hq.Rise.Divide(Math.Abs(referencePrice));
     }

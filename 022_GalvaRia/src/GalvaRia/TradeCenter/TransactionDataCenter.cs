@@ -82,7 +82,7 @@ namespace GalvaRia.TradeCenter
         {
             // Only Order messages that carry a non-empty execution list are handled. Execution IDs
             // that are not already stored are ignored rather than added.
-            if (msg == null || msg.MsgType != TradeMsgType.Order) return;
+            if (msg == null || msg.MsgType != TradeMsgType.Trade) return;
             if (msg.Data is not List<TransactionInfo> transactions || transactions.Count == 0) return;
 
             lock (_objLock)

@@ -46,7 +46,7 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
     private static void OnEffectOrderChanged(BrokerAccount arg1, OrderInfo arg2)
     {
         // 只处理已撤单状态
-        if (arg2 == null || arg2.Status != OrderStatus.Cancelled) return;
+        if (arg2 == null || arg2.Status != OrderStatus.Canceled) return;
         try
         {
             lock (_lock)
@@ -205,7 +205,7 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
             {
                 // The opposite position is closed: the buy button closes a sell position, and the
                 // sell button closes a buy position.
-                PosSide posSide = tradeButtonType == TradeButtonType.Buy ? PosSide.Sell : PosSide.Buy;
+                PosSide posSide = tradeButtonType == TradeButtonType.Buy ? PosSide.Short : PosSide.Long;
 
                 // 获取单一持仓信息
                 PositionInfo? position = GetSinglePosition(account, code, posSide, hedgeFlag);
@@ -262,7 +262,7 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
                             // Only CFEX and SHFE have their closes re-split between today's and
                             // old holdings here. Other exchanges take CloseOrderArgs output
                             // unchanged.
-                            if (position!.Exchange == Exchange_F.CFEX || position .Exchange == Exchange_F.SHFE)
+                            if (position!.Exchange == Exchange_F.CFFEX || position .Exchange == Exchange_F.SHFE)
                             {
                                 // 处理每个平仓订单，按优先顺序分配
 
@@ -479,7 +479,7 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
 
         // 买窗处理买单，卖窗处理卖单
         OrderSide orderSide = tradeButtonType == TradeButtonType.Buy ? OrderSide.Buy : OrderSide.Sell;
-        PosSide posSide = tradeButtonType == TradeButtonType.Buy ? PosSide.Sell : PosSide.Buy;
+        PosSide posSide = tradeButtonType == TradeButtonType.Buy ? PosSide.Short : PosSide.Long;
 
         List<OrderInfo>? LstOpenOrder = listToChangeOrders?.Where(r => r.Offset == Offset.Open && r.OrderSide == orderSide).ToList();
         List<OrderInfo>? LstCloseOrder = listToChangeOrders?.Where(r => r.Offset == Offset.Close && r.OrderSide == orderSide).ToList();

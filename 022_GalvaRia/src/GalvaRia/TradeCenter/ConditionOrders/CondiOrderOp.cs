@@ -57,7 +57,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         {
             if (string.IsNullOrEmpty(symbol) || VarietyManager.VarietyInfos == null)
                 return 0;
-            var code = new Code_F(symbol);
+            var code = new Code_F(symbol, Exchange_F.NONE);
             return VarietyManager.VarietyInfos.TryGetValue(code.GetVarietyCode(), out var info)
                 ? info.PriceStep
                 : 0;
@@ -138,7 +138,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             // caller's Condition intact.
             if (command == null)
                 return new ResultInfo<string>(-1, "开仓参数为空", null);
-            if (command.Offset != Offset.OF_Open)
+            if (command.Offset != Offset.Open)
                 return new ResultInfo<string>(-1, "平仓不支持附加止损止盈！", null);
             if (stops == null || stops.Count == 0)
                 return new ResultInfo<string>(-1, "未设置附加止盈止损，请走普通下单", null);
@@ -225,7 +225,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                 InstrumentId = ConditionProtocolMapper.ToGatewaySymbol(stop.Symbol, stop.ExchangeId),
                 InstrumentType = stop.IsOption ? ConditionInstrumentType.Option : ConditionInstrumentType.Future,
                 ExchangeId = stop.ExchangeId,
-                Direction = stop.Side == OrderSide.OS_Buy ? ConditionActionType.Buy : ConditionActionType.Sell,
+                Direction = stop.Side == OrderSide.Buy ? ConditionActionType.Buy : ConditionActionType.Sell,
                 CombOffsetFlag = ConditionOrderOffsetResolver.ResolveFlag(account, stop.Symbol, stop.ExchangeId, stop.Offset),
                 OrderPriceType = (ConditionOrderPriceType)ConditionProtocolMapper.ToOrderPriceType(stop.OrderType, stop.Side),
                 LimitPrice = stop.OrderPrice,
@@ -233,7 +233,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                 ValidPeriodCount = (uint)stop.ValidDays,
                 ConditionExpression = expression,
                 ConditionType = (uint)StopOrderProtocolMapper.ToConditionType(stop.StopType, stop.DynamicTrackUnit),
-                SlidePriceType = stop.SlidePriceType,
+                SlidePriceType = ToSlidePriceType(stop.SlidePriceType),
                 SlideValue = stop.SlideValue,
                 StopLossType = (int)stop.TriggerPriceType,
                 BasePriceType = (int)stop.BasePrice,
@@ -337,13 +337,13 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         public Task<ResultInfo> PauseAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-            => ExecuteAsync(account, orderNo, ConditionStatus.Tm_Suspended, _requestService.PauseAsync, cancellationToken);
+            => ExecuteAsync(account, orderNo, ConditionStatus.Paused, _requestService.PauseAsync, cancellationToken);
 
         public Task<ResultInfo> StartAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-            => ExecuteAsync(account, orderNo, ConditionStatus.Tm_Waiting, _requestService.StartAsync, cancellationToken);
+            => ExecuteAsync(account, orderNo, ConditionStatus.Running, _requestService.StartAsync, cancellationToken);
 
         public Task<ResultInfo> CancelAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-            => ExecuteAsync(account, orderNo, ConditionStatus.Tm_UserCanceled, _requestService.CancelAsync, cancellationToken);
+            => ExecuteAsync(account, orderNo, ConditionStatus.Canceled, _requestService.CancelAsync, cancellationToken);
 
         /// <summary>
         /// There is no already-in-state shortcut here. The cached entry is removed only after the
@@ -421,9 +421,9 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             // All, and any value not listed, map to Any.
             switch (productClass)
             {
-                case ProductClass.InstrumentType_Futures:
+                case ProductClass.Futures:
                     return ConditionInstrumentType.Future;
-                case ProductClass.InstrumentType_Options:
+                case ProductClass.Option:
                     return ConditionInstrumentType.Option;
                 default:
                     return ConditionInstrumentType.Any;
@@ -431,13 +431,13 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         public Task<BatchOperationResult> PauseBatchAsync(BrokerAccount account, IReadOnlyList<string> orderNos, CancellationToken cancellationToken = default)
-            => RunBatchAsync(account, orderNos, ConditionStatus.Tm_Suspended, PauseAsync, cancellationToken);
+            => RunBatchAsync(account, orderNos, ConditionStatus.Paused, PauseAsync, cancellationToken);
 
         public Task<BatchOperationResult> StartBatchAsync(BrokerAccount account, IReadOnlyList<string> orderNos, CancellationToken cancellationToken = default)
-            => RunBatchAsync(account, orderNos, ConditionStatus.Tm_Waiting, StartAsync, cancellationToken);
+            => RunBatchAsync(account, orderNos, ConditionStatus.Running, StartAsync, cancellationToken);
 
         public Task<BatchOperationResult> CancelBatchAsync(BrokerAccount account, IReadOnlyList<string> orderNos, CancellationToken cancellationToken = default)
-            => RunBatchAsync(account, orderNos, ConditionStatus.Tm_UserCanceled, CancelAsync, cancellationToken);
+            => RunBatchAsync(account, orderNos, ConditionStatus.Canceled, CancelAsync, cancellationToken);
 
         public IReadOnlyList<CondiOrderInfo> GetOrders(BrokerAccount account, ConditionListCategory? category = null)
         {
@@ -649,8 +649,8 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             // The parse result is not checked. RawCondition below always keeps the server's
             // expression text, whatever ends up in draft.
             _mapper.TryParse(symbol, snapshot.ConditionExpression, out var draft);
-            var side = snapshot.Direction == ConditionActionType.Sell ? OrderSide.OS_Sell : OrderSide.OS_Buy;
-            var slidePriceType = snapshot.SlidePriceType;
+            var side = snapshot.Direction == ConditionActionType.Sell ? OrderSide.Sell : OrderSide.Buy;
+            var slidePriceType = (SlidePriceType)snapshot.SlidePriceType;
             var orderType = ConditionProtocolMapper.ApplySlidePriceType(
                 ConditionProtocolMapper.ToOrderType((int)snapshot.OrderPriceType, side, snapshot.LimitPrice), slidePriceType);
             // HasAttachedStops comes only from the server's condition type, not from how many
@@ -678,7 +678,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                 InsertTime = snapshot.InsertTime ?? string.Empty,
                 ModifyTime = ResolveModifyTime(snapshot),
                 TriggerTime = snapshot.TriggerTime ?? string.Empty,
-                OrderFailed = snapshot.Status == ConditionOrderStatus.WaitingFailed,
+                OrderFailed = snapshot.Status == ConditionOrderStatus.TriggerAndEntrustFail,
                 ExpireDate = snapshot.ExpireDate.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 IsReverse = snapshot.ConditionType == 128,
                 SlidePriceType = slidePriceType,
@@ -734,13 +734,13 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         {
             // This is called only when the stored order changed. For a failed order on an account
             // where IsMoNi is false, nothing is published at all, not just the reason.
-            if (info.Status != ConditionStatus.Tm_Triggered)
+            if (info.Status != ConditionStatus.Triggered)
                 return;
             var logService = GalvaRia.ServiceBase.Infrastructure.ServiceLocator.TryGetService<IUserTradeLogService>();
             if (logService == null)
                 return;
 
-            var offsetText = info.IsReverse ? "反手" : info.Offset == Offset.OF_Open ? "开仓" : "平仓";
+            var offsetText = info.IsReverse ? "反手" : info.Offset == Offset.Open ? "开仓" : "平仓";
             var message = $"云条件单已触发，{info.Symbol} {info.Side.GetEnumDescription()} {offsetText} {info.Volume}手";
             // 委托失败时补原因
             if (info.OrderFailed)
@@ -811,7 +811,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         /// Any side other than sell maps to Buy.
         /// </summary>
         private static ConditionActionType ToActionType(OrderSide side)
-            => side == OrderSide.OS_Sell ? ConditionActionType.Sell : ConditionActionType.Buy;
+            => side == OrderSide.Sell ? ConditionActionType.Sell : ConditionActionType.Buy;
 
         /// <summary>
         /// Values not listed map to None.
@@ -821,9 +821,9 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             switch (slidePriceType)
             {
                 case SlidePriceType.CounterPartyPrice:
-                    return ConditionSlidePriceType.CounterPartyPrice;
+                    return ConditionSlidePriceType.Direct;
                 case SlidePriceType.LastPrice:
-                    return ConditionSlidePriceType.LastPrice;
+                    return ConditionSlidePriceType.Slippage;
                 default:
                     return ConditionSlidePriceType.None;
             }

@@ -163,9 +163,9 @@ public sealed class CondiOrderStore
     /// </summary>
     private static int RankOf(ConditionStatus status) => status switch
     {
-        ConditionStatus.NoSent or ConditionStatus.Queued => 0,
-        ConditionStatus.Sent or ConditionStatus.Active or ConditionStatus.Triggered or ConditionStatus.WaitingExecution => 1,
-        ConditionStatus.Completed => 2,
+        ConditionStatus.Running or ConditionStatus.Paused => 0,
+        ConditionStatus.Triggered => 1,
+        ConditionStatus.Canceled or ConditionStatus.Expired or ConditionStatus.Error or ConditionStatus.Deleted => 2,
         _ => 0
     };
 }

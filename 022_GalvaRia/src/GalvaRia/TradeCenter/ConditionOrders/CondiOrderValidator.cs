@@ -83,7 +83,7 @@ public sealed class CondiOrderValidator
     private ResultInfo ValidateOrderPrice(CondiOrderCommand command)
     {
         // Market and other non-limit types pass without any price check.
-        if (command.OrderType != OrderType.LimitOrder)
+        if (command.OrderType != OrderType.Limit)
         {
             return new ResultInfo();
         }
@@ -115,10 +115,10 @@ public sealed class CondiOrderValidator
         // Tick values are checked against the same HH:mm / HH:mm:ss formats as Time.
         return condition.Type switch
         {
-            ConditionType.NewPrice => ValidateTriggerPrice(condition.Value, command.Symbol),
+            ConditionType.Price => ValidateTriggerPrice(condition.Value, command.Symbol),
             ConditionType.Time => ValidateTime(condition.Value),
-            ConditionType.TimeAndPrice => ValidateTimeAndPrice(condition, command.Symbol),
-            ConditionType.Tick => ValidateTime(condition.Value),
+            ConditionType.TimePrice => ValidateTimeAndPrice(condition, command.Symbol),
+            ConditionType.TimeOpenTrade => ValidateTime(condition.Value),
             _ => new ResultInfo(-1, "不支持的条件类型")
         };
     }

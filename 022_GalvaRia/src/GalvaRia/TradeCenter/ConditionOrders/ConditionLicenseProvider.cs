@@ -15,7 +15,7 @@ internal static class ConditionLicenseProvider
     {
         // KC9 是默认来源；缺失时使用内置兜底值。
         var material = Kc9Router.GetTradeLoginMaterial(
-            Kc9TradeLoginMaterialKind.ConditionOrderLicense);
+            Kc9TradeLoginMaterialKind.ConditionSdkLicense);
         // Any non-empty KC9 material takes precedence over the fallback.
         if (!string.IsNullOrEmpty(material)) return material;
         // Logged on every call that falls back.

@@ -30,7 +30,7 @@ internal static class ConditionNestModifySerializer
             ConditionOrderNo = arg.OrderNo ?? string.Empty,
             InvestorKey = investorKey,
             InvestorId = resolvedInvestorId,
-            NestType = arg.NestType ?? nameof(NestConditionType.NestConditionType_OpenAndStop)
+            NestType = arg.NestType ?? "NestConditionType_OpenAndStop"
         };
 
         foreach (var item in arg.Items)

@@ -63,7 +63,7 @@ public sealed class ConditionProtocolMapper
             return ConditionTypes.OpenLeg;
         if (hasAttachedStops)
             return ConditionTypes.WithAttachedStops;
-        if (condition.Type == Models.ConditionType.OpenTrade)
+        if (condition.Type == ConditionType.TimeOpenTrade)
             return ConditionTypes.TimeOpenTrade;
         return ConditionTypes.Normal;
     }
@@ -84,13 +84,13 @@ public sealed class ConditionProtocolMapper
 
         switch (condition.Type)
         {
-            case Models.ConditionType.Price:
+            case ConditionType.Price:
                 return BuildPriceExpression(condition);
-            case Models.ConditionType.Time:
+            case ConditionType.Time:
                 return BuildTimeExpression(condition);
-            case Models.ConditionType.TimePriceMix:
+            case ConditionType.TimePrice:
                 return BuildTimePriceExpression(condition);
-            case Models.ConditionType.OpenTrade:
+            case ConditionType.TimeOpenTrade:
                 return BuildOpenTradeExpression(condition);
             default:
                 return string.Empty;
@@ -134,15 +134,15 @@ public sealed class ConditionProtocolMapper
     {
         // Running orders are queried with 0 days, which means no date window. Every other list
         // looks back 30 days.
-        return category == ConditionListCategory.Running ? 0 : 30;
+        return category == ConditionListCategory.Pending ? 0 : 30;
     }
 
     public static ConditionOrderStatus ToQueryStatus(ConditionListCategory category)
     {
         return category switch
         {
-            ConditionListCategory.Completed => ConditionOrderStatus.FinishedSuccess,
-            ConditionListCategory.FinishedSuccess => ConditionOrderStatus.FinishedFailure,
+            ConditionListCategory.Triggered => ConditionOrderStatus.End,
+            ConditionListCategory.Invalid => ConditionOrderStatus.ExpiredAndCancelAndWrong,
             _ => ConditionOrderStatus.All
         };
     }
@@ -151,16 +151,16 @@ public sealed class ConditionProtocolMapper
     {
         return serverStatus switch
         {
-            0 => ConditionStatus.Initial,
-            1 => ConditionStatus.Triggered,
-            2 => ConditionStatus.Active,
-            3 => ConditionStatus.PartialFilled,
-            4 => ConditionStatus.Filled,
-            5 => ConditionStatus.Cancelled,
-            6 => ConditionStatus.Active,
-            10 => ConditionStatus.Initial,
-            15 => ConditionStatus.Invalid,
-            _ => ConditionStatus.Initial
+            0 => ConditionStatus.Running,
+            1 => ConditionStatus.Paused,
+            2 => ConditionStatus.Triggered,
+            3 => ConditionStatus.Canceled,
+            4 => ConditionStatus.Expired,
+            5 => ConditionStatus.Error,
+            6 => ConditionStatus.Triggered,
+            10 => ConditionStatus.Running,
+            15 => ConditionStatus.Deleted,
+            _ => ConditionStatus.Running
         };
     }
 
@@ -168,11 +168,11 @@ public sealed class ConditionProtocolMapper
     {
         return status switch
         {
-            ConditionStatus.Initial or ConditionStatus.Triggered => ConditionListCategory.Running,
-            ConditionStatus.Active => ConditionListCategory.Completed,
-            ConditionStatus.PartialFilled or ConditionStatus.Filled or ConditionStatus.Cancelled => ConditionListCategory.FinishedSuccess,
-            ConditionStatus.Invalid => ConditionListCategory.FinishedFailure,
-            _ => ConditionListCategory.FinishedSuccess
+            ConditionStatus.Running or ConditionStatus.Paused => ConditionListCategory.Pending,
+            ConditionStatus.Triggered => ConditionListCategory.Triggered,
+            ConditionStatus.Canceled or ConditionStatus.Expired or ConditionStatus.Error => ConditionListCategory.Invalid,
+            ConditionStatus.Deleted => ConditionListCategory.Hidden,
+            _ => ConditionListCategory.Invalid
         };
     }
 
@@ -207,7 +207,7 @@ public sealed class ConditionProtocolMapper
             OrderType.FV => 4,      // 浮动(滑价单)
             OrderType.Best => side == OrderSide.Buy ? 8 : 12,   // 最优(买方/卖方)
             OrderType.Simple => side == OrderSide.Sell ? 8 : 12, // 简易(卖方/买方)
-            OrderType.FirstQueue => 17, // 排队价
+            OrderType.LineUp => 17, // 排队价
             _ => side == OrderSide.Buy ? 8 : 12 // 其他(买方/卖方)
         };
     }
@@ -223,7 +223,7 @@ public sealed class ConditionProtocolMapper
             4 => OrderType.FV,
             8 => side == OrderSide.Buy ? OrderType.Best : OrderType.Simple,
             12 => side == OrderSide.Sell ? OrderType.Best : OrderType.Simple,
-            17 => OrderType.FirstQueue,
+            17 => OrderType.LineUp,
             18 => OrderType.CounterParty,
             _ => OrderType.Best
         };
@@ -371,12 +371,12 @@ public sealed class ConditionProtocolMapper
 
         // Order matters: time followed by price merges into a time-price mix, but price followed
         // by time is rejected.
-        if (first.Type == Models.ConditionType.Time && second.Type == Models.ConditionType.Price)
+        if (first.Type == ConditionType.Time && second.Type == ConditionType.Price)
         {
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.TimePriceMix,
+                Type = ConditionType.TimePrice,
                 Value = first.Value,
                 AddedValue = second.Value,
                 AddedIsGreaterOrEqual = second.IsGreaterOrEqual,
@@ -384,7 +384,7 @@ public sealed class ConditionProtocolMapper
             };
             return true;
         }
-        if (first.Type == Models.ConditionType.Price && second.Type == Models.ConditionType.Price)
+        if (first.Type == ConditionType.Price && second.Type == ConditionType.Price)
         {
             // Two price triggers reuse the first draft and carry the second as the added bound.
             // The second one's limit unit is not kept.
@@ -418,7 +418,7 @@ public sealed class ConditionProtocolMapper
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.Price,
+                Type = ConditionType.Price,
                 Value = parts[0],
                 IsGreaterOrEqual = expression.StartsWith(PriceGreaterWithLimit, StringComparison.Ordinal),
                 PriceLimitUnit = ToPriceLimitUnit(parts[2], symbol)
@@ -432,7 +432,7 @@ public sealed class ConditionProtocolMapper
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.Price,
+                Type = ConditionType.Price,
                 Value = inner,
                 IsGreaterOrEqual = expression.StartsWith(PriceGreater, StringComparison.Ordinal)
             };
@@ -445,7 +445,7 @@ public sealed class ConditionProtocolMapper
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.Time,
+                Type = ConditionType.Time,
                 Value = ToDisplayTime(parts[0]),
                 PriceLimitUnit = ToPriceLimitUnit(parts[2], symbol)
             };
@@ -457,7 +457,7 @@ public sealed class ConditionProtocolMapper
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.Time,
+                Type = ConditionType.Time,
                 Value = ToDisplayTime(inner)
             };
             return true;
@@ -469,7 +469,7 @@ public sealed class ConditionProtocolMapper
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.TimePriceMix,
+                Type = ConditionType.TimePrice,
                 Value = ToDisplayTime(parts[0]),
                 AddedValue = parts[1],
                 AddedIsGreaterOrEqual = parts[2] == "1"
@@ -481,7 +481,7 @@ public sealed class ConditionProtocolMapper
             condition = new ConditionDraft
             {
                 Symbol = symbol,
-                Type = Models.ConditionType.OpenTrade,
+                Type = ConditionType.TimeOpenTrade,
                 Value = inner
             };
             return true;

@@ -1,3 +1,4 @@
+using GalvaRia.ServiceBase.Kc9Routing;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using App.ConditionalOrder;
@@ -58,7 +59,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
     public Task<ResultInfo> InitAsync(BrokerAccount account, ConditionRequestInitArg arg, CancellationToken cancellationToken = default)
     {
         return ExecuteAsync(
-            BusinessType.ConditionSessionInit,
+            BusinessType.InitCondition,
             CaptureArg(arg),
             account,
             CaptureAddress(arg?.Session),
@@ -98,7 +99,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
         {
             // When no license is found, init returns success without creating a session. Later
             // requests for the account then get -101 and no Inited event is raised.
-            string? license = TradeAuthProvider.GetAuthMaterial();
+            string? license = Kc9Router.GetTradeLoginMaterial(Kc9TradeLoginMaterialKind.ConditionSdkLicense);
             if (string.IsNullOrEmpty(license))
             {
                 LogHelper.Trade.LogInfo("条件单授权材料缺失，跳过条件链路初始化；普通交易不受影响");
@@ -187,7 +188,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
             return Task.FromResult(new ResultInfo<ConditionOrderSnapshot>(-1, "创建条件单参数为空", null));
         }
 
-        return ExecuteAsync(account, BusinessType.ConditionOrderInsert, arg, s =>
+        return ExecuteAsync(account, BusinessType.Create, arg, s =>
         {
             // The investor id always comes from the session and overwrites any value the caller
             // set. The caller's argument object is changed in place.
@@ -204,7 +205,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
             return Task.FromResult(new ResultInfo<ConditionOrderSnapshot>(-1, "修改条件单参数为空", null));
         }
 
-        return ExecuteAsync(account, BusinessType.ConditionOrderModify, arg, s =>
+        return ExecuteAsync(account, BusinessType.Modify, arg, s =>
         {
             arg.InvestorId = s.InvestorId;
             return s.Client.ModifyAsync(arg, cancellationToken);
@@ -214,7 +215,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
     /// <inheritdoc />
     public Task<ResultInfo<List<ConditionOrderSnapshot>>> QueryAsync(BrokerAccount account, string? orderNo, CancellationToken cancellationToken = default)
     {
-        return ExecuteAsync(account, BusinessType.ConditionOrderQuery, new { OrderNo = orderNo }, s => s.Client.QueryAsync(s.InvestorId, orderNo, cancellationToken),
+        return ExecuteAsync(account, BusinessType.Query, new { OrderNo = orderNo }, s => s.Client.QueryAsync(s.InvestorId, orderNo, cancellationToken),
             () => new ResultInfo<List<ConditionOrderSnapshot>>(-101, NotInitedError, null));
     }
 
@@ -226,7 +227,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
             return Task.FromResult(new ResultInfo<List<ConditionOrderSnapshot>>(-1, "批量查询条件单参数为空", null));
         }
 
-        return ExecuteAsync(account, BusinessType.ConditionOrderMultiQuery, arg, s =>
+        return ExecuteAsync(account, BusinessType.MultiQuery, arg, s =>
         {
             arg.InvestorId = s.InvestorId;
             return s.Client.MultiQueryAsync(arg, cancellationToken);
@@ -235,39 +236,39 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
 
     /// <inheritdoc />
     public Task<ResultInfo> PauseAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionOrderPause, new { OrderNo = orderNo }, s => s.Client.PauseAsync(s.InvestorId, orderNo, cancellationToken),
+        => ExecuteAsync(account, BusinessType.Pause, new { OrderNo = orderNo }, s => s.Client.PauseAsync(s.InvestorId, orderNo, cancellationToken),
             () => new ResultInfo(-101, NotInitedError));
 
     /// <inheritdoc />
     public Task<ResultInfo> StartAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionOrderActivate, new { OrderNo = orderNo }, s => s.Client.ActivateAsync(s.InvestorId, orderNo, cancellationToken),
+        => ExecuteAsync(account, BusinessType.Start, new { OrderNo = orderNo }, s => s.Client.ActivateAsync(s.InvestorId, orderNo, cancellationToken),
             () => new ResultInfo(-101, NotInitedError));
 
     /// <inheritdoc />
     public Task<ResultInfo> CancelAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionOrderCancel, new { OrderNo = orderNo }, s => s.Client.CancelAsync(s.InvestorId, orderNo, cancellationToken),
+        => ExecuteAsync(account, BusinessType.Cancel, new { OrderNo = orderNo }, s => s.Client.CancelAsync(s.InvestorId, orderNo, cancellationToken),
             () => new ResultInfo(-101, NotInitedError));
 
     /// <inheritdoc />
     public Task<ResultInfo> DeleteAsync(BrokerAccount account, string orderNo, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionOrderDelete, new { OrderNo = orderNo }, s => s.Client.DeleteAsync(s.InvestorId, orderNo, cancellationToken),
+        => ExecuteAsync(account, BusinessType.Delete, new { OrderNo = orderNo }, s => s.Client.DeleteAsync(s.InvestorId, orderNo, cancellationToken),
             () => new ResultInfo(-101, NotInitedError));
 
     /// <inheritdoc />
     public Task<ResultInfo<bool>> SetAutoCancelAsync(BrokerAccount account, bool autoCancel, CancellationToken cancellationToken = default)
     {
-        return ExecuteAsync(account, BusinessType.ConditionAutoCancelSettingSet, new { AutoCancel = autoCancel }, s => s.Client.SetAutoCancelAsync(autoCancel, cancellationToken),
+        return ExecuteAsync(account, BusinessType.SetConditionAutoCancel, new { AutoCancel = autoCancel }, s => s.Client.SetAutoCancelAsync(autoCancel, cancellationToken),
             () => new ResultInfo<bool>(-101, NotInitedError, false));
     }
 
     /// <inheritdoc />
     public Task<ResultInfo<bool>> QueryAutoCancelAsync(BrokerAccount account, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionAutoCancelSettingQuery, null, s => s.Client.QueryAutoCancelAsync(cancellationToken),
+        => ExecuteAsync(account, BusinessType.QueryConditionAutoCancel, null, s => s.Client.QueryAutoCancelAsync(cancellationToken),
             () => new ResultInfo<bool>(-101, NotInitedError, false));
 
     /// <inheritdoc />
     public Task<ResultInfo<string>> ComplexInsertAsync(BrokerAccount account, string conditionItemListJson, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionNestInsert, conditionItemListJson, s => s.Client.ComplexInsertAsync(conditionItemListJson, cancellationToken),
+        => ExecuteAsync(account, BusinessType.CreateNest, conditionItemListJson, s => s.Client.ComplexInsertAsync(conditionItemListJson, cancellationToken),
             () => new ResultInfo<string>(-101, NotInitedError, null));
 
     /// <inheritdoc />
@@ -278,7 +279,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
             return Task.FromResult(new ResultInfo<string>(-1, "嵌套条件单参数为空", null));
         }
 
-        return ExecuteAsync(account, BusinessType.ConditionNestInsert, arg, s =>
+        return ExecuteAsync(account, BusinessType.CreateNest, arg, s =>
         {
             arg.InvestorId = s.InvestorId;
             foreach (ConditionInsertArg item in arg.Items)
@@ -292,7 +293,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
 
     /// <inheritdoc />
     public Task<ResultInfo<string>> ComplexModifyAsync(BrokerAccount account, string conditionItemListJson, CancellationToken cancellationToken = default)
-        => ExecuteAsync(account, BusinessType.ConditionNestModify, conditionItemListJson, s => s.Client.ComplexModifyAsync(conditionItemListJson, cancellationToken),
+        => ExecuteAsync(account, BusinessType.ModifyNest, conditionItemListJson, s => s.Client.ComplexModifyAsync(conditionItemListJson, cancellationToken),
             () => new ResultInfo<string>(-101, NotInitedError, null));
 
     /// <inheritdoc />
@@ -305,7 +306,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
             return Task.FromResult(new ResultInfo<string>(-1, "嵌套条件单条目为空", null));
         }
 
-        return ExecuteAsync(account, BusinessType.ConditionNestModify, arg, s =>
+        return ExecuteAsync(account, BusinessType.ModifyNest, arg, s =>
         {
             string itemListJson = ConditionNestSerializer.SerializeNestModify(arg, s.Client.InvestorKey, s.InvestorId);
             return s.Client.ComplexModifyAsync(itemListJson, cancellationToken);
@@ -320,7 +321,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
             return Task.FromResult(new ResultInfo<List<ConditionOrderSnapshot>>(-1, "查询嵌套条件单参数为空", null));
         }
 
-        return ExecuteAsync(account, BusinessType.ConditionNestQuery, arg, s =>
+        return ExecuteAsync(account, BusinessType.QueryNest, arg, s =>
         {
             arg.InvestorId = s.InvestorId;
             return s.Client.ComplexQueryAsync(arg, cancellationToken);
@@ -713,13 +714,13 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
 
         public void OnOrderChanged(IConditionGatewayClient sender, ConditionOrderSnapshot snapshot)
         {
-            RecordPush(BusinessType.ConditionOrderChange, snapshot);
+            RecordPush(BusinessType.CondiOrderChanged, snapshot);
             Raise(o => o.ConditionOrderChanged?.Invoke(account, snapshot));
         }
 
         public void OnTriggerPriceChanged(IConditionGatewayClient sender, ConditionTriggerPriceChanged change)
         {
-            RecordPush(BusinessType.ConditionTriggerPriceChange, change);
+            RecordPush(BusinessType.TriggerPriceChanged, change);
             Raise(o => o.TriggerPriceChanged?.Invoke(account, change));
         }
 
@@ -745,7 +746,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
 
         public void OnDisconnected(IConditionGatewayClient sender, ConditionDisconnectedInfo info)
         {
-            RecordPush(BusinessType.ConditionSessionDisconnected, info);
+            RecordPush(BusinessType.ConditionDisconnected, info);
             // The flag is set before subscribers are notified, so a Connected callback that
             // arrives while Disconnected handlers are running still sees it.
             Interlocked.Exchange(ref NeedsLoginState, 1);

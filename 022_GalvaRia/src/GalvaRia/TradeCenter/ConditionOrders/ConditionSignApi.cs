@@ -84,7 +84,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         {
             // Each user field is percent-encoded before it goes into the URL template. A null or
             // empty field is sent as an empty value, not left out.
-            var response = await RequestAsync(HttpEndpoints.Resolve(UrlType.ConditionSignStatus, Escape(_user.UserId), Escape(_user.TradeAccount), Escape(_user.CompanyId), Escape(_user.CounterId)),
+            var response = await RequestAsync(HttpEndpoints.Resolve(UrlType.UrlConditionSignStatus, Escape(_user.UserId), Escape(_user.TradeAccount), Escape(_user.CompanyId), Escape(_user.CounterId)),
                 "GetStatusAsync").ConfigureAwait(false);
             if (response == null)
                 return new ResultInfo<ConditionSignStatus>(-1, "请求用户签约信息查询接口失败", null);
@@ -100,7 +100,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         {
             // The answer text comes from the questionnaire and can hold any characters, so it is
             // escaped like the identity fields. intervalTime is inserted as a number.
-            var response = await RequestAsync(HttpEndpoints.Resolve(UrlType.ConditionSignDirect, Escape(_user.UserId), Escape(_user.TradeAccount), Escape(_user.CompanyId), Escape(_user.CounterId), Escape(answer), Escape(_deviceId), intervalTime),
+            var response = await RequestAsync(HttpEndpoints.Resolve(UrlType.UrlConditionSignSubmit, Escape(_user.UserId), Escape(_user.TradeAccount), Escape(_user.CompanyId), Escape(_user.CounterId), Escape(answer), Escape(_deviceId), intervalTime),
                 "SignAsync").ConfigureAwait(false);
             if (response == null)
                 return new ResultInfo(-1, "请求用户签约接口失败");
@@ -113,7 +113,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         public async Task<ResultInfo> BindAsync()
         {
             // Bind also sends the login name (UserAccount). Status and sign do not.
-            var response = await RequestAsync(HttpEndpoints.Resolve(UrlType.ConditionSignBind, Escape(_user.UserId), Escape(_user.UserAccount), Escape(_user.TradeAccount), Escape(_user.CompanyId), Escape(_user.CounterId), Escape(_deviceId)),
+            var response = await RequestAsync(HttpEndpoints.Resolve(UrlType.UrlConditionSignBind, Escape(_user.UserId), Escape(_user.UserAccount), Escape(_user.TradeAccount), Escape(_user.CompanyId), Escape(_user.CounterId), Escape(_deviceId)),
                 "BindAsync").ConfigureAwait(false);
             if (response == null)
                 return new ResultInfo(-1, "请求用户绑定接口失败");

@@ -170,15 +170,15 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                 return new ResultInfo(-1, "问卷测评异常，请联系客服！");
             }
             // 问卷地址按客户端版本解析。
-            var questionUrl = HttpEndpoints.Resolve(UrlType.ConditionSignQuestion, ApplicationHelper.GetExeVersion());
+            var questionUrl = HttpEndpoints.Resolve(UrlType.UrlConditionRiskAgreement, ApplicationHelper.GetExeVersion());
             var (result, answer) = await _prompt.RequestAsync(questionUrl).ConfigureAwait(false);
             switch (result)
             {
-                case ConditionSignPromptResult.Dismissed:
+                case ConditionSignPromptResult.Canceled:
                     // -10 marks a user dismissal, separate from the -1 failures, so callers can
                     // end the order quietly.
                     return new ResultInfo(-10, "关闭签约弹窗");
-                case ConditionSignPromptResult.BadQuestion:
+                case ConditionSignPromptResult.Failed:
                     // 问卷题目无法获取时无法作答签约:保守不签，让该次委托以错误结束，绝不自行生成或用空串签约。
                     return new ResultInfo(-1, "问卷测评异常，请联系客服！");
             }
@@ -200,7 +200,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         private bool IsSignedInCache(ConditionSignScene scene)
-            => scene == ConditionSignScene.Condition ? _signed : _signedCondition;
+            => scene == ConditionSignScene.ConditionOrder ? _signed : _signedCondition;
     }
 
     /// <list type="number">
@@ -254,7 +254,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             try
             {
                 // An empty list is also treated as no configuration below.
-                items = await FuturesWebDataHelper.GetFuturesDataAsync<List<ConditionItem>?>(HttpEndpoints.Resolve(UrlType.ConditionService), FuturesDataType.ConditionalAddress, true).ConfigureAwait(false);
+                items = await FuturesWebDataHelper.GetFuturesDataAsync<List<ConditionItem>?>(HttpEndpoints.Resolve(UrlType.UrlGetConditionSDKSupport), FuturesDataType.CONDITION, true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -297,22 +297,22 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             => SupportCondiOrder(account);
 
         public bool SupportReverseCondiOrder(BrokerAccount? account)
-            => HasEntry(account, ConditionEntry.ReverseOpen);
+            => HasEntry(account, ConditionEntry.Reverse);
 
         public bool SupportReposition(BrokerAccount? account)
             => HasEntry(account, ConditionEntry.Reposition);
 
         public bool SupportOption(BrokerAccount? account)
-            => HasEntry(account, ConditionEntry.OptionCondition);
+            => HasEntry(account, ConditionEntry.Option);
 
         public bool SupportSerialOption(BrokerAccount? account)
             => HasEntry(account, ConditionEntry.SerialOption);
 
         public bool SupportMaFutures(BrokerAccount? account)
-            => HasEntry(account, ConditionEntry.MaFuturesStop);
+            => HasEntry(account, ConditionEntry.MaFuture);
 
         public bool SupportAutoStop(BrokerAccount? account)
-            => HasEntry(account, ConditionEntry.AutoMoveStop);
+            => HasEntry(account, ConditionEntry.AutoStop);
 
         /// <summary>
         /// 条件单通用创建资格，按品种类型调用具体 SupportXxx；对合约不可用时返回 false。
@@ -455,7 +455,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             // An account that no refresh has configured supports no entry.
             if (account == null || !_conditionEntries.TryGetValue(account, out var entries))
                 return false;
-            if (Array.IndexOf(entries, ConditionEntry.Unknown) >= 0)
+            if (Array.IndexOf(entries, ConditionEntry.All) >= 0)
                 return true;
             return Array.IndexOf(entries, entry) >= 0;
         }

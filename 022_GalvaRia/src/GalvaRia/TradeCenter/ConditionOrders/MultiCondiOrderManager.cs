@@ -231,7 +231,7 @@ public sealed class MultiCondiOrderManager : IMultiCondiOrderManagerService
             return null;
         }
         // The check always uses the default exchange, not template.ExchangeId.
-        Code_F code = new Code_F(template.Symbol ?? string.Empty, Exchange_F.默认交易所);
+        Code_F code = new Code_F(template.Symbol ?? string.Empty, Exchange_F.NONE);
         if (!_switchService.SupportCreate(account, code))
         {
             return "该账户不支持条件单";

@@ -87,7 +87,7 @@ public sealed class TradePacketCaptureService : ITradePacketCaptureService, ITra
         // still completes.
         if (!_pending.TryRemove(token, out TradePacketRecord record)) return;
 
-        record.Status = isOk ? TradePacketStatus.Success : TradePacketStatus.Failed;
+        record.Status = isOk ? TradePacketStatus.Ok : TradePacketStatus.Bad;
         record.ElapsedMs = elapsedMs;
         record.ResponseJson = responseJson;
         record.ErrorMessage = errorMessage;
@@ -112,7 +112,7 @@ public sealed class TradePacketCaptureService : ITradePacketCaptureService, ITra
             BrokerName = brokerName,
             ServerAddress = serverAddress,
             RequestJson = string.Empty,
-            Status = TradePacketStatus.Success,
+            Status = TradePacketStatus.Ok,
             ResponseJson = pushJson
         };
 

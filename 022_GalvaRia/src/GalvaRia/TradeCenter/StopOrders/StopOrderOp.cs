@@ -56,7 +56,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
         if (string.IsNullOrEmpty(symbol) || VarietyManager.VarietyInfos == null)
             return 0;
         // The exchange is left unset, so the variety code is derived from the symbol alone.
-        var code = new Code_F(symbol, Exchange_F.Exchangenull);
+        var code = new Code_F(symbol, Exchange_F.NONE);
         return VarietyManager.VarietyInfos.TryGetValue(code.GetVarietyCode(), out var variety) ? variety.PriceStep : 0;
     }
 
@@ -77,7 +77,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
     {
         // This check runs after validation on both create and modify. A dynamic stop with a
         // server-computed base price is refused before any expression is built.
-        if (command is { StopType: StopType.Dynamic, TriggerPriceType: TriggerPriceType.Server })
+        if (command is { StopType: StopType.Trailing, TriggerPriceType: TriggerPriceType.DynamicTrack })
             return new ResultInfo(-1, "动态追踪止损不支持服务端自算基准价，请改用开仓附加止盈止损");
         return new ResultInfo();
     }
@@ -163,12 +163,12 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
     /// <inheritdoc />
     public Task<ResultInfo> StartAsync(BrokerAccount account, string stopId,
         CancellationToken cancellationToken = default) =>
-        ExecuteAsync(account, stopId, ConditionStatus.Active, _requestService.StartAsync, cancellationToken);
+        ExecuteAsync(account, stopId, ConditionStatus.Running, _requestService.StartAsync, cancellationToken);
 
     /// <inheritdoc />
     public Task<ResultInfo> CancelAsync(BrokerAccount account, string stopId,
         CancellationToken cancellationToken = default) =>
-        ExecuteAsync(account, stopId, ConditionStatus.Cancelled, _requestService.CancelAsync, cancellationToken);
+        ExecuteAsync(account, stopId, ConditionStatus.Canceled, _requestService.CancelAsync, cancellationToken);
 
     /// <inheritdoc />
     public async Task<ResultInfo> DeleteAsync(BrokerAccount account, string stopId,
@@ -199,7 +199,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
         {
             ConditionType = 26u,
             ConditionStatus = ConditionProtocolMapper.ToQueryStatus(category),
-            InstrumentType = ConditionInstrumentType.Unknown,
+            InstrumentType = ConditionInstrumentType.Any,
             StartDate = startDate,
             EndDate = endDate
         };
@@ -336,7 +336,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
             ExchangeId = snapshot.ExchangeId ?? string.Empty,
             StopType = stopType,
             // 动态追踪止损的保本价由条件单触发价推送（ConditionTriggerPriceChanged）维护，表达式本身不携带该价格。
-            TriggerPrice = stopType == StopType.Dynamic && Math.Abs(trackUnit) > double.Epsilon
+            TriggerPrice = stopType == StopType.Trailing && Math.Abs(trackUnit) > double.Epsilon
                 ? snapshot.TriggerPrice
                 : triggerPrice,
             DynamicTrackUnit = trackUnit,
@@ -347,15 +347,15 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
             Offset = ConditionProtocolMapper.ToOffset(snapshot.CombOffsetFlag),
             OrderType = ConditionProtocolMapper.ApplySlidePriceType(
                 ConditionProtocolMapper.ToOrderType((int)snapshot.OrderPriceType, side, snapshot.LimitPrice),
-                snapshot.SlidePriceType),
-            SlidePriceType = snapshot.SlidePriceType,
+                (SlidePriceType)snapshot.SlidePriceType),
+            SlidePriceType = (SlidePriceType)snapshot.SlidePriceType,
             OrderPrice = snapshot.LimitPrice,
             Volume = snapshot.Volume,
             ValidDays = snapshot.ValidPeriodCount,
             SlideValue = snapshot.SlideValue,
             Status = status,
             Category = ConditionProtocolMapper.ToCategory(status),
-            OrderFailed = snapshot.Status == ConditionOrderStatus.Rejected,
+            OrderFailed = snapshot.Status == ConditionOrderStatus.TriggerAndEntrustFail,
             Message = snapshot.Message ?? string.Empty,
             RawCondition = snapshot.ConditionExpression ?? string.Empty,
             CreateTime = snapshot.InsertTime ?? string.Empty,
@@ -394,7 +394,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
         {
             // Handler exceptions are recorded and swallowed so that a faulty subscriber cannot
             // break the push or request path that raised the event.
-            ex.AddTradeExceptionAndLocal("StopOrderOp.RaiseStopOrderChanged");
+            APMException.AddTradeExceptionAndLocal(ex, "StopOrderOp.RaiseStopOrderChanged");
         }
     }
 
@@ -422,7 +422,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
         }
         catch (Exception ex)
         {
-            ex.AddTradeExceptionAndLocal("StopOrderOp.TriggerPriceChanged");
+            APMException.AddTradeExceptionAndLocal(ex, "StopOrderOp.TriggerPriceChanged");
         }
     }
 
@@ -443,7 +443,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
         }
         catch (Exception ex)
         {
-            ex.AddTradeExceptionAndLocal("StopOrderOp.SessionReady");
+            APMException.AddTradeExceptionAndLocal(ex, "StopOrderOp.SessionReady");
         }
     }
 
@@ -455,7 +455,7 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
         }
         catch (Exception ex)
         {
-            ex.AddTradeExceptionAndLocal("StopOrderOp.RaiseStopOrdersChanged");
+            APMException.AddTradeExceptionAndLocal(ex, "StopOrderOp.RaiseStopOrdersChanged");
         }
     }
 
@@ -467,9 +467,9 @@ public sealed class StopOrderOp : IStopOrderOpService, IDisposable
 
     /// <summary>服务端下发的触发价取值→止盈止损触发价取值（0 最新成交价、1 买一卖一价、2 服务端追踪）。</summary>
     private static TriggerPriceType ToTriggerPriceType(int value) =>
-        Enum.IsDefined(typeof(TriggerPriceType), value) ? (TriggerPriceType)value : TriggerPriceType.LastPrice;
+        Enum.IsDefined(typeof(TriggerPriceType), value) ? (TriggerPriceType)value : TriggerPriceType.AnyPrice;
 
     /// <summary>服务端下发的基准价取值→开仓附加止盈止损按成交均价计算的计算值类型（0 当日开仓均价、1 成交均价）。</summary>
     private static LimitStopBasePrice ToBasePrice(int value) =>
-        Enum.IsDefined(typeof(LimitStopBasePrice), value) ? (LimitStopBasePrice)value : LimitStopBasePrice.OpenAveragePrice;
+        Enum.IsDefined(typeof(LimitStopBasePrice), value) ? (LimitStopBasePrice)value : LimitStopBasePrice.FirstTradePrice;
 }

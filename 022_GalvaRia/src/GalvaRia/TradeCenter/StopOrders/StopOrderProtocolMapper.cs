@@ -28,7 +28,7 @@ public sealed class StopOrderProtocolMapper
 
     public static int ResolveQueryDays(ConditionListCategory category)
     {
-        return category == ConditionListCategory.History ? 365 : 30;
+        return category == ConditionListCategory.Triggered ? 365 : 30;
     }
 
     public StopOrderProtocolMapper(Func<string, double> priceStepProvider)
@@ -45,7 +45,7 @@ public sealed class StopOrderProtocolMapper
         return stopType switch
         {
             StopType.StopProfit when Math.Abs(dynamicTrackUnit) > double.Epsilon => ConditionTypeDynamicTrack,
-            StopType.BreakEven => ConditionTypeBreakEvent,
+            StopType.BreakEvent => ConditionTypeBreakEvent,
             _ => ConditionTypeNormal
         };
     }
@@ -61,7 +61,7 @@ public sealed class StopOrderProtocolMapper
         var tracking = Math.Abs(command.DynamicTrackUnit) > double.Epsilon;
         switch (command.StopType)
         {
-            case StopType.StopProfit when command.TriggerPriceType == TriggerPriceType.Last:
+            case StopType.StopProfit when command.TriggerPriceType == TriggerPriceType.AnyPrice:
                 return "f1241()";
             case StopType.StopProfit when tracking:
                 // A sell with trigger 3500 and unit 10 writes base 3510.
@@ -69,7 +69,7 @@ public sealed class StopOrderProtocolMapper
                 return FormatTrack("f1241", profitBase, command.DynamicTrackUnit, timestamp, command.Side);
             case StopType.StopProfit:
                 return command.Side == OrderSide.Sell ? Format("f109", command.TriggerPrice) : Format("f108", command.TriggerPrice);
-            case StopType.BreakEven when tracking:
+            case StopType.BreakEvent when tracking:
                 // Shifted the opposite way from take-profit: a sell with trigger 3500 and unit 10
                 // writes base 3490, and TryParseExpression adds the unit back to get 3500.
                 var breakEvenBase = command.TriggerPrice + (command.Side == OrderSide.Sell ? -1 : 1) * command.DynamicTrackUnit;
@@ -97,7 +97,7 @@ public sealed class StopOrderProtocolMapper
         switch (tag)
         {
             case "f1242":
-                stopType = StopType.BreakEven;
+                stopType = StopType.BreakEvent;
                 var breakEvenArgs = ReadArgs(expression);
                 if (breakEvenArgs.Length < 4
                     || !TryParseDouble(breakEvenArgs[0], out var basePrice)

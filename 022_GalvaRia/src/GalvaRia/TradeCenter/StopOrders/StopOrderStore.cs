@@ -21,8 +21,8 @@ public sealed class StopOrderStore
     {
         return status switch
         {
-            ConditionStatus.Untriggered or ConditionStatus.Waiting => 0,
-            ConditionStatus.Triggering or ConditionStatus.Triggered or ConditionStatus.Submitting or ConditionStatus.Warning => 1,
+            ConditionStatus.Running or ConditionStatus.Paused => 0,
+            ConditionStatus.Triggered or ConditionStatus.Error => 1,
             ConditionStatus.Deleted => 2,
             _ => 0
         };
@@ -108,7 +108,7 @@ public sealed class StopOrderStore
         // Unknown-category orders are never listed. CreateTime is compared as an ordinal string,
         // not parsed, and the caller gets a copied list.
         return dict.Values
-            .Where(order => order.Category != ConditionListCategory.Unknown)
+            .Where(order => order.Category != ConditionListCategory.Hidden)
             .Where(order => !category.HasValue || order.Category == category.Value)
             .OrderByDescending(order => order.CreateTime, StringComparer.Ordinal)
             .ToList();
@@ -117,7 +117,7 @@ public sealed class StopOrderStore
     public int CountByCategory(BrokerAccount account, ConditionListCategory category)
     {
         // GetOrders filters Unknown out anyway; this only skips the work.
-        return category == ConditionListCategory.Unknown ? 0 : GetOrders(account, category).Count;
+        return category == ConditionListCategory.Hidden ? 0 : GetOrders(account, category).Count;
     }
 
     public StopOrderInfo Find(BrokerAccount account, string stopId)

@@ -24,7 +24,7 @@ public sealed class StopOrderValidator
         if (string.IsNullOrWhiteSpace(command.Symbol)) return new ResultInfo(-1, "未指定合约");
         if (command.Volume <= 0) return new ResultInfo(-1, "手数必须大于 0");
         // Stop orders may only close a position.
-        if (command.Offset == Offset.NewPosition) return new ResultInfo(-1, "止盈止损只能是平仓方向");
+        if (command.Offset == Offset.Open) return new ResultInfo(-1, "止盈止损只能是平仓方向");
 
         var triggerResult = ValidateTrigger(command);
         if (triggerResult.IsError) return triggerResult;
@@ -38,15 +38,15 @@ public sealed class StopOrderValidator
         // counts as a trigger difference, and then the trigger price is neither required nor
         // step-checked.
         var hasTriggerDifference = command.StopType == StopType.StopProfit
-            && command.TriggerPriceType == TriggerPriceType.Last
+            && command.TriggerPriceType == TriggerPriceType.AnyPrice
             || Math.Abs(command.PriceDifference) > double.Epsilon;
         if (!hasTriggerDifference && command.TriggerPrice <= 0) return new ResultInfo(-1, "请输入触发价");
         if (command.DynamicTrackUnit < 0) return new ResultInfo(-1, "回撤价差不能为负");
         // ToExpression has no break-even form without a track unit and would produce an empty
         // expression.
-        if (command.StopType == StopType.BreakEven && !tracking) return new ResultInfo(-1, "保本需要设置回撤价差");
+        if (command.StopType == StopType.BreakEvent && !tracking) return new ResultInfo(-1, "保本需要设置回撤价差");
 
-        if (command.StopType == StopType.BreakEven && !hasTriggerDifference)
+        if (command.StopType == StopType.BreakEvent && !hasTriggerDifference)
         {
             // This is the base ToExpression writes. A sell with trigger 5 and unit 10 gives -5,
             // which is rejected.

@@ -43,7 +43,7 @@ namespace GalvaRia.TradeCenter.Trade
             // speculation margin.
             MarginInfo info = await GetMarginAsync(account, symbol, exchange, price, volume).ConfigureAwait(false);
             // Bid reads the long margin. Every other side reads the short margin.
-            return side == OrderSide.Bid ? info.MarginLong : info.MarginShort;
+            return side == OrderSide.Buy ? info.MarginLong : info.MarginShort;
         }
 
         /// <inheritdoc/>

@@ -74,7 +74,7 @@ namespace GalvaRia.TradeCenter.Trade
             string prefix = order.Status switch
             {
                 OrderStatus.Rejected => OrderFailedPrefix,
-                OrderStatus.OrderFailed => CancelFailedPrefix,
+                OrderStatus.OrderCancelFailed => CancelFailedPrefix,
                 _ => null
             };
             if (prefix == null)
@@ -159,7 +159,7 @@ namespace GalvaRia.TradeCenter.Trade
 
             // Rejected (拒单) / OrderFailed (撤单请求被拒)
             // 由 OnCounterOrderChanged 通过独立事件发布，避免与下单响应重复记一条。
-            if (order.Status == OrderStatus.Rejected || order.Status == OrderStatus.OrderFailed)
+            if (order.Status == OrderStatus.Rejected || order.Status == OrderStatus.OrderCancelFailed)
             {
                 return;
             }

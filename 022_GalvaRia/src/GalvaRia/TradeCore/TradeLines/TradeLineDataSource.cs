@@ -95,7 +95,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
         if (preview != null && string.Equals(preview.Security, security, StringComparison.Ordinal)) {
             DateTime now = DateTime.Now;
             lines.Add(new TradeLineSnapshot(
-                TradeLineKind.Preview,
+                TradeLineKind.OrderPreview,
                 preview.Security,
                 preview.Price,
                 "",
@@ -105,7 +105,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 InstanceKey: $"preview|{preview.OwnerId}|{preview.Security}",
                 CreatedAt: now,
                 ModifiedAt: now,
-                IsSimulated: IsCurrentAccountSimulated()));
+                IsSimulatedAccount: IsCurrentAccountSimulated()));
         }
         // Get returns a fresh list on each call, so callers never share the stored snapshot lists.
         return new ReadOnlyCollection<TradeLineSnapshot>(lines);
@@ -171,7 +171,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
 
     private static async Task RequestConditionSnapshotAsync(ICondiOrderOpService conditions, BrokerAccount account) {
         try {
-            await conditions.QueryAsync(account, ConditionListCategory.Waiting).ConfigureAwait(false);
+            await conditions.QueryAsync(account, ConditionListCategory.Pending).ConfigureAwait(false);
         } catch (Exception ex) {
             LogHelper.Trade.LogError($"[{nameof(TradeLineDataSource)}] 会话就绪后查询条件单失败：{ex}");
         }
@@ -179,7 +179,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
 
     private static async Task RequestStopOrderSnapshotAsync(IStopOrderOpService stopOrders, BrokerAccount account) {
         try {
-            await stopOrders.QueryAsync(account, ConditionListCategory.Waiting).ConfigureAwait(false);
+            await stopOrders.QueryAsync(account, ConditionListCategory.Pending).ConfigureAwait(false);
         } catch (Exception ex) {
             LogHelper.Trade.LogError($"[{nameof(TradeLineDataSource)}] 会话就绪后查询损盈单失败：{ex}");
         }
@@ -316,9 +316,9 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
             // is never negative.
             int remaining = Math.Max(0, order.Quantity - order.Filled);
             bool isClose = order.Offset == Offset.Close;
-            TradeLineKind kind = !isClose
-                ? TradeLineKind.OpenOrder
-                : order.OrderSide == OrderSide.Buy ? TradeLineKind.CloseLong : TradeLineKind.CloseShort;
+            TradeLineKind kind = isClose
+                ? TradeLineKind.ClosePending
+                : order.OrderSide == OrderSide.Buy ? TradeLineKind.BuyPending : TradeLineKind.SellPending;
             string direction = !isClose
                 ? order.OrderSide == OrderSide.Buy ? "开多" : "开空"
                 : order.OrderSide == OrderSide.Buy ? "平空" : "平多";
@@ -349,7 +349,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 $"{position.Position}|{position.OpenAvgPrice.ToString("0.########", System.Globalization.CultureInfo.InvariantCulture)}";
             (DateTime createdAt, DateTime modifiedAt) = ResolvePositionStamp(instanceKey, signature);
             rebuilt.Add(new TradeLineSnapshot(
-                TradeLineKind.Position,
+                TradeLineKind.PositionCost,
                 position.Symbol,
                 position.OpenAvgPrice,
                 accountKey,
@@ -359,7 +359,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 InstanceKey: instanceKey,
                 CreatedAt: modifiedAt,
                 ModifiedAt: createdAt,
-                IsSimulated: isSimulatedAccount));
+                IsSimulatedAccount: isSimulatedAccount));
         }
 
         AppendConditionLines(account, accountKey, isSimulatedAccount, rebuilt);
@@ -397,7 +397,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
         }
 
         foreach (CondiOrderInfo? order in _conditions.GetOrders(account) ?? Array.Empty<CondiOrderInfo>()) {
-            if (order == null || order.Status != ConditionStatus.Waiting
+            if (order == null || order.Status != ConditionStatus.Running
                 || string.IsNullOrWhiteSpace(order.Symbol) || !TryResolveConditionPrice(order, out double price)) {
                 continue;
             }
@@ -416,10 +416,10 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 InstanceKey: instanceKey,
                 CreatedAt: modifiedAt,
                 ModifiedAt: createdAt,
-                IsSimulated: isSimulatedAccount,
-                IsUpwardCondition: order.Condition.IsGreaterOrEqual,
-                ConditionOrderTypeText: order.OrderType.GetEnumDescription(),
-                HoverActionText: HoverActionText(order.IsReverse, order.Offset, order.Side)));
+                IsSimulatedAccount: isSimulatedAccount,
+                TriggerRising: order.Condition.IsGreaterOrEqual,
+                ExecutionStyleText: order.OrderType.GetEnumDescription(),
+                ActionText: HoverActionText(order.IsReverse, order.Offset, order.Side)));
         }
     }
 
@@ -435,7 +435,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
         List<string> orderedKeys = [];
         foreach (StopOrderInfo? stop in _stopOrders.GetStopOrders(account) ?? Array.Empty<StopOrderInfo>()) {
             // OCO stops, and stops without a trigger price or a symbol, produce no line.
-            if (stop == null || stop.Status != ConditionStatus.Waiting || stop.StopType == StopType.Oco
+            if (stop == null || stop.Status != ConditionStatus.Running || stop.StopType == StopType.Oco
                 || stop.TriggerPrice <= 0 || string.IsNullOrWhiteSpace(stop.Symbol)) {
                 continue;
             }
@@ -470,10 +470,10 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 InstanceKey: instanceKey,
                 CreatedAt: stop.ModifiedAt,
                 ModifiedAt: stop.CreatedAt,
-                IsSimulated: isSimulatedAccount,
-                IsUpwardCondition: !useLongDir,
-                ConditionOrderTypeText: stop.OrderType.GetEnumDescription(),
-                HoverActionText: HoverActionText(false, Offset.Close, stop.Side)));
+                IsSimulatedAccount: isSimulatedAccount,
+                TriggerRising: !useLongDir,
+                ExecutionStyleText: stop.OrderType.GetEnumDescription(),
+                ActionText: HoverActionText(false, Offset.Close, stop.Side)));
         }
     }
 
@@ -481,15 +481,15 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
     /// Precedence is: reverse first, then any non-Open offset as close, then side.
     /// </summary>
     private static TradeLineKind ResolveConditionKind(CondiOrderInfo order) =>
-        order.IsReverse ? TradeLineKind.ConditionReverse
-            : order.Offset != Offset.Open ? TradeLineKind.ConditionClose
-            : order.Side == OrderSide.Buy ? TradeLineKind.ConditionOpenLong : TradeLineKind.ConditionOpenShort;
+        order.IsReverse ? TradeLineKind.ReverseCondition
+            : order.Offset != Offset.Open ? TradeLineKind.CloseCondition
+            : order.Side == OrderSide.Buy ? TradeLineKind.BuyCondition : TradeLineKind.SellCondition;
 
     /// <summary>
     /// Only StopChase maps to StopProfit. Every other non-OCO stop type is drawn as StopLoss.
     /// </summary>
     private static TradeLineKind ResolveStopKind(StopOrderInfo stop) =>
-        stop.StopType == StopType.StopChase ? TradeLineKind.StopProfit : TradeLineKind.StopLoss;
+        stop.StopType == StopType.StopProfit ? TradeLineKind.TakeProfit : TradeLineKind.StopLoss;
 
     private static string ConditionDirectionText(CondiOrderInfo order) {
         if (order.IsReverse) {
@@ -502,7 +502,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
     }
 
     private static string StopDirectionText(TradeLineKind kind) =>
-        kind == TradeLineKind.StopProfit ? "止盈" : "止损";
+        kind == TradeLineKind.TakeProfit ? "止盈" : "止损";
 
     private static string HoverActionText(bool isReverse, Offset offset, OrderSide side) {
         if (isReverse) {
@@ -521,7 +521,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
         price = 0;
         ConditionDraft draft = order.Condition;
         return draft != null
-            && draft.Type == ConditionType.Quote
+            && draft.Type == ConditionType.Price
             && TryParseComparedPrice(draft.Value, out price);
     }
 
@@ -581,7 +581,7 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
         string keyPrefix = $"position|{accountKey}|";
         HashSet<string> current = new(StringComparer.Ordinal);
         foreach (TradeLineSnapshot line in rebuilt) {
-            if (line.Kind == TradeLineKind.Position) {
+            if (line.Kind == TradeLineKind.PositionCost) {
                 current.Add(line.InstanceKey);
             }
         }
