@@ -176,7 +176,7 @@ namespace GalvaRia.TradeCenter
                 return orderArgs;
 
             Code_F code = new(position.Symbol, position.Exchange);
-            var side = position.PosSide == PosSide.Long ? OrderSide.Buy : OrderSide.Sell;
+            var side = position.PosSide == PosSide.Long ? OrderSide.Sell : OrderSide.Buy;
 
             // Exchanges other than INE and CZCE get one Close order for the whole requested
             // volume, with no today/earlier split and no check against available volume.
