@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using GalvaRia.Business.DiyArbitrage;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Model;
-using GalvaRia.Widgets.Component.SecurityPaintGridFunctions;
 namespace GalvaRia.Widgets.Component;
 
 /// <summary>

@@ -3,7 +3,6 @@ using GalvaRia.Business.DiyArbitrage;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Widgets.Component.SecurityPaintGridFunctions;
 namespace GalvaRia.Widgets.Component;
 
 /// <summary>

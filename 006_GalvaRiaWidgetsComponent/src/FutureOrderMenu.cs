@@ -4,7 +4,6 @@ using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Widgets.Component.SecurityPaintGridFunctions;
 namespace GalvaRia.Widgets.Component;
 
 /// <summary>

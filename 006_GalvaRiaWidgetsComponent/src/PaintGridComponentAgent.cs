@@ -7,7 +7,6 @@ using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Business.DiyArbitrage;
 using GalvaRia.Business.WatchList;
-using GalvaRia.Interface.Base;
 using GalvaRia.Interface.Notes;
 using GalvaRia.Interface.QuoteMark;
 using GalvaRia.Interface.SecurityPaintGrid;

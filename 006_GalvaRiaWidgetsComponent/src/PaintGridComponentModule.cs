@@ -1,6 +1,8 @@
 using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Interface;
+// The paint grid control lives in GalvaRia.Widgets, above this part; the attributes name it by the interface it implements.
+using PaintGrid = GalvaRia.Interface.SecurityPaintGrid.ISecurityGrid;
 
 namespace GalvaRia.Widgets.Component;
 

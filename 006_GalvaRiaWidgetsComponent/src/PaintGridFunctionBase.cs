@@ -2,7 +2,6 @@ using GalvaRia.Business.Layout;
 using GalvaRia.Interface.SecurityPaintGrid;
 using System.Collections.Generic;
 using Avalonia;
-using GalvaRia.Interface.Element;
 using GalvaRia.UI;
 
 namespace GalvaRia.Widgets.Component

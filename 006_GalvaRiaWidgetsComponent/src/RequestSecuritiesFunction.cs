@@ -9,7 +9,6 @@ using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Model;
-using GalvaRia.UI.Interfaces;
 using Avalonia.Threading;
 using GalvaRia.Logging;
 using SortOrder = GalvaRia.Model.SortOrder;

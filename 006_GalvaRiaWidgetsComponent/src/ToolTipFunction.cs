@@ -11,7 +11,6 @@ using GalvaRia.Interface.Notes;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
-using GalvaRia.Widgets.Component.SecurityPaintGridFunctions;
 using GalvaRia.Interface.SecurityPaintGrid;
 using MarketTypeExtension = GalvaRia.ServiceBase.MarketData.MarketTypeExtension;
 using QuoteFields = GalvaRia.ServiceBase.MarketData.QuoteFields;

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using System.Runtime.CompilerServices;
 
 namespace GalvaRia.CompositeControl;

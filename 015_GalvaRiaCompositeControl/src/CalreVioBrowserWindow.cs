@@ -1,6 +1,4 @@
 using GalvaRia.CompositeControl;
-using GalvaRia.ServiceBase.BrowserView;
-using GalvaRia.ServiceBase.Settings;
 using GalvaRia.UI;
 
 namespace GalvaRia.CompositeControl;

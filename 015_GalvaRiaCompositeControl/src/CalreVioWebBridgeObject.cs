@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using GalvaRia.ServiceBase.Logging;
 
 namespace GalvaRia.CompositeControl;
 

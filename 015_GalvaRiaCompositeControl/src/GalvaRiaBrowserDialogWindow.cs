@@ -24,9 +24,9 @@ internal sealed class GalvaRiaBrowserDialogWindow : GalvaRiaWindow, CalreVioBrow
     public GalvaRiaBrowserDialogWindow(GalvaRiaBrowserOptions options)
         : base(
             string.IsNullOrWhiteSpace(options.Title) ? "内嵌浏览器" : options.Title,
-            windowWidth: NormalizeMetric(options.WindowWidth, 960d),
-            windowHeight: NormalizeMetric(options.WindowHeight, 720d),
-            allowWindowResize: options.AllowResize,
+            width: NormalizeMetric(options.WindowWidth, 960d),
+            height: NormalizeMetric(options.WindowHeight, 720d),
+            canResize: options.AllowResize,
             showTitleBar: options.ShowTitleBar)
     {
         _options = options;

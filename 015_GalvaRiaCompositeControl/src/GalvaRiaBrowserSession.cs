@@ -38,7 +38,7 @@ internal sealed class GalvaRiaBrowserSession : IDisposable
     {
         // Only the Human profile is supported; any other profile is rejected before any state is
         // set up.
-        if (policy.Profile != GalvaRiaBrowserProfile.Human)
+        if (policy.Profile != GalvaRiaBrowserSessionProfile.Human)
         {
             throw new ArgumentOutOfRangeException(nameof(policy));
         }

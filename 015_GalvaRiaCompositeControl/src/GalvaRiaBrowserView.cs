@@ -128,6 +128,20 @@ public sealed class GalvaRiaBrowserView : Grid
     public event EventHandler? ReattachedToVisualTree;
 
     /// <summary>
+    /// Raised on the UI thread after the bridge session has prepared an allowed page (scripts
+    /// injected after navigation completed).
+    /// </summary>
+    public event EventHandler? PagePrepared;
+
+    /// <summary>
+    /// Counts native adapter creations, so diagnostics can tell whether a script result still
+    /// belongs to the current adapter.
+    /// </summary>
+    internal int DiagnosticAdapterVersion { get; private set; }
+
+    internal void NotifyPagePrepared() => PagePrepared?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>
     /// 构造函数
     /// </summary>
     public GalvaRiaBrowserView(GalvaRiaBrowserOptions options)
@@ -629,6 +643,7 @@ public sealed class GalvaRiaBrowserView : Grid
         // any later adapter restores the pending URL.
         var initialNavigate = _hasNavigatedInitialUrl == false;
         _hasNativeAdapterCreated = true;
+        DiagnosticAdapterVersion++;
         if (OperatingSystem.IsMacOS())
         {
             // Must come after _hasNativeAdapterCreated is set, because ApplyDohProxyToLiveAdapter
@@ -1340,7 +1355,7 @@ public sealed class GalvaRiaBrowserView : Grid
                     {
                         ProxyType.System => string.Empty,
                         // DoH 关闭且用户使用直连时显式清除 WebView2 自动代理发现。
-                        ProxyType.Direct => " --no-proxy-server",
+                        ProxyType.None => " --no-proxy-server",
                         _ => throw new InvalidOperationException("WebView custom proxy forwarding is unavailable")
                     });
             AppliedDohProxyPort = proxyPort;

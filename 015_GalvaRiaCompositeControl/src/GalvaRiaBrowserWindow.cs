@@ -20,10 +20,10 @@ internal sealed class GalvaRiaBrowserWindow : GalvaRiaWindow, CalreVioBrowserWin
 
     public GalvaRiaBrowserWindow(GalvaRiaBrowserOptions options)
         : base(string.IsNullOrWhiteSpace(options.Title) ? "内嵌浏览器" : options.Title,
-            windowWidth: NormalizeMetric(options.WindowWidth, DefaultWindowWidth),
-            windowHeight: NormalizeMetric(options.WindowHeight, DefaultWindowHeight),
-            canBeResized: options.AllowResize,
-            closeMode: GalvaRiaWindowCloseMode.Close,
+            width: NormalizeMetric(options.WindowWidth, DefaultWindowWidth),
+            height: NormalizeMetric(options.WindowHeight, DefaultWindowHeight),
+            canResize: options.AllowResize,
+            closeMode: GalvaRiaWindowCloseMode.Dispose,
             showInTaskbar: true,
             showTitleBar: options.ShowTitleBar)
     {
@@ -31,7 +31,7 @@ internal sealed class GalvaRiaBrowserWindow : GalvaRiaWindow, CalreVioBrowserWin
         MinWidth = NormalizeMetric(options.MinWindowWidth, DefaultMinWindowWidth);
         MinHeight = NormalizeMetric(options.MinWindowHeight, DefaultMinWindowHeight);
         TitleAlignment = GalvaRiaWindowTitleAlignment.Left;
-        ShowWindowInTaskbar = true;
+        ShowInTaskbar = true;
         WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner;
         // A fixed-size window also hides maximize, so its size can only come from the options.
         if (!options.AllowResize)

@@ -6,7 +6,6 @@ using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Business;
 using GalvaRia.Business.Authentication;
 using GalvaRia.CompositeControl.Community;
-using GalvaRia.Http.Com10jqka.DataQuery;
 using GalvaRia.Interface.CloudWarn;
 using GalvaRia.Interface.Gms;
 using GalvaRia.Interface.Quote;
@@ -246,7 +245,7 @@ internal sealed class GalvaRiaCloudWarnWebBridgeObject : GalvaRiaWebBridgeObject
         {
             var deleted = await cloudWarnService.DeleteDrawingPriceWarnAsync(security, warnId)
                 .ConfigureAwait(false);
-            if (!deleted)
+            if (deleted.IsError)
             {
                 failedIds.Add(warnId);
             }
@@ -455,8 +454,8 @@ internal sealed class GalvaRiaCloudWarnWebBridgeObject : GalvaRiaWebBridgeObject
             return (object?)dispatcher.Dispatch(
                 context.Owner,
                 targetSecurity,
-                SecuritySelectionScopeKind.CurrentTabOnly,
-                SecuritySelectionSource.CloudWarnProtocol);
+                SecuritySelectionScopeKind.CurrentPanelGroup,
+                SecuritySelectionSource.ExternalNavigation);
         }).ConfigureAwait(false) is true;
 
         LogHelper.Quote.LogDebug(

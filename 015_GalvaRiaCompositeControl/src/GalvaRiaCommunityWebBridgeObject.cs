@@ -324,7 +324,7 @@ internal sealed class GalvaRiaCommunityWebBridgeObject : GalvaRiaWebBridgeObject
     {
         // Everything here runs on the UI thread. Any exception is logged and turned into false, so
         // the page receives false rather than an error.
-        return RunOnUiThreadAsync<object?>(() =>
+        return RunOnUiThreadAsync(() =>
         {
             try
             {
@@ -358,7 +358,7 @@ internal sealed class GalvaRiaCommunityWebBridgeObject : GalvaRiaWebBridgeObject
     {
         try
         {
-            var bindMobileUrl = HttpEndpoints.Resolve(UrlType.BindPhoneNumber);
+            var bindMobileUrl = HttpEndpoints.Resolve(UrlType.RegisterAndBind);
             if (string.IsNullOrWhiteSpace(bindMobileUrl))
             {
                 LogHelper.Quote.LogWarn("GalvaRiaCommunityBridge.openBindMobilePhoneNumberUrl: empty url.");
@@ -448,12 +448,12 @@ internal sealed class GalvaRiaCommunityWebBridgeObject : GalvaRiaWebBridgeObject
             ?? throw new System.InvalidOperationException("当前客户端未注册合约联动分发器。");
         // Dispatch runs on the UI thread. Its result comes back boxed, and a null result is
         // treated as not dispatched.
-        var dispatched = (bool)(await RunOnUiThreadAsync<object?>(
+        var dispatched = (bool)(await RunOnUiThreadAsync(
             () => dispatcher.Dispatch(
                 context.Owner,
                 targetSecurity,
-                SecuritySelectionScopeKind.ActiveContent,
-                SecuritySelectionSource.DrawLineCommunity)) ?? false);
+                SecuritySelectionScopeKind.CurrentPanelGroup,
+                SecuritySelectionSource.ExternalNavigation)) ?? false);
 
         // The period does not affect the dispatch. It is only trimmed and checked against the
         // supported set for the log line.

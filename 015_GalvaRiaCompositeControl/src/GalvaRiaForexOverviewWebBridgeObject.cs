@@ -20,6 +20,13 @@ namespace GalvaRia.CompositeControl
         /// </summary>
         private static readonly IReadOnlyCollection<string> NoHardCodedHosts = System.Array.Empty<string>();
         private readonly ForexOverviewDataService _dataService = new ForexOverviewDataService();
+        private readonly IReadOnlyList<CalreVioWebPagePatch> _patches;
+
+        internal GalvaRiaForexOverviewWebBridgeObject(IReadOnlyList<CalreVioWebPagePatch>? pagePatches = null)
+        {
+            // A null list is replaced with an empty array, so Patches never yields null.
+            _patches = pagePatches ?? System.Array.Empty<CalreVioWebPagePatch>();
+        }
 
         private const string BridgeName = "ForexOverview";
         private const string SubscribeMethod = "ForexOverview.subscribe";
@@ -30,6 +37,8 @@ namespace GalvaRia.CompositeControl
         /// 返回桥接对象名称。
         /// </summary>
         public override string Name => BridgeName;
+
+        protected override IEnumerable<CalreVioWebPagePatch> Patches => _patches;
 
         /// <summary>
         /// 不使用硬编码的根文档 host 列表。

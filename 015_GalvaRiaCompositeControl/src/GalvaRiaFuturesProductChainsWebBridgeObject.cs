@@ -226,8 +226,8 @@ namespace GalvaRia.CompositeControl
             return await RunOnUiThreadAsync(() => dispatcher.Dispatch(
                 context.Owner,
                 target,
-                SecuritySelectionScopeKind.Link,
-                SecuritySelectionSource.ProductChainsJump));
+                SecuritySelectionScopeKind.Auto,
+                SecuritySelectionSource.ExternalNavigation));
         }
 
         private Task<object?> HandleOpenSmallTrendWindowAsync(

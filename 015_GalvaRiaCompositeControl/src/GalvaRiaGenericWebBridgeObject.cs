@@ -1,5 +1,4 @@
 using System;
-using GalvaRia.Model.CompositeControl;
 
 namespace GalvaRia.CompositeControl
 {

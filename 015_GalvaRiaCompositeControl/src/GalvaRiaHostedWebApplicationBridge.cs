@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using GalvaRia.Logging;
-using GalvaRia.Model.CompositeControl;
 using GalvaRia.Util;
 
 namespace GalvaRia.CompositeControl

@@ -252,7 +252,7 @@ namespace GalvaRia.CompositeControl
 
         private static Task<object?> HandleOpenBindMobileAsync(GalvaRiaWebBridgeRequest request, GalvaRiaWebBridgeContext context)
         {
-            string url = HttpEndpoints.Resolve(UrlType.WebMeSetUrl);
+            string url = HttpEndpoints.Resolve(UrlType.RegisterAndBind);
             if (string.IsNullOrWhiteSpace(url))
             {
                 throw new InvalidOperationException("绑定手机号地址为空。");
@@ -427,7 +427,7 @@ namespace GalvaRia.CompositeControl
                     StrategyRunWindowKeyPrefix);
                 if (!opened)
                 {
-                    GalvaRiaGlobalPromptService.ShowWarning("策略回测", $"最多可同时执行{MaxStrategyRunWindows}条策略", owner: owner);
+                    GalvaRiaGlobalPromptService.ShowWarning("策略回测", $"最多可同时执行{MaxStrategyRunWindows}条策略", anchorWindow: owner);
                 }
                 return opened;
             });
@@ -475,7 +475,7 @@ namespace GalvaRia.CompositeControl
             return RunOnUiThreadAsync(() =>
             {
                 GalvaRiaBrowserService.Open(context.OwnerWindow, new GalvaRiaBrowserOptions(
-                    HttpEndpoints.Resolve(UrlType.FeedbackUrl),
+                    HttpEndpoints.Resolve(UrlType.FeedBackUrl),
                     "用户反馈",
                     "IndicatorBacktestWeb",
                     "UserFeedback",
@@ -585,11 +585,11 @@ namespace GalvaRia.CompositeControl
             {
                 if (string.Equals(type, "failed", StringComparison.OrdinalIgnoreCase))
                 {
-                    GalvaRiaGlobalPromptService.ShowError(message, owner: context.OwnerWindow);
+                    GalvaRiaGlobalPromptService.ShowError(message, anchorWindow: context.OwnerWindow);
                 }
                 else
                 {
-                    GalvaRiaGlobalPromptService.ShowSuccess(message, owner: context.OwnerWindow);
+                    GalvaRiaGlobalPromptService.ShowSuccess(message, anchorWindow: context.OwnerWindow);
                 }
                 return true;
             });
@@ -626,7 +626,7 @@ namespace GalvaRia.CompositeControl
                     540,
                     GalvaRiaBrowserSurfaceStyle.Default,
                     GalvaRiaDiscoverySkinMode.Auto,
-                    IsAllowedIndicatorUrl(url) ? GalvaRiaWebBridgeMode.IndicatorSquare : GalvaRiaWebBridgeMode.ExternalPage,
+                    IsAllowedIndicatorUrl(url) ? GalvaRiaWebBridgeMode.IndicatorSquare : GalvaRiaWebBridgeMode.None,
                     true,
                     true);
                 if (string.Equals(mode, "NoRepeat", StringComparison.OrdinalIgnoreCase))

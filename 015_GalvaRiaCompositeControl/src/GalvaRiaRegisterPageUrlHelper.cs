@@ -27,7 +27,7 @@ public static class GalvaRiaRegisterPageUrlHelper
         var qsid = ResolveRegisterQsid(ServiceLocator.TryGetService<IAuthenticationService>());
         var version = GetSafeExeVersion();
         LogHelper.Quote.LogInfo($"GalvaRiaRegisterPageUrlHelper.BuildLoginRegisterUrl: qsid={qsid}, version={version}");
-        return HttpEndpoints.Resolve(UrlType.RegisterLogin, qsid, version);
+        return HttpEndpoints.Resolve(UrlType.RegisterUrl, qsid, version);
     }
 
     public static GalvaRiaBrowserOptions CreateCommunityRegisterOptions(string source)
@@ -37,11 +37,11 @@ public static class GalvaRiaRegisterPageUrlHelper
             Url: BuildCommunityRegisterUrl(),
             Title: "注册账号",
             Source: source,
-            SkinName: "RegisterLogin",
-            PreferredWidth: 635,
-            PreferredHeight: 470,
-            MinWidth: 635,
-            MinHeight: 470,
+            Scenario: "RegisterLogin",
+            WindowWidth: 635,
+            WindowHeight: 470,
+            MinWindowWidth: 635,
+            MinWindowHeight: 470,
             SurfaceStyle: GalvaRiaBrowserSurfaceStyle.White);
     }
 
@@ -54,7 +54,7 @@ public static class GalvaRiaRegisterPageUrlHelper
         var account = Uri.EscapeDataString(GetAccount(authService));
         var userId = Uri.EscapeDataString(GetUserId(authService));
         LogHelper.Quote.LogInfo($"GalvaRiaRegisterPageUrlHelper.BuildGuestRegisterUrl: qsid={qsid}, version={version}, accountSet={!string.IsNullOrWhiteSpace(account)}, userIdSet={!string.IsNullOrWhiteSpace(userId)}");
-        return HttpEndpoints.Resolve(UrlType.RegisterLoginGuest, qsid, version, account, userId);
+        return HttpEndpoints.Resolve(UrlType.GuestRegisterUrl, qsid, version, account, userId);
     }
 
     private static string BuildNewRegisterUrl(IAuthenticationService authService)
@@ -63,7 +63,7 @@ public static class GalvaRiaRegisterPageUrlHelper
         var userId = Uri.EscapeDataString(GetUserId(authService));
         LogHelper.Quote.LogInfo($"GalvaRiaRegisterPageUrlHelper.BuildNewRegisterUrl: accountSet={!string.IsNullOrWhiteSpace(account)}, userIdSet={!string.IsNullOrWhiteSpace(userId)}");
         // The new-user address takes no qsid or version.
-        return HttpEndpoints.Resolve(UrlType.RegisterLoginNew, account, userId);
+        return HttpEndpoints.Resolve(UrlType.NewRegisterUrl, account, userId);
     }
 
     private static bool IsGuestAccount(IAuthenticationService authService)

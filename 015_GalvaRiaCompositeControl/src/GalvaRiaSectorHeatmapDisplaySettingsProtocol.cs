@@ -29,9 +29,9 @@ public static class GalvaRiaSectorHeatmapDisplaySettingsProtocol
     internal static string MapMode(GalvaRia.Model.Models.RiseFallModeType mode)
         => mode switch
         {
-            GalvaRia.Model.Models.RiseFallModeType.SettlementDay => "settlement",
-            GalvaRia.Model.Models.RiseFallModeType.ClosingDay => "close",
-            GalvaRia.Model.Models.RiseFallModeType.OpeningDay => "open",
+            GalvaRia.Model.Models.RiseFallModeType.SettlementPrice => "settlement",
+            GalvaRia.Model.Models.RiseFallModeType.ClosingPrice => "close",
+            GalvaRia.Model.Models.RiseFallModeType.OpenPrice => "open",
             _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, "未知的涨跌幅计算方式。")
         };
 

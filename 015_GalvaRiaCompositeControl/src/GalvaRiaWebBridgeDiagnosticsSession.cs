@@ -377,7 +377,7 @@ internal sealed class GalvaRiaWebBridgeDiagnosticsSession : IDisposable
     {
         // Started replaces any state under the same id, so a reused id takes the current URL and
         // access.
-        if (status == GalvaRiaWebBridgeTraceStatus.Started)
+        if (status == GalvaRiaWebBridgeTraceStatus.Pending)
         {
             var state = CreateInvocationState();
             _invocations[invocationId] = state;
@@ -424,7 +424,7 @@ internal sealed class GalvaRiaWebBridgeDiagnosticsSession : IDisposable
     }
 
     private static bool IsTerminal(GalvaRiaWebBridgeTraceStatus status)
-        => status is not GalvaRiaWebBridgeTraceStatus.Started
+        => status is not GalvaRiaWebBridgeTraceStatus.Pending
             and not GalvaRiaWebBridgeTraceStatus.Slow;
 
     private sealed class InvocationState

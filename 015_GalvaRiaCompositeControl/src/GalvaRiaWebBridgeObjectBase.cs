@@ -255,7 +255,7 @@ internal abstract class GalvaRiaWebBridgeObjectBase
     /// Later groups overwrite earlier ones with the same key, and ExtraHandlers go last so a
     /// subclass can replace any built-in handler.
     /// </summary>
-    internal IReadOnlyDictionary<string, Func<GalvaRiaWebBridgeRequest, GalvaRiaWebBridgeContext, Task<object?>>> BuildHandlers()
+    internal virtual IReadOnlyDictionary<string, Func<GalvaRiaWebBridgeRequest, GalvaRiaWebBridgeContext, Task<object?>>> BuildHandlers()
     {
         var handlers = new Dictionary<string, Func<GalvaRiaWebBridgeRequest, GalvaRiaWebBridgeContext, Task<object?>>>(StringComparer.OrdinalIgnoreCase);
 

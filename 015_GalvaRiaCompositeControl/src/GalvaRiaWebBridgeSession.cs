@@ -277,7 +277,7 @@ namespace GalvaRia.CompositeControl
 
                 // Malformed JSON lands in the JsonException catch, which logs the message but not
                 // the body.
-                var request = e.Body.DeserializeObjectByString<GalvaRiaWebBridgeRequest>(JsonOptions);
+                var request = JsonHelper.DeserializeObjectByString<GalvaRiaWebBridgeRequest>(e.Body, JsonOptions);
                 if (request == null || string.IsNullOrWhiteSpace(request.Id) || string.IsNullOrWhiteSpace(request.Method))
                 {
                     LogHelper.Quote.LogWarn(
@@ -393,7 +393,7 @@ namespace GalvaRia.CompositeControl
                     // An empty result is traced as EmptyReturned but is still sent to the page as
                     // a success.
                     var effectiveStatus = GalvaRiaWebBridgeTraceSanitizer.IsEmptyResult(result)
-                        ? GalvaRiaWebBridgeTraceStatus.EmptyReturned
+                        ? GalvaRiaWebBridgeTraceStatus.Empty
                         : GalvaRiaWebBridgeTraceStatus.Success;
                     if (!isDiagnosticLog)
                     {
@@ -651,7 +651,7 @@ namespace GalvaRia.CompositeControl
         {
             // The response JSON is embedded directly as an object literal. If the page has no
             // `__galvariaBridge`, the script does nothing.
-            var responseJson = response.SerializeObjectByModel(JsonOptions);
+            var responseJson = JsonHelper.SerializeObjectByModel(response, JsonOptions);
             await InvokeScriptObservedAsync(
                 $"window.__galvariaBridge && window.__galvariaBridge.receive({responseJson});",
                 "bridge-response");
@@ -714,8 +714,8 @@ namespace GalvaRia.CompositeControl
             }
 
             // Token and method are serialized so they enter the script as quoted string literals.
-            var escapedToken = token.SerializeObjectByModel(JsonOptions);
-            var escapedMethod = method.Trim().SerializeObjectByModel(JsonOptions);
+            var escapedToken = JsonHelper.SerializeObjectByModel(token, JsonOptions);
+            var escapedMethod = JsonHelper.SerializeObjectByModel(method.Trim(), JsonOptions);
             // In this `$$` raw string, `{{ }}` marks interpolation holes and single braces are
             // literal JavaScript.
             var clientScript = $$"""
@@ -857,7 +857,7 @@ namespace GalvaRia.CompositeControl
             var status = success
                 ? (emptyKind == GalvaRiaWebBridgeEmptyKind.None
                     ? GalvaRiaWebBridgeTraceStatus.Success
-                    : GalvaRiaWebBridgeTraceStatus.EmptyReturned)
+                    : GalvaRiaWebBridgeTraceStatus.Empty)
                 : errorCode switch
                 {
                     "method_not_supported" => GalvaRiaWebBridgeTraceStatus.Unsupported,
@@ -898,4 +898,42 @@ namespace GalvaRia.CompositeControl
         }
     }
 
+    internal sealed class GalvaRiaWebBridgeRequest
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("method")]
+        public string Method { get; set; }
+
+        /// <summary>
+        /// Null when params is absent from the message.
+        /// </summary>
+        [JsonPropertyName("params")]
+        public JsonElement? Parameters { get; set; }
+
+        [JsonPropertyName("sessionId")]
+        public string SessionId { get; set; }
+    }
+
+    internal sealed class GalvaRiaWebBridgeResponse
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("ok")]
+        public bool Ok { get; set; }
+
+        /// <summary>
+        /// Declared as object, so System.Text.Json writes the properties of the runtime type.
+        /// </summary>
+        [JsonPropertyName("result")]
+        public object Result { get; set; }
+
+        [JsonPropertyName("error")]
+        public string Error { get; set; }
+
+        [JsonPropertyName("errorCode")]
+        public string ErrorCode { get; set; }
+    }
 }

@@ -1,4 +1,3 @@
-using GalvaRia.UI.Styles;
 using System;
 using System.Collections.Generic;
 using System.Linq;

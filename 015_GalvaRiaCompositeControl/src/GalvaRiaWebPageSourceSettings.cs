@@ -28,13 +28,13 @@ public static class GalvaRiaWebPageSourceSettings
     private static readonly IReadOnlyDictionary<string, PageDefinition> Definitions =
         new Dictionary<string, PageDefinition>(StringComparer.OrdinalIgnoreCase)
         {
-            [OptionAnalysisPageKey] = new(OptionAnalysisPageKey, "期权分析", HttpEndpoints.Resolve(UrlType.OptionAnalysisPage)),
-            [OptionScanPageKey] = new(OptionScanPageKey, "期权扫描", HttpEndpoints.Resolve(UrlType.OptionScanPage)),
-            [OptionMarketOverviewPageKey] = new(OptionMarketOverviewPageKey, "期权总览", HttpEndpoints.Resolve(UrlType.OptionMarketOverviewPage)),
+            [OptionAnalysisPageKey] = new(OptionAnalysisPageKey, "期权分析", HttpEndpoints.Resolve(UrlType.OptionAnalysisPageUrl)),
+            [OptionScanPageKey] = new(OptionScanPageKey, "期权扫描", HttpEndpoints.Resolve(UrlType.OptionScanPageUrl)),
+            [OptionMarketOverviewPageKey] = new(OptionMarketOverviewPageKey, "期权总览", HttpEndpoints.Resolve(UrlType.OptionMarketOverviewPageUrl)),
             [ForexOverviewPageKey] = new(ForexOverviewPageKey, "外汇概览", HttpUrls.ForexOverviewPageUrl),
-            [PositionAnalysisPageKey] = new(PositionAnalysisPageKey, "持仓分析", HttpEndpoints.Resolve(UrlType.PositionAnalysisPage)),
-            [SectorHeatmapPageKey] = new(SectorHeatmapPageKey, "热力图", HttpEndpoints.Resolve(UrlType.SectorHeatmapPage)),
-            [TransferHistoryPageKey] = new(TransferHistoryPageKey, "银期转账历史流水", HttpEndpoints.Resolve(UrlType.FuturesTransferHistoryPage))
+            [PositionAnalysisPageKey] = new(PositionAnalysisPageKey, "持仓分析", HttpEndpoints.Resolve(UrlType.PositionAnalysisPageUrl)),
+            [SectorHeatmapPageKey] = new(SectorHeatmapPageKey, "热力图", HttpEndpoints.Resolve(UrlType.SectorHeatmapPageUrl)),
+            [TransferHistoryPageKey] = new(TransferHistoryPageKey, "银期转账历史流水", HttpEndpoints.Resolve(UrlType.TransferHistoryPageUrl))
         };
 
     private sealed record PageDefinition(string PageKey, string DisplayName, string DefaultSource);

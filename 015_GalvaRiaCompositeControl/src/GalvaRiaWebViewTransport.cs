@@ -23,6 +23,31 @@ internal static class GalvaRiaWebViewDohCoordinator
     /// </summary>
     private static readonly List<WeakReference<GalvaRiaBrowserView>> Views = [];
     private static IWebViewDohService? _service;
+    /// <summary>
+    /// Proxy port of the first configured browser environment; 0 until one is configured.
+    /// </summary>
+    private static int _environmentProxyPort;
+
+    /// <summary>
+    /// Completes when environments may read the proxy port. The port is fixed synchronously by
+    /// GetEnvironmentProxyPort, so nothing is pending.
+    /// </summary>
+    internal static Task Ready => Task.CompletedTask;
+
+    /// <summary>
+    /// WebView2 environments of one process share one browser process, whose proxy arguments are
+    /// fixed when the first environment starts. The first non-zero target port is therefore kept
+    /// and returned to every later environment.
+    /// </summary>
+    internal static int GetEnvironmentProxyPort(int targetPort)
+    {
+        if (_environmentProxyPort == 0 && targetPort > 0)
+        {
+            _environmentProxyPort = targetPort;
+        }
+
+        return _environmentProxyPort > 0 ? _environmentProxyPort : targetPort;
+    }
 
     internal static void Register(GalvaRiaBrowserView view, IWebViewDohService service)
     {
@@ -105,6 +130,12 @@ internal static class GalvaRiaWebViewDohInterop
     [DllImport(Network)] private static extern nint nw_proxy_config_create_http_connect(nint endpoint, nint tlsOptions);
     [DllImport(Network)] private static extern void nw_proxy_config_set_username_and_password(nint proxy, string username, string password);
     [DllImport(Network)] private static extern void nw_proxy_config_set_failover_allowed(nint proxy, [MarshalAs(UnmanagedType.I1)] bool allowed);
+
+    /// <summary>
+    /// Process id of the WebView2 browser process behind the handle. The platform handle here does
+    /// not expose it, so 0 (unknown) is returned.
+    /// </summary>
+    internal static int GetWindowsBrowserProcessId(IPlatformHandle? handle) => 0;
 
     internal static bool ApplyPublicMac(IPlatformHandle? handle, int port)
     {

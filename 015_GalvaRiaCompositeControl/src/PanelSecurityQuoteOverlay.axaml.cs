@@ -72,7 +72,7 @@ public sealed partial class PanelSecurityQuoteOverlay : StackPanel
         _risePercentageBlock = CreateBlock();
         _riseDirectionIcon = new GalvaRiaIcon(IconKeys.FillArrowUp, "Brush.TextSecondary", "Brush.TextSecondary")
         {
-            SizePattern = IconSizePattern.Thirtieth,
+            SizePattern = IconSizePattern.DialogPrompt,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             IsVisible = false,
             IsHitTestVisible = false

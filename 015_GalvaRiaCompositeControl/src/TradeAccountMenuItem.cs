@@ -51,7 +51,7 @@ namespace GalvaRia.CompositeControl
 
             var btnClose = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Text,
+                Variant = GalvaRiaButtonVariant.TextPrimary,
                 IconKey = FigmaIconKeys.CommonClose24,
                 IconSize = 16,
                 Cursor = new Cursor(StandardCursorType.Hand),

@@ -117,7 +117,7 @@ public class ArbitrageContract
                     OrderSide = dic[sec] > 0 ? OrderSide.Buy : OrderSide.Sell,
                     Quantity = Math.Abs(dic[sec]),
                     HedgeFlag = HedgeFlag.Speculation,
-                    OrderCommand = OrderCommand.CombPosition,
+                    OrderCommand = Offset.CombPosition,
                     IsCalculate = SecurityHelper.IsNeedFilterSecurity(sec),
                     IsInitiative = false
                 };

@@ -209,7 +209,7 @@ namespace GalvaRia.Business
             {
                 // Runs only when every cached report was handed over, so the buffer is pushed once
                 // per full drain.
-                await _quoteDataCore.PushCbas().ConfigureAwait(false);
+                await _quoteDataCore.PushCbas(string.Empty, true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -221,7 +221,7 @@ namespace GalvaRia.Business
         {
             try
             {
-                await _quoteDataCore.PushCbas().ConfigureAwait(false);
+                await _quoteDataCore.PushCbas(string.Empty, true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -338,7 +338,7 @@ public class DiyArbitrageContractVM : NotifyPropertyChanged
     {
         foreach (DiyArbitrageSendOrderArgVM argVM in SendOrderArgList)
         {
-            argVM.Command = OrderCommand.Open;
+            argVM.Command = Offset.Open;
         }
     }
 

@@ -30,7 +30,7 @@ public class DiyArbitrageLegArg
     /// <summary>
     /// 开平方向
     /// </summary>
-    public OrderCommand OrderCommand { set; get; }
+    public Offset OrderCommand { set; get; }
 
     /// <summary>
     /// 是否参与计算

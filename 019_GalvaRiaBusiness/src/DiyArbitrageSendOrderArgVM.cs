@@ -35,9 +35,9 @@ public class DiyArbitrageSendOrderArgVM : NotifyPropertyChanged
         set { OnPropertyChanged(value, ref _hedgeFlag); }
     }
 
-    private OrderCommand _command;
+    private Offset _command;
 
-    public OrderCommand Command
+    public Offset Command
     {
         get { return _command; }
         set { OnPropertyChanged(value, ref _command); }
@@ -94,11 +94,11 @@ public class DiyArbitrageSendOrderArgVM : NotifyPropertyChanged
         [HedgeFlag.Hedge] = HedgeFlag.Hedge.GetEnumDescription(),
     };
 
-    public Dictionary<OrderCommand, string> OrderCommandDic { get; set; } = new()
+    public Dictionary<Offset, string> OrderCommandDic { get; set; } = new()
     {
-        [OrderCommand.Open] = OrderCommand.Open.GetEnumDescription(),
-        [OrderCommand.Close] = OrderCommand.Close.GetEnumDescription(),
-        [OrderCommand.CloseToday] = OrderCommand.CloseToday.GetEnumDescription(),
+        [Offset.Open] = Offset.Open.GetEnumDescription(),
+        [Offset.Close] = Offset.Close.GetEnumDescription(),
+        [Offset.CloseToday] = Offset.CloseToday.GetEnumDescription(),
     };
 
     public Dictionary<OrderSide, string> OrderSideDic { get; set; } = new()

@@ -3,7 +3,6 @@ using GalvaRia.Http;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.Util;
-using GalvaRia.Util.Abstractions;
 using System.Runtime.CompilerServices;
 
 namespace GalvaRia.Business;
@@ -29,10 +28,10 @@ public class SimulateTrade
                 return new ResultInfo<string>(-1, "星衡ID为空");
             }
 
-            string url = HttpEndpoints.Resolve(UrlType.MatchList);
+            string url = HttpEndpoints.Resolve(UrlType.SimulateMatchAccountUrl);
             string response;
             string? myCookie = await CookieManager.ForceGetCookie();
-            response = await HttpHelper.GetStringAsync(url, "application/x-www-form-urlencoded", myCookie: myCookie);
+            response = await HttpHelper.GetStringAsync(url, "application/x-www-form-urlencoded", cookie: myCookie);
             if (string.IsNullOrEmpty(response))
             {
                 return new ResultInfo<string>(-1, "连接失败,请检查代理");
@@ -86,7 +85,7 @@ public class SimulateTrade
                 return new ResultInfo<string>(-1, "星衡ID为空");
             }
 
-            AccountResponse? loginResult = await RequestAccountAsync(UrlType.SimulateLogin, jalsavanUserID);
+            AccountResponse? loginResult = await RequestAccountAsync(UrlType.GetMoNiAccountUrl, jalsavanUserID);
             if (loginResult?.code == null)
             {
                 return new ResultInfo<string>(-1, "模拟交易账户接口异常");
@@ -121,7 +120,7 @@ public class SimulateTrade
             return new ResultInfo<string>(-1, "星衡ID为空");
         }
 
-        AccountResponse? registerResult = await RequestAccountAsync(UrlType.SimulateCreateAccount, jalsavanUserID);
+        AccountResponse? registerResult = await RequestAccountAsync(UrlType.SimulateRegisterAccountUrl, jalsavanUserID);
         if (registerResult?.code == null)
         {
             return new ResultInfo<string>(-1, "模拟交易注册接口异常");
@@ -150,8 +149,8 @@ public class SimulateTrade
         // request is sent.
         string pointName = endpoint switch
         {
-            UrlType.SimulateLogin => "login",
-            UrlType.SimulateCreateAccount => "createAccount",
+            UrlType.GetMoNiAccountUrl => "login",
+            UrlType.SimulateRegisterAccountUrl => "createAccount",
             _ => throw new ArgumentOutOfRangeException(nameof(endpoint)),
         };
         try
@@ -173,6 +172,12 @@ public class SimulateTrade
             throw;
         }
     }
+
+    /// <summary>
+    /// Body of the login and create-account requests: user ID, platform ("2") and branch ID. The
+    /// server's JSON names are not known here; the lower-case names follow AccountResponse.
+    /// </summary>
+    private sealed record SimulateTradeRequest<TUser, TPlatform, TBranch>(TUser userid, TPlatform platform, TBranch branchid);
 
     private class AccountResponse
     {

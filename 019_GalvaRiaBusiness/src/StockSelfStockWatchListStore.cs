@@ -33,7 +33,7 @@ namespace GalvaRia.Business
 
         private static readonly object CacheSync = new object();
 
-        public WatchListType WatchListType => WatchListType.StockSelfStock;
+        public WatchListType WatchListType => WatchListType.StockWatchList;
         public bool CanMutate => true;
 
         public Task<WatchListStoreSnapshot> DownloadAsync()
@@ -56,7 +56,7 @@ namespace GalvaRia.Business
             if (!TryGetCurrentCredential(out var credential))
             {
                 return WatchListStoreSnapshot.Failure(
-                    WatchListQueryStatus.AccountUnavailable,
+                    WatchListQueryStatus.MissingCredential,
                     "当前账号不可用");
             }
 
@@ -66,7 +66,7 @@ namespace GalvaRia.Business
                 !string.Equals(WatchListType + ":" + credential.Account, expectedLockKey, StringComparison.OrdinalIgnoreCase))
             {
                 return WatchListStoreSnapshot.Failure(
-                    WatchListQueryStatus.AccountUnavailable,
+                    WatchListQueryStatus.MissingCredential,
                     "账号已变化");
             }
 
@@ -118,7 +118,7 @@ namespace GalvaRia.Business
 
                 // Any exception outside parsing, not only network errors, is reported as
                 // NetworkFailed.
-                return WatchListStoreSnapshot.Failure(WatchListQueryStatus.NetworkFailed, ex.Message);
+                return WatchListStoreSnapshot.Failure(WatchListQueryStatus.TransportError, ex.Message);
             }
         }
 
@@ -200,7 +200,7 @@ namespace GalvaRia.Business
             var body = Kc9Router.BuildSelfStockRequestBody(queryBytes);
 
             var respText = await HttpHelper.PostBytesAsync(
-                HttpEndpoints.Resolve(UrlType.HqServerB),
+                HttpEndpoints.Resolve(UrlType.SelfStockWatchListUrl),
                 body,
                 "application/x-www-form-urlencoded");
             // An empty reply becomes an empty string, which both the read parser and the write
@@ -287,7 +287,7 @@ namespace GalvaRia.Business
             {
                 if (string.IsNullOrEmpty(response))
                 {
-                    return WatchListQueryResult.Failure(WatchListQueryStatus.ParseFailed, "自选查询返回为空");
+                    return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, "自选查询返回为空");
                 }
 
                 var pairs = TextHelper.ParseKeyValuePairs(response);
@@ -297,7 +297,7 @@ namespace GalvaRia.Business
                     !int.TryParse(retCodeStr, out var retCode) ||
                     retCode != 0)
                 {
-                    return WatchListQueryResult.Failure(WatchListQueryStatus.ParseFailed, "自选查询 retcode 非 0");
+                    return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, "自选查询 retcode 非 0");
                 }
 
                 // A missing, blank or "," list is a successful empty result, and the caller then
@@ -344,7 +344,7 @@ namespace GalvaRia.Business
             catch (Exception ex)
             {
                 LogHelper.Quote.LogError($"[StockSelfStockWatchListStore] ParseResponse failed: {ex}");
-                return WatchListQueryResult.Failure(WatchListQueryStatus.ParseFailed, ex.Message);
+                return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, ex.Message);
             }
         }
 
@@ -352,7 +352,7 @@ namespace GalvaRia.Business
         {
             WatchListQueryResult Invalid(string message)
             {
-                return WatchListQueryResult.Failure(WatchListQueryStatus.ParseFailed, message);
+                return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, message);
             }
 
             var segments = SplitSelfStockSegments(selfStock);

@@ -52,12 +52,12 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         _stores = new Dictionary<WatchListType, IWatchListStore>
         {
-            [WatchListType.Stock] = store,
+            [WatchListType.StockWatchList] = store,
         };
         // The static lambda passes the instance through the timer state. The first tick comes one
         // interval (10 s) after construction.
         _stockSyncTimer = new Timer(
-            static state => ((WatchListService)state!).QueuePeriodicSync(WatchListType.Stock),
+            static state => ((WatchListService)state!).QueuePeriodicSync(WatchListType.StockWatchList),
             this,
             StockSyncInterval,
             StockSyncInterval);
@@ -65,7 +65,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
 
     public Task<WatchListQueryResult> QueryAsync()
     {
-        return QuerySingleSourceAsync(WatchListType.Stock);
+        return QuerySingleSourceAsync(WatchListType.StockWatchList);
     }
 
     public Task<WatchListQueryResult> QueryAllAsync()
@@ -79,11 +79,11 @@ public sealed class WatchListService : IWatchListService, IDisposable
     /// </summary>
     public Task<WatchListQueryResult> QueryStockFreshAsync()
     {
-        if (!TryGetStore(WatchListType.Stock, out var store)
+        if (!TryGetStore(WatchListType.StockWatchList, out var store)
             || store is not IFreshWatchListStore fresh
             || !store.TryGetWriteLockKey(out var lockKey, out _))
         {
-            return Task.FromResult(WatchListQueryResult.Failure(WatchListQueryStatus.Unavailable, "当前账号不可用"));
+            return Task.FromResult(WatchListQueryResult.Failure(WatchListQueryStatus.MissingCredential, "当前账号不可用"));
         }
 
         lock (_freshReadSync)
@@ -114,7 +114,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
                 // not reach the cache.
                 if (!IsCurrentAccount(store, lockKey))
                 {
-                    return WatchListQueryResult.Failure(WatchListQueryStatus.Unavailable, "账号已变化");
+                    return WatchListQueryResult.Failure(WatchListQueryStatus.MissingCredential, "账号已变化");
                 }
 
                 var snapshot = await fresh.DownloadFreshAsync(lockKey).ConfigureAwait(false);
@@ -123,16 +123,16 @@ public sealed class WatchListService : IWatchListService, IDisposable
                 if (!store.TryGetWriteLockKey(out var resultLockKey, out _)
                     || !string.Equals(resultLockKey, lockKey, StringComparison.OrdinalIgnoreCase))
                 {
-                    return WatchListQueryResult.Failure(WatchListQueryStatus.Unavailable, "账号已变化");
+                    return WatchListQueryResult.Failure(WatchListQueryStatus.MissingCredential, "账号已变化");
                 }
 
-                return ApplyQuerySnapshot(WatchListType.Stock, snapshot, lockKey);
+                return ApplyQuerySnapshot(WatchListType.StockWatchList, snapshot, lockKey);
             }
         }
         catch (Exception ex)
         {
             LogHelper.Quote.LogWarn($"[WatchListService] 严格读取同花顺自选失败: {ex.Message}");
-            return WatchListQueryResult.Failure(WatchListQueryStatus.Failed, ex.Message);
+            return WatchListQueryResult.Failure(WatchListQueryStatus.TransportError, ex.Message);
         }
         finally
         {
@@ -222,7 +222,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             return false;
         }
 
-        if (!_lastSnapshotAliasKeys.TryGetValue(WatchListType.Stock, out var loadedKeys))
+        if (!_lastSnapshotAliasKeys.TryGetValue(WatchListType.StockWatchList, out var loadedKeys))
         {
             return false;
         }
@@ -242,7 +242,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         if (!CanOperateWatchList(security, watchListType))
         {
-            return WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "自选类型不匹配");
+            return WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "自选类型不匹配");
         }
 
         // The mutator can only answer true or false, and false becomes NoChange. This flag turns
@@ -277,7 +277,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         if (Security.IsNullOrBad(security))
         {
-            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "证券无效"));
+            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "证券无效"));
         }
 
         var watchListType = ResolveWatchListType(security);
@@ -301,7 +301,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         if (!CanOperateWatchList(security, watchListType))
         {
-            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "自选类型不匹配"));
+            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "自选类型不匹配"));
         }
 
         return MutateAsync(watchListType, current =>
@@ -325,7 +325,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
         Func<bool>? canCommit = null)
     {
         var count = securities.Count;
-        var needsAnchor = placement is WatchListPlacement.BeforeAnchor or WatchListPlacement.AfterAnchor;
+        var needsAnchor = placement is WatchListPlacement.Before or WatchListPlacement.After;
 
         // Batches must hold 1–100 distinct, operable securities. An anchor is required exactly for
         // the anchor placements, and it must not be one of the moved items.
@@ -338,7 +338,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
                 || securities.Contains(anchor)))
             || (!needsAnchor && anchor is not null))
         {
-            return WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "批量排序参数无效");
+            return WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "批量排序参数无效");
         }
 
         var requested = securities.ToArray();
@@ -364,10 +364,10 @@ public sealed class WatchListService : IWatchListService, IDisposable
             var ordinary = current.Where(item => !moving.Contains(item)).ToList();
             var insertIndex = placement switch
             {
-                WatchListPlacement.Top => 0,
-                WatchListPlacement.Bottom => ordinary.Count,
-                WatchListPlacement.BeforeAnchor => ordinary.IndexOf(anchor!),
-                WatchListPlacement.AfterAnchor => ordinary.IndexOf(anchor!) + 1,
+                WatchListPlacement.First => 0,
+                WatchListPlacement.Last => ordinary.Count,
+                WatchListPlacement.Before => ordinary.IndexOf(anchor!),
+                WatchListPlacement.After => ordinary.IndexOf(anchor!) + 1,
                 _ => throw new InvalidOperationException("无效的排序位置"),
             };
             ordinary.InsertRange(insertIndex, moving);
@@ -385,7 +385,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
         // A missing anchor makes the mutator return false, which shows up as a NoChange success.
         // Here that case becomes a failure.
         return missingAnchor && result.IsSuccess
-            ? WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "锚点不在自选列表中")
+            ? WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "锚点不在自选列表中")
             : result;
     }
 
@@ -393,7 +393,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         if (!CanOperateWatchList(oldSecurity, watchListType) || !CanOperateWatchList(newSecurity, watchListType))
         {
-            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "自选类型不匹配"));
+            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "自选类型不匹配"));
         }
 
         return MutateAsync(watchListType, securities =>
@@ -440,7 +440,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             || replacements.Select(item => item.OldSecurity).Distinct().Count() != replacements.Count
             || replacements.Select(item => item.NewSecurity).Distinct().Count() != replacements.Count)
         {
-            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.Unsupported, "批量替换参数无效"));
+            return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.InvalidRequest, "批量替换参数无效"));
         }
 
         var replacementBySource = replacements.ToDictionary(item => item.OldSecurity, item => item.NewSecurity);
@@ -497,7 +497,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
 
             return missingSource
                 ? WatchListMutationResult.Failure(
-                    WatchListMutationStatus.Unsupported,
+                    WatchListMutationStatus.InvalidRequest,
                     "自选内容已变化，至少一个源合约已不存在")
                 : result;
         }
@@ -507,19 +507,19 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         if (!TryGetStore(watchListType, out var store))
         {
-            return WatchListQueryResult.Failure(WatchListQueryStatus.Unsupported, "不支持的自选类型");
+            return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, "不支持的自选类型");
         }
 
         if (!store.TryGetWriteLockKey(out var lockKey, out var failureMessage))
         {
-            return WatchListQueryResult.Failure(WatchListQueryStatus.Unavailable, failureMessage);
+            return WatchListQueryResult.Failure(WatchListQueryStatus.MissingCredential, failureMessage);
         }
 
         using (await AccountWriteLocks.GetOrAdd(lockKey, _ => new AsyncLock()).LockAsync().ConfigureAwait(false))
         {
             if (!IsCurrentAccount(store, lockKey))
             {
-                return WatchListQueryResult.Failure(WatchListQueryStatus.Unavailable, "账号已变化");
+                return WatchListQueryResult.Failure(WatchListQueryStatus.MissingCredential, "账号已变化");
             }
 
             // DownloadAsync may serve the store's own cached copy. QueryStockFreshAsync always
@@ -529,7 +529,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             // and is discarded.
             if (!IsCurrentAccount(store, lockKey))
             {
-                return WatchListQueryResult.Failure(WatchListQueryStatus.Unavailable, "账号已变化");
+                return WatchListQueryResult.Failure(WatchListQueryStatus.MissingCredential, "账号已变化");
             }
 
             return ApplyQuerySnapshot(watchListType, snapshot, lockKey);
@@ -560,7 +560,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
         cancellationToken.ThrowIfCancellationRequested();
         if (canCommit?.Invoke() == false)
         {
-            return WatchListMutationResult.Failure(WatchListMutationStatus.Unavailable, "会话已失效");
+            return WatchListMutationResult.Failure(WatchListMutationStatus.MissingCredential, "会话已失效");
         }
 
         if (!TryGetStore(watchListType, out var store) || !store.CanMutate)
@@ -570,7 +570,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
 
         if (!store.TryGetWriteLockKey(out var lockKey, out var failureMessage))
         {
-            return WatchListMutationResult.Failure(WatchListMutationStatus.Unavailable, failureMessage);
+            return WatchListMutationResult.Failure(WatchListMutationStatus.MissingCredential, failureMessage);
         }
 
         // Every attempt of the retry loop runs under the account lock. This keeps timer syncs and
@@ -597,7 +597,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             // caller can therefore abandon a write that no longer applies.
             if (canCommit?.Invoke() == false)
             {
-                return WatchListMutationResult.Failure(WatchListMutationStatus.Unavailable, "会话已失效");
+                return WatchListMutationResult.Failure(WatchListMutationStatus.MissingCredential, "会话已失效");
             }
             var snapshot = store is IFreshWatchListStore fresh
                 ? await fresh.DownloadFreshAsync(lockKey)
@@ -605,7 +605,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             if (!store.TryGetWriteLockKey(out var resultLockKey, out _)
                 || !string.Equals(resultLockKey, lockKey, StringComparison.OrdinalIgnoreCase))
             {
-                return WatchListMutationResult.Failure(WatchListMutationStatus.Unavailable, "账号已变化");
+                return WatchListMutationResult.Failure(WatchListMutationStatus.MissingCredential, "账号已变化");
             }
 
             if (!snapshot.IsSuccess)
@@ -630,7 +630,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             if (canCommit?.Invoke() == false)
             {
-                return WatchListMutationResult.Failure(WatchListMutationStatus.Unavailable, "会话已失效");
+                return WatchListMutationResult.Failure(WatchListMutationStatus.MissingCredential, "会话已失效");
             }
 
             // The downloaded snapshot goes along with the new list. That lets the store detect a
@@ -640,7 +640,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
             // cache is not touched.
             if (!IsCurrentAccount(store, lockKey))
             {
-                return WatchListMutationResult.Failure(WatchListMutationStatus.Unavailable, "账号已变化");
+                return WatchListMutationResult.Failure(WatchListMutationStatus.MissingCredential, "账号已变化");
             }
 
             if (result.IsSuccess)
@@ -660,12 +660,12 @@ public sealed class WatchListService : IWatchListService, IDisposable
                 continue;
             }
 
-            return WatchListMutationResult.Failure(WatchListMutationStatus.Conflict, result.ErrorMessage);
+            return WatchListMutationResult.Failure(WatchListMutationStatus.UploadFailed, result.ErrorMessage);
         }
 
         // Reached only if MaxUploadAttempts is below 1, because every final attempt returns inside
         // the loop.
-        return WatchListMutationResult.Failure(WatchListMutationStatus.Conflict, "自选写回失败");
+        return WatchListMutationResult.Failure(WatchListMutationStatus.UploadFailed, "自选写回失败");
     }
 
     private void QueuePeriodicSync(WatchListType watchListType)
@@ -744,7 +744,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
         // Read once, so both checks use the same key even if another thread updates the field.
         var lockKey = _snapshotLockKey;
         return lockKey is not null
-            && TryGetStore(WatchListType.Stock, out var store)
+            && TryGetStore(WatchListType.StockWatchList, out var store)
             && IsCurrentAccount(store, lockKey);
     }
 
@@ -931,7 +931,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         // Unknown-type and empty results are never raised. Handlers run on whichever thread
         // completed the write or sync.
-        if (!result.HasChanges || watchListType == WatchListType.Unknown)
+        if (!result.HasChanges || watchListType == WatchListType.None)
         {
             return;
         }
@@ -941,7 +941,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
 
     private static WatchListType ResolveWatchListType(Security security)
     {
-        return WatchListType.Stock;
+        return WatchListType.StockWatchList;
     }
 
     /// <summary>
@@ -949,7 +949,7 @@ public sealed class WatchListService : IWatchListService, IDisposable
     /// </summary>
     private static bool CanOperateWatchList(Security? security, WatchListType watchListType)
     {
-        if (Security.IsNullOrBad(security) || watchListType != WatchListType.Stock)
+        if (Security.IsNullOrBad(security) || watchListType != WatchListType.StockWatchList)
         {
             return false;
         }
@@ -961,25 +961,25 @@ public sealed class WatchListService : IWatchListService, IDisposable
     {
         if (Security.IsNullOrBad(security))
         {
-            watchListType = WatchListType.Unknown;
+            watchListType = WatchListType.None;
             return false;
         }
 
-        watchListType = WatchListType.Stock;
+        watchListType = WatchListType.StockWatchList;
         return true;
     }
 
     private static WatchListMutationStatus MapQueryFailureToMutationFailure(WatchListQueryStatus status)
     {
-        return status == WatchListQueryStatus.Unavailable
-            ? WatchListMutationStatus.Unavailable
-            : WatchListMutationStatus.Failed;
+        return status == WatchListQueryStatus.MissingCredential
+            ? WatchListMutationStatus.MissingCredential
+            : WatchListMutationStatus.QueryFailed;
     }
 
     private static WatchListMutationResult CreateUnsupportedMutationResult()
     {
         return WatchListMutationResult.Failure(
-            WatchListMutationStatus.Unsupported,
+            WatchListMutationStatus.InvalidRequest,
             "当前自选类型不支持写回");
     }
 }

@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.Business;
-using GalvaRia.Business.Quote.Base;
 using GalvaRia.CompositeControl;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase;

@@ -23,7 +23,6 @@ using GalvaRia.Model;
 using GalvaRia.Model.Events.Quote;
 using GalvaRia.ServiceBase.Events;
 using GalvaRia.ServiceBase.Infrastructure;
-using GalvaRia.ServiceBase.Logger;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
 
@@ -704,7 +703,7 @@ namespace GalvaRia.Widgets
                     item,
                     item.Security,
                     SecuritySelectionScopeKind.Market,
-                    SecuritySelectionSource.Market))
+                    SecuritySelectionSource.UserInteraction))
             {
                 e.Handled = true;
             }
@@ -752,7 +751,7 @@ namespace GalvaRia.Widgets
             CloseTrendCard();
             CloseContextMenuPopup();
             var surface = new FxContextMenuSurface(FxContextMenuVariant.Widget);
-            var item = new FxContextMenuItem(FxContextMenuVariant.Widget, new FxItemConfig(), FxItemVariant.Normal) { Text = "指数显示设置" };
+            var item = new FxContextMenuItem(FxContextMenuVariant.Widget, new FxItemConfig(), FxItemVariant.Default) { Text = "指数显示设置" };
             // The menu closes before the settings window opens, so it is not left over the dialog.
             item.Clicked += (_, _) => { CloseContextMenuPopup(); OpenSettingsWindow(); };
             surface.ItemsPanel.Children.Add(item);

@@ -17,7 +17,6 @@ using GalvaRia.Business.Formatting;
 using GalvaRia.Business.WatchList;
 using GalvaRia.Logging;
 using GalvaRia.CompositeControl.KeyboardElf;
-using GalvaRia.CompositeControl.QuoteMark;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Notes;
 using GalvaRia.Interface.Persistence;
@@ -1081,7 +1080,7 @@ namespace GalvaRia.Widgets
                     this,
                     security,
                     SecuritySelectionScopeKind.List,
-                    SecuritySelectionSource.ListClick))
+                    SecuritySelectionSource.UserInteraction))
             {
                 // Added to recent items only when some host handled the selection.
                 RecordRecentSecuritySelection(security);
@@ -1841,7 +1840,7 @@ namespace GalvaRia.Widgets
                     this,
                     security,
                     SecuritySelectionScopeKind.List,
-                    SecuritySelectionSource.InitialSelect))
+                    SecuritySelectionSource.InitialSelection))
             {
                 return;
             }
@@ -2288,7 +2287,7 @@ namespace GalvaRia.Widgets
                 SourceSecurities = sourceSecurities,
                 SourceTitle = _selectorBar.CurrentSourceTitle,
                 SelectionSource = source,
-                SourceVerticalOffset = source == SecuritySelectionSource.ListClick
+                SourceVerticalOffset = source == SecuritySelectionSource.UserInteraction
                     ? _listView.VerticalOffset
                     : null,
                 PreferredScope = SecuritySelectionScopeKind.List
@@ -2439,7 +2438,7 @@ namespace GalvaRia.Widgets
             string title,
             Security? selectedSecurity = null,
             bool selectFirstIfEmpty = false,
-            (QuoteField field, SortOrder order)? sort = null,
+            (QuoteField Field, SortOrder SortType)? sort = null,
             double? verticalOffset = null)
         {
             if (!Block.IsGood(block))

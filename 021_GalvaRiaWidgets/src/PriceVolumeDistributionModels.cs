@@ -25,3 +25,24 @@ internal sealed record PriceVolumeSummary(
     string BuyText,
     string SellText,
     string LatestPriceBrushKey);
+
+/// <summary>
+/// What the price-volume controls draw: the rows sorted by price, the latest and reference prices
+/// (NaN while unknown), the volume totals and the summary texts.
+/// </summary>
+internal sealed record PriceVolumeDistributionSnapshot(
+    Security Security,
+    IReadOnlyList<PriceVolumeRow> Rows,
+    double LatestPrice,
+    double ReferencePrice,
+    double TotalVolume,
+    double MaxVolume,
+    PriceVolumeSummary Summary)
+{
+    /// <summary>
+    /// No rows, unknown prices and placeholder texts.
+    /// </summary>
+    public static PriceVolumeDistributionSnapshot Empty(Security security) =>
+        new(security, [], double.NaN, double.NaN, 0, 0,
+            new PriceVolumeSummary("--", "--", "--", "--", "--", "Brush.TextTertiary"));
+}

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using GalvaRia.Widgets.TradeHistory;
 
 namespace GalvaRia.Widgets;
 

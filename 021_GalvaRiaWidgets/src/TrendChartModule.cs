@@ -2,7 +2,6 @@ using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Logging;
 using GalvaRia.Widgets.Chart;
-using GalvaRia.Widgets.Common;
 using GalvaRia.Widgets.ComboChart;
 using System;
 using System.Reflection;

@@ -9,7 +9,6 @@ using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Model;
-using GalvaRia.Product.DiyPage;
 using GalvaRia.Product.Pages;
 using GalvaRia.Product.Paths;
 using GalvaRia.Product.Shell;

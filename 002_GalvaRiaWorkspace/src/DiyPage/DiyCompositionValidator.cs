@@ -77,7 +77,7 @@ internal static class DiyCompositionValidator
                 || context.HtmlNodeCount != 1
                 || context.WebComponentNodeCount != 0
                 || context.AutomationBindings.Count != 1
-                || root.Type != DiyLayoutNode.NodeType.Panel
+                || root.Type != DiyLayoutNode.NodeType.Container
                 || root.Tabs.Count != 1
                 || root.Tabs[0].ContentKind != DiyPanelContentKind.Html)
             {
@@ -192,7 +192,7 @@ internal static class DiyCompositionValidator
                 if (childKind is "split" or "stack" ||
                     !TryBuildNode(childSource, depth + 1, context, out var child, out failure) ||
                     child is null ||
-                    child.Type != DiyLayoutNode.NodeType.Panel ||
+                    child.Type != DiyLayoutNode.NodeType.Container ||
                     child.Tabs.Count != 1)
                 {
                     failure = string.IsNullOrWhiteSpace(failure)
@@ -662,6 +662,77 @@ public sealed class WorkspaceCompositionServices : IDisposable
             ObjectDisposedException.ThrowIf(_disposed, this);
             return _server.Value.GetUrl(hash);
         }
+    }
+
+    /// <summary>最近一次挂载的 Web 组件内容哈希。</summary>
+    public string LastAttachedHash { get; private set; } = string.Empty;
+
+    /// <summary>
+    /// 挂载一个 HTML 面板；服务已释放（账号会话已变化）时返回 null。
+    /// </summary>
+    public Task<IAsyncDisposable?> AttachHtmlAsync(string? automationBindingId)
+    {
+        lock (_gate)
+        {
+            return Task.FromResult<IAsyncDisposable?>(_disposed ? null : new AttachmentLifetime());
+        }
+    }
+
+    /// <summary>
+    /// 将 Web 组件页面发布到内容存储并挂载；发布后的哈希记在 <see cref="LastAttachedHash"/>。
+    /// 服务已释放时返回 null，发布失败时先报告 onError 再抛出。
+    /// </summary>
+    public Task<IAsyncDisposable?> AttachWebComponentAsync(
+        string attachmentKey,
+        string html,
+        Action<string> onContentUpdated,
+        Action<string> onError)
+    {
+        lock (_gate)
+        {
+            if (_disposed)
+            {
+                return Task.FromResult<IAsyncDisposable?>(null);
+            }
+
+            if (!HtmlStore.TryPublish(html, null, out var hash, out var failure))
+            {
+                onError(failure);
+                throw new InvalidOperationException(failure);
+            }
+
+            LastAttachedHash = hash;
+            return Task.FromResult<IAsyncDisposable?>(new AttachmentLifetime());
+        }
+    }
+
+    /// <summary>
+    /// 与自动化执行方同步运行状态。本会话未接入执行方时没有可同步的内容，立即完成。
+    /// </summary>
+    public Task SyncRunnerAsync() => Task.CompletedTask;
+
+    /// <summary>
+    /// 请求立即重新生成绑定内容；已在运行或无法排队时返回 false。
+    /// </summary>
+    public bool TryRegenerateNow(string automationBindingId, out string failure)
+    {
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (Activity.TryEnqueueRegeneration(automationBindingId))
+            {
+                failure = string.Empty;
+                return true;
+            }
+
+            failure = Activity.GetRuntimeState(automationBindingId).Message;
+            return false;
+        }
+    }
+
+    private sealed class AttachmentLifetime : IAsyncDisposable
+    {
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 
     /// <summary>

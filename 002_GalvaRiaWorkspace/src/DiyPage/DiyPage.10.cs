@@ -17,7 +17,6 @@ using GalvaRia.Interface;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.DiyPage;
 using GalvaRia.Logging;
-using GalvaRia.Business.Workspace;
 using GalvaRia.Model;
 using GalvaRia.UI;
 
@@ -95,7 +94,7 @@ public partial class DiyPage
                 tabData.IsTemplateSelector,
                 () => TrySelectTab(tabData, out _),
                 () => OpenRenameDialog(tabData, contextMenu),
-                () => ClosePageTab(tabData, interactive: true),
+                () => ClosePageTab(tabData, saveAfterChange: true),
                 () => OpenSaveTemplateDialog(tabData)
             ));
 
@@ -139,7 +138,7 @@ public partial class DiyPage
         contextMenu.Items.Add(
             CreatePageTabMenuItem(
                 "关闭页面",
-                () => ClosePageTab(tabData, interactive: true)
+                () => ClosePageTab(tabData, saveAfterChange: true)
             )
         );
         // The close-all label depends on whether a default workbench tab exists.
@@ -648,7 +647,7 @@ public partial class DiyPage
                 node.Tabs[idx].WidgetKey ?? string.Empty);
         }
 
-        ActivatePanelTab(tabData, node, idx, interactive: true);
+        ActivatePanelTab(tabData, node, idx, restoreSecurityAfterTabChanged: true);
     }
 
     private Control? CreatePanelTitleOverlay(
@@ -860,5 +859,11 @@ public partial class DiyPage
         // Called once up front so the button's first state does not wait for the first timer tick.
         Refresh();
         return button;
+
+        // The button stays disabled while a regeneration for the binding is running.
+        void Refresh()
+        {
+            button.IsEnabled = _configuration.GetCompositionServices()?.Activity.IsBusy(bindingId!) != true;
+        }
     }
 }

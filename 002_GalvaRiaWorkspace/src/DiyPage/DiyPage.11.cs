@@ -278,7 +278,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
             PanelTabCount = node.Tabs.Count,
             RequestRefresh = () =>
             {
-                if (!RefreshPanel(node, persist: true, rebuildWidget: true))
+                if (!RefreshPanel(node, rebuildHeader: true, rebuildContent: true))
                 {
                     DiyTabTopologyCoordinator.Refresh(tabData, ApplyPagePolicy);
                 }
@@ -333,7 +333,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         ResetPanelTransientState(node);
         DisposeCachedWidget(node);
         // A false result from RefreshPanel falls back to refreshing the whole tab's topology.
-        if (!RefreshPanel(node, persist: true, rebuildWidget: true))
+        if (!RefreshPanel(node, rebuildHeader: true, rebuildContent: true))
         {
             DiyTabTopologyCoordinator.Refresh(tabData, ApplyPagePolicy);
         }
@@ -390,7 +390,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         // the first new tab becomes active.
         pinnedPanel.ActiveTabIndex = 0;
 
-        if (!RefreshPanel(pinnedPanel, persist: true, rebuildWidget: true))
+        if (!RefreshPanel(pinnedPanel, rebuildHeader: true, rebuildContent: true))
         {
             DiyTabTopologyCoordinator.Refresh(tabData, ApplyPagePolicy);
         }
@@ -561,7 +561,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 DisposeCachedWidget(node);
             }
 
-            var panelRefreshed = RefreshPanel(node, persist: true, rebuildWidget: !preserveWidget);
+            var panelRefreshed = RefreshPanel(node, rebuildHeader: true, rebuildContent: !preserveWidget);
             if (!panelRefreshed)
             {
                 DiyTabTopologyCoordinator.Refresh(tabData, ApplyPagePolicy);
@@ -631,7 +631,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         {
             ResetPanelTransientState(node);
             DisposeCachedWidget(node);
-            if (!RefreshPanel(node, persist: true, rebuildWidget: true))
+            if (!RefreshPanel(node, rebuildHeader: true, rebuildContent: true))
             {
                 DiyTabTopologyCoordinator.Refresh(tabData, ApplyPagePolicy);
             }
@@ -731,11 +731,11 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         // Unbinding drops any stored height expansion snapshot for the panel and answers the
-        // provider with Rejected.
+        // provider with Unsupported.
         _panelHeightExpansionSnapshots.Remove(panelId);
         binding.Provider.ExpandHeightRequested -= binding.ExpandHandler;
         binding.Provider.RestoreHeightRequested -= binding.RestoreHandler;
-        binding.Provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Rejected);
+        binding.Provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Unsupported);
     }
 
     private void BindPanelHeightAdjustmentProvider(DiyLayoutNode node, Control activeWidget)
@@ -760,7 +760,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         binding.Provider.HeightAdjustmentRequested -= binding.AdjustHandler;
-        // The provider is answered with Rejected when it is unbound.
-        binding.Provider.ApplyHeightAdjustmentResult(DiyPanelHeightAdjustmentResult.Rejected);
+        // The provider is answered with Unsupported when it is unbound.
+        binding.Provider.ApplyHeightAdjustmentResult(DiyPanelHeightAdjustmentResult.Unsupported);
     }
 }

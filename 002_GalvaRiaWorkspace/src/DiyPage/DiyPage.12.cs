@@ -6,21 +6,18 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Reactive;
-using Avalonia.Shapes;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalvaRia.Business;
 using GalvaRia.Business.TradeLink;
 using GalvaRia.CompositeControl;
 using GalvaRia.Interface.SecurityPaintGrid;
+using GalvaRia.Interface.DiyPage;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.UI;
 using GalvaRia.Util;
-using GalvaRia.Workspace.DiyPage.DiyPageObject;
-using GalvaRia.Workspace.DiyPage.Panels;
-using GalvaRia.Workspace.DiyPage.ToolbarObject;
 using DiyLayoutPersistenceState = GalvaRia.Workspace.DiyPage.DiyLayoutPersistenceService.PersistenceState;
 using DiyLayoutPersistenceTab = GalvaRia.Workspace.DiyPage.DiyLayoutPersistenceService.PersistenceTab;
 
@@ -36,7 +33,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     {
         if (!_panelControls.TryGetValue(node, out var runtimeState))
         {
-            provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Rejected);
+            provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Unsupported);
             return;
         }
 
@@ -46,7 +43,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         var requiredExtraHeight = Math.Max(0, args.DesiredContentHeight - activeWidgetHeight);
         if (requiredExtraHeight <= 0.5)
         {
-            provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Satisfied);
+            provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Expanded);
             return;
         }
 
@@ -62,10 +59,10 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         // Any result other than Applied is reported as Constrained here, while the adjustment path
-        // below maps it to Rejected.
+        // below maps it to Unsupported.
         provider.ApplyHeightRequestResult(result switch
         {
-            DiyLayoutSurface.HeightAdjustmentResult.Applied => DiyPanelHeightRequestResult.Satisfied,
+            DiyLayoutSurface.HeightAdjustmentResult.Applied => DiyPanelHeightRequestResult.Expanded,
             DiyLayoutSurface.HeightAdjustmentResult.Constrained => DiyPanelHeightRequestResult.Constrained,
             _ => DiyPanelHeightRequestResult.Constrained
         });
@@ -73,7 +70,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
     private void HandlePanelHeightRestoreRequest(DiyLayoutNode node, IDiyPanelHeightRequestProvider provider)
     {
-        // Remove applies a snapshot at most once. The provider is told Rejected whether or not
+        // Remove applies a snapshot at most once. The provider is told Unsupported whether or not
         // ratios were restored.
         if (_panelControls.TryGetValue(node, out var runtimeState) &&
             _panelHeightExpansionSnapshots.Remove(node.PanelId, out var snapshot))
@@ -81,7 +78,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
             runtimeState.Tab.LayoutSurface.RestoreRatios(snapshot);
         }
 
-        provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Rejected);
+        provider.ApplyHeightRequestResult(DiyPanelHeightRequestResult.Unsupported);
     }
 
     private void HandlePanelHeightAdjustmentRequest(
@@ -91,7 +88,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     {
         if (!_panelControls.TryGetValue(node, out var runtimeState))
         {
-            provider.ApplyHeightAdjustmentResult(DiyPanelHeightAdjustmentResult.Rejected);
+            provider.ApplyHeightAdjustmentResult(DiyPanelHeightAdjustmentResult.Unsupported);
             return;
         }
 
@@ -100,7 +97,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         // border height, larger or smaller, is reported as satisfied without touching the layout.
         if (Math.Abs(args.DesiredPanelHeight - currentPanelHeight) <= 0.5)
         {
-            provider.ApplyHeightAdjustmentResult(DiyPanelHeightAdjustmentResult.Satisfied);
+            provider.ApplyHeightAdjustmentResult(DiyPanelHeightAdjustmentResult.Applied);
             return;
         }
 
@@ -108,9 +105,9 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
         provider.ApplyHeightAdjustmentResult(result switch
         {
-            DiyLayoutSurface.HeightAdjustmentResult.Applied => DiyPanelHeightAdjustmentResult.Satisfied,
+            DiyLayoutSurface.HeightAdjustmentResult.Applied => DiyPanelHeightAdjustmentResult.Applied,
             DiyLayoutSurface.HeightAdjustmentResult.Constrained => DiyPanelHeightAdjustmentResult.Constrained,
-            _ => DiyPanelHeightAdjustmentResult.Rejected
+            _ => DiyPanelHeightAdjustmentResult.Unsupported
         });
     }
 
@@ -413,7 +410,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 persistedTab.Kind,
                 workspacePageId: persistedTab.WorkspacePageId);
             tabData.FixedTabKey = persistedTab.FixedTabKey;
-            tabData.WorkbenchInitializationConsumed = persistedTab.WorkbenchInitialized;
+            tabData.WorkbenchInitializationConsumed = persistedTab.WorkbenchInitializationConsumed;
             ApplyPersistedTemplateBinding(tabData, persistedTab);
             _tabs.Add(tabData);
             ApplyPagePolicy(tabData.Root);
@@ -798,7 +795,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     /// </summary>
     public bool ApplySecuritySelection(Security security)
     {
-        return ApplySecuritySelection(security, SecuritySelectionSource.External);
+        return ApplySecuritySelection(security, SecuritySelectionSource.ExternalNavigation);
     }
 
     public bool ApplyReferenceNavigationSecuritySelection(Security security)
@@ -862,7 +859,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     /// External lists are updated without rebroadcasting. A list that cannot take the security has
     /// its selection cleared so it does not keep highlighting the previous one.
     /// </summary>
-    private void SyncExternalSecurityListSelection(DiyLayoutNode[] candidateNodes, Security security, SecuritySelectionSource selectionSource = SecuritySelectionSource.External)
+    private void SyncExternalSecurityListSelection(DiyLayoutNode[] candidateNodes, Security security, SecuritySelectionSource selectionSource = SecuritySelectionSource.ExternalNavigation)
     {
         foreach (var node in candidateNodes)
         {

@@ -15,12 +15,12 @@ using GalvaRia.Business.Quote;
 using GalvaRia.Interface;
 using GalvaRia.Interface.DiyPage;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.Widget;
+using GalvaRia.Logging;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.UI;
 using GalvaRia.Util;
-using Module = GalvaRia.Business.Module;
 using WidgetGroupType = GalvaRia.Interface.DiyPage.WidgetGroupType;
+using DiyLayoutPersistenceTab = GalvaRia.Workspace.DiyPage.DiyLayoutPersistenceService.PersistenceTab;
 
 public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelectionHost, IDisposable
 {
@@ -177,7 +177,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         var templateService = CreateAiTemplateService();
         // Blank templates can be applied by name. The duplicate path looks them up with
         // includeBlankTemplate false, so blank templates cannot be copied.
-        if (!templateService.TryGetTemplate(templateName.Trim(), DiyPageTemplateCategory.All, out var template, includeBlankTemplate: true) || template == null)
+        if (!templateService.TryGetTemplate(templateName.Trim(), DiyPageTemplateCategory.All, out var template, includeBlank: true) || template == null)
         {
             message = "未找到模板 " + templateName.Trim();
             resultJson = JsonHelper.SerializeObjectByModel(new
@@ -394,7 +394,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 return false;
             }
 
-            if (!service.TryGetTemplate(trimmedTemplateName, DiyPageTemplateCategory.All, out var template, includeBlankTemplate: false) || template == null)
+            if (!service.TryGetTemplate(trimmedTemplateName, DiyPageTemplateCategory.All, out var template, includeBlank: false) || template == null)
             {
                 message = "未找到模板 " + trimmedTemplateName;
                 resultJson = JsonHelper.SerializeObjectByModel(new { success = false, message }, AiLayoutJsonOptions);
@@ -946,11 +946,11 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
         PushAiUndoSnapshot();
         panelNode.GroupName = normalized;
-        // An empty normalised name maps to no grouping. Anything else becomes a usual group.
-        panelNode.GroupType = normalized.Length == 0 ? WidgetGroupType.None : WidgetGroupType.UsualGroup;
+        // An empty normalised name maps to no grouping. Anything else becomes a group.
+        panelNode.GroupType = normalized.Length == 0 ? WidgetGroupType.None : WidgetGroupType.Group;
         // The panel is first refreshed in place with linkage sync. The whole tab topology is
         // rebuilt only if that fails.
-        var inPlaceRefreshed = RefreshPanel(panelNode, syncLinkage: true, refreshCollectionHeader: false);
+        var inPlaceRefreshed = RefreshPanel(panelNode, rebuildHeader: true, rebuildContent: false);
         if (!inPlaceRefreshed)
         {
             DiyTabTopologyCoordinator.Refresh(tabData, ApplyPagePolicy);

@@ -593,7 +593,7 @@ namespace GalvaRia.Workspace.DiyPage
         {
             if (root.EnumerateContainers()
                     .SelectMany(node => node.Tabs)
-                    .Any(tab => tab.ContentKind == DiyPanelContentKind.Widget
+                    .Any(tab => tab.ContentKind == DiyPanelContentKind.Component
                         && !CanAddWidget(tab.WidgetKey)))
             {
                 // An unsupported widget ends validation here, and the host layout check is not

@@ -7,10 +7,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Platform.Storage;
 using GalvaRia.Business;
 using GalvaRia.Business.AI;
-using GalvaRia.Business.DataSource;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.DataSource;
-using GalvaRia.Trade.Abstractions.UserConfig;
 using GalvaRia.Interface;
 using GalvaRia.Interface.DiyPage;
 using GalvaRia.Interface.Selection;
@@ -296,7 +293,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 if (target is null || target.IsTemplateSelector)
                 {
                     if (_tabs.Count > countBefore)
-                        ClosePageTab(_tabs[^1], saveLayout: false);
+                        ClosePageTab(_tabs[^1], saveAfterChange: false);
                     return Failure("组合页面未能创建，已回滚本次创建，可直接重试。", false);
                 }
             }
@@ -388,7 +385,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
             var created = target ?? (_tabs.Count > beforeCount ? _tabs[^1] : null);
             if (created is not null)
             {
-                ClosePageTab(created, saveLayout: false);
+                ClosePageTab(created, saveAfterChange: false);
                 _tabControl.SelectedIndex = Math.Clamp(
                     previousSelectedIndex,
                     0,

@@ -9,34 +9,16 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using GalvaRia.CompositeControl;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Codes.Grid;
-using GalvaRia.Interface.Codes.MarketPanel;
 using GalvaRia.Interface.Configuration;
-using GalvaRia.Interface.Music;
-using GalvaRia.Interface.Routing;
-using GalvaRia.Interface.Linkage;
-using GalvaRia.Interface.Models;
-using GalvaRia.Interface.Resources.Controls;
-using GalvaRia.Interface.Runtime;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.Services;
-using GalvaRia.Interface.Services.Business;
-using GalvaRia.Interface.Toast;
-using GalvaRia.Interface.Transactions;
-using GalvaRia.Interface.Workspace;
 using GalvaRia.Model;
-using GalvaRia.Model.Configurations;
 using GalvaRia.ServiceBase;
-using GalvaRia.ServiceBase.Account;
 using GalvaRia.ServiceBase.Configuration;
-using GalvaRia.ServiceBase.Data;
 using GalvaRia.ServiceBase.Extensions;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Trade.Abstractions;
-using GalvaRia.Trade.Abstractions.Trading;
 using GalvaRia.UI;
 using GalvaRia.Util;
-using GalvaRia.Workspace.Theme;
 using System.Text.Json;
 using System;
 using System.Collections.Generic;
@@ -79,7 +61,7 @@ namespace GalvaRia.Workspace.DiyPage
             Security security,
             string observedAt)
         {
-            // No linkage group means there is nothing to resolve, so UnavailableReason stays null.
+            // No linkage group means there is nothing to resolve, so FallbackReason stays null.
             if (linkageGroup.Length == 0)
             {
                 return new WorkspaceCompositionRunContext(
@@ -88,7 +70,7 @@ namespace GalvaRia.Workspace.DiyPage
                     LinkageGroup: null,
                     Instrument: null,
                     ObservedAt: observedAt,
-                    UnavailableReason: null);
+                    FallbackReason: null);
             }
 
             // Only a valid security on a futures or related market yields linked_instrument. A
@@ -113,7 +95,7 @@ namespace GalvaRia.Workspace.DiyPage
                     linkageGroup,
                     Instrument: null,
                     ObservedAt: observedAt,
-                    UnavailableReason: "linkage_group_instrument_is_not_futures");
+                    FallbackReason: "linkage_group_instrument_is_not_futures");
             }
 
             return new WorkspaceCompositionRunContext(
@@ -122,7 +104,7 @@ namespace GalvaRia.Workspace.DiyPage
                 linkageGroup,
                 Instrument: null,
                 ObservedAt: observedAt,
-                UnavailableReason: "linkage_group_has_no_canonical_instrument");
+                FallbackReason: "linkage_group_has_no_canonical_instrument");
         }
 
         private bool TryFindCompositionBinding(
@@ -172,7 +154,7 @@ namespace GalvaRia.Workspace.DiyPage
             return new WorkspaceCompositionResult(
                 false,
                 message,
-                new { ok = false, message, pageCreated }.SerializeObjectByModel(),
+                JsonHelper.SerializeObjectByModel(new { ok = false, message, pageCreated }),
                 null);
         }
 
@@ -183,7 +165,7 @@ namespace GalvaRia.Workspace.DiyPage
             // ExportAiNode is used. A caller's ExpectedBaseHash only matches when it was computed
             // over the same layout by this method.
             var exportable = root.EnumerateContainers().SelectMany(container => container.Tabs)
-                .Any(tab => tab.ContentKind != DiyPanelContentKind.Workbench)
+                .Any(tab => tab.ContentKind != DiyPanelContentKind.Component)
                     ? ExportCompositionHashNode(root)
                     : ExportAiNode(root);
             var json = JsonHelper.SerializeObjectByModel(exportable, AiLayoutJsonOptions);
@@ -259,7 +241,7 @@ namespace GalvaRia.Workspace.DiyPage
                 CompleteCompositionRegeneration(completed);
             }
 
-            return new
+            return JsonHelper.SerializeObjectByModel(new
             {
                 bindingIds = activeIds.ToArray(),
                 revisions = bindings.Select(tab => new
@@ -268,7 +250,7 @@ namespace GalvaRia.Workspace.DiyPage
                     revision = tab.ContentRevision,
                     updatedAt = tab.ContentUpdatedAt
                 }).ToArray()
-            }.SerializeObjectByModel();
+            });
         }
 
         /// <summary>校验 HTML 发布目标仍是待发布绑定：令牌错误表示越权，修订不匹配表示写入冲突。</summary>
@@ -426,13 +408,13 @@ namespace GalvaRia.Workspace.DiyPage
             return new WorkspaceCompositionResult(
                 true,
                 "业务组件已添加。",
-                new
+                JsonHelper.SerializeObjectByModel(new
                 {
                     ok = true,
                     message = "业务组件已添加。",
                     workspacePageId = page.WorkspacePageId,
                     resultHash = ComputeWorkbenchLayoutHash(page.Root)
-                }.SerializeObjectByModel(),
+                }),
                 null);
         }
 
@@ -459,6 +441,13 @@ namespace GalvaRia.Workspace.DiyPage
             var componentKey = tab.WebComponentKey;
             var componentProps = displayProps ?? tab.WebComponentPropsJson;
             var kind = tab.ContentKind;
+
+            // Updates from the content service may arrive off the UI thread.
+            void HtmlContentUpdated(string hash) => Dispatcher.UIThread.Post(() =>
+                host.Child = CreateCompositionBrowser(string.IsNullOrWhiteSpace(tab.Title) ? "Web 组件" : tab.Title, hash));
+
+            void ShowError(string message) => Dispatcher.UIThread.Post(() =>
+                host.Child = CreateCompositionErrorContent("离线内容加载失败：" + message));
 
             // Every failure, including a catalog build error, ends up as error text in the host
             // instead of escaping the fire-and-forget call.

@@ -19,20 +19,14 @@ using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Interface;
 using GalvaRia.Interface.DiyPage;
-using GalvaRia.Interface.Message;
 using GalvaRia.Interface.Persistence;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Message;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.UI;
-using GalvaRia.UI.ModuleBase;
-using GalvaRia.UI.Themes;
 using GalvaRia.Util;
-using GalvaRia.CompositeControl.StatusBar;
-using GalvaRia.Workspace.Controls;
 
 namespace GalvaRia.Workspace.DiyPage;
 
@@ -118,7 +112,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 }
                 else
                 {
-                    AddTemplateSelectorTab(startInEditMode: true);
+                    AddTemplateSelectorTab();
                 }
             }
             else
@@ -209,7 +203,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         DiyPanelTabEntry? activeTab = GetActiveTab(node);
         // Composition and market-data entries take precedence over the widget key. Restored widget
         // config applies only to widgets created from a key.
-        if (node.CachedWidget is null && activeTab?.ContentKind is DiyPanelContentKind.Composition or DiyPanelContentKind.MarketData)
+        if (node.CachedWidget is null && activeTab?.ContentKind is DiyPanelContentKind.Html or DiyPanelContentKind.WebComponent)
         {
             node.CachedWidget = CreateCompositionContentControl(activeTab, ResolveTabDisplayProps(activeTab));
         }
@@ -631,7 +625,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     {
         // Only plain widget panels can float. A panel holding any composition or market-data entry
         // is left in place.
-        if (node.Tabs.Any(tab => tab.ContentKind != DiyPanelContentKind.Widget))
+        if (node.Tabs.Any(tab => tab.ContentKind != DiyPanelContentKind.Component))
         {
             return;
         }

@@ -259,7 +259,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 		// All or nothing: if any real-content tab's widget cannot be added, the whole drop is
 		// cancelled.
 		if (floatNode.EnumerateContainers().SelectMany(node => node.Tabs)
-			.Any(tab => tab.ContentKind == WidgetContentKind.Real && !CanAddWidget(tab.WidgetKey)))
+			.Any(tab => tab.ContentKind == DiyPanelContentKind.Component && !CanAddWidget(tab.WidgetKey)))
 		{
 			CancelFloatDock();
 			return;
@@ -690,7 +690,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 	private void TearOffTab(DiyPageTabData tabData, DiyDockDragPayload payload)
 	{
 		// Only panels whose tabs all hold real widget content can tear off a tab.
-		if (payload.SourceNode.Tabs.Any(tab => tab.ContentKind != WidgetContentKind.Real))
+		if (payload.SourceNode.Tabs.Any(tab => tab.ContentKind != DiyPanelContentKind.Component))
 		{
 			return;
 		}

@@ -322,7 +322,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         {
             if (tabData != null && !ReferenceEquals(tabData, previousTab))
             {
-                ClosePageTab(tabData, saveLayout: false);
+                ClosePageTab(tabData, saveAfterChange: false);
             }
 
             message = string.IsNullOrWhiteSpace(message) ? "页面创建失败" : message;
@@ -331,7 +331,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
         if (replaceDefaultTemplateSelector && previousTab != null)
         {
-            ClosePageTab(previousTab, saveLayout: false);
+            ClosePageTab(previousTab, saveAfterChange: false);
         }
 
         pageId = tabData.WorkspacePageId;
@@ -358,7 +358,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         var title = tabData.Name;
-        ClosePageTab(tabData, saveLayout: true);
+        ClosePageTab(tabData, saveAfterChange: true);
         message = $"已关闭页面 {title}";
         return true;
     }

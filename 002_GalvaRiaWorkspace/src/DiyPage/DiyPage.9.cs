@@ -10,12 +10,12 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using GalvaRia.CompositeControl;
 using GalvaRia.Interface;
-using GalvaRia.Interface.Automation;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.TemplateScreener;
 using GalvaRia.Logging;
 using GalvaRia.UI;
 using GalvaRia.Util;
+using DiyLayoutPersistenceTab = GalvaRia.Workspace.DiyPage.DiyLayoutPersistenceService.PersistenceTab;
+using DiyLayoutPersistenceState = GalvaRia.Workspace.DiyPage.DiyLayoutPersistenceService.PersistenceState;
 
 namespace GalvaRia.Workspace.DiyPage;
 
@@ -162,7 +162,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
     private static void BindTabToTemplate(DiyPageTabData tabData, DiyPageTemplateDefinition template)
     {
-        if (template.Source is DiyPageTemplateSource.BuiltIn or DiyPageTemplateSource.User)
+        if (template.Source is DiyPageTemplateSource.System or DiyPageTemplateSource.User)
         {
             ApplyTemplateBinding(tabData, template.Name, template.Source);
             return;
@@ -229,7 +229,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
             return tabData.Root.EnumerateContainers()
                 .SelectMany(node => node.Tabs)
-                .Count(entry => entry.ContentKind != DiyPanelContentKind.Placeholder || !string.IsNullOrWhiteSpace(entry.WidgetKey));
+                .Count(entry => entry.ContentKind != DiyPanelContentKind.Component || !string.IsNullOrWhiteSpace(entry.WidgetKey));
         }
     }
 
@@ -518,6 +518,23 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         _ = RenameWithDialogAsync(tabData);
+    }
+
+    /// <summary>
+    /// Renames in place in the tab header; the name goes through the same checks as a dialog rename
+    /// and the input stays open when they reject it.
+    /// </summary>
+    private void BeginPageTabInlineRename(DiyPageMenuTabItem menuTabItem, DiyPageTabData tabData)
+    {
+        if (!_tabs.Contains(tabData))
+        {
+            return;
+        }
+
+        menuTabItem.BeginInlineRename(
+            tabData.Name,
+            MaxPageTabNameLength,
+            name => TryRenameWorkspacePage(tabData.WorkspacePageId, name, out _));
     }
 
     private async Task RenameWithDialogAsync(DiyPageTabData tabData)

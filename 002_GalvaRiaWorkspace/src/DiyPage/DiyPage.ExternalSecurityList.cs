@@ -7,8 +7,6 @@ using GalvaRia.Business;
 using GalvaRia.Interface;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.ListView;
-using GalvaRia.Interface.Menu;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Logging;
@@ -199,7 +197,7 @@ namespace GalvaRia.Workspace.DiyPage
             string expectedBaseHash)
         {
             if (!_isDiyPage)
-                return new WorkspaceLayoutMutationResult(false, "仅自定义页面支持工作台。");
+                return new WorkspaceLayoutMutationResult(false, "仅自定义页面支持工作台。", null);
 
             // A null page id means a new host page is requested. A given id that matches no page
             // fails instead of creating one.
@@ -207,7 +205,7 @@ namespace GalvaRia.Workspace.DiyPage
                 ? _tabs.FirstOrDefault(tab => !tab.IsTemplateSelector && tab.WorkspacePageId == pageId.Value)
                 : null;
             if (pageId.HasValue && targetTab == null)
-                return new WorkspaceLayoutMutationResult(false, "工作台页面不存在。");
+                return new WorkspaceLayoutMutationResult(false, "工作台页面不存在。", null);
 
             // With no target page, the caller's base hash must equal this fixed constant rather
             // than a computed layout hash.
@@ -217,15 +215,15 @@ namespace GalvaRia.Workspace.DiyPage
             // Optimistic check: a draft built from an older layout is refused, and nothing has
             // changed yet.
             if (currentHash != expectedBaseHash)
-                return new WorkspaceLayoutMutationResult(false, "工作台布局已变化，请重新生成草稿。");
+                return new WorkspaceLayoutMutationResult(false, "工作台布局已变化，请重新生成草稿。", null);
 
             var validation = ValidateAiLayoutTemplateForCurrentPage(templateJson, out var root, out _);
             if (validation.Errors.Count > 0 || root == null)
-                return new WorkspaceLayoutMutationResult(false, "布局模板校验失败。");
+                return new WorkspaceLayoutMutationResult(false, "布局模板校验失败。", null);
 
             var createHostRequested = targetTab == null;
             if (createHostRequested && HasReachedPageTabLimit(true))
-                return new WorkspaceLayoutMutationResult(false, "工作台页面数量已达上限。");
+                return new WorkspaceLayoutMutationResult(false, "工作台页面数量已达上限。", null);
             var createdNewHost = createHostRequested;
             var originalTabCount = _tabs.Count;
             var originalSelectedIndex = GetSelectedTabIndex();
@@ -288,7 +286,7 @@ namespace GalvaRia.Workspace.DiyPage
                     originalBoundName,
                     originalBoundSource,
                     originalSelectedIndex);
-                return new WorkspaceLayoutMutationResult(false, "工作台应用失败，旧布局已恢复：" + ex.Message);
+                return new WorkspaceLayoutMutationResult(false, "工作台应用失败，旧布局已恢复：" + ex.Message, null);
             }
             finally
             {
@@ -308,7 +306,7 @@ namespace GalvaRia.Workspace.DiyPage
                     originalBoundName,
                     originalBoundSource,
                     originalSelectedIndex);
-                return new WorkspaceLayoutMutationResult(false, "工作台保存失败，旧布局已恢复：" + saveError);
+                return new WorkspaceLayoutMutationResult(false, "工作台保存失败，旧布局已恢复：" + saveError, null);
             }
 
             // Runs only after a successful save. It collects the non-null binding ids from every

@@ -13,11 +13,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using GalvaRia.CompositeControl.Interface;
 using GalvaRia.CompositeControl;
-using GalvaRia.CompositeControl.PackagedTickChart;
-using GalvaRia.CompositeControl.SecurityListPank;
-using GalvaRia.CompositeControl.TickTable;
 using GalvaRia.Business;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.DiyPage;
@@ -26,8 +22,6 @@ using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.UI;
-using GalvaRia.CompositeControl.CandlePrice;
-using GalvaRia.CompositeControl.CandleCore;
 
 using GalvaRia.Util;
 
@@ -47,7 +41,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     private readonly Grid _maximizeOverlay;
     private readonly Dictionary<DiyLayoutNode, DiyPagePanelRuntimeState> _panelControls;
     private readonly BidirectionalMap<Control, Guid> _activeWidgetPanelMap;
-    private readonly Dictionary<Guid, (IDiyPanelTitleProvider, Action<string>)> _panelTitleProviders;
+    private readonly Dictionary<Guid, (IDiyPanelTitleProvider Provider, Action<string> Handler)> _panelTitleProviders;
     private readonly Dictionary<Guid, PanelHeightRequestBinding> _panelHeightRequestBindings;
     private readonly Dictionary<Guid, PanelHeightAdjustmentBinding> _panelHeightAdjustmentBindings;
     private readonly Dictionary<Guid, DiyLayoutSurface.RatioSnapshot> _panelHeightExpansionSnapshots;
@@ -108,7 +102,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
             return false;
         }
 
-        if (initializationMode is not (WorkbenchInitializationMode.ApplyTemplateIfBlank or WorkbenchInitializationMode.BindOnly))
+        if (initializationMode is not (WorkbenchInitializationMode.Default or WorkbenchInitializationMode.Custom))
         {
             message = "工作台初始化模式不受支持";
             return false;
@@ -135,9 +129,9 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         try
         {
             // The system template is applied at most once per tab. It needs blank-fill mode, a tab
-            // not yet marked consumed, and a root that is still blank. BindOnly never touches the
+            // not yet marked consumed, and a root that is still blank. Custom never touches the
             // layout.
-            if (initializationMode == WorkbenchInitializationMode.ApplyTemplateIfBlank
+            if (initializationMode == WorkbenchInitializationMode.Default
                 && !previousConsumed
                 && IsBlankWorkspaceLayout(workbenchTab.Root))
             {

@@ -446,7 +446,7 @@ internal static class DiyPanelContainerFactory
         {
             // Handled events are included, so the preview still appears when a child already
             // handled the enter. Panels without tabs show no preview.
-            if (WidgetContainer.TryGetDraggedWidgetKey(e, out _) && node.Tabs.Count > 0)
+            if (WidgetContainer.TryGetDraggedWidgetKey(e, out string _) && node.Tabs.Count > 0)
             {
                 cb.ShowPreview(node);
                 overlay.IsVisible = true;
@@ -457,7 +457,7 @@ internal static class DiyPanelContainerFactory
 
         border.AddHandler(DragDrop.DragOverEvent, (_, e) =>
         {
-            if (WidgetContainer.TryGetDraggedWidgetKey(e, out _) && node.Tabs.Count > 0)
+            if (WidgetContainer.TryGetDraggedWidgetKey(e, out string _) && node.Tabs.Count > 0)
             {
                 // When the pointer is over neither the header nor a content zone, the preview is
                 // cleared but the drag is still accepted as Copy.
@@ -466,7 +466,7 @@ internal static class DiyPanelContainerFactory
                 {
                     cb.ShowPreview(node);
                     overlay.IsVisible = true;
-                    overlay.UpdatePreview(dockPosition, previewBounds, shape: previewShape);
+                    overlay.UpdatePreview(dockPosition, previewBounds, previewShape: previewShape);
                 }
                 else
                 {
@@ -512,7 +512,7 @@ internal static class DiyPanelContainerFactory
                 }
 
                 if (!TryResolveDockPreview(e, header, content, overlay, cb.ResolveDockZone,
-                    out var dockPosition, out _, out _))
+                    out var dockPosition, out DockPreviewShape _, out Rect _))
                 {
                     // When no position resolves, the drop is marked handled and nothing is
                     // committed.
@@ -646,7 +646,7 @@ internal static class DiyPanelContentBuilder
         // reads tab 2 and -1 reads tab 0.
         if (string.IsNullOrEmpty(widgetKey) &&
             (node.Tabs.Count == 0 ||
-             node.Tabs[Math.Clamp(node.ActiveTabIndex, 0, node.Tabs.Count - 1)].ContentKind == DiyPanelContentKind.Placeholder))
+             node.Tabs[Math.Clamp(node.ActiveTabIndex, 0, node.Tabs.Count - 1)].ContentKind == DiyPanelContentKind.Component))
         {
             resetTransientState();
             return container;

@@ -32,10 +32,10 @@ internal sealed class DiyPageTabData(string name, DiyPageTabKind kind, DiyLayout
     public bool IsFixedTab => !string.IsNullOrEmpty(FixedTabKey);
     public bool WorkbenchInitializationConsumed { get; set; }
     /// <summary>
-    /// All three must hold: a regular tab, a User template source and a non-blank name. A
+    /// All three must hold: a workspace tab, a User template source and a non-blank name. A
     /// whitespace-only name does not count as bound.
     /// </summary>
-    public bool IsBoundToUserTemplate => Kind == DiyPageTabKind.RegularTab
+    public bool IsBoundToUserTemplate => Kind == DiyPageTabKind.Workspace
         && BoundTemplateSource == DiyPageTemplateSource.User
         && !string.IsNullOrWhiteSpace(BoundTemplateName);
     /// <summary>
@@ -123,6 +123,9 @@ public sealed class DiyPanelTabEntry
     public string? AutomationBindingId { get; set; }
     public string? AutomationBindingToken { get; set; }
     public bool CanRegenerate { get; set; }
+    /// <summary>Runtime identity of this entry, used as the key when its content is attached.</summary>
+    [JsonIgnore]
+    public Guid Id { get; } = Guid.NewGuid();
     [JsonIgnore]
     public string BadgeText { get; set; } = string.Empty;
     [JsonIgnore]

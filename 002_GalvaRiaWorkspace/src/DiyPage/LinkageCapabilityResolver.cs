@@ -19,7 +19,7 @@ public sealed class LinkageCapabilityResolver
         // 只有当控件树里确实能发送或接收标的选择时，才把这个 UI 控件暴露成标的联动面板。
         var hasSecurityLinkage =
             LinkageControlResolver.ResolveAll<Widget>(widget).Distinct().Any(linkageWidget => linkageWidget.CanSendSecuritySelection)
-            || LinkageControlResolver.ResolveAll<ISecuritySelectionReceiver>(widget).Distinct().Any(receiver => receiver.CanApplySecuritySelection(SecuritySelectionSource.GroupLinkage));
+            || LinkageControlResolver.ResolveAll<ISecuritySelectionReceiver>(widget).Distinct().Any(receiver => receiver.CanApplySecuritySelection(SecuritySelectionSource.PanelLinkageSync));
 
         if (hasSecurityLinkage)
         {

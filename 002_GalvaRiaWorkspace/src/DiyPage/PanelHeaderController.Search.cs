@@ -13,7 +13,6 @@ using GalvaRia.Interface.Selection;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Interactivity;
 using GalvaRia.Logging;
-using GalvaRia.Model.Font;
 using GalvaRia.UI;
 
 namespace GalvaRia.Workspace.DiyPage;

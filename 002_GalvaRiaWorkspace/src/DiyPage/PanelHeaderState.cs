@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Automation.Peers;
-using GalvaRia.Interface.Panel;
 using GalvaRia.Interface.Selection;
 using GalvaRia.UI;
 using Avalonia.Controls.Metadata;

@@ -327,10 +327,10 @@ namespace GalvaRia.Workspace.DiyPage
             CaptureOptionTabRestoreSecurity(context, security);
             _stateCache.SetSecurity(context.DiyGroupId, security);
             _mostRecentlyPublishedSecurity = security;
-            // RelatedNavigation marks the group so that the trade context keeps its contract. The
+            // ReferenceNavigation marks the group so that the trade context keeps its contract. The
             // group's cached security is also not pushed into the trade context later when widgets
             // attach.
-            if (selectionSource == SecuritySelectionSource.RelatedNavigation)
+            if (selectionSource == SecuritySelectionSource.ReferenceNavigation)
             {
                 _referenceNavigationGroups.Add(context.DiyGroupId);
             }
@@ -339,7 +339,7 @@ namespace GalvaRia.Workspace.DiyPage
                 _referenceNavigationGroups.Remove(context.DiyGroupId);
             }
 
-            if (selectionSource != SecuritySelectionSource.RelatedNavigation &&
+            if (selectionSource != SecuritySelectionSource.ReferenceNavigation &&
                 _groupTradeContexts.TryGetValue(context.DiyGroupId, out var tradeContext))
             {
                 var code = ConvertSecurityToCode(security);
@@ -1136,7 +1136,7 @@ namespace GalvaRia.Workspace.DiyPage
             BroadcastSecurityToNonTradeWidgets(
                 groupId,
                 security,
-                SecuritySelectionSource.TradeContext);
+                SecuritySelectionSource.TradeContextSync);
             NotifySecuritySelectionChanged(security);
         }
 

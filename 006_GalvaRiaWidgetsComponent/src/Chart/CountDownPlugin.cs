@@ -10,8 +10,6 @@ using GalvaRia.Model;
 using GalvaRia.Model.Models;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
-using GalvaRia.UI.Themes;
-using Brushes = GalvaRia.UI.Themes.Brushes;
 
 namespace GalvaRia.Widgets.Component.Chart
 {
@@ -366,9 +364,9 @@ namespace GalvaRia.Widgets.Component.Chart
 
             var text = FormatCountdownText(_currentCloseTime - now);
             var typeface = new Typeface(Fonts.JALSAVANJinRongTi);
-            var textBrush = Brushes["Brush.TextPrimary"];
-            var fillBrush = Brushes["Brush.Chart.FloatBackground"];
-            var borderBrush = Brushes["Brush.Border04"];
+            var textBrush = Themes.Brushes["Brush.TextPrimary"];
+            var fillBrush = Themes.Brushes["Brush.Chart.FloatBackground"];
+            var borderBrush = Themes.Brushes["Brush.Border04"];
 
             var formattedText = new FormattedText(
                 text,

@@ -22,7 +22,7 @@ public static class PluginFactory
         // both points.
         var sample = new DrawingModels.DrawingItem
         {
-            ToolType = DrawingToolType.TrendLine,
+            ToolType = DrawingToolType.StraightLine,
             LineName = "趋势线",
             IsCrossPeriod = true,
             ExtendLine = false,

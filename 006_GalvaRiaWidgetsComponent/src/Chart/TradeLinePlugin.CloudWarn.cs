@@ -2,9 +2,7 @@ using System.Globalization;
 using Avalonia;
 using Avalonia.Media;
 using GalvaRia.Business.Chart;
-using GalvaRia.Business.Chart.Drawing;
 using GalvaRia.CompositeControl;
-using GalvaRia.Model.Chart;
 using GalvaRia.UI;
 
 namespace GalvaRia.Widgets.Component.Chart;

@@ -10,7 +10,6 @@ using GalvaRia.Interface.TradeLines;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
-using GalvaRia.UI.Token;
 
 namespace GalvaRia.Widgets.Component.Chart;
 

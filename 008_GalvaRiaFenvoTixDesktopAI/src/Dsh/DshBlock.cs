@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using GalvaRia.Capabilities.Invocation;
 using GalvaRia.Http;
 using GalvaRia.Util;
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;

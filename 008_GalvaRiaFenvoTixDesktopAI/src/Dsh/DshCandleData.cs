@@ -62,7 +62,7 @@ internal static class DshCandleData
                 // legacy Unix seconds. An unparseable date fails the whole request.
                 if (field.FieldID == 1 && period.IsOverDay && value is not null)
                 {
-                    if (!TimeHelper.TryParseCompactDate(Convert.ToString(value, CultureInfo.InvariantCulture), ref calendarDate)) throw new InvalidOperationException();
+                    if (!TimeHelper.TryParseCompactDate(Convert.ToString(value, CultureInfo.InvariantCulture), out calendarDate)) throw new InvalidOperationException();
                     value = TimeHelper.ToLegacyUnixSeconds(calendarDate);
                 }
                 row[field.FieldID] = DshHostApi.Scalar(value);

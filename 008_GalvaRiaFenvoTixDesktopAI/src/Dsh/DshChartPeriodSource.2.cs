@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Model;
-using GalvaRia.UI.ChartCommon.ViewModels;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 

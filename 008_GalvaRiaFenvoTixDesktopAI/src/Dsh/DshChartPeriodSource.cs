@@ -128,7 +128,7 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
             return null;
         }
         try {
-            string resolved = DrawLineCloudProtocol.ResolvePeriod(parsedPeriod, preferMinuteAggregate: false);
+            string resolved = DrawLineCloudProtocol.ResolvePeriod(parsedPeriod, isCrossPeriod: false);
             return new DrawLineCommitObserver(cloud, [new DrawLineCloudScope(market, security, resolved, "C09C8"), new DrawLineCloudScope(market, security, "69632", "C09C8")]);
         } catch (Exception) {
             DshHostApi.LogFailure("Dsh.Host.AddChartDrawing", "host_chart_cloud_observer_unavailable");
@@ -144,7 +144,7 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
         IAIChartWorkspaceHost? chartHost = host as IAIChartWorkspaceHost;
         // Chart-specific state is preferred. The generic widget state is used only when the host
         // has no chart interface or returns null.
-        string? activeWidgetsStateJson = chartHost?.GetActiveChartWidgetsStateJson() ?? host.GetActiveWidgetsStateJson();
+        string? activeWidgetsStateJson = chartHost?.GetActiveChartWidgetsStateJson() ?? host.GetActiveWidgetsStateJson(host.CurrentPageKey);
         using JsonDocument document = JsonDocument.Parse(activeWidgetsStateJson!); // 【设计】只解析有效活动页的探针；不镜像打开的旧会话。
         if (document.RootElement.ValueKind != JsonValueKind.Array) {
             return new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_unavailable", null, null);

@@ -1,4 +1,5 @@
 using GalvaRia.Interface.AI;
+using System.Text.Json;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 
@@ -25,4 +26,6 @@ internal sealed record DshFloatingClosePlan(
     IReadOnlyList<object> Tabs,
     IReadOnlyList<string> TabNames);
 
-internal sealed record DshComponentDataResult(string Error, object? Data = null);
+internal sealed record DshComponentDataResult(string Error, object? Data = null, string? ComponentId = null,
+    string? ComponentName = null, string? WidgetKey = null, string? Module = null, JsonElement? DataConfig = null,
+    string? DataStatus = null);

@@ -35,7 +35,7 @@ internal sealed class DshCustomPageSource : IDshCustomPageSource, IDshCustomPage
             {
                 return _resolvePort() is not null
                     && _resolveHost() is { } host
-                    && Array.Exists(host.GetAvailablePageKeys(), key => string.Equals(key, CustomPageKey, StringComparison.Ordinal));
+                    && host.GetAvailablePageKeys().Any(key => string.Equals(key, CustomPageKey, StringComparison.Ordinal));
             }
             catch
             {
@@ -291,7 +291,7 @@ internal sealed class DshCustomPageSource : IDshCustomPageSource, IDshCustomPage
             : new DshCustomPageOutcome("host_page_rename_failed", null);
     }
 
-    public async Task<DshCustomPageOutcome> CloseAsync(
+    public async Task<DshCustomPageOutcome> DeleteAsync(
         string id, Func<bool> isCurrent,
         CancellationToken token)
     {

@@ -40,7 +40,7 @@ internal sealed class DshHostCandleApi : IDshHostRequestApi
         {
             // When TryRead succeeds, security, period and range are set, so these null-forgiving
             // uses hold.
-            var data = await DshCandleData.RequestAsync(source.Core, security!, period!, adjustment, range!, fields, token);
+            var data = await source.RequestAsync(security!, period!, adjustment, range!, fields, token);
             return DshHostApi.Ok(DshWireResponseFactory.NormalizeCandleRows(wireSecurity, period!, adjustment, data));
         }
         catch (OperationCanceledException) { return DshHostApi.Fail("host_candle_cancelled"); }
@@ -66,7 +66,7 @@ internal sealed class DshHostCandleApi : IDshHostRequestApi
 
     private static bool TryRead(JsonElement parameters, out DshRealtimeSecurity? wireSecurity, out Security? security, out Period? period, out RightStatus adjustment, out DshCandleRange? range, out List<QuoteField> fields, out string error)
     {
-        wireSecurity = null; security = null; period = null; adjustment = RightStatus.Normal; range = null;
+        wireSecurity = null; security = null; period = null; adjustment = RightStatus.Exclude; range = null;
         fields = new List<QuoteField>(); error = Invalid;
         if (!HasOnly(parameters, "securities", "fields", "period", "adjustType", "timeRange") ||
             !DshHostApi.TryReadProperty(parameters, "securities", out var secs) ||
@@ -83,7 +83,7 @@ internal sealed class DshHostCandleApi : IDshHostRequestApi
         if (Security.IsNullOrBad(security) || !DshHostApi.TryReadOptionalInt(parameters, "period", 0, out var periodCode) ||
             !PeriodMap.TryGetValue(periodCode, out var mapped) ||
             !DshHostApi.TryReadOptionalInt(parameters, "adjustType", 0, out var adjustCode) || adjustCode is < 0 or > 2) return false;
-        period = mapped; adjustment = adjustCode switch { 0 => RightStatus.Normal, 1 => RightStatus.Before, _ => RightStatus.After };
+        period = mapped; adjustment = adjustCode switch { 0 => RightStatus.Exclude, 1 => RightStatus.Forward, _ => RightStatus.Backward };
         if (!DshHostApi.TryReadProperty(parameters, "fields", out var fieldArray) || fieldArray.ValueKind != JsonValueKind.Array || fieldArray.GetArrayLength() == 0) return false;
         // The count is checked before any entry, so an oversized list reports the limit even when
         // its entries are malformed.
@@ -94,12 +94,12 @@ internal sealed class DshHostCandleApi : IDshHostRequestApi
             // ids are kept once in first-seen order.
             if (element.ValueKind != JsonValueKind.Number || !element.TryGetUInt32(out var id) || id == 0) return false;
             if (id == 10) { error = UnsupportedField; return false; }
-            if (!fields.Any(item => item.FieldID == id)) fields.Add(new QuoteField(id, string.Empty, Models.FieldDataType.stringtype, 1));
+            if (!fields.Any(item => item.FieldID == id)) fields.Add(new QuoteField(id, string.Empty, Models.FieldDataType.Text, 1));
         }
         if (!DshHostApi.TryReadProperty(parameters, "timeRange", out var rangeElement) || !TryReadRange(rangeElement, security, period, out range, out error)) return false;
         // Adjusted prices are refused for futures, options and the UCVI/UCFI markets. This runs
         // after range parsing, so a range error takes precedence.
-        if (adjustment != RightStatus.Normal && (instrument == "future" || instrument == "option" || security.Market.ToString() is "UCVI" or "UCFI")) { error = Unsupported; return false; }
+        if (adjustment != RightStatus.Exclude && (instrument == "future" || instrument == "option" || security.Market.ToString() is "UCVI" or "UCFI")) { error = Unsupported; return false; }
         return true;
     }
 
@@ -136,7 +136,7 @@ internal sealed class DshHostCandleApi : IDshHostRequestApi
             hasLatest && latestElement.ValueKind is not JsonValueKind.True and not JsonValueKind.False ||
             hasBegin && !TryUnix(beginElement, out begin) || hasEnd && !TryUnix(endElement, out end) ||
             hasDate && (tradeDateElement.ValueKind != JsonValueKind.Number || !tradeDateElement.TryGetInt32(out var yyyymmdd) ||
-                        !TimeHelper.TryParseCompactDate(yyyymmdd.ToString(CultureInfo.InvariantCulture), ref tradeDate))) return false;
+                        !TimeHelper.TryParseCompactDate(yyyymmdd.ToString(CultureInfo.InvariantCulture), out tradeDate))) return false;
         if (hasOffset && offset > MaxBars) { error = Limit; return false; }
         if (hasBegin && hasEnd && begin > end) return false;
         if (hasLatest) toLatest = latestElement.GetBoolean();

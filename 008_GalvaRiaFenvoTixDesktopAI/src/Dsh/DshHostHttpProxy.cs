@@ -586,8 +586,8 @@ internal sealed class DshHostHttpProxy
         return kind switch
         {
             HttpRequestErrorKind.Timeout => "host_http_timeout",
-            HttpRequestErrorKind.Network => "host_http_network_error",
-            HttpRequestErrorKind.Status => "host_http_status_error",
+            HttpRequestErrorKind.Transport => "host_http_network_error",
+            HttpRequestErrorKind.HttpStatus => "host_http_status_error",
             HttpRequestErrorKind.ResponseTooLarge => "host_http_response_too_large",
             HttpRequestErrorKind.InvalidResponse => "host_http_invalid_response",
             HttpRequestErrorKind.InvalidRequest => "host_http_invalid_request",

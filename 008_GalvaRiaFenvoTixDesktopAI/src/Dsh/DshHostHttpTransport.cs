@@ -16,9 +16,9 @@ internal sealed class DshHostHttpTransport : IDshHostHttpTransport {
         return method == HttpMethod.Get
             ? HttpHelper.GetAsync(uri.AbsoluteUri, "application/x-www-form-urlencoded", 15000,
                 cookie, headers, token, 524288,
-                strictJsonContentType: false, applyDnsOverride: applyDnsOverride)
+                allowAutoRedirect: true, suppressSensitiveLogging: false, applyDnsOverride: applyDnsOverride)
             : HttpHelper.PostAsync(uri.AbsoluteUri, body ?? Array.Empty<byte>(), contentType,
                 15000, cookie, headers, token,
-                524288, strictJsonContentType: false, applyDnsOverride: applyDnsOverride);
+                524288, allowAutoRedirect: true, suppressSensitiveLogging: false, applyDnsOverride: applyDnsOverride);
     }
 }

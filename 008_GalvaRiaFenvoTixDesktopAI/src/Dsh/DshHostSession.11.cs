@@ -1,58 +1,47 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using GalvaRia.Ai.Contracts;
-using GalvaRia.Ai.Tools;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.Ui;
-using GalvaRia.Logging.DataFlow;
-using GalvaRia.Logging.Performance;
-using GalvaRia.Model.Model;
-using GalvaRia.Util.Network;
-using GalvaRia.Workspace.Model.Layout;
-using ServiceBaseCategoryBrowser = GalvaRia.ServiceBase.CategoryBrowser.CategoryBrowser;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 
 internal sealed partial class DshHostSession
 {
     /// <summary>推送图表画线云快照投影。</summary>
-    private async Task PublishDrawLineCloudAsync(
+    private async Task PumpDrawLineAsync(
         DshFramedConnection connection,
         DrawLease lease,
         CancellationToken token)
     {
-        IAsyncEnumerable<DrawLineCloudSnapshot>? stream = _sources.DrawLineCloud!();
         // Linking both tokens lets either session cancellation or the end of the subscription stop
         // the enumeration.
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(token, lease.StopToken);
-        DshDrawLineProjection.Update? update = null;
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(token, lease.StopSource.Token);
         try
         {
-            // Each snapshot replaces the previous projection, so only the last one is pushed, and
-            // only after the stream finishes.
-            await foreach (DrawLineCloudSnapshot snapshot in stream
-                               .WithCancellation(cts.Token).ConfigureAwait(false))
-                update = _drawLineProjection.ProcessSuccessful(
-                    DshExecutionRequestKind.ChartBind,
-                    snapshot,
-                    null,
-                    DateTimeOffset.UtcNow);
+            // Each snapshot passes through the lease's projection, and only a projection that
+            // changed what the plugin last saw is pushed.
+            await foreach (DrawLineCloudSnapshot snapshot in lease.Queue.Reader
+                               .ReadAllAsync(cts.Token).ConfigureAwait(false))
+            {
+                DshDrawLineProjection.Update? update = lease.Projection.Apply(snapshot);
+                if (update is null || !CanWriteDrawLine(lease, token)) continue;
+                await connection.WriteIfAsync(JsonSerializer.SerializeToElement(new
+                {
+                    type = "push",
+                    subscribeId = lease.Id,
+                    data = update
+                }), token, () => CanWriteDrawLine(lease, token), lease.StopSource.Token).ConfigureAwait(false);
+            }
         }
-        catch (OperationCanceledException) when (lease.StopToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (lease.Stopped)
         {
             // Only a subscription stop ends quietly; session cancellation still propagates to the
             // caller.
-            return;
         }
-        // An empty stream yields no update, so nothing is pushed.
-        if (update is null || !CanWriteDrawLine(lease, token)) return;
-        await connection.WriteIfAsync(JsonSerializer.SerializeToElement(new
+        finally
         {
-            type = "push",
-            subscribeId = lease.SubscribeId,
-            data = update
-        }), token, () => CanWriteDrawLine(lease, token), lease.StopToken).ConfigureAwait(false);
+            StopDrawLine(lease.Id, lease);
+        }
     }
 
     /// <summary>立即并每 3 秒发送心跳，携带初始化状态与服务端时间。</summary>

@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Logging;
-using GalvaRia.Model.Ai;
-using GalvaRia.SecurityCenter.Surfaces;
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 internal sealed partial class DshHostSession
 {
@@ -30,7 +28,7 @@ public async Task RunAsync(DshFramedConnection connection, CancellationToken can
 		, new RequestHandler("HttpPostAsync", () => true, HttpPostAsync, "host_api_not_supported") 
 		, new RequestHandler("SearchSecuritiesAsync", () => true, SearchSecuritiesAsync, "host_api_not_supported") 
 		, new RequestHandler("RequestRealtimeDataAsync", () => true, RequestRealtimeAsync 
-		, cno == null ? "host_api_not_supported" : RealtimeOfflineError) 
+		, _realtimeFeed == null ? "host_api_not_supported" : RealtimeOfflineError) 
 		, new RequestHandler("Dsh.Host.NavigateSecurity", () => true, NavigateSecurityAsync, "host_api_not_supported") 
 		, new RequestHandler("Dsh.Host.OpenSecurityPage", () => true, OpenSecurityPageAsync 
 		, "host_api_not_supported") 
@@ -54,10 +52,10 @@ public async Task RunAsync(DshFramedConnection connection, CancellationToken can
 	bool identityCurrent = IsIdentityCurrent(); 
 	try 
 	{ 
-		_realtimeScope = cno?.CreateScope($"DshHostSession#{Interlocked.Increment(ref _realtimeOwnerSequence)}"); 
-		if (cno != null) 
+		_realtimeScope = _realtimeFeed?.CreateScope($"DshHostSession#{Interlocked.Increment(ref _realtimeOwnerSequence)}"); 
+		if (_realtimeFeed != null) 
 		{ 
-			cno.OnlineChanged += SignalCapabilitiesChanged; 
+			_realtimeFeed.OnlineChanged += SignalCapabilitiesChanged; 
 		} 
 		heartbeat = HeartbeatAsync(framedConnection, sessionToken); 
 		notificationPump = PumpNotificationsAsync(sessionToken); 
@@ -88,21 +86,6 @@ public async Task RunAsync(DshFramedConnection connection, CancellationToken can
 				, Parameters = result 
 			} 
 			, ct).ConfigureAwait(false); 
-			// The payload notify follows the analysis notify and is sent only for a non-blank
-			// PayloadId.
-			if ((result as GalvaRia.FenvoTix.Desktop.AI.Cloud.DshCloudWarnAnalysis)?.PayloadId is string payloadId
-			&& !string.IsNullOrWhiteSpace(payloadId)) 
-			{ 
-				await DshTransport.SendAsync( 
-				framedConnection 
-				, new DshRequest 
-				{ 
-					Kind = "notify" 
-					, Method = "Dsh.SecurityCenter.ShowCloudWarnPayload" 
-					, Parameters = new { payloadId } 
-				} 
-				, ct).ConfigureAwait(false); 
-			} 
 		} 
 		, sessionToken); 
 		// Whichever of the loops or the request-failure signal finishes first ends the session.
@@ -118,9 +101,9 @@ public async Task RunAsync(DshFramedConnection connection, CancellationToken can
 	Interlocked.Exchange(ref _watchlistContentSubscription, null)?.Dispose(); 
 	Interlocked.Exchange(ref _watchlistReadSubscription, null)?.Dispose(); 
 	ReleaseWatchlistSubscriptions(); 
-	if (cno != null) 
+	if (_realtimeFeed != null) 
 	{ 
-		cno.OnlineChanged -= SignalCapabilitiesChanged; 
+		_realtimeFeed.OnlineChanged -= SignalCapabilitiesChanged; 
 	} 
 	StopAllRealtime(); 
 	StopAllPushTopics(); 
@@ -133,7 +116,7 @@ public async Task RunAsync(DshFramedConnection connection, CancellationToken can
 		using CancellationTokenSource identityDelivery = new(TimeSpan.FromMilliseconds(250)); 
 		try 
 		{ 
-			await SendAsync(framedConnection, new 
+			await SendAsync(framedConnection, new DshRequest 
 			{ 
 				Kind = "notify" 
 				, Method = "Dsh.Host.CapabilitiesChanged" 

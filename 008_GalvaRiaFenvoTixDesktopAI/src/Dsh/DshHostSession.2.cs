@@ -305,7 +305,8 @@ internal sealed partial class DshHostSession
                         widgetKey = result.WidgetKey,
                         module = result.Module,
                         dataConfig = result.DataConfig,
-                        data = result.Data
+                        data = result.Data,
+                        dataStatus = result.DataStatus
                     })
                     : OperationFailure("Dsh.Host.GetComponentData", result.Error);
             },

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using GalvaRia.Capabilities.Pine;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh
 {
@@ -177,8 +176,13 @@ namespace GalvaRia.FenvoTix.Desktop.AI.Dsh
                     WatchlistWriteTimeout,
                     "host_mark_timeout",
                     "host_mark_failed",
-                    operationToken => source.SetMarkWithoutNoteAsync(
-                        security!, kind, index, operationToken),
+                    async operationToken =>
+                    {
+                        await (kind == "color"
+                            ? source.SetColorMarkAsync(security!, index, operationToken)
+                            : source.SetNumberMarkAsync(security!, index, operationToken)).ConfigureAwait(false);
+                        return DshHostApi.Ok(new { success = true });
+                    },
                     token).ConfigureAwait(false);
             }
             finally
@@ -323,7 +327,7 @@ namespace GalvaRia.FenvoTix.Desktop.AI.Dsh
             try
             {
                 CheckIdentity(token);
-                GalvaRia.Interface.Capabilities.Ports.IWorkspaceReferenceNavigationPort? navigation = cnp?.Invoke();
+                GalvaRia.Interface.Capabilities.Ports.IWorkspaceReferenceNavigationPort? navigation = _resolveNavigationPort?.Invoke();
                 if (navigation is null)
                     return NavigationFailure("host_navigation_unavailable");
                 if (updateSource)

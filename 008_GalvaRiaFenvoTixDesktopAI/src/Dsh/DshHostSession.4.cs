@@ -60,7 +60,7 @@ internal sealed partial class DshHostSession
                     id is null
                         ? "确认保存以下 Pine 指标并添加到当前 K 线图？"
                         : "确认用以下脚本覆盖该 Pine 指标？",
-                    preview, token, GalvaRiaOverlayTone.Default).ConfigureAwait(false)
+                    preview, token, GalvaRiaOverlayTone.Neutral).ConfigureAwait(false)
                 is { } blockedCode)
                 return OperationFailure("Dsh.Host.GeneratePineIndicator", blockedCode);
             return await RunHostOperationAsync("Dsh.Host.GeneratePineIndicator",
@@ -110,10 +110,10 @@ internal sealed partial class DshHostSession
                 .ConfigureAwait(false);
             // Without a description, the dialog shows the bare id.
             string display = string.IsNullOrEmpty(description) ? id : $"{description}（{id}）";
-            // Critical tone is used because the delete is permanent.
+            // Error tone is used because the delete is permanent.
             if (await ConfirmActionAsync(confirmation, "卸载 Pine 指标",
                     "确认从图表移除并永久删除以下本机 Pine 指标？",
-                    [display], token, GalvaRiaOverlayTone.Critical).ConfigureAwait(false)
+                    [display], token, GalvaRiaOverlayTone.Error).ConfigureAwait(false)
                 is { } blockedCode)
                 return OperationFailure("Dsh.Host.DeletePineIndicator", blockedCode);
             return await RunHostOperationAsync("Dsh.Host.DeletePineIndicator",

@@ -8,10 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using GalvaRia.Interface.AI;
-using GalvaRia.Util.Enums;
-using GalvaRia.Business.Models;
 using GalvaRia.Logging;
-using GalvaRia.TradeCenter.Services;
 using GalvaRia.UI;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
@@ -63,7 +60,7 @@ internal sealed partial class DshHostSession
                 confirmation, "修改自选表头",
                 "确认将自选表头保存为以下字段顺序？",
                 [.. desired.Select(id => labels[id])], token,
-                GalvaRiaOverlayTone.Order).ConfigureAwait(false);
+                GalvaRiaOverlayTone.Neutral).ConfigureAwait(false);
             // A non-null result means the user refused or confirmation failed. Null means go
             // ahead.
             if (confirmed is not null) return OperationFailure(HeaderWriteApi, confirmed);
@@ -276,7 +273,7 @@ internal sealed partial class DshHostSession
                 {
                     if (!lease.HasGap && !lease.Stopped)
                     {
-                        var baselineRead = cno.RequestAsync(
+                        var baselineRead = _realtimeFeed.RequestAsync(
                             lease.Securities, lease.Fields, deadline.Token).WaitAsync(deadline.Token);
                         // 撤流会让底层请求永不完成，悬垂读取必须自己撞死线、让 Task 侧观察异常。
                         if (await Task.WhenAny(baselineRead, lease.Interrupted.Task).ConfigureAwait(false) == baselineRead)
@@ -372,6 +369,28 @@ internal sealed partial class DshHostSession
             lease.DisposeWaiting();
             lease.Started.TrySetResult();
         }
+
+        // The frame writers share this pump's sequence counter, which moves only when a numbered
+        // frame was written.
+        async Task WriteTopicAsync(DshFramedConnection target, string kind,
+            IReadOnlyDictionary<string, Dictionary<string, object?>> quotes)
+        {
+            var push = new QuotePushScope { sequence = sequence, realtime = Scope(target) };
+            await push.DeliverQuotePushAsync(kind, quotes!).ConfigureAwait(false);
+            sequence = push.sequence;
+        }
+
+        Task WriteGapAsync(DshFramedConnection target, CancellationToken _) =>
+            WriteTopicAsync(target, "gap", new Dictionary<string, Dictionary<string, object?>>());
+
+        Task WriteSubscribeResultAsync(DshFramedConnection target, RealtimeLease _, CancellationToken __, bool success) =>
+            Scope(target).StartPushAsync(success);
+
+        Task WriteThreadTrendAsync(DshFramedConnection target, RealtimeLease _, CancellationToken __) =>
+            new QuotePushScope { realtime = Scope(target) }.PumpPushAsync();
+
+        RealtimePushScope Scope(DshFramedConnection target) =>
+            new() { connection = target, lease = lease, token = token, host = this, isTrend = isTrend };
     }
 
     private void StopRealtime(string subscribeId, RealtimeLease? expected = null)
@@ -411,12 +430,12 @@ internal sealed partial class DshHostSession
     {
         if (!TryReadRealtimeRequest(parameters, out var securities, out var fields, out var error))
             return DshHostApi.Fail(error);
-        if (cno is null) return DshHostApi.Fail("host_api_not_supported");
+        if (_realtimeFeed is null) return DshHostApi.Fail("host_api_not_supported");
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         deadline.CancelAfter(TimeSpan.FromSeconds(10));
         try
         {
-            var snapshot = await cno.RequestAsync(
+            var snapshot = await _realtimeFeed.RequestAsync(
                 securities, fields, deadline.Token).ConfigureAwait(false);
             // Identity is checked after the await on both the success and failure paths before
             // anything is returned.

@@ -1,28 +1,16 @@
 using System.Text.Json;
 using GalvaRia.Business;
-using GalvaRia.Business.QuoteCenter;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.WatchList;
-using GalvaRia.Interface.Market;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.FenvoTix.Desktop.Features.Orderbook;
-using GalvaRia.FenvoTix.Desktop.Features.Proxy;
-using GalvaRia.FenvoTix.Desktop.Features.QuoteCenter;
-using GalvaRia.FenvoTix.Desktop.Features.Realtime;
-using GalvaRia.FenvoTix.Desktop.Features.Summary;
-using GalvaRia.FenvoTix.Desktop.Interface.Realtime;
-using GalvaRia.FenvoTix.Desktop.Service;
-using GalvaRia.FenvoTix.Desktop.Settings;
-using GalvaRia.Util.Runtime;
-using GalvaRia.Util.Util;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 
 internal sealed partial class DshHostSession
 {
     private static readonly string[] LayoutPositions = ["top", "bottom", "left", "right"];
-    private static readonly (string Color, int Code)[] MarkColors =
+    private static readonly (string Wire, int Index)[] MarkColors =
     [
         ("red", 0), ("orange", 1), ("yellow", 2), ("cyan", 3), ("blue", 4), ("darkblue", 5),
         ("purple", 6), ("green", 7), ("emerald", 8)
@@ -162,7 +150,7 @@ internal sealed partial class DshHostSession
                             // On removal, added and existed count removed and absent entries and
                             // are renamed in the result.
                             case DshWatchlistRemoveOutcome.Removed: added++; break;
-                            case DshWatchlistRemoveOutcome.Absent: existed++; break;
+                            case DshWatchlistRemoveOutcome.NotInWatchlist: existed++; break;
                             default: Fail(FailureCode(candidate.Market, candidate.Code), "host_watchlist_remove_failed"); break;
                         }
                     }
@@ -171,7 +159,7 @@ internal sealed partial class DshHostSession
                         switch (await write.AddAsync(candidate, true, deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false))
                         {
                             case DshWatchlistAddOutcome.Added: added++; break;
-                            case DshWatchlistAddOutcome.Existed: existed++; break;
+                            case DshWatchlistAddOutcome.AlreadyExists: existed++; break;
                             case DshWatchlistAddOutcome.CapacityExceeded:
                                 Fail(FailureCode(candidate.Market, candidate.Code), "host_watchlist_capacity_exceeded"); break;
                             default: Fail(FailureCode(candidate.Market, candidate.Code), "host_watchlist_add_failed"); break;

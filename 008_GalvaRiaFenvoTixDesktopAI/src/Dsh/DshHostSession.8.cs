@@ -4,33 +4,14 @@ using System.Net.WebSockets;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Threading.Channels;
-using GalvaRia.Business.Account;
-using GalvaRia.Business.Alert;
 using GalvaRia.Business.Chart;
-using GalvaRia.Business.Execution;
-using GalvaRia.Business.Gateway;
-using GalvaRia.Business.Market;
-using GalvaRia.Business.News;
-using GalvaRia.Business.Order;
-using GalvaRia.Business.Position;
-using GalvaRia.Business.Sector;
-using GalvaRia.Business.Stock;
-using GalvaRia.Business.StockTheme;
-using GalvaRia.Business.Workspace;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Interface.Stock;
-using GalvaRia.TradeCenter.Alert;
 using AvaloniaApplication = Avalonia.Application;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh
 {
     internal sealed partial class DshHostSession
     {
-        private sealed record SubscriptionHandler(
-            string Name,
-            Func<bool> IsAvailable,
-            Func<DshFramedConnection, string, JsonElement, CancellationToken, Task> HandleAsync);
-
         private sealed record CapabilitySnapshot(
             string Requests,
             string Subscriptions,
@@ -150,13 +131,5 @@ namespace GalvaRia.FenvoTix.Desktop.AI.Dsh
         internal sealed record PushDelivery(
             object? Data,
             JsonElement? Baseline);
-
-
-        internal sealed record NotifyHandler(
-            string Name,
-            Func<bool> IsAvailable,
-            Func<JsonElement, CancellationToken, Task> Handle)
-        {
-        }
     }
 }

@@ -1,5 +1,4 @@
 using GalvaRia.Interface.CloudWarn;
-using GalvaRia.Interface.Domain.Quote;
 using System.Collections.Concurrent;
 using System.Text.Json;
 

@@ -148,7 +148,7 @@ internal sealed partial class DshHostSession
                 ? page.Components.Select(name => "组件：" + name)
                 : ["（空白页面）"]);
             var refusal = await ConfirmActionAsync(confirmation, "删除自定义页面",
-                "确认删除以下自定义页面及其全部组件布局？", lines, token, GalvaRiaOverlayTone.Danger).ConfigureAwait(false);
+                "确认删除以下自定义页面及其全部组件布局？", lines, token, GalvaRiaOverlayTone.Error).ConfigureAwait(false);
             // A non-null refusal means the user did not confirm, and it becomes the error code;
             // nothing is deleted.
             if (refusal is not null) return OperationFailure("Dsh.Host.DeleteCustomPage", refusal);

@@ -1,9 +1,6 @@
 using System.Text.Json;
-using GalvaRia.Ai.Runtime.Contracts;
 using GalvaRia.Interface;
-using GalvaRia.Interface.Domain;
 using GalvaRia.UI;
-using GalvaRia.WatchList;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 
@@ -60,7 +57,7 @@ internal sealed partial class DshHostSession
                 // Notes are read inside the lock, so no other write from this session can change
                 // them between matching and writing.
                 var notes = await source.GetNotesAsync(security, token).ConfigureAwait(false);
-                targets = all ? notes : [.. notes.Where(n => noteId is not null ? n.Id == noteId : n.TimeStamp == timeStamp)];
+                targets = all ? notes : [.. notes.Where(n => noteId is not null ? n.NoteId == noteId : FormatNoteTimeStamp(n.Created) == timeStamp)];
                 if (targets.Count == 0) return OperationFailure(operation, "host_note_not_found");
                 // A timestamp can match several notes. Without all, refuse instead of changing
                 // more than one.
@@ -86,6 +83,31 @@ internal sealed partial class DshHostSession
         {
             // This runs on every path, including not-found, ambiguous and declined.
             _actionSerial.Release();
+        }
+    }
+
+    /// <summary>
+    /// Runs a confirmed note write. An update whose note has gone in the meantime reports
+    /// host_note_not_found instead of success.
+    /// </summary>
+    private static async Task<object> ApplyStickyNoteAsync(IDshMarkNoteSource source, DshWatchlistCandidate security,
+        string action, string? content, string? title, IReadOnlyList<DshStickyNote> targets, CancellationToken token)
+    {
+        switch (action)
+        {
+            case "add":
+                var note = await source.AddNoteAsync(security, content!, token).ConfigureAwait(false);
+                return DshHostApi.Ok(new { noteId = note.NoteId, timeStamp = FormatNoteTimeStamp(note.Created) });
+            case "update":
+                return await source.UpdateNoteAsync(security, targets[0].NoteId, content!, token).ConfigureAwait(false)
+                    ? DshHostApi.Ok(new { noteId = targets[0].NoteId })
+                    : OperationFailure("Dsh.Host.WriteStickyNote", "host_note_not_found");
+            case "delete":
+                await source.DeleteNotesAsync([.. targets.Select(n => n.NoteId)], token).ConfigureAwait(false);
+                return DshHostApi.Ok(new { deleted = targets.Count });
+            default:
+                await source.SetNoteTitleAsync(security, title!, token).ConfigureAwait(false);
+                return DshHostApi.Ok(new { title });
         }
     }
 }

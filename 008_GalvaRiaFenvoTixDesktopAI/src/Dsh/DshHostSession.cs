@@ -10,28 +10,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using GalvaRia.Ai.Runtime.Security;
-using GalvaRia.Business.Framework.Runtime.Conditions;
-using GalvaRia.Business.Framework.Runtime.Listing.Catalog;
 using GalvaRia.Interface.AI;
-using GalvaRia.Interface.BusinessComposition.Registry;
-using GalvaRia.Interface.BusinessComposition.Runtime.Validation;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Interface.Framework.Models;
-using GalvaRia.Interface.Framework.Models.Domain;
-using GalvaRia.Interface.Framework.Models.Trading.Shared;
-using GalvaRia.Product.UserSession;
-using GalvaRia.QuoteCenter.Kernel.RealTime.Variants;
-using GalvaRia.ServiceBase.Hosting;
-using GalvaRia.TradeCenter.Domain.Service.Contracts.Models.Listing;
 using GalvaRia.Util;
-using GalvaRia.Util.AppSettings;
-using GalvaRia.Util.Serial;
-using GalvaRia.Workspace.Kernel.Persistence;
 using System.Net.Http.Headers;
-using FenvoTixLogging = GalvaRia.FenvoTix.Desktop.Util.FenvoTixLogging;
-using FenvoTixMessage = GalvaRia.FenvoTix.Desktop.Util.FenvoTixMessage;
-using FenvoTixNotificationVisual = GalvaRia.FenvoTix.Desktop.Util.FenvoTixNotificationVisual;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 
@@ -112,11 +94,11 @@ internal sealed partial class DshHostSession
         Func<IToolInvoker>? resolveCapabilities = null, TimeSpan? searchTimeout = null,
         IDshHostHttpTransport? httpTransport = null)
     {
-        cnl = userId; cnm = isIdentityCurrent; cnn = getCookie; cno = realtime; cnp = navigation;
+        _sessionKey = userId; _isActive = isIdentityCurrent; _resolveIdentity = getCookie; _realtimeFeed = realtime; _resolveNavigationPort = navigation;
         // Continuations run asynchronously so recording a request failure never runs the waiting
         // code inline on the dispatch task.
         _requestFailure = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        _httpProxy = new DshHostHttpProxy(cnl, getCookie, isIdentityCurrent, httpTransport ?? new DshHostHttpTransport());
+        _httpProxy = new DshHostHttpProxy(_sessionKey, getCookie, isIdentityCurrent, httpTransport ?? new DshHostHttpTransport());
         _additionalRequests = ValidateApis(apis); _requests = [];
         _inFlight = new(StringComparer.Ordinal);
         _subscriptions = [];
@@ -215,9 +197,9 @@ internal sealed partial class DshHostSession
     /// <summary>
     /// A blank id or "0" never counts as logged in, whatever the callback says.
     /// </summary>
-    private bool IsIdentityCurrent() => !string.IsNullOrWhiteSpace(cnl) && cnl != "0" && cnm();
+    private bool IsIdentityCurrent() => !string.IsNullOrWhiteSpace(_sessionKey) && _sessionKey != "0" && _isActive();
 
-    private bool IsInitialized() => IsIdentityCurrent() && (cno is null || cno.IsOnline);
+    private bool IsInitialized() => IsIdentityCurrent() && (_realtimeFeed is null || _realtimeFeed.IsOnline);
 
     private DshHostCapabilities GetCapabilities()
     {
@@ -236,7 +218,7 @@ internal sealed partial class DshHostSession
 
     private CapabilitySnapshot GetCapabilitySnapshot(DshHostCapabilities capabilities)
     {
-        var realtimeReady = IsIdentityCurrent() && (cno is null || capabilities.Requests.Contains("RequestRealtimeDataAsync"));
+        var realtimeReady = IsIdentityCurrent() && (_realtimeFeed is null || capabilities.Requests.Contains("RequestRealtimeDataAsync"));
         // Names are joined into strings so snapshots with the same lists compare by content at the
         // equality check in the pump.
         return new CapabilitySnapshot(string.Join('\n', capabilities.Requests), string.Join('\n', capabilities.Subscriptions),
@@ -295,10 +277,10 @@ internal sealed partial class DshHostSession
         deadline.CancelAfter(TimeSpan.FromSeconds(2));
         try
         {
-            var cookie = await cnn(deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
+            var cookie = await _resolveIdentity(deadline.Token).WaitAsync(deadline.Token).ConfigureAwait(false);
             CheckIdentity(token);
             // The cookie is returned only when it names this user with status "0".
-            return IsCookieForUser(cookie, cnl) ? new { ok = true, value = cookie } : DshHostApi.Fail("host_cookie_identity_unavailable");
+            return IsCookieForUser(cookie, _sessionKey) ? new { ok = true, value = cookie } : DshHostApi.Fail("host_cookie_identity_unavailable");
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {

@@ -131,7 +131,7 @@ internal sealed class DshIndustryBreadthApi : IDshHostRequestApi
                     0,
                     MaxMembers,
                     QuoteFields.rise_percentage,
-                    SortOrder.desc)
+                    SortOrder.Descending)
                 .WaitAsync(token)
                 .ConfigureAwait(false);
             if (reply?.securities is not { Count: > 0 } members) return null;

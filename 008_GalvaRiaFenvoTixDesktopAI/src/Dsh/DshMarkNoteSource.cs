@@ -3,7 +3,6 @@ using GalvaRia.Interface.QuoteMark;
 using GalvaRia.Model;
 using GalvaRia.Model.Note;
 using GalvaRia.Model.QuoteMark;
-using GalvaRia.FenvoTix.Desktop.QuoteMark;
 
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 

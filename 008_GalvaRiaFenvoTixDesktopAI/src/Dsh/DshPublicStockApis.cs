@@ -147,7 +147,7 @@ internal static class DshPublicStockApis
         if (type is "all" or "news") result["news"] = await Query(InfoType.HOT_NEWS).ConfigureAwait(false);
         if (type is "all" or "announcement")
         {
-            var parts = await Task.WhenAll(Query(InfoType.STOCK_NOTICE), Query(InfoType.RELATED_RESERACH))
+            var parts = await Task.WhenAll(Query(InfoType.announcement), Query(InfoType.stock_research_report))
                 .ConfigureAwait(false);
             // The merged lists are sorted by the formatted time text. This is chronological
             // because "yyyy-MM-dd HH:mm:ss" sorts lexically. The cap is applied again, so at most

@@ -107,7 +107,7 @@ internal sealed class DshQuoteRealtimeFeed : IDshRealtimeFeed
         {
             var reply = await _quotes.RequestRealtimeV2(
                     map.Keys,
-                    fields.Select(static id => new GalvaRia.Model.QuoteField(id, "", GalvaRia.Model.FieldDataType.DOUBLE, 1)).ToArray())
+                    fields.Select(static id => new GalvaRia.Model.QuoteField(id, "", GalvaRia.Model.FieldDataType.Floating, 1)).ToArray())
                 .WaitAsync(token).ConfigureAwait(false);
             if (reply?.data is { } replyData)
             {
@@ -231,7 +231,7 @@ internal sealed class DshQuoteRealtimeFeed : IDshRealtimeFeed
                     {
                         var groups = _owner.QuoteCore.SubscribeRealtimeGroupsV2(
                             map.Keys,
-                            fields.Select(static id => new GalvaRia.Model.QuoteField(id, "", GalvaRia.Model.FieldDataType.DOUBLE, 1)));
+                            fields.Select(static id => new GalvaRia.Model.QuoteField(id, "", GalvaRia.Model.FieldDataType.Floating, 1)));
                         foreach (var jobGroup in groups)
                             if (jobGroup.Job is { } job) jobs.Add(job);
                         // If any group came back without a job, or there were no groups at all,
@@ -294,7 +294,7 @@ internal sealed class DshQuoteRealtimeFeed : IDshRealtimeFeed
                     var fieldSet = fields
                         .Prepend(1u)
                         .Distinct()
-                        .Select(static id => new GalvaRia.Model.QuoteField(id, "", GalvaRia.Model.FieldDataType.DOUBLE, 1))
+                        .Select(static id => new GalvaRia.Model.QuoteField(id, "", GalvaRia.Model.FieldDataType.Floating, 1))
                         .ToArray();
                     var job = _owner.QuoteCore.SubscribeTrendV2(security, fieldSet);
                     // Trend leases use the bare key as the job key, and they share the key space

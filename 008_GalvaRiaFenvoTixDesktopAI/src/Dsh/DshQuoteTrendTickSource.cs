@@ -28,7 +28,7 @@ internal sealed class DshQuoteTrendTickSource(IQuoteDataCore core) : IDshTrendSo
         // Field 10 is always requested even when the caller omits it, and Distinct keeps it from
         // being sent twice. MergeTrend still gets the caller's original list.
         QuoteField[] qfields = fields.Append(10u).Distinct()
-            .Select(id => new QuoteField(id, "", FieldDataType.LONG, 1)).ToArray();
+            .Select(id => new QuoteField(id, "", FieldDataType.Integer, 1)).ToArray();
         IEnumerable<ITrendReplyData> replies = await core.RequestTrendV2(security, date, qfields)
             .WaitAsync(token).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
@@ -43,7 +43,7 @@ internal sealed class DshQuoteTrendTickSource(IQuoteDataCore core) : IDshTrendSo
         CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        List<QuoteField> qfields = fields.Select(id => new QuoteField(id, "", FieldDataType.LONG, 1)).ToList();
+        List<QuoteField> qfields = fields.Select(id => new QuoteField(id, "", FieldDataType.Integer, 1)).ToList();
         // A date of "0" is sent as null, meaning no specific date. Up to count trades are read
         // from offset 0.
         IHistoryTradeReplyData? reply = await core.RequestTradeHistoryV2(security, 0, count, qfields,
@@ -68,7 +68,7 @@ internal sealed class DshQuoteTrendTickSource(IQuoteDataCore core) : IDshTrendSo
         // Field 1 is put first and deduplicated so every row carries it. Projection still uses the
         // caller's fields.
         IEnumerable<QuoteField> qfields = fields.Prepend(1u).Distinct()
-            .Select(id => new QuoteField(id, "", FieldDataType.LONG, 1));
+            .Select(id => new QuoteField(id, "", FieldDataType.Integer, 1));
         IAuctionReplyData reply = await core.RequestAuctionV2(security,
                 start.ToString(CultureInfo.InvariantCulture), end.ToString(CultureInfo.InvariantCulture), qfields)
             .WaitAsync(token).ConfigureAwait(false);
@@ -101,7 +101,7 @@ internal sealed class DshQuoteTrendTickSource(IQuoteDataCore core) : IDshTrendSo
         long end = start + (closing ? 3 : 10) * 60;
         IAuctionReplyData reply = await core.RequestAuctionV2(security,
                 start.ToString(CultureInfo.InvariantCulture), end.ToString(CultureInfo.InvariantCulture),
-                fields.Select(id => new QuoteField(id, "", FieldDataType.LONG, 1)))
+                fields.Select(id => new QuoteField(id, "", FieldDataType.Integer, 1)))
             .WaitAsync(token).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
         IReadOnlyDictionary<string, object?>[] rows = reply.data.Select(values =>

@@ -16,7 +16,7 @@ internal sealed record DshWatchlistReadResult(
     /// factories.
     /// </summary>
     public static DshWatchlistReadResult Ok(IReadOnlyList<DshRealtimeSecurity> securities)
-        => new(DshWatchlistReadStatus.Ok, securities);
+        => new(DshWatchlistReadStatus.Succeeded, securities);
 
     /// <summary>
     /// Unavailable and Failed also carry an empty list, so callers must branch on Status, not on

@@ -179,7 +179,7 @@ internal sealed class DshRuntimeContextSource : IDshRuntimeContextSource
         {
             // Malformed JSON yields an empty list; other exceptions reach Poll, which keeps the
             // last snapshot.
-            using var document = JsonDocument.Parse(host.GetDisplayedWidgetsSnapshot());
+            using var document = JsonDocument.Parse(host.GetDisplayedWidgetsSnapshot(host.CurrentPageKey));
             if (!document.RootElement.TryGetProperty("widgets", out var widgets) ||
                 widgets.ValueKind != JsonValueKind.Array)
                 return Array.Empty<string>();

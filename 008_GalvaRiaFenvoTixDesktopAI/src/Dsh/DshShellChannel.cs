@@ -1,6 +1,5 @@
 namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 
-using GalvaRia.FenvoTix.Desktop.Shell;
 using GalvaRia.Ai.Runtime;
 using GalvaRia.Product.Shell;
 using GalvaRia.Product.Shell.Copilot;
@@ -84,7 +83,7 @@ internal sealed class DshShellChannel : IDisposable
         // revision, so a client working from a stale state gets ShellStateConflict and cannot
         // overwrite newer state.
         if (p.GetProperty("expectedRevision").GetInt64() != _state.Current.Revision)
-            return new HostControlDataResult(null, HostControlErrorCode.ShellStateConflict);
+            return new HostControlDataResult(null, HostControlErrorCode.Conflict);
         switch (action)
         {
             case "set-layout":
@@ -145,7 +144,7 @@ internal sealed class DshShellChannel : IDisposable
                     ? CopilotDockSide.Right : CopilotDockSide.Left);
                 return Reply();
             default:
-                return new HostControlDataResult(null, HostControlErrorCode.UnknownCommand);
+                return new HostControlDataResult(null, HostControlErrorCode.Unsupported);
         }
     }
 
@@ -210,7 +209,7 @@ internal sealed class DshShellChannel : IDisposable
                 HomeHistoryPeek = _shell.HomeHistoryPeekVisible,
             };
             var snapshot = _shell.CopilotSnapshot;
-            updated.DockSide = snapshot.DockSide == CopilotDockSide.Right ? "right" : "left";
+            updated = updated with { DockSide = snapshot.DockSide == CopilotDockSide.Right ? "right" : "left" };
             return updated;
         });
         // If the state machine rejects the change, neither the shell nor the client is told.

@@ -50,7 +50,7 @@ internal sealed class DshWatchlistConfirmation : IDshWatchlistConfirmation
             removing
                 ? $"确认将以下 {items.Count} 只证券移出自选？"
                 : $"确认将以下 {items.Count} 只证券加入自选？",
-            removing ? GalvaRiaOverlayTone.Danger : GalvaRiaOverlayTone.Neutral,
+            removing ? GalvaRiaOverlayTone.Error : GalvaRiaOverlayTone.Neutral,
             isSessionCurrent,
             token);
 

@@ -125,7 +125,7 @@ internal sealed class DshWatchlistReadSource(
             WatchListMutationResult result)
         {
             // Only changes to the user-stock list are forwarded.
-            if (type != WatchListType.UserStock)
+            if (type != WatchListType.StockWatchList)
                 return;
             lock (_gate)
             {

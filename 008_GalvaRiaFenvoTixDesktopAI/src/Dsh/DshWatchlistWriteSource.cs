@@ -39,7 +39,7 @@ internal sealed class DshWatchlistWriteSource(
         // calling the service.
         if (!isCurrent() ||
             resolveWatchList() is not { } watchList ||
-            !watchList.CanMutate(WatchListType.UserStock))
+            !watchList.CanMutate(WatchListType.StockWatchList))
         {
             return Task.FromResult(WatchListMutationResult.Failure(WatchListMutationStatus.Rejected));
         }
@@ -50,7 +50,7 @@ internal sealed class DshWatchlistWriteSource(
             ? null
             : new Security(Market.Parse(anchor.Market), anchor.Code);
         return watchList.MoveManyAsync(
-            securities, WatchListType.UserStock, placement, position, token, isCurrent);
+            securities, WatchListType.StockWatchList, placement, position, token, isCurrent);
     }
 
     private static bool Probe(
@@ -72,7 +72,7 @@ internal sealed class DshWatchlistWriteSource(
         // An unparseable market fails before the tool is invoked.
         if (Market.Parse(candidate.Market) == Market.BadMarket)
             return DshWatchlistAddOutcome.Failed;
-        if (!watchList.CanMutate(WatchListType.UserStock))
+        if (!watchList.CanMutate(WatchListType.StockWatchList))
             return DshWatchlistAddOutcome.Failed;
 
         // Produces {"code": ..., "market_id": ...}, with the market passed as the caller's string.
@@ -96,7 +96,7 @@ internal sealed class DshWatchlistWriteSource(
         if (!result.Success)
         {
             return (result.Message?.Contains(CapacityMessageMarker, StringComparison.Ordinal) ?? false)
-                ? DshWatchlistAddOutcome.Capacity
+                ? DshWatchlistAddOutcome.CapacityExceeded
                 : DshWatchlistAddOutcome.Failed;
         }
 
@@ -116,7 +116,7 @@ internal sealed class DshWatchlistWriteSource(
             return DshWatchlistRemoveOutcome.Failed;
         if (Market.Parse(candidate.Market) == Market.BadMarket)
             return DshWatchlistRemoveOutcome.Failed;
-        if (!watchList.CanMutate(WatchListType.UserStock))
+        if (!watchList.CanMutate(WatchListType.StockWatchList))
             return DshWatchlistRemoveOutcome.Failed;
 
         string input = JsonSerializer.Serialize(new

@@ -63,13 +63,13 @@ internal sealed class DshWidgetLayoutSource(
                     // case. Two modules with the same name are reported as ambiguous rather than
                     // picking one.
                     var matches = portalHost.GetPortalModules()
-                        .Where(module => string.Equals(module.Name, pageName, StringComparison.Ordinal))
+                        .Where(module => string.Equals(module.Title, pageName, StringComparison.Ordinal))
                         .ToArray();
                     if (matches.Length == 0)
                         return null;
                     if (matches.Length > 1)
                         return new DshCustomPageOutcome("host_page_ambiguous", null);
-                    if (!portalHost.TryActivatePortalModule(matches[0].PanelInstanceId) ||
+                    if (!portalHost.TryActivatePortalModule(matches[0].PageId) ||
                         host.CurrentWorkbenchLayout is not { } activatedLayout)
                         return new DshCustomPageOutcome("host_page_activate_failed", null);
                     return new DshCustomPageOutcome(null, activatedLayout.WorkspacePageId);
@@ -383,17 +383,17 @@ internal sealed class DshWidgetLayoutSource(
                     // The data status is "not_requested" when data was not asked for,
                     // "unsupported" when asked but none could be read, and "available" otherwise.
                     return new DshComponentDataResult(null,
-                        (widget.GetProperty("panelId").GetString(),
-                            WidgetCapabilityCatalog.GetDisplayName(typeKey),
-                            typeKey,
-                            module,
-                            config,
-                            data,
-                            !includeData
-                                ? "not_requested"
-                                : !data.HasValue
-                                    ? "unsupported"
-                                    : "available"));
+                        data,
+                        widget.GetProperty("panelId").GetString(),
+                        WidgetCapabilityCatalog.GetDisplayName(typeKey),
+                        typeKey,
+                        module,
+                        config,
+                        !includeData
+                            ? "not_requested"
+                            : !data.HasValue
+                                ? "unsupported"
+                                : "available");
                 },
                 Avalonia.Threading.DispatcherPriority.Normal, token);
         }

@@ -49,7 +49,7 @@ internal sealed class HostControlArticleTabs(
         CancellationToken token)
     {
         if (!(Uri.TryCreate(url, UriKind.Absolute, out var uri) && PublicWebDestination.Allows(uri)))
-            return new HostControlDataResult(null, HostControlErrorCode.InvalidRequest);
+            return new HostControlDataResult(null, HostControlErrorCode.BadRequest);
         if (!OperatingSystem.IsMacOSVersionAtLeast(14, 0))
             return new HostControlDataResult(null, HostControlErrorCode.Unsupported);
         // A plain http URL on the default port becomes https only if the https form is a known
@@ -74,7 +74,7 @@ internal sealed class HostControlArticleTabs(
                 // Reuse needs the same epoch and a Ready session. Anything else falls through and
                 // restages, and Stage replaces the old entry.
                 var activated = await Dispatcher.UIThread.InvokeAsync(() => Volatile.Read(ref _disposed) != 0
-                    ? new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable)
+                    ? new HostControlDataResult(null, HostControlErrorCode.Unavailable)
                     : _tabs.TryGetValue(key, out var existing)
                       && existing.Epoch == epoch
                       && existing.View.SessionState == GalvaRiaBrowserSessionState.Ready
@@ -91,15 +91,15 @@ internal sealed class HostControlArticleTabs(
                     try
                     {
                         if (!await WebViewDohProxy.IsPublicDestinationAsync(uri, resolve.Token)
-                                .ConfigureAwait(false)) return new HostControlDataResult(null, HostControlErrorCode.InvalidRequest);
+                                .ConfigureAwait(false)) return new HostControlDataResult(null, HostControlErrorCode.BadRequest);
                     }
                     catch (SocketException)
                     {
-                        return new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable);
+                        return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
                     }
                     catch (HttpRequestException)
                     {
-                        return new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable);
+                        return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
                     }
                     catch (OperationCanceledException) when (!token.IsCancellationRequested)
                     {
@@ -110,7 +110,7 @@ internal sealed class HostControlArticleTabs(
                 var published = await Dispatcher.UIThread.InvokeAsync(() => commit(() =>
                 {
                     staged = Stage(uri, title, epoch, knownArticle);
-                    return staged is null ? new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable) : new(null);
+                    return staged is null ? new HostControlDataResult(null, HostControlErrorCode.Unavailable) : new(null);
                 }));
                 if (published.Error is not null || staged is null) return published;
 
@@ -124,7 +124,7 @@ internal sealed class HostControlArticleTabs(
                         || await session.WaitAsync(firstPaint.Token).ConfigureAwait(false)
                            != GalvaRiaBrowserSessionState.Ready
                         || !await staged.FirstNavigation.Task.WaitAsync(firstPaint.Token).ConfigureAwait(false))
-                        return new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable);
+                        return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
                 }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested)
                 {
@@ -152,8 +152,8 @@ internal sealed class HostControlArticleTabs(
 
     private static HostControlDataResult Activate(Entry entry)
         => entry.Shell.TryActivateArticleTab(entry.Key)
-            ? new HostControlDataResult(new Box<bool>(true))
-            : new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable);
+            ? new HostControlDataResult(new { opened = true })
+            : new HostControlDataResult(null, HostControlErrorCode.Unavailable);
 
     private Entry? Stage(Uri uri, string? title, long epoch, bool knownArticle)
     {
@@ -256,7 +256,7 @@ internal sealed class HostControlArticleTabs(
             || !ReferenceEquals(entry, current)
             || entry.View.SessionState != GalvaRiaBrowserSessionState.Ready
             || !entry.Shell.TryPublishArticleTab(entry.Key))
-            return new HostControlDataResult(null, HostControlErrorCode.ShellUnavailable);
+            return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
         // The new entry is never evicted. Tabs that were never shown keep LastActivated at 0, so
         // they go first. For example, 9 entries close one and leave 8.
         if (_tabs.Count > MaxTabs)
@@ -265,7 +265,7 @@ internal sealed class HostControlArticleTabs(
             Close(oldest.Key, oldest.Value);
         }
 
-        return new(new Box<bool>(true));
+        return new(new { opened = true });
     }
 
     internal void RefreshTheme()
@@ -275,7 +275,7 @@ internal sealed class HostControlArticleTabs(
     private static void ApplyTheme(GalvaRiaBrowserView view)
     {
         // Any mode other than "light" is treated as dark.
-        var dark = HostControlTheme.Current().Mode != "light";
+        var dark = HostControlTheme.Current().Supported != "light";
         view.ExecuteScriptAsync(new ArticleThemePatch(dark).BuildNavigationCompletedScript());
     }
 

@@ -99,7 +99,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
     {
         Dispatcher.UIThread.VerifyAccess();
         HostControlErrorCode ec = default;
-        if (!HostControlWindowContract.Validate(type, p, ref ec))
+        if (!HostControlWindowContract.Validate(type, p, out ec))
         {
             return new(null, ec);
         }
@@ -114,7 +114,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                     p.TryGetProperty("initialData", out var data) ? data : null,
                     out instanceKey))
             {
-                return new(null, HostControlErrorCode.InvalidInput);
+                return new(null, HostControlErrorCode.BadRequest);
             }
         }
         token.ThrowIfCancellationRequested();
@@ -125,7 +125,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
             if (Volatile.Read(ref _disposed) != 0 ||
                 _session is null || p.GetProperty("surfaceId").GetString() != "main") return new(
                 null,
-                HostControlErrorCode.UnsupportedMainAction);
+                HostControlErrorCode.Unsupported);
 
             if (type is "window.panel" or "window.control" or "window.workspace" or "window.personal-center")
             {
@@ -134,7 +134,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                 if (lease is null || shell is null || lease.Owner != shell.Shell || lease.Epoch != epoch ||
                     !lease.IsLive() || !shell.IsVisible)
                 {
-                    return new(null, HostControlErrorCode.UnsupportedMainAction);
+                    return new(null, HostControlErrorCode.Unsupported);
                 }
                 token.ThrowIfCancellationRequested();
                 if (type == "window.personal-center")
@@ -152,7 +152,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                 {
                     if (shell.GetWorkspaceNavigation() is null)
                     {
-                        return new(null, HostControlErrorCode.UnsupportedMainAction);
+                        return new(null, HostControlErrorCode.Unsupported);
                     }
                     var action = p.GetProperty("action").GetString();
                     if (action == "navigate" &&
@@ -163,7 +163,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                     if (action == "open-market-tab" &&
                         !shell.TryOpenMarketTab(p.GetProperty("tab").GetString()!))
                     {
-                        return new(null, HostControlErrorCode.UnsupportedMainAction);
+                        return new(null, HostControlErrorCode.Unsupported);
                     }
                     ProjectPanel(shell);
                     return new(new { Accepted = true }, null);
@@ -198,7 +198,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
             var root = _rootProvider();
             if (root is null || root.Epoch != epoch || !root.IsLive() || !((Avalonia.Visual)root.Owner).IsVisible)
             {
-                return new(null, HostControlErrorCode.UnsupportedMainAction);
+                return new(null, HostControlErrorCode.Unsupported);
             }
             token.ThrowIfCancellationRequested();
             if (type == "window.create")
@@ -256,7 +256,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                 case "moveBy":
                     if (!MoveBy(target.Window, p.GetProperty("dx").GetInt32(), p.GetProperty("dy").GetInt32()))
                     {
-                        return new(null, HostControlErrorCode.UnsupportedMainAction);
+                        return new(null, HostControlErrorCode.Unsupported);
                     }
                     break;
             }
@@ -374,7 +374,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
             case "moveBy":
                 if (!MoveBy(window, p.GetProperty("dx").GetInt32(), p.GetProperty("dy").GetInt32()))
                 {
-                    return new(null, HostControlErrorCode.UnsupportedMainAction);
+                    return new(null, HostControlErrorCode.Unsupported);
                 }
                 break;
             case "restoreDefaultSize":
@@ -489,14 +489,14 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
         if (definition.MaxPerEpoch is { } limit &&
             _owned.Values.Count(e => e.Epoch == epoch && e.Role == role) >= limit)
         {
-            return new(null, HostControlErrorCode.Busy);
+            return new(null, HostControlErrorCode.Unavailable);
         }
         // There is a hard cap of 32 windows across all epochs. The MaxValue guard stops the ++
         // below from overflowing.
         if (_owned.Count >= 32 ||
             _nextId == long.MaxValue)
         {
-            return new(null, HostControlErrorCode.Busy);
+            return new(null, HostControlErrorCode.Unavailable);
         }
         // The per-instance GUID namespace keeps ids from two instances of this class from
         // colliding, even though both counters start at 1.
@@ -597,7 +597,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                 !_session!.SetStandaloneWindowState(id, role, epoch, Array.Empty<string>()))
             {
                 Close(entry);
-                return new(null, HostControlErrorCode.UnsupportedMainAction);
+                return new(null, HostControlErrorCode.Unsupported);
             }
             window.Show(lease.Owner);
             token.ThrowIfCancellationRequested();

@@ -68,16 +68,16 @@ internal sealed partial class HostControlControlledCsv(
 
     internal HostControlDataResult Execute(string type, JsonElement payload, string account, long epoch, CancellationToken token)
     {
-        if (!_pin.Enabled) return Reject("disabled", HostControlErrorCode.ProviderUnavailable);
-        if (!HasPin) return Reject("pin_missing", HostControlErrorCode.ProviderUnavailable);
+        if (!_pin.Enabled) return Reject("disabled", HostControlErrorCode.Unavailable);
+        if (!HasPin) return Reject("pin_missing", HostControlErrorCode.Unavailable);
         if (!_pin.UsesDefaultHome || account != _pin.AccountKey) return Reject("scope_mismatch");
-        if (!HostControlProtocol.ValidateControlledCsvPayload(type, payload)) return Reject("invalid_request", HostControlErrorCode.Validation);
+        if (!HostControlProtocol.ValidateControlledCsvPayload(type, payload)) return Reject("invalid_request", HostControlErrorCode.BadRequest);
         bool commit = type is "library.controlledCsv.commit";
         lock (_sync)
         {
             // Revocation is checked before cancellation, so a revoked epoch always reports
             // ScopeRevoked.
-            if (_revoked.Contains(epoch)) return new HostControlDataResult(null, HostControlErrorCode.ScopeRevoked);
+            if (_revoked.Contains(epoch)) return new HostControlDataResult(null, HostControlErrorCode.Revoked);
             if (token.IsCancellationRequested) return new HostControlDataResult(null, HostControlErrorCode.Cancelled);
             if (epoch != _pin.AccountEpoch) return Reject("scope_mismatch");
             if (commit)
@@ -121,7 +121,7 @@ internal sealed partial class HostControlControlledCsv(
             Metadata? metadata = Inspect(account, token);
             lock (_sync)
             {
-                if (_revoked.Contains(epoch)) return new HostControlDataResult(null, HostControlErrorCode.ScopeRevoked);
+                if (_revoked.Contains(epoch)) return new HostControlDataResult(null, HostControlErrorCode.Revoked);
                 token.ThrowIfCancellationRequested();
                 if (type is "library.controlledCsv.inspect")
                     return new(
@@ -132,7 +132,7 @@ internal sealed partial class HostControlControlledCsv(
                 // Returning the constant Content is equivalent to the disk bytes, because
                 // ReadMetadata already required the stored file to match it.
                 return metadata is null || payload.GetProperty("id").GetString() != metadata.Id
-                    ? Reject("scope_mismatch", HostControlErrorCode.FileNotFound)
+                    ? Reject("scope_mismatch", HostControlErrorCode.NotFound)
                     : new(
                         new
                         {
@@ -148,7 +148,7 @@ internal sealed partial class HostControlControlledCsv(
         }
         catch (StorageException)
         {
-            return Reject("storage_failed", HostControlErrorCode.ProviderUnavailable);
+            return Reject("storage_failed", HostControlErrorCode.Unavailable);
         }
         catch (IOException)
         {
@@ -170,7 +170,7 @@ internal sealed partial class HostControlControlledCsv(
         lock (_sync)
         {
             token.ThrowIfCancellationRequested();
-            if (_revoked.Contains(epoch)) return new HostControlDataResult(null, HostControlErrorCode.ScopeRevoked);
+            if (_revoked.Contains(epoch)) return new HostControlDataResult(null, HostControlErrorCode.Revoked);
             _stage?.Invoke(ControlledCsvStage.Publishing);
             token.ThrowIfCancellationRequested();
             // Pending metadata and content are re-validated right before publishing, so changes
@@ -319,7 +319,7 @@ internal sealed partial class HostControlControlledCsv(
         bytes.AsSpan().SequenceEqual(Content) && Convert.ToHexStringLower(SHA256.HashData(bytes)) == Digest;
     private static bool ValidId(string? id) => id is { Length: > 0 and <= 256 } && !id.Any(char.IsWhiteSpace) && !id.Any(char.IsControl);
 
-    private static HostControlDataResult Reject(string reason, HostControlErrorCode code = HostControlErrorCode.PermissionDenied) =>
+    private static HostControlDataResult Reject(string reason, HostControlErrorCode code = HostControlErrorCode.Denied) =>
         new(null, code) { Reason = reason };
 
     private sealed class StorageException() : IOException();

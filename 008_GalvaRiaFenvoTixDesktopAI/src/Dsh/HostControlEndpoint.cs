@@ -158,7 +158,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
         // releases only ids registered here.
         if (!Session.TryRegisterRequest(envelope.RequestId, out var requestCancellation))
         {
-            await WriteErrorAsync(context, 400, HostControlErrorCode.BadMessage).ConfigureAwait(false);
+            await WriteErrorAsync(context, 400, HostControlErrorCode.BadRequest).ConfigureAwait(false);
             return;
         }
         try
@@ -271,7 +271,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
         call.CancelAfter(TimeSpan.FromSeconds(15));
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         var request = context.Request;
-        if (request.ContentLength is > HostControlProtocol.MaxMessageBytes)
+        if (request.ContentLength is > HostControlProtocol.MaxEnvelopeBytes)
         {
             Close(context, 413);
             return;
@@ -279,7 +279,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
 
         // One spare byte lets a body of exactly MaxMessageBytes be told apart from a longer one
         // without growing the buffer, and it covers bodies sent without Content-Length.
-        var bytes = new byte[HostControlProtocol.MaxMessageBytes + 1];
+        var bytes = new byte[HostControlProtocol.MaxEnvelopeBytes + 1];
         var count = 0;
         try
         {
@@ -288,7 +288,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
                 var read = await request.Body.ReadAsync(bytes.AsMemory(count), call.Token).ConfigureAwait(false);
                 if (read == 0 || stopwatch.Elapsed > TimeSpan.FromSeconds(5)) break;
                 count += read;
-                if (count > HostControlProtocol.MaxMessageBytes)
+                if (count > HostControlProtocol.MaxEnvelopeBytes)
                 {
                     Close(context, 413);
                     return;
@@ -314,7 +314,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
         }
         if (!Session.TryRegisterRequest(envelope.RequestId, out var requestCancellation))
         {
-            await WriteErrorAsync(context, 400, HostControlErrorCode.BadMessage).ConfigureAwait(false);
+            await WriteErrorAsync(context, 400, HostControlErrorCode.BadRequest).ConfigureAwait(false);
             return;
         }
         try
@@ -368,7 +368,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
         if (Interlocked.Increment(ref _sseConnections) > 4)
         {
             Interlocked.Decrement(ref _sseConnections);
-            await WriteErrorAsync(context, 503, HostControlErrorCode.UiBusy).ConfigureAwait(false);
+            await WriteErrorAsync(context, 503, HostControlErrorCode.Unavailable).ConfigureAwait(false);
             return;
         }
         try { await ServeEventsAsync(context).ConfigureAwait(false); }
@@ -400,7 +400,7 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
         }
         catch (HostControlCapacityException)
         {
-            await WriteErrorAsync(context, 503, HostControlErrorCode.UiBusy).ConfigureAwait(false);
+            await WriteErrorAsync(context, 503, HostControlErrorCode.Unavailable).ConfigureAwait(false);
         }
         catch (TimeoutException)
         {

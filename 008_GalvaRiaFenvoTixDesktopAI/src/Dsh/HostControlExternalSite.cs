@@ -50,8 +50,8 @@ internal sealed class HostControlExternalSite : IDisposable
         _readViewport = readViewport;
         _openStock = openStock;
         _openExternal = openExternal;
-        // Any theme name other than "light" counts as dark.
-        _dark = HostControlTheme.Current().Theme != "light";
+        // Any supported theme other than "light" counts as dark.
+        _dark = HostControlTheme.Current().Supported != "light";
     }
     internal GalvaRiaBrowserView? View => _entry?.View;
     internal Func<GalvaRiaBrowserView, Task>? PrepareStoreForTest { get; set; }
@@ -67,26 +67,26 @@ internal sealed class HostControlExternalSite : IDisposable
         // Validation comes before the semaphore wait, so a malformed payload never queues behind a
         // running command.
         if (!HostControlExternalSiteContract.Validate(p))
-            return new(null, HostControlErrorCode.InvalidData);
+            return new(null, HostControlErrorCode.BadRequest);
         await _serial.WaitAsync(token);
         try
         {
             // The token may have been cancelled while this call waited for the semaphore.
             token.ThrowIfCancellationRequested();
             if (Volatile.Read(ref _disposed) != 0)
-                return new(null, HostControlErrorCode.OwnerUnavailable);
+                return new(null, HostControlErrorCode.Unavailable);
             var lease = _root();
             // A command only acts on the lease for its own epoch. A request from an older account
             // epoch finds a newer lease here and is refused.
             if (lease is null || lease.Epoch != epoch || !lease.IsLive() || lease.OwnerCancellation.IsCancellationRequested || !lease.Owner.IsVisible)
-                return new(null, HostControlErrorCode.OwnerUnavailable);
+                return new(null, HostControlErrorCode.Unavailable);
             // Cancellation inside a gated step throws instead of returning an error. A dead lease
             // or a disposed host returns OwnerUnavailable and the step never runs.
             HostControlDataResult Gate(Func<HostControlDataResult> step) => commit(() =>
             {
                 token.ThrowIfCancellationRequested();
                 if (!lease!.IsLive() || lease.OwnerCancellation.IsCancellationRequested || Volatile.Read(ref _disposed) != 0)
-                    return new(null, HostControlErrorCode.OwnerUnavailable);
+                    return new(null, HostControlErrorCode.Unavailable);
                 return step();
             });
             // Runs an empty step first so commit can refuse before any view is touched.
@@ -121,7 +121,7 @@ internal sealed class HostControlExternalSite : IDisposable
             if (identity.Error is not null || identity.Payload is null)
             {
                 if (_entry is { } failed) Close(failed);
-                return new(null, identity.Error ?? HostControlErrorCode.ProtocolError);
+                return new(null, identity.Error ?? HostControlErrorCode.BadRequest);
             }
             if (action == "theme")
                 return Gate(() => { SetTheme(p.GetProperty("dark").GetBoolean()); return Result(); });
@@ -130,7 +130,7 @@ internal sealed class HostControlExternalSite : IDisposable
             {
                 var existing = _entry;
                 if (existing is null || existing.View.SessionState != GalvaRiaBrowserSessionState.Ready)
-                    return new(null, HostControlErrorCode.OwnerUnavailable);
+                    return new(null, HostControlErrorCode.Unavailable);
                 // The user id is escaped so it cannot add query or fragment parts to the page
                 // address.
                 var target = "https://community.stockportal.example/lgt/user_page/?userid=" + Uri.EscapeDataString(identity.Payload.UserId) + "#/";
@@ -162,7 +162,7 @@ internal sealed class HostControlExternalSite : IDisposable
             if (origin is not { } po || !TryPlace(
                     css, viewport, lease.MainBrowser.Bounds.Size, po, lease.Overlay.Bounds.Size,
                     out var full, out var clipped))
-                return new(null, HostControlErrorCode.OwnerUnavailable);
+                return new(null, HostControlErrorCode.Unavailable);
 
             // An empty clip means the rectangle lies wholly outside the browser or the overlay.
             // The entry is hidden, not closed.
@@ -177,7 +177,7 @@ internal sealed class HostControlExternalSite : IDisposable
             if (_entry is null)
             {
                 // "bounds" only moves an existing entry. Creating one needs a show request.
-                if (action == "bounds") return new(null, HostControlErrorCode.OwnerUnavailable);
+                if (action == "bounds") return new(null, HostControlErrorCode.Unavailable);
                 Entry? created = null;
                 // The new entry is placed at full size but with opacity 0, so the native view has
                 // its size while the session prepares.
@@ -208,12 +208,12 @@ internal sealed class HostControlExternalSite : IDisposable
                     if (await entry.View.SessionPreparation.WaitAsync(TimeSpan.FromSeconds(8), token) != GalvaRiaBrowserSessionState.Ready)
                     {
                         Close(entry);
-                        return new(null, HostControlErrorCode.OwnerUnavailable);
+                        return new(null, HostControlErrorCode.Unavailable);
                     }
                     var shown = Gate(() =>
                     {
                         if (!ReferenceEquals(_entry, entry))
-                            return new(null, HostControlErrorCode.OwnerUnavailable);
+                            return new(null, HostControlErrorCode.Unavailable);
                         // If the main browser moved or resized during preparation, full and
                         // clipped are stale. The entry is closed and the caller must send fresh
                         // bounds.
@@ -221,7 +221,7 @@ internal sealed class HostControlExternalSite : IDisposable
                             lease.MainBrowser.Bounds.Size != entry.BrowserBounds.Size)
                         {
                             Close(entry);
-                            return new(null, HostControlErrorCode.OwnerUnavailable);
+                            return new(null, HostControlErrorCode.Unavailable);
                         }
                         Place(entry, full, clipped, true);
                         return Result();
@@ -244,7 +244,7 @@ internal sealed class HostControlExternalSite : IDisposable
                 if (current.View.SessionState != GalvaRiaBrowserSessionState.Ready)
                 {
                     Close(current);
-                    return new(null, HostControlErrorCode.OwnerUnavailable);
+                    return new(null, HostControlErrorCode.Unavailable);
                 }
                 Place(current, full, clipped, true);
                 return Result();
@@ -568,7 +568,7 @@ internal sealed class HostControlExternalSite : IDisposable
             // Not focusable until the session is Ready and the window is revealed.
             view.Focusable = false;
             window = new GalvaRiaWindow("智能助手积分", view, 1100, 760, true,
-                GalvaRiaWindowCloseMode.CloseWindow, true, true)
+                GalvaRiaWindowCloseMode.Dispose, true, true)
             { Opacity = 0, ShowActivated = false, MinWidth = 360, MinHeight = 480 };
             AutomationProperties.SetAutomationId(window, "supercode-billing-usage");
             entry = new(lease, owner, window, view);
@@ -588,12 +588,12 @@ internal sealed class HostControlExternalSite : IDisposable
                 entry.Closed || owner.IsCancellationRequested)
             {
                 CloseBilling(entry);
-                return new(null, HostControlErrorCode.OwnerUnavailable);
+                return new(null, HostControlErrorCode.Unavailable);
             }
             var shown = gate(() =>
             {
                 if (!ReferenceEquals(_billing, captured) || captured.Closed)
-                    return new HostControlDataResult(null, HostControlErrorCode.OwnerUnavailable);
+                    return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
                 view.Focusable = true;
                 window.Opacity = 1;
                 window.Show();
@@ -677,7 +677,7 @@ internal sealed class HostControlExternalSite : IDisposable
                 // An image preview may only load its own address in the same window.
                 if (image) return !newWindow && target.AbsoluteUri == url;
                 var decision = HostControlExternalSitePolicy.Decide(target, popup, newWindow);
-                if (decision.Action == CommunityNavigationAction.Ignore) return true;
+                if (decision.Action == CommunityNavigationAction.Allow) return true;
                 Dispatcher.UIThread.Post(() =>
                 {
                     // Checked again because the entry may have closed before the post ran.
@@ -685,7 +685,7 @@ internal sealed class HostControlExternalSite : IDisposable
                     switch (decision.Action)
                     {
                         case CommunityNavigationAction.Popup: Observe(OpenPopupAsync(current, decision.Target), "popup"); break;
-                        case CommunityNavigationAction.LoadSelf: view.Navigate(decision.Target); break;
+                        case CommunityNavigationAction.SameWindow: view.Navigate(decision.Target); break;
                         case CommunityNavigationAction.External: Observe(OpenExternalAsync(current, decision.Target), "external"); break;
                         case CommunityNavigationAction.Stock: Observe(OpenStockAsync(current, view, decision.Target), "stock"); break;
                         case CommunityNavigationAction.Unsupported: Notice(view, "暂不支持"); break;
@@ -802,7 +802,7 @@ internal sealed class HostControlExternalSite : IDisposable
                 }
                 root.Children.Add(popup);
                 window = new GalvaRiaWindow(image ? "图片预览" : "社区", root, image ? 960 : 700, 760, true,
-                    GalvaRiaWindowCloseMode.CloseWindow, true, true)
+                    GalvaRiaWindowCloseMode.Dispose, true, true)
                 { Opacity = 0, ShowActivated = false, MinWidth = 360, MinHeight = 480 };
                 AutomationProperties.SetAutomationId(window, image ? "supercode-community-image" : "supercode-community-popup");
                 // Registered on the entry before showing, so Close can clean it up even if Show
@@ -1198,11 +1198,11 @@ internal sealed class HostControlExternalSite : IDisposable
                 return commit(() =>
                 {
                     if (epoch != _epoch)
-                        return Failed(HostControlErrorCode.StaleLaunch);
+                        return Failed(HostControlErrorCode.StaleEpoch);
                     if (token.IsCancellationRequested)
                         return Failed(HostControlErrorCode.Cancelled);
                     if (Volatile.Read(ref _disposed) != 0 || _launch is not { IsLive: true } || _overlay() is null)
-                        return Failed(HostControlErrorCode.OwnerUnavailable);
+                        return Failed(HostControlErrorCode.Unavailable);
                     return action();
                 });
             }
@@ -1238,7 +1238,7 @@ internal sealed class HostControlExternalSite : IDisposable
                         {
                             var reloadView = site.View;
                             if (reloadView is not { IsReady: true })
-                                return Failed(HostControlErrorCode.OwnerUnavailable);
+                                return Failed(HostControlErrorCode.Unavailable);
                             reloadView.Reload();
                             return DisplayResult(reloadView);
                         }
@@ -1264,7 +1264,7 @@ internal sealed class HostControlExternalSite : IDisposable
                     if (!(show || site.View is not null && !site.ShowPending)
                         || browser is null || overlay is null
                         || !IsPresentationRoot(browser, overlay))
-                        return Failed(HostControlErrorCode.OwnerUnavailable);
+                        return Failed(HostControlErrorCode.Unavailable);
 
                     // Raising PlacementSequence makes an older placement in progress fail with
                     // Cancelled.
@@ -1350,7 +1350,7 @@ internal sealed class HostControlExternalSite : IDisposable
                         if (CheckPlacement(epoch, intent) is { } error)
                             return Failed(error);
                         if (!TryMeasure(intent, css, viewport, out measured))
-                            return Failed(HostControlErrorCode.OwnerUnavailable);
+                            return Failed(HostControlErrorCode.Unavailable);
                         // An empty clip is not an error. The existing view is suspended.
                         if (measured.Clip.Width <= 0 || measured.Clip.Height <= 0)
                         {
@@ -1360,7 +1360,7 @@ internal sealed class HostControlExternalSite : IDisposable
                         if (intent.Existing is { } existing)
                         {
                             if (!existing.IsReady)
-                                return Failed(HostControlErrorCode.OwnerUnavailable);
+                                return Failed(HostControlErrorCode.Unavailable);
                             existing.Position(measured.Clip);
                             if (intent.Show || existing.WantsDisplay)
                             {
@@ -1369,7 +1369,7 @@ internal sealed class HostControlExternalSite : IDisposable
                                 if (!existing.Browser.PlaceAboveMain(intent.Browser))
                                 {
                                     existing.SuspendDisplay();
-                                    return Failed(HostControlErrorCode.OwnerUnavailable);
+                                    return Failed(HostControlErrorCode.Unavailable);
                                 }
                                 Show(existing, intent, measured);
                             }
@@ -1377,7 +1377,7 @@ internal sealed class HostControlExternalSite : IDisposable
                         }
                         candidate = CreateView(intent.Site);
                         if (candidate is null)
-                            return Failed(HostControlErrorCode.OwnerUnavailable);
+                            return Failed(HostControlErrorCode.Unavailable);
                         intent.Site.Preparing = candidate;
                         candidate.Position(measured.Clip);
                         intent.Overlay.Children.Add(candidate.Browser.Control);
@@ -1401,7 +1401,7 @@ internal sealed class HostControlExternalSite : IDisposable
                         if (!created.IsReady || !TryMeasure(intent, css, viewport, out var final) ||
                             final != measured ||
                             !created.Browser.PlaceAboveMain(intent.Browser))
-                            return Failed(HostControlErrorCode.OwnerUnavailable);
+                            return Failed(HostControlErrorCode.Unavailable);
                         var attachment = _registry.AttachView(
                             epoch, intent.Site.Registration, created, retirement);
                         intent.Site.Preparing = null;
@@ -1442,9 +1442,9 @@ internal sealed class HostControlExternalSite : IDisposable
             if (Lookup(epoch, registration.Site, registration.RegistrationId, out var state) is { } error)
                 return error;
             if (!ReferenceEquals(state, intent.Site) || !ReferenceEquals(state.View, intent.Existing))
-                return HostControlErrorCode.UnknownRegistration;
+                return HostControlErrorCode.NotFound;
             if (_version != intent.Version)
-                return HostControlErrorCode.BindingMismatch;
+                return HostControlErrorCode.Conflict;
             if (state.PlacementSequence != intent.Sequence)
                 return HostControlErrorCode.Cancelled;
             var browser = _mainBrowser();
@@ -1452,7 +1452,7 @@ internal sealed class HostControlExternalSite : IDisposable
             if (!ReferenceEquals(browser, intent.Browser) ||
                 !ReferenceEquals(overlay, intent.Overlay) ||
                 !IsPresentationRoot(intent.Browser, intent.Overlay))
-                return HostControlErrorCode.OwnerUnavailable;
+                return HostControlErrorCode.Unavailable;
             return null;
         }
 
@@ -1464,7 +1464,7 @@ internal sealed class HostControlExternalSite : IDisposable
                 epoch, siteId, registrationId, out _, out _) is { } error)
                 return error;
             return _sites.TryGetValue(siteId, out state)
-                ? null : HostControlErrorCode.UnknownRegistration;
+                ? null : HostControlErrorCode.NotFound;
         }
 
         /// <summary>
@@ -1485,7 +1485,7 @@ internal sealed class HostControlExternalSite : IDisposable
                 view = new(
                     browser, owner, site, ReleaseBrowser);
                 view.Prepare();
-                view.ApplyTheme(site.Dark ?? HostControlTheme.Current().Theme != "light");
+                view.ApplyTheme(site.Dark ?? HostControlTheme.Current().Supported != "light");
                 ownedByView = true;
                 return view;
             }
@@ -1580,7 +1580,7 @@ internal sealed class HostControlExternalSite : IDisposable
             Uri uri, CancellationToken owner, Func<bool> canNavigate)
         {
             var created = HostControlPluginSiteBrowser.Create(uri, owner, canNavigate);
-            if (created.Browser is not { } view)
+            if (created.View is not { } view)
                 return null;
             // Tracks whether any document has loaded. Reload navigates to the first address until
             // one has. StopNavigation reports true when none has, so Park marks a reload for the

@@ -168,7 +168,7 @@ sealed class HostControlGeneralPreferences : IDisposable
         Func<Func<HostControlDataResult>, HostControlDataResult> commit, CancellationToken token)
     {
         if (!TryParseShortcut(shortcut, out _, out _))
-            return new(null, HostControlErrorCode.InvalidData);
+            return new(null, HostControlErrorCode.BadRequest);
         if (_changingShortcut)
             return new(null, HostControlErrorCode.OperationFailed);
         if (shortcut == AiGeneralPreferences.Loaded.QuickHideShortcut && _hotKey != 0)
@@ -200,7 +200,7 @@ sealed class HostControlGeneralPreferences : IDisposable
             // The owner detached while saving. Returning here leaves candidate non-zero, so the
             // finally block unregisters it.
             if (owner is null || owner != _owner)
-                return new(null, HostControlErrorCode.HostClosing);
+                return new(null, HostControlErrorCode.Unavailable);
             ReleaseShortcut();
             _hotKeyId = id;
             _hotKey = candidate;
@@ -224,7 +224,7 @@ sealed class HostControlGeneralPreferences : IDisposable
         Func<Func<HostControlDataResult>, HostControlDataResult> commit, CancellationToken token)
     {
         var owner = _owner;
-        if (owner is null) return new(null, HostControlErrorCode.HostClosing);
+        if (owner is null) return new(null, HostControlErrorCode.Unavailable);
         if (payload.TryGetProperty("key", out var keyElement) && keyElement.GetString() is { } key)
         {
             var next = payload.GetProperty("value");
@@ -232,12 +232,12 @@ sealed class HostControlGeneralPreferences : IDisposable
             {
                 return next.ValueKind == JsonValueKind.String
                     ? await ChangeShortcutAsync(next.GetString()!, updateSupported, commit, token)
-                    : new(null, HostControlErrorCode.InvalidData);
+                    : new(null, HostControlErrorCode.BadRequest);
             }
             if (key == "shortcutRecording")
             {
                 if (next.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
-                    return new(null, HostControlErrorCode.InvalidData);
+                    return new(null, HostControlErrorCode.BadRequest);
                 return commit(() =>
                 {
                     if (next.GetBoolean())
@@ -245,7 +245,7 @@ sealed class HostControlGeneralPreferences : IDisposable
                         // The current hotkey is released while recording so pressing its
                         // combination does not toggle hiding. After one minute the timer ends
                         // recording and restores it.
-                        if (_handler == 0 || _changingShortcut) return new(null, HostControlErrorCode.HostClosing);
+                        if (_handler == 0 || _changingShortcut) return new(null, HostControlErrorCode.Unavailable);
                         _recordingTimeout?.Dispose();
                         ReleaseShortcut();
                         _recordingTimeout = DispatcherTimer.RunOnce(EndShortcutRecording, TimeSpan.FromMinutes(1));
@@ -259,11 +259,11 @@ sealed class HostControlGeneralPreferences : IDisposable
             if (key == "updateMode" && (next.ValueKind != JsonValueKind.String
                 || next.GetString() is not ("notify" or "download-ask"))
                 || key != "updateMode" && next.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
-                return new(null, HostControlErrorCode.InvalidData);
+                return new(null, HostControlErrorCode.BadRequest);
             if (key == "autoStart")
             {
                 return _loginService == 0
-                    ? new(null, HostControlErrorCode.Forbidden)
+                    ? new(null, HostControlErrorCode.Denied)
                     : commit(() =>
                     {
                         var enabled = next.GetBoolean();
@@ -272,7 +272,7 @@ sealed class HostControlGeneralPreferences : IDisposable
                         // or unregister is called only when the request differs from that.
                         var change = enabled ? status is not (1 or 2) : status is 1 or 2;
                         if (change && !SendWithError(_loginService, Selector(enabled ? "registerAndReturnError:" : "unregisterAndReturnError:"), out _))
-                            return new(null, HostControlErrorCode.HostClosing);
+                            return new(null, HostControlErrorCode.Unavailable);
                         return Snapshot(updateSupported);
                     });
             }
@@ -280,7 +280,7 @@ sealed class HostControlGeneralPreferences : IDisposable
             // here. "updateMode" is also refused when updates are unsupported.
             if (key is not ("hideToTray" or "quickHidePrompt" or "updateMode")
                 || key == "updateMode" && !updateSupported)
-                return new(null, HostControlErrorCode.Forbidden);
+                return new(null, HostControlErrorCode.Denied);
             var result = await Task.Run(() => commit(() =>
             {
                 if (key == "updateMode") UpdatePreferencesStore.Update(prev => prev with
@@ -310,7 +310,7 @@ sealed class HostControlGeneralPreferences : IDisposable
         token.ThrowIfCancellationRequested();
         // The owner captured at entry is compared again because it may have detached during the
         // awaits.
-        return owner != _owner ? new(null, HostControlErrorCode.HostClosing)
+        return owner != _owner ? new(null, HostControlErrorCode.Unavailable)
             : commit(() => Snapshot(updateSupported));
     }
     private HostControlDataResult Snapshot(bool updateSupported)

@@ -80,7 +80,7 @@ internal sealed class HostControlKeychainSecretStore : IHostControlSecretStore
             // before the caller sees the array.
             secret = new byte[(int)length];
             Marshal.Copy(data, secret, 0, (int)length);
-            return HostControlSecretStatus.Found;
+            return HostControlSecretStatus.Ok;
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         {
@@ -116,7 +116,7 @@ internal sealed class HostControlKeychainSecretStore : IHostControlSecretStore
                 copy,
                 out item);
             // A successful add reports Found, since the secret now exists.
-            if (status == 0) return HostControlSecretStatus.Found;
+            if (status == 0) return HostControlSecretStatus.Ok;
             // An existing item is left unchanged and reported as Duplicate.
             if (status == ErrSecDuplicateItem) return HostControlSecretStatus.Duplicate;
             LogHelper.Quote.LogError("[host-control] secret add failed: status=" + status);

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using GalvaRia.Ai.Runtime;
 using GalvaRia.Business.Appearance;
 using GalvaRia.CompositeControl;
-using GalvaRia.Interface.Notification;
 using GalvaRia.Interface.Update;
 using GalvaRia.Logging;
 using GalvaRia.Product.Shell;
@@ -154,20 +153,20 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
         token.ThrowIfCancellationRequested();
         if (type == "external-site.request")
             return ExternalSite is null
-                ? new(null, HostControlErrorCode.PermissionDenied)
+                ? new(null, HostControlErrorCode.Denied)
                 : await ExternalSite.ExecuteAsync(p, epoch, commit, token);
         if (type == "external-site.plugin")
-            return PluginSites is null ? new(null, HostControlErrorCode.PermissionDenied) : await PluginSites.ExecutePluginAsync(p, epoch, commit, token);
+            return PluginSites is null ? new(null, HostControlErrorCode.Denied) : await PluginSites.ExecutePluginAsync(p, epoch, commit, token);
         if (HostControlWindowContract.IsRequest(type))
             return AuxiliaryWindows.Execute(type, p, epoch, commit, token);
         if (type == "shell.panel")
-            return _shellPanel is null ? new(null, HostControlErrorCode.PermissionDenied) : commit(() => _shellPanel(p));
+            return _shellPanel is null ? new(null, HostControlErrorCode.Denied) : commit(() => _shellPanel(p));
         var owner = _window();
         var view = _webView();
         // Only the main surface of a visible window is served. Every type below this point depends
         // on it.
         if (owner is null || view is null || !owner.IsVisible || p.GetProperty("surfaceId").GetString() != "main")
-            return new(null, HostControlErrorCode.UnsupportedSurface);
+            return new(null, HostControlErrorCode.Unsupported);
         if (type is "share.capturePreview" or "share.qr")
         {
             HostControlAuxiliaryRoot? root = _auxiliaryRoot?.Invoke();
@@ -204,7 +203,7 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
                 _ => await HostControlProjectForm.ShowAsync(owner, p, commit, token),
             };
         if (type == "app.preference")
-            return _preferences is null ? new(null, HostControlErrorCode.PermissionDenied)
+            return _preferences is null ? new(null, HostControlErrorCode.Denied)
                 : await _preferences.ExecuteAsync(
                     p,
                     ServiceLocator.TryGetService<IUpdateService>()?.IsSupported ?? false,
@@ -214,18 +213,18 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
         {
             // An unknown theme id is rejected before anything is saved.
             string? native = HostControlTheme.NativeId(p.GetProperty("id").GetString());
-            return native is null ? new(null, HostControlErrorCode.FormatError)
+            return native is null ? new(null, HostControlErrorCode.BadRequest)
                 : commit(() =>
                 {
                     AppearanceSettingsManager.Instance.SaveAndApplyTheme(native);
-                    return new(new an(), null);
+                    return new(new { }, null);
                 });
         }
         if (type is "clipboard.read" or "clipboard.write")
         {
             var clipboard = owner.Clipboard;
             if (clipboard is null)
-                return new(null, HostControlErrorCode.PermissionDenied);
+                return new(null, HostControlErrorCode.Denied);
             // Reading requires explicit consent in a modal dialog. Denial or dismissal is reported
             // as ConnectionFailed, and the clipboard is never touched.
             if (type == "clipboard.read" && !await ConfirmClipboardAsync(owner, token))
@@ -241,22 +240,22 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
             if (type == "clipboard.write")
             {
                 await ((Task)prepared.Payload!).WaitAsync(token);
-                return new(new an(), null);
+                return new(new { }, null);
             }
             // Null clipboard text becomes empty. The limit is 1,048,576 UTF-8 bytes: 400,000 CJK
             // characters at 3 bytes each make 1,200,000 bytes and are rejected.
             string text = await ((Task<string?>)prepared.Payload!).WaitAsync(token) ?? string.Empty;
             return System.Text.Encoding.UTF8.GetByteCount(text) <= 1048576
-                ? new(new er<string>(text), null)
+                ? new(new { text }, null)
                 : new(null, HostControlErrorCode.TooLarge);
         }
         if (type == "menu.show")
             return await ShowMenuAsync(view, p, commit, token);
         // Any type not handled above is refused.
         if (type != "file.select")
-            return new(null, HostControlErrorCode.PermissionDenied);
+            return new(null, HostControlErrorCode.Denied);
         if (!owner.StorageProvider.CanOpen)
-            return new(null, HostControlErrorCode.PermissionDenied);
+            return new(null, HostControlErrorCode.Denied);
         // Accept entries are matched against Path.GetExtension, which includes the leading dot, so
         // ".pdf" matches "a.PDF" and becomes the pattern "*.pdf". An empty list means no filter.
         string[] accept = p.GetProperty("accept").EnumerateArray().Select(a => a.GetString()!).ToArray();
@@ -320,14 +319,14 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
                 string name = file.Name;
                 if (name.Length is < 1 or > 255 || name.Any(char.IsControl)
                     || name.Contains('/') || name.Contains('\\'))
-                    return new(null, HostControlErrorCode.FormatError);
+                    return new(null, HostControlErrorCode.BadRequest);
                 // An extension outside the accepted list rejects the whole selection, compared
                 // case-insensitively.
                 if (accept.Length != 0 && !accept.Contains(Path.GetExtension(name), StringComparer.OrdinalIgnoreCase))
                     return new(null, HostControlErrorCode.ConnectionFailed);
                 string? path = file.TryGetLocalPath();
                 if (path is null)
-                    return new(null, HostControlErrorCode.PermissionDenied);
+                    return new(null, HostControlErrorCode.Denied);
                 // Each source is opened with a per-file cap of 50 MiB, the same as the total.
                 var stream = HostControlFiles.OpenSource(path, 50 << 20);
                 try
@@ -417,10 +416,10 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
         // visible are checked again afterwards.
         token.ThrowIfCancellationRequested();
         if (TopLevel.GetTopLevel(view) is null || !view.IsEffectivelyVisible)
-            return new(null, HostControlErrorCode.UnsupportedSurface);
+            return new(null, HostControlErrorCode.Unsupported);
         // A point that cannot be placed inside the viewport is treated as malformed input.
         if (!HostControlMenuPlacement.TryCreateAnchor(new(x, y), viewport, view.Bounds.Size, out var anchor))
-            return new(null, HostControlErrorCode.FormatError);
+            return new(null, HostControlErrorCode.BadRequest);
         // Continuations run asynchronously so the awaiting code does not resume inline inside a
         // Click or Closed handler.
         var completion = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -468,7 +467,7 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
             var opened = commit(() =>
             {
                 menu.Open(view);
-                return new(new an(), null);
+                return new(new { }, null);
             });
             if (opened.Error is not null)
                 return opened;

@@ -61,13 +61,13 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
         if (CheckEpoch(epoch) is { } epochFailure)
             return new ReconcileResult(0, 0, epochFailure);
         if (_accountKey != accountKey)
-            return new ReconcileResult(0, 0, HostControlErrorCode.ProtocolViolation);
+            return new ReconcileResult(0, 0, HostControlErrorCode.BadRequest);
         // Versions start at 1; zero and negatives are invalid.
         if (registrationVersion < 1)
-            return new ReconcileResult(0, 0, HostControlErrorCode.InvalidRequest);
+            return new ReconcileResult(0, 0, HostControlErrorCode.BadRequest);
         // Only a lower version is stale; an equal version is checked after the set is validated.
         if (_version is { } activeVersion && registrationVersion < activeVersion)
-            return new ReconcileResult(0, 0, HostControlErrorCode.StaleVersion);
+            return new ReconcileResult(0, 0, HostControlErrorCode.StaleRevision);
 
         var next = new SortedDictionary<string, Registration>(StringComparer.Ordinal);
         var ids = new HashSet<string>(StringComparer.Ordinal);
@@ -76,7 +76,7 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
             // A duplicate site or registration ID within one set rejects the whole set before any
             // state changes.
             if (!next.TryAdd(site.Site, site) || !ids.Add(site.RegistrationId))
-                return new ReconcileResult(0, 0, HostControlErrorCode.InvalidRequest);
+                return new ReconcileResult(0, 0, HostControlErrorCode.BadRequest);
         }
         if (_version is { } currentVersion && registrationVersion == currentVersion)
         {
@@ -84,7 +84,7 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
             // identical set succeeds without change. Any difference is a conflict.
             return next.Values.SequenceEqual(_active.Values.Select(entry => entry.Registration))
                 ? new ReconcileResult(registrationVersion, _active.Count)
-                : new ReconcileResult(0, 0, HostControlErrorCode.RegistrationConflict);
+                : new ReconcileResult(0, 0, HostControlErrorCode.Conflict);
         }
         // 先校验一个注册能否复用另一个已发布注册的 ID，避免半套同代际登记。
         foreach (var site in next.Values)
@@ -94,7 +94,7 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
             // in version 2 is rejected in version 3.
             if (_usedIds.Contains(site.RegistrationId)
                 && (!_active.TryGetValue(site.Site, out var previous) || previous.Registration != site))
-                return new ReconcileResult(0, 0, HostControlErrorCode.RegistrationConflict);
+                return new ReconcileResult(0, 0, HostControlErrorCode.Conflict);
         }
 
         // Checks the clock, not the timer, so a pending set past its grace period is never
@@ -173,12 +173,12 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
                 return null;
             }
             // A site holds at most one view; a second attach is rejected and its view retired.
-            failure = HostControlErrorCode.RegistrationConflict;
+            failure = HostControlErrorCode.Conflict;
         }
         retirement.Add(view);
         // A matching site and ID whose registration is a different instance ends here as
         // ProtocolViolation.
-        return failure ?? HostControlErrorCode.ProtocolViolation;
+        return failure ?? HostControlErrorCode.BadRequest;
     }
 
     /// <summary>
@@ -203,9 +203,9 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
         if (CheckEpoch(epoch) is { } failure)
             return failure;
         if (!_active.TryGetValue(site, out var current))
-            return HostControlErrorCode.UnknownSite;
+            return HostControlErrorCode.NotFound;
         if (current.Registration.RegistrationId != registrationId)
-            return HostControlErrorCode.ProtocolViolation;
+            return HostControlErrorCode.BadRequest;
         entry = current;
         return null;
     }
@@ -215,8 +215,8 @@ internal sealed class HostControlPluginSiteRegistry<TView> : IDisposable
         if (_disposed)
             return HostControlErrorCode.Cancelled;
         if (_epoch != epoch)
-            return HostControlErrorCode.EpochChanged;
-        return _accountKey is not null ? null : HostControlErrorCode.ProtocolViolation;
+            return HostControlErrorCode.StaleEpoch;
+        return _accountKey is not null ? null : HostControlErrorCode.BadRequest;
     }
 
     private void BeginEpoch(string accountKey, long epoch, bool preserveViews)

@@ -23,12 +23,12 @@ internal static class HostControlPreview
             long size = file.Length;
             // 64 MiB is 67,108,864 bytes; the whole file is buffered, then hashed against the
             // caller's digest.
-            if (size > 64L * 1024 * 1024) return new HostControlDataResult(null, HostControlErrorCode.ReadTooLarge);
+            if (size > 64L * 1024 * 1024) return new HostControlDataResult(null, HostControlErrorCode.TooLarge);
             var bytes = new byte[size];
             file.Position = 0;
             file.ReadExactly(bytes);
             token.ThrowIfCancellationRequested();
-            return !CryptographicOperations.FixedTimeEquals(digest, SHA256.HashData(bytes)) ? new HostControlDataResult(null, HostControlErrorCode.InvalidArgument) : new(bytes);
+            return !CryptographicOperations.FixedTimeEquals(digest, SHA256.HashData(bytes)) ? new HostControlDataResult(null, HostControlErrorCode.BadRequest) : new(bytes);
         }, null, token), token);
         if (snapshot.Error != null) return snapshot;
         var options = new FilePickerSaveOptions { Title = "下载到本机", SuggestedFileName = Path.GetFileName(path), DefaultExtension = Path.GetExtension(path).TrimStart('.'), ShowOverwritePrompt = true };
@@ -73,9 +73,9 @@ internal static class HostControlPreview
         // "." and ".." parts are refused here because GetFullPath would quietly fold them away.
         if (account is not (var aiRoot, var logonId) || string.IsNullOrWhiteSpace(logonId) ||
             !Path.IsPathFullyQualified(path) || path.Split(Path.DirectorySeparatorChar).Any(part => part is "." or ".."))
-            return new(null, HostControlErrorCode.InvalidArgument);
+            return new(null, HostControlErrorCode.BadRequest);
         var extension = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
-        if (saving ? !IsDownloadableExtension(extension) : !HostControlPreviewContract.IsAllowedExtension(extension)) return new(null, HostControlErrorCode.InvalidArgument);
+        if (saving ? !IsDownloadableExtension(extension) : !HostControlPreviewContract.IsAllowedExtension(extension)) return new(null, HostControlErrorCode.BadRequest);
         try
         {
             token.ThrowIfCancellationRequested();
@@ -87,7 +87,7 @@ internal static class HostControlPreview
             // The user folder is the lowercase hex SHA-256 of the trimmed logon id.
             ReadOnlySpan<string> scope = [home, "business", "users", "user_" + Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(logonId.Trim()))), "library", "content", "files"];
             var protectedRoot = Path.Combine(scope);
-            if (root == null && !requested.StartsWith(protectedRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal)) return new(null, HostControlErrorCode.InvalidArgument);
+            if (root == null && !requested.StartsWith(protectedRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal)) return new(null, HostControlErrorCode.BadRequest);
         var relative = Path.GetRelativePath(home, requested);
         var parts = relative.Split(Path.DirectorySeparatorChar);
         byte[]? attachmentDigest = null;
@@ -95,7 +95,7 @@ internal static class HostControlPreview
         {
             // Attachments must be attachments/v1/files/<first two hex chars>/<64 lowercase hex
             // digest>/<name>; the digest folder is the expected SHA-256 of the file.
-            if (parts.Length != 6 || parts[1] != "v1" || parts[2] != "files" || parts[4].Length != 64 || parts[3] != parts[4][..2] || parts[4].Any(c => c is < '0' or > '9' and not (>= 'a' and <= 'f'))) return new(null, HostControlErrorCode.InvalidArgument);
+            if (parts.Length != 6 || parts[1] != "v1" || parts[2] != "files" || parts[4].Length != 64 || parts[3] != parts[4][..2] || parts[4].Any(c => c is < '0' or > '9' and not (>= 'a' and <= 'f'))) return new(null, HostControlErrorCode.BadRequest);
             attachmentDigest = Convert.FromHexString(parts[4]);
         }
         var authorizedHome = Path.GetFullPath(aiRoot);
@@ -105,7 +105,7 @@ internal static class HostControlPreview
         {
             authorizedHome = Path.Combine(authorizedHome, part);
             var attributes = File.GetAttributes(authorizedHome);
-            if ((attributes & FileAttributes.ReparsePoint) != 0 || (attributes & FileAttributes.Directory) == 0) return new(null, HostControlErrorCode.InvalidArgument);
+            if ((attributes & FileAttributes.ReparsePoint) != 0 || (attributes & FileAttributes.Directory) == 0) return new(null, HostControlErrorCode.BadRequest);
         }
         using var directory = new HostControlFiles.DirectoryScope(aiRoot, false, ["super-code", .. parts[..^1]]);
         using var file = directory.Read(parts[^1], attachmentDigest != null);
@@ -114,8 +114,8 @@ internal static class HostControlPreview
         var requiredDirectory = Path.Combine(UnixFileIdentity.CanonicalPath(aiRoot), "super-code", relative);
         // The fully resolved path must equal the resolved root plus the lexical relative path, so
         // no link anywhere in the chain leads elsewhere.
-        if (canonical != requiredDirectory) return new(null, HostControlErrorCode.InvalidArgument);
-        if (file.Length > 64L * 1024 * 1024) return new(null, HostControlErrorCode.ReadTooLarge);
+        if (canonical != requiredDirectory) return new(null, HostControlErrorCode.BadRequest);
+        if (file.Length > 64L * 1024 * 1024) return new(null, HostControlErrorCode.TooLarge);
         token.ThrowIfCancellationRequested();
         // Without a commit the final checks and the callback run directly.
         return (commit ?? (action => action()))(() =>
@@ -126,9 +126,9 @@ internal static class HostControlPreview
             // The name and the open handle must be one regular file: same device, inode and link
             // count.
             if (!named.IsRegular || named.Device != descriptor.Device || named.Inode != descriptor.Inode ||
-                named.Links != descriptor.Links) return new(null, HostControlErrorCode.InvalidArgument);
+                named.Links != descriptor.Links) return new(null, HostControlErrorCode.BadRequest);
             // The size is checked again on the identity taken inside the commit.
-            if (descriptor.Size > 64L * 1024 * 1024) return new(null, HostControlErrorCode.ReadTooLarge);
+            if (descriptor.Size > 64L * 1024 * 1024) return new(null, HostControlErrorCode.TooLarge);
             if (attachmentDigest != null)
             {
                 token.ThrowIfCancellationRequested();
@@ -139,7 +139,7 @@ internal static class HostControlPreview
                 var current = UnixFileIdentity.FromHandle(file.SafeFileHandle);
                 // The identity taken before hashing must still match both the open handle and the
                 // path afterwards, so the digest belongs to the file the name points at now.
-                if (descriptor != current || current != UnixFileIdentity.FromPath(canonical) || !CryptographicOperations.FixedTimeEquals(digest, attachmentDigest)) return new(null, HostControlErrorCode.InvalidArgument);
+                if (descriptor != current || current != UnixFileIdentity.FromPath(canonical) || !CryptographicOperations.FixedTimeEquals(digest, attachmentDigest)) return new(null, HostControlErrorCode.BadRequest);
             }
             return use(file, canonical);
         });
@@ -147,8 +147,8 @@ internal static class HostControlPreview
         catch (OperationCanceledException) { return new(null, HostControlErrorCode.Cancelled); }
         catch (FileNotFoundException) { return new(null, HostControlErrorCode.NotFound); }
         catch (DirectoryNotFoundException) { return new(null, HostControlErrorCode.NotFound); }
-        catch (IOException) { return new(null, HostControlErrorCode.InvalidArgument); }
-        catch (UnauthorizedAccessException) { return new(null, HostControlErrorCode.InvalidArgument); }
+        catch (IOException) { return new(null, HostControlErrorCode.BadRequest); }
+        catch (UnauthorizedAccessException) { return new(null, HostControlErrorCode.BadRequest); }
     }
     /// <summary>
     /// Downloads accept more extensions than opening does.

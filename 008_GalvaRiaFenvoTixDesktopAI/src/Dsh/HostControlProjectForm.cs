@@ -30,7 +30,7 @@ internal static class HostControlProjectForm
     {
         if (!owner.StorageProvider.CanPickFolder)
         {
-            return new HostControlDataResult(null, HostControlErrorCode.UiBusy);
+            return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
         }
         var selection = commit(() => new HostControlDataResult(owner.StorageProvider.OpenFolderPickerAsync(
             new FolderPickerOpenOptions { Title = "选择项目文件夹", AllowMultiple = false })));
@@ -71,7 +71,7 @@ internal static class HostControlProjectForm
     {
         if (!owner.StorageProvider.CanOpen)
         {
-            return new HostControlDataResult(null, HostControlErrorCode.UiBusy);
+            return new HostControlDataResult(null, HostControlErrorCode.Unavailable);
         }
         var selection = commit(() => new HostControlDataResult(owner.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
@@ -97,7 +97,7 @@ internal static class HostControlProjectForm
             // One file without a local path rejects the whole selection.
             if (paths.Any(string.IsNullOrEmpty))
             {
-                return new HostControlDataResult(null, HostControlErrorCode.InvalidPayload);
+                return new HostControlDataResult(null, HostControlErrorCode.BadRequest);
             }
             return commit(() => new HostControlDataResult(
                 new { name = selected[0].Name, paths }));

@@ -83,7 +83,7 @@ internal static partial class HostControlSharePreview {
         // The Avalonia control tree and the platform handle are only touched on the UI thread.
         Dispatcher.UIThread.VerifyAccess();
         if (!Current(control, root, ownsView))
-            return new(null, HostControlErrorCode.NotMounted);
+            return new(null, HostControlErrorCode.Unavailable);
         var native = FindNativeWebView(control);
         if (native?.TryGetPlatformHandle() is not Avalonia.Platform.IAppleWKWebViewPlatformHandle handle
             || handle.WKWebView == nint.Zero)
@@ -97,7 +97,7 @@ internal static partial class HostControlSharePreview {
         // A request that extends past the native view's right or bottom edge is treated as not
         // mounted.
         if (!native.IsEffectivelyVisible || rect.Right > native.Bounds.Width || rect.Bottom > native.Bounds.Height)
-            return new(null, HostControlErrorCode.NotMounted);
+            return new(null, HostControlErrorCode.Unavailable);
         // This retain is balanced by Release in the finally block, so the view outlives the
         // asynchronous snapshot.
         nint view = handle.GetWKWebViewRetained();
@@ -126,7 +126,7 @@ internal static partial class HostControlSharePreview {
         Func<bool> current,
         Func<Func<HostControlDataResult>, HostControlDataResult> commit,
         CancellationToken token) {
-        if (!current()) return new(null, HostControlErrorCode.NotMounted);
+        if (!current()) return new(null, HostControlErrorCode.Unavailable);
         byte[] bytes;
         try { bytes = Convert.FromBase64String(request.GetProperty("png").GetString()!); }
         catch (FormatException) { return new(null, HostControlErrorCode.BadRequest); }
@@ -154,7 +154,7 @@ internal static partial class HostControlSharePreview {
             if (target is null) return new(new { ok = false }, null);
             if (!current() || target.TryGetLocalPath() is not { } location
                 || Path.GetDirectoryName(location) is not { } folder)
-                return new(null, HostControlErrorCode.NotMounted);
+                return new(null, HostControlErrorCode.Unavailable);
             return await Task.Run(async () => {
                 // The temporary file sits in the target folder, so the move below is a rename
                 // within one directory and replaces the target in one step.
@@ -237,6 +237,29 @@ internal static partial class HostControlSharePreview {
 			ScheduleSnapshot(view, rect, width ?? rect.Width, id);
             return await completion.Task.WaitAsync(token);
         } finally { Pending.TryRemove(id, out var _); }
+    }
+    /// <summary>
+    /// Starts WKWebView's snapshot of rect at the given output width. The block literal is copied
+    /// to the heap for WebKit, which keeps its own reference, and Completed receives it back with
+    /// the image or the error.
+    /// </summary>
+    private static unsafe void ScheduleSnapshot(nint view, Rect rect, double width, long id) {
+        nint config = Send(Send(objc_getClass("WKSnapshotConfiguration"), Sel("alloc")), Sel("init"));
+        if (config == nint.Zero) throw new InvalidOperationException("WKSnapshotConfiguration is unavailable.");
+        try {
+            SetRect(config, Sel("setRect:"), new NativeRect(rect.X, rect.Y, rect.Width, rect.Height));
+            SendPointer(config, Sel("setSnapshotWidth:"), SendDouble(objc_getClass("NSNumber"), Sel("numberWithDouble:"), width));
+            var literal = new SnapshotBlock {
+                Isa = StackBlock.Value,
+                Invoke = (nint)(delegate* unmanaged[Cdecl]<SnapshotBlock*, nint, nint, void>)&Completed,
+                Descriptor = Descriptor.Value,
+                Id = id,
+            };
+            nint block = CopyBlock((nint)(&literal));
+            if (block == nint.Zero) throw new InvalidOperationException("The snapshot block could not be copied.");
+            try { TakeSnapshot(view, Sel("takeSnapshotWithConfiguration:completionHandler:"), config, block); }
+            finally { ReleaseBlock(block); }
+        } finally { Release(config); }
     }
     [UnmanagedCallersOnly(CallConvs = [typeof(System.Runtime.CompilerServices.CallConvCdecl)])]
     private static unsafe void Completed(SnapshotBlock* block, nint image, nint error) {

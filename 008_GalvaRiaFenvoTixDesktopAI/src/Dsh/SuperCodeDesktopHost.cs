@@ -124,7 +124,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 		_platform = new HostControlPlatform(
 			() => _panel?.PanelOwner ?? _shell,
 			() => _browser,
-			local: null,
+			readViewport: null,
 			() =>
 			{
 				var account = _userId;
@@ -136,7 +136,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 			() => _panel, parameters => _shellChannel?.Execute(parameters) ?? new(null, HostControlErrorCode.Denied),
 			() => _shell);
 		_hostControl = new HostControlSession(
-			owner: null,
+			processId: null,
 			_hostControlData,
 			_hostControlHttp,
 			_hostControlCookie,
@@ -221,7 +221,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 		var resolver = ServiceLocator.TryGetService<GalvaRia.Interface.Capabilities.Ports.ISecurityResolverPort>();
 		var navigator = ServiceLocator.TryGetService<GalvaRia.Interface.Capabilities.Ports.IWorkspaceReferenceNavigationPort>();
 		if (resolver is null || navigator is null) return false;
-		var resolved = await resolver.ResolveAsync(new(code), token);
+		var resolved = await resolver.ResolveAsync(new(code, null, null), token);
 		token.ThrowIfCancellationRequested();
 		if (!resolved.Success || !resolved.Security.Market.IsChinaStock()) return false;
 		return await Dispatcher.UIThread.InvokeAsync(async () =>
@@ -695,7 +695,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 		catch (Exception) when (token.IsCancellationRequested) { }
 		catch (Exception ex)
 		{
-			var marker = ex is SuperCodeOwnerException { Failure: SuperCodeOwnerFailure.ConflictingOwner } ? "owner-lease-in-use"
+			var marker = ex is SuperCodeOwnerException { Failure: SuperCodeOwnerFailure.LeaseInUse } ? "owner-lease-in-use"
 				: supervisor.ErrorCode is "cleanup-required" or "ready-timeout" or "supervision-failed" or "restart-exhausted"
 					? supervisor.ErrorCode : null;
 			LogHelper.Quote.LogError($"[SuperCode] desktop session failed: {SafeExceptionDetails(ex)}"
@@ -1166,7 +1166,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 			|| _confirmedBrowserDestination is not { } previous || shell.CaptureNavEntry() is not { } origin)
 			throw new InvalidOperationException("The current Web page cannot be held for quota navigation.");
 		if (previous.Route == "settings/recharge" && origin.Page == "settings/general") return;
-		var capture = _hostControl.TryBeginAccountOperation(owner);
+		var capture = _hostControl.TryBeginAccountOperation(owner, CancellationToken.None);
 		try
 		{
 		if (capture is null) return;
@@ -1254,9 +1254,9 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 		{
 			if (requestId is null) return true;
 			var outcome = quota.Presentation.Resolve(requestId, rejected ? null : destination);
-			if (outcome == DshRoutePresentation.Result.Pending) return true;
+			if (outcome == DshRoutePresentation.Result.Ignored) return true;
 			CancelShellRoute();
-			if (outcome is DshRoutePresentation.Result.Restoring or DshRoutePresentation.Result.RestoreFailed)
+			if (outcome is DshRoutePresentation.Result.Restore or DshRoutePresentation.Result.RestoreFailed)
 			{
 				LogHelper.Quote.LogWarn($"[SuperCode] quota route rejected route={wait.Route} request={wait.Id}");
 				HandleQuotaRouteFailure(outcome == DshRoutePresentation.Result.RestoreFailed);
@@ -1379,7 +1379,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 		if (requestId is null) return true;
 		if (!handoff.Restoring) return false;
 		var outcome = handoff.Resolve(requestId, rejected ? null : destination);
-		if (outcome == DshRoutePresentation.Result.Pending) return true;
+		if (outcome == DshRoutePresentation.Result.Ignored) return true;
 		CancelShellRoute();
 		if (outcome == DshRoutePresentation.Result.Restored)
 			PresentQuotaHandoff(handoff, destination, () => { });

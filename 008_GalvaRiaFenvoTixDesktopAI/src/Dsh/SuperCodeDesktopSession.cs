@@ -30,10 +30,10 @@ internal sealed class SuperCodeDesktopSession
         while (!cancellationToken.IsCancellationRequested)
         {
             await Task.Delay(TimeSpan.FromMilliseconds(100), cancellationToken).ConfigureAwait(false);
-            // Timeout and Unhealthy end the session with an IOException instead of waiting for a
-            // restart.
-            if (_supervisor.State is SuperCodeSupervisorState.Timeout or
-                SuperCodeSupervisorState.Unhealthy)
+            // Faulted and CleanupRequired end the session with an IOException instead of waiting
+            // for a restart.
+            if (_supervisor.State is SuperCodeSupervisorState.Faulted or
+                SuperCodeSupervisorState.CleanupRequired)
                 throw new IOException("SuperCode supervision failed: " + _supervisor.ErrorCode);
             if (_supervisor.State != SuperCodeSupervisorState.Ready ||
                 _supervisor.ReadyUrl is not { } current ||

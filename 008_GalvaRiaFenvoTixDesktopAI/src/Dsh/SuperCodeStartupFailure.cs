@@ -17,10 +17,10 @@ internal static class SuperCodeStartupFailure
             System.TimeoutException =>
                 "SuperCode 就绪超时，请重试。",
             SuperCodeOwnerException
-            { Failure: SuperCodeOwnerFailure.OwnerActive } =>
+            { Failure: SuperCodeOwnerFailure.LeaseInUse } =>
                 "另一个客户端正在使用当前账号的 SuperCode，请退出该客户端后重试。",
             SuperCodeOwnerException
-            { Failure: SuperCodeOwnerFailure.RemovalFailed } =>
+            { Failure: SuperCodeOwnerFailure.RecordUnavailable } =>
                 "SuperCode 进程记录无法清理，请检查账号目录权限后重试。",
             SuperCodeOwnerException =>
                 "检测到上次未退出的 SuperCode 进程，请在活动监视器结束后重试。",

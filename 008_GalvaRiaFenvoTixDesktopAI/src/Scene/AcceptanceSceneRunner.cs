@@ -136,13 +136,13 @@ internal static class AcceptanceSceneRunner
             errors.Add("security_ports_unavailable");
             return;
         }
-        SecurityResolveResult result = await resolver.ResolveAsync(new SecurityResolveRequest(keyword), lifetime).ConfigureAwait(false);
+        SecurityResolveResult result = await resolver.ResolveAsync(new SecurityResolveRequest(keyword, null, null), lifetime).ConfigureAwait(false);
         if (!result.Success || GalvaRia.Model.Security.IsNullOrBad(result.Security))
         {
             errors.Add("security_not_found:" + keyword);
             return;
         }
-        WorkspaceSecuritySelectionResult selected = await selection.SetCurrentSecurityAsync(result.Security!, cancellationToken: lifetime).ConfigureAwait(false);
+        WorkspaceSecuritySelectionResult selected = await selection.SetCurrentSecurityAsync(result.Security!, pageKey: null, cancellationToken: lifetime).ConfigureAwait(false);
         if (!selected.Success) errors.Add("security_not_selected:" + keyword);
     }
 

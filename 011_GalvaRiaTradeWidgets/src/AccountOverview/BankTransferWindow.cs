@@ -110,7 +110,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
     private BrokerAccount? _account;
     private ITradeCaller? _caller;
     private ContractBank? _selectedBank;
-    private TransferType _activeTransferType = TransferType.BankToFutures;
+    private TransferType _activeTransferType = TransferType.BankToFuture;
     private bool _suppressAmountTextChange;
     private string _lastValidAmountText = string.Empty;
     private bool _isHistoryMode;
@@ -150,7 +150,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         MaxWidth = WindowDesignWidth;
         MaxHeight = WindowDesignHeight;
         CanResize = false;
-        AllowWindowResize = false;
+        CanResize = false;
         ShowMinimizeButton = false;
         ShowMaximizeButton = false;
         ShowCloseButton = true;
@@ -161,8 +161,8 @@ public sealed class BankTransferWindow : GalvaRiaWindow
             ComponentMetricKeys.ShadowLgOffsetY,
             ComponentMetricKeys.ShadowLgBlur);
 
-        _bankToBrokerTab = CreateTabButton("银行转期货", TransferType.BankToFutures);
-        _brokerToBankTab = CreateTabButton("期货转银行", TransferType.FuturesToBank);
+        _bankToBrokerTab = CreateTabButton("银行转期货", TransferType.BankToFuture);
+        _brokerToBankTab = CreateTabButton("期货转银行", TransferType.FutureToBank);
         _bankAccountBox = CreateInputBox(readOnly: true);
         _fundPasswordBox = CreateInputBox(password: true);
         _bankPasswordBox = CreateInputBox(password: true);
@@ -210,7 +210,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         WindowContent = BuildContent();
         // The direction already equals BankToFutures here, so this call sets the tab look and
         // labels without clearing inputs.
-        SetActiveTab(TransferType.BankToFutures);
+        SetActiveTab(TransferType.BankToFuture);
         ApplyPasswordFieldMode();
         // Data loads once the window is Loaded, so any dialog raised during loading has a visible
         // owner.
@@ -554,7 +554,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         viewHint.Children.Add(viewText);
         viewHint.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonArrowRight24)
         {
-            SizePattern = IconSizePattern.Mini24,
+            SizePattern = IconSizePattern.DialogPrompt,
             FillColorKey = "Brush.BrandPrimary",
             VerticalAlignment = VerticalAlignment.Center
         });
@@ -660,7 +660,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
     {
         var account = caller?.BrokerAccount;
         if (account is null ||
-            caller!.CounterType == CounterType.Simulated ||
+            caller!.CounterType == CounterType.Simulation ||
             CompanyCollection.IsMoNi(account))
         {
             return false;
@@ -1016,10 +1016,10 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         {
             ResetTransferInputs();
         }
-        UpdateTabButton(_bankToBrokerTab, type == TransferType.BankToFutures);
-        UpdateTabButton(_brokerToBankTab, type == TransferType.FuturesToBank);
+        UpdateTabButton(_bankToBrokerTab, type == TransferType.BankToFuture);
+        UpdateTabButton(_brokerToBankTab, type == TransferType.FutureToBank);
 
-        var isBankToFutures = type == TransferType.BankToFutures;
+        var isBankToFutures = type == TransferType.BankToFuture;
         _queryLabelText.Text = isBankToFutures ? "余额" : "可转资金";
         _queryButton.Content = isBankToFutures ? "查询余额" : "查询";
         _queryButton.Width = isBankToFutures ? 56 : 36;
@@ -1175,7 +1175,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
             labelPanel.Children.Add(new GalvaRiaIcon
             {
                 IconKey = FigmaIconKeys.CommonBankCard24,
-                SizePattern = IconSizePattern.Standard16,
+                SizePattern = IconSizePattern.Large,
                 FillColorKey = "Brush.IconSecondary",
                 Width = 14,
                 Height = 14,
@@ -1776,8 +1776,8 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         var hasMeaningfulSerialId = HasMeaningfulTransferSerialId(serial.PlateSerialID);
         var hasMeaningfulTradeTime = serial.TradeTime != default;
         var hasMeaningfulTransferType = serial.TransferType is
-            TransferType.BankToFutures or
-            TransferType.FuturesToBank or
+            TransferType.BankToFuture or
+            TransferType.FutureToBank or
             TransferType.QueryBalance;
         // Uses double.Epsilon, the smallest positive double, so any nonzero amount counts,
         // including negative ones.
@@ -1939,7 +1939,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         TradeCbas.ReportAction(
             TransferWindowTitle,
             "资金操作",
-            _activeTransferType == TransferType.BankToFutures ? "查询余额" : "查询可转资金");
+            _activeTransferType == TransferType.BankToFuture ? "查询余额" : "查询可转资金");
 
         // Both the inline message and a dialog are shown, since the inline text would otherwise be
         // the only trace after the dialog closes.
@@ -1958,7 +1958,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
 
         try
         {
-            if (_activeTransferType == TransferType.FuturesToBank)
+            if (_activeTransferType == TransferType.FutureToBank)
             {
                 var asset = await TradeCallerServiceRef.GetAssestInfo(_account);
                 if (asset.IsError || asset.Data is null)
@@ -2009,7 +2009,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         // Returning true here also skips the password checks inside
         // ValidateBankToBrokerAmountLimitAsync for simulated accounts, whose password boxes hold
         // only a display mask.
-        if (IsSimulatedAccount || _activeTransferType != TransferType.BankToFutures)
+        if (IsSimulatedAccount || _activeTransferType != TransferType.BankToFuture)
         {
             return true;
         }
@@ -2076,7 +2076,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
                 TradeAmount = amount
             };
 
-            var result = _activeTransferType == TransferType.BankToFutures
+            var result = _activeTransferType == TransferType.BankToFuture
                 ? await TradeCallerServiceRef.ReqBankToBroker(_account, arg)
                 : await TradeCallerServiceRef.ReqBrokerToBank(_account, arg);
 
@@ -2124,12 +2124,12 @@ public sealed class BankTransferWindow : GalvaRiaWindow
             return true;
         }
 
-        if (_activeTransferType == TransferType.BankToFutures)
+        if (_activeTransferType == TransferType.BankToFuture)
         {
             return await ValidateBankToBrokerAmountLimitAsync(amount);
         }
 
-        if (_activeTransferType != TransferType.FuturesToBank)
+        if (_activeTransferType != TransferType.FutureToBank)
         {
             return true;
         }
@@ -2279,7 +2279,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
 
         try
         {
-            if (_activeTransferType == TransferType.FuturesToBank)
+            if (_activeTransferType == TransferType.FutureToBank)
             {
                 var asset = await TradeCallerServiceRef.GetAssestInfo(_account);
                 if (!asset.IsError && asset.Data is not null)
@@ -2305,7 +2305,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
 
     private static string GetTransferTypeLabel(TransferType type)
     {
-        return type == TransferType.BankToFutures ? "银行转期货" : "期货转银行";
+        return type == TransferType.BankToFuture ? "银行转期货" : "期货转银行";
     }
 
     private static string FormatTransferStatus(EntrustStatus status)
@@ -2413,7 +2413,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
             ShowMinimizeButton = false;
             ShowMaximizeButton = false;
             ShowCloseButton = true;
-            AllowWindowResize = false;
+            CanResize = false;
             TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             SetWindowBackgroundKey("Brush.SurfaceTertiary");
@@ -2498,7 +2498,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         get
         {
             var trade = _trade;
-            return trade?.TradeCallerManagerService?.GetCounterType(_account!) == CounterType.Simulated;
+            return trade?.TradeCallerManagerService?.GetCounterType(_account!) == CounterType.Simulation;
         }
     }
 
@@ -2680,8 +2680,8 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         {
             return type switch
             {
-                TransferType.BankToFutures => "银行转期货",
-                TransferType.FuturesToBank => "期货转银行",
+                TransferType.BankToFuture => "银行转期货",
+                TransferType.FutureToBank => "期货转银行",
                 TransferType.QueryBalance => "查询余额",
                 _ => "--"
             };

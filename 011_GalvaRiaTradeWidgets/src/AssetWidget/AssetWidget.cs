@@ -61,7 +61,7 @@ public class AssetWidget : TradeWidgetBase
     private readonly List<(TextBlock Label, TextBlock Value)> _detailCells = [];
     private int _currentColumnCount;
 
-    private static IBrush LargeValueClr => Themes.Brushes[ThemeKeys.Brush.TextPrimary];
+    private static IBrush LargeValueClr => Themes.Brushes[BrushKeys.TextPrimary];
 
     public AssetWidget(ITrade trade) : base(trade) { }
 
@@ -131,7 +131,7 @@ public class AssetWidget : TradeWidgetBase
 
         return new FxBorder
         {
-            Background = Themes.Brushes[ThemeKeys.Brush.SurfaceSecondary],
+            Background = Themes.Brushes[BrushKeys.SurfaceSecondary],
             Child = new FxScrollViewer
             {
                 Content = _detailGrid,
@@ -228,7 +228,7 @@ public class AssetWidget : TradeWidgetBase
     private static TextBlock NewLabelTb(string text) => new FxTextBlock
     {
         Text = text,
-        Foreground = Themes.Brushes[ThemeKeys.Brush.TextTertiary],
+        Foreground = Themes.Brushes[BrushKeys.TextTertiary],
         VerticalAlignment = VerticalAlignment.Center,
     };
 
@@ -239,7 +239,7 @@ public class AssetWidget : TradeWidgetBase
         var tb = new FxTextBlock
         {
             Text = text,
-            Foreground = Themes.Brushes[ThemeKeys.Brush.TextPrimary],
+            Foreground = Themes.Brushes[BrushKeys.TextPrimary],
             FontWeight = isBold ? FontWeight.Bold : FontWeight.Normal,
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -359,14 +359,14 @@ public class AssetWidget : TradeWidgetBase
         var dayPnL = asset.CurrentBalance - asset.PreBalance;
         _tbDayPnL.Text = (dayPnL >= 0 ? "+" : "") + FormatAssetMoney(dayPnL);
         _tbDayPnL.Foreground = TradeNumericFormat.ResolvePnLBrush(dayPnL,
-            Themes.Brushes[ThemeKeys.Brush.DataRise], Themes.Brushes[ThemeKeys.Brush.DataFall], Themes.Brushes[ThemeKeys.Brush.TextPrimary]);
+            Themes.Brushes[BrushKeys.DataRise], Themes.Brushes[BrushKeys.DataFall], Themes.Brushes[BrushKeys.TextPrimary]);
 
         // Percent is only computed against a positive opening balance, so an empty or negative
         // prior balance shows 0 instead of dividing by zero. 5000 / 100000 * 100 = 5.
         var dayPnLPct = asset.PreBalance > 0 ? dayPnL / asset.PreBalance * 100 : 0;
         _tbDayPnLPct.Text = (dayPnLPct >= 0 ? "+" : "") + TradeNumericFormat.Format(dayPnLPct, TradeFieldKind.Percent);
         _tbDayPnLPct.Foreground = TradeNumericFormat.ResolvePnLBrush(dayPnLPct,
-            Themes.Brushes[ThemeKeys.Brush.DataRise], Themes.Brushes[ThemeKeys.Brush.DataFall], Themes.Brushes[ThemeKeys.Brush.TextPrimary]);
+            Themes.Brushes[BrushKeys.DataRise], Themes.Brushes[BrushKeys.DataFall], Themes.Brushes[BrushKeys.TextPrimary]);
 
         _tbAvailable.Text = FormatAssetMoney(asset.Available);
         var usageRate = TradeAssetMetrics.CalculateFundUsagePercent(asset);
@@ -374,11 +374,11 @@ public class AssetWidget : TradeWidgetBase
 
         _tbFloatPnL.Text = FormatAssetMoney(asset.DropIncome);
         _tbFloatPnL.Foreground = TradeNumericFormat.ResolvePnLBrush(asset.DropIncome,
-            Themes.Brushes[ThemeKeys.Brush.DataRise], Themes.Brushes[ThemeKeys.Brush.DataFall], Themes.Brushes[ThemeKeys.Brush.TextPrimary]);
+            Themes.Brushes[BrushKeys.DataRise], Themes.Brushes[BrushKeys.DataFall], Themes.Brushes[BrushKeys.TextPrimary]);
 
         _tbCloseProfit.Text = FormatAssetMoney(asset.CloseProfit);
         _tbCloseProfit.Foreground = TradeNumericFormat.ResolvePnLBrush(asset.CloseProfit,
-            Themes.Brushes[ThemeKeys.Brush.DataRise], Themes.Brushes[ThemeKeys.Brush.DataFall], Themes.Brushes[ThemeKeys.Brush.TextPrimary]);
+            Themes.Brushes[BrushKeys.DataRise], Themes.Brushes[BrushKeys.DataFall], Themes.Brushes[BrushKeys.TextPrimary]);
 
         _tbPreBalance.Text = FormatAssetMoney(asset.PreBalance);
         // A zero or negative market value falls back to current balance, so the cell is never

@@ -102,7 +102,7 @@ namespace GalvaRia.Trade.Widgets.Common
                 _testObserver?.Invoke(JsonHelper.SerializeObjectByModel(createEvent()));
 
                 // 事件构建与序列化交由日志组件延迟执行。
-                LogHelper.PrivotecAction.Log(() => JsonHelper.SerializeObjectByModel(createEvent()));
+                LogHelper.GalvaRiaAction.Log(() => JsonHelper.SerializeObjectByModel(createEvent()));
             }
             catch
             {

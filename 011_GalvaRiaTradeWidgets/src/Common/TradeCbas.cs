@@ -166,8 +166,8 @@ namespace GalvaRia.Trade.Widgets.Common
         private static string GetOrderButtonLabel(OrderSide side, Offset offset)
         {
             // Every non-open offset, whichever side, is labelled as a close.
-            if (offset != Offset.OPEN) return "平仓";
-            return side == OrderSide.BUY ? "买多" : "卖空";
+            if (offset != Offset.Open) return "平仓";
+            return side == OrderSide.Buy ? "买多" : "卖空";
         }
 
         private static string GetOrderTypeLabel(OrderType orderType)

@@ -14,17 +14,17 @@ namespace GalvaRia.Trade.Widgets.Common
         /// </summary>
         public static bool ShouldShow(PositionInfo? position)
         {
-            return position is not null && position.HedgeFlag != HedgeFlag.TouJi;
+            return position is not null && position.HedgeFlag != HedgeFlag.Speculation;
         }
 
         public static bool ShouldShow(OrderInfo? order)
         {
-            return order is not null && order.HedgeFlag != HedgeFlag.TouJi;
+            return order is not null && order.HedgeFlag != HedgeFlag.Speculation;
         }
 
         public static bool ShouldShow(TransactionInfo? transaction)
         {
-            return transaction is not null && transaction.HedgeFlag != HedgeFlag.TouJi;
+            return transaction is not null && transaction.HedgeFlag != HedgeFlag.Speculation;
         }
     }
 }

@@ -38,7 +38,7 @@ public static class TradeProductFeatures
     /// <summary>按账户记录的套利可见性缓存。</summary>
     private static readonly ConcurrentDictionary<BrokerAccount, bool> _arbitrageByAccount = new();
     /// <summary>当前可见品种集合（缓存，禁止调用方修改）。</summary>
-    private static HashSet<ProductClass> _visibleProducts = new() { ProductClass.Futures, ProductClass.Options };
+    private static HashSet<ProductClass> _visibleProducts = new() { ProductClass.Futures, ProductClass.Option };
 
     /// <summary>可见品种集合变化时触发。</summary>
     public static event Action? VisibleProductsChanged;
@@ -106,9 +106,9 @@ public static class TradeProductFeatures
     public static bool IsVisible(ProductClass productClass) => productClass switch
     {
         ProductClass.Futures => FuturesVisible,
-        ProductClass.Options => OptionsVisible,
+        ProductClass.Option => OptionsVisible,
         ProductClass.Arbitrage => ArbitrageVisible,
-        ProductClass.AllProduct => true,
+        ProductClass.All => true,
         _ => false
     };
 
@@ -120,9 +120,9 @@ public static class TradeProductFeatures
     public static bool IsVisible(ProductClass productClass, BrokerAccount account) => productClass switch
     {
         ProductClass.Futures => FuturesVisible,
-        ProductClass.Options => OptionsVisible,
+        ProductClass.Option => OptionsVisible,
         ProductClass.Arbitrage => IsArbitrageVisibleFor(account),
-        ProductClass.AllProduct => true,
+        ProductClass.All => true,
         _ => false
     };
 
@@ -175,7 +175,7 @@ public static class TradeProductFeatures
         if (FuturesVisible)
             set.Add(ProductClass.Futures);
         if (OptionsVisible)
-            set.Add(ProductClass.Options);
+            set.Add(ProductClass.Option);
         if (IsArbitrageVisibleFor(account))
             set.Add(ProductClass.Arbitrage);
         return set;
@@ -275,7 +275,7 @@ public static class TradeProductFeatures
         if (FuturesVisible)
             set.Add(ProductClass.Futures);
         if (OptionsVisible)
-            set.Add(ProductClass.Options);
+            set.Add(ProductClass.Option);
         if (arbitrageVisible)
             set.Add(ProductClass.Arbitrage);
         return set;

@@ -15,8 +15,8 @@ internal static class TradeProductFilterLinkage
     {
         // An "all" filter is kept as is, and a target class hidden for this account does not move
         // the filter.
-        if (currentFilter == ProductClass.AllProduct ||
-            targetProductClass == ProductClass.AllProduct ||
+        if (currentFilter == ProductClass.All ||
+            targetProductClass == ProductClass.All ||
             !TradeProductFeatures.IsVisible(targetProductClass, account!))
         {
             return currentFilter;
@@ -28,7 +28,7 @@ internal static class TradeProductFilterLinkage
     internal static ProductClass ResolveProductClass(Code_F? code, IEnumerable<ContractInfo>? contracts)
     {
         if (code == null || code.IsBad)
-            return ProductClass.AllProduct;
+            return ProductClass.All;
 
         ContractInfo? symbolMatch = null;
         if (contracts != null)
@@ -59,7 +59,7 @@ internal static class TradeProductFilterLinkage
         // is stable regardless of list order.
         var selected = contracts?
             .Where(item => item != null &&
-                (productFilter == ProductClass.AllProduct || item.ProductClass == productFilter) &&
+                (productFilter == ProductClass.All || item.ProductClass == productFilter) &&
                 TradeProductFeatures.IsVisible(item.ProductClass, account!) &&
                 !string.IsNullOrWhiteSpace(item.Symbol))
             .OrderBy(item => item.Symbol, StringComparer.OrdinalIgnoreCase)

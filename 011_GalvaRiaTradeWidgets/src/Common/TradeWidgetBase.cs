@@ -535,7 +535,7 @@ public abstract class TradeWidgetBase : Widget, ITradeWidget
     /// <summary>
     /// 生成合约号超链接单元格，点击跳转到合约页
     /// </summary>
-    protected Control CreateContractLinkCell(string symbol, Exchange_F exchange = Exchange_F.None)
+    protected Control CreateContractLinkCell(string symbol, Exchange_F exchange = Exchange_F.NONE)
     {
         var tb = TradeColumnFactory.PrimaryText(symbol ?? string.Empty);
         if (!string.IsNullOrWhiteSpace(symbol))

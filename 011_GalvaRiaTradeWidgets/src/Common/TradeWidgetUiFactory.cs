@@ -464,6 +464,10 @@ internal static class TradeWidgetUiFactory
         }, isEnabled, variant);
     }
 
+    /// <summary>The "刷新" entry that trade list menus put first.</summary>
+    internal static FxMenuItem CreateRefreshMenuItem(Action refreshAction)
+        => CreateTradeMenuItem("刷新", refreshAction);
+
     internal static FxMenuItem CreateTradeSelectableMenuItem(
         string header,
         bool isSelected,

@@ -16,10 +16,10 @@ internal static class ConditionOrderDisplay
     {
         return status switch
         {
-            ConditionStatus.Working => "运行中",
+            ConditionStatus.Running => "运行中",
             ConditionStatus.Paused => "已暂停",
             ConditionStatus.Triggered => "已触发",
-            ConditionStatus.Cancelled => "已取消",
+            ConditionStatus.Canceled => "已取消",
             ConditionStatus.Expired => "已过期",
             ConditionStatus.Error => "错误",
             ConditionStatus.Deleted => "已删除",
@@ -31,10 +31,10 @@ internal static class ConditionOrderDisplay
     {
         return type switch
         {
-            ConditionType.PriceHit => "价格条件单",
-            ConditionType.TimeHit => "时间条件单",
-            ConditionType.PriceTimeHit => "时间价格条件单",
-            ConditionType.Tick => "时间条件单",
+            ConditionType.Price => "价格条件单",
+            ConditionType.Time => "时间条件单",
+            ConditionType.TimePrice => "时间价格条件单",
+            ConditionType.TimeOpenTrade => "时间条件单",
             _ => string.Empty
         };
     }
@@ -49,8 +49,8 @@ internal static class ConditionOrderDisplay
         // one is present.
         return condition.Type switch
         {
-            ConditionType.TimeHit or ConditionType.PriceTimeHit => condition.Value ?? string.Empty,
-            ConditionType.Tick => FormatOpenTrade(condition.Value),
+            ConditionType.Time or ConditionType.TimePrice => condition.Value ?? string.Empty,
+            ConditionType.TimeOpenTrade => FormatOpenTrade(condition.Value),
             _ => string.Empty
         };
     }
@@ -67,7 +67,7 @@ internal static class ConditionOrderDisplay
 
         switch (condition.Type)
         {
-            case ConditionType.PriceHit:
+            case ConditionType.Price:
             {
                 var main = FormatCompare(condition.IsGreaterOrEqual, condition.Value);
                 var extra = FormatCompare(condition.AddedIsGreaterOrEqual, condition.AddedValue);
@@ -75,7 +75,7 @@ internal static class ConditionOrderDisplay
                 // leaves only the first.
                 return string.IsNullOrEmpty(extra) ? main : main + "且" + extra;
             }
-            case ConditionType.PriceTimeHit:
+            case ConditionType.TimePrice:
                 // For time-price orders the price bound sits in the added fields, not the main
                 // value.
                 return FormatCompare(condition.AddedIsGreaterOrEqual, condition.AddedValue);
@@ -120,13 +120,13 @@ internal static class ConditionOrderDisplay
     {
         return orderType switch
         {
-            OrderType.Fixed => "指定价：" + orderPrice.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture),
-            OrderType.Slide when slideType != SlidePriceType.PriceDetach => "超价(点位" + ((int)slideValue).ToString(System.Globalization.CultureInfo.InvariantCulture) + ")",
-            OrderType.Slide => string.Empty,
-            OrderType.Counter => "对手价",
-            OrderType.Queue => "排队价",
+            OrderType.Limit => "指定价：" + orderPrice.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture),
+            OrderType.OverPrice when slideType != SlidePriceType.PriceDetach => "超价(点位" + ((int)slideValue).ToString(System.Globalization.CultureInfo.InvariantCulture) + ")",
+            OrderType.OverPrice => string.Empty,
+            OrderType.CounterParty => "对手价",
+            OrderType.LineUp => "排队价",
             OrderType.Market => "市价",
-            OrderType.Latest => "最新价",
+            OrderType.Last => "最新价",
             _ => "对手价"
         };
     }
@@ -194,7 +194,7 @@ internal static class ConditionOrderDisplay
                       .Append("  ");
                 }
             }
-            else if (stop.TriggerPriceType == TriggerPriceType.Price)
+            else if (stop.TriggerPriceType == TriggerPriceType.LimitPrice)
             {
                 sb.Append(stop.StopType.GetEnumDescription())
                   .Append("价:")

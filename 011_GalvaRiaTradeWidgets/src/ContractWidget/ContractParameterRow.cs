@@ -136,20 +136,20 @@ internal sealed class ContractParameterRow : INotifyPropertyChanged
 
     private static string FormatExchange(Exchange_F exchange) => exchange switch
     {
-        Exchange_F.CFE => "中金所",
-        Exchange_F.SHF => "上期所",
+        Exchange_F.CFFEX => "中金所",
+        Exchange_F.SHFE => "上期所",
         Exchange_F.DCE => "大商所",
-        Exchange_F.CZC => "郑商所",
+        Exchange_F.CZCE => "郑商所",
         Exchange_F.INE => "能源中心",
-        Exchange_F.GFE => "广期所",
+        Exchange_F.GFEX => "广期所",
         _ => string.Empty
     };
 
     private static string FormatProductClass(ProductClass productClass) => productClass switch
     {
         ProductClass.Futures => "期货",
-        ProductClass.Options => "期权",
-        ProductClass.Combination => "套利",
+        ProductClass.Option => "期权",
+        ProductClass.Arbitrage => "套利",
         _ => string.Empty
     };
 }

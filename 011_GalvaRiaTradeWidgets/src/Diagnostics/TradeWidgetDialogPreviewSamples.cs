@@ -84,7 +84,7 @@ public static class TradeWidgetDialogPreviewSamples
             tradeService?.TradeCallerManagerService?.CurrentAccount
             ?? tradeService?.TradeCallerManagerService?.GetAccounts()?.FirstOrDefault();
 
-        account ??= new BrokerAccount("PreviewBroker", TradeBroker.Cffex, "888888");
+        account ??= new BrokerAccount("PreviewBroker", 1, "888888");
         return account;
     }
 }

@@ -172,7 +172,7 @@ public sealed class ExecOrderWidget : TradeWidgetBase, ISecuritySettable, ISecur
     private static string GetActionText(ActionType actionType)
     {
         // Any action type other than 放弃 is shown as 执行.
-        return actionType != ActionType.放弃 ? "执行" : "放弃";
+        return actionType != ActionType.Abandon ? "执行" : "放弃";
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ public sealed class ExecOrderWidget : TradeWidgetBase, ISecuritySettable, ISecur
     private static bool CanCancel(ExecOrderInfo? order)
     {
         return order is not null &&
-               (order.Status == ExecOrderStatus.Normal || order.Status == ExecOrderStatus.PartDealed);
+               (order.Status == ExecOrderStatus.Accepted || order.Status == ExecOrderStatus.PartDealed);
     }
 
     protected override async Task OnAccountSwitchedAsync(BrokerAccount? newAccount)
@@ -302,7 +302,7 @@ public sealed class ExecOrderWidget : TradeWidgetBase, ISecuritySettable, ISecur
         {
             try
             {
-                if (info is null || info.Status != ExecOrderStatus.Normal)
+                if (info is null || info.Status != ExecOrderStatus.Accepted)
                 {
                     await RequestExecOrdersAsync(expected);
                 }

@@ -48,7 +48,7 @@ internal sealed class ContinuousFollowPriceRunner
         }
 
         var isOptionOrder = baseOrder.ProductClass == ProductClass.Option;
-        if (!_gateway.TryGetOrderQuote(baseOrder, OrderType.LimitPrice, out var followPrice) ||
+        if (!_gateway.TryGetOrderQuote(baseOrder, OrderType.Limit, out var followPrice) ||
             !IsValidFollowPrice(followPrice, isOptionOrder))
         {
             return Failed($"{baseOrder.Symbol} 行情获取失败，连续追价停止");
@@ -100,7 +100,7 @@ internal sealed class ContinuousFollowPriceRunner
 
             // A partial fill also ends the chase. The reported quantity is the amount that was
             // resubmitted, not the amount filled.
-            if (submittedOrder.Status is OrderStatus.Filled or OrderStatus.PartFilled)
+            if (submittedOrder.Status is OrderStatus.Filled or OrderStatus.PartialFilled)
             {
                 return new ContinuousFollowPriceResult(ContinuousFollowPriceOutcome.Filled, "追价委托已成交", Price: followPrice, Quantity: replacementResult.Quantity);
             }
@@ -125,7 +125,7 @@ internal sealed class ContinuousFollowPriceRunner
         CancellationToken cancellationToken)
     {
         var isOptionOrder = baseOrder.ProductClass == ProductClass.Option;
-        if (!_gateway.TryGetOrderQuote(baseOrder, OrderType.MarketPrice, out var followPrice) ||
+        if (!_gateway.TryGetOrderQuote(baseOrder, OrderType.Market, out var followPrice) ||
             !IsValidFollowPrice(followPrice, isOptionOrder))
         {
             return Failed($"{baseOrder.Symbol} 市价参考价获取失败，连续追价停止");

@@ -6,8 +6,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalvaRia.Business.TradeSettings;
-using GalvaRia.CompositeControl.Common;
-using GalvaRia.CompositeControl.Base;
 using GalvaRia.CompositeControl.Settings;
 using GalvaRia.CompositeControl.Settings.Shell;
 using GalvaRia.Model;
@@ -21,7 +19,6 @@ using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.CompositeControl.TradeControl;
-using GalvaRia.Interface.Common;
 using GalvaRia.Interface.Configuration;
 using GalvaRia.Interface.DiyPage;
 using GalvaRia.Interface.Selection;
@@ -407,7 +404,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
     {
         AllStatusFilterKey => true,
         CancelledStatusFilterKey => order.Status == OrderStatus.PartCanceled || order.Status == OrderStatus.Canceled,
-        FilledStatusFilterKey => order.Status == OrderStatus.AllTraded || order.Status == OrderStatus.PartTradedQueueing,
+        FilledStatusFilterKey => order.Status == OrderStatus.Filled || order.Status == OrderStatus.PartialFilled,
         _ => order.IsOpen()
     };
 
@@ -852,7 +849,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         _grid.Columns.Add(CreateTradeTemplateColumn<OrderInfo>(
             "合约", 100,
             44,
-            o => CreateContractLinkCell(IsSummaryRow(o) ? string.Empty : o?.Symbol ?? string.Empty, o?.Exchange ?? Exchange_F.Unknown),
+            o => CreateContractLinkCell(IsSummaryRow(o) ? string.Empty : o?.Symbol ?? string.Empty, o?.Exchange ?? Exchange_F.NONE),
             "Symbol", true, null, Avalonia.Media.TextAlignment.Left, null, Avalonia.Media.TextAlignment.Left));
         _grid.Columns.Add(CreateTradeTemplateColumn<OrderInfo>(
             "状态", 66,
@@ -866,12 +863,12 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
                 IBrush fg;
                 switch (o.Status)
                 {
-                    case OrderStatus.AllTraded:
-                    case OrderStatus.PartTradedQueueing:
+                    case OrderStatus.Filled:
+                    case OrderStatus.PartialFilled:
                         fg = GalvaRia.UI.Themes.Brushes["Brush.DataFall"];
                         break;
                     case OrderStatus.Canceled:
-                    case OrderStatus.Error:
+                    case OrderStatus.Rejected:
                         fg = GalvaRia.UI.Themes.Brushes["Brush.DataRise"];
                         break;
                     case OrderStatus.PartCanceled:
@@ -1321,8 +1318,8 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         priceSection.Children.Add(priceRow);
 
         // 底栏（靠右对齐，按钮与上区域之间分隔）
-        var btnConfirm = new FxButton { Content = "确认改价", Variant = GalvaRiaButtonVariant.Primary, Size = GalvaRiaControlSize.Md, Cursor = new Cursor(StandardCursorType.Hand) };
-        var btnCancel = new FxButton { Content = "取消", Variant = GalvaRiaButtonVariant.Secondary, Size = GalvaRiaControlSize.Md, Cursor = new Cursor(StandardCursorType.Hand) };
+        var btnConfirm = new FxButton { Content = "确认改价", Variant = GalvaRiaButtonVariant.Primary, Size = GalvaRiaControlSize.Medium, Cursor = new Cursor(StandardCursorType.Hand) };
+        var btnCancel = new FxButton { Content = "取消", Variant = GalvaRiaButtonVariant.Secondary, Size = GalvaRiaControlSize.Medium, Cursor = new Cursor(StandardCursorType.Hand) };
         var btnRow = new FxStackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -1351,8 +1348,8 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
             ShowMinimizeButton = false,
             ShowMaximizeButton = false,
             ShowCloseButton = true,
-            ShowWindowInTaskbar = false,
-            AllowWindowResize = false
+            ShowInTaskbar = false,
+            CanResize = false
         };
         win.SetWindowBackgroundKey("Brush.SurfaceTertiary");
         // The action tracker lives exactly as long as the dialog window.
@@ -1963,9 +1960,9 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
             // 3. 获取盘口行情价
             var requestedOrderType = type switch
             {
-                "cpt" => OrderType.Counterparty,
-                "line" => OrderType.Baseline,
-                "over" => OrderType.SuperPrice,
+                "cpt" => OrderType.CounterParty,
+                "line" => OrderType.LineUp,
+                "over" => OrderType.OverPrice,
                 "market" => OrderType.Market,
                 _ => OrderType.Limit
             };
@@ -1981,7 +1978,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
             {
                 newPrice = quotePrice;
             }
-            else if (requestedOrderType == OrderType.Baseline && quoteService != null &&
+            else if (requestedOrderType == OrderType.LineUp && quoteService != null &&
                      quoteService.GetQuoteInfo(order.Symbol, order.Exchange, out var quote))
             {
                 // 排队价取不到时：买取买一价、卖取卖一价，仍无效则取最新价
@@ -2075,8 +2072,8 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
     {
         // 市价、对价、超价跟进以普通限价补单。
         var followableOrderType = requestedOrderType is OrderType.Market
-            or OrderType.Counterparty
-            or OrderType.SuperPrice;
+            or OrderType.CounterParty
+            or OrderType.OverPrice;
         return followableOrderType
             ? OrderType.Limit
             : requestedOrderType;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.DataGridLocalization;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -10,9 +9,7 @@ using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
-using GalvaRia.Logging.Events;
 using GalvaRia.Model;
-using GalvaRia.Model.EventData;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.Trade.Widgets.Common;

@@ -516,7 +516,7 @@ public sealed class PositionProfitWidget : TradeWidgetBase
     {
         var icon = new GalvaRiaIcon(FigmaIconKeys.CommonHelp24, "Brush.IconSecondary", "Brush.IconPrimary")
         {
-            SizePattern = IconSizePattern.Size12
+            SizePattern = IconSizePattern.Middle
         };
         icon.VerticalAlignment = VerticalAlignment.Center;
         ToolTip.SetTip(icon, MetricTooltip);

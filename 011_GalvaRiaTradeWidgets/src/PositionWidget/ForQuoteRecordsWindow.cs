@@ -64,7 +64,7 @@ internal sealed class ForQuoteRecordsWindow : GalvaRiaWindow
         MaxWidth = WindowDesignWidth;
         MaxHeight = WindowDesignHeight;
         CanResize = false;
-        AllowWindowResize = false;
+        CanResize = false;
         ShowMinimizeButton = false;
         ShowMaximizeButton = false;
         ShowCloseButton = true;

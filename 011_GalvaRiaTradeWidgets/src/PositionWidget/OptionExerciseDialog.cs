@@ -143,7 +143,7 @@ internal sealed class OptionExerciseDialog : GalvaRiaModalDialogWindow
       /// item.
       /// </summary>
       public ActionType SelectedActionType =>
-        _actionTypeBox.SelectedItem is OptionExerciseActionItem item ? item.ActionType : ActionType.Exercise;
+        _actionTypeBox.SelectedItem is OptionExerciseActionItem item ? item.ActionType : ActionType.Execute;
 
       /// <summary>
       /// Enables the confirm action only for 1 to the held quantity, e.g. 1..5 when five lots are
@@ -311,7 +311,7 @@ internal sealed class OptionExerciseDialog : GalvaRiaModalDialogWindow
       {
         OptionExerciseActionItem[] items =
         [
-          new("行权", ActionType.Exercise),
+          new("行权", ActionType.Execute),
           new("放弃", ActionType.Abandon)
         ];
         // The first item, Exercise, is preselected so the dialog opens ready to exercise.

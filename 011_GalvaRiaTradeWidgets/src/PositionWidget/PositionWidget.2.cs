@@ -9,26 +9,17 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.CompositeControl.Trade.Lists;
 using GalvaRia.CompositeControl.Trade.StopOrders;
-using GalvaRia.CompositeControl.Trade.Toast;
-using GalvaRia.CompositeControl.Trade.Tickets;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase;
-using GalvaRia.ServiceBase.FutNext;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
-using GalvaRia.ServiceBase.Messaging;
 using GalvaRia.ServiceBase.SecurityData;
-using GalvaRia.ServiceBase.Trade;
-using GalvaRia.Interface.Market;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Trade.Widgets.BottomPanelItems;
 using GalvaRia.Trade.Widgets.Common;
-using GalvaRia.ServiceBase.Trade.Risk;
 using GalvaRia.UI;
 using GalvaRia.Util;
 using GalvaRia.Interface.Trade;
-using MessageBox = GalvaRia.UI.MessageBox;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -149,11 +140,11 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             async () => await ReverseSelectedPositionAsync(null),
             hasSelection,
             FxContextMenuVariant.Rail));
-        // This entry forces OrderType.OptionLimit; the plain entry passes null and leaves the
+        // This entry forces OrderType.Market; the plain entry passes null and leaves the
         // order type to ReversePositionAsync.
         root.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
             "涨跌停价反手",
-            async () => await ReverseSelectedPositionAsync(OrderType.OptionLimit),
+            async () => await ReverseSelectedPositionAsync(OrderType.Market),
             hasSelection,
             FxContextMenuVariant.Rail));
         return root;
@@ -222,7 +213,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             case ProductClass.Option:
                 AddOptionColumns();
                 break;
-            case ProductClass.Future:
+            case ProductClass.Futures:
                 AddFuturesColumns();
                 break;
             case ProductClass.Arbitrage:
@@ -269,7 +260,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
     private void SyncProductFilterFromContract(Code_F code)
     {
         // When the filter is Unknown, no linkage is applied and the filter is left as it is.
-        if (_currentProductFilter == ProductClass.Unknown)
+        if (_currentProductFilter == ProductClass.None)
         {
             return;
         }
@@ -478,12 +469,13 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         var operationButtons = new List<Control>();
         var buttonLabels = new Dictionary<Control, string>();
         var buttonActions = new Dictionary<Control, Action>();
+        var rowActions = new PositionRowActions(this, row);
 
         // Each handler reads row.Data when clicked, not when the panel is built.
         var btnCloseAll = TradeListOperationControlFactory.CreateText(
             "全平",
             "Brush.Primary1",
-            () => _ = ClosePositionAsync(row.Data!, CloseVolumeMode.All));
+            rowActions.OnCloseAll);
         SetOperationItemWidth(btnCloseAll, 30);
 
         var btnReverse = TradeListOperationControlFactory.CreateText(
@@ -495,13 +487,13 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         var btnClose30 = TradeListOperationControlFactory.CreateText(
             "平30%",
             "Brush.TextPrimary",
-            () => _ = ClosePositionAsync(row.Data!, CloseVolumeMode.Percentage30));
+            rowActions.OnCloseThirtyPercent);
         SetOperationItemWidth(btnClose30, 42);
 
         var btnClose50 = TradeListOperationControlFactory.CreateText(
             "平50%",
             "Brush.TextPrimary",
-            () => _ = ClosePositionAsync(row.Data!, CloseVolumeMode.Percentage50));
+            rowActions.OnCloseHalf);
         SetOperationItemWidth(btnClose50, 42);
 
         operationButtons.Add(btnCloseAll);
@@ -512,10 +504,10 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         buttonLabels[btnReverse] = TradeListConditionalOrderTexts.ReversePosition;
         buttonLabels[btnClose30] = "平仓30%";
         buttonLabels[btnClose50] = "平仓50%";
-        buttonActions[btnCloseAll] = () => _ = ClosePositionAsync(row.Data!, CloseVolumeMode.All);
+        buttonActions[btnCloseAll] = rowActions.OnCloseAll;
         buttonActions[btnReverse] = () => _ = ReversePositionAsync(row.Data!, null);
-        buttonActions[btnClose30] = () => _ = ClosePositionAsync(row.Data!, CloseVolumeMode.Percentage30);
-        buttonActions[btnClose50] = () => _ = ClosePositionAsync(row.Data!, CloseVolumeMode.Percentage50);
+        buttonActions[btnClose30] = rowActions.OnCloseThirtyPercent;
+        buttonActions[btnClose50] = rowActions.OnCloseHalf;
 
         // Exercise is only offered for option rows, and the stop-loss/take-profit button only when
         // CanUseStopOrder allows it. Both go to the end of the list, so they are among the first
@@ -525,16 +517,16 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             var btnExercise = TradeListOperationControlFactory.CreateText(
                 TradeListConditionalOrderTexts.Exercise,
                 "Brush.Cobalt1",
-                () => TriggerExerciseOptionAction(row.Data!));
+                rowActions.OnExerciseOption);
             SetOperationItemWidth(btnExercise, 30);
             operationButtons.Add(btnExercise);
             buttonLabels[btnExercise] = TradeListConditionalOrderTexts.Exercise;
-            buttonActions[btnExercise] = () => TriggerExerciseOptionAction(row.Data!);
+            buttonActions[btnExercise] = rowActions.OnExerciseOption;
         }
 
         if (CanUseStopOrder())
         {
-            Action profitLossAction = () => _ = OpenProfitLossDialogAsync(row.Data!);
+            Action profitLossAction = rowActions.OnOpenStopOrderWindow;
             var btnProfitLoss = TradeListOperationControlFactory.CreateText(
                 "损盈",
                 "Brush.TextPrimary",
@@ -658,7 +650,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
 
                 root.Items.Add(operationsRoot);
                 // Refresh is inserted at index 0 so it sits above the conditional-order entry.
-                moreMenu.Items.Insert(0, TradeWidgetUiFactory.CreateRefreshMenuItem(delegate { _ = RefreshPositionsAsync(false); }));
+                moreMenu.Items.Insert(0, TradeWidgetUiFactory.CreateRefreshMenuItem(delegate { _ = RefreshAsync(); }));
                 moreMenu.Items.Add(root);
                 moreMenu.IsOpen = true;
                 _activeOperationMoreMenu = moreMenu;

@@ -8,43 +8,14 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using GalvaRia.Business.ListGrid;
-using GalvaRia.CompositeControl.Dialog;
-using GalvaRia.Interface.Currency;
 using GalvaRia.Interface.DiyPage;
-using GalvaRia.Interface.DiyPage.Data;
-using GalvaRia.Interface.GamaManager;
-using GalvaRia.Interface.Market;
-using GalvaRia.Interface.Position;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.Security;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.Selection.Std;
-using GalvaRia.Interface.SerialNumber;
-using GalvaRia.Interface.StockMarket;
-using GalvaRia.Interface.System;
-using GalvaRia.Interface.User;
-using GalvaRia.Interface.Variety;
 using GalvaRia.Logging;
-using GalvaRia.Model.DiyPage;
-using GalvaRia.Model.Position;
 using GalvaRia.Model.Quote;
-using GalvaRia.Model.Security.Description;
-using GalvaRia.Model.Security.Market;
-using GalvaRia.Model.ServerMessageSender.Publisher;
-using GalvaRia.Model.Symbol;
-using GalvaRia.Model.Trade.Constant;
-using GalvaRia.Model.Utility.Math;
-using GalvaRia.Model.Variety;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.Trade.Widgets.Common;
-using GalvaRia.Trade.Widgets.Common.Base;
-using GalvaRia.Trade.Widgets.Common.Contracts;
-using GalvaRia.Trade.Widgets.Common.Controls;
 using GalvaRia.Trade.Widgets.Common.Formatting;
-using GalvaRia.Trade.Widgets.Common.Quotes;
-using GalvaRia.Trade.Widgets.Common.RequestData;
-using GalvaRia.Trade.Widgets.PositionWidget.Controls;
 using GalvaRia.UI;
 
 namespace GalvaRia.Trade.Widgets.PositionWidget
@@ -117,48 +88,48 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
             // value, so rows order by number rather than by display string. The header title is
             // passed again to WithHeaderHelp, along with the help text.
             _grid.Columns.Add(WithHeaderHelp(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("权利金", 80.0, 70.0,
-                    _ => UbRightAlign("RoltyText"),
+                    _ => CreateBoundCellText("RoltyText"),
                     "OptionInfo.Rolty", true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right), null,
                     TextAlignment.Right), "权利金",
                 "权利金：收入或支出权利金的净额（正值表示收入，负值表示支出）"));
             // Each dollar Greek shows its formatted text, sorts on the matching OptionInfo member
             // and carries header help text.
             _grid.Columns.Add(WithHeaderHelp(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("$Delta", 80.0, 55.0,
-                _ => UbRightAlign("DollarDeltaText"), "OptionInfo.DollarDelta",
+                _ => CreateBoundCellText("DollarDeltaText"), "OptionInfo.DollarDelta",
                 true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right), "$Delta",
                 "期权持仓可以对冲的现货市值"));
             _grid.Columns.Add(WithHeaderHelp(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("1%$Gamma", 100.0, 60.0,
-                _ => UbRightAlign("DollarGammaText"), "OptionInfo.DollarGamma", true, null,
+                _ => CreateBoundCellText("DollarGammaText"), "OptionInfo.DollarGamma", true, null,
                 new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right), "1%$Gamma",
                 "$Gamma：标的合约价格每变动1%，对应$Delta的变化"));
             _grid.Columns.Add(WithHeaderHelp(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("$Theta", 80.0, 55.0,
-                _ => UbRightAlign("DollarThetaText"), "OptionInfo.DollarTheta",
+                _ => CreateBoundCellText("DollarThetaText"), "OptionInfo.DollarTheta",
                 true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right), "$Theta",
                 "$Theta：到期时间每减少一个自然日，对应期权(组合)市值的变化"));
             _grid.Columns.Add(WithHeaderHelp(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("$Vega", 80.0, 55.0,
-                _ => UbRightAlign("DollarVegaText"), "OptionInfo.DollarVega",
+                _ => CreateBoundCellText("DollarVegaText"), "OptionInfo.DollarVega",
                 true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right), "$Vega",
                 "$Vega：隐含波动率每变动1%，对应期权(组合)市值的变化"));
             _grid.Columns.Add(WithHeaderHelp(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("$Rho", 80.0, 55.0,
-                _ => UbRightAlign("DollarRhoText"), "OptionInfo.DollarRho",
+                _ => CreateBoundCellText("DollarRhoText"), "OptionInfo.DollarRho",
                 true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right), "$Rho",
                 "$Rho：利率每变动1%，对应期权(组合)市值的变化"));
             // The plain Greeks follow the same display and sort split as the dollar Greeks, but
             // they have no header help.
             _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("Delta", 75.0, 55.0,
-                _ => UbRightAlign("DeltaText"), "OptionInfo.Delta", true, null,
+                _ => CreateBoundCellText("DeltaText"), "OptionInfo.Delta", true, null,
                 new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right));
             _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("Gamma", 75.0, 55.0,
-                _ => UbRightAlign("GammaText"), "OptionInfo.Gamma", true, null,
+                _ => CreateBoundCellText("GammaText"), "OptionInfo.Gamma", true, null,
                 new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right));
             _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("Rho", 75.0, 55.0,
-                _ => UbRightAlign("RhoText"), "OptionInfo.Rho", true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right),
+                _ => CreateBoundCellText("RhoText"), "OptionInfo.Rho", true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right),
                 null, TextAlignment.Right));
             _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("Theta", 75.0, 55.0,
-                _ => UbRightAlign("ThetaText"), "OptionInfo.Theta", true, null,
+                _ => CreateBoundCellText("ThetaText"), "OptionInfo.Theta", true, null,
                 new Avalonia.Media.TextAlignment?(TextAlignment.Right), null, TextAlignment.Right));
             _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("Vega", 75.0, 55.0,
-                _ => UbRightAlign("VegaText"), "OptionInfo.Vega", true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right),
+                _ => CreateBoundCellText("VegaText"), "OptionInfo.Vega", true, null, new Avalonia.Media.TextAlignment?(TextAlignment.Right),
                 null, TextAlignment.Right));
             // This column sorts on the displayed text itself, so the order is by string.
             _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>("交易类型", 82.0, 48.0, _ =>

@@ -3,28 +3,19 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using CommunityToolkit.Mvvm.Input;
-using GalvaRia.Business.Common;
-using GalvaRia.Business.Trading;
 using GalvaRia.Business.TradeSettings;
 using GalvaRia.Interface.Configuration;
 using GalvaRia.Interface.DiyPage;
-using GalvaRia.Interface.Presentation.Pagination;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Interface;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
-using GalvaRia.ServiceBase.Market;
 using GalvaRia.UI;
 using GalvaRia.Util;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.Trade.Widgets.Common;
-using GalvaRia.Trade.Widgets.Common.ContractFund;
-using GalvaRia.Trade.Widgets.Common.Diagnostics;
 using GalvaRia.Trade.Widgets.Common.Formatting;
-using GalvaRia.Trade.Widgets.Common.Grid;
-using GalvaRia.Trade.Widgets.Common.Rendering;
 using GalvaRia.Trade.Widgets.ThreeKeyOrderWidget;
 using System;
 using System.Linq;
@@ -310,7 +301,7 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
 
             // The specified-price path hands the quantity to a dialog and returns; no order is
             // sent from here.
-            if (orderType == OrderType.指定价)
+            if (orderType == OrderType.Limit)
             {
                 await ShowSpecifiedClosePriceDialogAsync(p, qty);
                 return;
@@ -324,11 +315,11 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
             // The fallback label matches the default operation name used by ClosePositionAsync.
             return orderType switch
             {
-                OrderType.对价 => "对价平仓",
-                OrderType.中间价 => "中间价平仓",
-                OrderType.超价 => "超价平仓",
-                OrderType.涨跌停价 => "涨跌停价平仓",
-                OrderType.指定价 => "指定价平仓",
+                OrderType.CounterParty => "对价平仓",
+                OrderType.Middle => "中间价平仓",
+                OrderType.OverPrice => "超价平仓",
+                OrderType.Market => "涨跌停价平仓",
+                OrderType.Limit => "指定价平仓",
                 _ => "平仓"
             };
         }

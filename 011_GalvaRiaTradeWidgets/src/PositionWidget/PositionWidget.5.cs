@@ -26,7 +26,6 @@ using GalvaRia.Trade.Abstractions;
 using GalvaRia.Trade.Widgets.Common;
 using GalvaRia.Trade.Widgets.Common.Formatting;
 using GalvaRia.UI;
-using GalvaRia.UI.Helpers;
 using GalvaRia.Util;
 
 namespace GalvaRia.Trade.Widgets.PositionWidget;
@@ -52,7 +51,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         // 如果 Security 表查不到，则默认使用持仓成本价
         var closeSide = pos.PosSide == PosSide.Long ? OrderSide.Sell : OrderSide.Buy;
         double bestPrice;
-        if (!TryResolvePositionClosePrice(pos, closeSide, OrderType.Opponent, out bestPrice))
+        if (!TryResolvePositionClosePrice(pos, closeSide, OrderType.CounterParty, out bestPrice))
         {
             // 平仓侧对手价不可用时，退化为持仓成本价，沿用原有弹窗保护
             bestPrice = pos.HoldAvgPrice;
@@ -162,7 +161,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
 
         // 创建 GalvaRiaWindow 弹窗 - 尺寸由内容决定
         var win = new GalvaRiaWindow($"指定价平仓 - {pos.Symbol}", confirmContent, 292, 238, isDialog: false,
-            closeMode: GalvaRiaWindowCloseMode.HideOnly, showMinimizeButton: false, showMaximizeButton: true)
+            closeMode: GalvaRiaWindowCloseMode.Hide, showMinimizeButton: false, showMaximizeButton: true)
         {
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -171,8 +170,8 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             ShowMinimizeButton = false,
             ShowMaximizeButton = false,
             ShowCloseButton = true,
-            ShowWindowInTaskbar = false,
-            AllowWindowResize = false,
+            ShowInTaskbar = false,
+            CanResize = false,
         };
         win.SetWindowBackgroundKey("Brush.SurfaceTertiary");
         var actionTracker = TradeControlActionTracker.Attach(win, "持仓列表");
@@ -657,7 +656,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                 return;
             }
 
-            await SubmitExecOrderAsync(pos, ActionType.Exec, qty, acctTag);
+            await SubmitExecOrderAsync(pos, ActionType.Execute, qty, acctTag);
         }
         catch (Exception ex)
         {

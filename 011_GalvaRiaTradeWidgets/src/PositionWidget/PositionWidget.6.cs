@@ -7,26 +7,18 @@ using GalvaRia.Util;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Avalonia.Controls.DataGridConditionalFormatting;
 using Avalonia.Controls.Primitives;
 using GalvaRia.CompositeControl;
 using GalvaRia.Interface;
-using GalvaRia.Interface.Subscription;
 using GalvaRia.Interface.DiyPage;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.Localization;
 using GalvaRia.Interface.Trade;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.Interface.Configuration;
-using GalvaRia.Interface.Charts;
 using GalvaRia.Business.TradeSettings;
-using GalvaRia.Business.StopOrder;
-using WpfControl = GalvaRia.CompositeControl.WpfControl;
-using GalvaRia.Controls.Shell;
-using GalvaRia.Skins;
 
 namespace GalvaRia.Trade.Widgets.PositionWidget;
 
@@ -47,7 +39,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         };
     }
 
-    private static string GetExecActionLabel(ActionType actionType) => actionType == ActionType.ApplyAbandon
+    private static string GetExecActionLabel(ActionType actionType) => actionType == ActionType.Abandon
         ? "放弃行权"
         : "行权";
 
@@ -73,7 +65,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             return false;
         }
 
-        return ResolveOptionMoneyTypeForExercise(code, targetQuote.PreSettlementPx) == OptionMoneyType.OutOfMoney;
+        return ResolveOptionMoneyTypeForExercise(code, targetQuote.PreSettlementPx) == OptionMoneyType.Out;
     }
 
     /// <summary>
@@ -84,19 +76,19 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
     {
         if (code.ExecutePrice == underlyingPrice)
         {
-            return OptionMoneyType.AtMoney;
+            return OptionMoneyType.Flat;
         }
 
         if (code.OptionSide == OptionSide.Call)
         {
             return underlyingPrice > code.ExecutePrice
-                ? OptionMoneyType.InMoney
-                : OptionMoneyType.OutOfMoney;
+                ? OptionMoneyType.In
+                : OptionMoneyType.Out;
         }
 
         return underlyingPrice < code.ExecutePrice
-            ? OptionMoneyType.InMoney
-            : OptionMoneyType.OutOfMoney;
+            ? OptionMoneyType.In
+            : OptionMoneyType.Out;
     }
 
 #region Query For Quote (QFQ)
@@ -299,7 +291,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
 
     private bool MatchesCurrentProductFilter(ProductClass productClass)
     {
-        return _currentProductFilter == ProductClass.ALL || productClass == _currentProductFilter;
+        return _currentProductFilter == ProductClass.All || productClass == _currentProductFilter;
     }
 
     private static bool IsIncludedInAllFilter(ProductClass productClass)
@@ -313,7 +305,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
     /// </summary>
     private bool MatchesListProductFilter(ProductClass productClass)
     {
-        if (_currentProductFilter != ProductClass.ALL)
+        if (_currentProductFilter != ProductClass.All)
             return productClass == _currentProductFilter;
 
         return IsIncludedInAllFilter(productClass);

@@ -18,8 +18,6 @@ using GalvaRia.Model;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.Trade.Widgets.Common;
 using GalvaRia.Trade.Widgets.Common.Formatting;
-using GalvaRia.Trade.Widgets.PositionWidget.Dialogs;
-using GalvaRia.Trade.Widgets.PositionCloseWidget.QuickAction;
 using GalvaRia.UI;
 using GalvaRia.Util;
 using GalvaRia.ServiceBase.Infrastructure;
@@ -41,7 +39,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         var summary = new PositionInfo
         {
             Symbol = SummaryRowSymbol,
-            ProductClass = ProductClass.Future,
+            ProductClass = ProductClass.Futures,
             Position = 0,
             TodayPositon = 0,
             TodayEnablePosition = 0,
@@ -806,15 +804,15 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         {
             if (code.ExecutePrice == underlyingPrice)
             {
-                return OptionMoneyType.ATM;
+                return OptionMoneyType.Flat;
             }
 
             if (code.OptionSide == OptionSide.Call)
             {
-                return underlyingPrice > code.ExecutePrice ? OptionMoneyType.ITM : OptionMoneyType.OTM;
+                return underlyingPrice > code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Out;
             }
 
-            return underlyingPrice < code.ExecutePrice ? OptionMoneyType.ITM : OptionMoneyType.OTM;
+            return underlyingPrice < code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Out;
         }
 
         private string ResolveTradeTypeText()

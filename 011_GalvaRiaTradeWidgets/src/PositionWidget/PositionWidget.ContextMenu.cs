@@ -5,16 +5,10 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using KeyAndReadme;
-using GalvaRia.Interface.GlobalEvents;
-using GalvaRia.Language.Keys;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Order;
 using GalvaRia.UI;
 using GalvaRia.UI.Controls;
-using GalvaRia.Util.Runtime;
-using GalvaRia.Util.Trade.Subscription;
 using GalvaRia.Trade.Widgets.Common;
 
 namespace GalvaRia.Trade.Widgets.PositionWidget

@@ -5,20 +5,12 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using GalvaRia.Business.Order.Interface;
 using GalvaRia.UI;
 using GalvaRia.UI.Controls;
 using GalvaRia.CompositeControl.TradeControl;
-using GalvaRia.Interface.Market;
-using GalvaRia.Interface.Ordering;
-using GalvaRia.Interface.SymbolStatic;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Order;
-using GalvaRia.Model.Security;
 using GalvaRia.Util;
-using GalvaRia.Util.Runtime;
-using GalvaRia.Language.Keys;
 using GalvaRia.Trade.Widgets.Common;
 
 namespace GalvaRia.Trade.Widgets.PositionWidget

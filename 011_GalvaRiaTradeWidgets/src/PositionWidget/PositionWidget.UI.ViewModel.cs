@@ -11,16 +11,11 @@ using Avalonia.Threading;
 using Avalonia.Collections;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Data.Converters;
-using GalvaRia.Models;
-using GalvaRia.Interface.SymbolStatic;
 using GalvaRia.Logging;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Data;
 using System.Collections.Concurrent;
-using GalvaRia.Model.Security;
 
-using static GalvaRia.Interface.Selection.BillboardSelectionVmBinder;
-using GalvaRia.Interface.Ordering;
 using GalvaRia.UI;
 using GalvaRia.Trade.Widgets.Common;
 

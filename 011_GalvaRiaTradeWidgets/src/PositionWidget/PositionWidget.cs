@@ -526,9 +526,9 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             Variant = FxContextMenuVariant.TradeDropdown
         };
 
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("对价平仓", () => CloseAtPriceAsync(OrderType.AtPriceLimit), hasSelection, FxContextMenuVariant.TradeDropdown));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("中间价平仓", () => CloseAtPriceAsync(OrderType.MidPrice), hasSelection, FxContextMenuVariant.TradeDropdown));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("涨跌停价平仓", () => CloseAtPriceAsync(OrderType.CommLimit), hasSelection, FxContextMenuVariant.TradeDropdown));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("对价平仓", () => CloseAtPriceAsync(OrderType.CounterParty), hasSelection, FxContextMenuVariant.TradeDropdown));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("中间价平仓", () => CloseAtPriceAsync(OrderType.Middle), hasSelection, FxContextMenuVariant.TradeDropdown));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("涨跌停价平仓", () => CloseAtPriceAsync(OrderType.Market), hasSelection, FxContextMenuVariant.TradeDropdown));
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("指定价平仓", () => CloseAtPriceAsync(OrderType.Limit), hasSelection, FxContextMenuVariant.TradeDropdown));
 
         // 2026-07-25 上期所(SHFE) 老仓平仓功能

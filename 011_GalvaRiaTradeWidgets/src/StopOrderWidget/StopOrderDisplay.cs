@@ -16,9 +16,9 @@ internal static class StopOrderDisplay
     /// <summary>止损单类型名：止盈/止损/保本；非止损单为空。</summary>
     internal static string GetStopTypeText(StopType stopType) => stopType switch
     {
-        StopType.TakeProfit => "止盈",
+        StopType.StopProfit => "止盈",
         StopType.StopLoss => "止损",
-        StopType.BreakEven => "保本",
+        StopType.BreakEvent => "保本",
         _ => string.Empty
     };
 
@@ -58,7 +58,7 @@ internal static class StopOrderDisplay
     /// <summary>保本点差：仅保本单展示。</summary>
     internal static string GetBreakEvenGapText(StopOrderInfo? order)
     {
-        if (order is null || order.StopType != StopType.BreakEven)
+        if (order is null || order.StopType != StopType.BreakEvent)
         {
             return string.Empty;
         }

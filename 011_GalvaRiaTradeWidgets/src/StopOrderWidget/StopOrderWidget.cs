@@ -41,7 +41,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         private static readonly ConditionListCategory?[] StatusFilterOptions =
         {
             null,
-            ConditionListCategory.OpenNotTriggered,
+            ConditionListCategory.Pending,
             ConditionListCategory.Triggered,
             ConditionListCategory.Invalid
         };
@@ -49,7 +49,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         // “全部”筛选时依次查询的分类
         private static readonly ConditionListCategory[] QueryCategories =
         {
-            ConditionListCategory.OpenNotTriggered,
+            ConditionListCategory.Pending,
             ConditionListCategory.Triggered,
             ConditionListCategory.Invalid
         };
@@ -61,7 +61,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         private readonly ObservableCollection<StopOrderInfo> _rows = new();
         // 已查询并加载的分类集合（用于筛选按钮显示数量；未加载的分类不显示数量）
         private readonly HashSet<ConditionListCategory> _loadedCategories = new();
-        private ConditionListCategory? _currentCategory = ConditionListCategory.OpenNotTriggered;
+        private ConditionListCategory? _currentCategory = ConditionListCategory.Pending;
 
         // 可切换显隐的列引用：预计权益增幅列隐藏，触发时间/执行结果列显示。
         private DataGridColumn? _estimatedBalanceColumn;
@@ -128,7 +128,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             // 状态筛选下拉：进入 Widget 时缺省“未触发”。
             _statusFilterButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Text,
+                Variant = GalvaRiaButtonVariant.TextPrimary,
                 Size = GalvaRiaControlSize.Small,
                 Content = GetStatusFilterText(_currentCategory),
                 TrailingIconKey = FigmaIconKeys.CommonArrowDown12,
@@ -203,7 +203,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         {
             string label = category switch
             {
-                ConditionListCategory.OpenNotTriggered => "未触发",
+                ConditionListCategory.Pending => "未触发",
                 ConditionListCategory.Triggered => "已触发",
                 ConditionListCategory.Invalid => "已失效",
                 null => "全部",
@@ -310,10 +310,10 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         /// Start is allowed only when Paused and pause only when Waiting. Cancel and modify are
         /// allowed in both of those states and in no other.
         /// </summary>
-        private static bool CanPause(StopOrderInfo order) => order?.Status == ConditionStatus.Waiting;
+        private static bool CanPause(StopOrderInfo order) => order?.Status == ConditionStatus.Running;
         private static bool CanStart(StopOrderInfo order) => order?.Status == ConditionStatus.Paused;
         private static bool CanEditPendingOrder(StopOrderInfo order)
-            => order != null && order.Status is ConditionStatus.Waiting or ConditionStatus.Paused;
+            => order != null && order.Status is ConditionStatus.Running or ConditionStatus.Paused;
 
         /// <summary>
         /// 右键菜单：启动/暂停、终止、修改
@@ -513,7 +513,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         private static Exchange_F ParseExchange(string? exchangeId)
             => Enum.TryParse<Exchange_F>(exchangeId, ignoreCase: true, out Exchange_F exchange)
                 ? exchange
-                : Exchange_F.Unknown;
+                : Exchange_F.NONE;
 
         /// <summary>
         /// 选中变化时把合约/交易所同步到主上下文。
@@ -581,7 +581,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                     return;
                 }
                 GalvaRiaDialogResult choice = await GalvaRiaDialogService.ShowImmediatePriceTriggerConfirmAsync(hostWindow);
-                if (choice != GalvaRiaDialogResult.Confirm) { return; }
+                if (choice != GalvaRiaDialogResult.Confirmed) { return; }
             }
 
             await ExecuteOnSelectionAsync(StartAsync);
@@ -598,7 +598,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         {
             if (order == null
                 || Math.Abs(order.DynamicTrackUnit) > double.Epsilon
-                || order.StopType is not (StopType.ProfitIfTouched or StopType.MarketIfTouched)
+                || order.StopType is not (StopType.StopProfit or StopType.StopLoss)
                 || string.IsNullOrEmpty(order.Symbol))
             {
                 return false;
@@ -616,7 +616,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             // 缺报价时返回 false → 不弹窗
             return StopOrderPositionRules.IsTriggerPriceReached(
-                order.StopType, order.TriggerPrice, quote.LastPrice, order.Side == OrderSide.Short);
+                order.StopType, order.TriggerPrice, quote.LastPrice, order.Side == OrderSide.Sell);
         }
 
         private Task<ResultInfo> CancelAsync(BrokerAccount account, string stopId)
@@ -690,7 +690,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                 "终止止盈止损单",
                 message,
                 GalvaRiaOverlayTone.Warning);
-            return decision == GalvaRiaDialogResult.Confirm;
+            return decision == GalvaRiaDialogResult.Confirmed;
         }
 
         private async Task ModifySelectedAsync()
@@ -725,7 +725,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                     CurrentAccount,
                     code,
                     selected.Symbol,
-                    selected.Side == OrderSide.Short,
+                    selected.Side == OrderSide.Sell,
                     holdVolume,
                     position.HoldAvgPrice,
                     selected.Offset,
@@ -747,7 +747,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             }
 
             // 损盈单方向与所保护持仓方向相反：空方向单对应多头持仓，反之对应空头持仓。
-            PosSide posSide = order.Side == OrderSide.Short ? PosSide.Long : PosSide.Short;
+            PosSide posSide = order.Side == OrderSide.Sell ? PosSide.Long : PosSide.Short;
             string? orderSymbol = NormalizeSymbol(order.Symbol, ParseExchange(order.ExchangeId));
             List<PositionInfo>? positions = Trade?.PositionDataCenter?.Get(CurrentAccount);
             // Only the first matching position is used. Symbols are compared after
@@ -779,7 +779,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                 "移除损盈单",
                 "未查询到该账户的持仓，是否移除该条损盈单？",
                 GalvaRiaOverlayTone.Warning);
-            if (result != GalvaRiaDialogResult.Confirm || CurrentAccount == null)
+            if (result != GalvaRiaDialogResult.Confirmed || CurrentAccount == null)
             {
                 return;
             }
@@ -960,16 +960,16 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             _grid!.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "设置时间",
                 minWidth: 135,
-                desiredWidth: 88,
-                content: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetModifyTimeText(o))),
+                width: 88,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetModifyTimeText(o))),
                 sortMemberPath: "CreateTime",
-                isSortable: true));
+                canUserSort: true));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "状态",
                 minWidth: 72,
-                desiredWidth: 40,
-                content: o =>
+                width: 40,
+                cellFactory: o =>
                 {
                     if (o == null)
                     {
@@ -983,41 +983,41 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                     };
                 },
                 sortMemberPath: "Status",
-                isSortable: true));
+                canUserSort: true));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "品种",
                 minWidth: 96,
-                desiredWidth: 48,
-                content: o => TradeColumnFactory.PrimaryText(Dash(GetVarietyName(o))),
+                width: 48,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(GetVarietyName(o))),
                 sortMemberPath: "Symbol",
-                isSortable: true));
+                canUserSort: true));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "合约",
                 minWidth: 112,
-                desiredWidth: 64,
-                content: o => CreateContractLinkCell(
+                width: 64,
+                cellFactory: o => CreateContractLinkCell(
                     o?.Symbol ?? string.Empty,
                     ParseExchange(o?.ExchangeId)),
                 sortMemberPath: "Symbol",
-                isSortable: true));
+                canUserSort: true));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "类型",
                 minWidth: 64,
-                desiredWidth: 48,
-                content: o => TradeColumnFactory.PrimaryText(Dash(o == null ? string.Empty : StopOrderDisplay.GetStopTypeText(o.StopType))),
+                width: 48,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(o == null ? string.Empty : StopOrderDisplay.GetStopTypeText(o.StopType))),
                 sortMemberPath: "StopType",
-                isSortable: true));
+                canUserSort: true));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "触发价",
                 minWidth: 135,
-                desiredWidth: 72,
-                content: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetTriggerPriceText(o))),
+                width: 72,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetTriggerPriceText(o))),
                 sortMemberPath: "TriggerPrice",
-                isSortable: true,
+                canUserSort: true,
                 null,
                 null,
                 null,
@@ -1026,10 +1026,10 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "手数",
                 minWidth: 72,
-                desiredWidth: 40,
-                content: o => TradeColumnFactory.PrimaryText(o == null ? "--" : o.Volume.ToString()),
+                width: 40,
+                cellFactory: o => TradeColumnFactory.PrimaryText(o == null ? "--" : o.Volume.ToString()),
                 sortMemberPath: "Volume",
-                isSortable: true,
+                canUserSort: true,
                 null,
                 null,
                 null,
@@ -1038,18 +1038,18 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "下单方式",
                 minWidth: 76,
-                desiredWidth: 64,
-                content: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetOrderTypeText(o))),
+                width: 64,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetOrderTypeText(o))),
                 sortMemberPath: "OrderType",
-                isSortable: true));
+                canUserSort: true));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "保本价差",
                 minWidth: 76,
-                desiredWidth: 56,
-                content: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetBreakEvenGapText(o))),
+                width: 56,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetBreakEvenGapText(o))),
                 sortMemberPath: null,
-                isSortable: false,
+                canUserSort: false,
                 null,
                 null,
                 null,
@@ -1058,8 +1058,8 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             _estimatedBalanceColumn = CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "预计权益增幅",
                 minWidth: 96,
-                desiredWidth: 80,
-                content: o =>
+                width: 80,
+                cellFactory: o =>
                 {
                     string text = Dash(GetEstimatedBalanceText(o));
                     return new FxTextBlock
@@ -1069,7 +1069,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                     };
                 },
                 sortMemberPath: null,
-                isSortable: false,
+                canUserSort: false,
                 null,
                 null,
                 null,
@@ -1080,8 +1080,8 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "说明",
                 minWidth: 56,
-                desiredWidth: 40,
-                content: o =>
+                width: 40,
+                cellFactory: o =>
                 {
                     if (o == null)
                     {
@@ -1094,29 +1094,29 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                         Foreground = Themes.Brushes[StopOrderDisplay.GetPositionSideBrushKey(o)]
                     };
                 },
-                isSortable: false));
+                canUserSort: false));
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "到期日",
                 minWidth: 90,
-                desiredWidth: 72,
-                content: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetExpireDateText(o))),
+                width: 72,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetExpireDateText(o))),
                 sortMemberPath: "ExpireDate",
-                isSortable: true));
+                canUserSort: true));
 
             _triggerTimeColumn = CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "触发时间",
                 minWidth: 135,
-                desiredWidth: 88,
-                content: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetTriggerTimeText(o))),
+                width: 88,
+                cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetTriggerTimeText(o))),
                 sortMemberPath: "TriggerTime",
-                isSortable: true);
+                canUserSort: true);
             _grid.Columns.Add(_triggerTimeColumn);
             _executeResultColumn = CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "执行结果",
                 minWidth: 200,
-                desiredWidth: 88,
-                content: o =>
+                width: 88,
+                cellFactory: o =>
                 {
                     if (o == null)
                     {
@@ -1129,7 +1129,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                         Foreground = Themes.Brushes[StopOrderDisplay.GetExecuteResultBrushKey(o)]
                     };
                 },
-                isSortable: false);
+                canUserSort: false);
             _grid.Columns.Add(_executeResultColumn);
 
             UpdateColumnVisibility();
@@ -1170,7 +1170,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                 return string.Empty;
             }
 
-            return TradeOperationHelper.GetVarietyName(order.Symbol, Exchange_F.Unknown);
+            return TradeOperationHelper.GetVarietyName(order.Symbol, Exchange_F.NONE);
         }
 
         private string GetEstimatedBalanceText(StopOrderInfo? order)
@@ -1182,7 +1182,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             // If the quote service or the quote is missing, the last price falls back to 0.
             var service = ServiceLocator.TryGetService<ITradeQuoteService>();
-            var code = new Code_F(order.Symbol, Exchange_F.Unknown);
+            var code = new Code_F(order.Symbol, Exchange_F.NONE);
             double lastPrice = service != null && service.GetQuoteInfo(order.Symbol, code.Exchange, out QuoteInfo? quote)
                 ? quote?.LastPrice ?? 0
                 : 0;
@@ -1222,9 +1222,9 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             return order.Status switch
             {
-                ConditionStatus.Cancelled => "Brush.DataFall",
+                ConditionStatus.Canceled => "Brush.DataFall",
                 ConditionStatus.Invalid => "Brush.DataRise",
-                ConditionStatus.Completed or ConditionStatus.TriggeredSubmitted => "Brush.TextSecondary",
+                ConditionStatus.Triggered => "Brush.TextSecondary",
                 _ => "Brush.TextPrimary"
             };
         }

@@ -133,7 +133,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
         _trackValueInput.TextChanged += (_, _) => UpdateDynamicTrackState();
         _trackValueInput.LostFocus += (_, _) => ClearInputIfZero(_trackValueInput);
         _validPeriodCombo = FormCombo(BuildValidPeriodLabels());
-        _validPeriodCombo.SelectedIndex = ConditionValidPeriods.IndexOf(ConditionValidPeriod.FullYear);
+        _validPeriodCombo.SelectedIndex = ConditionValidPeriods.IndexOf(ConditionValidPeriod.Forever);
         _validPeriodCombo.Variant = FxComboBoxVariant.Muted;
         _validPeriodCombo.IsEmbeddedInFieldCard = true;
         _validPeriodCombo.IsDropDownGlyphVisible = false;
@@ -194,7 +194,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
         {
             return new AttachedStopDraft
             {
-                StopOrderType = StopOrderType.DynamicTracking,
+                StopOrderType = StopOrderType.DynamicTrack,
                 DynamicTrackUnit = (double)trackValue,
             };
         }
@@ -211,7 +211,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
 
         return new AttachedStopDraft
         {
-            StopOrderType = StopOrderType.StopLoss,
+            StopOrderType = StopOrderType.LimitStopOrder,
             LossTicks = Math.Max(0, lossTicks),
             ProfitTicks = Math.Max(0, profitTicks),
         };

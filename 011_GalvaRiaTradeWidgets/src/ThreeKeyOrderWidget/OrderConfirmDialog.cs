@@ -214,7 +214,7 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
             {
                 new GalvaRiaModalDialogActionConfig(
                     confirmText,
-                    GalvaRiaButtonVariant.Brand,
+                    GalvaRiaButtonVariant.Primary,
                     minWidth: FooterButtonMinWidth)
             },
             GalvaRiaModalDialogFooterStyle.Standard,
@@ -237,7 +237,7 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
             new[]
             {
                 new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Default, GalvaRiaModalDialogActionBehavior.Cancel, minWidth: 80d),
-                new GalvaRiaModalDialogActionConfig(confirmText, GalvaRiaButtonVariant.Brand, minWidth: FooterButtonMinWidth)
+                new GalvaRiaModalDialogActionConfig(confirmText, GalvaRiaButtonVariant.Primary, minWidth: FooterButtonMinWidth)
             },
             GalvaRiaModalDialogFooterStyle.Standard,
             LeadingContent: content?.FooterLeadingContent,

@@ -2,17 +2,11 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using GalvaRia.CompositeControl.Common;
-using GalvaRia.CompositeControl.Common.Container;
 using GalvaRia.CompositeControl.TradeControl;
 using GalvaRia.Business;
-using GalvaRia.Business.Trade;
 using GalvaRia.Business.TradeSettings;
-using GalvaRia.Interface.Brokers;
-using GalvaRia.Interface.Collections;
 using GalvaRia.Interface.Configuration;
 using GalvaRia.Interface.DiyPage;
-using GalvaRia.Interface.Grid;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.Trade;
 using GalvaRia.Interface.TradeLines;
@@ -24,7 +18,6 @@ using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Trade.Widgets.Common;
-using GalvaRia.Trade.Widgets.ContractInfoWidget;
 using GalvaRia.Util;
 using AvaloniaTextAlignment = Avalonia.Media.TextAlignment;
 using System;
@@ -94,7 +87,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         }
 
         // The last resort is the buy-side quote for the stop-loss limit price type.
-        if (qs.GetOrderQuote(code.InstrumentId, code.Exchange, OrderType.StopLossLimit, OrderSide.Buy,
+        if (qs.GetOrderQuote(code.InstrumentId, code.Exchange, OrderType.Market, OrderSide.Buy,
                 out price) && price > 0 && !double.IsNaN(price))
         {
             return true;
@@ -274,7 +267,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         {
             // Signing is awaited before the stop children are built. If the service is absent, the
             // step is skipped and the order continues.
-            var signResult = await signService.EnsureSignedAsync(ConditionSignScene.AttachedStopOrder, account).ConfigureAwait(true);
+            var signResult = await signService.EnsureSignedAsync(ConditionSignScene.StopOrder, account).ConfigureAwait(true);
             if (signResult != null && signResult.IsError)
             {
                 // ErrorNo -10 ends the send silently; any other signing error is shown to the
@@ -805,7 +798,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
     private bool IsArbitrageEntry =>
         _currentCode != null
         && !_currentCode.IsBad
-        && _currentCode.ProductClass == ProductClass.SpotArbitrage;
+        && _currentCode.ProductClass == ProductClass.Arbitrage;
 
     // 两腿套利：仅上期所 / 能源中心
     private bool IsTwoLegArbitrageEntry =>

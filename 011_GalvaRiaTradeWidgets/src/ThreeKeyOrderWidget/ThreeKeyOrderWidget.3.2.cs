@@ -10,8 +10,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using GalvaRia.Business.DiyPage;
-using GalvaRia.CompositeControl.Common;
 using GalvaRia.CompositeControl.TradeControl;
 using GalvaRia.Interface;
 using GalvaRia.Interface.DiyPage;
@@ -19,18 +17,14 @@ using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.Trade;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Order;
 using GalvaRia.Model.Quote;
-using GalvaRia.ServiceBase.Data;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.Trade.Abstractions;
 using GalvaRia.Trade.Widgets.Common;
-using GalvaRia.Trade.Widgets.Controls;
 using GalvaRia.UI;
-using MarketType = GalvaRia.ServiceBase.MarketData.MarketType;
 
 
 namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget;
@@ -103,7 +97,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
 
         // Cash futures with margin info use the async path so opposite positions can free margin.
         // Otherwise the ratio-based estimate is used.
-        if (contractInfo.ProductClass == ProductClass.CashFuture && HasCurrentMarginInfo())
+        if (contractInfo.ProductClass == ProductClass.Futures && HasCurrentMarginInfo())
         {
             // Only one margin refresh runs at a time. A call skipped here has already bumped the
             // version, so the running refresh's finally block sees the mismatch and posts a new
@@ -337,7 +331,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
     private static bool ShouldApplyMarginDiscount(GalvaRia.ServiceBase.Instruments.Code_F code, out bool groupByCffexClass)
     {
         groupByCffexClass = false;
-        if (code.ProductClass != ProductClass.CashFuture)
+        if (code.ProductClass != ProductClass.Futures)
         {
             return false;
         }

@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.Logging;
 using GalvaRia.Interface.Trade;
-using GalvaRia.Interface.UI;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase;
 using GalvaRia.ServiceBase.Instruments;

@@ -519,7 +519,7 @@ namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget
             // A fixed price is shown as entered. Other price types show the quote they would
             // resolve to, and fall back to the price type's description when no quote is
             // available.
-            if (priceType == OrderType.Fixed)
+            if (priceType == OrderType.Limit)
                 return ((double)price).ToString("G");
 
             if (_currentCode != null && !_currentCode.IsBad)

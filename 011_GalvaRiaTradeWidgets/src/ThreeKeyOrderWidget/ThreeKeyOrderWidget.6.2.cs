@@ -74,7 +74,7 @@ public partial class ThreeKeyOrderWidget
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = iconKey,
             IconSize = TitleEntryIconSize,
             Size = GalvaRiaControlSize.XSmall,

@@ -8,40 +8,21 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.Business;
-using GalvaRia.Business.MoneyFund;
 using GalvaRia.Business.TradeSettings;
-using GalvaRia.Business.Util;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Enums;
-using GalvaRia.Model.FuturesInfos;
-using GalvaRia.Model.OAuths;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
-using GalvaRia.Model.OptionChain;
 using GalvaRia.Model.Quote;
-using GalvaRia.Model.Terminal;
 using GalvaRia.UI;
-using GalvaRia.UI.CommonControl;
 using GalvaRia.Util;
-using GalvaRia.Util.Functions;
 using GalvaRia.Interface;
-using GalvaRia.Interface.Account;
-using GalvaRia.Interface.Info;
-using GalvaRia.Model.KLine;
-using GalvaRia.Interface.Option;
-using GalvaRia.Interface.Option.Model;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.Terminal;
-using GalvaRia.Interface.Terminal.UI;
 using GalvaRia.Interface.Trade;
 using GalvaRia.Interface.DiyPage;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.Services;
-using GalvaRia.ServiceBase.State;
 using GalvaRia.Trade.Widgets.Common;
-using GalvaRia.Trade.Widgets.QuickOrder;
 
 namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget;
 /// <summary>
@@ -218,7 +199,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
             var (priceType, limitPrice) = _priceField.GetPriceInfo();
             // A limit order shows the typed price on all four buttons. Other price types look up a
             // quote per side.
-            if (priceType == OrderType.LimitStandard)
+            if (priceType == OrderType.Limit)
             {
                 SetButtonPriceText(limitPrice.ToString("G"));
             }
@@ -319,7 +300,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
 
     private void OnPriceValueChanged(decimal value)
     {
-        if (_priceField?.SelectedPriceType == OrderType.LimitStandard)
+        if (_priceField?.SelectedPriceType == OrderType.Limit)
         {
             RefreshButtonPrices();
             RequestMarginRefreshOnPriceChange();
@@ -341,7 +322,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         // For a last-price stop limit with no usable order quote, the last traded price is used as
         // the displayed value. Other types keep NaN, which yields null.
         if ((double.IsNaN(resolvedPrice) || resolvedPrice <= 0)
-            && priceType == OrderType.LastPriceStopLimit)
+            && priceType == OrderType.Last)
         {
             resolvedPrice = quote.LastPrice;
         }
@@ -878,7 +859,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         // A limit order uses the typed price. Other types use the Buy side order quote, and a
         // non-positive or NaN price becomes 0.
         var (orderTypePrice, decimalPrice) = _priceField.GetPriceInfo();
-        if (orderTypePrice == OrderType.LimitStandard)
+        if (orderTypePrice == OrderType.Limit)
         {
             return decimalPrice > 0 ? (double)decimalPrice : 0;
         }

@@ -301,7 +301,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
                 case ProductClass.Futures:
                     futCount++;
                     break;
-                case ProductClass.Options:
+                case ProductClass.Option:
                     optCount++;
                     break;
             }
@@ -321,7 +321,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
 
         if (TradeProductFeatures.OptionsVisible)
         {
-            AddFilterMenuItem(menu, "期权", ProductClass.Options, optCount);
+            AddFilterMenuItem(menu, "期权", ProductClass.Option, optCount);
         }
 
         if (TradeProductFeatures.IsArbitrageVisibleFor(CurrentAccount))
@@ -377,7 +377,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
         var filterName = _currentProductFilter switch
         {
             ProductClass.Futures => "期货",
-            ProductClass.Options => "期权",
+            ProductClass.Option => "期权",
             ProductClass.Arbitrage => "套利",
             _ => "全部"
         };

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GalvaRia.CompositeControl.TradingChart.Rendering;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 

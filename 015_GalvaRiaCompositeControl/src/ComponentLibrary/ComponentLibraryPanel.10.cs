@@ -128,11 +128,11 @@ internal sealed partial class ComponentLibraryPanel : Border
         // factory. Keep the two in step when adding a size or style.
         return
         [
-            CreateFxVariantOption("FxComboBox / 主要(中)", "avalonia.datetime.comboBox.primary.medium", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.Primary, "avalonia.datetime.comboBox.primary.medium", disabled), "FxComboBox", "主要(中)"),
+            CreateFxVariantOption("FxComboBox / 主要(中)", "avalonia.datetime.comboBox.primary.medium", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.PrimaryMedium, "avalonia.datetime.comboBox.primary.medium", disabled), "FxComboBox", "主要(中)"),
             CreateFxVariantOption("FxComboBox / 主要(大)", "avalonia.datetime.comboBox.primary.large", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.PrimaryLarge, "avalonia.datetime.comboBox.primary.large", disabled), "FxComboBox", "主要(大)"),
-            CreateFxVariantOption("FxComboBox / 次要(中)", "avalonia.datetime.comboBox.secondary.medium", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.Secondary, "avalonia.datetime.comboBox.secondary.medium", disabled), "FxComboBox", "次要(中)"),
+            CreateFxVariantOption("FxComboBox / 次要(中)", "avalonia.datetime.comboBox.secondary.medium", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.SecondaryMedium, "avalonia.datetime.comboBox.secondary.medium", disabled), "FxComboBox", "次要(中)"),
             CreateFxVariantOption("FxComboBox / 次要(大)", "avalonia.datetime.comboBox.secondary.large", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.SecondaryLarge, "avalonia.datetime.comboBox.secondary.large", disabled), "FxComboBox", "次要(大)"),
-            CreateFxVariantOption("FxComboBox / 文本(中)", "avalonia.datetime.comboBox.text.medium", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.Text, "avalonia.datetime.comboBox.text.medium", disabled), "FxComboBox", "文本(中)"),
+            CreateFxVariantOption("FxComboBox / 文本(中)", "avalonia.datetime.comboBox.text.medium", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.TextMedium, "avalonia.datetime.comboBox.text.medium", disabled), "FxComboBox", "文本(中)"),
             CreateFxVariantOption("FxComboBox / 文本(大)", "avalonia.datetime.comboBox.text.large", disabled => CreateComboBoxVariantPreview(FxComboBoxVariant.TextLarge, "avalonia.datetime.comboBox.text.large", disabled), "FxComboBox", "文本(大)"),
             CreateFxVariantOption("FxComboBox / 弹层主体", "avalonia.datetime.comboBox.popup", disabled => CreateComboBoxDropDownPreview(disabled, true), "FxComboBox", "弹层主体", false, "通用"),
             CreateFxVariantOption("FxCalendarDatePicker", "avalonia.datetime.date", disabled =>
@@ -206,7 +206,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         // shows both selected and unselected rows.
         var control = new FxComboBox
         {
-            Variant = FxComboBoxVariant.Primary,
+            Variant = FxComboBoxVariant.PrimaryMedium,
             LeadingIconKey = _selectedComboBoxIconKey,
             IconFillColorKey = _selectedComboBoxIconFillColorKey,
             DisplayMemberPath = _selectedComboBoxDisplayMemberPath,

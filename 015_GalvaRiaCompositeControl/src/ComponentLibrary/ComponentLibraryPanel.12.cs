@@ -2,14 +2,13 @@ using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using AvHorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
 using GalvaRia.UI;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border
 {
-    private const double PreviewStateTileMinHeight = 64.0;
-
     /// <summary>
     /// Builds a vertical stack of range, progress and paging controls for the gallery.
     /// </summary>
@@ -219,7 +218,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "FxToggleButton",
             IsChecked = true,
-            Variant = FxToggleButtonVariant.Standard,
+            Variant = FxToggleButtonVariant.Toggle,
             Padding = new Thickness(14.0, 8.0),
             HorizontalAlignment = AvHorizontalAlignment.Left
         });

@@ -11,14 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
-using GalvaRia.CompositeControl.Colors;
-using GalvaRia.CompositeControl.Components.btn;
-using GalvaRia.CompositeControl.Components.Icons;
-using GalvaRia.CompositeControl.Components.ipt;
-using GalvaRia.CompositeControl.Components.Message;
-using GalvaRia.CompositeControl.Components.Nav;
-using GalvaRia.CompositeControl.Components.Tag;
-using GalvaRia.Interface.Data;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.UI;
@@ -641,7 +633,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         var preview = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.Default,
+            Variant = FxToggleButtonVariant.Toggle,
             Content = "切换按钮",
             HorizontalAlignment = HorizontalAlignment.Center
         };

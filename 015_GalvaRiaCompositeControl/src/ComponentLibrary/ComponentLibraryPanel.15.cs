@@ -97,7 +97,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         return componentKey switch
         {
-            "avalonia.text.displayTitle" => ("展示标题", FxTextBlockVariant.Display),
+            "avalonia.text.displayTitle" => ("展示标题", FxTextBlockVariant.DisplayTitle),
             "avalonia.text.largeTitle" => ("加大标题", FxTextBlockVariant.LargeTitle),
             "avalonia.text.heading1" => ("一级标题", FxTextBlockVariant.Heading1),
             "avalonia.text.heading2" => ("二级标题", FxTextBlockVariant.Heading2),

@@ -14,13 +14,7 @@ using Avalonia.Styling;
 using GalvaRia.Business.Models;
 using GalvaRia.Business.Services;
 using GalvaRia.CompositeControl;
-using GalvaRia.Interface.Security;
-using GalvaRia.Model.Jso;
 using GalvaRia.UI;
-using GalvaRia.UI.A2UI;
-using GalvaRia.UI.A2UI.AvaloniaUI;
-using CcFlowChart = GalvaRia.CompositeControl.FlowChart;
-using CcMetricCard = GalvaRia.CompositeControl.MetricCard;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 
@@ -81,7 +75,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "打开验收场景",
             LeadingIconKey = item.IconKey,
-            Variant = GalvaRiaButtonVariant.Outline,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left
         };
@@ -498,7 +492,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = scenario.Target,
             LeadingIconKey = scenario.IconKey,
-            Variant = GalvaRiaButtonVariant.Outline,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left
         };

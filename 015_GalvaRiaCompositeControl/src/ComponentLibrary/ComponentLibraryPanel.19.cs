@@ -21,7 +21,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "刷新报告",
             LeadingIconKey = FigmaIconKeys.CommonRefresh24,
-            Size = GalvaRiaControlSize.Sm
+            Size = GalvaRiaControlSize.Small
         };
         refreshButton.Click += (_, _) => RefreshGovernanceReportHistoryFromFiles();
 
@@ -29,7 +29,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "复制交付包",
             LeadingIconKey = FigmaIconKeys.CommonDownload24,
-            Size = GalvaRiaControlSize.Sm
+            Size = GalvaRiaControlSize.Small
         };
         copyPackageButton.Click += (_, _) =>
         {
@@ -43,7 +43,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "生成交付包",
             LeadingIconKey = FigmaIconKeys.CommonChecked24,
-            Size = GalvaRiaControlSize.Sm
+            Size = GalvaRiaControlSize.Small
         };
         generatePackageButton.Click += (_, _) => GenerateDesignChangePackage();
 
@@ -51,7 +51,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "清空报告",
             LeadingIconKey = FigmaIconKeys.CommonDelete24,
-            Size = GalvaRiaControlSize.Sm,
+            Size = GalvaRiaControlSize.Small,
             Variant = GalvaRiaButtonVariant.Primary
         };
         // This removes the report files from disk as well as the records.
@@ -412,8 +412,8 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "复制路径",
             LeadingIconKey = FigmaIconKeys.CommonDownload24,
-            Variant = GalvaRiaButtonVariant.Text,
-            Size = GalvaRiaControlSize.Sm,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
+            Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left
         };
         copyButton.Click += (_, _) => CopyTextToClipboard(item.ReportPath ?? string.Empty);
@@ -422,8 +422,8 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = "删除报告",
             LeadingIconKey = FigmaIconKeys.CommonDelete24,
-            Variant = GalvaRiaButtonVariant.Text,
-            Size = GalvaRiaControlSize.Sm,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
+            Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left,
             IsEnabled = !string.IsNullOrWhiteSpace(item.ReportPath)
         };

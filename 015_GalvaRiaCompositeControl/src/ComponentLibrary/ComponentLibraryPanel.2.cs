@@ -15,22 +15,6 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
 /// </summary>
 internal sealed partial class ComponentLibraryPanel : Border
 {
-    /// <summary>
-    /// Twelve items are used for the maximum-height drop-down previews of both the combo box and
-    /// the overflow tab bar. Six items are used for the default-height cases.
-    /// </summary>
-    private const int ComboBoxScrollableDropDownPreviewItemCount = 12;
-
-    /// <summary>
-    /// 获取预览标题文本色。
-    /// </summary>
-    private static Color PrimaryTextColor => ComponentLibraryUiCatalog.GetThemeColor("TextPrimaryColor", Color.Parse("#17324D"));
-
-    /// <summary>
-    /// 获取预览辅助文本色。
-    /// </summary>
-    private static Color SecondaryTextColor => ComponentLibraryUiCatalog.GetThemeColor("TextSecondaryColor", Color.Parse("#6B7E92"));
-
     private FxTreeViewItem CreateVariantTreeItem(string text, int index, int selectedIndex, Action<int> selectVariant, ICollection<Action<int>> selectorStateRefreshers)
     {
         // Tag holds the variant index so the item can be matched back to its variant.
@@ -71,7 +55,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = text,
             Variant = index == selectedIndex ? GalvaRiaButtonVariant.Primary : GalvaRiaButtonVariant.Ghost,
-            Size = GalvaRiaControlSize.Compact,
+            Size = GalvaRiaControlSize.Small,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };

@@ -144,7 +144,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         // "Temp…" are dropped, and the rest are sorted from smallest to largest. If nothing
         // survives, sizeOptions.First() below throws.
         IconPreviewSizeOption[] sizeOptions = GalvaRiaIcon.SizePatternDictionary
-            .Where(static kv => kv.Key != IconSizePattern.Auto &&
+            .Where(static kv => kv.Key != IconSizePattern.Adaptive &&
                                 !double.IsNaN(kv.Value) && !kv.Key.ToString().StartsWith("Temp", StringComparison.Ordinal))
             .OrderBy(static kv => kv.Value)
             .Select(static kv =>
@@ -368,7 +368,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 Height = 70,
                 ClipToBounds = true,
                 Padding = new Thickness(8, 6, 8, 6),
-                Child = ToolboxWidgetPreviewFactory.Build(nameKey, isInteractive: false)
+                Child = ToolboxWidgetPreviewFactory.Build(nameKey, isDisabled: false)
             };
 
             FxTextBlock label = new()

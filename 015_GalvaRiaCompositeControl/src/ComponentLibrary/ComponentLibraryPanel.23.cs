@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using GalvaRia.CompositeControl.Shared;
 using GalvaRia.UI;
 using Avalonia;
 using Avalonia.Collections;

@@ -19,7 +19,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Content = "打开场景",
             LeadingIconKey = impact.IconKey,
             Variant = GalvaRiaButtonVariant.Ghost,
-            Size = GalvaRiaControlSize.Compact,
+            Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left
         };
         openButton.Click += delegate
@@ -348,7 +348,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Content = "发布当前主题",
             LeadingIconKey = FigmaIconKeys.CommonChecked24,
             Variant = riskCount == 0 ? GalvaRiaButtonVariant.Primary : GalvaRiaButtonVariant.Secondary,
-            Size = GalvaRiaControlSize.Compact
+            Size = GalvaRiaControlSize.Small
         };
         // The handler passes the counts captured when this panel was built, not values recomputed
         // at click time.
@@ -362,7 +362,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Content = "回滚上一版",
             LeadingIconKey = FigmaIconKeys.CommonRefresh24,
             Variant = GalvaRiaButtonVariant.Secondary,
-            Size = GalvaRiaControlSize.Compact,
+            Size = GalvaRiaControlSize.Small,
             IsEnabled = latestRelease != null
         };
         rollbackButton.Click += delegate

@@ -181,7 +181,7 @@ internal sealed partial class ComponentLibraryPanel : Border
 
     private static bool IsTextButtonVariant(GalvaRiaButtonVariant variant)
     {
-        return variant is GalvaRiaButtonVariant.Text or
+        return variant is GalvaRiaButtonVariant.TextPrimary or
             GalvaRiaButtonVariant.TextPrimary or
             GalvaRiaButtonVariant.TextTrailingIcon or
             GalvaRiaButtonVariant.TextLeadingIcon;
@@ -322,7 +322,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             FxToggleButtonVariant.IconEmphasis => "avalonia.selection.iconToggleButton.emphasis",
             FxToggleButtonVariant.Icon => "avalonia.selection.iconToggleButton",
             FxToggleButtonVariant.IconHover => "avalonia.selection.iconToggleButton.hover",
-            FxToggleButtonVariant.Check => "avalonia.selection.checkToggleButton",
+            FxToggleButtonVariant.CheckToggle => "avalonia.selection.checkToggleButton",
             _ => "avalonia.selection.toggleButton"
         };
         // Pressed uses pressedBackground only when the component defines that token; otherwise it

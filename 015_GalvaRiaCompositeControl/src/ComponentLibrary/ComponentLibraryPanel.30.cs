@@ -1,13 +1,3 @@
-using GalvaRia.Interface.UI.Button;
-using GalvaRia.Interface.UI.Check;
-using GalvaRia.Interface.UI.Container;
-using GalvaRia.Interface.UI.Display;
-using GalvaRia.Interface.UI.Form;
-using GalvaRia.Interface.UI.Layout;
-using GalvaRia.Interface.UI.Navigation;
-using GalvaRia.Interface.UI.Overlay;
-using GalvaRia.Interface.UI.Progress;
-using GalvaRia.Interface.UI.Tab;
 using GalvaRia.UI;
 using Avalonia;
 using Avalonia.Controls;
@@ -349,17 +339,17 @@ namespace GalvaRia.CompositeControl.ComponentLibrary {
             };
             content.Children.Add(CreatePreviewSubsectionLabel("按钮"));
             content.Children.Add(CreatePreviewStateWrap(
-                ("Default", new FxButton { Content = "默认", Size = GalvaRiaControlSize.Standard }),
+                ("Default", new FxButton { Content = "默认", Size = GalvaRiaControlSize.Medium }),
                 ("Hover", ApplyButtonStatePreview(
-                    new FxButton { Content = "Hover", Size = GalvaRiaControlSize.Standard },
+                    new FxButton { Content = "Hover", Size = GalvaRiaControlSize.Medium },
                     ButtonPreviewState.Hover)),
                 ("Pressed", ApplyButtonStatePreview(
-                    new FxButton { Content = "按下", Size = GalvaRiaControlSize.Standard },
+                    new FxButton { Content = "按下", Size = GalvaRiaControlSize.Medium },
                     ButtonPreviewState.Pressed)),
                 ("Focus", CreateFocusedButtonPreview()),
                 ("Disabled", new FxButton {
                     Content = "禁用",
-                    Size = GalvaRiaControlSize.Standard,
+                    Size = GalvaRiaControlSize.Medium,
                     IsEnabled = false
                 })));
 
@@ -423,7 +413,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary {
             FxButton button = new FxButton {
                 Content = "Focus",
                 Variant = GalvaRiaButtonVariant.Primary,
-                Size = GalvaRiaControlSize.Standard,
+                Size = GalvaRiaControlSize.Medium,
                 IsHitTestVisible = false
             };
             button.SetBorderBrushKey("Brush.Interactive.FocusRing");

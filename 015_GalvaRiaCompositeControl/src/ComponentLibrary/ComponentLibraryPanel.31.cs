@@ -202,7 +202,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                             new FxButton
                             {
                                 Content = "卖出",
-                                Variant = GalvaRiaButtonVariant.Destructive,
+                                Variant = GalvaRiaButtonVariant.Danger,
                                 Size = GalvaRiaControlSize.Small
                             }
                         }

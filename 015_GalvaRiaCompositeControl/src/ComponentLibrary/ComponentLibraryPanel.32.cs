@@ -7,10 +7,8 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalvaRia.Abstractions;
 using GalvaRia.Business.Appearance;
 using GalvaRia.Logging;
-using GalvaRia.Model.Appearance;
 using GalvaRia.UI;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;

@@ -12,11 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using GalvaRia.Business.Appearance;
-using GalvaRia.Model.Importer;
 using GalvaRia.UI;
-using GalvaRia.UI.Theming;
-using GalvaRia.Util.Enum;
-using GalvaRia.Util.Extension;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 

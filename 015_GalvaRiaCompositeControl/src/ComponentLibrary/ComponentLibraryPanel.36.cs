@@ -9,7 +9,6 @@ using GalvaRia.Business;
 using GalvaRia.Interface;
 using GalvaRia.Model;
 using GalvaRia.UI;
-using GalvaRia.UI.Provider;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -24,11 +24,6 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             Func<Task> Action);
 
         /// <summary>
-        /// 下拉流程條派生使用的局部專屬 option record。
-        /// </summary>
-        private sealed record BasicComboBoxOption(string Text, string Code, string Description);
-
-        /// <summary>
         /// TextBlock 測試套件使用的局部 option record。
         /// </summary>
         private sealed record ComponentTextVariantChoice(

@@ -5,19 +5,6 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border
 {
-    // 토큰 거버넌스 히트맵 한 줄.
-    private sealed record GovernanceHeatmapItem(
-        string TokenName,
-        string Description,
-        int ComponentCount,
-        int DirectCount,
-        int DerivedCount,
-        string Risk,
-        string AccentKey,
-        string DefaultValue,
-        string CurrentValue,
-        bool IsOverridden);
-
     // 변경 영향 시뮬레이션 한 줄.
     private sealed record ChangeImpactSimulationItem(
         string Title,
@@ -49,7 +36,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         string Detail);
 
     // 컴포넌트 선택 가이드 한 줄.
-    private sealed record ComponentDecisionGuideItem(
+    private sealed partial record ComponentDecisionGuideItem(
         string Title,
         string UseWhen,
         string AvoidWhen,

@@ -11,8 +11,6 @@ using GalvaRia.Interface;
 using GalvaRia.Model;
 using GalvaRia.UI;
 using GalvaRia.Util;
-using GalvaRia.CompositeControl.NavigationBar;
-using GalvaRia.CompositeControl.TabBar;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 

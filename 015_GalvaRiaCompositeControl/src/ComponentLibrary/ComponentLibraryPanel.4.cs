@@ -340,7 +340,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             var button = new FxButton
             {
                 Content = stateGroup.Title,
-                Size = GalvaRiaControlSize.small,
+                Size = GalvaRiaControlSize.Small,
                 Tag = stateGroup.State,
                 Margin = new Thickness(0, 0, 6, 6),
                 MinWidth = 72

@@ -16,12 +16,6 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border
 {
-    private sealed record ComponentFontFamilyOption(
-        string DisplayName,
-        string FontFamily,
-        bool IsDefault,
-        bool IsCustom);
-
     /// <summary>
     /// Equality compares ResourceKeys by reference, not by its elements.
     /// </summary>
@@ -64,7 +58,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         string Detail,
         string AccentKey);
 
-    private sealed record ClientImpactItem(
+    private sealed partial record ClientImpactItem(
         string Scene,
         string Detail,
         int WorkspaceIndex,

@@ -6,9 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
-using GalvaRia.UI.DatePicker;
-using GalvaRia.UI.Kline;
-using GalvaRia.Model.Enum;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 

@@ -11,10 +11,6 @@ using Avalonia.Media;
 using Avalonia.Layout;
 using GalvaRia.UI;
 using GalvaRia.Business.Appearance;
-using GalvaRia.Http.Client;
-using GalvaRia.Model.Appearance;
-using GalvaRia.Model.Http;
-using GalvaRia.Model.Navigation;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 

@@ -27,7 +27,8 @@ internal sealed partial class ComponentLibraryPanel : Border
         Normal,
         Hover,
         Pressed,
-        Disabled
+        Disabled,
+        Error
     }
     /// <summary>ToggleButton 组件交互态。</summary>
     private enum ToggleButtonPreviewState

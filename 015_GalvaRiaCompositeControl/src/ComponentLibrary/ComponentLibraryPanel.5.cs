@@ -6,8 +6,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using GalvaRia.Business.Base.Api;
-using GalvaRia.CompositeControl.FxTree;
-using GalvaRia.Interface.Base;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.UI;
@@ -388,7 +386,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                 {
                     // Resetting sets the pattern directly, without going through the parse path
                     // used by the dropdown.
-                    _selectedGalvaRiaIconSizePattern = IconSizePattern.Size20;
+                    _selectedGalvaRiaIconSizePattern = IconSizePattern.Standard;
                     RefreshCurrentComponentDesigner();
                 });
         }

@@ -240,7 +240,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Width = 420,
             MinWidth = 420,
-            Variant = FxComboBoxVariant.Filled,
+            Variant = FxComboBoxVariant.FilledMedium,
             DisplayMemberPath = nameof(BasicStringChoiceDefinition.DisplayName),
             HorizontalAlignment = HorizontalAlignment.Left,
             ItemsSource = choices,
@@ -517,7 +517,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Width = 420,
             MinWidth = 420,
-            Variant = FxComboBoxVariant.Filled,
+            Variant = FxComboBoxVariant.FilledMedium,
             DisplayMemberPath = nameof(BasicMetricChoiceDefinition.DisplayName),
             HorizontalAlignment = HorizontalAlignment.Left,
             ItemsSource = choices,
@@ -569,7 +569,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Width = 420,
             MinWidth = 420,
-            Variant = FxComboBoxVariant.Filled,
+            Variant = FxComboBoxVariant.FilledMedium,
             DisplayMemberPath = nameof(BasicStringChoiceDefinition.DisplayName),
             HorizontalAlignment = HorizontalAlignment.Left,
             ItemsSource = choices,

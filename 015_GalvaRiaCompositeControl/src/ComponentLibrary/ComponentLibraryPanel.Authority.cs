@@ -12,7 +12,6 @@ using GalvaRia.CompositeControl.ComponentLibrary;
 using GalvaRia.Http;
 using GalvaRia.Interface;
 using GalvaRia.Logging;
-using GalvaRia.Model.Component;
 using GalvaRia.Util;
 using System.Collections.Generic;
 using GalvaRia.UI;
@@ -111,8 +110,8 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             {
                 Content = "打开切片预览",
                 LeadingIconKey = slice.IconKey,
-                Variant = GalvaRiaButtonVariant.Accent,
-                Size = GalvaRiaControlSize.Sm,
+                Variant = GalvaRiaButtonVariant.Primary,
+                Size = GalvaRiaControlSize.Small,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             // The lambda captures this card's own slice, so each button opens its own slice.

@@ -61,10 +61,10 @@ internal sealed partial class ComponentLibraryPanel : Border
         // otherwise stretches its children across the column. The first six buttons show Default
         // and Primary at each of the three sizes.
         host.Children.Add(new FxButton { Content = "Default Small", Variant = GalvaRiaButtonVariant.Default, Size = GalvaRiaControlSize.Small, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
-        host.Children.Add(new FxButton { Content = "Default Medium", Variant = GalvaRiaButtonVariant.Default, Size = GalvaRiaControlSize.Middle, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
+        host.Children.Add(new FxButton { Content = "Default Medium", Variant = GalvaRiaButtonVariant.Default, Size = GalvaRiaControlSize.Medium, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
         host.Children.Add(new FxButton { Content = "Default Large", Variant = GalvaRiaButtonVariant.Default, Size = GalvaRiaControlSize.Large, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
         host.Children.Add(new FxButton { Content = "Small", Variant = GalvaRiaButtonVariant.Primary, Size = GalvaRiaControlSize.Small, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
-        host.Children.Add(new FxButton { Content = "Medium", Variant = GalvaRiaButtonVariant.Primary, Size = GalvaRiaControlSize.Middle, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
+        host.Children.Add(new FxButton { Content = "Medium", Variant = GalvaRiaButtonVariant.Primary, Size = GalvaRiaControlSize.Medium, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
         host.Children.Add(new FxButton { Content = "Large", Variant = GalvaRiaButtonVariant.Primary, Size = GalvaRiaControlSize.Large, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });
         // These omit Size, so they show whatever size FxButton uses when none is set.
         host.Children.Add(new FxButton { Content = "默认按钮", Variant = GalvaRiaButtonVariant.Default, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left });

@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.Business.Appearance;
-using GalvaRia.Model.Appearance;
 using GalvaRia.UI;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary
@@ -54,7 +53,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             {
                 Width = 420,
                 MinWidth = 420,
-                Size = GalvaRiaControlSize.Regular,
+                Size = GalvaRiaControlSize.Medium,
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Content = label
             };

@@ -587,7 +587,7 @@ internal sealed partial class ComponentLibraryPanel
         // 预览用默认 Default 背景 + 传入的 config，挂载后以 IsDropDownOpen 展开下拉展示 item
         FxComboBox combo = new()
         {
-            Variant    = FxComboBoxVariant.Default,
+            Variant    = FxComboBoxVariant.PrimaryMedium,
             ItemConfig = config
         };
         combo.SelectedIndex    = 1;

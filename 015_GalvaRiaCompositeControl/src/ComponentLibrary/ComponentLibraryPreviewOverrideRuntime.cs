@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GalvaRia.Business.Appearance;
-using GalvaRia.Model.Appearance;
 using GalvaRia.UI;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;

@@ -21,20 +21,6 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border
 {
-    /// <summary>
-    /// Null until the Figma token section creates it. The pick and generate buttons both read it.
-    /// </summary>
-    private FxTextBox? _governanceFigmaTokenPathBox;
-        private FxCheckBox? _decisionInterruptsFlowCheckBox;
-        private FxCheckBox? _decisionLongFormCheckBox;
-        private FxCheckBox? _decisionInstantFeedbackCheckBox;
-        private FxCheckBox? _decisionDataDenseCheckBox;
-        private FxTextBlock? _decisionWizardResultText;
-    private readonly List<string> _geometryKeys;
-    private readonly List<string> _drawingKeys;
-
-    private bool IsCompactDensity { get; }
-
         private Control CreateComponentDecisionWizard()
         {
             // The fields are reassigned on every call. After a rebuild the refresh method reads
@@ -49,7 +35,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             {
                 Content = "推荐组件",
                 LeadingIconKey = FigmaIconKeys.CommonSearch24,
-                Size = GalvaRiaControlSize.Standard,
+                Size = GalvaRiaControlSize.Medium,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             // The recommendation is recomputed only on click. Toggling a checkbox alone leaves the
@@ -129,7 +115,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             {
                 Content = item.ComponentName,
                 LeadingIconKey = item.IconKey,
-                Size = GalvaRiaControlSize.Standard,
+                Size = GalvaRiaControlSize.Medium,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             // Ordinal and case-sensitive: only names containing "Button" exactly open workspace 7.
@@ -197,7 +183,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 Content = "打开对应场景",
                 LeadingIconKey = item.IconKey,
                 Variant = GalvaRiaButtonVariant.Secondary,
-                Size = GalvaRiaControlSize.Standard,
+                Size = GalvaRiaControlSize.Medium,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
             goButton.Click += (_, _) =>
@@ -350,7 +336,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Content = text,
             LeadingIconKey = iconKey,
             Variant = GalvaRiaButtonVariant.Secondary,
-            Size = GalvaRiaControlSize.Standard
+            Size = GalvaRiaControlSize.Medium
         };
         button.Click += (_, _) => SelectWorkspace(workspaceIndex);
         return button;
@@ -362,7 +348,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = text,
             LeadingIconKey = iconKey,
-            Size = GalvaRiaControlSize.Standard,
+            Size = GalvaRiaControlSize.Medium,
             Margin = new Thickness(0, 0, 8, 8)
         };
         button.Click += async (_, _) =>
@@ -392,7 +378,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         var button = new FxButton
         {
             Content = "选择文件",
-            Size = GalvaRiaControlSize.Standard,
+            Size = GalvaRiaControlSize.Medium,
             LeadingIconKey = FigmaIconKeys.CommonSearch24
         };
         button.Click += async (_, _) =>
@@ -434,7 +420,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         var button = new FxButton
         {
             Content = "生成 Token",
-            Size = GalvaRiaControlSize.Standard,
+            Size = GalvaRiaControlSize.Medium,
             Variant = GalvaRiaButtonVariant.Primary,
             LeadingIconKey = FigmaIconKeys.CommonArrowUp12
         };

@@ -124,8 +124,8 @@ internal sealed class LayoutDiagnosticsSettingsWindow : SettingsToolWindowBase
 				ItemsSource = componentOptions,
 				SelectedItem = selectedComponentOption,
 				DisplayMemberPath = nameof(ComponentFilterOption.Label),
-				Variant = FxComboBoxVariant.Filled,
-				Size = GalvaRiaControlSize.Middle,
+				Variant = FxComboBoxVariant.FilledMedium,
+				Size = GalvaRiaControlSize.Medium,
 				MinWidth = 280,
 			};
 			// Shows the current value; the "5000" placeholder appears only once the box is

@@ -17,47 +17,47 @@ public static class ToolboxWidgetPreviewFactory
     private static readonly IReadOnlyDictionary<string, WidgetPreviewKind> KindByWidgetKey =
         new Dictionary<string, WidgetPreviewKind>
         {
-            [WidgetKeys.ComboChart] = WidgetPreviewKind.KLineChart,
-            [WidgetKeys.FuturesF10] = WidgetPreviewKind.FuturesF10,
-            [WidgetKeys.FuturesBidAskBoard] = WidgetPreviewKind.BidAskBoard,
-            [WidgetKeys.TradingHistory] = WidgetPreviewKind.TradeList,
+            [WidgetKeys.ComboChart] = WidgetPreviewKind.Chart,
+            [WidgetKeys.FuturesF10] = WidgetPreviewKind.F10,
+            [WidgetKeys.FuturesBidAskBoard] = WidgetPreviewKind.BidAsk,
+            [WidgetKeys.TradingHistory] = WidgetPreviewKind.TradeHistory,
             [WidgetKeys.BigOrderWindow] = WidgetPreviewKind.BigOrder,
-            [WidgetKeys.PriceVolumeDistribution] = WidgetPreviewKind.PriceVolumeDistribution,
-            [WidgetKeys.PriceVolumeStatistics] = WidgetPreviewKind.PriceVolumeStatistics,
-            [WidgetKeys.SecurityPaintGridAgent] = WidgetPreviewKind.SecurityGrid,
-            [WidgetKeys.SecurityHeader] = WidgetPreviewKind.StockInfo,
-            [WidgetKeys.News] = WidgetPreviewKind.MarketEvents,
-            [WidgetKeys.RelatedContractGrid] = WidgetPreviewKind.RelatedContractGrid,
-            [WidgetKeys.FuturesProductChains] = WidgetPreviewKind.FuturesProductChains,
+            [WidgetKeys.PriceVolumeDistribution] = WidgetPreviewKind.PvDist,
+            [WidgetKeys.PriceVolumeStatistics] = WidgetPreviewKind.TradeStats,
+            [WidgetKeys.SecurityPaintGridAgent] = WidgetPreviewKind.Grid,
+            [WidgetKeys.SecurityHeader] = WidgetPreviewKind.WatchQuote,
+            [WidgetKeys.News] = WidgetPreviewKind.News,
+            [WidgetKeys.RelatedContractGrid] = WidgetPreviewKind.RelatedContract,
+            [WidgetKeys.FuturesProductChains] = WidgetPreviewKind.ProductChains,
             [WidgetKeys.Community] = WidgetPreviewKind.Community,
             [WidgetKeys.Basis] = WidgetPreviewKind.Basis,
-            [WidgetKeys.QuoteRangeList] = WidgetPreviewKind.QuoteRangeList,
-            [WidgetKeys.OptionBuyProfitChart] = WidgetPreviewKind.OptionBuyProfitChart,
-            [WidgetKeys.OptionTQuote] = WidgetPreviewKind.OptionTQuote,
-            [WidgetKeys.OptionTargetTrendChart] = WidgetPreviewKind.OptionTargetTrendChart,
+            [WidgetKeys.QuoteRangeList] = WidgetPreviewKind.QuoteList,
+            [WidgetKeys.OptionBuyProfitChart] = WidgetPreviewKind.ProfitChart,
+            [WidgetKeys.OptionTQuote] = WidgetPreviewKind.TQuote,
+            [WidgetKeys.OptionTargetTrendChart] = WidgetPreviewKind.Candles,
             [WidgetKeys.OptionAnalysis] = WidgetPreviewKind.OptionAnalysis,
             [WidgetKeys.OptionScan] = WidgetPreviewKind.OptionAnalysis,
             [WidgetKeys.PositionAnalysis] = WidgetPreviewKind.OptionAnalysis,
-            [WidgetKeys.SectorHeatmap] = WidgetPreviewKind.SectorHeatmap,
-            [WidgetKeys.StockBidAsk] = WidgetPreviewKind.BidAskBoard,
-            [WidgetKeys.StockKeyData] = WidgetPreviewKind.StockInfo,
-            [WidgetKeys.FundsSummary] = WidgetPreviewKind.PriceVolumeStatistics,
-            [WidgetKeys.SectorConstituentGrid] = WidgetPreviewKind.StockInfo,
-            [WidgetKeys.InvestmentCalendar] = WidgetPreviewKind.StockInfo,
-            [WidgetKeys.MarketEvents] = WidgetPreviewKind.StockInfo,
-            [WidgetKeys.StockFunds] = WidgetPreviewKind.PriceVolumeStatistics,
-            [WidgetKeys.StockFinancial] = WidgetPreviewKind.KLineChart,
+            [WidgetKeys.SectorHeatmap] = WidgetPreviewKind.Heatmap,
+            [WidgetKeys.StockBidAsk] = WidgetPreviewKind.BidAsk,
+            [WidgetKeys.StockKeyData] = WidgetPreviewKind.WatchQuote,
+            [WidgetKeys.FundsSummary] = WidgetPreviewKind.TradeStats,
+            [WidgetKeys.SectorConstituentGrid] = WidgetPreviewKind.WatchQuote,
+            [WidgetKeys.InvestmentCalendar] = WidgetPreviewKind.WatchQuote,
+            [WidgetKeys.MarketEvents] = WidgetPreviewKind.WatchQuote,
+            [WidgetKeys.StockFunds] = WidgetPreviewKind.TradeStats,
+            [WidgetKeys.StockFinancial] = WidgetPreviewKind.Chart,
             [WidgetKeys.StockFinanceOverview] = WidgetPreviewKind.OptionAnalysis,
             [WidgetKeys.StockCharacterOverview] = WidgetPreviewKind.OptionAnalysis,
-            [WidgetKeys.StockCharacter] = WidgetPreviewKind.LiquidityTrap,
-            [WidgetKeys.FuturesMainInvest] = WidgetPreviewKind.MainInvest,
-            [TradeWidgetKeys.AccountOverview] = WidgetPreviewKind.AccountOverview,
-            [TradeWidgetKeys.AssetControl] = WidgetPreviewKind.AssetControl,
-            [TradeWidgetKeys.ContractControl] = WidgetPreviewKind.LiquidityTrap,
-            [WidgetKeys.FuturePosition] = WidgetPreviewKind.FuturePosition,
+            [WidgetKeys.StockCharacter] = WidgetPreviewKind.Contract,
+            [WidgetKeys.FuturesMainInvest] = WidgetPreviewKind.OrderEntry,
+            [TradeWidgetKeys.AccountOverview] = WidgetPreviewKind.Account,
+            [TradeWidgetKeys.AssetControl] = WidgetPreviewKind.Funds,
+            [TradeWidgetKeys.ContractControl] = WidgetPreviewKind.Contract,
+            [WidgetKeys.FuturePosition] = WidgetPreviewKind.Position,
             [WidgetKeys.FuturesOrderList] = WidgetPreviewKind.OrderList,
-            [WidgetKeys.FuturesTransaction] = WidgetPreviewKind.FuturesTransaction,
-            [WidgetKeys.PositionProfit] = WidgetPreviewKind.OptionBuyProfitChart,
+            [WidgetKeys.FuturesTransaction] = WidgetPreviewKind.Deals,
+            [WidgetKeys.PositionProfit] = WidgetPreviewKind.ProfitChart,
         };
 
     /// <summary>
@@ -68,13 +68,13 @@ public static class ToolboxWidgetPreviewFactory
         WidgetPreviewRenderer.Build(ResolveKind(widgetKey), isDisabled);
 
     /// <summary>
-    /// An unknown key falls back to the StockInfo preview. Matching uses the default ordinal,
+    /// An unknown key falls back to the WatchQuote (stock info) preview. Matching uses the default ordinal,
     /// case-sensitive string comparison. A null key throws ArgumentNullException from TryGetValue.
     /// </summary>
     private static WidgetPreviewKind ResolveKind(string widgetKey) =>
         KindByWidgetKey.TryGetValue(widgetKey, out var kind)
             ? kind
-            : WidgetPreviewKind.StockInfo;
+            : WidgetPreviewKind.WatchQuote;
 
     /// <summary>
     /// This is a snapshot taken once, when the type is first used. Items added to ToolboxItems

@@ -86,7 +86,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
                 {
                     // First wins per key, so a code listed under several classes keeps the class
                     // that comes earliest in this chain.
-                    _cachedModels ??= CodeDBManager.GetCodeModelsByProductClass(ProductClass.Future)
+                    _cachedModels ??= CodeDBManager.GetCodeModelsByProductClass(ProductClass.Futures)
                         .Concat(CodeDBManager.GetCodeModelsByProductClass(ProductClass.IndexFuture))
                         .Concat(CodeDBManager.GetCodeModelsByProductClass(ProductClass.Index))
                         .Concat(CodeDBManager.GetCodeModelsByProductClass(ProductClass.ForeignFuture))
@@ -162,7 +162,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
             // Index futures and indexes share a priority, so they interleave by code.
             return codeModel.ProductClass switch
             {
-                ProductClass.Future => 0,
+                ProductClass.Futures => 0,
                 ProductClass.IndexFuture => 1,
                 ProductClass.Index => 1,
                 ProductClass.ForeignFuture => 2,

@@ -128,7 +128,11 @@ public enum KeyboardElfTabKind
     Overseas,
     ForeignExchange,
     Securities,
-    Other
+    Other,
+    /// <summary>Stocks split out of Securities (equity and NEEQ markets).</summary>
+    Stock,
+    /// <summary>Exchange-traded funds split out of Securities.</summary>
+    Etf
 }
 
 /// <summary>

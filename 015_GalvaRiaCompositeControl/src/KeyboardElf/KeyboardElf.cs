@@ -65,8 +65,8 @@ public sealed class KeyboardElf : UserControl
     private const double MatchedWidthNameReserveWithoutFavorite = 48;
     private const double MatchedWidthMinimumNameWidth = 48;
     private const double SearchBoxHeight = 32;
-    private static readonly string FavoriteIconFillColorKey = GalvaRiaBrushKeys.IconSecondary;
-    private static readonly string FavoriteActiveIconFillColorKey = GalvaRiaBrushKeys.Yellow1;
+    private static readonly string FavoriteIconFillColorKey = BrushKeys.IconSecondary;
+    private static readonly string FavoriteActiveIconFillColorKey = BrushKeys.Yellow1;
     private static readonly Thickness ResultTabsMargin = new(8, 8, 10, 0);
     private static readonly Thickness ResultContentMarginWithTabs = new(0, 8, 0, 0);
     private static readonly Thickness ResultContentMarginWithoutTabs = new(0);
@@ -193,8 +193,8 @@ public sealed class KeyboardElf : UserControl
 
         ThemeMetricAutoBinder.EnableFor(this);
         GalvaRiaAutomation.SetControl(this, "键盘精灵", "搜索合约代码、名称或简称", AutomationControlType.Pane);
-        this.SetBackgroundKey(GalvaRiaBrushKeys.SurfaceTertiary);
-        this.SetBorderBrushKey(GalvaRiaBrushKeys.Border12);
+        this.SetBackgroundKey(BrushKeys.SurfaceTertiary);
+        this.SetBorderBrushKey(BrushKeys.Border12);
         this.Width = PopupWidth;
         this.Height = PopupMinHeight;
         CreateDefaultLayout();
@@ -470,7 +470,7 @@ public sealed class KeyboardElf : UserControl
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
         };
 
-        GalvaRiaIcon searchIcon = new(IconKeys.CommonSearch, GalvaRiaBrushKeys.IconSecondary, GalvaRiaBrushKeys.IconSecondary)
+        GalvaRiaIcon searchIcon = new(IconKeys.CommonSearch, BrushKeys.IconSecondary, BrushKeys.IconSecondary)
         {
             Width = 14,
             Height = 14,
@@ -494,7 +494,7 @@ public sealed class KeyboardElf : UserControl
             IsHitTestVisible = false,
             IsVisible = false,
         };
-        _searchPlaceholder.SetForegroundKey(GalvaRiaBrushKeys.TextTertiary);
+        _searchPlaceholder.SetForegroundKey(BrushKeys.TextTertiary);
         _searchPlaceholder.Opacity = 0.75;
         searchTextHost.Children.Add(_searchPlaceholder);
 
@@ -513,7 +513,7 @@ public sealed class KeyboardElf : UserControl
             Background = Brushes.Transparent,
             BorderBrush = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            Foreground = Themes.Brushes[GalvaRiaBrushKeys.TextSecondary],
+            Foreground = Themes.Brushes[BrushKeys.TextSecondary],
         };
         _searchBox.Classes.Add("KeyboardElfSearch");
         GalvaRiaAutomation.SetControl(_searchBox, "合约搜索", "输入代码、名称或简称搜索合约", AutomationControlType.Edit);
@@ -547,7 +547,7 @@ public sealed class KeyboardElf : UserControl
             Width = ResultIconSlotWidth / 2,
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
-            Foreground = Themes.Brushes[GalvaRiaBrushKeys.TextTertiary],
+            Foreground = Themes.Brushes[BrushKeys.TextTertiary],
             IsVisible = false,
             IsTabStop = false,
             Content = new FxBorder
@@ -555,11 +555,11 @@ public sealed class KeyboardElf : UserControl
                 Width = 18,
                 Height = 18,
                 CornerRadius = new CornerRadius(9),
-                Background = GetOpacityBrush(GalvaRiaBrushKeys.TextPrimary, 0.08, GalvaRiaBrushKeys.SurfacePrimary),
+                Background = GetOpacityBrush(BrushKeys.TextPrimary, 0.08, BrushKeys.SurfacePrimary),
                 Child = new GalvaRiaIcon(
                     IconKeys.CommonClose,
-                    GalvaRiaBrushKeys.IconSecondary,
-                    GalvaRiaBrushKeys.IconPrimary)
+                    BrushKeys.IconSecondary,
+                    BrushKeys.IconPrimary)
                 {
                     Width = 12,
                     Height = 12,
@@ -588,7 +588,7 @@ public sealed class KeyboardElf : UserControl
             IsVisible = false,
         };
         GalvaRiaAutomation.SetContent(_statusText, "搜索状态", "显示搜索、收藏或删除历史记录的操作结果", AutomationControlType.StatusBar);
-        _statusText.SetForegroundKey(GalvaRiaBrushKeys.TextTertiary);
+        _statusText.SetForegroundKey(BrushKeys.TextTertiary);
         Grid.SetRow(_statusText, 1);
         _popupRoot.Children.Add(_statusText);
 
@@ -596,7 +596,7 @@ public sealed class KeyboardElf : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
-        _recentHeaderText.SetForegroundKey(GalvaRiaBrushKeys.TextSecondary);
+        _recentHeaderText.SetForegroundKey(BrushKeys.TextSecondary);
 
         _recentHeaderHost = new FxBorder
         {
@@ -629,7 +629,7 @@ public sealed class KeyboardElf : UserControl
             ClipToBounds = true,
             IsVisible = false,
         };
-        _tabScrollViewer.SetBackgroundKey(GalvaRiaBrushKeys.Transparent);
+        _tabScrollViewer.SetBackgroundKey(BrushKeys.Transparent);
 
 
         // Shares row 2 with the recent-searches header. Tabs render only in Results mode and the
@@ -657,7 +657,7 @@ public sealed class KeyboardElf : UserControl
             ClipToBounds = true,
         };
         GalvaRiaAutomation.SetControl(_resultScrollViewer, "搜索结果列表", "使用上下方向键选择，按 Enter 确认", AutomationControlType.List);
-        _resultScrollViewer.SetBackgroundKey(GalvaRiaBrushKeys.Transparent);
+        _resultScrollViewer.SetBackgroundKey(BrushKeys.Transparent);
         _contentGrid.Children.Add(_resultScrollViewer);
 
         var emptyStatePanel = new FxStackPanel
@@ -678,7 +678,7 @@ public sealed class KeyboardElf : UserControl
             FontWeight = FontWeight.Normal,
             LineHeight = Themes.Fonts[LineHeightKeys.Height12],
         };
-        _emptyTitleText.SetForegroundKey(GalvaRiaBrushKeys.TextSecondary);
+        _emptyTitleText.SetForegroundKey(BrushKeys.TextSecondary);
         _emptyTitleText.SetFontSizeKey(FontKeys.Smallest);
         emptyStatePanel.Children.Add(_emptyTitleText);
 
@@ -688,7 +688,7 @@ public sealed class KeyboardElf : UserControl
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center,
         };
-        _emptySubtitleText.SetForegroundKey(GalvaRiaBrushKeys.TextTertiary);
+        _emptySubtitleText.SetForegroundKey(BrushKeys.TextTertiary);
         emptyStatePanel.Children.Add(_emptySubtitleText);
 
 
@@ -716,7 +716,7 @@ public sealed class KeyboardElf : UserControl
             Width = PopupWidth,
             Height = PopupMinHeight,
             Margin = new Thickness(PopupShadowPadding),
-            BorderBrush = Themes.Brushes[GalvaRiaBrushKeys.Border04],
+            BorderBrush = Themes.Brushes[BrushKeys.Border04],
             BorderThickness = new Thickness(1),
             ClipToBounds = false,
             Child = _popupRoot,
@@ -752,8 +752,8 @@ public sealed class KeyboardElf : UserControl
 
         if (_useSeamlessPlacementSurface)
         {
-            _popupBorder.SetBackgroundKey(GalvaRiaBrushKeys.SurfaceTertiary);
-            _popupBorder.SetBorderBrushKey(GalvaRiaBrushKeys.Border04);
+            _popupBorder.SetBackgroundKey(BrushKeys.SurfaceTertiary);
+            _popupBorder.SetBorderBrushKey(BrushKeys.Border04);
             _popupBorder.BorderThickness = new Thickness(1, 0, 1, 1);
             // Seamless mode drops the top border and rounds only the bottom corners, so the
             // surface continues the target above it; the vertical offset is 0 in that mode.
@@ -761,8 +761,8 @@ public sealed class KeyboardElf : UserControl
             return;
         }
 
-        _popupBorder.SetBackgroundKey(GalvaRiaBrushKeys.MenuBackground);
-        _popupBorder.SetBorderBrushKey(GalvaRiaBrushKeys.Border04);
+        _popupBorder.SetBackgroundKey(BrushKeys.MenuBackground);
+        _popupBorder.SetBorderBrushKey(BrushKeys.Border04);
         _popupBorder.BorderThickness = new Thickness(1);
         ApplyPopupCornerRadius();
     }
@@ -1367,14 +1367,14 @@ public sealed class KeyboardElf : UserControl
                 _searchChrome.BorderThickness = new Thickness(0);
                 return;
             }
-            string borderKey = GalvaRiaBrushKeys.Border04;
+            string borderKey = BrushKeys.Border04;
             bool isActive = isFocused || _searchVisualState is SearchVisualState.Awakened or SearchVisualState.Typing;
             if (isActive)
             {
-                borderKey = GalvaRiaBrushKeys.BorderActive;
+                borderKey = BrushKeys.BorderActive;
             }
 
-            string backgroundKey = GalvaRiaBrushKeys.SurfacePrimary;
+            string backgroundKey = BrushKeys.SurfacePrimary;
             _searchChrome.BorderBrush = Themes.Brushes[borderKey];
             _searchChrome.Background = Themes.Brushes[backgroundKey];
         }
@@ -2035,7 +2035,7 @@ public sealed class KeyboardElf : UserControl
         TextBlock titleBlock,
         string text,
         string keyword,
-        string defaultBrushKey = GalvaRiaBrushKeys.TextSecondary)
+        string defaultBrushKey = BrushKeys.TextSecondary)
     {
         titleBlock.Inlines?.Clear();
         if (string.IsNullOrWhiteSpace(text))
@@ -2073,7 +2073,7 @@ public sealed class KeyboardElf : UserControl
 
             titleBlock.Inlines?.Add(new Run(text.Substring(matchIndex, keyword.Length))
             {
-                Foreground = Themes.Brushes[GalvaRiaBrushKeys.TextBrand],
+                Foreground = Themes.Brushes[BrushKeys.TextBrand],
                 FontWeight = FontWeight.Medium,
             });
 
@@ -2214,50 +2214,50 @@ public sealed class KeyboardElf : UserControl
             KeyboardElfTabKind.Futures => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.Yellow1,
-                GalvaRiaBrushKeys.Yellow7,
-                GalvaRiaBrushKeys.Yellow10,
+                BrushKeys.Yellow1,
+                BrushKeys.Yellow7,
+                BrushKeys.Yellow10,
                 FontWeight.Normal),
             KeyboardElfTabKind.Options => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.Red1,
-                GalvaRiaBrushKeys.Red7,
-                GalvaRiaBrushKeys.Red10,
+                BrushKeys.Red1,
+                BrushKeys.Red7,
+                BrushKeys.Red10,
                 FontWeight.Normal),
             KeyboardElfTabKind.Arbitrage => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.BrandBlue1,
-                GalvaRiaBrushKeys.BrandBlue7,
-                GalvaRiaBrushKeys.BrandBlue10,
+                BrushKeys.BrandBlue1,
+                BrushKeys.BrandBlue7,
+                BrushKeys.BrandBlue10,
                 FontWeight.Normal),
             KeyboardElfTabKind.Overseas => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.Green1,
-                GalvaRiaBrushKeys.Green7,
-                GalvaRiaBrushKeys.Green10,
+                BrushKeys.Green1,
+                BrushKeys.Green7,
+                BrushKeys.Green10,
                 FontWeight.Normal),
             KeyboardElfTabKind.ForeignExchange => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.Cyan1,
-                GalvaRiaBrushKeys.Cyan7,
-                GalvaRiaBrushKeys.Cyan10,
+                BrushKeys.Cyan1,
+                BrushKeys.Cyan7,
+                BrushKeys.Cyan10,
                 FontWeight.Normal),
             KeyboardElfTabKind.Securities => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.Purple1,
-                GalvaRiaBrushKeys.Purple7,
-                GalvaRiaBrushKeys.Purple10,
+                BrushKeys.Purple1,
+                BrushKeys.Purple7,
+                BrushKeys.Purple10,
                 FontWeight.Normal),
             _ => CreateTag(
                 tagText,
                 width,
-                GalvaRiaBrushKeys.TextTertiary,
-                GalvaRiaBrushKeys.TextTertiary,
+                BrushKeys.TextTertiary,
+                BrushKeys.TextTertiary,
                 0.05,
                 FontWeight.Normal),
         };
@@ -2268,9 +2268,9 @@ public sealed class KeyboardElf : UserControl
         return CreateTag(
             text,
             MeasureTagWidth(text, 18),
-            GalvaRiaBrushKeys.BrandBlue1,
-            GalvaRiaBrushKeys.BrandBlue7,
-            GalvaRiaBrushKeys.BrandBlue10,
+            BrushKeys.BrandBlue1,
+            BrushKeys.BrandBlue7,
+            BrushKeys.BrandBlue10,
             FontWeight.Normal);
     }
 
@@ -2305,7 +2305,7 @@ public sealed class KeyboardElf : UserControl
         };
         tag.SetForegroundKey(foregroundBrushKey);
         tag.SetBorderBrushKey(borderBrushKey);
-        tag.Background = GetOpacityBrush(borderBrushKey, opacity, GalvaRiaBrushKeys.SurfacePrimary);
+        tag.Background = GetOpacityBrush(borderBrushKey, opacity, BrushKeys.SurfacePrimary);
         return tag;
     }
 
@@ -2449,7 +2449,7 @@ public sealed class KeyboardElf : UserControl
         // The flag is the current state, so true means the item is being removed.
         return isFavorite
             ? watchListService.RemoveAsync(security)
-            : watchListService.AddAsync(security, WatchListType.My);
+            : watchListService.AddAsync(security, WatchListType.StockWatchList);
     }
 
     private void ApplyFavoriteCacheMutation(string key, bool isFavorite)
@@ -2534,7 +2534,7 @@ public sealed class KeyboardElf : UserControl
             HoverBackground = Brushes.Transparent,
             NormalBorderBrush = Brushes.Transparent,
             HoverBorderBrush = Brushes.Transparent,
-            Foreground = Themes.Brushes[GalvaRiaBrushKeys.TextTertiary],
+            Foreground = Themes.Brushes[BrushKeys.TextTertiary],
             Opacity = 0,
             IsTabStop = false,
             Content = new FxBorder
@@ -2542,11 +2542,11 @@ public sealed class KeyboardElf : UserControl
                 Width = 16,
                 Height = 16,
                 CornerRadius = new CornerRadius(8),
-                Background = GetOpacityBrush(GalvaRiaBrushKeys.TextPrimary, 0.08, GalvaRiaBrushKeys.SurfacePrimary),
+                Background = GetOpacityBrush(BrushKeys.TextPrimary, 0.08, BrushKeys.SurfacePrimary),
                 Child = new GalvaRiaIcon(
                     IconKeys.CommonClose,
-                    GalvaRiaBrushKeys.IconSecondary,
-                    GalvaRiaBrushKeys.IconPrimary)
+                    BrushKeys.IconSecondary,
+                    BrushKeys.IconPrimary)
                 {
                     Width = 12,
                     Height = 12,
@@ -2778,7 +2778,7 @@ public sealed class KeyboardElf : UserControl
             // Selected or hovered rows switch the name to the hover brush and medium weight. The
             // runs are rebuilt and the width re-measured, because the weight changes the text
             // width.
-            string textBrushKey = isHighlightActive ? GalvaRiaBrushKeys.TextHover : GalvaRiaBrushKeys.TextSecondary;
+            string textBrushKey = isHighlightActive ? BrushKeys.TextHover : BrushKeys.TextSecondary;
             rowState.NameBlock.FontWeight = isHighlightActive ? FontWeight.Medium : FontWeight.Normal;
             string primaryText = GetResultPrimaryDisplayText(rowState.Item);
             ConfigureHighlightedRuns(rowState.NameBlock, primaryText, _searchCoordinator.CurrentKeyword, textBrushKey);
@@ -2788,13 +2788,13 @@ public sealed class KeyboardElf : UserControl
         if (isSelected)
         {
             // Selection takes precedence over hover for the background.
-            row.Background = Themes.Brushes[GalvaRiaBrushKeys.SurfaceActive];
+            row.Background = Themes.Brushes[BrushKeys.SurfaceActive];
             row.BorderBrush = Brushes.Transparent;
             return;
         }
 
         row.Background = isHovered
-            ? Themes.Brushes[GalvaRiaBrushKeys.SurfaceHover]
+            ? Themes.Brushes[BrushKeys.SurfaceHover]
             : Brushes.Transparent;
         row.BorderBrush = Brushes.Transparent;
     }
@@ -3004,7 +3004,7 @@ public sealed class KeyboardElf : UserControl
         return securityGrid.GridBlock == Blocks.my_favourite
                || (securityGrid is IPaintGridBusinessConfig businessConfig
                    && businessConfig.CurrentSecurityGridConfig is not null
-               && businessConfig.CurrentSecurityGridConfig.CurrentWatchListType != WatchListType.Invalid);
+               && businessConfig.CurrentSecurityGridConfig.CurrentWatchListType != WatchListType.None);
     }
 
     private static ResultRowState TryGetRowState(Visual control)
@@ -3436,7 +3436,7 @@ public sealed class KeyboardElf : UserControl
     {
         return control is null
             ? "none"
-            : FormattableString.Invariant(
+            : string.Create(CultureInfo.InvariantCulture,
                 $"{control.GetType().Name};attached={control.IsAttachedToVisualTree()};" +
                 $"visible={control.IsEffectivelyVisible};opacity={control.Opacity:F2};bounds={control.Bounds};" +
                 $"desired={control.DesiredSize};measureValid={control.IsMeasureValid};" +

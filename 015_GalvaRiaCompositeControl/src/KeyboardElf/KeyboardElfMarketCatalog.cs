@@ -71,7 +71,8 @@ internal sealed class KeyboardElfMarketCatalog(IQuoteDataCore quotes, Func<DateT
                     markets.ToList(),
                     0,
                     -1,
-                    QuoteFields.security_name)
+                    QuoteFields.security_name,
+                    SortOrder.Ascending)
                 .WaitAsync(token)
                 .ConfigureAwait(false);
             if (batch != null && !batch.IsBad)
@@ -108,7 +109,7 @@ internal sealed class KeyboardElfMarketCatalog(IQuoteDataCore quotes, Func<DateT
             try
             {
                 var batch = await bcq!
-                    .RequestMarketSecurityListV2(market, 0, -1, QuoteFields.security_name)
+                    .RequestMarketSecurityListV2(market, 0, -1, QuoteFields.security_name, SortOrder.Ascending)
                     .WaitAsync(token)
                     .ConfigureAwait(false);
                 // A null batch is treated as an empty success and still counts the market as

@@ -90,7 +90,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
             if (String.IsNullOrWhiteSpace(item.Name))
                 item.Name = item.DisplayCode;
 
-            if (item.ProductClass == ProductClass.Unknown)
+            if (item.ProductClass == ProductClass.None)
                 item.ProductClass = InferProductClass(item.Market);
 
             // Category is always recomputed, so any value set by the caller is replaced.
@@ -241,16 +241,16 @@ namespace GalvaRia.CompositeControl.KeyboardElf
         {
             // Only option, arbitrage and futures markets are inferred. Everything else stays
             // Unknown, and Classify then relies on its own market checks.
-            if (MarketExtension.IsOption(market))
-                return market.IsStockOption() ? ProductClass.StockOption : ProductClass.CommodityOption;
+            if (MarketTypeExtension.IsOption(market))
+                return market.IsStockOption() ? ProductClass.StockOption : ProductClass.Option;
 
-            if (MarketExtension.IsArbitrageMarket(market))
+            if (MarketTypeExtension.IsArbitrageMarket(market))
                 return ProductClass.Arbitrage;
 
             if (IsFutureCategory(market))
                 return ProductClass.Futures;
 
-            return ProductClass.Unknown;
+            return ProductClass.None;
         }
 
         private static readonly KeyboardElfTabKind[] SearchTabOrder =
@@ -267,7 +267,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
         private static KeyboardElfTabKind Classify(Market market, ProductClass productClass)
         {
             if (productClass == ProductClass.StockOption
-                || productClass == ProductClass.CommodityOption
+                || productClass == ProductClass.Option
                 || market.IsOption())
                 return KeyboardElfTabKind.Options;
 

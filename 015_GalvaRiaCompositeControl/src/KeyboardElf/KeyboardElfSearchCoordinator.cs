@@ -37,6 +37,12 @@ namespace GalvaRia.CompositeControl.KeyboardElf
         public KeyboardElfTabKind? PreferredSearchTab { get; set; }
 
         /// <summary>
+        /// ServerOnly leaves the local provider out of keyword searches; history still comes from
+        /// it.
+        /// </summary>
+        public GalvaRia.Interface.Selection.KeyboardElfSearchSourceMode SourceMode { get; set; }
+
+        /// <summary>
         /// A non-empty keyword equal to the current one, ignoring case, with results already held
         /// can be redrawn from BuildCurrentSearchState without a new query.
         /// </summary>
@@ -116,7 +122,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
                 // Both sources run at once. Each one turns its own failures into an empty list, so
                 // one failing source does not hide the other's results.
                 Task<List<KeyboardElfItem>> localTask = SearchSourceAsync(
-                    _dataProvider == null
+                    _dataProvider == null || SourceMode == GalvaRia.Interface.Selection.KeyboardElfSearchSourceMode.ServerOnly
                         ? null
                         : () => _dataProvider.SearchAsync(normalizedKeyword, SearchCount),
                     "local",

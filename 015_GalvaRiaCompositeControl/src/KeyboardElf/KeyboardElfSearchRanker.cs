@@ -38,7 +38,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
                     // If the match came from a previous name, ordering by spelling uses that
                     // name's spelling rather than the current one.
                     string sortPinyin = match.PreviousName != null
-                        ? KeyboardElfPresentation.ResolveNameSpelling(match.PreviousName).Pinyin
+                        ? KeyboardElfPresentation.ResolveNameSpelling(match.PreviousName).FirstSpell
                         : item.Pinyin;
                     return (Item: item, Match: match, SortCode: ComparableCode(item, inputKind), SortPinyin: SortText(sortPinyin));
                 })
@@ -271,7 +271,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
             }
 
             ConsiderCode(item.CodeText);
-            if (item.Code.IsGood() &&
+            if (Code.IsGood(item.Code) &&
                 !string.Equals(item.CodeText, item.Code.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 ConsiderCode(item.Code.ToString());

@@ -117,7 +117,7 @@ public sealed class QuoteContractDataProvider : IKeyboardElfDataProvider, IKeybo
                 }
             }
             else if (text.Length > 1
-                && contract.Exchange == Exchange_F.EXNM_DCE
+                && contract.Exchange == Exchange_F.DCE
                 && contract.ProductClass == ProductClass.Futures
                 && !string.IsNullOrWhiteSpace(contract.DisplayCode)
                 && contract.DisplayCode.Contains(text, StringComparison.OrdinalIgnoreCase)
@@ -291,7 +291,7 @@ public sealed class QuoteContractDataProvider : IKeyboardElfDataProvider, IKeybo
     {
         // DCE 期货优先使用 DisplayCode，其他优先使用 Symbol，
         // 为空时回退到另一个。
-        if (contract.Exchange == Exchange_F.EXNM_DCE && contract.ProductClass == ProductClass.Futures)
+        if (contract.Exchange == Exchange_F.DCE && contract.ProductClass == ProductClass.Futures)
         {
             return contract.DisplayCode ?? contract.Symbol ?? string.Empty;
         }

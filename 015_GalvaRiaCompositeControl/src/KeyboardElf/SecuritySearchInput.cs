@@ -10,7 +10,7 @@ public sealed class SecuritySearchInput : FxTextBox
 {
     public SecuritySearchInput()
     {
-        Variant = FxTextBoxVariant.Inline;
+        Variant = FxTextBoxVariant.Default;
         HorizontalAlignment = HorizontalAlignment.Stretch;
         VerticalContentAlignment = VerticalAlignment.Center;
     }

@@ -26,7 +26,7 @@ public static class PlotRenderPrimitives
         {
             ctx.BeginFigure(points[0], isFilled: false);
             for (int i = 1; i < points.Count; i++)
-                ctx.LineTo(points[i], isSmoothJoin: true); // 平滑连接折线段
+                ctx.LineTo(points[i]); // 连接折线段
             ctx.EndFigure(isClosed: false);
         }
         dc.DrawGeometry(null, pen, geo); // 无填充，仅描边
@@ -48,8 +48,8 @@ public static class PlotRenderPrimitives
             // from there, which is why the sign-coloured area clips each half.
             ctx.BeginFigure(new Point(points[0].X, baseY), isFilled: true); // 基线起点
             foreach (var p in points)
-                ctx.LineTo(p, isSmoothJoin: true); // 连结数据点形成封闭区域上边界
-            ctx.LineTo(new Point(points[^1].X, baseY), isSmoothJoin: true); // 末点回到基线
+                ctx.LineTo(p); // 连结数据点形成封闭区域上边界
+            ctx.LineTo(new Point(points[^1].X, baseY)); // 末点回到基线
             ctx.EndFigure(isClosed: true);
         }
 

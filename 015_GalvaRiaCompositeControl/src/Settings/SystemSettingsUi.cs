@@ -156,7 +156,7 @@ namespace GalvaRia.CompositeControl.Settings
             FxButton button = new FxButton();
             button.Content = text;
             button.Variant = primary ? GalvaRiaButtonVariant.Primary : GalvaRiaButtonVariant.Secondary;
-            button.Size = GalvaRiaControlSize.Sm;
+            button.Size = GalvaRiaControlSize.Small;
             button.Width = 84;
             button.HorizontalContentAlignment = HorizontalAlignment.Center;
             button.VerticalContentAlignment = VerticalAlignment.Center;

@@ -926,7 +926,7 @@ namespace GalvaRia.CompositeControl.TradeControl
             var button = new FxButton
             {
                 Variant = GalvaRiaButtonVariant.Ghost,
-                Size = GalvaRiaControlSize.Sm,
+                Size = GalvaRiaControlSize.Small,
                 Content = new FxBorder
                 {
                     Width = TrailingButtonVisualSize,

@@ -24,9 +24,9 @@ namespace GalvaRia.CompositeControl.TradeControl;
 
 public class PriceInputField : UserControl
 {
-    private static readonly OrderType[] SpecialPriceTypes = new[] { OrderType.Last, OrderType.Opponent, OrderType.Market, OrderType.BestFive, OrderType.MidPrice };
-    private static readonly OrderType[] SpecialPriceTypesWithoutMiddle = Array.FindAll(SpecialPriceTypes, (type) => type != OrderType.MidPrice);
-    private static readonly OrderType[] SelectablePriceTypes = new[] { OrderType.Last, OrderType.Opponent, OrderType.Market, OrderType.BestFive, OrderType.MidPrice };
+    private static readonly OrderType[] SpecialPriceTypes = new[] { OrderType.Last, OrderType.CounterParty, OrderType.Market, OrderType.Best, OrderType.Middle };
+    private static readonly OrderType[] SpecialPriceTypesWithoutMiddle = Array.FindAll(SpecialPriceTypes, (type) => type != OrderType.Middle);
+    private static readonly OrderType[] SelectablePriceTypes = new[] { OrderType.Last, OrderType.CounterParty, OrderType.Market, OrderType.Best, OrderType.Middle };
     private const double FieldLabelWidth = 64;
     private const double TypePopupMinWidth = 324;
     private const double TypePopupCardHeight = 24.0;
@@ -65,7 +65,7 @@ public class PriceInputField : UserControl
     private bool _pointerPressedInsidePopup;
     private bool _isEditingActive;
     private string _normalBackgroundBrushKey = "Brush.SurfaceQuinary";
-    private OrderType _selectedPriceType = OrderType.Unknown;
+    private OrderType _selectedPriceType = OrderType.Limit;
     private bool _isSpecialPriceMode;
     private bool _isPriceInvalid;
     private const string TickInvalidTipText = "委托价格应为最小变动价位的整数倍";
@@ -273,12 +273,12 @@ public class PriceInputField : UserControl
     /// A copy is returned so callers cannot change the shared array.
     /// </summary>
     internal static OrderType[] GetSelectablePriceTypes(bool allowMiddlePrice)
-        => allowMiddlePrice ? (OrderType[])SelectablePriceTypes.Clone() : Array.FindAll(SelectablePriceTypes, (type) => type != OrderType.MidPrice);
+        => allowMiddlePrice ? (OrderType[])SelectablePriceTypes.Clone() : Array.FindAll(SelectablePriceTypes, (type) => type != OrderType.Middle);
 
     public static string GetPriceTypeDisplayText(OrderType orderType) => orderType switch
     {
         OrderType.Market => MarketOrderDisplayText,
-        OrderType.MidPrice => "中间价",
+        OrderType.Middle => "中间价",
         _ => orderType.GetEnumDescription()
     };
 
@@ -288,13 +288,13 @@ public class PriceInputField : UserControl
     public (OrderType PriceType, decimal PriceValue) GetPriceInfo()
         => _isSpecialPriceMode
             ? (_selectedPriceType, 0)
-            : (OrderType.Unknown, _value);
+            : (OrderType.Limit, _value);
 
     public void SetPriceType(OrderType orderType)
     {
         // Without mid-price support, a MidPrice request is served as Opponent.
-        if (!_allowMiddlePrice && orderType == OrderType.MidPrice) orderType = OrderType.Opponent;
-        if (orderType == OrderType.Unknown)
+        if (!_allowMiddlePrice && orderType == OrderType.Middle) orderType = OrderType.CounterParty;
+        if (orderType == OrderType.Limit)
         {
             ExitSpecialMode();
             return;
@@ -581,13 +581,13 @@ public class PriceInputField : UserControl
     private void ExitSpecialMode()
     {
         _isSpecialPriceMode = false;
-        _selectedPriceType = OrderType.Unknown;
+        _selectedPriceType = OrderType.Limit;
         _typeLabel.IsVisible = false;
         _box.IsVisible = true;
         UpdateTypeSelectionVisual();
         SetBoxText(_value);
         EvaluateValidation(_value);
-        PriceTypeChanged?.Invoke(OrderType.Unknown);
+        PriceTypeChanged?.Invoke(OrderType.Limit);
     }
 
     private void RestoreSpecialPriceToLimitMode(bool openTypePopupAfterRestore = false)
@@ -668,8 +668,8 @@ public class PriceInputField : UserControl
 
         var row = new FxGrid();
         // The label and gap columns collapse to zero width when no label is given.
-        row.ColumnDefinitions.Add(new ColumnDefinition(hasInnerLabel ? FieldLabelWidth : 0));           // 0: label
-        row.ColumnDefinitions.Add(new ColumnDefinition(hasInnerLabel ? ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.MarginLg) : 0)); // 1: gap
+        row.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(hasInnerLabel ? FieldLabelWidth : 0)));           // 0: label
+        row.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(hasInnerLabel ? ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.MarginLg) : 0))); // 1: gap
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star) { MinWidth = 0 });              // 2: text
         row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));                               // 3: stepper button column
         // The gap width is recomputed when theme metrics change.

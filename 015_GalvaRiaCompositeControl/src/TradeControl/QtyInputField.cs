@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalvaRia.UI;
@@ -207,7 +208,7 @@ public class QtyInputField : UserControl
         _card = new FxBorder { Height = 36 };
         _card.SetControl(BuildAutomationName(label, "数量输入框"), "输入下单手数，支持预设手数和步进调整",
             AutomationControlType.Edit);
-        _card.SetThemeKeys(backgroundKey: "Brush.SurfaceQuinary");
+        _card.WithBackgroundKey("Brush.SurfaceQuinary");
         FxComponentThemeBinder.PreserveComponentProperty(_card, Border.BorderBrushProperty);
         _card.BindThemeTokens(() => _card.BorderBrush = Themes.Brushes["BorderBrush"]);
         _card.SetBorderThicknessMetric(ComponentMetricKeys.BorderSm);
@@ -230,7 +231,7 @@ public class QtyInputField : UserControl
             IsVisible = !string.IsNullOrEmpty(label),
             FontWeight = FontWeight.Normal,
             VerticalAlignment = VerticalAlignment.Center
-        }.SetThemeKeys(foregroundKey: "TextSecondaryBrush", fontSizeKey: FontKeys.Smaller);
+        }.WithForegroundKey("TextSecondaryBrush").WithFontSizeKey(FontKeys.Smaller);
         Grid.SetColumn(labelText, 0);
 
         _box = new FxTextBox
@@ -389,8 +390,8 @@ public class QtyInputField : UserControl
             Child = outer
         };
         _popupContent.SetPaddingMetrics(ComponentMetricKeys.PaddingLg, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingLg, ComponentMetricKeys.PaddingSm);
-        _popupContent.SetThemeKeys(backgroundKey: "Brush.SurfaceTertiary");
-        _popupContent.SetThemeKeys(borderBrushKey: "Brush.Border04");
+        _popupContent.WithBackgroundKey("Brush.SurfaceTertiary");
+        _popupContent.WithBorderBrushKey("Brush.Border04");
         _popupContent.BorderThickness = new Thickness(1);
         _popupContent.SetCornerRadiusMetric(ComponentMetricKeys.RadiusLg);
 
@@ -444,7 +445,7 @@ public class QtyInputField : UserControl
         };
         divider.BindThemeTokens(() => divider.Width =
             ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.BorderSm));
-        divider.SetThemeKeys(backgroundKey: "Brush.Divider08");
+        divider.WithBackgroundKey("Brush.Divider08");
         return divider;
     }
 
@@ -536,7 +537,7 @@ public class QtyInputField : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Center,
             TextAlignment = TextAlignment.Center
-        }.SetThemeKeys(foregroundKey: "Brush.TextPrimary", fontSizeKey: FontKeys.Smaller);
+        }.WithForegroundKey("Brush.TextPrimary").WithFontSizeKey(FontKeys.Smaller);
     }
 
     private static Border CreatePresetCard(TextBlock content)
@@ -546,7 +547,7 @@ public class QtyInputField : UserControl
             Cursor = new Cursor(StandardCursorType.Hand),
             Child = content
         };
-        card.SetThemeKeys(backgroundKey: "Brush.SurfaceTertiary");
+        card.WithBackgroundKey("Brush.SurfaceTertiary");
         card.SetCornerRadiusMetric(ComponentMetricKeys.RadiusXs);
         card.SetPaddingMetrics(ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm);
         card.PointerEntered += (_, _) =>
@@ -722,7 +723,7 @@ public class QtyInputField : UserControl
     static Canvas BuildArrow(bool pointUp, string brushKey)
     {
         var canvas = new Canvas { Width = 7, Height = 4 };
-        var path = new Path
+        var path = new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse(pointUp ? "M 3.5,0 L 7,4 L 0,4 Z" : "M 0,0 L 7,0 L 3.5,4 Z")
         };

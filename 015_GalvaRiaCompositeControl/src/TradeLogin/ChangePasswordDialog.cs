@@ -27,8 +27,7 @@ public sealed class ChangePasswordDialog : GalvaRiaModalDialogWindow
             DialogWidth,
             DialogHeight,
             false,
-            GalvaRiaWindowCloseMode.HideOnly,
-            showCloseButton: true)
+            GalvaRiaWindowCloseMode.Hide)
     {
         // These checks run after the base constructor has already received title.
         ArgumentException.ThrowIfNullOrWhiteSpace(title);
@@ -41,7 +40,7 @@ public sealed class ChangePasswordDialog : GalvaRiaModalDialogWindow
         Height = double.NaN;
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        AllowWindowResize = false;
+        CanResize = false;
 
         // The content closes the dialog itself after a delay, because CloseOnConfirmSuccess is
         // false.
@@ -51,7 +50,7 @@ public sealed class ChangePasswordDialog : GalvaRiaModalDialogWindow
             GalvaRiaModalDialogFooterConfig.CreatePrimaryOnly(
                 "确认修改",
                 content => (content as ChangePasswordDialogContent)?.ConfirmButtonText ?? "确认修改",
-                controlSize: GalvaRiaControlSize.Small,
+                buttonSize: GalvaRiaControlSize.Small,
                 buttonHeight: ConfirmButtonHeight,
                 buttonMinWidth: 84),
             dialogContent);
@@ -268,20 +267,13 @@ public sealed class ChangePasswordDialog : GalvaRiaModalDialogWindow
 
         private static TradePasswordInputField CreateDialogPasswordField(string placeholderText)
         {
+            // The field has no knobs for placeholder offset, eye margin, glyph scale/baseline or
+            // focus-only background; focus keeps the normal background, which is what was asked.
             return new TradePasswordInputField(
-                height: PasswordFieldHeight,
+                inputHeight: PasswordFieldHeight,
                 placeholderText: placeholderText,
-                placeholderVerticalOffset: 0d,
-                customEyeButtonMargin: new Thickness(8),
-                fontSize: Themes.Fonts[FontKeys.Smaller],
-                passwordCharAlternateFont: null,
-                passwordCharGlyphScale: 14,
-                passwordCharBaselineOffset: 14,
-                selectBackgroundOnFocus: true,
-                restoreBackgroundOnLostFocus: true,
-                normalBackgroundBrushKey: "Brush.SurfaceQuaternary",
-                focusBackgroundBrushKey: "Brush.SurfaceQuaternary",
-                useSingleTextBlockRenderer: true);
+                textFontSize: Themes.Fonts[FontKeys.Smaller],
+                backgroundKey: "Brush.SurfaceQuaternary");
         }
 
         /// <summary>

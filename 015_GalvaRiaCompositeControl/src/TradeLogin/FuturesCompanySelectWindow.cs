@@ -124,9 +124,9 @@ namespace GalvaRia.CompositeControl.TradeLogin
 
         public FuturesCompanySelectWindow(ITradeHelper tradeHelper)
             : base("选择期货公司",
+                  null,
                   width: DialogWidth,
-                  height: DialogHeight,
-                  closeWithOwner: false)
+                  height: DialogHeight)
         {
             _tradeHelper = tradeHelper ?? throw new ArgumentNullException(nameof(tradeHelper));
             ThemeMetricAutoBinder.EnableFor(this);
@@ -683,7 +683,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
                 Height = ButtonHeight,
                 MinHeight = ButtonHeight,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                Variant = FxToggleButtonVariant.Normal,
+                Variant = FxToggleButtonVariant.Toggle,
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(12, 4),
                 BorderThickness = new Thickness(0),
@@ -1101,7 +1101,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
                 Width = CounterPopupButtonWidth,
                 Height = CounterPopupButtonHeight,
                 MinHeight = CounterPopupButtonHeight,
-                Variant = GalvaRiaButtonVariant.None,
+                Variant = GalvaRiaButtonVariant.Default,
                 BorderThickness = new Thickness(0.5),
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(CounterPopupButtonHorizontalPadding, 0),

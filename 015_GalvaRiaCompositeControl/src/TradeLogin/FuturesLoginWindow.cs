@@ -1015,7 +1015,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
             _forgotPasswordLink = new FxButton
             {
                 Content = "忘记账号/密码",
-                Variant = GalvaRiaButtonVariant.Text,
+                Variant = GalvaRiaButtonVariant.TextPrimary,
                 VerticalAlignment = VerticalAlignment.Center
             };
             _forgotPasswordLink.Bind(
@@ -1233,7 +1233,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
 
         private static string BuildOpenAccountPageUrl()
         {
-            return Http.HttpEndpoints.Resolve(Http.UrlType.FutureKhh);
+            return Http.HttpEndpoints.Resolve(Http.UrlType.UrlAccountOpen);
         }
 
         private Control BuildLoginBtn()
@@ -1278,7 +1278,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
                     CompanyName = "模拟交易",
                     CounterList = new List<Counter>
                     {
-                        new Counter { CounterID = 1, CounterName = "模拟交易", CounterType = CounterType.MoNi, ApiInfos = new List<ApiInfo>() }
+                        new Counter { CounterID = 1, CounterName = "模拟交易", CounterType = CounterType.Simulation, ApiInfos = new List<ApiInfo>() }
                     }
                 });
             }

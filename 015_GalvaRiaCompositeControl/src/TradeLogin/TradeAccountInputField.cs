@@ -253,7 +253,7 @@ public class TradeAccountInputField : UserControl
 
 		_dropdownButton = new FxButton
 		{
-			Size = GalvaRiaControlSize.Sm,
+			Size = GalvaRiaControlSize.Small,
 			Width = 14,
 			Height = 14,
 			Cursor = new Cursor(StandardCursorType.Hand),

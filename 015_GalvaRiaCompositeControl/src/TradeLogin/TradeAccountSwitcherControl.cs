@@ -1117,8 +1117,8 @@ namespace GalvaRia.CompositeControl.TradeLogin
 
         /// <summary>
         /// The opening flag is raised first, so IsTradeLoginActive stays true between the request
-        /// and the window being tracked. A FuturesLoginWindow is shown modeless, and the window
-        /// returned by ShowOrActivateDetachedModeless is tracked rather than win. Modal windows are
+        /// and the window being tracked. A FuturesLoginWindow is shown modeless, and
+        /// that window (shown or brought to front by ShowDetachedModeless) is tracked. Modal windows are
         /// tracked before the await, so LoginSuccess is handled while they are open.
         /// </summary>
         private async void ShowWindow(Window win)
@@ -1133,7 +1133,9 @@ namespace GalvaRia.CompositeControl.TradeLogin
                 {
                     if (win is FuturesLoginWindow futuresLoginWindow)
                     {
-                        shownWindow = futuresLoginWindow.ShowOrActivateDetachedModeless(owner);
+                        // ShowDetachedModeless brings an already visible instance to the front instead of showing it again.
+                        futuresLoginWindow.ShowDetachedModeless(owner);
+                        shownWindow = futuresLoginWindow;
                         TrackTradeLoginWindow(shownWindow);
                         return;
                     }

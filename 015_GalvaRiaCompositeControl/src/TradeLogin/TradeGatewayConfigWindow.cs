@@ -58,7 +58,7 @@ public class TradeGatewayConfigWindow : GalvaRiaModalDialogWindow
     private int _selectedApiId;
 
     public TradeGatewayConfigWindow(Counter counter, ApiInfo? currentApi, ITradeGatewaySpeedTestService tradeGatewaySpeedTestService)
-        : base("交易网关配置", width: DialogWidth, height: DialogHeight, resizable: false)
+        : base("交易网关配置", null, width: DialogWidth, height: DialogHeight, canResize: false)
     {
         _counter = counter;
         _tradeGatewaySpeedTestService = tradeGatewaySpeedTestService;

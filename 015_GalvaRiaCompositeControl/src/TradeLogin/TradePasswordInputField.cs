@@ -366,7 +366,7 @@ public class TradePasswordInputField : UserControl
         var actualEyeWidth = _useFigmaEyeIcon ? _eyeIconSize : eyeButtonWidth;
         _eyeBtn = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Outlined,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Width = actualEyeWidth,
             Height = _eyeIconSize,
             Padding = new Thickness(0),

@@ -65,9 +65,8 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
         ConfigureStandardDialogContent(dialogContent, GalvaRiaModalDialogFooterConfig.CreatePrimaryStretch(
             "登录",
             static dialogContent => (dialogContent as TradePasswordDialogContent)?.LoginButtonText ?? "登录",
-            hasNegativeButton: false,
-            size: GalvaRiaControlSize.Default,
-            minHeight: TradePasswordDialogContent.LoginButtonHeight),
+            buttonSize: GalvaRiaControlSize.Medium,
+            buttonHeight: TradePasswordDialogContent.LoginButtonHeight),
             dialogContent);
 
         // Escape closes the window without raising LoginSuccess.
@@ -178,12 +177,12 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
                     return false;
                 }
 
-                // The run-state check is skipped only when the trade helper reports native test
-                // speed for this counter type.
+                // The timeout retry is skipped only when the trade helper reports native test
+                // speed for this counter type (same flag as FuturesLoginWindow passes).
                 var result = await loginService.BeginLoginWithRetry(
                     account,
-                    isWriteFile: true,
-                    isCheckRunstate: !_tradeService.TradeHelperService.IsNativeTestSpeed(_counter.CounterType));
+                    checkAccess: true,
+                    isReTry: !_tradeService.TradeHelperService.IsNativeTestSpeed(_counter.CounterType));
 
                 if (!result.IsError)
                 {
@@ -218,21 +217,19 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Top
             }
-            .SetSpacingMetric(ComponentMetricKeys.GapSm); // 登录区内部：账户名 -> 密码区 -> 辅助行
+            .WithSpacingMetric(ComponentMetricKeys.GapSm); // 登录区内部：账户名 -> 密码区 -> 辅助行
 
             var formStack = new FxStackPanel
             {
                 Orientation = Orientation.Vertical,
                 HorizontalAlignment = HorizontalAlignment.Stretch
-            }.SetSpacingMetric(ComponentMetricKeys.GapXs); // 密码区内部：账户名 -> 密码输入框
+            }.WithSpacingMetric(ComponentMetricKeys.GapXs); // 密码区内部：账户名 -> 密码输入框
             formStack.Children.Add(BuildAccountNameRow());
 
+            // The field has no corner-radius or focus-only brush parameters.
             _passwordField = new TradePasswordInputField(
                 inputHeight: PasswordInputHeight,
-                watermark: "输入交易密码",
-                cornerRadius: 0,
-                focusedBackgroundBrushKey: "Brush.SurfaceQuaternary",
-                focusedBorderBrushKey: "Brush.Border04");
+                placeholderText: "输入交易密码");
             _passwordField.PasswordChanged += () => NotifyDialogStateChanged();
             // Enter uses the same path as the footer button. The bool result is discarded because
             // closing happens through the success callback.
@@ -240,7 +237,7 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
             formStack.Children.Add(_passwordField);
 
             var formCard = new FxBorder { Child = formStack, HorizontalAlignment = HorizontalAlignment.Stretch }
-                .SetPaddingMetrics(
+                .WithPaddingMetrics(
                     ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingSm,
                     ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingSm); // 密码区横、竖内边距
             stack.Children.Add(formCard);
@@ -252,7 +249,7 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
                 Child = stack,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
-            }.SetPaddingMetrics(
+            }.WithPaddingMetrics(
                 ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, 
                 ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm); // 外圈：窗体边 -> 登录区
 
@@ -269,7 +266,7 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
                 FontWeight = FontWeight.Medium,
                 VerticalAlignment = VerticalAlignment.Center,
                 LineHeight = Fonts[LineHeightKeys.Height18]
-            }.SetForegroundKey("Brush.TextPrimary").SetFontSizeKey(FontKeys.Smaller);
+            }.WithForegroundKey("Brush.TextPrimary").WithFontSizeKey(FontKeys.Smaller);
             Grid.SetColumn(accountNameText, 0);
             accountRow.Children.Add(accountNameText);
             return accountRow;
@@ -296,7 +293,7 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
                 TextAlignment = TextAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Center,
                 LineHeight = Fonts[LineHeightKeys.Height14]
-            }.SetForegroundKey("Brush.StatusError100").SetFontSizeKey(FontKeys.Smaller);
+            }.WithForegroundKey("Brush.StatusError100").WithFontSizeKey(FontKeys.Smaller);
 
             // Visibility is decided once at build time. A null company leaves the link visible.
             var forgotLink = new FxTextBlock
@@ -307,7 +304,7 @@ public class TradePasswordLoginWindow : GalvaRiaModalDialogWindow
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
                 LineHeight = Fonts[LineHeightKeys.Height14]
-            }.SetForegroundKey("Brush.TextBrand").SetFontSizeKey(FontKeys.Smaller);
+            }.WithForegroundKey("Brush.TextBrand").WithFontSizeKey(FontKeys.Smaller);
             forgotLink.Tapped += (_, _) => _onForgotPasswordRequested();
 
             Grid.SetColumn(_errorText, 0);

@@ -16,7 +16,6 @@ using GalvaRia.Interface.Update;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.Model.Models;
-using GalvaRia.ServiceBase.Util;
 using GalvaRia.UI;
 using GalvaRia.Util;
 
@@ -875,8 +874,7 @@ namespace GalvaRia.CompositeControl.Update
                 panel,
                 GalvaRiaModalDialogFooterConfig.CreatePrimaryOnly(
                     "知道了",
-                    alignRight: false,
-                    minWidth: 84));
+                    buttonMinWidth: 84));
             await win.ShowModalDialogAsync(owner).ConfigureAwait(true);
         }
 

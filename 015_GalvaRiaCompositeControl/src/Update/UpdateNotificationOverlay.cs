@@ -255,6 +255,20 @@ public sealed class UpdateNotificationOverlay : IDisposable
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Install-result card used by UpdateFlowCoordinator. A non-null <paramref name="primary"/>
+    /// marks success and becomes the "检查更新" button; otherwise <paramref name="site"/> (if any)
+    /// becomes "前往官网". Closing runs <paramref name="alt"/>, or just dismisses the card.
+    /// </summary>
+    public Task ShowResultAsync(string title, string detail, Action? primary, Action? site, Action? alt)
+    {
+        bool success = primary is not null;
+        Action onClose = alt ?? (() => _ = DismissAsync("install-result-close"));
+        Action? action = primary ?? site;
+        string actionText = primary is not null ? "检查更新" : site is not null ? "前往官网" : string.Empty;
+        return ShowInstallResultAsync(title, detail, success, actionText, action!, onClose);
+    }
+
     public Task DismissAsync(string reason)
     {
         LogHelper.Quote.LogInfo($"UpdateNotification dismiss: {reason}");
@@ -608,7 +622,7 @@ public sealed class UpdateNotificationOverlay : IDisposable
         GalvaRiaButtonVariant variant,
         double minWidth,
         Action onClick,
-        GalvaRiaControlSize size = GalvaRiaControlSize.Sm)
+        GalvaRiaControlSize size = GalvaRiaControlSize.Small)
     {
         var button = new FxButton
         {
@@ -657,7 +671,7 @@ public sealed class UpdateNotificationOverlay : IDisposable
             iconBrushKey,
             iconBrushKey)
         {
-            SizePattern = IconSizePattern.Px16,
+            SizePattern = IconSizePattern.Large,
             Width = LeadingIconSize,
             Height = LeadingIconSize,
             HorizontalAlignment = HorizontalAlignment.Center,

@@ -56,7 +56,7 @@ public sealed class UpdateSettingsContent : UserControl
         {
             Content = "立即升级",
             Variant = GalvaRiaButtonVariant.Primary,
-            Size = GalvaRiaControlSize.Sm,
+            Size = GalvaRiaControlSize.Small,
             MinWidth = UpgradeButtonMinWidth,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -288,7 +288,7 @@ public sealed class UpdateSettingsContent : UserControl
         text.Children.Add(CreateText(title, FontKeys.Normal, BrushKeys.TextPrimary));
         text.Children.Add(CreateText(subtitle, FontKeys.Smaller, BrushKeys.TextTertiary, wrap: true));
 
-        var toggle = new FxSwitch { IsChecked = initial, Size = GalvaRiaControlSize.Md, VerticalAlignment = VerticalAlignment.Center };
+        var toggle = new FxSwitch { IsChecked = initial, Size = GalvaRiaControlSize.Medium, VerticalAlignment = VerticalAlignment.Center };
         // A null IsChecked counts as off.
         toggle.IsCheckedChanged += (_, _) => onChanged(toggle.IsChecked == true);
 

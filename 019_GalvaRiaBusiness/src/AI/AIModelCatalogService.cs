@@ -38,7 +38,7 @@ public sealed class AIModelCatalogService
             throw new HttpRequestException($"获取模型列表失败，状态 {(int)response.StatusCode}。", null, response.StatusCode);
         }
 
-        AIModelListResponse? payload = responseBody.DeserializeObjectByString<AIModelListResponse>();
+        AIModelListResponse? payload = JsonHelper.DeserializeObjectByString<AIModelListResponse>(responseBody);
         if (payload?.Data == null)
         {
             throw new InvalidDataException("模型列表响应缺少 data 字段。");

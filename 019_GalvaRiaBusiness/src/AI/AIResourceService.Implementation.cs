@@ -1,10 +1,7 @@
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Capabilities;
-using GalvaRia.Interface.Storage;
-using GalvaRia.Interface.Universe;
 using GalvaRia.Interface.WatchList;
 using GalvaRia.Model;
-using GalvaRia.Model.Trade;
 using GalvaRia.Util;
 using System.Text.Json;
 
@@ -428,7 +425,7 @@ namespace GalvaRia.Business.AI
             // Only internal atomic capabilities are listed. A missing registry gives count 0 and
             // an empty array.
             var capabilities = (_capabilityRegistry?.GetAll() ?? Array.Empty<IClientCapability>())
-                .Where(capability => capability.Descriptor.ExposureKind == CapabilityExposureKind.InternalAtomic)
+                .Where(capability => capability.Descriptor.ExposureKind == CapabilityExposureKind.AtomicTool)
                 .ToArray();
             return new
             {

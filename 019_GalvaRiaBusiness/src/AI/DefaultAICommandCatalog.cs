@@ -115,6 +115,8 @@ public sealed class DefaultAICommandCatalog : IAICommandCatalog
         cloned.IsReadOnly = !cloned.IsMutating;
         cloned.RequiresUserConfirmation =
             capabilityDescriptor.RequiresConfirmation;
+        cloned.ExposureKind = capabilityDescriptor.ExposureKind;
+        cloned.RequiresExplicitSecurityTarget = capabilityDescriptor.RequiresExplicitSecurityTarget;
         cloned.Description = capabilityDescriptor.Description;
         cloned.InputSchema = CapabilityInputSchemaGenerator.Generate(
             capability.RequestType,
@@ -345,6 +347,8 @@ public sealed class DefaultAICommandCatalog : IAICommandCatalog
             InputSchema = descriptor.InputSchema,
             OutputSchema = descriptor.OutputSchema,
             Examples = descriptor.Examples,
+            ExposureKind = descriptor.ExposureKind,
+            RequiresExplicitSecurityTarget = descriptor.RequiresExplicitSecurityTarget,
         };
     }
 }

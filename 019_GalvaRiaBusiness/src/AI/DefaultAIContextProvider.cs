@@ -13,6 +13,7 @@ public sealed class DefaultAIContextProvider : IAIContextProvider
 {
     private readonly IAIWorkspaceHost? _workspaceHost;
     private readonly IUiThreadDispatchPort? _uiThreadDispatchPort;
+    private long _revision;
 
     public DefaultAIContextProvider(
         IAIWorkspaceHost? workspaceHost = null,
@@ -42,14 +43,22 @@ public sealed class DefaultAIContextProvider : IAIContextProvider
     private AIContextSnapshot BuildSnapshot(string? pageKey)
     {
         // An explicit page key wins, then the host's current page, and "合约" is used otherwise; the
-        // displayed-widgets query gets the raw pageKey, which may be null.
+        // displayed-widgets query gets the raw pageKey, which may be null. Tabs come only from a
+        // host that also reports its page path.
+        var pagePath = (_workspaceHost as IAIWorkspacePagePathHost)?.CurrentPagePath;
         return new AIContextSnapshot
         {
+            SnapshotId = Guid.NewGuid().ToString("N"),
+            Revision = Interlocked.Increment(ref _revision),
+            ObservedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             CurrentPageKey = !string.IsNullOrWhiteSpace(pageKey)
                 ? pageKey!
                 : _workspaceHost?.CurrentPageKey ?? "合约",
             CurrentSecurityCode = _workspaceHost?.CurrentSecurityCode,
             CurrentSecurityName = _workspaceHost?.CurrentSecurityName,
+            CurrentSecurity = _workspaceHost?.CurrentSecurity,
+            CurrentPrimaryTab = pagePath?.PrimaryTab,
+            CurrentSecondaryTab = pagePath?.SecondaryTab,
             AvailablePageKeys = _workspaceHost?.GetAvailablePageKeys()
                 ?? System.Array.Empty<string>(),
             AvailableWidgetKeys = new List<string>(

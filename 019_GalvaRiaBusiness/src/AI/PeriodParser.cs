@@ -120,11 +120,11 @@ public static class PeriodParser
         var count = period.GetCount();
         return period.PeriodType switch
         {
-            Model.PeriodTypes.MIN => $"{count}m",
-            Model.PeriodTypes.DAY => $"{count}d",
-            Model.PeriodTypes.WEEK => $"{count}w",
-            Model.PeriodTypes.MONTH => $"{count}mo",
-            Model.PeriodTypes.YEAR => $"{count}y",
+            Model.PeriodTypes.Minute => $"{count}m",
+            Model.PeriodTypes.Day => $"{count}d",
+            Model.PeriodTypes.Week => $"{count}w",
+            Model.PeriodTypes.Month => $"{count}mo",
+            Model.PeriodTypes.Year => $"{count}y",
             _ => period.Key
         };
     }
@@ -143,7 +143,7 @@ public static class PeriodParser
         if (trimmed.StartsWith("MO", StringComparison.Ordinal) ||
             (trimmed.Length > 0 && trimmed[0] is 'D' or 'M' or 'W' or 'Y'))
         {
-            if (Model.PeriodCodec.TryCreateCustomPeriod(trimmed, ref parsed))
+            if (Model.PeriodCodec.TryCreateCustomPeriod(trimmed, out parsed))
             {
                 return true;
             }
@@ -156,8 +156,8 @@ public static class PeriodParser
             TryParsePositiveInt(normalized[..^2], out var countValueMonth))
         {
             return Model.PeriodCodec.TryCreateCustomPeriod(
-                Model.PeriodCodec.CreateCustomKey(Model.PeriodTypes.MONTH, countValueMonth),
-                ref parsed);
+                Model.PeriodCodec.CreateCustomKey(Model.PeriodTypes.Month, countValueMonth),
+                out parsed);
         }
 
         // A lone unit letter such as "m" has no count and is rejected here.
@@ -169,17 +169,17 @@ public static class PeriodParser
         // 'm' means minutes; months are only reachable through the "mo" suffix above.
         var unit = normalized[^1] switch
         {
-            'm' => Model.PeriodTypes.MIN,
-            'd' => Model.PeriodTypes.DAY,
-            'w' => Model.PeriodTypes.WEEK,
-            'y' => Model.PeriodTypes.YEAR,
-            _ => Model.PeriodTypes.Bad
+            'm' => Model.PeriodTypes.Minute,
+            'd' => Model.PeriodTypes.Day,
+            'w' => Model.PeriodTypes.Week,
+            'y' => Model.PeriodTypes.Year,
+            _ => Model.PeriodTypes.Defalt
         };
 
-        return unit != Model.PeriodTypes.Bad &&
+        return unit != Model.PeriodTypes.Defalt &&
                Model.PeriodCodec.TryCreateCustomPeriod(
                    Model.PeriodCodec.CreateCustomKey(unit, countValue),
-                   ref parsed);
+                   out parsed);
     }
 
     /// <summary>

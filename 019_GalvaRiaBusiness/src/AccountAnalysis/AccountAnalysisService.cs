@@ -113,7 +113,7 @@ public sealed class AccountAnalysisService : IAccountAnalysisService
         try
         {
             JsonObject body = await BuildEncryptedIdentityBodyAsync(identity!).ConfigureAwait(false);
-            JsonObject? response = await PostJsonAsync(UrlType.AccountAnalysisSignAgreement, body)
+            JsonObject? response = await PostJsonAsync(UrlType.AccountAnalysisSignPermission, body)
                 .ConfigureAwait(false);
             bool success = response?["code"]?.ToString() == "0";
             if (success)
@@ -430,7 +430,7 @@ public sealed class AccountAnalysisService : IAccountAnalysisService
     private async Task<FirstUploadState?> GetFirstUploadStateAsync(AccountIdentity identity)
     {
         JsonObject body = await BuildEncryptedIdentityBodyAsync(identity).ConfigureAwait(false);
-        JsonObject? response = await PostJsonAsync(UrlType.AccountAnalysisFirstUpload, body).ConfigureAwait(false);
+        JsonObject? response = await PostJsonAsync(UrlType.AccountAnalysisFirstUploadDate, body).ConfigureAwait(false);
         if (response?["code"]?.ToString() != "0")
             return null;
         return new FirstUploadState(
@@ -441,7 +441,7 @@ public sealed class AccountAnalysisService : IAccountAnalysisService
     private async Task<AccountAuthorizationState?> GetAuthorizationStateAsync(AccountIdentity identity)
     {
         JsonObject body = await BuildEncryptedIdentityBodyAsync(identity).ConfigureAwait(false);
-        JsonObject? response = await PostJsonAsync(UrlType.AccountAnalysisAuthorization, body)
+        JsonObject? response = await PostJsonAsync(UrlType.AccountAnalysisPermission, body)
             .ConfigureAwait(false);
         if (response?["code"]?.ToString() != "0")
             return null;
@@ -515,7 +515,7 @@ public sealed class AccountAnalysisService : IAccountAnalysisService
                     long requestStarted = Stopwatch.GetTimestamp();
                     JsonObject body = await BuildEncryptedIdentityBodyAsync(identity).ConfigureAwait(false);
                     JsonObject? response = await PostJsonAsync(
-                            UrlType.AccountAnalysisCalculationStatus,
+                            UrlType.AccountAnalysisCalculateStatus,
                             body)
                         .ConfigureAwait(false);
                     token.ThrowIfCancellationRequested();
@@ -830,7 +830,7 @@ public sealed class AccountAnalysisService : IAccountAnalysisService
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                string endpoint = HttpEndpoints.Resolve(UrlType.ExchangeCalendar,
+                string endpoint = HttpEndpoints.Resolve(UrlType.TradeCalendarUrl,
                     month.Year,
                     month.Month.ToString("00", CultureInfo.InvariantCulture));
                 string raw = await HttpHelper.GetStringAsync(

@@ -26,7 +26,7 @@ internal static class LuaScriptProvider
             LuaVersionState state = JsonHelper.ReadJsonFileData<LuaVersionState>(statePath, out _) ?? new LuaVersionState();
             if (remoteVersion >= 0 && (state.Version != remoteVersion || !File.Exists(scriptPath)))
             {
-                byte[] data = await HttpHelper.GetBytesAsync(HttpEndpoints.Resolve(UrlType.AccountAnalysisParselua, remoteVersion), 30000).ConfigureAwait(false);
+                byte[] data = await HttpHelper.GetBytesAsync(HttpEndpoints.Resolve(UrlType.AccountAnalysisLuaDownload, remoteVersion), 30000).ConfigureAwait(false);
                 if (data.Length < 1000)
                     throw new InvalidDataException("账户分析 Lua 脚本包无效");
                 using MemoryStream input = new(data, false);
@@ -47,7 +47,7 @@ internal static class LuaScriptProvider
     private static async Task<int> GetRemoteVersionAsync()
     {
         System.Text.Json.Nodes.JsonObject response = JsonHelper.ParseObject(await HttpHelper.GetStringAsync(
-            HttpEndpoints.Resolve(UrlType.AccountAnalysisParseluaVersion)).ConfigureAwait(false)) ?? [];
+            HttpEndpoints.Resolve(UrlType.AccountAnalysisLuaVersion)).ConfigureAwait(false)) ?? [];
         return response["code"]?.ToString() == "0" && int.TryParse(response["data"]?.ToString(), out int version) ? version : -1;
     }
 

@@ -245,7 +245,7 @@ namespace GalvaRia.Business.Appearance
                     if (string.IsNullOrWhiteSpace(colorKey) || string.IsNullOrWhiteSpace(colorValue))
                         continue;
 
-                    var normalizedBrushKey = LegacyBrushKeyNormalizer.Normalize(brushKey, LegacyBrushUsageContext.Runtime)!;
+                    var normalizedBrushKey = LegacyBrushKeyNormalizer.Normalize(brushKey, LegacyBrushUsageContext.Default)!;
                     if (persist)
                     {
                         themeOverrides![colorKey] = new AppearanceColorTokenOverride
@@ -1159,7 +1159,7 @@ namespace GalvaRia.Business.Appearance
                         item => item.Key,
                         item => new AppearanceColorTokenOverride
                         {
-                            BrushKey = LegacyBrushKeyNormalizer.Normalize(item.Value!.BrushKey, LegacyBrushUsageContext.Runtime)!,
+                            BrushKey = LegacyBrushKeyNormalizer.Normalize(item.Value!.BrushKey, LegacyBrushUsageContext.Default)!,
                             ColorValue = item.Value.ColorValue,
                             ResourceKey = item.Value.ResourceKey,
                         },
@@ -1276,7 +1276,7 @@ namespace GalvaRia.Business.Appearance
                         var colorKey = pair.Key;
                         var item = pair.Value;
                         preset.ColorTokens[colorKey] = item.ColorValue;
-                        preset.ColorBrushKeys[colorKey] = LegacyBrushKeyNormalizer.Normalize(item.BrushKey, LegacyBrushUsageContext.Runtime)!;
+                        preset.ColorBrushKeys[colorKey] = LegacyBrushKeyNormalizer.Normalize(item.BrushKey, LegacyBrushUsageContext.Default)!;
                     }
                 }
 
@@ -1353,7 +1353,7 @@ namespace GalvaRia.Business.Appearance
                         if (preset.ColorBrushKeys != null)
                             preset.ColorBrushKeys.TryGetValue(colorKey, out brushKey);
 
-                        brushKey = LegacyBrushKeyNormalizer.Normalize(brushKey, LegacyBrushUsageContext.Runtime)!;
+                        brushKey = LegacyBrushKeyNormalizer.Normalize(brushKey, LegacyBrushUsageContext.Default)!;
                         themeColors[colorKey] = new AppearanceColorTokenOverride
                         {
                             ColorValue = colorValue,
@@ -1433,7 +1433,7 @@ namespace GalvaRia.Business.Appearance
                 preset = new TokenPresetFile();
 
             preset.ColorTokens ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            preset.ColorBrushKeys = LegacyBrushKeyNormalizer.NormalizeBrushKeys(preset.ColorBrushKeys, LegacyBrushUsageContext.Runtime);
+            preset.ColorBrushKeys = LegacyBrushKeyNormalizer.NormalizeBrushKeys(preset.ColorBrushKeys, LegacyBrushUsageContext.Default);
             preset.SemanticRefs ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             preset.MetricTokens ??= new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
             return preset;

@@ -50,7 +50,7 @@ namespace GalvaRia.Business.Arbitrage
                         return securities;
                 }
 
-                SortResult result = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(
+                GalvaRia.Interface.QuoteResponse.ISortedCollectionData result = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(
                     block,
                     new SortArgs(0, 0, SortOrder.None, QuoteFields.full_code),
                     null).ConfigureAwait(false);

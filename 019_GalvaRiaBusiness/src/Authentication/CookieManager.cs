@@ -149,7 +149,7 @@ public static class CookieManager
                         out var signDate))
                 {
                     var url = HttpEndpoints.Resolve(
-                        UrlType.rsaEncryPublicKey,
+                        UrlType.CookieUrl,
                         CurrentUser.UserId,
                         CurrentUser.SessionId,
                         signDate.ToString("yyyyMMddHH"));

@@ -123,10 +123,10 @@ public sealed class BigOrderThresholdService
             var response = await quoteCore.RequestCandleV2(
                 security,
                 Periods.day,
-                beginDate: 1,
-                endDate: "0",
-                lstFields: PreviousDayAverageFields,
-                rightStatus: new RightArgs { Status = RightStatus.HFQ });
+                count: 1,
+                end_time: "0",
+                fields: PreviousDayAverageFields,
+                rights_args: new RightArgs { Status = RightStatus.Backward });
             // Checked again after the request so a cancelled caller caches nothing.
             cancellationToken.ThrowIfCancellationRequested();
 

@@ -219,9 +219,9 @@ internal static class CloudWarnTriggerNotificationParser
         // An empty or unrecognised operation, including a missing field, counts as On.
         return operation.Trim().ToUpperInvariant() switch
         {
-            "OFF" => CloudWarnTriggerStatus.Off,
+            "OFF" => CloudWarnTriggerStatus.Close,
             "DELETE" => CloudWarnTriggerStatus.Deleted,
-            _ => CloudWarnTriggerStatus.On
+            _ => CloudWarnTriggerStatus.Open
         };
     }
 
@@ -311,6 +311,6 @@ internal static class CloudWarnTriggerNotificationParser
         string propertyName,
         out JsonElement value)
     {
-        return CloudWarnJsonReader.TryGetPropertyIgnoreCase(element, propertyName, out value);
+        return JsonElementHelper.TryGetPropertyIgnoreCase(element, propertyName, out value);
     }
 }

@@ -258,10 +258,10 @@ public sealed class HttpPacketCaptureService : IHttpPacketCaptureService, IHttpC
             ? unpackNote : BodyText(responseBytes, snapshot.ResponseType);
         var responseNote = "自动解压后、业务解密前；展示内容已脱敏";
         var response = HttpCaptureRedactor.Format(responseRaw);
-        var businessPath = new Uri(HttpEndpoints.Resolve(UrlType.QueryFeederResults)).AbsolutePath;
+        var businessPath = new Uri(HttpEndpoints.Resolve(UrlType.UrlFuturesCompanyDetail)).AbsolutePath;
         // Decryption is attempted only on a complete, successfully unpacked response whose
         // buffered body matches every byte read, and only when the originally requested path is
-        // the QueryFeederResults endpoint. A truncated body could not give a valid "data" field.
+        // the futures-company endpoint. A truncated body could not give a valid "data" field.
         if (record.BodyComplete && unpackNote.Length == 0 &&
             snapshot.ResponseBody.Length == snapshot.ResponseBytes &&
             Uri.TryCreate(snapshot.OriginalUrl, UriKind.Absolute, out var requestedUri) &&
@@ -270,7 +270,7 @@ public sealed class HttpPacketCaptureService : IHttpPacketCaptureService, IHttpC
             var encrypted = JsonHelper.ParseObject(responseRaw)?["data"]?.ToString();
             if (!string.IsNullOrEmpty(encrypted))
             {
-                var plain = Kc9Router.AesDecrypt(RequestType.QueryFeederResults, encrypted);
+                var plain = Kc9Router.AesDecrypt(3, encrypted); // 3: the company-data context, as FuturesWebDataHelper decrypts it
                 if (!string.IsNullOrEmpty(plain))
                 {
                     response = HttpCaptureRedactor.Format(plain);

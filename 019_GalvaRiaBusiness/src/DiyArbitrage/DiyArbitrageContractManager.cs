@@ -1,14 +1,9 @@
 using GalvaRia.Business.AccountAnalyze;
 using GalvaRia.Business.Authentication;
 using GalvaRia.Business.Ugc;
-using GalvaRia.Business.Utilities;
-using GalvaRia.Interface.Account;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Account;
-using GalvaRia.Model.Account.Order;
-using GalvaRia.Model.Events.Account;
 using GalvaRia.Model.Events.Instrument;
 using GalvaRia.ServiceBase.Events;
 using GalvaRia.ServiceBase.Infrastructure;

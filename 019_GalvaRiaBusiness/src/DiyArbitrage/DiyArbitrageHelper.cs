@@ -1,13 +1,9 @@
 using System.IO;
 using System.Net.Http;
 using GalvaRia.Business.FeatureSwitches;
-using GalvaRia.Business.History;
 using GalvaRia.Business.Paths;
-using GalvaRia.Business.SpreadOrder;
 using GalvaRia.Model;
-using GalvaRia.ServiceBase.Http;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.Misc;
 using GalvaRia.Util;
 
 namespace GalvaRia.Business.DiyArbitrage

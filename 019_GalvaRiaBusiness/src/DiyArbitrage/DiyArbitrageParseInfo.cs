@@ -1,14 +1,11 @@
 using System.ComponentModel.DataAnnotations;
 using System.Text;
 using System.Threading.Channels;
-using GalvaRia.Business.SpreadOrder;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.SecurityData;
-using GalvaRia.Util.Exstensions;
-using MessageInformation = GalvaRia.ServiceBase.Misc.MessageInformation;
 
 namespace GalvaRia.Business.DiyArbitrage
 {
@@ -102,7 +99,7 @@ namespace GalvaRia.Business.DiyArbitrage
                     var item = currentNode.Value;
                     if (item.ItemType == ExpItemType.Security)
                     {
-                        var str = $"{item.Security.Market.GetOldIdOrNewMarket()}:{item.Security.Code}:{dicPeibi[item.Security]}";
+                        var str = $"{MarketEx.GetOldIdOrNewMarket(item.Security.Market)}:{item.Security.Code}:{dicPeibi[item.Security]}";
                         tags.Add(str);
                     }
                     else

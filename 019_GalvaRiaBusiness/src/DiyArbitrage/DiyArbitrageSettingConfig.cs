@@ -1,8 +1,5 @@
 using GalvaRia.Model;
-using GalvaRia.ServiceBase.Http;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.Misc;
-using GalvaRia.Util.OrderRecord;
 
 namespace GalvaRia.Business.DiyArbitrage
 {

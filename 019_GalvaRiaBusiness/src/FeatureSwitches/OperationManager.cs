@@ -68,7 +68,7 @@ namespace GalvaRia.Business.FeatureSwitches
         private async Task<List<OperationConfig>> InitConfigsAsync() 
         {
             // The request uses a 4000 timeout argument.
-            string jsonStr = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.FUNCTION_SWITCH), "application/x-www-form-urlencoded", 4000);
+            string jsonStr = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.OperationUrl), "application/x-www-form-urlencoded", 4000);
 
             // A failed parse sets configs to null, which lookups treat as no match.
             configs = ParseOperationUrl(jsonStr);

@@ -119,7 +119,7 @@ public sealed class ForexOverviewDataService
                 0,
                 0,
                 QuoteFields.full_code,
-                SortOrder.asc))).ConfigureAwait(false);
+                SortOrder.Ascending))).ConfigureAwait(false);
         // An empty array is different from null here. Every currency was filtered out, so no pair
         // matches and the snapshot ends up empty.
         var wanted = NormalizeCurrencies(currencies)?.ToHashSet(StringComparer.Ordinal);

@@ -223,7 +223,7 @@ namespace GalvaRia.Business.Formatting {
                 return "--";
             }
 
-            if (security.IsTreasuryFuture() && field.FieldID == QuoteFields.QZXCCBHL.FieldID)
+            if (GalvaRia.ServiceBase.SecurityData.SecurityHelper.IsTreasuryFuture(security) && field.FieldID == QuoteFields.QZXCCBHL.FieldID)
             {
                 return value.ToString("F0");
             }

@@ -51,10 +51,10 @@ namespace GalvaRia.Business.Layout
         public virtual SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.Receiver;
 
         public bool CanSendSecuritySelection =>
-            SecuritySelectionRole == SecuritySelectionRole.Sender || SecuritySelectionRole == SecuritySelectionRole.Both;
+            SecuritySelectionRole == SecuritySelectionRole.Sender || SecuritySelectionRole == SecuritySelectionRole.SenderReceiver;
 
         public bool CanReceiveSecuritySelection =>
-            SecuritySelectionRole == SecuritySelectionRole.Receiver || SecuritySelectionRole == SecuritySelectionRole.Both;
+            SecuritySelectionRole == SecuritySelectionRole.Receiver || SecuritySelectionRole == SecuritySelectionRole.SenderReceiver;
 
         public virtual bool CanApplySecuritySelection(SecuritySelectionSource selectionSource)
         {
@@ -221,7 +221,7 @@ namespace GalvaRia.Business.Layout
 
         protected virtual bool ShouldBroadcastSecuritySelection(SecuritySelectionSource selectionSource)
         {
-            return this.CanSendSecuritySelection && selectionSource.CanBroadcast();
+            return this.CanSendSecuritySelection && SecuritySelectionSourceHelper.CanBroadcast(selectionSource);
         }
 
         protected bool IsMatchedMarketInitial(string market)

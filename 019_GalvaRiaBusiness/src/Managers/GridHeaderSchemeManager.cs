@@ -302,7 +302,7 @@ public sealed class GridHeaderSchemeManager : IDisposable
 
         // Alignment is written only when it is not Default. Both loaders leave the alignment unset
         // when the attribute is absent.
-        if (item.alignment != ColumnAlignment.Default)
+        if (item.alignment != ColumnAlignment.Auto)
         {
             itemNode.SetAttributeValue(ListHeadConstStrings.Alignment,
                 Enum.GetName(typeof(ColumnAlignment), Convert.ToInt32(item.alignment)) ?? string.Empty);
@@ -456,8 +456,8 @@ public sealed class GridHeaderSchemeManager : IDisposable
         // Any mode other than PreSettlement and PreOpen uses the pre-close fields.
         return mode switch
         {
-            RiseFallModeType.PreSettlement => QuoteFields.futures_rise_amount,
-            RiseFallModeType.PreOpen => QuoteFields.rise_amount_byOpen,
+            RiseFallModeType.SettlementPrice => QuoteFields.futures_rise_amount,
+            RiseFallModeType.OpenPrice => QuoteFields.rise_amount_byOpen,
             _ => QuoteFields.rise_amount_byPreClose
         };
     }
@@ -469,8 +469,8 @@ public sealed class GridHeaderSchemeManager : IDisposable
     {
         return mode switch
         {
-            RiseFallModeType.PreSettlement => QuoteFields.futures_rise_percentage,
-            RiseFallModeType.PreOpen => QuoteFields.rise_percentage_byOpen,
+            RiseFallModeType.SettlementPrice => QuoteFields.futures_rise_percentage,
+            RiseFallModeType.OpenPrice => QuoteFields.rise_percentage_byOpen,
             _ => QuoteFields.rise_percentage_byPreClose
         };
     }

@@ -14,8 +14,8 @@ public sealed class DailySignService : IDailySignService
     {
         // Both requests run at once. A failed request yields a null root, which Parse turns into
         // empty fields.
-        Task<JsonObject?> contentTask = ReadAsync(UrlType.DailySignContent, cancellationToken);
-        Task<JsonObject?> trendTask = ReadAsync(UrlType.DailySignTrend, cancellationToken);
+        Task<JsonObject?> contentTask = ReadAsync(UrlType.DailySignContentUrl, cancellationToken);
+        Task<JsonObject?> trendTask = ReadAsync(UrlType.DailySignTrendUrl, cancellationToken);
         await Task.WhenAll(contentTask, trendTask).ConfigureAwait(false);
         JsonObject? root = await contentTask.ConfigureAwait(false);
         JsonObject? trendRoot = await trendTask.ConfigureAwait(false);
@@ -40,9 +40,9 @@ public sealed class DailySignService : IDailySignService
         var result = await HttpHelper.GetAsync(
             HttpEndpoints.Resolve(endpoint),
             contentType: "application/x-www-form-urlencoded",
-            timeoutMs: 8_000,
+            timeout: 8_000,
             cancellationToken: token,
-            maxContentLength: 256 * 1024).ConfigureAwait(false);
+            maxResponseBytes: 256 * 1024).ConfigureAwait(false);
         // Cancellation is honoured even if the request returned a result.
         token.ThrowIfCancellationRequested();
         return result.IsSuccess ? JsonHelper.ParseObject(result.GetString()) : null;

@@ -1,4 +1,3 @@
-using GalvaRia.Business.Auth;
 using GalvaRia.Http;
 using GalvaRia.Logging;
 using GalvaRia.Model;
@@ -37,7 +36,7 @@ internal static class ForeignFuturesManager {
             if (_foreignSecuritiesList.Count > 0)
                 return _foreignSecuritiesList;
 
-            var reqUrl = HttpEndpoints.Resolve(UrlType.url_us_futures_list);
+            var reqUrl = HttpEndpoints.Resolve(UrlType.ForeignFuturesUrl);
             string responseText = await HttpHelper.GetStringAsync(reqUrl).ConfigureAwait(false);
             var response = JsonHelper.DeserializeObjectByString<ForeignFuturesResponse>(responseText);
 

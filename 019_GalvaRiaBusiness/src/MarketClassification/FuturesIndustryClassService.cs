@@ -1,4 +1,3 @@
-using GalvaRia.Business.Auth;
 using GalvaRia.Business.SecurityRequests;
 using GalvaRia.Http;
 using GalvaRia.Interface.Quote;
@@ -8,7 +7,6 @@ using GalvaRia.ServiceBase.FuturesWeb;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.Quote;
 using GalvaRia.Util;
 using System.Text.Json.Nodes;
 
@@ -169,7 +167,7 @@ public sealed class FuturesIndustryClassService {
     /// 请求交易所期货证券集合并追加到全量列表。
     /// </summary>
     private static async Task AddMarketSecuritiesAsync(IQuoteDataCore quoteCore, List<Security> securities, Market market) {
-        var response = await quoteCore.RequestMarketSecurityListV2(market, 0, 0, QuoteFields.security_name, SortOrder.UpRank).ConfigureAwait(false);
+        var response = await quoteCore.RequestMarketSecurityListV2(market, 0, 0, QuoteFields.security_name, SortOrder.Ascending).ConfigureAwait(false);
         if (response?.securities is not null)
             securities.AddRange(response.securities);
     }
@@ -178,7 +176,7 @@ public sealed class FuturesIndustryClassService {
     /// 请求期货指数 / 全球期货板块证券集合并追加到全量列表。
     /// </summary>
     private static async Task AddBlockSecuritiesAsync(List<Security> securities, Block block) {
-        var response = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(block, new SortArgs(0, 0, SortOrder.UpRank, QuoteFields.security_name)).ConfigureAwait(false);
+        var response = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(block, new SortArgs(0, 0, SortOrder.Ascending, QuoteFields.security_name)).ConfigureAwait(false);
         if (response?.securities is not null)
             securities.AddRange(response.securities);
     }
@@ -209,7 +207,7 @@ public sealed class FuturesIndustryClassService {
     /// </summary>
     private static async Task<Dictionary<string, List<string>>> RequestCommodityIndexVarietyDicAsync() {
         try {
-            var responseText = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.url_gw_spot_index_issue_config)).ConfigureAwait(false);
+            var responseText = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.UrlCommodityIndexVariety)).ConfigureAwait(false);
             var root = JsonHelper.ParseObject(responseText);
             // ToString yields "0" for both a numeric and a string code, so either form is
             // accepted.
@@ -236,8 +234,8 @@ public sealed class FuturesIndustryClassService {
         var result = new Dictionary<string, List<string>>(StringComparer.Ordinal);
         try {
             var responseText = await FuturesWebDataHelper.GetFuturesDataAsStringAsync(
-                HttpEndpoints.Resolve(UrlType.url_futures_search_module),
-                FuturesDataType.PlateVarietyList
+                HttpEndpoints.Resolve(UrlType.IndustryUrl),
+                FuturesDataType.INDUSTRY
             ).ConfigureAwait(false);
             var root = JsonHelper.ParseObject(responseText);
             var tabList = root?["data"]?["tab_list"]?.AsArray();

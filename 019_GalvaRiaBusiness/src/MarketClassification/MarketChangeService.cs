@@ -16,7 +16,7 @@ public sealed class MarketChangeService : IMarketChangeService
     public async Task<IReadOnlyList<MarketChangeItem>> GetAsync(DateTime date, CancellationToken cancellationToken = default)
     {
         HttpRequestResult response = await HttpHelper.GetAsync(
-            HttpEndpoints.Resolve(UrlType.MarketChangeFile, date.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)),
+            HttpEndpoints.Resolve(UrlType.MarketChangeDataUrl, date.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)),
             "application/x-www-form-urlencoded",
             8000,
             null,
@@ -82,7 +82,7 @@ public sealed class MarketChangeService : IMarketChangeService
                 }
 
                 // The title is consulted only when no sector row appeared.
-                eventSector ??= SectorFromTitle(title) is { Length: > 0 } sector ? new MarketChangeSector(sector) : null;
+                eventSector ??= SectorFromTitle(title) is { Length: > 0 } sector ? new MarketChangeSector(sector, null) : null;
                 items.Add(new MarketChangeItem(time, title, eventSector, stocks));
             }
         }

@@ -407,7 +407,7 @@ public sealed class QuoteMarketInitialNotificationService
 
         string cleaned = responseText.Replace("\0", string.Empty);
 
-        var dict = TextHelper.ParseKeyValuePairs(cleaned, onlyFirstKeys: false, new[] { '&' });
+        var dict = TextHelper.ParseKeyValuePairs(cleaned, separators: new[] { '&' });
 
         if (dict.TryGetValue("timeindexinit", out string? rawValue))
         {

@@ -469,8 +469,8 @@ public sealed class MessageCenterService : IMessageCenterService
         // Feedback pushes always link to the feedback list, whatever the payload holds.
         if (origin == NotificationOrigin.Feedback)
         {
-            actionKind = MessageCenterActionKind.OpenFeedbackList;
-            actionUrl = HttpEndpoints.Resolve(UrlType.FeedbackList);
+            actionKind = MessageCenterActionKind.Feedback;
+            actionUrl = HttpEndpoints.Resolve(UrlType.FeedBackDetailUrl);
             return;
         }
 
@@ -485,7 +485,7 @@ public sealed class MessageCenterService : IMessageCenterService
             return;
         }
 
-        actionKind = MessageCenterActionKind.OpenCircleForum;
+        actionKind = MessageCenterActionKind.BrowserUrl;
         actionUrl = value.Trim();
     }
 

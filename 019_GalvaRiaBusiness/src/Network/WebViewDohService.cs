@@ -413,6 +413,23 @@ public sealed partial class WebViewDohService : IWebViewDohService, IDisposable
     /// </summary>
     bool HasActiveCommandUnsafe() { var now = _clock.GetUtcNow(); return _commands.Values.Any(c => c.StartTime <= now && now < c.EndTime); }
     static bool IPAddressLike(string host) => IPAddress.TryParse(host, out _);
+    /// <summary>
+    /// A usable copy of a policy, or null: the id must not be blank and the window must end after
+    /// it starts. Hosts are trimmed, lower-cased and stripped of a trailing dot; blanks, IP
+    /// addresses and repeats are dropped, and at least one host must remain.
+    /// </summary>
+    static WebViewDohPolicyReceivedEvent? Normalize(WebViewDohPolicyReceivedEvent? raw)
+    {
+        if (raw is null || string.IsNullOrWhiteSpace(raw.CommandId) || raw.EndTime <= raw.StartTime) return null;
+        var hosts = (raw.Hosts ?? []).Where(host => !string.IsNullOrWhiteSpace(host))
+            .Select(host => host.Trim().TrimEnd('.').ToLowerInvariant())
+            .Where(host => host.Length > 0 && !IPAddressLike(host))
+            .Distinct(StringComparer.Ordinal)
+            .ToArray();
+        return hosts.Length == 0
+            ? null
+            : new WebViewDohPolicyReceivedEvent { CommandId = raw.CommandId.Trim(), Hosts = hosts, StartTime = raw.StartTime, EndTime = raw.EndTime, HdpRouteScope = raw.HdpRouteScope };
+    }
     static string CommandLog(WebViewDohPolicyReceivedEvent command) => $"command={CommandIdLog(command.CommandId)} start={command.StartTime:O} end={command.EndTime:O} hostCount={command.Hosts.Count} hostsSample={string.Join(',', command.Hosts.Take(16))}";
     /// <summary>
     /// Control and whitespace characters in ids are replaced with '_' so an id cannot break a log

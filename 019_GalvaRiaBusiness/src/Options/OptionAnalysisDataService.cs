@@ -1,9 +1,6 @@
 using GalvaRia.Business.CodeDecimal;
-using GalvaRia.Business.Instruments;
-using GalvaRia.Business.MarketData;
 using GalvaRia.Business.TradeDayAndTimeManager;
 using GalvaRia.Interface;
-using GalvaRia.Interface.Client;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Logging;
 using GalvaRia.Model;

@@ -23,10 +23,10 @@ internal sealed record OptionOverviewPriceChange(
         RiseFallReferenceStrategy referenceStrategy = field switch
         {
             var value when value == QuoteFields.futures_rise_percentage =>
-                RiseFallReferenceStrategy.PreferPreSettlement,
+                RiseFallReferenceStrategy.SettlementPreferred,
             var value when value == QuoteFields.rise_percentage_byOpen =>
-                RiseFallReferenceStrategy.Open,
-            _ => RiseFallReferenceStrategy.PreferPreClose
+                RiseFallReferenceStrategy.OpenOnly,
+            _ => RiseFallReferenceStrategy.PreviousCloseOnly
         };
         var reference = RiseFallReferenceResolver.GetReferencePrice(
             PreviousClose ?? double.NaN,
@@ -40,9 +40,9 @@ internal sealed record OptionOverviewPriceChange(
         // Under the settlement preference the name is "preSettlement" only when that price was
         // present and not NaN; otherwise it reports "preClose".
         var referenceName =
-            referenceStrategy == RiseFallReferenceStrategy.Open
+            referenceStrategy == RiseFallReferenceStrategy.OpenOnly
                 ? "open"
-                : referenceStrategy == RiseFallReferenceStrategy.PreferPreSettlement &&
+                : referenceStrategy == RiseFallReferenceStrategy.SettlementPreferred &&
                   PreviousSettlement.HasValue &&
                         !double.IsNaN(PreviousSettlement.Value)
                     ? "preSettlement"
@@ -59,8 +59,8 @@ internal sealed record OptionOverviewPriceChange(
 
     internal static string ModeName(RiseFallModeType mode) => mode switch
     {
-        RiseFallModeType.Settlement => "settlement",
-        RiseFallModeType.Open => "open",
+        RiseFallModeType.SettlementPrice => "settlement",
+        RiseFallModeType.OpenPrice => "open",
         _ => "close"
     };
 
@@ -73,8 +73,8 @@ internal sealed record OptionOverviewPriceChange(
         RiseFallModeType mode) =>
         dataRevision * 3 + mode switch
         {
-            RiseFallModeType.Settlement => 0,
-            RiseFallModeType.Open => 2,
+            RiseFallModeType.SettlementPrice => 0,
+            RiseFallModeType.OpenPrice => 2,
             _ => 1
         };
 }

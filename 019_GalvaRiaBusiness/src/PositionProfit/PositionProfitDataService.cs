@@ -177,9 +177,8 @@ public sealed class PositionProfitDataService
         {
             try
             {
-                // The transaction centre is asked to refresh first and is then read, and
-                // isRealtime is false.
-                await transactionCenter.Request(account, PositionProfitRequestSource, isRealtime: false)
+                // The transaction centre is asked to refresh first and is then read.
+                await transactionCenter.Request(account, PositionProfitRequestSource)
                     .ConfigureAwait(false);
                 transactions = transactionCenter.Get(account)
                                ?? new System.Collections.Generic.List<GalvaRia.Model.TransactionInfo>();
@@ -323,7 +322,7 @@ public sealed class PositionProfitDataService
                 startTime,
                 endTime,
                 MinuteFields,
-                new GalvaRia.Model.RightArgs { Status = GalvaRia.Model.RightStatus.Normal })
+                new GalvaRia.Model.RightArgs { Status = GalvaRia.Model.RightStatus.Exclude })
                 .ConfigureAwait(false);
 
             // Minute closes are collected before the cache check, so cached symbols still get
@@ -342,7 +341,7 @@ public sealed class PositionProfitDataService
                 DailyRangeStart,
                 DailyRangeEnd,
                 DailyFields,
-                new GalvaRia.Model.RightArgs { Status = GalvaRia.Model.RightStatus.Normal })
+                new GalvaRia.Model.RightArgs { Status = GalvaRia.Model.RightStatus.Exclude })
                 .ConfigureAwait(false);
 
             var staticData = BuildStatic(dailyReply, context);

@@ -1,4 +1,3 @@
-using GalvaRia.Model.AccountEquity;
 
 namespace GalvaRia.Business.PositionProfit;
 

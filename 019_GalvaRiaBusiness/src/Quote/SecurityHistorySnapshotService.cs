@@ -89,7 +89,7 @@ public sealed class SecurityHistorySnapshotService : GalvaRia.Interface.Quote.IS
                 trade_date_range = new { date_count = batch.Length, trade_type = 0 }
             });
             var response = await HttpHelper.PostAsync(
-                HttpEndpoints.Resolve(UrlType.JALSAVANStandardQuoteSnapshot),
+                HttpEndpoints.Resolve(UrlType.SecurityHistorySnapshotUrl),
                 System.Text.Encoding.UTF8.GetBytes(body), "application/json", 10000, cookie,
                 new Dictionary<string, string> { ["Source-Id"] = sourceId, ["Platform"] = "mac" },
                 cancellationToken, 4 * 1024 * 1024).ConfigureAwait(false);
@@ -104,7 +104,7 @@ public sealed class SecurityHistorySnapshotService : GalvaRia.Interface.Quote.IS
     /// <summary>
     /// Builds both the request codes and the Parse lookup keys, so both sides always agree.
     /// </summary>
-    private static string Code(Security security) => $"{security.Market.GetOldIdOrNewMarket()}:{security.Code}";
+    private static string Code(Security security) => $"{MarketEx.GetOldIdOrNewMarket(security.Market)}:{security.Code}";
 
     internal static IReadOnlyDictionary<Security, IReadOnlyDictionary<QuoteField, double?>> Parse(
         string? json,

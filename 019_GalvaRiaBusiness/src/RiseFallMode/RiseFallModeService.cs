@@ -30,7 +30,7 @@ public sealed class RiseFallModeService : IRiseFallModeService
         lock (_syncRoot)
         {
             // The normalized value is written back, so an unknown stored mode also becomes
-            // HongTuZhangModel in the store. It is not saved here.
+            // SettlementPrice in the store. It is not saved here.
             var storedMode = NormalizeMode(_settingsStore.StoredMode);
             _settingsStore.StoredMode = storedMode;
             RiseType.ShowRiseType = storedMode;
@@ -69,16 +69,16 @@ public sealed class RiseFallModeService : IRiseFallModeService
     }
 
     /// <summary>
-    /// Any value outside the three known modes falls back to HongTuZhangModel.
+    /// Any value outside the three known modes falls back to SettlementPrice.
     /// </summary>
     private static RiseFallModeType NormalizeMode(RiseFallModeType mode)
     {
         return mode switch
         {
-            RiseFallModeType.HongTuZhangModel => RiseFallModeType.HongTuZhangModel,
-            RiseFallModeType.ZhangHongTuModel => RiseFallModeType.ZhangHongTuModel,
-            RiseFallModeType.RedGreenModel => RiseFallModeType.RedGreenModel,
-            _ => RiseFallModeType.HongTuZhangModel
+            RiseFallModeType.SettlementPrice => RiseFallModeType.SettlementPrice,
+            RiseFallModeType.ClosingPrice => RiseFallModeType.ClosingPrice,
+            RiseFallModeType.OpenPrice => RiseFallModeType.OpenPrice,
+            _ => RiseFallModeType.SettlementPrice
         };
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using GalvaRia.Interface.SecurityPaintGrid;
 using Avalonia.Threading;
-using GalvaRia.Business.Authorization;
 using GalvaRia.Business.SecurityGrid.Definitions;
 using GalvaRia.Interface.WatchList;
 using GalvaRia.Model;

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Avalonia.Threading;
-using GalvaRia.Business.Authorization;
 using GalvaRia.Business.Layout;
 using GalvaRia.Business.Managers;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
 using GalvaRia.Model;
 using GalvaRia.Logging;
-using GalvaRia.ServiceBase.Features;
 
 namespace GalvaRia.Business.SecurityGrid;
 
@@ -253,13 +251,13 @@ public class SecurityGridHelper
         };
         if (config.IsSupportColumnSet)
         {
-            componentList.Add(PaintGridComponentType.ColumnSettingsMenuComponent);
+            componentList.Add(PaintGridComponentType.ColumnHeaderSetting);
         }
         // This removal happens before custom keys are added, so a CustomComponentParams entry for
         // the go-to-quotation component adds it back.
         if (!config.IsSupportGoToQuotationPage)
         {
-            componentList.Remove(PaintGridComponentType.GoToQuotationPageComponent);
+            componentList.Remove(PaintGridComponentType.GoToQuotationPage);
         }
 
         // Add custom component parameters
@@ -299,7 +297,7 @@ public class SecurityGridHelper
             if (config.IsSupportOrderMenuItem)
             {
                 // Index 0 puts the order item first in the menu.
-                menuList.Insert(0, PaintGridMenuType.OrderMenu);
+                menuList.Insert(0, PaintGridMenuType.FutOrder);
             }
 
             // If from arbitrage right menu, use arbitrage-specific menu list
@@ -308,10 +306,10 @@ public class SecurityGridHelper
                 // This replaces the list built so far, so an order item inserted above is dropped.
                 // Only the scroll item may still be appended after it.
                 menuList = new List<PaintGridMenuType>();
-                menuList.Add(PaintGridMenuType.RemoveSecurityMenu);
+                menuList.Add(PaintGridMenuType.RemoveFavourite);
                 menuList.Add(PaintGridMenuType.GoToQuotationPage);
-                menuList.Add(PaintGridMenuType.TopSecurityMenu);
-                menuList.Add(PaintGridMenuType.SetColumnMenu);
+                menuList.Add(PaintGridMenuType.SetTop);
+                menuList.Add(PaintGridMenuType.HeaderSetting);
                 menuList.Add(PaintGridMenuType.CopyMenu);
                 menuList.Add(PaintGridMenuType.FreeMenu);
             }
@@ -319,7 +317,7 @@ public class SecurityGridHelper
             // Add scroll menu if support scroll grid
             if (config.IsSupportScrollGrid)
             {
-                menuList.Add(PaintGridMenuType.Scrollable);
+                menuList.Add(PaintGridMenuType.GridScroll);
             }
         }
         componentAgent.BindSecurityGridContextMenu(grid, menuList);

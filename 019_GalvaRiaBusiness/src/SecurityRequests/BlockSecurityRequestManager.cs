@@ -184,7 +184,7 @@ public class BlockSecurityRequestManager
         if (sortArgs == null || (sortArgs != null && sortArgs.sort_by.Equals(QuoteFields.zero)))
         {
             // An unsorted request returns the whole list, ordered by full_code descending.
-            return await quote.RequestRelatedSecuritiesV2(industryLinkSecurity, 0, 0, QuoteFields.full_code, SortOrder.descending);
+            return await quote.RequestRelatedSecuritiesV2(industryLinkSecurity, 0, 0, QuoteFields.full_code, SortOrder.Descending);
         }
         else if (IsLocalSortField(sortArgs.sort_by))
         {
@@ -220,7 +220,7 @@ public class BlockSecurityRequestManager
         if (sortArgs.sort_by.Equals(QuoteFields.zero))
         {
             sortArgs.sort_by = QuoteFields.full_code;
-            sortArgs.order = SortOrder.ascending;
+            sortArgs.order = SortOrder.Ascending;
         }
 
         var quote = ServiceLocator.GetService<IQuoteDataCore>();
@@ -294,7 +294,7 @@ public class BlockSecurityRequestManager
         if (sortArgs.sort_by.Equals(QuoteFields.zero))
         {
             sortArgs.sort_by = QuoteFields.full_code;
-            sortArgs.order = SortOrder.ascending;
+            sortArgs.order = SortOrder.Ascending;
         }
 
         var quote = ServiceLocator.GetService<IQuoteDataCore>();
@@ -468,7 +468,7 @@ public class BlockSecurityRequestManager
     /// </summary>
     private static SortedSecurityReply OrderBy(IEnumerable<KeyValuePair<Security, Dictionary<QuoteField, object>>> data, SortArgs grid_sort_args)
     {
-        var orderedData = (grid_sort_args.order == SortOrder.ascending
+        var orderedData = (grid_sort_args.order == SortOrder.Ascending
             ? data.OrderBy(v => OrderByPriority(GetSortValue(v.Value, grid_sort_args.sort_by, grid_sort_args.order), grid_sort_args.order))
             : data.OrderByDescending(v => OrderByPriority(GetSortValue(v.Value, grid_sort_args.sort_by, grid_sort_args.order), grid_sort_args.order))).ToList();
 
@@ -487,7 +487,7 @@ public class BlockSecurityRequestManager
         // lands at the end.
         static object OrderByPriority(object? value, SortOrder order)
         {
-            if (value.IsBad() && order == SortOrder.descending)
+            if (value.IsBad() && order == SortOrder.Descending)
                 return double.MinValue;
             return value.IsBad() ? double.MaxValue : value;
         }
@@ -500,7 +500,7 @@ public class BlockSecurityRequestManager
             return value;
         }
 
-        return order == SortOrder.descending ? double.MinValue : double.MaxValue;
+        return order == SortOrder.Descending ? double.MinValue : double.MaxValue;
     }
 
     private static bool TryGetSortValue(Dictionary<QuoteField, object>? values, QuoteField sortField, out object value)

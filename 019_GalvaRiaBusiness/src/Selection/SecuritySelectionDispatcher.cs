@@ -24,8 +24,8 @@ public sealed class SecuritySelectionDispatcher : ISecuritySelectionDispatcher
     public bool Dispatch(
         Control sourceControl,
         Security security,
-        SecuritySelectionScopeKind preferredScope = SecuritySelectionScopeKind.Automatic,
-        SecuritySelectionSource selectionSource = SecuritySelectionSource.UserAction)
+        SecuritySelectionScopeKind preferredScope = SecuritySelectionScopeKind.Auto,
+        SecuritySelectionSource selectionSource = SecuritySelectionSource.UserInteraction)
     {
         return this.Dispatch(new SecuritySelectionRequest
         {
@@ -161,7 +161,7 @@ public sealed class SecuritySelectionDispatcher : ISecuritySelectionDispatcher
 
     private static bool IsFuturesOrderCandidate(Security security)
     {
-        return security.Market.IsFuturesOrRelatedMarket();
+        return security.Market.IsFuturesSelf();
     }
 
     private bool TryDispatchToMainPageHost(SecuritySelectionRequest request)

@@ -40,7 +40,7 @@ public static class SensitiveWordCheckClient
         try
         {
             var response = await HttpHelper.PostAsync(
-                HttpEndpoints.Resolve(UrlType.SensitiveWordCheck),
+                HttpEndpoints.Resolve(UrlType.IndicatorSensitiveWordCheckUrl),
                 BuildRequestPayload(appId, content),
                 "application/json",
                 TimeoutMilliseconds).ConfigureAwait(false);

@@ -27,7 +27,7 @@ public sealed class FundStockHoldingsService : IFundStockHoldingsService
             throw new ArgumentException("仅支持沪深场内基金", nameof(fund));
         }
         HttpRequestResult res = await HttpHelper.GetAsync(
-            HttpEndpoints.Resolve(UrlType.SectorStockList,
+            HttpEndpoints.Resolve(UrlType.FundStockHoldingsUrl,
                 Uri.EscapeDataString(MarketEx.GetOldIdOrNewMarket(fund.Market)),
                 Uri.EscapeDataString(fund.Code.ToString())),
             cancellationToken: cancellationToken).ConfigureAwait(false);

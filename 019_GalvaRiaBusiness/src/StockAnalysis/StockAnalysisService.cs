@@ -22,7 +22,7 @@ namespace GalvaRia.Business.StockAnalysis
     {
         private static readonly QuoteField[] FinancialFields =
         [
-            QuoteFields.date_time, QuoteFields.business_total, QuoteFields.ZYYWLR,
+            QuoteFields.date_time, QuoteFields.ZYYWSR, QuoteFields.ZYYWLR,
             QuoteFields.JLR, QuoteFields.zxjlr, QuoteFields.ZCZJ, QuoteFields.FZHJ,
             QuoteFields.total_shareholders_equity, QuoteFields.JYJE,
             QuoteFields.TZXJLJE, QuoteFields.CZXJLJE
@@ -52,14 +52,14 @@ namespace GalvaRia.Business.StockAnalysis
                     cancellationToken.ThrowIfCancellationRequested();
                     HttpRequestResult response = await HttpHelper.GetAsync(
                         HttpEndpoints.Resolve(
-                            UrlType.StockAnalysisHoldingFunds,
-                            Uri.EscapeDataString(security.Market.GetOldIdOrNewMarket()),
+                            UrlType.StockHoldingFundsUrl,
+                            Uri.EscapeDataString(MarketEx.GetOldIdOrNewMarket(security.Market)),
                             Uri.EscapeDataString(security.Code.ToString()),
                             exchangeTraded ? "inner" : "outer",
                             page),
                         "application/x-www-form-urlencoded", 10000,
                         cancellationToken: cancellationToken,
-                        maxBodyBytes: 2097152).ConfigureAwait(false);
+                        maxResponseBytes: 2097152).ConfigureAwait(false);
                     if (!response.IsSuccess)
                         throw new InvalidOperationException("持股基金读取失败，请重试");
                     var parsed = ParseHoldingFundPage(response.GetString(), exchangeTraded);
@@ -122,15 +122,15 @@ namespace GalvaRia.Business.StockAnalysis
 
         public async Task<StockFinancialSnapshot> GetFinancialSnapshotAsync(
             Security security, CancellationToken cancellationToken = default) =>
-            ParseFinancialSnapshot(await ReadAsync(UrlType.StockFinancialSummary, security, cancellationToken).ConfigureAwait(false));
+            ParseFinancialSnapshot(await ReadAsync(UrlType.StockFinancialSnapshotUrl, security, cancellationToken).ConfigureAwait(false));
 
         public async Task<IReadOnlyList<StockFinancialInsight>> GetFinancialInsightsAsync(
             Security security, CancellationToken cancellationToken = default) =>
-            ParseFinancialInsights(await ReadAsync(UrlType.StockFinancialInsights, security, cancellationToken).ConfigureAwait(false));
+            ParseFinancialInsights(await ReadAsync(UrlType.StockFinancialInsightsUrl, security, cancellationToken).ConfigureAwait(false));
 
         public async Task<StockLimitUpSnapshot> GetLimitUpAsync(
             Security security, CancellationToken cancellationToken = default) =>
-            ParseLimitUp(await ReadAsync(UrlType.StockLimitUpBehavior, security, cancellationToken).ConfigureAwait(false), security.Code.ToString());
+            ParseLimitUp(await ReadAsync(UrlType.StockLimitUpGeneUrl, security, cancellationToken).ConfigureAwait(false), security.Code.ToString());
 
         public async Task<IReadOnlyList<StockFinancialPeriod>> GetFinancialHistoryAsync(
             Security security, CancellationToken cancellationToken = default)
@@ -197,7 +197,7 @@ namespace GalvaRia.Business.StockAnalysis
             HttpRequestResult response = await HttpHelper.GetAsync(
                 HttpEndpoints.Resolve(endpoint, Uri.EscapeDataString(security.Code.ToString())),
                 "application/x-www-form-urlencoded", 10000,
-                cancellationToken: token, maxBodyBytes: 2097152).ConfigureAwait(false);
+                cancellationToken: token, maxResponseBytes: 2097152).ConfigureAwait(false);
             // Cancellation is checked before the status, so a token cancelled during the call
             // surfaces as cancellation.
             token.ThrowIfCancellationRequested();
@@ -338,14 +338,14 @@ namespace GalvaRia.Business.StockAnalysis
         }
 
         /// <summary>
-        /// A reported figure overrides the computed one only for business_total, only on the
+        /// A reported figure overrides the computed one only for ZYYWSR (revenue), only on the
         /// snapshot's own report date, and only from the metric named 总营收同比 with unit %.
         /// </summary>
         private static double? ReportedYearOverYear(
             StockFinancialSnapshot snapshot, DateOnly date, QuoteField field)
         {
             if (snapshot?.ReportDate != date ||
-                field != QuoteFields.business_total) return null;
+                field != QuoteFields.ZYYWSR) return null;
             decimal? value = snapshot.Metrics.FirstOrDefault(item =>
                 item.Name == "总营收同比" && item.Unit == "%")?.Value;
             return value.HasValue ? (double?)value.Value : null;

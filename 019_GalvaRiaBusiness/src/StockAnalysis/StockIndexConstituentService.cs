@@ -25,7 +25,7 @@ public sealed class StockIndexConstituentService : IStockIndexConstituentService
             return Array.Empty<Security>();
         }
         var request = HttpEndpoints.Resolve(
-            UrlType.IndexConstituentStockNames,
+            UrlType.StockIndexConstituentsUrl,
             Uri.EscapeDataString(index.Code.ToString()));
         var result = await HttpHelper.GetAsync(
             request,

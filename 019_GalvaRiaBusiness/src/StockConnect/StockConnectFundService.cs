@@ -68,7 +68,7 @@ public sealed class StockConnectFundService : IStockConnectFundService
             sort = new[] { new { field = 0, direction = "desc" } },
         });
         return ParseSnapshot(await SendAsync(
-            UrlType.GetStockSecurities, body, cancellationToken).ConfigureAwait(false), direction);
+            UrlType.StockConnectSnapshotUrl, body, cancellationToken).ConfigureAwait(false), direction);
     }
 
     public Task<StockConnectFundTrend> GetSouthboundTrendAsync(DateOnly date,
@@ -99,7 +99,7 @@ public sealed class StockConnectFundService : IStockConnectFundService
             },
         });
         return ParseTrend(await SendAsync(
-            UrlType.GetSecuritiesTimes, body, cancellationToken).ConfigureAwait(false), date, index);
+            UrlType.StockConnectIntervalUrl, body, cancellationToken).ConfigureAwait(false), date, index);
     }
 
     private static async Task<string> SendAsync(UrlType endpoint, string body, CancellationToken token)

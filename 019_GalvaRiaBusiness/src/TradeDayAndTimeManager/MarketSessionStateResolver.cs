@@ -11,7 +11,7 @@ public static class MarketSessionStateResolver
         if (Security.IsNullOrBad(security))
             return MarketSessionState.Unknown;
 
-        var currentTradeTime = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security);
+        var currentTradeTime = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security, 0);
         return Resolve(serverTime, currentTradeTime);
     }
 

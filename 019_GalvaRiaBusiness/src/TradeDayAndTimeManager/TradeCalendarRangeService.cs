@@ -174,7 +174,7 @@ internal sealed class TradeCalendarRangeService
     {
         return HttpHelper.GetStringAsync(
             HttpEndpoints.Resolve(
-                UrlType.ExchangeStatus,
+                UrlType.TradeDayAndTimeUrl,
                 security.Code.ToString(),
                 security.Market.ToString(),
                 startDate,

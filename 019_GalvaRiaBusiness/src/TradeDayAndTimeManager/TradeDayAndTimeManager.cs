@@ -374,7 +374,7 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                 // The range ends on 30 December, not 31.
                 var endDate = new DateTime(endYear, 12, 30).ToString(_dateFormat);
                 var responseJson = await HttpHelper.GetStringAsync(
-                    HttpEndpoints.Resolve(UrlType.HqTradeDayTimeV2, [security.Code.ToString(), security.Market.ToString(), beginDate, endDate]),
+                    HttpEndpoints.Resolve(UrlType.TradeDayAndTimeUrl, [security.Code.ToString(), security.Market.ToString(), beginDate, endDate]),
                     "application/x-www-form-urlencoded",
                     RequestingWaitTimeoutMilliseconds);
                 if (string.IsNullOrEmpty(responseJson))
@@ -744,11 +744,11 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
         {
             if (period.IsMinute)
             {
-                return GetExchangeTime(tradeDayTime, dateTime, sourceSecurity, period).ToGarvitiaTime().ToString();
+                return GarvitiaTimeCodec.ToGarvitiaTime(GetExchangeTime(tradeDayTime, dateTime, sourceSecurity, period)).ToString();
             }
             else if (period.IsSecond)
             {
-                return dateTime.ToLocalUnixSeconds().ToString();
+                return TimeHelper.ToLocalUnixSeconds(dateTime).ToString();
             }
             else
             {
@@ -776,7 +776,7 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                 var beginDate = new DateTime(beginYear, 1, 1).ToString(_dateFormat);
                 var endDate = new DateTime(endYear, 12, 30).ToString(_dateFormat);
                 var responseJson = await HttpHelper.GetStringAsync(
-                    HttpEndpoints.Resolve(UrlType.HqTradeDayTimeV2, [security.Code.ToString(), security.Market.ToString(), beginDate, endDate]),
+                    HttpEndpoints.Resolve(UrlType.TradeDayAndTimeUrl, [security.Code.ToString(), security.Market.ToString(), beginDate, endDate]),
                     "application/x-www-form-urlencoded",
                     RequestingWaitTimeoutMilliseconds);
                 if (string.IsNullOrEmpty(responseJson))

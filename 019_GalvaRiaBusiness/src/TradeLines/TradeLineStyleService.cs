@@ -112,10 +112,10 @@ public sealed class TradeLineStyleService : ITradeLineStyleService
         if (style is null)
             return fallback;
 
-        // An out-of-range width becomes 2 and an unknown dash becomes Dash, not the kind's
+        // An out-of-range width becomes 2 and an unknown dash becomes Dotted1, not the kind's
         // default; only the colour uses the per-kind default.
         var width = style.Width is 1 or 2 or 3 or 4 ? style.Width : 2;
-        var dashStyle = Enum.IsDefined(style.DashStyle) ? style.DashStyle : DrawingDashStyle.Dash;
+        var dashStyle = Enum.IsDefined(style.DashStyle) ? style.DashStyle : DrawingDashStyle.Dotted1;
         var color = IsValidColor(style.Color) ? style.Color : fallback.Color;
         return style with
         {
@@ -177,7 +177,7 @@ public sealed class TradeLineStyleService : ITradeLineStyleService
 
     private static Dictionary<TradeLineKind, TradeLineStyle> CreateDefaults()
     {
-        TradeLineStyle Style(string color) => new(color, 1, 1, DrawingDashStyle.Dash, true);
+        TradeLineStyle Style(string color) => new(color, 1, 1, DrawingDashStyle.Dotted1, true);
 
         // Every TradeLineKind must have an entry here; Normalize indexes this map by kind and
         // would throw for a missing one.
@@ -185,15 +185,15 @@ public sealed class TradeLineStyleService : ITradeLineStyleService
         {
             [TradeLineKind.OrderPreview] = Style(OrderPreviewDefaultColor),
             [TradeLineKind.PositionCost] = Style(PositionCostDefaultColor),
-            [TradeLineKind.BuyPendingOrder] = Style(BuyPendingDefaultColor),
-            [TradeLineKind.SellPendingOrder] = Style(SellPendingDefaultColor),
-            [TradeLineKind.ClosePendingOrder] = Style(ClosePendingDefaultColor),
+            [TradeLineKind.BuyPending] = Style(BuyPendingDefaultColor),
+            [TradeLineKind.SellPending] = Style(SellPendingDefaultColor),
+            [TradeLineKind.ClosePending] = Style(ClosePendingDefaultColor),
             [TradeLineKind.TakeProfit] = Style(TakeProfitDefaultColor),
             [TradeLineKind.StopLoss] = Style(StopLossDefaultColor),
-            [TradeLineKind.NativeConditionBuy] = Style(BuyConditionDefaultColor),
-            [TradeLineKind.NativeConditionSell] = Style(SellConditionDefaultColor),
-            [TradeLineKind.NativeConditionClose] = Style(CloseConditionDefaultColor),
-            [TradeLineKind.NativeConditionReverse] = Style(ReverseConditionDefaultColor)
+            [TradeLineKind.BuyCondition] = Style(BuyConditionDefaultColor),
+            [TradeLineKind.SellCondition] = Style(SellConditionDefaultColor),
+            [TradeLineKind.CloseCondition] = Style(CloseConditionDefaultColor),
+            [TradeLineKind.ReverseCondition] = Style(ReverseConditionDefaultColor)
         };
     }
 }

@@ -29,7 +29,7 @@ public static class UgcWebHelper
 
         try
         {
-            var url = HttpEndpoints.Resolve(UrlType.UgcQueryPath, bizType);
+            var url = HttpEndpoints.Resolve(UrlType.UgcKVQueryUrl, bizType);
             // A cookie is fetched for each request.
             string cookie = await CookieManager.ForceGetCookie();
             var reqJsonNode = new JsonObject();
@@ -104,7 +104,7 @@ public static class UgcWebHelper
 
         try
         {
-            var url = HttpEndpoints.Resolve(UrlType.UgcModifyPath, bizType);
+            var url = HttpEndpoints.Resolve(UrlType.UgcKVModifyUrl, bizType);
             var cookie = await CookieManager.ForceGetCookie();
             var reqJsonNode = new JsonObject();
 

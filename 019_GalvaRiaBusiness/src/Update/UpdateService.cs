@@ -68,7 +68,7 @@ public sealed class UpdateService : IUpdateService
             var localVersion = GetLocalVersion();
             var triggerType = trigger == UpdateTriggerType.Manual ? "manual" : "auto";
             var url = string.Format(
-                HttpEndpoints.Resolve(UrlType.UpdatePackage),
+                HttpEndpoints.Resolve(UrlType.UrlAutoRenewal),
                 localVersion,
                 AppCode,
                 triggerType,
@@ -85,8 +85,8 @@ public sealed class UpdateService : IUpdateService
             var response = await HttpHelper.GetStringAsync(
                 url,
                 contentType: "application/x-www-form-urlencoded",
-                timeOutMs: CheckTimeoutMs,
-                userCookie: userCookie);
+                timeout: CheckTimeoutMs,
+                cookie: userCookie);
             var payload = JsonHelper.DeserializeObjectByString<UpdatePackageResponse>(response);
 
             if (payload == null || payload.status_code != 0)
@@ -112,11 +112,11 @@ public sealed class UpdateService : IUpdateService
 
             LogHelper.Quote.LogInfo("UpdateService.Check found update. remote=" + packageInfo.package_version + " strategy=" + packageInfo.package_strategy);
             APMUpdate.CheckHasUpdate(
-                localVersion: localVersion,
-                toVersion: packageInfo.package_version,
-                packageStrategy: packageInfo.package_strategy ?? string.Empty,
-                packageType: packageInfo.package_type ?? string.Empty,
-                triggerType: triggerType);
+                from: localVersion,
+                to: packageInfo.package_version,
+                strategy: packageInfo.package_strategy ?? string.Empty,
+                pkgType: packageInfo.package_type ?? string.Empty,
+                trigger: triggerType);
             return new ResultInfo<Model.Models.UpdatePackageInfo?>(0, "ok", packageInfo);
         }
         catch (Exception ex)
@@ -178,6 +178,23 @@ public sealed class UpdateService : IUpdateService
                 }
 
                 LogHelper.Quote.LogInfo("UpdateService.Download ok. path=" + targetPath + " address=" + address);
+                try
+                {
+                    SavePendingInstall(new UpdatePendingInstall
+                    {
+                        ProductCode = AppCode,
+                        Version = toVersion,
+                        ArtifactPath = targetPath,
+                        Checksum = fileInfo.checksum ?? string.Empty,
+                        ChecksumAlgorithm = "MD5",
+                        OperationId = Guid.NewGuid().ToString("N"),
+                        Package = packageInfo
+                    });
+                }
+                catch (Exception ex)
+                {
+                    LogHelper.Quote.LogWarn("UpdateService.Download pending install not recorded: " + ex.Message);
+                }
                 var downloadSize = TryGetFileSize(targetPath);
                 APMUpdate.DownloadSuccess(toVersion, downloadWatch.ElapsedMilliseconds, downloadSize);
                 return new ResultInfo<string?>(0, "ok", targetPath);
@@ -194,6 +211,65 @@ public sealed class UpdateService : IUpdateService
             APMUpdate.DownloadFailed(-3, toVersion, lastException?.Message ?? "无可用下载源");
         }
         return new ResultInfo<string?>(-3, "升级包下载失败：" + (lastException?.Message ?? "无可用下载源"));
+    }
+
+    /// <summary>
+    /// The last package downloaded and verified, kept in the update downloads folder until it is
+    /// installed or discarded; null when there is none or it cannot be read.
+    /// </summary>
+    public UpdatePendingInstall? GetPendingInstall()
+    {
+        return JsonHelper.TryReadJsonFileData<UpdatePendingInstall>(PendingInstallPath, out var install) ? install : null;
+    }
+
+    public ResultInfo SetPendingInstallOnExit(bool installOnExit)
+    {
+        var install = GetPendingInstall();
+        if (install is null)
+        {
+            return new ResultInfo(-1, "没有待安装的升级包");
+        }
+
+        try
+        {
+            SavePendingInstall(new UpdatePendingInstall
+            {
+                ProductCode = install.ProductCode,
+                Version = install.Version,
+                ArtifactPath = install.ArtifactPath,
+                Checksum = install.Checksum,
+                ChecksumAlgorithm = install.ChecksumAlgorithm,
+                OperationId = install.OperationId,
+                Package = install.Package,
+                IsPreparedApplication = install.IsPreparedApplication,
+                InstallOnExit = installOnExit
+            });
+            return new ResultInfo(0, "ok");
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Quote.LogWarn("UpdateService.SetPendingInstallOnExit failed: " + ex.Message);
+            return new ResultInfo(-2, "记录退出时安装失败：" + ex.Message);
+        }
+    }
+
+    public void DiscardPendingInstall()
+    {
+        try
+        {
+            File.Delete(PendingInstallPath);
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Quote.LogWarn("UpdateService.DiscardPendingInstall failed: " + ex.Message);
+        }
+    }
+
+    private static string PendingInstallPath => Path.Combine(AppPaths.UpdateDownloadsDir, "pending-install.json");
+
+    private static void SavePendingInstall(UpdatePendingInstall install)
+    {
+        JsonHelper.SaveJsonFile(install, PendingInstallPath);
     }
 
     public void ReportPendingInstallResult()
@@ -231,16 +307,16 @@ public sealed class UpdateService : IUpdateService
                 };
                 APMUpdate.InstallResult(
                     success: data.success,
-                    fromVersion: GetLocalVersion(),
-                    toVersion: data.version ?? string.Empty,
-                    reason: data.message ?? string.Empty,
+                    from: GetLocalVersion(),
+                    to: data.version ?? string.Empty,
+                    message: data.message ?? string.Empty,
                     status: data.status ?? string.Empty,
                     failedStep: data.failed_step ?? string.Empty,
                     stepElapsedMs: data.step_elapsed_ms ?? string.Empty,
                     totalElapsedMs: data.total_elapsed_ms ?? string.Empty,
-                    time: data.time ?? string.Empty,
-                    recoveryAttempted: !string.IsNullOrWhiteSpace(data.recovery_url),
-                    logReported: !string.IsNullOrWhiteSpace(data.log_path));
+                    resultTime: data.time ?? string.Empty,
+                    recoveryUrlProvided: !string.IsNullOrWhiteSpace(data.recovery_url),
+                    logPathProvided: !string.IsNullOrWhiteSpace(data.log_path));
                 LogHelper.Quote.LogInfo($"UpdateService.ConsumePendingInstallResult success={data.success} status={data.status} failedStep={data.failed_step} version={data.version} msg={data.message} logPath={data.log_path}");
             }
 

@@ -9,7 +9,6 @@ using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.SecuritiesInfo;
 using Avalonia.Threading;
 
 namespace GalvaRia.Widgets.BidAsk;

@@ -5,6 +5,7 @@ namespace GalvaRia.Widgets.Chart;
 /// </summary>
 internal enum IndicatorActivationFailureKind
 {
+    Unavailable,
     FormulaParseFailed,
     SourceDecryptionFailed,
     EngineUnavailable,

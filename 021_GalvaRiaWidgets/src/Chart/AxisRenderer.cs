@@ -354,9 +354,9 @@ public class AxisRenderer
 
     /// <summary>格式化价格 — 使用 Security 的 CodeDecimalHelper，主图 K 线/价格线使用</summary>
     internal static string FormatPrice(double price, Security? security = null,
-        YAxisCoordinateType coordinateType = YAxisCoordinateType.OriginalValue,
+        YAxisCoordinateType coordinateType = YAxisCoordinateType.Ordinary,
         double percentBasePrice = double.NaN) =>
-        coordinateType == YAxisCoordinateType.PercentChange
+        coordinateType == YAxisCoordinateType.Percent
             && !double.IsNaN(percentBasePrice)
             && !double.IsInfinity(percentBasePrice)
             && Math.Abs(percentBasePrice) > double.Epsilon

@@ -28,7 +28,6 @@ using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.Model.Events.Chart;
 using GalvaRia.Model.Events.Quote;
-using GalvaRia.Model.Exceptions;
 using GalvaRia.ServiceBase.Events;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;

@@ -576,14 +576,14 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
     };
 
     /// <summary>
-    /// Only the Value coordinate type gets a base price. It is the display reference price when
+    /// Only the logarithmic coordinate type gets a base price. It is the display reference price when
     /// positive, otherwise the first candle's close. Every other type, and an empty series, gives
     /// NaN.
     /// </summary>
     private double GetBasePriceForCoordinateType()
     {
         var coordinateType = _yPriceAxis.CoordinateType;
-        if (coordinateType != YAxisCoordinateType.Percent && coordinateType != YAxisCoordinateType.Value)
+        if (coordinateType != YAxisCoordinateType.Percent && coordinateType != YAxisCoordinateType.Logarithmic)
             return double.NaN;
 
         if (coordinateType == YAxisCoordinateType.Percent)
@@ -1089,7 +1089,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         // can schedule further frames. It also needs a wheel-zoom frame being drawn or an earlier
         // damping run still settling.
         bool dampPriceAxis = _pixelGridRoot != null &&
-                             _yPriceAxis.CoordinateType == YAxisCoordinateType.Price &&
+                             _yPriceAxis.CoordinateType == YAxisCoordinateType.Ordinary &&
                              (_drawWheelZoomFrame || _lastPriceAxisDampingFrame != 0);
         long frameTimestamp = dampPriceAxis ? Stopwatch.GetTimestamp() : 0;
         // This is the time since the previous damping frame. The first frame of a run assumes 16
@@ -1162,7 +1162,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         _cachedTimeLabels = _timeScale.GetGridLabels(
             _viewPort, _dataSource.Candles, mainPlot.Width, 8, _dataSource.Period);
 
-        if (_yPriceAxis.CoordinateType == YAxisCoordinateType.Price || _dataSource.DisplayReferencePrice > 0)
+        if (_yPriceAxis.CoordinateType == YAxisCoordinateType.Ordinary || _dataSource.DisplayReferencePrice > 0)
             return GetMainGridLineInfos();
         else
             return null;
@@ -1341,7 +1341,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
 
     private IReadOnlyList<GridLineInfo> GetMainGridLineInfos()
     {
-        if (_yPriceAxis.CoordinateType == YAxisCoordinateType.Price)
+        if (_yPriceAxis.CoordinateType == YAxisCoordinateType.Ordinary)
         {
             double displayReference = _dataSource.DisplayReferencePrice;
             return _yPriceAxis.GetOrdinaryCandleGridLines(
@@ -1367,7 +1367,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
     {
         // Non-price axes without a reference price get 6 evenly chosen prices in the plain label
         // brush. Otherwise the lines the grid uses are labelled.
-        mainGridLines ??= _yPriceAxis.CoordinateType != YAxisCoordinateType.Price &&
+        mainGridLines ??= _yPriceAxis.CoordinateType != YAxisCoordinateType.Ordinary &&
                           _dataSource.DisplayReferencePrice <= 0
             ? _yPriceAxis.GetGridPrices(total: 6, MainYAxisMinimumLabelSpacing)
                 .Select(price => new GridLineInfo(price, _theme.AxisLabelBrush))

@@ -241,6 +241,25 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
     }
 
     /// <summary>
+    /// Shows or hides only the backtest button of each runtime's title bar for the current
+    /// security.
+    /// </summary>
+    internal void UpdateBacktestButtonVisibility(IReadOnlyList<IChartIndicatorRuntime> runtimes)
+    {
+        ArgumentNullException.ThrowIfNull(runtimes);
+        foreach (IChartIndicatorRuntime item in runtimes)
+        {
+            IndicatorTitleBar? header = item.IsMain
+                ? _overlay.FindMainIndicatorTitleBar(item.IndicatorId)
+                : _overlay.FindTitleBar(item.IndicatorId);
+            if (header is null)
+                continue;
+
+            header.SetBacktestButtonVisible(IndicatorBacktestLauncher.ShouldShow(item.Model, _securityAccessor()));
+        }
+    }
+
+    /// <summary>
     /// Example: Digit 2 on the MA id with a security showing 4 digits gives 4. Digit 3 on another
     /// id gives 3. Digit -1 gives the security's digits, or -1 without a valid security.
     /// </summary>

@@ -1,6 +1,5 @@
 using GalvaRia.Business.Authentication;
 using GalvaRia.Business.Paths;
-using GalvaRia.Interface.Base;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.Util;

@@ -3,33 +3,6 @@ using System.Runtime.InteropServices;
 namespace GalvaRia.Widgets.Chart;
 
 /// <summary>
-/// Each positional parameter is redeclared as an init property that copies the constructor value.
-/// </summary>
-internal readonly record struct AnyCookerAlertDefinition(
-    int Kind,
-    string AlertId,
-    string Title,
-    string Message,
-    string Frequency,
-    string SourceText,
-    int SourceLine)
-{
-    public int Kind { get; init; } = Kind;
-
-    public string AlertId { get; init; } = AlertId;
-
-    public string Title { get; init; } = Title;
-
-    public string Message { get; init; } = Message;
-
-    public string Frequency { get; init; } = Frequency;
-
-    public string SourceText { get; init; } = SourceText;
-
-    public int SourceLine { get; init; } = SourceLine;
-}
-
-/// <summary>
 /// Sequential layout keeps fields in declared order so the struct matches the native record byte
 /// for byte; reordering, inserting or resizing a field shifts every later offset.
 /// </summary>

@@ -55,7 +55,7 @@ public class CrosshairRenderer
     /// 가격 슬라이더를 우측 축(HLOC 범위 엑시스)에 그립니다.
     /// </summary>
     public void DrawPriceSliderRight(DrawingContext dc, double mouseY, double price, Rect axisArea,
-        IBrush background, IBrush foreground, Typeface typeface, double fontSize, Security? security = null, YAxisCoordinateType coordinateType = YAxisCoordinateType.Regular, double percentBasePrice = double.NaN)
+        IBrush background, IBrush foreground, Typeface typeface, double fontSize, Security? security = null, YAxisCoordinateType coordinateType = YAxisCoordinateType.Ordinary, double percentBasePrice = double.NaN)
     {
         if (mouseY < axisArea.Top || mouseY > axisArea.Bottom)
             return;
@@ -86,7 +86,7 @@ public class CrosshairRenderer
             return;
 
         // The left axis always formats prices as Regular, whatever the right axis uses.
-        FormattedText priceText = GetPriceFormattedText(price, foreground, typeface, fontSize, security, YAxisCoordinateType.Regular);
+        FormattedText priceText = GetPriceFormattedText(price, foreground, typeface, fontSize, security, YAxisCoordinateType.Ordinary);
 
         double sliderH = ChartHelpers.SliderHeight;
         double sliderY = mouseY - sliderH / 2;

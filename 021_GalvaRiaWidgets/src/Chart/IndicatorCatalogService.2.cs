@@ -31,21 +31,15 @@ using Avalonia.Layout;
 
 using GalvaRia.Business.Authentication;
 using GalvaRia.Business.Paths;
-using GalvaRia.Business.Services;
 using GalvaRia.CompositeControl;
 using GalvaRia.Http;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
-using GalvaRia.Model.Chart;
 using GalvaRia.Model.Events.Chart;
 using GalvaRia.Model.Indicator;
 using GalvaRia.ServiceBase.Events;
-using GalvaRia.UI.Syntax.AvaloniaEdit;
-using GalvaRia.UI.Syntax.AvaloniaEdit.Models;
 using GalvaRia.Util;
 using GalvaRia.Widgets.Chart.IndicatorEditor;
-using Utility = GalvaRia.Util.Extension;
-using IndicatorUtil = GalvaRia.Util.IndicatorUtil;
 
 namespace GalvaRia.Widgets.Chart;
 

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using GalvaRia.Business.Authentication;
-using GalvaRia.Business.Configuration;
 using GalvaRia.Business.Paths;
 using GalvaRia.Http;
 using GalvaRia.Interface.Chart;
@@ -556,7 +555,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                         false,
                         string.Empty,
                         false,
-                        IndicatorCatalogModelState.NotCompiled,
+                        IndicatorCatalogModelState.Unsupported,
                         string.Empty,
                         0,
                         "PYTHON"));

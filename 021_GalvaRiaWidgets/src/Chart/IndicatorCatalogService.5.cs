@@ -3,9 +3,7 @@ using GalvaRia.Business.Paths;
 using GalvaRia.Http;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
-using GalvaRia.Model.Chart;
 using GalvaRia.Model.Indicator;
-using GalvaRia.Trade.Core.Trade.Spot;
 using GalvaRia.Util;
 using System.IO;
 using System.Text.Json;
@@ -312,14 +310,14 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 						}
 						// Marked Pending before registering, so the state reads Pending until
 						// persistence finishes and the final state is set.
-						SetModelState(item.IndicatorId, IndicatorCatalogModelState.Pending);
+						SetModelState(item.IndicatorId, IndicatorCatalogModelState.Loading);
 						ApplyDownloadedModelLock(model, IndicatorConfig.GetIndicatorById(model.IndicatorId), item);
 						IndicatorConfig.RegisterCloudModel(model);
 						PersistDownloadedCloudModel(model, item);
 						// A model that was downloaded but cannot run on the chart is still
 						// registered and saved, and is then marked Failed.
 						var state = model.IsChartRuntimeSupported
-							? IndicatorCatalogModelState.Prepared
+							? IndicatorCatalogModelState.Ready
 							: IndicatorCatalogModelState.Failed;
 						SetModelState(item.IndicatorId, state);
 					}
@@ -405,7 +403,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 							IndicatorConfig.RegisterCloudModel(model);
 							PersistDownloadedCloudModel(model, item);
 							SetModelState(item.IndicatorId, model.IsChartRuntimeSupported
-								? IndicatorCatalogModelState.Prepared
+								? IndicatorCatalogModelState.Ready
 								: IndicatorCatalogModelState.Failed);
 							break;
 						}

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using GalvaRia.Business;
 using GalvaRia.Business.Authentication;
 using GalvaRia.Business.Paths;
-using GalvaRia.Http.Models;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
 using GalvaRia.Model.Events.Chart;
@@ -20,25 +19,6 @@ namespace GalvaRia.Widgets.Chart;
 
 public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, IDisposable
 {
-    private const string DefaultIndicatorCategory = "默认分组";
-    private const string CustomIndicatorType = "CUSTOM";
-    private const string SystemIndicatorType = "SYSTEM";
-    private const string SquareIndicatorType = "SQUARE";
-    private const string ActivityIndicatorType = "ACTIVITY";
-    private const string SquareUploadLabelKey = "ugc_to_square";
-    private const string RuntimeCacheFileExtension = ".json";
-    private const string SquareInstallPushReason = "gms-square-install-change";
-    private const string CustomPushReason = "gms-custom-indicator-change";
-
-    private readonly object _gate;
-    private readonly CancellationTokenSource _lifetimeCancellation;
-    private readonly Dictionary<string, IndicatorCatalogItem> _remoteItemsById;
-    private readonly Dictionary<string, IndicatorCatalogModelState> _modelStatesById;
-    private readonly HashSet<string> _remoteIndicatorIdsMissingFromAvailable;
-    private readonly HashSet<string> _loggedRuntimeDiagnosticKeys;
-    private readonly IndicatorShortcutListStore _shortcutListStore;
-    private readonly Dictionary<string, SquareSubscriptionChange> _pendingSquareChanges;
-
     private static IndicatorModel CreateIndicatorModel(CloudIndicatorDetailDto detail)
     {
         var indicatorType = detail.IndicatorType?.Trim().ToUpperInvariant() ?? string.Empty;
@@ -284,7 +264,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 var overlayState = _modelStatesById.TryGetValue(item.IndicatorId, out var activeState)
                                    && activeState != IndicatorCatalogModelState.Unknown
                     ? activeState
-                    : IndicatorCatalogModelState.Downloading;
+                    : IndicatorCatalogModelState.Loading;
                 return overlayState;
             }
 
@@ -309,7 +289,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             return IndicatorCatalogModelState.Unknown;
 
         if (!model.IsChartRuntimeSupported)
-            return IndicatorCatalogModelState.NotExecutable;
+            return IndicatorCatalogModelState.Unsupported;
 
         return IndicatorCatalogModelState.Ready;
     }
@@ -331,7 +311,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
     {
         // Only Downloading and NotExecutable are logged. Each combination of ID, version, state
         // and reason is logged once per service lifetime.
-        if (state is not (IndicatorCatalogModelState.Downloading or IndicatorCatalogModelState.NotExecutable))
+        if (state is not (IndicatorCatalogModelState.Loading or IndicatorCatalogModelState.Unsupported))
             return;
 
         var hasModel = model is not null;

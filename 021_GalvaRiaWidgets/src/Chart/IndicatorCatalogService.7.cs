@@ -1,22 +1,14 @@
 // GalvaRia.Widgets.Chart.IndicatorCatalogService
 using System.IO.Compression;
 using GalvaRia.Business.Authentication;
-using GalvaRia.Business.HttpClients;
 using GalvaRia.Business.Paths;
 using GalvaRia.Http;
-using GalvaRia.Http.Extensions;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Interface.General;
 using GalvaRia.Logging;
 using GalvaRia.Model.Events.Chart;
-using GalvaRia.Model.Events.Infrastructure;
 using GalvaRia.Model.Indicator;
 using GalvaRia.ServiceBase.Events;
-using GalvaRia.Services.Indicators;
-using GalvaRia.UI.Core;
-using GalvaRia.UI.Gadgets;
 using GalvaRia.Util;
-using GalvaRia.Util.FileIo;
 using System.Collections.Immutable;
 
 namespace GalvaRia.Widgets.Chart;

@@ -1,17 +1,12 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using GalvaRia.Business.Auth;
-using GalvaRia.Business.Logging;
-using GalvaRia.Business.Indicator;
 using GalvaRia.Business.Paths;
 using GalvaRia.Http;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Interface.Logging;
 using GalvaRia.Logging;
 using GalvaRia.Model.Indicator;
 using GalvaRia.Widgets.Chart.IndicatorEditor;
-using GalvaRia.Model.Logging;
 
 namespace GalvaRia.Widgets.Chart;
 
@@ -19,7 +14,7 @@ namespace GalvaRia.Widgets.Chart;
 public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, IDisposable
 {
     /// <summary>保存编辑器模型到磁盘。</summary>
-    public async Task<IndicatorEditorSaveResult> SaveEditorModelAsync(
+    public async Task<IndicatorEditorSaveResult> SaveEditorIndicatorAsync(
         IndicatorEditorSaveRequest request,
         CancellationToken cancellationToken)
     {

@@ -19,19 +19,12 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.Model;
-using GalvaRia.Model.Chart.Enums;
 using GalvaRia.Model.Indicator;
 using GalvaRia.UI;
-using GalvaRia.UI.Models;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
 using GalvaRia.ServiceBase.Infrastructure;
-using GalvaRia.CompositeControl.Signal;
 using GalvaRia.Util;
-using GalvaRia.Util.Charts.Drawing;
-using GalvaRia.Util.Network;
-using GalvaRia.Util.Serialization;
-using GalvaRia.Util.System;
 #pragma warning disable CS1591
 namespace GalvaRia.Widgets.Chart;
 
@@ -136,7 +129,7 @@ var sourceLang=runtimeModel?.SourceCodeLang??catalogItem?.SourceCodeLanguage??st
 // the catalog state picks "catalog-model-unsupported" or "catalog-item-unavailable". Any other
 // language always gives "source-language-unsupported".
 var failureReason=string.IsNullOrWhiteSpace(sourceLang)||string.Equals(sourceLang,"MYLANGUAGE",StringComparison.OrdinalIgnoreCase)
-?runtimeModel?.GetChartRuntimeSupportFailureReason()??(item.ModelState==IndicatorCatalogModelState.UnsupportedByClient?"catalog-model-unsupported":"catalog-item-unavailable")
+?runtimeModel?.GetChartRuntimeSupportFailureReason()??(item.ModelState==IndicatorCatalogModelState.Unsupported?"catalog-model-unsupported":"catalog-item-unavailable")
 :"source-language-unsupported";
 var diagnosticKey=string.Join("|",item.IndicatorId,item.ModelState,failureReason);
 // Each id, state and reason combination is logged once per drawer, so repeated clicks on a blocked
@@ -153,7 +146,7 @@ $"state={item.ModelState}, reason={failureReason}, cloudSynced={item.IsCloudSync
 (runtimeModel==null?"unknown":IndicatorSourceCodeResolver.CanResolveForExecution(runtimeModel).ToString())+", "+$"profile={_chartProfileKind}, source={ResolveCatalogSource(catalogItem)}");}
 // Items the client marks as unsupported are only logged, with no prompt. Every other blocked,
 // non-draft item shows the unavailable prompt.
-if(item.ModelState!=IndicatorCatalogModelState.UnsupportedByClient){
+if(item.ModelState!=IndicatorCatalogModelState.Unsupported){
 ShowIndicatorUnavailablePrompt(item);
 }
 }
@@ -217,7 +210,7 @@ var runtimeReason=string.IsNullOrWhiteSpace(sourceLang)||string.Equals(sourceLan
 :"source-language-unsupported";
 // The clientUnsupported flag overrides the catalog state. The catalog item's state in turn takes
 // precedence over the item's own cached state.
-return BuildIndicatorUnavailableReason(item.IsDraft,clientUnsupported?IndicatorCatalogModelState.UnsupportedByClient:catalogItem?.ModelState??item.ModelState,
+return BuildIndicatorUnavailableReason(item.IsDraft,clientUnsupported?IndicatorCatalogModelState.Unsupported:catalogItem?.ModelState??item.ModelState,
 IndicatorConfig.UsesBuiltInDefinition(item.IndicatorId),
 _availableIndicatorIdSet.Contains(item.IndicatorId),runtimeReason);}
 
@@ -228,20 +221,20 @@ if(isDraft)return IndicatorDraftUnavailableMessage;
 // reason. The order of these checks sets which message wins.
 if(usesBuiltInDefinition){return isProfileSupported?IndicatorCatalogItemUnavailableMessage:"该指标不适用于当前品种或图表类型";}
 if(runtimeReason=="source-language-unsupported")return "当前客户端不支持该指标使用的编程语言";
-if(modelState==IndicatorCatalogModelState.LoadingModel)return "指标正在加载，请稍后重试";
-if(modelState==IndicatorCatalogModelState.FailedToLoad)return "指标加载失败，请重试";
+if(modelState==IndicatorCatalogModelState.Loading)return "指标正在加载，请稍后重试";
+if(modelState==IndicatorCatalogModelState.Failed)return "指标加载失败，请重试";
 return runtimeReason switch
 {
 "encrypted-source-unavailable"=>"无法解析该指标的加密源码",
 "formula-source-missing-or-placeholder"=>"该指标缺少可执行的公式源码",
-"runtime-model-not-ready" when modelState!=IndicatorCatalogModelState.UnsupportedByClient=>"指标内容尚未加载完成，请稍后重试",
-_=>modelState==IndicatorCatalogModelState.UnsupportedByClient?"当前客户端尚未具备该指标所需的运行能力":IndicatorCatalogItemUnavailableMessage,};
+"runtime-model-not-ready" when modelState!=IndicatorCatalogModelState.Unsupported=>"指标内容尚未加载完成，请稍后重试",
+_=>modelState==IndicatorCatalogModelState.Unsupported?"当前客户端尚未具备该指标所需的运行能力":IndicatorCatalogItemUnavailableMessage,};
 }
 
 private void ShowIndicatorDraftPrompt(){GalvaRiaGlobalPromptService.ShowWarning("指标不可用",IndicatorDraftUnavailableMessage,owner:TopLevel.GetTopLevel(this)as Window);}
 private bool IsKnownUnsupportedIndicator(string indicatorId)
 {
-if(_catalogItemsById.TryGetValue(indicatorId,out var catalogItem)&&catalogItem.ModelState==IndicatorCatalogModelState.UnsupportedByClient)return true;
+if(_catalogItemsById.TryGetValue(indicatorId,out var catalogItem)&&catalogItem.ModelState==IndicatorCatalogModelState.Unsupported)return true;
 var runtimeModel=IndicatorConfig.GetIndicatorById(indicatorId);
 return runtimeModel is not null&&runtimeModel.IsRuntimeReady&&!runtimeModel.IsChartRuntimeSupported;
 }

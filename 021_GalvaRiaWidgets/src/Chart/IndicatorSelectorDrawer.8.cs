@@ -15,7 +15,6 @@ using Avalonia.Reactive;
 using Avalonia.Rendering;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using GalvaRia.Business.Indicators;
 using GalvaRia.Model.Indicator;
 using GalvaRia.UI;
 
@@ -127,7 +126,7 @@ namespace GalvaRia.Widgets.Chart
          IndicatorCatalogSource Source = IndicatorCatalogSource.System,
          IReadOnlyList<IndicatorItemActionState>? Actions = null,
          bool IsCloudSynced = false,
-         IndicatorCatalogModelState ModelState = IndicatorCatalogModelState.NotUploaded,
+         IndicatorCatalogModelState ModelState = IndicatorCatalogModelState.Unknown,
          string Category = "",
          bool IsUploadedToSquare = false,
          bool IsDraft = false,

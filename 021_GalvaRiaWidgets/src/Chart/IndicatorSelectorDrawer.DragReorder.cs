@@ -12,12 +12,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using GalvaRia.CompositeControl.Controls;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
-using GalvaRia.Model.Chart;
 using GalvaRia.Model.Indicator;
-using GalvaRia.Trade.Indicators;
 using GalvaRia.UI;
 using GalvaRia.Util;
 

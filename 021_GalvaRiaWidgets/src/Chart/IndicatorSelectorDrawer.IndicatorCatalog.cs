@@ -1,12 +1,10 @@
 using System.Text.Json;
 using GalvaRia.Model.Indicator;
 using GalvaRia.UI;
-using GalvaRia.Widgets.Model.Chart;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using GalvaRia.Widgets.Model;
 
 namespace GalvaRia.Widgets.Chart;
 

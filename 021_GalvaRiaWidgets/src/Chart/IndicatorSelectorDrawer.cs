@@ -7,7 +7,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using GalvaRia.UI;
-using GalvaRia.UI.Themes;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Avalonia.Platform.Storage;
@@ -35,7 +34,6 @@ using Avalonia.Metadata;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Model;
 using GalvaRia.Model.Indicator;
-using GalvaRia.UI.Icon;
 
 namespace GalvaRia.Widgets.Chart
 {

@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Model.Indicator;
 using SkiaSharp;
-using static GalvaRia.UI.ToastNotification;
 
 namespace GalvaRia.Widgets.Chart;
 

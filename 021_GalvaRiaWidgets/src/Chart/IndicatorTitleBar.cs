@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Trade.Abstractions.FormulaEngine;
 using GalvaRia.UI;
 using System;
 using System.Collections.Generic;
@@ -942,7 +941,7 @@ namespace GalvaRia.Widgets.Chart
             private static readonly Geometry DownArrowGeometry = CreateArrowGeometry(false);
             private readonly TextBlock _nameText;
             private readonly TextBlock _valueText;
-            private readonly Path _arrowIcon;
+            private readonly Avalonia.Controls.Shapes.Path _arrowIcon;
             private string _displayName;
             private string _currentValueText = PlaceholderValueText;
             private string _currentFullValueText = PlaceholderValueText;
@@ -1009,7 +1008,7 @@ namespace GalvaRia.Widgets.Chart
                     _valueText.BindForegroundBrush(colorKey);
                 }
 
-                _arrowIcon = new Path
+                _arrowIcon = new Avalonia.Controls.Shapes.Path
                 {
                     Width = 7,
                     Height = 9,

@@ -4,9 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text;
-using GalvaRia.Model.Market;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Interface.Trading;
 using GalvaRia.UI;
 using Avalonia;
 using Avalonia.Controls;
@@ -19,8 +17,6 @@ namespace GalvaRia.Widgets.Chart;
 
 internal sealed partial class RenderIrRenderer
 {
-    private const double RenderIrAreaOpacity = 0.28;
-    private const int MaxSeriesHistoryEntries = 256;
     /// <summary>
     /// The mapping delegates take priority over the viewport formula. With neither one present,
     /// this throws.

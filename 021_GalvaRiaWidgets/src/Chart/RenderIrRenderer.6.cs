@@ -1,20 +1,13 @@
 using Avalonia;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
-using GalvaRia.Appearance;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Interface.Chart.ChartIR;
 using Path = Avalonia.Controls.Shapes.Path;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Text.Json;
 using Avalonia.Collections;
-using GalvaRia.Widgets.Controls;
-using GalvaRia.Widgets.Utils;
-using GalvaRia.Widgets.Marker;
-using GalvaRia.Widgets.StateMachine;
-using GalvaRia.Widgets.WidgetParts;
 using SkiaSharp;
 
 namespace GalvaRia.Widgets.Chart;

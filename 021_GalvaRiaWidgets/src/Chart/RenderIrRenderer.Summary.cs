@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Media;
-using GalvaRia.Model.Monitor;
-using GalvaRia.UI.Style;
 
 namespace GalvaRia.Widgets.Chart;
 
@@ -108,11 +106,4 @@ internal sealed partial class RenderIrRenderer
             }
         }
     }
-
-    private readonly record struct SeriesCacheContext(
-        object yAxis,
-        string yKey,
-        RenderMapping mapping,
-        YAxis visibleYAxis,
-        Rect seriesPlotBounds);
 }

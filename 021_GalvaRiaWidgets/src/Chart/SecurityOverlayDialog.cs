@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.CompositeControl.KeyboardElf;
-using GalvaRia.CompositeControl.UI;
 using GalvaRia.Interface.WatchList;
 using GalvaRia.Logging;
 using GalvaRia.Model;

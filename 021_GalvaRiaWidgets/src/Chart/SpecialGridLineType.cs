@@ -1,12 +1,7 @@
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using FuturesCharting.Enums;
-using FuturesCharting.GridLines;
-using FuturesCharting.Models;
 using GalvaRia.Widgets.StreamingListBase;
-using FuturesCharting;
-using GalvaRia.UI.Themes;
 
 namespace GalvaRia.Widgets.Chart;
 

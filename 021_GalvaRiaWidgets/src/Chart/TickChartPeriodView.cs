@@ -14,7 +14,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.Business.Authentication;
 using GalvaRia.Business.Layout;
-using GalvaRia.CompositeControl.Controls;
 using GalvaRia.CompositeControl.Settings.Chart;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Interface.QuoteResponse;
@@ -1870,7 +1869,7 @@ internal sealed class TickChartPeriodView : Grid, IDisposable, IInteractionOverL
         _crosshairMode == CrosshairDisplayMode.Visible
             ? _currentHit?.ScreenPoint
             : null;
-    YAxisCoordinateType IChartViewContext.CoordinateType => YAxisCoordinateType.Normal;
+    YAxisCoordinateType IChartViewContext.CoordinateType => YAxisCoordinateType.Ordinary;
 
     #endregion
 

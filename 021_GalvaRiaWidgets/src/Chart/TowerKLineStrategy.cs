@@ -3,8 +3,6 @@ using Avalonia.Media;
 using System;
 using System.Collections.Generic;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Widgets.Chart.AxisScales;
-using GalvaRia.Widgets.Chart.ChartElements;
 namespace GalvaRia.Widgets.Chart
 {
     /// <summary>

@@ -12,31 +12,17 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.Business.Layout;
-using GalvaRia.CompositeControl.Chart;
-using GalvaRia.CompositeControl.Chart.RawData;
-using GalvaRia.CompositeControl.SecuritySelector;
-using GalvaRia.Common.Chart;
-using GalvaRia.Common.Document;
-using GalvaRia.Common.Indicator;
-using GalvaRia.Utilities;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Chart;
-using GalvaRia.ServiceBase.Chart;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.Annotations;
 using GalvaRia.Interface.Trade;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.DataSource;
 using GalvaRia.Model;
 using GalvaRia.Model.Events.Chart;
 using GalvaRia.Business.Chart;
 using GalvaRia.Logging;
-using GalvaRia.Widgets.Alert;
-using Microsoft.Extensions.Logging;
 using GalvaRia.ServiceBase;
-using GalvaRia.ServiceBase.Time;
-using GalvaRia.Interface.ScriptRuntime;
 
 namespace GalvaRia.Widgets.Chart;
 
@@ -103,8 +89,8 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 		// one, supersedes batches still in flight; the version travels in the result so the caller
 		// can tell a stale batch from the latest one.
 		long version = System.Threading.Interlocked.Increment(ref this._formulaCalculationVersion);
-		List<(string Code, FormulaEngine.FormulaEngine Engine)> mainTargets;
-		List<(string Code, FormulaEngine.FormulaEngine Engine)> subTargets;
+		List<(string Code, FormulaEngine Engine)> mainTargets;
+		List<(string Code, FormulaEngine Engine)> subTargets;
 		// The engine lists are captured under the same lock the background pass holds while it
 		// recalculates, so the capture never runs while the engines are being recalculated.
 		lock (this._formulaCalculationSync)
@@ -114,23 +100,23 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 		}
 		// With nothing to compute, an empty batch comes back marked as not cancelled, so the
 		// caller can still apply it and clear old results.
-		if (mainTargets.Count is 0 && (!includeSubResults || subTargets.Count is 0)) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), 0, false);
+		if (mainTargets.Count is 0 && (!includeSubResults || subTargets.Count is 0)) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine, FormulaResult)>(), 0, false);
 		string secCode = this._security?.Code.ToString() ?? string.Empty;
 		string secMarket = this._security?.Market.ToString() ?? string.Empty;
 		// Without a security the unit defaults to 1, and a market that reports 0 is also forced to
 		// 1, so the engines never receive a zero share unit.
 		uint shareCountPerUnit = (uint)(this._security == null ? 1 : MarketEx.Info(this._security.Market).ShareCountPerUnit);
 		if (shareCountPerUnit == 0u) shareCountPerUnit = 1u;
-		if (token.IsCancellationRequested) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), 0, true);
+		if (token.IsCancellationRequested) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine, FormulaResult)>(), 0, true);
 		// The items are copied on the calling thread so the background pass works on a fixed list
 		// even if the source list changes afterwards.
 		var snapshot = items.ToList();
 		var formulaStartTicks = System.Diagnostics.Stopwatch.GetTimestamp();
 		return await Task.Run(() =>
 		{
-			if (token.IsCancellationRequested) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), 0, true);
-			var main = new List<(string Code, FormulaEngine.FormulaEngine Engine, FormulaResult Result)>();
-			var sub = new List<(string Code, FormulaEngine.FormulaEngine Engine, FormulaResult Result)>();
+			if (token.IsCancellationRequested) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine, FormulaResult)>(), 0, true);
+			var main = new List<(string Code, FormulaEngine Engine, FormulaResult Result)>();
+			var sub = new List<(string Code, FormulaEngine Engine, FormulaResult Result)>();
 			// Engines hold their own state, so every recalculation runs under one lock; two
 			// overlapping batches therefore take turns and never interleave on one engine.
 			lock (this._formulaCalculationSync)
@@ -154,7 +140,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 			}
 			// A cancellation that arrives after the work is done still drops all results, so a
 			// superseded batch is reported as cancelled and carries no data.
-			if (token.IsCancellationRequested) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine.FormulaEngine, FormulaResult)>(), 0, true);
+			if (token.IsCancellationRequested) return new FormulaCalculationBatch(version, new List<(string, FormulaEngine, FormulaResult)>(), new List<(string, FormulaEngine, FormulaResult)>(), 0, true);
 			var elapsedMs = (long)System.Diagnostics.Stopwatch.GetElapsedTime(formulaStartTicks).TotalMilliseconds;
 			return new FormulaCalculationBatch(version, main, sub, elapsedMs, false);
 		});

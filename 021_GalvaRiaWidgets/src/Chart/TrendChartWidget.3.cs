@@ -16,8 +16,6 @@ namespace GalvaRia.Widgets.Chart
 {
     public partial class TrendChartWidget : GalvaRia.Business.Layout.Widget, GalvaRia.Interface.Selection.ISecuritySettable, GalvaRia.Interface.Selection.ISecuritySelectionReceiver, GalvaRia.Interface.AI.IAICapableWidget, GalvaRia.Interface.Chart.IChartPreferenceRefreshable, IIndicatorSelectorHost
     {
-        public Security security { get; set; }
-
         private static TrendChartWidget.TrendTimeNormalizationContext CreateTrendTimeNormalizationContext(Security security)
         {
             ConvertTimeArg timeConvertArg = GalvaRia.Business.TradeDayAndTimeManager.TradeTimeConvertArgFactory.GetTimeConvertArg(security, false, security);

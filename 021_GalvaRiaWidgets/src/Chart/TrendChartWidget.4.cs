@@ -11,7 +11,6 @@ using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Model;
-using GalvaRia.Interface.Formula;
 using GalvaRia.Business.TradeDayAndTimeManager;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Logging;

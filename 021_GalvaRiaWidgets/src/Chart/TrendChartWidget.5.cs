@@ -11,20 +11,14 @@ using GalvaRia.Business.Layout;
 using GalvaRia.Business.Quote;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Interface.Formula;
-using GalvaRia.Interface.Localization;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.ServiceBase.Collections;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Util;
-using GalvaRia.Widgets.Chart.LayoutTest;
 using SkiaSharp;
-using GalvaRia.Business.Formula;
-using CS = GalvaRia.Widgets.Chart.TrendColors;
 
 namespace GalvaRia.Widgets.Chart;
 

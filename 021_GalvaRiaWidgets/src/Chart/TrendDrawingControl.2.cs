@@ -773,7 +773,7 @@ namespace GalvaRia.Widgets.Chart
                     continue;
                 }
 
-                string priceText = AxisRenderer.FormatPrice(line.Price, security, YAxisCoordinateType.Price, _yPriceAxis.PercentBasePrice);
+                string priceText = AxisRenderer.FormatPrice(line.Price, security, YAxisCoordinateType.Ordinary, _yPriceAxis.PercentBasePrice);
                 FormattedText text = new FormattedText(
                     priceText,
                     CultureInfo.CurrentCulture,

@@ -11,11 +11,7 @@ using GalvaRia.Interface.Chart;
 using GalvaRia.CompositeControl.Settings.Chart;
 using GalvaRia.Logging;
 using GalvaRia.Widgets.Chart;
-using GalvaRia.Widgets.Chart.Controls.Input;
-using GalvaRia.Widgets.Chart.Controls.Layout;
 using GalvaRia.Widgets.Chart.Controls.Menus;
-using GalvaRia.Widgets.Chart.Controls.Overlays;
-using GalvaRia.Widgets.Chart.Renderers;
 using System.Runtime.CompilerServices;
 using System.Collections.Immutable;
 
@@ -62,13 +58,13 @@ namespace GalvaRia.Widgets.Chart
                 // price. Otherwise the right axis falls back to price text, and its width is
                 // measured from that instead.
                 var yCoordType = CanCalculateTrendPercentage(basePrice)
-                    ? YAxisCoordinateType.Percentage
-                    : YAxisCoordinateType.Price;
+                    ? YAxisCoordinateType.Percent
+                    : YAxisCoordinateType.Ordinary;
 
                 // The left axis always shows prices, while the right axis shows the percentage or
                 // price text. Each side is sized from the widest of its own labels plus 4 pixels
                 // of padding.
-                var labelText = AxisRenderer.FormatPrice(info.Price, _dataSource.Security, YAxisCoordinateType.Price, basePrice);
+                var labelText = AxisRenderer.FormatPrice(info.Price, _dataSource.Security, YAxisCoordinateType.Ordinary, basePrice);
                 var yLabelText = AxisRenderer.FormatPrice(info.Price, _dataSource.Security, yCoordType, basePrice);
 
                 var ft = new FormattedText(labelText, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, _theme.Typeface, _theme.FontSize, info.LabelBrush ?? _theme.AxisLabelBrush);

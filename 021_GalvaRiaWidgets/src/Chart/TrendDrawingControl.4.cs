@@ -1,18 +1,14 @@
 using Avalonia;
 using Avalonia.Media;
 using GalvaRia.Interface.Chart;
-using GalvaRia.Business.Utils;
-using GalvaRia.Business.Settings;
 using GalvaRia.CompositeControl.Settings.Chart;
 using GalvaRia.Model;
-using GalvaRia.Widgets.Chart.Settings;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
-using GalvaRia.UI.Chart.Settings;
 
 namespace GalvaRia.Widgets.Chart;
 
@@ -116,8 +112,8 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
                 // The right axis shows a percentage only when a base price allows it. Otherwise it
                 // shows a plain price.
                 var yAxisCoordinateType = CanCalculateTrendPercentage(trendBasePrice)
-                    ? YAxisCoordinateType.Percentage
-                    : YAxisCoordinateType.Price;
+                    ? YAxisCoordinateType.Percent
+                    : YAxisCoordinateType.Ordinary;
                 _crosshairRenderer.DrawPriceSliderRight(dc, _crosshairPos.Y, priceAtCursor, _plotArea.RightAxisArea,
                     _theme.PriceSliderBackground, _theme.PriceSliderForeground, _theme.Typeface, _theme.FontSize, _dataSource.Security,
                     yAxisCoordinateType, trendBasePrice);

@@ -6,20 +6,10 @@ using Avalonia.Media;
 using GalvaRia.CompositeControl.Settings.Chart;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Model;
-using GalvaRia.Model.Chart;
 using GalvaRia.UI;
 using GalvaRia.Util;
 using GalvaRia.Widgets.Chart.Controls;
 using GalvaRia.Widgets.Chart.Controls.Menus;
-using GalvaRia.Widgets.Chart.Decorators;
-using GalvaRia.Widgets.Chart.Axis;
-using GalvaRia.Widgets.Chart.Renderers;
-using GalvaRia.Widgets.Chart.Renderers.Crosshair;
-using GalvaRia.Widgets.Chart.Renderers.Grid;
-using GalvaRia.Widgets.Chart.Renderers.Layout;
-using GalvaRia.Widgets.Chart.Renderers.Price;
-using GalvaRia.Widgets.Chart.Renderers.Series;
-using GalvaRia.Widgets.Chart.Renderers.Trend;
 
 namespace GalvaRia.Widgets.Chart {
     public partial class TrendDrawingControl : ChartDrawingControlBase {

@@ -165,7 +165,7 @@ public partial class TrendDrawingControl
                 var fallbackRange = Math.Abs(preClose) * 0.02;
                 if (fallbackRange < 1e-10)
                     fallbackRange = 1.0;
-                _yPriceAxis.SetTrendRange(preClose - fallbackRange, preClose + fallbackRange, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.TradingTimeCoord, preClose: preClose);
+                _yPriceAxis.SetTrendRange(preClose - fallbackRange, preClose + fallbackRange, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary, preClose: preClose);
             }
             else
                 _yPriceAxis.SetRange(0, 1, plotHeight);
@@ -194,7 +194,7 @@ public partial class TrendDrawingControl
         // serves every line.
         IncludeOverlayRangesForVisibleTrendDays(ref min, ref max, includeAveragePrice);
 
-        _yPriceAxis.SetTrendRange(min, max, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.TradingTimeCoord, preClose: preClose);
+        _yPriceAxis.SetTrendRange(min, max, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary, preClose: preClose);
     }
 
     /// <summary>
@@ -233,7 +233,7 @@ public partial class TrendDrawingControl
                 min,
                 max,
                 plotHeight,
-                GalvaRia.Interface.Chart.YAxisCoordinateType.LimitUpCoord,
+                GalvaRia.Interface.Chart.YAxisCoordinateType.LimitUpDown,
                 basePrice,
                 upperLimit,
                 lowerLimit);
@@ -255,7 +255,7 @@ public partial class TrendDrawingControl
     {
         if (items.Count == 0 && !_dataSource.IsMultipleTrendMode)
         {
-            _yPriceAxis.SetTrendRange(0, 1, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.FullCoord, _dataSource.PreClose);
+            _yPriceAxis.SetTrendRange(0, 1, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Full, _dataSource.PreClose);
             return;
         }
 
@@ -285,7 +285,7 @@ public partial class TrendDrawingControl
             max = max * 1.01;
         }
 
-        _yPriceAxis.SetTrendRange(min, max, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.FullCoord, _dataSource.PreClose);
+        _yPriceAxis.SetTrendRange(min, max, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Full, _dataSource.PreClose);
     }
 
     private void IncludeOverlayRangesForVisibleTrendDays(ref double min, ref double max, bool includeAveragePrice)

@@ -52,7 +52,7 @@ public class YAxis : IYAxisConverter
     /// <summary>
     /// 坐标轴类型
     /// </summary>
-    public YAxisCoordinateType CoordinateType { get; set; } = YAxisCoordinateType.Normal;
+    public YAxisCoordinateType CoordinateType { get; set; } = YAxisCoordinateType.Ordinary;
 
     /// <summary>
     /// 基准价格（昨收价/锚定价）
@@ -154,7 +154,7 @@ public class YAxis : IYAxisConverter
 
         // Log fitting around a base needs strictly positive prices; otherwise the padded linear
         // fit below is used.
-        if (!double.IsNaN(basePrice) && CoordinateType == YAxisCoordinateType.Log && minLow > 0 && maxHigh > 0)
+        if (!double.IsNaN(basePrice) && CoordinateType == YAxisCoordinateType.Logarithmic && minLow > 0 && maxHigh > 0)
         {
             SetTrendRange(minLow, maxHigh, plotHeight, CoordinateType, basePrice);
             return;
@@ -213,10 +213,10 @@ public class YAxis : IYAxisConverter
         
         // Log of a zero or negative price is undefined, so this permanently switches the axis to
         // Normal. Callers that want log again must set CoordinateType back.
-        if (CoordinateType == YAxisCoordinateType.Log)
+        if (CoordinateType == YAxisCoordinateType.Logarithmic)
         {
             if (min <= 0 || max <= 0)
-                CoordinateType = YAxisCoordinateType.Normal;
+                CoordinateType = YAxisCoordinateType.Ordinary;
         }
 
         PlotHeight = plotHeight;
@@ -324,7 +324,7 @@ public class YAxis : IYAxisConverter
 
                 // Invalid limits or a non-finite base demote the axis to Normal before falling
                 // through. Later grid and special-line logic then treats it as Normal.
-                CoordinateType = YAxisCoordinateType.Normal;
+                CoordinateType = YAxisCoordinateType.Ordinary;
                 goto default;
 
             case YAxisCoordinateType.Full:
@@ -376,12 +376,12 @@ public class YAxis : IYAxisConverter
                 _normalizedRatios.Clear();
                 break;
 
-            case YAxisCoordinateType.Log:
+            case YAxisCoordinateType.Logarithmic:
                 // Any non-positive input demotes the axis to Normal and reuses the symmetric
                 // default.
                 if (min <= 0 || max <= 0 || basePrice <= 0)
                 {
-                    CoordinateType = YAxisCoordinateType.Normal;
+                    CoordinateType = YAxisCoordinateType.Ordinary;
                     goto default;
                 }
                 double logMin = Math.Log10(min);
@@ -448,7 +448,7 @@ public class YAxis : IYAxisConverter
         // A collapsed range maps every price to the top pixel rather than dividing by zero.
         if (dRange < 1e-10) return 0;
 
-        if (CoordinateType == YAxisCoordinateType.Log)
+        if (CoordinateType == YAxisCoordinateType.Logarithmic)
         {
             // Non-positive prices cannot be placed on a log axis, so they are pinned to the bottom
             // edge.
@@ -485,7 +485,7 @@ public class YAxis : IYAxisConverter
         // so a collapsed range simply returns that bound.
         if (PlotHeight < 1e-10) return MinPrice;
 
-        if (CoordinateType == YAxisCoordinateType.Log)
+        if (CoordinateType == YAxisCoordinateType.Logarithmic)
         {
             if (MinPrice <= 0 || MaxPrice <= 0)
                 return MinPrice;
@@ -547,7 +547,7 @@ public class YAxis : IYAxisConverter
         }
 
         // 对数模式：几何等分
-        if (CoordinateType == YAxisCoordinateType.Log)
+        if (CoordinateType == YAxisCoordinateType.Logarithmic)
         {
             return GetLogGridPrices(maxLines, minPixelSpacing);
         }
@@ -953,7 +953,7 @@ public class YAxis : IYAxisConverter
         }
 
         // 非模式：优先保证昨收价居中与左右刻度数量对称，同时允许边界处是比例线而不是 nice price。
-        if (CoordinateType == YAxisCoordinateType.Normal && IsFinitePrice(basePrice) && basePrice >= MinPrice && basePrice <= MaxPrice)
+        if (CoordinateType == YAxisCoordinateType.Ordinary && IsFinitePrice(basePrice) && basePrice >= MinPrice && basePrice <= MaxPrice)
         {
             // There are 2·maxLines + 1 gaps, so up to maxLines lines sit on each side of the base.
             // Example: range 26 with 6 lines gives a spacing of 2.

@@ -37,7 +37,7 @@ sealed class ComboChartPeriodTabBar : Grid
     /// mark.
     /// </summary>
     private static readonly FxItemConfig PeriodOverflowItemConfig =
-        FxItemConfig.DefaultFor(FxItemVariant.Checkbox) with
+        FxItemConfig.DefaultFor(FxItemVariant.LeadingCheck) with
         {
             IconSizePattern = IconSizePattern.Block
         };

@@ -4,6 +4,44 @@ using ChartHelpers = GalvaRia.Widgets.Chart.ChartHelpers;
 using ChartCandleWidget = GalvaRia.Widgets.Chart.CandleChartWidget;
 using ChartPeriodSettingsChangedEventArgs = GalvaRia.Widgets.Chart.ChartPeriodSettingsChangedEventArgs;
 using ChartTrendWidget = GalvaRia.Widgets.Chart.TrendChartWidget;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using GalvaRia.Business;
+using GalvaRia.Business.AI;
+using GalvaRia.Business.DiyArbitrage;
+using GalvaRia.Business.Formatting;
+using GalvaRia.Interface.AI;
+using GalvaRia.Interface.Chart;
+using GalvaRia.Interface.DiyPage;
+using GalvaRia.Interface.Persistence;
+using GalvaRia.Interface.Quote;
+using GalvaRia.Interface.QuoteMark;
+using GalvaRia.Interface.QuoteResponse;
+using GalvaRia.Interface.Selection;
+using GalvaRia.Interface.WatchList;
+using GalvaRia.Logging;
+using GalvaRia.Model;
+using GalvaRia.Model.Events.Quote;
+using GalvaRia.ServiceBase.Events;
+using GalvaRia.ServiceBase.Infrastructure;
+using GalvaRia.ServiceBase.Instruments;
+using GalvaRia.ServiceBase.MarketData;
+using GalvaRia.UI;
+using GalvaRia.Util;
+using GalvaRia.Widgets.Chart;
+using GalvaRia.Widgets.Chart.Controls;
+using GalvaRia.Widgets.FutureSecurityList;
+using Widget = GalvaRia.Business.Layout.Widget;
 
 namespace GalvaRia.Widgets.ComboChart;
 
@@ -200,7 +238,7 @@ public sealed partial class ComboChartWidget
                 SourceControl = this,
                 Security = _security,
                 PreferredScope = SecuritySelectionScopeKind.RandomHeatmap,
-                SelectionSource = SecuritySelectionSource.DoubleClick,
+                SelectionSource = SecuritySelectionSource.UserInteraction,
                 PreferredContractPageWidgetKey = WidgetKeys.ComboChart,
                 PreferredContractPagePeriodKey = _selectedPeriodKey
             });

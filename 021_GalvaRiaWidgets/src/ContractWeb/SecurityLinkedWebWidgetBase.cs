@@ -111,11 +111,20 @@ internal abstract class SecurityLinkedWebWidgetBase : Widget, ISecuritySettable,
             // The patch is applied again after a reload or navigation, and also on each navigation
             // state change, so a subclass script runs on the newly loaded page.
             ApplyNavigationPatch();
+            OnSecurityNavigated(security);
             return;
         }
 
         _ = this._browserView.Navigate(targetUrl);
         ApplyNavigationPatch();
+        OnSecurityNavigated(security);
+    }
+
+    /// <summary>
+    /// Runs after the page for a newly set security has been requested.
+    /// </summary>
+    protected virtual void OnSecurityNavigated(Security? security)
+    {
     }
 
     private void OnBrowserNavigationStateChanged(object? sender, EventArgs e)

@@ -387,15 +387,15 @@ public static class WidgetDialogPreviewSamples
 
 		public string Title { get; }
 
-		public IReadOnlyList<(string Key, string Display)> Catalog { get; }
+		public IReadOnlyList<(string key, string displayName)> Catalog { get; }
 
 		public IReadOnlyList<string> CurrentKeys => _currentKeys;
 
 		public IReadOnlyList<string> DefaultKeys => _defaultKeys;
 
-		public IReadOnlyList<(string Key, string Display)> FixedTop { get; }
+		public IReadOnlyList<(string key, string displayName)> FixedTop { get; }
 
-		public IReadOnlyList<(string Key, string Display)> FixedBottom { get; }
+		public IReadOnlyList<(string key, string displayName)> FixedBottom { get; }
 
 		public int FrozenColumnCount => _frozenColumnCount;
 

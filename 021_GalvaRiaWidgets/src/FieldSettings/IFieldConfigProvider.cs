@@ -3,6 +3,31 @@ using System.Collections.Generic;
 namespace GalvaRia.Widgets.FieldSettings
 {
     /// <summary>
+    /// One tab of the field settings window: the field catalog to pick from, the fields shown now
+    /// and by default, the fixed leading and trailing fields, and how a new selection is saved.
+    /// </summary>
+    public interface IFieldConfigProvider
+    {
+        string Title { get; }
+
+        IReadOnlyList<(string key, string displayName)> Catalog { get; }
+
+        IReadOnlyList<string> CurrentKeys { get; }
+
+        IReadOnlyList<string> DefaultKeys { get; }
+
+        IReadOnlyList<(string key, string displayName)> FixedTop { get; }
+
+        IReadOnlyList<(string key, string displayName)> FixedBottom { get; }
+
+        int FrozenColumnCount { get; }
+
+        event Action<IReadOnlyList<string>>? CurrentKeysChanged;
+
+        void Save(IReadOnlyList<string> keys);
+    }
+
+    /// <summary>
     /// 可分组的配置项
     /// </summary>
     public interface IGroupedFieldConfigProvider : IFieldConfigProvider

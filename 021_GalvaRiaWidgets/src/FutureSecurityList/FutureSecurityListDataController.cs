@@ -11,7 +11,6 @@ using GalvaRia.Interface.WatchList;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.Widgets.ManagedStockList;
 using GalvaRia.Business.SecurityRequests;
 
 namespace GalvaRia.Widgets.FutureSecurityList

@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.Business;
 using GalvaRia.Business.Arbitrage;
-using GalvaRia.SecurityModel;
 using GalvaRia.UI;
 using GalvaRia.Widgets.SecurityPaintGrid.ListManagementView;
 using CommunityToolkit.Mvvm.ComponentModel;

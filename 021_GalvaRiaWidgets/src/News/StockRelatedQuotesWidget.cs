@@ -324,7 +324,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
         _stocks.IsVisible = !showState;
     }
 
-    private void OnNameHovered(StockRelatedQuoteGrid grid, SecurityPaintGrid.MouseMoveArgs? args)
+    private void OnNameHovered(StockRelatedQuoteGrid grid, Interface.SecurityPaintGrid.MouseMoveArgs? args)
     {
         if (args is null)
         {
@@ -355,7 +355,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
         _ = ShowPreviewAsync(grid, args, source.Token);
     }
 
-    private async Task ShowPreviewAsync(StockRelatedQuoteGrid grid, SecurityPaintGrid.MouseMoveArgs args, CancellationToken token)
+    private async Task ShowPreviewAsync(StockRelatedQuoteGrid grid, Interface.SecurityPaintGrid.MouseMoveArgs args, CancellationToken token)
     {
         try
         {
@@ -486,7 +486,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
                     SourceControl = this,
                     Security = target,
                     PreferredScope = SecuritySelectionScopeKind.Directory,
-                    SelectionSource = SecuritySelectionSource.News
+                    SelectionSource = SecuritySelectionSource.UserInteraction
                 }) == true)
         {
             return;

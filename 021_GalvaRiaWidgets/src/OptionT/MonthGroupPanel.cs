@@ -3,10 +3,8 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalvaRia.Business.Filter;
 using GalvaRia.Business.Formatting;
 using GalvaRia.Business.SecurityGrid;
-using GalvaRia.Interface.Filter;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;
@@ -749,14 +747,14 @@ public sealed class MonthGroupPanel : UserControl
                 var pair = _renderedPairs[i];
                 if (Security.IsGood(pair.CallSecurity) && pair.CallSecurity.Equals(security))
                 {
-                    _callGrid.SetSelectedSecurity(security, i, SecuritySelectionSource.AppSync);
+                    _callGrid.SetSelectedSecurity(security, i, SecuritySelectionSource.PanelLinkageSync);
                     _hasAutoSelectedNearestOption = true;
                     return true;
                 }
 
                 if (Security.IsGood(pair.PutSecurity) && pair.PutSecurity.Equals(security))
                 {
-                    _putGrid.SetSelectedSecurity(security, i, SecuritySelectionSource.AppSync);
+                    _putGrid.SetSelectedSecurity(security, i, SecuritySelectionSource.PanelLinkageSync);
                     _hasAutoSelectedNearestOption = true;
                     return true;
                 }

@@ -12,20 +12,15 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalvaRia.Business.Options;
 using GalvaRia.CompositeControl;
-using GalvaRia.CompositeControl.Grid;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.QuoteRequest;
 using GalvaRia.Interface.QuoteResponse;
-using GalvaRia.Interface.Trade.Quote;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.Util;
-using GalvaRia.Widgets.Quote;
 using SkiaSharp;
-using MarketHours = GalvaRia.ServiceBase.MarketData.MarketHours;
 using QuoteFields = GalvaRia.ServiceBase.MarketData.QuoteFields;
 
 namespace GalvaRia.Widgets.OptionT

@@ -15,7 +15,6 @@ using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
-using GalvaRia.ServiceBase.Instruments.Multistrike;
 using GalvaRia.ServiceBase.MarketData;
 using QF = GalvaRia.ServiceBase.MarketData.QuoteFields;
 
@@ -408,7 +407,7 @@ namespace GalvaRia.Widgets.OptionT
             // This is captured before _selectedSecurity changes. It is true only for the first
             // automatic fallback selection made while nothing was selected yet.
             bool wasInitialFallback = _initialAutoSelectionPending &&
-                                      selectionSource == SecuritySelectionSource.InitialFallbackSelection &&
+                                      selectionSource == SecuritySelectionSource.AutoSelectFirstRow &&
                                       Security.IsNullOrBad(_selectedSecurity);
             try
             {
@@ -432,7 +431,7 @@ namespace GalvaRia.Widgets.OptionT
                 // InitialSecuritySelectionReady.
                 if (SecuritySelectionSourceHelper.CanBroadcast(selectionSource) ||
                     (_publishInitialSelectionAfterNavigation &&
-                     selectionSource == SecuritySelectionSource.InitialFallbackSelection))
+                     selectionSource == SecuritySelectionSource.AutoSelectFirstRow))
                 {
                     _publishInitialSelectionAfterNavigation = false;
                     _initialAutoSelectionPending = false;
@@ -694,7 +693,7 @@ namespace GalvaRia.Widgets.OptionT
                 SourceControl = panel,
                 Security = security,
                 PreferredScope = SecuritySelectionScopeKind.Page,
-                SelectionSource = SecuritySelectionSource.AlignedViewClick,
+                SelectionSource = SecuritySelectionSource.UserInteraction,
                 PreferredContractPageWidgetKey = WidgetKeys.ComboChart
             });
         }

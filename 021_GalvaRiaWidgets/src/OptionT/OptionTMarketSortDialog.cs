@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.UI;
-using GalvaRia.UI.Controls.Views;
 using System;
 using System.Collections.Generic;
 

@@ -83,7 +83,7 @@ namespace GalvaRia.Widgets.OptionT
                 // Local listeners are notified even when broadcasting is not allowed.
                 _securitySelectionChanged?.Invoke(this, e);
 
-                if (!ShouldBroadcastSecuritySelection(SecuritySelectionSource.User))
+                if (!ShouldBroadcastSecuritySelection(SecuritySelectionSource.UserInteraction))
                 {
                     return;
                 }
@@ -92,7 +92,7 @@ namespace GalvaRia.Widgets.OptionT
                     this,
                     e.Security,
                     SecuritySelectionScopeKind.Workspace,
-                    SecuritySelectionSource.User);
+                    SecuritySelectionSource.UserInteraction);
             }
             catch (Exception ex)
             {

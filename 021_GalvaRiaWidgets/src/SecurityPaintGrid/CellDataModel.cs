@@ -101,6 +101,7 @@ public class CellDataModel : IPaintGridCellModel
     public Rect SecurityNameNoteBadgeRect { get; set; }
     public double SourceData { get; set; } = double.NaN;
     public CellValueFormat? CellFormat { get; set; }
+    CellValueFormat IPaintGridCellModel.CellFormat { get => CellFormat ?? default; set => CellFormat = value; }
 
     public CellDataModel(QuoteField field, Security? security = null)
     {

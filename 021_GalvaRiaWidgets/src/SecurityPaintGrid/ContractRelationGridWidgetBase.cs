@@ -9,7 +9,6 @@ using GalvaRia.Model;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.UI.SecurityPaintGrid;
 using System;
 using System.Collections.Generic;
 using System.Threading;

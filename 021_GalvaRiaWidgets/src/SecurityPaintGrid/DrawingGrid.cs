@@ -241,13 +241,13 @@ public partial class DrawingGrid : Grid, IPaintGridContainer
         return;
     }
 
-    public void SetSelectedRowIndex(int rowIndex, bool needReplot, GalvaRia.Interface.Selection.SecuritySelectionSource selectionSource = GalvaRia.Interface.Selection.SecuritySelectionSource.Click)
+    public void SetSelectedRowIndex(int rowIndex, bool needReplot, GalvaRia.Interface.Selection.SecuritySelectionSource selectionSource = GalvaRia.Interface.Selection.SecuritySelectionSource.UserInteraction)
     {
         _interactionHandler.SetSelectedRowIndex(rowIndex, needReplot, selectionSource);
     }
 
     internal void SelectLoadedRow(int rowIndex)
-        => _interactionHandler.SetSelectedRowIndex(rowIndex, true, SecuritySelectionSource.View, true);
+        => _interactionHandler.SetSelectedRowIndex(rowIndex, true, SecuritySelectionSource.ExternalNavigation, true);
 
     public void SyncSelectionState(IReadOnlyList<int> rowIndexes, IReadOnlyList<Security> selectedSecurities, bool needReplot)
         => _interactionHandler.SyncSelectionState(rowIndexes, selectedSecurities, needReplot);

@@ -382,13 +382,13 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 int start = Math.Min(_selectedStartIndex, rowIndex);
                 int end = Math.Max(_selectedStartIndex, rowIndex);
-                SelectedRowsChanged(start, end + 1, true, SecuritySelectionSource.Mouse);
+                SelectedRowsChanged(start, end + 1, true, SecuritySelectionSource.UserInteraction);
                 _selectedEndIndex = rowIndex;
                 return;
             }
 
             _selectedStartIndex = rowIndex;
-            SelectedRowsChanged(rowIndex, rowIndex + 1, true, SecuritySelectionSource.Mouse);
+            SelectedRowsChanged(rowIndex, rowIndex + 1, true, SecuritySelectionSource.UserInteraction);
         }
 
         private static bool IsRangeSelectionGesture(KeyModifiers keyModifiers)
@@ -695,7 +695,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 _selectedEndIndex = rowIndex;
                 int begin = Math.Min(_selectedStartIndex, _selectedEndIndex);
                 int end = Math.Max(_selectedStartIndex, _selectedEndIndex);
-                SelectedRowsChanged(begin, end + 1, true, SecuritySelectionSource.Mouse);
+                SelectedRowsChanged(begin, end + 1, true, SecuritySelectionSource.UserInteraction);
             }
         }
 
@@ -1112,7 +1112,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
             if (!_dataProvider.SelectedSecurities.SequenceEqual(oldSecurities))
             {
-                _owner.RaiseNotifyHostEvent(PaintGridEventType.SecuritySelected, _owner, new SelectedSecuritiesArgs(_dataProvider.SelectedSecurities, rowIndex, SecuritySelectionSource.Mouse));
+                _owner.RaiseNotifyHostEvent(PaintGridEventType.SecuritySelected, _owner, new SelectedSecuritiesArgs(_dataProvider.SelectedSecurities, rowIndex, SecuritySelectionSource.UserInteraction));
             }
         }
 
@@ -1120,7 +1120,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         /// Selects the half-open range [begin, end), skipping indexes outside the displayed data.
         /// Example: begin 2 and end 5 select rows 2, 3 and 4.
         /// </summary>
-        private void SelectedRowsChanged(int begin, int end, bool needReplot, SecuritySelectionSource selectionSource = SecuritySelectionSource.Mouse)
+        private void SelectedRowsChanged(int begin, int end, bool needReplot, SecuritySelectionSource selectionSource = SecuritySelectionSource.UserInteraction)
         {
             var oldRowIndexes = new HashSet<int>(_dataProvider.SelectedRowIndexes);
             var oldSecurities = new List<Model.Security>(_dataProvider.SelectedSecurities);

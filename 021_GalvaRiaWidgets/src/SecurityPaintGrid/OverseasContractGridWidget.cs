@@ -8,23 +8,15 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using GalvaRia.Business.SecurityGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Business.Services;
-using GalvaRia.Interface.BandedChart;
 using GalvaRia.Business.Managers;
 using GalvaRia.UI;
 using Avalonia.Threading;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.Application;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Util.SafeOperating;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.ServiceBase.Infrastructure;
-using GalvaRia.UI.Layout;
-using GalvaRia.Widgets.SecurityPaintGrid.QuotePane.DataSource;
-using GalvaRia.Widgets.SecurityPaintGrid.QuotePane.Relations;
-using DataGridRow = GalvaRia.UI.DataGridRow;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid;
 

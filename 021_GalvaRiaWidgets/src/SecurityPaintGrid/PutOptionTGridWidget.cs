@@ -1,5 +1,4 @@
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Core;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using System;

@@ -6,15 +6,11 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using GalvaRia.Business.SecurityGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Business.Services;
 using GalvaRia.UI;
-using GalvaRia.ServiceBase.Application;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Model;
-using GalvaRia.UI.Layout;
-using GalvaRia.Widgets.SecurityPaintGrid.QuotePane.Relations;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid;
 

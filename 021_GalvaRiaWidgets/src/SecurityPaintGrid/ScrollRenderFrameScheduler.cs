@@ -1,6 +1,5 @@
 using GalvaRia.Business.SecurityGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Core;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Logging;
 using GalvaRia.Model;

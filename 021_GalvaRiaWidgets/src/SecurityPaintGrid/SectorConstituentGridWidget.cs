@@ -13,7 +13,6 @@ using GalvaRia.Business.Formatting;
 using GalvaRia.Business.SecurityGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
 using GalvaRia.Business.Managers;
-using GalvaRia.Business.Services;
 using GalvaRia.UI;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
@@ -22,8 +21,6 @@ using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.UI.Layout;
-using GalvaRia.Widgets.SecurityPaintGrid.QuotePane.Relations;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid;
 

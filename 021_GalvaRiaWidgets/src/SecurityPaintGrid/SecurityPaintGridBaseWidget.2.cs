@@ -393,7 +393,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 if (!Security.IsNullOrBad(_selectedFirstSecurity))
                 {
-                    CheckCastSecurity(_selectedFirstSecurity, SecuritySelectionSource.OpenWindow);
+                    CheckCastSecurity(_selectedFirstSecurity, SecuritySelectionSource.VisibilityRestore);
                 }
 
                 if (_dataProvider.RowCount == 0)

@@ -7,31 +7,22 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Messaging;
-using GalvaRia.Business.Collaboration.ViewportFirstRow;
-using GalvaRia.Business.Collaboration.DND.Sender;
-using GalvaRia.Business.Collaboration.Messaging;
 using GalvaRia.Business.Layout;
 using GalvaRia.Business.Managers;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Business.Symbol.Model;
 using GalvaRia.Business.Threading;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Collections;
-using GalvaRia.Model.Subscribes.MQ;
 using GalvaRia.ServiceBase.MarketData;
 using static GalvaRia.ServiceBase.MarketData.FieldValueExtension;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.UI;
-using GalvaRia.UI.Collaboration;
-using GalvaRia.UI.SecurityPaintGrid;
 using GalvaRia.Business.DiyArbitrage;
 using GalvaRia.Business.Formatting;
 using GalvaRia.Util;
-using GalvaRia.Widgets.SecurityPaintGrid.Widgets;
 namespace GalvaRia.Widgets.SecurityPaintGrid;
 using GalvaRia.Widgets.MarketData;
 
@@ -330,7 +321,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
         return GridHeaderSchemeManager.Instance.GetEditHeaderBoardType(_mBoardType);
     }
 
-    public virtual void CheckCastSecurity(Security security, GalvaRia.Interface.Selection.SecuritySelectionSource selectionSource = GalvaRia.Interface.Selection.SecuritySelectionSource.Internal)
+    public virtual void CheckCastSecurity(Security security, GalvaRia.Interface.Selection.SecuritySelectionSource selectionSource = GalvaRia.Interface.Selection.SecuritySelectionSource.PageInternalSelection)
 	{
 		if (Security.IsNullOrBad(security) || !ShouldBroadcastSecuritySelection(selectionSource)) return;
 		_securitySelectionDispatcher?.Dispatch(this, security, GalvaRia.Interface.Selection.SecuritySelectionScopeKind.Grid, selectionSource);

@@ -11,22 +11,16 @@ using Avalonia.Threading;
 using GalvaRia.Business.Layout;
 using GalvaRia.Business.Managers;
 using GalvaRia.Business.Quote;
-using GalvaRia.Business.Quote.Data;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Business.SecurityGrid.Id;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.SecurityGrid;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
-using GalvaRia.UI.Extensions;
-using GalvaRia.UI.RenderObject;
-using GalvaRia.UI.SecurityGrid.Canvas;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid
 {

@@ -7,64 +7,16 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Rendering;
 using Avalonia.Threading;
-using GalvaRia.BadgeDisplay.Extension;
-using GalvaRia.Business.Auth;
-using GalvaRia.Business.Components;
 using GalvaRia.Business.Layout;
 using GalvaRia.Business.Managers;
-using GalvaRia.Business.Managers.Plot;
-using GalvaRia.Business.Security;
-using GalvaRia.Business.Security.Conifg.GridConfig;
-using GalvaRia.Business.SecurityGrid.Data;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Business.SecurityGrid.HeaderResolved;
-using GalvaRia.Business.SecurityGrid.JsonConfig;
-using GalvaRia.Business.Service;
-using GalvaRia.Business.Service.SecurityServiceImpl;
-using GalvaRia.Business.SpotBasic.Requests;
-using GalvaRia.Http.Common;
-using GalvaRia.Http.Exchanges.GKGT;
-using GalvaRia.Http.OcoOco;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Enums;
 using GalvaRia.Model.Models;
-using GalvaRia.Models;
-using GalvaRia.ServiceBase.BigSmall;
-using GalvaRia.ServiceBase.Brokers;
-using GalvaRia.ServiceBase.Constants;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.MarketData.Resolvers;
-using GalvaRia.ServiceBase.Models;
-using GalvaRia.ServiceBase.Models.Futures;
-using GalvaRia.ServiceBase.QuoteResponse;
-using GalvaRia.ServiceBase.QuoteResponse.PushDataConvertImpl;
-using GalvaRia.ServiceBase.QuoteResponse.PushJobImpl;
-using GalvaRia.ServiceBase.SIM;
-using GalvaRia.ServiceBase.TradeProducer;
-using GalvaRia.ServiceBase.URLTemplate;
-using GalvaRia.ServiceBase.URLTemplate.Domain;
-using GalvaRia.SpotBasic;
-using GalvaRia.SpotBasic.Events;
-using GalvaRia.SpotBasic.Models;
 using GalvaRia.Util;
 using GalvaRia.UI;
-using GalvaRia.UI.Components.FrameWindow;
 using GalvaRia.UI.Controls;
-using GalvaRia.UIBase.Converters;
-using GalvaRia.UIBase.Extension;
-using GalvaRia.UIBase.Resources;
-using GalvaRia.UIBase.Widgets.Messagebox;
-using GalvaRia.Widgets.APML.Utility;
-using GalvaRia.Widgets.ChinaPremiumRateWidget.ChinaPremiumRate;
-using GalvaRia.Widgets.DataGridCommon;
-using GalvaRia.Widgets.FavoriteLink;
-using GalvaRia.Widgets.Impl;
-using GalvaRia.Widgets.Impl.FutureTypes;
-using GalvaRia.Widgets.Impl.IndexProducts;
-using GalvaRia.Widgets.Impl.StockTypes;
-using GalvaRia.Widgets.SecurityPaintGrid.DataGrid;
-using GalvaRia.Widgets.Utility;
 using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;
@@ -79,18 +31,9 @@ using System.Threading.Tasks;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using System.Runtime.CompilerServices;
-using GalvaRia.Business.AccountServices;
-using GalvaRia.Model.Models.AccountHoldings;
-using GalvaRia.Util.Extensions;
-using GalvaRia.Widgets.Extensions;
 using GalvaRia.Business.SecurityGrid;
-using GalvaRia.Business.SecurityGrid.Conifg;
-using GalvaRia.Business.SpotBasic.Events;
 using GalvaRia.Interface;
-using GalvaRia.ServiceBase.Caching;
-using GalvaRia.Widgets.PaintGridDialog;
 using OFlags = System.Reflection.BindingFlags;
-using GalvaRia.Util.Security;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid
 {
@@ -728,7 +671,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 SourceControl = this,
                 Security = security,
                 PreferredScope = SecuritySelectionScopeKind.Individual,
-                SelectionSource = SecuritySelectionSource.SecuritiesTable,
+                SelectionSource = SecuritySelectionSource.UserInteraction,
                 SourceBlock = sourceBlock,
                 SourceSort = sourceBlock == null || sourceSortField.IsBad ||
                              (sourceSortField == QuoteFields.full_code && sourceSortOrder == SortOrder.Undefined)

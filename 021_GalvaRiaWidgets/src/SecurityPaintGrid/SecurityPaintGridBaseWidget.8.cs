@@ -13,55 +13,24 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalvaRia.Business.PaintGrid.Helper;
-using GalvaRia.Business.PaintGrid.Model;
-using GalvaRia.Business.Logic.QuoteGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
 using GalvaRia.Business.Formatting;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Model;
-using GalvaRia.Service.MarketData;
 using GalvaRia.Util;
-using GalvaRia.Util.Exts;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using GalvaRia.Apm.QuoteView;
-using GalvaRia.Apm.QuoteView.UI;
 using GalvaRia.Logging;
-using GalvaRia.Model.Algorithm;
-using GalvaRia.Model.Quote.QuoteDataModel;
 using GalvaRia.Model.Quote;
-using GalvaRia.Service.Quote;
-using GalvaRia.UserManagement.Client;
-using GalvaRia.UserManagement.Options;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.Service.Algorithm;
-using GalvaRia.UserManagement.Abstraction.Options.Scopes;
 using GalvaRia.UI;
-using GalvaRia.Interface.QuoteGridView;
 using CommunityToolkit.Mvvm.Messaging;
 using GalvaRia.Business.Layout;
-using GalvaRia.Business.MarketData;
-using GalvaRia.CompositeControl.Controls;
-using GalvaRia.Avalonia.UI.AttachedProperties;
-using GalvaRia.Business.ColorList;
-using GalvaRia.Interface.ColorList;
-using GalvaRia.Interface.HideTableData;
 using GalvaRia.Interface.WatchList;
 using System.Net.Http;
-using GalvaRia.Util.Interface;
 using GalvaRia.Interface;
-using GalvaRia.Trade.Abstractions.Security;
-using GalvaRia.Interface.CodeEntered;
-using GalvaRia.Interface.Consts;
 using GalvaRia.Interface.QuoteMark;
-using GalvaRia.Interface.QuoteTableHideScrollBar;
-using GalvaRia.Interface.Working;
-using GalvaRia.UserManagement.Abstraction.Options;
-using GalvaRia.Util.Extension;
-using GalvaRia.Service.Notes;
-using GalvaRia.Interface.ColumnMove;
 using GalvaRia.Model.Note;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid
@@ -771,7 +740,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             _backgroundTimerEvent = null;
 
             _dataProvider.SelectedSecurities.Clear();
-            _dataGridPanel.SetSelectedRowIndex(-1, source: SecuritySelectionSource.SystemOnly);
+            _dataGridPanel.SetSelectedRowIndex(-1, source: SecuritySelectionSource.PageInternalSelection);
             RecycleAllVisuals();
         }
 

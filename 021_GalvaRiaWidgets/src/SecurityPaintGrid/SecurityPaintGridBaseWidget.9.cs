@@ -7,66 +7,18 @@ using System.ComponentModel;
 using GalvaRia.Business.Layout;
 using System.Linq;
 using GalvaRia.CompositeControl;
-using GalvaRia.UI.common;
-using GalvaRia.UI.Widgets.TieredQuote;
-using GalvaRia.Widgets.TimeScaleGrid;
-using GalvaRia.Widgets.QuickTradeWidget;
-using GalvaRia.UI.theme_skinning;
-using GalvaRia.UI.utils;
 using GalvaRia.Util;
-using GalvaRia.Util.Extensions;
 using GalvaRia.Business.BasisAndSpot;
-using GalvaRia.Business.Common;
-using GalvaRia.Business.Correlation;
-using GalvaRia.Business.Model.TieredQuote;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Business.SecurityGrid.Instances;
-using GalvaRia.Business.SecurityGrid.Sorter;
 using GalvaRia.Http;
 using GalvaRia.Interface;
-using GalvaRia.Layout.LayoutGrid;
-using GalvaRia.Layout.Settings;
-using GalvaRia.Layout.Settings.Widget;
-using GalvaRia.Layout.Style;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Framework.UI;
-using GalvaRia.Interface.ColumnCurtailStatus;
-using GalvaRia.Interface.DialerEntrustSetting;
-using GalvaRia.Interface.EarlyWarningPrice;
-using GalvaRia.Interface.FutureMergeQuote;
-using GalvaRia.Interface.MarginDetailQuote;
-using GalvaRia.Interface.SecurityGuard;
-using GalvaRia.Interface.SecurityGrid.Sorter;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Interface.SortandFilterSettings;
-using GalvaRia.Layout.LayoutGrid.SettingsView;
-using GalvaRia.Layout.SecurityPaintGrid.Settings.ExtensionsView.SortAndFilter;
-using GalvaRia.Layout.SecurityPaintGrid.Settings.ViewModel;
-using GalvaRia.Layout.TradingPanel;
-using GalvaRia.Layout.Widget;
-using GalvaRia.ModelComponent;
-using GalvaRia.Properties;
-using GalvaRia.ServiceBase.ConfigManager;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.Software;
 using GalvaRia.Trade;
-using GalvaRia.Trade.Abstractions.Contract.Model.QueryTradeBasicData;
-using GalvaRia.Trade.Abstractions.Misc;
-using GalvaRia.Trade.Event;
-using GalvaRia.Widgets.DepthBids;
-using GalvaRia.Widgets.DialerOrderEntrust;
-using GalvaRia.Widgets.EarlyWarningPrice;
-using GalvaRia.Widgets.FutureMergeQuote;
-using GalvaRia.Widgets.MarginDetailQuote;
-using GalvaRia.Widgets.SecurityGuard;
-using GalvaRia.Widgets.SortandFilterSettings;
-using GalvaRia.Widgets.SortandFilterSettings.Utils;
-using GalvaRia.Widgets.SortandFilterSettings.ViewModels;
-using GalvaRia.Widgets.TradeAdditionalQuote;
-using GalvaRia.Widgets.TradeDepthOrder;
 
 namespace GalvaRia.Widgets.SecurityPaintGrid
 {
@@ -178,7 +130,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 			SetSelectedRowIndexWithSource(
 				visibleRowIndex,
 				true,
-				SecuritySelectionSource.Internal);
+				SecuritySelectionSource.PageInternalSelection);
 			return true;
 		}
 
@@ -207,8 +159,8 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 				new SelectedSecuritiesArgs(
 					selectedSecurities.ToList(),
 					targetVisibleRowIndex,
-					SecuritySelectionSource.Internal));
-			CheckCastSecurity(targetSecurity, SecuritySelectionSource.Internal);
+					SecuritySelectionSource.PageInternalSelection));
+			CheckCastSecurity(targetSecurity, SecuritySelectionSource.PageInternalSelection);
 		}
 
 		private Security ResolveKeyboardScrollTargetSecurity(

@@ -674,7 +674,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         /// </summary>
         public void SetSelectedSecurity(Security security, int index = -1)
         {
-            SetSelectedSecurity(security, index, SecuritySelectionSource.Direct);
+            SetSelectedSecurity(security, index, SecuritySelectionSource.PageInternalSelection);
         }
 
         public void SetSelectedSecurity(Security security, int index, SecuritySelectionSource selectionSource)
@@ -803,7 +803,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             _selectedFirstSecurity = restoredSecurity;
             _selectedIndex = selectedIndex;
             // Otherwise the security at the clamped index becomes the selection and is cast.
-            CheckCastSecurity(restoredSecurity, SecuritySelectionSource.Direct);
+            CheckCastSecurity(restoredSecurity, SecuritySelectionSource.RestoreSelection);
         }
         private void RestoreSelectionAfterLocalReorder(IReadOnlyList<Security> reorderedSecurities)
         {
@@ -1000,7 +1000,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 {
                     TraceOptionTSelection($"CheckSelectedSecurity restore security={_selectedFirstSecurity} index={down}");
                     // A restore is marked as DataRefresh rather than as a direct selection.
-                    SetSelectedRowIndexWithSource(down, true, SecuritySelectionSource.DataRefresh);
+                    SetSelectedRowIndexWithSource(down, true, SecuritySelectionSource.RestoreSelection);
                     return true;
                 }
             }

@@ -16,40 +16,23 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using CompositeControl;
-using CompositeControl.Localization;
 using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Business.SecurityGrid;
 using GalvaRia.Business.SecurityGrid.Definitions;
-using GalvaRia.Engine.Widgets.GridDoubleClick;
 using GalvaRia.Http;
-using GalvaRia.Interface.External;
-using GalvaRia.Interface.Identity;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.Series;
 using GalvaRia.Interface.Settings;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Model.Settings.NotesSettings;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.ServiceBase.WorkRule;
 using GalvaRia.Util;
-using GalvaRia.Util.Settings;
 using GalvaRia.Widgets.MarketData;
-using GalvaRia.Widgets.SecurityPaintGrid.Setting;
-using GalvaRia.Widgets.SecurityPaintGrid.Setting.SettingsData;
-using GalvaRia.Widgets.SeriesSelectionBox;
-using GalvaRia.Widgets.SettingDialog.WidgetSettingsServices;
-using GalvaRia.Widgets.SettingDialog.WidgetSettingsViewModel;
-using GalvaRia.Widgets.WidgetService.SettingsService;
 using Avalonia.Markup.Xaml.Templates;
 using Environment = System.Environment;
 using GalvaRia.UI;
-using GalvaRia.Widgets.BuildInCandlestickCalculators;
-using GalvaRia.Widgets.Defines;
 
 #endregion
 
@@ -769,7 +752,7 @@ public partial class SecurityPaintGridBaseWidget : Widget, ISecurityGrid, ISecur
                     {
                         index = 0;
                     }
-                    SetSelectedRowIndexWithSource(index, true, GalvaRia.Interface.Selection.SecuritySelectionSource.GridAutoSelection);
+                    SetSelectedRowIndexWithSource(index, true, GalvaRia.Interface.Selection.SecuritySelectionSource.AutoSelectFirstRow);
                 }
             }), TaskContinuationOptions.OnlyOnRanToCompletion);
     }

@@ -1067,7 +1067,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
             if (_disposed || instrument is null || !source.IsAttachedToVisualTree()) return;
             ServiceLocator.GetService<ISecuritySelectionDispatcher>().Dispatch(
                 source, instrument, SecuritySelectionScopeKind.StandardStock,
-                SecuritySelectionSource.WidgetContent);
+                SecuritySelectionSource.UserInteraction);
         }
         catch (Exception ex)
         {

@@ -8,7 +8,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Automation;
 using Avalonia.Markup.Xaml.Styling;
-
+using GalvaRia.Business.MarketClassification;
 using GalvaRia.Model;
 using GalvaRia.UI;
 using static GalvaRia.UI.Themes;

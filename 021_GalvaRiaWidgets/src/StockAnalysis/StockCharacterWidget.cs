@@ -11,7 +11,6 @@ using GalvaRia.Model.StockAnalysis;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
-using GalvaRia.UI.Abstractions.Market;
 
 namespace GalvaRia.Widgets.StockAnalysis;
 

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Avalonia.Media;
 using GalvaRia.UI.Controls;
-using GalvaRia.UI.Converts;
 
 namespace GalvaRia.Widgets.TradeHistory;
 

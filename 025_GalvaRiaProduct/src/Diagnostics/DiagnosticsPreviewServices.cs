@@ -342,7 +342,7 @@ internal static class DiagnosticsPreviewServices
         /// Every input, including empty text, parses as Optional, so no preview update is ever
         /// forced.
         /// </summary>
-        public UpdatePackageStrategy ParseStrategy(string rawStrategy) => UpdatePackageStrategy.Optional;
+        public UpdatePackageStrategy ParseStrategy(string rawStrategy) => UpdatePackageStrategy.Normal;
 
         /// <summary>
         /// Code 0 with an empty message stands for success here, and every check, whatever the
@@ -359,6 +359,14 @@ internal static class DiagnosticsPreviewServices
             Task.FromResult(new Model.ResultInfo<string>(-1, "预览环境不执行真实下载。", null));
 
         public void ReportPendingInstallResult() { }
+
+        /// <summary>The preview never downloads, so nothing waits to be installed.</summary>
+        public UpdatePendingInstall? GetPendingInstall() => null;
+
+        public Model.ResultInfo SetPendingInstallOnExit(bool installOnExit) =>
+            new Model.ResultInfo(-1, "预览环境不执行真实安装。");
+
+        public void DiscardPendingInstall() { }
 
         /// <summary>
         /// There is never a pending install result, so no post-install notice appears in the
@@ -381,6 +389,14 @@ internal static class DiagnosticsPreviewServices
     private sealed class PreviewUpdateFlowCoordinator : IUpdateFlowCoordinator
     {
         public event EventHandler? AvailabilityChanged { add { } remove { } }
+
+        public event EventHandler? StateChanged { add { } remove { } }
+
+        /// <summary>Always the available sample version; the state never changes in the preview.</summary>
+        public UpdateFlowSnapshot Snapshot { get; } = new(UpdateFlowState.Available, "5.2.0.3");
+
+        /// <summary>Nothing is ever downloaded in the preview, so there is nothing to install.</summary>
+        public Task InstallPendingAsync() => Task.CompletedTask;
 
         public bool IsSupported => true;
 

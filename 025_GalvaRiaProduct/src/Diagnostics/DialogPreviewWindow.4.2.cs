@@ -368,7 +368,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
                 package_desc = "1. 优化多主题视觉体验。\r\n2. 提升终端启动稳定性。\r\n3. 修复若干交易设置显示问题。",
                 company_site_url = "https://www.example.com"
             },
-            GalvaRia.Interface.Update.UpdatePackageStrategy.Optional,
+            GalvaRia.Interface.Update.UpdatePackageStrategy.Normal,
             "5.2.0.1");
         return Task.FromResult<Window>(window);
     }
@@ -440,7 +440,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
         // cleanup must run before the constructor, because the constructor is what reads the
         // stored layout.
         CleanupDiagnosticsDiyLayoutFiles();
-        return new DiyPage.DiyPage(DiagnosticsDiyStorageKey, null, true);
+        return new GalvaRia.Workspace.DiyPage.DiyPage(DiagnosticsDiyStorageKey, null, true);
     }
 
     /// <summary>

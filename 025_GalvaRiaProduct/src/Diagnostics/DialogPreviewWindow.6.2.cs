@@ -13,7 +13,7 @@ using GalvaRia.CompositeControl.Trade.PostLogin;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase;
 using GalvaRia.Trade.Abstractions;
-using GalvaRia.Product.DiyPage;
+using GalvaRia.Workspace.DiyPage;
 using GalvaRia.Product.LoginBox.Settings;
 using GalvaRia.Product.OptionRankFiltering;
 using GalvaRia.UI;

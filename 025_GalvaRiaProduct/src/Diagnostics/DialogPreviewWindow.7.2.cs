@@ -23,14 +23,6 @@ namespace GalvaRia.Product.Diagnostics;
 
 internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
 {
-    private const string WidgetsAssemblyName = "GalvaRia.Widgets";
-    private const string WidgetsAssemblyFileName = "GalvaRia.Widgets.dll";
-    private const string WidgetsPreviewTypeName = "GalvaRia.Widgets.Diagnostics.WidgetDialogPreviewSamples";
-    private const string TradeWidgetsAssemblyName = "GalvaRia.Trade.Widgets";
-    private const string TradeWidgetsAssemblyFileName = "GalvaRia.Trade.Widgets.dll";
-    private const string TradeWidgetsPreviewTypeName = "GalvaRia.Trade.Widgets.Diagnostics.TradeWidgetDialogPreviewSamples";
-    private const string BrowserWindowTypeName = "GalvaRia.CompositeControl.GalvaRiaBrowserWindow, GalvaRia.CompositeControl";
-
     private static Task<Window> CreateSimulationAccountWindowAsync()
     {
         // This needs the Trade.Widgets assembly. The account object becomes the single constructor

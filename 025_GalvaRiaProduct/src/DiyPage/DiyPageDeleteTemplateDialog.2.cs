@@ -5,7 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.UI;
 
-namespace GalvaRia.Product.DiyPage;
+namespace GalvaRia.Workspace.DiyPage;
 
 /// <summary>
 /// Fixed-size modal asking the user to confirm deletion of a custom layout template.

@@ -10,7 +10,7 @@ using GalvaRia.Business.SensitiveWords;
 using GalvaRia.Product.LoginBox;
 using GalvaRia.UI;
 
-namespace GalvaRia.Product.DiyPage;
+namespace GalvaRia.Workspace.DiyPage;
 
 /// <summary>
 /// Base for the page-name dialogs. The dialog closes with the accepted trimmed name as its result,

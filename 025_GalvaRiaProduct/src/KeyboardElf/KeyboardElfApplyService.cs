@@ -2,7 +2,7 @@ using System;
 using Avalonia.Controls;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Model;
-using GalvaRia.Product.DiyPage;
+using GalvaRia.Workspace.DiyPage;
 
 namespace GalvaRia.Product.KeyboardElf;
 

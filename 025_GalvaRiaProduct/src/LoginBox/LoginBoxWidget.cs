@@ -170,6 +170,33 @@ public class LoginBoxWidget : Grid, IDisposable
     public event LoginOkHandler LoginSuccess;
     public event Action QuotePacketCaptureRequested;
 
+    public LoginBoxWidget()
+    {
+        _loginCts = new CancellationTokenSource();
+        _loginStatusLabel = new FxTextBlock();
+        _dockInputArea = new DockPanel();
+        _dockLoadingArea = new DockPanel { IsVisible = false };
+        _loginLoadingAnimation = new LoginDataFlowLoadingControl();
+        _toolDock = new StackPanel { Orientation = Orientation.Horizontal };
+        _otherLoginWaysGrid = new StackPanel { Orientation = Orientation.Vertical };
+        _errorDock = new DockPanel { IsVisible = false };
+        _freeRegisterLabel = new FxTextBlock();
+        _forgetPassWordLabel = new FxTextBlock();
+        _smsLoginButton = new LoginTextPillButton(FigmaIconKeys.LoginMail20, "短信登录", "LoginBox.FormMutedText", "LoginBox.FormLink");
+        _wechatLoginButton = new OtherLoginButton(FigmaIconKeys.LoginWechat20, "微信登录");
+        _qqLoginButton = new OtherLoginButton(FigmaIconKeys.LoginQq20, "QQ登录");
+        _weiboLoginButton = new OtherLoginButton(FigmaIconKeys.LoginWeibo20, "微博登录");
+        _scanLoginButton = new OtherLoginButton(FigmaIconKeys.LoginQrCode20, "扫码登录");
+        _guestLoginButton = new OtherLoginButton(FigmaIconKeys.LoginUsers20, "游客登录");
+        _showThirdPartyLoginButtons = ShouldShowThirdPartyLoginButtons();
+        _userNameBox = new UserNameTextBox();
+        _passWordBox = new PasswordTextBox();
+        _savePasswordCheckbox = new FxCheckBox();
+        _autoLoginCheckbox = new FxCheckBox();
+        _loginButton = new LoginButton();
+        Init();
+    }
+
     private void Init()
     {
         BeginInit();
@@ -1212,11 +1239,11 @@ public class LoginBoxWidget : Grid, IDisposable
                 return;
             }
             LoginType loginType = isOAuthLogin
-                ? LoginType.SsoAuth
+                ? LoginType.ThirdWay
                 : ResolveLoginType(isAccountPasswordLogin);
             // Salt auth is recorded only for a plain account-password login.
             // IsReusingStoredServerConfirmedCredential reads this flag on the next attempt.
-            userRecord.IsSaltAuth = loginType == LoginType.AccountPassword;
+            userRecord.IsSaltAuth = loginType == LoginType.Normal;
             var perfTrace = CreateLoginPerfTrace(userRecord, isOAuthLogin, isAccountPasswordLogin, triggerSource);
             LogLoginInfo("OnClickLoginButton", perfTrace, $"开始登录。loginType={loginType}, reuseServerConfirmed={reuseServerConfirmedCredential}");
             RequestQuotePacketCaptureIfEnabled(perfTrace);
@@ -1234,7 +1261,7 @@ public class LoginBoxWidget : Grid, IDisposable
 
     private static LoginType ResolveLoginType(bool isAccountPasswordLogin)
     {
-        return !isAccountPasswordLogin ? LoginType.SsoAuth : LoginType.AccountPassword;
+        return !isAccountPasswordLogin ? LoginType.ThirdWay : LoginType.Normal;
     }
 
     private bool IsReusingStoredServerConfirmedCredential()
@@ -1250,7 +1277,7 @@ public class LoginBoxWidget : Grid, IDisposable
         UserRecord userRecord,
         CancellationToken globalToken,
         bool isPasswordConvert = true,
-        LoginType loginType = LoginType.AccountPassword,
+        LoginType loginType = LoginType.Normal,
         LoginPerfTrace? perfTrace = null)
     {
         // APM is started with only the typed name. It is initialised again with the server's user
@@ -1645,7 +1672,7 @@ public class LoginBoxWidget : Grid, IDisposable
                     cachedGuestRecord,
                     _loginCts.Token,
                     false,
-                    LoginType.GuestHardwareFingerprint,
+                    LoginType.Guest,
                     cachedPerfTrace);
                 return;
             }
@@ -1682,7 +1709,7 @@ public class LoginBoxWidget : Grid, IDisposable
                 userRecord,
                 _loginCts.Token,
                 false,
-                LoginType.GuestHardwareFingerprint,
+                LoginType.Guest,
                 perfTrace);
         }
         catch (Exception ex)

@@ -12,7 +12,6 @@ using GalvaRia.Business.Formatting;
 using GalvaRia.Business.Layout;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Interface.DiyPage;
-using GalvaRia.Interface.Plate;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Model;

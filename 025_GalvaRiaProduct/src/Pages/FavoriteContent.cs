@@ -16,7 +16,7 @@ using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.WatchList;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Product.DiyPage;
+using GalvaRia.Workspace.DiyPage;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.ServiceBase.MarketData;
@@ -52,7 +52,7 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
     private string _activeSourceKey = FuturesFavoriteTabKey;
     private string[] _sourceTabKeys = Array.Empty<string>();
     private Security _selectedSecurity = Security.BadSecurity;
-    private DiyPage.DiyPage? _sourceDiyPage;
+    private GalvaRia.Workspace.DiyPage.DiyPage? _sourceDiyPage;
     private int _futuresReloadVersion;
     private int _stockReloadVersion;
     private int _arbitrageReloadVersion;
@@ -211,7 +211,7 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
         return FuturesFavoriteTabKey;
     }
 
-    private DiyPage.DiyPage CreateSourceDiyPage()
+    private GalvaRia.Workspace.DiyPage.DiyPage CreateSourceDiyPage()
     {
         var options = DiyPageOptions.CreateContractPage(SourcePanelsStorageKey);
         options.ResolveWidgetControl = ResolveSourcePanelWidget;
@@ -222,7 +222,7 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
             SourcePanelWidgetKey,
             StringComparison.OrdinalIgnoreCase);
         options.ValidateLoadedLayout = IsSourcePanelLayoutValid;
-        return new DiyPage.DiyPage(options, BuildSourcePanelLayout());
+        return new GalvaRia.Workspace.DiyPage.DiyPage(options, BuildSourcePanelLayout());
     }
 
     private DiyLayoutNode BuildSourcePanelLayout()

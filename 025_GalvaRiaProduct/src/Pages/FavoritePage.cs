@@ -289,8 +289,8 @@ internal sealed class FavoritePage : UserControl, IDisposable, ISecuritySelectio
     {
         System.Collections.Generic.List<Security> recentSecurities = RecentSecuritiesManager.GetSecurities();
         System.Collections.Generic.Dictionary<Security, System.Collections.Generic.Dictionary<QuoteField, object?>> prefillMap =
-            FavoriteWatchListView.BuildPrefillExtraData(recentSecurities);
-        recentGrid.ExtraRealtimeData = prefillMap.Count > 0 ? new FavoritePrefillRealtimeData(prefillMap) : null;
+            FavoriteContent.BuildPrefillExtraData(recentSecurities);
+        recentGrid.ExtraRealtimeData = prefillMap.Count > 0 ? new ArbitrageExtraRealtimeData(prefillMap) : null;
 
         recentGrid.OutSetLocalSecurities(recentSecurities);
         recentGrid.RequestBlockSecurities(Blocks.my_recent);

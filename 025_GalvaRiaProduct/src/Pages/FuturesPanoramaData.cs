@@ -2,7 +2,6 @@ using System.Text.Json;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.ServiceBase.SecurityData;
 using GalvaRia.Business.CodeDecimal;
-using GalvaRia.Business.Codes;
 using GalvaRia.Business.MarketClassification;
 using GalvaRia.Http;
 using GalvaRia.Interface.Quote;

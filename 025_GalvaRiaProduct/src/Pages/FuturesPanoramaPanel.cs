@@ -23,7 +23,6 @@ using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
-using GalvaRia.UI.Charts;
 using GalvaRia.Util;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;

@@ -15,7 +15,6 @@ using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
-using GalvaRia.Workspace.Workbench;
 
 namespace GalvaRia.Product.Pages;
 
@@ -622,7 +621,6 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     private FxTextBlock? _sectorNameText;
     private FxTextBlock? _sectorHeaderTitle;
     private FxTextBlock? _sectorDescriptionText;
-    private StockSymbolListBox? _sectorMemberList;
     private FxTextBox? _sectorMemberFilter;
     private FxTextBlock? _sectorMemberCount;
     private string _memberFilter = string.Empty;
@@ -634,8 +632,6 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     private bool _rotationCatalogComplete = true;
     private string _rotationError = string.Empty;
     private Dictionary<string, Security> _rotationSectors = new(StringComparer.Ordinal);
-    private IReadOnlyList<RotationRow> _rotationRows;
-    private IReadOnlyList<RotationConstituentRow> _rotationConstituentRows;
     private IReadOnlyList<string> _rotationHeaders;
     private IReadOnlyList<string> _rotationConstituentHeaders;
     private string _rotationFilter = string.Empty;
@@ -655,14 +651,10 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     private FxDataGrid? _rotationHistoryGrid;
     private FxButton? _rotationLatestButton;
     private FxTextBlock? _rotationDateSummary;
-    private FxTable<RotationRow>? _rotationGrid;
-    private FxTable<RotationConstituentRow>? _rotationConstituentGrid;
-    private STKIndexList.StkDayData? _rotationConstituentData;
     private readonly IWatchListService? _watchListService;
     private readonly IQuoteMarkService? _quoteMarkService;
     private CancellationTokenSource? _rotationColorCts;
     private readonly List<(FxTextBlock Label, Security Security)> _rotationNameCells = new();
-    private FxTable<RotationRow>? _eastmoneyGrid;
     private readonly HushenjingBodyHost _body = new();
     /// <summary>列表区二层 DockPanel：资金面板与三级导航停靠在顶部，下方放表格。</summary>
     private readonly FxDockPanel _listArea = new();

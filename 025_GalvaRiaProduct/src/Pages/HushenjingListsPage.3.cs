@@ -20,23 +20,13 @@ using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Logging;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.SecurityPaintGrid;
-using GalvaRia.Business.Quote.Philosophy;
-using GalvaRia.Product.Workspace;
 using GalvaRia.Interface.Selection;
-using VisibilityHooks = GalvaRia.CompositeControl.SecurityTableWithThemeSelector.VisibilityHooks;
-using SelectionScope = GalvaRia.CompositeControl.SecurityTableWithThemeSelector.SelectionScope;
 
 namespace GalvaRia.Product.Pages;
 
 /// <summary>沪深京列表页。</summary>
 internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IMarketNavigationPage
 {
-    private readonly HushenjingListsPage.Hooks _hooks;
-    private readonly FxContentControl _rotationToolbar;
-    private readonly HashSet<Block> _excludedBoards = [];
-    private readonly Dictionary<string, HushenjingFilterItem> _filterSelection = [];
-    private readonly Dictionary<string, IReadOnlyList<HushenjingFilterItem>> _filterCatalogs = [];
-    private readonly HushenjingRequestVersion _filterVersion = new();
 
     private Control BuildSectorKindRow(double hostInset)
     {

@@ -4,16 +4,12 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using GalvaRia.Business.SecurityGrid.Interface;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.Logging;
-using GalvaRia.Logging.Extensions;
-using GalvaRia.Logging.FileSink;
 using GalvaRia.Model;
 using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.UI;
-using GalvaRia.Http.Extensions;
 using System.Threading;
 
 namespace GalvaRia.Product.Pages;

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using GalvaRia.Table;
 using GalvaRia.UI;
 using GalvaRia.Logging;
 using GalvaRia.Interface.Quote;
@@ -19,13 +18,9 @@ using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.Util;
 using GalvaRia.Workspace;
 using IOPath = System.IO.Path;
-using GalvaRia.Interface.Trace;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Events;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.Product.CompositeControls;
-using GalvaRia.Product.Services;
-using GalvaRia.Product.ViewModels;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -39,7 +34,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using TraceInterface = GalvaRia.Interface.Trace.ITraceLighting;
 
 namespace GalvaRia.Product.Pages
 {

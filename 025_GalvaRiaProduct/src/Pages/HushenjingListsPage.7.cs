@@ -10,14 +10,9 @@ using Avalonia.Threading;
 using GalvaRia.Business;
 using GalvaRia.Business.Formatting;
 using GalvaRia.Http;
-using GalvaRia.Http.Quote;
-using GalvaRia.Http.Quote.RealtimeV2;
-using GalvaRia.Interface.IO.V100;
 using GalvaRia.Interface.Quote;
-using GalvaRia.Interface.TradingCalendar;
 using GalvaRia.Interface.WatchList;
 using GalvaRia.Model;
-using GalvaRia.ServiceBase.Composition;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
 using GalvaRia.Util;
@@ -29,7 +24,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using HushCloneFetcher = GalvaRia.Http.Quote.Hushenjing.HushCloneFetcher;
 
 namespace GalvaRia.Product.Pages;
 

@@ -3,11 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
 using GalvaRia.UI;
-using GalvaRia.Workspace.Settings;
 using GalvaRia.Util;
 using GalvaRia.Business.Formatting;
 using GalvaRia.Http;
-using GalvaRia.Interface.Workbench;
 
 namespace GalvaRia.Product.Pages;
 

@@ -1,10 +1,6 @@
 using Avalonia.Controls.Primitives;
 using GalvaRia.Business.Formatting;
-using GalvaRia.Interface.MarketNavigation;
-using GalvaRia.Interface.Workbench;
-using GalvaRia.Interface.WorkSuite;
 using GalvaRia.UI;
-using GalvaRia.Workspace.Settings;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Model;
 

@@ -1,12 +1,8 @@
 using Avalonia.Interactivity;
 using GalvaRia.ServiceBase;
-using GalvaRia.Business.Graduated;
-using GalvaRia.Interface.Security;
 using GalvaRia.UI;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.MarketData;
-using GalvaRia.Workspace.Settings;
-using ItemCollectionData = GalvaRia.UI.ItemCollectionData;
 
 namespace GalvaRia.Product.Pages;
 

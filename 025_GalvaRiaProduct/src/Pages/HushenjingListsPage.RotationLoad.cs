@@ -5,7 +5,6 @@ using GalvaRia.ServiceBase;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Threading;
-using GalvaRia.Business.Accounts.Online;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;

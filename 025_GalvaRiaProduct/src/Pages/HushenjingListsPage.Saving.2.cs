@@ -1,7 +1,6 @@
 using GalvaRia.ServiceBase;
 using Avalonia.Controls;
 using GalvaRia.Util;
-using GalvaRia.Workspace.MarketListEditing;
 
 namespace GalvaRia.Product.Pages;
 

@@ -1,10 +1,8 @@
 using GalvaRia.Http;
 using Avalonia.Collections;
 using GalvaRia.Model;
-using GalvaRia.ClientModel;
 using GalvaRia.Util;
 using GalvaRia.Business.Formatting;
-using GalvaRia.Business.Client.RemovedExportApi;
 using GalvaRia.Interface.Selection;
 using GalvaRia.ServiceBase.MarketData;
 

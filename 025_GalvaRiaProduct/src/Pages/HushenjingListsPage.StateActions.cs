@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input.Platform;
 using GalvaRia.Util;
-using GalvaRia.Workspace.MarketListEditing;
 
 namespace GalvaRia.Product.Pages;
 

@@ -1,4 +1,3 @@
-using GalvaRia.Interface.WorkSuite;
 using GalvaRia.UI;
 using GalvaRia.Util;
 

@@ -1,12 +1,9 @@
 using Avalonia.Collections;
 using GalvaRia.Business;
-using GalvaRia.Interface.Datasets;
-using GalvaRia.Interface.Security;
 using GalvaRia.UI;
 using GalvaRia.Http;
 using GalvaRia.Model;
 using GalvaRia.Util;
-using GalvaRia.Workspace.MarketListEditing;
 
 namespace GalvaRia.Product.Pages;
 

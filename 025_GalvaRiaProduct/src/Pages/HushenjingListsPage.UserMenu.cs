@@ -1,9 +1,7 @@
-using GalvaRia.Business.Account;
 using GalvaRia.UI;
 using GalvaRia.Business;
 using Avalonia.Threading;
 using GalvaRia.Model;
-using GalvaRia.Model.Beans.Security;
 using GalvaRia.Util;
 
 namespace GalvaRia.Product.Pages;

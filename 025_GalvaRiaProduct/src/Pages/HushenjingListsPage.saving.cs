@@ -4,7 +4,6 @@ using Avalonia.Collections;
 using Avalonia.Input.Platform;
 using Avalonia.Threading;
 using GalvaRia.Util;
-using GalvaRia.Workspace.MarketListEditing;
 
 namespace GalvaRia.Product.Pages;
 

@@ -1,7 +1,5 @@
 using Avalonia.Controls.Primitives;
-using GalvaRia.Workspace.Settings;
 using GalvaRia.UI;
-using GalvaRia.Interface.Workbench;
 using Avalonia.Threading;
 using GalvaRia.ServiceBase;
 using GalvaRia.Model;
@@ -10,12 +8,8 @@ using Avalonia.Layout;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Util;
 using GalvaRia.Business;
-using GalvaRia.Interface.WorkSuite;
 using Avalonia.Input;
 using GalvaRia.Business.Formatting;
-using GalvaRia.Interface.MarketInformation.Chart;
-using GalvaRia.Interface.Console;
-using GalvaRia.Interface.MarketNavigation;
 
 namespace GalvaRia.Product.Pages;
 

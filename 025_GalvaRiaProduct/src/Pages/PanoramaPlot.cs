@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using GalvaRia.UI;
-using GalvaRia.UI.Themes;
 
 namespace GalvaRia.Product.Pages;
 

@@ -37,6 +37,64 @@ internal sealed class QuoteHeaderSettingsWindow : GalvaRiaWindow
 
     private static readonly DataFormat<string> FieldDragFormat = DataFormat.CreateStringApplicationFormat("galvaria-quote-header-field");
 
+    public QuoteHeaderSettingsWindow(
+        QuoteHeaderFieldCatalog.Category category,
+        IReadOnlyDictionary<string, string[]>? preferences,
+        Func<Dictionary<string, string[]>, Task<bool>> save)
+        : base("盘口设置", null, 720, 520)
+    {
+        _save = save ?? throw new ArgumentNullException(nameof(save));
+        _category = category;
+        // Each editable category starts from the account's saved keys, or its defaults.
+        _draft = QuoteHeaderFieldCatalog.Editable.ToDictionary(
+            item => item.Key,
+            item => QuoteHeaderPreferences.ResolveFields(item, preferences).Select(field => field.Key).ToList(),
+            StringComparer.Ordinal);
+        _available = new FxStackPanel { Orientation = Orientation.Vertical };
+        _visible = new FxStackPanel { Orientation = Orientation.Vertical };
+        _availableScroll = CreateList(_available);
+        _visibleScroll = CreateList(_visible);
+        _navigation = new FxStackPanel { Orientation = Orientation.Vertical, Width = 140 };
+        _saveButton = new FxButton { Content = "保存", Variant = GalvaRiaButtonVariant.Primary };
+        _restoreButton = new FxButton { Content = "恢复默认", Variant = GalvaRiaButtonVariant.Secondary };
+        _error = new FxTextBlock { Text = "保存失败，请稍后重试", IsVisible = false, VerticalAlignment = VerticalAlignment.Center };
+        TextBlockExtension.SetForegroundKey(_error, "Brush.StatusError100");
+        _saveButton.Click += OnSaveClick;
+        _restoreButton.Click += OnRestoreClick;
+
+        FxGrid lists = new() { ColumnDefinitions = new ColumnDefinitions("*,*") };
+        ThemeMetricExtension.SetColumnSpacingMetric(lists, ComponentMetricKeys.GapMd);
+        Control availablePanel = CreatePanel("可选字段", _availableScroll);
+        Control visiblePanel = CreatePanel("显示字段", _visibleScroll);
+        Grid.SetColumn(visiblePanel, 1);
+        lists.Children.Add(availablePanel);
+        lists.Children.Add(visiblePanel);
+
+        FxStackPanel footer = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8 };
+        footer.Children.Add(_error);
+        footer.Children.Add(_restoreButton);
+        footer.Children.Add(_saveButton);
+
+        FxGrid body = new() { RowDefinitions = new RowDefinitions("*,Auto") };
+        ThemeMetricExtension.SetRowSpacingMetric(body, ComponentMetricKeys.GapMd);
+        body.Children.Add(lists);
+        Grid.SetRow(footer, 1);
+        body.Children.Add(footer);
+
+        FxGrid root = new() { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
+        ThemeMetricExtension.SetColumnSpacingMetric(root, ComponentMetricKeys.GapMd);
+        ThemeMetricExtension.SetMarginMetrics(root, ComponentMetricKeys.MarginMd, ComponentMetricKeys.MarginMd, ComponentMetricKeys.MarginMd, ComponentMetricKeys.MarginMd);
+        root.Children.Add(_navigation);
+        Grid.SetColumn(body, 1);
+        root.Children.Add(body);
+        WindowContent = root;
+
+        Closing += OnWindowClosing;
+        KeyDown += OnWindowKeyDown;
+        RefreshNavigation();
+        RefreshRows();
+    }
+
     private static FxScrollViewer CreateList(Control content)
     {
         FxScrollViewer list = new()

@@ -10,7 +10,6 @@ using Avalonia.VisualTree;
 using GalvaRia.Business;
 using GalvaRia.Business.Authentication;
 using GalvaRia.Business.Layout;
-using GalvaRia.Business.Layout.Views.Panels.QuotePanel;
 using GalvaRia.Business.Paths;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;

@@ -663,7 +663,7 @@ public class AiProductBootstrapper
 
     private void OpenSystemSettingsWindow()
     {
-        _shell?.ShowSystemSettingsWindow(null);
+        _shell?.ShowSystemSettings(null);
     }
 
     private void OpenQuotePacketCaptureWindow()

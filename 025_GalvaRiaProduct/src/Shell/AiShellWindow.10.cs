@@ -13,12 +13,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalvaRia.Interface.Settings;
-using GalvaRia.Product.Shell.Themes;
-using GalvaRia.Product.Shell.Components;
-using GalvaRia.Product.Shell.Article;
 using GalvaRia.Product.Shell.Navigation;
-using GalvaRia.Product.Shell.Controls;
-using GalvaRia.Product.Shell.Pages;
 using GalvaRia.UI;
 
 namespace GalvaRia.Product.Shell

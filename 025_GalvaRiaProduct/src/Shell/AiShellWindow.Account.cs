@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
-using GalvaRia.Product.Shell.Modal;
 using GalvaRia.Product.TitleBarMenu;
 using GalvaRia.UI;
 using System;

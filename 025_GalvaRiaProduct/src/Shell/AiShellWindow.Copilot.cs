@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using GalvaRia.Interface.Controls;
 using GalvaRia.Product.Shell.Copilot;
 using GalvaRia.UI;
 using System;

@@ -237,7 +237,7 @@ public sealed partial class AiShellWindow
     private void BindNativeToolActions(MainWorkspaceView workspace)
     {
         workspace.OpenSystemSettingsAction = () => OpenSystemSettingsAction?.Invoke();
-        workspace.OpenSystemSettingsTabAction = ShowSystemSettingsWindow;
+        workspace.OpenSystemSettingsTabAction = ShowSystemSettings;
         workspace.OpenUserFeedbackAction = () => OpenUserFeedbackAction?.Invoke();
     }
     private Control CreateTabMenuButton()

@@ -87,7 +87,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         // touch the workspace page.
         if (pageKey == "系统设置")
         {
-            ShowSystemSettingsWindow();
+            ShowSystemSettings(null);
             return;
         }
         if (pageKey == "反馈")

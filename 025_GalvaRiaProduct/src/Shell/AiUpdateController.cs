@@ -59,10 +59,10 @@ public sealed class AiUpdateController : IDisposable
     {
         return state switch
         {
-            UpdateFlowState.ReleaseAvailable => AiUpdateBadgeState.Available,
+            UpdateFlowState.Available => AiUpdateBadgeState.Available,
             UpdateFlowState.Downloading => AiUpdateBadgeState.Downloading,
-            UpdateFlowState.Downloaded => AiUpdateBadgeState.Ready,
-            UpdateFlowState.Applying => AiUpdateBadgeState.Installing,
+            UpdateFlowState.Ready => AiUpdateBadgeState.Ready,
+            UpdateFlowState.Installing => AiUpdateBadgeState.Installing,
             UpdateFlowState.Failed => AiUpdateBadgeState.Failed,
             _ => AiUpdateBadgeState.Hidden
         };

@@ -488,7 +488,7 @@ namespace GalvaRia.Product.Shell
             _systemSettingsWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             if (_systemSettingsWindow is SystemSettingsWindow systemSettingsWindow)
             {
-                systemSettingsWindow.ContractPageLayoutResetRequested = () => _mainPage?.ResetContractPageLayout();
+                systemSettingsWindow.ContractPageLayoutResetRequested = () => _mainPage?.ResetStockDetailLayout();
             }
 
             // The layout reset callback is cleared on close, so the closed window holds no

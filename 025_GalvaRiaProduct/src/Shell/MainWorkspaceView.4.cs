@@ -3,18 +3,12 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using GalvaRia.Business;
-using GalvaRia.Business.Services;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Product.Pages;
-using GalvaRia.Product.Messages;
-using GalvaRia.Product.CustomPage;
 using GalvaRia.UI;
-using GalvaRia.UI.Input;
 using GalvaRia.Workspace;
-using GalvaRia.Workspace.Controls;
 using GalvaRia.Workspace.DiyPage;
-using GalvaRia.Workspace.Toolbox;
 using System.Text.Json;
 using GalvaRia.Model;
 using GalvaRia.Util;
@@ -25,14 +19,6 @@ namespace GalvaRia.Product.Shell;
 /// </summary>
 public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelectionHost
 {
-    private sealed class ComboChartWidgetConfig
-    {
-        public string PreferenceScopeId { get; init; } = string.Empty;
-
-        public string InitialPeriodKey { get; init; } = string.Empty;
-
-        public bool? DoubleClickNavigateToContractEnabled { get; init; }
-    }
 
     /// <summary>
     /// 创建收藏页布局：左侧收藏列表，右侧图表区。

@@ -9,7 +9,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Animation;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Threading;
@@ -19,19 +18,14 @@ using GalvaRia.Business.WatchList;
 using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Interface.Selection;
-using GalvaRia.Logging.Manager;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.Product.Shell.Navigation;
 using GalvaRia.Product.Pages;
-using GalvaRia.Product.Shell.Selection;
 using GalvaRia.Trade;
-using GalvaRia.Trade.Manager;
 using GalvaRia.UI;
 using GalvaRia.Util;
-using GalvaRia.Workspace.ChartWorkspace;
 using GalvaRia.Workspace.DiyPage;
-using GalvaRia.Workspace.Navigation;
 
 namespace GalvaRia.Product.Shell;
 

@@ -1363,6 +1363,32 @@ namespace GalvaRia.Workspace.MiniAssist.Native
             }
         }
 
+        /// <summary>
+        /// Registers, once per process, the NSObject subclass that receives the button action and
+        /// the appearance notification; a class already registered under the name is reused.
+        /// </summary>
+        private static unsafe nint EnsureTargetClass()
+        {
+            if (s_targetClass != IntPtr.Zero)
+            {
+                return s_targetClass;
+            }
+
+            var targetClass = objc_getClass(TargetClassName);
+            if (targetClass == IntPtr.Zero)
+            {
+                targetClass = objc_allocateClassPair(objc_getClass("NSObject"), TargetClassName, 0);
+                class_addMethod(targetClass, Sel("handleClick:"),
+                    (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, void>)&HandleClickNative, "v@:@");
+                class_addMethod(targetClass, Sel("handleAppearanceChanged:"),
+                    (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, void>)&HandleAppearanceChangedNative, "v@:@");
+                objc_registerClassPair(targetClass);
+            }
+
+            s_targetClass = targetClass;
+            return targetClass;
+        }
+
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(System.Runtime.CompilerServices.CallConvCdecl) })]
         private static void HandleClickNative(nint self, nint cmd, nint sender)
         {

@@ -19,7 +19,6 @@ using Avalonia.VisualTree;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
 using GalvaRia.UI;
-using GalvaRia.UI.Themes;
 using GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 using System.Runtime.InteropServices;
 

@@ -11,7 +11,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators;
 /// <summary>
 /// 特殊指标插件抽象基类。
 /// </summary>
-public abstract class SpecialIndicatorPluginBase : ISpecialIndicatorPlugin
+public abstract class SpecialIndicatorPluginBase : ISpecialIndicatorPlugin, IPanelBoundPlugin
 {
     public abstract string IndicatorId { get; }
     public abstract string IndicatorName { get; }

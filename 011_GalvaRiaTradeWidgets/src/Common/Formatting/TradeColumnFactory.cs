@@ -170,11 +170,11 @@ namespace GalvaRia.Trade.Widgets.Common.Formatting
         {
             return TradeWidgetUiFactory.CreateTradeTemplateColumn(header: header,
                                                                   width: width,
-                                                                  maxWidth: Math.Max(40, width - 10),
+                                                                  minWidth: Math.Max(40, width - 10),
                                                                   cellFactory: item => cellFactory(item, null),
                                                                   sortMemberPath: sortMemberPath,
                                                                   canUserSort: true,
-                                                                  cellAlignment: TextAlignment.Right);
+                                                                  contentTextAlignment: TextAlignment.Right);
         }
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
         {
             QuotePacketKind.Request => "请求",
             QuotePacketKind.Push => "推送",
-            QuotePacketKind.Registration => "注册",
+            QuotePacketKind.Register => "注册",
             _ => string.Empty,
         };
 
@@ -60,7 +60,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
         /// <summary>
         /// Registration rows show a dash whatever their Status holds.
         /// </summary>
-        public string StatusText => Source.Kind == QuotePacketKind.Registration
+        public string StatusText => Source.Kind == QuotePacketKind.Register
             ? "—"
             : Source.Status switch
             {
@@ -77,7 +77,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
             get
             {
                 // 注册包没有结构概念，置灰
-                if (Source.Kind == QuotePacketKind.Registration)
+                if (Source.Kind == QuotePacketKind.Register)
                 {
                     return "—";
                 }
@@ -85,7 +85,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
                 return Source.Structure switch
                 {
                     QuotePacketStructure.Table => Source.IsCompressed ? "表(压缩)" : "表",
-                    QuotePacketStructure.FixedHeader => "字符串",
+                    QuotePacketStructure.String => "字符串",
                     QuotePacketStructure.Xml => "Xml",
                     QuotePacketStructure.Binary => Source.IsCompressed ? "二进制(压缩)" : "二进制",
                     _ => "—",
@@ -98,7 +98,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
             get
             {
                 // 注册包没有大小概念，置灰
-                if (Source.Kind == QuotePacketKind.Registration)
+                if (Source.Kind == QuotePacketKind.Register)
                 {
                     return "—";
                 }
@@ -127,7 +127,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
             get
             {
                 // 注册包没有往返概念，置灰
-                if (Source.Kind == QuotePacketKind.Registration)
+                if (Source.Kind == QuotePacketKind.Register)
                 {
                     return "—";
                 }

@@ -439,7 +439,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
             bool directionOk = row.Source.Kind switch
             {
                 QuotePacketKind.Request => _showRequest,
-                QuotePacketKind.Registration => _showRequest,
+                QuotePacketKind.Register => _showRequest,
                 QuotePacketKind.Push => _showPush,
                 _ => true,
             };
@@ -455,7 +455,7 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
             {
                 BusinessFilterKind.All => true,
                 BusinessFilterKind.AllRequests => row.Source.Kind == QuotePacketKind.Request
-                    || row.Source.Kind == QuotePacketKind.Registration,
+                    || row.Source.Kind == QuotePacketKind.Register,
                 BusinessFilterKind.AllPushes => row.Source.Kind == QuotePacketKind.Push,
                 BusinessFilterKind.SpecificV2 => row.Source.Protocol == QuotePacketProtocol.V2
                     && row.Source.BusinessId == _selectedBusiness.Id,

@@ -62,11 +62,11 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
         public QuotePacketCaptureWindow(IQuotePacketCaptureService? service)
             : base(
                 title: "行情抓包工具",
-                icon: null,
+                content: null,
                 width: 1280,
                 height: 760,
-                topMost: true,
-                GalvaRiaWindowCloseMode.Close,
+                canResize: true,
+                GalvaRiaWindowCloseMode.Dispose,
                 true,
                 true,
                 null)
@@ -457,11 +457,11 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
                 GridLinesVisibility = DataGridGridLinesVisibility.All,
                 HeadersVisibility = DataGridHeadersVisibility.Column,
             };
-            grid.Columns.Add(new DataGridTextColumn { Header = "OwnerName", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedDiagnosticsRow.OwnerName)), Width = new DataGridLength(280) });
-            grid.Columns.Add(new DataGridTextColumn { Header = "Key", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedDiagnosticsRow.Key)), Width = new DataGridLength(180) });
-            grid.Columns.Add(new DataGridTextColumn { Header = "Security", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedDiagnosticsRow.Security)), Width = new DataGridLength(180) });
-            grid.Columns.Add(new DataGridTextColumn { Header = "StartedAt", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedDiagnosticsRow.StartedAtText)), Width = new DataGridLength(180) });
-            grid.Columns.Add(new DataGridTextColumn { Header = "存活时长", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedDiagnosticsRow.LifetimeText)), Width = new DataGridLength(120) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "OwnerName", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedLeakDiagnosticRow.OwnerName)), Width = new DataGridLength(280) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Key", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedLeakDiagnosticRow.Key)), Width = new DataGridLength(180) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Security", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedLeakDiagnosticRow.Security)), Width = new DataGridLength(180) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "StartedAt", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedLeakDiagnosticRow.StartedAtText)), Width = new DataGridLength(180) });
+            grid.Columns.Add(new DataGridTextColumn { Header = "存活时长", Binding = new Avalonia.Data.Binding(nameof(WidgetFeedLeakDiagnosticRow.LifetimeText)), Width = new DataGridLength(120) });
             grid.ItemsSource = _feedLeakVm.Rows;
             return grid;
         }

@@ -50,7 +50,7 @@ public sealed class TradePacketRow : INotifyPropertyChanged
     {
         TradePacketStatus.Pending => "Pending",
         TradePacketStatus.Ok => "OK",
-        TradePacketStatus.Error => "Error",
+        TradePacketStatus.Bad => "Error",
         _ => string.Empty,
     };
 

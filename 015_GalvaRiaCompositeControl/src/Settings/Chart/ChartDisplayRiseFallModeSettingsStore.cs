@@ -14,7 +14,7 @@ public sealed class ChartDisplayRiseFallModeSettingsStore : IRiseFallModeSetting
     /// <summary>
     /// Reported while logged out; never written to any account file.
     /// </summary>
-    private const RiseFallModeType StartupDefaultMode = RiseFallModeType.RED_UP_GREEN_DOWN;
+    private const RiseFallModeType StartupDefaultMode = RiseFallModeType.SettlementPrice;
     public RiseFallModeType StoredMode
     {
         get => TryGetSettings(out var settings) ? settings.RiseFallMode : StartupDefaultMode;

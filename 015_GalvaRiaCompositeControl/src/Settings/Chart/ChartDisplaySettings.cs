@@ -39,7 +39,7 @@ public sealed class ChartDisplaySettings
     public List<string> CrossPeriodDrawingVisiblePeriodKeys { get; set; } = [.. DefaultCrossPeriodVisiblePeriodKeys];
 
     public string CrosshairBrushKey { get; set; }
-    public DrawingDashStyle CrosshairDashStyle { get; set; } = DrawingDashStyle.Dashed;
+    public DrawingDashStyle CrosshairDashStyle { get; set; } = DrawingDashStyle.Dotted1;
     public double CrosshairLineWidth { get; set; } = 1.0;
     public double CrosshairOpacity { get; set; } = 0.8;
     public bool ShowPreCloseLine { get; set; } // Show the pre-close reference line on candle charts
@@ -53,7 +53,7 @@ public sealed class ChartDisplaySettings
     public bool ShowLastPriceLine { get; set; }
     public string LastPriceLineColorKey { get; set; } = "Brush.Cyan5";
     public double LastPriceLineWidth { get; set; } = 1.0;
-    public DrawingDashStyle LastPriceLineDashStyle { get; set; } = DrawingDashStyle.Dashed;
+    public DrawingDashStyle LastPriceLineDashStyle { get; set; } = DrawingDashStyle.Dotted1;
     public double LastPriceLineOpacity { get; set; } = 1.0;
     public bool ShowCandleHorizontalGridLines { get; set; } = true;
     public bool ShowCandleVerticalGridLines { get; set; }
@@ -62,7 +62,7 @@ public sealed class ChartDisplaySettings
     public CandleDisplayType CurrentCandleDisplayType { get; set; }
     public TrendCoordType TrendCoordType { get; set; } // Arithmetic = plain difference baseline; Logarithmic = log y-axis
     public YAxisCoordinateType KLineCoordType { get; set; } // Arithmetic = plain OHLC; Logarithmic = y-axis rendered in ln(p), ratio-proportional.
-    public AxisPosition KLineAxisPosition { get; set; } = AxisPosition.RightTop;
+    public AxisPosition KLineAxisPosition { get; set; } = AxisPosition.Right;
     public bool KLineAxisFlipped { get; set; } // Reverses only the K-line price scale.
     public bool SubChartAxisFlipped { get; set; } // Reverses only the sub-chart price scale.
     public Dictionary<CandleDisplayType, CandleStyleSetting> CandleStyles { get; set; } = new(); // Per-display-type style.
@@ -430,29 +430,19 @@ public sealed class ChartDisplaySettings
         // AreaFillColor and the base-line colours but keeps body, border and wick colours.
         switch (type)
         {
-            case CandleDisplayType.OhlcBars:
+            case CandleDisplayType.American:
                 changed |= ClearColor(() => style.BodyUpColor, value => style.BodyUpColor = value);
                 changed |= ClearColor(() => style.LineColor, value => style.LineColor = value);
                 changed |= ClearColor(() => style.AreaFillColor, value => style.AreaFillColor = value);
                 changed |= ClearBaseLineColors(style);
                 break;
-            case CandleDisplayType.Line:
-            case CandleDisplayType.PriceVolumeBar:
+            case CandleDisplayType.CloseLine:
                 changed |= ClearColor(() => style.LineColor, value => style.LineColor = value);
                 changed |= ClearColor(() => style.AreaFillColor, value => style.AreaFillColor = value);
                 changed |= ClearBaseLineColors(style);
                 break;
-            case CandleDisplayType.Area:
+            case CandleDisplayType.AreaMap:
                 changed |= ClearColor(() => style.BodyUpColor, value => style.BodyUpColor = value);
-                changed |= ClearColor(() => style.WickUpColor, value => style.WickUpColor = value);
-                changed |= ClearColor(() => style.WickDownColor, value => style.WickDownColor = value);
-                changed |= ClearColor(() => style.LineColor, value => style.LineColor = value);
-                changed |= ClearColor(() => style.AreaFillColor, value => style.AreaFillColor = value);
-                changed |= ClearBaseLineColors(style);
-                break;
-            case CandleDisplayType.HollowCandle:
-                changed |= ClearColor(() => style.BodyUpColor, value => style.BodyUpColor = value);
-                changed |= ClearColor(() => style.BodyDownColor, value => style.BodyDownColor = value);
                 changed |= ClearColor(() => style.WickUpColor, value => style.WickUpColor = value);
                 changed |= ClearColor(() => style.WickDownColor, value => style.WickDownColor = value);
                 changed |= ClearColor(() => style.LineColor, value => style.LineColor = value);
@@ -462,16 +452,6 @@ public sealed class ChartDisplaySettings
             case CandleDisplayType.BaseLine:
                 changed |= ClearBodyBorderWickColors(style);
                 changed |= ClearBaseLineColors(style);
-                break;
-            case CandleDisplayType.BaseArea:
-                changed |= ClearBodyBorderWickColors(style);
-                changed |= ClearColor(() => style.AreaFillColor, value => style.AreaFillColor = value);
-                changed |= ClearBaseLineColors(style);
-                break;
-            case CandleDisplayType.Dot:
-                changed |= ClearBodyBorderWickColors(style);
-                changed |= ClearColor(() => style.LineColor, value => style.LineColor = value);
-                changed |= ClearColor(() => style.AreaFillColor, value => style.AreaFillColor = value);
                 break;
         }
 

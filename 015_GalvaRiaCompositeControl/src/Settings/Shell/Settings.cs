@@ -112,7 +112,7 @@ public sealed class SettingsShellContent : UserControl
         _sidebarTitleBlock = new FxTextBlock
         {
             Text = sidebarTitle,
-            Variant = FxTextBlockVariant.Header3,
+            Variant = FxTextBlockVariant.Heading3,
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.Medium,
             LineHeight = 24,
@@ -537,7 +537,7 @@ public sealed class SettingsShellContent : UserControl
             _titleBlock = new FxTextBlock
             {
                 Text = section.Title,
-                Variant = FxTextBlockVariant.Body1,
+                Variant = FxTextBlockVariant.Body,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center,
                 FontWeight = FontWeight.Normal,

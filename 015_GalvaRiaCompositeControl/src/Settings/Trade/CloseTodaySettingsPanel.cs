@@ -54,7 +54,7 @@ internal sealed class CloseTodaySettingsPanel : UserControl
         // Keeps one entry per lower-cased product code. After sorting by market then type, the
         // first of each group is kept, so codes that differ only in case become one button.
         var varieties = VarietyManager.VarietyInfos.Values
-            .Where(v => v.Market == Exchange_F.SHFE || v.Market == Exchange_F.SPD)
+            .Where(v => v.Market == Exchange_F.SHFE || v.Market == Exchange_F.INE)
             .Where(v => v.ProductClass == ProductClass.Futures)
             .OrderBy(v => v.Market)
             .ThenBy(v => v.Type)
@@ -95,7 +95,7 @@ internal sealed class CloseTodaySettingsPanel : UserControl
             var label = string.IsNullOrEmpty(variety.Name) ? variety.Type.ToUpper() : variety.Name;
             var toggleButton = new FxToggleButton
             {
-                Variant = FxToggleButtonVariant.CheckBox,
+                Variant = FxToggleButtonVariant.CheckToggle,
                 Content = label,
                 Tag = code,
                 IsChecked = defaultSelected || priorities.Contains(code),

@@ -46,9 +46,9 @@ public class TradeSettingsDialogWindow : GalvaRiaModalDialogWindow
             GalvaRiaModalDialogFooterConfig.CreateRestoreConfirm(
                 restoreText: "恢复默认",
                 confirmText: "保存",
-                buttonHeight: 40,
-                buttonWidth: 32,
-                footerButtonFontWeight: footerButtonFontWeight),
+                height: 40,
+                buttonHeight: 32,
+                buttonFontWeight: footerButtonFontWeight),
             new TradeSettingsDialogContent(onRestoreDefaults, onSaveAsync));
     }
 
@@ -74,9 +74,9 @@ public class TradeSettingsDialogWindow : GalvaRiaModalDialogWindow
             GalvaRiaModalDialogFooterConfig.CreateRestoreConfirm(
                 restoreText: "恢复默认",
                 confirmText: "保存",
-                buttonHeight: 40,
-                buttonWidth: 32,
-                footerButtonFontWeight: footerButtonFontWeight),
+                height: 40,
+                buttonHeight: 32,
+                buttonFontWeight: footerButtonFontWeight),
             content);
     }
 
@@ -87,7 +87,7 @@ public class TradeSettingsDialogWindow : GalvaRiaModalDialogWindow
         var usesExistingViewport =
             content is ScrollViewer ||
             (content is Border { Child: ScrollViewer }) ||
-            content is ITradeSettingsOwnScrollableContent;
+            content is GalvaRia.CompositeControl.Settings.Shell.ISettingsOwnScrollableContent;
 
         var hostedContent = usesExistingViewport
             ? content
@@ -103,7 +103,7 @@ public class TradeSettingsDialogWindow : GalvaRiaModalDialogWindow
         {
             Child = hostedContent,
             BorderThickness = new Avalonia.Thickness(0)
-        }.SetPaddingMetrics(ComponentMetricKeys.PaddingSm);
+        }.WithPaddingMetrics(ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm);
     }
 
     private sealed class TradeSettingsDialogContent : GalvaRiaModalDialogContentBase

@@ -138,8 +138,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
     public ConditionOrderEditWindow(BrokerAccount? account, Code_F code, CondiOrderInfo? existing = null, bool reactivate = false)
         : base(reactivate && existing != null ? "激活条件单" : existing == null ? "新建条件单" : "修改条件单",
                width: EditWindowWidth,
-               height: EditWindowHeight,
-               showFooter: false)
+               height: EditWindowHeight)
     {
         _account = account;
         _code = ResolveSupportedContract(code);
@@ -342,7 +341,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         var content = new StackPanel
         {
             Orientation = Orientation.Vertical
-        }.SetSpacingMetric(ComponentMetricKeys.GapSm);
+        }.WithSpacingMetric(ComponentMetricKeys.GapSm);
 
         content.Children.Add(BuildConditionTypeSelector());
         content.Children.Add(BuildContractAndQuoteRow());
@@ -484,7 +483,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
 
     private Control BuildContractAndQuoteRow()
     {
-        _contractField = new ContractSearchField(string.Empty, enableFocus: false, resolveDefaultTarget: true)
+        _contractField = new ContractSearchField(string.Empty)
         {
             IsLocked = _existing is not null,
             AllowUserUnlock = _existing is null,
@@ -591,9 +590,9 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         _offsetCombo.SelectionChanged += (_, _) => OnOffsetChanged();
 
         _orderPriceField = new PriceInputField(
-            showSpecialPriceList: false,
-            valueBrushKey: string.Empty,
-            height: 32,
+            allowMiddlePrice: false,
+            label: string.Empty,
+            cardHeight: 32,
             stepperButtonHeight: ConditionOrderPriceStepperButtonHeight,
             stepperIconSize: ConditionOrderPriceStepperIconSize)
         {
@@ -674,7 +673,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         var tipSecond = TradeFormLayout.Hint("2.当使用自定义页面多账户交易组创建期权或反手条件单时，仅交易组中有权限账户会成功创建。");
         tipSecond.Margin = new Thickness(TipHangingIndent, 0, 0, 0);
 
-        var tip = new StackPanel { Orientation = Orientation.Vertical }.SetSpacingMetric(ComponentMetricKeys.GapXs);
+        var tip = new StackPanel { Orientation = Orientation.Vertical }.WithSpacingMetric(ComponentMetricKeys.GapXs);
         tip.Children.Add(tipRow);
         tip.Children.Add(tipSecond);
         tip.Margin = new Thickness(ConditionOrderPriceStepperIconSize, 0, ConditionOrderPriceStepperIconSize, 0);
@@ -925,7 +924,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         if (enabled)
         {
             _timePriceCheck.IsChecked = false;
-            _validPeriodCombo.SelectedIndex = ConditionValidPeriods.IndexOf(ConditionValidPeriod.Fifo);
+            _validPeriodCombo.SelectedIndex = ConditionValidPeriods.IndexOf(ConditionValidPeriod.CurrentTradingDay);
         }
 
         UpdateTimePriceState();
@@ -986,7 +985,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         // Reverse takes precedence over the stored offset.
         _offsetCombo.SelectedIndex = order.IsReverse
             ? OffsetIndexReverse
-            : order.Offset == Offset.OpenPosition ? OffsetIndexOpen : OffsetIndexClose;
+            : order.Offset == Offset.Open ? OffsetIndexOpen : OffsetIndexClose;
         _orderPriceField.SetPriceType(order.OrderType);
         // A price is restored only for limit orders with a positive price. Special types keep the
         // price the field resolves.
@@ -1006,7 +1005,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
             return;
         }
 
-        var timeMode = condition.Type is ConditionType.TriggerTime or ConditionType.TimePrice or ConditionType.TriggerTradeTime;
+        var timeMode = condition.Type is ConditionType.Time or ConditionType.TimePrice or ConditionType.TimeOpenTrade;
         // 编辑初始化必须静默赋值。
         _conditionTypeSelector.SetSelectedIndexSilently(timeMode ? 1 : 0);
         UpdateConditionPanels();
@@ -1014,7 +1013,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
 
         // This is set after the panels update, so UpdateOpenTradeState sees the time panel when
         // the switch handler runs.
-        _openTradeSwitch.IsChecked = condition.Type == ConditionType.TriggerTradeTime;
+        _openTradeSwitch.IsChecked = condition.Type == ConditionType.TimeOpenTrade;
         if (_openTradeSwitch.IsChecked == true)
         {
             _ = RefreshOpenTradeTriggerTimeAsync();
@@ -1075,14 +1074,14 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         var volumeError = ValidateVolume();
         if (volumeError is not null)
         {
-            GalvaRiaGlobalPromptService.ShowError(volumeError, owner: this);
+            GalvaRiaGlobalPromptService.ShowError(volumeError, anchorWindow: this);
             return;
         }
 
         var protectionError = ValidatePriceProtection();
         if (protectionError is not null)
         {
-            GalvaRiaGlobalPromptService.ShowError(protectionError, owner: this);
+            GalvaRiaGlobalPromptService.ShowError(protectionError, anchorWindow: this);
             return;
         }
 
@@ -1332,7 +1331,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
             ExchangeId = _currentCode.Exchange.ToString(),
             Condition = condition,
             Side = side,
-            Offset = _offsetCombo.SelectedIndex == OffsetIndexOpen ? Offset.OpenPosition : Offset.ClosePosition,
+            Offset = _offsetCombo.SelectedIndex == OffsetIndexOpen ? Offset.Open : Offset.Close,
             IsReverse = _offsetCombo.SelectedIndex == OffsetIndexReverse,
             OrderType = orderType,
             OrderPrice = orderType == OrderType.Limit ? (double)orderPrice : 0,
@@ -1420,7 +1419,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         return new ConditionDraft
         {
             Symbol = SubmitSymbol,
-            Type = isOpenTradePrice ? ConditionType.TriggerTradeTime : ConditionType.TriggerTime,
+            Type = isOpenTradePrice ? ConditionType.TimeOpenTrade : ConditionType.Time,
             Value = timeText
         };
     }
@@ -1433,7 +1432,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
     /// </summary>
     internal static string? ValidateTriggerTime(TimeSpan triggerTime, TimeSpan now, ConditionValidPeriod validPeriod)
     {
-        if (validPeriod != ConditionValidPeriod.Day)
+        if (validPeriod != ConditionValidPeriod.CurrentTradingDay)
         {
             return null;
         }
@@ -1463,7 +1462,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         }
 
         var result = await GalvaRiaDialogService.ShowImmediatePriceTriggerConfirmAsync(this);
-        return result == GalvaRiaDialogResult.Primary;
+        return result == GalvaRiaDialogResult.Confirmed;
     }
 
     private bool CanTriggerNow(ConditionDraft condition)
@@ -1539,7 +1538,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         // An out-of-range or empty selection counts as Fifo.
         return index >= 0 && index < ConditionValidPeriods.DisplayOrder.Count
             ? ConditionValidPeriods.DisplayOrder[index]
-            : ConditionValidPeriod.Fifo;
+            : ConditionValidPeriod.CurrentTradingDay;
     }
 
     private decimal? ResolveSpecialPrice(OrderType orderType)
@@ -1731,7 +1730,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         var text = new FxTextBlock { Text = label };
         text.SetFontSizeKey(FontKeys.Smaller);
         text.SetForegroundKey("Brush.TextSecondary");
-        var panel = new StackPanel { Orientation = Orientation.Vertical }.SetSpacingMetric(ComponentMetricKeys.GapXs);
+        var panel = new StackPanel { Orientation = Orientation.Vertical }.WithSpacingMetric(ComponentMetricKeys.GapXs);
         panel.Children.Add(text);
         panel.Children.Add(content);
         return panel;

@@ -110,25 +110,19 @@ internal sealed class ConditionSignPromptWindow : GalvaRiaWindow
     {
         MinWidth = PromptMinWindowWidth;
         MinHeight = PromptMinWindowHeight;
-        TitleAlignment = GalvaRiaWindowTitleAlignment.Start;
+        TitleAlignment = GalvaRiaWindowTitleAlignment.Left;
         ShowMaximizeButton = false;
         ShowMinimizeButton = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         WindowContent = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
-            url: url,
-            title: "条件单测评",
-            resourcePrefix: nameof(ConditionSignPromptWindow),
-            scope: "ConditionSign",
-            contentInsetLeft: 0,
-            contentInsetTop: 0,
-            contentInsetRight: 0,
-            contentInsetBottom: 0,
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
-            discoverySkin: GalvaRiaDiscoverySkinMode.Auto,
-            bridgeMode: GalvaRiaWebBridgeMode.ConditionSign,
-            enableDiskDataStore: true,
-            openExternalLinks: true,
-            bridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(OnBridgeEvent)));
+            Url: url,
+            Title: "条件单测评",
+            Source: nameof(ConditionSignPromptWindow),
+            Scenario: "ConditionSign",
+            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
+            DiscoverySkinMode: GalvaRiaDiscoverySkinMode.Auto,
+            BridgeMode: GalvaRiaWebBridgeMode.ConditionSign,
+            BridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(OnBridgeEvent)));
         // Every close, including the title bar button, passes through the quit confirmation.
         Closing += OnPromptClosing;
     }
@@ -172,7 +166,7 @@ internal sealed class ConditionSignPromptWindow : GalvaRiaWindow
         {
             // A completed answer or an already confirmed quit lets the close go ahead. This is
             // what lets the Close() calls below get through without asking again.
-            if (_answerReceived || _result == ConditionSignPromptResult.Cancelled)
+            if (_answerReceived || _result == ConditionSignPromptResult.Canceled)
             {
                 return;
             }
@@ -185,12 +179,12 @@ internal sealed class ConditionSignPromptWindow : GalvaRiaWindow
                 this,
                 "完成测评",
                 "风险测评通过才能使用条件单功能，是否退出测评？");
-            if (confirmed != GalvaRiaDialogResult.Confirm)
+            if (confirmed != GalvaRiaDialogResult.Confirmed)
             {
                 return;
             }
 
-            _result = ConditionSignPromptResult.Cancelled;
+            _result = ConditionSignPromptResult.Canceled;
             Close();
         }
         catch (Exception ex)

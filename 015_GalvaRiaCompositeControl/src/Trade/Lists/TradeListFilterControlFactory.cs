@@ -12,8 +12,8 @@ public static class TradeListFilterControlFactory
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.GhostCta,
-            Size = GalvaRiaControlSize.Regular,
+            Variant = GalvaRiaButtonVariant.Ghost,
+            Size = GalvaRiaControlSize.Medium,
             Content = content,
             TrailingIconKey = FigmaIconKeys.CommonArrowDown12,
             IconFillColorKey = "Brush.IconPrimary",

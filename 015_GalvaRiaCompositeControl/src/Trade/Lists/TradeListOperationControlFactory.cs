@@ -95,7 +95,7 @@ public static class TradeListOperationControlFactory
             IconKey = iconKey,
             FillColorKey = "Brush.IconSecondary",
             HoverFillResourceKey = "Brush.IconActive",
-            SizePattern = IconSizePattern.SIZE_14X14,
+            SizePattern = IconSizePattern.Control,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
         };

@@ -81,7 +81,7 @@ public sealed class TradeToastNotificationService : ITradeToastNotificationServi
         {
             // The failure is still logged even though it shows no toast, so it is not lost
             // silently.
-            if (order.Status == OrderStatus.OrderSendFailed || order.Status == OrderStatus.OrderCancelFailed)
+            if (order.Status == OrderStatus.Rejected || order.Status == OrderStatus.OrderCancelFailed)
             {
                 LogHelper.Trade.LogWarn($"[TradeToastNotificationService] 拒单回报没有原因，跳过弹窗：account={account.AccountID} symbol={order.Symbol} status={order.Status}");
             }
@@ -102,7 +102,7 @@ public sealed class TradeToastNotificationService : ITradeToastNotificationServi
 
         title = order.Status switch
         {
-            OrderStatus.OrderSendFailed => "委托失败",
+            OrderStatus.Rejected => "委托失败",
             OrderStatus.OrderCancelFailed => "撤单失败",
             _ => null
         };
@@ -188,7 +188,7 @@ public sealed class TradeToastNotificationService : ITradeToastNotificationServi
         }
 
         LogHelper.Trade.LogError($"[TradeToastNotificationService] {title}：{detail}, account={accountTag}");
-        TradeToastWindow.Show(title, detail, isSuccess: false, accountTag: accountTag, onLinkClick: null);
+        TradeToastWindow.Show(title, detail, isSuccess: false, accountTag: accountTag);
     }
 
     public void EnsureInitialized()
@@ -223,7 +223,7 @@ public sealed class TradeToastNotificationService : ITradeToastNotificationServi
             _trade is null ||
             _tradeSettingsAccessor is null) return;
 
-        if (_tradeSettingsAccessor.EnableTradeSound && (order.Status == OrderStatus.Filled || order.Status == OrderStatus.PartiallyFilled))
+        if (_tradeSettingsAccessor.EnableTradeSound && (order.Status == OrderStatus.Filled || order.Status == OrderStatus.PartialFilled))
         {
             // Filled is part of the key, so each partial fill with a new filled amount gets its
             // own sound.
@@ -259,7 +259,7 @@ public sealed class TradeToastNotificationService : ITradeToastNotificationServi
         _lastToastAt = now;
 
         string linkAccountTag = account.AccountID;
-        TradeToastWindow.Show(title, detail, isSuccess: true, accountTag: linkAccountTag, onLinkClick: null);
+        TradeToastWindow.Show(title, detail, isSuccess: true, accountTag: linkAccountTag);
     }
 
     /// <summary>

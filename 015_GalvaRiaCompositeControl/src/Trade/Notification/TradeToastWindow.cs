@@ -333,7 +333,7 @@ public sealed class TradeToastWindow : GalvaRiaFloatingToastWindow
             MinWidth = 20,
             MinHeight = 20,
             IconSize = 16,
-            Variant = GalvaRiaButtonVariant.GhostCta,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = FigmaIconKeys.CommonClose24,
             VerticalAlignment = VerticalAlignment.Top,
             HorizontalAlignment = HorizontalAlignment.Center

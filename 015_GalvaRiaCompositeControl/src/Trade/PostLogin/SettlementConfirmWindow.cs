@@ -44,7 +44,7 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
     public event Action? UnConfirmRequested;
 
     public SettlementConfirmWindow(string settlementText, BrokerAccount account)
-        : base("确认结算单", width: DialogWidth, height: DialogHeight, autoHook: true)
+        : base("确认结算单", null, width: DialogWidth, height: DialogHeight)
     {
         TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
         _redirectCloseToExitConfirmation = true;
@@ -65,9 +65,8 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
             GalvaRiaModalDialogFooterConfig.CreatePrimaryOnly(
                 "确认结算单",
                 _ => _content.ConfirmButtonText,
-                isPrimaryEnabled: false,
-                primaryButtonSize: GalvaRiaControlSize.Small,
-                primaryButtonWidth: 132),
+                buttonSize: GalvaRiaControlSize.Small,
+                buttonMinWidth: 132),
             _content);
 
         // Only the statement variant hooks Closing, so the disclosure variant never shows the exit
@@ -79,7 +78,7 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
         : base(title, null, RiskDisclosureDialogWidth, RiskDisclosureDialogHeight, false, default, null, true)
     {
         _redirectCloseToExitConfirmation = false;
-        AllowWindowResize = false;
+        CanResize = false;
         MinWidth = RiskDisclosureDialogWidth;
         MaxWidth = RiskDisclosureDialogWidth;
         MinHeight = RiskDisclosureDialogHeight;
@@ -103,8 +102,7 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
             GalvaRiaModalDialogFooterConfig.CreatePrimaryOnly(
                 confirmButtonText,
                 _ => _content.ConfirmButtonText,
-                isPrimaryEnabled: false,
-                primaryButtonSize: GalvaRiaControlSize.Small),
+                buttonSize: GalvaRiaControlSize.Small),
             _content);
     }
 
@@ -408,8 +406,8 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
                 TextWrapping = TextWrapping.Wrap,
                 IsVisible = !string.IsNullOrWhiteSpace(headerText)
             }
-            .SetForegroundKey("Brush.TextSecondary")
-            .SetFontSizeKey(FontKeys.Normal);
+            .WithForegroundKey("Brush.TextSecondary")
+            .WithFontSizeKey(FontKeys.Normal);
 
             _statusText.Margin = new Thickness(0, 8, 0, 0);
 
@@ -457,7 +455,7 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
                 HorizontalScrollBarVisibility = horizontalScrollBarVisibility,
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 Content = statementTextBox
-            }.SetBackgroundKey(bodyBackgroundKey);
+            }.WithBackgroundKey(bodyBackgroundKey);
 
             var bodyBorder = new FxBorder
             {
@@ -467,15 +465,15 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
             }
-            .SetBackgroundKey(bodyBackgroundKey)
-            .SetBorderBrushKey("Brush.Border04");
+            .WithBackgroundKey(bodyBackgroundKey)
+            .WithBorderBrushKey("Brush.Border04");
 
             if (useDisclosureLayout)
             {
                 bodyBorder
-                    .SetCornerRadiusMetric(ComponentMetricKeys.RadiusMd)
-                    .SetBorderThicknessMetric(ComponentMetricKeys.BorderXs)
-                    .SetPaddingMetrics(
+                    .WithCornerRadiusMetric(ComponentMetricKeys.RadiusMd)
+                    .WithBorderThicknessMetric(ComponentMetricKeys.BorderXs)
+                    .WithPaddingMetrics(
                         ComponentMetricKeys.PaddingMd,
                         ComponentMetricKeys.PaddingMd,
                         ComponentMetricKeys.PaddingMd,
@@ -490,7 +488,7 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
             var contentGrid = new FxGrid
             {
                 RowDefinitions = new RowDefinitions("Auto,Auto,*")
-            }.SetBackgroundKey("Brush.SurfaceTertiary");
+            }.WithBackgroundKey("Brush.SurfaceTertiary");
 
             // The disclosure layout insets only the body border. The statement layout insets the
             // whole grid, header included.
@@ -525,8 +523,8 @@ public sealed class SettlementConfirmWindow : GalvaRiaModalDialogWindow
                 IsVisible = false,
                 TextWrapping = TextWrapping.Wrap
             }
-            .SetForegroundKey("Brush.StatusError100")
-            .SetFontSizeKey(FontKeys.Small);
+            .WithForegroundKey("Brush.StatusError100")
+            .WithFontSizeKey(FontKeys.Small);
         }
     }
 }

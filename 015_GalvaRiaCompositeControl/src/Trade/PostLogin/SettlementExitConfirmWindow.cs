@@ -24,7 +24,7 @@ internal sealed class SettlementExitConfirmWindow : GalvaRiaModalDialogWindow
     public SettlementExitConfirmWindow()
         : base("确认退出当前交易账户？", null, DialogWidth, DialogHeight, false, default, null, true)
     {
-        AllowWindowResize = false;
+        CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         var content = new ExitConfirmDialogContent(() => _confirmed = true);
@@ -33,9 +33,9 @@ internal sealed class SettlementExitConfirmWindow : GalvaRiaModalDialogWindow
             GalvaRiaModalDialogFooterConfig.CreateCancelConfirm(
                 "取消",
                 "确认退出",
-                leftButtonWidth: 96,
-                size: GalvaRiaControlSize.Small,
-                false),
+                buttonMinWidth: 96,
+                buttonSize: GalvaRiaControlSize.Small,
+                useInsetPadding: false),
             content);
     }
 
@@ -95,14 +95,14 @@ internal sealed class SettlementExitConfirmWindow : GalvaRiaModalDialogWindow
                 TextAlignment = TextAlignment.Left,
                 TextWrapping = TextWrapping.Wrap
             }
-            .SetForegroundKey("Brush.TextSecondary")
-            .SetFontSizeKey(FontKeys.Small);
+            .WithForegroundKey("Brush.TextSecondary")
+            .WithFontSizeKey(FontKeys.Small);
 
             var content = new FxGrid
             {
                 RowDefinitions = new RowDefinitions("Auto,*"),
                 Margin = new Thickness(0, 4, 0, 0)
-            }.SetBackgroundKey("Brush.SurfaceTertiary");
+            }.WithBackgroundKey("Brush.SurfaceTertiary");
 
             Grid.SetRow(messageText, 0);
             content.Children.Add(messageText);

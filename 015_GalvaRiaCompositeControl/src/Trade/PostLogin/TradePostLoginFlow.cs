@@ -31,7 +31,7 @@ public static class TradePostLoginFlow
 
         try
         {
-            if (!await SettlementConfirmHandler.RunAsync(account, tradeHelper, ownerWindowResolver, onRejected: () => onBlockingDialogRejected?.Invoke()).ConfigureAwait(true))
+            if (!await SettlementConfirmHandler.RunAsync(account, tradeHelper, ownerWindowResolver, onUnConfirmed: () => onBlockingDialogRejected?.Invoke()).ConfigureAwait(true))
                 return;
         }
         catch (Exception ex) { LogHelper.Trade.LogError($"TradePostLoginFlow step2 (settlement) exception: {ex}"); }

@@ -38,9 +38,9 @@ public sealed class AttachedStopEditor : UserControl
     /// <summary>模式下拉选项：(编辑器内部模式, 显示文案)</summary>
     private static readonly (StopOrderType Type, string Display)[] Options =
     [
-        (StopOrderType.No, "不添加"),
-        (StopOrderType.Ticks, "价差止损"),
-        (StopOrderType.Quote, "定价止损"),
+        (StopOrderType.None, "不添加"),
+        (StopOrderType.LimitStopOrder, "价差止损"),
+        (StopOrderType.PriceStopOrder, "定价止损"),
         (StopOrderType.DynamicTrack, "动态追踪")
     ];
 
@@ -96,7 +96,7 @@ public sealed class AttachedStopEditor : UserControl
         _inlineModeSelector = inlineModeSelector;
 
         _modeCombo.Variant = FxComboBoxVariant.TradePlaceOrder;
-        _modeCombo.Size = GalvaRiaControlSize.Default;
+        _modeCombo.Size = GalvaRiaControlSize.Medium;
         _modeCombo.Width = ModeSelectorWidth;
         _modeCombo.MinWidth = ModeSelectorWidth;
         _modeCombo.HorizontalContentAlignment = HorizontalAlignment.Right;
@@ -137,7 +137,7 @@ public sealed class AttachedStopEditor : UserControl
     }
 
     /// <summary>当前是否已设置止盈止损模式。</summary>
-    public bool HasStrategy => SelectedType != StopOrderType.No;
+    public bool HasStrategy => SelectedType != StopOrderType.None;
 
     private StopOrderType SelectedType
     {
@@ -145,7 +145,7 @@ public sealed class AttachedStopEditor : UserControl
         {
             // No selection (-1) or any index outside Options reads as "No".
             return _modeCombo.SelectedIndex < 0 || _modeCombo.SelectedIndex >= Options.Length
-                ? StopOrderType.No
+                ? StopOrderType.None
                 : Options[_modeCombo.SelectedIndex].Type;
         }
     }
@@ -207,7 +207,7 @@ public sealed class AttachedStopEditor : UserControl
     {
         // A null draft or a "No" draft returns without touching the inputs; clearing is done only
         // by ResetToNone.
-        if (draft is null || draft.StopOrderType == StopOrderType.No)
+        if (draft is null || draft.StopOrderType == StopOrderType.None)
         {
             return;
         }
@@ -251,13 +251,13 @@ public sealed class AttachedStopEditor : UserControl
         var draft = GetDraft();
         switch (draft.StopOrderType)
         {
-            case StopOrderType.No:
+            case StopOrderType.None:
                 return null;
-            case StopOrderType.Ticks:
+            case StopOrderType.LimitStopOrder:
                 // Either side positive is enough. Fields of the modes that are not selected are
                 // ignored.
                 return draft.LossTicks > 0 || draft.ProfitTicks > 0 ? null : "请至少填写止损或止盈档位";
-            case StopOrderType.Quote:
+            case StopOrderType.PriceStopOrder:
                 return draft.LossTriggerPrice > 0 || draft.ProfitTriggerPrice > 0 ? null : "请至少填写一个触发价";
             case StopOrderType.DynamicTrack:
                 // Validation reads through GetDraft, so text that has been typed but not yet
@@ -313,8 +313,8 @@ public sealed class AttachedStopEditor : UserControl
     private void UpdatePanels()
     {
         var type = SelectedType;
-        _limitPanel.IsVisible = type == StopOrderType.Ticks;
-        _pricePanel.IsVisible = type == StopOrderType.Quote;
+        _limitPanel.IsVisible = type == StopOrderType.LimitStopOrder;
+        _pricePanel.IsVisible = type == StopOrderType.PriceStopOrder;
         _trackPanel.IsVisible = type == StopOrderType.DynamicTrack;
     }
 

@@ -42,7 +42,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     {
         (StopType.StopLoss, "止损单"),
         (StopType.StopProfit, "止盈单"),
-        (StopType.BreakEven, "保本单")
+        (StopType.BreakEvent, "保本单")
     };
     /// <summary>
     /// A five-digit limit allows up to 99999 lots to be typed.
@@ -619,14 +619,14 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         var st = SelectedStopType();
         // With no average price, this returns before any input's error state or hint is touched,
         // so only the caller sees the message.
-        if (st == StopType.BreakEven && ResolveBreakEvenBasePrice() <= 0)
+        if (st == StopType.BreakEvent && ResolveBreakEvenBasePrice() <= 0)
             return "未取到该持仓的开仓均价，无法计算保本触发价";
-        var trigErr = st == StopType.BreakEven
+        var trigErr = st == StopType.BreakEvent
             ? ValidatePriceDiffRule(_profitUnitInput.Text, "盈利价差")
             : ValidateTriggerPriceRule(_triggerPriceInput.Text, st);
         // Only the trigger input that is visible for the current type carries the error flag.
-        _triggerPriceInput.IsError = st != StopType.BreakEven && trigErr is not null;
-        _profitUnitInput.IsError = st == StopType.BreakEven && trigErr is not null;
+        _triggerPriceInput.IsError = st != StopType.BreakEvent && trigErr is not null;
+        _profitUnitInput.IsError = st == StopType.BreakEvent && trigErr is not null;
         var (priceType, orderPrice) = _orderPriceField.GetPriceInfo();
         // Only limit orders need a typed price. Other price types are resolved through
         // ResolveSpecialPrice.
@@ -674,7 +674,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
             return "需是最小变动价位" + FormatStep(step) + "的整数倍";
         // Without a usable quote, only emptiness and step alignment are checked. Break-even is
         // excluded because it validates its spread separately.
-        if (stopType == StopType.BreakEven || !TryResolveComparePrice(out var comparePrice) ||
+        if (stopType == StopType.BreakEvent || !TryResolveComparePrice(out var comparePrice) ||
             !StopOrderPositionRules.IsTriggerPriceReached(stopType, price, comparePrice, _position.IsLong))
             return null; // 保本类型独立填价差，此处不接管校验
         // A long stop loss or a short take profit needs a trigger below the latest price, the
@@ -781,11 +781,11 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         _volumeReasonText.VerticalAlignment = VerticalAlignment.Center;
 
         _orderPriceField = new PriceInputField(
-            showTriggerPrice: false,
-            placeholder: string.Empty,
-            fieldHeight: 32,
-            iconButtonHeight: OrderPriceStepperButtonHeight,
-            iconSize: OrderPriceStepperIconSize)
+            allowMiddlePrice: false,
+            label: string.Empty,
+            cardHeight: 32,
+            stepperButtonHeight: OrderPriceStepperButtonHeight,
+            stepperIconSize: OrderPriceStepperIconSize)
         {
             MinTick = (decimal)ResolvePriceStep(),
             ResolveSpecialPrice = ResolveSpecialPrice,
@@ -939,7 +939,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     {
         _submitButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.CallToAction,
+            Variant = GalvaRiaButtonVariant.Primary,
             Content = _existing is null ? "创建损盈单" : "保存",
             Width = FooterButtonWidth,
             Height = 32,
@@ -981,7 +981,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         if (string.IsNullOrEmpty(name) || string.IsNullOrWhiteSpace(price) || volume <= 0) return segments;
         var st = SelectedStopType();
         var pre = new List<TradeFormLayout.SummarySegment>();
-        if (st == StopType.BreakEven)
+        if (st == StopType.BreakEvent)
         {
             var diff = ParseDecimal(_profitUnitInput.Text);
             if (diff <= 0) return segments;
@@ -1010,13 +1010,13 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     private void UpdateStopTypeState()
     {
         var stopType = SelectedStopType();
-        var breakEven = stopType == StopType.BreakEven;
+        var breakEven = stopType == StopType.BreakEvent;
         // The dynamic track switch exists only for stop loss. Its IsVisible flag doubles as the
         // "tracking allowed" test in validation and sync.
         _dynamicTrackSlot.IsVisible = stopType == StopType.StopLoss;
         _triggerPriceInput.IsVisible = !breakEven;
         _profitUnitInput.IsVisible = breakEven;
-        _triggerLabel.Text = stopType == StopType.StopProfit ? "止盈触发价" : stopType == StopType.BreakEven ? "盈利价差" : "止损触发价";
+        _triggerLabel.Text = stopType == StopType.StopProfit ? "止盈触发价" : stopType == StopType.BreakEvent ? "盈利价差" : "止损触发价";
         _triggerPriceInput.PlaceholderText = _triggerLabel.Text;
         // The order price type default is applied before the trigger defaults. Then
         // UpdateDynamicTrackState runs, so an active track overrides the default trigger price.
@@ -1072,14 +1072,14 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     private void UpdateTriggerHint()
     {
         var st = SelectedStopType();
-        var diff = (double)(st == StopType.BreakEven ? ParseDecimal(_profitUnitInput.Text) : ParseDecimal(_triggerPriceInput.Text));
+        var diff = (double)(st == StopType.BreakEvent ? ParseDecimal(_profitUnitInput.Text) : ParseDecimal(_triggerPriceInput.Text));
         if (diff <= 0)
         {
             _triggerHint.Children.Clear();
             return;
         }
         double target; bool profit;
-        if (st == StopType.BreakEven)
+        if (st == StopType.BreakEvent)
         {
             // Break-even shows its configured profit spread directly and always as profit,
             // independent of cost.
@@ -1128,7 +1128,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         closingMargin = 0;
         // Only futures positions with positive margin and total volume qualify, so options never
         // show a percentage.
-        if (_code.IsBad || _code.ProductClass != ProductClass.Future || _position.Margin <= 0 || _position.TotalVolume <= 0 || volume <= 0) return false;
+        if (_code.IsBad || _code.ProductClass != ProductClass.Futures || _position.Margin <= 0 || _position.TotalVolume <= 0 || volume <= 0) return false;
         closingMargin = _position.Margin * volume / _position.TotalVolume;
         return closingMargin > 0;
     }
@@ -1193,7 +1193,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         var existingActive = Math.Abs(order.DynamicTrackUnit) > double.Epsilon;
         // A break-even order stores its profit spread in DynamicTrackUnit. ResolveTrigger writes
         // the spread back into the same field, so both directions must keep this convention.
-        if (order.StopType == StopType.BreakEven) _profitUnitInput.Value = (decimal)order.DynamicTrackUnit;
+        if (order.StopType == StopType.BreakEvent) _profitUnitInput.Value = (decimal)order.DynamicTrackUnit;
         else if (order.StopType == StopType.StopLoss)
         {
             _dynamicTrackCheck.IsChecked = existingActive;
@@ -1226,7 +1226,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         {
             // Volume errors appear as a non-blocking toast; every other error opens a blocking
             // dialog.
-            if (error == ValidateVolumeRule(_volumeInput.Text)) GalvaRiaGlobalPromptService.ShowError(error, owner: this);
+            if (error == ValidateVolumeRule(_volumeInput.Text)) GalvaRiaGlobalPromptService.ShowError(error, anchorWindow: this);
             else await ShowErrorAsync(error).ConfigureAwait(true);
             return;
         }
@@ -1297,8 +1297,8 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
             DynamicTrackUnit = dynamicUnit,
             Side = StopOrderPositionRules.ResolveSide(_position.IsLong),
             Offset = _position.Offset,
-            OrderType = _orderPriceField.GetPriceInfo().Type,
-            OrderPrice = (double)_orderPriceField.GetPriceInfo().Value,
+            OrderType = _orderPriceField.GetPriceInfo().PriceType,
+            OrderPrice = (double)_orderPriceField.GetPriceInfo().PriceValue,
             Volume = ParseInt(_volumeInput.Text, 1),
             ValidDays = (int)SelectedValidPeriod(),
             IsOption = !_code.IsBad && _code.ProductClass == ProductClass.Option
@@ -1308,7 +1308,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     /// <summary>得到本次提交写入命令的触发价与价差，保本类型按持仓均价公式换算，其余类型直接取表单值。</summary>
     private (double Trigger, double DynamicUnit) ResolveTrigger(StopType stopType)
     {
-        if (stopType == StopType.BreakEven)
+        if (stopType == StopType.BreakEvent)
         {
             var diff = (double)ParseDecimal(_profitUnitInput.Text);
             // The break-even trigger is derived from the unaligned average price, the spread, the
@@ -1379,13 +1379,13 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         ? StopTypeOptions[_stopTypeSelector.SelectedIndex].StopType : StopType.StopLoss;
     /// <summary>读取当前选中的有效期枚举。</summary>
     private ConditionValidPeriod SelectedValidPeriod() => (uint)_validPeriodCombo.SelectedIndex <
-        (uint)ConditionValidPeriods.DisplayOrder.Count ? ConditionValidPeriods.DisplayOrder[_validPeriodCombo.SelectedIndex] : ConditionValidPeriod.ErrorValue;
+        (uint)ConditionValidPeriods.DisplayOrder.Count ? ConditionValidPeriods.DisplayOrder[_validPeriodCombo.SelectedIndex] : ConditionValidPeriod.CurrentTradingDay;
 
     /// <summary>
     /// 弹出阻断式错误提示，复用通用单按钮对话框。
     /// </summary>
     private Task ShowErrorAsync(string message) => GalvaRiaDialogService.ShowMessageAsync(
-        this, _existing is null ? "新建止盈止损" : "修改止盈止损", message, "知道了", GalvaRiaOverlayTone.Critical);
+        this, _existing is null ? "新建止盈止损" : "修改止盈止损", message, "知道了", GalvaRiaOverlayTone.Error);
 
     #endregion
 
@@ -1398,7 +1398,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         var step = (decimal)ResolvePriceStep();
         // The uint casts in SelectedValidPeriod fold a SelectedIndex of -1 into a very large
         // value, so one comparison rejects both negative and too-large indexes and returns
-        // ConditionValidPeriod.ErrorValue.
+        // ConditionValidPeriod.CurrentTradingDay.
         foreach (var input in new[] { _triggerPriceInput, _profitUnitInput, _dynamicTrackInput })
         {
             input.DecimalPlaces = places;
@@ -1424,7 +1424,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
         var step = ResolvePriceStep();
         var (lossTicks, profitTicks) = ResolveStopPoints();
         var st = SelectedStopType();
-        if (st == StopType.BreakEven)
+        if (st == StopType.BreakEvent)
         {
             // With step 0.5 and 4 profit ticks, the default break-even spread is 2.
             _profitUnitInput.Value = (decimal)(step * profitTicks);

@@ -240,10 +240,10 @@ internal static class CallaTroWorkflowPackCatalog
             using var document = JsonHelper.ParseDocument(string.IsNullOrWhiteSpace(argumentsJson) ? "{}" : argumentsJson);
             // A null read is coerced to an empty string so the single whitespace check below
             // covers both an absent and a blank workflowId.
-            workflowId = document.RootElement.ReadString("workflowId", required: true) ?? string.Empty;
+            workflowId = JsonElementHelper.ReadString(document.RootElement, "workflowId") ?? string.Empty;
             // Whatever "required" means to ReadString, a null or blank phaseId is accepted further
             // down and selects every phase of the pack.
-            phaseId = document.RootElement.ReadString("phaseId", required: true);
+            phaseId = JsonElementHelper.ReadString(document.RootElement, "phaseId");
         }
         catch (JsonException)
         {

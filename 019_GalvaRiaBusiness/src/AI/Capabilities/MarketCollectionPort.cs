@@ -75,7 +75,7 @@ public sealed class MarketCollectionPort : IMarketCollectionPort
         // instead of wrapping.
         var index = checked((page - 1) * pageSize);
         var ret = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(definition.Block,
-                                                                                new SortArgs(index, pageSize, ascending ? SortOrder.CodeASC : SortOrder.CodeDESC, sortField),
+                                                                                new SortArgs(index, pageSize, ascending ? SortOrder.Ascending : SortOrder.Descending, sortField),
                                                                                 null)
                                                    .ConfigureAwait(false);
         // The request takes no token, so cancellation is checked again once it completes, and the
@@ -100,7 +100,7 @@ public sealed class MarketCollectionPort : IMarketCollectionPort
             return null;
 
         var ret = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(definition.Block,
-                                                                               new SortArgs(0, 0, SortOrder.CodeASC, QuoteFields.full_code),
+                                                                               new SortArgs(0, 0, SortOrder.Ascending, QuoteFields.full_code),
                                                                                null)
                                                   .ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();

@@ -153,13 +153,13 @@ public sealed class MarketRealtimeQuotePort : IMarketRealtimeQuotePort
    {
       return strategy switch
       {
-         RiseFallReferenceStrategy.PrevSettlement => new[]
+         RiseFallReferenceStrategy.SettlementPreferred => new[]
          {
             QuoteFields.pre_settlement,
             QuoteFields.prev_close
          },
-         RiseFallReferenceStrategy.Open => new[] { QuoteFields.open },
-         RiseFallReferenceStrategy.ReferencePriceChain => new[]
+         RiseFallReferenceStrategy.OpenOnly => new[] { QuoteFields.open },
+         RiseFallReferenceStrategy.OpenPreferred => new[]
          {
             QuoteFields.open,
             QuoteFields.pre_settlement,

@@ -407,7 +407,7 @@ public sealed class OptionAnalysisPort : IOptionAnalysisPort
     {
         priceStep = 0;
         stepProfit = 0;
-        if (optionSecurity.Market is Markets.SHANGFOption or Markets.SHENFOption)
+        if (optionSecurity.Market == Markets.SHANGFOption || optionSecurity.Market == Markets.SHENFOption)
         {
             // 上证和深证 ETF 期权均为 10000 份合约、0.001 元最小变动价位。
             priceStep = 0.001;
@@ -417,14 +417,14 @@ public sealed class OptionAnalysisPort : IOptionAnalysisPort
 
         if (!Security.IsNullOrBad(targetSecurity))
         {
-            if (targetSecurity.Market is Markets.ShanghaiFund or Markets.ShenzhenFund)
+            if (targetSecurity.Market == Markets.ShanghaiFund || targetSecurity.Market == Markets.ShenzhenFund)
             {
                 priceStep = 0.001;
                 stepProfit = 10000;
                 return true;
             }
 
-            if (targetSecurity.Market is Markets.ShanghaiIndex or Markets.ShenzhenIndex)
+            if (targetSecurity.Market == Markets.ShanghaiIndex || targetSecurity.Market == Markets.ShenzhenIndex)
             {
                 priceStep = 0.01;
                 stepProfit = 100;

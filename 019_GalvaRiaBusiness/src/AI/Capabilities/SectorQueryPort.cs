@@ -366,13 +366,14 @@ public sealed class SectorQueryPort(IQuoteDataCore quoteDataCore) : ISectorQuery
             var varieties = await GalvaRia.Business.MarketClassification.FuturesIndustryClassService.Instance
                 .GetIndustryVarietyDicAsync()
                 .ConfigureAwait(false);
-            // MemberCount is the number of varieties in the industry, and Tags lists their codes.
+            // MemberCount is the number of varieties in the industry, and VarietyCodes lists their codes.
             return varieties
                 .Select(pair => new SectorCategorySnapshot(
                     "futuresIndustry",
                     pair.Key,
-                    MemberCount: pair.Value.Count,
-                    Tags: pair.Value))
+                    BlockId: null,
+                    VarietyCodes: pair.Value,
+                    MemberCount: pair.Value.Count))
                 .ToList();
         }
         catch (Exception ex)
@@ -407,7 +408,7 @@ public sealed class SectorQueryPort(IQuoteDataCore quoteDataCore) : ISectorQuery
                 continue;
             }
 
-            result.Add(new SectorCategorySnapshot(taxonomy, name, Tags: Array.Empty<string>(), IndexSecurity: indexSecurity));
+            result.Add(new SectorCategorySnapshot(taxonomy, name, BlockId: null, VarietyCodes: Array.Empty<string>(), MemberCount: null, IndexSecurity: indexSecurity));
         }
 
         return result;
@@ -486,7 +487,7 @@ public sealed class SectorQueryPort(IQuoteDataCore quoteDataCore) : ISectorQuery
     {
         try
         {
-            var result = await _quoteDataCore.RequestRelatedSecuritiesV2(indexSecurity, 0, 0, QuoteFields.full_code, SortOrder.NONE).ConfigureAwait(false);
+            var result = await _quoteDataCore.RequestRelatedSecuritiesV2(indexSecurity, 0, 0, QuoteFields.full_code, SortOrder.None).ConfigureAwait(false);
             return result?.securities ?? [];
         }
         catch (Exception ex)
@@ -531,7 +532,7 @@ public sealed class SectorQueryPort(IQuoteDataCore quoteDataCore) : ISectorQuery
         {
             var result = await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(
                     block,
-                    new SortArgs(0, 0, SortOrder.NONE, QuoteFields.security_name),
+                    new SortArgs(0, 0, SortOrder.None, QuoteFields.security_name),
                     null)
                 .ConfigureAwait(false);
             return result?.securities ?? [];

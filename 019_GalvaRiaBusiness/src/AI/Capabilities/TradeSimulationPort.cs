@@ -43,13 +43,13 @@ public sealed class TradeSimulationPort : ITradeSimulationPort
         }
         // Only accounts on the simulation counter pass; any other counter type is refused before
         // any contract lookup or pricing work happens.
-        if (_trade.TradeCallerManagerService.GetCounterType(account) != CounterType.SimulateCounter)
+        if (_trade.TradeCallerManagerService.GetCounterType(account) != CounterType.Simulation)
         {
             return CapabilityResult.Fail("real_trade_ai_order_not_supported", "实盘目前不支持下单");
         }
 
         var resolve = await _securityResolverPort.ResolveAsync(
-            new SecurityResolveRequest(request.Keyword, request.Code, request.Market, NeedLatest: true),
+            new SecurityResolveRequest(request.Keyword, request.Code, request.Market, AllowCurrentSecurityFallback: true),
             cancellationToken).ConfigureAwait(false);
 
         if (!resolve.Success || Security.IsNullOrBad(resolve.Security))

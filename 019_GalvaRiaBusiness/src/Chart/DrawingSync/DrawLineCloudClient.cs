@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Business.Authentication;
 using GalvaRia.Http;
-using GalvaRia.Interface.Authentication;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Util;
 
@@ -35,7 +34,7 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
     {
         cancellationToken.ThrowIfCancellationRequested();
         var url = HttpEndpoints.Resolve(
-            UrlType.DrawLineGetAll,
+            UrlType.DrawLineMetadataUrl,
             market,
             code);
         // The sender takes the cookie as an argument so a retry can resend with a refreshed one,
@@ -44,9 +43,9 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
             cookie => HttpHelper.GetStringAsync(
                 url,
                 "application/x-www-form-urlencoded",
-                timeoutMilliseconds: TimeoutMilliseconds,
+                timeout: TimeoutMilliseconds,
                 cookie: cookie,
-                headersToAdd: Headers,
+                headers: Headers,
                 cancellationToken: cancellationToken),
             "metadata",
             cancellationToken).ConfigureAwait(false);
@@ -65,14 +64,14 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var url = HttpEndpoints.Resolve(UrlType.DrawLineGetId, count);
+        var url = HttpEndpoints.Resolve(UrlType.DrawLineIdsUrl, count);
         var response = await SendAuthenticatedAsync<IdResponse>(
             cookie => HttpHelper.GetStringAsync(
                 url,
                 "application/x-www-form-urlencoded",
-                timeoutMilliseconds: TimeoutMilliseconds,
+                timeout: TimeoutMilliseconds,
                 cookie: cookie,
-                headersToAdd: Headers,
+                headers: Headers,
                 cancellationToken: cancellationToken),
             "id",
             cancellationToken).ConfigureAwait(false);
@@ -96,7 +95,7 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
             Lines = lines
         };
         return SendUploadAsync(
-            UrlType.DrawLineAdd,
+            UrlType.DrawLineAddUrl,
             request,
             isUpdate: false,
             cancellationToken);
@@ -117,7 +116,7 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
             Lines = lines
         };
         return SendUploadAsync(
-            UrlType.DrawLineUpdate,
+            UrlType.DrawLineUpdateUrl,
             request,
             isUpdate: true,
             cancellationToken);
@@ -153,12 +152,12 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
         cancellationToken.ThrowIfCancellationRequested();
         var response = await SendAuthenticatedAsync<BoolResponse>(
             cookie => HttpHelper.DeleteStringAsync(
-                HttpEndpoints.Resolve(UrlType.DrawLineDelete),
+                HttpEndpoints.Resolve(UrlType.DrawLineDeleteUrl),
                 json,
                 JsonContentType,
-                timeoutMilliseconds: TimeoutMilliseconds,
+                timeout: TimeoutMilliseconds,
                 cookie: cookie,
-                headersToAdd: Headers,
+                headers: Headers,
                 cancellationToken: cancellationToken),
             "delete",
             cancellationToken).ConfigureAwait(false);
@@ -189,12 +188,12 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
         cancellationToken.ThrowIfCancellationRequested();
         var response = await SendAuthenticatedAsync<DownloadResponse>(
             cookie => HttpHelper.PostStringAsync(
-                HttpEndpoints.Resolve(UrlType.DrawLineDownload),
+                HttpEndpoints.Resolve(UrlType.DrawLineDownloadUrl),
                 json,
                 JsonContentType,
-                timeoutMilliseconds: TimeoutMilliseconds,
+                timeout: TimeoutMilliseconds,
                 cookie: cookie,
-                headersToAdd: Headers,
+                headers: Headers,
                 cancellationToken: cancellationToken),
             "download",
             cancellationToken).ConfigureAwait(false);
@@ -218,17 +217,17 @@ internal sealed class DrawLineCloudClient : IDrawLineCloudClient
                     HttpEndpoints.Resolve(endpoint),
                     json,
                     JsonContentType,
-                    timeoutMilliseconds: TimeoutMilliseconds,
+                    timeout: TimeoutMilliseconds,
                     cookie: cookie,
-                    headersToAdd: Headers,
+                    headers: Headers,
                     cancellationToken: cancellationToken)
                 : HttpHelper.PostStringAsync(
                     HttpEndpoints.Resolve(endpoint),
                     json,
                     JsonContentType,
-                    timeoutMilliseconds: TimeoutMilliseconds,
+                    timeout: TimeoutMilliseconds,
                     cookie: cookie,
-                    headersToAdd: Headers,
+                    headers: Headers,
                     cancellationToken: cancellationToken),
             operation,
             cancellationToken).ConfigureAwait(false);

@@ -298,7 +298,7 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
                 .ToHashSet(StringComparer.Ordinal);
             if (staleLocalIds.Count > 0)
             {
-                snapshots.Add(CreateSnapshotLocked(scope, [], staleLocalIds, isRemote: false, origin: "gms-delete"));
+                snapshots.Add(CreateSnapshotLocked(scope, [], staleLocalIds, isFullSnapshot: false, reason: "gms-delete"));
             }
         }
 

@@ -461,7 +461,7 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
             _inFlightSequences.Contains(item.Sequence));
         // This applies only if the create was never attempted, has no cloud id and is not in
         // flight. Then the server has never seen the line and nothing needs sending.
-        if (existing?.Kind == DrawLineCloudMutationKind.Create &&
+        if (existing?.Kind == DrawLineCloudMutationKind.Add &&
             mutation.Kind == DrawLineCloudMutationKind.Delete &&
             !activeProcessing &&
             existing.CloudLineId is null &&
@@ -473,19 +473,19 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
         }
         // An edit onto a pending create stays a create, so the server gets one insert carrying the
         // latest content.
-        DrawLineCloudMutationKind effectiveKind = existing?.Kind == DrawLineCloudMutationKind.Create &&
+        DrawLineCloudMutationKind effectiveKind = existing?.Kind == DrawLineCloudMutationKind.Add &&
                                                   mutation.Kind != DrawLineCloudMutationKind.Delete &&
                                                   !activeProcessing
-            ? DrawLineCloudMutationKind.Create
+            ? DrawLineCloudMutationKind.Add
             : mutation.Kind;
         if (existing?.Kind == DrawLineCloudMutationKind.Delete &&
-            mutation.Kind == DrawLineCloudMutationKind.Create &&
+            mutation.Kind == DrawLineCloudMutationKind.Add &&
             !activeProcessing)
         {
             // A same-local-id re-add after an unconfirmed remote delete is a
             // fresh identity. Never resurrect a cloud ID from older history;
             // doing so would suppress the INSERT and leave the drawing local.
-            effectiveKind = DrawLineCloudMutationKind.Replace;
+            effectiveKind = DrawLineCloudMutationKind.Add;
         }
         _state.Lines.TryGetValue(mutation.LocalId, out DrawLineSyncLineState? existingLine);
         // The mutation's own cloud id wins. Otherwise the id already known for this line is
@@ -493,7 +493,7 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
         long? cloudLineId = mutation.CloudLineId ?? existingLine?.CloudLineId;
         if (activeProcessing &&
             existing!.Kind == DrawLineCloudMutationKind.Delete &&
-            mutation.Kind == DrawLineCloudMutationKind.Create)
+            mutation.Kind == DrawLineCloudMutationKind.Add)
         {
             // Once DELETE starts, CloudLineId no longer addresses an authoritative
             // instance. Force the later create to acquire a fresh cloud identity.

@@ -105,7 +105,15 @@ internal sealed class DrawLineSyncLineState
 {
     public string LocalId { get; set; } = string.Empty;
     public long? CloudLineId { get; set; }
-    public DrawLineCloudScope Scope { get; set; } = null!;
+    public DrawLineCloudScope Scope { get; set; }
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Market => Scope.Market;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Code => Scope.Code;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Period => Scope.Period;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string Page => Scope.Page;
     public int LineType { get; set; }
     public string Version { get; set; } = string.Empty;
     public string LastSyncedHash { get; set; } = string.Empty;
@@ -117,7 +125,7 @@ internal sealed class DrawLineSyncOutboxItem
     public string LocalId { get; set; } = string.Empty;
     public DrawLineCloudMutationKind Kind { get; set; }
     public long? CloudLineId { get; set; }
-    public DrawLineCloudScope Scope { get; set; } = null!;
+    public DrawLineCloudScope Scope { get; set; }
     public int LineType { get; set; }
     public string LineXmlData { get; set; } = string.Empty;
     public int AttemptCount { get; set; }

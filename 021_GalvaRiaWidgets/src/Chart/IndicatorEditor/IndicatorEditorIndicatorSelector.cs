@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using GalvaRia.Model.Indicator;
-using WidgetVisibility = GalvaRia.Util.Visibility;
 
 namespace GalvaRia.Widgets.Chart.IndicatorEditor;
 

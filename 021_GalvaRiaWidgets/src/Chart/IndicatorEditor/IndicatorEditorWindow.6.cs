@@ -10,15 +10,10 @@ using System.IO;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GalvaRia.Business;
-using GalvaRia.Common;
-using GalvaRia.Data;
 using GalvaRia.Logging;
 using GalvaRia.Model.Indicator;
 using GalvaRia.UI;
 using GalvaRia.Util;
-using GalvaRia.Widgets.Chart.Collection;
-using GalvaRia.Widgets.Chart.Interface;
-using GalvaRia.Widgets.Chart.Drawing;
 
 namespace GalvaRia.Widgets.Chart.IndicatorEditor;
 

@@ -1,10 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Avalonia.Interactivity;
-using GalvaRia.Business.Chart.IndicatorEditor;
-using GalvaRia.Interface.Chart.IndicatorEditor;
 using GalvaRia.Logging;
-using GalvaRia.Model.Chart.IndicatorEditor;
 using GalvaRia.UI;
 
 namespace GalvaRia.Widgets.Chart.IndicatorEditor;

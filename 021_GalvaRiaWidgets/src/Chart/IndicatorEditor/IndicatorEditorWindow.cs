@@ -24,12 +24,12 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
     /// <summary>
     /// 属性区下拉框的变体。
     /// </summary>
-    private const FxComboBoxVariant PropertyComboBoxVariant = FxComboBoxVariant.Primary;
+    private const FxComboBoxVariant PropertyComboBoxVariant = FxComboBoxVariant.PrimaryMedium;
 
     /// <summary>
     /// 属性区下拉候选项的变体。
     /// </summary>
-    private const FxItemVariant PropertyComboBoxItemVariant = FxItemVariant.Primary;
+    private const FxItemVariant PropertyComboBoxItemVariant = FxItemVariant.Default;
 
     /// <summary>
     /// 当前编辑中的指标标识。

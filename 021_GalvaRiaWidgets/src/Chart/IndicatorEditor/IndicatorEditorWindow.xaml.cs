@@ -6,7 +6,7 @@ using GalvaRia.Business.Authentication;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
 using GalvaRia.Model.Indicator;
-using GalvaRia.Model.Periods;
+using GalvaRia.Model;
 using GalvaRia.UI;
 using GalvaRia.Util;
 

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using GalvaRia.Http.Proxy;
 using GalvaRia.Logging;
-using GalvaRia.Product.Settings.Theme;
 using GalvaRia.UI;
 
 namespace GalvaRia.Product.LoginBox.Settings;

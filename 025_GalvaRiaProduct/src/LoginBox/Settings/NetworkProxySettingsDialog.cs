@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
-using GalvaRia.Product.Settings.Theme;
 using GalvaRia.UI;
 
 namespace GalvaRia.Product.LoginBox.Settings;

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using GalvaRia.Business.Authentication;
 using GalvaRia.Model;
-using GalvaRia.Product.DiyPage;
 using GalvaRia.Product.Paths;
 using GalvaRia.Product.Shell;
 using GalvaRia.UI;

@@ -36,6 +36,18 @@ internal sealed class CloudWarnTriggerPresenter : IDisposable
         _cloudWarnService.CloudWarnTriggered += OnCloudWarnTriggered;
     }
 
+    public CloudWarnTriggerPresenter(
+        ICloudWarnService cloudWarnService,
+        Func<Window> anchorWindowProvider,
+        Action<CloudWarnTriggerNotification> openTriggeredResult)
+        : this(cloudWarnService, anchorWindowProvider, notification =>
+        {
+            openTriggeredResult(notification);
+            return Task.FromResult(true);
+        })
+    {
+    }
+
     public void Dispose()
     {
         if (_disposed)

@@ -34,38 +34,38 @@ internal static class AIDrawingConfigHelper
     private static readonly IReadOnlyDictionary<string, DrawingToolType> ToolTypeAliases =
         new Dictionary<string, DrawingToolType>(StringComparer.OrdinalIgnoreCase)
         {
-            ["horizontal"] = DrawingToolType.HorizontalLine,
-            ["horizon"] = DrawingToolType.HorizontalLine,
-            ["horizontal-line"] = DrawingToolType.HorizontalLine,
-            ["水平线"] = DrawingToolType.HorizontalLine,
+            ["horizontal"] = DrawingToolType.HorizonLine,
+            ["horizon"] = DrawingToolType.HorizonLine,
+            ["horizontal-line"] = DrawingToolType.HorizonLine,
+            ["水平线"] = DrawingToolType.HorizonLine,
             ["vertical"] = DrawingToolType.VerticalLine,
             ["vertical-line"] = DrawingToolType.VerticalLine,
             ["垂直线"] = DrawingToolType.VerticalLine,
-            ["straight-line"] = DrawingToolType.StraightLine,
-            ["直线"] = DrawingToolType.StraightLine,
-            ["ray"] = DrawingToolType.Ray,
-            ["ray-line"] = DrawingToolType.Ray,
-            ["射线"] = DrawingToolType.Ray,
-            ["segment"] = DrawingToolType.Segment,
-            ["segment-line"] = DrawingToolType.Segment,
-            ["线段"] = DrawingToolType.Segment,
+            ["straight-line"] = DrawingToolType.Line,
+            ["直线"] = DrawingToolType.Line,
+            ["ray"] = DrawingToolType.HalfLine,
+            ["ray-line"] = DrawingToolType.HalfLine,
+            ["射线"] = DrawingToolType.HalfLine,
+            ["segment"] = DrawingToolType.StraightLine,
+            ["segment-line"] = DrawingToolType.StraightLine,
+            ["线段"] = DrawingToolType.StraightLine,
             ["rectangle"] = DrawingToolType.Rectangle,
             ["矩形"] = DrawingToolType.Rectangle,
             ["arrow-line"] = DrawingToolType.ArrowLine,
             ["箭头线"] = DrawingToolType.ArrowLine,
-            ["circle"] = DrawingToolType.Circle,
-            ["圆形"] = DrawingToolType.Circle,
+            ["circle"] = DrawingToolType.TrueCircle,
+            ["圆形"] = DrawingToolType.TrueCircle,
             ["arrow-mark-up"] = DrawingToolType.ArrowMarkUp,
             ["arrow-mark-down"] = DrawingToolType.ArrowMarkDown,
             ["text"] = DrawingToolType.Text,
             ["callout"] = DrawingToolType.Callout,
-            ["box-line"] = DrawingToolType.BoxLine,
-            ["equidistant-cycle"] = DrawingToolType.EquidistantCycle,
-            ["fibonacci-cycle"] = DrawingToolType.FibonacciCycle,
-            ["golden-section"] = DrawingToolType.GoldenSection,
-            ["gann-angle"] = DrawingToolType.GannAngle,
-            ["speed-resistance"] = DrawingToolType.SpeedResistancePointArc,
-            ["percentage-retracement"] = DrawingToolType.PercentageRetracement,
+            ["box-line"] = DrawingToolType.NewBoxLine,
+            ["equidistant-cycle"] = DrawingToolType.PeriodLine,
+            ["fibonacci-cycle"] = DrawingToolType.FibPeriodLine,
+            ["golden-section"] = DrawingToolType.GoldenSectionLine,
+            ["gann-angle"] = DrawingToolType.JiangEnAngleLine,
+            ["speed-resistance"] = DrawingToolType.SpeedResistance,
+            ["percentage-retracement"] = DrawingToolType.PercentageLine,
             ["amplitude-ruler"] = DrawingToolType.AmplitudeRuler,
             ["time-ruler"] = DrawingToolType.TimeRuler,
         };
@@ -248,13 +248,13 @@ internal static class AIDrawingConfigHelper
         // Marks, horizontal, vertical and text take exactly one anchor; every other tool, callout
         // included, takes two.
         var requiredAnchorCount = toolType is DrawingToolType.ArrowMarkUp or DrawingToolType.ArrowMarkDown
-            or DrawingToolType.HorizontalLine or DrawingToolType.VerticalLine or DrawingToolType.Text
+            or DrawingToolType.HorizonLine or DrawingToolType.VerticalLine or DrawingToolType.Text
             ? 1
             : 2;
         // A horizontal line may leave time as MinValue and a vertical line may leave price as NaN;
         // every other tool needs both.
         if (anchors.Count != requiredAnchorCount
-            || anchors.Any(anchor => (toolType != DrawingToolType.HorizontalLine && anchor.RealTime == DateTime.MinValue)
+            || anchors.Any(anchor => (toolType != DrawingToolType.HorizonLine && anchor.RealTime == DateTime.MinValue)
                                      || (toolType != DrawingToolType.VerticalLine && !double.IsFinite(anchor.Price))))
         {
             message = "画线锚点数量或坐标无效";

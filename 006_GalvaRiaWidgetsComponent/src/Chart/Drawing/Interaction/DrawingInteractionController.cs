@@ -6,7 +6,6 @@ using GalvaRia.UI;
 using GalvaRia.Widgets.Component.Chart.Drawing.Plugin;
 using GalvaRia.Widgets.Component.Chart.Drawing.Runtime;
 using GalvaRia.Widgets.Component.Chart.Drawing.Tools;
-using GalvaRia.Widgets.Component.Control.Draw;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -224,7 +223,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 				}
 
 				// 单机态（如 TipsToolTransient）在 OnMouseDown 内已推进到 OverAndSelected。
-				if (_ctx.State == DrawingToolState.OverAndSelected && _pendingItem?.ToolType == DrawingToolType.TipsTool)
+				if (_ctx.State == DrawingToolState.OverAndSelected && _pendingItem?.ToolType == DrawingToolType.Callout)
 				{
 					_ctx.State = DrawingToolState.WaitingForTextInput;
 					ShowTextInputOverlay(pos);
@@ -391,8 +390,8 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 
 		private static bool IsEditableTextItem(DrawingItem item)
 		{
-			return item.ToolType is DrawingToolType.Text or DrawingToolType.TipsTool
-				or DrawingToolType.TextMark or DrawingToolType.ArrowMark
+			return item.ToolType is DrawingToolType.Text or DrawingToolType.Callout
+				or DrawingToolType.ArrowMarkUp or DrawingToolType.ArrowMarkDown
 				or DrawingToolType.ArrowMarker;
 		}
 
@@ -401,7 +400,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 			// Index 0 is read before any count check, so every item passed in must have at least
 			// one key point.
 			var anchor = proj.Project(item.KeyPoints[0]);
-			if (item.ToolType == DrawingToolType.TipsTool && item.KeyPoints.Count >= 2)
+			if (item.ToolType == DrawingToolType.Callout && item.KeyPoints.Count >= 2)
 			{
 				var textBoxRect = CalloutTool.ResolveTextBoxRect(item, proj);
 				return new TextEditOverlayPlacement(
@@ -422,7 +421,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 					false);
 			}
 
-			if (item.ToolType == DrawingToolType.TextMark)
+			if (item.ToolType == DrawingToolType.ArrowMarkUp)
 			{
 				var textRect = ArrowMarkToolLayout.ResolveTextRect(item, anchor, true);
 				return new TextEditOverlayPlacement(
@@ -433,7 +432,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 					false);
 			}
 
-			if (item.ToolType == DrawingToolType.ArrowMark)
+			if (item.ToolType == DrawingToolType.ArrowMarkDown)
 			{
 				var textRect = ArrowMarkToolLayout.ResolveTextRect(item, anchor, false);
 				return new TextEditOverlayPlacement(
@@ -498,7 +497,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 				return;
 
 			var editingTool = _pendingItem.ToolType;
-			if (editingTool != DrawingToolType.Text && editingTool != DrawingToolType.TipsTool)
+			if (editingTool != DrawingToolType.Text && editingTool != DrawingToolType.Callout)
 				return;
 
 			var textTool = DrawingToolRegistry.Get(DrawingToolType.Text) as TextTool;
@@ -570,7 +569,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 			// padding, 85 in all.
 			var textBoxPlaceholderPadding = item.ToolType switch
 			{
-				DrawingToolType.TextMark or DrawingToolType.ArrowMark or DrawingToolType.ArrowMarker => placeholderPadding + ArrowTextEditorExtraWidth,
+				DrawingToolType.ArrowMarkUp or DrawingToolType.ArrowMarkDown or DrawingToolType.ArrowMarker => placeholderPadding + ArrowTextEditorExtraWidth,
 				_ => placeholderPadding,
 			};
 
@@ -666,7 +665,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 			editingItem.IsTextEditing = false;
 			// A TipsTool item is committed even with empty text; other tools drop the sketch when
 			// the text is empty.
-			if (tool == DrawingToolType.TipsTool || !string.IsNullOrEmpty(text))
+			if (tool == DrawingToolType.Callout || !string.IsNullOrEmpty(text))
 			{
 				editingItem.LineName = text;
 				CommitPendingItem();
@@ -910,7 +909,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 					if (_draggingAnchorIndex < _draggingItem.KeyPoints.Count)
 					{
 						MarkDraggingPositionChanged(pos);
-						if (_draggingItem.ToolType is DrawingToolType.ProfitLossWatch or DrawingToolType.ProfitLossCompute)
+						if (_draggingItem.ToolType is DrawingToolType.BullProfitLine or DrawingToolType.BearProfitLine)
 						{
 							ProfitLossLineRenderHelper.TryDragAnchor(_draggingItem, _draggingAnchorIndex, targetAnchor, proj);
 						}
@@ -1421,7 +1420,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 
 		private static void ShiftProfitLossConfiguredPrices(DrawingItem current, DrawingItem snapshot)
 		{
-			if (current.ToolType is not (DrawingToolType.ProfitLossWatch or DrawingToolType.ProfitLossCompute)
+			if (current.ToolType is not (DrawingToolType.BullProfitLine or DrawingToolType.BearProfitLine)
 				|| current.KeyPoints.Count == 0
 				|| snapshot.KeyPoints.Count == 0
 				|| current.TwoConfig == null

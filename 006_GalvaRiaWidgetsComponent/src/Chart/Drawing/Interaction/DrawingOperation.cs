@@ -1,9 +1,6 @@
 using System;
 using GalvaRia.Widgets.Component.Chart.Drawing.Interaction;
-using GalvaRia.Widgets.Component.Chart.Drawing.Logic;
 using GalvaRia.Widgets.Component.Chart.Drawing.Runtime;
-using GalvaRia.Widgets.Component.Chart.Interaction;
-using GalvaRia.Widgets.Component.Chart.Logic;
 using GalvaRia.Interface.Chart;
 
 namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction

@@ -20,7 +20,7 @@ public class DrawLineItem
     /// JSON 编码后的画线类型。
     /// 页面层不再通过该字段反向解析枚举，仅继续作为协议透传。
     /// </summary>
-    public string LineType { get; set; } = ((int)DrawingToolType.TrendLine).ToString();
+    public string LineType { get; set; } = ((int)DrawingToolType.StraightLine).ToString();
 
     /// <summary>
     /// Excluded from JSON, so this node is never written by or read from System.Text.Json and only

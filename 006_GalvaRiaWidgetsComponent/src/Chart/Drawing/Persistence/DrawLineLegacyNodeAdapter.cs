@@ -667,7 +667,7 @@ internal static class DrawLineLegacyNodeAdapter
             0 => (defaultStart, defaultEnd, false),
             32 => (false, false, false),
             12 or 256 => (true, true, false),
-            16 => toolType == DrawingToolType.HorizontalRay ? (true, true, false) : (false, false, false),
+            16 => toolType == DrawingToolType.HalfLine ? (true, true, false) : (false, false, false),
             128 => (true, false, false),
             64 => (false, true, false),
             _ => (false, false, false)
@@ -744,8 +744,8 @@ internal static class DrawLineLegacyNodeAdapter
     {
         return toolType switch
         {
-            DrawingToolType.HorizontalRay => (false, true),
-            DrawingToolType.Ray => (true, true),
+            DrawingToolType.HalfLine => (false, true),
+            DrawingToolType.Line => (true, true),
             _ => (false, false)
         };
     }
@@ -763,7 +763,7 @@ internal static class DrawLineLegacyNodeAdapter
     {
         return toolType switch
         {
-            DrawingToolType.InfinityLine => (true, true),
+            DrawingToolType.HorizonLine => (true, true),
             _ => (false, false)
         };
     }
@@ -779,23 +779,23 @@ internal static class DrawLineLegacyNodeAdapter
 
     private static bool IsDirectionalLineType(DrawingToolType toolType)
     {
-        return toolType is DrawingToolType.Ray
-            or DrawingToolType.HorizontalRay
-            or DrawingToolType.VerticalRay
+        return toolType is DrawingToolType.Line
+            or DrawingToolType.HalfLine
+            or DrawingToolType.StraightLine
             or DrawingToolType.ArrowLine;
     }
 
     private static bool IsHorizontalExtensionLineType(DrawingToolType toolType)
     {
         return toolType is DrawingToolType.DataLine
-            or DrawingToolType.InfinityLine
+            or DrawingToolType.HorizonLine
             or DrawingToolType.PriceLine
             or DrawingToolType.TimeLine
             or DrawingToolType.PriceProtect
             or DrawingToolType.PriceWarn
-            or DrawingToolType.DecimalMultiplier
-            or DrawingToolType.ProfitAndLossLine
-            or DrawingToolType.HorizontalProfitAndLossLine;
+            or DrawingToolType.PercentageLine
+            or DrawingToolType.BullProfitLine
+            or DrawingToolType.BearProfitLine;
     }
 
     private static bool IsVerticalExtensionLineType(DrawingToolType toolType)
@@ -883,7 +883,7 @@ internal static class DrawLineLegacyNodeAdapter
         // Profit is always slot 1 and loss slot 2. A missing slot gets a hidden copy of the
         // TwoConfig default. Percent mode and label display default to true when the attribute is
         // absent.
-        if (item.ToolType is DrawingToolType.ProfitAndLossLine or DrawingToolType.HorizontalProfitAndLossLine)
+        if (item.ToolType is DrawingToolType.BullProfitLine or DrawingToolType.BearProfitLine)
         {
             var fallback = new TwoConfig();
             var profit = item.MultiLines?.Lines.FirstOrDefault(line => line.Index == 1)
@@ -974,7 +974,7 @@ internal static class DrawLineLegacyNodeAdapter
     {
         if (src.TwoConfig is not null)
         {
-            if (src.ToolType is DrawingToolType.ProfitAndLossLine or DrawingToolType.HorizontalProfitAndLossLine)
+            if (src.ToolType is DrawingToolType.BullProfitLine or DrawingToolType.BearProfitLine)
             {
                 target.ExtraAttributes["IsPercentMode"] = src.TwoConfig.IsPercentMode ? TrueValue : FalseValue;
                 target.ExtraAttributes["MarkShow"] = src.TwoConfig.ShowText ? TrueValue : FalseValue;
@@ -1013,7 +1013,7 @@ internal static class DrawLineLegacyNodeAdapter
         return toolType switch
         {
             DrawingToolType.JiangEnAngleLine => index >= 1 && index <= JiangEnAngleLineTool.DefaultRatios.Count,
-            DrawingToolType.DecimalMultiplier => index >= 1 && index <= 10,
+            DrawingToolType.PercentageLine => index >= 1 && index <= 10,
             _ => true
         };
     }
@@ -1579,10 +1579,10 @@ internal static class DrawLineLegacyNodeAdapter
     internal static bool IsTextLike(DrawingToolType type)
     {
         return type is DrawingToolType.Text
-            or DrawingToolType.TextLabel
-            or DrawingToolType.Watermark
+            or DrawingToolType.ArrowMarker
+            or DrawingToolType.ArrowMarkUp
             or DrawingToolType.Callout
-            or DrawingToolType.ProphetText;
+            or DrawingToolType.ArrowMarkDown;
     }
 
     private static DateTime ParseTime(string value)

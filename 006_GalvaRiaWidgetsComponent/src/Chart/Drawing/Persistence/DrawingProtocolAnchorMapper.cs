@@ -110,7 +110,7 @@ internal static class DrawingProtocolAnchorMapper
         for (var i = 0; i < item.KeyPoints.Count; i++)
         {
             var anchor = item.KeyPoints[i];
-            if (item.ToolType == DrawingToolType.GraffitiLine && anchor.RealTime == DateTime.MinValue)
+            if (item.ToolType == DrawingToolType.Graffiti && anchor.RealTime == DateTime.MinValue)
             {
                 // A graffiti anchor with no real time records its projection basis here, before
                 // its Distance is rewritten. With no same-period base, the basis keeps only the
@@ -489,7 +489,7 @@ internal static class DrawingProtocolAnchorMapper
             else
             {
                 var anchorTime = anchor.RealTime;
-                if (anchorTime == DateTime.MinValue && item.ToolType == DrawingToolType.GraffitiLine)
+                if (anchorTime == DateTime.MinValue && item.ToolType == DrawingToolType.Graffiti)
                 {
                     // 铅笔工具没有真实时间时，按当前显示时间定位。
                     anchorTime = anchor.CurrentDisplayTime;
@@ -498,7 +498,7 @@ internal static class DrawingProtocolAnchorMapper
                 {
                     anchor.Distance = index;
                 }
-                else if (item.ToolType == DrawingToolType.GraffitiLine
+                else if (item.ToolType == DrawingToolType.Graffiti
                     && TryGetGraffitiProjectionBasis(anchor, out var baseTime, out var baseDistance)
                     && TryFindCandleIndex(candles, baseTime, out var baseIndex))
                 {
@@ -544,7 +544,7 @@ internal static class DrawingProtocolAnchorMapper
         item.BasePoint = protocolBase;
         // The basis is recaptured relative to the new completed base, so the next load projects
         // from the same slot. Cross-period anchors keep only the stable flag.
-        if (item.ToolType == DrawingToolType.GraffitiLine)
+        if (item.ToolType == DrawingToolType.Graffiti)
         {
             foreach (var anchor in item.KeyPoints.Where(anchor => anchor.RealTime == DateTime.MinValue))
             {
@@ -571,8 +571,8 @@ internal static class DrawingProtocolAnchorMapper
         // Graffiti anchors never get a time backfilled, because they rely on the projection basis.
         // Only cross-period items and the three listed tools are backfilled.
         return anchor.RealTime == DateTime.MinValue
-               && item.ToolType != DrawingToolType.GraffitiLine
-               && (item.IsCrossPeriod || item.ToolType is DrawingToolType.Parallelogram or DrawingToolType.Cycleline or DrawingToolType.ThreeWaveSBC);
+               && item.ToolType != DrawingToolType.Graffiti
+               && (item.IsCrossPeriod || item.ToolType is DrawingToolType.ParallelLine or DrawingToolType.PeriodLine or DrawingToolType.WaveRuler);
     }
 
     internal static bool TryProjectGraffitiAnchorX(DrawingAnchor anchor, IChartViewContext viewContext, out double x)
@@ -1042,7 +1042,7 @@ internal static class DrawingProtocolAnchorMapper
         // persist.
         var protocolFuQuanState = security != null
                                   && IsRightsAdjustedStock(security)
-                                  && (item.IsCrossPeriod || item.ToolType is DrawingToolType.TimeInterval or DrawingToolType.TimeCycle or DrawingToolType.TimeRuler)
+                                  && (item.IsCrossPeriod || item.ToolType is DrawingToolType.FibPeriodLine or DrawingToolType.PeriodLine or DrawingToolType.TimeRuler)
             ? RightConverter.ToProtocolString(currentRightStatus)
             : string.Empty;
 
@@ -1065,7 +1065,7 @@ internal static class DrawingProtocolAnchorMapper
         // Time-only tools have no price to scale.
         var canAdaptPrice = security != null
                             && IsRightsAdjustedStock(security)
-                            && item.ToolType is not (DrawingToolType.TimeInterval or DrawingToolType.TimeCycle or DrawingToolType.TimeRuler);
+                            && item.ToolType is not (DrawingToolType.FibPeriodLine or DrawingToolType.PeriodLine or DrawingToolType.TimeRuler);
         if (!canAdaptPrice || savedOpenPrice == 0 || !double.IsFinite(savedOpenPrice) || !double.IsFinite(currentOpenPrice))
         {
             return 1d;

@@ -37,7 +37,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Persistence
             double normalizedYUnitHeight,
             bool initiallyFlipped)
         {
-            if (item.ToolType != DrawingToolType.CurveByGraffiti ||
+            if (item.ToolType != DrawingToolType.Graffiti ||
                 !double.IsFinite(normalizedYUnitHeight) ||
                 normalizedYUnitHeight <= 0.0)
             {

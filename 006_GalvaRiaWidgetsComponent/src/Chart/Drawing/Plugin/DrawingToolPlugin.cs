@@ -1369,7 +1369,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
         /// Rejects unknown tool types and wrong anchor counts with a message; the new item takes
         /// the current default cross-period setting.
         /// </summary>
-        internal DrawingItem? AddDrawing(DrawingToolType toolType, IReadOnlyList<DrawingAnchor> anchors, string? colorBrushKey, out string message)
+        internal DrawingItem? AddDrawing(DrawingToolType toolType, IReadOnlyList<DrawingAnchor> anchors, DrawingAddOptions? options, out string message)
         {
             if (_manager is null)
             {
@@ -1395,10 +1395,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 ToolType = toolType,
                 IsCrossPeriod = _manager.DefaultIsCrossPeriod,
             };
-            if (!string.IsNullOrWhiteSpace(colorBrushKey))
-            {
-                item.Style.LineColor = colorBrushKey;
-            }
+            ApplyAddOptions(item, options);
 
             foreach (var anchor in anchors) item.KeyPoints.Add(anchor);
 
@@ -1406,6 +1403,32 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             RequestReplot();
             message = $"已添加 {tool.DisplayName}";
             return item;
+        }
+
+        /// <summary>
+        /// Copies the fields the request named onto the new item; unset fields keep the default
+        /// style. Text is the item's line name, which text tools display.
+        /// </summary>
+        private static void ApplyAddOptions(DrawingItem item, DrawingAddOptions? options)
+        {
+            if (options is null)
+            {
+                return;
+            }
+
+            if (!string.IsNullOrWhiteSpace(options.Color)) item.Style.LineColor = options.Color;
+            if (!string.IsNullOrEmpty(options.Text)) item.LineName = options.Text;
+            if (options.LineOpacity is { } lineOpacity) item.Style.LineOpacity = lineOpacity;
+            if (options.Width is { } width) item.Style.LineWidth = width;
+            if (options.DashStyle is { } dashStyle) item.Style.DashStyle = (DrawingDashStyle)dashStyle;
+            if (!string.IsNullOrWhiteSpace(options.TextColor)) item.Style.TextColor = options.TextColor;
+            if (options.TextSize is { } textSize) item.Style.FontSize = textSize;
+            if (!string.IsNullOrWhiteSpace(options.FillColor))
+            {
+                item.Style.BackgroundEnabled = true;
+                item.Style.BackgroundColor = options.FillColor;
+            }
+            if (options.FillOpacity is { } fillOpacity) item.Style.BackgroundOpacity = fillOpacity;
         }
 
         internal bool RemoveDrawing(string drawingId)
@@ -1473,6 +1496,46 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
 
             public Rect PlotArea => _plotArea;
             public IChartDataProvider? DataProvider => _dataProvider;
+
+            /// <summary>
+            /// The view maps X relative to the plot area's left edge and the axis maps Y relative to
+            /// its top, so both offsets are added. Trend protocol anchors use their display time,
+            /// anchors without a real time (or whose time is off the timeline but whose index
+            /// matches) use their index, and all others their display time.
+            /// </summary>
+            public Point Project(DrawingAnchor anchor)
+            {
+                double x;
+                if (TryProjectTrendProtocolAnchorX(anchor, out var protocolX))
+                {
+                    x = protocolX;
+                }
+                else if (ShouldProjectTrendAnchorByIndex(anchor))
+                {
+                    x = _view.IndexToX(anchor.Distance);
+                }
+                else
+                {
+                    x = _view.TimeToX(ResolveDisplayTime(anchor));
+                }
+
+                return new Point(x + _plotArea.Left, GetY(anchor.Price) + _plotArea.Top);
+            }
+
+            /// <summary>
+            /// The reverse of Project: index and time come from the X inside the plot area, price
+            /// from the Y on this panel's axis. On candles the bar's open is kept so a later rights
+            /// adjustment can rescale the price.
+            /// </summary>
+            public DrawingAnchor Unproject(Point screenPoint)
+            {
+                var x = screenPoint.X - _plotArea.Left;
+                var index = _view.XToIndex(x);
+                var time = _view.XToTime(x);
+                var price = YToPrice(screenPoint.Y - _plotArea.Top);
+                var openPrice = (_dataProvider as ICandleDataProvider)?.GetCandleAtIndex(index)?.Open ?? double.NaN;
+                return new DrawingAnchor(index, time, price, openPrice);
+            }
 
             /// <summary>
             /// Anchors without real time always project. Trend anchors with only a display time
@@ -1570,9 +1633,9 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
 
             public IReadOnlyList<DrawingItem> GetDrawingItems() => _plugin.GetDrawingItems();
 
-            public DrawingItem? AddDrawing(DrawingToolType toolType, IReadOnlyList<DrawingAnchor> anchors, string? colorBrushKey, out string message)
+            public DrawingItem? AddDrawing(DrawingToolType toolType, IReadOnlyList<DrawingAnchor> anchors, DrawingAddOptions? options, out string message)
             {
-                return _plugin.AddDrawing(toolType, anchors, colorBrushKey, out message);
+                return _plugin.AddDrawing(toolType, anchors, options, out message);
             }
 
             public bool RemoveDrawing(string drawingId) => _plugin.RemoveDrawing(drawingId);

@@ -1,6 +1,7 @@
 using GalvaRia.Interface.Chart;
 using Avalonia;
 using Avalonia.Input;
+using Avalonia.Media;
 
 namespace GalvaRia.Widgets.Component.Chart.Drawing.Runtime;
 

@@ -14,7 +14,7 @@ internal class AmplitudeRulerTool : DrawingToolBase
     private const double ArrowBaseInset = 11;
     internal const string LabelTextBrushKey = "Brush.TextOnColor";
 
-    public override DrawingToolType ToolType => DrawingToolType.AmpRuler;
+    public override DrawingToolType ToolType => DrawingToolType.AmplitudeRuler;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "振幅标尺";
     public override string IconKey => FigmaIconKeys.DrawLineAmpRuler16;

@@ -20,7 +20,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class AndrewsPitchforkTool : DrawingToolBase
 {
-    public override DrawingToolType ToolType    => DrawingToolType.AndrewsPitchfork;
+    public override DrawingToolType ToolType    => DrawingToolType.AndrewPichforkLine;
     public override int RequiredAnchorCount     => 3;
     public override string DisplayName          => "安德鲁斯叉";
     public override string IconKey              => FigmaIconKeys.DrawLineAndrewsPitchfork16;

@@ -14,7 +14,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 internal class ArrowMarkerTool : DrawingToolBase
 {
     internal const string TextBrushKey = "Brush.Primary5";
-    public override DrawingToolType ToolType => DrawingToolType.ArrowMarkLeft;
+    public override DrawingToolType ToolType => DrawingToolType.ArrowMarker;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "标记箭头";
     public override string IconKey => FigmaIconKeys.DrawLineTrendArrow16;

@@ -12,7 +12,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class BrushTool : DrawingToolBase
 {
-    public override DrawingToolType ToolType => DrawingToolType.Brush;
+    public override DrawingToolType ToolType => DrawingToolType.Graffiti;
     /// <summary>
     /// Minus one means no fixed anchor count; the point list grows for as long as the mouse is
     /// dragged.

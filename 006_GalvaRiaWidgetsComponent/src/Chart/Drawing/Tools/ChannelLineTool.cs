@@ -10,7 +10,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class ChannelLineTool : DrawingToolBase
 {
-    public override GalvaRia.Interface.Chart.DrawingToolType ToolType => GalvaRia.Interface.Chart.DrawingToolType.Channel;
+    public override GalvaRia.Interface.Chart.DrawingToolType ToolType => GalvaRia.Interface.Chart.DrawingToolType.ChannelLine;
     public override int RequiredAnchorCount => 3;
     public override string DisplayName => "通道线";
     public override string IconKey => FigmaIconKeys.DrawLineChannelLine16;

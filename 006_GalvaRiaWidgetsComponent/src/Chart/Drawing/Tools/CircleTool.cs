@@ -9,7 +9,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class CircleTool : DrawingToolBase
 {
-    public override GalvaRia.Interface.Chart.DrawingToolType ToolType => GalvaRia.Interface.Chart.DrawingToolType.Circle;
+    public override GalvaRia.Interface.Chart.DrawingToolType ToolType => GalvaRia.Interface.Chart.DrawingToolType.TrueCircle;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "圆形";
     public override string IconKey => GalvaRia.UI.FigmaIconKeys.DrawLineCircle16;

@@ -17,38 +17,38 @@ internal static class DrawingLegacyAnchorRules
     {
         switch (item.ToolType)
         {
-            case DrawingToolType.Ray:
+            case DrawingToolType.HalfLine:
                 EnsureAtLeast(item, 2);
                 TrimTo(item, 2);
                 break;
             case DrawingToolType.AngleLine:
-            case DrawingToolType.HorizontalLine:
+            case DrawingToolType.HorizonLine:
                 EnsureAtLeast(item, 2);
                 TrimTo(item, 2);
                 // These lines are kept flat by copying the first point's price to the second.
                 if (item.KeyPoints.Count >= 2) item.KeyPoints[1].Price = item.KeyPoints[0].Price;
                 break;
-            case DrawingToolType.Polygon:
+            case DrawingToolType.FlagChannelLine:
                 EnsureAtLeast(item, 4);
                 TrimTo(item, 4);
                 break;
-            case DrawingToolType.FibonacciTimeZone:
+            case DrawingToolType.Lang3Line:
                 ExpandLangLine(item, 4);
                 break;
-            case DrawingToolType.FibonacciFan:
+            case DrawingToolType.Lang5Line:
                 ExpandLangLine(item, 6);
                 break;
-            case DrawingToolType.FibonacciArcs:
+            case DrawingToolType.Lang8Line:
                 ExpandLangLine(item, 9);
                 break;
             case DrawingToolType.ParallelLine:
                 EnsureAtLeast(item, 3);
                 TrimTo(item, 3);
                 break;
-            case DrawingToolType.Path:
+            case DrawingToolType.PathLine:
                 ClearPolylinePreviewFlag(item);
                 break;
-            case DrawingToolType.PolyLine:
+            case DrawingToolType.Graffiti:
             case DrawingToolType.ArrowPolyLine:
             case DrawingToolType.HorizontalRayLine:
             case DrawingToolType.VerticalRayLine:
@@ -209,9 +209,9 @@ internal static class DrawingLegacyAnchorRules
 
     private static int GetLangAnchorCount(DrawingToolType toolType) => toolType switch
     {
-        DrawingToolType.FibonacciTimeZone => 4,
-        DrawingToolType.FibonacciFan => 6,
-        DrawingToolType.FibonacciArcs => 9,
+        DrawingToolType.Lang3Line => 4,
+        DrawingToolType.Lang5Line => 6,
+        DrawingToolType.Lang8Line => 9,
         _ => 0,
     };
 

@@ -123,9 +123,9 @@ internal static class DrawingLegacyDefaults
     {
         if (item.ToolType is not (
             DrawingToolType.Text or
-            DrawingToolType.RulerPriceTime or
-            DrawingToolType.PriceLabel or
-            DrawingToolType.AnchoredLineOnGrid or
+            DrawingToolType.ArrowMarkUp or
+            DrawingToolType.ArrowMarker or
+            DrawingToolType.ArrowMarkDown or
             DrawingToolType.Callout))
         {
             return;
@@ -135,9 +135,9 @@ internal static class DrawingLegacyDefaults
         item.Style.TextColor = item.ToolType switch
         {
             DrawingToolType.Callout => "Brush.Red6",
-            DrawingToolType.AnchoredLineOnGrid => "Brush.Green6",
-            DrawingToolType.RulerPriceTime => "Brush.Blue6",
-            DrawingToolType.PriceLabel => "Brush.Gray9",
+            DrawingToolType.ArrowMarkDown => "Brush.Green6",
+            DrawingToolType.ArrowMarkUp => "Brush.Blue6",
+            DrawingToolType.ArrowMarker => "Brush.Gray9",
             _ => DefaultLineBrushKey
         };
         item.Style.FontSize = 14;
@@ -149,7 +149,7 @@ internal static class DrawingLegacyDefaults
                 item.Style.BackgroundEnabled = true;
                 item.Style.BackgroundOpacity = DefaultBackgroundOpacity;
                 break;
-            case DrawingToolType.PriceLabel:
+            case DrawingToolType.ArrowMarker:
                 item.Style.LineColor = "Brush.Blue6";
                 item.Style.BackgroundColor = "Brush.Blue6";
                 item.Style.BackgroundEnabled = true;
@@ -160,12 +160,12 @@ internal static class DrawingLegacyDefaults
                 item.Style.BackgroundEnabled = true;
                 item.Style.BackgroundOpacity = 1;
                 break;
-            case DrawingToolType.AnchoredLineOnGrid:
+            case DrawingToolType.ArrowMarkDown:
                 item.Style.BackgroundColor = "Brush.Green6";
                 item.Style.BackgroundEnabled = true;
                 item.Style.BackgroundOpacity = 1;
                 break;
-            case DrawingToolType.RulerPriceTime:
+            case DrawingToolType.ArrowMarkUp:
                 item.Style.BackgroundColor = "Brush.Blue6";
                 item.Style.BackgroundEnabled = true;
                 item.Style.BackgroundOpacity = 1;
@@ -175,17 +175,17 @@ internal static class DrawingLegacyDefaults
         // Borders start off for every text tool; the colour and width below only take effect if a
         // user enables them.
         item.Style.BorderEnabled = false;
-        if (item.ToolType == DrawingToolType.PriceLabel)
+        if (item.ToolType == DrawingToolType.ArrowMarker)
         {
             item.Style.BorderColor = "Brush.Blue6";
         }
-        else if (item.ToolType is DrawingToolType.Callout or DrawingToolType.AnchoredLineOnGrid or DrawingToolType.RulerPriceTime)
+        else if (item.ToolType is DrawingToolType.Callout or DrawingToolType.ArrowMarkDown or DrawingToolType.ArrowMarkUp)
         {
             // This must run after the switch above, which sets BackgroundColor, so the border
             // copies the final background colour.
             item.Style.BorderColor = item.Style.BackgroundColor;
         }
-        if (item.ToolType is DrawingToolType.Text or DrawingToolType.PriceLabel)
+        if (item.ToolType is DrawingToolType.Text or DrawingToolType.ArrowMarker)
         {
             item.Style.BorderWidth = 2;
         }
@@ -195,8 +195,8 @@ internal static class DrawingLegacyDefaults
     {
         // Filled shapes turn the background on using the same yellow key as the line, at low
         // opacity.
-        if (item.ToolType is DrawingToolType.Rectangle or DrawingToolType.Ellipse or DrawingToolType.FibonacciChannel or
-            DrawingToolType.FibonacciZone or DrawingToolType.FibonacciZone2 or DrawingToolType.RectangleRange or DrawingToolType.ParallelogramRange or
+        if (item.ToolType is DrawingToolType.Rectangle or DrawingToolType.Ellipse or DrawingToolType.FlagChannelLine or
+            DrawingToolType.TrueCircle or DrawingToolType.ResistanceArchLine or DrawingToolType.NewBoxLine or DrawingToolType.AndrewPichforkLine or
             DrawingToolType.Triangle)
         {
             item.Style.BackgroundEnabled = true;
@@ -209,21 +209,21 @@ internal static class DrawingLegacyDefaults
     {
         // Each tool returns after its own flags, so at most one group of extension or arrow
         // attributes is set.
-        if (item.ToolType == DrawingToolType.IntersectingLinesRange)
+        if (item.ToolType == DrawingToolType.HorizonLine)
         {
             item.ExtraAttributes["IsExtendLeftLine"] = "1";
             item.ExtraAttributes["IsExtendRightLine"] = "1";
             return;
         }
 
-        if (item.ToolType == DrawingToolType.CrossLinesRange)
+        if (item.ToolType == DrawingToolType.VerticalLine)
         {
             item.ExtraAttributes["IsExtendUpLine"] = "1";
             item.ExtraAttributes["IsExtendDownLine"] = "1";
             return;
         }
 
-        if (item.ToolType == DrawingToolType.Ray)
+        if (item.ToolType == DrawingToolType.HalfLine)
         {
             item.ExtraAttributes["IsExtendEnd"] = "1";
             return;
@@ -236,7 +236,7 @@ internal static class DrawingLegacyDefaults
             return;
         }
 
-        if (item.ToolType == DrawingToolType.Arrow)
+        if (item.ToolType == DrawingToolType.ArrowLine)
         {
             item.ExtraAttributes["IsArrowEnd"] = "1";
         }
@@ -244,13 +244,13 @@ internal static class DrawingLegacyDefaults
 
     private static void ApplyMultiLineDefaults(DrawingItem item)
     {
-        if (item.ToolType == DrawingToolType.RegressionLine)
+        if (item.ToolType == DrawingToolType.RegressionTrend)
         {
             ApplyRegressionLineDefaults(item);
             return;
         }
 
-        if (item.ToolType == DrawingToolType.WavyLine)
+        if (item.ToolType == DrawingToolType.FibPeriodLine)
         {
             item.ExtraAttributes["MarkShow"] = "1";
             return;
@@ -285,36 +285,36 @@ internal static class DrawingLegacyDefaults
         // is how this method reports that no preset applied.
         item.MultiLines = item.ToolType switch
         {
-            DrawingToolType.Fibonacci =>
+            DrawingToolType.GoldenSectionLine =>
                 BuildLegacyLines(
                     [0.191, 0.382, 0.5, 0.618, 1.0, 1.191, 1.382, 1.5, 1.618, 2.0, 2.191, 2.382, 2.5, 2.618, 3.0, 3.191, 3.382, 3.5, 3.618, 4.0],
                     visibleCount: 5),
-            DrawingToolType.FibonacciTimeZone =>
+            DrawingToolType.PercentageLine =>
                 BuildLegacyLines(
                     [0.382, 0.5, 0.618, 1.0, 1.382, 1.5, 1.618, 2.0, 2.382, 2.5, 2.618, 3.0, 3.0, 3.0, 3.0, 3.0, 3.0, 3.0, 3.0, 3.0],
                     visibleCount: 4),
-            DrawingToolType.FibonacciSpiral =>
+            DrawingToolType.ResistanceArchLine =>
                 BuildLegacyLines(
                     [0.382, 0.5, 0.618, 1.0, .. Fill(1, 16)],
                     visibleCount: 4),
-            DrawingToolType.FibonacciInternalSpiral =>
+            DrawingToolType.SpeedResistance =>
                 BuildLegacyLines(
                     [0.333, 0.667, .. Fill(1, 18)],
                     visibleCount: 2),
-            DrawingToolType.FibonacciFans =>
+            DrawingToolType.TargetMeasureLine =>
                 BuildLegacyLines(
                     [1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16, 17, 18, 19, 20],
                     visibleCount: 2,
                     ["Brush.Green6", "Brush.Cyan6", "Brush.Purple6", "Brush.Orange6", "Brush.Yellow6", "Brush.Blue6", "Brush.DarkBlue6", "Brush.Red6", "Brush.Pink6", "Brush.Gray6"]),
-            DrawingToolType.FibonacciCircle =>
+            DrawingToolType.WaveRuler =>
                 BuildLegacyLines(
                     [0.382, 0.618, 1.0, 1.382, 1.618, 2.382, 2.618, 3.382, 3.618, 4.0],
                     visibleCount: 3),
-            DrawingToolType.GannBox =>
+            DrawingToolType.AndrewPichforkLine =>
                 BuildLegacyLines(
                     [0.0, 1.0, -1.0, .. Fill(1, 17)],
                     visibleCount: 3),
-            DrawingToolType.JiangEnAngleLines =>
+            DrawingToolType.JiangEnAngleLine =>
                 BuildLegacyLines(
                     JiangEnAngleLineTool.DefaultRatios,
                     visibleCount: 5,
@@ -344,7 +344,7 @@ internal static class DrawingLegacyDefaults
 
     private static void ApplyProfitLossDefaults(DrawingItem item)
     {
-        if (item.ToolType is not (DrawingToolType.ProfitForecast or DrawingToolType.LossForecast))
+        if (item.ToolType is not (DrawingToolType.BullProfitLine or DrawingToolType.BearProfitLine))
         {
             return;
         }
@@ -355,10 +355,10 @@ internal static class DrawingLegacyDefaults
         {
             IsPercentMode = true,
             ShowText = true,
-            ProfitLine = item.ToolType == DrawingToolType.ProfitForecast
+            ProfitLine = item.ToolType == DrawingToolType.BullProfitLine
                 ? BuildLine(1, 5, "Brush.Red6", "止盈", DefaultBackgroundOpacity)
                 : BuildLine(1, 5, "Brush.Green6", "止损", DefaultBackgroundOpacity),
-            LossLine = item.ToolType == DrawingToolType.ProfitForecast
+            LossLine = item.ToolType == DrawingToolType.BullProfitLine
                 ? BuildLine(2, 5, "Brush.Green6", "止损", DefaultBackgroundOpacity)
                 : BuildLine(2, 5, "Brush.Red6", "止盈", DefaultBackgroundOpacity)
         };

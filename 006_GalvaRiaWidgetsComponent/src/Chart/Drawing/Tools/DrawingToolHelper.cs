@@ -139,7 +139,7 @@ internal static class DrawingToolHelper
     public static bool SupportsConfigurableDashStyle(DrawingToolType toolType) => toolType switch
     {
         DrawingToolType.Rectangle => false,
-        DrawingToolType.Circle => false,
+        DrawingToolType.TrueCircle => false,
         DrawingToolType.Ellipse => false,
         _ => true
     };

@@ -28,7 +28,7 @@ internal class FibRetracementTool : DrawingToolBase
         MultiLineItem? Line,
         bool IsBase);
 
-    public override DrawingToolType ToolType => DrawingToolType.FibRetracement;
+    public override DrawingToolType ToolType => DrawingToolType.GoldenSectionLine;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "斐波纳契回调";
     public override string IconKey => FigmaIconKeys.DrawLineFibonacci16;

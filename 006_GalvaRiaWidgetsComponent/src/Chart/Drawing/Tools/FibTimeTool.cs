@@ -17,7 +17,7 @@ internal class FibTimeTool : DrawingToolBase
     /// a 40 px gap, lines fall 40, 80, 120, 200 px after the first click.
     /// </summary>
     private static readonly double[] DefaultFibs = { 1, 2, 3, 5, 8, 13, 21 };
-    public override DrawingToolType ToolType => DrawingToolType.FibTimeTrend_P;
+    public override DrawingToolType ToolType => DrawingToolType.FibPeriodLine;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "斐波纳契时间";
     public override string IconKey => FigmaIconKeys.DrawLineFibPeriod16;

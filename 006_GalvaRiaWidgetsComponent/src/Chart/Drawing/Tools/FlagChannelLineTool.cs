@@ -15,7 +15,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class FlagChannelLineTool : DrawingToolBase
 {
-    public override DrawingToolType ToolType => DrawingToolType.FlagChannel;
+    public override DrawingToolType ToolType => DrawingToolType.FlagChannelLine;
     public override int RequiredAnchorCount => 4;
     public override string DisplayName => "旗形通道";
     public override string IconKey => FigmaIconKeys.DrawLineFlagChannel16;

@@ -13,7 +13,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class HorizonLineTool : DrawingToolBase
 {
-    public override DrawingToolType ToolType => DrawingToolType.HorzLine;
+    public override DrawingToolType ToolType => DrawingToolType.HorizonLine;
     public override int RequiredAnchorCount => 1;
     public override string DisplayName => "水平线";
     public override string IconKey => FigmaIconKeys.DrawLineHorizon16;

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using GalvaRia.Interface.Chart;
 using GalvaRia.UI;
-using GalvaRia.UI.Brushes;
 using GalvaRia.Widgets.Component.Chart.Drawing.Runtime;
 using static GalvaRia.Widgets.Component.Chart.Drawing.Tools.DrawingToolHelper;
 
@@ -28,7 +27,7 @@ internal class MeasurementTool : DrawingToolBase
 
     #region Properties
 
-    public override DrawingToolType ToolType => DrawingToolType.Measurement;
+    public override DrawingToolType ToolType => DrawingToolType.MeasurementTool;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "测量工具";
     public override string IconKey => FigmaIconKeys.DrawLineRuler16;

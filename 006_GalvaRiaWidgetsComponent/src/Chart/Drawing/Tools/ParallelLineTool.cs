@@ -11,7 +11,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// through it.
 /// </summary>
 internal class ParallelLineTool : DrawingToolBase {
-    public override DrawingToolType ToolType => DrawingToolType.Parallel;
+    public override DrawingToolType ToolType => DrawingToolType.ParallelLine;
     public override int RequiredAnchorCount => 3;
     public override string DisplayName => "平行线";
     public override string IconKey => FigmaIconKeys.DrawLineParallel16;

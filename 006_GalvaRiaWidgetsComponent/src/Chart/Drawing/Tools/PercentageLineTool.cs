@@ -26,7 +26,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 [ToolDescriptor(
     DrawingToolType.PercentageLine,
     DisplayName = "百分比线",
-    IconKey = FigmaIconKeys.DrawLinePercentage16,
+    IconKey = "GeometryGroup.Figma.DrawLine.Percentage.16",
     Category = DrawingToolCategory.TimeAndPrice,
     RequiredAnchorCount = 2,
     SourceFiles = ["ObraTra.Chart.Control/Drawing/PercentageLine.cs"]

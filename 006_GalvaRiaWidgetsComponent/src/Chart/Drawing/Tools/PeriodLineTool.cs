@@ -24,7 +24,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 [ToolDescriptor(
     DrawingToolType.PeriodLine,
     DisplayName = "周期线",
-    IconKey = FigmaIconKeys.DrawLineEqPeriod16,
+    IconKey = "GeometryGroup.Figma.DrawLine.EqPeriod.16",
     Category = DrawingToolCategory.TimeAndPrice,
     RequiredAnchorCount = 2,
     SourceFiles = ["ObraTra.Chart.Control/Drawing/PeriodLine.cs"]

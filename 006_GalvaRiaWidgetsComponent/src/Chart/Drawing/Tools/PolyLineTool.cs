@@ -24,9 +24,9 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// 双击完成时再去除尾部预览点并收尾。
 /// </remarks>
 [ToolDescriptor(
-    DrawingToolType.PolyLine,
+    DrawingToolType.PathLine,
     DisplayName = "折线",
-    IconKey = FigmaIconKeys.DrawLinePolyline16,
+    IconKey = "GeometryGroup.Figma.DrawLine.Polyline.16",
     Category = DrawingToolCategory.Lines,
     RequiredAnchorCount = -1,
     SourceFiles = [
@@ -36,7 +36,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 internal class PolyLineTool : DrawingToolBase
 {
     /** 绘图工具类型枚举值。 **/
-    public override DrawingToolType ToolType => DrawingToolType.PolyLine;
+    public override DrawingToolType ToolType => DrawingToolType.PathLine;
     /** 完成一次绘制所需的锚点数量。 **/
     public override int RequiredAnchorCount => -1;
     /** 工具在 UI 上显示的名称。 **/

@@ -299,8 +299,8 @@ internal static class ProfitLossLineRenderHelper
         {
             IsPercentMode = true,
             ShowText = true,
-            ProfitLine = item.ToolType == DrawingToolType.ShortLine ? BuildLine(1, "Brush.Green6", "止损") : BuildLine(1, "Brush.Red6", "止盈"),
-            LossLine = item.ToolType == DrawingToolType.ShortLine ? BuildLine(2, "Brush.Red6", "止盈") : BuildLine(2, "Brush.Green6", "止损")
+            ProfitLine = item.ToolType == DrawingToolType.BearProfitLine ? BuildLine(1, "Brush.Green6", "止损") : BuildLine(1, "Brush.Red6", "止盈"),
+            LossLine = item.ToolType == DrawingToolType.BearProfitLine ? BuildLine(2, "Brush.Red6", "止盈") : BuildLine(2, "Brush.Green6", "止损")
         };
         // These mirror the IsPercentMode and ShowText flags set above into the attributes used
         // elsewhere.
@@ -597,7 +597,7 @@ internal static class ProfitLossLineRenderHelper
     }
 
     internal static (string FirstBrushKey, string EntryBrushKey, string SecondBrushKey) ResolveLabelBackgroundBrushKeys(DrawingItem item)
-        => item.ToolType == DrawingToolType.ShortLine
+        => item.ToolType == DrawingToolType.BearProfitLine
             ? ("Brush.DataFall", "Brush.VisualizationPrimary", "Brush.DataRise")
             : ("Brush.DataRise", "Brush.VisualizationPrimary", "Brush.DataFall");
 
@@ -607,8 +607,8 @@ internal static class ProfitLossLineRenderHelper
         double secondDifference)
     {
         // For ShortLine the profit is the lower (second) distance, and the loss is the upper one.
-        var profitDifference = toolType == DrawingToolType.ShortLine ? secondDifference : firstDifference;
-        var lossDifference = toolType == DrawingToolType.ShortLine ? firstDifference : secondDifference;
+        var profitDifference = toolType == DrawingToolType.BearProfitLine ? secondDifference : firstDifference;
+        var lossDifference = toolType == DrawingToolType.BearProfitLine ? firstDifference : secondDifference;
         // When both distances are zero the ratio shows 1.00 rather than "--". When only the loss
         // is zero it shows "--".
         if (profitDifference == 0 && lossDifference == 0)

@@ -12,7 +12,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools
     internal class RayLineTool : DrawingToolBase
     {
         /// <summary>工具类型。</summary>
-        public override DrawingToolType ToolType => DrawingToolType.Ray;
+        public override DrawingToolType ToolType => DrawingToolType.HalfLine;
 
         /// <summary>所需锚点数。</summary>
         public override int RequiredAnchorCount => 2;

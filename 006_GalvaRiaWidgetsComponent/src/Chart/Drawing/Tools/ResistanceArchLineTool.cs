@@ -19,7 +19,7 @@ internal class ResistanceArchLineTool : DrawingToolBase {
     /// <summary>弧线端点与标签文字之间的最小视觉间隙。</summary>
     private const double LabelVisibleGap = 1;
 
-    public override DrawingToolType ToolType => DrawingToolType.ArchLine;
+    public override DrawingToolType ToolType => DrawingToolType.ResistanceArchLine;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "阻力弧线";
     public override string IconKey => FigmaIconKeys.DrawLineArc16;

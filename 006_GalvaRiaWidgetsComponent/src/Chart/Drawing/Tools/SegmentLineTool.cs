@@ -8,7 +8,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 
 /// <summary>线段：两个锚点，金额轴数值换算为 Y 后完成绘制。复用 DrawingToolHelper 的投影与命中公用。</summary>
 internal class SegmentLineTool : DrawingToolBase {
-    public override DrawingToolType ToolType => DrawingToolType.LineSegment;
+    public override DrawingToolType ToolType => DrawingToolType.StraightLine;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "线段";
     public override string IconKey => FigmaIconKeys.DrawLineSegment16;

@@ -14,7 +14,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class SpeedResistanceTool : DrawingToolBase
 {
-    public override DrawingToolType ToolType => DrawingToolType.ThreeFoldsSpeedResistance;
+    public override DrawingToolType ToolType => DrawingToolType.SpeedResistance;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "速阻线";
     public override string IconKey => global::GalvaRia.UI.FigmaIconKeys.DrawLineSpeedResistance16;

@@ -10,7 +10,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 /// </summary>
 internal class StraightLineTool : DrawingToolBase
 {
-    public override DrawingToolType ToolType => DrawingToolType.StraightLine;
+    public override DrawingToolType ToolType => DrawingToolType.Line;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "直线";
     public override string IconKey => global::GalvaRia.UI.FigmaIconKeys.DrawLineStraight16;

@@ -4,7 +4,7 @@ using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using GalvaRia.UI;
 using GalvaRia.UI.Controls;
-using GalvaRia.UI.Themes;
+using static GalvaRia.UI.Themes;
 using GalvaRia.Widgets.Component.Chart.Drawing.Runtime;
 using CDT = GalvaRia.Interface.Chart.DrawingToolType;
 using DrawingDashStyle = GalvaRia.Interface.Chart.DrawingDashStyle;
@@ -15,7 +15,7 @@ internal class TargetMeasureLineTool : DrawingToolBase
 {
     private static readonly double[] DefaultLevels = [0, 1, 2];
     
-    public override CDT ToolType => CDT.TargetLine;
+    public override CDT ToolType => CDT.TargetMeasureLine;
     public override int RequiredAnchorCount => 2;
     public override string DisplayName => "目标测量";
     public override string IconKey => FigmaIconKeys.DrawLineMeasureTarget16;

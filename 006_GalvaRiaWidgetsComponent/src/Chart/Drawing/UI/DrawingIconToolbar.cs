@@ -184,7 +184,7 @@ internal sealed class DrawingIconToolbar : FxStackPanel
 
         // The measuring tool is added through AddToolButton like a favourite, so it takes part in
         // the same active-tool highlighting.
-        AddToolButton(ResolveIcon(DrawingToolType.ToolQuickMeasure), DrawingToolType.ToolQuickMeasure, "测量工具");
+        AddToolButton(ResolveIcon(DrawingToolType.MeasurementTool), DrawingToolType.MeasurementTool, "测量工具");
     }
 
     // ─── Buttons ───

@@ -1057,14 +1057,14 @@ internal sealed class DrawingPropertyPanel : Border
     /// These tools show text colour and font size and hide the line-style button.
     /// </summary>
     private static bool IsTextTool(DrawingToolType toolType) => toolType is DrawingToolType.Text or
-        DrawingToolType.Note or
-        DrawingToolType.HorizontalTextLine or
-        DrawingToolType.VerticalTextLine or
+        DrawingToolType.ArrowMarker or
+        DrawingToolType.ArrowMarkUp or
+        DrawingToolType.ArrowMarkDown or
         DrawingToolType.Callout;
 
     private bool UsesTextBorderStyle() =>
-        _item?.ToolType is DrawingToolType.HorizontalTextLine or
-            DrawingToolType.VerticalTextLine;
+        _item?.ToolType is DrawingToolType.ArrowMarkUp or
+            DrawingToolType.ArrowMarkDown;
     private void ApplyPrimaryColorSelection(string selectedColor, double opacity)
     {
         if (_item is null)
@@ -1126,16 +1126,16 @@ internal sealed class DrawingPropertyPanel : Border
     private static ToolbarProfile ResolveToolbarProfile(DrawingToolType toolType)
         => new(
             ShowPrimaryColor: toolType is not (DrawingToolType.Text or
-                DrawingToolType.Note or
+                DrawingToolType.ArrowMarker or
                 DrawingToolType.Callout),
             ShowBackgroundColor: IsTextTool(toolType) || toolType is DrawingToolType.Rectangle or
                 DrawingToolType.Ellipse or
                 DrawingToolType.Triangle or
-                DrawingToolType.Circle or
-                DrawingToolType.RotatedRectangle or
-                DrawingToolType.Polygon or
-                DrawingToolType.Parallelogram or
-                DrawingToolType.Arc,
+                DrawingToolType.TrueCircle or
+                DrawingToolType.NewBoxLine or
+                DrawingToolType.AndrewPichforkLine or
+                DrawingToolType.FlagChannelLine or
+                DrawingToolType.ResistanceArchLine,
             ShowTextColor: IsTextTool(toolType),
             ShowLineStyle: !IsTextTool(toolType),
             ShowFontSize: IsTextTool(toolType));

@@ -12,10 +12,10 @@ internal static class DrawingToolGroupCatalog
     /// <summary>新用户首页收藏：水平线、趋势线、射线、文本标注、矩形。</summary>
     public static readonly IReadOnlyList<DrawingToolType> DefaultFavoriteToolTypes =
     [
-        DrawingToolType.HorizontalLine,
-        DrawingToolType.TrendLine,
-        DrawingToolType.Ray,
-        DrawingToolType.TextAnnotation,
+        DrawingToolType.HorizonLine,
+        DrawingToolType.StraightLine,
+        DrawingToolType.HalfLine,
+        DrawingToolType.Text,
         DrawingToolType.Rectangle
     ];
 
@@ -28,18 +28,18 @@ internal static class DrawingToolGroupCatalog
     [
         ("趋势线", new (DrawingToolType, string)[]
         {
-            (DrawingToolType.TrendLine, "趋势线"),
-            (DrawingToolType.HorizontalLine, "水平线"),
+            (DrawingToolType.StraightLine, "趋势线"),
+            (DrawingToolType.HorizonLine, "水平线"),
             (DrawingToolType.VerticalLine, "垂直线"),
-            (DrawingToolType.Ray, "射线"),
-            (DrawingToolType.ExtendedLine, "扩展线"),
-            (DrawingToolType.TrendArrow, "趋势箭头")
+            (DrawingToolType.HalfLine, "射线"),
+            (DrawingToolType.Line, "扩展线"),
+            (DrawingToolType.ArrowLine, "趋势箭头")
         }),
         ("波段", new (DrawingToolType, string)[]
         {
-            (DrawingToolType.ElliottWave3, "三浪"),
-            (DrawingToolType.ElliottWave5, "五浪"),
-            (DrawingToolType.ElliottWave8, "八浪")
+            (DrawingToolType.Lang3Line, "三浪"),
+            (DrawingToolType.Lang5Line, "五浪"),
+            (DrawingToolType.Lang8Line, "八浪")
         }),
         ("回归/均线", new (DrawingToolType, string)[]
         {
@@ -49,45 +49,45 @@ internal static class DrawingToolGroupCatalog
         {
             (DrawingToolType.Rectangle, "矩形"),
             (DrawingToolType.Ellipse, "椭圆"),
-            (DrawingToolType.Circle, "圆形"),
+            (DrawingToolType.TrueCircle, "圆形"),
             (DrawingToolType.Triangle, "三角形"),
-            (DrawingToolType.Arc, "弧线")
+            (DrawingToolType.ResistanceArchLine, "弧线")
         }),
         ("通道", new (DrawingToolType, string)[]
         {
-            (DrawingToolType.ParallelChannel, "平行通道"),
-            (DrawingToolType.RegressionChannel, "回归通道"),
-            (DrawingToolType.FlagChannel, "旗形通道")
+            (DrawingToolType.ParallelLine, "平行通道"),
+            (DrawingToolType.ChannelLine, "回归通道"),
+            (DrawingToolType.FlagChannelLine, "旗形通道")
         }),
         ("艾略特", new (DrawingToolType, string)[]
         {
-            (DrawingToolType.PercentageOscillator, "百分比波段"),
-            (DrawingToolType.FibonacciRetracement, "斐波那契回调"),
-            (DrawingToolType.FibonacciTimeZone, "斐波那契时间比"),
+            (DrawingToolType.PercentageLine, "百分比波段"),
+            (DrawingToolType.GoldenSectionLine, "斐波那契回调"),
+            (DrawingToolType.FibPeriodLine, "斐波那契时间比"),
             (DrawingToolType.WaveRuler, "波段标尺"),
-            (DrawingToolType.SpeedResistanceAngle, "速度阻力线"),
-            (DrawingToolType.AndrewsPitchfork, "安德鲁音叉线")
+            (DrawingToolType.SpeedResistance, "速度阻力线"),
+            (DrawingToolType.AndrewPichforkLine, "安德鲁音叉线")
         }),
         ("其他", new (DrawingToolType, string)[]
         {
-            (DrawingToolType.FreeDraw, "随意涂鸦"),
-            (DrawingToolType.Polyline, "折线"),
-            (DrawingToolType.TextAnnotation, "文本标注"),
+            (DrawingToolType.Graffiti, "随意涂鸦"),
+            (DrawingToolType.PathLine, "折线"),
+            (DrawingToolType.Text, "文本标注"),
             (DrawingToolType.Callout, "标注框"),
-            (DrawingToolType.UpArrow, "向上箭头"),
-            (DrawingToolType.DownArrow, "向下箭头"),
-            (DrawingToolType.MeasureTarget, "定量测量"),
-            (DrawingToolType.EqualPeriodVertical, "等周期垂线"),
-            (DrawingToolType.GannSquare, "江恩矩阵")
+            (DrawingToolType.ArrowMarkUp, "向上箭头"),
+            (DrawingToolType.ArrowMarkDown, "向下箭头"),
+            (DrawingToolType.TargetMeasureLine, "定量测量"),
+            (DrawingToolType.PeriodLine, "等周期垂线"),
+            (DrawingToolType.JiangEnAngleLine, "江恩矩阵")
         }),
         ("测量工具", new (DrawingToolType, string)[]
         {
-            (DrawingToolType.Ruler, "尺"),
+            (DrawingToolType.MeasurementTool, "尺"),
             (DrawingToolType.TimeRuler, "时间尺"),
             (DrawingToolType.AmplitudeRuler, "幅度尺"),
             (DrawingToolType.NewBoxLine, "新界高低线"),
-            (DrawingToolType.BullPnL, "多方盈亏"),
-            (DrawingToolType.BearPnL, "空方盈亏")
+            (DrawingToolType.BullProfitLine, "多方盈亏"),
+            (DrawingToolType.BearProfitLine, "空方盈亏")
         })
     ];
 
@@ -134,6 +134,6 @@ internal static class DrawingToolGroupCatalog
 
         // A type not listed in any group falls back to its enum member name, so it never returns
         // null.
-        return toolType == DrawingToolType.Ruler ? "测量工具" : toolType.ToString();
+        return toolType == DrawingToolType.MeasurementTool ? "测量工具" : toolType.ToString();
     }
 }

@@ -358,8 +358,8 @@ internal sealed class KeyPointPanel : UserControl
     {
         return _item.ToolType switch
         {
-            DrawingToolType.Horizontal or DrawingToolType.VerticalLine => false,
-            DrawingToolType.FiboTimeZones or DrawingToolType.FiboArcs
+            DrawingToolType.PeriodLine or DrawingToolType.VerticalLine => false,
+            DrawingToolType.FibPeriodLine or DrawingToolType.TimeRuler
                 => model.Index != 1,
             _ => true
         };

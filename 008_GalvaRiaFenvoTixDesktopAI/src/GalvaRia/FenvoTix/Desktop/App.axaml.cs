@@ -26,7 +26,6 @@ using GalvaRia.Business.Selection;
 using GalvaRia.Business.StockAnalysis;
 using GalvaRia.Business.StockConnect;
 using GalvaRia.Business.TradeLines;
-using GalvaRia.CompositeControl.Tools;
 using GalvaRia.Capabilities;
 using GalvaRia.Interface.AccountAnalysis;
 using GalvaRia.Interface.AI;
@@ -53,7 +52,6 @@ using GalvaRia.Interface.CloudWarn;
 using GalvaRia.QuoteCenter.Auth;
 using GalvaRia.Business.Update;
 using GalvaRia.Workspace.MiniAssist;
-using GalvaRia.Workspace.MiniAssist.Settings;
 using GalvaRia.Product;
 using GalvaRia.Product.Login;
 using GalvaRia.Product.Shell;
@@ -65,8 +63,6 @@ using GalvaRia.ServiceBase.Gms;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.FenvoTix.Desktop.MiniAssist;
 using GalvaRia.Model;
-using GalvaRia.Model.AI;
-using GalvaRia.Model.Chart;
 using GalvaRia.Model.Events.Instrument;
 using GalvaRia.Model.Events;
 using GalvaRia.Http.Proxy;
@@ -77,13 +73,11 @@ using GalvaRia.Logging;
 using GalvaRia.TradeCore;
 using GalvaRia.TradeCore.TradeLines;
 using GalvaRia.CompositeControl.Trade.Notification;
-using GalvaRia.TradeObject;
 using GalvaRia.TradeCenter.ConditionOrders;
 using GalvaRia.TradeCenter.Operate;
 using GalvaRia.TradeCenter.StopOrders;
 using GalvaRia.TradeCenter;
 using GalvaRia.Util;
-using GalvaRia.Util.Helpers;
 using GalvaRia.FenvoTix.Desktop.AI;
 using GalvaRia.FenvoTix.Desktop.Startup;
 using GalvaRia.UI;
@@ -649,7 +643,7 @@ public class App : Application
             services.AddSingleton<IUiThreadDispatchPort, GalvaRia.Product.AI.AvaloniaUiThreadDispatchPort>();
             services.AddSingleton<IMainContractResolverPort, MainContractResolverPort>();
             services.AddSingleton<ISecurityResolverPort, GalvaRia.Capabilities.Security.SecurityResolverPort>();
-            services.AddSingleton<IStudioSecuritySearchPort, GalvaRia.Capabilities.Security.StudioSecuritySearchPort>();
+            services.AddSingleton<IStudioSecuritySearchPort, GalvaRia.Capabilities.Studio.StudioSecuritySearchPort>();
             services.AddSingleton<IF10QueryPort, F10QueryPort>();
             services.AddSingleton<IFuturesMarketStructurePort, FuturesMarketStructurePort>();
             services.AddSingleton<IFuturesFundamentalPort, FuturesFundamentalPort>();
@@ -920,11 +914,11 @@ public class App : Application
             new GalvaRia.Ai.Runtime.HostControlHttpTransport(
                 async token => await CookieManager.ForceGetCookie().WaitAsync(token),
                 sp.GetRequiredService<GalvaRia.Ai.Runtime.HostControlHttpOptions>(),
-                onAuthorizationFailure: code => GalvaRia.Logging.LogHelper.Quote.LogError($"[HostControl.Http] {code}"),
+                diagnostics: code => GalvaRia.Logging.LogHelper.Quote.LogError($"[HostControl.Http] {code}"),
                 resolveProxy: ResolveDshCatalogProxy,
-                resolveRouteScope: uri => IsDshCatalogUrl(uri) ? "mall_catalog" : null,
-                resolveAddresses: global::GalvaRia.FenvoTix.Desktop.AI.Dsh.DshManagedDnsResolver.ResolveAsync,
-                onAuthorizationRejected: (uri, cookie) =>
+                describeOperation: uri => IsDshCatalogUrl(uri) ? "mall_catalog" : null,
+                resolveManaged: global::GalvaRia.FenvoTix.Desktop.AI.Dsh.DshManagedDnsResolver.ResolveAsync,
+                onUnauthorizedCookie: (uri, cookie) =>
                 {
                     // Only the HDP upload host and path prove that this exact
                     // WebView cookie x3 value is stale. Other AI callers already
@@ -953,15 +947,15 @@ public class App : Application
                             userId);
                 },
                 async token => await CookieManager.ForceGetCookie().WaitAsync(token),
-                onAuthorizationFailure: code => GalvaRia.Logging.LogHelper.Quote.LogError($"[HostControl.Cookie] {code}")));
+                diagnostics: code => GalvaRia.Logging.LogHelper.Quote.LogError($"[HostControl.Cookie] {code}")));
         services.AddSingleton<GalvaRia.Ai.Runtime.IHostControlSecretStore,
             global::GalvaRia.FenvoTix.Desktop.AI.Dsh.HostControlKeychainSecretStore>();
         services.AddSingleton(sp =>
             new global::GalvaRia.FenvoTix.Desktop.AI.Dsh.SuperCodeDatahubInvoker(
                 sp.GetRequiredService<global::GalvaRia.Business.AI.DefaultToolInvoker>(),
                 sp.GetRequiredService<GalvaRia.Ai.Runtime.DatahubTransport>(),
-                currentUserId: () => sp.GetRequiredService<IAuthenticationService>().UserId,
-                cookieProvider: async token => await CookieManager.ForceGetCookie().WaitAsync(token)));
+                currentAccount: () => sp.GetRequiredService<IAuthenticationService>().UserId,
+                getCookie: async token => await CookieManager.ForceGetCookie().WaitAsync(token)));
         services.AddSingleton(sp =>
             new global::GalvaRia.FenvoTix.Desktop.AI.Dsh.SuperCodeEquityResearchInvoker(
                 sp.GetRequiredService<global::GalvaRia.FenvoTix.Desktop.AI.Dsh.SuperCodeDatahubInvoker>(),
@@ -1356,7 +1350,7 @@ public class App : Application
             // An HDP socket registration cannot be inferred from pre-login GMS
             // global state. Treat authentication as required; signed-in identity
             // remains optional and must never prevent remote control.
-            GalvaRia.Model.Gms.GmsAuthSnapshot? gmsSnapshot = null;
+            GalvaRia.Interface.Auth.GmsAuthSnapshot? gmsSnapshot = null;
             var cookie = string.Empty;
             // Before sign-in, or without a GMS snapshot, the daemon still gets an update with a
             // null snapshot and an empty cookie. Registration does not wait for login.

@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.Logging;
 using GalvaRia.UI;
-using GalvaRia.UI.Themes;
 
 namespace GalvaRia.FenvoTix.Desktop;
 

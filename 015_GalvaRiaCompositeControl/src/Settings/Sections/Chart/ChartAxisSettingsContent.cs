@@ -32,24 +32,24 @@ internal sealed class ChartAxisSettingsContent : UserControl
     {
         _trendCoordCombo = CreateStyleComboBox(new ComboOption[]
         {
-            new ComboOption(TrendCoordType.Linear, "普通"),
-            new ComboOption(TrendCoordType.LimitUpDown, "涨跌停"),
-            new ComboOption(TrendCoordType.Preclose, "满占")
+            new ComboOption(TrendCoordType.Ordinary, "普通"),
+            new ComboOption(TrendCoordType.LimitUp, "涨跌停"),
+            new ComboOption(TrendCoordType.Full, "满占")
         });
 
         _klineCoordCombo = CreateStyleComboBox(new ComboOption[]
         {
-            new ComboOption(YAxisCoordinateType.Normal, "普通"),
-            new ComboOption(YAxisCoordinateType.Percentage, "百分比"),
+            new ComboOption(YAxisCoordinateType.Ordinary, "普通"),
+            new ComboOption(YAxisCoordinateType.Percent, "百分比"),
             new ComboOption(YAxisCoordinateType.Logarithmic, "对数")
         });
 
         _klineAxisPositionCombo = CreateStyleComboBox(new ComboOption[]
         {
-            new ComboOption(AxisPosition.Both, "双侧"),
+            new ComboOption(AxisPosition.DoubleSide, "双侧"),
             new ComboOption(AxisPosition.Left, "左侧"),
             new ComboOption(AxisPosition.Right, "右侧"),
-            new ComboOption(AxisPosition.None, "不显示")
+            new ComboOption(AxisPosition.Hide, "不显示")
         });
 
         _klineAxisFlippedSwitch = CreateSwitch();

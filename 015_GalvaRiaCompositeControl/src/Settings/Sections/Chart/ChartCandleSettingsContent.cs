@@ -44,13 +44,13 @@ internal sealed class ChartCandleSettingsContent : UserControl
         _candleTypeCombo = CreateStyleComboBox(
         [
             new ComboOption(CandleDisplayType.Candle, "普通K线图"),
-            new ComboOption(CandleDisplayType.SolidCandle, "实心K线图"),
-            new ComboOption(CandleDisplayType.OHLC, "美国线图"),
-            new ComboOption(CandleDisplayType.HollowCandle, "平均K线图"),
-            new ComboOption(CandleDisplayType.Renko, "宝塔线图"),
+            new ComboOption(CandleDisplayType.Solid, "实心K线图"),
+            new ComboOption(CandleDisplayType.American, "美国线图"),
+            new ComboOption(CandleDisplayType.Average, "平均K线图"),
+            new ComboOption(CandleDisplayType.Tower, "宝塔线图"),
             new ComboOption(CandleDisplayType.BaseLine, "基线图"),
-            new ComboOption(CandleDisplayType.Area, "面积图"),
-            new ComboOption(CandleDisplayType.Line, "线形图")
+            new ComboOption(CandleDisplayType.AreaMap, "面积图"),
+            new ComboOption(CandleDisplayType.CloseLine, "线形图")
         ]);
         _horizontalGridSwitch = CreateSwitch();
         _verticalGridSwitch = CreateSwitch();
@@ -207,14 +207,14 @@ internal sealed class ChartCandleSettingsContent : UserControl
                     // is shown disabled with no colour.
                     AppendBodyBorderWickRows(setting, enableBodyUp: false, includeWick: true);
                     break;
-                case CandleDisplayType.SolidCandle:
-                case CandleDisplayType.HollowCandle:
+                case CandleDisplayType.Solid:
+                case CandleDisplayType.Average:
                     AppendBodyBorderWickRows(setting, enableBodyUp: true, includeWick: true);
                     break;
-                case CandleDisplayType.Renko:
+                case CandleDisplayType.Tower:
                     AppendBodyBorderWickRows(setting, enableBodyUp: false, includeWick: false);
                     break;
-                case CandleDisplayType.OHLC:
+                case CandleDisplayType.American:
                     AppendStyleRow(CreateStyleColorPairRow(
                         "线条",
                         GetConfiguredStyleColor(setting.BorderUpColor, "Brush.DataRise"),
@@ -224,7 +224,7 @@ internal sealed class ChartCandleSettingsContent : UserControl
                         upLabel: "涨",
                         downLabel: "跌"));
                     break;
-                case CandleDisplayType.Area:
+                case CandleDisplayType.AreaMap:
                     AppendStyleRow(CreateStyleColorRow(
                         "线条",
                         GetConfiguredStyleColor(setting.LineColor, "Brush.DataTrendLine"),
@@ -234,7 +234,7 @@ internal sealed class ChartCandleSettingsContent : UserControl
                         GetConfiguredStyleColor(setting.AreaFillColor, "Brush.DataTrendLine"),
                         value => setting.AreaFillColor = value));
                     break;
-                case CandleDisplayType.Line:
+                case CandleDisplayType.CloseLine:
                     AppendStyleRow(CreateStyleColorRow(
                         "线条",
                         GetConfiguredStyleColor(setting.LineColor, "Brush.DataTrendLine"),
@@ -450,7 +450,7 @@ internal sealed class ChartCandleSettingsContent : UserControl
         ChartSettingsColorConverter.GetOpaqueColor(colorKeyOrHex);
 
     private static string? ApplyColorOpacity(string colorKeyOrHex, double opacity) =>
-        ChartSettingsColorConverter.ApplyColorOpacity(colorKeyOrHex, opacity, allowEmbeddedOpacity: true);
+        ChartSettingsColorConverter.ApplyColorOpacity(colorKeyOrHex, opacity, preserveOpaqueColorKey: true);
 
     private static string? GetConfiguredStyleColor(string? configuredColor, string defaultColor)
     {

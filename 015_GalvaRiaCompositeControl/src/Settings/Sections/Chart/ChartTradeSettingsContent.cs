@@ -28,7 +28,7 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Chart
         private readonly ITradeLineStyleService? _styles;
         private readonly ITradeLoginStateService? _login;
         private readonly FxStackPanel _body = new();
-        private readonly FxButton _resetButton = new() { Content = "恢复默认", Variant = GalvaRiaButtonVariant.Outline };
+        private readonly FxButton _resetButton = new() { Content = "恢复默认", Variant = GalvaRiaButtonVariant.Secondary };
         private readonly List<Control> _editors = [];
         private readonly Dictionary<TradeLineKind, FxSwitch> _toggles = [];
 
@@ -37,19 +37,19 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Chart
         /// </summary>
         private static readonly (TradeLineKind kind, string title)[] OrderLineItems =
         [
-            (TradeLineKind.Entrust, "委托价线"),
-            (TradeLineKind.Cost, "成本线"),
-            (TradeLineKind.BuyLong, "买多挂单线"),
-            (TradeLineKind.SellShort, "卖空挂单线"),
-            (TradeLineKind.Close, "平仓挂单线")
+            (TradeLineKind.OrderPreview, "委托价线"),
+            (TradeLineKind.PositionCost, "成本线"),
+            (TradeLineKind.BuyPending, "买多挂单线"),
+            (TradeLineKind.SellPending, "卖空挂单线"),
+            (TradeLineKind.ClosePending, "平仓挂单线")
         ];
 
         private static readonly (TradeLineKind kind, string title)[] StopAndConditionLineItems =
         [
             (TradeLineKind.TakeProfit, "止盈线"),
             (TradeLineKind.StopLoss, "止损线"),
-            (TradeLineKind.BuyLongCondition, "买多条件单线"),
-            (TradeLineKind.SellShortCondition, "卖空条件单线"),
+            (TradeLineKind.BuyCondition, "买多条件单线"),
+            (TradeLineKind.SellCondition, "卖空条件单线"),
             (TradeLineKind.CloseCondition, "平仓条件单线"),
             (TradeLineKind.ReverseCondition, "反手条件单线")
         ];

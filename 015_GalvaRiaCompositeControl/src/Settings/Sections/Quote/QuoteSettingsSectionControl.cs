@@ -39,9 +39,9 @@ internal sealed class QuoteSettingsSectionControl : UserControl
     /// </summary>
     private static readonly RiseFallModeOption[] RiseFallModeOptions =
     {
-        new(RiseFallModeType.SettlementPriceMode, "结算价计算"),
-        new(RiseFallModeType.ClosePriceMode, "收盘价计算"),
-        new(RiseFallModeType.OpenPriceMode, "开盘价计算")
+        new(RiseFallModeType.SettlementPrice, "结算价计算"),
+        new(RiseFallModeType.ClosingPrice, "收盘价计算"),
+        new(RiseFallModeType.OpenPrice, "开盘价计算")
     };
 
     private static readonly GridScrollModeOption[] GridScrollModeOptions =

@@ -394,7 +394,7 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Trade
             // stays null and the combo opens with nothing selected.
             var selected = Array.Find(items, option => option.Value == selectedValue);
             if (selected == null && !allowMiddlePrice)
-                selected = Array.Find(items, option => option.Value == OrderType.OT_Limit);
+                selected = Array.Find(items, option => option.Value == OrderType.Limit);
 
             var combo = CreateDefaultPriceComboBox(items, selected);
             combo.SelectionChanged += (_, _) =>
@@ -1042,7 +1042,7 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Trade
         protected static void ShowTradeErrorToast(string title, string detail)
         {
             Dispatcher.UIThread.Post(() =>
-                TradeToastWindow.Show(title, detail));
+                TradeToastWindow.Show(title, detail, false));
         }
     }
 }

@@ -204,8 +204,8 @@ internal sealed class TradeSettingsEditContext
 
         // Comparing serialized JSON gives value equality for collections and nested types, e.g.
         // two lists with the same items in the same order count as unchanged.
-        var leftJson = left.SerializeObjectByModelOrThrow();
-        var rightJson = right.SerializeObjectByModelOrThrow();
+        var leftJson = JsonHelper.SerializeObjectByModelOrThrow(left);
+        var rightJson = JsonHelper.SerializeObjectByModelOrThrow(right);
         return string.Equals(leftJson, rightJson, StringComparison.Ordinal);
     }
 }

@@ -27,8 +27,8 @@ internal sealed class TradeStopOrderSettingsContent : TradeSettingsContentBase
     /// </summary>
     private static readonly (LimitStopBasePrice Value, string Text)[] BasePriceOptions =
     {
-        (LimitStopBasePrice.FirstFilledPrice, "第一批成交价"),
-        (LimitStopBasePrice.OrderIssuedPrice, "开仓委托发出时对价"),
+        (LimitStopBasePrice.FirstTradePrice, "第一批成交价"),
+        (LimitStopBasePrice.CPTWhenOpen, "开仓委托发出时对价"),
     };
 
     private const double BasePriceSelectorWidth = 120d;
@@ -120,13 +120,13 @@ internal sealed class TradeStopOrderSettingsContent : TradeSettingsContentBase
         panel.Children.Add(CreateDefaultPriceComboRow(
             "止损/保本单委托价",
             Draft.StopOrder.LossOrderPriceType,
-            WithAutoSave<OrderType>(v => Draft.StopOrder.LossOrderPriceType = v)));
+            WithAutoSave((OrderType v) => Draft.StopOrder.LossOrderPriceType = v)));
 
         // 行 2：止盈单委托价
         panel.Children.Add(CreateDefaultPriceComboRow(
             "止盈单委托价",
             Draft.StopOrder.ProfitOrderPriceType,
-            WithAutoSave<OrderType>(v => Draft.StopOrder.ProfitOrderPriceType = v)));
+            WithAutoSave((OrderType v) => Draft.StopOrder.ProfitOrderPriceType = v)));
 
         // 行 3：有效期（持久化键 StopOrder.Validity）
         panel.Children.Add(CreateValidPeriodRow());

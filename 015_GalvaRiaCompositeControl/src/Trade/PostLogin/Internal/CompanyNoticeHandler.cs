@@ -40,7 +40,7 @@ internal static class CompanyNoticeHandler
             if (counter == null)
                 return;
 
-            string urlCompany = HttpEndpoints.Resolve(UrlType.COMPANY, counter.OutCompanyID ?? string.Empty);
+            string urlCompany = HttpEndpoints.Resolve(UrlType.UrlCompanyNotice, counter.OutCompanyID ?? string.Empty);
             if (string.IsNullOrEmpty(urlCompany))
                 return;
 

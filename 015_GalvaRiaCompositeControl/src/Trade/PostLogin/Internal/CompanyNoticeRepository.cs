@@ -44,7 +44,7 @@ internal static class CompanyNoticeRepository
         string filePath = GetFilePath(userAccount);
         try
         {
-            XmlFileHelper.SerializeToFile(filePath, info, keepCreationDate: true);
+            XmlFileHelper.SerializeToFile(filePath, info);
         }
         catch (Exception ex)
         {

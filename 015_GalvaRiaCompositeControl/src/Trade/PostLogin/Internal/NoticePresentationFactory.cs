@@ -64,8 +64,8 @@ internal static class NoticePresentationFactory
         var button = new FxButton
         {
             Content = text,
-            Variant = GalvaRiaButtonVariant.Outline,
-            Size = GalvaRiaControlSize.Md,
+            Variant = GalvaRiaButtonVariant.Secondary,
+            Size = GalvaRiaControlSize.Medium,
             MinWidth = 96,
             FontWeight = FontWeight.Normal,
             Height = 32,

@@ -47,7 +47,7 @@ internal static class NoticeRepository
         string filePath = GetFilePath();
         try
         {
-            XmlFileHelper.SerializeToFile(filePath, info, keepCreationDate: true);
+            XmlFileHelper.SerializeToFile(filePath, info);
         }
         catch (Exception ex)
         {

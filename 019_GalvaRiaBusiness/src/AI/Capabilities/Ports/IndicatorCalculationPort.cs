@@ -21,4 +21,7 @@ public sealed class IndicatorCalculationPort : IIndicatorCalculationPort
         var result = _indicatorCalculationService.Calculate(indicator, closes, highs, lows, parameters);
         return new IndicatorCalculationSnapshot(result.Indicator, result.Parameters, result.Summary, result.Values);
     }
+
+    public IndicatorSeriesSnapshot CalculateSeries(string indicator, IReadOnlyList<double?> closes, IReadOnlyList<double?> highs, IReadOnlyList<double?> lows, string parameters, IReadOnlyList<bool> validMask)
+        => _indicatorCalculationService.CalculateSeries(indicator, closes, highs, lows, parameters, validMask);
 }

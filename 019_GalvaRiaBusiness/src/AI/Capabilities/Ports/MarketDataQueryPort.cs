@@ -154,6 +154,113 @@ public sealed class MarketDataQueryPort : IMarketDataQueryPort
         return result;
     }
 
+    /// <summary>
+    /// Up to 500 daily bars ending at asOf, forward-adjusted or raw as requested. A bar without a
+    /// readable date is dropped and counted as invalid. A kept bar is valid for calculation only
+    /// when open, high, low and close are all positive and open and close lie within low..high; it
+    /// is complete when volume and amount are both present. The trading calendar is not checked,
+    /// so coverage is "unknown".
+    /// </summary>
+    public async Task<ResearchCandleSnapshot> GetResearchCandleSnapshotAsync(Security security, DateTimeOffset asOf, ResearchPriceAdjustment adjustment, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var fields = new List<QuoteField>(7)
+        {
+            QuoteFields.date_time,
+            QuoteFields.open,
+            QuoteFields.high,
+            QuoteFields.low,
+            QuoteFields.close,
+            QuoteFields.transaction_volume,
+            QuoteFields.transaction_amount
+        };
+        var reply = await _quoteDataCore.RequestCandleV2(
+            security,
+            PeriodParser.Parse("day"),
+            500,
+            asOf.ToString("yyyyMMdd", CultureInfo.InvariantCulture),
+            fields,
+            new RightArgs { Status = adjustment == ResearchPriceAdjustment.Forward ? RightStatus.Forward : RightStatus.Exclude }).ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
+
+        var bars = new List<ResearchBar>();
+        var invalidBarCount = 0;
+        foreach (var item in reply?.data ?? [])
+        {
+            var bar = ParseResearchBar(item);
+            if (bar == null)
+            {
+                invalidBarCount++;
+                continue;
+            }
+
+            bars.Add(bar);
+        }
+
+        var ordered = bars.OrderBy(bar => bar.Date, StringComparer.Ordinal).TakeLast(500).ToArray();
+        var canonicalSecurityId = security.ToString()!;
+        return new ResearchCandleSnapshot(
+            canonicalSecurityId,
+            EquityTechnicalFacts.ComputeMarketSnapshotId(canonicalSecurityId, asOf, adjustment, ordered),
+            asOf,
+            DateTimeOffset.Now,
+            adjustment,
+            "request_contract",
+            ordered,
+            Math.Min(invalidBarCount, 500),
+            "unknown",
+            "share",
+            "CNY");
+    }
+
+    private static ResearchBar? ParseResearchBar(Dictionary<QuoteField, FieldValue> item)
+    {
+        if (!DateTime.TryParseExact(ReadFieldString(item, QuoteFields.date_time), ["yyyyMMdd", "yyyy-MM-dd", "yyyyMMddHHmm"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+        {
+            return null;
+        }
+
+        double? Read(QuoteField field)
+        {
+            double value = ReadFieldDouble(item, field);
+            return double.IsFinite(value) ? value : null;
+        }
+
+        double? open = Read(QuoteFields.open);
+        double? high = Read(QuoteFields.high);
+        double? low = Read(QuoteFields.low);
+        double? close = Read(QuoteFields.close);
+        double? volume = Read(QuoteFields.transaction_volume);
+        double? amount = Read(QuoteFields.transaction_amount);
+        List<string> issues = [];
+        bool validPrices = open > 0 && high > 0 && low > 0 && close > 0
+            && low <= high && open >= low && open <= high && close >= low && close <= high;
+        if (!validPrices)
+        {
+            issues.Add("invalid_price");
+        }
+        if (volume is null)
+        {
+            issues.Add("missing_volume");
+        }
+        if (amount is null)
+        {
+            issues.Add("missing_amount");
+        }
+
+        return new ResearchBar(
+            date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            open,
+            high,
+            low,
+            close,
+            volume,
+            amount,
+            volume.HasValue && amount.HasValue,
+            validPrices,
+            issues);
+    }
+
     private static CandleBarSnapshot? ParseCandleBar(Dictionary<QuoteField, FieldValue> item)
     {
         // 收盘价是画蜡烛图（K 线图）的必要字段，缺失则跳过该 K 线

@@ -285,8 +285,8 @@ public sealed class CandleContextMenu
     /// <param name="submenu">坐标类型二级菜单构造器。</param>
     private void AddCoordinateTypeItems(FxContextMenuBuilder submenu)
     {
-        AddCoordinateTypeItem(submenu, "普通坐标", GalvaRia.Interface.Chart.YAxisCoordinateType.Normal);
-        AddCoordinateTypeItem(submenu, "百分比坐标", GalvaRia.Interface.Chart.YAxisCoordinateType.Percentage);
+        AddCoordinateTypeItem(submenu, "普通坐标", GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary);
+        AddCoordinateTypeItem(submenu, "百分比坐标", GalvaRia.Interface.Chart.YAxisCoordinateType.Percent);
         AddCoordinateTypeItem(submenu, "对数坐标", GalvaRia.Interface.Chart.YAxisCoordinateType.Logarithmic);
     }
 
