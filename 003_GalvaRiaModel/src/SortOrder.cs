@@ -8,6 +8,8 @@ namespace GalvaRia.Model
         /// <summary>升序（从小到大）</summary>
         Ascending = 0,
         /// <summary>降序（从大到小）</summary>
-        Descending = 1
+        Descending = 1,
+        /// <summary>不排序</summary>
+        None = 2
     }
 }

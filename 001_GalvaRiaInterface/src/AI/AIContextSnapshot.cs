@@ -21,4 +21,22 @@ public sealed class AIContextSnapshot
     /// Already-serialized JSON of widgets on screen; null when not gathered.
     /// </summary>
     public string? DisplayedWidgetsJson { get; set; }
+
+    public string SnapshotId { get; set; } = string.Empty;
+
+    public long Revision { get; set; }
+
+    /// <summary>
+    /// Unix milliseconds at which the snapshot was taken.
+    /// </summary>
+    public long ObservedAtMs { get; set; }
+
+    public string? CurrentPrimaryTab { get; set; }
+
+    public string? CurrentSecondaryTab { get; set; }
+
+    /// <summary>
+    /// Null when no security is current.
+    /// </summary>
+    public AIWorkspaceSecuritySnapshot? CurrentSecurity { get; set; }
 }

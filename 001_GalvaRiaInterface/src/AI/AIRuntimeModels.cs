@@ -48,6 +48,10 @@ public sealed class AICommandDescriptor
     public string OutputSchema { get; set; } = "{}";
 
     public IReadOnlyList<string> Examples { get; set; } = Array.Empty<string>();
+
+    public GalvaRia.Interface.Capabilities.CapabilityExposureKind ExposureKind { get; set; }
+
+    public bool RequiresExplicitSecurityTarget { get; set; }
 }
 
 /// <summary>

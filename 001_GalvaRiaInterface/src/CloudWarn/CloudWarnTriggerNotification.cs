@@ -23,4 +23,6 @@ public sealed record CloudWarnTriggerNotification
     public CloudWarnTriggerType TriggerType { get; init; }
 
     public string RawData { get; init; } = string.Empty;
+
+    public string NotificationId { get; init; } = string.Empty;
 }

@@ -96,6 +96,10 @@ namespace GalvaRia.Interface.SecurityPaintGrid
         /// <summary>
         /// 小窗口滚动菜单项
         /// </summary>
-        SmallWindowScrollMenuItem
+        SmallWindowScrollMenuItem,
+        /// <summary>
+        /// 空白处右键
+        /// </summary>
+        RButtonUpWhiteSpaceComponent
     }
 }

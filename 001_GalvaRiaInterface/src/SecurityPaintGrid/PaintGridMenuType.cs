@@ -28,4 +28,7 @@ public enum PaintGridMenuType
     TradeDiyArbitrage,
     GridScroll,
     HeaderSetting,
+    GoToQuotationPage,
+    CopyMenu,
+    FreeMenu,
 }

@@ -33,4 +33,12 @@ public enum CounterType
     FXFutures,
     Spread,
     AutomationLink,
+    Tongenju,
+    Commodity,
+    Financial,
+    FullyIntegrated,
+    TongLianHui,
+    XONE,
+    FEMAS,
+    XinYuan,
 }

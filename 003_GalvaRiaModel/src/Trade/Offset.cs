@@ -13,4 +13,5 @@ public enum Offset
     ForceClose,
     ForceOff,
     LocalForceClose,
+    CombPosition,
 }

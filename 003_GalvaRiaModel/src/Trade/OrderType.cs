@@ -16,4 +16,5 @@ public enum OrderType
     FV,
     Best,
     Simple,
+    UpDown,
 }
