@@ -265,7 +265,7 @@ internal sealed class FavoritePage : UserControl, IDisposable, ISecuritySelectio
             IsSupportOrderMenuItem = false,
             BoardType = Definitions.board_type.Board_shfe,
             SortField = QuoteFields.zero,
-            SortOrder = SortOrder.Not_Sort,
+            SortOrder = SortOrder.None,
             GridDisplayName = Blocks.my_recent.name,
             IsSupportColumnSet = true,
             IsSupportMarkSortMenuItem = true,

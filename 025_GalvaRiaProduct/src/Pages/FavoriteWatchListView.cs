@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
+using GalvaRia.Business.Layout;
 using GalvaRia.Business.SecurityGrid;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;

@@ -6,6 +6,7 @@ using GalvaRia.Business.Formatting;
 using GalvaRia.Business.Paths;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
+using GalvaRia.Model;
 using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.UI;
 using GalvaRia.Util;
