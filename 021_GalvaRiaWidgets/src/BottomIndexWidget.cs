@@ -702,7 +702,7 @@ namespace GalvaRia.Widgets
             if (_selectionDispatcher.Dispatch(
                     item,
                     item.Security,
-                    SecuritySelectionScopeKind.Market,
+                    SecuritySelectionScopeKind.Auto,
                     SecuritySelectionSource.UserInteraction))
             {
                 e.Handled = true;

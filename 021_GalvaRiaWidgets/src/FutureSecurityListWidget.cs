@@ -348,7 +348,7 @@ namespace GalvaRia.Widgets
             GalvaRiaAutomation.SetControl(_selectorBar, "行情来源选择", "切换自选、最近或外部合约来源",
                 AutomationControlType.Tab);
 
-            _rootGrid.AddChild(_selectorBar, 0, 0);
+            _rootGrid.AddElement(_selectorBar, 0, 0);
 
             _listView.VisibleRangeChanged += OnVisibleRangeChanged;
             _listView.ViewportWidthChanged += OnListViewportWidthChanged;
@@ -363,7 +363,7 @@ namespace GalvaRia.Widgets
             _listHost.Children.Add(_listView);
             _listHost.Children.Add(_statusHost);
 
-            _rootGrid.AddChild(_listHost, 0, 1);
+            _rootGrid.AddElement(_listHost, 0, 1);
 
             Content = _rootGrid;
         }
@@ -1079,7 +1079,7 @@ namespace GalvaRia.Widgets
             if (_securitySelectionDispatcher.Dispatch(
                     this,
                     security,
-                    SecuritySelectionScopeKind.List,
+                    SecuritySelectionScopeKind.Auto,
                     SecuritySelectionSource.UserInteraction))
             {
                 // Added to recent items only when some host handled the selection.
@@ -1839,7 +1839,7 @@ namespace GalvaRia.Widgets
             if (_securitySelectionDispatcher.Dispatch(
                     this,
                     security,
-                    SecuritySelectionScopeKind.List,
+                    SecuritySelectionScopeKind.Auto,
                     SecuritySelectionSource.InitialSelection))
             {
                 return;
@@ -1917,16 +1917,16 @@ namespace GalvaRia.Widgets
 
             _statusText.Text = result.Status switch
             {
-                WatchListQueryStatus.AccountUnavailable => "当前账号不可用，无法加载自选。",
-                WatchListQueryStatus.SourceFailed => "自选加载失败，请稍后重试。",
-                WatchListQueryStatus.DataError => "自选数据异常，请稍后重试。",
+                WatchListQueryStatus.MissingCredential => "当前账号不可用，无法加载自选。",
+                WatchListQueryStatus.TransportError => "自选加载失败，请稍后重试。",
+                WatchListQueryStatus.InvalidResponse => "自选数据异常，请稍后重试。",
                 _ => "自选加载失败。"
             };
 
             // The message is appended only for source and data errors. Account problems show the
             // fixed text.
             if (!string.IsNullOrWhiteSpace(result.ErrorMessage) &&
-                result.Status is WatchListQueryStatus.SourceFailed or WatchListQueryStatus.DataError)
+                result.Status is WatchListQueryStatus.TransportError or WatchListQueryStatus.InvalidResponse)
             {
                 _statusText.Text = _statusText.Text + Environment.NewLine + result.ErrorMessage;
             }
@@ -2290,7 +2290,7 @@ namespace GalvaRia.Widgets
                 SourceVerticalOffset = source == SecuritySelectionSource.UserInteraction
                     ? _listView.VerticalOffset
                     : null,
-                PreferredScope = SecuritySelectionScopeKind.List
+                PreferredScope = SecuritySelectionScopeKind.Auto
             };
         }
 
@@ -2626,7 +2626,7 @@ namespace GalvaRia.Widgets
             {
                 LogHelper.Quote.LogError($"[FutureSecurityListWidget] {nameof(ApplyExternalSnapshotAsync)} failed: {ex}");
                 result = WatchListQueryResult.Failure(
-                    WatchListQueryStatus.SourceFailed,
+                    WatchListQueryStatus.TransportError,
                     "列表加载失败");
             }
 
@@ -2648,7 +2648,7 @@ namespace GalvaRia.Widgets
             UpdateLoadStatus(result);
             if (!result.IsSuccess)
             {
-                if (load is not null && result.Status == WatchListQueryStatus.SourceFailed)
+                if (load is not null && result.Status == WatchListQueryStatus.TransportError)
                 {
                     load.Failed = true;
                     // Handles a route that recovered while this load was still running. The route

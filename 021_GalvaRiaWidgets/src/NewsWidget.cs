@@ -357,9 +357,9 @@ namespace GalvaRia.Widgets
             };
             // The list and the empty hint share row 1; UpdateStatus always makes exactly one of
             // them visible.
-            grid.AddChild(_statusHost, 0, 0);
-            grid.AddChild(_listBox, 0, 1);
-            grid.AddChild(_emptyHint, 0, 1);
+            grid.AddElement(_statusHost, 0, 0);
+            grid.AddElement(_listBox, 0, 1);
+            grid.AddElement(_emptyHint, 0, 1);
 
             var chrome = new FxBorder
             {
@@ -649,7 +649,7 @@ namespace GalvaRia.Widgets
                 };
                 publishTime.SetFontSizeKey(FontKeys.Smaller);
                 publishTime.SetForegroundKey("Brush.TextTertiary");
-                row.AddChild(publishTime, 1, 0);
+                row.AddElement(publishTime, 1, 0);
             }
 
             var outerBorder = new FxBorder

@@ -162,8 +162,8 @@ internal sealed class SecurityPaintGridWatchListWidget : Widget
         {
             RowDefinitions = new Avalonia.Controls.RowDefinitions("Auto,*")
         };
-        grid.AddChild(_sourceHeader, 0, 0);
-        grid.AddChild(_gridHost, 0, 1);
+        grid.AddElement(_sourceHeader, 0, 0);
+        grid.AddElement(_gridHost, 0, 1);
         return grid;
     }
 

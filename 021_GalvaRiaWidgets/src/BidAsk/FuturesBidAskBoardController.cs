@@ -325,7 +325,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
             fields,
             _visibleLevels,
             isPush,
-            isClosed: _marketSessionState == MarketSessionState.TradeOver);
+            isClosed: _marketSessionState == MarketSessionState.Closed);
     }
 
     /// <summary>
@@ -386,7 +386,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
 
             _marketSessionState = marketSessionState;
             // Only the move to closed republishes; other transitions just record the new state.
-            if(marketSessionState == MarketSessionState.TradeOver)
+            if(marketSessionState == MarketSessionState.Closed)
             {
                 snapshot = _snapshotBuilder.Build(
                     _security,

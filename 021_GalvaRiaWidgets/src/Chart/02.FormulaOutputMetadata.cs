@@ -43,7 +43,7 @@ internal readonly record struct FormulaOutputMetadata(
             if (!hasAssignment && !IsBareOutputName(name))
                 continue;
 
-            var drawType = IndicatorDrawType.Line;
+            var drawType = IndicatorDrawType.Curve;
             var showInTitle = true;
             var isDashed = false;
             if (hasAssignment)
@@ -59,7 +59,7 @@ internal readonly record struct FormulaOutputMetadata(
                 if (functionName.Equals("STICKLINE".AsSpan(), StringComparison.OrdinalIgnoreCase) ||
                     functionName.Equals("STICKLINE1".AsSpan(), StringComparison.OrdinalIgnoreCase))
                 {
-                    drawType = IndicatorDrawType.Stick;
+                    drawType = IndicatorDrawType.StickLine;
                 }
 
                 // Whatever follows the expression is the attribute list; with no comma there are
@@ -90,7 +90,7 @@ internal readonly record struct FormulaOutputMetadata(
         // Later attributes override earlier ones. Once NODRAW is set, stick and column styles are
         // ignored, but NOTEXT and dash styles still apply.
         if (attribute.Equals("NODRAW".AsSpan(), StringComparison.OrdinalIgnoreCase))
-            drawType = IndicatorDrawType.None;
+            drawType = IndicatorDrawType.NotDraw;
         else if (attribute.Equals("NOTEXT".AsSpan(), StringComparison.OrdinalIgnoreCase))
             showInTitle = false;
         else if (attribute.Equals("DOTLINE".AsSpan(), StringComparison.OrdinalIgnoreCase) ||
@@ -102,12 +102,12 @@ internal readonly record struct FormulaOutputMetadata(
         {
             isDashed = true;
         }
-        else if (drawType is not IndicatorDrawType.None)
+        else if (drawType is not IndicatorDrawType.NotDraw)
         {
             if (attribute.Equals("COLORSTICK".AsSpan(), StringComparison.OrdinalIgnoreCase))
                 drawType = IndicatorDrawType.ColorStick;
             else if (attribute.Equals("VOLSTICK".AsSpan(), StringComparison.OrdinalIgnoreCase))
-                drawType = IndicatorDrawType.VolumeStick;
+                drawType = IndicatorDrawType.VolStick;
             else if (attribute.Equals("COLUMN".AsSpan(), StringComparison.OrdinalIgnoreCase))
                 drawType = IndicatorDrawType.Column;
         }

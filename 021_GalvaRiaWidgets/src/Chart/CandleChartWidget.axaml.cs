@@ -46,6 +46,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using PeriodParser = GalvaRia.Model.PeriodParser;
 
 namespace GalvaRia.Widgets.Chart
 {
@@ -185,7 +186,7 @@ namespace GalvaRia.Widgets.Chart
         private double? _crosshairQuickWarnPrice;
 
         private Period _period = Periods.day;
-        private RightArgs _rightArgs = new RightArgs { Status = RightStatus.NonRights };
+        private RightArgs _rightArgs = new RightArgs { Status = RightStatus.Exclude };
         private IDisposable? _riseTypeSubscription;
         private IDisposable? _indicatorCloudSyncSubscription;
 
@@ -1715,7 +1716,7 @@ namespace GalvaRia.Widgets.Chart
             catch (Exception ex)
             {
                 LogHelper.Quote.LogError($"[CandleChartWidget] LoadRightAdjustmentState failed: {ex}");
-                return new RightArgs { Status = RightStatus.NonRights };
+                return new RightArgs { Status = RightStatus.Exclude };
             }
         }
 
@@ -1751,8 +1752,8 @@ namespace GalvaRia.Widgets.Chart
         {
             return status switch
             {
-                RightStatus.Front => AdjustmentType.Forward,
-                RightStatus.After => AdjustmentType.Backward,
+                RightStatus.Forward => AdjustmentType.Forward,
+                RightStatus.Backward => AdjustmentType.Backward,
                 _ => AdjustmentType.None,
             };
         }
@@ -5061,7 +5062,7 @@ namespace GalvaRia.Widgets.Chart
                     _trendPluginsSetupAction,
                     isLatestCandle,
                     GetLatestCandleDate(),
-                    eventArgs?.IsRightsOff ?? (_rightArgs.Status == RightStatus.NonRights));
+                    eventArgs?.IsRightsOff ?? (_rightArgs.Status == RightStatus.Exclude));
                 historyWindow.SetSpecialIndicatorFactory(_specialIndicatorFactory);
                 historyWindow.ShowDialog(parentWindow);
             }

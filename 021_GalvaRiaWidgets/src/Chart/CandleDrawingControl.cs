@@ -572,7 +572,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
     {
         AdjustmentType.Forward => RightStatus.Forward,
         AdjustmentType.Backward => RightStatus.Backward,
-        _ => RightStatus.None
+        _ => RightStatus.Exclude
     };
 
     /// <summary>
@@ -1235,9 +1235,9 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         // side. A sub-chart with a secondary Y axis shows both sides regardless, with the right
         // side using the secondary axis.
         bool showLeftMain = _dataSource.Count > 0 &&
-                            (axisPosition == AxisPosition.Left || axisPosition == AxisPosition.Left_Right);
+                            (axisPosition == AxisPosition.Left || axisPosition == AxisPosition.DoubleSide);
         bool showRightMain = _dataSource.Count > 0 &&
-                             (axisPosition == AxisPosition.Right || axisPosition == AxisPosition.Left_Right);
+                             (axisPosition == AxisPosition.Right || axisPosition == AxisPosition.DoubleSide);
         var axisLabelGridLines = showLeftMain || showRightMain
             ? GetMainAxisLabelGridLineInfos(mainGridLines)
             : Array.Empty<GridLineInfo>();
@@ -1283,13 +1283,13 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
     private bool ExpandAxisWidthForLabels()
     {
         var axisPosition = _yPriceAxis.Position;
-        bool showLeftMain = axisPosition == AxisPosition.Left || axisPosition == AxisPosition.Left_Right;
-        bool showRightMain = axisPosition == AxisPosition.Right || axisPosition == AxisPosition.Left_Right;
+        bool showLeftMain = axisPosition == AxisPosition.Left || axisPosition == AxisPosition.DoubleSide;
+        bool showRightMain = axisPosition == AxisPosition.Right || axisPosition == AxisPosition.DoubleSide;
         if (!showLeftMain && !showRightMain)
         {
-            // With no main price axis, AxisPosition.None uses NoneAxisWidth on both sides, and any
+            // With no main price axis, AxisPosition.Hide uses NoneAxisWidth on both sides, and any
             // other position uses 0.
-            double noAxisWidth = axisPosition == AxisPosition.None ? ChartHelpers.NoneAxisWidth : 0;
+            double noAxisWidth = axisPosition == AxisPosition.Hide ? ChartHelpers.NoneAxisWidth : 0;
             return ApplyAxisWidthsIfChanged(noAxisWidth, noAxisWidth);
         }
 

@@ -698,7 +698,7 @@ public abstract class ChartDrawingControlBase : Avalonia.Controls.Control, IInte
             {
                 Name = tl.Name,
                 ColorKey = tl.ColorKey,
-                DrawType = IndicatorDrawType.Line,
+                DrawType = IndicatorDrawType.Curve,
                 Values = tl.Values,
             });
             // Every plugin title line is reported as visible and drawn as a Line in the line list.

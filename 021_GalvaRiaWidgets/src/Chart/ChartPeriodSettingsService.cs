@@ -14,7 +14,7 @@ namespace GalvaRia.Widgets.Chart;
 
 public sealed class ChartPeriodSettingsService
 {
-    private static readonly string TenMinutePeriodKey = GalvaRia.Model.PeriodCodec.CreateCustomKey(GalvaRia.Model.PeriodTypes.Min, 10);
+    private static readonly string TenMinutePeriodKey = GalvaRia.Model.PeriodCodec.CreateCustomKey(GalvaRia.Model.PeriodTypes.Minute, 10);
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,

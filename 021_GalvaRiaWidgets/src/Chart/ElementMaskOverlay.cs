@@ -905,7 +905,7 @@ namespace GalvaRia.Widgets.Chart
         {
             // Both dock values go into the top-left info row, and a control already present is not
             // added again.
-            var container = dock == OverlayDock.Left ? _topLeftPanel : _topLeftPanel;
+            var container = dock == OverlayDock.TopLeft ? _topLeftPanel : _topLeftPanel;
             if (!container.Children.Contains(control))
             {
                 container.Children.Add(control);

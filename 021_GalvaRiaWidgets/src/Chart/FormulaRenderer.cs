@@ -354,7 +354,7 @@ public class FormulaRenderer
     {
         switch (line.DrawType)
         {
-            case IndicatorDrawType.Line:
+            case IndicatorDrawType.Curve:
                 DrawCurve(dc, line, visibleStart, visibleEnd, mapping, yAxis, plotArea, lineIndex);
                 break;
             case IndicatorDrawType.VolStick:
@@ -366,7 +366,7 @@ public class FormulaRenderer
             case IndicatorDrawType.Column:
                 DrawColumn(dc, line, visibleStart, visibleEnd, mapping, yAxis, plotArea, isLittle: false);
                 break;
-            case IndicatorDrawType.ColumnLittle:
+            case IndicatorDrawType.LittleColumn:
                 DrawColumn(dc, line, visibleStart, visibleEnd, mapping, yAxis, plotArea, isLittle: true);
                 break;
             case IndicatorDrawType.StickLine:
@@ -446,7 +446,7 @@ public class FormulaRenderer
     private static int GetTailStart(IndicatorDrawType drawType, int visibleStart, int historyEndExclusive)
     {
         // 折线尾段从历史段最后一点开始，使两段相连。
-        var tailStart = drawType == IndicatorDrawType.Line ? Math.Max(visibleStart, historyEndExclusive - 1) : historyEndExclusive;
+        var tailStart = drawType == IndicatorDrawType.Curve ? Math.Max(visibleStart, historyEndExclusive - 1) : historyEndExclusive;
         return tailStart;
     }
 

@@ -17,7 +17,7 @@ public class IndicatorLine
     public int SourceIndex { get; set; } = -1;
 
     /// <summary>绘制类型：Line/Histogram/ColorKLine/BaseLine 等</summary>
-    public IndicatorDrawType DrawType { get; set; } = IndicatorDrawType.Line;
+    public IndicatorDrawType DrawType { get; set; } = IndicatorDrawType.Curve;
 
     /// <summary>
     /// 颜色表达式文本。

@@ -148,7 +148,7 @@ public class IndicatorLineStyle
         ArgumentNullException.ThrowIfNull(result);
 
         var styles = result.Lines
-            .Where(l => l.DrawType == IndicatorDrawType.Line)
+            .Where(l => l.DrawType == IndicatorDrawType.Curve)
             .Select(line => new IndicatorLineStyle
             {
                 LineName = line.Name,

@@ -8,7 +8,7 @@ namespace GalvaRia.Widgets.Chart;
 internal static class IndicatorRenderVisibility
 {
     internal static bool IsLineVisible(IndicatorDrawType drawType)
-        => drawType != IndicatorDrawType.None;
+        => drawType != IndicatorDrawType.NotDraw;
 
     internal static bool TryGetSeriesDrawType(
         RenderIrSeriesState series,
@@ -18,7 +18,7 @@ internal static class IndicatorRenderVisibility
     {
         drawType = string.Equals(series.Kind, "plotbar", StringComparison.OrdinalIgnoreCase)
             ? IndicatorDrawType.PlotBar
-            : IndicatorDrawType.Line;
+            : IndicatorDrawType.Curve;
         // 名称以 __action_expr_ 开头的序列始终绘制，不受字段绘制类型与勾选状态影响。
         if (series.Title.StartsWith("__action_expr_", StringComparison.Ordinal))
         {
@@ -37,7 +37,7 @@ internal static class IndicatorRenderVisibility
             drawType = drawTypes[fieldIndex];
         }
 
-        return drawType != IndicatorDrawType.Hide
+        return drawType != IndicatorDrawType.NotDraw
                && IsLineVisible(drawType)
                && IsFieldSelected(fieldIndex, visibleFlags);
     }
@@ -51,7 +51,7 @@ internal static class IndicatorRenderVisibility
         // 与序列不同，无字段索引或越界的绘图默认显示，只有明确为 None/Hide 的字段才隐藏。
         return (fieldIndex < 0
                 || fieldIndex >= drawTypes.Count
-                || (IsLineVisible(drawTypes[fieldIndex]) && drawTypes[fieldIndex] != IndicatorDrawType.Hide))
+                || (IsLineVisible(drawTypes[fieldIndex]) && drawTypes[fieldIndex] != IndicatorDrawType.NotDraw))
                && IsFieldSelected(fieldIndex, visibleFlags);
     }
 

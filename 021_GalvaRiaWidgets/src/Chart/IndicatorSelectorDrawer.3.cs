@@ -22,6 +22,7 @@ using ScrollViewer = GalvaRia.UI.FxScrollViewer;
 using StackPanel = GalvaRia.UI.FxStackPanel;
 using TextBlock = GalvaRia.UI.FxTextBlock;
 using TextBox = GalvaRia.UI.FxTextBox;
+using static GalvaRia.UI.Themes;
 
 namespace GalvaRia.Widgets.Chart;
 

@@ -34,6 +34,7 @@ using Avalonia.Metadata;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Model;
 using GalvaRia.Model.Indicator;
+using static GalvaRia.UI.Themes;
 
 namespace GalvaRia.Widgets.Chart
 {

@@ -1,5 +1,6 @@
 using GalvaRia.Business;
 using GalvaRia.Util;
+using Authentication = GalvaRia.Business.Authentication;
 
 namespace GalvaRia.Widgets.Chart;
 

@@ -326,7 +326,7 @@ namespace GalvaRia.Widgets.Chart
                         // Stick-style lines show their value in the rise color and ignore line
                         // opacity, instead of using the line's own color.
                         var useRiseFallColor = line is not null &&
-                                               line.DrawType is IndicatorDrawType.STICKLINE or IndicatorDrawType.VOLSTICK;
+                                               line.DrawType is IndicatorDrawType.StickLine or IndicatorDrawType.VolStick;
                         var valueColorKey = useRiseFallColor ? "Brush.DataRise" : colorKey;
                         var lineGroup = new LineValueGroup(
                             ResolveLineDisplayName(lineName),

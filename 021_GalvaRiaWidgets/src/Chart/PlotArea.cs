@@ -309,13 +309,13 @@ public class PlotArea
         switch (position)
         {
             case AxisPosition.Left:
-            case AxisPosition.LeftAndRight:
+            case AxisPosition.DoubleSide:
                 width = axisWidth;
                 break;
 
             // With no axis on a side, the chrome insets still reserve space so content does not
             // touch the edge.
-            case AxisPosition.None:
+            case AxisPosition.Hide:
                 width = ChartHelpers.NoneAxisWidth;
                 break;
 
@@ -333,10 +333,10 @@ public class PlotArea
         switch (position)
         {
             case AxisPosition.Right:
-            case AxisPosition.LeftAndRight:
+            case AxisPosition.DoubleSide:
                 width = axisWidth;
                 break;
-            case AxisPosition.None:
+            case AxisPosition.Hide:
                 width = ChartHelpers.NoneAxisWidth;
                 break;
 

@@ -28,7 +28,7 @@ internal sealed partial class RenderIrRenderer
         double baseBarWidth = ResolveBarWidth(mapping);
         double barWidth = Math.Max(1d, item.DrawType == IndicatorDrawType.MOUNTAIN ? baseBarWidth * 0.5d : baseBarWidth);
         double zeroY = yAxis.PriceToY(0d) + plotArea.Top;
-        if (item.DrawType == IndicatorDrawType.COLORSTICK)
+        if (item.DrawType == IndicatorDrawType.ColorStick)
         {
             return DrawSeriesColorStickBars(dc, item, mapping, yAxis, plotArea, baseBarWidth, zeroY);
         }

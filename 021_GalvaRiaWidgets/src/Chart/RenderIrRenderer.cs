@@ -786,7 +786,7 @@ internal sealed partial class RenderIrRenderer
             if (historyCache is not null)
             {
                 var previousEnd = historySignature!.Value.End;
-                start = drawType == IndicatorDrawType.Line
+                start = drawType == IndicatorDrawType.Curve
                     ? Math.Max(start, previousEnd - 2)
                     : previousEnd;
             }
@@ -911,7 +911,7 @@ internal sealed partial class RenderIrRenderer
         {
             foreach (var item in seriesItems)
             {
-                if (item.DrawType == IndicatorDrawType.Line
+                if (item.DrawType == IndicatorDrawType.Curve
                     && DrawSeriesWithHistory(dc, item, mapping, yAxis, plotArea))
                 {
                     MarkSeriesRendered(item);

@@ -128,17 +128,17 @@ namespace GalvaRia.Widgets.Chart
             // to None.
             if (value.Contains(","))
             {
-                ret.Status = RightStatus.None;
+                ret.Status = RightStatus.Exclude;
                 // A value with a comma but nothing after it gives an empty second part and leaves
                 // IsVolumeExclude at its default; tmp[1] always exists once a comma is present.
                 string[] tmp = value.Split(',');
                 if (tmp[0] == "1")
                 {
-                    ret.Status = RightStatus.QFRight;
+                    ret.Status = RightStatus.Forward;
                 }
                 if (tmp[0] == "2")
                 {
-                    ret.Status = RightStatus.HFRight;
+                    ret.Status = RightStatus.Backward;
                 }
                 if (!string.IsNullOrEmpty(tmp[1]))
                 {
@@ -149,15 +149,15 @@ namespace GalvaRia.Widgets.Chart
                 }
                 return ret;
             }
-            ret.Status = RightStatus.None;
+            ret.Status = RightStatus.Exclude;
 
             if (value == "1")
             {
-                ret.Status = RightStatus.QFRight;
+                ret.Status = RightStatus.Forward;
             }
             if (value == "2")
             {
-                ret.Status = RightStatus.HFRight;
+                ret.Status = RightStatus.Backward;
             }
             return ret;
         }
@@ -171,15 +171,15 @@ namespace GalvaRia.Widgets.Chart
             // an unknown status writes an empty first part, read back as None.
             string fstr = "{0},{1}";
             string rightArgs = string.Empty;
-            if (opt.Status == RightStatus.None)
+            if (opt.Status == RightStatus.Exclude)
             {
                 rightArgs = "0";
             }
-            else if (opt.Status == RightStatus.QFRight)
+            else if (opt.Status == RightStatus.Forward)
             {
                 rightArgs = "1";
             }
-            else if (opt.Status == RightStatus.HFRight)
+            else if (opt.Status == RightStatus.Backward)
             {
                 rightArgs = "2";
             }

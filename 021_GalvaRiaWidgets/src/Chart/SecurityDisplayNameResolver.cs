@@ -31,7 +31,7 @@ internal static class SecurityDisplayNameResolver
         var timeStr = code.GetTimeStr();
         // Options show the variety name plus contract month; if no variety name is found, options
         // fall through to the same lookups as other products.
-        if (code.ProductClass == ProductClass.期权 && !string.IsNullOrWhiteSpace(varietyName))
+        if (code.ProductClass == ProductClass.Option && !string.IsNullOrWhiteSpace(varietyName))
         {
             return varietyName + timeStr;
         }

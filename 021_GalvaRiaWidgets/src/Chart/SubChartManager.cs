@@ -154,7 +154,7 @@ public class SubChartManager
             });
             // A line drawn as None is kept in Lines but marked hidden, so indices still match the
             // other lists.
-            visible.Add(tl.DrawType != IndicatorDrawType.None);
+            visible.Add(tl.DrawType != IndicatorDrawType.NotDraw);
             colorKeys.Add(tl.ColorKey);
             drawTypes.Add(tl.DrawType);
         }

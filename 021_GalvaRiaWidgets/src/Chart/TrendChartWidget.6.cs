@@ -407,8 +407,8 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
         }
 
         // With both axes shown, the button is placed against the right axis.
-        var useRightAxis = axisPosition is AxisPosition.Right or AxisPosition.Both;
-        var useLeftAxis = axisPosition is AxisPosition.Left or AxisPosition.Both;
+        var useRightAxis = axisPosition is AxisPosition.Right or AxisPosition.DoubleSide;
+        var useLeftAxis = axisPosition is AxisPosition.Left or AxisPosition.DoubleSide;
         if (!useRightAxis && !useLeftAxis)
         {
             HideCrosshairQuickWarnButton("axis-hidden");

@@ -344,7 +344,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
             normalizedTargetDate = daysMap.Count > 0 ? daysMap.Keys.Max() : null;
         }
 
-        LogHelper.Quote?.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 接收到目标日期: {targetDate?.ToShortDateString() ?? "空"}, 标准化后: {normalizedTargetDate?.ToShortDateString() ?? "空"}, 所有可用日期: {string.Join(", ", daysMap.Keys.Select(k => k.ToShortDateString()))}");
+        LogHelper.Quote.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 接收到目标日期: {targetDate?.ToShortDateString() ?? "空"}, 标准化后: {normalizedTargetDate?.ToShortDateString() ?? "空"}, 所有可用日期: {string.Join(", ", daysMap.Keys.Select(k => k.ToShortDateString()))}");
 
         var calculatedResults = new List<(DateTime Key, string IndicatorKey, FormulaResult? Result)>();
         var attemptedDates = new List<DateTime>();
@@ -354,11 +354,11 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         if (daysMap.TryGetValue(normalizedTargetDate!.Value, out var day) && day.Count > 0)
         {
             attemptedDates.Add(normalizedTargetDate!.Value);
-            LogHelper.Quote?.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 选中目标日期 {normalizedTargetDate!.Value:yyyy-MM-dd}, 数据点={day.Count}");
+            LogHelper.Quote.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 选中目标日期 {normalizedTargetDate!.Value:yyyy-MM-dd}, 数据点={day.Count}");
         }
         else
         {
-            LogHelper.Quote?.LogError($"[RecalculateIndicatorsForMultiDayAsync] 找不到目标日期: {normalizedTargetDate?.ToShortDateString() ?? "空"}");
+            LogHelper.Quote.LogError($"[RecalculateIndicatorsForMultiDayAsync] 找不到目标日期: {normalizedTargetDate?.ToShortDateString() ?? "空"}");
             return false;
         }
 
@@ -384,7 +384,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
             // rebuilt, so it is dropped and the caller gets false.
             if (result.Version != Interlocked.Read(ref _formulaCalculationVersion))
             {
-                LogHelper.Quote?.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 版本号已更改，跳过计算结果的应用");
+                LogHelper.Quote.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 版本号已更改，跳过计算结果的应用");
                 return false;
             }
 

@@ -472,7 +472,7 @@ namespace GalvaRia.Widgets.Chart
                 IndicatorName = indicatorName,
                 IsValid = true,
                 DataCount = values.Length,
-                LineFieldIsVisibleFlags = new[] { drawType != IndicatorDrawType.NoDraw },
+                LineFieldIsVisibleFlags = new[] { drawType != IndicatorDrawType.NotDraw },
                 LineColorKeys = new[] { colorKey },
                 LineFieldDrawTypes = new[] { drawType },
                 Lines = new List<IndicatorLine>
@@ -542,8 +542,8 @@ namespace GalvaRia.Widgets.Chart
             // ===== 主图Y轴 =====
             // 根据设置判断是否显示左Y轴和右Y轴
             AxisPosition yAxisPosition = _yPriceAxis.Position;
-            bool showLeftYAxis = yAxisPosition == AxisPosition.Left || yAxisPosition == AxisPosition.Both;
-            bool showRightYAxis = yAxisPosition == AxisPosition.Right || yAxisPosition == AxisPosition.Both;
+            bool showLeftYAxis = yAxisPosition == AxisPosition.Left || yAxisPosition == AxisPosition.DoubleSide;
+            bool showRightYAxis = yAxisPosition == AxisPosition.Right || yAxisPosition == AxisPosition.DoubleSide;
 
             double basePrice = GetMainTrendAxisBasePrice();
             // A valid base price gives colored grid lines around it, with prices on the left and

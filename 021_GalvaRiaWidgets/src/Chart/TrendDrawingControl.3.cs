@@ -29,8 +29,8 @@ namespace GalvaRia.Widgets.Chart
         private bool ExpandAxisWidthForLabels()
         {
             var position = _yPriceAxis.Position;
-            var showLeftAxis = position == AxisPosition.Left || position == AxisPosition.Both;
-            var showRightAxis = position == AxisPosition.Right || position == AxisPosition.Both;
+            var showLeftAxis = position == AxisPosition.Left || position == AxisPosition.DoubleSide;
+            var showRightAxis = position == AxisPosition.Right || position == AxisPosition.DoubleSide;
             var labelPadding = 4.0;
             var leftLabelWidth = 0.0;
             var rightLabelWidth = 0.0;

@@ -102,11 +102,11 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
         if (_crosshairPos.Y >= mainPlot.Top && _crosshairPos.Y <= mainPlot.Bottom)
         {
             var priceAtCursor = _yPriceAxis.YToPrice(_crosshairPos.Y - mainPlot.Top);
-            if (yAxisPosition == AxisPosition.Left || yAxisPosition == AxisPosition.Both)
+            if (yAxisPosition == AxisPosition.Left || yAxisPosition == AxisPosition.DoubleSide)
                 _crosshairRenderer.DrawPriceSliderLeft(dc, _crosshairPos.Y, priceAtCursor, _plotArea.LeftAxisArea,
                     _theme.PriceSliderBackground, _theme.PriceSliderForeground, _theme.Typeface, _theme.FontSize, _dataSource.Security);
             
-            if (yAxisPosition == AxisPosition.Right || yAxisPosition == AxisPosition.Both)
+            if (yAxisPosition == AxisPosition.Right || yAxisPosition == AxisPosition.DoubleSide)
             {
                 var trendBasePrice = GetMainTrendAxisBasePrice();
                 // The right axis shows a percentage only when a base price allows it. Otherwise it
@@ -136,10 +136,10 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
             var priceAtCursor = yAxis.YToPrice(_crosshairPos.Y - subPlot.Top);
             // A secondary axis forces sliders on both sides, whatever the axis position setting.
             // The count checks guard against missing axis areas.
-            if ((yAxisPosition == AxisPosition.Left || yAxisPosition == AxisPosition.Both || hasSecondary) && i < _plotArea.SubLeftAxisAreas.Count)
+            if ((yAxisPosition == AxisPosition.Left || yAxisPosition == AxisPosition.DoubleSide || hasSecondary) && i < _plotArea.SubLeftAxisAreas.Count)
                 _crosshairRenderer.DrawPriceSliderLeft(dc, _crosshairPos.Y, priceAtCursor, _plotArea.SubLeftAxisAreas[i],
                     _theme.PriceSliderBackground, _theme.PriceSliderForeground, _theme.Typeface, _theme.FontSize);
-            if ((yAxisPosition == AxisPosition.Right || yAxisPosition == AxisPosition.Both || hasSecondary) && i < _plotArea.SubRightAxisAreas.Count)
+            if ((yAxisPosition == AxisPosition.Right || yAxisPosition == AxisPosition.DoubleSide || hasSecondary) && i < _plotArea.SubRightAxisAreas.Count)
             {
                 // The right slider reads from the secondary axis when there is one, so its value
                 // can differ from the left slider.
@@ -172,7 +172,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
                 mainPlot.Top,
                 mainPlot.Width - axisWidth,
                 mainPlot.Height),
-            AxisPosition.Right or AxisPosition.Both => new Rect(
+            AxisPosition.Right or AxisPosition.DoubleSide => new Rect(
                 mainPlot.Left,
                 mainPlot.Top,
                 mainPlot.Width - axisWidth,

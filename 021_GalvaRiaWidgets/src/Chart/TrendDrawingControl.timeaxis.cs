@@ -114,13 +114,13 @@ public partial class TrendDrawingControl
     {
         switch (_trendCoordType)
         {
-            case GalvaRia.Interface.Chart.TrendCoordType.LimitUpCoord:
+            case GalvaRia.Interface.Chart.TrendCoordType.LimitUp:
                 ConfigurePriceAxisLimitUp(plotHeight, preClose);
                 break;
-            case GalvaRia.Interface.Chart.TrendCoordType.FullCoord:
+            case GalvaRia.Interface.Chart.TrendCoordType.Full:
                 ConfigurePriceAxisFull(items, plotHeight);
                 break;
-            case GalvaRia.Interface.Chart.TrendCoordType.TradingTimeCoord:
+            case GalvaRia.Interface.Chart.TrendCoordType.Ordinary:
             default:
                 ConfigurePriceAxisOrdinary(items, plotHeight, preClose);
                 break;

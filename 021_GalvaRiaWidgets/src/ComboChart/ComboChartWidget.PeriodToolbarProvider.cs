@@ -41,6 +41,7 @@ using GalvaRia.Util;
 using GalvaRia.Widgets.Chart.Controls;
 using GalvaRia.Widgets.FutureSecurityList;
 using Widget = GalvaRia.Business.Layout.Widget;
+using PeriodParser = GalvaRia.Model.PeriodParser;
 
 namespace GalvaRia.Widgets.ComboChart;
 

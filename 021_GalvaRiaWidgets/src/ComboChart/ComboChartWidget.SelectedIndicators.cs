@@ -42,6 +42,7 @@ using GalvaRia.Util;
 using GalvaRia.Widgets.Chart.Controls;
 using GalvaRia.Widgets.FutureSecurityList;
 using Widget = GalvaRia.Business.Layout.Widget;
+using Avalonia.Controls.Primitives;
 
 namespace GalvaRia.Widgets.ComboChart;
 

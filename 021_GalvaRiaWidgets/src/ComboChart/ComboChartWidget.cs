@@ -174,7 +174,7 @@ public sealed partial class ComboChartWidget : Widget
         new("1分", Periods.one_min),
         new("3分", Periods.three_min),
         new("5分", Periods.five_min),
-        new("10分", PeriodCodec.CreateCustomPeriod(PeriodTypes.minute, 10, "10分")),
+        new("10分", PeriodCodec.CreateCustomPeriod(PeriodTypes.Minute, 10, "10分")),
         new("15分", Periods.fifteen_min),
         new("30分", Periods.thirty_min),
         new("60分", Periods.sixty_min),

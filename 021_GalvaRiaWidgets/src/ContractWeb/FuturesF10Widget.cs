@@ -177,7 +177,7 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
                 cancellationToken:cancellationToken);
             // The reply is ignored if the check was cancelled or another security was chosen while
             // the request ran.
-            if(!result.IsSuccess || cancellationToken.IsCancellationRequested || target!=Security)
+            if(!result.IsSuccess || cancellationToken.IsCancellationRequested || target!=security)
                 return;
             using var document=JsonHelper.ParseDocument(result.GetString());
             var root=document.RootElement;

@@ -109,66 +109,66 @@ namespace GalvaRia.Widgets.FieldSettings
         public static readonly IFieldConfigProvider LeftList = new LeftListFieldConfigProvider();
 
         /// <summary>
-        /// Every OptionT provider passes board_type.OptionT last. Only the title, the second board
+        /// Every OptionT provider passes board_type.calloption_hq_type last. Only the title, the second board
         /// type and the keys differ between them.
         /// </summary>
         public static readonly IFieldConfigProvider OptionT =
             new OptionTFieldConfigProvider(
                 "当前表头",
-                board_type.OptionT,
+                board_type.calloption_hq_type,
                 OptionTDefaultKeys,
-                board_type.OptionT);
+                board_type.calloption_hq_type);
 
         public static readonly IFieldConfigProvider OptionTDefault =
             new OptionTFieldConfigProvider(
                 "默认表头",
-                board_type.OptionTDefault,
+                board_type.calloption_hq_default_type,
                 OptionTDefaultKeys,
-                board_type.OptionT);
+                board_type.calloption_hq_type);
 
         public static readonly IFieldConfigProvider OptionTMarket =
             new OptionTFieldConfigProvider(
                 "行情",
-                board_type.OptionTMarket,
+                board_type.calloption_hq_market_type,
                 OptionTMarketKeys,
-                board_type.OptionT);
+                board_type.calloption_hq_type);
 
         public static readonly IFieldConfigProvider OptionTTrade =
             new OptionTFieldConfigProvider(
                 "交易",
-                board_type.OptionTTrade,
+                board_type.calloption_hq_trade_type,
                 OptionTTradeKeys,
-                board_type.OptionT);
+                board_type.calloption_hq_type);
 
         public static readonly IFieldConfigProvider OptionTCustom =
             new OptionTFieldConfigProvider(
                 "自定义",
-                board_type.OptionTCustom,
+                board_type.calloption_hq_custom_type,
                 OptionTCustomKeys,
-                board_type.OptionT);
+                board_type.calloption_hq_type);
 
         public static readonly IFieldConfigProvider OptionTDerived =
             new OptionTFieldConfigProvider(
                 "衍生指标",
-                board_type.OptionTDerived,
+                board_type.calloption_hq_volatility_type,
                 OptionTDerivedKeys,
-                board_type.OptionT);
+                board_type.calloption_hq_type);
 
         /// <summary>
         /// For the market and watchlist tabs, the title and header name are equal. WatchListRecent
-        /// differs, using 默认表头 with board_type.HeardsDefault.
+        /// differs, using 默认表头 with board_type.default_type.
         /// </summary>
         public static readonly IFieldConfigProvider WatchListStock =
-            new GridHeaderFieldConfigProvider("自选", "自选", board_type.StockSelfSelect);
+            new GridHeaderFieldConfigProvider("自选", "自选", board_type.selfstock_type);
 
         public static readonly IFieldConfigProvider MarketFutures =
-            new GridHeaderFieldConfigProvider("期货", "期货", board_type.Futures);
+            new GridHeaderFieldConfigProvider("期货", "期货", board_type.futures_stock_type);
 
         public static readonly IFieldConfigProvider MarketStock =
-            new GridHeaderFieldConfigProvider("股票", "股票", board_type.Stock);
+            new GridHeaderFieldConfigProvider("股票", "股票", board_type.hsag_type);
 
         public static readonly IFieldConfigProvider MarketHongKongStock =
-            new GridHeaderFieldConfigProvider("港股", "港股", board_type.HkStock);
+            new GridHeaderFieldConfigProvider("港股", "港股", board_type.hk_stock_type);
 
         public static readonly IFieldConfigProvider MarketUsStock =
             new GridHeaderFieldConfigProvider("美股", "美股", board_type.UsStock);
@@ -177,16 +177,16 @@ namespace GalvaRia.Widgets.FieldSettings
             new GridHeaderFieldConfigProvider("英股", "英股", board_type.UkStock);
 
         public static readonly IFieldConfigProvider MarketSector =
-            new GridHeaderFieldConfigProvider("板块", "板块", board_type.Plate);
+            new GridHeaderFieldConfigProvider("板块", "板块", board_type.Industry_block_type);
 
         public static readonly IFieldConfigProvider MarketForex =
-            new GridHeaderFieldConfigProvider("外汇", "外汇", board_type.Forex);
+            new GridHeaderFieldConfigProvider("外汇", "外汇", board_type.foreign_exchange_type);
 
         public static readonly IFieldConfigProvider WatchListRecent =
             new GridHeaderFieldConfigProvider(
                 "最近浏览",
                 "默认表头",
-                board_type.HeardsDefault);
+                board_type.default_type);
 
         /// <summary>
         /// This order is the tab order. Inserting, removing or moving an entry shifts the later

@@ -179,8 +179,8 @@ namespace GalvaRia.Widgets.FutureSecurityList
 
         private static bool IsTransientWatchListFailure(WatchListQueryResult result)
         {
-            return result.Status == WatchListQueryStatus.NotLoggedIn
-                   || result.Status == WatchListQueryStatus.ResponseFailed;
+            return result.Status == WatchListQueryStatus.MissingCredential
+                   || result.Status == WatchListQueryStatus.InvalidResponse;
         }
 
         /// <summary>
@@ -508,7 +508,7 @@ namespace GalvaRia.Widgets.FutureSecurityList
                     var requestCount = sort.HasValue && begin == 0 ? 0 : ExternalBlockPageSize;
                     var pageSortArgs = new SortArgs(begin,
                                                     requestCount,
-                                                    sort?.Order ?? SortOrder.Unknown,
+                                                    sort?.Order ?? SortOrder.None,
                                                     sort?.Field ?? QuoteFields.full_code);
                     ISortedCollectionData response;
                     using (var routes = trackRoutes != null
@@ -591,7 +591,7 @@ namespace GalvaRia.Widgets.FutureSecurityList
                     _allSecurities.Clear();
                     ReplaceFilteredSecurities(Array.Empty<Security>());
                 }
-                return WatchListQueryResult.Failure(WatchListQueryStatus.ResponseFailed, "列表加载失败");
+                return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, "列表加载失败");
             }
         }
 
@@ -855,13 +855,13 @@ namespace GalvaRia.Widgets.FutureSecurityList
             {
                 // Every exception becomes ResponseFailed, which LoadAsync treats as transient for
                 // the JalsavanWatchList retry.
-                return WatchListQueryResult.Failure(WatchListQueryStatus.ResponseFailed, "列表加载失败");
+                return WatchListQueryResult.Failure(WatchListQueryStatus.InvalidResponse, "列表加载失败");
             }
         }
 
         private async Task<System.Collections.Generic.List<Security>> LoadBlockSecuritiesAsync(int blockId)
         {
-            var sortArgs = new SortArgs(start: 0, count: 0, order: SortOrder.Unknown, field: QuoteFields.full_code);
+            var sortArgs = new SortArgs(start: 0, count: 0, order: SortOrder.None, field: QuoteFields.full_code);
             var sorted = await _quoteDataCore.RequestSortedCollectionV2(blockId, sortArgs);
             // A null or empty response gives a new empty list, so callers never see null.
             return (sorted != null && sorted.securities?.Count > 0)

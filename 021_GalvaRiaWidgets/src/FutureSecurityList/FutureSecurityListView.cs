@@ -112,11 +112,11 @@ internal sealed class FutureSecurityListView : Grid
             ClipToBounds = true,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        GridExtension.AddChild(nameContainer, _tbkName, 0, 0);
-        GridExtension.AddChild(nameContainer, _settingsButton, 1, 0);
-        GridExtension.AddChild(_headerGrid, nameContainer, 0, 0);
-        GridExtension.AddChild(_headerGrid, _fieldHeaderGrid, 1, 0);
-        GridExtension.AddChild(_headerGrid, _tbkPrice, 2, 0);
+        GridExtension.AddElement(nameContainer, _tbkName, 0, 0);
+        GridExtension.AddElement(nameContainer, _settingsButton, 1, 0);
+        GridExtension.AddElement(_headerGrid, nameContainer, 0, 0);
+        GridExtension.AddElement(_headerGrid, _fieldHeaderGrid, 1, 0);
+        GridExtension.AddElement(_headerGrid, _tbkPrice, 2, 0);
 
         _headerHost = new FxBorder
         {
@@ -1163,7 +1163,7 @@ internal sealed class FutureSecurityListView : Grid
             _fieldHeaderGrid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(slot.Width)));
             var header = MakeHeaderText(slot.DisplayName, HorizontalAlignment.Center);
             header.TextTrimming = TextTrimming.CharacterEllipsis;
-            GridExtension.AddChild(_fieldHeaderGrid, header, _fieldHeaderGrid.ColumnDefinitions.Count - 1, 0);
+            GridExtension.AddElement(_fieldHeaderGrid, header, _fieldHeaderGrid.ColumnDefinitions.Count - 1, 0);
         }
         _headerFieldSlots = slots;
     }

@@ -179,13 +179,13 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
         };
 
         var tabRail = BuildTabRail();
-        mainGrid.AddChild(tabRail, 0, 0);
+        mainGrid.AddElement(tabRail, 0, 0);
 
         var rightGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
-        rightGrid.AddChild(BuildSectionTabHost(), 0, 0);
-        rightGrid.AddChild(BuildDesignerSurface(), 0, 1);
-        rightGrid.AddChild(BuildRootRow(), 0, 2);
-        mainGrid.AddChild(rightGrid, 2, 0);
+        rightGrid.AddElement(BuildSectionTabHost(), 0, 0);
+        rightGrid.AddElement(BuildDesignerSurface(), 0, 1);
+        rightGrid.AddElement(BuildRootRow(), 0, 2);
+        mainGrid.AddElement(rightGrid, 2, 0);
 
         var content = new Border { Child = mainGrid };
         content.SetPaddingMetrics(
@@ -287,8 +287,8 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
         );
 
         var content = new Grid { ColumnDefinitions = new ColumnDefinitions("16,*") };
-        content.AddChild(icon, 0, 0);
-        content.AddChild(label, 1, 0);
+        content.AddElement(icon, 0, 0);
+        content.AddElement(label, 1, 0);
 
         var container = new Border
         {
@@ -509,9 +509,9 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
         _panelDividerHost.Child = BuildPanelDivider();
         _visiblePanelHost.Child = BuildVisiblePanel();
 
-        grid.AddChild(_availablePanelHost, 0, 0);
-        grid.AddChild(_panelDividerHost, 2, 0);
-        grid.AddChild(_visiblePanelHost, 4, 0);
+        grid.AddElement(_availablePanelHost, 0, 0);
+        grid.AddElement(_panelDividerHost, 2, 0);
+        grid.AddElement(_visiblePanelHost, 4, 0);
         RefreshDesignerLayout();
         return grid;
     }
@@ -557,7 +557,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             RowDefinitions = new RowDefinitions("Auto,*"),
         };
 
-        layout.AddChild(BuildPanelHeaderBar(header), 0, 0);
+        layout.AddElement(BuildPanelHeaderBar(header), 0, 0);
 
         var contentHost = new Grid
         {
@@ -581,11 +581,11 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
         listLayer.Children.Add(listBox);
         listLayer.Children.Add(GetDragOverlay(listBox));
         listLayer.Children.Add(GetInsertIndicator(listBox));
-        contentHost.AddChild(listLayer, 0, 0);
+        contentHost.AddElement(listLayer, 0, 0);
 
         ConfigureListBox(listBox, source, isVisiblePanel);
 
-        layout.AddChild(contentHost, 0, 1);
+        layout.AddElement(contentHost, 0, 1);
         return layout;
     }
 
@@ -790,8 +790,8 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             ColumnSpacing = 6,
         };
-        content.AddChild(moveButtonControl, 0, 0);
-        content.AddChild(label, 1, 0);
+        content.AddElement(moveButtonControl, 0, 0);
+        content.AddElement(label, 1, 0);
         if (isVisiblePanel)
         {
             hoverActions = BuildVisibleFieldActions(item, out promoteButton);
@@ -852,9 +852,9 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             ColumnDefinitions = new ColumnDefinitions("*,Auto,*"),
             ColumnSpacing = ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.GapSm),
         };
-        content.AddChild(leftLine, 0, 0);
-        content.AddChild(label, 1, 0);
-        content.AddChild(rightLine, 2, 0);
+        content.AddElement(leftLine, 0, 0);
+        content.AddElement(label, 1, 0);
+        content.AddElement(rightLine, 2, 0);
 
         var block = new Border
         {
@@ -1211,8 +1211,8 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        rootGrid.AddChild(_restoreDefaultsButton, 0, 0);
-        rootGrid.AddChild(_frozenColumnCountHost, 2, 0);
+        rootGrid.AddElement(_restoreDefaultsButton, 0, 0);
+        rootGrid.AddElement(_frozenColumnCountHost, 2, 0);
 
         var content = new Border { Child = rootGrid };
         content.Padding = new Thickness(0, FooterTopPadding, 0, 0);
@@ -1991,7 +1991,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             {
                 ColumnDefinitions = new ColumnDefinitions("*")
             };
-            wrapper.AddChild(label, 0, 0);
+            wrapper.AddElement(label, 0, 0);
             Grid.SetColumn(actions, 0);
             if (actions is StackPanel panel)
             {

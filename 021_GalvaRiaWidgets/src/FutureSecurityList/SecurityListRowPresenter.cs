@@ -177,10 +177,10 @@ internal sealed partial class SecurityListRowPresenter
         _grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         // Name and code span into the star column, so their MaxWidth (see
         // UpdateIdentityTextWidths) is what bounds them, not column 0.
-        _grid.AddChild(identityGrid, column: 0, columnSpan: 2, row: 0, rowSpan: 1);
-        _grid.AddChild(_codeText, column: 0, columnSpan: 2, row: 1, rowSpan: 1);
-        _grid.AddChild(_centerHost, column: 1, columnSpan: 1, row: 0, rowSpan: 2);
-        _grid.AddChild(_rightHost, column: 2, columnSpan: 1, row: 0, rowSpan: 2);
+        _grid.AddElement(identityGrid, column: 0, columnSpan: 2, row: 0, rowSpan: 1);
+        _grid.AddElement(_codeText, column: 0, columnSpan: 2, row: 1, rowSpan: 1);
+        _grid.AddElement(_centerHost, column: 1, columnSpan: 1, row: 0, rowSpan: 2);
+        _grid.AddElement(_rightHost, column: 2, columnSpan: 1, row: 0, rowSpan: 2);
 
         // The root calls this back with its width before arranging, so narrow rows can resize the
         // edge columns from the real row width.
@@ -375,7 +375,7 @@ internal sealed partial class SecurityListRowPresenter
             // ApplyCenterFields skips trend fields too, so text indexes stay aligned.
             if (fieldSlot.IsTrend)
             {
-                _centerGrid.AddChild(_trendHost, column, 0);
+                _centerGrid.AddElement(_trendHost, column, 0);
                 continue;
             }
 
@@ -391,7 +391,7 @@ internal sealed partial class SecurityListRowPresenter
             // An empty key forces the first BindForegroundIfChanged call to bind the field's
             // brush.
             _centerBrushKeys.Add(string.Empty);
-            _centerGrid.AddChild(fieldHost, column, 0);
+            _centerGrid.AddElement(fieldHost, column, 0);
         }
 
         _centerLayoutSlots = [.. layout.FieldSlots];

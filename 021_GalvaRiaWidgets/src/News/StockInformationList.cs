@@ -209,8 +209,8 @@ internal sealed class StockInformationList : Widget, ISecuritySettable, ISecurit
 			Margin = new Thickness(8, 0)
 		};
 		footer.Children.Add(_status);
-		footer.AddChild(_more, 1, 0);
-		root.AddChild(footer, 0, 1);
+		footer.AddElement(_more, 1, 0);
+		root.AddElement(footer, 0, 1);
 		return root;
 	}
 
@@ -285,8 +285,8 @@ internal sealed class StockInformationList : Widget, ISecuritySettable, ISecurit
 		date.SetFontSizeKey(FontKeys.Smaller);
 		date.SetForegroundKey("Brush.TextTertiary");
 		grid.Children.Add(badge);
-		grid.AddChild(title, 1, 0);
-		grid.AddChild(date, 2, 0);
+		grid.AddElement(title, 1, 0);
+		grid.AddElement(date, 2, 0);
 		return grid;
 	}
 

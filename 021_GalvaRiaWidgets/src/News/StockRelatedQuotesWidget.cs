@@ -100,7 +100,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
         stockCard.Children.Add(_stocks);
         stockCard.Children.Add(_stockState);
         root.Children.Add(boardCard);
-        root.AddChild(stockCard, 1);
+        root.AddElement(stockCard, 1, 0);
         Content = root;
         UpdateBoardPresentation("请选择证券");
         UpdateStockPresentation("暂无关联板块成分股");
@@ -272,7 +272,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
                 0,
                 0,
                 QuoteFields.rise_percentage,
-                SortOrder.Desc).WaitAsync(token);
+                SortOrder.Descending).WaitAsync(token);
             token.ThrowIfCancellationRequested();
             if (_disposed || !_started)
             {
@@ -485,7 +485,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
                 {
                     SourceControl = this,
                     Security = target,
-                    PreferredScope = SecuritySelectionScopeKind.Directory,
+                    PreferredScope = SecuritySelectionScopeKind.Auto,
                     SelectionSource = SecuritySelectionSource.UserInteraction
                 }) == true)
         {

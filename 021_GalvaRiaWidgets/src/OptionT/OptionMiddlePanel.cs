@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using GalvaRia.UI;
+using Avalonia.Interactivity;
 
 namespace GalvaRia.Widgets.OptionT;
 

@@ -679,7 +679,7 @@ public sealed partial class OptionTBoard : UserControl
                 fields[GalvaRia.ServiceBase.MarketData.QuoteFields.option_exercise_price] = detail.ExecutePrice;
             if (!HasMeaningfulField(fields, GalvaRia.ServiceBase.MarketData.QuoteFields.option_callput_flag))
                 fields[GalvaRia.ServiceBase.MarketData.QuoteFields.option_callput_flag] =
-                    detail.OptionSide == OptionSide.CALL ? "C" : "P";
+                    detail.OptionSide == OptionSide.Call ? "C" : "P";
             // The expiry is injected only if neither an expire day nor an exercise day is present,
             // so an existing date is never overwritten.
             if (!HasMeaningfulField(fields, GalvaRia.ServiceBase.MarketData.QuoteFields.option_expire_day)

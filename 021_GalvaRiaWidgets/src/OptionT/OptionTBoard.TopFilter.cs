@@ -692,7 +692,7 @@ namespace GalvaRia.Widgets.OptionT
             {
                 SourceControl = panel,
                 Security = security,
-                PreferredScope = SecuritySelectionScopeKind.Page,
+                PreferredScope = SecuritySelectionScopeKind.MainPage,
                 SelectionSource = SecuritySelectionSource.UserInteraction,
                 PreferredContractPageWidgetKey = WidgetKeys.ComboChart
             });

@@ -91,7 +91,7 @@ namespace GalvaRia.Widgets.OptionT
                 _securitySelectionDispatcher.Dispatch(
                     this,
                     e.Security,
-                    SecuritySelectionScopeKind.Workspace,
+                    SecuritySelectionScopeKind.Auto,
                     SecuritySelectionSource.UserInteraction);
             }
             catch (Exception ex)

@@ -97,7 +97,7 @@ internal static class QuoteRangeCatalog
         // 3) 交易所 / 分品种（期货品种按 VarietyInfo.Market 分组，组内按名称排序）
         var industryByExchange = System.Linq.Enumerable.GroupBy(
             System.Linq.Enumerable.Where(VarietyManager.VarietyInfos.Values,
-                v => v is not null && v.ProductClass == ProductClass.Future),
+                v => v is not null && v.ProductClass == ProductClass.Futures),
             v => v.Market);
 
         // This fixes the display order. Futures on any exchange not listed here are left out of
@@ -108,7 +108,7 @@ internal static class QuoteRangeCatalog
             Exchange_F.DCE,
             Exchange_F.CZCE,
             Exchange_F.CFFEX,
-            Exchange_F.ShangNeng,
+            Exchange_F.INE,
             Exchange_F.GFEX
         };
 
@@ -266,7 +266,7 @@ internal static class QuoteRangeCatalog
         Exchange_F.DCE => "大商所",
         Exchange_F.CZCE => "郑商所",
         Exchange_F.CFFEX => "中金所",
-        Exchange_F.ShangNeng => "上能源",
+        Exchange_F.INE => "上能源",
         Exchange_F.GFEX => "广期所",
         _ => ex.ToString()
     };
@@ -275,7 +275,7 @@ internal static class QuoteRangeCatalog
     {
         // Shanghai energy is addressed by a block id, every other exchange by a market key. An
         // unmapped exchange gets BadMarket as its key.
-        var blockModel = exchange == Exchange_F.ShangNeng
+        var blockModel = exchange == Exchange_F.INE
             ? ServiceBase.MarketData.Blocks.ShanghaiEngery
             : default;
         if (blockModel is not null)
@@ -343,7 +343,7 @@ internal static class QuoteRangeCatalog
         displayName = null;
         if (blockId == ServiceBase.MarketData.Blocks.ShanghaiEngery.id)
         {
-            displayName = GetExchangeDisplayName(Exchange_F.ShangNeng);
+            displayName = GetExchangeDisplayName(Exchange_F.INE);
         }
         return displayName is not null;
     }

@@ -472,7 +472,7 @@ namespace GalvaRia.Widgets.QuoteRangeList
                         currentGrid.OutSetLocalSecurities(new List<Security>());
                     }
                     currentGrid.ReportSecuritiesResult(
-                        SecurityListResultState.LoadFailed);
+                        SecurityListResultState.Failed);
                 }
                 LogHelper.Quote.LogError(
                     $"QuoteRangeListWidget.LoadRangeAsync failed for range={range.Id}: {ex.Message}");

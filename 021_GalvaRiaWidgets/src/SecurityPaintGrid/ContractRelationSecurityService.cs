@@ -63,7 +63,7 @@ internal sealed class ContractRelationSecurityService(IQuoteDataCore quoteCore)
         }
 
         cancellationToken.ThrowIfCancellationRequested();
-        var quoteData = await quoteCore.RequestMarketSecurityListV2(security.Market, 0, 0, QuoteFields.full_code, SortOrder.Asc);
+        var quoteData = await quoteCore.RequestMarketSecurityListV2(security.Market, 0, 0, QuoteFields.full_code, SortOrder.Ascending);
         var securities = quoteData?.securities ?? [];
         // If the focus contract is not in its market's list, there is nothing to match it against.
         if (!securities.Contains(security))

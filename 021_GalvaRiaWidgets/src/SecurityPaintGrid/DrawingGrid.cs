@@ -280,7 +280,7 @@ public partial class DrawingGrid : Grid, IPaintGridContainer
                 resolvedName = string.Empty;
             }
 
-            var boardField = new QuoteField((uint)head.id, resolvedName, FieldDataType.String3, 1);
+            var boardField = new QuoteField((uint)head.id, resolvedName, FieldDataType.Text, 1);
 
             // 跳过重复字段，防止 Dictionary.Add 抛异常导致表头列丢失、后续数据错列
             if (_dataProvider.ColumnDefinitions.ContainsKey(boardField))

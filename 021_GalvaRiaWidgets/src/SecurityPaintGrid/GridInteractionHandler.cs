@@ -272,7 +272,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
             else if (IsPointInDrawingArea(point) && IsInteractiveDataRow(CalculateRowIndex(point)))
             {
-                SetCursorAndType(ArrowCursor, MouseSelectedType.Content);
+                SetCursorAndType(ArrowCursor, MouseSelectedType.Row);
             }
 
             var pointer = e.GetCurrentPoint(_owner);
@@ -297,7 +297,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 _dragOperation = MouseSelectedType.None;
             }
 
-            if (_selectedType == MouseSelectedType.Content)
+            if (_selectedType == MouseSelectedType.Row)
             {
                 _dataProvider.MouseEnterRowIndex = -1;
                 int selectedRowIndex = CalculateRowIndex(point);
@@ -339,7 +339,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 // any drag.
                 ApplyRowClickSelection(selectedRowIndex, isLeftButtonPressed, isRightButtonPressed, e.KeyModifiers);
             }
-            else if (_selectedType == MouseSelectedType.HeaderSortable && isLeftButtonPressed)
+            else if (_selectedType == MouseSelectedType.ColumnHeader && isLeftButtonPressed)
             {
                 _isFirstColumnOrderChange = true;
             }
@@ -405,24 +405,24 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
             // The finished event is raised only when the press actually crossed the drag threshold
             // on a splitter, not for a plain click on it.
-            if (_isDragging && _dragOperation == MouseSelectedType.HeaderResize)
+            if (_isDragging && _dragOperation == MouseSelectedType.ColumnSplitter)
             {
                 _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnWidthChangedFinished, null, null);
             }
 
             // A reorder is committed only after a real drag. A click on a row just clears the
             // pending source without repainting.
-            if (_isDragging && _dragOperation == MouseSelectedType.Content)
+            if (_isDragging && _dragOperation == MouseSelectedType.Row)
             {
                 TryCommitRowReorder();
                 ResetRowReorderIndicator(true);
             }
-            else if (_dragOperation == MouseSelectedType.Content)
+            else if (_dragOperation == MouseSelectedType.Row)
             {
                 ResetRowReorderIndicator(false);
             }
 
-            if (_selectedType == MouseSelectedType.HeaderSortable && _selectedField != null)
+            if (_selectedType == MouseSelectedType.ColumnHeader && _selectedField != null)
             {
                 // A visible drag indicator means the header press became a column move. That takes
                 // priority over sorting, and the column order event is raised even when no target
@@ -514,10 +514,10 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
             switch (_dragOperation)
             {
-                case MouseSelectedType.HeaderSortable:
+                case MouseSelectedType.ColumnHeader:
                     HandleColumnHeaderDrag(offset, point);
                     break;
-                case MouseSelectedType.Content:
+                case MouseSelectedType.Row:
                     if (_rowReorderSourceIndex >= 0 && _dataProvider.RowReorderEnabled)
                     {
                         HandleRowReorderDrag(point);
@@ -527,7 +527,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                         HandleRowSelectionDrag(rowIndex);
                     }
                     break;
-                case MouseSelectedType.HeaderResize:
+                case MouseSelectedType.ColumnSplitter:
                     HandleColumnSplitterDrag(offset);
                     break;
             }
@@ -862,13 +862,13 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
             else if (IsHeaderSortRestoreField(field))
             {
-                SetCursorAndType(HandCursor, MouseSelectedType.HeaderSortable);
+                SetCursorAndType(HandCursor, MouseSelectedType.ColumnHeader);
             }
             else if (field.FieldID != 0 && (canSort || _dataProvider.ColumnDraggable))
             {
                 // A hand cursor shows when the column sorts on click, and a move cursor when it
                 // can only be dragged.
-                SetCursorAndType(canSort ? HandCursor : ColumnMoveCursor, MouseSelectedType.HeaderSortable);
+                SetCursorAndType(canSort ? HandCursor : ColumnMoveCursor, MouseSelectedType.ColumnHeader);
                 _draggedHeadMiddlePointX = dragCenter;
             }
             else
@@ -931,7 +931,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             if (_dataProvider.ColumnWidthChangeable)
             {
-                SetCursorAndType(ColumnResizeCursor, MouseSelectedType.HeaderResize);
+                SetCursorAndType(ColumnResizeCursor, MouseSelectedType.ColumnSplitter);
                 SetColumnMinWidth(field);
             }
             else
@@ -952,7 +952,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     return;
                 }
 
-                _selectedType = MouseSelectedType.Content;
+                _selectedType = MouseSelectedType.Row;
                 if (_previousPointIsInHeader)
                 {
                     SetCursor(ArrowCursor);
@@ -1066,13 +1066,13 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             switch (_dragOperation)
             {
-                case MouseSelectedType.HeaderSortable:
+                case MouseSelectedType.ColumnHeader:
                     SetCursor(_dataProvider.ColumnDraggable ? ColumnMoveCursor : ArrowCursor);
                     break;
-                case MouseSelectedType.Content:
+                case MouseSelectedType.Row:
                     SetCursor(_rowReorderSourceIndex >= 0 && _dataProvider.RowReorderEnabled ? HandCursor : ArrowCursor);
                     break;
-                case MouseSelectedType.HeaderResize:
+                case MouseSelectedType.ColumnSplitter:
                     SetCursor(ColumnResizeCursor);
                     break;
                 default:

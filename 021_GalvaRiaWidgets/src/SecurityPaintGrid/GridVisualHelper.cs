@@ -314,7 +314,7 @@ internal sealed class GridVisualHelper
 
         // Right-aligned text ends padding plus the glyph reserve short of the visible edge, which
         // leaves room for the sort glyph.
-        var textLeft = alignment is ColumnAlignment.Right || (alignment == ColumnAlignment.Star && !IsLeftAlignedField(cellData.QuoteField))
+        var textLeft = alignment is ColumnAlignment.Right || (alignment == ColumnAlignment.Auto && !IsLeftAlignedField(cellData.QuoteField))
             ? visibleCell.Right - horizontalPadding - reservedWidth - textLayout.Width
             : visibleCell.Left + horizontalPadding;
 
@@ -560,7 +560,7 @@ internal sealed class GridVisualHelper
 
         return alignment switch
         {
-            ColumnAlignment.Star => IsLeftAlignedField(field) ? leftAlignedLocation : rightAlignedLocation,
+            ColumnAlignment.Auto => IsLeftAlignedField(field) ? leftAlignedLocation : rightAlignedLocation,
             ColumnAlignment.Right => rightAlignedLocation,
             _ => leftAlignedLocation
         };

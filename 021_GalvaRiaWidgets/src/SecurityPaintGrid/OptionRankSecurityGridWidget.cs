@@ -534,7 +534,7 @@ public class OptionRankSecurityGridWidget : SecurityPaintGridBaseWidget, IOption
                 markFilterApplied: true);
             ReportSecuritiesResult(filtered.Count == 0
                 ? SecurityListResultState.Empty
-                : SecurityListResultState.Success);
+                : SecurityListResultState.HasData);
             applyMs = uiStopwatch.ElapsedMilliseconds;
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
@@ -558,7 +558,7 @@ public class OptionRankSecurityGridWidget : SecurityPaintGridBaseWidget, IOption
                 // the provider's displayed list. Never restore the old range behind it.
                 SetDisplayedSecurities(DisplayedSecurities, false);
             }
-            ReportSecuritiesResult(SecurityListResultState.Failure);
+            ReportSecuritiesResult(SecurityListResultState.Failed);
         }
     }
 

@@ -906,7 +906,7 @@ public class OptionWatchSecurityGridWidget : SecurityPaintGridBaseWidget, IOptio
 
         }else  if (field.Equals(QuoteFields.TimeStamp))
         {
-            cellData.CellFormat = CellValueFormat.HHmmss;
+            cellData.CellFormat = CellValueFormat.DateTime;
 
         }
     }

@@ -92,7 +92,7 @@ sealed internal class OverseasContractGridWidget : ContractRelationGridWidgetBas
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
         BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.外盘交易,
         SortField = QuoteFields.security_name,
-        SortOrder = GalvaRia.Model.SortOrder.ASC,
+        SortOrder = GalvaRia.Model.SortOrder.Ascending,
         GridDisplayName = "外盘合约",
         DefaultFrozenColumnCount = 2,
     };

@@ -48,7 +48,7 @@ sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
 
         // Built only so the resolver can decide whether column 4 is a rise-percentage field.
         QuoteField riseField = new QuoteField((uint)columns[4].id, columns[4].name,
-            FieldDataType.FIELD_TYPE_DOUBLE_2POINT, 1);
+            FieldDataType.Floating, 1);
         if (!RiseFallReferenceResolver.IsRisePercentageField(riseField))
             return columns;
 
@@ -129,7 +129,7 @@ sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
         BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.相关品种,
         SortField = GalvaRia.ServiceBase.MarketData.QuoteFields.full_code,
-        SortOrder = GalvaRia.Model.SortOrder.ASC,
+        SortOrder = GalvaRia.Model.SortOrder.Ascending,
         GridDisplayName = "相关合约",
         DefaultFrozenColumnCount = 2,
     };

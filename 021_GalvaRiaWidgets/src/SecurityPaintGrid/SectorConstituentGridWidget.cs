@@ -92,7 +92,7 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
                 0,
                 0,
                 QuoteFields.rise_percentage,
-                SortOrder.DESC);
+                SortOrder.Descending);
         // The request takes no token, so cancellation is checked once it returns; a cancelled load
         // throws instead of returning rows.
         cancellationToken.ThrowIfCancellationRequested();
@@ -177,7 +177,7 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
         BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.板块指数,
         SortField = GalvaRia.ServiceBase.MarketData.QuoteFields.rise_percentage,
-        SortOrder = GalvaRia.Model.SortOrder.DESC,
+        SortOrder = GalvaRia.Model.SortOrder.Descending,
         GridDisplayName = "成分股",
         DefaultFrozenColumnCount = 1,
     };

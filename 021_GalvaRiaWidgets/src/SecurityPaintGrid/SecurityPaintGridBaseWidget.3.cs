@@ -161,7 +161,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 				// The double-clicked security is recorded as selected even when row activation is
 				// disabled.
 				_selectedFirstSecurity = cea.SelectedSecurity;
-				if (RowDoubleClickBehavior == GridRowActivateBehavior.Disabled)
+				if (RowDoubleClickBehavior == GridRowActivateBehavior.None)
 					return;
 				DispatchGoToQuotationPage(cea.SelectedSecurity);
 			}
@@ -194,16 +194,16 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 				_dataProvider.SortField = cea.SortField;
 				if (cea.IsChangeSortOrderType)
 				{
-					if (_dataProvider.SortOrderType == SortOrder.DESC)
-						_dataProvider.SortOrderType = SortOrder.ASC;
+					if (_dataProvider.SortOrderType == SortOrder.Descending)
+						_dataProvider.SortOrderType = SortOrder.Ascending;
 					else
-						_dataProvider.SortOrderType = SortOrder.DESC;
+						_dataProvider.SortOrderType = SortOrder.Descending;
 				}
 			}
 			else
 			{
 				_dataProvider.SortField = cea.SortField;
-				_dataProvider.SortOrderType = SortOrder.ASC;
+				_dataProvider.SortOrderType = SortOrder.Ascending;
 			}
 			UpdateRowReorderCapability();
 			
@@ -324,7 +324,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
     public virtual void CheckCastSecurity(Security security, GalvaRia.Interface.Selection.SecuritySelectionSource selectionSource = GalvaRia.Interface.Selection.SecuritySelectionSource.PageInternalSelection)
 	{
 		if (Security.IsNullOrBad(security) || !ShouldBroadcastSecuritySelection(selectionSource)) return;
-		_securitySelectionDispatcher?.Dispatch(this, security, GalvaRia.Interface.Selection.SecuritySelectionScopeKind.Grid, selectionSource);
+		_securitySelectionDispatcher?.Dispatch(this, security, GalvaRia.Interface.Selection.SecuritySelectionScopeKind.Auto, selectionSource);
 
 	}
 
@@ -492,7 +492,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
             }
             cellValue = cellValueTmp;
             cellFgBrushKey = ResolveSecurityCodeBrushKey(repliedSecurity);
-            cellDataModel.CellFormat = CellValueFormat.String;
+            cellDataModel.CellFormat = CellValueFormat.Text;
         }
         else if (field.Equals(QuoteFields.security_name))
         {
@@ -505,7 +505,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
             if (!needRefresh && !string.Equals(cellDataModel.SecurityNameNoteBadgeText, noteForeportQuote, StringComparison.Ordinal)) needRefresh = true;
             cellDataModel.SecurityNameNumberBadgeIndex = indexForeportQuote;
             cellDataModel.SecurityNameNoteBadgeText = noteForeportQuote;
-            cellDataModel.CellFormat = CellValueFormat.String;
+            cellDataModel.CellFormat = CellValueFormat.Text;
         }
         else if (field.Equals(QuoteFields.latest))
         {
@@ -526,7 +526,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
             cellDataModel.IsUnderLine = false;
             cellDataModel.ResetBackgroundTimer();
             cellValue = tmpValue;
-            cellDataModel.CellFormat = CellValueFormat.Price;
+            cellDataModel.CellFormat = CellValueFormat.Number;
         }
         else if (field.Equals(QuoteFields.ArbitrageExp))
         {
@@ -575,11 +575,11 @@ public partial class SecurityPaintGridBaseWidget : Widget,
                 // values set SourceData.
                 if (fieldValue.IsBad() || fieldValue.ValueAsString() == "--" || fieldValue.ValueAsString() == "")
                 {
-                    cellDataModel.CellFormat = CellValueFormat.String;
+                    cellDataModel.CellFormat = CellValueFormat.Text;
                 }
                 else if (def.m_format == FieldValueFormat.String || def.m_format == FieldValueFormat.DateTime)
                 {
-                    cellDataModel.CellFormat = CellValueFormat.String;
+                    cellDataModel.CellFormat = CellValueFormat.Text;
                 }
                 else
                 {
@@ -589,7 +589,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
             }
             else
             {
-                cellDataModel.CellFormat = CellValueFormat.String;
+                cellDataModel.CellFormat = CellValueFormat.Text;
             }
         }
 

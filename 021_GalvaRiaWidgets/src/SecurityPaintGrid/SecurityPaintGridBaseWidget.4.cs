@@ -249,7 +249,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
             _retrySecuritiesAfterRecovery = null;
             if (state == SecurityListResultState.UnsupportedRoute
-                || state == SecurityListResultState.RetryableFailure)
+                || state == SecurityListResultState.Failed)
             {
                 Dispatcher.UIThread.Post(() => RetryFailedSecurities(routes));
             }
@@ -261,7 +261,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             if (!IsCurrentSecuritiesRequest(routes)
                 || !CanRetrySecuritiesAfterRecovery()
                 || (SecuritiesResultState != SecurityListResultState.UnsupportedRoute
-                    && SecuritiesResultState != SecurityListResultState.RetryableFailure))
+                    && SecuritiesResultState != SecurityListResultState.Failed))
             {
                 return;
             }

@@ -670,11 +670,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 SourceControl = this,
                 Security = security,
-                PreferredScope = SecuritySelectionScopeKind.Individual,
+                PreferredScope = SecuritySelectionScopeKind.MainPage,
                 SelectionSource = SecuritySelectionSource.UserInteraction,
                 SourceBlock = sourceBlock,
                 SourceSort = sourceBlock == null || sourceSortField.IsBad ||
-                             (sourceSortField == QuoteFields.full_code && sourceSortOrder == SortOrder.Undefined)
+                             (sourceSortField == QuoteFields.full_code && sourceSortOrder == SortOrder.None)
                     ? null
                     : (sourceSortField, sourceSortOrder),
                 SourceSecurities = sourceBlock == null ? CreateQuotationNavigationSourceSnapshot() : null,

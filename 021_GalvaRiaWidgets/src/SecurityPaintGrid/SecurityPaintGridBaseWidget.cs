@@ -621,7 +621,7 @@ public partial class SecurityPaintGridBaseWidget : Widget, ISecurityGrid, ISecur
         Dispatcher.UIThread.VerifyAccess();
         // Repeated states are ignored, and Pending never overwrites Success.
         if (_isDisposing || SecuritiesResultState == state
-            || (state == SecurityListResultState.Pending && SecuritiesResultState == SecurityListResultState.Success))
+            || (state == SecurityListResultState.Pending && SecuritiesResultState == SecurityListResultState.HasData))
         {
             return;
         }
@@ -671,11 +671,11 @@ public partial class SecurityPaintGridBaseWidget : Widget, ISecurityGrid, ISecur
             SecuritiesSourceVersion++;
             ReportSecuritiesResult(_localSecurities.Count == 0
                 ? SecurityListResultState.Empty
-                : SecurityListResultState.Success);
+                : SecurityListResultState.HasData);
         }
         else if (value is { Count: > 0 })
         {
-            ReportSecuritiesResult(SecurityListResultState.Success);
+            ReportSecuritiesResult(SecurityListResultState.HasData);
         }
         SecuritiesStateChanged?.Invoke(this, EventArgs.Empty);
         RebuildMainMarketCache(value, _displayedMainMarkets);
@@ -799,7 +799,7 @@ public partial class SecurityPaintGridBaseWidget : Widget, ISecurityGrid, ISecur
 
         SecuritiesResultState = securities.Count == 0
             ? SecurityListResultState.Empty
-            : SecurityListResultState.Success;
+            : SecurityListResultState.HasData;
         SecuritiesStateChanged?.Invoke(this, EventArgs.Empty);
 
         if (securities.Count == 0)

@@ -84,9 +84,9 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     /// rebuild the rows.
     /// </summary>
     private string? _marketEventsSignature;
-    private readonly FxTextBlock _a50Value = Text("--", ThemeColorKeys.BrushTextSecondary);
-    private readonly FxTextBlock _turnoverValue = Text("--", ThemeColorKeys.BrushTextSecondary);
-    private readonly FxTextBlock _turnoverChange = Text("--", ThemeColorKeys.BrushTextSecondary);
+    private readonly FxTextBlock _a50Value = Text("--", BrushKeys.TextSecondary);
+    private readonly FxTextBlock _turnoverValue = Text("--", BrushKeys.TextSecondary);
+    private readonly FxTextBlock _turnoverChange = Text("--", BrushKeys.TextSecondary);
     /// <summary>
     /// The previous-day turnover is cached per server day. Its loaded date is set only when both
     /// exchanges return the same trade date.
@@ -96,11 +96,11 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     private double? _previousTurnover;
     private DateTime _calendarLoadedDate;
     private DailySignSnapshot? _dailySign;
-    private readonly FxTextBlock _calendarOutlook = Text("--", ThemeColorKeys.BrushTextSecondary);
-    private readonly FxTextBlock _calendarQuote = Text("--", ThemeColorKeys.BrushTextSecondary);
-    private readonly FxTextBlock _calendarAuthor = Text(string.Empty, ThemeColorKeys.BrushTextSecondary);
-    private readonly FxTextBlock _calendarGood = Text("宜：--", ThemeColorKeys.BrushTextPrimary);
-    private readonly FxTextBlock _calendarBad = Text("忌：--", ThemeColorKeys.BrushTextPrimary);
+    private readonly FxTextBlock _calendarOutlook = Text("--", BrushKeys.TextSecondary);
+    private readonly FxTextBlock _calendarQuote = Text("--", BrushKeys.TextSecondary);
+    private readonly FxTextBlock _calendarAuthor = Text(string.Empty, BrushKeys.TextSecondary);
+    private readonly FxTextBlock _calendarGood = Text("宜：--", BrushKeys.TextPrimary);
+    private readonly FxTextBlock _calendarBad = Text("忌：--", BrushKeys.TextPrimary);
 
     public MarketInfoWidget(string kind)
     {
@@ -120,9 +120,9 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
             Content = _rows,
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
         };
-        scroll.SetBackgroundKey(ThemeColorKeys.BrushTransparent);
+        scroll.SetBackgroundKey(BrushKeys.Transparent);
         Content = scroll;
-        this.SetBackgroundKey(ThemeColorKeys.BrushSurfaceSecondary);
+        this.SetBackgroundKey(BrushKeys.SurfaceSecondary);
         BuildRows();
         // IsEffectivelyVisible depends on every ancestor's IsVisible, so the handler listens on
         // self and all ancestors. The list lets detach and Dispose unsubscribe from exactly the
@@ -556,7 +556,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         // unsupported market shows the notice.
         if (!Security.IsNullOrBad(_security) && !SupportsFunds(_security))
         {
-            _rows.Children.Add(Text("当前市场暂不支持资金流向", ThemeColorKeys.BrushTextSecondary));
+            _rows.Children.Add(Text("当前市场暂不支持资金流向", BrushKeys.TextSecondary));
             return;
         }
         _rows.Spacing = 0;
@@ -565,13 +565,13 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         for (int index = 0; index < amountTitles.Length; index++)
         {
             var row = new FxGrid { ColumnDefinitions = new("*,Auto"), MinHeight = 20 };
-            row.Children.Add(Text(amountTitles[index], ThemeColorKeys.BrushTextPrimary));
-            var value = Text("--", ThemeColorKeys.BrushTextSecondary);
+            row.Children.Add(Text(amountTitles[index], BrushKeys.TextPrimary));
+            var value = Text("--", BrushKeys.TextSecondary);
             Grid.SetColumn(value, 1);
             row.Children.Add(value);
             // Inflow and outflow have fixed rise and fall colors. The net value (null key) is
             // colored by its sign.
-            _fundCells.Add((index, value, index switch { 0 => ThemeColorKeys.BrushDataRise, 1 => ThemeColorKeys.BrushDataFall, _ => null }));
+            _fundCells.Add((index, value, index switch { 0 => BrushKeys.DataRise, 1 => BrushKeys.DataFall, _ => null }));
             summary.Children.Add(row);
         }
         int columns = 0;
@@ -604,7 +604,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
             double? amount = amounts[item.Index];
             // The titles are in units of 10,000 yuan, so 12345678 becomes "1234.57".
             item.Value.Text = amount is { } number ? (number / 10000d).ToString("0.##", CultureInfo.InvariantCulture) : "--";
-            item.Value.SetForegroundKey(amount is { } colored ? item.ForegroundKey ?? (colored > 0 ? ThemeColorKeys.BrushDataRise : colored < 0 ? ThemeColorKeys.BrushDataFall : ThemeColorKeys.BrushTextPrimary) : ThemeColorKeys.BrushTextSecondary);
+            item.Value.SetForegroundKey(amount is { } colored ? item.ForegroundKey ?? (colored > 0 ? BrushKeys.DataRise : colored < 0 ? BrushKeys.DataFall : BrushKeys.TextPrimary) : BrushKeys.TextSecondary);
         }
     }
 
@@ -623,14 +623,14 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     private void BuildCalendar()
     {
         DateTime today = DateTimeService.ServerTime.Date;
-        var lunar = Text(LunarDate(today), ThemeColorKeys.BrushTextSecondary);
+        var lunar = Text(LunarDate(today), BrushKeys.TextSecondary);
         lunar.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
         lunar.Margin = new(0, 8, 0, 4);
         _rows.Children.Add(lunar);
-        var month = Text(today.ToString("yyyy年M月", CultureInfo.InvariantCulture), ThemeColorKeys.BrushTextSecondary);
+        var month = Text(today.ToString("yyyy年M月", CultureInfo.InvariantCulture), BrushKeys.TextSecondary);
         month.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
         _rows.Children.Add(month);
-        var day = Text(today.Day.ToString(CultureInfo.InvariantCulture), ThemeColorKeys.BrushTextPrimary);
+        var day = Text(today.Day.ToString(CultureInfo.InvariantCulture), BrushKeys.TextPrimary);
         day.SetFontSizeKey(FontKeys.Biggest);
         day.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension(LineHeightKeys.Height36));
         day.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
@@ -663,8 +663,8 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     {
         _calendarOutlook.Text = string.IsNullOrWhiteSpace(daily?.Outlook) ? "--" : daily.Outlook;
         // Only the exact outlook strings get rise or fall colors. Anything else stays secondary.
-        _calendarOutlook.SetForegroundKey(daily?.Outlook == "看涨" ? ThemeColorKeys.BrushDataRise
-            : daily?.Outlook == "看跌" ? ThemeColorKeys.BrushDataFall : ThemeColorKeys.BrushTextSecondary);
+        _calendarOutlook.SetForegroundKey(daily?.Outlook == "看涨" ? BrushKeys.DataRise
+            : daily?.Outlook == "看跌" ? BrushKeys.DataFall : BrushKeys.TextSecondary);
         // 名句 ——作者 拆成正文 + 落款
         string quote = string.IsNullOrWhiteSpace(daily?.Quote) ? "--" : daily.Quote;
         // The split is at the last "——" and needs text before it. "ABC——XYZ" gives body "ABC" and
@@ -673,8 +673,8 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         _calendarQuote.Text = dash > 0 ? quote[..dash] : quote;
         _calendarAuthor.Text = dash > 0 ? quote[dash..] : string.Empty;
         _calendarAuthor.IsVisible = dash > 0;
-        ApplyCalendarSign(_calendarGood, "宜", daily?.Good, ThemeColorKeys.BrushDataRise);
-        ApplyCalendarSign(_calendarBad, "忌", daily?.Bad, ThemeColorKeys.BrushDataFall);
+        ApplyCalendarSign(_calendarGood, "宜", daily?.Good, BrushKeys.DataRise);
+        ApplyCalendarSign(_calendarBad, "忌", daily?.Bad, BrushKeys.DataFall);
     }
 
     private static void ApplyCalendarSign(FxTextBlock target, string sign, string? content, string colorKey)
@@ -717,7 +717,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     private void BuildIndexOverview()
     {
         _a50Value.Text = "--"; _turnoverValue.Text = "--"; _turnoverChange.Text = "--";
-        var a50 = ValueRow("富时A50期指连续：", _a50Value, FontKeys.Smaller, ThemeColorKeys.BrushTextPrimary);
+        var a50 = ValueRow("富时A50期指连续：", _a50Value, FontKeys.Smaller, BrushKeys.TextPrimary);
         a50.MinHeight = 20;
         _rows.Children.Add(a50);
         // The turnover blocks are reused across builds, so they are detached from the previous
@@ -725,7 +725,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         if (_turnoverValue.Parent is Panel turnoverParent) turnoverParent.Children.Remove(_turnoverValue);
         if (_turnoverChange.Parent is Panel changeParent) changeParent.Children.Remove(_turnoverChange);
         var turnover = new FxWrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, MinHeight = 20 };
-        var turnoverItems = new[] { Text("市场成交总额：", ThemeColorKeys.BrushTextPrimary), _turnoverValue, Text("较上一日：", ThemeColorKeys.BrushTextPrimary), _turnoverChange };
+        var turnoverItems = new[] { Text("市场成交总额：", BrushKeys.TextPrimary), _turnoverValue, Text("较上一日：", BrushKeys.TextPrimary), _turnoverChange };
         foreach (var item in turnoverItems) { item.SetFontSizeKey(FontKeys.Smaller); item.TextWrapping = Avalonia.Media.TextWrapping.NoWrap; }
         // Each label stays in one panel with its value, so the wrap panel breaks only between the
         // two pairs.
@@ -744,7 +744,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         // The value block may be reused, so it is detached from any earlier row.
         if (value.Parent is Panel oldParent) oldParent.Children.Remove(value);
         var row = new FxGrid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 4, MinHeight = 22 };
-        var label = Text(title, labelBrushKey ?? ThemeColorKeys.BrushTextSecondary);
+        var label = Text(title, labelBrushKey ?? BrushKeys.TextSecondary);
         if (fontSizeKey is not null)
         {
             label.SetFontSizeKey(fontSizeKey);
@@ -770,7 +770,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         // The total needs both exchanges. A single side is not shown as the total.
         double? total = shanghai is not null && shenzhen is not null ? shanghai.Value + shenzhen.Value : null;
         _turnoverValue.Text = total is { } amount ? FormatMarketTurnover(amount) : "--";
-        _turnoverValue.SetForegroundKey(shanghai is not null && shenzhen is not null ? ThemeColorKeys.BrushLink : ThemeColorKeys.BrushTextSecondary);
+        _turnoverValue.SetForegroundKey(shanghai is not null && shenzhen is not null ? BrushKeys.Link : BrushKeys.TextSecondary);
         DateTime today = DateTimeService.ServerTime.Date;
         // The history is fetched once per server day. When the trade dates mismatch or the data is
         // missing, the day is not marked loaded and the next refresh retries.
@@ -795,7 +795,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         // example, 8000亿 against 9000亿 shows -1000亿.
         double? change = total is not null && _previousTurnover is not null ? total.Value - _previousTurnover.Value : null;
         _turnoverChange.Text = change is { } value ? FormatMarketTurnover(value, signed: true) : "--";
-        _turnoverChange.SetForegroundKey(change is > 0 ? ThemeColorKeys.BrushDataRise : change is < 0 ? ThemeColorKeys.BrushDataFall : ThemeColorKeys.BrushTextSecondary);
+        _turnoverChange.SetForegroundKey(change is > 0 ? BrushKeys.DataRise : change is < 0 ? BrushKeys.DataFall : BrushKeys.TextSecondary);
         ToolTip.SetTip(_turnoverChange, _previousTurnover is not null ? $"沪深今日累计成交额减 {_previousTurnoverTradeDate:yyyy-MM-dd} 全天成交额" : "上一交易日成交额暂不可用");
     }
 
@@ -887,7 +887,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     {
         var header = CreateMarketEventsGrid();
         header.Margin = new(0, 0, 0, 4);
-        header.Children.Add(Text("日期", ThemeColorKeys.BrushTextSecondary));
+        header.Children.Add(Text("日期", BrushKeys.TextSecondary));
         DateTime today = DateTimeService.ServerTime.Date;
         // Following today moves the picker to the new day when the layout is rebuilt after a
         // rollover.
@@ -914,7 +914,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
                 _marketEventsSignature = null;
                 _eventRows.Children.Clear();
                 _marketEventCells.Clear();
-                _eventRows.Children.Add(Text("正在加载", ThemeColorKeys.BrushTextSecondary));
+                _eventRows.Children.Add(Text("正在加载", BrushKeys.TextSecondary));
             }
             else if (!followToday)
             {
@@ -929,7 +929,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         _eventRows.Children.Clear();
         _marketEventCells.Clear();
         _marketEventsSignature = null;
-        _eventRows.Children.Add(Text("当前暂无数据", ThemeColorKeys.BrushTextSecondary));
+        _eventRows.Children.Add(Text("当前暂无数据", BrushKeys.TextSecondary));
         _rows.Children.Add(_eventRows);
     }
 
@@ -945,16 +945,16 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         foreach (MarketChangeItem item in items)
         {
             var row = CreateMarketEventsGrid();
-            var time = Text(item.Time.ToString("HH:mm", CultureInfo.InvariantCulture), ThemeColorKeys.BrushTextSecondary); time.SetFontSizeKey(FontKeys.Smaller); time.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
+            var time = Text(item.Time.ToString("HH:mm", CultureInfo.InvariantCulture), BrushKeys.TextSecondary); time.SetFontSizeKey(FontKeys.Smaller); time.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
             row.Children.Add(time);
             var content = new FxStackPanel { Spacing = 4 };
-            var title = Text(item.Title, ThemeColorKeys.BrushTextSecondary); title.SetFontSizeKey(FontKeys.Smaller);
+            var title = Text(item.Title, BrushKeys.TextSecondary); title.SetFontSizeKey(FontKeys.Smaller);
             content.Children.Add(title);
             if (item.Sector is { } sector)
             {
                 // A sector with neither an instrument nor a rise shows only its name.
                 Control sectorControl = sector.Instrument == null && sector.RisePercentage is null
-                    ? Text(sector.Name, ThemeColorKeys.BrushTextSecondary)
+                    ? Text(sector.Name, BrushKeys.TextSecondary)
                     : CreateMarketEventQuoteRow(sector.Name, sector.Instrument, sector.RisePercentage);
                 content.Children.Add(sectorControl);
             }
@@ -980,7 +980,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
             row.Children.Add(content);
             _eventRows.Children.Add(row);
         }
-        if (_eventRows.Children.Count == 0) _eventRows.Children.Add(Text("当前暂无数据", ThemeColorKeys.BrushTextSecondary));
+        if (_eventRows.Children.Count == 0) _eventRows.Children.Add(Text("当前暂无数据", BrushKeys.TextSecondary));
     }
 
     private static string MarketEventsSignature(IEnumerable<MarketChangeItem> items)
@@ -998,7 +998,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
 
     private Control CreateMarketEventQuoteRow(string name, Security? security, double? eventRise)
     {
-        var rise = Text(string.Empty, ThemeColorKeys.BrushTextSecondary);
+        var rise = Text(string.Empty, BrushKeys.TextSecondary);
         var cell = new MarketEventQuoteCell(rise, eventRise);
         MarketEventQuote quote = default;
         if (security != null)
@@ -1026,7 +1026,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
             ? FieldTextConverter.Convert(security, QuoteFields.latest, new() { [QuoteFields.latest] = price }, FieldValueFormat.DisplayNoGrouping)
             : string.Empty;
         cell.Text.Text = string.IsNullOrEmpty(latest) ? riseText : latest + "  " + riseText;
-        string brush = rise is { } value ? MarketChangeRiseBrush(value) : ThemeColorKeys.BrushTextSecondary;
+        string brush = rise is { } value ? MarketChangeRiseBrush(value) : BrushKeys.TextSecondary;
         if (cell.BrushKey == brush) return;
         cell.BrushKey = brush;
         cell.Text.SetForegroundKey(brush);
@@ -1041,13 +1041,13 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     }, FieldValueFormat.IndicatorTwoDecimals);
 
     private static string MarketChangeRiseBrush(double rise) =>
-        rise > 0 ? ThemeColorKeys.BrushDataRise : rise < 0 ? ThemeColorKeys.BrushDataFall : ThemeColorKeys.BrushTextPrimary;
+        rise > 0 ? BrushKeys.DataRise : rise < 0 ? BrushKeys.DataFall : BrushKeys.TextPrimary;
 
     private readonly record struct MarketEventQuote(double? Latest, double? Rise);
 
     private sealed record MarketEventQuoteCell(FxTextBlock Text, double? EventRise)
     {
-        public string BrushKey { get; set; } = ThemeColorKeys.BrushTextSecondary;
+        public string BrushKey { get; set; } = BrushKeys.TextSecondary;
     }
 
     private async Task OpenMarketChangeStockAsync(MarketChangeStock stock, Control source)
@@ -1066,7 +1066,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
             // meantime.
             if (_disposed || instrument is null || !source.IsAttachedToVisualTree()) return;
             ServiceLocator.GetService<ISecuritySelectionDispatcher>().Dispatch(
-                source, instrument, SecuritySelectionScopeKind.StandardStock,
+                source, instrument, SecuritySelectionScopeKind.Auto,
                 SecuritySelectionSource.UserInteraction);
         }
         catch (Exception ex)

@@ -644,7 +644,7 @@ public class HistoryTrendWindow : GalvaRiaWindow
                 BuildHistoricalBaselineRequestFields(),
                 new RightArgs
                 {
-                    Status = RightStatus.none,
+                    Status = RightStatus.Exclude,
                     IsVolumeExclude = false
                 });
 

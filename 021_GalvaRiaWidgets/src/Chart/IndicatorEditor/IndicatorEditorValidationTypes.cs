@@ -30,7 +30,7 @@ internal readonly record struct IndicatorEditorPreviewRunResult(
     bool Succeeded,
     bool Canceled,
     string? ErrorMessage,
-    string? LineStyles);
+    string? LineStyles = null);
 
 /// <summary>
 /// 指标编辑器保存前的试算执行计划

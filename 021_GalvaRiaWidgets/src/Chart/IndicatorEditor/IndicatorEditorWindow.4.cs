@@ -33,7 +33,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        previewLayout.SetBackgroundKey(ColorKeys.SurfaceSecondary);
+        previewLayout.SetBackgroundKey(BrushKeys.SurfaceSecondary);
 
         var header = new FxTextBlock
         {
@@ -42,7 +42,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             TextWrapping = TextWrapping.NoWrap
         };
         header.SetFontSizeKey(FontKeys.Smallest);
-        header.SetForegroundKey(ColorKeys.TextTertiary);
+        header.SetForegroundKey(BrushKeys.TextTertiary);
         header.SetMarginMetrics(ComponentMetricKeys.PaddingXs, ComponentMetricKeys.MarginNone, ComponentMetricKeys.PaddingXs, ComponentMetricKeys.MarginNone);
         Grid.SetColumnSpan(header, 3);
         Grid.SetRow(header, 0);
@@ -70,7 +70,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                 VerticalAlignment = VerticalAlignment.Center
             };
             textBlock.SetFontSizeKey(FontKeys.Smallest);
-            textBlock.SetForegroundKey(ColorKeys.TextTertiary);
+            textBlock.SetForegroundKey(BrushKeys.TextTertiary);
             formulaList.Children.Add(textBlock);
         }
         Grid.SetColumn(formulaList, 0);
@@ -82,7 +82,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        divider.SetBackgroundKey(ColorKeys.Border12);
+        divider.SetBackgroundKey(BrushKeys.Border12);
         Grid.SetColumn(divider, 1);
         Grid.SetRow(divider, 1);
         previewLayout.Children.Add(divider);
@@ -102,7 +102,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         {
             var textBlock = new FxTextBlock { Text = propertyName, TextWrapping = TextWrapping.NoWrap, VerticalAlignment = VerticalAlignment.Center };
             textBlock.SetFontSizeKey(FontKeys.Smallest);
-            textBlock.SetForegroundKey(ColorKeys.TextTertiary);
+            textBlock.SetForegroundKey(BrushKeys.TextTertiary);
             propertyList.Children.Add(textBlock);
         }
         Grid.SetColumn(propertyList, 2);
@@ -131,7 +131,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             IsEnabled = true
         };
         action.SetFontSizeKey(FontKeys.Small);
-        action.SetForegroundKey(ColorKeys.TextPrimary);
+        action.SetForegroundKey(BrushKeys.TextPrimary);
         if (onClick is not null)
         {
             action.Click += (_, _) => onClick();
@@ -165,7 +165,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             Cursor = onClick is null ? new Cursor(StandardCursorType.Arrow) : new Cursor(StandardCursorType.Hand)
         };
         card.SetBackgroundKey(DocumentTabAddNormalBackgroundBrushKey);
-        card.SetBorderBrushKey(ColorKeys.Border12);
+        card.SetBorderBrushKey(BrushKeys.Border12);
         card.SetBorderThicknessMetric(ComponentMetricKeys.BorderSm);
         card.SetCornerRadiusMetric(ComponentMetricKeys.RadiusLg);
         card.ClipToBounds = true;
@@ -215,7 +215,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         // stays different from the card when the pointer leaves.
         previewLayout.SetBackgroundKey(isHovered
             ? DocumentTabActionHoverBackgroundBrushKey
-            : ColorKeys.SurfaceSecondary);
+            : BrushKeys.SurfaceSecondary);
     }
 
     /// <summary>
@@ -285,7 +285,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             VerticalAlignment = VerticalAlignment.Stretch
         };
         divider.BorderThickness = new Thickness(1, 0, 0, 0);
-        divider.SetBorderBrushKey(ColorKeys.Border12);
+        divider.SetBorderBrushKey(BrushKeys.Border12);
         Grid.SetColumn(divider, 1);
         workspace.Children.Add(divider);
 
@@ -317,7 +317,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         ResetEditorStatus();
         if (model is null)
         {
-            ShowStatus("目录中已找到该指标，但当前运行时尚未加载其公式模型；本页暂以只读占位展示。", ColorKeys.StatusWarning100);
+            ShowStatus("目录中已找到该指标，但当前运行时尚未加载其公式模型；本页暂以只读占位展示。", BrushKeys.StatusWarning100);
         }
 
         UpdateToolbarState();
@@ -333,7 +333,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             VerticalAlignment = VerticalAlignment.Stretch,
             ClipToBounds = true
         };
-        preview.SetBackgroundKey(ColorKeys.SurfaceSecondary);
+        preview.SetBackgroundKey(BrushKeys.SurfaceSecondary);
 
         var header = new FxGrid
         {
@@ -341,12 +341,12 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        header.SetBackgroundKey(ColorKeys.SurfaceSecondary);
+        header.SetBackgroundKey(BrushKeys.SurfaceSecondary);
 
         var title = CreateMetadataLabel("测试结果");
         title.FontWeight = FontWeight.Medium;
         title.SetFontSizeKey(FontKeys.Big);
-        title.SetForegroundKey(ColorKeys.TextPrimary);
+        title.SetForegroundKey(BrushKeys.TextPrimary);
         title.Margin = new Thickness(4, 0, 0, 0);
         header.Children.Add(title);
         Grid.SetRow(header, 0);
@@ -367,7 +367,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         };
         ToolTip.SetTip(closeButton, "关闭效果图");
         closeButton.SetBackgroundKey(DocumentTabAddNormalBackgroundBrushKey);
-        closeButton.SetBorderBrushKey(ColorKeys.Border04);
+        closeButton.SetBorderBrushKey(BrushKeys.Border04);
         closeButton.SetBorderThicknessMetric(ComponentMetricKeys.BorderXs);
         closeButton.Click += OnIndicatorPreviewCloseButtonClick;
         _previewCloseButton = closeButton;
@@ -386,8 +386,8 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             IsVisible = false,
             ZIndex = 20
         };
-        _previewLayer.SetBackgroundKey(ColorKeys.SurfaceSecondary);
-        _previewLayer.SetBorderBrushKey(ColorKeys.Border04);
+        _previewLayer.SetBackgroundKey(BrushKeys.SurfaceSecondary);
+        _previewLayer.SetBorderBrushKey(BrushKeys.Border04);
         _previewLayer.BorderThickness = new Thickness(1);
         _previewLayer.CornerRadius = new CornerRadius(8, 8, 0, 0);
 

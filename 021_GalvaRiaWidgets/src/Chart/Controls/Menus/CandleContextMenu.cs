@@ -313,10 +313,10 @@ public sealed class CandleContextMenu
     /// <param name="submenu">纵坐标轴二级菜单构造器。</param>
     private void AddVerticalAxisItems(FxContextMenuBuilder submenu)
     {
-        AddVerticalAxisItem(submenu, "双侧", GalvaRia.Interface.Chart.AxisPosition.Both);
+        AddVerticalAxisItem(submenu, "双侧", GalvaRia.Interface.Chart.AxisPosition.DoubleSide);
         AddVerticalAxisItem(submenu, "左侧", GalvaRia.Interface.Chart.AxisPosition.Left);
         AddVerticalAxisItem(submenu, "右侧", GalvaRia.Interface.Chart.AxisPosition.Right);
-        AddVerticalAxisItem(submenu, "不显示", GalvaRia.Interface.Chart.AxisPosition.None);
+        AddVerticalAxisItem(submenu, "不显示", GalvaRia.Interface.Chart.AxisPosition.Hide);
     }
 
     /// <summary>

@@ -99,8 +99,8 @@ public sealed class TrendContextMenu
     /// <param name="submenu">分时坐标切换二级菜单构造器。</param>
     private void AddTrendCoordItems(FxContextMenuBuilder submenu)
     {
-        AddTrendCoordItem(submenu, "普通坐标", TrendCoordType.Normal);
-        AddTrendCoordItem(submenu, "涨跌停坐标", TrendCoordType.LimitUpDown);
+        AddTrendCoordItem(submenu, "普通坐标", TrendCoordType.Ordinary);
+        AddTrendCoordItem(submenu, "涨跌停坐标", TrendCoordType.LimitUp);
         AddTrendCoordItem(submenu, "满占坐标", TrendCoordType.OccupancyRate);
     }
 

@@ -486,10 +486,10 @@ internal sealed class CandleCommodityDataManager : ICandleCommodityIndicatorData
         // Example: a one-week period maps to 7; any other over-day period falls through to -1.
         return period.PeriodType switch
         {
-            PeriodTypes.OneDay => 5,
+            PeriodTypes.Day => 5,
             PeriodTypes.ThreeDay => 6,
-            PeriodTypes.OneWeek => 7,
-            PeriodTypes.OneMonth => 8,
+            PeriodTypes.Week => 7,
+            PeriodTypes.Month => 8,
             PeriodTypes.HalfOneYear => 9,
             _ => -1
         };
