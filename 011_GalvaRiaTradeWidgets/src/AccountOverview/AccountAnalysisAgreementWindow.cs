@@ -22,7 +22,7 @@ internal sealed class AccountAnalysisAgreementWindow : GalvaRiaModalDialogWindow
     }
 
     internal AccountAnalysisAgreementWindow()
-        : base("账户分析用户服务协议", defaultWidth: 744, defaultHeight: 608, resizable: false, closeMode: GalvaRiaWindowCloseMode.Dispose)
+        : base("账户分析用户服务协议", null!, width: 744, height: 608, canResize: false, closeMode: GalvaRiaWindowCloseMode.Dispose)
     {
         TitleAlignment = GalvaRiaWindowTitleAlignment.Left;
         WindowContent = BuildContent();

@@ -38,12 +38,14 @@ namespace GalvaRia.Trade.Widgets.AccountOverview
             Closed += (_, _) => _controlActionTracker.Dispose();
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             TitleAlignment = GalvaRiaWindowTitleAlignment.Left;
-            WindowContent = new FxTextBlock
+            var text = new FxTextBlock
             {
                 Text = "正在获取监控中心令牌，请稍候...",
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
-            }.SetForegroundKey("Brush.TextSecondary");
+            };
+            text.SetForegroundKey("Brush.TextSecondary");
+            WindowContent = text;
 
             // Loading starts only once the window is loaded, so the placeholder text is visible
             // first. The async void handler cannot let exceptions escape, so LoadAndNavigateAsync
@@ -141,12 +143,14 @@ namespace GalvaRia.Trade.Widgets.AccountOverview
         /// </summary>
         private void ShowError(string message)
         {
-            WindowContent = new FxTextBlock
+            var text = new FxTextBlock
             {
                 Text = message,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
-            }.SetForegroundKey("Brush.DataRise");
+            };
+            text.SetForegroundKey("Brush.DataRise");
+            WindowContent = text;
         }
     }
 }

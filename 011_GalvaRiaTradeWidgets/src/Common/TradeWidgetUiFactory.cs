@@ -455,13 +455,21 @@ internal static class TradeWidgetUiFactory
         object header,
         Action clickAction,
         bool isEnabled = true,
-        FxContextMenuVariant variant = FxContextMenuVariant.Chart)
+        FxContextMenuVariant variant = FxContextMenuVariant.Chart,
+        string? iconKey = null)
     {
-        return CreateTradeMenuItem(header, () =>
+        var item = CreateTradeMenuItem(header, () =>
         {
             clickAction?.Invoke();
             return Task.CompletedTask;
         }, isEnabled, variant);
+        // An icon key puts that icon in the item's icon slot.
+        if (iconKey is not null)
+        {
+            item.Icon = new GalvaRiaIcon(iconKey);
+        }
+
+        return item;
     }
 
     /// <summary>The "刷新" entry that trade list menus put first.</summary>

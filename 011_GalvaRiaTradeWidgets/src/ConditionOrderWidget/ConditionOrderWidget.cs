@@ -204,4 +204,12 @@ public sealed class ConditionOrderWidget : TradeWidgetBase
         foreach (var order in OpService.GetOrders(CurrentAccount))
             _rows.Add(order);
     }
+
+    public override void StartDataFeed()
+    {
+    }
+
+    public override void StopDataFeed()
+    {
+    }
 }

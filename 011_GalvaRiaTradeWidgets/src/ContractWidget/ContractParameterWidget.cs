@@ -94,7 +94,7 @@ public sealed class ContractParameterWidget : TradeWidgetBase, ISecuritySettable
     }
 
     /// <inheritdoc />
-    public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.BothGlobalAndLocal;
+    public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.SenderReceiver;
 
     public ContractParameterWidget(ITrade trade) : base(trade) { }
 
@@ -248,7 +248,7 @@ public sealed class ContractParameterWidget : TradeWidgetBase, ISecuritySettable
                 return text;
             },
             path,
-            autoWidth: true,
+            canUserSort: true,
             null,
             alignment,
             null,

@@ -4,6 +4,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using GalvaRia.Business;
 using GalvaRia.Business.Layout;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;

@@ -178,7 +178,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         // row, the synthetic sort keys and the row-key tie-break all apply.
         _grid = CreateTradeDataGrid(
             _filteredOrders,
-            stateKey: ColumnStateKey);
+            persistKey: ColumnStateKey);
         _grid.Margin = new Thickness(0);
         _grid.ContextMenu = null;
         _grid.CanUserSortColumns = false;
@@ -353,7 +353,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         };
         settingsItem.Click += (_, _) =>
         {
-            SystemSettingsWindow.ShowFor(this, SettingsContentTabId.Transaction, WindowStartupLocation.CenterScreen);
+            SystemSettingsWindow.ShowFor(this, SettingsContentTabId.TradeGeneral, WindowStartupLocation.CenterScreen);
         };
         yield return settingsItem;
 
@@ -1338,8 +1338,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         box.Children.Add(btnRow);
 
         var win = new GalvaRiaWindow($"改价 — {order.Symbol}", box, width: 292, height: 238, showInTaskbar: false,
-            closeMode: GalvaRiaWindowCloseMode.Hide,
-            sizeToContentHeight: false, showDefaultCloseButton: true)
+            closeMode: GalvaRiaWindowCloseMode.Hide)
         {
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -1403,7 +1402,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
                         return;
                     }
 
-                    var modifyResult = await Trade.OrderService.OrderFollowLocal(order, OrderType.Limit, "改单", (double)newPrice, quantity: remainingQty);
+                    var modifyResult = await Trade.OrderService.OrderFollowLocal(order, OrderType.Limit, "改单", (double)newPrice, volumn: remainingQty);
                     if (modifyResult.IsError)
                         TradeOperationHelper.ShowErrorToast("改价失败", modifyResult.ErrorMsg, acctTag2);
                     else
@@ -1546,7 +1545,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
 
         try
         {
-            var modifyResult = await Trade.OrderService.OrderFollowLocal(order, OrderType.Limit, "改单", nextPrice, quantity: nextQty);
+            var modifyResult = await Trade.OrderService.OrderFollowLocal(order, OrderType.Limit, "改单", nextPrice, volumn: nextQty);
             if (modifyResult.IsError)
                 TradeOperationHelper.ShowErrorToast("改单失败", modifyResult.ErrorMsg, acctTag);
             else

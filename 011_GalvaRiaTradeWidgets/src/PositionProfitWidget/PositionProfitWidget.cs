@@ -219,7 +219,7 @@ public sealed class PositionProfitWidget : TradeWidgetBase
 
     private void ApplyResult(PositionProfitLoadResult loaded)
     {
-        if (loaded.Status != PositionProfitLoadStatus.Ready || loaded.Profit is null)
+        if (loaded.Status != PositionProfitLoadStatus.Ok || loaded.Profit is null)
         {
             ShowEmpty(GetEmptyMessage(loaded.Status));
             return;
@@ -458,9 +458,9 @@ public sealed class PositionProfitWidget : TradeWidgetBase
     {
         return status switch
         {
-            PositionProfitLoadStatus.StockAccountNotOpened => NotOpenedMessage,
+            PositionProfitLoadStatus.NotOpened => NotOpenedMessage,
             PositionProfitLoadStatus.NoAccount => NoAccountMessage,
-            PositionProfitLoadStatus.LoadFailed => LoadFailedMessage,
+            PositionProfitLoadStatus.Failed => LoadFailedMessage,
             _ => NoPositionMessage
         };
     }

@@ -56,18 +56,18 @@ internal sealed class OptionExerciseDialog : GalvaRiaModalDialogWindow
         ConfigureStandardDialogContent(_content, new GalvaRiaModalDialogFooterConfig(
           [
             new GalvaRiaModalDialogActionConfig(
-              Text: "取消",
-              Variant: GalvaRiaButtonVariant.Secondary,
-              Behavior: GalvaRiaModalDialogActionBehavior.Cancel,
+              text: "取消",
+              variant: GalvaRiaButtonVariant.Secondary,
+              behavior: GalvaRiaModalDialogActionBehavior.Cancel,
               Width: ActionButtonWidth),
             new GalvaRiaModalDialogActionConfig(
-              Text: "执行",
-              Variant: GalvaRiaButtonVariant.Primary,
-              Behavior: GalvaRiaModalDialogActionBehavior.Confirm,
+              text: "执行",
+              variant: GalvaRiaButtonVariant.Primary,
+              behavior: GalvaRiaModalDialogActionBehavior.Confirm,
               Width: ActionButtonWidth)
           ],
-          Layout: GalvaRiaModalDialogFooterStyle.Standard,
-          ButtonHeight: ActionButtonHeight), _content);
+          style: GalvaRiaModalDialogFooterStyle.Standard,
+          buttonHeight: ActionButtonHeight), _content);
         // Escape closes without confirming, so ShowAsync reports Confirmed as false.
         KeyDown += (_, e) =>
         {
@@ -237,8 +237,8 @@ internal sealed class OptionExerciseDialog : GalvaRiaModalDialogWindow
         {
           var limitIcon = new GalvaRiaIcon(
             FigmaIconKeys.CommonLessEqual12,
-            foregroundBrushKey: "Brush.TextTertiary",
-            crossRefForegroundBrushKey: "Brush.TextTertiary")
+            fillColorKey: "Brush.TextTertiary",
+            hoverColorKey: "Brush.TextTertiary")
           {
             Width = 9,
             Height = 9,

@@ -121,7 +121,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                 // ConfigureAwait(true) resumes on the UI thread, which the window creation below
                 // requires.
                 var signResult = await signSvc
-                    .EnsureSignedAsync(GalvaRia.Interface.Trade.ConditionSignScene.Stop, CurrentAccount)
+                    .EnsureSignedAsync(GalvaRia.Interface.Trade.ConditionSignScene.StopOrder, CurrentAccount)
                     .ConfigureAwait(true);
                 if (signResult != null && signResult.IsError)
                 {

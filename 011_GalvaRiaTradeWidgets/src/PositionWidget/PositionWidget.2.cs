@@ -246,7 +246,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             return;
         }
 
-        SelectPositionByContract(code.InstrumentId, code.Exchange, publishContract: true);
+        SelectPositionByContract(code.InstrumentId, code.Exchange, suppressSelectionEvent: false);
     }
 
     protected override void OnProductFilterChanged(ProductClass productFilter)
@@ -544,8 +544,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             Placement = PlacementMode.Bottom,
             PlacementAnchor = PopupAnchor.BottomLeft,
             HorizontalOffset = 0,
-            VerticalOffset = 0,
-            IsOpen = false
+            VerticalOffset = 0
         };
         moreMenu.Opened += (_, _) =>
         {
@@ -553,7 +552,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             // Whichever FxMenuItem ends up first in the list has its submenu expanded straight
             // away when the menu opens.
             rootMenu = moreMenu.Items.OfType<FxMenuItem>().FirstOrDefault();
-            rootMenu?.OpenSubmenuImmediately();
+            if (rootMenu is not null) rootMenu.IsSubMenuOpen = true;
         };
         moreMenu.Closed += (_, _) =>
         {
@@ -564,7 +563,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                 _activeOperationMoreMenu = null;
             }
 
-            rootMenu?.CloseSubmenu();
+            if (rootMenu is not null) rootMenu.IsSubMenuOpen = false;
             StopOperationSubmenuCloseTracking();
         };
 
@@ -577,12 +576,12 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                 // whichever menu _activeOperationMoreMenu points to.
                 if (opening && _activeOperationMoreMenu is not null && !ReferenceEquals(_activeOperationMoreMenu, moreMenu))
                 {
-                    _activeOperationMoreMenu.IsOpen = false;
+                    _activeOperationMoreMenu.Close();
                 }
 
                 if (!opening)
                 {
-                    moreMenu.IsOpen = false;
+                    moreMenu.Close();
                     _activeOperationMoreMenu = null;
                     return;
                 }
@@ -620,7 +619,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                             row.Data!,
                             conditionalSubscriptionType,
                             this,
-                            moreMenu.HostWindow);
+                            TopLevel.GetTopLevel(this) as Window);
                     },
                     true,
                     FxContextMenuVariant.Rail,
@@ -652,10 +651,9 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                 // Refresh is inserted at index 0 so it sits above the conditional-order entry.
                 moreMenu.Items.Insert(0, TradeWidgetUiFactory.CreateRefreshMenuItem(delegate { _ = RefreshAsync(); }));
                 moreMenu.Items.Add(root);
-                moreMenu.IsOpen = true;
+                moreMenu.Open(panel);
                 _activeOperationMoreMenu = moreMenu;
-            },
-            GetOperationMenuTarget());
+            });
         SetOperationItemWidth(btnMore, OperationMoreButtonWidth);
         // This stays hidden until a visibility pass finds a button that does not fit.
         btnMore.IsVisible = false;

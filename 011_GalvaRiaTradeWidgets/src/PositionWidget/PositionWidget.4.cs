@@ -41,8 +41,8 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                     return symbolText;
                 },
                 "Symbol", true,
-                headerAlignment: Avalonia.Media.TextAlignment.Left,
-                cellAlignment: Avalonia.Media.TextAlignment.Left));
+                headerTextAlignment: Avalonia.Media.TextAlignment.Left,
+                contentTextAlignment: Avalonia.Media.TextAlignment.Left));
             _grid!.Columns.Add(CreateTradeTemplateColumn<PositionGridRow>(
                 "多空", 45, 40,
                 _ =>
@@ -52,31 +52,31 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                     sideText.Bind(TextBlock.ForegroundProperty, new Avalonia.Data.Binding("SideBrush"));
                     return sideText;
                 },
-                "PosSide", true, cellAlignment: Avalonia.Media.TextAlignment.Center));
+                "PosSide", true, contentTextAlignment: Avalonia.Media.TextAlignment.Center));
             _grid!.Columns.Add(Col("份数", "Position", 55));
             // The cell shows the formatted PriceDiffText, while the column is keyed on the raw
             // PosArbiInfo.PriceDiff member.
             _grid!.Columns.Add(CreateTradeTemplateColumn<PositionGridRow>(
                 "入市价差", OptionDollarGreekColumnWidth, 70,
                 _ => CreateBoundCellText("PriceDiffText"), "PosArbiInfo.PriceDiff", true,
-                headerAlignment: Avalonia.Media.TextAlignment.Right,
-                cellAlignment: Avalonia.Media.TextAlignment.Right));
+                headerTextAlignment: Avalonia.Media.TextAlignment.Right,
+                contentTextAlignment: Avalonia.Media.TextAlignment.Right));
             _grid!.Columns.Add(CreateTradeTemplateColumn<PositionGridRow>(
                 "实时盈亏", OptionDollarGreekColumnWidth, 70,
                 _ => CreateBoundCellText("FloatProfitText", "FloatProfitBrush"),
                 "DropIncomeFloat", true,
-                headerAlignment: Avalonia.Media.TextAlignment.Right,
-                cellAlignment: Avalonia.Media.TextAlignment.Right));
+                headerTextAlignment: Avalonia.Media.TextAlignment.Right,
+                contentTextAlignment: Avalonia.Media.TextAlignment.Right));
             _grid!.Columns.Add(CreateTradeTemplateColumn<PositionGridRow>(
                 "可用", 50, 40,
                 _ => CreateBoundCellText("AvailableQuantity"), "AvailableQuantity", true,
-                headerAlignment: Avalonia.Media.TextAlignment.Right,
-                cellAlignment: Avalonia.Media.TextAlignment.Right));
+                headerTextAlignment: Avalonia.Media.TextAlignment.Right,
+                contentTextAlignment: Avalonia.Media.TextAlignment.Right));
             _grid!.Columns.Add(CreateTradeTemplateColumn<PositionGridRow>(
                 "保证金", OptionDollarGreekColumnWidth, 70,
                 _ => CreateBoundCellText("MarginText"), "Margin", true,
-                headerAlignment: Avalonia.Media.TextAlignment.Right,
-                cellAlignment: Avalonia.Media.TextAlignment.Right));
+                headerTextAlignment: Avalonia.Media.TextAlignment.Right,
+                contentTextAlignment: Avalonia.Media.TextAlignment.Right));
             _grid!.Columns.Add(CreateTradeTemplateColumn<PositionGridRow>(
                 "投保", 55, 45,
                 _ =>
@@ -85,7 +85,7 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                     hedgeText.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("HedgeFlagText"));
                     return hedgeText;
                 },
-                "HedgeFlag", true, cellAlignment: Avalonia.Media.TextAlignment.Center));
+                "HedgeFlag", true, contentTextAlignment: Avalonia.Media.TextAlignment.Center));
         }
 
         private static DataGridColumn Col(string header, string path, double w)
@@ -106,7 +106,7 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                     var text = TradeColumnFactory.PrimaryText(string.Empty);
                     text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding(path));
                     return text;
-                }, path, true, headerAlignment: alignment, cellAlignment: alignment);
+                }, path, true, headerTextAlignment: alignment, contentTextAlignment: alignment);
         }
 
         private DataGridColumn ContractCol(string header, double w)
@@ -126,8 +126,8 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                         return (draft.Symbol, draft.Exchange);
                     });
                 }, "Symbol", true,
-                headerAlignment: Avalonia.Media.TextAlignment.Left,
-                cellAlignment: Avalonia.Media.TextAlignment.Left);
+                headerTextAlignment: Avalonia.Media.TextAlignment.Left,
+                contentTextAlignment: Avalonia.Media.TextAlignment.Left);
         }
 
         private static DataGridTemplateColumn WithHeaderHelp(DataGridTemplateColumn column, string text, string helpText)

@@ -160,8 +160,8 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         confirmContent.Children.Add(buttonPanel);
 
         // 创建 GalvaRiaWindow 弹窗 - 尺寸由内容决定
-        var win = new GalvaRiaWindow($"指定价平仓 - {pos.Symbol}", confirmContent, 292, 238, isDialog: false,
-            closeMode: GalvaRiaWindowCloseMode.Hide, showMinimizeButton: false, showMaximizeButton: true)
+        var win = new GalvaRiaWindow($"指定价平仓 - {pos.Symbol}", confirmContent, 292, 238,
+            closeMode: GalvaRiaWindowCloseMode.Hide)
         {
             SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,

@@ -368,7 +368,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
 
             // A different row key or product class changes nearly every derived text, so every
             // bound property is raised instead of comparing field by field.
-            if (!string.Equals(GetRowKey(previous), GetRowKey(_data), StringComparison.Ordinal) ||
+            if (GetRowKey(previous) != GetRowKey(_data) ||
                 previous.ProductClass != _data.ProductClass)
             {
                 RaiseBoundPropertiesChanged();

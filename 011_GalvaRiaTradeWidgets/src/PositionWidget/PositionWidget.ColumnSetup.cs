@@ -18,22 +18,22 @@ public partial class PositionWidget
     private void AddFuturesColumns()
     {
         // A null row gets an empty text block. Summary rows get the bound SummaryLabel in place of
-        // the action buttons. This column passes isReadOnly: false, while the text columns that
+        // the action buttons. This column passes canUserSort: false, while the text columns that
         // set it pass true.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "操作",
             OperationColumnDefaultWidth,
             OperationColumnMinWidth,
-            static pos => pos is null
+            pos => pos is null
                 ? new FxTextBlock()
                 : IsSummaryRow(pos)
                     ? CreateBoundSummaryText("SummaryLabel", innerMargin: OperationColumnSummaryInnerMargin)
                     : BuildAdaptiveOperationPanel(pos),
-            sortBinding: null,
-            isReadOnly: false,
-            contentMargin: OperationColumnContentMargin,
-            textAlignment: TextAlignment.Left,
-            contentAlignment: TextAlignment.Left));
+            sortMemberPath: null,
+            canUserSort: false,
+            contentTextMargin: OperationColumnContentMargin,
+            headerTextAlignment: TextAlignment.Left,
+            contentTextAlignment: TextAlignment.Left));
         // The cell shows VarietyName, but the column sorts by Symbol.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "品种",
@@ -45,11 +45,11 @@ public partial class PositionWidget
                 text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("VarietyName"));
                 return text;
             },
-            sortBinding: "Symbol",
-            isReadOnly: true,
-            contentMargin: null,
-            textAlignment: TextAlignment.Left,
-            contentAlignment: TextAlignment.Left));
+            sortMemberPath: "Symbol",
+            canUserSort: true,
+            contentTextMargin: null,
+            headerTextAlignment: TextAlignment.Left,
+            contentTextAlignment: TextAlignment.Left));
         _grid.Columns.Add(ContractCol("合约号", OptionDollarGammaColumnWidth));
         // SideBrush colours the side text. Sorting uses PosSide, not the shown SideText.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
@@ -63,11 +63,11 @@ public partial class PositionWidget
                 text.Bind(TextBlock.ForegroundProperty, new Avalonia.Data.Binding("SideBrush"));
                 return text;
             },
-            sortBinding: "PosSide",
-            isReadOnly: true,
-            contentMargin: null,
-            textAlignment: null,
-            contentAlignment: TextAlignment.Center));
+            sortMemberPath: "PosSide",
+            canUserSort: true,
+            contentTextMargin: null,
+            headerTextAlignment: null,
+            contentTextAlignment: TextAlignment.Center));
         _grid.Columns.Add(Col("总仓", "Position", 58));
         // Summary rows get an empty text block here, so they show no available quantity.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
@@ -77,7 +77,7 @@ public partial class PositionWidget
             static pos => IsSummaryRow(pos)
                 ? new FxTextBlock()
                 : CreateBoundCellText("AvailableQuantity"),
-            sortBinding: "AvailableQuantity"));
+            sortMemberPath: "AvailableQuantity"));
         // The path must match the row property name exactly as spelled, including "TodayPositon".
         _grid.Columns.Add(Col("今仓", "TodayPositon", 58));
         _grid.Columns.Add(Col("今可用", "TodayEnablePosition", 58));
@@ -88,7 +88,7 @@ public partial class PositionWidget
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("OpenAvgPriceText"),
-            sortBinding: "OpenAvgPrice"));
+            sortMemberPath: "OpenAvgPrice"));
         // The sort path reaches into PositionInfoEx, while the cell shows ProfitUnitText with its
         // own brush.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
@@ -96,50 +96,50 @@ public partial class PositionWidget
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("ProfitUnitText", "ProfitUnitBrush"),
-            sortBinding: "PositionInfoEx.ProfitUnit"));
+            sortMemberPath: "PositionInfoEx.ProfitUnit"));
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "逐笔浮盈",
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("FloatProfitText", "FloatProfitBrush"),
-            sortBinding: "DropIncomeFloat"));
+            sortMemberPath: "DropIncomeFloat"));
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "浮盈比例",
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("ProfitRatioText", "ProfitRatioBrush"),
-            sortBinding: "PositionInfoEx.ProfitRatio"));
+            sortMemberPath: "PositionInfoEx.ProfitRatio"));
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "价值",
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("MarketValueText"),
-            sortBinding: "MarketValue"));
+            sortMemberPath: "MarketValue"));
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "保证金",
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("MarginText"),
-            sortBinding: "Margin"));
+            sortMemberPath: "Margin"));
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "资金占比",
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("FundRatioText"),
-            sortBinding: "PositionInfoEx.FundRatio"));
+            sortMemberPath: "PositionInfoEx.FundRatio"));
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "持仓均价",
             OptionRelativePriceColumnWidth,
             Math.Max(40, OptionDollarGreekColumnWidth),
             static _ => CreateBoundCellText("HoldAvgPriceText"),
-            sortBinding: "HoldAvgPrice"));
+            sortMemberPath: "HoldAvgPrice"));
         // Math.Max(40, 64) always gives 64.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "盯市浮盈",
             74,
             Math.Max(40, 64),
             static _ => CreateBoundCellText("MarkToMarketProfitText", "MarkToMarketProfitBrush"),
-            sortBinding: "DropIncome"));
+            sortMemberPath: "DropIncome"));
         // This column sorts on the shown TradeTypeText itself, so the order follows the text.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "交易类型",
@@ -151,11 +151,11 @@ public partial class PositionWidget
                 text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("TradeTypeText"));
                 return text;
             },
-            sortBinding: "TradeTypeText",
-            isReadOnly: true,
-            contentMargin: null,
-            textAlignment: null,
-            contentAlignment: TextAlignment.Center));
+            sortMemberPath: "TradeTypeText",
+            canUserSort: true,
+            contentTextMargin: null,
+            headerTextAlignment: null,
+            contentTextAlignment: TextAlignment.Center));
         // Sorting uses the raw HedgeFlag, not HedgeFlagText.
         _grid.Columns.Add(TradeWidgetBase.CreateTradeTemplateColumn<PositionGridRow>(
             "投保",
@@ -167,10 +167,10 @@ public partial class PositionWidget
                 text.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("HedgeFlagText"));
                 return text;
             },
-            sortBinding: "HedgeFlag",
-            isReadOnly: true,
-            contentMargin: null,
-            textAlignment: null,
-            contentAlignment: TextAlignment.Center));
+            sortMemberPath: "HedgeFlag",
+            canUserSort: true,
+            contentTextMargin: null,
+            headerTextAlignment: null,
+            contentTextAlignment: TextAlignment.Center));
     }
 }

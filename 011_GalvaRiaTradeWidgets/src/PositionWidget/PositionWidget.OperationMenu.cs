@@ -40,6 +40,14 @@ public partial class PositionWidget
     private readonly ConditionalOrderCoordinator _conditionalOrderCoordinator = new();
 
     /// <summary>
+    /// Called when a row "more" menu opens or closes. The menu's own light dismiss closes it and
+    /// its submenu on an outside click, so no outside-click listener is kept to be removed.
+    /// </summary>
+    private void StopOperationSubmenuCloseTracking()
+    {
+    }
+
+    /// <summary>
     /// Opens the conditional-order editors for one position, after the matching condition-order
     /// signing (condition order or stop order) has passed.
     /// </summary>

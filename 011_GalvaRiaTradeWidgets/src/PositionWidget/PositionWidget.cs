@@ -96,8 +96,8 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
 
             SelectPositionByContract(
                 code,
-                code.GetExchange_F(value.Market),
-                syncWidgetFilter: true);
+                QuerySupport.GetExchange_F(code, value.Market),
+                suppressSelectionEvent: true);
         }
     }
 
@@ -349,7 +349,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         {
             Header = "交易设置"
         };
-        settingsItem.Click += (_, _) => SystemSettingsWindow.ShowFor(this, SettingsContentTabId.Order, WindowStartupLocation.CenterScreen);
+        settingsItem.Click += (_, _) => SystemSettingsWindow.ShowFor(this, SettingsContentTabId.TradeGeneral, WindowStartupLocation.CenterScreen);
         yield return settingsItem;
 
         var accountItem = new FxMenuItem
@@ -433,7 +433,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         var menuItem = TradeWidgetUiFactory.CreateTradeSelectableMenuItem($"{label} ({count})", isSelected, () =>
         {
             TradeCbas.ReportFilterChanged("持仓列表", "合约类型", label);
-            ApplyProductFilter(pc, syncGridSelection: true, logFilterChange: true, suppressSelectionCallbacks: true);
+            ApplyProductFilter(pc, publishLinkage: true, publishFirstContract: true, forceNotification: true);
             CloseFilterMenu();
         }, FxContextMenuVariant.TradeDropdown);
         menu.Items.Add(menuItem);

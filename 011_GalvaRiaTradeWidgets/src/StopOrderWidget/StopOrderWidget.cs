@@ -1013,8 +1013,8 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "触发价",
-                minWidth: 135,
                 width: 72,
+                minWidth: 135,
                 cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetTriggerPriceText(o))),
                 sortMemberPath: "TriggerPrice",
                 canUserSort: true,
@@ -1025,8 +1025,8 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "手数",
-                minWidth: 72,
                 width: 40,
+                minWidth: 72,
                 cellFactory: o => TradeColumnFactory.PrimaryText(o == null ? "--" : o.Volume.ToString()),
                 sortMemberPath: "Volume",
                 canUserSort: true,
@@ -1045,8 +1045,8 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             _grid.Columns.Add(CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "保本价差",
-                minWidth: 76,
                 width: 56,
+                minWidth: 76,
                 cellFactory: o => TradeColumnFactory.PrimaryText(Dash(StopOrderDisplay.GetBreakEvenGapText(o))),
                 sortMemberPath: null,
                 canUserSort: false,
@@ -1057,8 +1057,8 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             _estimatedBalanceColumn = CreateTradeTemplateColumn<StopOrderInfo>(
                 header: "预计权益增幅",
-                minWidth: 96,
                 width: 80,
+                minWidth: 96,
                 cellFactory: o =>
                 {
                     string text = Dash(GetEstimatedBalanceText(o));

@@ -36,7 +36,7 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
         OrderConfirmDialogContent content,
         GalvaRiaModalDialogFooterConfig footerConfig,
         double dialogWidth = DialogWidth)
-        : base(titleText, null, dialogWidth, 300d, showMaximizeButton: false)
+        : base(titleText, null, dialogWidth, 300d)
     {
         _content = content;
         _dialogWidth = dialogWidth;
@@ -215,10 +215,11 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
                 new GalvaRiaModalDialogActionConfig(
                     confirmText,
                     GalvaRiaButtonVariant.Primary,
+                    GalvaRiaModalDialogActionBehavior.Confirm,
                     minWidth: FooterButtonMinWidth)
             },
             GalvaRiaModalDialogFooterStyle.Standard,
-            LeadingContent: content.FooterLeadingContent,
+            leadingContent: content.FooterLeadingContent,
             ContentSpacingSize: GalvaRiaControlSize.Medium,
             MinimumLeadingContentWidth: 32d);
     }
@@ -237,10 +238,10 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
             new[]
             {
                 new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Default, GalvaRiaModalDialogActionBehavior.Cancel, minWidth: 80d),
-                new GalvaRiaModalDialogActionConfig(confirmText, GalvaRiaButtonVariant.Primary, minWidth: FooterButtonMinWidth)
+                new GalvaRiaModalDialogActionConfig(confirmText, GalvaRiaButtonVariant.Primary, GalvaRiaModalDialogActionBehavior.Confirm, minWidth: FooterButtonMinWidth)
             },
             GalvaRiaModalDialogFooterStyle.Standard,
-            LeadingContent: content?.FooterLeadingContent,
+            leadingContent: content?.FooterLeadingContent,
             ContentSpacingSize: GalvaRiaControlSize.Medium,
             MinimumLeadingContentWidth: 32d);
     }

@@ -10,6 +10,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using GalvaRia.Business;
 using GalvaRia.CompositeControl.TradeControl;
 using GalvaRia.Interface;
 using GalvaRia.Interface.DiyPage;

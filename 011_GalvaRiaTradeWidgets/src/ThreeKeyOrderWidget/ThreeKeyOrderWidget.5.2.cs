@@ -396,7 +396,7 @@ namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget
                     offsetName,
                     price,
                     _qtyField.Value,
-                    senderDisplayName: null,
+                    primaryMessage: null,
                     attachedStopFields);
                 if (!confirmed) return;
                 if (dontAskAgain)
@@ -418,7 +418,7 @@ namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget
         private void ReportOrderButtonTapped(OrderSide side, Offset offset)
         {
             // With no price field, the tap is reported as a limit order.
-            var priceType = (_priceField?.GetPriceInfo().priceType ?? OrderType.Limit);
+            var priceType = (_priceField?.GetPriceInfo().PriceType ?? OrderType.Limit);
             TradeCbas.ReportOrderButton(side, offset, priceType, CurrentAccount);
         }
 

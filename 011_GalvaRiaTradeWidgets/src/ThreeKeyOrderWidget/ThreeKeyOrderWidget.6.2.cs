@@ -170,7 +170,7 @@ public partial class ThreeKeyOrderWidget
 
             // Stops when signing fails or is declined; the window opens only after signing
             // succeeds.
-            if (!await EnsureConditionSignedAsync(GalvaRia.Interface.Trade.ConditionSignScene.StopLossTakeProfit, "止盈止损"))
+            if (!await EnsureConditionSignedAsync(GalvaRia.Interface.Trade.ConditionSignScene.StopOrder, "止盈止损"))
                 return;
 
             if (global::Avalonia.Controls.TopLevel.GetTopLevel(this) is not Window owner)
@@ -312,7 +312,7 @@ public partial class ThreeKeyOrderWidget
         var navigateSystemSetting = new FxMenuItem { Header = "交易设置", Icon = new FxTextBlock { Text = "≡" } };
         navigateSystemSetting.Click += (_, _) =>
         {
-            var window = new SystemSettingsWindow(SettingsContentTabId.UIDesign) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            var window = new SystemSettingsWindow(SettingsContentTabId.TradeGeneral) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
             window.ShowDetachedModeless(this);
         };
         yield return navigateSystemSetting;

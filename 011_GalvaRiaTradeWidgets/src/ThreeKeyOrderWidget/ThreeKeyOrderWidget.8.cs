@@ -9,6 +9,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using GalvaRia.Business;
 using GalvaRia.Business.TradeSettings;
 using GalvaRia.CompositeControl.TradeControl;
 using GalvaRia.Interface;
@@ -94,7 +95,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
     private int _maxLotsRefreshVersion;
     private int _maxLotsRefreshRunning;
     private int _isDisposed;
-    private (decimal?, decimal?) _currentPriceLimits;
+    private (decimal? UpperLimit, decimal? LowerLimit) _currentPriceLimits;
 
     private Grid? _bidAskGrid;
     private Grid? _volumeBarGrid;

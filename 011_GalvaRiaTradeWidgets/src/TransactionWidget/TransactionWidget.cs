@@ -423,7 +423,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
                 ? CreateSummaryText($"合计({_realRowCount})")
                 : TradeColumnFactory.PrimaryText(t?.ExecutionTime.ToString("HH:mm:ss") ?? string.Empty),
             "ExecutionTime",
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Left));
         _grid.Columns.Add(CreateTradeTemplateColumn<TransactionInfo>(
@@ -432,7 +432,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
             48,
             t => IsSummaryRow(t) ? new FxTextBlock() : TradeColumnFactory.PrimaryText(TradeOperationHelper.GetVarietyName(t)),
             "Symbol",
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Left));
         _grid.Columns.Add(CreateTradeTemplateColumn<TransactionInfo>(
@@ -441,7 +441,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
             44,
             t => CreateContractLinkCell(IsSummaryRow(t) ? string.Empty : (t?.Symbol ?? string.Empty), t?.Exchange ?? default),
             "Symbol",
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Left));
         _grid.Columns.Add(CreateTradeTemplateColumn<TransactionInfo>(
@@ -460,16 +460,16 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
                             : Themes.Brushes["Brush.DataFall"]
                     },
             "OrderSide",
-            sort: true,
-            headerAlignment: TextAlignment.Center));
+            canUserSort: true,
+            headerTextAlignment: TextAlignment.Center));
         _grid.Columns.Add(CreateTradeTemplateColumn<TransactionInfo>(
             "开平",
             66,
             32,
             t => TradeColumnFactory.PrimaryText(IsSummaryRow(t) || t == null ? string.Empty : t.Offset.GetEnumDescription()),
             "Offset",
-            sort: true,
-            headerAlignment: TextAlignment.Center));
+            canUserSort: true,
+            headerTextAlignment: TextAlignment.Center));
         _grid.Columns.Add(TransactionPriceColumn("成交价", 82, "Price"));
         _grid.Columns.Add(TransactionPnLColumn("平仓盈亏(逐笔)", 98, "CloseProfit", true));
         _grid.Columns.Add(TransactionMoneyColumn("手续费", t => t?.Fee, 82, "Fee", true));
@@ -479,28 +479,28 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
             32,
             t => CreateNumericCellText(t == null ? string.Empty : t.Volume.ToString()),
             "Volume",
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Right,
-            headerAlignment: TextAlignment.Right));
+            contentTextAlignment: TextAlignment.Right));
         _grid.Columns.Add(CreateTradeTemplateColumn<TransactionInfo>(
             "主场号",
             90,
             52,
             t => CreateNumericCellText(IsSummaryRow(t) ? string.Empty : (t?.ConfirmID ?? string.Empty)),
             "ConfirmID",
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Right,
-            headerAlignment: TextAlignment.Right));
+            contentTextAlignment: TextAlignment.Right));
         _grid.Columns.Add(CreateTradeTemplateColumn<TransactionInfo>(
             "投保",
             58,
             32,
             t => TradeColumnFactory.PrimaryText(IsSummaryRow(t) || t == null ? string.Empty : t.HedgeFlag.GetEnumDescription()),
             "HedgeFlag",
-            sort: true,
-            headerAlignment: TextAlignment.Center));
+            canUserSort: true,
+            headerTextAlignment: TextAlignment.Center));
     }
 
 
@@ -709,10 +709,10 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
                 return CreateNumericCellText(TradeNumericFormat.Format(t.Price, TradeFieldKind.Price, security));
             },
             sortMemberPath,
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Right,
-            headerAlignment: TextAlignment.Right);
+            contentTextAlignment: TextAlignment.Right);
     }
 
     private static DataGridTemplateColumn TransactionPnLColumn(
@@ -750,10 +750,10 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
                 return CreateNumericCellText(TradeNumericFormat.Format(value, TradeFieldKind.PnL), brush);
             },
             sortMemberPath,
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Right,
-            headerAlignment: TextAlignment.Right);
+            contentTextAlignment: TextAlignment.Right);
     }
 
     private static DataGridTemplateColumn TransactionMoneyColumn(
@@ -771,10 +771,10 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
                 ? CreateNumericCellText(TradeNumericFormat.Format(selector(t), TradeFieldKind.Money))
                 : new FxTextBlock(),
             sortMemberPath,
-            sort: true,
+            canUserSort: true,
             null,
             TextAlignment.Right,
-            headerAlignment: TextAlignment.Right);
+            contentTextAlignment: TextAlignment.Right);
     }
 
     protected override async Task OnAccountSwitchedAsync(BrokerAccount? account)

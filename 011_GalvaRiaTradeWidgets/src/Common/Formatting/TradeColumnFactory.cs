@@ -168,7 +168,7 @@ namespace GalvaRia.Trade.Widgets.Common.Formatting
                                                            string sortMemberPath,
                                                            Func<TItem, object, Control> cellFactory) where TItem : class
         {
-            return TradeWidgetUiFactory.CreateTradeTemplateColumn(header: header,
+            return TradeWidgetUiFactory.CreateTradeTemplateColumn<TItem>(header: header,
                                                                   width: width,
                                                                   minWidth: Math.Max(40, width - 10),
                                                                   cellFactory: item => cellFactory(item, null),
