@@ -158,41 +158,41 @@ public sealed class SecurityGridContextMenu
     {
         // Order, arbitrage order, replace, pin and alert items appear only for a single selection.
         var isMulSelected = SelectedSecurities.Count > 1;
-        var builder = new FxContextMenuBuilder(FxContextMenuVariant.System);
+        var builder = new FxContextMenuBuilder(FxContextMenuVariant.Default);
         builder.MenuClosed += () => MenuClosed?.Invoke();
 
         // A separator goes before each group only when something precedes it, so the menu never
         // starts with one.
         var anyAdded = false;  // 是否已添加任何菜单项（用于在新组前插入 Separator）
 
-        if (MenuTypes.Contains(PaintGridMenuType.CreateOrderAction) && !isMulSelected)
+        if (MenuTypes.Contains(PaintGridMenuType.FutOrder) && !isMulSelected)
         {
             builder.AddItem("下单", () => FutOrderRequested?.Invoke(), true);
             anyAdded = true;
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.ArbitrageOrder) && !isMulSelected)
+        if (MenuTypes.Contains(PaintGridMenuType.TradeDiyArbitrage) && !isMulSelected)
         {
             if (anyAdded) builder.AddSeparator();
             builder.AddItem("套利下单", () => TradeDiyArbitrageRequested?.Invoke(), true);
             anyAdded = true;
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.JoinFavorite) && !IsInWatchList)
+        if (MenuTypes.Contains(PaintGridMenuType.JoinFavourite) && !IsInWatchList)
         {
             if (anyAdded) builder.AddSeparator();
             builder.AddItem("加入自选", () => JoinFavouriteRequested?.Invoke(), true);
             anyAdded = true;
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.RemoveFavorite) && IsInWatchList)
+        if (MenuTypes.Contains(PaintGridMenuType.RemoveFavourite) && IsInWatchList)
         {
             if (anyAdded) builder.AddSeparator();
             builder.AddItem("删除自选", () => RemoveFavouriteRequested?.Invoke(), true);
             anyAdded = true;
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.ReplaceSecurity) &&
+        if (MenuTypes.Contains(PaintGridMenuType.ReplaceSecurities) &&
             CanShowReplaceSecurities &&
             !isMulSelected)
         {
@@ -219,7 +219,7 @@ public sealed class SecurityGridContextMenu
             anyAdded = true;
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.SetStickTop) && CanShowSetTop && !isMulSelected)
+        if (MenuTypes.Contains(PaintGridMenuType.SetTop) && CanShowSetTop && !isMulSelected)
         {
             if (anyAdded) builder.AddSeparator();
             builder.AddItem("置顶", () => SetTopRequested?.Invoke(), CanSetTop);
@@ -227,7 +227,7 @@ public sealed class SecurityGridContextMenu
         }
 
         // No separator here, so bottom-pin stays in the same group as top-pin.
-        if (MenuTypes.Contains(PaintGridMenuType.SetStickBottom) && CanShowSetBottom && !isMulSelected)
+        if (MenuTypes.Contains(PaintGridMenuType.SetBottom) && CanShowSetBottom && !isMulSelected)
         {
             builder.AddItem("置底", () => SetBottomRequested?.Invoke(), CanSetBottom);
             anyAdded = true;
@@ -250,14 +250,14 @@ public sealed class SecurityGridContextMenu
             }
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.QuoteMark))
+        if (MenuTypes.Contains(PaintGridMenuType.Mark))
         {
             if (anyAdded) builder.AddSeparator();
             builder.AddCustomItem(CreateMarkSubMenuItem());
             anyAdded = true;
         }
 
-        if (MenuTypes.Contains(PaintGridMenuType.SetCloudWarn) && !isMulSelected)
+        if (MenuTypes.Contains(PaintGridMenuType.CloudWarning) && !isMulSelected)
         {
             if (anyAdded) builder.AddSeparator();
             builder.AddItem("预警", () => CloudWarnRequested?.Invoke(), true);

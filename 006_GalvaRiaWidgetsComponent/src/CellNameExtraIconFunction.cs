@@ -76,8 +76,8 @@ namespace GalvaRia.Widgets.Component
                 }
                 // Copies the displayed list so the redraw arguments do not change if the grid's
                 // list changes later.
-                NotifyHost(PaintGridEventType.ReDraw,
-                    new SelectedSecuritiesArgs(new List<Security>(SecurityGrid.DisplayedSecurities), -1, SecuritySelectionSource.Restore),
+                NotifyHost(PaintGridEventType.ReplotCellNameExtraData,
+                    new SelectedSecuritiesArgs(new List<Security>(SecurityGrid.DisplayedSecurities), -1, SecuritySelectionSource.RestoreSelection),
                     null);
             });
         }
@@ -103,8 +103,8 @@ namespace GalvaRia.Widgets.Component
                     return;
                 }
 
-                NotifyHost(PaintGridEventType.ReDraw,
-                    new SelectedSecuritiesArgs(new List<Security> { security }, -1, SecuritySelectionSource.Restore),
+                NotifyHost(PaintGridEventType.ReplotCellNameExtraData,
+                    new SelectedSecuritiesArgs(new List<Security> { security }, -1, SecuritySelectionSource.RestoreSelection),
                     null);
             });
         }

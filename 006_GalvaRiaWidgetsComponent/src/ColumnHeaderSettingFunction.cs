@@ -49,10 +49,22 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
     /// </summary>
     private bool _isColumnRestoreVisible;
 
+    public ColumnHeaderSettingFunction()
+        : base([PaintGridEventType.ShowColumnSetting, PaintGridEventType.RequestGridDataSecurities, PaintGridEventType.ColumnSort, PaintGridEventType.ShowColumnRestore])
+    {
+        // Label sorting follows mark changes; without the service the sort items stay hidden.
+        _markService = ServiceLocator.TryGetService<IQuoteMarkService>();
+        if (_markService is not null)
+        {
+            _markService.QuoteMarkChanged += OnQuoteMarkChanged;
+            _markService.QuoteMarksReloaded += OnQuoteMarksReloaded;
+        }
+    }
+
     /// <summary>
     /// 当前注册的Function类型
     /// </summary>
-    public override PaintGridComponentType ComponentType => PaintGridComponentType.ColumnSortSettingFunction;
+    public override PaintGridComponentType ComponentType => PaintGridComponentType.ColumnHeaderSetting;
 
     /// <summary>
     /// 接收表格事件
@@ -63,22 +75,22 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
     {
         switch (type)
         {
-            case PaintGridEventType.UIInitialized:
+            case PaintGridEventType.ShowColumnSetting:
                 EnsureSettingButton();
                 UpdateSettingButtonVisibility();
                 break;
             // A market change replaces the list, so a saved label-sort snapshot would restore the
             // wrong securities.
-            case PaintGridEventType.BusLocalMarketChanged:
+            case PaintGridEventType.RequestGridDataSecurities:
                 ClearMarkSortState();
                 UpdateSettingButtonVisibility();
                 break;
             // Restore has run, so the restore control is gone and the gear button can show again.
-            case PaintGridEventType.ColumnRestore:
+            case PaintGridEventType.ColumnSort:
                 _isColumnRestoreVisible = false;
                 UpdateSettingButtonVisibility();
                 break;
-            case PaintGridEventType.ColumnRestoreStateChanged:
+            case PaintGridEventType.ShowColumnRestore:
                 _isColumnRestoreVisible = (e as ColumnRestoreStateArgs)?.IsVisible == true;
                 UpdateSettingButtonVisibility();
                 break;
@@ -90,8 +102,7 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
     /// </summary>
     public override void RemoveComponent()
     {
-        // _markService is only read in this class and never assigned, so this unsubscribe and
-        // every use of it depend on how it is set.
+        // Undoes the subscriptions the constructor made.
         if (_markService is not null)
         {
             _markService.QuoteMarkChanged -= OnQuoteMarkChanged;
@@ -129,7 +140,7 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
 
         _settingButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.TextIcon,
+            Variant = GalvaRiaButtonVariant.TextLeadingIcon,
             IconKey = FigmaIconKeys.CommonSetting24,
             IconSize = 16,
             Width = SettingButtonSize,
@@ -292,7 +303,7 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
         if (_settingButton is null)
             return;
 
-        var menuSurface = new FxContextMenuSurface(FxContextMenuVariant.Compact);
+        var menuSurface = new FxContextMenuSurface(FxContextMenuVariant.Default);
 
         foreach (var action in primaryActions)
         {
@@ -377,7 +388,7 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
         // Tells the host the restore control is hidden, which keeps the gear button visible after
         // sorting.
         NotifyHost(
-            PaintGridEventType.ColumnRestoreStateChanged,
+            PaintGridEventType.ShowColumnRestore,
             new ColumnRestoreStateArgs(false),
             null);
     }
@@ -401,12 +412,12 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
         else
         {
             // With no snapshot to restore, the data is reloaded to get the default order.
-            NotifyHost(PaintGridEventType.BusinessDataLoaded);
+            NotifyHost(PaintGridEventType.DoRequestAgain);
         }
 
         ClearMarkSortState();
         NotifyHost(
-            PaintGridEventType.ColumnRestoreStateChanged,
+            PaintGridEventType.ShowColumnRestore,
             new ColumnRestoreStateArgs(false),
             null);
     }
@@ -497,15 +508,15 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
 
         return settableGrid.GetBordType() switch
         {
-            board_type.CNOption => true,
-            board_type.HKOption => true,
+            board_type.calloption_hq_custom_type => true,
+            board_type.selfstock_type => true,
             _ => false
         };
     }
 
     private static string GetAddItemMenuText(board_type boardType)
     {
-        return boardType == board_type.CNOption ? "添加合约" : "添加股票";
+        return boardType == board_type.calloption_hq_custom_type ? "添加合约" : "添加股票";
     }
 
     private async Task OpenAddWatchListItemWindowAsync()
@@ -537,7 +548,7 @@ internal sealed class ColumnHeaderSettingFunction : PaintGridFunctionBase
 
     private FxContextMenuItem CreateMenuItem(MenuAction action)
     {
-        var menuItem = new FxContextMenuItem(FxContextMenuVariant.Compact)
+        var menuItem = new FxContextMenuItem(FxContextMenuVariant.Default)
         {
             Text = action.Text,
             IsEnabled = action.IsEnabled

@@ -18,13 +18,13 @@ namespace GalvaRia.Widgets.Component
         /// <summary>
         ///     构造函数
         /// </summary>
-        public ColumnSortFunction() : base(new[] { PaintGridEventType.SortChanged }, true)
+        public ColumnSortFunction() : base(new[] { PaintGridEventType.ColumnSort }, true)
         {
         }
 
         #endregion Construction...
 
-        public override PaintGridComponentType ComponentType => PaintGridComponentType.ColumnSorting;
+        public override PaintGridComponentType ComponentType => PaintGridComponentType.SecuritiesSort;
 
         /// <summary>
         ///     接收表格事件
@@ -35,7 +35,7 @@ namespace GalvaRia.Widgets.Component
         {
             switch (type)
             {
-                case PaintGridEventType.SortChanged:
+                case PaintGridEventType.ColumnSort:
                     if (e is ColumnSortArgs)
                     {
                         SecuritiesSorting();
@@ -67,7 +67,7 @@ namespace GalvaRia.Widgets.Component
                     }
                     else
                     {
-                        NotifyHost(PaintGridEventType.BusinessDataLoaded);
+                        NotifyHost(PaintGridEventType.DoRequestAgain);
                     }
                 }
             }
@@ -95,7 +95,7 @@ namespace GalvaRia.Widgets.Component
                 // supports board types.
                 settableGrid.GetBordType();
 
-                NotifyHost(PaintGridEventType.BusinessDataLoaded);
+                NotifyHost(PaintGridEventType.DoRequestAgain);
             }
             else if (SecurityGrid.LocalMarkets != null && SecurityGrid.LocalMarkets.Any())
             {
@@ -105,7 +105,7 @@ namespace GalvaRia.Widgets.Component
                 }
                 else
                 {
-                    NotifyHost(PaintGridEventType.BusinessDataLoaded);
+                    NotifyHost(PaintGridEventType.DoRequestAgain);
                 }
             }
             else

@@ -29,6 +29,11 @@ namespace GalvaRia.Widgets.Component
         private const string DefaultRestoreText = "恢复";
         private FxButton? _restoreButton;
 
+        public ColumnSortRestoreFunction()
+            : base([PaintGridEventType.RequestDataCachedComplete, PaintGridEventType.ReplotDataComplete, PaintGridEventType.ShowColumnRestore])
+        {
+        }
+
         public override PaintGridComponentType ComponentType =>PaintGridComponentType.ColumnSortRestore;
 
         public override void OnNotifyCustomizedEvent(PaintGridEventType type, DataGridBaseEventArgs? e)
@@ -37,11 +42,11 @@ namespace GalvaRia.Widgets.Component
             // state-change event instead applies the state it carries.
             switch (type)
             {
-                case PaintGridEventType.DataProviderInited:
-                case PaintGridEventType.AfterHeaderDraw:
+                case PaintGridEventType.RequestDataCachedComplete:
+                case PaintGridEventType.ReplotDataComplete:
                     HandleColumnSort();
                     break;
-                case PaintGridEventType.ColumnRestoreStateChanged:
+                case PaintGridEventType.ShowColumnRestore:
                     HandleRestoreState(e);
                     break;
             }
@@ -64,7 +69,7 @@ namespace GalvaRia.Widgets.Component
                 if (stateChanged)
                 {
                     NotifyHost(
-                        PaintGridEventType.ColumnRestoreStateChanged,
+                        PaintGridEventType.ShowColumnRestore,
                         new ColumnRestoreStateArgs(shouldShow, string.Empty));
                 }
             }
@@ -100,7 +105,7 @@ namespace GalvaRia.Widgets.Component
                     _restoreButton = new FxButton()
                     {
                         Content = DefaultRestoreText,
-                        Variant = GalvaRiaButtonVariant.Text,
+                        Variant = GalvaRiaButtonVariant.TextPrimary,
                         Height = 23,
                         MinHeight = 0,
                         MinWidth = 0,
@@ -137,7 +142,7 @@ namespace GalvaRia.Widgets.Component
             if (SecurityGrid is IBoardTypeSettable boardTypeSettable)
             {
                 boardTypeSettable.SetDefaultFields(DataProvider.DefaultSortField, DataProvider.DefaultSortOrderType);
-                NotifyHost(PaintGridEventType.SortFieldChanged);
+                NotifyHost(PaintGridEventType.ColumnSort);
             }
 
             if (_restoreButton != null)
@@ -146,7 +151,7 @@ namespace GalvaRia.Widgets.Component
                 _restoreButton.IsVisible = false;
             }
 
-            NotifyHost(PaintGridEventType.RedrawRequested);
+            NotifyHost(PaintGridEventType.ReplotAllGrid);
         }
 
         public override void RemoveComponent()

@@ -43,8 +43,8 @@ public class FutureOrderMenu : SingleSecurityMenuItem
         // 构造下单命令参数
         var futOrderCommand = new FutureHelperCommandArg
         {
-            CommandType = FutureCommandType.WindowForceActive,   // 命令类型：强制激活下单窗口
-            MessageType = CommandMessageType.MarketCode,         // 消息类型：市场+代码
+            CommandType = FutureCommandType.SendMessage,   // 命令类型：强制激活下单窗口
+            MessageType = CommandMessageType.ShowFutureOrder,         // 消息类型：市场+代码
             MessageArg = new string[] // 消息内容：市场编号 & 合约代码
             {
                 SelectedSecurity.Market.ToString(),   // 合约所属交易所或市场编码

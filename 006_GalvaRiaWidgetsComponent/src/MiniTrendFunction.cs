@@ -35,14 +35,14 @@ internal class MiniTrendFunction : PaintGridFunctionBase
 
     #endregion
 
-    public MiniTrendFunction() : base([PaintGridEventType.PaintBorder])
+    public MiniTrendFunction() : base([PaintGridEventType.ReplotDataComplete])
     {
 
     }
 
     public override void OnNotifyCustomizedEvent(PaintGridEventType type, DataGridBaseEventArgs e)
     {
-        if (type == PaintGridEventType.PaintBorder)
+        if (type == PaintGridEventType.ReplotDataComplete)
         {
             LocateMiniTrend();
         }

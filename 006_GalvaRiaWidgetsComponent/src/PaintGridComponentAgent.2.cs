@@ -42,13 +42,13 @@ public class PaintGridComponentAgent : IPaintGridComponentAgent
         PaintGridMenuType.RemoveFromWatchList,
         PaintGridMenuType.Separator,
         PaintGridMenuType.FutOrder,
-        PaintGridMenuType.CloudWarn
+        PaintGridMenuType.CloudWarning
     ];
 
     /// <summary>构件类型列表（IPaintGridComponentAgent）。</summary>
     private static readonly IReadOnlyList<PaintGridComponentType> DefaultComponentListTemplate =
     [
-        PaintGridComponentType.ColumnSort,
+        PaintGridComponentType.SecuritiesSort,
         PaintGridComponentType.RequestSecurities,
         PaintGridComponentType.ToolTips
     ];
@@ -61,7 +61,7 @@ public class PaintGridComponentAgent : IPaintGridComponentAgent
     private static readonly Dictionary<PaintGridComponentType, Func<IPaintGridFunction>> FunctionFactories =
         new()
         {
-            [PaintGridComponentType.ColumnSort] = () => new ColumnSortFunction(),
+            [PaintGridComponentType.SecuritiesSort] = () => new ColumnSortFunction(),
             [PaintGridComponentType.RequestSecurities] = () => new RequestSecuritiesFunction(),
             [PaintGridComponentType.ToolTips] = () => new ToolTipFunction(),
             [PaintGridComponentType.ColumnSortRestore] = () => new ColumnSortRestoreFunction(),
@@ -377,7 +377,7 @@ public class PaintGridComponentAgent : IPaintGridComponentAgent
             // 多选模式只保留跨选中证券共享的操作：收藏/取消收藏、标记、删除套利。
             // 置顶、置底命令需要“当前行 + 上一行/下一行”的相邻关系，
             // 与多选语义矛盾，因此多选时整体隐藏。
-            menuTypes.Remove(PaintGridMenuType.CloudWarn);
+            menuTypes.Remove(PaintGridMenuType.CloudWarning);
             menuTypes.Remove(PaintGridMenuType.TradeDiyArbitrage);
             menuTypes.Remove(PaintGridMenuType.ModifyDiyArbitrage);
             menuTypes.Remove(PaintGridMenuType.FromWatchListMenu);

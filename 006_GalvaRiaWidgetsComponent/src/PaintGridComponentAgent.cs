@@ -52,14 +52,14 @@ namespace GalvaRia.Widgets.Component
         [
             PaintGridMenuType.JoinFavourite,
             PaintGridMenuType.RemoveFavourite,
-            PaintGridMenuType.FocusFuture,
-            PaintGridMenuType.CloudWarn,
-            PaintGridMenuType.Sticky,
-            PaintGridMenuType.NumberMark,
-            PaintGridMenuType.ColorMark,
-            PaintGridMenuType.ClearMark,
-            PaintGridMenuType.MoveToTop,
-            PaintGridMenuType.MoveToBottom,
+            PaintGridMenuType.FutOrder,
+            PaintGridMenuType.CloudWarning,
+            PaintGridMenuType.Mark,
+            PaintGridMenuType.Mark,
+            PaintGridMenuType.Mark,
+            PaintGridMenuType.Mark,
+            PaintGridMenuType.SetTop,
+            PaintGridMenuType.SetBottom,
             PaintGridMenuType.DeleteDiyArbitrage,
             PaintGridMenuType.ModifyDiyArbitrage,
             PaintGridMenuType.TradeDiyArbitrage,
@@ -69,9 +69,9 @@ namespace GalvaRia.Widgets.Component
         private static readonly IReadOnlyList<PaintGridComponentType> DefaultComponentListTemplate =
         [
             PaintGridComponentType.ColumnHeaderSetting,
-            PaintGridComponentType.ColumnSort,
-            PaintGridComponentType.RequestSecurites,
-            PaintGridComponentType.ToolTip,
+            PaintGridComponentType.SecuritiesSort,
+            PaintGridComponentType.RequestSecurities,
+            PaintGridComponentType.SecurityNameToolTip,
             PaintGridComponentType.CellNameExtraIcon,
             PaintGridComponentType.Sticky,
         ];
@@ -80,10 +80,10 @@ namespace GalvaRia.Widgets.Component
         private static readonly Dictionary<PaintGridComponentType, Func<IPaintGridFunction>> FunctionFactories =
             new()
             {
-                [PaintGridComponentType.ColumnSort] = () => new ColumnSortFunction(),
-                [PaintGridComponentType.RequestSecurites] = () => new RequestSecuritiesFunction(),
-                [PaintGridComponentType.ToolTip] = () => new ToolTipFunction(),
-                [PaintGridComponentType.ColumnSortRestoreFunction] = () => new ColumnSortRestoreFunction(),
+                [PaintGridComponentType.SecuritiesSort] = () => new ColumnSortFunction(),
+                [PaintGridComponentType.RequestSecurities] = () => new RequestSecuritiesFunction(),
+                [PaintGridComponentType.SecurityNameToolTip] = () => new ToolTipFunction(),
+                [PaintGridComponentType.ColumnSortRestore] = () => new ColumnSortRestoreFunction(),
                 [PaintGridComponentType.CellNameExtraIcon] = () => new CellNameExtraIconFunction(),
                 [PaintGridComponentType.ColumnHeaderSetting] = () => new ColumnHeaderSettingFunction(),
                 [PaintGridComponentType.Sticky] = () => new StickyFunction(),
@@ -114,9 +114,9 @@ namespace GalvaRia.Widgets.Component
 
             // The collection expression builds a new list, so the caller's list is left unchanged.
             // Checking only MoveToTop means a list that already has it gets no MoveToBottom added.
-            if (isFromArbitrage && !menuList.Contains(PaintGridMenuType.MoveToTop))
+            if (isFromArbitrage && !menuList.Contains(PaintGridMenuType.SetTop))
             {
-                menuList = [.. menuList, PaintGridMenuType.MoveToTop, PaintGridMenuType.MoveToBottom];
+                menuList = [.. menuList, PaintGridMenuType.SetTop, PaintGridMenuType.SetBottom];
             }
 
             // ConditionalWeakTable.Add throws when the key is already present, so an existing
@@ -152,7 +152,7 @@ namespace GalvaRia.Widgets.Component
             {
                 PaintGridMenuType.JoinFavourite,
                 PaintGridMenuType.RemoveFavourite,
-                PaintGridMenuType.ClearMark,
+                PaintGridMenuType.Mark,
             };
             BindSecurityGridContextMenu(paintGrid, menuList);
         }
@@ -240,7 +240,7 @@ namespace GalvaRia.Widgets.Component
                     // both the membership lookup and every later add, move and replace, through
                     // effectiveWatchListType.
                     var watchListType = config.WatchListType is WatchListType.None
-                        ? WatchListType.ArbitrageFavourite
+                        ? WatchListType.DiyArbitrageList
                         : config.WatchListType;
                     effectiveWatchListType = watchListType;
 
@@ -359,7 +359,7 @@ namespace GalvaRia.Widgets.Component
             }
 
             var isFromWatchListContext = config.IsFromArbitrage
-                                         || config.WatchListType == WatchListType.ArbitrageFavourite;
+                                         || config.WatchListType == WatchListType.DiyArbitrageList;
             if (!isFromWatchListContext)
             {
                 return false;
@@ -377,34 +377,34 @@ namespace GalvaRia.Widgets.Component
             // later right-clicks reuse.
             var perMenuTypeList = new List<PaintGridMenuType>(config.MenuList);
             var isFromWatchListContext = config.IsFromArbitrage
-                                         || config.WatchListType == WatchListType.ArbitrageFavourite;
+                                         || config.WatchListType == WatchListType.DiyArbitrageList;
             if (!isFromWatchListContext)
             {
                 perMenuTypeList.Remove(PaintGridMenuType.ReplaceSecurities);
-                perMenuTypeList.Remove(PaintGridMenuType.MoveToTop);
-                perMenuTypeList.Remove(PaintGridMenuType.MoveToBottom);
+                perMenuTypeList.Remove(PaintGridMenuType.SetTop);
+                perMenuTypeList.Remove(PaintGridMenuType.SetBottom);
             }
 
             // Multi-selection drops every entry that acts on the primary security only; the
             // watch-list, mark and delete entries still act on all selected securities.
             if (isMultiSelection)
             {
-                perMenuTypeList.Remove(PaintGridMenuType.FocusFuture);
+                perMenuTypeList.Remove(PaintGridMenuType.FutOrder);
                 perMenuTypeList.Remove(PaintGridMenuType.ModifyDiyArbitrage);
                 perMenuTypeList.Remove(PaintGridMenuType.TradeDiyArbitrage);
                 perMenuTypeList.Remove(PaintGridMenuType.ReplaceSecurities);
-                perMenuTypeList.Remove(PaintGridMenuType.MoveToTop);
-                perMenuTypeList.Remove(PaintGridMenuType.MoveToBottom);
-                perMenuTypeList.Remove(PaintGridMenuType.Sticky);
-                perMenuTypeList.Remove(PaintGridMenuType.CloudWarn);
+                perMenuTypeList.Remove(PaintGridMenuType.SetTop);
+                perMenuTypeList.Remove(PaintGridMenuType.SetBottom);
+                perMenuTypeList.Remove(PaintGridMenuType.Mark);
+                perMenuTypeList.Remove(PaintGridMenuType.CloudWarning);
             }
 
             // When the show check fails, the move entries are removed even inside a watch-list
             // context, for example when the grid is sorted.
             if (!canShowSetTopBottom)
             {
-                perMenuTypeList.Remove(PaintGridMenuType.MoveToTop);
-                perMenuTypeList.Remove(PaintGridMenuType.MoveToBottom);
+                perMenuTypeList.Remove(PaintGridMenuType.SetTop);
+                perMenuTypeList.Remove(PaintGridMenuType.SetBottom);
             }
 
             return perMenuTypeList;
@@ -442,7 +442,7 @@ namespace GalvaRia.Widgets.Component
             // 期货/期权证券,且自选分片可写时才显示。这里先做合同层可写性预查询，避免菜单打开后
             // 才靠写操作结果静默失败。
             if (!config.MenuList.Contains(PaintGridMenuType.ReplaceSecurities) ||
-                config.WatchListType != WatchListType.ArbitrageFavourite ||
+                config.WatchListType != WatchListType.DiyArbitrageList ||
                 !FuturesContractReplacementResolver.CanReplaceFuturesSecurity(primarySecurity))
             {
                 return new ReplaceMenuAvailability(
@@ -769,7 +769,7 @@ namespace GalvaRia.Widgets.Component
             try
             {
                 // 右键菜单已做产品入口过滤；这里保留二次校验，防止内置/期权证券绕过菜单直接进入。
-                if (watchListType != WatchListType.ArbitrageFavourite ||
+                if (watchListType != WatchListType.DiyArbitrageList ||
                     !FuturesContractReplacementResolver.CanReplaceFuturesSecurity(oldSecurity))
                 {
                     return;
@@ -825,8 +825,8 @@ namespace GalvaRia.Widgets.Component
             if (config.IsFromArbitrage ||
                 config.MenuList.Contains(PaintGridMenuType.RemoveFavourite) ||
                 config.MenuList.Contains(PaintGridMenuType.JoinFavourite) ||
-                config.MenuList.Contains(PaintGridMenuType.MoveToTop) ||
-                config.MenuList.Contains(PaintGridMenuType.MoveToBottom))
+                config.MenuList.Contains(PaintGridMenuType.SetTop) ||
+                config.MenuList.Contains(PaintGridMenuType.SetBottom))
             {
                 return "自选列表";
             }
@@ -857,8 +857,8 @@ namespace GalvaRia.Widgets.Component
             // The message arguments are the market first, then the code.
             var arg = new FutureHelperCommandArg
             {
-                CommandType = FutureCommandType.Order,
-                MessageType = CommandMessageType.FocusSecurity,
+                CommandType = FutureCommandType.SendMessage,
+                MessageType = CommandMessageType.ShowFutureOrder,
                 MessageArg = new string[] { security.Market.ToString(), security.Code.ToString() },
             };
             ConsoleEvents.InvokeFutureHelper(arg);
@@ -874,8 +874,8 @@ namespace GalvaRia.Widgets.Component
             var chineseName = CodeDBManager.GetSecurityName(security.Code.ToString(), security.Market);
             var arg = new FutureHelperCommandArg
             {
-                CommandType = FutureCommandType.Order,
-                MessageType = CommandMessageType.OpenCloudWarnPage,
+                CommandType = FutureCommandType.SendMessage,
+                MessageType = CommandMessageType.ShowCloudWarnWindow,
                 MessageArg =
                 [
                     security.Market.ToString(),

@@ -24,17 +24,17 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
     //字段格式词典，根据req返回类型强转
     static readonly FrozenDictionary<QuoteField, CodeFieldFormat> _codeFieldDic =
         new Dictionary<QuoteField, CodeFieldFormat>() {
-            { new QuoteField(900000u, "", FieldDataType.String, 1), CodeFieldFormat.CodeString },
-            { new QuoteField(900001u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDouble },
-            { new QuoteField(900002u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDouble },
-            { new QuoteField(900007u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDataTimeyyyyMMdd },
-            { new QuoteField(900003u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDataTimeyyyyMMddmm },
-            { new QuoteField(900005u, "", FieldDataType.String, 1), CodeFieldFormat.CodeString },
-            { new QuoteField(900006u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDouble },
-            { new QuoteField(900010u, "", FieldDataType.String, 1), CodeFieldFormat.CodeString },
-            { new QuoteField(900014u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDouble },
-            { new QuoteField(900111u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDouble },
-            { new QuoteField(900027u, "", FieldDataType.String, 1), CodeFieldFormat.CodeDouble }
+            { new QuoteField(900000u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeString },
+            { new QuoteField(900001u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDouble },
+            { new QuoteField(900002u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDouble },
+            { new QuoteField(900007u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDataTimeyyyyMMdd },
+            { new QuoteField(900003u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDataTimeyyyyMMddmm },
+            { new QuoteField(900005u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeString },
+            { new QuoteField(900006u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDouble },
+            { new QuoteField(900010u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeString },
+            { new QuoteField(900014u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDouble },
+            { new QuoteField(900111u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDouble },
+            { new QuoteField(900027u, "", FieldDataType.Text, 1), CodeFieldFormat.CodeDouble }
         }.ToFrozenDictionary();
 
     // 900001 是显示层的字段 ID，上送前映射回规范字段。
@@ -60,9 +60,9 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
     uint _cachedBlockSortFieldId;
     SortOrder _cachedBlockSortOrder;
 
-    public override PaintGridComponentType ComponentType => PaintGridComponentType.C_Request;
+    public override PaintGridComponentType ComponentType => PaintGridComponentType.RequestSecurities;
 
-    public RequestSecuritiesFunction() : base(new[] { PaintGridEventType.S_RequestSecurities }, asyncNotify: true)
+    public RequestSecuritiesFunction() : base(new[] { PaintGridEventType.RequestGridDataSecurities }, isNeedReverseNotify: true)
     {
 
     }
@@ -70,7 +70,7 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
     {
         //此处事件暂时都是异步处理，由pagegrid调用，不用再开异步
         //已经异步了，换成UI线程
-        if (type == PaintGridEventType.S_RequestSecurities)
+        if (type == PaintGridEventType.RequestGridDataSecurities)
         {
             // Any other argument type is treated as a non-scroll request.
             var range = e as RequestSecuritiesArgs;
@@ -622,7 +622,7 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
         // rows are visible.
         if (securityGrid.GridBlock == Blocks.local_securities && securityGrid.LocalSecurities.Count > 0)
         {
-            securityGrid.ReportSecuritiesResult(SecurityListResultState.Found);
+            securityGrid.ReportSecuritiesResult(SecurityListResultState.HasData);
         }
 
         // With no visible rows nothing is requested and the version is not raised.
@@ -639,7 +639,7 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
 
         try
         {
-            securityGrid.ReportSecuritiesResult(SecurityListResultState.Requesting);
+            securityGrid.ReportSecuritiesResult(SecurityListResultState.Pending);
 
             var gridSortArgs = new SortArgs(
                 dataProvider.OrderBegin,
@@ -675,7 +675,7 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
                 SetScrollbarMaxValue(securityGrid, total);
                 securityGrid.ReportSecuritiesResult(total == 0
                     ? SecurityListResultState.Empty
-                    : SecurityListResultState.Found);
+                    : SecurityListResultState.HasData);
             }
 
             securityGrid.SetDisplayedSecurities(securities, isScrollRequest);
@@ -685,7 +685,7 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
             // SecuritiesSourceVersion changed (new request superseded); reset footer to Idle.
             if (IsCurrent())
             {
-                securityGrid.ReportSecuritiesResult(SecurityListResultState.Idle);
+                securityGrid.ReportSecuritiesResult(SecurityListResultState.Empty);
             }
         }
         catch (Exception ex)
@@ -693,7 +693,7 @@ class RequestSecuritiesFunction : PaintGridFunctionBase
             // Only a current request shows the failure, but every failure is logged.
             if (IsCurrent())
             {
-                securityGrid.ReportSecuritiesResult(SecurityListResultState.RequestFailed);
+                securityGrid.ReportSecuritiesResult(SecurityListResultState.Failed);
             }
             APMException.AddQuoteExceptionAndLocal(ex, "RequestSecuritiesFunction.RequestSecuritiesByMarketAsync", "");
         }

@@ -16,7 +16,7 @@ namespace GalvaRia.Widgets.Component
 
         public StickyFunction() : base(new PaintGridEventType[]
         {
-             PaintGridEventType.SecurityNote,
+             PaintGridEventType.SetStickyWindow,
         }, false)
         { }
 
@@ -24,7 +24,7 @@ namespace GalvaRia.Widgets.Component
         {
             switch (type)
             {
-                case PaintGridEventType.SecurityNote:
+                case PaintGridEventType.SetStickyWindow:
                     {
                         if (DataProvider?.SelectedSecurities == null)
                             break;

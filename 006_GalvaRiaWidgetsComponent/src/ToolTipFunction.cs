@@ -23,7 +23,7 @@ namespace GalvaRia.Widgets.Component;
 /// </summary>
 internal class ToolTipFunction : PaintGridFunctionBase, IDisposable
 {
-    public override PaintGridComponentType ComponentType => PaintGridComponentType.ToolTipFunction;
+    public override PaintGridComponentType ComponentType => PaintGridComponentType.SecurityNameToolTip;
 
     /// <summary>
     /// Guards the pending-target fields and the token source, which mouse moves and delayed
@@ -50,7 +50,7 @@ internal class ToolTipFunction : PaintGridFunctionBase, IDisposable
     private const double ToolTipVerticalOffset = 4;
 
     public ToolTipFunction()
-        : base([PaintGridEventType.PaintGridMouseMove, PaintGridEventType.PaintGridMouseLeave], false)
+        : base([PaintGridEventType.MouseMove, PaintGridEventType.MouseLeave], false)
     {
     }
 
@@ -58,10 +58,10 @@ internal class ToolTipFunction : PaintGridFunctionBase, IDisposable
     {
         switch (type)
         {
-            case PaintGridEventType.PaintGridMouseLeave:
+            case PaintGridEventType.MouseLeave:
                 HideToolTip();
                 break;
-            case PaintGridEventType.PaintGridMouseMove:
+            case PaintGridEventType.MouseMove:
                 _ = HandleToolTipVisibilityAsync(e);
                 break;
         }

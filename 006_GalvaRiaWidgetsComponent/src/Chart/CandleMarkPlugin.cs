@@ -15,11 +15,11 @@ namespace GalvaRia.Widgets.Component.Chart
     /// </summary>
     public class CandleMarkPlugin : IChartPlugin
     {
-        public ChartPluginType PluginType => ChartPluginType.Overlay;
+        public ChartPluginType PluginType => ChartPluginType.CandleTitle;
         public IChartDataProvider? DataProvider { get; set; }
         public IChartViewContext? ViewContext { get; set; }
         public IOverlayUIContainer? OverlayUIContainer { get; set; }
-        public ChartRenderScope RenderScope => ChartRenderScope.Fixed;
+        public ChartRenderScope RenderScope => ChartRenderScope.MainPanel;
         public IReadOnlyList<ChartEventType> NeededEvents { get; } = [];
 
         private ChartNotifyHostHandler? _notifyHost;

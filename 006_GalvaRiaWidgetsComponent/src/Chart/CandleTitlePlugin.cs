@@ -18,7 +18,7 @@ namespace GalvaRia.Widgets.Component.Chart
     /// </summary>
     public class CandleTitlePlugin : IChartPlugin
     {
-        public ChartPluginType PluginType => ChartPluginType.OverlayUI;
+        public ChartPluginType PluginType => ChartPluginType.CandleTitle;
         public IChartDataProvider? DataProvider { get; set; }
         public IChartViewContext? ViewContext { get; set; }
         public IOverlayUIContainer? OverlayUIContainer { get; set; }
@@ -90,7 +90,7 @@ namespace GalvaRia.Widgets.Component.Chart
             // changes.
             if (type is ChartEventType.SecurityChanged
                      or ChartEventType.PeriodChanged
-                     or ChartEventType.ZoomChanged)
+                     or ChartEventType.ViewPortChanged)
                 UpdateTitleText();
         }
 

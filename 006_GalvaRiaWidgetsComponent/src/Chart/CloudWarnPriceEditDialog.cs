@@ -82,12 +82,12 @@ internal sealed class CloudWarnPriceEditDialog : GalvaRiaModalDialogWindow
                 {
                     new GalvaRiaModalDialogActionConfig(
                         "确认修改",
-                        GalvaRiaButtonVariant.Filled,
-                        GalvaRiaModalDialogActionBehavior.ConfirmAndClose,
-                        width: DialogButtonWidth),
+                        GalvaRiaButtonVariant.Primary,
+                        GalvaRiaModalDialogActionBehavior.Confirm,
+                        minWidth: DialogButtonWidth),
                 },
-                footerHeight: DialogButtonHeight,
-                footerFontWeight: FontWeight.Medium),
+                buttonHeight: DialogButtonHeight,
+                buttonFontWeight: FontWeight.Medium),
             _content);
     }
 
@@ -190,7 +190,7 @@ internal sealed class CloudWarnPriceEditDialog : GalvaRiaModalDialogWindow
                 MinHeight = DialogFieldHeight,
                 MaxWidth = DialogFieldWidth,
                 MaxHeight = DialogFieldHeight,
-                Variant = FxNumericStepperVariant.Clean,
+                Variant = FxNumericStepperVariant.Compact,
                 Step = _priceStep,
                 DecimalPlaces = Math.Clamp(decimalPlaces, 0, 8),
                 PlaceholderText = "请输入预警价格",

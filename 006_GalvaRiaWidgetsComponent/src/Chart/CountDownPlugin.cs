@@ -24,7 +24,7 @@ namespace GalvaRia.Widgets.Component.Chart
         private DateTime _currentCloseTime;
         private bool _hasVisibleCountdown;
 
-        public ChartPluginType PluginType => ChartPluginType.CandleCountdown;
+        public ChartPluginType PluginType => ChartPluginType.CountDown;
 
         public IChartDataProvider DataProvider { get; set; }
 
@@ -34,9 +34,9 @@ namespace GalvaRia.Widgets.Component.Chart
 
         public IOverlayUIContainer OverlayUIContainer { get; set; }
 
-        public ChartRenderScope RenderScope => ChartRenderScope.PerPane;
+        public ChartRenderScope RenderScope => ChartRenderScope.MainPanel;
 
-        public IReadOnlyList<ChartEventType> NeededEvents { get; }
+        public IReadOnlyList<ChartEventType> NeededEvents { get; } = [ChartEventType.DataLoaded, ChartEventType.CandlePushed, ChartEventType.ViewPortChanged];
 
         public void OnAttached()
         {
@@ -53,7 +53,7 @@ namespace GalvaRia.Widgets.Component.Chart
 
         public void ReceiveHostEvent(ChartEventType type, ChartEventArgs args)
         {
-            if (type == ChartEventType.DataReceived || type == ChartEventType.CandleReceived)
+            if (type == ChartEventType.DataLoaded || type == ChartEventType.CandlePushed)
             {
                 RefreshCloseTime(DateTimeService.ServerTime);
                 RequestReplot();
@@ -62,7 +62,7 @@ namespace GalvaRia.Widgets.Component.Chart
 
             // A render or scale change drops the cached close time. Render works it out again, so
             // a stale value is never drawn.
-            if (type == ChartEventType.ChartRendered || type == ChartEventType.ScaleChanged)
+            if (type == ChartEventType.ReplotAll || type == ChartEventType.ViewPortChanged)
             {
                 ResetCountdown();
                 UpdateTimerState();
@@ -115,7 +115,7 @@ namespace GalvaRia.Widgets.Component.Chart
 
         private void RequestReplot()
         {
-            NotifyHost?.Invoke(this, ChartEventType.RequestReplot, new ChartEventArgs());
+            NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
         }
 
         private void ResetCountdown()
@@ -201,7 +201,7 @@ namespace GalvaRia.Widgets.Component.Chart
             if (periodSeconds <= 0 || lastCandleTime == DateTime.MinValue)
                 return false;
 
-            var tradeTimeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security);
+            var tradeTimeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security, 0);
             if (tradeTimeSpans.Count == 0)
                 return false;
 
@@ -363,7 +363,7 @@ namespace GalvaRia.Widgets.Component.Chart
                 return;
 
             var text = FormatCountdownText(_currentCloseTime - now);
-            var typeface = new Typeface(Fonts.JALSAVANJinRongTi);
+            var typeface = new Typeface(Themes.Fonts.JALSAVANJinRongTi);
             var textBrush = Themes.Brushes["Brush.TextPrimary"];
             var fillBrush = Themes.Brushes["Brush.Chart.FloatBackground"];
             var borderBrush = Themes.Brushes["Brush.Border04"];
@@ -373,7 +373,7 @@ namespace GalvaRia.Widgets.Component.Chart
                 CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight,
                 typeface,
-                Fonts[FontKeys.Smallest],
+                Themes.Fonts[FontKeys.Smallest],
                 textBrush);
 
             var width = formattedText.Width + (CountdownPaddingX * 2);

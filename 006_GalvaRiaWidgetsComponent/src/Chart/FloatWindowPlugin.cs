@@ -69,10 +69,10 @@ public class FloatWindowPlugin : IChartPlugin
     private double _panelHeight;
 
     /// <inheritdoc />
-    public ChartPluginType PluginType => ChartPluginType.Tool;
+    public ChartPluginType PluginType => ChartPluginType.FloatWindow;
 
     /// <inheritdoc />
-    public ChartRenderLayer RenderLayer => ChartRenderLayer.Tool;
+    public ChartRenderLayer RenderLayer => ChartRenderLayer.Interaction;
 
     /// <inheritdoc />
     public IChartDataProvider DataProvider { get; set; }
@@ -84,7 +84,7 @@ public class FloatWindowPlugin : IChartPlugin
     public IOverlayUIContainer OverlayUIContainer { get; set; }
 
     /// <inheritdoc />
-    public ChartRenderScope RenderScope => ChartRenderScope.MainChart;
+    public ChartRenderScope RenderScope => ChartRenderScope.MainPanel;
 
     /// <inheritdoc />
     public event ChartNotifyHostHandler NotifyHost
@@ -96,7 +96,7 @@ public class FloatWindowPlugin : IChartPlugin
     /// <inheritdoc />
     public IReadOnlyList<ChartEventType> NeededEvents { get; } = new[]
     {
-        ChartEventType.CrosshairMove, ChartEventType.CrosshairHide
+        ChartEventType.CrosshairMoved, ChartEventType.CrosshairVisibilityChanged
     };
 
     /// <inheritdoc />
@@ -654,7 +654,7 @@ public class FloatWindowPlugin : IChartPlugin
         var hoveredIndex = ((IChartDataProvider)candleProvider).HoveredIndex;
         bool isSettlementSpot = security.Market.IsFutureOrSpot() || security.Market.IsOption();
         if (hoveredIndex is null or <= 0)
-            return isSettlementSpot && RiseType.ShowRiseType != RiseFallModeType.OpenSpotEveryDay
+            return isSettlementSpot && RiseType.ShowRiseType != RiseFallModeType.OpenPrice
                 ? displayCandle.Close
                 : displayCandle.Open;
 
@@ -666,10 +666,10 @@ public class FloatWindowPlugin : IChartPlugin
                                              ((IChartDataProvider)candleProvider).CurrentPeriod != Periods.day;
             return RiseType.ShowRiseType switch
             {
-                RiseFallModeType.OldRiseFall => isOverDayWithoutDayPeriod
+                RiseFallModeType.ClosingPrice => isOverDayWithoutDayPeriod
                     ? ResolvePreviousAverageClose(candleProvider, hoveredIndex.Value)
                     : displayCandle.GetExtraValue(QuoteFields.pre_settlement.FieldID),
-                RiseFallModeType.OpenSpotEveryDay => displayCandle.Open,
+                RiseFallModeType.OpenPrice => displayCandle.Open,
                 _ => ResolvePreviousAverageClose(candleProvider, hoveredIndex.Value)
             };
         }
@@ -731,7 +731,7 @@ public class FloatWindowPlugin : IChartPlugin
         if (security is not null && !Security.IsNullOrBad(security))
         {
             bool isFutureOrSpot = security.Market.IsFutureOrSpot() || security.Market.IsOption();
-            bool openSpotEveryDay = RiseType.ShowRiseType == RiseFallModeType.OpenSpotEveryDay;
+            bool openSpotEveryDay = RiseType.ShowRiseType == RiseFallModeType.OpenPrice;
             // On the first bar of a settlement or spot market the bar's own close is returned, so
             // the change shows as zero rather than being measured against a value that does not
             // apply.
@@ -749,7 +749,7 @@ public class FloatWindowPlugin : IChartPlugin
         // An invalid security falls back to the old rise/fall strategy, so a reference price is
         // still produced.
         var strategy = security is null || Security.IsNullOrBad(security)
-            ? RiseFallReferenceStrategy.OldRiseFall
+            ? RiseFallReferenceStrategy.PreviousCloseOnly
             : RiseFallReferenceResolver.GetDisplayStrategy(security);
         double settlement = candle.GetExtraValue(QuoteFields.pre_settlement.FieldID);
         return RiseFallReferenceResolver.GetReferencePrice(previousClose, settlement, candle.Open, strategy);
@@ -802,7 +802,7 @@ public class FloatWindowPlugin : IChartPlugin
             ? (amount >= 100000000
                 ? (amount / 100000000).ToString("F2") + "亿"
                 : amount >= 10000 ? (amount / 10000).ToString("F1") + "万" : amount.ToString("F0"))
-            : FieldTextConverter.Convert(security, QuoteFields.transaction_amount, amount);
+            : FieldTextConverter.Convert(security, QuoteFields.transaction_amount, amount, FieldValueFormat.money, null);
 
     private sealed record RowRenderData(FormattedText LabelText, FormattedText ValueText, bool IsHeader);
 }

@@ -16,13 +16,13 @@ public class LastPriceLinePlugin : IChartPlugin, ILastPriceLineConfigurable
 {
     private bool _showLastPriceLine = true;
     private double _lastPriceLineWidth = 1;
-    private DrawingDashStyle _lastPriceLineDashStyle = DrawingDashStyle.Dash;
+    private DrawingDashStyle _lastPriceLineDashStyle = DrawingDashStyle.Dotted1;
     private double _lastPriceLineOpacity = 1;
 
     /// <summary>
     /// 插件类型
     /// </summary>
-    public ChartPluginType PluginType => ChartPluginType.Overlay;
+    public ChartPluginType PluginType => ChartPluginType.LastPriceLine;
 
     /// <summary>
     /// 当前插件需要订阅的事件
@@ -30,8 +30,8 @@ public class LastPriceLinePlugin : IChartPlugin, ILastPriceLineConfigurable
     /// </summary>
     public IReadOnlyList<ChartEventType> NeededEvents { get; } = new[]
     {
-        ChartEventType.Refreshed,
-        ChartEventType.Repaint,
+        ChartEventType.DataLoaded,
+        ChartEventType.ReplotAll,
     };
 
     /// <summary>
@@ -51,7 +51,7 @@ public class LastPriceLinePlugin : IChartPlugin, ILastPriceLineConfigurable
         add { _notifyHost += value; }
         remove { _notifyHost -= value; }
     }
-    public ChartRenderScope RenderScope => ChartRenderScope.Both;
+    public ChartRenderScope RenderScope => ChartRenderScope.AllPanels;
     private ILastPriceLineSettings? _lastPriceLineSettings;
     private string? _lastPriceLineColorKey;
 
@@ -184,8 +184,8 @@ public class LastPriceLinePlugin : IChartPlugin, ILastPriceLineConfigurable
         return style switch
         {
             DrawingDashStyle.Solid => new DashStyle(Array.Empty<double>(), 0),
-            DrawingDashStyle.Dash => new DashStyle(new[] { 4.0, 3.0 }, 0),
-            DrawingDashStyle.DashDot => new DashStyle(new[] { 8.0, 4.0, 2.0, 4.0 }, 0),
+            DrawingDashStyle.Dotted1 => new DashStyle(new[] { 4.0, 3.0 }, 0),
+            DrawingDashStyle.Dotted2 => new DashStyle(new[] { 8.0, 4.0, 2.0, 4.0 }, 0),
             _ => new DashStyle(new[] { 4.0, 3.0 }, 0),
         };
     }

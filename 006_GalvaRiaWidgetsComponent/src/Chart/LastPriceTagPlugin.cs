@@ -38,7 +38,7 @@ public class LastPriceTagPlugin : IChartPlugin, ILastPriceLineConfigurable, ICha
     /// <summary>
     /// 插件类型
     /// </summary>
-    public ChartPluginType PluginType => ChartPluginType.Overlay;
+    public ChartPluginType PluginType => ChartPluginType.LastPriceLine;
 
     /// <summary>
     /// 当前插件需要订阅的事件
@@ -46,8 +46,8 @@ public class LastPriceTagPlugin : IChartPlugin, ILastPriceLineConfigurable, ICha
     /// </summary>
     public IReadOnlyList<ChartEventType> NeededEvents { get; } = new[]
     {
-        ChartEventType.Refreshed,
-        ChartEventType.Repaint,
+        ChartEventType.DataLoaded,
+        ChartEventType.ReplotAll,
     };
 
     /// <summary>
@@ -69,7 +69,7 @@ public class LastPriceTagPlugin : IChartPlugin, ILastPriceLineConfigurable, ICha
         remove { _notifyHost -= value; }
     }
 
-    public ChartRenderScope RenderScope => ChartRenderScope.Both;
+    public ChartRenderScope RenderScope => ChartRenderScope.AllPanels;
 
     public void ApplyLastPriceLineSettings(ILastPriceLineSettings settings)
     {

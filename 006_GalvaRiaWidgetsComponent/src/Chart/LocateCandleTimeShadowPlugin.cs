@@ -19,17 +19,17 @@ public class LocateCandleTimeShadowPlugin : IChartPlugin
     private int _highlightIndex = -1;
     private int _remainingFrames;
 
-    public ChartPluginType PluginType => ChartPluginType.TopDecoration;
+    public ChartPluginType PluginType => ChartPluginType.TimeRangeShadow;
     public IReadOnlyList<ChartEventType> NeededEvents { get; } = new[]
     {
         ChartEventType.LocateCandleRequested,
-        ChartEventType.Repaint,
+        ChartEventType.ReplotAll,
     };
 
     public IChartDataProvider? DataProvider { get; set; }
     public IChartViewContext? ViewContext { get; set; }
     public IOverlayUIContainer? OverlayUIContainer { get; set; }
-    public ChartRenderScope RenderScope => ChartRenderScope.Both;
+    public ChartRenderScope RenderScope => ChartRenderScope.AllPanels;
 
     public event ChartNotifyHostHandler? NotifyHost
     {
@@ -75,7 +75,7 @@ public class LocateCandleTimeShadowPlugin : IChartPlugin
             // stays until a Repaint event or detach clears it.
             _remainingFrames = Math.Max(0, req.HighlightFrames);
         }
-        else if (type == ChartEventType.Repaint)
+        else if (type == ChartEventType.ReplotAll)
         {
             // Any Repaint event drops the highlight immediately, whatever frames remain.
             _highlightIndex = -1;

@@ -18,7 +18,7 @@ namespace GalvaRia.Widgets.Component.Chart;
 /// </summary>
 public class TimeRangeShadowPlugin : IChartPlugin
 {
-    public ChartPluginType PluginType => ChartPluginType.Generic;
+    public ChartPluginType PluginType => ChartPluginType.TimeRangeShadow;
     public IChartDataProvider? DataProvider { get; set; }
     public IChartViewContext? ViewContext { get; set; }
     public IOverlayUIContainer? OverlayUIContainer { get; set; }
@@ -42,8 +42,8 @@ public class TimeRangeShadowPlugin : IChartPlugin
         var eventType = type;
         // Any data, plugin-list or security change drops a pending shadow, since its time range
         // may no longer map to the candles now shown.
-        if (eventType is ChartEventType.DataChanged
-                     or ChartEventType.PluginListChanged
+        if (eventType is ChartEventType.DataLoaded
+                     or ChartEventType.ReplotAll
                      or ChartEventType.SecurityChanged)
         {
             ClearShadow();

@@ -22,9 +22,9 @@ public sealed class TradeLineOverlayPlugin : IChartPlugin
         _owner = owner;
     }
 
-    public ChartPluginType PluginType => ChartPluginType.Generic;
+    public ChartPluginType PluginType => ChartPluginType.TradeLineOverlay;
 
-    public ChartRenderLayer RenderLayer => ChartRenderLayer.Overlay;
+    public ChartRenderLayer RenderLayer => ChartRenderLayer.Interaction;
 
     public IChartDataProvider? DataProvider { get; set; }
     public IChartViewContext? ViewContext { get; set; }

@@ -86,7 +86,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
     public IChartViewContext? ViewContext { get; set; }
     public IOverlayUIContainer? OverlayUIContainer { get; set; }
     public IReadOnlyList<ChartEventType> NeededEvents { get; } = Array.Empty<ChartEventType>();
-    public ChartRenderScope RenderScope { get; } = ChartRenderScope.Overlay;
+    public ChartRenderScope RenderScope { get; } = ChartRenderScope.MainPanel;
     public event ChartNotifyHostHandler? NotifyHost;
 
     /// <summary>
@@ -145,7 +145,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
             if (zone.Rect.Contains(click))
             {
                 ApplyButton(zone);
-                NotifyHost?.Invoke(this, ChartEventType.DataInvalidated, new ChartEventArgs());
+                NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
                 return true;
             }
         }
@@ -154,7 +154,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
         if (_expandedMembers.Count > 0 && !_expandedCards.Any(r => r.Contains(click)))
         {
             TradeLineExpandState.Collapse(_securityKey, _expandedMembers);
-            NotifyHost?.Invoke(this, ChartEventType.DataInvalidated, new ChartEventArgs());
+            NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
             return true;
         }
         return false;
@@ -179,7 +179,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
         _hoveredLineKey = newKey;
         _hoveredRowKey = newRowKey;
         if (changed)
-            NotifyHost?.Invoke(this, ChartEventType.DataInvalidated, new ChartEventArgs());
+            NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
         // Returns false so the move still reaches the chart.
         return false;
     }
@@ -250,7 +250,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
                 continue;
             // Entrust-price lines never join a fold group. They are drawn after all groups, so
             // they stay on top and are never hidden inside a collapsed list.
-            if (line.Kind == TradeLineKind.EntrustPrice)
+            if (line.Kind == TradeLineKind.OrderPreview)
                 enabledConditionLines.Add((line, y));
             else
                 visible.Add((line, y));
@@ -352,8 +352,8 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
     }
 
     private static bool IsConditionOrProfitLine(TradeLineKind k) =>
-        k is TradeLineKind.TriggerLong or TradeLineKind.TriggerShort
-          or TradeLineKind.ClosePosition or TradeLineKind.Reverse
+        k is TradeLineKind.BuyCondition or TradeLineKind.SellCondition
+          or TradeLineKind.CloseCondition or TradeLineKind.ReverseCondition
           or TradeLineKind.TakeProfit or TradeLineKind.StopLoss;
 
     private void DrawSingleLine(Avalonia.Media.DrawingContext dc, ChartRenderContext ctx,
@@ -877,9 +877,9 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
         string p = GalvaRia.Business.CodeDecimal.CodeDecimalHelper.FormatDisplayPrice(security, line.Price);
         switch (line.Kind)
         {
-            case TradeLineKind.EntrustPrice:
+            case TradeLineKind.OrderPreview:
                 return $"委托价为{p}";
-            case TradeLineKind.Cost:
+            case TradeLineKind.PositionCost:
                 if (line.Quantity > 0 && !string.IsNullOrEmpty(line.DirectionText))
                     return $"{line.Quantity}手{line.DirectionText}单 {p}";
                 break;
@@ -887,10 +887,10 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
                 return $"止盈单 {p}";
             case TradeLineKind.StopLoss:
                 return $"止损单 {p}";
-            case TradeLineKind.TriggerLong:
-            case TradeLineKind.TriggerShort:
-            case TradeLineKind.ClosePosition:
-            case TradeLineKind.Reverse:
+            case TradeLineKind.BuyCondition:
+            case TradeLineKind.SellCondition:
+            case TradeLineKind.CloseCondition:
+            case TradeLineKind.ReverseCondition:
                 return $"条件单 {p}";
         }
         if (line.Quantity > 0 && !string.IsNullOrEmpty(line.DirectionText))
@@ -944,17 +944,17 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
     {
         return kind switch
         {
-            TradeLineKind.EntrustPrice => "委托价",
-            TradeLineKind.Cost => "成本",
-            TradeLineKind.BuyingPosition => "买多挂单",
-            TradeLineKind.SellingPosition => "卖空挂单",
-            TradeLineKind.ClosingPosition => "平仓挂单",
+            TradeLineKind.OrderPreview => "委托价",
+            TradeLineKind.PositionCost => "成本",
+            TradeLineKind.BuyPending => "买多挂单",
+            TradeLineKind.SellPending => "卖空挂单",
+            TradeLineKind.ClosePending => "平仓挂单",
             TradeLineKind.TakeProfit => "止盈",
             TradeLineKind.StopLoss => "止损",
-            TradeLineKind.TriggerLong => "买多条件",
-            TradeLineKind.TriggerShort => "卖空条件",
-            TradeLineKind.ClosePosition => "平仓条件",
-            TradeLineKind.Reverse => "反手条件",
+            TradeLineKind.BuyCondition => "买多条件",
+            TradeLineKind.SellCondition => "卖空条件",
+            TradeLineKind.CloseCondition => "平仓条件",
+            TradeLineKind.ReverseCondition => "反手条件",
             _ => "画线"
         };
     }
@@ -968,7 +968,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             _penCache.Clear();
-            NotifyHost?.Invoke(this, ChartEventType.DataInvalidated, new ChartEventArgs());
+            NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
         });
     }
 
@@ -989,7 +989,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
-            NotifyHost?.Invoke(this, ChartEventType.DataInvalidated, new ChartEventArgs());
+            NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
         });
     }
 
@@ -1004,7 +1004,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
             return GalvaRia.ServiceBase.Instruments.CodeDBManager.GetOptionTradeCode(security);
         if (security.Market.Equals(GalvaRia.ServiceBase.MarketData.Markets.ZhengZhouFutures))
         {
-            var code = new GalvaRia.ServiceBase.Instruments.Code_F(security.Code.ToString(), GalvaRia.Model.Exchange_F.ZZSC);
+            var code = new GalvaRia.ServiceBase.Instruments.Code_F(security.Code.ToString(), GalvaRia.Model.Exchange_F.CZCE);
             if (!code.IsBad)
                 return code.InstrumentId;
         }
@@ -1041,7 +1041,7 @@ public sealed class TradeLinePlugin : IChartPlugin, IPointerInputInterceptor
         return style switch
         {
             DrawingDashStyle.Solid => new DashStyle(Array.Empty<double>(), 0),
-            DrawingDashStyle.DashDot => new DashStyle([8, 4, 2, 4], 0),
+            DrawingDashStyle.Dotted2 => new DashStyle([8, 4, 2, 4], 0),
             _ => new DashStyle([4, 3], 0)
         };
     }

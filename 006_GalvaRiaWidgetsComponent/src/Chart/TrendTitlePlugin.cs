@@ -17,11 +17,11 @@ namespace GalvaRia.Widgets.Component.Chart
     /// </summary>
     public class TrendTitlePlugin : IChartPlugin
     {
-        public ChartPluginType PluginType => ChartPluginType.Widget;
+        public ChartPluginType PluginType => ChartPluginType.TrendTitle;
         public IChartDataProvider? DataProvider { get; set; }
         public IChartViewContext? ViewContext { get; set; }
         public IOverlayUIContainer? OverlayUIContainer { get; set; }
-        public ChartRenderScope RenderScope => ChartRenderScope.Overlay;
+        public ChartRenderScope RenderScope => ChartRenderScope.None;
         /// <summary>
         /// The list is empty, so this plugin subscribes to no event types by name; every event the
         /// host still delivers goes through ReceiveHostEvent.
@@ -72,7 +72,7 @@ namespace GalvaRia.Widgets.Component.Chart
             _titlePanel.Children.Add(_avgLabel);
             _titlePanel.Children.Add(_avgValue);
 
-            OverlayUIContainer.AddControl(_titlePanel, OverlayDock.Top);
+            OverlayUIContainer.AddControl(_titlePanel, OverlayDock.TopLeft);
             // RemoveControl in OnDetached runs only when this flag is set.
             _isAttached = true;
 
@@ -91,13 +91,13 @@ namespace GalvaRia.Widgets.Component.Chart
 
         public void ReceiveHostEvent(ChartEventType type, ChartEventArgs args)
         {
-            // Only events for the trend average indicator change the flag: IndicatorLoaded turns
+            // Only events for the trend average indicator change the flag: IndicatorActivated turns
             // it on, and any other event type for that id turns it off. Every event, matching or
             // not, refreshes the title.
             if (args is IndicatorEventArgs indicatorArgs &&
                 indicatorArgs.IndicatorId == IndicatorIds.TrendAverageIndicatorId)
             {
-                _isAverageIndicatorActive = type == ChartEventType.IndicatorLoaded;
+                _isAverageIndicatorActive = type == ChartEventType.IndicatorActivated;
             }
 
             UpdateTitle();

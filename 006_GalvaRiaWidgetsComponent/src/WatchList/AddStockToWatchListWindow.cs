@@ -78,7 +78,7 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
 
         _searchBox = new FxTextBox
         {
-            Variant = FxTextBoxVariant.Secondary,
+            Variant = FxTextBoxVariant.Search,
             PlaceholderText = "输入代码 / 名称 / 拼音",
             Height = SearchBoxHeight,
             VerticalAlignment = VerticalAlignment.Center,
@@ -135,12 +135,12 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
         }
 
         // headerHint, when not blank, always takes precedence over the ZXXG-specific title.
-        return boardType == board_type.ZXXG ? "自选添加标的" : $"添加{targetName}";
+        return boardType == board_type.selfstock_type ? "自选添加标的" : $"添加{targetName}";
     }
 
     private static string GetEntityDisplayName(WatchListType targetType)
     {
-        return targetType == WatchListType.BK ? "标的" : "标的";
+        return targetType == WatchListType.StockWatchList ? "标的" : "标的";
     }
 
     private static string BuildEmptyHint(WatchListType targetType)
@@ -154,9 +154,9 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
     /// </summary>
     private static WatchListType ResolveWatchListType(board_type boardType)
     {
-        return boardType == board_type.ZXXG
-            ? WatchListType.BK
-            : WatchListType.Unknown;
+        return boardType == board_type.selfstock_type
+            ? WatchListType.StockWatchList
+            : WatchListType.None;
     }
 
     // ============================================================
@@ -269,7 +269,7 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
         try
         {
             // Both searches start before either is awaited, so they run at the same time.
-            var localTask = _provider.SearchAsync(keyword, maxResults: MaxSearchResults);
+            var localTask = _provider.SearchAsync(keyword, maxCount: MaxSearchResults);
             var serverTask = SearchFromServerSafeAsync(keyword);
 
             await Task.WhenAll(localTask, serverTask);
@@ -436,7 +436,7 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
     {
         // Rows already added, rows marked 仅推荐, and windows whose board type resolved to Unknown
         // never call the service.
-        if (row.IsAlreadyAdded || !row.CanAdd || _watchListService == null || _targetType == WatchListType.Unknown)
+        if (row.IsAlreadyAdded || !row.CanAdd || _watchListService == null || _targetType == WatchListType.None)
         {
             return;
         }
@@ -485,7 +485,7 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
     /// </summary>
     private async Task<HashSet<string>> LoadExistingWatchListKeysAsync()
     {
-        if (_watchListService == null || _targetType == WatchListType.Unknown)
+        if (_watchListService == null || _targetType == WatchListType.None)
         {
             _existingWatchListKeys.Clear();
             return _existingWatchListKeys;
@@ -536,7 +536,7 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
         // local failure faults WhenAll and leaves the previous rows on screen.
         try
         {
-            return await _serverProvider.SearchFromServerAsync(keyword, maxResults: MaxSearchResults);
+            return await _serverProvider.SearchFromServerAsync(keyword, maxCount: MaxSearchResults);
         }
         catch (Exception ex)
         {
@@ -568,12 +568,12 @@ internal sealed class AddStockToWatchListWindow : GalvaRiaWindow
     }
 
     /// <summary>
-    /// This only checks that the target is BK, which happens only for board_type.ZXXG. For any
+    /// This only checks that the target is BK, which happens only for board_type.selfstock_type. For any
     /// other board every row shows 仅推荐 and cannot be added.
     /// </summary>
     private static bool IsSameWatchListType(GalvaRia.Model.Security security, WatchListType targetType)
     {
-        return GalvaRia.Model.Security.IsGood(security) && targetType == WatchListType.BK;
+        return GalvaRia.Model.Security.IsGood(security) && targetType == WatchListType.StockWatchList;
     }
 
     // ============================================================

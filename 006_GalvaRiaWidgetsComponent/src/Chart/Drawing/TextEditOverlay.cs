@@ -19,6 +19,7 @@ using Avalonia.VisualTree;
 using GalvaRia.Interface.Chart;
 using GalvaRia.Logging;
 using GalvaRia.UI;
+using static GalvaRia.UI.Themes;
 using GalvaRia.Widgets.Component.Chart.Drawing.Tools;
 using System.Runtime.InteropServices;
 

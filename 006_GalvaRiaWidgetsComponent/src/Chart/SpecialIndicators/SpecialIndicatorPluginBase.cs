@@ -17,7 +17,7 @@ public abstract class SpecialIndicatorPluginBase : ISpecialIndicatorPlugin, IPan
     public abstract string IndicatorName { get; }
 
     // --- IChartPlugin constants ---
-    public ChartPluginType PluginType => IsMainIndicator ? ChartPluginType.IndicatorMain : ChartPluginType.IndicatorSub;
+    public ChartPluginType PluginType => IsMainIndicator ? ChartPluginType.MainIndicator : ChartPluginType.ViceIndicator;
     public IChartDataProvider? DataProvider { get; set; }
     public IChartViewContext? ViewContext { get; set; }
     public IOverlayUIContainer? OverlayUIContainer { get; set; }
@@ -25,10 +25,10 @@ public abstract class SpecialIndicatorPluginBase : ISpecialIndicatorPlugin, IPan
     /// These are the same three types that ReceiveHostEvent turns into IsDirty. An override that
     /// adds types also has to handle them.
     /// </summary>
-    public virtual IReadOnlyList<ChartEventType> NeededEvents { get; } = [ChartEventType.DataChanged, ChartEventType.ViewportChanged, ChartEventType.Rerender];
+    public virtual IReadOnlyList<ChartEventType> NeededEvents { get; } = [ChartEventType.DataLoaded, ChartEventType.ViewPortChanged, ChartEventType.ReplotAll];
     public event ChartNotifyHostHandler? NotifyHost;
-    public ChartRenderLayer RenderLayer => ChartRenderLayer.AdditionalIndicator;
-    public ChartRenderScope RenderScope => IsMainIndicator ? ChartRenderScope.Main : ChartRenderScope.SubChart;
+    public ChartRenderLayer RenderLayer => ChartRenderLayer.Indicator;
+    public ChartRenderScope RenderScope => IsMainIndicator ? ChartRenderScope.MainPanel : ChartRenderScope.SpecificSubPanel;
 
     public int AssignedSubChartIndex { get; set; }
     int IPanelBoundPlugin.TargetSubIndex => AssignedSubChartIndex;
@@ -43,8 +43,8 @@ public abstract class SpecialIndicatorPluginBase : ISpecialIndicatorPlugin, IPan
 
     public virtual void ReceiveHostEvent(ChartEventType type, ChartEventArgs? args)
     {
-        if (type is ChartEventType.DataChanged or ChartEventType.ViewportChanged
-            or ChartEventType.Rerender)
+        if (type is ChartEventType.DataLoaded or ChartEventType.ViewPortChanged
+            or ChartEventType.ReplotAll)
         {
             IsDirty = true;
         }

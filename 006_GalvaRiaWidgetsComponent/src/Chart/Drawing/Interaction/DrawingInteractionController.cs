@@ -138,7 +138,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 		{
 			_manager = manager;
 			_checkSensitiveWordAsync = checkSensitiveWordAsync
-				?? (text => SensitiveWordCheckClient.CheckAsync(SensitiveWordCheckAppId.GalvaRiaDrawingTextInput, text));
+				?? (text => SensitiveWordCheckClient.CheckAsync(SensitiveWordCheckAppId.DrawLineText, text));
 		}
 
 		/// <summary>
@@ -775,8 +775,8 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
 				GalvaRiaGlobalPromptService.ShowWarning(
 					"内容校验",
 					message,
-					timeout: TimeSpan.FromSeconds(3),
-					owner: ownerWindow);
+					autoCloseAfter: TimeSpan.FromSeconds(3),
+					anchorWindow: ownerWindow);
 			}
 			catch (Exception ex)
 			{

@@ -209,7 +209,7 @@ internal class DrawingToolManager
     {
         if (_items.Count == 0)
         {
-            return new ClearAllResult(Removed: false, SkippedLockedItems: false);
+            return new ClearAllResult(HasDeletedItems: false, HasLockedItems: false);
         }
 
         // Locked lines are never cleared. The result tells the caller some were kept.
@@ -217,7 +217,7 @@ internal class DrawingToolManager
         var deletableItems = _items.Where(item => !item.IsLocked).ToList();
         if (deletableItems.Count == 0)
         {
-            return new ClearAllResult(Removed: false, SkippedLockedItems: skippedLocked);
+            return new ClearAllResult(HasDeletedItems: false, HasLockedItems: skippedLocked);
         }
 
         var affectedIndicatorKeys = deletableItems.Select(GetDrawingIndicatorKey).Distinct(StringComparer.Ordinal).ToArray();
@@ -235,7 +235,7 @@ internal class DrawingToolManager
         RaiseLocalMutations(deletableItems
             .Select(item => new DrawingLocalMutationCommit(DrawLineCloudMutationKind.Delete, CloneItem(item)))
             .ToArray());
-        return new ClearAllResult(Removed: true, SkippedLockedItems: skippedLocked);
+        return new ClearAllResult(HasDeletedItems: true, HasLockedItems: skippedLocked);
     }
 
     public void ModifyItem(DrawingItem before, DrawingItem after)
@@ -1029,7 +1029,7 @@ internal class DrawingToolManager
         // rightStatus is set even when the method returns false.
         rightStatus = provider is ICandleAdjustmentDataProvider adjustmentProvider
             ? adjustmentProvider.CurrentRightStatus
-            : RightStatus.RightNone;
+            : RightStatus.Exclude;
         var providerSecurity = provider?.CurrentSecurity;
         var providerPeriod = provider?.CurrentPeriod;
         // Anchors are mapped only when the provider still shows the current security, period and
@@ -1081,7 +1081,7 @@ internal class DrawingToolManager
     {
         return _dataProviderAccessor?.Invoke() is ICandleAdjustmentDataProvider provider
             ? provider.CurrentRightStatus
-            : RightStatus.RightNone;
+            : RightStatus.Exclude;
     }
 
     private static string NormalizeIndicatorKey(string indicatorKey)

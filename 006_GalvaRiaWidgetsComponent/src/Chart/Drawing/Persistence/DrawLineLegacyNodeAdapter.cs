@@ -787,10 +787,10 @@ internal static class DrawLineLegacyNodeAdapter
 
     private static bool IsHorizontalExtensionLineType(DrawingToolType toolType)
     {
-        return toolType is DrawingToolType.DataLine
+        return toolType is DrawingToolType.GoldenSectionLine
             or DrawingToolType.HorizonLine
-            or DrawingToolType.PriceLine
-            or DrawingToolType.TimeLine
+            or DrawingToolType.TargetMeasureLine
+            or DrawingToolType.AmplitudeRuler
             or DrawingToolType.PriceProtect
             or DrawingToolType.PriceWarn
             or DrawingToolType.PercentageLine
@@ -800,7 +800,7 @@ internal static class DrawLineLegacyNodeAdapter
 
     private static bool IsVerticalExtensionLineType(DrawingToolType toolType)
     {
-        return toolType is DrawingToolType.VerticalLine or DrawingToolType.TimeProtect;
+        return toolType is DrawingToolType.VerticalLine or DrawingToolType.TimeRuler;
     }
 
     private static int GetStartDistance(IReadOnlyList<PointData> keyPoints)

@@ -75,6 +75,29 @@ internal static class DrawingProtocolAnchorMapper
         foreach (var anchor in item.KeyPoints) anchor.ProtocolDistance = null;
     }
 
+    /// <summary>
+    /// Points each anchor's Distance at the candle that now holds its display time, after the
+    /// candle series has grown or shifted. Pending items wait for TryHydrateForRuntime; anchors
+    /// without a time (graffiti, horizontal) and times no candle holds keep their Distance.
+    /// </summary>
+    internal static void RebaseRuntimeAnchors(DrawingItem item, ICandleDataProvider candleProvider)
+    {
+        var candles = candleProvider.Candles;
+        if (IsPending(item) || candles == null || candles.Count == 0)
+        {
+            return;
+        }
+
+        foreach (var anchor in item.KeyPoints)
+        {
+            var time = anchor.CurrentDisplayTime != DateTime.MinValue ? anchor.CurrentDisplayTime : anchor.RealTime;
+            if (time != DateTime.MinValue && TryFindCandleIndex(candles, time, out var index))
+            {
+                anchor.Distance = index;
+            }
+        }
+    }
+
     /// <summary>K 线数据就绪后，将协议锚点转换为当前序列的索引、时间和价格。</summary>
     internal static bool TryHydrateForRuntime(DrawingItem item, ICandleDataProvider candleProvider, RightStatus currentRightStatus)
     {

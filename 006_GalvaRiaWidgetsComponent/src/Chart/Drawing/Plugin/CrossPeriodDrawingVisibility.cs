@@ -16,7 +16,7 @@ internal static class CrossPeriodDrawingVisibility
             return true;
         }
 
-        if (settings.CrossPeriodDrawingRangeMode == DrawingCrossPeriodRangeMode.SelectPeriods)
+        if (settings.CrossPeriodDrawingRangeMode == DrawingCrossPeriodRangeMode.Custom)
         {
             // The trend view always shows cross-period items in select mode, whether or not it is
             // in the list.
@@ -36,7 +36,7 @@ internal static class CrossPeriodDrawingVisibility
             return false;
         }
 
-        if (settings.CrossPeriodDrawingFixedRange == DrawingCrossPeriodFixedRange.Any)
+        if (settings.CrossPeriodDrawingFixedRange == DrawingCrossPeriodFixedRange.All)
         {
             return true;
         }
@@ -52,8 +52,8 @@ internal static class CrossPeriodDrawingVisibility
         var currentSize = ResolvePeriodSize(currentPeriod.GetRealId());
         return settings.CrossPeriodDrawingFixedRange switch
         {
-            DrawingCrossPeriodFixedRange.Smaller => currentSize <= sourceSize,
-            DrawingCrossPeriodFixedRange.Larger => currentSize >= sourceSize,
+            DrawingCrossPeriodFixedRange.SmallerPeriods => currentSize <= sourceSize,
+            DrawingCrossPeriodFixedRange.LargerPeriods => currentSize >= sourceSize,
             _ => true
         };
     }

@@ -89,9 +89,9 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
         private readonly HashSet<int> _unsupportedCloudLineTypes = new();
         private readonly object _localMutationQueueLock = new();
         private Task _localMutationQueueTail = Task.CompletedTask;
-        private readonly DrawingFeatureUiCoordinator _uiCoordinator = new DrawingFeatureUiCoordinator();
+        private readonly DrawingFeatureUiCoordinator _uiCoordinator;
         private readonly IAIDrawingEditor _aiEditor;
-        private readonly Func<string, Task<string>?>? _checkSensitiveWordAsync;
+        private readonly Func<string, Task<string>>? _checkSensitiveWordAsync;
         private IOverlayUIContainer? _overlayContainer;
 
         public DrawingToolPlugin()
@@ -99,7 +99,17 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
         {
         }
 
-        public ChartPluginType PluginType => ChartPluginType.Drawing;
+        /// <summary>
+        /// A null checker leaves the controller on its default sensitive-word service.
+        /// </summary>
+        internal DrawingToolPlugin(Func<string, Task<string>>? checkSensitiveWordAsync)
+        {
+            _checkSensitiveWordAsync = checkSensitiveWordAsync;
+            _aiEditor = new PluginDrawingEditor(this);
+            _uiCoordinator = new DrawingFeatureUiCoordinator(this);
+        }
+
+        public ChartPluginType PluginType => ChartPluginType.DrawLine;
         public ChartRenderLayer RenderLayer => ChartRenderLayer.Drawing;
         public IChartDataProvider? DataProvider { get; set; }
         public IChartViewContext? ViewContext { get; set; }
@@ -116,31 +126,31 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 _hostVisual = value?.GetCanvas();
             }
         }
-        public ChartRenderScope RenderScope => ChartRenderScope.All;
+        public ChartRenderScope RenderScope => ChartRenderScope.AllPanels;
         public IReadOnlyList<ChartEventType> NeededEvents { get; } = new[]
         {
             ChartEventType.ThemeChanged,
-            ChartEventType.ZoomStateChanged,
+            ChartEventType.ViewPortChanged,
             ChartEventType.SecurityChanged,
             ChartEventType.PeriodChanged,
-            ChartEventType.MainIndicatorChanged,
-            ChartEventType.SubIndicatorAdded,
-            ChartEventType.SubIndicatorRemoved,
-            ChartEventType.SubIndicatorVisibilityChanged,
-            ChartEventType.DrawingToolActivate,
-            ChartEventType.DrawingCloudWarnAtPrice,
-            ChartEventType.DrawingToggleVisibility,
-            ChartEventType.DrawingToggleMagnet,
-            ChartEventType.DrawingToggleVerticalExtend,
-            ChartEventType.DrawingToggleContinuousMode,
-            ChartEventType.DrawingToggleCrossPeriod,
-            ChartEventType.DrawingToggleLock,
+            ChartEventType.IndicatorParamsChanged,
+            ChartEventType.IndicatorActivated,
+            ChartEventType.IndicatorDeactivated,
+            ChartEventType.LayerDisplayChanged,
+            ChartEventType.DrawingToolChanged,
+            ChartEventType.DrawingCloudWarnRequested,
+            ChartEventType.DrawingVisibilityChanged,
+            ChartEventType.DrawingMagnetChanged,
+            ChartEventType.ChartSizeChanged,
+            ChartEventType.DrawingContinuousChanged,
+            ChartEventType.DrawingCrossPeriodChanged,
+            ChartEventType.DrawingLockToggled,
             ChartEventType.DrawingDeleteSelected,
-            ChartEventType.DrawingApplyStyle,
-            ChartEventType.DrawingLivePreviewChanged,
-            ChartEventType.LoadMoreCompleted,
-            ChartEventType.ReloadCompleted,
-            ChartEventType.StockMustCommentChanged,
+            ChartEventType.DrawingItemStyleChanged,
+            ChartEventType.DrawingItemPreviewChanged,
+            ChartEventType.DataLoaded,
+            ChartEventType.DataLoaded,
+            ChartEventType.CandleAppended,
         };
         public event ChartNotifyHostHandler? NotifyHost;
 
@@ -224,7 +234,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
         {
             if (_manager is null) return;
 
-            if (type == ChartEventType.DrawingCloudWarnAtPrice)
+            if (type == ChartEventType.DrawingCloudWarnRequested)
             {
                 // While an alert is being submitted further alert requests are ignored so only one
                 // is in flight.
@@ -279,7 +289,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 return;
             }
 
-            if (type == ChartEventType.DrawingToolActivate)
+            if (type == ChartEventType.DrawingToolChanged)
             {
                 if (args is DrawingEventArgs activateArgs)
                 {
@@ -304,7 +314,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                     RequestReplot();
                 }
             }
-            else if (type == ChartEventType.DrawingToggleVisibility)
+            else if (type == ChartEventType.DrawingVisibilityChanged)
             {
                 if (args is DrawingEventArgs toggleVisArgs)
                 {
@@ -340,14 +350,14 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                     RequestReplot();
                 }
             }
-            else if (type == ChartEventType.DrawingToggleMagnet)
+            else if (type == ChartEventType.DrawingMagnetChanged)
             {
                 if (args is DrawingEventArgs toggleMagnetArgs)
                 {
                     _isMagnetEnabled = ParseBoolPayload(toggleMagnetArgs.StringPayload, _isMagnetEnabled);
                 }
             }
-            else if (type == ChartEventType.DrawingToggleContinuousMode)
+            else if (type == ChartEventType.DrawingContinuousChanged)
             {
                 if (args is DrawingEventArgs toggleContinuousArgs)
                 {
@@ -357,7 +367,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                     }
                 }
             }
-            else if (type == ChartEventType.DrawingToggleCrossPeriod)
+            else if (type == ChartEventType.DrawingCrossPeriodChanged)
             {
                 if (args is DrawingEventArgs toggleCrossPeriodArgs)
                 {
@@ -368,7 +378,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                     RequestReplot();
                 }
             }
-            else if (type == ChartEventType.DrawingToggleLock)
+            else if (type == ChartEventType.DrawingLockToggled)
             {
                 if (_controller?.ToggleSelectedLock() == true)
                 {
@@ -388,7 +398,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                     ClearAnchorHoverTip();
                 }
             }
-            else if (type == ChartEventType.DrawingApplyStyle)
+            else if (type == ChartEventType.DrawingItemStyleChanged)
             {
                 if (args is DrawingFeatureEventArgs styleArgs)
                 {
@@ -419,7 +429,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 }
                 RequestReplot();
             }
-            else if (type == ChartEventType.DrawingLivePreviewChanged)
+            else if (type == ChartEventType.DrawingItemPreviewChanged)
             {
                 if (args is DrawingFeatureEventArgs liveArgs)
                 {
@@ -430,15 +440,15 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 }
                 RequestReplot();
             }
-            else if (type == ChartEventType.MainIndicatorChanged ||
-                     type == ChartEventType.SubIndicatorAdded ||
-                     type == ChartEventType.SubIndicatorRemoved)
+            else if (type == ChartEventType.IndicatorParamsChanged ||
+                     type == ChartEventType.IndicatorActivated ||
+                     type == ChartEventType.IndicatorDeactivated)
             {
                 if (args is IndicatorEventArgs indicatorArgs)
                 {
                     // Removed indicators lose their cloud bindings so later snapshots for them are
                     // dropped.
-                    if (type == ChartEventType.SubIndicatorRemoved)
+                    if (type == ChartEventType.IndicatorDeactivated)
                     {
                         _cloudBindingRegistry?.RemoveIndicator(indicatorArgs.IndicatorId);
                     }
@@ -466,7 +476,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 ClearAnchorHoverTip();
                 RequestReplot();
             }
-            else if (type == ChartEventType.ReloadCompleted)
+            else if (type == ChartEventType.DataLoaded)
             {
                 TryLoadCurrentSecurity();
                 _suspendRenderingUntilDataLoaded = false;
@@ -939,11 +949,11 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 var security = DataProvider?.CurrentSecurity;
                 var displayPrice = CloudWarnPriceHelper.NormalizeToDisplayPrice(security, price);
                 var displayLatestPrice = CloudWarnPriceHelper.NormalizeToDisplayPrice(security, latestPrice.Value);
-                return displayPrice > displayLatestPrice ? CloudWarnPriceDirection.High : CloudWarnPriceDirection.Low;
+                return displayPrice > displayLatestPrice ? CloudWarnPriceDirection.RiseToOrAbove : CloudWarnPriceDirection.FallToOrBelow;
             }
             LogHelper.Quote.LogWarn(
                 $"[CloudWarn] Drawing warn latest price missing, default rise direction. security={DataProvider?.CurrentSecurity}, price={price.ToString(CultureInfo.InvariantCulture)}");
-            return CloudWarnPriceDirection.High;
+            return CloudWarnPriceDirection.RiseToOrAbove;
         }
 
         private double? TryGetLatestChartPrice()
@@ -1051,7 +1061,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             var price = _pendingCloudWarnPreviewPrice.Value;
             var priceText = FormatCloudWarnPrice(price);
             var direction = ResolveCloudWarnDirection(price);
-            var displayText = direction == CloudWarnPriceDirection.High
+            var displayText = direction == CloudWarnPriceDirection.RiseToOrAbove
                 ? $"价格上涨到 {priceText}"
                 : $"价格下跌到 {priceText}";
             var placeOnRight = DataProvider is ITrendDataProvider && CloudWarnLineVisual.ShouldPlaceOnRight(DateTime.Now);
@@ -1164,18 +1174,20 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                     SecurityName = string.IsNullOrWhiteSpace(securityName) ? code : securityName,
                     Price = price,
                     Direction = direction,
+                    // A new warn has no server id yet; the service returns the one it assigns.
+                    WarnId = string.Empty,
                 };
                 LogHelper.Quote.LogDebug(
                     $"[CloudWarn] Drawing warn request prepared: security={security}, code={code}, " +
                     $"nameResolved={!string.IsNullOrWhiteSpace(securityName)}, price={price.ToString(CultureInfo.InvariantCulture)}, direction={direction}");
                 var warnVm = await service.AddDrawingPriceWarnAsync(request).ConfigureAwait(false);
-                if (warnVm is not null)
+                if (warnVm is { IsError: false })
                 {
                     Dispatcher.UIThread.Post(
                         () =>
                         {
                             CompleteCloudWarnSubmissionPreview();
-                            NotifyHost?.Invoke(this, ChartEventType.DrawingCloudWarnAdded, new ChartEventArgs());
+                            NotifyHost?.Invoke(this, ChartEventType.CloudWarnChanged, new ChartEventArgs());
                         });
                     return;
                 }
@@ -1221,7 +1233,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
 
         private void RequestReplot()
         {
-            NotifyHost?.Invoke(this, ChartEventType.RefreshRequired, new ChartEventArgs());
+            NotifyHost?.Invoke(this, ChartEventType.ReplotAll, new ChartEventArgs());
         }
 
         /// <summary>
@@ -1298,7 +1310,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
         {
             NotifyHost?.Invoke(
                 this,
-                ChartEventType.DrawingToolActivate,
+                ChartEventType.DrawingToolChanged,
                 new DrawingEventArgs
                 {
                     StringPayload = toolType?.ToString(),
@@ -1319,7 +1331,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             };
             NotifyHost?.Invoke(
                 this,
-                ChartEventType.DrawingSelectionChanged,
+                ChartEventType.DrawingItemSelected,
                 args);
         }
 
@@ -1333,7 +1345,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             _uiCoordinator.HandleSelection(null, null);
             NotifyHost?.Invoke(
                 this,
-                ChartEventType.DrawingSelectionChanged,
+                ChartEventType.DrawingItemSelected,
                 args);
         }
 
@@ -2886,7 +2898,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                         continue;
                     }
                     var movement = tool?.GetAnchorMovement(item, anchorIndex)
-                                   ?? DrawingControlPointMovement.FreeXy;
+                                   ?? DrawingControlPointMovement.Free;
                     DrawSelectionHandle(
                         dc,
                         active,
@@ -2914,7 +2926,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
                 }
 
                 var movement = tool?.GetExtraHandleMovement(item, handleIndex)
-                               ?? DrawingControlPointMovement.FreeXy;
+                               ?? DrawingControlPointMovement.Free;
                 DrawSelectionHandle(
                     dc,
                     hidden,
@@ -2942,7 +2954,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             if (isHovered)
             {
                 var haloSize = SelectionHandleBodySize;
-                if (movement == DrawingControlPointMovement.FreeXy)
+                if (movement == DrawingControlPointMovement.Free)
                 {
                     dc.DrawEllipse(haloFill, null, center, haloSize, haloSize);
                 }
@@ -2955,7 +2967,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             }
 
             var outerRadius = 5 + SelectionHandleHaloExtent;
-            if (movement == DrawingControlPointMovement.FreeXy)
+            if (movement == DrawingControlPointMovement.Free)
             {
                 dc.DrawEllipse(haloFill, null, center, outerRadius, outerRadius);
             }
@@ -2968,7 +2980,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
 
             var innerRadius = 5;
             var ringRadius = 5.75;
-            if (movement == DrawingControlPointMovement.FreeXy)
+            if (movement == DrawingControlPointMovement.Free)
             {
                 dc.DrawEllipse(hollowFill, null, center, innerRadius, innerRadius);
                 dc.DrawEllipse(null, ringPen, center, ringRadius, ringRadius);

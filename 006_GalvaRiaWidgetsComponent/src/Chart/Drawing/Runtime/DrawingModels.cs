@@ -133,6 +133,11 @@ internal sealed class DrawingItem
     /// </summary>
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public long? CloudLineId { get; set; }
+    /// <summary>
+    /// Id this line is known by outside the chart (cloud protocol or AI); kept when a cloud copy
+    /// replaces the local line, so references made earlier still find it.
+    /// </summary>
+    public string? ExternalReferenceId { get; set; }
     public DrawingToolType ToolType { get; set; }
     public bool IsVisible { get; set; } = true;
     public string? LineName { get; set; }

@@ -51,7 +51,7 @@ internal class AndrewsPitchforkTool : DrawingToolBase
             var penToUse = CreateLegacyPitchforkPen(item.Style, line.ForceDotted);
             dc.DrawLine(penToUse, line.Start, line.End);
 
-            if (DrawingToolHelper.ShouldShowMark(item, isFeatureLine: true)
+            if (DrawingToolHelper.ShouldShowMark(item, defaultValue: true)
                 && !string.IsNullOrWhiteSpace(line.Config?.Label))
             {
                 // The label is placed 42 px left of and 10 px above the line end, so it stays
@@ -364,5 +364,5 @@ internal class AndrewsPitchforkTool : DrawingToolBase
     private static Pen CreateLegacyPitchforkPen(DrawingStyle style, bool forceDotted) =>
         DrawingToolHelper.CreateSharedMultiLinePen(
             style,
-            forceDotted ? DrawingDashStyle.Dot : DrawingDashStyle.Solid);
+            forceDotted ? DrawingDashStyle.Dotted2 : DrawingDashStyle.Solid);
 }

@@ -223,7 +223,7 @@ internal class CalloutTool : DrawingToolBase
         var anchor = proj.Project(item.KeyPoints[0]);
         var tip = proj.Project(item.KeyPoints[1]);
         var text = ResolveDisplayText(item);
-        var fontSize = DrawingToolHelper.ResolveFontSize(item, UI.Themes.Fonts[FontKeys.Normal]);
+        var fontSize = DrawingToolHelper.ResolveFontSize(item, GalvaRia.UI.Themes.Fonts[FontKeys.Normal]);
         var manualWidth = ResolveBoxWidth(item);
         var styledText = DrawingToolHelper.CreateWrappingTextLayout(item.Style, text, fontSize, manualWidth);
         // With no stored width the box takes the natural width of the wrapped text.
@@ -266,9 +266,9 @@ internal class CalloutTool : DrawingToolBase
         (tailBase.First.X + tailBase.Second.X) / 2,
         (tailBase.First.Y + tailBase.Second.Y) / 2);
 
-    private static double ResolveHorizontalPadding() => UI.Themes.Doubles[HorizontalPaddingMetricKey];
+    private static double ResolveHorizontalPadding() => GalvaRia.UI.Themes.Doubles[HorizontalPaddingMetricKey];
 
-    private static double ResolveVerticalPadding() => UI.Themes.Doubles[VerticalPaddingMetricKey];
+    private static double ResolveVerticalPadding() => GalvaRia.UI.Themes.Doubles[VerticalPaddingMetricKey];
 
-    private static double ResolveCornerRadius() => UI.Themes.Doubles[CornerRadiusMetricKey];
+    private static double ResolveCornerRadius() => GalvaRia.UI.Themes.Doubles[CornerRadiusMetricKey];
 }

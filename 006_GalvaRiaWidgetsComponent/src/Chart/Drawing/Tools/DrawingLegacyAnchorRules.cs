@@ -21,8 +21,8 @@ internal static class DrawingLegacyAnchorRules
                 EnsureAtLeast(item, 2);
                 TrimTo(item, 2);
                 break;
-            case DrawingToolType.AngleLine:
-            case DrawingToolType.HorizonLine:
+            case DrawingToolType.BearProfitLine:
+            case DrawingToolType.BullProfitLine:
                 EnsureAtLeast(item, 2);
                 TrimTo(item, 2);
                 // These lines are kept flat by copying the first point's price to the second.

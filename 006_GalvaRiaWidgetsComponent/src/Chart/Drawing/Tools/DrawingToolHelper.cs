@@ -608,8 +608,8 @@ internal static class DrawingToolHelper
         Rect bounds,
         double baseStart,
         double baseEnd,
-        bool defaultLeft,
-        bool defaultRight)
+        bool defaultLeft = false,
+        bool defaultRight = false)
     {
         (bool extendLeft, bool extendRight) = ResolveDirectionalExtend(
             item,
@@ -834,8 +834,8 @@ internal static class DrawingToolHelper
 
     private static DashStyle? CreateDashStyle(DrawingDashStyle style) => style switch
     {
-        DrawingDashStyle.Dash => new DashStyle(new double[] { 3 }, 1),
-        DrawingDashStyle.ShortDash => new DashStyle(new double[] { 1.5 }, 1.5),
+        DrawingDashStyle.Dotted1 => new DashStyle(new double[] { 3 }, 1),
+        DrawingDashStyle.Dotted2 => new DashStyle(new double[] { 1.5 }, 1.5),
         _ => null
     };
 

@@ -193,7 +193,7 @@ internal class FibRetracementTool : DrawingToolBase
             return DrawingToolHelper.CreateSharedMultiLinePen(style);
         }
 
-        return DrawingToolHelper.CreateSharedMultiLinePen(style, DrawingDashStyle.Dashed);
+        return DrawingToolHelper.CreateSharedMultiLinePen(style, DrawingDashStyle.Dotted1);
     }
 
     private static FormattedText CreateGoldenSectionText(DrawingItem item, string text, double fontSize)

@@ -251,7 +251,7 @@ internal class JiangEnAngleLineTool : DrawingToolBase
     private sealed record GannAngleLabel(string Text, Point Position);
 
     private static Point CalculateLegacyEndpoint(Point origin, Point target, Rect bounds) =>
-        DrawingToolHelper.ExtendRayToScreenBounds(origin, target, bounds).End;
+        DrawingToolHelper.ExtendRayToScreenBounds(origin, target, bounds).p2;
 
     private static string ResolveAngleText(Point origin, Point second)
     {

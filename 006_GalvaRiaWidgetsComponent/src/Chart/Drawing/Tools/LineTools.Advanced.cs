@@ -375,7 +375,7 @@ internal class RegressionTrendTool : DrawingToolBase
     }
 
     private static Pen CreateChannelPen(DrawingStyle style)
-        => DrawingToolHelper.CreateSharedMultiLinePen(style, DrawingDashStyle.ShortDash);
+        => DrawingToolHelper.CreateSharedMultiLinePen(style, DrawingDashStyle.Dotted2);
 
     private static void DrawLegacyBackgrounds(
         DrawingContext dc,

@@ -98,7 +98,7 @@ internal class PercentageLineTool : DrawingToolBase
         Pen stemPen = DrawingToolHelper.CreatePen(item.Style);
         Pen alertLinePen = DrawingToolHelper.CreateSharedMultiLinePen(
             item.Style,
-            DrawingDashStyle.Dot
+            DrawingDashStyle.Dotted2
         );
         // The dotted connector between the anchors is drawn first, so the bands and level lines
         // paint over it.
@@ -135,7 +135,7 @@ internal class PercentageLineTool : DrawingToolBase
             double level = line.Value;
             Pen pen = DrawingToolHelper.CreateSharedMultiLinePen(
                 item.Style,
-                DrawingDashStyle.Dot
+                DrawingDashStyle.Dotted2
             );
             // Level 0 lands on the second anchor's Y and level 1 on the first's, e.g. Ys 300 and
             // 100 at level 0.5 give 200; levels above 1 extend past the first anchor.

@@ -212,7 +212,7 @@ internal class ResistanceArchLineTool : DrawingToolBase {
     }
 
     private static Pen CreateDottedPen(DrawingStyle style) {
-        return DrawingToolHelper.CreateSharedMultiLinePen(style, DrawingDashStyle.Dot);
+        return DrawingToolHelper.CreateSharedMultiLinePen(style, DrawingDashStyle.Dotted2);
     }
 
     private sealed record ResistanceArchGeometry(

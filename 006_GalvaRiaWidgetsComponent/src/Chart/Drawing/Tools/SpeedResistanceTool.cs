@@ -186,7 +186,7 @@ internal class SpeedResistanceTool : DrawingToolBase
     {
         return DrawingToolHelper.CreateSharedMultiLinePen(
             style,
-            DrawingDashStyle.Dot);
+            DrawingDashStyle.Dotted2);
     }
 
     private static void DrawLegacyBackground(

@@ -68,7 +68,7 @@ internal class TargetMeasureLineTool : DrawingToolBase
         foreach (var targetLine in targetLines)
         {
             // Target lines are dotted to set them apart from the solid anchor lines.
-            var targetPen = DrawingToolHelper.CreateSharedMultiLinePen(item.Style, DrawingDashStyle.Dot);
+            var targetPen = DrawingToolHelper.CreateSharedMultiLinePen(item.Style, DrawingDashStyle.Dotted2);
             dc.DrawLine(targetPen, new Point(lineStartX, targetLine.Y), new Point(lineEndX, targetLine.Y));
             if (!DrawingToolHelper.ShouldShowMark(item, true))
             {

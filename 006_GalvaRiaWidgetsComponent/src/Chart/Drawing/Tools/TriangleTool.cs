@@ -53,7 +53,7 @@ internal class TriangleTool : DrawingToolBase
 
         dc.DrawGeometry(background, pen, geometry);
 
-        if (DrawingToolHelper.ShouldShowMark(item, withPrice: true))
+        if (DrawingToolHelper.ShouldShowMark(item, defaultValue: true))
         {
             DrawingToolHelper.DrawLegacySegmentPriceMark(dc, item, proj, a, b);
             DrawingToolHelper.DrawLegacySegmentPriceMark(dc, item, proj, b, c);

@@ -19,11 +19,11 @@ internal sealed class CrossPeriodDrawingDeleteConfirmDialog
     private CrossPeriodDrawingDeleteConfirmDialog()
         : base(
             "确认删除跨周期画线？",
-            contentHost: null,
+            content: new Panel(),
             width: 336,
             height: 180,
             canResize: false,
-            closeMode: GalvaRiaWindowCloseMode.HideToHost)
+            closeMode: GalvaRiaWindowCloseMode.Hide)
     {
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         _content = new DeleteConfirmContent(
@@ -35,11 +35,11 @@ internal sealed class CrossPeriodDrawingDeleteConfirmDialog
                 new GalvaRiaModalDialogActionConfig(
                     "取消",
                     GalvaRiaButtonVariant.Secondary,
-                    GalvaRiaModalDialogActionBehavior.Close),
+                    GalvaRiaModalDialogActionBehavior.Cancel),
                 new GalvaRiaModalDialogActionConfig(
                     "删除",
                     GalvaRiaButtonVariant.Danger,
-                    GalvaRiaModalDialogActionBehavior.ConfirmAndClose)
+                    GalvaRiaModalDialogActionBehavior.Confirm)
             ]),
             _content);
     }

@@ -102,7 +102,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
             // Sends the toolbar's initial cross-period state once on attach, so the chart starts
             // in step with the toggle before the user touches it.
             BroadcastDrawingEvent(
-                ChartEventType.DrawingCrossPeriodToggled,
+                ChartEventType.DrawingCrossPeriodChanged,
                 new DrawingEventArgs { StringPayload = _toolbar.CrossPeriodEnabled.ToString() });
         }
 
@@ -192,7 +192,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
         private void OnToolActivated(DrawingToolType? toolType)
         {
             BroadcastDrawingEvent(
-                ChartEventType.DrawingToolActivated,
+                ChartEventType.DrawingToolChanged,
                 new DrawingEventArgs { StringPayload = toolType?.ToString() });
         }
 
@@ -200,7 +200,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
         {
             _toolbar?.ActivateTool(null);
             BroadcastDrawingEvent(
-                ChartEventType.DrawingToolActivated,
+                ChartEventType.DrawingToolChanged,
                 new DrawingEventArgs { StringPayload = null });
         }
 
@@ -210,7 +210,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
                 _propertyPanel?.Bind(null);
             // Visibility is dispatched rather than broadcast like the other toolbar events.
             _pluginHost?.DispatchEvent(
-                ChartEventType.DrawingToolsVisibilityChanged,
+                ChartEventType.DrawingVisibilityChanged,
                 new DrawingEventArgs { StringPayload = visible.ToString() });
         }
 
@@ -224,7 +224,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
         private void OnCrossPeriodChanged(bool enabled)
         {
             BroadcastDrawingEvent(
-                ChartEventType.DrawingCrossPeriodToggled,
+                ChartEventType.DrawingCrossPeriodChanged,
                 new DrawingEventArgs { StringPayload = enabled.ToString() });
         }
 
@@ -244,7 +244,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
         {
             _propertyPanel?.RefreshBoundItem(item);
             BroadcastDrawingEvent(
-                ChartEventType.DrawingStyleChanged,
+                ChartEventType.DrawingItemStyleChanged,
                 new DrawingFeatureEventArgs
                 {
                     Item = item,
@@ -256,7 +256,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
         private void OnPropertyLivePreview(DrawingItem? item)
         {
             BroadcastDrawingEvent(
-                ChartEventType.DrawingStylePreview,
+                ChartEventType.DrawingItemPreviewChanged,
                 new DrawingFeatureEventArgs { Item = item });
         }
 
@@ -308,7 +308,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
             // The panel is unbound before the removal event is sent, so it does not keep showing
             // the drawing being removed.
             _propertyPanel?.Bind(null);
-            BroadcastDrawingEvent(ChartEventType.DrawingRemoved, new ChartEventArgs());
+            BroadcastDrawingEvent(ChartEventType.DrawingDeleteSelected, new ChartEventArgs());
         }
 
         /// <summary>
@@ -330,8 +330,8 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
                     owner,
                     "清空画线",
                     "是否要删除当前图表所有未锁定画线？",
-                    overlayTone: GalvaRiaOverlayTone.Danger);
-                if (result == GalvaRiaDialogResult.Yes)
+                    tone: GalvaRiaOverlayTone.Error);
+                if (result == GalvaRiaDialogResult.Confirmed)
                     DeleteAllDrawings();
             }
             catch (Exception ex)
@@ -343,7 +343,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.UI
         private void DeleteAllDrawings()
         {
             _propertyPanel?.Bind(null);
-            BroadcastDrawingEvent(ChartEventType.DrawingRemoved, new DrawingEventArgs { StringPayload = "all" });
+            BroadcastDrawingEvent(ChartEventType.DrawingDeleteSelected, new DrawingEventArgs { StringPayload = "all" });
         }
 
         private async void OnPropertySettingsRequested(DrawingItem? item, int anchorIndex)

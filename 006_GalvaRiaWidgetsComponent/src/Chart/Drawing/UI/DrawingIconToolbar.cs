@@ -426,7 +426,7 @@ internal sealed class DrawingIconToolbar : FxStackPanel
     {
         var btn = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = iconKey,
             IconSize = 16,
             IconFillColorKey = "Brush.IconSecondary",
@@ -796,7 +796,7 @@ internal sealed class DrawingIconToolbar : FxStackPanel
 
     private static GalvaRiaIcon CreateToolbarIcon(string iconKey) => new(iconKey)
     {
-        SizePattern = IconSizePattern.Support,
+        SizePattern = IconSizePattern.Large,
         HorizontalAlignment = HorizontalAlignment.Center,
         VerticalAlignment = VerticalAlignment.Center,
         Width = 16,
@@ -809,7 +809,7 @@ internal sealed class DrawingIconToolbar : FxStackPanel
     {
         var button = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.Text,
+            Variant = FxToggleButtonVariant.Icon,
             IconKey = iconKey,
             ActiveIconKey = activeIconKey,
             IconFillColorKey = "Brush.IconSecondary",

@@ -148,7 +148,7 @@ internal sealed class DrawingPropertyPanel : Border
 
     private static Border CreateColorSelectorContent(GalvaRiaIcon icon, Border colorStrip)
     {
-        icon.SizePattern = IconSizePattern.Toolbar20;
+        icon.SizePattern = IconSizePattern.Standard;
         icon.Width = ToolbarIconSide;
         icon.Height = ToolbarIconSide;
         icon.FillColorKey = "Brush.IconSecondary";
@@ -543,7 +543,7 @@ internal sealed class DrawingPropertyPanel : Border
 
     private Border CreateLockButton()
     {
-        _lockIcon.SizePattern = IconSizePattern.Toolbar20;
+        _lockIcon.SizePattern = IconSizePattern.Standard;
         _lockIcon.Width = ToolbarIconSide;
         _lockIcon.Height = ToolbarIconSide;
         return WrapButton(_lockIcon, "锁定", ToggleLock, () => _item?.IsLocked == true, (surface, hoverOverlay) =>
@@ -557,7 +557,7 @@ internal sealed class DrawingPropertyPanel : Border
     {
         var icon = new GalvaRiaIcon(iconKey)
         {
-            SizePattern = IconSizePattern.Toolbar20,
+            SizePattern = IconSizePattern.Standard,
             Width = ToolbarIconSide,
             Height = ToolbarIconSide,
             FillColorKey = "Brush.IconSecondary",
@@ -812,7 +812,7 @@ internal sealed class DrawingPropertyPanel : Border
             SelectedIndex = DrawingTextStyleCatalog.FindNearestFontSizeIndex(currentSize),
             Padding = new Thickness(0),
             BorderThickness = new Thickness(0),
-            ItemVariant = FxItemVariant.DrawingProperty,
+            ItemVariant = FxItemVariant.Default,
             ItemConfig = new FxItemConfig
             {
                 FontSizeKey = FontKeys.Smaller,
@@ -1301,7 +1301,7 @@ internal sealed class DrawingPropertyPanel : Border
                 return segments;
             }
 
-            if (dashStyle == DrawingDashStyle.Dashed)
+            if (dashStyle == DrawingDashStyle.Dotted1)
             {
                 segmentLength = DashedSegmentLength;
                 gapLength = DashedSegmentGap;

@@ -112,7 +112,7 @@ internal sealed class DrawingToolPickerPanel : FxBorder
         _categoryTabs = new FxOverflowTabBar
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            Variant = FxOverflowTabBarVariant.ModulePrimary,
+            Variant = FxOverflowTabBarVariant.ModulePrimaryNavigation,
             ItemsSource = _categoryNames,
             SelectedIndex = 0,
             IsOverflowEnabled = false,
@@ -304,7 +304,7 @@ internal sealed class DrawingToolPickerPanel : FxBorder
                 Child = new FxTextBlock
                 {
                     Text = "暂无收藏画线",
-                    Variant = FxTextBlockVariant.Secondary,
+                    Variant = FxTextBlockVariant.Description,
                     VerticalAlignment = VerticalAlignment.Center
                 }
                     .WithForegroundKey("Brush.TextTertiary")
@@ -365,7 +365,7 @@ internal sealed class DrawingToolPickerPanel : FxBorder
         var isFavoriteActionPersistent = isFavorite && keepSavedActionVisible;
         var icon = new GalvaRiaIcon(DrawingToolIconResolver.Resolve(toolType))
         {
-            SizePattern = IconSizePattern.SingleColor,
+            SizePattern = IconSizePattern.Large,
             FillColorKey = "Brush.IconSecondary",
             Width = ToolIconSide,
             Height = ToolIconSide,
@@ -390,7 +390,7 @@ internal sealed class DrawingToolPickerPanel : FxBorder
             MinHeight = FavoriteButtonSide,
             Padding = new Thickness(0),
             BorderThickness = new Thickness(0),
-            Variant = GalvaRiaButtonVariant.IconGhost,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = isFavorite
                 ? FigmaIconKeys.FillStar24
                 : FigmaIconKeys.CommonStar24,
@@ -658,7 +658,7 @@ internal sealed class DrawingToolPickerPanel : FxBorder
     {
         var icon = new GalvaRiaIcon(DrawingToolIconResolver.Resolve(toolType))
         {
-            SizePattern = IconSizePattern.SingleColor,
+            SizePattern = IconSizePattern.Large,
             FillColorKey = "Brush.IconSecondary",
             Width = ToolIconSide,
             Height = ToolIconSide,

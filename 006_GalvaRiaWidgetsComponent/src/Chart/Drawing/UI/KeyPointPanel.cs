@@ -239,7 +239,7 @@ internal sealed class KeyPointPanel : UserControl
             MinHeight = DateTimeEditorHeight,
             MaxHeight = DateTimeEditorHeight,
             Size = GalvaRiaControlSize.Medium,
-            Variant = FxTextBoxVariant.Filled,
+            Variant = FxTextBoxVariant.Default,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center

@@ -101,7 +101,7 @@ public sealed class BasisTrendDataManager
         }
 
         string jsonContent = await HttpHelper.GetStringAsync(
-            HttpEndpoints.Resolve(UrlType.BasisQuoteInfo, contract),
+            HttpEndpoints.Resolve(UrlType.PositionBasisFieldUrl, contract),
             "application/x-www-form-urlencoded",
             4000);
         // Cancellation is only checked after the request returns; the token is not passed to the
@@ -154,7 +154,7 @@ public sealed class BasisTrendDataManager
         {
             // This response is decoded as GBK, unlike the spot info request.
             string jsonContent = await HttpHelper.GetStringAsync(
-                HttpEndpoints.Resolve(UrlType.BasisTrend, contract, spotInfo.spotIndexId),
+                HttpEndpoints.Resolve(UrlType.BasisDataQueryUrl, contract, spotInfo.spotIndexId),
                 "application/x-www-form-urlencoded",
                 4000,
                 EncodingHelper.GbkEncoding);

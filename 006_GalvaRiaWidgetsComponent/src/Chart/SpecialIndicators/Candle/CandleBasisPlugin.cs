@@ -120,7 +120,7 @@ public class CandleBasisPlugin : SpecialIndicatorPluginBase, ICandleBasisIndicat
             DateTime dateKey = candles[i].Time.Date;
             // A day without basis data breaks the line: the segment so far is flushed and a new
             // one starts after the gap.
-            if (!_basisByDate.TryGetValue(dateKey, out CandleBasisPoint? point))
+            if (!_basisByDate.TryGetValue(dateKey, out CandleBasisPoint point))
             {
                 // A polyline needs at least two points; a lone point is dropped.
                 if (points.Count >= 2)
@@ -181,7 +181,7 @@ public class CandleBasisPlugin : SpecialIndicatorPluginBase, ICandleBasisIndicat
         // the candle timeline.
         for (int i = 0; i < count; i++)
         {
-            if (_basisByDate.TryGetValue(candles[i].Time.Date, out CandleBasisPoint? p))
+            if (_basisByDate.TryGetValue(candles[i].Time.Date, out CandleBasisPoint p))
             {
                 closeVals[i] = p.ClosePrice;
                 spotVals[i] = p.FuturesConvertPrice;
@@ -198,10 +198,10 @@ public class CandleBasisPlugin : SpecialIndicatorPluginBase, ICandleBasisIndicat
         {
             _cachedTitleLines = new[]
             {
-                new SpecialIndicatorTitleLine("收盘价", "Brush.DataAveLine", closeVals, IndicatorDrawType.Values),
-                new SpecialIndicatorTitleLine("现货折盘面价", "Brush.TextSecondary", spotVals, IndicatorDrawType.Values),
-                new SpecialIndicatorTitleLine("收盘基差价", "Brush.DataTrendLine", basisVals, IndicatorDrawType.Values),
-                new SpecialIndicatorTitleLine("收盘基差率", "Brush.NewTrend1", rateVals, IndicatorDrawType.Values)
+                new SpecialIndicatorTitleLine("收盘价", "Brush.DataAveLine", closeVals, IndicatorDrawType.Curve),
+                new SpecialIndicatorTitleLine("现货折盘面价", "Brush.TextSecondary", spotVals, IndicatorDrawType.Curve),
+                new SpecialIndicatorTitleLine("收盘基差价", "Brush.DataTrendLine", basisVals, IndicatorDrawType.Curve),
+                new SpecialIndicatorTitleLine("收盘基差率", "Brush.NewTrend1", rateVals, IndicatorDrawType.Curve)
             };
             _cachedTitleLinesCount = count;
         }

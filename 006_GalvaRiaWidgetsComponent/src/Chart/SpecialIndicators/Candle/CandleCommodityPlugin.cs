@@ -185,7 +185,7 @@ public class CandleCommodityPlugin : SpecialIndicatorPluginBase, IAsyncIndicator
         {
             return new[]
             {
-                new SpecialIndicatorTitleLine("仅适用于日线及以上周期", "Brush.TextSecondary", Array.Empty<double>(), IndicatorDrawType.Values)
+                new SpecialIndicatorTitleLine("仅适用于日线及以上周期", "Brush.TextSecondary", Array.Empty<double>(), IndicatorDrawType.Curve)
             };
         }
 
@@ -200,7 +200,7 @@ public class CandleCommodityPlugin : SpecialIndicatorPluginBase, IAsyncIndicator
         {
             return new[]
             {
-                new SpecialIndicatorTitleLine("现货价", "Brush.TextSecondary", Array.Empty<double>(), IndicatorDrawType.Values)
+                new SpecialIndicatorTitleLine("现货价", "Brush.TextSecondary", Array.Empty<double>(), IndicatorDrawType.Curve)
             };
         }
 
@@ -219,7 +219,7 @@ public class CandleCommodityPlugin : SpecialIndicatorPluginBase, IAsyncIndicator
             string lineName = string.IsNullOrEmpty(_displayUnit) ? "现货价" : $"现货价({_displayUnit})";
             _cachedTitleLines = new[]
             {
-                new SpecialIndicatorTitleLine(lineName, "Brush.DataTrendLine", priceValues, IndicatorDrawType.Values)
+                new SpecialIndicatorTitleLine(lineName, "Brush.DataTrendLine", priceValues, IndicatorDrawType.Curve)
             };
             _cachedTitleLinesCount = count;
         }

@@ -96,7 +96,7 @@ public class CandleFutureQZXPlugin : SpecialIndicatorPluginBase
             double[] buf = new double[_qzxVolumes.Length];
             Array.Copy(_qzxVolumes, buf, _qzxVolumes.Length);
             _cachedTitleLines[0] = new SpecialIndicatorTitleLine(
-                "期转现", "Brush.TextSecondary", buf, IndicatorDrawType.Volume);
+                "期转现", "Brush.TextSecondary", buf, IndicatorDrawType.VolStick);
             _cachedTitleLinesCount = _qzxVolumes.Length;
         }
 

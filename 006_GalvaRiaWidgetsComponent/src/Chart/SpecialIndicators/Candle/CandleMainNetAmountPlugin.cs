@@ -90,7 +90,7 @@ public sealed class CandleMainNetAmountPlugin : SpecialIndicatorPluginBase
             Array.Copy(_values, snapshot, snapshot.Length);
             _cachedTitleLines = new[]
             {
-                new SpecialIndicatorTitleLine("主力净额", "Brush.TextSecondary", snapshot, IndicatorDrawType.LINESTICK)
+                new SpecialIndicatorTitleLine("主力净额", "Brush.TextSecondary", snapshot, IndicatorDrawType.StickLine)
             };
             _cachedTitleLinesCount = _values.Length;
         }

@@ -169,8 +169,8 @@ public class CandlePositionPlugin : SpecialIndicatorPluginBase, IDualYAxisProvid
 
         _cachedTitleLines =
         [
-            new SpecialIndicatorTitleLine("持仓量", "Brush.PositionLine", posValuesNew, IndicatorDrawType.LINE),
-            new SpecialIndicatorTitleLine("成交量", "Brush.TextSecondary", volValuesNew, IndicatorDrawType.LINESTICK),
+            new SpecialIndicatorTitleLine("持仓量", "Brush.PositionLine", posValuesNew, IndicatorDrawType.Curve),
+            new SpecialIndicatorTitleLine("成交量", "Brush.TextSecondary", volValuesNew, IndicatorDrawType.StickLine),
         ];
         _cachedTitleLinesCount = count;
         _titleLinesRevision++;

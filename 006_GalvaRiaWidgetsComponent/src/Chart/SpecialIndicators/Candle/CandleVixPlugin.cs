@@ -66,7 +66,7 @@ public class CandleVixPlugin : SpecialIndicatorPluginBase, IAsyncIndicatorDataFe
         {
             _cachedTitleLines =
             [
-                new SpecialIndicatorTitleLine("VIX", "Brush.NewTrend1", vixValues, IndicatorDrawType.LINE)
+                new SpecialIndicatorTitleLine("VIX", "Brush.NewTrend1", vixValues, IndicatorDrawType.Curve)
             ];
             _cachedTitleLinesCount = count;
         }
@@ -106,7 +106,7 @@ public class CandleVixPlugin : SpecialIndicatorPluginBase, IAsyncIndicatorDataFe
                 candles.Count,
                 "0",
                 new[] { QuoteFields.date_time, QuoteFields.close },
-                new RightArgs { Status = RightStatus.DEFAULT });
+                new RightArgs { Status = RightStatus.Exclude });
         }
         catch (OperationCanceledException)
         {

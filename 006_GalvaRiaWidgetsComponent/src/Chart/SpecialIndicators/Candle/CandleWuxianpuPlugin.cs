@@ -96,7 +96,7 @@ public class CandleWuxianpuPlugin : SpecialIndicatorPluginBase
                 var snapshot = new double[count];
                 Array.Copy(_lines[l], snapshot, count);
                 _cachedTitleLines[l] = new GalvaRia.Interface.Chart.SpecialIndicatorTitleLine(
-                    LineNames[l], LineBrushKeys[l], snapshot, IndicatorDrawType.LINE);
+                    LineNames[l], LineBrushKeys[l], snapshot, IndicatorDrawType.Curve);
             }
             _cachedTitleLinesCount = count;
         }

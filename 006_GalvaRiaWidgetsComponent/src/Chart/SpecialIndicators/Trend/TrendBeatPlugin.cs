@@ -117,7 +117,7 @@ public class TrendBeatPlugin : SpecialIndicatorPluginBase
 
             _cachedTitleLines = new[]
             {
-                new SpecialIndicatorTitleLine("跳动量", "Brush.TextSecondary", valuesCopy, GalvaRia.Interface.Chart.IndicatorDrawType.HISTOGRAM)
+                new SpecialIndicatorTitleLine("跳动量", "Brush.TextSecondary", valuesCopy, GalvaRia.Interface.Chart.IndicatorDrawType.ColorStick)
             };
             _cachedTitleLinesCount = _values.Length;
         }

@@ -148,13 +148,13 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                     values[item.Index] = item.Volume;
                 }
             }
-            return new[] { new SpecialIndicatorTitleLine("总量", "Brush.TextPrimary", values, IndicatorDrawType.Bar) };
+            return new[] { new SpecialIndicatorTitleLine("总量", "Brush.TextPrimary", values, IndicatorDrawType.Column) };
         }
 
         public override void ReceiveHostEvent(ChartEventType type, ChartEventArgs args)
         {
             base.ReceiveHostEvent(type, args);
-            if (type is ChartEventType.SecurityChanged or ChartEventType.TrendDaySelectionChanged)
+            if (type is ChartEventType.SecurityChanged or ChartEventType.MultipleTrendReset)
             {
                 // A new security or day selection invalidates the history, the subscription and
                 // any in-flight request.
@@ -244,12 +244,12 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                 var query = "49ge" + threshold.ToString(CultureInfo.InvariantCulture);
                 historyReply = await quoteCore.RequestTradeHistoryV2(
                     security,
-                    beg: 0,
-                    end: 0,
+                    endtime: 0,
+                    count: 0,
                     TradeFields,
-                    datavalue: null,
-                    is_asc: true,
-                    query: query);
+                    date: null,
+                    is_detail: true,
+                    filter: query);
             }
             catch (Exception ex)
             {
@@ -403,7 +403,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                     // Forced rebuild so new trades in an existing minute update the bar even when
                     // the item count is unchanged.
                     EnsureRenderItems(items, force: true);
-                    RaiseNotifyHost(ChartEventType.DataRangeChanged, new ChartEventArgs());
+                    RaiseNotifyHost(ChartEventType.ReplotAll, new ChartEventArgs());
                 }
             });
         }

@@ -91,7 +91,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                 Array.Copy(_qzxVolumes, safeValues, _qzxVolumes.Length);
                 _cachedTitleLines = new[]
                 {
-                    new SpecialIndicatorTitleLine("期转现", "Brush.NewTrend2", safeValues, IndicatorDrawType.VolumeBar)
+                    new SpecialIndicatorTitleLine("期转现", "Brush.NewTrend2", safeValues, IndicatorDrawType.VolStick)
                 };
                 _cachedTitleLinesCount = _qzxVolumes.Length;
             }

@@ -164,7 +164,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                 foreach (var dayEntry in days)
                 {
                     var items = dayEntry.Value;
-                    var segment = new List<Point>();
+                    var daySegment = new List<Point>();
 
                     for (int i = 0; i < items.Count; i++)
                     {
@@ -178,17 +178,17 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                         // to the axis floor, so each gap starts a new segment.
                         if (pos <= 0)
                         {
-                            FlushSegment(dc, segment, posPen);
+                            FlushSegment(dc, daySegment, posPen);
                             continue;
                         }
 
                         double posY = t + yAxis.PriceToY(pos);
-                        segment.Add(new Point(cx, posY));
+                        daySegment.Add(new Point(cx, posY));
                     }
 
                     // Each day flushes separately, so the line is never joined across day
                     // boundaries.
-                    FlushSegment(dc, segment, posPen);
+                    FlushSegment(dc, daySegment, posPen);
                 }
                 return;
             }
@@ -294,8 +294,8 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
             {
                 _cachedTitleLines =
                 [
-                    new SpecialIndicatorTitleLine("持仓量", "Brush.PositionLine", positionValues, IndicatorDrawType.LINE),
-                    new SpecialIndicatorTitleLine("成交量", "Brush.TextSecondary", volumeValues, IndicatorDrawType.VOLUME),
+                    new SpecialIndicatorTitleLine("持仓量", "Brush.PositionLine", positionValues, IndicatorDrawType.Curve),
+                    new SpecialIndicatorTitleLine("成交量", "Brush.TextSecondary", volumeValues, IndicatorDrawType.VolStick),
                 ];
                 _cachedTitleLinesCount = count;
             }

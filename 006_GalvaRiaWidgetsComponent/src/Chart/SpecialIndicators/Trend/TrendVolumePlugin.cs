@@ -141,7 +141,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                 Array.Copy(_barVolumes, values, _barVolumes.Length);
                 _cachedTitleLines =
                 [
-                    new SpecialIndicatorTitleLine("成交量", "Brush.TextSecondary", values, IndicatorDrawType.VOLUME),
+                    new SpecialIndicatorTitleLine("成交量", "Brush.TextSecondary", values, IndicatorDrawType.VolStick),
                 ];
                 _cachedTitleLinesCount = _barVolumes.Length;
             }

@@ -99,8 +99,8 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
 
                 _cachedTitleLines =
                 [
-                    new SpecialIndicatorTitleLine("今日", "Brush.Gray9", todayValue, IndicatorDrawType.LINE),
-                    new SpecialIndicatorTitleLine("昨日", "Brush.Green8", yesterdayValue, IndicatorDrawType.LINE),
+                    new SpecialIndicatorTitleLine("今日", "Brush.Gray9", todayValue, IndicatorDrawType.Curve),
+                    new SpecialIndicatorTitleLine("昨日", "Brush.Green8", yesterdayValue, IndicatorDrawType.Curve),
                 ];
 
                 _cachedTodayTitleCount = _todayCumVolume.Length;
