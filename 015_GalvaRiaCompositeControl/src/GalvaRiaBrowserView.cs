@@ -26,7 +26,7 @@ namespace GalvaRia.CompositeControl;
 /// <summary>
 /// GalvaRia 内嵌浏览器视图，封装 NativeWebView 并预留桥接脚本扩展点
 /// </summary>
-public sealed class GalvaRiaBrowserView : Grid
+public sealed partial class GalvaRiaBrowserView : Grid
 {
     private static readonly TimeSpan ScriptFailureLogInterval = TimeSpan.FromSeconds(5);
     /// <summary>
@@ -151,6 +151,7 @@ public sealed class GalvaRiaBrowserView : Grid
         _lastKnownUrl = string.Empty;
         _dohService = ServiceLocator.TryGetService<IWebViewDohService>();
         _options = options;
+        _session = CreateSession(options);
         _isDevToolsAutoOpenEnabled = options.AutoOpenDevTools || options.DebugOptions?.AutoOpenDevTools == true;
         _webView.EnvironmentRequested += OnWebViewEnvironmentRequested;
         _webView.WebResourceRequested += OnWebViewWebResourceRequested;
@@ -213,6 +214,13 @@ public sealed class GalvaRiaBrowserView : Grid
                 LogHelper.Quote.LogWarn(
                     $"GalvaRiaBrowserView.NavigateDeferredBeforeAdapter: scenario={_options.Scenario}, source={_options.Source}, target={GalvaRiaWebLogSanitizer.SafeUrl(requestedUrl)}, current={GalvaRiaWebLogSanitizer.SafeUrl(CurrentUrl)}, lastKnown={GalvaRiaWebLogSanitizer.SafeUrl(_lastKnownUrl)}");
                 RaiseNavigationStateChanged();
+                return;
+            }
+
+            // With a Human session the session navigates back here once its cookies are confirmed.
+            if (TryRouteNavigationThroughSession(requestedUrl))
+            {
+                _lastKnownUrl = requestedUrl;
                 return;
             }
 
@@ -678,6 +686,8 @@ public sealed class GalvaRiaBrowserView : Grid
         }
         InjectBridgelessDocumentStartScripts(e.TryGetPlatformHandle());
         ReleaseInitialNativeFocus("adapter-created");
+        // Only the first adapter prepares the session; later adapters are ignored by the session.
+        StartSessionPreparation();
 
         if (initialNavigate)
         {
@@ -1104,6 +1114,7 @@ public sealed class GalvaRiaBrowserView : Grid
             {
                 InvalidateDocumentScripts();
                 RaiseNavigationStateChanged();
+                RaiseDocumentNavigationFailed();
                 return;
             }
 

@@ -401,7 +401,7 @@ internal sealed class GalvaRiaCloudWarnWebBridgeObject : GalvaRiaWebBridgeObject
         {
             var arg = new FutureHelperCommandArg
             {
-                MessageType = CommandMessageType.SendOrderToTradeDlg,
+                MessageType = CommandMessageType.ShowFutureOrder,
                 MessageArg = new object[] { security!.Market.ToString(), security.Code.ToString() }
             };
 

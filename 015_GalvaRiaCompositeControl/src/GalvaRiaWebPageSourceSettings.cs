@@ -335,4 +335,21 @@ public sealed record GalvaRiaWebPageSourceSnapshot(
     string OverrideSource,
     string ResolvedSource,
     bool AutoOpenDevTools,
-    bool HasOverride);
+    bool HasOverride)
+{
+    /// <summary>
+    /// True when <paramref name="url"/> is on the resolved source's origin (same scheme, host and
+    /// port, host compared ignoring case); false for a relative URL or an unparsable source.
+    /// </summary>
+    public bool Allows(Uri? url)
+    {
+        if (url is null || !url.IsAbsoluteUri || !Uri.TryCreate(ResolvedSource, UriKind.Absolute, out var source))
+        {
+            return false;
+        }
+
+        return string.Equals(url.Scheme, source.Scheme, StringComparison.OrdinalIgnoreCase)
+               && string.Equals(url.Host, source.Host, StringComparison.OrdinalIgnoreCase)
+               && url.Port == source.Port;
+    }
+}

@@ -270,7 +270,7 @@ public sealed partial class PanelSecurityQuoteOverlay : StackPanel
         var changeText = FieldTextConverter.Convert(_security, QuoteFields.rise_amount, fields, FieldValueFormat.ChangeWithPrefix);
         var changeKey = ResolveColorKey(QuoteFields.rise_amount, fields, FieldValueColor.Rise, changeText);
 
-        var rateText = FieldTextConverter.Convert(_security, QuoteFields.rise_percentage, fields, FieldValueFormat.RateWithPrefixPercent);
+        var rateText = FieldTextConverter.Convert(_security, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage);
         var rateKey = ResolveColorKey(QuoteFields.rise_percentage, fields, FieldValueColor.Rise, rateText);
 
         var direction = ResolveDirection(changeText);
@@ -327,6 +327,21 @@ public sealed partial class PanelSecurityQuoteOverlay : StackPanel
         }
 
         return _security.Code.ToString();
+    }
+
+    /// <summary>
+    /// Reads the sign of the displayed change: 1 for a rise, -1 for a fall, 0 for no change or
+    /// a placeholder such as "--", which hides the arrow.
+    /// </summary>
+    private static int ResolveDirection(string changeText)
+    {
+        if (string.IsNullOrWhiteSpace(changeText)
+            || !double.TryParse(changeText.Trim().TrimEnd('%'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double change))
+        {
+            return 0;
+        }
+
+        return Math.Sign(change);
     }
 
     private string ResolveColorKey(QuoteField field, Dictionary<QuoteField, object?>? fields, FieldValueColor mode, string displayText)

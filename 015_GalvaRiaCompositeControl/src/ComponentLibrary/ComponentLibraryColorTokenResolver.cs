@@ -59,7 +59,7 @@ internal static class ComponentLibraryColorTokenResolver
             {
                 // Both opacity modes share the ten-step scale. The neutral mode uses its own
                 // steps, and any other mode adds nothing.
-                case ComponentLibraryDerivedTokenMode.StandardOpacity:
+                case ComponentLibraryDerivedTokenMode.BrandOpacity:
                 case ComponentLibraryDerivedTokenMode.EditableOpacity:
                     foreach (var (suffix, _, alphaHex) in ComponentLibraryColorDerivationService.OpacityDefinitions)
                         result[$"{group.BaseTokenName}.{suffix}"] = (group.BaseTokenName, group.BaseFallbackValue, alphaHex);

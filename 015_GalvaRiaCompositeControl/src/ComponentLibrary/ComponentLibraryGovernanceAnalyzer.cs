@@ -302,7 +302,7 @@ internal static class ComponentLibraryGovernanceAnalyzer
                 : FigmaIconKeys.CommonSearch24;
     }
 
-    private static string? TryFindRepositoryRoot()
+    internal static string? TryFindRepositoryRoot()
     {
         // The current directory is searched before the app base directory. Each is walked upward
         // to the first folder holding both AGENTS.md and src/GalvaRia.UI.

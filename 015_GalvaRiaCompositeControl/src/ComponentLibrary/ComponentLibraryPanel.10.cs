@@ -245,7 +245,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         return
         [
             CreateFxVariantOption("FxBreadcrumb", "avalonia.navigation.breadcrumb", disabled => ApplyPreviewState(CreateBreadcrumbPreview(), "avalonia.navigation.breadcrumb", disabled)),
-            CreateFxVariantOption("FxTabControl", "avalonia.navigation.tabs", disabled => CreateTabControlVariantPreview(FxTabControlVariant.Primary, "avalonia.navigation.tabs", disabled), "FxTabControl", "默认"),
+            CreateFxVariantOption("FxTabControl", "avalonia.navigation.tabs", disabled => CreateTabControlVariantPreview(FxTabControlVariant.Default, "avalonia.navigation.tabs", disabled), "FxTabControl", "默认"),
             CreateFxVariantOption("FxOverflowTabBar", "avalonia.navigation.overflowTabBar", disabled => CreateOverflowTabBarPreview(disabled), "FxOverflowTabBar", "默认"),
             CreateFxVariantOption("FxPagination", "avalonia.navigation.pagination", disabled =>
             {

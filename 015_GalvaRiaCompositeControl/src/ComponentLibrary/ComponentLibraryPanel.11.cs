@@ -230,22 +230,23 @@ internal sealed partial class ComponentLibraryPanel : Border
 
     private static TextBlock CreateThemedTextBlock(
         string text,
-        string brushKey,
-        string fontSizeKey,
+        string brushKey = "TextPrimaryBrush",
+        string? fontKey = null,
         FontWeight? fontWeight = null,
-        TextWrapping textWrapping = TextWrapping.NoWrap,
+        TextWrapping wrap = TextWrapping.NoWrap,
         double opacity = 1d)
     {
         var result = new FxTextBlock
         {
             Text = text,
             Foreground = GetThemeBrush(brushKey),
-            TextWrapping = textWrapping,
+            TextWrapping = wrap,
             Opacity = opacity
         };
         // Font size and family follow resource keys. GetThemeBrush supplies the foreground, and
         // Opacity is set directly.
-        result.BindFontSize(fontSizeKey);
+        // Without a key the normal body size is used.
+        result.BindFontSize(fontKey ?? FontKeys.Normal);
 
         result.Bind(
             Avalonia.Controls.TextBlock.FontFamilyProperty,

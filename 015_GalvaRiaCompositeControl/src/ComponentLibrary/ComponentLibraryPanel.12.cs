@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using AvHorizontalAlignment = Avalonia.Layout.HorizontalAlignment;
+using AvStretch = Avalonia.Media.Stretch;
+using AvTickBarPlacement = Avalonia.Controls.TickBarPlacement;
 using GalvaRia.UI;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
@@ -192,10 +194,10 @@ internal sealed partial class ComponentLibraryPanel : Border
         });
         // These four entries cover every on/off and enabled/disabled combination of the switch,
         // and each label names its state.
-        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: true, isDisabled: false), "FxSwitch / 开"));
-        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: false, isDisabled: false), "FxSwitch / 关"));
-        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: true, isDisabled: true), "FxSwitch / 开禁用"));
-        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: false, isDisabled: true), "FxSwitch / 关禁用"));
+        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: true, disabled: false), "FxSwitch / 开"));
+        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: false, disabled: false), "FxSwitch / 关"));
+        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: true, disabled: true), "FxSwitch / 开禁用"));
+        panel.Children.Add(CreateLabeledPreviewItem(CreateSwitchStatePreview(isChecked: false, disabled: true), "FxSwitch / 关禁用"));
         // The toggle switch is shown next to FxSwitch so the two can be compared.
         panel.Children.Add(CreateLabeledPreviewItem(new FxToggleSwitch
         {

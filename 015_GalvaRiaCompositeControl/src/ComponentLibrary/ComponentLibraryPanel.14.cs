@@ -343,8 +343,8 @@ internal sealed partial class ComponentLibraryPanel : Border
     }
 
     /// <summary>
-    /// Only the check box and radio button entries pass renderLive: true. The switch and button
-    /// spinner entries also omit the two trailing name arguments the other entries supply.
+    /// The switch and button spinner entries omit the two trailing name arguments the other
+    /// entries supply.
     /// </summary>
     private IReadOnlyList<BasicComponentVariantOption> CreateSelectionVariantOptions()
     {
@@ -355,15 +355,13 @@ internal sealed partial class ComponentLibraryPanel : Border
                 "avalonia.selection.checkBox",
                 CreateCheckBoxVariantPreview,
                 "FxCheckBox",
-                "复选框",
-                renderLive: true),
+                "复选框"),
             CreateFxVariantOption(
                 "FxRadioButton / 单选框",
                 "avalonia.selection.radioButton",
                 CreateRadioButtonVariantPreview,
                 "FxRadioButton",
-                "单选框",
-                renderLive: true),
+                "单选框"),
             CreateFxVariantOption(
                 "FxSwitch / 开关",
                 "avalonia.selection.switch",

@@ -8,6 +8,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using GalvaRia.UI;
 
+using static GalvaRia.CompositeControl.ComponentLibrary.ComponentLibraryGovernanceAnalyzer;
+
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border

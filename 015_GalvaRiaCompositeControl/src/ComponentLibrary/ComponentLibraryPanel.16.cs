@@ -11,8 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using GalvaRia.Business.Models;
-using GalvaRia.Business.Services;
 using GalvaRia.CompositeControl;
 using GalvaRia.UI;
 

@@ -9,6 +9,8 @@ using Avalonia.Media;
 using GalvaRia.UI;
 using GalvaRia.Util;
 
+using static GalvaRia.CompositeControl.ComponentLibrary.ComponentLibraryGovernanceAnalyzer;
+
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border

@@ -9,6 +9,9 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using GalvaRia.UI;
 
+using static GalvaRia.CompositeControl.ComponentLibrary.ComponentLibraryGovernanceAnalyzer;
+using static GalvaRia.UI.DiagnosticLogTextFormatter;
+
 namespace GalvaRia.CompositeControl.ComponentLibrary;
 
 internal sealed partial class ComponentLibraryPanel : Border

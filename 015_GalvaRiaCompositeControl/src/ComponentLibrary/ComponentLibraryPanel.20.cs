@@ -97,8 +97,7 @@ internal sealed partial class ComponentLibraryPanel : Border
 
     /// <summary>
     /// Each option pairs a display label, a token key, a preview builder that takes the disabled
-    /// flag, a component name and a variant name. The status chip and toast options leave
-    /// supportsDisabled at its default, while every other option passes true.
+    /// flag, a component name and a variant name.
     /// </summary>
     private IReadOnlyList<BasicComponentVariantOption> CreateCommonVariantOptions()
     {
@@ -109,22 +108,19 @@ internal sealed partial class ComponentLibraryPanel : Border
                 "avalonia.display.card",
                 BuildCommonInfoCardPreview,
                 "FxCard",
-                "信息卡片",
-                supportsDisabled: true),
+                "信息卡片"),
             CreateFxVariantOption(
                 "FxCard / 指标卡片",
                 "avalonia.display.card",
                 BuildCommonMetricCardPreview,
                 "FxCard",
-                "指标卡片",
-                supportsDisabled: true),
+                "指标卡片"),
             CreateFxVariantOption(
                 "FxCard / 可点击卡片",
                 "avalonia.display.card",
                 BuildCommonClickableCardPreview,
                 "FxCard",
-                "可点击卡片",
-                supportsDisabled: true),
+                "可点击卡片"),
             CreateFxVariantOption(
                 "GalvaRiaStatusChip / 上涨",
                 "avalonia.selection.tag",
@@ -148,26 +144,23 @@ internal sealed partial class ComponentLibraryPanel : Border
                 "avalonia.layout.border",
                 BuildCommonBorderPreview,
                 "FxBorder",
-                "信息块",
-                supportsDisabled: true),
+                "信息块"),
             CreateFxVariantOption(
                 "FxStackPanel / 模块间距",
                 "avalonia.layout.stackPanel",
                 BuildCommonStackLayoutPreview,
                 "FxStackPanel",
-                "模块间距",
-                supportsDisabled: true),
+                "模块间距"),
             CreateFxVariantOption(
                 "FxGrid / 双列布局",
                 "avalonia.layout.grid",
                 BuildCommonGridLayoutPreview,
                 "FxGrid",
-                "双列布局",
-                supportsDisabled: true),
+                "双列布局"),
             CreateFxVariantOption(
                 "GalvaRiaToast / 信息",
                 "avalonia.popup.toolTip",
-                disabled => BuildCommonToastPreview(GalvaRiaToastKind.Information, "普通信息 / GalvaRiaToast", disabled),
+                disabled => BuildCommonToastPreview(GalvaRiaToastKind.Info, "普通信息 / GalvaRiaToast", disabled),
                 "GalvaRiaToast",
                 "信息"),
             CreateFxVariantOption(
@@ -193,78 +186,67 @@ internal sealed partial class ComponentLibraryPanel : Border
                 "avalonia.popup.panel",
                 BuildCommonFloatingToastWindowPreview,
                 "GalvaRiaFloatingToastWindow",
-                "全局浮动 Toast",
-                supportsDisabled: true),
+                "全局浮动 Toast"),
             CreateFxVariantOption(
                 "FxPopover / 信息浮层",
                 "avalonia.popup.popover",
-                disabled => BuildCommonPopoverPreview(GalvaRiaOverlayTone.Information, disabled),
+                disabled => BuildCommonPopoverPreview(GalvaRiaOverlayTone.Info, disabled),
                 "FxPopover",
-                "信息浮层",
-                supportsDisabled: true),
+                "信息浮层"),
             CreateFxVariantOption(
                 "FxPopover / 操作浮层",
                 "avalonia.popup.popover",
-                disabled => BuildCommonPopoverPreview(GalvaRiaOverlayTone.Default, disabled),
+                disabled => BuildCommonPopoverPreview(GalvaRiaOverlayTone.Neutral, disabled),
                 "FxPopover",
-                "操作浮层",
-                supportsDisabled: true),
+                "操作浮层"),
             CreateFxVariantOption(
                 "GalvaRiaDialogWindow / 标准弹窗",
                 "avalonia.popup.panel",
                 BuildCommonDialogPreview,
                 "GalvaRiaDialogWindow",
-                "标准弹窗",
-                supportsDisabled: true),
+                "标准弹窗"),
             CreateFxVariantOption(
                 "FxModal / 标准确认",
                 "avalonia.popup.panel",
                 BuildCommonModalPreview,
                 "FxModal",
-                "标准确认",
-                supportsDisabled: true),
+                "标准确认"),
             CreateFxVariantOption(
                 "FxModal / 危险确认",
                 "avalonia.popup.panel",
                 BuildCommonDangerModalPreview,
                 "FxModal",
-                "危险确认",
-                supportsDisabled: true),
+                "危险确认"),
             CreateFxVariantOption(
                 "FxDrawer / 右侧抽屉",
                 "avalonia.popup.panel",
                 BuildCommonDrawerPreview,
                 "FxDrawer",
-                "右侧抽屉",
-                supportsDisabled: true),
+                "右侧抽屉"),
             CreateFxVariantOption(
                 "FxMenu / 顶部菜单",
                 "avalonia.navigation.menu",
                 BuildCommonTopMenuPreview,
                 "FxMenu",
-                "顶部菜单",
-                supportsDisabled: true),
+                "顶部菜单"),
             CreateFxVariantOption(
                 "FxContextMenu / 右键菜单",
                 "avalonia.navigation.menu",
                 BuildCommonContextMenuPreview,
                 "FxContextMenu",
-                "右键菜单",
-                supportsDisabled: true),
+                "右键菜单"),
             CreateFxVariantOption(
                 "FxListBox / 基础列表",
                 "avalonia.items.list",
                 BuildCommonListPreview,
                 "FxListBox",
-                "基础列表",
-                supportsDisabled: true),
+                "基础列表"),
             CreateFxVariantOption(
                 "FxDataGrid / 数据表格",
                 "avalonia.items.dataGrid",
                 BuildCommonDataGridPreview,
                 "FxDataGrid",
-                "数据表格",
-                supportsDisabled: true)
+                "数据表格")
         ];
     }
 
@@ -460,9 +442,9 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         var card = new GalvaRiaOverlayCard
         {
-            HeaderText = tone == GalvaRiaOverlayTone.Default ? "操作浮层" : "信息浮层",
+            HeaderText = tone == GalvaRiaOverlayTone.Neutral ? "操作浮层" : "信息浮层",
             Tone = tone,
-            IsDismissButtonVisible = tone != GalvaRiaOverlayTone.Default,
+            IsDismissButtonVisible = tone != GalvaRiaOverlayTone.Neutral,
             BodyContent = CreateCommonComponentText(
                 "avalonia.popup.popover",
                 "浮层正文可选择 FxTextBlock 变体，并跟随弹层颜色与字体设置。",

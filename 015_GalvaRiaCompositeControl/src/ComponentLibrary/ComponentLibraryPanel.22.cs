@@ -332,8 +332,8 @@ internal sealed partial class ComponentLibraryPanel : Border
         string filter = _iconSearchBox?.Text?.Trim() ?? string.Empty;
         (string NameKey, string DisplayName)[] widgets = ToolboxWidgetPreviewFactory.Catalog
             .Where(it => string.IsNullOrWhiteSpace(filter)
-                || it.DisplayName.Contains(filter, StringComparison.OrdinalIgnoreCase)
-                || it.NameKey.Contains(filter, StringComparison.OrdinalIgnoreCase))
+                || it.Name.Contains(filter, StringComparison.OrdinalIgnoreCase)
+                || it.Key.Contains(filter, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
         // Widget slots are 144 × 108 in a 576-wide panel, which gives four per row. A cell uses

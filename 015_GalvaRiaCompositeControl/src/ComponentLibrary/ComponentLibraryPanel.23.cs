@@ -58,7 +58,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         _hideTokenReferenceColumn = true;
         foreach (var group in ComponentLibraryDefinitionCatalog.BuildRawColorGroups())
         {
-            content.Children.Add(BuildTokenGroupCard(group, allowColorEdit: true));
+            content.Children.Add(BuildTokenGroupCard(group));
         }
         _hideTokenReferenceColumn = false;
         return content;
@@ -274,7 +274,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Text = currentValueProvider(),
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        FxTextBox? editor = null;
+        TextBox? editor = null;
         FxButton? resetButton = null;
         Control swatchVisual;
         Action<string> updateSwatch = _ => { };
@@ -293,7 +293,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 // Selecting through the swatch leaves any build-time tab index and switches the
                 // editor host to tab 1 before the preview refresh.
                 _buildingEditorTabIndex = -1;
-                _editorTabHost.SelectedIndex = 1;
+                SelectWorkspace(1);
                 SchedulePreviewRefresh();
                 Focus();
             };
@@ -305,7 +305,7 @@ internal sealed partial class ComponentLibraryPanel : Border
 
         if (isEditable)
         {
-            editor = CreateColorValueTextBox(currentValueProvider(), isRequired: false);
+            editor = CreateColorValueTextBox(currentValueProvider(), readOnly: false);
             editor.Width = PreviewStateTileStandardWidth;
             editor.Height = 26;
             editor.PlaceholderText = "#AARRGGBB";
@@ -330,7 +330,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             resetButton = CreateActionButton("重置");
             resetButton.Size = GalvaRiaControlSize.Tiny;
             resetButton.MinWidth = 48;
-            resetButton.Click += (_, _) => ResetSingleColorTokenOverride(editTokenName);
+            resetButton.Click += (_, _) => ResetColorTokenOverride(editTokenName, ComponentLibraryColorBindingRegistry.GetBindings(editTokenName));
         }
 
         var content = new FxStackPanel
@@ -446,7 +446,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             _selectedPreviewTokenName = displayTokenName;
             _selectedPreviewTokenDescription = description;
-            Logger.Info($"[ComponentLib] Token preview focused: {displayTokenName}");
+            GalvaRia.Logging.LogHelper.Quote.LogInfo($"[ComponentLib] Token preview focused: {displayTokenName}");
             SchedulePreviewRefresh();
         };
 

@@ -14,7 +14,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
         /// </summary>
         private Av::Controls.Control CreateSemanticReferenceChainRow(ComponentLibraryTokenDefinition token)
         {
-            var currentValue = ResolveSemanticReferenceCurrentDisplayValue(token);
+            var currentValue = ResolveCurrentTokenValue(token);
             var swatch = CreateColorSwatchVisual(currentValue, out var updateSwatch);
             swatch.Width = 18;
             swatch.Height = 18;
@@ -31,7 +31,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
 
             var referenceText = new FxUI.FxTextBlock
             {
-                Text = GetSemanticReferenceTargetKey(token),
+                Text = GetCurrentReferenceKey(token),
                 TextTrimming = Av::Media.TextTrimming.CharacterEllipsis
             };
             referenceText.VerticalAlignment = Av::Layout.VerticalAlignment.Center;
@@ -61,8 +61,8 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
 
             void UpdateRow()
             {
-                var value = ResolveSemanticReferenceCurrentDisplayValue(token);
-                referenceText.Text = GetSemanticReferenceTargetKey(token);
+                var value = ResolveCurrentTokenValue(token);
+                referenceText.Text = GetCurrentReferenceKey(token);
                 valueText.Text = value;
                 updateSwatch(value);
             }
@@ -72,7 +72,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             UpdateRow();
             // The whole row is the click target for the detail view, which is why it uses the hand
             // cursor.
-            row.PointerPressed += (_, _) => ShowTokenDetail(token);
+            row.PointerPressed += (_, _) => NavigateAndSelectToken(token.TokenName, token.Description);
             row.Children.Add(tokenText);
 
             var arrow = new FxUI.FxTextBlock
@@ -100,7 +100,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             // reference target it has at this moment. A later change of target does not alter
             // which tokens trigger this row.
             RegisterTokenDependencyRefresher(
-                ComponentLibraryTokenDependencySet.FromTokens(token.TokenName, token.DefaultValue, GetSemanticReferenceTargetKey(token)),
+                ComponentLibraryTokenDependencySet.FromTokens(token.TokenName, token.DefaultValue, GetCurrentReferenceKey(token)),
                 UpdateRow);
             return row;
         }

@@ -241,7 +241,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             settings.FontFamilyTokenOverrides[resourceKey] = fontFamily;
         }
 
-        _ = _appearanceSettingsManager.SaveAndApply(settings);
+        _appearanceSettingsManager.SaveAndApply(settings);
     }
 
     private void ResetFontFamilyTokenOverrides(IEnumerable<string> resourceKeys)
@@ -252,7 +252,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             settings.FontFamilyTokenOverrides.Remove(resourceKey);
         }
 
-        _ = _appearanceSettingsManager.SaveAndApply(settings);
+        _appearanceSettingsManager.SaveAndApply(settings);
     }
 
     /// <summary>
@@ -372,7 +372,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 return;
             }
 
-            _ = _appearanceSettingsManager.SaveAndApplyFontScale(value);
+            _appearanceSettingsManager.SaveAndApplyFontScale(value);
             RefreshCurrentEditorTab();
             SchedulePreviewRefresh();
         };

@@ -487,7 +487,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             if (_pendingColorOverrides.Count > 0)
             {
                 _appearanceSettingsManager.ApplyColorOverridesTransient(
-                    _pendingColorOverrides.Select(item => (item.Key, item.Value.Hex, item.Value.RefKey)));
+                    _pendingColorOverrides.Select(item => (item.Key, item.Value.RefKey ?? item.Key, item.Value.Hex)));
             }
             ReapplyConfiguredReferenceTokenOverrides();
             RefreshAll();

@@ -278,10 +278,10 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                 : string.Empty;
             // A token with no definition may still appear in the derived map. In that case both
             // references become the derived reference, and the fallback colour is not used here.
-            if (definition is null && GetDerivedTokenMap().TryGetValue(tokenName, out (string Reference, string FallbackColor) derivedValue))
+            if (definition is null && GetDerivedTokenMap().TryGetValue(tokenName, out var derivedValue))
             {
-                defaultReference = derivedValue.Reference;
-                currentReference = derivedValue.Reference;
+                defaultReference = derivedValue.BaseTokenName;
+                currentReference = derivedValue.BaseTokenName;
             }
             string rawDefaultValue = ResolveColorDisplayValue(tokenName, definition, preferPending: false);
             string rawCurrentValue = ResolveColorDisplayValue(tokenName, definition, preferPending: true);
@@ -346,13 +346,13 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                 snapshot.DefaultValue,
                 snapshot.DefaultColor,
                 snapshot.DefaultReference,
-                accentKey: snapshot.IsOverridden ? "Brush.TextSecondary" : "Brush.TextPrimary"));
+                foregroundKey: snapshot.IsOverridden ? "Brush.TextSecondary" : "Brush.TextPrimary"));
             panel.Children.Add(CreateComparisonCard(
                 "当前",
                 snapshot.CurrentValue,
                 snapshot.CurrentColor,
                 snapshot.CurrentReference,
-                accentKey: "Brush.TextPrimary"));
+                foregroundKey: "Brush.TextPrimary"));
             return panel;
         }
 

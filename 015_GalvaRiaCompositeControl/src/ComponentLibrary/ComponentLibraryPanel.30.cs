@@ -12,7 +12,7 @@ using System.Xml.Serialization;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary {
     internal sealed partial class ComponentLibraryPanel : Border {
-        private Control CreatePreviewTagWrap(IEnumerable<string> values, string emptyText) {
+        private Control CreatePreviewTagWrap(IEnumerable<string> values, string emptyText = "暂无") {
             // Blank entries are dropped and duplicates are removed ignoring case; the first
             // spelling seen is kept. The cap of 10 is applied after de-duplication, so up to 10
             // distinct tags are shown.

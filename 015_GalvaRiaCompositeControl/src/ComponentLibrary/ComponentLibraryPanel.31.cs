@@ -10,7 +10,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GalvaRia.Business.Appearance;
-using GalvaRia.Business.Theming;
 using GalvaRia.ServiceBase;
 using GalvaRia.UI;
 
@@ -333,7 +332,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             new GalvaRiaOverlayCard
             {
                 HeaderText = "风控确认",
-                Tone = GalvaRiaOverlayTone.Danger,
+                Tone = GalvaRiaOverlayTone.Error,
                 BodyContent = summaryContent,
                 FooterContent = footerContent
             });

@@ -193,14 +193,14 @@ internal sealed partial class ComponentLibraryPanel : Border
     private IEnumerable<Control> BuildBrandOpacityRows(ComponentLibraryDerivedTokenGroupDefinition definition)
         => ComponentLibraryColorDerivationService.OpacityDefinitions.Select(opacity =>
             this.CreateReadonlyColorTokenRow(
-                $"{definition.BaseTokenName}.{opacity.Key}",
-                opacity.Key,
+                $"{definition.BaseTokenName}.{opacity.Percent}",
+                opacity.Percent,
                 () => this._colorDerivationService.ComposeColorWithAlpha(
                     this.ResolveEffectiveColorValue(
                         definition.BaseTokenName,
                         definition.BaseFallbackValue,
                         ComponentLibraryColorBindingRegistry.GetBindings(definition.BaseTokenName)),
-                    opacity.Opacity),
+                    opacity.AlphaHex),
                 ComponentLibraryTokenDependencySet.FromToken(definition.BaseTokenName)));
 
     private IEnumerable<Control> BuildEditableOpacityRows(
@@ -304,11 +304,11 @@ internal sealed partial class ComponentLibraryPanel : Border
                         case ComponentLibraryDerivedTokenMode.BrandOpacity:
                         case ComponentLibraryDerivedTokenMode.EditableOpacity:
                             Result.AddRange(ComponentLibraryColorDerivationService.OpacityDefinitions
-                                .Select(o => $"{DerivedGroup.BaseTokenName}.{o.Key}"));
+                                .Select(o => $"{DerivedGroup.BaseTokenName}.{o.Percent}"));
                             break;
                         case ComponentLibraryDerivedTokenMode.EditableNeutralOpacity:
                             Result.AddRange(ComponentLibraryColorDerivationService.NeutralOpacityDefinitions
-                                .Select(o => $"{DerivedGroup.BaseTokenName}.{o.Key}"));
+                                .Select(o => $"{DerivedGroup.BaseTokenName}.{o.Percent}"));
                             break;
                     }
                     break;
@@ -386,46 +386,13 @@ internal sealed partial class ComponentLibraryPanel : Border
 
         SelectButton.Click += (_, _) =>
         {
-            (string? Category, string? Subcategory, string? TokenKey) = _appearanceSettingsManager.SplitReferenceTokenName(tokenName);
-            // A token whose name does not split into a category and subcategory cannot be
-            // repointed, so the click does nothing.
-            if (string.IsNullOrWhiteSpace(Category) || string.IsNullOrWhiteSpace(Subcategory))
+            // The popup lists the raw palette tokens; the current reference is preselected.
+            string CurrentRef = _localColorTokenValues.TryGetValue(tokenName, out string? StoredRef) ? StoredRef : getDefaultRef();
+            ShowTokenReferencePopup(SelectHost, CurrentRef, selectedRefKey =>
             {
-                return;
-            }
-
-            if (this.ShowWorkspaceDialog($"{tokenName} 팔레트") is not { } dialog)
-                return;
-
-            ColorPalettePicker Picker = new();
-            FxButton CancelButton = new()
-            {
-                Content = "취소",
-                Size = GalvaRiaControlSize.Small,
-                MinWidth = 72,
-            };
-
-            dialog.PanelContent = Picker;
-            dialog.PanelActions.Children.Add(CancelButton);
-
-            CancelButton.Click += (_, _) => dialog.IsOpen = false;
-
-            Picker.SelectionChanged += (_, _) =>
-            {
-                if (Picker.SelectedEntry is not { } entry)
-                {
-                    dialog.IsOpen = false;
-                    return;
-                }
-
-                // A palette entry becomes a reference key of the form "Key@FontWeight". For
-                // example, key "Blue" with weight 500 gives "Blue@500".
-                string selectedRefKey = $"{entry.Key}@{entry.FontWeight}";
-                // Choosing the token itself would make it point at itself, so the dialog closes
-                // without writing anything.
+                // Choosing the token itself would make it point at itself, so nothing is written.
                 if (selectedRefKey == tokenName)
                 {
-                    dialog.IsOpen = false;
                     return;
                 }
 
@@ -434,17 +401,18 @@ internal sealed partial class ComponentLibraryPanel : Border
                 string effectiveBefore = this.ResolveEffectiveColorValue(tokenName, ResolvedValue, Bindings);
 
                 // The local map gets the same key as the persisted ref so later resolution in this
-                // panel sees the new target before any reload. ApplyCurrentThemeResources runs
-                // last, after both are written, and effectiveAfter is read only after that.
+                // panel sees the new target before any reload. The reference overrides are
+                // reapplied last, after both are written, and effectiveAfter is read only after that.
                 ClearDerivedChildOverrides(tokenName);
-                _appearanceSettingsManager.SetSemanticTokenRef(tokenName, selectedRefKey);
+                _appearanceSettingsManager.SaveSemanticTokenRef(tokenName, selectedRefKey);
                 _localColorTokenValues[tokenName] = selectedRefKey;
-                _appearanceSettingsManager.ApplyCurrentThemeResources();
+                ClearColorResolutionCache();
+                ReapplyConfiguredReferenceTokenOverrides();
 
                 string effectiveAfter = this.ResolveEffectiveColorValue(tokenName, ResolvedValue, Bindings);
 
                 if (effectiveBefore != effectiveAfter)
-                    Log.Debug(JsonSerializer.Serialize(new
+                    LogHelper.Quote.LogDebug(JsonSerializer.Serialize(new
                     {
                         TokenName = tokenName,
                         BeforeValue = effectiveBefore,
@@ -462,9 +430,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 RefreshTokenDependencyState(
                     ComponentLibraryTokenDependency.Create(selectedRefKey),
                     ComponentLibraryTokenDependency.Create(tokenName));
-
-                dialog.IsOpen = false;
-            };
+            });
         };
 
         string InitialCurrentRefKey = getDefaultRef();
@@ -483,15 +449,16 @@ internal sealed partial class ComponentLibraryPanel : Border
                 UpdateAllBindingSwatches(tokenName, new IBrush[] { TableSwatchBrush, ButtonSwatchBrush });
             });
 
-        FxButton ResetButton = this.CreateActionButton("重置");
+        FxButton ResetButton = CreateActionButton("重置");
         ResetButton.Click += (_, _) =>
         {
             ClearDerivedChildOverrides(tokenName);
-            // Reset removes both the persisted ref and the local copy, then reapplies the theme so
-            // the token falls back to its default reference.
+            // Reset removes both the persisted ref and the local copy, then reapplies the reference
+            // overrides so the token falls back to its default reference.
             _appearanceSettingsManager.ResetSemanticTokenRef(tokenName);
             _localColorTokenValues.Remove(tokenName);
-            _appearanceSettingsManager.ApplyCurrentThemeResources();
+            ClearColorResolutionCache();
+            ReapplyConfiguredReferenceTokenOverrides();
 
             ResolvedValueLabel.Text = this.ResolveColorReference(ResolvedValue);
 
@@ -523,7 +490,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     }
 
     private string ResolveDefinitionDefaultValue(ComponentLibraryTokenDefinition token)
-        => this.ResolveColorReference(this.GetThemeAwareDefaultReference(token));
+        => this.ResolveColorReference(GetThemeAwareDefaultReference(token));
 
     private string ResolveCurrentTokenValue(ComponentLibraryTokenDefinition token)
     {
@@ -602,47 +569,27 @@ internal sealed partial class ComponentLibraryPanel : Border
         ValueEditor.PlaceholderText = "#AARRGGBB";
 
         FxButton SwatchButton = CreateColorSwatchButton(CurrentValue, out System.Action<string> UpdateSwatchButton);
-        SwatchButton.Click += (_, _) =>
+        SwatchButton.Click += async (_, _) =>
         {
-            if (this.ShowWorkspaceDialog($"{tokenName} 팔레트") is not { } dialog)
+            string? Picked = await ShowColorPickerAsync(ValueEditor.Text);
+            // A cancelled or invalid pick, or one equal to the effective value ignoring case,
+            // writes no override.
+            if (Picked is null || !TryNormalizeColor(Picked, out string? NormalizedValue) ||
+                string.Equals(NormalizedValue, ResolveEffectiveColorValue(tokenName, defaultValue, Bindings), StringComparison.OrdinalIgnoreCase))
+            {
                 return;
+            }
 
-            ColorRamp Ramp = new() { Title = tokenName, Host = this, RootPath = _appearanceSettingsManager.GetColorGuideRootPath() };
-            FxButton CancelButton = new()
-            {
-                Content = "취소",
-                Size = GalvaRiaControlSize.Small,
-                MinWidth = 72,
-            };
-
-            dialog.PanelContent = Ramp;
-            dialog.PanelActions.Children.Add(CancelButton);
-
-            CancelButton.Click += (_, _) => dialog.IsOpen = false;
-
-            Ramp.ValueSelected += (_, args) =>
-            {
-                // An invalid pick, or one equal to the effective value ignoring case, closes the
-                // dialog without writing an override.
-                if (!TryNormalizeColor(args.Value, out string? NormalizedValue) ||
-                    string.Equals(NormalizedValue, ResolveEffectiveColorValue(tokenName, defaultValue, Bindings), StringComparison.OrdinalIgnoreCase))
-                {
-                    dialog.IsOpen = false;
-                    return;
-                }
-
-                ApplyColorTokenOverride(tokenName, Bindings, NormalizedValue!);
-                ValueEditor.Text = ResolveEffectiveColorValue(tokenName, defaultValue, Bindings);
-                UpdateSwatchButton(ValueEditor.Text);
-                onApplied?.Invoke(NormalizedValue!);
-                dialog.IsOpen = false;
-            };
+            ApplyColorTokenOverride(tokenName, Bindings, NormalizedValue!);
+            ValueEditor.Text = ResolveEffectiveColorValue(tokenName, defaultValue, Bindings);
+            UpdateSwatchButton(ValueEditor.Text);
+            onApplied?.Invoke(NormalizedValue!);
         };
 
-        FxButton ResetButton = this.CreateActionButton("重置");
+        FxButton ResetButton = CreateActionButton("重置");
         ResetButton.Click += (_, _) =>
         {
-            ClearColorTokenOverride(tokenName, Bindings);
+            ResetColorTokenOverride(tokenName, Bindings);
             ValueEditor.Text = ResolveEffectiveColorValue(tokenName, defaultValue, Bindings);
             UpdateSwatchButton(ValueEditor.Text);
             // The empty string tells onApplied that the override was removed rather than set.
@@ -701,46 +648,26 @@ internal sealed partial class ComponentLibraryPanel : Border
         FxButton SwatchButton = CreateColorSwatchButton(
             this.ResolveEffectiveColorValue(tokenName, getDefaultValue(), Bindings),
             out System.Action<string> UpdateSwatchButton);
-        SwatchButton.Click += (_, _) =>
+        SwatchButton.Click += async (_, _) =>
         {
-            if (this.ShowWorkspaceDialog($"{tokenName} 팔레트") is not { } dialog)
+            string? Picked = await ShowColorPickerAsync(ValueEditor.Text);
+            // getDefaultValue is called on every comparison because the default follows the
+            // base colour, which can change while the row exists.
+            if (Picked is null || !TryNormalizeColor(Picked, out string? NormalizedValue) ||
+                string.Equals(NormalizedValue, ResolveEffectiveColorValue(tokenName, getDefaultValue(), Bindings), StringComparison.OrdinalIgnoreCase))
+            {
                 return;
+            }
 
-            ColorRamp Ramp = new() { Title = tokenName, Host = this, RootPath = _appearanceSettingsManager.GetColorGuideRootPath() };
-            FxButton CancelButton = new()
-            {
-                Content = "취소",
-                Size = GalvaRiaControlSize.Small,
-                MinWidth = 72,
-            };
-
-            dialog.PanelContent = Ramp;
-            dialog.PanelActions.Children.Add(CancelButton);
-
-            CancelButton.Click += (_, _) => dialog.IsOpen = false;
-
-            Ramp.ValueSelected += (_, args) =>
-            {
-                // getDefaultValue is called on every comparison because the default follows the
-                // base colour, which can change while the row exists.
-                if (!TryNormalizeColor(args.Value, out string? NormalizedValue) ||
-                    string.Equals(NormalizedValue, ResolveEffectiveColorValue(tokenName, getDefaultValue(), Bindings), StringComparison.OrdinalIgnoreCase))
-                {
-                    dialog.IsOpen = false;
-                    return;
-                }
-
-                ApplyColorTokenOverride(tokenName, Bindings, NormalizedValue!);
-                ValueEditor.Text = ResolveEffectiveColorValue(tokenName, getDefaultValue(), Bindings);
-                UpdateSwatchButton(ValueEditor.Text);
-                dialog.IsOpen = false;
-            };
+            ApplyColorTokenOverride(tokenName, Bindings, NormalizedValue!);
+            ValueEditor.Text = ResolveEffectiveColorValue(tokenName, getDefaultValue(), Bindings);
+            UpdateSwatchButton(ValueEditor.Text);
         };
 
-        FxButton ResetButton = this.CreateActionButton("重置");
+        FxButton ResetButton = CreateActionButton("重置");
         ResetButton.Click += (_, _) =>
         {
-            ClearColorTokenOverride(tokenName, Bindings);
+            ResetColorTokenOverride(tokenName, Bindings);
             // Reset falls back to the base-derived default as it is now, not the one computed when
             // the row was built.
             ValueEditor.Text = ResolveEffectiveColorValue(tokenName, getDefaultValue(), Bindings);
@@ -857,7 +784,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         return CreateTokenRow(tokenName, description, SwatchBorder, null, ValueLabel, null);
     }
 
-    private TextBox CreateColorValueTextBox(string text, bool readOnly)
+    private TextBox CreateColorValueTextBox(string text, bool readOnly = false)
     {
         FxTextBox ValueEditor = new()
         {

@@ -51,7 +51,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     /// member, so checking an item changes that instance in place while its title, detail and icon
     /// stay fixed.
     /// </summary>
-    private sealed class GovernanceChecklistItem(string title, string detail, string iconKey, bool isChecked)
+    private sealed class GovernanceChecklistItem(string title, string detail, string iconKey, bool isChecked = false)
     {
         public string Title { get; } = title;
         public string Detail { get; } = detail;

@@ -152,7 +152,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         var icon = new GalvaRiaIcon
         {
             IconKey = _selectedGalvaRiaIconKey,
-            SizePattern = IconSizePattern.scape,
+            SizePattern = _selectedGalvaRiaIconSizePattern,
             IsHitTestVisible = false,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
@@ -357,7 +357,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                     candidate.Classes.Set("selected", Equals(candidate.Tag, stateGroup.State));
                 }
 
-                rowsHost.Content = BuildComponentVariantColorStateRows(stateGroup.ColorEditors);
+                rowsHost.Content = BuildComponentVariantColorStateRows(stateGroup.Rows);
             };
             buttons.Add(button);
             buttonHost.Children.Add(button);
@@ -370,7 +370,7 @@ internal sealed partial class ComponentLibraryPanel : Border
 
         // This match always exists, because ResolveSelectedColorState returns either a state
         // present in stateGroups or the first group's state.
-        rowsHost.Content = BuildComponentVariantColorStateRows(stateGroups.First(group => group.State == selectedState).ColorEditors);
+        rowsHost.Content = BuildComponentVariantColorStateRows(stateGroups.First(group => group.State == selectedState).Rows);
 
         return new FxStackPanel
         {

@@ -6,10 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.Business.Appearance;
-using GalvaRia.Business.CommonCode;
-using GalvaRia.Business.CommonCode.Dto;
-using GalvaRia.Business.ExclusionReporting;
-using GalvaRia.Business.Fonts;
 using System.Collections.Generic;
 
 namespace GalvaRia.CompositeControl.ComponentLibrary;
@@ -35,12 +31,12 @@ internal sealed partial class ComponentLibraryPanel : Border
     /// <summary>
     /// Record equality compares these dictionaries by reference, so two snapshots with identical
     /// contents are unequal unless they share the same instances. Each pending override keeps its
-    /// light and dark values together.
+    /// colour value and brush key together.
     /// </summary>
     private sealed record WorkbenchSnapshot(
         AppearanceSettingsConfig Config,
         Dictionary<string, string> LocalColorTokenValues,
-        Dictionary<string, (string Light, string Dark)> PendingColorOverrides,
+        Dictionary<string, (string Hex, string? RefKey)> PendingColorOverrides,
         string SelectedPreviewTokenName,
         string SelectedPreviewTokenDescription);
 

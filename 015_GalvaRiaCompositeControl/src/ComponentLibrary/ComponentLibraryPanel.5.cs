@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
-using GalvaRia.Business.Base.Api;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.UI;
@@ -267,7 +266,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             return CreateLocalStringDropdownSelector(
                 "图标颜色",
                 "FxButton.IconFillColorKey",
-                CreateBrushKeyChoiceDefinitions(nullable: true),
+                CreateBrushKeyChoiceDefinitions(includeDefaultChoice: true),
                 () => _selectedButtonIconFillColorKey,
                 value =>
                 {
@@ -328,7 +327,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             return CreateLocalStringDropdownSelector(
                 "填充颜色",
                 "GalvaRiaIcon.FillColorKey",
-                CreateBrushKeyChoiceDefinitions(nullable: false),
+                CreateBrushKeyChoiceDefinitions(includeDefaultChoice: false),
                 () => _selectedGalvaRiaIconFillColorKey,
                 value =>
                 {
@@ -349,7 +348,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             return CreateLocalStringDropdownSelector(
                 "Hover 颜色",
                 "GalvaRiaIcon.HoverFillResourceKey",
-                CreateBrushKeyChoiceDefinitions(nullable: false),
+                CreateBrushKeyChoiceDefinitions(includeDefaultChoice: false),
                 () => _selectedGalvaRiaIconHoverFillColorKey,
                 value =>
                 {
@@ -658,7 +657,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             return CreateLocalStringDropdownSelector(
                 "图标颜色",
                 "FxComboBox.IconFillColorKey",
-                CreateBrushKeyChoiceDefinitions(nullable: false),
+                CreateBrushKeyChoiceDefinitions(includeDefaultChoice: false),
                 () => _selectedComboBoxIconFillColorKey,
                 value =>
                 {
@@ -678,7 +677,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             return CreateLocalStringDropdownSelector(
                 "图标颜色",
                 "FxToggleButton.IconFillColorKey",
-                CreateBrushKeyChoiceDefinitions(nullable: true),
+                CreateBrushKeyChoiceDefinitions(includeDefaultChoice: true),
                 () => _selectedToggleButtonIconFillColorKey,
                 value =>
                 {
@@ -697,7 +696,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             return CreateLocalStringDropdownSelector(
                 "选中图标颜色",
                 "FxToggleButton.ActiveIconFillColorKey",
-                CreateBrushKeyChoiceDefinitions(nullable: true),
+                CreateBrushKeyChoiceDefinitions(includeDefaultChoice: true),
                 () => _selectedToggleButtonActiveIconFillColorKey,
                 value =>
                 {

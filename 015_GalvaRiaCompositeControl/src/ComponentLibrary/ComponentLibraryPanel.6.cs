@@ -160,7 +160,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 : allIconKeys.Where(key => key.Contains(keyword, StringComparison.OrdinalIgnoreCase)).ToArray();
             // Builds a fresh list on every keystroke instead of filtering the existing one in
             // place.
-            list.ItemsSource = AvaloniaUiFactory.CreateList(filteredKeys);
+            list.ItemsSource = filteredKeys.ToList();
         }
 
         ApplyFilter();
@@ -373,7 +373,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 choices: choices,
                 getCurrentChoiceKey: () => GetFxTextBlockBoldFontWeight(componentKey),
                 onSelected: choice => _appearanceSettingsManager.SaveSemanticTokenRef(propertyKey, choice.ResourceKey),
-                getChoiceValueText: choice => FormatDouble(((ComponentLibraryPanel.BasicMetricChoiceDefinition)choice).ValueModel.Value ?? 0));
+                getChoiceValueText: choice => FormatDouble(ResolveMetricChoiceValue(choice)));
             selectHost.Children.Add(popup);
             popup.IsOpen = true;
         };
@@ -453,7 +453,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             editor.TokenName,
             editor.Description,
             () => editor.DefaultReferenceKey,
-            useThemePalette: true);
+            useBasicPropertyRow: true);
     }
 
     private Grid CreateBasicMetricEditorRow(string displayTokenName, string resourceKey, string description)
@@ -525,7 +525,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             ItemTemplate = new FuncDataTemplate<BasicMetricChoiceDefinition>((choice, _) =>
                 new FxTextBlock
                 {
-                    Text = $"{choice.DisplayName} {FormatDouble(choice.ValueModel.Value ?? 0)} ({choice.ResourceKey})",
+                    Text = $"{choice.DisplayName} {FormatDouble(ResolveMetricChoiceValue(choice))} ({choice.ResourceKey})",
                     Foreground = new SolidColorBrush(PrimaryTextColor),
                     VerticalAlignment = VerticalAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis,

@@ -352,15 +352,13 @@ internal sealed partial class ComponentLibraryPanel : Border
         var colorKeys = GalvaRia.UI.FxComponentThemeTokens.GetColorTokens(componentKey).Select(token => token.TokenName).ToArray();
         var metricKeys = GetVisibleMetricTokens(componentKey).Select(token => token.ResourceKey).ToArray();
 
-        // The same keys are both reset and cleared to null. Metric resets cover only visible
-        // tokens, so padding and margin tokens hidden on tab controls are not touched here.
-        // Template metrics and fixed colors are left as they are.
+        // The same keys are both reset as colours and cleared as semantic references. Metric
+        // resets cover only visible tokens, so padding and margin tokens hidden on tab controls
+        // are not touched here.
         ResetEditorPageDefaults(
-            colorTokensToReset: colorKeys,
-            colorTokensToClearToNull: colorKeys,
-            metricTokensToReset: metricKeys,
-            resetTemplateMetrics: false,
-            resetFixedColors: false);
+            colorTokenNames: colorKeys,
+            semanticTokenNames: colorKeys,
+            metricKeys: metricKeys);
     }
 
     private static string GetComponentColorDescription(string componentKey, string propertyName)

@@ -62,60 +62,61 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
             selectHost.Children.Add(selectButton);
             selectButton.Click += (_, _) =>
             {
-                System.Action select = () =>
+                var resourceKey = GetComponentTextVariantReferenceKey(option.ComponentKey);
+                // The list opens with the stored variant preselected; an unknown or missing key
+                // opens it with nothing selected.
+                var storedKey = _localColorTokenValues.TryGetValue(resourceKey, out var storedResourceKey) ? storedResourceKey : null;
+                var choiceList = new FxListBox
                 {
-                    var resourceKey = GetComponentTextVariantReferenceKey(option.ComponentKey);
-                    // The dialog's current selection is the stored variant key, but only if the
-                    // resource map knows it. Otherwise it is the reference key itself, if the map
-                    // knows that. Otherwise it is null, which opens the dialog with nothing
-                    // preselected.
-                    var currentResourceKey = _localColorTokenValues.TryGetValue(resourceKey, out var storedResourceKey) && ResourceMap.ContainsKey(storedResourceKey)
-                        ? storedResourceKey
-                        : ResourceMap.ContainsKey(resourceKey)
-                            ? resourceKey
-                            : null;
-                    // Each text variant's component key serves as the resource key the dialog
-                    // returns. That is why the Selected handler compares e.Choice.ResourceKey
-                    // against ComponentKey.
-                    var choiceDefinitions = choices
-                        .Select(item => new EditorColorTokenChoiceDefinition(item.DisplayName, item.ComponentKey, item.ComponentKey, FormatComponentTextVariantLabel(item.ComponentKey)))
-                        .ToArray();
-                    var selection = Flyout.FlyoutSelectionDialog.Show(
-                        selectHost,
-                        "选择文本变体",
-                        "文本变体",
-                        choiceDefinitions,
-                        currentResourceKey,
-                        new EditorColorTokenPreviewChoiceContentBuilder(ComponentLibraryPanel.InvertTransparentColor),
-                        option.DisplayName + " 文本变体");
-                    selection.Selected += (_, e) =>
-                    {
-                        // The local cache is written before the settings manager, so the refresh
-                        // at the end already reads the new reference.
-                        _localColorTokenValues[resourceKey] = e.Choice.ResourceKey;
-                        _appearanceSettingsManager.SaveSemanticTokenRef(resourceKey, e.Choice.ResourceKey);
-                        // The chosen key is matched case-insensitively against the fixed variant
-                        // list. An unmatched key is still stored, but no metric references are
-                        // rewritten.
-                        var selectedChoice = choices.FirstOrDefault(item => string.Equals(item.ComponentKey, e.Choice.ResourceKey, StringComparison.OrdinalIgnoreCase));
-                        if (selectedChoice != null)
+                    MaxHeight = 360,
+                    ItemsSource = choices,
+                    SelectedItem = choices.FirstOrDefault(item => string.Equals(item.ComponentKey, storedKey, StringComparison.OrdinalIgnoreCase)),
+                    ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ComponentTextVariantChoice>((item, _) =>
+                        new FxTextBlock
                         {
-                            // The component's font metrics are pointed at the chosen variant's
-                            // metrics before the scheme is saved, so the save includes them.
-                            ApplyComponentTextVariantMetricReferences(option.ComponentKey, selectedChoice.ComponentKey);
-                        }
-
-                        SaveColorSchemeQuietly();
-                        RefreshCurrentComponentDesigner();
-                    };
+                            Text = FormatComponentTextVariantLabel(item.ComponentKey),
+                            VerticalAlignment = VerticalAlignment.Center,
+                            TextTrimming = TextTrimming.CharacterEllipsis
+                        })
                 };
-
-                // The flyout opens directly only when TryShowHomeDondurmaEditorChoiceDialog
-                // returns false. Otherwise that dialog is given the select action to run.
-                if (!TryShowHomeDondurmaEditorChoiceDialog("文本变体", GetComponentTextVariantReferenceKey(option.ComponentKey), select))
+                var popup = new FxPopup
                 {
-                    select();
-                }
+                    PlacementTarget = selectButton,
+                    Placement = Avalonia.Controls.PlacementMode.Bottom,
+                    IsLightDismissEnabled = true,
+                    Child = new FxBorder
+                    {
+                        Padding = new Thickness(2),
+                        CornerRadius = new CornerRadius(6),
+                        BorderThickness = new Thickness(1),
+                        Background = GetThemeBrush("SurfaceBrush"),
+                        BorderBrush = GetThemeBrush("BorderBrush"),
+                        MinWidth = 420,
+                        Child = choiceList
+                    }
+                };
+                // Attached after SelectedItem is set, so preselecting the stored variant does not
+                // apply it again.
+                choiceList.SelectionChanged += (_, _) =>
+                {
+                    if (choiceList.SelectedItem is not ComponentTextVariantChoice selectedChoice)
+                    {
+                        return;
+                    }
+
+                    popup.IsOpen = false;
+                    // The local cache is written before the settings manager, so the refresh at
+                    // the end already reads the new reference.
+                    _localColorTokenValues[resourceKey] = selectedChoice.ComponentKey;
+                    _appearanceSettingsManager.SaveSemanticTokenRef(resourceKey, selectedChoice.ComponentKey);
+                    // The component's font metrics are pointed at the chosen variant's metrics
+                    // before the designer is rebuilt, so the rebuild shows them.
+                    ApplyComponentTextVariantMetricReferences(option.ComponentKey, selectedChoice.ComponentKey);
+                    RefreshCurrentComponentDesigner();
+                };
+                popup.Closed += (_, _) => selectHost.Children.Remove(popup);
+                selectHost.Children.Add(popup);
+                popup.IsOpen = true;
             };
             // The label is re-read on every tab refresh, so it follows resets and changes made
             // elsewhere.

@@ -217,7 +217,7 @@ internal sealed partial class ComponentLibraryPanel
             CreateFxVariantOption(
                 displayName: "FxListBox",
                 componentKey: "avalonia.items.list",
-                createPreview: disabled =>
+                buildPreview: disabled =>
                 {
                     FxListBox control = new()
                     {
@@ -232,7 +232,7 @@ internal sealed partial class ComponentLibraryPanel
                     // themed like the option it belongs to.
                     return ApplyPreviewState(control, "avalonia.items.list", disabled);
                 },
-                treeGroup: "容器",
+                groupName: "容器",
                 treeDisplayName: "FxListBox"),
             CreateItemConfigVariantOption("通用下拉项 / 默认",          "默认",                          FxItemVariant.Default),
             CreateItemConfigVariantOption("通用下拉项 / 左侧图标",      "左侧图标",                      FxItemVariant.LeadingIcon),
@@ -242,11 +242,11 @@ internal sealed partial class ComponentLibraryPanel
             CreateFxVariantOption(
                 displayName: "FxTabControl / 原生页签",
                 componentKey: "avalonia.navigation.tabs",
-                createPreview: disabled => CreateTabControlVariantPreview(FxTabControlVariant.Default, "avalonia.navigation.tabs", disabled)),
+                buildPreview: disabled => CreateTabControlVariantPreview(FxTabControlVariant.Default, "avalonia.navigation.tabs", disabled)),
             CreateFxVariantOption(
                 displayName: "FxDataGrid",
                 componentKey: "avalonia.items.dataGrid",
-                createPreview: disabled =>
+                buildPreview: disabled =>
                 {
                     FxDataGrid control = new()
                     {
@@ -264,7 +264,7 @@ internal sealed partial class ComponentLibraryPanel
             CreateFxVariantOption(
                 displayName: "FxCarousel",
                 componentKey: "avalonia.items.carousel",
-                createPreview: disabled =>
+                buildPreview: disabled =>
                 {
                     FxCarousel control = new()
                     {
@@ -308,13 +308,13 @@ internal sealed partial class ComponentLibraryPanel
         // The ordinary preview factory returns an empty border. The three later preview slots all
         // use the config-driven factory, so they all render from the live config.
         return new BasicComponentVariantOption(
-            displayName:        displayName,
-            componentKey:       "avalonia.items.list.item",
-            createPreview:      _ => new FxBorder(),
-            colorEditors:       Array.Empty<BasicColorEditorDefinition>(),
-            metricEditors:      Array.Empty<BasicMetricEditorDefinition>(),
-            designerGroup:      FxItemConfigDesignerGroup,
-            treeDisplayName:    treeDisplayName,
+            displayName,
+            "avalonia.items.list.item",
+            _ => new FxBorder(),
+            Array.Empty<BasicColorEditorDefinition>(),
+            Array.Empty<BasicMetricEditorDefinition>(),
+            FxItemConfigDesignerGroup,
+            treeDisplayName,
             false,
             null,
             createConfigPreview,
@@ -336,18 +336,27 @@ internal sealed partial class ComponentLibraryPanel
             new("右侧单选勾（Trailing）", "Trailing")
         ];
         IReadOnlyList<BasicStringChoiceDefinition> colorChoices =
-            CreateBrushKeyChoiceDefinitions(includeNullChoice: true);
+            CreateBrushKeyChoiceDefinitions(includeDefaultChoice: true);
 
         Control placementSelector = CreateLocalStringDropdownSelector(
             "勾选位置",
             "FxItemCheckPlacement",
             placementChoices,
-            getValue:     () => GetConfig().CheckPlacement.ToString(),
-            setValue:     v  => SetConfig(GetConfig() with
-                             {
-                                 CheckPlacement = Enum.TryParse<FxItemCheckPlacement>(v, out var p) ? p : FxItemCheckPlacement.Leading
-                             }),
-            refreshPreview: () => refreshPreview());
+            () => GetConfig().CheckPlacement.ToString(),
+            v =>
+            {
+                SetConfig(GetConfig() with
+                {
+                    CheckPlacement = Enum.TryParse<FxItemCheckPlacement>(v, out var p) ? p : FxItemCheckPlacement.Leading
+                });
+                refreshPreview();
+            },
+            () =>
+            {
+                // Reset goes back to the variant's own placement.
+                SetConfig(GetConfig() with { CheckPlacement = defaultConfig.CheckPlacement });
+                refreshPreview();
+            });
 
         // ==================== 左侧图标 ====================
         Control iconSelector = CreateIconSelector(
@@ -359,8 +368,13 @@ internal sealed partial class ComponentLibraryPanel
                 FxItemConfig current = GetConfig();
                 // An empty icon key is stored as null, meaning no leading icon override.
                 SetConfig(current with { LeadingIconKey = string.IsNullOrEmpty(value) ? null : value });
+                refreshPreview();
             },
-            refreshPreview: () => refreshPreview(),
+            () =>
+            {
+                SetConfig(GetConfig() with { LeadingIconKey = null });
+                refreshPreview();
+            },
             true);
 
         // ==================== 全部指标共享的选项列表 ====================
@@ -377,23 +391,33 @@ internal sealed partial class ComponentLibraryPanel
             "前景色覆盖",
             "FxItemConfig.ForegroundKey",
             colorChoices,
-            getValue:        () => GetConfig().ForegroundKey ?? string.Empty,
-            setValue:        v  => SetConfig(GetConfig() with
-                             {
-                                 ForegroundKey = string.IsNullOrEmpty(v) ? null : v
-                             }),
-            refreshPreview: () => refreshPreview());
+            () => GetConfig().ForegroundKey ?? string.Empty,
+            v =>
+            {
+                SetConfig(GetConfig() with { ForegroundKey = string.IsNullOrEmpty(v) ? null : v });
+                refreshPreview();
+            },
+            () =>
+            {
+                SetConfig(GetConfig() with { ForegroundKey = null });
+                refreshPreview();
+            });
 
         Control selectedFgSelector = CreateLocalStringDropdownSelector(
             "选中态前景色覆盖",
             "FxItemConfig.SelectedForegroundKey",
             colorChoices,
-            getValue:        () => GetConfig().SelectedForegroundKey ?? string.Empty,
-            setValue:        v  => SetConfig(GetConfig() with
-                             {
-                                 SelectedForegroundKey = string.IsNullOrEmpty(v) ? null : v
-                             }),
-            refreshPreview: () => refreshPreview());
+            () => GetConfig().SelectedForegroundKey ?? string.Empty,
+            v =>
+            {
+                SetConfig(GetConfig() with { SelectedForegroundKey = string.IsNullOrEmpty(v) ? null : v });
+                refreshPreview();
+            },
+            () =>
+            {
+                SetConfig(GetConfig() with { SelectedForegroundKey = null });
+                refreshPreview();
+            });
 
         // ==================== 字号 / 字重 / 内边距 / 圆角 / 最小高度：通用键驱动 ====================
         Control fontSizeSelector = CreateLocalMetricDropdownSelector(
@@ -511,14 +535,17 @@ internal sealed partial class ComponentLibraryPanel
                 {
                     // Each entry shows the display name, then its resource key in smaller
                     // secondary text. For the empty choice the key part is blank.
-                    return CreateThemedStackPanel(
-                        orientation: Avalonia.Layout.Orientation.Horizontal,
-                        spacing: MetricTextGap,
-                        children:
-                        [
+                    var keyText = new FxTextBlock { Text = "  " + choice.ResourceKey, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Foreground = GetThemeBrush("TextSecondaryBrush") };
+                    keyText.SetFontSizeKey(FontKeys.Smaller);
+                    return new FxStackPanel
+                    {
+                        Orientation = Avalonia.Layout.Orientation.Horizontal,
+                        Children =
+                        {
                             new FxTextBlock { Text = choice.DisplayName, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                            new FxTextBlock { Text = "  " + choice.ResourceKey, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, FontSize = ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.FontSizeXs), Foreground = GetThemeBrush("TextSecondaryBrush") }
-                        ]);
+                            keyText
+                        }
+                    };
                 })
         };
 
@@ -529,7 +556,7 @@ internal sealed partial class ComponentLibraryPanel
             if (selector.SelectedItem is BasicMetricChoiceDefinition choice)
             {
                 setValue(choice.ResourceKey);
-                RefreshPreview();
+                RefreshCurrentComponentDesigner();
             }
         };
         // Assigning SelectedItem raises SelectionChanged when the selection moves, and that
@@ -544,7 +571,7 @@ internal sealed partial class ComponentLibraryPanel
             // preview.
             setValue(string.Empty);
             selector.SelectedItem = ResolveMetricSelection();
-            RefreshPreview();
+            RefreshCurrentComponentDesigner();
         };
 
         return CreateBasicPropertyRow(description, propertyName, selector, resetButton, null);

@@ -76,7 +76,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     }
 
     /// <summary>A collapsible governance block with its title in the header.</summary>
-    private static Control CreateGovernanceSection(string title, Control content, bool isExpanded)
+    private static Control CreateGovernanceSection(string title, Control content, bool isExpanded = false)
     {
         return new Expander
         {

@@ -33,7 +33,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     private string _selectedGalvaRiaIconKey = "Action.Add";
     private string _selectedGalvaRiaIconFillColorKey = "PrimaryContentBrush";
     private string _selectedGalvaRiaIconHoverFillColorKey = "PrimaryHoverBrush";
-    private IconSizePattern _selectedGalvaRiaIconSizePattern = IconSizePattern.Small;
+    private IconSizePattern _selectedGalvaRiaIconSizePattern = IconSizePattern.Standard;
     private string _selectedComboBoxDisplayMemberPath = "Name";
     private string _selectedComboBoxIconKey = "Navigation.ArrowDown";
     private string _selectedComboBoxIconFillColorKey = "PrimaryContentBrush";
@@ -116,8 +116,12 @@ internal sealed partial class ComponentLibraryPanel : Border
     private readonly ContentControl _governanceWorkbenchHost;
     private readonly DispatcherTimer _previewRefreshTimer;
     private readonly DispatcherTimer _colorPersistTimer;
-    private readonly Dictionary<string, (string CurrentValue, string OriginalValue)> _pendingColorOverrides = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ComponentLibraryPreviewOverrideRuntime _previewOverrideRuntime = new();
+    /// <summary>
+    /// Colour token name to its pending preview (colour value, brush/resource key). Shared by
+    /// reference with _previewOverrideRuntime, which queues, saves and restores the entries.
+    /// </summary>
+    private readonly Dictionary<string, (string Hex, string? RefKey)> _pendingColorOverrides = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ComponentLibraryPreviewOverrideRuntime _previewOverrideRuntime;
     private readonly Dictionary<int, List<Action>> _editorTabRefreshers = new();
     private readonly Dictionary<ComponentLibraryTokenDependency, List<Action>> _tokenDependencyRefreshers = new();
     private readonly List<FxBorder> _workspaceNavigationButtons = [];
@@ -376,28 +380,26 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             _basicComponentVariantIndices[tabKey] = index;
             var variant = variants[index];
-            // Selector visuals are refreshed before the preview changes, so the highlighted entry
-            // matches the content shown.
-            RefreshVariantSelectors(index, selectorStateRefreshers);
-            previewHost.Content = variant.PreviewContent;
-            var colorContent = CreateVariantColorContent(tabKey, variant);
-            // The same state-changed handler is passed for both callbacks.
-            ComponentLibraryVariantColorHost.Apply(
-                colorHost,
-                variant,
-                () => OnVariantStateChanged(tabKey, variant),
-                () => OnVariantStateChanged(tabKey, variant));
-            // A null colour content shows a placeholder line instead of an empty expander.
-            // Otherwise the metrics expander is capped at 1040 wide.
-            metricHost.Content = colorContent is null
-                ? CreateThemedTextBlock("当前语义变体没有颜色或指标属性。")
-                : new ExpanderControl("指标")
-                {
-                    Content = colorContent,
-                    IsExpanded = true,
-                    HorizontalAlignment = HorizontalAlignment.Left,
-                    MaxWidth = 1040
-                };
+            previewHost.Content = BuildVariantPreviewPanel(tabName, variant);
+            // A custom panel replaces both the colour and metric editors, and the metric host is
+            // left blank. Its refresh callback rebuilds only the preview.
+            if (variant.BuildCustomPanel != null)
+            {
+                colorHost.Content = variant.BuildCustomPanel(() => previewHost.Content = BuildVariantPreviewPanel(tabName, variant));
+                metricHost.Content = new FxBorder();
+            }
+            else
+            {
+                colorHost.Content = BuildVariantColorPanel(variant);
+                metricHost.Content = BuildVariantMetricPanel(variant);
+            }
+
+            // Selector visuals follow the selection, so the highlighted entry matches the content
+            // shown.
+            foreach (var refresher in selectorStateRefreshers)
+            {
+                refresher(index);
+            }
         }
 
         // The first selection is applied directly, not through the tree's SelectionChanged event.

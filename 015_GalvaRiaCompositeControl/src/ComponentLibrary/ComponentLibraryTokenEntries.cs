@@ -40,7 +40,7 @@ internal sealed class ComponentLibraryTokenDependencySet
             : new ComponentLibraryTokenDependencySet([ComponentLibraryTokenDependency.Create(tokenName)]);
     }
 
-    public static ComponentLibraryTokenDependencySet FromTokens(IEnumerable<string> tokenNames)
+    public static ComponentLibraryTokenDependencySet FromTokens(params IEnumerable<string> tokenNames)
     {
         // Blank names are dropped, and case-insensitive duplicates collapse to the first spelling
         // seen, so "color.text.primary" and "Color.Text.Primary" give one item.

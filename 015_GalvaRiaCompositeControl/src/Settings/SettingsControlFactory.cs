@@ -259,6 +259,73 @@ public static class SettingsControlFactory
     }
 
     /// <summary>Draws a horizontal sample of the current line style.</summary>
+    /// <summary>
+    /// Width and dash choices of a line, each drawn as a sample stroke; the current choice is
+    /// highlighted and a click applies it. Dash choices appear only when
+    /// <paramref name="allowDashStyle"/> is set. With <paramref name="showColorSection"/> the samples
+    /// use the line's own colour and opacity, otherwise the primary text colour.
+    /// </summary>
+    public static Control CreateLineStrokeOptionsPanel(
+        Func<double> getWidth,
+        Action<double> applyWidth,
+        Func<DrawingDashStyle> getDashStyle,
+        Action<DrawingDashStyle> applyDashStyle,
+        bool allowDashStyle,
+        Func<string?> getColorKey,
+        Func<double> getOpacity,
+        bool showColorSection = false)
+    {
+        Func<string?> sampleBrushKey = showColorSection ? getColorKey : () => "Brush.TextPrimary";
+        Func<double> sampleOpacity = showColorSection ? getOpacity : () => 1d;
+        var panel = new StackPanel { Orientation = Orientation.Vertical, MinWidth = 120 };
+        panel.SetSpacingMetric(ComponentMetricKeys.GapXs);
+        var options = new List<(Border Option, Func<bool> IsCurrent)>();
+
+        void RefreshSelection()
+        {
+            foreach (var (option, isCurrent) in options)
+            {
+                option.SetBackgroundKey(isCurrent() ? "Brush.Interactive.PressedSurface" : "Brush.Transparent");
+            }
+        }
+
+        void AddOption(Func<double> width, Func<DrawingDashStyle> dash, Func<bool> isCurrent, Action apply)
+        {
+            var option = new Border
+            {
+                Height = 24,
+                Padding = new Thickness(8, 0),
+                CornerRadius = new CornerRadius(4),
+                Cursor = new Cursor(StandardCursorType.Hand),
+                Child = new LineStylePreview(sampleBrushKey, sampleOpacity, width, dash) { Height = 24, Width = 96 }
+            };
+            option.PointerPressed += (_, e) =>
+            {
+                apply();
+                RefreshSelection();
+                e.Handled = true;
+            };
+            options.Add((option, isCurrent));
+            panel.Children.Add(option);
+        }
+
+        foreach (var width in LineWidths)
+        {
+            AddOption(() => width, getDashStyle, () => Math.Abs(getWidth() - width) < 0.01, () => applyWidth(width));
+        }
+
+        if (allowDashStyle)
+        {
+            foreach (var dash in new[] { DrawingDashStyle.Solid, DrawingDashStyle.Dotted1, DrawingDashStyle.Dotted2 })
+            {
+                AddOption(getWidth, () => dash, () => getDashStyle() == dash, () => applyDashStyle(dash));
+            }
+        }
+
+        RefreshSelection();
+        return panel;
+    }
+
     private sealed class LineStylePreview(
         Func<string?> getBrushKey,
         Func<double> getOpacity,

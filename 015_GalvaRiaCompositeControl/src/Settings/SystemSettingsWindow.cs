@@ -85,6 +85,17 @@ namespace GalvaRia.CompositeControl.Settings
         }
 
         /// <summary>
+        /// Opens the settings window on <paramref name="tabId"/> without blocking
+        /// <paramref name="anchor"/>'s window (a control or a window), and returns it.
+        /// </summary>
+        public static SystemSettingsWindow ShowFor(Avalonia.Visual? anchor, SettingsContentTabId tabId, Avalonia.Controls.WindowStartupLocation startupLocation)
+        {
+            var window = new SystemSettingsWindow(tabId) { WindowStartupLocation = startupLocation };
+            window.ShowDetachedModeless(anchor);
+            return window;
+        }
+
+        /// <summary>
         /// Array order is the order the sections are handed to the shell.
         /// </summary>
         private static SettingsSectionId[] GetVisibleSettingsSections()

@@ -22,7 +22,7 @@ using System.Text;
 
 namespace GalvaRia.CompositeControl.TradeControl;
 
-public class PriceInputField : UserControl
+public class PriceInputField : UserControl, IDisposable
 {
     private static readonly OrderType[] SpecialPriceTypes = new[] { OrderType.Last, OrderType.CounterParty, OrderType.Market, OrderType.Best, OrderType.Middle };
     private static readonly OrderType[] SpecialPriceTypesWithoutMiddle = Array.FindAll(SpecialPriceTypes, (type) => type != OrderType.Middle);
@@ -356,6 +356,16 @@ public class PriceInputField : UserControl
             // Finishing editing first commits any pending edit before the popup is disposed.
             _typePopup?.Dispose();
         };
+    }
+
+    /// <summary>
+    /// Releases the owner-window handlers and the price-type popup at once, for hosts that close
+    /// the field's window without waiting for the visual-tree detach.
+    /// </summary>
+    public void Dispose()
+    {
+        DetachOwnerPointerDismissHandler();
+        _typePopup?.Dispose();
     }
 
     private void AttachOwnerPointerDismissHandler()

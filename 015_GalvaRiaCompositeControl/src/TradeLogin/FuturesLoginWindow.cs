@@ -52,7 +52,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
         /// <summary>
         /// 仅内部用户允许手动输入模拟交易账号。
         /// </summary>
-        private static bool AllowMoNiManualAccountInput => Authentication.CurrentUser.IsInnerUser;
+        private static bool AllowMoNiManualAccountInput => Business.Authentication.CurrentUser.IsInnerUser;
 
         #region Fields
 
@@ -1413,7 +1413,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
 
             try
             {
-                var res = await SimulateTrade.GetAccount(Authentication.CurrentUser.UserId ?? "");
+                var res = await SimulateTrade.GetAccount(Business.Authentication.CurrentUser.UserId ?? "");
                 // A newer fetch or a closed window has replaced this request, so none of its
                 // result may touch the fields.
                 if (cts.IsCancellationRequested) return;

@@ -47,8 +47,7 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Trade
             stack.Children.Add(CreateDefaultPriceComboRow(
                 "默认下单委托价",
                 Draft.ConditionOrder.DefaultOrderPriceType,
-                WithAutoSave(value => Draft.ConditionOrder.DefaultOrderPriceType = value),
-                isSectionItem: false));
+                WithAutoSave(value => Draft.ConditionOrder.DefaultOrderPriceType = value)));
             stack.Children.Add(CreateValidPeriodRow());
             stack.Children.Add(CreateDivider());
 

@@ -54,8 +54,7 @@ internal sealed class TradeDefaultQuantitySettingsContent : TradeSettingsContent
             "平仓下单价格",
             Draft.DefaultQuantity.MultiplierPresets,
             string.Empty,
-            SaveMultiplierPresets,
-            width70: false));
+            SaveMultiplierPresets));
         card.Children.Add(CreateFundPercentPresetRow());
         card.Children.Add(CreateDivider());
         card.Children.Add(CreatePositionFillModeRow());

@@ -35,7 +35,7 @@ internal sealed class TradeSettingsEditContext
         Draft = CreateSnapshot();
         // The baseline is a separate clone, so edits made directly on Draft never alter what
         // SaveDraft compares against.
-        _lastPublishedSnapshot = Draft.DeepCloneOrThrow(null)!;
+        _lastPublishedSnapshot = JsonHelper.DeepCloneOrThrow(Draft);
     }
 
     internal TradeSettingsConfig Draft { get; private set; }
@@ -48,7 +48,7 @@ internal sealed class TradeSettingsEditContext
     internal void ReloadDraft()
     {
         Draft = CreateSnapshot();
-        _lastPublishedSnapshot = Draft.DeepCloneOrThrow(null)!;
+        _lastPublishedSnapshot = JsonHelper.DeepCloneOrThrow(Draft);
     }
 
     internal void SaveDraft()
@@ -79,7 +79,7 @@ internal sealed class TradeSettingsEditContext
 
             // The baseline moves forward only after the write returns; if Set or SetProperty
             // throws, the old baseline stays and the next save retries the same changes.
-            _lastPublishedSnapshot = Draft.DeepCloneOrThrow(null)!;
+            _lastPublishedSnapshot = JsonHelper.DeepCloneOrThrow(Draft);
         }
         finally
         {
@@ -101,7 +101,7 @@ internal sealed class TradeSettingsEditContext
 
     private TradeSettingsConfig CreateSnapshot()
     {
-        return _configAccessor.Get<TradeSettingsConfig>().DeepCloneOrThrow(null)!;
+        return JsonHelper.DeepCloneOrThrow(_configAccessor.Get<TradeSettingsConfig>());
     }
 
     private void SetSingleProperty(IReadOnlyList<PropertyInfo> propertyChain)
