@@ -11,7 +11,7 @@ namespace GalvaRia.Workspace.DiyPage;
 /// <summary>
 /// 卡片拖拽幽灵层：用 Canvas.SetLeft/Top 跟随鼠标。仅负责 UI 渲染，不做任何父级查找。
 /// </summary>
-internal sealed class DiyDragGhostLayer : Canvas
+public sealed class DiyDragGhostLayer : Canvas
 {
     private Border _ghost = null!;
     private Border _card = null!;

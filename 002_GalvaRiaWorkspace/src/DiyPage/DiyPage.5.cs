@@ -78,7 +78,7 @@ namespace GalvaRia.Workspace.DiyPage
             // security.
             if (security != null && Security.IsGood(security))
             {
-                if (security.Market.IsFuturesOrRelatedMarket())
+                if (security.Market.IsFuturesSelf())
                 {
                     return new WorkspaceCompositionRunContext(
                         "galvaria.composition_run_context.v1",

@@ -19,7 +19,7 @@ namespace GalvaRia.Workspace.DiyPage
     /// are built up front and kept in _categoryPanels; switching tabs only swaps which ScrollViewer
     /// the content host shows.
     /// </summary>
-    internal sealed class DiyPageTemplateSelectorView : UserControl
+    public sealed class DiyPageTemplateSelectorView : UserControl
     {
         private const double VerticalPadding = 18;
         /// <summary>
@@ -46,7 +46,7 @@ namespace GalvaRia.Workspace.DiyPage
         private readonly ContentControl _categoryContentHost;
         private readonly Dictionary<DiyPageTemplateCategory, (WrapPanel CardsPanel, ScrollViewer Scroller)> _categoryPanels = new();
 
-        public DiyPageTemplateSelectorView(
+        internal DiyPageTemplateSelectorView(
             DiyPageTemplateService templateService,
             WorkspaceConfiguration configuration,
             Action<DiyPageTemplateDefinition> onTemplateSelected)

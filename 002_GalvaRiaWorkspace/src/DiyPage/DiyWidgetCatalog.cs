@@ -2,7 +2,7 @@ using GalvaRia.Business.AI;
 
 namespace GalvaRia.Workspace.DiyPage;
 
-internal static class DiyWidgetCatalog
+public static class DiyWidgetCatalog
 {
     public static string GetDisplayName(string widgetKey) => WidgetCapabilityCatalog.GetDisplayName(widgetKey);
 

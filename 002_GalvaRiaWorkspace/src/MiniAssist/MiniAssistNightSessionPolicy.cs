@@ -56,9 +56,9 @@ namespace GalvaRia.Workspace.MiniAssist
                         tradeDayTime,
                         tradeDay,
                         convertArg,
-                        ref nightStartTime,
-                        ref nightEndTime,
-                        ref otherTime) is false)
+                        out nightStartTime,
+                        out nightEndTime,
+                        out otherTime) is false)
                 {
                     return false;
                 }
