@@ -99,10 +99,11 @@ internal static class LinkageControlResolver
 
     private static IEnumerable<Control> EnumerateChildControls(Control control)
     {
-        if (control is Decorator { Child: Control child })
+        if (control is Decorator { Child: Control decoratorChild })
         {
-            yield return child;
+            yield return decoratorChild;
         }
+
 
         if (control is ContentControl { Content: Control content })
         {

@@ -546,8 +546,8 @@ public static class ProductWorkspace
     {
         return JsonHelper.SerializeObjectByModel(new OptionTQuoteWidgetConfig
         {
-            SelectionRole = SecuritySelectionRole.FollowSelectedSecurity,
-            RowDoubleClickBehavior = GridRowActivateBehavior.OpenQuote,
+            SelectionRole = SecuritySelectionRole.Receiver,
+            RowDoubleClickBehavior = GridRowActivateBehavior.GoToQuotationPage,
             AutoSelectOnLoad = false,
             LinkedSecurityNoOptionText = "该品种暂无对应期权"
         });

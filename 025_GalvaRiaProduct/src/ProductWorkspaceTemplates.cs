@@ -134,7 +134,7 @@ internal static class ProductWorkspaceTemplates
         var container = DiyLayoutNode.CreateContainer(null, "面板");
         container.Tabs.Add(CreateSystemTemplateTab(widgetKey, title, widgetConfigJson));
         container.ActiveTabIndex = 0;
-        container.ApplyGroupSettingsToAllTabs("1", WidgetGroupType.BusinessWindowCommonSecurity, true, false);
+        container.ApplyGroupSettingsToAllTabs("1", WidgetGroupType.Group, true, false);
         return container;
     }
 
@@ -149,7 +149,7 @@ internal static class ProductWorkspaceTemplates
             container.Tabs.Add(CreateSystemTemplateTab(widgetKey, title));
 
         container.ActiveTabIndex = 0;
-        container.ApplyGroupSettingsToAllTabs("1", WidgetGroupType.BusinessWindowCommonSecurity, true, false);
+        container.ApplyGroupSettingsToAllTabs("1", WidgetGroupType.Group, true, false);
         return container;
     }
 
@@ -157,7 +157,7 @@ internal static class ProductWorkspaceTemplates
         new DiyPanelTabEntry(widgetKey, title)
         {
             GroupName = "1",
-            GroupType = WidgetGroupType.BusinessWindowCommonSecurity,
+            GroupType = WidgetGroupType.Group,
             IsLinkSecurity = true,
             IsLinkTime = false,
             WidgetConfigJson = widgetConfigJson

@@ -226,7 +226,7 @@ namespace GalvaRia.Product
             return new FxTextBlock
             {
                 VerticalAlignment = VerticalAlignment.Center,
-            }.SetFontSizeKey(FontKeys.Medium);
+            }.WithFontSizeKey(FontKeys.Medium);
         }
 
         private Button CreateCloseButton()
@@ -253,8 +253,8 @@ namespace GalvaRia.Product
             {
                 Text = label,
                 VerticalAlignment = VerticalAlignment.Center,
-            }.SetFontSizeKey(FontKeys.Medium)
-             .SetForegroundKey("Brush.TextSecondary");
+            }.WithFontSizeKey(FontKeys.Medium)
+             .WithForegroundKey("Brush.TextSecondary");
 
             Grid.SetRow(labelBlock, row);
             grid.Children.Add(labelBlock);

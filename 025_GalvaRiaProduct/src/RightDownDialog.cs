@@ -45,7 +45,7 @@ namespace GalvaRia.Product
         /// </summary>
         /// <param name="rightDownInfo">降档提示消息</param>
         public RightDownDialog(RightDown rightDownInfo)
-            : base("降档提示", owner: null, DialogWidth, DialogHeight)
+            : base("降档提示", null!, DialogWidth, DialogHeight)
         {
             // Fail fast before any layout work, because BuildContent dereferences
             // RightDownMessage.
@@ -64,7 +64,8 @@ namespace GalvaRia.Product
             RightDownDialogContent content = new(rightDownInfo, () => _confirmed = true);
             ConfigureStandardDialogContent(
                 content,
-                GalvaRiaModalDialogFooterConfig.CreatePrimaryOnly("确定", showBusyIndicatorWhenUnavailable: false, hintText: "点击确定后，客户端会自动重启，并按上述降权信息重新完成认证。"),
+                GalvaRiaModalDialogFooterConfig.CreatePrimaryOnly("确定", footerText:
+ "点击确定后，客户端会自动重启，并按上述降权信息重新完成认证。"),
                 content);
         }
 

@@ -275,7 +275,8 @@ namespace GalvaRia.Business.Formatting {
         r_text,
         brand_precise,
         brand_percentage,
-        new_share
+        new_share,
+        ChangeWithPrefix
     }
 }
 
@@ -433,7 +434,18 @@ namespace GalvaRia.Business.SecurityGrid.Definitions {
         calloption_hq_trade_type,
         calloption_hq_custom_type,
         calloption_hq_volatility_type,
-        related_contract_type
+        related_contract_type,
+        // Boards of the product's market pages (025) with no column scheme above.
+        union_usa,
+        union_uk,
+        notsuspend,
+        notsuspendKzzCustom,
+        fund,
+        HGT_Trans_Vol_Top10,
+        ipo,
+        xgsg,
+        Internation_All,
+        futureswatchlist
     }
 }
 

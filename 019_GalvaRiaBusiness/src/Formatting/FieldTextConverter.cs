@@ -135,6 +135,7 @@ namespace GalvaRia.Business.Formatting {
                 FieldValueFormat.brand_precise => FormatBrandPrecise(security, id, fieldValue),
                 FieldValueFormat.brand_percentage => FormatBrandPercentage(security, id, fieldValue),
                 FieldValueFormat.new_share => FormatNewShare(fieldValue.ValueAsDouble()),
+                FieldValueFormat.ChangeWithPrefix => FormatChangeWithPrefix(security, id, fieldValue.ValueAsDouble()),
                 _ => "--",
             };
         }
@@ -320,6 +321,15 @@ namespace GalvaRia.Business.Formatting {
 
             uint decimals = Security.IsNullOrBad(security) ? 2u : Business.CodeDecimal.CodeDecimalHelper.ResolveDisplayDigits(security);
             return value.ToString("F" + decimals);
+        }
+
+        /// <summary>
+        /// A change in the market's price precision, with "+" before a positive value.
+        /// </summary>
+        private static string FormatChangeWithPrefix(Security security, QuoteField field, double value)
+        {
+            var result = FormatMarketPrecise(security, field, value);
+            return value > 0 ? "+" + result : result;
         }
 
         private static string FormatBrandPercentage(Security security, QuoteField actualField, object fieldValue)

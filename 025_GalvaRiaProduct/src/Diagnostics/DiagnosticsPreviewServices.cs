@@ -138,7 +138,7 @@ internal static class DiagnosticsPreviewServices
                 {
                     Sequence = 1,
                     Kind = QuotePacketKind.Request,
-                    Protocol = QuotePacketProtocol.Http,
+                    Protocol = QuotePacketProtocol.V2,
                     InstanceId = 1,
                     BusinessId = 1001,
                     BusinessKey = "snapshot",
@@ -146,8 +146,8 @@ internal static class DiagnosticsPreviewServices
                     Timestamp = now.AddSeconds(-9),
                     Signature = "snapshot/rb2510",
                     RequestString = "market=FSHF&code=rb2510",
-                    Status = QuotePacketStatus.Completed,
-                    Structure = QuotePacketStructure.Json,
+                    Status = QuotePacketStatus.Ok,
+                    Structure = QuotePacketStructure.String,
                     SizeBytes = 428,
                     RoundTrip = TimeSpan.FromMilliseconds(18)
                 },
@@ -155,7 +155,7 @@ internal static class DiagnosticsPreviewServices
                 {
                     Sequence = 2,
                     Kind = QuotePacketKind.Push,
-                    Protocol = QuotePacketProtocol.Http,
+                    Protocol = QuotePacketProtocol.V2,
                     InstanceId = 1,
                     BusinessId = 1002,
                     BusinessKey = "tick",
@@ -163,8 +163,8 @@ internal static class DiagnosticsPreviewServices
                     Timestamp = now.AddSeconds(-6),
                     Signature = "tick/rb2510",
                     RequestString = string.Empty,
-                    Status = QuotePacketStatus.Completed,
-                    Structure = QuotePacketStructure.RawBinary,
+                    Status = QuotePacketStatus.Ok,
+                    Structure = QuotePacketStructure.Binary,
                     IsCompressed = true,
                     SizeBytes = 96
                 },
@@ -172,7 +172,7 @@ internal static class DiagnosticsPreviewServices
                 {
                     Sequence = 3,
                     Kind = QuotePacketKind.Request,
-                    Protocol = QuotePacketProtocol.Tcp,
+                    Protocol = QuotePacketProtocol.V3,
                     InstanceId = 2,
                     BusinessId = 1003,
                     BusinessKey = "kline",
@@ -180,7 +180,7 @@ internal static class DiagnosticsPreviewServices
                     Timestamp = now.AddSeconds(-2),
                     Signature = "kline/m2509",
                     RequestString = "market=FDCE&code=m2509&period=day",
-                    Status = QuotePacketStatus.TimedOut,
+                    Status = QuotePacketStatus.Timeout,
                     Structure = QuotePacketStructure.Unknown,
                     SizeBytes = 0,
                     Error = "预览样本：等待响应超时"
@@ -232,9 +232,9 @@ internal static class DiagnosticsPreviewServices
 
         public IReadOnlyList<QuoteBusinessDescriptor> GetBusinessCatalog() =>
         [
-            new QuoteBusinessDescriptor { Protocol = QuotePacketProtocol.Http, Id = 1001, Key = "snapshot", Remarks = "盘口快照" },
-            new QuoteBusinessDescriptor { Protocol = QuotePacketProtocol.Http, Id = 1002, Key = "tick", Remarks = "逐笔推送" },
-            new QuoteBusinessDescriptor { Protocol = QuotePacketProtocol.Tcp, Id = 1003, Key = "kline", Remarks = "K线查询" }
+            new QuoteBusinessDescriptor { Protocol = QuotePacketProtocol.V2, Id = 1001, Key = "snapshot", Remarks = "盘口快照" },
+            new QuoteBusinessDescriptor { Protocol = QuotePacketProtocol.V2, Id = 1002, Key = "tick", Remarks = "逐笔推送" },
+            new QuoteBusinessDescriptor { Protocol = QuotePacketProtocol.V3, Id = 1003, Key = "kline", Remarks = "K线查询" }
         ];
 
         /// <summary>
@@ -268,7 +268,7 @@ internal static class DiagnosticsPreviewServices
                     BrokerName = "预览期货",
                     ServerAddress = "127.0.0.11:17990",
                     RequestJson = "{\"func\":\"qry_asset\"}",
-                    Status = TradePacketStatus.Completed,
+                    Status = TradePacketStatus.Ok,
                     ElapsedMs = 21,
                     ResponseJson = "{\"balance\":1000000.00,\"available\":835200.50}"
                 },
@@ -282,7 +282,7 @@ internal static class DiagnosticsPreviewServices
                     BrokerName = "预览期货",
                     ServerAddress = "127.0.0.11:17990",
                     RequestJson = string.Empty,
-                    Status = TradePacketStatus.Completed,
+                    Status = TradePacketStatus.Ok,
                     ElapsedMs = 0,
                     ResponseJson = "{\"order_id\":\"20260703-0001\",\"status\":\"已报\"}"
                 },

@@ -44,8 +44,8 @@ namespace GalvaRia.Product.Diagnostics
             var captureButton = new FxButton
             {
                 Content = "批量截图",
-                Variant = GalvaRiaButtonVariant.Outline,
-                Size = GalvaRiaControlSize.Sm,
+                Variant = GalvaRiaButtonVariant.Secondary,
+                Size = GalvaRiaControlSize.Small,
                 Margin = new Thickness(16, 0, 0, 0)
             };
             captureButton.Click += async (_, _) =>
@@ -77,8 +77,8 @@ namespace GalvaRia.Product.Diagnostics
             FxButton componentLibraryButton = new()
             {
                 Content = "打开组件库",
-                Variant = GalvaRiaButtonVariant.Outline,
-                Size = GalvaRiaControlSize.Sm,
+                Variant = GalvaRiaButtonVariant.Secondary,
+                Size = GalvaRiaControlSize.Small,
             };
             componentLibraryButton.Click += (_, _) => OpenComponentLibraryWindow();
             toolbar.Children.Add(componentLibraryButton);
@@ -118,8 +118,8 @@ namespace GalvaRia.Product.Diagnostics
             var button = new FxButton
             {
                 Content = text,
-                Size = GalvaRiaControlSize.Sm,
-                Variant = GalvaRiaButtonVariant.Outline
+                Size = GalvaRiaControlSize.Small,
+                Variant = GalvaRiaButtonVariant.Secondary
             };
             // The button only switches the current theme; restyling follows from the resource keys
             // the controls bind to.
@@ -175,7 +175,7 @@ namespace GalvaRia.Product.Diagnostics
             {
                 Content = "打开预览",
                 Variant = GalvaRiaButtonVariant.Primary,
-                Size = GalvaRiaControlSize.Sm,
+                Size = GalvaRiaControlSize.Small,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 MinWidth = 96
             };

@@ -367,7 +367,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
             DialogServiceConfirmTypeName,
             title,
             message,
-            GalvaRiaOverlayTone.Danger));
+            GalvaRiaOverlayTone.Error));
     }
 
     private static Task<Window> CreateLoginMessageWindowAsync()
@@ -404,7 +404,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
     {
         // Goes through GalvaRiaDialogService with this window as owner, so the preview follows the
         // same path the chart drawing tools use.
-        await GalvaRiaDialogService.ShowConfirmAsync(this, title, message, GalvaRiaOverlayTone.Danger);
+        await GalvaRiaDialogService.ShowConfirmAsync(this, title, message, GalvaRiaOverlayTone.Error);
     }
 
     private static Task<Window> CreateCompanyNoticeWindowAsync()

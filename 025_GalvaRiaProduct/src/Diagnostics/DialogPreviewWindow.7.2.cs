@@ -97,7 +97,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
                         // company's (1 and 11 to 13).
                         CounterID = 2,
                         CounterName = "主席",
-                        CounterType = CounterType.KaiChart,
+                        CounterType = CounterType.CTP,
                         ApiInfos = new List<ApiInfo>
                         {
                             new()
@@ -128,7 +128,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
             800d,
             640d,
             GalvaRiaBrowserSurfaceStyle.Default,
-            GalvaRiaDiscoverySkinMode.Default,
+            GalvaRiaDiscoverySkinMode.Auto,
             GalvaRiaWebBridgeMode.None,
             true,
             true,
@@ -136,7 +136,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
             null,
             false,
             null,
-            GalvaRiaBrowserWindowChromeStyle.Default,
+            GalvaRiaBrowserWindowChromeStyle.Standard,
             null,
             null,
             null);
@@ -163,7 +163,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
                 {
                     CounterID = 1,
                     CounterName = "主交易柜台",
-                    CounterType = CounterType.KaiChart,
+                    CounterType = CounterType.CTP,
                     ApiInfos = new List<ApiInfo>
                     {
                         new()
@@ -515,12 +515,12 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
     {
         // A new window is created on each call. Nothing is cached between the open path and the
         // capture path.
-        return Task.FromResult<Window>(CreateAddStockWindow(board_type.Contract));
+        return Task.FromResult<Window>(CreateAddStockWindow(board_type.futureswatchlist));
     }
 
     private static Task<Window> CreateAddStockStockEmptyWindowAsync()
     {
-        return Task.FromResult<Window>(CreateAddStockWindow(board_type.Stock));
+        return Task.FromResult<Window>(CreateAddStockWindow(board_type.selfstock_type));
     }
 
     /// <summary>通过反射构建插件内 <c>AddStockToWatchListWindow</c>。</summary>

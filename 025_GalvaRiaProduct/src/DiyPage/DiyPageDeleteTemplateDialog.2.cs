@@ -21,12 +21,11 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
     public DiyPageDeleteTemplateDialog()
         : base(
             "确定删除自定义模板？",
+            null!,
             width: DialogWidth,
             height: DialogHeight,
-            preserveContentHeight: false,
-            closeMode: GalvaRiaWindowCloseMode.None,
-            contentBuilder: null,
-            resizable: true)
+            canResize: true,
+            closeMode: GalvaRiaWindowCloseMode.Dispose)
     {
         MinWidth = DialogWidth;
         MaxWidth = DialogWidth;
@@ -54,8 +53,8 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
                         behavior: GalvaRiaModalDialogActionBehavior.Confirm,
                         minWidth: 84)
                 ],
-                GalvaRiaModalDialogFooterStyle.DangerousPrimaryOnRight,
-                showDivider: false),
+                GalvaRiaModalDialogFooterStyle.Inline),
+
             content);
     }
 

@@ -37,7 +37,7 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
         string duplicateErrorText,
         string confirmText = "确认修改",
         bool includeCancelButton = false)
-        : base(title, null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.Both)
+        : base(title, null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.Dispose)
     {
         ArgumentNullException.ThrowIfNull(isDuplicateName);
         ArgumentException.ThrowIfNullOrWhiteSpace(watermark);
@@ -68,7 +68,7 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
                     new GalvaRiaModalDialogActionConfig(
                         "取消",
                         GalvaRiaButtonVariant.Secondary,
-                        GalvaRiaModalDialogActionBehavior.CloseDialog,
+                        GalvaRiaModalDialogActionBehavior.Cancel,
                         FixedWidth: 84),
                     new GalvaRiaModalDialogActionConfig(
                         confirmText,
@@ -76,10 +76,10 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
                         GalvaRiaModalDialogActionBehavior.Confirm,
                         FixedWidth: 84)
                 ],
-                GalvaRiaModalDialogFooterStyle.HighContrast,
+                GalvaRiaModalDialogFooterStyle.FilledBar,
                 false,
                 null,
-                GalvaRiaControlSize.S,
+                GalvaRiaControlSize.Small,
                 ConfirmButtonHeight,
                 FontWeight.Medium)
             : new GalvaRiaModalDialogFooterConfig(
@@ -90,10 +90,10 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
                         GalvaRiaModalDialogActionBehavior.Confirm,
                         IsDefault: true)
                 ],
-                GalvaRiaModalDialogFooterStyle.HighContrast,
+                GalvaRiaModalDialogFooterStyle.FilledBar,
                 false,
                 null,
-                GalvaRiaControlSize.S,
+                GalvaRiaControlSize.Small,
                 ConfirmButtonHeight,
                 FontWeight.Medium);
 
@@ -231,7 +231,7 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
             try
             {
                 warningMessage = await SensitiveWordCheckClient.CheckAsync(
-                    SensitiveWordCheckAppId.NameModifyPopup,
+                    SensitiveWordCheckAppId.DiyTemplateEditing,
                     normalizedName);
             }
             finally

@@ -27,7 +27,7 @@ internal sealed class KeyboardElfApplyService : IPanelSecuritySearchSelectionHan
             return true;
         }
 
-        return _panelLinkageController.CanApplySecurityToWidget(activeWidget, SecuritySelectionSource.SecuritySearch);
+        return _panelLinkageController.CanApplySecurityToWidget(activeWidget, SecuritySelectionSource.SearchSelection);
     }
 
     public bool Apply(Guid panelId, Control? activeWidget, Security security)
@@ -40,11 +40,11 @@ internal sealed class KeyboardElfApplyService : IPanelSecuritySearchSelectionHan
 
         if (_panelLinkageController.ShouldBroadcastSecurity(panelId))
         {
-            _panelLinkageController.PublishSecurityFromPage(panelId, security, SecuritySelectionSource.SecuritySearch);
+            _panelLinkageController.PublishSecurityFromPage(panelId, security, SecuritySelectionSource.SearchSelection);
             // Broadcast always reports success regardless of listeners.
             return true;
         }
 
-        return _panelLinkageController.TryApplySecurityToWidget(activeWidget, security, SecuritySelectionSource.SecuritySearch);
+        return _panelLinkageController.TryApplySecurityToWidget(activeWidget, security, SecuritySelectionSource.SearchSelection);
     }
 }

@@ -17,7 +17,7 @@ namespace GalvaRia.Product.Login
     internal sealed class AiLoginAgreementDialog : GalvaRiaModalDialogWindow
     {
         internal AiLoginAgreementDialog()
-                : base("服务协议和隐私政策", null, 440, 144, false, GalvaRiaWindowCloseMode.Window, null, true)
+                : base("服务协议和隐私政策", null, 440, 144, false, GalvaRiaWindowCloseMode.Dispose, null, true)
         {
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             // A wrap panel lets the sentence and its two inline links flow onto more lines within
@@ -57,8 +57,9 @@ namespace GalvaRia.Product.Login
                             content,
                             new GalvaRiaModalDialogFooterConfig(
                                             [
-                                                            new GalvaRiaModalDialogActionConfig("不同意", behavior: GalvaRiaModalDialogActionBehavior.CloseOnly, variant: GalvaRiaButtonVariant.Primary),
-                                                            new GalvaRiaModalDialogActionConfig("同意", behavior: GalvaRiaModalDialogActionBehavior.AcceptAndClose, actionAsync: _ =>
+                                                            new GalvaRiaModalDialogActionConfig("不同意", behavior: GalvaRiaModalDialogActionBehavior.Cancel, variant: GalvaRiaButtonVariant.Primary),
+                                                            new GalvaRiaModalDialogActionConfig("同意", behavior: GalvaRiaModalDialogActionBehavior.Confirm, executeAsync: _ =>
+
                                             {
                                                 // The true dialog result is the consent signal for
                                                 // whoever shows this dialog. The action itself has

@@ -83,7 +83,7 @@ namespace GalvaRia.Product.Login
                                             uri.AbsoluteUri,
                                             Title: title,
                                             StorageMode: "LoginAgreement",
-                                            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Owned,
+                                            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
                                             NavigationPolicy: new GalvaRiaBrowserNavigationPolicy(
                                                             uri,
                                                             static _ => { },

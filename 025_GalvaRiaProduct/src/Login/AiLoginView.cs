@@ -84,15 +84,15 @@ public sealed partial class AiLoginView : UserControl
 
     private void ApplyLoginVisualOwnership()
     {
-        FxComponentThemeBinder.SetStyleOwnsVisual(AccountInput);
-        FxComponentThemeBinder.SetStyleOwnsVisual(PasswordInput);
-        FxComponentThemeBinder.SetStyleOwnsVisual(RememberInput);
-        FxComponentThemeBinder.SetStyleOwnsVisual(AutoLoginInput);
-        FxComponentThemeBinder.SetStyleOwnsVisual(AgreementInput);
+        FxComponentThemeBinder.SetStyleOwnsVisual(AccountInput, true);
+        FxComponentThemeBinder.SetStyleOwnsVisual(PasswordInput, true);
+        FxComponentThemeBinder.SetStyleOwnsVisual(RememberInput, true);
+        FxComponentThemeBinder.SetStyleOwnsVisual(AutoLoginInput, true);
+        FxComponentThemeBinder.SetStyleOwnsVisual(AgreementInput, true);
 
         foreach (FxTextBlock text in this.GetLogicalDescendants().OfType<FxTextBlock>())
         {
-            FxComponentThemeBinder.SetStyleOwnsVisual(text);
+            FxComponentThemeBinder.SetStyleOwnsVisual(text, true);
         }
 
         var accountControlProperties = new[]
@@ -110,7 +110,7 @@ public sealed partial class AiLoginView : UserControl
         foreach (FxButton button in this.GetLogicalDescendants().OfType<FxButton>().Where(
             static button => button.Classes.Contains("provider") || button.Classes.Contains("login-link")))
         {
-            FxComponentThemeBinder.SetStyleOwnsVisual(button);
+            FxComponentThemeBinder.SetStyleOwnsVisual(button, true);
             foreach (var property in accountControlProperties)
             {
                 FxComponentThemeBinder.PreserveComponentProperty(button, property);
@@ -127,7 +127,7 @@ public sealed partial class AiLoginView : UserControl
         if (_accountHistoryMenu == null)
         {
             _accountHistoryMenu = new FxContextMenu { Placement = PlacementMode.Bottom };
-            FxComponentThemeBinder.SetStyleOwnsVisual(_accountHistoryMenu);
+            FxComponentThemeBinder.SetStyleOwnsVisual(_accountHistoryMenu, true);
             _accountHistoryMenu.Classes.Add("ai-login-account-history");
             _accountHistoryMenu.Styles.Add((Styles)this.FindResource("AiLogin.AccountHistoryStyles")!);
             // The popup is put on the overlay layer each time the menu attaches to the logical
@@ -146,7 +146,7 @@ public sealed partial class AiLoginView : UserControl
         foreach (string account in preferences.GetAccounts())
         {
             var item = new FxMenuItem { Header = account };
-            FxComponentThemeBinder.SetStyleOwnsVisual(item);
+            FxComponentThemeBinder.SetStyleOwnsVisual(item, true);
             item.Classes.Add("ai-login-history-item");
             // Each handler captures its own account, because the foreach variable is fresh on
             // every iteration.

@@ -54,7 +54,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
         Action sessionEnding,
         Action privacyConsented,
         string productName = "同花顺AI")
-        : base(string.Empty, null, 960, 600, false, GalvaRiaWindowCloseMode.Keep, true, false, null)
+        : base(string.Empty, null, 960, 600, false, GalvaRiaWindowCloseMode.Hide, true, false, null)
     {
         _privacyConsented = privacyConsented;
         _authentication = authentication;
@@ -267,7 +267,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
                 // Only the hash is sent and saved. The remembered length below comes from the
                 // typed text, not from the hash.
                 password = PwdExtension.ConvertInPutPasswordToMd5Encry(password);
-                loginType = LoginType.Password;
+                loginType = LoginType.Normal;
             }
             else if (command == "login.saved")
             {
@@ -297,14 +297,14 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
                 // A saved credential that came from SMS or a social login is authenticated as an
                 // SMS login.
                 loginType = _preferences.IsSmsLogin || _preferences.IsThirdPartyLogin
-                    ? LoginType.Sms : LoginType.Password;
+                    ? LoginType.ThirdWay : LoginType.Normal;
             }
             else if (command == "login.sms.complete")
             {
                 account = request.Account;
                 password = request.Password;
                 ValidateCredential(account, password);
-                loginType = LoginType.Sms;
+                loginType = LoginType.ThirdWay;
             }
             else if (command == "login.guest")
             {
@@ -370,7 +370,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
                 account = credential.Account;
                 password = credential.Password;
                 expires = credential.ExpireTimestamp;
-                loginType = LoginType.Sms;
+                loginType = LoginType.ThirdWay;
                 ValidateCredential(account, password);
             }
 
@@ -401,7 +401,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
             // saves below.
             bool statelessBackgroundAcceptance = AiLoginPreferences.IsBackgroundAcceptance
                                                  && command == "login.saved";
-            if (!statelessBackgroundAcceptance && loginType == LoginType.Password)
+            if (!statelessBackgroundAcceptance && loginType == LoginType.Normal)
             {
                 // The length is the typed length for password login, the stored length for saved
                 // login, and 0 otherwise. For example, typing "abc123" stores 6.
@@ -434,7 +434,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
                     _credentials, account, password, remember, autoLogin,
                     _preferences.CredentialExpiresAtUnixSeconds), token);
             }
-            else if (loginType == LoginType.Sms && command != "login.saved")
+            else if (loginType == LoginType.ThirdWay && command != "login.saved")
             {
                 await Task.Run(() => AiLoginPreferences.RecordAccount(account), token);
             }
@@ -544,12 +544,12 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
     {
         (string startUrl, string title, string source, int width, int height) = command switch
         {
-            "login.scan" => (HttpEndpoints.Resolve(UrlType.ScanLogin), "扫码登录", "ScanLogin", 602, 432),
-            "login.wechat" => (HttpEndpoints.Resolve(UrlType.WechatLogin), "微信登录", "WechatLogin", 620, 570),
-            "login.qq" => (HttpEndpoints.Resolve(UrlType.QQLogin), "QQ登录", "QQLogin", 783, 432),
-            "login.weibo" => (HttpEndpoints.Resolve(UrlType.WeiboLogin), "微博登录", "WeiboLogin", 759, 471),
+            "login.scan" => (HttpEndpoints.Resolve(UrlType.ScanUrl), "扫码登录", "ScanLogin", 602, 432),
+            "login.wechat" => (HttpEndpoints.Resolve(UrlType.WeixinUrl), "微信登录", "WechatLogin", 620, 570),
+            "login.qq" => (HttpEndpoints.Resolve(UrlType.QQUrl), "QQ登录", "QQLogin", 783, 432),
+            "login.weibo" => (HttpEndpoints.Resolve(UrlType.WeiboUrl), "微博登录", "WeiboLogin", 759, 471),
             "login.register" => (GalvaRiaRegisterPageUrlHelper.BuildLoginRegisterUrl(), "注册账号", "RegisterLogin", 635, 470),
-            "login.forgot" => (HttpEndpoints.Resolve(UrlType.ForgetPassword), "找回密码", "ForgetPassword", 800, 700),
+            "login.forgot" => (HttpEndpoints.Resolve(UrlType.ForgetUrl), "找回密码", "ForgetPassword", 800, 700),
             _ => throw new NotSupportedException("未知登录页面。"),
         };
         GalvaRiaWebLoginCallback? credential = null;
@@ -583,7 +583,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
 
         // The scan page has no minimize button and uses native traffic lights.
         bool embeddedLoginSurface = command == "login.scan";
-        var dialog = new GalvaRiaWindow(title, null, width, height, false, GalvaRiaWindowCloseMode.Keep, true, true, null)
+        var dialog = new GalvaRiaWindow(title, null, width, height, false, GalvaRiaWindowCloseMode.Hide, true, true, null)
         {
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ShowMaximizeButton = false,
@@ -649,7 +649,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
         try
         {
             _smsBrowser = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
-                HttpEndpoints.Resolve(UrlType.SmsLogin), "短信登录", Source: "SmsLogin",
+                HttpEndpoints.Resolve(UrlType.SmsloginUrl), "短信登录", Source: "SmsLogin",
                 BridgeCallbacks: new(OnSmsMessage))
             {
                 EmbeddedSmsAgreement = new GalvaRiaEmbeddedSmsAgreement(

@@ -33,6 +33,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using Path = System.IO.Path;
+
 
 namespace GalvaRia.Product.LoginBox;
 
@@ -839,7 +841,7 @@ public class LoginBoxWidget : Grid, IDisposable
         if (distributionChannelService == null)
             return true;
 
-        return distributionChannelService.CurrentChannel != DistributionChannel.Concise;
+        return distributionChannelService.CurrentChannel != DistributionChannel.MacAppStore;
     }
 
     private static Control CreateOtherLoginTitle()
@@ -1103,7 +1105,7 @@ public class LoginBoxWidget : Grid, IDisposable
 
     private void OnForgetPasswordPressed(object? sender, PointerPressedEventArgs e)
     {
-        OpenLoginPage(HttpEndpoints.Resolve(UrlType.ForgetPassword), "找回密码", ForgetPasswordWindowWidth, ForgetPasswordWindowHeight);
+        OpenLoginPage(HttpEndpoints.Resolve(UrlType.ForgetUrl), "找回密码", ForgetPasswordWindowWidth, ForgetPasswordWindowHeight);
     }
 
     private void OnFreeRegisterPressed(object? sender, PointerPressedEventArgs e)
@@ -1141,35 +1143,35 @@ public class LoginBoxWidget : Grid, IDisposable
     private void OnWeiboLoginPressed(object? sender, PointerPressedEventArgs e)
     {
         OpenLoginPage(
-            HttpEndpoints.Resolve(UrlType.WeiboLogin),
+            HttpEndpoints.Resolve(UrlType.WeiboUrl),
             "微博登录",
             WeiboLoginWindowWidth,
             WeiboLoginWindowHeight,
             scenario: "WeiboLogin",
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.ModalSurface);
+            surfaceStyle: GalvaRiaBrowserSurfaceStyle.Default);
     }
 
     private void OnWechatLoginPressed(object? sender, PointerPressedEventArgs e)
     {
         OpenLoginPage(
-            HttpEndpoints.Resolve(UrlType.WechatLogin),
+            HttpEndpoints.Resolve(UrlType.WeixinUrl),
             "微信登录",
             WechatLoginWindowWidth,
             WechatLoginWindowHeight,
             allowResize: false,
             scenario: "WechatLogin",
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.DrawerSurface);
+            surfaceStyle: GalvaRiaBrowserSurfaceStyle.Default);
     }
 
     private void OnQqLoginPressed(object? sender, PointerPressedEventArgs e)
     {
         OpenLoginPage(
-            HttpEndpoints.Resolve(UrlType.QqLogin),
+            HttpEndpoints.Resolve(UrlType.QQUrl),
             "QQ登录",
             QqLoginWindowWidth,
             432,
             scenario: "QQLogin",
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.ModalSurface);
+            surfaceStyle: GalvaRiaBrowserSurfaceStyle.Default);
     }
 
     #endregion
@@ -1284,7 +1286,7 @@ public class LoginBoxWidget : Grid, IDisposable
         // id and account once authentication succeeds.
         APMImport.APMInit("", userRecord.InputedUserName, "");
         APMQuoteLogin.MarkLoginStep(
-            QuoteLoginStep.LoginArrive
+            QuoteLoginStep.DoLogin
             , "", "", "");
         BeforeLogin(perfTrace);
 
@@ -1343,7 +1345,7 @@ public class LoginBoxWidget : Grid, IDisposable
             }
 
             APMQuoteLogin.MarkLoginStep(
-                QuoteLoginStep.LoginAuthDone
+                QuoteLoginStep.AuthEnd
                 , "", "", "");
             // A non-zero code after the risk step is a failure. This includes the risk code
             // itself.
@@ -1408,7 +1410,7 @@ public class LoginBoxWidget : Grid, IDisposable
 
             _loginStatusLabel.Text = "认证成功,正在连接服务器...";
             APMQuoteLogin.MarkLoginStep(
-                QuoteLoginStep.LoginQuoteConnectStart
+                QuoteLoginStep.ServerConnected
                 , "", "", "");
             LogLoginInfo("DoLogin", perfTrace, "开始连接行情服务。");
 
@@ -1638,7 +1640,7 @@ public class LoginBoxWidget : Grid, IDisposable
             isThirdLogin,
             isPasswdUnchanged,
             expireTimestamp,
-            isDynamicLogin: true
+            isSaltAuth: false
         );
         return userRecord;
     }
@@ -1688,11 +1690,12 @@ public class LoginBoxWidget : Grid, IDisposable
             ApplyGuestLoginCredential(registrationResult.Account, registrationResult.Password);
             var userRecord = new UserRecord(
                 registrationResult.Account,
-                savedPassword: true,
-                isThirdLogin: false,
-                neetPromptChangePassword: true,
-                expireTimestamp: string.Empty,
-                isDynamicLogin: false);
+                isPasswordSaved: true,
+                isOauthLogin: false,
+                need_prompt_change_password: true,
+                exprireTimestamp: string.Empty,
+                isSaltAuth: true);
+
 
             // The login goes ahead even if caching fails. The account is already issued, and the
             // only cost is that a later guest login may hit the device limit.
@@ -1914,7 +1917,7 @@ public class LoginBoxWidget : Grid, IDisposable
         bool showTitleBar = true,
         bool allowResize = true,
         string? scenario = null,
-        GalvaRiaBrowserSurfaceStyle surfaceStyle = GalvaRiaBrowserSurfaceStyle.ModalSurface)
+        GalvaRiaBrowserSurfaceStyle surfaceStyle = GalvaRiaBrowserSurfaceStyle.Default)
     {
         // A size is passed on only when both dimensions are positive. Otherwise 0 lets the browser
         // service choose.
@@ -1922,10 +1925,9 @@ public class LoginBoxWidget : Grid, IDisposable
         GalvaRiaBrowserService.Open(_parentWindow, new GalvaRiaBrowserOptions(
             Url: url,
             Title: title,
-            CallerName: "LoginBox",
+            Source: "LoginBox",
             Scenario: string.IsNullOrWhiteSpace(scenario) ? title : scenario,
-            PrimaryWidth: windowWidth,
-            PrimaryHeight: windowHeight,
+
             WindowWidth: hasCustomSize ? windowWidth : 0,
             WindowHeight: hasCustomSize ? windowHeight : 0,
             ShowTitleBar: showTitleBar,
@@ -2088,19 +2090,19 @@ public class LoginBoxWidget : Grid, IDisposable
     private void OpenSmsLoginPage()
     {
         OpenLoginPage(
-            HttpEndpoints.Resolve(UrlType.SmsLogin),
+            HttpEndpoints.Resolve(UrlType.SmsloginUrl),
             "短信登录",
             SmsLoginWindowWidth,
             SmsLoginWindowHeight,
             showTitleBar: false,
             allowResize: false,
             scenario: "SmsLogin",
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.ModalSurface);
+            surfaceStyle: GalvaRiaBrowserSurfaceStyle.Default);
     }
 
     private void OpenScanLoginPage()
     {
-        OpenLoginPage(HttpEndpoints.Resolve(UrlType.ScanLogin), "扫码登录", SmsLoginWindowWidth, SmsLoginWindowHeight, showTitleBar: false, allowResize: false, scenario: ScanLoginScenario);
+        OpenLoginPage(HttpEndpoints.Resolve(UrlType.ScanUrl), "扫码登录", SmsLoginWindowWidth, SmsLoginWindowHeight, showTitleBar: false, allowResize: false, scenario: ScanLoginScenario);
     }
 
     /// <summary>
@@ -2116,7 +2118,7 @@ public class LoginBoxWidget : Grid, IDisposable
             showTitleBar: true,
             allowResize: false,
             scenario: RegisterLoginScenario,
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.DrawerSurface);
+            surfaceStyle: GalvaRiaBrowserSurfaceStyle.Default);
     }
 
     private string BuildRegisterPageUrl()

@@ -55,11 +55,11 @@ internal sealed class LoginRiskVerificationDialog : GalvaRiaWindow
             0,
             0,
             0,
-            GalvaRiaBrowserSurfaceStyle.Floating,
-            GalvaRiaDiscoverySkinMode.Default,
+            GalvaRiaBrowserSurfaceStyle.Default,
+            GalvaRiaDiscoverySkinMode.Auto,
             GalvaRiaWebBridgeMode.None,
-            allowBackgroundPicolor: true,
-            bridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(OnBrowserBridgeEvent));
+            BridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(OnBrowserBridgeEvent));
+
 
         return GalvaRiaBrowserService.CreateView(options);
     }

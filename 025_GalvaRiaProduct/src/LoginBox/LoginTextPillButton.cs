@@ -24,7 +24,7 @@ internal sealed class LoginTextPillButton : UserControl
         this.SetControl(text, "使用" + text, AutomationControlType.Button);
         var icon = new GalvaRiaIcon(iconKey, iconFillKey, iconFillKey)
         {
-            SizePattern = IconSizePattern.Compact,
+            SizePattern = IconSizePattern.Mini,
             VerticalAlignment = VerticalAlignment.Center,
         };
         var label = new FxTextBlock

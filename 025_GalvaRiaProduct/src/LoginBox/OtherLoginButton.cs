@@ -23,7 +23,7 @@ internal sealed class OtherLoginButton:UserControl
         this.SetControl(toolTip, "使用" + toolTip, AutomationControlType.Button);
         icon = new GalvaRiaIcon(iconKey, fillKey, hoverFillKey)
         {
-            SizePattern = IconSizePattern.Compact,
+            SizePattern = IconSizePattern.Mini,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };

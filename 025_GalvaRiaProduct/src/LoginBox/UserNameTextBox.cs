@@ -103,7 +103,7 @@ namespace GalvaRia.Product.LoginBox
         {
             return new GalvaRiaIcon(iconKey, LoginHistoryDeleteIconBrushKey, "LoginBox.FormLink")
             {
-                SizePattern = IconSizePattern.Size14,
+                SizePattern = IconSizePattern.Middle,
             };
         }
 
@@ -315,7 +315,7 @@ namespace GalvaRia.Product.LoginBox
         {
             var button = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Text,
+                Variant = GalvaRiaButtonVariant.TextPrimary,
                 // 按钮样式保持中性，避免删除入口抢走卡片视觉权重。
                 Size = GalvaRiaControlSize.Small,
                 IconKey = FigmaIconKeys.CommonClose24,

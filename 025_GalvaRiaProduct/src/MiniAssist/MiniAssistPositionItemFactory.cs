@@ -70,7 +70,7 @@ public static class MiniAssistPositionItemFactory
     {
         // Options use the first non-blank market listed for the exchange. All other cases, or
         // options with no usable market, fall back to the futures market map.
-        if ((position.ProductClass is ProductClass.OPTION_BENCH or ProductClass.OPTION_STOCK)
+        if ((position.ProductClass is ProductClass.Option or ProductClass.StockOption)
             && QuerySupport.MarketOptionDic.TryGetValue(position.Exchange, out var optionMarkets)
             && optionMarkets.FirstOrDefault(market => !string.IsNullOrWhiteSpace(market)) is { Length: > 0 } optionMarket)
         {

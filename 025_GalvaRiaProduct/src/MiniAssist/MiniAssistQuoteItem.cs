@@ -219,7 +219,7 @@ public sealed class MiniAssistQuoteItem : ObservableObject
         }
 
         NameText = ResolveName();
-        PriceText = FieldTextConverter.Convert(Security, QuoteFields.latest, _fields, FieldValueFormat.Price);
+        PriceText = FieldTextConverter.Convert(Security, QuoteFields.latest, _fields, FieldValueFormat.market_precise);
         // Order matters: the rise-fall refresh reads PriceText, which must already be set. The
         // flash refresh runs last and compares against the previous latest price.
         RefreshRiseFallDisplay();
@@ -238,13 +238,13 @@ public sealed class MiniAssistQuoteItem : ObservableObject
             Security,
             QuoteFields.latest,
             _fields,
-            FieldValueColor.ChangeRate,
+            FieldValueColor.rise_fall_by_preclose,
             PriceText);
         RiseText = FieldTextConverter.Convert(
             Security,
             QuoteFields.rise_percentage,
             _fields,
-            FieldValueFormat.AlwaysPercentage);
+            FieldValueFormat.percentage);
         // HasRiseData must be set before ResolveRiseBackgroundBrushKey runs, because that method
         // reads it.
         HasRiseData = !FieldTextConverter.IsPlaceholderText(RiseText);
@@ -252,18 +252,18 @@ public sealed class MiniAssistQuoteItem : ObservableObject
             Security,
             QuoteFields.rise_percentage,
             _fields,
-            FieldValueColor.ChangeRateOrZero,
+            FieldValueColor.rise_fall_by_zero,
             RiseText);
         RiseAmountText = FieldTextConverter.Convert(
             Security,
             QuoteFields.rise_amount,
             _fields,
-            FieldValueFormat.TwoDecimals);
+            FieldValueFormat.precise);
         RiseAmountBrushKey = FieldColorKeyConverter.Convert(
             Security,
             QuoteFields.rise_amount,
             _fields,
-            FieldValueColor.ChangeRateOrZero,
+            FieldValueColor.rise_fall_by_zero,
             RiseAmountText);
         RiseBackgroundBrushKey = ResolveRiseBackgroundBrushKey();
         // The reference price reads _fields directly and has no setter, so it is always

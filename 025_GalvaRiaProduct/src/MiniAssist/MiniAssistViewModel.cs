@@ -466,8 +466,8 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
         _securitySelectionDispatcher.Dispatch(
             sourceControl,
             item.Security,
-            SecuritySelectionScopeKind.MainLayout,
-            SecuritySelectionSource.MiniAssistItem);
+            SecuritySelectionScopeKind.MainPage,
+            SecuritySelectionSource.UserInteraction);
     }
 
     public void ApplySearchSelection(SecuritySearchSelection selection, Control sourceControl)
@@ -491,8 +491,8 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
         _securitySelectionDispatcher.Dispatch(
             sourceControl,
             selection.Security,
-            SecuritySelectionScopeKind.MainLayout,
-            SecuritySelectionSource.MiniAssistSearch);
+            SecuritySelectionScopeKind.MainPage,
+            SecuritySelectionSource.SearchSelection);
     }
 
     public async Task RemoveAsync(MiniAssistQuoteItem item)
@@ -1059,8 +1059,8 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
     private WatchListType ResolveCurrentWatchListType()
     {
         return ActiveSegment == MiniAssistSegment.StockWatchList
-            ? WatchListType.Stock
-            : WatchListType.Futures;
+            ? WatchListType.StockWatchList
+            : WatchListType.FuturesWatchList;
     }
 
     internal static string ResolveEmptyText(MiniAssistSegment segment)
@@ -1086,7 +1086,7 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var segment = watchListType == WatchListType.Stock
+        var segment = watchListType == WatchListType.StockWatchList
             ? MiniAssistSegment.StockWatchList
             : MiniAssistSegment.FuturesWatchList;
         // An echo of this view's own change is ignored, such as a saved reorder whose order

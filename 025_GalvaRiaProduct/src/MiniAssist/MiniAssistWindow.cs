@@ -188,7 +188,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
         Width = MinCapsuleWidth;
         Height = CapsuleHeight;
 
-        _capsuleName = CreateText(FxTextBlockVariant.Caption, "Brush.TextActive");
+        _capsuleName = CreateText(FxTextBlockVariant.Description, "Brush.TextActive");
         _capsuleName.SetFontSizeKey(FontKeys.Small);
         _capsuleName.BindThemeTokens(
             () => _capsuleName.LineHeight = Themes.Fonts[LineHeightKeys.Height20],
@@ -197,19 +197,19 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
         _capsulePrice.SetFontSizeKey(FontKeys.Small);
         _capsuleRise = CreateNumberText("Brush.TextSecondary", LineHeightKeys.Height20);
         _capsuleRise.SetFontSizeKey(FontKeys.Small);
-        _capsuleNightText = CreateText(FxTextBlockVariant.Overline, "Brush.Black1", isBold: true);
+        _capsuleNightText = CreateText(FxTextBlockVariant.Description, "Brush.Black1", isBold: true);
         _capsuleNightText.Text = "夜盘";
         _capsuleNightText.FontStyle = FontStyle.Italic;
         _capsuleNightText.SetFontSizeKey(FontKeys.Xxs);
-        _statusText = CreateText(FxTextBlockVariant.Caption, "Brush.TextSecondary");
+        _statusText = CreateText(FxTextBlockVariant.Description, "Brush.TextSecondary");
         _emptyStateIcon = new GalvaRiaIcon(FigmaIconKeys.SpecialSearchHistoryEmptyState80)
         {
-            SizePattern = IconSizePattern.Icon18,
+            SizePattern = IconSizePattern.Control,
             Width = 80,
             Height = 80,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        _emptyStateText = CreateText(FxTextBlockVariant.Overline, "Brush.TextSecondary");
+        _emptyStateText = CreateText(FxTextBlockVariant.Description, "Brush.TextSecondary");
         _emptyStateText.SetFontSizeKey(FontKeys.Smallest);
         _emptyStateText.TextAlignment = TextAlignment.Center;
         _emptyStateText.HorizontalAlignment = HorizontalAlignment.Center;
@@ -573,7 +573,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
         var button = new FxButton
         {
             Content = "添加期货账户",
-            Variant = GalvaRiaButtonVariant.Subtle,
+            Variant = GalvaRiaButtonVariant.Ghost,
             Size = GalvaRiaControlSize.Medium,
             LeadingIconKey = FigmaIconKeys.CommonAdd24,
             IconFillColorKey = "Brush.IconSecondary",
@@ -805,7 +805,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
     /// <summary>添加一个模式按钮。</summary>
     private void AddSegmentButton(Panel bar, MiniAssistSegment? segment, string text)
     {
-        var label = CreateText(FxTextBlockVariant.Overline, "Brush.TextPrimary", isBold: false);
+        var label = CreateText(FxTextBlockVariant.Description, "Brush.TextPrimary", isBold: false);
         label.Text = text;
         label.HorizontalAlignment = HorizontalAlignment.Center;
         label.SetFontSizeKey(FontKeys.Smallest);
@@ -878,7 +878,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
 
     private void AddHeaderText(Grid header, string text, int column, HorizontalAlignment alignment)
     {
-        var label = CreateText(FxTextBlockVariant.Overline, "Brush.TextTertiary");
+        var label = CreateText(FxTextBlockVariant.Description, "Brush.TextTertiary");
         label.Text = text;
         label.HorizontalAlignment = alignment;
         label.SetFontSizeKey(FontKeys.Smallest);
@@ -899,7 +899,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.SubtleQuiet,
+            Variant = GalvaRiaButtonVariant.Ghost,
             Size = GalvaRiaControlSize.Medium,
             IconKey = FigmaIconKeys.CommonSearch24,
             IconFillColorKey = "Brush.IconPrimary",
@@ -933,7 +933,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
     {
         var textBlock = new FxNumberTextBlock
         {
-            Variant = FxTextBlockVariant.Overline,
+            Variant = FxTextBlockVariant.Description,
             IsBold = true,
             BoldFontWeightKey = FontWeightKeys.Medium,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -1462,8 +1462,8 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
             .GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
             .First(candidate => candidate.GetParameters().Length == 2);
         var board = _viewModel.ActiveSegment == MiniAssistSegment.StockWatchList
-            ? board_type.STOCK_CUSTOM_DISPLAY
-            : board_type.FUTURES_CUSTOM_DISPLAY;
+            ? board_type.selfstock_type
+            : board_type.futureswatchlist;
         if (constructor.Invoke([board, string.Empty]) is not Window watchListWindow)
         {
             return;
@@ -1665,8 +1665,8 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
 
     private FxBorder CreateQuoteRow(MiniAssistQuoteItem item, int itemIndex, bool registerInteractions = true, bool includeMiniTrend = true)
     {
-        var name = CreateText(FxTextBlockVariant.Caption, "Brush.TextPrimary");
-        var code = CreateText(FxTextBlockVariant.Overline, "Brush.TextTertiary");
+        var name = CreateText(FxTextBlockVariant.Description, "Brush.TextPrimary");
+        var code = CreateText(FxTextBlockVariant.Description, "Brush.TextTertiary");
         name.SetFontSizeKey(FontKeys.Smaller);
         code.SetFontSizeKey(FontKeys.Smallest);
         name.BindThemeTokens(
@@ -1857,7 +1857,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
 
     private ContextMenu BuildRowContextMenu(MiniAssistQuoteItem item)
     {
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Flat };
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Default };
         menu.Opening += (_, _) => SelectContextMenuRow(item);
         if (item.SourceSegment is MiniAssistSegment.FuturesWatchList or MiniAssistSegment.StockWatchList)
         {

@@ -100,8 +100,8 @@ public sealed class OptionRankFilterWindow : GalvaRiaWindow
         var btnReset = new FxButton
         {
             Content = "恢复默认",
-            Variant = GalvaRiaButtonVariant.Outline,
-            Size = GalvaRiaControlSize.Compact,
+            Variant = GalvaRiaButtonVariant.Secondary,
+            Size = GalvaRiaControlSize.Small,
             Width = 88,
             Height = 32
         };
@@ -110,8 +110,8 @@ public sealed class OptionRankFilterWindow : GalvaRiaWindow
         var btnCancel = new FxButton
         {
             Content = "取消",
-            Variant = GalvaRiaButtonVariant.Outline,
-            Size = GalvaRiaControlSize.Compact,
+            Variant = GalvaRiaButtonVariant.Secondary,
+            Size = GalvaRiaControlSize.Small,
             Width = 88,
             Height = 32
         };
@@ -122,7 +122,7 @@ public sealed class OptionRankFilterWindow : GalvaRiaWindow
         {
             Content = "确认",
             Variant = GalvaRiaButtonVariant.Primary,
-            Size = GalvaRiaControlSize.Compact,
+            Size = GalvaRiaControlSize.Small,
             Width = 96,
             Height = 32
         };

@@ -285,7 +285,7 @@ namespace GalvaRia.Product.OptionWatchFiltering
         {
             var box = new FxNumericStepper
             {
-                Variant = FxNumericStepperVariant.Group,
+                Variant = FxNumericStepperVariant.Compact,
                 Width = 72,
                 Minimum = 1,
                 Step = 1,

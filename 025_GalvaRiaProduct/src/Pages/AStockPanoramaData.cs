@@ -37,7 +37,7 @@ namespace GalvaRia.Product.Pages
         private const string PoolFields = "10,19,48,55,9001,9002,9003,199112,133970,133971,330323,330325,330324,330329,330333,330334,3475914,1968584,3541450,continue_num";
 
         internal static async Task<PanoramaBreadth> BreadthAsync(DateTime date, CancellationToken token)
-            => ParseBreadth(await ReadAsync(UrlType.PanoramaBreadth, token, Key(date)), date);
+            => ParseBreadth(await ReadAsync(UrlType.MarketBreadthDistributionUrl, token, Key(date)), date);
 
         internal static PanoramaBreadth ParseBreadth(string json, DateTime date)
         {
@@ -68,7 +68,7 @@ namespace GalvaRia.Product.Pages
             {
                 var order = strategy == "connect_limit_pool" ? "continue_num" :
                     strategy == "limit_down_pool" ? "330333" : "330324";
-                var pageResult = ParsePool(await ReadAsync(UrlType.PanoramaPool, token,
+                var pageResult = ParsePool(await ReadAsync(UrlType.MarketLimitPoolUrl, token,
                     strategy, PoolScope, Key(date), PoolFields, order,
                     strategy != "connect_limit_pool" ? 1 : 0, 100, page));
                 // Each page may report a different total. The latest one is the target.
@@ -126,7 +126,7 @@ namespace GalvaRia.Product.Pages
         }
 
         internal static async Task<PanoramaStrength> StrengthAsync(DateTime date, CancellationToken token)
-            => ParseStrength(await ReadAsync(UrlType.PanoramaStrength, token, Key(date)), date);
+            => ParseStrength(await ReadAsync(UrlType.MarketStrengthTrendUrl, token, Key(date)), date);
 
         internal static PanoramaStrength ParseStrength(string json, DateTime date)
         {
@@ -164,7 +164,7 @@ namespace GalvaRia.Product.Pages
         internal static async Task<PanoramaLimitStatistics> LimitStatisticsAsync(DateTime date, CancellationToken token)
         {
             using var document = JsonHelper.ParseDocument(
-                await ReadAsync(UrlType.PanoramaStatistics, token, Key(date)));
+                await ReadAsync(UrlType.MarketLimitStatisticsUrl, token, Key(date)));
             var root = document.RootElement;
             var timestamp = Timestamp(root, "update_time", "yyyyMMddHHmm", date);
             var data = root.GetProperty("data");

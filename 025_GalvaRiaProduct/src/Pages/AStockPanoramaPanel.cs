@@ -96,11 +96,11 @@ internal sealed class AStockPanoramaPanel : UserControl, IDisposable
         this.BindThemeTokens(ApplyIndexTypography);
         BuildBreadth();
         BuildStrength();
-        _firstRow.SetGridSpacingMetric(ComponentMetricKeys.GapSm);
+        _firstRow.SetGridSpacingMetric(ComponentMetricKeys.GapSm, ComponentMetricKeys.GapSm);
         _firstRow.Children.Add(_chartPanel);
         _firstRow.Children.Add(_breadthPanel);
         _firstRow.Children.Add(_limits);
-        _lastRow.SetGridSpacingMetric(ComponentMetricKeys.GapSm);
+        _lastRow.SetGridSpacingMetric(ComponentMetricKeys.GapSm, ComponentMetricKeys.GapSm);
         _lastRow.Children.Add(_strengthPanel);
         _lastRow.Children.Add(_flow);
         _lastRow.Children.Add(_connect);
@@ -197,8 +197,8 @@ internal sealed class AStockPanoramaPanel : UserControl, IDisposable
         {
             Security = security,
             SourceControl = this,
-            PreferredScope = SecuritySelectionScopeKind.ShowInferredRelatedPanel,
-            SelectionSource = SecuritySelectionSource.SystemDiscovery,
+            PreferredScope = SecuritySelectionScopeKind.Auto,
+            SelectionSource = SecuritySelectionSource.UserInteraction,
             SourceTitle = title,
             SourceSecurities = securities.Where(Security.IsGood).Distinct().ToArray()
         });
@@ -303,7 +303,7 @@ internal sealed class AStockPanoramaPanel : UserControl, IDisposable
 
     private void BuildIndices()
     {
-        _indexGrid.SetGridSpacingMetric(ComponentMetricKeys.GapSm);
+        _indexGrid.SetGridSpacingMetric(ComponentMetricKeys.GapSm, ComponentMetricKeys.GapSm);
         for (var position = 0; position < PanoramaMarketSource.IndexDefinitions.Length; position++)
         {
             var index = position;
@@ -328,7 +328,7 @@ internal sealed class AStockPanoramaPanel : UserControl, IDisposable
             var container = PanoramaUi.ActionSurface(row, item.Name + "指数卡片", () => SelectIndex(index), out var card);
             card.BorderThickness = new(1);
             card.Bind(FxButton.NormalBackgroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.SurfaceQuaternaryTrans"));
-            card.SetCornerRadiusMetric(ComponentMetricKeys.RadiusLg);
+            card.BindThemeTokens(() => card.CornerRadius = new Avalonia.CornerRadius(ComponentMetricKeys.RadiusLg.EvaluateMetricExpression()));
             PanoramaUi.ActionBorder(card, index == _selectedIndex ? "Brush.TextTertiary" : "Brush.Transparent");
             card.DoubleTapped += (_, _) =>
             {
@@ -585,7 +585,7 @@ internal sealed class AStockPanoramaPanel : UserControl, IDisposable
         // The turnover total needs the first two quotes and both amounts. If either is missing it
         // shows "--" instead of a partial sum.
         var amount = _quotes.Count < 2 || _quotes[0].Amount is not { } first || _quotes[1].Amount is not { } second ? (double?)null : first + second;
-        var amountText = amount is null ? "--" : FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, amount.Value, FieldValueFormat.CompactChinese);
+        var amountText = amount is null ? "--" : FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, amount.Value, FieldValueFormat.number, null);
         _marketStats[0].Text = amountText;
         _marketStats[1].Text = _breadth is not null && _breadth.Total > 0 ? MedianBand(_breadth) : "--";
         // This is the share of rising stocks, for example 3000 of 5000 gives "60.0%". The Total >

@@ -242,7 +242,7 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
         return new DiyPanelTabEntry(SourcePanelWidgetKey, sourceKey)
         {
             GroupName = "1",
-            GroupType = WidgetGroupType.Red,
+            GroupType = WidgetGroupType.Group,
             IsLinkSecurity = true,
             IsLinkTime = false,
             CanClose = false,
@@ -380,13 +380,13 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
         {
             StockFavoriteTabKey => CreateFavoriteGridContent(
                 StockFavoriteTabKey,
-                board_type.stockwatchlist,
-                WatchListType.Stock),
+                board_type.selfstock_type,
+                WatchListType.StockWatchList),
             DiyArbitrageTabKey => CreateDiyArbitrageGridContent(),
             _ => CreateFavoriteGridContent(
                 FuturesFavoriteTabKey,
                 board_type.futureswatchlist,
-                WatchListType.Futures)
+                WatchListType.FuturesWatchList)
         };
 
         return content;
@@ -429,7 +429,7 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
             {
                 ReqBlock = Blocks.local_securities,
                 IsSupportOrderMenuItem = true,
-                BoardType = board_type.arbitrage,
+                BoardType = board_type.diy_arbitrage_type,
                 SortField = QuoteFields.original_code,
                 SortOrder = SortOrder.Ascending,
                 GridDisplayName = DiyArbitrageTabKey,
@@ -565,8 +565,8 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
         // Only the futures and stock watchlists are shown here, so any other list type is ignored.
         var sourceKey = watchListType switch
         {
-            WatchListType.Futures => FuturesFavoriteTabKey,
-            WatchListType.Stock => StockFavoriteTabKey,
+            WatchListType.FuturesWatchList => FuturesFavoriteTabKey,
+            WatchListType.StockWatchList => StockFavoriteTabKey,
             _ => null
         };
 
@@ -680,7 +680,7 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
         catch (Exception ex)
         {
             LogHelper.Quote.LogError($"[FavoriteContent] 自定义套利加载异常: {ex}");
-            return WatchListQueryResult.Failure(WatchListQueryStatus.RequestFailed, "自定义套利加载失败");
+            return WatchListQueryResult.Failure(WatchListQueryStatus.TransportError, "自定义套利加载失败");
         }
     }
 
@@ -848,8 +848,8 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
     {
         return result.Status switch
         {
-            WatchListQueryStatus.Unavailable => $"当前账号不可用，无法加载{label}。",
-            WatchListQueryStatus.RequestFailed => $"{label}加载失败，请稍后重试。",
+            WatchListQueryStatus.MissingCredential => $"当前账号不可用，无法加载{label}。",
+            WatchListQueryStatus.TransportError => $"{label}加载失败，请稍后重试。",
             WatchListQueryStatus.InvalidResponse => $"{label}数据异常，请稍后重试。",
             _ => $"{label}加载失败，请稍后重试。"
         };

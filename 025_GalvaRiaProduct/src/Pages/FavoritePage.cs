@@ -164,7 +164,7 @@ internal sealed class FavoritePage : UserControl, IDisposable, ISecuritySelectio
     {
         FxOverflowTabBar tabBar = new()
         {
-            Variant = FxOverflowTabBarVariant.Secondary,
+            Variant = FxOverflowTabBarVariant.ModuleSecondaryNavigation,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemsSource = FavoriteWatchGroupModel.Groups.Select(FavoriteWatchGroupModel.Title).ToArray(),
             SelectedItem = FavoriteWatchGroupModel.Title(FavoriteWatchGroup.All),
@@ -263,7 +263,7 @@ internal sealed class FavoritePage : UserControl, IDisposable, ISecuritySelectio
         {
             ReqBlock = Blocks.my_recent,
             IsSupportOrderMenuItem = false,
-            BoardType = Definitions.board_type.Board_shfe,
+            BoardType = Business.SecurityGrid.Definitions.board_type.recent_type,
             SortField = QuoteFields.zero,
             SortOrder = SortOrder.None,
             GridDisplayName = Blocks.my_recent.name,
@@ -353,7 +353,7 @@ internal sealed class FavoritePage : UserControl, IDisposable, ISecuritySelectio
     }
 
     internal static bool IsUserInitiatedGridSelection(EventArgs e) =>
-        e is SelectedSecuritiesArgs { SelectionSource: SecuritySelectionSource.User };
+        e is SelectedSecuritiesArgs { SelectionSource: SecuritySelectionSource.UserInteraction };
 
     private void UnsubscribeRecentSelectionHandlers()
     {
@@ -394,7 +394,7 @@ internal sealed class FavoritePage : UserControl, IDisposable, ISecuritySelectio
             _recentGrid is ISecurityGridSelectionInterface gridSelection &&
             _recentGrid.LocalSecurities.Contains(security))
         {
-            gridSelection.SetSelectedSecurity(security, -1, SecuritySelectionSource.ExternalSync);
+            gridSelection.SetSelectedSecurity(security, -1, SecuritySelectionSource.PanelLinkageSync);
         }
     }
 

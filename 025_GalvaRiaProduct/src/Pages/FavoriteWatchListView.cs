@@ -102,7 +102,7 @@ internal sealed class FavoriteWatchListView : UserControl, IDisposable, ISecurit
             {
                 ReqBlock = Blocks.local_securities,
                 IsSupportOrderMenuItem = true,
-                BoardType = Definitions.board_type.Board_shfe,
+                BoardType = Business.SecurityGrid.Definitions.board_type.selfstock_type,
                 SortField = QuoteFields.zero,
                 SortOrder = SortOrder.Descending,
                 GridDisplayName = title,

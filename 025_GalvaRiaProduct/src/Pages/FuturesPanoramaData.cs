@@ -96,7 +96,7 @@ static internal class FuturesPanoramaData
             // The prefix is the run of leading letters, which is then joined with "9999".
             var prefix = new string(normalCode.TakeWhile(char.IsLetter).ToArray());
             // An exchange not listed here falls back to the market's own name.
-            var sector = QuerySupport.GetExchange_F(normalCode, security.Market) switch { Exchange_F.上海期货交易所 => "上期所", Exchange_F.大连商品交易所 => "大商所", Exchange_F.郑州期货交易所 => "郑商所", Exchange_F.中国金融期货交易所 => "中金所", Exchange_F.广州期货交易所 => "广期所", Exchange_F.上期能源 => "上能源", _ => security.Market.ToString() };
+            var sector = QuerySupport.GetExchange_F(normalCode, security.Market) switch { Exchange_F.SHFE => "上期所", Exchange_F.DCE => "大商所", Exchange_F.CZCE => "郑商所", Exchange_F.CFFEX => "中金所", Exchange_F.GFEX => "广期所", Exchange_F.INE => "上能源", _ => security.Market.ToString() };
             var continuousCode = prefix + "9999";
             // The continuous code is tried as built, then in lower case, then in upper case. It
             // falls back to BadSecurity when none is found.
@@ -286,7 +286,7 @@ static internal class FuturesPanoramaData
 
     private static async Task<List<DateTime>> ReadTradingMonthAsync(DateTime month, CancellationToken token)
     {
-        var result = JsonHelper.ParseObject(await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.GetExchangeHolidayList, month.Year, month.ToString("MM", CultureInfo.InvariantCulture)), "application/x-www-form-urlencoded", token: token).ConfigureAwait(false));
+        var result = JsonHelper.ParseObject(await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.TradeCalendarUrl, month.Year, month.ToString("MM", CultureInfo.InvariantCulture)), "application/x-www-form-urlencoded", cancellationToken: token).ConfigureAwait(false));
         // The day list is used only when errorcode is "0"; any other response fails the load.
         var holidays = result?["errorcode"]?.ToString() == "0" ? JsonHelper.ParseArray(result["result"]?.ToString()) : null;
         if (holidays == null) throw new InvalidOperationException("期货交易日历不可用");

@@ -1335,8 +1335,8 @@ internal sealed class FuturesPanoramaPanel : UserControl
         {
             Security = security,
             SourceControl = this,
-            PreferredScope = SecuritySelectionScopeKind.Workspace,
-            SelectionSource = SecuritySelectionSource.FuturesPanorama,
+            PreferredScope = SecuritySelectionScopeKind.MainPage,
+            SelectionSource = SecuritySelectionSource.UserInteraction,
             SourceTitle = title,
             SourceSecurities = securities.Where(Security.IsGood).Distinct().ToArray()
         });

@@ -46,7 +46,7 @@ internal sealed class HushenjingBodyHost : FxContentControl, IDisposable
         resetItem.Click += OnResetLayoutClick;
         _layoutContextMenu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.Popover,
+            Variant = FxContextMenuVariant.Default,
             Items =
             {
                 resetItem

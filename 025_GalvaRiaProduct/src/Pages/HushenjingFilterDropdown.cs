@@ -39,7 +39,7 @@ sealed class HushenjingFilterDropdown : FxGrid
         _filter=filter;_loadItems=loadItems;_loadSubItems=loadSubItems;_onSelected=onSelected;_selected=selected;
         _triggerText=new FxTextBlock{Text=TriggerText(),VerticalAlignment=VerticalAlignment.Center};
         _triggerText.SetFontSizeKey(FontKeys.Smaller);
-        _trigger=new FxButton{Variant=GalvaRiaButtonVariant.None,Size=GalvaRiaControlSize.Small,
+        _trigger=new FxButton{Variant=GalvaRiaButtonVariant.Default,Size=GalvaRiaControlSize.Small,
             TrailingIconKey=IconKeys.FillCaretDown,IconFillColorKey="Brush.IconSecondary",Content=_triggerText,
             VerticalAlignment=VerticalAlignment.Center,Height=24,MinHeight=24,Padding=new Thickness(8,0)};
         _trigger.SetFontSizeKey(FontKeys.Smaller);
@@ -164,7 +164,7 @@ sealed class HushenjingFilterDropdown : FxGrid
         var tags=new FxWrapPanel();
         void Add(string label,HushenjingFilterItem item)
         {
-            var button=new FxButton{Content=label,Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Outline,
+            var button=new FxButton{Content=label,Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Secondary,
                 Height=24,MinHeight=24,Padding=new Thickness(8,0),
                 Margin=new Thickness(0,0,8,8)};
             button.SetFontSizeKey(FontKeys.Smaller);
@@ -178,7 +178,7 @@ sealed class HushenjingFilterDropdown : FxGrid
         Add("",parent);
         foreach(var child in children)Add(child.Name,child);
         root.Children.Add(tags);
-        var back=new FxButton{Content="收起",Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Clear};
+        var back=new FxButton{Content="收起",Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Ghost};
         back.Click+=(_,_)=>HideSubHost();
         root.Children.Add(back);
         return root;
@@ -219,7 +219,7 @@ sealed class HushenjingFilterDropdown : FxGrid
                 var item=byName[name];
                 bool isSelected=string.Equals(_selected?.Name,name,StringComparison.Ordinal);
                 var tag=new FxButton{Content=name,Size=GalvaRiaControlSize.Small,
-                    Variant=GalvaRiaButtonVariant.Outline,
+                    Variant=GalvaRiaButtonVariant.Secondary,
                     Height=24,MinHeight=24,Padding=new Thickness(8,0),Margin=new Thickness(0,0,8,8)};
                 tag.SetFontSizeKey(FontKeys.Smaller);
                 ApplyButtonBackground(tag,isSelected);
@@ -238,7 +238,7 @@ sealed class HushenjingFilterDropdown : FxGrid
         FxScrollViewer? listScroll=null;
         foreach(string letter in HushenjingNavModel.LetterIndex(groups))
         {
-            var jump=new FxButton{Content=letter,Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Clear};
+            var jump=new FxButton{Content=letter,Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Ghost};
             jump.Click+=(_,_)=>
             {
                 if(listScroll is null)return;
@@ -247,10 +247,10 @@ sealed class HushenjingFilterDropdown : FxGrid
             };
             jumps[letter]=jump;letterBar.Children.Add(jump);
         }
-        var clear=new FxButton{Content="不限",Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Clear};
+        var clear=new FxButton{Content="不限",Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Ghost};
         clear.Click+=(_,_)=>Choose(null);
         var title=new FxTextBlock{Text="全部"+_filter.Title,VerticalAlignment=VerticalAlignment.Center};
-        title.SetFontSizeKey(FontKeys.DialogBody);
+        title.SetFontSizeKey(FontKeys.Normal);
         title.SetForegroundKey("Brush.TextPrimary");
         var headerStrip=new FxDockPanel();
         DockPanel.SetDock(clear,Dock.Right);headerStrip.Children.Add(clear);headerStrip.Children.Add(title);
@@ -269,7 +269,7 @@ sealed class HushenjingFilterDropdown : FxGrid
                 if(anchors[group.Letter].Bounds.Top<=scroller.Offset.Y+1)current=group.Letter;else break;
             current??=groups.Count>0?groups[0].Letter:null;if(current==active)return;
             active=current;
-            foreach(var(letter,button)in jumps)button.Variant=letter==active?GalvaRiaButtonVariant.Tonal:GalvaRiaButtonVariant.Clear;
+            foreach(var(letter,button)in jumps)button.Variant=letter==active?GalvaRiaButtonVariant.Secondary:GalvaRiaButtonVariant.Ghost;
         }
         scroller.ScrollChanged+=(_,_)=>Sync();scroller.LayoutUpdated+=(_,_)=>Sync();
         var sectionsHost=new FxDockPanel{Background=Brushes.Transparent};

@@ -45,7 +45,7 @@ public static class HushenjingListModel
     private static readonly Block AllAShares = new(50854, "沪深京A股");
     private static readonly Block BeijingAShares = new(51851, "北证A股");
 
-    private static HushenjingTableSpec Stocks(Block block, board_type type = board_type.mystock) =>
+    private static HushenjingTableSpec Stocks(Block block, board_type type = board_type.selfstock_type) =>
         new(block, type, QuoteFields.rise_percentage, SortOrder.Descending, StockColumns);
 
     private static HushenjingListSpec Single(HushenjingTableSpec table) =>
@@ -85,7 +85,7 @@ public static class HushenjingListModel
                     };
                     return block is null
                         ? Unavailable(current)
-                        : Single(new HushenjingTableSpec(block, board_type.index, QuoteFields.full_code, SortOrder.Ascending, IndexColumns));
+                        : Single(new HushenjingTableSpec(block, board_type.index_type, QuoteFields.full_code, SortOrder.Ascending, IndexColumns));
                 }
             case "hs.sector":
                 // The rotation check must come before the split layout, because both share this
@@ -95,7 +95,7 @@ public static class HushenjingListModel
                     return new HushenjingListSpec(
                         HushenjingListLayout.Rotation,
                         null,
-                        new HushenjingTableSpec(Blocks.local_securities, board_type.mystock, QuoteFields.rise_percentage, SortOrder.Descending, ConstituentColumns),
+                        new HushenjingTableSpec(Blocks.local_securities, board_type.selfstock_type, QuoteFields.rise_percentage, SortOrder.Descending, ConstituentColumns),
                         null);
                 }
                 {
@@ -103,8 +103,8 @@ public static class HushenjingListModel
                     Block block = SectorKindBlock(sectorKind) ?? Blocks.jalsavan_hszs_bk;
                     return new HushenjingListSpec(
                         HushenjingListLayout.SectorSplit,
-                        new HushenjingTableSpec(block, board_type.sector, QuoteFields.rise_percentage, SortOrder.Descending, SectorColumns),
-                        new HushenjingTableSpec(Blocks.local_securities, board_type.mystock, QuoteFields.rise_percentage, SortOrder.Descending, ConstituentColumns),
+                        new HushenjingTableSpec(block, board_type.Industry_block_type, QuoteFields.rise_percentage, SortOrder.Descending, SectorColumns),
+                        new HushenjingTableSpec(Blocks.local_securities, board_type.selfstock_type, QuoteFields.rise_percentage, SortOrder.Descending, ConstituentColumns),
                         null);
                 }
             case "hs.ipo":
@@ -120,8 +120,8 @@ public static class HushenjingListModel
             case "hs.connect":
                 return current switch
                 {
-                    "沪股通" => Single(Stocks(Blocks.sh_through, board_type.hgt)),
-                    "深股通" => Single(Stocks(Blocks.sz_hk, board_type.hgt)),
+                    "沪股通" => Single(Stocks(Blocks.sh_through, board_type.hsgt_type)),
+                    "深股通" => Single(Stocks(Blocks.sz_hk, board_type.hsgt_type)),
                     "港股通-沪市" => Single(Stocks(Blocks.HongkongConnectShanghai, board_type.notsuspend)),
                     "港股通-深市" => Single(Stocks(Blocks.HongkongConnectShenzhen, board_type.notsuspend)),
                     "陆股通ETF" => Single(Stocks(Blocks.LGTETF, board_type.fund)),
@@ -139,10 +139,10 @@ public static class HushenjingListModel
                         "沪伦通CDR" => Blocks.cdr_sh_ld,
                         _ => null
                     };
-                    return block is null ? Unavailable(current) : Single(Stocks(block, board_type.CDR));
+                    return block is null ? Unavailable(current) : Single(Stocks(block, board_type.CDR_type));
                 }
             case "hs.futures":
-                return Single(new HushenjingTableSpec(Blocks.index_futures, board_type.future, QuoteFields.full_code, SortOrder.Ascending, StockColumns));
+                return Single(new HushenjingTableSpec(Blocks.index_futures, board_type.index_futures, QuoteFields.full_code, SortOrder.Ascending, StockColumns));
             case "hs.all-a":
                 {
                     Block? block = current switch
@@ -204,10 +204,11 @@ public static class HushenjingListModel
     /// <summary>
     /// A null or negative count shows the placeholder instead of a number.
     /// </summary>
-    public static string ConstituentTitle(string? sectorName, int? count) =>
+    public static string ConstituentTitle(string? sectorName = null, int? count = null) =>
         $"{(string.IsNullOrWhiteSpace(sectorName) ? Missing : sectorName)}  板块个股共有 {(count is >= 0 ? count.Value.ToString(CultureInfo.InvariantCulture) : Missing)} 只";
 
-    public static string IpoTitle(bool listed, int? count) =>
+    public static string IpoTitle(bool listed, int? count = null) =>
+
         $"{(listed ? "已上市股票" : "未上市股票")} {(count is >= 0 ? count.Value.ToString(CultureInfo.InvariantCulture) : Missing)} 只";
 
     public static string FormatPercent(double? value)

@@ -394,7 +394,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
                     0,
                     default,
                     default,
-                    GalvaRiaWebBridgeMode.Standard,
+                    GalvaRiaWebBridgeMode.Generic,
                     true,
                     true,
                     null,
@@ -420,7 +420,8 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
                 return BuildRotationSplit(spec);
             default:
                 // Falls back to "暂无数据" when the spec gives no reason.
-                return new GalvaRiaEmptyStatePanel(spec.UnavailableReason ?? "暂无数据", IconKeys.SpecialNoNetworkEmptyState);
+                return new GalvaRiaEmptyStatePanel(spec.UnavailableReason ?? "暂无数据") { IconKey = IconKeys.SpecialNoNetworkEmptyState };
+
         }
     }
 
@@ -556,7 +557,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         {
             var more = CreateRotationIconButton(IconKeys.CommonMenu, "更多功能");
             var quoteFilterItem = new FxMenuItem { Header = "报价表过滤" };
-            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Compact };
+            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Default };
             menu.Items.Add(quoteFilterItem);
             quoteFilterItem.Click += (_, _) =>
             {
@@ -624,7 +625,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     private FxTextBox? _sectorMemberFilter;
     private FxTextBlock? _sectorMemberCount;
     private string _memberFilter = string.Empty;
-    private readonly Dictionary<Security, string> _sectorMemberNames = new();
+    private Dictionary<Security, string> _sectorMemberNames = new();
     private readonly HushenjingRequestVersion _sectorVersion = new();
     private readonly HushenjingRequestVersion _rotationVersion = new();
     private string _rotationSectorKind = HushenjingNavModel.SectorKinds[0];
@@ -636,9 +637,10 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     private IReadOnlyList<string> _rotationConstituentHeaders;
     private string _rotationFilter = string.Empty;
     private bool _rotationOnlyLatest = true;
-    private DateTime _rotationSelectedDate;
-    private IReadOnlyList<DateTime> _rotationDates = [];
-    private IReadOnlyList<DateTime> _rotationSelectableDates = [];
+    private DateTime? _rotationSelectedDate;
+    private DateTime[] _rotationDates = [];
+    private DateTime[] _rotationSelectableDates = [];
+
     private int _rotationMetricIndex;
     private bool _rotationAscending;
     private bool _showConstituents = true;

@@ -22,6 +22,7 @@ using GalvaRia.Interface.Quote;
 using GalvaRia.Interface.SecurityPaintGrid;
 using GalvaRia.Interface.Selection;
 
+using static GalvaRia.Product.HushenjingMarketDisplay;
 namespace GalvaRia.Product.Pages;
 
 /// <summary>沪深京列表页。</summary>
@@ -489,7 +490,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
                 // Once a sector is linked, selections coming from the security browser, minute
                 // tooltips or search do not replace it.
                 if (!Security.IsNullOrBad(_linkedSector)
-                    && args is SelectedSecuritiesArgs { SelectionSource: SecuritySelectionSource.SecurityBrowser or SecuritySelectionSource.MinuteToolTips or SecuritySelectionSource.BrowserSearch })
+                    && args is SelectedSecuritiesArgs { SelectionSource: SecuritySelectionSource.SecurityBrowser or SecuritySelectionSource.MinuteToolTips or SecuritySelectionSource.SearchSelection })
                     return;
                 OnSectorSelected(selection.SelectedSecurities.FirstOrDefault() ?? Security.BadSecurity, generation);
             };

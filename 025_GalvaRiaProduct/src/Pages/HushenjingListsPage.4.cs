@@ -162,7 +162,7 @@ namespace GalvaRia.Product.Pages
                     {
                         return;
                     }
-                    (view.GridControl as ISecurityGrid)?.ReportSecuritiesResult(SecurityListResultState.DataError);
+                    (view.GridControl as ISecurityGrid)?.ReportSecuritiesResult(SecurityListResultState.Failed);
                     view.SetUnavailableMessage("新股数据暂不可用，请重试");
                 });
             }
@@ -377,8 +377,9 @@ namespace GalvaRia.Product.Pages
                     IRealTimeReplyData?  detail  =  await quote.RequestRealtimeV2(sector, [QuoteFields.rise_count, QuoteFields.total_stock_count_in_current_kind]).WaitAsync(token);
                     if (detail?.data != null  &&  detail.data.TryGetValue(sector, out Dictionary<GalvaRia.Model.QuoteField, object>? values))
                     {
-                        riseCount = values.Double(QuoteFields.rise_count);
-                        sourceTotal = values.Double(QuoteFields.total_stock_count_in_current_kind);
+                        riseCount = values.TryGetValue(QuoteFields.rise_count, out var rise) ? rise.ValueAsDouble() : null;
+                        sourceTotal = values.TryGetValue(QuoteFields.total_stock_count_in_current_kind, out var stockCount) ? stockCount.ValueAsDouble() : null;
+
                     }
                 }
                 catch (OperationCanceledException)  when  (token.IsCancellationRequested)
@@ -405,7 +406,7 @@ namespace GalvaRia.Product.Pages
                 ApplyMemberFilter(_memberFilter);
                 if (total is null  &&  _selectedConceptPart is null)
                 {
-                    _constituentGrid?.ReportSecuritiesResult(SecurityListResultState.DataError);
+                    _constituentGrid?.ReportSecuritiesResult(SecurityListResultState.Failed);
                 }
                 if (_constituentTitle != null  &&  _selectedConceptPart is null)
                 {

@@ -132,7 +132,7 @@ namespace GalvaRia.Product.Pages
                 }
             };
             var more = CreateRotationIconButton(IconKeys.CommonEllipsis, "更多");
-            var moreMenu = new FxContextMenu { Variant = FxContextMenuVariant.Menu, Placement = PlacementMode.BottomEdgeAlignedRight };
+            var moreMenu = new FxContextMenu { Variant = FxContextMenuVariant.Default, Placement = PlacementMode.BottomEdgeAlignedRight };
             if (OperatingSystem.IsMacOS())
             {
                 // On macOS the menu's popup is drawn in the window's overlay layer instead of its
@@ -207,8 +207,8 @@ namespace GalvaRia.Product.Pages
         {
             var filter = new FxComboBox
             {
-                Variant = FxComboBoxVariant.Tertiary,
-                ItemVariant = FxItemVariant.Menu,
+                Variant = FxComboBoxVariant.TextMedium,
+                ItemVariant = FxItemVariant.Default,
                 ItemsSource = options,
                 SelectedIndex = selectedIndex,
                 Width = double.NaN,
@@ -283,7 +283,7 @@ namespace GalvaRia.Product.Pages
         {
             var button = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Quaternary,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 IconKey = iconKey,
                 Width = 24,
                 MinWidth = 24,
@@ -318,7 +318,7 @@ namespace GalvaRia.Product.Pages
                 {
                     return;
                 }
-                await watch.AddAsync(sector, GalvaRia.Interface.WatchList.WatchListType.Custom, true);
+                await watch.AddAsync(sector, GalvaRia.Interface.WatchList.WatchListType.StockWatchList, true);
             }
             catch (Exception ex)
             {

@@ -215,10 +215,10 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         FieldValueFormat format = _rotationMetricIndex switch
         {
             0 or 1 => FieldValueFormat.percentage,
-            3 or 4 or 5 => FieldValueFormat.multiple2,
+            3 or 4 or 5 => FieldValueFormat.number,
             _ => FieldValueFormat.text
         };
-        return FieldTextConverter.Convert(security, field, value.Value, format);
+        return FieldTextConverter.Convert(security, field, value.Value, format, null);
     }
 
     void OnRotationWatchListChanged(WatchListType type, WatchListMutationResult _)
@@ -235,7 +235,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
             // Posted work may run after Dispose, so it must not touch the cleared cells.
             if (_disposed) return;
             foreach (var (nameText, security) in _rotationNameCells)
-                nameText.SetForegroundKey(FieldColorKeyConverter.ResolveSecurityNameBrushKey(security));
+                nameText.SetForegroundKey(FieldColorKeyConverter.ResolveSecurityNameBrushKey(security, false));
         });
     }
 

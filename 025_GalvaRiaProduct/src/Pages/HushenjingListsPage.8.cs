@@ -60,7 +60,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         internal string BoardTabLabel(string title)
         {
             // Only quote-level tabs whose resolved layout is Unavailable get the suffix.
-            bool unavailable = level == NavLevel.Quote && HushenjingListModel.Resolve(page._sectionId, title, page._sectorKind).Layout == HushenjingListLayout.Unavailable;
+            bool unavailable = level == NavLevel.Third && HushenjingListModel.Resolve(page._sectionId, title, page._sectorKind).Layout == HushenjingListLayout.Unavailable;
             return unavailable ? title + "（暂未支持）": title;
         }
 
@@ -96,7 +96,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
             // Chart and programmatic selections come from the page itself. Reacting to them would
             // feed the same security back into SelectSecurity.
             if (args is SelectedSecuritiesArgs selected &&
-                selected.SelectionSource is SecuritySelectionSource.ChartSelection or SecuritySelectionSource.Programmatic)
+                selected.SelectionSource is SecuritySelectionSource.PageInternalSelection)
                 return;
             // A PointMovie selection never replaces a security the page already holds. A grid that
             // shares the IPO chart also drops its own highlight.
@@ -168,7 +168,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
                 return;
             // Programmatic source makes SecuritySelected ignore the echo, so the page is updated
             // only by the direct call below.
-            selection.SetSelectedSecurity(security, -1, SecuritySelectionSource.Programmatic);
+            selection.SetSelectedSecurity(security, -1, SecuritySelectionSource.PageInternalSelection);
             page.SelectSecurity(security, generation);
         }
     }
@@ -249,7 +249,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
             FxButton button = new()
             {
                 Content = industryParent ? name : content,
-                Variant = GalvaRiaButtonVariant.Content,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 Height = 48,
                 MinWidth = 166,
                 Padding = new Thickness(8, 4),

@@ -26,6 +26,7 @@ using QuoteFieldCode = GalvaRia.Model.QuoteField;
 using LegacySecurity = GalvaRia.Model.Security;
 using GalvaRia.Trade.Abstractions;
 
+using static GalvaRia.Product.HushenjingMarketDisplay;
 namespace GalvaRia.Product.Pages
 {
     internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IMarketNavigationPage

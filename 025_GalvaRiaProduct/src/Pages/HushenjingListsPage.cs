@@ -144,7 +144,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         // Without the link mapping the catalogue cannot be built, so an empty reply fails the
         // whole load.
         if (string.IsNullOrWhiteSpace(link?.data)) throw new InvalidOperationException("板块映射未返回");
-        var response = await GalvaRia.Http.HttpHelper.GetAsync(GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.concept_subdivision_config),
+        var response = await GalvaRia.Http.HttpHelper.GetAsync(GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.StockBlockCatalogUrl),
             "application/x-www-form-urlencoded", 10000, null, null, token, 8 * 1024 * 1024, true, false);
         if (!response.IsSuccess) throw new InvalidOperationException("板块配置读取失败");
         // Parsing runs off the calling thread and sees the same token, so a cancelled load stops
@@ -242,7 +242,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
             pager = new { size = 1000, start = 0 }
         });
         var cookie = await Business.Authentication.CookieManager.ForceGetCookie().WaitAsync(token);
-        var response = await GalvaRia.Http.HttpHelper.PostAsync(GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.concept_subdivision_snapshot),
+        var response = await GalvaRia.Http.HttpHelper.PostAsync(GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.ConceptSubdivisionSnapshotUrl),
             System.Text.Encoding.UTF8.GetBytes(body), "application/json", 10000, cookie,
             new Dictionary<string, string> {
                 ["Source-Id"] = "privotec-concept-subdivision",

@@ -32,7 +32,7 @@ internal static class HushenjingRotationSource
         // Only the sign differs between the two directions: -10 is passed for ascending and 10
         // otherwise.
         string url = HttpEndpoints.Resolve(
-            UrlType.BkrotationDailyList,
+            UrlType.BlockRotationRanksUrl,
             Uri.EscapeDataString(type),
             Uri.EscapeDataString(field),
             ascending ? -10 : 10);
@@ -46,9 +46,8 @@ internal static class HushenjingRotationSource
                 "application/x-www-form-urlencoded",
                 timeout: 10000,
                 cookie: cookie,
-                token: cancellationToken,
-                peakSize: 4 * 1024 * 1024,
-                https: true)
+                cancellationToken: cancellationToken,
+                maxResponseBytes: 4 * 1024 * 1024)
             .ConfigureAwait(false);
         if (!result.IsSuccess) throw new InvalidOperationException("板块轮动服务暂不可用");
         // Checked again after the response so that a cancelled read is never parsed.

@@ -16,7 +16,7 @@ internal static class HushenjingSectorMembers
     {
         token.ThrowIfCancellationRequested();
         ISortedCollectionData? related = await request(
-                0, 0, QuoteFields.full_code, SortOrder.ascending)
+                0, 0, QuoteFields.full_code, SortOrder.Ascending)
             .WaitAsync(token);
         token.ThrowIfCancellationRequested();
         // A null reply and a bad reply both fail here.
@@ -34,7 +34,7 @@ internal static class HushenjingSectorMembers
         {
             token.ThrowIfCancellationRequested();
             ISortedCollectionData? page = await request(
-                    offset, related.total - offset, QuoteFields.full_code, SortOrder.ascending)
+                    offset, related.total - offset, QuoteFields.full_code, SortOrder.Ascending)
                 .WaitAsync(token);
             token.ThrowIfCancellationRequested();
             if (page?.IsBad != false || page.securities is not { Count: > 0 } securities)

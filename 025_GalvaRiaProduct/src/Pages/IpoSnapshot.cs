@@ -22,12 +22,12 @@ internal sealed class IpoSnapshot : IRealTimeReplyData
     {
         HttpRequestResult response = await HttpHelper.GetAsync(
                 HttpEndpoints.Resolve(listed
-                    ? UrlType.IpoShanggouDetail : UrlType.IpoShengouDetail),
+                    ? UrlType.ListedIpoUrl : UrlType.PendingIpoUrl),
                 "application/x-www-form-urlencoded",
                 timeout: 10_000,
-                token: token,
-                peakSize: 2 * 1024 * 1024,
-                useWriteCookie: false)
+                cancellationToken: token,
+                maxResponseBytes: 2 * 1024 * 1024)
+
             .ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
         if (!response.IsSuccess) throw new InvalidOperationException("新股股票池请求失败");

@@ -49,7 +49,7 @@ internal sealed class MarketBoardView:UserControl,IDisposable{
         _empty=new GalvaRiaEmptyStatePanel("当前暂无数据");
         _empty.IsHitTestVisible=false;
         _empty.IsVisible=false;
-        _retry=new FxButton{Content="重试",Variant=GalvaRiaButtonVariant.Tertiary,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Bottom};
+        _retry=new FxButton{Content="重试",Variant=GalvaRiaButtonVariant.Ghost,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Bottom};
         GridControl=control;
         _grid=control as ISecurityGrid;
                 if(showLoading){
@@ -98,7 +98,7 @@ internal sealed class MarketBoardView:UserControl,IDisposable{
             // widget restart branch.
             if(_loadingTimer!=null&&_grid!=null&&_grid.GridBlock!=Blocks.local_securities){
                 _slow=false;_loadingTimer.Stop();
-                _grid.ReportSecuritiesResult(SecurityListResultState.Loading);
+                _grid.ReportSecuritiesResult(SecurityListResultState.Pending);
                 UpdateState();_grid.RequestBlockSecurities(_grid.GridBlock);
             }else if(GridControl is Widget widget)widget.RestartDataFeed();
             // Runs after either branch. Any exception shows the failure message instead.
@@ -114,14 +114,14 @@ internal sealed class MarketBoardView:UserControl,IDisposable{
         if(_disposed||!_attached||_grid==null)return;
         var state=_grid.SecuritiesResultState;
         bool empty=_grid.DisplayedSecurities.Count==0;
-        bool loading=_loadingTimer!=null&&empty&&state==SecurityListResultState.Loading;
+        bool loading=_loadingTimer!=null&&empty&&state==SecurityListResultState.Pending;
         // A new source version resets the slow flag and stops the timer. The next loading state
         // then starts a fresh 8-second count rather than keeping the slow text.
         if(_loadingSource!=_grid.SecuritiesSourceVersion||!loading){
             _loadingSource=_grid.SecuritiesSourceVersion;_slow=false;_loadingTimer?.Stop();
         }
         if(loading&&!_slow)_loadingTimer?.Start();
-        bool failed=state==SecurityListResultState.Failed||_loadingTimer!=null&&state==SecurityListResultState.TimedOut;
+        bool failed=state==SecurityListResultState.Failed||_loadingTimer!=null&&state==SecurityListResultState.Failed;
         _empty.IsVisible=empty&&(_unavailableMessage!=null||loading||failed||state==SecurityListResultState.Empty);
         _empty.IsIconVisible=!loading;
         _empty.Text=_unavailableMessage??(failed?"行情请求失败，请重试":loading?_slow?"行情响应较慢，可重试":"正在加载行情…":"当前暂无数据");

@@ -25,7 +25,7 @@ internal sealed class MarketCategoryTabs : FxDockPanel, IMarketNavigationPage
         _titles = titles;
         _tabs = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.Submenu,
+            Variant = FxOverflowTabBarVariant.ModuleTertiaryNavigation,
             ItemsSource = titles,
             SelectedItem = titles[0],
         };

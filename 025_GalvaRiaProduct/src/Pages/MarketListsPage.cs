@@ -228,8 +228,8 @@ internal sealed class MarketListsPage : UserControl, IDisposable, IMarketNavigat
     /// URL, event bus and similarity selections are remembered per category just like clicks.
     /// </summary>
     private static bool IsUserInitiated(SecuritySelectionSource source)
-        => source is SecuritySelectionSource.User or SecuritySelectionSource.URL
-            or SecuritySelectionSource.EventBus or SecuritySelectionSource.Similarity;
+        => source is SecuritySelectionSource.UserInteraction or SecuritySelectionSource.ExternalNavigation
+            or SecuritySelectionSource.PanelLinkageSync or SecuritySelectionSource.Similarity;
 
     /// <summary>
     /// This also drops a remembered selection that is bad or no longer in the list, so it is not

@@ -396,7 +396,7 @@ internal sealed partial class MarketPage : UserControl
         Styles.Add(new Style(selector => selector
             .OfType<FxOverflowTabBar>()
             .Class("diy-fixed-navigation")
-            .PropertyEquals(FxOverflowTabBar.VariantProperty, FxOverflowTabBarVariant.UnderlineFixed))
+            .PropertyEquals(FxOverflowTabBar.VariantProperty, FxOverflowTabBarVariant.Navigation))
         {
             Setters =
             {
@@ -491,10 +491,10 @@ internal sealed partial class MarketPage : UserControl
         var contentFactory = tabBar.ItemContentFactory;
         tabBar.BindThemeTokens(() =>
         {
-            var isPaired = tabBar.Variant == FxOverflowTabBarVariant.Pills;
+            var isPaired = tabBar.Variant == FxOverflowTabBarVariant.Segmented;
             // UnderlineCompact bars are treated as fixed headers just like bars with the
             // diy-fixed-navigation class.
-            var isFixedHeader = tabBar.Variant == FxOverflowTabBarVariant.UnderlineCompact ||
+            var isFixedHeader = tabBar.Variant == FxOverflowTabBarVariant.Navigation ||
                 tabBar.Classes.Contains("diy-fixed-navigation");
             var resolvedFontSizeKey = isFixedHeader ? FontKeys.Smaller : fontSizeKey;
             var fontSize = Themes.Fonts[resolvedFontSizeKey];
@@ -653,7 +653,7 @@ internal sealed partial class MarketPage : UserControl
     {
         var tabBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.UnderlineDynamic,
+            Variant = FxOverflowTabBarVariant.Navigation,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             UseItemWidthProviderForVisual = true,
             ForegroundBrushKey = "Brush.TextSecondary",
@@ -1139,14 +1139,14 @@ internal sealed partial class MarketPage : UserControl
         // filled in after creation.
         var configModel = new SecurityGridConfigModel
         {
-            CurrentPaintGridType = PaintGridType.HttpReqTypeGrid,
+            CurrentPaintGridType = PaintGridType.SecurityPaintGridOptionRank,
             ReqBlock = ServiceBase.MarketData.Blocks.OptionRank,
-            BoardType = board_type.VWorkSpace_OptionRank,
+            BoardType = board_type.option_rank_type,
             SortField = QuoteFields.TransactionVolume,
-            SortOrder = SortOrder.descending,
+            SortOrder = SortOrder.Descending,
             GridDisplayName = SecondaryOptionsRank,
             IsSupportColumnSet = false,
-            CustomMenuList = [PaintGridMenuType.OrderMenuItem, PaintGridMenuType.TradeMenuItem]
+            CustomMenuList = [PaintGridMenuType.FutOrder, PaintGridMenuType.TradeMenuItem]
         };
         var grid = SecurityGridHelper.CreateSecurityGridByType(configModel);
         if (grid is null)
@@ -1665,31 +1665,31 @@ internal sealed partial class MarketPage : UserControl
         return (primaryKey, secondaryKey) switch
         {
             (PrimaryOptions, SecondaryOptionsWatch) =>
-                (board_type.VWorkSpace_Option_Assit, QuoteFields.TransactionVolume, SortOrder.descending),
+                (board_type.option_watch_type, QuoteFields.TransactionVolume, SortOrder.Descending),
             (PrimaryOptions, _) =>
-                (board_type.VWorkSpace_OptionRank, QuoteFields.TransactionVolume, SortOrder.descending),
+                (board_type.option_rank_type, QuoteFields.TransactionVolume, SortOrder.Descending),
             (PrimaryArbitrage, _) =>
-                (board_type.ContractNotion, QuoteFields.original_code, SortOrder.ascending),
+                (board_type.MultipleContract, QuoteFields.original_code, SortOrder.Ascending),
             (PrimaryForex, _) =>
-                (board_type.ForeignExchangeBasic, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.foreign_exchange_type, QuoteFields.full_code, SortOrder.Ascending),
             (PrimaryGold, SecondaryLondonGold) =>
-                (board_type.LondonGold, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.london_gold_type, QuoteFields.full_code, SortOrder.Ascending),
             (PrimaryGold, _) =>
-                (board_type.ShanghaiGoldExchange, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.shanghai_gold_type, QuoteFields.full_code, SortOrder.Ascending),
             (PrimaryOverseas, _) =>
-                (board_type.Internation_All, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.Internation_All, QuoteFields.full_code, SortOrder.Ascending),
             (PrimaryStocks, "沪深指数") =>
-                (board_type.HomeQuote_GridSecurity_Shanghai_Securities, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.index_type, QuoteFields.full_code, SortOrder.Ascending),
             (PrimaryStocks, _) =>
-                (board_type.Default, QuoteFields.rise_percentage, SortOrder.descending),
+                (board_type.default_type, QuoteFields.rise_percentage, SortOrder.Descending),
             _ when primaryKey == PrimaryFutures && ShouldPreserveFuturesSourceOrder(secondaryKey) =>
-                (board_type.Internation_All, QuoteFields.zero, SortOrder.ascending),
+                (board_type.Internation_All, QuoteFields.zero, SortOrder.Ascending),
             _ when primaryKey == PrimaryFutures && secondaryKey == SecondaryCommodityIndex =>
-                (board_type.HomeQuote_GridMetro_CommodityIndex, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.commodityindex_futures, QuoteFields.full_code, SortOrder.Ascending),
             _ when primaryKey == PrimaryFutures && secondaryKey == SecondaryCffex =>
-                (board_type.VWorkSpace_CFFE, QuoteFields.full_code, SortOrder.ascending),
+                (board_type.index_futures, QuoteFields.full_code, SortOrder.Ascending),
             _ =>
-                (board_type.Internation_All, QuoteFields.full_code, SortOrder.ascending)
+                (board_type.Internation_All, QuoteFields.full_code, SortOrder.Ascending)
         };
     }
 
@@ -1715,7 +1715,7 @@ internal sealed partial class MarketPage : UserControl
         {
             var securities = UseLocalMarketSource(primaryKey, secondaryKey)
                 ? await GetLocalMarketSecuritiesAsync(primaryKey, secondaryKey)
-                : (await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(block, new SortArgs(0, 0, SortOrder.ascending, QuoteFields.full_code)))?.securities
+                : (await BlockSecurityRequestManager.GetSortSecuritiesByBlockid(block, new SortArgs(0, 0, SortOrder.Ascending, QuoteFields.full_code)))?.securities
                   ?? [];
             if (securities.Count == 0)
             {
@@ -2529,7 +2529,7 @@ internal sealed partial class MarketPage : UserControl
         var tab = new DiyPanelTabEntry(widgetKey, title)
         {
             GroupName = "1",
-            GroupType = WidgetGroupType.Main,
+            GroupType = WidgetGroupType.Group,
             IsLinkSecurity = true,
             IsLinkTime = false
         };
@@ -2586,7 +2586,7 @@ internal sealed partial class MarketPage : UserControl
             result.Add(new DiyPanelTabEntry(MarketSecondaryPanelWidgetKey, item)
             {
                 GroupName = "1",
-                GroupType = WidgetGroupType.Main,
+                GroupType = WidgetGroupType.Group,
                 IsLinkSecurity = true,
                 IsLinkTime = false,
                 CanClose = false,
@@ -2719,7 +2719,7 @@ internal sealed partial class MarketPage : UserControl
                 if (displayed is { } && !Security.IsNullOrBad(displayed))
                 {
                     ApplyDockedMarketSecuritySelection(control, displayed,
-                        selectionSource: SecuritySelectionSource.BroadcastPublish);
+                        selectionSource: SecuritySelectionSource.PanelLinkageSync);
                 }
             };
         }
@@ -2731,7 +2731,7 @@ internal sealed partial class MarketPage : UserControl
                 if (!Security.IsNullOrBad(evt.Security))
                 {
                     ApplyDockedMarketSecuritySelection(control, evt.Security,
-                        selectionSource: SecuritySelectionSource.BroadcastPublish);
+                        selectionSource: SecuritySelectionSource.PanelLinkageSync);
                 }
             };
         }
@@ -2743,7 +2743,7 @@ internal sealed partial class MarketPage : UserControl
     private void ApplyDockedMarketSecuritySelection(
         Control sourceControl,
         Security security,
-        SecuritySelectionSource selectionSource = SecuritySelectionSource.BroadcastPublish)
+        SecuritySelectionSource selectionSource = SecuritySelectionSource.PanelLinkageSync)
     {
         // The page is chosen from the current content without creating one. Nothing is sent before
         // a page exists.
@@ -2766,7 +2766,7 @@ internal sealed partial class MarketPage : UserControl
 
     private Control CreateOptionPanoramaPanel()
     {
-        var control = CreateOptionPanoramaWidget(SecuritySelectionRole.Panorama);
+        var control = CreateOptionPanoramaWidget(SecuritySelectionRole.Sender);
         BindDockedMarketSelectionBridge(control);
         return control;
     }
@@ -2914,7 +2914,7 @@ internal sealed partial class MarketPage : UserControl
         panel.SetBackgroundKey("Brush.SurfaceSecondary");
         var kindBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.Pills,
+            Variant = FxOverflowTabBarVariant.Segmented,
             TypographyComponentKey = "avalonia.navigation.moduleSecondaryTabBar",
             ItemsSource = new List<OptionRankKindTab>
             {
@@ -3332,15 +3332,15 @@ internal sealed partial class MarketPage : UserControl
     private Control CreateGlobalPanoramaPanel()
     {
         var zero = QuoteFields.zero;
-        var order = SortOrder.ascending;
+        var order = SortOrder.Ascending;
         var cells = new List<MarketPanoramaPanel.PanoramaCellDescriptor>
         {
-            new("美洲", ServiceBase.MarketData.Blocks.GolbalUsa, board_type.Global_All, zero, order),
-            new("亚太", ServiceBase.MarketData.Blocks.GolbalAsia, board_type.Global_All, zero, order),
-            new("欧非中东", ServiceBase.MarketData.Blocks.GolbalEurope, board_type.Global_All, zero, order),
-            new("大中华", ServiceBase.MarketData.Blocks.GolbalBigChina, board_type.Global_All, zero, order),
-            new("商品", ServiceBase.MarketData.Blocks.GolbalShangping, board_type.Global_All, zero, order),
-            new("汇率", ServiceBase.MarketData.Blocks.GolbalExrate, board_type.Global_All, zero, order, AddWatermark: true)
+            new("美洲", ServiceBase.MarketData.Blocks.GolbalUsa, board_type.golbal_type, zero, order),
+            new("亚太", ServiceBase.MarketData.Blocks.GolbalAsia, board_type.golbal_type, zero, order),
+            new("欧非中东", ServiceBase.MarketData.Blocks.GolbalEurope, board_type.golbal_type, zero, order),
+            new("大中华", ServiceBase.MarketData.Blocks.GolbalBigChina, board_type.golbal_type, zero, order),
+            new("商品", ServiceBase.MarketData.Blocks.GolbalShangping, board_type.golbal_type, zero, order),
+            new("汇率", ServiceBase.MarketData.Blocks.GolbalExrate, board_type.golbal_type, zero, order, AddWatermark: true)
         };
         // `_lastGlobalPanoramaSelectedSecurity` outlives the panel, so a rebuilt global panorama
         // restores the last selection.
@@ -3373,8 +3373,8 @@ internal sealed partial class MarketPage : UserControl
             SortField = quoteField,
             SortOrder = sortOrder,
             GridDisplayName = block.name,
-            IsSupportColumnSet = boardType is not board_type.VWorkSpace_OptionRank
-                && boardType is not board_type.VWorkSpace_Option_Assit
+            IsSupportColumnSet = boardType is not board_type.option_rank_type
+                && boardType is not board_type.option_watch_type
         };
         // This is a direct cast: a created control that is not an ISecurityGrid throws
         // InvalidCastException here.
@@ -3397,7 +3397,7 @@ internal sealed partial class MarketPage : UserControl
         {
             _filterButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.IconOnly,
+                Variant = GalvaRiaButtonVariant.Icon,
                 IconKey = IconKeys.CommonFunnel,
                 IconSize = 16,
                 Width = OptionDrawerActionButtonSize,
@@ -3700,7 +3700,7 @@ internal sealed partial class MarketPage : UserControl
         {
             var bar = new FxOverflowTabBar
             {
-                Variant = FxOverflowTabBarVariant.UnderlineCompact,
+                Variant = FxOverflowTabBarVariant.Navigation,
                 OverflowText = "更多",
                 UseSelectedOverflowText = true,
                 IsOverflowEnabled = true,
@@ -3809,7 +3809,7 @@ internal sealed partial class MarketPage : UserControl
             var security = selection.SelectedSecurities.FirstOrDefault();
             if (security is not null && !Security.IsNullOrBad(security))
             {
-                _owner.ApplyDockedMarketSecuritySelection(this, security, SecuritySelectionSource.BroadcastPublish);
+                _owner.ApplyDockedMarketSecuritySelection(this, security, SecuritySelectionSource.PanelLinkageSync);
             }
         }
 
@@ -3927,7 +3927,7 @@ internal sealed partial class MarketPage : UserControl
                 var located = _owner.LocateMarketProduct(_grid, CreateMarketDataBlock(_primaryKey, _secondaryKey), _primaryKey, productKey);
                 if (Security.IsGood(located))
                 {
-                    _owner.ApplyDockedMarketSecuritySelection(this, located, SecuritySelectionSource.BroadcastPublish);
+                    _owner.ApplyDockedMarketSecuritySelection(this, located, SecuritySelectionSource.PanelLinkageSync);
                 }
             }
             catch (Exception ex)

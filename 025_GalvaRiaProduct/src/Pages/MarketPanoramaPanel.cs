@@ -201,10 +201,8 @@ namespace GalvaRia.Product.Pages
 
         private static bool IsFuturesPanoramaBoard(board_type boardType)
         {
-            return boardType is board_type.stock_futures
-                or board_type.commodity_futures
-                or board_type.presentaional_stockFutures
-                or board_type.presentation_commodity_futures;
+            return boardType is board_type.index_futures
+                or board_type.multiple_futures_goods_type;
         }
 
         public void Dispose()

@@ -205,13 +205,13 @@ internal sealed class MarketWorkspaceContent : IDisposable
         "market.hk" => CreateBoardPage(
             new[]
             {
-                Board("全部港股", Blocks.all_hk_stock, board_type.union_hk),
-                Board("港股主板", Blocks.hk_main, board_type.union_hk),
-                Board("创业板", Blocks.hk_cyb, board_type.union_hk),
-                Board("恒指成分股", Blocks.hk_hzcfg, board_type.union_hk),
-                Board("国企H股", Blocks.hk_gqhg, board_type.union_hk),
-                Board("红筹股", Blocks.hk_hcg, board_type.union_hk),
-                Board("港股指数", Blocks.hk_index, board_type.STOCK_INDEX)
+                Board("全部港股", Blocks.all_hk_stock, board_type.hk_stock_type),
+                Board("港股主板", Blocks.hk_main, board_type.hk_stock_type),
+                Board("创业板", Blocks.hk_cyb, board_type.hk_stock_type),
+                Board("恒指成分股", Blocks.hk_hzcfg, board_type.hk_stock_type),
+                Board("国企H股", Blocks.hk_gqhg, board_type.hk_stock_type),
+                Board("红筹股", Blocks.hk_hcg, board_type.hk_stock_type),
+                Board("港股指数", Blocks.hk_index, board_type.index_type)
             },
             sortField: QuoteFields.rise_percentage,
             sortOrder: SortOrder.Descending),
@@ -248,10 +248,7 @@ internal sealed class MarketWorkspaceContent : IDisposable
                     // Boards fed from the local snapshot and sector, concept, industry and region
                     // boards get no column settings.
                     var supportColumnSettings = !spec.UseLocalQuoteSnapshot
-                        && spec.BoardType is not (board_type.block_sector
-                            or board_type.block_concept
-                            or board_type.block_industry
-                            or board_type.block_region);
+                        && spec.BoardType is not board_type.Industry_block_type;
                     var grid = CreateGrid(
                         board,
                         spec.SortField,
@@ -363,7 +360,7 @@ internal sealed class MarketWorkspaceContent : IDisposable
     /// <summary>
     /// Without a type, a board defaults to stock_SHSZ_SE.
     /// </summary>
-    private static BoardDefinition Board(string title, Block block, board_type type = board_type.stock_SHSZ_SE) => new(title, block, type);
+    private static BoardDefinition Board(string title, Block block, board_type type = board_type.hsag_type) => new(title, block, type);
 
     /// <summary>
     /// Board titles must be unique, because the grid is looked up by the first matching title. Both
@@ -477,7 +474,7 @@ internal sealed class MarketWorkspaceContent : IDisposable
             selection.AutoSelectedFirstSecurity = false;
             EventHandler handler = (_, e) =>
             {
-                if (e is SelectedSecuritiesArgs args && args.SelectionSource == SecuritySelectionSource.UserClick)
+                if (e is SelectedSecuritiesArgs args && args.SelectionSource == SecuritySelectionSource.UserInteraction)
                 {
                     // An empty selection maps to BadSecurity, which SetSecurity rejects, so
                     // clearing the grid selection keeps the previous security.
@@ -588,8 +585,8 @@ internal sealed class MarketWorkspaceContent : IDisposable
                 "债券" => CreateBoardPage(
                     new[]
                     {
-                        Board("小公募", Blocks.xiaogongmu_bonds, board_type.bonds),
-                        Board("可转债", Blocks.convertible_bonds, board_type.bonds)
+                        Board("小公募", Blocks.xiaogongmu_bonds, board_type.bonds_type),
+                        Board("可转债", Blocks.convertible_bonds, board_type.bonds_type)
                     },
                     showNavigationBottomDivider: false),
                 "外汇" => CreateTraditionalMarketPage("外汇", "market-extension-forex"),

@@ -119,7 +119,7 @@ namespace GalvaRia.Product.Pages
         {
             FxOverflowTabBar tabs = new FxOverflowTabBar
             {
-                Variant = FxOverflowTabBarVariant.Tertiary,
+                Variant = FxOverflowTabBarVariant.ModuleTertiaryNavigation,
                 ItemsSource = MarketWorkspaceModel.Tabs,
                 DisplayMemberPath = nameof(MarketWorkspaceTab.NavigationTitle),
                 SelectedItem = MarketWorkspaceModel.FindTab(_selectedTabId),
@@ -149,7 +149,7 @@ namespace GalvaRia.Product.Pages
             MarketNavigationTabs.ConfigureTypography(
                 tabs,
                 "avalonia.navigation.modulePrimaryTabBar",
-                FontKeys.DialogBody,
+                FontKeys.Normal,
                 LineHeightKeys.Height20,
                 null,
                 28d,
@@ -180,7 +180,7 @@ namespace GalvaRia.Product.Pages
                 // so it closes the old popup and not the new one.
                 SelectTab(item.Id);
                 Control anchor = tabs.SelectedItemAnchor ?? tabs;
-                FxContextMenuSurface menuSurface = new FxContextMenuSurface(FxContextMenuVariant.Tertiary);
+                FxContextMenuSurface menuSurface = new FxContextMenuSurface(FxContextMenuVariant.Default);
                 StackPanel items = menuSurface.ItemsPanel;
                 FxPopup menu = new FxPopup
                 {
@@ -203,7 +203,7 @@ namespace GalvaRia.Product.Pages
 
                 void addItem(string title, bool isSelected, Action navigate)
                 {
-                    FxContextMenuItem entry = new FxContextMenuItem(FxContextMenuVariant.Tertiary)
+                    FxContextMenuItem entry = new FxContextMenuItem(FxContextMenuVariant.Default)
                     {
                         Text = title,
                         IsSelected = isSelected,
@@ -263,7 +263,7 @@ namespace GalvaRia.Product.Pages
                 menu.IsOpen = true;
             };
 
-            FxContextMenu contextMenu = new FxContextMenu { Variant = FxContextMenuVariant.Tertiary };
+            FxContextMenu contextMenu = new FxContextMenu { Variant = FxContextMenuVariant.Default };
             FxMenuItem reset = new FxMenuItem { Header = "恢复默认布局" };
             reset.Click += delegate { ResetDetailLayoutRequested?.Invoke(this, EventArgs.Empty); };
             contextMenu.Items.Add(reset);
@@ -294,7 +294,7 @@ namespace GalvaRia.Product.Pages
                     return null;
                 }
                 FxTextBlock text = new FxTextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center };
-                TextBlockExtension.SetFontSizeKey(text, FontKeys.DialogBody);
+                TextBlockExtension.SetFontSizeKey(text, FontKeys.Normal);
                 text.AttachedToVisualTree += delegate
                 {
                     Border? host = text.GetVisualAncestors().OfType<Border>().FirstOrDefault();

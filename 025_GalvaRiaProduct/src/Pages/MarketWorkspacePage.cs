@@ -26,7 +26,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
     public event EventHandler? DetailWorkspaceChanged;
 
     /// <summary>当前行情页签是否选择了股票详情工作区。</summary>
-    public bool IsDetailSelected => _frame.SelectedTabId == MarketWorkspaceContent.DetailTabId;
+    public bool IsDetailSelected => _frame.SelectedTabId == MarketWorkspaceModel.StockTabId;
 
     /// <summary>股票详情页内部承载的 DIY 工作空间；不改变行情区页签结构。</summary>
     public GalvaRia.Workspace.DiyPage.DiyPage DetailWorkspace => _content.DetailWorkspace;
@@ -86,7 +86,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
             return false;
         bool selected = _content.SelectDetail(request);
         if (selected)
-            _frame.SelectTab(MarketWorkspaceContent.DetailTabId, focus: true);
+            _frame.SelectTab(MarketWorkspaceModel.StockTabId, focus: true);
         return selected;
     }
 
@@ -103,7 +103,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
         // A DIY-context selection is refused when the security's detail profile differs from the
         // active one. Selections from other sources, or made while no profile is active, pass
         // through.
-        if (request.SelectionSource is SecuritySelectionSource.DiyContext && _content.DetailPage?.ActiveProfile is { } profile
+        if (request.SelectionSource is SecuritySelectionSource.PanelLinkageSync && _content.DetailPage?.ActiveProfile is { } profile
             && StockDetailProfile.For(request.Security) != profile)
             return false;
         return _content.SetSecurity(request.Security);
@@ -137,7 +137,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
         var tab = MarketWorkspaceModel.FindTab(_frame.SelectedTabId);
         // The detail tab and an unknown tab report no path. An unknown tab also reports an empty
         // primary title.
-        string[] path = tab is null || tab.Id == MarketWorkspaceContent.DetailTabId
+        string[] path = tab is null || tab.Id == MarketWorkspaceModel.StockTabId
             ? []
             : _content.GetNavigationPath(tab.Id).ToArray();
         // Joins with the same " > " separator that TryNavigateToTab splits on, so the returned
@@ -170,7 +170,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
     /// <summary>Tab/F10 是市场工作区业务快捷键；这里只处理 F10，Tab 继续保留给输入栏和菜单投影。</summary>
     private void OnDetailKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Handled || e.Key != Key.F10 || _frame.SelectedTabId != MarketWorkspaceContent.DetailTabId) return;
+        if (e.Handled || e.Key != Key.F10 || _frame.SelectedTabId != MarketWorkspaceModel.StockTabId) return;
         _content.ShowDetailF10();
         e.Handled = true;
     }
@@ -189,7 +189,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
     {
         // Leaving the detail tab stops its source updates. Returning to it re-activates the detail
         // selection.
-        if (tab.Id == MarketWorkspaceContent.DetailTabId)
+        if (tab.Id == MarketWorkspaceModel.StockTabId)
             _content.ActivateDetailSelection();
         else
             DetailPage?.CancelSourceUpdate();

@@ -123,7 +123,7 @@ internal static class OptionFilterDrawerVisuals
 
     internal static global::GalvaRia.UI.FxButton CreateFooterResetButton()
     {
-        return CreateFooterButton("恢复默认", global::GalvaRia.UI.GalvaRiaButtonVariant.Link, alignLeading: true);
+        return CreateFooterButton("恢复默认", global::GalvaRia.UI.GalvaRiaButtonVariant.TextPrimary, alignLeading: true);
     }
 
     internal static global::GalvaRia.UI.FxButton CreateFooterCancelButton()
@@ -173,7 +173,7 @@ internal static class OptionFilterDrawerVisuals
 
         // Only the reset button takes this branch. Zero padding and zero MinWidth let its text sit
         // flush with the footer's leading edge. Any minWidth passed in is ignored here.
-        if (alignLeading && variant == global::GalvaRia.UI.GalvaRiaButtonVariant.Link)
+        if (alignLeading && variant == global::GalvaRia.UI.GalvaRiaButtonVariant.TextPrimary)
         {
             button.SetPaddingMetrics(ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingNone);
             button.MinWidth = 0;
@@ -216,7 +216,7 @@ internal static class OptionFilterDrawerVisuals
                 button.Bind(FxButton.NormalForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.TextPrimary"));
                 button.Bind(FxButton.HoverForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.TextPrimary"));
                 break;
-            case GalvaRiaButtonVariant.Link:
+            case GalvaRiaButtonVariant.TextPrimary:
                 button.Bind(FxButton.NormalForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.TextSecondary"));
                 button.Bind(FxButton.HoverForegroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.TextHover"));
                 break;

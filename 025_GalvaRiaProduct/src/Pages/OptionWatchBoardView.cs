@@ -200,7 +200,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         var config = new SecurityGridConfigModel
         {
             ReqBlock = Blocks.OptionWatchAssist,
-            BoardType = board_type.CommonOptionOrderDecision,
+            BoardType = board_type.option_watch_type,
             SortField = QuoteFields.TimeStamp,
             SortOrder = SortOrder.Descending,
             GridDisplayName = "期权异动",
@@ -208,11 +208,11 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
             IsSupportColumnSet = false,
             IsSupportSecurityRepeat = true,
             IsSupportGoToQuotationPage = true,
-            CurrentPaintGridType = PaintGridType.OptionWatchAssist,
+            CurrentPaintGridType = PaintGridType.SecurityPaintGridOptionWatch,
             CustomMenuList =
             [
-                PaintGridMenuType.WatchListOption,
-                PaintGridMenuType.DeepAnalysis
+                PaintGridMenuType.JoinFavourite,
+                PaintGridMenuType.GoToQuotationPage
             ]
         };
 
@@ -328,10 +328,10 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     private Control BuildContractRow(CodeModel cm)
     {
         var name = new FxTextBlock { Text = string.IsNullOrEmpty(cm.Name) ? cm.DisplayCode : cm.Name, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-            .BindForegroundBrush("Brush.TextPrimary");
+            .WithForegroundKey("Brush.TextPrimary");
         var code = new FxTextBlock { Text = cm.DisplayCode, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-            .SetMarginMetrics(ComponentMetricKeys.MarginMd, ComponentMetricKeys.MarginNone, ComponentMetricKeys.MarginNone, ComponentMetricKeys.MarginNone)
-            .BindForegroundBrush("Brush.TextSecondary");
+            .Chain(c => c.SetMarginMetrics(ComponentMetricKeys.MarginMd, ComponentMetricKeys.MarginNone, ComponentMetricKeys.MarginNone, ComponentMetricKeys.MarginNone))
+            .WithForegroundKey("Brush.TextSecondary");
         var panel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
         panel.Children.Add(name);
         panel.Children.Add(code);
@@ -466,8 +466,8 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     private Control BuildTableToolbar()
     {
         var bar = new Border()
-            .SetPaddingMetrics(ToolbarHorizontalInsetMetric, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingSm)
-            .BindBackgroundBrush("Brush.SurfaceSecondary");
+            .WithPaddingMetrics(ToolbarHorizontalInsetMetric, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingSm)
+            .WithBackgroundKey("Brush.SurfaceSecondary");
         var row = new StackPanel
         {
             Orientation = Avalonia.Layout.Orientation.Horizontal,
@@ -494,12 +494,12 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         _moneySegmentBar = CreateSegmentBar(new[]
         {
             new FilterTab<string>("全部", "all"),
-            new FilterTab<string>("实值", WatchAssistKey.ItmOption.ToString()),
-            new FilterTab<string>("虚值", WatchAssistKey.OtmOption.ToString())
+            new FilterTab<string>("实值", WatchAssistKey.InTheMoneyOption.ToString()),
+            new FilterTab<string>("虚值", WatchAssistKey.OutOfMoneyOption.ToString())
         }, tab =>
         {
             SetCheckedKeys(_moneyChecks, tab.Value == "all"
-                ? new[] { WatchAssistKey.ItmOption, WatchAssistKey.OtmOption }
+                ? new[] { WatchAssistKey.InTheMoneyOption, WatchAssistKey.OutOfMoneyOption }
                 : new[] { Enum.Parse<WatchAssistKey>(tab.Value) });
             ApplySegmentFilter();
         });
@@ -519,7 +519,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         InitializeHiddenCheckStore(DirectionItems, _directionChecks);
         InitializeHiddenCheckStore(MoneyItems, _moneyChecks);
         var content = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
-        var stack = new StackPanel().SetSpacingMetric(ComponentMetricKeys.GapLg);
+        var stack = new StackPanel().WithSpacingMetric(ComponentMetricKeys.GapLg);
         stack.Children.Add(BuildScopeCard());
         stack.Children.Add(BuildRangeCard());
 
@@ -541,7 +541,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
 
     private Control BuildScopeCard()
     {
-        var stack = new StackPanel().SetSpacingMetric(ComponentMetricKeys.GapMd);
+        var stack = new StackPanel().WithSpacingMetric(ComponentMetricKeys.GapMd);
 
         stack.Children.Add(BuildScopeModeRow());
 
@@ -561,7 +561,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         wrapper.Children.Add(CreateDrawerLabel("合约标的范围"));
 
         var modePanel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left }
-            .SetSpacingMetric(ComponentMetricKeys.GapMd);
+            .WithSpacingMetric(ComponentMetricKeys.GapMd);
         _rbExchange = CreateModeRadio("交易所分类", "ExchangeFilter");
         _rbContract = CreateModeRadio("指定标的", "ContractFilter");
         _rbFavor = CreateModeRadio("跟随自选合约", "FavorListFilter");
@@ -574,7 +574,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
 
     private Control BuildExchangeScopeContent()
     {
-        var stack = new StackPanel().SetSpacingMetric(ComponentMetricKeys.GapSm);
+        var stack = new StackPanel().WithSpacingMetric(ComponentMetricKeys.GapSm);
         stack.Children.Add(CreateDrawerLabel("选择交易所"));
         var grid = OptionFilterDrawerVisuals.CreateExchangeCheckBoxGrid(3);
         for (var index = 0; index < MarketItems.Count; index++)
@@ -594,11 +594,11 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         var labelPanel = new StackPanel();
         labelPanel.Children.Add(CreateDrawerLabel("选择指定标的"));
         labelPanel.Children.Add(new FxTextBlock { Text = "未指定时，默认不限标的" }
-            .SetFontSizeKey(FontKeys.Smallest)
-            .SetForegroundKey("Brush.TextSecondary"));
+            .WithFontSizeKey(FontKeys.Smallest)
+            .WithForegroundKey("Brush.TextSecondary"));
         grid.Children.Add(labelPanel);
 
-        _contractBox = new FxTextBox { Variant = FxTextBoxVariant.Flat, Width = 180, PlaceholderText = "请输入代码/名称/简拼", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        _contractBox = new FxTextBox { Variant = FxTextBoxVariant.Default, Width = 180, PlaceholderText = "请输入代码/名称/简拼", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center };
         _contractBox.TextChanged += OnContractTextChanged;
         Grid.SetColumn(_contractBox, 2);
         grid.Children.Add(_contractBox);
@@ -632,13 +632,13 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         return new FxTextBlock
         {
             Text = "按当前自选列表中的标的合约筛选期权异动"
-        }.SetFontSizeKey(FontKeys.Smaller)
-         .SetForegroundKey("Brush.TextSecondary");
+        }.WithFontSizeKey(FontKeys.Smaller)
+         .WithForegroundKey("Brush.TextSecondary");
     }
 
     private Control BuildRangeCard()
     {
-        var stack = new StackPanel().SetSpacingMetric(ComponentMetricKeys.GapMd);
+        var stack = new StackPanel().WithSpacingMetric(ComponentMetricKeys.GapMd);
         stack.Children.Add(BuildDrawerRangeRow("剩余天数", "天", out _minLeftDays, out _maxLeftDays));
         stack.Children.Add(BuildDrawerRangeRow("日成交量", "张", out _minTradeVolume, out _maxTradeVolume));
         stack.Children.Add(BuildDrawerRangeRow("日持仓量", "张", out _minPosition, out _maxPosition));
@@ -760,7 +760,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Quiet,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = IconKeys.CommonFunnel,
             IconSize = 16,
             Width = HeaderActionButtonSize,
@@ -793,7 +793,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Quiet,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = IconKeys.CommonSetting,
             IconSize = 16,
             Width = HeaderActionButtonSize,
@@ -831,7 +831,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     {
         var bar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.Secondary,
+            Variant = FxOverflowTabBarVariant.ModuleSecondaryNavigation,
             TypographyComponentKey = "avalonia.navigation.moduleSecondaryTabBar",
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
@@ -882,7 +882,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         var button = new FxToggleButton
         {
             Content = text,
-            Variant = FxToggleButtonVariant.Default,
+            Variant = FxToggleButtonVariant.Toggle,
             CornerRadius = new Avalonia.CornerRadius(2),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center
@@ -953,7 +953,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         // Every box starts unset, with an empty text rather than 0.
         var box = new FxNumericStepper
         {
-            Variant = FxNumericStepperVariant.Flat,
+            Variant = FxNumericStepperVariant.Compact,
             Width = DrawerRangeInputWidth,
             Height = DrawerRangeInputHeight,
             MinHeight = DrawerRangeInputHeight
@@ -1017,7 +1017,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     private static FxTextBlock CreateUnitLabel(string text)
     {
         return new FxTextBlock { Text = text, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-            .BindForegroundBrush("Brush.TextSecondary");
+            .WithForegroundKey("Brush.TextSecondary");
     }
 
     private static FxTextBlock CreateRangeUnitLabel(string text)
@@ -1067,7 +1067,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     private Border BuildNewDataBorder()
     {
         var inner = new FxTextBlock { Text = "有新的异动记录待查看", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-            .BindForegroundBrush("Brush.TextPrimary");
+            .WithForegroundKey("Brush.TextPrimary");
         Border border = new()
         {
             Child = inner,
@@ -1338,7 +1338,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         {
             SyncAbnormalToggleButtonsFromChecks();
             SetSelectedIndex(_directionSegmentBar!, ResolvePairSelectionIndex(_directionChecks, WatchAssistKey.CallOption, WatchAssistKey.PutOption));
-            SetSelectedIndex(_moneySegmentBar!, ResolvePairSelectionIndex(_moneyChecks, WatchAssistKey.ItmOption, WatchAssistKey.OtmOption));
+            SetSelectedIndex(_moneySegmentBar!, ResolvePairSelectionIndex(_moneyChecks, WatchAssistKey.InTheMoneyOption, WatchAssistKey.OutOfMoneyOption));
         }
         finally
         {
@@ -1503,12 +1503,12 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     /// </summary>
     private static bool MarketMatchesKey(Market filterMarket, WatchAssistKey key) => key switch
     {
-        WatchAssistKey.CCFXOption => filterMarket.Equals(Markets.IndexOption),
-        WatchAssistKey.SHFXOption => filterMarket.Equals(Markets.SHOption),
-        WatchAssistKey.DLFXOption => filterMarket.Equals(Markets.DLOption) || filterMarket.Equals(Markets.DLSOption),
-        WatchAssistKey.ZZFXOption => filterMarket.Equals(Markets.ZZOption) || filterMarket.Equals(Markets.ZZSOption),
-        WatchAssistKey.GFZZOption => filterMarket.Equals(ShangNengYuanOptionMarket),
-        WatchAssistKey.GZFXOption => filterMarket.Equals(Markets.GZOption),
+        WatchAssistKey.CFFE => filterMarket.Equals(Markets.IndexOption),
+        WatchAssistKey.SHFE => filterMarket.Equals(Markets.SHOption),
+        WatchAssistKey.DCEX => filterMarket.Equals(Markets.DLOption) || filterMarket.Equals(Markets.DLSOption),
+        WatchAssistKey.ZCEX => filterMarket.Equals(Markets.ZZOption) || filterMarket.Equals(Markets.ZZSOption),
+        WatchAssistKey.UCFS => filterMarket.Equals(ShangNengYuanOptionMarket),
+        WatchAssistKey.GZFE => filterMarket.Equals(Markets.GZOption),
         _ => false
     };
 
@@ -1521,7 +1521,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         var passKind = applied.Directions.Contains(model.OptionKindType);
         // When both ITM and OTM are selected, every money type passes, including one that is
         // neither. Direction has no such shortcut: the option kind must be in the selected set.
-        var passMoney = (applied.Money.Contains(WatchAssistKey.ItmOption) && applied.Money.Contains(WatchAssistKey.OtmOption))
+        var passMoney = (applied.Money.Contains(WatchAssistKey.InTheMoneyOption) && applied.Money.Contains(WatchAssistKey.OutOfMoneyOption))
                         || applied.Money.Contains(model.OptionMoneyType);
         return passKind && passMoney;
     }
@@ -1563,15 +1563,15 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
         HashSet<WatchAssistKey> Directions,
         HashSet<WatchAssistKey> Money);
     private static readonly IReadOnlyList<(string Label, WatchAssistKey Key)> MarketItems =
-    [("上期所", WatchAssistKey.SHFXOption), ("郑商所", WatchAssistKey.ZZFXOption), ("大商所", WatchAssistKey.DLFXOption),
-     ("上能源", WatchAssistKey.GFZZOption), ("广期所", WatchAssistKey.GZFXOption), ("中金所", WatchAssistKey.CCFXOption)];
+    [("上期所", WatchAssistKey.SHFE), ("郑商所", WatchAssistKey.ZCEX), ("大商所", WatchAssistKey.DCEX),
+     ("上能源", WatchAssistKey.UCFS), ("广期所", WatchAssistKey.GZFE), ("中金所", WatchAssistKey.CFFE)];
     private static readonly IReadOnlyList<(string Label, WatchAssistKey Key)> AbnormalItems =
-    [("大单买入", WatchAssistKey.BuyOption), ("大单卖出", WatchAssistKey.SellOption),
-     ("猛烈打压", WatchAssistKey.HardFallOption), ("急速拉升", WatchAssistKey.HardRiseOption)];
+    [("大单买入", WatchAssistKey.BigBuy), ("大单卖出", WatchAssistKey.BigSell),
+     ("猛烈打压", WatchAssistKey.FastFall), ("急速拉升", WatchAssistKey.FastRise)];
     private static readonly IReadOnlyList<(string Label, WatchAssistKey Key)> DirectionItems =
     [("认购期权", WatchAssistKey.CallOption), ("认沽期权", WatchAssistKey.PutOption)];
     private static readonly IReadOnlyList<(string Label, WatchAssistKey Key)> MoneyItems =
-    [("实值期权", WatchAssistKey.ItmOption), ("虚值期权", WatchAssistKey.OtmOption)];
+    [("实值期权", WatchAssistKey.InTheMoneyOption), ("虚值期权", WatchAssistKey.OutOfMoneyOption)];
     /// <summary>
     /// Case-insensitive, because the variety code comes straight from the code list.
     /// </summary>

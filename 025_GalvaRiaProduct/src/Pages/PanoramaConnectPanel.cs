@@ -30,7 +30,7 @@ internal sealed class PanoramaConnectPanel : UserControl, IDisposable
         // A missing service throws, so the failure callback shows the retry message instead of an
         // empty panel.
         var service = ServiceLocator.TryGetService<IStockConnectFundService>() ?? throw new InvalidOperationException("资金服务未连接");
-        var south = _direction.Selected == "南向"; var snapshot = await service.GetSnapshotAsync(south ? StockConnectDirection.Southbound : StockConnectDirection.Northbound, token);
+        var south = _direction.Selected == "南向"; var snapshot = await service.GetSnapshotAsync(south ? StockConnectDirection.South : StockConnectDirection.North, token);
         // Checked after the await so a cancelled load never writes its results into the panel.
         if (token.IsCancellationRequested) return;
         _section.Meta.Text = snapshot.StatusTime?.ToString("MM-dd") ?? "--";
@@ -59,7 +59,7 @@ internal sealed class PanoramaConnectPanel : UserControl, IDisposable
         }
         var note = PanoramaUi.Text(south ? "额度余额：人民币；净买入与成交额：港币。各项按披露时间展示。" : "金额单位：人民币。北向已不公布盘中净买入，额度充足以服务端披露为准。", FontKeys.Micro, "Brush.TextTertiary");
         note.TextWrapping = Avalonia.Media.TextWrapping.Wrap; note.Margin = new Avalonia.Thickness(0, 6, 0, 8); Grid.SetRow(note, 2); grid.Children.Add(note);
-        var total = snapshot.Quotes.FirstOrDefault(item => item.Channel == StockConnectChannel.Total);
+        var total = snapshot.Quotes.FirstOrDefault(item => item.Channel == StockConnectChannel.StockConnect);
         // Turnover follows the same rule as the balance: it is shown only when its date matches
         // the status date.
         var stats = new FxGrid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 }; var isCurrent = snapshot.TurnoverTime.HasValue && snapshot.StatusTime.HasValue && snapshot.TurnoverTime.Value.Date == snapshot.StatusTime.Value.Date; var turnover = isCurrent ? total?.Turnover : null;
@@ -83,7 +83,7 @@ internal sealed class PanoramaConnectPanel : UserControl, IDisposable
     /// A null amount shows "--". Other amounts use the transaction-amount formatting of
     /// FieldTextConverter.
     /// </summary>
-    private static string Money(decimal? amount) => amount is { } m ? FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, (double)m, FieldValueFormat.PriceText)! : "--";
+    private static string Money(decimal? amount) => amount is { } m ? FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, (double)m, FieldValueFormat.number, null)! : "--";
     internal void Stop() => _request.Cancel();
     public void Dispose() => _request.Dispose();
 }

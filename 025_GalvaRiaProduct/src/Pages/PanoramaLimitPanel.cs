@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+
 using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -125,7 +127,7 @@ internal sealed class PanoramaLimitPanel : UserControl, System.IDisposable
                     FxButton cell = PanoramaUi.Button(stock.Name, () => _open(stock.Security, "连板梯队", securities));
                     cell.Padding = new Avalonia.Thickness(9, 0);
                     cell.Bind(FxButton.NormalBackgroundProperty, new DynamicResourceExtension("Brush.SurfaceQuaternaryTrans"));
-                    cell.SetCornerRadiusMetric(ComponentMetricKeys.RadiusSm);
+                    cell.BindThemeTokens(() => cell.CornerRadius = new Avalonia.CornerRadius(ComponentMetricKeys.RadiusSm.EvaluateMetricExpression()));
                     cell.HorizontalAlignment = HorizontalAlignment.Left;
                     cells.Children.Add(cell);
                 }

@@ -85,7 +85,8 @@ internal static class PanoramaMarketSource
         {
             var data = (await quote.RequestTrendV2(security, "0",
                     [QuoteFields.latest, QuoteFields.date_time]).WaitAsync(token)
-                .ConfigureAwait(false)).data;
+                .ConfigureAwait(false));
+
             // Points are sorted by time; a point without a latest price is kept with a null value.
             return data.SelectMany(item => item.data).OrderBy(item => item.date_time)
                 .Select(item => new PanoramaPoint(item.date_time,
@@ -160,17 +161,17 @@ internal static class PanoramaMarketSource
         // 当日资金只比较同一快照；五日版按交易日回溯行业成员的历史资金。
         if (!fiveDays)
         {
-            var ranks = await Task.WhenAll(new[] { true, false }.Select(descending =>
+            var sides = await Task.WhenAll(new[] { true, false }.Select(descending =>
                 RanksAsync("行业", "zljlr", descending, date, 5, token)));
             // The descending request supplies the inflows and the ascending one the outflows;
             // re-sorting the outflows descending gives the same top-to-bottom order as the
             // five-day branch.
-            return ranks[0].Where(item => item.Value > 0)
-                .Concat(ranks[1].Where(item => item.Value < 0)
+            return sides[0].Where(item => item.Value > 0)
+                .Concat(sides[1].Where(item => item.Value < 0)
                     .OrderByDescending(item => item.Value)).ToArray();
         }
         using var document = JsonHelper.ParseDocument(await AStockPanoramaData.ReadAsync(
-            UrlType.dm_v2_hvdp_ranking, token, "industry_level_2", "zljlr", 5));
+            UrlType.BlockRotationRanksUrl, token, "industry_level_2", "zljlr", 5));
         var root = AStockPanoramaData.Success(document.RootElement).GetProperty("data")
             .GetProperty("data_list");
         var selected = root.EnumerateArray()
@@ -228,7 +229,7 @@ internal static class PanoramaMarketSource
         };
         // 数量参数带方向：降序为正、升序为负。
         using var document = JsonHelper.ParseDocument(await AStockPanoramaData.ReadAsync(
-            UrlType.dm_v2_hvdp_ranking, token, kind, field, descending ? count : -count));
+            UrlType.BlockRotationRanksUrl, token, kind, field, descending ? count : -count));
         var root = AStockPanoramaData.Success(document.RootElement).GetProperty("data")
             .GetProperty("data_list");
         // 只取指定交易日的板块行，保持响应中的顺序。

@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using GalvaRia.UI;
+using static GalvaRia.UI.Themes;
+
 
 namespace GalvaRia.Product.Pages;
 
@@ -211,7 +213,7 @@ internal sealed class PanoramaPlot : Control
     static int Minute(DateTime Time) => (int)Time.TimeOfDay.TotalMinutes > 690
         ? (int)Time.TimeOfDay.TotalMinutes - 660 : (int)Time.TimeOfDay.TotalMinutes - 570;
 
-    static IBrush Brush(string Key) => Key.FindResourceAs<IBrush>();
+    static IBrush Brush(string Key) => ResourceMap.FindResourceAs<IBrush>(Key);
 
     static FormattedText Text(string Value, string? Font = null) => new(Value,
         System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,

@@ -1,4 +1,6 @@
 using Avalonia;
+using Avalonia.Controls;
+
 using Avalonia.Layout;
 using GalvaRia.UI;
 namespace GalvaRia.Product.Pages;

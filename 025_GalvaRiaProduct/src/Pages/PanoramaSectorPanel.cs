@@ -225,7 +225,7 @@ internal sealed class PanoramaSectorPanel : UserControl, IDisposable
             Child = body, Padding = new Thickness(12, 10, 12, 6)
         };
         card.SetBackgroundKey("Brush.SurfaceQuaternaryTrans");
-        card.SetCornerRadiusMetric(ComponentMetricKeys.RadiusMd);
+        card.BindThemeTokens(() => card.CornerRadius = new Avalonia.CornerRadius(ComponentMetricKeys.RadiusMd.EvaluateMetricExpression()));
         return card;
     }
 
@@ -243,8 +243,10 @@ internal static class PanoramaUi
         button.Bind(FxButton.NormalBackgroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.Transparent"));
         button.Bind(FxButton.HoverBackgroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.Interactive.HoverSurface"));
         button.Bind(FxButton.PressedBackgroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.Interactive.PressedSurface"));
-        button.SetCornerRadiusMetric(ComponentMetricKeys.RadiusSm);
+        var surface = button;
+        surface.BindThemeTokens(() => surface.CornerRadius = new Avalonia.CornerRadius(ComponentMetricKeys.RadiusSm.EvaluateMetricExpression()));
         AutomationProperties.SetName(button, name);
+
         button.Click += (_, _) => action();
         // The content ignores hits so clicks reach the button beneath it. The button is added
         // first, so it draws behind the content and only supplies the hover and press background.
@@ -346,8 +348,8 @@ internal static class PanoramaUi
 
     internal static FxButton Icon(string key, string name, Action action)
     {
-        var button = new FxButton { Variant = GalvaRiaButtonVariant.Subtle, IconKey = key, IconSize = 16, Width = 20, MinWidth = 20, Height = 20, MinHeight = 20, Padding = new Thickness(0), BorderThickness = new Thickness(0) };
-        button.SetCornerRadiusMetric(ComponentMetricKeys.RadiusXs);
+        var button = new FxButton { Variant = GalvaRiaButtonVariant.Ghost, IconKey = key, IconSize = 16, Width = 20, MinWidth = 20, Height = 20, MinHeight = 20, Padding = new Thickness(0), BorderThickness = new Thickness(0) };
+        button.BindThemeTokens(() => button.CornerRadius = new Avalonia.CornerRadius(ComponentMetricKeys.RadiusXs.EvaluateMetricExpression()));
         AutomationProperties.SetName(button, name);
         ToolTip.SetTip(button, name);
         button.Click += (_, _) => action();

@@ -22,14 +22,14 @@ internal static class QuoteHeaderFieldCatalog
     /// colour.
     /// </summary>
     private static readonly QuoteHeaderField PreviousClose = Field(
-        "previous-close", "昨收", QuoteFields.prev_close, FieldValueFormat.Price);
+        "previous-close", "昨收", QuoteFields.prev_close, FieldValueFormat.market_precise);
     private static readonly QuoteHeaderField UpperLimit = Price("upper-limit", "涨停", QuoteFields.upperlim);
     private static readonly QuoteHeaderField LowerLimit = Price("lower-limit", "跌停", QuoteFields.lowerlim);
     private static readonly QuoteHeaderField VolumeRatio = Field(
         "volume-ratio", "量比", QuoteFields.volume_ratio);
     private static readonly QuoteHeaderField Amplitude = Percent("amplitude", "振幅", QuoteFields.amplitude);
     private static readonly QuoteHeaderField Amount = Field(
-        "amount", "成交额", QuoteFields.transaction_amount, FieldValueFormat.AmountWithUnit);
+        "amount", "成交额", QuoteFields.transaction_amount, FieldValueFormat.number);
     private static readonly QuoteHeaderField Average = Price("average", "均价", QuoteFields.average_price);
     private static readonly QuoteHeaderField Turnover = Percent("turnover", "换手", QuoteFields.turnover_rate);
     private static readonly QuoteHeaderField Rise = Percent(
@@ -40,28 +40,28 @@ internal static class QuoteHeaderFieldCatalog
     /// </summary>
     private static readonly QuoteHeaderField StockVolume = Volume("volume", "成交量", QuoteFields.transaction_volume);
     private static readonly QuoteHeaderField Outer = Volume(
-        "outer-volume", "外盘", QuoteFields.out_volume) with { Color = FieldValueColor.Success };
+        "outer-volume", "外盘", QuoteFields.out_volume) with { Color = FieldValueColor.rise };
     private static readonly QuoteHeaderField Inner = Volume(
-        "inner-volume", "内盘", QuoteFields.new_in_volume) with { Color = FieldValueColor.Danger };
+        "inner-volume", "内盘", QuoteFields.new_in_volume) with { Color = FieldValueColor.fall };
     private static readonly QuoteHeaderField PeStatic = Field(
-        "pe-static", "市盈(静)", QuoteFields.static_price_earnings, FieldValueFormat.Ratio);
+        "pe-static", "市盈(静)", QuoteFields.static_price_earnings, FieldValueFormat.earning_ratio);
     private static readonly QuoteHeaderField PeTtm = Field(
-        "pe-ttm", "市盈(TTM)", QuoteFields.price_earnings_ttm, FieldValueFormat.Ratio);
-    private static readonly QuoteHeaderField Pb = Field("pb", "市净率", QuoteFields.price_to_book_ratio, FieldValueFormat.Ratio);
+        "pe-ttm", "市盈(TTM)", QuoteFields.price_earnings_ttm, FieldValueFormat.earning_ratio);
+    private static readonly QuoteHeaderField Pb = Field("pb", "市净率", QuoteFields.price_to_book_ratio, FieldValueFormat.earning_ratio);
     private static readonly QuoteHeaderField TotalValue = Field(
-        "total-value", "总市值", QuoteFields.market_capitalization, FieldValueFormat.AmountWithUnit);
+        "total-value", "总市值", QuoteFields.market_capitalization, FieldValueFormat.number);
     private static readonly QuoteHeaderField CirculationValue = Field(
-        "circulation-value", "流通值", ById(3475914U), FieldValueFormat.AmountWithUnit);
+        "circulation-value", "流通值", ById(3475914U), FieldValueFormat.number);
     private static readonly QuoteHeaderField TotalShares = Field("total-shares", "总股本", ById(402U));
     private static readonly QuoteHeaderField FloatShares = Field(
         "float-shares", "流通股", QuoteFields.outstanding_shares);
     private static readonly QuoteHeaderField NetAssets = Field(
-        "net-assets", "每股净资产", QuoteFields.net_assets_per_share, FieldValueFormat.Decimal3);
+        "net-assets", "每股净资产", QuoteFields.net_assets_per_share, FieldValueFormat.precise_3);
     private static readonly QuoteHeaderField Profit = Field(
-        "profit", "净利润", QuoteFields.JLR, FieldValueFormat.AmountWithUnit);
+        "profit", "净利润", QuoteFields.JLR, FieldValueFormat.number);
     private static readonly QuoteHeaderField RiseAmount = Field(
-        "rise-amount", "涨跌", QuoteFields.rise_amount, FieldValueFormat.Price,
-        FieldValueColor.Rise);
+        "rise-amount", "涨跌", QuoteFields.rise_amount, FieldValueFormat.market_precise,
+        FieldValueColor.rise_fall_by_zero);
     private static readonly QuoteHeaderField Margin = Account("margin", "保证金", QuoteHeaderFieldSource.Margin);
     /// <summary>
     /// These two are shared by several derived auction entries in the A-share optional list and are
@@ -81,7 +81,7 @@ internal static class QuoteHeaderFieldCatalog
         Field = QuoteFields.index_futures_average
     };
     private static readonly QuoteHeaderField PositionChange = Volume(
-        "position-change", "日增仓", QuoteFields.position_increase_daily) with { Color = FieldValueColor.Rise };
+        "position-change", "日增仓", QuoteFields.position_increase_daily) with { Color = FieldValueColor.rise_fall_by_zero };
     private static readonly QuoteHeaderField PreviousPosition = Volume(
         "previous-position", "昨持仓", QuoteFields.pre_posistion);
     private static readonly QuoteHeaderField Position = Volume("position", "持仓", QuoteFields.position);
@@ -94,7 +94,7 @@ internal static class QuoteHeaderFieldCatalog
             Price("previous-settlement", "昨结", QuoteFields.pre_settlement),
             Price("settlement", "今结", QuoteFields.settlement_price), PositionChange, PreviousPosition,
             Position, Amplitude, Field("last-volume", "现手", QuoteFields.latest_transaction_volume_shou,
-                FieldValueFormat.Integer),
+                FieldValueFormat.number),
             Volume("volume", "成交量", QuoteFields.TransactionVolume), Amount, Outer, Inner
         ],
         [
@@ -112,19 +112,19 @@ internal static class QuoteHeaderFieldCatalog
         "options",
         "期权",
         [.. Futures.Default[..9], Option("iv", "隐含波动率", QuoteFields.implied_volatility,
-            FieldValueFormat.Percent2), .. Futures.Default[9..],
-            Field("expiry", "到期日", QuoteFields.option_expire_day, FieldValueFormat.Text,
-                FieldValueColor.Neutral)],
+            FieldValueFormat.percentage), .. Futures.Default[9..],
+            Field("expiry", "到期日", QuoteFields.option_expire_day, FieldValueFormat.text,
+                FieldValueColor.plain)],
         [
             PreviousClose, Speed, PositionRate,
             Price("intrinsic", "内在价值", QuoteFields.inner_value), Price("time-value", "时间价值", QuoteFields.time_value),
-            Option("theory-price", "理论价格", QuoteFields.theory_price, FieldValueFormat.Price),
-            Option("rho", "Rho", QuoteFields.rho, FieldValueFormat.Decimal4),
-            Option("delta", "Delta", QuoteFields.delta, FieldValueFormat.Decimal4),
-            Option("gamma", "Gamma", QuoteFields.gamma, FieldValueFormat.Decimal4),
-            Option("vega", "Vega", QuoteFields.vega, FieldValueFormat.Decimal4),
-            Option("theta", "Theta", QuoteFields.theta, FieldValueFormat.Decimal4),
-            Option("hv", "历史波动率", QuoteFields.history_volatility, FieldValueFormat.Percent2),
+            Option("theory-price", "理论价格", QuoteFields.theory_price, FieldValueFormat.market_precise),
+            Option("rho", "Rho", QuoteFields.rho, FieldValueFormat.precise_4),
+            Option("delta", "Delta", QuoteFields.delta, FieldValueFormat.precise_4),
+            Option("gamma", "Gamma", QuoteFields.gamma, FieldValueFormat.precise_4),
+            Option("vega", "Vega", QuoteFields.vega, FieldValueFormat.precise_4),
+            Option("theta", "Theta", QuoteFields.theta, FieldValueFormat.precise_4),
+            Option("hv", "历史波动率", QuoteFields.history_volatility, FieldValueFormat.percentage),
             Field("option-leverage", "杠杆比率", QuoteFields.lever_ratio),
             Option("effective-leverage", "真实杠杆率", QuoteFields.real_lever_ratio),
             Percent("premium-rate", "溢价率", QuoteFields.maturity_premia),
@@ -147,32 +147,32 @@ internal static class QuoteHeaderFieldCatalog
             Latest, Rise, Percent("rise-5d", "5日涨幅", ById(3250U), true),
             Percent("rise-10d", "10日涨幅", ById(3251U), true),
             Percent("rise-20d", "20日涨幅", ById(3252U), true),
-            Field("net-inflow", "主力净额", QuoteFields.DDE_MONEY, FieldValueFormat.SignedAmountWithUnit,
-                FieldValueColor.Rise),
-            Field("net-main-volume", "主力净量", ById(592888U), FieldValueFormat.Decimal3, FieldValueColor.Rise),
+            Field("net-inflow", "主力净额", QuoteFields.DDE_MONEY, FieldValueFormat.plus_unit_int,
+                FieldValueColor.rise_fall_by_zero),
+            Field("net-main-volume", "主力净量", ById(592888U), FieldValueFormat.precise_3, FieldValueColor.rise_fall_by_zero),
             Percent("auction-rise", "竞涨幅", ById(68762U), true),
             new QuoteHeaderField("auction-turnover", "竞换手", EarlyAuctionVolume,
-                FieldValueFormat.Percent2, FieldValueColor.Neutral,
+                FieldValueFormat.percentage, FieldValueColor.plain,
                 QuoteHeaderFieldSource.Derived,
                 false, null, null, QuoteFields.outstanding_shares),
-            Field("early-auction-value", "早竞额", EarlyAuctionAmount, FieldValueFormat.AmountWithUnit),
+            Field("early-auction-value", "早竞额", EarlyAuctionAmount, FieldValueFormat.number),
             Volume("early-auction-volume", "早竞量", EarlyAuctionVolume),
             new QuoteHeaderField("auction-price-ratio", "今昨竞价比", EarlyAuctionAmount,
-                FieldValueFormat.Decimal3, FieldValueColor.Neutral,
+                FieldValueFormat.precise_3, FieldValueColor.plain,
                 QuoteHeaderFieldSource.Derived),
             new QuoteHeaderField("auction-volume-ratio", "竞昨比", EarlyAuctionVolume,
-                FieldValueFormat.Percent2, FieldValueColor.Neutral,
+                FieldValueFormat.percentage, FieldValueColor.plain,
                 QuoteHeaderFieldSource.Derived),
             Pb with { Label = "市净(MRQ)" },
-            Field("pe-dynamic", "市盈(动)", QuoteFields.price_to_earning_ratio_new, FieldValueFormat.Ratio),
+            Field("pe-dynamic", "市盈(动)", QuoteFields.price_to_earning_ratio_new, FieldValueFormat.earning_ratio),
             NetAssets, Supplement("industry", "所属行业"),
-            new QuoteHeaderField("dividend-yield", "股息率", null, FieldValueFormat.Percent2,
-                FieldValueColor.Neutral, QuoteHeaderFieldSource.Derived,
+            new QuoteHeaderField("dividend-yield", "股息率", null, FieldValueFormat.percentage,
+                FieldValueColor.plain, QuoteHeaderFieldSource.Derived,
                 false, null, null, QuoteFields.latest),
-            new QuoteHeaderField("free-float-value", "自由流通值", ById(380U), FieldValueFormat.AmountWithUnit,
-                FieldValueColor.Neutral, QuoteHeaderFieldSource.FreeFloatValue),
+            new QuoteHeaderField("free-float-value", "自由流通值", ById(380U), FieldValueFormat.number,
+                FieldValueColor.plain, QuoteHeaderFieldSource.FreeFloatValue),
             Field("free-float-shares", "自由流通股", ById(380U)), Field("after-amount", "盘后额", QuoteFields.AfterMoney,
-                FieldValueFormat.AmountWithUnit), Volume("after-volume", "盘后量", QuoteFields.AfterVolume),
+                FieldValueFormat.number), Volume("after-volume", "盘后量", QuoteFields.AfterVolume),
             Supplement("concepts", "概念")
         ]);
 
@@ -189,17 +189,17 @@ internal static class QuoteHeaderFieldCatalog
     public static readonly QuoteHeaderPresentation HongKong = new(
         [
             Latest, Average, RiseAmount, Open, Rise, High, Amplitude, Low,
-            StockVolume with { Label = "总量", Format = FieldValueFormat.Decimal2 },
+            StockVolume with { Label = "总量", Format = FieldValueFormat.precise },
             VolumeRatio, Amount, Turnover, Outer, Inner,
-            Full(Field("currency", "交易单位", ById(94U), FieldValueFormat.Text)),
-            Full(Field("spread", "买卖价差", ById(191U), FieldValueFormat.Price)),
-            Full(Field("lot-size", "每手股数", ById(93U), FieldValueFormat.Decimal2)),
+            Full(Field("currency", "交易单位", ById(94U), FieldValueFormat.text)),
+            Full(Field("spread", "买卖价差", ById(191U), FieldValueFormat.market_precise)),
+            Full(Field("lot-size", "每手股数", ById(93U), FieldValueFormat.precise)),
             Full(WeekHigh with { Label = "52周最高价", Field = ById(970U) }),
             Full(WeekLow with { Label = "52周最低价", Field = ById(971U) }),
             Full(Supplement("closing-auction", "参与收市竞价交易")),
             Full(Supplement("volatility-control", "参与市场波动调节机制")),
             Full(PeStatic), Full(PeTtm), Full(Pb), Full(Profit),
-            Full(Field("earnings-per-share", "每股收益", ById(1002U), FieldValueFormat.Decimal3)),
+            Full(Field("earnings-per-share", "每股收益", ById(1002U), FieldValueFormat.precise_3)),
             Full(NetAssets), Full(TotalValue), Full(CirculationValue with { Label = "流通市值" }),
             Full(TotalShares), Full(FloatShares with { Label = "流通股本" })
         ], 2, QuoteHeaderHongKongSupplement.LoadAsync);
@@ -212,20 +212,20 @@ internal static class QuoteHeaderFieldCatalog
     public static readonly QuoteHeaderPresentation UnitedStates = new(
         [
             Field("after-price", "盘后现价", QuoteFields.UsaAfterPrice,
-                FieldValueFormat.Price, FieldValueColor.Neutral),
+                FieldValueFormat.market_precise, FieldValueColor.plain),
             Percent("after-rise", "盘后涨幅", QuoteFields.UsaAfterRisePercentage, signed: true) with
             {
                 RequiredPrice = QuoteFields.UsaAfterPrice
             },
             new QuoteHeaderField("after-change", "盘后涨跌", QuoteFields.UsaAfterPrice,
-                FieldValueFormat.Price, FieldValueColor.Neutral,
+                FieldValueFormat.market_precise, FieldValueColor.plain,
                 QuoteHeaderFieldSource.UsaAfterRiseAmount, false, QuoteFields.latest),
             Supplement("us-time", "美东时间") with { RequiredPrice = QuoteFields.UsaAfterPrice }, Price("ask-price", "卖价", QuoteFields.ask_price_1),
-            Field("ask-volume", "卖量", QuoteFields.ask_count_1, FieldValueFormat.Decimal2, FieldValueColor.Danger),
+            Field("ask-volume", "卖量", QuoteFields.ask_count_1, FieldValueFormat.precise, FieldValueColor.fall),
             Price("bid-price", "买价", QuoteFields.bid_price_1),
-            Field("bid-volume", "买量", QuoteFields.bid_count_1, FieldValueFormat.Decimal2, FieldValueColor.Success),
+            Field("bid-volume", "买量", QuoteFields.bid_count_1, FieldValueFormat.precise, FieldValueColor.rise),
             Open, TotalValue, PreviousClose, Profit, High, Turnover, Low, Pb,
-            StockVolume with { Label = "总量", Format = FieldValueFormat.Decimal2 },
+            StockVolume with { Label = "总量", Format = FieldValueFormat.precise },
             PeTtm, Full(WeekHigh), Full(WeekLow)
         ], 2, QuoteHeaderUsSupplement.LoadAsync);
 
@@ -238,7 +238,7 @@ internal static class QuoteHeaderFieldCatalog
     private static readonly QuoteHeaderPresentation CommodityIndex = new([
         Open with { Label = "今开" }, PreviousClose, High, Low, Amplitude, VolumeRatio,
         FuturesAverage, PositionChange, PreviousPosition, Position, StockVolume,
-        Amount with { Format = FieldValueFormat.Decimal2 }]);
+        Amount with { Format = FieldValueFormat.precise }]);
     private static readonly QuoteHeaderPresentation Forex = new([Open, PreviousClose, High, Low, Amplitude]);
     /// <summary>股票行推导字段的市场后备默认。</summary>
     public static Category? ResolveCategory(Security? security)
@@ -283,42 +283,42 @@ internal static class QuoteHeaderFieldCatalog
     /// narrow these.
     /// </summary>
     private static QuoteHeaderField Field(
-        string key, string label, QuoteField field, FieldValueFormat format = FieldValueFormat.Decimal2,
-        FieldValueColor color = FieldValueColor.Neutral) =>
+        string key, string label, QuoteField field, FieldValueFormat format = FieldValueFormat.precise,
+        FieldValueColor color = FieldValueColor.plain) =>
         new(key, label, field, format, color);
     private static QuoteHeaderField Price(string key, string label, QuoteField field) =>
-        Field(key, label, field, FieldValueFormat.Price, FieldValueColor.Price);
+        Field(key, label, field, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose);
     private static QuoteHeaderField Volume(string key, string label, QuoteField field) =>
-        Field(key, label, field, FieldValueFormat.VolumeWithUnit, FieldValueColor.Neutral);
+        Field(key, label, field, FieldValueFormat.market_volume, FieldValueColor.plain);
     /// <summary>
     /// A signed percentage gets the change format and the rise colour together, while an unsigned
     /// one stays neutral. Some callers pass the flag positionally.
     /// </summary>
     private static QuoteHeaderField Percent(string key, string label, QuoteField field, bool signed = false) =>
         Field(key, label, field,
-            signed ? FieldValueFormat.PercentChangeAmount : FieldValueFormat.PercentAmount,
-            signed ? FieldValueColor.Rise : FieldValueColor.Neutral);
+            signed ? FieldValueFormat.percentage : FieldValueFormat.percentage_no_plus,
+            signed ? FieldValueColor.rise_fall_by_zero : FieldValueColor.plain);
 
     /// <summary>
     /// This marks the entry with the ResolvedOption source and defaults to four decimals, as the
     /// Greeks use.
     /// </summary>
     private static QuoteHeaderField Option(
-        string key, string label, QuoteField field, FieldValueFormat format = FieldValueFormat.Decimal4) =>
-        new(key, label, field, format, FieldValueColor.Neutral,
+        string key, string label, QuoteField field, FieldValueFormat format = FieldValueFormat.precise_4) =>
+        new(key, label, field, format, FieldValueColor.plain,
             QuoteHeaderFieldSource.ResolvedOption);
     /// <summary>
     /// An account entry has no quote field, so the given source is what identifies its value.
     /// </summary>
     private static QuoteHeaderField Account(
         string key, string label, QuoteHeaderFieldSource source) =>
-        new(key, label, null, FieldValueFormat.Decimal2, FieldValueColor.Neutral, source);
+        new(key, label, null, FieldValueFormat.precise, FieldValueColor.plain, source);
     /// <summary>
     /// These are text entries with no quote field, marked TextSupplement. In the Hong Kong and US
     /// rows they sit next to a supplement loader.
     /// </summary>
     private static QuoteHeaderField Supplement(string key, string label) =>
-        new(key, label, null, FieldValueFormat.Text, FieldValueColor.Neutral,
+        new(key, label, null, FieldValueFormat.text, FieldValueColor.plain,
             QuoteHeaderFieldSource.TextSupplement);
     /// <summary>
     /// Returns a copy with FullRow set and leaves the argument unchanged.

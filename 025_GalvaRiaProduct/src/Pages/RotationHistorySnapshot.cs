@@ -12,16 +12,16 @@ internal sealed class RotationHistorySnapshot : IRealTimeReplyData
 	private sealed record Column(string Title,QuoteField Field,FieldValueFormat Format);
 	private static readonly Column[] Columns =
 	[
-		new("涨幅%",QuoteFields.rise_percentage,FieldValueFormat.Percentage2),
-		new("收盘价",QuoteFields.close,FieldValueFormat.Currency4),
-		new("换手%",QuoteFields.turnover_rate,FieldValueFormat.Percentage3),
-		new("换手%(实)",QuoteFields.real_turnover_rate,FieldValueFormat.Percentage3),
-		new("总金额",QuoteFields.transaction_amount,FieldValueFormat.Money),
-		new("流通市值",QuoteFields.LTSZ,FieldValueFormat.Money),
-		new("总市值",QuoteFields.market_capitalization,FieldValueFormat.Money),
-		new("5日涨幅%",QuoteFields.ZHANGDIFU_5D,FieldValueFormat.Percentage2),
-		new("10日涨幅%",QuoteFields.ZHANGDIFU_10D,FieldValueFormat.Percentage2),
-		new("20日涨幅%",QuoteFields.ZHANGDIFU_20D,FieldValueFormat.Percentage2),
+		new("涨幅%",QuoteFields.rise_percentage,FieldValueFormat.percentage),
+		new("收盘价",QuoteFields.close,FieldValueFormat.precise_4),
+		new("换手%",QuoteFields.turnover_rate,FieldValueFormat.percentage_no_plus),
+		new("换手%(实)",QuoteFields.real_turnover_rate,FieldValueFormat.percentage_no_plus),
+		new("总金额",QuoteFields.transaction_amount,FieldValueFormat.money),
+		new("流通市值",QuoteFields.LTSZ,FieldValueFormat.money),
+		new("总市值",QuoteFields.market_capitalization,FieldValueFormat.money),
+		new("5日涨幅%",QuoteFields.ZHANGDIFU_5D,FieldValueFormat.percentage),
+		new("10日涨幅%",QuoteFields.ZHANGDIFU_10D,FieldValueFormat.percentage),
+		new("20日涨幅%",QuoteFields.ZHANGDIFU_20D,FieldValueFormat.percentage),
 	];
 	/// <summary>
 	/// Same order as Columns.
@@ -31,16 +31,16 @@ internal sealed class RotationHistorySnapshot : IRealTimeReplyData
 	{
 		var headers=new List<RelatedQuotationDefinition>
 		{
-			new("排序",QuoteFields.zero.FieldID,FieldValueColor.General,FieldValueFormat.General,50),
-			new("代码",QuoteFields.full_code.FieldID,FieldValueColor.Security,FieldValueFormat.General,90),
-			new("名称",QuoteFields.security_name.FieldID,FieldValueColor.Security,FieldValueFormat.General,140),
+			new("排序",(int)QuoteFields.zero.FieldID,FieldValueColor.plain,FieldValueFormat.text,50),
+			new("代码",(int)QuoteFields.full_code.FieldID,FieldValueColor.code_name,FieldValueFormat.text,90),
+			new("名称",(int)QuoteFields.security_name.FieldID,FieldValueColor.code_name,FieldValueFormat.text,140),
 		};
 		// Only two-decimal percentage columns get up/down colouring. The three-decimal turnover
 		// columns stay normal.
 		headers.AddRange(Columns.Select(column=>new RelatedQuotationDefinition(
 			column.Title,
-			column.Field.FieldID,
-			column.Format==FieldValueFormat.Percentage2?FieldValueColor.PriceUpDown:FieldValueColor.Normal,
+			(int)column.Field.FieldID,
+			column.Format==FieldValueFormat.percentage?FieldValueColor.rise_fall_by_zero:FieldValueColor.plain,
 			column.Format,
 			100)));
 		return headers;

@@ -23,7 +23,7 @@ internal static class SectorSnapshot
             stockListParam = new { trustStatus = 1, pageSize = 0 }
         });
         string cookie = await CookieManager.ForceGetCookie().WaitAsync(token);
-        var response = await HttpHelper.PostAsync(HttpEndpoints.Resolve(UrlType.板块简介), Encoding.UTF8.GetBytes(body), "application/json", 10000, cookie, new Dictionary<string,string>{["Source-Id"]="privotec-block-brief-info",["Platform"]="mac"}, token, 2_097_152, true, true);
+        var response = await HttpHelper.PostAsync(HttpEndpoints.Resolve(UrlType.SectorIntroductionUrl), Encoding.UTF8.GetBytes(body), "application/json", 10000, cookie, new Dictionary<string,string>{["Source-Id"]="privotec-block-brief-info",["Platform"]="mac"}, token, 2_097_152, true, true);
         // A response that arrives after cancellation is discarded, not parsed.
         token.ThrowIfCancellationRequested();
         if (!response.IsSuccess) throw new InvalidOperationException("板块简介请求失败");

@@ -34,7 +34,7 @@ internal sealed class StockConnectFundChart : Control {
         _cursor = IsPointerOver ? _cursor : null;
         _series.Clear(); _values.Clear();
         // For the north session, only this one channel is charted.
-        foreach(var channel in Enum.GetValues<StockConnectChannel>()) if(south || channel == StockConnectChannel.沪股通) {
+        foreach(var channel in Enum.GetValues<StockConnectChannel>()) if(south || channel == StockConnectChannel.ShanghaiConnect) {
             var points = (trend?.Series.GetValueOrDefault(channel) ?? []).Where(point => IsTradingTime(point.Time.TimeOfDay)).OrderBy(point => point.Time).ToArray();
             _series[channel] = points;
             // When several points share a timestamp, the last one wins.
@@ -162,5 +162,5 @@ internal sealed class StockConnectFundChart : Control {
     }
     private static IBrush Brush(string key) => ResourceMap.FindResourceAs<IBrush>(key);
     private static FormattedText Text(string value) => new(value, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new(GalvaRia.UI.Themes.Fonts.DefaultFontFamily), GalvaRia.UI.Themes.Fonts[FontKeys.Smallest], Brush("Brush.TextTertiary"));
-    private static string Money(decimal value) => FieldTextConverter.Convert(Model.Security.BadSecurity, QuoteFields.transaction_amount, (double)value, FieldValueFormat.FormattedText);
+    private static string Money(decimal value) => FieldTextConverter.Convert(Model.Security.BadSecurity, QuoteFields.transaction_amount, (double)value, FieldValueFormat.number, null);
 }

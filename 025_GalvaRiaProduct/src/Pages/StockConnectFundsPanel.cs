@@ -88,7 +88,7 @@ internal sealed class StockConnectFundsPanel : UserControl, IDisposable
         try
         {
             var snapshot = await service.GetSnapshotAsync(
-                south ? StockConnectDirection.Southbound : StockConnectDirection.Northbound, token);
+                south ? StockConnectDirection.South : StockConnectDirection.North, token);
             // A response that arrives after cancellation or disposal is discarded so it cannot
             // overwrite a newer state on the card.
             if (token.IsCancellationRequested || _disposed) return;
@@ -192,7 +192,7 @@ internal sealed class StockConnectFundsPanel : UserControl, IDisposable
             var header = new FxGrid { ColumnDefinitions = new("*,Auto") }; header.MinHeight = 20;
             var label = new FxGrid { ColumnDefinitions = new("Auto,Auto,*"), VerticalAlignment = VerticalAlignment.Center }; label.SetColumnSpacingMetric(ComponentMetricKeys.PaddingXs);
             label.Children.Add(Text(south ? "港股通资金" : "陆股通资金", FontKeys.Normal, "Brush.TextPrimary"));
-            var info = new FxButton { Variant = GalvaRiaButtonVariant.Tertiary, IconKey = IconKeys.CommonInfo, Width = 16, MinWidth = 16, Height = 16, MinHeight = 16, IconSize = 16, Padding = new(0), BorderThickness = new(0), VerticalAlignment = VerticalAlignment.Center };
+            var info = new FxButton { Variant = GalvaRiaButtonVariant.Ghost, IconKey = IconKeys.CommonInfo, Width = 16, MinWidth = 16, Height = 16, MinHeight = 16, IconSize = 16, Padding = new(0), BorderThickness = new(0), VerticalAlignment = VerticalAlignment.Center };
             ToolTip.SetTip(info, south ? "港股通资金说明" : "陆股通资金说明"); Grid.SetColumn(info, 1); label.Children.Add(info);
             _date.TextTrimming = TextTrimming.CharacterEllipsis; _date.TextWrapping = TextWrapping.NoWrap; _date.SetMarginMetrics(ComponentMetricKeys.PaddingXs, ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingNone); Grid.SetColumn(_date, 2); label.Children.Add(_date); header.Children.Add(label);
             _mode = CreateMode(south); Grid.SetColumn(_mode, 1); header.Children.Add(_mode); stack.Children.Add(header);
@@ -238,8 +238,8 @@ internal sealed class StockConnectFundsPanel : UserControl, IDisposable
             // Southbound starts in the net-buy chart mode and northbound in the balance mode.
             var mode = new FxComboBox
             {
-                Variant = FxComboBoxVariant.Compact,
-                ItemVariant = FxItemVariant.Compact,
+                Variant = FxComboBoxVariant.PrimaryMedium,
+                ItemVariant = FxItemVariant.Default,
                 ItemsSource = modes,
                 DisplayMemberPath = nameof(FundMode.Title),
                 SelectedIndex = south ? 1 : 0,
@@ -355,6 +355,6 @@ internal sealed class StockConnectFundsPanel : UserControl, IDisposable
             return label;
         }
         private static string Money(decimal? value, bool signed = false)
-            => value is null ? "--" : (signed && value.Value > 0 ? "+" : string.Empty) + FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, (double)value.Value, FieldValueFormat.Compact);
+            => value is null ? "--" : (signed && value.Value > 0 ? "+" : string.Empty) + FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, (double)value.Value, FieldValueFormat.number, null);
     }
 }

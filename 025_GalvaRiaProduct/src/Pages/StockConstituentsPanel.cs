@@ -51,9 +51,9 @@ internal sealed class StockConstituentsPanel : FxGrid, ISecuritySettable, ISecur
         _ready = SecurityGridHelper.TryConfigureExistingSecurityGrid(_quotes, new SecurityGridConfigModel
         {
             ReqBlock = Blocks.local_securities,
-            BoardType = Definitions.board_type.stock,
+            BoardType = Business.SecurityGrid.Definitions.board_type.default_type,
             SortField = QuoteFields.rise_percentage,
-            SortOrder = GalvaRia.Model.SortOrder.descend,
+            SortOrder = GalvaRia.Model.SortOrder.Descending,
             GridDisplayName = fund ? "持仓股" : "成分股",
             DefaultFrozenColumnCount = 1,
             IsSupportOrderMenuItem = false,
@@ -178,7 +178,7 @@ internal static class StockDetailAnalysisChrome
     {
         var tabs = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.ModuleSecondary,
+            Variant = FxOverflowTabBarVariant.ModuleSecondaryNavigation,
             ItemsSource = titles,
             SelectedIndex = 0,
             IsOverflowEnabled = false,
@@ -192,17 +192,17 @@ internal static class StockDetailAnalysisChrome
         const string Component = "avalonia.navigation.moduleSecondaryTabBar";
         void Metric(string property, object value) =>
             tabs.Resources[FxComponentThemeTokens.MetricKey(Component, property)] = value;
-        Metric("FontSize", FontKeys.DialogBody);
+        Metric("FontSize", FontKeys.Normal);
         Metric("LineHeight",
-            FontKeys.DialogBody + "+" + ComponentMetricKeys.PaddingMd);
+            FontKeys.Normal + "+" + ComponentMetricKeys.PaddingMd);
         Metric("Height",
-            FontKeys.DialogBody + "+" + ComponentMetricKeys.PaddingLg);
+            FontKeys.Normal + "+" + ComponentMetricKeys.PaddingLg);
         Metric("Padding.X", 6.0);
         Metric("Padding.Y", 0.0);
         Metric("ItemGap", 10.0);
         Metric("ActiveFontWeight",
             FontWeightKeys.Medium);
-        GridExtension.SetBackgroundKey(tabs, "Brush.SurfaceSecondary");
+        PanelExtension.SetBackgroundKey(tabs, "Brush.SurfaceSecondary");
         return tabs;
     }
 

@@ -105,10 +105,8 @@ sealed class StockDetailPage : UserControl, IDisposable
                 workspace.SourceInitialized = true;
                 if (!sourceApplied && !workspace.Profile.IncludesDerivativesAnalysis
                         && !page.MatchesCurrentLayout(root => root.EnumerateContainers().SelectMany(
-                            node => node.Tabs).Any(tab => tab is
-                            {
-                                WidgetKey: WidgetKeys.FutureQuotationPageLeftItem
-                            } && !string.IsNullOrWhiteSpace(tab.WidgetConfigJson))))
+                            node => node.Tabs).Any(tab => tab.WidgetKey == WidgetKeys.FutureQuotationPageLeftItem
+                            && !string.IsNullOrWhiteSpace(tab.WidgetConfigJson))))
                     page.TryApplyExternalSecuritySource(
                         Blocks.sh_sz_a, "沪深A股", Security.BadSecurity);
             }
@@ -123,7 +121,7 @@ sealed class StockDetailPage : UserControl, IDisposable
                 page.TryApplyCurrentPanelTabPeriodByWidgetKey(
                     request.PreferredContractPageWidgetKey ?? WidgetKeys.ComboChart,
                     request.PreferredContractPagePeriodKey);
-            if (request.SelectionSource == SecuritySelectionSource.AccountDataSourceSwitch)
+            if (request.SelectionSource == SecuritySelectionSource.TradeContextSync)
                 page.ApplyReferenceNavigationSecuritySelection(request.Security);
             else
                 page.ApplySecuritySelection(request.Security);
@@ -263,7 +261,7 @@ sealed class StockDetailPage : UserControl, IDisposable
             var target = StockDetailProfile.For(request.Security);
             // Reference-follow never changes the security type. A target of another profile is
             // dropped.
-            if (request.SelectionSource == SecuritySelectionSource.ReferenceNavigationFollow
+            if (request.SelectionSource == SecuritySelectionSource.ReferenceNavigation
                 && _activeProfile is { } current && target != current) return true;
             var workspace = ResolveWorkspace(target);
             // When the workspace stays the same, only the profile and sidebar are updated. The
@@ -317,7 +315,7 @@ sealed class StockDetailPage : UserControl, IDisposable
         // them.
         options.ResolveWidgetControl = (key, node) => key switch
         {
-            WidgetKeys.SecurityHeader when !profile.UsesFixedSidebar =>
+            _ when key == WidgetKeys.SecurityHeader && !profile.UsesFixedSidebar =>
                 CreateQuoteHeader(node),
             "__stock_related_stocks" => new StockRelatedPanel(),
             _ => null
@@ -457,8 +455,9 @@ sealed class StockDetailPage : UserControl, IDisposable
         => split.FirstChild is
         {
             Type: DiyLayoutNode.NodeType.Container,
-            Tabs: [{ WidgetKey: WidgetKeys.FutureQuotationPageLeftItem }]
-        };
+            Tabs: [var tab]
+        } && tab.WidgetKey == WidgetKeys.FutureQuotationPageLeftItem;
+
 
     double? ResolveWatchListWidth(DiyLayoutNode split, double proportionalWidth)
     {

@@ -85,7 +85,7 @@ internal sealed class StockDetailSidebar : FxBorder, ISecuritySettable, ISecurit
         ShowSelectedTab();
         FxGrid host = new() { RowDefinitions = new RowDefinitions("Auto,*") };
         FxGrid tabs = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        GridExtension.SetBackgroundKey(tabs, "Brush.SurfaceSecondary");
+        PanelExtension.SetBackgroundKey(tabs, "Brush.SurfaceSecondary");
         tabs.Children.Add(_tabBar);
         FxButton more = MenuIcon(IconKeys.CommonEllipsis, "当前栏目操作");
         more.Margin = new Thickness(0, 0, 8, 0);
@@ -296,7 +296,7 @@ internal sealed class StockDetailSidebar : FxBorder, ISecuritySettable, ISecurit
             options.PrepareLoadedLayout = static root =>
             {
                 foreach (DiyLayoutNode node in root.EnumerateContainers())
-                    node.ApplyGroupSettingsToAllTabs(string.Empty, WidgetGroupType.Link, autoSubscribe: false, showHeaderColor: false);
+                    node.ApplyGroupSettingsToAllTabs(string.Empty, WidgetGroupType.Group, autoSubscribe: false, showHeaderColor: false);
             };
         }
         if (_profile == StockDetailProfile.DomesticIndex)
@@ -363,7 +363,7 @@ internal sealed class StockDetailSidebar : FxBorder, ISecuritySettable, ISecurit
     {
         FxButton button = new()
         {
-            Variant = GalvaRiaButtonVariant.Subtle, IconKey = icon, IconSize = 16,
+            Variant = GalvaRiaButtonVariant.Ghost, IconKey = icon, IconSize = 16,
             Width = 20, Height = 20, MinWidth = 20, MinHeight = 20,
             Padding = new Thickness(0), BorderThickness = new Thickness(0), HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
@@ -377,7 +377,7 @@ internal sealed class StockDetailSidebar : FxBorder, ISecuritySettable, ISecurit
 
     private static FxContextMenu OverlayMenu()
     {
-        FxContextMenu menu = new() { Variant = FxContextMenuVariant.Overlay, Placement = PlacementMode.BottomEdgeAlignedRight };
+        FxContextMenu menu = new() { Variant = FxContextMenuVariant.Default, Placement = PlacementMode.BottomEdgeAlignedRight };
         menu.AttachedToLogicalTree += (_, _) =>
         {
             // 从面板内右侧按钮打开的菜单必须交给顶层叠加层，
@@ -436,7 +436,7 @@ internal sealed class StockDetailSidebar : FxBorder, ISecuritySettable, ISecurit
     private sealed class SidebarTabWindow : GalvaRiaWindow
     {
         public SidebarTabWindow(string title, Control body, double width)
-            : base(title, body, width, 560, closeMode: GalvaRiaWindowCloseMode.DisposeContent)
+            : base(title, body, width, 560, closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
         }
 

@@ -297,7 +297,7 @@ public class AiProductBootstrapper
         GalvaRiaCommunityManager.SmsReLoginRequested += HandleSwitchAccountRequested;
         Task.Run(() =>
         {
-            DnsManager.Instance.SetHostOverrideEnabledState(HostOverrideEnabledState.Enable);
+            DnsManager.Instance.SetHostOverrideEnabledState(HostOverrideEnabledState.EnabledManual);
             
             DnsManager.Instance.RequestSDKHost("");
         });
@@ -959,7 +959,7 @@ public class AiProductBootstrapper
     private void OpenUserFeedbackWindow()
     {
         OpenFeedbackBrowserWindow(
-            HttpEndpoints.Resolve(UrlType.FeedbackInformation),
+            HttpEndpoints.Resolve(UrlType.FeedBackUrl),
             "用户反馈",
             UserFeedbackWindowWidth,
             UserFeedbackWindowHeight,
@@ -976,7 +976,7 @@ public class AiProductBootstrapper
 
         switch (message.ActionKind)
         {
-            case MessageCenterActionKind.OpenFeedback:
+            case MessageCenterActionKind.Feedback:
                 OpenFeedbackBrowserWindow(
                     message.ActionUrl,
                     "用户反馈",
@@ -985,19 +985,19 @@ public class AiProductBootstrapper
                     UserFeedbackMinWindowWidth,
                     UserFeedbackDetailMinWindowHeight);
                 break;
-            case MessageCenterActionKind.OpenCommunity:
+            case MessageCenterActionKind.BrowserUrl:
                 GalvaRiaBrowserService.Open(
                     _mainWindow,
                     new GalvaRiaBrowserOptions(
                         Url: message.ActionUrl,
                         Title: message.Title,
-                        HostWindowId: "MessageCenter",
-                        SurfaceId: "Community",
+                        Source: "MessageCenter",
+                        Scenario: "Community",
                         WindowWidth: CommunityMessageWindowWidth,
                         WindowHeight: CommunityMessageWindowHeight,
                         MinWindowWidth: CommunityMessageMinWindowWidth,
                         MinWindowHeight: CommunityMessageMinWindowHeight,
-                        BridgeMode: GalvaRiaWebBridgeMode.Unified));
+                        BridgeMode: GalvaRiaWebBridgeMode.Community));
                 break;
         }
     }
@@ -1020,13 +1020,13 @@ public class AiProductBootstrapper
             new GalvaRiaBrowserOptions(
                 Url: feedbackUrl,
                 Title: title,
-                HostWindowId: nameof(AiShellWindow),
-                SurfaceId: "UserFeedback",
+                Source: nameof(AiShellWindow),
+                Scenario: "UserFeedback",
                 WindowWidth: windowWidth,
                 WindowHeight: windowHeight,
                 MinWindowWidth: minWindowWidth,
                 MinWindowHeight: minWindowHeight,
-                BridgeMode: GalvaRiaWebBridgeMode.UserFeedback));
+                BridgeMode: GalvaRiaWebBridgeMode.Feedback));
     }
 
     private void ApplyMainWindowUserState()
@@ -1140,7 +1140,7 @@ public class AiProductBootstrapper
         // "0042". The full userId string is passed as the second argument.
         var shortMark = $"{parsedUserId % 10000:0000}";
         return HttpEndpoints.Resolve(
-            UrlType.FinancialSdkUserIcon,
+            UrlType.UserAvatarUrl,
             shortMark,
             userId);
     }
@@ -1271,7 +1271,7 @@ public class AiProductBootstrapper
                 416d,
                 double.NaN,
                 false,
-                GalvaRiaWindowCloseMode.Close,
+                GalvaRiaWindowCloseMode.Dispose,
                 false,
                 true,
                 null)
@@ -1326,15 +1326,15 @@ public class AiProductBootstrapper
         Cbas.ReportAction(AboutCbasPageName, ["用户菜单", "圈子论坛"]);
         var sessionPolicy = new GalvaRiaBrowserSessionPolicy(
             GalvaRiaBrowserSessionProfile.CookieSeeded,
-            prepareCookiesAsync: PrepareLumiForumCookiesAsync,
-            cancellationToken: sessionToken);
+            PrepareCookiesAsync: PrepareLumiForumCookiesAsync,
+            OwnerCancellation: sessionToken);
         GalvaRiaBrowserService.Open(
             _mainWindow,
             new GalvaRiaBrowserOptions(
                 Url: LumiCircleForumUri.AbsoluteUri,
                 Title: "圈子论坛",
-                HostWindowId: nameof(AiShellWindow),
-                SurfaceId: "CircleForum",
+                Source: nameof(AiShellWindow),
+                Scenario: "CircleForum",
                 WindowWidth: CircleForumWindowWidth,
                 WindowHeight: CircleForumWindowHeight,
                 MinWindowWidth: CircleForumMinWindowWidth,
@@ -2184,7 +2184,7 @@ public class AiProductBootstrapper
                 CloudWarnWindowHeight,
                 ResolveBrowserSurfaceStyle(),
                 default(GalvaRiaDiscoverySkinMode),
-                GalvaRiaWebBridgeMode.Full,
+                GalvaRiaWebBridgeMode.CloudWarn,
                 true,
                 false,
                 null,
@@ -2198,7 +2198,7 @@ public class AiProductBootstrapper
                 null,
                 null,
                 null,
-                GalvaRiaBrowserWindowChromeStyle.Fixed,
+                GalvaRiaBrowserWindowChromeStyle.Dialog,
                 "CloudWarn",
                 navigationScript,
                 navigationScript,
@@ -2713,7 +2713,7 @@ public class AiProductBootstrapper
             LogHelper.Quote.LogInfo($"{nameof(AiProductBootstrapper)}.{nameof(ShowRightDownDialogAsync)}: owner={GetRightDownOwnerWindow()?.GetType().Name ?? "null"}, rightDownList={string.Join(',', rightDownInfo.RightDownInfo)}");
             // The owner is the main window when visible, else the lifetime's MainWindow, which can
             // be null.
-            dialogTask = global::GalvaRia.CompositeControl.Notifications.RightDownDialog.ShowAsync(GetRightDownOwnerWindow(), rightDownInfo);
+            dialogTask = global::GalvaRia.Product.RightDownDialog.ShowAsync(GetRightDownOwnerWindow(), rightDownInfo);
         });
 
         var confirmed = await dialogTask!;
@@ -3228,7 +3228,7 @@ public class AiProductBootstrapper
                 CloudWarnWindowHeight,
                 ResolveBrowserSurfaceStyle(),
                 default(GalvaRiaDiscoverySkinMode),
-                GalvaRiaWebBridgeMode.Full,
+                GalvaRiaWebBridgeMode.CloudWarn,
                 true,
                 false,
                 null,
@@ -3242,7 +3242,7 @@ public class AiProductBootstrapper
                 null,
                 null,
                 null,
-                GalvaRiaBrowserWindowChromeStyle.Fixed,
+                GalvaRiaBrowserWindowChromeStyle.Dialog,
                 "CloudWarn",
                 navigationScript,
                 navigationScript,
@@ -3311,8 +3311,8 @@ public class AiProductBootstrapper
     private static GalvaRiaBrowserSurfaceStyle ResolveBrowserSurfaceStyle()
     {
         return ThemeNameIds.IsLightTheme(ThemeManager.Current.CurrentThemeId)
-            ? GalvaRiaBrowserSurfaceStyle.Light
-            : GalvaRiaBrowserSurfaceStyle.VsCodeDark;
+            ? GalvaRiaBrowserSurfaceStyle.White
+            : GalvaRiaBrowserSurfaceStyle.Black;
     }
 
     private void HandleShowFutureOrder(FutureHelperCommandArg arg)
@@ -3441,7 +3441,7 @@ public class AiProductBootstrapper
 
         if (_userAgreementWindow is not null)
         {
-            _userAgreementWindow.CloseByDefault();
+            _userAgreementWindow.Close();
             _userAgreementWindow = null;
         }
 

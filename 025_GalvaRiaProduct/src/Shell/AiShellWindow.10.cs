@@ -333,7 +333,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     {
         FxToggleButton button = new()
         {
-            Variant = FxToggleButtonVariant.Neutral,
+            Variant = FxToggleButtonVariant.Toggle,
             IconKey = icon,
             Width = 28,
             Height = 28,

@@ -37,7 +37,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, Gal
         FxTextBlock content = new() { Text = title, TextTrimming = TextTrimming.CharacterEllipsis };
         FxButton body = new()
         {
-            Content = content, Variant = GalvaRiaButtonVariant.MenuItem,
+            Content = content, Variant = GalvaRiaButtonVariant.Ghost,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             HorizontalAlignment = HorizontalAlignment.Stretch, Padding = new(8, 0),
         };
@@ -69,7 +69,7 @@ ActivateWorkspaceTab(current); }
         FxMenuItem host = FxMenuItem.CreatePanelHost(row);
         // The host itself takes no focus, so keyboard focus moves between the row's buttons
         // collected in focusables.
-        host.Focusable = false; host.Variant = FxContextMenuVariant.Normal;
+        host.Focusable = false; host.Variant = FxContextMenuVariant.Default;
         menu.Items.Add(host);
     }
 

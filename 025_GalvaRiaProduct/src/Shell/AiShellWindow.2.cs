@@ -46,7 +46,7 @@ using SizeValue = Avalonia.Size;
 using ThicknessValue = Avalonia.Thickness;
 using RectangleValue = Avalonia.Rect;
 using RoutedEventArgs = Avalonia.Interactivity.RoutedEventArgs;
-using FacadeEventArgs = GalvaRia.Logging.Data.Event<System.EventArgs>;
+
 using IoFile = System.IO.File;
 
 namespace GalvaRia.Product.Shell;
@@ -70,7 +70,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         // 1..280 for the account menu. For example, a 300-wide window gives 224 for the account
         // menu and 168 for more functions; a 50-wide window gives 1.
         var menuWidth = Math.Clamp(Bounds.Width - 76, 1, moreFunctions ? 168 : 280);
-        _accountMenu = new FxContextMenu { Variant = FxContextMenuVariant.Panel, Width = menuWidth, MinWidth = menuWidth,
+        _accountMenu = new FxContextMenu { Variant = FxContextMenuVariant.Default, Width = menuWidth, MinWidth = menuWidth,
             Padding = new Thickness(0), CornerRadius = new CornerRadius(8), ClipToBounds = false,
             MaxHeight = ResolveAccountMenuMaxHeight() };
         // The menu's own popup is forced out of the overlay layer and stops passing dismiss clicks
@@ -356,7 +356,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         {
             var header = FxMenuItem.CreatePanelHost(BuildAccountHeader());
             header.Classes.Add("ai-account-menu-content");
-            header.Variant = FxContextMenuVariant.Header;
+            header.Variant = FxContextMenuVariant.Default;
             // The header is disabled so it cannot be clicked or selected like an action.
             header.IsEnabled = false;
             _accountMenu.Items.Add(header);

@@ -103,7 +103,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             FontSize = 14,
             LineHeight = 20
         };
-        TextBlockExtension.SetFontSizeKey(userName, FontKeys.DialogBody);
+        TextBlockExtension.SetFontSizeKey(userName, FontKeys.Normal);
         userName.BindForegroundBrush("Brush.AiShell.R168.AccountMenuPrimaryText");
         userName.FontWeight = FontWeight.Medium;
         Grid.SetColumn(userName, 1);

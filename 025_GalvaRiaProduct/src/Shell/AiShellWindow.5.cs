@@ -58,8 +58,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         // after the card, so it draws on top.
         _contentCardOutline.Margin = _contentCard.Margin;
         _contentCard.Child = _body;
-        GridExtension.SetBackgroundKey(_nativeContent, "Brush.Transparent");
-        GridExtension.SetBackgroundKey(_nativePanel, "Brush.Transparent");
+        PanelExtension.SetBackgroundKey(_nativeContent, "Brush.Transparent");
+        PanelExtension.SetBackgroundKey(_nativePanel, "Brush.Transparent");
         _nativeHost.BorderThickness = new Thickness();
         BorderExtension.SetBackgroundKey(_nativeHost, "Brush.Transparent");
         Grid.SetColumn(_nativeHeader, NativeColumn);

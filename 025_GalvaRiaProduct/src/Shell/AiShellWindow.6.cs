@@ -196,7 +196,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         SetRailIconFill(icon, false, false);
         if (_railState.IsExpanded) {
             var label = new FxTextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center, LineHeight = 20, FontWeight = FontWeight.Normal };
-            label.SetFontSizeKey(FontKeys.DialogBody);
+            label.SetFontSizeKey(FontKeys.Normal);
             label.BindForegroundBrush("Brush.AiShell.R117.RailForeground");
             var stack = new FxStackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
             icon.VerticalAlignment = VerticalAlignment.Center; icon.Opacity = 1;
@@ -211,7 +211,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     private FxToggleButton CreateRailButton(string title, string icon, Geometry? glyph = null, double iconSize = 32)
     {
         bool expanded = _railState.IsExpanded;
-        var button = new FxToggleButton { Variant = FxToggleButtonVariant.Ghost, Content = RailItemContent(glyph is null ? new GalvaRiaIcon { IconKey = icon, Width = iconSize, Height = iconSize } : CreateRailPluginGlyph(glyph, iconSize), title), Padding = expanded ? new Thickness(14, 0) : new Thickness(0, 8, 0, 0), Width = expanded ? 156 : MinTabWidth, Height = expanded ? 40 : RailItemSize, HorizontalContentAlignment = expanded ? HorizontalAlignment.Left : HorizontalAlignment.Center, VerticalContentAlignment = expanded ? VerticalAlignment.Center : VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Center, Cursor = new Cursor(StandardCursorType.Hand) };
+        var button = new FxToggleButton { Variant = FxToggleButtonVariant.Toggle, Content = RailItemContent(glyph is null ? new GalvaRiaIcon { IconKey = icon, Width = iconSize, Height = iconSize } : CreateRailPluginGlyph(glyph, iconSize), title), Padding = expanded ? new Thickness(14, 0) : new Thickness(0, 8, 0, 0), Width = expanded ? 156 : MinTabWidth, Height = expanded ? 40 : RailItemSize, HorizontalContentAlignment = expanded ? HorizontalAlignment.Left : HorizontalAlignment.Center, VerticalContentAlignment = expanded ? VerticalAlignment.Center : VerticalAlignment.Top, HorizontalAlignment = HorizontalAlignment.Center, Cursor = new Cursor(StandardCursorType.Hand) };
         ConfigureRailButton(button, 8);
         AutomationProperties.SetName(button, title);
         if (AiNavRailLayout.ShowsRailToolTip(expanded)) ToolTip.SetTip(button, title);

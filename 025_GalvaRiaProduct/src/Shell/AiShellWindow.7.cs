@@ -82,7 +82,7 @@ public sealed partial class AiShellWindow
             var subButton = new FxToggleButton
             {
                 Content = sub.Title,
-                Variant = FxToggleButtonVariant.Text,
+                Variant = FxToggleButtonVariant.Toggle,
                 Height = 32,
                 Padding = SubItemPadding,
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left,
@@ -104,7 +104,7 @@ public sealed partial class AiShellWindow
         // classes below are reapplied either way.
         var more = _keptMarketMoreButton ?? new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.Text,
+            Variant = FxToggleButtonVariant.Toggle,
             Content = CreateMarketMoreContent(),
             Height = 32,
             Padding = SubItemPadding,

@@ -513,7 +513,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, Gal
             : AiNavMoreMenuLayout.ResolveMoreWidth(availableWidth);
         var menu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.Navigation,
+            Variant = FxContextMenuVariant.Default,
             Width = width,
             MinWidth = width,
             MaxWidth = width,
@@ -761,7 +761,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, Gal
                 Icon = CreateNavMenuResourceGlyph(MarketMenuIcon(id), ActionMenuIconSize, AiShellThemeResources.GetBrush(foregroundKey))
             };
             menuItem.Classes.Add("ai-workbench-menu-action");
-            ControlExtension.SetFontSizeKey(menuItem, FontKeys.DialogBody);
+            ControlExtension.SetFontSizeKey(menuItem, FontKeys.Normal);
             ControlExtension.SetForegroundKey(menuItem, foregroundKey);
             AutomationProperties.SetName(menuItem, marketItem.Title);
             menuItem.Click += (_, _) =>

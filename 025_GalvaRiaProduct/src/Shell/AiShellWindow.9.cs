@@ -32,7 +32,7 @@ namespace GalvaRia.Product.Shell
 			menu.SetBackgroundKey("Brush.Menu.Background");
 			menu.SetBorderBrushKey("Brush.Border12");
 			menu.SetForegroundKey("Brush.TextSecondary");
-			menu.SetFontSizeKey(FontKeys.DialogBody);
+			menu.SetFontSizeKey(FontKeys.Normal);
 			// This is subscribed before the surface handler, so it runs first on each template
 			// application.
 			menu.TemplateApplied += OnShellMenuTemplateApplied;
@@ -147,7 +147,8 @@ namespace GalvaRia.Product.Shell
 					new Setter(Layoutable.MarginProperty, new Thickness(0)),
 				},
 			});
-			menu.Styles.Add(new Style(x => x.OfType<MenuItem>().Class("fx-context-menu-panel-host").Template().OfType<Path>().Name("PART_ChevronPath"))
+			menu.Styles.Add(new Style(x => x.OfType<MenuItem>().Class("fx-context-menu-panel-host").Template().OfType<Avalonia.Controls.Shapes.Path>().Name("PART_ChevronPath"))
+
 			{
 				Setters =
 				{

@@ -94,7 +94,7 @@ public sealed partial class AiShellWindow
             if (activeTab is not null) ActivateWorkspaceTab(activeTab);
         };
         panel.Children.Add(button);
-        var close = new FxButton { Variant=GalvaRiaButtonVariant.Text,IconKey=IconKeys.CommonClose,IconSize=12,Width=TabCloseWidth,Height=TabCloseWidth,IsVisible=false,Padding=new(0),IsIconHighlightEnabled = false,IconFillColorKey=active?"Brush.IconPrimary":"Brush.IconSecondary",HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Center };
+        var close = new FxButton { Variant=GalvaRiaButtonVariant.TextPrimary,IconKey=IconKeys.CommonClose,IconSize=12,Width=TabCloseWidth,Height=TabCloseWidth,IsVisible=false,Padding=new(0),IsIconHighlightEnabled = false,IconFillColorKey=active?"Brush.IconPrimary":"Brush.IconSecondary",HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Center };
         AutomationProperties.SetName(close, $"关闭 {title}");
         ToolTip.SetTip(close, "关闭");
         close.Click += (_, _) =>
@@ -245,7 +245,7 @@ public sealed partial class AiShellWindow
         if (_tabMenuButton is not null) return _tabMenuButton;
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = IconKeys.CommonEllipsis,
             IconSize = TabIconSize,
             Width = 28,
@@ -275,7 +275,7 @@ public sealed partial class AiShellWindow
         CloseMessageCenterPopup();
         // Any earlier menu host is closed first, so at most one is tracked in _tabMenu.
         CloseTabMenu();
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Compact, Width = 220, MinWidth = 220, Padding = new(0, 4), IsVisible = true };
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Default, Width = 220, MinWidth = 220, Padding = new(0, 4), IsVisible = true };
         // The layout uses the same width and sizes as the strip, so Collapsed lists exactly the
         // tabs hidden from it.
         var layout = _workspaceTabs.Layout(_workspaceTabsAvailableWidth, 28, MinTabWidth);
@@ -359,7 +359,7 @@ public sealed partial class AiShellWindow
         title.SetFontSizeKey(FontKeys.Small);
         title.BindForegroundBrush("Brush.TextTertiary");
         var header = FxMenuItem.CreatePanelHost(title);
-        header.Variant = FxContextMenuVariant.Header;
+        header.Variant = FxContextMenuVariant.Default;
         // The header is disabled so it cannot be focused or chosen like a row.
         header.IsEnabled = false;
         menu.Items.Add(header);

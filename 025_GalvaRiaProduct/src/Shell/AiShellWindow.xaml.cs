@@ -137,7 +137,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
 
     public void OpenShellDrawer(GalvaRiaShellDrawerRequest request)
     {
-        if (request.ChromeMode == GalvaRiaShellDrawerChromeMode.IntegratedPanel)
+        if (request.ChromeMode == GalvaRiaShellDrawerChromeMode.ContentOnly)
         {
             OpenChartDrawer(request);
             return;
@@ -152,9 +152,9 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             request.DrawerWidth,
             Math.Max(400, ClientSize.Height - HeaderHeight),
             true,
-            GalvaRiaWindowCloseMode.HideToTaskbar,
+            GalvaRiaWindowCloseMode.Hide,
             false,
-            request.ChromeMode != GalvaRiaShellDrawerChromeMode.IntegratedPanel,
+            request.ChromeMode != GalvaRiaShellDrawerChromeMode.ContentOnly,
             null);
         _drawerWindow = window;
         window.Closed += (_, _) =>
@@ -221,7 +221,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.ToolButton,
+            Variant = GalvaRiaButtonVariant.Icon,
             IconKey = icon,
             IconSize = iconSize,
             IsIconHighlightEnabled = true,

@@ -40,7 +40,7 @@ public sealed class AiUpdateController : IDisposable
             {
                 // No token is passed here, so a running check finishes and cancellation takes
                 // effect at the next delay. Any exception ends polling for good.
-                await _coordinator.CheckAndPromptAsync(UpdateTriggerType.Automatic);
+                await _coordinator.CheckAndPromptAsync(UpdateTriggerType.Auto);
                 // The ten minutes count from the end of each check.
                 await Task.Delay(TimeSpan.FromMinutes(10), token);
             }

@@ -128,7 +128,7 @@ namespace GalvaRia.Product.Shell
         public LoginBoxWidget loginBox;
         private MainShellWindow _mainWindow;
         private MainWorkspaceView _mainPage;
-        private Window _systemSettingsWindow;
+        private GalvaRiaWindow _systemSettingsWindow;
         private QuotePacketCaptureWindow _quotePacketCaptureWindow;
         private TradePacketCaptureWindow _tradePacketCaptureWindow;
         private ComponentLibraryWindow _componentLibraryWindow;
@@ -176,7 +176,7 @@ namespace GalvaRia.Product.Shell
             // same call is repeated with the real user id.
             _ = Task.Run(() =>
             {
-                DnsManager.Instance.SetHostOverrideEnabledState(HostOverrideEnabledState.Enabled);
+                DnsManager.Instance.SetHostOverrideEnabledState(HostOverrideEnabledState.EnabledManual);
                 DnsManager.Instance.RequestSDKHost(string.Empty);
             });
             loginBox.LoginSuccess += HandleLoginSuccess;
@@ -329,7 +329,7 @@ namespace GalvaRia.Product.Shell
                     }
 
                     LogHelper.Quote.LogInfo($"ScheduleAutoUpdateCheck: 触发自动升级检查 supported={coordinator.IsSupported}");
-                    coordinator.CheckAndPromptInBackground(UpdateTriggerType.AutoTimer);
+                    coordinator.CheckAndPromptInBackground(UpdateTriggerType.Auto);
                 }
                 catch (Exception ex)
                 {
@@ -750,7 +750,7 @@ namespace GalvaRia.Product.Shell
         private void OpenUserFeedbackWindow()
         {
             OpenFeedbackBrowserWindow(
-                HttpEndpoints.Resolve(UrlType.FeedbackUrl),
+                HttpEndpoints.Resolve(UrlType.FeedBackUrl),
                 "用户反馈",
                 UserFeedbackWindowWidth,
                 UserFeedbackWindowHeight,
@@ -769,7 +769,7 @@ namespace GalvaRia.Product.Shell
 
             switch (message.ActionKind)
             {
-                case MessageCenterActionKind.FeedbackDetail:
+                case MessageCenterActionKind.Feedback:
                     OpenFeedbackBrowserWindow(
                         message.ActionUrl,
                         "用户反馈",
@@ -778,7 +778,7 @@ namespace GalvaRia.Product.Shell
                         UserFeedbackDetailMinWindowWidth,
                         UserFeedbackDetailMinWindowHeight);
                     break;
-                case MessageCenterActionKind.CommunityDetail:
+                case MessageCenterActionKind.BrowserUrl:
                     GalvaRiaBrowserService.Open(
                         _mainWindow,
                         new GalvaRiaBrowserOptions(
@@ -790,8 +790,8 @@ namespace GalvaRia.Product.Shell
                             CommunityMessageWindowHeight,
                             CommunityMessageMinWindowWidth,
                             CommunityMessageMinWindowHeight,
-                            GalvaRiaBrowserSurfaceStyle.Light,
-                            GalvaRiaDiscoverySkinMode.Legacy,
+                            GalvaRiaBrowserSurfaceStyle.White,
+                            GalvaRiaDiscoverySkinMode.Auto,
                             GalvaRiaWebBridgeMode.Community));
                     break;
             }
@@ -804,7 +804,7 @@ namespace GalvaRia.Product.Shell
                 return;
             }
 
-            GalvaRiaBrowserService.Open(_mainWindow, new GalvaRiaBrowserOptions(feedbackUrl, title, nameof(MainShellWindow), "UserFeedback", windowWidth, windowHeight, minWindowWidth, minWindowHeight, GalvaRiaBrowserSurfaceStyle.Light, GalvaRiaDiscoverySkinMode.Legacy, GalvaRiaWebBridgeMode.Feedback));
+            GalvaRiaBrowserService.Open(_mainWindow, new GalvaRiaBrowserOptions(feedbackUrl, title, nameof(MainShellWindow), "UserFeedback", windowWidth, windowHeight, minWindowWidth, minWindowHeight, GalvaRiaBrowserSurfaceStyle.White, GalvaRiaDiscoverySkinMode.Auto, GalvaRiaWebBridgeMode.Feedback));
         }
 
         private void ApplyMainWindowUserState()
@@ -912,7 +912,7 @@ namespace GalvaRia.Product.Shell
             // zero-padded. For example, 123456789 % 10000 = 6789 gives folder "6789", and 42 gives
             // "0042". The unmodified id string is still passed as the file part.
             var folderSuffix = $"{parsedUserId % 10000:0000}";
-            return HttpEndpoints.Resolve(UrlType.UserAvatarBaseUrl, folderSuffix, userId);
+            return HttpEndpoints.Resolve(UrlType.UserAvatarUrl, folderSuffix, userId);
         }
 
         private static async Task<Bitmap> DownloadUserAvatarBitmapAsync(string avatarUrl)
@@ -1013,8 +1013,8 @@ namespace GalvaRia.Product.Shell
                     CircleForumWindowHeight,
                     CircleForumMinWindowWidth,
                     CircleForumMinWindowHeight,
-                    GalvaRiaBrowserSurfaceStyle.Light,
-                    GalvaRiaDiscoverySkinMode.Legacy,
+                    GalvaRiaBrowserSurfaceStyle.White,
+                    GalvaRiaDiscoverySkinMode.Auto,
                     GalvaRiaWebBridgeMode.None));
         }
 
@@ -1769,14 +1769,10 @@ namespace GalvaRia.Product.Shell
                     CloudWarnWindowWidth,
                     CloudWarnWindowHeight,
                     ResolveBrowserSurfaceStyle(),
-                    GalvaRiaDiscoverySkinMode.Legacy,
+                    GalvaRiaDiscoverySkinMode.Auto,
                     GalvaRiaWebBridgeMode.CloudWarn,
-                    showCloseButton: true,
-                    preferReusableWindow: false,
-                    windowChromeStyle: GalvaRiaBrowserWindowChromeStyle.Light,
-                    ownerTypeName: nameof(CloudWarn),
-                    readyScript: readyScript,
-                    bridgeToken: readyScript));
+                    WindowChromeStyle: GalvaRiaBrowserWindowChromeStyle.Standard,
+                    InitialNavigationCompletedScript: readyScript));
         }
 
         private static bool TryCreateCloudWarnTriggerSecurity(CloudWarnTriggerNotification notification, out Security security)
@@ -2714,7 +2710,7 @@ namespace GalvaRia.Product.Shell
                 case CommandMessageType.ShowFutureOrder:
                     HandleShowFutureOrder(arg);
                     return;
-                case CommandMessageType.ShowCloudWarn:
+                case CommandMessageType.ShowCloudWarnWindow:
                     HandleShowCloudWarnWindow(arg);
                     return;
             }
@@ -2776,14 +2772,10 @@ namespace GalvaRia.Product.Shell
                     CloudWarnWindowWidth,
                     CloudWarnWindowHeight,
                     ResolveBrowserSurfaceStyle(),
-                    GalvaRiaDiscoverySkinMode.Legacy,
+                    GalvaRiaDiscoverySkinMode.Auto,
                     GalvaRiaWebBridgeMode.CloudWarn,
-                    showCloseButton: true,
-                    preferReusableWindow: false,
-                    windowChromeStyle: GalvaRiaBrowserWindowChromeStyle.Light,
-                    ownerTypeName: nameof(CloudWarn),
-                    readyScript: readyScript,
-                    bridgeToken: readyScript));
+                    WindowChromeStyle: GalvaRiaBrowserWindowChromeStyle.Standard,
+                    InitialNavigationCompletedScript: readyScript));
         }
 
         private static string ResolveCloudWarnNavigationScript(
@@ -2847,8 +2839,8 @@ namespace GalvaRia.Product.Shell
         private static GalvaRiaBrowserSurfaceStyle ResolveBrowserSurfaceStyle()
         {
             return ThemeNameIds.IsLightTheme(ThemeManager.Current.CurrentThemeId)
-                ? GalvaRiaBrowserSurfaceStyle.Light
-                : GalvaRiaBrowserSurfaceStyle.Dark;
+                ? GalvaRiaBrowserSurfaceStyle.White
+                : GalvaRiaBrowserSurfaceStyle.Black;
         }
 
         private void HandleShowFutureOrder(FutureHelperCommandArg arg)
@@ -2953,7 +2945,7 @@ namespace GalvaRia.Product.Shell
 
             if (_userAgreementWindow != null)
             {
-                _userAgreementWindow.CloseByDefault();
+                _userAgreementWindow.Close();
                 _userAgreementWindow = null;
             }
 

@@ -65,7 +65,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         : base("网络与 Web 调试工具", null,
             DialogWidth,
             DialogHeight,
-            true, GalvaRiaWindowCloseMode.Close, false, true, null)
+            true, GalvaRiaWindowCloseMode.Dispose, false, true, null)
     {
         TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -445,7 +445,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         var overrideTextBox = new FxTextBox
         {
             Text = GalvaRiaWebPageSourceSettings.ToDisplaySource(snapshot.OverrideSource),
-            Variant = FxTextBoxVariant.Small,
+            Variant = FxTextBoxVariant.SingleLine,
             Height = 32,
             PlaceholderText = "本地 HTML、http://localhost:端口 或白名单测试 URL"
         };
@@ -602,7 +602,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         var overrideTextBox = new FxTextBox
         {
             Text = entry.OverrideUrl,
-            Variant = FxTextBoxVariant.Small,
+            Variant = FxTextBoxVariant.SingleLine,
             Height = 32,
             PlaceholderText = "输入测试地址，留空则恢复正式地址"
         };

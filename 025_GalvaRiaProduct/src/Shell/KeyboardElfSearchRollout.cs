@@ -17,6 +17,6 @@ internal static class KeyboardElfSearchRollout
         var serverOnly = string.Equals(value, "1", StringComparison.Ordinal)
             || string.Equals(value, "true", StringComparison.OrdinalIgnoreCase)
             || string.Equals(value, TitleBarEntry, StringComparison.OrdinalIgnoreCase);
-        return serverOnly ? KeyboardElfSearchSourceMode.TitleBarServerOnly : KeyboardElfSearchSourceMode.Full;
+        return serverOnly ? KeyboardElfSearchSourceMode.ServerOnly : KeyboardElfSearchSourceMode.ServerFirst;
     }
 }

@@ -22,10 +22,10 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     {
         return new GalvaRiaModalDialogFooterConfig(
             [
-                new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Secondary, GalvaRiaModalDialogActionBehavior.CloseDialog, minWidth: 76, reserveWidth: true),
-                new GalvaRiaModalDialogActionConfig("确认重置", GalvaRiaButtonVariant.Danger, GalvaRiaModalDialogActionBehavior.DefaultConfirm, minWidth: 96, reserveWidth: true),
+                new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Secondary, GalvaRiaModalDialogActionBehavior.Cancel, minWidth: 76, reserveWidth: true),
+                new GalvaRiaModalDialogActionConfig("确认重置", GalvaRiaButtonVariant.Danger, GalvaRiaModalDialogActionBehavior.Confirm, minWidth: 96, reserveWidth: true),
             ],
-            GalvaRiaModalDialogFooterStyle.Rail,
+            GalvaRiaModalDialogFooterStyle.FilledBar,
             padding: 28);
     }
 

@@ -566,12 +566,13 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     {
         var browser = CompositeControl.GalvaRiaBrowserService.CreateView(
             new CompositeControl.GalvaRiaBrowserOptions(
-                InitialUrl: documentUri.AbsoluteUri,
+                Url: documentUri.AbsoluteUri,
                 Title: "新建页面",
-                Tag: nameof(MainWorkspaceView),
-                ControlId: "AiNewPage",
-                SurfaceStyle: CompositeControl.GalvaRiaBrowserSurfaceStyle.WorkArea,
-                SurfaceSkinMode: CompositeControl.GalvaRiaDiscoverySkinMode.Inherit));
+                Source: nameof(MainWorkspaceView),
+                Scenario: "AiNewPage",
+                SurfaceStyle: CompositeControl.GalvaRiaBrowserSurfaceStyle.Default,
+                DiscoverySkinMode: CompositeControl.GalvaRiaDiscoverySkinMode.FollowClientTheme));
+
         browser.HorizontalAlignment = HorizontalAlignment.Stretch;
         browser.VerticalAlignment = VerticalAlignment.Stretch;
         // Portal browsers are registered with a builder for the portal fallback.

@@ -435,7 +435,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     {
         var button = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.Navigation,
+            Variant = FxToggleButtonVariant.SidebarNav,
             IconKey = iconKey,
             ActiveIconKey = iconKey,
             Content = label,

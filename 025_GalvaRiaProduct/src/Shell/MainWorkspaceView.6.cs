@@ -51,7 +51,7 @@ public partial class MainWorkspaceView : UserControl
     public GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragResult HandleWidgetDrag(GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragRequest request)
     {
         var point = new Avalonia.PixelPoint(request.ScreenX, request.ScreenY);
-        if (request.Phase == GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.Start)
+        if (request.Phase == GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.Begin)
         {
             // A drag started from the native toolbox also blocks a web drag, since both share the
             // toolbox drag state.
@@ -86,13 +86,13 @@ public partial class MainWorkspaceView : UserControl
         // after a layout change, but placing the widget into the changed layout is refused.
         if (!ReferenceEquals(ActiveDiyPage, session.Page)
             || session.Page.CurrentWorkspacePageId != session.PageId
-            || (request.Phase != GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.Update && session.Page.CurrentWorkspaceLayoutHash != session.LayoutHash)
+            || (request.Phase != GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.Move && session.Page.CurrentWorkspaceLayoutHash != session.LayoutHash)
             || (request.WorkspacePageId is { } activeRequestedPageId && activeRequestedPageId != session.PageId))
         {
             CancelWebWidgetDrag();
             return new GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragResult(false, "页面布局已变化，请重新拖拽。", session.PageId, false, false);
         }
-        if (request.Phase == GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.Update)
+        if (request.Phase == GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.Move)
         {
             OnToolboxDragDelta(point);
             return new GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragResult(true, "组件拖拽位置已更新。", session.PageId, false, false);
@@ -105,7 +105,7 @@ public partial class MainWorkspaceView : UserControl
         // The toolbox ghost is always dropped here. The session stays open only when the page is
         // showing a dock hint, so a later drop phase with the same GestureId can still commit.
         // Otherwise the session ends now and that later request gets "session ended".
-        if (request.Phase == GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.PromoteToNative)
+        if (request.Phase == GalvaRia.Interface.Capabilities.Ports.WorkspaceWidgetDragPhase.PreviewDrop)
         {
             OnToolboxDragCanceled();
             if (!waitingForNativeHost)

@@ -481,7 +481,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         var applied = TryApplyMainPageSecuritySelection(new SecuritySelectionRequest
         {
             Security = selection.Security,
-            SelectionSource = SecuritySelectionSource.Search
+            SelectionSource = SecuritySelectionSource.SearchSelection
         });
         if (applied)
         {
@@ -546,7 +546,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         {
             SourceControl = this,
             Security = security,
-            PreferredScope = SecuritySelectionScopeKind.CurrentPageAndCompatibleOpenContext
+            PreferredScope = SecuritySelectionScopeKind.Auto
         });
     }
 
@@ -614,7 +614,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         var handled = TryApplyMainPageSecuritySelection(new SecuritySelectionRequest
         {
             Security = security,
-            SelectionSource = SecuritySelectionSource.SecurityPageNavigation,
+            SelectionSource = SecuritySelectionSource.ExternalNavigation,
             PreferredContractPageWidgetKey = WidgetKeys.ComboChart,
             SourceSecurities = sourceSecurities,
             SourceTitle = "行情列表"

@@ -31,15 +31,15 @@ internal sealed class MarketSessionSimulatorWindow : GalvaRiaWindow
     public MarketSessionSimulatorWindow()
         : base(
             "盘口模拟(调试)",
-            topRightContent: null,
+            null,
             width: WindowWidthValue,
             height: WindowHeightValue,
-            isResizable: false,
-            closeMode: GalvaRiaWindowCloseMode.CloseWindow,
-            isSupportMinisize: false,
-            isSupportMaximize: true
+            canResize: false,
+            closeMode: GalvaRiaWindowCloseMode.Dispose
         )
     {
+        ShowMinimizeButton = false;
+
         _statusText = new TextBlock
         {
             Text = "当前：开盘中",

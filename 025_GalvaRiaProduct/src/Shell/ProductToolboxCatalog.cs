@@ -60,7 +60,8 @@ internal static class ProductToolboxCatalog
     internal static string ResolveMarket(Security security)
     {
         // Index markets count as stock before the instrument type lookup runs.
-        if (security.Market is Markets.ShanghaiIndex or Markets.ShenzhenIndex or Markets.JalsavanIndex or Markets.JalsavanTreeIndustry)
+        if (new[] { Markets.ShanghaiIndex, Markets.ShenzhenIndex, Markets.JalsavanIndex, Markets.JalsavanTreeIndustry }.Contains(security.Market))
+
             return "stock";
         CapabilityMarketInstrumentTypes.TryResolve(security.Market.ToString(), out var type);
         return type switch

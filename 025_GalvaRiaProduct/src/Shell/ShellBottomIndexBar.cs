@@ -42,13 +42,13 @@ namespace GalvaRia.Product.Shell
             ClipToBounds = true;
             this.SetBackgroundKey("Brush.SurfacePrimary");
             Child = _layout;
-            var settings = new FxContextMenuItem(FxContextMenuVariant.Dense)
+            var settings = new FxContextMenuItem(FxContextMenuVariant.Default)
             {
                 Text = "指数显示设置",
                 Height = 36,
                 MinHeight = 36
             };
-            var menu = new FxContextMenuSurface(FxContextMenuVariant.Dense) { Width = 168, MinWidth = 168, Focusable = true };
+            var menu = new FxContextMenuSurface(FxContextMenuVariant.Default) { Width = 168, MinWidth = 168, Focusable = true };
             menu.ItemsPanel.Children.Add(settings);
             _settingsMenu = new FxPopup {
                 Child = menu,

@@ -30,7 +30,8 @@ internal static class ShellBottomIndexCatalog
         {
             var quote = ServiceLocator.GetService<IQuoteDataCore>();
             ISortedCollectionData? shanghaiIndex = await quote
-                .RequestMarketSecurityListV2(Markets.ShanghaiIndex, 0, 0, QuoteFields.full_code)
+                .RequestMarketSecurityListV2(Markets.ShanghaiIndex, 0, 0, QuoteFields.full_code, SortOrder.Ascending)
+
                 .WaitAsync(cancellationToken);
             // A null or empty list throws rather than building a strip without its default
             // indices, so the caller can retry later.

@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Avalonia;
+using Avalonia.Input.Platform;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -74,7 +75,7 @@ internal sealed class WebBridgeDebugPanel : FxContentControl, CalreVioWebBridgeT
         _devToolsEnabledProvider = devToolsEnabledProvider ?? (() => false);
         _scenarioBox = new FxComboBox
         {
-            Variant = FxComboBoxVariant.Default,
+            Variant = FxComboBoxVariant.PrimaryMedium,
             MinWidth = 150,
             SelectedIndex = 0,
             ItemsSource = _scenarios.Select(item => item.DisplayName).ToList()
@@ -403,7 +404,7 @@ internal sealed class WebBridgeDebugPanel : FxContentControl, CalreVioWebBridgeT
         {
             Content = text,
             Variant = variant,
-            Size = GalvaRiaControlSize.Sm,
+            Size = GalvaRiaControlSize.Small,
             MinWidth = 72
         };
         button.Click += handler;
@@ -519,8 +520,8 @@ internal sealed class WebBridgeDebugPanel : FxContentControl, CalreVioWebBridgeT
             0,
             0,
             0,
-            GalvaRiaBrowserSurfaceStyle.Blank,
-            GalvaRiaDiscoverySkinMode.Light,
+            GalvaRiaBrowserSurfaceStyle.Default,
+            GalvaRiaDiscoverySkinMode.ForceLight,
             scenario.BridgeMode,
             false,
             true,
@@ -550,8 +551,8 @@ internal sealed class WebBridgeDebugPanel : FxContentControl, CalreVioWebBridgeT
                 _parametersBox.Text ?? string.Empty);
             // Closed counts as a successful outcome here. Pending means the call has not finished
             // yet and is shown as a warning, not a failure.
-            var success = result.Status is GalvaRiaWebBridgeTraceStatus.Succeeded or
-                GalvaRiaWebBridgeTraceStatus.Closed;
+            var success = result.Status is GalvaRiaWebBridgeTraceStatus.Success or
+                GalvaRiaWebBridgeTraceStatus.Empty;
             var pending = result.Status == GalvaRiaWebBridgeTraceStatus.Pending;
             var message = success
                 ? $"手动调用完成：{result.Status}，耗时 {result.ElapsedMilliseconds} ms。"
@@ -710,8 +711,8 @@ internal sealed class WebBridgeDebugPanel : FxContentControl, CalreVioWebBridgeT
     /// </summary>
     private void UpsertTrace(GalvaRiaWebBridgeTraceEntry entry)
     {
-        var index = entry.Status == GalvaRiaWebBridgeTraceStatus.Started ||
-                    entry.Status == GalvaRiaWebBridgeTraceStatus.LifecycleNotified
+        var index = entry.Status == GalvaRiaWebBridgeTraceStatus.Pending ||
+                    entry.Status == GalvaRiaWebBridgeTraceStatus.ClientPush
             ? -1
             : _traceEntries.Count - 1;
         while (index >= 0)

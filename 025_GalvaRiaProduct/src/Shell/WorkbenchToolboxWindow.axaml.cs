@@ -20,9 +20,9 @@ internal sealed class WorkbenchToolboxWindow : GalvaRiaWindow
     protected override bool UseTransparentChromeHost => true;
 
     internal WorkbenchToolboxWindow(Window owner, Control anchor, Control content)
-        : base("组件工具箱", content, width: 418, height: 464, resizable: false,
-              closeMode: GalvaRiaWindowCloseMode.BeforeClosed,
-              alwaysUseCustomTitleBar: false, useTransparentChromeHost: false)
+        : base("组件工具箱", content, width: 418, height: 464, canResize: false,
+              closeMode: GalvaRiaWindowCloseMode.Dispose)
+
     {
         _owner = owner;
         _anchor = anchor;

@@ -27,7 +27,7 @@ internal sealed class MainPageAboutWindow : GalvaRiaWindow
     private const string CopyrightNoticeTemplate = "Copyright © {0}年 Contoso Fintech Co., Ltd.\nAll rights reserved.";
 
     public MainPageAboutWindow()
-        : base("关于", null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.DoNotCloseOwner, false)
+        : base("关于", null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.Dispose, false)
     {
         SetWindowBackgroundKey("Brush.SurfaceTertiary");
         // Equal minimum and maximum pin the dialog at 390 by 356; with maximize and minimize
@@ -84,7 +84,7 @@ internal sealed class MainPageAboutWindow : GalvaRiaWindow
         var openLicense = new FxButton
         {
             Content = "查看",
-            Variant = GalvaRiaButtonVariant.Link,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Center,
             IsEnabled = File.Exists(AppPaths.GetAvaloniaLicensePath())

@@ -68,8 +68,8 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
         // A transparent background keeps the popup surface visible behind the list.
         _listScrollViewer.SetBackgroundKey("Brush.Transparent");
         _listScrollViewer.SetControl(
-            title: "消息列表",
-            description: "展示收到的系统消息和业务通知",
+            name: "消息列表",
+            helpText: "展示收到的系统消息和业务通知",
             controlType: AutomationControlType.List);
         // The empty state and the list share one grid cell in the body. RefreshState shows exactly
         // one of them.
@@ -77,8 +77,8 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
         HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
         this.SetControl(
-            title: "消息中心",
-            description: "查看、打开或清空系统消息",
+            name: "消息中心",
+            helpText: "查看、打开或清空系统消息",
             controlType: AutomationControlType.Pane);
         Content = BuildRoot();
         // Subscribe before the first refresh so that a change made after this line is not missed.
@@ -123,20 +123,20 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,*"),
         };
-        _ = content.Children.Add(BuildHeader());
+        content.Children.Add(BuildHeader());
         // The bottom margin reuses the corner radius value, so the gap is 12.
         _summaryText.Margin = new Avalonia.Thickness(0, 6, 0, PopupCardCornerRadius);
         Grid.SetRow(_summaryText, 1);
-        _ = content.Children.Add(_summaryText);
+        content.Children.Add(_summaryText);
         var bodyHost = new FxGrid
         {
             MinHeight = PopupBodyMinHeight,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch,
         };
-        _ = bodyHost.Children.Add(_emptyStateHost);
-        _ = bodyHost.Children.Add(_listScrollViewer);
+        bodyHost.Children.Add(_emptyStateHost);
+        bodyHost.Children.Add(_listScrollViewer);
         Grid.SetRow(bodyHost, 2);
-        _ = content.Children.Add(bodyHost);
+        content.Children.Add(bodyHost);
         root.Child = content;
         return root;
     }
@@ -153,7 +153,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             Spacing = PopupCardSpacing,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
-        _ = headerContent.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonMessage24, "Brush.IconSecondary", "Brush.IconSecondary")
+        headerContent.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonMessage24, "Brush.IconSecondary", "Brush.IconSecondary")
         {
             Width = 16,
             Height = 16,
@@ -166,10 +166,10 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
         titleText.SetForegroundKey("Brush.TextPrimary");
-        _ = headerContent.Children.Add(titleText);
-        _ = grid.Children.Add(headerContent);
+        headerContent.Children.Add(titleText);
+        grid.Children.Add(headerContent);
         Grid.SetColumn(_clearButton, 1);
-        _ = grid.Children.Add(_clearButton);
+        grid.Children.Add(_clearButton);
         return grid;
     }
 
@@ -189,16 +189,16 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
         var button = new FxButton
         {
             Content = "清空",
-            Variant = GalvaRiaButtonVariant.Text,
-            Size = GalvaRiaControlSize.Normal,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
+            Size = GalvaRiaControlSize.Medium,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
         };
         // The background is bound as a dynamic resource so it follows theme switches like the
         // other brush keys.
         button.Bind(BackgroundProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.Transparent"));
         button.SetControl(
-            title: "清空消息",
-            description: "清空消息中心当前全部消息",
+            name: "清空消息",
+            helpText: "清空消息中心当前全部消息",
             controlType: AutomationControlType.Button);
         // The popup does not change its own list here. The service raises StateChanged, and the
         // refresh rebuilds the cards.
@@ -218,8 +218,8 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch,
         };
         host.SetContent(
-            title: "暂无消息",
-            description: "消息中心当前没有消息",
+            name: "暂无消息",
+            helpText: "消息中心当前没有消息",
             controlType: AutomationControlType.Text);
         var content = new FxStackPanel
         {
@@ -227,7 +227,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
-        _ = content.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonMessageSquare24, "Brush.IconSecondary", "Brush.IconSecondary")
+        content.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonMessageSquare24, "Brush.IconSecondary", "Brush.IconSecondary")
         {
             Width = 24,
             Height = 24,
@@ -240,7 +240,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
         };
         emptyText.SetForegroundKey("Brush.TextPrimary");
-        _ = content.Children.Add(emptyText);
+        content.Children.Add(emptyText);
         host.Child = content;
         return host;
     }
@@ -300,8 +300,8 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
         // opened.
         var messageCardHint = canOpenMessage ? "，可打开查看详情" : string.Empty;
         messageCard.SetControl(
-            title: "消息 " + message.Title,
-            description: FormatReceivedAt(message.ReceivedAt) + messageCardHint,
+            name: "消息 " + message.Title,
+            helpText: FormatReceivedAt(message.ReceivedAt) + messageCardHint,
             controlType: AutomationControlType.ListItem);
         messageCard.SetBackgroundKey("Brush.SurfaceSecondary");
         messageCard.SetBorderBrushKey("Brush.Border04");
@@ -347,7 +347,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             Spacing = PopupCardSpacing,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
-        _ = summaryContent.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonMessage24, "Brush.IconSecondary", "Brush.IconSecondary")
+        summaryContent.Children.Add(new GalvaRiaIcon(FigmaIconKeys.CommonMessage24, "Brush.IconSecondary", "Brush.IconSecondary")
         {
             Width = PopupItemIconSize,
             Height = PopupItemIconSize,
@@ -361,8 +361,8 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
         };
         titleText.SetForegroundKey("Brush.TextPrimary");
-        _ = summaryContent.Children.Add(titleText);
-        _ = summaryRow.Children.Add(summaryContent);
+        summaryContent.Children.Add(titleText);
+        summaryRow.Children.Add(summaryContent);
         var timeText = new FxTextBlock
         {
             Text = FormatReceivedAt(message.ReceivedAt),
@@ -370,13 +370,13 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
         };
         timeText.SetForegroundKey("Brush.TextSecondary");
         Grid.SetColumn(timeText, 1);
-        _ = summaryRow.Children.Add(timeText);
+        summaryRow.Children.Add(timeText);
         // The close button captures only the Id, so removal goes through the service by Id rather
         // than by card.
         var closeButton = CreateCloseButton(message.Id);
         Grid.SetColumn(closeButton, 2);
-        _ = summaryRow.Children.Add(closeButton);
-        _ = content.Children.Add(summaryRow);
+        summaryRow.Children.Add(closeButton);
+        content.Children.Add(summaryRow);
         // Source and body lines are added only when they contain non-whitespace text, so empty
         // fields leave no gap in the card.
         if (!string.IsNullOrWhiteSpace(message.Source))
@@ -387,7 +387,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
                 TextWrapping = TextWrapping.Wrap,
             };
             sourceText.SetForegroundKey("Brush.TextSecondary");
-            _ = content.Children.Add(sourceText);
+            content.Children.Add(sourceText);
         }
 
         if (!string.IsNullOrWhiteSpace(message.Content))
@@ -398,7 +398,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
                 TextWrapping = TextWrapping.Wrap,
             };
             contentText.SetForegroundKey("Brush.TextSecondary");
-            _ = content.Children.Add(contentText);
+            content.Children.Add(contentText);
         }
 
         return content;
@@ -412,7 +412,7 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.GhostLane,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = FigmaIconKeys.CommonClose24,
             IconSize = PopupCardCornerRadius,
             Width = PopupItemActionButtonSize,
@@ -429,8 +429,8 @@ internal sealed class MainPageMessageCenterPopup : UserControl, IDisposable
             Focusable = false,
         };
         button.SetControl(
-            title: "移除消息",
-            description: "从消息中心移除此条消息",
+            name: "移除消息",
+            helpText: "从消息中心移除此条消息",
             controlType: AutomationControlType.Button);
         button.Click += (_, _) => _messageCenterService.RemoveMessage(messageId);
         return button;

@@ -38,8 +38,8 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
         TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
         ShowMaximizeButton = false;
         ShowMinimizeButton = false;
-        ShowWindowInTaskbar = true;
-        AllowDragMove = true;
+        ShowInTaskbar = true;
+
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         // Setting the minimum and maximum equal to the dialog size keeps the window at a fixed
         // 760x500.

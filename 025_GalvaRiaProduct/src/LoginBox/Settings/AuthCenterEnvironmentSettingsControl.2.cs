@@ -96,7 +96,7 @@ public sealed class AuthCenterEnvironmentSettingsControl : UserControl
         {
             Content = text,
             GroupName = AuthCenterRadioGroupName,
-            Size = GalvaRiaControlSize.ExtraSmall,
+            Size = GalvaRiaControlSize.Small,
             VerticalAlignment = VerticalAlignment.Center,
             Cursor = new Cursor(StandardCursorType.Hand)
         };

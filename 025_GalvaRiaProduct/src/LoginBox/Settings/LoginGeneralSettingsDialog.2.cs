@@ -47,7 +47,7 @@ public sealed class LoginGeneralSettingsDialog : GalvaRiaWindow
     private string _selectedPageTag = NavItemTagNetwork;
 
     public LoginGeneralSettingsDialog(string loginInput)
-        : base("网络设置", null, DialogWidth, DialogBodyHeight, true, GalvaRiaWindowCloseMode.EmitResult, false, true, null)
+        : base("网络设置", null, DialogWidth, DialogBodyHeight, true, GalvaRiaWindowCloseMode.Dispose, false, true, null)
     {
         var authenticationService = ServiceLocator.GetService<IAuthenticationService>();
         // A missing authentication service, or a null result, counts as no access.
@@ -165,7 +165,7 @@ public sealed class LoginGeneralSettingsDialog : GalvaRiaWindow
         var listBox = new FxListBox
         {
             SelectionMode = SelectionMode.Single,
-            ItemVariant = FxItemVariant.Primary
+            ItemVariant = FxItemVariant.Default
         };
         listBox.SetBorderThicknessMetric(ComponentMetricKeys.PaddingNone);
         listBox.SetBackgroundKey("Brush.Transparent");

@@ -72,8 +72,8 @@ internal static class LoginSettingsPageBase
         grid.ColumnDefinitions.Add(new ColumnDefinition(LabelColumnWidth, GridUnitType.Pixel));
         grid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
 
-        grid.AddElement(CreateFieldLabel(label), 0);
-        grid.AddElement(field, 1);
+        grid.AddElement(CreateFieldLabel(label), 0, 0);
+        grid.AddElement(field, 1, 0);
         return grid;
     }
 
@@ -167,8 +167,8 @@ internal static class LoginSettingsPageBase
             Height = 8 + 10,
         };
         header.SetColumnSpacingMetric(ComponentMetricKeys.GapSm);
-        header.AddElement(accent, 0);
-        header.AddElement(text, 1);
+        header.AddElement(accent, 0, 0);
+        header.AddElement(text, 1, 0);
         return header;
     }
 

@@ -160,7 +160,7 @@ public sealed class NetworkProxySettingsControl : UserControl
         var cancel = new FxButton
         {
             Content = "取消",
-            Variant = GalvaRiaButtonVariant.Normal,
+            Variant = GalvaRiaButtonVariant.Default,
             Size = GalvaRiaControlSize.Medium,
             Width = 80,
             Height = 32

@@ -18,11 +18,8 @@ public sealed class NetworkProxySettingsDialog : GalvaRiaWindow
             null,
             DialogWidth,
             DialogHeight,
-            showMinMaxButtons: false,
-            closeMode: GalvaRiaWindowCloseMode.Custom,
-            applyWindowChrome: false,
-            showBorder: true,
-            windowIcon: null)
+            closeMode: GalvaRiaWindowCloseMode.Dispose)
+
     {
         // Minimum size equals the initial size, so the layout is never squeezed below 480x424;
         // taller content scrolls inside the control.

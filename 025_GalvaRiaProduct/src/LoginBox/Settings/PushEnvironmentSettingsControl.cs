@@ -61,7 +61,7 @@ internal sealed class PushEnvironmentSettingsControl : UserControl
         _editors.AddRange(hdp ? new AvaloniaControl[] { _hdpEnvironment, _domain, _port, _query, _cache } : new AvaloniaControl[] { _gmsEnvironment });
         foreach (FxComboBox selector in new[] { _hdpEnvironment, _gmsEnvironment })
         {
-            selector.Variant = FxComboBoxVariant.Standard; selector.Width = 140;
+            selector.Variant = FxComboBoxVariant.PrimaryMedium; selector.Width = 140;
             selector.MinHeight = selector.MaxHeight = selector.Height = 32; selector.HorizontalAlignment = HorizontalAlignment.Left;
         }
         AutomationProperties.SetAutomationId(_hdpEnvironment, "HdpEnvironment");

@@ -75,7 +75,7 @@ public sealed class QuoteEnvironmentSettingsControl : UserControl {
 
         _addQuoteV2Button = CreateAddButton(() => AddEndpointRow(_quoteV2RowsPanel, _quoteV2Rows, new QuoteEndpointConfig()));
         _addQuoteV3Button = CreateAddButton(() => AddEndpointRow(_quoteV3RowsPanel, _quoteV3Rows, new QuoteEndpointConfig()));
-        _restoreDefaultButton = CreateFooterButton("恢复默认", GalvaRiaButtonVariant.Tertiary);
+        _restoreDefaultButton = CreateFooterButton("恢复默认", GalvaRiaButtonVariant.Ghost);
 
         _footer = BuildFooter();
         Content = BuildContent();
@@ -126,7 +126,7 @@ public sealed class QuoteEnvironmentSettingsControl : UserControl {
         };
 
         var saveButton = CreateFooterButton("保存");
-        var cancelButton = CreateFooterButton("取消", GalvaRiaButtonVariant.Tertiary);
+        var cancelButton = CreateFooterButton("取消", GalvaRiaButtonVariant.Ghost);
         _restoreDefaultButton.Click += OnRestoreDefaultClicked;
         saveButton.Click += OnSaveClicked;
         cancelButton.Click += (_, _) => RequestClose?.Invoke(false);
@@ -210,7 +210,7 @@ public sealed class QuoteEnvironmentSettingsControl : UserControl {
     private static FxButton CreateAddButton(Action onAddClicked) {
         var button = new FxButton {
             Content = "+",
-            Variant = GalvaRiaButtonVariant.Tertiary,
+            Variant = GalvaRiaButtonVariant.Ghost,
             Width = 28,
             Height = 28
         };
@@ -482,7 +482,7 @@ public sealed class QuoteEnvironmentSettingsControl : UserControl {
             TagsBox.Text = endpoint.Tags;
             _removeButton = new FxButton {
                 Content = "-",
-                Variant = GalvaRiaButtonVariant.Tertiary,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 Width = 28,
                 Height = 28
             };

@@ -26,7 +26,7 @@ public sealed class AiFeedbackPage : UserControl
     public AiFeedbackPage()
     {
         _browser = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
-            HttpEndpoints.Resolve(UrlType.UserFeedback),
+            HttpEndpoints.Resolve(UrlType.FeedBackUrl),
             "反馈",
             "AiWorkspace",
             "UserFeedback"));
@@ -111,7 +111,7 @@ internal sealed class FeedbackDarkSurfacePatch : CalreVioWebPagePatch
     {
         if (uri == null) return false;
         // If the configured endpoint is not an absolute URI, no page matches.
-        if (!Uri.TryCreate(HttpEndpoints.Resolve(UrlType.UserFeedback), UriKind.Absolute, out var origin)) return false;
+        if (!Uri.TryCreate(HttpEndpoints.Resolve(UrlType.FeedBackUrl), UriKind.Absolute, out var origin)) return false;
         // Scheme, host and port must all equal the endpoint's, and the path prefix check is
         // case-sensitive.
         return uri.Scheme == origin.Scheme
@@ -138,7 +138,7 @@ internal sealed class FeedbackDarkSurfacePatch : CalreVioWebPagePatch
         var borderActive = Themes.Brushes["Brush.BorderActive"].ToString()!;
         var textBrand = Themes.Brushes["Brush.TextBrand"].ToString()!;
         var colorScheme = ThemeNameIds.IsLightTheme(ThemeManager.Current.CurrentThemeId) ? "light" : "dark";
-        var expectedOrigin = Uri.TryCreate(HttpEndpoints.Resolve(UrlType.UserFeedback), UriKind.Absolute, out var origin)
+        var expectedOrigin = Uri.TryCreate(HttpEndpoints.Resolve(UrlType.FeedBackUrl), UriKind.Absolute, out var origin)
             ? origin.GetLeftPart(UriPartial.Authority)
             : string.Empty;
 

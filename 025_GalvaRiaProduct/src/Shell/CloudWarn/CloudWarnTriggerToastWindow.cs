@@ -179,7 +179,7 @@ internal sealed class CloudWarnTriggerToastWindow : GalvaRiaFloatingToastWindow
         var title = new FxTextBlock
         {
             Text = BuildTitle(notification, isBatch, notifications.Count),
-            Variant = FxTextBlockVariant.Title,
+            Variant = FxTextBlockVariant.Heading2,
             IsBold = true,
             BoldFontWeightKey = FontWeightKeys.Medium,
             TextTrimming = TextTrimming.CharacterEllipsis,

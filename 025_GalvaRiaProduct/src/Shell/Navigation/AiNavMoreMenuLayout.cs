@@ -55,7 +55,7 @@ public static class AiNavMoreMenuLayout
     public const double PinIconSize = 16;
     public const double PinCornerRadius = 4;
 
-    public static string FontSizeKey => FontKeys.DialogBody;
+    public static string FontSizeKey => FontKeys.Normal;
 
     // 菜单宽度：上限 Width，减去视口右侧留白。
     public static double ResolveWidth(double availableWidth) =>
