@@ -1,9 +1,0 @@
-namespace GalvaRia.Product.DiyPage
-{
-    /// <summary>
-    /// Immutable record, so two commands with the same node and tab index compare equal.
-    /// </summary>
-    public sealed record SetActivePanelTabCommand(
-        DiyLayoutNode Node,
-        int TabIndex);
-}
