@@ -21,6 +21,8 @@ namespace GalvaRia.Model
         /// <summary>季度级</summary>
         Season = 6,
         /// <summary>年级</summary>
-        Year = 7
+        Year = 7,
+        ThreeDay = 8,
+        HalfOneYear = 9,
     }
 }

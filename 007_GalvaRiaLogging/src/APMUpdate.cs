@@ -148,6 +148,39 @@ namespace GalvaRia.Logging
                 success ? "0" : "-1", data);
         }
 
+        public static void DownloadStart(string to)
+        {
+            var data = new JsonObject { { "to", to ?? string.Empty } };
+            Post("update_result", nameof(UpdateEvent.UpdateDownload), nameof(UpdateStep.DownloadStart), "0", data);
+        }
+
+        public static void DownloadSource(string uri)
+        {
+            var data = new JsonObject { { "uri", uri ?? string.Empty } };
+            Post("update_result", nameof(UpdateEvent.UpdateDownload), nameof(UpdateStep.DownloadSource), "0", data);
+        }
+
+        public static void DownloadFail(string to, string reason)
+        {
+            var data = new JsonObject
+            {
+                { "to", to ?? string.Empty },
+                { "reason", reason ?? string.Empty }
+            };
+            Post("update_result", nameof(UpdateEvent.UpdateDownload), nameof(UpdateStep.DownloadFail), "-1", data);
+        }
+
+        public static void VerifyResult(string to, string result)
+        {
+            var data = new JsonObject
+            {
+                { "to", to ?? string.Empty },
+                { "result", result ?? string.Empty }
+            };
+            Post("update_result", nameof(UpdateEvent.UpdateInstall), nameof(UpdateStep.VerifyResult),
+                result == "ok" ? "0" : "-1", data);
+        }
+
         private static void Post(string logType, string business, string subname, string errCode, JsonObject data)
         {
             // Every update event goes through this single path, with an empty final argument.

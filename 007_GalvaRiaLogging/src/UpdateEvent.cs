@@ -25,6 +25,10 @@ namespace GalvaRia.Logging
         DownloadFailed,
         InstallerLaunch,
         InstallResultSuccess,
-        InstallResultFailed
+        InstallResultFailed,
+        DownloadStart,
+        DownloadSource,
+        DownloadFail,
+        VerifyResult
     }
 }

@@ -210,7 +210,7 @@ public static class ChartProtocolBrushKeyConverter
         // Local window semantic -> stable palette
         return LegacyBrushKeyNormalizer.Normalize(
             runtimeKey,
-            LegacyBrushUsageContext.TextOrSurfaceForeground);
+            LegacyBrushUsageContext.Default);
     }
 
     public static string ToCloud(string colorKey, int lineIndex = 0)

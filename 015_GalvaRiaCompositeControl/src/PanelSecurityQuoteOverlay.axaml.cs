@@ -264,14 +264,14 @@ public sealed partial class PanelSecurityQuoteOverlay : StackPanel
             return new QuoteLine(name, "--", "Brush.TextSecondary", string.Empty, "Brush.TextSecondary", string.Empty, "Brush.TextSecondary", 0);
         }
 
-        var latestText = FieldTextConverter.Convert(_security, QuoteFields.latest, fields, FieldValueFormat.Full);
-        var latestKey = ResolveColorKey(QuoteFields.latest, fields, FieldValueColor.Accent, latestText);
+        var latestText = FieldTextConverter.Convert(_security, QuoteFields.latest, fields, FieldValueFormat.market_precise);
+        var latestKey = ResolveColorKey(QuoteFields.latest, fields, FieldValueColor.rise_fall_by_preclose, latestText);
 
         var changeText = FieldTextConverter.Convert(_security, QuoteFields.rise_amount, fields, FieldValueFormat.ChangeWithPrefix);
-        var changeKey = ResolveColorKey(QuoteFields.rise_amount, fields, FieldValueColor.Rise, changeText);
+        var changeKey = ResolveColorKey(QuoteFields.rise_amount, fields, FieldValueColor.rise_fall_by_zero, changeText);
 
         var rateText = FieldTextConverter.Convert(_security, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage);
-        var rateKey = ResolveColorKey(QuoteFields.rise_percentage, fields, FieldValueColor.Rise, rateText);
+        var rateKey = ResolveColorKey(QuoteFields.rise_percentage, fields, FieldValueColor.rise_fall_by_zero, rateText);
 
         var direction = ResolveDirection(changeText);
         return new QuoteLine(name, latestText, latestKey, changeText, changeKey, rateText, rateKey, direction);

@@ -50,9 +50,9 @@ namespace GalvaRia.CompositeControl
         }
         public TradeLoginStatusControl()
         {
-            this._iconLoginSuccess = new GalvaRiaIcon("GeometryGroup.LoginSuccess", "Brush.Green6", "Brush.Green6") { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, SizePattern = IconSizePattern.Regular };
-            this._iconLoginFail = new GalvaRiaIcon("GeometryGroup.LoginFail", "Brush.Red6", "Brush.Red6") { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, SizePattern = IconSizePattern.Regular };
-            this._iconConnecting = new GalvaRiaIcon("GeometryGroup.Connect", "Brush.IconSecondary", "Brush.IconSecondary") { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, SizePattern = IconSizePattern.Regular };
+            this._iconLoginSuccess = new GalvaRiaIcon("GeometryGroup.LoginSuccess", "Brush.Green6", "Brush.Green6") { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, SizePattern = IconSizePattern.Control };
+            this._iconLoginFail = new GalvaRiaIcon("GeometryGroup.LoginFail", "Brush.Red6", "Brush.Red6") { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, SizePattern = IconSizePattern.Control };
+            this._iconConnecting = new GalvaRiaIcon("GeometryGroup.Connect", "Brush.IconSecondary", "Brush.IconSecondary") { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, SizePattern = IconSizePattern.Control };
             CreateRotateAnimation();
             // The animation sets RotateTransform.AngleProperty, so the icon needs a
             // RotateTransform to animate. The 0.5, 0.5 origin makes it spin around its centre.

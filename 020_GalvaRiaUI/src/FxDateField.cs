@@ -50,6 +50,12 @@ public class FxDateField : ContentControl
 
   public event EventHandler<DateTime?>? SelectedDateChanged;
 
+  /// <summary>A day cell was clicked; raised even when the day was already selected.</summary>
+  public event EventHandler<DateTime>? DateInvoked;
+
+  /// <summary>Latest selectable day (date part only); null means no upper bound.</summary>
+  public DateTime? MaximumDate { get; set; }
+
   public DateTime? SelectedDate { get => GetValue(SelectedDateProperty); set => SetValue(SelectedDateProperty, value); }
   public bool IsDropDownOpen { get => GetValue(IsDropDownOpenProperty); set => SetValue(IsDropDownOpenProperty, value); }
   public FxDatePickerView CurrentView { get => GetValue(CurrentViewProperty); set => SetValue(CurrentViewProperty, value); }
@@ -89,6 +95,7 @@ public class FxDateField : ContentControl
     // existing value still renders and can be clicked again. The filter only receives the date
     // part, never a time of day.
     if (SelectedDate is { } sel && sel.Date == d) return true;
+    if (MaximumDate is { } max && d > max.Date) return false;
     return _dateFilter?.Invoke(d) ?? true;
   }
 
@@ -543,6 +550,7 @@ public class FxDateField : ContentControl
       // to the chosen date before the popup closes.
       SelectedDate = captured;
       IsDropDownOpen = false;
+      DateInvoked?.Invoke(this, captured);
     };
     return dayBtn;
   }

@@ -305,6 +305,9 @@ public class FxOverflowTabBar : Grid
         set => SetValue(OverflowMenuUsesOverlayLayerProperty, value);
     }
 
+    /// <summary>When true, picking an item in the overflow menu leaves the menu open.</summary>
+    public bool StaysOpenOnClick { get; set; }
+
     public bool AllowFullCollapse
     {
         get => GetValue(AllowFullCollapseProperty);
@@ -732,7 +735,8 @@ public class FxOverflowTabBar : Grid
             ToolTip.SetTip(button, ItemToolTipProvider?.Invoke(item));
             button.Click += (_, _) =>
             {
-                _overflowPopup.IsOpen = false;
+                if (!StaysOpenOnClick)
+                    _overflowPopup.IsOpen = false;
                 Select(host);
             };
             _overflowList.Children.Add(button);

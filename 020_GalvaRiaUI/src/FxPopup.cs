@@ -23,6 +23,12 @@ public class FxPopup : Avalonia.Controls.Primitives.Popup
         Opened += OnFxPopupOpened;
     }
 
+    /// <summary>
+    /// On macOS, a popup in its own window (no overlay layer) is made a child of the owner window
+    /// when it opens, so it keeps the owner's window level.
+    /// </summary>
+    public bool FollowMacOwnerWindowLevel { get; set; }
+
     protected override Type StyleKeyOverride => typeof(Avalonia.Controls.Primitives.Popup);
 
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
@@ -39,6 +45,13 @@ public class FxPopup : Avalonia.Controls.Primitives.Popup
 
     private void OnFxPopupOpened(object? sender, EventArgs e)
     {
+        if (FollowMacOwnerWindowLevel && !ShouldUseOverlayLayer
+            && PopupHostPropertyInfo?.GetValue(this) is TopLevel popupHost
+            && TopLevel.GetTopLevel(PlacementTarget ?? Parent as Visual) is Window owner)
+        {
+            MacWindowInterop.AddChildWindow(owner, popupHost);
+        }
+
         // The host background is painted only when no overlay layer is in use.
         if (ShouldUseOverlayLayer)
         {

@@ -1474,6 +1474,14 @@ public partial class GalvaRiaModalDialogWindow : GalvaRiaWindow
         RepositionDialogToTrackedAnchor();
     }
 
+    /// <summary>
+    /// Closes the dialog the ordinary way, as its close button does.
+    /// </summary>
+    protected void CloseByDefault()
+    {
+        Close();
+    }
+
     private void OnDialogAnchorClosed(object? sender, EventArgs e)
     {
         Close();

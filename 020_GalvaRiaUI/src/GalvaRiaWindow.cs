@@ -56,6 +56,9 @@ public class GalvaRiaWindow : Window
     private readonly FxStackPanel _titleBarButtons;
     private readonly bool _showTitleBar;
     private FxTextBlock? _titleText;
+    private string? _titleFontSizeKey;
+    private string? _titleLineHeightKey;
+    private FontWeight _titleFontWeight = FontWeight.Normal;
     private FxButton? _minimizeButton;
     private FxButton? _maximizeButton;
     private FxButton? _closeButton;
@@ -211,6 +214,24 @@ public class GalvaRiaWindow : Window
         set => SetValue(ShowCloseButtonProperty, value);
     }
 
+    private bool _isCloseButtonEnabled = true;
+
+    /// <summary>
+    /// Whether the title bar's close button can be clicked; it stays visible either way.
+    /// </summary>
+    public bool IsCloseButtonEnabled
+    {
+        get => _isCloseButtonEnabled;
+        set
+        {
+            _isCloseButtonEnabled = value;
+            if (_closeButton is not null)
+            {
+                _closeButton.IsEnabled = value;
+            }
+        }
+    }
+
     public double TitleBarBottomBorderThickness
     {
         get => GetValue(TitleBarBottomBorderThicknessProperty);
@@ -306,6 +327,7 @@ public class GalvaRiaWindow : Window
         };
         _titleText.SetForegroundKey("Brush.TextPrimary");
         _titleText.SetFontSizeKey(FontKeys.Normal);
+        ApplyTitleTypography();
         _titleText.Bind(TextBlock.TextProperty, this.GetObservable(TitleProperty));
         Grid.SetColumn(_titleText, 0);
         Grid.SetColumnSpan(_titleText, 3);
@@ -326,6 +348,7 @@ public class GalvaRiaWindow : Window
         _maximizeButton.Click += (_, _) => ToggleMaximized();
         _closeButton = CreateTitleBarIconButton(FigmaIconKeys.CommonClose24);
         _closeButton.Click += (_, _) => Close();
+        _closeButton.IsEnabled = _isCloseButtonEnabled;
         captionButtons.Children.Add(_minimizeButton);
         captionButtons.Children.Add(_maximizeButton);
         captionButtons.Children.Add(_closeButton);
@@ -419,6 +442,30 @@ public class GalvaRiaWindow : Window
     public void SetWindowBorderBrushKey(string brushKey)
     {
         _chromeHost.BindBorderBrush(brushKey);
+    }
+
+    /// <summary>
+    /// Sets the title text's font size and line height (theme keys) and its weight. They are kept,
+    /// so a title bar built later gets them too.
+    /// </summary>
+    public void SetTitleTypography(string fontSizeKey, string lineHeightKey, FontWeight fontWeight)
+    {
+        _titleFontSizeKey = fontSizeKey;
+        _titleLineHeightKey = lineHeightKey;
+        _titleFontWeight = fontWeight;
+        ApplyTitleTypography();
+    }
+
+    private void ApplyTitleTypography()
+    {
+        if (_titleText is null || _titleFontSizeKey is null)
+        {
+            return;
+        }
+
+        _titleText.SetFontSizeKey(_titleFontSizeKey);
+        _titleText.Bind(TextBlock.LineHeightProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension(_titleLineHeightKey!));
+        _titleText.FontWeight = _titleFontWeight;
     }
 
     public void SetWindowShadowMetrics(string colorKey, string offsetYKey, string blurKey)

@@ -65,6 +65,38 @@ internal static class MacWindowInterop
     /// <summary>
     /// The platform handle is either the NSWindow itself or its content NSView.
     /// </summary>
+    /// <summary>
+    /// Makes a popup's host window a child of the owner window, so it keeps the owner's window
+    /// level and moves with it.
+    /// </summary>
+    public static void AddChildWindow(Window parent, TopLevel child)
+    {
+        if (!OperatingSystem.IsMacOS() || ReferenceEquals(parent, child))
+        {
+            return;
+        }
+
+        var parentWindow = GetNSWindow(parent);
+        var childWindow = GetNSWindow(child);
+        if (parentWindow != IntPtr.Zero && childWindow != IntPtr.Zero)
+        {
+            SendWindowOrdered(parentWindow, GetSelector("addChildWindow:ordered:"), childWindow, NSWindowAbove);
+        }
+    }
+
+    private static IntPtr GetNSWindow(TopLevel topLevel)
+    {
+        var handle = topLevel.TryGetPlatformHandle();
+        if (handle is null || handle.Handle == IntPtr.Zero)
+        {
+            return IntPtr.Zero;
+        }
+
+        return string.Equals(handle.HandleDescriptor, "NSWindow", StringComparison.Ordinal)
+            ? handle.Handle
+            : SendIntPtr(handle.Handle, GetSelector("window"));
+    }
+
     private static IntPtr GetNSWindow(Window window)
     {
         var handle = window.TryGetPlatformHandle();

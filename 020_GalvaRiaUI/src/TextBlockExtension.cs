@@ -45,4 +45,25 @@ public static class TextBlockExtension
             TextBlock.ForegroundProperty,
             new DynamicResourceExtension(foreground_key));
     }
+
+    /// <summary>
+    /// Width of the block's text on one line (no wrapping or trimming), at fontSize or, when null,
+    /// at the block's own font size. Empty text measures 0.
+    /// </summary>
+    public static double MeasureUnwrappedTextWidth(this TextBlock textBlock, double? fontSize = null)
+    {
+        if (string.IsNullOrEmpty(textBlock.Text))
+        {
+            return 0d;
+        }
+
+        var formatted = new Avalonia.Media.FormattedText(
+            textBlock.Text,
+            System.Globalization.CultureInfo.CurrentCulture,
+            Avalonia.Media.FlowDirection.LeftToRight,
+            new Avalonia.Media.Typeface(textBlock.FontFamily, textBlock.FontStyle, textBlock.FontWeight, textBlock.FontStretch),
+            fontSize ?? textBlock.FontSize,
+            null);
+        return formatted.WidthIncludingTrailingWhitespace;
+    }
 }

@@ -38,6 +38,15 @@ public static class ThemeMetricExtension
         });
     }
 
+    public static void SetCornerRadiusMetric(this TemplatedControl control, string metricKey)
+    {
+        FxComponentThemeBinder.PreserveComponentProperty(control, TemplatedControl.CornerRadiusProperty);
+        control.BindThemeTokens(() =>
+        {
+            control.CornerRadius = new CornerRadius(EvaluateMetricExpression(metricKey));
+        });
+    }
+
     public static void SetBorderThicknessMetric(this Border border, string metricKey)
     {
         FxComponentThemeBinder.PreserveComponentProperty(border, Border.BorderThicknessProperty);

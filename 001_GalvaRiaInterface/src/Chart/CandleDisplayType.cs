@@ -21,5 +21,11 @@ public enum CandleDisplayType
     [CandleStyleSupport(HasBody = true, HasBorder = true, HasWick = false)]
     AreaMap,
     [CandleStyleSupport(HasBody = false, HasBorder = true, HasWick = false)]
-    CloseLine
+    CloseLine,
+    [CandleStyleSupport(HasBody = true, HasBorder = true, HasWick = true)]
+    Hollow,
+    [CandleStyleSupport(HasBody = true, HasBorder = true, HasWick = true)]
+    HollowBlock,
+    [CandleStyleSupport(HasBody = true, HasBorder = true, HasWick = true)]
+    SimpleColumnar
 }

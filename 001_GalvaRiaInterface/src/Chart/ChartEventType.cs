@@ -63,4 +63,9 @@ public enum ChartEventType
     /// Add new members after this one so earlier ordinals stay unchanged.
     /// </summary>
     DrawingItemPreviewChanged, // 画线实体的短暂临时预览注入/清除（强制重绘 Z1/Z2/Z3）
+    IndicatorSyncRequested,   // 云端指标变更后同步（Payload 为指标模型）
+    IndicatorValuesUpdated,   // 指标/标题参考值已更新
+    NinjaPricePathHighlightChanged, // 价格路径高亮变化（IndicatorId 载荷）
+    ShortcutCandleShowRatio,  // Alt+P 快捷键（K线）
+    SubmitDrawings,           // Alt+P 快捷键（分时画线）
 }

@@ -35,6 +35,7 @@ public class CandleUpdatedEventArgs : ChartEventArgs
 public class IndicatorEventArgs : ChartEventArgs
 {
     public string IndicatorId { get; init; } = string.Empty;
+    public object? Payload { get; init; }
 }
 
 /// <summary>

@@ -27,5 +27,10 @@ namespace GalvaRia.Interface.Chart
 
         /// <summary>竖杆线（需配合 AddExtraDrawData 输出颜色码）</summary>
         StickLine = 2011,
+        HLine = 3,
+        VolStick2 = 1002,
+        BackgroundColorStick = 2002,
+        ColorVolumeStick = 2010,
+        LongAreaStick = 2012,
     }
 }

@@ -10,6 +10,7 @@ public enum CloudWarnDisplayStatus
     Running = 1,
     Active = 2,
     Disabled = 3,
+    Triggered = 4,
 }
 
 /// <summary>价格预警方向</summary>

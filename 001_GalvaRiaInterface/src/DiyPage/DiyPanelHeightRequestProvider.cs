@@ -15,6 +15,7 @@ namespace GalvaRia.Interface.DiyPage
 
         /// <summary>当前布局容器不支持该高度请求。</summary>
         Unsupported = 2,
+        ExpandedWithVerticalScroll = 3,
     }
 
     /// <summary>

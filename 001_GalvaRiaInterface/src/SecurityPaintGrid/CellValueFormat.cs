@@ -5,5 +5,6 @@ public enum CellValueFormat
     /// <summary>
     /// Sorting always uses SourceData, whatever the format.
     /// </summary>
-    Text, Number, DateTime, UIElement, None
+    Text, Number, DateTime, UIElement, None,
+    SignedWan,
 }

@@ -100,6 +100,7 @@ namespace GalvaRia.Interface.SecurityPaintGrid
         /// <summary>
         /// 空白处右键
         /// </summary>
-        RButtonUpWhiteSpaceComponent
+        RButtonUpWhiteSpaceComponent,
+        WideSecurityNameCell,
     }
 }

@@ -102,6 +102,8 @@ namespace GalvaRia.Interface.SecurityPaintGrid
         /// <summary>
         /// 保存列设置
         /// </summary>
-        SaveColumnSetting
+        SaveColumnSetting,
+        GridMouseWheel,
+        RequestSecurityDetailInfo,
     }
 }

@@ -17,4 +17,6 @@ public enum SecurityListResultState
     /// 不会触发"加载失败"提示，也不会启动重试。
     /// </summary>
     Cancelled,
+    AwaitingRouteReset,
+    UnsupportedRoute,
 }

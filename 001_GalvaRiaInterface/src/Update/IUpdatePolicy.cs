@@ -11,4 +11,7 @@ public interface IUpdatePolicy
     string UnsupportedMessage { get; }
 
     string SettingsStatusText { get; }
+
+    UpdatePolicyDecision Evaluate(GalvaRia.Model.Models.UpdatePackageInfo info, UpdateTriggerType trigger)
+        => UpdatePolicy.EvaluateStrategy(info, trigger);
 }

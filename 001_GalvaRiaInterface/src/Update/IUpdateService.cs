@@ -38,4 +38,9 @@ public interface IUpdateService
     /// The result is nullable, so callers must handle null.
     /// </summary>
     UpdateInstallResult? ConsumePendingInstallResult();
+
+    /// <summary>
+    /// The address the last package download used, for telemetry; null when none is known.
+    /// </summary>
+    string? PackageDownloadUriForTelemetry => null;
 }

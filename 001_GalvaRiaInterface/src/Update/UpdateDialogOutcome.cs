@@ -8,5 +8,6 @@ public enum UpdateDialogOutcome
     Dismissed,
     Skipped,
     Deferred,
-    UpgradeRequested
+    UpgradeRequested,
+    DownloadAndInstallOnExit
 }

@@ -12,4 +12,5 @@ public enum UpdateFlowState
     Ready,
     Installing,
     Failed,
+    Verifying,
 }

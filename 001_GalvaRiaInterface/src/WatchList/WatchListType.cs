@@ -12,4 +12,6 @@ public enum WatchListType
     StockWatchList = 2,
     [Description("自定义套利")]
     DiyArbitrageList = 4,
+    [Description("期货通自选")]
+    FuturesWatchList = 1,
 }

@@ -8,5 +8,9 @@ public enum IndicatorCatalogSource
     System = 0,
     Custom = 1,
     Square = 2,
-    CloudDraft = 3
+    CloudDraft = 3,
+    Python = 4,
+    Secret = 5,
+    External = 6,
+    Server = 7,
 }

@@ -41,4 +41,6 @@ public enum CounterType
     XONE,
     FEMAS,
     XinYuan,
+    SecurityDemo,
+    The_BROKER,
 }

@@ -17,4 +17,5 @@ public enum OrderType
     Best,
     Simple,
     UpDown,
+    AckMarket,
 }

@@ -12,4 +12,9 @@ public enum ProductClass
     Stock,
     StockOption,
     All,
+    IndexFuture,
+    Index,
+    ForeignFuture,
+    Fund,
+    Bond,
 }

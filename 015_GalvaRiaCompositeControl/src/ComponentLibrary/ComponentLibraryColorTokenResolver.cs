@@ -28,7 +28,7 @@ internal static class ComponentLibraryColorTokenResolver
 
     public static string NormalizeReferenceTokenKey(string tokenName, string refKey)
     {
-        var canonicalKey = LegacyBrushKeyNormalizer.Normalize(refKey, LegacyBrushUsageContext.Semantic);
+        var canonicalKey = LegacyBrushKeyNormalizer.Normalize(refKey, LegacyBrushUsageContext.Default);
         // A key the normalizer leaves unchanged is returned with its original spelling.
         if (string.Equals(canonicalKey, refKey, StringComparison.OrdinalIgnoreCase))
             return refKey;

@@ -18,10 +18,10 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         var panel = new FxStackPanel { Spacing = ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.GapSm) };
         panel.Children.Add(new FxTextBox { Width = 280, PlaceholderText = "FxTextBox / 占位提示" });
-        panel.Children.Add(new FxTextBox { Variant = FxTextBoxVariant.Secondary, PlaceholderText = "请输入代码/名称/简称" });
+        panel.Children.Add(new FxTextBox { Variant = FxTextBoxVariant.Default, PlaceholderText = "请输入代码/名称/简称" });
         // Value 6 lies within 0 to 10. With Step 1 and no decimal places, each click moves it by
         // one whole number.
-        panel.Children.Add(new FxNumericStepper { Variant = FxNumericStepperVariant.Small, Width = 180, Minimum = 0, Maximum = 10, Step = 1, DecimalPlaces = 0, Value = 6 });
+        panel.Children.Add(new FxNumericStepper { Variant = FxNumericStepperVariant.Compact, Width = 180, Minimum = 0, Maximum = 10, Step = 1, DecimalPlaces = 0, Value = 6 });
         // AcceptsReturn and Wrap make the "\n" in Text a real line break. Height 72 leaves room
         // for both lines.
         panel.Children.Add(new FxTextBox { Width = 280, Height = 72, Text = "FxTextBox / 多行输入\n支持主题、字体与布局联动。", AcceptsReturn = true, TextWrapping = TextWrapping.Wrap });

@@ -291,7 +291,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             "avalonia.text.caption",
             disabled => ApplyPreviewState(CreateFxTextBlockPreview(
                 "说明",
-                FxTextBlockVariant.Caption), "avalonia.text.caption", disabled),
+                FxTextBlockVariant.Description), "avalonia.text.caption", disabled),
             "FxTextBlock",
             "说明"),
         CreateFxVariantOption(

@@ -372,7 +372,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 disabled => ApplyPreviewState(
                     new FxTag
                     {
-                        Variant = FxTagVariant.Default,
+                        Variant = FxTagVariant.Label14,
                         Content = "买入",
                         IsChecked = true,
                         HorizontalAlignment = HorizontalAlignment.Center
@@ -647,7 +647,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         var preview = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.IconMedium,
+            Variant = FxToggleButtonVariant.Icon,
             IconKey = _selectedIconToggleButtonIconKey,
             HorizontalAlignment = HorizontalAlignment.Center
         };

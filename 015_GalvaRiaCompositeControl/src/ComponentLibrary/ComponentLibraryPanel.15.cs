@@ -104,7 +104,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             "avalonia.text.heading1" => ("一级标题", FxTextBlockVariant.Heading1),
             "avalonia.text.heading2" => ("二级标题", FxTextBlockVariant.Heading2),
             "avalonia.text.heading3" => ("三级标题", FxTextBlockVariant.Heading3),
-            "avalonia.text.caption" => ("说明", FxTextBlockVariant.Caption),
+            "avalonia.text.caption" => ("说明", FxTextBlockVariant.Description),
             _ => ("一般正文", FxTextBlockVariant.Body)
         };
     }
@@ -327,7 +327,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = suggestion.Contains("Window", StringComparison.OrdinalIgnoreCase) ? "看弹窗规范" : "看组件切片",
             LeadingIconKey = FigmaIconKeys.CommonSearch24,
-            Variant = GalvaRiaButtonVariant.Tertiary,
+            Variant = GalvaRiaButtonVariant.Ghost,
             Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left
         };

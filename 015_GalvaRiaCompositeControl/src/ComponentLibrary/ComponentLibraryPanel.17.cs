@@ -57,7 +57,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             {
                 Content = "聚焦证据面板",
                 LeadingIconKey = FigmaIconKeys.CommonSearch24,
-                Variant = GalvaRiaButtonVariant.Light,
+                Variant = GalvaRiaButtonVariant.Secondary,
                 Size = GalvaRiaControlSize.Small
             };
             applyButton.Click += (_, _) =>
@@ -73,7 +73,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             {
                 Content = "打开真实场景",
                 LeadingIconKey = FigmaIconKeys.CommonViewGrid24,
-                Variant = GalvaRiaButtonVariant.Light,
+                Variant = GalvaRiaButtonVariant.Secondary,
                 Size = GalvaRiaControlSize.Small
             };
             realSceneButton.Click += (_, _) =>

@@ -263,12 +263,12 @@ internal sealed partial class ComponentLibraryPanel : Border
         content.Children.Add(CreateCommonComponentText(
             "avalonia.display.card",
             "信息卡片",
-            FxTextBlockVariant.BodyStrong,
+            FxTextBlockVariant.Heading3,
             FontWeight.SemiBold));
         content.Children.Add(CreateCommonComponentText(
             "avalonia.display.card",
             "用于承载简短说明、状态摘要或二级信息。",
-            FxTextBlockVariant.Secondary,
+            FxTextBlockVariant.Description,
             textWrapping: TextWrapping.Wrap));
         card.Child = content;
         // The key given to ApplyPreviewState matches the key used for the card's texts, so the
@@ -289,16 +289,16 @@ internal sealed partial class ComponentLibraryPanel : Border
         content.Children.Add(CreateCommonComponentText(
             "avalonia.display.card",
             "可用资金",
-            FxTextBlockVariant.Caption));
+            FxTextBlockVariant.Description));
         content.Children.Add(CreateCommonComponentText(
             "avalonia.display.card",
             "1,268,420.00",
-            FxTextBlockVariant.Title,
+            FxTextBlockVariant.Heading2,
             FontWeight.SemiBold));
         content.Children.Add(CreateCommonComponentText(
             "avalonia.display.card",
             "较昨日 +2.18%",
-            FxTextBlockVariant.Secondary));
+            FxTextBlockVariant.Description));
         card.Child = content;
         return ApplyPreviewState(card, "avalonia.display.card", disabled);
     }
@@ -327,7 +327,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Child = CreateCommonComponentText(
                 "avalonia.layout.border",
                 "边框容器会跟随背景、描边、圆角和间距 token。",
-                FxTextBlockVariant.Secondary,
+                FxTextBlockVariant.Description,
                 textWrapping: TextWrapping.Wrap)
         };
         return ApplyPreviewState(border, "avalonia.layout.border", disabled);
@@ -387,7 +387,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         // key in step with the disabled flag.
         var icon = new GalvaRiaIcon(FigmaIconKeys.CommonChecked24)
         {
-            SizePattern = IconSizePattern.CommonL,
+            SizePattern = IconSizePattern.Large,
             FillColorKey = disabled ? "Brush.IconDisable" : "Brush.StatusSuccess100",
             VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center
         };
@@ -399,12 +399,12 @@ internal sealed partial class ComponentLibraryPanel : Border
                 CreateCommonComponentText(
                     "avalonia.popup.panel",
                     "委托已提交",
-                    FxTextBlockVariant.BodyStrong,
+                    FxTextBlockVariant.Heading3,
                     FontWeight.SemiBold),
                 CreateCommonComponentText(
                     "avalonia.popup.panel",
                     "继承 GalvaRiaFloatingToastWindow 后，只提供内容根节点和业务状态。",
-                    FxTextBlockVariant.Secondary,
+                    FxTextBlockVariant.Description,
                     textWrapping: TextWrapping.Wrap)
             }
         };
@@ -448,7 +448,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             BodyContent = CreateCommonComponentText(
                 "avalonia.popup.popover",
                 "浮层正文可选择 FxTextBlock 变体，并跟随弹层颜色与字体设置。",
-                FxTextBlockVariant.Secondary,
+                FxTextBlockVariant.Description,
                 textWrapping: TextWrapping.Wrap),
             FooterContent = new FxButton
             {
@@ -493,7 +493,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             BodyContent = CreateCommonComponentText(
                 "avalonia.popup.panel",
                 "内联展示 GalvaRiaDialogWindow 的主要内容结构。",
-                FxTextBlockVariant.Secondary,
+                FxTextBlockVariant.Description,
                 textWrapping: TextWrapping.Wrap),
             FooterContent = footer
         };

@@ -55,7 +55,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         var border = new FxBorder
         {
             Padding = new Thickness(10, 6),
-            Child = CreateCommonComponentText(componentKey, text, FxTextBlockVariant.Secondary)
+            Child = CreateCommonComponentText(componentKey, text, FxTextBlockVariant.Description)
         };
         return border;
     }
@@ -72,8 +72,8 @@ internal sealed partial class ComponentLibraryPanel : Border
                 Spacing = 6,
                 Children =
                 {
-                    CreateCommonComponentText("avalonia.display.card", "沪深 300 ETF", FxTextBlockVariant.Primary, FontWeight.SemiBold),
-                    CreateCommonComponentText("avalonia.display.card", "点击选中此标的，感受 :pressed 按压态与 Cursor=Hand。", FxTextBlockVariant.Secondary, textWrapping: TextWrapping.Wrap),
+                    CreateCommonComponentText("avalonia.display.card", "沪深 300 ETF", FxTextBlockVariant.Body, FontWeight.SemiBold),
+                    CreateCommonComponentText("avalonia.display.card", "点击选中此标的，感受 :pressed 按压态与 Cursor=Hand。", FxTextBlockVariant.Description, textWrapping: TextWrapping.Wrap),
                 },
             },
         };
@@ -112,7 +112,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             ModalWidth = 380,
             CloseOnEscape = true,
             CloseOnScrimClick = true,
-            Content = new FxTextBlock { Text = "确认提交此委托单？按 Esc 或点击遮罩可关闭，关闭时有退场动画。", Variant = FxTextBlockVariant.Secondary },
+            Content = new FxTextBlock { Text = "确认提交此委托单？按 Esc 或点击遮罩可关闭，关闭时有退场动画。", Variant = FxTextBlockVariant.Description },
             FooterContent = footer,
         };
         // Both footer buttons only close the modal. The confirm button triggers nothing beyond the
@@ -161,7 +161,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             ModalWidth = 400,
             CloseOnEscape = true,
             CloseOnScrimClick = false,
-            Content = new FxTextBlock { Text = "此操作将强制平仓所有持仓，不可撤销。CloseOnScrimClick=false 防止误操作。", Variant = FxTextBlockVariant.Secondary },
+            Content = new FxTextBlock { Text = "此操作将强制平仓所有持仓，不可撤销。CloseOnScrimClick=false 防止误操作。", Variant = FxTextBlockVariant.Description },
             FooterContent = footer,
         };
         cancelButton.Click += (_, _) => modal.Close();
@@ -197,7 +197,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 Spacing = 12,
                 Children =
                 {
-                    new FxTextBlock { Text = "FxDrawer 从右侧滑入，适合筛选面板、设置项等辅助场景，不打断主操作流程。", Variant = FxTextBlockVariant.Secondary },
+                    new FxTextBlock { Text = "FxDrawer 从右侧滑入，适合筛选面板、设置项等辅助场景，不打断主操作流程。", Variant = FxTextBlockVariant.Description },
                     closeButton,
                 },
             },

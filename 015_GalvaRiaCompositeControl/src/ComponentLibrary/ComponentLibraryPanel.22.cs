@@ -131,7 +131,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Width = 240,
             PlaceholderText = "搜索图标资源 Key",
-            Variant = FxTextBoxVariant.Filled
+            Variant = FxTextBoxVariant.Search
         };
         _iconSearchBox.TextChanged += (_, _) =>
             RebuildIconPreview();

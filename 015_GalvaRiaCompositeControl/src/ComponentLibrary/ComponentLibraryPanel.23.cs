@@ -285,7 +285,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         if (isEditable)
         {
             var swatchButton = CreateColorSwatchButton(currentValueProvider(), out updateSwatch);
-            swatchButton.Size = GalvaRiaControlSize.Tiny;
+            swatchButton.Size = GalvaRiaControlSize.Small;
             swatchButton.Click += (_, _) =>
             {
                 _selectedPreviewTokenName = displayTokenName;
@@ -328,7 +328,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             };
 
             resetButton = CreateActionButton("重置");
-            resetButton.Size = GalvaRiaControlSize.Tiny;
+            resetButton.Size = GalvaRiaControlSize.Small;
             resetButton.MinWidth = 48;
             resetButton.Click += (_, _) => ResetColorTokenOverride(editTokenName, ComponentLibraryColorBindingRegistry.GetBindings(editTokenName));
         }

@@ -321,7 +321,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             FxToggleButtonVariant.IconSmall => "avalonia.selection.iconToggleButton.small",
             FxToggleButtonVariant.IconEmphasis => "avalonia.selection.iconToggleButton.emphasis",
             FxToggleButtonVariant.Icon => "avalonia.selection.iconToggleButton",
-            FxToggleButtonVariant.IconHover => "avalonia.selection.iconToggleButton.hover",
+            FxToggleButtonVariant.IconHighlight => "avalonia.selection.iconToggleButton.hover",
             FxToggleButtonVariant.CheckToggle => "avalonia.selection.checkToggleButton",
             _ => "avalonia.selection.toggleButton"
         };

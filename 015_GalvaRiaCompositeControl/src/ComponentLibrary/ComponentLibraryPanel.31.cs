@@ -46,7 +46,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                             {
                                 Width = OrderPreviewEditorWidth,
                                 PlaceholderText = "IF / IC / IH",
-                                Variant = FxTextBoxVariant.FilledMuted
+                                Variant = FxTextBoxVariant.Default
                             },
                             new FxButton
                             {
@@ -260,7 +260,7 @@ internal sealed partial class ComponentLibraryPanel : Border
 
     private Control BuildContextMenuPreview()
     {
-        var previewSurface = new FxContextMenuSurface(FxContextMenuVariant.Bordered);
+        var previewSurface = new FxContextMenuSurface(FxContextMenuVariant.Default);
         previewSurface.ItemsPanel.Children.Add(CreateContextMenuPreviewItem("改价", FigmaIconKeys.CommonEdit24));
         previewSurface.ItemsPanel.Children.Add(CreateContextMenuPreviewItem("撤单", FigmaIconKeys.CommonDelete24));
         previewSurface.ItemsPanel.Children.Add(new FxContextMenuSeparator());
@@ -278,7 +278,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     /// </summary>
     private static FxContextMenuItem CreateContextMenuPreviewItem(string text, string iconKey, bool isSelected = false, bool hasSubmenu = false)
     {
-        return new FxContextMenuItem(FxContextMenuVariant.Bordered)
+        return new FxContextMenuItem(FxContextMenuVariant.Default)
         {
             Text = text,
             LeadingIconKey = iconKey,

@@ -358,7 +358,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Width = useBasicPropertyRow ? 420 : this.TokenReferenceSelectorWidth,
             MinWidth = useBasicPropertyRow ? 420 : this.TokenReferenceSelectorWidth,
-            Size = useBasicPropertyRow ? GalvaRiaControlSize.ExtraSmall : GalvaRiaControlSize.Small,
+            Size = useBasicPropertyRow ? GalvaRiaControlSize.Small : GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Left,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Content = SelectContent,

@@ -458,7 +458,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Content = text,
             IsChecked = isChecked,
-            Variant = FxToggleButtonVariant.Status,
+            Variant = FxToggleButtonVariant.Toggle,
             Padding = new Thickness(10, 6)
         };
 

@@ -32,7 +32,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             Width = 16,
             Height = 16,
-            SizePattern = IconSizePattern.Medium,
+            SizePattern = IconSizePattern.Middle,
             IsHitTestVisible = false,
             VerticalAlignment = VerticalAlignment.Center,
             IsVisible = !string.IsNullOrWhiteSpace(selectedIconKey),
@@ -109,7 +109,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         var searchBox = new FxTextBox
         {
-            Variant = FxTextBoxVariant.Round,
+            Variant = FxTextBoxVariant.Search,
             Width = 360,
             PlaceholderText = "搜索图标资源 Key",
         };
@@ -132,7 +132,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                         {
                             Width = 16,
                             Height = 16,
-                            SizePattern = IconSizePattern.Medium,
+                            SizePattern = IconSizePattern.Middle,
                             IsHitTestVisible = false,
                             VerticalAlignment = VerticalAlignment.Center,
                             IsVisible = !string.IsNullOrWhiteSpace(iconKey),

@@ -522,7 +522,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 "avalonia.input.textBox",
                 disabled => ApplyPreviewState(new FxNumericStepper
                 {
-                    Variant = FxNumericStepperVariant.InputStepper,
+                    Variant = FxNumericStepperVariant.InputOverlay,
                     Width = 180,
                     Minimum = 0,
                     Maximum = 10,

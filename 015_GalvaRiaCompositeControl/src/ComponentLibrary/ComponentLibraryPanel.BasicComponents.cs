@@ -143,7 +143,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                 new ComponentTextVariantChoice("文本 / 二级标题", "avalonia.text.heading2", FxTextBlockVariant.Heading2),
                 new ComponentTextVariantChoice("文本 / 三级标题", "avalonia.text.heading3", FxTextBlockVariant.Heading3),
                 new ComponentTextVariantChoice("文本 / 一般正文", "avalonia.text.body", FxTextBlockVariant.Body),
-                new ComponentTextVariantChoice("文本 / 说明", "avalonia.text.caption", FxTextBlockVariant.Caption)
+                new ComponentTextVariantChoice("文本 / 说明", "avalonia.text.caption", FxTextBlockVariant.Description)
             };
         }
 
@@ -505,14 +505,14 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
         {
             return new[]
             {
-                new BasicStringChoiceDefinition("极小 8", IconSizePattern.XSmall.ToString()),
+                new BasicStringChoiceDefinition("极小 8", IconSizePattern.Tiny.ToString()),
                 new BasicStringChoiceDefinition("迷你 12", IconSizePattern.Mini.ToString()),
-                new BasicStringChoiceDefinition("中号 14", IconSizePattern.Medium.ToString()),
+                new BasicStringChoiceDefinition("中号 14", IconSizePattern.Middle.ToString()),
                 new BasicStringChoiceDefinition("控件 16", IconSizePattern.Control.ToString()),
                 new BasicStringChoiceDefinition("大号 20", IconSizePattern.Large.ToString()),
-                new BasicStringChoiceDefinition("标准 24", IconSizePattern.Normal.ToString()),
-                new BasicStringChoiceDefinition("提示 32", IconSizePattern.Hint.ToString()),
-                new BasicStringChoiceDefinition("展示 48", IconSizePattern.XLarge.ToString())
+                new BasicStringChoiceDefinition("标准 24", IconSizePattern.Standard.ToString()),
+                new BasicStringChoiceDefinition("提示 32", IconSizePattern.DialogPrompt.ToString()),
+                new BasicStringChoiceDefinition("展示 48", IconSizePattern.Bigger.ToString())
             };
         }
 

@@ -235,7 +235,7 @@ internal sealed partial class ComponentLibraryPanel
                 groupName: "容器",
                 treeDisplayName: "FxListBox"),
             CreateItemConfigVariantOption("通用下拉项 / 默认",          "默认",                          FxItemVariant.Default),
-            CreateItemConfigVariantOption("通用下拉项 / 左侧图标",      "左侧图标",                      FxItemVariant.LeadingIcon),
+            CreateItemConfigVariantOption("通用下拉项 / 左侧图标",      "左侧图标",                      FxItemVariant.WithLeadingIcon),
             CreateItemConfigVariantOption("通用下拉项 / 单选勾",        "单选勾（TrailingCheck）",       FxItemVariant.TrailingCheck),
             CreateItemConfigVariantOption("通用下拉项 / 多选勾",        "多选勾（LeadingCheck）",        FxItemVariant.LeadingCheck),
             CreateItemConfigVariantOption("通用下拉项 / 危险变体",      "危险变体（Destructive）",       FxItemVariant.Destructive),
@@ -525,7 +525,7 @@ internal sealed partial class ComponentLibraryPanel
         {
             Width                    = 420,
             MinWidth                 = 420,
-            Variant                  = FxComboBoxVariant.Dropdown,
+            Variant                  = FxComboBoxVariant.SecondaryMedium,
             DisplayMemberPath        = nameof(BasicMetricChoiceDefinition.DisplayName),
             HorizontalAlignment      = HorizontalAlignment.Left,
             ItemsSource              = choices,

@@ -81,7 +81,7 @@ internal sealed partial class ComponentLibraryPanel : Border
     private ComboBox _iconSizeSelector = null!;
     private IconCategory _activeIconCategory;
     private const int IconPreviewColumns = 20;
-    private IconSizePattern _activeSizePattern = IconSizePattern.Small;
+    private IconSizePattern _activeSizePattern = IconSizePattern.Mini;
     private const double MinFontWeightTokenValue = 1d;
     private const double MaxFontWeightTokenValue = 1000d;
     private const double PreviewStateTileCompactWidth = 94;

@@ -109,7 +109,7 @@ internal sealed partial class ComponentLibraryPanel
                 Children =
                 {
                     new FxTextBlock { Text = "确认提交此委托单？提交后不可修改金额。", Variant = FxTextBlockVariant.Body },
-                    new FxTextBlock { Text = "Tip：按 Esc 或点击遮罩可关闭；关闭时有退场动画。", Variant = FxTextBlockVariant.Caption }
+                    new FxTextBlock { Text = "Tip：按 Esc 或点击遮罩可关闭；关闭时有退场动画。", Variant = FxTextBlockVariant.Description }
                 }
             },
             FooterContent = new FxStackPanel
@@ -166,7 +166,7 @@ internal sealed partial class ComponentLibraryPanel
                 Children =
                 {
                     new FxTextBlock { Text = "确认强制平仓所有持仓？此操作不可逆，账户将立即清仓。", Variant = FxTextBlockVariant.Body },
-                    new FxTextBlock { Text = "CloseOnScrimClick=false：点击遮罩不关闭，防止误操作。", Variant = FxTextBlockVariant.Caption }
+                    new FxTextBlock { Text = "CloseOnScrimClick=false：点击遮罩不关闭，防止误操作。", Variant = FxTextBlockVariant.Description }
                 }
             },
             FooterContent = new FxStackPanel
@@ -216,7 +216,7 @@ internal sealed partial class ComponentLibraryPanel
                 Children =
                 {
                     new FxTextBlock { Text = "FxDrawer 从右侧滑入，适合筛选面板、设置项等不打断主流程的场景。", Variant = FxTextBlockVariant.Body },
-                    new FxTextBlock { Text = "支持 Escape 关闭、TabNavigation 焦点循环。", Variant = FxTextBlockVariant.Caption },
+                    new FxTextBlock { Text = "支持 Escape 关闭、TabNavigation 焦点循环。", Variant = FxTextBlockVariant.Description },
                     closeButton
                 }
             }
@@ -278,7 +278,7 @@ internal sealed partial class ComponentLibraryPanel
             HorizontalAlignment = HorizontalAlignment.Left,
             IsHitTestVisible = !disabled
         };
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent2 };
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
         menu.Items.Add(CreateContextMenuPreviewItem("选项1"));
         menu.Items.Add(CreateContextMenuPreviewItem("选项2", MenuItemToggleType.CheckBox, true));
         menu.Items.Add(new Separator());

@@ -500,7 +500,7 @@ public sealed class KeyboardElf : UserControl
 
         _searchBox = new FxTextBox
         {
-            Variant = FxTextBoxVariant.WhitePaper,
+            Variant = FxTextBoxVariant.Search,
             Width = double.NaN,
             Height = SearchBoxHeight,
             MinHeight = SearchBoxHeight,
@@ -542,8 +542,8 @@ public sealed class KeyboardElf : UserControl
 
         _clearButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Edit,
-            Size = GalvaRiaControlSize.Smallest,
+            Variant = GalvaRiaButtonVariant.Icon,
+            Size = GalvaRiaControlSize.Small,
             Width = ResultIconSlotWidth / 2,
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
@@ -674,7 +674,7 @@ public sealed class KeyboardElf : UserControl
         {
             MaxWidth = 156, HorizontalAlignment = HorizontalAlignment.Center, TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center,
-            Variant = FxTextBlockVariant.SmallestRegular,
+            Variant = FxTextBlockVariant.Description,
             FontWeight = FontWeight.Normal,
             LineHeight = Themes.Fonts[LineHeightKeys.Height12],
         };
@@ -1261,7 +1261,7 @@ public sealed class KeyboardElf : UserControl
             var desktopSearchBox = _searchBox as FxTextBox;
             // For the WhitePaper variant the overlay placeholder is never shown, and the box's own
             // PlaceholderText carries the same text.
-            if (desktopSearchBox is null || desktopSearchBox.Variant != FxTextBoxVariant.WhitePaper)
+            if (desktopSearchBox is null || desktopSearchBox.Variant != FxTextBoxVariant.Search)
             {
                 _searchPlaceholder.IsVisible =
                     string.IsNullOrWhiteSpace(_searchBox.Text)
@@ -1349,7 +1349,7 @@ public sealed class KeyboardElf : UserControl
             // the WhitePaper variant.
             _clearButton.IsVisible = hasText && !_useExternalSearchInput
                                      && (_searchBox is not FxTextBox desktopSearchBox
-                                         || desktopSearchBox.Variant != FxTextBoxVariant.WhitePaper);
+                                         || desktopSearchBox.Variant != FxTextBoxVariant.Search);
         }
 
         UpdateSearchChromeState(_searchBox?.IsFocused == true);
@@ -1360,7 +1360,7 @@ public sealed class KeyboardElf : UserControl
         if (_searchChrome is not null)
         {
             // For the WhitePaper variant the chrome stays transparent whatever the focus.
-            if (_searchBox is FxTextBox desktopSearchBox && desktopSearchBox.Variant == FxTextBoxVariant.WhitePaper)
+            if (_searchBox is FxTextBox desktopSearchBox && desktopSearchBox.Variant == FxTextBoxVariant.Search)
             {
                 _searchChrome.Background = Brushes.Transparent;
                 _searchChrome.BorderBrush = Brushes.Transparent;
@@ -1784,7 +1784,7 @@ public sealed class KeyboardElf : UserControl
     {
         return new FxTextBlock
         {
-            Variant = FxTextBlockVariant.XsmallestStrong,
+            Variant = FxTextBlockVariant.Description,
             FontWeight = FontWeight.Normal,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -2295,7 +2295,7 @@ public sealed class KeyboardElf : UserControl
     {
         var tag = new FxTag
         {
-            Variant = FxTagVariant.ClearBorder,
+            Variant = FxTagVariant.Label12,
             Content = text,
             MinWidth = width,
             FontWeight = fontWeight,
@@ -2319,7 +2319,7 @@ public sealed class KeyboardElf : UserControl
     {
         var tag = new FxTag
         {
-            Variant = FxTagVariant.ClearBorder,
+            Variant = FxTagVariant.Label12,
             Content = text,
             MinWidth = width,
             FontWeight = fontWeight,
@@ -2342,7 +2342,7 @@ public sealed class KeyboardElf : UserControl
             MinWidth = PopupShadowPadding,
             MinHeight = PopupShadowPadding,
             Padding = new Thickness(2),
-            Variant = GalvaRiaButtonVariant.Favorite,
+            Variant = GalvaRiaButtonVariant.Icon,
             BorderThickness = new Thickness(0),
             NormalBackground = Brushes.Transparent,
             HoverBackground = Brushes.Transparent,
@@ -2521,8 +2521,8 @@ public sealed class KeyboardElf : UserControl
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Edit,
-            Size = GalvaRiaControlSize.Smallest,
+            Variant = GalvaRiaButtonVariant.Icon,
+            Size = GalvaRiaControlSize.Small,
             Width = 16,
             Height = 16,
             MinWidth = 16,
@@ -2679,7 +2679,7 @@ public sealed class KeyboardElf : UserControl
         {
             Width = 80,
             Height = 80,
-            SizePattern = IconSizePattern.Pattern1_80_72_64_56,
+            SizePattern = IconSizePattern.Huge,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
     }

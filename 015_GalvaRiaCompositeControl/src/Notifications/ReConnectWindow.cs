@@ -256,7 +256,7 @@ public sealed class ReConnectWindow : GalvaRiaFloatingToastWindow
     {
         var closeButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Tertiary,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = IconKeys.CommonClose,
             IconSize = ContentColumnSpacing,
             BorderThickness = new Avalonia.Thickness(0),

@@ -496,7 +496,7 @@ public sealed class OptionNavigationBar : Border
         {
             IconKey = FigmaIconKeys.FillCaretDown24,
             FillColorKey = FxComponentThemeTokens.BrushKey("avalonia.datetime.comboBox.filled.medium", "iconForeground"),
-            SizePattern = IconSizePattern.Fixed,
+            SizePattern = IconSizePattern.Adaptive,
             Width = KindSelectorIconSize,
             Height = KindSelectorIconSize,
             VerticalAlignment = VerticalAlignment.Center,
@@ -550,7 +550,7 @@ public sealed class OptionNavigationBar : Border
     {
         var tabBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.HorizontalUnderline,
+            Variant = FxOverflowTabBarVariant.Navigation,
             TypographyComponentKey = ToolbarTypographyComponentKey,
             DisplayMemberPath = nameof(OptionNavigationMonthItem.DisplayText),
             OverflowText = "更多",
@@ -572,7 +572,7 @@ public sealed class OptionNavigationBar : Border
     {
         return new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.SuggestedActionsToolbarLike,
+            Variant = FxOverflowTabBarVariant.Segmented,
             TypographyComponentKey = ToolbarTypographyComponentKey,
             ItemsSource = items,
             DisplayMemberPath = nameof(OptionNavigationFilterItem<T>.Text),

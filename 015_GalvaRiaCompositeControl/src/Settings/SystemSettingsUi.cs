@@ -176,7 +176,7 @@ namespace GalvaRia.CompositeControl.Settings
             // rather than Width lets longer labels widen the button.
             FxButton button = new FxButton();
             button.Content = text;
-            button.Size = GalvaRiaControlSize.Xs;
+            button.Size = GalvaRiaControlSize.Small;
             button.MinWidth = 72;
             button.HorizontalContentAlignment = HorizontalAlignment.Center;
             button.VerticalContentAlignment = VerticalAlignment.Center;

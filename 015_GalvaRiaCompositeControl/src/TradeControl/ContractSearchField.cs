@@ -741,7 +741,7 @@ namespace GalvaRia.CompositeControl.TradeControl
 
             _searchBox = new FxTextBox
             {
-                Variant = FxTextBoxVariant.Plain,
+                Variant = FxTextBoxVariant.Default,
                 Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 FontWeight = FontWeight.Regular,
@@ -987,7 +987,7 @@ namespace GalvaRia.CompositeControl.TradeControl
         {
             var icon = new FxToggleButton
             {
-                Variant = FxToggleButtonVariant.Ghost,
+                Variant = FxToggleButtonVariant.Icon,
                 IconKey = FigmaIconKeys.StatusUnlocked24,
                 ActiveIconKey = FigmaIconKeys.CommonLock24,
                 IconFillColorKey = "Brush.IconSecondary",

@@ -589,7 +589,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
         {
             return new GalvaRiaIcon(FigmaIconKeys.SpecialEmptyState80)
             {
-                SizePattern = IconSizePattern.EmptyState80,
+                SizePattern = IconSizePattern.Huge,
                 Width = EmptyStateIconSize,
                 Height = EmptyStateIconSize,
                 HorizontalAlignment = HorizontalAlignment.Center
@@ -1199,14 +1199,14 @@ namespace GalvaRia.CompositeControl.TradeLogin
 
         private bool IsSupportedFuturesCounter(ICompany company, Counter counter)
         {
-            // For MoNiSDK only SecurityDemo counters count. Every other company needs Opinion
+            // For MoNiSDK only SecurityDemo counters count. Every other company needs Futures
             // counters that IsGuoMiCounter rejects.
             if (company?.CompanyID == "MoNiSDK")
             {
                 return counter.CounterType == CounterType.SecurityDemo;
             }
 
-            return counter.CounterType == CounterType.Opinion
+            return counter.CounterType == CounterType.Futures
                 && !_tradeHelper.IsGuoMiCounter(counter);
         }
 

@@ -779,7 +779,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
             {
                 var deleteBtn = new FxButton
                 {
-                    Variant = GalvaRiaButtonVariant.Tertiary,
+                    Variant = GalvaRiaButtonVariant.Ghost,
                     IconKey = FigmaIconKeys.CommonDelete24,
                     IconSize = CompanyAccountPopupActionIconSize,
                     Width = 22,

@@ -836,7 +836,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
             {
                 var deleteButton = new FxButton
                 {
-                    Variant = GalvaRiaButtonVariant.Tertiary,
+                    Variant = GalvaRiaButtonVariant.Ghost,
                     IconKey = FigmaIconKeys.CommonDelete24,
                     IconSize = PopupActionIconSize,
                     Width = PopupDeleteHitSize,

@@ -218,7 +218,7 @@ public sealed class UpdateAvailableDialog : GalvaRiaModalDialogWindow
         var website = new FxButton
         {
             Content = "去官网查看",
-            Variant = GalvaRiaButtonVariant.Link,
+            Variant = GalvaRiaButtonVariant.TextTrailingIcon,
             Size = default(GalvaRiaControlSize),
             TrailingIconKey = FigmaIconKeys.CommonArrowRight24,
             IconFillColorKey = "Brush.TextBrand",
@@ -311,7 +311,7 @@ public sealed class UpdateAvailableDialog : GalvaRiaModalDialogWindow
         {
             Width = MandatoryWarningIconSize,
             Height = MandatoryWarningIconSize,
-            SizePattern = IconSizePattern.Fill,
+            SizePattern = IconSizePattern.Adaptive,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left
         };
@@ -507,7 +507,7 @@ public sealed class UpdateAvailableDialog : GalvaRiaModalDialogWindow
             upgrade.Width = MandatoryUpgradeButtonWidth;
         }
 
-        upgrade.Click += (_, _) => CloseWith(UpdateDialogOutcome.Upgraded);
+        upgrade.Click += (_, _) => CloseWith(UpdateDialogOutcome.UpgradeRequested);
         return upgrade;
     }
 
@@ -539,7 +539,7 @@ public sealed class UpdateAvailableDialog : GalvaRiaModalDialogWindow
     /// </summary>
     /// <param name="strategy">客户端判定出的升级包处理策略。</param>
     private static bool IsMandatoryStrategy(UpdatePackageStrategy strategy) =>
-        strategy is UpdatePackageStrategy.ForceBeforeLaunch or UpdatePackageStrategy.ForceBeforeTrading;
+        strategy is UpdatePackageStrategy.Force or UpdatePackageStrategy.Violent;
 
     /// <summary>
     /// 按变更说明行数估算普通升级弹窗高度，供固定窗口尺寸使用。
@@ -585,8 +585,8 @@ public sealed class UpdateAvailableDialog : GalvaRiaModalDialogWindow
     private void OnDialogClosing(object? sender, WindowClosingEventArgs e)
     {
         // Closes from the title bar, system keys or the owner all arrive here without an Upgraded
-        // outcome and are cancelled. Only CloseWith(Upgraded) can end a mandatory dialog.
-        if (_isMandatory && Outcome != UpdateDialogOutcome.Upgraded)
+        // outcome and are cancelled. Only CloseWith(UpgradeRequested) can end a mandatory dialog.
+        if (_isMandatory && Outcome != UpdateDialogOutcome.UpgradeRequested)
         {
             e.Cancel = true;
         }

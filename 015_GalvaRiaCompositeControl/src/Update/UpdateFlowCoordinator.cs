@@ -174,7 +174,7 @@ namespace GalvaRia.CompositeControl.Update
                     return activeTask;
                 }
 
-                if (_snapshot.State is UpdateFlowState.Downloading or UpdateFlowState.ReadyToInstall or UpdateFlowState.Installing)
+                if (_snapshot.State is UpdateFlowState.Downloading or UpdateFlowState.Ready or UpdateFlowState.Installing)
                 {
                     var pending = _availableInfo;
                     return Task.FromResult(pending is null
@@ -282,7 +282,7 @@ namespace GalvaRia.CompositeControl.Update
             var info = check.Data;
 
             // 启动 / 后台触发不提示用户；升级中心触发才把结果（含「已是最新」）告知用户，避免误导。
-            var showResult = !pendingResultPrompted && trigger == UpdateTriggerType.ManualUpdateCenter;
+            var showResult = !pendingResultPrompted && trigger == UpdateTriggerType.Manual;
 
             if (check.IsError)
             {
@@ -305,7 +305,7 @@ namespace GalvaRia.CompositeControl.Update
                 return;
             }
 
-            if (info.package_artifact is null || string.IsNullOrEmpty(info.package_uri))
+            if (info.file_info is null || string.IsNullOrEmpty(info.file_info.file_address?.FirstOrDefault()))
             {
                 if (showResult)
                 {
@@ -358,8 +358,8 @@ namespace GalvaRia.CompositeControl.Update
                 return;
             }
 
-            var isCoordinatedStrategy = strategy is UpdatePackageStrategy.SilentRestart or UpdatePackageStrategy.SilentMarkPending;
-            if (trigger == UpdateTriggerType.ManualUpdateCenter || isCoordinatedStrategy)
+            var isCoordinatedStrategy = strategy is UpdatePackageStrategy.Silent;
+            if (trigger == UpdateTriggerType.Manual || isCoordinatedStrategy)
             {
                 LogHelper.Quote.LogInfo($"UpdateFlowCoordinator dispatch=modal trigger={trigger} strategy={strategy} version={info.package_version}");
                 APMUpdate.PromptShown(info.package_version ?? string.Empty, strategy.ToString(), "modal");
@@ -438,7 +438,7 @@ namespace GalvaRia.CompositeControl.Update
                 {
                     LogHelper.Quote.LogInfo("UpdateFlowCoordinator user re-check after upgrade success.");
                     await notif.DismissAsync("install-result-recheck").ConfigureAwait(true);
-                    await CheckAndPromptAsync(UpdateTriggerType.ManualUpdateCenter).ConfigureAwait(true);
+                    await CheckAndPromptAsync(UpdateTriggerType.Manual).ConfigureAwait(true);
                 })
                 : null;
 
@@ -446,9 +446,9 @@ namespace GalvaRia.CompositeControl.Update
                 ? null
                 : () => SafeFireAndForget(() => notif.DismissAsync("install-result-close"));
 
-            var recoveryUrlToOpen = string.IsNullOrWhiteSpace(result.DownloadUrl)
+            var recoveryUrlToOpen = string.IsNullOrWhiteSpace(result.RecoveryUrl)
                 ? null
-                : result.DownloadUrl!.Trim();
+                : result.RecoveryUrl!.Trim();
             Action? site = IsRollbackRecoveryFailed(result)
                 ? () => SafeFireAndForget(async () =>
                 {
@@ -519,13 +519,13 @@ namespace GalvaRia.CompositeControl.Update
 
             switch (outcome)
             {
-                case UpdateDialogOutcome.SkipThisVersion:
+                case UpdateDialogOutcome.Skipped:
                     PersistSkippedVersion(info.package_version);
                     SetAvailability(null);
                     SetState(UpdateFlowState.Idle);
                     break;
 
-                case UpdateDialogOutcome.DownloadNow:
+                case UpdateDialogOutcome.UpgradeRequested:
                     // 立即下载：后台下载 + 通知条进度。
                     await StartDownloadAndStageAsync(owner, info).ConfigureAwait(true);
                     break;
@@ -560,7 +560,7 @@ namespace GalvaRia.CompositeControl.Update
 
             SetState(UpdateFlowState.Downloading, info.package_version);
             APMUpdate.DownloadStart(info.package_version ?? string.Empty);
-            APMUpdate.DownloadSource(_updateService.PackageDownloadUriForTelemetry ?? info.package_uri ?? "none");
+            APMUpdate.DownloadSource(_updateService.PackageDownloadUriForTelemetry ?? info.file_info?.file_address?.FirstOrDefault() ?? "none");
 
             await notif.ShowDownloadingAsync(
                 info.package_version ?? string.Empty,
@@ -652,7 +652,7 @@ namespace GalvaRia.CompositeControl.Update
             _pendingOperationId = operationId;
             _installOnExit = false;
             SetAvailability(info);
-            SetState(UpdateFlowState.ReadyToInstall, info.package_version);
+            SetState(UpdateFlowState.Ready, info.package_version);
         }
 
         internal void UseNotificationOwnerForTest(Window owner)

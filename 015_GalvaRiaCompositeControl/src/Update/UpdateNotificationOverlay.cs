@@ -646,7 +646,7 @@ public sealed class UpdateNotificationOverlay : IDisposable
         var close = new FxButton
         {
             Variant = GalvaRiaButtonVariant.Icon,
-            Size = GalvaRiaControlSize.Xs,
+            Size = GalvaRiaControlSize.Small,
             IconKey = IconKeys.CommonClose,
             IconFillColorKey = "Brush.IconSecondary",
             Width = CloseButtonSize,
@@ -744,7 +744,7 @@ public sealed class UpdateNotificationOverlay : IDisposable
                 card.Width,
                 1,
                 false,
-                GalvaRiaWindowCloseMode.None,
+                GalvaRiaWindowCloseMode.Dispose,
                 false,
                 false)
         {

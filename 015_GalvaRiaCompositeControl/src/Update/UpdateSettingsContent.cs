@@ -75,7 +75,7 @@ public sealed class UpdateSettingsContent : UserControl
             }
             else
             {
-                _coordinator.CheckAndPromptInBackground(UpdateTriggerType.UserManual);
+                _coordinator.CheckAndPromptInBackground(UpdateTriggerType.Manual);
             }
         };
 
@@ -207,7 +207,7 @@ public sealed class UpdateSettingsContent : UserControl
 
             _statusText.Text = "正在检查更新…";
             ResultInfo<GalvaRia.Model.Models.UpdatePackageInfo> result =
-                await _coordinator.CheckAvailabilityAsync(UpdateTriggerType.UserManual);
+                await _coordinator.CheckAvailabilityAsync(UpdateTriggerType.Manual);
             // Controls are touched only on the UI thread, whatever thread the check finished on.
             await Dispatcher.UIThread.InvokeAsync(() =>
             {

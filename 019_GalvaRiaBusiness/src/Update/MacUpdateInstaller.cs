@@ -32,6 +32,13 @@ public sealed partial class MacUpdateInstaller : IUpdateInstaller
     }
 
     /// <summary>
+    /// The result file the install helper left for this launch, read and removed by the
+    /// registered update service; null when there is none.
+    /// </summary>
+    public Task<UpdateInstallResult?> ConsumePendingInstallResultAsync() =>
+        Task.Run(() => GalvaRia.ServiceBase.Infrastructure.ServiceLocator.TryGetService<IUpdateService>()?.ConsumePendingInstallResult());
+
+    /// <summary>
     /// 以 --resume-startup 模式拉起安装助手，进行启动监护。
     /// </summary>
     public static async Task<bool> StartStartupMonitorAsync(

@@ -527,7 +527,7 @@ public sealed class SettingsShellContent : UserControl
             {
                 _icon = new GalvaRiaIcon(section.IconKey, "Brush.IconPrimary", "Brush.IconActive")
                 {
-                    SizePattern = IconSizePattern.MenuItem,
+                    SizePattern = IconSizePattern.Control,
                     VerticalAlignment = VerticalAlignment.Center,
                 };
                 Grid.SetColumn(_icon, 0);

@@ -211,7 +211,7 @@ namespace GalvaRia.CompositeControl.Settings.Shell
             var shouldEnableOverflow = _tabs.Count > 4;
             var tabBar = new FxOverflowTabBar
             {
-                Variant = FxOverflowTabBarVariant.TopChart,
+                Variant = FxOverflowTabBarVariant.PageNavigation,
                 ItemsSource = _tabs,
                 DisplayMemberPath = nameof(SettingsContentTab.Title),
                 HorizontalAlignment = shouldEnableOverflow ? HorizontalAlignment.Left : HorizontalAlignment.Center,

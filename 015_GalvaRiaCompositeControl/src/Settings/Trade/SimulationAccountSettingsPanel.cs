@@ -227,7 +227,7 @@ internal sealed class SimulationAccountSettingsPanel : GalvaRiaModalDialogConten
     {
         return new FxNumericStepper
         {
-            Variant = FxNumericStepperVariant.Form,
+            Variant = FxNumericStepperVariant.Compact,
             Value = value,
             Minimum = MinimumRate,
             Maximum = MaximumRate,
@@ -235,7 +235,7 @@ internal sealed class SimulationAccountSettingsPanel : GalvaRiaModalDialogConten
             DecimalPlaces = decimalPlaces,
             RestrictToNumericInput = true,
             ShowSpinButtons = false,
-            OverlayInputSize = GalvaRiaControlSize.Smallest,
+            OverlayInputSize = GalvaRiaControlSize.Small,
             InputTextAlignment = TextAlignment.Center,
             Width = InputWidth,
             Height = InputHeight,
@@ -249,7 +249,7 @@ internal sealed class SimulationAccountSettingsPanel : GalvaRiaModalDialogConten
     private static void ApplyLegacyStepperInputStyle(FxNumericStepper stepper)
     {
         var input = stepper.InputTextBox;
-        input.Size = GalvaRiaControlSize.Smallest;
+        input.Size = GalvaRiaControlSize.Small;
         input.FontWeight = FontWeight.Normal;
         input.VerticalContentAlignment = VerticalAlignment.Center;
         input.SetFontSizeKey(FontKeys.Smallest);

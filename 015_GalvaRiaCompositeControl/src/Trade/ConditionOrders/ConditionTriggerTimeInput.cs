@@ -58,7 +58,7 @@ internal sealed class ConditionTriggerTimeInput : UserControl
 
         _textBox = new FxTextBox
         {
-            Variant = FxTextBoxVariant.Secondary,
+            Variant = FxTextBoxVariant.Default,
             Text = "00:00:00",
             Background = Themes.Brushes["Brush.Transparent"],
             BorderThickness = new Thickness(0),

@@ -95,7 +95,7 @@ public sealed class AttachedStopEditor : UserControl
         _decimalPlaces = Math.Max(0, decimalPlaces);
         _inlineModeSelector = inlineModeSelector;
 
-        _modeCombo.Variant = FxComboBoxVariant.TradePlaceOrder;
+        _modeCombo.Variant = FxComboBoxVariant.SecondaryMedium;
         _modeCombo.Size = GalvaRiaControlSize.Medium;
         _modeCombo.Width = ModeSelectorWidth;
         _modeCombo.MinWidth = ModeSelectorWidth;

@@ -104,7 +104,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     public StopOrderEditWindow(StopOrderPositionSnapshot position, StopOrderInfo? existing = null,
         IReadOnlyList<StopOrderPositionSnapshot>? allPositions = null)
         : base(existing is null ? "新建损盈单" : "修改损盈单", null, EditWindowWidth, EditWindowHeight, false,
-            GalvaRiaWindowCloseMode.HideIfPreferred, true, true, null)
+            GalvaRiaWindowCloseMode.Dispose, true, true, null)
     {
         _position = position;
         // This falls back to a one-element list so contract and direction lists always contain the
@@ -436,7 +436,7 @@ public sealed class StopOrderEditWindow : GalvaRiaWindow
     {
         var menu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.Selection,
+            Variant = FxContextMenuVariant.Default,
             Placement = PlacementMode.BottomEdgeAlignedLeft,
             PlacementTarget = _contractField ?? (Control?)_contractSwitch
         };

@@ -300,7 +300,7 @@ internal sealed class ChartDrawingSettingsContent : UserControl
         {
             Content = period.Label,
             Tag = period.Key,
-            Variant = FxToggleButtonVariant.Form,
+            Variant = FxToggleButtonVariant.Toggle,
             Width = optionWidth,
             Height = PeriodOptionHeight,
             MinWidth = 0,
@@ -317,7 +317,7 @@ internal sealed class ChartDrawingSettingsContent : UserControl
     {
         var expandButton = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.SplitTrigger,
+            Variant = FxToggleButtonVariant.Icon,
             IconKey = FigmaIconKeys.CommonArrowDown12,
             ActiveIconKey = FigmaIconKeys.CommonArrowUp12,
             Width = GroupExpandButtonSize,

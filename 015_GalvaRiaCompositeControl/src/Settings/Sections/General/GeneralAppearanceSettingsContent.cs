@@ -127,7 +127,7 @@ internal sealed class GeneralAppearanceSettingsContent : UserControl
         FxTextBlock titleTextBlock = new()
         {
             Text = "主题皮肤",
-            Variant = FxTextBlockVariant.Label,
+            Variant = FxTextBlockVariant.Body,
             FontWeight = FontWeight.Medium
         };
         titleTextBlock.SetForegroundKey("Brush.TextPrimary");

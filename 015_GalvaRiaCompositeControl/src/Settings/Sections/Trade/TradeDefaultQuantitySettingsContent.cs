@@ -105,8 +105,8 @@ internal sealed class TradeDefaultQuantitySettingsContent : TradeSettingsContent
             ItemsSource = FundPercentModeOptions,
             SelectedItem = selectedOption,
             DisplayMemberPath = nameof(FundPercentModeOption.DisplayName),
-            Variant = FxComboBoxVariant.Variant4,
-            ItemVariant = FxItemVariant.Variant2,
+            Variant = FxComboBoxVariant.SecondaryMedium,
+            ItemVariant = FxItemVariant.Default,
             ItemConfig = new FxItemConfig
             {
                 SelectedBackgroundKey = "Brush.SurfaceActive"

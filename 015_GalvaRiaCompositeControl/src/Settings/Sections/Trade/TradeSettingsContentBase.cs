@@ -789,7 +789,7 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Trade
             {
                 Width = 12,
                 Height = 12,
-                SizePattern = IconSizePattern.R12Injected,
+                SizePattern = IconSizePattern.Mini,
                 VerticalAlignment = VerticalAlignment.Center
             };
         }
@@ -813,7 +813,7 @@ namespace GalvaRia.CompositeControl.Settings.Sections.Trade
             var content = new GalvaRiaIcon(FigmaIconKeys.CommonHelp24,
                     "Brush.IconSecondary",
                     "Brush.IconActive")
-                { SizePattern = IconSizePattern.R8Injected };
+                { SizePattern = IconSizePattern.Tiny };
 
             var icon = new FxBorder { Width = 14, Height = 14, Child = content, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, BorderThickness = new Thickness(0) };
             icon.SetPaddingMetrics(ComponentMetricKeys.PaddingXxs, ComponentMetricKeys.PaddingXxs, ComponentMetricKeys.PaddingXxs, ComponentMetricKeys.PaddingXxs);

@@ -17,7 +17,7 @@ internal sealed class CompanyNoticeDialog : GalvaRiaModalDialogWindow
     /// button closes it.
     /// </summary>
     public CompanyNoticeDialog(IReadOnlyList<CompanyNotice> notices, BrokerAccount account)
-        : base(title: "期商消息通知", content: null, width: DialogWidth, height: DialogHeight, canResize: true, closeMode: GalvaRiaWindowCloseMode.CloseButtonOnly)
+        : base(title: "期商消息通知", content: null, width: DialogWidth, height: DialogHeight, canResize: true, closeMode: GalvaRiaWindowCloseMode.Dispose)
     {
         MinWidth = 620;
         MinHeight = 460;
