@@ -82,6 +82,17 @@ public class FxNumericStepper : Border, CalreVioFormControl
     public static readonly StyledProperty<bool> ShowSpinButtonsProperty =
         AvaloniaProperty.Register<FxNumericStepper, bool>(nameof(ShowSpinButtons), true);
 
+    /// <summary>Spin buttons show only while the pointer is over the stepper or it has focus.</summary>
+    public static readonly StyledProperty<bool> ShowSpinButtonsOnlyWhenActiveProperty =
+        AvaloniaProperty.Register<FxNumericStepper, bool>(nameof(ShowSpinButtonsOnlyWhenActive));
+
+    public static readonly StyledProperty<double> CompactSpinButtonWidthProperty =
+        AvaloniaProperty.Register<FxNumericStepper, double>(nameof(CompactSpinButtonWidth), 16d);
+
+    /// <summary>Input padding in the Compact variant; null keeps the theme padding.</summary>
+    public static readonly StyledProperty<Thickness?> CompactInputPaddingProperty =
+        AvaloniaProperty.Register<FxNumericStepper, Thickness?>(nameof(CompactInputPadding));
+
     public static readonly StyledProperty<TextAlignment> InputTextAlignmentProperty =
         AvaloniaProperty.Register<FxNumericStepper, TextAlignment>(nameof(InputTextAlignment), TextAlignment.Left);
 
@@ -125,9 +136,19 @@ public class FxNumericStepper : Border, CalreVioFormControl
         foreach (var property in new AvaloniaProperty[]
                  {
                      VariantProperty, ShowSpinButtonsProperty, SizeProperty, OverlayInputSizeProperty, OverlayIconSizeProperty,
+                     CompactSpinButtonWidthProperty, CompactInputPaddingProperty,
                  })
         {
             property.Changed.AddClassHandler<FxNumericStepper>((stepper, _) => stepper.ApplyLayout());
+        }
+
+        // Only visibility changes here: rebuilding the layout would take focus from the input.
+        foreach (var property in new AvaloniaProperty[]
+                 {
+                     ShowSpinButtonsOnlyWhenActiveProperty, IsPointerOverProperty, IsKeyboardFocusWithinProperty,
+                 })
+        {
+            property.Changed.AddClassHandler<FxNumericStepper>((stepper, _) => stepper.UpdateSpinButtonVisibility());
         }
     }
 
@@ -250,6 +271,24 @@ public class FxNumericStepper : Border, CalreVioFormControl
     {
         get => GetValue(ShowSpinButtonsProperty);
         set => SetValue(ShowSpinButtonsProperty, value);
+    }
+
+    public bool ShowSpinButtonsOnlyWhenActive
+    {
+        get => GetValue(ShowSpinButtonsOnlyWhenActiveProperty);
+        set => SetValue(ShowSpinButtonsOnlyWhenActiveProperty, value);
+    }
+
+    public double CompactSpinButtonWidth
+    {
+        get => GetValue(CompactSpinButtonWidthProperty);
+        set => SetValue(CompactSpinButtonWidthProperty, value);
+    }
+
+    public Thickness? CompactInputPadding
+    {
+        get => GetValue(CompactInputPaddingProperty);
+        set => SetValue(CompactInputPaddingProperty, value);
     }
 
     public TextAlignment InputTextAlignment
@@ -449,8 +488,7 @@ public class FxNumericStepper : Border, CalreVioFormControl
         Grid.SetRow(_increaseButton, 0);
         Grid.SetRow(_decreaseButton, 0);
         Grid.SetRowSpan(_input, 1);
-        _increaseButton.IsVisible = ShowSpinButtons;
-        _decreaseButton.IsVisible = ShowSpinButtons;
+        UpdateSpinButtonVisibility();
 
         if (Variant == FxNumericStepperVariant.InputOverlay)
         {
@@ -469,7 +507,12 @@ public class FxNumericStepper : Border, CalreVioFormControl
             _layout.RowDefinitions = new RowDefinitions("*,*");
             _increaseButton.IconSize = 10;
             _decreaseButton.IconSize = 10;
-            _increaseButton.Width = _decreaseButton.Width = 16;
+            _increaseButton.Width = _decreaseButton.Width = CompactSpinButtonWidth;
+            if (CompactInputPadding is { } inputPadding)
+            {
+                _input.Padding = inputPadding;
+            }
+
             _increaseButton.IconKey = FigmaIconKeys.CommonArrowUp12;
             _decreaseButton.IconKey = FigmaIconKeys.CommonArrowDown12;
             _input.Size = Size;
@@ -489,6 +532,14 @@ public class FxNumericStepper : Border, CalreVioFormControl
         _layout.Children.Add(_input);
         _layout.Children.Add(_increaseButton);
         _layout.Children.Add(_decreaseButton);
+    }
+
+    private void UpdateSpinButtonVisibility()
+    {
+        var showSpinButtons = ShowSpinButtons
+            && (!ShowSpinButtonsOnlyWhenActive || IsPointerOver || IsKeyboardFocusWithin);
+        _increaseButton.IsVisible = showSpinButtons;
+        _decreaseButton.IsVisible = showSpinButtons;
     }
 
     private void ApplyBrushKeys()

@@ -74,9 +74,13 @@ public sealed class GalvaRiaModalDialogFooterConfig
         string? footerText = null,
         string? footerTextBrushKey = null,
         string? footerTextFontSizeKey = null,
-        bool showFooter = true)
+        bool showFooter = true,
+        GalvaRiaControlSize? contentSpacingSize = null,
+        double? minimumLeadingContentWidth = null)
     {
         Actions = actions ?? throw new ArgumentNullException(nameof(actions));
+        ContentSpacingSize = contentSpacingSize;
+        MinimumLeadingContentWidth = minimumLeadingContentWidth;
         Style = style;
         UseInsetPadding = useInsetPadding;
         Height = height;
@@ -107,6 +111,11 @@ public sealed class GalvaRiaModalDialogFooterConfig
     public FontWeight ButtonFontWeight { get; }
 
     public bool ShowFooter { get; }
+
+    /// <summary>Spacing between the leading content and the trailing buttons; null keeps none.</summary>
+    public GalvaRiaControlSize? ContentSpacingSize { get; }
+
+    public double? MinimumLeadingContentWidth { get; }
 
     public Control? LeadingContent { get; }
 

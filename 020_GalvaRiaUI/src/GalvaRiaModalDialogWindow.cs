@@ -477,6 +477,21 @@ public partial class GalvaRiaModalDialogWindow : GalvaRiaWindow
                 ? CreateFooterTextBlock(footerConfig)
             : CreateFooterActionPanel(leadingActions, footerConfig, HorizontalAlignment.Left);
         leadingHost = WrapFooterInsetIfNeeded(leadingHost, footerConfig.UseInsetPadding);
+        if (footerConfig.MinimumLeadingContentWidth is { } minLeadingWidth)
+        {
+            leadingHost.MinWidth = minLeadingWidth;
+        }
+
+        if (footerConfig.ContentSpacingSize is { } spacingSize)
+        {
+            footerRow.SetColumnSpacingMetric(spacingSize switch
+            {
+                GalvaRiaControlSize.Small => ComponentMetricKeys.MarginSm,
+                GalvaRiaControlSize.Large or GalvaRiaControlSize.ExtraLarge => ComponentMetricKeys.MarginLg,
+                _ => ComponentMetricKeys.MarginMd
+            });
+        }
+
         Grid.SetColumn(leadingHost, 0);
         footerRow.Children.Add(leadingHost);
 

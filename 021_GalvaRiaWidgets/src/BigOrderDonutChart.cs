@@ -44,7 +44,7 @@ namespace GalvaRia.Widgets
 
         public BigOrderDonutChart()
         {
-            _snapshot = BigOrderWindowSnapshot.Empty();
+            _snapshot = BigOrderWindowSnapshot.Empty(0);
             _segmentLayouts = Array.Empty<DonutSegmentLayout>();
             _hoveredSegmentIndex = -1;
             HorizontalAlignment = HorizontalAlignment.Stretch;

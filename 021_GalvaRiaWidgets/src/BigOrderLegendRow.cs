@@ -87,7 +87,7 @@ internal sealed class BigOrderLegendRow : FxBorder
         TextBlockExtension.SetForegroundKey(text, "Brush.TextPrimary");
         TextBlockExtension.SetFontSizeKey(text, FontKeys.Smaller);
         text.Bind(TextBlock.LineHeightProperty, new DynamicResourceExtension(LineHeightKeys.Height18));
-        text.Bind(TextBlock.FontFamilyProperty, new DynamicResourceExtension(FontKeys.PrivoVex));
+        text.Bind(TextBlock.FontFamilyProperty, new DynamicResourceExtension(FontKeys.JALSAVANJinRongTi));
         return text;
     }
 }

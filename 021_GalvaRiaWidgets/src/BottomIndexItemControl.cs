@@ -26,23 +26,88 @@ internal sealed class BottomIndexItemControl : Border
     private const double ItemHorizontalPadding = 6;
     private const double ValueTextVerticalOffset = 1;
     private const double TextLineHeightPadding = 2;
+    private const double ValueBlockWidth = 56;
 
     private readonly TextBlock _nameBlock;
     private readonly TextBlock _latestBlock;
     private readonly TextBlock _riseBlock;
     private readonly Border _hoverBackground;
     private readonly BottomIndexItemViewModel _viewModel;
+    private bool _isCompact;
+    private bool _isConnected = true;
+    private double _reservedWidth = double.NaN;
 
     public Security Security { get; }
 
-    public BottomIndexItemControl(BottomIndexSpec spec, BottomIndexItemViewModel viewModel)
+    /// <summary>
+    /// Width the item needs to show all its text on one line: paddings, the name, both values and
+    /// the gaps between them.
+    /// </summary>
+    public double ReservedWidth
+    {
+        get
+        {
+            if (double.IsNaN(_reservedWidth))
+                _reservedWidth = ComputeReservedWidth();
+            return _reservedWidth;
+        }
+    }
+
+    /// <summary>Raised when <see cref="ReservedWidth"/> changes, e.g. a longer price text.</summary>
+    public event EventHandler? ReservedWidthChanged;
+
+    /// <summary>
+    /// Compact items size the value blocks to their text instead of the fixed aligned width.
+    /// </summary>
+    public void SetCompact(bool compact)
+    {
+        if (_isCompact == compact) return;
+        _isCompact = compact;
+        foreach (var block in new[] { _latestBlock, _riseBlock })
+        {
+            block.MinWidth = compact ? 0 : ValueBlockWidth;
+            block.Width = compact ? double.NaN : ValueBlockWidth;
+        }
+
+        RefreshReservedWidth();
+    }
+
+    /// <summary>
+    /// While the quote feed is disconnected the values are shown in the neutral secondary brush.
+    /// </summary>
+    public void SetConnected(bool connected)
+    {
+        if (_isConnected == connected) return;
+        _isConnected = connected;
+        ApplyBrushes();
+    }
+
+    private double ComputeReservedWidth()
+    {
+        double Value(TextBlock block) => _isCompact ? block.MeasureUnwrappedTextWidth() : ValueBlockWidth;
+        return ItemHorizontalPadding * 2 + _nameBlock.MeasureUnwrappedTextWidth()
+            + Value(_latestBlock) + Value(_riseBlock) + ItemTextSpacing * 2;
+    }
+
+    private void RefreshReservedWidth()
+    {
+        double old = _reservedWidth;
+        _reservedWidth = ComputeReservedWidth();
+        if (!old.Equals(_reservedWidth))
+            ReservedWidthChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    public BottomIndexItemControl(BottomIndexSpec spec, BottomIndexItemViewModel viewModel,
+        BottomIndexPresentationOptions? presentation = null)
     {
         Security = spec.Security;
         _viewModel = viewModel;
         _nameBlock = CreateNameBlock(spec.Name);
+        if (!string.IsNullOrEmpty(presentation?.NameBrushKey))
+            _nameBlock.SetForegroundKey(presentation.NameBrushKey);
         // Value blocks have a fixed width, so rows stay aligned as numbers change length.
-        _latestBlock = CreateValueBlock(56, FontWeight.Normal);
-        _riseBlock = CreateValueBlock(56, FontWeight.Normal);
+        _latestBlock = CreateValueBlock(ValueBlockWidth, FontWeight.Normal);
+        _riseBlock = CreateValueBlock(ValueBlockWidth, FontWeight.Normal);
 
         var content = new StackPanel
         {
@@ -125,7 +190,13 @@ internal sealed class BottomIndexItemControl : Border
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Only brush key changes repaint here; text values update through the bindings.
+        // Text values update through the bindings; a text change can change the reserved width.
+        if (string.Equals(e.PropertyName, nameof(BottomIndexItemViewModel.Name), StringComparison.Ordinal)
+            || string.Equals(e.PropertyName, nameof(BottomIndexItemViewModel.LatestText), StringComparison.Ordinal)
+            || string.Equals(e.PropertyName, nameof(BottomIndexItemViewModel.RiseText), StringComparison.Ordinal))
+            Avalonia.Threading.Dispatcher.UIThread.Post(RefreshReservedWidth);
+
+        // Only brush key changes repaint here.
         if (string.Equals(e.PropertyName, nameof(BottomIndexItemViewModel.LatestBrushKey), StringComparison.Ordinal)
             || string.Equals(e.PropertyName, nameof(BottomIndexItemViewModel.RiseBrushKey), StringComparison.Ordinal))
             ApplyBrushes();
@@ -133,8 +204,8 @@ internal sealed class BottomIndexItemControl : Border
 
     private void ApplyBrushes()
     {
-        SetTextBrush(_latestBlock, _viewModel.LatestBrushKey, "Brush.TextSecondary");
-        SetTextBrush(_riseBlock, _viewModel.RiseBrushKey, "Brush.TextSecondary");
+        SetTextBrush(_latestBlock, _isConnected ? _viewModel.LatestBrushKey : string.Empty, "Brush.TextSecondary");
+        SetTextBrush(_riseBlock, _isConnected ? _viewModel.RiseBrushKey : string.Empty, "Brush.TextSecondary");
     }
 
     private static void SetTextBrush(TextBlock textBlock, string brushKey, string fallbackKey)

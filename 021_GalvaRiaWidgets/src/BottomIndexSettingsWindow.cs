@@ -51,7 +51,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
         IReadOnlyList<BottomIndexSelectionItem> defaultItems,
         IReadOnlyList<BottomIndexPresetCategory> categories,
         Func<IReadOnlyList<BottomIndexSelectionItem>, Task> saveAction)
-        : base("底部指数显示设置", null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.EscapeAndActivateOut, null, true)
+        : base("底部指数显示设置", null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.Dispose, null, true)
     {
         _saveAction = saveAction;
         _categories = categories;
@@ -79,7 +79,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
                 new GalvaRiaModalDialogActionConfig("保存", GalvaRiaButtonVariant.Primary, GalvaRiaModalDialogActionBehavior.Confirm,
                     null, null, null, false, false, true)
             ],
-            GalvaRiaModalDialogFooterStyle.Left,
+            GalvaRiaModalDialogFooterStyle.Inline,
             false,
             height: 32),
             this);
@@ -201,7 +201,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
                         {
                             // A security absent from the quote response keeps its code as its
                             // name. A null ToString result also falls back to the current name.
-                            item.Name = value.ToString() ?? item.Name;
+                            item = item with { Name = value.ToString() ?? item.Name };
                         }
 
                         return item;
@@ -269,9 +269,9 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
         {
             Height = ContentSlotHeight,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            CornerRadius = new CornerRadius(8),
-            BackgroundKey = "Brush.SurfaceQuinary"
+            CornerRadius = new CornerRadius(8)
         };
+        tableHost.SetBackgroundKey("Brush.SurfaceQuinary");
 
         var tableGrid = new FxGrid
         {
@@ -310,7 +310,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             TextWrapping = TextWrapping.Wrap,
             Height = 16
         };
-        _errorText.ForegroundKey = "Brush.TextTertiary";
+        _errorText.SetForegroundKey("Brush.TextTertiary");
         _errorText.FontSizeKey = FontKeys.Smaller;
         root.Children.Add(_errorText);
 
@@ -335,7 +335,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             Margin = new Thickness(12, 0, 12, 4)
         };
         FxComponentThemeBinder.SetPreserveBackgroundBinding(scrollViewer, true);
-        scrollViewer.BackgroundKey = "Brush.Transparent";
+        scrollViewer.SetBackgroundKey("Brush.Transparent");
         Grid.SetRow(scrollViewer, 1);
         panel.Children.Add(scrollViewer);
         return panel;
@@ -359,7 +359,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             Margin = new Thickness(12, 0, 12, 4)
         };
         FxComponentThemeBinder.SetPreserveBackgroundBinding(scrollViewer, true);
-        scrollViewer.BackgroundKey = "Brush.Transparent";
+        scrollViewer.SetBackgroundKey("Brush.Transparent");
         Grid.SetRow(scrollViewer, 1);
         panel.Children.Add(scrollViewer);
         return panel;
@@ -392,7 +392,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
                 Text = status,
                 TextWrapping = TextWrapping.Wrap
             };
-            statusText.ForegroundKey = "Brush.TextTertiary";
+            statusText.SetForegroundKey("Brush.TextTertiary");
             statusText.FontSizeKey = FontKeys.Smaller;
             itemsPanel.Children.Add(statusText);
         }
@@ -419,7 +419,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
                 Height = 32
             };
             empty.FontSizeKey = FontKeys.Small;
-            empty.ForegroundKey = "Brush.TextTertiary";
+            empty.SetForegroundKey("Brush.TextTertiary");
             itemsPanel.Children.Add(empty);
         }
 
@@ -438,7 +438,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center
         };
-        toggleButton.ForegroundKey = "Brush.IconSecondary";
+        toggleButton.SetForegroundKey("Brush.IconSecondary");
         AutomationProperties.SetName(toggleButton, "展开或收起" + category.Name);
         var header = new FxGrid
         {
@@ -450,7 +450,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             Text = category.Name,
             VerticalAlignment = VerticalAlignment.Center
         };
-        title.ForegroundKey = "Brush.TextTertiary";
+        title.SetForegroundKey("Brush.TextTertiary");
         ApplyTextMetrics(title, FontKeys.Small, LineHeightKeys.Height18);
         header.Children.Add(title);
         Grid.SetColumn(toggleButton, 1);
@@ -532,7 +532,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             BorderThickness = new Thickness(0),
             Padding = new Thickness(0)
         };
-        icon.ForegroundKey = iconBrushKey;
+        icon.SetForegroundKey(iconBrushKey);
         ConfigureListActionButton(icon);
 
         var label = new FxTextBlock
@@ -541,7 +541,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        label.ForegroundKey = "Brush.TextPrimary";
+        label.SetForegroundKey("Brush.TextPrimary");
         ApplyTextMetrics(label, FontKeys.Normal, LineHeightKeys.Height20);
 
         var value = new FxTextBlock
@@ -551,7 +551,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 88
         };
-        value.ForegroundKey = "Brush.TextTertiary";
+        value.SetForegroundKey("Brush.TextTertiary");
         value.FontSizeKey = FontKeys.Smaller;
 
         var row = new FxGrid
@@ -577,19 +577,19 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
         // The label trims with an ellipsis, so the tooltip carries the full name.
         ToolTip.SetTip(item, text);
         AutomationProperties.SetName(icon, (iconKey == IconKeys.FillMinusCircle ? "移除" : "添加") + text);
-        item.BackgroundKey = "Brush.SurfaceQuaternary";
+        item.SetBackgroundKey("Brush.SurfaceQuaternary");
         // Enabled state is mirrored into the brushes by hand, since text and icon colours are set
         // by key rather than by style.
         item.PropertyChanged += (_, e) =>
         {
             if (e.Property == InputElement.IsEnabledProperty)
             {
-                label.ForegroundKey = item.IsEnabled ? "Brush.TextPrimary" : "Brush.TextDisable";
-                icon.ForegroundKey = item.IsEnabled ? iconBrushKey : "Brush.IconDisable";
+                label.SetForegroundKey(item.IsEnabled ? "Brush.TextPrimary" : "Brush.TextDisable");
+                icon.SetForegroundKey(item.IsEnabled ? iconBrushKey : "Brush.IconDisable");
             }
         };
-        item.PointerEntered += (_, _) => item.BackgroundKey = item.IsEnabled ? "Brush.SurfaceHover" : "Brush.SurfaceQuaternary";
-        item.PointerExited += (_, _) => item.BackgroundKey = "Brush.SurfaceQuaternary";
+        item.PointerEntered += (_, _) => item.SetBackgroundKey(item.IsEnabled ? "Brush.SurfaceHover" : "Brush.SurfaceQuaternary");
+        item.PointerExited += (_, _) => item.SetBackgroundKey("Brush.SurfaceQuaternary");
         item.Tapped += (_, e) =>
         {
             onTapped();
@@ -647,7 +647,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
                 Margin = new Thickness(12, 0)
             };
             emptyText.FontSizeKey = FontKeys.Small;
-            emptyText.ForegroundKey = "Brush.TextTertiary";
+            emptyText.SetForegroundKey("Brush.TextTertiary");
             var placeholder = new Rectangle
             {
                 StrokeThickness = 1,
@@ -702,7 +702,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
     private static Control BuildDivider()
     {
         var divider = new FxBorder();
-        divider.BackgroundKey = "Brush.Divider08";
+        divider.SetBackgroundKey("Brush.Divider08");
         return divider;
     }
 
@@ -713,7 +713,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
             Text = text,
             VerticalAlignment = VerticalAlignment.Center
         };
-        textBlock.ForegroundKey = "Brush.TextPrimary";
+        textBlock.SetForegroundKey("Brush.TextPrimary");
         ApplyTextMetrics(textBlock, FontKeys.Normal, LineHeightKeys.Height20);
         return textBlock;
     }

@@ -143,7 +143,7 @@ internal sealed class BottomIndexTrendCard : FxBorder
     private void RefreshSeries()
     {
         var items = _series.Items;
-        var ranges = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(_security);
+        var ranges = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(_security, 0);
         _plot.SetData(items, ranges, _series.PreviousClose, _security.Market.CanSupportLeadIndex());
         // A missing series takes priority over missing sessions. An empty message hides the
         // overlay so the plot shows through.

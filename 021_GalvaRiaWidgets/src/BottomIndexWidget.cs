@@ -312,10 +312,13 @@ namespace GalvaRia.Widgets
                 var normalized = spec;
                 // A spec's own display code is kept. Otherwise the first preset entry with the
                 // same security is used, then the matching default entry.
-                normalized.DisplayCode = spec.DisplayCode
-                    ?? _categories.SelectMany(category => category.Items)
-                    .FirstOrDefault(item => item.Security == spec.Security).DisplayCode
-                    ?? _defaults.FirstOrDefault(item => item.Security == spec.Security).DisplayCode;
+                normalized = normalized with
+                {
+                    DisplayCode = spec.DisplayCode
+                        ?? _categories.SelectMany(category => category.Items)
+                        .FirstOrDefault(item => item.Security == spec.Security).DisplayCode
+                        ?? _defaults.FirstOrDefault(item => item.Security == spec.Security).DisplayCode
+                };
                 return normalized;
             }).ToArray();
             _specs = specs;
@@ -750,8 +753,8 @@ namespace GalvaRia.Widgets
         {
             CloseTrendCard();
             CloseContextMenuPopup();
-            var surface = new FxContextMenuSurface(FxContextMenuVariant.Widget);
-            var item = new FxContextMenuItem(FxContextMenuVariant.Widget, new FxItemConfig(), FxItemVariant.Default) { Text = "指数显示设置" };
+            var surface = new FxContextMenuSurface(FxContextMenuVariant.Default);
+            var item = new FxContextMenuItem(FxContextMenuVariant.Default, new FxItemConfig(), FxItemVariant.Default) { Text = "指数显示设置" };
             // The menu closes before the settings window opens, so it is not left over the dialog.
             item.Clicked += (_, _) => { CloseContextMenuPopup(); OpenSettingsWindow(); };
             surface.ItemsPanel.Children.Add(item);

@@ -1062,7 +1062,7 @@ namespace GalvaRia.Widgets
         {
             // Replacement is offered only for futures or arbitrage watch lists that are the
             // current source and can be changed, never for read-only external lists.
-            if (isReadOnlySource || !hasSourceWatchListType || watchListType is not (WatchListType.Futures or WatchListType.Arbitrage))
+            if (isReadOnlySource || !hasSourceWatchListType || watchListType is not (WatchListType.FuturesWatchList or WatchListType.DiyArbitrageList))
             {
                 return false;
             }
@@ -1106,7 +1106,7 @@ namespace GalvaRia.Widgets
                     || oldSecurity == null
                     || !FuturesContractReplacementResolver.CanReplaceFuturesSecurity(oldSecurity)
                     || !WatchListActionHelper.TryGetSourceWatchListType(_dataController.CurrentSource, out var watchListType)
-                    || watchListType is not (WatchListType.Futures or WatchListType.Arbitrage)
+                    || watchListType is not (WatchListType.FuturesWatchList or WatchListType.DiyArbitrageList)
                     || !_watchListService.CanMutate(watchListType))
                 {
                     return;
@@ -1613,7 +1613,7 @@ namespace GalvaRia.Widgets
                 width: 400,
                 height: 396,
                 resizable: false,
-                closeMode: GalvaRiaWindowCloseMode.HideOnly,
+                closeMode: GalvaRiaWindowCloseMode.Hide,
                 showInTaskbar: false,
                 dragMoveEnabled: true)
             {

@@ -21,6 +21,7 @@ using GalvaRia.Interface.AI;
 using GalvaRia.Interface.Notes;
 using GalvaRia.Interface.Persistence;
 using GalvaRia.Interface.Quote;
+using GalvaRia.CompositeControl.QuoteMark;
 using GalvaRia.Interface.QuoteMark;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Interface.WatchList;
@@ -186,7 +187,7 @@ namespace GalvaRia.Widgets
         /// <summary>
         /// 列表选中时的品种角色类型。
         /// </summary>
-        public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.RecordAsLeftBrowse;
+        public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.Sender;
 
         /// <summary>
         /// 是否接收外部选择，统一走基类的接收开关。
@@ -1186,7 +1187,7 @@ namespace GalvaRia.Widgets
             var latestNote = noteService?.GetLatestNote(security);
             string? spareTitle = latestNote?.IsSpareTitle == true ? latestNote.Title : null;
 
-            var builder = new FxContextMenuBuilder(FxContextMenuVariant.ListRow);
+            var builder = new FxContextMenuBuilder(FxContextMenuVariant.Default);
             builder.MenuClosed += closeMenu;
             var anyAdded = false;
 
@@ -1231,9 +1232,9 @@ namespace GalvaRia.Widgets
             {
                 AddSepIfNeeded();
                 builder.AddItem("置顶", () => _ = PinRowAsync(rowIndex, top: true),
-                    enabled: _dataController.CanMoveToTop(rowIndex));
+                    isEnabled: _dataController.CanMoveToTop(rowIndex));
                 builder.AddItem("置底", () => _ = PinRowAsync(rowIndex, top: false),
-                    enabled: _dataController.CanMoveToBottom(rowIndex));
+                    isEnabled: _dataController.CanMoveToBottom(rowIndex));
                 anyAdded = true;
             }
 
@@ -1343,7 +1344,7 @@ namespace GalvaRia.Widgets
             // be changed.
             if (isReadOnlySource ||
                 !hasSourceWatchListType ||
-                watchListType != WatchListType.STOCK_GROUP_PC_BEGIN ||
+                watchListType != WatchListType.FuturesWatchList ||
                 !_watchListService.CanMutate(watchListType))
             {
                 return false;
@@ -1363,18 +1364,18 @@ namespace GalvaRia.Widgets
             {
                 submenu.AddItem(ReplaceMainContractText,
                     () => _ = ReplaceRowSecurityAsync(rowIndex, "main"),
-                    enabled: !isMainContract);
+                    isEnabled: !isMainContract);
                 submenu.AddItem(ReplaceWeightedContractText,
                     () => _ = ReplaceRowSecurityAsync(rowIndex, "8888"),
-                    enabled: !FuturesContractReplacementResolver.IsSyntheticContractCode(code, "8888"));
+                    isEnabled: !FuturesContractReplacementResolver.IsSyntheticContractCode(code, "8888"));
                 submenu.AddItem(ReplaceMainContinuousContractText,
                     () => _ = ReplaceRowSecurityAsync(rowIndex, "9999"),
-                    enabled: !FuturesContractReplacementResolver.IsSyntheticContractCode(code, "9999"));
+                    isEnabled: !FuturesContractReplacementResolver.IsSyntheticContractCode(code, "9999"));
                 if (!MarketTypeExtension.IsIndexFuture(security.Market))
                 {
                     submenu.AddItem(ReplaceContinuousContractText,
                         () => _ = ReplaceRowSecurityAsync(rowIndex, "7777"),
-                        enabled: !FuturesContractReplacementResolver.IsSyntheticContractCode(code, "7777"));
+                        isEnabled: !FuturesContractReplacementResolver.IsSyntheticContractCode(code, "7777"));
                 }
             });
         }
@@ -1394,7 +1395,7 @@ namespace GalvaRia.Widgets
                     oldSecurity == null ||
                     !FuturesContractReplacementResolver.CanReplaceFuturesSecurity(oldSecurity) ||
                     !WatchListActionHelper.TryGetSourceWatchListType(_dataController.CurrentSource, out var watchListType) ||
-                    watchListType != WatchListType.STOCK_GROUP_PC_BEGIN ||
+                    watchListType != WatchListType.FuturesWatchList ||
                     !_watchListService.CanMutate(watchListType))
                 {
                     return;
@@ -1647,7 +1648,7 @@ namespace GalvaRia.Widgets
         private void OnWatchListChanged(WatchListType watchListType, WatchListMutationResult result)
         {
             // Only STOCK_GROUP_PC_BEGIN changes affect this list.
-            if (watchListType != WatchListType.STOCK_GROUP_PC_BEGIN)
+            if (watchListType != WatchListType.FuturesWatchList)
             {
                 return;
             }
@@ -2062,13 +2063,11 @@ namespace GalvaRia.Widgets
             var window = new GalvaRiaWindow(
                 "选择常驻展示合约",
                 pickerView,
-                contentWidth: 400,
-                contentHeight: 396,
-                showCloseButton: false,
-                closeMode: GalvaRiaWindowCloseMode.Hide,
-                sizeToContent: false,
-                showRestoreSplitButton: true
+                width: 400,
+                height: 396,
+                closeMode: GalvaRiaWindowCloseMode.Hide
             );
+            window.ShowCloseButton = false;
             window.MinWidth = 400;
             window.MinHeight = 396;
             window.ShowMinimizeButton  = false;

@@ -806,12 +806,12 @@ public sealed class FuturesBidAskBoardWidget
             ComponentMetricKeys.MarginMd, ComponentMetricKeys.MarginSm);
         _stackedRoot.SetSpacingMetric(ComponentMetricKeys.GapXs);
 
-        _stackedTitle.SetFontSizeKey(FontKeys.DialogBody);
+        _stackedTitle.SetFontSizeKey(FontKeys.Normal);
         _stackedTitle.SetForegroundKey("Brush.TextPrimary");
         _stackedTitle.VerticalAlignment = VerticalAlignment.Center;
         _stackedHeading.Children.Add(_stackedTitle);
 
-        _stackedMenuButton.Variant = GalvaRiaButtonVariant.Text;
+        _stackedMenuButton.Variant = GalvaRiaButtonVariant.TextPrimary;
         _stackedMenuButton.IconSize = 16d;
         _stackedMenuButton.Width = _stackedMenuButton.MinWidth = 20d;
         _stackedMenuButton.Height = _stackedMenuButton.MinHeight = 20d;
@@ -822,7 +822,7 @@ public sealed class FuturesBidAskBoardWidget
         // A fresh menu is built on every click and attached before opening.
         _stackedMenuButton.Click += (_, _) =>
         {
-            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Dropdown, Placement = PlacementMode.BottomEdgeAlignedRight };
+            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Default, Placement = PlacementMode.BottomEdgeAlignedRight };
             menu.AttachedToLogicalTree += (_, _) =>
             {
                 // The popup only exists once the menu is in the logical tree, so the overlay flag

@@ -65,7 +65,7 @@ internal sealed class HeaderTagVisual
     /// </summary>
     public static FxTag CreateTag(string foregroundBrushKey, string backgroundBrushKey, string borderBrushKey)
     {
-        var tag = new FxTag { Variant = FxTagVariant.Status };
+        var tag = new FxTag { Variant = FxTagVariant.Label14 };
         tag.IsHitTestVisible = false;
         tag.IsTabStop        = false;
         tag.VerticalAlignment = VerticalAlignment.Bottom;
@@ -77,7 +77,7 @@ internal sealed class HeaderTagVisual
 
     private static FxTag CreateTagWithOpacityBackground(string foregroundBrushKey, string borderBrushKey, double backgroundOpacity)
     {
-        var tag = new FxTag { Variant = FxTagVariant.Status };
+        var tag = new FxTag { Variant = FxTagVariant.Label14 };
         tag.IsHitTestVisible = false;
         tag.IsTabStop        = false;
         tag.VerticalAlignment = VerticalAlignment.Bottom;

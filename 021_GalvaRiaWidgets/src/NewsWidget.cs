@@ -118,7 +118,7 @@ namespace GalvaRia.Widgets
             {
                 Content = "重试",
                 Size = GalvaRiaControlSize.Small,
-                Variant = GalvaRiaButtonVariant.Outline,
+                Variant = GalvaRiaButtonVariant.Secondary,
                 IsVisible = false
             };
             _emptyHint = new GalvaRiaEmptyStatePanel

@@ -91,6 +91,9 @@ internal sealed class SecurityHeaderDetailCell
         Root.ColumnSpacing = 12;
     }
 
+    /// <summary>Cells of the section layout use the standard preset's detail style.</summary>
+    public void ApplySectionStyle() => ApplyStyle(SecurityHeaderLayoutStyle.Standard);
+
     private void ApplyTypography(string fontSizeKey)
     {
         _labelBlock.SetFontSizeKey(fontSizeKey);

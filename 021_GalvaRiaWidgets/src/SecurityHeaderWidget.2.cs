@@ -285,7 +285,7 @@ namespace GalvaRia.Widgets
             _risePercentageBlock = CreateNumberTextBlock();
             _riseDirectionIcon = new GalvaRiaIcon(FigmaIconKeys.FillArrowUp24, "Brush.TextSecondary", "Brush.TextSecondary")
             {
-                SizePattern = IconSizePattern.Small,
+                SizePattern = IconSizePattern.Middle,
                 IsVisible = false,
                 IsHitTestVisible = false,
                 VerticalAlignment = VerticalAlignment.Bottom
@@ -1376,7 +1376,7 @@ namespace GalvaRia.Widgets
             {
                 Content = "预警",
                 Variant = GalvaRiaButtonVariant.Quiet,
-                Size = GalvaRiaControlSize.XSmall,
+                Size = GalvaRiaControlSize.Small,
                 LeadingIconKey = FigmaIconKeys.CommonBell24,
                 MinWidth = CloudWarnBadgeMinWidth,
                 Height = CloudWarnBadgeHeight,

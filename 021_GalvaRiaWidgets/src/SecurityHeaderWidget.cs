@@ -261,7 +261,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         _risePercentageBlock = CreateNumberTextBlock();
         _riseDirectionIcon = new GalvaRiaIcon(IconKeys.FillArrowUp, "Brush.TextSecondary", "Brush.TextSecondary")
         {
-            SizePattern = IconSizePattern.Sm,
+            SizePattern = IconSizePattern.Middle,
             IsVisible = false,
             IsHitTestVisible = false,
             VerticalAlignment = VerticalAlignment.Bottom
@@ -272,7 +272,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         };
         _expandArrowIcon = new GalvaRiaIcon(IconKeys.CommonArrowDown, WatchListStarInactiveBrushKey, "Brush.IconActive")
         {
-            SizePattern = IconSizePattern.Xs,
+            SizePattern = IconSizePattern.Mini,
             IsVisible = false,
             IsHitTestVisible = false
         };
@@ -301,7 +301,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         // _sections and _controller must be set before BuildLayout, which branches on
         // _sections.Presentation.
         _sections = sections;
-        _controller = new SecurityHeaderController(sections, declaredRuntimeContract: false);
+        _controller = new SecurityHeaderController(sections);
         BuildLayout();
         WireEvents();
         ApplyLayoutStyle(SecurityHeaderLayoutStyle.Standard, force: true);
@@ -1496,8 +1496,8 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         var button = new FxButton
         {
             Content = "预警",
-            Variant = GalvaRiaButtonVariant.Tertiary,
-            Size = GalvaRiaControlSize.Sm,
+            Variant = GalvaRiaButtonVariant.TextSecondary,
+            Size = GalvaRiaControlSize.Small,
             LeadingIconKey = IconKeys.CommonBell,
             MinWidth = CloudWarnBadgeMinWidth,
             Height = CloudWarnBadgeHeight,
@@ -2133,7 +2133,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
     {
         var button = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.UnderlineToggle,
+            Variant = FxToggleButtonVariant.Toggle,
             IconKey = IconKeys.CommonStar,
             IconFillColorKey = WatchListStarInactiveBrushKey,
             ActiveIconFillColorKey = WatchListStarActiveBrushKey,
@@ -2368,7 +2368,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         var more = SectionIcon(IconKeys.CommonEllipsis, "更多行情操作");
         more.Click += (_, _) =>
         {
-            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Standard, Placement = PlacementMode.BottomEdgeAlignedRight };
+            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Default, Placement = PlacementMode.BottomEdgeAlignedRight };
             // The popup exists only once the menu is attached, so the overlay-layer switch is
             // applied at that point.
             menu.AttachedToLogicalTree += (_, _) =>
@@ -2433,7 +2433,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         CloseSectionPopover();
         var panel = new FxStackPanel { Spacing = 8, MaxWidth = 260 };
         var text = new FxTextBlock { Text = _currentSnapshot.LargeOrderSide + "：" + _currentSnapshot.LargeOrderText, TextWrapping = TextWrapping.Wrap };
-        text.SetFontSizeKey(FontKeys.DialogBody);
+        text.SetFontSizeKey(FontKeys.Normal);
         text.SetForegroundKey("Brush.TextPrimary");
         panel.Children.Add(text);
         var body = new FxTextBlock { Text = _currentSnapshot.HasLevel2 ? "行情源发布的最大挂单档位；没有返回的数量显示 --。" : "当前为 Level1 行情，具体挂单数量按权限隐藏。", TextWrapping = TextWrapping.Wrap };
@@ -2523,19 +2523,19 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         Grid.SetRow(_sectionQuoteRow, 1);
         _root.Children.Add(_sectionQuoteRow);
 
-        _largeOrderText.SetFontSizeKey(FontKeys.DialogBody);
+        _largeOrderText.SetFontSizeKey(FontKeys.Normal);
         _largeOrderText.SetForegroundKey("Brush.TextPrimary");
-        _largeOrderSide.SetFontSizeKey(FontKeys.DialogBody);
+        _largeOrderSide.SetFontSizeKey(FontKeys.Normal);
         _largeOrderSide.SetForegroundKey("Brush.TextSecondary");
         var largeOrder = new FxGrid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 4 };
         largeOrder.Children.Add(_largeOrderText);
-        _largeOrderVolume.SetFontSizeKey(FontKeys.DialogBody);
+        _largeOrderVolume.SetFontSizeKey(FontKeys.Normal);
         largeOrder.Children.Add(_largeOrderVolume);
         Grid.SetColumn(_largeOrderVolume, 1);
         var largeAction = new FxStackPanel { Orientation = Orientation.Horizontal, Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right };
         largeAction.Children.Add(_largeOrderSide);
-        var inspect = new FxButton { Content = "查看", Variant = GalvaRiaButtonVariant.Link, Height = 20, MinHeight = 20, MinWidth = 28, Padding = new Thickness(0) };
-        inspect.SetFontSizeKey(FontKeys.DialogBody);
+        var inspect = new FxButton { Content = "查看", Variant = GalvaRiaButtonVariant.TextPrimary, Height = 20, MinHeight = 20, MinWidth = 28, Padding = new Thickness(0) };
+        inspect.SetFontSizeKey(FontKeys.Normal);
         inspect.SetForegroundKey("Brush.Link");
         inspect.Click += (_, _) => ShowLargeOrderHint(inspect);
         largeAction.Children.Add(inspect);
@@ -2552,7 +2552,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         _commissionValue.HorizontalAlignment = HorizontalAlignment.Right;
         Grid.SetColumn(_commissionValue, 1);
         _commissionDifference.HorizontalAlignment = HorizontalAlignment.Right;
-        _commissionDifference.SetFontSizeKey(FontKeys.DialogBody);
+        _commissionDifference.SetFontSizeKey(FontKeys.Normal);
         ToolTip.SetTip(_commissionDifference, "委差");
         _commissionRow = new SummaryRow(makerTaker, _commissionDifference, preferredLeadingWidth: 136) { IsVisible = false };
         Grid.SetRow(_commissionRow, 3);
@@ -2571,7 +2571,7 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         ApplyQuoteTypography(_riseAmountBlock, FontKeys.Smaller, FontWeight.Bold, 4);
         ApplyQuoteTypography(_risePercentageBlock, FontKeys.Smaller, FontWeight.Bold, 4);
         _sectionQuoteRow?.ResetLeadingWidth();
-        _commissionValue.SetFontSizeKey(FontKeys.DialogBody);
+        _commissionValue.SetFontSizeKey(FontKeys.Normal);
         _watchListButton.Height = 24;
         _watchListButton.MinWidth = 48;
         _watchListButton.Padding = new Thickness(4, 2);

@@ -135,7 +135,7 @@ internal sealed class SecurityPaintGridWatchListWidget : Widget
     {
         var tabBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.V2,
+            Variant = FxOverflowTabBarVariant.Navigation,
             SeparatorBrushKey = "Brush.Border12",
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemsSource = new[] { FuturesFavoriteTabKey, StockFavoriteTabKey },
@@ -346,11 +346,11 @@ internal sealed class SecurityPaintGridWatchListWidget : Widget
             ? SecurityPaintGridAgentModule.CreateWatchListConfig(
                 StockFavoriteTabKey,
                 board_type.user_defined_stock,
-                WatchListType.StockFavorite)
+                WatchListType.StockWatchList)
             : SecurityPaintGridAgentModule.CreateWatchListConfig(
                 FuturesFavoriteTabKey,
                 board_type.user_defined,
-                WatchListType.FuturesFavorite);
+                WatchListType.FuturesWatchList);
     }
 
     /// <summary>
@@ -404,12 +404,12 @@ internal sealed class SecurityPaintGridWatchListWidget : Widget
     /// </summary>
     private void OnWatchListChanged(WatchListType watchListType, WatchListMutationResult result)
     {
-        if (watchListType is not (WatchListType.FuturesFavorite or WatchListType.StockFavorite))
+        if (watchListType is not (WatchListType.FuturesWatchList or WatchListType.StockWatchList))
         {
             return;
         }
 
-        string sourceKey = watchListType == WatchListType.StockFavorite ? StockFavoriteTabKey : FuturesFavoriteTabKey;
+        string sourceKey = watchListType == WatchListType.StockWatchList ? StockFavoriteTabKey : FuturesFavoriteTabKey;
         Dispatcher.UIThread.Post(() =>
         {
             if (Volatile.Read(ref _disposed) || _activeSourceKey != sourceKey || !result.IsSuccess)
@@ -435,7 +435,7 @@ internal sealed class SecurityPaintGridWatchListWidget : Widget
         var text = new FxTextBlock
         {
             Text = message,
-            Variant = FxTextBlockVariant.Secondary,
+            Variant = FxTextBlockVariant.Description,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,

@@ -69,7 +69,7 @@ namespace GalvaRia.Widgets
                     return;
                 }
 
-                var url = HttpEndpoints.Resolve(UrlType.MarketAPIDomainV2);
+                var url = HttpEndpoints.Resolve(UrlType.GetMainContractSpotPrice);
                 
                 var responseStr = await HttpHelper.GetStringAsync(url, "application/x-www-form-urlencoded", 4000);
                 

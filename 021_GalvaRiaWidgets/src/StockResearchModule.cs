@@ -20,6 +20,6 @@ public sealed class StockResearchModule : ViewableModule
     /// 创建个股研究资讯 Widget（InfoType 14342）。
     /// </summary>
     public override Business.Layout.Widget CreateWidget() =>
-        new StockInformationList((InfoType)14342, useTimedLoad: true);
+        new StockInformationList((InfoType)14342, research: true);
 }
 }

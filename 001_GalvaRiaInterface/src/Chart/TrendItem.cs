@@ -14,4 +14,10 @@ public record TrendItem(
     double LeadBarValue = double.NaN,
     double QzxVolume = 0.0,
     IReadOnlyDictionary<uint, double>? RawFieldValues = null)
-    : ITimeSeriesItem;
+    : ITimeSeriesItem
+{
+    /// <summary>
+    /// 该点所属证券的每手股数（对比模式下各证券可能不同）；0 表示未设置，由使用方按当前证券回退。
+    /// </summary>
+    public uint ShareCountPerUnit { get; init; }
+}

@@ -10,5 +10,9 @@ namespace GalvaRia.Interface.DiyPage
 
         /// <summary>多叉树的内部面板组</summary>
         InnerGroup = 1,
+
+        None,
+        Group,
+        Ternary,
     }
 }

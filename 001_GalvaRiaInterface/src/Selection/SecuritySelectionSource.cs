@@ -17,5 +17,10 @@ public enum SecuritySelectionSource
     PageInternalSelection,
     ExternalNavigation,
     InitialSelection,
-    ReferenceNavigation
+    ReferenceNavigation,
+    All,
+    CodeEntryCommitted,
+    PageSync,
+    RestoreAfterLeavingOptionTab,
+    AiAssistant
 }

@@ -17,4 +17,6 @@ public enum ProductClass
     ForeignFuture,
     Fund,
     Bond,
+    // Algorithmic spread orders; the trade lists leave them out under All.
+    SpreadAlgo,
 }

@@ -125,7 +125,7 @@ public sealed class BasisWidget : Widget, ISecuritySettable, ISecuritySelectionR
         // A null or bad security falls back to "all". A real code is escaped so reserved
         // characters survive in the URL.
         var basisCode = Security.IsNullOrBad(value) ? DefaultBasisCode : Uri.EscapeDataString(value.Code.ToString());
-        return HttpEndpoints.Resolve(UrlType.DiscoveryBasis, basisCode, ResolveBasisTheme());
+        return HttpEndpoints.Resolve(UrlType.BaseBasisUrl, basisCode, ResolveBasisTheme());
     }
 
     private static string ResolveBasisTheme()

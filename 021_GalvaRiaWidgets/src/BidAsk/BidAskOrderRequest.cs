@@ -68,7 +68,7 @@ internal static class BidAskOrderInvoker
             return;
         }
 
-        string orderCode = await SecurityRequests.TradeOrderCodeHelper.GetOrderCodeAsync(orderSecurity);
+        string orderCode = await GalvaRia.Business.SecurityRequests.TradeOrderCodeHelper.GetOrderCodeAsync(orderSecurity);
         // The screen position of the source control's top-left corner is where the order ticket is
         // placed.
         PixelPoint origin = source.PointToScreen(new Point(0, 0));

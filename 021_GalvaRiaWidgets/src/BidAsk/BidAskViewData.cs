@@ -70,7 +70,9 @@ namespace GalvaRia.Widgets.BidAsk
     internal readonly record struct BidAskLayoutStyle(
         string BoardColumns,
         string MirroredBoardColumns,
-        bool ShowDiff)
+        bool ShowDiff,
+        bool ShowLevel = true,
+        bool ShowCount = true)
     {
         internal const double DiffColumnMinimumWidth = 340d;
 

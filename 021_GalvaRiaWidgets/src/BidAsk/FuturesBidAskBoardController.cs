@@ -295,7 +295,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
             TimeZoneMarketInfoService.instance.SaveData(security, todayTimeString);
             var tradingSession = TimeZoneMarketInfoService.instance.GetSession(security, 0);
             var timeConvertArg = TradeTimeConvertArgFactory.GetTimeConvertArg(security, false, security);
-            var registered = SecurityTradeTimeManager.TrySetTradeTime(security, tradingSession, timeConvertArg, out _);
+            var registered = SecurityTradeTimeManager.TrySetTradeTime(security, tradingSession, timeConvertArg, out _, 0);
             if(!registered)
             {
                 LogHelper.Quote.LogError($"[FuturesBidAskBoardController] 注册服务端交易时段失败，security={security}");
@@ -325,7 +325,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
             fields,
             _visibleLevels,
             isPush,
-            isClosed: _marketSessionState == MarketSessionState.Closed);
+            suppressOrderBookChanges: _marketSessionState == MarketSessionState.Closed);
     }
 
     /// <summary>
@@ -393,7 +393,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
                     _lastFieldMap,
                     _visibleLevels,
                     isPush: false,
-                    isClosed: true);
+                    suppressOrderBookChanges: true);
             }
         }
 

@@ -11,7 +11,7 @@ public class AmericanKLineStrategy : AbstractCandleStyleStrategy
     /// Display label shown to users; DisplayType, not this text, selects the geometry.
     /// </summary>
     public override string Name => "美式K线";
-    public override CandleDisplayType DisplayType => CandleDisplayType.AmericanKLine;
+    public override CandleDisplayType DisplayType => CandleDisplayType.American;
 
     public override void DrawRange(DrawingContext dc, IReadOnlyList<CandleItem> candles, int start, int end,
                                    ViewPort vp, YAxis scale, Rect plotArea, CandleStyleContext context)

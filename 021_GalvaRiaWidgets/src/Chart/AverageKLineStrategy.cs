@@ -17,7 +17,7 @@ namespace GalvaRia.Widgets.Chart
     public class AverageKLineStrategy : AbstractCandleStyleStrategy
     {
         public override string Name => "平均K线";
-        public override CandleDisplayType DisplayType => CandleDisplayType.Heiken;
+        public override CandleDisplayType DisplayType => CandleDisplayType.Average;
         public override bool RequiresExtraData => true;
         #region 平均线数据缓存
 

@@ -14,7 +14,7 @@ namespace GalvaRia.Widgets.Chart
     public class BaseLineKLineStrategy : AbstractCandleStyleStrategy
     {
         public override string Name => "基准线图";
-        public override CandleDisplayType DisplayType => CandleDisplayType.Baseline;
+        public override CandleDisplayType DisplayType => CandleDisplayType.BaseLine;
         public override bool RequiresExtraData => true;
 
         private double _baselinePosition = 0.5; // 基线位置，默认为中间位置

@@ -82,7 +82,7 @@ internal static class IndicatorImageValidation
     {
         // owns: false leaves the caller's stream open; Load rewinds it to position 0 afterwards
         // and reads it again.
-        using var stream = new SKManagedStream(source, owns: false);
+        using var stream = new SKManagedStream(source, disposeManagedStream: false);
         using var codec = SKCodec.Create(stream);
         if (codec is null || codec.Info.Width <= 0 || codec.Info.Height <= 0)
             throw new InvalidDataException("图片格式不受支持或尺寸无效");
@@ -90,7 +90,11 @@ internal static class IndicatorImageValidation
 }
 
 /// <summary>指标图片在一次绘制中的完整加载状态。</summary>
-internal readonly record struct IndicatorImageLoadStatus(bool HasImages, bool IsLoading, string? ErrorMessage);
+internal readonly record struct IndicatorImageLoadStatus(bool HasImages, bool IsLoading, string? ErrorMessage)
+{
+    /// <summary>No images requested, nothing loading, no error.</summary>
+    public static IndicatorImageLoadStatus None { get; } = new(false, false, null);
+}
 
 /// <summary>
 /// 指标图片缓存：资源按需异步加载，避免同步文件 I/O 进入图表渲染路径。

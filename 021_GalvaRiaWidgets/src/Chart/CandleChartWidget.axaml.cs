@@ -450,7 +450,7 @@ namespace GalvaRia.Widgets.Chart
                 Padding = new Thickness(4, 2),
                 BorderThickness = new Thickness(0),
                 IconSize = 12,
-                Variant = GalvaRiaButtonVariant.Text,
+                Variant = GalvaRiaButtonVariant.TextPrimary,
                 IconKey = FigmaIconKeys.CommonAddCircle24,
                 IconFillColorKey = "Brush.IconSecondary",
                 IsVisible = false,
@@ -836,7 +836,7 @@ namespace GalvaRia.Widgets.Chart
         /// </summary>
         private IAIDrawingConfigAdapter? ResolveDrawingAIAdapter()
         {
-            return _drawingControl.PluginHost.GetPlugin(ChartPluginType.DrawingPlugin) as IAIDrawingConfigAdapter;
+            return _drawingControl.PluginHost.GetPlugin(ChartPluginType.DrawLine) as IAIDrawingConfigAdapter;
         }
         #endregion
 
@@ -1547,7 +1547,8 @@ namespace GalvaRia.Widgets.Chart
                             time,
                             preTime,
                             PeriodTimeCalculator.GetMinutes(period),
-                            false);
+                            false,
+                            0);
                     }
 
                     return time;
@@ -1786,8 +1787,8 @@ namespace GalvaRia.Widgets.Chart
             var loadedRange = _drawingControl.GetLoadedCandleRange();
             if (loadedRange.HasValue)
             {
-                requestCount = Math.Max(requestCount, loadedRange.Value.Count);
-                endTime = FormatCandleRequestEndTime(loadedRange.Value.LastTime, security, ownerSecurity, period);
+                requestCount = Math.Max(requestCount, loadedRange.Value.count);
+                endTime = FormatCandleRequestEndTime(loadedRange.Value.end, security, ownerSecurity, period);
             }
 
             var requestFields = BuildHistoryRequestFields();
@@ -2581,7 +2582,7 @@ namespace GalvaRia.Widgets.Chart
         /// </summary>
         private IDrawingFeatureUi? ResolveDrawingFeatureUi()
         {
-            return _drawingControl.PluginHost.GetPlugin(ChartPluginType.DrawingPlugin) as IDrawingFeatureUi;
+            return _drawingControl.PluginHost.GetPlugin(ChartPluginType.DrawLine) as IDrawingFeatureUi;
         }
 
         /// <summary>
@@ -2624,8 +2625,8 @@ namespace GalvaRia.Widgets.Chart
 
             // A centre axis sets both flags; the right side then wins because placeOnRight is
             // checked first.
-            var placeOnLeft = axisPosition is AxisPosition.Left or AxisPosition.Center;
-            var placeOnRight = axisPosition is AxisPosition.Right or AxisPosition.Center;
+            var placeOnLeft = axisPosition is AxisPosition.Left or AxisPosition.DoubleSide;
+            var placeOnRight = axisPosition is AxisPosition.Right or AxisPosition.DoubleSide;
             if (!placeOnLeft && !placeOnRight)
             {
                 HideCrosshairQuickWarnButton();
@@ -2682,7 +2683,7 @@ namespace GalvaRia.Widgets.Chart
 
             var priceText = CodeDecimalHelper.FormatDisplayPrice(_drawingControl.DataSource.Security, targetPrice);
             var direction = ResolveCrosshairQuickWarnDirection(targetPrice);
-            var menu = new FxContextMenuBuilder(FxContextMenuVariant.WarningActions);
+            var menu = new FxContextMenuBuilder(FxContextMenuVariant.Default);
             menu.AddIconItem(
                 $"{direction} {priceText} 发出预警",
                 FigmaIconKeys.CommonBell24,
@@ -2694,7 +2695,7 @@ namespace GalvaRia.Widgets.Chart
                         ChartEventType.DrawingCloudWarnAtPriceRequested,
                         new DrawingCloudWarnAtPriceEventArgs { Price = targetPrice });
                 },
-                enabled: true);
+                isEnabled: true);
             // Only one quick alert menu stays open at a time.
             _crosshairQuickWarnMenu?.Close();
             _crosshairQuickWarnMenu = menu.Build();
@@ -2745,7 +2746,7 @@ namespace GalvaRia.Widgets.Chart
         private void EnsureDrawingPluginRegistered()
         {
             // Already registered: only the feature UI attach runs.
-            if (_drawingControl.PluginHost.GetPlugin(ChartPluginType.DrawingPlugin) != null)
+            if (_drawingControl.PluginHost.GetPlugin(ChartPluginType.DrawLine) != null)
             {
                 InitializeDrawingFeatureUi();
                 return;
@@ -3186,6 +3187,25 @@ namespace GalvaRia.Widgets.Chart
             return _indicatorActivation.GetRuntimeIdSet();
         }
 
+        /// <summary>
+        /// Names of the active indicators in display order: main-chart ones first, then sub-chart
+        /// ones. An indicator without a resolvable model shows its id.
+        /// </summary>
+        internal IReadOnlyList<string> GetSelectedIndicatorNames()
+        {
+            var active = GetCurrentActiveIndicatorIds();
+            return _candleMainIndicatorOrderIds.Concat(_candleViceIndicatorOrderIds)
+                .Where(active.Contains)
+                .Select(id => GetResolvedIndicatorModel(id)?.Name ?? id)
+                .ToList();
+        }
+
+        /// <summary>Moves keyboard focus to the chart surface so its shortcuts work at once.</summary>
+        internal void FocusDrawingControl()
+        {
+            _drawingControl.Focus();
+        }
+
         private ChartDisplayPreference GetCandleDisplayPreference()
         {
             return _preferenceService.GetPreference(_preferenceScopeId, ChartPreferenceKind.Candle);
@@ -3361,7 +3381,7 @@ namespace GalvaRia.Widgets.Chart
             GalvaRiaGlobalPromptService.ShowWarning(
                 failure.Title,
                 failure.GetUserMessage(indicatorName),
-                owner: owner);
+                anchorWindow: owner);
         }
 
         /// <summary>
@@ -3447,14 +3467,14 @@ namespace GalvaRia.Widgets.Chart
             {
                 switch (change.ChangeKind)
                 {
-                    case IndicatorCloudSyncChangeKind.Removed:
-                    case IndicatorCloudSyncChangeKind.Unsubscribed:
+                    case IndicatorCloudSyncChangeKind.CustomUninstalled:
+                    case IndicatorCloudSyncChangeKind.SquareUninstalled:
                         _indicatorActivation.RemoveOverride(change.IndicatorId);
                         DeactivateIndicator(change.IndicatorId);
                         break;
-                    case IndicatorCloudSyncChangeKind.Created:
-                    case IndicatorCloudSyncChangeKind.SourceUpdated:
-                    case IndicatorCloudSyncChangeKind.ParametersUpdated:
+                    case IndicatorCloudSyncChangeKind.SquareInstalled:
+                    case IndicatorCloudSyncChangeKind.CustomUpdated:
+                    case IndicatorCloudSyncChangeKind.ParametersChanged:
                         _indicatorActivation.RemoveOverride(change.IndicatorId);
                         if (!string.IsNullOrWhiteSpace(change.PreviousIndicatorId))
                         {
@@ -3466,7 +3486,7 @@ namespace GalvaRia.Widgets.Chart
                             RebuildActiveIndicator(change.IndicatorId, force: true);
                         }
                         break;
-                    case IndicatorCloudSyncChangeKind.SubscriptionChanged:
+                    case IndicatorCloudSyncChangeKind.SystemUnavailable:
                         _indicatorActivation.RemoveOverride(change.IndicatorId);
                         DeactivateIndicator(change.IndicatorId);
                         break;
@@ -3479,9 +3499,9 @@ namespace GalvaRia.Widgets.Chart
                     InitializeIndicatorBar(force: true);
                 }
 
-                if (change.ChangeKind is IndicatorCloudSyncChangeKind.SourceUpdated
-                    or IndicatorCloudSyncChangeKind.ParametersUpdated
-                    or IndicatorCloudSyncChangeKind.Created)
+                if (change.ChangeKind is IndicatorCloudSyncChangeKind.CustomUpdated
+                    or IndicatorCloudSyncChangeKind.ParametersChanged
+                    or IndicatorCloudSyncChangeKind.SquareInstalled)
                 {
                     _indicatorSettingWindow?.RefreshIndicator(change.IndicatorId);
                 }
@@ -3774,7 +3794,7 @@ namespace GalvaRia.Widgets.Chart
                 if (_security == null || Security.IsNullOrBad(_security))
                     return;
                 var settings = new CandleCommoditySettingsWindow(_security);
-                settings.SpotIndexChanged += _ =>
+                settings.SpotIndexChanged += spotIndexId =>
                 {
                     _ = RefreshSupplementalIndicatorDataAsync(
                         _security,
@@ -3802,7 +3822,7 @@ namespace GalvaRia.Widgets.Chart
                 indicatorId,
                 GetResolvedIndicatorModel,
                 _availableIndicatorIds,
-                currentPeriodName: _period.name);
+                periodDisplayName: _period.name);
             window.IndicatorPreviewChanged += ApplyIndicatorSettingChange;
             window.IndicatorSettingsChanged += PersistIndicatorSettingChange;
             window.IndicatorSourceEditRequested += OpenIndicatorSourceEditor;
@@ -4030,7 +4050,7 @@ namespace GalvaRia.Widgets.Chart
             GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
             {
                 IndicatorId = indicatorId,
-                ChangeKind = IndicatorCloudSyncChangeKind.ParametersUpdated
+                ChangeKind = IndicatorCloudSyncChangeKind.ParametersChanged
             });
         }
 
@@ -4478,7 +4498,7 @@ namespace GalvaRia.Widgets.Chart
                     _drawingControl!.ApplyCalculatedFormulaResults(
                         batch.MainResults,
                         batch.SubResults,
-                        refreshRenderCache: true);
+                        markGeometryDirty: true);
                 }
             }
 
@@ -4695,15 +4715,15 @@ namespace GalvaRia.Widgets.Chart
         {
             switch (type)
             {
-                case ChartEventType.DrawingLayerUpdated:
+                case ChartEventType.ReplotAll:
                     _drawingControl.InvalidateVisual();
                     _drawingControl.RefreshDrawingPluginCursor();
                     _interactionOverlay?.InvalidateVisual();
                     break;
-                case ChartEventType.RedrawRequested:
+                case ChartEventType.ReplotChartVisual:
                     _drawingControl.InvalidateVisual();
                     break;
-                case ChartEventType.TouchBreakRequested:
+                case ChartEventType.DrawingToolChanged:
                     // Only a non-empty payload hides the crosshair.
                     if (args is DrawingEventArgs { StringPayload.Length: > 0 })
                     {
@@ -4719,19 +4739,19 @@ namespace GalvaRia.Widgets.Chart
                 case ChartEventType.LocateCandleRequested:
                     OnLocateCandleRequested();
                     break;
-                case ChartEventType.WatchListAddRequested:
+                case ChartEventType.AddToWatchListRequested:
                     if (args is WatchListChangedEventArgs watchListArgs && watchListArgs.Security is not null)
                     {
                         OnAddToWatchList(watchListArgs.Security);
                     }
                     break;
-                case ChartEventType.WatchListRemoveRequested:
+                case ChartEventType.RemoveFromWatchListRequested:
                     if (args is WatchListChangedEventArgs removeWatchListArgs && removeWatchListArgs.Security is not null)
                     {
                         OnRemoveFromWatchList(removeWatchListArgs.Security);
                     }
                     break;
-                case ChartEventType.OpenHistoryTrendRequested:
+                case ChartEventType.OpenHistoryTrend:
                     OnOpenHistoryTrendRequested(args as HistoryTrendEventArgs);
                     break;
                 case ChartEventType.LayerDisplayChanged:
@@ -4746,7 +4766,7 @@ namespace GalvaRia.Widgets.Chart
                 case ChartEventType.NoteRequested:
                     OnNoteRequested();
                     break;
-                case ChartEventType.FutureOrderRequested:
+                case ChartEventType.TradingRequested:
                     OnFutureOrderRequested();
                     break;
                 case ChartEventType.CloudWarnRequested:
@@ -4812,8 +4832,8 @@ namespace GalvaRia.Widgets.Chart
                 return;
 
             var type = security.Market.IsFuturesSelf()
-                ? GalvaRia.Interface.WatchList.WatchListType.FuturesOrForeignExchange
-                : GalvaRia.Interface.WatchList.WatchListType.AShareStockIndex;
+                ? GalvaRia.Interface.WatchList.WatchListType.FuturesWatchList
+                : GalvaRia.Interface.WatchList.WatchListType.StockWatchList;
             _ = _watchList.AddAsync(security, type);
         }
 

@@ -29,7 +29,7 @@ public sealed class CandleCommoditySettingsWindow : GalvaRiaModalDialogWindow, C
     private string _selectedSpotId = string.Empty;
 
     public CandleCommoditySettingsWindow(Security security)
-        : base("现货价格设置", width: DialogWidth, height: DialogHeight)
+        : base("现货价格设置", new Panel(), width: DialogWidth, height: DialogHeight)
     {
         _security = security;
         _spotItems = CandleCommodityDataManager.Instance.GetSpotIndexList(security);
@@ -49,7 +49,7 @@ public sealed class CandleCommoditySettingsWindow : GalvaRiaModalDialogWindow, C
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ConfigureStandardDialogContent(
             BuildContent(),
-            GalvaRiaModalDialogFooterConfig.CreateCancelConfirm("取消", "保存", confirmWidth: 58),
+            GalvaRiaModalDialogFooterConfig.CreateCancelConfirm("取消", "保存", buttonMinWidth: 58),
             this);
     }
 

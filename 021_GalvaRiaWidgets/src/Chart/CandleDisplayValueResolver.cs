@@ -19,7 +19,7 @@ namespace GalvaRia.Widgets.Chart
             int startIndex = Math.Clamp(visibleStartIndex, 0, index);
             return displayType switch
             {
-                CandleDisplayType.DailyEquivalent => ResolveAverage(candles, startIndex, index),
+                CandleDisplayType.Average => ResolveAverage(candles, startIndex, index),
                 _ => candles[index]
             };
         }

@@ -3283,7 +3283,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             VisibleCount = _viewPort.GetVisibleCount(GetCurrentPlotWidth())
         };
         ViewPortChanged?.Invoke(this, args);
-        _pluginHost.DispatchEvent(ChartEventType.ViewportChanged, args);
+        _pluginHost.DispatchEvent(ChartEventType.ViewPortChanged, args);
     }
 
     /// <summary>
@@ -3699,7 +3699,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 context.BorderUpPen = context.SingleLinePen;
                 context.BorderDownPen = context.SingleLinePen;
                 break;
-            case CandleDisplayType.Area:
+            case CandleDisplayType.AreaMap:
                 context.SingleLinePen = new Pen(ResolveBrushChoiceOrDefault(setting?.LineColor, defaultLineBrush), _theme.RisePen.Thickness);
                 context.AreaFillBrush = ResolveBrushChoiceOrDefault(setting?.AreaFillColor, defaultLineBrush);
                 context.BorderUpPen = context.SingleLinePen;

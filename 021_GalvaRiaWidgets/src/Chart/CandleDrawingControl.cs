@@ -298,7 +298,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             return;
 
         var tradeSpanList = security is { } validSecurity && !Security.IsNullOrBad(validSecurity)
-            ? SecurityTradeTimeManager.GetCurrentSecurityTradeTime(validSecurity)
+            ? SecurityTradeTimeManager.GetCurrentSecurityTradeTime(validSecurity, 0)
             : null;
 
         if (tradeSpanList != null && tradeSpanList.Count > 0)
@@ -347,7 +347,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
 
     private void OnCandleLocateRequested()
     {
-        _pluginHost.BroadcastEvent(ChartEventType.CandleLocate);
+        _pluginHost.BroadcastEvent(ChartEventType.LocateCandleRequested);
     }
 
     private void OnPluginHostEventReceived(ChartEventType type, ChartEventArgs args)
@@ -359,7 +359,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             return;
         }
 
-        if (type != ChartEventType.OnDrawingOperation)
+        if (type != ChartEventType.DrawingToolChanged)
             return;
 
         if (args is not DrawingEventArgs drawingArgs)
@@ -927,7 +927,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         if (_dataSource.Count > 0)
         {
             int lastIndex = _dataSource.Count - 1;
-            _pluginHost.DispatchEvent(ChartEventType.OnCandleUpdated,
+            _pluginHost.DispatchEvent(ChartEventType.CandlePushed,
                 new CandleUpdatedEventArgs
                 {
                     Candle = _dataSource[lastIndex],
@@ -969,8 +969,8 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 latestCandleIndex,
                 plotWidth,
                 _dataSource.Count,
-                insertionLeftPadding: 0,
-                insertionRightPadding: 0);
+                leftPadding: 0,
+                rightPadding: 0);
 
         int latestVisibleStart = _viewPort.VisibleStartIndex;
         bool isLatestVisibleAfterFollow = latestCandleIndex >= latestVisibleStart &&
@@ -1207,7 +1207,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 DrawAlignedMainGridLines(dc, _yPriceAxis, mainPlot, mainGridLines);
             else
                 _gridRenderer.DrawHorizontal(dc, _yPriceAxis, mainPlot, _theme.GridPen,
-                    minSpacing: MainYAxisMinimumLabelSpacing, total: 6);
+                    minPixelSpacing: MainYAxisMinimumLabelSpacing, maxLines: 6);
             DrawTradingDayDividers(dc, mainPlot);
             DrawLimitPriceLines(dc, mainPlot);
         }
@@ -1222,7 +1222,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             {
                 _gridRenderer.DrawVertical(dc, _cachedTimeLabels, subArea, _theme.GridPen);
                 _gridRenderer.DrawHorizontal(dc, subYAxis, subArea, _theme.GridPen,
-                    minSpacing: MainYAxisMinimumLabelSpacing, total: 6);
+                    minPixelSpacing: MainYAxisMinimumLabelSpacing, maxLines: 6);
             }
         }
     }
@@ -1260,13 +1260,13 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             if (showSubLeft && i < _plotArea.SubLeftAxisAreas.Count)
             {
                 _axisRenderer.DrawYAxisIndicatorLeft(dc, yAxis, _plotArea.SubLeftAxisAreas[i],
-                    _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, margin: 3);
+                    _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, maxLines: 3);
             }
             if (showSubRight && i < _plotArea.SubRightAxisAreas.Count)
             {
                 var rightYAxis = secondaryYAxis ?? yAxis;
                 _axisRenderer.DrawYAxisIndicatorRight(dc, rightYAxis, _plotArea.SubRightAxisAreas[i],
-                    _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, margin: 3);
+                    _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, maxLines: 3);
             }
         }
 
@@ -1369,7 +1369,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         // brush. Otherwise the lines the grid uses are labelled.
         mainGridLines ??= _yPriceAxis.CoordinateType != YAxisCoordinateType.Ordinary &&
                           _dataSource.DisplayReferencePrice <= 0
-            ? _yPriceAxis.GetGridPrices(total: 6, MainYAxisMinimumLabelSpacing)
+            ? _yPriceAxis.GetGridPrices(maxLines: 6, MainYAxisMinimumLabelSpacing)
                 .Select(price => new GridLineInfo(price, _theme.AxisLabelBrush))
                 .ToList()
             : GetMainGridLineInfos();
@@ -1627,13 +1627,13 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             }
         }
 
-        RenderRegularPlugins(dc, mainPlot, ChartRenderLayer.ForeGround);
-        RenderRegularPlugins(dc, mainPlot, ChartRenderLayer.DateLine);
+        RenderRegularPlugins(dc, mainPlot, ChartRenderLayer.Indicator);
+        RenderRegularPlugins(dc, mainPlot, ChartRenderLayer.Drawing);
         if (drawDecorationsDirectly)
             DrawChartChrome(dc, bounds, mainPlot, mainGridLines);
         else
             _overlayLayerCache?.Draw(dc);
-        RenderRegularPlugins(dc, mainPlot, ChartRenderLayer.OrderLine);
+        RenderRegularPlugins(dc, mainPlot, ChartRenderLayer.Annotation);
 
     }
 
@@ -1647,7 +1647,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
 
     private static bool ShouldSplitLastCandleForRealtime(CandleDisplayType displayType)
     {
-        return displayType is CandleDisplayType.RealTimeSplit
+        return displayType is CandleDisplayType.Candle
             or CandleDisplayType.Solid
             or CandleDisplayType.SimpleColumnar
             or CandleDisplayType.HollowBlock;
@@ -2176,11 +2176,11 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         if (e.KeyModifiers.HasFlag(KeyModifiers.Control))
         {
             if ((e.Key == Key.Z || e.Key == Key.Y) &&
-                _pluginHost.GetPlugin(ChartPluginType.DrawingLine) is IDrawingFeatureUi featureUi)
+                _pluginHost.GetPlugin(ChartPluginType.DrawLine) is IDrawingFeatureUi featureUi)
             {
                 if (e.Key == Key.Z) featureUi.Undo();
                 else featureUi.Redo();
-                RequestRefresh();
+                RequestRefresh(ChartInvalidationKind.Full);
                 e.Handled = true;
                 return;
             }
@@ -2188,8 +2188,8 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
 
         if (e.Key is Key.Back or Key.Delete)
         {
-            _pluginHost.BroadcastEvent(ChartEventType.ToggleTipLabel);
-            RequestRefresh();
+            _pluginHost.BroadcastEvent(ChartEventType.DrawingDeleteSelected);
+            RequestRefresh(ChartInvalidationKind.Full);
             e.Handled = true;
             return;
         }
@@ -2203,13 +2203,13 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
 
         if (e.Key == Key.Escape)
         {
-            if (_pluginHost.GetPlugin(ChartPluginType.DrawingLine) is IDrawingFeatureUi drawingCancelUi)
+            if (_pluginHost.GetPlugin(ChartPluginType.DrawLine) is IDrawingFeatureUi drawingCancelUi)
             {
                 drawingCancelUi.CancelActiveSession();
                 drawingCancelUi.ExitDrawingMode();
                 Cursor = ArrowCursor;
             }
-            RequestRefresh();
+            RequestRefresh(ChartInvalidationKind.Full);
             e.Handled = true;
             return;
         }
@@ -2328,7 +2328,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         if (candle == null)
             return;
 
-        _pluginHost.BroadcastEvent(ChartEventType.HistoryTrend, new HistoryTrendEventArgs
+        _pluginHost.BroadcastEvent(ChartEventType.OpenHistoryTrend, new HistoryTrendEventArgs
         {
             Security = _dataSource.Security,
             HistoryDate = candle.Time.Date,
@@ -2409,7 +2409,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                     HoverChanged: wasSuppressed);
             }
 
-            _pluginHost.DispatchEvent(ChartEventType.OnCrossHairMoved,
+            _pluginHost.DispatchEvent(ChartEventType.CrosshairMoved,
                 new CrosshairMovedEventArgs
                 {
                     Position = _crosshairPos,
@@ -2435,7 +2435,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         SyncPluginContexts();
         if (xPositionChanged)
         {
-            _pluginHost.DispatchEvent(ChartEventType.OnCrossHairMoved,
+            _pluginHost.DispatchEvent(ChartEventType.CrosshairMoved,
                 new CrosshairMovedEventArgs
                 {
                     Position = _crosshairPos,
@@ -2463,7 +2463,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         _dataSource.LoadCandles(candles, lastRawCandleTime);
         RecomputeTradingDayDividerIndices();
         ScrollToEnd();
-        _pluginHost.DispatchEvent(ChartEventType.OnDataLoaded,
+        _pluginHost.DispatchEvent(ChartEventType.DataLoaded,
             new DataLoadedEventArgs { CandleCount = _dataSource.Count });
     }
 
@@ -2895,7 +2895,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         foreach (var (name, engine, result) in subResults)
         {
             if (ReferenceEquals(_subChartManager.GetEngine(name), engine))
-                _subChartManager.UpdateResult(name, result, commitRenderIrState: true);
+                _subChartManager.UpdateResult(name, result);
         }
     }
 
@@ -2910,12 +2910,12 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
 
     private void RenderInteractionPlugins(DrawingContext dc, Rect mainPlot)
     {
-        RenderPlugins(dc, mainPlot, ChartRenderLayer.CustomDrawing);
+        RenderPlugins(dc, mainPlot, ChartRenderLayer.Interaction);
     }
 
     private void RenderPlugins(DrawingContext dc, Rect mainPlot, ChartRenderLayer layer)
     {
-        bool interactionFrame = layer == ChartRenderLayer.CustomDrawing;
+        bool interactionFrame = layer == ChartRenderLayer.Interaction;
         bool hasPlugins = interactionFrame
             ? _pluginHost.HasInteractionRenderPluginsIn(layer)
             : _pluginHost.HasRegularRenderPluginsIn(layer);
@@ -3319,7 +3319,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
             VisibleCount = _viewPort.GetVisibleCount(GetCurrentPlotWidth())
         };
         ViewPortChanged?.Invoke(this, args);
-        _pluginHost.DispatchEvent(ChartEventType.OnViewportChanged, args);
+        _pluginHost.DispatchEvent(ChartEventType.ViewPortChanged, args);
     }
 
     private void UpdateCrosshairFromIndex(int candleIndex, double? requestedY = null)
@@ -3345,7 +3345,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         _crosshairPos = new Point(x, adjustedY);
         SyncPluginContexts();
 
-        _pluginHost.DispatchEvent(ChartEventType.OnCrossHairMoved,
+        _pluginHost.DispatchEvent(ChartEventType.CrosshairMoved,
             new CrosshairMovedEventArgs
             {
                 Position = _crosshairPos,
@@ -3468,7 +3468,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         if (visibilityChanged)
         {
             _pluginHost.DispatchEvent(
-                ChartEventType.OnCrosshairVisibilityChanged,
+                ChartEventType.CrosshairVisibilityChanged,
                 new ChartEventArgs());
         }
 
@@ -3507,7 +3507,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         if (displayableChanged)
         {
             _pluginHost.DispatchEvent(
-                ChartEventType.OnCrosshairVisibilityChanged,
+                ChartEventType.CrosshairVisibilityChanged,
                 new ChartEventArgs());
         }
 
@@ -3682,7 +3682,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         // 预定义的基础红绿逻辑
         string? defaultUpKey = type switch
         {
-            CandleDisplayType.RealTimeSplit => null,
+            CandleDisplayType.Candle => null,
             CandleDisplayType.Hollow => null,
             _ => setting?.BodyUpColor                              // 其余按水位回退
         };
@@ -3691,7 +3691,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         // BodyUpColor does not apply to them.
         IBrush defaultUpBrush = type switch
         {
-            CandleDisplayType.RealTimeSplit => _theme.HollowFill,
+            CandleDisplayType.Candle => _theme.HollowFill,
             CandleDisplayType.Hollow => _theme.HollowFill,
             _ => _theme.RiseFill
         };
@@ -3730,7 +3730,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 modernContext.WickDownPen = modernContext.BorderDownPen;
                 break;
 
-            case CandleDisplayType.OHLC:
+            case CandleDisplayType.American:
                 // OHLC 会使用外部传入的单线条颜色（原来的 _theme.TrendPen）
                 var ohlcLineBrush = ResolveBrush(setting?.LineColor, themeTrendBrush);
                 modernContext.SingleLinePen = new Pen(ohlcLineBrush, _theme.RisePen.Thickness);
@@ -3738,7 +3738,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 modernContext.BorderDownPen = modernContext.SingleLinePen;
                 break;
 
-            case CandleDisplayType.Area:
+            case CandleDisplayType.AreaMap:
                 var areaLineBrush = ResolveBrush(setting?.LineColor, themeTrendBrush);
                 modernContext.SingleLinePen = new Pen(areaLineBrush, _theme.RisePen.Thickness);
                 modernContext.AreaFillBrush = ResolveBrush(setting?.AreaFillColor, themeTrendBrush);
@@ -3772,7 +3772,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
         var upBrush = type == CandleDisplayType.Solid
             ? context.BodyUpBrush
             : context.BorderUpPen.Brush ?? _theme.RiseFill;
-        var downBrush = type is CandleDisplayType.RealTimeSplit or CandleDisplayType.Solid
+        var downBrush = type is CandleDisplayType.Candle or CandleDisplayType.Solid
             ? context.BodyDownBrush
             : context.BorderDownPen.Brush ?? _theme.FallFill;
 

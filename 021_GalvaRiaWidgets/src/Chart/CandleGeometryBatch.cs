@@ -74,7 +74,7 @@ internal sealed class CandleGeometryBatch : IDisposable
 
         // The hollow style draws a full wick, an open tick on the left and a close tick on the
         // right. It never draws a body rectangle.
-        if (_type == CandleDisplayType.AshareHollow)
+        if (_type == CandleDisplayType.Candle)
         {
             AddLine(wicks, xCenter, wickTop - _grid.PixelSize / 2,
                 xCenter, wickBottom + _grid.PixelSize / 2);
@@ -103,7 +103,7 @@ internal sealed class CandleGeometryBatch : IDisposable
 
         // In the solid style, rising bodies are added as unfilled figures. Draw also passes no
         // fill brush for rising bodies in this style, so only their outline shows.
-        bool filled = _type != CandleDisplayType.AshareSolid || !isRise;
+        bool filled = _type != CandleDisplayType.Solid || !isRise;
         bodies.BeginFigure(new Point(left, bodyTop), filled);
         bodies.LineTo(new Point(right, bodyTop), true);
         bodies.LineTo(new Point(right, bodyBottom), true);
@@ -123,13 +123,13 @@ internal sealed class CandleGeometryBatch : IDisposable
         dc.DrawGeometry(null, PixelPen(context.WickUpPen), _riseWicks);
         dc.DrawGeometry(null, PixelPen(context.WickDownPen), _fallWicks);
         dc.DrawGeometry(
-            _type == CandleDisplayType.AshareSolid || _type == CandleDisplayType.AshareHollow
+            _type == CandleDisplayType.Solid || _type == CandleDisplayType.Candle
                 ? null
                 : context.BodyUpBrush,
             PixelPen(context.BorderUpPen),
             _riseBodies);
         dc.DrawGeometry(
-            _type == CandleDisplayType.AshareHollow ? null : context.BodyDownBrush,
+            _type == CandleDisplayType.Candle ? null : context.BodyDownBrush,
             PixelPen(context.BorderDownPen),
             _fallBodies);
     }

@@ -87,13 +87,13 @@ public class CandleRenderer
     private static readonly Dictionary<CandleDisplayType, ICandleStyleStrategy> _strategies =
         new Dictionary<CandleDisplayType, ICandleStyleStrategy>
         {
-            { CandleDisplayType.Normal,     new NormalKLineStrategy() },
+            { CandleDisplayType.Candle,     new NormalKLineStrategy() },
             { CandleDisplayType.Solid,      new SolidKLineStrategy() },
             { CandleDisplayType.American,   new AmericanKLineStrategy() },
             { CandleDisplayType.Average,    new AverageKLineStrategy() },
             { CandleDisplayType.Tower,      new TowerKLineStrategy() },
             { CandleDisplayType.BaseLine,   new BaseLineKLineStrategy() },
-            { CandleDisplayType.AreaChart,  new AreaMapKLineStrategy() },
+            { CandleDisplayType.AreaMap,  new AreaMapKLineStrategy() },
             { CandleDisplayType.CloseLine,  new CloseLineKLineStrategy() }
         };
 
@@ -104,13 +104,13 @@ public class CandleRenderer
     /// </summary>
     public CandleDisplayType DisplayType
     {
-        get => _currentStrategy?.DisplayType ?? CandleDisplayType.Normal;
+        get => _currentStrategy?.DisplayType ?? CandleDisplayType.Candle;
         set
         {
             // Types with no registered strategy fall back to Normal.
             if (!_strategies.TryGetValue(value, out var target))
             {
-                target = _strategies[CandleDisplayType.Normal];
+                target = _strategies[CandleDisplayType.Candle];
             }
 
             // The cache is only dropped on a real switch of strategy. Setting the same type again
@@ -128,14 +128,14 @@ public class CandleRenderer
     /// </summary>
     public ICandleStyleStrategy CurrentStrategy
     {
-        get => _currentStrategy ?? (_currentStrategy = _strategies[CandleDisplayType.Normal]);
+        get => _currentStrategy ?? (_currentStrategy = _strategies[CandleDisplayType.Candle]);
     }
 
     // ==================== 生命周期 ====================
 
     public CandleRenderer()
     {
-        _currentStrategy = _strategies[CandleDisplayType.Normal];
+        _currentStrategy = _strategies[CandleDisplayType.Candle];
     }
 
     // ==================== 核心绘制 ====================

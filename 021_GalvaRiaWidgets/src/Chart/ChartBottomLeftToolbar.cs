@@ -198,7 +198,7 @@ public sealed class ChartBottomLeftToolbar : FxStackPanel
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Surface,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Width = ActionButtonSize,
             Height = ActionButtonSize,
             CornerRadius = new CornerRadius(ActionButtonCornerRadius),
@@ -214,7 +214,7 @@ public sealed class ChartBottomLeftToolbar : FxStackPanel
     {
         return new GalvaRiaIcon(iconKey)
         {
-            SizePattern = IconSizePattern.Medium_24,
+            SizePattern = IconSizePattern.DialogPrompt,
             FillColorKey = "Brush.IconActive",
             HoverFillResourceKey = "Brush.BrandPrimary"
         };

@@ -282,7 +282,7 @@ public abstract class ChartDrawingControlBase : Avalonia.Controls.Control, IInte
     /// <summary>チャート設定要求を IChartPlugin へ通知します。</summary>
     protected void OnChartSettingsRequested()
     {
-        _pluginHost.BroadcastEvent(ChartEventType.ShowChartSettingsRequested);
+        _pluginHost.BroadcastEvent(ChartEventType.ChartSettingsRequested);
     }
 
     /// <summary>売買連携要求を IChartPlugin へ通知します。</summary>
@@ -326,8 +326,8 @@ public abstract class ChartDrawingControlBase : Avalonia.Controls.Control, IInte
         if (security != null)
         {
             _pluginHost.BroadcastEvent(isAdd
-                  ? ChartEventType.WatchListAddRequested
-                  : ChartEventType.WatchListRemoveRequested
+                  ? ChartEventType.AddToWatchListRequested
+                  : ChartEventType.RemoveFromWatchListRequested
               , new WatchListChangedEventArgs { Security = security });
         }
     }
@@ -744,7 +744,7 @@ public abstract class ChartDrawingControlBase : Avalonia.Controls.Control, IInte
         {
             // Same snapshot-and-commit rule as in RecalculateMainIndicators. If the indicator was
             // removed while the background calculation ran, the result is dropped silently.
-            FormulaResult renderSnapshot = result.CreateSnapshot(includeRebindTasks: false);
+            FormulaResult renderSnapshot = result.CreateSnapshot();
             renderSnapshot.CommitRenderIrState();
             _mainIndicators[indicatorId] = (entry.Engine, renderSnapshot);
         }
@@ -776,7 +776,7 @@ public abstract class ChartDrawingControlBase : Avalonia.Controls.Control, IInte
             FormulaResult result = RecalculateMainIndicatorEngine(engine, changedStartIndex, useIncremental);
             // The stored result is a snapshot with its render state committed, so drawing reads a
             // stable copy rather than the object the engine keeps producing into.
-            FormulaResult renderSnapshot = result.CreateSnapshot(includeRebindTasks: false);
+            FormulaResult renderSnapshot = result.CreateSnapshot();
             renderSnapshot.CommitRenderIrState();
             _mainIndicators[id] = (engine, renderSnapshot);
         }

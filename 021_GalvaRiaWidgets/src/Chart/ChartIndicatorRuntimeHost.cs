@@ -48,7 +48,7 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
             {
                 // When EffectiveAttachedType is 1, the engine is still registered on the main
                 // chart but is not drawn.
-                _surface.AddMainIndicator(indicatorId, engine, draw: model.EffectiveAttachedType != 1);
+                _surface.AddMainIndicator(indicatorId, engine, includeInPriceAxis: model.EffectiveAttachedType != 1);
                 return;
             }
 
@@ -65,7 +65,7 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
         {
             if (isMain)
             {
-                _surface.ReplaceMainIndicator(indicatorId, engine, draw: model.EffectiveAttachedType != 1);
+                _surface.ReplaceMainIndicator(indicatorId, engine, includeInPriceAxis: model.EffectiveAttachedType != 1);
                 return;
             }
 
@@ -99,7 +99,7 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
         {
             if (isMain)
             {
-                _surface.AddMainSpecialIndicator(indicatorId, plugin, draw: model.EffectiveAttachedType != 1);
+                _surface.AddMainSpecialIndicator(indicatorId, plugin, includeInPriceAxis: model.EffectiveAttachedType != 1);
                 return;
             }
 
@@ -118,7 +118,7 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
         {
             if (isMain)
             {
-                _surface.ReplaceMainSpecialIndicator(indicatorId, newPlugin, draw: model.EffectiveAttachedType != 1);
+                _surface.ReplaceMainSpecialIndicator(indicatorId, newPlugin, includeInPriceAxis: model.EffectiveAttachedType != 1);
                 return;
             }
 
@@ -174,9 +174,9 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
                     model.Name,
                     parameters,
                     onClose: () => _onIndicatorToggled(indicatorId, false),
-                    onOpenSettings: openFn != null ? () => openFn(indicatorId) : null,
+                    onSettings: openFn != null ? () => openFn(indicatorId) : null,
                     onBacktest: backtestFn,
-                    valueDigit: ResolveTitleValueDigit(model, _securityAccessor()))
+                    configuredDigit: ResolveTitleValueDigit(model, _securityAccessor()))
                 .InitializeLines(_surface.GetMainIndicatorResult(indicatorId));
             return;
         }
@@ -188,9 +188,9 @@ internal sealed class ChartIndicatorRuntimeHost : IChartIndicatorRuntimeHost
                 model.Name,
                 parameters,
                 onClose: () => _onIndicatorToggled(indicatorId, false),
-                onOpenSettings: openFn != null ? () => openFn(indicatorId) : null,
+                onSettings: openFn != null ? () => openFn(indicatorId) : null,
                 onBacktest: backtestFn,
-                valueDigit: ResolveTitleValueDigit(model, _securityAccessor()));
+                configuredDigit: ResolveTitleValueDigit(model, _securityAccessor()));
         var actualSubIndex = _surface.SubChartManager.GetSubIndexForIndicator(indicatorId);
         if (actualSubIndex >= 0)
             _overlay.InitializeTitleBarLines(subIndex, _surface.SubChartManager.GetFormulaResultForSubIndex(actualSubIndex));

@@ -190,7 +190,7 @@ public class ChartPluginHost : IChartPluginHost
     {
         // Only indicator and highlight events carry the payload as an IndicatorId; other types get
         // a plain ChartEventArgs and the payload is dropped. A null payload becomes an empty ID.
-        var args = type is ChartEventType.IndicatorEnabled or ChartEventType.IndicatorDisabled
+        var args = type is ChartEventType.IndicatorActivated or ChartEventType.IndicatorDeactivated
             or ChartEventType.NinjaPricePathHighlightChanged
             ? new IndicatorEventArgs { IndicatorId = payload ?? string.Empty }
             : new ChartEventArgs();
@@ -324,17 +324,17 @@ public class ChartPluginHost : IChartPluginHost
             {
                 // AnySub plugins render on the main view as well as every sub panel, unlike
                 // AnySubOnly.
-                case ChartRenderScope.AnySub:
+                case ChartRenderScope.AllPanels:
                     _mainEligible.Add(entry);
                     _subEligible.Add(entry);
                     break;
-                case ChartRenderScope.MainOnly:
+                case ChartRenderScope.MainPanel:
                     _mainEligible.Add(entry);
                     break;
-                case ChartRenderScope.AnySubOnly:
+                case ChartRenderScope.SubPanels:
                     _subEligible.Add(entry);
                     break;
-                case ChartRenderScope.SpecificSub:
+                case ChartRenderScope.SpecificSubPanel:
                     // A SpecificSub plugin that does not implement IPanelBoundPlugin has no target
                     // index and is never rendered.
                     if (entry.PanelBoundPlugin is not null)

@@ -113,7 +113,7 @@ namespace GalvaRia.Widgets.Chart
             ThemeMetricExtension.SetCornerRadiusMetric(_hiddenIndicatorCountBadge, ComponentMetricKeys.RadiusFull);
             _mainIndicatorToggleButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Tertiary,
+                Variant = GalvaRiaButtonVariant.TextSecondary,
                 Content = null,
                 IconKey = FigmaIconKeys.CommonArrowUp12,
                 LeadingIconKey = string.Empty,
@@ -395,11 +395,9 @@ namespace GalvaRia.Widgets.Chart
                 indicatorId,
                 indicatorName, 
                 parameters, 
-                showActionButtons: true, 
-                canSetting: onSettings != null, 
-                canBacktest: onBacktest != null,
-                canOverlay: false,
-                showClosingTips: true,
+                showCloseButton: true,
+                showSettingsButton: onSettings != null,
+                showBacktestButton: onBacktest != null,
                 configuredDigit: configuredDigit);
             
             if (onClose != null)
@@ -703,11 +701,9 @@ namespace GalvaRia.Widgets.Chart
                 indicatorId,
                 indicatorName,
                 parameters,
-                showActionButtons: true,
-                canSetting: onSettings != null,
-                canBacktest: onBacktest != null,
-                showClosingTips: false,
-                isMainIndicator: true,
+                showCloseButton: true,
+                showSettingsButton: onSettings != null,
+                showBacktestButton: onBacktest != null,
                 configuredDigit: configuredDigit);
 
             if (onClose != null)
@@ -976,7 +972,7 @@ namespace GalvaRia.Widgets.Chart
             _mainIndicatorToggleButton.MinWidth = toggleButtonWidth;
             _mainIndicatorToggleButton.MaxWidth = toggleButtonWidth;
             _mainIndicatorToggleButton.Content = showCountBadge ? _hiddenIndicatorCountBadge : null;
-            _mainIndicatorToggleButton.Variant = showCountBadge ? GalvaRiaButtonVariant.Secondary : GalvaRiaButtonVariant.Tertiary;
+            _mainIndicatorToggleButton.Variant = showCountBadge ? GalvaRiaButtonVariant.Secondary : GalvaRiaButtonVariant.TextSecondary;
             // Expanded state shows only an up arrow. Collapsed state shows a leading down arrow
             // plus the count badge.
             _mainIndicatorToggleButton.IconKey = showCountBadge ? string.Empty : FigmaIconKeys.CommonArrowUp12;

@@ -61,7 +61,7 @@ internal static class IndicatorBacktestLauncher
         if (model.IsCloudSync != 1)
         {
             GalvaRiaGlobalPromptService.ShowWarning(
-                "无法回测", LocalIndicatorBacktestMessage, owner: owner);
+                "无法回测", LocalIndicatorBacktestMessage, anchorWindow: owner);
             return;
         }
 
@@ -72,7 +72,7 @@ internal static class IndicatorBacktestLauncher
             GalvaRiaGlobalPromptService.ShowWarning(
                 "回测",
                 WorkspaceUnavailableMessage,
-                owner: owner);
+                anchorWindow: owner);
             return;
         }
         // Fire-and-forget: OpenAsync catches its own exceptions, so none escape from the discarded
@@ -105,7 +105,7 @@ internal static class IndicatorBacktestLauncher
                 $"[IndicatorBacktestLauncher] 打开回测页失败: " +
                 $"indicator={indicatorId}, error={ex.Message}");
             GalvaRiaGlobalPromptService.ShowWarning(
-                "回测", OpenFailedMessage, owner: owner);
+                "回测", OpenFailedMessage, anchorWindow: owner);
         }
     }
 }

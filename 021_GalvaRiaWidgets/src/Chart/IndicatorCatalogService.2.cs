@@ -424,7 +424,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         try
         {
             string response = await HttpHelper.PostStringAsync(
-                HttpEndpoints.Resolve(UrlType.SaveOrCopyCustomIndicator),
+                HttpEndpoints.Resolve(UrlType.IndicatorSelfSaveUrl),
                 payload,
                 "application/json",
                 RemoteRequestTimeoutMs,
@@ -570,7 +570,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         {
             if (_remoteItemsById.TryGetValue(indicatorId, out IndicatorCatalogItem item))
             {
-                return item.Source == IndicatorCatalogSource.User && item.IsEditable;
+                return item.Source == IndicatorCatalogSource.Custom && item.IsEditable;
             }
         }
 
@@ -615,7 +615,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         try
         {
             string response = await HttpHelper.GetStringAsync(
-                HttpEndpoints.Resolve(UrlType.RequestCustomIndicatorId),
+                HttpEndpoints.Resolve(UrlType.IndicatorApplyUuidUrl),
                 "application/x-www-form-urlencoded",
                 RemoteRequestTimeoutMs,
                 null,
@@ -651,7 +651,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 model.Name,
                 string.IsNullOrWhiteSpace(model.Category) ? DefaultIndicatorCategory : model.Category,
                 model.IsMain,
-                IndicatorCatalogSource.User,
+                IndicatorCatalogSource.Custom,
                 IndicatorCatalogKind.Indicator,
                 false,
                 true,
@@ -730,7 +730,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
                 {
                     IndicatorId = normalizedIndicatorId,
-                    ChangeKind = IndicatorCloudSyncChangeKind.Deleted
+                    ChangeKind = IndicatorCloudSyncChangeKind.CustomUninstalled
                 });
             }
 
@@ -758,7 +758,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             if (_remoteItemsById.TryGetValue(indicatorId, out IndicatorCatalogItem? remoteItem))
             {
                 return remoteItem.IsCloudSynced
-                    && remoteItem.Source == IndicatorCatalogSource.User
+                    && remoteItem.Source == IndicatorCatalogSource.Custom
                     && remoteItem.IsEditable
                     && !remoteItem.IsDraft;
             }
@@ -787,7 +787,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         {
             remoteCatalogSaysCloudCustom = _remoteItemsById.TryGetValue(indicatorId, out IndicatorCatalogItem? remoteItem)
                 && remoteItem.IsCloudSynced
-                && remoteItem.Source == IndicatorCatalogSource.User
+                && remoteItem.Source == IndicatorCatalogSource.Custom
                 && remoteItem.IsEditable
                 && !remoteItem.IsDraft;
         }

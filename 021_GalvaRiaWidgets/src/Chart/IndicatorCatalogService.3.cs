@@ -53,7 +53,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             // The request itself gets default instead of the caller's token. Cancellation is only
             // observed before and after the call, so an in-flight delete runs to its timeout.
             string responseText = await HttpHelper.DeleteStringAsync(
-                HttpEndpoints.Resolve(UrlType.AppSelfMadeDelete),
+                HttpEndpoints.Resolve(UrlType.IndicatorSelfDeleteUrl),
                 requestBody,
                 "application/json",
                 RemoteRequestTimeoutMs,
@@ -96,7 +96,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             string normalizedIndicatorId = indicatorId.Trim();
             string responseText = await HttpHelper.GetStringAsync(
                 HttpEndpoints.Resolve(
-                    UrlType.AppIndicatorDel,
+                    UrlType.IndicatorSquareUninstall,
                     Uri.EscapeDataString(normalizedIndicatorId)
                 ),
                 "application/x-www-form-urlencoded",
@@ -145,7 +145,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             GalvaRiaEventBus.Shared.Publish(
                 new IndicatorCloudSyncChangedEvent {
                     IndicatorId = normalizedIndicatorId,
-                    ChangeKind = IndicatorCloudSyncChangeKind.Removed
+                    ChangeKind = IndicatorCloudSyncChangeKind.SquareUninstalled
                 }
             );
             return true;
@@ -229,7 +229,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 PreviousIndicatorId = string.Equals(previousIndicatorId, model.IndicatorId, StringComparison.Ordinal)
                     ? string.Empty
                     : previousIndicatorId ?? string.Empty,
-                ChangeKind = IndicatorCloudSyncChangeKind.Upserted,
+                ChangeKind = IndicatorCloudSyncChangeKind.CustomUpdated,
                 Version = model.Version
             }
         );
@@ -351,7 +351,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             // is removed when the remote catalogue no longer lists it. Drafts, independent
             // built-ins and editable unsynced local items are kept.
             if ((currentItem.IsCloudSynced
-                    || currentItem.Source == IndicatorCatalogSource.BuiltIn
+                    || currentItem.Source == IndicatorCatalogSource.System
                         && IndicatorConfig.UsesBuiltInDefinition(indicatorId))
                 && !_remoteItemsById.ContainsKey(indicatorId)) {
                 itemsById.Remove(indicatorId);
@@ -394,7 +394,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         IndicatorModel cachedModel
     ) {
         ArgumentNullException.ThrowIfNull(remoteItem);
-        if (remoteItem.Source != IndicatorCatalogSource.LocalCustom
+        if (remoteItem.Source != IndicatorCatalogSource.Custom
             || cachedModel is null
             || cachedModel.IsCloudSync != 1
             || !cachedModel.IsRuntimeReady) {
@@ -439,7 +439,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         if (!isIndicatorLibraryOpenRefresh) return remoteItems;
 
         IReadOnlyList<IndicatorCatalogItem> officialItems = remoteItems
-            .Where(item => item.Source == IndicatorCatalogSource.LocalCustom)
+            .Where(item => item.Source == IndicatorCatalogSource.Custom)
             .ToList();
         return officialItems;
     }
@@ -484,14 +484,14 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
     /// </summary>
     internal static bool ShouldPreferLocalCustomItem(IndicatorCatalogItem item) =>
         item is not null
-        && item.Source == IndicatorCatalogSource.LocalCustom
+        && item.Source == IndicatorCatalogSource.Custom
         && !item.IsCloudSynced
         && item.IsEditable;
 
     private static int GetSourceOrder(IndicatorCatalogSource source) => source switch {
-        IndicatorCatalogSource.LocalCustom or IndicatorCatalogSource.Draft => 0,
-        IndicatorCatalogSource.BuiltIn => 1,
-        IndicatorCatalogSource.Cloud => 2,
+        IndicatorCatalogSource.Custom or IndicatorCatalogSource.CloudDraft => 0,
+        IndicatorCatalogSource.System => 1,
+        IndicatorCatalogSource.Square => 2,
         _ => 3,
     };
 

@@ -259,14 +259,14 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         AddUserIndicators(
             itemsById,
             AppPaths.GetCustomIndicatorDir(accountOrUserName),
-            IndicatorCatalogSource.User,
+            IndicatorCatalogSource.Custom,
             true,
             false);
 
         AddUserIndicators(
             itemsById,
             AppPaths.GetWpfCustomIndicatorDir(accountOrUserName),
-            IndicatorCatalogSource.User,
+            IndicatorCatalogSource.Custom,
             true,
             false);
 
@@ -379,10 +379,10 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 {
                     model.IsDraft = true;
                 }
-                var isReadonly = (effectiveSource is IndicatorCatalogSource.User
+                var isReadonly = (effectiveSource is IndicatorCatalogSource.Custom
                     or IndicatorCatalogSource.Custom)
                     && model.IsReadonly;
-                var isEditableSource = (effectiveSource is IndicatorCatalogSource.User
+                var isEditableSource = (effectiveSource is IndicatorCatalogSource.Custom
                     or IndicatorCatalogSource.Custom)
                     && isEditable;
                 var isCloudSyncedItem = isCloudSynced ||
@@ -395,7 +395,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 {
                     IndicatorConfig.RegisterPersistedCloudModel(model);
                 }
-                else if (registerModels && effectiveSource == IndicatorCatalogSource.User)
+                else if (registerModels && effectiveSource == IndicatorCatalogSource.Custom)
                 {
                     IndicatorConfig.RegisterUserModel(model);
                 }
@@ -445,7 +445,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         // be upper-case.
         return (model.IndicatorType ?? string.Empty).Trim().ToUpperInvariant() switch
         {
-            CustomIndicatorType => IndicatorCatalogSource.User,
+            CustomIndicatorType => IndicatorCatalogSource.Custom,
             SystemIndicatorType or ActivityIndicatorType => IndicatorCatalogSource.System,
             SquareIndicatorType => IndicatorCatalogSource.Square,
             _ => fallback
@@ -546,7 +546,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                         name,
                         DefaultIndicatorCategory,
                         isMain,
-                        IndicatorCatalogSource.User,
+                        IndicatorCatalogSource.Custom,
                         IndicatorCatalogKind.Indicator,
                         false,
                         true,
@@ -608,7 +608,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                     name,
                     category,
                     isMain,
-                    IndicatorCatalogSource.User,
+                    IndicatorCatalogSource.Custom,
                     IndicatorCatalogKind.Indicator,
                     false,
                     true,
@@ -710,11 +710,11 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 sourceCodeLangs = SupportedCatalogSourceLanguages
             });
         var response = await HttpHelper.PostStringAsync(
-                HttpEndpoints.Resolve(UrlType.SquareIndicatorAvailable),
+                HttpEndpoints.Resolve(UrlType.IndicatorGatherUrl),
                 requestBody,
                 "application/json",
                 RemoteRequestTimeoutMs,
-                bearerToken: accessToken,
+                cookie: accessToken,
                 headers: BuildRemoteHeaders(),
                 cancellationToken: cancellationToken)
             .ConfigureAwait(false);
@@ -774,7 +774,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 .ToUpperInvariant();
             var source = indicatorType switch
             {
-                CustomIndicatorType => IndicatorCatalogSource.User,
+                CustomIndicatorType => IndicatorCatalogSource.Custom,
                 SystemIndicatorType or ActivityIndicatorType => IndicatorCatalogSource.System,
                 SquareIndicatorType => IndicatorCatalogSource.Square,
                 _ => (IndicatorCatalogSource?)null
@@ -794,7 +794,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 .ToUpperInvariant();
             // Only remote user indicators written in Python are marked editable; every other
             // remote item is read-only in the catalogue.
-            var pythonCustom = source == IndicatorCatalogSource.User &&
+            var pythonCustom = source == IndicatorCatalogSource.Custom &&
                                sourceCodeLang == "PYTHON";
 
             items.Add(new IndicatorCatalogItem(

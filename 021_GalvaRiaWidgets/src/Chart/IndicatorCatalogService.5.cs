@@ -138,7 +138,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 				SourceCodeLang = item.SourceCodeLanguage,
 				Version = item.Version,
 				PositionPeriod = item.IsMain ? 1 : 0,
-				AttachedType = item.IsMain ? (int)IndicatorAttachedType.MainChart : (int)IndicatorAttachedType.CloudSubChart,
+				AttachedType = item.IsMain ? IndicatorModel.MainOverlayAttachedType : IndicatorModel.SubIndicatorAttachedType,
 				IsCloudSync = 1,
 				IsUploadedToSquare = item.IsUploadedToSquare,
 				IsRuntimeReady = false
@@ -156,7 +156,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 			var remoteItem = remoteItems.FirstOrDefault(item =>
 				string.Equals(item.IndicatorId, canonicalIndicatorId, StringComparison.Ordinal)
 				&& string.Equals(item.Name?.Trim(), name, StringComparison.Ordinal)
-				&& item.Source == IndicatorCatalogSource.Cloud
+				&& item.Source == IndicatorCatalogSource.Square
 				&& item.IsCloudSynced
 				&& item.IsMain == isMain
 				&& !IndicatorSourceCodeLanguages.IsPython(item.SourceCodeLanguage));
@@ -179,7 +179,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 				localId,
 				out var shortcutsChanged,
 				out var saveRequest) && shortcutsChanged;
-			if (shortcutsMigrated && !await _shortcutListStore.PersistAsync(saveRequest).ConfigureAwait(false))
+			if (shortcutsMigrated && !await _shortcutListStore.PersistAsync(saveRequest, CancellationToken.None).ConfigureAwait(false))
 			{
 				LogHelper.Quote.LogWarn($"[IndicatorCatalogService] {name}云端规范 ID 已迁移内存收藏，但收藏列表落盘失败");
 			}
@@ -487,10 +487,10 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 			}).ToList()
 		});
 		var response = await HttpHelper.PostStringAsync(
-			HttpEndpoints.Resolve(UrlType.IndicatorQueryByName),
+			HttpEndpoints.Resolve(UrlType.QueryIndicatorByIdListUrl),
 			requestJson,
 			contentType: "application/json",
-			requestTimeoutMs: RemoteRequestTimeoutMs,
+			timeout: RemoteRequestTimeoutMs,
 			cookie: cookieValue,
 			headers: BuildRemoteHeaders()).ConfigureAwait(false);
 		cancellationToken.ThrowIfCancellationRequested();
@@ -556,12 +556,12 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 		cancellationToken.ThrowIfCancellationRequested();
 		var response = await HttpHelper.GetStringAsync(
 			HttpEndpoints.Resolve(
-				UrlType.IndicatorDetail,
+				UrlType.QueryIndicatorByIdUrl,
 				Uri.EscapeDataString(item.IndicatorId),
 				Uri.EscapeDataString(item.IndicatorType),
 				item.Version),
 			contentType: "application/x-www-form-urlencoded",
-			requestTimeoutMs: RemoteRequestTimeoutMs,
+			timeout: RemoteRequestTimeoutMs,
 			cookie: cookieValue,
 			headers: BuildRemoteHeaders(),
 			cancellationToken: cancellationToken).ConfigureAwait(false);

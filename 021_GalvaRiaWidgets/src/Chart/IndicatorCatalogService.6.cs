@@ -130,12 +130,12 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         IndicatorCatalogItem catalogItem,
         IndicatorModel model)
     {
-        // Arm order matters: Subscribed and EditorOnly always persist in the cloud directory, then
-        // custom, system and activity models do so whatever their source, and Square items only
-        // once installed. Anything else goes to the runtime cache.
+        // Arm order matters: cloud drafts always persist in the cloud directory, then custom,
+        // system and activity models do so whatever their source, and Square items only once
+        // installed. Anything else goes to the runtime cache.
         return catalogItem.Source switch
         {
-            IndicatorCatalogSource.Subscribed or IndicatorCatalogSource.EditorOnly => true,
+            IndicatorCatalogSource.CloudDraft => true,
             _ when IsAlwaysCanonicalCloudModel(model) => true,
             IndicatorCatalogSource.Square when catalogItem.IsInstalled => true,
             _ => false
@@ -414,7 +414,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
                 {
                     IndicatorId = indicatorId,
-                    ChangeKind = IndicatorCloudSyncChangeKind.Removed,
+                    ChangeKind = IndicatorCloudSyncChangeKind.CustomUninstalled,
                     Version = push.Version
                 });
                 return;
@@ -422,7 +422,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 
             // Version 0 is forced so the existing item keeps its stored version, while the
             // download request asks for the current model rather than a specific version.
-            var item = GetOrCreateRemoteItem(indicatorId, CustomIndicatorType, 0, IndicatorCatalogSource.Subscribed);
+            var item = GetOrCreateRemoteItem(indicatorId, CustomIndicatorType, 0, IndicatorCatalogSource.Square);
             item = item with { IndicatorType = CustomIndicatorType, Version = 0 };
             var result = await RequestSingleIndicatorModelAsync(item, _lifetimeCancellation.Token).ConfigureAwait(false);
 
@@ -525,8 +525,8 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 {
                     IndicatorId = indicatorId,
                     ChangeKind = wasInstalled
-                        ? IndicatorCloudSyncChangeKind.Updated
-                        : IndicatorCloudSyncChangeKind.Added,
+                        ? IndicatorCloudSyncChangeKind.SquareUpdated
+                        : IndicatorCloudSyncChangeKind.SquareInstalled,
                     Version = current.Version
                 };
             }
@@ -562,7 +562,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
                 {
                     IndicatorId = indicatorId,
-                    ChangeKind = IndicatorCloudSyncChangeKind.ParameterUpdated
+                    ChangeKind = IndicatorCloudSyncChangeKind.ParametersChanged
                 });
             }
         }
@@ -602,7 +602,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 DefaultIndicatorCategory,
                 false,
                 source,
-                IndicatorCatalogKind.Custom,
+                IndicatorCatalogKind.Indicator,
                 false,
                 source != IndicatorCatalogSource.Square,
                 false,
@@ -651,8 +651,8 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                     false,
                     string.Equals(indicatorType, SquareIndicatorType, StringComparison.OrdinalIgnoreCase)
                         ? IndicatorCatalogSource.Square
-                        : IndicatorCatalogSource.Subscribed,
-                    IndicatorCatalogKind.Custom,
+                        : IndicatorCatalogSource.Square,
+                    IndicatorCatalogKind.Indicator,
                     false,
                     true,
                     false,

@@ -47,30 +47,24 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             AddUserIndicators(
                 filesystemItemsById,
                 AppPaths.GetCloudIndicatorDir(userName),
-                IndicatorCatalogSource.Cloud,
+                IndicatorCatalogSource.Square,
                 isCloudSynced: true,
-                isDraft: false,
-                immutableCache: true,
-                immutablePersistentCache: false,
-                requireStructuredContent: false);
+                isEditable: false,
+                isDraft: false);
             AddUserIndicators(
                 filesystemItemsById,
                 AppPaths.GetWpfCloudIndicatorDir(userName),
-                IndicatorCatalogSource.Cloud,
+                IndicatorCatalogSource.Square,
                 isCloudSynced: true,
-                isDraft: false,
-                immutableCache: true,
-                immutablePersistentCache: false,
-                requireStructuredContent: false);
+                isEditable: false,
+                isDraft: false);
             AddUserIndicators(
                 filesystemItemsById,
                 AppPaths.GetIndicatorRuntimeCacheDir(userName),
-                IndicatorCatalogSource.Cloud,
+                IndicatorCatalogSource.Square,
                 isCloudSynced: true,
-                isDraft: false,
-                immutableCache: true,
-                immutablePersistentCache: true,
-                requireStructuredContent: false);
+                isEditable: false,
+                isDraft: false);
 
             // TryAdd keeps in-memory entries authoritative over possibly stale files on disk.
             foreach (var item in filesystemItemsById.Values)
@@ -96,8 +90,8 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         return !IndicatorAvailabilityPolicy.IsIndependentBuiltIn(item.IndicatorId) &&
                item.IsCloudSynced
             && !item.IsDraft
-            && item.Source is IndicatorCatalogSource.User or IndicatorCatalogSource.Builtin
-                or IndicatorCatalogSource.Cloud;
+            && item.Source is IndicatorCatalogSource.Custom or IndicatorCatalogSource.System
+                or IndicatorCatalogSource.Square;
     }
 
     /// <summary>
@@ -363,14 +357,14 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 
             // Only the first User-sourced item raises a catalog-updated event; each item still
             // gets its own event from PublishAvailableRemoval.
-            var cloudItem = normalizedItems.FirstOrDefault(item => item.Source == IndicatorCatalogSource.User);
+            var cloudItem = normalizedItems.FirstOrDefault(item => item.Source == IndicatorCatalogSource.Custom);
             if (cloudItem is not null)
             {
                 EnsureCurrentAccount(accountVersion);
                 GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
                 {
                     IndicatorId = cloudItem.IndicatorId,
-                    ChangeKind = IndicatorCloudSyncChangeKind.CatalogUpdated
+                    ChangeKind = IndicatorCloudSyncChangeKind.AvailableCatalogChanged
                 });
             }
         }
@@ -388,9 +382,9 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         // Sources other than Builtin and Cloud map to SnapshotRefreshed.
         var changeKind = item.Source switch
         {
-            IndicatorCatalogSource.Builtin => IndicatorCloudSyncChangeKind.BuiltinUpdated,
-            IndicatorCatalogSource.Cloud => IndicatorCloudSyncChangeKind.CloudUpdated,
-            _ => IndicatorCloudSyncChangeKind.SnapshotRefreshed
+            IndicatorCatalogSource.System => IndicatorCloudSyncChangeKind.SystemUnavailable,
+            IndicatorCatalogSource.Square => IndicatorCloudSyncChangeKind.SquareUninstalled,
+            _ => IndicatorCloudSyncChangeKind.AvailableCatalogChanged
         };
 
         GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
@@ -498,7 +492,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
             {
                 IndicatorId = indicatorId,
-                ChangeKind = IndicatorCloudSyncChangeKind.ConfigurationUpdated
+                ChangeKind = IndicatorCloudSyncChangeKind.ParametersChanged
             });
     }
 

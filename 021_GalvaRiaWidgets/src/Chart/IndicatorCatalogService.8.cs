@@ -81,7 +81,7 @@ namespace GalvaRia.Widgets.Chart
                 {
                     // A forbidden response drops its items and returns immediately, since retrying
                     // cannot make the changes appear.
-                    result.Items = null;
+                    result = result with { Items = null };
                     return (result: result, snapshotVersion: snapshotVersion);
                 }
 

@@ -313,7 +313,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
             return synchronized &&
                 IsCurrentAccount(accountVersion) &&
                 (_remoteItemsById.TryGetValue(normalizedId, out var item) &&
-                 item.Source == IndicatorCatalogSource.Cloud &&
+                 item.Source == IndicatorCatalogSource.Square &&
                  item.IsInstalled) == installed;
         }
     }

@@ -52,11 +52,11 @@ internal sealed class IndicatorCloudParameterSyncService
                 return false;
             }
 
-            var requestUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasMetasAll);
+            var requestUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasListMetaUrl);
             var response = await HttpHelper.GetStringAsync(
                     requestUri,
                     "application/x-www-form-urlencoded",
-                    timeoutMilliseconds: RequestTimeoutMs,
+                    timeout: RequestTimeoutMs,
                     encoding: null,
                     cookie: cookie)
                 .ConfigureAwait(false);
@@ -86,12 +86,12 @@ internal sealed class IndicatorCloudParameterSyncService
                     ids = metaIds,
                     x_client = IndicatorCloudClientIdentity.CurrentId
                 };
-                var resetUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasMetasReset);
+                var resetUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasDeleteBatchUrl);
                 response = await HttpHelper.PostStringAsync(
                         resetUri,
                         JsonHelper.SerializeObjectByModel(resetRequest),
                         "application/json",
-                        timeoutMilliseconds: RequestTimeoutMs,
+                        timeout: RequestTimeoutMs,
                         encoding: null,
                         cookie: cookie)
                     .ConfigureAwait(false);
@@ -290,12 +290,12 @@ internal sealed class IndicatorCloudParameterSyncService
                     $"[IndicatorCloudParameterSyncService] 发起 save 请求: indicator={indicatorId}, " +
                     $"period={targetPeriodKey}, attempt={attempt}, body={requestBody}");
 
-                var requestUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasMetaSave);
+                var requestUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasSaveUrl);
                 var result = await HttpHelper.PostStringAsync(
                         requestUri,
                         requestBody,
                         "application/json",
-                        timeoutMilliseconds: RequestTimeoutMs,
+                        timeout: RequestTimeoutMs,
                         encoding: null,
                         cookie: cookie)
                     .ConfigureAwait(false);
@@ -399,11 +399,11 @@ internal sealed class IndicatorCloudParameterSyncService
                 return Array.Empty<string>();
             }
 
-            var metasUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasMetasAll);
+            var metasUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasListMetaUrl);
             var response = await HttpHelper.GetStringAsync(
                     metasUri,
                     "application/x-www-form-urlencoded",
-                    timeoutMilliseconds: RequestTimeoutMs,
+                    timeout: RequestTimeoutMs,
                     encoding: null,
                     cookie: cookie)
                 .ConfigureAwait(false);
@@ -444,12 +444,12 @@ internal sealed class IndicatorCloudParameterSyncService
             });
             LogHelper.Quote.LogInfo("[IndicatorCloudParameterSyncService] find_batch 请求: scope=all, body=" + findBatch);
 
-            var detailUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasMetasFindBatch);
+            var detailUri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasFindBatchUrl);
             response = await HttpHelper.PostStringAsync(
                     detailUri,
                     findBatch,
                     "application/json",
-                    timeoutMilliseconds: RequestTimeoutMs,
+                    timeout: RequestTimeoutMs,
                     encoding: null,
                     cookie: cookie)
                 .ConfigureAwait(false);
@@ -538,12 +538,12 @@ internal sealed class IndicatorCloudParameterSyncService
             LogHelper.Quote.LogInfo(
                 $"[IndicatorCloudParameterSyncService] find_batch 请求: scope=meta, meta_id={normalizedMetaId}, body={findBatch}");
 
-            var uri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasMetasFindBatch);
+            var uri = HttpEndpoints.Resolve(UrlType.IndicatorExtrasFindBatchUrl);
             var response = await HttpHelper.PostStringAsync(
                     uri,
                     findBatch,
                     "application/json",
-                    timeoutMilliseconds: RequestTimeoutMs,
+                    timeout: RequestTimeoutMs,
                     encoding: null,
                     cookie: cookie)
                 .ConfigureAwait(false);

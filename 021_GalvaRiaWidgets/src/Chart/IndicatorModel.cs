@@ -10,6 +10,15 @@ internal static class IndicatorSourceCodeLanguages
 {
     public const string MyLanguage = "MYLANGUAGE";
     public const string Python = "PYTHON";
+    public const string Pine = "PINE";
+
+    public static bool IsPine(string? sourceCodeLanguage)
+    {
+        return string.Equals(
+            sourceCodeLanguage?.Trim(),
+            Pine,
+            StringComparison.OrdinalIgnoreCase);
+    }
 
     public static bool IsPython(string? sourceCodeLanguage)
     {

@@ -17,7 +17,7 @@ internal static class IndicatorRenderVisibility
         out IndicatorDrawType drawType)
     {
         drawType = string.Equals(series.Kind, "plotbar", StringComparison.OrdinalIgnoreCase)
-            ? IndicatorDrawType.PlotBar
+            ? IndicatorDrawType.Column
             : IndicatorDrawType.Curve;
         // 名称以 __action_expr_ 开头的序列始终绘制，不受字段绘制类型与勾选状态影响。
         if (series.Title.StartsWith("__action_expr_", StringComparison.Ordinal))

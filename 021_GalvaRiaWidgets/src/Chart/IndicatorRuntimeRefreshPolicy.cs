@@ -7,10 +7,10 @@ internal static class IndicatorRuntimeRefreshPolicy
     internal static bool RequiresProfileRefresh(IndicatorCloudSyncChangeKind changeKind)
     {
         return changeKind
-            is IndicatorCloudSyncChangeKind.UpsertEntry
-            or IndicatorCloudSyncChangeKind.TombstoneEntry
-            or IndicatorCloudSyncChangeKind.UpsertOverride
-            or IndicatorCloudSyncChangeKind.TombstoneOverride;
+            is IndicatorCloudSyncChangeKind.AvailableCatalogChanged
+            or IndicatorCloudSyncChangeKind.SystemUnavailable
+            or IndicatorCloudSyncChangeKind.SquareInstalled
+            or IndicatorCloudSyncChangeKind.SquareUninstalled;
     }
 
     internal static bool RequiresProfileRefresh(IndicatorCloudSyncChangedEvent change)

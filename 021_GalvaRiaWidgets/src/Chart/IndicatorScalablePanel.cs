@@ -192,7 +192,7 @@ public class IndicatorScalablePanel : Grid
     {
         return new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.Tab,
+            Variant = FxOverflowTabBarVariant.Navigation,
             DisplayMemberPath = nameof(IndicatorTabItem.Text),
             OverflowText = "更多",
             UseSelectedOverflowText = true,
@@ -209,7 +209,7 @@ public class IndicatorScalablePanel : Grid
     {
         var messageText = new FxTextBlock
         {
-            Variant = FxTextBlockVariant.Small,
+            Variant = FxTextBlockVariant.Description,
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center,

@@ -42,7 +42,7 @@ public partial class IndicatorSelectorDrawer : Grid
                 .ToList();
         // The catalog service is attached quietly here because any snapshot change found on the
         // next line already feeds into the single refresh decision at the end of this method.
-        AttachCatalogService(raiseSnapshotChanged: false);
+        AttachCatalogService();
         var catalogSnapshotChanged = LoadCatalogSnapshot(_catalogService?.GetSnapshot());
         // This is compared before _chartProfileKind is overwritten below. Otherwise switching
         // profiles would never count as a change.
@@ -487,12 +487,12 @@ public partial class IndicatorSelectorDrawer : Grid
         button.Tapped += (_, e) =>
         {
             e.Handled = true;
-            ClearSearch();
+            ResetSearchState();
         };
         button.PointerPressed += (_, e) =>
         {
             e.Handled = true;
-            ClearSearch();
+            ResetSearchState();
         };
         return button;
     }

@@ -216,6 +216,7 @@ public partial class IndicatorSelectorDrawer : Avalonia.Controls.Grid
         _sectionsHost.Children.Add(_favoriteDragOverlay);
         _sectionsNavigationHost.Children.Clear();
         _itemVisualsByIndicatorId.Clear();
+        _detachedItemVisuals.Clear();
         _indicatorIdsByRow.Clear();
         _reorderGroupKeys.Clear();
         _customGroupEmptyStates.Clear();
@@ -482,12 +483,12 @@ public partial class IndicatorSelectorDrawer : Avalonia.Controls.Grid
         Control content = entry.Kind switch
         {
             IndicatorListEntryKind.SectionHeader when entry.Section is not null =>
-                BuildSectionHeader(entry.Section, entry.HasTopDivider, isShadowHeader: false),
+                BuildSectionHeader(entry.Section, entry.HasTopDivider),
             IndicatorListEntryKind.Indicator when entry.Item is not null =>
                 BuildIndicatorItem(entry.Item with
                 {
                     IsActive = IsIndicatorActive(entry.Item.IndicatorId)
-                }, includeBottomSpacing: true),
+                }),
             IndicatorListEntryKind.EmptyState when entry.Section is not null =>
                 BuildSectionEmptyState(entry.Section),
             _ => new Avalonia.Controls.Border()

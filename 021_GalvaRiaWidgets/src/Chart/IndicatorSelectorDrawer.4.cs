@@ -28,7 +28,7 @@ namespace GalvaRia.Widgets.Chart
             };
             var tabs = new FxOverflowTabBar
             {
-                Variant = FxOverflowTabBarVariant.V2ChartSettingsSegmented,
+                Variant = FxOverflowTabBarVariant.Segmented,
                 ItemsSource = primaryTabs,
                 DisplayMemberPath = nameof(IndicatorLibraryPrimaryTabItem.Title),
                 SelectedItem = primaryTabs.First(item => item.Tab == _selectedPrimaryTab),
@@ -75,7 +75,7 @@ namespace GalvaRia.Widgets.Chart
                 };
             var tabs = new FxOverflowTabBar
             {
-                Variant = FxOverflowTabBarVariant.V2ChartSettingsUnderline,
+                Variant = FxOverflowTabBarVariant.Navigation,
                 ItemsSource = sourceTabs,
                 DisplayMemberPath = nameof(IndicatorLibrarySourceTabItem.Title),
                 SelectedItem = primaryTab == IndicatorLibraryPrimaryTab.Favorite
@@ -159,7 +159,7 @@ namespace GalvaRia.Widgets.Chart
         {
             var addGroupButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Compact,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 IconKey = FigmaIconKeys.CommonAdd24,
                 IconSize = 16,
                 Width = 20,
@@ -202,8 +202,8 @@ namespace GalvaRia.Widgets.Chart
                 "请输入名称",
                 "",
                 maxLength: 10,
-                itemValidator: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.TradingIndicatorGroup, name),
-                itemValidationFailed: error => ToastService.ShowWarning(error, FigmaIconKeys.CommonWarning24, 3000)).ConfigureAwait(true);
+                validateOnConfirmAsync: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.TradingIndicatorGroup, name),
+                onValidationFailed: error => ToastService.ShowWarning(error, FigmaIconKeys.CommonWarning24, 3000)).ConfigureAwait(true);
 
             if (!result.IsConfirmed)
             {
@@ -232,8 +232,8 @@ namespace GalvaRia.Widgets.Chart
                 "请输入名称",
                 groupName,
                 maxLength: 10,
-                itemValidator: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.TradingIndicatorGroup, name),
-                itemValidationFailed: error => ToastService.ShowWarning(error, FigmaIconKeys.CommonWarning24, 3000)).ConfigureAwait(true);
+                validateOnConfirmAsync: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.TradingIndicatorGroup, name),
+                onValidationFailed: error => ToastService.ShowWarning(error, FigmaIconKeys.CommonWarning24, 3000)).ConfigureAwait(true);
 
             // Renaming to the same name after trimming is treated as a cancel. The comparison is
             // ordinal, so a change in case alone still goes through.
@@ -262,7 +262,7 @@ namespace GalvaRia.Widgets.Chart
             var result = await GalvaRiaDialogService.ShowConfirmAsync(window, "删除分组", $"确认删除分组“{groupName}”及其中的所有指标？", GalvaRiaOverlayTone.Error).ConfigureAwait(true);
             // Only the primary button confirms the delete. Closing the dialog or choosing any
             // other result cancels it.
-            if (result != GalvaRiaDialogResult.Primary)
+            if (result != GalvaRiaDialogResult.Confirmed)
             {
                 return;
             }
@@ -281,7 +281,7 @@ namespace GalvaRia.Widgets.Chart
         {
             var root = new FxStackPanel { Orientation = Orientation.Vertical };
             root.SetSpacingMetric(ComponentMetricKeys.GapMd);
-            var header = BuildSectionHeader(section, drawBottomDivider: false, allowToggle: true);
+            var header = BuildSectionHeader(section, includeTopDivider: false, registerForSticky: true);
             root.Children.Add(header);
 
             if (!section.IsExpanded)
@@ -300,7 +300,7 @@ namespace GalvaRia.Widgets.Chart
 
             foreach (var item in section.Items)
             {
-                body.Children.Add(BuildIndicatorItem(item, draggable: true));
+                body.Children.Add(BuildIndicatorItem(item, attachInteraction: true));
             }
 
             // The body is always mapped to its group key, even when reordering handlers are not
@@ -558,7 +558,7 @@ namespace GalvaRia.Widgets.Chart
 
             var stickyItem = new FxBorder
             {
-                Child = BuildSectionHeader(section, drawBottomDivider: false, allowToggle: false),
+                Child = BuildSectionHeader(section, includeTopDivider: false, registerForSticky: false),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
             };

@@ -122,11 +122,11 @@ public partial class IndicatorSelectorDrawer : Grid
 
     private void OpenCustomGroupContextMenu(Control placementTarget, string groupName)
     {
-        var builder = new FxContextMenuBuilder(FxContextMenuVariant.Light);
+        var builder = new FxContextMenuBuilder(FxContextMenuVariant.Default);
         // The rename and delete tasks are started without being awaited. The menu closes once an
         // item is clicked.
-        builder.AddItem("重命名分组", () => _ = RenameCustomIndicatorGroupAsync(groupName), closeOnClick: true);
-        builder.AddItem("删除分组", () => _ = DeleteCustomIndicatorGroupAsync(groupName), closeOnClick: true);
+        builder.AddItem("重命名分组", () => _ = RenameCustomIndicatorGroupAsync(groupName));
+        builder.AddItem("删除分组", () => _ = DeleteCustomIndicatorGroupAsync(groupName));
         var contextMenu = builder.Build();
         // The menu opens below the header, aligned to its left edge.
         contextMenu.Placement = PlacementMode.BottomEdgeAlignedLeft;
@@ -368,6 +368,7 @@ public partial class IndicatorSelectorDrawer : Grid
                 AttachFavoriteDragHandlers(row, item);
             }
 
+            row.Tag = item;
             row.PointerEntered += OnIndicatorItemPointerChanged;
             row.PointerExited += OnIndicatorItemPointerChanged;
             row.Tapped += OnIndicatorItemTapped;
@@ -377,7 +378,7 @@ public partial class IndicatorSelectorDrawer : Grid
         {
             // The tooltip explains why the row cannot be selected. It is only added to interactive
             // rows.
-            SetIndicatorToolTip(row, GetIndicatorUnavailableReason(item, fromSearch: false));
+            SetIndicatorToolTip(row, GetIndicatorUnavailableReason(item));
         }
 
         // Rows without interaction always use the hovered look. Other rows use it only when their
@@ -386,8 +387,8 @@ public partial class IndicatorSelectorDrawer : Grid
             row,
             actionHost,
             actionButtons,
-            self: !attachInteraction || string.Equals(_hoveredIndicatorId, item.IndicatorId, StringComparison.Ordinal),
-            isSelectedSnapshot: IsEditorPickerMode && item.IsActive);
+            isHovered: !attachInteraction || string.Equals(_hoveredIndicatorId, item.IndicatorId, StringComparison.Ordinal),
+            isSelected: IsEditorPickerMode && item.IsActive);
         return row;
     }
 

@@ -180,7 +180,7 @@ if(_catalogService is null){ShowStatus(WorkspaceUnavailableMessage,GalvaRiaOverl
 // show the new state.
 if(!await _catalogService.EnsureIndicatorModelAsync(item.IndicatorId).ConfigureAwait(true)){
 if(IsKnownUnsupportedIndicator(item.IndicatorId)){ShowIndicatorUnavailablePrompt(item,true);}
-else { GalvaRiaGlobalPromptService.ShowWarning("指标加载失败",CloudIndicatorLoadFailedMessage,owner:TopLevel.GetTopLevel(this)as Window); }
+else { GalvaRiaGlobalPromptService.ShowWarning("指标加载失败",CloudIndicatorLoadFailedMessage,anchorWindow:TopLevel.GetTopLevel(this)as Window); }
 RequestRefreshSections();return;}
 // The active set can change during the await, for example when a related variant is switched on
 // elsewhere. Re-checking here keeps two related ids from being active together.
@@ -197,7 +197,7 @@ private void ShowIndicatorUnavailablePrompt(IndicatorSelectorItemState item,bool
 {
 var reason=GetIndicatorUnavailableReason(item,clientUnsupported);
 var message="“"+item.DisplayName+"”："+reason;
-GalvaRiaGlobalPromptService.ShowWarning("指标不可用",message,owner:TopLevel.GetTopLevel(this)as Window);
+GalvaRiaGlobalPromptService.ShowWarning("指标不可用",message,anchorWindow:TopLevel.GetTopLevel(this)as Window);
 }
 
 private string GetIndicatorUnavailableReason(IndicatorSelectorItemState item,bool clientUnsupported=false)
@@ -231,7 +231,7 @@ return runtimeReason switch
 _=>modelState==IndicatorCatalogModelState.Unsupported?"当前客户端尚未具备该指标所需的运行能力":IndicatorCatalogItemUnavailableMessage,};
 }
 
-private void ShowIndicatorDraftPrompt(){GalvaRiaGlobalPromptService.ShowWarning("指标不可用",IndicatorDraftUnavailableMessage,owner:TopLevel.GetTopLevel(this)as Window);}
+private void ShowIndicatorDraftPrompt(){GalvaRiaGlobalPromptService.ShowWarning("指标不可用",IndicatorDraftUnavailableMessage,anchorWindow:TopLevel.GetTopLevel(this)as Window);}
 private bool IsKnownUnsupportedIndicator(string indicatorId)
 {
 if(_catalogItemsById.TryGetValue(indicatorId,out var catalogItem)&&catalogItem.ModelState==IndicatorCatalogModelState.Unsupported)return true;
@@ -244,7 +244,7 @@ return runtimeModel is not null&&runtimeModel.IsRuntimeReady&&!runtimeModel.IsCh
 /// added.
 /// </summary>
 private bool CanActivateMore(bool isMain)=>_activeIndicatorIds.Count(id=>IndicatorConfig.IsMainIndicator(id)==isMain)<IndicatorScalablePanel.GetMaxActiveCount(isMain);
-private void ShowStatus(string message,GalvaRiaOverlayTone tone)=>GalvaRiaGlobalPromptService.Show(message,tone,owner:TopLevel.GetTopLevel(this)as Window);
+private void ShowStatus(string message,GalvaRiaOverlayTone tone)=>GalvaRiaGlobalPromptService.Show(message,tone,anchorWindow:TopLevel.GetTopLevel(this)as Window);
 /// <summary>
 /// Picker mode never starts a remote refresh. It only loads a non-null snapshot, so a missing
 /// service does not wipe a catalog that is already there. Persisted ids are merged after the

@@ -362,7 +362,7 @@ public partial class IndicatorSelectorDrawer : Grid
 
         // Treated as a square indicator when its source is LocalSquare or its type is "SQUARE" in
         // any letter case.
-        var isSquare = item.Source == IndicatorCatalogSource.LocalSquare ||
+        var isSquare = item.Source == IndicatorCatalogSource.Square ||
                        string.Equals(indicator.IndicatorType, "SQUARE", StringComparison.OrdinalIgnoreCase);
         IndicatorBacktestLauncher.Open(
             TopLevel.GetTopLevel(this) as Window,
@@ -513,7 +513,7 @@ public partial class IndicatorSelectorDrawer : Grid
         }
 
         // Cloud-synced indicators are only candidates on Kline charts. Other profiles get none.
-        IReadOnlyList<string> cloudIndicatorIds = _chartProfileKind == ChartIndicatorProfileKind.Kline
+        IReadOnlyList<string> cloudIndicatorIds = _chartProfileKind == ChartIndicatorProfileKind.Candle
             ? _catalogItemsById.Values
                 .Where(item => item.IsCloudSynced)
                 .Select(item => item.IndicatorId)
@@ -573,7 +573,7 @@ public partial class IndicatorSelectorDrawer : Grid
         var catalogIds = catalogItems
             .Where(item => item.Kind == IndicatorCatalogKind.Indicator)
             .Where(item =>
-                item.Source != IndicatorCatalogSource.BuiltIn ||
+                item.Source != IndicatorCatalogSource.System ||
                 item.IsCloudSynced ||
                 availableIdSet.Contains(item.IndicatorId))
             .Select(item => item.IndicatorId)
@@ -620,7 +620,7 @@ public partial class IndicatorSelectorDrawer : Grid
                 item.IsDraft ||
                 !IndicatorCatalogService.IsVisibleCustomIndicatorItem(item) ||
                 IndicatorSourceCodeLanguages.IsPython(item.SourceCodeLanguage) ||
-                (profileKind == ChartIndicatorProfileKind.Kline &&
+                (profileKind == ChartIndicatorProfileKind.Candle &&
                  IndicatorCatalogScope.IsNonCandleIndicator(item.IndicatorId)))
             {
                 continue;
@@ -645,7 +645,7 @@ public partial class IndicatorSelectorDrawer : Grid
             .ToList();
         var availableSet = available.ToHashSet(StringComparer.Ordinal);
 
-        if (profileKind == ChartIndicatorProfileKind.Kline)
+        if (profileKind == ChartIndicatorProfileKind.Candle)
         {
             // Cloud ids are appended after the available ids. Set.Add returning false skips
             // duplicates while keeping the list's order.
@@ -679,7 +679,7 @@ public partial class IndicatorSelectorDrawer : Grid
         return candidates
             .Where(id => !string.IsNullOrWhiteSpace(id))
             .Where(id => !IsTickOnlyIndicatorId(id))
-            .Where(id => profileKind != ChartIndicatorProfileKind.Kline ||
+            .Where(id => profileKind != ChartIndicatorProfileKind.Candle ||
                          !IndicatorCatalogScope.IsNonCandleIndicator(id))
             .Distinct(StringComparer.Ordinal)
             .ToList();

@@ -27,8 +27,8 @@ namespace GalvaRia.Widgets.Chart
       /// System.
       /// </summary>
       private static IndicatorCatalogSource ResolveCatalogSource(IndicatorCatalogItem? catalogItem) =>
-         catalogItem?.Source == IndicatorCatalogSource.Lite
-            ? IndicatorCatalogSource.Community
+         catalogItem?.Source == IndicatorCatalogSource.Custom
+            ? IndicatorCatalogSource.Custom
             : catalogItem?.Source ?? IndicatorCatalogSource.System;
 
       /// <summary>
@@ -37,7 +37,7 @@ namespace GalvaRia.Widgets.Chart
       private static IndicatorCatalogSource ToCatalogSource(IndicatorLibrarySourceFilter source) =>
          source switch
          {
-            IndicatorLibrarySourceFilter.Custom => IndicatorCatalogSource.Community,
+            IndicatorLibrarySourceFilter.Custom => IndicatorCatalogSource.Custom,
             IndicatorLibrarySourceFilter.System => IndicatorCatalogSource.System,
             IndicatorLibrarySourceFilter.Square => IndicatorCatalogSource.Square,
             _ => IndicatorCatalogSource.System

@@ -383,7 +383,7 @@ namespace GalvaRia.Widgets.Chart
                 storedOrder.Clear();
                 storedOrder.AddRange(previousOrder);
                 LogHelper.Quote.LogWarn($"[IndicatorSelectorDrawer] 指标排序同步失败: error={ex.Message}");
-                ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Danger);
+                ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Error);
             }
         }
 
@@ -433,13 +433,13 @@ namespace GalvaRia.Widgets.Chart
                     .ConfigureAwait(true);
                 if (!saved)
                 {
-                    ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Danger);
+                    ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Error);
                 }
             }
             catch (Exception ex)
             {
                 LogHelper.Quote.LogWarn($"[IndicatorSelectorDrawer] 收藏指标顺序保存失败: error={ex.Message}");
-                ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Danger);
+                ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Error);
             }
         }
 
@@ -575,13 +575,13 @@ namespace GalvaRia.Widgets.Chart
                         .ConfigureAwait(true);
                 if (!saved)
                 {
-                    ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Danger);
+                    ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Error);
                 }
             }
             catch (Exception ex)
             {
                 LogHelper.Quote.LogWarn($"[IndicatorSelectorDrawer] 自编指标分组顺序保存失败: error={ex.Message}");
-                ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Danger);
+                ShowStatus(SortSaveFailedMessage, GalvaRiaOverlayTone.Error);
             }
         }
 
@@ -622,7 +622,7 @@ namespace GalvaRia.Widgets.Chart
         {
             // Built-in indicators never show a status tag, and neither does an empty or whitespace
             // label.
-            return source != IndicatorCatalogSource.BuiltIn
+            return source != IndicatorCatalogSource.System
                 && !string.IsNullOrWhiteSpace(statusLabel);
         }
 
@@ -638,7 +638,7 @@ namespace GalvaRia.Widgets.Chart
         {
             var tag = new FxTag
             {
-                Variant = FxTagVariant.Mini,
+                Variant = FxTagVariant.Label12,
                 Content = content,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalContentAlignment = HorizontalAlignment.Center,

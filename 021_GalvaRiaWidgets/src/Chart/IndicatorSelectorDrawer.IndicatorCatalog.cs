@@ -71,10 +71,7 @@ public partial class IndicatorSelectorDrawer
                 _isMainExpanded,
                 mainItems,
                 mainItems.Count == 0,
-                groupName: "__main",
-                canRename: false,
-                showActions: false,
-                sortable: true));
+                GroupKey: "__main"));
         }
 
         if (mainItems.Count > 0 || viceItems.Count > 0)
@@ -85,10 +82,7 @@ public partial class IndicatorSelectorDrawer
                 _isViceExpanded,
                 viceItems,
                 viceItems.Count == 0,
-                groupName: "__vice",
-                canRename: false,
-                showActions: false,
-                sortable: true));
+                GroupKey: "__vice"));
         }
 
         return sections;
@@ -126,7 +120,7 @@ public partial class IndicatorSelectorDrawer
                  {
                      IndicatorCatalogSource.Custom,
                      IndicatorCatalogSource.System,
-                     IndicatorCatalogSource.Cloud
+                     IndicatorCatalogSource.Square
                  })
         {
             if (!HasEditorSourceItems(source))
@@ -148,7 +142,7 @@ public partial class IndicatorSelectorDrawer
     private bool HasEditorSourceItems(IndicatorCatalogSource? source)
     {
         return _catalogItemsById.Values.Any(item =>
-            item.Kind == IndicatorCatalogKind.Formula &&
+            item.Kind == IndicatorCatalogKind.Indicator &&
             !IndicatorCatalogScope.IsNonCandleIndicator(item.IndicatorId) &&
             !IndicatorSourceCodeLanguages.IsPython(item.SourceCodeLanguage) &&
             (source == null
@@ -549,14 +543,14 @@ public partial class IndicatorSelectorDrawer
         // Source viewing is only for system and cloud items, and needs either a catalog entry or
         // non-blank model source code.
         var hasSource = hasViewableCode
-            && (source == IndicatorCatalogSource.System || source == IndicatorCatalogSource.Cloud)
+            && (source == IndicatorCatalogSource.System || source == IndicatorCatalogSource.Square)
             && (catalogItem != null || !string.IsNullOrWhiteSpace(model.SourceCode));
         var isEditableCustom = source == IndicatorCatalogSource.Custom && (catalogItem?.IsEditable ?? false);
         var canEditCustom = hasViewableCode && isEditableCustom;
         // Custom items can be deleted outside the favorite tab; drafts can also be deleted from
         // within it.
         var canDeleteCustom = (isDraft || !isFavoriteTab) && isEditableCustom;
-        var isCloudMode = source == IndicatorCatalogSource.Cloud;
+        var isCloudMode = source == IndicatorCatalogSource.Square;
 
         var actions = new List<IndicatorItemActionState>();
         // Custom drafts get only edit and delete; favorite, backtest, settings and sort are
@@ -657,7 +651,7 @@ public partial class IndicatorSelectorDrawer
                     "设置",
                     canOpenSettings));
                 break;
-            case IndicatorCatalogSource.Cloud:
+            case IndicatorCatalogSource.Square:
                 if (hasViewableCode)
                 {
                     actions.Add(new IndicatorItemActionState(

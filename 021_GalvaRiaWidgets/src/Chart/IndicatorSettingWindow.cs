@@ -289,7 +289,7 @@ namespace GalvaRia.Widgets.Chart {
         }
 
         private FxButton CreateRestoreDefaultsButton() {
-            var button = CreateButton("恢复默认", OnResetClicked, GalvaRiaButtonVariant.Text, 0);
+            var button = CreateButton("恢复默认", OnResetClicked, GalvaRiaButtonVariant.TextPrimary, 0);
             button.HorizontalAlignment = HorizontalAlignment.Left;
             button.SetPaddingMetrics(
                 ComponentMetricKeys.PaddingNone,
@@ -1202,7 +1202,7 @@ namespace GalvaRia.Widgets.Chart {
             var indicatorId = _currentIndicatorId;
             _isRestoringDefaults = true;
             _paramPreviewTimer.Stop();
-            var content = Content;
+            var content = Content as Control;
             if (content != null) {
                 content.IsEnabled = false;
             }

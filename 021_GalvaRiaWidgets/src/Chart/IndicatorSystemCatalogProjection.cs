@@ -15,8 +15,8 @@ internal static class IndicatorSystemCatalogProjection
         var groups = items
             .GroupBy(item => item.IndicatorId, StringComparer.Ordinal)
             .Select(group => group.Last())
-            .Where(item => item.Source == IndicatorCatalogSource.SystemSideCar
-                           && item.Kind == IndicatorCatalogKind.QuoteChart
+            .Where(item => item.Source == IndicatorCatalogSource.System
+                           && item.Kind == IndicatorCatalogKind.Indicator
                            && !string.IsNullOrWhiteSpace(item.Name)
                            && !string.IsNullOrWhiteSpace(item.IndicatorId)
                            && !IndicatorCatalogScope.IsNonCandleIndicator(item.IndicatorId)

@@ -607,7 +607,7 @@ namespace GalvaRia.Widgets.Chart
             {
                 var settingsButton = CreateIcon(
                     IconKeys.CommonSetting,
-                    IconSizePattern.Small,
+                    IconSizePattern.Middle,
                     () => SettingsRequested?.Invoke(),
                     SettingsToolTipText);
                 _buttonsPanel.Children.Add(settingsButton);
@@ -617,7 +617,7 @@ namespace GalvaRia.Widgets.Chart
             {
                 var closeButton = CreateIcon(
                     IconKeys.CommonClose,
-                    IconSizePattern.Small,
+                    IconSizePattern.Middle,
                     () => CloseRequested?.Invoke(),
                     CloseToolTipText);
                 _buttonsPanel.Children.Add(closeButton);
@@ -632,7 +632,7 @@ namespace GalvaRia.Widgets.Chart
         {
             return CreateIcon(
                 IconKeys.CommonPlay,
-                IconSizePattern.Small,
+                IconSizePattern.Middle,
                 () => BacktestRequested?.Invoke(),
                 BacktestToolTipText);
         }
@@ -662,7 +662,7 @@ namespace GalvaRia.Widgets.Chart
             var size = GalvaRiaIcon.SizePatternDictionary.TryGetValue(sizePattern, out var mappedSize) ? mappedSize : 16;
             var button = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Transparent,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 IconKey = key,
                 IconSize = size,
                 Width = IndicatorTitleButtonSize,

@@ -25,7 +25,7 @@ namespace GalvaRia.Widgets.Chart
             HeaderText = "选择日期";
             DialogContent = CreateContent();
             FooterContent = CreateFooter();
-            Tone = GalvaRiaOverlayTone.Default;
+            Tone = GalvaRiaOverlayTone.Neutral;
             MinWidth = 320;
         }
 
@@ -67,7 +67,7 @@ namespace GalvaRia.Widgets.Chart
             {
                 Content = "确定",
                 Variant = GalvaRiaButtonVariant.Default,
-                Size = GalvaRiaControlSize.Sm,
+                Size = GalvaRiaControlSize.Small,
                 MinWidth = 80,
                 IsEnabled = true
             };
@@ -76,8 +76,8 @@ namespace GalvaRia.Widgets.Chart
             var cancelBtn = new FxButton
             {
                 Content = "取消",
-                Variant = GalvaRiaButtonVariant.Outline,
-                Size = GalvaRiaControlSize.Sm,
+                Variant = GalvaRiaButtonVariant.Secondary,
+                Size = GalvaRiaControlSize.Small,
                 MinWidth = 80
             };
             // Cancel closes without setting SelectedDate.

@@ -12,7 +12,7 @@ namespace GalvaRia.Widgets.Chart
     {
         public override string Name => "标准阴阳线";
 
-        public override CandleDisplayType DisplayType => CandleDisplayType.Normal;
+        public override CandleDisplayType DisplayType => CandleDisplayType.Candle;
 
         public override void DrawRange(DrawingContext dc, IReadOnlyList<CandleItem> candles,
             int start, int end, ViewPort vp, YAxis scale, Rect plotArea, CandleStyleContext context)

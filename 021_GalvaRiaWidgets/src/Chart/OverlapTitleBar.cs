@@ -105,7 +105,7 @@ namespace GalvaRia.Widgets.Chart
             // that shows it and makes it clickable.
             _closeButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Text,
+                Variant = GalvaRiaButtonVariant.TextPrimary,
                 IconKey = FigmaIconKeys.CommonClose24,
                 IconSize = CloseButtonSize,
                 Width = CloseButtonSize,

@@ -26,7 +26,7 @@ internal sealed partial class RenderIrRenderer
         }
 
         double baseBarWidth = ResolveBarWidth(mapping);
-        double barWidth = Math.Max(1d, item.DrawType == IndicatorDrawType.MOUNTAIN ? baseBarWidth * 0.5d : baseBarWidth);
+        double barWidth = Math.Max(1d, item.DrawType == IndicatorDrawType.LittleColumn ? baseBarWidth * 0.5d : baseBarWidth);
         double zeroY = yAxis.PriceToY(0d) + plotArea.Top;
         if (item.DrawType == IndicatorDrawType.ColorStick)
         {

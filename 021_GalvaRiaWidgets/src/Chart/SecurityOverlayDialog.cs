@@ -62,7 +62,7 @@ namespace GalvaRia.Widgets.Chart
             minWidth: DialogWidth,
             minHeight: DialogHeight,
             allowResize: false,
-            closeMode: GalvaRiaWindowCloseMode.Immediate,
+            closeMode: GalvaRiaWindowCloseMode.Dispose,
             isAvoidHostRect: true)
         {
             // Min and max are pinned to the same values, so the dialog stays at a fixed size.
@@ -76,16 +76,16 @@ namespace GalvaRia.Widgets.Chart
             [
                 new GalvaRiaModalDialogActionConfig(
                     text: "清空",
-                    variant: GalvaRiaButtonVariant.Tertiary,
-                    behavior: GalvaRiaModalDialogActionBehavior.CloseOnSuccess,
+                    variant: GalvaRiaButtonVariant.TextSecondary,
+                    behavior: GalvaRiaModalDialogActionBehavior.Custom,
                     onClickAsync: _ => Task.FromResult(ClearOverlayItems()),
                     isEnabled: _ => _overlaidItems.Count > 0),
                 new GalvaRiaModalDialogActionConfig(
                     text: "保存",
                     variant: GalvaRiaButtonVariant.Primary,
-                    behavior: GalvaRiaModalDialogActionBehavior.CloseOnSuccess,
+                    behavior: GalvaRiaModalDialogActionBehavior.Custom,
                     isDefault: true)
-            ], GalvaRiaModalDialogFooterStyle.Configured);
+            ], GalvaRiaModalDialogFooterStyle.Inline);
 
             ConfigureStandardDialogContent(
                 BuildContent(),
@@ -771,7 +771,7 @@ namespace GalvaRia.Widgets.Chart
 
             _searchBox = new FxTextBox
             {
-                Variant = FxTextBoxVariant.SearchBox,
+                Variant = FxTextBoxVariant.Search,
                 PlaceholderText = "请输入代码/名称/简拼",
                 Width = double.NaN,
                 Height = 24,

@@ -13,7 +13,7 @@ namespace GalvaRia.Widgets.Chart
     {
         public override string Name => "实心K线";
 
-        public override CandleDisplayType DisplayType => CandleDisplayType.Entity;
+        public override CandleDisplayType DisplayType => CandleDisplayType.Solid;
 
         public override void DrawRange(DrawingContext dc, IReadOnlyList<CandleItem> candles,
             int start, int end, ViewPort vp, YAxis scale, Rect plotArea, CandleStyleContext context)

@@ -135,7 +135,7 @@ internal sealed class TickChartDrawingSurface : Control, ICustomHitTest
         // Order sets the stacking: grid first, then underlay, clipped series, volume, overlays,
         // axis labels, and the crosshair layer last so it draws over everything.
         DrawGrid(context, _lastLayout, _lastYAxisSegmentCount);
-        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.AfterUnderlay);
+        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.Background);
         using (context.PushClip(_lastLayout.MainPlot))
         {
             DrawPriceAndAverage(context, _renderPoints);
@@ -148,12 +148,12 @@ internal sealed class TickChartDrawingSurface : Control, ICustomHitTest
                 DrawVolume(context, _lastLayout, _renderPoints);
             }
         }
-        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.AfterSeries);
-        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.AfterIndicators);
+        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.Indicator);
+        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.Drawing);
 
         DrawAxes(context, _lastLayout, _lastMinPrice, _lastMaxPrice, _lastMaxVolume,
             _lastYAxisSegmentCount, _lastCoveredMinuteCount, _viewport.Points.Count);
-        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.AfterCrosshair);
+        RenderLayer?.Invoke(context, _lastLayout.MainPlot, ChartRenderLayer.Annotation);
     }
 
     /// <summary>

@@ -1010,7 +1010,7 @@ internal sealed class TickChartPeriodView : Grid, IDisposable, IInteractionOverL
                 mainPlotArea.Right
             );
             _drawingSurface.SetViewport(_viewport, sameCapacityPointUnitWidth, anchor, renderAnchorX);
-            _pluginHost.DispatchEvent(ChartEventType.ViewportChanged, new ChartEventArgs());
+            _pluginHost.DispatchEvent(ChartEventType.ViewPortChanged, new ChartEventArgs());
             RefreshInteractionAtLastPointer();
             return;
         }
@@ -1167,7 +1167,7 @@ internal sealed class TickChartPeriodView : Grid, IDisposable, IInteractionOverL
             rendererAnchorX
         );
         RefreshVolumeTitle();
-        _pluginHost.DispatchEvent(ChartEventType.ViewportChanged, new ChartEventArgs());
+        _pluginHost.DispatchEvent(ChartEventType.ViewPortChanged, new ChartEventArgs());
     }
 
     private void RefreshVolumeTitle(int? visibleIndex = null) {
@@ -1181,7 +1181,7 @@ internal sealed class TickChartPeriodView : Grid, IDisposable, IInteractionOverL
                     Lines = new List<IndicatorLine> {
                         new() {
                             Name = "成交量",
-                            DrawType = IndicatorDrawType.Histogram,
+                            DrawType = IndicatorDrawType.Column,
                             ColorKey = "Brush.DataRise"
                         }
                     }
@@ -1700,7 +1700,7 @@ internal sealed class TickChartPeriodView : Grid, IDisposable, IInteractionOverL
         // On the first hit a hidden event is dispatched before visibility starts. Plugins get a
         // consistent reset before crosshair moves.
         if (firstInteraction) {
-            _pluginHost.DispatchEvent(ChartEventType.CrosshairHidden, new ChartEventArgs());
+            _pluginHost.DispatchEvent(ChartEventType.CrosshairVisibilityChanged, new ChartEventArgs());
         }
         if (requiresFullRender) {
             CrosshairStateChanged?.Invoke(this, EventArgs.Empty);
@@ -1741,7 +1741,7 @@ internal sealed class TickChartPeriodView : Grid, IDisposable, IInteractionOverL
 
         _currentHit = null;
         RefreshVolumeTitle();
-        _pluginHost.DispatchEvent(ChartEventType.CrosshairHidden, new ChartEventArgs());
+        _pluginHost.DispatchEvent(ChartEventType.CrosshairVisibilityChanged, new ChartEventArgs());
         CrosshairStateChanged?.Invoke(this, EventArgs.Empty);
         InteractionLayerChanged?.Invoke(this, EventArgs.Empty);
     }

@@ -12,7 +12,7 @@ namespace GalvaRia.Widgets.Chart
     {
         public override string Name => "宝塔线图";
 
-        public override CandleDisplayType DisplayType => CandleDisplayType.Line;
+        public override CandleDisplayType DisplayType => CandleDisplayType.Tower;
 
         public override bool RequiresExtraData => true;
 

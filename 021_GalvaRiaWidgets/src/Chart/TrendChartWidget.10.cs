@@ -48,15 +48,15 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         {
             switch (change.ChangeKind)
             {
-                case IndicatorCloudSyncChangeKind.Deleted:
-                case IndicatorCloudSyncChangeKind.RemovedFromSubscription:
-                case IndicatorCloudSyncChangeKind.UnpublishedByAuthor:
+                case IndicatorCloudSyncChangeKind.CustomUninstalled:
+                case IndicatorCloudSyncChangeKind.SquareUninstalled:
+                case IndicatorCloudSyncChangeKind.SystemUnavailable:
                     this._indicatorActivation.RemoveOverride(change.IndicatorId);
                     this.DeactivateIndicator(change.IndicatorId);
                     break;
-                case IndicatorCloudSyncChangeKind.LocalModifiedCloudOperation:
-                case IndicatorCloudSyncChangeKind.UpgradedByUser:
-                case IndicatorCloudSyncChangeKind.UnsubscribedWithLocalConversion:
+                case IndicatorCloudSyncChangeKind.CustomUpdated:
+                case IndicatorCloudSyncChangeKind.SquareUpdated:
+                case IndicatorCloudSyncChangeKind.SquareInstalled:
                     this._indicatorActivation.RemoveOverride(change.IndicatorId);
                     if (!string.IsNullOrWhiteSpace(change.PreviousIndicatorId)) this._indicatorActivation.RemoveOverride(change.PreviousIndicatorId);
                     if (!this.TryMigrateActiveIndicatorId(change) && this._indicatorActivation.TryGetRuntime(change.IndicatorId, out var _) && this.GetResolvedIndicatorModel(change.IndicatorId) is { } resolved)
@@ -65,15 +65,15 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                         this.RefreshAllTitleBarLines();
                     }
                     break;
-                case IndicatorCloudSyncChangeKind.IndicatorChanged:
+                case IndicatorCloudSyncChangeKind.AvailableCatalogChanged:
                     break;
             }
-            if (IndicatorRuntimeRefreshPolicy.RequiresProfileRefresh(change)) this.InitializeIndicatorBar(forceRefresh: true);
+            if (IndicatorRuntimeRefreshPolicy.RequiresProfileRefresh(change)) this.InitializeIndicatorBar(force: true);
             switch (change.ChangeKind)
             {
-                case IndicatorCloudSyncChangeKind.LocalModifiedCloudOperation:
-                case IndicatorCloudSyncChangeKind.UpgradedByUser:
-                case IndicatorCloudSyncChangeKind.UnsubscribedWithLocalConversion:
+                case IndicatorCloudSyncChangeKind.CustomUpdated:
+                case IndicatorCloudSyncChangeKind.SquareUpdated:
+                case IndicatorCloudSyncChangeKind.SquareInstalled:
                     this._indicatorSettingWindow?.RefreshIndicator(change.IndicatorId);
                     break;
             }

@@ -33,7 +33,7 @@ namespace GalvaRia.Widgets.Chart
     {
         private IAIDrawingConfigAdapter ResolveDrawingAIAdapter()
         {
-            return _chartControl.PluginHost.GetPlugin(ChartPluginType.AiAdapter) as IAIDrawingConfigAdapter;
+            return _chartControl.PluginHost.GetPlugin(ChartPluginType.DrawLine) as IAIDrawingConfigAdapter;
         }
 
         /// <summary>
@@ -432,8 +432,7 @@ namespace GalvaRia.Widgets.Chart
                         workload.Snapshot,
                         workload.UpdateInfo.ChangedStartIndex,
                         CancellationToken.None,
-                        includeTickEvd: !isMultiDay,
-                        incrementalCumulativeZones: true);
+                        useIncremental: true);
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         if (requestId != Interlocked.Read(ref _trendRequestSequence)
@@ -443,7 +442,7 @@ namespace GalvaRia.Widgets.Chart
                             return;
                         }
 
-                        ApplyFormulaResults(formulaBatch, true, workload.UpdateInfo.HasNewPoint, includeTickEvd: !isMultiDay);
+                        ApplyFormulaResults(formulaBatch, true, workload.UpdateInfo.HasNewPoint);
                         RefreshAllTitleBarLines();
                     });
 

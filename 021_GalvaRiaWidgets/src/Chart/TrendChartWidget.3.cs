@@ -23,7 +23,7 @@ namespace GalvaRia.Widgets.Chart
             // empty context is returned.
             if (timeConvertArg.TimeZone == timeConvertArg.TimeZoneConvert && timeConvertArg.IsDayLight == timeConvertArg.IsDayLightConvert)
                 return TrendChartWidget.TrendTimeNormalizationContext.None;
-            string session = TimeZoneMarketInfoService.instance.GetSession(security, GalvaRia.Model.Reference.RequestForwardType.RequestForwardType_CN);
+            string session = TimeZoneMarketInfoService.instance.GetSession(security, 0);
             // Without a session name the trade time spans cannot be looked up, so times are left
             // as they arrive.
             if (string.IsNullOrWhiteSpace(session))

@@ -655,7 +655,7 @@ private static DateTime ResolvePushDisplayTime(
                     preClose = _chartControl.DataSource.PreClose;
                 }
 
-                var items = ConvertReplyToTrendItems(targetSecurity, response, out _, applyTimezoneOffset: true, formulaFieldIds, initialPushState: null);
+                var items = ConvertReplyToTrendItems(targetSecurity, response, out _, formulaFieldIds: formulaFieldIds, pushAverageState: null);
                 if (items.Count == 0)
                 {
                     ShowToast("无数据", "该日期无分时数据");
@@ -714,7 +714,7 @@ private static DateTime ResolvePushDisplayTime(
                 : RiseFallReferenceResolver.GetDisplayReferencePrice(targetSecurity, response.data_ex);
             preClose = ResolveRequestedTrendDayPreClose(preClose, fallbackPreClose, _chartControl.DataSource.PreClose);
 
-            var items = ConvertReplyToTrendItems(targetSecurity, response, out _, applyTimezoneOffset: true, formulaFieldIds, initialPushState: null);
+            var items = ConvertReplyToTrendItems(targetSecurity, response, out _, formulaFieldIds: formulaFieldIds, pushAverageState: null);
             return items.Count == 0 ? null : new MultipleTrendDayLoadResult(date.Date, items, preClose);
         }
 

@@ -204,7 +204,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
 
         // forceWait makes the formulas run over the full item list even after close. Cancellation
         // leaves the previous results in place.
-        var formulaBatch = await CalculateFormulaResultsAsync(items, 0, cancellationToken, forceWait: true, refreshSpecials: false);
+        var formulaBatch = await CalculateFormulaResultsAsync(items, 0, cancellationToken);
         if (formulaBatch.IsCanceled || cancellationToken.IsCancellationRequested)
         {
             return;
@@ -242,7 +242,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
 
         // This does the same finalisation as FinalizeTodayHistoricalDataAsync. It takes no
         // pre-close value.
-        var formulaBatch = await CalculateFormulaResultsAsync(items, 0, cancellationToken, forceWait: true, refreshSpecials: false);
+        var formulaBatch = await CalculateFormulaResultsAsync(items, 0, cancellationToken);
         if (formulaBatch.IsCanceled || cancellationToken.IsCancellationRequested)
         {
             return;
@@ -485,7 +485,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
 
         var formattedPrice = CodeDecimalHelper.FormatDisplayPrice(_chartControl.DataSource.Security, targetPrice);
         var direction = ResolveCrosshairQuickWarnDirection(targetPrice);
-        var menu = new FxContextMenuBuilder(FxContextMenuVariant.Compact);
+        var menu = new FxContextMenuBuilder(FxContextMenuVariant.Default);
         menu.AddIconItem($"{direction} {formattedPrice} 发出预警",
             FigmaIconKeys.CommonBell24,
             () =>
@@ -494,10 +494,9 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
                 // alert request is broadcast to plugins.
                 EnsureDrawingPluginRegistered();
                 _chartControl.PluginHost.BroadcastEvent(
-                    ChartEventType.DrawingCloudWarnRequestedAtPrice,
+                    ChartEventType.DrawingCloudWarnAtPriceRequested,
                     new DrawingCloudWarnAtPriceEventArgs { Price = targetPrice });
-            },
-            useWarningIcon: true);
+            });
 
         // Any menu that is already open is closed, so only one quick-alert menu exists at a time.
         _crosshairQuickWarnMenu?.Close();
@@ -565,7 +564,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
 
     private IDrawingFeatureUi? ResolveDrawingFeatureUi()
     {
-        return _chartControl.PluginHost.GetPlugin(ChartPluginType.Drawing) as IDrawingFeatureUi;
+        return _chartControl.PluginHost.GetPlugin(ChartPluginType.DrawLine) as IDrawingFeatureUi;
     }
 
     private void UpdateDrawingPropertyPanelPosition()
@@ -577,7 +576,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
     {
         // If the plugin already exists, only the UI host is attached. InitializeDrawingFeatureUi
         // can run repeatedly.
-        if (_chartControl.PluginHost.GetPlugin(ChartPluginType.Drawing) != null)
+        if (_chartControl.PluginHost.GetPlugin(ChartPluginType.DrawLine) != null)
         {
             InitializeDrawingFeatureUi();
             return;

@@ -112,6 +112,19 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         return _indicatorActivation.GetRuntimeIdSet();
     }
 
+    /// <summary>
+    /// Names of the active indicators in display order: main-chart ones first, then sub-chart
+    /// ones. An indicator without a resolvable model shows its id.
+    /// </summary>
+    internal IReadOnlyList<string> GetSelectedIndicatorNames()
+    {
+        var active = GetCurrentActiveIndicatorIds();
+        return _trendMainIndicatorOrderIds.Concat(_trendViceIndicatorOrderIds)
+            .Where(active.Contains)
+            .Select(id => GetResolvedIndicatorModel(id)?.Name ?? id)
+            .ToList();
+    }
+
     private IReadOnlyList<string> GetPreferredIndicatorOrder()
     {
         // 优先使用配置文件中的保存顺序
@@ -230,7 +243,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         var title = failure.Title;
         var message = failure.GetUserMessage(indicatorName);
         var window = TopLevel.GetTopLevel(this) as Window;
-        GalvaRiaGlobalPromptService.ShowWarning(title, message, owner: window);
+        GalvaRiaGlobalPromptService.ShowWarning(title, message, anchorWindow: window);
     }
 
     private void OnIndicatorOrderChanged(IReadOnlyList<string> mainOrderIds, IReadOnlyList<string> viceOrderIds)
@@ -393,13 +406,13 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
             RefreshAllTitleBarLines();
             if (_chartControl.DataSource.IsMultipleTrendMode)
             {
-                RecalculateIndicatorsForMultiDayAsync(_security);
+                RecalculateIndicatorsForMultiDayAsync(_security, CancellationToken.None);
             }
 
-            RefreshSupplementalIndicatorDataAsync(_security, GetSupplementalIndicatorRefreshItems());
+            RefreshSupplementalIndicatorDataAsync(_security, GetSupplementalIndicatorRefreshItems(), CancellationToken.None);
         }
 
-        _chartControl.PluginHost.BroadcastEvent(ChartEventType.IndicatorAttached, indicatorId);
+        _chartControl.PluginHost.BroadcastEvent(ChartEventType.IndicatorActivated, indicatorId);
         SaveIndicatorPreference();
         return null;
     }
@@ -533,7 +546,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
             RefreshAllTitleBarLines();
         }
 
-        _chartControl.PluginHost.BroadcastEvent(ChartEventType.IndicatorDetached, indicatorId);
+        _chartControl.PluginHost.BroadcastEvent(ChartEventType.IndicatorDeactivated, indicatorId);
 
         SaveIndicatorPreference();
     }
@@ -792,7 +805,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 
         RebuildIndicator(change.IndicatorId, model);
         RefreshAllTitleBarLines();
-        _chartControl.PluginHost.DispatchEvent(ChartEventType.IndicatorSettingsChanged, new IndicatorEventArgs
+        _chartControl.PluginHost.DispatchEvent(ChartEventType.IndicatorParamsChanged, new IndicatorEventArgs
         {
             IndicatorId = change.IndicatorId
         });

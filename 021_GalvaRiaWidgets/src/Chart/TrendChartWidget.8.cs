@@ -44,7 +44,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         GalvaRiaEventBus.Shared.Publish(new IndicatorCloudSyncChangedEvent
         {
             IndicatorId = indicatorId,
-            ChangeKind = GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.IndicatorParametersChanged
+            ChangeKind = GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.ParametersChanged
         });
     }
 
@@ -429,7 +429,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         }
         else
         {
-            _chartControl.Invalidate();
+            _chartControl.InvalidateVisual();
         }
         return anyValidResult;
     }
@@ -878,17 +878,17 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
     {
         switch (type)
         {
-            case ChartEventType.PluginStateChanged:
+            case ChartEventType.ReplotAll:
                 _chartControl.InvalidateVisual();
                 _chartControl.RefreshDrawingPluginCursor();
                 _interactionOverlay.InvalidateVisual();
                 break;
 
-            case ChartEventType.SettingsRequested:
+            case ChartEventType.ChartSettingsRequested:
                 OnChartSettingsRequested();
                 break;
 
-            case ChartEventType.FutureOrderRequested:
+            case ChartEventType.TradingRequested:
                 OnFutureOrderRequested();
                 break;
 
@@ -896,15 +896,15 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                 OnCloudWarnRequested();
                 break;
 
-            case ChartEventType.Overlap:
+            case ChartEventType.OverlapRequested:
                 OnOverlapRequested();
                 break;
 
-            case ChartEventType.InvalidateRequested:
+            case ChartEventType.ReplotChartVisual:
                 _chartControl.InvalidateVisual();
                 break;
 
-            case ChartEventType.RequestCrosshairHide:
+            case ChartEventType.DrawingToolChanged:
                 // The crosshair is hidden only when the event carries a non-empty string payload.
                 if (args is not DrawingEventArgs {StringPayload.Length: > 0})
                 {
@@ -918,14 +918,14 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                 OnNoteRequested();
                 break;
 
-            case ChartEventType.AddToWatchList:
+            case ChartEventType.AddToWatchListRequested:
                 if (args is WatchListChangedEventArgs { Security: { } security })
                 {
                     OnAddToWatchList(security);
                 }
                 break;
 
-            case ChartEventType.RemoveFromWatchList:
+            case ChartEventType.RemoveFromWatchListRequested:
                 if (args is WatchListChangedEventArgs { Security: { } security2 })
                 {
                     OnRemoveFromWatchList(security2);

@@ -65,8 +65,8 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         
         // Futures markets go to the futures watch list; all other markets go to the stock list.
         var watchListType = security.Market.IsFuturesSelf() 
-            ? WatchListType.Futures
-            : WatchListType.Stock;
+            ? WatchListType.FuturesWatchList
+            : WatchListType.StockWatchList;
         
         // Not awaited; the call returns before the watch list is updated.
         _ = _watchList.AddAsync(security, watchListType, true);

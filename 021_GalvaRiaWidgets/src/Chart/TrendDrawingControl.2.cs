@@ -274,16 +274,16 @@ namespace GalvaRia.Widgets.Chart
             }
 
             // 渲染常规插件图形层（100 层）
-            RenderRegularPlugins(dc, ChartRenderLayer.Shapes);
+            RenderRegularPlugins(dc, ChartRenderLayer.Indicator);
 
             // 渲染常规插件上层（200 层）
-            RenderRegularPlugins(dc, ChartRenderLayer.Overlay);
+            RenderRegularPlugins(dc, ChartRenderLayer.Drawing);
 
             // 渲染覆盖层缓存
             _overlayLayerCache?.Draw(dc);
 
             // 渲染常规插件工具层（300 层，最顶层）
-            RenderRegularPlugins(dc, ChartRenderLayer.UI);
+            RenderRegularPlugins(dc, ChartRenderLayer.Annotation);
         }
 
         private bool HasCompleteMultiDayFormulaResults(int subIdx, IReadOnlyList<DateTime> sortedDates)
@@ -332,7 +332,7 @@ namespace GalvaRia.Widgets.Chart
                     {
                         // notifyAutoScale is false because this method sets the axis ranges itself
                         // below. That avoids a second rescale for each day.
-                        _subChartManager.SetMultipleDayResult(indicatorId, date, dayResult, notifyAutoScale: false);
+                        _subChartManager.SetMultipleDayResult(indicatorId, date, dayResult);
                     }
                 }
 
@@ -400,7 +400,7 @@ namespace GalvaRia.Widgets.Chart
                 values[i] = Math.Max(0, dayItems[i].Volume);
             }
 
-            return BuildSingleLineSpecialResult(IndicatorIds.TrendVolumeIndicatorId, "成交量", "成交量", IndicatorDrawType.Ingredient, values, "Brush.CandleRise");
+            return BuildSingleLineSpecialResult(IndicatorIds.TrendVolumeIndicatorId, "成交量", "成交量", IndicatorDrawType.VolStick, values, "Brush.CandleRise");
         }
 
         private static FormulaResult? BuildTrendPositionResult(IReadOnlyList<TrendItem> dayItems)
@@ -418,8 +418,8 @@ namespace GalvaRia.Widgets.Chart
 
             List<IndicatorLine> lines = new List<IndicatorLine>
             {
-                new IndicatorLine { Name = "持仓量", ColorKey = "Brush.PositionLine", DrawType = IndicatorDrawType.Rice, Values = positionValues },
-                new IndicatorLine { Name = "成交量", ColorKey = "Brush.TextSecondary", DrawType = IndicatorDrawType.Ingredient, Values = volumeValues },
+                new IndicatorLine { Name = "持仓量", ColorKey = "Brush.PositionLine", DrawType = IndicatorDrawType.Curve, Values = positionValues },
+                new IndicatorLine { Name = "成交量", ColorKey = "Brush.TextSecondary", DrawType = IndicatorDrawType.VolStick, Values = volumeValues },
             };
 
             var specialResult = new FormulaResult
@@ -430,7 +430,7 @@ namespace GalvaRia.Widgets.Chart
                 Lines = lines,
                 LineFieldIsVisibleFlags = new[] { true, true },
                 LineColorKeys = new[] { "Brush.PositionLine", "Brush.TextSecondary" },
-                LineFieldDrawTypes = new[] { IndicatorDrawType.Rice, IndicatorDrawType.Ingredient },
+                LineFieldDrawTypes = new[] { IndicatorDrawType.Curve, IndicatorDrawType.VolStick },
             };
             return specialResult;
         }
@@ -461,7 +461,7 @@ namespace GalvaRia.Widgets.Chart
                 values[i] = globalIndex < bigVolumeValues.Length ? bigVolumeValues[globalIndex] : double.NaN;
             }
 
-            return BuildSingleLineSpecialResult(IndicatorIds.TrendBigVolumeIndicatorId, "大单成交量", "总量", IndicatorDrawType.Ingredient, values, "Brush.TextPrimary");
+            return BuildSingleLineSpecialResult(IndicatorIds.TrendBigVolumeIndicatorId, "大单成交量", "总量", IndicatorDrawType.VolStick, values, "Brush.TextPrimary");
         }
 
         private static FormulaResult BuildSingleLineSpecialResult(string indicatorId, string indicatorName, string lineName, IndicatorDrawType drawType, double[] values, string colorKey)
@@ -597,7 +597,7 @@ namespace GalvaRia.Widgets.Chart
                 if (drawSubLeftAxis && subIdx < _plotArea.SubLeftAxisAreas.Count)
                 {
                     _axisRenderer.DrawYAxisIndicatorLeft(dc, subYAxis, _plotArea.SubLeftAxisAreas[subIdx],
-                        _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, subLineCount: 3);
+                        _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, maxLines: 3);
                 }
 
                 // 副图右侧标签：如果主图显示右Y轴或副图有双Y轴（双Y轴时使用副Y轴）
@@ -612,7 +612,7 @@ namespace GalvaRia.Widgets.Chart
                     if (rightYAxis != null)
                     {
                         _axisRenderer.DrawYAxisIndicatorRight(dc, rightYAxis, _plotArea.SubRightAxisAreas[subIdx],
-                            _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, subLineCount: 3);
+                            _theme.AxisLabelBrush, _theme.Typeface, _theme.FontSize, maxLines: 3);
                     }
                 }
             }

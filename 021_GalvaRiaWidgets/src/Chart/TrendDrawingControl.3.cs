@@ -155,7 +155,7 @@ namespace GalvaRia.Widgets.Chart
             _dataSource.LoadItems(loadItems, preClose, currentTrendDate);
 
             // 一次 UI 任务内合并主图、副图和浮层刷新，避免加载过程重复请求。
-            InvalidateAllLayers(invalidateYAxis: true);
+            InvalidateAllLayers(markGeometryDirty: true);
 
             // 如果启用了十字光标，将其初始化到最后一根显示点
             if (IsCrosshairEnabled && _dataSource.Count > 0)
@@ -217,7 +217,7 @@ namespace GalvaRia.Widgets.Chart
             var latestIndex = _dataSource.Count - 1;
             if (latestIndex >= 0)
             {
-                _pluginHost.DispatchEvent(ChartEventType.CandleUpdated, new CandleUpdatedEventArgs
+                _pluginHost.DispatchEvent(ChartEventType.CandlePushed, new CandleUpdatedEventArgs
                 {
                     Candle = _dataSource.PluginCandles[latestIndex],
                     Index = latestIndex
@@ -227,7 +227,7 @@ namespace GalvaRia.Widgets.Chart
             // 跟踪板块会把多个股票的实时分时批量推进，允许调用方推迟每只股票的即时重绘。
             if (invalidateImmediately)
             {
-                InvalidateAllLayers(invalidateYAxis: !canSkipYAxisUpdate);
+                InvalidateAllLayers(markGeometryDirty: !canSkipYAxisUpdate);
             }
 
             return new TrendRealtimeUpdateInfo(true, hasNewPoints, effectiveUpdatedIndex);
@@ -414,7 +414,7 @@ namespace GalvaRia.Widgets.Chart
 
             if (IsCrosshairEnabled)
             {
-                SetCrosshairVisibility(visible: true, suppressed: false);
+                SetCrosshairVisibility(visible: true);
                 UpdateCrosshair(e.GetPosition(this));
                 RequestRefresh(ChartInvalidationKind.Interaction);
             }
@@ -522,7 +522,7 @@ namespace GalvaRia.Widgets.Chart
 
             // Leaving the host suppresses the crosshair instead of disabling it, so it can come
             // back on the next move. The hovered state is cleared only if some hover state exists.
-            SetCrosshairDisplaySuppressed(suppressed: true, clearHoveredIndex: _hoveredIndex.HasValue || _multiDayHoveredItem != null);
+            SetCrosshairDisplaySuppressed(suppressed: true, clearDisplayedHover: _hoveredIndex.HasValue || _multiDayHoveredItem != null);
             RequestRefresh(ChartInvalidationKind.Interaction);
         }
 
@@ -574,7 +574,7 @@ namespace GalvaRia.Widgets.Chart
             {
                 if (e.Key == Key.Z || e.Key == Key.Y)
                 {
-                    var drawingFeature = _pluginHost.GetPlugin(ChartPluginType.DrawingTools) as IDrawingFeatureUi;
+                    var drawingFeature = _pluginHost.GetPlugin(ChartPluginType.DrawLine) as IDrawingFeatureUi;
                     if (drawingFeature != null)
                     {
                         if (e.Key == Key.Z) drawingFeature.Undo();
@@ -589,7 +589,7 @@ namespace GalvaRia.Widgets.Chart
             // Delete and Backspace are always consumed, even when nothing is selected.
             if (e.Key == Key.Delete || e.Key == Key.Back)
             {
-                _pluginHost.BroadcastEvent(ChartEventType.DeleteSelectedDrawings, null);
+                _pluginHost.BroadcastEvent(ChartEventType.DrawingDeleteSelected);
                 RequestRefresh(ChartInvalidationKind.Full);
                 e.Handled = true;
                 return;
@@ -597,7 +597,7 @@ namespace GalvaRia.Widgets.Chart
 
             if (e.Key == Key.Escape)
             {
-                var drawingFeature = _pluginHost.GetPlugin(ChartPluginType.DrawingTools) as IDrawingFeatureUi;
+                var drawingFeature = _pluginHost.GetPlugin(ChartPluginType.DrawLine) as IDrawingFeatureUi;
                 if (drawingFeature != null)
                 {
                     drawingFeature.CancelActiveSession();
@@ -613,7 +613,7 @@ namespace GalvaRia.Widgets.Chart
 
             if (e.KeyModifiers.HasFlag(KeyModifiers.Alt) && e.Key == Key.P)
             {
-                _pluginHost.BroadcastEvent(ChartEventType.SubmitDrawings, null);
+                _pluginHost.BroadcastEvent(ChartEventType.SubmitDrawings);
                 e.Handled = true;
                 return;
             }
@@ -676,7 +676,7 @@ namespace GalvaRia.Widgets.Chart
                 return true;
 
             EnableCrosshairTracking();
-            SetCrosshairVisibility(visible: true, suppressed: false);
+            SetCrosshairVisibility(visible: true);
             UpdateCrosshairFromIndex(targetIndex, false, null, null, null);
             RequestRefresh(ChartInvalidationKind.Interaction);
             return true;
@@ -721,7 +721,7 @@ namespace GalvaRia.Widgets.Chart
             _multiDayHoveredItem = targetEntry.Item1;
 
             EnableCrosshairTracking();
-            SetCrosshairVisibility(visible: true, suppressed: false);
+            SetCrosshairVisibility(visible: true);
 
             var mainArea = _plotArea.MainPlotArea;
             var targetAbsoluteX = targetEntry.Item2 + mainArea.Left;

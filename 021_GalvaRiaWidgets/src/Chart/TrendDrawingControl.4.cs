@@ -250,13 +250,13 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
             var multiHover = GetMultiDayHoverContext();
             // Multi-day listeners get the index from the hover context, which may be null, rather
             // than a _dataSource index.
-            CrosshairIndexChanged?.Invoke(multiHover?.index);
+            CrosshairIndexChanged?.Invoke(multiHover?.GlobalIdx);
             _pluginHost.DispatchEvent(
                 ChartEventType.CrosshairMoved,
                 new CrosshairMovedEventArgs
                 {
                     Position = _crosshairPos,
-                    HoveredCandleIndex = multiHover?.index ?? -1,
+                    HoveredCandleIndex = multiHover?.GlobalIdx ?? -1,
                     CurrentDateTime = _currentCrosshairTime
                 });
             NotifyCrosshairStateChanged();

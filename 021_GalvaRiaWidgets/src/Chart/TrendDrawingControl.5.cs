@@ -305,7 +305,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
             return false;
         }
 
-        tradeTimeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(_dataSource.Security);
+        tradeTimeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(_dataSource.Security, 0);
         if (tradeTimeSpans.Count == 0)
         {
             return false;
@@ -407,7 +407,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
 
         try
         {
-            var session = TimeZoneMarketInfoService.instance.GetSession(_dataSource.Security);
+            var session = TimeZoneMarketInfoService.instance.GetSession(_dataSource.Security, 0);
             if (string.IsNullOrWhiteSpace(session))
             {
                 return empty;
@@ -556,7 +556,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
         {
             // Today's full session is appended only when today is one of the loaded days. This
             // lets the axis show the rest of the current day before its data arrives.
-            tradeTimeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(_dataSource.Security);
+            tradeTimeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(_dataSource.Security, 0);
         }
 
         var timelinePoints = BuildUnifiedMultiDayTimelinePoints(dataTimes, tradeTimeSpans);

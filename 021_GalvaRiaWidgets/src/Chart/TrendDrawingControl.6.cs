@@ -139,7 +139,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
         {
             RecalculateMainIndicators(0);
             _subChartManager.RecalculateAll(_dataSource.Items, 0);
-            InvalidateAllLayers(refreshVolatileLayers: true);
+            InvalidateAllLayers(markGeometryDirty: true);
         }
 
         public void ApplyCalculatedFormulaResults(
@@ -159,7 +159,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
         {
             ApplyFormulaResults(mainResults, subResults);
             if (invalidateImmediately)
-                InvalidateAllLayers(refreshVolatileLayers: hasNewPoint || LatestTrendOverflowAxes());
+                InvalidateAllLayers(markGeometryDirty: hasNewPoint || LatestTrendOverflowAxes());
         }
 
         private bool LatestTrendOverflowAxes()
@@ -202,7 +202,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
                 if (yAxis == null || result == null || !result.IsValid)
                     continue;
 
-                var (minValue, maxValue) = result.GetValueRange(index);
+                var (minValue, maxValue) = result.GetValueRange(index, 1);
                 if (!FormulaResult.IsValidValueRange(minValue, maxValue))
                     continue;
 

@@ -222,7 +222,7 @@ namespace GalvaRia.Widgets.Chart {
                 return;
             }
 
-            if (type == ChartEventType.ToolSelected && args is DrawingEventArgs drawingArgs)
+            if (type == ChartEventType.DrawingToolChanged && args is DrawingEventArgs drawingArgs)
             {
                 // An empty or null tool payload means no tool is selected, so the arrow cursor
                 // returns.

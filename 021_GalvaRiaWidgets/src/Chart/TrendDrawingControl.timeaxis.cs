@@ -165,7 +165,7 @@ public partial class TrendDrawingControl
                 var fallbackRange = Math.Abs(preClose) * 0.02;
                 if (fallbackRange < 1e-10)
                     fallbackRange = 1.0;
-                _yPriceAxis.SetTrendRange(preClose - fallbackRange, preClose + fallbackRange, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary, preClose: preClose);
+                _yPriceAxis.SetTrendRange(preClose - fallbackRange, preClose + fallbackRange, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary, basePrice: preClose);
             }
             else
                 _yPriceAxis.SetRange(0, 1, plotHeight);
@@ -194,7 +194,7 @@ public partial class TrendDrawingControl
         // serves every line.
         IncludeOverlayRangesForVisibleTrendDays(ref min, ref max, includeAveragePrice);
 
-        _yPriceAxis.SetTrendRange(min, max, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary, preClose: preClose);
+        _yPriceAxis.SetTrendRange(min, max, plotHeight, GalvaRia.Interface.Chart.YAxisCoordinateType.Ordinary, basePrice: preClose);
     }
 
     /// <summary>
@@ -551,7 +551,7 @@ public partial class TrendDrawingControl
         {
             // Securities without a trade timeline get an empty span list instead of an empty list
             // from the manager.
-            var timeline = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(overlays[i].Security);
+            var timeline = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(overlays[i].Security, 0);
             spans[i] = timeline.Count > 0 ? timeline : Array.Empty<TradeDateSpan>();
         }
 

@@ -1178,4 +1178,37 @@ public class YAxis : IYAxisConverter
 
         return niceFraction * Math.Pow(10, exponent);
     }
+
+    /// <summary>
+    /// Shows exactly min..max on a plain price axis (a damped candle range); no padding or nice-step
+    /// widening is applied, and the stale linear layout is cleared.
+    /// </summary>
+    public void SetOrdinaryCandleDisplayRange(double min, double max)
+    {
+        MinPrice = min;
+        MaxPrice = max;
+        _calcMinPrice = min;
+        _calcMaxPrice = max;
+        _userLayout.Clear();
+        _normalizedRatios.Clear();
+    }
+
+    /// <summary>
+    /// Grid lines of a plain candle price axis: the usual grid prices, coloured by their side of the
+    /// reference price. A NaN reference, or a price on it, gets the label brush.
+    /// </summary>
+    public IReadOnlyList<GridLineInfo> GetOrdinaryCandleGridLines(double referencePrice, IBrush? riseBrush,
+        IBrush? fallBrush, IBrush? labelBrush, int maxLines = 6, double minPixelSpacing = 10)
+    {
+        var result = new List<GridLineInfo>();
+        foreach (var price in GetGridPrices(maxLines, minPixelSpacing))
+        {
+            IBrush? brush = double.IsNaN(referencePrice) || Math.Abs(price - referencePrice) < 1e-10
+                ? labelBrush
+                : price > referencePrice ? riseBrush : fallBrush;
+            result.Add(new GridLineInfo(price, brush));
+        }
+
+        return result;
+    }
 }

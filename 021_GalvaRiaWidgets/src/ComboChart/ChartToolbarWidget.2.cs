@@ -117,7 +117,7 @@ namespace GalvaRia.Widgets.ComboChart
 
             var btn = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Toolbar,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 IconKey = def.IconKey,
                 IconSize = ToolbarIconSize,
                 Width = ToggleButtonSize,

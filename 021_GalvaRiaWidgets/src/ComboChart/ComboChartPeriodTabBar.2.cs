@@ -139,7 +139,7 @@ internal sealed class ComboChartPeriodTabBar : Grid
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Toolbar,
+            Variant = GalvaRiaButtonVariant.Ghost,
             Size = GalvaRiaControlSize.Toolbar,
             IconKey = iconKey,
             IconSize = ActionButtonIconSize,

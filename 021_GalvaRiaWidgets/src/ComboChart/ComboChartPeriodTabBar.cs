@@ -39,7 +39,7 @@ sealed class ComboChartPeriodTabBar : Grid
     private static readonly FxItemConfig PeriodOverflowItemConfig =
         FxItemConfig.DefaultFor(FxItemVariant.LeadingCheck) with
         {
-            IconSizePattern = IconSizePattern.Block
+            IconSizePattern = IconSizePattern.Large
         };
     private static readonly FxItemConfig PeriodSettingsOverflowItemConfig =
         new()
@@ -68,7 +68,7 @@ sealed class ComboChartPeriodTabBar : Grid
         // This happens when the Auto column of action buttons leaves no room.
         _tabBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.SecondaryChrome,
+            Variant = FxOverflowTabBarVariant.ModuleSecondaryNavigation,
             DisplayMemberPath = nameof(ComboChartPeriodTabItem.Text),
             ItemContentFactory = CreateTabItemContent,
             OverflowItemContentFactory = CreateOverflowTabItemContent,
@@ -130,7 +130,7 @@ sealed class ComboChartPeriodTabBar : Grid
         var button = new FxButton
         {
             Variant = GalvaRiaButtonVariant.Icon,
-            Size = GalvaRiaControlSize.Sm,
+            Size = GalvaRiaControlSize.Small,
             IconKey = iconKey,
             IconSize = ActionButtonIconSize,
             IconFillColorKey = "Brush.IconSecondary",
@@ -168,7 +168,7 @@ sealed class ComboChartPeriodTabBar : Grid
             "Brush.IconSecondary",
             "Brush.IconActive")
         {
-            SizePattern = IconSizePattern.Anchor,
+            SizePattern = IconSizePattern.Large,
             VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false
         };
@@ -192,7 +192,7 @@ sealed class ComboChartPeriodTabBar : Grid
             "Brush.IconSecondary",
             "Brush.IconActive")
         {
-            SizePattern = IconSizePattern.Block,
+            SizePattern = IconSizePattern.Large,
             VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false
         });

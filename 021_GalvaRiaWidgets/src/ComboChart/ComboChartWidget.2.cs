@@ -119,7 +119,7 @@ namespace GalvaRia.Widgets.ComboChart
 
         private readonly GalvaRiaIcon _headerRiseDirectionIcon = new GalvaRiaIcon(FigmaIconKeys.FillArrowUp24, "Brush.TextSecondary", "Brush.TextSecondary")
         {
-            SizePattern = IconSizePattern.Small,
+            SizePattern = IconSizePattern.Middle,
             IsHitTestVisible = false,
             IsVisible = false
         };
@@ -159,7 +159,7 @@ namespace GalvaRia.Widgets.ComboChart
 
         private readonly GalvaRiaIcon _panelTitleRiseDirectionIcon = new GalvaRiaIcon(FigmaIconKeys.FillArrowUp24, "Brush.TextSecondary", "Brush.TextSecondary")
         {
-            SizePattern = IconSizePattern.Small,
+            SizePattern = IconSizePattern.Middle,
             IsHitTestVisible = false,
             IsVisible = false
         };

@@ -285,7 +285,7 @@ public sealed partial class ComboChartWidget
         TextBlock textBlock = CreateHeaderTextBlock();
         // Numeric blocks use the theme's numeric font family, so digits keep an even width as
         // prices change.
-        textBlock.FontFamily = Themes.Fonts.PrivoVex;
+        textBlock.Bind(TextBlock.FontFamilyProperty, new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension(FontKeys.JALSAVANJinRongTi));
         return textBlock;
     }
 
@@ -678,7 +678,7 @@ public sealed partial class ComboChartWidget
         {
             DrawerWidth = selectorView.PreferredHostWidth,
             CancelAction = HandleIndicatorSelectorClosed,
-            ChromeMode = GalvaRiaShellDrawerChromeMode.Bare,
+            ChromeMode = GalvaRiaShellDrawerChromeMode.ContentOnly,
             PreserveOpenState = preserveOpenState
         });
         // The search is reset on every open, including profile switches with preserveOpenState.

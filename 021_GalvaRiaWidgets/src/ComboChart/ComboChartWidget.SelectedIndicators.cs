@@ -82,7 +82,7 @@ public sealed partial class ComboChartWidget
     private void OnSummaryChartEvent(ChartEventType type, ChartEventArgs args)
     {
         // Only indicator additions and removals change the label list.
-        if (type is ChartEventType.IndicatorAdded or ChartEventType.IndicatorRemoved)
+        if (type is ChartEventType.IndicatorActivated or ChartEventType.IndicatorDeactivated)
         {
             RefreshSelectedIndicators();
         }

@@ -428,7 +428,7 @@ public sealed partial class ComboChartWidget : Widget
             "Brush.TextSecondary",
             "Brush.TextSecondary")
         {
-            SizePattern = IconSizePattern.Small,
+            SizePattern = IconSizePattern.Middle,
             IsHitTestVisible = false,
             IsVisible = false
         };
@@ -457,7 +457,7 @@ public sealed partial class ComboChartWidget : Widget
             "Brush.TextSecondary",
             "Brush.TextSecondary")
         {
-            SizePattern = IconSizePattern.Small,
+            SizePattern = IconSizePattern.Middle,
             IsHitTestVisible = false,
             IsVisible = false
         };

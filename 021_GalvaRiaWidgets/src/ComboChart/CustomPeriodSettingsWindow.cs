@@ -94,9 +94,9 @@ namespace GalvaRia.Widgets.ComboChart
                 DropDownVerticalOffset = 2,
                 AlignWiderDropDownToLeftEdge = true,
                 DropDownUsesOverlayLayer = false,
-                Variant = FxComboBoxVariant.Secondary,
+                Variant = FxComboBoxVariant.SecondaryMedium,
                 Size = GalvaRiaControlSize.Medium,
-                ItemVariant = FxItemVariant.Secondary,
+                ItemVariant = FxItemVariant.Default,
                 DisplayMemberPath = nameof(UnitOption.Text),
                 ItemsSource = UnitOption.All,
                 SelectedItem = UnitOption.All[0]
@@ -104,7 +104,7 @@ namespace GalvaRia.Widgets.ComboChart
 
             _countStepper = new FxNumericStepper
             {
-                Variant = FxNumericStepperVariant.Text,
+                Variant = FxNumericStepperVariant.Compact,
                 OverlayInputSize = GalvaRiaControlSize.Medium,
                 Minimum = 0,
                 Maximum = MaxTypedPeriodCount,
@@ -136,7 +136,7 @@ namespace GalvaRia.Widgets.ComboChart
             _restoreDefaultsButton = new FxButton
             {
                 Content = "恢复默认",
-                Variant = GalvaRiaButtonVariant.Tertiary,
+                Variant = GalvaRiaButtonVariant.TextSecondary,
                 Size = GalvaRiaControlSize.Small,
                 Height = FooterButtonHeight,
                 MinHeight = FooterButtonHeight,
@@ -732,7 +732,7 @@ namespace GalvaRia.Widgets.ComboChart
 
             var editor = new FxNumericStepper
             {
-                Variant = FxNumericStepperVariant.Text,
+                Variant = FxNumericStepperVariant.Compact,
                 OverlayInputSize = GalvaRiaControlSize.Medium,
                 Minimum = 0,
                 Maximum = MaxTypedPeriodCount,
@@ -814,7 +814,7 @@ namespace GalvaRia.Widgets.ComboChart
         {
             var button = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.IconOverlay,
+                Variant = GalvaRiaButtonVariant.Icon,
                 Size = GalvaRiaControlSize.Medium,
                 IconKey = iconKey,
                 IconSize = RowActionGlyphSize,

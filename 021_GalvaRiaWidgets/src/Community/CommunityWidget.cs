@@ -155,7 +155,7 @@ public sealed class CommunityWidget : Widget, ISecuritySettable, ISecuritySelect
     {
         var tabBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.SchemeHeader,
+            Variant = FxOverflowTabBarVariant.PageNavigation,
             ItemsSource = TabDefinitions,
             DisplayMemberPath = nameof(CommunityTabDefinition.Title),
             IsOverflowEnabled = false,
@@ -489,7 +489,7 @@ public sealed class CommunityWidget : Widget, ISecuritySettable, ISecuritySelect
     {
         // Each argument is escaped before being placed into the endpoint.
         return HttpEndpoints.Resolve(
-            UrlType.Community,
+            UrlType.CommunityUrl,
             Uri.EscapeDataString(code),
             Uri.EscapeDataString(tagName),
             Uri.EscapeDataString(market));
@@ -536,7 +536,7 @@ public sealed class CommunityWidget : Widget, ISecuritySettable, ISecuritySelect
 
         var market = Uri.EscapeDataString(value.Market.ToString());
         var code = Uri.EscapeDataString(value.Code.ToString() ?? string.Empty);
-        return HttpEndpoints.Resolve(UrlType.DrawLineCommunity, market, code);
+        return HttpEndpoints.Resolve(UrlType.DrawLineCommunityUrl, market, code);
     }
 
     private string BuildTabUrl(CommunityTabKind kind, Security value)
@@ -557,7 +557,7 @@ public sealed class CommunityWidget : Widget, ISecuritySettable, ISecuritySelect
 
         var code = Uri.EscapeDataString(value.Code.ToString() ?? string.Empty);
         var market = Uri.EscapeDataString(MarketEx.GetOldIdOrNewMarket(value.Market));
-        return HttpEndpoints.Resolve(UrlType.StockForum, code, market);
+        return HttpEndpoints.Resolve(UrlType.StockForumUrl, code, market);
     }
 
     /// <summary>

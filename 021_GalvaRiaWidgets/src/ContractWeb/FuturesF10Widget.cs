@@ -114,7 +114,7 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
         // security matching none of these gets an empty string.
         if(UsesAiF10(security))
         {
-            return HttpEndpoints.Resolve(UrlType.Ai_F10,
+            return HttpEndpoints.Resolve(UrlType.StockAiF10PageUrl,
                 Uri.EscapeDataString(ToAiF10Code(security)),
                 Uri.EscapeDataString(MarketEx.GetOldIdOrNewMarket(security.Market)));
         }
@@ -130,7 +130,7 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
             var displayCode=CodeDBManager.GetOptionDisplayCode(security);
             if(!string.IsNullOrWhiteSpace(displayCode))
                 code=displayCode;
-            return HttpEndpoints.Resolve(UrlType.F10_Option,
+            return HttpEndpoints.Resolve(UrlType.OptionContractBriefUrl,
                 Uri.EscapeDataString(code),
                 pageTheme);
         }
@@ -169,11 +169,11 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
         try
         {
             var result=await HttpHelper.GetAsync(
-                HttpEndpoints.Resolve(UrlType.Ai_F10_Availability,
+                HttpEndpoints.Resolve(UrlType.StockAiF10AvailabilityUrl,
                     Uri.EscapeDataString(code),
                     Uri.EscapeDataString(market)),
                 "application/x-www-form-urlencoded",
-                timeoutMs:4000,
+                timeout:4000,
                 cancellationToken:cancellationToken);
             // The reply is ignored if the check was cancelled or another security was chosen while
             // the request ran.
@@ -286,10 +286,10 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
                 || !code.All(character=>char.IsAsciiLetterOrDigit(character) || character=='.'))
                 return string.Empty;
             var symbol=code.ToUpperInvariant();
-            return HttpEndpoints.Resolve(UrlType.F10_NoteF10_JYF10_184)+"184/"+Uri.EscapeDataString(symbol)+"/";
+            return HttpEndpoints.Resolve(UrlType.BasicF10HomeUrl)+"184/"+Uri.EscapeDataString(symbol)+"/";
         }
         if(security.Market.IsOneOfFund())
-            return HttpEndpoints.Resolve(UrlType.F10_Fund,Uri.EscapeDataString(code))+"interduce.html";
+            return HttpEndpoints.Resolve(UrlType.FundF10HomeUrl,Uri.EscapeDataString(code))+"interduce.html";
         if(security.Market.IsOneOfShanghaiShenzhenStockA()
             || security.Market==Markets.USTM
             || security.Market.IsOneOfStockB()
@@ -306,7 +306,7 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
 
     private static string BuildBasicF10Url(Security security)
     {
-        var root=HttpEndpoints.Resolve(UrlType.F10_NoteF10_JYF10_184);
+        var root=HttpEndpoints.Resolve(UrlType.BasicF10HomeUrl);
         var code=Uri.EscapeDataString(security.Code.ToString()!);
         var parentOldId=MarketEx.GetParentOldId(security.Market);
         // With a non-zero parent id the URL is root/parentId/code/. With zero it is root followed

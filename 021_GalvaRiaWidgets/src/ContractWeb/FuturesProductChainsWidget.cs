@@ -89,7 +89,7 @@ internal sealed class FuturesProductChainsWidget : SecurityLinkedWebWidgetBase
         // Market and code are escaped, so characters such as spaces or slashes in them cannot
         // break the URL path or query.
         return HttpEndpoints.Resolve(
-            UrlType.FuturesProductChains,
+            UrlType.FuturesChainsWeb,
             Uri.EscapeDataString(MarketEx.GetOldIdOrNewMarket(security.Market)),
             Uri.EscapeDataString(displayCode));
     }

@@ -115,9 +115,20 @@ internal abstract class SecurityLinkedWebWidgetBase : Widget, ISecuritySettable,
             return;
         }
 
-        _ = this._browserView.Navigate(targetUrl);
+        this._browserView.Navigate(targetUrl);
         ApplyNavigationPatch();
         OnSecurityNavigated(security);
+    }
+
+    /// <summary>
+    /// Shows the given page instead of the security's page and keeps it as the current page, so a
+    /// later restore reloads it.
+    /// </summary>
+    protected void NavigateToPage(string url)
+    {
+        this._currentUrl = url;
+        this._browserView.Navigate(url);
+        ApplyNavigationPatch();
     }
 
     /// <summary>
@@ -164,7 +175,7 @@ internal abstract class SecurityLinkedWebWidgetBase : Widget, ISecuritySettable,
         }
 
         _ = string.Equals(this._browserView.CurrentUrl, this._currentUrl, StringComparison.OrdinalIgnoreCase);
-        _ = this._browserView.Navigate(this._currentUrl);
+        this._browserView.Navigate(this._currentUrl);
         ApplyNavigationPatch();
     }
 

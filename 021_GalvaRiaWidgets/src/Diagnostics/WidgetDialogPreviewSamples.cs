@@ -318,7 +318,7 @@ public static class WidgetDialogPreviewSamples
 			drawer.PreferredHostWidth,
 			500,
 			false,
-			GalvaRiaWindowCloseMode.Cancel,
+			GalvaRiaWindowCloseMode.Dispose,
 			attachToMainWindow: true
 		)
 		{

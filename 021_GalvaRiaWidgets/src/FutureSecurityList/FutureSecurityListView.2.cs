@@ -1138,7 +1138,7 @@ internal sealed class FutureSecurityListView : Grid
     {
         Button button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Link,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = FigmaIconKeys.CommonSetting24,
             Width = 18,
             MinWidth = 18,

@@ -86,7 +86,7 @@ internal sealed class FutureSecurityListView : Grid
         ClipToBounds = true;
         Focusable = true;
         GalvaRiaAutomation.SetControl(this, "行情列表", "展示合约名称、代码、现价和涨跌幅", AutomationControlType.List);
-        GridExtension.SetBackgroundKey(this, "Brush.SurfaceSecondary");
+        PanelExtension.SetBackgroundKey(this, "Brush.SurfaceSecondary");
         // The header gets the Auto row and the body gets the star row.
         RowDefinitions.Add(new RowDefinition(GridLength.Auto));
         RowDefinitions.Add(new RowDefinition(new GridLength(1, GridUnitType.Star)));
@@ -1188,7 +1188,7 @@ internal sealed class FutureSecurityListView : Grid
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = IconKeys.CommonSetting,
             IconFillColorKey = "Brush.IconSecondary",
             Width = 18,

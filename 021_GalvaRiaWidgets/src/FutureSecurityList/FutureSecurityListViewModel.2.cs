@@ -1308,7 +1308,7 @@ internal sealed class FutureSecurityListViewModel : IDisposable
         out List<DateTime> timeline)
     {
         timeline = new List<DateTime>();
-        var tradeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security);
+        var tradeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security, 0);
         if (tradeSpans.Count == 0)
             return false;
 
@@ -1523,7 +1523,7 @@ internal sealed class FutureSecurityListViewModel : IDisposable
         if (!cache.TryGetLastTrendTime(out var lastTime))
             return 0;
 
-        var tradeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(cache.Security);
+        var tradeSpans = SecurityTradeTimeManager.GetCurrentSecurityTradeTime(cache.Security, 0);
         if (tradeSpans.Count == 0)
             return 1d;
 

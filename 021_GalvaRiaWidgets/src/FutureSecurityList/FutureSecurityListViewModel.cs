@@ -1088,7 +1088,7 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             name, nameKey, code, codeKey, isMainContract,
             latest, latestKey, rise, risePctKey,
             centerFields, trendValues, trendReferencePrice, ComputeTrendProgress(cache),
-            cache.IsLoaded);
+            cache.IsLoaded, string.Empty, 0);
         cache.Display = next;
 
         TryScheduleRowFlash(cache, dic, isPush, previous, next);

@@ -7,7 +7,7 @@ internal readonly record struct SecurityListCenterFieldDisplay(
     string Key,
     string Text,
     string BrushKey,
-    bool IsTrend);
+    bool IsTrend = false);
 
 internal readonly struct SecurityListCenterFieldDisplayList : System.IEquatable<SecurityListCenterFieldDisplayList>
 {

@@ -118,7 +118,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
     public SecurityListFieldSettingsWindow(
         IReadOnlyList<IFieldConfigProvider> providers,
         int initialIndex = 0)
-        : base(string.Empty, width: DialogWidth, height: DialogHeight, allowManualResize: true)
+        : base(string.Empty, width: DialogWidth, height: DialogHeight, canResize: true)
     {
         // At least one provider is required, since the constructor and the rest of the class index
         // into the list from the start.
@@ -137,9 +137,9 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
         TitleBarBottomBorderThickness = 0;
         SetWindowBackgroundKey("Brush.SurfaceTertiary");
         SetWindowShadowMetrics(
-            floatingCardShadowColorResourceKey: "ShadowLgColor",
-            floatingCardShadowOffsetYMetricKey: ComponentMetricKeys.ShadowLgOffsetY,
-            floatingCardShadowBlurMetricKey: ComponentMetricKeys.ShadowLgBlur
+            colorKey: "ShadowLgColor",
+            offsetYKey: ComponentMetricKeys.ShadowLgOffsetY,
+            blurKey: ComponentMetricKeys.ShadowLgBlur
         );
 
         _providers = providers;
@@ -893,7 +893,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
 
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = isAvailableList ? FigmaIconKeys.FillAddSquare24 : FigmaIconKeys.FillMinusCircle24,
             IconSize = LeadingActionGlyphSize,
             IsIconHighlightEnabled = false,
@@ -1012,7 +1012,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = iconKey,
             IconSize = HoverActionGlyphSize,
             IconFillColorKey = isEnabled ? "Brush.IconSecondary" : "Brush.IconDisable",
@@ -1238,7 +1238,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
 
         _frozenColumnCountStepper.Width = FrozenColumnCountEditorWidth;
         _frozenColumnCountStepper.Height = 32;
-        _frozenColumnCountStepper.Variant = FxNumericStepperVariant.Vertical;
+        _frozenColumnCountStepper.Variant = FxNumericStepperVariant.Compact;
         _frozenColumnCountStepper.Minimum = 0;
         _frozenColumnCountStepper.Maximum = FrozenColumnCountMaximum;
         _frozenColumnCountStepper.Step = 1;
@@ -2203,7 +2203,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             Height = 32,
             MinHeight = 32,
             Variant = primary ? GalvaRiaButtonVariant.Primary : GalvaRiaButtonVariant.Secondary,
-            Size = GalvaRiaControlSize.M,
+            Size = GalvaRiaControlSize.Medium,
             HorizontalAlignment = HorizontalAlignment.Left,
             HorizontalContentAlignment = primary ? HorizontalAlignment.Center : HorizontalAlignment.Left,
             VerticalContentAlignment = VerticalAlignment.Center

@@ -124,7 +124,7 @@ internal sealed partial class SecurityListRowPresenter
         };
         _mainBadge = new FxTag
         {
-            Variant = FxTagVariant.Primary,
+            Variant = FxTagVariant.Label14,
             Content = MainBadgeText,
             MinWidth = MainBadgeMinWidth,
             HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,

@@ -15,13 +15,13 @@ internal static class WatchListActionHelper
     {
         if (Security.IsNullOrBad(security))
         {
-            watchListType = WatchListType.UNKNOWN;
+            watchListType = WatchListType.None;
             return false;
         }
 
         watchListType = security.Market.IsFuturesSelf()
-            ? WatchListType.FUTURES
-            : WatchListType.JALSAVAN;
+            ? WatchListType.FuturesWatchList
+            : WatchListType.StockWatchList;
         return true;
     }
 
@@ -32,11 +32,11 @@ internal static class WatchListActionHelper
     {
         watchListType = source switch
         {
-            WatchListSource.FuturesWatchList => WatchListType.FUTURES,
-            WatchListSource.JalsavanWatchList => WatchListType.JALSAVAN,
-            _ => WatchListType.UNKNOWN
+            WatchListSource.FuturesWatchList => WatchListType.FuturesWatchList,
+            WatchListSource.JalsavanWatchList => WatchListType.StockWatchList,
+            _ => WatchListType.None
         };
-        return watchListType != WatchListType.UNKNOWN;
+        return watchListType != WatchListType.None;
     }
 
     /// <summary>
@@ -44,8 +44,8 @@ internal static class WatchListActionHelper
     /// </summary>
     public static string GetWatchListName(WatchListType watchListType) => watchListType switch
     {
-        WatchListType.FUTURES => "期货通自选",
-        WatchListType.JALSAVAN => "同花顺自选",
+        WatchListType.FuturesWatchList => "期货通自选",
+        WatchListType.StockWatchList => "同花顺自选",
         _ => "自选"
     };
 

@@ -94,7 +94,7 @@ public class WatchListSelectorBar : FxBorder
         _pill = new FxButton
         {
             Size                = GalvaRiaControlSize.Lg,
-            Variant             = GalvaRiaButtonVariant.Outline,
+            Variant             = GalvaRiaButtonVariant.Secondary,
             TrailingIconKey     = FigmaIconKeys.FillCaretDown24,
             VerticalAlignment   = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left,

@@ -147,8 +147,8 @@ public class WatchListSelectorBar : FxBorder
 
         _pill = new FxButton
         {
-            Size = GalvaRiaControlSize.Compact,
-            Variant = GalvaRiaButtonVariant.Borderless,
+            Size = GalvaRiaControlSize.Small,
+            Variant = GalvaRiaButtonVariant.Ghost,
             TrailingIconKey = IconKeys.FillCaretDown,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -179,7 +179,7 @@ public class WatchListSelectorBar : FxBorder
         // Filter button — header 级功能入口，独立于 pill（pill 是 source-only 切换）
         _filterBtn = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.Ghost,
+            Variant = FxToggleButtonVariant.Toggle,
             IconKey = IconKeys.CommonFunnel,
             IconFillColorKey = "Brush.IconSecondary",
             Width = HeaderActionButtonSize,
@@ -388,7 +388,7 @@ public class WatchListSelectorBar : FxBorder
     {
         var icon = new GalvaRiaIcon(IconKeys.CommonChecked)
         {
-            SizePattern = IconSizePattern.Size2,
+            SizePattern = IconSizePattern.Large,
             FillColorKey = "Brush.IconPrimary",
             Width = FilterMenuItemCheckColumnWidth,
             Height = FilterMenuItemCheckColumnWidth,
@@ -552,7 +552,7 @@ public class WatchListSelectorBar : FxBorder
         {
             Width = SourceDropdownCheckColumnWidth,
             Height = SourceDropdownCheckColumnWidth,
-            SizePattern = IconSizePattern.IconSm,
+            SizePattern = IconSizePattern.Middle,
             FillColorKey = "Brush.IconPrimary",
             VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = true

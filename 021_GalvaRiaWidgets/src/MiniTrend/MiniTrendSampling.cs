@@ -127,7 +127,7 @@ internal static class MiniTrendSampling
         // always takes the latest point.
         var tradeTimeSpans = periodSpans is { Count: > 0 }
             ? periodSpans
-            : SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security);
+            : SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security, 0);
         // Without a usable timeline, falls back to evenly spaced picks by index, ignoring time.
         if (!TryBuildTimeline(tradeTimeSpans, ordered, out var timeline))
             return SampleValues(ordered.Select(point => point.Value).ToArray(), sampleCount);
@@ -178,7 +178,7 @@ internal static class MiniTrendSampling
     {
         var tradeTimeSpans = periodSpans is { Count: > 0 }
             ? periodSpans
-            : SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security);
+            : SecurityTradeTimeManager.GetCurrentSecurityTradeTime(security, 0);
         // Inverted spans count as zero minutes.
         var totalMinutes = tradeTimeSpans.Sum(span => Math.Max(0, (span.stop - span.start).TotalMinutes));
 

@@ -3,7 +3,11 @@ using GalvaRia.Model;
 namespace GalvaRia.Widgets.MiniTrend;
 
 /// <summary>One point of a row's intraday sparkline.</summary>
-public readonly record struct MiniTrendPoint(DateTime Time, double Value);
+public readonly record struct MiniTrendPoint(DateTime Time, double Value)
+{
+    /// <summary>A point is drawable when its value is a finite number.</summary>
+    public bool IsValid => double.IsFinite(Value);
+}
 
 /// <summary>
 /// The intraday points of one security, ordered by time, as the list rows draw them: a history

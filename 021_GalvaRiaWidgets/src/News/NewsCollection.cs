@@ -436,8 +436,8 @@ internal sealed class NewsController : IDisposable
 
         return new NewsViewState(
             _errorMessage ?? GetDefaultStatusMessage(hasItems),
-            canLoadMore: _isStarted && _canLoadMore && !_isReloading && !_isLoadingMore,
-            showHistoryDivider: hasItems
+            CanLoadMore: _isStarted && _canLoadMore && !_isReloading && !_isLoadingMore,
+            HasItems: hasItems
         );
     }
 

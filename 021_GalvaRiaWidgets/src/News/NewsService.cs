@@ -59,7 +59,7 @@ internal sealed class NewsService : INewsService
 
             var isForeignMarket = security.Market.IsForeignExchange();
             var isCmeMarket = security.Market.IsCMERealtimeMarket();
-            var marketId = security.Market.GetOldIdOrNewMarket();
+            var marketId = MarketEx.GetOldIdOrNewMarket(security.Market);
 
             var requestUrl = BuildRequestUrl(requestCode, marketId, page, pageSize, isForeignMarket, isCmeMarket);
             var requestTask = HttpHelper.GetStringAsync(requestUrl, "application/x-www-form-urlencoded", 4000);
@@ -208,9 +208,9 @@ internal sealed class NewsService : INewsService
         // hasMore to false for CME.
         return isForeignMarket
             ? (isCmeMarket
-                ? GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.FMW_REALTIME_INFOS, marketId, code)
-                : GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.FOREIGN_NEWS_LIST, code, page))
-            : GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.DOMESTIC_REALTIME_INFOS, code, page, pageSize, marketId);
+                ? GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.CMENewsUrl, marketId, code)
+                : GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.ForeignFuturesNewsUrl, code, page))
+            : GalvaRia.Http.HttpEndpoints.Resolve(GalvaRia.Http.UrlType.FuturesNewsUrl, code, page, pageSize, marketId);
     }
 
     internal static NewsPageResult ParseResponse(string response, int pageSize, bool isForeignMarket, bool isCmeMarket)
@@ -233,7 +233,7 @@ internal sealed class NewsService : INewsService
         // failure, so the list shows no items.
         if (!TryGetProperty(root, "data", out var dataNode))
         {
-            return NewsPageResult.Success([], hasMore: false);
+            return NewsPageResult.Success([], canLoadMore: false);
         }
 
         var pageItemsPropertyName = isForeignMarket
@@ -243,7 +243,7 @@ internal sealed class NewsService : INewsService
         if (!TryGetProperty(dataNode, pageItemsPropertyName, out var pageItems) ||
             pageItems.ValueKind != System.Text.Json.JsonValueKind.Array)
         {
-            return NewsPageResult.Success([], hasMore: false);
+            return NewsPageResult.Success([], canLoadMore: false);
         }
 
         var items = new List<NewsItem>(pageItems.GetArrayLength());

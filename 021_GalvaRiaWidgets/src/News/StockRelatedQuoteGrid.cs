@@ -24,9 +24,9 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
     internal StockRelatedQuoteGrid(bool boards)
     {
         _boards = boards;
-        this.TryConfigureExistingSecurityGrid(new SecurityGridConfigModel
+        SecurityGridHelper.TryConfigureExistingSecurityGrid(this, new SecurityGridConfigModel
         {
-            CurrentPaintGridType = PaintGridType.RelatedQuotationGrid,
+            CurrentPaintGridType = PaintGridType.SecurityPaintGridBase,
             ReqBlock = Blocks.local_securities,
             BoardType = board_type.vhb_related_quotation,
             SortField = QuoteFields.rise_percentage,
@@ -57,7 +57,7 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
     }
 
     public override SecuritySelectionRole SecuritySelectionRole =>
-        SecuritySelectionRole.ConsumerOnly;
+        SecuritySelectionRole.Receiver;
     protected override bool SupportsActiveScrollSnapshotFromCachedOrder => false;
 
     internal void ShowSecurities(
@@ -230,7 +230,7 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
             return;
         }
 
-        if (type is PaintGridEventType.RowDoubleClicked or PaintGridEventType.MouseLeave)
+        if (type is PaintGridEventType.GoToQuotationPage or PaintGridEventType.MouseLeave)
             NameHovered?.Invoke(this, null);
     }
 

@@ -70,7 +70,7 @@ internal sealed class StockRelatedQuotesWidget : Widget, ISecuritySettable, ISec
         {
             Content = "重试",
             Variant = GalvaRiaButtonVariant.Secondary,
-            Size = GalvaRiaControlSize.Compact,
+            Size = GalvaRiaControlSize.Small,
             IsVisible = false
         };
         _relations = new StockRelatedQuoteService(_quote);

@@ -455,7 +455,7 @@ public sealed class OptionProfitChartWidget : Widget, ISecuritySettable, ISecuri
     {
         FxButton button = new()
         {
-                Variant = GalvaRiaButtonVariant.Naked,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 IconKey  = FigmaIconKeys.CommonArrowDown12,
                 IconSize = 16,
                 Width  = 20,

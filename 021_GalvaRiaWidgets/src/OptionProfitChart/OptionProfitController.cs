@@ -624,7 +624,7 @@ internal sealed class OptionProfitController : IDisposable
         {
             // For a futures underlying, the instrument id from its code is looked up in
             // VarietyManager.
-            var orderCode = new Code_F(targetSecurity.Code.ToString()).InstrumentId;
+            var orderCode = new Code_F(targetSecurity.Code.ToString(), targetSecurity.Market).InstrumentId;
             return TryResolveTradingParametersByOrderCode(orderCode, out priceStep, out stepProfit);
         }
 

@@ -181,7 +181,7 @@ public sealed class MonthGroupPanel : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
-            SizePattern = IconSizePattern.Icon12,
+            SizePattern = IconSizePattern.Middle,
             IsHitTestVisible = false
         };
         _expiryDateText = OptionTSectionHeaderVisuals.CreateHeaderTitleText();
@@ -462,8 +462,8 @@ public sealed class MonthGroupPanel : UserControl
             return;
 
         var fields = headerFields as List<QuoteField> ?? headerFields.ToList();
-        _callGrid.SetGridColumnHeader(fields, applyDefaultColumnWidths: false, updateComputedMinWidth: false);
-        _putGrid.SetGridColumnHeader(fields, applyDefaultColumnWidths: false, updateComputedMinWidth: false);
+        _callGrid.SetGridColumnHeader(fields, needSave: false, isUpdate: false);
+        _putGrid.SetGridColumnHeader(fields, needSave: false, isUpdate: false);
         _middle.SetGridHeaderHeight(_callGrid.GridHeaderHeight);
         _middle.SetRowHeight(_callGrid.DataRowHeight);
         // 虚线位置依赖中间列高度，表头变化会改变该高度，可见 ATM 虚线需要同步刷新。

@@ -673,7 +673,7 @@ public sealed partial class OptionTBoard : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
-            SizePattern = GalvaRia.UI.IconSizePattern.W1H1,
+            SizePattern = GalvaRia.UI.IconSizePattern.Adaptive,
             IsHitTestVisible = false
         };
 

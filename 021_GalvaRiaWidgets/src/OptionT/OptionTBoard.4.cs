@@ -350,7 +350,7 @@ namespace GalvaRia.Widgets.OptionT
                 var initialUnderlyingGroups = BuildInitialSnapshotGroups();
                 // Non-temporary mode awaits the underlying feed for the first-screen groups and
                 // starts the other groups in the background without awaiting them.
-                await SubscribeUnderlyingAsync(quoteCore, loadVersion, subscribedGroups: initialUnderlyingGroups);
+                await SubscribeUnderlyingAsync(quoteCore, loadVersion, groups: initialUnderlyingGroups);
                 var deferredUnderlyingGroups = _groups
                     .Where(group => !initialUnderlyingGroups.Contains(group))
                     .ToList();
@@ -375,7 +375,7 @@ namespace GalvaRia.Widgets.OptionT
             }
 
             GroupsChanged?.Invoke(_groups);
-            if (_topFilter != OptionTopFilter.全部) ScheduleTopFilterRefresh();
+            if (_topFilter != OptionTopFilter.None) ScheduleTopFilterRefresh();
             _ = ApplyInitialVolatilitySupplementAsync(supplementalVolatilityTask, loadVersion);
         }
 
@@ -601,7 +601,7 @@ namespace GalvaRia.Widgets.OptionT
 
             if (_isTemporaryMode)
             {
-                LoadTemporaryOptionsAsync(triggerReload: true);
+                LoadTemporaryOptionsAsync(forceRefresh: true);
                 return;
             }
 
@@ -775,7 +775,7 @@ namespace GalvaRia.Widgets.OptionT
         {
             // A top filter other than 全部 gets its own refresh, which takes the place of the plain
             // visible-data refresh.
-            if (_topFilter != OptionTopFilter.全部)
+            if (_topFilter != OptionTopFilter.None)
             {
                 ScheduleTopFilterRefresh();
                 return;

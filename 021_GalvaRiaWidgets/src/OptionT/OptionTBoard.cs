@@ -167,7 +167,7 @@ namespace GalvaRia.Widgets.OptionT
         private readonly GalvaRia.Interface.Selection.ISecuritySelectionDispatcher _securitySelectionDispatcher =
             GalvaRia.ServiceBase.Infrastructure.ServiceLocator.GetService<GalvaRia.Interface.Selection.ISecuritySelectionDispatcher>();
         private MonthGroupPanel? _selectedPanel;
-        private OptionTopFilter _topFilter = OptionTopFilter.All;
+        private OptionTopFilter _topFilter = OptionTopFilter.None;
         private int _atmWindow = int.MaxValue;
 
         public bool ShowSummaryBar
@@ -369,7 +369,7 @@ namespace GalvaRia.Widgets.OptionT
 
             // A non-default top filter that was set while the board was detached is applied again
             // once the board is back on screen and has panels.
-            if (_topFilter != OptionTopFilter.All && _monthPanels.Count > 0)
+            if (_topFilter != OptionTopFilter.None && _monthPanels.Count > 0)
             {
                 ScheduleTopFilterRefresh();
             }
@@ -489,7 +489,7 @@ namespace GalvaRia.Widgets.OptionT
                     // Only visible panels are refreshed here; hidden panels keep their old fields
                     // until they are shown.
                     await Task.WhenAll(visiblePanels.Select(panel =>
-                        panel.ApplyHeaderFieldsAsync(headerFields, reloadCellData: true)));
+                        panel.ApplyHeaderFieldsAsync(headerFields, refreshData: true)));
                 }
 
                 if (requestVersion != Volatile.Read(ref _headerRefreshVersion) ||

@@ -105,7 +105,7 @@ internal sealed class OptionTMarketSortDialogContent : GalvaRiaModalDialogConten
     public GalvaRiaModalDialogFooterConfig CreateFooterConfig()
         => new(
             [],
-            GalvaRiaModalDialogFooterStyle.Ghost,
+            GalvaRiaModalDialogFooterStyle.Inline,
             false,
             40,
             GalvaRiaControlSize.Small,
@@ -357,7 +357,7 @@ internal sealed class OptionTMarketSortDialogContent : GalvaRiaModalDialogConten
             MinHeight = HoverActionButtonSize,
             Padding = new Thickness(0),
             BorderThickness = new Thickness(0),
-            Size = GalvaRiaControlSize.XSmall,
+            Size = GalvaRiaControlSize.Small,
             Variant = GalvaRiaButtonVariant.Ghost,
             Focusable = false,
             IsEnabled = hasTopAction
@@ -474,7 +474,7 @@ internal sealed class OptionTMarketSortDialogContent : GalvaRiaModalDialogConten
         FxButton button = new()
         {
             Content = "恢复默认",
-            Variant = GalvaRiaButtonVariant.Link,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             Size = GalvaRiaControlSize.Small,
             Height = MarketSortRowHeight,
             MinHeight = MarketSortRowHeight,

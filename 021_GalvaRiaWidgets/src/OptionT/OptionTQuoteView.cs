@@ -397,7 +397,7 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
 
     private Control BuildToolbar1() {
         _toolbarToggleButton = new FxButton {
-            Variant = GalvaRiaButtonVariant.TertiarySecondary,
+            Variant = GalvaRiaButtonVariant.TextSecondary,
             IconKey = FigmaIconKeys.CommonArrowUp12,
             IconSize = 16,
             Width = ToolbarToggleButtonWidth,
@@ -427,8 +427,8 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
 
         _btnHeaderPreset = new FxButton {
             Content = FormatHeaderPresetButtonLabel(),
-            Size = GalvaRiaControlSize.SmallestComact,
-            Variant = GalvaRiaButtonVariant.SecondaryDropdown,
+            Size = GalvaRiaControlSize.Small,
+            Variant = GalvaRiaButtonVariant.Secondary,
             TrailingIconKey = FigmaIconKeys.CommonArrowDown12,
             IconSize = HeaderPresetButtonIconSize,
             VerticalAlignment = VerticalAlignment.Center,
@@ -445,10 +445,10 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
             Dispatcher.UIThread.Post(SyncCountSelectionFromBoard);
 
         _countCombo = new FxComboBox {
-            Variant = FxComboBoxVariant.Filled,
+            Variant = FxComboBoxVariant.FilledMedium,
             ItemsSource = AtmWindowChoices,
             HorizontalAlignment = HorizontalAlignment.Left,
-            ItemVariant = FxItemVariant.Large,
+            ItemVariant = FxItemVariant.Default,
             VerticalAlignment = VerticalAlignment.Center,
         };
         _countCombo.SetDropDownBackgroundKey("Brush.Menu.Background");
@@ -563,7 +563,7 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
     private FxBorder BuildHeaderPresetRow(OptionHeaderPreset preset) {
         var isActive = string.Equals(preset.Name, _activeHeaderPreset, StringComparison.Ordinal);
         var check = new GalvaRiaIcon(FigmaIconKeys.CommonChecked24) {
-            SizePattern = IconSizePattern.Icon16,
+            SizePattern = IconSizePattern.Large,
             FillColorKey = "Brush.IconPrimary",
             Width = HeaderPresetCheckColumnWidth,
             Height = HeaderPresetCheckColumnWidth,
@@ -629,7 +629,7 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
         var icon = new GalvaRiaIcon {
             IconKey = FigmaIconKeys.CommonEdit24,
             FillColorKey = "Brush.IconSecondary",
-            SizePattern = IconSizePattern.Icon16,
+            SizePattern = IconSizePattern.Large,
             Width = HeaderPresetCheckColumnWidth,
             Height = HeaderPresetCheckColumnWidth,
             VerticalAlignment = VerticalAlignment.Center
@@ -846,7 +846,7 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
     private FxToggleButton CreateTopFilterToggle(string text, OptionTopFilter filter) {
         var toggle = new FxToggleButton {
             Content = CreateToolbarChoiceText(text),
-            Variant = FxToggleButtonVariant.ZeroThickness,
+            Variant = FxToggleButtonVariant.Toggle,
             Cursor = new Cursor(StandardCursorType.Hand),
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,

@@ -43,7 +43,7 @@ namespace GalvaRia.Widgets.OptionT
                 "Brush.IconActive")
             {
                 VerticalAlignment = VerticalAlignment.Center,
-                SizePattern = IconSizePattern.Small,
+                SizePattern = IconSizePattern.Middle,
                 IsHitTestVisible = false
             };
 

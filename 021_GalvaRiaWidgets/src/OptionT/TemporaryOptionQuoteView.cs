@@ -55,7 +55,7 @@ namespace GalvaRia.Widgets.OptionT
             {
                 OverflowText = "更多",
                 UseSelectedOverflowText = true,
-                Variant = FxOverflowTabBarVariant.Underline,
+                Variant = FxOverflowTabBarVariant.Navigation,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Center,
                 ItemsSource = Array.Empty<string>()

@@ -24,7 +24,7 @@ namespace GalvaRia.Widgets.OptionT
             Content = _temporaryOptionQuoteView;
         }
 
-        public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.Follower;
+        public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.Receiver;
 
         public Security? SelectedSecurity => _temporaryOptionQuoteView.SelectedSecurity;
 

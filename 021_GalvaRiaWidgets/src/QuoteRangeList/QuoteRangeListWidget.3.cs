@@ -90,7 +90,7 @@ public sealed class QuoteRangeListWidget : Widget, IWidgetPersistentConfigurable
         };
         _settingsButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             Size = GalvaRiaControlSize.Small,
             Width = SettingsButtonSize,
             MinWidth = SettingsButtonSize,

@@ -88,7 +88,7 @@ namespace GalvaRia.Widgets.QuoteRangeList
             };
             _rangeTabBar = new FxOverflowTabBar
             {
-                Variant = FxOverflowTabBarVariant.ModuleSecondary,
+                Variant = FxOverflowTabBarVariant.ModuleSecondaryNavigation,
                 OverflowText = "更多",
                 UseSelectedOverflowText = true,
                 DisplayMemberPath = "Name",
@@ -98,7 +98,7 @@ namespace GalvaRia.Widgets.QuoteRangeList
             _settingsButton = new FxButton
             {
                 Variant = GalvaRiaButtonVariant.Ghost,
-                Size = GalvaRiaControlSize.Standard,
+                Size = GalvaRiaControlSize.Medium,
                 Width = SettingsButtonSize,
                 MinWidth = SettingsButtonSize,
                 Height = SettingsButtonSize,

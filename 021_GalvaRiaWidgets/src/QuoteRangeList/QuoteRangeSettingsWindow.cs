@@ -377,7 +377,7 @@ public sealed class QuoteRangeSettingsWindow : GalvaRiaModalDialogWindow, CalreV
         {
             FxButton addButton = new()
             {
-                Variant = GalvaRiaButtonVariant.BorderlessSmall,
+                Variant = GalvaRiaButtonVariant.Ghost,
                 IconKey = FigmaIconKeys.FillAddSquare24,
                 IconSize = 12,
                 Width = 20,
@@ -456,7 +456,7 @@ public sealed class QuoteRangeSettingsWindow : GalvaRiaModalDialogWindow, CalreV
     {
         FxButton icon = new()
         {
-            Variant = GalvaRiaButtonVariant.BorderlessSmall,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = iconKey,
             IconSize = 12,
             Width = 20,

@@ -73,7 +73,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 dc.DrawLine(_dragInsertionPen, new Point(LinePointX, 1), new Point(LinePointX, _dataProvider.RowHeight));
                 CellDataModel model = _dataProvider.DisplayedColumnOrder[SelectedFieldIndex];
                 RelatedQuotationDefinition definition = _dataProvider.ColumnDefinitions[SelectedFieldField];
-                GridVisualHelper.Instance.DrawText(dc, model, ColumnRect.Left, definition.alignment, definition.width);
+                GridVisualHelper.Instance.DrawText(dc, model, ColumnRect.Left, definition.alignment, definition.width, 0, true);
             }
         }
     }

@@ -103,7 +103,7 @@ internal sealed class ContractRelationSecurityService(IQuoteDataCore quoteCore)
             return [];
 
         var requestUrl = GalvaRia.Http.HttpEndpoints.Resolve(
-            GalvaRia.Http.UrlType.GetRelatedOverseasSeq,
+            GalvaRia.Http.UrlType.OutDiscRelatedSecurity,
             MarketEx.GetOldIdOrNewMarket(security.Market),
             varietyCode);
         var stopwatch = Stopwatch.StartNew();

@@ -202,11 +202,11 @@ public partial class DrawingGrid : Grid, GalvaRia.Interface.SecurityPaintGrid.IP
             frozenColumns.Add(new VisibleColumnLayoutEntry(
                 column.Field,
                 column.ColumnIndex,
-                IsFrozen: true,
-                LayoutLeft: frozenLeft,
-                Width: column.Width,
-                DrawableLeft: frozenLeft,
-                DrawableRight: Math.Min(layoutRight, viewportRight)));
+                isFrozen: true,
+                screenLeft: frozenLeft,
+                width: column.Width,
+                drawableLeft: frozenLeft,
+                drawableRight: Math.Min(layoutRight, viewportRight)));
             frozenLeft = layoutRight;
         }
 
@@ -249,11 +249,11 @@ public partial class DrawingGrid : Grid, GalvaRia.Interface.SecurityPaintGrid.IP
                 scrollableColumns.Add(new VisibleColumnLayoutEntry(
                     column.Field,
                     column.ColumnIndex,
-                    IsFrozen: false,
-                    LayoutLeft: scrollableLeft,
-                    Width: column.Width,
-                    DrawableLeft: Math.Max(scrollableLeft, frozenRight),
-                    DrawableRight: Math.Min(layoutRight, viewportRight)));
+                    isFrozen: false,
+                    screenLeft: scrollableLeft,
+                    width: column.Width,
+                    drawableLeft: Math.Max(scrollableLeft, frozenRight),
+                    drawableRight: Math.Min(layoutRight, viewportRight)));
                 scrollableLeft = layoutRight;
             }
         }

@@ -350,7 +350,7 @@ public partial class DrawingGrid : Grid, IPaintGridContainer
                 ReplotGridHeader();// also replot the header
 
             ReplotSpecificRows(rowIndexes);
-            DrawingPanelNotifyHostEvent?.Invoke(PaintGridEventType.MainPanelDataUpdateFinished, this, null);
+            DrawingPanelNotifyHostEvent?.Invoke(PaintGridEventType.ReplotDataComplete, this, null);
         }
     }
 
@@ -407,7 +407,7 @@ public partial class DrawingGrid : Grid, IPaintGridContainer
         // Marks the rows dirty without invalidating them, so the redraw waits for the next
         // invalidation.
         _gridRowsPanel.MarkAllDirty();
-        DrawingPanelNotifyHostEvent?.Invoke(PaintGridEventType.MainPanelDataUpdateFinished, this, null);
+        DrawingPanelNotifyHostEvent?.Invoke(PaintGridEventType.ReplotDataComplete, this, null);
     }
 
     public void ClearAndResetRowControls()

@@ -78,6 +78,12 @@ public class GridDataProvider : IPaintGridOuterDataProvider, IPaintGridDataGetta
     public HashSet<int> SelectedRowIndexes { get; set; } = new();
     public HashSet<int> ReferenceRowIndexes { get; } = new();
 
+    /// <summary>
+    /// Row height that the grid keeps whatever its height; null (or a non-positive value) lets the
+    /// rows share the height.
+    /// </summary>
+    public double? FixedRowHeight { get; set; }
+
     private double _rowHeight = 28;
     public double RowHeight
     {

@@ -417,7 +417,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     }
 
                     _owner.RaiseNotifyHostEvent(
-                        PaintGridEventType.ColumnOrderChanged,
+                        PaintGridEventType.ColumnDragged,
                         _owner,
                         new ColumnArgs(_selectedField, _selectedFieldIndex) { DragFinished = true });
 
@@ -431,7 +431,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     && System.Math.Abs(point.X - _lastMouseX) < 0.1)
                 {
                     _owner.RaiseNotifyHostEvent(
-                        PaintGridEventType.ColumnSortChanged,
+                        PaintGridEventType.ColumnSort,
                         _owner,
                         new ColumnSortArgs(_dataProvider.DefaultSortField, false, true, true));
                 }
@@ -441,7 +441,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 {
                     // 列排序
                     _owner.RaiseNotifyHostEvent(
-                        PaintGridEventType.ColumnSortChanged,
+                        PaintGridEventType.ColumnSort,
                         _owner,
                         new ColumnSortArgs(_selectedField, true, true, false));
                 }
@@ -596,7 +596,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 if (_dataProvider.HorizontalOffset > 0)
                 {
                     _owner.RaiseNotifyHostEvent(
-                        PaintGridEventType.ColumnOrderChanged,
+                        PaintGridEventType.ColumnDragged,
                         _owner,
                         new ColumnArgs(_selectedField, _selectedFieldIndex));
                 }

@@ -75,7 +75,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         public void HandlePointerExited(PointerEventArgs e)
         {
             var point = e.GetPosition(_owner);
-            _owner.RaiseNotifyHostEvent(PaintGridEventType.PointerOutsideAllArea, _owner, null);
+            _owner.RaiseNotifyHostEvent(PaintGridEventType.MouseLeave, _owner, null);
         }
 
         public void HandlePointerPressed(PointerPressedEventArgs e)
@@ -253,7 +253,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             // Checks only the displayed data bounds, not IsInteractiveDataRow.
             if (rowIndex >= 0 && rowIndex < _dataProvider.DisplayedDataOrder.Count)
             {
-                _owner.RaiseNotifyHostEvent(PaintGridEventType.DoubleClick, _owner, new QuotationPageSecurityArgs(_dataProvider.DisplayedDataOrder[rowIndex]));
+                _owner.RaiseNotifyHostEvent(PaintGridEventType.GoToQuotationPage, _owner, new QuotationPageSecurityArgs(_dataProvider.DisplayedDataOrder[rowIndex]));
             }
         }
 
@@ -407,7 +407,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             // on a splitter, not for a plain click on it.
             if (_isDragging && _dragOperation == MouseSelectedType.ColumnSplitter)
             {
-                _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnWidthChangedFinished, null, null);
+                _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnWidthChanged, null, null);
             }
 
             // A reorder is committed only after a real drag. A click on a row just clears the
@@ -437,7 +437,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                         _dataProvider.HeaderOrderedColumns.Insert(index, _selectedField);
                     }
 
-                    _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnOrderChanged, _owner, new ColumnArgs(_selectedField, _selectedFieldIndex) { DragFinished = true });
+                    _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnDragged, _owner, new ColumnArgs(_selectedField, _selectedFieldIndex) { DragFinished = true });
                     _selectedEndIndex = -1;
                     _selectedField = null;
                     _selectedType = MouseSelectedType.None;
@@ -448,13 +448,13 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                          Math.Abs(point.X - _lastMouseX) < 0.1)
                 {
                     _owner.RaiseNotifyHostEvent(
-                        PaintGridEventType.ColumnSortChanged,
+                        PaintGridEventType.ColumnSort,
                         _owner,
                         new ColumnSortArgs(_dataProvider.DefaultSortField, false, true, true));
                 }
                 else if (IsSortableHeaderField(_selectedField) && !_isDragging && Math.Abs(point.X - _lastMouseX) < 0.1)
                 {
-                    _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnSortChanged, _owner, new ColumnSortArgs(_selectedField, true, true, false));
+                    _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnSort, _owner, new ColumnSortArgs(_selectedField, true, true, false));
                 }
             }
 
@@ -596,7 +596,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 _isFirstColumnOrderChange = false;
                 if (_dataProvider.HorizontalOffset > 0)
                 {
-                    _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnOrderChanged, _owner, new ColumnArgs(_selectedField, _selectedFieldIndex));
+                    _owner.RaiseNotifyHostEvent(PaintGridEventType.ColumnDragged, _owner, new ColumnArgs(_selectedField, _selectedFieldIndex));
                 }
             }
 
@@ -1112,7 +1112,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
             if (!_dataProvider.SelectedSecurities.SequenceEqual(oldSecurities))
             {
-                _owner.RaiseNotifyHostEvent(PaintGridEventType.SecuritySelected, _owner, new SelectedSecuritiesArgs(_dataProvider.SelectedSecurities, rowIndex, SecuritySelectionSource.UserInteraction));
+                _owner.RaiseNotifyHostEvent(PaintGridEventType.SelectedSecuritiesChanged, _owner, new SelectedSecuritiesArgs(_dataProvider.SelectedSecurities, rowIndex, SecuritySelectionSource.UserInteraction));
             }
         }
 
@@ -1147,13 +1147,13 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             // 仅当选择的证券内容发生变化时才触发事件（避免不必要的更新）
             if (!_dataProvider.SelectedSecurities.SequenceEqual(oldSecurities))
             {
-                _owner.RaiseNotifyHostEvent(PaintGridEventType.SecuritySelected, _owner, new SelectedSecuritiesArgs(_dataProvider.SelectedSecurities, begin, selectionSource));
+                _owner.RaiseNotifyHostEvent(PaintGridEventType.SelectedSecuritiesChanged, _owner, new SelectedSecuritiesArgs(_dataProvider.SelectedSecurities, begin, selectionSource));
             }
         }
 
         private void SetCursor(Cursor cursor)
         {
-            _owner.RaiseNotifyHostEvent(PaintGridEventType.MouseCursorChanged, _owner, new GridCursorArgs(cursor));
+            _owner.RaiseNotifyHostEvent(PaintGridEventType.SetCursor, _owner, new GridCursorArgs(cursor));
         }
 
         private void SetCursorAndType(Cursor cursor, MouseSelectedType selectedType)
@@ -1190,7 +1190,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         private void NotifyMouseMoveInHeader(Point point, Model.Security? security, IPaintGridCellModel? securityNameCellModel)
         {
-            _owner.RaiseNotifyHostEvent(PaintGridEventType.MouseMoveInContentArea, _owner, new MouseMoveArgs(security, point, securityNameCellModel, null));
+            _owner.RaiseNotifyHostEvent(PaintGridEventType.MouseMove, _owner, new MouseMoveArgs(security, point, securityNameCellModel, null));
         }
 
         private void NotifyRowMouseMove(Point point, int rowIndex)

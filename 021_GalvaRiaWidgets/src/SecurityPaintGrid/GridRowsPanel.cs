@@ -362,7 +362,7 @@ public class GridRowsPanel : Control
       // 0, it shows 101.
       int seq = _dataProvider.OrderBegin + rowIndex + 1;
       GridVisualHelper.Instance.DrawNoneDataText(
-        dc, seq.ToString(), left, Themes.Brushes["Brush.TextSecondary"], fieldData.width, top);
+        dc, seq.ToString(), left, Themes.Brushes["Brush.TextSecondary"], fieldData.width, top, _dataProvider.RowHeight);
       return;
     }
 
@@ -374,7 +374,7 @@ public class GridRowsPanel : Control
     // InvalidateRect resets it.
     model.CurrentCellRect = new Rect(left, top, fieldData.width, _dataProvider.RowHeight);
     GridVisualHelper.Instance.DrawText(
-      dc, model, left, fieldData.alignment, fieldData.width, top);
+      dc, model, left, fieldData.alignment, fieldData.width, top, false, null, _dataProvider.RowHeight);
   }
 
   private void DrawPreviewIdentityRow(
@@ -404,7 +404,7 @@ public class GridRowsPanel : Control
       {
         int seq = _dataProvider.OrderBegin + rowIndex + 1;
         GridVisualHelper.Instance.DrawNoneDataText(
-          dc, seq.ToString(), left, Themes.Brushes["Brush.TextSecondary"], fieldData.width, top);
+          dc, seq.ToString(), left, Themes.Brushes["Brush.TextSecondary"], fieldData.width, top, _dataProvider.RowHeight);
         continue;
       }
 
@@ -417,11 +417,11 @@ public class GridRowsPanel : Control
       {
         DisplayText = text,
         ForegroundBrushKey = ResolvePreviewIdentityBrushKey(rowIndex, security, field),
-        CellFormat = CellValueFormat.Normal,
+        CellFormat = CellValueFormat.Text,
       };
 
       GridVisualHelper.Instance.DrawText(
-        dc, model, left, fieldData.alignment, fieldData.width, top);
+        dc, model, left, fieldData.alignment, fieldData.width, top, false, null, _dataProvider.RowHeight);
     }
   }
 

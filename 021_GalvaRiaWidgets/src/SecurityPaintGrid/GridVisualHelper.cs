@@ -23,6 +23,9 @@ internal sealed class GridVisualHelper
     /// <summary>数据行高（单位：DIP）</summary>
     internal const Int32 ROWHEIGHT = 28;
 
+    /// <summary>Current data row height, kept in step by GridDataProvider.RowHeight.</summary>
+    internal double ActualRowHeight { get; set; } = ROWHEIGHT;
+
     /// <summary>表头行高固定高度（单位：DIP）</summary>
     internal const Int32 HEADER_HEIGHT = 23;
 
@@ -645,7 +648,7 @@ internal sealed class GridVisualHelper
         if (!resources.Resources.TryGetResource(key, null, out var resource))
         {
             // The grid may be touched before the app bootstrap has loaded the icons.
-            GalvaRiaUiInstaller.EnsureIconsLoaded();
+            GalvaRiaUiInstaller.EnsureFigmaIconsLoaded();
             // Second attempt after the icons have been loaded.
             if (!resources.Resources.TryGetResource(key, null, out resource))
             {

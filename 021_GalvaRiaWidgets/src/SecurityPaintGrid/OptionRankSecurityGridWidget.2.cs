@@ -161,7 +161,7 @@ public class OptionRankSecurityGridWidget : SecurityPaintGridBaseWidget, IOption
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Toolbar,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = FigmaIconKeys.CommonFunnel24,
             IconSize = 16,
             Width = HeaderFilterButtonSize,

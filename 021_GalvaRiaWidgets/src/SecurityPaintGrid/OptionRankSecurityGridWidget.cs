@@ -140,7 +140,7 @@ public class OptionRankSecurityGridWidget : SecurityPaintGridBaseWidget, IOption
     {
         var button = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Toolbar,
+            Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = IconKeys.CommonFunnel,
             IconSize = 16,
             Width = HeaderFilterButtonSize,

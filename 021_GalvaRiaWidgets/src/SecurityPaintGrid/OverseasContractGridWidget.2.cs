@@ -78,7 +78,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             return new SecurityGridConfigModel
             {
-                CurrentPaintGridType = PaintGridType.Normal,
+                CurrentPaintGridType = PaintGridType.SecurityPaintGridBase,
                 ReqBlock = Blocks.local_securities,
                 BoardType = board_type.concat_list,
                 SortField = QuoteFields.security_name,

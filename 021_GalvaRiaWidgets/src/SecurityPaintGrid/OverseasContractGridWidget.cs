@@ -25,6 +25,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid;
 /// </summary>
 sealed internal class OverseasContractGridWidget : ContractRelationGridWidgetBase
 {
+    public OverseasContractGridWidget() : base(CreateConfig())
+    {
+        InitializeWidgetChrome();
+    }
+
     /// <summary>
     /// Starts hidden; it is shown in place of the grid when the instrument has no overseas
     /// contracts.
@@ -45,7 +50,7 @@ sealed internal class OverseasContractGridWidget : ContractRelationGridWidgetBas
     protected override void OnRelationEmptyStateChanged(
         ContractRelationEmptyStateReason reason,
         Security security)
-        => ApplyWidgetPresentation(reason == ContractRelationEmptyStateReason.Ready
+        => ApplyWidgetPresentation(reason == ContractRelationEmptyStateReason.None
             ? string.Empty
             : "当前品种无对应外盘合约");
 
@@ -88,7 +93,7 @@ sealed internal class OverseasContractGridWidget : ContractRelationGridWidgetBas
     /// </summary>
     private static SecurityGridConfigModel CreateConfig() => new()
     {
-        CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.TGrid,
+        CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.SecurityPaintGridBase,
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
         BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.外盘交易,
         SortField = QuoteFields.security_name,

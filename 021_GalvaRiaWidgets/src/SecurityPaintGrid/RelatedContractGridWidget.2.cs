@@ -74,7 +74,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             return new SecurityGridConfigModel
             {
-                CurrentPaintGridType = PaintGridType.Normal,
+                CurrentPaintGridType = PaintGridType.SecurityPaintGridBase,
                 ReqBlock = Blocks.local_securities,
                 BoardType = board_type.right_contract_list,
                 SortField = QuoteFields.full_code,

@@ -19,6 +19,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid;
 /// </summary>
 sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
 {
+    public RelatedContractGridWidget() : base(CreateConfig())
+    {
+        InitializeWidgetChrome();
+    }
+
     private readonly GalvaRiaEmptyStatePanel _emptyStateHost = new()
     {
         IsVisible = false
@@ -90,7 +95,7 @@ sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
     protected override void OnRelationEmptyStateChanged(
         ContractRelationEmptyStateReason reason,
         Security security)
-        => ApplyWidgetPresentation(reason == ContractRelationEmptyStateReason.Ready
+        => ApplyWidgetPresentation(reason == ContractRelationEmptyStateReason.None
             ? string.Empty
             : "当前品种无对应合约");
 
@@ -125,7 +130,7 @@ sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
     /// </summary>
     private static SecurityGridConfigModel CreateConfig() => new()
     {
-        CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.TGrid,
+        CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.SecurityPaintGridBase,
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
         BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.相关品种,
         SortField = GalvaRia.ServiceBase.MarketData.QuoteFields.full_code,

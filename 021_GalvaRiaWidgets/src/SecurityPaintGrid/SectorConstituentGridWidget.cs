@@ -29,6 +29,12 @@ namespace GalvaRia.Widgets.SecurityPaintGrid;
 /// </summary>
 sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBase, ISecurityGridHeaderHost
 {
+    public SectorConstituentGridWidget(bool compactPresentation = false) : base(CreateConfig())
+    {
+        _compactPresentation = compactPresentation;
+        InitializeWidgetChrome();
+    }
+
     private readonly FxBorder _leadingHeader = new()
     {
         VerticalAlignment = VerticalAlignment.Stretch
@@ -107,10 +113,10 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
         Security security)
     {
         // The count reflects LocalSecurities at the moment the state changes.
-        _countCaption.Text = reason == ContractRelationEmptyStateReason.Ready
+        _countCaption.Text = reason == ContractRelationEmptyStateReason.None
             ? $"共有{LocalSecurities.Count}只成分股"
             : "成分股";
-        ApplyWidgetPresentation(reason == ContractRelationEmptyStateReason.Ready
+        ApplyWidgetPresentation(reason == ContractRelationEmptyStateReason.None
             ? string.Empty
             : "当前板块暂无成分股");
     }
@@ -173,7 +179,7 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
 
     private static SecurityGridConfigModel CreateConfig() => new()
     {
-        CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.TGrid,
+        CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.SecurityPaintGridBase,
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
         BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.板块指数,
         SortField = GalvaRia.ServiceBase.MarketData.QuoteFields.rise_percentage,

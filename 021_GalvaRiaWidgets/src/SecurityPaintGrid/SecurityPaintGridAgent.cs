@@ -16,11 +16,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             switch (paintGridType)
             {
-                case PaintGridType.Normal:
+                case PaintGridType.SecurityPaintGridBase:
                     return new SecurityPaintGridBaseWidget();
-                case PaintGridType.OptionSetHoldVolTOT:
+                case PaintGridType.SecurityPaintGridOptionRank:
                     return new OptionRankSecurityGridWidget();
-                case PaintGridType.OptionTendency:
+                case PaintGridType.SecurityPaintGridOptionWatch:
                     return new OptionWatchSecurityGridWidget();
                 default:
                     return null;

@@ -326,7 +326,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             // Only stock watch lists matter. Disposal is checked again inside the posted callback
             // because it may happen before the callback runs.
-            if (watchListType != WatchListType.Stock || _isDisposing) return;
+            if (watchListType != WatchListType.StockWatchList || _isDisposing) return;
             Dispatcher.UIThread.Post(() =>
             {
                 if (_isDisposing) return;
@@ -552,7 +552,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         public void SetScrollGridProperty(bool isChecked)
         {
-            RaiseNotifyCustomizedEvent(PaintGridEventType.ScrollGridSetting, new GridMouseWheelArgs(null, isChecked));
+            RaiseNotifyCustomizedEvent(PaintGridEventType.StartGridScroll, new GridMouseWheelArgs(null, isChecked));
         }
 
         public void RegisterFunction(IPaintGridFunction value)

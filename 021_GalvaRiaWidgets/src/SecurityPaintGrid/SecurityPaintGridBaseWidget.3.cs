@@ -40,7 +40,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
     /// </summary>
     protected void OnNotifyHostEvent(PaintGridEventType type, object sender, DataGridBaseEventArgs e)
 	{
-		if (type.Equals(PaintGridEventType.IsNeedSetCursor))
+		if (type.Equals(PaintGridEventType.SetCursor))
 		{
 			var cursorEventArgs = e as GridCursorArgs;
 			if (cursorEventArgs != null && this.Cursor != cursorEventArgs.Cursor)
@@ -49,7 +49,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 			}
 			return;
 		}
-		else if (type.Equals(PaintGridEventType.ColumnDragChanged))
+		else if (type.Equals(PaintGridEventType.ColumnDragged))
 		{
 			var cea = e as ColumnArgs;
 			if (cea != null)
@@ -83,7 +83,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 			}
 			return;
 		}
-		else if (type.Equals(PaintGridEventType.ColumnDisplayVisibleChanged))
+		else if (type.Equals(PaintGridEventType.SaveColumnSetting))
 		{
 			SaveScheme();
 			return;
@@ -149,7 +149,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
                 APMException.AddQuoteExceptionAndLocal(except, "Security paint grid security selection changed error:" + except.ToString());
             }
         }
-		else if (type.Equals(PaintGridEventType.RequestSecurities))
+		else if (type.Equals(PaintGridEventType.RequestGridDataSecurities))
 		{
 			RaiseComponentRequestSecurities();
 		}
@@ -166,7 +166,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 				DispatchGoToQuotationPage(cea.SelectedSecurity);
 			}
 		}
-        else if (type.Equals(PaintGridEventType.ColumnSortExchanged))
+        else if (type.Equals(PaintGridEventType.ColumnSort))
 		{
 			var cea = e as ColumnSortArgs;
 			if (cea == null)
@@ -228,11 +228,11 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 				_dataGridPanel_PointerWheelChanged(null, ae.CastArgs);
 			}
 		}
-		else if (type.Equals(PaintGridEventType.ReplotDataGrid))
+		else if (type.Equals(PaintGridEventType.ReplotAllGrid))
 		{
 			ReplotDataGrid();
 		}
-		else if (type.Equals(PaintGridEventType.ColumnBackgroundChanged))
+		else if (type.Equals(PaintGridEventType.ReplotCellNameExtraData))
 		{
 			UpdateCellName(e);
 		}
@@ -442,7 +442,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
         try
         {
             if (!_isDisposing && IsVisible)
-                RaiseNotifyCustomizedEvent(PaintGridEventType.RequestSecurities,
+                RaiseNotifyCustomizedEvent(PaintGridEventType.RequestGridDataSecurities,
                     new RequestSecuritiesArgs { IsScrollRequest = source == SecuritiesRequestSource.ScrollBarChanged });
         }
         catch (Exception e)

@@ -639,8 +639,8 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             // Scroll-driven requests use the Steady phase; every other request uses Normal.
             ScrollSnapshotPhase phase = isScrollRequest
-                ? ScrollSnapshotPhase.Steady
-                : ScrollSnapshotPhase.Normal;
+                ? ScrollSnapshotPhase.Settled
+                : ScrollSnapshotPhase.None;
 
             return RequestDisplayedDataCoreAsync(
                 securitesForRequest,

@@ -137,7 +137,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     {
                         foreach (var security in securitiesSnapshot)
                             if (localSnapshotData.TryGetValue(security, out var localSnapshotFields))
-                                UpdateSecurityFieldValue(security, localSnapshotFields);
+                                UpdateSecurityFieldValue(security, localSnapshotFields, false);
                     }
                     if (isColumnSettle)
                     {
@@ -247,7 +247,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                         await RequestOptionArgumentDataAsync(requestSecurities, validQuoteFields, IsCurrentDisplayedDataRequest);
                         if (!IsCurrentDisplayedDataRequest()) return;
 
-                        RaiseNotifyCustomizedEvent(PaintGridEventType.AllRequested_GridRequestCompleted);
+                        RaiseNotifyCustomizedEvent(PaintGridEventType.RequestDataCachedComplete, null);
                     }
                     DelayTimeSpan = 0;
                     if (rebuildSubscription) DoSubscribe();

@@ -93,7 +93,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     if (UpdateSecurityFieldValue(
                             sec,
                             filteredData,
-                            preserveExistingFields: true,
+                            isPush: true,
                             contextFields: changeSet?.ContextFields) &&
                         _dataProvider.TryGetDisplayedRowIndex(displayedSec, out int rowIndex))
                     {
@@ -386,36 +386,36 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             switch (hotkeyEnum)
             {
-                case HotkeyEnum.VerUpHot:
+                case HotkeyEnum.MoveUp:
                     {
                         HandleKeyDownUpEvent(e, true);
                         e.Handled = true;
                         break;
                     }
-                case HotkeyEnum.VerDownHot:
+                case HotkeyEnum.MoveDown:
                     {
                         HandleKeyDownUpEvent(e, false);
                         e.Handled = true;
                         break;
         
                     }
-                case HotkeyEnum.HeaderToggle:
+                case HotkeyEnum.BelongBlock:
                     {
                         BelongBlockHotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.StockCodeStatement:
+                case HotkeyEnum.SecurityNote:
                     {
                         SecurityNoteHotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.HorRight:
+                case HotkeyEnum.MoveRight:
                     {
                         HandleKeyLeftRightEvent(true);
                         e.Handled = true;
                         break;
                     }
-                case HotkeyEnum.HorLeft:
+                case HotkeyEnum.MoveLeft:
                     {
                         HandleKeyLeftRightEvent(false);
                         e.Handled = true;
@@ -433,32 +433,32 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                         e.Handled = true;
                         break;
                     }
-                case HotkeyEnum.AddToWatchList:
+                case HotkeyEnum.InsertFavouritePage:
                     {
                         InsertFavouritePageHotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.AddToOwnStockList:
+                case HotkeyEnum.DeleteFavouritePage:
                     {
                         DeleteFavouritePageHotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.MultiStock4:
+                case HotkeyEnum.GroupMultipleOf4:
                     {
                         GroupMultipleOf4HotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.MultiStock9:
+                case HotkeyEnum.GroupMultipleOf9:
                     {
                         GroupMultipleOf9HotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.MultiStock16:
+                case HotkeyEnum.GroupMultipleOf16:
                     {
                         GroupMultipleOf16HotKey(obj,e);
                         break;
                     }
-                case HotkeyEnum.MultiStock25:
+                case HotkeyEnum.GroupMultipleOf25:
                     {
                         GroupMultipleOf25HotKey(obj,e);
                         break;
@@ -610,31 +610,31 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         private void GroupMultipleOf4HotKey(object o, KeyEventArgs e)
         {
-            RaiseNotifyCustomizedEvent(PaintGridEventType.SingleToMultiStockPage, new MultiStockPageArgs(4));
+            RaiseNotifyCustomizedEvent(PaintGridEventType.GotoMultiStockPage, new MultiStockPageArgs(4));
             e.Handled = true;
         }
 
         private void GroupMultipleOf9HotKey(object o, KeyEventArgs e)
         {
-            RaiseNotifyCustomizedEvent(PaintGridEventType.SingleToMultiStockPage, new MultiStockPageArgs(9));
+            RaiseNotifyCustomizedEvent(PaintGridEventType.GotoMultiStockPage, new MultiStockPageArgs(9));
             e.Handled = true;
         }
 
         private void GroupMultipleOf16HotKey(object o, KeyEventArgs e)
         {
-            RaiseNotifyCustomizedEvent(PaintGridEventType.SingleToMultiStockPage, new MultiStockPageArgs(16));
+            RaiseNotifyCustomizedEvent(PaintGridEventType.GotoMultiStockPage, new MultiStockPageArgs(16));
             e.Handled = true;
         }
 
         private void GroupMultipleOf25HotKey(object o, KeyEventArgs e)
         {
-            RaiseNotifyCustomizedEvent(PaintGridEventType.SingleToMultiStockPage, new MultiStockPageArgs(25));
+            RaiseNotifyCustomizedEvent(PaintGridEventType.GotoMultiStockPage, new MultiStockPageArgs(25));
             e.Handled = true;
         }
 
         private void BelongBlockHotKey(object o, KeyEventArgs e)
         {
-            RaiseNotifyCustomizedEvent(PaintGridEventType.BelongBlockClick, null);
+            RaiseNotifyCustomizedEvent(PaintGridEventType.SetBelongBlock, null);
             e.Handled = true;
         }
         private void SecurityNoteHotKey(object o, KeyEventArgs e)
@@ -689,7 +689,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
 
             RaiseNotifyCustomizedEvent(
-                PaintGridEventType.Security_QuotationPage_Request,
+                PaintGridEventType.GoToQuotationPage,
                 new QuotationPageSecurityArgs(security));
         }
 

@@ -335,7 +335,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         protected bool CacheRealtimeReplyData(
             Dictionary<Security, Dictionary<QuoteField, object>> replyData,
-            bool isPush,
+            bool isPush = false,
             long? requestVersion = null)
         {
             bool updated = false;

@@ -432,7 +432,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 lock (_uiLock)
                 {
                     _dataGridPanel.ReplotGridLines(IsDrawGridHeaderLines, IsDrawGridDataLines);
-                    _dataGridPanel.ReplotDataVisual();
+                    _dataGridPanel.ReplotDataVisual(null);
                 }
             }
             catch (Exception ex)
@@ -451,7 +451,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 lock (_uiLock)
                 {
-                    _dataGridPanel.ReplotDataVisual(plotGridLine: false);
+                    _dataGridPanel.ReplotDataVisual(null, refreshHeader: false);
                 }
             }
             catch (Exception ex)
@@ -691,7 +691,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         {
             // The GaiW watch list type counts even when the board type is not a watch list. This
             // holds while the tab is selected, even with no rows.
-            if (CurrentSecurityGridConfig?.CurrentWatchListType == WatchListType.GaiW)
+            if (CurrentSecurityGridConfig?.CurrentWatchListType == WatchListType.StockWatchList)
             {
                 return true;
             }
@@ -740,7 +740,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             _backgroundTimerEvent = null;
 
             _dataProvider.SelectedSecurities.Clear();
-            _dataGridPanel.SetSelectedRowIndex(-1, source: SecuritySelectionSource.PageInternalSelection);
+            _dataGridPanel.SetSelectedRowIndex(-1, true, SecuritySelectionSource.PageInternalSelection);
             RecycleAllVisuals();
         }
 
@@ -956,7 +956,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
 
             ApplyHorizontalOffsetForRendering(clampedValue);
-            RaiseScrollRequestThrottled(SecuritiesRequestSource.ScrollBarChanged, isHorizontalScroll: true);
+            RaiseScrollRequestThrottled(SecuritiesRequestSource.ScrollBarChanged, horizontalOnly: true);
         }
 
         private void VerticalScrollBar_PreviewMouseDown()

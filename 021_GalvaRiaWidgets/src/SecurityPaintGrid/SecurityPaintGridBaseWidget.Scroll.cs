@@ -325,7 +325,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             _horizontalScrollBar.ValueChanged += HorizontalScrollBar_ValueChanged;
         }
 
-        private void SetScrollBarViewPortSize(int size, bool isHorizontal)
+        private void SetScrollBarViewPortSize(int size, bool isHorizontal = false)
         {
             // A size of zero or less, as from an unmeasured viewport, leaves the previous values
             // in place.
@@ -348,7 +348,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
         }
 
-        public void SetScrollbarMaxValue(int max, bool isHorizontalBar)
+        public void SetScrollbarMaxValue(int max, bool isHorizontalBar = false)
         {
             // 컨트롤이 로드되지 않았으면 처리하지 않음
             if (Bounds.Width <= 0 || Bounds.Height <= 0)
@@ -480,7 +480,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             SetScrollbarValue(index, false);
         }
 
-        public void SetScrollbarValue(int value, bool isHorizontalBar)
+        public void SetScrollbarValue(int value, bool isHorizontalBar = false)
         {
             if (isHorizontalBar)
             {
@@ -692,7 +692,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 if (index >= 0)
                 {
                     TraceOptionTSelection($"SetSelectedSecurity security={security} index={index} displayed={DisplayedSecurities?.Count ?? 0}");
-                    SetSelectedRowIndexWithSource(index, redrawRequire: true, selectionSource);
+                    SetSelectedRowIndexWithSource(index, needReplot: true, selectionSource);
                     _selectedIndex = index;
                     return;
                 }
@@ -728,7 +728,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 // The service is read into a local before the await.
                 var watchListService = _watchListService;
-                WatchListType watchListType = CurrentSecurityGridConfig?.CurrentWatchListType ?? WatchListType.Default;
+                WatchListType watchListType = CurrentSecurityGridConfig?.CurrentWatchListType ?? WatchListType.None;
                 // The same rule as UpdateRowReorderCapability is checked again here, since the
                 // list type or sort may have changed before the drop.
                 if (watchListService == null || !CanReorderCurrentWatchList(watchListType) || !_dataProvider.SortField.Equals(QuoteFields.zero) || Security.IsNullOrBad(security))
@@ -759,7 +759,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         private void UpdateRowReorderCapability()
         {
-            WatchListType watchListType = CurrentSecurityGridConfig?.CurrentWatchListType ?? WatchListType.Default;
+            WatchListType watchListType = CurrentSecurityGridConfig?.CurrentWatchListType ?? WatchListType.None;
             _dataProvider.RowReorderEnabled = CanReorderCurrentWatchList(watchListType)
                 && _dataProvider.SortField.Equals(QuoteFields.zero);
         }
@@ -767,7 +767,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         private bool CanReorderCurrentWatchList(WatchListType watchListType)
         {
             return _watchListService != null
-                && watchListType == WatchListType.Custom
+                && watchListType == WatchListType.StockWatchList
                 && _watchListService.CanMutate(watchListType);
         }
         private void PreserveSelectionForLocalApply(List<Security> securities)

@@ -174,7 +174,7 @@ public partial class SecurityPaintGridBaseWidget : Widget, ISecurityGrid, ISecur
         if (fieldDef.FieldID == QuoteFields.zero.FieldID && !ascending) return false;
 
         var order = ascending ? SortOrder.Ascending : SortOrder.Descending;
-        OnNotifyHostEvent(PaintGridEventType.ColumnSortChanged, this,
+        OnNotifyHostEvent(PaintGridEventType.ColumnSort, this,
             new ColumnSortArgs(fieldDef, false, true, fieldDef.FieldID == QuoteFields.zero.FieldID)
         {
             RequestedOrder = order
@@ -208,7 +208,7 @@ public partial class SecurityPaintGridBaseWidget : Widget, ISecurityGrid, ISecur
         return matches.Length == 1 ? matches[0].Key : null;
     }
 
-    public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.SelectionProvider;
+    public override SecuritySelectionRole SecuritySelectionRole => SecuritySelectionRole.Sender;
 
     public override void Widget_SizeChanged(object? sender, SizeChangedEventArgs e)
     {

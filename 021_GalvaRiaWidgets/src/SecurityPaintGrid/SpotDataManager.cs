@@ -58,7 +58,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 if (_cachedBasisData.Count != 0)
                     return;
 
-                var json = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.BasisApiUrl));
+                var json = await HttpHelper.GetStringAsync(HttpEndpoints.Resolve(UrlType.GetMainContractSpotPrice));
 
                 if (json == null)
                     return;

@@ -21,7 +21,7 @@ namespace GalvaRia.Widgets.StockAnalysis
 			{
 				Content = "重试",
 				Variant = GalvaRiaButtonVariant.Ghost,
-				Size = GalvaRiaControlSize.Compact,
+				Size = GalvaRiaControlSize.Small,
 			};
 			_analysisRetry.Click += (_, _) => RefreshFromUser();
 
@@ -105,7 +105,7 @@ namespace GalvaRia.Widgets.StockAnalysis
 		{
 			var button = new FxButton
 			{
-				Variant = GalvaRiaButtonVariant.Text,
+				Variant = GalvaRiaButtonVariant.TextPrimary,
 				IconKey = key,
 				IconSize = 12,
 				MinWidth = 16,

@@ -250,7 +250,7 @@ internal sealed partial class StockCapitalFlowChart : Control
 			&& fontValue is FontFamily fontFamily)
 		{
 			_ringTypeface = new Typeface(fontFamily,
-				fontWeight: (FontWeight)(int)Fonts[FontWeightKeys.Medium]);
+				weight: (FontWeight)(int)Fonts[FontWeightKeys.Medium]);
 		}
 	}
 	IBrush RingGuideBrush(int index)

@@ -163,7 +163,7 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
             header.Children.Add(heading);
             var selector = new FxComboBox
             {
-                Variant = FxComboBoxVariant.Toolbar,
+                Variant = FxComboBoxVariant.TextMedium,
                 Size = GalvaRiaControlSize.Small,
                 ItemsSource = fields,
                 SelectedIndex = 0,
@@ -171,7 +171,7 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
             };
             var period = new FxComboBox
             {
-                Variant = FxComboBoxVariant.Toolbar,
+                Variant = FxComboBoxVariant.TextMedium,
                 Size = GalvaRiaControlSize.Small,
                 ItemsSource = new[] { "最新", "年报", "中报", "一季报", "三季报" },
                 SelectedIndex = 0,
@@ -281,7 +281,7 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
         private static void ConfigureSelector(FxComboBox selector)
         {
             selector.SetDropDownBackgroundKey("Brush.Menu.Background");
-            selector.ItemVariant = FxItemVariant.Strong;
+            selector.ItemVariant = FxItemVariant.Default;
             selector.ItemConfig = new FxItemConfig
             {
                 HoverBackgroundKey = "Brush.SurfaceHover",
@@ -522,7 +522,7 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
         _financialChartBody = new();
         AddFinancialChart("利润表",
         [
-            new("营业总收入", QuoteFields.business_total),
+            new("营业总收入", QuoteFields.ZYYWSR),
             new("主营业务利润", QuoteFields.ZYYWLR),
             new("净利润", QuoteFields.JLR)
         ]);
@@ -774,7 +774,7 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
             var tag = new FxTag
             {
                 Content = item.Module,
-                Variant = FxTagVariant.Filled,
+                Variant = FxTagVariant.Label14,
                 HorizontalContentAlignment = HorizontalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,

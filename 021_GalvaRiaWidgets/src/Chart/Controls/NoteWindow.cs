@@ -120,7 +120,7 @@ public sealed class NoteWindow : GalvaRiaWindow
         _contentInput.GotFocus += (_, _) => UpdateEditorState();
         _contentInput.LostFocus += (_, _) => UpdateEditorState();
 
-        SetWindowContent(BuildWindowBody(cancelButton));
+        WindowContent = BuildWindowBody(cancelButton);
         UpdateEditorState();
         // Notes are loaded after the window is loaded, not in the constructor. The task is
         // discarded, and the Safe wrapper logs failures.
@@ -340,7 +340,7 @@ public sealed class NoteWindow : GalvaRiaWindow
             AcceptsReturn = acceptsReturn,
             TextWrapping = acceptsReturn ? TextWrapping.Wrap : TextWrapping.NoWrap,
             VerticalContentAlignment = acceptsReturn ? VerticalAlignment.Top : VerticalAlignment.Center,
-            Variant = FxTextBoxVariant.Filled
+            Variant = FxTextBoxVariant.Default
         };
         editor.SetBackgroundKey("Brush.SurfaceQuaternary");
         editor.SetBorderBrushKey("Brush.Border04");
@@ -376,7 +376,7 @@ public sealed class NoteWindow : GalvaRiaWindow
             Height = ActionButtonHeight,
             MinWidth = ActionButtonWidth,
             MinHeight = ActionButtonHeight,
-            Variant = isPrimary ? GalvaRiaButtonVariant.Brand : GalvaRiaButtonVariant.No,
+            Variant = isPrimary ? GalvaRiaButtonVariant.Primary : GalvaRiaButtonVariant.Secondary,
             FontWeight = FontWeight.Medium,
             BorderThickness = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center
@@ -445,7 +445,7 @@ public sealed class NoteWindow : GalvaRiaWindow
         _tagInput.IsEnabled = !_isSaving;
         _contentInput.IsEnabled = !_isSaving;
         _confirmButton.IsEnabled = canConfirm;
-        _confirmButton.Variant = canConfirm ? GalvaRiaButtonVariant.Brand : GalvaRiaButtonVariant.No;
+        _confirmButton.Variant = canConfirm ? GalvaRiaButtonVariant.Primary : GalvaRiaButtonVariant.Secondary;
         _confirmButton.SetBackgroundKey(canConfirm
             ? "Brush.SurfaceButtonBrand"
             : "Brush.SurfaceButtonBase");
@@ -619,7 +619,7 @@ public sealed class NoteWindow : GalvaRiaWindow
 
         var deleteButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Outline,
+            Variant = GalvaRiaButtonVariant.Secondary,
             IconKey = FigmaIconKeys.CommonDelete24,
             IconSize = DeleteIconSize,
             Width = DeleteButtonSize,

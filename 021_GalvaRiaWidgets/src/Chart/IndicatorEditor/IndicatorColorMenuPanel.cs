@@ -294,7 +294,7 @@ internal sealed class IndicatorColorMenuPanel : FxBorder
         {
             Content = "插入颜色",
             Variant = GalvaRiaButtonVariant.Primary,
-            Size = GalvaRiaControlSize.Sm,
+            Size = GalvaRiaControlSize.Small,
             Height = 32,
             HorizontalAlignment = HorizontalAlignment.Stretch
         };

@@ -22,7 +22,7 @@ internal sealed class IndicatorDraftRecoveryDialog : GalvaRiaModalDialogWindow
     /// 创建草稿恢复确认弹窗
     /// </summary>
     public IndicatorDraftRecoveryDialog()
-        : base("恢复草稿")
+        : base("恢复草稿", new Panel())
     {
         // NaN clears any fixed height so SizeToContent can grow the dialog to fit the wrapped
         // message.
@@ -47,12 +47,12 @@ internal sealed class IndicatorDraftRecoveryDialog : GalvaRiaModalDialogWindow
                     new GalvaRiaModalDialogActionConfig(
                         "立即恢复",
                         GalvaRiaButtonVariant.Primary,
-                        GalvaRiaModalDialogActionBehavior.DismissSynchronously,
+                        GalvaRiaModalDialogActionBehavior.Custom,
                         _ => CompleteAsync(true)),
                     new GalvaRiaModalDialogActionConfig(
                         "取消",
                         GalvaRiaButtonVariant.Secondary,
-                        GalvaRiaModalDialogActionBehavior.DismissSynchronously,
+                        GalvaRiaModalDialogActionBehavior.Custom,
                         _ => CompleteAsync(false)),
                 }));
     }

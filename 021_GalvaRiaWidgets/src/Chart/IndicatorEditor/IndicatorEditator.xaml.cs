@@ -27,7 +27,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
 
         var tabs = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.Accent,
+            Variant = FxOverflowTabBarVariant.Navigation,
             ItemsSource = new[] { "指标属性", "预警信息" },
             SelectedItem = "指标属性",
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -193,7 +193,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         var descriptionDetailButton = new FxButton
         {
             Content = "更多 >",
-            Variant = GalvaRiaButtonVariant.Text,
+            Variant = GalvaRiaButtonVariant.TextPrimary,
             Size = GalvaRiaControlSize.Small,
             HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
@@ -460,7 +460,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                 : "Brush.TextPrimary");
         editor.SetBorderBrushKey("Brush.Border04");
         editor.SetBorderThicknessMetric(ComponentMetricKeys.BorderXs);
-        editor.Variant = FxTextBoxVariant.Normal;
+        editor.Variant = FxTextBoxVariant.Default;
         if (multiline)
         {
             editor.CornerRadius = new CornerRadius(8);

@@ -486,7 +486,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         GalvaRiaGlobalPromptService.ShowSuccess(
             promptText,
             anchorWindow: PromptAnchorWindow,
-            duration: TimeSpan.FromSeconds(3));
+            autoCloseAfter: TimeSpan.FromSeconds(3));
     }
     private void UpdateEditorDirtyState()
     {
@@ -527,7 +527,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                     "无法回测",
                     "源码中无交易函数。",
                     anchorWindow: PromptAnchorWindow,
-                    duration: TimeSpan.FromSeconds(3));
+                    autoCloseAfter: TimeSpan.FromSeconds(3));
                 return;
             }
 
@@ -845,8 +845,8 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
     internal static IndicatorEditorSaveExecutionPlan GetSaveExecutionPlan(bool isCloudSync)
     {
         return new IndicatorEditorSaveExecutionPlan(
-            NotifyCatalogAfterLocalPersist: !isCloudSync,
-            UseDeferredNotification: true);
+            SaveBeforePreview: !isCloudSync,
+            SaveAfterPreview: true);
     }
 
     private void DisposeIndicatorPreview()

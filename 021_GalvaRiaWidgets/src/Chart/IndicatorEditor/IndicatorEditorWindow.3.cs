@@ -29,8 +29,8 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
         {
             var acceptButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.Accept,
-                Size = GalvaRiaControlSize.Tiny,
+                Variant = GalvaRiaButtonVariant.Primary,
+                Size = GalvaRiaControlSize.Small,
                 IconKey = FigmaIconKeys.CommonClose24,
                 IconFillColorKey = DocumentTabActionIconBrushKey,
                 IsIconHighlightEnabled = true,
@@ -714,11 +714,10 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
         {
             if (catalogItem != null)
             {
-                // For custom and cloud-custom catalog entries, the model's read-only flag wins and
+                // For custom catalog entries, the model's read-only flag wins and
                 // the catalog lock is used only when there is no model. Every other source is
                 // never user-locked.
                 return catalogItem.Source is GalvaRia.Model.Indicator.IndicatorCatalogSource.Custom
-                       or GalvaRia.Model.Indicator.IndicatorCatalogSource.CloudCustom
                     ? model?.IsReadonly ?? catalogItem.IsLocked
                     : false;
             }
@@ -754,9 +753,9 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
             // dispatching so ignored events cost no UI work.
             if (string.IsNullOrWhiteSpace(change.IndicatorId)
                 || change.ChangeKind is not (
-                    GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.Updated or
-                    GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.Published or
-                    GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.Synced))
+                    GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.CustomUpdated or
+                    GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.SquareUpdated or
+                    GalvaRia.Model.Events.Chart.IndicatorCloudSyncChangeKind.SquareInstalled))
             {
                 return;
             }

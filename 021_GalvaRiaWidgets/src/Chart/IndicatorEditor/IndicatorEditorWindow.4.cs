@@ -121,7 +121,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         var action = new FxButton
         {
             Content = title,
-            Variant = GalvaRiaButtonVariant.Tertiary,
+            Variant = GalvaRiaButtonVariant.TextSecondary,
             LeadingIconKey = actionIconKey,
             IconFillColorKey = DocumentTabActionIconBrushKey,
             IconSize = 16,

@@ -38,9 +38,9 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
                 ItemsSource = options,
                 SelectedItem = value,
                 IsEnabled = canEdit,
-                Variant = FxComboBoxVariant.Chromeless,
-                ItemVariant = FxItemVariant.Indent,
-                Size = GalvaRiaControlSize.Default,
+                Variant = FxComboBoxVariant.TextMedium,
+                ItemVariant = FxItemVariant.Default,
+                Size = GalvaRiaControlSize.Medium,
                 Width = double.NaN,
                 Height = 30,
                 MinHeight = 30,
@@ -289,7 +289,7 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
                 var noticeButton = new FxButton
                 {
                     Content = entryContent,
-                    Variant = GalvaRiaButtonVariant.Text,
+                    Variant = GalvaRiaButtonVariant.TextPrimary,
                     Template = new FuncControlTemplate<Button>(BuildWarningEntryTemplate),
                     HorizontalAlignment = HorizontalAlignment.Stretch,
                     HorizontalContentAlignment = HorizontalAlignment.Stretch,

@@ -336,7 +336,7 @@ partial class IndicatorEditorWindow
     {
         FxTag tag = new()
         {
-            Variant = FxTagVariant.Subtle,
+            Variant = FxTagVariant.Label14,
             Content = string.IsNullOrWhiteSpace(category) ? "其他函数" : category,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Right,

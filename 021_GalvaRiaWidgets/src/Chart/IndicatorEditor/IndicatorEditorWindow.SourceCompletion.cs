@@ -241,7 +241,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         (string replacement, int caretOffset) = IndicatorSourceCompletion.BuildInsertion(definition, commitText);
 
         ApplySourceEditorReplacement(token.Start, token.Length, replacement, caretOffset);
-        if (definition.BracketFunction != BracketFunctionType.Unknown)
+        if (definition.BracketFunction != 0)
         {
             ScheduleSourceParameterHint(definition);
         }
@@ -272,7 +272,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         }
 
         ApplySourceEditorReplacement(start, length, "()", 1);
-        if (definition is not null && definition.BracketFunction != BracketFunctionType.Unknown)
+        if (definition is not null && definition.BracketFunction != 0)
         {
             ScheduleSourceParameterHint(definition);
         }

@@ -48,7 +48,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         Action<string, bool> publishAction = null,
         Func<IndicatorBacktestOpenRequest, Task> backtestAction = null,
         Action<Window, string, string> indicatorDetailAction = null)
-        : base("指标编辑器", null, WindowWidth, WindowHeight, true, GalvaRiaWindowCloseMode.Close, true, true, null)
+        : base("指标编辑器", null, WindowWidth, WindowHeight, true, GalvaRiaWindowCloseMode.Dispose, true, true, null)
     {
         _catalogService = catalogService;
         _publishAction = publishAction;
@@ -1044,7 +1044,7 @@ internal sealed partial class IndicatorEditorWindow
             && CanEditIndicatorModel(model, model.IndicatorId, FindCatalogItem(model.IndicatorId)))
         {
             // 交易模型统一归为主图叠加，让本地文档、保存对象和图表执行入口一致。
-            model.AttachedType = IndicatorAttachedType.MainOverlay;
+            model.AttachedType = IndicatorModel.MainOverlayAttachedType;
             model.IsMain = true;
             // A position period of 1 goes together with the main overlay type that trade models
             // are forced into.

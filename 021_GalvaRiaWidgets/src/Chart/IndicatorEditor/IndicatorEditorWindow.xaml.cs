@@ -86,8 +86,8 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         GalvaRiaGlobalPromptService.ShowWarning(
             "内容校验",
             $"您输入的{string.Join("、", containsSensitiveWords)}包含敏感词汇，请调整后再试。",
-            anchor: PromptAnchorWindow,
-            autoDismissAfter: TimeSpan.FromSeconds(3));
+            anchorWindow: PromptAnchorWindow,
+            autoCloseAfter: TimeSpan.FromSeconds(3));
         return false;
     }
 
@@ -322,7 +322,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                     this,
                     "保存失败",
                     "云指标保存失败，本地版本落后云端版本，是否强制重新上传？",
-                    tone: GalvaRiaOverlayTone.Danger).ConfigureAwait(true);
+                    tone: GalvaRiaOverlayTone.Error).ConfigureAwait(true);
                 if (confirmResult == GalvaRiaDialogResult.Confirmed)
                 {
                     // The retry omits saveAsDraft, so it defaults to false. The document target is
@@ -345,8 +345,8 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                 GalvaRiaGlobalPromptService.ShowWarning(
                     "保存失败",
                     message,
-                    anchor: PromptAnchorWindow,
-                    autoDismissAfter: TimeSpan.FromSeconds(3));
+                    anchorWindow: PromptAnchorWindow,
+                    autoCloseAfter: TimeSpan.FromSeconds(3));
             }
             if (result.Succeeded)
             {
@@ -700,7 +700,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         // factories handle both kinds.
         _documentTabBar = new FxOverflowTabBar
         {
-            Variant = FxOverflowTabBarVariant.Pill,
+            Variant = FxOverflowTabBarVariant.Segmented,
             ItemsSource = new[] { "指标管理" },
             SelectedItem = "指标管理",
             DisplayMemberPath = nameof(IndicatorDocumentTab.Title),
@@ -709,7 +709,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             OverflowItemActionFactory = CreateDocumentOverflowAction,
             OverflowItemConfigProvider = _ => new FxItemConfig
             {
-                CheckPlacement = FxItemCheckPlacement.Hidden,
+                CheckPlacement = FxItemCheckPlacement.None,
                 SelectedBackgroundKey = DocumentTabActiveBackgroundBrushKey,
                 SelectedHoverBackgroundKey = DocumentTabActiveBackgroundBrushKey
             },
@@ -733,7 +733,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
 
         _addDocumentButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.Muted,
+            Variant = GalvaRiaButtonVariant.TextSecondary,
             IconKey = FigmaIconKeys.CommonAdd24,
             IconFillColorKey = DocumentTabActionIconBrushKey,
             IconSize = 12,

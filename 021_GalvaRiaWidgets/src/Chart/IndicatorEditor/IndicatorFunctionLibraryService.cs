@@ -57,7 +57,7 @@ internal static class IndicatorFunctionLibraryService
         try
         {
             string response = await HttpHelper.GetStringAsync(
-                HttpEndpoints.Resolve(UrlType.IndicatorFunctionLib),
+                HttpEndpoints.Resolve(UrlType.IndicatorFunctionUrl),
                 timeout: RequestTimeoutMs).ConfigureAwait(false);
             JsonObject? root = JsonHelper.ParseObject(response);
             // Any status field other than 0, or none at all (which reads as -1), drops to the

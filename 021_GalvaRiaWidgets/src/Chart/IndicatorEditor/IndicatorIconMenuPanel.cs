@@ -38,8 +38,8 @@ internal sealed class IndicatorIconMenuPanel : FxBorder
         _insertButton = new FxButton
         {
             Content = "插入图标",
-            Variant = GalvaRiaButtonVariant.Solid,
-            Size = GalvaRiaControlSize.Default,
+            Variant = GalvaRiaButtonVariant.Primary,
+            Size = GalvaRiaControlSize.Medium,
             Height = 32,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             IsEnabled = false,

@@ -92,7 +92,7 @@ internal sealed class IndicatorInsertDialog : GalvaRiaWindow
 
         _searchBox = new FxTextBox
         {
-            Variant = FxTextBoxVariant.Name,
+            Variant = FxTextBoxVariant.SingleLine,
             PlaceholderText = "请输入代码/名称/简拼",
             Height = SearchBoxHeight,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
@@ -648,14 +648,14 @@ internal sealed class IndicatorInsertDialog : GalvaRiaWindow
             // IsVisible is checked because the dialog may have closed during the await; then no
             // error is shown with it as owner.
             if (!success && IsVisible)
-                GalvaRiaGlobalPromptService.ShowError("无法打开图片目录，请检查目录权限及系统文件管理器。", owner: this);
+                GalvaRiaGlobalPromptService.ShowError("无法打开图片目录，请检查目录权限及系统文件管理器。", anchorWindow: this);
         }
         catch (Exception ex)
         {
             // Only the exception type is logged.
             LogHelper.Quote.LogError("[IndicatorImage] 打开目录失败，原因=" + ex.GetType().Name);
             if (IsVisible)
-                GalvaRiaGlobalPromptService.ShowError("无法打开图片目录，请检查目录权限。", owner: this);
+                GalvaRiaGlobalPromptService.ShowError("无法打开图片目录，请检查目录权限。", anchorWindow: this);
         }
         finally
         {
@@ -694,7 +694,7 @@ internal sealed class IndicatorInsertDialog : GalvaRiaWindow
         var icon = new FxTextBlock
         {
             Text = FunctionGlyph,
-            Width = GalvaRiaIcon.SizePatternDictionary[IconSizePattern.Sm],
+            Width = GalvaRiaIcon.SizePatternDictionary[IconSizePattern.Middle],
             TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -739,10 +739,10 @@ internal sealed class IndicatorInsertDialog : GalvaRiaWindow
 
         if (option.HasImageDirectory)
         {
-            var size = GalvaRiaIcon.SizePatternDictionary[IconSizePattern.Sm];
+            var size = GalvaRiaIcon.SizePatternDictionary[IconSizePattern.Middle];
             var openDirectoryButton = new FxButton
             {
-                Variant = GalvaRiaButtonVariant.NoneIcon,
+                Variant = GalvaRiaButtonVariant.Icon,
                 IconKey = FigmaIconKeys.CommonFolder24,
                 IconSize = size,
                 Width = size,

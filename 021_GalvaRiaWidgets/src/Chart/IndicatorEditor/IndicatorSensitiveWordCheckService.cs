@@ -75,7 +75,7 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
             try
             {
                 string responseJson = await HttpHelper.PostStringAsync(
-                    HttpEndpoints.Resolve(UrlType.SensitiveWordBatchCheck),
+                    HttpEndpoints.Resolve(UrlType.IndicatorSensitiveWordCheckUrl),
                     requestBody,
                     "application/json",
                     RequestTimeoutMs).ConfigureAwait(false);

@@ -74,7 +74,7 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
             int caretIndex;
             // In Function mode only the bare name is inserted. Every other mode appends "()" and
             // places the caret inside the brackets.
-            if (definition.BracketFunction == IndicatorFunctionBracketMode.Function)
+            if (definition.BracketFunction == 0)
             {
                 text = definition.Name;
                 caretIndex = definition.Name.Length;

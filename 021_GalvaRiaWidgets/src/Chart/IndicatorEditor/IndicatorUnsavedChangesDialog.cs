@@ -27,9 +27,9 @@ internal sealed class IndicatorUnsavedChangesDialog : GalvaRiaModalDialogWindow
     public IndicatorUnsavedChangesDialog(string indicatorName)
         : base(
             "指标是否保存为草稿？",
+            new Panel(),
             width: 320,
-            height: DialogHeight,
-            showFooterDivider: false)
+            height: DialogHeight)
     {
         // Min and max are pinned to the constructor width, so the window keeps exactly 320 wide
         // whatever the content measures.
@@ -48,18 +48,17 @@ internal sealed class IndicatorUnsavedChangesDialog : GalvaRiaModalDialogWindow
                     new GalvaRiaModalDialogActionConfig(
                         "仅关闭",
                         GalvaRiaButtonVariant.Default,
-                        GalvaRiaModalDialogActionBehavior.None,
+                        GalvaRiaModalDialogActionBehavior.Custom,
                         _ => CloseWithResultAsync(IndicatorUnsavedChangesDecision.Discard),
                         minWidth: 72),
                     new GalvaRiaModalDialogActionConfig(
                         "保存并关闭",
                         GalvaRiaButtonVariant.Primary,
-                        GalvaRiaModalDialogActionBehavior.None,
+                        GalvaRiaModalDialogActionBehavior.Custom,
                         _ => CloseWithResultAsync(IndicatorUnsavedChangesDecision.Save),
                         minWidth: 100)
                 ],
-                style: GalvaRiaModalDialogFooterStyle.ActionsOnly,
-                showTopBorder: false));
+                style: GalvaRiaModalDialogFooterStyle.Inline));
     }
 
     /// <summary>

@@ -122,7 +122,7 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
         // only ever carries one of those two values.
         string normalizedType = string.Equals(type, "edit", StringComparison.OrdinalIgnoreCase) ? "edit" : "publish";
         string url = HttpEndpoints.Resolve(
-            UrlType.IndicatorEditPublish,
+            UrlType.IndicatorPublishToSquareUrl,
             Uri.EscapeDataString(indicatorId),
             normalizedType,
             theme);
@@ -212,7 +212,7 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
         // blank value becomes "CUSTOM".
         string safeType = NormalizeIndicatorDetailType(indicatorType);
         string url = HttpEndpoints.Resolve(
-            UrlType.IndicatorSquareDetail,
+            UrlType.IndicatorDetailUrl,
             Uri.EscapeDataString(indicatorId),
             theme,
             Uri.EscapeDataString(safeType));
@@ -304,7 +304,7 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
                 return;
             }
             url = HttpEndpoints.Resolve(
-                UrlType.IndicatorBacktestWithBackIdView,
+                UrlType.StrategyBacktestingSquareDetailUrl,
                 Uri.EscapeDataString(code),
                 Uri.EscapeDataString(name),
                 Uri.EscapeDataString(market),
@@ -318,7 +318,7 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
         else
         {
             url = HttpEndpoints.Resolve(
-                UrlType.IndicatorBacktestView,
+                UrlType.StrategyBacktestingDetailUrl,
                 Uri.EscapeDataString(code),
                 Uri.EscapeDataString(name),
                 Uri.EscapeDataString(market),
@@ -451,7 +451,7 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
         }
 
         string theme = ThemeNameIds.IsLightTheme(ThemeManager.Current.CurrentThemeId) ? "white" : "dark";
-        string url = HttpEndpoints.Resolve(UrlType.IndicatorSquare, theme);
+        string url = HttpEndpoints.Resolve(UrlType.IndicatorSquareUrl, theme);
         // 记录打开时的账户与会话，关闭后仅在身份未变时刷新指标目录。
         string? account = GalvaRia.Business.Authentication.CurrentUserStorageIdentity.TryResolve(out string resolvedAccount) ? resolvedAccount : null;
         string sessionId = GalvaRia.Business.Authentication.CurrentUser.SessionId;

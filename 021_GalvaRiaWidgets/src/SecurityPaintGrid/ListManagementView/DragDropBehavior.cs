@@ -773,7 +773,7 @@ public static class DragDropBehavior
         {
             IconKey = FigmaIconKeys.CommonDragHandle24,
             FillColorKey = "Brush.IconSecondary",
-            SizePattern = IconSizePattern.Pattern2,
+            SizePattern = IconSizePattern.Large,
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(dragHandle, 2);

@@ -791,8 +791,6 @@ internal static class DrawLineLegacyNodeAdapter
             or DrawingToolType.HorizonLine
             or DrawingToolType.TargetMeasureLine
             or DrawingToolType.AmplitudeRuler
-            or DrawingToolType.PriceProtect
-            or DrawingToolType.PriceWarn
             or DrawingToolType.PercentageLine
             or DrawingToolType.BullProfitLine
             or DrawingToolType.BearProfitLine;

@@ -49,9 +49,6 @@ internal static class DrawingLegacyAnchorRules
                 ClearPolylinePreviewFlag(item);
                 break;
             case DrawingToolType.Graffiti:
-            case DrawingToolType.ArrowPolyLine:
-            case DrawingToolType.HorizontalRayLine:
-            case DrawingToolType.VerticalRayLine:
                 // These tools have open anchor counts while being drawn.
                 break;
         }

@@ -265,9 +265,6 @@ internal static class DrawingLegacyDefaults
 
         double[]? values = item.ToolType switch
         {
-            DrawingToolType.XabcdHarmonic => [1.0, 1.0 / 3.0, 2.0 / 3.0],
-            DrawingToolType.TimeCycle => [0.2, 0.4, 0.6, 0.8, 1.0],
-            DrawingToolType.TimeSlice => [0.125, 0.25, 0.375, 0.5, 0.625, 0.75, 0.875, 1.0],
             _ => null
         };
         if (values is null)

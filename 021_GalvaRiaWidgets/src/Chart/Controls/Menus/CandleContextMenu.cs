@@ -171,7 +171,7 @@ public sealed class CandleContextMenu
     /// <returns>构造完成的 Avalonia 右键菜单。</returns>
     public FxContextMenu Build()
     {
-        FxContextMenuBuilder builder = new(FxContextMenuVariant.Standard);
+        FxContextMenuBuilder builder = new(FxContextMenuVariant.Default);
         builder.MenuClosed += () => MenuClosed?.Invoke();
 
         // The label is fixed at Build time, but the lambda reads IsInWatchList when clicked; the
@@ -225,14 +225,14 @@ public sealed class CandleContextMenu
     /// <param name="submenu">K线类型二级菜单构造器。</param>
     private void AddCandleTypeItems(FxContextMenuBuilder submenu)
     {
-        AddCandleTypeItem(submenu, "普通K线图", GalvaRia.Interface.Chart.CandleDisplayType.Normal);
+        AddCandleTypeItem(submenu, "普通K线图", GalvaRia.Interface.Chart.CandleDisplayType.Candle);
         AddCandleTypeItem(submenu, "实心K线图", GalvaRia.Interface.Chart.CandleDisplayType.Solid);
-        AddCandleTypeItem(submenu, "美国线图", GalvaRia.Interface.Chart.CandleDisplayType.Bar);
-        AddCandleTypeItem(submenu, "平均K线图", GalvaRia.Interface.Chart.CandleDisplayType.HeikinAshi);
-        AddCandleTypeItem(submenu, "宝塔线图", GalvaRia.Interface.Chart.CandleDisplayType.Pagoda);
+        AddCandleTypeItem(submenu, "美国线图", GalvaRia.Interface.Chart.CandleDisplayType.American);
+        AddCandleTypeItem(submenu, "平均K线图", GalvaRia.Interface.Chart.CandleDisplayType.Average);
+        AddCandleTypeItem(submenu, "宝塔线图", GalvaRia.Interface.Chart.CandleDisplayType.Tower);
         AddCandleTypeItem(submenu, "基线图", GalvaRia.Interface.Chart.CandleDisplayType.BaseLine);
-        AddCandleTypeItem(submenu, "面积图", GalvaRia.Interface.Chart.CandleDisplayType.Area);
-        AddCandleTypeItem(submenu, "线形图", GalvaRia.Interface.Chart.CandleDisplayType.Line);
+        AddCandleTypeItem(submenu, "面积图", GalvaRia.Interface.Chart.CandleDisplayType.AreaMap);
+        AddCandleTypeItem(submenu, "线形图", GalvaRia.Interface.Chart.CandleDisplayType.CloseLine);
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ sealed class TickContextMenu
     /// <returns>构造完成的 Tick 图右键菜单。</returns>
     public FxContextMenu Build()
     {
-        FxContextMenuBuilder builder = new(FxContextMenuVariant.Standard);
+        FxContextMenuBuilder builder = new(FxContextMenuVariant.Default);
         builder.MenuClosed += () => MenuClosed?.Invoke();
 
         // The label is chosen at Build time; the lambda reads IsInWatchList at click and passes

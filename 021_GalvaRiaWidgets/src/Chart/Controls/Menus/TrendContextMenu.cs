@@ -69,7 +69,7 @@ public sealed class TrendContextMenu
     /// <returns>构造完成的 Avalonia 右键菜单。</returns>
     public FxContextMenu Build()
     {
-        FxContextMenuBuilder builder = new(FxContextMenuVariant.Standard);
+        FxContextMenuBuilder builder = new(FxContextMenuVariant.Default);
         builder.MenuClosed += () => MenuClosed?.Invoke();
 
         // The label is fixed when the menu is built, while the argument is computed at click time
@@ -101,7 +101,7 @@ public sealed class TrendContextMenu
     {
         AddTrendCoordItem(submenu, "普通坐标", TrendCoordType.Ordinary);
         AddTrendCoordItem(submenu, "涨跌停坐标", TrendCoordType.LimitUp);
-        AddTrendCoordItem(submenu, "满占坐标", TrendCoordType.OccupancyRate);
+        AddTrendCoordItem(submenu, "满占坐标", TrendCoordType.Full);
     }
 
     /// <summary>

@@ -180,7 +180,7 @@ internal sealed class CandleCommodityDataManager : ICandleCommodityIndicatorData
                 return;
             }
 
-            string url = HttpEndpoints.Resolve(UrlType.CommoditySpotBasicInfo);
+            string url = HttpEndpoints.Resolve(UrlType.CommodityVarietyInfoListUrl);
             LogHelper.Quote.LogInfo($"[CandleCommodityDataManager] GetSpotBasicItemList 发起: url={url}");
 
             var jsonString = await HttpHelper.GetStringAsync(url, "application/x-www-form-urlencoded", 4000, null, null, null, default)
@@ -256,7 +256,7 @@ internal sealed class CandleCommodityDataManager : ICandleCommodityIndicatorData
                 return;
             }
 
-            string url = HttpEndpoints.Resolve(UrlType.CommoditySpotPrice,resolvedCode, spotId, count, periodType);
+            string url = HttpEndpoints.Resolve(UrlType.CommodityPriceListUrl,resolvedCode, spotId, count, periodType);
             LogHelper.Quote.LogInfo($"[CandleCommodityDataManager] Request 发起: url={url}");
 
             // The price response is decoded as GBK, unlike the basic-info request.
