@@ -798,19 +798,15 @@ public sealed class BankTransferWindow : GalvaRiaWindow
         _historyBrowserView = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
             Url: AboutBlankUrl,
             Title: HistoryWindowTitle,
-            Module: nameof(BankTransferWindow),
-            Page: "TransferHistory",
-            Left: 0,
-            Top: 0,
-            Width: 0,
-            Height: 0,
-            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.EmbeddedFill,
-            SkinMode: GalvaRiaDiscoverySkinMode.Platform,
-            BridgeMode: GalvaRiaWebBridgeMode.DiscoveryEmbedded,
-            EnableMarkPages: true,
-            Modal: true,
+            Source: nameof(BankTransferWindow),
+            Scenario: "TransferHistory",
+            WindowWidth: 0,
+            WindowHeight: 0,
+            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
+            DiscoverySkinMode: GalvaRiaDiscoverySkinMode.FollowClientTheme,
+            BridgeMode: GalvaRiaWebBridgeMode.Discovery,
             BridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(
-                QueryReceived: OnHistoryBridgeQuery),
+                QueryHandler: OnHistoryBridgeQuery),
             AutoOpenDevTools: _historyAutoOpenDevTools));
         // Index 0 keeps the loading text above the browser in z-order.
         _historyHost.Children.Insert(0, _historyBrowserView);
@@ -1443,7 +1439,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
 
         var menu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.Menu
+            Variant = FxContextMenuVariant.Transparent
         };
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
             "刷新",
@@ -1455,7 +1451,7 @@ public sealed class BankTransferWindow : GalvaRiaWindow
                 await LoadTransferSerialsAsync();
             },
             true,
-            FxContextMenuVariant.Menu));
+            FxContextMenuVariant.Transparent));
         _contextMenu = TradeWidgetUiFactory.OpenTradeContextMenu(_serialGrid, menu);
         _contextMenu.Closed += (_, _) => _contextMenu = null;
     }

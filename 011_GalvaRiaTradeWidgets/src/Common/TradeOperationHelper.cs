@@ -229,7 +229,7 @@ namespace GalvaRia.Trade.Widgets.Common
             {
                 Content = text,
                 Foreground = Themes.Brushes["Brush.TextPrimary"],
-                Size = GalvaRiaControlSize.None,
+                Size = GalvaRiaControlSize.Medium,
                 Background = Themes.Brushes["Brush.SurfaceHover"],
                 BorderBrush = Themes.Brushes["Brush.Border04"],
                 BorderThickness = new Avalonia.Thickness(1),

@@ -588,7 +588,7 @@ public abstract class TradeWidgetBase : Widget, ITradeWidget
             }
 
             ServiceLocator.TryGetService<GalvaRia.Interface.Selection.ISecuritySelectionDispatcher>()
-                ?.Dispatch(source, security, GalvaRia.Interface.Selection.SecuritySelectionScopeKind.Global, GalvaRia.Interface.Selection.SecuritySelectionSource.TradePosition);
+                ?.Dispatch(source, security, GalvaRia.Interface.Selection.SecuritySelectionScopeKind.MainPage, GalvaRia.Interface.Selection.SecuritySelectionSource.TradeContextSync);
         }
         catch (Exception ex)
         {

@@ -369,7 +369,7 @@ internal static class TradeWidgetUiFactory
         string text,
         Func<Task> clickActionAsync,
         bool isEnabled = true,
-        FxContextMenuVariant variant = FxContextMenuVariant.Chart)
+        FxContextMenuVariant variant = FxContextMenuVariant.Transparent)
     {
         var item = new FxContextMenuItem(variant)
         {
@@ -407,7 +407,7 @@ internal static class TradeWidgetUiFactory
         string text,
         Action clickAction,
         bool isEnabled = true,
-        FxContextMenuVariant variant = FxContextMenuVariant.Chart)
+        FxContextMenuVariant variant = FxContextMenuVariant.Transparent)
     {
         // The sync action is wrapped as an already-completed task, so it shares the same enabled
         // check and error logging.
@@ -422,7 +422,7 @@ internal static class TradeWidgetUiFactory
         object header,
         Func<Task> clickActionAsync,
         bool isEnabled = true,
-        FxContextMenuVariant variant = FxContextMenuVariant.Chart)
+        FxContextMenuVariant variant = FxContextMenuVariant.Transparent)
     {
         var item = new FxMenuItem
         {
@@ -455,7 +455,7 @@ internal static class TradeWidgetUiFactory
         object header,
         Action clickAction,
         bool isEnabled = true,
-        FxContextMenuVariant variant = FxContextMenuVariant.Chart,
+        FxContextMenuVariant variant = FxContextMenuVariant.Transparent,
         string? iconKey = null)
     {
         var item = CreateTradeMenuItem(header, () =>
@@ -480,7 +480,7 @@ internal static class TradeWidgetUiFactory
         string header,
         bool isSelected,
         Action clickAction,
-        FxContextMenuVariant variant = FxContextMenuVariant.Chart)
+        FxContextMenuVariant variant = FxContextMenuVariant.Transparent)
     {
         // FxMenuItem 是否进入 hover 态，不能额外挂 Pointer 事件，否则会和菜单自身的 Pointer
         // 状态同步互相抢跑，出现首次进入时 pressed 视觉先亮起再落回 normal 的问题。

@@ -121,7 +121,7 @@ internal static class ConditionOrderDisplay
         return orderType switch
         {
             OrderType.Limit => "指定价：" + orderPrice.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture),
-            OrderType.OverPrice when slideType != SlidePriceType.PriceDetach => "超价(点位" + ((int)slideValue).ToString(System.Globalization.CultureInfo.InvariantCulture) + ")",
+            OrderType.OverPrice when slideType != SlidePriceType.INVALID => "超价(点位" + ((int)slideValue).ToString(System.Globalization.CultureInfo.InvariantCulture) + ")",
             OrderType.OverPrice => string.Empty,
             OrderType.CounterParty => "对手价",
             OrderType.LineUp => "排队价",
@@ -181,7 +181,7 @@ internal static class ConditionOrderDisplay
             if (stop == null)
                 continue;
 
-            if (stop.TriggerPriceType == TriggerPriceType.JumpPrice)
+            if (stop.TriggerPriceType == TriggerPriceType.AnyPrice)
             {
                 // A zero or negative step, or NaN, skips the jump stop entirely to avoid dividing
                 // by it. E.g. difference -10 with step 2 shows 5 jumps.

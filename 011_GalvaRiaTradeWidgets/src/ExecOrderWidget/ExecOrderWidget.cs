@@ -186,10 +186,10 @@ public sealed class ExecOrderWidget : TradeWidgetBase, ISecuritySettable, ISecur
             return;
 
         var row = _grid.SelectedItem as ExecOrderInfo;
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Toolbar };
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("撤单", async () => await CancelSelectedAsync(), CanCancel(row), FxContextMenuVariant.Toolbar));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("全撤", async () => await CancelAllAsync(), _execOrders.Any(CanCancel), FxContextMenuVariant.Toolbar));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("刷新", RefreshAsync, variant: FxContextMenuVariant.Toolbar));
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("撤单", async () => await CancelSelectedAsync(), CanCancel(row), FxContextMenuVariant.Transparent));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("全撤", async () => await CancelAllAsync(), _execOrders.Any(CanCancel), FxContextMenuVariant.Transparent));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("刷新", RefreshAsync, variant: FxContextMenuVariant.Transparent));
         menu.Open(_grid);
         e.Handled = true;
     }
@@ -241,7 +241,7 @@ public sealed class ExecOrderWidget : TradeWidgetBase, ISecuritySettable, ISecur
     private static bool CanCancel(ExecOrderInfo? order)
     {
         return order is not null &&
-               (order.Status == ExecOrderStatus.Accepted || order.Status == ExecOrderStatus.PartDealed);
+               (order.Status == ExecOrderStatus.Accepted || order.Status == ExecOrderStatus.PartTradedNotQueuing);
     }
 
     protected override async Task OnAccountSwitchedAsync(BrokerAccount? newAccount)

@@ -626,7 +626,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         panel.Children.Add(BuildFilterSectionDivider());
         panel.Children.Add(BuildFilterSection("委托状态", statusRow));
 
-        var popupBorder = new FxContextMenuSurface(FxContextMenuVariant.Popup)
+        var popupBorder = new FxContextMenuSurface(FxContextMenuVariant.Transparent)
         {
             Padding = new Thickness(0, 4),
             Width = ResolveFilterPanelWidth(Math.Max(productButtons.Count, statusButtons.Length))
@@ -719,7 +719,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
     {
         var btn = new FxToggleButton
         {
-            Variant = FxToggleButtonVariant.Selection,
+            Variant = FxToggleButtonVariant.Toggle,
             Content = label,
             IsChecked = active,
             Padding = new Thickness(FilterChipHPadding),
@@ -786,7 +786,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
         var canFollowSelectedOrder = hasOrder && _grid.SelectedItem is OrderInfo sel
                                                && !OrderInfoArbitrageExtension.IsMixedOffsetArbitrage(sel);
 
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Popup };
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("撤单", async () => await CancelSelectedOrderAsync(), hasOrder));
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("改价", async () =>
         {
@@ -1148,7 +1148,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
             _operationMenu?.Close();
             var popMenu = new FxContextMenu
             {
-                Variant = FxContextMenuVariant.Popup,
+                Variant = FxContextMenuVariant.Transparent,
                 Placement = PlacementMode.BottomEdgeAlignedLeft
             };
 

@@ -200,7 +200,7 @@ internal sealed class ForQuoteRecordsWindow : GalvaRiaWindow
             Cursor = new Cursor(StandardCursorType.Hand),
             HorizontalContentAlignment = HorizontalAlignment.Center,
             VerticalContentAlignment = VerticalAlignment.Center,
-            Size = GalvaRiaControlSize.Default,
+            Size = GalvaRiaControlSize.Medium,
             BorderThickness = new Thickness(0)
         };
         button.SetFontSizeKey(FontKeys.Smallest);

@@ -59,14 +59,14 @@ internal sealed class OptionExerciseDialog : GalvaRiaModalDialogWindow
               text: "取消",
               variant: GalvaRiaButtonVariant.Secondary,
               behavior: GalvaRiaModalDialogActionBehavior.Cancel,
-              Width: ActionButtonWidth),
+              minWidth: ActionButtonWidth),
             new GalvaRiaModalDialogActionConfig(
               text: "执行",
               variant: GalvaRiaButtonVariant.Primary,
               behavior: GalvaRiaModalDialogActionBehavior.Confirm,
-              Width: ActionButtonWidth)
+              minWidth: ActionButtonWidth)
           ],
-          style: GalvaRiaModalDialogFooterStyle.Standard,
+          style: GalvaRiaModalDialogFooterStyle.Inline,
           buttonHeight: ActionButtonHeight), _content);
         // Escape closes without confirming, so ShowAsync reports Confirmed as false.
         KeyDown += (_, e) =>
@@ -359,7 +359,7 @@ internal sealed class OptionExerciseDialog : GalvaRiaModalDialogWindow
           MinHeight = FieldHeight,
           MaxHeight = FieldHeight,
           Width = QuantityFieldWidth,
-          Variant = FxNumericStepperVariant.FieldControl,
+          Variant = FxNumericStepperVariant.Compact,
           RestrictToNumericInput = true,
           InputTextAlignment = Avalonia.Media.TextAlignment.Left,
           ShowSpinButtons = true

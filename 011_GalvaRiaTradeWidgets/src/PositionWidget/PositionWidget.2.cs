@@ -133,20 +133,20 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         {
             IsEnabled = hasSelection,
             Header = "反手",
-            Variant = FxContextMenuVariant.Rail
+            Variant = FxContextMenuVariant.Transparent
         };
         root.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
             "反手",
             async () => await ReverseSelectedPositionAsync(null),
             hasSelection,
-            FxContextMenuVariant.Rail));
+            FxContextMenuVariant.Transparent));
         // This entry forces OrderType.Market; the plain entry passes null and leaves the
         // order type to ReversePositionAsync.
         root.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
             "涨跌停价反手",
             async () => await ReverseSelectedPositionAsync(OrderType.Market),
             hasSelection,
-            FxContextMenuVariant.Rail));
+            FxContextMenuVariant.Transparent));
         return root;
     }
 
@@ -158,18 +158,18 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         {
             IsEnabled = canOperate,
             Header = "询价",
-            Variant = FxContextMenuVariant.Rail
+            Variant = FxContextMenuVariant.Transparent
         };
         root.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
             "询价",
             async () => await RequestForQuoteAsync(position),
             canOperate,
-            FxContextMenuVariant.Rail));
+            FxContextMenuVariant.Transparent));
         root.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
             "询价记录",
             async () => await ShowForQuoteRecordsAsync(),
             canOperate,
-            FxContextMenuVariant.Rail));
+            FxContextMenuVariant.Transparent));
         return root;
     }
 
@@ -622,12 +622,12 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                             TopLevel.GetTopLevel(this) as Window);
                     },
                     true,
-                    FxContextMenuVariant.Rail,
+                    FxContextMenuVariant.Transparent,
                     IconKeys.CommonConditionalOrder);
                 FxMenuItem operationsRoot = new()
                 {
                     Header = TradeListConditionalOrderTexts.Operations,
-                    Variant = FxContextMenuVariant.Rail
+                    Variant = FxContextMenuVariant.Transparent
                 };
 
                 // With nothing hidden, the operations entry is still shown but disabled.
@@ -643,7 +643,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                             buttonLabels[action.Key],
                             delegate { action.Value(); return Task.CompletedTask; },
                             true,
-                            FxContextMenuVariant.Rail));
+                            FxContextMenuVariant.Transparent));
                     }
                 }
 

@@ -387,7 +387,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         var totalCount = _allPositions.Count(p => TradeProductFeatures.IsVisible(p.ProductClass, CurrentAccount) && IsIncludedInAllFilter(p.ProductClass));
         var menu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.TradeDropdown,
+            Variant = FxContextMenuVariant.Transparent,
             Placement = PlacementMode.BottomEdgeAlignedRight
         };
 
@@ -435,7 +435,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             TradeCbas.ReportFilterChanged("持仓列表", "合约类型", label);
             ApplyProductFilter(pc, publishLinkage: true, publishFirstContract: true, forceNotification: true);
             CloseFilterMenu();
-        }, FxContextMenuVariant.TradeDropdown);
+        }, FxContextMenuVariant.Transparent);
         menu.Items.Add(menuItem);
     }
 
@@ -483,7 +483,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         var isOptionContext = optionPosition is not null || _currentProductFilter == ProductClass.Option;
 
         // 2026-03-21 用 FxContextMenu 替换系统 ContextMenu，解决多次打开时菜单不显示的问题
-        var menu = new FxContextMenu{ Variant = FxContextMenuVariant.TradeDropdown };
+        var menu = new FxContextMenu{ Variant = FxContextMenuVariant.Transparent };
         menu.Items.Add(CreateClosePositionSubmenuItem(hasSelection));
         menu.Items.Add(CreateReversePositionSubmenuItem(hasSelection));
         menu.Items.Add(CreateStopOrderMenuItem(hasSelection));
@@ -492,7 +492,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             menu.Items.Add(new Separator());
             menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("行权", async () => {
                 if (optionPosition is not null) await ExerciseOptionAsync(optionPosition);
-            }, optionPosition is not null, FxContextMenuVariant.TradeDropdown));
+            }, optionPosition is not null, FxContextMenuVariant.Transparent));
         }
         menu.Items.Add(new Separator());
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("撤平仓单+账户清仓", async () => {
@@ -504,12 +504,12 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
                 return;
             await CancelCloseOrdersAsync();
             await ClearAccountAsync();
-        }, true, FxContextMenuVariant.TradeDropdown));
+        }, true, FxContextMenuVariant.Transparent));
         menu.Items.Add(new Separator());
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("刷新", () => {
             TradeCbas.ReportPositionOperation("刷新");
             return RefreshAsync();
-        }, true, FxContextMenuVariant.TradeDropdown));
+        }, true, FxContextMenuVariant.Transparent));
 
         _contextMenu = TradeWidgetUiFactory.OpenTradeContextMenu(_grid, menu);
         // Resetting the field on close keeps the next request from closing a menu that is already
@@ -523,16 +523,16 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         {
             IsEnabled = hasSelection,
             Header = "平仓",
-            Variant = FxContextMenuVariant.TradeDropdown
+            Variant = FxContextMenuVariant.Transparent
         };
 
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("对价平仓", () => CloseAtPriceAsync(OrderType.CounterParty), hasSelection, FxContextMenuVariant.TradeDropdown));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("中间价平仓", () => CloseAtPriceAsync(OrderType.Middle), hasSelection, FxContextMenuVariant.TradeDropdown));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("涨跌停价平仓", () => CloseAtPriceAsync(OrderType.Market), hasSelection, FxContextMenuVariant.TradeDropdown));
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("指定价平仓", () => CloseAtPriceAsync(OrderType.Limit), hasSelection, FxContextMenuVariant.TradeDropdown));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("对价平仓", () => CloseAtPriceAsync(OrderType.CounterParty), hasSelection, FxContextMenuVariant.Transparent));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("中间价平仓", () => CloseAtPriceAsync(OrderType.Middle), hasSelection, FxContextMenuVariant.Transparent));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("涨跌停价平仓", () => CloseAtPriceAsync(OrderType.Market), hasSelection, FxContextMenuVariant.Transparent));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("指定价平仓", () => CloseAtPriceAsync(OrderType.Limit), hasSelection, FxContextMenuVariant.Transparent));
 
         // 2026-07-25 上期所(SHFE) 老仓平仓功能
-        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("平上海老仓", () => CloseShanghaiYesterdayPositionAsync(), hasSelection, FxContextMenuVariant.TradeDropdown));
+        menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("平上海老仓", () => CloseShanghaiYesterdayPositionAsync(), hasSelection, FxContextMenuVariant.Transparent));
 
         return menu;
     }
@@ -540,7 +540,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
     /// <summary>创建止盈止损菜单项（按条件切换显示）。</summary>
     private FxMenuItem CreateStopOrderMenuItem(bool hasSelection)
     {
-        var item = TradeWidgetUiFactory.CreateTradeMenuItem("止盈止损", () => OpenStopOrderWindowAsync(), hasSelection, FxContextMenuVariant.TradeDropdown);
+        var item = TradeWidgetUiFactory.CreateTradeMenuItem("止盈止损", () => OpenStopOrderWindowAsync(), hasSelection, FxContextMenuVariant.Transparent);
         // 2026-06-01 显示/隐藏由 CanUseStopOrder() 控制 — 当前账户是否支持止盈止损
         item.IsVisible = CanUseStopOrder();
         return item;

@@ -155,7 +155,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
         /// </summary>
         private void ShowStatusFilterPopup()
         {
-            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Trade };
+            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
 
             foreach (ConditionListCategory? option in StatusFilterOptions)
             {
@@ -164,7 +164,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
                     GetStatusFilterText(captured),
                     _currentCategory == captured,
                     () => SwitchCategory(captured),
-                    FxContextMenuVariant.Trade));
+                    FxContextMenuVariant.Transparent));
             }
 
             menu.Closed += (_, _) => SetStatusFilterOpenState(false);
@@ -353,12 +353,12 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             StopOrderInfo? selected = GetSelectedOrder();
             bool hasSelection = selected is not null;
 
-            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Trade };
+            var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
 
             if (!hasSelection)
             {
                 menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
-                    "刷新", RefreshAsync, true, variant: FxContextMenuVariant.Trade));
+                    "刷新", RefreshAsync, true, variant: FxContextMenuVariant.Transparent));
                 return menu;
             }
 
@@ -366,7 +366,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             if (!CanStart(selected!) && !CanPause(selected!))
             {
                 menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
-                    "刷新", RefreshAsync, true, variant: FxContextMenuVariant.Trade));
+                    "刷新", RefreshAsync, true, variant: FxContextMenuVariant.Transparent));
                 return menu;
             }
 
@@ -374,14 +374,14 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             menu.Items.Add(CanStart(selected!)
                 ? TradeWidgetUiFactory.CreateTradeMenuItem(
                     "启动", StartSelectedAsync, CanStart(selected!),
-                    variant: FxContextMenuVariant.Trade)
+                    variant: FxContextMenuVariant.Transparent)
                 : TradeWidgetUiFactory.CreateTradeMenuItem(
                     "暂停", () => ExecuteOnSelectionAsync(PauseAsync), CanPause(selected!),
-                    variant: FxContextMenuVariant.Trade));
+                    variant: FxContextMenuVariant.Transparent));
             menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
-                "终止", CancelSelectedAsync, true, variant: FxContextMenuVariant.Trade));
+                "终止", CancelSelectedAsync, true, variant: FxContextMenuVariant.Transparent));
             menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
-                "修改", () => ModifySelectedAsync(), true, variant: FxContextMenuVariant.Trade));
+                "修改", () => ModifySelectedAsync(), true, variant: FxContextMenuVariant.Transparent));
 
             menu.Items.Add(new Separator());
 
@@ -404,7 +404,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
 
             menu.Items.Add(new Separator());
             menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
-                "刷新", RefreshAsync, true, variant: FxContextMenuVariant.Trade));
+                "刷新", RefreshAsync, true, variant: FxContextMenuVariant.Transparent));
             return menu;
         }
 
@@ -420,20 +420,20 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             {
                 Header = header,
                 IsEnabled = isEnabled,
-                Variant = FxContextMenuVariant.Trade
+                Variant = FxContextMenuVariant.Transparent
             };
             // The ids are resolved when a menu item is clicked, not when the menu is built. The
             // batch therefore acts on whatever _rows holds at that moment, which is only the rows
             // of the current filter.
             sub.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
                 "启动", () => RunBatchAsync(CurrentAccount, resolveStopIds(), StartAsync, "启动"),
-                true, variant: FxContextMenuVariant.Trade));
+                true, variant: FxContextMenuVariant.Transparent));
             sub.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
                 "暂停", () => RunBatchAsync(CurrentAccount, resolveStopIds(), PauseAsync, "暂停"),
-                true, variant: FxContextMenuVariant.Trade));
+                true, variant: FxContextMenuVariant.Transparent));
             sub.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem(
                 "终止", () => CancelBatchAsync(resolveStopIds(), scopeSymbol),
-                true, variant: FxContextMenuVariant.Trade));
+                true, variant: FxContextMenuVariant.Transparent));
             return sub;
         }
 
@@ -1223,7 +1223,7 @@ namespace GalvaRia.Trade.Widgets.StopOrderWidget
             return order.Status switch
             {
                 ConditionStatus.Canceled => "Brush.DataFall",
-                ConditionStatus.Invalid => "Brush.DataRise",
+                ConditionStatus.Error => "Brush.DataRise",
                 ConditionStatus.Triggered => "Brush.TextSecondary",
                 _ => "Brush.TextPrimary"
             };

@@ -134,7 +134,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
         _trackValueInput.LostFocus += (_, _) => ClearInputIfZero(_trackValueInput);
         _validPeriodCombo = FormCombo(BuildValidPeriodLabels());
         _validPeriodCombo.SelectedIndex = ConditionValidPeriods.IndexOf(ConditionValidPeriod.Forever);
-        _validPeriodCombo.Variant = FxComboBoxVariant.Muted;
+        _validPeriodCombo.Variant = FxComboBoxVariant.TextMedium;
         _validPeriodCombo.IsEmbeddedInFieldCard = true;
         _validPeriodCombo.IsDropDownGlyphVisible = false;
         // Ranges are applied before the first refresh so the initial text uses the unit's
@@ -487,7 +487,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
         }
 
         var labels = isProfitSide ? ProfitUnitLabels : LossUnitLabels;
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Dropdown };
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
         for (var i = 0; i < labels.Length; i++)
         {
             // The loop variable is copied so each menu item's callback keeps its own index.
@@ -496,7 +496,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
                 labels[i],
                 index == (int)_selectedUnit,
                 () => OnUnitSelected(index),
-                FxContextMenuVariant.Dropdown));
+                FxContextMenuVariant.Transparent));
         }
 
         TradeWidgetUiFactory.OpenTradeContextMenu(placementTarget, menu);

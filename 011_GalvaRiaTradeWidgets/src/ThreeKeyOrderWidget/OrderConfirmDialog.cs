@@ -218,10 +218,10 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
                     GalvaRiaModalDialogActionBehavior.Confirm,
                     minWidth: FooterButtonMinWidth)
             },
-            GalvaRiaModalDialogFooterStyle.Standard,
+            GalvaRiaModalDialogFooterStyle.Inline,
             leadingContent: content.FooterLeadingContent,
-            ContentSpacingSize: GalvaRiaControlSize.Medium,
-            MinimumLeadingContentWidth: 32d);
+            contentSpacingSize: GalvaRiaControlSize.Medium,
+            minimumLeadingContentWidth: 32d);
     }
 
     /// <summary>
@@ -240,10 +240,10 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
                 new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Default, GalvaRiaModalDialogActionBehavior.Cancel, minWidth: 80d),
                 new GalvaRiaModalDialogActionConfig(confirmText, GalvaRiaButtonVariant.Primary, GalvaRiaModalDialogActionBehavior.Confirm, minWidth: FooterButtonMinWidth)
             },
-            GalvaRiaModalDialogFooterStyle.Standard,
+            GalvaRiaModalDialogFooterStyle.Inline,
             leadingContent: content?.FooterLeadingContent,
-            ContentSpacingSize: GalvaRiaControlSize.Medium,
-            MinimumLeadingContentWidth: 32d);
+            contentSpacingSize: GalvaRiaControlSize.Medium,
+            minimumLeadingContentWidth: 32d);
     }
 
     #endregion
@@ -345,7 +345,7 @@ public sealed class OrderConfirmDialog : GalvaRiaModalDialogWindow
                 MinHeight = QuantityFieldHeight,
                 MaxHeight = QuantityFieldHeight,
                 Width = QuantityFieldWidth,
-                Variant = FxNumericStepperVariant.Light,
+                Variant = FxNumericStepperVariant.Compact,
                 RestrictToNumericInput = true,
                 InputTextAlignment = TextAlignment.Left,
                 ShowSpinButtons = true

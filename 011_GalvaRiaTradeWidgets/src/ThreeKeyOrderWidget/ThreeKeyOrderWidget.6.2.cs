@@ -77,7 +77,7 @@ public partial class ThreeKeyOrderWidget
             Variant = GalvaRiaButtonVariant.TextPrimary,
             IconKey = iconKey,
             IconSize = TitleEntryIconSize,
-            Size = GalvaRiaControlSize.XSmall,
+            Size = GalvaRiaControlSize.Small,
         };
         // Fixed 20x20 size, min size included, keeps the icon buttons square whatever size the
         // XSmall variant would pick.

@@ -808,7 +808,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
     }
 
     private static bool IsOptionProduct(ProductClass productClass)
-        => productClass == ProductClass.Option || productClass == ProductClass.OptionOnFut;
+        => productClass == ProductClass.Option;
 
     private async Task UpdateMarginInfoFromPriceAsync(Code_F code)
     {

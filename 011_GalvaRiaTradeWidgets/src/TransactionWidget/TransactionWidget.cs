@@ -309,7 +309,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
 
         var menu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.ToolbarBelow,
+            Variant = FxContextMenuVariant.Transparent,
             Placement = PlacementMode.BottomEdgeAlignedRight
         };
 
@@ -363,7 +363,7 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
             // unchanged, and publishes a first contract if the filter changed.
             ApplyProductFilter(pc, publishLinkage: true, publishFirstContract: true, forceNotification: true);
             CloseFilterMenu();
-        }, FxContextMenuVariant.ToolbarBelow);
+        }, FxContextMenuVariant.Transparent);
         menu.Items.Add(item);
     }
 
@@ -403,12 +403,12 @@ public class TransactionWidget : TradeWidgetBase, ISecuritySettable, ISecuritySe
         // Any menu still open is closed before a new one is shown, so at most one exists.
         _contextMenu?.Close();
 
-        var menu = new FxContextMenu { Variant = FxContextMenuVariant.ToolbarBelow };
+        var menu = new FxContextMenu { Variant = FxContextMenuVariant.Transparent };
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("刷新", () =>
         {
             TradeCbas.ReportAction("成交列表", "成交操作", "刷新");
             return RefreshAsync();
-        }, variant: FxContextMenuVariant.ToolbarBelow));
+        }, variant: FxContextMenuVariant.Transparent));
 
         _contextMenu = TradeWidgetUiFactory.OpenTradeContextMenu(_grid, menu);
         _contextMenu.Closed += (_, _) => _contextMenu = null;
