@@ -32,7 +32,7 @@ public partial class DiyPage
     {
         var contextMenu = new FxContextMenu
         {
-            Variant = FxContextMenuVariant.Page
+            Variant = FxContextMenuVariant.Default
         };
         contextMenu.Placement = PlacementMode.BottomEdgeAlignedLeft;
         contextMenu.PlacementTarget = placementTarget;
@@ -833,7 +833,7 @@ public partial class DiyPage
         var button = new FxButton
         {
             Variant = GalvaRiaButtonVariant.Ghost,
-            Size = GalvaRiaControlSize.Condensed,
+            Size = GalvaRiaControlSize.Small,
             IconKey = IconKeys.CommonRefresh
         };
         AutomationProperties.SetName(button, "立即重新生成内容");

@@ -60,7 +60,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 
         void UpdateStatusBarMetrics()
         {
-            ThemeMetricExtension.ApplyBorderThickness(bar, ComponentMetricKeys.BorderXs, isTop: true);
+            bar.BorderThickness = new Avalonia.Thickness(0, ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.BorderXs), 0, 0);
         }
 
         void UpdateCompositionStatus()

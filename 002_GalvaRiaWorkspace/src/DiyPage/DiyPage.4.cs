@@ -147,7 +147,10 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     }
 
     public void UpdateCompositionBindingRuntimeStates(IReadOnlyList<WorkspaceCompositionBindingRuntimeState> states)
-        => Composition.Activity.ReplaceRuntimeStates(states);
+    {
+        Composition.Activity.ReplaceRuntimeStates(states);
+        DiyPanelAutomation.ReplaceRuntimeStates(states);
+    }
 
     public void CompleteCompositionRegeneration(string automationBindingId)
         => Composition.Activity.Complete(automationBindingId);

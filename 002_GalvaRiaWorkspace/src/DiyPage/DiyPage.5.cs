@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using GalvaRia.Business.Authentication;
 using GalvaRia.CompositeControl;
 using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Interface.Configuration;
@@ -559,15 +560,15 @@ namespace GalvaRia.Workspace.DiyPage
             return GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
                 contentUrl,
                 title,
-                CASettings.AccountId,
-                CASettings.AccountId,
+                CurrentUser.UserId,
+                CurrentUser.UserId,
                 0,
                 0,
                 0,
                 0,
-                GalvaRiaBrowserSurfaceStyle.ProductShell,
-                GalvaRiaDiscoverySkinMode.Disabled,
-                GalvaRiaWebBridgeMode.GalvaRiaNative,
+                GalvaRiaBrowserSurfaceStyle.FollowClientTheme,
+                GalvaRiaDiscoverySkinMode.Auto,
+                GalvaRiaWebBridgeMode.None,
                 false,
                 false,
                 null,

@@ -175,7 +175,7 @@ internal static class DiyPanelActionBuilder
 
     internal static FxContextMenu CreatePanelContextMenu() => new()
     {
-        Variant = FxContextMenuVariant.Panel,
+        Variant = FxContextMenuVariant.Default,
         Placement = PlacementMode.BottomEdgeAlignedLeft
     };
 

@@ -253,7 +253,7 @@ internal sealed class DiyPageMenuTabItem : FxTabItem
         FxTextBlock title = new FxTextBlock
         {
             Text = name,
-            Variant = FxTextBlockVariant.Label,
+            Variant = FxTextBlockVariant.Body,
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,

@@ -392,7 +392,7 @@ namespace GalvaRia.Workspace.DiyPage
         {
             var menu = new FxContextMenu
             {
-                Variant = FxContextMenuVariant.Page,
+                Variant = FxContextMenuVariant.Default,
                 Placement = PlacementMode.BottomEdgeAlignedLeft,
                 PlacementTarget = placementTarget
             };

@@ -1126,7 +1126,7 @@ internal static class DiyPanelHeaderBuilder
         FxTextBlock titleText = new()
         {
             Text = normalizedTitle,
-            Variant = FxTextBlockVariant.Strong,
+            Variant = FxTextBlockVariant.Body,
             IsBold = false,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,
@@ -1225,7 +1225,7 @@ internal static class DiyPanelHeaderBuilder
         FxTextBlock titleText = new()
         {
             Text = title,
-            Variant = FxTextBlockVariant.Strong,
+            Variant = FxTextBlockVariant.Body,
             IsBold = false,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
@@ -1330,7 +1330,7 @@ internal static class DiyPanelHeaderBuilder
         FxTextBlock titleText = new()
         {
             Text = title,
-            Variant = FxTextBlockVariant.Strong,
+            Variant = FxTextBlockVariant.Body,
             IsBold = false,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,

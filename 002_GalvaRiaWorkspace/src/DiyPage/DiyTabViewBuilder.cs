@@ -83,7 +83,7 @@ internal static class DiyTabViewBuilder
         var title = new FxTextBlock
         {
             Text = name,
-            Variant = FxTextBlockVariant.ListItemTitle,
+            Variant = FxTextBlockVariant.Body,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             TextWrapping = TextWrapping.NoWrap,

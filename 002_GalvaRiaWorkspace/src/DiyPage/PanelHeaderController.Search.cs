@@ -168,7 +168,7 @@ internal sealed class PanelHeaderSecuritySearchBox : FxBorder
 
         _clearButton = new FxButton
         {
-            Variant = GalvaRiaButtonVariant.PlainSecondary,
+            Variant = GalvaRiaButtonVariant.Icon,
             IconKey = IconKeys.CommonClose,
             IconSize = 12d,
             Size = GalvaRiaControlSize.Small,

@@ -49,7 +49,7 @@ public sealed class ToolboxOverlay : Border
     private readonly FxTextBlock _componentCount = new();
     private readonly FxTextBox _search = new()
     {
-        Variant = FxTextBoxVariant.Outlined,
+        Variant = FxTextBoxVariant.Default,
         Size = GalvaRiaControlSize.Small,
         PlaceholderText = "请输入组件名称",
         Width = double.NaN,
@@ -60,7 +60,7 @@ public sealed class ToolboxOverlay : Border
 
     private readonly FxComboBox _filter = new()
     {
-        Variant = FxComboBoxVariant.Minimal,
+        Variant = FxComboBoxVariant.TextMedium,
         Size = GalvaRiaControlSize.Small,
         Height = 24,
         MinHeight = 24,
@@ -496,9 +496,10 @@ public sealed class ToolboxOverlay : Border
         {
             // The message and icon depend on whether a search is active, to tell "no match" apart
             // from "category empty".
-            var empty = new GalvaRiaEmptyStatePanel(
-                query.Length > 0 ? "搜索的组件不存在" : "暂无当前类型组件",
-                query.Length > 0 ? IconKeys.SpecialEmptyState : IconKeys.SpecialSearchHistoryEmptyState);
+            var empty = new GalvaRiaEmptyStatePanel(query.Length > 0 ? "搜索的组件不存在" : "暂无当前类型组件")
+            {
+                IconKey = query.Length > 0 ? IconKeys.SpecialEmptyState : IconKeys.SpecialSearchHistoryEmptyState
+            };
             empty.SetBackgroundKey("Brush.SurfaceTertiary");
             _results.Content = empty;
             return;
@@ -606,7 +607,7 @@ public sealed class ToolboxOverlay : Border
         var btn = new DraggableToolboxButton
         {
             WidgetType = widgetKey,
-            Variant = GalvaRiaButtonVariant.Outlined,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Width = ThumbnailWidth,
             Margin = new Thickness(ToolboxCardOuterMargin),
             Padding = new Thickness(0),

@@ -41,7 +41,7 @@ namespace GalvaRia.Workspace.MiniAssist
                     security,
                     now,
                     Periods.trend,
-                    CompareType.NewDate);
+                    CompareType.Equal);
                 if (isPlaceTrade is false ||
                     string.IsNullOrWhiteSpace(tradeDay))
                 {
