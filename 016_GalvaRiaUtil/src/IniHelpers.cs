@@ -93,5 +93,7 @@ namespace GalvaRia.Util
     {
         Original,
         TrimSpace,
+        // Passed by 021 (IndicatorShortcutListStore); values are kept untrimmed as with Original.
+        UseCommentInSectionNames,
     }
 }

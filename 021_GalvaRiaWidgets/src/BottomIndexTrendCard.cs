@@ -210,11 +210,11 @@ internal sealed class BottomIndexTrendCard : FxBorder
         if (double.IsFinite(_leadPrice))
         {
             var leadFields = new Dictionary<QuoteField, object?> { [QuoteFields.latest] = _leadPrice };
-            leadText = FieldTextConverter.Convert(_security, QuoteFields.latest, leadFields, FieldValueFormat.Decimal2);
+            leadText = FieldTextConverter.Convert(_security, QuoteFields.latest, leadFields, FieldValueFormat.precise);
         }
         _legendLead.Text = "领先 " + leadText;
         _turnover.Text = FieldTextConverter.IsPlaceholderText(view.TurnoverText) ? string.Empty : "成交额 " + view.TurnoverText;
-        _reference.Text = "昨收 " + FieldTextConverter.Convert(_security, QuoteFields.prev_close, _series.Fields, FieldValueFormat.Decimal2);
+        _reference.Text = "昨收 " + FieldTextConverter.Convert(_security, QuoteFields.prev_close, _series.Fields, FieldValueFormat.precise);
         // This reads the scale from the plot after SetData in RefreshSeries, so the percent labels
         // match the drawn range. A null scale hides both the scale column and the previous close.
         var scalePercentage = _plot.ScalePercentage;

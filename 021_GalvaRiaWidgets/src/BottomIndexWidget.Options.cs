@@ -65,10 +65,10 @@ internal static class BottomIndexItemViewDataFactory
         Dictionary<QuoteField, object> fields,
         BottomIndexPresentationOptions presentation)
     {
-        var latestText = FieldTextConverter.Convert(security, QuoteFields.latest, fields, FieldValueFormat.Number2);
+        var latestText = FieldTextConverter.Convert(security, QuoteFields.latest, fields, FieldValueFormat.precise);
         var riseAmountText = presentation == null
             ? PlaceholderText
-            : FieldTextConverter.Convert(security, QuoteFields.rise_amount, fields, FieldValueFormat.Number);
+            : FieldTextConverter.Convert(security, QuoteFields.rise_amount, fields, FieldValueFormat.number);
         // The plus sign is added only to quote-strip rows, and only when the text parses as a
         // number above zero. Zero, negative values and "--" keep their text unchanged. The signed
         // text is also what the colour-key conversion below receives.
@@ -76,10 +76,10 @@ internal static class BottomIndexItemViewDataFactory
         {
             riseAmountText = $"+{riseAmountText}";
         }
-        var riseText = FieldTextConverter.Convert(security, QuoteFields.rise_percentage, fields, FieldValueFormat.Percent);
+        var riseText = FieldTextConverter.Convert(security, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage);
         var turnoverText = presentation == null
             ? PlaceholderText
-            : FieldTextConverter.Convert(security, QuoteFields.transaction_amount, fields, FieldValueFormat.Wyi);
+            : FieldTextConverter.Convert(security, QuoteFields.transaction_amount, fields, FieldValueFormat.money);
         var nameBrushKey = presentation == null ? "Brush.TextPrimary" : ResolveConfiguredBrush(presentation.NameBrushKey, "Brush.TextSecondary");
         // A turnover of "--" always uses the secondary brush, even when a turnover brush is
         // configured.
@@ -95,9 +95,9 @@ internal static class BottomIndexItemViewDataFactory
             riseText,
             turnoverText,
             nameBrushKey,
-            FieldColorKeyConverter.Convert(security, QuoteFields.latest, fields, FieldValueColor.RiseOrFall, latestText, false),
-            presentation == null ? "Brush.TextSecondary" : FieldColorKeyConverter.Convert(security, QuoteFields.rise_amount, fields, FieldValueColor.PositiveOrNegative, riseAmountText, false),
-            FieldColorKeyConverter.Convert(security, QuoteFields.rise_percentage, fields, FieldValueColor.PositiveOrNegative, riseText, false),
+            FieldColorKeyConverter.Convert(security, QuoteFields.latest, fields, FieldValueColor.rise_fall_by_preclose, latestText, false),
+            presentation == null ? "Brush.TextSecondary" : FieldColorKeyConverter.Convert(security, QuoteFields.rise_amount, fields, FieldValueColor.rise_fall_by_zero, riseAmountText, false),
+            FieldColorKeyConverter.Convert(security, QuoteFields.rise_percentage, fields, FieldValueColor.rise_fall_by_zero, riseText, false),
             turnoverBrushKey);
     }
 

@@ -98,70 +98,70 @@ namespace GalvaRia.Widgets
                 "趋势",
                 112,
                 true,
-                FieldValueFormat.None,
+                FieldValueFormat.text,
                 () => QuoteFields.zero),
             new SecurityListFieldDefinition(
                 "Rise",
                 "涨跌",
                 72,
                 false,
-                FieldValueFormat.Price,
+                FieldValueFormat.market_precise,
                 () => RiseFallReferenceResolver.GetDefaultRiseAmountField()),
             new SecurityListFieldDefinition(
                 "RiseSpeed",
                 "涨速",
                 72,
                 false,
-                FieldValueFormat.Percent,
+                FieldValueFormat.percentage,
                 () => QuoteFields.futures_rise_one_minutes),
             new SecurityListFieldDefinition(
                 "Volumn",
                 "成交量",
                 72,
                 false,
-                FieldValueFormat.Volume,
+                FieldValueFormat.volume,
                 () => QuoteFields.transaction_volume),
             new SecurityListFieldDefinition(
                 "Position",
                 "持仓量",
                 72,
                 false,
-                FieldValueFormat.Volume,
+                FieldValueFormat.volume,
                 () => QuoteFields.position),
             new SecurityListFieldDefinition(
                 "Amount",
                 "成交额",
                 72,
                 false,
-                FieldValueFormat.Amount,
+                FieldValueFormat.money,
                 () => QuoteFields.transaction_amount),
             new SecurityListFieldDefinition(
                 "PositionIncrease",
                 "增仓量",
                 72,
                 false,
-                FieldValueFormat.Volume,
+                FieldValueFormat.volume,
                 () => QuoteFields.position_increase_daily),
             new SecurityListFieldDefinition(
                 "Amplitude",
                 "振幅%",
                 72,
                 false,
-                FieldValueFormat.PercentValue,
+                FieldValueFormat.percentage,
                 () => QuoteFields.amplitude),
             new SecurityListFieldDefinition(
                 "PreClose",
                 "昨收",
                 72,
                 false,
-                FieldValueFormat.Price,
+                FieldValueFormat.market_precise,
                 () => QuoteFields.prev_close),
             new SecurityListFieldDefinition(
                 "PreSettle",
                 "昨结",
                 72,
                 false,
-                FieldValueFormat.Price,
+                FieldValueFormat.market_precise,
                 () => QuoteFields.pre_settlement)
         ];
 
@@ -1495,8 +1495,8 @@ namespace GalvaRia.Widgets
 
             var arg = new FutureHelperCommandArg
             {
-                CommandType = FutureCommandType.CRTIK,
-                MessageType = CommandMessageType.ORDER,
+                CommandType = FutureCommandType.SendMessage,
+                MessageType = CommandMessageType.ShowFutureOrder,
                 MessageArg = new object?[] { sec.Market.ToString(), sec.Code.ToString() }
             };
             ConsoleEvents.InvokeFutureHelper(arg);

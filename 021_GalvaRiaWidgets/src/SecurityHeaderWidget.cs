@@ -1816,8 +1816,8 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
                 ];
             Business.ConsoleEvents.InvokeFutureHelper(new Business.FutureHelperCommandArg
             {
-                CommandType = Business.FutureCommandType.Business,
-                MessageType = Business.CommandMessageType.UpdateSecurityCloudWarn,
+                CommandType = Business.FutureCommandType.SendMessage,
+                MessageType = Business.CommandMessageType.ShowCloudWarnWindow,
                 MessageArg = args
             });
         }
@@ -2064,8 +2064,8 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
         var screenPoint = source.PointToScreen(new Avalonia.Point(0, 0));
         Business.ConsoleEvents.InvokeFutureHelper(new Business.FutureHelperCommandArg
         {
-            CommandType = Business.FutureCommandType.Business,
-            MessageType = Business.CommandMessageType.BackFromUserHelper,
+            CommandType = Business.FutureCommandType.SendMessage,
+            MessageType = Business.CommandMessageType.ShowPriceOederBox,
             MessageArg = [$"{screenPoint},{latestPrice},{priceText},0"]
         });
     }

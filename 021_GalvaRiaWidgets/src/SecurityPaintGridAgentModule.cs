@@ -75,7 +75,7 @@ public class SecurityPaintGridAgentModule : ViewableModule
 
     internal static SecurityGridConfigModel CreateWatchListConfig()
     {
-        return CreateWatchListConfig("自选行情", board_type.user_defined, WatchListType.FuturesWatchList);
+        return CreateWatchListConfig("自选行情", board_type.futureswatchlist, WatchListType.FuturesWatchList);
     }
 
     /// <summary>

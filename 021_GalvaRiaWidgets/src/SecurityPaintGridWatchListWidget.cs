@@ -345,11 +345,11 @@ internal sealed class SecurityPaintGridWatchListWidget : Widget
         return sourceKey == StockFavoriteTabKey
             ? SecurityPaintGridAgentModule.CreateWatchListConfig(
                 StockFavoriteTabKey,
-                board_type.user_defined_stock,
+                board_type.selfstock_type,
                 WatchListType.StockWatchList)
             : SecurityPaintGridAgentModule.CreateWatchListConfig(
                 FuturesFavoriteTabKey,
-                board_type.user_defined,
+                board_type.futureswatchlist,
                 WatchListType.FuturesWatchList);
     }
 

@@ -200,6 +200,14 @@ public static class MarketTypeExtension
         return market.IsOneOf(Markets.ShenWanIndex);
     }
 
+    /// <summary>
+    /// 指数市场（沪深、创业板、港股、美股、英股、新三板指数）；期货指数、商品指数等不在其中
+    /// </summary>
+    public static bool IsIndexMarket(this Market market)
+    {
+        return market.IsOneOf(Markets.ShanghaiIndex, Markets.ShenzhenIndex, Markets.UZZI, Markets.HongkongIndex, Markets.UsaIndex, Markets.UKIndex, Markets.NewThreeBoardIndex);
+    }
+
     public static bool IsIndexFuture(this Market market)
     {
         return market.IsOneOf(Markets.IndexFuture);

@@ -445,7 +445,16 @@ namespace GalvaRia.Business.SecurityGrid.Definitions {
         ipo,
         xgsg,
         Internation_All,
-        futureswatchlist
+        futureswatchlist,
+        // Boards of the widgets (021) with no column scheme above.
+        da_shang_futures,
+        comprehensive,
+        AgreementFutures,
+        WatchList_CFD,
+        WatchList_IDX,
+        WatchList_BIN,
+        WatchList_FEX,
+        WatchList_GHB
     }
 }
 

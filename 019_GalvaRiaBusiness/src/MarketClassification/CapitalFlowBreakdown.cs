@@ -15,4 +15,8 @@ public sealed record CapitalFlowBreakdown(
 public sealed record CapitalFlowCategory(
     string Name,
     double? Inflow,
-    double? Outflow);
+    double? Outflow)
+{
+    /// <summary>净流入（流入减流出）；任一金额缺失时为 null。</summary>
+    public double? NetInflow => Inflow - Outflow;
+}

@@ -76,8 +76,8 @@ internal static class BidAskOrderInvoker
         // display price, price value; the receiver depends on that order.
         ConsoleEvents.InvokeFutureHelper(new FutureHelperCommandArg
         {
-            CommandType = FutureCommandType.Order,
-            MessageType = CommandMessageType.WindowSplitEnableOrder,
+            CommandType = FutureCommandType.SendMessage,
+            MessageType = CommandMessageType.ShowPriceOederBox,
             MessageArg = new object[]
             {
                 $"{origin},{orderCode},{request.DisplayPriceText},{request.PriceValue}"

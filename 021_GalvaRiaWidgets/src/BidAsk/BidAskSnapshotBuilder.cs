@@ -249,7 +249,7 @@ internal sealed class BidAskSnapshotBuilder
             var priceText = FormatPriceText(security, priceField, fields);
             var countText = FormatCountText(security, count);
             var priceBrushKey = ResolvePriceBrushKey(security, priceField, fields, priceText);
-            var countBrushKey = ResolveBrushKey(security, countField, fields, FieldValueColor.SocketFlow, "Brush.DataFieldValue", countText);
+            var countBrushKey = ResolveBrushKey(security, countField, fields, FieldValueColor.macro, "Brush.DataFieldValue", countText);
             levels[slotIndex] = new BidAskLevelSnapshot(
                 level,
                 side.IsAsk,
@@ -298,7 +298,7 @@ internal sealed class BidAskSnapshotBuilder
             security,
             priceField,
             fields,
-            FieldValueFormat.SecurityPriceFormatted);
+            FieldValueFormat.market_precise);
     }
 
     private static string FormatCountText(Security security, double countValue)
@@ -325,7 +325,7 @@ internal sealed class BidAskSnapshotBuilder
             security,
             priceField,
             fields,
-            FieldValueColor.PlainText,
+            FieldValueColor.plain,
             "Brush.TextSecondary",
             priceText);
     }

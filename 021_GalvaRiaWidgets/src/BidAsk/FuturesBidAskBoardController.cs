@@ -34,7 +34,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
     private Dictionary<QuoteField, object>? _lastFieldMap;
     private bool _isServerTimeSubscribed;
     private bool _hasVerifiedMarketSession;
-    private MarketSessionState _marketSessionState = MarketSessionState.TradeNotStarted;
+    private MarketSessionState _marketSessionState = MarketSessionState.Unknown;
 
     public FuturesBidAskBoardController()
     {
@@ -198,7 +198,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
         {
             // The session must be verified again on the next start before close can be detected.
             _hasVerifiedMarketSession = false;
-            _marketSessionState = MarketSessionState.TradeNotStarted;
+            _marketSessionState = MarketSessionState.Unknown;
         }
     }
 
@@ -412,7 +412,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
         // close from unverified times.
         if(!_hasVerifiedMarketSession)
         {
-            return MarketSessionState.TradeNotStarted;
+            return MarketSessionState.Unknown;
         }
 
         return MarketSessionStateResolver.Resolve(_security, serverTime);
@@ -439,7 +439,7 @@ internal sealed class FuturesBidAskBoardController : IDisposable
         _lastFieldMap = null;
         _snapshotBuilder.ClearCache();
         _hasVerifiedMarketSession = false;
-        _marketSessionState = MarketSessionState.TradeNotStarted;
+        _marketSessionState = MarketSessionState.Unknown;
     }
 
     /// <summary>

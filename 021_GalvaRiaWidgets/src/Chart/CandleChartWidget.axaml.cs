@@ -4794,8 +4794,8 @@ namespace GalvaRia.Widgets.Chart
 
             var cmdArg = new FutureHelperCommandArg
             {
-                CommandType = FutureCommandType.Call,
-                MessageType = CommandMessageType.FutOrderStock,
+                CommandType = FutureCommandType.SendMessage,
+                MessageType = CommandMessageType.ShowFutureOrder,
                 MessageArg = new object[] { tradeSecurity!.Market.ToString(), tradeSecurity.Code.ToString() }
             };
 
@@ -4814,8 +4814,8 @@ namespace GalvaRia.Widgets.Chart
             var name = CodeDBManager.GetSecurityName(codeString, security.Market);
             var cmdArg = new FutureHelperCommandArg
             {
-                CommandType = FutureCommandType.Call,
-                MessageType = CommandMessageType.OpenAddStockWarn,
+                CommandType = FutureCommandType.SendMessage,
+                MessageType = CommandMessageType.ShowCloudWarnWindow,
                 MessageArg = new object[] { security.Market.ToString(), codeString, name, false }
             };
 
@@ -4866,7 +4866,7 @@ namespace GalvaRia.Widgets.Chart
             var parentWindow = TopLevel.GetTopLevel(this) as Window;
             if (parentWindow != null)
             {
-                var settingsWindow = new SystemSettingsWindow(SettingsContentTabId.Chart);
+                var settingsWindow = new SystemSettingsWindow(SettingsContentTabId.ChartBase);
                 settingsWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 settingsWindow.Show(parentWindow);
             }

@@ -202,7 +202,7 @@ namespace GalvaRia.Widgets.Chart
                 "请输入名称",
                 "",
                 maxLength: 10,
-                validateOnConfirmAsync: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.TradingIndicatorGroup, name),
+                validateOnConfirmAsync: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.PointerGroupEditing, name),
                 onValidationFailed: error => ToastService.ShowWarning(error, FigmaIconKeys.CommonWarning24, 3000)).ConfigureAwait(true);
 
             if (!result.IsConfirmed)
@@ -232,7 +232,7 @@ namespace GalvaRia.Widgets.Chart
                 "请输入名称",
                 groupName,
                 maxLength: 10,
-                validateOnConfirmAsync: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.TradingIndicatorGroup, name),
+                validateOnConfirmAsync: name => SensitiveWordCheckClient.CheckAsync(Business.SensitiveWords.SensitiveWordCheckAppId.PointerGroupEditing, name),
                 onValidationFailed: error => ToastService.ShowWarning(error, FigmaIconKeys.CommonWarning24, 3000)).ConfigureAwait(true);
 
             // Renaming to the same name after trimming is treated as a cancel. The comparison is

@@ -175,7 +175,7 @@ internal static class SecurityDisplayNameResolver
                 continue;
             }
 
-            var converted = FieldTextConverter.Convert(security, QuoteFields.security_name, fields, FieldValueFormat.DataBinding);
+            var converted = FieldTextConverter.Convert(security, QuoteFields.security_name, fields, FieldValueFormat.text);
             // A name equal to the security's code is dropped so the caller keeps its existing
             // display name.
             if (IsUsableDisplayName(converted, security.Code.ToString()))

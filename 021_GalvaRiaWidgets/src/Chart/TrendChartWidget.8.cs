@@ -951,8 +951,8 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 
         var request = new FutureHelperCommandArg
         {
-            CommandType = FutureCommandType.Trade,
-            MessageType = CommandMessageType.FUTURE_CHART_ORDER,
+            CommandType = FutureCommandType.SendMessage,
+            MessageType = CommandMessageType.ShowFutureOrder,
             MessageArg = [defaultSecurity.Market.ToString(), defaultSecurity.Code.ToString()]
         };
         ConsoleEvents.InvokeFutureHelper(request);
@@ -972,8 +972,8 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 
         var request = new FutureHelperCommandArg
         {
-            CommandType = FutureCommandType.Trade,
-            MessageType = CommandMessageType.FUTURE_CHART_ORDER_PRICE_REMIND,
+            CommandType = FutureCommandType.SendMessage,
+            MessageType = CommandMessageType.ShowCloudWarnWindow,
             MessageArg = [market, code, name, false]
         };
         ConsoleEvents.InvokeFutureHelper(request);
@@ -985,7 +985,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         var window = TopLevel.GetTopLevel(this) as Window;
         if (window != null)
         {
-            var correctWindow = new SystemSettingsWindow(SettingsContentTabId.ChartModule);
+            var correctWindow = new SystemSettingsWindow(SettingsContentTabId.ChartBase);
             correctWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             correctWindow.Show(window);
         }

@@ -476,7 +476,7 @@ public sealed partial class ComboChartWidget
     {
         SystemSettingsWindow.ShowFor(
             this,
-            SettingsContentTabId.SystemDisplay,
+            SettingsContentTabId.ChartBase,
             WindowStartupLocation.CenterOwner);
     }
 
@@ -1401,12 +1401,12 @@ public sealed partial class ComboChartWidget
                 security,
                 ServiceFields.latest,
                 fields,
-                FieldValueFormat.LatestPrice);
+                FieldValueFormat.market_precise);
             string latestBrushKey = ResolveBrushKey(
                 security,
                 ServiceFields.latest,
                 fields,
-                FieldValueColor.CompareWithPreClose,
+                FieldValueColor.rise_fall_by_preclose,
                 "Brush.TextSecondary",
                 latestText);
             (string riseAmountText, string risePercentageText, string riseAmountBrushKey, string risePercentageBrushKey) =
@@ -1460,17 +1460,17 @@ public sealed partial class ComboChartWidget
                 security,
                 ServiceFields.rise_amount,
                 fields,
-                FieldValueFormat.SignedPrice);
+                FieldValueFormat.ChangeWithPrefix);
             string risePercentageText = FieldTextConverter.Convert(
                 security,
                 ServiceFields.rise_percentage,
                 fields,
-                FieldValueFormat.SignedPercentage);
+                FieldValueFormat.percentage);
             return (
                 riseAmountText,
                 risePercentageText,
-                ResolveBrushKey(security, ServiceFields.rise_amount, fields, FieldValueColor.Sign, "Brush.TextSecondary", riseAmountText),
-                ResolveBrushKey(security, ServiceFields.rise_percentage, fields, FieldValueColor.Sign, "Brush.TextSecondary", risePercentageText));
+                ResolveBrushKey(security, ServiceFields.rise_amount, fields, FieldValueColor.rise_fall_by_zero, "Brush.TextSecondary", riseAmountText),
+                ResolveBrushKey(security, ServiceFields.rise_percentage, fields, FieldValueColor.rise_fall_by_zero, "Brush.TextSecondary", risePercentageText));
         }
 
         private static string ResolveBrushKey(

@@ -171,10 +171,10 @@ namespace GalvaRia.Widgets.FieldSettings
             new GridHeaderFieldConfigProvider("港股", "港股", board_type.hk_stock_type);
 
         public static readonly IFieldConfigProvider MarketUsStock =
-            new GridHeaderFieldConfigProvider("美股", "美股", board_type.UsStock);
+            new GridHeaderFieldConfigProvider("美股", "美股", board_type.union_usa);
 
         public static readonly IFieldConfigProvider MarketUkStock =
-            new GridHeaderFieldConfigProvider("英股", "英股", board_type.UkStock);
+            new GridHeaderFieldConfigProvider("英股", "英股", board_type.union_uk);
 
         public static readonly IFieldConfigProvider MarketSector =
             new GridHeaderFieldConfigProvider("板块", "板块", board_type.Industry_block_type);

@@ -1037,19 +1037,19 @@ internal sealed class FutureSecurityListViewModel : IDisposable
         // The name is read from the merged fields, so a push that carries only the price still
         // shows the name cached earlier.
         if (fields.ContainsKey(QuoteFields.security_name))
-            name = FieldTextConverter.Convert(sec, QuoteFields.security_name, fields);
+            name = FieldTextConverter.Convert(sec, QuoteFields.security_name, fields, FieldValueFormat.text);
         var code = ResolveDisplayCode(sec, fields, previous.Code);
 
         var nameKey = FieldColorKeyConverter.ResolveSecurityNameBrushKey(sec, IsWatchListSource);
-        var codeKey = FieldColorKeyConverter.Convert(sec, QuoteFields.full_code, fields, FieldValueColor.None, code);
+        var codeKey = FieldColorKeyConverter.Convert(sec, QuoteFields.full_code, fields, FieldValueColor.plain, code);
 
         var latest = previous.Latest;
         var latestKey = previous.LatestKey;
         var latestValue = double.NaN;
         if (fields.TryGetValue(QuoteFields.latest, out var v))
         {
-            latest = FieldTextConverter.Convert(sec, QuoteFields.latest, fields, FieldValueFormat.HighPrecisionPrice);
-            latestKey = FieldColorKeyConverter.Convert(sec, QuoteFields.latest, fields, FieldValueColor.MonetaryLatest, latest);
+            latest = FieldTextConverter.Convert(sec, QuoteFields.latest, fields, FieldValueFormat.market_precise);
+            latestKey = FieldColorKeyConverter.Convert(sec, QuoteFields.latest, fields, FieldValueColor.rise_fall_by_preclose, latest);
             latestValue = v.ValueAsDouble();
         }
 
@@ -1062,8 +1062,8 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             || fields.ContainsKey(QuoteFields.rise_percentage_byOpen)
             || fields.ContainsKey(QuoteFields.futures_rise_percentage))
         {
-            rise = FieldTextConverter.Convert(sec, QuoteFields.rise_percentage, fields, FieldValueFormat.ColorizedPercentage);
-            risePctKey = FieldColorKeyConverter.Convert(sec, QuoteFields.rise_percentage, fields, FieldValueColor.RiseAmount, rise);
+            rise = FieldTextConverter.Convert(sec, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage);
+            risePctKey = FieldColorKeyConverter.Convert(sec, QuoteFields.rise_percentage, fields, FieldValueColor.rise_fall_by_zero, rise);
         }
 
         UpdateConfiguredCenterFieldCache(cache, fields, isPush);
@@ -1153,7 +1153,7 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             }
             else
             {
-                code = FieldTextConverter.Convert(security, QuoteFields.full_code, security.Code.ToString(), FieldValueFormat.SecurityCode, fields);
+                code = FieldTextConverter.Convert(security, QuoteFields.full_code, security.Code.ToString(), FieldValueFormat.text, fields);
             }
         }
 
@@ -1252,8 +1252,8 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             var brushKey = RiseFallReferenceResolver.IsRiseAmountField(field)
                            || RiseFallReferenceResolver.IsRisePercentageField(field)
                            || field == QuoteFields.futures_rise_one_minutes
-                ? FieldColorKeyConverter.Convert(cache.Security, field, dic, FieldValueColor.RiseAmount, text)
-                : FieldColorKeyConverter.Convert(cache.Security, field, dic, FieldValueColor.Default, text);
+                ? FieldColorKeyConverter.Convert(cache.Security, field, dic, FieldValueColor.rise_fall_by_zero, text)
+                : FieldColorKeyConverter.Convert(cache.Security, field, dic, FieldValueColor.plain, text);
             cache.CenterFieldCache[slot.Key] = new SecurityListCenterFieldDisplay(slot.Key, text, brushKey);
         }
     }

@@ -707,7 +707,7 @@ internal sealed partial class SecurityListRowPresenter
         _trendChart.ReferenceValue = preSettle;
         _trendChart.DrawProgress = trendProgress;
         // Values are downsampled to 120 points, keeping the trend shape.
-        _trendChart.SetValues(values, DownsamplingMethod.TrendPreserving, 120);
+        _trendChart.SetValues(values, DownsamplingMethod.Lttb, 120);
     }
 
     private static TextBlock MakeText(HorizontalAlignment align, string fontSizeKey, string lineHeightKey, bool isBold = false)

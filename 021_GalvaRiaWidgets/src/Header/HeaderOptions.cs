@@ -78,7 +78,7 @@ internal sealed class SecurityHeaderFieldOption
             text = "--";
         // The placeholder, inner volume and neutral fields always use the primary brush and never
         // reach the colour converter.
-        var brush = text == "--" || IsInnerVolume || Color == FieldValueColor.Neutral
+        var brush = text == "--" || IsInnerVolume || Color == FieldValueColor.plain
             ? "Brush.TextPrimary"
             : FieldColorKeyConverter.Convert(security, Field, source, Color, text, false);
         return new(Label, text, brush);

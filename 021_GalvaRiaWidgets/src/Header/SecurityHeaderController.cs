@@ -398,7 +398,7 @@ internal sealed class SecurityHeaderController : IDisposable
             }
             var commissionText = FieldTextConverter.Convert(
                 security, ratioField, previewFields,
-                FieldValueFormat.Percentage);
+                FieldValueFormat.percentage);
             if (previewFields.TryGetValue(ratioField, out var ratioRaw))
             {
                 // Any ratio whose magnitude is above 100 percent is shown as "--" with the primary
@@ -408,19 +408,19 @@ internal sealed class SecurityHeaderController : IDisposable
             }
             var volumeDifferenceText = FieldTextConverter.Convert(
                 security, volumeDifferenceField, previewFields,
-                FieldValueFormat.PlainQuantity);
+                FieldValueFormat.number);
             snapshot = snapshot with
             {
                 CommissionText = commissionText,
                 CommissionBrushKey = commissionText != "--"
                     ? FieldColorKeyConverter.Convert(
                         security, ratioField, previewFields,
-                        FieldValueColor.AbsoluteQuantity, commissionText)
+                        FieldValueColor.rise_fall_by_zero, commissionText)
                     : "Brush.TextPrimary",
                 CommissionDifferenceText = volumeDifferenceText,
                 CommissionDifferenceBrushKey = FieldColorKeyConverter.Convert(
                     security, volumeDifferenceField, previewFields,
-                    FieldValueColor.AbsoluteQuantity, volumeDifferenceText),
+                    FieldValueColor.rise_fall_by_zero, volumeDifferenceText),
                 HasLevel2 = hasLevel2
             };
         }
@@ -437,7 +437,7 @@ internal sealed class SecurityHeaderController : IDisposable
             {
                 var priceText = FieldTextConverter.Convert(
                     security, QuoteFields.largest_order_price, fields,
-                    FieldValueFormat.PreciseMarketPrice);
+                    FieldValueFormat.market_precise);
                 var volume = Price(QuoteFields.largest_order_volume);
                 // 量字段暂时未知时至少保留“价格有 --手”层级，避免正文顺序闪烁。
                 var volumeText = !snapshot.HasLevel2
@@ -445,7 +445,7 @@ internal sealed class SecurityHeaderController : IDisposable
                     : double.IsFinite(volume) && volume >= 0
                     ? FieldTextConverter.Convert(
                         security, QuoteFields.largest_order_volume, fields,
-                        FieldValueFormat.PlainQuantity)
+                        FieldValueFormat.number)
                     : "--";
                 var ask = Price(QuoteFields.ask_price_1);
                 var bid = Price(QuoteFields.bid_price_1);
@@ -465,7 +465,7 @@ internal sealed class SecurityHeaderController : IDisposable
                     LargeOrderVolumeText = volumeText + "手",
                     LargeOrderBrushKey = FieldColorKeyConverter.Convert(
                         security, QuoteFields.largest_order_price, fields,
-                        FieldValueColor.NeutralPrice, priceText)
+                        FieldValueColor.plain, priceText)
                 };
             }
         }
@@ -878,7 +878,7 @@ internal sealed class SecurityHeaderController : IDisposable
                         if (volume >= 0 && latest > 0)
                             text = FieldTextConverter.Convert(
                                 security, field,
-                                volume * latest, entry.Format);
+                                volume * latest, entry.Format, null);
                     }
                     else
                     {
@@ -895,7 +895,7 @@ internal sealed class SecurityHeaderController : IDisposable
                                 // zero keeps the primary brush.
                                 var amount = latest - basePrice;
                                 text = FieldTextConverter.Convert(
-                                    security, QuoteFields.rise_amount, amount, entry.Format);
+                                    security, QuoteFields.rise_amount, amount, entry.Format, null);
                                 if (amount != 0)
                                     brush = amount > 0
                                         ? "Brush.DataRise" : "Brush.DataFall";
@@ -912,7 +912,7 @@ internal sealed class SecurityHeaderController : IDisposable
                                     sourceFields, entry.Format);
                             if (FieldTextConverter.IsPlaceholderText(text))
                                 text = "--";
-                            else if (entry.Color != FieldValueColor.Plain)
+                            else if (entry.Color != FieldValueColor.plain)
                                 brush = FieldColorKeyConverter.Convert(
                                     security, field, sourceFields, entry.Color, text);
                         }
@@ -943,7 +943,7 @@ internal sealed class SecurityHeaderController : IDisposable
             || !double.IsFinite(value2) || value2 <= 0) return "--";
         var ratio = value1 / value2;
         return double.IsFinite(ratio)
-            ? FieldTextConverter.Convert(security, ratioField, ratio, entry.Format) : "--";
+            ? FieldTextConverter.Convert(security, ratioField, ratio, entry.Format, null) : "--";
     }
 
     internal static double GetNumber(Dictionary<QuoteField, object> fields, QuoteField field)

@@ -50,10 +50,10 @@ internal sealed class SecurityHeaderSnapshotBuilder
         var (isDomesticFuturesMarket, isFxMarket, isIndexFuturesMainContract, isCommodityIndexMarket, isArbitrageMarket, isDiyArbitrageMarket) = ResolveTags(security);
         var needsOverseasDelayBadge = OverseasDelayBadgeHelper.ShouldShowForSecurity(security);
         var marketText = ResolveMarketText(security);
-        var latestText = FieldTextConverter.Convert(security, QuoteFields.latest, fields, FieldValueFormat.value_with_suffix);
+        var latestText = FieldTextConverter.Convert(security, QuoteFields.latest, fields, FieldValueFormat.market_precise);
         // Every brush lookup in this class falls back to "Brush.TextSecondary" when the colour
         // converter throws.
-        var latestBrushKey = ResolveBrushKey(security, QuoteFields.latest, fields, FieldValueColor.price_trend, "Brush.TextSecondary", latestText);
+        var latestBrushKey = ResolveBrushKey(security, QuoteFields.latest, fields, FieldValueColor.rise_fall_by_preclose, "Brush.TextSecondary", latestText);
 
         var (amountText, percentageText, amountBrushKey, percentageBrushKey) = ResolveRiseTexts(security, fields);
         // Passing false skips formatting every detail field and yields an empty list. The header
@@ -99,13 +99,13 @@ internal sealed class SecurityHeaderSnapshotBuilder
         {
             return
             [
-                CreateDetailItem("今开", security, QuoteFields.open, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("昨收", security, QuoteFields.prev_close, fields, FieldValueFormat.price_sign, FieldValueColor.rise_amount),
-                CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.rise_amount),
-                CreateDetailItem("成交量", security, QuoteFields.transaction_volume, fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount),
-                CreateDetailItem("成交额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.amount_compact, FieldValueColor.rise_amount),
+                CreateDetailItem("今开", security, QuoteFields.open, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("昨收", security, QuoteFields.prev_close, fields, FieldValueFormat.market_precise, FieldValueColor.plain),
+                CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.plain),
+                CreateDetailItem("成交量", security, QuoteFields.transaction_volume, fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+                CreateDetailItem("成交额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.money, FieldValueColor.plain),
             ];
         }
 
@@ -117,18 +117,18 @@ internal sealed class SecurityHeaderSnapshotBuilder
             // List order is display order, so reordering these entries moves them on screen.
             return
             [
-                CreateDetailItem("昨收", security, QuoteFields.prev_close, fields, FieldValueFormat.price_sign, FieldValueColor.rise_amount),
-                CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.rise_amount),
-                CreateDetailItem("总量", security, QuoteFields.transaction_volume, fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount),
-                CreateDetailItem("今开", security, QuoteFields.open, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("换手率", security, QuoteFields.turnover_rate, fields, FieldValueFormat.percentage, FieldValueColor.rise_amount),
-                CreateDetailItem("金额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.amount_compact, FieldValueColor.rise_amount),
-                CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("市净率", security, QuoteFields.price_to_book_ratio, fields, FieldValueFormat.number_2f, FieldValueColor.rise_amount),
-                CreateDetailItem("净利润", security, QuoteFields.JLR, fields, FieldValueFormat.amount_compact, FieldValueColor.rise_amount),
-                CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("市盈(TTM)", security, QuoteFields.price_earnings_ttm, fields, FieldValueFormat.number_2f, FieldValueColor.rise_amount),
-                CreateDetailItem("总市值", security, QuoteFields.market_capitalization, fields, FieldValueFormat.amount_compact, FieldValueColor.rise_amount)
+                CreateDetailItem("昨收", security, QuoteFields.prev_close, fields, FieldValueFormat.market_precise, FieldValueColor.plain),
+                CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.plain),
+                CreateDetailItem("总量", security, QuoteFields.transaction_volume, fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+                CreateDetailItem("今开", security, QuoteFields.open, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("换手率", security, QuoteFields.turnover_rate, fields, FieldValueFormat.percentage, FieldValueColor.plain),
+                CreateDetailItem("金额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.money, FieldValueColor.plain),
+                CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("市净率", security, QuoteFields.price_to_book_ratio, fields, FieldValueFormat.precise, FieldValueColor.plain),
+                CreateDetailItem("净利润", security, QuoteFields.JLR, fields, FieldValueFormat.money, FieldValueColor.plain),
+                CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("市盈(TTM)", security, QuoteFields.price_earnings_ttm, fields, FieldValueFormat.precise, FieldValueColor.plain),
+                CreateDetailItem("总市值", security, QuoteFields.market_capitalization, fields, FieldValueFormat.money, FieldValueColor.plain)
             ];
         }
 
@@ -140,18 +140,18 @@ internal sealed class SecurityHeaderSnapshotBuilder
             var usesDynamicPe = security.Market.IsChinaStock() || security.Market.IsOneOfHongkong();
             return
             [
-                CreateDetailItem("今开", security, QuoteFields.open, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("昨收", security, QuoteFields.prev_close, fields, FieldValueFormat.price_sign, FieldValueColor.rise_amount),
-                CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-                CreateDetailItem("成交量", security, QuoteFields.transaction_volume, fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount),
-                CreateDetailItem("成交额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.amount_with_unit, FieldValueColor.rise_amount),
-                CreateDetailItem("换手率", security, QuoteFields.turnover_rate, fields, FieldValueFormat.percentage, FieldValueColor.rise_amount),
-                CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.rise_amount),
-                CreateDetailItem("量比", security, QuoteFields.volume_ratio, fields, FieldValueFormat.amount_compact, FieldValueColor.rise_amount),
-                CreateDetailItem("总市值", security, QuoteFields.market_capitalization, fields, FieldValueFormat.amount_with_unit, FieldValueColor.rise_amount),
-                CreateDetailItem(usesDynamicPe ? "市盈(动)" : "市盈(TTM)", security, usesDynamicPe ? QuoteFields.price_to_earning_ratio_new : QuoteFields.price_earnings_ttm, fields, FieldValueFormat.number_2f, FieldValueColor.rise_amount),
-                CreateDetailItem("均价", security, QuoteFields.average_price, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend)
+                CreateDetailItem("今开", security, QuoteFields.open, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("昨收", security, QuoteFields.prev_close, fields, FieldValueFormat.market_precise, FieldValueColor.plain),
+                CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+                CreateDetailItem("成交量", security, QuoteFields.transaction_volume, fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+                CreateDetailItem("成交额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.money, FieldValueColor.plain),
+                CreateDetailItem("换手率", security, QuoteFields.turnover_rate, fields, FieldValueFormat.percentage, FieldValueColor.plain),
+                CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.plain),
+                CreateDetailItem("量比", security, QuoteFields.volume_ratio, fields, FieldValueFormat.money, FieldValueColor.plain),
+                CreateDetailItem("总市值", security, QuoteFields.market_capitalization, fields, FieldValueFormat.money, FieldValueColor.plain),
+                CreateDetailItem(usesDynamicPe ? "市盈(动)" : "市盈(TTM)", security, usesDynamicPe ? QuoteFields.price_to_earning_ratio_new : QuoteFields.price_earnings_ttm, fields, FieldValueFormat.precise, FieldValueColor.plain),
+                CreateDetailItem("均价", security, QuoteFields.average_price, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose)
             ];
         }
 
@@ -160,21 +160,21 @@ internal sealed class SecurityHeaderSnapshotBuilder
         // other market that reaches this list reads the general fields instead.
         return
         [
-            CreateDetailItem("开盘", security, QuoteFields.open, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-            CreateDetailItem("涨停", security, QuoteFields.upperlim, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-            CreateDetailItem("跌停", security, QuoteFields.lowerlim, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-            CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-            CreateDetailItem("均价", security, ResolveAverageField(security), fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-            CreateDetailItem("日增仓", security, QuoteFields.position_increase_daily, fields, FieldValueFormat.hand_count, FieldValueColor.position_trend),
-            CreateDetailItem("昨持仓", security, QuoteFields.pre_posistion, fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount),
-            CreateDetailItem("持仓", security, QuoteFields.position, fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount),
-            CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.rise_amount),
-            CreateDetailItem("量比", security, QuoteFields.volume_ratio, fields, FieldValueFormat.amount_compact, FieldValueColor.rise_amount),
-            CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.price_sign, FieldValueColor.price_trend),
-            CreateDetailItem("现手", security, ResolveLatestTransactionVolumeField(security), fields, FieldValueFormat.hand_english, FieldValueColor.rise_amount),
-            CreateDetailItem("成交量", security, ResolveTransactionVolumeField(security), fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount),
-            CreateDetailItem("成交额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.amount_with_unit, FieldValueColor.rise_amount),
-            CreateDetailItem("外盘", security, QuoteFields.out_volume, fields, FieldValueFormat.hand_count, FieldValueColor.rise_amount)
+            CreateDetailItem("开盘", security, QuoteFields.open, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+            CreateDetailItem("涨停", security, QuoteFields.upperlim, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+            CreateDetailItem("跌停", security, QuoteFields.lowerlim, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+            CreateDetailItem("最高", security, QuoteFields.high, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+            CreateDetailItem("均价", security, ResolveAverageField(security), fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+            CreateDetailItem("日增仓", security, QuoteFields.position_increase_daily, fields, FieldValueFormat.market_volume, FieldValueColor.rise_fall_by_zero),
+            CreateDetailItem("昨持仓", security, QuoteFields.pre_posistion, fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+            CreateDetailItem("持仓", security, QuoteFields.position, fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+            CreateDetailItem("振幅", security, QuoteFields.amplitude, fields, FieldValueFormat.percentage, FieldValueColor.plain),
+            CreateDetailItem("量比", security, QuoteFields.volume_ratio, fields, FieldValueFormat.money, FieldValueColor.plain),
+            CreateDetailItem("最低", security, QuoteFields.low, fields, FieldValueFormat.market_precise, FieldValueColor.rise_fall_by_preclose),
+            CreateDetailItem("现手", security, ResolveLatestTransactionVolumeField(security), fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+            CreateDetailItem("成交量", security, ResolveTransactionVolumeField(security), fields, FieldValueFormat.market_volume, FieldValueColor.plain),
+            CreateDetailItem("成交额", security, QuoteFields.transaction_amount, fields, FieldValueFormat.money, FieldValueColor.plain),
+            CreateDetailItem("外盘", security, QuoteFields.out_volume, fields, FieldValueFormat.market_volume, FieldValueColor.plain)
         ];
     }
 
@@ -280,13 +280,13 @@ internal sealed class SecurityHeaderSnapshotBuilder
     /// <returns>涨跌额与涨跌幅的文本及颜色。</returns>
     private static (string AmountText, string PercentageText, string AmountBrushKey, string PercentageBrushKey) ResolveRiseTexts(Security security, Dictionary<QuoteField, object> fields)
     {
-        var amountText = FieldTextConverter.Convert(security, QuoteFields.rise_amount, fields, FieldValueFormat.price_sign);
-        var percentageText = FieldTextConverter.Convert(security, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage_sign);
+        var amountText = FieldTextConverter.Convert(security, QuoteFields.rise_amount, fields, FieldValueFormat.market_precise);
+        var percentageText = FieldTextConverter.Convert(security, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage);
 
         // Both change values use the position_trend colour mode, not price_trend as the latest
         // price does.
-        var amountBrushKey = ResolveBrushKey(security, QuoteFields.rise_amount, fields, FieldValueColor.position_trend, "Brush.TextSecondary", amountText);
-        var percentageBrushKey = ResolveBrushKey(security, QuoteFields.rise_percentage, fields, FieldValueColor.position_trend, "Brush.TextSecondary", percentageText);
+        var amountBrushKey = ResolveBrushKey(security, QuoteFields.rise_amount, fields, FieldValueColor.rise_fall_by_zero, "Brush.TextSecondary", amountText);
+        var percentageBrushKey = ResolveBrushKey(security, QuoteFields.rise_percentage, fields, FieldValueColor.rise_fall_by_zero, "Brush.TextSecondary", percentageText);
         return (amountText, percentageText, amountBrushKey, percentageBrushKey);
     }
 

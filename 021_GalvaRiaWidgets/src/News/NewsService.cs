@@ -340,7 +340,7 @@ internal sealed class NewsService : INewsService
             return string.Empty;
         }
 
-        var normalizedTitle = rawTitle.NormalizeInlineText();
+        var normalizedTitle = TextHelper.NormalizeInlineText(rawTitle);
         // The lazy pattern removes each tag separately, e.g. "<b>A</b>" gives "A". It does not
         // decode HTML entities.
         return HtmlTagRegex.Replace(normalizedTitle, string.Empty).Trim();

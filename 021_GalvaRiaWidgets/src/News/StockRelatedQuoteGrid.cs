@@ -28,7 +28,7 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
         {
             CurrentPaintGridType = PaintGridType.SecurityPaintGridBase,
             ReqBlock = Blocks.local_securities,
-            BoardType = board_type.vhb_related_quotation,
+            BoardType = board_type.related_stock_type,
             SortField = QuoteFields.rise_percentage,
             SortOrder = SortOrder.Descending,
             GridDisplayName = boards ? "关联板块" : "板块成分股",
@@ -129,13 +129,13 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
 
             headers =
             [
-                new RelatedQuotationDefinition("名称", (int)QuoteFields.security_name.FieldID, FieldValueColor.Named,
-                    FieldValueFormat.Default, nameWidth)
+                new RelatedQuotationDefinition("名称", (int)QuoteFields.security_name.FieldID, FieldValueColor.code_name,
+                    FieldValueFormat.text, nameWidth)
                 {
                     alignment = ColumnAlignment.Left
                 },
                 new RelatedQuotationDefinition("涨幅%", (int)QuoteFields.rise_percentage.FieldID,
-                    FieldValueColor.RedGreenColor, FieldValueFormat.Percentage2_4, percentWidth)
+                    FieldValueColor.rise_fall_by_zero, FieldValueFormat.percentage, percentWidth)
                 {
                     alignment = ColumnAlignment.Right
                 }
@@ -180,22 +180,22 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
             headers =
             [
                 new RelatedQuotationDefinition("名称", (int)QuoteFields.security_name.FieldID,
-                    FieldValueColor.Named, FieldValueFormat.Default, nameWidth)
+                    FieldValueColor.code_name, FieldValueFormat.text, nameWidth)
                 {
                     alignment = ColumnAlignment.Left
                 },
                 new RelatedQuotationDefinition("涨幅%", (int)QuoteFields.rise_percentage.FieldID,
-                    FieldValueColor.RedGreenColor, FieldValueFormat.Percentage2_4, percentWidth)
+                    FieldValueColor.rise_fall_by_zero, FieldValueFormat.percentage, percentWidth)
                 {
                     alignment = ColumnAlignment.Right
                 },
                 new RelatedQuotationDefinition("现价", (int)QuoteFields.latest.FieldID,
-                    FieldValueColor.MarketDataColor, FieldValueFormat.Point_Type1, priceWidth)
+                    FieldValueColor.rise_fall_by_preclose, FieldValueFormat.market_precise, priceWidth)
                 {
                     alignment = ColumnAlignment.Right
                 },
                 new RelatedQuotationDefinition("涨速%", (int)QuoteFields.futures_rise_one_minutes.FieldID,
-                    FieldValueColor.RedGreenColor, FieldValueFormat.Percentage2_4, speedWidth)
+                    FieldValueColor.rise_fall_by_zero, FieldValueFormat.percentage, speedWidth)
                 {
                     alignment = ColumnAlignment.Right
                 }
@@ -203,7 +203,7 @@ internal sealed class StockRelatedQuoteGrid : SecurityPaintGridBaseWidget
         }
 
         return GalvaRia.Business.Managers.GridHeaderSchemeManager.Instance
-            .ReplacePercentageHeaders(headers, board_type.vhb_related_quotation);
+            .ReplacePercentageHeaders(headers, board_type.related_stock_type);
     }
 
     private void OnDataGridPanelSizeChanged(object? sender, SizeChangedEventArgs e)

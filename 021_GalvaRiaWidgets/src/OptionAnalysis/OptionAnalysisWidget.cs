@@ -726,8 +726,8 @@ namespace GalvaRia.Widgets.OptionAnalysis
         {
             return value switch
             {
-                OptionNavigationMoneyness.ITM => "itm",
-                OptionNavigationMoneyness.OTM => "otm",
+                OptionNavigationMoneyness.InTheMoney => "itm",
+                OptionNavigationMoneyness.OutOfTheMoney => "otm",
                 _ => "all"
             };
         }
@@ -750,8 +750,8 @@ namespace GalvaRia.Widgets.OptionAnalysis
         {
             return value?.Trim().ToLowerInvariant() switch
             {
-                "itm" => OptionNavigationMoneyness.ITM,
-                "otm" => OptionNavigationMoneyness.OTM,
+                "itm" => OptionNavigationMoneyness.InTheMoney,
+                "otm" => OptionNavigationMoneyness.OutOfTheMoney,
                 _ => OptionNavigationMoneyness.All
             };
         }

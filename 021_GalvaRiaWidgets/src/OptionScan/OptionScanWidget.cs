@@ -33,7 +33,7 @@ internal sealed class OptionScanWidget : Widget, ISecuritySelectionObservable, I
 {
     #region 字段区
 
-    private readonly OptionNavigationBar _navigationBar = new(useUnifiedGroupCombo: true, mode: OptionNavigationBarMode.ClassAndExpire);
+    private readonly OptionNavigationBar _navigationBar = new(useUnifiedGroupCombo: true, mode: OptionNavigationBarMode.Scan);
     private readonly Avalonia.Controls.DockPanel _root = new() { LastChildFill = true };
     private List<OptionKind> _optionKinds = [];
     private List<string> _marketOrder = [];

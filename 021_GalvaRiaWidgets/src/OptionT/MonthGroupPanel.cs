@@ -1906,7 +1906,7 @@ public sealed class MonthGroupPanel : UserControl
         }
 
         var formatted = FieldTextConverter.Convert(security, QuoteFields.history_volatility, raw,
-            FieldValueFormat.PercentageDisplay, fields);
+            FieldValueFormat.percentage_no_plus, fields);
         if (FieldTextConverter.IsPlaceholderText(formatted))
             return false;
 

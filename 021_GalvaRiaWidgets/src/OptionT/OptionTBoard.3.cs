@@ -267,7 +267,7 @@ public sealed partial class OptionTBoard : UserControl
                 fieldsById[field.FieldID] = field;
         }
 
-        foreach (var definition in GridHeaderSchemeManager.Instance.GetHeaderDefinitionListByType(board_type.option_t))
+        foreach (var definition in GridHeaderSchemeManager.Instance.GetHeaderDefinitionListByType(board_type.calloption_hq_type))
         {
             var rawId = Convert.ToString(definition.id, CultureInfo.InvariantCulture) ?? string.Empty;
             // Header IDs that do not parse as unsigned integers are skipped instead of failing the

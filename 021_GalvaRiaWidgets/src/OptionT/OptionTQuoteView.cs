@@ -1044,8 +1044,8 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
                 break;
             case OptionNavigationDimension.Moneyness:
                 var moneyness = e.Moneyness switch {
-                    OptionNavigationMoneyness.In => ItmOtmFilter.Itm,
-                    OptionNavigationMoneyness.Out => ItmOtmFilter.Otm,
+                    OptionNavigationMoneyness.InTheMoney => ItmOtmFilter.Itm,
+                    OptionNavigationMoneyness.OutOfTheMoney => ItmOtmFilter.Otm,
                     _ => ItmOtmFilter.All,
                 };
                 OnItmFilterChanged(moneyness);
@@ -1367,8 +1367,8 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
     private void UpdateItmButtonStyles() {
         if (_navigationBar is null) return;
         var moneyness = _itmFilter switch {
-            ItmOtmFilter.Itm => OptionNavigationMoneyness.In,
-            ItmOtmFilter.Otm => OptionNavigationMoneyness.Out,
+            ItmOtmFilter.Itm => OptionNavigationMoneyness.InTheMoney,
+            ItmOtmFilter.Otm => OptionNavigationMoneyness.OutOfTheMoney,
             _ => OptionNavigationMoneyness.All,
         };
         _navigationBar?.SetMoneyness(moneyness);

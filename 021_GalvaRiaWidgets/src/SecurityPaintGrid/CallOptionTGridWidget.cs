@@ -28,7 +28,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             HorizontalScrollbarIsVisible = false;
             // No column is frozen in this table.
             _dataProvider.FrozenColumnCount = 0;
-            SetBoardType(board_type.认购TGrid);
+            SetBoardType(board_type.calloption_hq_type);
             ColumnWidthChangeable = false;
             ColumnDraggable = false;
             _dataGridPanel.EnableColumnBackground = true;

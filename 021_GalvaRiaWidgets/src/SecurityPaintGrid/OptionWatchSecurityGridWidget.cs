@@ -93,7 +93,7 @@ public class OptionWatchSecurityGridWidget : SecurityPaintGridBaseWidget, IOptio
         _selectedEventTimestamps = new();
 
         DisplayName = "期权异动";
-        SetBoardType(board_type.option_watch_board);
+        SetBoardType(board_type.option_watch_type);
 
         // 核心需求：进入窗口后必须按 timestamp 降序主排列（最新触发在最上方）。
         SetDefaultFields(QuoteFields.TimeStamp, SortOrder.Descending);

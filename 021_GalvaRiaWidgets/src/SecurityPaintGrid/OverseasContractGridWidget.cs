@@ -95,7 +95,7 @@ sealed internal class OverseasContractGridWidget : ContractRelationGridWidgetBas
     {
         CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.SecurityPaintGridBase,
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
-        BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.外盘交易,
+        BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.foreign_futures_type,
         SortField = QuoteFields.security_name,
         SortOrder = GalvaRia.Model.SortOrder.Ascending,
         GridDisplayName = "外盘合约",

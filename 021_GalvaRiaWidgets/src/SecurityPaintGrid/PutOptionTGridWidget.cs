@@ -27,7 +27,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             AutoHeightMode = true;
             HorizontalScrollbarIsVisible = false;
             _dataProvider.FrozenColumnCount = 0;
-            SetBoardType(board_type.option_t_list);
+            SetBoardType(board_type.calloption_hq_type);
             ColumnWidthChangeable = false;
             ColumnDraggable = false;
             _dataGridPanel.EnableColumnBackground = true;

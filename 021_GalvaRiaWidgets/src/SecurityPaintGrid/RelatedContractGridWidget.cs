@@ -132,7 +132,7 @@ sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
     {
         CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.SecurityPaintGridBase,
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
-        BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.相关品种,
+        BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.related_contract_type,
         SortField = GalvaRia.ServiceBase.MarketData.QuoteFields.full_code,
         SortOrder = GalvaRia.Model.SortOrder.Ascending,
         GridDisplayName = "相关合约",

@@ -181,7 +181,7 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
     {
         CurrentPaintGridType = GalvaRia.Interface.SecurityPaintGrid.PaintGridType.SecurityPaintGridBase,
         ReqBlock = GalvaRia.ServiceBase.MarketData.Blocks.local_securities,
-        BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.板块指数,
+        BoardType = GalvaRia.Business.SecurityGrid.Definitions.board_type.Industry_block_type,
         SortField = GalvaRia.ServiceBase.MarketData.QuoteFields.rise_percentage,
         SortOrder = GalvaRia.Model.SortOrder.Descending,
         GridDisplayName = "成分股",
@@ -229,8 +229,8 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
         destination[0] = new RelatedQuotationDefinition(
             "名称",
             (int)QuoteFields.security_name.FieldID,
-            FieldValueColor.EquivalentToForegroundColor,
-            FieldValueFormat.NoFormat,
+            FieldValueColor.plain,
+            FieldValueFormat.text,
             nameWidth)
         {
             alignment = ColumnAlignment.Left
@@ -238,8 +238,8 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
         destination[1] = new RelatedQuotationDefinition(
             "现价",
             (int)QuoteFields.latest.FieldID,
-            FieldValueColor.EquivalentToRiseFallColor,
-            FieldValueFormat.InheritV1Decimal,
+            FieldValueColor.rise_fall_by_preclose,
+            FieldValueFormat.market_precise,
             priceWidth)
         {
             alignment = ColumnAlignment.Right
@@ -247,16 +247,16 @@ sealed internal class SectorConstituentGridWidget : ContractRelationGridWidgetBa
         destination[2] = new RelatedQuotationDefinition(
             "涨幅",
             (int)QuoteFields.rise_percentage.FieldID,
-            FieldValueColor.EquivalentToRisePercentageColor,
-            FieldValueFormat.Percentage,
+            FieldValueColor.rise_fall_by_zero,
+            FieldValueFormat.percentage,
             riseWidth)
         {
             alignment = ColumnAlignment.Right
         };
-        // The percentage header may be replaced according to the 板块指数 header scheme.
+        // The percentage header may be replaced according to the sector header scheme.
         return GridHeaderSchemeManager.Instance.ReplacePercentageHeaders(
             headers,
-            board_type.板块指数);
+            board_type.Industry_block_type);
     }
 
     private void OnGridSizeChanged(object? sender, SizeChangedEventArgs e)

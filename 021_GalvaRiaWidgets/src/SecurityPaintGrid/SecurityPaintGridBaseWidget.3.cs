@@ -577,7 +577,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
                 {
                     cellDataModel.CellFormat = CellValueFormat.Text;
                 }
-                else if (def.m_format == FieldValueFormat.String || def.m_format == FieldValueFormat.DateTime)
+                else if (def.m_format == FieldValueFormat.text || def.m_format == FieldValueFormat.r_text)
                 {
                     cellDataModel.CellFormat = CellValueFormat.Text;
                 }

@@ -554,12 +554,12 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         private QuoteField GetExtraField(QuoteField field)
         {
-            // Only rise_percentage or latest columns formatted as Stop_High need stop_brand. The
+            // Only rise_percentage or latest columns with a brand format need stop_brand. The
             // zero field means no extra field.
             if (field.Equals(QuoteFields.rise_percentage) || field.Equals(QuoteFields.latest))
             {
                 if (_dataProvider.ColumnDefinitions.TryGetValue(field, out var column)
-                    && column.m_format == FieldValueFormat.Stop_High)
+                    && column.m_format is FieldValueFormat.brand_precise or FieldValueFormat.brand_percentage)
                 {
                     return QuoteFields.stop_brand;
                 }

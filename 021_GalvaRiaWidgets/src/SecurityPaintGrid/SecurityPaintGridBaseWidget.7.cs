@@ -539,7 +539,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 || value is DBNull
                 || value is double d && (!double.IsFinite(d) || d == double.MinValue)
                 || value is float f && !float.IsFinite(f)
-                || value is string s && s.IsPlaceholderText();
+                || value is string s && FieldTextConverter.IsPlaceholderText(s);
         }
 
         /// <summary>

@@ -284,7 +284,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 security,
                 QuoteFields.security_name,
                 values,
-                FieldValueFormat.Text);
+                FieldValueFormat.text);
             // If the cached values only produce a placeholder but the cell already shows a real
             // name, the shown text is used. This keeps a known name from being recoloured as
             // missing.
@@ -299,7 +299,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             // converter.
             string nameBrushKey = FieldTextConverter.IsPlaceholderText(displayText)
                 ? "Brush.TextSecondary"
-                : def.m_color == FieldValueColor.Black
+                : def.m_color == FieldValueColor.code_name
                     ? FieldColorKeyConverter.ResolveSecurityNameBrushKey(security, IsCurrentWatchListIdentitySource())
                     : FieldColorKeyConverter.Convert(
                         security,
@@ -696,7 +696,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 return true;
             }
 
-            if (_mBoardType == board_type.WatchList ||
+            if (_mBoardType == board_type.selfstock_type ||
                 _mBoardType == board_type.WatchList_CFD ||
                 _mBoardType == board_type.WatchList_IDX ||
                 _mBoardType == board_type.WatchList_BIN ||

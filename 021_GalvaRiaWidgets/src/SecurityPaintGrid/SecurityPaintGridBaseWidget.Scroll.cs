@@ -655,7 +655,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
         private void ApplyConfiguredScrollStepCount(int viewportStepSize)
         {
-            bool gridsUseViewportPaging = ChartDisplaySettings.Instance.QuoteGridScrollMode == QuoteGridScrollMode.ViewportPaging;
+            bool gridsUseViewportPaging = ChartDisplaySettings.Instance.QuoteGridScrollMode == QuoteGridScrollMode.OnePage;
             // Viewport paging steps by the viewport size; otherwise, or when the viewport is 0,
             // the step is 3 rows.
             _dataProvider.StepCount = gridsUseViewportPaging && viewportStepSize > 0 ? viewportStepSize : 3;

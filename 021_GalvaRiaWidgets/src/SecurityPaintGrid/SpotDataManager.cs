@@ -63,7 +63,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 if (json == null)
                     return;
 
-                var response = json.DeserializeObjectByString<ApiResponse>();
+                var response = JsonHelper.DeserializeObjectByString<ApiResponse>(json);
 
                 if (response is { Code: 0, Data: not null })
                 {

@@ -801,10 +801,10 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
 
     private void ApplyA50(Dictionary<QuoteField, object?> fields)
     {
-        string latest = FieldTextConverter.Convert(A50, QuoteFields.latest, fields, FieldValueFormat.DisplayNoGrouping);
-        string rise = FieldTextConverter.Convert(A50, QuoteFields.rise_percentage, fields, FieldValueFormat.IndicatorTwoDecimals);
+        string latest = FieldTextConverter.Convert(A50, QuoteFields.latest, fields, FieldValueFormat.market_precise);
+        string rise = FieldTextConverter.Convert(A50, QuoteFields.rise_percentage, fields, FieldValueFormat.percentage);
         _a50Value.Text = latest + " (" + rise + ")";
-        _a50Value.SetForegroundKey(FieldColorKeyConverter.Convert(A50, QuoteFields.rise_percentage, fields, FieldValueColor.Change, rise));
+        _a50Value.SetForegroundKey(FieldColorKeyConverter.Convert(A50, QuoteFields.rise_percentage, fields, FieldValueColor.rise_fall_by_zero, rise));
     }
 
     private void StartA50Feed()
@@ -855,8 +855,8 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         var days = new List<(DateTime Date, double Amount)>();
         foreach (Dictionary<QuoteField, FieldValue> row in payload.data)
         {
-            if (!row.TryGetValue(QuoteFields.date_time, out FieldValue? timeValue) || timeValue.IsBad
-                || !row.TryGetValue(QuoteFields.transaction_amount, out FieldValue? amountValue) || amountValue.IsBad) continue;
+            if (!row.TryGetValue(QuoteFields.date_time, out FieldValue timeValue) || timeValue.IsBad
+                || !row.TryGetValue(QuoteFields.transaction_amount, out FieldValue amountValue) || amountValue.IsBad) continue;
             DateTime tradeDate;
             if (timeValue.value is DateTime date) tradeDate = date.Date;
             else if (TimeHelper.TryParseFlexibleDateTime(timeValue.ValueAsString(), out DateTime parsed)) tradeDate = parsed.Date;
@@ -1023,7 +1023,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
         double? rise = quote.Rise ?? cell.EventRise;
         string riseText = rise is { } number ? FormatMarketChangeRise(number) : "--";
         string latest = quote.Latest is { } price
-            ? FieldTextConverter.Convert(security, QuoteFields.latest, new() { [QuoteFields.latest] = price }, FieldValueFormat.DisplayNoGrouping)
+            ? FieldTextConverter.Convert(security, QuoteFields.latest, new() { [QuoteFields.latest] = price }, FieldValueFormat.market_precise)
             : string.Empty;
         cell.Text.Text = string.IsNullOrEmpty(latest) ? riseText : latest + "  " + riseText;
         string brush = rise is { } value ? MarketChangeRiseBrush(value) : BrushKeys.TextSecondary;
@@ -1038,7 +1038,7 @@ internal sealed class MarketInfoWidget : Widget, ISecuritySettable, ISecuritySel
     private string FormatMarketChangeRise(double rise) => FieldTextConverter.Convert(_security, QuoteFields.rise_percentage, new()
     {
         [QuoteFields.rise_percentage] = rise
-    }, FieldValueFormat.IndicatorTwoDecimals);
+    }, FieldValueFormat.percentage);
 
     private static string MarketChangeRiseBrush(double rise) =>
         rise > 0 ? BrushKeys.DataRise : rise < 0 ? BrushKeys.DataFall : BrushKeys.TextPrimary;

@@ -10,11 +10,11 @@ namespace GalvaRia.Widgets.StockAnalysis
 		/// Null shows "--". The decimal is converted to double for the formatter.
 		/// </summary>
 		protected static string AnalysisPercent(decimal? number) => number is { } value
-			? FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.rise_percentage, (double)value, FieldValueFormat.PercentageWithoutSymbol, null)
+			? FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.rise_percentage, (double)value, FieldValueFormat.percentage_no_plus, null)
 			: "--";
 
 		protected static string AnalysisAmount(double? number) => number is { } value
-			? FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, value, FieldValueFormat.Quantity, null)
+			? FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, value, FieldValueFormat.money, null)
 			: "--";
 
 		/// <summary>

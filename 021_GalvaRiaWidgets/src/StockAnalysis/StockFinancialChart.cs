@@ -193,8 +193,8 @@ internal sealed class StockFinancialChart : Control
             ResourceMap.FindResourceAs<IBrush>("Brush.TextSecondary"));
 
     private static string Money(double value)
-        => FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, value, FieldValueFormat.Compact, null);
+        => FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.transaction_amount, value, FieldValueFormat.money, null);
 
     private static string Percent(double value)
-        => FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.rise_percentage, value, FieldValueFormat.SignedPercent, null);
+        => FieldTextConverter.Convert(Security.BadSecurity, QuoteFields.rise_percentage, value, FieldValueFormat.percentage, null);
 }

@@ -743,11 +743,11 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
             if (cell.Name is "市盈率(TTM)" or "市净率")
             {
                 var field = cell.Name == "市净率" ? QuoteFields.price_to_book_ratio : QuoteFields.price_earnings_ttm;
-                text = value is { } ratio ? FieldTextConverter.Convert(_security, field, (double)ratio, FieldValueFormat.Number0, null) : "--";
+                text = value is { } ratio ? FieldTextConverter.Convert(_security, field, (double)ratio, FieldValueFormat.earning_ratio, null) : "--";
             }
             else if (metric?.Unit == "%") text = AnalysisPercent(value);
             else if (metric?.Unit == "元" && !cell.Name.StartsWith("每股", StringComparison.Ordinal) || statementFields.Any(field => field.Name == cell.Name)) text = AnalysisAmount(value is { } amount ? (double)amount : null);
-            else text = value is { } money ? FieldTextConverter.Convert(_security, QuoteFields.MGYL, (double)money, FieldValueFormat.Money, null) : "--";
+            else text = value is { } money ? FieldTextConverter.Convert(_security, QuoteFields.MGYL, (double)money, FieldValueFormat.money, null) : "--";
             cell.Value.Text = text;
             var changeMetric = cell.Name.Contains("同比", StringComparison.Ordinal);
             // Placeholder text stays secondary, and negative values are always shown as falling.

@@ -538,7 +538,7 @@ public sealed class NoteWindow : GalvaRiaWindow
         var tagChanged = !string.Equals(tag, _initialTag, StringComparison.Ordinal);
 
         // 敏感词校验
-        var warn = await SensitiveWordCheckClient.CheckAsync(SensitiveWordCheckAppId.QNote, tag + content);
+        var warn = await SensitiveWordCheckClient.CheckAsync(SensitiveWordCheckAppId.TrendNoteEditing, tag + content);
         // The window may have been closed while the screening call was pending. If it is no longer
         // visible, nothing is saved.
         if (!IsVisible) return;

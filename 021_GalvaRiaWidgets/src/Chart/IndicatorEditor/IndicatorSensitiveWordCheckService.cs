@@ -22,7 +22,7 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
             string allContent = name + parameterNames + sourceCode + description;
             // A true result means the content passed, whether the service approved it or could not
             // be reached.
-            if (await CheckAsync(SensitiveWordCheckAppId.FullTextCheck, allContent, cancellationToken).ConfigureAwait(false))
+            if (await CheckAsync(SensitiveWordCheckAppId.PointerAggregation, allContent, cancellationToken).ConfigureAwait(false))
             {
                 return Array.Empty<string>();
             }
@@ -30,22 +30,22 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
             // Field labels are added in a fixed order: name, parameters, code, description. The
             // list can be empty if the combined text was flagged but no single field was.
             List<string> unsafeFields = new List<string>();
-            if (!await CheckAsync(SensitiveWordCheckAppId.IndicatorName, name, cancellationToken).ConfigureAwait(false))
+            if (!await CheckAsync(SensitiveWordCheckAppId.PointerNameEditing, name, cancellationToken).ConfigureAwait(false))
             {
                 unsafeFields.Add("指标名称");
             }
 
-            if (!await CheckAsync(SensitiveWordCheckAppId.IndicatorParams, parameterNames, cancellationToken).ConfigureAwait(false))
+            if (!await CheckAsync(SensitiveWordCheckAppId.PointerParamNameEditing, parameterNames, cancellationToken).ConfigureAwait(false))
             {
                 unsafeFields.Add("指标参数");
             }
 
-            if (!await CheckAsync(SensitiveWordCheckAppId.IndicatorCode, sourceCode, cancellationToken).ConfigureAwait(false))
+            if (!await CheckAsync(SensitiveWordCheckAppId.PointerCodeEditing, sourceCode, cancellationToken).ConfigureAwait(false))
             {
                 unsafeFields.Add("指标代码");
             }
 
-            if (!await CheckAsync(SensitiveWordCheckAppId.IndicatorDescription, description, cancellationToken).ConfigureAwait(false))
+            if (!await CheckAsync(SensitiveWordCheckAppId.PointerDescriptionEditing, description, cancellationToken).ConfigureAwait(false))
             {
                 unsafeFields.Add("指标说明");
             }
