@@ -19,7 +19,9 @@ public sealed class GalvaRiaModalDialogActionConfig
         bool alignLeading = false,
         bool stretch = false,
         bool autoClose = true,
-        double? minWidth = null)
+        double? minWidth = null,
+        double? fixedWidth = null,
+        bool isDefault = false)
     {
         Text = text;
         Variant = variant;
@@ -33,6 +35,8 @@ public sealed class GalvaRiaModalDialogActionConfig
         // button in CreateSecondaryPrimary.
         AutoClose = autoClose;
         MinWidth = minWidth;
+        FixedWidth = fixedWidth;
+        IsDefault = isDefault;
     }
 
     public string Text { get; }
@@ -54,6 +58,11 @@ public sealed class GalvaRiaModalDialogActionConfig
     public bool AutoClose { get; }
 
     public double? MinWidth { get; }
+
+    public double? FixedWidth { get; }
+
+    /// <summary>The button Enter presses.</summary>
+    public bool IsDefault { get; }
 }
 
 /// <summary>

@@ -613,6 +613,11 @@ public partial class GalvaRiaModalDialogWindow : GalvaRiaWindow
         {
             button.MinWidth = action.MinWidth.Value;
         }
+        if (action.FixedWidth is not null)
+        {
+            button.Width = action.FixedWidth.Value;
+        }
+        button.IsDefault = action.IsDefault;
         // A stretched button clears any fixed width so it can fill its column.
         if (action.Stretch)
         {

@@ -10,7 +10,7 @@ internal static class ProductWorkbenchPolicy
 
     internal static WorkspaceWorkbenchPolicy Create()
     {
-        var tabs = new List<WorkspaceFixedTabDefinition> { new(WorkbenchKey, WorkbenchTitle, WorkspaceFixedTabKind.Workbench) };
+        var tabs = new List<WorkspaceFixedTabDefinition> { new(WorkbenchKey, WorkbenchTitle, WorkspaceFixedTabKind.LayoutHost) };
         return new WorkspaceWorkbenchPolicy
         {
             Tabs = tabs,

@@ -576,7 +576,7 @@ public static class ProductWorkspace
 
         var mode = initializationMode == "custom"
             ? WorkbenchInitializationMode.Custom
-            : WorkbenchInitializationMode.DefaultTemplate;
+            : WorkbenchInitializationMode.Default;
 
         if (!page.TryEnsureWorkbenchPage(
             mode,

@@ -22,5 +22,11 @@ public enum SecuritySelectionSource
     CodeEntryCommitted,
     PageSync,
     RestoreAfterLeavingOptionTab,
-    AiAssistant
+    AiAssistant,
+    // Sources that 025's list and detail pages test for.
+    SecurityBrowser,
+    MinuteToolTips,
+    PointMovie,
+    Similarity,
+    PanelActivation
 }

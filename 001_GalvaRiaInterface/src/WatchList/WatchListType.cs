@@ -14,4 +14,7 @@ public enum WatchListType
     DiyArbitrageList = 4,
     [Description("期货通自选")]
     FuturesWatchList = 1,
+    /// <summary>Combined view of the futures and stock lists.</summary>
+    [Description("全部自选")]
+    BothWatchList = 3,
 }

@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using GalvaRia.UI;
 using GalvaRia.Logging;
 using System.IO;
+using DiyPage = GalvaRia.Workspace.DiyPage;
 
 namespace GalvaRia.Product.Diagnostics;
 
@@ -69,14 +70,14 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
                 "src/GalvaRia.Product/TitleBarMenu/MainPageMessageCenterPopup.cs",
                 "真实消息中心浮层 + 样本消息（未读/已读可交互）",
                 "点击右上角消息入口",
-                static () => new TitleBarMenu.MainPageMessageCenterPopup(DiagnosticsPreviewServices.CreateMessageCenterService())),
+                static () => new TitleBarMenu.MainPageMessageCenterPopup(DiagnosticsPreviewServices.CreateMessageCenterService(), null)),
 
             CreatePageStateEntry(
                 "工具箱浮层",
                 "src/GalvaRia.Product/DiyPage/Toolbox/ToolboxOverlay.cs",
                 "真实工具箱浮层实例（分组、搜索、拖拽按钮）",
                 "点击工具箱或添加组件",
-                static () => new DiyPage.ToolboxOverlay()),
+                static () => new DiyPage.ToolboxOverlay(Shell.ProductToolboxCatalog.Groups)),
 
             CreatePageStateEntry(
                 "拖拽浮窗态",
@@ -272,7 +273,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
             triggerScenario,
             () => ShowWidgetPreviewAsync(business, widgetKey),
             () => CreateWidgetCaptureContent(business, widgetKey),
-            widgetKey: widgetKey);
+            CoveredWidgetKey: widgetKey);
     }
 
     private Task ShowMainWorkspacePreviewAsync()
@@ -440,7 +441,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
         // cleanup must run before the constructor, because the constructor is what reads the
         // stored layout.
         CleanupDiagnosticsDiyLayoutFiles();
-        return new GalvaRia.Workspace.DiyPage.DiyPage(DiagnosticsDiyStorageKey, null, true);
+        return ProductWorkspace.Create(DiagnosticsDiyStorageKey, null, true);
     }
 
     /// <summary>
@@ -584,7 +585,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
         var shell = new Shell.MainWorkspaceView();
         root.Children.Add(shell);
 
-        var toolbox = new DiyPage.ToolboxOverlay
+        var toolbox = new DiyPage.ToolboxOverlay(Shell.ProductToolboxCatalog.Groups)
         {
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch,

@@ -136,10 +136,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
             null,
             false,
             null,
-            GalvaRiaBrowserWindowChromeStyle.Standard,
-            null,
-            null,
-            null);
+            WindowChromeStyle: GalvaRiaBrowserWindowChromeStyle.Standard);
         // The options object is the only argument, so a one-parameter constructor of the browser
         // window type is chosen.
         var window = CreateInstanceByReflection(BrowserWindowTypeName, options);

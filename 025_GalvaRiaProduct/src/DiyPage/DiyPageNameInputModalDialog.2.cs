@@ -69,12 +69,12 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
                         "取消",
                         GalvaRiaButtonVariant.Secondary,
                         GalvaRiaModalDialogActionBehavior.Cancel,
-                        FixedWidth: 84),
+                        fixedWidth: 84),
                     new GalvaRiaModalDialogActionConfig(
                         confirmText,
                         GalvaRiaButtonVariant.Primary,
                         GalvaRiaModalDialogActionBehavior.Confirm,
-                        FixedWidth: 84)
+                        fixedWidth: 84)
                 ],
                 GalvaRiaModalDialogFooterStyle.FilledBar,
                 false,
@@ -88,7 +88,7 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
                         confirmText,
                         GalvaRiaButtonVariant.Primary,
                         GalvaRiaModalDialogActionBehavior.Confirm,
-                        IsDefault: true)
+                        isDefault: true)
                 ],
                 GalvaRiaModalDialogFooterStyle.FilledBar,
                 false,

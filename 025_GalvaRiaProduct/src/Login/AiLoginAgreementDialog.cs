@@ -58,7 +58,7 @@ namespace GalvaRia.Product.Login
                             new GalvaRiaModalDialogFooterConfig(
                                             [
                                                             new GalvaRiaModalDialogActionConfig("不同意", behavior: GalvaRiaModalDialogActionBehavior.Cancel, variant: GalvaRiaButtonVariant.Primary),
-                                                            new GalvaRiaModalDialogActionConfig("同意", behavior: GalvaRiaModalDialogActionBehavior.Confirm, executeAsync: _ =>
+                                                            new GalvaRiaModalDialogActionConfig("同意", variant: GalvaRiaButtonVariant.Primary, behavior: GalvaRiaModalDialogActionBehavior.Confirm, executeAsync: _ =>
 
                                             {
                                                 // The true dialog result is the consent signal for

@@ -592,7 +592,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
         };
         _loginChild = dialog;
         dialog.WindowContent = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
-            startUrl, title, null, Source: source, BridgeCallbacks: new(HandleBridgeMessage)));
+            startUrl, title, Source: source, BridgeCallbacks: new(HandleBridgeMessage)));
         using var registration = token.Register(()
             => Dispatcher.UIThread.Post(dialog.Close));
         await dialog.ShowDialog(this);

@@ -1,4 +1,5 @@
 using Avalonia;
+using MiniAssistMenuBarAnchor = GalvaRia.Workspace.MiniAssist.MiniAssistMenuBarAnchor;
 using System;
 
 namespace GalvaRia.Product.MiniAssist;

@@ -34,6 +34,7 @@ using GalvaRia.Model;
 using GalvaRia.Product.MiniAssist.Settings;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.UI;
+using MiniAssistMenuBarAnchor = GalvaRia.Workspace.MiniAssist.MiniAssistMenuBarAnchor;
 using Path = Avalonia.Controls.Shapes.Path;
 
 namespace GalvaRia.Product.MiniAssist;

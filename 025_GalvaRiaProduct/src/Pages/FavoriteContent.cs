@@ -222,12 +222,12 @@ internal sealed class FavoriteContent : UserControl, IDisposable, ISecuritySelec
             SourcePanelWidgetKey,
             StringComparison.OrdinalIgnoreCase);
         options.ValidateLoadedLayout = IsSourcePanelLayoutValid;
-        return new GalvaRia.Workspace.DiyPage.DiyPage(options, BuildSourcePanelLayout());
+        return new GalvaRia.Workspace.DiyPage.DiyPage(options, ProductWorkspace.CreateConfiguration(), BuildSourcePanelLayout());
     }
 
     private DiyLayoutNode BuildSourcePanelLayout()
     {
-        var root = DiyLayoutNode.CreateContainer(name: "面板");
+        var root = DiyLayoutNode.CreateContainer();
         foreach (var sourceKey in _sourceTabKeys)
         {
             root.Tabs.Add(CreateSourcePanelTab(sourceKey));

@@ -19,7 +19,7 @@ internal static class HushenjingFilterData
         var sectors = ServiceLocator.TryGetService<ISectorQueryPort>() ?? throw new InvalidOperationException("板块分类服务不可用");
         // Categories without an index security are dropped, and only the first item per name is
         // kept.
-        return (await sectors.ListCategoriesAsync(filter.Taxonomy))
+        return (await sectors.ListCategoriesAsync(filter.Taxonomy, null))
             .Where(category => category.IndexSecurity is not null)
             .Select(category => new HushenjingFilterItem(category.Name, category.IndexSecurity))
             .DistinctBy(item => item.Name)

@@ -43,7 +43,7 @@ internal sealed class MarketAnalysisCharts : FxGrid, IDisposable
 	/// ResolveContent maps its key back to the control passed in.
 	/// </summary>
 	internal DiyLayoutNode CreateLayout() => DiyLayoutNode.CreateSplitFromChildren(
-		DiyLayoutNode.SplitDirection.Column,
+		DiyLayoutNode.SplitDirection.Horizontal,
 		_trendSlot?.CreateNode() ?? DiyLayoutNode.CreateContainer("__market_trend", "分时图"),
 		_daySlot?.CreateNode() ?? DiyLayoutNode.CreateContainer("__market_day", "分析图"),
 		0.5);

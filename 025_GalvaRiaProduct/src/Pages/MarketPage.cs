@@ -1266,7 +1266,7 @@ internal sealed partial class MarketPage : UserControl
             return;
         }
 
-        CurrentDiyPage.TryActivateCurrentPanelTabByTitle(SecondaryFuturesPanorama, includeCurrentSplitLeaf: true);
+        CurrentDiyPage.TryActivateCurrentPanelTabByTitle(SecondaryFuturesPanorama);
         var (currentPrimary, currentSecondary) = GetCurrentTabPath();
         if (string.Equals(currentPrimary, PrimaryFutures, StringComparison.Ordinal) &&
             IsFuturesSecondaryTab(currentSecondary))
@@ -1293,7 +1293,7 @@ internal sealed partial class MarketPage : UserControl
     {
         // A null or non-futures remembered title, or one that cannot be activated, returns false.
         if (!IsFuturesSecondaryTab(_lastFuturesSecondarySelection) ||
-            !CurrentDiyPage.TryActivateCurrentPanelTabByTitle(_lastFuturesSecondarySelection!, includeCurrentSplitLeaf: true))
+            !CurrentDiyPage.TryActivateCurrentPanelTabByTitle(_lastFuturesSecondarySelection!))
         {
             return false;
         }
@@ -1333,7 +1333,7 @@ internal sealed partial class MarketPage : UserControl
         // This runs after ApplyMarketPrimarySelection, so CurrentDiyPage is already the page of
         // the new category.
         var activated = CurrentDiyPage.TryActivateCurrentPanelTabByTitle(
-            normalizedSecondary, includeCurrentSplitLeaf: true);
+            normalizedSecondary);
         if (activated && string.Equals(normalizedPrimary, PrimaryFutures, StringComparison.Ordinal))
         {
             _hasAppliedInitialFuturesSecondarySelection = true;
@@ -2492,7 +2492,7 @@ internal sealed partial class MarketPage : UserControl
 
     private static DiyLayoutNode CreateMarketOptionBottomChartContainer()
     {
-        var container = DiyLayoutNode.CreateContainer(panelTabGroupId: null, defaultPanelTitle: "面板");
+        var container = DiyLayoutNode.CreateContainer();
         container.Tabs.Add(CreateMarketChartTab(
             WidgetKeys.ComboChart,
             MarketDefaultChartTitle,
@@ -2513,7 +2513,7 @@ internal sealed partial class MarketPage : UserControl
         string title,
         string initialPeriodKey = "")
     {
-        var container = DiyLayoutNode.CreateContainer(panelTabGroupId: null, defaultPanelTitle: "面板");
+        var container = DiyLayoutNode.CreateContainer();
         container.Tabs.Add(CreateMarketChartTab(widgetKey, title, initialPeriodKey));
         container.ActiveTabIndex = 0;
         return container;
@@ -2569,7 +2569,7 @@ internal sealed partial class MarketPage : UserControl
     /// </summary>
     private static DiyLayoutNode BuildDockedMarketLeftPanel(string primaryKey)
     {
-        var container = DiyLayoutNode.CreateContainer(panelTabGroupId: null, defaultPanelTitle: "面板");
+        var container = DiyLayoutNode.CreateContainer();
         container.Tabs.AddRange(BuildMarketSecondaryTabEntries(primaryKey));
         container.ActiveTabIndex = 0;
         return container;

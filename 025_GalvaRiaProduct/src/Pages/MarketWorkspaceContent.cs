@@ -150,7 +150,7 @@ internal sealed class MarketWorkspaceContent : IDisposable
 
     public void ShowDetailF10()
     {
-        DetailWorkspace?.TryActivateCurrentPanelTabByWidgetKey(WidgetKeys.FuturesF10, forceShow: true);
+        DetailWorkspace?.TryActivateCurrentPanelTabByWidgetKey(WidgetKeys.FuturesF10);
     }
     public void ResetDetailLayout()
     {
@@ -171,7 +171,7 @@ internal sealed class MarketWorkspaceContent : IDisposable
         // neither kind report an empty path.
         return page is IMarketNavigationPage navigation
             ? navigation.NavigationPath
-            : page is MarketPage marketPage && marketPage.GetCurrentTabPath().secondaryKeyOrNull is { } secondaryKey
+            : page is MarketPage marketPage && marketPage.GetCurrentTabPath().SecondaryKey is { } secondaryKey
                 ? [secondaryKey]
                 : Array.Empty<string>();
     }
@@ -194,7 +194,7 @@ internal sealed class MarketWorkspaceContent : IDisposable
         // primary key.
         return page is MarketPage marketPage
             && path.Count == 1
-            && marketPage.TryNavigateToTab(marketPage.GetCurrentTabPath().primaryKey, path[0]);
+            && marketPage.TryNavigateToTab(marketPage.GetCurrentTabPath().PrimaryKey, path[0]);
     }
 
     private Control CreatePageCore(string id) => id switch

@@ -302,7 +302,7 @@ namespace GalvaRia.Product.Pages
                     {
                         // The title takes its foreground from the nearest Border ancestor, so it
                         // follows the tab bar's hover and active brushes like the other tabs.
-                        text.Bind(Avalonia.Controls.TextBlock.ForegroundProperty, host.GetObservable(Avalonia.Controls.Documents.TextElement.ForegroundProperty));
+                        text.Bind(Avalonia.Controls.TextBlock.ForegroundProperty, Avalonia.AvaloniaObjectExtensions.GetObservable(host, Avalonia.Controls.Documents.TextElement.ForegroundProperty));
                     }
                 };
                 FxStackPanel content = new FxStackPanel { Orientation = Orientation.Horizontal, Spacing = 4d };

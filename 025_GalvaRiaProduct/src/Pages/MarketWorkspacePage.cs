@@ -86,7 +86,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
             return false;
         bool selected = _content.SelectDetail(request);
         if (selected)
-            _frame.SelectTab(MarketWorkspaceModel.StockTabId, focus: true);
+            _frame.SelectTab(MarketWorkspaceModel.StockTabId);
         return selected;
     }
 
@@ -181,7 +181,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
     protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
     {
         DetailPage?.CancelSourceUpdate();
-        (e.RootVisual as CalreVioShellDrawerHost)?.CloseShellDrawer(immediately: true);
+        (e.RootVisual as CalreVioShellDrawerHost)?.CloseShellDrawer(true);
         base.OnDetachedFromVisualTree(e);
     }
 
@@ -193,7 +193,7 @@ internal sealed class MarketWorkspacePage : UserControl, IDisposable,
             _content.ActivateDetailSelection();
         else
             DetailPage?.CancelSourceUpdate();
-        (TopLevel.GetTopLevel(this) as CalreVioShellDrawerHost)?.CloseShellDrawer(immediately: true);
+        (TopLevel.GetTopLevel(this) as CalreVioShellDrawerHost)?.CloseShellDrawer(true);
         // Raised only after content and drawer state are settled, so listeners see the final
         // state.
         SelectedTabChanged?.Invoke(this, tab);

@@ -218,7 +218,7 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
 
         // An empty Border stands in when no grid is created. _watchGrid is then null, and the grid
         // wiring and refreshes do nothing.
-        return SecurityGridHelper.CreateSecurityGridByType(config) ?? new Border();
+        return (Control?)SecurityGridHelper.CreateSecurityGridByType(config) ?? new Border();
     }
 
     private void WireGridHandlers()

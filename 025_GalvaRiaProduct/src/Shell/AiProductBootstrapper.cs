@@ -67,6 +67,8 @@ using GalvaRia.Util.Paths;
 using GalvaRia.Workspace.MiniAssist;
 
 namespace GalvaRia.Product.Shell;
+// The callers pass the stock-quote state, which only the fuller 015 copy of ReConnectWindow takes.
+using ReConnectWindow = GalvaRia.CompositeControl.Notifications.ReConnectWindow;
 
 public class AiProductBootstrapper
 {
@@ -465,7 +467,7 @@ public class AiProductBootstrapper
         }
 
         TryOpenPendingApplePushCloudWarnHistory();
-        MiniAssistStartupCoordinator.RequestPostLoginInitialization();
+        MiniAssist.MiniAssistStartupCoordinator.RequestPostLoginInitialization();
         // The user id and theme label are captured now. The delayed tasks compare the id later to
         // detect an account change.
         ScheduleDelayedPostLoginTasks(
@@ -517,7 +519,7 @@ public class AiProductBootstrapper
         _updateController = new AiUpdateController(flowCoordinator);
         LogHelper.Quote.LogInfo(
             $"ScheduleAutoUpdateCheck: 触发 AI 自动升级检查 supported={updateService.IsSupported}");
-        _ = _updateController.Start();
+        _updateController.Start();
     }
 
     public void TryAutoOpenQuotePacketCaptureOnLoginWindowOpened()
@@ -2109,7 +2111,7 @@ public class AiProductBootstrapper
                 GalvaRiaGlobalPromptService.ShowWarning(
                     "预警分析暂未打开",
                     "AI 服务尚未就绪，请稍后重试；触发记录仍可在系统预警中查看。",
-                    owner: shellWindow);
+                    anchorWindow: shellWindow);
             }
 
             return requested;
@@ -2152,7 +2154,7 @@ public class AiProductBootstrapper
             GalvaRiaGlobalPromptService.ShowWarning(
                 "当前合约暂不支持云端预警",
                 $"网页预警暂不支持市场 {security.Market}",
-                owner: _mainWindow);
+                anchorWindow: _mainWindow);
             return;
         }
 
@@ -3199,7 +3201,7 @@ public class AiProductBootstrapper
             GalvaRiaGlobalPromptService.ShowWarning(
                 "当前合约暂不支持云端预警",
                 $"网页预警暂不支持市场 {security.Market}",
-                owner: _mainWindow);
+                anchorWindow: _mainWindow);
             return;
         }
 

@@ -406,12 +406,12 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
                 Color = AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaInsetShadow"),
                 IsInset = true
             },
-            new BoxShadow
+            [new BoxShadow
             {
                 OffsetY = 3,
                 Blur = 14,
                 Color = AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaShadow")
-            });
+            }]);
     }
 
     /// <summary>

@@ -50,7 +50,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         ExtendClientAreaTitleBarHeightHint = TitleBarHeight;
         ContentControlExtension.SetBackgroundKey(this, "Brush.SurfacePrimary");
         ContentControlExtension.SetForegroundKey(this, "Brush.TextPrimary");
-        ThemeMetricAutoBinder.EnableFor(this, _contentCard, _contentCardOutline, _chatCardOutline, _nativeCard, _nativeCardOutline, _webView);
+        foreach (Visual themeRoot in new Visual[] { this, _contentCard, _contentCardOutline, _chatCardOutline, _nativeCard, _nativeCardOutline, _webView })
+            ThemeMetricAutoBinder.EnableFor(themeRoot);
 
         _nativeHeader = BuildNativeHeader();
         InitializeCopilotLayoutVisuals();

@@ -288,7 +288,7 @@ public sealed partial class AiShellWindow
 
     private void NavigateShellPage(string page, bool requestSection = false)
     {
-        DismissHomeHistory();
+        DismissHomeHistory(false);
         if (_aiDialogOpen) return;
         // These pages open inside the assistant panel instead of navigating. When startup has
         // failed, the failure is revealed instead.
@@ -345,7 +345,7 @@ public sealed partial class AiShellWindow
             !AiShellPages.IsWebPage(page) || !AiShellPages.IsEnabled(page, _availableWebPages) || !CompleteSystemSettingsExit())
             return false;
 
-        DismissHomeHistory();
+        DismissHomeHistory(false);
         InvalidatePluginPageSelection();
         // Any history replay in progress and its timeout are abandoned, because this request
         // replaces them.
@@ -525,7 +525,7 @@ public sealed partial class AiShellWindow
         {
             // "more" is highlighted for its destinations only when no visible foldable button
             // already shows that page. Home is highlighted only in the AI-expanded layout.
-            var selected = page == "more" ? IsMoreDestination(highlighted) && !_foldableRailButtons.Any(item => item.Page == highlighted && item.Button.IsVisible) : page == "home" ? _layoutMode == "aiExpanded" && _activeShellPage == "home" : highlighted == page;
+            var selected = page == "more" ? IsMoreDestination(highlighted) && !_foldableRailButtons.Any(item => item.Item1 == highlighted && item.Item2.IsVisible) : page == "home" ? _layoutMode == "aiExpanded" && _activeShellPage == "home" : highlighted == page;
             // With the rail expanded, the market sub-buttons carry the selection instead of the
             // market button.
             if (page == "market" && _railState.IsExpanded) selected = false;

@@ -387,7 +387,7 @@ namespace GalvaRia.Product.Shell
             // below it.
             var button = _accountButton;
             if (button != null)
-                OpenShellActionMenu(button, showBelowButton: false, access);
+                OpenShellActionMenu(button, false, access);
         }
 
         /// <summary>

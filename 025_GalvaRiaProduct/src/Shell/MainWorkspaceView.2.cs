@@ -123,7 +123,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         // This is empty when the account is null, the layout file cannot be read or it has no
         // tabs. OfType drops null entries.
         IEnumerable<SavedWorkspaceTab> tabs = account != null
-                                              && AiProductPaths.GetDiyLayoutPath(account, storageKey).TryReadJsonFileData(out SavedWorkspaceLayout? saved)
+                                              && JsonHelper.TryReadJsonFileData(AiProductPaths.GetDiyLayoutPath(account, storageKey), out SavedWorkspaceLayout? saved)
                                               && saved?.Tabs is { } savedTabs
             ? savedTabs.OfType<SavedWorkspaceTab>()
             : [];
@@ -508,9 +508,9 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     /// </summary>
     private void UpdateToolboxDragVisual(PixelPoint screenPt)
     {
-        DiyDragGhostState state = DiyDragGhostState.Preview;
+        DiyDragGhostState state = DiyDragGhostState.Available;
         // Over the toolbox, dropping is disabled and dock hints are cleared, but the ghost stays
-        // in Preview.
+        // Available.
         if (IsPointOverToolbox(screenPt))
         {
             _toolboxDragCanDrop = false;
@@ -519,7 +519,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         else
         {
             _toolboxDragCanDrop = UpdateToolboxDockTarget(screenPt, _toolboxDragWidgetKey) != null;
-            state = _toolboxDragCanDrop ? DiyDragGhostState.Preview : DiyDragGhostState.Invalid;
+            state = _toolboxDragCanDrop ? DiyDragGhostState.Available : DiyDragGhostState.Invalid;
         }
 
         UpdateDockPreviewOverlay();

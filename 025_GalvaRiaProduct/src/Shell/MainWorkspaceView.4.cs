@@ -436,7 +436,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
                 _portalComponentDisplayProps.GetValueOrDefault(tab.WebComponentKey ?? string.Empty);
             _portalPage = ProductWorkspace.CreateWorkbenchPage(
                 options,
-                defaultLayout: null);
+                initialLayout: null);
             PortalPageTabStrip.Apply(_portalPage);
             _portalPage.ResetCapabilityChanged += OnDiyPageResetCapabilityChanged;
             _portalPage.BlankTemplateApplied += OnCustomPageBlankTemplateApplied;

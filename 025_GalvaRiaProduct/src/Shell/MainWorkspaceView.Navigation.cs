@@ -137,7 +137,7 @@ public partial class MainWorkspaceView
         var targetTabId = MainWorkspaceView.ResolveMarketWorkspaceTabId(pageKey, primaryTab, secondaryTab);
         if (targetTabId != null)
         {
-            var marketPage = GetOrCreateMarketPage(targetTabId, createIfMissing: false);
+            var marketPage = GetOrCreateMarketPage(targetTabId);
             if (!TrySwitchToPage(MarketNavKey))
             {
                 return false;
@@ -152,7 +152,7 @@ public partial class MainWorkspaceView
             var tabId = MarketWorkspaceModel.ResolveNavigationTabId(primaryTab, secondaryTab);
             if (tabId != null)
             {
-                var marketPage = GetOrCreateMarketPage(tabId, createIfMissing: false);
+                var marketPage = GetOrCreateMarketPage(tabId);
                 if (!TrySwitchToPage(MarketNavKey))
                 {
                     return false;
@@ -174,7 +174,7 @@ public partial class MainWorkspaceView
         }
 
         return string.Equals(pageKey, MarketNavKey, StringComparison.Ordinal) &&
-               GetOrCreateMarketPage(null, createIfMissing: false).TryNavigateToTab(primaryTab, secondaryTab);
+               GetOrCreateMarketPage(null).TryNavigateToTab(primaryTab, secondaryTab);
     }
 
     internal bool TryRenameLayoutPage(
@@ -589,7 +589,7 @@ public partial class MainWorkspaceView
         ProductToolboxCatalog.ConfigureFilters(
             _toolboxOverlay,
             ResolveCurrentWorkspaceSecurity(),
-            includeAllGroup: true);
+            reset: true);
         RefreshToolboxContext();
         _toolboxOverlay.IsVisible = true;
         popup.IsOpen = true;

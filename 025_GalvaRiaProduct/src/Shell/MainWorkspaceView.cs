@@ -746,7 +746,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
                 }
                 foreach (var visual in window.GetVisualDescendants())
                 {
-                    if (visual is IFuturesOrderPanel candidate &&
+                    if (visual is IFuturesOrderPanel and ISecuritySettable candidate &&
                         visual.IsEffectivelyVisible)
                     {
                         panel = candidate;
@@ -784,7 +784,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
                 return new AIWorkspacePagePathSnapshot(_activeNavKey);
             }
             var tabPath = page.GetCurrentTabPath();
-            return new AIWorkspacePagePathSnapshot(_activeNavKey, tabPath.PrimaryTab, tabPath.SecondaryTab);
+            return new AIWorkspacePagePathSnapshot(_activeNavKey, tabPath.Primary, tabPath.Secondary);
         }
     }
 

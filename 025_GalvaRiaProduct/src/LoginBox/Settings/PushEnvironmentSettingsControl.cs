@@ -212,9 +212,9 @@ internal sealed class PushEnvironmentSettingsControl : UserControl
 
     private async Task ReadGmsAsync(CancellationToken token)
     {
-        // The token only stops Task.Run from starting. A GetEnvironment call that is already
+        // The token only stops Task.Run from starting. A GetSnapshot call that is already
         // running finishes, and the check after it drops the result.
-        var snapshot = await Task.Run(ServiceLocator.GetService<IGmsEnvironmentSettingsService>().GetEnvironment, token); token.ThrowIfCancellationRequested();
+        var snapshot = await Task.Run(ServiceLocator.GetService<IGmsEnvironmentSettingsService>().GetSnapshot, token); token.ThrowIfCancellationRequested();
         ShowGms(snapshot, string.Empty);
     }
 

@@ -4,6 +4,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using Avalonia;
 using GalvaRia.Logging;
+using MiniAssistMenuBarAnchor = GalvaRia.Workspace.MiniAssist.MiniAssistMenuBarAnchor;
 
 namespace GalvaRia.Product.MiniAssist.Native;
 
@@ -1278,8 +1279,8 @@ public sealed partial class MacMenuBarStatusItem : System.IDisposable
     public static MenuBarCapsulePalette ResolveCapsulePalette(bool isDarkAppearance)
     {
         return isDarkAppearance
-            ? new MenuBarCapsulePalette(0, 0, 0, 0, 0, 0, 0, 0, TextR: 1, TextG: 1, TextB: 1, TextA: 1)
-            : new MenuBarCapsulePalette(0, 0, 0, 0, 0, 0, 0, 0, TextR: 34.0 / 255, TextG: 34.0 / 255, TextB: 34.0 / 255, TextA: 1);
+            ? new MenuBarCapsulePalette(0, 0, 0, 0, 0, 0, 0, 0, textR: 1, textG: 1, textB: 1, textA: 1)
+            : new MenuBarCapsulePalette(0, 0, 0, 0, 0, 0, 0, 0, textR: 34.0 / 255, textG: 34.0 / 255, textB: 34.0 / 255, textA: 1);
     }
 
     /// <summary>
