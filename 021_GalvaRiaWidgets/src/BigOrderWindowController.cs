@@ -107,7 +107,7 @@ internal sealed class BigOrderWindowController : IDisposable
             EnsureSubscription();
             // Subscribing before the snapshot request means pushes arriving meanwhile are kept;
             // the keyed cache absorbs any overlap.
-            var reply = await _quoteCore.RequestTradeHistoryV2(_security, count: 0, dataPoolId: 0, ascFields: _fields);
+            var reply = await _quoteCore.RequestTradeHistoryV2(_security, 0, 0, _fields);
             // A reply that arrives after Stop, a security change or a newer Start bumped the
             // version, or that names another security, is dropped so stale trades never enter the
             // cache.

@@ -80,8 +80,9 @@ internal sealed class BottomIndexTrendFeed : IDisposable
                 {
                     data = history,
                     data_ex = new Dictionary<QuoteField, FieldValue>(extras),
-                    PushData = new BottomIndexTrendPushSnapshot(security)
+                    PushData = new BottomIndexTrendPushSnapshot
                     {
+                        FullCode = security,
                         data = points.Select(pair => new TrendPushDataItemV2(pair.Key, new Dictionary<QuoteField, FieldValue>(pair.Value))).ToList(),
                     },
                 };

@@ -258,7 +258,7 @@ namespace GalvaRia.Widgets
         private bool _resumeStockWatchListSnapshot;
         private ExternalSecurityListSnapshot? _pendingRestoredExternalSnapshot;
 
-        private GalvaRia.CompositeControl.KeyboardElf.LeftItemFieldType _fieldType = GalvaRia.CompositeControl.KeyboardElf.LeftItemFieldType.CUINFLAGALL;
+        private GalvaRia.CompositeControl.KeyboardElf.LeftItemFieldType _fieldType = GalvaRia.CompositeControl.KeyboardElf.LeftItemFieldType.None;
         private List<string> _selectedFieldKeys = [.. DefaultFieldKeys];
 
         // 尺寸调整中标志，用于防止递归触发LayoutUpdated事件

@@ -2027,12 +2027,12 @@ public sealed class SecurityHeaderWidget : Widget, ISecuritySettable, ISecurityS
 
     private string ResolveCurrentSecurityCodeBrushKey()
     {
-        return FieldColorKeyConverter.ResolveSecurityCodeBrushKey(_currentSnapshot.Security, isForeignFutures: false);
+        return FieldColorKeyConverter.ResolveSecurityCodeBrushKey(_currentSnapshot.Security, isWatchListSource: false);
     }
 
     private string ResolveCurrentSecurityNameBrushKey()
     {
-        return FieldColorKeyConverter.ResolveSecurityNameBrushKey(_currentSnapshot.Security, isForeignFutures: false);
+        return FieldColorKeyConverter.ResolveSecurityNameBrushKey(_currentSnapshot.Security, isWatchListSource: false);
     }
 
     private async void OnLatestBlockPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)

@@ -27,6 +27,7 @@ internal sealed class TradeHistoryDataController : IDisposable
     private readonly WidgetFeedScope _feedScope;
     private readonly object _cacheSync = new();
     private readonly HashSet<TradeHistoryRowIdentity> _displayedRowIdentities = [];
+    private readonly HashSet<StockTradeKey> _stockRowKeys = [];
 
     public int ActiveSubscriptionCount => _feedScope.ActiveCount;
     public TradeHistoryDataController(IQuoteDataCore quoteCoreCenter)
@@ -106,6 +107,24 @@ internal sealed class TradeHistoryDataController : IDisposable
         }
     }
 
+    /// <summary>
+    /// Stock rows: a trade whose key is already cached (the same trade from a history page and the
+    /// live feed) is rejected; a new one is stored under the key's time.
+    /// </summary>
+    public bool TryUpsertStockCacheItem(StockTradeKey key, TradeHistoryRowData data)
+    {
+        lock (_cacheSync)
+        {
+            if (!_stockRowKeys.Add(key))
+            {
+                return false;
+            }
+
+            _innerController.UpsertCacheItem(key.Time, data);
+            return true;
+        }
+    }
+
     public void ClearCachedRows()
     {
         lock (_cacheSync)
@@ -113,6 +132,7 @@ internal sealed class TradeHistoryDataController : IDisposable
             // Clears the identity set together with the cache; if only the cache were cleared,
             // rows fetched again afterwards would be rejected as duplicates.
             _displayedRowIdentities.Clear();
+            _stockRowKeys.Clear();
             _innerController.ClearCachedItems();
         }
     }

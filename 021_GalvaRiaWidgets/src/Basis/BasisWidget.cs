@@ -47,11 +47,9 @@ public sealed class BasisWidget : Widget, ISecuritySettable, ISecuritySelectionR
             "基差",
             "BasisWidget",
             "Basis",
-            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Native,
-            DiscoverySkinMode: GalvaRiaDiscoverySkinMode.None,
-            BridgeMode: GalvaRiaWebBridgeMode.Basis,
-            BindSecurityEvents: true,
-            SecuritySendsLinkedSelection: true));
+            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
+            DiscoverySkinMode: GalvaRiaDiscoverySkinMode.Auto,
+            BridgeMode: GalvaRiaWebBridgeMode.Basis));
         _browserView.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
         _browserView.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch;
         _browserView.ReattachedToVisualTree += OnBrowserReattachedToVisualTree;

@@ -155,6 +155,9 @@ namespace GalvaRia.Widgets.Chart
         private readonly List<string> _candleMainIndicatorOrderIds = new();
         private readonly List<string> _candleViceIndicatorOrderIds = new();
         private string _marketType = ChartIndicatorProfileResolver.DefaultMarketType;
+        // Defaults handed in by a host (the combo chart); used once, by the next profile apply,
+        // and only when no indicator layout is saved.
+        private IReadOnlyCollection<string>? _pendingDefaultActiveIndicatorIds;
         private HashSet<string> _availableIndicatorIds = new(StringComparer.Ordinal);
 
         // K线在加载历史数据之前只请求历史字段，避免连接未稳定时被实时推送字段牵连。
@@ -3863,14 +3866,9 @@ namespace GalvaRia.Widgets.Chart
             service.OpenEditor(new IndicatorWorkspaceOpenRequest(
                 TopLevel.GetTopLevel(this) as Window,
                 indicatorId,
-                DetailViewId: "IndicatorSetting.EditSource",
+                Source: "IndicatorSetting.EditSource",
                 Security: _security is { } security && Security.IsGood(security) ? security : null,
-                IsLocalOverride: false,
-                MonacoCompletionModuleId: null,
-                MonacoCompletionTopicId: null,
-                BindingEditedHandler: null,
-                IsCaptiveEditor: true,
-                InitialPeriodId: _period.Id().ToString()));
+                PeriodKey: _period.Id().ToString()));
         }
 
         internal void OpenIndicatorLibrarySettings(string indicatorId)
@@ -4380,6 +4378,19 @@ namespace GalvaRia.Widgets.Chart
         /// profile and saved preference, and swaps indicators under the profile flag so no
         /// intermediate layout is saved.
         /// </summary>
+        /// <summary>
+        /// Sets the indicators shown while no indicator layout is saved; applied now when a
+        /// security is shown, otherwise with the next profile apply.
+        /// </summary>
+        public void SetDefaultActiveIndicators(IReadOnlyList<string> indicatorIds)
+        {
+            _pendingDefaultActiveIndicatorIds = indicatorIds.ToList();
+            if (!Security.IsNullOrBad(_security))
+            {
+                ApplyIndicatorMarketType(_marketType, force: true);
+            }
+        }
+
         private void ApplyIndicatorMarketType(string? marketType, bool force = false)
         {
             var normalizedMarketType = ChartIndicatorProfileResolver.NormalizeMarketType(marketType);
@@ -4398,10 +4409,13 @@ namespace GalvaRia.Widgets.Chart
             var hasSavedIndicatorPreference = HasSavedIndicatorPreference();
             // A saved preference decides the active set; otherwise the currently active indicators
             // carry over.
-            var profileActiveIndicatorIds = ChartIndicatorProfileResolver.SelectActiveIndicatorProfileInput(
+            var profileActiveIndicatorIds = !hasSavedIndicatorPreference && _pendingDefaultActiveIndicatorIds is { Count: > 0 } defaultIds
+                ? defaultIds
+                : ChartIndicatorProfileResolver.SelectActiveIndicatorProfileInput(
                 hasSavedIndicatorPreference,
                 preferredActiveIndicatorIds,
                 previousActiveIndicatorIds);
+            _pendingDefaultActiveIndicatorIds = null;
             var indicatorProfile = ChartIndicatorProfileResolver.ResolveCandleProfile(
                 _security,
                 normalizedMarketType,

@@ -1597,10 +1597,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 if (result == null || !result.IsValid) continue;
                 _formulaRenderer.Render(dc, result, _cachedVisibleStart, _cachedVisibleEnd,
                     _viewPort, _yPriceAxis, mainPlot,
-                    getRiseSolidPen: null, getFallSolidPen: null,
-                    getRiseDashedPen: null, getFallDashedPen: null,
-                    dashStyle: null, overrideBrush: null,
-                    getCandleValueRange: GetCandlePriceRange);
+                    getBarPriceRange: GetCandlePriceRange);
             }
         }
 
@@ -1618,7 +1615,7 @@ public class CandleDrawingControl : ChartDrawingControlBase, ICrosshairOverlayHo
                 {
                     _formulaRenderer.Render(dc, subResult, _cachedVisibleStart, _cachedVisibleEnd,
                         _viewPort, subYAxis, subArea,
-                        getCandleRiseColor: (index) =>
+                        getBarRiseState: (index) =>
                         {
                             var candle = _dataSource[index];
                             return candle?.IsUp;

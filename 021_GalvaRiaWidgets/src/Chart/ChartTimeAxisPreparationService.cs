@@ -66,7 +66,7 @@ internal static class ChartTimeAxisPreparationService
             {
                 var convertArg = TradeTimeConvertArgFactory.GetTimeConvertArg(security, false, security);
                 TradeTimeSpanCollection spans = default;
-                SecurityTradeTimeManager.TrySetTradeTime(security, cachedSession, convertArg, ref spans, 0);
+                SecurityTradeTimeManager.TrySetTradeTime(security, cachedSession, convertArg, out spans, 0);
             }
             catch (Exception ex)
             {

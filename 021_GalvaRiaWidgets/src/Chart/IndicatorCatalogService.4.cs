@@ -415,11 +415,11 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                     isReadonly,
                     isDraft || model.IsDraft,
                     model.Description ?? string.Empty,
-                    isCloudSynced: isCloudSyncedItem,
-                    modelState: ResolveRuntimeModelState(model),
-                    indicatorType: model.IndicatorType ?? string.Empty,
-                    version: model.Version,
-                    sourceCodeLang: model.SourceCodeLang ?? string.Empty);
+                    IsCloudSynced: isCloudSyncedItem,
+                    ModelState: ResolveRuntimeModelState(model),
+                    IndicatorType: model.IndicatorType ?? string.Empty,
+                    Version: model.Version,
+                    SourceCodeLanguage: model.SourceCodeLang ?? string.Empty);
 
                 itemsById.TryAdd(indicatorId, item);
             }
@@ -818,8 +818,8 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
                 indicatorType,
                 ReadInt(obj, "version"),
                 sourceCodeLang,
-                cloudCatalogAuthoritative: true,
-                hasSquareUploadLabel: HasSquareUploadLabel(ReadString(obj, "labels"))));
+                IsRemoteCatalog: true,
+                IsUploadedToSquare: HasSquareUploadLabel(ReadString(obj, "labels"))));
         }
 
         if (hasInvalidItem)

@@ -217,7 +217,7 @@ public partial class IndicatorSelectorDrawer : Grid
         var typeTag = ShouldShowIndicatorTypeTag
             ? BuildIndicatorTypeTag(item.IsMain)
             : null;
-        Border? statusTag = null;
+        Control? statusTag = null;
 
         var name = new FxTextBlock
         {
@@ -247,7 +247,7 @@ public partial class IndicatorSelectorDrawer : Grid
             indicatorInfo.Children.Add(statusTag);
         }
 
-        Border? squareTag = item.IsUploadedToSquare
+        Control? squareTag = item.IsUploadedToSquare
             ? BuildIndicatorMiniTag(SquareIndicatorSourceTitle, "Brush.Orange1", "Brush.Orange9")
             : null;
         if (squareTag != null)
@@ -258,7 +258,7 @@ public partial class IndicatorSelectorDrawer : Grid
         // Tag wrap widths depend on the name's measured width, so they are recomputed whenever the
         // name, the panel or any tag changes size.
         void UpdateIndicatorTagWrapWidths() =>
-            indicatorInfo.UpdateWrapWidthFloorMetric(
+            UpdateWrapWidthFloorMetric(indicatorInfo,
                 name.Bounds.Width,
                  typeTag,
                   statusTag,
@@ -303,8 +303,8 @@ public partial class IndicatorSelectorDrawer : Grid
                 var action = itemActions[actionIndex];
                 // Rows without interaction get an action that does nothing. This keeps their
                 // buttons from running the item action callback.
-                var actionInvoker = attachInteraction
-                    ? () => RaiseIndicatorItemActionRequested(item, action)
+                Action actionInvoker = attachInteraction
+                    ? () => ExecuteIndicatorAction(item, action.Action)
                     : new Action(() =>
                     {
                         // 搜索结果自带的「添加」按钮不能冒泡复用原搜索行点击回调。
@@ -688,5 +688,21 @@ public partial class IndicatorSelectorDrawer : Grid
         RefreshCustomGroupEmptyStates();
         ResetFavoriteDragState(e.Pointer);
         _ = CommitCustomIndicatorGroupLayoutAsync(orderedGroupNames, orderedGroupIndicatorIds);
+    }
+
+    /// <summary>
+    /// Caps each tag at the width the panel has left beside the indicator name, so a tag never
+    /// pushes past the row's edge.
+    /// </summary>
+    private static void UpdateWrapWidthFloorMetric(StackPanel panel, double nameWidth, params Control?[] tags)
+    {
+        var available = Math.Max(0, panel.Bounds.Width - nameWidth);
+        foreach (var tag in tags)
+        {
+            if (tag != null)
+            {
+                tag.MaxWidth = available;
+            }
+        }
     }
 }

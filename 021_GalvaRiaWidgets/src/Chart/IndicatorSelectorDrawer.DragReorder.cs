@@ -481,7 +481,7 @@ namespace GalvaRia.Widgets.Chart
         {
             var fontFamily = name.FontFamily ?? Themes.Fonts.DefaultFontFamily;
             var typeface = new Typeface(fontFamily, name.FontStyle, name.FontWeight, name.FontStretch);
-            return fullName.MakeFormattedText(Brushes.Transparent, fontSize, typeface)
+            return GalvaRia.Util.FormattedTextHelpers.MakeFormattedText(fullName, Brushes.Transparent, fontSize, typeface)
                 .WidthIncludingTrailingWhitespace;
         }
 

@@ -259,6 +259,66 @@ public partial class IndicatorSelectorDrawer
         return items;
     }
 
+    /// <summary>
+    /// Builds the row for one catalog indicator from its local model and catalog entry. Ids with no
+    /// model, or that do not match the search, give no row.
+    /// </summary>
+    private bool TryBuildCatalogItem(
+        string indicatorId,
+        string normalizedSearch,
+        IReadOnlySet<string> activeIndicatorIds,
+        out IndicatorSelectorItemState item)
+    {
+        item = null!;
+        var model = IndicatorConfig.GetIndicatorById(indicatorId);
+        if (model == null || !MatchesSearch(model, indicatorId, normalizedSearch))
+        {
+            return false;
+        }
+
+        _catalogItemsById.TryGetValue(indicatorId, out var catalogItem);
+        var source = ResolveCatalogSource(catalogItem);
+        var isCloudSynced = catalogItem?.IsCloudSynced == true || model.IsCloudSync == 1;
+        var isDraft = catalogItem?.IsDraft == true || model.IsDraft;
+        var modelState = ResolveCatalogModelState(
+            model,
+            catalogItem?.ModelState ?? IndicatorCatalogModelState.Unknown,
+            catalogItem?.Version ?? 0);
+        var isSelectable = !isDraft
+            && !ShouldBlockUnsupportedModelState(model.IsChartRuntimeSupported, modelState);
+        var relatedIds = GetRelatedIndicatorIds(indicatorId);
+        var isActive = IsEditorPickerMode
+            ? IsIndicatorActive(indicatorId)
+            : relatedIds.Any(activeIndicatorIds.Contains);
+        var actions = BuildIndicatorActions(
+            source,
+            catalogItem,
+            model,
+            canOpenSettings: true,
+            isFavorite: _shortcutIndicatorIds.Contains(indicatorId),
+            includeSort: IsFavoriteCatalogMode,
+            canSort: CanMoveIndicatorToTop(_shortcutIndicatorIds, indicatorId),
+            isFavoriteTab: IsFavoriteCatalogMode,
+            isDraft: isDraft);
+        item = new IndicatorSelectorItemState(
+            indicatorId,
+            model.Name,
+            model.IsMain,
+            isActive,
+            true,
+            isSelectable,
+            ResolveIndicatorStatusLabel(IsTrendCatalogMode, isCloudSynced, isDraft),
+            source,
+            actions,
+            isCloudSynced,
+            modelState,
+            catalogItem?.Category ?? model.Category ?? string.Empty,
+            catalogItem?.IsUploadedToSquare == true,
+            isDraft,
+            relatedIds);
+        return true;
+    }
+
     private IReadOnlyList<string> GetRelatedIndicatorIds(string indicatorId)
     {
         return IsLibraryNavigationMode && _systemCatalogGroups.TryGetValue(

@@ -503,8 +503,8 @@ namespace GalvaRia.Widgets.Chart {
             var initializingColor = true;
             colorSelector = new ColorSwatchSelector(
                 ChartProtocolPalette.BrushKeys,
-                showCustomColor: true,
-                selectionChanged: _ => {
+                showOpacitySlider: true,
+                onSelectionChanged: _ => {
                     // Changes raised while the selector is being initialized are ignored.
                     // Otherwise, setting the initial key and opacity would commit a spurious
                     // change.
@@ -515,7 +515,7 @@ namespace GalvaRia.Widgets.Chart {
                         CommitCurrentIndicatorChangeIfPossible();
                     }
                 },
-                opacityChanged: opacity => {
+                onOpacityChanged: opacity => {
                     if (initializingColor) {
                         return;
                     }
@@ -523,7 +523,7 @@ namespace GalvaRia.Widgets.Chart {
                     RefreshUnselectedPreview();
                     CommitCurrentIndicatorChangeIfPossible();
                 },
-                customColorProvider: key => ((ISolidColorBrush)IndicatorBrushResolver
+                colorResolver: key => ((ISolidColorBrush)IndicatorBrushResolver
                     .ResolveLineBrush(key, index))
                     .Color) {
                 PreviewSize = EditorHeight,

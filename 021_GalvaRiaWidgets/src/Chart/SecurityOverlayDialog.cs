@@ -59,11 +59,11 @@ namespace GalvaRia.Widgets.Chart
 
         public SecurityOverlayDialog() : base(
             title: "叠加品种",
-            minWidth: DialogWidth,
-            minHeight: DialogHeight,
-            allowResize: false,
-            closeMode: GalvaRiaWindowCloseMode.Dispose,
-            isAvoidHostRect: true)
+            content: null!,
+            width: DialogWidth,
+            height: DialogHeight,
+            canResize: false,
+            closeMode: GalvaRiaWindowCloseMode.Dispose)
         {
             // Min and max are pinned to the same values, so the dialog stays at a fixed size.
             MinWidth = DialogWidth;
@@ -78,8 +78,8 @@ namespace GalvaRia.Widgets.Chart
                     text: "清空",
                     variant: GalvaRiaButtonVariant.TextSecondary,
                     behavior: GalvaRiaModalDialogActionBehavior.Custom,
-                    onClickAsync: _ => Task.FromResult(ClearOverlayItems()),
-                    isEnabled: _ => _overlaidItems.Count > 0),
+                    executeAsync: _ => Task.FromResult(ClearOverlayItems()),
+                    canExecute: _ => _overlaidItems.Count > 0),
                 new GalvaRiaModalDialogActionConfig(
                     text: "保存",
                     variant: GalvaRiaButtonVariant.Primary,
@@ -90,7 +90,7 @@ namespace GalvaRia.Widgets.Chart
             ConfigureStandardDialogContent(
                 BuildContent(),
                 footerConfig,
-                customContent: this);
+                contentBehavior: this);
 
             Loaded += OnLoaded;
             // On close the popup is hidden and released from its host window before Cancelled is

@@ -218,7 +218,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
             {
                 return;
             }
-            ApplyFormulaResults(formulaBatch, rebuildAmountCache: false, invalidateWarnLayouts: false, finalizeRecalculation: true);
+            ApplyFormulaResults(formulaBatch, isRealtime: false, hasNewPoint: false, invalidateImmediately: true);
             _chartControl.SubChartManager.NotifySpecialPluginsDataChanged();
             RefreshAllTitleBarLines();
         });
@@ -254,7 +254,7 @@ public partial class TrendChartWidget : Business.Layout.Widget, ISecuritySettabl
             {
                 return;
             }
-            ApplyFormulaResults(formulaBatch, rebuildAmountCache: false, invalidateWarnLayouts: false, finalizeRecalculation: true);
+            ApplyFormulaResults(formulaBatch, isRealtime: false, hasNewPoint: false, invalidateImmediately: true);
             _chartControl.SubChartManager.NotifySpecialPluginsDataChanged();
             RefreshAllTitleBarLines();
         });

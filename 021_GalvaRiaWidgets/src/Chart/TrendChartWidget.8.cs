@@ -212,7 +212,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
             long version = Interlocked.Read(ref _formulaCalculationVersion);
             if (token.IsCancellationRequested)
             {
-                return new FormulaCalculationBatch(version, [], [], true);
+                return new FormulaCalculationBatch(version, [], [], 0, true);
             }
 
             List<(string Key, FormulaEngine Engine)> mainEngines;
@@ -226,11 +226,11 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                 subEngines = _chartControl.SubChartManager.CaptureFormulaEngines().ToList();
             }
 
-            var mainResults = new List<(string Key, FormulaResult Result)>();
+            var mainResults = new List<(string Key, FormulaEngine Engine, FormulaResult Result)>();
             foreach ((string key, FormulaEngine engine) in mainEngines)
             {
                 if (token.IsCancellationRequested)
-                    return new FormulaCalculationBatch(version, [], [], true);
+                    return new FormulaCalculationBatch(version, [], [], 0, true);
 
                 var result = useIncremental
                     ? engine.CalculateIncremental(items, changedStartIndex, token)
@@ -241,16 +241,16 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                     // change what the UI thread applies.
                     result = result.CreateSnapshot();
                 }
-                mainResults.Add((key, result));
+                mainResults.Add((key, engine, result));
             }
 
-            var subResults = new List<(string Key, FormulaResult Result)>();
+            var subResults = new List<(string Key, FormulaEngine Engine, FormulaResult Result)>();
             if (includeSubResults)
             {
                 foreach ((string key, FormulaEngine engine) in subEngines)
                 {
                     if (token.IsCancellationRequested)
-                        return new FormulaCalculationBatch(version, [], [], true);
+                        return new FormulaCalculationBatch(version, [], [], 0, true);
 
                     var result = useIncremental
                         ? engine.CalculateIncremental(items, changedStartIndex, token)
@@ -259,11 +259,11 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                     {
                         result = result.CreateSnapshot();
                     }
-                    subResults.Add((key, result));
+                    subResults.Add((key, engine, result));
                 }
             }
 
-            return new FormulaCalculationBatch(version, mainResults, subResults, token.IsCancellationRequested);
+            return new FormulaCalculationBatch(version, mainResults, subResults, 0, token.IsCancellationRequested);
         }, token);
     }
 

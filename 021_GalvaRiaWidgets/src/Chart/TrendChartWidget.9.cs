@@ -215,8 +215,8 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 
     private sealed record FormulaCalculationBatch(
         long Version,
-        List<(string, FormulaEngine, FormulaResult)> MainResults,
-        List<(string, FormulaEngine, FormulaResult)> SubResults,
+        List<(string Key, FormulaEngine Engine, FormulaResult Result)> MainResults,
+        List<(string Key, FormulaEngine Engine, FormulaResult Result)> SubResults,
         long FormulaElapsedMs = 0L,
         bool IsCanceled = false);
 

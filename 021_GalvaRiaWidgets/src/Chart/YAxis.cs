@@ -164,6 +164,32 @@ public class YAxis : IYAxisConverter
     }
 
     /// <summary>
+    /// Same as the overload without outputs, and also gives the lowest low and highest high of the
+    /// visible candles; with no visible candle they are the axis range that was set.
+    /// </summary>
+    public void AutoScale(IReadOnlyList<CandleItem> candles, int startIndex, int count, double plotHeight, double padding, double basePrice, out double visibleLow, out double visibleHigh)
+    {
+        AutoScale(candles, startIndex, count, plotHeight, padding, basePrice);
+        int begin = Math.Max(0, startIndex);
+        int end = Math.Min(candles.Count, begin + count);
+        if (begin >= end)
+        {
+            visibleLow = MinPrice;
+            visibleHigh = MaxPrice;
+            return;
+        }
+
+        visibleLow = double.MaxValue;
+        visibleHigh = double.MinValue;
+        for (int i = begin; i < end; i++)
+        {
+            var candle = candles[i];
+            if (candle.Low < visibleLow) visibleLow = candle.Low;
+            if (candle.High > visibleHigh) visibleHigh = candle.High;
+        }
+    }
+
+    /// <summary>
     /// 根据可见K线数据自动计算成交量Y轴范围 (0 ~ 最大成交量)
     /// </summary>
     public void AutoScaleVolume(IReadOnlyList<CandleItem> visibleCandles, double plotHeight, double padding = 0.05)

@@ -818,7 +818,7 @@ public sealed partial class ComboChartWidget
                 _security,
                 null,
                 hasSavedIndicatorLayout ? savedIndicatorIds : null,
-                fallbackToOptional: !hasSavedIndicatorLayout)
+                !hasSavedIndicatorLayout)
             : ChartIndicatorProfileResolver.ResolveCandleProfile(
                 _security,
                 null,

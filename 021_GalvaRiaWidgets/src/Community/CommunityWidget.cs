@@ -206,7 +206,7 @@ public sealed class CommunityWidget : Widget, ISecuritySettable, ISecuritySelect
         {
             var options = state.Definition.Kind == CommunityTabKind.StockForum
                 ? GalvaRiaStockForumHost.CreateBrowserOptions(state.CurrentUrl, state.Definition.Title, nameof(CommunityWidget))
-                : new GalvaRiaBrowserOptions(state.CurrentUrl, state.Definition.Title, OwnerSource: nameof(CommunityWidget), HostRole: "Community");
+                : new GalvaRiaBrowserOptions(state.CurrentUrl, state.Definition.Title, Source: nameof(CommunityWidget), Scenario: "Community");
             var browserView = GalvaRiaBrowserService.CreateView(options);
             browserView.HorizontalAlignment = HorizontalAlignment.Stretch;
             browserView.VerticalAlignment = VerticalAlignment.Stretch;

@@ -122,7 +122,7 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
         if(basicUrl.Length!=0)
             return basicUrl;
         if(MarketTypeExtension.IsHomeFutures(security.Market))
-            return HttpEndpoints.Resolve(UrlType.F10_2234,
+            return HttpEndpoints.Resolve(UrlType.UrlIndustryChain,
                 Uri.EscapeDataString(code),
                 pageTheme);
         if(MarketTypeExtension.IsOption(security.Market))
@@ -136,7 +136,7 @@ internal sealed class FuturesF10Widget: SecurityLinkedWebWidgetBase
         }
         if(MarketTypeExtension.IsCMERealtimeMarket(security.Market))
         {
-            return HttpEndpoints.Resolve(UrlType.F10_Cme2204,
+            return HttpEndpoints.Resolve(UrlType.CMRIndustryChainUrl,
                 Uri.EscapeDataString(MarketEx.GetOldIdOrNewMarket(security.Market)),
                 Uri.EscapeDataString(code),
                 pageTheme);

@@ -56,8 +56,8 @@ internal abstract class SecurityLinkedWebWidgetBase : Widget, ISecuritySettable,
         this._currentUrl = AboutBlankUrl;
         this._browserView = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
             Url: AboutBlankUrl,
-            PanelTitle: PanelTitle,
-            OwnerToken: GetType().Name,
+            Title: PanelTitle,
+            Source: GetType().Name,
             Scenario: BrowserScenario,
             SurfaceStyle: GetSurfaceStyle(),
             BridgeMode: BridgeMode,
@@ -77,7 +77,7 @@ internal abstract class SecurityLinkedWebWidgetBase : Widget, ISecuritySettable,
 
     protected virtual string BrowserScenario => PanelTitle;
 
-    protected virtual GalvaRiaWebBridgeMode BridgeMode => GalvaRiaWebBridgeMode.Event;
+    protected virtual GalvaRiaWebBridgeMode BridgeMode => GalvaRiaWebBridgeMode.Auto;
 
     protected virtual string BuildNavigationPatchScript() => string.Empty;
 
@@ -201,7 +201,7 @@ internal abstract class SecurityLinkedWebWidgetBase : Widget, ISecuritySettable,
     protected static GalvaRiaBrowserSurfaceStyle GetSurfaceStyle()
     {
         return ThemeNameIds.IsLightTheme(ThemeManager.Current.CurrentThemeId)
-            ? GalvaRiaBrowserSurfaceStyle.Light
-            : GalvaRiaBrowserSurfaceStyle.Dark;
+            ? GalvaRiaBrowserSurfaceStyle.White
+            : GalvaRiaBrowserSurfaceStyle.Black;
     }
 }

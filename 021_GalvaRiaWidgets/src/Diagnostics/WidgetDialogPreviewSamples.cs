@@ -32,8 +32,7 @@ public static class WidgetDialogPreviewSamples
 		// message, so every submit in this preview reports failure.
 		return new ChangePasswordDialog(
 			title: "修改交易密码",
-			changePasswordAsync: (_, _) => Task.FromResult(new ResultInfo(-1, previewErrorMessage)),
-			defaultErrorMessage: previewErrorMessage);
+			onConfirm: (_, _) => Task.FromResult(new ResultInfo(-1, previewErrorMessage)));
 	}
 
 	/// <summary>
@@ -144,11 +143,11 @@ public static class WidgetDialogPreviewSamples
 		return new BottomIndexSettingsWindow(
 			currentItems: selectedItems,
 			defaultItems: selectedItems,
-			presetCategories: new[]
+			categories: new[]
 			{
 				new BottomIndexPresetCategory("预览指数", selectedItems)
 			},
-			saveAsync: static _ => Task.CompletedTask);
+			saveAction: static _ => Task.CompletedTask);
 	}
 
 	/// <summary>
@@ -318,8 +317,7 @@ public static class WidgetDialogPreviewSamples
 			drawer.PreferredHostWidth,
 			500,
 			false,
-			GalvaRiaWindowCloseMode.Dispose,
-			attachToMainWindow: true
+			GalvaRiaWindowCloseMode.Dispose
 		)
 		{
 			WindowContent = drawer

@@ -67,21 +67,15 @@ internal sealed class ForexOverviewWidget : Widget, ISecuritySelectionObservable
         var resolution = GalvaRiaWebPageSourceSettings.GetSnapshot("forex-overview");
         _pageSource = resolution.ResolvedSource;
         _browserView = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
-            Source: _pageSource,
-            WindowTitle: "外汇概览",
-            UserAgent: "ForexOverviewWidget",
-            LocalNamespace: "ForexOverview",
-            InitialTopOffset: 0,
-            InitialLeftOffset: 0,
-            InitialRightOffset: 0,
-            InitialBottomOffset: 0,
-            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.NativeContent,
-            SkinMode: GalvaRiaDiscoverySkinMode.None,
-            BridgeMode: GalvaRiaWebBridgeMode.RequestResponse | GalvaRiaWebBridgeMode.CommandEvents | GalvaRiaWebBridgeMode.StreamEvents,
-            JavaScriptEnabled: true,
-            DomStorageEnabled: true,
+            Url: _pageSource,
+            Title: "外汇概览",
+            Source: "ForexOverviewWidget",
+            Scenario: "ForexOverview",
+            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
+            DiscoverySkinMode: GalvaRiaDiscoverySkinMode.Auto,
+            BridgeMode: GalvaRiaWebBridgeMode.ForexOverview,
             BridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(OnBrowserBridgeEvent, OnBrowserBridgeQuery),
-            Patches: new[] { new ForexOverviewNavigationPatch() },
+            PagePatches: new[] { new ForexOverviewNavigationPatch() },
             AutoOpenDevTools: resolution.HasOverride && resolution.AutoOpenDevTools));
         _browserView.HorizontalAlignment = HorizontalAlignment.Stretch;
         _browserView.VerticalAlignment = VerticalAlignment.Stretch;

@@ -861,7 +861,7 @@ namespace GalvaRia.Widgets.FutureSecurityList
 
         private async Task<System.Collections.Generic.List<Security>> LoadBlockSecuritiesAsync(int blockId)
         {
-            var sortArgs = new SortArgs(start: 0, count: 0, order: SortOrder.None, field: QuoteFields.full_code);
+            var sortArgs = new SortArgs(begin: 0, count: 0, order: SortOrder.None, sort_by: QuoteFields.full_code);
             var sorted = await _quoteDataCore.RequestSortedCollectionV2(blockId, sortArgs);
             // A null or empty response gives a new empty list, so callers never see null.
             return (sorted != null && sorted.securities?.Count > 0)

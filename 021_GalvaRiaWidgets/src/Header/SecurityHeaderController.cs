@@ -23,6 +23,12 @@ namespace GalvaRia.Widgets.Header;
 /// 编排切屏行情请求、推送订阅和基础快照发布。</summary>
 internal sealed class SecurityHeaderController : IDisposable
 {
+    // The quote protocol has no known field id for the largest order's price and volume (013's
+    // QuoteFields has none; BIGBUYMONEY* are amounts), so these stay null and the large-order
+    // hint shows nothing.
+    private static readonly QuoteField? LargestOrderPriceField = null;
+    private static readonly QuoteField? LargestOrderVolumeField = null;
+
     private const string RealtimeFeedKey = "security-header:realtime";
     private static readonly QuoteField[] CommonRequestFields =
     [
@@ -154,10 +160,10 @@ internal sealed class SecurityHeaderController : IDisposable
                     QuoteFields.all_sell_count
                 ]);
         }
-        if (_sections.ShowLargeOrderHint && requestSecurity.Market.IsChinaStock())
+        if (_sections.ShowLargeOrderHint && LargestOrderPriceField is not null && requestSecurity.Market.IsChinaStock())
             fieldList.AddRange([
-                QuoteFields.largest_order_price,
-                QuoteFields.largest_order_volume,
+                LargestOrderPriceField!,
+                LargestOrderVolumeField!,
                 QuoteFields.bid_price_1,
                 QuoteFields.ask_price_1
             ]);
@@ -354,7 +360,7 @@ internal sealed class SecurityHeaderController : IDisposable
         }
 
         var snapshot = _snapshotBuilder.Build(
-            security, fields, populateLegacyQuotePrice: !_quoteOnly);
+            security, fields);
         // A presentation model takes precedence over the configured detail fields, and only one of
         // them builds DetailItems.
         if (Presentation is { } presentationModel)
@@ -427,24 +433,24 @@ internal sealed class SecurityHeaderController : IDisposable
 
         TryLogLatestColorMismatch(snapshot, fields);
         // In this method snapshot.HasLevel2 is only assigned by the Summary block above.
-        if (_sections.ShowLargeOrderHint && fields is not null
+        if (_sections.ShowLargeOrderHint && LargestOrderPriceField is not null && fields is not null
             && security.Market.IsChinaStock())
         {
-            var price = Price(QuoteFields.largest_order_price);
+            var price = Price(LargestOrderPriceField!);
             // The hint appears only when a finite positive largest-order price is present.
             // Otherwise the builder's large-order values stay as they are.
             if (double.IsFinite(price) && price > 0)
             {
                 var priceText = FieldTextConverter.Convert(
-                    security, QuoteFields.largest_order_price, fields,
+                    security, LargestOrderPriceField!, fields,
                     FieldValueFormat.market_precise);
-                var volume = Price(QuoteFields.largest_order_volume);
+                var volume = Price(LargestOrderVolumeField!);
                 // 量字段暂时未知时至少保留“价格有 --手”层级，避免正文顺序闪烁。
                 var volumeText = !snapshot.HasLevel2
                     ? "***"
                     : double.IsFinite(volume) && volume >= 0
                     ? FieldTextConverter.Convert(
-                        security, QuoteFields.largest_order_volume, fields,
+                        security, LargestOrderVolumeField!, fields,
                         FieldValueFormat.number)
                     : "--";
                 var ask = Price(QuoteFields.ask_price_1);
@@ -464,7 +470,7 @@ internal sealed class SecurityHeaderController : IDisposable
                     LargeOrderPriceText = priceText + "元有",
                     LargeOrderVolumeText = volumeText + "手",
                     LargeOrderBrushKey = FieldColorKeyConverter.Convert(
-                        security, QuoteFields.largest_order_price, fields,
+                        security, LargestOrderPriceField!, fields,
                         FieldValueColor.plain, priceText)
                 };
             }

@@ -61,8 +61,8 @@ internal sealed class NewsArticlePresenter
         // reuse key.
         var window = GalvaRiaBrowserService.OpenWindow(owner, new GalvaRiaBrowserOptions(
             article.AbsoluteUri, item.Title, "News", "Article", ArticleWindowWidth, ArticleWindowHeight,
-            ArticleMinWindowWidth, ArticleMinWindowHeight, patches: [new NewsArticleLayoutPatch()],
-            reuseKey: session?.Key, session: NewsArticleBrowserPolicy.CreateNativeSession(article)));
+            ArticleMinWindowWidth, ArticleMinWindowHeight, PagePatches: [new NewsArticleLayoutPatch()],
+            ReuseWindowKey: session?.Key, SessionPolicy: NewsArticleBrowserPolicy.CreateNativeSession(article)));
         if (session is not null && window is not null)
         {
             session.Url = article.AbsoluteUri;

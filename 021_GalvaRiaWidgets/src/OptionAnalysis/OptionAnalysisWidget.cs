@@ -27,7 +27,7 @@ namespace GalvaRia.Widgets.OptionAnalysis
     internal sealed class OptionAnalysisWidget : Widget, ISecuritySelectionObservable, IWidgetPersistentConfigurable
     {
         private readonly OptionAnalysisPreferenceService _preferenceService;
-        private readonly OptionNavigationBar _navigationBar = new OptionNavigationBar(showMarketBrowseButton: true);
+        private readonly OptionNavigationBar _navigationBar = new OptionNavigationBar();
         private readonly DockPanel _root = new DockPanel { LastChildFill = true };
         private GalvaRia.CompositeControl.GalvaRiaBrowserView _browserView;
         private List<OptionKind> _optionKinds = [];
@@ -76,11 +76,10 @@ namespace GalvaRia.Widgets.OptionAnalysis
                 "期权分析",
                 "OptionAnalysisWidget",
                 "OptionAnalysis",
-                surfaceStyle: GalvaRia.CompositeControl.GalvaRiaBrowserSurfaceStyle.Discovery,
-                skinMode: GalvaRia.CompositeControl.GalvaRiaDiscoverySkinMode.Window,
-                bridgeMode: GalvaRia.CompositeControl.GalvaRiaWebBridgeMode.WampPreferred,
-                hideCurrentPageEntries: true,
-                autoOpenDevTools: source.HasOverride && source.AutoOpenDevTools);
+                SurfaceStyle: GalvaRia.CompositeControl.GalvaRiaBrowserSurfaceStyle.Default,
+                DiscoverySkinMode: GalvaRia.CompositeControl.GalvaRiaDiscoverySkinMode.Auto,
+                BridgeMode: GalvaRia.CompositeControl.GalvaRiaWebBridgeMode.OptionAnalysis,
+                AutoOpenDevTools: source.HasOverride && source.AutoOpenDevTools);
 
             GalvaRia.CompositeControl.GalvaRiaBrowserView view = GalvaRia.CompositeControl.GalvaRiaBrowserService.CreateView(options);
             view.HorizontalAlignment = HorizontalAlignment.Left;

@@ -68,15 +68,13 @@ internal sealed class OptionMarketOverviewWidget : Widget, ISecuritySelectionObs
             0,
             0,
             0,
-            GalvaRiaBrowserSurfaceStyle.WidgetEmbedded,
-            GalvaRiaDiscoverySkinMode.SystemLinked,
-            GalvaRiaWebBridgeMode.ReadOnly | GalvaRiaWebBridgeMode.SecurityAction | GalvaRiaWebBridgeMode.Navigation,
-            useTransparentBackground: true,
-            additionalLinksEnabled: true,
-            bridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(
+            GalvaRiaBrowserSurfaceStyle.Default,
+            GalvaRiaDiscoverySkinMode.FollowClientTheme,
+            GalvaRiaWebBridgeMode.OptionMarketOverview,
+            BridgeCallbacks: new GalvaRiaBrowserBridgeCallbacks(
                 OnBrowserBridgeEvent,
                 OnBrowserBridgeQuery),
-            automaticallyOpenDeveloperTools: sourceSnapshot.HasOverride && sourceSnapshot.AutoOpenDevTools));
+            AutoOpenDevTools: sourceSnapshot.HasOverride && sourceSnapshot.AutoOpenDevTools));
         _browserView.HorizontalAlignment = HorizontalAlignment.Stretch;
         _browserView.VerticalAlignment = VerticalAlignment.Stretch;
         _browserView.ReattachedToVisualTree += OnBrowserReattachedToVisualTree;

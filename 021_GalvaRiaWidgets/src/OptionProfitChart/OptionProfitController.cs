@@ -640,7 +640,7 @@ internal sealed class OptionProfitController : IDisposable
             return false;
         }
 
-        var code_F = new Code_F(orderCode);
+        var code_F = new Code_F(orderCode, Exchange_F.NONE);
         var varietyCode = code_F.GetVarietyCode();
         if (!VarietyManager.VarietyInfos.TryGetValue(varietyCode, out var varietyInfo) ||
             varietyInfo.PriceStep <= 0)

@@ -33,7 +33,7 @@ internal sealed class OptionScanWidget : Widget, ISecuritySelectionObservable, I
 {
     #region 字段区
 
-    private readonly OptionNavigationBar _navigationBar = new(useUnifiedGroupCombo: true, mode: OptionNavigationBarMode.Scan);
+    private readonly OptionNavigationBar _navigationBar = new(mode: OptionNavigationBarMode.Scan);
     private readonly Avalonia.Controls.DockPanel _root = new() { LastChildFill = true };
     private List<OptionKind> _optionKinds = [];
     private List<string> _marketOrder = [];
@@ -198,8 +198,8 @@ internal sealed class OptionScanWidget : Widget, ISecuritySelectionObservable, I
             0d,
             0d,
             0d,
-            GalvaRiaBrowserSurfaceStyle.Widget,
-            GalvaRiaDiscoverySkinMode.FollowHost,
+            GalvaRiaBrowserSurfaceStyle.Default,
+            GalvaRiaDiscoverySkinMode.FollowClientTheme,
             GalvaRiaWebBridgeMode.OptionScan,
             true,
             true,

@@ -132,11 +132,11 @@ internal sealed class PositionAnalysisPreferenceService
     /// 组装偏好存取期关键信息。
     /// </summary>
     private static readonly ScopedUserPreferenceStoreOptions<PositionAnalysisPreference> StoreOptions = new(
-        serviceName: nameof(PositionAnalysisPreferenceService),
+        featureName: nameof(PositionAnalysisPreferenceService),
         currentVersion: CurrentVersion,
         defaultScopeId: DefaultScopeId,
-        configFilePathResolver: AppPaths.GetPositionAnalysisPreferencePath,
-        normalize: NormalizePreference,
+        resolveConfigFilePath: AppPaths.GetPositionAnalysisPreferencePath,
+        normalizeAndClone: NormalizePreference,
         areEqual: AreEqual);
 
     /// <summary>

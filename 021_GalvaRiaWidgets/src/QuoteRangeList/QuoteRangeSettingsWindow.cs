@@ -65,7 +65,7 @@ public sealed class QuoteRangeSettingsWindow : GalvaRiaModalDialogWindow, CalreV
         RefreshSelectedItems();
         ConfigureStandardDialogContent(
             BuildLayout(),
-            GalvaRiaModalDialogFooterConfig.CreateRestoreConfirm("恢复默认", "确定", listItemHeight: ListItemHeight),
+            GalvaRiaModalDialogFooterConfig.CreateRestoreConfirm("恢复默认", "确定"),
             this);
         // 目录树的构建（指数注册中心同步 + 板块定义查询）耗时较长，放到后台线程，完成后回主线程刷新列表。
         BuildCatalogAsync();

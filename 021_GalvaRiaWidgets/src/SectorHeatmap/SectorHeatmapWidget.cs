@@ -33,11 +33,11 @@ internal sealed class SectorHeatmapWidget : Widget
         _browserView = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
             _pageSource,
             Title: "热力图",
-            DataSourceId: nameof(SectorHeatmapWidget),
-            DebugTag: "SectorHeatmap",
-            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.WidgetSurface,
+            Source: nameof(SectorHeatmapWidget),
+            Scenario: "SectorHeatmap",
+            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
             BridgeMode: GalvaRiaWebBridgeMode.SectorHeatmap,
-            AutoShowWebViewDevTools: pageSourceSnapshot.HasOverride && pageSourceSnapshot.AutoOpenDevTools));
+            AutoOpenDevTools: pageSourceSnapshot.HasOverride && pageSourceSnapshot.AutoOpenDevTools));
         _browserView.HorizontalAlignment = HorizontalAlignment.Stretch;
         _browserView.VerticalAlignment = VerticalAlignment.Stretch;
         _browserView.ReattachedToVisualTree += OnBrowserReattachedToVisualTree;

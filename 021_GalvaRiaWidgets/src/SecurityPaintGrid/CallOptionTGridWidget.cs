@@ -101,10 +101,10 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 await RequestDisplayedDataAsync(
                     LocalSecurities,
                     columnID,
-                    forceFullRefresh: false,
-                    refreshActiveViewAfterDataArrived: true,
-                    restartDataFeedBeforeRequest: !isScrollHeaderLogicalization,
-                    isCoalescableActiveViewportRefresh: isScrollHeaderLogicalization);
+                    forceRealtimeRequest: false,
+                    requestOtherData: true,
+                    rebuildSubscription: !isScrollHeaderLogicalization,
+                    isScrollRequest: isScrollHeaderLogicalization);
             }
             catch (Exception ex)
             {

@@ -119,7 +119,7 @@ internal abstract class ContractRelationGridWidgetBase : SecurityPaintGridBaseWi
         if (LocalSecurities?.Count > 0)
             RaiseComponentRequestSecurities(SecuritiesRequestSource.NotSpecified);
         else if (DisplayedSecurities?.Count > 0)
-            RequestDisplayedDataAsync(DisplayedSecurities, RequestFields, forceSubscribe: false, followReservedSelection: true, hideUnloadedRows: true, restartDataFeed: false);
+            RequestDisplayedDataAsync(DisplayedSecurities, RequestFields, forceRealtimeRequest: false, requestOtherData: true, rebuildSubscription: false);
     }
 
     public override void Dispose()

@@ -81,10 +81,9 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 // reset the begin index; every other source does.
                 bool applyHorizontalScrollMetrics = source == SecuritiesRequestSource.ScrollBarChanged;
                 await RequestDisplayedDataAsync(LocalSecurities, fields,
-                    dataUpdate: false,
-                    forceDataFeed: true,
-                    autoScrollBeginIndex: !applyHorizontalScrollMetrics,
-                    applyHorizontalScrollMetrics: applyHorizontalScrollMetrics);
+                    forceRealtimeRequest: false,
+                    rebuildSubscription: true,
+                    isScrollRequest: applyHorizontalScrollMetrics);
             }
             catch (Exception ex)
             {

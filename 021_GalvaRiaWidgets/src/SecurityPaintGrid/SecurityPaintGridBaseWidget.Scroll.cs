@@ -232,12 +232,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 await RequestDisplayedDataCoreAsync(
                     visibleSecurities,
                     RequestFields,
-                    redrawRequired: false,
-                    isUpdateOldCache: false,
-                    isApplyColumnWidth: false,
-                    snapshotPhase: ScrollSnapshotPhase.Active,
-                    activeColumnCoverage: columnCoverage,
-                    isActiveScrollLocalRead: true).ConfigureAwait(true);
+                    forceRealtimeRequest: false,
+                    requestOtherData: false,
+                    rebuildSubscription: false,
+                    scrollSnapshotPhase: ScrollSnapshotPhase.Active,
+                    columnCoverage: columnCoverage).ConfigureAwait(true);
             }
             catch (Exception ex)
             {

@@ -527,6 +527,79 @@ internal sealed partial class StockCapitalFlowChart : Control
 			}
 		}
 	}
+	/// <summary>
+	/// Draws the percent labels of one side of the ring in the label column, stacked top to bottom
+	/// without overlap, each joined to its segment by a guide: straight when no two guides cross,
+	/// otherwise routed around the ring.
+	/// </summary>
+	private void DrawRingLabels(DrawingContext context, Point center,
+		List<(int Index, double Angle, FormattedText Label)> guides, bool rightSide)
+	{
+		var side = guides
+			.Where(g => Math.Cos(g.Angle) >= 0 == rightSide)
+			.OrderBy(g => Math.Sin(g.Angle))
+			.ToList();
+		if(side.Count == 0)
+		{
+			return;
+		}
+		var direction = rightSide ? 1.0 : -1.0;
+		var labelRadius = RingLabelPreferredRadius * RingScale;
+		var labelYs = new double[side.Count];
+		var previousBottom = double.NegativeInfinity;
+		for(var i = 0; i < side.Count; i++)
+		{
+			var height = side[i].Label.Height;
+			var top = Math.Max(center.Y + labelRadius * Math.Sin(side[i].Angle) - height / 2, previousBottom + RingLabelRowGap);
+			top = Math.Max(0, top);
+			labelYs[i] = top + height / 2;
+			previousBottom = top + height;
+		}
+		// Labels pushed past the bottom edge are moved back up, keeping their order and gaps.
+		var overflow = previousBottom - Bounds.Height;
+		if(overflow > 0)
+		{
+			for(var i = 0; i < labelYs.Length; i++)
+			{
+				labelYs[i] = Math.Max(side[i].Label.Height / 2, labelYs[i] - overflow);
+			}
+		}
+		var startRadius = RingGuideStartRadius * RingScale;
+		var elbowRadius = RingGuideElbowRadius * RingScale;
+		var ends = new Point[side.Count];
+		Span<RingGuide> relativeGuides = new RingGuide[side.Count];
+		for(var i = 0; i < side.Count; i++)
+		{
+			var label = side[i].Label;
+			var labelX = rightSide ? Bounds.Width - label.Width - RingLabelPadding / 2 : RingLabelPadding / 2;
+			var endX = rightSide ? labelX - RingGuideLabelGap : labelX + label.Width + RingGuideLabelGap;
+			ends[i] = new Point(endX, labelYs[i]);
+			var anchor = RingPoint(center, startRadius, side[i].Angle) - center;
+			var elbow = RingPoint(center, elbowRadius, side[i].Angle) - center;
+			// Compared in ring-relative coordinates, mirrored so both sides run to +x.
+			relativeGuides[i] = new RingGuide(
+				new Point(anchor.X * direction, anchor.Y),
+				new Point(elbow.X * direction, labelYs[i] - center.Y));
+			context.DrawText(label, new Point(labelX, labelYs[i] - label.Height / 2));
+		}
+		var straight = CanDrawStraightGuides(relativeGuides);
+		for(var i = 0; i < side.Count; i++)
+		{
+			var pen = new Pen(RingGuideBrush(side[i].Index), 1);
+			var anchor = RingPoint(center, startRadius, side[i].Angle);
+			if(straight)
+			{
+				var elbow = new Point(RingPoint(center, elbowRadius, side[i].Angle).X, ends[i].Y);
+				context.DrawLine(pen, anchor, elbow);
+				context.DrawLine(pen, elbow, ends[i]);
+			}
+			else
+			{
+				DrawRoutedRingGuide(context, pen, center, direction, elbowRadius, pen.Thickness,
+					side[i].Angle, anchor, ends[i]);
+			}
+		}
+	}
 	private readonly record struct RingGuide(Point Anchor, Point Elbow)
 	{
 		internal double YAt(double x)

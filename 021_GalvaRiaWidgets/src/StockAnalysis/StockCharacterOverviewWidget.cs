@@ -55,14 +55,14 @@ internal sealed class StockCharacterOverviewWidget : Widget, ISecuritySettable, 
             return;
         }
 
-        _browser = GalvaRiaBrowserService.CreateView(new(
+        _browser = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
             _source.ResolvedSource,
             "个股股性",
             nameof(StockCharacterOverviewWidget),
             "StockCharacter",
-            surfaceStyle: GalvaRiaBrowserSurfaceStyle.NativeWebContent,
-            autoOpenDevTools: _source.AutoOpenDevTools,
-            bridgeFactory: () => new PageBridge(this))
+            SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
+            AutoOpenDevTools: _source.AutoOpenDevTools,
+            PageBridgeFactory: () => new PageBridge(this))
         {
             EnableThemePalette = true
         });

@@ -58,8 +58,8 @@ namespace GalvaRia.Widgets.StockAnalysis
                 0,
                 0,
                 0,
-                autoOpenDevToolsForHttpSource: _source.AutoOpenDevTools,
-                bridgeFactory: () => new PageBridge(this))
+                AutoOpenDevTools: _source.AutoOpenDevTools,
+                PageBridgeFactory: () => new PageBridge(this))
             {
                 EnableThemePalette = true
             });

@@ -250,7 +250,7 @@ public sealed class StockFinancialWidget : StockAnalysisWidgetBase
                 foreach (var comboBox in new[] { _field, _period })
                 {
                     comboBox.MinHeight = comboBox.MaxHeight = comboBox.Height = Math.Ceiling(Themes.Fonts[LineHeightKeys.Height20]);
-                    comboBox.SelectionBoxLineHeightOverride = Themes.Fonts[LineHeightKeys.Height15];
+                    TextBlock.SetLineHeight(comboBox, Themes.Fonts[LineHeightKeys.Height15]);
                 }
                 LayoutHeader();
             }

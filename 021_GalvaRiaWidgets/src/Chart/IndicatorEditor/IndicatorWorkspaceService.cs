@@ -225,7 +225,7 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
             700,
             750,
             700,
-            canResize: false));
+            AllowResize: false));
     }
 
     /// <summary>
@@ -359,16 +359,25 @@ public sealed class IndicatorWorkspaceService : IIndicatorWorkspaceService
     /// 查询广场指标已有的回测记录。
     /// </summary>
     /// <param name="indicatorId">指标 ID。</param>
+    private static readonly UrlType? SquareBacktestQueryUrlType = null;
+
     private static async Task<IndicatorSquareBacktestLookupResult> QuerySquareBacktestResultAsync(string indicatorId)
     {
+        // 018's UrlType holds no address for the square backtest query, so SquareBacktestQueryUrlType
+        // stays null and the lookup gives the no-response result.
+        if (SquareBacktestQueryUrlType is not { } squareBacktestQueryUrlType)
+        {
+            return new IndicatorSquareBacktestLookupResult(false, string.Empty);
+        }
+
         try
         {
             // A cookie is fetched ahead of the query because it is sent with the request.
             string cookie = await CookieManager.ForceGetCookie().ConfigureAwait(false);
             string response = await HttpHelper.GetStringAsync(
-                HttpEndpoints.Resolve(UrlType.IndicatorSquareBacktestQuery, Uri.EscapeDataString(indicatorId)),
+                HttpEndpoints.Resolve(squareBacktestQueryUrlType, Uri.EscapeDataString(indicatorId)),
                 "application/x-www-form-urlencoded",
-                timeoutMs: 4_000,
+                timeout: 4_000,
                 cookie: cookie,
                 headers: CreateSquareBacktestHeaders()).ConfigureAwait(false);
             return ParseSquareBacktestResponse(response);
