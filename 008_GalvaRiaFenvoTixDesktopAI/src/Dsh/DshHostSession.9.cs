@@ -13,7 +13,6 @@ using GalvaRia.Interface.Auth;
 using GalvaRia.Capabilities.Market;
 using GalvaRia.Interface.Capabilities.Ports;
 using Avalonia;
-using GalvaRia.Desktop;
 
 #nullable enable
 

@@ -83,7 +83,7 @@ internal sealed class DshQuoteTrendTickSource(IQuoteDataCore core) : IDshTrendSo
         IReadOnlyList<uint> fields,
         CancellationToken token)
     {
-        CalendarData calendar = await DshPublicStockApis.ReadCalendarAsync(security, date.ToDateTime(TimeOnly.MinValue),
+        var calendar = await DshPublicStockApis.ReadCalendarAsync(security, date.ToDateTime(TimeOnly.MinValue),
             token).ConfigureAwait(false);
         // Trade days are matched as yyyyMMdd strings. A date not in the calendar gives an empty
         // snapshot without any auction request.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GalvaRia.Interface.Quote;
+using GalvaRia.Interface.QuoteResponse;
 using GalvaRia.Model;
 using GalvaRia.ServiceBase.MarketData;
 

@@ -149,7 +149,7 @@ internal sealed class DshShellChannel : IDisposable
     }
 
     private HostControlDataResult Reply() =>
-        new(new HostControlEnvelope<HostControlShellState>(Current), null);
+        new(new { shell = Current }, null);
     internal void Refresh() => Commit(static state => state);
     private void OnLayoutChanged(ValueTuple<string, double> change) => Observe(change.Item2);
     private void OnPresentationChanged(object? sender, EventArgs e) => Commit(static state => state);

@@ -553,7 +553,7 @@ internal sealed class HostControlExternalSite : IDisposable
             view = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
                 targetUrl, "智能助手积分", "AIBilling", null,
                 0, 0, 0, 0, GalvaRiaBrowserSurfaceStyle.Custom, GalvaRiaDiscoverySkinMode.Disabled,
-                GalvaRiaWebBridgeMode.Disabled, true, true, null, null, false, null,
+                GalvaRiaWebBridgeMode.None, true, true, null, null, false, null,
                 SessionPolicy: new(GalvaRiaBrowserSessionProfile.Ephemeral, null, async ct =>
                 {
                     var identity = await _cookie.GetAsync(lease.AccountKey, ct).WaitAsync(ct);

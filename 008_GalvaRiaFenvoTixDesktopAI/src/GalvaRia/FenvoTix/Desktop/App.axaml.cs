@@ -641,7 +641,7 @@ public class App : Application
             services.AddSingleton<IWorkspaceWidgetDragPort>(serviceProvider =>
                 serviceProvider.GetRequiredService<GalvaRia.Product.AI.MainPageAiWorkspaceHost>());
             services.AddSingleton<IUiThreadDispatchPort, GalvaRia.Product.AI.AvaloniaUiThreadDispatchPort>();
-            services.AddSingleton<IMainContractResolverPort, MainContractResolverPort>();
+            services.AddSingleton<IMainContractResolverPort, GalvaRia.Business.AI.Capabilities.Ports.MainContractResolverPort>();
             services.AddSingleton<ISecurityResolverPort, GalvaRia.Capabilities.Security.SecurityResolverPort>();
             services.AddSingleton<IStudioSecuritySearchPort, GalvaRia.Capabilities.Studio.StudioSecuritySearchPort>();
             services.AddSingleton<IF10QueryPort, F10QueryPort>();
@@ -657,11 +657,11 @@ public class App : Application
             services.AddSingleton<IOptionAnalysisPort, OptionAnalysisPort>();
             services.AddSingleton<INewsQueryPort, NewsQueryPort>();
             services.AddSingleton<INewsSearchPort, NewsSearchPort>();
-            services.AddSingleton<IMarketDataQueryPort, MarketDataQueryPort>();
+            services.AddSingleton<IMarketDataQueryPort, GalvaRia.Business.AI.Capabilities.Ports.MarketDataQueryPort>();
             services.AddSingleton<IMarketUniversePort, MarketUniversePort>();
             services.AddSingleton<IMarketRealtimeQuotePort, MarketRealtimeQuotePort>();
             services.AddSingleton<IMarketBuyingPowerPort, MarketBuyingPowerPort>();
-            services.AddSingleton<IIndicatorCalculationPort, IndicatorCalculationPort>();
+            services.AddSingleton<IIndicatorCalculationPort, GalvaRia.Business.AI.Capabilities.Ports.IndicatorCalculationPort>();
             services.AddSingleton<ITradeReadPort, TradeReadPort>();
             services.AddSingleton<IMarketDatasetPort, MarketDatasetPort>();
             services.AddSingleton<IResearchEvidenceReceiptPort, ResearchEvidenceReceiptPort>();
