@@ -13,6 +13,22 @@ namespace GalvaRia.CompositeControl
         System.Func<GalvaRiaBrowserOptions, GalvaRiaWebBridgeObjectBase> CreateBridgeObject,
         bool IsVisibleInDebugConsole = true);
     /// <summary>
+    /// A scenario listed in the web bridge debug console.
+    /// </summary>
+    public sealed record GalvaRiaWebBridgeDebugScenario(string DisplayName, string Scenario, GalvaRiaWebBridgeMode BridgeMode);
+
+    /// <summary>
+    /// The debug console's public view of the registry's debug scenarios.
+    /// </summary>
+    public static class GalvaRiaWebBridgeDebugScenarioCatalog
+    {
+        public static System.Collections.Generic.IReadOnlyList<GalvaRiaWebBridgeDebugScenario> Items { get; } =
+            GalvaRiaWebBridgeScenarioRegistry.DebugScenarios
+                .Select(item => new GalvaRiaWebBridgeDebugScenario(item.DebugDisplayName, item.DebugScenario, item.BridgeMode))
+                .ToArray();
+    }
+
+    /// <summary>
     /// 登记当前受测浏览器能力。新增能力时只应扩展本注册表，不再追加并排 switch。
     /// </summary>
     internal static class GalvaRiaWebBridgeScenarioRegistry

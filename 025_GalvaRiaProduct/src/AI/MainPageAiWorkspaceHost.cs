@@ -1053,4 +1053,19 @@ public sealed class MainPageAiWorkspaceHost : IWorkspaceWorkbenchPort, IWorkspac
             : new WorkspaceLayoutMutationResult(
                 _mainPage.TryCloseAllLayoutPages(pageKey, out var message, out var resultJson),
                 message, resultJson), cancellationToken);
+
+    // The DIY page lays panels out as a split tree, not as a grid of cells, so the grid-cell tools
+    // have no cell to act on here and report that instead of changing the layout.
+    private const string NoGridCellsMessage = "当前布局没有网格单元格";
+
+    public WorkspaceLayoutMutationResult Split(string direction, int grid, int row, int column) => NoGridCellsResult();
+
+    public WorkspaceLayoutMutationResult Expand(string direction, int grid, int row, int column) => NoGridCellsResult();
+
+    public WorkspaceLayoutMutationResult Merge(string direction, int grid, int row, int column) => NoGridCellsResult();
+
+    public WorkspaceLayoutMutationResult InsertPreset(string Name, string scope, int grid) => NoGridCellsResult();
+
+    private WorkspaceLayoutMutationResult NoGridCellsResult()
+        => _mainPage is null ? NotInitializedResult : new(false, NoGridCellsMessage, "{\"success\":false}");
 }
