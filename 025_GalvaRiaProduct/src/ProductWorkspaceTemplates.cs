@@ -21,9 +21,9 @@ internal static class ProductWorkspaceTemplates
     /// </summary>
     public static IReadOnlyList<DiyPageTemplateDefinition> Create() =>
     [
-        new DiyPageTemplateDefinition("全景大盘", DiyPageTemplateSource.ProductUser, BuildPanoramaDashboardLayout(), isClosable: true, hideNewButtonWhenPresent: true),
-        new DiyPageTemplateDefinition("普通交易", DiyPageTemplateSource.ProductUser, BuildNormalTradingLayout()),
-        new DiyPageTemplateDefinition("期权看盘", DiyPageTemplateSource.ProductUser, BuildOptionWatchLayout())
+        new DiyPageTemplateDefinition("全景大盘", DiyPageTemplateSource.System, BuildPanoramaDashboardLayout(), isClosable: true, hideNewButtonWhenPresent: true),
+        new DiyPageTemplateDefinition("普通交易", DiyPageTemplateSource.System, BuildNormalTradingLayout()),
+        new DiyPageTemplateDefinition("期权看盘", DiyPageTemplateSource.System, BuildOptionWatchLayout())
     ];
 
     private static DiyLayoutNode BuildPanoramaDashboardLayout()

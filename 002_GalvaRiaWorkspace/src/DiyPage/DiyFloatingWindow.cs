@@ -58,6 +58,10 @@ public class DiyFloatingWindow : Window
     public Guid? OwnerWorkspacePageId { get; set; }
     public DiyLayoutNode Node => _node;
 
+    /// <summary>Identifies this window instance (not its panel) for as long as it lives.</summary>
+    public Guid FloatingInstanceId { get; } = Guid.NewGuid();
+    private bool _hasClosed;
+
     public event EventHandler<DiyLayoutNode>? ReattachRequested;
     public event EventHandler<string>? WindowClosed;
 
@@ -1045,6 +1049,17 @@ public class DiyFloatingWindow : Window
         RebuildActiveContent();
     }
 
+    /// <summary>
+    /// Closes the window the way its close button does; true once it has closed, false when it was
+    /// already closed or a Closing handler kept it open.
+    /// </summary>
+    public bool TryCloseFloatingPanel()
+    {
+        if (_hasClosed) return false;
+        CloseFloatingWindow();
+        return _hasClosed;
+    }
+
     private void CloseFloatingWindow()
     {
         OwnerDiyPage?.CancelFloatDock();
@@ -1141,6 +1156,7 @@ public class DiyFloatingWindow : Window
 
     protected override void OnClosed(System.EventArgs e)
     {
+        _hasClosed = true;
         UnbindRuntimeTitleProvider();
         // The widget tree is disposed and then detached here, so it is released once the window
         // closes, whichever path closed it.

@@ -11,7 +11,9 @@ public sealed class DiyPageTemplateDefinition
         DiyLayoutNode root,
         string? thumbnailDataBase64 = null,
         bool isInternalSystemTemplate = false,
-        bool preserveUngroupedContainers = false)
+        bool preserveUngroupedContainers = false,
+        bool isClosable = false,
+        bool hideNewButtonWhenPresent = false)
     {
         Name = name;
         Source = source;
@@ -19,6 +21,8 @@ public sealed class DiyPageTemplateDefinition
         ThumbnailDataBase64 = thumbnailDataBase64;
         IsInternalSystemTemplate = isInternalSystemTemplate;
         PreserveUngroupedContainers = preserveUngroupedContainers;
+        IsClosable = isClosable;
+        HideNewButtonWhenPresent = hideNewButtonWhenPresent;
     }
 
     public string Name { get; }
@@ -27,6 +31,10 @@ public sealed class DiyPageTemplateDefinition
     public string? ThumbnailDataBase64 { get; }
     public bool IsInternalSystemTemplate { get; }
     public bool PreserveUngroupedContainers { get; }
+    /// <summary>A page made from this template may be closed by the user.</summary>
+    public bool IsClosable { get; }
+    /// <summary>The new-page button is hidden while a page made from this template is open.</summary>
+    public bool HideNewButtonWhenPresent { get; }
 
     /// <summary>
     /// Depends only on Source; Root may still hold nodes.

@@ -195,7 +195,9 @@ internal sealed class DiyPageTemplateService
             DiyLayoutCloneHelper.CloneNode(template.Root),
             template.ThumbnailDataBase64,
             template.IsInternalSystemTemplate,
-            template.PreserveUngroupedContainers);
+            template.PreserveUngroupedContainers,
+            template.IsClosable,
+            template.HideNewButtonWhenPresent);
     }
 
     private IReadOnlyList<DiyLayoutPersistenceTab> LoadUserTemplateTabs()

@@ -418,7 +418,7 @@ namespace GalvaRia.Workspace.MiniAssist
             // collapsed. Either condition is enough to collapse.
             var hasResidualFloatingPanel = _menuBarActive &&
                                            _window is { IsVisible: true };
-            if (MiniAssistVisibilityPolicy.ShouldCollapseAfterMainWindowPointerPressed(isExpanded | hasResidualFloatingPanel) is false)
+            if (MiniAssistVisibilityPolicy.ShouldCollapseAfterMainWindowPointerPressed(_menuBarActive, isExpanded | hasResidualFloatingPanel) is false)
             {
                 return;
             }
@@ -604,6 +604,7 @@ namespace GalvaRia.Workspace.MiniAssist
                         backgroundR: badgeBackgroundSupported ? badgeBackgroundR : 1,
                         backgroundG: badgeBackgroundSupported ? badgeBackgroundG : 1,
                         backgroundB: badgeBackgroundSupported ? badgeBackgroundB : 1,
+                        backgroundA: 1,
                         style: MenuBarTextStyle.Badge));
             }
 

@@ -1,7 +1,6 @@
 using Avalonia;
 using System;
 
-// Same class as 025's MiniAssistPanelPlacement.cs, in this part's namespace: MacMenuBarStatusItem places the panel with it.
 namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>

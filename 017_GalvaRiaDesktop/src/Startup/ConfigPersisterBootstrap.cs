@@ -1,8 +1,5 @@
 using GalvaRia.Business.CloudWarn;
 using GalvaRia.Business.GridColumns;
-using GalvaRia.Business.ProbeLogs;
-using GalvaRia.Business.QuoteLog;
-using GalvaRia.Business.QuoteSource;
 using GalvaRia.Business.TradeSettings;
 using GalvaRia.ServiceBase.Configuration;
 using GalvaRia.TradeCenter.Configuration;

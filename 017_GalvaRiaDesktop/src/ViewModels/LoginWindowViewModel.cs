@@ -5,16 +5,11 @@ using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GalvaRia.Business.Paths;
-using GalvaRia.CompositeControl.Controls;
-using GalvaRia.Business.ProbeLogs;
-using GalvaRia.Business.QuoteSource;
 using GalvaRia.Logging;
 
 using GalvaRia.Model;
 using GalvaRia.Product;
 using GalvaRia.Product.Shell;
-using GalvaRia.Util.Configuration.Bridge;
-using GalvaRia.Util.Log.SessionLog;
 
 namespace GalvaRia.Desktop.ViewModels
 {

@@ -7,9 +7,6 @@ using GalvaRia.Product.Shell;
 using System;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using GalvaRia.Util.OS;
-using GalvaRia.Util.Log.SessionLog;
-using GalvaRia.Http.Packet;
 using GalvaRia.Logging;
 
 namespace GalvaRia.Desktop.Views

@@ -49,7 +49,7 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
                 "src/GalvaRia.Product/Pages/Discovery",
                 "真实发现页实例（Web 内容区、加载状态）",
                 "点击发现一级入口",
-                static () => new Pages.DiscoveryPage()),
+                static () => new Pages.DiscoveryNewsPage()),
 
             CreatePageStateEntry(
                 "DIY 编辑页",

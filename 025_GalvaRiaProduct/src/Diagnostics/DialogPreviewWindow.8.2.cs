@@ -43,6 +43,20 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
             return Task.FromResult<Window>(window);
         }
     }
+
+    private static Task<Window> CreateEmptyStatePanelWindowAsync(string windowTitle, string emptyText)
+    {
+        return new EmptyCaptureWindowFactory { windowTitle = windowTitle, emptyText = emptyText }.CreateWindowAsync();
+    }
+
+    /// <summary>
+    /// A capture window is shown detached, not through ShowDialog, so closing it confirms nothing:
+    /// a modal dialog closes as not confirmed (its callers read bool?), any other window without a result.
+    /// </summary>
+    private static object? CreateDetachedCaptureResult(Window window)
+    {
+        return window is GalvaRiaModalDialogWindow ? false : null;
+    }
     /// <summary>
     /// Returns successful captures and failures separately; one entry failing is logged and
     /// counted, and the loop moves on to the next entry.

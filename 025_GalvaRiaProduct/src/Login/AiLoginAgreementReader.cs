@@ -82,7 +82,7 @@ namespace GalvaRia.Product.Login
                             new GalvaRiaBrowserOptions(
                                             uri.AbsoluteUri,
                                             Title: title,
-                                            StorageMode: "LoginAgreement",
+                                            Scenario: "LoginAgreement",
                                             SurfaceStyle: GalvaRiaBrowserSurfaceStyle.Default,
                                             NavigationPolicy: new GalvaRiaBrowserNavigationPolicy(
                                                             uri,

@@ -55,6 +55,9 @@ public sealed partial class AiLoginView : UserControl
 
     internal bool HasAcceptedAgreement => AgreementInput.IsChecked == true;
 
+    /// <summary>启动时自动登录是否待执行：已勾选自动登录、已加载保存凭据且已同意协议。</summary>
+    public bool AutomaticLoginPending => AutoLogin && UseSavedCredential && HasAcceptedAgreement;
+
     /// <summary>初始化视图状态，并建立账号和密码输入后的清除已保存密码规则。</summary>
     public AiLoginView()
     {
@@ -95,7 +98,7 @@ public sealed partial class AiLoginView : UserControl
             FxComponentThemeBinder.SetStyleOwnsVisual(text, true);
         }
 
-        var accountControlProperties = new[]
+        var accountControlProperties = new AvaloniaProperty[]
         {
             Layoutable.WidthProperty,
             Layoutable.HeightProperty,
@@ -237,6 +240,9 @@ public sealed partial class AiLoginView : UserControl
 
     internal void SetAgreementAccepted(bool accepted) =>
         AgreementInput.IsChecked = accepted;
+
+    /// <summary>按本地记录的隐私同意状态设置协议勾选。</summary>
+    public void SetPrivacyConsent(bool accepted) => SetAgreementAccepted(accepted);
 
     /// <summary>切换账号登录和短信登录，并通知控制器刷新字段校验。</summary>
     public void SetSmsMode(bool sms)

@@ -132,7 +132,7 @@ public sealed partial class AiLoginWindow : GalvaRiaWindow
         // before then.
         if (_view.AutomaticLoginPending)
         {
-            await StartLoginAsync(new LoginRequest("login.saved"));
+            await StartLoginAsync(new LoginRequest("login.saved", _view.Account, Remember: _view.RememberPassword, AutoLogin: _view.AutoLogin));
         }
     }
 

@@ -2194,7 +2194,7 @@ public class LoginBoxWidget : Grid, IDisposable
         solutionLink.PointerPressed += (_, _) =>
         {
             GalvaRiaBrowserService.Open(_parentWindow, new GalvaRiaBrowserOptions(
-                HttpEndpoints.Resolve(UrlType.LoginSupportResourceRedirect),
+                HttpEndpoints.Resolve(UrlType.Main2Url),
                 "解决方法",
                 "LoginBox",
                 "Help"));
@@ -2208,7 +2208,7 @@ public class LoginBoxWidget : Grid, IDisposable
         contactLink.PointerPressed += (_, _) =>
         {
             GalvaRiaBrowserService.Open(_parentWindow, new GalvaRiaBrowserOptions(
-                HttpEndpoints.Resolve(UrlType.LoginSupportContactRedirect),
+                HttpEndpoints.Resolve(UrlType.Main1Url),
                 "联系我们",
                 "LoginBox",
                 "Contact"));

@@ -21,7 +21,7 @@ internal static class HushenjingFilterData
         // kept.
         return (await sectors.ListCategoriesAsync(filter.Taxonomy, null))
             .Where(category => category.IndexSecurity is not null)
-            .Select(category => new HushenjingFilterItem(category.Name, category.IndexSecurity))
+            .Select(category => new HushenjingFilterItem(category.Name, category.IndexSecurity, null))
             .DistinctBy(item => item.Name)
             .ToList();
     }

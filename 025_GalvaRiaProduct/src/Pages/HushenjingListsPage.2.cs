@@ -596,7 +596,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
             LoadFilterItemsAsync,
             id => _filterSelection.GetValueOrDefault(id),
             OnFilterSelected,
-            LoadIndustrySubItemsAsync);
+            LoadIndustryParentMembersAsync);
         DockPanel.SetDock(filters, Dock.Right);
         row.Children.Add(filters);
         row.Children.Add(tabs);
@@ -684,7 +684,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     private readonly List<MarketBoardView> _views = [];
     private readonly List<(ISecurityGridSelectionInterface Source, EventHandler Handler, Control? EventSurface, EventHandler<PointerReleasedEventArgs> SelectionCommitted, EventHandler? PlainBinding)> _selectionHandlers = [];
     private CancellationTokenSource _linkCts = new();
-    private MarketBoardView? _panorama;
-    private ISecurityGridSelectionInterface? _panoramaSelection;
-    private EventHandler? _panoramaSelectionHandler;
+    private Control? _panorama;
+    private GalvaRia.Interface.Selection.ISecuritySelectionObservable? _panoramaSelection;
+    private EventHandler<GalvaRia.Interface.Selection.SecuritySelectionChangedEventArgs>? _panoramaSelectionHandler;
 }

@@ -306,40 +306,34 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         // kept.
         selection.AutoSelectedOnlyOnce = selection.SelectedSecurities.Count == 0;
         // The generation is captured so that selections from a grid of an earlier build are
-        // ignored by SelectSecurity.
+        // ignored by SelectSecurity. The handlers live on a BoardGridSelection: grids that share
+        // the IPO chart clear each other's highlight, and in all-A a left click re-applies the
+        // clicked row.
         var generation = _tableGeneration;
-        var sharesIpoChart = _sectionId == "hs.ipo";
-        EventHandler handler = (_, _) =>
+        var binding = new BoardGridSelection
         {
-            // An empty selection maps to BadSecurity, which clears and hides the charts.
-            var selected = selection.SelectedSecurities.FirstOrDefault() ?? Security.BadSecurity;
-            SelectSecurity(selected, generation);
-            if (sharesIpoChart)
-                _ = FxChartEngine.ObtainGlobal().Sync.ShareSecurityAsync(selected, view);
+            generation = generation,
+            page = this,
+            selection = selection,
+            view = view,
+            sharesIpoChart = _sectionId == "hs.ipo"
         };
+        EventHandler handler = binding.SecuritySelected;
         selection.SecuritySelectionChanged += handler;
-        EventHandler<PointerReleasedEventArgs> chartFallback = (_, _) =>
-        {
-            // This runs on tunnel with handledEventsToo, so it fires even when the grid handles
-            // the click. It reshares the selection only when the chart engine has no security for
-            // this view.
-            if (sharesIpoChart && !FxChartEngine.ObtainGlobal().TryResolveSecurity(view, out _)
-                && !Security.IsNullOrBad(selection.SelectedSecurities.FirstOrDefault()))
-            {
-                _ = FxChartEngine.ObtainGlobal().Sync.ShareSecurityAsync(
-                    selection.SelectedSecurities.First(), view);
-            }
-        };
-        if (sharesIpoChart)
-            view.GridControl.AddHandler(InputElement.PointerReleasedEvent, chartFallback,
-                RoutingStrategies.Tunnel, true);
+        // This runs on tunnel with handledEventsToo, so it fires even when the grid handles the
+        // click.
+        EventHandler<PointerReleasedEventArgs> chartFallback = binding.GridPointerReleased;
+        view.GridControl.AddHandler(InputElement.PointerReleasedEvent, chartFallback,
+            RoutingStrategies.Tunnel, true);
         EventHandler? initialRows = null;
         if (_sectionId == "hs.all-a" && view.GridControl is ISecurityGrid grid)
         {
-            // The all-A guide is refreshed on every row-state change and once immediately.
-            initialRows = (_, _) => _ = UpdateAllAGuideAsync(grid, generation);
+            // The first row is selected once rows appear: checked on every row-state change and
+            // once immediately.
+            binding.grid = grid;
+            binding.initialRows = initialRows = binding.RowsChanged;
             grid.SecuritiesStateChanged += initialRows;
-            _ = UpdateAllAGuideAsync(grid, generation);
+            binding.SelectInitialRow();
         }
         // The handlers are kept so they can be detached from the grid later.
         _selectionHandlers.Add((selection, handler, view.GridControl, chartFallback, initialRows));

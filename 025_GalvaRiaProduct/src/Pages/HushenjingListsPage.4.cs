@@ -222,7 +222,7 @@ namespace GalvaRia.Product.Pages
             if (_conceptStrip != null)
             {
                 _conceptSubdivisionCts = CancellationTokenSource.CreateLinkedTokenSource(_linkCts.Token);
-                _ = LoadConceptSubdivisionAsync(sector, sequence, _conceptSubdivisionCts.Token);
+                _ = RebuildSectorSubdivisionStripAsync(sector, sequence, _conceptSubdivisionCts.Token);
             }
         }
 

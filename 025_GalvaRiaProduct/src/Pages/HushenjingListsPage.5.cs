@@ -213,7 +213,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         _rotationPreviousDate.Click += (_, _) => MoveRotationTradingDate(-1);
         _rotationNextDate.Click += (_, _) => MoveRotationTradingDate(1);
         var tradingMode = CreateRotationFilter(["最新交易日", "指定交易日"], _rotationOnlyLatest ? 0 : 1,
-            FontKeys.Normal, callSelectionHandlerOnSameIndex: false);
+            FontKeys.Normal);
         tradingMode.SelectionChanged += (_, _) =>
         {
             if (tradingMode.SelectedIndex < 0) return;

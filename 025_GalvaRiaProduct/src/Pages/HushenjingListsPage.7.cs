@@ -44,7 +44,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         var board = _rotationDailyRanks is { } daily
             ? HushenjingListModel.BuildRotationRanks(daily, _rotationDays)
             : HushenjingListModel.BuildRotation(
-                _rotationData!, _rotationDays, keepCount: 10, ascending: _rotationAscending);
+                _rotationData!, _rotationDays, top: 10, ascending: _rotationAscending);
         _rotationStatus.Text = HushenjingListModel.RotationStatusText(
             board, _rotationAscending, _rotationFailed, _rotationTotal, _rotationCatalogComplete,
             HushenjingListModel.RotationMetricOptions[_rotationMetricIndex]);
@@ -197,6 +197,43 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         root.Children.Add(rightContainer);
         return root;
     }
+
+    /// <summary>
+    /// Adds one text cell of the rotation table. Header cells use the secondary text colour and
+    /// the action cell the brand colour. A cell whose text names a loaded sector takes the
+    /// watch-list/quote-mark name colour and picks that sector when tapped, on its board date when
+    /// it sits in a date column.
+    /// </summary>
+    void AddRotationCell(FxGrid grid, int row, int column, string text, bool header,
+        bool zebra = false, bool action = false, string? date = null, int dateIndex = -1)
+    {
+        var label = new FxTextBlock
+        {
+            Text = text,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        label.SetFontSizeKey(FontKeys.Smaller);
+        var cell = new FxBorder { Child = label, Padding = new Thickness(8, 0), MinHeight = 26 };
+        if (zebra) cell.SetBackgroundKey("Brush.SurfaceQuaternaryTrans");
+        if (header)
+            label.SetForegroundKey("Brush.TextSecondary");
+        else if (action)
+            label.SetForegroundKey("Brush.TextBrand");
+        else if (_rotationSectors.TryGetValue(text, out var sector))
+        {
+            // Kept so watch-list and quote-mark changes can recolour the name later.
+            _rotationNameCells.Add((label, sector));
+            label.SetForegroundKey(FieldColorKeyConverter.ResolveSecurityNameBrushKey(sector, false));
+            cell.Cursor = new Cursor(StandardCursorType.Hand);
+            cell.Tapped += (_, _) => PickRotationSector(text, date);
+        }
+        else
+            label.SetForegroundKey("Brush.TextPrimary");
+        Grid.SetRow(cell, row);
+        Grid.SetColumn(cell, column);
+        grid.Children.Add(cell);
+    }
     string FormatRotationValue(Security security, double? value)
     {
         if (value is null || double.IsNaN(value.Value)) return "--";
@@ -275,8 +312,6 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     /// </summary>
     async Task OpenQuoteFilterAsync()
     {
-        // The filter opens only at the home depth and while no table is parked in the table slot.
-        if (_body.Depth is not 1 /* Home */ || _tableSlot.Content is not null) return;
         var cyb = new CheckBox { Content = "创业板", IsChecked = _excludedBoards.Contains(Blocks.cyb) };
         var star = new CheckBox { Content = "科创板", IsChecked = _excludedBoards.Contains(Blocks.KCB) };
         var beijing = new CheckBox { Content = "北交所", IsChecked = _excludedBoards.Contains(Blocks.sh_t) };
@@ -290,9 +325,9 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         var hint = new FxTextBlock
         {
             Text = "上证、深证、北证主板",
-            Foreground = FxTheme.Brush(ThemeColorRole.MarketText, (Color)App.Current!.FindResource("GalvaRiaBrandDim")!),
             VerticalAlignment = VerticalAlignment.Center
         };
+        hint.SetForegroundKey("Brush.TextBrand");
         var tips = new FxWrapPanel { Orientation = Orientation.Horizontal };
         tips.Children.Add(hint);
         tips.Children.Add(cyb);
@@ -300,12 +335,13 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
         tips.Children.Add(beijing);
         tips.Children.Add(newEnabled);
         tips.Children.Add(days);
-        tips.Children.Add(new FxTextBlock
+        var daysSuffix = new FxTextBlock
         {
             Text = "天内不显示",
-            VerticalAlignment = VerticalAlignment.Center,
-            Foreground = (Brush)App.Current!.FindResource("GalvaRiaMuted")!
-        });
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        daysSuffix.SetForegroundKey("Brush.TextSecondary");
+        tips.Children.Add(daysSuffix);
 
         var flyout = new Flyout { Content = tips };
         // The choices are applied only after the flyout closes, so toggling a checkbox has no

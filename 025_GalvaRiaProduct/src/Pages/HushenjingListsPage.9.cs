@@ -58,6 +58,14 @@ namespace GalvaRia.Product.Pages
                 strip.Children.Add(title);
                 var cards = new FxStackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
                 var buttons = new List<FxButton>();
+                // Cards are built by ConceptCardBuilder: its left, right and bottom tails carry
+                // the change, the rise:fall breadth and the limit-up count.
+                var cardBuilder = new ConceptCardBuilder
+                {
+                    page = this, isIndustry = isIndustry, version = version, buttons = buttons, cards = cards
+                };
+                (FxButton View, FxTextBlock, FxTextBlock Delta, FxTextBlock Change, FxTextBlock Close)
+                    CreateSubdivisionCard(ConceptPart? part) => cardBuilder.CreateCard(part!);
                 // 保留按钮引用后，读到真实行情时可以把“? + —”
                 // 原地换成推送涨幅和绝对值徽章。
                 var valueSlots = new List<

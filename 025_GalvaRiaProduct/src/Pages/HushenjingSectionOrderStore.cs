@@ -72,6 +72,19 @@ internal static partial class HushenjingSectionOrderStore
         return result;
     }
 
+    /// <summary>
+    /// Keeps the stored order for titles that still exist, drops unknown and repeated ones, and
+    /// appends the defaults the stored list lacks in their default order. A null stored list gives
+    /// the defaults.
+    /// </summary>
+    private static IReadOnlyList<string> Merge(IReadOnlyList<string> defaults, IReadOnlyList<string>? stored)
+    {
+        var known = new HashSet<string>(defaults, StringComparer.Ordinal);
+        var result = (stored ?? []).Where(known.Contains).Distinct(StringComparer.Ordinal).ToList();
+        result.AddRange(defaults.Where(title => !result.Contains(title, StringComparer.Ordinal)));
+        return result;
+    }
+
     private sealed class OrderState
     {
         public List<string> Titles { get; set; } = new();

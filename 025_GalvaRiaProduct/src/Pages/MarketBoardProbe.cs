@@ -65,9 +65,39 @@ internal static class MarketBoardProbe
     }
 }
 
-/// <summary>The text a board list shows for a read that brought no rows.</summary>
-internal static class MarketBoardStateView
+/// <summary>
+/// A board list that explains an empty board: when the grid shows no rows, one page of the board
+/// is probed and the outcome is shown as text over the grid. ResolveText gives the text a board
+/// list shows for a read that brought no rows.
+/// </summary>
+internal sealed class MarketBoardStateView : Avalonia.Controls.UserControl, IDisposable
 {
+    private readonly MarketBoardView _view;
+    private readonly Block _block;
+    private readonly string _title;
+
+    public MarketBoardStateView(Avalonia.Controls.Control gridWidget, Block block, string title)
+    {
+        _block = block;
+        _title = title;
+        _view = new MarketBoardView(gridWidget) { RetryMetadataAsync = ProbeAsync };
+        Content = _view;
+        // Each attach probes the board again; a running probe is joined, not repeated.
+        AttachedToVisualTree += (_, _) => _ = _view.RefreshMetadataAsync();
+    }
+
+    private async Task ProbeAsync()
+    {
+        var (outcome, _) = await MarketBoardProbe.RunAsync(_block, 1, QuoteFields.full_code, SortOrder.Ascending);
+        // A board with rows needs no explanation. The message shows only while the grid is empty.
+        if (outcome != BoardProbeOutcome.HasData)
+        {
+            _view.SetUnavailableMessage(ResolveText(_title, outcome));
+        }
+    }
+
+    public void Dispose() => _view.Dispose();
+
     public static string ResolveText(string subject, BoardProbeOutcome outcome) => outcome switch
     {
         BoardProbeOutcome.EmptyBoard => $"暂无{subject}数据",

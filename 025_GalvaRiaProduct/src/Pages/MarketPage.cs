@@ -2135,20 +2135,18 @@ internal sealed partial class MarketPage : UserControl
             await Task.Yield();
         }
 
-        _optionFilterDialog = new GalvaRiaWindow
+        // A fixed-size dialog titled on the left, with only the close button; it sizes to the
+        // filter content.
+        _optionFilterDialog = new GalvaRiaWindow(title, canResize: false, showInTaskbar: false)
         {
-            IsNativeWindowStackPanelEnabled = true,
-            LightDismissEnabled = true,
-            CanUserResize = false,
-            SizeToContent = SizeToContent.Manual,
+            SizeToContent = SizeToContent.WidthAndHeight,
             CanMaximize = false,
             CanMinimize = false,
-            ShowInTaskbar = false,
-            ShowLeftBorder = false,
-            TitleBarShowClose = true,
-            IsNativeWindowBorderVisible = false
+            ShowMinimizeButton = false,
+            ShowMaximizeButton = false,
+            ShowCloseButton = true,
+            TitleAlignment = GalvaRiaWindowTitleAlignment.Left
         };
-        _optionFilterDialog.UsingLeftUpCustomTitleBar(title, showSettingButton: false, paddingLeft: 12);
 
         var dialog = _optionFilterDialog;
         dialog.Closed += (_, _) =>
@@ -2161,30 +2159,21 @@ internal sealed partial class MarketPage : UserControl
                 _optionFilterDialog = null;
             }
         };
-        void CloseDialog(object? sender, RoutedEventArgs e)
-        {
-            dialog.Close();
-        }
-
-        (dialog.TitleBarCloseButton as FxButton)?.AddHandler(Button.ClickEvent, CloseDialog, handledEventsToo: true);
         // Leaving the visual tree closes the dialog, so it never outlives the page.
-        dialog.DetachedFromVisualTree += (_, _) => dialog.Close();
+        DetachedFromVisualTree += CloseOnDetached;
+        void CloseOnDetached(object? sender, VisualTreeAttachmentEventArgs e) => dialog.Close();
 
-        var shellRoot = (Avalonia.Controls.TopLevel.GetTopLevel(this)
-            as IShellWindowLayoutHost)?.ShellWindowContentRoot;
-        // The content goes into the shell root for the lifetime of the dialog. The finally block
-        // removes it again even if showing throws.
-        shellRoot?.Children.Add(content);
+        // The content is hosted by the dialog while it is shown. The finally block releases it
+        // again even if showing throws, so the reused filter content can be shown next time.
+        dialog.WindowContent = content;
         try
         {
-            // Without a shell root the dialog itself is used as the host.
-            await dialog.ShowNativeWindowStackPanel(shellRoot ?? dialog);
+            await GalvaRiaWindow.ShowOwnedDialogAsync(dialog, Avalonia.Controls.TopLevel.GetTopLevel(this) as Window);
         }
         finally
         {
-            // Clearing Content releases the reused filter content from this dialog instance.
-            dialog.Content = null;
-            shellRoot?.Children.Remove(content);
+            DetachedFromVisualTree -= CloseOnDetached;
+            dialog.WindowContent = null;
         }
     }
 
@@ -2328,7 +2317,7 @@ internal sealed partial class MarketPage : UserControl
                 // move market tabs.
                 tab.CanClose = false;
                 tab.CanMove = false;
-                tab.HeaderPresentation = DiyPanelTabHeaderPresentation.PlainText;
+                tab.HeaderPresentation = DiyPanelTabHeaderPresentation.Default;
                 if (string.IsNullOrWhiteSpace(tab.WidgetConfigJson))
                 {
                     marketPanelLayoutBroken = true;
@@ -2591,7 +2580,7 @@ internal sealed partial class MarketPage : UserControl
                 IsLinkTime = false,
                 CanClose = false,
                 CanMove = false,
-                HeaderPresentation = DiyPanelTabHeaderPresentation.PlainText,
+                HeaderPresentation = DiyPanelTabHeaderPresentation.Default,
                 BadgeText = showDelayBadge ? DelayBadgeText : string.Empty,
                 BadgeBrushKey = showDelayBadge ? "Brush.StatusWarning100" : string.Empty,
                 WidgetConfigJson = JsonHelper.SerializeObjectByModel(new MarketPanelDescriptor
@@ -3084,6 +3073,12 @@ internal sealed partial class MarketPage : UserControl
             filterConfig.SelectedExchanges,
             OptionRankFilterKeys.AllExchanges);
     }
+
+    /// <summary>
+    /// A null selection counts as all; otherwise every key of the full set must be selected.
+    /// </summary>
+    private static bool IsFullOptionRankSelection(IEnumerable<string>? selected, IEnumerable<string> all)
+        => selected is null || all.All(selected.Contains);
 
     /// <summary>
     /// 按已选期权类型解析认购/认沽选项卡的初始索引。

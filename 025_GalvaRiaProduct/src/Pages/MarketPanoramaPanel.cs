@@ -111,15 +111,15 @@ namespace GalvaRia.Product.Pages
                 gridView.HeaderSortRestoreEnabled = true;
             }
 
+            // Futures panorama boards hide the one-minute rise column; hidden columns are matched
+            // by field id.
             if (IsFuturesPanoramaBoard(descriptor.BoardType) &&
-                gridContent is ISecurityGridEventNotifier eventNotifier)
+                gridContent is ISecurityGridViewInterface hiddenColumnsView)
             {
-                eventNotifier.RaiseNotifyCustomizedEvent(
-                    PaintGridEventType.HideColumn,
-                    new ColumnArgs(GalvaRia.ServiceBase.MarketData.QuoteFields.futures_rise_one_minutes, -1)
-                    {
-                        ColumnWidth = 91
-                    });
+                hiddenColumnsView.HiddenColumnFieldIds = new HashSet<uint>
+                {
+                    GalvaRia.ServiceBase.MarketData.QuoteFields.futures_rise_one_minutes.FieldID
+                };
             }
 
             if (gridContent is ISecurityGrid securityGrid)
@@ -291,7 +291,8 @@ namespace GalvaRia.Product.Pages
             board_type BoardType,
             QuoteField SortField,
             SortOrder SortOrder,
-            IReadOnlyList<Security>? FixedSecurities,
-            bool AutoSelectFirst);
+            IReadOnlyList<Security>? FixedSecurities = null,
+            bool AutoSelectFirst = false,
+            bool AddWatermark = false);
     }
 }

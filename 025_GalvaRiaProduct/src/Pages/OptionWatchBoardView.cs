@@ -1290,6 +1290,12 @@ internal sealed partial class OptionWatchBoardView : UserControl, IDisposable, I
     }
 
     /// <summary>
+    /// A null selection counts as all; otherwise every key of the full set must be selected.
+    /// </summary>
+    private static bool IsFullSelection(IEnumerable<string>? selected, IEnumerable<string> all)
+        => selected is null || all.All(selected.Contains);
+
+    /// <summary>
     /// 判断异动筛选是否已脱离初始全选/空范围。
     /// 仅在「全部交易所」模式下，交易所全选 + 范围筛选均为初始值时返回 false；
     /// 其它模式（指定合约 / 跟随自选）一律视为已启用筛选。

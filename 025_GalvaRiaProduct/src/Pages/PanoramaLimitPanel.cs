@@ -34,7 +34,7 @@ internal sealed class PanoramaLimitPanel : UserControl, System.IDisposable
     private readonly System.Action<Security, string, IReadOnlyList<Security>> _open;
     private System.DateTime _date;
     private readonly PanoramaSection _section = new("", null);
-    private readonly PanoramaChoices _tabs = new("涨跌停榜单", ["涨停", "炸板", "跌停", "连板梯队"], "涨停", lineHeader: false);
+    private readonly PanoramaChoices _tabs = new("涨跌停榜单", ["涨停", "炸板", "跌停", "连板梯队"], "涨停");
     private readonly Dictionary<string, PanoramaLimitPool> _pools = new();
     internal PanoramaLimitPanel(System.Func<bool> active, System.Action<Security, string, IReadOnlyList<Security>> open)
     {

@@ -17,4 +17,5 @@ internal sealed record PanoramaLimitStock(
     string? Time,
     string? LastTime,
     int? ContinueCount,
-    int? OpenCount);
+    int? OpenCount,
+    IReadOnlyList<string>? Concepts = null);

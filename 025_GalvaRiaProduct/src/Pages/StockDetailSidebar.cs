@@ -296,7 +296,7 @@ internal sealed class StockDetailSidebar : FxBorder, ISecuritySettable, ISecurit
             options.PrepareLoadedLayout = static root =>
             {
                 foreach (DiyLayoutNode node in root.EnumerateContainers())
-                    node.ApplyGroupSettingsToAllTabs(string.Empty, WidgetGroupType.Group, autoSubscribe: false, showHeaderColor: false);
+                    node.ApplyGroupSettingsToAllTabs(string.Empty, WidgetGroupType.Group, isLinkSecurity: false, isLinkTime: false);
             };
         }
         if (_profile == StockDetailProfile.DomesticIndex)

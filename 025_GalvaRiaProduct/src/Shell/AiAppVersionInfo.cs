@@ -17,7 +17,7 @@ public sealed record AiAppVersionInfo( string Version, string Build, string Chan
         return suffix.Length > 0 ? suffix.Substring( 0, Math.Min( 12, suffix.Length ) ) : null;
     }
 
-    public string FormatBuildLine( string channelDisplayName )
+    public string FormatBuildLine( string? channelDisplayName = null )
     {
         string line = string.IsNullOrWhiteSpace( Commit ) ? "构建 " + Build : "构建 " + Build + " · 提交 " + Commit;
         return string.IsNullOrWhiteSpace( channelDisplayName ) ? line : line + " · " + channelDisplayName;

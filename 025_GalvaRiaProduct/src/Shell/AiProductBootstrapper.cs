@@ -467,7 +467,7 @@ public class AiProductBootstrapper
         }
 
         TryOpenPendingApplePushCloudWarnHistory();
-        MiniAssist.MiniAssistStartupCoordinator.RequestPostLoginInitialization();
+        MiniAssistStartupCoordinator.RequestPostLoginInitialization();
         // The user id and theme label are captured now. The delayed tasks compare the id later to
         // detect an account change.
         ScheduleDelayedPostLoginTasks(

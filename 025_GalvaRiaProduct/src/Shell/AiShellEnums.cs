@@ -26,9 +26,12 @@ public enum AiUpdateBadgeState
     Failed
 }
 
-/// <summary>The shell's unread marks (nothing reads them yet).</summary>
+/// <summary>The shell's unread marks: the unread session count and the unread count per session.</summary>
 internal sealed class AiShellUnreadState
 {
+    public int Count { get; set; }
+
+    public IReadOnlyDictionary<string, int> Sessions { get; set; } = new Dictionary<string, int>();
 }
 
 /// <summary>A rail button and the marks its background depends on.</summary>

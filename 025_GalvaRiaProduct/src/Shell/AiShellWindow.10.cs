@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Collections;
@@ -458,6 +459,218 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         UpdateTitleBarButtonVisual(_backButton);
         UpdateTitleBarButtonVisual(_forwardButton);
         RefreshWorkspaceTabs();
+    }
+
+    /// <summary>
+    /// Raised when history or a tab returns to a web page that showed a particular session or
+    /// target, so the host can reopen that target rather than the page's default view.
+    /// </summary>
+    public event Action<string, string?, string?>? WebTargetRequested;
+
+    /// <summary>
+    /// The current navigation as a history entry: the open article, or the active shell page with
+    /// the native page path (native pages) or the web session and target (web pages).
+    /// </summary>
+    public AiNavEntry? CaptureNavEntry()
+    {
+        if (_closed)
+            return null;
+        if (_activeArticle is not null)
+            return _activeArticle with { LayoutMode = _layoutMode ?? _activeArticle.LayoutMode };
+        if (_activeShellPage is not { } page)
+            return null;
+        string layout = _layoutMode ?? "nativeExpanded";
+        if (AiShellPages.IsWebPage(page))
+            return new AiNavEntry(page, null, null, null, null, null, layout, _webTargetId, _webSessionId);
+        bool native = _workspace is not null && _placeholderPage is null;
+        var path = native ? _workspace!.CurrentPagePath : null;
+        return new AiNavEntry(page,
+            native ? FindMarketItemId(_workspace!.CurrentPageKey) : null,
+            native ? _workspace!.CurrentPageKey : null,
+            native ? _workspace!.CurrentPortalModuleId?.ToString() : null,
+            path?.PrimaryTab,
+            path?.SecondaryTab,
+            layout,
+            null);
+    }
+
+    /// <summary>
+    /// Records the current navigation. Suppressed while a switch or a replay is in progress, so a
+    /// navigation adds at most one entry once it has finished.
+    /// </summary>
+    private void RecordNavHistory()
+    {
+        if (_closed || _historySuppressed > 0 || _replayingHistory || _startupPending)
+            return;
+        if (CaptureNavEntry() is { } entry)
+            _navHistory.Record(entry);
+        RefreshTitleBarButtons();
+    }
+
+    /// <summary>
+    /// An entry can be replayed while its page still exists: a published article, a declared web
+    /// page whose target has not failed, or a native page whose portal module is still open.
+    /// </summary>
+    private bool IsNavEntryAvailable(AiNavEntry entry)
+    {
+        if (_articleTabs.TryGetValue(entry.Page, out var article))
+            return article.Published;
+        if (entry.Context is not null && _unavailableWebTargets.Contains(entry.Context))
+            return false;
+        if (AiShellPages.IsWebPage(entry.Page))
+            return AiShellPages.IsEnabled(entry.Page, _availableWebPages);
+        if (entry.Page is not ("market" or "trade" or "native-custom") && !AiShellPages.PlaceholderPages.Contains(entry.Page))
+            return false;
+        return _workspace is not null && (entry.PortalModuleId is null
+            || _workspace.GetPortalModuleTabs().Any(module => module.WorkspacePageId.ToString() == entry.PortalModuleId));
+    }
+
+    /// <summary>
+    /// Back and forward only peek at the history. A native entry is committed once its page is
+    /// shown; a web entry waits as the pending entry until the web side reports the route.
+    /// </summary>
+    private void GoHistory(bool back)
+    {
+        if (!HistoryInteractive)
+            return;
+        DismissHomeHistory(false);
+        CloseNavMenus();
+        if (_navHistory.TryPeek(back, IsNavEntryAvailable, out var entry) && entry is not null)
+            ReplayNavEntry(entry, true, true);
+        RefreshTitleBarButtons();
+    }
+
+    /// <summary>
+    /// Shows the page an entry describes. fromHistory makes the entry the history position once it
+    /// is shown; restoreLayout brings back the entry's native layout instead of keeping the current
+    /// Copilot visibility.
+    /// </summary>
+    private void ReplayNavEntry(AiNavEntry entry, bool fromHistory, bool restoreLayout)
+    {
+        if (_articleTabs.ContainsKey(entry.Page))
+        {
+            _replayingHistory = fromHistory;
+            try
+            {
+                if (TryActivateArticleTab(entry.Page) && fromHistory)
+                    _navHistory.Commit(entry);
+            }
+            finally { _replayingHistory = false; }
+            return;
+        }
+
+        if (AiShellPages.IsWebPage(entry.Page))
+        {
+            _historyReplayTimeout?.Dispose();
+            _historyReplayTimeout = null;
+            _pendingHistoryEntry = fromHistory ? entry : null;
+            NavigateShellPageCore(entry.Page);
+            if (_pendingWebPage != entry.Page)
+            {
+                // Nothing was requested (startup, a failure or a disabled page), so nothing will answer.
+                _pendingHistoryEntry = null;
+                return;
+            }
+            if (entry.SessionId is not null || entry.Context is not null)
+                WebTargetRequested?.Invoke(entry.Page, entry.SessionId, entry.Context);
+            if (fromHistory)
+                _historyReplayTimeout = DispatcherTimer.RunOnce(() => OnHistoryReplayTimedOut(entry), TimeSpan.FromSeconds(10));
+            return;
+        }
+
+        if (_workspace is null)
+            return;
+        _replayingHistory = true;
+        _historySuppressed++;
+        try
+        {
+            HideArticleTab();
+            if (AiShellPages.PlaceholderPages.Contains(entry.Page))
+            {
+                NavigateShellPageCore(entry.Page);
+            }
+            else
+            {
+                if (!CompleteSystemSettingsExit())
+                    return;
+                InvalidatePluginPageSelection();
+                ClearPendingWebPage();
+                _placeholderPage = null;
+                RemovePlaceholderPage();
+                string pageKey = entry.NativePageKey ?? entry.Page switch { "trade" => "账户", "native-custom" => "发现", _ => "市场" };
+                if (entry.PortalModuleId is { } moduleText && Guid.TryParse(moduleText, out var moduleId)
+                    && _workspace.CurrentPortalModuleId != moduleId)
+                    _workspace.TryActivatePortalModule(moduleId);
+                if (entry.MarketPrimaryTab is not null)
+                    _workspace.TrySwitchToPagePath(pageKey, entry.MarketPrimaryTab, entry.MarketSecondaryTab);
+                else
+                    _workspace.TrySwitchToPage(pageKey);
+                ShowNativeWorkspace(null);
+                if (restoreLayout && entry.LayoutMode is "split" or "nativeExpanded")
+                    SetLayoutMode(entry.LayoutMode);
+                else
+                    SetNativeNavigationLayout();
+                SetActiveShellPage(entry.Page);
+            }
+            if (fromHistory)
+                _navHistory.Commit(entry);
+        }
+        finally
+        {
+            _historySuppressed--;
+            _replayingHistory = false;
+        }
+        if (fromHistory)
+            SyncWorkspaceTabs();
+    }
+
+    /// <summary>
+    /// A web replay that got no answer in time marks its target unavailable, so back and forward
+    /// skip it from now on, and drops the pending page.
+    /// </summary>
+    private void OnHistoryReplayTimedOut(AiNavEntry entry)
+    {
+        if (_closed || !ReferenceEquals(_pendingHistoryEntry, entry))
+            return;
+        _historyReplayTimeout = null;
+        if (entry.Context is not null)
+            _unavailableWebTargets.Add(entry.Context);
+        CancelPendingWebNavigation(entry.Page);
+        _pendingHistoryEntry = null;
+        RefreshTitleBarButtons();
+    }
+
+    /// <summary>The accessible name and the tooltip of a title-bar button always say the same.</summary>
+    private static void SetTitleBarButtonLabel(Control button, string label)
+    {
+        AutomationProperties.SetName(button, label);
+        ToolTip.SetTip(button, label);
+    }
+
+    /// <summary>The brand mark at the left of the title bar: a badge beside the product name.</summary>
+    private static class AiBrandLogo
+    {
+        public static Control Create()
+        {
+            FxBorder badge = new()
+            {
+                Width = 20,
+                Height = 20,
+                CornerRadius = new(6),
+                VerticalAlignment = VerticalAlignment.Center,
+                Child = CreateMenuGlyph(["m12 4 2.5 6.5L21 13l-6.5 2.5L12 22l-2.5-6.5L3 13l6.5-2.5Z"], 14, 1.8,
+                    AiShellThemeResources.LogoBadgeGlyphBrushKey)
+            };
+            badge.BindBackgroundBrush(AiShellThemeResources.LogoBadgeBrushKey);
+            FxTextBlock name = new() { Text = ShellTitle, VerticalAlignment = VerticalAlignment.Center, FontWeight = FontWeight.SemiBold };
+            name.SetFontSizeKey(FontKeys.Normal);
+            name.BindForegroundBrush(AiShellThemeResources.LogoForegroundBrushKey);
+            FxStackPanel logo = new() { Orientation = Orientation.Horizontal, Spacing = 6, IsHitTestVisible = false };
+            logo.Children.Add(badge);
+            logo.Children.Add(name);
+            AutomationProperties.SetName(logo, ShellTitle);
+            return logo;
+        }
     }
 
     private void RefreshComponentToolboxButton()

@@ -53,6 +53,27 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         menu.Open(source);
     }
 
+    /// <summary>Room left around a shell menu for its shadow; see OnShellMenuTemplateApplied.</summary>
+    private const double ContextMenuShadowDepth = 8;
+
+    /// <summary>
+    /// The menu's shadow is painted outside its border, so the popup must not clip it and its host
+    /// window must stay transparent around the menu.
+    /// </summary>
+    private static void ConfigurePopupShadow(Popup popup)
+    {
+        popup.ClipToBounds = false;
+        if (TopLevel.GetTopLevel(popup.Child) is PopupRoot host)
+        {
+            host.TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
+            host.Background = Brushes.Transparent;
+        }
+    }
+
+    /// <summary>A menu row acts only for the session it was built in, and only while that session's user is still signed in.</summary>
+    private bool IsSessionCurrent(AccountMenuSession session)
+        => ReferenceEquals(_accountMenuSession, session) && session.IsCurrent;
+
     private void OnAccountMenuHostMoved(object? sender, PixelPointEventArgs e)
     {
         CloseAccountMenu();
@@ -78,7 +99,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
 
     private Control BuildAccountHeader()
     {
-        var levelBadge = AiAccountMenuModel.GetLevelBadge(Authentication.CurrentUser.UserPermission?.IsLevel2);
+        var levelBadge = AiAccountMenuModel.GetLevelBadge(GalvaRia.Business.Authentication.CurrentUser.UserPermission?.IsLevel2);
         var header = new FxGrid
         {
             ColumnDefinitions = new("Auto,*,Auto"),
@@ -443,7 +464,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         {
             var horizontalInset = ContextMenuShadowDepth;
             var verticalInset = ContextMenuShadowDepth;
-            presenter.LayoutTransform = horizontalInset == 0 && verticalInset == 0
+            presenter.RenderTransform = horizontalInset == 0 && verticalInset == 0
                 ? null
                 : new TranslateTransform(-horizontalInset, -verticalInset);
             // Min sizes are pinned to the computed size so layout cannot shrink the presenter back

@@ -138,7 +138,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         root.Children.Add(_startupSurface);
         if (IsManualAcceptance)
         {
-            var observation = new NewsRefreshObservation(this, navigateAfterFirstPublication: true);
+            var observation = new NewsRefreshObservation(this, manual: true);
             // The observation is disposed when the window closes.
             Closed += (_, _) => observation.Dispose();
         }
@@ -429,6 +429,88 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             throw new InvalidOperationException("工作台宿主尚未就绪。");
         }
         return _workspace.UpdatePortalWorkbenchContent(pageId, components);
+    }
+
+    /// <summary>
+    /// Changes on every new navigation intent, so a plugin page restore or a quota hand-off taken
+    /// at an older version can tell the user has moved on.
+    /// </summary>
+    public long PluginPageSelectionVersion { get; private set; }
+
+    /// <summary>Raised whenever the user starts a navigation that replaces any earlier intent.</summary>
+    public event Action? NavigationIntentChanged;
+
+    /// <summary>Raised after the rail plugin catalog was declared or reset.</summary>
+    public event Action? RailPluginCatalogChanged;
+
+    public bool HasRailPlugin(string page) => _railPlugins.Any(plugin => plugin.Id == page);
+
+    /// <summary>
+    /// The web side declares its rail plugins: each id becomes an available web page and each
+    /// icon path a glyph. An icon path that does not parse leaves the plugin on the generic glyph.
+    /// </summary>
+    public void SetRailPlugins(IReadOnlyList<AiShellRailPlugin> plugins)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed) return;
+        foreach (var plugin in _railPlugins) _availableWebPages.Remove(plugin.Id);
+        _railPlugins = plugins.Where(plugin => AiShellPages.IsPluginPage(plugin.Id))
+            .DistinctBy(plugin => plugin.Id, StringComparer.Ordinal).ToArray();
+        _railPluginGlyphs.Clear();
+        foreach (var plugin in _railPlugins)
+        {
+            _availableWebPages.Add(plugin.Id);
+            try
+            {
+                _railPluginGlyphs[plugin.Id] = Geometry.Parse(plugin.IconPath);
+            }
+            catch (Exception ex) when (ex is FormatException or ArgumentException or InvalidOperationException)
+            {
+                GalvaRia.Logging.LogHelper.Quote.LogWarn("[AiShell] 插件图标路径无效：" + ex.GetType().Name);
+            }
+        }
+        _railCatalogReady = true;
+        RebuildIconRailItems();
+        RailPluginCatalogChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// Drops the declared plugins until the restarted web side declares them again; a plugin page
+    /// that was to be restored is forgotten with them.
+    /// </summary>
+    private void ResetRailPluginCatalog()
+    {
+        foreach (var plugin in _railPlugins) _availableWebPages.Remove(plugin.Id);
+        _railPlugins = [];
+        _railPluginGlyphs.Clear();
+        _railCatalogReady = false;
+        InvalidatePluginPageSelection();
+        RebuildIconRailItems();
+        RailPluginCatalogChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// A new navigation intent: any pending plugin page restore no longer applies, and listeners
+    /// holding an older selection version learn that it is stale.
+    /// </summary>
+    private void InvalidatePluginPageSelection()
+    {
+        PluginPageSelectionVersion++;
+        _pluginPageToRestore = null;
+        _pluginPageRestoreDispatched = false;
+        NavigationIntentChanged?.Invoke();
+    }
+
+    /// <summary>
+    /// The unread sessions reported by the web side; the home rail button shows their count.
+    /// </summary>
+    public void SetUnreadState(int count, IReadOnlyCollection<KeyValuePair<string, int>> sessions)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed) return;
+        _unread.Count = Math.Max(0, count);
+        _unread.Sessions = sessions.ToDictionary(item => item.Key, item => item.Value, StringComparer.Ordinal);
+        RefreshUnreadBadge();
     }
 
     private readonly FxGrid _layoutRoot;

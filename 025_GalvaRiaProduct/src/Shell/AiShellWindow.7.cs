@@ -62,6 +62,43 @@ public sealed partial class AiShellWindow
         AddTopRailItem(page == "home" ? WrapWithUnreadBadge(button) : button, 8);
     }
 
+    /// <summary>Lays the unread badge over the top-right corner of the home rail button.</summary>
+    private Control WrapWithUnreadBadge(FxToggleButton button)
+    {
+        var text = new FxTextBlock { FontSize = 10, LineHeight = 14, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        text.BindForegroundBrush(AiShellThemeResources.LogoBadgeGlyphBrushKey);
+        var badge = new FxBorder
+        {
+            MinWidth = 16,
+            Height = 16,
+            Padding = new Thickness(4, 0),
+            CornerRadius = new CornerRadius(8),
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+            VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+            Margin = new Thickness(0, 2, 2, 0),
+            IsHitTestVisible = false,
+            IsVisible = false,
+            Child = text
+        };
+        badge.BindBackgroundBrush(AiShellThemeResources.LogoBadgeBrushKey);
+        _homeBadge = badge;
+        _homeBadgeText = text;
+        var host = new FxGrid { HorizontalAlignment = button.HorizontalAlignment, VerticalAlignment = button.VerticalAlignment };
+        host.Children.Add(button);
+        host.Children.Add(badge);
+        return host;
+    }
+
+    /// <summary>Counts above 99 show as "99+"; no unread sessions hides the badge.</summary>
+    private void RefreshUnreadBadge()
+    {
+        if (_homeBadge is null || _homeBadgeText is null) return;
+        var count = _unread.Count;
+        _homeBadge.IsVisible = count > 0;
+        _homeBadgeText.Text = count > 99 ? "99+" : count.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        AutomationProperties.SetHelpText(_homeBadge, count > 0 ? $"{count} 个未读会话" : string.Empty);
+    }
+
     private void AddMarketButton(AiNavItem item)
     {
         var button = CreateRailButton(item.Title, TopItemIcon(item.Id), null, 32);

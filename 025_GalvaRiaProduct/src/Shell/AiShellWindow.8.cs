@@ -735,6 +735,241 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, Gal
         }
     }
 
+    private const string NavMoreMenuClass = "ai-nav-more-menu";
+
+    /// <summary>
+    /// Closes the hover menu and its host window. While a pin is being toggled from the menu the
+    /// rail is rebuilt under it; the menu then stays open and is re-anchored to the rebuilt rail.
+    /// </summary>
+    private void CloseNavMenus()
+    {
+        if (_navMenuPinning)
+        {
+            _navMenuSession.OnRailRebuilt();
+            return;
+        }
+        _navMenuCloseTimer.Stop();
+        var menu = _navMenu;
+        var host = _navigationMenuWindow;
+        if (menu is null && host is null)
+            return;
+        // The shared state is cleared first, so the menu's and the host's own close handlers find
+        // nothing left to clear.
+        if (_marketMoreButton is { } moreButton && ReferenceEquals(_navMenuAnchor, moreButton))
+            moreButton.IsChecked = false;
+        _navMenu = null;
+        _navMenuAnchor = null;
+        _navigationMenuWindow = null;
+        _navMenuSession.Close();
+        _navMenuFocusables.Clear();
+        menu?.Close();
+        host?.Close();
+    }
+
+    /// <summary>Closes any open menu and detaches the close timer for good, when the rail goes away.</summary>
+    private void DisposeNavMenus()
+    {
+        _navMenuPinning = false;
+        CloseNavMenus();
+        if (_navMenuTimerWired)
+        {
+            _navMenuCloseTimer.Tick -= OnNavMenuCloseTimerTick;
+            _navMenuTimerWired = false;
+        }
+    }
+
+    /// <summary>
+    /// The delayed hover close: the menu stays while the pointer is back over its anchor or its
+    /// host window, or while a pin is being toggled.
+    /// </summary>
+    private void OnNavMenuCloseTimerTick(object? sender, EventArgs e)
+    {
+        _navMenuCloseTimer.Stop();
+        if (_navMenu is null || _navMenuPinning
+            || _navMenuAnchor?.IsPointerOver == true || _navigationMenuWindow?.IsPointerOver == true)
+            return;
+        CloseNavMenus();
+    }
+
+    private void FocusNavMenuItem(int index)
+    {
+        if (_navMenuFocusables.Count == 0)
+            return;
+        _navMenuFocusables[Math.Clamp(index, 0, _navMenuFocusables.Count - 1)].Focus(NavigationMethod.Directional);
+    }
+
+    /// <summary>
+    /// Up and Down move through the rows (wrapping), Home and End jump to the ends, and Escape or
+    /// Left closes the menu and puts focus back on its anchor.
+    /// </summary>
+    private void OnNavMenuKeyDown(object? sender, KeyEventArgs e)
+    {
+        int count = _navMenuFocusables.Count;
+        int current = _navMenuFocusables.FindIndex(control => control.IsKeyboardFocusWithin);
+        switch (e.Key)
+        {
+            case Key.Down when count > 0:
+                FocusNavMenuItem(current < 0 ? 0 : (current + 1) % count);
+                break;
+            case Key.Up when count > 0:
+                FocusNavMenuItem(current <= 0 ? count - 1 : current - 1);
+                break;
+            case Key.Home when count > 0:
+                FocusNavMenuItem(0);
+                break;
+            case Key.End when count > 0:
+                FocusNavMenuItem(count - 1);
+                break;
+            case Key.Escape or Key.Left:
+                var anchor = _navMenuAnchor;
+                CloseNavMenus();
+                anchor?.Focus(NavigationMethod.Directional);
+                break;
+            default:
+                return;
+        }
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// One row of the "more" menu: the entry (glyph and title) and, when the entry can be pinned,
+    /// a pin toggle at the end. Both buttons join the keyboard order of the menu.
+    /// </summary>
+    private void AddNavMenuRow(FxContextMenu menu, string title, Control glyph, bool enabled, bool closeOnNavigate,
+        bool highlighted, Func<bool> isPinned, Action navigate, Action togglePin, bool canPin)
+    {
+        if (!menu.Classes.Contains(NavMoreMenuClass))
+        {
+            menu.Classes.Add(NavMoreMenuClass);
+            ApplyMoreMenuHostStyles(menu);
+        }
+        FxGrid row = new()
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            Width = AiNavMoreMenuLayout.ResolveMoreRowWidth(menu.Width),
+            Height = AiNavMoreMenuLayout.MoreRowHeight
+        };
+        glyph.Width = glyph.Height = AiNavMoreMenuLayout.MoreItemIconSize;
+        glyph.VerticalAlignment = VerticalAlignment.Center;
+        glyph.IsHitTestVisible = false;
+        FxTextBlock label = new() { Text = title, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        label.SetFontSizeKey(AiNavMoreMenuLayout.FontSizeKey);
+        label.BindForegroundBrush(highlighted ? AiShellThemeResources.MenuHighlightForegroundBrushKey : AiShellThemeResources.MoreMenuForegroundBrushKey);
+        FxStackPanel content = new() { Orientation = Orientation.Horizontal, Spacing = AiNavMoreMenuLayout.MoreIconLabelGap, VerticalAlignment = VerticalAlignment.Center };
+        content.Children.Add(glyph);
+        content.Children.Add(label);
+        FxButton body = new()
+        {
+            Variant = GalvaRiaButtonVariant.Ghost,
+            Content = content,
+            IsEnabled = enabled,
+            Height = AiNavMoreMenuLayout.MoreRowHeight,
+            Padding = new Thickness(AiNavMoreMenuLayout.MoreItemHorizontalPadding, 0),
+            CornerRadius = new CornerRadius(AiNavMoreMenuLayout.MoreRowCornerRadius),
+            BorderThickness = new Thickness(0),
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            NormalBackground = highlighted ? AiShellThemeResources.GetBrush(AiShellThemeResources.MoreMenuSelectedBrushKey) : Brushes.Transparent,
+            HoverBackground = AiShellThemeResources.GetBrush(AiShellThemeResources.MoreMenuHoverBrushKey),
+            PressedBackground = AiShellThemeResources.GetBrush(AiShellThemeResources.MenuPressedBackgroundBrushKey)
+        };
+        AutomationProperties.SetName(body, title);
+        body.Click += (_, _) =>
+        {
+            if (_aiDialogOpen)
+                return;
+            if (closeOnNavigate)
+                CloseNavMenus();
+            navigate();
+            RefreshShellNavigationState();
+        };
+        row.Children.Add(body);
+        _navMenuFocusables.Add(body);
+        if (canPin)
+        {
+            FxButton pin = new()
+            {
+                Variant = GalvaRiaButtonVariant.Icon,
+                IconSize = AiNavMoreMenuLayout.MorePinIconSize,
+                Width = AiNavMoreMenuLayout.MorePinButtonSize,
+                Height = AiNavMoreMenuLayout.MorePinButtonSize,
+                Padding = new Thickness(0),
+                CornerRadius = new CornerRadius(AiNavMoreMenuLayout.MorePinCornerRadius),
+                Margin = new Thickness(AiNavMoreMenuLayout.MoreRowPinGap, 0, 0, 0),
+                VerticalAlignment = VerticalAlignment.Center,
+                IsIconHighlightEnabled = false,
+                HoverBackground = AiShellThemeResources.GetBrush(AiShellThemeResources.MenuPinHoverBackgroundBrushKey)
+            };
+            void ShowPinState()
+            {
+                bool pinned = isPinned();
+                pin.IconKey = pinned ? IconKeys.FillPin : IconKeys.CommonPin;
+                pin.IconFillColorKey = pinned ? AiShellThemeResources.MenuPinnedForegroundBrushKey : AiShellThemeResources.MenuPinForegroundBrushKey;
+                SetTitleBarButtonLabel(pin, (pinned ? "取消固定 " : "固定 ") + title);
+            }
+            ShowPinState();
+            pin.Click += (_, _) =>
+            {
+                if (_aiDialogOpen)
+                    return;
+                // The preference change rebuilds the rail; the flag keeps this menu open through it.
+                _navMenuPinning = true;
+                try { togglePin(); }
+                finally { _navMenuPinning = false; }
+                ShowPinState();
+            };
+            Grid.SetColumn(pin, 1);
+            row.Children.Add(pin);
+            _navMenuFocusables.Add(pin);
+        }
+        var host = FxMenuItem.CreatePanelHost(row);
+        host.Variant = FxContextMenuVariant.Default;
+        host.Focusable = false;
+        menu.Items.Add(host);
+    }
+
+    /// <summary>
+    /// A rail plugin's icon: its 24x24 path drawn as a rounded stroke and scaled to size. The
+    /// stroke follows the rail icon brush until a caller recolours it.
+    /// </summary>
+    private static Control CreateRailPluginGlyph(Geometry glyph, double size)
+    {
+        var path = new Avalonia.Controls.Shapes.Path
+        {
+            Data = glyph,
+            StrokeThickness = 2,
+            StrokeLineCap = PenLineCap.Round,
+            StrokeJoin = PenLineJoin.Round
+        };
+        path.Bind(Avalonia.Controls.Shapes.Shape.StrokeProperty,
+            new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension(AiShellThemeResources.RailIconBrushKey));
+        var canvas = new Canvas { Width = 24, Height = 24 };
+        canvas.Children.Add(path);
+        return new Viewbox { Width = size, Height = size, IsHitTestVisible = false, Child = canvas };
+    }
+
+    /// <summary>
+    /// An icon resource for a menu row. With a brush the icon's drawing masks a surface painted in
+    /// that brush, so the glyph takes the brush's colour; without one the icon keeps its own fill.
+    /// </summary>
+    private static Control CreateNavMenuResourceGlyph(string iconKey, double size, IBrush? foreground)
+    {
+        if (foreground is null)
+            return new GalvaRiaIcon { IconKey = iconKey, Width = size, Height = size, IsHitTestVisible = false };
+        return new Border
+        {
+            Width = size,
+            Height = size,
+            IsHitTestVisible = false,
+            Background = foreground,
+            OpacityMask = new DrawingBrush(GalvaRiaIcon.GetIconDrawing(iconKey, BrushKeys.IconSecondary)) { Stretch = Stretch.Uniform }
+        };
+    }
+
+    /// <summary>Stroke icons given as 24x24 path data, at tab icon size.</summary>
+    private static Control CreateNavMenuStrokeGlyph(IEnumerable<string> pathData)
+        => CreateMenuGlyph(pathData, TabIconSize, 2);
+
     private static string[] MoreMenuIconPaths(string id)
         => id switch
         {

@@ -353,6 +353,117 @@ public sealed partial class AiShellWindow
         try { host.Show(this); } catch { CloseTabMenu(); throw; }
     }
 
+    /// <summary>
+    /// The workspace tab strip sits in the title row, right of the history buttons and left of the
+    /// search box. Its tabs are laid out again whenever the window or the title bar changes width.
+    /// </summary>
+    private void BuildWorkspaceTabs()
+    {
+        _tabStrip.Height = TabHeight;
+        _tabStrip.HorizontalAlignment = HorizontalAlignment.Left;
+        _tabStrip.VerticalAlignment = VerticalAlignment.Center;
+        _tabStrip.Margin = new Thickness(TabStripLeft, 0, 0, 0);
+        Grid.SetRow(_tabStrip, 0);
+        Grid.SetColumnSpan(_tabStrip, 2);
+        _layoutRoot.Children.Add(_tabStrip);
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == ClientSizeProperty)
+                RefreshWorkspaceTabs();
+        };
+        RefreshWorkspaceTabs();
+    }
+
+    /// <summary>
+    /// Lays the strip out for the current width. Full-screen Copilot shows its conversation tab
+    /// first and no active workspace tab; home shows the conversation title when there is one.
+    /// Tabs that do not fit are reached through the menu button, which also lists recently closed
+    /// tabs. Cached tab views are reused, and views of closed tabs are dropped.
+    /// </summary>
+    private void RefreshWorkspaceTabs()
+    {
+        if (_closed)
+            return;
+        bool fullscreen = WindowState == WindowState.FullScreen;
+        double available = Math.Max(0, IconRailWindowWidth - TabStripLeft - TitleBarRightInset
+            - AiNavRailVisuals.TabStripFullscreenOffset(fullscreen));
+        _tabStrip.Width = available;
+        var build = new List<Control>();
+        double left = 0;
+        void Place(Control item, double width)
+        {
+            Canvas.SetLeft(item, left);
+            Canvas.SetTop(item, 0);
+            left += width + AiWorkspaceTabs.TabSpacing;
+            build.Add(item);
+        }
+
+        bool copilotFullscreen = IsCopilotFullscreen && _activeArticle is null;
+        if (copilotFullscreen)
+        {
+            double width = Math.Min(FullscreenCopilotTabWidth, available);
+            Place(CreateConversationTab(_workspaceTabs.CopilotConversationTitle, width), width);
+        }
+        else if (IsHomePage && _workspaceTabs.HomeConversationTitle is { } homeTitle)
+        {
+            var label = CreateConversationLabel(homeTitle, available);
+            Place(label, label.MaxWidth);
+        }
+        double remaining = Math.Max(0, available - left);
+        _workspaceTabsAvailableWidth = remaining;
+        var layout = _workspaceTabs.Layout(remaining, TabMenuButtonWidth, MinTabWidth);
+        double tabWidth = AiWorkspaceTabs.VisibleTabWidth(remaining, layout, TabMenuButtonWidth);
+        foreach (var tab in layout.Visible)
+            Place(CreateTabItem(tab, tabWidth, !copilotFullscreen), tabWidth);
+        if (layout.ShowMenuButton)
+            Place(CreateTabMenuButton(), TabMenuButtonWidth);
+
+        AiRailItemSync.Sync(_tabStrip.Children, build);
+        foreach (var key in _workspaceTabViews.Keys.Where(IsWorkspaceTabMissing).ToArray())
+            _workspaceTabViews.Remove(key);
+        _workspaceTabsLastWidth = available;
+
+        if (_restoreWorkspaceTabFocus)
+        {
+            _restoreWorkspaceTabFocus = false;
+            Control? target = _workspaceTabs.ActiveKey is { } activeKey
+                && _workspaceTabViews.TryGetValue(activeKey, out var view) && build.Contains(view.Frame)
+                ? view.Body
+                : layout.ShowMenuButton ? _tabMenuButton : null;
+            target?.Focus(NavigationMethod.Tab);
+        }
+    }
+
+    /// <summary>A plugin tab follows the plugin's current label; other tabs keep their own title.</summary>
+    private string DisplayTitle(AiWorkspaceTab tab)
+        => _railPlugins.FirstOrDefault(plugin => plugin.Id == tab.Key)?.Label
+            ?? (string.IsNullOrWhiteSpace(tab.Title) ? TabTitle(tab.Entry) : tab.Title);
+
+    /// <summary>The tab icon: the rail icon for rail pages, a file for articles and generic pages.</summary>
+    private string? TabIcon(string key) => key switch
+    {
+        "home" => IconKeys.NavigationHome,
+        "feedback" => IconKeys.NavigationFeedback,
+        "settings" or "settings/general" => IconKeys.CommonSetting,
+        "market" or "trade" or "native-custom" => TopItemIcon(key),
+        _ when AiNavCatalog.MoreItems.Any(item => item.Id == key) => TopItemIcon(key),
+        _ when _articleTabs.ContainsKey(key) || key is "news" or "file-preview" => IconKeys.CommonFile,
+        _ => MoreItemIcon(key)
+    };
+
+    /// <summary>The recently closed list may have changed since the menu was built, so the tab is looked up again by key.</summary>
+    private void ReopenTab(AiWorkspaceTab tab)
+    {
+        for (var index = 0; index < _workspaceTabs.RecentlyClosed.Count; index++)
+        {
+            if (_workspaceTabs.RecentlyClosed[index].Key == tab.Key)
+            {
+                ReopenClosedWorkspaceTab(index);
+                return;
+            }
+        }
+    }
+
     private static void AddTabMenuHeader(FxContextMenu menu, string text)
     {
         var title = new FxTextBlock { Text = text, Margin = new(12, 6, 12, 2) };

@@ -116,7 +116,7 @@ namespace GalvaRia.Product.Shell
         private IImage? _titleUserAvatar;
         private Action? _clientDirectoriesChanged;
         private MainWorkspaceView? _clientDirectoryObservedWorkspace;
-        private IReadOnlyList<(string, string)>? _pinnedNavigationEntries;
+        private IReadOnlyList<(string, string)>? _pinnedNavigationEntries = Array.Empty<(string, string)>();
         private Func<string, bool>? _openPinnedNavigationEntry;
         private Action<string>? _removePinnedNavigationEntry;
         private const double HistoryPeekWidth = 276;
@@ -128,12 +128,12 @@ namespace GalvaRia.Product.Shell
         private readonly FxGrid _iconRailLayout = new();
         private readonly FxStackPanel _topRailItems = new();
         private readonly FxStackPanel _bottomRailItems = new();
-        private readonly List<(string, FxToggleButton)> _shellPageButtons;
-        private readonly List<(string, FxToggleButton)> _foldableRailButtons;
+        private readonly List<(string, FxToggleButton)> _shellPageButtons = new();
+        private readonly List<(string, FxToggleButton)> _foldableRailButtons = new();
         private readonly FxBorder _topRailHover = new();
         private readonly FxBorder _bottomRailHover = new();
         private int _railCapacity;
-        private readonly List<(AiMarketNavItem, FxToggleButton)> _marketSubButtons;
+        private readonly List<(AiMarketNavItem, FxToggleButton)> _marketSubButtons = new();
         private readonly HashSet<string> _availableWebPages = new();
         private AiNavPreferences? _navPrefs;
         private AiNavRailState? _railState;

@@ -504,6 +504,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     private void WireHomeHistoryPeek(Control anchor)
     {
         _homeHistoryAnchor = anchor;
+        anchor.PointerEntered += (_, e) => BeginHomeHistoryPeek(anchor, e);
+        anchor.PointerExited += (_, _) => { if (!HomeHistoryPeekVisible) _homeHistoryTimer.Stop(); };
         anchor.PointerEntered += OnHomeHistoryPointer;
         anchor.PointerMoved += OnHomeHistoryPointer;
         anchor.PointerPressed += (_, _) => DismissHomeHistory(revealChat: false);
@@ -598,6 +600,46 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             ApplyEmbeddedLayoutMode();
             HomeHistoryPeekChanged?.Invoke();
         }
+    }
+
+    /// <summary>The timer drives both the delayed opening and the delayed closing of the preview.</summary>
+    private void InitializeHomeHistoryPeek()
+    {
+        _homeHistoryTimer.Interval = TimeSpan.FromMilliseconds(60);
+        _homeHistoryTimer.Tick += OnHomeHistoryTick;
+        Closed += (_, _) => _homeHistoryTimer.Stop();
+    }
+
+    /// <summary>
+    /// A mouse entering the home anchor starts the hover delay; OnHomeHistoryTick opens the preview
+    /// once it has passed and the pointer has not left the anchor in the meantime.
+    /// </summary>
+    private void BeginHomeHistoryPeek(Control anchor, PointerEventArgs e)
+    {
+        if (HomeHistoryPeekVisible || e.Pointer.Type != PointerType.Mouse || !CanPeekHomeHistory)
+            return;
+        _homeHistoryAnchor = anchor;
+        _homeHistoryEntered = Environment.TickCount64;
+        _homeHistoryOutside = 0;
+        _homeHistoryTimer.Start();
+    }
+
+    /// <summary>
+    /// Switching the portal module is a navigation of its own and is recorded; any other change
+    /// of the module list (rename, close) can only change which history entries are available.
+    /// </summary>
+    private void OnPortalModulesChangedForHistory()
+    {
+        if (_closed)
+            return;
+        var moduleId = _workspace?.CurrentPortalModuleId;
+        if (moduleId != _historyPortalModuleId)
+        {
+            _historyPortalModuleId = moduleId;
+            RecordNavigation();
+            return;
+        }
+        RefreshTitleBarButtons();
     }
 
     private bool IsNativeHistoryOverlay => HomeHistoryPeekVisible && _layoutMode == "nativeExpanded";

@@ -52,7 +52,7 @@ using GalvaRia.Model.MessageCenter;
 using GalvaRia.Product.AI;
 using GalvaRia.Product.Diagnostics;
 using GalvaRia.Product.LoginBox;
-using GalvaRia.Product.MiniAssist;
+using GalvaRia.Workspace.MiniAssist;
 using GalvaRia.Product.Shell.CloudWarn;
 using GalvaRia.Product.TitleBarMenu;
 using GalvaRia.ServiceBase;

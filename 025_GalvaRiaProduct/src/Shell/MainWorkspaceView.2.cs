@@ -22,11 +22,12 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     {
         return new GalvaRiaModalDialogFooterConfig(
             [
-                new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Secondary, GalvaRiaModalDialogActionBehavior.Cancel, minWidth: 76, reserveWidth: true),
-                new GalvaRiaModalDialogActionConfig("确认重置", GalvaRiaButtonVariant.Danger, GalvaRiaModalDialogActionBehavior.Confirm, minWidth: 96, reserveWidth: true),
+                // The minimum widths reserve each button's width.
+                new GalvaRiaModalDialogActionConfig("取消", GalvaRiaButtonVariant.Secondary, GalvaRiaModalDialogActionBehavior.Cancel, minWidth: 76),
+                new GalvaRiaModalDialogActionConfig("确认重置", GalvaRiaButtonVariant.Danger, GalvaRiaModalDialogActionBehavior.Confirm, minWidth: 96),
             ],
             GalvaRiaModalDialogFooterStyle.FilledBar,
-            padding: 28);
+            useInsetPadding: true);
     }
 
     private ResetLayoutConfirmText ResolveResetLayoutConfirmText()
@@ -237,7 +238,12 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
             : null;
         return (account, moduleIds, loaded);
 
-        void Capture(string storageKey, DiyPage? page) => loaded[storageKey] = new LiveCustomPages(page, storageKey);
+        // A page not created yet is left out, so its saved layout is read from disk instead.
+        void Capture(string storageKey, DiyPage? page)
+        {
+            if (page != null)
+                loaded[storageKey] = new LiveCustomPages(page.GetAiLayoutSnapshot(), page.GetWorkspacePages().Select(item => item.PageId).ToHashSet());
+        }
     }
 
     private (DiyPage Host, Guid? ModuleId)? FindCustomPageHost(Guid pageId)
@@ -376,6 +382,11 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     internal DiyPage? ForegroundEditablePage => IsReferenceNavigationVisible() && ActiveDiyPage is { IsEffectivelyVisible: true } page
         ? page
         : null;
+
+    /// <summary>
+    /// The component toolbox works only over a visible editable workbench in the foreground.
+    /// </summary>
+    internal bool CanOpenComponentToolbox => IsEffectivelyVisible && ForegroundEditablePage != null;
 
     private DiyPage? ResolveEditableDiyPage(string? pageKey)
     {

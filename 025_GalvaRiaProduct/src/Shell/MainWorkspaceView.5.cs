@@ -66,9 +66,10 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         }
         if (useDefault)
         {
-            // requireFreshPage means the default template is applied only to a page that is still
-            // fresh. On failure the returned message is shown as it is.
-            if (!pageId.TryApplyNamedAiLayoutTemplate("普通交易", requireFreshPage: true,
+            // The empty portal page is still fresh, so the default template replaces its current
+            // (empty) tab instead of opening another one. On failure the returned message is shown
+            // as it is.
+            if (!pageId.TryApplyNamedAiLayoutTemplate("普通交易", replace: true,
                     out var message, out _))
             {
                 ToastService.ShowWarning(message, 3000);

@@ -512,7 +512,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
         _isApplyingMainPageSelection = true;
         try
         {
-            var market = GetOrCreateMarketPage(Business.AssetTypes.GetWatchListTabKey(request.Security), true);
+            var market = GetOrCreateMarketPage(MarketWorkspaceModel.StockTabId, true);
             if (!market.TryApplyMainPageSecuritySelection(request))
             {
                 return false;

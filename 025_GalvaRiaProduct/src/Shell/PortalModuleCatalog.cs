@@ -84,6 +84,9 @@ internal sealed class PortalModuleCatalog
         return AiProductPaths.GetDiyLayoutPath(_account, StorageKey(id));
     }
 
+    /// <summary>Shown when the module workbench cannot take a request yet.</summary>
+    internal const string ReadyMessage = "工作台尚未就绪，请稍后重试";
+
     /// <summary>
     /// The key is "portal-module-" plus 32 hex digits without dashes. It names the layout file, so
     /// changing it would lose existing layouts.

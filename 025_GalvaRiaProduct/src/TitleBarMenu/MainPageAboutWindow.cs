@@ -70,7 +70,7 @@ internal sealed class MainPageAboutWindow : GalvaRiaWindow
         productName.TextWrapping = TextWrapping.NoWrap;
         productName.Margin = new Thickness(0, 0, 0, 4);
 
-        var versionInfo = AiAppVersionInfo.Current(ServiceLocator.TryGetService<IUpdatePolicy>());
+        var versionInfo = AiAppVersionInfo.Resolve(System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly(), ServiceLocator.TryGetService<IUpdatePolicy>(), null);
         var version = CreateCenteredText(versionInfo.Version, FontKeys.Big, FontWeight.Medium, "Brush.TextSecondary");
         version.MinHeight = VersionMinHeight;
         version.Margin = new Thickness(0, 0, 0, 2);

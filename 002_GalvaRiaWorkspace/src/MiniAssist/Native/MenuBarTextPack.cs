@@ -1,4 +1,3 @@
-// Text runs and capsule colours that MacMenuBarStatusItem draws; same types as 025's MenuBarTextPack.cs, in this part's namespace.
 namespace GalvaRia.Workspace.MiniAssist.Native;
 
 public readonly record struct MenuBarTextRun

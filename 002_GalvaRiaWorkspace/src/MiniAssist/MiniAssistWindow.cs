@@ -31,13 +31,12 @@ using GalvaRia.CompositeControl.TradeLogin;
 using GalvaRia.Interface.Selection;
 using GalvaRia.Logging;
 using GalvaRia.Model;
-using GalvaRia.Product.MiniAssist.Settings;
+using GalvaRia.Workspace.MiniAssist.Settings;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.UI;
-using MiniAssistMenuBarAnchor = GalvaRia.Workspace.MiniAssist.MiniAssistMenuBarAnchor;
 using Path = Avalonia.Controls.Shapes.Path;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>小窗助手透明窗口与用户交互。</summary>
 public sealed class MiniAssistWindow : GalvaRiaWindow
@@ -156,6 +155,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
     private int _visibleRowsStartIndex = -1;
     private int _visibleRowsEndIndex = -1;
     private readonly ISecuritySearchController _searchController;
+    private readonly MiniAssistConfiguration _configuration;
     private readonly bool _menuBarMode;
     private readonly Func<MiniAssistMenuBarAnchor?>? _menuBarAnchorProvider;
     private readonly Func<nint, double, double, double, bool>? _menuBarWindowPositioner;
@@ -168,6 +168,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
 
     public MiniAssistWindow(
         MiniAssistViewModel viewModel,
+        MiniAssistConfiguration configuration,
         bool menuBarMode = false,
         Func<MiniAssistMenuBarAnchor?>? menuBarAnchorProvider = null,
         Func<nint, double, double, double, bool>? menuBarWindowPositioner = null,
@@ -175,6 +176,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
         : base(string.Empty, null, MinCapsuleWidth, CapsuleHeight)
     {
         _viewModel = viewModel;
+        _configuration = configuration;
         _menuBarMode = menuBarMode;
         _menuBarAnchorProvider = menuBarAnchorProvider;
         _menuBarWindowPositioner = menuBarWindowPositioner;
@@ -296,9 +298,26 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
         return root;
     }
 
+    /// <summary>
+    /// The capsule icon comes from the host's menu-bar icon file; a missing file leaves the image empty.
+    /// </summary>
+    private Image CreateMiniAssistIcon(double width, double height)
+    {
+        var iconPath = _configuration.GetMenuBarIconPath();
+        return new Image
+        {
+            Width = width,
+            Height = height,
+            Stretch = Stretch.Uniform,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            Source = System.IO.File.Exists(iconPath) ? new Avalonia.Media.Imaging.Bitmap(iconPath) : null
+        };
+    }
+
     private FxBorder BuildCapsule()
     {
-        var icon = AppIconProvider.CreateMiniAssistImage(18, 18);
+        var icon = CreateMiniAssistIcon(18, 18);
         icon.HorizontalAlignment = HorizontalAlignment.Left;
         icon.PointerPressed += (_, e) =>
         {

@@ -1,6 +1,6 @@
 using System;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 极简条按行拖拽排序的纯规则计算。

@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist.Native
+namespace GalvaRia.Workspace.MiniAssist.Native
 {
     /// <summary>C++ CMenuBar 的文字样式。</summary>
     public enum MenuBarTextStyle

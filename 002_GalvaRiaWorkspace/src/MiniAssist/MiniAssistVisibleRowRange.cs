@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 public readonly record struct MiniAssistVisibleRowRange(int StartIndex, int EndIndex)
 {

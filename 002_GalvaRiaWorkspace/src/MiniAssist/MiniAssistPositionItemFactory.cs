@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 将当前交易账户持仓转换为与主缓存完全解耦的悬浮条合约项。

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 按合约隔离涨跌曲线控件实例，避免多个合约同时使用同一个控件造成闪烁。

@@ -1,6 +1,6 @@
 using System;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 将 MiniAssist 启动信号从 Startup 生命周期钩子解耦出来。

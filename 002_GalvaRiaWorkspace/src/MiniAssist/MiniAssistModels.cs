@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist
+namespace GalvaRia.Workspace.MiniAssist
 {
     /// <summary>
     /// Tabs of the mini assistant: the two watch lists and the positions view.

@@ -1,6 +1,6 @@
 using System;
 
-namespace GalvaRia.Product.MiniAssist.Settings;
+namespace GalvaRia.Workspace.MiniAssist.Settings;
 
 public static class MiniAssistSettingsDefaults
 {

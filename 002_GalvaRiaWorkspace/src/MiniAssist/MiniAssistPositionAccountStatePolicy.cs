@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// Maps live and saved account presence to a panel state. A live account wins even when no account

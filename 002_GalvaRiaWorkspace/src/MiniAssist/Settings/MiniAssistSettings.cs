@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist.Settings;
+namespace GalvaRia.Workspace.MiniAssist.Settings;
 
 public sealed class MiniAssistDockPosition
 {

@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// Mini Assist 는 기본 강도가 아니라 선택적 보조 표시이고, main UI에서는 메뉴바 우측 네이티브 캡슐 하나만 표시합니다.

@@ -7,7 +7,7 @@ using GalvaRia.Logging;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.Util;
 
-namespace GalvaRia.Product.MiniAssist.Settings;
+namespace GalvaRia.Workspace.MiniAssist.Settings;
 
 public sealed class MiniAssistSettingsStore
 {

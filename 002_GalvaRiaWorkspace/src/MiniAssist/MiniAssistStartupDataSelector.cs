@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 将登录后恢复的启动数据映射为悬浮条初始页签。

@@ -17,12 +17,12 @@ using GalvaRia.Interface.WatchList;
 using GalvaRia.Logging;
 using GalvaRia.Model;
 using GalvaRia.Model.Events.Quote;
-using GalvaRia.Product.MiniAssist.Settings;
+using GalvaRia.Workspace.MiniAssist.Settings;
 using GalvaRia.ServiceBase.Events;
 using GalvaRia.ServiceBase.Infrastructure;
 using GalvaRia.ServiceBase.MarketData;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 public sealed class MiniAssistViewModel : ObservableObject, IDisposable
 {

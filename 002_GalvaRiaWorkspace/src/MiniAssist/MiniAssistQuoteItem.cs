@@ -7,7 +7,7 @@ using GalvaRia.ServiceBase.MarketData;
 using System;
 using System.Collections.Generic;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// Per-contract watch row. It accumulates quote fields across partial updates and derives display

@@ -1,4 +1,4 @@
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 极简版单合约卡片的实时行情辅助逻辑。

@@ -4,9 +4,8 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using Avalonia;
 using GalvaRia.Logging;
-using MiniAssistMenuBarAnchor = GalvaRia.Workspace.MiniAssist.MiniAssistMenuBarAnchor;
 
-namespace GalvaRia.Product.MiniAssist.Native;
+namespace GalvaRia.Workspace.MiniAssist.Native;
 
 /// <summary>
 /// macOS 菜单栏状态项（NSStatusItem），通过 Objective-C 运行时创建与释放，不引入编译期 Objective-C 依赖。

@@ -1,6 +1,6 @@
 using GalvaRia.Model;
 
-namespace GalvaRia.Product.MiniAssist;
+namespace GalvaRia.Workspace.MiniAssist;
 
 /// <summary>
 /// 极简应用持仓订阅生命周期判定。消息事实不变化时禁止触发重订阅。
