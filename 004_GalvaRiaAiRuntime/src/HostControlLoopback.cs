@@ -48,7 +48,8 @@ public interface IHostControlPlatform
 public enum HostControlCookieReason
 { SignedOut, CookieMissing, UserIdMismatch, UserStatusInvalid, CookieInvalid, CookieUnavailable }
 public enum HostControlErrorCode
-{ Unsupported, BadRequest, StaleEpoch, StaleRevision, Unauthorized, NotFound, Conflict, Cancelled, Timeout, TooLarge, Unavailable, Revoked, AuthUnavailable, Denied }
+{ Unsupported, BadRequest, StaleEpoch, StaleRevision, Unauthorized, NotFound, Conflict, Cancelled, Timeout, TooLarge, Unavailable, Revoked, AuthUnavailable, Denied,
+  InternalError, OperationFailed, ApplicationFailed, NativeOperationFailed, CaptureFailed, ConnectionFailed, Terminal }
 public enum SuperCodeSupervisorState { Stopped, Starting, Ready, Stopping, CleanupRequired, Faulted }
 public enum SuperCodeOwnerFailure { IdentityUnconfirmed, CleanupRequired, RecordUnavailable, LeaseInUse }
 public enum HostControlSecretStatus { Ok, NotFound, Duplicate, Failed }

@@ -204,6 +204,13 @@ public static class HostControlProtocol
         HostControlErrorCode.Revoked => "revoked",
         HostControlErrorCode.AuthUnavailable => "auth_unavailable",
         HostControlErrorCode.Denied => "denied",
+        HostControlErrorCode.InternalError => "internal_error",
+        HostControlErrorCode.OperationFailed => "operation_failed",
+        HostControlErrorCode.ApplicationFailed => "application_failed",
+        HostControlErrorCode.NativeOperationFailed => "native_operation_failed",
+        HostControlErrorCode.CaptureFailed => "capture_failed",
+        HostControlErrorCode.ConnectionFailed => "connection_failed",
+        HostControlErrorCode.Terminal => "terminal",
         _ => throw new ArgumentOutOfRangeException(nameof(code)),
     };
 

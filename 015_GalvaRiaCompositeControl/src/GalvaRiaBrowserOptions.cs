@@ -4,7 +4,8 @@ using Avalonia.Media;
 namespace GalvaRia.CompositeControl;
 
 /// <summary>
-/// Only Url is required; every other setting has a default. Record equality compares each member,
+/// Only Url is required; every other setting has a default. CapturePopupWindows false leaves a
+/// page's new-window requests unrouted: the engine opens no window and this view routes none. Record equality compares each member,
 /// so delegate and list members match only when they are the same instances.
 /// </summary>
 public sealed record GalvaRiaBrowserOptions(
@@ -39,7 +40,8 @@ public sealed record GalvaRiaBrowserOptions(
     GalvaRiaBrowserNavigationPolicy? NavigationPolicy = null,
     GalvaRiaBrowserUserScript? UserScript = null,
     GalvaRiaBrowserSessionPolicy? SessionPolicy = null,
-    Action<GalvaRiaBrowserView, string>? ClientProtocolHandler = null)
+    Action<GalvaRiaBrowserView, string>? ClientProtocolHandler = null,
+    bool CapturePopupWindows = true)
 {
     // Declared outside the positional list, so it is set with an object initializer or a with
     // expression and is left out of Deconstruct.

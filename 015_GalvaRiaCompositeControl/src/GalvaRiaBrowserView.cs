@@ -442,6 +442,14 @@ public sealed partial class GalvaRiaBrowserView : Grid
 
     private void OnAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
     {
+        // A synchronous host transfer kept the adapter and bridge across the move; only the host
+        // window binding follows the new parent.
+        if (_synchronousHostTransferCount > 0 && _hasAttachedToVisualTree)
+        {
+            BindHostWindowActivation();
+            return;
+        }
+
         if (_dohService != null)
         {
             GalvaRiaWebViewDohCoordinator.Register(this, _dohService);
@@ -456,6 +464,13 @@ public sealed partial class GalvaRiaBrowserView : Grid
 
     private void OnDetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
     {
+        if (_synchronousHostTransferCount > 0)
+        {
+            ReleaseHostWindowInactiveFocusSuppression("detached");
+            UnbindHostWindowActivation();
+            return;
+        }
+
         GalvaRiaWebViewDohCoordinator.Unregister(this);
         _macFilePicker?.Dispose();
         _macFilePicker = null;
@@ -799,7 +814,7 @@ public sealed partial class GalvaRiaBrowserView : Grid
             GalvaRiaNativeWebViewHelper.SetEventArgsHandled(args, true);
             LogHelper.Quote.LogInfo(
                 $"GalvaRiaBrowserView.NewWindowRequested intercepted, url={GalvaRiaWebLogSanitizer.SafeUrl(url)}");
-            if (string.IsNullOrWhiteSpace(url)) return;
+            if (string.IsNullOrWhiteSpace(url) || !_options.CapturePopupWindows) return;
 
             // Routing order: discovery hosts load inline, community pages open community windows,
             // and anything else goes to the system browser. The first two are posted so they run

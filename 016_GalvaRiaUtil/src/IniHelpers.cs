@@ -95,5 +95,8 @@ namespace GalvaRia.Util
         TrimSpace,
         // Passed by 021 (IndicatorShortcutListStore); values are kept untrimmed as with Original.
         UseCommentInSectionNames,
+        // Passed by 025 (HushenjingListsPage, stock link and block catalogue files); values are
+        // kept untrimmed as with Original.
+        RAMADDR2CODE,
     }
 }

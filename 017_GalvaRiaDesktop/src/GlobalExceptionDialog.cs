@@ -30,7 +30,7 @@ internal sealed class GlobalExceptionDialog : GalvaRiaDialogWindow
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Title = string.Empty;
         HeaderText = string.Empty;
-        Tone = GalvaRiaOverlayTone.Danger;
+        Tone = GalvaRiaOverlayTone.Error;
         IsHeaderVisible = false;
         IsDismissButtonVisible = false;
         Background = Themes.Brushes["Brush.SurfaceSecondary"];

@@ -72,7 +72,16 @@ public class FxToggleButton : ToggleButton
     public static readonly StyledProperty<IBrush?> ActiveBorderBrushProperty =
         AvaloniaProperty.Register<FxToggleButton, IBrush?>(nameof(ActiveBorderBrush));
 
+    /// <summary>
+    /// Insets the state surface (background and its rounded corners) from the button's edges, so a
+    /// button keeps its full hit area while drawing a smaller chip. Zero draws the surface through
+    /// the template as usual.
+    /// </summary>
+    public static readonly StyledProperty<Thickness> SurfaceInsetProperty =
+        AvaloniaProperty.Register<FxToggleButton, Thickness>(nameof(SurfaceInset));
+
     private readonly FxIconContent _iconContent = new();
+    private IBrush? _insetSurface;
     private bool _isUpdatingSurface;
 
     static FxToggleButton()
@@ -100,7 +109,7 @@ public class FxToggleButton : ToggleButton
                      ActiveBackgroundProperty, ActiveHoverBackgroundProperty,
                      NormalForegroundProperty, HoverForegroundProperty, ActiveForegroundProperty,
                      NormalBorderBrushProperty, HoverBorderBrushProperty, PressedBorderBrushProperty,
-                     ActiveBorderBrushProperty,
+                     ActiveBorderBrushProperty, SurfaceInsetProperty,
                  })
         {
             property.Changed.AddClassHandler<FxToggleButton>((button, _) => button.UpdateSurface());
@@ -237,6 +246,22 @@ public class FxToggleButton : ToggleButton
         set => SetValue(ActiveBorderBrushProperty, value);
     }
 
+    public Thickness SurfaceInset
+    {
+        get => GetValue(SurfaceInsetProperty);
+        set => SetValue(SurfaceInsetProperty, value);
+    }
+
+    /// <summary>With an inset, the state background is drawn here, under the template's content.</summary>
+    public override void Render(DrawingContext context)
+    {
+        base.Render(context);
+        if (_insetSurface is null || SurfaceInset == default) return;
+        var bounds = new Rect(Bounds.Size).Deflate(SurfaceInset);
+        if (bounds.Width <= 0 || bounds.Height <= 0) return;
+        context.DrawRectangle(_insetSurface, null, new RoundedRect(bounds, CornerRadius));
+    }
+
     /// <summary>
     /// The control theme sets its own background once the template is applied, so the state
     /// surface is painted again afterwards.
@@ -320,7 +345,10 @@ public class FxToggleButton : ToggleButton
                 foreground = (isHovered || isPressed ? HoverForeground : null) ?? NormalForeground;
             }
 
-            SetCurrentValue(BackgroundProperty, background ?? Brushes.Transparent);
+            // An inset surface is painted by Render, so the template's own background stays clear.
+            _insetSurface = SurfaceInset == default ? null : background;
+            SetCurrentValue(BackgroundProperty, _insetSurface is null ? background ?? Brushes.Transparent : Brushes.Transparent);
+            InvalidateVisual();
             SetCurrentValue(BorderBrushProperty, border ?? Brushes.Transparent);
             if (foreground is not null && IsEnabled)
             {

@@ -102,6 +102,29 @@ public static class GalvaRiaDialogService
         return new FenveNormptResult(result, dialog.InputText);
     }
 
+    /// <summary>
+    /// A confirm dialog whose message is the header followed by one line per item. Cancelling
+    /// dismissToken closes the dialog as Cancelled.
+    /// </summary>
+    public static async Task<GalvaRiaDialogResult> ShowConfirmListAsync(
+        Window owner,
+        string title,
+        string header,
+        IReadOnlyList<string> items,
+        GalvaRiaOverlayTone tone = GalvaRiaOverlayTone.Neutral,
+        CancellationToken dismissToken = default)
+    {
+        var message = items.Count == 0
+            ? header
+            : header + "\n" + string.Join("\n", items.Select(item => "· " + item));
+        var dialog = new ModalConfirmDialog(title, message, tone, useOwnerOnlyBackdrop: false);
+        using var dismiss = dismissToken.Register(
+            () => Avalonia.Threading.Dispatcher.UIThread.Post(() => dialog.Close(false)));
+        return await dialog.ShowDialog<bool?>(owner) == true
+            ? GalvaRiaDialogResult.Confirmed
+            : GalvaRiaDialogResult.Cancelled;
+    }
+
     public static async Task<GalvaRiaDialogResult> ShowMessageAsync(
         Window owner,
         string title,

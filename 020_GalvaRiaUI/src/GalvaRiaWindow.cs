@@ -55,6 +55,11 @@ public class GalvaRiaWindow : Window
     private readonly FxBorder _footerHost;
     private readonly FxStackPanel _titleBarButtons;
     private readonly bool _showTitleBar;
+    /// <summary>
+    /// The title bar text leads with the application's name ("App - Title"); fixed by the
+    /// constructor.
+    /// </summary>
+    private readonly bool _showAppNameOnTitleBar;
     private FxTextBlock? _titleText;
     private string? _titleFontSizeKey;
     private string? _titleLineHeightKey;
@@ -98,8 +103,10 @@ public class GalvaRiaWindow : Window
         GalvaRiaWindowCloseMode closeMode = GalvaRiaWindowCloseMode.Dispose,
         bool showInTaskbar = false,
         bool showTitleBar = true,
-        Control? footer = null)
+        Control? footer = null,
+        bool showAppNameOnTitleBar = false)
     {
+        _showAppNameOnTitleBar = showAppNameOnTitleBar;
         Title = title;
         if (width > 0)
         {
@@ -328,7 +335,11 @@ public class GalvaRiaWindow : Window
         _titleText.SetForegroundKey("Brush.TextPrimary");
         _titleText.SetFontSizeKey(FontKeys.Normal);
         ApplyTitleTypography();
-        _titleText.Bind(TextBlock.TextProperty, this.GetObservable(TitleProperty));
+        _titleText.Bind(TextBlock.TextProperty, _showAppNameOnTitleBar
+            ? this.GetObservable(TitleProperty, title => string.IsNullOrEmpty(Application.Current?.Name)
+                ? title
+                : string.IsNullOrEmpty(title) ? Application.Current.Name : $"{Application.Current.Name} - {title}")
+            : this.GetObservable(TitleProperty));
         Grid.SetColumn(_titleText, 0);
         Grid.SetColumnSpan(_titleText, 3);
 

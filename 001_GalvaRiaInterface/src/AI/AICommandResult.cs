@@ -18,8 +18,15 @@ public sealed class AICommandResult
 
     public AIArtifactPackage? ArtifactPackage { get; set; }
 
-    public static AICommandResult Ok(string? message = null, object? data = null) =>
-        new() { Success = true, Message = message, Data = data };
+    /// <summary>
+    /// The state context of a successful capability answer (freshness, effective time), when the
+    /// tool had one.
+    /// </summary>
+    public GalvaRia.Interface.Capabilities.CapabilityContextMetadata? ContextMetadata { get; set; }
+
+    public static AICommandResult Ok(string? message = null, object? data = null,
+        GalvaRia.Interface.Capabilities.CapabilityContextMetadata? metadata = null) =>
+        new() { Success = true, Message = message, Data = data, ContextMetadata = metadata };
 
     public static AICommandResult Fail(string errorCode, string? message = null, object? data = null) =>
         new() { Success = false, ErrorCode = errorCode, Message = message, Data = data };

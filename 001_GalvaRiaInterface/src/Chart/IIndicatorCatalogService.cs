@@ -68,6 +68,23 @@ namespace GalvaRia.Interface.Chart
             CancellationToken cancellationToken = default);
 
         /// <summary>
+        /// Checks a local Pine indicator without saving it: null when SaveLocalPineIndicatorAsync
+        /// would accept it, otherwise the reason. A null indicatorId means a new indicator.
+        /// </summary>
+        string? PreflightLocalPineIndicator(string? indicatorId, string name, string sourceCode, bool overlay);
+
+        /// <summary>
+        /// Saves a local (not cloud-synced) Pine indicator, new when indicatorId is null, and
+        /// answers with the saved indicator's id. overlay puts it on the main chart.
+        /// </summary>
+        Task<IndicatorEditorSaveResult> SaveLocalPineIndicatorAsync(
+            string? indicatorId,
+            string name,
+            string sourceCode,
+            bool overlay,
+            CancellationToken cancellationToken = default);
+
+        /// <summary>
         /// When applyToAllPeriods is true, paramsJson applies to every period and not only to
         /// periodKey.
         /// </summary>

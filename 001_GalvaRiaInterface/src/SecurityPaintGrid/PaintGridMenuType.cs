@@ -31,4 +31,8 @@ public enum PaintGridMenuType
     GoToQuotationPage,
     CopyMenu,
     FreeMenu,
+    /// <summary>
+    /// Trade item of the option rank grid menu (025 MarketPage).
+    /// </summary>
+    TradeMenuItem,
 }

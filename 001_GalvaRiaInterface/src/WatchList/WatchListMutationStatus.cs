@@ -12,4 +12,16 @@ public enum WatchListMutationStatus
     QueryFailed,
     UploadFailed,
     CapacityExceeded,
+    /// <summary>
+    /// Refused by the caller before the service was asked (stale session, no service, read-only list).
+    /// </summary>
+    Rejected,
+    /// <summary>
+    /// The platform offers no such mutation.
+    /// </summary>
+    PlatformFailed,
+    /// <summary>
+    /// The anchor of a Before/After move is not in the list.
+    /// </summary>
+    InvalidAnchor,
 }

@@ -293,7 +293,7 @@ public class DshCopilotPopoutWindow : Window
 
     private void ShowMenu()
     {
-        var builder = new FxContextMenuBuilder(FxContextMenuVariant.Dark);
+        var builder = new FxContextMenuBuilder(FxContextMenuVariant.Transparent);
         builder.AddCheckItem("始终置顶", Topmost, () => Topmost = !Topmost);
         builder.AddItem("嵌入客户端", _requestEmbed, true);
         builder.Build().Open(_menuButton);

@@ -144,7 +144,7 @@ internal static class DshPublicStockApis
                     .ToString(ClockFormats[0], CultureInfo.InvariantCulture), row.url,
                     row.summary, row.extra_name)).ToArray() : throw new InvalidOperationException("Stock events unavailable.");
         }
-        if (type is "all" or "news") result["news"] = await Query(InfoType.HOT_NEWS).ConfigureAwait(false);
+        if (type is "all" or "news") result["news"] = await Query(InfoType.stock_info).ConfigureAwait(false);
         if (type is "all" or "announcement")
         {
             var parts = await Task.WhenAll(Query(InfoType.announcement), Query(InfoType.stock_research_report))
@@ -155,7 +155,7 @@ internal static class DshPublicStockApis
             result["announcements"] = parts.SelectMany(part => part)
                 .OrderByDescending(row => row.time).Take(count == 0 ? 100 : count).ToArray();
         }
-        if (type is "all" or "courier") result["courier"] = await Query(InfoType.CAILIAN_NEWS).ConfigureAwait(false);
+        if (type is "all" or "courier") result["courier"] = await Query(InfoType.into_kxyd).ConfigureAwait(false);
         return DshHostApi.Ok(result);
     }
     private static async Task<object> MarketOverviewAsync(

@@ -17,7 +17,7 @@ namespace GalvaRia.FenvoTix.Desktop.AI.Dsh
     /// </summary>
     internal sealed class DshQuoteHeaderSource : IDshQuoteHeaderSource
     {
-        private const board_type Board = board_type.quotation_board;
+        private const board_type Board = board_type.default_type;
         public async Task<DshHeaderSnapshot?> ReadAsync(
             Func<bool> isCurrent, CancellationToken token)
         {

@@ -41,9 +41,9 @@ internal sealed class DshWatchlistReadSource(
         // WaitAsync only stops waiting. The fresh query itself keeps running after cancellation.
         WatchListQueryResult queried = await watchList.QueryStockFreshAsync()
             .WaitAsync(token).ConfigureAwait(false);
-        // On timeout, a successful loaded snapshot is used instead. Otherwise the timeout falls
-        // through to Failed.
-        if (queried.Status == WatchListQueryStatus.Timeout)
+        // On a transport failure (a timeout among them), a successful loaded snapshot is used
+        // instead. Otherwise the failure falls through to Failed.
+        if (queried.Status == WatchListQueryStatus.TransportError)
         {
             WatchListQueryResult snapshot = watchList.GetLoadedSnapshot();
             if (snapshot.IsSuccess)
@@ -57,7 +57,7 @@ internal sealed class DshWatchlistReadSource(
                               .Select(security => new DshRealtimeSecurity(
                                   security.Market.ToString(),
                                   security.Code.ToString()))]),
-            WatchListQueryStatus.Unavailable => DshWatchlistReadResult.Unavailable(),
+            WatchListQueryStatus.MissingCredential => DshWatchlistReadResult.Unavailable(),
             _ => DshWatchlistReadResult.Failed()
         };
     }

@@ -178,7 +178,7 @@ internal sealed class HostControlArticleTabs(
                 lifetime.Token);
             var options = new GalvaRiaBrowserOptions(
                 url, title ?? "资讯原文", "AIArticle", "AIArticle", 0, 0, 0, 0,
-                GalvaRiaBrowserSurfaceStyle.Browser, GalvaRiaDiscoverySkinMode.Off, GalvaRiaWebBridgeMode.None, true,
+                GalvaRiaBrowserSurfaceStyle.Default, GalvaRiaDiscoverySkinMode.Auto, GalvaRiaWebBridgeMode.None, true,
                 true, null, null, false, null, null, false, null, null, null, null, null,
                 GalvaRiaBrowserWindowChromeStyle.Standard, null, null, null,
                 knownArticle

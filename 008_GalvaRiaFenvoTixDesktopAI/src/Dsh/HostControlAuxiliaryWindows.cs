@@ -518,7 +518,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
             0d,
             default(GalvaRiaBrowserSurfaceStyle),
             default(GalvaRiaDiscoverySkinMode),
-            GalvaRiaWebBridgeMode.HostedPage,
+            GalvaRiaWebBridgeMode.None,
             true,
             true,
             null,

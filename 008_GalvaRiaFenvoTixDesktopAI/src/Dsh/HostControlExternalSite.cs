@@ -552,7 +552,7 @@ internal sealed class HostControlExternalSite : IDisposable
                     (target, newWindow) => !newWindow && target.Scheme == Uri.UriSchemeHttps && target.IdnHost == url.IdnHost && target.Port == url.Port);
             view = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
                 targetUrl, "智能助手积分", "AIBilling", null,
-                0, 0, 0, 0, GalvaRiaBrowserSurfaceStyle.Custom, GalvaRiaDiscoverySkinMode.Disabled,
+                0, 0, 0, 0, GalvaRiaBrowserSurfaceStyle.Default, GalvaRiaDiscoverySkinMode.Auto,
                 GalvaRiaWebBridgeMode.None, true, true, null, null, false, null,
                 SessionPolicy: new(GalvaRiaBrowserSessionProfile.Ephemeral, null, async ct =>
                 {
@@ -707,7 +707,7 @@ internal sealed class HostControlExternalSite : IDisposable
                     throw new InvalidOperationException("Native forum authentication unavailable.");
                 return CreateCookies(identity.Payload);
             }, owner.Token),
-            WebBridge: image ? null : new Func<GalvaRiaWebPageBridge>(() => new HostControlExternalSiteBridge(
+            PageBridgeFactory: image ? null : new Func<GalvaRiaWebPageBridge>(() => new HostControlExternalSiteBridge(
                 IsCurrent,
                 images => entry() is { } current ? OpenImagesAsync(current, images) : Task.FromResult(false),
                 () =>
@@ -723,7 +723,7 @@ internal sealed class HostControlExternalSite : IDisposable
                     }
                 },
                 message => { if (IsCurrent()) Notice(view!, message); }, popup)),
-            CapturePopup: image ? null : (window, multiple) =>
+            PickWebFiles: image ? null : (window, multiple) =>
             {
                 // The file picker opens only for an https page under /lgt/ on the forum host.
                 // Anything else gets an empty list.

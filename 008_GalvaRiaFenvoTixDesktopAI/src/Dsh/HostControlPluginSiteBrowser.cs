@@ -31,15 +31,15 @@ internal static class HostControlPluginSiteBrowser
                 () => !viewOwner.IsCancellationRequested && isRegistrationCurrent());
             view = GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(
                 Url: declaredUrl.AbsoluteUri,
-                BridgeHostIdentifier: "AIPluginSite",
-                BridgeMode: GalvaRiaWebBridgeMode.ConfiguredProxy,
-                EnableWindowProxy: true,
-                Bridge: null,
+                Source: "AIPluginSite",
+                BridgeMode: GalvaRiaWebBridgeMode.None,
+                CapturePopupWindows: true,
+                PageBridgeFactory: null,
                 HostedApplication: null,
                 NavigationPolicy: policy,
                 SessionPolicy: new GalvaRiaBrowserSessionPolicy(
                     GalvaRiaBrowserSessionProfile.Ephemeral,
-                    ownerCancellationToken: viewOwner)));
+                    OwnerCancellation: viewOwner)));
             view.Opacity = 0;
             view.IsHitTestVisible = false;
             view.Focusable = false;

@@ -743,9 +743,8 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 				var script = new GalvaRiaBrowserUserScript(scriptDocument, "galvariaPageDiagnostics", message => diagnostics?.Receive(message), 16384);
 				_browser = GalvaRia.CompositeControl.GalvaRiaBrowserService.CreateView(new GalvaRiaBrowserOptions(ready.Url.AbsoluteUri,
 					"SuperCode", "SuperCode", "SuperCode", 0, 0, 0, 0, GalvaRiaBrowserSurfaceStyle.Default,
-					GalvaRiaDiscoverySkinMode.None, GalvaRiaWebBridgeMode.Required, bridgeLifecycleEnabled: true,
-					bridgeNativeOperationsEnabled: true, navigationPolicy: policy,
-					documentStartScript: script, inspectInPlaceEnabled: diagnostics is not null));
+					GalvaRiaDiscoverySkinMode.Auto, GalvaRiaWebBridgeMode.None, NavigationPolicy: policy,
+					UserScript: script, AutoOpenDevTools: diagnostics is not null));
 				_browser.DocumentReady += OnDocumentReady;
 				var browser = _browser;
 				var epoch = _hostControl.AccountEpoch;

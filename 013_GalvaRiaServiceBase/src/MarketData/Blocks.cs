@@ -330,6 +330,20 @@ public sealed class Blocks
     public static readonly Block OptionWatchAssist = new Block(-44, "期权异动");
 
     /// <summary>
+    /// Boards that 025's market pages list (沪深京 index/connect tabs, 港股, 美股, 可转债). No file
+    /// holds their quote-source ids, so they carry client-side ids here: a request for them
+    /// returns no rows until the quote-source ids are filled in.
+    /// </summary>
+    public static readonly Block bjxl_index = new Block(-45, "北证系列指数");
+    public static readonly Block HongkongConnectShanghai = new Block(-46, "港股通(沪)");
+    public static readonly Block HongkongConnectShenzhen = new Block(-47, "港股通(深)");
+    public static readonly Block HGT_Trans_Vol_Top10 = new Block(-48, "沪股通十大成交股");
+    public static readonly Block SGT_Trans_Vol_Top10 = new Block(-49, "深股通十大成交股");
+    public static readonly Block all_hk_stock = new Block(-50, "全部港股");
+    public static readonly Block all_us_stock = new Block(-51, "全部美股");
+    public static readonly Block convertible_bonds = new Block(-52, "可转债");
+
+    /// <summary>
     /// The keys are night blocks and the values are their day-session exchange blocks, matching
     /// isNightBlock.
     /// </summary>

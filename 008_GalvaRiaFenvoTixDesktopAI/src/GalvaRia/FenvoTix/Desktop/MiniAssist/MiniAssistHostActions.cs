@@ -42,7 +42,7 @@ internal static class MiniAssistHostActions
             .First(candidate => candidate.GetParameters().Length == 2);
         var window = (Window)constructor.Invoke(
         [
-            board_type.BOARD_TYPE_ALL,
+            board_type.selfstock_type,
             string.Empty
         ])!;
         await GalvaRiaWindow.ShowOwnedDialogAsync(window, lifetime.MainWindow).ConfigureAwait(true);
