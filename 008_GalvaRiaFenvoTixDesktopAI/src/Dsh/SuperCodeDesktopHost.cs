@@ -288,7 +288,7 @@ internal sealed class SuperCodeDesktopHost : IAiRuntimeHost, IAsyncDisposable
 		if (string.IsNullOrWhiteSpace(_authentication.UserId)) throw new InvalidOperationException("请先完成 GalvaRia 原生登录。");
 		PrepareQuoteInitialization();
 		_content = new FxBorder { Padding = new Thickness(0), BorderThickness = new Thickness(0), CornerRadius = new CornerRadius(0) };
-		_shell = new AiShellWindow(_content, embedded: true) { PrefillCopilotDraftAction = text => _ = PrefillCopilotDraftAsync(text) };
+		_shell = new AiShellWindow(_content, webOwnsNavigation: true) { PrefillCopilotDraftAction = text => _ = PrefillCopilotDraftAsync(text) };
 		_panel = new DshShellPanel(_shell, _content, () => _browser);
 		_panel.SetContent(Message("正在启动 DSH…"));
 		_platform.AttachMainPanel(_panel);

@@ -535,6 +535,13 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             return;
         DismissHomeHistory(false);
         CloseNavMenus();
+        // A web page the host opened over the history (the quota settings) is left by the host,
+        // which returns the web side to where it was before the shell replays that entry.
+        if (back && TryReturnFromHostWebPage?.Invoke() == true)
+        {
+            RefreshTitleBarButtons();
+            return;
+        }
         if (_navHistory.TryPeek(back, IsNavEntryAvailable, out var entry) && entry is not null)
             ReplayNavEntry(entry, true, true);
         RefreshTitleBarButtons();
@@ -622,6 +629,76 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         }
         if (fromHistory)
             SyncWorkspaceTabs();
+    }
+
+    /// <summary>
+    /// Asked first when the user goes back; true means the host has taken over the return from a
+    /// web page it opened, and the shell's own history step is skipped.
+    /// </summary>
+    public Func<bool>? TryReturnFromHostWebPage { get; set; }
+
+    /// <summary>
+    /// Shows origin, the entry just before the current one, after the web side has already
+    /// acknowledged the return to it with sessionId and targetId. A web entry is applied as that
+    /// answer without requesting the page again; a native entry is replayed. False when origin is
+    /// no longer the previous, available history entry.
+    /// </summary>
+    public bool TryReplayAcknowledgedReturn(AiNavEntry origin, string? sessionId, string? targetId)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (!HistoryInteractive || !_navHistory.IsPrevious(origin) || !IsNavEntryAvailable(origin))
+            return false;
+        if (!AiShellPages.IsWebPage(origin.Page))
+        {
+            ReplayNavEntry(origin, true, true);
+            RefreshTitleBarButtons();
+            return ReferenceEquals(_navHistory.Current, origin);
+        }
+        InvalidatePluginPageSelection();
+        HideArticleTab(false);
+        _pendingHistoryEntry = null;
+        _historyReplayTimeout?.Dispose();
+        _historyReplayTimeout = null;
+        _pendingWebPage = origin.Page;
+        _deferWebPagePresentation = false;
+        _webTargetId = targetId;
+        _webSessionId = sessionId;
+        if (targetId is not null)
+            _unavailableWebTargets.Remove(targetId);
+        _historySuppressed++;
+        try { SetActiveShellPage(origin.Page); }
+        finally { _historySuppressed--; }
+        if (_activeShellPage != origin.Page)
+        {
+            ClearPendingWebPage();
+            return false;
+        }
+        _navHistory.Commit(origin);
+        // The web side may answer the return with a newer session or target than the entry kept.
+        if (origin.Context != targetId || origin.SessionId != sessionId)
+            _navHistory.ReplaceCurrent(origin with { Context = targetId, SessionId = sessionId });
+        SyncWorkspaceTabs();
+        RefreshTitleBarButtons();
+        return true;
+    }
+
+    /// <summary>
+    /// The web page in front now shows another session or target (the web side moved within the
+    /// page); the current history entry and tab follow it without a new navigation.
+    /// </summary>
+    public void ReplaceCurrentWebTarget(string? sessionId, string? targetId)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed || _activeArticle is not null || !AiShellPages.IsWebPage(_activeShellPage))
+            return;
+        _webSessionId = sessionId;
+        _webTargetId = targetId;
+        if (targetId is not null)
+            _unavailableWebTargets.Remove(targetId);
+        if (_navHistory.Current?.Page == _activeShellPage && CaptureNavEntry() is { } entry)
+            _navHistory.ReplaceCurrent(entry);
+        SyncWorkspaceTabs();
+        RefreshTitleBarButtons();
     }
 
     /// <summary>

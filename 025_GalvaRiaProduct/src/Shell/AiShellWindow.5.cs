@@ -475,8 +475,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     }
 
     /// <summary>
-    /// Drops the declared plugins until the restarted web side declares them again; a plugin page
-    /// that was to be restored is forgotten with them.
+    /// Drops the declared plugins until the restarted web side declares them again. A reserved
+    /// plugin page restore outlives the reset: it waits for the new catalog.
     /// </summary>
     private void ResetRailPluginCatalog()
     {
@@ -484,7 +484,6 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         _railPlugins = [];
         _railPluginGlyphs.Clear();
         _railCatalogReady = false;
-        InvalidatePluginPageSelection();
         RebuildIconRailItems();
         RailPluginCatalogChanged?.Invoke();
     }
@@ -502,6 +501,66 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     }
 
     /// <summary>
+    /// Reserves the restore of a plugin page across a web restart. While it is reserved, a
+    /// completed startup keeps the native layout instead of opening the split, so the restored page
+    /// is the next thing shown. Any new navigation intent drops the reservation.
+    /// </summary>
+    public void ReservePluginPageRestore(string page)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed || !AiShellPages.IsPluginPage(page)) return;
+        _pluginPageToRestore = page;
+        _pluginPageRestoreDispatched = false;
+    }
+
+    /// <summary>The page is still reserved for restore and no navigation intent has replaced it since version.</summary>
+    public bool IsPluginRestorePending(string page, long version) =>
+        !_closed && _pluginPageToRestore == page && PluginPageSelectionVersion == version;
+
+    /// <summary>
+    /// Requests the reserved plugin page from the web side, with the Copilot visibility it had. The
+    /// page stays pending until the web side reports the route; the reservation stays until it is
+    /// released.
+    /// </summary>
+    public bool TryRestorePluginPage(string page, long version, bool copilotVisible)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (!IsPluginRestorePending(page, version) || _pluginPageRestoreDispatched || _startupPending || _startupFailed
+            || _aiDialogOpen || _activeArticle is not null || WebPageRequested is null || !HasRailPlugin(page)
+            || !AiShellPages.IsEnabled(page, _availableWebPages))
+            return false;
+        _pluginPageRestoreDispatched = true;
+        _pendingHistoryEntry = null;
+        _historyReplayTimeout?.Dispose();
+        _historyReplayTimeout = null;
+        _placeholderPage = null;
+        RemovePlaceholderPage();
+        _webWorkspaceCopilotVisible = copilotVisible;
+        _pendingWebPage = page;
+        _deferWebPagePresentation = false;
+        if (_layoutMode == "nativeExpanded" && !_copilotDetached)
+            _webView.IsVisible = true;
+        WebPageRequested.Invoke(page);
+        return true;
+    }
+
+    /// <summary>
+    /// Ends the reservation taken for version. A restore that was never shown leaves the startup
+    /// layout to apply: the split, unless the chat is hidden at startup or a native page was chosen.
+    /// </summary>
+    public void ReleasePluginPageRestore(string page, long version)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (!IsPluginRestorePending(page, version)) return;
+        var dispatched = _pluginPageRestoreDispatched;
+        _pluginPageToRestore = null;
+        _pluginPageRestoreDispatched = false;
+        if (!dispatched && _startupCompleted && _layoutMode == "nativeExpanded" && _pendingWebPage is null
+            && !_startupNativePageSelected && !StartupChatHidden)
+            SetLayoutMode("split");
+    }
+
+    /// <summary>
     /// The unread sessions reported by the web side; the home rail button shows their count.
     /// </summary>
     public void SetUnreadState(int count, IReadOnlyCollection<KeyValuePair<string, int>> sessions)
@@ -510,6 +569,16 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         if (_closed) return;
         _unread.Count = Math.Max(0, count);
         _unread.Sessions = sessions.ToDictionary(item => item.Key, item => item.Value, StringComparer.Ordinal);
+        RefreshUnreadBadge();
+    }
+
+    /// <summary>Forgets the unread sessions, e.g. while the web side restarts.</summary>
+    public void ClearUnreadState()
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed) return;
+        _unread.Count = 0;
+        _unread.Sessions = new Dictionary<string, int>(StringComparer.Ordinal);
         RefreshUnreadBadge();
     }
 

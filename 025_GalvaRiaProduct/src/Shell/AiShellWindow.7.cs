@@ -13,6 +13,7 @@ using GalvaRia.Product.Shell.Navigation;
 using GalvaRia.Product.Pages.Feature;
 using GalvaRia.UI;
 using GalvaRia.Interface.Settings;
+using GalvaRia.Interface.AI;
 
 namespace GalvaRia.Product.Shell;
 
@@ -266,6 +267,48 @@ public sealed partial class AiShellWindow
         if (switched)
             RecordNavigation();
         return switched;
+    }
+
+    /// <summary>
+    /// An acceptance scene opens a shell page as a rail click would. True when the page is now
+    /// shown, requested from the web side, or (for the assistant-panel pages) the panel is open.
+    /// </summary>
+    public bool OpenScenePage(string page)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed || _aiDialogOpen || !(page is "market" or "trade" or "native-custom"
+            || AiShellPages.PlaceholderPages.Contains(page) || AiShellPages.IsWebPage(page))
+            || !AiShellPages.IsEnabled(page, _availableWebPages))
+            return false;
+        NavigateShellPage(page);
+        if (page is "market-watch" or "feedback")
+            return _layoutMode == "split" || WebWorkspaceCopilotVisible;
+        return _pendingWebPage == page || _queuedStartupWebPage == page
+            || (_activeArticle is null && _activeShellPage == page);
+    }
+
+    /// <summary>An acceptance scene opens a market menu item; true when the workspace now shows it.</summary>
+    public bool OpenSceneMarketItem(string id)
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed || _workspace is null || AiNavCatalog.MarketItems.FirstOrDefault(i => i.Id == id) is not { IsAvailable: true })
+            return false;
+        NavigateMarketItem(id);
+        return _activeArticle is null && _layoutMode != "aiExpanded" && FindMarketItemId(_workspace.CurrentPageKey) == id;
+    }
+
+    /// <summary>
+    /// The native page on screen and its security, for UI inspection. Null while no native page is
+    /// visible: a web page fills the window, or an article or placeholder covers the workspace.
+    /// </summary>
+    public (AIWorkspacePagePathSnapshot Page, AIWorkspaceSecuritySnapshot? Security, string SelectionStatus)? ReadVisiblePageContext()
+    {
+        Dispatcher.UIThread.VerifyAccess();
+        if (_closed || _workspace is not { } workspace || _layoutMode == "aiExpanded" || _activeArticle is not null
+            || _placeholderPage is not null || !_nativePanel.IsVisible || !_nativeHost.IsVisible)
+            return null;
+        var security = workspace.ReadVisibleSecurity();
+        return (workspace.CurrentPagePath, security, security is null ? "unselected" : "selected");
     }
 
     private void NavigateMarketItemCore(AiMarketNavItem item)

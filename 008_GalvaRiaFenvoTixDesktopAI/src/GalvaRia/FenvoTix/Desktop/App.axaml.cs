@@ -595,7 +595,7 @@ public class App : Application
                                 return false;
                             }
 
-                            GalvaRiaGlobalPromptService.ShowInfo("远程指令消息", message, owner: owner);
+                            GalvaRiaGlobalPromptService.ShowInfo("远程指令消息", message, anchorWindow: owner);
                             return true;
                         }),
                     (extra, token) => _hdpDaemonClient?.CollectLogsAsync(extra, token)
@@ -783,7 +783,7 @@ public class App : Application
                 ServiceLocator.GetService<ILoginCredentialStore>(),
                 _aiHost.CreateShell,
                 _aiHost.RequestStop,
-                onLoginSucceeded: StartApmMonitorOnce,
+                privacyConsented: StartApmMonitorOnce,
                 productName: Name ?? ProductDisplayName);
 
             if (desktop.MainWindow is { } startupWindow)
