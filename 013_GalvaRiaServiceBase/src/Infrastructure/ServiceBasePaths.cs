@@ -87,9 +87,7 @@ namespace GalvaRia.ServiceBase.Infrastructure
         }
 
         /// <summary>
-        /// On Windows, config lives beside the executable. On macOS it lives under Application
-        /// Support. Elsewhere it goes under XDG_CONFIG_HOME when that is set and non-blank,
-        /// otherwise under ~/.config.
+        /// On Windows, config lives beside the executable; elsewhere under Application Support.
         /// </summary>
         private static string GetConfigRoot()
         {
@@ -98,32 +96,18 @@ namespace GalvaRia.ServiceBase.Infrastructure
                 return EnsureDirectory(Path.Combine(AppContext.BaseDirectory, "config"));
             }
 
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-            {
-                return EnsureDirectory(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    "Library",
-                    "Application Support",
-                    AppFolderName,
-                    "config"));
-            }
-
-            string? xdgConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            if (!string.IsNullOrWhiteSpace(xdgConfigHome))
-            {
-                return EnsureDirectory(Path.Combine(xdgConfigHome, AppFolderName, "config"));
-            }
-
+            // Other systems use the same Application Support layout as the product's AppPaths, so
+            // files the product writes there are the ones read here.
             return EnsureDirectory(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                ".config",
+                "Library",
+                "Application Support",
                 AppFolderName,
                 "config"));
         }
 
         /// <summary>
-        /// Follows the same layout as GetConfigRoot, but other platforms use XDG_DATA_HOME with
-        /// ~/.local/share as the fallback.
+        /// Follows the same layout as GetConfigRoot.
         /// </summary>
         private static string GetUsersRoot()
         {
@@ -132,26 +116,10 @@ namespace GalvaRia.ServiceBase.Infrastructure
                 return EnsureDirectory(Path.Combine(AppContext.BaseDirectory, "users"));
             }
 
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-            {
-                return EnsureDirectory(Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    "Library",
-                    "Application Support",
-                    AppFolderName,
-                    "users"));
-            }
-
-            string? xdgDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            if (!string.IsNullOrWhiteSpace(xdgDataHome))
-            {
-                return EnsureDirectory(Path.Combine(xdgDataHome, AppFolderName, "users"));
-            }
-
             return EnsureDirectory(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                ".local",
-                "share",
+                "Library",
+                "Application Support",
                 AppFolderName,
                 "users"));
         }

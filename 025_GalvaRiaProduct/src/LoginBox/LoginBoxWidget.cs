@@ -140,7 +140,7 @@ public class LoginBoxWidget : Grid, IDisposable
     /// <summary>
     /// 用户登录历史记录
     /// </summary>
-    public UserRecordHistory UserRecordHistory { get; }
+    public UserRecordHistory UserRecordHistory { get; } = new();
 
     /// <summary>
     /// 用户历史记录文件路径，执行个性化概念
