@@ -73,6 +73,7 @@ public sealed class App : Application
         services.AddSingleton(_ => ConfigPersisterBootstrap.CreateRegistry());
         services.AddSingleton<IConfigService, ConfigService>();
         services.AddSingleton<IConfigAccessor, ConfigAccessor>();
+        services.AddSingleton<GalvaRia.ServiceBase.MarketData.ITradeQuoteService, GalvaRia.TradeCenter.TradeQuoteService>();
         services.AddSingleton<ITrade, GalvaRia.TradeCenter.TradeCenter>();
         services.AddSingleton<ITradeReconnectNotificationService>(sp =>
             (ITradeReconnectNotificationService)sp.GetRequiredService<ITrade>().TradeCallerManagerService);

@@ -132,8 +132,8 @@ public class FxButton : Button
         FxComponentThemeBinder.Bind(this, ResolveComponentKey());
         // Marks the control for the styles that let the template follow its own state brushes.
         Classes.Add("fx-state-surface");
-        // Text content is laid out between the leading and trailing icons. A control set as
-        // Content is shown as it is, because a content presenter never templates a control.
+        // Text content, or a control set as Content, is laid out between the leading and
+        // trailing icons.
         ContentTemplate = new FuncDataTemplate<object?>((content, _) =>
         {
             var built = _iconContent.Build(content);

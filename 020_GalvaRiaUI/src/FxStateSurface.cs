@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -56,9 +57,16 @@ internal sealed class FxIconContent
     private GalvaRiaIcon? _leadingIcon;
     private GalvaRiaIcon? _trailingIcon;
     private StackPanel? _panel;
+    private ContentPresenter? _contentHost;
 
     public Control Build(object? content)
     {
+        // A control given as content leaves the presenter it was shown in last time.
+        if (_contentHost is not null)
+        {
+            _contentHost.Content = null;
+        }
+
         _panel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -67,7 +75,13 @@ internal sealed class FxIconContent
         _leadingIcon = new GalvaRiaIcon { VerticalAlignment = VerticalAlignment.Center };
         _trailingIcon = new GalvaRiaIcon { VerticalAlignment = VerticalAlignment.Center };
         _panel.Children.Add(_leadingIcon);
-        if (content is not null)
+        if (content is Control control)
+        {
+            // The control is shown as it is; it keeps the button as its logical parent.
+            _contentHost = new ContentPresenter { Content = control, VerticalAlignment = VerticalAlignment.Center };
+            _panel.Children.Add(_contentHost);
+        }
+        else if (content is not null)
         {
             _panel.Children.Add(new TextBlock
             {

@@ -85,8 +85,8 @@ public class LoginBoxWidget : Grid, IDisposable
     private Window _parentWindow;
 
     private bool _autoLoginFlag = false;
-    private string _userHistoryPath;
-    private string _credentialScope;
+    private string _userHistoryPath = string.Empty;
+    private string _credentialScope = string.Empty;
     private bool _disposedValue;
     private bool _isApplyingLoginOptionState;
     private bool _isApplyingPasswordState;
