@@ -42,6 +42,7 @@ public sealed class App : Application
         DataTemplates.Add(new ViewLocator());
         ThemeManager.Current.Initialize(this);
         Styles.Add(new FluentTheme());
+        GalvaRiaUiInstaller.Install(this);
     }
 
     public override void OnFrameworkInitializationCompleted()
