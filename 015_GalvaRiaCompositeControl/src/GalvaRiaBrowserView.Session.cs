@@ -127,6 +127,8 @@ public sealed partial class GalvaRiaBrowserView : IDisposable, IAsyncDisposable
         GalvaRiaWebViewDohCoordinator.Unregister(this);
         _macFilePicker?.Dispose();
         _macFilePicker = null;
+        _navigationGuard?.Dispose();
+        _navigationGuard = null;
         _bridgeSession?.Dispose();
         _bridgeSession = null;
         InvalidateDocumentScripts();

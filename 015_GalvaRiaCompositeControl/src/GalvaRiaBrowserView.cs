@@ -43,6 +43,7 @@ public sealed partial class GalvaRiaBrowserView : Grid
     private readonly string _dohLogId;
     private GalvaRiaWebBridgeSession? _bridgeSession;
     private GalvaRiaMacWebFilePicker? _macFilePicker;
+    private GalvaRiaMacNavigationGuard? _navigationGuard;
     private readonly GalvaRiaBrowserOptions _options;
     private readonly string _initialUrl;
     private string _lastKnownUrl;
@@ -474,6 +475,8 @@ public sealed partial class GalvaRiaBrowserView : Grid
         GalvaRiaWebViewDohCoordinator.Unregister(this);
         _macFilePicker?.Dispose();
         _macFilePicker = null;
+        _navigationGuard?.Dispose();
+        _navigationGuard = null;
         UnbindThemeNotifications();
         InvalidateDocumentScripts();
         ReleaseHostWindowInactiveFocusSuppression("detached");
@@ -686,6 +689,28 @@ public sealed partial class GalvaRiaBrowserView : Grid
         _macFilePicker = _options.BridgeMode == GalvaRiaWebBridgeMode.Feedback
             ? GalvaRiaMacWebFilePicker.TryAttach(e.TryGetPlatformHandle(), PickFeedbackImagesAsync)
             : null;
+        // A strict policy is enforced on macOS by the guard, attached after the file picker so its
+        // delegate checks see the final configuration and before the initial navigation is posted.
+        // Only the first navigation may pass through about:blank. A view that cannot be guarded
+        // must not load: it stops counting as ready at once and is torn down, as a failed session
+        // would be, after this handler returns.
+        _navigationGuard?.Dispose();
+        _navigationGuard = null;
+        if (OperatingSystem.IsMacOS() && _options.NavigationPolicy is { IsStrict: true } strictPolicy)
+        {
+            try
+            {
+                _navigationGuard = GalvaRiaMacNavigationGuard.Attach(e.TryGetPlatformHandle()!, strictPolicy,
+                    () => !_isDisposed && _hasNativeAdapterCreated, () => !_hasNavigatedInitialUrl);
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Quote.LogWarn($"GalvaRiaBrowserView.NavigationGuard: attach failed, source={_options.Source}, errorType={ex.GetType().Name}");
+                _hasNativeAdapterCreated = false;
+                Dispatcher.UIThread.Post(DestroyNativeView);
+                return;
+            }
+        }
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
             GalvaRiaWebBridgeNativeInjector.TryInjectDocumentStartScript(
@@ -693,6 +718,12 @@ public sealed partial class GalvaRiaBrowserView : Grid
                 MacContextMenuSuppressionScript,
                 "browser-context-menu",
                 false);
+        }
+        if (_options.UserScript is { } userScript)
+        {
+            // The caller's script runs at document start of every main-frame document (macOS only).
+            GalvaRiaWebBridgeNativeInjector.TryInjectDocumentStartScript(
+                e.TryGetPlatformHandle(), userScript.Script, userScript.MessageHandlerName, true);
         }
         GalvaRiaNativeWebViewHelper.SynchronizeLayoutAfterAdapterCreated(_webView);
         if (_isDevToolsAutoOpenEnabled && RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
@@ -1318,8 +1349,9 @@ public sealed partial class GalvaRiaBrowserView : Grid
         }
         else if (e is AppleWKWebViewEnvironmentRequestedEventArgs macArgs)
         {
-            // false selects a persistent data store rather than an in-memory one.
-            macArgs.NonPersistentDataStore = false;
+            // false selects a persistent data store rather than an in-memory one. A strict
+            // navigation policy gets its own in-memory store, which its navigation guard requires.
+            macArgs.NonPersistentDataStore = _options.NavigationPolicy?.IsStrict == true;
             // Not awaited. The deferral is taken before the first await, which holds environment
             // creation until the DoH cache is restored.
             DeferMacDohInitializationAsync(macArgs);
