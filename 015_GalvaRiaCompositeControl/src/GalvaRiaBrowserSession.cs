@@ -36,9 +36,9 @@ internal sealed class GalvaRiaBrowserSession : IDisposable
         Action<Action> dispatch,
         Action<GalvaRiaBrowserSessionState> stateChanged)
     {
-        // Only the Human profile is supported; any other profile is rejected before any state is
-        // set up.
-        if (policy.Profile != GalvaRiaBrowserSessionProfile.Human)
+        // Every session profile is prepared the same way; only an undefined profile is rejected,
+        // before any state is set up.
+        if (!Enum.IsDefined(policy.Profile))
         {
             throw new ArgumentOutOfRangeException(nameof(policy));
         }

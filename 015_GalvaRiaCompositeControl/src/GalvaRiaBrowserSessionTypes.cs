@@ -12,9 +12,7 @@ public enum GalvaRiaBrowserSessionProfile
     /// <summary>A private store that is dropped with the view.</summary>
     Ephemeral,
     /// <summary>An isolated store that is filled with the policy's cookies before navigation.</summary>
-    CookieSeeded,
-    /// <summary>The profile <see cref="GalvaRiaBrowserSession"/> prepares: cookies confirmed before any navigation.</summary>
-    Human
+    CookieSeeded
 }
 
 /// <summary>

@@ -6,7 +6,7 @@ using GalvaRia.Logging;
 namespace GalvaRia.CompositeControl;
 
 /// <summary>
-/// Session, script-result and lifetime members of the browser view. A Human session policy
+/// Session, script-result and lifetime members of the browser view. A session policy
 /// (<see cref="GalvaRiaBrowserOptions.SessionPolicy"/>) routes every navigation through
 /// <see cref="GalvaRiaBrowserSession"/>, so no page loads before its cookies are confirmed.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed partial class GalvaRiaBrowserView : IDisposable, IAsyncDisposable
     public event EventHandler? DocumentNavigationFailed;
 
     /// <summary>
-    /// State of the cookie session; a view without a Human session policy has nothing to prepare
+    /// State of the cookie session; a view without a session policy has nothing to prepare
     /// and reports Ready.
     /// </summary>
     public GalvaRiaBrowserSessionState SessionState => _session?.State ?? GalvaRiaBrowserSessionState.Ready;
@@ -141,12 +141,12 @@ public sealed partial class GalvaRiaBrowserView : IDisposable, IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 
-    private static bool UsesHumanSession(GalvaRiaBrowserOptions options) =>
-        options.SessionPolicy is { Profile: GalvaRiaBrowserSessionProfile.Human };
+    private static bool UsesSessionPolicy(GalvaRiaBrowserOptions options) =>
+        options.SessionPolicy is not null;
 
     private GalvaRiaBrowserSession? CreateSession(GalvaRiaBrowserOptions options)
     {
-        if (!UsesHumanSession(options))
+        if (!UsesSessionPolicy(options))
         {
             return null;
         }

@@ -904,6 +904,13 @@ public sealed partial class GalvaRiaBrowserView : Grid
             ReleaseInitialNativeFocus("navigation-started");
             InvalidateDocumentScripts();
             var navUrl = ((WebViewNavigationEventArgs)e).Request?.ToString();
+            // A non-strict policy decides each navigation here; one it refuses may be handed to
+            // the host's opener instead. Strict policies are enforced by the macOS guard.
+            if (_options.NavigationPolicy is { IsStrict: false } navigationPolicy && navUrl is not null
+                && !navigationPolicy.AllowNavigation(navUrl))
+            {
+                e.Cancel = true;
+            }
             LogHelper.Quote.LogInfo(
                 $"GalvaRiaBrowserView.NavigationStarted: url={GalvaRiaWebLogSanitizer.SafeUrl(navUrl)}, cancel={e.Cancel}");
             RaiseNavigationStateChanged();
