@@ -144,8 +144,6 @@ public class FxButton : Button
         UpdatePseudoClasses();
     }
 
-    protected override Type StyleKeyOverride => typeof(Button);
-
     public GalvaRiaButtonVariant Variant
     {
         get => GetValue(VariantProperty);

@@ -105,7 +105,7 @@ internal sealed class FxIconContent
         Refresh(_trailingIcon, trailingKey, fillColorKey, size, highlightOnHover);
     }
 
-    private static void Refresh(GalvaRiaIcon? icon, string? iconKey, string? fillColorKey, double size, bool highlightOnHover)
+    internal static void Refresh(GalvaRiaIcon? icon, string? iconKey, string? fillColorKey, double size, bool highlightOnHover)
     {
         if (icon is null)
         {

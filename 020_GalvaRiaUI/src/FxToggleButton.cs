@@ -81,6 +81,7 @@ public class FxToggleButton : ToggleButton
         AvaloniaProperty.Register<FxToggleButton, Thickness>(nameof(SurfaceInset));
 
     private readonly FxIconContent _iconContent = new();
+    private GalvaRiaIcon? _variantIcon;
     private IBrush? _insetSurface;
     private bool _isUpdatingSurface;
 
@@ -91,6 +92,12 @@ public class FxToggleButton : ToggleButton
             FxComponentThemeBinder.SetComponentKey(button, ResolveComponentKey(button.Variant));
             FxComponentThemeBinder.Refresh(button);
             button.UpdateSurface();
+            // The Icon variant's callers read and size its icon as Content.
+            if (button.Variant == FxToggleButtonVariant.Icon && button.Content is null)
+            {
+                button.Content = button._variantIcon = new GalvaRiaIcon();
+                button.RefreshIcons();
+            }
         });
 
         foreach (var property in new AvaloniaProperty[]
@@ -294,7 +301,12 @@ public class FxToggleButton : ToggleButton
         var isChecked = IsChecked == true;
         var iconKey = isChecked && !string.IsNullOrWhiteSpace(ActiveIconKey) ? ActiveIconKey : IconKey;
         var fillKey = isChecked && !string.IsNullOrWhiteSpace(ActiveIconFillColorKey) ? ActiveIconFillColorKey : IconFillColorKey;
-        _iconContent.Refresh(iconKey, null, fillKey, IconSize, 4, IsIconHighlightEnabled);
+        var showsVariantIcon = _variantIcon is not null && ReferenceEquals(Content, _variantIcon);
+        _iconContent.Refresh(showsVariantIcon ? null : iconKey, null, fillKey, IconSize, 4, IsIconHighlightEnabled);
+        if (showsVariantIcon)
+        {
+            FxIconContent.Refresh(_variantIcon, iconKey, fillKey, IconSize, IsIconHighlightEnabled);
+        }
     }
 
     /// <summary>
