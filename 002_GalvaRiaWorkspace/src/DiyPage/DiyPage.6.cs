@@ -34,6 +34,20 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 {
     public DiyPage(DiyPageOptions options, WorkspaceConfiguration configuration, DiyLayoutNode? initialLayout = null)
     {
+        _tabs = new List<DiyPageTabData>();
+        _panelControls = new Dictionary<DiyLayoutNode, DiyPagePanelRuntimeState>();
+        _activeWidgetPanelMap = new BidirectionalMap<Control, Guid>();
+        _panelTitleProviders = new Dictionary<Guid, (IDiyPanelTitleProvider, Action<string>)>();
+        _panelHeightRequestBindings = new Dictionary<Guid, PanelHeightRequestBinding>();
+        _panelHeightAdjustmentBindings = new Dictionary<Guid, PanelHeightAdjustmentBinding>();
+        _panelHeightExpansionSnapshots = new Dictionary<Guid, DiyLayoutSurface.RatioSnapshot>();
+        _dockInteraction = new DiyDockInteractionCoordinator();
+        _pageIdentity = Guid.NewGuid();
+        _interactiveResizeNodes = new HashSet<DiyLayoutNode>();
+        _aiUndoStack = new Stack<AiLayoutUndoSnapshot>();
+        _fixedTabContents = new Dictionary<DiyPageTabData, Control>();
+        _fixedTabComponentDisplayProps = new Dictionary<string, string>();
+
         _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
         ThemeMetricAutoBinder.EnableFor(this);
 
