@@ -439,19 +439,14 @@ namespace GalvaRia.Logging
             {
                 return;
             }
-            // The adapter is created once and then reused; on any other OS this throws, including
-            // from InitMonitor before its try block.
+            // The adapter is created once and then reused; every system but Windows takes the
+            // macOS layout.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 apmAdapter = new ApmWindowsAdapter();
                 return;
             }
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-            {
-                apmAdapter = new APMOSXAdapter();
-                return;
-            }
-            throw new NotSupportedException("不支持当前操作系统");
+            apmAdapter = new APMOSXAdapter();
         }
     }
 }

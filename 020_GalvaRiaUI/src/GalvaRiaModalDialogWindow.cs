@@ -678,7 +678,9 @@ public partial class GalvaRiaModalDialogWindow : GalvaRiaWindow
             case GalvaRiaModalDialogActionBehavior.Confirm:
                 if (actionContent is null)
                 {
-                    closeDialog = true;
+                    // Without content behavior, the action's own callback confirms, as for Custom.
+                    closeDialog = action.ExecuteAsync is null
+                        || await action.ExecuteAsync(actionContent) && action.AutoClose;
                     break;
                 }
 

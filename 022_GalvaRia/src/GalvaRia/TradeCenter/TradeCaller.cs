@@ -231,8 +231,8 @@ namespace GalvaRia.TradeCenter
         }
 
         /// <summary>
-        /// Any counter type other than SIMNOW gets the CTP adapter. The runtime hooks are set
-        /// before construction, so they are in place for the new adapter.
+        /// Any counter type other than SIMNOW and Simulation gets the CTP adapter. The runtime
+        /// hooks are set before construction, so they are in place for the new adapter.
         /// </summary>
         private void CreateAdapter(CounterType counterType)
         {
@@ -244,6 +244,7 @@ namespace GalvaRia.TradeCenter
                     _adapter = new CTPTradeAdapterMac();
                     break;
                 case CounterType.SIMNOW:
+                case CounterType.Simulation:
                     _adapter = new SimTradeAdapter2();
                     break;
                 default:
