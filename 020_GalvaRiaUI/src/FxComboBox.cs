@@ -378,8 +378,11 @@ public class FxComboBox : ComboBox
 
         if (_selectionContent is not null)
         {
-            // The icon sits in the padding on the left, so the text moves right by its width and a gap.
-            _selectionContent.Margin = new Thickness(hasIcon ? _leadingIcon.Width + 4 : 0, 0, SelectionContentRightReserve, 0);
+            // The template lays the selection inside the padding; the icon sits in the padding on
+            // the left, so the text moves right by its width and a gap.
+            _selectionContent.Margin = new Thickness(
+                Padding.Left + (hasIcon ? _leadingIcon.Width + 4 : 0), Padding.Top,
+                Padding.Right + SelectionContentRightReserve, Padding.Bottom);
             Grid.SetColumnSpan(_selectionContent, !IsDropDownGlyphVisible && ExpandSelectionContentIntoGlyphColumn ? 2 : 1);
         }
 
