@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using GalvaRia.Util;
+using GalvaRia.Util.Paths;
 
 namespace GalvaRia.ServiceBase.Infrastructure
 {
@@ -16,7 +17,7 @@ namespace GalvaRia.ServiceBase.Infrastructure
             // The container home is used only on macOS under restricted distribution. Everywhere
             // else hdp sits under the normal config root.
             string root = HdpDistributionPolicy.IsRestricted && OperatingSystem.IsMacOS()
-                ? Path.Combine(HdpDistributionPolicy.GetMacContainerHome(), "Library", "Application Support", AppFolderName, "config")
+                ? ProductStorageScope.Combine(Path.Combine(HdpDistributionPolicy.GetMacContainerHome(), "Library", "Application Support", AppFolderName), "config")
                 : GetConfigRoot();
 
             return EnsureDirectory(Path.Combine(root, "hdp"));
@@ -98,12 +99,11 @@ namespace GalvaRia.ServiceBase.Infrastructure
 
             // Other systems use the same Application Support layout as the product's AppPaths, so
             // files the product writes there are the ones read here.
-            return EnsureDirectory(Path.Combine(
+            return EnsureDirectory(ProductStorageScope.Combine(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library",
                 "Application Support",
-                AppFolderName,
-                "config"));
+                AppFolderName), "config"));
         }
 
         /// <summary>
@@ -116,12 +116,11 @@ namespace GalvaRia.ServiceBase.Infrastructure
                 return EnsureDirectory(Path.Combine(AppContext.BaseDirectory, "users"));
             }
 
-            return EnsureDirectory(Path.Combine(
+            return EnsureDirectory(ProductStorageScope.Combine(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library",
                 "Application Support",
-                AppFolderName,
-                "users"));
+                AppFolderName), "users"));
         }
 
         private static string GetUserRoot(string accountOrUserName)
