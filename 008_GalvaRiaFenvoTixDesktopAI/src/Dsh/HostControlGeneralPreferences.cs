@@ -93,8 +93,8 @@ sealed class HostControlGeneralPreferences : IDisposable
         owner.Closed += OnOwnerClosed;
         EventType type = new(KeyboardEventClass, 5);
         // The shortcut is loaded only when the handler was installed, because TryRegisterShortcut
-        // refuses while _handler is 0.
-        if (InstallEventHandler(GetApplicationEventTarget(), _callback, 1, ref type, 0, out _handler) == 0)
+        // refuses while _handler is 0. Carbon exists only on macOS; elsewhere _handler stays 0.
+        if (OperatingSystem.IsMacOS() && InstallEventHandler(GetApplicationEventTarget(), _callback, 1, ref type, 0, out _handler) == 0)
             LoadShortcutAsync(owner);
     }
     private async Task LoadShortcutAsync(Window owner)
