@@ -439,7 +439,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     /// Shadows drawn outside the menu's border would be clipped by the presenter. Turning off
     /// clipping, growing the presenter by ContextMenuShadowDepth on every side and shifting it back
     /// by the same amount makes room for them without moving the content. With depth 8 and a
-    /// 200x300 viewport, the presenter becomes 216x316, translated by (-8, -8).
+    /// 200x300 viewport, the presenter becomes 216x316 (plus its border), translated by (-8, -8).
     /// </summary>
     private static void OnShellMenuTemplateApplied(object? sender, TemplateAppliedEventArgs e)
     {
@@ -467,18 +467,12 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             presenter.RenderTransform = horizontalInset == 0 && verticalInset == 0
                 ? null
                 : new TranslateTransform(-horizontalInset, -verticalInset);
-            // Min sizes are pinned to the computed size so layout cannot shrink the presenter back
-            // under the shadow margin. Max(0, …) keeps a negative depth from producing an invalid
-            // size.
-            presenter.Width = Math.Max(0, viewport.Bounds.Width + horizontalInset * 2);
-            presenter.Height = Math.Max(0, viewport.Bounds.Height + verticalInset * 2);
-            presenter.MinWidth = presenter.Width;
-            presenter.MinHeight = presenter.Height;
+            // The presenter grows through its padding, so it follows the viewport's size as items
+            // change and the viewport keeps the size it asks for. Max(0, …) keeps a negative depth
+            // from producing an invalid padding.
+            presenter.Padding = new Thickness(Math.Max(0, horizontalInset), Math.Max(0, verticalInset));
         }
 
-        // The viewport can resize after opening, for example when items change, so the padding is
-        // recomputed each time as well as once now.
-        viewport.SizeChanged += (_, _) => Sync();
         Sync();
     }
 
