@@ -132,10 +132,14 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         _startupRetry.Click += (_, _) => { _startupErrorDismissed = false; _startupDismissedError = null; _startupNativePageSelected = false; SetStartupState(false); RetryStartupAction?.Invoke(); };
         _startupDismiss.Click += (_, _) => DismissStartupError();
         _startupSurface.Child = startupContent;
+        // The surface covers the content cell it reports on, so the title bar and the rail stay
+        // reachable while it is shown.
+        Grid.SetColumn(_startupSurface, 1);
+        Grid.SetRow(_startupSurface, 1);
+        _layoutRoot.Children.Add(_startupSurface);
 
         var root = new FxGrid();
         root.Children.Add(_layoutRoot);
-        root.Children.Add(_startupSurface);
         if (IsManualAcceptance)
         {
             var observation = new NewsRefreshObservation(this, manual: true);
@@ -146,7 +150,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         {
             var buildMetadata = AiAppVersionInfo.Current().FormatBuildLine();
             // The second Auto row places the build line and the observation panel below the shell.
-            // The layout root and the startup surface stay in row 0.
+            // The layout root, with the startup surface, stays in row 0.
             root.RowDefinitions = new RowDefinitions("*,Auto");
             var versionLabel = new TextBlock
             {
@@ -327,6 +331,17 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     public (Color Base, Color Outline) ContentCardColors =>
         (AiShellThemeResources.GetColor("Brush.AiShell.R117.RailBackground"),
             AiShellThemeResources.GetColor("Brush.AiShell.R150.ContentCardBorder"));
+
+    /// <summary>
+    /// The outline laid over a card: a rounded line in the content card's outline colour that the
+    /// pointer passes through, so the card's content below takes the clicks.
+    /// </summary>
+    private static FxBorder CreateCardOutline()
+    {
+        var outline = new FxBorder { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), IsHitTestVisible = false };
+        outline.SetBorderBrushKey("Brush.AiShell.R150.ContentCardBorder");
+        return outline;
+    }
 
     public Window Window => this;
 

@@ -45,7 +45,7 @@ namespace GalvaRia.Product.Shell
         private FxPopup? _messageCenterPopup;
         private MainPageMessageCenterPopup? _messageCenterContent;
         private bool _messageCenterHandlersAttached;
-        private readonly FxGrid _chartDrawerOverlay = new();
+        private readonly FxGrid _chartDrawerOverlay = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), IsVisible = false };
         private readonly FxContentControl _chartDrawerContent = new();
         private Action? _chartDrawerCancel;
         private IInputElement? _chartDrawerPriorFocus;
@@ -56,7 +56,7 @@ namespace GalvaRia.Product.Shell
         private const double SplitterWidth = 8;
         private const double LayoutAnimationDurationMilliseconds = 420;
         private readonly bool _webOwnsNavigation;
-        private readonly FxGrid _body = new();
+        private readonly FxGrid _body = new() { ColumnDefinitions = new ColumnDefinitions("*,0,*"), RowDefinitions = new RowDefinitions("Auto,*") };
         private readonly FxBorder _splitterLine = new();
         private readonly FxGrid _splitterHitArea = new();
         private readonly CopilotLayoutChangeGate _layoutChangeGate = new();
@@ -82,10 +82,10 @@ namespace GalvaRia.Product.Shell
         private readonly Control _webView;
         private readonly AiShellThemeResources _shellThemeResources;
         private readonly AiShellContentCard _contentCard = new();
-        private readonly FxBorder _contentCardOutline = new();
-        private readonly FxBorder _chatCardOutline = new();
+        private readonly FxBorder _contentCardOutline = CreateCardOutline();
+        private readonly FxBorder _chatCardOutline = CreateCardOutline();
         private readonly AiShellContentCard _nativeCard = new();
-        private readonly FxBorder _nativeCardOutline = new();
+        private readonly FxBorder _nativeCardOutline = CreateCardOutline();
         private readonly FxBorder _nativeHost = new();
         private readonly FxGrid _nativeContent = new();
         private readonly FxGrid _nativePanel = new();
@@ -103,8 +103,8 @@ namespace GalvaRia.Product.Shell
         private const string ShellTitle = "星途AI";
         private readonly FxBorder _startupSurface = new();
         private readonly FxTextBlock _startupMessage = new();
-        private readonly FxButton _startupRetry = new();
-        private readonly FxButton _startupDismiss = new();
+        private readonly FxButton _startupRetry = new() { Content = "重试", Variant = GalvaRiaButtonVariant.Primary };
+        private readonly FxButton _startupDismiss = new() { Content = "关闭", Variant = GalvaRiaButtonVariant.Secondary };
         private bool _webContentReady;
         private bool _startupCompleted;
         private bool _startupPending;
@@ -125,7 +125,7 @@ namespace GalvaRia.Product.Shell
         private long _homeHistoryEntered;
         private long _homeHistoryOutside;
         private readonly FxBorder _iconRail = new();
-        private readonly FxGrid _iconRailLayout = new();
+        private readonly FxGrid _iconRailLayout = new() { RowDefinitions = new RowDefinitions("*,Auto") };
         private readonly FxStackPanel _topRailItems = new();
         private readonly FxStackPanel _bottomRailItems = new();
         private readonly List<(string, FxToggleButton)> _shellPageButtons = new();
