@@ -513,3 +513,11 @@ public class AssetWidgetModule : ViewableModule
         return new AssetWidget(ServiceBase.Infrastructure.ServiceLocator.GetService<ITrade>());
     }
 }
+
+/// <summary>
+/// 账户总览: the trade layouts ask for it by its own key; it is the account's funds widget.
+/// </summary>
+public sealed class AccountOverviewModule : AssetWidgetModule
+{
+    public override string WidgetKey => TradeWidgetKeys.AccountOverview;
+}
