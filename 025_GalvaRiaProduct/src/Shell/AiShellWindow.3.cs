@@ -439,7 +439,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     /// Shadows drawn outside the menu's border would be clipped by the presenter. Turning off
     /// clipping, growing the presenter by ContextMenuShadowDepth on every side and shifting it back
     /// by the same amount makes room for them without moving the content. With depth 8 and a
-    /// 200x300 viewport, the presenter becomes 216x316 (plus its border), translated by (-8, -8).
+    /// 200x300 viewport, the presenter becomes 216x316 (plus its border), placed at (-8, -8).
     /// </summary>
     private static void OnShellMenuTemplateApplied(object? sender, TemplateAppliedEventArgs e)
     {
@@ -462,15 +462,14 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
 
         void Sync()
         {
-            var horizontalInset = ContextMenuShadowDepth;
-            var verticalInset = ContextMenuShadowDepth;
-            presenter.RenderTransform = horizontalInset == 0 && verticalInset == 0
-                ? null
-                : new TranslateTransform(-horizontalInset, -verticalInset);
-            // The presenter grows through its padding, so it follows the viewport's size as items
-            // change and the viewport keeps the size it asks for. Max(0, …) keeps a negative depth
-            // from producing an invalid padding.
-            presenter.Padding = new Thickness(Math.Max(0, horizontalInset), Math.Max(0, verticalInset));
+            // Max(0, …) keeps a negative depth from producing an invalid inset.
+            var horizontalInset = Math.Max(0, ContextMenuShadowDepth);
+            var verticalInset = Math.Max(0, ContextMenuShadowDepth);
+            // The negative margin grows the presenter past the menu and shifts it back; the padding
+            // gives the viewport the same room again, so the rows keep their place and size and
+            // follow the items as they change, with no size fed back into the presenter.
+            presenter.Margin = new Thickness(-horizontalInset, -verticalInset);
+            presenter.Padding = new Thickness(horizontalInset, verticalInset);
         }
 
         Sync();
