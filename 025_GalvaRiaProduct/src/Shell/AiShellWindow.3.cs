@@ -439,7 +439,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     /// Shadows drawn outside the menu's border would be clipped by the presenter. Turning off
     /// clipping, growing the presenter by ContextMenuShadowDepth on every side and shifting it back
     /// by the same amount makes room for them without moving the content. With depth 8 and a
-    /// 200x300 viewport, the presenter becomes 216x316, translated by (-8, -8).
+    /// 200x300 viewport, the presenter becomes 216x316 (plus its border), placed at (-8, -8).
     /// </summary>
     private static void OnShellMenuTemplateApplied(object? sender, TemplateAppliedEventArgs e)
     {
@@ -462,23 +462,16 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
 
         void Sync()
         {
-            var horizontalInset = ContextMenuShadowDepth;
-            var verticalInset = ContextMenuShadowDepth;
-            presenter.RenderTransform = horizontalInset == 0 && verticalInset == 0
-                ? null
-                : new TranslateTransform(-horizontalInset, -verticalInset);
-            // Min sizes are pinned to the computed size so layout cannot shrink the presenter back
-            // under the shadow margin. Max(0, …) keeps a negative depth from producing an invalid
-            // size.
-            presenter.Width = Math.Max(0, viewport.Bounds.Width + horizontalInset * 2);
-            presenter.Height = Math.Max(0, viewport.Bounds.Height + verticalInset * 2);
-            presenter.MinWidth = presenter.Width;
-            presenter.MinHeight = presenter.Height;
+            // Max(0, …) keeps a negative depth from producing an invalid inset.
+            var horizontalInset = Math.Max(0, ContextMenuShadowDepth);
+            var verticalInset = Math.Max(0, ContextMenuShadowDepth);
+            // The negative margin grows the presenter past the menu and shifts it back; the padding
+            // gives the viewport the same room again, so the rows keep their place and size and
+            // follow the items as they change, with no size fed back into the presenter.
+            presenter.Margin = new Thickness(-horizontalInset, -verticalInset);
+            presenter.Padding = new Thickness(horizontalInset, verticalInset);
         }
 
-        // The viewport can resize after opening, for example when items change, so the padding is
-        // recomputed each time as well as once now.
-        viewport.SizeChanged += (_, _) => Sync();
         Sync();
     }
 
