@@ -59,6 +59,9 @@ internal sealed class FxIconContent
     private StackPanel? _panel;
     private ContentPresenter? _contentHost;
 
+    /// <summary>Horizontal lays the icons beside the text; vertical stacks them over it.</summary>
+    public Orientation Orientation { get; set; } = Orientation.Horizontal;
+
     public Control Build(object? content)
     {
         // A control given as content leaves the presenter it was shown in last time.
@@ -69,7 +72,7 @@ internal sealed class FxIconContent
 
         _panel = new StackPanel
         {
-            Orientation = Orientation.Horizontal,
+            Orientation = Orientation,
             VerticalAlignment = VerticalAlignment.Center,
         };
         _leadingIcon = new GalvaRiaIcon { VerticalAlignment = VerticalAlignment.Center };

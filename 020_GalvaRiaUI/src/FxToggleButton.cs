@@ -92,6 +92,10 @@ public class FxToggleButton : ToggleButton
             FxComponentThemeBinder.SetComponentKey(button, ResolveComponentKey(button.Variant));
             FxComponentThemeBinder.Refresh(button);
             button.UpdateSurface();
+            // A side rail's item stacks its icon over its label, as its component's height allows.
+            button._iconContent.Orientation = button.Variant == FxToggleButtonVariant.SidebarNav
+                ? Avalonia.Layout.Orientation.Vertical
+                : Avalonia.Layout.Orientation.Horizontal;
             // The Icon variant's callers read and size its icon as Content.
             if (button.Variant == FxToggleButtonVariant.Icon && button.Content is null)
             {

@@ -59,12 +59,12 @@ public class PlotArea
     /// <summary>
     /// 副图标题区列表
     /// </summary>
-    public List<Rect> SubHeaderAreas { get; private set; }
+    public List<Rect> SubHeaderAreas { get; private set; } = new();
 
     /// <summary>
     /// 副图绘图区列表
     /// </summary>
-    public List<Rect> SubPlotAreas { get; private set; }
+    public List<Rect> SubPlotAreas { get; private set; } = new();
 
     /// <summary>
     /// 左侧刻度区
@@ -74,7 +74,7 @@ public class PlotArea
     /// <summary>
     /// 副图左侧刻度区列表
     /// </summary>
-    public List<Rect> SubLeftAxisAreas { get; private set; }
+    public List<Rect> SubLeftAxisAreas { get; private set; } = new();
 
     /// <summary>
     /// 右侧刻度区
@@ -84,7 +84,7 @@ public class PlotArea
     /// <summary>
     /// 副图右侧刻度区列表
     /// </summary>
-    public List<Rect> SubRightAxisAreas { get; private set; }
+    public List<Rect> SubRightAxisAreas { get; private set; } = new();
 
     /// <summary>
     /// 底部最小值刻度区
