@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Styling;
-using Avalonia.Themes.Fluent;
 using Avalonia.VisualTree;
 using GalvaRia.UI;
 using Xunit;
@@ -35,13 +34,7 @@ public class FxControlThemeTests
     {
         HeadlessSession.Run(() =>
         {
-            var app = Application.Current!;
-            if (!app.Styles.OfType<FluentTheme>().Any())
-            {
-                app.Styles.Add(new FluentTheme());
-            }
-
-            GalvaRiaUiInstaller.Install(app);
+            GalvaRiaUiInstaller.Install(Application.Current!);
             var button = new FxButton { Content = "登录" };
             var link = new FxButton { Content = "忘记密码?", Classes = { "login-link" } };
             var check = new FxCheckBox { Content = "记住密码" };
