@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using GalvaRia.Interface.Auth;
+using GalvaRia.Product.LoginBox;
 using GalvaRia.QuoteCenter.Auth;
 using GalvaRia.Stubs.SignInService;
 using Xunit;
@@ -8,8 +9,8 @@ using Xunit;
 namespace GalvaRia.Tests.QuoteCenter;
 
 /// <summary>
-/// AuthCenter's account-and-password sign-in against the sign-in stand-in on a free loopback port,
-/// with the host handed out by the routing library's stand-in.
+/// AuthCenter's account-and-password sign-in, with the password as the login windows send it, against
+/// the sign-in stand-in on a free loopback port and the host handed out by the routing library's stand-in.
 /// </summary>
 public class AuthCenterSignInStandInTests : IClassFixture<AuthCenterSignInStandInTests.SignInStandIn>
 {
@@ -38,7 +39,7 @@ public class AuthCenterSignInStandInTests : IClassFixture<AuthCenterSignInStandI
     {
         var authCenter = new AuthCenter(false);
 
-        var result = await authCenter.AuthAsync("demo_trader", "Trader@2026", LoginType.Normal);
+        var result = await authCenter.AuthAsync("demo_trader", "Trader@2026".ConvertInPutPasswordToMd5Encry(), LoginType.Normal);
 
         Assert.Equal(0, result.Item1);
         Assert.Equal("700001", authCenter.UserId);
@@ -53,7 +54,7 @@ public class AuthCenterSignInStandInTests : IClassFixture<AuthCenterSignInStandI
     {
         var authCenter = new AuthCenter(false);
 
-        var result = await authCenter.AuthAsync("demo_trader", "Trader@2025", LoginType.Normal);
+        var result = await authCenter.AuthAsync("demo_trader", "Trader@2025".ConvertInPutPasswordToMd5Encry(), LoginType.Normal);
 
         Assert.Equal((SignInServer.RefusedCode, SignInServer.RefusedMessage), (result.Item1, result.Item2));
         Assert.Empty(authCenter.UserId);
