@@ -12,6 +12,11 @@ namespace GalvaRia.Tests.QuoteCenter;
 /// AuthCenter's account-and-password sign-in, with the password as the login windows send it, against
 /// the sign-in stand-in on a free loopback port and the host handed out by the routing library's stand-in.
 /// </summary>
+/// <remarks>
+/// Runs apart from the other tests: AuthCenter hands its HTTP callback to the process-wide device
+/// fingerprint API, which DeviceFingerprintApiTests sets too.
+/// </remarks>
+[Collection(nameof(AuthCenterSignInStandInTests))]
 public class AuthCenterSignInStandInTests : IClassFixture<AuthCenterSignInStandInTests.SignInStandIn>
 {
     public sealed class SignInStandIn : IDisposable
@@ -60,3 +65,6 @@ public class AuthCenterSignInStandInTests : IClassFixture<AuthCenterSignInStandI
         Assert.Empty(authCenter.UserId);
     }
 }
+
+[CollectionDefinition(nameof(AuthCenterSignInStandInTests), DisableParallelization = true)]
+public class AuthCenterSignInStandInCollection;
