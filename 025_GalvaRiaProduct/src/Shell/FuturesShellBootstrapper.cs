@@ -274,6 +274,7 @@ namespace GalvaRia.Product.Shell
                     previousSelectionHostRegistry?.Detach(_mainPage);
                 }
                 _mainPage = new MainWorkspaceView();
+                _mainPage.OpenSystemSettingsAction = OpenSystemSettingsWindow;
                 _mainPage.OpenUserFeedbackAction = OpenUserFeedbackWindow;
                 var mainPageAiWorkspaceHost = GalvaRia.ServiceBase.Infrastructure.ServiceLocator.TryGetService<MainPageAiWorkspaceHost>();
                 mainPageAiWorkspaceHost?.Attach(_mainPage);
