@@ -128,7 +128,6 @@ public sealed class App : Application
         services.AddSingleton<IDrawLineCloudSyncService, GalvaRia.Business.Chart.DrawingSync.DrawLineCloudSyncService>();
         services.AddSingleton<ICloudWarnService, GalvaRia.Business.CloudWarn.CloudWarnService>();
         services.AddSingleton<IWatchListService, GalvaRia.Business.WatchListService>();
-        services.AddSingleton<IRecentSecuritiesService, GalvaRia.Business.WatchList.RecentSecuritiesService>();
         services.AddSingleton<INoteService, GalvaRia.Business.Note.LocalNoteService>();
         services.AddSingleton<IQuoteMarkService, GalvaRia.Business.QuoteMark.QuoteMarkService>();
         services.AddSingleton<GalvaRia.Product.Pages.IQuoteHeaderPreferences, GalvaRia.Product.Pages.QuoteHeaderPreferences>();
@@ -168,7 +167,6 @@ public sealed class App : Application
         services.AddSingleton<ITradeAccountService>(_ => GalvaRia.TradeCenter.TradeAccountManager.Instance);
         services.AddSingleton<ITradeGroupService>(_ => GalvaRia.TradeCenter.TradeGroupManager.Instance);
         services.AddSingleton<IOrderParentService>(_ => GalvaRia.TradeCenter.Operate.OrderParentManager.Instance);
-        services.AddSingleton<ITradeGroupOrderService>(_ => GalvaRia.TradeCenter.Operate.TradeGroupOrderOperate.Instance);
         services.AddSingleton<IConditionSwitchService, GalvaRia.TradeCenter.ConditionOrders.ConditionSwitchService>();
         services.AddSingleton<IConditionRequestService>(sp =>
         {
@@ -186,8 +184,6 @@ public sealed class App : Application
             GalvaRia.TradeCenter.ConditionOrders.CondiOrderOp.CreateDefault(sp.GetRequiredService<IConditionRequestService>()));
         services.AddSingleton<IStopOrderOpService>(sp =>
             GalvaRia.TradeCenter.StopOrders.StopOrderOp.CreateDefault(sp.GetRequiredService<IConditionRequestService>()));
-        services.AddSingleton<IMultiCondiOrderManagerService>(sp => new GalvaRia.TradeCenter.ConditionOrders.MultiCondiOrderManager(
-            sp.GetRequiredService<ICondiOrderOpService>(), sp.GetRequiredService<IConditionSwitchService>()));
         services.AddSingleton<IMarginService, GalvaRia.TradeCenter.Trade.MarginService>();
         services.AddSingleton<ITradeGatewaySpeedTestService, GalvaRia.TradeCenter.TradeGatewaySpeedTestService>();
         services.AddGalvaRiaTradeServices();
