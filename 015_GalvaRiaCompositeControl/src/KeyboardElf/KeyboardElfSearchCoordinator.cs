@@ -107,7 +107,7 @@ namespace GalvaRia.CompositeControl.KeyboardElf
                     _searchItems.Clear();
                     var historyItems = _dataProvider == null
                         ? new List<KeyboardElfItem>()
-                        : await _dataProvider.GetHistoryAsync(HistoryCount).ConfigureAwait(false);
+                        : await _dataProvider.GetHistoryAsync(HistoryCount);
 
                     if (!cts.IsCancellationRequested && requestVersion == _searchVersion)
                     {
@@ -134,9 +134,9 @@ namespace GalvaRia.CompositeControl.KeyboardElf
                     "remote",
                     cts.Token);
 
-                // With ConfigureAwait(false), code after this line, including applyUpdate, may run
-                // on a thread-pool thread rather than the caller's.
-                await Task.WhenAll(localTask, serverTask).ConfigureAwait(false);
+                // Awaited on the caller's context, so applyUpdate, which sets the popup's
+                // controls, runs on the UI thread that started the search.
+                await Task.WhenAll(localTask, serverTask);
                 if (cts.IsCancellationRequested || requestVersion != _searchVersion)
                 {
                     return;
