@@ -134,7 +134,8 @@ namespace GalvaRia.CompositeControl.KeyboardElf
                     "remote",
                     cts.Token);
 
-                // applyUpdate touches the caller's controls, so it runs back on the caller's context.
+                // Awaited on the caller's context, so applyUpdate, which sets the popup's
+                // controls, runs on the UI thread that started the search.
                 await Task.WhenAll(localTask, serverTask);
                 if (cts.IsCancellationRequested || requestVersion != _searchVersion)
                 {
