@@ -32,8 +32,8 @@ public class AssetWidget : TradeWidgetBase
     private const double ThreeColumnMinHeight = 150d;
 
     private TextBlock _tbBalance = null!;
-    private TextBlock _tbDayPnL = null!;
-    private TextBlock _tbDayPnLPct = null!;
+    protected TextBlock _tbDayPnL = null!;
+    protected TextBlock _tbDayPnLPct = null!;
     private TextBlock _tbAvailable = null!;
     private TextBlock _tbUsageRate = null!;
     private TextBlock _tbFloatPnL = null!;
@@ -225,7 +225,7 @@ public class AssetWidget : TradeWidgetBase
         return 2;
     }
 
-    private static TextBlock NewLabelTb(string text) => new FxTextBlock
+    protected static TextBlock NewLabelTb(string text) => new FxTextBlock
     {
         Text = text,
         Foreground = Themes.Brushes[BrushKeys.TextTertiary],
@@ -512,12 +512,4 @@ public class AssetWidgetModule : ViewableModule
         // the locator holds at that moment.
         return new AssetWidget(ServiceBase.Infrastructure.ServiceLocator.GetService<ITrade>());
     }
-}
-
-/// <summary>
-/// 账户总览: the trade layouts ask for it by its own key; it is the account's funds widget.
-/// </summary>
-public sealed class AccountOverviewModule : AssetWidgetModule
-{
-    public override string WidgetKey => TradeWidgetKeys.AccountOverview;
 }

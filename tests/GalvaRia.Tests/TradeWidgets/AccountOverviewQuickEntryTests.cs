@@ -1,0 +1,98 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using GalvaRia.CompositeControl.KeyboardElf;
+using GalvaRia.CompositeControl.TradeLogin;
+using GalvaRia.Interface.Auth;
+using GalvaRia.Interface.Selection;
+using GalvaRia.Interface.Trade;
+using GalvaRia.Model;
+using GalvaRia.ServiceBase.Infrastructure;
+using GalvaRia.Tests.UI;
+using GalvaRia.Trade.Widgets.AccountOverview;
+using GalvaRia.UI;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace GalvaRia.Tests.TradeWidgets;
+
+public class AccountOverviewQuickEntryTests
+{
+    /// <summary>Answers every call with its type's default; the trade service hands out its asset centre.</summary>
+    public class DefaultProxy : DispatchProxy
+    {
+        private Func<MethodInfo, object?> _answer = _ => null;
+
+        public static T Create<T>(Func<MethodInfo, object?>? answer = null) where T : class
+        {
+            var proxy = Create<T, DefaultProxy>();
+            if (answer != null) ((DefaultProxy)(object)proxy)._answer = answer;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            _answer(method!) ?? (method!.ReturnType.IsValueType && method.ReturnType != typeof(void)
+                ? Activator.CreateInstance(method.ReturnType)
+                : null);
+    }
+
+    [Fact]
+    public void BankTransferEntryOpensTheTransferWindowForTheWidgetsAccount()
+    {
+        var account = new BrokerAccount("9999", 1, "tests-overview");
+        var assets = DefaultProxy.Create<IAssetDataCenter>();
+        // The logged-in accounts: the widget and the transfer window keep only an account listed here.
+        var callers = DefaultProxy.Create<ITradeCallerManager>(m =>
+            m.Name == "GetAccounts" ? new List<BrokerAccount> { account } : m.Name == "Exists" ? true : null);
+        var trade = DefaultProxy.Create<ITrade>(m => m.Name switch
+        {
+            "get_AssetDataCenter" => assets,
+            "get_TradeCallerManagerService" => callers,
+            _ => null
+        });
+        var services = new ServiceCollection()
+            .AddSingleton(trade)
+            .AddSingleton(DefaultProxy.Create<ITradeCallerService>())
+            .AddSingleton(DefaultProxy.Create<IAuthenticationService>(m => m.Name == "get_UserName" ? "tests-overview" : null))
+            // ProductWorkspacePageTabTests sets its own provider when this factory is missing.
+            .AddSingleton<IPanelSecuritySearchControllerFactory, PanelSecuritySearchControllerFactory>();
+        HeadlessSession.Run(() =>
+        {
+            var previous = ServiceLocator.TryGetServiceProvider();
+            var own = services.BuildServiceProvider();
+            ServiceLocator.SetServiceProvider(previous == null ? own : new ChainedProvider(own, previous));
+            try
+            {
+                // The trade widgets read the program's theme metrics as they are built.
+                ThemeManager.Current.Initialize(Application.Current!);
+                var widget = new AccountOverviewWidget(trade);
+                var host = new Window { Content = widget };
+                host.Show();
+                var entry = widget.GetVisualDescendants().OfType<FxButton>().Single(b => Equals(b.Content, "银期转账"));
+
+                // No account yet (the widget's own pick on Loaded waits on the dispatcher): nothing opens.
+                entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Assert.Empty(GalvaRiaWindow.GetVisibleDetachedModelessWindows().OfType<BankTransferWindow>());
+
+                _ = widget.SwitchAccountAsync(account);
+                entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                var window = Assert.Single(GalvaRiaWindow.GetVisibleDetachedModelessWindows().OfType<BankTransferWindow>());
+                Assert.Equal(account, window.GetLogicalDescendants().OfType<TradeAccountSwitcherControl>().Single().CurrentAccount);
+                window.CloseAndDispose();
+                host.Close();
+            }
+            finally
+            {
+                ServiceLocator.SetServiceProvider(previous ?? new ServiceCollection().BuildServiceProvider());
+            }
+        });
+    }
+
+    private sealed class ChainedProvider(IServiceProvider first, IServiceProvider second) : IServiceProvider
+    {
+        public object? GetService(Type serviceType) => first.GetService(serviceType) ?? second.GetService(serviceType);
+    }
+}
