@@ -57,37 +57,31 @@ public class AccountOverviewQuickEntryTests
             .AddSingleton(trade)
             .AddSingleton(DefaultProxy.Create<ITradeCallerService>())
             .AddSingleton(DefaultProxy.Create<IAuthenticationService>(m => m.Name == "get_UserName" ? "tests-overview" : null))
-            // ProductWorkspacePageTabTests sets its own provider when this factory is missing.
+            // ProductWorkspacePageTabTests sets its own provider when this factory is missing; this one stays
+            // set after the test, with any earlier provider behind it.
             .AddSingleton<IPanelSecuritySearchControllerFactory, PanelSecuritySearchControllerFactory>();
         HeadlessSession.Run(() =>
         {
             var previous = ServiceLocator.TryGetServiceProvider();
             var own = services.BuildServiceProvider();
             ServiceLocator.SetServiceProvider(previous == null ? own : new ChainedProvider(own, previous));
-            try
-            {
-                // The trade widgets read the program's theme metrics as they are built.
-                ThemeManager.Current.Initialize(Application.Current!);
-                var widget = new AccountOverviewWidget(trade);
-                var host = new Window { Content = widget };
-                host.Show();
-                var entry = widget.GetVisualDescendants().OfType<FxButton>().Single(b => Equals(b.Content, "银期转账"));
+            // The trade widgets read the program's theme metrics as they are built.
+            ThemeManager.Current.Initialize(Application.Current!);
+            var widget = new AccountOverviewWidget(trade);
+            var host = new Window { Content = widget };
+            host.Show();
+            var entry = widget.GetVisualDescendants().OfType<FxButton>().Single(b => Equals(b.Content, "银期转账"));
 
-                // No account yet (the widget's own pick on Loaded waits on the dispatcher): nothing opens.
-                entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                Assert.Empty(GalvaRiaWindow.GetVisibleDetachedModelessWindows().OfType<BankTransferWindow>());
+            // No account yet (the widget's own pick on Loaded waits on the dispatcher): nothing opens.
+            entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Empty(GalvaRiaWindow.GetVisibleDetachedModelessWindows().OfType<BankTransferWindow>());
 
-                _ = widget.SwitchAccountAsync(account);
-                entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-                var window = Assert.Single(GalvaRiaWindow.GetVisibleDetachedModelessWindows().OfType<BankTransferWindow>());
-                Assert.Equal(account, window.GetLogicalDescendants().OfType<TradeAccountSwitcherControl>().Single().CurrentAccount);
-                window.CloseAndDispose();
-                host.Close();
-            }
-            finally
-            {
-                ServiceLocator.SetServiceProvider(previous ?? new ServiceCollection().BuildServiceProvider());
-            }
+            _ = widget.SwitchAccountAsync(account);
+            entry.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var window = Assert.Single(GalvaRiaWindow.GetVisibleDetachedModelessWindows().OfType<BankTransferWindow>());
+            Assert.Equal(account, window.GetLogicalDescendants().OfType<TradeAccountSwitcherControl>().Single().CurrentAccount);
+            window.CloseAndDispose();
+            host.Close();
         });
     }
 
