@@ -57,7 +57,6 @@ public class AccountOverviewWidget : AssetWidget.AssetWidget
             Padding = new Thickness(6, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        button.SetFontSizeKey(FontKeys.Smaller);
         button.Click += (_, _) =>
         {
             // Without a current account the entry does nothing, as the account entries of the other
