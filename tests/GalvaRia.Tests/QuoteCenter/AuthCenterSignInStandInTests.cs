@@ -1,8 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using GalvaRia.Interface.Auth;
 using GalvaRia.Product.LoginBox;
 using GalvaRia.QuoteCenter.Auth;
+using GalvaRia.ServiceBase.Kc9Routing;
 using GalvaRia.Stubs.SignInService;
 using Xunit;
 
@@ -10,7 +9,7 @@ namespace GalvaRia.Tests.QuoteCenter;
 
 /// <summary>
 /// AuthCenter's account-and-password sign-in, with the password as the login windows send it, against
-/// the sign-in stand-in on a free loopback port and the host handed out by the routing library's stand-in.
+/// the sign-in stand-in on the loopback host that the routing library's stand-in hands out.
 /// </summary>
 /// <remarks>
 /// Runs apart from the other tests: AuthCenter hands its HTTP callback to the process-wide device
@@ -25,13 +24,8 @@ public class AuthCenterSignInStandInTests : IClassFixture<AuthCenterSignInStandI
 
         public SignInStandIn()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            // Kc9Router reads its setting once a process, so the port is in it before the first sign-in.
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "config", "kc9-routing", "kc9-routing.enc.json"),
-                $"{{ \"authHost\": \"127.0.0.1:{port}\" }}");
+            // The routing library reads its setting once a process: the stand-in listens where it points.
+            int port = int.Parse(Kc9Router.GetAuthHost().Split(':')[1]);
             _server = new SignInServer(port, Path.Combine(AppContext.BaseDirectory, "users.json"), _ => { });
             _server.Start();
         }
