@@ -15,6 +15,7 @@ using GalvaRia.Interface.Configuration;
 using GalvaRia.Interface.Diagnostics;
 using GalvaRia.Interface.Events;
 using GalvaRia.Interface.Gms;
+using GalvaRia.Interface.GridHeader;
 using GalvaRia.Interface.MessageCenter;
 using GalvaRia.Interface.Network;
 using GalvaRia.Interface.Notes;
@@ -152,6 +153,8 @@ public sealed class App : Application
             Type.GetType("GalvaRia.Widgets.Chart.IndicatorEditor.IndicatorWorkspaceService, GalvaRia.Widgets", throwOnError: true)!)!);
         services.AddSingleton(_ => (ISecurityNoteWindowService)Activator.CreateInstance(
             Type.GetType("GalvaRia.Widgets.Chart.Controls.SecurityNoteWindowService, GalvaRia.Widgets", throwOnError: true)!)!);
+        services.AddSingleton(_ => (IGridHeaderSettingsDialogService)Activator.CreateInstance(
+            Type.GetType("GalvaRia.Widgets.FieldSettings.GridHeaderSettingsDialogService, GalvaRia.Widgets", throwOnError: true)!)!);
         return services;
     }
 

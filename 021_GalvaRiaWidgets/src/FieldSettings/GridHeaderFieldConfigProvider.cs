@@ -30,6 +30,8 @@ public sealed class GridHeaderFieldConfigProvider : IGroupedFieldConfigProvider,
 
     public string Title => HeaderName;
 
+    internal board_type BoardType => _boardType;
+
     private static GridHeaderSchemeManager Manager => GridHeaderSchemeManager.Instance;
 
     private board_type EditBoardType => Manager.GetEditHeaderBoardType(_boardType);

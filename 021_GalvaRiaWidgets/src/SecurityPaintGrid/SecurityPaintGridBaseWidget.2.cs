@@ -558,6 +558,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         public void RegisterFunction(IPaintGridFunction value)
         {
             _pluginHost.Register(value);
+            // The header settings function adds its button to the header on this event.
+            if (CurrentSecurityGridConfig?.IsSupportColumnHeaderSetting == true)
+            {
+                RaiseNotifyCustomizedEvent(PaintGridEventType.ShowColumnSetting, null);
+            }
         }
 
         private void UnregisterFunction(IPaintGridFunction value)

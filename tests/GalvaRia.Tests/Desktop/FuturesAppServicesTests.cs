@@ -32,7 +32,7 @@ public class FuturesAppServicesTests
             typeof(IDrawLineCloudSyncService), typeof(IUpdateFlowCoordinator), typeof(IUpdatePolicy), typeof(GalvaRia.Business.ICbasReporter),
             typeof(IStockConnectFundService), typeof(GalvaRia.Interface.Network.IWebViewDohService), typeof(ICondiOrderOpService),
             typeof(IConditionSignService), typeof(IMarginService), typeof(ITradeLineDataSource), typeof(ISecurityNoteWindowService),
-            typeof(IIndicatorWorkspaceService),
+            typeof(IIndicatorWorkspaceService), typeof(GalvaRia.Interface.GridHeader.IGridHeaderSettingsDialogService),
         };
         HeadlessSession.Run(() =>
         {
