@@ -24,6 +24,12 @@ namespace GalvaRia.Widgets.Component.Chart
         private DateTime _currentCloseTime;
         private bool _hasVisibleCountdown;
 
+        public CountDownPlugin()
+        {
+            _timer = new DispatcherTimer { Interval = TimerInterval };
+            _timer.Tick += OnTimerTick;
+        }
+
         public ChartPluginType PluginType => ChartPluginType.CountDown;
 
         public IChartDataProvider DataProvider { get; set; }
