@@ -6,6 +6,7 @@ using Xunit;
 
 namespace GalvaRia.Tests.Product;
 
+[Collection(nameof(CurrentUser))]
 public class HushenjingSectionOrderStoreTests
 {
     [Fact]

@@ -10,6 +10,8 @@ using Xunit;
 
 namespace GalvaRia.Tests.Product;
 
+// Tests that sign a user in through CurrentUser share one collection, so they run one at a time.
+[Collection(nameof(CurrentUser))]
 public class ProductWorkspacePageTabTests
 {
     [Fact]
