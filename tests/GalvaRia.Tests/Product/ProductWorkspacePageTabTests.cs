@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GalvaRia.Tests.Product;
 
-// Tests that sign a user in through CurrentUser share one collection, so they run one at a time.
+// Tests that sign a user in through CurrentUser, or set the process-wide ServiceLocator, run apart.
 [Collection(nameof(CurrentUser))]
 public class ProductWorkspacePageTabTests
 {
@@ -18,10 +18,9 @@ public class ProductWorkspacePageTabTests
     public void AWorkspacePageAddsSelectsAndClosesPageTabs()
     {
         // The page looks its search-controller factory up as both programs register it.
-        if (ServiceLocator.TryGetService<IPanelSecuritySearchControllerFactory>() == null)
-            ServiceLocator.SetServiceProvider(new ServiceCollection()
-                .AddSingleton<IPanelSecuritySearchControllerFactory, PanelSecuritySearchControllerFactory>()
-                .BuildServiceProvider());
+        ServiceLocator.SetServiceProvider(new ServiceCollection()
+            .AddSingleton<IPanelSecuritySearchControllerFactory, PanelSecuritySearchControllerFactory>()
+            .BuildServiceProvider());
         var before = CurrentUser.Account;
         var account = "tests-" + Guid.NewGuid().ToString("N");
         CurrentUser.Account = account;
@@ -47,3 +46,6 @@ public class ProductWorkspacePageTabTests
         }
     }
 }
+
+[CollectionDefinition(nameof(CurrentUser), DisableParallelization = true)]
+public class CurrentUserCollection;
