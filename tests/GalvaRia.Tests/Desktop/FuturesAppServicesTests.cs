@@ -18,6 +18,7 @@ using Xunit;
 
 namespace GalvaRia.Tests.Desktop;
 
+[Collection("CurrentUser")] // sets the process-wide ServiceLocator
 public class FuturesAppServicesTests
 {
     [Fact]

@@ -19,6 +19,7 @@ using Xunit;
 
 namespace GalvaRia.Tests.TradeWidgets;
 
+[Collection("CurrentUser")] // sets the process-wide ServiceLocator
 public class AccountOverviewQuickEntryTests
 {
     /// <summary>Answers every call with its type's default; the trade service hands out its asset centre.</summary>

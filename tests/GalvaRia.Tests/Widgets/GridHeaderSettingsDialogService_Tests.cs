@@ -17,6 +17,7 @@ using Xunit;
 
 namespace GalvaRia.Tests.Widgets;
 
+[Collection("CurrentUser")] // sets the process-wide ServiceLocator
 public class GridHeaderSettingsDialogService_Tests
 {
     /// <summary>
