@@ -6,6 +6,7 @@ using Xunit;
 
 namespace GalvaRia.Tests.DeviceInfo;
 
+[Collection("CurrentUser")] // AuthCenter, built by the tests there, sets the same process-wide HTTP callback
 public class DeviceFingerprintApiTests
 {
     private static string PublicKeyXml()
