@@ -487,9 +487,9 @@ public sealed class FuturesBidAskBoardWidget
             : SumVisibleCount(snapshot.AskLevels);
         var totalVolume = totalBuyVolume + totalSellVolume;
 
-        // This also covers both sides summing to zero. The bar is hidden instead of drawing an
-        // empty split.
-        if (totalVolume <= 0)
+        // This also covers both sides summing to zero or NaN. The bar is hidden instead of drawing
+        // an empty split.
+        if (!(totalVolume > 0))
         {
             _buySummaryPercent.Text = "--";
             _sellSummaryPercent.Text = "--";
@@ -695,8 +695,8 @@ public sealed class FuturesBidAskBoardWidget
         double total = 0;
         foreach (var level in levels)
         {
-            // Hidden levels and non-positive counts are skipped, so they never lower the total.
-            if (!level.IsVisible || level.CountValue <= 0)
+            // Hidden levels and non-positive or NaN counts are skipped, so they never lower the total.
+            if (!level.IsVisible || !(level.CountValue > 0))
                 continue;
             total += level.CountValue;
         }

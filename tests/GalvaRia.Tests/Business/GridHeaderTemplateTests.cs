@@ -29,5 +29,9 @@ public class GridHeaderTemplateTests
 
         var futures = manager.GetSystemItemsDefs(manager.GetEditHeaderBoardType(board_type.index_futures));
         Assert.Contains(futures, definition => definition.id == (int)QuoteFields.position.FieldID && definition.name == "持仓量");
+
+        // The 港股, 美股, 英股 and 外汇 grids edit their own schemes.
+        foreach (var board in new[] { board_type.hk_stock_type, board_type.union_usa, board_type.union_uk, board_type.foreign_exchange_type })
+            Assert.NotEmpty(manager.GetSystemItemsDefs(manager.GetEditHeaderBoardType(board)));
     }
 }
