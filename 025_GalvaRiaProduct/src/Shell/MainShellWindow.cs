@@ -1,9 +1,11 @@
 using System;
+using System.Threading.Tasks;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Rendering;
@@ -20,8 +22,9 @@ namespace GalvaRia.Product.Shell;
 /// <summary>
 /// 期货终端主窗口：标题栏承载后退/前进、行情搜索与用户菜单，内容区放主工作区，底栏为指数状态栏。
 /// 菜单动作、搜索与导航都由 <see cref="FuturesShellBootstrapper"/> 接线；未接线的菜单项不显示。
+/// 壳级抽屉：图表指标库（ContentOnly）叠在主工作区右侧，带标题的抽屉为归属本窗的对话框。
 /// </summary>
-public sealed class MainShellWindow : GalvaRiaWindow
+public sealed class MainShellWindow : GalvaRiaWindow, CalreVioShellDrawerHost
 {
     private const double TitleSearchDefaultWidth = 160;
     private const double TitleSearchExpandedWidth = 254;
@@ -34,6 +37,13 @@ public sealed class MainShellWindow : GalvaRiaWindow
     private readonly FxContentControl _contentHost = new() { Focusable = true };
     private readonly FxGrid _layoutRoot = new() { RowDefinitions = new RowDefinitions("*,Auto") };
     private readonly ShellBottomIndexBar _bottomBar = new();
+    private readonly FxGrid _chartDrawerOverlay = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), IsVisible = false };
+    private readonly FxContentControl _chartDrawerContent = new();
+    private Action? _chartDrawerCancel;
+    private IInputElement? _chartDrawerPriorFocus;
+    private double _chartDrawerRequestedWidth;
+    private GalvaRiaWindow? _drawerWindow;
+    private Action? _drawerCancel;
     private FxContextMenu? _accountMenu;
     private FxPopup? _messageCenterPopup;
     private MainPageMessageCenterPopup? _messageCenterContent;
@@ -65,6 +75,7 @@ public sealed class MainShellWindow : GalvaRiaWindow
 
         Grid.SetRow(_bottomBar, 1);
         _layoutRoot.Children.Add(_contentHost);
+        _layoutRoot.Children.Add(BuildChartDrawerOverlay());
         _layoutRoot.Children.Add(_bottomBar);
         WindowContent = _layoutRoot;
     }
@@ -175,12 +186,163 @@ public sealed class MainShellWindow : GalvaRiaWindow
         }
     }
 
+    public void OpenShellDrawer(GalvaRiaShellDrawerRequest request)
+    {
+        if (request.ChromeMode == GalvaRiaShellDrawerChromeMode.ContentOnly)
+        {
+            OpenChartDrawer(request);
+            return;
+        }
+
+        // Replacing an open drawer discards the old drawer's cancel action instead of running it.
+        CloseShellDrawer(runCancelAction: false);
+        _drawerCancel = request.CancelAction;
+        var window = new GalvaRiaWindow(
+            request.Title,
+            request.Content,
+            request.DrawerWidth,
+            Math.Max(400, ClientSize.Height - GalvaRiaWindowMetrics.TitleBarHeight),
+            true,
+            GalvaRiaWindowCloseMode.Hide);
+        _drawerWindow = window;
+        window.Closed += (_, _) =>
+        {
+            // Content is detached so the business subtree is not kept by the closed window. A
+            // superseded window returns here without running the newer drawer's cancel action.
+            window.Content = null;
+            if (!ReferenceEquals(_drawerWindow, window)) return;
+            _drawerWindow = null;
+            var action = _drawerCancel;
+            _drawerCancel = null;
+            action?.Invoke();
+        };
+        _ = ShowOwnedDrawerAsync(window);
+    }
+
+    public void CloseShellDrawer(bool runCancelAction)
+    {
+        CloseChartDrawer(runCancelAction);
+        // The fields are cleared before Close(), so the Closed handler skips its own cancel and
+        // the cancel action runs at most once, only when runCancelAction is true.
+        var window = _drawerWindow;
+        var action = _drawerCancel;
+        _drawerWindow = null;
+        _drawerCancel = null;
+        window?.Close();
+        if (runCancelAction)
+            action?.Invoke();
+    }
+
     protected override void OnDisposingWindow()
     {
+        // Closing the shell does not run the drawer's cancel action.
+        CloseShellDrawer(runCancelAction: false);
         _accountMenu?.Close();
         CloseMessageCenterPopup();
         _bottomBar.Dispose();
         base.OnDisposingWindow();
+    }
+
+    private async Task ShowOwnedDrawerAsync(GalvaRiaWindow window)
+    {
+        try
+        {
+            await window.ShowDialog(this);
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Quote.LogError("[MainShell] Open owned business window failed: " + ex.GetType().Name);
+            // A failed show counts as a cancel, if this window is still the current drawer.
+            if (ReferenceEquals(_drawerWindow, window))
+                CloseShellDrawer(runCancelAction: true);
+        }
+    }
+
+    /// <summary>
+    /// A transparent layer left of the drawer turns any press outside the content into a cancel;
+    /// the content sits in column 1.
+    /// </summary>
+    private Control BuildChartDrawerOverlay()
+    {
+        FxBorder dim = new();
+        dim.SetBackgroundKey("Brush.Transparent");
+        dim.PointerPressed += (_, e) =>
+        {
+            CloseChartDrawer(runCancelAction: true);
+            e.Handled = true;
+        };
+        _chartDrawerOverlay.Children.Add(dim);
+        Grid.SetColumn(_chartDrawerContent, 1);
+        _chartDrawerOverlay.Children.Add(_chartDrawerContent);
+        _chartDrawerOverlay.SizeChanged += (_, _) => UpdateChartDrawerWidth();
+        KeyboardNavigation.SetTabNavigation(_chartDrawerContent, KeyboardNavigationMode.Once);
+        AddHandler(KeyDownEvent, OnChartDrawerKeyDown, RoutingStrategies.Tunnel, handledEventsToo: false);
+        return _chartDrawerOverlay;
+    }
+
+    private void OpenChartDrawer(GalvaRiaShellDrawerRequest request)
+    {
+        CloseShellDrawer(runCancelAction: true);
+        // Focus is captured before the drawer takes it, so closing can return focus there.
+        _chartDrawerPriorFocus = FocusManager?.GetFocusedElement();
+        _chartDrawerCancel = request.CancelAction;
+        _chartDrawerRequestedWidth = request.DrawerWidth;
+        _chartDrawerContent.Content = request.Content;
+        UpdateChartDrawerWidth();
+        _chartDrawerOverlay.IsVisible = true;
+        _chartDrawerContent.Focus(NavigationMethod.Unspecified);
+    }
+
+    /// <summary>
+    /// The width is capped by the work area; before the first layout the request is used as is.
+    /// </summary>
+    private void UpdateChartDrawerWidth()
+    {
+        double availableWidth = _contentHost.Bounds.Width;
+        _chartDrawerContent.Width = availableWidth > 0
+            ? Math.Min(_chartDrawerRequestedWidth, availableWidth)
+            : _chartDrawerRequestedWidth;
+    }
+
+    private void CloseChartDrawer(bool runCancelAction)
+    {
+        // A second close does nothing, so the cancel action runs at most once per open.
+        if (!_chartDrawerOverlay.IsVisible)
+        {
+            return;
+        }
+
+        // State is cleared before focus moves and cancel runs, so a cancel callback that opens a
+        // new drawer keeps that drawer's state.
+        _chartDrawerOverlay.IsVisible = false;
+        _chartDrawerContent.Content = null;
+        Action? cancel = _chartDrawerCancel;
+        _chartDrawerCancel = null;
+        IInputElement? priorFocus = _chartDrawerPriorFocus;
+        _chartDrawerPriorFocus = null;
+        // Focus returns only to a control still visible and still inside this window.
+        if (priorFocus is Control restorableFocus
+            && restorableFocus.IsEffectivelyVisible
+            && TopLevel.GetTopLevel(restorableFocus) == this)
+        {
+            restorableFocus.Focus(NavigationMethod.Unspecified);
+        }
+
+        if (runCancelAction)
+        {
+            cancel?.Invoke();
+        }
+    }
+
+    private void OnChartDrawerKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (!_chartDrawerOverlay.IsVisible || e.Key != Key.Escape)
+        {
+            return;
+        }
+
+        CloseChartDrawer(runCancelAction: true);
+        e.Handled = true;
     }
 
     private void WireSearch()
