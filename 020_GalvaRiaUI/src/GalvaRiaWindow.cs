@@ -122,6 +122,9 @@ public class GalvaRiaWindow : Window
         CloseMode = closeMode;
         ShowInTaskbar = showInTaskbar;
         _showTitleBar = showTitleBar;
+        // A transparent chrome host (a popup, toast or overlay drawing its own surface) gets no
+        // title bar either.
+        _showTitleBar &= !UseTransparentChromeHost;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
@@ -135,7 +138,7 @@ public class GalvaRiaWindow : Window
 
         _titleBarHost = new FxBorder
         {
-            IsVisible = showTitleBar,
+            IsVisible = _showTitleBar,
         };
         _titleBarHost.BindBorderBrush(TitleBarDividerBrushKey);
         _titleBarHost.AddHandler(PointerPressedEvent, OnTitleBarPointerPressed);
@@ -173,7 +176,7 @@ public class GalvaRiaWindow : Window
             _chromeHost.BorderThickness = new Thickness(1);
         }
 
-        if (showTitleBar)
+        if (_showTitleBar)
         {
             _titleBarHost.Height = GetTitleBarHeight();
             _titleBarHost.Child = BuildTitleBar();

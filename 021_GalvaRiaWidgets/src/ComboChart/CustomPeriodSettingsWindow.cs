@@ -166,7 +166,7 @@ namespace GalvaRia.Widgets.ComboChart
             SetWindowBackgroundKey("Brush.SurfaceTertiary");
             ApplyEditorInputStyle();
             ApplyUnitComboBoxDropDownStyle();
-            Content = BuildContent();
+            WindowContent = BuildContent();
             // handledEventsToo is true so Escape and Enter are seen even after a child control
             // marked them handled.
             AddHandler(
