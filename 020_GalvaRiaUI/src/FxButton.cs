@@ -271,12 +271,14 @@ public class FxButton : Button
     }
 
     /// <summary>
-    /// The control theme sets its own background once the template is applied, so the state
-    /// surface is painted again afterwards.
+    /// The control theme sets its own background and padding once the template is applied, so the
+    /// component's tokens and the state surface are applied again afterwards, as a theme change
+    /// does.
     /// </summary>
     protected override void OnApplyTemplate(Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)
     {
         base.OnApplyTemplate(e);
+        FxComponentThemeBinder.Refresh(this);
         UpdateSurface();
     }
 

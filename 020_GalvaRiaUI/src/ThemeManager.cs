@@ -275,6 +275,9 @@ public sealed class ThemeManager : IThemeManager
 		merged.Remove(_fontService.Host);
 		merged.Remove(_tokenService.Host);
 		EnsureApplicationResources(application);
+		// Component defaults fall back to the metric resources added beside the hosts (the
+		// installer's Drawings and Fonts), so they are refreshed now, as a theme switch would.
+		_tokenService.RefreshComponentDefaults(null, false);
 		Themes.NotifyResourcesChanged();
 	}
 

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Avalonia;
+using Avalonia.Markup.Xaml.Styling;
 using GalvaRia.UI;
 using Xunit;
 
@@ -33,5 +34,30 @@ public class ThemeManagerTests
             Assert.False(ThemeManager.Current.SetTheme("NoSuchTheme"));
             Assert.Equal(current, ThemeManager.Current.CurrentThemeId);
         });
+    }
+
+    [Fact]
+    public void AThemeSwitchLeavesTheComponentMetricsOfTheStart()
+    {
+        HeadlessSession.Run(() =>
+        {
+            var app = Application.Current!;
+            // A fresh start, as both programs make it: the theme manager, then the installer's
+            // Drawings and Fonts.
+            foreach (var include in app.Resources.MergedDictionaries.OfType<ResourceInclude>()
+                         .Where(i => i.Source!.AbsolutePath is "/Drawings/Drawings.axaml" or "/Fonts/Fonts.axaml").ToArray())
+                app.Resources.MergedDictionaries.Remove(include);
+            ThemeManager.Current.Initialize(app);
+            GalvaRiaUiInstaller.Install(app);
+            var start = Metrics(app);
+
+            Assert.True(ThemeManager.Current.SetTheme("ThemeLight"));
+            Assert.Equal(start, Metrics(app));
+            Assert.True(ThemeManager.Current.SetTheme("ThemeDark"));
+            Assert.Equal(start, Metrics(app));
+        });
+
+        static Dictionary<string, object?> Metrics(Application app) => FxComponentThemeTokens.MetricTokens
+            .ToDictionary(t => t.ResourceKey, t => app.TryGetResource(t.ResourceKey, null, out var value) ? value : null);
     }
 }
