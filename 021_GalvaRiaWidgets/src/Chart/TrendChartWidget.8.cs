@@ -583,6 +583,14 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 
             foreach (string id in OrderActiveIndicators(profile.ActiveIndicatorIds, zOrderSource))
             {
+                // One activated before the special factory came (the default 成交量 at construction)
+                // runs as a formula; its plug-in takes over, as in CandleChartWidget.RebuildActiveIndicator.
+                if (_specialIndicatorFactory?.IsSpecialIndicator(id) == true
+                    && _indicatorActivation.TryGetRuntime(id, out var runtime) && !runtime.IsSpecialRuntime)
+                {
+                    DeactivateIndicator(id);
+                }
+
                 if (!IsIndicatorActive(id))
                 {
                     ActivateIndicator(id);
