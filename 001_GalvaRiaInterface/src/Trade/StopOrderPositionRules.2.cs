@@ -124,8 +124,8 @@ namespace GalvaRia.Interface.Trade
             // Long profit and short loss trigger when price rises to the trigger; the other pair
             // when it falls to it.
             return isLongPosition == isTakeProfit
-                ? triggerPrice >= lastPrice
-                : triggerPrice <= lastPrice;
+                ? lastPrice >= triggerPrice
+                : lastPrice <= triggerPrice;
         }
 
         /// <summary>
