@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using GalvaRia.Business.AI;
 using GalvaRia.Interface.Capabilities.Ports;
 using GalvaRia.Interface.DiyPage;
@@ -604,6 +605,12 @@ public static class DiyWebComponentMarkup
             .ToLowerInvariant();
         return lower.Contains("<script", StringComparison.Ordinal)
             || lower.Contains("<iframe", StringComparison.Ordinal)
+            || lower.Contains("<embed", StringComparison.Ordinal)
+            || lower.Contains("<object", StringComparison.Ordinal)
+            || Regex.IsMatch(
+                markup.ToLowerInvariant(),
+                @"[\s""'/]on[a-z0-9_-]+\s*=",
+                RegexOptions.CultureInvariant)
             || lower.Contains("javascript:", StringComparison.Ordinal)
             || lower.Contains("onerror=", StringComparison.Ordinal)
             || lower.Contains("onclick=", StringComparison.Ordinal)
