@@ -442,6 +442,7 @@ namespace GalvaRia.Workspace.DiyPage
             var componentKey = tab.WebComponentKey;
             var componentProps = displayProps ?? tab.WebComponentPropsJson;
             var kind = tab.ContentKind;
+            var attachVersion = 0;
 
             // Updates from the content service may arrive off the UI thread.
             void HtmlContentUpdated(string hash) => Dispatcher.UIThread.Post(() =>
@@ -454,12 +455,22 @@ namespace GalvaRia.Workspace.DiyPage
             // instead of escaping the fire-and-forget call.
             async Task AttachAsync()
             {
+                var version = ++attachVersion;
                 try
                 {
                     Control content;
                     if (kind == DiyPanelContentKind.Html)
                     {
-                        lifetime = await services.AttachHtmlAsync(tab.AutomationBindingId);
+                        var attached = await services.AttachHtmlAsync(tab.AutomationBindingId);
+                        if (version != attachVersion)
+                        {
+                            if (attached != null)
+                            {
+                                await attached.DisposeAsync();
+                            }
+                            return;
+                        }
+                        lifetime = attached;
                         // A null lifetime is reported as an account session change.
                         if (lifetime == null)
                         {
@@ -472,11 +483,20 @@ namespace GalvaRia.Workspace.DiyPage
                     else if (kind == DiyPanelContentKind.WebComponent)
                     {
                         var html = BuildWebComponentHtml(componentKey, componentProps);
-                        lifetime = await services.AttachWebComponentAsync(
+                        var attached = await services.AttachWebComponentAsync(
                             tab.Id.ToString("N"),
                             html,
                             HtmlContentUpdated,
                             ShowError);
+                        if (version != attachVersion)
+                        {
+                            if (attached != null)
+                            {
+                                await attached.DisposeAsync();
+                            }
+                            return;
+                        }
+                        lifetime = attached;
                         if (lifetime == null)
                         {
                             throw new InvalidOperationException("账号会话已变化。");
@@ -514,6 +534,7 @@ namespace GalvaRia.Workspace.DiyPage
             {
                 // The field is cleared before disposing, so a second detach never disposes the
                 // same lifetime twice. Disposal is not awaited.
+                attachVersion++;
                 var current = lifetime;
                 lifetime = null;
                 if (current != null)
@@ -616,7 +637,14 @@ namespace GalvaRia.Workspace.DiyPage
                     timer.Stop();
                     return;
                 }
-                await services.SyncRunnerAsync();
+                try
+                {
+                    await services.SyncRunnerAsync();
+                }
+                catch (Exception)
+                {
+                    // The next tick tries the sync again.
+                }
                 // 结果由永久 worker 异步应用；同步返回后继续等待新的运行时版本或失败状态，直到卡片被关闭或绑定消失。
             }
 
