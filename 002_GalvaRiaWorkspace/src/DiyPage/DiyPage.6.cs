@@ -223,8 +223,9 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
         else if (!string.IsNullOrEmpty(key) && node.CachedWidget is null)
         {
-            node.CachedWidget = CreateWidgetControl(key, node);
-            RestoreWidgetConfig(node, node.CachedWidget);
+            string? normalizedConfig = activeTab is not null ? NormalizeWidgetDescriptorForHost(activeTab) : null;
+            node.CachedWidget = CreateWidgetControl(key, node, normalizedConfig);
+            RestoreWidgetConfig(node, node.CachedWidget, normalizedConfig);
         }
         return node.CachedWidget!;
     }
@@ -691,7 +692,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 descendant.CachedWidget = null;
             }
 
-            DiyPageTabData sourceTab = _tabs[sourceTabIndex];
+            DiyPageTabData sourceTab = _tabs.Contains(tabData) ? tabData : _tabs[sourceTabIndex];
             DiyLayoutMutationResult result = _layoutCommands.Apply(
                 new InsertNodeCommand(sourceTab.Root, DockPosition.Bottom, reattachNode));
             DiyTabTopologyCoordinator.TryApplyRootMutation(sourceTab, result, ApplyPagePolicy);

@@ -709,8 +709,9 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 			RefreshPanel(payload.SourceNode, true, true);
 		}
 
-		var widgetControl = CreateWidgetControl(tab.WidgetKey, tabNode);
-		RestoreWidgetConfig(tabNode, widgetControl);
+		var normalizedConfig = NormalizeWidgetDescriptorForHost(tab);
+		var widgetControl = CreateWidgetControl(tab.WidgetKey, tabNode, normalizedConfig);
+		RestoreWidgetConfig(tabNode, widgetControl, normalizedConfig);
 
 		var floatTitle = string.IsNullOrWhiteSpace(tab.RuntimeTitle)
 			? DiyWidgetCatalog.ResolveDisplayTitle(tab.Title, tab.WidgetKey)
@@ -760,8 +761,9 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 		tabNode.Tabs.Add(tab);
 		tabNode.ActiveTabIndex = 0;
 
-		var widgetControl = CreateWidgetControl(tab.WidgetKey, tabNode);
-		RestoreWidgetConfig(tabNode, widgetControl);
+		var normalizedConfig = NormalizeWidgetDescriptorForHost(tab);
+		var widgetControl = CreateWidgetControl(tab.WidgetKey, tabNode, normalizedConfig);
+		RestoreWidgetConfig(tabNode, widgetControl, normalizedConfig);
 
 		var floatTitle = string.IsNullOrWhiteSpace(tab.RuntimeTitle)
 			? DiyWidgetCatalog.ResolveDisplayTitle(tab.Title, tab.WidgetKey)
