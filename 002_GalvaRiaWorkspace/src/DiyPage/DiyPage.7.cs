@@ -876,12 +876,11 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
 				var widgetKeyForDock = reattachNode.Tabs.Count > 0
 					? reattachNode.Tabs[reattachNode.ActiveTabIndex].WidgetKey
 					: reattachNode.WidgetKey;
-				var titleForDock = reattachNode.Title;
 				if (!string.IsNullOrEmpty(widgetKeyForDock))
 				{
-					// Only the active tab's widget key is docked, as a new widget. The floating's
-					// other tabs do not come along.
-					var dockMutation = _layoutCommands.Apply(new DockWidgetCommand(tab.Root, DockPosition.Bottom, widgetKeyForDock!, titleForDock));
+					// The whole floating node is docked, so all its tabs and their configuration
+					// come along.
+					var dockMutation = _layoutCommands.Apply(new InsertNodeCommand(tab.Root, DockPosition.Bottom, reattachNode));
 					DiyTabTopologyCoordinator.TryApplyRootMutation(tab, dockMutation, ApplyPagePolicy);
 				}
 			}
