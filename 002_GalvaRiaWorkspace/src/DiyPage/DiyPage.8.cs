@@ -697,7 +697,7 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
             // pointer passes the relevant center by more than 4px, so a pointer resting on a
             // midline does not flip the preview back and forth. Math.Min keeps the lookup inside
             // the centers array.
-            if (targetIndex > pendingTargetIndex && pointerX < _reorderTabCenters[Math.Min(targetIndex, _reorderTabCenters.Length - 1)] + 4)
+            if (targetIndex > pendingTargetIndex && pointerX < _reorderTabCenters[Math.Min(pendingTargetIndex < sourceIndex ? pendingTargetIndex : targetIndex, _reorderTabCenters.Length - 1)] + 4)
             {
                 targetIndex = pendingTargetIndex;
             }
