@@ -16,6 +16,9 @@ internal sealed class DiyPageTemplateService
     /// </summary>
     private readonly WorkspaceConfiguration _configuration;
 
+    /// <summary>最近一次读取模板文件失败时为 true，此时拒绝写入以免覆盖已有模板。</summary>
+    private bool _userTemplatesUnreadable;
+
     /// <summary>创建页面模板服务。</summary>
     public DiyPageTemplateService(WorkspaceConfiguration configuration)
     {
@@ -204,6 +207,7 @@ internal sealed class DiyPageTemplateService
     {
         try
         {
+            _userTemplatesUnreadable = false;
             var path = _configuration.GetTemplatePath();
             // A missing file means there are no user templates, not an error.
             if (!File.Exists(path))
@@ -217,8 +221,9 @@ internal sealed class DiyPageTemplateService
         }
         catch (Exception exception)
         {
-            // A read error is logged and treated as an empty library, so a later save writes a
-            // file holding only the newly added template.
+            // A read error is logged and treated as an empty library, and saves are refused until
+            // the file can be read again.
+            _userTemplatesUnreadable = true;
             System.Diagnostics.Trace.TraceWarning($"读取自定义页面模板失败，异常：{exception}");
             return Array.Empty<DiyLayoutPersistenceTab>();
         }
@@ -228,6 +233,11 @@ internal sealed class DiyPageTemplateService
     {
         try
         {
+            if (_userTemplatesUnreadable)
+            {
+                throw new InvalidOperationException("自定义页面模板文件无法读取，未写入。");
+            }
+
             var dto = DiyLayoutPersistenceCodec.ToDto(templates);
             JsonHelper.SaveJsonFileAllType(dto, _configuration.GetTemplatePath(), DiyLayoutPersistenceCodec.JsonOptions);
         }
