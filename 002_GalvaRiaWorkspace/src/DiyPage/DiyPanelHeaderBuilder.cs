@@ -411,6 +411,7 @@ internal static class DiyPanelHeaderBuilder
             bool isDown = false;
             bool isDragging = false;
             Point pressPos = default;
+            Point lastPos = default;
 
             dragTarget.PointerPressed += (_, e) =>
             {
@@ -437,6 +438,7 @@ internal static class DiyPanelHeaderBuilder
                 }
 
                 Point position = e.GetPosition(dragTarget);
+                lastPos = position;
                 if (!isDragging)
                 {
                     if (Math.Abs(position.X - pressPos.X) >= 5 || Math.Abs(position.Y - pressPos.Y) >= 5)
@@ -469,6 +471,21 @@ internal static class DiyPanelHeaderBuilder
                 {
                     isDragging = false;
                     endDockedPanelDrag(payload, dragTarget.PointToScreen(e.GetPosition(dragTarget)));
+                }
+            };
+            dragTarget.PointerCaptureLost += (_, _) =>
+            {
+                if (!isDown)
+                {
+                    return;
+                }
+
+                isDown = false;
+                dragTarget.Cursor = null;
+                if (isDragging)
+                {
+                    isDragging = false;
+                    endDockedPanelDrag(payload, dragTarget.PointToScreen(lastPos));
                 }
             };
         }
@@ -703,7 +720,7 @@ internal static class DiyPanelHeaderBuilder
         DiyLayoutNode node)
     {
         // 已固定的一级导航页不能依赖标签栏重新测量折叠：每次重构都需要在当前稳定列内显示全部页面。
-        if (!node.IsPinned)
+        if (!node.IsPinned || node.Tabs.Count == 0)
         {
             return null;
         }
