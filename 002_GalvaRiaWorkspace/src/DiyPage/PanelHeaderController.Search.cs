@@ -272,6 +272,12 @@ internal sealed class PanelHeaderSecuritySearchBox : FxBorder
     /// </summary>
     private void OnHostKeyDown(object? sender, KeyEventArgs e)
     {
+        // Keys typed into the input box bubble up here and must stay with the text box.
+        if (ReferenceEquals(e.Source, _inputBox))
+        {
+            return;
+        }
+
         if (e.Key is Key.Enter or Key.Space)
         {
             ToggleEditing();
