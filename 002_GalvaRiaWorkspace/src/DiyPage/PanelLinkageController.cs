@@ -427,9 +427,10 @@ namespace GalvaRia.Workspace.DiyPage
                 tradeWidget.TradeContext = null;
             }
 
+            var groupId = GetIndexedGroupId(panelId);
             _activeWidgets.Remove(panelId);
             DetachTradeWidget(panelId);
-            RemoveFromGroupIndex(panelId, GetIndexedGroupId(panelId));
+            RemoveFromGroupIndex(panelId, groupId);
         }
 
         public void Release(Guid panelId)
@@ -440,9 +441,10 @@ namespace GalvaRia.Workspace.DiyPage
                 tradeWidget.TradeContext = null;
             }
 
+            var groupId = GetIndexedGroupId(panelId);
             _activeWidgets.Remove(panelId);
             DetachTradeWidget(panelId);
-            RemoveFromGroupIndex(panelId, GetIndexedGroupId(panelId));
+            RemoveFromGroupIndex(panelId, groupId);
             _contexts.Remove(panelId);
         }
 
