@@ -326,9 +326,9 @@ public readonly struct FieldValue : IEquatable<FieldValue>, IComparable<FieldVal
                     return (int)_i64;
 
                 case FieldValueKind.Double:
-                    // Truncates toward zero; NaN and out-of-range doubles do not throw, so the
-                    // catch is not reached for these.
-                    return (int)_d;
+                    // Truncates toward zero; NaN and out-of-range doubles throw in the checked
+                    // cast, so the catch returns 0 for these.
+                    return checked((int)_d);
 
                 case FieldValueKind.String:
                     return int.TryParse(_s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var r) ? r : 0;
@@ -377,12 +377,15 @@ public readonly struct FieldValue : IEquatable<FieldValue>, IComparable<FieldVal
     }
 
     /// <summary>
-    /// Always returns true, so 0 from a failed conversion cannot be told apart from a real 0.
+    /// Returns false for a bad value or text that does not parse as an integer.
     /// </summary>
     public bool TryValueAsInt32(out int result)
     {
         result = this.ValueAsInt32();
 
+        if (IsBad) return false;
+        if (_kind == FieldValueKind.String)
+            return int.TryParse(_s, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
         return true;
     }
 
@@ -420,7 +423,7 @@ public readonly struct FieldValue : IEquatable<FieldValue>, IComparable<FieldVal
         {
             // Values of different numeric kinds are equal when they match as doubles, e.g. Int64
             // 1, Double 1.0 and Bool true. Large longs can compare equal after rounding to double.
-            // The hash differs by kind, so such values may be equal yet hash differently.
+            // The hash of numeric kinds is taken from the double value, so equal values hash alike.
             if (_kind is FieldValueKind.Int64 or FieldValueKind.Double or FieldValueKind.Bool or FieldValueKind.DateTime
                 && rhs._kind is FieldValueKind.Int64 or FieldValueKind.Double or FieldValueKind.Bool or FieldValueKind.DateTime)
                 return ValueAsDouble() == rhs.ValueAsDouble();
@@ -461,9 +464,8 @@ public readonly struct FieldValue : IEquatable<FieldValue>, IComparable<FieldVal
             if (_kind is FieldValueKind.Int64 or FieldValueKind.Double or FieldValueKind.Bool or FieldValueKind.DateTime
                 && other._kind is FieldValueKind.Int64 or FieldValueKind.Double or FieldValueKind.Bool or FieldValueKind.DateTime)
                 return ValueAsDouble().CompareTo(other.ValueAsDouble());
-            // This is not antisymmetric: a string against a number gives 1 from both sides, so
-            // sorts over mixed kinds have no consistent order.
-            return 1;
+            // A string sorts after any number, whichever side it is on.
+            return _kind == FieldValueKind.String ? 1 : -1;
         }
 
         return _kind switch
@@ -483,13 +485,14 @@ public readonly struct FieldValue : IEquatable<FieldValue>, IComparable<FieldVal
 
     public override int GetHashCode()
     {
+        if (IsBad) return 0;
         return _kind switch
         {
             FieldValueKind.String => _s?.GetHashCode() ?? 0,
-            FieldValueKind.Int64  => _i64.GetHashCode(),
-            FieldValueKind.Double => _d.GetHashCode(),
-            FieldValueKind.Bool   => _i64.GetHashCode(),
-            FieldValueKind.DateTime => _i64.GetHashCode(),
+            FieldValueKind.Int64  => ValueAsDouble().GetHashCode(),
+            FieldValueKind.Double => ValueAsDouble().GetHashCode(),
+            FieldValueKind.Bool   => ValueAsDouble().GetHashCode(),
+            FieldValueKind.DateTime => ValueAsDouble().GetHashCode(),
             _ => 0,   // Null
         };
     }

@@ -286,7 +286,7 @@ namespace GalvaRia.Model
 						// bits.
 						return (int)_i64;
 					case FieldValueKind.Double:
-						return (int)_d;
+						return checked((int)_d);
 					case FieldValueKind.String:
 						// Text that does not parse yields 0, the same as a real zero.
 						return int.TryParse(_s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : 0;
@@ -340,9 +340,13 @@ namespace GalvaRia.Model
 
 		public bool TryValueAsInt32(out int result)
 		{
-			// Always returns true; the result is 0 for anything that cannot convert.
+			// A bad value or text that does not parse as an integer reports false.
 			result = ValueAsInt32();
-			return true;
+			if (IsBad)
+			{
+				return false;
+			}
+			return _kind != FieldValueKind.String || int.TryParse(_s, NumberStyles.Integer, CultureInfo.InvariantCulture, out _);
 		}
 
 		public bool TryValueAsDouble(out double result)
