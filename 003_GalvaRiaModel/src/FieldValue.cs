@@ -452,8 +452,12 @@ namespace GalvaRia.Model
 				{
 					return ValueAsDouble().CompareTo(other.ValueAsDouble());
 				}
-				// A non-numeric kind mismatch always puts the left side after the right.
-				return 1;
+				// Numeric kinds sort before non-numeric ones; other mismatches order by kind.
+				if (leftNumeric != rightNumeric)
+				{
+					return leftNumeric ? -1 : 1;
+				}
+				return _kind.CompareTo(other._kind);
 			}
 			switch (_kind)
 			{
@@ -484,6 +488,10 @@ namespace GalvaRia.Model
 
 		public override int GetHashCode()
 		{
+			if (IsBad)
+			{
+				return 0;
+			}
 			switch (_kind)
 			{
 				case FieldValueKind.Null:
@@ -491,9 +499,8 @@ namespace GalvaRia.Model
 				case FieldValueKind.Int64:
 				case FieldValueKind.Bool:
 				case FieldValueKind.DateTime:
-					return _i64.GetHashCode();
 				case FieldValueKind.Double:
-					return _d.GetHashCode();
+					return ValueAsDouble().GetHashCode();
 				case FieldValueKind.String:
 					return _s != null ? _s.GetHashCode() : 0;
 				default:
