@@ -430,9 +430,7 @@ namespace GalvaRia.Model
 
         public override bool Equals(object obj)
         {
-            // object.Equals only compares references here, unlike Equals(Period) and ==, which
-            // compare ids.
-            return base.Equals(obj);
+            return obj is Period other && EqualsHelper(this, other);
         }
 
         private static bool EqualsHelper(Period left, Period right)

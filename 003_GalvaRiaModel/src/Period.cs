@@ -449,7 +449,7 @@ namespace GalvaRia.Model
         /// <summary>
         /// 覆盖基类的Equals方法
         /// </summary>
-        public override bool Equals(object obj) => base.Equals(obj);
+        public override bool Equals(object obj) => obj is Period other && EqualsHelper(this, other);
 
         static private bool EqualsHelper(Period left, Period right)
         {
