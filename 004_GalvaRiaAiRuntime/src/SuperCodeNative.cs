@@ -15,6 +15,7 @@ internal sealed class SuperCodeNativeProcess : ISuperCodeProcess
     private readonly FileStream _stdout, _stderr, _stdin; private bool _reaped;
     [StructLayout(LayoutKind.Sequential)] private struct MachTimebase { public uint Numerator, Denominator; }
     [DllImport("libSystem.B.dylib")] private static extern int mach_timebase_info(out MachTimebase timebase);
+    [DllImport("libSystem.B.dylib")] private static extern ulong mach_absolute_time();
     [DllImport("libSystem.B.dylib", SetLastError = true)] private static extern int sysctl(int[] name, uint nameLength, byte[]? oldValue, ref nuint oldLength, nint newValue, nuint newLength);
     [DllImport("libSystem.B.dylib", SetLastError = true)] private static extern int pipe(int[] fds);
     [DllImport("libSystem.B.dylib", SetLastError = true)] private static extern int close(int fd);
@@ -165,13 +166,14 @@ internal sealed class SuperCodeNativeProcess : ISuperCodeProcess
         {
             var buffer = new byte[96];
             var size = proc_pidinfo(pid, 4, 0, buffer, buffer.Length);
-            if (size == buffer.Length) { cpu = checked(cpu + BitConverter.ToUInt64(buffer, 8)); wall = checked(wall + BitConverter.ToUInt64(buffer, 16) + BitConverter.ToUInt64(buffer, 24)); }
+            if (size == buffer.Length) cpu = checked(cpu + BitConverter.ToUInt64(buffer, 16) + BitConverter.ToUInt64(buffer, 24));
             else if (IsAlive(pid)) throw new IOException("Cannot sample owned process group.");
         }
+        wall = mach_absolute_time();
         if (mach_timebase_info(out var timebase) != 0 || timebase.Denominator == 0) throw new IOException("Cannot determine CPU sample timebase.");
         // Ticks become nanoseconds by the timebase ratio. With 125/3, 300 ticks give 12,500 ns.
         // checked throws OverflowException instead of wrapping.
-        return (cpu, checked(wall * timebase.Numerator) / timebase.Denominator);
+        return (checked(cpu * timebase.Numerator) / timebase.Denominator, checked(wall * timebase.Numerator) / timebase.Denominator);
     }
     internal static string GroupSnapshot(int pgid) => string.Join(",", GroupMembers(pgid).Select(pid => { var info = new byte[256]; var size = proc_pidinfo(pid, 3, 0, info, info.Length); return $"{pid}:{GroupOf(pid)}:{size}:{(size >= 136 ? BitConverter.ToUInt32(info, 4) : 0)}"; }));
     public static SuperCodeProcessIdentity Identity(int pid)
