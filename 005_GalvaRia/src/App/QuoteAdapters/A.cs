@@ -83,23 +83,26 @@ namespace App.QuoteAdapters
                     string prefixKey = "v2:market-prefix:" + marketText;
                     // The chain is cache, then scan, then fallback. A cached null tag yields null
                     // here, so a remembered "no match" still ends on the default session.
-                    DataSessionV2 prefixSession = TryGetCachedSession<DataSessionV2>(prefixKey, sessions, V2RouteCache, out bool prefixCacheHit) ?? FindSessionByMarketPrefix(marketText, sessions) ?? defaultSession;
+                    DataSessionV2 prefixSession = TryGetCachedSession<DataSessionV2>(prefixKey, sessions, V2RouteCache, out bool prefixCacheHit) ?? FindSessionByMarketPrefix(marketText, sessions);
                     // Written on every call, including cache hits; a null tag records that no
                     // session matched.
                     CacheRoute(V2RouteCache, prefixKey, prefixSession?.TagString);
+                    prefixSession = prefixSession ?? defaultSession;
                     return SessionRouteResult<DataSessionV2>.Create(prefixSession, prefixCacheHit, prefixKey, requestInfo.ServerTag);
                 }
                 // Child markets share the route of their parent, so one cache entry serves every
                 // child of the same parent.
                 Market parentMarket = MarketEx.GetParentMarket(market);
                 string marketKey = "v2:market:" + parentMarket;
-                DataSessionV2 marketSession = TryGetCachedSession<DataSessionV2>(marketKey, sessions, V2RouteCache, out bool marketCacheHit) ?? FindSessionByMarket(parentMarket, sessions) ?? defaultSession;
+                DataSessionV2 marketSession = TryGetCachedSession<DataSessionV2>(marketKey, sessions, V2RouteCache, out bool marketCacheHit) ?? FindSessionByMarket(parentMarket, sessions);
                 CacheRoute(V2RouteCache, marketKey, marketSession?.TagString);
+                marketSession = marketSession ?? defaultSession;
                 return SessionRouteResult<DataSessionV2>.Create(marketSession, marketCacheHit, marketKey, requestInfo.ServerTag);
             }
             string tagKey = "v2:tag:" + requestInfo.ServerTag;
-            DataSessionV2 tagSession = TryGetCachedSession<DataSessionV2>(tagKey, sessions, V2RouteCache, out bool tagCacheHit) ?? FindSessionByTag<DataSessionV2>(requestInfo.ServerTag, sessions) ?? defaultSession;
+            DataSessionV2 tagSession = TryGetCachedSession<DataSessionV2>(tagKey, sessions, V2RouteCache, out bool tagCacheHit) ?? FindSessionByTag<DataSessionV2>(requestInfo.ServerTag, sessions);
             CacheRoute(V2RouteCache, tagKey, tagSession?.TagString);
+            tagSession = tagSession ?? defaultSession;
             return SessionRouteResult<DataSessionV2>.Create(tagSession, tagCacheHit, tagKey, requestInfo.ServerTag);
         }
         internal static SessionRouteResult<DataSessionV3> Route(string request, IReadOnlyDictionary<string, DataSessionV3> sessions)
@@ -129,12 +132,12 @@ namespace App.QuoteAdapters
             else
             {
                 session = FindSessionByTag<DataSessionV3>(requestInfo.ServerTag, sessions);
-                if (session == null)
-                {
-                    sessions.TryGetValue(string.Empty, out session);
-                }
             }
             CacheRoute(V3RouteCache, tagKey, session?.TagString);
+            if (session == null)
+            {
+                sessions.TryGetValue(string.Empty, out session);
+            }
             return SessionRouteResult<DataSessionV3>.Create(session, cacheHit, tagKey, requestInfo.ServerTag);
         }
         /// <summary>

@@ -56,8 +56,8 @@ internal static class QuoteSessionRoutingPolicy
             string tagRouteKey = $"v2:tag:{request.ServerTag}";
             DataSessionV2? tagSession = TryPickCachedSession(tagRouteKey, sessions, V2RouteCache, out bool tagCacheHit)
                 ?? PickByServerTag(request.ServerTag, sessions);
-            tagSession ??= fallbackSession;
             CacheSessionTag(V2RouteCache, tagRouteKey, tagSession?.TagString);
+            tagSession ??= fallbackSession;
             return SessionRouteResult<DataSessionV2>.Create(tagSession, tagCacheHit, tagRouteKey, request.ServerTag);
         }
 
@@ -71,9 +71,9 @@ internal static class QuoteSessionRoutingPolicy
             {
                 string newMarketRouteKey = $"v2:market-prefix:{marketString}";
                 DataSessionV2? newMarketSession = TryPickCachedSession(newMarketRouteKey, sessions, V2RouteCache, out bool newMarketCacheHit)
-                    ?? PickV2ByNewMarket(marketString, sessions)
-                    ?? fallbackSession;
+                    ?? PickV2ByNewMarket(marketString, sessions);
                 CacheSessionTag(V2RouteCache, newMarketRouteKey, newMarketSession?.TagString);
+                newMarketSession ??= fallbackSession;
                 return SessionRouteResult<DataSessionV2>.Create(newMarketSession, newMarketCacheHit, newMarketRouteKey, request.ServerTag);
             }
         }
@@ -84,9 +84,9 @@ internal static class QuoteSessionRoutingPolicy
         string routeKey = $"v2:market:{parentMarket}";
 
         DataSessionV2? session = TryPickCachedSession(routeKey, sessions, V2RouteCache, out bool cacheHit)
-            ?? PickV2ByMarket(parentMarket, sessions)
-            ?? fallbackSession;
+            ?? PickV2ByMarket(parentMarket, sessions);
         CacheSessionTag(V2RouteCache, routeKey, session?.TagString);
+        session ??= fallbackSession;
         return SessionRouteResult<DataSessionV2>.Create(session, cacheHit, routeKey, request.ServerTag);
     }
 
@@ -117,13 +117,13 @@ internal static class QuoteSessionRoutingPolicy
         else
         {
             fallbackCandidate = PickByServerTag(request.ServerTag, sessions);
-            if (fallbackCandidate is null)
-            {
-                sessions.TryGetValue(string.Empty, out fallbackCandidate);
-            }
         }
 
         CacheSessionTag(V3RouteCache, tagRouteKey, fallbackCandidate?.TagString);
+        if (fallbackCandidate is null)
+        {
+            sessions.TryGetValue(string.Empty, out fallbackCandidate);
+        }
         // tagCacheHit can be true here only when the cached entry was null.
         return SessionRouteResult<DataSessionV3>.Create(fallbackCandidate, tagCacheHit, tagRouteKey, request.ServerTag);
     }
