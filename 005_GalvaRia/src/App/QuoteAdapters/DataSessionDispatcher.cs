@@ -77,8 +77,16 @@ internal abstract class DataSessionDispatcher<T, U, R, P, S>
 
     internal async Task<bool> LoginAllAsync(Func<QuoteServer, bool>? shouldAwaitSessionLogin = null, string label = "startup")
     {
-        // Clearing drops the old sessions from the dictionary without detaching their event
-        // handlers, so calling this again leaves earlier sessions still able to raise events here.
+        // Earlier sessions have their event handlers detached before the dictionary is cleared,
+        // so they can no longer raise events here.
+        foreach (var oldSession in SessionDictionary.Values)
+        {
+            oldSession.Requested -= OnRequested;
+            oldSession.Responsed -= OnResponsed;
+            oldSession.MarketInitialed -= OnMarketInitialed;
+            oldSession.KickUsers -= OnKickUsers;
+            oldSession.SubscriptionRoutingChanged -= OnSubscriptionRoutingChanged;
+        }
         SessionDictionary.Clear(); // 清空现有字典
 
         var loginTasks = new List<Task<LoginResult>>();
