@@ -26,16 +26,16 @@ namespace GalvaRia.QuoteCenter.Data
             // it and later calls return it without a request.
             if (DataCenter.CurrentInfoTree != null) return DataCenter.CurrentInfoTree;
 
-            // The empty tree is stored before awaiting, so a second call made during the request
-            // gets this same, still-empty instance instead of starting another request.
-            DataCenter.CurrentInfoTree = new GalvaRia.Interface.QuoteResponse.InfoTree();
+            // The tree is filled locally and stored only once complete, so a call made during the
+            // request starts its own request instead of reading a partly filled tree.
+            var tree = new GalvaRia.Interface.QuoteResponse.InfoTree();
 
             string idArg = "id=1000";
             string lastModifyArg = "lastmodify=0";
             GalvaRia.QuoteCenter.Protocols.DataResponseV2 replay = await this.RequestDataV2Async(this.BuildV2Request(new[] { idArg, lastModifyArg }));
-            // On a bad reply the empty tree stays cached and is returned, so later calls will not
+            // On a bad reply the empty tree is returned without being cached, so later calls
             // retry.
-            if (((GalvaRia.QuoteCore.Protocols.DataResponse)replay).IsBad) return DataCenter.CurrentInfoTree;
+            if (((GalvaRia.QuoteCore.Protocols.DataResponse)replay).IsBad) return tree;
 
             var items = GalvaRia.QuoteCore.Protocols.ProtocolInfoTreeDecoder.DecodeV1(replay.AsBytes());
 
@@ -51,9 +51,10 @@ namespace GalvaRia.QuoteCenter.Data
                 node.Appendix = item.Appendix;
                 // Nodes are keyed by NodeID cast to int; a repeated id overwrites the earlier
                 // node.
-                DataCenter.CurrentInfoTree.tree_nodes[(int)node.NodeID] = node;
+                tree.tree_nodes[(int)node.NodeID] = node;
             }
 
+            DataCenter.CurrentInfoTree = tree;
             return DataCenter.CurrentInfoTree;
         }
 
