@@ -711,9 +711,9 @@ namespace GalvaRia.QuoteCenter.Data
             // reply must contain more than one response, or the call throws as lacking permission.
             requests.Add(RequestSeriesAsync(security, period.Value, count, 0L, from f in __QuoteMappingManager.V2CandleRef70 let fieldID = f.FieldID where fieldID <= 36 || fieldID == 48 || fieldID == 49 select f, null, null));
             foreach (var fs in from f in fields
-                               where f.FieldID <= 36 || f.FieldID == 48 || f.FieldID == 49
+                               where f.FieldID > 36
                                select f into f
-                               where f.FieldID > 36 || f.FieldID == 48 || f.FieldID == 49
+                               where f.FieldID != 48 && f.FieldID != 49
                                select f)
             {
                 requests.Add(RequestSeriesAsync(security, period.Value, count, rights_args.Value, fields, RsaBase64Key.Key1, null));
