@@ -103,6 +103,7 @@ namespace GalvaRia.QuoteCenter.Data
                         }
 
                         bytes = Encoding.UTF8.GetBytes(ResponseBuilder.ToString());
+                        ResponseBuilder.Clear();
                     }
                     else
                     {
@@ -121,6 +122,7 @@ namespace GalvaRia.QuoteCenter.Data
                         PendingLogLines.Clear();
                         ResponseBuilder.Append(line);
                         bytes = Encoding.UTF8.GetBytes(ResponseBuilder.ToString());
+                        ResponseBuilder.Clear();
                     }
                 }
 
@@ -131,8 +133,8 @@ namespace GalvaRia.QuoteCenter.Data
 
                 // The builder Snappy-compresses and Base64-encodes the UTF-8 text for the V2 push.
                 await owner.RequestDataV2Async(ProtocolV2PushBuilders.HardwareCbas(bytes));
-                // The builder is cleared only after the send completes. Until then, its text stays
-                // in place between the two locked sections.
+                // The builder is already cleared inside the first locked section, so clearing it
+                // again here leaves it empty.
                 lock (PendingLogLock)
                 {
                     ResponseBuilder.Clear();
