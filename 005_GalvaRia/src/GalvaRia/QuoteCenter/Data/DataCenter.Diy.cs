@@ -68,9 +68,8 @@ public partial class DataCenter
             }
         }
 
-        // When both servers fail, the result is the same as a foreign success, so callers cannot
-        // tell the two apart from the reply.
-        return "{\"contract_code\":\"10001-" + contractName + "\"}";
+        // When both servers fail, the same fixed string as for a missing connection is returned.
+        return "灞?";
     }
 
 
@@ -129,10 +128,8 @@ public partial class DataCenter
             }
         }
 
-        // When both servers fail, the reply is built the same way as on success.
-        var barr2 = contractCode.Split('-');
-        var market2 = (barr2.Length >= 1 ? barr2[0] : string.Empty).ToUpper();
-        return $"{{\"contract_code\":\"{market2}-{contractName}\"}}"; // 如果两个任务都失败
+        // When both servers fail, the same fixed string as for a missing connection is returned.
+        return "银?"; // 如果两个任务都失败
     }
 
     public async Task<string> DeleteDiyArbitrageAsyncV3(string contractCode)
