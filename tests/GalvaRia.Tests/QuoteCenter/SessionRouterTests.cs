@@ -17,4 +17,13 @@ public class SessionRouterTests
         sessions["USHT"] = usht;
         Assert.Same(usht, SessionRouter.Route("id=6&market=USHT", sessions).Session);
     }
+
+    [Fact]
+    public void LowerCaseNewMarketRoutesToSessionServingIt()
+    {
+        var fallback = new DataSessionV2 { TagString = "" };
+        var ushb = new DataSessionV2 { TagString = "USHB", CurrentServerGroup = new QuoteServer { ServiceTags = ["USHB"] } };
+        var sessions = new Dictionary<string, DataSessionV2> { [""] = fallback, ["USHB"] = ushb };
+        Assert.Same(ushb, SessionRouter.Route("id=6&market=ushb", sessions).Session);
+    }
 }

@@ -142,7 +142,7 @@ namespace App.QuoteAdapters
         }
         /// <summary>
         /// Returns the first session, in dictionary enumeration order, with any supported market
-        /// whose name starts with the prefix (ordinal, case-sensitive). Sessions without a server
+        /// whose name starts with the prefix (ordinal, case-insensitive). Sessions without a server
         /// group are skipped.
         /// </summary>
         private static DataSessionV2 FindSessionByMarketPrefix(string marketPrefix, IReadOnlyDictionary<string, DataSessionV2> sessions)
@@ -151,7 +151,7 @@ namespace App.QuoteAdapters
             {
                 foreach (Market market in keyValuePair.Value.CurrentDataServerGroup?.SupportedMarkets ?? new List<Market>())
                 {
-                    if (market.ToString().StartsWith(marketPrefix, StringComparison.Ordinal))
+                    if (market.ToString().StartsWith(marketPrefix, StringComparison.OrdinalIgnoreCase))
                     {
                         return keyValuePair.Value;
                     }

@@ -137,9 +137,9 @@ internal static class QuoteSessionRoutingPolicy
             var serverGroup = pair.Value.CurrentDataServerGroup;
             foreach (var market in serverGroup?.SupportedMarkets ?? [])
             {
-                // This is an ordinal prefix test: a supported market matches when its text begins
-                // with the requested text.
-                if (market.ToString().StartsWith(marketString, StringComparison.Ordinal))
+                // This is an ordinal, case-insensitive prefix test: a supported market matches when
+                // its text begins with the requested text.
+                if (market.ToString().StartsWith(marketString, StringComparison.OrdinalIgnoreCase))
                 {
                     return pair.Value;
                 }
