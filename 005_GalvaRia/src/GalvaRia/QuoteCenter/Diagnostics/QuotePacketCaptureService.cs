@@ -262,8 +262,9 @@ namespace GalvaRia.QuoteCenter.Diagnostics
                     }
                     // Setting Source only now means TryGetPayload on a request record returns a
                     // payload carrying just the record's Error until the reply arrives; a payload
-                    // already cached before that stays cached.
+                    // cached before that is dropped so the reply is decoded on the next call.
                     entry.Source = response;
+                    entry.Payload = null;
 
                     Action<QuotePacketRecord> updated = PacketUpdated;
                     updated?.Invoke(record);
