@@ -103,7 +103,7 @@ internal static class TcpConnectHelper
         }
 
         // 直连使用标准 TcpClient。
-        var client = IPAddress.Parse(host).AddressFamily == AddressFamily.InterNetworkV6
+        var client = IPAddress.TryParse(host, out var hostAddress) && hostAddress.AddressFamily == AddressFamily.InterNetworkV6
             ? new TcpClient(AddressFamily.InterNetworkV6)
             : new TcpClient();
         // The timeout covers only the connect call. The token source is disposed on return, so it

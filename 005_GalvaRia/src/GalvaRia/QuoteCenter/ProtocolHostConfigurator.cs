@@ -75,9 +75,9 @@ namespace GalvaRia.QuoteCenter
                 }
             }
 
-            // The direct path needs host to be an IP literal. A name makes Parse throw before the
-            // try block, so that failure is not logged here.
-            var directClient = System.Net.IPAddress.Parse(host).AddressFamily == AddressFamily.InterNetworkV6
+            // An IPv6 literal gets an IPv6 client. Any other host, including a DNS name, uses the
+            // default client, which resolves the name when it connects.
+            var directClient = System.Net.IPAddress.TryParse(host, out var hostAddress) && hostAddress.AddressFamily == AddressFamily.InterNetworkV6
                 ? new TcpClient(AddressFamily.InterNetworkV6)
                 : new TcpClient();
             // connectTimeout is in milliseconds and cancels the connect once it elapses.
