@@ -275,15 +275,25 @@ namespace GalvaRia.QuoteCenter.Protocols
         private static DataTable ConvertToDataTable(QuoteDecodedFile file)
         {
             DataTable dataTable = new DataTable();
+            var columnIndex = new List<int>(file.Columns.Count);
+            var columnNames = new HashSet<string>(StringComparer.Ordinal);
             foreach (QuoteDecodedColumn col in file.Columns)
             {
+                string columnName = HqFileField.GetQuoteField(col.FieldId).ToString();
+                // If two field ids map to the same quote field, the first column wins.
+                if (!columnNames.Add(columnName))
+                {
+                    columnIndex.Add(-1);
+                    continue;
+                }
                 // Columns are named by quote field and written as XML attributes; ReadOnly is set
                 // before loading, and the load writes values anyway.
-                var dataColumn = new DataColumn(HqFileField.GetQuoteField(col.FieldId).ToString(), col.DataType)
+                var dataColumn = new DataColumn(columnName, col.DataType)
                 {
                     ReadOnly = true,
                     ColumnMapping = MappingType.Attribute
                 };
+                columnIndex.Add(dataTable.Columns.Count);
                 dataTable.Columns.Add(dataColumn);
             }
             dataTable.BeginLoadData();
@@ -294,7 +304,8 @@ namespace GalvaRia.QuoteCenter.Protocols
                 // Rows shorter or longer than the column list are cut to the shorter length;
                 // missing cells keep their default.
                 for (int i = 0; i < file.Columns.Count && i < row.Values.Length; i++)
-                    item[i] = HqFileValue.ToRawValue(in row.Values[i]);
+                    if (columnIndex[i] >= 0)
+                        item[columnIndex[i]] = HqFileValue.ToRawValue(in row.Values[i]);
                 dataTable.Rows.Add(item);
             }
             dataTable.EndLoadData();
