@@ -89,9 +89,9 @@ namespace GalvaRia.QuoteCenter.ReplyData
             foreach (var item in reply_datas)
             {
                 if (item.Length == 0) continue;
-                // Removing empty entries shifts the fields. For "M||Name", the name lands in the
-                // code slot.
-                var token = item.Split('|', System.StringSplitOptions.RemoveEmptyEntries);
+                // Empty entries are kept so the fields stay in place. For "M||Name", the code is
+                // empty and the name stays in the name slot.
+                var token = item.Split('|', System.StringSplitOptions.None);
                 var market_str = string.Empty;
                 var code = string.Empty;
                 var name = string.Empty;
