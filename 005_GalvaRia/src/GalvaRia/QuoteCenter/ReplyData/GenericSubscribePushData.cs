@@ -136,9 +136,9 @@ namespace GalvaRia.QuoteCenter.ReplyData
             var securityData = FindDataBySecurity(security);
             try
             {
-                // When no entry matches, securityData is null. The exception is swallowed and null
-                // is returned instead of falling back to DataPool.
-                if (securityData.ContainsKey(field))
+                // When no entry matches, securityData is null and the value falls back to
+                // DataPool.
+                if (securityData != null && securityData.ContainsKey(field))
                 {
                     return securityData[field];
                 }
