@@ -27,7 +27,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
         public TrendPushDataV2(DataResponseV2 rsp_v2, ConvertTimeArg convertTimeArg = null)
         {
             List<Dictionary<QuoteField, FieldValue>> results = rsp_v2.GetRows();
-            Dictionary<QuoteField, FieldValue> extrars = rsp_v2.GetExtraFields();
+            Dictionary<QuoteField, FieldValue> extrars = rsp_v2.GetExtraFields() ?? new Dictionary<QuoteField, FieldValue>();
 
             if (results.Count == 0)
             {
@@ -37,8 +37,8 @@ namespace GalvaRia.QuoteCenter.ReplyData
             int time_zone = -28800;
             bool isDayLight = false;
 
-            // extrars is dereferenced without a null check; a response with rows but no extra
-            // fields throws here.
+            // extrars is empty when the response carries no extra fields; the defaults above
+            // are kept then.
             if (extrars.ContainsKey(QuoteFields.full_code))
             {
                 FullCode = new Security(extrars[QuoteFields.full_code].ValueAsString());
