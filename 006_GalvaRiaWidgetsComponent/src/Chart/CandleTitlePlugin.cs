@@ -23,7 +23,7 @@ namespace GalvaRia.Widgets.Component.Chart
         public IChartViewContext? ViewContext { get; set; }
         public IOverlayUIContainer? OverlayUIContainer { get; set; }
         public ChartRenderScope RenderScope => ChartRenderScope.None;
-        public IReadOnlyList<ChartEventType> NeededEvents { get; } = [];
+        public IReadOnlyList<ChartEventType> NeededEvents { get; } = [ChartEventType.SecurityChanged, ChartEventType.PeriodChanged];
 
         private ChartNotifyHostHandler? _notifyHost;
         public event ChartNotifyHostHandler? NotifyHost { add => _notifyHost += value; remove => _notifyHost -= value; }
