@@ -942,7 +942,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Interaction
                         local.CloudLineId = remoteItem.CloudLineId;
                         persistenceChanged = true;
                     }
-                    else
+                    else if (!pendingLocalIds.Contains(_items[index].Id))
                     {
                         // A full snapshot swaps in the remote object but carries over selection
                         // and hover, so the line the user has selected stays selected after a

@@ -819,7 +819,13 @@ internal class DrawingToolManager
                 }
 
                 // A full snapshot replaces the local instance but carries over selection and
-                // hover, so the chart does not lose the user's current focus.
+                // hover, so the chart does not lose the user's current focus. A pending local
+                // line matched by cloud id is kept as it is.
+                if (pendingLocalIds.Contains(_items[existingIndex].Id))
+                {
+                    continue;
+                }
+
                 remoteItem.IsSelected = _items[existingIndex].IsSelected;
                 remoteItem.HoveredAnchorIndex = _items[existingIndex].HoveredAnchorIndex;
                 _items[existingIndex] = remoteItem;
