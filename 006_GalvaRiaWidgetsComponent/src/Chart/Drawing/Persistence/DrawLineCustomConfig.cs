@@ -46,5 +46,5 @@ public class DrawLineCustomConfig
     /// <summary>
     /// 通用扩展属性。
     /// </summary>
-    public Dictionary<string, string> ExtraAttributes { get; } = new(StringComparer.Ordinal);
+    public Dictionary<string, string> ExtraAttributes { get; set; } = new(StringComparer.Ordinal);
 }
