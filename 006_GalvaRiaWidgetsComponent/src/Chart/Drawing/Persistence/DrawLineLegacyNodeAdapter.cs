@@ -1079,8 +1079,8 @@ internal static class DrawLineLegacyNodeAdapter
             Content = GetAttribute(element, CustomContentKey, string.Empty)
         };
 
-        // Price and Content are not in the known list, so they stay in ExtraAttributes as well and
-        // are written back through it, since BuildCustomConfig does not write them directly.
+        // Price and Content are not in the known list, so they stay in ExtraAttributes as well;
+        // BuildCustomConfig writes the current values over those copies.
         CaptureExtraAttributes(element, item.ExtraAttributes, CustomIndexKey, CustomCheckedKey, CustomScaleKey, CustomBrushKey, CustomOpacityKey);
         return item;
     }
@@ -1094,6 +1094,8 @@ internal static class DrawLineLegacyNodeAdapter
             new XAttribute(CustomBrushKey, ToCloudCustomBrushKey(config.BrushKey, Math.Max(config.Index - 1, 0))),
             new XAttribute(CustomOpacityKey, config.Opacity.ToString(CultureInfo.InvariantCulture)));
         AddPreservedExtraAttributes(element, config.ExtraAttributes);
+        element.SetAttributeValue(CustomPriceKey, config.Price?.ToString(CultureInfo.InvariantCulture));
+        element.SetAttributeValue(CustomContentKey, string.IsNullOrEmpty(config.Content) ? null : config.Content);
         return element;
     }
 
