@@ -2601,7 +2601,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
 
         /// <summary>
         /// Keeps the tip at least 4 pixels inside the canvas; when the canvas is smaller than the
-        /// tip the upper bound falls to 0 and the tip is pinned there.
+        /// tip the upper bound falls to 4 and the tip is pinned there.
         /// </summary>
         private static void PositionTipAtPoint(Control tip, Canvas? canvas, Point popupPoint, bool useCenter)
         {
@@ -2611,8 +2611,8 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing.Plugin
             tip.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             var canvasWidth = Math.Max(0, canvas.Bounds.Width);
             var canvasHeight = Math.Max(0, canvas.Bounds.Height);
-            var maxX = Math.Max(0, canvasWidth - tip.DesiredSize.Width - 4);
-            var maxY = Math.Max(0, canvasHeight - tip.DesiredSize.Height - 4);
+            var maxX = Math.Max(4, canvasWidth - tip.DesiredSize.Width - 4);
+            var maxY = Math.Max(4, canvasHeight - tip.DesiredSize.Height - 4);
 
             double left;
             double top;
