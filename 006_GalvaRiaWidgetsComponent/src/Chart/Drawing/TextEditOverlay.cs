@@ -155,6 +155,7 @@ namespace GalvaRia.Widgets.Component.Chart.Drawing
                 _textBox.MinWidth = Math.Min(minimumWidth, size.Width);
                 _textBox.MaxWidth = Math.Max(_textBox.MaxWidth, size.Width);
                 _textBox.Width = size.Width;
+                _minimumWidth = size.Width;
                 _textBox.MinHeight = size.Height;
             }
             _textBox.SetBackgroundKey("Brush.Menu.Background");
