@@ -964,10 +964,10 @@ internal static class DrawingToolHelper
         // vx is where the line through p0 and p1 reaches p2's height. Mirroring p2 across it
         // horizontally gives the result, so the reflection is horizontal only and not
         // perpendicular.
-        double vx = Math.Abs(dx) < 0.0001 ? p2.X : ((p2.Y - p0.Y) / k) + p0.X;
+        double vx = Math.Abs(dx) < 0.0001 || Math.Abs(dy) < 0.0001 ? p2.X : ((p2.Y - p0.Y) / k) + p0.X;
         double arcSide = p2.X - vx;
 
-        return Math.Abs(dx) < 0.0001
+        return Math.Abs(dx) < 0.0001 || Math.Abs(dy) < 0.0001
             ? new Point(p2.X, p0.Y - (p2.Y - p0.Y))
             : new Point(p2.X - (arcSide * 2), p2.Y);
     }
