@@ -102,8 +102,9 @@ internal class FenceLineTool : DrawingToolBase
     private static void DrawFenceSide(DrawingContext dc, Pen pen, Point a, Point b, Rect bounds, double normalX, double normalY, double spacing, int startIndex)
     {
         // Copies move outward from index 1, since index 0 is the baseline. The loop stops at the
-        // first copy that misses the plot area, as every later one lies farther out; the cap of
-        // 1000 bounds the work when spacing is tiny.
+        // first copy that misses the plot area after a visible one, as every later one lies farther
+        // out; the cap of 1000 bounds the work when spacing is tiny.
+        var seenVisible = false;
         for (var i = startIndex; i <= MaxFenceLinesPerSide; i++)
         {
             var offset = spacing * i;
@@ -111,15 +112,21 @@ internal class FenceLineTool : DrawingToolBase
             var sb = new Point(b.X + normalX * offset, b.Y + normalY * offset);
             if (!TryClipInfiniteLine(sa, sb, bounds, out var clippedA, out var clippedB))
             {
-                break;
+                if (seenVisible)
+                {
+                    break;
+                }
+                continue;
             }
 
+            seenVisible = true;
             dc.DrawLine(pen, clippedA, clippedB);
         }
     }
 
     private static bool HitFenceSide(Point pt, Point a, Point b, Rect bounds, double normalX, double normalY, double spacing, double tolerance, int startIndex)
     {
+        var seenVisible = false;
         for (var i = startIndex; i <= MaxFenceLinesPerSide; i++)
         {
             var offset = spacing * i;
@@ -127,9 +134,14 @@ internal class FenceLineTool : DrawingToolBase
             var sb = new Point(b.X + normalX * offset, b.Y + normalY * offset);
             if (!TryClipInfiniteLine(sa, sb, bounds, out var clippedA, out var clippedB))
             {
-                break;
+                if (seenVisible)
+                {
+                    break;
+                }
+                continue;
             }
 
+            seenVisible = true;
             if (DrawingToolHelper.PointToSegmentDistance(pt, clippedA, clippedB) <= tolerance)
             {
                 return true;
