@@ -113,9 +113,10 @@ internal class RegressionTrendTool : DrawingToolBase
         var geometry = ResolveRegressionGeometry(item, proj);
         if (!IsFinite(geometry.Start) || !IsFinite(geometry.End)) return null;
 
-        // Handles are ordered to match the anchors: the anchor with the smaller distance gets the
-        // fitted start.
-        return item.KeyPoints[0].Distance <= item.KeyPoints[1].Distance
+        // Handles are ordered to match the anchors: with a data fit, the anchor with the smaller
+        // distance gets the fitted start; the fallback geometry already follows anchor order.
+        var fitted = TryResolveDataRegressionGeometry(item, proj, out _);
+        return !fitted || item.KeyPoints[0].Distance <= item.KeyPoints[1].Distance
             ? [geometry.Start, geometry.End]
             : [geometry.End, geometry.Start];
     }
