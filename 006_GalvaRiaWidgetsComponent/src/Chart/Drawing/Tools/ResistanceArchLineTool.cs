@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Avalonia;
 using Avalonia.Media;
@@ -93,7 +94,7 @@ internal class ResistanceArchLineTool : DrawingToolBase {
         if (item.ExtraAttributes.TryGetValue("ArchScales", out var raw)) {
             var scales = new List<double>();
             foreach (var text in raw.Split(',', StringSplitOptions.None)) {
-                if (double.TryParse(text.Trim(), out var scale)) {
+                if (double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var scale)) {
                     scales.Add(scale);
                 }
             }
