@@ -94,8 +94,9 @@ internal class SpeedResistanceTool : DrawingToolBase
 
         foreach (var lineConfig in ResolveLegacyLines(item))
         {
-            // Each speed line aims at the second anchor's X with the rise scaled by the ratio,
-            // e.g. origin Y 300, second Y 100, ratio 0.333 gives target Y about 233.4.
+            // Each speed line aims at the second anchor's X, lowered from it by the ratio of the
+            // rise (the main line is 0.000), e.g. origin Y 300, second Y 100, ratio 0.333 gives
+            // target Y about 166.6.
             var target = new Point(
                 second.X,
                 second.Y - (second.Y - origin.Y) * lineConfig.Value);
@@ -217,7 +218,8 @@ internal class SpeedResistanceTool : DrawingToolBase
             {
                 var brush = DrawingToolHelper.CreateLegacyFillBrush(item.Style, points[index].Config);
                 var geometryPath = new StreamGeometry();
-                using var ctx = geometryPath.Open();
+                using (var ctx = geometryPath.Open())
+                {
                 ctx.BeginFigure(geometry.Origin, true);
                 ctx.LineTo(points[index - 1].End, true);
                 // Both ends lie on the plot edge, possibly on different sides, so the corners
@@ -229,6 +231,7 @@ internal class SpeedResistanceTool : DrawingToolBase
                     geometry.Bounds);
                 ctx.LineTo(points[index].End, true);
                 ctx.EndFigure(true);
+                }
                 dc.DrawGeometry(brush, null, geometryPath);
             }
         }
