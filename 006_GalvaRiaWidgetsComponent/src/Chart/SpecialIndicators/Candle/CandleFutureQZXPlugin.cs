@@ -58,9 +58,9 @@ public class CandleFutureQZXPlugin : SpecialIndicatorPluginBase
         double zeroY = SpecialIndicatorPluginBase.ResolvePositiveBarBaseY(converter, ctx.PlotArea);
         double barWidth = Math.Max(1.0, ViewContext.CandleWidth);
 
-        // The start is not clamped here; the loop runs only while idx is within the volume array's
+        // The start is clamped to zero; the loop runs only while idx is within the volume array's
         // end.
-        int visibleStart = ViewContext.VisibleStartIndex;
+        int visibleStart = Math.Max(0, ViewContext.VisibleStartIndex);
         int visibleEnd = Math.Min(ViewContext.VisibleEndIndex, _qzxVolumes.Length - 1);
 
         using BarDrawBatch barBatch = SpecialIndicatorPluginBase.CreateBarDrawBatch(dc);
