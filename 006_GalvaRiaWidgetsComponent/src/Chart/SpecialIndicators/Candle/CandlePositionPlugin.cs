@@ -39,11 +39,11 @@ public class CandlePositionPlugin : SpecialIndicatorPluginBase, IDualYAxisProvid
         CalcRanges(candles, visibleStart, visibleCount);
         min = _posMin;
         max = _posMax;
-        // A flat or empty range falls back to 0..1 so the axis never has zero height.
+        // A flat range spans 0..twice the value so the axis never has zero height.
         if (min >= max)
         {
             min = 0;
-            max = 1;
+            max = max > 0 ? max * 2 : 1;
         }
     }
 
@@ -66,7 +66,7 @@ public class CandlePositionPlugin : SpecialIndicatorPluginBase, IDualYAxisProvid
         leftMin = _posMin; leftMax = _posMax;
         // Volume bars always start at zero, so the right axis only needs a maximum.
         rightMin = 0; rightMax = _volMax;
-        if (leftMin >= leftMax) { leftMin = 0; leftMax = 1; }
+        if (leftMin >= leftMax) { leftMin = 0; leftMax = leftMax > 0 ? leftMax * 2 : 1; }
         if (rightMax <= 0) rightMax = 1;
     }
 

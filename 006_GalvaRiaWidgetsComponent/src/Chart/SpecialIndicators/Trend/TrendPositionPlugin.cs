@@ -28,7 +28,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
 
         /// <summary>
         /// Left-axis range is the open-interest min/max; falls back to 0..1 when there is no trend
-        /// data, no items, or a flat or empty range.
+        /// data, no items, or an empty range, and to 0..twice the value for a flat range.
         /// </summary>
         public override void GetYAxisRange(int visibleStart, int visibleCount, out double min, out double max)
         {
@@ -56,8 +56,8 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
             min = _posMin;
             max = _posMax;
             // Guards against a single distinct value, where min equals max, which would give the
-            // axis zero height.
-            if (min >= max) { min = 0; max = 1; }
+            // axis zero height; the range then spans 0..twice the value.
+            if (min >= max) { min = 0; max = max > 0 ? max * 2 : 1; }
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
             rightMin = 0;
             rightMax = _volMax;
 
-            if (leftMin >= leftMax) { leftMin = 0; leftMax = 1; }
+            if (leftMin >= leftMax) { leftMin = 0; leftMax = leftMax > 0 ? leftMax * 2 : 1; }
             // Zero volume everywhere would give a 0..0 range; 1 keeps the bars' axis drawable.
             if (rightMax <= 0) rightMax = 1;
         }
