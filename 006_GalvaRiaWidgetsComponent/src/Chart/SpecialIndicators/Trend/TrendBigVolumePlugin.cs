@@ -58,6 +58,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
         private int _requestVersion;
         private bool _isRequestingHistory;
         private bool _hasRequestedCurrentSecurity;
+        private double? _customThreshold;
 
         private static readonly QuoteField[] TradeFields =
         [
@@ -174,6 +175,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
         public void SetThreshold(double threshold)
         {
             _rule.SetThreshold(threshold);
+            _customThreshold = threshold;
             // Clearing these forces a fresh history request under the new threshold on the next
             // refresh.
             _hasFedBigVolumeData = false;
@@ -192,7 +194,11 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
             var security = context.Security;
             // Fallback threshold when there is no valid security to resolve one for.
             double threshold = 5.0;
-            if (security != null && !Security.IsNullOrBad(security))
+            if (_customThreshold.HasValue)
+            {
+                threshold = _customThreshold.Value;
+            }
+            else if (security != null && !Security.IsNullOrBad(security))
             {
                 threshold = await BigOrderThresholdService.Instance.ResolveDefaultThresholdAsync(security, cancellationToken);
             }
@@ -237,7 +243,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                         {
                             _isRequestingHistory = false;
                         }
-                    }, cancellationToken);
+                    }, CancellationToken.None);
                     return;
                 }
 
@@ -283,7 +289,7 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
                 EnsureTradeSubscription();
                 EnsureRenderItems(trendItems, force: true);
                 context.RequestRedraw();
-            }, cancellationToken);
+            }, CancellationToken.None);
         }
 
         private void EnsureRenderItems(IReadOnlyList<TrendItem> trendItems, bool force = false)
