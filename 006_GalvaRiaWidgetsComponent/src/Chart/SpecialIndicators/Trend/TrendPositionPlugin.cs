@@ -18,6 +18,8 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
         private double _posMax;
         private double _volMax;
         private int _cachedTitleLinesCount = -1;
+        private int _calcVisibleStart = -1;
+        private int _calcVisibleCount = -1;
         private SpecialIndicatorTitleLine[]? _cachedTitleLines;
 
         // ===================== 基本属性 =====================
@@ -307,9 +309,9 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
 
         private void EnsureCalculated(IReadOnlyList<TrendItem> items, int visibleStart, int visibleCount)
         {
-            // The min/max are recomputed only when the base marks the data dirty; a change of
-            // visible window alone does not recompute.
-            if (!IsDirty) return;
+            // The min/max are recomputed when the base marks the data dirty or the visible
+            // window changes.
+            if (!IsDirty && visibleStart == _calcVisibleStart && visibleCount == _calcVisibleCount) return;
 
             _posMin = double.MaxValue;
             _posMax = double.MinValue;
@@ -335,6 +337,8 @@ namespace GalvaRia.Widgets.Component.Chart.SpecialIndicators.Trend
             // No positive open interest leaves min above max, so a 0..1 default is used.
             if (_posMin > _posMax) { _posMin = 0; _posMax = 1; }
 
+            _calcVisibleStart = visibleStart;
+            _calcVisibleCount = visibleCount;
             IsDirty = false;
         }
 
