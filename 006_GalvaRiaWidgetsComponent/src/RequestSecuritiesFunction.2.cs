@@ -313,6 +313,7 @@ namespace GalvaRia.Widgets.Component
         private async Task<List<Security>> LoadMultiMarketSecuritiesAsync(ISecurityGrid securityGrid, SortArgs gridSortArgs)
         {
             bool stableSort = IsStableSortField(gridSortArgs.sort_by);
+            int requestVersion = Volatile.Read(ref _requestVersion);
             // The caller has already checked that LocalMarkets is non-null and non-empty.
             var marketKey = securityGrid.LocalMarkets!;
             uint currentSortId = gridSortArgs.sort_by?.FieldID ?? 0;
@@ -355,6 +356,11 @@ namespace GalvaRia.Widgets.Component
                 }
                 throw;
             }
+            // A newer request or removal has superseded this one; leave the grid untouched.
+            if (requestVersion != Volatile.Read(ref _requestVersion))
+            {
+                return new List<Security>();
+            }
             List<Security> securities = response?.AsSecurityDic()?.Keys.ToList() ?? new List<Security>();
             // An empty result is never cached, so a transient empty reply does not pin an empty
             // list.
@@ -388,6 +394,7 @@ namespace GalvaRia.Widgets.Component
             Security? industryLinkSecurity)
         {
             bool stableSort = IsStableSortField(gridSortArgs.sort_by);
+            int requestVersion = Volatile.Read(ref _requestVersion);
             // Block id is part of the cache key together with sort field and order.
             int currentBlockId = securityGrid.GridBlock.id;
             uint currentSortId = gridSortArgs.sort_by?.FieldID ?? 0;
@@ -438,6 +445,12 @@ namespace GalvaRia.Widgets.Component
                     return SliceSecurities(_cachedBlockSecurities, gridSortArgs.begin, gridSortArgs.count);
                 }
                 throw;
+            }
+
+            // A newer request or removal has superseded this one; leave the grid untouched.
+            if (requestVersion != Volatile.Read(ref _requestVersion))
+            {
+                return new List<Security>();
             }
 
             // A null result clears the scrollbar but leaves the grid's cached full list unchanged.
