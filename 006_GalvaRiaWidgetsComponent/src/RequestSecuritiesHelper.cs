@@ -27,9 +27,9 @@ internal static class RequestSecuritiesHelper
                     );
             }
             // Clamps the page so GetRange stays in bounds: with 10 local securities, begin 8 and
-            // count 5, it takes min(2, 5) = 2 items. A begin past Count still throws.
+            // count 5, it takes min(2, 5) = 2 items. A begin past Count gives an empty page.
             return securityGrid.LocalSecurities.GetRange(
-                            gridSortArgs.begin,
+                            Math.Min(gridSortArgs.begin, securityGrid.LocalSecurities.Count),
                                 Math.Max(0, Math.Min(securityGrid.LocalSecurities.Count - gridSortArgs.begin, gridSortArgs.count))
                         );
         }
