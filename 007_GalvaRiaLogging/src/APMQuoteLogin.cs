@@ -76,11 +76,11 @@ namespace GalvaRia.Logging
             _dicQuoteLoginTime[step] = _stopwatch.ElapsedMilliseconds;
             if (step == QuoteLoginStep.MainWindowShown)
             {
-                // The timings are posted before the stopwatch stops. The dictionary is not cleared
-                // and the stopwatch is not reset, so a later login reuses the old times and keeps
-                // counting from them.
+                // The timings are posted before the stopwatch stops. The dictionary is cleared
+                // and the stopwatch is reset, so a later login starts with fresh times.
                 PostQuoteLoginTimeCost(userID, userName, userAccount);
-                _stopwatch.Stop();
+                _stopwatch.Reset();
+                _dicQuoteLoginTime.Clear();
             }
         }
 
