@@ -62,9 +62,9 @@ internal class ApmWindowsAdapter : IAPMUpload
     public int OS_StartHxPerformance(string startInfo, out IntPtr pOutInfo, out int nOutInfoLen)
     {
         // The JSON is passed as pinned UTF-8 bytes rather than a marshalled string so the native
-        // side sees UTF-8 and not the ANSI code page; the array carries no terminating zero byte
-        // of its own.
-        var pinnedUtf8 = GCHandle.Alloc(Encoding.UTF8.GetBytes(startInfo), GCHandleType.Pinned);
+        // side sees UTF-8 and not the ANSI code page; a terminating zero byte is appended to the
+        // array.
+        var pinnedUtf8 = GCHandle.Alloc(Encoding.UTF8.GetBytes(startInfo + "\0"), GCHandleType.Pinned);
         try
         {
             return StartHxPerformance(pinnedUtf8.AddrOfPinnedObject(), out pOutInfo, out nOutInfoLen);
@@ -85,7 +85,7 @@ internal class ApmWindowsAdapter : IAPMUpload
     {
         // Same UTF-8 pinning as the start call; the pointer is valid only for the duration of the
         // native call.
-        var pinnedUtf8 = GCHandle.Alloc(Encoding.UTF8.GetBytes(userInfoJson), GCHandleType.Pinned);
+        var pinnedUtf8 = GCHandle.Alloc(Encoding.UTF8.GetBytes(userInfoJson + "\0"), GCHandleType.Pinned);
         try
         {
             ApmInit(pinnedUtf8.AddrOfPinnedObject());
@@ -110,10 +110,10 @@ internal class ApmWindowsAdapter : IAPMUpload
         {
             // These four text fields are sent as GBK bytes, while appID, module, logType and
             // errCode go through default string marshalling.
-            pinnedBusiness = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(business), GCHandleType.Pinned);
-            pinnedSubname = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(subname), GCHandleType.Pinned);
-            pinnedData = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(data), GCHandleType.Pinned);
-            pinnedExtData = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(extData), GCHandleType.Pinned);
+            pinnedBusiness = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(business + "\0"), GCHandleType.Pinned);
+            pinnedSubname = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(subname + "\0"), GCHandleType.Pinned);
+            pinnedData = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(data + "\0"), GCHandleType.Pinned);
+            pinnedExtData = GCHandle.Alloc(EncodingHelper.GbkEncoding.GetBytes(extData + "\0"), GCHandleType.Pinned);
             ApmPostLog(appID, module, logType,
                 pinnedBusiness.AddrOfPinnedObject(),
                 pinnedSubname.AddrOfPinnedObject(),
@@ -136,7 +136,7 @@ internal class ApmWindowsAdapter : IAPMUpload
     public void OS_ApmPostCustomMetric(string appID, string module, string metricName, string data)
     {
         // Metric data is UTF-8 here, unlike the GBK fields of ApmPostLog.
-        var pinned = GCHandle.Alloc(Encoding.UTF8.GetBytes(data), GCHandleType.Pinned);
+        var pinned = GCHandle.Alloc(Encoding.UTF8.GetBytes(data + "\0"), GCHandleType.Pinned);
         try
         {
             ApmPostCustomMetric(appID, module, metricName, pinned.AddrOfPinnedObject());
