@@ -156,6 +156,7 @@ namespace GalvaRia.Logging
                 catch (Exception ex)
                 {
                     try { LogHelper.Quote.LogError($"EncryptLog.DoLog error: {ex}"); } catch { }
+                    Thread.Sleep(1000);
                 }
             }
         }

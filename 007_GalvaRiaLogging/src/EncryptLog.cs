@@ -156,6 +156,7 @@ namespace GalvaRia.Logging
                     // The inner try keeps a failing error log from ending the consumer; the loop
                     // always continues.
                     try { LogHelper.Quote.LogError($"EncryptLog.DoLog error: {ex}"); } catch { }
+                    Thread.Sleep(1000);
                 }
             }
         }
