@@ -50,11 +50,11 @@ namespace GalvaRia.Logging
                     {
                         Mode = FileMode.Append, Access = FileAccess.Write, Share = FileShare.Read
                     };
-                    // A new file is created owner read/write only; the next line applies the same
-                    // mode to an existing file.
-                    options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+                    // Outside Windows, a new file is created owner read/write only; the next line applies
+                    // the same mode to an existing file.
+                    if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
                     using var stream = new FileStream(_file, options);
-                    File.SetUnixFileMode(_file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                    if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(_file, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                     stream.Write(bytes);
                     return true;
                 } finally { mutex.ReleaseMutex(); }
