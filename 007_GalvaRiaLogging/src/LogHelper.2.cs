@@ -66,7 +66,7 @@ namespace GalvaRia.Logging
                 add
                 {
                     // Delegate combine and remove are not atomic here; concurrent subscribe and
-                    // unsubscribe can lose a handler. Nothing in the shown code raises this event.
+                    // unsubscribe can lose a handler.
                     _pOutput = _pOutput + value;
                 }
                 remove
@@ -131,6 +131,7 @@ namespace GalvaRia.Logging
                     // appended.
                     var output = msg + "\r\n";
                     LogOutput?.Invoke(output, logLevel);
+                    _pOutput?.Invoke(output, logLevel);
                 }
             }
         }

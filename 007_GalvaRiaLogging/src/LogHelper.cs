@@ -179,6 +179,7 @@ namespace GalvaRia.Logging
                     // With no subscribers nothing happens. Handlers run synchronously after the
                     // file write. An exception in a handler reaches the Log* caller.
                     LogOutput?.Invoke(tmp, logLevel);
+                    _pOutput?.Invoke(tmp, logLevel);
                 }
             }
             #endregion
