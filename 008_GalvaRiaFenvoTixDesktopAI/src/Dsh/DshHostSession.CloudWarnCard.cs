@@ -27,7 +27,7 @@ internal sealed class DshCloudWarnAnalysis
         {
             // This clears _send only if it still holds this connection's delegate, so a stale
             // cancellation cannot detach a newer connection.
-            Interlocked.CompareExchange(ref _send, null, send);
+            if (!ReferenceEquals(Interlocked.CompareExchange(ref _send, null, send), send)) return;
             // Waiters get false at once instead of running to their deadline.
             foreach (var wait in _pending)
                 wait.Value.TrySetResult(false);
