@@ -109,7 +109,7 @@ internal sealed class DshSortDataApi : IDshHostRequestApi
         }
         var result = new List<string>(count);
         var matched = 0;
-        for (var start = 0; start < MaxAuctionScan; start += 100)
+        for (var start = 0; start < MaxAuctionScan + excluded.Count; start += 100)
         {
             token.ThrowIfCancellationRequested();
             var page = await this.source.SortAsync(block, field, order, start, 100, token).ConfigureAwait(false);
