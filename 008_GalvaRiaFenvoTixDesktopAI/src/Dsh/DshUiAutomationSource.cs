@@ -535,7 +535,7 @@ internal sealed class DshUiAutomationSource : IDshUiAutomationSource, IDshQuoteT
         var name = NameOf(control);
         var error = request.Action switch
         {
-            "click_element" => Click(control),
+            "click" or "click_element" => Click(control),
             "input_text" => SetText(control, request.Text ?? string.Empty),
             "clear_text" => SetText(control, string.Empty),
             "select_item" => Select(control, request.Value ?? string.Empty),
