@@ -34,7 +34,10 @@ internal sealed class DshWatchlistReadSource(
 
     public async Task<DshWatchlistReadResult> ReadAsync(CancellationToken token)
     {
-        IWatchListService? watchList = resolveWatchList();
+        IWatchListService? watchList;
+        // A throwing resolver counts as unavailable.
+        try { watchList = resolveWatchList(); }
+        catch (Exception) { return DshWatchlistReadResult.Unavailable(); }
         if (watchList is null)
             return DshWatchlistReadResult.Unavailable();
 

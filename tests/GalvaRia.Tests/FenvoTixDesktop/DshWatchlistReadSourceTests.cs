@@ -57,4 +57,11 @@ public class DshWatchlistReadSourceTests
         Assert.Equal(DshWatchlistReadStatus.Unavailable, (await missing.ReadAsync(CancellationToken.None)).Status);
         Assert.False(new DshWatchlistReadSource(() => throw new InvalidOperationException()).IsAvailable);
     }
+
+    [Fact]
+    public async Task AThrowingResolverReadsAsUnavailable()
+    {
+        var throwing = new DshWatchlistReadSource(() => throw new InvalidOperationException());
+        Assert.Equal(DshWatchlistReadStatus.Unavailable, (await throwing.ReadAsync(CancellationToken.None)).Status);
+    }
 }
