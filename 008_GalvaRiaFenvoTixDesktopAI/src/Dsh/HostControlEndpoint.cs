@@ -332,7 +332,8 @@ internal sealed class HostControlEndpoint : IAsyncDisposable
             await probe.ConfigureAwait(false);
         }
         call.Token.ThrowIfCancellationRequested();
-        await WriteJsonAsync(context.Response, Status(response.Error?.Code ?? ""), response, call.Token).ConfigureAwait(false);
+        await WriteJsonAsync(context.Response, Status(response.Error?.Code ?? ""), response, call.Token,
+            context.Response.HasStarted).ConfigureAwait(false);
         }
         finally { Session.CompleteRequest(envelope.RequestId, requestCancellation); }
     }
