@@ -187,6 +187,9 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
                     commit,
                     token);
         }
+        if (type == "preview.openSystem")
+            return _openSystem is null ? new(null, HostControlErrorCode.Denied)
+                : HostControlPreview.Open(p.GetProperty("path").GetString()!, _previewAccount?.Invoke(), _openSystem, commit, token);
         if (type == "preview.saveAs")
             return await HostControlPreview.SaveAsync(
                 owner,
