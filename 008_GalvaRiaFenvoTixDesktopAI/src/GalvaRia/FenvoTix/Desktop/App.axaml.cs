@@ -1308,7 +1308,14 @@ public class App : Application
                         await UpdateHdpDaemonAuthenticationAsync().ConfigureAwait(false);
                         if (client.IsRegistered)
                         {
-                            await RecoverHdpUpdateResultAsync(client).ConfigureAwait(false);
+                            try
+                            {
+                                await RecoverHdpUpdateResultAsync(client).ConfigureAwait(false);
+                            }
+                            catch (Exception ex) when (!monitor.IsCancellationRequested)
+                            {
+                                LogHelper.Quote.LogError($"[HdpDaemon] update result recovery: {ex.GetType().Name}");
+                            }
                         }
 
                         await Task.Delay(TimeSpan.FromSeconds(15), monitor.Token).ConfigureAwait(false);
