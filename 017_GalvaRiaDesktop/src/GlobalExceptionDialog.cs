@@ -27,6 +27,7 @@ internal sealed class GlobalExceptionDialog : GalvaRiaDialogWindow
         Height = 360;
         MinHeight = 360;
         CanResize = false;
+        SizeToContent = SizeToContent.Manual;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Title = string.Empty;
         HeaderText = string.Empty;
@@ -90,6 +91,7 @@ internal sealed class GlobalExceptionDialog : GalvaRiaDialogWindow
         var detailScroll = new FxScrollViewer
         {
             MinHeight = 200,
+            MaxHeight = 200,
             Content = detailHost
         };
 

@@ -28,6 +28,7 @@ internal sealed class GlobalExceptionDialog : GalvaRiaDialogWindow
         Height = 360;
         MinHeight = 360;
         CanResize = false;
+        SizeToContent = SizeToContent.Manual;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Title = string.Empty;
         HeaderText = string.Empty;
@@ -93,11 +94,12 @@ internal sealed class GlobalExceptionDialog : GalvaRiaDialogWindow
         BorderExtension.SetBackgroundKey(detailBorder, "Brush.SurfaceSecondary");
         BorderExtension.SetBorderBrushKey(detailBorder, "Brush.Border12");
 
-        // MinHeight keeps the stack area visible inside the fixed 360 px window. Long traces
-        // scroll.
+        // MinHeight keeps the stack area visible inside the fixed 360 px window. MaxHeight bounds it
+        // so long traces scroll.
         var detailScroll = new FxScrollViewer
         {
             MinHeight = 200,
+            MaxHeight = 200,
             Content = detailBorder
         };
 
