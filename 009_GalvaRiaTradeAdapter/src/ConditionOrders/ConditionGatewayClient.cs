@@ -130,7 +130,16 @@ internal sealed class ConditionGatewayClient : IConditionGatewayClient, IDisposa
                 lastResult = new ResultInfo(-1, "条件网关连接失败");
                 continue;
             }
-            ResultInfo connectResult = await ConnectAsync(address, cancellationToken).ConfigureAwait(false);
+            ResultInfo connectResult;
+            try
+            {
+                connectResult = await ConnectAsync(address, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                ReleaseNative();
+                throw;
+            }
             if (connectResult.IsError)
             {
                 lastResult = connectResult;
