@@ -627,9 +627,12 @@ namespace GalvaRia.TradeAdapter.Ctp
                 return new ResultInfo<List<PositionDetail>>(0, combineResult.ErrorMsg, combineDetails);
             }
 
-            // The returned bool is ignored: on failure _investorPositionDetailsTimeFirst keeps its
-            // previous contents, so stale details can be returned with error 0.
-            GetPositionDetailInternal();
+            // On failure _investorPositionDetailsTimeFirst keeps its previous contents, so an
+            // error is returned instead of those details.
+            if (!GetPositionDetailInternal())
+            {
+                return new ResultInfo<List<PositionDetail>>(-1, "查询持仓明细失败");
+            }
             var positionDetails = ConvertCtpPositionDetail(_investorPositionDetailsTimeFirst);
             return new ResultInfo<List<PositionDetail>>(0, "OK", positionDetails);
         }
