@@ -37,7 +37,7 @@ namespace GalvaRia.TradeAdapter.Ctp
                     {
                         position.Exchange = contractInfo!.Exchange;
                     }
-                    position.PosSide = CTPConvert.GetPosSide((EnumPosiDirectionType)combine.Direction);
+                    position.PosSide = combine.Direction == (sbyte)EnumDirectionType.Buy ? PosSide.Long : PosSide.Short;
                     position.Volume = combine.TotalAmt;
                     position.Margin = combine.Margin;
                     if (DateTime.TryParseExact(combine.OpenDate,
