@@ -821,6 +821,8 @@ namespace GalvaRia.TradeAdapter.Ctp
                 Offset.Close => "1",
                 Offset.CloseToday => "3",
                 Offset.CloseYesterday => "4",
+                Offset.ForceClose => "2",
+                Offset.ForceOff => "5",
                 _ => "0"
             };
         }
