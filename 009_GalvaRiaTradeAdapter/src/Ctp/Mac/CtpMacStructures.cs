@@ -144,8 +144,8 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
     public struct TradingAccountPasswordField
     {
         /// <summary>
-        /// This buffer is part of the native layout even though no property in this struct reads or
-        /// writes it. Removing it would shift every field that follows.
+        /// This buffer is part of the native layout and is read and written through BrokerId.
+        /// Removing it would shift every field that follows.
         /// </summary>
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 11)]
         private byte[] brokerId;
@@ -167,6 +167,11 @@ namespace GalvaRia.TradeAdapter.Ctp.Mac
         /// </summary>
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
         private byte[] currencyId;
+        /// <summary>
+        /// 经纪公司代码
+        /// </summary>
+        public string BrokerId { get => StringHelper.GetString(brokerId); set => brokerId = StringHelper.ToBytes(value, 11); }
+
         /// <summary>
         /// 投资者帐号
         /// </summary>
