@@ -135,13 +135,13 @@ public struct InputExecOrderField
 	/// <summary>
 	/// 合约代码
 	/// </summary>
-	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 31)]
+	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 81)]
 	private byte[] instrumentId;
 
 	/// <summary>
 	/// IP地址
 	/// </summary>
-	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 33)]
 	private byte[] ipAddress;
 
 	/// <summary>
@@ -281,9 +281,9 @@ public struct InputExecOrderField
 	public string InstrumentId
 	{
 		get => StringHelper.GetString(instrumentId);
-		// This record and InputForQuoteField size InstrumentId at 31 and IpAddress at 16. The
-		// option and quote records use 81 and 33, so do not copy widths between them.
-		set => instrumentId = StringHelper.ToBytes(value, 31);
+		// This record sizes InstrumentId at 81 and IpAddress at 33, after the reserved blocks
+		// that keep the older 31 and 16 widths.
+		set => instrumentId = StringHelper.ToBytes(value, 81);
 	}
 
 	/// <summary>
@@ -292,8 +292,8 @@ public struct InputExecOrderField
 	public string IpAddress
 	{
 		get => StringHelper.GetString(ipAddress);
-		// The 16 must equal the SizeConst on ipAddress in this struct, not the 33 used in the
-		// option and quote records.
-		set => ipAddress = StringHelper.ToBytes(value, 16);
+		// The 33 must equal the SizeConst on ipAddress in this struct, not the 16 used by
+		// reserve2.
+		set => ipAddress = StringHelper.ToBytes(value, 33);
 	}
 };
