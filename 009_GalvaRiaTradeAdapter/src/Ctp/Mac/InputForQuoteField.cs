@@ -66,13 +66,13 @@ public struct InputForQuoteField
 	/// <summary>
 	/// 合约代码
 	/// </summary>
-	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 31)]
+	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 81)]
 	private byte[] instrumentId;
 
 	/// <summary>
 	/// IP地址
 	/// </summary>
-	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 33)]
 	private byte[] ipAddress;
 
 	/// <summary>
@@ -168,9 +168,9 @@ public struct InputForQuoteField
 	public string InstrumentId
 	{
 		get => StringHelper.GetString(instrumentId);
-		// The instrument width here is 31, matching InputExecOrderField rather than the 81 used in
-		// the option and quote records.
-		set => instrumentId = StringHelper.ToBytes(value, 31);
+		// The instrument width here is 81, matching the width used in the option and quote
+		// records.
+		set => instrumentId = StringHelper.ToBytes(value, 81);
 	}
 
 	/// <summary>
@@ -179,7 +179,7 @@ public struct InputForQuoteField
 	public string IpAddress
 	{
 		get => StringHelper.GetString(ipAddress);
-		// The 16 must equal the SizeConst on ipAddress. InputExecOrderField uses the same value.
-		set => ipAddress = StringHelper.ToBytes(value, 16);
+		// The 33 must equal the SizeConst on ipAddress. InputExecOrderField uses the same value.
+		set => ipAddress = StringHelper.ToBytes(value, 33);
 	}
 };
