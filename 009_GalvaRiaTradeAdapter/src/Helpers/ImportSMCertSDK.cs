@@ -15,6 +15,7 @@ namespace GalvaRia.TradeAdapter.Helpers
     {
         private static Dictionary<string, bool> _inited;//同一个库，只初始化一次
         private static Dictionary<string, IntPtr> _accountHandle;//每个用户分配一个句柄，登录前请求查询证书
+        private static readonly Dictionary<string, string> _accountHead = new Dictionary<string, string>();
         private static readonly object _objLock;
 
         #region SMK
@@ -270,6 +271,7 @@ namespace GalvaRia.TradeAdapter.Helpers
                     // The handle is stored under certUserConfig.UserID, which is taken from
                     // BrokerAccount. Lookups by BrokerAccount therefore find it.
                     ImportSMCertSDK._accountHandle.Add(certUserConfig.UserID, hsdk);
+                    ImportSMCertSDK._accountHead[certUserConfig.UserID] = adapterCfg.Address.Substring(0, 3);
                     return new ResultInfo();
                 }
                 var sMsg = GetSDKErrorMsg(result);
@@ -586,32 +588,34 @@ namespace GalvaRia.TradeAdapter.Helpers
                 // stale handle in the map.
                 ImportSMCertSDK._accountHandle.Remove(adapterCfg.BrokerAccount);
                 var head = adapterCfg.Address.Substring(0, 3);
+                ImportSMCertSDK._accountHead.Remove(adapterCfg.BrokerAccount);
+                var shared = ImportSMCertSDK._accountHead.ContainsValue(head);
                 try
                 {
                     if (adapterCfg.Address.StartsWith("smk"))
                     {
                         SMKCertSDK.SMCertSDK_Free(hSDK);
-                        // Clean runs on the whole library right after this one account's handle is
-                        // freed. Any other account still using the same library keeps its handle
-                        // in the map while the library is cleaned.
-                        return SMKCertSDK.SMCertSDK_Clean();
+                        // Clean runs on the whole library only when no other account still holds
+                        // a handle from the same library.
+                        return shared ? 0 : SMKCertSDK.SMCertSDK_Clean();
                     }
                     else if (adapterCfg.Address.StartsWith("smi"))
                     {
                         SMICertSDK.SMCertSDK_Free(hSDK);
-                        return SMICertSDK.SMCertSDK_Clean();
+                        return shared ? 0 : SMICertSDK.SMCertSDK_Clean();
                     }
                     else if (adapterCfg.Address.StartsWith("sms"))
                     {
                         SMSCertSDK.SMCertSDK_Free(hSDK);
-                        return SMSCertSDK.SMCertSDK_Clean();
+                        return shared ? 0 : SMSCertSDK.SMCertSDK_Clean();
                     }
                 }
                 finally
                 {
-                    // The finally block clears the init flag even when Free or Clean throws, so
-                    // the next call for this prefix runs SMCertSDK_Init again.
-                    if (ImportSMCertSDK._inited.ContainsKey(head))
+                    // When no other account shares the library, the finally block clears the init
+                    // flag even when Free or Clean throws, so the next call for this prefix runs
+                    // SMCertSDK_Init again.
+                    if (!shared && ImportSMCertSDK._inited.ContainsKey(head))
                     {
                         ImportSMCertSDK._inited.Remove(head);//确保cleaned，因为Free一定会再次init
                     }
