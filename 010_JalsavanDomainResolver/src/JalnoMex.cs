@@ -306,7 +306,7 @@ public static class JalnoMex
 				var normalizedSourceDomain = sourceDomain.ToLowerInvariant();
 				var normalizedMaster = replacementConfig.Master.ToLowerInvariant();
 				// 通配替换不能命中自身精确域名，只能继续尝试后续替换项或回退原值。
-				if (normalizedSourceDomain != normalizedMaster && normalizedSourceDomain.EndsWith(normalizedMaster, StringComparison.Ordinal))
+				if (normalizedSourceDomain != normalizedMaster && normalizedSourceDomain.EndsWith("." + normalizedMaster, StringComparison.Ordinal))
 				{
 					// 通配替换只执行首个匹配到的子域名替换。
 					var replacedUrl = ReplaceFirst(sourceUrl, replacementConfig.Master, replacementConfig.Mirror);

@@ -51,4 +51,27 @@ public class JalnoMexOverrideTests
             GC.KeepAlive(invoker);
         }
     }
+
+    [Fact]
+    public void AWildcardLeavesADomainThatOnlyEndsWithItsText()
+    {
+        HttpGetInvoker invoker = (url, urlLength, response, responseLength) =>
+        {
+            var bytes = Encoding.UTF8.GetBytes(Config);
+            Marshal.Copy(bytes, 0, response, bytes.Length);
+            return true;
+        };
+        JalnoMex.RegisterOverrideHttpSenderFunction(invoker);
+        try
+        {
+            Assert.NotEqual(AcquireHostConfigurationResult.Error, JalnoMex.AcquireHostConfiguration("app", "1.0", null));
+            JalnoMex.SetHostOverrideEnabledState(HostOverrideEnabledState.EnabledManual);
+            Assert.Equal("https://myexample.org/a", JalnoMex.GetOverrideURL("https://myexample.org/a"));
+        }
+        finally
+        {
+            JalnoMex.SetHostOverrideEnabledState(HostOverrideEnabledState.Disabled);
+            GC.KeepAlive(invoker);
+        }
+    }
 }
