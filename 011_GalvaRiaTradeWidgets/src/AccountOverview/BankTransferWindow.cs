@@ -876,13 +876,14 @@ public sealed class BankTransferWindow : GalvaRiaWindow
             }
 
             _historyLoadingText.Text = "正在准备历史流水页面…";
-            _historyWebContext = await _accountAnalysisService.CreateWebContextAsync(caller);
+            var webContext = await _accountAnalysisService.CreateWebContextAsync(caller);
             if (generation != _historyLoadGeneration || !_isHistoryMode)
             {
                 return;
             }
 
-            // The context is assigned before the generation check, so a stale load can still store
+            _historyWebContext = webContext;
+            // The context is assigned after the generation check, so a stale load cannot store
             // its context. The bridge query reads whatever context is current.
             if (_historyWebContext is null)
             {
@@ -2042,18 +2043,20 @@ public sealed class BankTransferWindow : GalvaRiaWindow
             return;
         }
 
-        // The editing filter already limits input to digits and one ".", so the CurrentCulture
-        // parse only matters for cultures whose decimal mark is not ".". The check amount <= 0
+        // The editing filter already limits input to digits and one ".", so the invariant-culture
+        // parse reads "." as the decimal mark in every culture. The check amount <= 0
         // also rejects "0" and "0.00", which the filter lets through.
         if (!double.TryParse(_amountBox.Text, System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.CurrentCulture, out var amount) || amount <= 0)
+                System.Globalization.CultureInfo.InvariantCulture, out var amount) || amount <= 0)
         {
             MarkError(_amountBox, "转账金额错误", true);
             return;
         }
 
+        _transferButton.IsEnabled = false;
         if (!await ValidateTransferAmountLimitAsync(amount))
         {
+            RefreshTransferButtonState();
             return;
         }
 
