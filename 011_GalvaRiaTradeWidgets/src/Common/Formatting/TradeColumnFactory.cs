@@ -187,7 +187,7 @@ namespace GalvaRia.Trade.Widgets.Common.Formatting
             {
                 Text = text,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
-                TextAlignment = TextAlignment.Center,
+                TextAlignment = TextAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(8, 0),
             };
