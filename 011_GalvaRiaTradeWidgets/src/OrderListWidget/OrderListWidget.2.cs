@@ -703,7 +703,7 @@ namespace GalvaRia.Trade.Widgets.OrderListWidget
             menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("涨跌停价跟进", async () =>
             {
                 await FollowOrderAsync("market");
-            }, canModifySelectedOrder, FxContextMenuVariant.Item));
+            }, canModifySelectedOrder && SupportsMarketFollow(selectedOrder), FxContextMenuVariant.Item));
             menu.Items.Add(new Separator());
             menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("撤销所有挂单", async () =>
             {
@@ -2009,10 +2009,10 @@ namespace GalvaRia.Trade.Widgets.OrderListWidget
                 }
 
                 var result = await tradeCaller.SendOrder(followAccount, newOrder);
-                // Only a result that is present and reports an error shows the failure toast.
-                if (result != null && result.IsError)
+                // A missing result or a result that reports an error shows the failure toast.
+                if (result == null || result.IsError)
                 {
-                    TradeOperationHelper.ShowErrorToast("跟进失败", result.ErrorMsg, acctTag);
+                    TradeOperationHelper.ShowErrorToast("跟进失败", result?.ErrorMsg ?? "下单超时或无响应", acctTag);
                     return;
                 }
 

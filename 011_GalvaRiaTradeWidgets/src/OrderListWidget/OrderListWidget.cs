@@ -800,7 +800,7 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
             canFollowSelectedOrder));
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("涨跌停价跟进",
             async () => await FollowOrderAsync("market"),
-            canFollowSelectedOrder));
+            canFollowSelectedOrder && selectedOrder!.ProductClass != ProductClass.Arbitrage));
         menu.Items.Add(TradeWidgetUiFactory.CreateTradeMenuItem("连续跟进", async () => await RunContinuousFollowPriceAsync(),
             canFollowSelectedOrder));
         menu.Items.Add(new Separator());
