@@ -1943,9 +1943,11 @@ namespace GalvaRia.Trade.Widgets.OrderListWidget
                     return;
                 }
 
-                // The remaining quantity comes from the order object as it was captured at
-                // selection time. If it has meanwhile filled completely, nothing new is sent.
-                var remainQty = Math.Max(0, order.Quantity - order.Filled);
+                // The remaining quantity comes from the current instance of the order in
+                // _allOrders, since fills may have arrived as new instances during the cancel.
+                // If it has meanwhile filled completely, nothing new is sent.
+                var latestOrder = _allOrders.FirstOrDefault(current => GetOrderRowKey(current) == GetOrderRowKey(order)) ?? order;
+                var remainQty = Math.Max(0, latestOrder.Quantity - latestOrder.Filled);
                 if (remainQty <= 0)
                     return;
 

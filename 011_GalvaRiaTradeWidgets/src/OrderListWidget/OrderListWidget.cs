@@ -1395,7 +1395,8 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
                     TradeCbas.ReportOrderModifySubmitted(true);
                     // The remaining quantity is recomputed after the dialog, since fills may have
                     // arrived while it was open.
-                    var remainingQty = GetCancellableQuantity(order);
+                    var currentOrder = _allOrders.FirstOrDefault(current => GetOrderRowKey(current) == GetOrderRowKey(order)) ?? order;
+                    var remainingQty = GetCancellableQuantity(currentOrder);
                     if (remainingQty <= 0)
                     {
                         TradeOperationHelper.ShowErrorToast("改价失败", "委托已无未成交数量", acctTag2);
@@ -1953,7 +1954,8 @@ public class OrderListWidget : Common.TradeWidgetBase, ISecuritySettable, ISecur
             }
 
             // 2. 计算剩余数量（需求：已成交数量不再补单）
-            var remainQty = Math.Max(0, order.Quantity - order.Filled);
+            var latestOrder = _allOrders.FirstOrDefault(current => GetOrderRowKey(current) == orderKey) ?? order;
+            var remainQty = Math.Max(0, latestOrder.Quantity - latestOrder.Filled);
             if (remainQty <= 0) return;
 
             // 3. 获取盘口行情价
