@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Primitives.PopupPositioning;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -613,7 +614,9 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             }
             menu.HorizontalOffset = offsetX;
             menu.VerticalOffset = offsetY;
-            menu.Placement = PlacementMode.Pointer;
+            menu.PlacementAnchor = PopupAnchor.TopLeft;
+            menu.PlacementGravity = PopupGravity.BottomRight;
+            menu.Placement = PlacementMode.AnchorAndGravity;
             menu.Open(this);
         });
         SetOperationItemWidth(btnMore, OperationMoreButtonWidth);
