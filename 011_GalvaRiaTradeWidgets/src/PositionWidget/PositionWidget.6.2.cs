@@ -290,7 +290,7 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                         pos,
                         qty,
                         (double)price,
-                        OrderType.Mkt,
+                        OrderType.Limit,
                         operationName: "指定价平仓"
                     );
                 }
