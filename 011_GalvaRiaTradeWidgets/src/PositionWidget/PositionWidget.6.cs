@@ -485,7 +485,13 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         List<PositionInfo> flushList;
         lock (_pendingRefreshLock)
         {
-            flushList = _pendingRefreshList ?? new List<PositionInfo>();
+            if (_pendingRefreshList == null)
+            {
+                _pendingRefreshPosted = 0;
+                return;
+            }
+
+            flushList = _pendingRefreshList;
             _pendingRefreshList = null;
             _pendingRefreshPosted = 0;
         }
