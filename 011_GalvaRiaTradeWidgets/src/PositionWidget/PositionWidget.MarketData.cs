@@ -65,17 +65,22 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                 {
                     TradeCbas.ReportPositionOperation(FxSubContextMenus.平仓);
                 }
-                // SendOrder is called here and then again inside RunRouteAsync, so each round
-                // submits mergedArgs twice.
-                var result = GalvaRiaRun.GetService<ITradeService>()!.SendOrder(mergedArgs);
+                // SendOrder is called once, inside RunRouteAsync; the number of orders it
+                // returns is kept for the check below.
+                var sentCount = 0;
                 await RunRouteAsync(
-                    () => GalvaRiaRun.GetService<ITradeService>()!.SendOrder(mergedArgs),
+                    () =>
+                    {
+                        var sent = GalvaRiaRun.GetService<ITradeService>()!.SendOrder(mergedArgs);
+                        sentCount = sent.Count;
+                        return sent;
+                    },
                     orderType: null,
                     messageName: FxSubContextMenus.平仓);
 
 
                 // 检查是否有成功下发的报单
-                if (result.Count == 0)
+                if (sentCount == 0)
                 {
                     break;
                 }
