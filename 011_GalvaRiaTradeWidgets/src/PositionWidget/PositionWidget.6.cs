@@ -469,6 +469,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             // Rows are built from copies taken here, on the event thread, not from the objects the
             // data center passed.
             _pendingRefreshList = list?.Where(TradeDisplayFilter.ShouldShow).Select(p => p.DeepCopy()).ToList() ?? new List<PositionInfo>();
+            _pendingRefreshAccount = acct;
         }
 
         // Only one flush is queued at a time. Later snapshots overwrite the pending list, so the
@@ -483,6 +484,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
     private void FlushPendingRefresh()
     {
         List<PositionInfo> flushList;
+        BrokerAccount? flushAccount;
         lock (_pendingRefreshLock)
         {
             if (_pendingRefreshList == null)
@@ -492,8 +494,15 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             }
 
             flushList = _pendingRefreshList;
+            flushAccount = _pendingRefreshAccount;
             _pendingRefreshList = null;
             _pendingRefreshPosted = 0;
+        }
+
+        // A snapshot queued for an account the user has since switched away from is dropped.
+        if (!Equals(flushAccount, CurrentAccount))
+        {
+            return;
         }
 
         Refresh(flushList);

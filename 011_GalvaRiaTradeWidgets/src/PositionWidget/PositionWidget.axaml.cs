@@ -391,6 +391,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             // empty one, which clears the grid.
             _pendingRefreshList = list?.Where(TradeDisplayFilter.ShouldShow)
                 .Select(p => p.DeepCopy()).ToList() ?? new List<PositionInfo>();
+            _pendingRefreshAccount = acct;
         }
 
         // Coalesces bursts of position events. Only the first event since the last flush posts a
@@ -402,17 +403,31 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         }
     }
 
+    private BrokerAccount? _pendingRefreshAccount;
+
     private void FlushPendingRefresh()
     {
         List<PositionInfo> snapshot;
+        BrokerAccount? snapshotAccount;
         lock (_pendingRefreshLock)
         {
-            snapshot = _pendingRefreshList ?? new List<PositionInfo>();
+            if (_pendingRefreshList == null)
+            {
+                _pendingRefreshPosted = 0;
+                return;
+            }
+
+            snapshot = _pendingRefreshList;
+            snapshotAccount = _pendingRefreshAccount;
             _pendingRefreshList = null;
+            // The flag is reset under the same lock that takes the pending list. An event that
+            // arrives after this point posts a new flush instead of being lost.
+            _pendingRefreshPosted = 0;
         }
-        // The flag is reset only after the pending list has been taken. An event that arrives
-        // after this point posts a new flush instead of being lost.
-        _pendingRefreshPosted = 0;
+        if (!Equals(snapshotAccount, CurrentAccount))
+        {
+            return;
+        }
         Refresh(snapshot);
     }
 

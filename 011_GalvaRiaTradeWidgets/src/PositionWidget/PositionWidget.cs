@@ -61,6 +61,7 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
     private string? _lastSyncedSelectionKey;
     private bool _isRefreshingList;
     private List<PositionInfo>? _pendingRefreshList;
+    private BrokerAccount? _pendingRefreshAccount;
     private int _pendingRefreshPosted;
     private ForQuoteRecordsWindow? _forQuoteRecordsWindow;
     private DataGridColumn? _currentSortColumn;
