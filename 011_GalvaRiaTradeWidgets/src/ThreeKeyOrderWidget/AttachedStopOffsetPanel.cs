@@ -101,11 +101,11 @@ internal sealed class AttachedStopOffsetPanel : UserControl
             // The guard keeps programmatic writes from RefreshDisplayValue from being converted
             // back into ticks. Without it, a display value rounded to the stepper's decimal places
             // would overwrite the exact tick count on every unit switch.
-            if (!_isRefreshingDisplay) _profitTicks = (int)DisplayToTicks(_profitValueInput.Value);
+            if (!_isRefreshingDisplay) _profitTicks = (int)Math.Min(DisplayToTicks(_profitValueInput.Value), int.MaxValue);
         };
         _lossValueInput.ValueChanged += (_, _) =>
         {
-            if (!_isRefreshingDisplay) _lossTicks = (int)DisplayToTicks(_lossValueInput.Value);
+            if (!_isRefreshingDisplay) _lossTicks = (int)Math.Min(DisplayToTicks(_lossValueInput.Value), int.MaxValue);
         };
         _profitValueInput.LostFocus += (_, _) => ClearInputIfZero(_profitValueInput);
         _lossValueInput.LostFocus += (_, _) => ClearInputIfZero(_lossValueInput);
@@ -560,7 +560,7 @@ internal sealed class AttachedStopOffsetPanel : UserControl
         }
     }
 
-    /// <summary>读取动态追踪 stepper 的当前数值（先按当前区域文本解析，失败时回落 Invariant 文本解析）。</summary>
+    /// <summary>读取动态追踪 stepper 的当前数值（先按 Invariant 文本解析，失败时回落当前区域文本解析）。</summary>
     private bool TryReadDynamicTrackValue(out decimal value)
     {
         var text = _trackValueInput.Text.Trim();
@@ -570,10 +570,10 @@ internal sealed class AttachedStopOffsetPanel : UserControl
             return false;
         }
 
-        // The current culture is tried first and invariant is the fallback, so "1.5" parses even
-        // where ',' is the decimal separator.
-        return decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
-               decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+        // Invariant without group separators is tried first and the current culture is the
+        // fallback, so "1.5" keeps its dot meaning even where ',' is the decimal separator.
+        return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
+               decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value);
     }
 
     private int ReadCurrentTicks(FxNumericStepper input)
@@ -584,14 +584,14 @@ internal sealed class AttachedStopOffsetPanel : UserControl
             return 0;
         }
 
-        if (!decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var displayValue) &&
-            !decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out displayValue))
+        if (!decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var displayValue) &&
+            !decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out displayValue))
         {
             return 0;
         }
 
         // A text that does not parse counts as 0 ticks.
-        return (int)DisplayToTicks(displayValue);
+        return (int)Math.Min(DisplayToTicks(displayValue), int.MaxValue);
     }
 
     /// <summary>按启用态刷新字段卡内联单位标签颜色（次要文本色 / 禁用文本色）与 chevron 颜色。</summary>
