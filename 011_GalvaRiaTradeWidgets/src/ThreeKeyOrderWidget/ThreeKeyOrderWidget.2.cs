@@ -145,13 +145,13 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
             }
         }
 
-        // NaN or non-positive prices show "--". Otherwise the price is shown with one decimal,
+        // NaN or non-positive prices show "--". Otherwise the price is shown at full precision,
         // culture-invariant.
         _bid1PriceText!.Text = double.IsNaN(quote.BidPrice1) || quote.BidPrice1 <= 0
-            ? "--" : quote.BidPrice1.ToString("F1", CultureInfo.InvariantCulture);
+            ? "--" : quote.BidPrice1.ToString("G", CultureInfo.InvariantCulture);
         _bid1VolumeText!.Text = quote.BidVolume1 <= 0 ? "--" : quote.BidVolume1.ToString();
         _ask1PriceText!.Text = double.IsNaN(quote.AskPrice1) || quote.AskPrice1 <= 0
-            ? "--" : quote.AskPrice1.ToString("F1", CultureInfo.InvariantCulture);
+            ? "--" : quote.AskPrice1.ToString("G", CultureInfo.InvariantCulture);
         _ask1VolumeText!.Text = quote.AskVolume1 <= 0 ? "--" : quote.AskVolume1.ToString();
 
         UpdateVolumeBar(quote.BidVolume1, quote.AskVolume1);
