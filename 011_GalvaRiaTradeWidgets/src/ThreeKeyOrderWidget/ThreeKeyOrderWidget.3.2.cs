@@ -292,7 +292,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         foreach (var position in marginPositions)
         {
             MarginInfo positionMargin = await
-                marginService.GetMarginAsync(account, code.InstrumentId, code.Exchange, position.HoldAvgPrice);
+                marginService.GetMarginAsync(account, position.Symbol, position.Exchange, position.HoldAvgPrice);
 
             // PositionInfo 没有对冲标志；当前保证金服务沿用投机口径读取每组持仓保证金。
             if (position.PosSide is PosSide.Long)

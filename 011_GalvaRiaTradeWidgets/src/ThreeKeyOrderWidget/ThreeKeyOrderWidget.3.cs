@@ -452,7 +452,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         {
             // Each held position is priced at its own average hold price for a single lot, so the
             // offset reflects the margin actually tied up by that position.
-            MarginInfo discountMargin = await marginService.GetMarginAsync(account, code.InstrumentId, code.Exchange, position.HoldAvgPrice, 1);
+            MarginInfo discountMargin = await marginService.GetMarginAsync(account, position.Symbol, position.Exchange, position.HoldAvgPrice, 1);
             if (position.PosSide == PosSide.Long)
             {
                 // Negative position counts are treated as zero so they can neither add margin nor
