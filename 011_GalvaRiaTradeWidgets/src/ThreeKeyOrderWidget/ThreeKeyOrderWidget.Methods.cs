@@ -141,12 +141,12 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
             return;
         }
 
-        // NaN, zero and negative prices all show "--". Prices are fixed to one decimal in
-        // invariant culture, so 3521.25 shows as "3521.3".
-        _bid1PriceText.Text = double.IsNaN(quote.BidPrice1) || quote.BidPrice1 <= 0 ? "--" : quote.BidPrice1.ToString("F1", CultureInfo.InvariantCulture);
+        // NaN, zero and negative prices all show "--". Prices keep their full precision in
+        // invariant culture, so 3521.25 shows as "3521.25".
+        _bid1PriceText.Text = double.IsNaN(quote.BidPrice1) || quote.BidPrice1 <= 0 ? "--" : quote.BidPrice1.ToString("G", CultureInfo.InvariantCulture);
         _bid1VolumeText.Text = quote.BidVolume1 <= 0 ? "--" : quote.BidVolume1.ToString();
 
-        _ask1PriceText.Text = double.IsNaN(quote.AskPrice1) || quote.AskPrice1 <= 0 ? "--" : quote.AskPrice1.ToString("F1", CultureInfo.InvariantCulture);
+        _ask1PriceText.Text = double.IsNaN(quote.AskPrice1) || quote.AskPrice1 <= 0 ? "--" : quote.AskPrice1.ToString("G", CultureInfo.InvariantCulture);
         _ask1VolumeText.Text = quote.AskVolume1 <= 0 ? "--" : quote.AskVolume1.ToString();
 
         UpdateVolumeBar(quote.BidVolume1, quote.AskVolume1);
