@@ -174,6 +174,8 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase
         if (!IsOrderCommandSupported(_currentCode, _orderCommand))
         {
             _orderCommand = OrderCommand.None;
+            if (_cmdValText is not null)
+                _cmdValText.Text = string.Empty;
             UpdateCommandValueText();
         }
         UpdateCommandSelectionVisuals();
