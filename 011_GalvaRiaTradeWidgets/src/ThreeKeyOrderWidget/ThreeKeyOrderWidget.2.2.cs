@@ -262,6 +262,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         }
 
         // 附加止盈止损单背后是条件单，发单前需与普通条件单一样完成签署。
+        var orderCode = _currentCode;
         var signService = ServiceLocator.TryGetService<IConditionSignService>();
         if (signService != null)
         {
@@ -276,6 +277,14 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
                     ReportOrderFailure(signResult.ErrorMsg, account);
                 return;
             }
+        }
+
+        // The price and quantity were computed for the contract selected before signing, so
+        // nothing is sent if the contract changed meanwhile.
+        if (_currentCode != orderCode)
+        {
+            ReportOrderFailure("合约已切换，请重新操作", account);
+            return;
         }
 
         var settings = ServiceLocator.GetService<IConfigAccessor>()

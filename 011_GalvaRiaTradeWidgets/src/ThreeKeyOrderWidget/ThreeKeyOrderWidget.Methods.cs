@@ -834,7 +834,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
                 return;
         }
 
-        var referencePrice = ResolveMarginReferencePrice(code);
+        var referencePrice = TryResolveMarginReferencePrice(code, out var resolvedPrice) ? resolvedPrice : 0;
         // Margin is computed for one lot at the reference price, and 0 is passed when no usable
         // price exists.
         var newMarginInfo = await marginService.GetMarginAsync(

@@ -60,7 +60,7 @@ namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget
                 return;
             }
 
-            double price = ResolveMarginReferencePrice(code);
+            double price = TryResolveMarginReferencePrice(code, out double resolvedPrice) ? resolvedPrice : 0;
 
             var marginInfo = await marginService.GetMarginAsync(CurrentAccount, code.InstrumentId, code.Exchange, price);
             // A margin result that arrives after the contract changed is dropped, so it cannot
@@ -396,6 +396,7 @@ namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget
                 return;
             }
 
+            var orderCode = _currentCode;
             var signService = GalvaRia.ServiceBase.Infrastructure.ServiceLocator.TryGetService<GalvaRia.Interface.Trade.IConditionSignService>();
             if (signService != null)
             {
@@ -414,6 +415,14 @@ namespace GalvaRia.Trade.Widgets.ThreeKeyOrderWidget
                     }
                     return;
                 }
+            }
+
+            // The price and quantity were computed for the contract selected before signing, so
+            // nothing is sent if the contract changed meanwhile.
+            if (_currentCode != orderCode)
+            {
+                ReportOrderFailure("合约已切换，请重新操作", account);
+                return;
             }
 
             var cfg = GalvaRia.ServiceBase.Infrastructure.ServiceLocator.GetService<IConfigAccessor>()
