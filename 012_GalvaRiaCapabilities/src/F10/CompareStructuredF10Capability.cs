@@ -420,6 +420,22 @@ public sealed class CompareStructuredF10Capability(
         {
             return "USD";
         }
+        // Other currencies whose names also contain "元" are likewise tested before CNY.
+        if (normalized.Contains("HKD", StringComparison.Ordinal)
+            || normalized.Contains("港元", StringComparison.Ordinal))
+        {
+            return "HKD";
+        }
+        if (normalized.Contains("JPY", StringComparison.Ordinal)
+            || normalized.Contains("日元", StringComparison.Ordinal))
+        {
+            return "JPY";
+        }
+        if (normalized.Contains("EUR", StringComparison.Ordinal)
+            || normalized.Contains("欧元", StringComparison.Ordinal))
+        {
+            return "EUR";
+        }
         if (normalized.Contains("人民币", StringComparison.Ordinal)
             || normalized.Contains('元'))
         {
