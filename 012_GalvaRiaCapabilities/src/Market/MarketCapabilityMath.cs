@@ -267,7 +267,7 @@ internal static class MarketCapabilityMath
             var ma = CalculateMa(metrics.Closes, request.BelowMa.Value);
             if (ma is null || metrics.LastClose >= ma.Value)
             {
-                return reasons;
+                return new List<string>();
             }
             reasons.Add($"收盘价跌破 MA{request.BelowMa.Value}");
         }
@@ -768,13 +768,13 @@ internal static class MarketCapabilityMath
     /// </summary>
     private static double EvaluateTerm(string expression, Dictionary<string, object?> values)
     {
-        var multiplySegments = expression.Split('*');
+        var multiplySegments = SplitTopLevel(expression, '*');
         if (multiplySegments.Length > 1)
         {
-            var value = EvaluateFactor(multiplySegments[0].Trim(), values);
+            var value = EvaluateTerm(multiplySegments[0].Trim(), values);
             for (var i = 1; i < multiplySegments.Length; i++)
             {
-                var divisionSegments = multiplySegments[i].Split('/');
+                var divisionSegments = SplitTopLevel(multiplySegments[i], '/');
                 value *= EvaluateFactor(divisionSegments[0].Trim(), values);
                 for (var j = 1; j < divisionSegments.Length; j++)
                 {
@@ -787,7 +787,7 @@ internal static class MarketCapabilityMath
             }
             return value;
         }
-        var divisionOnlySegments = expression.Split('/');
+        var divisionOnlySegments = SplitTopLevel(expression, '/');
         if (divisionOnlySegments.Length > 1)
         {
             var value = EvaluateFactor(divisionOnlySegments[0].Trim(), values);
@@ -804,10 +804,36 @@ internal static class MarketCapabilityMath
         return EvaluateFactor(expression, values);
     }
 
+    private static string[] SplitTopLevel(string expression, char separator)
+    {
+        var result = new List<string>();
+        var depth = 0;
+        var start = 0;
+        for (var i = 0; i < expression.Length; i++)
+        {
+            var ch = expression[i];
+            if (ch == '(')
+            {
+                depth++;
+            }
+            else if (ch == ')')
+            {
+                depth--;
+            }
+            else if (depth == 0 && ch == separator)
+            {
+                result.Add(expression[start..i]);
+                start = i + 1;
+            }
+        }
+        result.Add(expression[start..]);
+        return result.ToArray();
+    }
+
     /// <summary>
     /// A token is either a parenthesised sub-expression, a numeric literal read with the invariant
-    /// culture, or a factor key. A key that is missing or not numeric counts as 0, so an unknown
-    /// name does not fail the whole formula.
+    /// culture, or a factor key, optionally preceded by a minus sign. A key that is missing or not
+    /// numeric counts as 0, so an unknown name does not fail the whole formula.
     /// </summary>
     private static double EvaluateFactor(string token, Dictionary<string, object?> values)
     {
@@ -822,6 +848,10 @@ internal static class MarketCapabilityMath
         if (double.TryParse(token, NumberStyles.Any, CultureInfo.InvariantCulture, out var constant))
         {
             return constant;
+        }
+        if (token.StartsWith('-'))
+        {
+            return -EvaluateFactor(token[1..].Trim(), values);
         }
         return ReadFactorNumber(values, token) ?? 0;
     }
