@@ -50,7 +50,7 @@ public sealed class MarketExplainMoversCapability : ClientCapabilityBase<MarketE
 			.OrderByDescending(item => Math.Abs(item.Metrics.ChangePercent)
 				+ item.Metrics.AmplitudePercent * 0.4
 				+ item.Metrics.VolatilityPercent * 0.8
-				+ item.Metrics.VolumeMultiplier)
+				+ (item.Metrics.VolumeMultiplier ?? 0))
 			.Take(topN)
 			.Select(item => new
 			{
