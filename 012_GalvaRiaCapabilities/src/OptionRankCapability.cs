@@ -168,8 +168,8 @@ public sealed class OptionRankCapability(
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .Count();
         var missingLiquidityCount = includesLiquidityProjection
-            ? snapshots.Count(item =>
-                !HasValue(item.BidPrice) || !HasValue(item.AskPrice))
+            ? filteredEligible.Count(item =>
+                !HasValue(item.Snapshot.BidPrice) || !HasValue(item.Snapshot.AskPrice))
             : 0;
         // Any of these gaps withholds totalCount from every ranking, since the number of contracts
         // that would match cannot be known.
