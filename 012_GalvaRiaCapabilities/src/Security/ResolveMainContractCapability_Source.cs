@@ -104,7 +104,7 @@ public sealed class ResolveMainContractCapability(
             new ResolveMainContractCapabilityResult(
                 code,
                 market,
-                "futures",
+                "future",
                 true,
                 securityId,
                 scopeId,
@@ -113,7 +113,7 @@ public sealed class ResolveMainContractCapability(
             new CapabilityContextMetadata
             {
                 StateKind = "security.main_contract",
-                ScopeId = candidate.ScopeId,
+                ScopeId = scopeId,
                 ObservedAtMs = observedAtMs,
                 Source = "origin_query",
                 Freshness = "fresh",
