@@ -12,6 +12,7 @@ internal static class StrategyCapabilityMath
         var capital = Math.Max(1d, initialCapital);
         var units = 0d;
         var entryPrice = 0d;
+        var entryFee = 0d;
         var entryTime = string.Empty;
         var trades = new List<StrategyTrade>();
         var equityCurve = new List<StrategyEquityPoint>();
@@ -29,12 +30,13 @@ internal static class StrategyCapabilityMath
             if (signal > 0 && units <= 0)
             {
                 // Units are bought with the full pre-fee capital, and the entry fee only reduces
-                // the cash figure. That figure is replaced on exit, so the entry fee never reaches
-                // equity or pnl. For example, with capital 1000, price 50 and fee 0.001, this buys
+                // the cash figure. The entry fee is kept and charged again on exit, so it reaches
+                // equity and pnl. For example, with capital 1000, price 50 and fee 0.001, this buys
                 // 20 units and capital becomes 999.
                 units = capital / price;
                 var fee = capital * Math.Max(0, feeRate);
                 capital -= fee;
+                entryFee = fee;
                 entryPrice = price;
                 entryTime = bar.DateTime;
             }
@@ -43,13 +45,14 @@ internal static class StrategyCapabilityMath
                 var grossProceeds = units * price;
                 var entryCost = units * entryPrice;
                 var fee = grossProceeds * Math.Max(0, feeRate);
-                var pnl = grossProceeds - entryCost - fee;
-                capital = grossProceeds - fee;
+                var pnl = grossProceeds - entryCost - fee - entryFee;
+                capital = grossProceeds - fee - entryFee;
                 // Trade return is net pnl over entry notional, as a percent. For example, 20 units
-                // from 50 to 55 with fee 0.001 gives pnl 100 - 1.1 = 98.9, which is 9.89%.
+                // from 50 to 55 with fee 0.001 gives pnl 100 - 1.1 - 1 = 97.9, which is 9.79%.
                 trades.Add(new StrategyTrade(entryTime, bar.DateTime, entryPrice, price, pnl, entryCost > 0 ? pnl / entryCost * 100d : 0d));
                 units = 0;
                 entryPrice = 0;
+                entryFee = 0;
                 entryTime = string.Empty;
             }
 
@@ -73,8 +76,8 @@ internal static class StrategyCapabilityMath
             var grossProceeds = units * lastBar.Close;
             var entryCost = units * entryPrice;
             var fee = grossProceeds * Math.Max(0, feeRate);
-            var pnl = grossProceeds - entryCost - fee;
-            capital = grossProceeds - fee;
+            var pnl = grossProceeds - entryCost - fee - entryFee;
+            capital = grossProceeds - fee - entryFee;
             trades.Add(new StrategyTrade(entryTime, lastBar.DateTime, entryPrice, lastBar.Close, pnl, entryCost > 0 ? pnl / entryCost * 100d : 0d));
             equityCurve.Add(new StrategyEquityPoint(lastBar.DateTime, capital));
         }
