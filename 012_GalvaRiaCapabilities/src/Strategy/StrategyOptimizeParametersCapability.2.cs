@@ -65,7 +65,7 @@ namespace GalvaRia.Capabilities.Strategy
 					score = backtest.ReturnPercent - Math.Abs(backtest.MaxDrawdownPercent) * 0.7 + backtest.WinRatePercent * 0.05
 				} into item
 				orderby item.score descending
-				select item).Take(StrategyCapabilityMath.Clamp(request.TopN, 1, 30)).ToArray();
+				select item).Take(StrategyCapabilityMath.Clamp(request.TopN, 1, 80)).ToArray();
 			// Items are already sorted by score descending, so the first one is the best; TopN is
 			// clamped to at least 1 and the list is non-empty, so it is never null here.
 			object best = items.FirstOrDefault();
