@@ -42,7 +42,7 @@ public sealed class AddWatchListCapability : ClientCapabilityBase<AddWatchListCa
             "把螺纹加到自选",
             "把生猪加入股票自选"
         },
-        InputSchemaJson: """{"type":"object","properties":{"status":{"type":"string"},"totalCount":{"type":"integer"}}}""");
+        InputSchemaJson: """{"type":"object","properties":{"keyword":{"type":"string"},"code":{"type":"string"},"market":{"type":"string"},"watchListType":{"type":"string"},"addToBegin":{"type":"boolean"}}}""");
 
     public override async Task<CapabilityResult> ExecuteAsync(
         AddWatchListCapabilityRequest request,
