@@ -42,7 +42,7 @@ public sealed class ListWatchListCapability : ClientCapabilityBase<ListWatchList
             "股票自选列表第一个是什么合约",
             "列出期货自选"
         },
-        InputSchemaJson: """{"type":"object","properties":{"securities":{"type":"array"},"totalCount":{"type":"integer"}}}""");
+        InputSchemaJson: """{"type":"object","properties":{"watchListType":{"type":"string","description":"futures 或 stock；留空读取全部"}}}""");
 
     public override async Task<CapabilityResult> ExecuteAsync(
         ListWatchListCapabilityRequest request,
