@@ -77,11 +77,11 @@ namespace GalvaRia.Capabilities.WatchList
 
             // totalCount is the size of the list after removal, as returned by the service.
             RemoveWatchListCapabilityResult outcome = new RemoveWatchListCapabilityResult(
-                status: result.Status.ToString(),
-                keyword: resolved.Security.ToString(),
-                code: resolved.Security.Code.ToString(),
-                market: resolved.Security.Market.ToString(),
-                totalCount: result.Securities.Count);
+                Status: result.Status.ToString(),
+                Security: resolved.Security.ToString(),
+                Code: resolved.Security.Code.ToString(),
+                Market: resolved.Security.Market.ToString(),
+                TotalCount: result.Securities.Count);
 
             return CapabilityResult.Ok($"{resolved.Security.Code} 已从自选移除", outcome);
         }
