@@ -117,11 +117,11 @@ namespace GalvaRia.Capabilities.WatchList
             // totalCount is the number of securities in the list after the move, not the moved
             // item's new position.
             ReorderWatchListCapabilityResult outcome = new ReorderWatchListCapabilityResult(
-                status: result.Status.ToString(),
-                keyword: resolved.Security.ToString(),
-                code: resolved.Security.Code.ToString(),
-                market: resolved.Security.Market.ToString(),
-                totalCount: result.Securities.Count);
+                Status: result.Status.ToString(),
+                Security: resolved.Security.ToString(),
+                Code: resolved.Security.Code.ToString(),
+                Market: resolved.Security.Market.ToString(),
+                TotalCount: result.Securities.Count);
 
             return CapabilityResult.Ok($"{resolved.Security.Code} 自选顺序已调整", outcome);
         }
