@@ -476,15 +476,33 @@ public sealed class ConfigAccessor : IConfigAccessor
         string propertyPath,
         List<(Action<IList<string>> Callback, IList<string> Paths)> callbacks)
     {
-        var subscriptionPath = ConfigKeyHelper.ToSubscriptionPath(configKey, propertyPath);
+        var candidatePaths = new List<string> { ConfigKeyHelper.ToSubscriptionPath(configKey, string.Empty) };
+        var accumulated = string.Empty;
+        foreach (var segment in propertyPath.Split('.'))
+        {
+            accumulated = accumulated.Length == 0 ? segment : $"{accumulated}.{segment}";
+            candidatePaths.Add(ConfigKeyHelper.ToSubscriptionPath(configKey, accumulated));
+        }
+
         foreach (var subscription in _multiSubscriptions.Values)
         {
-            if (string.Equals(subscription.ConfigKey, configKey, StringComparison.Ordinal)
-                && subscription.PropertyPathSet.Contains(subscriptionPath))
+            if (!string.Equals(subscription.ConfigKey, configKey, StringComparison.Ordinal))
             {
-                callbacks.Add((
-                    subscription.Callback,
-                    new List<string>(1) { subscriptionPath }));
+                continue;
+            }
+
+            var matchedPaths = new List<string>();
+            foreach (var candidatePath in candidatePaths)
+            {
+                if (subscription.PropertyPathSet.Contains(candidatePath))
+                {
+                    matchedPaths.Add(candidatePath);
+                }
+            }
+
+            if (matchedPaths.Count > 0)
+            {
+                callbacks.Add((subscription.Callback, matchedPaths));
             }
         }
     }
