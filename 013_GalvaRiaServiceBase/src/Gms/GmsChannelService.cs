@@ -353,6 +353,8 @@ public sealed class GmsChannelService : IGmsChannelService, IDisposable
         switch (code)
         {
             case HdpChannelEventCode.Ok:
+                _reconnectTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+                _reconnectScheduled = false;
                 SetState(GmsChannelState.Connected, "GMS 连接建立成功，准备发送登录订阅。");
                 SendLaunchPayload(channel);
                 break;
