@@ -25,8 +25,9 @@ namespace GalvaRia.ServiceBase.Instruments
         /// </summary>
         private static GalvaRia.Util.SQLiteHelper _dbHelper = new GalvaRia.Util.SQLiteHelper(FileName, true);
         /// <summary>
-        /// Caches search keys that returned no results. It only grows, and any later key with one
-        /// of these as a prefix is answered empty without a query.
+        /// Caches search keys, together with their market lists, that returned no results. It is
+        /// reset when contracts are inserted, and any later key with one of these as a prefix for
+        /// the same markets is answered empty without a query.
         /// </summary>
         private static List<string> _noQueryValueList = new List<string>() { };
 
@@ -248,6 +249,7 @@ namespace GalvaRia.ServiceBase.Instruments
                 }
 
                 _dbHelper.ExecuteTransaction(dbActions);
+                _noQueryValueList = new List<string>();
             }
         }
 
@@ -490,11 +492,15 @@ namespace GalvaRia.ServiceBase.Instruments
             // market code that contains that sequence would be split wrongly.
             string futuresInClause = string.Join("','", futuresCodes);
             string optionsInClause = string.Join("','", optionsCodes);
-            // Any key that starts with a key already known to be empty returns immediately,
-            // because longer prefixes cannot match more rows.
-            foreach (string nq in _noQueryValueList)
+            // Any key that starts with a key already known to be empty for the same markets
+            // returns immediately, because longer prefixes cannot match more rows.
+            string cacheKey = futuresInClause + "\n" + optionsInClause + "\n" + query;
+            lock (_objLock)
             {
-                if (query.StartsWith(nq)) return finalResults;
+                foreach (string nq in _noQueryValueList)
+                {
+                    if (cacheKey.StartsWith(nq)) return finalResults;
+                }
             }
 
             // 定义优先级顺序的列
@@ -528,9 +534,12 @@ namespace GalvaRia.ServiceBase.Instruments
             }
 
             // Only fully empty searches are cached.
-            if (finalResults.Count < 1 && !_noQueryValueList.Contains(query))
+            lock (_objLock)
             {
-                _noQueryValueList.Add(query);
+                if (finalResults.Count < 1 && !_noQueryValueList.Contains(cacheKey))
+                {
+                    _noQueryValueList.Add(cacheKey);
+                }
             }
 
             return finalResults.Take(maxResults).ToList();
