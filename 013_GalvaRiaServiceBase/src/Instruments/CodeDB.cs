@@ -262,6 +262,10 @@ namespace GalvaRia.ServiceBase.Instruments
                 }
 
                 _dbHelper.ExecuteTransaction(commandList);
+                lock (_noQueryValueList)
+                {
+                    _noQueryValueList.Clear();
+                }
             }
         }
 
@@ -532,15 +536,18 @@ namespace GalvaRia.ServiceBase.Instruments
             var futuresCodesOne = string.Join("','", futuresCodes);
             var optionsCodesOne = string.Join("','", optionsCodes);
 
-            // Queries that earlier found nothing act as a negative cache. A query starting with
+            // Queries that earlier found nothing for the same market lists act as a negative cache. A query starting with
             // one of them returns empty without touching the database: after "xyz" finds nothing,
-            // "xyzw" does too. Entries are only ever added, so contracts inserted later stay
-            // hidden from such prefixes.
-            foreach (var item in _noQueryValueList)
+            // "xyzw" does too. InsertData empties the cache, so contracts inserted later are found.
+            var cacheKey = futuresCodesOne + "\n" + optionsCodesOne + "\n" + query;
+            lock (_noQueryValueList)
             {
-                if (query.StartsWith(item))
+                foreach (var item in _noQueryValueList)
                 {
-                    return finalResults;
+                    if (cacheKey.StartsWith(item, StringComparison.Ordinal))
+                    {
+                        return finalResults;
+                    }
                 }
             }
 
@@ -576,9 +583,12 @@ namespace GalvaRia.ServiceBase.Instruments
             {
                 // A query is cached only when both market lists and all four columns came back
                 // empty.
-                if (!_noQueryValueList.Contains(query))
+                lock (_noQueryValueList)
                 {
-                    _noQueryValueList.Add(query);
+                    if (!_noQueryValueList.Contains(cacheKey))
+                    {
+                        _noQueryValueList.Add(cacheKey);
+                    }
                 }
             }
 
