@@ -331,6 +331,11 @@ namespace GalvaRia.ServiceBase.Instruments
                 {
                     CodeModel codeModel;
                     _codesDic.TryRemove(tmpArr[0], out codeModel);
+                    foreach (var cacheKey in _codesDic.Keys)
+                    {
+                        if (cacheKey.StartsWith(tmpArr[0], StringComparison.Ordinal))
+                            _codesDic.TryRemove(cacheKey, out codeModel);
+                    }
                     string value;
                     _codesFailedDic.TryRemove(tmpArr[0], out value);
                 }
@@ -459,6 +464,8 @@ namespace GalvaRia.ServiceBase.Instruments
                     entry.ExtractToFile(outputFilePath, true);
 
                     CodeDB.InsertData(ReadTxtFiles(outputFilePath), true);
+                    _codesDic.Clear();
+                    _codesFailedDic.Clear();
 
                     if (!string.IsNullOrEmpty(filedata.UpdateTime))
                         SetUpdateTime(filedata.UpdateTime);
@@ -625,8 +632,8 @@ namespace GalvaRia.ServiceBase.Instruments
             if (parts.Length != 2)
                 return false;
 
-            firstLeg = new Code_F(parts[0], firstLeg.Exchange);
-            secondLeg = new Code_F(parts[1], secondLeg.Exchange);
+            firstLeg = new Code_F(parts[0], code.Exchange);
+            secondLeg = new Code_F(parts[1], code.Exchange);
             return true;
         }
     }
