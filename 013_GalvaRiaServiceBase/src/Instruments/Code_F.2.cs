@@ -154,8 +154,9 @@ namespace GalvaRia.ServiceBase.Instruments
                     // TargetContract is used here without a null check. For a Zhengzhou option it
                     // comes from SetOptionData or from the code model.
                     string CZCESymbol = GetCZCESymbol(this.TargetContract.InstrumentId, out strDisplayCode);
-                    this.InstrumentId = CZCESymbol + strCZCEVariety + this.OptionSide.ToString() + this.ExecutePrice.ToString();
-                    this._displayCode = strDisplayCode + strCZCEVariety + this.OptionSide.ToString() + this.ExecutePrice.ToString();
+                    string strSide = this.OptionSide == OptionSide.Call ? "C" : "P";
+                    this.InstrumentId = CZCESymbol + strCZCEVariety + strSide + this.ExecutePrice.ToString();
+                    this._displayCode = strDisplayCode + strCZCEVariety + strSide + this.ExecutePrice.ToString();
                 }
                 else
                 {

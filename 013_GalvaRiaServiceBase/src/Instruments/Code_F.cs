@@ -172,8 +172,9 @@ public partial class Code_F : ICodeF
                 // TargetContract is non-null here because SetOptionData builds it for every
                 // non-CFFEX option. The ID is the underlying's CZCE symbol, then the "MS" serial
                 // tag, the side and the strike.
-                InstrumentId = GetCZCESymbol(TargetContract!.InstrumentId, out string symbol2) + tasStr + OptionSide.ToString() + ExecutePrice.ToString();
-                _displayCode = symbol2 + tasStr + OptionSide.ToString() + ExecutePrice.ToString();
+                var side = OptionSide == OptionSide.Call ? "C" : "P";
+                InstrumentId = GetCZCESymbol(TargetContract!.InstrumentId, out string symbol2) + tasStr + side + ExecutePrice.ToString();
+                _displayCode = symbol2 + tasStr + side + ExecutePrice.ToString();
             }
             else
             {
