@@ -74,7 +74,7 @@ public class CompanyCollection
     public static Counter? GetCounter(string companyId, int counterId)
     {
         // This overload uses no cache and searches Companies every time.
-        var result = Companies
+        var result = Companies?
             .Find(x => x.CompanyID == companyId)?
             .CounterList.Find(x => x.CounterID == counterId);
 
