@@ -125,8 +125,8 @@ namespace GalvaRia.ServiceBase.Instruments
         }
 
         /// <summary>
-        /// The first prefix in the list that matches wins. A shorter variety listed before a longer
-        /// one sharing its start would shadow it.
+        /// The longest matching prefix wins, so a shorter variety listed before a longer one
+        /// sharing its start does not shadow it.
         /// </summary>
         private async Task<string> GetSecurityKindType(Model.Security security)
         {
@@ -140,13 +140,15 @@ namespace GalvaRia.ServiceBase.Instruments
 
             if (_dicKindType.TryGetValue(market, out var value))
             {
+                string best = string.Empty;
                 foreach (string varCode in value)
                 {
-                    if (code.StartsWith(varCode))
+                    if (code.StartsWith(varCode) && varCode.Length > best.Length)
                     {
-                        return varCode;
+                        best = varCode;
                     }
                 }
+                return best;
             }
 
             return string.Empty;

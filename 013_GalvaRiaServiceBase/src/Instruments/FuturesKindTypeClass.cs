@@ -132,15 +132,17 @@ namespace GalvaRia.ServiceBase.Instruments
             string code = security.Code.ToString();
             if (_dicKindType.TryGetValue(market, out var list))
             {
-                // The first prefix in list order wins, so with "C" before "CL", code "CLZ4"
-                // returns "C".
+                // The longest matching prefix wins, so with "C" before "CL", code "CLZ4"
+                // returns "CL".
+                string best = string.Empty;
                 foreach (var item in list)
                 {
-                    if (code.StartsWith(item))
+                    if (code.StartsWith(item) && item.Length > best.Length)
                     {
-                        return item;
+                        best = item;
                     }
                 }
+                return best;
             }
             return string.Empty;
         }
