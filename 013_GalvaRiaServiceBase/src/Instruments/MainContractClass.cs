@@ -763,7 +763,7 @@ namespace GalvaRia.ServiceBase.Instruments
             }
 
             var codeModel = CodeDBManager.GetCodeModel(security.Code.ToString(), security.Market);
-            if (codeModel != null && snapshot.VarietyMap.TryGetValue(codeModel.VarietyCode, out var mainSecurity))
+            if (codeModel != null && codeModel.VarietyCode != null && snapshot.VarietyMap.TryGetValue(codeModel.VarietyCode, out var mainSecurity))
             {
                 return mainSecurity;
             }
