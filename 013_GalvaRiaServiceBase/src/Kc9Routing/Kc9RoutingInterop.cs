@@ -122,6 +122,7 @@ namespace GalvaRia.ServiceBase.Kc9Routing
 
         public bool TryGetAuthMaterial(Kc9AuthPlatform platform, Kc9AuthMaterialKind materialKind, out string value, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryAuthMaterialCall(_getAuthMaterial, (int)platform, (int)materialKind, out value, out errorCode);
         }
 
@@ -132,61 +133,73 @@ namespace GalvaRia.ServiceBase.Kc9Routing
 
         public bool TryGetRouteMaterial(Kc9RouteMaterialKind materialKind, out string value, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryMaterialCall(_getRouteMaterial, (int)materialKind, out value, out errorCode);
         }
 
         public bool TryAesEncrypt(int contextId, string plainUtf8, out string cipherBase64, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryAesProcess(_aesEncrypt, contextId, plainUtf8, out cipherBase64, out errorCode);
         }
 
         public bool TryAesDecrypt(int contextId, string cipherBase64, out string plainUtf8, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryAesProcess(_aesDecrypt, contextId, cipherBase64, out plainUtf8, out errorCode);
         }
 
         public bool TryGarvitiaBase64Encode(byte[] input, out string encodedText, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaEncode(_garvitiaBase64Encode, input, out encodedText, out errorCode);
         }
 
         public bool TryGarvitiaBase64SpecialEncode(byte[] input, out string encodedText, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaEncode(_garvitiaBase64SpecialEncode, input, out encodedText, out errorCode);
         }
 
         public bool TryGarvitiaBase64Decode(string encodedText, out byte[] decodedBytes, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaDecode(_garvitiaBase64Decode, encodedText, out decodedBytes, out errorCode);
         }
 
         public bool TryGarvitiaBase64SpecialDecode(string encodedText, out byte[] decodedBytes, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaDecode(_garvitiaBase64SpecialDecode, encodedText, out decodedBytes, out errorCode);
         }
 
         public bool TryBuildSelfStockRequestBody(byte[] gbkQueryBytes, out string requestBody, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaEncode(_buildSelfStockRequestBody, gbkQueryBytes, out requestBody, out errorCode);
         }
 
         public bool TryDecodeSelfStockResponse(string responseRaw, out byte[] decodedBytes, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaDecode(_decodeSelfStockResponse, responseRaw, out decodedBytes, out errorCode);
         }
 
         public bool TryEncodeFuturesSelfCodeValue(byte[] utf8JsonBytes, out string encodedText, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaEncode(_encodeFuturesSelfCodeValue, utf8JsonBytes, out encodedText, out errorCode);
         }
 
         public bool TryDecodeFuturesSelfCodeValue(string encodedText, out byte[] decodedBytes, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryGarvitiaDecode(_decodeFuturesSelfCodeValue, encodedText, out decodedBytes, out errorCode);
         }
 
         public bool TryBuildSelfStockGetQueryString(string account, string pword, out string queryString, out int errorCode)
         {
+            lock (_syncRoot) { TryLoadLibrary(out _); }
             return TryAsciiStringCall(_buildSelfStockGetQueryString, out queryString, out errorCode, account ?? string.Empty, pword ?? string.Empty);
         }
 
