@@ -144,9 +144,6 @@ namespace GalvaRia.ServiceBase.MarketData
         /// </summary>
         private static async Task<Dictionary<Code_F, Dictionary<string, double>>> RequestOptionExtraValue(List<Code_F> codeList)
         {
-            // The whole cache is cleared before the request, so while the await runs, or after a
-            // failed request, lookups miss until new data arrives.
-            _dicOptionExtraValue.Clear();
             Dictionary<Security, Code_F> securityToCode = new Dictionary<Security, Code_F>();
             foreach (Code_F code in codeList)
             {
@@ -190,6 +187,11 @@ namespace GalvaRia.ServiceBase.MarketData
                         result[code] = dic;
                         _dicOptionExtraValue[code] = dic;
                     }
+                }
+                // Entries not returned by this reply are dropped from the cache.
+                foreach (var staleCode in _dicOptionExtraValue.Keys.Where(key => !result.ContainsKey(key)).ToList())
+                {
+                    _dicOptionExtraValue.TryRemove(staleCode, out _);
                 }
             }
             catch (Exception ex)
