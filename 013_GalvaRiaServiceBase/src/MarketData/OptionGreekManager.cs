@@ -106,9 +106,8 @@ public class OptionGreekManager
 
     private static async Task<Dictionary<Code_F, Dictionary<string, double>>> RequestOptionExtraValue(List<Code_F> codeList)
     {
-        // The cache is emptied before the request, so lookups miss until it returns and stay empty
-        // if it fails.
-        _dicOptionExtraValue.Clear();
+        // The cache is replaced only once the request returns data, so lookups keep the previous
+        // values while it runs and if it fails.
 
         var securityToCode = new Dictionary<GalvaRia.Model.Security, Code_F>();
         foreach (var code in codeList)
@@ -149,8 +148,8 @@ public class OptionGreekManager
                 }
 
                 result[code] = greekDic;
-                _dicOptionExtraValue[code] = greekDic;
             }
+            _dicOptionExtraValue = new ConcurrentDictionary<Code_F, Dictionary<string, double>>(result);
         }
         catch (Exception ex)
         {
