@@ -187,9 +187,10 @@ namespace GalvaRia.ServiceBase.SecurityData
                             {
                                 LogHelper.Trade.LogError($"GetFuturesContractInfos Error：{futuresResult.ErrorMsg}...");
                             }
-                            _dataInited[InitDataType.FuturesContractInfos] = DateTime.Now;
+                            if (futuresResult.Data != null)
+                                _dataInited[InitDataType.FuturesContractInfos] = DateTime.Now;
                             UpdateContractsDic(InitDataType.FuturesContractInfos, futuresResult.Data);
-                            LogHelper.Trade.LogInfo($"Get Futures ContractInfos Count：{futuresResult.Data.Count}...");
+                            LogHelper.Trade.LogInfo($"Get Futures ContractInfos Count：{(futuresResult.Data is not null ? futuresResult.Data.Count : 0)}...");
                         });
                     }
 
@@ -203,7 +204,8 @@ namespace GalvaRia.ServiceBase.SecurityData
                                 LogHelper.Trade.LogError($"GetOptionContractInfos Error：{optionsResult.ErrorMsg}...");
                             }
                             UpdateContractsDic(InitDataType.OptionContractInfos, optionsResult.Data);
-                            _dataInited[InitDataType.OptionContractInfos] = DateTime.Now;
+                            if (optionsResult.Data != null)
+                                _dataInited[InitDataType.OptionContractInfos] = DateTime.Now;
                             LogHelper.Trade.LogInfo($"Get Option ContractInfos Count：{(optionsResult.Data is not null ? optionsResult.Data.Count : 0)}...");
                         });
                     }
@@ -218,7 +220,8 @@ namespace GalvaRia.ServiceBase.SecurityData
                                 LogHelper.Trade.LogError($"GetStockOptionContractInfos Error：{optionsResult.ErrorMsg}...");
                             }
                             UpdateContractsDic(InitDataType.StockOptionContractInfos, optionsResult.Data);
-                            _dataInited[InitDataType.StockOptionContractInfos] = DateTime.Now;
+                            if (optionsResult.Data != null)
+                                _dataInited[InitDataType.StockOptionContractInfos] = DateTime.Now;
                             LogHelper.Trade.LogInfo($"Get StockOptionContractInfos Count：{(optionsResult.Data is not null ? optionsResult.Data.Count : 0)}...");
                         });
                     }
@@ -233,7 +236,8 @@ namespace GalvaRia.ServiceBase.SecurityData
                                 LogHelper.Trade.LogError($"GetStockOptionContractInfos Error：{optionsResult.ErrorMsg}...");
                             }
                             UpdateContractsDic(InitDataType.StockContractInfos, optionsResult.Data);
-                            _dataInited[InitDataType.StockContractInfos] = DateTime.Now;
+                            if (optionsResult.Data != null)
+                                _dataInited[InitDataType.StockContractInfos] = DateTime.Now;
                             LogHelper.Trade.LogInfo($"Get StockOptionContractInfos Count：{(optionsResult.Data is not null ? optionsResult.Data.Count : 0)}...");
                         });
                     }
@@ -248,7 +252,8 @@ namespace GalvaRia.ServiceBase.SecurityData
                                 LogHelper.Trade.LogError($"GetArbitrageContractInfos Error：{arbitrageResult.ErrorMsg}...");
                             }
                             UpdateContractsDic(InitDataType.ArbitrageContractInfos, arbitrageResult.Data);
-                            _dataInited[InitDataType.ArbitrageContractInfos] = DateTime.Now;
+                            if (arbitrageResult.Data != null)
+                                _dataInited[InitDataType.ArbitrageContractInfos] = DateTime.Now;
                         });
                     }
 
@@ -334,6 +339,8 @@ namespace GalvaRia.ServiceBase.SecurityData
 
         private static void UpdateContractsDic(InitDataType dateType, List<ContractInfo> contractInfos)
         {
+            if (contractInfos == null)
+                return;
             lock (LockObjDic)
             {
                 _dicTypeContracts[dateType] = contractInfos;
@@ -836,6 +843,21 @@ namespace GalvaRia.ServiceBase.SecurityData
                     return MarketStockDic[v.Key];
                 }
             }
+            if (string.IsNullOrEmpty(marketName))
+                return exchange;
+            if (Enum.IsDefined(typeof(Exchange_F), marketName))
+                return (Exchange_F)Enum.Parse(typeof(Exchange_F), marketName);
+            // INE shares the Shanghai market codes with SHFE; those resolve to SHFE.
+            foreach (var v in MarketFutDic)
+            {
+                if (v.Value == marketName && v.Key != Exchange_F.INE)
+                    return v.Key;
+            }
+            foreach (var v in MarketOptionDic)
+            {
+                if (v.Value.Contains(marketName) && v.Key != Exchange_F.INE)
+                    return v.Key;
+            }
             return exchange;
         }
 
@@ -1018,6 +1040,7 @@ namespace GalvaRia.ServiceBase.SecurityData
             catch (Exception ex)
             {
                 APMException.AddTradeExceptionAndLocal(ex, "QuerySupport.DownloadFile", ex.ToString());
+                return false;
             }
             return true;
         }
