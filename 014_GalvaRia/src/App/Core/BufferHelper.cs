@@ -70,7 +70,7 @@ namespace App.Core
 
             for (int index = 0; index < length; index++) {
                 byte current = source[index];
-                if (current != filler) {
+                if (current != filler && current != 0) {
                     effective = true;
                 }
                 if (current == 0) {
