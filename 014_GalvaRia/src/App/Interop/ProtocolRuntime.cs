@@ -82,6 +82,11 @@ namespace App.Interop
                 actual_count = (array.Length - offset) / size;
             }
 
+            if ((long)size * actual_count > (long)array.Length - offset)
+            {
+                throw new ArgumentOutOfRangeException(nameof(count));
+            }
+
             List<T> result = new List<T>(actual_count);
 
             // 固定内存位置以避免GC移动
