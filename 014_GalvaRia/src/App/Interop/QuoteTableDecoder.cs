@@ -119,7 +119,7 @@ internal static partial class QuoteTableDecoder
 
         if (options.ForTableProjection)
         {
-            if (isInt64Time && !hasInt64TimeProjection)
+            if (isInt64Time && (options.UseInt64Time || !hasInt64TimeProjection))
             {
                 if (options.UseInt64Time)
                 {
