@@ -287,6 +287,7 @@ namespace GalvaRia.QuoteCore.Protocols
                     if ((IntPtr)m != (IntPtr)(p + slen))
                         return null;
                 }
+                Array.Resize(ref retVal, (int)retLen);
                 return retVal;
             }
         }
