@@ -26,4 +26,14 @@ public class ServerConfigParserTests
         // A host name is left for DNS to fill in.
         Assert.Empty(servers[1].AddressList);
     }
+
+    [Fact]
+    public void PortsAbove32767AreKept()
+    {
+        Assert.Equal(40000, Assert.Single(ServerConfigParser.ParseV2Servers("quote.local:40000:16")).Port);
+        Assert.Equal(
+            new[] { new IPEndPoint(IPAddress.Parse("127.0.0.1"), 40001), new IPEndPoint(IPAddress.Parse("127.0.0.2"), 40002) },
+            Assert.Single(ServerConfigParser.ParseV3Servers("127.0.0.1:40001:16:127.0.0.2-40002")).AddressList);
+        Assert.Equal(40003, Assert.Single(GalvaRia.QuoteCore.Protocols.ProtocolServerGroupDecoder.ParseV2("quote.local:40003:16")).Port);
+    }
 }

@@ -21,7 +21,7 @@ internal sealed class DnsResolver
     /// </summary>
     internal bool CanRetryV2WithSystemDns { get; private set; }
 
-    internal async Task<List<IPEndPoint>> ResolveByModeAsync(DataServerGroupType mode, string host, short port, string[] tags, List<IPEndPoint> current)
+    internal async Task<List<IPEndPoint>> ResolveByModeAsync(DataServerGroupType mode, string host, int port, string[] tags, List<IPEndPoint> current)
     {
         if (mode == DataServerGroupType.V3)
         {
@@ -66,7 +66,7 @@ internal sealed class DnsResolver
     /// <summary>
     /// System DNS, IPv4 addresses first. An empty list when the host does not resolve.
     /// </summary>
-    internal async Task<List<IPEndPoint>> ResolveEndpointsAsync(string host, short port, string[] tags)
+    internal async Task<List<IPEndPoint>> ResolveEndpointsAsync(string host, int port, string[] tags)
     {
         if (IPAddress.TryParse(host, out var literal))
         {

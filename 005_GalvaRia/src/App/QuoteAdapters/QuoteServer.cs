@@ -32,7 +32,7 @@ internal sealed class QuoteServer : IProtocolSessionTarget
     private DataServerGroupType groupType;
     private string hostOrIp = string.Empty;
     private string tagString = string.Empty;
-    private short port;
+    private int port;
 
     public string[] ServiceTags
     {
@@ -66,7 +66,7 @@ internal sealed class QuoteServer : IProtocolSessionTarget
         set => tagString = value;
     }
 
-    public short Port
+    public int Port
     {
         get => port;
         set => port = value;

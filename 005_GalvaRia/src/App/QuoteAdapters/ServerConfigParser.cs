@@ -48,8 +48,8 @@ internal static class ServerConfigParser
                 continue;
             }
 
-            // Port is a short, so ports above 32767 fail to parse and the record is skipped.
-            if (!short.TryParse(array2[1], out short result))
+            // A port that is not a number from 0 to 65535 fails to parse and the record is skipped.
+            if (!ushort.TryParse(array2[1], out ushort result))
             {
                 LogHelper.Quote.LogWarn("Skip invalid V2 quote server port: " + text2);
                 continue;
@@ -106,7 +106,7 @@ internal static class ServerConfigParser
                 continue;
             }
 
-            if (!short.TryParse(array2[1], out short result))
+            if (!ushort.TryParse(array2[1], out ushort result))
             {
                 LogHelper.Quote.LogWarn("Skip invalid V3 quote server port: " + text2);
                 continue;
@@ -151,9 +151,9 @@ internal static class ServerConfigParser
                     }
 
                     string[] array5 = SplitSecondaryEndpoint(text5);
-                    // Secondaries must be literal IPs with a numeric short port; one bad entry is
+                    // Secondaries must be literal IPs with a numeric 16-bit port; one bad entry is
                     // skipped without dropping the record.
-                    if (array5.Length < 2 || !short.TryParse(array5[1], out short result2))
+                    if (array5.Length < 2 || !ushort.TryParse(array5[1], out ushort result2))
                     {
                         LogHelper.Quote.LogWarn("Skip invalid V3 secondary quote server record: " + text5);
                     }

@@ -45,7 +45,7 @@ public sealed class ProtocolServerGroup
     /// <summary>Host name or IP address of the server.</summary>
     public string HostOrIp { get; init; } = string.Empty;
     /// <summary>TCP port of the server.</summary>
-    public short Port { get; init; }
+    public int Port { get; init; }
     /// <summary>Group tags that identify what this server group provides.</summary>
     public string[] ServiceTags { get; init; } = Array.Empty<string>();
     /// <summary>Resolved IP endpoints for this group entry.</summary>
@@ -91,7 +91,7 @@ public static class ProtocolServerGroupDecoder
                 continue;
             }
 
-            if (!short.TryParse(parts[1], out short port))
+            if (!ushort.TryParse(parts[1], out ushort port))
             {
                 ProtocolLog.WriteWarn(StringDecoder.GetString250() + trimmed);
                 continue;
@@ -146,7 +146,7 @@ public static class ProtocolServerGroupDecoder
                 continue;
             }
 
-            if (!short.TryParse(parts[1], out short port))
+            if (!ushort.TryParse(parts[1], out ushort port))
             {
                 ProtocolLog.WriteWarn(StringDecoder.GetString259() + trimmed);
                 continue;
@@ -178,7 +178,7 @@ public static class ProtocolServerGroupDecoder
                         continue;
 
                     string[] kv = SplitPair(pair);
-                    if (kv.Length < 2 || !short.TryParse(kv[1], out short extraPort))
+                    if (kv.Length < 2 || !ushort.TryParse(kv[1], out ushort extraPort))
                     {
                         ProtocolLog.WriteWarn(StringDecoder.GetString261() + pair);
                         continue;
