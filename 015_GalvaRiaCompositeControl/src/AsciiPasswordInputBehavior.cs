@@ -76,7 +76,9 @@ public sealed class AsciiPasswordInputBehavior
             return;
         }
 
-        if (TryGetShiftPair(e.PhysicalKey, out var shifted, out var unshifted))
+        // A layout whose Shift symbol is already the unshifted character keeps what it types.
+        if (TryGetShiftPair(e.PhysicalKey, out var shifted, out var unshifted)
+            && e.KeySymbol != unshifted.ToString())
         {
             state.PendingShifted = shifted;
             state.PendingUnshifted = unshifted;
