@@ -79,8 +79,8 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         FxStackPanel panel = new FxStackPanel();
         panel.Children.Add(CreateFxTextBlockPreview("FxTextBlock / 标题文本", FxTextBlockVariant.Heading1, FontWeight.SemiBold, TextWrapping.NoWrap));
-        panel.Children.Add(CreateFxTextBlockPreview("FxTextBlock / 正文会跟随全局默认，也会响应文本 Tab 的覆盖设置。", FxTextBlockVariant.Heading1, null, TextWrapping.Wrap));
-        panel.Children.Add(CreateFxTextBlockPreview("FxTextBlock / 辅助说明", FxTextBlockVariant.Heading1, null, TextWrapping.NoWrap, 0.8));
+        panel.Children.Add(CreateFxTextBlockPreview("FxTextBlock / 正文会跟随全局默认，也会响应文本 Tab 的覆盖设置。", FxTextBlockVariant.Body, null, TextWrapping.Wrap));
+        panel.Children.Add(CreateFxTextBlockPreview("FxTextBlock / 辅助说明", FxTextBlockVariant.Description, null, TextWrapping.NoWrap, 0.8));
         panel.Children.Add(new FxSelectableTextBlock
         {
             Text = "FxSelectableTextBlock / 可选中文本，可直接拖拽复制组件说明。",
