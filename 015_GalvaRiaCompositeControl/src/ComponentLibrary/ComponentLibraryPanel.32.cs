@@ -420,7 +420,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                         UpdatedRefs = _appearanceSettingsManager.GetSemanticTokenRefs(),
                     }));
 
-                ResolvedValueLabel.Text = this.ResolveColorReference(ResolvedValue);
+                ResolvedValueLabel.Text = this.ResolveColorReference(selectedRefKey);
 
                 // Both swatches have their own brush and are refreshed together so the table cell
                 // and the button never disagree.
