@@ -502,6 +502,21 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                             overrides.Add((binding.ColorKey, binding.BrushKey, normalized));
                         }
                     }
+
+                    foreach (var derivedBinding in ComponentLibraryColorBindingRegistry.GetDerivedBindings(token.TokenName))
+                    {
+                        if (ComponentLibraryThemeReferenceDefaults.IsPassthroughReference(referenceValue, derivedBinding.Binding))
+                        {
+                            passthroughBindings.Add(derivedBinding.Binding);
+                        }
+                        else
+                        {
+                            overrides.Add((
+                                derivedBinding.Binding.ColorKey,
+                                derivedBinding.Binding.BrushKey,
+                                _colorDerivationService.ComposeColorWithAlpha(normalized, derivedBinding.AlphaHex)));
+                        }
+                    }
                 }
 
                 // Removals run before the transient apply. A key cannot land in both lists for the
