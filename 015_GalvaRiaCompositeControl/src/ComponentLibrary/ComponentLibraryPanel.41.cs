@@ -153,10 +153,10 @@ internal sealed partial class ComponentLibraryPanel : Border
 
         private void OnApplyClick(object? sender, RoutedEventArgs e)
         {
-            // Avalonia's Color.ToString() gives lowercase "#aarrggbb" with alpha first, so
+            // The packed ARGB value is written as eight hex digits with alpha first, so
             // "#ff3366cc" is returned as "#FF3366CC". Callers always get an eight-digit uppercase
             // ARGB string, whatever format was passed in.
-            Close((_colorView.Color.ToString()).ToUpperInvariant());
+            Close(("#" + _colorView.Color.ToUInt32().ToString("X8")).ToUpperInvariant());
         }
     }
 }
