@@ -421,7 +421,9 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
                             ColumnDefinitions = new ColumnDefinitions("*,*")
                         };
                         control.Children.Add(CreateLayoutBadge("Grid A"));
-                        control.Children.Add(CreateLayoutBadge("Grid B"));
+                        var gridB = CreateLayoutBadge("Grid B");
+                        Grid.SetColumn(gridB, 1);
+                        control.Children.Add(gridB);
                         return ApplyPreviewState(control, "avalonia.layout.grid", disabled);
                     }),
                 CreateFxVariantOption(
