@@ -83,19 +83,29 @@ namespace GalvaRia.CompositeControl.Diagnostics.QuotePacketCapture
             // before the catalog, even when the catalog is empty.
             _selectedBusiness = BusinessOptions[0];
 
-            // 初始快照：窗口打开前已经抓下来的包也要显示
-            foreach (QuotePacketRecord record in service.Snapshot())
-            {
-                // Completed snapshot records are counted here. Pending ones are counted when their
-                // PacketUpdated is applied.
-                ApplyCaptured(record, recountTraffic: true);
-            }
-
-            // Subscribed after the snapshot. A Captured event for a sequence already loaded is
+            // Subscribed before the snapshot. A Captured event for a sequence already loaded is
             // dropped by the duplicate check in ApplyCaptured.
             _service.PacketCaptured += OnPacketCaptured;
             _service.PacketUpdated += OnPacketUpdated;
             _service.CaptureStateChanged += OnCaptureStateChanged;
+
+            // 初始快照：窗口打开前已经抓下来的包也要显示
+            var snapshot = service.Snapshot();
+            var queuedUpdates = new HashSet<long>();
+            foreach (PendingOp op in _ops)
+            {
+                if (op.Kind == OpKind.Updated)
+                {
+                    queuedUpdates.Add(op.Record.Sequence);
+                }
+            }
+
+            foreach (QuotePacketRecord record in snapshot)
+            {
+                // Completed snapshot records are counted here unless an update for them is already
+                // queued. Pending ones are counted when their PacketUpdated is applied.
+                ApplyCaptured(record, recountTraffic: !queuedUpdates.Contains(record.Sequence));
+            }
 
             _flushTimer = new DispatcherTimer
             {

@@ -37,15 +37,17 @@ public sealed class TradePacketCaptureViewModel : INotifyPropertyChanged, IDispo
         _service = service;
         Rows = new ObservableCollection<TradePacketRow>();
 
-        // Records already held by the service are shown and counted before live events are
-        // subscribed.
-        foreach (var record in service.Snapshot())
-        {
-            ApplyCaptured(record, countTraffic: true);
-        }
-
+        // Live events are subscribed before the snapshot, so an update raised meanwhile is not
+        // missed. A snapshot record whose Captured event is already queued is counted by Flush.
         _service.PacketCaptured += OnPacketCaptured;
         _service.PacketUpdated += OnPacketUpdated;
+
+        var snapshot = service.Snapshot();
+        var queuedCaptures = _ops.Where(op => op.Kind == OpKind.Captured).Select(op => op.Record.Sequence).ToHashSet();
+        foreach (var record in snapshot)
+        {
+            ApplyCaptured(record, countTraffic: !queuedCaptures.Contains(record.Sequence));
+        }
 
         // DispatcherTimer ticks on the UI thread, so Rows and _bySequence are only changed there.
         _flushTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(FlushIntervalMs) };
