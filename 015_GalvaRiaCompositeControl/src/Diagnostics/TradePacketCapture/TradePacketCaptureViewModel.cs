@@ -182,7 +182,8 @@ public sealed class TradePacketCaptureViewModel : INotifyPropertyChanged, IDispo
             if (record.Kind == TradePacketKind.Request) _requestCount++; else _pushCount++;
         }
 
-        if (!visible)
+        // A record already shown by Rebuild from the snapshot is counted but not added again.
+        if (!visible || _bySequence.ContainsKey(record.Sequence))
         {
             return countTraffic;
         }
