@@ -1175,6 +1175,13 @@ public sealed partial class GalvaRiaBrowserView : Grid
             // are injected before the theme script and patches, and NavigationCompleted fires
             // last. If cookie injection throws, the theme and patches are skipped and only
             // NavigationStateChanged is raised.
+            var completedUrl = CurrentUrl;
+            if (Uri.TryCreate(completedUrl, UriKind.Absolute, out _) &&
+                !string.Equals(completedUrl, "about:blank", StringComparison.OrdinalIgnoreCase))
+            {
+                _lastKnownUrl = completedUrl!;
+            }
+
             MarkDocumentReady();
             RaiseDocumentReady();
 
