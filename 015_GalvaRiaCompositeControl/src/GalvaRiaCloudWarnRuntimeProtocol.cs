@@ -184,8 +184,13 @@ namespace GalvaRia.CompositeControl
                   if (invoke()) {
                     return;
                   }
+                  var done = false;
                   [{{CallbackFirstRetryDelayMilliseconds}}, {{CallbackSecondRetryDelayMilliseconds}}].forEach(function (delay) {
-                    window.setTimeout(invoke, delay);
+                    window.setTimeout(function () {
+                      if (!done) {
+                        done = invoke();
+                      }
+                    }, delay);
                   });
                 })();
                 """;
