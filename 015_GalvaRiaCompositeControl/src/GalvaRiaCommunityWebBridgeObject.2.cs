@@ -469,7 +469,8 @@ internal sealed class GalvaRiaCommunityWebBridgeObject : GalvaRiaWebBridgeObject
         var trimmedUrl = url.Trim();
         // A relative URL is resolved against the page that made the call. If that fails, the
         // trimmed text is passed on as it is.
-        if (!Uri.TryCreate(trimmedUrl, UriKind.Absolute, out var communityUri))
+        if (!Uri.TryCreate(trimmedUrl, UriKind.Absolute, out var communityUri)
+            || (communityUri.IsFile && trimmedUrl.StartsWith('/')))
         {
             if (!string.IsNullOrWhiteSpace(currentUrl) &&
                 Uri.TryCreate(currentUrl, UriKind.Absolute, out var currentUri) &&

@@ -553,7 +553,8 @@ internal sealed class GalvaRiaCommunityWebBridgeObject : GalvaRiaWebBridgeObject
         }
 
         var trimmedUrl = url.Trim();
-        if (!Uri.TryCreate(trimmedUrl, UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(trimmedUrl, UriKind.Absolute, out var uri)
+            || (uri.IsFile && trimmedUrl.StartsWith('/')))
         {
             if (!string.IsNullOrWhiteSpace(currentUrl)
                 && Uri.TryCreate(currentUrl, UriKind.Absolute, out var baseUri)
