@@ -268,7 +268,9 @@ namespace GalvaRia.CompositeControl
             ThemeManager.Current.ThemeChanged -= OnThemeChanged;
             ThemeManager.Current.TokenChangedDetailed -= OnThemeTokenChanged;
             // Jobs are stopped first and the context is cleared afterwards, so later theme events
-            // and pushes find no page to write to.
+            // and pushes find no page to write to. The version is advanced so a subscribe call
+            // still awaiting its snapshot stops its jobs instead of registering them.
+            Interlocked.Increment(ref _subscriptionVersion);
             ResetPushJobs();
             lock (_pushJobsSync)
             {
