@@ -9,7 +9,7 @@ using GalvaRia.Util;
 
 namespace GalvaRia.CompositeControl;
 
-internal sealed class GalvaRiaLegacyWebBridgeObject : CalreVioWebBridgeObject
+internal sealed partial class GalvaRiaLegacyWebBridgeObject : CalreVioWebBridgeObject
 {
     /// <summary>
     /// Matches a legacy inline call that carries one integer argument. For example,
