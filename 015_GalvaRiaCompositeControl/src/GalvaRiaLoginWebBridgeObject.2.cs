@@ -354,6 +354,7 @@ setTimeout(function () { window.__galvariaLoginBridgeRepair && window.__galvaria
             if (target[key] === undefined) {{ target[key] = value[key]; }}
           }});
           attachMethods(target, prefix, methodNames);
+          if (name === 'Util') {{ installLoginSyncStubs(target, null); }}
         }}
       }});
     }} catch (error) {{
@@ -531,6 +532,7 @@ setTimeout(function () { window.__galvariaLoginBridgeRepair && window.__galvaria
     installStableObject('Util', util, utilMethods, 'Util');
     installStableObject('PrivotecCef', privotecCef, [], 'PrivotecCef');
     installStableObject('CefExternal', cefExternal, externalMethods, 'external');
+    installLoginSyncStubs(util, external);
     return Promise.resolve(true);
   }};
   window.CefSharp.DeleteBoundObject = window.CefSharp.DeleteBoundObject || function () {{ return Promise.resolve(true); }};

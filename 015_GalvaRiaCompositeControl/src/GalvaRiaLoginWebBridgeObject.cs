@@ -455,6 +455,7 @@ namespace GalvaRia.CompositeControl
             if (target[key] === undefined) {{ target[key] = value[key]; }}
           }});
           attachMethods(target, prefix, methodNames);
+          if (name === 'Util') {{ installLoginSyncStubs(target, null); }}
         }}
       }});
     }} catch (error) {{
@@ -632,6 +633,7 @@ namespace GalvaRia.CompositeControl
     installStableObject('Util', util, utilMethods, 'Util');
     installStableObject('PrivotecCef', privotecCef, [], 'PrivotecCef');
     installStableObject('CefExternal', cefExternal, externalMethods, 'external');
+    installLoginSyncStubs(util, external);
     return Promise.resolve(true);
   }};
   window.CefSharp.DeleteBoundObject = window.CefSharp.DeleteBoundObject || function () {{ return Promise.resolve(true); }};
