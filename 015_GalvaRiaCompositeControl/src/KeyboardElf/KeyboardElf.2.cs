@@ -339,6 +339,7 @@ public sealed class KeyboardElf : UserControl
         _popupWindowRoot = null;
         _popupRoot = null;
         _popupBorder = null;
+        _resultRows.Clear();
         _isPopupSizeDirty = true;
     }
 
