@@ -387,6 +387,11 @@ public sealed class KeyboardElf : UserControl
             return;
         }
 
+        if (_searchBox is null)
+        {
+            return;
+        }
+
         SetSearchText(keyword);
         if (_popupHost.IsVisible)
         {

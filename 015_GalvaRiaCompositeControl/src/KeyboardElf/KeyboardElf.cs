@@ -359,6 +359,8 @@ public sealed class KeyboardElf : UserControl
         _popupWindowRoot = null;
         _popupRoot = null;
         _popupBorder = null;
+        // Cached rows belong to the discarded result panel; new rows are built with the new tree.
+        _resultRows.Clear();
         // Forces a re-measure once a new tree is built on the next Show.
         _isPopupSizeDirty = true;
     }
@@ -407,6 +409,11 @@ public sealed class KeyboardElf : UserControl
         // Text that the selection handler pushes back during confirmation must not start a new
         // search.
         if (_isConfirmingSelection)
+        {
+            return;
+        }
+
+        if (_searchBox is null)
         {
             return;
         }
