@@ -91,6 +91,14 @@ internal sealed class KeyboardElfPopupHost : IDisposable
         StartTracking();
         if (useOwnedWindow && ownerWindow != null)
         {
+            // The owned window from an earlier Show already holds the content, so it is kept and
+            // only repositioned.
+            if (_ownedWindow != null)
+            {
+                UpdateOwnedWindowPlacement();
+                return;
+            }
+
             var content = popup.Child;
             if (content != null)
             {

@@ -37,4 +37,28 @@ public class KeyboardElfPopupHostTests
             owner.Close();
         });
     }
+
+    /// <summary>A second Show while the owned window is up keeps that window and opens no empty popup.</summary>
+    [Fact]
+    public void SecondShowKeepsOwnedWindow()
+    {
+        HeadlessSession.Run(() =>
+        {
+            var searchBox = new TextBox();
+            var owner = new Window { Content = searchBox };
+            owner.Show();
+            var opened = 0;
+            using var host = new KeyboardElfPopupHost(
+                () => new FxPopup { Child = new Border(), Width = 294, Height = 315 },
+                () => opened++, () => { }, () => { }, () => { }, () => { });
+
+            host.Show(searchBox, owner, takeFocus: false, useOwnedWindow: true);
+            host.Show(searchBox, owner, takeFocus: false, useOwnedWindow: true);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.False(host.Popup!.IsOpen);
+            Assert.Equal(1, opened);
+            owner.Close();
+        });
+    }
 }
