@@ -357,6 +357,7 @@ internal sealed class PanelSecuritySearchController : IPanelSecuritySearchContro
         // Ownership is cleared before the widget is dropped. The next open builds a new widget and
         // registers its callbacks again.
         _openPanelId = null;
+        _isExternalInputMode = false;
         if (_sharedWidget is not null)
         {
             _sharedWidget.ReleaseHostWindow();
