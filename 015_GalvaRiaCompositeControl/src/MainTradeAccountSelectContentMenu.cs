@@ -47,6 +47,7 @@ namespace GalvaRia.CompositeControl
             _authCenter = ServiceLocator.GetService<IAuthenticationService>();
             _tradeService = ServiceLocator.GetService<ITrade>();
             Width = _contextMenuWidth;
+            TradeAccountSelectManager.IsChangedEvent += TradeAccountSelectManager_IsChangedEvent;
         }
 
         private void TradeAccountSelectManager_IsChangedEvent(bool isChanged)
@@ -175,13 +176,14 @@ namespace GalvaRia.CompositeControl
                 }
                 if (!_tradeService.TradeCallerManagerService.Exists(brokerAccount))
                 {
-                    if (_tradeService.TradeCallerManagerService.Exists(brokerAccount))
+                    if (!_tradeService.TradeCallerManagerService.Exists(brokerAccount))
                     {
                         var res = await _tradeService.GetLoginTrader().BeginLoginWithRetry(brokerAccount, true, false);
                         if (res.IsError == true)
                         {
                             return;
                         }
+                        isNewLogin = true;
                     }
                     else
                     {

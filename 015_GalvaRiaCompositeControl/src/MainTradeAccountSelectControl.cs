@@ -125,6 +125,8 @@ namespace GalvaRia.CompositeControl
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Center
             };
+            // A reload builds a new menu, so the old one drops its change subscription first.
+            _accountMenu?.Dispose();
             _accountMenu = new MainTradeAccountSelectContentMenu();
             _accountMenu.AccountMenuItemClick += AccountMenuItemClick;
             _accountMenu.PlacementTarget = this;
