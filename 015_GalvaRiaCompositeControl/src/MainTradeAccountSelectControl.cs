@@ -110,6 +110,10 @@ namespace GalvaRia.CompositeControl
         private void MainTradeAccountSelectControl_ChangeAccount(BrokerAccount brokerAccount)
         {
             SelectedAccount = brokerAccount;
+            if (_btnAccount == null)
+            {
+                return;
+            }
             var name = _tradeService.TradeHelperService.GetBrokerAccountName(SelectedAccount);
             _btnAccount.Content = name;
             Avalonia.Controls.ToolTip.SetTip(_btnAccount, name);
@@ -186,7 +190,7 @@ namespace GalvaRia.CompositeControl
         public void Dispose()
         {
             ChangeAccount -= MainTradeAccountSelectControl_ChangeAccount;
-            _accountMenu.Dispose();
+            _accountMenu?.Dispose();
         }
 
     }
