@@ -37,10 +37,11 @@ public sealed class ContinuousXCoordinateSystem : IAxisCoordinateSystem
 
     public int? FindIndexAtPixel(double pixel, int dataCount)
     {
-        // Spreads dataCount indices evenly over the pixel span without using xMin or xMax: pixels
-        // 0 to 500 with 101 points map pixel 250 to index 50.
+        // Inverts ValueToPixel using xMin and xMax: pixels 0 to 500 with xMin 0 and xMax 100
+        // map pixel 250 to index 50.
         if (dataCount == 0 || _pixelRight == _pixelLeft) return null;
         double ratio = (pixel - _pixelLeft) / (_pixelRight - _pixelLeft);
-        return Math.Clamp((int)Math.Round(ratio * (dataCount - 1)), 0, dataCount - 1);
+        double value = _xMin + ratio * (_xMax - _xMin);
+        return Math.Clamp((int)Math.Round(value), 0, dataCount - 1);
     }
 }
