@@ -190,8 +190,8 @@ public static class PlotDataDownsampler
         int a = 0; // 上一个已选中的点索引
         for (int i = 0; i < buckets; i++)
         {
-            int bucketStart = (int)((long)i * dataLength / (buckets + 2));
-            int bucketEnd = (int)((long)(i + 1) * dataLength / (buckets + 2));
+            int bucketStart = (int)((long)(i + 1) * dataLength / (buckets + 2));
+            int bucketEnd = (int)((long)(i + 2) * dataLength / (buckets + 2));
 
             bucketStart = Math.Max(0, Math.Min(bucketStart, dataLength - 1));
             bucketEnd = Math.Max(0, Math.Min(bucketEnd, dataLength));
