@@ -462,9 +462,12 @@ internal sealed class ChartDrawingSettingsContent : UserControl
         // is then left as it is rather than replaced with an empty one.
         if (_periodCheckBoxes.Count > 0)
         {
-            settings.CrossPeriodDrawingVisiblePeriodKeys = _periodCheckBoxes
-                .Where(pair => pair.Value.IsChecked == true)
-                .Select(pair => pair.Key)
+            // Saved keys with no toggle here (such as custom periods that could not be read) are kept.
+            settings.CrossPeriodDrawingVisiblePeriodKeys = settings.CrossPeriodDrawingVisiblePeriodKeys
+                .Where(key => !_periodCheckBoxes.ContainsKey(key))
+                .Concat(_periodCheckBoxes
+                    .Where(pair => pair.Value.IsChecked == true)
+                    .Select(pair => pair.Key))
                 .ToList();
         }
         settings.Save();
