@@ -176,6 +176,12 @@ internal sealed class ConditionTriggerTimeInput : UserControl
         string current = _textBox.Text ?? string.Empty;
         if (TryNormalizeTime(current, out string normalized))
         {
+            if (string.Equals(current, normalized, StringComparison.Ordinal))
+            {
+                _lastValidText = normalized;
+                TextChanged?.Invoke(this, EventArgs.Empty);
+                return;
+            }
             SetText(normalized);
             return;
         }
