@@ -200,9 +200,12 @@ public sealed class TradeToastWindow : GalvaRiaFloatingToastWindow
                 // final y, so the move slides it in horizontally.
                 toast.Position = new PixelPoint(workArea.X + workArea.Width + slideDistance, y);
                 toast._hasInitialPlacement = true;
+                toast._targetPosition = new PixelPoint(x, y);
             }
-
-            toast.ScheduleMove(new PixelPoint(x, y));
+            else
+            {
+                toast.ScheduleMove(new PixelPoint(x, y));
+            }
 
             bottomY = y - spacing;
         }
