@@ -563,7 +563,9 @@ public class PriceInputField : UserControl, IDisposable
         // Manual value is normalized to grid first, then stepped one tick. Stepping off a non-tick
         // value (e.g. 13.005) would otherwise produce another non-tick (13.006).
         baseValueForStep = IsAlignedToTick(baseValueForStep) ? baseValueForStep : RoundToTick(baseValueForStep);
-        _value = Clamp(baseValueForStep + delta);
+        var stepped = baseValueForStep + delta;
+        if (stepped < 0 && !AllowNegative) stepped = 0;
+        _value = Clamp(stepped);
         SetBoxText(_value);
         EvaluateValidation(_value);
         ValueChanged?.Invoke(_value);
