@@ -836,7 +836,7 @@ public class PriceInputField : UserControl, IDisposable
             // Without focus, stepper hover or a held stepper, the wheel event is left unhandled so
             // it can scroll the surrounding content.
             if (_box?.IsFocused != true && _spinPanel?.IsPointerOver != true && !_isStepperPressed) return;
-            if (e.Delta.Y > 0) StepUp(); else StepDown();
+            if (e.Delta.Y > 0) StepUp(); else if (e.Delta.Y < 0) StepDown();
             e.Handled = true;
         };
         // Tunnel routing with handledEventsToo lets the card see presses that the TextBox handles

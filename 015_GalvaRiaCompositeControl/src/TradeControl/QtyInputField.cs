@@ -278,10 +278,10 @@ public class QtyInputField : UserControl
         {
             // The wheel only steps while the box is focused or the stepper is in use. Otherwise
             // the event stays unhandled so an outer scroll viewer still scrolls. A zero Y delta
-            // steps down.
+            // does not step.
             if (!(_box?.IsFocused ?? false) && !(_spinPanel?.IsPointerOver ?? false) && !_isStepperPressed)
                 return;
-            if (e.Delta.Y > 0) StepUp(); else StepDown();
+            if (e.Delta.Y > 0) StepUp(); else if (e.Delta.Y < 0) StepDown();
             e.Handled = true;
         };
         _card.PointerEntered += (_, _) => { _card.Background = Themes.Brushes["Brush.SurfaceHover"]; SetSpinPanelVisible(true); };
