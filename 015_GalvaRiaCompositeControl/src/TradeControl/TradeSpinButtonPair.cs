@@ -74,13 +74,13 @@ internal sealed class TradeSpinButtonPair : FxStackPanel
         // Each button has its own press flag, shared by the three handlers below, so each press
         // raises exactly one SpinReleased, from either the release or the capture loss.
         var isPressed = false;
-        spinButton.PointerPressed += (_, e) =>
+        spinButton.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
         {
             e.Handled = true;
             isPressed = true;
             SpinPressed?.Invoke(isUp);
-        };
-        spinButton.PointerReleased += (_, e) =>
+        }, handledEventsToo: true);
+        spinButton.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
         {
             e.Handled = true;
             if (!isPressed)
@@ -90,7 +90,7 @@ internal sealed class TradeSpinButtonPair : FxStackPanel
 
             isPressed = false;
             SpinReleased?.Invoke(isUp);
-        };
+        }, handledEventsToo: true);
         // Losing capture without a release still ends the press, so a host that reacted to
         // SpinPressed does not wait forever.
         spinButton.PointerCaptureLost += (_, _) =>
