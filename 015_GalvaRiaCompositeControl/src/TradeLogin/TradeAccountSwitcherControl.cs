@@ -731,7 +731,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
         /// The flags are read before logout and history deletion touch the lists. The history
         /// record is deleted by the stored record's fields when a history row was used, otherwise
         /// by the live account's fields. Removing the current account switches to the first account
-        /// GetAccounts now returns, or falls back to the history or empty header. With no current
+        /// GetAccounts now returns outside standalone mode, or falls back to the history or empty header. With no current
         /// account the header is recomputed. The menu then closes if nothing is left, or is rebuilt
         /// if it is open.
         /// </summary>
@@ -762,7 +762,7 @@ namespace GalvaRia.CompositeControl.TradeLogin
             if (wasCurrentSelected)
             {
                 _currentAccount = null;
-                var firstLive = _callerManager?.GetAccounts()?.FirstOrDefault();
+                var firstLive = IsStandaloneMode ? null : _callerManager?.GetAccounts()?.FirstOrDefault();
                 if (firstLive != null)
                 {
                     // Assigned through the setter so the selection key and the header follow.
