@@ -409,8 +409,13 @@ public class TradeGatewayConfigWindow : GalvaRiaModalDialogWindow
         {
             // If the stored id matches no server (for example -1), the first server is confirmed
             // instead.
+            // With no server at all, nothing is confirmed and the dialog stays open.
             var selectedApi = _counter?.ApiInfos?.Find(a => a.ApiID == _selectedApiId)
-                               ?? _counter?.ApiInfos?[0];
+                               ?? (_counter?.ApiInfos?.Count > 0 ? _counter.ApiInfos[0] : null);
+            if (selectedApi == null)
+            {
+                return Task.FromResult(false);
+            }
             _onConfirm(selectedApi);
             return Task.FromResult(true);
         }
