@@ -5,6 +5,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using GalvaRia.UI;
 using System;
+using System.Threading;
 
 namespace GalvaRia.CompositeControl
 {
@@ -31,6 +32,7 @@ namespace GalvaRia.CompositeControl
         private readonly GalvaRiaIcon? _iconLoginFail;
         private readonly GalvaRiaIcon? _iconConnecting;
         private Animation? _rotateAnimation;
+        private CancellationTokenSource? _rotateCts;
 
         static TradeLoginStatusControl()
         {
@@ -99,6 +101,9 @@ namespace GalvaRia.CompositeControl
             // Clearing first keeps a single child and lets the same icon instances be added again
             // later.
             this.Children.Clear();
+            _rotateCts?.Cancel();
+            _rotateCts?.Dispose();
+            _rotateCts = null;
 
             switch (LoginStatus)
             {
@@ -107,7 +112,8 @@ namespace GalvaRia.CompositeControl
 
                     // The returned task is not awaited, so the status switch returns while the
                     // spin keeps running.
-                    _rotateAnimation?.RunAsync(_iconConnecting);
+                    _rotateCts = new CancellationTokenSource();
+                    _rotateAnimation?.RunAsync(_iconConnecting, _rotateCts.Token);
 
                     break;
                 case ConnectStatus.LoginSuccess:
