@@ -549,10 +549,6 @@ namespace GalvaRia.CompositeControl.Update
         private async Task StartDownloadAndStageAsync(Window owner, UpdatePackageInfo info)
         {
             var notif = EnsureNotification(owner);
-            if (notif is null)
-            {
-                return;
-            }
 
             _downloadCts?.Cancel();
             _downloadCts = CancellationTokenSource.CreateLinkedTokenSource(_lifetimeToken);
@@ -562,33 +558,42 @@ namespace GalvaRia.CompositeControl.Update
             APMUpdate.DownloadStart(info.package_version ?? string.Empty);
             APMUpdate.DownloadSource(_updateService.PackageDownloadUriForTelemetry ?? info.file_info?.file_address?.FirstOrDefault() ?? "none");
 
-            await notif.ShowDownloadingAsync(
-                info.package_version ?? string.Empty,
-                () =>
-                {
-                    _downloadCts?.Cancel();
-                    SafeFireAndForget(() => notif.DismissAsync("cancel"));
-                })
-                .ConfigureAwait(true);
+            if (notif is not null)
+            {
+                await notif.ShowDownloadingAsync(
+                    info.package_version ?? string.Empty,
+                    () =>
+                    {
+                        _downloadCts?.Cancel();
+                        SafeFireAndForget(() => notif.DismissAsync("cancel"));
+                    })
+                    .ConfigureAwait(true);
+            }
 
-            var downloadResult = await DownloadWithProgressAsync(notif, info, ct).ConfigureAwait(true);
+            var downloadResult = await DownloadWithProgressAsync(notif!, info, ct).ConfigureAwait(true);
             if (downloadResult.IsError || string.IsNullOrEmpty(downloadResult.Data))
             {
                 var reason = ct.IsCancellationRequested ? "cancelled" : "error";
                 APMUpdate.DownloadFail(info.package_version ?? string.Empty, reason);
                 if (ct.IsCancellationRequested)
                 {
-                    await notif.DismissAsync("download-cancelled").ConfigureAwait(true);
+                    if (notif is not null)
+                    {
+                        await notif.DismissAsync("download-cancelled").ConfigureAwait(true);
+                    }
                     SetState(UpdateFlowState.Available, info.package_version);
                     return;
                 }
 
                 var failMsg = FormatDownloadFailure(downloadResult.ErrorMsg);
                 SetState(UpdateFlowState.Failed, info.package_version, failMsg);
-                await notif.ShowFailedAsync(
-                    failMsg,
-                    BuildSiteAction(info, notif),
-                    () => SafeFireAndForget(() => notif.DismissAsync("fail-close"))).ConfigureAwait(true);
+                if (notif is not null)
+                {
+                    await notif.ShowFailedAsync(
+                        failMsg,
+                        BuildSiteAction(info, notif),
+                        () => SafeFireAndForget(() => notif.DismissAsync("fail-close"))).ConfigureAwait(true);
+                }
                 return;
             }
 
