@@ -153,21 +153,14 @@ namespace GalvaRia.Util
 
                 private static string GetMacOsVersionLabel()
                 {
-                        // The switch maps the reported major version to a marketing label.
-                        // Example: 24 gives "macOS15" and 19 gives "macOS10.15". Unlisted values,
-                        // including newer ones, give plain "macOS".
-                        return Environment.OSVersion.Version.Major switch
+                        // The switch maps the reported product version to a marketing label.
+                        // Example: 15.x gives "macOS15" and 10.15 gives "macOS10.15". Other
+                        // values give plain "macOS".
+                        Version version = Environment.OSVersion.Version;
+                        return version.Major switch
                         {
-                                25 => "macOS26",
-                                24 => "macOS15",
-                                23 => "macOS14",
-                                22 => "macOS13",
-                                21 => "macOS12",
-                                20 => "macOS11",
-                                19 => "macOS10.15",
-                                18 => "macOS10.14",
-                                17 => "macOS10.13",
-                                16 => "macOS10.12",
+                                >= 11 => "macOS" + version.Major,
+                                10 => "macOS10." + version.Minor,
                                 _ => "macOS",
                         };
                 }

@@ -87,19 +87,11 @@ public class ApplicationHelper
     private static string GetMacOsVersionLabel()
     {
         var version = Environment.OSVersion.Version;
-        // Majors outside 16–25 map to plain "macOS".
+        // The version is the macOS product version: 15.x gives "macOS15", 10.15 gives "macOS10.15".
         return version.Major switch
         {
-            25 => "macOS26",
-            24 => "macOS15",
-            23 => "macOS14",
-            22 => "macOS13",
-            21 => "macOS12",
-            20 => "macOS11",
-            19 => "macOS10.15",
-            18 => "macOS10.14",
-            17 => "macOS10.13",
-            16 => "macOS10.12",
+            >= 11 => "macOS" + version.Major,
+            10 => "macOS10." + version.Minor,
             _ => "macOS"
         };
     }
