@@ -209,7 +209,7 @@ namespace GalvaRia.Util
                 return (T)(object)copy;
             }
             object target = Activator.CreateInstance(source.GetType())!;
-            FieldInfo[] fields = source.GetType().GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo[] fields = source.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
             foreach (FieldInfo field in fields)
             {
