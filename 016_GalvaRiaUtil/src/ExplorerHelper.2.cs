@@ -38,11 +38,11 @@ namespace GalvaRia.Util
                         FileName = url,
                         UseShellExecute = true,
                     });
-                    // A null process means no new process was started for this request.
+                    // A null process means the shell handed the request to a running process,
+                    // which still opens the page; start failures throw instead.
                     if (process is null)
                     {
-                        errorMessage = "未能启动系统默认浏览器。";
-                        return false;
+                        return true;
                     }
                     return true;
                 }
