@@ -1,5 +1,6 @@
 using Avalonia;
 using System;
+using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -68,8 +69,8 @@ namespace GalvaRia.Util
             {
                 string[] parts = reader.GetString()!.Split(',');
                 if (parts.Length == 2
-                    && double.TryParse(parts[0], out double x)
-                    && double.TryParse(parts[1], out double y))
+                    && double.TryParse(parts[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double x)
+                    && double.TryParse(parts[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double y))
                 {
                     return new Point(x, y);
                 }
