@@ -156,14 +156,14 @@ internal static partial class HttpClientFactory
         try
         {
             NetworkStream stream;
-            if (proxy.Type == ProxyType.System)
+            if (proxy.Type is ProxyType.None or ProxyType.System)
             {
                 stream = await ConnectToAddressAsync(
                     address, context, attemptBudget.Token).ConfigureAwait(false);
             }
             else
             {
-                // For any non-System proxy type the connection is opened through
+                // For an HTTP or SOCKS5 proxy the connection is opened through
                 // SocksProxyConnector, using the already resolved address so the proxy does no
                 // name lookup.
                 var client = await SocksProxyConnector.ConnectAsync(
