@@ -87,7 +87,7 @@ public static class HttpUrls
                 HttpHostKind.Upass,
                 "/register/active"),
             [UrlType.UrlCommunityUploadImg] = new(
-                HttpHostKind.FtApiHttp,
+                HttpHostKind.FtApiHttps,
                 "/futgwapi/api/news/v1/community/uploadSnsSpace"),
             [UrlType.UrlCommunityWithImg] = new(
                 HttpHostKind.FuPage,

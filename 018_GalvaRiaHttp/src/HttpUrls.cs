@@ -118,7 +118,7 @@ public static class HttpUrls
         [UrlType.UserAvatarUrl] = new(HttpHostKind.ThsiAvatar, "/avatar/{0}/{1}.gif"),
         [UrlType.CircleUrl] = new(HttpHostKind.JalsavanCircle, "/circle/187014/"),
         [UrlType.RegisterAndBind] = new(HttpHostKind.Upass, "/register/active"),
-        [UrlType.UrlCommunityUploadImg] = new(HttpHostKind.FtApiHttp, "/futgwapi/api/news/v1/community/uploadSnsSpace"),
+        [UrlType.UrlCommunityUploadImg] = new(HttpHostKind.FtApiHttps, "/futgwapi/api/news/v1/community/uploadSnsSpace"),
         [UrlType.UrlCommunityWithImg] = new(HttpHostKind.FuPage, "/community/pc/editor.html?code={0}&tagName={1}&img={2}"),
         [UrlType.Main2Url] = new(HttpHostKind.Help, "/faq/front/1/main#2-登录失败"),
         [UrlType.Main1Url] = new(HttpHostKind.Help, "/faq/front/1/main#1-联系我们"),
