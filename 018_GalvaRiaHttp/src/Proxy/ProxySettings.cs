@@ -131,14 +131,14 @@ namespace GalvaRia.Http.Proxy
 
         private static string MaskPassword(string value)
         {
-            // A whitespace-only password also ends up as "(empty)", because MaskMiddle trims
-            // first.
-            if (string.IsNullOrEmpty(value))
+            // A whitespace-only password also ends up as "(empty)"; otherwise neither characters
+            // nor length are shown.
+            if (string.IsNullOrWhiteSpace(value))
             {
                 return "(empty)";
             }
 
-            return MaskMiddle(value, 1, 1);
+            return "***";
         }
 
         private static string MaskMiddle(string value, int prefixLength, int suffixLength)
