@@ -352,7 +352,7 @@ internal static class CallaTroWorkflowPackCatalog
             Blocks = ["skill-summary", "phase-timeline", "tool-plan", "output-artifact"],
             Manifest = new
             {
-                dataRefs = new { phases = "data.phases", phaseTools = "data.phaseTools", nextActions = "data.nextActions" },
+                dataRefs = new { phases = "data.phases", phaseTools = "data.recommendedToolNames", nextActions = "data.nextActions" },
                 blocks = new[]
                 {
                     new { id = "skill-summary", title = "任务包摘要" },
