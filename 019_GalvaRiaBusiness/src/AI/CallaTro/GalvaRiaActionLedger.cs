@@ -320,7 +320,7 @@ public sealed class GalvaRiaActionLedger
         return _recordsByKey.Values.Any(record =>
             string.Equals(record.SessionId, sessionId, StringComparison.Ordinal) &&
             string.Equals(record.ApprovalScope, "session_all", StringComparison.OrdinalIgnoreCase) &&
-            (record.ExpiresAtMs == 0 || record.ExpiresAtMs > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) &&
+            record.ExpiresAtMs > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() &&
             record.Status is LedgerActionStatus.Approved or LedgerActionStatus.Executing or LedgerActionStatus.Succeeded);
     }
 
