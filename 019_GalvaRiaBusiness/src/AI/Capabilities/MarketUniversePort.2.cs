@@ -84,6 +84,7 @@ public sealed partial class MarketUniversePort : IMarketUniversePort
         // English and Chinese aliases reach the same branch.
         string normalized = (universe ?? "main").Trim().ToLowerInvariant();
         List<MarketSecuritySnapshot> items;
+        bool rankLocally = true;
         switch (normalized)
         {
             case "watchlist":
@@ -106,6 +107,7 @@ public sealed partial class MarketUniversePort : IMarketUniversePort
             case "期权":
                 List<MarketSecuritySnapshot> liveOptions = await ResolveLiveOptionUniverseAsync(maxCount, sortField, sortOrder, cancellationToken).ConfigureAwait(false);
                 items = liveOptions;
+                rankLocally = items.Count == 0;
                 // An empty live result, whether from a bad response or a logged failure, falls
                 // back to the static code lists for the option product classes, which carry no
                 // live ranking.
@@ -151,6 +153,19 @@ public sealed partial class MarketUniversePort : IMarketUniversePort
             items = items
                 .Where(item => ContainsIgnoreCase(item.MarketCode, value) || ContainsIgnoreCase(item.Security.Market.ToString(), value))
                 .ToList();
+        }
+
+        // Lists that carry no server ranking are ranked here; the ranking keeps at most the
+        // clamped count.
+        if (sortField != null && rankLocally && items.Count > 0)
+        {
+            var sorted = await _quoteDataCore.RequestSortedSecuritiesV2(items.Select(item => item.Security),
+                new SortArgs(0, Clamp(maxCount, 1, 500), sortOrder, sortField)).ConfigureAwait(false);
+            var bySecurity = items
+                .GroupBy(item => item.Security.ToString(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
+            items = (sorted?.securities ?? []).Select(security => bySecurity.GetValueOrDefault(security.ToString()))
+                .OfType<MarketSecuritySnapshot>().ToList();
         }
 
         // Duplicates are collapsed on the security's string form, case-insensitively, keeping the

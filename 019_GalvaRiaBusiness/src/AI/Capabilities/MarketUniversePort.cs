@@ -145,6 +145,7 @@ public sealed class MarketUniversePort : IMarketUniversePort
         // lower-casing.
         var normalized = (universe ?? "main").Trim().ToLowerInvariant();
         List<MarketSecuritySnapshot> items;
+        var rankLocally = !(IsBondUniverse(normalized) || normalized == "all");
         if (normalized is "watchlist" or "watch" or "自选")
         {
             var queryResult = await _watchListService.QueryAsync().ConfigureAwait(false);
@@ -162,6 +163,7 @@ public sealed class MarketUniversePort : IMarketUniversePort
             items = await ResolveLiveMarketUniverseAsync("options", OptionMarkets, maxCount, sortField, sortOrder,
                     QuoteFields.option_expire_day, false, cancellationToken)
                 .ConfigureAwait(false);
+            rankLocally = items.Count == 0;
             // Options and forex fall back to the local catalogue when the live list is empty.
             // Bonds do not.
             if (items.Count == 0)
@@ -181,6 +183,7 @@ public sealed class MarketUniversePort : IMarketUniversePort
             items = await ResolveLiveMarketUniverseAsync("forex", ForexMarkets, maxCount, sortField, sortOrder,
                     QuoteFields.zero, false, cancellationToken)
                 .ConfigureAwait(false);
+            rankLocally = items.Count == 0;
             if (items.Count == 0)
             {
                 items = ResolveLocalUniverse(normalized);
@@ -239,6 +242,12 @@ public sealed class MarketUniversePort : IMarketUniversePort
             items = items.Where(item => ContainsIgnoreCase(item.MarketCode, normalizedExchange)
                                         || ContainsIgnoreCase(item.Security.Market.ToString(), normalizedExchange))
                 .ToList();
+        }
+
+        if (sortField is not null && rankLocally)
+        {
+            items = await SortLiveMarketSnapshotsAsync(items, maxCount, sortField, sortOrder, cancellationToken)
+                .ConfigureAwait(false);
         }
 
         // Duplicates are dropped by security text, and the first entry wins. Live entries come
