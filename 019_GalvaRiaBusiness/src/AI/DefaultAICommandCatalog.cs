@@ -35,7 +35,7 @@ public sealed class DefaultAICommandCatalog : IAICommandCatalog
         foreach (var capability in _capabilityRegistry.GetAll())
         {
             // Blocked capabilities are left out entirely, and the static pass below does not add
-            // them back, because their names never enter the set.
+            // them back, because it skips blocked names as well.
             if (CapabilityCatalog.IsAgentExecutionBlocked(capability.Descriptor.Id))
                 continue;
 
@@ -48,7 +48,8 @@ public sealed class DefaultAICommandCatalog : IAICommandCatalog
         // the static entry only adds what has no capability.
         foreach (var descriptor in AICommandRegistry.ListDescriptors())
         {
-            if (added.Contains(descriptor.Name))
+            if (added.Contains(descriptor.Name)
+                || CapabilityCatalog.IsAgentExecutionBlocked(descriptor.Name))
                 continue;
 
             result.Add(ApplyCapabilityMetadata(descriptor));
