@@ -457,8 +457,7 @@ public sealed class AccountAnalysisService : IAccountAnalysisService
         // steps in the opposite order.
         string json = WebUtility.UrlEncode(payload.ToJsonString(JsonHelper.DefaultSerializerOptions)
             .Replace("\r", string.Empty, StringComparison.Ordinal)
-            .Replace("\n", string.Empty, StringComparison.Ordinal)
-            .Replace(" ", string.Empty, StringComparison.Ordinal));
+            .Replace("\n", string.Empty, StringComparison.Ordinal));
         byte[] compressed = Snappy.CompressToArray(Encoding.UTF8.GetBytes(json));
         // An empty result means encryption failed. The error code is logged and the upload is
         // reported as failed instead of throwing.
