@@ -105,7 +105,7 @@ internal static partial class SettlementPayloadParser
         // them apart, and a non-array "val" gives no rows.
         IEnumerable<JsonArray> rows = rawValues is JsonArray { Count: > 0 } firstGroup && firstGroup.FirstOrDefault() is JsonArray
             ? firstGroup.OfType<JsonArray>()
-            : rawValues as JsonArray is { } rawRows
+            : rawValues as JsonArray is { Count: > 0 } rawRows
                 ? [rawRows]
                 : [];
 
