@@ -484,13 +484,9 @@ namespace GalvaRia.Business.Appearance
                 }
 
                 // An existing package with the same Id (case-insensitive) is deleted from disk
-                // before copying, so re-importing a theme replaces it rather than producing a
-                // duplicate Id that ReloadCustomThemesInternal would skip.
-                if (_customThemes.TryGetValue(manifest!.Id, out var existing))
-                {
-                    if (Directory.Exists(existing?.PackageDirectory))
-                        Directory.Delete(existing!.PackageDirectory, recursive: true);
-                }
+                // once the new copy has been verified, so re-importing a theme replaces it rather
+                // than producing a duplicate Id that ReloadCustomThemesInternal would skip.
+                _customThemes.TryGetValue(manifest!.Id, out var existing);
 
                 var targetName = Path.GetFileName(sourceFullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 if (string.IsNullOrWhiteSpace(targetName))
@@ -510,6 +506,9 @@ namespace GalvaRia.Business.Appearance
                         Directory.Delete(targetDirectory, recursive: true);
                     return false;
                 }
+
+                if (Directory.Exists(existing?.PackageDirectory))
+                    Directory.Delete(existing!.PackageDirectory, recursive: true);
 
                 ReloadCustomThemesInternal();
                 ApplyConfigInternal(_config);
