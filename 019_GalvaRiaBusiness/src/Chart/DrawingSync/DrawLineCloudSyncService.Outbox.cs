@@ -47,7 +47,8 @@ public sealed partial class DrawLineCloudSyncService
         => SendOutboxItemAsync(item, generation, cancellationToken);
 
     /// <summary>
-    /// Stores a newly taken cloud id on the queued item, so a retry uploads under the same id.
+    /// Stores a newly taken cloud id on the queued item, so a retry uploads under the same id. The
+    /// item becomes an add, because the cloud has not received the line under that id yet.
     /// </summary>
     private void ReserveCloudLineId(DrawLineSyncOutboxItem item, long generation, long cloudLineId)
     {
@@ -61,6 +62,7 @@ public sealed partial class DrawLineCloudSyncService
             }
 
             current.CloudLineId = cloudLineId;
+            current.Kind = DrawLineCloudMutationKind.Add;
             SaveStateLocked();
         }
     }
