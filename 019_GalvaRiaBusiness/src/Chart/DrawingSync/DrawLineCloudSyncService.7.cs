@@ -398,6 +398,7 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
             existing.Kind == DrawLineCloudMutationKind.Upsert &&
             mutation.Kind == DrawLineCloudMutationKind.Delete &&
             !existingIsInFlight &&
+            !hasInFlightWorkForLine &&
             existing.CloudLineId is null &&
             existing.AttemptCount == 0)
         {
@@ -419,7 +420,8 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
             : mutation.Kind;
         // A delete still waiting in the queue that is followed by an upsert becomes a resurrect.
         // If that delete is already in flight, it goes ahead and the upsert is queued behind it.
-        if (existing?.Kind == DrawLineCloudMutationKind.Delete &&
+        if ((existing?.Kind == DrawLineCloudMutationKind.Delete ||
+                existing?.Kind == DrawLineCloudMutationKind.Resurrect) &&
             mutation.Kind == DrawLineCloudMutationKind.Upsert &&
             !existingIsInFlight)
         {

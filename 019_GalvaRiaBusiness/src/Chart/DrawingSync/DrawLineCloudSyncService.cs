@@ -459,11 +459,12 @@ public sealed partial class DrawLineCloudSyncService : IDrawLineCloudSyncService
         // visible outbox slot. The flight completion deliberately preserves this slot.
         bool hasAnotherFlight = outbox.Any(item => string.Equals(item.LocalId, mutation.LocalId, StringComparison.Ordinal) &&
             _inFlightSequences.Contains(item.Sequence));
-        // This applies only if the create was never attempted, has no cloud id and is not in
-        // flight. Then the server has never seen the line and nothing needs sending.
+        // This applies only if the create was never attempted, has no cloud id and no item for the
+        // line is in flight. Then the server has never seen the line and nothing needs sending.
         if (existing?.Kind == DrawLineCloudMutationKind.Add &&
             mutation.Kind == DrawLineCloudMutationKind.Delete &&
             !activeProcessing &&
+            !hasAnotherFlight &&
             existing.CloudLineId is null &&
             existing.AttemptCount == 0)
         {
