@@ -94,7 +94,7 @@ internal static class HttpCaptureRedactor
 			}
 			// Basic credentials are also rewritten to "Bearer ***", so the scheme name is not
 			// preserved.
-			string text = Regex.Replace(value!, "(?i)\\b(?:Bearer|Basic)\\s+[^\\s,\"<&]+", "Bearer ***",
+			string text = Regex.Replace(value ?? "", "(?i)\\b(?:Bearer|Basic)\\s+[^\\s,\"<&]+", "Bearer ***",
 				RegexOptions.CultureInvariant, RegexBudget);
 			text = Regex.Replace(
 				text,
