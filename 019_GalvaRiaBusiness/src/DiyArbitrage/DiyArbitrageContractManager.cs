@@ -519,7 +519,7 @@ namespace GalvaRia.Business.DiyArbitrage
             await PreInit();
 
             var ret = ParseRequestRsp(await ServiceLocator.GetService<IQuoteDataCore>().RequestDiyArbitrageListAsyncV3());
-            var contractList = ret.Data;
+            var contractList = ret.Data ?? new List<ArbitrageContract>();
             if (ret.IsError)
             {
                 var operation = DiyArbitrageOperation.Query;
