@@ -195,17 +195,23 @@ namespace GalvaRia.Business.DiyArbitrage
             //正负号 同级减法添加括号
             if ((oprator == "*" || oprator == "/") &&
                 operand1Items.Any(r => IsOperator(r) && GetPrecedence(r[0]) < GetPrecedence('*')) ||
-                (oprator == "-") && operand1Items.Any(r => IsOperator(r) && GetPrecedence(r[0]) == GetPrecedence('-')))
+                (oprator == "-") && operand1Items.Any(r => IsOperator(r) && GetPrecedence(r[0]) == GetPrecedence('-')) ||
+                oprator == "/" && operand1Items.Any(r => IsOperator(r)))
             {
-                needBracket = true;
+                needBracket = false;
+                int depth = 0;
                 for (int i = operand1Items.Length - 1; i >= 0; --i)
                 {
                     if (operand1Items[i] == ")")
                     {
-                        needBracket = false;
-                        break;
+                        depth++;
                     }
-                    if (operand1Items[i] == "(")
+                    else if (operand1Items[i] == "(")
+                    {
+                        depth--;
+                    }
+                    else if (depth == 0 && IsOperator(operand1Items[i]) &&
+                             (oprator == "/" || GetPrecedence(operand1Items[i][0]) < GetPrecedence('*')))
                     {
                         needBracket = true;
                         break;
