@@ -13,6 +13,7 @@ namespace GalvaRia.Business.Layout
         /// be recognized and ignored.
         /// </summary>
         private int _requestVersion;
+        private readonly object _startGate = new object();
         private bool _isStartingCurrentSecurity;
         private bool _hasActiveCurrentSecurity;
         private Security _startingSecurity = Security.BadSecurity;
@@ -33,23 +34,26 @@ namespace GalvaRia.Business.Layout
         /// </summary>
         public bool TryBeginStart(Security requestSecurity, out int requestVersion)
         {
-            // Rejects only a repeat of the same security; a different security always starts and
-            // supersedes the current one.
-            if ((_isStartingCurrentSecurity && _startingSecurity == requestSecurity)
-                || (_hasActiveCurrentSecurity && _activeSecurity == requestSecurity))
+            lock (_startGate)
             {
-                requestVersion = 0;
-                return false;
-            }
+                // Rejects only a repeat of the same security; a different security always starts and
+                // supersedes the current one.
+                if ((_isStartingCurrentSecurity && _startingSecurity == requestSecurity)
+                    || (_hasActiveCurrentSecurity && _activeSecurity == requestSecurity))
+                {
+                    requestVersion = 0;
+                    return false;
+                }
 
-            // Starting a new request clears any active security, so a later start of the same
-            // security is allowed only after this one succeeds or ends.
-            requestVersion = Interlocked.Increment(ref _requestVersion);
-            _isStartingCurrentSecurity = true;
-            _startingSecurity = requestSecurity;
-            _hasActiveCurrentSecurity = false;
-            _activeSecurity = Security.BadSecurity;
-            return true;
+                // Starting a new request clears any active security, so a later start of the same
+                // security is allowed only after this one succeeds or ends.
+                requestVersion = Interlocked.Increment(ref _requestVersion);
+                _isStartingCurrentSecurity = true;
+                _startingSecurity = requestSecurity;
+                _hasActiveCurrentSecurity = false;
+                _activeSecurity = Security.BadSecurity;
+                return true;
+            }
         }
 
         /// <summary>

@@ -17,6 +17,7 @@ public sealed class SecurityFeedStartGuard
     /// matching.
     /// </summary>
     private int _requestVersion;
+    private readonly object _startGate = new object();
     private bool _isStartingCurrentSecurity;
     private bool _hasActiveCurrentSecurity;
     private Security _startingSecurity = Security.BadSecurity;
@@ -28,23 +29,26 @@ public sealed class SecurityFeedStartGuard
     /// </summary>
     public bool TryBeginStart(Security requestSecurity, out int requestVersion)
     {
-        // A request for a security that is already starting or already active is rejected with
-        // version 0. The caller must not start the feed.
-        if ((_isStartingCurrentSecurity && _startingSecurity == requestSecurity) ||
-            (_hasActiveCurrentSecurity && _activeSecurity == requestSecurity))
+        lock (_startGate)
         {
-            requestVersion = 0;
-            return false;
-        }
+            // A request for a security that is already starting or already active is rejected with
+            // version 0. The caller must not start the feed.
+            if ((_isStartingCurrentSecurity && _startingSecurity == requestSecurity) ||
+                (_hasActiveCurrentSecurity && _activeSecurity == requestSecurity))
+            {
+                requestVersion = 0;
+                return false;
+            }
 
-        // For example, a request for A gets 5, then a change to B gets 6. A's later
-        // MarkStartSucceeded compares 5 with 6 and is ignored.
-        requestVersion = Interlocked.Increment(ref _requestVersion);
-        _isStartingCurrentSecurity = true;
-        _startingSecurity = requestSecurity;
-        _hasActiveCurrentSecurity = false;
-        _activeSecurity = Security.BadSecurity;
-        return true;
+            // For example, a request for A gets 5, then a change to B gets 6. A's later
+            // MarkStartSucceeded compares 5 with 6 and is ignored.
+            requestVersion = Interlocked.Increment(ref _requestVersion);
+            _isStartingCurrentSecurity = true;
+            _startingSecurity = requestSecurity;
+            _hasActiveCurrentSecurity = false;
+            _activeSecurity = Security.BadSecurity;
+            return true;
+        }
     }
 
     public bool IsRequestStillCurrent(int requestVersion, Security requestSecurity, Security currentSecurity)
