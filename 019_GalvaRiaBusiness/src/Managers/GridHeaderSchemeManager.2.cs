@@ -1037,13 +1037,13 @@ namespace GalvaRia.Business.Managers
 
                     var module = node["module"]?.ToString();
                     var ver = node["ver"]?.ToString();
-                    if (module == UgcBizTypes.ContractListModule)
+                    if (module == UgcBizTypes.SecurityGridHeaderDataModule)
                     {
                         // A push is applied only when its version is newer than the stored one. An
                         // unparsable version or an older one ends the whole handler, and the
                         // remaining array entries are not examined.
                         if (!int.TryParse(ver, out var newVersion) ||
-                            UgcVersionConfigManager.Instance.GetVersion(UgcBizTypes.DiyArbitrageBizType, UgcBizTypes.ContractListModule) >= newVersion)
+                            UgcVersionConfigManager.Instance.GetVersion(UgcBizTypes.SecurityGridHeaderSettingBizType, UgcBizTypes.SecurityGridHeaderDataModule) >= newVersion)
                         {
                             return;
                         }
