@@ -1034,13 +1034,13 @@ public sealed class GridHeaderSchemeManager : IDisposable
 
                 var moduleStr = jsonNode["module"]?.ToString();
                 var verStr = jsonNode["ver"]?.ToString();
-                // Only the contract-list module triggers a reload. A non-numeric version, or one
+                // Only the header-data module triggers a reload. A non-numeric version, or one
                 // not newer than the stored one, stops the scan of the remaining entries.
-                if (moduleStr == UgcBizTypes.ContractListModule)
+                if (moduleStr == UgcBizTypes.SecurityGridHeaderDataModule)
                 {
                     if (!int.TryParse(verStr, out int ver))
                         break;
-                    if (UgcVersionConfigManager.Instance.GetVersion(UgcBizTypes.DiyArbitrageBizType, UgcBizTypes.ContractListModule) >= ver)
+                    if (UgcVersionConfigManager.Instance.GetVersion(UgcBizTypes.SecurityGridHeaderSettingBizType, UgcBizTypes.SecurityGridHeaderDataModule) >= ver)
                         break;
                     await RequestCloudHeaderDataAsync();
                     // Only the user schemes are reloaded. The system template and its pinned
