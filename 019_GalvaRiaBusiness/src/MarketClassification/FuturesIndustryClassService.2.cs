@@ -51,8 +51,8 @@ public sealed class FuturesIndustryClassService
     /// </summary>
     public async Task<IReadOnlyDictionary<string, List<string>>> GetIndustryVarietyDicAsync()
     {
-        // A failed request still marks the map as initialized, so an empty result stays until the
-        // process restarts.
+        // A response with a non-zero code still marks the map as initialized, so an empty result
+        // stays until the process restarts; a request that throws is tried again on the next call.
         await EnsureIndustryInitializedAsync().ConfigureAwait(false);
         return _industryVarietyDic;
     }
@@ -174,8 +174,15 @@ public sealed class FuturesIndustryClassService
             {
                 return;
             }
-            _industryVarietyDic = await RequestIndustryVarietyDicAsync().ConfigureAwait(false);
-            _industryInitialized = true;
+            try
+            {
+                _industryVarietyDic = await RequestIndustryVarietyDicAsync().ConfigureAwait(false);
+                _industryInitialized = true;
+            }
+            catch (Exception)
+            {
+                // Left uninitialized so the next caller requests the config again.
+            }
         }
         finally
         {
@@ -347,8 +354,9 @@ public sealed class FuturesIndustryClassService
         }
         catch (Exception ex)
         {
-            // Any exception is logged, and the industries gathered before it are still returned.
+            // Any exception is logged and passed on, so the caller does not cache a partial map.
             LogHelper.Quote.LogError($"[FuturesIndustryClassService] RequestIndustryVarietyDicAsync failed: {ex}");
+            throw;
         }
         return result;
     }

@@ -136,6 +136,8 @@ public sealed class FuturesIndustryClassService {
 
             _industryVarietyDic = await RequestIndustryVarietyDicAsync().ConfigureAwait(false);
             _industryInitialized = true;
+        } catch (Exception) {
+            // Left uninitialized so the next caller requests the config again.
         } finally {
             _initGate.Release();
         }
@@ -274,7 +276,9 @@ public sealed class FuturesIndustryClassService {
                 result[industryName] = [.. pairs.OrderBy(item => item.Sorts).Select(item => item.Code)];
             }
         } catch (Exception ex) {
+            // Passed on after logging, so the caller does not cache a partial map.
             LogHelper.Quote.LogError($"[FuturesIndustryClassService] RequestIndustryVarietyDicAsync failed: {ex}");
+            throw;
         }
         return result;
     }
