@@ -34,6 +34,7 @@ namespace GalvaRia.Business.Note
         private readonly SemaphoreSlim _lock = new(1, 1);
         private readonly List<NoteDataModel> _notes = new();
         private string? _loadedAccountKey;
+        private bool _loadFailed;
 
         public event Action? NoteListChanged;
         public event Action<Security>? NoteChanged;
@@ -399,7 +400,7 @@ namespace GalvaRia.Business.Note
             }
 
             LoadLocalStoreCore(accountKey);
-            _loadedAccountKey = accountKey;
+            _loadedAccountKey = _loadFailed ? null : accountKey;
             return accountKey;
         }
 
@@ -408,6 +409,7 @@ namespace GalvaRia.Business.Note
             // The old account's notes are dropped first, so a missing or unreadable file leaves an
             // empty list.
             _notes.Clear();
+            _loadFailed = false;
             string filePath = GetStoreFilePath(accountKey);
             if (File.Exists(filePath))
             {
@@ -432,14 +434,17 @@ namespace GalvaRia.Business.Note
                 }
                 catch (JsonException ex)
                 {
+                    _loadFailed = true;
                     LogHelper.Quote.LogError($"[LocalNoteService] Read local store failed: {filePath}, {ex}");
                 }
                 catch (IOException ex)
                 {
+                    _loadFailed = true;
                     LogHelper.Quote.LogError($"[LocalNoteService] Read local store failed: {filePath}, {ex}");
                 }
                 catch (UnauthorizedAccessException ex)
                 {
+                    _loadFailed = true;
                     LogHelper.Quote.LogError($"[LocalNoteService] Read local store failed: {filePath}, {ex}");
                 }
             }
@@ -452,6 +457,11 @@ namespace GalvaRia.Business.Note
         private void SaveToLocalFileCore(string accountKey)
         {
             string filePath = GetStoreFilePath(accountKey);
+            if (_loadFailed)
+            {
+                throw new IOException("Local store could not be read: " + filePath);
+            }
+
             string? directory = Path.GetDirectoryName(filePath);
             if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
             {
