@@ -583,16 +583,15 @@ public sealed class OptionAnalysisDataService
         value.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// Recognised call markers are "C", "1", "true" and "0". Any other value, including an empty
-    /// string, is treated as a put by the caller.
+    /// Recognised call markers are "C", "1" and "true". Any other value, including "0" and an
+    /// empty string, is treated as a put by the caller.
     /// </summary>
     private static bool IsCallFlag(string raw)
     {
         var text = raw.Trim();
         return string.Equals(text, "C", StringComparison.OrdinalIgnoreCase) ||
                string.Equals(text, "1", StringComparison.Ordinal) ||
-               string.Equals(text, "true", StringComparison.OrdinalIgnoreCase) ||
-               string.Equals(text, "0", StringComparison.Ordinal);
+               string.Equals(text, "true", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string ReadFieldString(IReadOnlyDictionary<QuoteField, object>? fields, QuoteField field) =>
