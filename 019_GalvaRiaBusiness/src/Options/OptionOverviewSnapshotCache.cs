@@ -83,9 +83,8 @@ internal sealed class OptionOverviewSnapshotCache<T>(TimeProvider? timeProvider 
                 // A result already handed over through Publish is not counted twice.
                 if (!ReferenceEquals(_value, value))
                 {
-                    // The publish time is set here only for a first value; otherwise it keeps the
-                    // time of the last Publish.
-                    if (_value is null) _publishedAt = _time.GetUtcNow();
+                    // A value not yet handed over through Publish is stamped with the current time.
+                    _publishedAt = _time.GetUtcNow();
                     _value = value;
                     _revision++;
                 }
