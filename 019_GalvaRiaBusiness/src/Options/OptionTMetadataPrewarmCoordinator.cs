@@ -47,6 +47,8 @@ namespace GalvaRia.Business.Options
         {
             try
             {
+                // Yield first so the task is stored before any failure can clear it.
+                await Task.Yield();
                 Task<List<OptionKind>> optionKindTask = OptionKindClass.Getinstance().GetOptionKindList();
                 Task prewarmTask = OptionSecurityCatalog.PrewarmAsync();
                 // Both loads run at once; if either throws, the catch logs it and the next call
