@@ -66,8 +66,8 @@ public sealed class ScopedUserPreferenceStore<TPreference> : IScopedUserPreferen
     private string _configFilePath = string.Empty;
     private string _loadedAccountKey = string.Empty;
     /// <summary>
-    /// Set when the file on disk is newer than this code understands. All writes are then refused
-    /// so the unknown format is not overwritten.
+    /// Set when the file on disk is newer than this code understands, or could not be read. All
+    /// writes are then refused so the file on disk is not overwritten.
     /// </summary>
     private bool _isFutureVersionReadOnly;
     private ScopedPreferenceFile _file = new();
@@ -241,6 +241,7 @@ public sealed class ScopedUserPreferenceStore<TPreference> : IScopedUserPreferen
         catch (Exception exception)
         {
             LogHelper.Quote.LogError($"[{_options.FeatureName}] Load failed: {exception.GetType().Name}.");
+            _isFutureVersionReadOnly = true;
             return new ScopedPreferenceFile { Version = _options.CurrentVersion };
         }
     }
