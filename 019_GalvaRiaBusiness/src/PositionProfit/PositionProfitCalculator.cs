@@ -79,9 +79,10 @@ namespace GalvaRia.Business.PositionProfit {
 				// instant.
 				timeline[trade.ExecutionTime] = previous;
 
-				// The match is found by symbol only, so the first position with that symbol is
-				// used whatever its side.
-				PositionInfo match = previous.FirstOrDefault(p => p.Symbol.Equals(trade.Symbol));
+				// The match is found by symbol and by the side the trade affects: an open builds
+				// its order side, a close reduces the opposite side.
+				PosSide tradeSide = (trade.Offset == Offset.Open) == (trade.OrderSide == OrderSide.Buy) ? PosSide.Long : PosSide.Short;
+				PositionInfo match = previous.FirstOrDefault(p => p.Symbol.Equals(trade.Symbol) && p.PosSide == tradeSide);
 				if (match != null) {
 					if (trade.Offset == Offset.Open) {
 						// This undoes an open by removing its volume and cost from the average.
@@ -283,7 +284,7 @@ namespace GalvaRia.Business.PositionProfit {
 					continue;
 
 				int consumed = Math.Min(position.Position, remaining);
-				realized += (trade.Price - position.OpenAvgPrice) * consumed * info.Multiplier * positionSign - trade.Fee;
+				realized += (trade.Price - position.OpenAvgPrice) * consumed * info.Multiplier * positionSign - (remaining == trade.Volume ? trade.Fee : 0);
 				position.Position -= consumed;
 				remaining -= consumed;
 			}
@@ -295,7 +296,7 @@ namespace GalvaRia.Business.PositionProfit {
 				if (yesterday != null) {
 					// Yesterday's volume is valued from the previous close, because its move
 					// before that is already in the opening equity.
-					realized += (trade.Price - info.PrevClose) * remaining * info.Multiplier * positionSign - trade.Fee;
+					realized += (trade.Price - info.PrevClose) * remaining * info.Multiplier * positionSign - (remaining == trade.Volume ? trade.Fee : 0);
 					yesterday.Position -= remaining;
 				}
 			}
