@@ -77,7 +77,7 @@ public static class PositionProfitSessionSchedule
         [
             (start, start.AddHours(2).AddMinutes(59)),
             (start.AddHours(3), start.AddHours(5).AddMinutes(30)),
-            (end.AddHours(-6).AddMinutes(-15), end.AddHours(-4).AddMinutes(-15)),
+            (end.AddHours(-6).AddMinutes(-15), end.AddHours(-3).AddMinutes(-45)),
             (end.AddHours(-2).AddMinutes(-15), end)
         ];
     }
