@@ -86,7 +86,7 @@ public sealed class SecurityHistorySnapshotService : GalvaRia.Interface.Quote.IS
                     }
                 },
                 metrics,
-                trade_date_range = new { date_count = batch.Length, trade_type = 0 }
+                trade_date_range = new { date_count = 1, trade_type = 0 }
             });
             var response = await HttpHelper.PostAsync(
                 HttpEndpoints.Resolve(UrlType.SecurityHistorySnapshotUrl),
