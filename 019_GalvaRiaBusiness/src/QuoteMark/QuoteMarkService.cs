@@ -313,8 +313,8 @@ public sealed class QuoteMarkService : IQuoteMarkService
 
             if (changedSecurities.Count == 0)
             {
-                // Returning here still passes through finally, but it also skips the reload event
-                // even when this call caused a user switch.
+                // Returning here still passes through finally, which raises the reload event when
+                // this call caused a user switch.
                 return;
             }
 
@@ -340,11 +340,10 @@ public sealed class QuoteMarkService : IQuoteMarkService
         finally
         {
             _lock.Release();
-        }
-
-        if (needNotifyReload)
-        {
-            QuoteMarksReloaded?.Invoke();
+            if (needNotifyReload)
+            {
+                QuoteMarksReloaded?.Invoke();
+            }
         }
 
         // Change events are raised only after a successful save and after the reload event, so
