@@ -223,9 +223,9 @@ namespace GalvaRia.Business.SecurityRequests
                 }).Distinct().ToList();
                 reply.total = reply.securities.Count;
                 // 排序查询再截取当前页的数据
-                if (sortArgs.begin + sortArgs.count <= reply.total && sortArgs.count != 0)
+                if (sortArgs.begin < reply.total && sortArgs.count != 0)
                 {
-                    reply.securities = reply.securities.GetRange(sortArgs.begin, sortArgs.count);
+                    reply.securities = reply.securities.GetRange(sortArgs.begin, System.Math.Min(sortArgs.count, reply.total - sortArgs.begin));
                 }
             }
             return reply;
