@@ -51,11 +51,12 @@ namespace GalvaRia.Business.Selection
 
             switch (request.PreferredScope)
             {
-                case SecuritySelectionScopeKind.PanelGroup:
+                case SecuritySelectionScopeKind.MainPage:
                     return TryDispatchToMainPageHost(request);
+                case SecuritySelectionScopeKind.PanelGroup:
                 case SecuritySelectionScopeKind.CurrentPanelGroup:
                     return TryDispatchToPanelGroupHost(request);
-                // Any scope other than the two named ones, including Automatic, falls through to
+                // Any scope other than those named above, including Automatic, falls through to
                 // the ancestor search.
                 default:
                     return TryDispatchAutomatically(request);
