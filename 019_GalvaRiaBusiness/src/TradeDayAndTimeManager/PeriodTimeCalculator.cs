@@ -78,9 +78,9 @@ public static class PeriodTimeCalculator
                         }
 
                         var c = time2.Subtract(t.stop);
-                        // Overflow counts whole minutes only and drops seconds; for example, a
+                        // Overflow counts whole minutes only, at least one, and drops seconds; for example, a
                         // stop at 11:30 with preTime 11:25 and minute 10 gives 5.
-                        crossRange = c.Days * 24 * 60 + c.Hours * 60 + c.Minutes;
+                        crossRange = Math.Max(1, c.Days * 24 * 60 + c.Hours * 60 + c.Minutes);
                     }
                 }
                 else
