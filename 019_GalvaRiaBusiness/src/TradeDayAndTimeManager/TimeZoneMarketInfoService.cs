@@ -97,22 +97,21 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                     continue;
                 }
                 // Each numeric token is converted by the codec and written back in place.
-                // String.Replace swaps every occurrence of that token's text, not just the one
-                // being visited.
+                // Only the token being visited is changed; the list is then joined again.
                 if (kvp[0] == "timeindex")
                 {
                     string[] timelist = kvp[1].Split(',');
-                    foreach (var time in timelist)
+                    for (int i = 0; i < timelist.Length; i++)
                     {
                         long utime = 0;
-                        if (!long.TryParse(time, out utime))
+                        if (!long.TryParse(timelist[i], out utime))
                             continue;
 
                         long timeindex = GarvitiaTimeCodec.ConvertGarvitiaTimeToLong(utime);
-                        kvp[1] = kvp[1].Replace(time, timeindex.ToString());
+                        timelist[i] = timeindex.ToString();
                     }
 
-                    SetSession(code, kvp[1]);
+                    SetSession(code, string.Join(",", timelist));
                     continue;
                 }
                 if (kvp[0] == "daylight")
@@ -164,17 +163,17 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                     SetNativeAuctiontimeSession(code, kvp[1]);
 
                     string[] timelist = kvp[1].Split(',');
-                    foreach (var time in timelist)
+                    for (int i = 0; i < timelist.Length; i++)
                     {
                         long timestamp = 0;
-                        if (!long.TryParse(time, out timestamp))
+                        if (!long.TryParse(timelist[i], out timestamp))
                             continue;
 
                         var actiontime = TimeHelper.FromUnixSeconds(timestamp, GetTimeZone(code), GetTimeDayLights(code)).ToString("yyyyMMddHHmm");
-                        kvp[1] = kvp[1].Replace(time, actiontime);
+                        timelist[i] = actiontime;
                     }
 
-                    SetAuctiontimeSession(code, kvp[1]);
+                    SetAuctiontimeSession(code, string.Join(",", timelist));
                     // Only the first auctiontime line is used; later ones are ignored.
                     break;
                 }
