@@ -115,10 +115,13 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                     await Task.Delay(RequestingWaitIntervalMilliseconds);
                 }
             }
-            // The marker is set without an atomic check, so two callers that both time out can
-            // fetch together. It is removed in the finally block of
+            // The marker is claimed atomically, so only one caller fetches a key at a time. It is
+            // removed in the finally block of
             // RequestAndCacheTradeDayTimeAsync or on the early return below.
-            _isRequestingCodes[key] = "";
+            while (!_isRequestingCodes.TryAdd(key, ""))
+            {
+                await Task.Delay(RequestingWaitIntervalMilliseconds);
+            }
             if (_codeTradeDayTime.ContainsKey(key))
             {
                 var localTradeDayTime = _codeTradeDayTime[key];
@@ -175,8 +178,11 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                     await Task.Delay(RequestingWaitIntervalMilliseconds);
                 }
             }
-            int endYear = endTime.Year;
-            _isRequestingCodes[key] = "";
+            int endYear = Math.Max(endTime.Year, DateTime.Now.Year + 1);
+            while (!_isRequestingCodes.TryAdd(key, ""))
+            {
+                await Task.Delay(RequestingWaitIntervalMilliseconds);
+            }
             if (_codeTradeDayTime.ContainsKey(key))
             {
                 var localTradeDayTime = _codeTradeDayTime[key];
@@ -188,13 +194,13 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
                 endYear = localTradeDayTime.RequestYearPosition - 1;
             }
             List<Tuple<int, int>> yearList = new List<Tuple<int, int>>();
-            // Ascending ten-year batches from the start year, with the last one clipped to
-            // endYear. Example: 2010-2026 gives 2010-2019 and 2020-2026. The prefix rule in
-            // WaitForCompletedRequestResultsAsync then keeps only the oldest batches that
+            // Descending ten-year batches from endYear, with the last one clipped to the start
+            // year. Example: 2010-2026 gives 2017-2026 and 2010-2016. The prefix rule in
+            // WaitForCompletedRequestResultsAsync then keeps only the newest batches that
             // finished.
-            for (int curStartYear = targetYear; curStartYear <= endYear; curStartYear += 10)
+            for (int curEndYear = endYear; curEndYear >= targetYear; curEndYear -= 10)
             {
-                int curEndYear = Math.Min(curStartYear + 9, endYear);
+                int curStartYear = Math.Max(curEndYear - 9, targetYear);
                 yearList.Add(new Tuple<int, int>(curStartYear, curEndYear));
             }
             return await RequestAndCacheTradeDayTimeAsync(
@@ -371,8 +377,8 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
             try
             {
                 var beginDate = new DateTime(beginYear, 1, 1).ToString(_dateFormat);
-                // The range ends on 30 December, not 31.
-                var endDate = new DateTime(endYear, 12, 30).ToString(_dateFormat);
+                // The range ends on 31 December.
+                var endDate = new DateTime(endYear, 12, 31).ToString(_dateFormat);
                 var responseJson = await HttpHelper.GetStringAsync(
                     HttpEndpoints.Resolve(UrlType.TradeDayAndTimeUrl, [security.Code.ToString(), security.Market.ToString(), beginDate, endDate]),
                     "application/x-www-form-urlencoded",
@@ -774,7 +780,7 @@ namespace GalvaRia.Business.TradeDayAndTimeManager
             try
             {
                 var beginDate = new DateTime(beginYear, 1, 1).ToString(_dateFormat);
-                var endDate = new DateTime(endYear, 12, 30).ToString(_dateFormat);
+                var endDate = new DateTime(endYear, 12, 31).ToString(_dateFormat);
                 var responseJson = await HttpHelper.GetStringAsync(
                     HttpEndpoints.Resolve(UrlType.TradeDayAndTimeUrl, [security.Code.ToString(), security.Market.ToString(), beginDate, endDate]),
                     "application/x-www-form-urlencoded",
