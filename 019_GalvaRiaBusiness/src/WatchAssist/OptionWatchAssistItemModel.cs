@@ -198,7 +198,7 @@ public class OptionWatchAssistItemModel : WatchAssistItemDataModel
         }
 
         if (QuoteFieldsDic.TryGetValue(QuoteFields.position, out var posObj)
-            && double.TryParse(posObj.ToString(), out var pos))
+            && double.TryParse(posObj?.ToString(), out var pos))
         {
             _position = pos;
         }
@@ -208,7 +208,7 @@ public class OptionWatchAssistItemModel : WatchAssistItemDataModel
         }
 
         if (QuoteFieldsDic.TryGetValue(QuoteFields.TransactionVolume, out var cntObj)
-            && double.TryParse(cntObj.ToString(), out var cnt))
+            && double.TryParse(cntObj?.ToString(), out var cnt))
         {
             _dayTransactionCount = cnt;
         }
@@ -218,7 +218,7 @@ public class OptionWatchAssistItemModel : WatchAssistItemDataModel
         }
 
         if (QuoteFieldsDic.TryGetValue(QuoteFields.transaction_amount, out var amtObj)
-            && double.TryParse(amtObj.ToString(), out var amt))
+            && double.TryParse(amtObj?.ToString(), out var amt))
         {
             _dayTransactionAmount = amt;
         }
@@ -232,13 +232,13 @@ public class OptionWatchAssistItemModel : WatchAssistItemDataModel
         {
             // Expiry is read from option_exercise_day, while GetFieldValue checks
             // option_expire_day; a failed parse leaves MinValue, meaning no date.
-            DateTime.TryParseExact(expObj.ToString(), "yyyyMMdd", null, DateTimeStyles.None, out expireDate);
+            DateTime.TryParseExact(expObj?.ToString(), "yyyyMMdd", null, DateTimeStyles.None, out expireDate);
         }
 
         _optionExpireDate = expireDate;
 
         if (QuoteFieldsDic.TryGetValue(QuoteFields.option_exercise_price, out var exerObj)
-            && double.TryParse(exerObj.ToString(), out var exer))
+            && double.TryParse(exerObj?.ToString(), out var exer))
         {
             _optionExercisePrice = exer;
         }
@@ -248,7 +248,7 @@ public class OptionWatchAssistItemModel : WatchAssistItemDataModel
         }
 
         if (QuoteFieldsDic.TryGetValue(QuoteFields.latest, out var latestObj)
-            && double.TryParse(latestObj.ToString(), out var lp))
+            && double.TryParse(latestObj?.ToString(), out var lp))
         {
             _latestPrice = lp;
         }
