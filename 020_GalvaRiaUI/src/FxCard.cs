@@ -63,9 +63,9 @@ public class FxCard : Border
         if (IsClickable && PseudoClasses.Contains(PseudoPressed))
         {
             PseudoClasses.Set(PseudoPressed, false);
-            // Bounds is in parent coordinates while the point is card-relative, so the test is
-            // offset by the card's position.
-            if (Bounds.Contains(e.GetCurrentPoint(this).Position))
+            // Bounds is in parent coordinates while the point is card-relative, so the test uses
+            // the card's own size placed at the origin.
+            if (new Rect(Bounds.Size).Contains(e.GetCurrentPoint(this).Position))
             {
                 Click?.Invoke(this, new RoutedEventArgs());
             }
