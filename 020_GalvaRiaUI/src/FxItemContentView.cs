@@ -161,6 +161,8 @@ internal sealed class FxItemContentView : Border
         // is left alone instead of being overridden.
         if (ShouldManageForegroundForCurrentSelectionState())
             BindForeground();
+        else
+            _label.ClearValue(TextBlock.ForegroundProperty);
     }
 
     private void ApplyAll()
