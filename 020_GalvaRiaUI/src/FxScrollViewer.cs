@@ -179,6 +179,8 @@ public class FxScrollViewer : ScrollViewer
             return;
         }
 
+        CaptureHoverScrollBarState(scrollViewer);
+
         // Only the changed axis is recorded. The other axis keeps its stored request.
         if (isHorizontal)
         {
@@ -190,7 +192,7 @@ public class FxScrollViewer : ScrollViewer
         }
 
         // A request on one axis before any capture still marks the state as captured. The other
-        // axis then uses its stored value, Disabled by default.
+        // axis then uses its live value, snapshotted above.
         SetIsHoverScrollBarStateCaptured(scrollViewer, true);
         ApplyHoverScrollBarState(scrollViewer, scrollViewer.IsPointerOver);
     }
