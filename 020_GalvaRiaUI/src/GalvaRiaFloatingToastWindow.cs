@@ -386,11 +386,11 @@ public abstract class GalvaRiaFloatingToastWindow : Window
     private static PixelPoint ClampToWorkingArea(PixelPoint target, PixelRect workingArea, int windowWidth, int windowHeight, int margin)
     {
         var minX = workingArea.X + margin;
-        // Max with zero keeps the upper bound at or above the area origin when the toast is larger
-        // than the working area.
-        var maxX = workingArea.X + Math.Max(workingArea.Width - windowWidth - margin, 0);
+        // Max with the margin keeps the upper bound at or above the lower bound when the toast is
+        // larger than the working area.
+        var maxX = workingArea.X + Math.Max(workingArea.Width - windowWidth - margin, margin);
         var minY = workingArea.Y + margin;
-        var maxY = workingArea.Y + Math.Max(workingArea.Height - windowHeight - margin, 0);
+        var maxY = workingArea.Y + Math.Max(workingArea.Height - windowHeight - margin, margin);
         return new PixelPoint(Math.Clamp(target.X, minX, maxX), Math.Clamp(target.Y, minY, maxY));
     }
 
