@@ -135,7 +135,7 @@ public static class GalvaRiaGlobalPromptService
 
     /// <summary>
     /// Order of choice: an explicit anchor is used even when hidden, then the main window only when
-    /// visible, otherwise null, which shows the notice without an anchor.
+    /// visible and not minimized, otherwise null, which shows the notice without an anchor.
     /// </summary>
     private static Window? ResolveAnchorWindow(Window? anchorWindow)
     {
@@ -156,7 +156,7 @@ public static class GalvaRiaGlobalPromptService
 
         // A hidden or minimized main window would place the notice against bounds the user cannot
         // see.
-        if (mainWindow?.IsVisible == true)
+        if (mainWindow?.IsVisible == true && mainWindow.WindowState != WindowState.Minimized)
         {
             WriteDiagnostic(
                 $"[GlobalPrompt] resolve-anchor explicit=<null>, main={DescribeWindow(mainWindow)}, " +
