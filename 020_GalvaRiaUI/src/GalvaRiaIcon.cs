@@ -74,7 +74,7 @@ namespace GalvaRia.UI
                 },
                 [FigmaIconKeys.SpecialNoNetworkEmptyState80] = new[]
                 {
-                    string.Empty,
+                    BrushKeys.EmptyStateIllustrationPrimary,
                     BrushKeys.EmptyStateIllustrationSecondary,
                     BrushKeys.EmptyStateIllustrationPrimary,
                     BrushKeys.EmptyStateIllustrationPrimary,
