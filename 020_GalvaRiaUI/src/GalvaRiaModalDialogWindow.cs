@@ -701,7 +701,7 @@ public partial class GalvaRiaModalDialogWindow : GalvaRiaWindow
                     closeDialog = await action.ExecuteAsync(actionContent) && action.AutoClose;
                     // Same guard as for Confirm: the dialog may have closed during the custom
                     // action.
-                    if (_dialogContentBehavior is null)
+                    if (actionContent is not null && _dialogContentBehavior is null)
                     {
                         return;
                     }
