@@ -145,7 +145,7 @@ namespace GalvaRia.UI
                     _entries.Add(replaceable);
                     replaceable.Toast.Opacity = 1;
 
-                    // Resets a slide offset, because new toasts start at Y=10.
+                    // Resets any slide offset, so the revived toast sits at Y=0.
                     if (replaceable.Toast.RenderTransform is TranslateTransform transform)
                         transform.Y = 0;
                 }
@@ -170,9 +170,9 @@ namespace GalvaRia.UI
                 Text = text,
                 Kind = kind,
                 IconKey = iconKey ?? string.Empty,
-                Opacity = 0,
+                Opacity = 1,
                 MaxWidth = ToastMaxWidth,
-                RenderTransform = new TranslateTransform(0, 10),
+                RenderTransform = new TranslateTransform(0, 0),
             };
 
             var entry = new ToastEntry(toast);
