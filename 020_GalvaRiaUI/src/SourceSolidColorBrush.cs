@@ -102,12 +102,12 @@ public class SourceSolidColorBrush
         var tempKey = $"TempBrushKey.{colorStr}";
         if (ResourceMap.FindResourceAs<SolidColorBrush>(tempKey) is null)
         {
-            if (new BrushConverter().ConvertFromString(colorStr) is Brush b)
+            if (Color.TryParse(colorStr, out var color))
             {
                 var targetRd = EnsureTargetResourceDictionary();
                 if (targetRd is not null)
                 {
-                    targetRd[tempKey] = b;
+                    targetRd[tempKey] = new SolidColorBrush(color);
                     lock (_tempLock) { _tempBrushKeys.Add(tempKey); }
                 }
             }
