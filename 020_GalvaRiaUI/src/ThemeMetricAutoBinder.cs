@@ -56,7 +56,7 @@ public static class ThemeMetricAutoBinder
         if (!state.Bindings.TryGetValue(element, out var binding))
         {
             binding = CreateBinding(element);
-            state.Bindings[element] = binding;
+            state.Bindings.AddOrUpdate(element, binding);
         }
 
         ApplyBinding(element, binding);
@@ -353,8 +353,8 @@ public static class ThemeMetricAutoBinder
     {
         public bool IsEnabled { get; set; }
 
-        public Dictionary<AvaloniaObject, ElementMetricBinding> Bindings { get; } =
-            new(ReferenceEqualityComparer.Instance);
+        public ConditionalWeakTable<AvaloniaObject, ElementMetricBinding> Bindings { get; } =
+            new();
     }
 
     private sealed class ElementMetricBinding
