@@ -133,6 +133,17 @@ internal sealed class VisualTreeLayoutDiagnosticsHost : Grid
             base.OnDetachedFromVisualTree(e);
         }
 
+        protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            _inspectRoot.LayoutUpdated -= OnInspectRootLayoutUpdated;
+            _inspectRoot.LayoutUpdated += OnInspectRootLayoutUpdated;
+            _inputRoot?.RemoveHandler(InputElement.PointerMovedEvent, OnPointerMoved);
+            _inputRoot?.RemoveHandler(InputElement.PointerExitedEvent, OnPointerExited);
+            _inputRoot?.AddHandler(InputElement.PointerMovedEvent, OnPointerMoved, RoutingStrategies.Bubble, handledEventsToo: true);
+            _inputRoot?.AddHandler(InputElement.PointerExitedEvent, OnPointerExited, RoutingStrategies.Bubble, handledEventsToo: true);
+        }
+
         public override void Render(DrawingContext context)
         {
             base.Render(context);
