@@ -63,9 +63,13 @@ internal sealed class BidAskSummaryBarView : Control
             return;
         }
 
-        // Percents are not assumed to sum to 100; the bar splits by their ratio. The floor of 1
-        // keeps the division defined when both are zero, so an empty bar draws nothing instead of
-        // dividing by zero.
+        // Percents are not assumed to sum to 100; the bar splits by their ratio. When both are zero
+        // the bar is empty and draws nothing; the floor of 1 keeps the division defined.
+        if (BuyPercent + SellPercent <= 0)
+        {
+            return;
+        }
+
         var total = Math.Max(1d, BuyPercent + SellPercent);
         var buyWidth = Bounds.Width * BuyPercent / total;
         // Sell takes whatever width buy leaves, so the two halves always fill the control exactly.
