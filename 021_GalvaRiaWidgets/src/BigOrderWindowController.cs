@@ -138,7 +138,13 @@ internal sealed class BigOrderWindowController : IDisposable
 
     private async Task RefreshDefaultThresholdAsync(Security security)
     {
+        var requestVersion = _requestVersion;
         var resolved = await BigOrderThresholdService.Instance.ResolveDefaultThresholdAsync(security);
+        if (requestVersion != _requestVersion || security != _security)
+        {
+            return;
+        }
+
         _rule.SetThreshold(resolved);
     }
 
