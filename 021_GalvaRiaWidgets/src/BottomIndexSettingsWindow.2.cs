@@ -376,6 +376,7 @@ internal sealed class BottomIndexSettingsWindow : GalvaRiaModalDialogWindow, Cal
 			isExpanded = !isExpanded;
 			UpdateGroupVisibility();
 		};
+		toggleButton.Tapped += (_, e) => e.Handled = true;
 		FxStackPanel group = new()
 		{
 			Orientation = Orientation.Vertical,
