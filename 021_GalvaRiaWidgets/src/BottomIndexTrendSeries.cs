@@ -20,6 +20,7 @@ internal sealed class BottomIndexTrendSeries
     private readonly Security _security;
     private BottomIndexTrendSnapshot _snapshot;
     private readonly Dictionary<QuoteField, object> _fields = new Dictionary<QuoteField, object>();
+    private readonly HashSet<QuoteField> _snapshotFields = new HashSet<QuoteField>();
     private double _baseline = double.NaN;
 
     internal IReadOnlyList<TrendItem> Items { get; private set; } = Array.Empty<TrendItem>();
@@ -44,11 +45,12 @@ internal sealed class BottomIndexTrendSeries
     {
         foreach ((QuoteField field, FieldValue value) in snapshot.data_ex)
         {
-            if (!value.IsBad)
+            if (!value.IsBad && (_snapshotFields.Contains(field) || !_fields.ContainsKey(field)))
             {
-                // TryAdd keeps quote fields already held, so snapshot extras never override newer
-                // quote values.
-                _fields.TryAdd(field, value.value);
+                // Quote fields already held are kept, so snapshot extras never override newer
+                // quote values; values held from an earlier snapshot are replaced.
+                _fields[field] = value.value;
+                _snapshotFields.Add(field);
             }
         }
         _snapshot = snapshot;
@@ -61,6 +63,7 @@ internal sealed class BottomIndexTrendSeries
         {
             // Fields are kept even before a snapshot exists, so the first Apply overlays them.
             _fields[field] = value;
+            _snapshotFields.Remove(field);
         }
 
         if (_snapshot == null)
