@@ -66,7 +66,7 @@ public sealed class BottomIndexWidget : Widget
 
     /// <summary>
     /// Latest push per security waiting for the next flush; a newer push for the same security
-    /// replaces the older one, so bursts collapse to one apply per security.
+    /// is merged over the older one, so bursts collapse to one apply per security.
     /// </summary>
     private readonly Dictionary<GalvaRia.Model.Security, Dictionary<QuoteField, object>> _pendingPushFieldsBySecurity;
     private FxPopup? _contextMenuPopup;
@@ -300,7 +300,17 @@ public sealed class BottomIndexWidget : Widget
         {
             if (TryResolveSecurity(fieldsDict, out var security))
             {
-                _pendingPushFieldsBySecurity[security] = fieldsDict;
+                if (_pendingPushFieldsBySecurity.TryGetValue(security, out var pendingFields))
+                {
+                    foreach (var (field, value) in fieldsDict)
+                    {
+                        pendingFields[field] = value;
+                    }
+                }
+                else
+                {
+                    _pendingPushFieldsBySecurity[security] = new Dictionary<QuoteField, object>(fieldsDict);
+                }
             }
         }
 
@@ -594,6 +604,7 @@ public sealed class BottomIndexWidget : Widget
         for (var i = 0; i < _presenters.Items.Count; i++)
         {
             var control = _presenters.Items[i].Control;
+            control.IsVisible = true;
             control.Measure(new Size(double.PositiveInfinity, availableHeight));
             // Rounded up so fractional widths cannot let an item poke past the edge. For example,
             // widths 100.2 and 80.5 consume 101, then 81 + 44.1 spacing, for 226.1 in total.
