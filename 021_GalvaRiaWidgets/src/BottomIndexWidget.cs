@@ -408,10 +408,17 @@ namespace GalvaRia.Widgets
             {
                 if (TryResolveSecurity(fields, out var security))
                 {
-                    // Coalesces a burst: a later push for the same security replaces an earlier
-                    // one still waiting. At most one flush is posted per batch, at Background
+                    // Coalesces a burst: a later push for the same security is merged into an
+                    // earlier one still waiting. At most one flush is posted per batch, at Background
                     // priority.
-                    _pendingPushFieldsBySecurity[security] = fields;
+                    if (_pendingPushFieldsBySecurity.TryGetValue(security, out var pending))
+                    {
+                        foreach (var (field, value) in fields) pending[field] = value;
+                    }
+                    else
+                    {
+                        _pendingPushFieldsBySecurity[security] = new Dictionary<QuoteField, object>(fields);
+                    }
                 }
             }
             if (_pushUpdateScheduled || _pendingPushFieldsBySecurity.Count == 0) return;
