@@ -61,7 +61,7 @@ namespace GalvaRia.Widgets.Chart
 
         public override void Reset()
         {
-            base.Invalidate();
+            Invalidate();
             _linePoints.Clear();
             _fillPoints.Clear();
         }

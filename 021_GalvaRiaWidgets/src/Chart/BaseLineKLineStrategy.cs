@@ -91,7 +91,7 @@ namespace GalvaRia.Widgets.Chart
 
         public override void Reset()
         {
-            base.Invalidate();
+            Invalidate();
             _topSegments.Clear();
             _bottomSegments.Clear();
             _backgroundPoints.Clear();
