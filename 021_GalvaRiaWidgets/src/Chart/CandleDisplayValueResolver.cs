@@ -50,19 +50,19 @@ namespace GalvaRia.Widgets.Chart
 
                 if (i != index) continue;
 
-                // High and low are widened so the raw open and close always lie within the wick.
-                bool bullish = candle.Close > candle.Open;
+                // High and low are widened so the displayed open and close always lie within the wick.
+                bool bullish = average > open;
                 double high = candle.High;
                 double low = candle.Low;
                 if (bullish)
                 {
-                    if (high < candle.Close) high = candle.Close;
-                    if (low > candle.Open) low = candle.Open;
+                    if (high < average) high = average;
+                    if (low > open) low = open;
                 }
                 else
                 {
-                    if (high < candle.Open) high = candle.Open;
-                    if (low > candle.Close) low = candle.Close;
+                    if (high < open) high = open;
+                    if (low > average) low = average;
                 }
 
                 result = candle with
