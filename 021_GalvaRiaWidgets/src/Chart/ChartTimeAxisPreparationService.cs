@@ -5,6 +5,7 @@ using GalvaRia.Model;
 using GalvaRia.ServiceBase.MarketData;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -115,10 +116,16 @@ internal static class ChartTimeAxisPreparationService
         IQuoteDataCore quoteCore,
         Security security)
     {
-        return _inflightAxisReloads.GetOrAdd(
+        var task = _inflightAxisReloads.GetOrAdd(
             security,
             static (s, state) => RunAxisReloadAsync(state.quoteCore, s),
             (quoteCore, security));
+        if (task.IsCompleted)
+        {
+            _inflightAxisReloads.TryRemove(new KeyValuePair<Security, Task<string>>(security, task));
+        }
+
+        return task;
     }
 
     private static async Task<string> RunAxisReloadAsync(IQuoteDataCore quoteCore, Security security)
