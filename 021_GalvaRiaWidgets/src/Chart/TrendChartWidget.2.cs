@@ -640,7 +640,9 @@ namespace GalvaRia.Widgets.Chart
                 }
                 else if (double.IsNaN(cumulativeVolumeValue))
                 {
-                    cumulativeVolumeValue = 0;
+                    cumulativeVolumeValue = isMultipleTrend && averageState.PreviousTime.Date != replyItem.date_time.Date
+                        ? 0
+                        : prevVolume ?? 0;
                 }
                 double transactionAmount = GetDouble(replyItem.field_values, QuoteFields.transaction_amount);
                 double averagePrice = CalculateTrendAveragePrice(

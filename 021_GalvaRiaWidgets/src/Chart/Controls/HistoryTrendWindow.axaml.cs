@@ -38,6 +38,7 @@ public class HistoryTrendWindow : GalvaRiaWindow
 
     private DateTime _currentDate;
     private bool _preferCurrentTradeDateOnNextLoad;
+    private int _loadGeneration;
 
     public HistoryTrendWindow(
         Security security,
@@ -198,6 +199,7 @@ public class HistoryTrendWindow : GalvaRiaWindow
         // The requested date is stored before any await or early return. Prev/next therefore step
         // from the date the user asked for, even if this load returns early or fails.
         _currentDate = date;
+        var generation = ++_loadGeneration;
         try
         {
             var quoteCore = ServiceLocator.GetService<IQuoteDataCore>();
@@ -217,6 +219,10 @@ public class HistoryTrendWindow : GalvaRiaWindow
             }
 
             await TrendChartWidget.EnsureTimeAxisReadyAsync(quoteCore, _security, cancellationToken);
+            if (generation != _loadGeneration)
+            {
+                return;
+            }
 
             // The market service supplies the current trade date as yyyyMMdd. If it is missing,
             // unparsable or MinValue, today is used. On a weekend, today is walked back to the
@@ -246,6 +252,10 @@ public class HistoryTrendWindow : GalvaRiaWindow
 
             base.Title = $"{_security.Code} {date:yyyy-MM-dd} 分时";
             var nextTradeDate = await TradeDate.GetNextTradeDay(date);
+            if (generation != _loadGeneration)
+            {
+                return;
+            }
             // A known latest trend date limits the next button by itself. Otherwise the next
             // calendar trade day must not be later than the current trade date computed above.
             if (_latestTrendDate.HasValue)
@@ -285,6 +295,11 @@ public class HistoryTrendWindow : GalvaRiaWindow
                 await Task.WhenAll(trendTask, baselineTask, realtimeTask);
             }
 
+            if (generation != _loadGeneration)
+            {
+                return;
+            }
+
             // Reading Result cannot block here, because WhenAll has already completed every task.
             var reply = trendTask.Result;
 
@@ -306,6 +321,10 @@ public class HistoryTrendWindow : GalvaRiaWindow
                 {
                     historicalPreviousTradeDate = previousTradeQuery.Data.Date;
                 }
+            }
+            if (generation != _loadGeneration)
+            {
+                return;
             }
 
             double upperLimit = double.NaN;
@@ -440,7 +459,7 @@ public class HistoryTrendWindow : GalvaRiaWindow
             var totalVolume = GetDouble(item.field_values, QuoteFields.transaction_volume);
             if (double.IsNaN(totalVolume))
             {
-                totalVolume = 0;
+                totalVolume = prevVolume ?? 0;
             }
 
             var turnover = GetDouble(item.field_values, QuoteFields.transaction_amount);
@@ -459,8 +478,8 @@ public class HistoryTrendWindow : GalvaRiaWindow
             var volume = prevVolume.HasValue && totalVolume >= prevVolume.Value
                 ? totalVolume - prevVolume.Value
                 : totalVolume;
-            // The baseline follows every accepted point, including those whose volume was
-            // defaulted to 0.
+            // The baseline follows every accepted point, including those whose total was
+            // carried over from the previous point.
             prevVolume = totalVolume;
 
             var openInterest = GetDouble(item.field_values, QuoteFields.position);
