@@ -174,7 +174,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         await PersistEditorModelAsync(
             model,
             AppPaths.GetCustomIndicatorDir(accountOrUserName),
-            cancellationToken).ConfigureAwait(false);
+            CancellationToken.None).ConfigureAwait(false);
 
         // A separate earlier local copy is removed only when its id differs from the cloud id, so
         // the model just registered is never deleted here.
