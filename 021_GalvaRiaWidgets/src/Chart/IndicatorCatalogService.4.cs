@@ -590,7 +590,8 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
         foreach (var indicatorDirectory in indicatorDirectories)
         {
             var name = Path.GetFileName(indicatorDirectory);
-            if (string.IsNullOrWhiteSpace(name))
+            if (string.IsNullOrWhiteSpace(name) ||
+                (!isMain && string.Equals(name, "Main", StringComparison.OrdinalIgnoreCase)))
             {
                 continue;
             }
