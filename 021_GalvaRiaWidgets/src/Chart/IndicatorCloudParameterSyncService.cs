@@ -1059,7 +1059,7 @@ internal sealed class IndicatorCloudParameterSyncService
         // An object with an ALL array is accepted in place of a plain array; anything else becomes
         // an empty array.
         return parsed is JsonObject objectNode && objectNode["ALL"] is JsonArray allArray
-            ? allArray
+            ? (JsonArray)allArray.DeepClone()
             : new JsonArray();
     }
 
