@@ -195,7 +195,7 @@ namespace GalvaRia.Widgets.Chart
             // purchase/display state; replacing IsBacktesting with it can silently turn a
             // valid main-overlay indicator into a Widget-unexecutable sub-chart definition.
             if (publishedCloudModel.IsRuntimeReady)
-                resolved.IsBacktesting = publishedCloudModel.IsBacktesting;
+                resolved.IsBacktesting = model.IsBacktesting;
             return resolved;
         }
 
@@ -637,13 +637,26 @@ namespace GalvaRia.Widgets.Chart
                 case "CandleOBV_Pack": id = IndicatorIds.CandleOBVIndicatorId; break;
                 case "TickVolumePack": id = IndicatorIds.TickVolumeIndicatorId; break;
                 default:
-                    // The fallback id comes from string.GetHashCode, which .NET randomizes per
-                    // process, so an indicator without a fixed case gets a different id on each
-                    // run; anything saved against such an id will not match after a restart.
-                    id = ("custom_" + name + "_" + key).GetHashCode().ToString("X");
+                    // The fallback id is a stable hash of the name and key, so an indicator
+                    // without a fixed case keeps the same id on each run.
+                    id = StableHash("custom_" + name + "_" + key).ToString("X");
                     break;
             }
             return id;
+        }
+
+        private static int StableHash(string text)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (var c in text)
+                {
+                    hash ^= c;
+                    hash *= 16777619;
+                }
+                return (int)hash;
+            }
         }
         #endregion
     }
