@@ -218,6 +218,10 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             : BrushKeys.SurfaceSecondary);
     }
 
+    // Holds the flag value from before the first build whose deferred reset has not run yet, so
+    // overlapping builds all restore to that value.
+    private bool? _pendingEditorRestoreValue;
+
     /// <summary>
     /// Builds the workspace for one indicator while the restoring flag is set. A null model gives a
     /// read-only placeholder with a warning.
@@ -228,7 +232,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         // no later build has started, so an older build's deferred reset cannot clear the flag
         // while a newer build is still restoring.
         var restoreGeneration = ++_editorRestoreGeneration;
-        var wasRestoringEditor = _isRestoringEditor;
+        var wasRestoringEditor = _pendingEditorRestoreValue ??= _isRestoringEditor;
         _isRestoringEditor = true;
         try
         {
@@ -244,6 +248,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                 if (restoreGeneration == _editorRestoreGeneration)
                 {
                     _isRestoringEditor = wasRestoringEditor;
+                    _pendingEditorRestoreValue = null;
                 }
             }, DispatcherPriority.Loaded);
         }
