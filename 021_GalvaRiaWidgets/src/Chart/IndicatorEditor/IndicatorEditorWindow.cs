@@ -750,6 +750,7 @@ internal sealed partial class IndicatorEditorWindow
     /// <param name="e">取消事件参数。</param>
     private async void OnWindowClosing(object? sender, WindowClosingEventArgs e)
     {
+        var ownsClosePrompt = false;
         try
         {
             // 第二次关闭尝试由此通道完成真实释放，避免 Closing 递归拦截用户的关闭意图。
@@ -788,6 +789,7 @@ internal sealed partial class IndicatorEditorWindow
             }
 
             _isWindowClosePromptRunning = true;
+            ownsClosePrompt = true;
             // 外层关闭按未关闭标签从左到右依次求证；每个标签拥有独立确认框，
             // 放弃或保存成功都只移除该标签，保存失败则立即停在失败标签。
             if (!await ResolveDocumentsBeforeWindowCloseAsync(
@@ -810,9 +812,12 @@ internal sealed partial class IndicatorEditorWindow
         }
         finally
         {
-            // Cleared on every path, including cancellation, failure and the early return while an
-            // operation runs, so a later close request can prompt again.
-            _isWindowClosePromptRunning = false;
+            // Cleared on every path of the call that started the prompt, including cancellation and
+            // failure, so a later close request can prompt again.
+            if (ownsClosePrompt)
+            {
+                _isWindowClosePromptRunning = false;
+            }
         }
     }
 
