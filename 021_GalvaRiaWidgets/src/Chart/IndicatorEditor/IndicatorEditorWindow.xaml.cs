@@ -325,13 +325,13 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                     tone: GalvaRiaOverlayTone.Error).ConfigureAwait(true);
                 if (confirmResult == GalvaRiaDialogResult.Confirmed)
                 {
-                    // The retry omits saveAsDraft, so it defaults to false. The document target is
-                    // passed through.
+                    // The retry passes the draft flag and the document target through.
                     return await SaveModelAsync(
                         model,
                         syncCloud,
                         true,
-                        targetDocument).ConfigureAwait(true);
+                        targetDocument,
+                        saveAsDraft).ConfigureAwait(true);
                 }
             }
 
