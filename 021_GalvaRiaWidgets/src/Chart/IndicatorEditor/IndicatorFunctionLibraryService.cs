@@ -75,7 +75,10 @@ internal static class IndicatorFunctionLibraryService
         }
 
         // Reached on a network failure, a bad status, or a response that yields no array.
-        functions ??= LoadLocalFallback();
+        if (functions is null || functions.Count == 0)
+        {
+            functions = LoadLocalFallback();
+        }
 
         lock (CacheGate)
         {
