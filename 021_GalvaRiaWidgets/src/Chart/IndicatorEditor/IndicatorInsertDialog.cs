@@ -150,7 +150,7 @@ internal sealed class IndicatorInsertDialog : GalvaRiaWindow
         _searchBox.TextChanged += OnSearchTextChanged;
         _categoryList.SelectionChanged += OnCategorySelectionChanged;
         _optionList.SelectionChanged += OnOptionSelectionChanged;
-        _optionList.PointerPressed += OnOptionPointerPressed;
+        _optionList.AddHandler(InputElement.PointerPressedEvent, OnOptionPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
         _confirmButton.Click += OnConfirmButtonClick;
         _cancelButton.Click += OnCancelButtonClick;
         Closed += OnClosed;
@@ -492,7 +492,7 @@ internal sealed class IndicatorInsertDialog : GalvaRiaWindow
         _searchBox.TextChanged -= OnSearchTextChanged;
         _categoryList.SelectionChanged -= OnCategorySelectionChanged;
         _optionList.SelectionChanged -= OnOptionSelectionChanged;
-        _optionList.PointerPressed -= OnOptionPointerPressed;
+        _optionList.RemoveHandler(InputElement.PointerPressedEvent, OnOptionPointerPressed);
         _confirmButton.Click -= OnConfirmButtonClick;
         _cancelButton.Click -= OnCancelButtonClick;
     }
