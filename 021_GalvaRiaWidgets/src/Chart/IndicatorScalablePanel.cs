@@ -269,8 +269,8 @@ public class IndicatorScalablePanel : Grid
         // Clears any selection left from before, so a tab shows as on only through ActiveItems,
         // never as selected.
         _isSyncingSelection = true;
-        _viceTabBar.ItemsSource = _viceItems;
-        _mainTabBar.ItemsSource = _mainItems;
+        _viceTabBar.ItemsSource = _viceItems.ToArray();
+        _mainTabBar.ItemsSource = _mainItems.ToArray();
         _viceTabBar.SelectedItem = null;
         _mainTabBar.SelectedItem = null;
         _viceTabBar.SelectedIndex = -1;
