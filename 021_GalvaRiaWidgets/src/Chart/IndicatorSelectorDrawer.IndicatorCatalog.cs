@@ -158,11 +158,11 @@ public partial class IndicatorSelectorDrawer
         string searchText)
     {
         var normalizedSearch = (searchText ?? string.Empty).Trim();
-        var itemsByGroup = new Dictionary<string, List<IndicatorSelectorItemState>>(StringComparer.Ordinal);
+        var itemsByGroup = new Dictionary<string, List<IndicatorSelectorItemState>>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in BuildUniqueCatalogItems(indicatorIds, activeIndicatorIds, normalizedSearch))
         {
             // Blank categories fall into the default group; names are trimmed so " Trend" and
-            // "Trend" share a group, but grouping is ordinal and case-sensitive.
+            // "Trend" share a group, and grouping ignores case.
             var groupName = string.IsNullOrWhiteSpace(item.Category)
                 ? DefaultIndicatorCategory
                 : item.Category.Trim();
