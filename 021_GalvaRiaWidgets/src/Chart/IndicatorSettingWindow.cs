@@ -1049,7 +1049,7 @@ namespace GalvaRia.Widgets.Chart {
         private static bool TryParseNumericText(string? text, out double value) {
             text = text?.Trim();
             return double.TryParse(text,
-                       NumberStyles.Float | NumberStyles.AllowThousands,
+                       NumberStyles.Float,
                        CultureInfo.CurrentCulture,
                        out value) ||
                    double.TryParse(text,

@@ -449,7 +449,7 @@ public sealed class AttachedStopEditor : UserControl
         // 9999.
         if (!decimal.TryParse(rawText,
                 NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign
-                    | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent,
+                    | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
                 CultureInfo.CurrentCulture, out var value)
             && !decimal.TryParse(rawText,
                 NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign
