@@ -749,7 +749,9 @@ namespace GalvaRia.Widgets.Chart
             clippedStart = firstIndex <= secondIndex ? segmentStart : segmentEnd;
             clippedEnd = firstIndex <= secondIndex ? segmentEnd : segmentStart;
             clippedStartY = Lerp(first.YValue, second.YValue, GetInterpolationFactor(firstIndex, secondIndex, clippedStart));
-            clippedEndY = Lerp(first.YValue, second.YValue, GetInterpolationFactor(firstIndex, secondIndex, clippedEnd));
+            clippedEndY = firstIndex == secondIndex
+                ? second.YValue
+                : Lerp(first.YValue, second.YValue, GetInterpolationFactor(firstIndex, secondIndex, clippedEnd));
 
             // A segment clipped down to a single index is dropped unless both endpoints were on
             // that index from the start. The degenerate segment has no length to draw, but a
