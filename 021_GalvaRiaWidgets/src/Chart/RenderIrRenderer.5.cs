@@ -226,7 +226,7 @@ internal sealed partial class RenderIrRenderer
             || drawing.TryGetProperty("line_style", out _))
             return true;
         if (drawing.TryGetProperty("styleId", out var styleId)
-            && !string.IsNullOrWhiteSpace(styleId.GetString()))
+            && !string.IsNullOrWhiteSpace(ReadString(styleId)))
             return true;
         return (drawing.TryGetProperty("styleOverride", out var styleOverride)
                 && styleOverride.ValueKind == JsonValueKind.Object
