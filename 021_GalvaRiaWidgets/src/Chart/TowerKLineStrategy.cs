@@ -216,21 +216,31 @@ namespace GalvaRia.Widgets.Chart
                 if (isRiseK)
                 {
                     // A rising bar is still drawn in the falling colour unless it closes above the
-                    // close from two bars back. Only a rising line that is drawn as rising moves
-                    // the tower start.
-                    if (candle.Close <= _prevPrevClose) _fallWicks.Add((p1, p2));
+                    // tower end, and then only the end close moves. A rising line drawn as rising
+                    // moves the tower start, and the old start becomes the end.
+                    if (candle.Close <= _towerEndClose)
+                    {
+                        _fallWicks.Add((p1, p2));
+                        _towerEndClose = candle.Close;
+                    }
                     else
                     {
                         _riseWicks.Add((p1, p2));
+                        _towerEndClose = _towerStartClose;
                         _towerStartClose = candle.Close;
                     }
                 }
                 else
                 {
-                    if (candle.Close >= _prevPrevClose) _riseWicks.Add((p1, p2));
+                    if (candle.Close >= _towerEndClose)
+                    {
+                        _riseWicks.Add((p1, p2));
+                        _towerEndClose = candle.Close;
+                    }
                     else
                     {
                         _fallWicks.Add((p1, p2));
+                        _towerEndClose = _towerStartClose;
                         _towerStartClose = candle.Close;
                     }
                 }
