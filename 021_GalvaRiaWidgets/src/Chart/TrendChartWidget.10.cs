@@ -178,6 +178,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 			// Engines run in parallel, one task per engine, and each engine handles its days in
 			// order on that task, so no engine is shared between threads. A cancellation makes the
 			// awaited task throw rather than return false.
+			lock (this._formulaCalculationSync)
 			Parallel.ForEach(subTargets, new ParallelOptions { CancellationToken = token }, indicatorPair =>
 			{
 				var (code, engine) = indicatorPair;
