@@ -351,7 +351,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
 
         // Only the single target day is calculated. If that day is absent or empty, nothing is
         // applied and false is returned.
-        if (daysMap.TryGetValue(normalizedTargetDate!.Value, out var day) && day.Count > 0)
+        if (normalizedTargetDate.HasValue && daysMap.TryGetValue(normalizedTargetDate.Value, out var day) && day.Count > 0)
         {
             attemptedDates.Add(normalizedTargetDate!.Value);
             LogHelper.Quote.LogDebug($"[RecalculateIndicatorsForMultiDayAsync] 选中目标日期 {normalizedTargetDate!.Value:yyyy-MM-dd}, 数据点={day.Count}");
@@ -395,6 +395,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
                 {
                     // 所选日期应用到当前图表
                     _chartControl.ApplyCalculatedFormulaResults(result.MainResults, result.SubResults);
+                    anyValidResult = true;
 
                     calculatedResults.AddRange(result.MainResults.Select(r => (date, r.Key, r.Result)));
                     calculatedResults.AddRange(result.SubResults.Select(r => (date, r.Key, r.Result)));
