@@ -373,6 +373,8 @@ namespace GalvaRia.Widgets.Chart
 
             var previousIndex = currentIndex - 1;
             var latestIndex = currentIndex;
+            if (!IsValidPrice(items[previousIndex].Price) || !IsValidPrice(items[latestIndex].Price))
+                return;
 
             var x1 = indexToX(previousIndex) + plotArea.Left;
             var y1 = priceAxis.PriceToY(items[previousIndex].Price) + plotArea.Top;
@@ -476,9 +478,12 @@ namespace GalvaRia.Widgets.Chart
 
                     for (int i = 0; i < items.Count; i++)
                     {
+                        if (!IsValidPrice(items[i].Price))
+                            continue;
+
                         var x = getX(d, i, items[i].Time) + plotArea.Left;
-                        // Prices are not validated here, so invalid prices feed straight into
-                        // PriceToY.
+                        // Invalid prices are skipped above, so the line bridges straight across
+                        // the missing point.
                         var y = priceAxis.PriceToY(items[i].Price) + plotArea.Top;
                         var point = new Point(x, y);
 
@@ -528,11 +533,16 @@ namespace GalvaRia.Widgets.Chart
                     using (var areaCtx = areaGeom.Open())
                     {
                         bool isFirstArea = true;
+                        double lastAreaX = 0;
 
                         for (int i = 0; i < items.Count; i++)
                         {
+                            if (!IsValidPrice(items[i].Price))
+                                continue;
+
                             var x = getX(d, i, items[i].Time) + plotArea.Left;
                             var y = priceAxis.PriceToY(items[i].Price) + plotArea.Top;
+                            lastAreaX = x;
                             var point = new Point(x, y);
 
                             if (isFirstArea)
@@ -549,7 +559,7 @@ namespace GalvaRia.Widgets.Chart
 
                         if (!isFirstArea)
                         {
-                            var lastX = getX(d, items.Count - 1, items[^1].Time) + plotArea.Left;
+                            var lastX = lastAreaX;
                             areaCtx.LineTo(new Point(lastX, plotArea.Bottom), true);
                             areaCtx.EndFigure(true);
                         }
@@ -794,7 +804,7 @@ namespace GalvaRia.Widgets.Chart
             {
                 var mainItem = mainItems[mi];
                 var key = TrimToMinute(mainItem.Time).TimeOfDay;
-                if (overlayMinuteMap.TryGetValue(key, out var overlayItem))
+                if (overlayMinuteMap.TryGetValue(key, out var overlayItem) && IsValidPrice(overlayItem.Price))
                 {
                     current ??= [];
                     current.Add(new OverlayAlignedPoint(overlayItem, mi, mainItem.Time));
