@@ -365,7 +365,7 @@ namespace GalvaRia.Widgets.ComboChart
             _messageText.SetFontSizeKey(FontKeys.Smallest);
             _messageText.SetForegroundKey("Brush.TextTertiary");
             Grid.SetRow(_messageText, 1);
-            Grid.SetColumnSpan(_messageText, 1);
+            Grid.SetColumnSpan(_messageText, 3);
             editor.Children.Add(_messageText);
             return editor;
         }
