@@ -398,9 +398,10 @@ internal sealed class FuturesProductChainsWidget : SecurityLinkedWebWidgetBase
                 Math.Max(0, (int)Math.Ceiling(BrowserView.Bounds.Height)));
         }
 
-        var popupWidth = SmallTrendWindowWidth;
-        var popupHeight = SmallTrendWindowHeight;
-        var popupGap = SmallTrendWindowGap;
+        var scaling = GetRenderScaling();
+        var popupWidth = (int)Math.Ceiling(SmallTrendWindowWidth * scaling);
+        var popupHeight = (int)Math.Ceiling(SmallTrendWindowHeight * scaling);
+        var popupGap = (int)Math.Ceiling(SmallTrendWindowGap * scaling);
 
         // Example: anchor y 500 with top edge 0 gives 500-410=90 ≥ 0, so the popup goes above at
         // y=90; anchor y 300 gives -110, so it goes below at y=320.
