@@ -423,6 +423,11 @@ internal sealed class ForexOverviewWidget : Widget, ISecuritySelectionObservable
             bool shouldSchedule;
             lock (_pendingSync)
             {
+                if (!IsCurrent(version))
+                {
+                    return;
+                }
+
                 _pendingSecurities.UnionWith(changedSecurities);
                 // Only the first change in a batch posts a timer start; later ones just join the
                 // pending set.

@@ -327,6 +327,7 @@ internal sealed class ForexOverviewWidget : Widget, ISecuritySelectionObservable
             bool start;
             lock (_pendingSync)
             {
+                if (!IsCurrent(version)) return;
                 _pendingSecurities.UnionWith(changed);
                 // Only the first push after a flush posts a timer start. Later pushes merge into
                 // the set. For example, five pushes within 200 ms lead to one start and one script
