@@ -248,9 +248,18 @@ internal sealed class FutureSecurityListDataController : IDisposable
         // failed move can restore the exact previous display.
         ViewModel.ReorderSecurities(optimisticOrder);
 
-        // The service receives the unadjusted targetIndex, the same value the user dropped on;
-        // only the local preview applies the shift.
-        var result = await _watchListService.MoveToIndexAsync(security, watchListType, targetIndex);
+        // The service receives the unadjusted target, mapped from the displayed rows to the full
+        // list; only the local preview applies the shift.
+        var clampedTargetIndex = Math.Clamp(targetIndex, 0, originalOrder.Count);
+        var remoteTargetIndex = clampedTargetIndex < originalOrder.Count
+            ? _allSecurities.FindIndex(item => item == originalOrder[clampedTargetIndex])
+            : _allSecurities.FindIndex(item => item == originalOrder[^1]) + 1;
+        if (remoteTargetIndex < 0)
+        {
+            remoteTargetIndex = targetIndex;
+        }
+
+        var result = await _watchListService.MoveToIndexAsync(security, watchListType, remoteTargetIndex);
         if (!result.IsSuccess)
         {
             ViewModel.ReorderSecurities(originalOrder);
