@@ -259,7 +259,13 @@ internal sealed class FutureSecurityListDataController : IDisposable
             remoteTargetIndex = targetIndex;
         }
 
+        var capturedVersion = _loadVersion;
         var result = await _watchListService.MoveToIndexAsync(security, watchListType, remoteTargetIndex);
+        if (capturedVersion != _loadVersion)
+        {
+            return false;
+        }
+
         if (!result.IsSuccess)
         {
             ViewModel.ReorderSecurities(originalOrder);

@@ -316,8 +316,18 @@ namespace GalvaRia.Widgets.FutureSecurityList
             // if the call fails.
             ViewModel.ReorderSecurities(optimistic);
 
-            // The service receives the unadjusted display target, not insertionIndex.
-            var result = await _watchListService.MoveToIndexAsync(security, watchListType, targetIndex);
+            // The service receives the unadjusted target, mapped from the displayed rows to the full
+            // list, not insertionIndex.
+            var clampedTarget = System.Math.Clamp(targetIndex, 0, originalOrder.Count);
+            var remoteTargetIndex = clampedTarget < originalOrder.Count
+                ? _allSecurities.FindIndex(item => item == originalOrder[clampedTarget])
+                : _allSecurities.FindIndex(item => item == originalOrder[^1]) + 1;
+            if (remoteTargetIndex < 0)
+                remoteTargetIndex = targetIndex;
+            var capturedVersion = _loadVersion;
+            var result = await _watchListService.MoveToIndexAsync(security, watchListType, remoteTargetIndex);
+            if (capturedVersion != _loadVersion)
+                return false;
             if (!result.IsSuccess)
             {
                 ViewModel.ReorderSecurities(originalOrder);
