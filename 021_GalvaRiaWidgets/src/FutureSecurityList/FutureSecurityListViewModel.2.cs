@@ -134,7 +134,8 @@ internal sealed class FutureSecurityListViewModel : IDisposable
     public void SetSecurities(IEnumerable<Security>? securities)
     {
         _items.Clear();
-        _itemMap.Clear();
+        lock (_itemMap)
+            _itemMap.Clear();
         lock (_loadingTrendSecurities)
         {
             _loadingTrendSecurities.Clear();
@@ -146,7 +147,8 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             {
                 var cache = new SecurityItemCache(s);
                 _items.Add(cache);
-                _itemMap[s] = cache;
+                lock (_itemMap)
+                    _itemMap[s] = cache;
             }
         }
 
@@ -163,8 +165,11 @@ internal sealed class FutureSecurityListViewModel : IDisposable
 
         // 제거된 종목 정리
         var removed = _itemMap.Keys.Where(s => !newSet.Contains(s)).ToList();
-        foreach (var s in removed)
-            _itemMap.Remove(s);
+        lock (_itemMap)
+        {
+            foreach (var s in removed)
+                _itemMap.Remove(s);
+        }
 
         // 제거된 종목은 trend 로딩 추적에서도 제거해 stale lock 방지
         if (removed.Count > 0)
@@ -183,7 +188,8 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             if (!_itemMap.TryGetValue(security, out var cache))
             {
                 cache = new SecurityItemCache(security);
-                _itemMap[security] = cache;
+                lock (_itemMap)
+                    _itemMap[security] = cache;
             }
             _items.Add(cache);
         }
@@ -566,7 +572,11 @@ internal sealed class FutureSecurityListViewModel : IDisposable
             // securities no longer in the list, are ignored.
             if (!fields.TryGetValue(QuoteFields.full_code, out var codeObj)) continue;
             if (codeObj is not Security security) continue;
-            if (!_itemMap.TryGetValue(security, out var cache)) continue;
+            SecurityItemCache? cache;
+            lock (_itemMap)
+            {
+                if (!_itemMap.TryGetValue(security, out cache)) continue;
+            }
 
             ApplyDataToCache(cache, fields, isPush: true);
             lock (_pendingDirty)
