@@ -1288,7 +1288,7 @@ internal sealed class SecurityListFieldSettingsWindow : GalvaRiaWindow
             return;
         }
 
-        _frozenColumnCountStepper.Value = ClampFrozenColumnCount(decimal.ToInt32(draftValue));
+        _frozenColumnCountStepper.Value = ClampFrozenColumnCount(decimal.ToInt32(Math.Clamp(draftValue, FrozenColumnCountMinimum, FrozenColumnCountMaximum)));
     }
 
     private void UpdateFrozenColumnCountEditor()
