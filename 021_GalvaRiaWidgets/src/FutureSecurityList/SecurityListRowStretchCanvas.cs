@@ -46,6 +46,7 @@ internal sealed class SecurityListRowStretchCanvas : FxCanvas
             return;
 
         _rowWidth = normalized;
+        InvalidateMeasure();
         InvalidateArrange();
     }
 
