@@ -1772,6 +1772,12 @@ namespace GalvaRia.Widgets
                     return false;
                 }
 
+                if (_isExternalSecuritySource)
+                {
+                    _isExternalSecuritySource = false;
+                    _dataController.ClearExternalSecurities();
+                }
+
                 _selectorBar.CurrentSource = source;
                 TriggerReload();
                 message = $"合约列表已切换到 {source}";

@@ -2232,6 +2232,12 @@ namespace GalvaRia.Widgets
                     return false;
                 }
 
+                if (_isExternalSecuritySource)
+                {
+                    _isExternalSecuritySource = false;
+                    _dataController.ClearExternalSecurities();
+                }
+
                 _selectorBar.CurrentSource = src;
                 TriggerReload();
                 message = $"合约列表已切换到 {src}";
