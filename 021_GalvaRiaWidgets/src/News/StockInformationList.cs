@@ -414,7 +414,7 @@ internal sealed class StockInformationList : Widget, ISecuritySettable, ISecurit
 		public string Rating => string.IsNullOrWhiteSpace(Item.Research?.Rating)
 			? "—"
 			: Item.Research.Rating
-				+ (Item.Research.RatingChange.Split(',') is { Length: > 1 } parts
+				+ (Item.Research.RatingChange?.Split(',') is { Length: > 1 } parts
 					? $"（{parts[1]}）"
 					: string.Empty);
 		/// <summary>
