@@ -34,6 +34,7 @@ namespace GalvaRia.Widgets.OptionAnalysis
         private List<string> _marketOrder = [];
         private IReadOnlyList<string> _defaultMarketOrder = Array.Empty<string>();
         private GalvaRia.ServiceBase.SecurityData.OptionKind? _currentKind;
+        private GalvaRia.ServiceBase.SecurityData.OptionKind? _loadedKind;
         private OptionChainBuildResult _currentChainResult = new OptionChainBuildResult();
         private Security _mainSecurity = Security.BadSecurity;
         private Security _selectedSecurity = Security.BadSecurity;
@@ -257,6 +258,15 @@ namespace GalvaRia.Widgets.OptionAnalysis
                 return;
             }
 
+            // While the picked kind's chains are still loading, the months shown belong to the
+            // earlier kind. The kind load is restarted with the current month instead.
+            if (!string.Equals(BuildKindKey(_loadedKind), BuildKindKey(_currentKind), StringComparison.OrdinalIgnoreCase)
+                && _currentKind != null)
+            {
+                _ = SelectKindAsync(_currentKind, _navigationBar.SelectedMonth);
+                return;
+            }
+
             SaveNavigationPreference();
             PushNavigationContext();
             // Only a month change can move the linked contract. Option type and moneyness changes
@@ -378,6 +388,7 @@ namespace GalvaRia.Widgets.OptionAnalysis
                     }
 
                     _currentChainResult = chainResult;
+                    _loadedKind = kind;
                     _mainSecurity = mainSecurity;
                     _navigationBar.SetMonths(months, selectedMonth);
                     UpdateSelectedSecurity(linkedSecurity);
@@ -583,6 +594,9 @@ namespace GalvaRia.Widgets.OptionAnalysis
                 return;
             }
 
+            _currentPageUrl = BuildPageUrl(
+                GalvaRia.CompositeControl.GalvaRiaWebPageSourceSettings.GetSnapshot("option-analysis").ResolvedSource,
+                context);
             string script =
                 "window.onGalvaRiaOptionAnalysisContextChanged && window.onGalvaRiaOptionAnalysisContextChanged("
                 + contextJson
