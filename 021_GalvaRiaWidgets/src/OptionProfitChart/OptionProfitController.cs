@@ -142,7 +142,13 @@ internal sealed class OptionProfitController : IDisposable
             // Old push jobs are stopped before the awaits. This keeps callbacks from the previous
             // contract from writing into the model while the new one is being built.
             StopSubscriptions();
-            _underlyingSecurity = await ResolveUnderlyingAsync(codeModel, _security);
+            var underlyingSecurity = await ResolveUnderlyingAsync(codeModel, _security);
+            if (version != _requestVersion)
+            {
+                return;
+            }
+
+            _underlyingSecurity = underlyingSecurity;
 
             var optionReply = await _quoteCore.RequestRealtimeV2(_security, OptionFields);
             // Stop or a Security change during the await bumps _requestVersion, which makes this
@@ -179,7 +185,13 @@ internal sealed class OptionProfitController : IDisposable
                 }
             }
 
-            _model = await BuildModelAsync(codeModel, optionFields, underlyingFields);
+            var model = await BuildModelAsync(codeModel, optionFields, underlyingFields);
+            if (version != _requestVersion)
+            {
+                return;
+            }
+
+            _model = model;
             if (_model is null)
             {
                 PublishEmptySnapshot("期权收益图数据不足");
