@@ -194,10 +194,13 @@ public sealed partial class OptionTBoard : UserControl
         catch (Exception ex)
         {
             LogHelper.Quote.LogError($"[OptionTBoard] LoadTemporaryOptionsAsync 失败: {ex}");
-            _suppressTemporarySelectionPublish = false;
-            SetTemporaryBuildVisualSuppressed(false);
-            ShowEmpty("加载失败，请重试");
-            GroupsChanged?.Invoke(_groups);
+            if (loadVersion == _loadVersion)
+            {
+                _suppressTemporarySelectionPublish = false;
+                SetTemporaryBuildVisualSuppressed(false);
+                ShowEmpty("加载失败，请重试");
+                GroupsChanged?.Invoke(_groups);
+            }
         }
     }
 
