@@ -620,8 +620,7 @@ public sealed partial class OptionTBoard : UserControl
         raw = raw.Trim();
         return string.Equals(raw, "C", StringComparison.OrdinalIgnoreCase)
                || string.Equals(raw, "1", StringComparison.Ordinal)
-               || string.Equals(raw, "true", StringComparison.OrdinalIgnoreCase)
-               || string.Equals(raw, "0", StringComparison.Ordinal);
+               || string.Equals(raw, "true", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool TryGetDouble(
