@@ -95,6 +95,7 @@ internal sealed class PriceVolumeDistributionController : IDisposable
         }
 
         var requestVersion = ++_requestVersion;
+        _isRequestingDistribution = false;
         try
         {
             // Stops the previous push job before subscribing again, so a repeated Start never
@@ -138,6 +139,7 @@ internal sealed class PriceVolumeDistributionController : IDisposable
     public void Stop()
     {
         _requestVersion++;
+        _isRequestingDistribution = false;
         StopRealtimeSubscription();
     }
 
