@@ -195,6 +195,9 @@ internal abstract class ContractRelationGridWidgetBase : SecurityPaintGridBaseWi
             LogHelper.Quote.LogError($"[{GetType().Name}] ReloadSecuritiesAsync failed security={security} isVisible={IsVisible} isUIReady={IsUIStatusReady()} localCount={LocalSecurities?.Count ?? 0} displayedCount={DisplayedSecurities?.Count ?? 0} error={ex}");
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (cancellationToken.IsCancellationRequested)
+                    return;
+
                 _pendingRefreshWhenVisible = false;
                 ExtraRealtimeData = null;
                 // An empty list is set so rows from the previous contract are cleared when the
