@@ -152,6 +152,11 @@ public class GridDataProvider : IPaintGridOuterDataProvider, IPaintGridDataGetta
             return false;
         }
 
+        if (ReferenceEquals(source, _displayedDataOrder))
+        {
+            source = source.ToList();
+        }
+
         // The list is cleared in place, so anyone holding a reference to DisplayedDataOrder sees
         // the new contents.
         _displayedDataOrder.Clear();
