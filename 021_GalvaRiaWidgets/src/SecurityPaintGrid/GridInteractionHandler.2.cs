@@ -350,6 +350,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 ToggleRowSelection(rowIndex, true);
                 _selectedStartIndex = rowIndex;
+                _selectedEndIndex = rowIndex;
                 return;
             }
 
@@ -365,6 +366,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
 
             _selectedStartIndex = rowIndex;
+            _selectedEndIndex = rowIndex;
             SelectedRowsChanged(rowIndex, rowIndex + 1, true, SecuritySelectionSource.Pointer);
         }
 
@@ -678,7 +680,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 
             // The selection is rebuilt only when the row under the pointer changes, not on every
             // move.
-            if (rowIndex != _selectedEndIndex && rowIndex != _selectedStartIndex)
+            if (rowIndex != _selectedEndIndex)
             {
                 _selectedEndIndex = rowIndex;
 

@@ -373,6 +373,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 // from it.
                 ToggleRowSelection(rowIndex, true);
                 _selectedStartIndex = rowIndex;
+                _selectedEndIndex = rowIndex;
                 return;
             }
 
@@ -388,6 +389,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             }
 
             _selectedStartIndex = rowIndex;
+            _selectedEndIndex = rowIndex;
             SelectedRowsChanged(rowIndex, rowIndex + 1, true, SecuritySelectionSource.UserInteraction);
         }
 
@@ -688,9 +690,9 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                 return;
             }
 
-            // Nothing is recomputed while the pointer stays on the anchor row or the current end
-            // row, which avoids repeated selection events.
-            if (rowIndex != _selectedEndIndex && rowIndex != _selectedStartIndex)
+            // Nothing is recomputed while the pointer stays on the current end row (the anchor
+            // row right after the press), which avoids repeated selection events.
+            if (rowIndex != _selectedEndIndex)
             {
                 _selectedEndIndex = rowIndex;
                 int begin = Math.Min(_selectedStartIndex, _selectedEndIndex);
