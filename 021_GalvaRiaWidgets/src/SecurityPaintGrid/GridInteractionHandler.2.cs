@@ -646,6 +646,12 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     }
                 }
 
+                // Past the middle of the last visible column, the target is that last column.
+                if (_targetFeild == null && currentField != null)
+                {
+                    _targetFeild = currentField;
+                }
+
                 if (_targetFeild != null && currentField != null && 
                     !currentField.Equals(QuoteFields.zero) && !_targetFeild.Equals(QuoteFields.zero))
                 {
@@ -656,7 +662,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                         _owner.Bounds.Height - 1);
 
                     _columnDragControl.ColumnRect = colRect;
-                    _columnDragControl.LinePointX = left - _dataProvider.ColumnDefinitions[currentField].width;
+                    _columnDragControl.LinePointX = x < middleX ? left - _dataProvider.ColumnDefinitions[currentField].width : left;
                     _columnDragControl.SelectedFieldIndex = _selectedFieldIndex;
                     _columnDragControl.SelectedFieldField = _selectedField;
                     _columnDragControl.InvalidateVisual();

@@ -645,6 +645,12 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     break;
                 }
 
+                // Past the middle of the last visible column, the target is that last column.
+                if (_targetFeild == null && previousField != null)
+                {
+                    _targetFeild = previousField;
+                }
+
                 // 展示线逻辑处理
                 if (_targetFeild != null && previousField != null &&
                     !previousField.Equals(QuoteFields.zero) && !_targetFeild.Equals(QuoteFields.zero))
