@@ -250,6 +250,7 @@ public class OptionWatchSecurityGridWidget : SecurityPaintGridBaseWidget, IOptio
             {
                 RebuildWindow(null);
                 TryForwardPaging();
+                _ = RefreshVisibleQuotesAsync();
             });
             return;
         }
@@ -258,6 +259,23 @@ public class OptionWatchSecurityGridWidget : SecurityPaintGridBaseWidget, IOptio
         {
             _ = RebuildAllAsync(refreshQuotes: false, reason: $"request:{source}");
         });
+    }
+
+    private async Task RefreshVisibleQuotesAsync()
+    {
+        try
+        {
+            var visible = ResolveQuoteRequestSecurities(_allModels, visibleOnly: true);
+            if (visible.All(_optionQuoteCache.ContainsKey)) return;
+            int version = _rebuildVersion;
+            await EnsureOptionQuotesAsync(visible);
+            if (version != _rebuildVersion) return;
+            RebuildWindow(null);
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Quote.LogError($"[OptionWatchSecurityGridWidget] 取可见行行情失败: {ex}");
+        }
     }
 
     private void TryForwardPaging()
