@@ -674,7 +674,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
 				dataColor = securityNameAppearance.ForegroundBrushKey;
 				realData = FieldTextConverter.Convert(repliedSecurity, field, fieldsDic, def.m_format);
 
-				cellDataModel.IsShowMainContractBorder = MainContractClass.Getinstance().IsMainContract(repliedSecurity) && !CurrentSecurityGridConfig.IsFromMainContractPage;
+				cellDataModel.IsShowMainContractBorder = MainContractClass.Getinstance().IsMainContract(repliedSecurity) && CurrentSecurityGridConfig?.IsFromMainContractPage != true;
 				if (!isTextChanged && cellDataModel.SecurityNameNumberBadgeIndex != securityNameAppearance.NumberBadgeIndex)
 				{
 					isTextChanged = true;

@@ -499,7 +499,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
             var (gridBrushKey, indexForeportQuote, noteForeportQuote) = ResolveSecurityNameAppearance(repliedSecurity, def, fieldsDic);
             cellFgBrushKey = gridBrushKey;
             cellValue = FieldTextConverter.Convert(repliedSecurity, field, fieldsDic, def.m_format);
-            cellDataModel.IsShowMainContractBorder = MainContractClass.Getinstance().IsMainContract(repliedSecurity) && !CurrentSecurityGridConfig.IsFromMainContractPage;
+            cellDataModel.IsShowMainContractBorder = MainContractClass.Getinstance().IsMainContract(repliedSecurity) && CurrentSecurityGridConfig?.IsFromMainContractPage != true;
             // Badge changes force a redraw even when the name text and colours stay the same.
             if (!needRefresh && cellDataModel.SecurityNameNumberBadgeIndex != indexForeportQuote) needRefresh = true;
             if (!needRefresh && !string.Equals(cellDataModel.SecurityNameNoteBadgeText, noteForeportQuote, StringComparison.Ordinal)) needRefresh = true;
