@@ -178,10 +178,10 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             {
                 _verticalScrollBar.Orientation = Orientation.Vertical;
                 // Both handlers are attached in the tunnelling phase, so they run before the
-                // scrollbar's own key handling.
-                _verticalScrollBar.AddHandler(InputElement.KeyDownEvent, new Action(VerticalScrollBar_PreviewMouseDown), RoutingStrategies.Tunnel);
+                // scrollbar's own pointer handling.
+                _verticalScrollBar.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>((_, _) => VerticalScrollBar_PreviewMouseDown()), RoutingStrategies.Tunnel);
                 _verticalScrollBar.ValueChanged += VerticalScrollBar_ValueChanged;
-                _verticalScrollBar.AddHandler(InputElement.KeyDownEvent, new Action<object, PointerEventArgs>(VerticalScrollBar_PreviewMouseUp), RoutingStrategies.Tunnel);
+                _verticalScrollBar.AddHandler(InputElement.PointerReleasedEvent, new EventHandler<PointerReleasedEventArgs>(VerticalScrollBar_PreviewMouseUp), RoutingStrategies.Tunnel);
             }
             else
             {
