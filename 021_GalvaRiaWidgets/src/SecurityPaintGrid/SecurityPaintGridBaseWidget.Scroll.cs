@@ -301,9 +301,9 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             if (VerticalScrollbarIsVisible)
             {
                 _verticalScrollBar.Orientation = Orientation.Vertical;
-                _verticalScrollBar.AddHandler(InputElement.KeyDownEvent, new Action(VerticalScrollBar_PreviewMouseDown), RoutingStrategies.Tunnel);
+                _verticalScrollBar.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>((_, _) => VerticalScrollBar_PreviewMouseDown()), RoutingStrategies.Tunnel);
                 _verticalScrollBar.ValueChanged += VerticalScrollBar_ValueChanged;
-                _verticalScrollBar.AddHandler(InputElement.KeyDownEvent, new Action<object?, PointerEventArgs>(VerticalScrollBar_PreviewMouseUp), RoutingStrategies.Tunnel);
+                _verticalScrollBar.AddHandler(InputElement.PointerReleasedEvent, new EventHandler<PointerReleasedEventArgs>(VerticalScrollBar_PreviewMouseUp), RoutingStrategies.Tunnel);
             }
             else
             {
