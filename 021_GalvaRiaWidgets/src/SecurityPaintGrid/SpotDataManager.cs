@@ -18,8 +18,8 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
         /// </summary>
         private readonly Dictionary<string, BasisData> _cachedBasisData = new();
         /// <summary>
-        /// Keyed by contract. It is not cleared with the basis cache, so a price stays until the
-        /// process ends.
+        /// Keyed by contract. It is cleared with the basis cache, so a price stays until the
+        /// next forced refresh.
         /// </summary>
         private readonly Dictionary<string, double> _cachedFuturesConvertPriceData = new();
         private DateTime _lastDateTime = DateTime.MinValue;
@@ -42,6 +42,7 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             if (dateTime - _lastDateTime > TimeSpan.FromHours(1))
             {
                 _cachedBasisData.Clear();
+                _cachedFuturesConvertPriceData.Clear();
                 _lastDateTime = dateTime;
 
                 // 刷新数据
