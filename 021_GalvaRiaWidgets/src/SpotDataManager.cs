@@ -50,6 +50,7 @@ namespace GalvaRia.Widgets
             if (dateTime - _lastDateTime > TimeSpan.FromHours(1))
             {
                 _cachedBasisData.Clear();
+                _cachedFuturesConvertPriceData.Clear();
                 _lastDateTime = dateTime;
                 RequestBasisDataAsync();
             }
