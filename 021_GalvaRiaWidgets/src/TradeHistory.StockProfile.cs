@@ -205,7 +205,9 @@ internal sealed class StockTradeHistoryProfile : TradeHistoryProfile
         // comes out as 0.
         if (transactionCount == double.MinValue)
         {
-            transactionCount = _preBidCount;
+            transactionCount = action == StreamingListBase.KeyAction.PageUp || action == StreamingListBase.KeyAction.KeyUp
+                ? _preBidCountUp
+                : _preBidCount;
         }
 
         if (!double.IsNaN(transactionCount))
