@@ -759,10 +759,13 @@ public sealed class TradeHistoryWidget : StreamingListWidgetBase, ISecuritySetta
 	private void OnMouseWheel(object? sender, PointerWheelEventArgs e)
 	{
 		// Scrolling up the wheel follows the same guard as Key Up. A wheel-up event during a hold
-		// falls into the else branch and moves the view down.
-		if (e.Delta.Y > 0 && !_isKeyOrPageHold)
+		// is ignored.
+		if (e.Delta.Y > 0)
 		{
-			_ = NavigateStepAsync(true);
+			if (!_isKeyOrPageHold)
+			{
+				_ = NavigateStepAsync(true);
+			}
 		}
 		else
 		{
