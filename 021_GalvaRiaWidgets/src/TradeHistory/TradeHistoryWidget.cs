@@ -765,9 +765,12 @@ namespace GalvaRia.Widgets.TradeHistory
 
         private void OnMouseWheel(object? sender, PointerWheelEventArgs e)
         {
-            if (e.Delta.Y > 0 && !_isKeyOrPageHold)
+            if (e.Delta.Y > 0)
             {
-                _ = NavigateStepAsync(true);
+                if (!_isKeyOrPageHold)
+                {
+                    _ = NavigateStepAsync(true);
+                }
                 return;
             }
 
