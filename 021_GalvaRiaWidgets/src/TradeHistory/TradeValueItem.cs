@@ -37,12 +37,13 @@ public class TradeValueItem : INotifyPropertyChanged
             {
                 _colorKey = value;
                 OnPropertyChanged(nameof(BrushKey));
+                OnPropertyChanged(nameof(Color));
             }
         }
     }
 
     /// <summary>
-    /// Derived from the key on every read; it has no change event of its own.
+    /// Derived from the key on every read; its change event is raised with BrushKey.
     /// </summary>
     public IBrush Color => ColorKeyConverter.GetBrush(_colorKey);
 
