@@ -26,7 +26,8 @@ internal sealed class UiOperationController
         {
             // Scheduling again overwrites the handle, so an earlier still-pending operation can no
             // longer be cancelled.
-            _operation = Dispatcher.UIThread.InvokeAsync(() =>
+            DispatcherOperation? operation = null;
+            _operation = operation = Dispatcher.UIThread.InvokeAsync(() =>
             {
                 try
                 {
@@ -34,8 +35,14 @@ internal sealed class UiOperationController
                 }
                 finally
                 {
-                    // Clears the handle in finally, so a throwing action does not leave it set.
-                    ClearCompletedOperation();
+                    // Clears this operation's handle in finally, so a throwing action does not leave it set.
+                    lock (_sync)
+                    {
+                        if (ReferenceEquals(_operation, operation))
+                        {
+                            ClearCompletedOperation();
+                        }
+                    }
                 }
             });
         }
