@@ -118,6 +118,8 @@ public class ApiTestSpeed
         this.TradeCallerList = new List<TradeCaller>();
         this.ConnectedTradeIP = string.Empty;
 
+        try
+        {
         foreach (var item in this.Counter.ApiInfos.Take(10))
         {
             TradeCaller tradeCaller = new TradeCaller();
@@ -147,12 +149,16 @@ public class ApiTestSpeed
             Thread.Sleep(20);
         }
 
+        }
+        finally
+        {
         // 释放资源
         foreach (var item in this.TradeCallerList)
         {
             // Every caller is disposed whether it connected or not, so only the winning address is
             // kept.
             item.Dispose();
+        }
         }
 
         // 返回最快地址的

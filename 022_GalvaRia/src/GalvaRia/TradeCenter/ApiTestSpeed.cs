@@ -100,6 +100,8 @@ namespace GalvaRia.TradeCenter
             tradeCallers = new List<TradeCaller>();
             ip = string.Empty;
 
+            try
+            {
             foreach (var api in _counter.ApiInfos.Take(10))
             {
                 var tradeCaller = new TradeCaller();
@@ -125,9 +127,12 @@ namespace GalvaRia.TradeCenter
                 i++;
                 System.Threading.Thread.Sleep(20);
             }
-
+            }
+            finally
+            {
             foreach (var caller in tradeCallers)
                 caller.Dispose();
+            }
 
             if (string.IsNullOrEmpty(ip))
                 return _counter.ApiInfos[0];
