@@ -366,6 +366,10 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
         // taken is recorded per order so a cancel can undo exactly that amount.
         lock (_lock)
         {
+            if (!accDic.TryGetValue(account, out assetInfo))
+            {
+                return;
+            }
             assetInfo.FrozenCommission += commiss;
             assetInfo.Available -= commiss;
             assetOfChange.CommissionAdd += commiss;

@@ -351,6 +351,10 @@ public class AssetDataCenter : BaseDataCenter, IAssetDataCenter
         var valueU = new AssetOfChange();
         lock (_objLock)
         {
+            if (!_assetInfos.TryGetValue(account, out asset))
+            {
+                return;
+            }
             asset.FrozenCommission += commission;
             asset.Available -= commission;
             valueU.CommissionAdd += commission;
