@@ -197,8 +197,8 @@ namespace GalvaRia.TradeCenter
         {
             if (transaction == null)
                 return;
-            // Only close fills drive a reversal. Open and CloseToday offsets return here.
-            if (transaction.Offset == Offset.Open || transaction.Offset == Offset.CloseToday)
+            // Only close fills drive a reversal. Open offsets return here.
+            if (transaction.Offset == Offset.Open)
             {
                 return;
             }
@@ -240,7 +240,7 @@ namespace GalvaRia.TradeCenter
                         Price = opeOrder.Price,
                         Quantity = transaction.Volume
                     };
-                    SendBackHandOpenOrder(BrokerAccount, backHand);
+                    await SendBackHandOpenOrder(BrokerAccount, backHand);
                 }
             }
             catch (Exception ex)

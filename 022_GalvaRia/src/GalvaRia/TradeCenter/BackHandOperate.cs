@@ -279,7 +279,7 @@ namespace GalvaRia.TradeCenter
                             Quantity = info.Volume,
                         };
 
-                        this.SendOpenOrder(account, openArg);
+                        await this.SendOpenOrder(account, openArg);
                     }
                 }
             }
