@@ -16,6 +16,8 @@ public sealed class CondiOrderStore
     /// </summary>
     private readonly ConcurrentDictionary<BrokerAccount, ConcurrentDictionary<string, CondiOrderInfo>> _orders = new();
 
+    private readonly object _writeLock = new();
+
     /// <summary>
     /// 用新的全量数据替换指定账户的缓存。
     /// </summary>
@@ -46,32 +48,35 @@ public sealed class CondiOrderStore
     public void ReplaceCategory(BrokerAccount account, ConditionListCategory category, IEnumerable<CondiOrderInfo> orders)
     {
         if (account == null) return;
-        var snapshot = new ConcurrentDictionary<string, CondiOrderInfo>();
-        // Entries of every other category are copied from the old bucket, so refreshing one view
-        // never drops the others.
-        if (_orders.TryGetValue(account, out var old))
+        lock (_writeLock)
         {
-            foreach (var kv in old)
+            var snapshot = new ConcurrentDictionary<string, CondiOrderInfo>();
+            // Entries of every other category are copied from the old bucket, so refreshing one view
+            // never drops the others.
+            if (_orders.TryGetValue(account, out var old))
             {
-                if (kv.Value != null && kv.Value.Category != category)
+                foreach (var kv in old)
                 {
-                    snapshot[kv.Key] = kv.Value;
+                    if (kv.Value != null && kv.Value.Category != category)
+                    {
+                        snapshot[kv.Key] = kv.Value;
+                    }
                 }
             }
-        }
-        if (orders != null)
-        {
-            foreach (var o in orders)
+            if (orders != null)
             {
-                if (o != null && !string.IsNullOrEmpty(o.OrderNo))
+                foreach (var o in orders)
                 {
-                    snapshot[o.OrderNo] = o;
+                    if (o != null && !string.IsNullOrEmpty(o.OrderNo))
+                    {
+                        snapshot[o.OrderNo] = o;
+                    }
                 }
             }
+            // The merged bucket replaces the old one in a single assignment, the same way as in
+            // ReplaceAll.
+            _orders[account] = snapshot;
         }
-        // The merged bucket replaces the old one in a single assignment, the same way as in
-        // ReplaceAll.
-        _orders[account] = snapshot;
     }
 
     /// <summary>
@@ -80,23 +85,26 @@ public sealed class CondiOrderStore
     public bool Upsert(BrokerAccount account, CondiOrderInfo order)
     {
         if (account == null || order == null || string.IsNullOrEmpty(order.OrderNo)) return false;
-        var bucket = _orders.GetOrAdd(account, _ => new ConcurrentDictionary<string, CondiOrderInfo>());
-        // The loop retries whenever TryAdd or TryUpdate loses a race with another writer.
-        while (true)
+        lock (_writeLock)
         {
-            if (!bucket.TryGetValue(order.OrderNo, out var exist))
+            var bucket = _orders.GetOrAdd(account, _ => new ConcurrentDictionary<string, CondiOrderInfo>());
+            // The loop retries whenever TryAdd or TryUpdate loses a race with another writer.
+            while (true)
             {
-                // 首次出现直接落入当前账户索引。
-                if (!bucket.TryAdd(order.OrderNo, order)) continue;
-                return true;
+                if (!bucket.TryGetValue(order.OrderNo, out var exist))
+                {
+                    // 首次出现直接落入当前账户索引。
+                    if (!bucket.TryAdd(order.OrderNo, order)) continue;
+                    return true;
+                }
+                // 查询响应可能乱序返回；已激活等主动状态不能被更早的待触发查询覆盖。
+                if (RankOf(order.Status) < RankOf(exist.Status)) return false;
+                // Equal rank overwrites. An Active entry (rank 1) rejects a Queued update (rank 0)
+                // with false, and a Completed entry (rank 2) only accepts another Completed.
+                if (bucket.TryUpdate(order.OrderNo, order, exist)) break;
             }
-            // 查询响应可能乱序返回；已激活等主动状态不能被更早的待触发查询覆盖。
-            if (RankOf(order.Status) < RankOf(exist.Status)) return false;
-            // Equal rank overwrites. An Active entry (rank 1) rejects a Queued update (rank 0)
-            // with false, and a Completed entry (rank 2) only accepts another Completed.
-            if (bucket.TryUpdate(order.OrderNo, order, exist)) break;
+            return true;
         }
-        return true;
     }
 
     /// <summary>
