@@ -258,7 +258,7 @@ internal sealed class CondiParentOrderStore
         {
             ParentOrderId = source.ParentOrderId,
             GroupId = source.GroupId,
-            ChildOrderNos = new Dictionary<string, string>(source.ChildOrderNos, StringComparer.Ordinal)
+            ChildOrderNos = new Dictionary<string, string>(source.ChildOrderNos ?? new Dictionary<string, string>(), StringComparer.Ordinal)
         };
     }
 }
