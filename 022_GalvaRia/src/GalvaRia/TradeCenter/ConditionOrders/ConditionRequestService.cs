@@ -550,7 +550,7 @@ public sealed class ConditionRequestService : IConditionRequestService, IDisposa
         {
             if (!keepRegistered)
             {
-                sessions.TryRemove(account, out _);
+                sessions.TryRemove(new KeyValuePair<BrokerAccount, AccountSession>(account, session));
             }
         }
     }
