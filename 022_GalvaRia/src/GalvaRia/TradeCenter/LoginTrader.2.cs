@@ -200,7 +200,6 @@ namespace GalvaRia.TradeCenter
 			if (resultInfo.ErrorNo == 0)
 			{
 				APMTradeLogin.TradeLoginSuccess(_authenticationService.UserId, company.CompanyName, counter.CounterType.GetEnumDescription(), counter.CounterName);
-				TradeCallerManager.Instance.AddTradeCaller(caller);
 			}
 			else
 			{

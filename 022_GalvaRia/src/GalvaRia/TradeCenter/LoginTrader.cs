@@ -233,7 +233,6 @@ public class LoginTrader : ILoginTrader
         if (result.ErrorNo == 0)
         {
             APMTradeLogin.TradeLoginSuccess(_authCenter.UserId, company.CompanyName, counter.CounterType.GetEnumDescription(), counter.CounterName);
-            TradeCallerManager.Instance.AddTradeCaller(adapter);
         }
         else
         {
