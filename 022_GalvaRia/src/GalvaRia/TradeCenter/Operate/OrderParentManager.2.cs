@@ -405,7 +405,11 @@ public class OrderParentManager : IOrderParentService
         }
         catch (Exception ex)
         {
-            parentOrders = [];
+            if (tradeDate != cachedTradeDate)
+            {
+                parentOrders = [];
+            }
+
             LogHelper.Trade.LogError(ex.ToString());
         }
     }

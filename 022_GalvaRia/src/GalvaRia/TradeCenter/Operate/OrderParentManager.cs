@@ -331,7 +331,10 @@ namespace GalvaRia.TradeCenter.Operate
             }
             catch (Exception ex)
             {
-                ParentOrders = new List<ParentOrder>();
+                if (currentTradeDate != _loadedTradeDate)
+                {
+                    ParentOrders = new List<ParentOrder>();
+                }
                 LogHelper.Trade.LogError(ex.ToString());
             }
         }
