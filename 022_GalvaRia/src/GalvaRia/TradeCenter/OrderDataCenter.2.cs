@@ -68,7 +68,10 @@ namespace GalvaRia.TradeCenter
             _transactionCache.TryRemove(trader.BrokerAccount, out _);
             // Clearing the retired IDs lets a re-registered account accept fresh state for the
             // same OrderIDs.
-            _orderRetireCache.Remove(trader.BrokerAccount);
+            lock (_updateLock)
+            {
+                _orderRetireCache.Remove(trader.BrokerAccount);
+            }
             if (_subStatus.ContainsKey(trader.BrokerAccount))
             {
                 _quoteService.QuoteRequestUnSub(_subStatus[trader.BrokerAccount]);
@@ -303,6 +306,8 @@ namespace GalvaRia.TradeCenter
                         order.Filled = Math.Min(trades.Sum(p => p.Volume), order.Quantity);
                         order.Status = order.Filled >= order.Quantity ? OrderStatus.FullyFilled : OrderStatus.PartFilledInQueue;
                     }
+                    if (order != null && _orderRetireCache.TryGetValue(account, out var retired) && retired.Contains(order.OrderID))
+                        return;
                     UpdateOrderCacheData(account, order!);
                 }
                 // Effect-order listeners are notified only of non-fill status changes; fill
@@ -330,13 +335,15 @@ namespace GalvaRia.TradeCenter
                         trades = new List<TransactionInfo>();
                         _transactionCache.TryAdd(account, trades);
                     }
-                    // Trades are kept once per ExecutionID, but the fill below is still applied
-                    // even when the trade was already present.
+                    // Trades are kept once per ExecutionID. A trade already present for the same
+                    // order and side with a non-blank ExecutionID is not applied again.
                     if (trades.Find(p => p.ExecutionID == trade.ExecutionID) == null)
                     {
                         trade.BrokerAccount = account;
                         trades.Add(trade);
                     }
+                    else if (!string.IsNullOrWhiteSpace(trade.ExecutionID) && trades.Exists(p => p.ExecutionID == trade.ExecutionID && p.OrderID == trade.OrderID && p.OrderSide == trade.OrderSide))
+                        return;
                     // Match by OrderID or ConfirmID
                     if (!_orderCache.TryGetValue(account, out var orders))
                         return;
