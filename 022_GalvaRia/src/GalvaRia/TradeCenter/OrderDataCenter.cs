@@ -89,9 +89,12 @@ namespace GalvaRia.TradeCenter
             {
                 InitedAccounts.Remove(trader.BrokerAccount);
             }
-            _orderInfos.TryRemove(trader.BrokerAccount, out _);
-            _transactionInfos.TryRemove(trader.BrokerAccount, out _);
-            _closedOrderID.Remove(trader.BrokerAccount);
+            lock (_objLock)
+            {
+                _orderInfos.TryRemove(trader.BrokerAccount, out _);
+                _transactionInfos.TryRemove(trader.BrokerAccount, out _);
+                _closedOrderID.Remove(trader.BrokerAccount);
+            }
             if (_subQuoteIdDic.TryGetValue(trader.BrokerAccount, out int quoteID))
             {
                 _quoteService.QuoteRequestUnSub(quoteID);
@@ -368,6 +371,11 @@ namespace GalvaRia.TradeCenter
                         {
                             return;
                         }
+                    }
+
+                    if (_closedOrderID.TryGetValue(account, out var closedIDs) && closedIDs.Contains(order.OrderID))
+                    {
+                        return;
                     }
 
                     List<TransactionInfo> transactions = null;
