@@ -191,9 +191,14 @@ namespace GalvaRia.TradeCenter
 
             // The next round cancels this newer order, not the original one.
             B.CancelOrderID = G.OrderID;
-            // Both Filled and Cancelled end the chase with a success code, so a cancelled order is
-            // reported the same way as a filled one.
-            if (G.Status == OrderStatus.Filled || G.Status == OrderStatus.Cancelled)
+            // A Filled order ends the chase with a success code, and a Cancelled order ends it
+            // with an error code.
+            if (G.Status == OrderStatus.Cancelled)
+            {
+                B.Result = new ResultInfo(-1, "委托已撤单，追价停止");
+                return true;
+            }
+            if (G.Status == OrderStatus.Filled)
             {
                 string I = $"{E.Symbol}委托报价{g}已成交";
                 B.Result = new ResultInfo(0, "追价成功：\r\n" + I);
@@ -258,6 +263,10 @@ namespace GalvaRia.TradeCenter
             };
 
             ResultInfo<string> resultSend = await trade.SendOrder(sendArg);
+            if (resultSend.IsError)
+            {
+                return new ResultInfo<string>(-1, "改价失败：" + resultSend.ErrorMsg);
+            }
 
             return new ResultInfo<string>(0,"OK", resultSend.Data);
 

@@ -472,10 +472,15 @@ public class OrderService : IOrderService
         // The next round cancels this order.
         keepFollowArg.CancelOrderID = order.OrderID;
 
-        //已成交或已撤单就追价成功
-        if (order.Status == OrderStatus.Filled || order.Status == OrderStatus.Canceled)
+        // A Canceled status ends the chase with an error, as nothing more was executed.
+        if (order.Status == OrderStatus.Canceled)
         {
-            // A Canceled status also ends the chase with this success message.
+            keepFollowArg.Result = new ResultInfo(-1, "委托已撤单，追价停止");
+            return true;
+        }
+        //已成交就追价成功
+        if (order.Status == OrderStatus.Filled)
+        {
             string alertTips = $"{orderArg.Symbol}委托报价{price}已成交";
             keepFollowArg.Result = new ResultInfo(0, "追价成功：\r\n" + alertTips);
             return true;
