@@ -136,11 +136,13 @@ namespace GalvaRia.TradeCenter
                 Symbol = f.Symbol,
                 Exchange = f.Exchange,
                 Offset = f.Offset,
+                LegSecondOffset = f.LegSecondOffset,
                 OrderSide = f.OrderSide,
                 OrderType = f.OrderType,
                 Price = g,
                 Quantity = D.Quantity - D.Filled,
-                HedgeFlag = f.HedgeFlag
+                HedgeFlag = f.HedgeFlag,
+                LegSecondHedgeFlag = f.LegSecondHedgeFlag
             };
 
             ResultInfo<string> resultSend = await trade.SendOrder(E);

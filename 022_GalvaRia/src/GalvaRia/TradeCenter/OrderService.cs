@@ -416,11 +416,13 @@ public class OrderService : IOrderService
             Symbol = baseOrder.Symbol,
             Exchange = baseOrder.Exchange,
             Offset = baseOrder.Offset,
+            LegSecondOffset = baseOrder.LegSecondOffset,
             OrderSide = baseOrder.OrderSide,
             OrderType = baseOrder.OrderType,
             Price = price,
             Quantity = (queryOrder.Quantity - queryOrder.Filled),
-            HedgeFlag = baseOrder.HedgeFlag
+            HedgeFlag = baseOrder.HedgeFlag,
+            LegSecondHedgeFlag = baseOrder.LegSecondHedgeFlag
         };
 
         ResultInfo<string> sendResult = await trader.SendOrder(orderArg);
