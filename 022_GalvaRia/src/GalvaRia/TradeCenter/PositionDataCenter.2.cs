@@ -950,8 +950,8 @@ namespace GalvaRia.TradeCenter
             if (double.IsNaN(afterPrice) || (afterPrice == 0 && item.ProductClass != ProductClass.Combination))
                 return false;
 
-            // varietyInfo is used here without a null check, so a position whose variety is
-            // unknown throws at this point.
+            if (varietyInfo == null)
+                return false;
             int priceFormat = MathHelper.GetFormat(varietyInfo.PriceStep);
             double priceDiff = Math.Round(item.OpenAvgPrice == 0 ? 0 : (lastPrice - item.OpenAvgPrice), priceFormat);
             // TAS quantity is excluded from profit. Example: open average 100, last price 102,

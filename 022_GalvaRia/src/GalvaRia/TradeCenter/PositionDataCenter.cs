@@ -1118,6 +1118,7 @@ namespace GalvaRia.TradeCenter
                 return false;
             }
 
+            if (variety == null) return false;
             // All three figures are rounded to the digit count GetFormat derives from PriceStep.
             var format = MathHelper.GetFormat(variety.PriceStep);
             var realDifferencePrice = Math.Round(position.OpenAvgPrice == 0 ? 0 : (realtimeProfitPrice - position.OpenAvgPrice), format);      //估算持仓盈亏
