@@ -15,6 +15,7 @@ namespace GalvaRia.TradeCenter.StopOrders;
 public sealed class StopOrderStore
 {
     private readonly ConcurrentDictionary<BrokerAccount, ConcurrentDictionary<string, StopOrderInfo>> cache = new();
+    private readonly object cacheLock = new();
 
     /// <summary>
     /// Higher priority means a more final state. Upsert rejects any update that would move an order
@@ -55,13 +56,16 @@ public sealed class StopOrderStore
             }
         }
 
-        cache[account] = values;
+        lock (cacheLock)
+        {
+            cache[account] = values;
+        }
     }
 
     /// <summary>
     /// Keeps other categories' entries and replaces only this category. A new order whose id
-    /// matches a kept entry overwrites it. The copy-then-swap is not atomic with a concurrent
-    /// Upsert, so an upsert made in between can be lost.
+    /// matches a kept entry overwrites it. The copy-then-swap runs under the same lock as Upsert,
+    /// so an upsert made in between is not lost.
     /// </summary>
     public void ReplaceCategory(BrokerAccount account, ConditionListCategory category, IEnumerable<StopOrderInfo> orders)
     {
@@ -70,30 +74,33 @@ public sealed class StopOrderStore
             return;
         }
 
-        var values = new ConcurrentDictionary<string, StopOrderInfo>();
-        if (cache.TryGetValue(account, out ConcurrentDictionary<string, StopOrderInfo> existingValues))
+        lock (cacheLock)
         {
-            foreach (KeyValuePair<string, StopOrderInfo> pair in existingValues)
+            var values = new ConcurrentDictionary<string, StopOrderInfo>();
+            if (cache.TryGetValue(account, out ConcurrentDictionary<string, StopOrderInfo> existingValues))
             {
-                if (pair.Value != null && pair.Value.Category != category)
+                foreach (KeyValuePair<string, StopOrderInfo> pair in existingValues)
                 {
-                    values[pair.Key] = pair.Value;
+                    if (pair.Value != null && pair.Value.Category != category)
+                    {
+                        values[pair.Key] = pair.Value;
+                    }
                 }
             }
-        }
 
-        if (orders != null)
-        {
-            foreach (StopOrderInfo item in orders)
+            if (orders != null)
             {
-                if (item != null && !string.IsNullOrEmpty(item.StopId))
+                foreach (StopOrderInfo item in orders)
                 {
-                    values[item.StopId] = item;
+                    if (item != null && !string.IsNullOrEmpty(item.StopId))
+                    {
+                        values[item.StopId] = item;
+                    }
                 }
             }
-        }
 
-        cache[account] = values;
+            cache[account] = values;
+        }
     }
 
     public bool Upsert(BrokerAccount account, StopOrderInfo order)
@@ -103,35 +110,38 @@ public sealed class StopOrderStore
             return false;
         }
 
-        ConcurrentDictionary<string, StopOrderInfo> values = cache.GetOrAdd(account, _ => new ConcurrentDictionary<string, StopOrderInfo>());
-        // Compare-and-swap loop: retries when another thread adds or replaces the same id between
-        // the read and the write.
-        while (true)
+        lock (cacheLock)
         {
-            if (!values.TryGetValue(order.StopId, out StopOrderInfo current))
+            ConcurrentDictionary<string, StopOrderInfo> values = cache.GetOrAdd(account, _ => new ConcurrentDictionary<string, StopOrderInfo>());
+            // Compare-and-swap loop: retries when another thread adds or replaces the same id between
+            // the read and the write.
+            while (true)
             {
-                // 归档状态不能被覆盖回运行状态。
-                if (!values.TryAdd(order.StopId, order))
+                if (!values.TryGetValue(order.StopId, out StopOrderInfo current))
                 {
-                    continue;
+                    // 归档状态不能被覆盖回运行状态。
+                    if (!values.TryAdd(order.StopId, order))
+                    {
+                        continue;
+                    }
+
+                    return true;
                 }
 
-                return true;
-            }
+                // Equal priority is allowed through, so a running order can be refreshed, but an
+                // expired order is never overwritten by a triggered or running one.
+                if (StatusPriority(order.Status) < StatusPriority(current.Status))
+                {
+                    return false;
+                }
 
-            // Equal priority is allowed through, so a running order can be refreshed, but an
-            // expired order is never overwritten by a triggered or running one.
-            if (StatusPriority(order.Status) < StatusPriority(current.Status))
-            {
-                return false;
+                if (values.TryUpdate(order.StopId, order, current))
+                {
+                    break;
+                }
             }
-
-            if (values.TryUpdate(order.StopId, order, current))
-            {
-                break;
-            }
+            return true;
         }
-        return true;
     }
 
     public bool Remove(BrokerAccount account, string stopId)

@@ -12,6 +12,7 @@ namespace GalvaRia.TradeCenter.StopOrders;
 public sealed class StopOrderStore
 {
     private readonly ConcurrentDictionary<BrokerAccount, ConcurrentDictionary<string, StopOrderInfo>> _orders = new();
+    private readonly object _sync = new();
 
     /// <summary>
     /// Status only moves forward. An update ranked below the stored one is dropped, so a late
@@ -41,48 +42,54 @@ public sealed class StopOrderStore
                 if (order is not null && !string.IsNullOrEmpty(order.StopId)) dict[order.StopId] = order;
             }
         }
-        _orders[account] = dict;
+        lock (_sync) _orders[account] = dict;
     }
 
     public void ReplaceCategory(BrokerAccount account, ConditionListCategory category, IEnumerable<StopOrderInfo> orders)
     {
         if (account is null) return;
-        var dict = new ConcurrentDictionary<string, StopOrderInfo>();
-        if (_orders.TryGetValue(account, out var existing))
+        lock (_sync)
         {
-            foreach (var pair in existing)
+            var dict = new ConcurrentDictionary<string, StopOrderInfo>();
+            if (_orders.TryGetValue(account, out var existing))
             {
-                // Keeps every other category and drops this category's old entries, so orders
-                // missing from the new list disappear.
-                if (pair.Value is not null && pair.Value.Category != category) dict[pair.Key] = pair.Value;
+                foreach (var pair in existing)
+                {
+                    // Keeps every other category and drops this category's old entries, so orders
+                    // missing from the new list disappear.
+                    if (pair.Value is not null && pair.Value.Category != category) dict[pair.Key] = pair.Value;
+                }
             }
-        }
-        if (orders is not null)
-        {
-            foreach (var order in orders)
+            if (orders is not null)
             {
-                if (order is not null && !string.IsNullOrEmpty(order.StopId)) dict[order.StopId] = order;
+                foreach (var order in orders)
+                {
+                    if (order is not null && !string.IsNullOrEmpty(order.StopId)) dict[order.StopId] = order;
+                }
             }
+            _orders[account] = dict;
         }
-        _orders[account] = dict;
     }
 
     public bool Upsert(BrokerAccount account, StopOrderInfo order)
     {
         if (account is null || order is null || string.IsNullOrEmpty(order.StopId)) return false;
-        var dict = _orders.GetOrAdd(account, _ => new ConcurrentDictionary<string, StopOrderInfo>());
-        // TryAdd fails if another thread added the id first, and TryUpdate fails if the stored
-        // order changed since it was read. Each retry re-checks the rank.
-        while (true)
+        lock (_sync)
         {
-            if (!dict.TryGetValue(order.StopId, out var current))
+            var dict = _orders.GetOrAdd(account, _ => new ConcurrentDictionary<string, StopOrderInfo>());
+            // TryAdd fails if another thread added the id first, and TryUpdate fails if the stored
+            // order changed since it was read. Each retry re-checks the rank.
+            while (true)
             {
-                if (dict.TryAdd(order.StopId, order)) return true;
-                continue;
+                if (!dict.TryGetValue(order.StopId, out var current))
+                {
+                    if (dict.TryAdd(order.StopId, order)) return true;
+                    continue;
+                }
+                // An equal rank replaces the stored order, so the later report of the same stage wins.
+                if (RankOf(order.Status) < RankOf(current.Status)) return false;
+                if (dict.TryUpdate(order.StopId, order, current)) return true;
             }
-            // An equal rank replaces the stored order, so the later report of the same stage wins.
-            if (RankOf(order.Status) < RankOf(current.Status)) return false;
-            if (dict.TryUpdate(order.StopId, order, current)) return true;
         }
     }
 
