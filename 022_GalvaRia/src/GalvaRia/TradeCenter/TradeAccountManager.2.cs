@@ -26,6 +26,7 @@ namespace GalvaRia.TradeCenter
         private readonly object _accountLock = new object();
         private List<TradeAccount> _accounts = new List<TradeAccount>();
         private bool _isLoaded;
+        private bool _loadFailed;
         private bool _isEvent;
         private TradeAccountManager() { }
 
@@ -455,6 +456,7 @@ namespace GalvaRia.TradeCenter
             ListenConfigEvent();
             if (_isLoaded)
                 return;
+            _loadFailed = false;
             try
             {
                 var info = ConfigGateway.GetConfig<TradeAccountListModel>(null);
@@ -470,6 +472,7 @@ namespace GalvaRia.TradeCenter
                 // If reading or decrypting fails, the list is reset to empty and no accounts are
                 // kept in memory. _isLoaded stays false, so the next call reads the config again.
                 Accounts = new List<TradeAccount>();
+                _loadFailed = true;
                 LogHelper.Trade.LogError(e.ToString());
             }
         }
@@ -510,7 +513,7 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private void Save()
         {
-            if (!ConfigGateway.IsReady)
+            if (!ConfigGateway.IsReady || _loadFailed)
                 return;
             try
             {
