@@ -33,6 +33,11 @@ public class TradeAccountManager : ITradeAccountService
     /// </summary>
     private bool _projectionValid;
     private bool _configSubscribed;
+    /// <summary>
+    /// True while the last attempt to read the stored list threw. SaveFile then leaves the stored
+    /// list untouched.
+    /// </summary>
+    private bool _loadFailed;
 
     public static TradeAccountManager Instance
     {
@@ -659,6 +664,7 @@ public class TradeAccountManager : ITradeAccountService
         try
         {
             var config = TradeConfigAccess.TryGet<TradeAccountListModel>(null);
+            _loadFailed = false;
             // With no stored list, the projection stays invalid and Accounts keeps its current
             // contents, so the next call tries again.
             if (config?.TradeAccounts is null)
@@ -673,6 +679,7 @@ public class TradeAccountManager : ITradeAccountService
         {
             // On failure, every account is dropped from memory and the next call retries the load.
             Accounts = [];
+            _loadFailed = true;
             LogHelper.Trade.LogError(ex.ToString());
         }
     }
@@ -707,7 +714,7 @@ public class TradeAccountManager : ITradeAccountService
     private void SaveFile()
     {
         // 登录配置服务启动前允许保留启动内存状态；服务就绪后作为配置提供程序持久化。
-        if (!TradeConfigAccess.IsReady)
+        if (!TradeConfigAccess.IsReady || _loadFailed)
         {
             return;
         }
