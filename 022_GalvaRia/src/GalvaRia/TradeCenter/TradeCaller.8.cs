@@ -488,9 +488,9 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
         }
 
         List<ContractInfo> contractInfos = QuerySupport.ContractInfosFromQuotes;
-        // With an unknown exchange the whole quote list is returned, filtered only by product
-        // class, and the symbol is ignored.
-        if (contractInfos.Count > 0 && arg.Exchange == Exchange_F.Unknown)
+        // With an unknown exchange and no symbol the whole quote list is returned, filtered only
+        // by product class.
+        if (contractInfos.Count > 0 && arg.Exchange == Exchange_F.Unknown && string.IsNullOrWhiteSpace(arg.Symbol))
         {
             if (arg.ProductClass == ProductClass.Unknown)
             {

@@ -523,12 +523,12 @@ namespace GalvaRia.TradeCenter
         public ResultInfo<List<ContractInfo>> GetContractInfosFromPrivotec(GetContractArg arg)
         {
             // Does not use the adapter, so it works after logout. With quote data present and no
-            // exchange given, the list is returned whole or filtered by product class. Otherwise a
-            // symbol selects one exact match, and without a symbol the exchange is ignored and the
-            // whole list is returned.
+            // exchange or symbol given, the list is returned whole or filtered by product class.
+            // Otherwise a symbol selects one exact match, and without a symbol the exchange is
+            // ignored and the whole list is returned.
             if (arg == null) { return new ResultInfo<List<ContractInfo>>(-1, "参数为空"); }
             var infos = GalvaRia.ServiceBase.SecurityData.QuerySupport.ContractInfosFromQuotes;
-            if (infos.Count > 0 && arg.Exchange == Exchange_F.NONE)
+            if (infos.Count > 0 && arg.Exchange == Exchange_F.NONE && string.IsNullOrWhiteSpace(arg.Symbol))
             {
                 if (arg.ProductClass == ProductClass.None)
                 {
