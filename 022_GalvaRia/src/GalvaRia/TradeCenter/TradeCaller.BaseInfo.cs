@@ -19,16 +19,22 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
             return new ResultInfo<List<PositionInfo>>(-1, "exist combineposition querying...");
         }
 
-        // Nothing in this method decrements the counter, so each call raises it for every later
-        // continuity check.
+        // The counter stays raised while the query runs and is lowered again when it ends.
         Interlocked.Increment(ref lastErrorCode);
 
-        // LongRunning lets the synchronous wait run on its own thread, so it does not hold a pool
-        // thread for the whole query.
-        return await Task.Factory.StartNew(() => QueryHelperWithBusiness(
-                    BusinessType.QryCCZHSJ, adapter => adapter.GetPosition())
-                .ConfigureAwait(false).GetAwaiter().GetResult(),
-            TaskCreationOptions.LongRunning).ConfigureAwait(false);
+        try
+        {
+            // LongRunning lets the synchronous wait run on its own thread, so it does not hold a pool
+            // thread for the whole query.
+            return await Task.Factory.StartNew(() => QueryHelperWithBusiness(
+                        BusinessType.QryCCZHSJ, adapter => adapter.GetPosition())
+                    .ConfigureAwait(false).GetAwaiter().GetResult(),
+                TaskCreationOptions.LongRunning).ConfigureAwait(false);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref lastErrorCode);
+        }
     }
 
     /// <summary>
@@ -114,8 +120,8 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
             return new ResultInfo<List<ContractMargin>> { Data = contractMarginCache.Values.ToList() };
         }
         
-        // Live margin queries stop once orderSequence reaches 10. Nothing in this method lowers it
-        // again.
+        // Live margin queries stop once orderSequence reaches 10. Each live query lowers it again
+        // when it ends.
         if (Interlocked.Add(ref orderSequence, 0) >= 10)
         {
             return new ResultInfo<List<ContractMargin>>(-1, "exist order querying...");
@@ -130,9 +136,16 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
         // The counter goes up only after every early return, so rejected or cached calls leave it
         // unchanged.
         Interlocked.Increment(ref orderSequence);
-        return await Task.Run(() =>
-                QueryHelperWithBusinessType(BusinessType.QryCCBZJ, adapter => adapter.GetContractMargin(arg)))
-            .ConfigureAwait(false);
+        try
+        {
+            return await Task.Run(() =>
+                    QueryHelperWithBusinessType(BusinessType.QryCCBZJ, adapter => adapter.GetContractMargin(arg)))
+                .ConfigureAwait(false);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref orderSequence);
+        }
     }
 
     /// <summary>
@@ -162,7 +175,7 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
             return new ResultInfo<List<OptionTradeCost>>(-1, "获取期权保证金方法异常");
         }
 
-        // queryRetryCount caps live option-cost queries at 10. This method never resets it.
+        // queryRetryCount caps running live option-cost queries at 10. Each query lowers it when it ends.
         if (Interlocked.Add(ref queryRetryCount, 0) >= 10)
         {
             return new ResultInfo<List<OptionTradeCost>>(-1, "exist order querying...");
@@ -176,8 +189,15 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
         }
         
         Interlocked.Increment(ref queryRetryCount);
-        // This call skips QueryHelperWithBusinessType and calls the adapter directly.
-        return await Task.Run(() => optTradeAdapter.GetOptionTradeCost(arg)).ConfigureAwait(false);
+        try
+        {
+            // This call skips QueryHelperWithBusinessType and calls the adapter directly.
+            return await Task.Run(() => optTradeAdapter.GetOptionTradeCost(arg)).ConfigureAwait(false);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref queryRetryCount);
+        }
     }
 
     public async Task<ResultInfo<List<QueryCustomizedRateRsp>>> GetCustomizedRate(GetCustomizedRateArg arg)
