@@ -279,6 +279,8 @@ namespace GalvaRia.TradeCenter
             TradeCaller delCaller = null;
             TradeCaller newCurrentCaller = null;
             bool needSwitchCurrentCaller = false;
+            bool removedFromDisconnectedSet = false;
+            bool allConnected = false;
             lock (tradeStateLocker)
             {
                 delCaller = TradeCallers.Find(caller => caller.BrokerAccount == account);
@@ -292,6 +294,8 @@ namespace GalvaRia.TradeCenter
                 TradeCallerService.Instance.UnRegister(delCaller);
                 UnbindTradeConnectionEvents(delCaller);
                 TradeCallers.Remove(delCaller);
+                removedFromDisconnectedSet = disconnectedAccounts.Remove(delCaller.BrokerAccount);
+                allConnected = disconnectedAccounts.Count == 0;
                 // The replacement is picked inside the lock but assigned outside it, so
                 // CurrentAccountChanged handlers never run while tradeStateLocker is held.
                 needSwitchCurrentCaller = CurrentCaller?.BrokerAccount == account;
@@ -335,6 +339,10 @@ namespace GalvaRia.TradeCenter
             ServiceLocator.TryGetService<IConditionRequestService>()?.Dispose(account);
 
             AccountLoginChanged?.Invoke(account, false);
+            if (removedFromDisconnectedSet)
+            {
+                NotifyTradeConnectionStateChanged(allConnected);
+            }
             return true;
         }
         #endregion
