@@ -227,8 +227,8 @@ namespace GalvaRia.TradeCenter
                     return new ResultInfo(-1, "链接已存在");
 
                 this.TradeCallers.Add(tradeCaller);
-                // Logout never clears the disconnected set, so a disconnected account that logs in
-                // again is removed from it here. The state event fires only for such a recovery.
+                // An account that is still marked disconnected is removed from the disconnected
+                // set here. The state event fires only for such a recovery.
                 recovered = _disconnectedAccounts.Remove(tradeCaller.BrokerAccount);
                 allConnected = _disconnectedAccounts.Count == 0;
 
@@ -267,6 +267,8 @@ namespace GalvaRia.TradeCenter
             TradeCaller? trader = null;
             TradeCaller? newCurrent = null;
             var removedCurrent = false;
+            var recovered = false;
+            var allConnected = false;
 
             lock (_objLock)
             {
@@ -278,6 +280,8 @@ namespace GalvaRia.TradeCenter
                 TradeCallerService.Instance.UnRegister(trader);
                 UnsubscribeTradeCallerConnectionEvents(trader);
                 this.TradeCallers.Remove(trader);
+                recovered = _disconnectedAccounts.Remove(account);
+                allConnected = _disconnectedAccounts.Count == 0;
                 removedCurrent = CurrentCaller?.BrokerAccount == account;
                 // When the current account is logged out, the last remaining caller becomes
                 // current, or null if the pool is now empty. CurrentAccountChanged then receives
@@ -313,6 +317,10 @@ namespace GalvaRia.TradeCenter
             ServiceLocator.TryGetService<IConditionRequestService>()?.Dispose(account);
 
             AccountLoginChanged?.Invoke(account, false);
+            if (recovered)
+            {
+                FireTradeConnectionStateChanged(allConnected);
+            }
             return true;
         }
 
