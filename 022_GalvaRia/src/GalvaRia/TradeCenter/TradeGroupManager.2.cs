@@ -102,7 +102,10 @@ namespace GalvaRia.TradeCenter
             TradeGroup newTradeGroup;
             lock (_groupStorageLock)
             {
-                var tradeGroups = LoadGroups();
+                if (!TryLoadGroups(out var tradeGroups))
+                {
+                    return Task.FromResult(new ResultInfo<TradeGroup>(-1, "读取交易组失败", null));
+                }
 
                 // Duplicate names are rejected before the count limit is checked, so a duplicate
                 // name reports "already exists" even when the group list is full.
@@ -142,7 +145,10 @@ namespace GalvaRia.TradeCenter
             TradeGroup tradeGroup;
             lock (_groupStorageLock)
             {
-                var tradeGroups = LoadGroups();
+                if (!TryLoadGroups(out var tradeGroups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "读取交易组失败"));
+                }
                 int index = tradeGroups.FindIndex(d => d.GroupID == groupID);
                 if (index < 0)
                 {
@@ -195,7 +201,10 @@ namespace GalvaRia.TradeCenter
             TradeGroup tradeGroup;
             lock (_groupStorageLock)
             {
-                var tradeGroups = LoadGroups();
+                if (!TryLoadGroups(out var tradeGroups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "读取交易组失败"));
+                }
                 tradeGroup = tradeGroups.Find(d => d.GroupID == groupID);
                 if (tradeGroup == null)
                 {
@@ -218,9 +227,14 @@ namespace GalvaRia.TradeCenter
         {
             lock (_groupStorageLock)
             {
+                if (!TryLoadGroups(out var loadedGroups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "读取交易组失败"));
+                }
+
                 // Resequence returns null when the group id is not found; nothing is saved in that
                 // case.
-                var tradeGroups = TradeGroupPolicy.Resequence(LoadGroups(), groupID);
+                var tradeGroups = TradeGroupPolicy.Resequence(loadedGroups, groupID);
                 if (tradeGroups == null)
                 {
                     return Task.FromResult(new ResultInfo(-1, "该交易组已不存在"));
@@ -325,19 +339,27 @@ namespace GalvaRia.TradeCenter
 
         /// <summary>
         /// Every call reads storage afresh and returns copies; a read failure yields an empty list,
-        /// so a save right after would write that empty list back.
+        /// so callers that save afterwards use TryLoadGroups and skip the save on failure.
         /// </summary>
         private static List<TradeGroup> LoadGroups()
+        {
+            TryLoadGroups(out var groups);
+            return groups;
+        }
+
+        private static bool TryLoadGroups(out List<TradeGroup> groups)
         {
             try
             {
                 var model = ConfigGateway.GetConfig<TradeGroupListModel>(null);
-                return model?.TradeGroups?.Select(ToPushModel).ToList() ?? new List<TradeGroup>();
+                groups = model?.TradeGroups?.Select(ToPushModel).ToList() ?? new List<TradeGroup>();
+                return true;
             }
             catch (Exception ex)
             {
                 LogHelper.Trade.LogError($"{ex}");
-                return new List<TradeGroup>();
+                groups = new List<TradeGroup>();
+                return false;
             }
         }
 
