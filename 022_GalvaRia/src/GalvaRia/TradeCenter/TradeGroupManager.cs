@@ -103,7 +103,10 @@ namespace GalvaRia.TradeCenter
             TradeGroup added;
             lock (_stateLock)
             {
-                var groups = ReadGroups();
+                if (!TryReadGroups(out var groups))
+                {
+                    return Task.FromResult(new ResultInfo<TradeGroup>(-1, "读取交易组失败"));
+                }
                 // Names are compared exactly and are case-sensitive.
                 if (groups.FindIndex(x => x.GroupName == groupName) >= 0)
                 {
@@ -120,7 +123,10 @@ namespace GalvaRia.TradeCenter
                 }
 
                 added = Add(groups, groupName);
-                WriteGroups(groups);
+                if (!TryWriteGroups(groups))
+                {
+                    return Task.FromResult(new ResultInfo<TradeGroup>(-1, "保存交易组失败"));
+                }
             }
 
             // Listeners get copies, so they cannot change the stored group.
@@ -133,7 +139,10 @@ namespace GalvaRia.TradeCenter
             TradeGroup removed;
             lock (_stateLock)
             {
-                var groups = ReadGroups();
+                if (!TryReadGroups(out var groups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "读取交易组失败"));
+                }
                 var idx = groups.FindIndex(x => x.GroupID == groupID);
                 if (idx < 0)
                 {
@@ -141,8 +150,11 @@ namespace GalvaRia.TradeCenter
                 }
                 removed = groups[idx];
                 groups.RemoveAt(idx);
+                if (!TryWriteGroups(groups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "保存交易组失败"));
+                }
                 AccountService.RemoveAccountsGroup(groupID);
-                WriteGroups(groups);
             }
 
             // Order removal and RemoveTradeGroupEvent run after the lock is released. Errors from
@@ -174,14 +186,20 @@ namespace GalvaRia.TradeCenter
             TradeGroup target;
             lock (_stateLock)
             {
-                var groups = ReadGroups();
+                if (!TryReadGroups(out var groups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "读取交易组失败"));
+                }
                 target = groups.Find(x => x.GroupID == groupID);
                 if (target == null)
                 {
                     return Task.FromResult(new ResultInfo(-1, "该交易组已不存在"));
                 }
                 target.OrderStrategy = tradeGroupStrategy;
-                WriteGroups(groups);
+                if (!TryWriteGroups(groups))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "保存交易组失败"));
+                }
             }
 
             UpdateGroupStrategyEvent?.Invoke(Copy(target));
@@ -198,7 +216,10 @@ namespace GalvaRia.TradeCenter
                 {
                     return Task.FromResult(new ResultInfo(-1, "该交易组已不存在"));
                 }
-                WriteGroups(reordered);
+                if (!TryWriteGroups(reordered))
+                {
+                    return Task.FromResult(new ResultInfo(-1, "保存交易组失败"));
+                }
             }
             return Task.FromResult(new ResultInfo());
         }
@@ -285,17 +306,28 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private static List<TradeGroup> ReadGroups()
         {
+            TryReadGroups(out var groups);
+            return groups;
+        }
+
+        /// <summary>
+        /// Reads the persisted group collection; returns false when the read failed.
+        /// </summary>
+        private static bool TryReadGroups(out List<TradeGroup> groups)
+        {
             try
             {
                 // Every call returns fresh copies, so changes to them are stored only through
                 // WriteGroups.
                 var model = TradeConfigAccess.TryGet<TradeGroupListModel>();
-                return model?.TradeGroups?.Select(Copy).ToList() ?? new List<TradeGroup>();
+                groups = model?.TradeGroups?.Select(Copy).ToList() ?? new List<TradeGroup>();
+                return true;
             }
             catch (Exception ex)
             {
                 ILogHelper.Trade.LogError(ex.ToString());
-                return new List<TradeGroup>();
+                groups = new List<TradeGroup>();
+                return false;
             }
         }
 
@@ -305,11 +337,18 @@ namespace GalvaRia.TradeCenter
         /// </summary>
         private static void WriteGroups(List<TradeGroup> groups)
         {
-            // While the accessor is not ready, writes are dropped and callers still report
-            // success.
+            TryWriteGroups(groups);
+        }
+
+        /// <summary>
+        /// Persists a full copy of the supplied groups; returns false when nothing was stored.
+        /// </summary>
+        private static bool TryWriteGroups(List<TradeGroup> groups)
+        {
+            // While the accessor is not ready, writes are dropped and false is returned.
             if (!TradeConfigAccess.IsReady)
             {
-                return;
+                return false;
             }
             try
             {
@@ -317,10 +356,12 @@ namespace GalvaRia.TradeCenter
                 {
                     TradeGroups = groups.Select(Copy).ToList(),
                 });
+                return true;
             }
             catch (Exception ex)
             {
                 ILogHelper.Trade.LogError(ex.ToString());
+                return false;
             }
         }
     }
