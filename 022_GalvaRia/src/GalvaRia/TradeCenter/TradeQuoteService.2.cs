@@ -258,7 +258,7 @@ namespace GalvaRia.TradeCenter
                 HashSet<QuoteKey> keys;
                 // This drops the request and its key set in one step. Each key gives up one
                 // reference, and keys whose count reaches zero have their push jobs stopped
-                // outside the lock.
+                // inside the lock.
                 if (!_requestSubscriptions.Remove(requestID, out keys))
                 {
                     return;
@@ -267,10 +267,10 @@ namespace GalvaRia.TradeCenter
                 {
                     ReleaseSymbolRef(key, releasedKeys);
                 }
-            }
-            if (releasedKeys.Count > 0)
-            {
-                UnsubscribeKeys(releasedKeys);
+                if (releasedKeys.Count > 0)
+                {
+                    UnsubscribeKeys(releasedKeys);
+                }
             }
         }
 
@@ -296,10 +296,10 @@ namespace GalvaRia.TradeCenter
                     _requestSubscriptions.Remove(requestID);
                 }
                 ReleaseSymbolRef(key, list);
-            }
-            if (list.Count > 0)
-            {
-                UnsubscribeKeys(list);
+                if (list.Count > 0)
+                {
+                    UnsubscribeKeys(list);
+                }
             }
         }
 
@@ -336,10 +336,10 @@ namespace GalvaRia.TradeCenter
                 {
                     _requestSubscriptions.Remove(item2);
                 }
-            }
-            if (list.Count > 0)
-            {
-                UnsubscribeKeys(list);
+                if (list.Count > 0)
+                {
+                    UnsubscribeKeys(list);
+                }
             }
         }
 
@@ -497,9 +497,11 @@ namespace GalvaRia.TradeCenter
             foreach (QuoteKey item3 in keysToUnsub)
             {
                 // Push jobs are keyed by Security, while subscriptions are keyed by exchange and
-                // symbol. Each Security is mapped back to a Code_F and matched on InstrumentId and
-                // Exchange, and every matching job is stopped.
-                foreach (Security item4 in _pushQuotationMap.Keys.Where((Security x) => new Code_F(((object)x.Code)?.ToString() ?? string.Empty, x.Market) is var code && !code.IsBad && code.InstrumentId == item3.Symbol && code.Exchange == item3.Exchange).ToList())
+                // symbol. Each Security is matched against the Security converted from the key, or
+                // mapped back to a Code_F and matched on InstrumentId and Exchange, and every
+                // matching job is stopped.
+                Security? tradeSecurity = QuerySupport.ConvertSymbolToSecurity(item3.Symbol, item3.Exchange);
+                foreach (Security item4 in _pushQuotationMap.Keys.Where((Security x) => (tradeSecurity != null && x.Equals(tradeSecurity)) || (new Code_F(((object)x.Code)?.ToString() ?? string.Empty, x.Market) is var code && !code.IsBad && code.InstrumentId == item3.Symbol && code.Exchange == item3.Exchange)).ToList())
                 {
                     if (_pushQuotationMap.TryRemove(item4, out var value))
                     {
@@ -562,14 +564,14 @@ namespace GalvaRia.TradeCenter
                 }
                 else if (security.Market.IsArbitrageMarket())
                 {
-                    CodeModel codeModel = CodeDBManager.GetCodeModel(originalCode, security.Market);
+                    CodeModel codeModel = CodeDBManager.GetCodeModel(((object)security.Code).ToString(), security.Market);
                     if (codeModel != null)
                     {
                         code_F = new Code_F(codeModel.TradeCode, security.Market);
                     }
                     else
                     {
-                        code_F = new Code_F(originalCode, security.Market);
+                        code_F = new Code_F(((object)security.Code).ToString(), security.Market);
                     }
                 }
             }
@@ -809,7 +811,7 @@ namespace GalvaRia.TradeCenter
                 return;
             }
             // A count of 1 or lower means this was the last holder. The key is removed and handed
-            // back so the caller can stop its push jobs outside the lock.
+            // back so the caller can stop its push jobs.
             if (value <= 1)
             {
                 _symbolRefCounts.Remove(key);
