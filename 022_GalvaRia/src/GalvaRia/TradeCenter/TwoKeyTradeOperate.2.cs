@@ -149,19 +149,18 @@ namespace GalvaRia.TradeCenter
                     var cancelOrders = sameSideOrders.Where(x => cancelIDs.Contains(x.OrderID)).ToList();
                     if (cancelOrders != null && cancelOrders.Any())
                     {
-                        // Only the first cancelled order's ID is registered for the wait, even
-                        // when several orders are cancelled.
+                        // Every cancelled order's ID is registered for the wait.
                         List<string> accountCancelIDs;
                         lock (Locker)
                         {
                             if (!_accountCancelOrderIDs.TryGetValue(account, out accountCancelIDs))
                             {
-                                accountCancelIDs = new List<string> { cancelOrders.First().OrderID };
+                                accountCancelIDs = cancelOrders.Select(x => x.OrderID).ToList();
                                 _accountCancelOrderIDs.Add(account, accountCancelIDs);
                             }
                             else
                             {
-                                accountCancelIDs.Add(cancelOrders.First().OrderID);
+                                accountCancelIDs.AddRange(cancelOrders.Select(x => x.OrderID));
                             }
                         }
                         // Replacement orders must wait for cancel confirmation. Otherwise the new
@@ -200,8 +199,23 @@ namespace GalvaRia.TradeCenter
                         if (item.Offset == Offset.CloseToday || item.Offset == Offset.CloseYesterday)
                         {
                             // Each re-sent close volume is split by TradeHelper against the
-                            // position. position is not null here, because a non-null result was
-                            // required.
+                            // position. When no position is found, the close is re-placed with
+                            // its own offset and hedge flag.
+                            if (position == null)
+                            {
+                                sendOrderAgrs.Add(new SendOrderArg()
+                                {
+                                    Exchange = code.Exchange,
+                                    Symbol = code.InstrumentId,
+                                    Price = item.Price,
+                                    OrderType = OrderType.Future_Limit,
+                                    Offset = item.Offset,
+                                    Quantity = item.Volume,
+                                    OrderSide = tradeButtonOrderSide,
+                                    HedgeFlag = item.HedgeFlag
+                                });
+                                continue;
+                            }
                             var closeArgs = TradeHelper.Instance.CloseOrderArgs(position, item.Volume, item.Price);
                             if (closeArgs != null && closeArgs.Any())
                             {
