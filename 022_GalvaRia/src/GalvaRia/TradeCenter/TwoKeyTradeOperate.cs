@@ -170,19 +170,19 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
                     List<string> orderList;
                     lock (_lock)
                     {
-                        // Only the first order's ID from the batch is recorded, so the handler
-                        // matches the cancellation event for that ID alone. orderList is the same
+                        // Every order's ID from the batch is recorded, so the handler matches the
+                        // cancellation event for each of them. orderList is the same
                         // instance the handler removes from, which is why both sides touch it only
                         // under _lock.
                         if (!_cancelOrderDic.TryGetValue(account, out orderList!))
                         {
                             // 如果当前账户不在键中，则添加该账户和订单ID
-                            orderList = new() { listAllOrder.First().OrderID };
+                            orderList = listAllOrder.Select(r => r.OrderID).ToList();
                             _cancelOrderDic.Add(account, orderList);
                         }
                         else
                         {
-                            orderList.Add(listAllOrder.First().OrderID);
+                            orderList.AddRange(listAllOrder.Select(r => r.OrderID));
                         }
                     }
                     // ConfigureAwait(false) lets the rest of this method run on a thread-pool
