@@ -262,6 +262,7 @@ public static class DeviceFingerprintApi
         if (!TryRsaPkcs1Encrypt(aesKey, modulus, publicExponent, out var encryptedAesKeyBase64))
         {
             DeviceFingerprintLog.WriteEntry("aes_key_encrypt_failed", $"reqId={reqId};rsaVersion={rsaVersion};modulusLen={modulus.Length};publicExponentLength={publicExponent.Length}");
+            FailRequest(reqInfo, DeviceRet.DeviceRetUnknow, new JsonPayloadBuilder().AddEntry("url", DeviceCreateUrl));
             ReleaseRequest(reqId);
             return false;
         }
@@ -275,6 +276,9 @@ public static class DeviceFingerprintApi
 
         var ret = DeviceRet.DeviceRetUnknow;
         var payload = new JsonPayloadBuilder();
+        var resultDeviceCode = string.Empty;
+        var resultPassCode = string.Empty;
+        uint resultExpiresTime = 0;
 
         if (Post(DeviceCreateUrl, postData, HttpRequestMethod.HttpRequestMethodPost, DeviceRequestType.DeviceRequestTypeData, out var resp) == 0)
         {
@@ -306,7 +310,13 @@ public static class DeviceFingerprintApi
                     }
                     else
                     {
-                        HandleDeviceCreate(dataJson, rsaVersion, modulus, publicExponent, payload, out ret);
+                        lock (StateGate)
+                        {
+                            HandleDeviceCreate(dataJson, rsaVersion, modulus, publicExponent, payload, out ret);
+                            resultDeviceCode = _deviceCode;
+                            resultPassCode = _passCodeEncrypted;
+                            resultExpiresTime = _expiresTime;
+                        }
                     }
                 }
             }
@@ -324,7 +334,7 @@ public static class DeviceFingerprintApi
 
         if (ret == DeviceRet.DeviceRetOk)
         {
-            NotifyDeviceCodeSucc(reqInfo);
+            NotifyDeviceCodeSucc(reqInfo, resultDeviceCode, resultPassCode, resultExpiresTime);
         }
         else
         {
@@ -501,21 +511,11 @@ public static class DeviceFingerprintApi
         return encrypted;
     }
 
-    private static void NotifyDeviceCodeSucc(RequestInfo reqInfo)
+    private static void NotifyDeviceCodeSucc(RequestInfo reqInfo, string deviceCode, string passCode, uint expiresTime)
     {
         if (reqInfo.Notify is null)
         {
             return;
-        }
-
-        string deviceCode;
-        string passCode;
-        uint expiresTime;
-        lock (StateGate)
-        {
-            deviceCode = _deviceCode;
-            passCode = _passCodeEncrypted;
-            expiresTime = _expiresTime;
         }
 
         using var deviceCodeHandle = NativeAnsiString.AllocateAnsi(deviceCode);

@@ -63,4 +63,18 @@ public class DeviceFingerprintApiTests
         Assert.Equal((int)DeviceRet.DeviceRetErrorReqDevicecodeReplyDataError,
             Request("{\"code\":\"200\",\"data\":{\"pass_code\":\"\",\"device_code\":\"D\",\"expires_time\":99}}").Ret);
     }
+
+    [Fact]
+    public void FailedAesKeyEncryptionIsNotifiedAsFailure()
+    {
+        DeviceFingerprintApi.RegisterRsaEncryptFunc((buffer, count, content, modulus, exponent) => -1);
+        try
+        {
+            Assert.Equal((int)DeviceRet.DeviceRetUnknow, Request("{}").Ret);
+        }
+        finally
+        {
+            DeviceFingerprintApi.RegisterRsaEncryptFunc(null!);
+        }
+    }
 }
