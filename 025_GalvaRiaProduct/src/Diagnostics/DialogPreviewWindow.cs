@@ -131,8 +131,8 @@ internal sealed partial class DialogPreviewWindow : GalvaRiaWindow
         // Row 0 sizes to the header, and row 1 takes the remaining height for the tabs.
         var root = new Grid
         {
-            Width = PreviewWindowWidth,
-            Height = PreviewWindowHeight,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Stretch,
             RowDefinitions = new RowDefinitions("Auto,*")
         };
         root.SetBackgroundKey("Brush.SurfacePrimary");
