@@ -969,6 +969,12 @@ public class DiyFloatingWindow : Window
         var widget = OwnerDiyPage?.CreateWidgetControl(_node.Tabs[activeIndex].WidgetKey, _node, null)
                      ?? GalvaRia.Business.Layout.ModuleHost.CreateWidget(_node.Tabs[activeIndex].WidgetKey);
         _node.CachedWidget = widget;
+        var previousWidget = _contentSlot.Child;
+        if (previousWidget is not null && !ReferenceEquals(previousWidget, widget))
+        {
+            WidgetLifecycleDisposer.DisposeTree(previousWidget);
+        }
+
         _contentSlot.Child = widget;
         OwnerDiyPage?.SyncFloatingPanelRuntime(_node, widget);
         BindRuntimeTitleProvider(widget);
