@@ -40,6 +40,8 @@ public sealed class DiyLayoutCommandService
             return new DiyLayoutMutationResult(false, command.Node.GetRoot());
 
         command.Node.Tabs.RemoveAt(command.TabIndex);
+        if (command.TabIndex < command.Node.ActiveTabIndex)
+            command.Node.ActiveTabIndex--;
         // After removal, an active index past the end moves to the last tab; e.g. 3 tabs with
         // index 2 active, closing one gives index 1. With no tabs left it becomes 0.
         if (command.Node.ActiveTabIndex >= command.Node.Tabs.Count)

@@ -38,4 +38,16 @@ public class DiyLayoutCommandServiceTests
 
         Assert.False(_service.Apply(new MovePanelCommand(a, DiyLayoutNode.CreateContainer("x", "X"), DockPosition.Left)).Succeeded);
     }
+
+    [Fact]
+    public void ClosingATabBeforeTheActiveOneKeepsTheSameTabActive()
+    {
+        var node = DiyLayoutNode.CreateContainer("quote", "A");
+        _service.Apply(new DockWidgetCommand(node, DockPosition.Center, "chart", "B"));
+        _service.Apply(new DockWidgetCommand(node, DockPosition.Center, "news", "C"));
+        _service.Apply(new SetActivePanelTabCommand(node, 1));
+
+        Assert.True(_service.Apply(new ClosePanelTabCommand(node, 0)).Succeeded);
+        Assert.Equal("chart", node.Tabs[node.ActiveTabIndex].WidgetKey);
+    }
 }
