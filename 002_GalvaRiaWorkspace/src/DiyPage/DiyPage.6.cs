@@ -672,7 +672,6 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         DiyLayoutMutationResult layoutResult = _layoutCommands.Apply(new RemovePanelCommand(node));
-        int sourceTabIndex = _tabs.IndexOf(tabData);
         DiyTabTopologyCoordinator.ApplyReplacementRoot(tabData, layoutResult, ApplyPagePolicy);
 
         DiyFloatingWindow window = DiyFloatingWindowFactory.Create(
@@ -692,7 +691,14 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
                 descendant.CachedWidget = null;
             }
 
-            DiyPageTabData sourceTab = _tabs.Contains(tabData) ? tabData : _tabs[sourceTabIndex];
+            // The source tab is remembered by reference, so reattaching goes back to it while it is
+            // still open, and otherwise to the selected tab.
+            DiyPageTabData? sourceTab = _tabs.Contains(tabData) ? tabData : GetSelectedTabData();
+            if (sourceTab == null)
+            {
+                return;
+            }
+
             DiyLayoutMutationResult result = _layoutCommands.Apply(
                 new InsertNodeCommand(sourceTab.Root, DockPosition.Bottom, reattachNode));
             DiyTabTopologyCoordinator.TryApplyRootMutation(sourceTab, result, ApplyPagePolicy);

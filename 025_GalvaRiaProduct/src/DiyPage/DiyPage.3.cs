@@ -454,9 +454,6 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
         }
 
         var mutation = _layoutCommands.Apply(new RemovePanelCommand(node));
-        // The tab is remembered by index, so reattaching goes to whatever tab then occupies that
-        // position.
-        var sourceTabIndex = _tabs.IndexOf(tabData);
         DiyTabTopologyCoordinator.ApplyReplacementRoot(tabData, mutation, ApplyPagePolicy);
 
         // 创建浮动窗口
@@ -478,7 +475,11 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
             reattachNode.CachedWidget = null;
             foreach (var container in reattachNode.EnumerateContainers())
                 container.CachedWidget = null;
-            var targetTab = _tabs[sourceTabIndex];
+            // The source tab is remembered by reference, so reattaching goes back to it while it is
+            // still open, and otherwise to the selected tab.
+            var targetTab = _tabs.Contains(tabData) ? tabData : GetSelectedTabData();
+            if (targetTab == null)
+                return;
             // Reattached panels always go to the bottom of the tab's root.
             var reattach = _layoutCommands.Apply(new InsertNodeCommand(targetTab.Root, DockPosition.Bottom, reattachNode));
             DiyTabTopologyCoordinator.TryApplyRootMutation(targetTab, reattach, ApplyPagePolicy);
