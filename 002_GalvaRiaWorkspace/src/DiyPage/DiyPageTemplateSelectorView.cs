@@ -352,16 +352,33 @@ namespace GalvaRia.Workspace.DiyPage
                     IsHitTestVisible = false
                 };
                 // The image owns the bitmap. It is released when the card leaves the visual tree,
-                // for example on refresh or when the whole view closes. The handler unhooks itself
-                // so the bitmap is disposed only once.
+                // for example on refresh, a tab switch or when the whole view closes. If the card
+                // is shown again, the bitmap is decoded again from the same bytes.
                 image.DetachedFromVisualTree += OnImageDetached;
+                image.AttachedToVisualTree += OnImageAttached;
                 return image;
 
                 void OnImageDetached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
                 {
-                    image.DetachedFromVisualTree -= OnImageDetached;
+                    if (image.Source is null)
+                    {
+                        return;
+                    }
+
                     image.Source = null;
                     bitmap.Dispose();
+                }
+
+                void OnImageAttached(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
+                {
+                    if (image.Source is not null)
+                    {
+                        return;
+                    }
+
+                    using var reloadStream = new MemoryStream(bytes);
+                    bitmap = new Bitmap(reloadStream);
+                    image.Source = bitmap;
                 }
             }
             catch (Exception)
