@@ -76,7 +76,7 @@ internal sealed class DiyPageTemplateService
     {
         // A saved name replaces any existing template whose name differs only by case, so saving
         // "Trade" over "trade" leaves one entry.
-        var templates = LoadUserTemplateTabs()
+        var templates = LoadUserTemplateTabsForUpdate()
             .Where(item => !string.Equals(item.Name, templateName, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
@@ -104,7 +104,7 @@ internal sealed class DiyPageTemplateService
             return false;
         }
 
-        var templates = LoadUserTemplateTabs().ToList();
+        var templates = LoadUserTemplateTabsForUpdate().ToList();
         var index = templates.FindIndex(item =>
             string.Equals(item.Name, templateName.Trim(), StringComparison.OrdinalIgnoreCase));
         if (index < 0)
@@ -138,7 +138,7 @@ internal sealed class DiyPageTemplateService
             return false;
         }
 
-        var templates = LoadUserTemplateTabs().ToList();
+        var templates = LoadUserTemplateTabsForUpdate().ToList();
         var index = templates.FindIndex(item =>
             string.Equals(item.Name, originalName.Trim(), StringComparison.OrdinalIgnoreCase));
         if (index < 0)
@@ -171,7 +171,7 @@ internal sealed class DiyPageTemplateService
             return false;
         }
 
-        var templates = LoadUserTemplateTabs().ToList();
+        var templates = LoadUserTemplateTabsForUpdate().ToList();
         // RemoveAll drops every entry matching the name ignoring case, so duplicates of that name
         // all go in one call.
         var removedCount = templates.RemoveAll(item =>
@@ -292,6 +292,22 @@ internal sealed class DiyPageTemplateService
             System.Diagnostics.Trace.TraceWarning($"读取自定义页面模板失败，异常：{ex}");
             return Array.Empty<DiyLayoutPersistenceTab>();
         }
+    }
+
+    /// <summary>
+    /// 读取用户模板页以便修改；读取或解析失败时抛出异常，避免覆盖已有文件。
+    /// </summary>
+    private static IReadOnlyList<DiyLayoutPersistenceTab> LoadUserTemplateTabsForUpdate()
+    {
+        var filePath = AppPaths.GetDiyPageTemplatePath(CurrentUserStorageIdentity.Require(nameof(DiyPageTemplateService)));
+        if (!File.Exists(filePath))
+        {
+            return Array.Empty<DiyLayoutPersistenceTab>();
+        }
+
+        return DiyLayoutPersistenceCodec.DecodeTabs(File.ReadAllText(filePath))
+            .Where(item => item.Kind == DiyPageTabKind.Workspace)
+            .ToArray();
     }
 
     /// <summary>
