@@ -610,7 +610,7 @@ internal static class DiyPanelHeaderBuilder
             Variant = variant,
             ItemsSource = items,
             DisplayMemberPath = nameof(FixedNavigationTabItem.Title),
-            SelectedIndex = Math.Clamp(node.ActiveTabIndex, 0, items.Length - 1),
+            SelectedIndex = items.Length == 0 ? -1 : Math.Clamp(node.ActiveTabIndex, 0, items.Length - 1),
             OverflowText = "更多",
             UseSelectedOverflowText = true,
             AllowFullCollapse = true,
