@@ -70,6 +70,7 @@ public class DockPreviewOverlay : Control
         _isSplitterPreview = false;
         _isBlockedCenterMerge = isBlockedCenterMerge;
         _isEmptyTarget = isEmptyTarget;
+        IsVisible = true;
         InvalidateVisual();
     }
 
@@ -85,6 +86,7 @@ public class DockPreviewOverlay : Control
         _splitterMarkerPoint = markerPoint;
         _isBlockedCenterMerge = false;
         _isEmptyTarget = false;
+        IsVisible = true;
         InvalidateVisual();
     }
 
