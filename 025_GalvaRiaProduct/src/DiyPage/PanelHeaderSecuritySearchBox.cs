@@ -263,7 +263,7 @@ internal sealed class PanelHeaderSecuritySearchBox : FxBorder
     {
         // Enter or Space on the focused host toggles editing. While the input box has focus, its
         // own KeyDown handler sees these keys first.
-        if (e.Key is not (Key.Enter or Key.Space))
+        if (e.Key is not (Key.Enter or Key.Space) || ReferenceEquals(e.Source, _inputBox))
         {
             return;
         }
