@@ -348,9 +348,10 @@ public sealed class PanelLinkageController
             tradeWidget.TradeContext = null;
         }
 
+        string? groupId = GetIndexedGroupId(panelId);
         _activeWidgets.Remove(panelId);
         DetachTradeWidget(panelId);
-        RemoveFromGroupIndex(panelId, GetIndexedGroupId(panelId));
+        RemoveFromGroupIndex(panelId, groupId);
     }
 
     public void Release(Guid panelId)
@@ -360,9 +361,10 @@ public sealed class PanelLinkageController
             tradeWidget.TradeContext = null;
         }
 
+        string? groupId = GetIndexedGroupId(panelId);
         _activeWidgets.Remove(panelId);
         DetachTradeWidget(panelId);
-        RemoveFromGroupIndex(panelId, GetIndexedGroupId(panelId));
+        RemoveFromGroupIndex(panelId, groupId);
         // Unlike DetachActiveWidget, Release also drops the cached context. A later Sync for this
         // panel starts from a fresh context.
         _contexts.Remove(panelId);
