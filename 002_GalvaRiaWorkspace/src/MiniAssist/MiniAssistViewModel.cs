@@ -423,7 +423,7 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    IsLoading = false;
+                    ApplySegmentItems(segment, Array.Empty<MiniAssistQuoteItem>(), preferredSelectionKey);
                     StatusText = "加载失败";
                 });
             }
@@ -652,9 +652,10 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
             var result = await _watchListService.QueryAsync(futuresOnly).ConfigureAwait(false);
             if (!result.IsSuccess)
             {
+                var message = string.IsNullOrWhiteSpace(result.ErrorMessage) ? "自选加载失败" : result.ErrorMessage;
                 await Dispatcher.UIThread.InvokeAsync(() =>
-                    StatusText = string.IsNullOrWhiteSpace(result.ErrorMessage) ? "自选加载失败" : result.ErrorMessage);
-                return Array.Empty<MiniAssistQuoteItem>();
+                    StatusText = message);
+                throw new InvalidOperationException(message);
             }
 
             var segment = futuresOnly ? MiniAssistSegment.FuturesWatchList : MiniAssistSegment.StockWatchList;
@@ -670,7 +671,19 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
         catch (Exception ex)
         {
             LogHelper.Quote.LogError($"MiniAssistViewModel.LoadWatchListItemsAsync failed: futuresOnly={futuresOnly}, ex={ex}");
-            return Array.Empty<MiniAssistQuoteItem>();
+            throw;
+        }
+    }
+
+    private async Task<IReadOnlyList<MiniAssistQuoteItem>?> LoadWatchListItemsOrNullAsync(bool futuresOnly)
+    {
+        try
+        {
+            return await LoadWatchListItemsAsync(futuresOnly).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            return null;
         }
     }
 
@@ -1403,8 +1416,8 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
             StatusText = "加载中...";
         });
 
-        var futuresTask = LoadWatchListItemsAsync(futuresOnly: true);
-        var stockTask = LoadWatchListItemsAsync(futuresOnly: false);
+        var futuresTask = LoadWatchListItemsOrNullAsync(futuresOnly: true);
+        var stockTask = LoadWatchListItemsOrNullAsync(futuresOnly: false);
         // Positions are read synchronously while the two watch-list queries run.
         var positionItems = LoadPositionItems();
         await Task.WhenAll(futuresTask, stockTask).ConfigureAwait(false);
@@ -1412,14 +1425,16 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
         var futuresItems = futuresTask.Result;
         var stockItems = stockTask.Result;
         // The caches are written before the version check. A superseded startup still leaves fresh
-        // data for later cache hits.
+        // data for later cache hits. A failed watch-list query is not cached, so its segment is
+        // queried again on its next load.
         UpdateAllSegmentCaches(futuresItems, stockItems, positionItems);
         var initialSegment = MiniAssistStartupDataSelector.ResolveInitialSegment(
             ActiveSegment,
-            futuresItems.Count,
-            stockItems.Count,
+            futuresItems?.Count ?? 0,
+            stockItems?.Count ?? 0,
             positionItems.Count);
         var initialItems = GetCachedSegmentItemsOrEmpty(initialSegment);
+        var initialFailed = !TryGetCachedSegmentItems(initialSegment, out _);
         if (version != Volatile.Read(ref _loadVersion))
         {
             return;
@@ -1428,6 +1443,11 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             ApplySegmentItems(initialSegment, initialItems);
+            if (initialFailed)
+            {
+                StatusText = "加载失败";
+            }
+
             // The capsule is restored after the items are applied, so the saved capsule overrides
             // the default first-item choice.
             RestoreSavedCapsuleSelection();
@@ -1436,7 +1456,7 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
         QueueQuoteSubscriptionRefresh();
 
         LogHelper.Quote.LogInfo(
-            $"[MiniAssist] LoadInitialSegmentsAsync completed: futures={futuresItems.Count}, stock={stockItems.Count}, " +
+            $"[MiniAssist] LoadInitialSegmentsAsync completed: futures={futuresItems?.Count}, stock={stockItems?.Count}, " +
             $"positions={positionItems.Count}, selected={initialSegment}, elapsedMs={stopwatch.ElapsedMilliseconds}");
     }
 
@@ -1648,15 +1668,28 @@ public sealed class MiniAssistViewModel : ObservableObject, IDisposable
     }
 
     private void UpdateAllSegmentCaches(
-        IReadOnlyList<MiniAssistQuoteItem> futuresItems,
-        IReadOnlyList<MiniAssistQuoteItem> stockItems,
+        IReadOnlyList<MiniAssistQuoteItem>? futuresItems,
+        IReadOnlyList<MiniAssistQuoteItem>? stockItems,
         IReadOnlyList<MiniAssistQuoteItem> positionItems)
     {
         lock (_segmentCacheLock)
         {
-            _segmentItemsCache[MiniAssistSegment.FuturesWatchList] = futuresItems;
-            _segmentItemsCache[MiniAssistSegment.StockWatchList] = stockItems;
+            // A null list is a failed query; its segment is left uncached.
+            SetOrRemoveSegmentCache(MiniAssistSegment.FuturesWatchList, futuresItems);
+            SetOrRemoveSegmentCache(MiniAssistSegment.StockWatchList, stockItems);
             _segmentItemsCache[MiniAssistSegment.Positions] = positionItems;
+        }
+    }
+
+    private void SetOrRemoveSegmentCache(MiniAssistSegment segment, IReadOnlyList<MiniAssistQuoteItem>? items)
+    {
+        if (items is null)
+        {
+            _segmentItemsCache.Remove(segment);
+        }
+        else
+        {
+            _segmentItemsCache[segment] = items;
         }
     }
 
