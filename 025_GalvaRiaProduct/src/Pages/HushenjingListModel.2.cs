@@ -378,7 +378,7 @@ public static class HushenjingListModel
 
     public static HushenjingRotationBoard FilterRotation(HushenjingRotationBoard board, string? filter, IReadOnlyDictionary<string, Security>? sectors = null)
     {
-        if (filter.Length == 0)
+        if (string.IsNullOrEmpty(filter))
         {
             return board;
         }
