@@ -152,7 +152,11 @@ namespace GalvaRia.Product.Pages
                         $"[ConceptSubdivision] 行情读取失败: {ex.GetType().Name}");
                 }
             }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException)
+            {
+                if (_conceptCatalogTask is { IsCanceled: true })
+                    _conceptCatalogTask = null; // 下一次显示允许重新读板块链接。
+            }
             catch (Exception ex)
             {
                 // Only a faulted or cancelled catalogue task is cleared so the next display
