@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
+using Avalonia.Threading;
 using GalvaRia.Business;
 using GalvaRia.Business.Formatting;
 using GalvaRia.Interface.MarketInformation.Sector;
@@ -290,7 +291,19 @@ internal sealed partial class HushenjingListsPage
                 var token = ReplaceRotationLoad();
                 var kind = _rotationKind;
                 _ = Task.Run(() => RotationMemberMetrics.LoadRatio(token), token)
-                    .ContinueWith(task => _ = ApplyRotationMetric(kind, v, task.Result), TaskScheduler.Default);
+                    .ContinueWith(task => Dispatcher.UIThread.Post(() =>
+                    {
+                        if (task.IsCompletedSuccessfully)
+                        {
+                            _ = ApplyRotationMetric(kind, v, task.Result);
+                            return;
+                        }
+                        if (task.IsFaulted)
+                        {
+                            GalvaRia.Http.HttpErrors.LogExpected(task.Exception!, nameof(HushenjingListsPage), "指标加载异常");
+                        }
+                        if (v == _rotationLoadVersion) RenderRotation();
+                    }), TaskScheduler.Default);
                 // Rendering is left to ApplyRotationMetric once the ratio load completes.
                 return;
             }
