@@ -51,7 +51,7 @@ internal sealed partial class HushenjingListsPage
             "地方板块（证监会）",
             "地区"
         };
-        _rotationTypeCombo.SelectedIndex = _sectorKind;
+        _rotationTypeCombo.SelectedIndex = _persistedRotationSideIndex;
     }
 
     #endregion
@@ -142,7 +142,7 @@ internal sealed partial class HushenjingListsPage
             && _rotationHotRanking?.Matches(hotRanking) is not true)
         {
             var changeSpeeds = metrics.TryLoadCachedMetric(RotationIndicatorMetrics.ChangeSpeed, out _);
-            _rotationLoadVersion++;
+            version = ++_rotationLoadVersion;
             _rotationHotRanking = hotRanking;
             _rotationRatioCounts = null;
             _ = ApplyRotationMetric(0, version, 0, changeSpeeds!, true, false);
