@@ -63,15 +63,19 @@ internal sealed partial class HushenjingListsPage
             return;
         }
 
-        // Once any filter reports true, rows are ordered by code with ordinal comparison. When
-        // none does, they compare equal.
+        // The first filter that orders the pair in either direction decides. When none does,
+        // they compare equal.
         Comparison<QuoteFilterService.QuoteCandidate> comparison = (left, right) =>
         {
             foreach (var filter in orderedFilters)
             {
                 if (filter(left, right))
                 {
-                    return StringComparer.Ordinal.Compare(left.Quote.Code, right.Quote.Code);
+                    return -1;
+                }
+                if (filter(right, left))
+                {
+                    return 1;
                 }
             }
 
@@ -216,7 +220,7 @@ internal sealed partial class HushenjingListsPage
             SchedulePendingSortPreview(pending);
             return true;
         }
-        _quoteSortComparer = ApplyQuoteSort;
+        _quoteSortComparer = (left, right) => ApplyQuoteSort(left, right) ? -1 : ApplyQuoteSort(right, left) ? 1 : 0;
         // Pending state is cleared so a stale deferred sort cannot overwrite this ordering later.
         _pendingQuoteCandidates = null;
         _pendingQuoteSortToken = null;
