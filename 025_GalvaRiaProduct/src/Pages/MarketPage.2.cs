@@ -2431,12 +2431,13 @@ internal sealed partial class MarketPage : UserControl
             return;
         }
 
-        var filterMarkets = MapExchangesToMarkets(cfg.SelectedExchanges);
+        var filterMarkets = MapExchangesToMarkets(cfg.SelectedExchanges
+                                                  ?? new List<string>(OptionRankFiltering.OptionRankFilterKeys.AllExchanges));
         var kindList = new List<string>(cfg.SelectedOptionKinds ?? new List<string>());
 
-        // "All exchanges" is judged by count alone. A null list counts as not all, and
-        // MapExchangesToMarkets then yields an empty set.
-        var isAllExchanges = cfg.SelectedExchanges != null &&
+        // "All exchanges" is judged by count alone. A null list means all exchanges, and the
+        // market set is then built from the full exchange list.
+        var isAllExchanges = cfg.SelectedExchanges == null ||
                              cfg.SelectedExchanges.Count == OptionRankFiltering.OptionRankFilterKeys.AllExchanges.Count;
         // Two or more kinds mean both directions. With exactly one, singleKind drives the row
         // check; with none, no direction check applies.

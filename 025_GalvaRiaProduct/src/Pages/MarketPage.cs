@@ -3189,11 +3189,11 @@ internal sealed partial class MarketPage : UserControl
             return;
         }
 
-        var markets = MapExchangesToMarkets(cfg.SelectedExchanges);
+        var markets = MapExchangesToMarkets(cfg.SelectedExchanges ?? [.. OptionRankFilterKeys.AllExchanges]);
         var kinds = cfg.SelectedOptionKinds ?? [];
         // Whether all exchanges are selected is decided by comparing the count with the full key
-        // list. A null selection counts as not all.
-        var isAllExchanges = cfg.SelectedExchanges is not null && cfg.SelectedExchanges.Count == OptionRankFilterKeys.AllExchanges.Count;
+        // list. A null selection means all exchanges.
+        var isAllExchanges = cfg.SelectedExchanges is null || cfg.SelectedExchanges.Count == OptionRankFilterKeys.AllExchanges.Count;
         // Two or more kinds count as all kinds. One kind becomes singleKind. An empty list gives
         // no single kind but still counts as not all.
         var isAllKinds = kinds.Count >= 2;
