@@ -318,9 +318,9 @@ public sealed partial class AiShellWindow
             // The working area is in physical pixels and MaxHeight is in device-independent units.
             // For example, 1440 px at scaling 1.5 gives 960.
             host.MaxHeight = screen.WorkingArea.Height / RenderScaling;
-            // The width is converted back to pixels to place the window against the right edge of
+            // The width is converted back to pixels to keep the window within the right edge of
             // the working area. For example, (240 + 1) × 1.5 = 361.5 is truncated by the int cast.
-            host.SizeChanged += (_, _) => host.Position = new((int)(screen.WorkingArea.Right - (host.Bounds.Width + 1) * RenderScaling), host.Position.Y);
+            host.SizeChanged += (_, _) => host.Position = new(Math.Min(host.Position.X, (int)(screen.WorkingArea.Right - (host.Bounds.Width + 1) * RenderScaling)), host.Position.Y);
         }
         // The menu is a separate window and would not follow the main window, so moving the main
         // window closes it.
