@@ -46,6 +46,7 @@ namespace GalvaRia.Product.Shell.CloudWarn
 
         private CancellationTokenSource? _closeCts;
         private bool _isClosing;
+        private bool _isClosed;
 
         /// <summary>
         /// Expects at least one notification; BuildContent reads the first without a check.
@@ -104,6 +105,7 @@ namespace GalvaRia.Product.Shell.CloudWarn
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            _isClosed = true;
             // Cancels a pending auto-close so it cannot post Dismiss to a closed window.
             _closeCts?.Cancel();
             _closeCts?.Dispose();
@@ -344,9 +346,9 @@ namespace GalvaRia.Product.Shell.CloudWarn
             try
             {
                 await HideToastWindowAsync(reason);
-                // Close only if the hide left the window visible, so Close is not called on a
-                // window already hidden.
-                if (IsVisible)
+                // Close even when the hide left the window hidden, unless it is already closed,
+                // so the window is disposed and OnClosed runs.
+                if (!_isClosed)
                 {
                     Close();
                 }

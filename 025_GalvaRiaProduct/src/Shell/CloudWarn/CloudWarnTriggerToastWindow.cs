@@ -39,6 +39,7 @@ internal sealed class CloudWarnTriggerToastWindow : GalvaRiaFloatingToastWindow
     private readonly Action _openTriggeredResult;
     private CancellationTokenSource? _closeCts;
     private bool _isClosing;
+    private bool _isClosed;
 
     private CloudWarnTriggerToastWindow(IReadOnlyList<CloudWarnTriggerNotification> notifications, Action openTriggeredResult, Window anchorWindow)
     {
@@ -86,6 +87,7 @@ internal sealed class CloudWarnTriggerToastWindow : GalvaRiaFloatingToastWindow
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
+        _isClosed = true;
         // Stops a pending auto-close and releases its token source once the window is gone.
         _closeCts?.Cancel();
         _closeCts?.Dispose();
@@ -344,9 +346,9 @@ internal sealed class CloudWarnTriggerToastWindow : GalvaRiaFloatingToastWindow
         try
         {
             await HideToastWindowAsync(reason).ConfigureAwait(true);
-            // Closes only if still visible, since the window may already be closed or may never
-            // have been shown.
-            if (IsVisible)
+            // Closes even when the hide left the window hidden, unless it is already closed, so
+            // the window is disposed and OnClosed runs.
+            if (!_isClosed)
             {
                 Close();
             }
