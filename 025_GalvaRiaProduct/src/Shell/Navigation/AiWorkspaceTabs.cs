@@ -137,7 +137,7 @@ public sealed class AiWorkspaceTabs
     /// A null ActiveKey means no tab is active, and the home entry is the target.
     /// </summary>
     private AiNavEntry CurrentTarget() =>
-        ActiveKey is null
+        ActiveKey is null || !_tabs.Any(t => t.Key == ActiveKey)
             ? HomeEntry()
             : _tabs.First(t => t.Key == ActiveKey).Entry;
 
