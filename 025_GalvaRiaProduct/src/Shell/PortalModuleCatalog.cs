@@ -56,6 +56,7 @@ internal sealed class PortalModuleCatalog
             catch (Exception exception)
             {
                 LogHelper.Quote.LogError("[PortalModuleCatalog] 读取模块目录失败：" + exception.GetType().Name);
+                state = new();
                 failed = true;
             }
         }
