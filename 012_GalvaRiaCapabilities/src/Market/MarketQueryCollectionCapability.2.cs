@@ -1,293 +1,317 @@
-using GalvaRia.Capabilities;
+using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
+using GalvaRia.Capabilities.Generated;
+using GalvaRia.Capabilities.Internal;
 using GalvaRia.Interface.Capabilities;
 using GalvaRia.Interface.Capabilities.Ports;
-using GalvaRia.Model;
 
 namespace GalvaRia.Capabilities.Market;
-using Security = GalvaRia.Model.Security;
 
 /// <summary>
-/// 市场实时行情集合分页能力。集合身份与成员之外的行情字段分别来自不同只读源端口。
+/// Client-facing capability request for reading page-sized facts from a
+/// server-curated market collection. Callers provide only a stable collection
+/// key plus the small query controls the public catalog declares; they cannot
+/// supply internal block IDs, provider symbol IDs, or custom ranking
+/// expressions as inputs to this capability.
 /// </summary>
-public sealed class MarketQueryCollectionCapability : ClientCapabilityBase<MarketQueryCollectionCapabilityRequest> {
-  /// <summary>
-  /// Only collections returned by ListCollections are accepted, so arbitrary block IDs never reach
-  /// QueryAsync.
-  /// </summary>
-  private readonly IMarketCollectionPort _marketCollectionPort;
-  private readonly IQuoteSummaryPort _quoteSummaryPort;
+public sealed record MarketQueryCollectionCapabilityRequest
+{
+    /// <summary>
+    /// Stable collection identifier that must be discovered through
+    /// <c>market_list_collections</c>. The pattern is intentionally limited to
+    /// a bounded set of dot-separated lowercase identifiers; arbitrary paths,
+    /// URLs, ZIP paths, and block IDs are rejected during decoding.
+    /// </summary>
+    [Required]
+    [RegularExpression(@"^[a-z0-9](?:[a-z0-9_-]{0,63})(?:\.[a-z0-9](?:[a-z0-9_-]{0,63})){0,15}$")]
+    [JsonPropertyName("collectionKey")]
+    [GeneratedDescription(GalvaRia.Capabilities.Generated.CapabilitySchemaFields.MarketQueryCollection.CollectionKeyKey)]
+    public string? CollectionKey { get; init; }
 
-  /// <summary>
-  /// Descriptor text and schema promise at most 100 items per page, matching the pageSize limit in
-  /// TryValidateRequest.
-  /// </summary>
-  public override CapabilityDescriptor Descriptor { get; } = new(
-    Id: "market_query_collection",
-    DisplayName: "查询市场集合",
-    Category: "market",
-    Risk: CapabilityRisk.ReadOnly,
-    RequiresConfirmation: false,
-    Description:
-      "按 market_list_collections 返回的稳定 collectionKey 读取 A 股、指数或板块指数集合的一页实时行情。排序支持代码、涨跌幅、成交量和成交额，返回来源总数、nextPage、行情有效时点及缺失字段；可逐页覆盖完整市场，不接受任意 block ID，也不把单页结果表述为全市场。",
-    Examples: ["按成交额列出沪深 A 股第一页", "查询涨幅最高的行业指数", "逐页读取概念指数行情"],
-    OutputSchema:
-      @"{""type"":""object"",""additionalProperties"":false,""required"":[""status"",""source"",""collection"",""sortBy"",""order"",""page"",""quoteCoverage"",""items"",""warnings""],""properties"":{""status"":{""type"":""string"",""enum"":[""complete"",""partial""]},""source"":{""type"":""string""},""collection"":{""type"":""object""},""sortBy"":{""type"":""string""},""order"":{""type"":""string"",""enum"":[""asc"",""desc""]},""page"":{""type"":""object""},""quoteCoverage"":{""type"":""object""},""items"":{""type"":""array"",""maxItems"":100},""warnings"":{""type"":""array"",""items"":{""type"":""string""}}}}",
-    Evidence: new EvidenceCapabilityDescriptor(
-      StateKinds: ["market.collection.quote"],
-      PossibleSourceGrades: ["aggregated"],
-      PossibleCoverages: ["complete", "partial"],
-      SupportedMarkets: ["CN"],
-      SupportedInstrumentTypes: ["security", "index"]));
+    /// <summary>
+    /// Optional stable field key returned by the catalog, for example
+    /// <c>metric.changeRate</c>. When omitted Agent services use the catalog's
+    /// declared default sort field while the capability keeps the value
+    /// nullable so callers can distinguish "use default" from an explicit
+    /// choice.
+    /// </summary>
+    [RegularExpression(@"^(?:value|signed)\.[a-z0-9](?:[a-z0-9_-]{0,63})(?:\.[a-z0-9](?:[a-z0-9_-]{0,63}))*$")]
+    [JsonPropertyName("sortField")]
+    [GeneratedDescription(GalvaRia.Capabilities.Generated.CapabilitySchemaFields.MarketQueryCollection.SortFieldKey)]
+    public string? SortField { get; init; }
 
-  public MarketQueryCollectionCapability(IMarketCollectionPort marketCollectionPort, IQuoteSummaryPort quoteSummaryPort) {
-    _marketCollectionPort = marketCollectionPort;
-    _quoteSummaryPort = quoteSummaryPort;
-  }
+    /// <summary>
+    /// Optional sort direction when <see cref="SortField"/> is supplied. When
+    /// omitted the copied capability-owned catalog may declare an intrinsic
+    /// default direction; otherwise the server will use descending order.
+    /// </summary>
+    [RegularExpression("^(?i)(?:asc|desc)$")]
+    [JsonPropertyName("sortOrder")]
+    [GeneratedDescription(GalvaRia.Capabilities.Generated.CapabilitySchemaFields.MarketQueryCollection.SortOrderKey)]
+    public string? SortOrder { get; init; }
 
-  public override async Task<CapabilityResult> ExecuteAsync(MarketQueryCollectionCapabilityRequest request, CapabilityExecutionContext context, CancellationToken cancellationToken = default) {
-    if (!TryValidateRequest(request, out var errorCode, out var errorMessage)) {
-      return CapabilityResult.Fail(errorCode!, errorMessage!);
+    /// <summary>
+    /// Opaque cursor returned by a previous <c>market_query_collection</c> run
+    /// with the same collection/sort binding. The server validates the cursor
+    /// before using it and never treats it as a row number or block ID.
+    /// </summary>
+    [StringLength(256, MinimumLength = 1)]
+    [JsonPropertyName("cursor")]
+    [GeneratedDescription(GalvaRia.Capabilities.Generated.CapabilitySchemaFields.MarketQueryCollection.CursorKey)]
+    public string? Cursor { get; init; }
+
+    /// <summary>
+    /// Maximum rows for this page. Services should keep this bounded (<=100
+    /// for the current catalog) so large collections continue through cursor
+    /// pages instead of returning an unbounded table in one response.
+    /// </summary>
+    [Range(1, 100)]
+    [JsonPropertyName("limit")]
+    [GeneratedDescription(GalvaRia.Capabilities.Generated.CapabilitySchemaFields.MarketQueryCollection.LimitKey)]
+    public int? Limit { get; init; }
+}
+
+/// <summary>
+/// Agent-facing envelope returned by <c>market_query_collection</c>. The
+/// result preserves the server-selected collection descriptor (including the
+/// copied field catalog), the source label, status, effective snapshot time,
+/// rows, and next-page metadata so a model can explain exactly what was
+/// queried instead of receiving an unbounded, anonymous payload.
+/// </summary>
+/// <param name="Status">
+/// Evidence status. <c>complete</c> means the bounded page contains rows;
+/// <c>no_match</c> means the collection was valid but the page selected no
+/// rows.
+/// </param>
+/// <param name="Source">
+/// Human-readable source label for the collection snapshot, usually the
+/// public source identifier carried by <paramref name="Collection"/>.
+/// </param>
+/// <param name="Collection">
+/// Capability-owned collection descriptor snapshot selected for this query,
+/// including its copied field catalog and sort defaults.
+/// </param>
+/// <param name="Rows">
+/// Bounded rows for this page, ordered by the catalog's declared selection
+/// rules.
+/// </param>
+/// <param name="NextCursor">
+/// Opaque cursor for the next page, or <c>null</c> when this page reached
+/// the end of the collection.
+/// </param>
+/// <param name="EffectiveAt">
+/// Effective snapshot timestamp returned by the collection port, or
+/// <c>null</c> when no market data was available.
+/// </param>
+/// <param name="Warnings">
+/// Non-fatal warnings (for example stale/partial market data) that should
+/// be carried with the successful query result.
+/// </param>
+public sealed record MarketCollectionQueryResult(
+    [property: JsonPropertyName("status")]
+    string Status,
+    [property: JsonPropertyName("source")]
+    string Source,
+    [property: JsonPropertyName("collection")]
+    MarketCollectionDescriptorSnapshot Collection,
+    [property: JsonPropertyName("rows")]
+    IReadOnlyList<MarketCollectionRowDescriptor> Rows,
+    [property: JsonPropertyName("nextCursor")]
+    string? NextCursor,
+    [property: JsonPropertyName("effectiveAt")]
+    DateTimeOffset? EffectiveAt,
+    [property: JsonPropertyName("warnings")]
+    IReadOnlyList<string> Warnings);
+
+/// <summary>
+/// One row in a queried market collection page. <c>Values</c> is a flat,
+/// ordered list of primitive observations that exactly matches the server-side
+/// field catalog for the selected collection; <c>NextCursor</c> is present on
+/// rows that the server says are safe split points for an ongoing page.
+/// </summary>
+public sealed record MarketCollectionRowDescriptor(
+    [property: JsonPropertyName("rowIndex")]
+    int RowIndex,
+    [property: JsonPropertyName("displayText")]
+    string DisplayText,
+    [property: JsonPropertyName("valueType")]
+    string ValueType,
+    [property: JsonPropertyName("values")]
+    IReadOnlyList<object?> Values,
+    [property: JsonPropertyName("nextCursor")]
+    string? NextCursor = null);
+
+/// <summary>
+/// Capability that lets the model browse server-curated market collections.
+/// It first resolves a stable collectionKey advertised by
+/// <c>market_list_collections</c>, then queries that collection's construction
+/// rule from a capability-owned catalog snapshot. Internal block IDs remain an
+/// opaque parameter of the selected collection; callers cannot supply block
+/// sets, symbols, URLs, smwinPath or zipPath.
+/// </summary>
+public sealed class MarketQueryCollectionCapability : ClientCapabilityBase<MarketQueryCollectionCapabilityRequest>
+{
+    private readonly IMarketCollectionPort _marketCollectionPort;
+
+    public MarketQueryCollectionCapability(IMarketCollectionPort marketCollectionPort)
+    {
+        _marketCollectionPort = marketCollectionPort;
     }
 
-    // Keys match case-insensitively after trimming. Later code uses page.Collection.Key, so
-    // request casing does not affect the scope hash.
-    var collection = _marketCollectionPort.ListCollections()
-      .FirstOrDefault(item => string.Equals(item.Key, request.CollectionKey.Trim(), StringComparison.OrdinalIgnoreCase));
-    if (collection is null) {
-      return CapabilityResult.Fail("market_collection_not_found", "collectionKey 不在受控市场集合目录中");
+    /// <inheritdoc />
+    public override CapabilityDescriptor Descriptor { get; } = Descriptors.MarketQueryCollectionDescriptor;
+
+    /// <inheritdoc />
+    public override Task<CapabilityResult> ExecuteAsync(
+        MarketQueryCollectionCapabilityRequest request,
+        CapabilityExecutionContext context,
+        CancellationToken cancellationToken = default)
+    {
+        // Cancellation is checked once, before any work; the port call below is synchronous, so a
+        // token cancelled after this point no longer stops the query.
+        cancellationToken.ThrowIfCancellationRequested();
+
+        // Trimming is the only step here. A key that is empty or only whitespace becomes null and
+        // is reported as missing rather than passed to the port.
+        var collectionKey = NormalizeCollectionKey(request.CollectionKey);
+        if (collectionKey is null)
+        {
+            return Task.FromResult(CapabilityResult.Failed("缺少市场集合键", new
+            {
+                code = "collection_key_required",
+                recoveryHint = "先调用 market_list_collections，返回目录中的 collectionKey 后再查询市场集合"
+            }));
+        }
+
+        // NormalizeSortOrder returns null both for an absent direction and for an unsupported one.
+        // The second check tells them apart: " DESC " becomes "desc", blank falls back to the
+        // catalog or server default, and "up" fails here.
+        var sortOrder = NormalizeSortOrder(request.SortOrder);
+        if (sortOrder is null && NormalizeOptional(request.SortOrder) is not null)
+        {
+            return Task.FromResult(CapabilityResult.Failed("排序方向不受支持", new
+            {
+                code = "sort_order_invalid",
+                recoveryHint = "sortOrder 只能是 asc 或 desc"
+            }));
+        }
+
+        // Sort field and cursor are only trimmed, and blank values become null so the port applies
+        // its defaults. Limit is forwarded unchanged, and null leaves the page size to the port.
+        var query = new MarketCollectionQuery(
+            CollectionKey: collectionKey,
+            SortField: NormalizeOptional(request.SortField),
+            SortOrder: sortOrder,
+            Cursor: NormalizeOptional(request.Cursor),
+            Limit: request.Limit);
+
+        // Only "complete" and "no_match" (any casing) are accepted from the port. Any other status
+        // is turned into a failure so an unrecognised state never reaches the model as a
+        // successful page.
+        var data = _marketCollectionPort.QueryCollection(query);
+        if (!string.Equals(data.Status, "complete", StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(data.Status, "no_match", StringComparison.OrdinalIgnoreCase))
+        {
+            return Task.FromResult(CapabilityResult.Failed("市场集合查询返回了未知状态", new
+            {
+                code = "collection_status_unknown",
+                status = data.Status
+            }));
+        }
+
+        // A "complete" page must carry rows. Zero rows under that status is treated as a
+        // contradiction and fails, so later code only sees count 0 together with "no_match".
+        if (string.Equals(data.Status, "complete", StringComparison.OrdinalIgnoreCase) && data.Rows.Count == 0)
+        {
+            return Task.FromResult(CapabilityResult.Failed("市场集合查询声明有数据但返回 0 行", new
+            {
+                code = "collection_rows_missing",
+                status = data.Status
+            }));
+        }
+
+        // Each row's Values list is copied into a new array, so the result does not hold the
+        // port's own list instances.
+        var rows = data.Rows
+            .Select(row => new MarketCollectionRowDescriptor(
+                RowIndex: row.RowIndex,
+                DisplayText: row.DisplayText,
+                ValueType: row.ValueType,
+                Values: row.Values.ToArray(),
+                NextCursor: row.NextCursor))
+            .ToArray();
+
+        var result = new MarketCollectionQueryResult(
+            Status: data.Status,
+            Source: data.Source,
+            Collection: data.Collection,
+            Rows: rows,
+            NextCursor: data.NextCursor,
+            EffectiveAt: data.EffectiveAt,
+            Warnings: data.Warnings);
+
+        // Because of the check above, count is zero here only for a "no_match" page, which gets
+        // the no-match message.
+        var count = data.Rows.Count;
+        var message = count == 0
+            ? "没有匹配的市场集合数据"
+            : $"已查询市场集合 {data.Collection.CollectionKey}，返回 {count} 行";
+        var observedAt = GalvaRia.Interface.Capabilities.CapabilityTime.Resolve(context.NowMs, 0);
+        // ReturnedCount is the size of this page, while TotalCount is the collection's estimated
+        // member count. For example, a 50-row page of a 4000-member collection reports 50 of 4000.
+        return Task.FromResult(CapabilityResult.Ok(message, result, new CapabilityContextMetadata
+        {
+            ResultClass = "durable_fact",
+            StateKind = "market.collection.page",
+            ObservedAtMs = observedAt,
+            Source = "galvaria_collection_store",
+            Freshness = "unknown",
+            Coverage = data.Status is "no_match" or "empty" ? "no_match" : "complete",
+            ReturnedCount = (ulong)count,
+            TotalCount = (ulong)data.Collection.EstimatedMemberCount,
+            SourceId = data.Source,
+            ProvenanceKind = "view_fact"
+        }));
     }
 
-    // Sort fields are checked per collection, not against one global list.
-    if (!collection.SupportedSortFields.Contains(request.SortBy.Trim(), StringComparer.OrdinalIgnoreCase)) {
-      return CapabilityResult.Fail("market_collection_sort_unsupported", "该集合不支持请求的 sortBy");
+    /// <summary>
+    /// No format or pattern check happens here; the key is only trimmed.
+    /// </summary>
+    private static string? NormalizeCollectionKey(string? value)
+    {
+        return NormalizeOptional(value);
     }
 
-    MarketCollectionPageSnapshot? page;
-    try {
-      page = await _marketCollectionPort.QueryAsync(
-        collection.Key,
-        request.Page,
-        request.PageSize,
-        request.SortBy.Trim(),
-        string.Equals(request.Order, "asc", StringComparison.OrdinalIgnoreCase),
-        cancellationToken).ConfigureAwait(false);
-    }
-    catch (OperationCanceledException) {
-      // Cancellation is rethrown so a cancelled call is not reported as
-      // market_collection_unavailable.
-      throw;
-    }
-    catch (Exception) {
-      return CapabilityResult.Fail("market_collection_unavailable", "市场集合当前不可用");
+    /// <summary>
+    /// Null, empty and whitespace-only input all map to null. Any other value is returned trimmed,
+    /// with its inner text and casing kept.
+    /// </summary>
+    private static string? NormalizeOptional(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return null;
+        }
+
+        return value.Trim();
     }
 
-    // A null page is reported the same way as a throwing source.
-    if (page is null) {
-      return CapabilityResult.Fail("market_collection_unavailable", "市场集合当前不可用");
+    /// <summary>
+    /// Matching ignores case and returns the canonical lowercase form, so "Asc" becomes "asc".
+    /// Anything other than asc or desc yields null, the same as no value.
+    /// </summary>
+    private static string? NormalizeSortOrder(string? value)
+    {
+        var trimmed = NormalizeOptional(value);
+        if (trimmed is null)
+        {
+            return null;
+        }
+
+        return trimmed.Equals("desc", StringComparison.OrdinalIgnoreCase)
+            ? "desc"
+            : trimmed.Equals("asc", StringComparison.OrdinalIgnoreCase)
+                ? "asc"
+                : null;
     }
-
-    // A failed quote lookup is not fatal. With an empty dictionary every member stays in the page
-    // with all quote fields missing, and the status becomes partial.
-    IReadOnlyDictionary<Security, QuoteSummarySnapshot> summaries;
-    try {
-      summaries = await _quoteSummaryPort.GetSummariesAsync(page.Securities, cancellationToken).ConfigureAwait(false);
-    }
-    catch (OperationCanceledException) {
-      throw;
-    }
-    catch (Exception) {
-      summaries = new Dictionary<Security, QuoteSummarySnapshot>();
-    }
-
-    // Items keep the source's page order, because the collection port has already sorted them.
-    var items = page.Securities.Select(security => CreateItem(page.Collection, security, summaries.GetValueOrDefault(security)))
-      .ToArray();
-    var unavailableItemCount = page.Securities.Count(security => !summaries.ContainsKey(security));
-    var availableItemCount = page.Securities.Count - unavailableItemCount;
-    // Worked example: page 3, pageSize 20, 20 rows gives 60. Validation caps the product at
-    // 999,900, so checked cannot overflow here.
-    var globalIndex = checked((request.Page - 1) * request.PageSize) + page.Securities.Count;
-    // With >=, if TotalCount is 60 then page 3 above is the last page; a short page counts as last
-    // only when it reaches TotalCount.
-    var isLastPage = globalIndex >= page.TotalCount;
-    var nextPage = isLastPage
-      ? Array.Empty<string>() as IReadOnlyList<string>
-      : ["next_page"];
-    // The positional argument is true when more pages remain.
-    var coverage = new CapabilityCollectionInfo(
-      TotalCount: page.TotalCount,
-      ReturnedCount: page.Securities.Count,
-      !isLastPage,
-      Continuation: nextPage,
-      Page: request.Page,
-      PageSize: request.PageSize,
-      NextPage: isLastPage ? null : request.Page + 1);
-    var warnings = new List<string>();
-    if (unavailableItemCount > 0) {
-      warnings.Add("部分集合成员没有当前行情；成员仍保留，缺失字段不得按零值补齐。");
-    }
-
-    if (!isLastPage) {
-      warnings.Add("当前只返回集合的一页；使用 nextPage 继续读取，不能把本页表述为全市场。");
-    }
-
-    // Missing quotes or remaining pages both make the status partial; complete needs a full final
-    // page.
-    var query = new MarketCollectionQueryResult(
-      Status: unavailableItemCount > 0 || !isLastPage ? "partial" : "complete",
-      Source: "galvaria-market-collection",
-      Collection: page.Collection,
-      SortBy: request.SortBy.Trim(),
-      Order: request.Order.Trim().ToLowerInvariant(),
-      Page: coverage,
-      QuoteCoverage: new CapabilityCollectionCoverage(
-        page.Securities.Count,
-        page.Securities.Count,
-        availableItemCount,
-        unavailableItemCount,
-        0),
-      Items: items,
-      Warnings: warnings);
-    var observedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-    // Max skips null EffectiveAt values and returns null when every quote lacks one or the page is
-    // empty.
-    var collectionEffectiveAt = items.Select(item => item.EffectiveAt).Max();
-    // The hash covers only the collection key, so every page and sort order of one collection
-    // shares a single scope id.
-    var collectionScopeHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-      System.Text.Encoding.UTF8.GetBytes(page.Collection.Key)));
-    var response = CapabilityResult.Ok(
-      $"已读取 {page.Collection.Name} 第 {page.Page} 页，共 {page.TotalCount} 项",
-      query,
-      new CapabilityContextMetadata {
-        ResultClass = "volatile_state",
-        StateKind = "market.collection.quote",
-        ScopeId = CapabilityScopeIds.Collection("market", collectionScopeHash),
-        Source = "origin_query",
-        ObservedAtMs = observedAtMs,
-        EffectiveAtMs = collectionEffectiveAt?.ToUnixTimeMilliseconds(),
-        Freshness = "fresh",
-        Coverage = query.Status == "complete" ? "complete" : "partial",
-        ReturnedCount = (ulong)items.Length,
-        TotalCount = (ulong)page.TotalCount,
-        SourceId = "galvaria.quote",
-        ProvenanceKind = "licensed_aggregator",
-        SourceRevision = collectionEffectiveAt is null ? null : "collection:" + collectionEffectiveAt.Value.ToUnixTimeMilliseconds().ToString(),
-        ExpiresAtMs = observedAtMs + 300_000
-      });
-    return response;
-  }
-
-  /// <summary>
-  /// Checks run in order and the first failure decides the error code.
-  /// </summary>
-  private static bool TryValidateRequest(MarketQueryCollectionCapabilityRequest request, out string? errorCode, out string? errorMessage) {
-    errorCode = null;
-    errorMessage = null;
-    if (string.IsNullOrWhiteSpace(request.CollectionKey)) {
-      errorCode = "market_collection_key_required";
-      errorMessage = "collectionKey 不能为空";
-      return false;
-    }
-
-    if (request.Page is < 1 or > 10_000 || request.PageSize is < 1 or > 100) {
-      errorCode = "market_collection_page_invalid";
-      errorMessage = "page 必须在 1..10000，pageSize 必须在 1..100";
-      return false;
-    }
-
-    if (string.IsNullOrWhiteSpace(request.SortBy)) {
-      errorCode = "market_collection_sort_required";
-      errorMessage = "sortBy 不能为空";
-      return false;
-    }
-
-    // Order is compared untrimmed, so only exact "asc" or "desc" in any case passes; the response
-    // then lowercases it.
-    if (!string.Equals(request.Order, "asc", StringComparison.OrdinalIgnoreCase) &&
-        !string.Equals(request.Order, "desc", StringComparison.OrdinalIgnoreCase)) {
-      errorCode = "market_collection_order_invalid";
-      errorMessage = "order 只支持 asc 或 desc";
-      return false;
-    }
-
-    return true;
-  }
-
-  /// <summary>
-  /// Builds one item per member even when summary is null, listing every absent field instead of
-  /// filling zeros.
-  /// </summary>
-  private static MarketCollectionQuoteItem CreateItem(
-    MarketCollectionDescriptorSnapshot collection,
-    Security security,
-    QuoteSummarySnapshot? summary) {
-    var code = security.Code.ToString();
-    var market = security.Market.ToString();
-    var id = CapabilitySecurityIds.FromResolved(market, collection.InstrumentType, code);
-    // Non-finite numbers such as NaN or infinity become null, so they are reported as missing.
-    var lastPrice = NormalizeFinite(summary?.LastPrice);
-    var changeAmount = NormalizeFinite(summary?.ChangeAmount);
-    var changePercent = NormalizeFinite(summary?.ChangePercent);
-    var open = NormalizeFinite(summary?.Open);
-    var high = NormalizeFinite(summary?.High);
-    var low = NormalizeFinite(summary?.Low);
-    var volume = NormalizeFinite(summary?.Volume);
-    var amount = NormalizeFinite(summary?.Amount);
-    var previousClose = NormalizeFinite(summary?.PreviousClose);
-    var previousSettlement = NormalizeFinite(summary?.PreviousSettlement);
-    var changeReferencePrice = NormalizeFinite(summary?.ChangeReferencePrice);
-    var upperLimit = NormalizeFinite(summary?.UpperLimit);
-    var lowerLimit = NormalizeFinite(summary?.LowerLimit);
-    // MissingFields order is fixed by the calls below, regardless of which values are absent.
-    var missing = new List<string>();
-    AddMissing(missing, "name", summary?.Name);
-    AddMissing(missing, "lastPrice", lastPrice);
-    AddMissing(missing, "changeAmount", changeAmount);
-    AddMissing(missing, "changePercent", changePercent);
-    AddMissing(missing, "open", open);
-    AddMissing(missing, "high", high);
-    AddMissing(missing, "low", low);
-    AddMissing(missing, "volume", volume);
-    AddMissing(missing, "amount", amount);
-    AddMissing(missing, "previousClose", previousClose);
-    AddMissing(missing, "previousSettlement", previousSettlement);
-    AddMissing(missing, "changeReferencePrice", changeReferencePrice);
-    AddMissing(missing, "changeReferenceKind", summary?.ChangeReferenceKind);
-    AddMissing(missing, "effectiveAt", summary?.EffectiveAt);
-    AddMissing(missing, "upperLimit", upperLimit);
-    AddMissing(missing, "lowerLimit", lowerLimit);
-    AddMissing(missing, "priceLimitStatus", summary?.PriceLimitStatus);
-    return new MarketCollectionQuoteItem(
-      Security: new CapabilityCollectionSecurity(code, market, id),
-      Name: summary?.Name,
-      LastPrice: lastPrice,
-      ChangeAmount: changeAmount,
-      ChangePercent: changePercent,
-      Open: open,
-      High: high,
-      Low: low,
-      Volume: volume,
-      Amount: amount,
-      PreviousClose: previousClose,
-      PreviousSettlement: previousSettlement,
-      ChangeReferencePrice: changeReferencePrice,
-      ChangeReferenceKind: summary?.ChangeReferenceKind,
-      EffectiveAt: summary?.EffectiveAt,
-      UpperLimit: upperLimit,
-      LowerLimit: lowerLimit,
-      PriceLimitStatus: summary?.PriceLimitStatus,
-      MissingFields: missing);
-  }
-
-  private static void AddMissing(List<string> missing, string field, object? value) {
-    if (value is null) {
-      missing.Add(field);
-    }
-  }
-
-  /// <summary>
-  /// Example: NaN gives null, 12.5 stays 12.5, and null stays null.
-  /// </summary>
-  private static double? NormalizeFinite(double? value) => value.HasValue && double.IsFinite(value.Value) ? value.Value : null;
 }

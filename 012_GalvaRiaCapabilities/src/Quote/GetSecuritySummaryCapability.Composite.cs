@@ -1,4 +1,4 @@
-// Moved from CompositeCapabilities.cs, which is left out: its GetRangeStatsCapability repeats GetRangeStatsCapability.2.cs.
+// Moved from CompositeCapabilities.cs, which is left out: its GetRangeStatsCapability repeats GetRangeStatsCapability.cs.
 // The result call also passes the fields that GetSecuritySummaryCapabilityResult (the fuller copy) carries.
 using System.ComponentModel;
 using System.Text;
