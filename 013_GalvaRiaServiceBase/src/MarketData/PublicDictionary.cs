@@ -1,59 +1,75 @@
 using System;
 using System.Collections.Generic;
-
 using GalvaRia.Model;
-using GalvaRia.ServiceBase.QuoteEngine;
-
-namespace GalvaRia.ServiceBase.MarketData;
-
-public class PublicDictionary
+using GalvaRia.ServiceBase.SecurityData;
+namespace GalvaRia.ServiceBase.MarketData
 {
-    public int get_time_zone(Security code)
-    {
-        lock (_sync)
-        {
-            if (combinecode_to_time_zone.TryGetValue(code, out var value))
-                return value;
-        }
-        // Fallback offset for any security without its own entry.
-        return -28800;
-    }
+	/// <summary>
+	/// One shared instance is exposed through the static instance field.
+	/// </summary>
+	public class PublicDictionary
+	{
+		public int get_time_zone(Security code)
+		{
+			// Only these getters take the lock; the public collections themselves can still be
+			// used without it.
+			lock (_sync)
+			{
+				if (combinecode_to_time_zone.ContainsKey(code))
+					return combinecode_to_time_zone[code];
+			}
+			// Securities with no entry fall back to -28800.
+			return -28800;
+		}
 
-    public bool get_time_daylights(Security code)
-    {
+		public bool get_time_daylights(Security code)
+		{
+			lock (_sync)
+			{
+				// Linear search of the list, so the cost grows with the number of daylight-saving
+				// securities.
+				if (combinecode_to_daylight.IndexOf(code) >= 0)
+				{
+					return true;
+				}
+			}
+			return false;
+		}
+		public Dictionary<Security, int> combinecode_to_time_zone = new Dictionary<Security, int>();
+		public Dictionary<Market, int> market_to_time_zone = new Dictionary<Market, int>();
+		public List<Market> market_to_daylight = new List<Market>();
 
-        lock (_sync)
-        {
-            // Linear scan of the list on every call.
-            if (combinecode_to_daylight.IndexOf(code) >= 0)
-                return true;
-        }
-        return false;
-    }
+		//存在夏令时的标的
+		public List<Security> combinecode_to_daylight = new List<Security>();
 
-    /// <summary>
-    /// Reads take _sync, so any writer to these maps must take it too.
-    /// </summary>
-    public Dictionary<Security, int> combinecode_to_time_zone = new();
-    public Dictionary<Market, int> market_to_time_zone = new();
-    public List<Market> market_to_daylight = new();
-    public List<Security> combinecode_to_daylight = new();
+		//仅仅用于LOCK
+		private object _sync = new object();
 
-    private object _sync = new();
+		/// <summary>
+		/// Markets.ForeignFutures and Markets.ZhengZhouFutures each appear twice in this list.
+		/// </summary>
+		private List<Market> _multiMarkets = new List<Market>
+		{
+			Markets.foreign_exchange,
+			Markets.ZhengZhouFutures,
+			Markets.ForeignFutures,
+			Markets.PreciousMetal,
+			Markets.ForeignFutures,
+			Markets.DaLianFutures,
+			Markets.ShangHaiFutures,
+			Markets.ZhengZhouFutures,
+			Markets.UsaIndex,
+			Markets.IndexFuture,
+			Markets.UCTF,
+			Markets.UNXF,
+			Markets.UCXF,
+			Markets.UMEF
+		};
 
-    /// <summary>
-    /// Shared instance used in place of separate copies.
-    /// </summary>
-    static public PublicDictionary instance = new();
+		public static PublicDictionary instance = new PublicDictionary();
+		public PublicDictionary()
+		{
 
-
-    List<Market> _multiMarkets = new()
-    {
-        Markets.foreign_exchange, Markets.ZhengZhouFutures, Markets.ForeignFutures, Markets.PreciousMetal,
-        Markets.ForeignFutures,Markets.DaLianFutures,Markets.ShangHaiFutures,
-        Markets.ZhengZhouFutures,Markets.UsaIndex,Markets.IndexFuture,Markets.UCTF,Markets.UNXF,Markets.UCXF,Markets.UMEF,
-    };
-
-
-
+		}
+	}
 }
