@@ -1,4 +1,3 @@
-// Moved from OptionRankCapability.2.cs, which is left out as a repeat of OptionRankCapability.cs.
 using GalvaRia.Interface.Capabilities;
 
 namespace GalvaRia.Capabilities;

@@ -1,4 +1,3 @@
-// Moved, lines unchanged, from MarketCollectionCapabilityContracts.cs, which is left out: its other types repeat MarketListCollectionsCapability.cs.
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 

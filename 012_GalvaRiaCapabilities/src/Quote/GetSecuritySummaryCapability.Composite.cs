@@ -1,5 +1,3 @@
-// Moved from CompositeCapabilities.cs, which is left out: its GetRangeStatsCapability repeats GetRangeStatsCapability.cs.
-// The result call also passes the fields that GetSecuritySummaryCapabilityResult (the fuller copy) carries.
 using System.ComponentModel;
 using System.Text;
 using GalvaRia.Interface.Capabilities;

@@ -1,4 +1,3 @@
-// Moved, lines unchanged, from StrategyCapabilities.cs, which is left out: its other types repeat their own files.
 namespace GalvaRia.Capabilities.Strategy
 {
     public sealed class StrategyResearchWorkflowCapabilityRequest

@@ -1,6 +1,5 @@
 namespace GalvaRia.QuoteCore.Protocols;
 
-// Moved unchanged from ProtocolMessageBuilders.cs, which is left out of the build as a repeat of the builder classes.
 /// <summary>
 /// Helpers for protocol payloads that preserve the legacy string-concatenation format.
 /// </summary>
