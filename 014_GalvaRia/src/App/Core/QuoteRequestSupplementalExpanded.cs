@@ -98,24 +98,24 @@ namespace App.Core
 
         internal void FlushPending()
         {
-            int num;
+            int queuedCount;
             lock (queueLock)
             {
-                num = queue.Count;
-                var num2 = deferredSignals;
+                queuedCount = queue.Count;
+                var pendingSignals = deferredSignals;
                 deferredSignals = 0;
                 // Nothing is released when the queue is empty, so deferred counts from entries
                 // cleared in between are dropped.
-                if (num > 0 && num2 > 0)
+                if (queuedCount > 0 && pendingSignals > 0)
                 {
-                    signal.Release(num2);
+                    signal.Release(pendingSignals);
                 }
             }
-            if (num <= 0)
+            if (queuedCount <= 0)
             {
                 return;
             }
-            EnsureWorker(StringDecoder.GetString319(), num);
+            EnsureWorker(StringDecoder.GetString319(), queuedCount);
         }
 
         /// <summary>
@@ -125,33 +125,33 @@ namespace App.Core
         /// </summary>
         internal (bool WasRunning, int ClearedQueueCount, int ClearedPendingNotices) Stop(string reason, IPEndPoint? endpoint)
         {
-            CancellationTokenSource? obj2;
-            bool bool4;
+            CancellationTokenSource? cancellation;
+            bool wasRunning;
             lock (workerLock)
             {
-                bool4 = workerTask != null && !workerTask.IsCompleted;
-                obj2 = workerCancellation;
+                wasRunning = workerTask != null && !workerTask.IsCompleted;
+                cancellation = workerCancellation;
                 workerTask = null;
                 workerCancellation = null;
             }
-            var num = 0;
-            var num2 = 0;
+            var clearedQueueCount = 0;
+            var clearedPendingNotices = 0;
             lock (queueLock)
             {
                 while (queue.TryDequeue(out _))
                 {
-                    num++;
+                    clearedQueueCount++;
                 }
                 entries.Clear();
-                num2 = deferredSignals;
+                clearedPendingNotices = deferredSignals;
                 deferredSignals = 0;
             }
-            if (obj2 != null)
+            if (cancellation != null)
             {
-                obj2.Cancel();
-                obj2.Dispose();
+                cancellation.Cancel();
+                cancellation.Dispose();
             }
-            return (bool4, num, num2);
+            return (wasRunning, clearedQueueCount, clearedPendingNotices);
         }
 
         private void EnsureWorker(string reason, int queuedCount)

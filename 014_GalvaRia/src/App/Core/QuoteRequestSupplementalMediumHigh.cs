@@ -23,109 +23,109 @@ internal static class RequestSplitter
     internal static SplitResult Split(string requestString)
     {
         IDictionary<string, string> dictionary = QueryStringCodec.ParseQuery(requestString);
-        string text = GetValueOrEmpty(dictionary, StringDecoder.GetString40());
-        string text2 = GetValueOrEmpty(dictionary, StringDecoder.GetString80());
-        if (string.IsNullOrWhiteSpace(text))
+        string primaryKey = GetValueOrEmpty(dictionary, StringDecoder.GetString40());
+        string secondaryKey = GetValueOrEmpty(dictionary, StringDecoder.GetString80());
+        if (string.IsNullOrWhiteSpace(primaryKey))
         {
             // Without a type field no splitting is tried. The flag passed is whether the request
             // exceeds one chunk.
-            var num0 = GetByteCount(requestString);
-            return SplitResult.CreateSingle(requestString, num0, text, text2, num0 > MaxChunkBytes, StringDecoder.GetString321());
+            var byteCount = GetByteCount(requestString);
+            return SplitResult.CreateSingle(requestString, byteCount, primaryKey, secondaryKey, byteCount > MaxChunkBytes, StringDecoder.GetString321());
         }
         // Sized with int.MaxValue, the widest int, so the measured total covers that field at its
         // largest. Each chunk drops it again before being built.
         dictionary[StringDecoder.GetString302()] = int.MaxValue.ToString();
-        int num = GetByteCount(QueryStringCodec.BuildQuery(dictionary));
+        int totalBytes = GetByteCount(QueryStringCodec.BuildQuery(dictionary));
         int requestType = CommaCounter.CountItems(GetValueOrEmpty(dictionary, StringDecoder.GetString72()));
         int requestNumber = CommaCounter.CountItems(GetValueOrEmpty(dictionary, StringDecoder.GetString77()));
         // Above 8 × 24576 = 196608 bytes the request is refused outright. The chunk count is
         // rounded up, so 200000 bytes reports 9.
-        if (num > 196608)
+        if (totalBytes > 196608)
         {
-            return SplitResult.CreateRejected(num, requestType, requestNumber, GetChunkCount(num), text, text2, StringDecoder.GetString322());
+            return SplitResult.CreateRejected(totalBytes, requestType, requestNumber, GetChunkCount(totalBytes), primaryKey, secondaryKey, StringDecoder.GetString322());
         }
-        if (num <= MaxChunkBytes)
+        if (totalBytes <= MaxChunkBytes)
         {
-            return SplitResult.CreateSingle(requestString, num, text, text2, packed: false, string.Empty);
+            return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: false, string.Empty);
         }
         if (!dictionary.TryGetValue(StringDecoder.GetString72(), out string? value) || string.IsNullOrWhiteSpace(value))
         {
-            return SplitResult.CreateSingle(requestString, num, text, text2, packed: true, StringDecoder.GetString323());
+            return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: true, StringDecoder.GetString323());
         }
         if (value.IndexOf('(') >= 0 || value.IndexOf(')') >= 0 || value.IndexOf(';') >= 0)
         {
-            return SplitResult.CreateSingle(requestString, num, text, text2, packed: true, StringDecoder.GetString324());
+            return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: true, StringDecoder.GetString324());
         }
         // Empty items between commas are dropped and never reach a chunk.
         string[] array = value.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         if (array.Length <= 1)
         {
-            return SplitResult.CreateSingle(requestString, num, text, text2, packed: true, StringDecoder.GetString325());
+            return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: true, StringDecoder.GetString325());
         }
         // Measures everything except the list. For example, a 576-byte remainder leaves 24000
         // bytes for each chunk's list.
         dictionary[StringDecoder.GetString72()] = string.Empty;
-        int num2 = GetByteCount(QueryStringCodec.BuildQuery(dictionary));
-        int maximumSendingPartBytes = MaxChunkBytes - num2;
+        int remainderBytes = GetByteCount(QueryStringCodec.BuildQuery(dictionary));
+        int maximumSendingPartBytes = MaxChunkBytes - remainderBytes;
         if (maximumSendingPartBytes <= 0)
         {
-            return SplitResult.CreateSingle(requestString, num, text, text2, packed: true, StringDecoder.GetString326());
+            return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: true, StringDecoder.GetString326());
         }
-        List<List<string>> list = new List<List<string>>();
-        List<string> list2 = new List<string>();
-        int num3 = 0;
+        List<List<string>> itemGroups = new List<List<string>>();
+        List<string> currentGroup = new List<string>();
+        int currentGroupBytes = 0;
         string[] array2 = array;
-        foreach (string text3 in array2)
+        foreach (string part in array2)
         {
-            int num4 = GetByteCount(text3);
+            int partBytes = GetByteCount(part);
             // A single item larger than the whole budget cannot be placed.
-            if (num4 > maximumSendingPartBytes)
+            if (partBytes > maximumSendingPartBytes)
             {
-                return SplitResult.CreateSingle(requestString, num, text, text2, packed: true, StringDecoder.GetString327());
+                return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: true, StringDecoder.GetString327());
             }
             // One byte is reserved for the separator before every item but the first. With a
             // budget of 10 and items of 4 bytes, two items use 9; a third would make 14, so it
             // starts a new chunk.
-            int num5 = ((list2.Count != 0) ? 1 : 0);
-            if (list2.Count > 0 && num3 + num5 + num4 > maximumSendingPartBytes)
+            int separatorBytes = ((currentGroup.Count != 0) ? 1 : 0);
+            if (currentGroup.Count > 0 && currentGroupBytes + separatorBytes + partBytes > maximumSendingPartBytes)
             {
-                list.Add(list2);
-                list2 = new List<string>();
-                num3 = 0;
-                num5 = 0;
+                itemGroups.Add(currentGroup);
+                currentGroup = new List<string>();
+                currentGroupBytes = 0;
+                separatorBytes = 0;
             }
-            list2.Add(text3);
-            num3 += num5 + num4;
+            currentGroup.Add(part);
+            currentGroupBytes += separatorBytes + partBytes;
         }
-        if (list2.Count > 0)
+        if (currentGroup.Count > 0)
         {
-            list.Add(list2);
+            itemGroups.Add(currentGroup);
         }
         // A single chunk means splitting gains nothing.
-        if (list.Count <= 1)
+        if (itemGroups.Count <= 1)
         {
-            return SplitResult.CreateSingle(requestString, num, text, text2, packed: true, StringDecoder.GetString328());
+            return SplitResult.CreateSingle(requestString, totalBytes, primaryKey, secondaryKey, packed: true, StringDecoder.GetString328());
         }
         // Over eight chunks (MaxChunkCount) the request is refused. The field count reported is
         // the number of list items.
-        if (list.Count > 8)
+        if (itemGroups.Count > 8)
         {
-            return SplitResult.CreateRejected(num, array.Length, requestNumber, list.Count, text, text2, StringDecoder.GetString329());
+            return SplitResult.CreateRejected(totalBytes, array.Length, requestNumber, itemGroups.Count, primaryKey, secondaryKey, StringDecoder.GetString329());
         }
-        List<string> list3 = new List<string>(list.Count);
-        List<int> list4 = new List<int>(list.Count);
-        foreach (List<string> item in list)
+        List<string> chunkQueries = new List<string>(itemGroups.Count);
+        List<int> chunkLengths = new List<int>(itemGroups.Count);
+        foreach (List<string> item in itemGroups)
         {
-            Dictionary<string, string> dictionary2 = new Dictionary<string, string>(dictionary, StringComparer.Ordinal)
+            Dictionary<string, string> chunkDictionary = new Dictionary<string, string>(dictionary, StringComparer.Ordinal)
             {
                 [StringDecoder.GetString72()] = string.Join(StringDecoder.GetString69(), item)
             };
-            dictionary2.Remove(StringDecoder.GetString302());
-            string text4 = QueryStringCodec.BuildQuery(dictionary2);
-            list3.Add(text4);
-            list4.Add(GetByteCount(text4));
+            chunkDictionary.Remove(StringDecoder.GetString302());
+            string chunkQuery = QueryStringCodec.BuildQuery(chunkDictionary);
+            chunkQueries.Add(chunkQuery);
+            chunkLengths.Add(GetByteCount(chunkQuery));
         }
-        return new SplitResult(list3, list4, num, array.Length, requestNumber, list.Count, text, text2, true, true, false, string.Empty, string.Empty);
+        return new SplitResult(chunkQueries, chunkLengths, totalBytes, array.Length, requestNumber, itemGroups.Count, primaryKey, secondaryKey, true, true, false, string.Empty, string.Empty);
     }
 
     /// <summary>
@@ -150,12 +150,12 @@ internal static class RequestSplitter
     /// </summary>
     private static int GetChunkCount(int byteCount)
     {
-        var num = byteCount / MaxChunkBytes;
+        var chunkCount = byteCount / MaxChunkBytes;
         if (byteCount % MaxChunkBytes != 0)
         {
-            return num + 1;
+            return chunkCount + 1;
         }
-        return num;
+        return chunkCount;
     }
 }
 

@@ -477,9 +477,9 @@ namespace GalvaRia.QuoteCore.Protocols
             ProtocolCbasKeyInput keyInput = value.KeyInput;
             ProtocolCbasMouseInput mouseInput = value.MouseInput;
             // A blank key value is sent as "-" so the field is never empty.
-            string text = string.IsNullOrWhiteSpace(keyInput.Value) ? "-" : keyInput.Value.Trim();
+            string keyValue = string.IsNullOrWhiteSpace(keyInput.Value) ? "-" : keyInput.Value.Trim();
             // Actions not listed encode as 0, and so do wheel directions below.
-            int num = mouseInput.Action switch
+            int actionCode = mouseInput.Action switch
             {
                 ProtocolCbasMouseAction.Click => 1,
                 ProtocolCbasMouseAction.DoubleClick => 2,
@@ -487,14 +487,14 @@ namespace GalvaRia.QuoteCore.Protocols
                 ProtocolCbasMouseAction.Hover => 4,
                 _ => 0
             };
-            int num2 = mouseInput.Wheel switch
+            int wheelCode = mouseInput.Wheel switch
             {
                 ProtocolCbasWheelDirection.Down => -1,
                 ProtocolCbasWheelDirection.Up => 1,
                 _ => 0
             };
             // Every other kind, Action included, encodes as "SO".
-            string text2 = value.Kind switch
+            string kindCode = value.Kind switch
             {
                 ProtocolCbasEventKind.Status => "SW",
                 ProtocolCbasEventKind.Show => "SE",
@@ -508,15 +508,15 @@ namespace GalvaRia.QuoteCore.Protocols
                 value.Sequence.ToString(),
                 value.OccurredAtSeconds.ToString(),
                 path,
-                $"c{(keyInput.Ctrl ? 1 : 0)},{(keyInput.Shift ? 1 : 0)},{(keyInput.Alt ? 1 : 0)},{text}m",
-                $"c{num},{num2},{(mouseInput.RightClick ? 1 : 0)}m",
+                $"c{(keyInput.Ctrl ? 1 : 0)},{(keyInput.Shift ? 1 : 0)},{(keyInput.Alt ? 1 : 0)},{keyValue}m",
+                $"c{actionCode},{wheelCode},{(mouseInput.RightClick ? 1 : 0)}m",
                 value.Theme,
                 string.Empty,
                 value.UserId,
                 value.Qsid,
                 value.OperatingSystem,
                 value.ProductMark + value.AppVersion,
-                text2,
+                kindCode,
                 string.Empty,
                 string.Empty,
                 string.Empty,

@@ -110,12 +110,12 @@ namespace App.Core
     {
       if (b == null || b is DBNull)
         this.SetDbNull();
-      else if (b is double num1)
-        this.SetDouble(num1);
-      else if (b is int num2)
-        this.SetInt(num2);
-      else if (b is string num3)
-        this.SetString(num3);
+      else if (b is double doubleValue)
+        this.SetDouble(doubleValue);
+      else if (b is int intValue)
+        this.SetInt(intValue);
+      else if (b is string stringValue)
+        this.SetString(stringValue);
       else
         this.SetObject(b);
     }
@@ -129,17 +129,17 @@ namespace App.Core
             return this.Payload;
           // The boxed double is cached in Payload, so later calls return the same box without
           // allocating. Setters clear Payload, so the cache never outlives its value.
-          object obj1 = BitConverter.Int64BitsToDouble(this.Bits);
-          this.Payload = obj1;
-          return obj1;
+          object boxedDouble = BitConverter.Int64BitsToDouble(this.Bits);
+          this.Payload = boxedDouble;
+          return boxedDouble;
         case TradeStatus.Active:
           if (this.Payload is int)
             return this.Payload;
           // SetInt widened the int into Bits with its sign, so the cast gets back the exact value.
           // For example, -5 is stored as -5L and read back as -5.
-          object obj2 = (int) this.Bits;
-          this.Payload = obj2;
-          return obj2;
+          object boxedInt = (int) this.Bits;
+          this.Payload = boxedInt;
+          return boxedInt;
         case TradeStatus.Stopped:
         case TradeStatus.Rejected:
           return this.Payload;

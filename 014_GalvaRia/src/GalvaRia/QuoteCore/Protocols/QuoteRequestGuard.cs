@@ -19,10 +19,10 @@ public static class QuoteRequestGuard
             rejectReason = StringDecoder.GetString330() + requestKind + StringDecoder.GetString331();
             return false;
         }
-        var num = CountFields(requestString);
-        if (num > RequestFieldCountLimit)
+        var fieldCount = CountFields(requestString);
+        if (fieldCount > RequestFieldCountLimit)
         {
-            rejectReason = StringDecoder.GetString330() + requestKind + StringDecoder.GetString332() + num + StringDecoder.GetString333() + RequestFieldCountLimit;
+            rejectReason = StringDecoder.GetString330() + requestKind + StringDecoder.GetString332() + fieldCount + StringDecoder.GetString333() + RequestFieldCountLimit;
             return false;
         }
         rejectReason = string.Empty;
@@ -32,20 +32,20 @@ public static class QuoteRequestGuard
     private static int CountFields(string requestString)
     {
         // Without the marker the count is 0 and the request passes.
-        var num = requestString.IndexOf(StringDecoder.GetString334(), StringComparison.Ordinal);
-        if (num < 0)
+        var markerIndex = requestString.IndexOf(StringDecoder.GetString334(), StringComparison.Ordinal);
+        if (markerIndex < 0)
         {
             return 0;
         }
-        var num2 = num + StringDecoder.GetString334().Length;
+        var valueStart = markerIndex + StringDecoder.GetString334().Length;
         // The field's value ends at the next '&', line feed or carriage return, or at the end of
         // the string.
-        var num3 = requestString.IndexOfAny(new char[3] { '&', '\n', '\r' }, num2);
-        string text = ((num3 >= 0) ? requestString.Substring(num2, num3 - num2) : requestString.Substring(num2));
-        if (string.IsNullOrWhiteSpace(text))
+        var valueEnd = requestString.IndexOfAny(new char[3] { '&', '\n', '\r' }, valueStart);
+        string fieldValue = ((valueEnd >= 0) ? requestString.Substring(valueStart, valueEnd - valueStart) : requestString.Substring(valueStart));
+        if (string.IsNullOrWhiteSpace(fieldValue))
         {
             return 0;
         }
-        return CommaCounter.CountItems(text);
+        return CommaCounter.CountItems(fieldValue);
     }
 }

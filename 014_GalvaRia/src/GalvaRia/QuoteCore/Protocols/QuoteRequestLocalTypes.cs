@@ -106,20 +106,20 @@ public struct RequestTypeV2
     private static List<string> SplitValues(string value)
     {
         var list = new List<string>();
-        var num = 0;
-        while (num <= value.Length)
+        var start = 0;
+        while (start <= value.Length)
         {
-            var num2 = value.IndexOf(',', num);
-            var num3 = ((num2 < 0) ? value.Length : num2);
-            if (num3 > num)
+            var commaIndex = value.IndexOf(',', start);
+            var end = ((commaIndex < 0) ? value.Length : commaIndex);
+            if (end > start)
             {
-                list.Add(value.Substring(num, num3 - num));
+                list.Add(value.Substring(start, end - start));
             }
-            if (num2 < 0)
+            if (commaIndex < 0)
             {
                 break;
             }
-            num = num2 + 1;
+            start = commaIndex + 1;
         }
         return list;
     }
