@@ -74,8 +74,7 @@ internal static class RequestSplitter
         List<List<string>> itemGroups = new List<List<string>>();
         List<string> currentGroup = new List<string>();
         int currentGroupBytes = 0;
-        string[] array2 = array;
-        foreach (string part in array2)
+        foreach (string part in array)
         {
             int partBytes = GetByteCount(part);
             // A single item larger than the whole budget cannot be placed.

@@ -86,7 +86,6 @@ public struct RequestTypeV2
         var text2 = (param_dict.ContainsKey(Info.SharedParamName) ? param_dict[Info.SharedParamName] : string.Empty);
         var dataPushKey = new DataPushKey();
         dataPushKey.SharedKey = StringDecoder.GetString223() + text + StringDecoder.GetString62() + key + StringDecoder.GetString62() + text2;
-        DataPushKey dataPushKey2 = dataPushKey;
         foreach (var item in Info.CountParamKeys)
         {
             if (param_dict.TryGetValue(item, out var value) && !string.IsNullOrEmpty(value))
@@ -94,10 +93,10 @@ public struct RequestTypeV2
                 var list = SplitValues(value);
                 // Sorted so the same items in a different order give the same counter entry.
                 list.Sort();
-                dataPushKey2.CounterDictionary[item] = list;
+                dataPushKey.CounterDictionary[item] = list;
             }
         }
-        return dataPushKey2;
+        return dataPushKey;
     }
 
     /// <summary>
