@@ -34,12 +34,12 @@ namespace GalvaRia.TradeAdapter.Ctp
                 return;
             }
 
-            var tmppcontractnk = new ContractBank
+            var contractBank = new ContractBank
             {
                 BankID = accountregister.BankId,
                 BankAccount = accountregister.BankAccount
             };
-            _waitFor.StepAdd(requestId.ToString(), tmppcontractnk);
+            _waitFor.StepAdd(requestId.ToString(), contractBank);
 
             if (isfinish)
             {

@@ -705,17 +705,17 @@ public partial class CTPTradeAdapterMac : ITradeAdapter, IDisposable ,ITradeCach
             var ret = WaitForReqQry(ReqContractMargin, arg);
             if (ret.ErrorNo == 0 && ret.Data != null)
             {
-                var tmp = ret.Data;
-                var fee = new ContractMargin
+                var item = ret.Data;
+                var margin = new ContractMargin
                 {
                     Symbol = arg.Symbol,
-                    Exchange = tmp.Exchange,
-                    LongMarginRatioByMoney = tmp.LongMarginRatioByMoney,
-                    LongMarginRatioByVolume = tmp.LongMarginRatioByVolume,
-                    ShortMarginRatioByMoney = tmp.ShortMarginRatioByMoney,
-                    ShortMarginRatioByVolume = tmp.ShortMarginRatioByVolume
+                    Exchange = item.Exchange,
+                    LongMarginRatioByMoney = item.LongMarginRatioByMoney,
+                    LongMarginRatioByVolume = item.LongMarginRatioByVolume,
+                    ShortMarginRatioByMoney = item.ShortMarginRatioByMoney,
+                    ShortMarginRatioByVolume = item.ShortMarginRatioByVolume
                 };
-                return new ResultInfo<List<ContractMargin>>(0, "OK", [fee]);
+                return new ResultInfo<List<ContractMargin>>(0, "OK", [margin]);
             }
 
             return new ResultInfo<List<ContractMargin>>(ret.ErrorNo, ret.ErrorMsg, null);
