@@ -107,7 +107,7 @@ internal static class RequestSplitter
         }
         // Over eight chunks (MaxChunkCount) the request is refused. The field count reported is
         // the number of list items.
-        if (itemGroups.Count > 8)
+        if (itemGroups.Count > MaxChunkCount)
         {
             return SplitResult.CreateRejected(totalBytes, array.Length, requestNumber, itemGroups.Count, primaryKey, secondaryKey, StringDecoder.GetString329());
         }
