@@ -216,17 +216,17 @@ namespace GalvaRia.Util;
         return dictionary;
       foreach (PropertyInfo property in obj.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
       {
-        object obj1 = property.GetValue(obj);
+        object propertyValue = property.GetValue(obj);
 
         // 👉 如果是复杂对象 / 实体模型（Model）
-        if (IsComplexObject(obj1))
+        if (IsComplexObject(propertyValue))
         {
           // 直接序列化成 JSON
-          dictionary[property.Name] = JsonHelper.SerializeObjectByModel(obj1, null);
+          dictionary[property.Name] = JsonHelper.SerializeObjectByModel(propertyValue, null);
         }
         else
         {
-          dictionary[property.Name] = obj1?.ToString();
+          dictionary[property.Name] = propertyValue?.ToString();
         }
       }
 

@@ -199,14 +199,14 @@ namespace GalvaRia.ServiceBase.Instruments
                 return await Instance.GetSecurityKindType(security);
             }
 
-            string text = security.Code.ToString();
+            string code = security.Code.ToString();
             // Takes the letters before the first digit, so "rb2405" gives "rb". With no digit, or
             // a leading digit, the index is 0 and the whole code is returned.
-            int num = DigitCharRegex().Match(text).Index;
-            if (num > 0)
-                return new string(text.Take(num).ToArray());
+            int digitIndex = DigitCharRegex().Match(code).Index;
+            if (digitIndex > 0)
+                return new string(code.Take(digitIndex).ToArray());
             else
-                return text;
+                return code;
         }
 
         [GeneratedRegex("[a-zA-Z]+")]
