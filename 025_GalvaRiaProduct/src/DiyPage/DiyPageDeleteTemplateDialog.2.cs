@@ -1,14 +1,12 @@
-using System;
-using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.UI;
 
-namespace GalvaRia.Workspace.DiyPage;
+namespace GalvaRia.Product.DiyPage;
 
 /// <summary>
-/// Fixed-size modal asking the user to confirm deletion of a custom layout template.
+/// 删除自定义模板前的确认弹窗，警示当前模板将不可再查看。
 /// </summary>
 internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
 {
@@ -16,16 +14,11 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
     private const double DialogHeight = 130;
 
     /// <summary>
-    /// Resizable is passed true, but equal min and max sizes below keep the window at 320 by 130.
+    /// Equal min and max sizes fix the window at 320×130, so it cannot be resized. It opens centred
+    /// on its owner.
     /// </summary>
     public DiyPageDeleteTemplateDialog()
-        : base(
-            "确定删除自定义模板？",
-            null!,
-            width: DialogWidth,
-            height: DialogHeight,
-            canResize: true,
-            closeMode: GalvaRiaWindowCloseMode.Dispose)
+        : base("确定删除自定义模板？", width: DialogWidth, height: DialogHeight)
     {
         MinWidth = DialogWidth;
         MaxWidth = DialogWidth;
@@ -33,29 +26,19 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
         MaxHeight = DialogHeight;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        // Confirming closes the dialog with a true result; the deletion itself is left to whoever
-        // reads that result.
-        var content = new DeleteTemplateDialogContent(() => Close(true));
-        // The same content object serves as body and as the confirm handler, so the Confirm button
-        // reaches ConfirmAsync below.
-        ConfigureStandardDialogContent(
-            content,
-            new GalvaRiaModalDialogFooterConfig(
-                [
-                    new GalvaRiaModalDialogActionConfig(
-                        "我再想想",
-                        variant: GalvaRiaButtonVariant.Default,
-                        behavior: GalvaRiaModalDialogActionBehavior.Cancel,
-                        minWidth: 84),
-                    new GalvaRiaModalDialogActionConfig(
-                        "确定删除",
-                        variant: GalvaRiaButtonVariant.Primary,
-                        behavior: GalvaRiaModalDialogActionBehavior.Confirm,
-                        minWidth: 84)
-                ],
-                GalvaRiaModalDialogFooterStyle.Inline),
+        // Confirming through the content closes the dialog with true, the same result the danger
+        // button gives.
+        DeleteTemplateDialogContent content = new(() => Close(true));
 
-            content);
+        // The neutral button closes with false and the danger delete button closes with true.
+        ConfigureStandardDialogContent(content, new GalvaRiaModalDialogFooterConfig(
+            new[]
+            {
+                new GalvaRiaModalDialogActionConfig("我再想想", GalvaRiaButtonVariant.Default,
+                    GalvaRiaModalDialogActionBehavior.CloseWithFalse),
+                new GalvaRiaModalDialogActionConfig("确定删除", GalvaRiaButtonVariant.Danger,
+                    GalvaRiaModalDialogActionBehavior.CloseWithTrue)
+            }), content);
     }
 
     private sealed class DeleteTemplateDialogContent : GalvaRiaModalDialogContentBase
@@ -70,32 +53,30 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
 
         private static Control BuildContent()
         {
-            var descriptionText = new FxTextBlock
+            FxTextBlock message = new()
             {
                 Text = "删除模板后，将无法查看当前模板内容。",
                 TextWrapping = TextWrapping.Wrap,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalAlignment = HorizontalAlignment.Stretch
             };
-            descriptionText.SetForegroundKey("Brush.TextPrimary");
-            descriptionText.SetFontSizeKey(FontKeys.Small);
+            message.SetForegroundKey("Brush.TextPrimary");
+            message.SetFontSizeKey(FontKeys.Small);
 
-            var border = new FxBorder
+            FxBorder content = new()
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch,
-                Child = descriptionText,
+                Child = message
             };
-            border.SetPaddingMetrics(
-                ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm);
-            return border;
+            // The message gets the same small padding on all four sides.
+            content.SetPaddingMetrics(ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm,
+                ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm);
+            return content;
         }
 
         /// <summary>
-        /// Always reports success after running the callback, so confirmation cannot be vetoed
-        /// here.
+        /// This class deletes nothing itself. It closes with true and always reports success, and
+        /// the code that opened the dialog acts on that result.
         /// </summary>
         public override Task<bool> ConfirmAsync()
         {

@@ -1,12 +1,14 @@
+using System;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalvaRia.UI;
 
-namespace GalvaRia.Product.DiyPage;
+namespace GalvaRia.Workspace.DiyPage;
 
 /// <summary>
-/// 删除自定义模板前的确认弹窗，警示当前模板将不可再查看。
+/// Fixed-size modal asking the user to confirm deletion of a custom layout template.
 /// </summary>
 internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
 {
@@ -14,11 +16,16 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
     private const double DialogHeight = 130;
 
     /// <summary>
-    /// Equal min and max sizes fix the window at 320×130, so it cannot be resized. It opens centred
-    /// on its owner.
+    /// Resizable is passed true, but equal min and max sizes below keep the window at 320 by 130.
     /// </summary>
     public DiyPageDeleteTemplateDialog()
-        : base("确定删除自定义模板？", width: DialogWidth, height: DialogHeight)
+        : base(
+            "确定删除自定义模板？",
+            null!,
+            width: DialogWidth,
+            height: DialogHeight,
+            canResize: true,
+            closeMode: GalvaRiaWindowCloseMode.Dispose)
     {
         MinWidth = DialogWidth;
         MaxWidth = DialogWidth;
@@ -26,19 +33,29 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
         MaxHeight = DialogHeight;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-        // Confirming through the content closes the dialog with true, the same result the danger
-        // button gives.
-        DeleteTemplateDialogContent content = new(() => Close(true));
+        // Confirming closes the dialog with a true result; the deletion itself is left to whoever
+        // reads that result.
+        var content = new DeleteTemplateDialogContent(() => Close(true));
+        // The same content object serves as body and as the confirm handler, so the Confirm button
+        // reaches ConfirmAsync below.
+        ConfigureStandardDialogContent(
+            content,
+            new GalvaRiaModalDialogFooterConfig(
+                [
+                    new GalvaRiaModalDialogActionConfig(
+                        "我再想想",
+                        variant: GalvaRiaButtonVariant.Default,
+                        behavior: GalvaRiaModalDialogActionBehavior.Cancel,
+                        minWidth: 84),
+                    new GalvaRiaModalDialogActionConfig(
+                        "确定删除",
+                        variant: GalvaRiaButtonVariant.Primary,
+                        behavior: GalvaRiaModalDialogActionBehavior.Confirm,
+                        minWidth: 84)
+                ],
+                GalvaRiaModalDialogFooterStyle.Inline),
 
-        // The neutral button closes with false and the danger delete button closes with true.
-        ConfigureStandardDialogContent(content, new GalvaRiaModalDialogFooterConfig(
-            new[]
-            {
-                new GalvaRiaModalDialogActionConfig("我再想想", GalvaRiaButtonVariant.Default,
-                    GalvaRiaModalDialogActionBehavior.CloseWithFalse),
-                new GalvaRiaModalDialogActionConfig("确定删除", GalvaRiaButtonVariant.Danger,
-                    GalvaRiaModalDialogActionBehavior.CloseWithTrue)
-            }), content);
+            content);
     }
 
     private sealed class DeleteTemplateDialogContent : GalvaRiaModalDialogContentBase
@@ -53,30 +70,32 @@ internal sealed class DiyPageDeleteTemplateDialog : GalvaRiaModalDialogWindow
 
         private static Control BuildContent()
         {
-            FxTextBlock message = new()
+            var descriptionText = new FxTextBlock
             {
                 Text = "删除模板后，将无法查看当前模板内容。",
                 TextWrapping = TextWrapping.Wrap,
-                HorizontalAlignment = HorizontalAlignment.Stretch
+                HorizontalAlignment = HorizontalAlignment.Stretch,
             };
-            message.SetForegroundKey("Brush.TextPrimary");
-            message.SetFontSizeKey(FontKeys.Small);
+            descriptionText.SetForegroundKey("Brush.TextPrimary");
+            descriptionText.SetFontSizeKey(FontKeys.Small);
 
-            FxBorder content = new()
+            var border = new FxBorder
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch,
-                Child = message
+                Child = descriptionText,
             };
-            // The message gets the same small padding on all four sides.
-            content.SetPaddingMetrics(ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm);
-            return content;
+            border.SetPaddingMetrics(
+                ComponentMetricKeys.PaddingSm,
+                ComponentMetricKeys.PaddingSm,
+                ComponentMetricKeys.PaddingSm,
+                ComponentMetricKeys.PaddingSm);
+            return border;
         }
 
         /// <summary>
-        /// This class deletes nothing itself. It closes with true and always reports success, and
-        /// the code that opened the dialog acts on that result.
+        /// Always reports success after running the callback, so confirmation cannot be vetoed
+        /// here.
         /// </summary>
         public override Task<bool> ConfirmAsync()
         {

@@ -1,26 +1,19 @@
-using System;
-using System.Threading.Tasks;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.VisualTree;
 using GalvaRia.Business.SensitiveWords;
-using GalvaRia.Product.LoginBox;
 using GalvaRia.UI;
+using GalvaRia.Util;
 
-namespace GalvaRia.Workspace.DiyPage;
+namespace GalvaRia.Product.DiyPage;
 
 /// <summary>
-/// Base for the page-name dialogs. The dialog closes with the accepted trimmed name as its result,
-/// and only after the duplicate check and the sensitive-word check have both passed.
+/// Base dialog for entering a page name. The trimmed name must not be blank or a duplicate, and it
+/// must pass the sensitive-word check before the window closes with it as the result.
 /// </summary>
 internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
 {
     /// <summary>
-    /// Caps the raw text, leading and trailing spaces included, through the text box MaxLength, and
-    /// sets the denominator of the counter, e.g. "7/10".
+    /// Also applied as the text box MaxLength, so the counter tops out at "10/10" and turns to the
+    /// error colour there.
     /// </summary>
     protected const int MaxNameLength = 10;
     private const double DialogWidth = 320;
@@ -31,73 +24,73 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
 
     protected DiyPageNameInputModalDialog(
         string title,
-        string? initialName,
+        string initialName,
         string watermark,
         Func<string, bool> isDuplicateName,
         string duplicateErrorText,
         string confirmText = "确认修改",
         bool includeCancelButton = false)
-        : base(title, null, DialogWidth, DialogHeight, false, GalvaRiaWindowCloseMode.Dispose)
+        : base(title, dialogWidth: DialogWidth, dialogHeight: DialogHeight, resizeEnabled: false, showLoading: true)
     {
         ArgumentNullException.ThrowIfNull(isDuplicateName);
         ArgumentException.ThrowIfNullOrWhiteSpace(watermark);
         ArgumentException.ThrowIfNullOrWhiteSpace(duplicateErrorText);
         ArgumentException.ThrowIfNullOrWhiteSpace(confirmText);
 
-        // Min and max are pinned to the same values so the window cannot be resized away from 320
-        // by 150.
+        // Min and max are set to the same size, so the window stays at 320x150 even though the
+        // base already disables resizing.
         MinWidth = DialogWidth;
         MaxWidth = DialogWidth;
         MinHeight = DialogHeight;
         MaxHeight = DialogHeight;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner;
 
-        // A null initial name becomes an empty box, which leaves Confirm disabled until text is
-        // typed.
+        // A null initial name becomes an empty box. The accepted name is passed to Close as the
+        // dialog result.
         var content = new NameInputDialogContent(
             initialName ?? string.Empty,
             watermark,
             isDuplicateName,
             duplicateErrorText,
             acceptedName => Close(acceptedName));
-        // The cancel variant gives both buttons a fixed width of 84. The single-button variant
-        // marks Confirm as the default button instead.
-        var footer = includeCancelButton
+
+        // With a cancel button, both actions are 84 wide. Without one, the single confirm action
+        // is built with explicit positional arguments.
+        var footerConfig = includeCancelButton
             ? new GalvaRiaModalDialogFooterConfig(
-                [
+                new[]
+                {
                     new GalvaRiaModalDialogActionConfig(
                         "取消",
-                        GalvaRiaButtonVariant.Secondary,
+                        GalvaRiaButtonVariant.Ghost,
                         GalvaRiaModalDialogActionBehavior.Cancel,
-                        fixedWidth: 84),
+                        width: 84),
                     new GalvaRiaModalDialogActionConfig(
                         confirmText,
                         GalvaRiaButtonVariant.Primary,
-                        GalvaRiaModalDialogActionBehavior.Confirm,
-                        fixedWidth: 84)
-                ],
-                GalvaRiaModalDialogFooterStyle.FilledBar,
-                false,
-                null,
-                GalvaRiaControlSize.Small,
-                ConfirmButtonHeight,
-                FontWeight.Medium)
+                        width: 84)
+                },
+                height: ConfirmButtonHeight,
+                buttonSize: GalvaRiaControlSize.Small,
+                fontWeight: Avalonia.Media.FontWeight.Medium)
             : new GalvaRiaModalDialogFooterConfig(
-                [
+                new[]
+                {
                     new GalvaRiaModalDialogActionConfig(
                         confirmText,
                         GalvaRiaButtonVariant.Primary,
                         GalvaRiaModalDialogActionBehavior.Confirm,
-                        isDefault: true)
-                ],
-                GalvaRiaModalDialogFooterStyle.FilledBar,
-                false,
-                null,
-                GalvaRiaControlSize.Small,
-                ConfirmButtonHeight,
-                FontWeight.Medium);
+                        null,
+                        null,
+                        null,
+                        false,
+                        true)
+                },
+                height: ConfirmButtonHeight,
+                buttonSize: GalvaRiaControlSize.Small,
+                fontWeight: Avalonia.Media.FontWeight.Medium);
 
-        ConfigureStandardDialogContent(content, footer);
+        ConfigureStandardDialogContent(content, footerConfig);
     }
 
     private sealed class NameInputDialogContent : GalvaRiaModalDialogContentBase
@@ -105,13 +98,20 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
         private readonly Func<string, bool> _isDuplicateName;
         private readonly string _duplicateErrorText;
         private readonly Action<string> _acceptName;
-        private readonly WaterMarkTextBox _nameBox;
+        private readonly FxTextBox _nameBox;
         private readonly FxTextBlock _counterText;
         private readonly FxBorder _inputShell;
-
-        private Window? _dialogWindow;
+        /// <summary>
+        /// Captured when the dialog opens. ConfirmAsync uses it to tell whether the window went
+        /// away during the sensitive-word check.
+        /// </summary>
+        private Avalonia.Controls.Window? _dialogWindow;
         private string _validationErrorText = string.Empty;
         private bool _isCheckingSensitiveWord;
+        /// <summary>
+        /// Incremented on every edit, so a check result that belongs to older text can be
+        /// recognised and dropped.
+        /// </summary>
         private int _nameRevision;
 
         public NameInputDialogContent(
@@ -121,83 +121,68 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
             string duplicateErrorText,
             Action<string> acceptName)
         {
-            // These repeat the outer guards because the content can be built on its own. The
-            // watermark is checked only by the outer dialog.
             _isDuplicateName = isDuplicateName ?? throw new ArgumentNullException(nameof(isDuplicateName));
             _duplicateErrorText = duplicateErrorText ?? throw new ArgumentNullException(nameof(duplicateErrorText));
             _acceptName = acceptName ?? throw new ArgumentNullException(nameof(acceptName));
 
             _nameBox = BuildNameInput(initialName, watermark);
-            _nameBox.TxtMain.TextChanged += OnNameBoxTextChanged;
+            _nameBox.TextChanged += OnNameBoxTextChanged;
 
             _counterText = new FxTextBlock
             {
-                VerticalAlignment = VerticalAlignment.Center,
-                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
                 LineHeight = Themes.Fonts[LineHeightKeys.Height18]
             };
             _counterText.SetFontSizeKey(FontKeys.Smaller);
             _counterText.SetForegroundKey("Brush.TextTertiary");
 
-            var inputContent = new FxGrid
+            var inner = new FxGrid
             {
-                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                ColumnDefinitions = new Avalonia.Controls.ColumnDefinitions("*,Auto"),
                 ColumnSpacing = InputContentGap
             };
-            Grid.SetColumn(_nameBox, 0);
-            Grid.SetColumn(_counterText, 1);
-            inputContent.Children.Add(_nameBox);
-            inputContent.Children.Add(_counterText);
+            Avalonia.Controls.Grid.SetColumn(_nameBox, 0);
+            Avalonia.Controls.Grid.SetColumn(_counterText, 1);
+            inner.Children.Add(_nameBox);
+            inner.Children.Add(_counterText);
 
             _inputShell = new FxBorder
             {
                 Height = InputHeight,
                 MinHeight = InputHeight,
                 MaxHeight = InputHeight,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Center,
-                Child = inputContent,
-                BorderThickness = new Thickness(1)
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                Child = inner,
+                BorderThickness = new Avalonia.Thickness(1)
             };
             _inputShell.SetBackgroundKey("Brush.SurfaceQuaternary");
             _inputShell.SetCornerRadiusMetric(ComponentMetricKeys.RadiusSm);
-            _inputShell.SetPaddingMetrics(
-                ComponentMetricKeys.PaddingMd,
-                ComponentMetricKeys.PaddingMd,
-                ComponentMetricKeys.PaddingMd,
-                ComponentMetricKeys.PaddingMd);
+            _inputShell.SetPaddingMetrics(ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingMd);
 
-            var contentRoot = new FxBorder
+            var root = new FxBorder
             {
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Stretch,
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Stretch,
                 Child = _inputShell
             };
-            contentRoot.SetPaddingMetrics(
-                ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm,
-                ComponentMetricKeys.PaddingSm);
+            root.SetPaddingMetrics(ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm, ComponentMetricKeys.PaddingSm);
 
-            Content = contentRoot;
-            // Run once before any typing so the counter, border and CanConfirm already match the
-            // initial name when the dialog opens.
+            Content = root;
             RefreshValidationState();
         }
 
         /// <summary>
-        /// Confirm stays off while a server check is running, while a duplicate error is shown, or
-        /// when the trimmed name is empty.
+        /// Confirm stays disabled while a check is running, while a duplicate error is shown, or
+        /// while the trimmed name is blank.
         /// </summary>
-        public override bool CanConfirm =>
-            !_isCheckingSensitiveWord
-            && string.IsNullOrEmpty(_validationErrorText)
-            && !string.IsNullOrWhiteSpace(GetNormalizedName());
+        public override bool CanConfirm => !_isCheckingSensitiveWord && string.IsNullOrEmpty(_validationErrorText) && !string.IsNullOrWhiteSpace(GetNormalizedName());
 
-        private void OnNameBoxTextChanged(object? sender, TextChangedEventArgs e)
+        private void OnNameBoxTextChanged(object? sender, Avalonia.Controls.TextChangedEventArgs e)
         {
-            // Every edit bumps the revision so that ConfirmAsync can tell the text changed while
-            // its check was awaiting.
+            // The revision is bumped before revalidating, so any ConfirmAsync still awaiting sees
+            // the change.
             _nameRevision++;
             RefreshValidationState();
             NotifyDialogStateChanged();
@@ -205,15 +190,18 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
 
         public override void OnDialogOpened()
         {
-            // Kept so ConfirmAsync can detect that the window was closed while the server call was
-            // pending.
-            _dialogWindow = TopLevel.GetTopLevel(this) as Window;
-            _nameBox.TxtMain.Focus(NavigationMethod.Unspecified, KeyModifiers.None);
-            // Selecting the whole initial name lets a rename replace it by typing at once.
-            _nameBox.TxtMain.SelectAll();
+            // The visual root only exists once the content is attached, which is why it is looked
+            // up here and not in the constructor.
+            _dialogWindow = this.GetVisualRoot() as Avalonia.Controls.Window;
+            _nameBox.Focus();
+            _nameBox.SelectAll();
         }
 
-        public override async Task<bool> ConfirmAsync()
+        /// <summary>
+        /// Returning false keeps the dialog open. Only a name that is still current and passes
+        /// every check reaches _acceptName.
+        /// </summary>
+        public override async System.Threading.Tasks.Task<bool> ConfirmAsync()
         {
             var normalizedName = GetNormalizedName();
             if (!CanConfirm || string.IsNullOrWhiteSpace(normalizedName))
@@ -221,51 +209,44 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
                 return false;
             }
 
-            // Take a snapshot before the await. The text box stays editable while the check runs.
-            var checkedRevision = _nameRevision;
-            // The flag makes CanConfirm false for the length of the call, which blocks a second
-            // confirm.
+            var requestRevision = _nameRevision;
             _isCheckingSensitiveWord = true;
             NotifyDialogStateChanged();
-            string? warningMessage;
+            string warningMessage;
             try
             {
-                warningMessage = await SensitiveWordCheckClient.CheckAsync(
-                    SensitiveWordCheckAppId.DiyTemplateEditing,
-                    normalizedName);
+                warningMessage = await SensitiveWordCheckClient.CheckAsync(SensitiveWordCheckAppId.Teams, normalizedName);
             }
             finally
             {
-                // Cleared in finally so that a throwing check does not leave Confirm disabled. The
-                // exception still propagates to the caller.
                 _isCheckingSensitiveWord = false;
                 NotifyDialogStateChanged();
             }
 
-            // The window was closed during the await, so the result is dropped and nothing is
-            // accepted.
-            if (_dialogWindow is { IsVisible: false })
+            // If the window was closed during the await, nothing is accepted. A null window (never
+            // opened) skips this test.
+            if (_dialogWindow is not null && !_dialogWindow.IsVisible)
             {
                 return false;
             }
 
-            // The checked name is stale if the text was edited during the call, even when it was
-            // edited back to the same string, so the user must confirm again.
-            if (checkedRevision != _nameRevision
-                || !string.Equals(normalizedName, GetNormalizedName(), StringComparison.Ordinal))
+            // Any edit during the await invalidates the result, even if the text was typed back to
+            // the same value.
+            if (requestRevision != _nameRevision || !string.Equals(normalizedName, GetNormalizedName(), StringComparison.Ordinal))
             {
                 return false;
             }
 
-            // A non-empty message from the service means the name was rejected. The message is
-            // shown for 3000 ms and the dialog stays open.
+            // A non-empty message means the name was rejected. It is shown as a 3-second warning
+            // and the dialog stays open.
             if (!string.IsNullOrEmpty(warningMessage))
             {
-                ToastService.ShowWarning(warningMessage, FigmaIconKeys.CommonWarning24, 3000);
+                ToastService.ShowWarning(warningMessage, IconKeys.CommonWarning, 3000);
                 return false;
             }
 
-            // Re-checked because validation state can change while the call is awaited.
+            // Re-evaluated after the await, because the duplicate state may have changed
+            // meanwhile.
             if (!CanConfirm)
             {
                 return false;
@@ -278,97 +259,45 @@ internal abstract class DiyPageNameInputModalDialog : GalvaRiaModalDialogWindow
         private void RefreshValidationState()
         {
             var normalizedName = GetNormalizedName();
+            // Counts the raw text including spaces. For example, " ab " shows "4/10" although the
+            // name used is "ab".
             var inputLength = GetInputDisplayLength();
+            // A blank name is never passed to the duplicate callback.
+            var isDuplicate = !string.IsNullOrWhiteSpace(normalizedName) && _isDuplicateName(normalizedName);
+            var showValidationError = isDuplicate;
+            _validationErrorText = isDuplicate ? _duplicateErrorText : string.Empty;
 
-            // Blank names never reach the duplicate callback. The callback receives the trimmed
-            // name.
-            var hasDuplicateName = !string.IsNullOrWhiteSpace(normalizedName)
-                                   && _isDuplicateName(normalizedName);
-            var hasError = hasDuplicateName;
-            _validationErrorText = hasDuplicateName ? _duplicateErrorText : string.Empty;
-
-            // The counter uses the untrimmed length. It turns red at 10/10, which is also the hard
-            // cap, so it signals "full" rather than "invalid".
             _counterText.Text = $"{inputLength}/{MaxNameLength}";
-            _counterText.SetForegroundKey(inputLength >= MaxNameLength
-                ? "Brush.StatusError100"
-                : "Brush.TextTertiary");
-            // Only a duplicate name colours the border as an error. A full counter does not.
-            _inputShell.SetBorderBrushKey(hasError ? "Brush.StatusError100" : "Brush.BorderActive");
-            ToolTip.SetTip(_nameBox, string.IsNullOrEmpty(_validationErrorText) ? null : _validationErrorText);
+            _counterText.SetForegroundKey(inputLength >= MaxNameLength ? "Brush.StatusError100" : "Brush.TextTertiary");
+            _inputShell.SetBorderBrushKey(showValidationError ? "Brush.StatusError100" : "Brush.BorderActive");
+            Avalonia.Controls.ToolTip.SetTip(_nameBox, string.IsNullOrEmpty(_validationErrorText) ? null : _validationErrorText);
         }
 
-        private string GetNormalizedName()
-        {
-            return (_nameBox.Text ?? string.Empty).Trim();
-        }
+        private string GetNormalizedName() => (_nameBox.Text ?? string.Empty).Trim();
 
-        private int GetInputDisplayLength()
-        {
-            return _nameBox.Text?.Length ?? 0;
-        }
+        private int GetInputDisplayLength() => _nameBox.Text?.Length ?? 0;
 
-        private static WaterMarkTextBox BuildNameInput(string initialName, string watermark)
+        private static FxTextBox BuildNameInput(string initialName, string watermark)
         {
-            var input = new WaterMarkTextBox
+            var textBox = new FxTextBox
             {
                 Text = initialName,
                 MaxLength = MaxNameLength,
-                HorizontalAlignment = HorizontalAlignment.Stretch,
-                VerticalAlignment = VerticalAlignment.Center
+                HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+                VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+                PlaceholderText = watermark,
+                MinHeight = 0,
+                Padding = new Avalonia.Thickness(0),
+                VerticalContentAlignment = Avalonia.Layout.VerticalAlignment.Center
             };
-            input.SetMarkContent(watermark);
-
-            // The inner box is flattened to zero padding and zero minimum height so it fits inside
-            // the 34-pixel shell, which draws the border and padding itself.
-            input.TxtMain.MinHeight = 0;
-            input.TxtMain.Padding = new Thickness(0);
-            input.TxtMain.VerticalAlignment = VerticalAlignment.Center;
-            input.TxtMain.VerticalContentAlignment = VerticalAlignment.Center;
-            input.TxtMain.SetBackgroundKey("Brush.Transparent");
-            input.TxtMain.SetForegroundKey("Brush.TextPrimary");
-            input.TxtMain.Bind(
-                TextBox.SelectionBrushProperty,
-                new DynamicResourceExtension("Brush.Primary9"));
-            input.TxtMain.SetFontSizeKey(FontKeys.Smaller);
-            input.TxtAssist.SetForegroundKey("Brush.TextTertiary");
-            input.TxtAssist.SetFontSizeKey(FontKeys.Smaller);
-            return input;
+            textBox.SetBackgroundKey("Brush.Transparent");
+            textBox.SetBorderBrushKey("Brush.Transparent");
+            textBox.SetForegroundKey("Brush.TextPrimary");
+            textBox.Bind(
+                Avalonia.Controls.TextBox.SelectionBrushProperty,
+                new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension("Brush.Primary9"));
+            textBox.SetFontSizeKey(FontKeys.Smaller);
+            return textBox;
         }
-    }
-}
-
-internal sealed class DiyPageRenameDialog : DiyPageNameInputModalDialog
-{
-    /// <summary>
-    /// The current name compared case-insensitively is never a duplicate, so re-confirming it or
-    /// changing only its letter case passes. Every other name goes to the caller's check.
-    /// </summary>
-    public DiyPageRenameDialog(string currentName, Func<string, bool> isDuplicateName)
-        : base(
-            "重命名",
-            currentName,
-            "请输入名称",
-            candidate => !string.Equals(candidate, currentName, StringComparison.OrdinalIgnoreCase)
-                         && isDuplicateName(candidate),
-            "当前名称已存在，请尝试其他名称",
-            "确认修改",
-            true)
-    {
-    }
-}
-
-internal sealed class DiyPageSaveTemplateDialog : DiyPageNameInputModalDialog
-{
-    public DiyPageSaveTemplateDialog(string? initialName, Func<string, bool> isDuplicateName)
-        : base(
-            "保存为模板",
-            initialName,
-            "请输入模板名称",
-            isDuplicateName,
-            "当前模板名称已存在，请尝试其他名称",
-            "保存",
-            true)
-    {
     }
 }

@@ -1,11 +1,7 @@
-#nullable enable
-
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -19,11 +15,6 @@ using GalvaRia.Util;
 
 namespace GalvaRia.Product.Shell;
 
-/// <summary>
-/// Debug window with tabs for replacing HTTP endpoint addresses, overriding embedded page sources,
-/// protocol debugging and HTTP capture. Endpoint and page edits are held in the UI and written only
-/// on Save, except for the per-row clear actions.
-/// </summary>
 internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
 {
     private const double DialogWidth = 1360;
@@ -31,8 +22,10 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
     private const double DialogMinWidth = 1080;
     private const double DialogMinHeight = 700;
     private const double SearchBoxWidth = 320;
+    private const string FuturesProductionApiHost = "ftapi.quotes-host.example";
+    private const string FuturesLegacyBackendHost = "legacyfuture.quotes-host.example";
+    private const string FuturesTestHost = "futures-test.quotes-host.example";
 
-    private readonly List<HttpEndpointRowState> _rows = [];
     private readonly FxTextBox _searchBox;
     private readonly FxTextBlock _summaryText;
     private readonly FxTextBlock _statusText;
@@ -47,12 +40,10 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
     private readonly WebPageSourceRowState _positionAnalysisPageSourceRow;
     private readonly WebPageSourceRowState _sectorHeatmapPageSourceRow;
     private readonly WebPageSourceRowState _transferHistoryPageSourceRow;
-    private readonly WebPageSourceRowState _stockFinancePageSourceRow;
-    private readonly WebPageSourceRowState _stockCharacterPageSourceRow;
-    private bool _isSyncingWebViewDevToolsToggle;
+    private readonly List<HttpEndpointRowState> _rows = [];
     /// <summary>
-    /// This order matches the card order in the page tab, so save validation reports the topmost
-    /// failing row first.
+    /// This order matches the order the cards are added in BuildOptionAnalysisDebugContent.
+    /// Validation errors and save failures therefore report the first bad card from top to bottom.
     /// </summary>
     private IReadOnlyList<WebPageSourceRowState> WebPageSourceRows =>
     [
@@ -62,24 +53,31 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         _optionScanPageSourceRow,
         _positionAnalysisPageSourceRow,
         _sectorHeatmapPageSourceRow,
-        _transferHistoryPageSourceRow,
-        _stockFinancePageSourceRow,
-        _stockCharacterPageSourceRow
+        _transferHistoryPageSourceRow
     ];
+    private bool _isSyncingWebViewDevToolsToggle;
 
+    /// <summary>
+    /// The order in the constructor matters. All controls and page rows must exist before
+    /// BuildTabbedContent places them, and rows must be loaded before the first render.
+    /// </summary>
     public HttpReplaceDebugWindow()
-        : base("网络与 Web 调试工具", width: DialogWidth, height: DialogHeight)
+        : base("网络与 Web 调试工具", null,
+            DialogWidth,
+            DialogHeight,
+            true, GalvaRiaWindowCloseMode.Dispose, false, true, null)
     {
         TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         MinWidth = DialogMinWidth;
         MinHeight = DialogMinHeight;
         ShowMinimizeButton = false;
-        SetWindowBackgroundKey("Brush.SurfacePrimary");
+        SetWindowBackgroundKey(BrushKeys.SurfacePrimary);
 
         _searchBox = new FxTextBox
         {
             Variant = FxTextBoxVariant.Search,
+
             PlaceholderText = "搜索中文名称、枚举键或正式地址",
             Width = SearchBoxWidth,
             Height = 32,
@@ -93,7 +91,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             TextWrapping = TextWrapping.Wrap
         };
         _summaryText.SetFontSizeKey(FontKeys.Smaller);
-        _summaryText.SetForegroundKey("Brush.TextSecondary");
+        _summaryText.SetForegroundKey(BrushKeys.TextSecondary);
 
         _statusText = new FxTextBlock
         {
@@ -103,7 +101,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             HorizontalAlignment = HorizontalAlignment.Right
         };
         _statusText.SetFontSizeKey(FontKeys.Smaller);
-        _statusText.SetForegroundKey("Brush.TextSecondary");
+        _statusText.SetForegroundKey(BrushKeys.TextSecondary);
 
         _webPageSourceStatusText = new FxTextBlock
         {
@@ -112,7 +110,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             VerticalAlignment = VerticalAlignment.Center
         };
         _webPageSourceStatusText.SetFontSizeKey(FontKeys.Smaller);
-        _webPageSourceStatusText.SetForegroundKey("Brush.TextSecondary");
+        _webPageSourceStatusText.SetForegroundKey(BrushKeys.TextSecondary);
 
         _webViewDevToolsCheckBox = new FxCheckBox
         {
@@ -122,7 +120,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(12, 0, 0, 0)
         };
-        _webViewDevToolsCheckBox.SetForegroundKey("Brush.TextSecondary");
+        _webViewDevToolsCheckBox.SetForegroundKey(BrushKeys.TextSecondary);
         _webViewDevToolsCheckBox.IsCheckedChanged += OnWebViewDevToolsCheckBoxChanged;
 
         _contentHost = new StackPanel
@@ -138,35 +136,19 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             IsVisible = false
         };
         _emptyStateText.SetFontSizeKey(FontKeys.Normal);
-        _emptyStateText.SetForegroundKey("Brush.TextSecondary");
+        _emptyStateText.SetForegroundKey(BrushKeys.TextSecondary);
 
-        _optionAnalysisPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "option-analysis");
-
-        _optionScanPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "option-scan");
-        _optionMarketOverviewPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "option-market-overview");
-        _forexOverviewPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "forex-overview");
-        _positionAnalysisPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "position-analysis");
-        _sectorHeatmapPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "sector-heatmap");
-        _transferHistoryPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "transfer-history");
-        _stockFinancePageSourceRow = CreateWebPageSourceRow(
-            pageKey: "stock-finance");
-        _stockCharacterPageSourceRow = CreateWebPageSourceRow(
-            pageKey: "stock-character");
-
-        // The web page source rows must exist before this call because the page tab adds their
-        // cards. LoadRows has to run before RenderRows, which only lays out the existing rows.
+        _optionAnalysisPageSourceRow = CreateWebPageSourceRow("option-analysis");
+        _optionScanPageSourceRow = CreateWebPageSourceRow("option-scan");
+        _optionMarketOverviewPageSourceRow = CreateWebPageSourceRow("option-market-overview");
+        _forexOverviewPageSourceRow = CreateWebPageSourceRow("forex-overview");
+        _positionAnalysisPageSourceRow = CreateWebPageSourceRow("position-analysis");
+        _sectorHeatmapPageSourceRow = CreateWebPageSourceRow("sector-heatmap");
+        _transferHistoryPageSourceRow = CreateWebPageSourceRow("transfer-history");
         WindowContent = BuildTabbedContent();
-
         LoadRows();
         RenderRows();
-        SetStatus(BuildDefaultStatusText(), "Brush.TextSecondary");
+        SetStatus(BuildDefaultStatusText(), BrushKeys.TextSecondary);
     }
 
     private Control BuildTabbedContent()
@@ -181,6 +163,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             Header = "http测试地址替换",
             Content = BuildHttpReplaceContent()
         });
+
         tabs.Items.Add(new FxTabItem
         {
             Header = "OPC页面调试",
@@ -193,39 +176,48 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             Content = new WebBridgeDebugPanel(() => _webViewDevToolsCheckBox.IsChecked == true)
         });
 
-        // The capture service is optional. Without it the tab shows a notice, and the activation
-        // and disposal calls below become no-ops.
-        var capturePanel = ServiceLocator.TryGetService<IHttpPacketCaptureService>() is { } captureService
-            ? new HttpCapturePanel(captureService)
-            : null;
-        var captureUnavailableText = new FxTextBlock
+        // The capture service is optional. When it is not registered, the tab shows a notice
+        // instead of a panel, and the activate, deactivate and dispose calls below do nothing
+        // because of the null-conditional operator.
+        IHttpPacketCaptureService? capSvc = ServiceLocator.TryGetService<IHttpPacketCaptureService>();
+        HttpCapturePanel? capturePanel = capSvc is not null ? new HttpCapturePanel(capSvc) : null;
+        var unavailableText = new FxTextBlock
         {
             Text = "HTTP抓包服务未注册。",
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        captureUnavailableText.BindFontSize(FontKeys.Normal);
-        captureUnavailableText.BindForegroundBrush("Brush.TextSecondary");
+        unavailableText.BindFontSize(FontKeys.Normal);
+        unavailableText.BindForegroundBrush(BrushKeys.TextSecondary);
         var captureTab = new FxTabItem
         {
             Header = "HTTP抓包",
-            Content = (Control?)capturePanel ?? captureUnavailableText
+            Content = (object?)capturePanel ?? unavailableText
         };
         tabs.Items.Add(captureTab);
 
-        // SelectionChanged is a routed event and also bubbles up from selectors nested inside the
-        // tab contents. Checking Source keeps a selection change inside a tab from starting or
-        // stopping capture.
         tabs.SelectionChanged += (_, e) =>
         {
-            if (!ReferenceEquals(e.Source, tabs)) return;
+            // SelectionChanged is a routed event. Selection changes inside nested controls, such
+            // as lists in the capture or bridge panels, bubble up to this handler, so only events
+            // raised by the tab control itself may switch capture on or off.
+            if (!ReferenceEquals(e.Source, tabs))
+            {
+                return;
+            }
+
             if (ReferenceEquals(tabs.SelectedItem, captureTab))
+            {
                 capturePanel?.Activate();
+            }
             else
+            {
                 capturePanel?.Deactivate();
+            }
         };
 
-        // The capture panel is disposed together with the window.
+        // The capture panel lives exactly as long as the window. It is disposed when the window
+        // closes, whichever tab was selected at the time.
         Closed += (_, _) => capturePanel?.Dispose();
 
         return tabs;
@@ -233,69 +225,68 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
 
     private Control BuildHttpReplaceContent()
     {
-        var dialogRoot = new Grid
+        var root = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,*")
         };
-        dialogRoot.SetBackgroundKey("Brush.SurfacePrimary");
+        root.SetBackgroundKey(BrushKeys.SurfacePrimary);
 
-        var toolbarCard = new FxBorder
+        var toolbarBorder = new FxBorder
         {
             Margin = new Thickness(16, 12, 16, 8),
             Padding = new Thickness(16, 16, 16, 12),
             Child = BuildToolbar()
         };
-        toolbarCard.SetBackgroundKey("Brush.SurfacePrimary");
-        toolbarCard.SetBorderBrushKey("Brush.Border12");
-        toolbarCard.CornerRadius = new CornerRadius(10);
-        Grid.SetRow(toolbarCard, 0);
-        dialogRoot.Children.Add(toolbarCard);
+        toolbarBorder.SetBackgroundKey(BrushKeys.SurfacePrimary);
+        toolbarBorder.SetBorderBrushKey(BrushKeys.Border12);
+        toolbarBorder.CornerRadius = new CornerRadius(10);
+        Grid.SetRow(toolbarBorder, 0);
+        root.Children.Add(toolbarBorder);
 
-        var metaGrid = new Grid
+        var summaryGrid = new Grid
         {
             Margin = new Thickness(16, 0, 16, 10),
             ColumnDefinitions = new ColumnDefinitions("*,*")
         };
         Grid.SetColumn(_summaryText, 0);
-        metaGrid.Children.Add(_summaryText);
+        summaryGrid.Children.Add(_summaryText);
         Grid.SetColumn(_statusText, 1);
-        metaGrid.Children.Add(_statusText);
-        Grid.SetRow(metaGrid, 1);
-        dialogRoot.Children.Add(metaGrid);
+        summaryGrid.Children.Add(_statusText);
+        Grid.SetRow(summaryGrid, 1);
+        root.Children.Add(summaryGrid);
 
-        var contentScroll = new ScrollViewer
+        var contentGrid = new Grid();
+
+        var contentScrollViewer = new ScrollViewer
         {
             Margin = new Thickness(16, 0, 16, 16),
             Content = _contentHost,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto
         };
+        contentGrid.Children.Add(contentScrollViewer);
 
-        // The empty-state text shares the grid cell with the scroll viewer and is drawn on top of
-        // it when no row matches.
-        var contentHostGrid = new Grid();
-        contentHostGrid.Children.Add(contentScroll);
-        contentHostGrid.Children.Add(_emptyStateText);
-        Grid.SetRow(contentHostGrid, 2);
-        dialogRoot.Children.Add(contentHostGrid);
+        contentGrid.Children.Add(_emptyStateText);
+        Grid.SetRow(contentGrid, 2);
+        root.Children.Add(contentGrid);
 
-        return dialogRoot;
+        return root;
     }
 
     private Control BuildOptionAnalysisDebugContent()
     {
-        var content = new Grid
+        var root = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,*")
         };
-        content.SetBackgroundKey("Brush.SurfacePrimary");
+        root.SetBackgroundKey(BrushKeys.SurfacePrimary);
 
-        var actionBar = new Grid
+        var statusToolbar = new Grid
         {
             Margin = new Thickness(16, 12, 16, 10),
             ColumnDefinitions = new ColumnDefinitions("*,Auto")
         };
-        actionBar.Children.Add(_webPageSourceStatusText);
+        statusToolbar.Children.Add(_webPageSourceStatusText);
 
         var saveButton = new FxButton
         {
@@ -307,69 +298,66 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         };
         saveButton.Click += OnSaveWebPageSourcesClick;
         Grid.SetColumn(saveButton, 1);
-        actionBar.Children.Add(saveButton);
-        content.Children.Add(actionBar);
+        statusToolbar.Children.Add(saveButton);
+        root.Children.Add(statusToolbar);
 
-        var pageHost = new StackPanel
-        {
-            Spacing = 12
-        };
-        pageHost.Children.Add(_optionMarketOverviewPageSourceRow.Card);
-        pageHost.Children.Add(_forexOverviewPageSourceRow.Card);
-        pageHost.Children.Add(_optionAnalysisPageSourceRow.Card);
-        pageHost.Children.Add(_optionScanPageSourceRow.Card);
-        pageHost.Children.Add(_positionAnalysisPageSourceRow.Card);
-        pageHost.Children.Add(_sectorHeatmapPageSourceRow.Card);
-        pageHost.Children.Add(_transferHistoryPageSourceRow.Card);
-        pageHost.Children.Add(_stockFinancePageSourceRow.Card);
-        pageHost.Children.Add(_stockCharacterPageSourceRow.Card);
+        var pageSources = new StackPanel { Spacing = 12 };
+
+        pageSources.Children.Add(_optionMarketOverviewPageSourceRow.Card);
+        pageSources.Children.Add(_forexOverviewPageSourceRow.Card);
+        pageSources.Children.Add(_optionAnalysisPageSourceRow.Card);
+        pageSources.Children.Add(_optionScanPageSourceRow.Card);
+        pageSources.Children.Add(_positionAnalysisPageSourceRow.Card);
+        pageSources.Children.Add(_sectorHeatmapPageSourceRow.Card);
+        pageSources.Children.Add(_transferHistoryPageSourceRow.Card);
 
         var scrollViewer = new ScrollViewer
         {
             Margin = new Thickness(16, 0, 16, 16),
-            Content = pageHost,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto
+            Content = pageSources,
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto
         };
         Grid.SetRow(scrollViewer, 1);
-        content.Children.Add(scrollViewer);
-        return content;
+        root.Children.Add(scrollViewer);
+
+        return root;
     }
 
     private Control BuildToolbar()
     {
-        var toolbarHost = new Grid
+        var grid = new Grid
         {
-            RowDefinitions = new RowDefinitions("Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto,Auto,Auto")
         };
 
         Grid.SetColumn(_searchBox, 0);
-        toolbarHost.Children.Add(_searchBox);
+        grid.Children.Add(_searchBox);
 
         var configButton = new FxButton
         {
             Content = "可配置文件",
-            Variant = GalvaRiaButtonVariant.Outline,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Size = GalvaRiaControlSize.Small,
             MinWidth = 104,
             Margin = new Thickness(12, 0, 0, 0)
         };
         configButton.Click += OnOpenVisibleUrlTypesConfigClick;
         Grid.SetColumn(configButton, 2);
-        toolbarHost.Children.Add(configButton);
+        grid.Children.Add(configButton);
 
         var clearAllButton = new FxButton
         {
             Content = "清空",
-            Variant = GalvaRiaButtonVariant.Outline,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Size = GalvaRiaControlSize.Small,
             MinWidth = 88,
             Margin = new Thickness(12, 0, 0, 0)
         };
         clearAllButton.Click += OnClearAllClick;
         Grid.SetColumn(clearAllButton, 3);
-        toolbarHost.Children.Add(clearAllButton);
+        grid.Children.Add(clearAllButton);
 
         var saveButton = new FxButton
         {
@@ -380,36 +368,55 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             Margin = new Thickness(8, 0, 0, 0)
         };
         saveButton.Click += OnSaveClick;
-        Grid.SetColumn(_webViewDevToolsCheckBox, 4);
-        toolbarHost.Children.Add(_webViewDevToolsCheckBox);
-        Grid.SetColumn(saveButton, 5);
-        toolbarHost.Children.Add(saveButton);
 
-        return toolbarHost;
+        Grid.SetColumn(_webViewDevToolsCheckBox, 4);
+        grid.Children.Add(_webViewDevToolsCheckBox);
+
+        Grid.SetColumn(saveButton, 5);
+        grid.Children.Add(saveButton);
+
+        var replaceFuturesBackendButton = new FxButton
+        {
+            Content = "期货通后台一键替换测试",
+            Variant = GalvaRiaButtonVariant.Secondary,
+            Size = GalvaRiaControlSize.Small,
+            MinWidth = 184,
+            Margin = new Thickness(0, 12, 0, 0),
+            HorizontalAlignment = HorizontalAlignment.Left
+        };
+        replaceFuturesBackendButton.Click += OnReplaceFuturesBackendWithTestClick;
+        Grid.SetRow(replaceFuturesBackendButton, 1);
+        Grid.SetColumnSpan(replaceFuturesBackendButton, 6);
+        grid.Children.Add(replaceFuturesBackendButton);
+
+        return grid;
     }
 
+    /// <summary>
+    /// SortIndex records the catalogue order of the visible entries. RenderRows uses it to keep a
+    /// stable order within each group.
+    /// </summary>
     private void LoadRows()
     {
         _rows.Clear();
 
-        // The index keeps the order of GetVisibleEntries and is the tiebreak when sorting within a
-        // section.
-        var index = 0;
-        foreach (var entry in HttpEndpoints.GetVisibleEntries())
-            _rows.Add(CreateRowState(entry, index++));
+        var sortIndex = 0;
+        foreach (HttpEndpointEntry entry in HttpEndpoints.GetVisibleEntries())
+        {
+            _rows.Add(CreateRowState(entry, sortIndex++));
+        }
     }
 
     private WebPageSourceRowState CreateWebPageSourceRow(string pageKey)
     {
         var snapshot = GalvaRiaWebPageSourceSettings.GetSnapshot(pageKey);
-
         var titleText = new FxTextBlock
         {
             Text = snapshot.DisplayName,
             FontWeight = FontWeight.SemiBold
         };
         titleText.SetFontSizeKey(FontKeys.Smaller);
-        titleText.SetForegroundKey("Brush.TextPrimary");
+        titleText.SetForegroundKey(BrushKeys.TextPrimary);
 
         var savedStateText = new FxTextBlock
         {
@@ -426,21 +433,19 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         Grid.SetColumn(savedStateText, 1);
         headerGrid.Children.Add(savedStateText);
 
-        // Read-only display of the page's default source. The editable override is the next text
-        // box.
-        var overrideInput = new FxTextBox
+        var defaultTextBox = new FxTextBox
         {
             Text = GalvaRiaWebPageSourceSettings.ToDisplaySource(snapshot.DefaultSource),
-            Variant = FxTextBoxVariant.Filled,
+            Variant = FxTextBoxVariant.Default,
             IsReadOnly = true,
-            Height = 32,
-            InnerRightContent = null
+            Height = 32
         };
+        defaultTextBox.InnerRightContent = null;
 
         var overrideTextBox = new FxTextBox
         {
             Text = GalvaRiaWebPageSourceSettings.ToDisplaySource(snapshot.OverrideSource),
-            Variant = FxTextBoxVariant.Outline,
+            Variant = FxTextBoxVariant.SingleLine,
             Height = 32,
             PlaceholderText = "本地 HTML、http://localhost:端口 或白名单测试 URL"
         };
@@ -451,12 +456,12 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             IsChecked = snapshot.AutoOpenDevTools,
             VerticalAlignment = VerticalAlignment.Center
         };
-        devToolsCheckBox.SetForegroundKey("Brush.TextSecondary");
+        devToolsCheckBox.SetForegroundKey(BrushKeys.TextSecondary);
 
-        var pickButton = new FxButton
+        var chooseButton = new FxButton
         {
             Content = "选择 HTML",
-            Variant = GalvaRiaButtonVariant.Outline,
+            Variant = GalvaRiaButtonVariant.Secondary,
             Size = GalvaRiaControlSize.Small,
             MinWidth = 88,
             Margin = new Thickness(8, 0, 0, 0)
@@ -465,7 +470,7 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         var clearButton = new FxButton
         {
             Content = "清除",
-            Variant = GalvaRiaButtonVariant.Ghost,
+            Variant = GalvaRiaButtonVariant.Danger,
             Size = GalvaRiaControlSize.Small,
             MinWidth = 56,
             Margin = new Thickness(8, 0, 0, 0)
@@ -476,42 +481,43 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto")
         };
         overrideGrid.Children.Add(overrideTextBox);
-        Grid.SetColumn(pickButton, 1);
-        overrideGrid.Children.Add(pickButton);
+        Grid.SetColumn(chooseButton, 1);
+        overrideGrid.Children.Add(chooseButton);
         Grid.SetColumn(clearButton, 2);
         overrideGrid.Children.Add(clearButton);
 
-        var defaultSourceRow = BuildFieldRow("默认页面", overrideInput);
-        var overrideSourceRow = BuildFieldRow("测试来源", overrideGrid);
-        var noticeText = new FxTextBlock
+        var defaultGrid = BuildFieldRow("默认页面", defaultTextBox);
+        var overrideGridRow = BuildFieldRow("测试来源", overrideGrid);
+        var hintText = new FxTextBlock
         {
             Text = "推荐前端使用 localhost 开发服务器以获得热更新和 Source Map；本地文件仅允许 .html/.htm，远程地址仅允许客户端维护的测试域名。",
             TextWrapping = TextWrapping.Wrap
         };
-        noticeText.SetFontSizeKey(FontKeys.Smallest);
-        noticeText.SetForegroundKey("Brush.TextTertiary");
+        hintText.SetFontSizeKey(FontKeys.Smallest);
+        hintText.SetForegroundKey(BrushKeys.TextTertiary);
 
-        var stackPanel = new StackPanel
+        var content = new StackPanel
         {
-            Spacing = 10
+            Spacing = 10,
+            Children =
+            {
+                headerGrid,
+                defaultGrid,
+                overrideGridRow,
+                devToolsCheckBox,
+                hintText
+            }
         };
-        stackPanel.Children.Add(headerGrid);
-        stackPanel.Children.Add(defaultSourceRow);
-        stackPanel.Children.Add(overrideSourceRow);
-        stackPanel.Children.Add(devToolsCheckBox);
-        stackPanel.Children.Add(noticeText);
 
         var card = new FxBorder
         {
             Padding = new Thickness(16, 14),
-            Child = stackPanel
+            Child = content
         };
-        card.SetBackgroundKey("Brush.SurfaceSecondary");
-        card.SetBorderBrushKey("Brush.Border12");
+        card.SetBackgroundKey(BrushKeys.SurfaceSecondary);
+        card.SetBorderBrushKey(BrushKeys.Border12);
         card.CornerRadius = new CornerRadius(10);
 
-        // SavedOverrideSource keeps the stored form from the snapshot. IsDirty converts it to the
-        // display form before comparing.
         var rowState = new WebPageSourceRowState
         {
             PageKey = snapshot.PageKey,
@@ -526,9 +532,9 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             SavedAutoOpenDevTools = snapshot.AutoOpenDevTools
         };
 
-        // Fire-and-forget. ChooseWebPageSourceHtmlAsync catches its own exceptions and reports
-        // them in the status line.
-        pickButton.Click += (_, _) => _ = ChooseWebPageSourceHtmlAsync(rowState);
+        // The task is discarded, so ChooseWebPageSourceHtmlAsync has to catch its own exceptions.
+        // A cancelled picker returns no path and leaves the input unchanged.
+        chooseButton.Click += (_, _) => _ = ChooseWebPageSourceHtmlAsync(rowState);
         clearButton.Click += (_, _) => ClearWebPageSource(rowState);
         overrideTextBox.TextChanged += (_, _) => UpdateWebPageSourceRowVisual(rowState);
         devToolsCheckBox.IsCheckedChanged += (_, _) => UpdateWebPageSourceRowVisual(rowState);
@@ -539,19 +545,19 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
 
     private static Grid BuildFieldRow(string labelText, Control field)
     {
-        var fieldLabel = CreateFieldLabel(labelText);
-        fieldLabel.Margin = new Thickness(0, 0, 10, 0);
-        fieldLabel.VerticalAlignment = VerticalAlignment.Center;
+        var label = CreateFieldLabel(labelText);
+        label.Margin = new Thickness(0, 0, 10, 0);
+        label.VerticalAlignment = VerticalAlignment.Center;
         field.HorizontalAlignment = HorizontalAlignment.Stretch;
 
-        var fieldGrid = new Grid
+        var grid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*")
         };
-        fieldGrid.Children.Add(fieldLabel);
+        grid.Children.Add(label);
         Grid.SetColumn(field, 1);
-        fieldGrid.Children.Add(field);
-        return fieldGrid;
+        grid.Children.Add(field);
+        return grid;
     }
 
     private HttpEndpointRowState CreateRowState(HttpEndpointEntry entry, int sortIndex)
@@ -563,13 +569,13 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             TextWrapping = TextWrapping.Wrap
         };
         titleText.SetFontSizeKey(FontKeys.Smaller);
-        titleText.SetForegroundKey("Brush.TextPrimary");
+        titleText.SetForegroundKey(BrushKeys.TextPrimary);
 
         var savedStateText = new FxTextBlock
         {
+            Text = string.Empty,
             HorizontalAlignment = HorizontalAlignment.Right,
-            VerticalAlignment = VerticalAlignment.Center,
-            Text = string.Empty
+            VerticalAlignment = VerticalAlignment.Center
         };
         savedStateText.SetFontSizeKey(FontKeys.Smaller);
 
@@ -582,33 +588,34 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         Grid.SetColumn(savedStateText, 1);
         headerGrid.Children.Add(savedStateText);
 
-        var defaultUrlLabel = CreateFieldLabel("正式地址");
-        var defaultUrlTextBox = new FxTextBox
+        var defaultLabel = CreateFieldLabel("正式地址");
+        var defaultTextBox = new FxTextBox
         {
             Text = entry.DefaultUrl,
-            Variant = FxTextBoxVariant.Filled,
+            Variant = FxTextBoxVariant.Default,
             IsReadOnly = true,
-            Height = 32,
-            InnerRightContent = null
+            Height = 32
         };
+        defaultTextBox.InnerRightContent = null;
 
         var overrideLabel = CreateFieldLabel("测试地址");
-        var overrideInput = new FxTextBox
+        var overrideTextBox = new FxTextBox
         {
             Text = entry.OverrideUrl,
-            Variant = FxTextBoxVariant.Outline,
+            Variant = FxTextBoxVariant.SingleLine,
             Height = 32,
             PlaceholderText = "输入测试地址，留空则恢复正式地址"
         };
 
-        // Declared before the clear button because the button's handler captures it. The null
-        // check covers a click arriving before the assignment below.
-        HttpEndpointRowState? rowState = null;
+        // Declared before the clear button so its click handler can capture it, then assigned once
+        // the row state is built. The null check in that handler covers any click that comes
+        // before the assignment.
+        HttpEndpointRowState rowState = null!;
 
         var clearButton = new FxButton
         {
             Content = "清除",
-            Variant = GalvaRiaButtonVariant.Ghost,
+            Variant = GalvaRiaButtonVariant.Danger,
             Size = GalvaRiaControlSize.Small,
             MinWidth = 56,
             Margin = new Thickness(8, 0, 0, 0),
@@ -616,58 +623,63 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         };
         clearButton.Click += (_, _) =>
         {
-            if (rowState is not null)
+            if (rowState != null)
+            {
                 ClearOverride(rowState);
+            }
         };
+
+        var defaultGrid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*")
+        };
+        Grid.SetColumn(defaultLabel, 0);
+        defaultLabel.Margin = new Thickness(0, 0, 10, 0);
+        defaultLabel.VerticalAlignment = VerticalAlignment.Center;
+        defaultGrid.Children.Add(defaultLabel);
+        Grid.SetColumn(defaultTextBox, 1);
+        defaultTextBox.HorizontalAlignment = HorizontalAlignment.Stretch;
+        defaultGrid.Children.Add(defaultTextBox);
 
         var overrideGrid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto")
         };
-        Grid.SetColumn(overrideInput, 0);
-        overrideGrid.Children.Add(overrideInput);
+        Grid.SetColumn(overrideTextBox, 0);
+        overrideGrid.Children.Add(overrideTextBox);
         Grid.SetColumn(clearButton, 1);
         overrideGrid.Children.Add(clearButton);
 
-        var defaultFieldGrid = new Grid
+        var overrideRow = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*")
         };
-        defaultUrlLabel.Margin = new Thickness(0, 0, 10, 0);
-        defaultUrlLabel.VerticalAlignment = VerticalAlignment.Center;
-        defaultUrlTextBox.HorizontalAlignment = HorizontalAlignment.Stretch;
-        Grid.SetColumn(defaultUrlLabel, 0);
-        defaultFieldGrid.Children.Add(defaultUrlLabel);
-        Grid.SetColumn(defaultUrlTextBox, 1);
-        defaultFieldGrid.Children.Add(defaultUrlTextBox);
-
-        var overrideFieldGrid = new Grid
-        {
-            ColumnDefinitions = new ColumnDefinitions("Auto,*")
-        };
+        Grid.SetColumn(overrideLabel, 0);
         overrideLabel.Margin = new Thickness(0, 0, 10, 0);
         overrideLabel.VerticalAlignment = VerticalAlignment.Center;
-        overrideGrid.HorizontalAlignment = HorizontalAlignment.Stretch;
-        Grid.SetColumn(overrideLabel, 0);
-        overrideFieldGrid.Children.Add(overrideLabel);
+        overrideRow.Children.Add(overrideLabel);
         Grid.SetColumn(overrideGrid, 1);
-        overrideFieldGrid.Children.Add(overrideGrid);
+        overrideGrid.HorizontalAlignment = HorizontalAlignment.Stretch;
+        overrideRow.Children.Add(overrideGrid);
 
-        var stackPanel = new StackPanel
+        var content = new StackPanel
         {
-            Spacing = 10
+            Spacing = 10,
+            Children =
+            {
+                headerGrid,
+                defaultGrid,
+                overrideRow
+            }
         };
-        stackPanel.Children.Add(headerGrid);
-        stackPanel.Children.Add(defaultFieldGrid);
-        stackPanel.Children.Add(overrideFieldGrid);
 
         var card = new FxBorder
         {
             Padding = new Thickness(16, 14),
-            Child = stackPanel
+            Child = content
         };
-        card.SetBackgroundKey("Brush.SurfaceSecondary");
-        card.SetBorderBrushKey("Brush.Border12");
+        card.SetBackgroundKey(BrushKeys.SurfaceSecondary);
+        card.SetBorderBrushKey(BrushKeys.Border12);
         card.CornerRadius = new CornerRadius(10);
 
         rowState = new HttpEndpointRowState
@@ -677,14 +689,15 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             DisplayName = entry.DisplayName,
             DefaultUrl = entry.DefaultUrl,
             Card = card,
-            DefaultUrlTextBox = defaultUrlTextBox,
-            OverrideInput = overrideInput,
+            DefaultUrlTextBox = defaultTextBox,
+            OverrideInput = overrideTextBox,
             ClearButton = clearButton,
             SavedStateText = savedStateText,
             SavedOverrideUrl = NormalizeOverrideUrl(entry.OverrideUrl)
         };
 
-        overrideInput.TextChanged += (_, _) => UpdateRowVisual(rowState);
+        overrideTextBox.TextChanged += (_, _) => UpdateRowVisual(rowState);
+
         UpdateRowVisual(rowState);
         return rowState;
     }
@@ -696,51 +709,60 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             Text = text
         };
         label.SetFontSizeKey(FontKeys.Smaller);
-        label.SetForegroundKey("Brush.TextSecondary");
+        label.SetForegroundKey(BrushKeys.TextSecondary);
         return label;
     }
 
     private void RenderRows()
     {
-        // Every card is detached here before being re-added below, because an Avalonia control can
-        // have only one parent.
         _contentHost.Children.Clear();
 
-        // The search text is trimmed. A blank keyword matches every row.
-        var keyword = NormalizeOverrideUrl(_searchBox.Text);
-        // Grouping uses the saved state, not the current input, so a row moves between sections
-        // only after Save or Clear, never while typing. Within each section the rows keep their
-        // SortIndex order.
-        var filteredRows = _rows
+        // The search keyword is trimmed the same way override input is, so leading or trailing
+        // spaces in the search box do not stop a match.
+        string keyword = NormalizeOverrideUrl(_searchBox.Text);
+        // Rows with a saved override sort first, then keep catalogue order by SortIndex. The
+        // grouping uses the saved value, not the typed one, so editing a row does not move it
+        // until the edit is saved.
+        List<HttpEndpointRowState> filteredRows = _rows
             .Where(row => MatchesSearch(row, keyword))
             .OrderByDescending(row => row.HasSavedOverride)
             .ThenBy(row => row.SortIndex)
             .ToList();
 
-        var savedRows = filteredRows.Where(row => row.HasSavedOverride).ToList();
-        var unsavedRows = filteredRows.Where(row => !row.HasSavedOverride).ToList();
+        List<HttpEndpointRowState> enabledRows = filteredRows
+            .Where(row => row.HasSavedOverride)
+            .ToList();
 
-        if (savedRows.Count > 0)
+        List<HttpEndpointRowState> disabledRows = filteredRows
+            .Where(row => !row.HasSavedOverride)
+            .ToList();
+
+        if (enabledRows.Count > 0)
         {
-            _contentHost.Children.Add(CreateSectionHeader($"已替换 ({savedRows.Count})", "Brush.StatusSuccess100"));
-            foreach (var row in savedRows)
+            _contentHost.Children.Add(CreateSectionHeader($"已替换 ({enabledRows.Count})", "Brush.StatusSuccess100"));
+            foreach (HttpEndpointRowState row in enabledRows)
+            {
                 _contentHost.Children.Add(row.Card);
+            }
         }
 
-        if (unsavedRows.Count > 0)
+        if (disabledRows.Count > 0)
         {
-            _contentHost.Children.Add(CreateSectionHeader($"未替换 ({unsavedRows.Count})", "Brush.TextPrimary"));
-            foreach (var row in unsavedRows)
+            _contentHost.Children.Add(CreateSectionHeader($"未替换 ({disabledRows.Count})", BrushKeys.TextPrimary));
+            foreach (HttpEndpointRowState row in disabledRows)
+            {
                 _contentHost.Children.Add(row.Card);
+            }
         }
 
         _emptyStateText.IsVisible = filteredRows.Count == 0;
 
-        // The dirty count covers all rows, including ones hidden by the search, while the totals
-        // count only matching rows. For example, 3 matches with 1 saved and 2 edited rows
-        // elsewhere produce "共 3 项，当前已启用 1 项测试地址，另有 2 项未保存修改".
-        var dirtyCount = _rows.Count(row => row.IsDirty);
-        _summaryText.Text = $"共 {filteredRows.Count} 项，当前已启用 {savedRows.Count} 项测试地址{(dirtyCount > 0 ? $"，另有 {dirtyCount} 项未保存修改" : string.Empty)}";
+        // The unsaved count covers all rows, including rows hidden by the search. That is why it
+        // can be larger than the number of filtered items shown.
+        int dirtyCount = _rows.Count(row => row.IsDirty);
+
+        _summaryText.Text = $"共 {filteredRows.Count} 项，当前已启用 {enabledRows.Count} 项测试地址"
+                            + (dirtyCount > 0 ? $"，另有 {dirtyCount} 项未保存修改" : string.Empty);
     }
 
     private static FxTextBlock CreateSectionHeader(string text, string foregroundKey)
@@ -759,10 +781,9 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
     {
         rowState.ClearButton.IsEnabled = !string.IsNullOrWhiteSpace(rowState.CurrentOverrideUrl);
 
-        // The unsaved state takes precedence over the saved state in the badge.
         if (rowState.IsDirty)
         {
-            rowState.Card.SetBorderBrushKey("Brush.BorderActive");
+            rowState.Card.SetBorderBrushKey(BrushKeys.BorderActive);
             rowState.SavedStateText.Text = "未保存";
             rowState.SavedStateText.SetForegroundKey("Brush.StatusWarning100");
             return;
@@ -770,31 +791,32 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
 
         if (rowState.HasSavedOverride)
         {
-            rowState.Card.SetBorderBrushKey("Brush.BorderActive");
+            rowState.Card.SetBorderBrushKey(BrushKeys.BorderActive);
             rowState.SavedStateText.Text = "已启用测试地址";
             rowState.SavedStateText.SetForegroundKey("Brush.StatusSuccess100");
             return;
         }
 
-        rowState.Card.SetBorderBrushKey("Brush.Border12");
+        rowState.Card.SetBorderBrushKey(BrushKeys.Border12);
         rowState.SavedStateText.Text = "默认";
-        rowState.SavedStateText.SetForegroundKey("Brush.TextSecondary");
+        rowState.SavedStateText.SetForegroundKey(BrushKeys.TextSecondary);
     }
 
     private static void UpdateWebPageSourceRowVisual(WebPageSourceRowState rowState)
     {
-        // The dev-tools checkbox is usable only when a test source is typed or saved. Clear also
-        // stays enabled while the checkbox is ticked, so a tick left without a source can still be
-        // reset.
-        var toggleSwitchAvailable = !string.IsNullOrWhiteSpace(rowState.CurrentOverrideSource);
-        rowState.DevToolsCheckBox.IsEnabled = toggleSwitchAvailable || rowState.HasSavedOverride;
+        bool hasCurrentOverride = !string.IsNullOrWhiteSpace(rowState.CurrentOverrideSource);
+        // The per-page devtools option only matters when a test source is in use, so it is enabled
+        // only when a typed or saved override exists.
+        rowState.DevToolsCheckBox.IsEnabled = hasCurrentOverride || rowState.HasSavedOverride;
+        // Clear also stays enabled when only the devtools box is checked, so a leftover devtools
+        // flag can still be reset.
         rowState.ClearButton.IsEnabled = !string.IsNullOrWhiteSpace(rowState.CurrentOverrideSource)
-            || rowState.HasSavedOverride
-            || rowState.CurrentAutoOpenDevTools;
+                                         || rowState.HasSavedOverride
+                                         || rowState.CurrentAutoOpenDevTools;
 
         if (rowState.IsDirty)
         {
-            rowState.Card.SetBorderBrushKey("Brush.BorderActive");
+            rowState.Card.SetBorderBrushKey(BrushKeys.BorderActive);
             rowState.SavedStateText.Text = "未保存";
             rowState.SavedStateText.SetForegroundKey("Brush.StatusWarning100");
             return;
@@ -802,121 +824,191 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
 
         if (rowState.HasSavedOverride)
         {
-            rowState.Card.SetBorderBrushKey("Brush.BorderActive");
+            rowState.Card.SetBorderBrushKey(BrushKeys.BorderActive);
             rowState.SavedStateText.Text = "已启用测试页面";
             rowState.SavedStateText.SetForegroundKey("Brush.StatusSuccess100");
             return;
         }
 
-        rowState.Card.SetBorderBrushKey("Brush.Border12");
-        // The default label depends on whether the page has a default source at all.
-        rowState.SavedStateText.Text = string.IsNullOrWhiteSpace(rowState.DefaultSource) ? "默认空白页" : "正式默认页";
-        rowState.SavedStateText.SetForegroundKey("Brush.TextSecondary");
+        rowState.Card.SetBorderBrushKey(BrushKeys.Border12);
+        rowState.SavedStateText.Text = string.IsNullOrWhiteSpace(rowState.DefaultSource)
+            ? "默认空白页"
+            : "正式默认页";
+        rowState.SavedStateText.SetForegroundKey(BrushKeys.TextSecondary);
     }
 
-    private void OnClearAllClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    /// <summary>
+    /// Only the input boxes are emptied. Nothing is written until Save, so closing the window
+    /// without saving keeps the stored overrides.
+    /// </summary>
+    private void OnClearAllClick(object? sender, RoutedEventArgs e)
     {
-        // This only empties the inputs; nothing is persisted until Save. Rows keep their
-        // "replaced" section until then because sections follow saved state.
-        foreach (var rowState in _rows)
-            rowState.OverrideInput.Text = string.Empty;
+        foreach (HttpEndpointRowState row in _rows)
+        {
+            row.OverrideInput.Text = string.Empty;
+        }
 
-        SetStatus("已清空当前 HTTP 测试地址，点击保存后将恢复正式地址。", "Brush.TextSecondary");
+        SetStatus("已清空当前 HTTP 测试地址，点击保存后将恢复正式地址。", BrushKeys.TextSecondary);
         RenderRows();
     }
 
-    private void OnOpenVisibleUrlTypesConfigClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnReplaceFuturesBackendWithTestClick(object? sender, RoutedEventArgs e)
     {
-        var configPath = HttpEndpoints.GetVisibleUrlTypesConfigPath();
-        // On success the status line is left unchanged. Only a failure is reported and logged.
-        if (ExplorerHelper.TryOpenTextFile(configPath, out var errorMessage))
+        // This works over all catalogue entries, not only the visible rows, so futures URLs hidden
+        // from the list are redirected as well. Entries that map to an empty test URL are dropped.
+        var testEntries = HttpEndpoints.GetAllEntries()
+            .Select(entry => new HttpEndpointEntry
+            {
+                UrlType = entry.UrlType,
+                DisplayName = entry.DisplayName,
+                DefaultUrl = entry.DefaultUrl,
+                OverrideUrl = BuildFuturesBackendTestUrl(entry.DefaultUrl)
+            })
+            .Where(item => !string.IsNullOrWhiteSpace(item.OverrideUrl))
+            .ToList();
+
+        if (testEntries.Count == 0)
+        {
+            SetStatus("当前地址目录中没有可一键替换的期货通后台地址。", BrushKeys.TextSecondary);
             return;
+        }
+
+        try
+        {
+            // The test URLs are written straight away, with no validation and no separate save
+            // step. Other rows keep both their pending edits and their saved state, and only the
+            // rows whose UrlType was replaced are synced below.
+            HttpEndpoints.SaveOverrides(testEntries);
+
+            // ToDictionary throws if two catalogue entries share a UrlType. That exception would
+            // be reported through the same failure status, after SaveOverrides has already written
+            // the entries.
+            Dictionary<UrlType, string> savedOverrideMap = testEntries.ToDictionary(item => item.UrlType, item => item.OverrideUrl);
+            foreach (HttpEndpointRowState row in _rows)
+            {
+                if (!savedOverrideMap.TryGetValue(row.UrlType, out string? replacedUrl))
+                {
+                    continue;
+                }
+
+                row.OverrideInput.Text = replacedUrl;
+                row.SavedOverrideUrl = replacedUrl;
+                UpdateRowVisual(row);
+            }
+
+            SetStatus($"已一键替换并保存 {testEntries.Count} 项期货通后台测试地址。", "Brush.StatusSuccess100");
+            RenderRows();
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Quote.LogError("[HttpReplaceDebugWindow] Replace futures backend URLs failed: " + ex);
+            SetStatus("一键替换失败：未能写入本地覆盖配置，请检查文件权限或磁盘状态后重试。", "Brush.StatusError100");
+        }
+    }
+
+    private static string BuildFuturesBackendTestUrl(string defaultUrl)
+    {
+        if (defaultUrl.Contains(FuturesLegacyBackendHost, StringComparison.OrdinalIgnoreCase))
+        {
+            return defaultUrl.Replace(FuturesLegacyBackendHost, "futures-test.quotes-host.example/legacyfutures",
+                StringComparison.OrdinalIgnoreCase);
+        }
+
+        // On the production API host, only the trade pc_config and data paths are redirected. Any
+        // other ftapi path stays untouched.
+        if (defaultUrl.Contains("ftapi.quotes-host.example/futgwapi/api/trade/pc_config", StringComparison.OrdinalIgnoreCase)
+            || defaultUrl.Contains("ftapi.quotes-host.example/futgwapi/api/data/", StringComparison.OrdinalIgnoreCase))
+        {
+            return defaultUrl.Replace(FuturesProductionApiHost, FuturesTestHost, StringComparison.OrdinalIgnoreCase);
+        }
+
+        return string.Empty;
+    }
+
+    private void OnOpenVisibleUrlTypesConfigClick(object? sender, RoutedEventArgs e)
+    {
+        string configPath = HttpEndpoints.GetVisibleUrlTypesConfigPath();
+        if (ExplorerHelper.TryOpenTextFile(configPath, out string? errorMessage))
+        {
+            return;
+        }
 
         LogHelper.Quote.LogError($"[HttpReplaceDebugWindow] Open visible url types config failed: {errorMessage} Path: {configPath}");
         SetStatus("打开可配置文件失败，请检查本地文件是否存在以及系统默认文本编辑器是否可用。", "Brush.StatusError100");
     }
 
-    private void OnSaveClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnSaveClick(object? sender, RoutedEventArgs e)
     {
-        // Validation is all-or-nothing. A null result means nothing was written and the first
-        // invalid row has focus.
-        var entries = BuildEntriesForSave();
-        if (entries is null)
+        // A null result means validation failed. In that case the status and focus have already
+        // been set on the first invalid row, and nothing is written.
+        List<HttpEndpointEntry>? entries = BuildEntriesForSave();
+        if (entries == null)
+        {
             return;
+        }
 
         try
         {
-            // Every row is passed, including those with a blank override. A blank value means the
-            // production address is used.
             HttpEndpoints.SaveOverrides(entries);
 
-            // The saved state moves forward only after the write succeeds. If the write throws,
-            // the rows stay dirty and can be saved again.
-            foreach (var rowState in _rows)
+            // The saved state is synced only after SaveOverrides returns. If it throws, every row
+            // keeps its old saved value and stays dirty.
+            foreach (HttpEndpointRowState row in _rows)
             {
-                rowState.SavedOverrideUrl = rowState.CurrentOverrideUrl;
-                UpdateRowVisual(rowState);
+                row.SavedOverrideUrl = row.CurrentOverrideUrl;
+                UpdateRowVisual(row);
             }
 
-            var savedCount = _rows.Count(row => row.HasSavedOverride);
+            int savedCount = _rows.Count(row => row.HasSavedOverride);
             SetStatus($"已保存 {savedCount} 项 HTTP 测试地址。", "Brush.StatusSuccess100");
             RenderRows();
         }
-        catch (Exception exception)
+        catch (Exception ex)
         {
-            LogHelper.Quote.LogError($"[HttpReplaceDebugWindow] SaveOverrides failed: {exception}");
+            LogHelper.Quote.LogError("[HttpReplaceDebugWindow] SaveOverrides failed: " + ex);
             SetStatus("保存失败：未能写入本地覆盖配置，请检查文件权限或磁盘状态后重试。", "Brush.StatusError100");
         }
     }
 
-    private void OnSaveWebPageSourcesClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnSaveWebPageSourcesClick(object? sender, RoutedEventArgs e)
     {
-        // Saving has two passes. The first normalizes every row and stops at the first invalid one
-        // before anything is written. The second persists row by row. If a write fails, the loop
-        // stops there and the rows before it are already stored and shown as saved.
-        var normalizedSources = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        // These are shared across iterations and passed by ref. Each successful result is copied
-        // into the dictionary before the next call.
-        string normalizedSource = default!;
-        string validationMessage = default!;
-        foreach (var rowState in WebPageSourceRows)
+        // Runs in two passes. Every row is validated before any row is saved, so a single invalid
+        // source stops the save before anything is written. Page keys are compared without regard
+        // to case.
+        var validatedOverrideUrlMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        foreach (WebPageSourceRowState row in WebPageSourceRows)
         {
-            if (!GalvaRiaWebPageSourceSettings.TryNormalizeOverride(
-                    rowState.PageKey,
-                    rowState.CurrentOverrideSource,
-                    ref normalizedSource,
-                    ref validationMessage))
+            if (GalvaRiaWebPageSourceSettings.TryNormalizeOverride(row.PageKey, row.CurrentOverrideSource, out string normalizedOverrideSource, out string validationMessage))
             {
-                SetOptionAnalysisStatus($"{rowState.DisplayName}：{validationMessage}", "Brush.StatusError100");
-                rowState.OverrideInput.Focus();
-                rowState.OverrideInput.SelectAll();
-                return;
+                validatedOverrideUrlMap[row.PageKey] = normalizedOverrideSource;
+                continue;
             }
 
-            normalizedSources[rowState.PageKey] = normalizedSource;
+            SetOptionAnalysisStatus($"{row.DisplayName}：{validationMessage}", "Brush.StatusError100");
+            row.OverrideInput.Focus();
+            row.OverrideInput.SelectAll();
+            return;
         }
 
-        foreach (var rowState in WebPageSourceRows)
+        // Rows are saved one at a time. If a save fails partway through, the rows saved earlier
+        // stay saved and the rows after it are not attempted.
+        foreach (WebPageSourceRowState row in WebPageSourceRows)
         {
-            if (!GalvaRiaWebPageSourceSettings.TrySave(
-                    rowState.PageKey,
-                    normalizedSources[rowState.PageKey],
-                    rowState.CurrentAutoOpenDevTools,
-                    out _,
-                    out var errorMessage))
+            if (!GalvaRiaWebPageSourceSettings.TrySave(row.PageKey, validatedOverrideUrlMap[row.PageKey], row.CurrentAutoOpenDevTools, out bool requiresRestart, out string saveMessage))
             {
-                SetOptionAnalysisStatus($"{rowState.DisplayName}保存失败：{errorMessage}", "Brush.StatusError100");
+                SetOptionAnalysisStatus($"{row.DisplayName}保存失败：{saveMessage}", "Brush.StatusError100");
                 return;
             }
 
-            // After a successful save the row is reloaded from the settings snapshot, so the input
-            // shows what the store actually kept rather than what was typed.
-            var snapshot = GalvaRiaWebPageSourceSettings.GetSnapshot(rowState.PageKey);
-            rowState.OverrideInput.Text = GalvaRiaWebPageSourceSettings.ToDisplaySource(snapshot.OverrideSource);
-            rowState.DevToolsCheckBox.IsChecked = snapshot.AutoOpenDevTools;
-            rowState.SavedOverrideSource = snapshot.OverrideSource;
-            rowState.SavedAutoOpenDevTools = snapshot.AutoOpenDevTools;
-            UpdateWebPageSourceRowVisual(rowState);
+            // After each save, the row is reloaded from the stored snapshot. The input then shows
+            // the normalized display form, which keeps IsDirty false for that row.
+            GalvaRiaWebPageSourceSnapshot snapshot = GalvaRiaWebPageSourceSettings.GetSnapshot(row.PageKey);
+            row.OverrideInput.Text = GalvaRiaWebPageSourceSettings.ToDisplaySource(snapshot.OverrideSource);
+            row.DevToolsCheckBox.IsChecked = snapshot.AutoOpenDevTools;
+            row.SavedOverrideSource = snapshot.OverrideSource;
+            row.SavedAutoOpenDevTools = snapshot.AutoOpenDevTools;
+            UpdateWebPageSourceRowVisual(row);
         }
 
         SetOptionAnalysisStatus("OPC 页面来源已保存，重新打开对应页面或重启客户端后生效。", "Brush.StatusSuccess100");
@@ -924,29 +1016,29 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
 
     private List<HttpEndpointEntry>? BuildEntriesForSave()
     {
-        var entries = new List<HttpEndpointEntry>(_rows.Count);
-        foreach (var rowState in _rows)
+        var result = new List<HttpEndpointEntry>(_rows.Count);
+
+        foreach (HttpEndpointRowState row in _rows)
         {
-            // Already trimmed. A blank value passes validation and means no override.
-            var normalizedOverride = rowState.CurrentOverrideUrl;
-            if (!IsValidOverrideUrl(normalizedOverride))
+            string overrideUrl = row.CurrentOverrideUrl;
+            if (!IsValidOverrideUrl(overrideUrl))
             {
-                SetStatus($"{rowState.DisplayName} 的测试地址必须以 http:// 或 https:// 开头。", "Brush.StatusError100");
-                rowState.OverrideInput.Focus();
-                rowState.OverrideInput.SelectAll();
+                SetStatus($"{row.DisplayName} 的测试地址必须以 http:// 或 https:// 开头。", "Brush.StatusError100");
+                row.OverrideInput.Focus();
+                row.OverrideInput.SelectAll();
                 return null;
             }
 
-            entries.Add(new HttpEndpointEntry
+            result.Add(new HttpEndpointEntry
             {
-                UrlType = rowState.UrlType,
-                DisplayName = rowState.DisplayName,
-                DefaultUrl = rowState.DefaultUrl,
-                OverrideUrl = normalizedOverride
+                UrlType = row.UrlType,
+                DisplayName = row.DisplayName,
+                DefaultUrl = row.DefaultUrl,
+                OverrideUrl = overrideUrl
             });
         }
 
-        return entries;
+        return result;
     }
 
     private void SetStatus(string text, string foregroundKey)
@@ -961,42 +1053,52 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
         _webPageSourceStatusText.SetForegroundKey(foregroundKey);
     }
 
-    private void OnWebViewDevToolsCheckBoxChanged(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void OnWebViewDevToolsCheckBoxChanged(object? sender, RoutedEventArgs e)
     {
-        // Set only while the checkbox is being reverted after a failed save.
         if (_isSyncingWebViewDevToolsToggle)
-            return;
-
-        var enabled = _webViewDevToolsCheckBox.IsChecked == true;
-        if (GalvaRiaWebDebugSettings.TrySetDevToolsAutoOpenEnabled(enabled, out var errorMessage))
         {
-            SetStatus(BuildWebViewDevToolsStatusText(enabled), enabled ? "Brush.StatusSuccess100" : "Brush.TextSecondary");
             return;
         }
 
-        // A failed write puts the checkbox back to the persisted value. The flag keeps that
-        // programmatic change from raising a second write attempt through the handler.
+        bool isEnabled = _webViewDevToolsCheckBox.IsChecked == true;
+        if (GalvaRiaWebDebugSettings.TrySetDevToolsAutoOpenEnabled(isEnabled, out string? errorMessage))
+        {
+            SetStatus(BuildWebViewDevToolsStatusText(isEnabled), isEnabled ? "Brush.StatusSuccess100" : BrushKeys.TextSecondary);
+            return;
+        }
+
+        // Reverts the checkbox when persisting the setting fails. The flag stops the programmatic
+        // change from running this handler again and attempting another save.
         _isSyncingWebViewDevToolsToggle = true;
-        _webViewDevToolsCheckBox.IsChecked = !enabled;
+        _webViewDevToolsCheckBox.IsChecked = !isEnabled;
         _isSyncingWebViewDevToolsToggle = false;
-        SetStatus($"保存 WebView 调试器开关失败：{errorMessage}", "Brush.StatusError100");
+        SetStatus("保存 WebView 调试器开关失败：" + errorMessage, "Brush.StatusError100");
     }
 
-    private string BuildDefaultStatusText() =>
-        "保存后，HTTP Endpoint 会优先走当前页配置的测试地址。 顶部开发者工具开关只影响协议调试页。 请在 Safari 的“开发”菜单连接当前页面。";
+    private string BuildDefaultStatusText()
+    {
+        return "保存后，HTTP Endpoint 会优先走当前页配置的测试地址。"
+               + " 顶部开发者工具开关只影响协议调试页。"
+               + " Windows 会自动弹出 DevTools，macOS 请在 Safari 的“开发”菜单连接当前页面。";
+    }
 
     private string BuildWebViewDevToolsStatusText(bool enabled)
-        => enabled
-            ? "已开启协议调试页的开发者工具。下次加载调试 WebView 时，可从 Safari 的“开发”菜单连接。"
-            : "已关闭协议调试页的开发者工具。已加载页面不受影响，下次加载调试 WebView 时生效。";
+    {
+        if (!enabled)
+        {
+            return "已关闭协议调试页的开发者工具。已加载页面不受影响，下次加载调试 WebView 时生效。";
+        }
 
-    private static bool MatchesSearch(HttpEndpointRowState rowState, string? keyword)
+        return "已开启协议调试页的开发者工具。下次加载调试 WebView 时，Windows 会自动弹出 DevTools，macOS 可从 Safari 的“开发”菜单连接。";
+    }
+
+    private static bool MatchesSearch(HttpEndpointRowState rowState, string keyword)
     {
         if (string.IsNullOrWhiteSpace(keyword))
+        {
             return true;
+        }
 
-        // The saved and current override values are both searched, so a row can still be found by
-        // its stored URL while it is being edited.
         return Contains(rowState.DisplayName, keyword)
                || Contains(rowState.UrlTypeKey, keyword)
                || Contains(rowState.DefaultUrl, keyword)
@@ -1008,81 +1110,77 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
     {
         try
         {
-            // The storage provider can be unavailable on some platforms.
             if (StorageProvider is null)
             {
                 SetOptionAnalysisStatus("当前平台无法打开文件选择器。", "Brush.StatusError100");
                 return;
             }
 
-            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-            {
-                Title = $"选择{row.DisplayName} HTML",
-                AllowMultiple = false,
-                FileTypeFilter = new[]
+            string? selectedFilePath = (await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
                 {
-                    new FilePickerFileType("HTML")
-                    {
-                        Patterns = new[] { "*.html", "*.htm" }
-                    }
-                }
-            });
+                    Title = "选择" + row.DisplayName + " HTML",
+                    AllowMultiple = false,
+                    FileTypeFilter =
+                    [
+                        new FilePickerFileType("HTML")
+                        {
+                            Patterns = ["*.html", "*.htm"]
+                        }
+                    ]
+                }))
+                .FirstOrDefault()
+                ?.TryGetLocalPath();
 
-            // A cancelled picker returns an empty list, and TryGetLocalPath can return null for a
-            // non-local file. In both cases the input is left unchanged.
-            var path = files.Count > 0 ? files[0].TryGetLocalPath() : null;
-            if (!string.IsNullOrWhiteSpace(path))
-                row.OverrideInput.Text = path;
+            if (!string.IsNullOrWhiteSpace(selectedFilePath))
+            {
+                row.OverrideInput.Text = selectedFilePath;
+            }
         }
-        catch (Exception exception)
+        catch (Exception ex)
         {
-            LogHelper.Quote.LogError($"[HttpReplaceDebugWindow] Choose {row.PageKey} HTML failed: {exception}");
-            SetOptionAnalysisStatus($"选择 HTML 失败：{exception.Message}", "Brush.StatusError100");
+            LogHelper.Quote.LogError($"[HttpReplaceDebugWindow] Choose {row.PageKey} HTML failed: {ex}");
+            SetOptionAnalysisStatus("选择 HTML 失败：" + ex.Message, "Brush.StatusError100");
         }
     }
 
+    /// <summary>
+    /// Clearing writes to storage immediately, removing both the source and the devtools flag. It
+    /// does not wait for Save, and on failure the row is left unchanged.
+    /// </summary>
     private void ClearWebPageSource(WebPageSourceRowState row)
     {
-        // Clearing a page source persists at once instead of waiting for Save. It stores an empty
-        // source with dev tools off, and the UI is reset only when that write succeeds.
-        if (!GalvaRiaWebPageSourceSettings.TrySave(row.PageKey, string.Empty, false, out _, out var errorMessage))
+        if (!GalvaRiaWebPageSourceSettings.TrySave(row.PageKey, string.Empty, false, out bool requiresRestart, out string errorMessage))
         {
-            SetOptionAnalysisStatus($"恢复{row.DisplayName}默认页失败：{errorMessage}", "Brush.StatusError100");
+            SetOptionAnalysisStatus("恢复" + row.DisplayName + "默认页失败：" + errorMessage, "Brush.StatusError100");
             return;
         }
 
-        // Setting Text and IsChecked raises the change handlers while the Saved* fields still hold
-        // the old values. The explicit refresh below runs after they are updated and settles the
-        // final state.
         row.OverrideInput.Text = string.Empty;
         row.DevToolsCheckBox.IsChecked = false;
         row.SavedOverrideSource = string.Empty;
         row.SavedAutoOpenDevTools = false;
         UpdateWebPageSourceRowVisual(row);
-        SetOptionAnalysisStatus(
-            string.IsNullOrWhiteSpace(row.DefaultSource)
-                ? $"{row.DisplayName}已彻底清除测试来源并恢复默认空白页，重新打开页面或重启客户端后生效。"
-                : $"{row.DisplayName}已彻底清除测试来源并恢复正式默认页，重新打开页面或重启客户端后生效。",
-            "Brush.StatusSuccess100");
+        SetOptionAnalysisStatus(string.IsNullOrWhiteSpace(row.DefaultSource)
+            ? row.DisplayName + "已彻底清除测试来源并恢复默认空白页，重新打开页面或重启客户端后生效。"
+            : row.DisplayName + "已彻底清除测试来源并恢复正式默认页，重新打开页面或重启客户端后生效。", "Brush.StatusSuccess100");
     }
 
+    /// <summary>
+    /// Does nothing when the input is already empty. When an override has been saved, it is removed
+    /// from storage at once. When the text has not been saved yet, only the input box is cleared.
+    /// </summary>
     private void ClearOverride(HttpEndpointRowState rowState)
     {
-        // This does nothing when the input is blank, even if an override is still saved. That
-        // saved value is then removed only through Save.
         if (string.IsNullOrWhiteSpace(rowState.CurrentOverrideUrl))
+        {
             return;
+        }
 
         try
         {
-            // A saved override is removed from the store immediately. An unsaved one is only
-            // cleared from the input.
             if (rowState.HasSavedOverride)
             {
                 HttpEndpoints.ClearOverride(rowState.UrlType);
-                // SavedOverrideUrl is cleared before the text changes because setting Text raises
-                // TextChanged, and UpdateRowVisual then has to see the row as saved-and-clean
-                // rather than dirty.
                 rowState.SavedOverrideUrl = string.Empty;
                 rowState.OverrideInput.Text = string.Empty;
                 SetStatus($"{rowState.DisplayName} 已清除测试地址，并恢复正式地址。", "Brush.StatusSuccess100");
@@ -1090,116 +1188,91 @@ internal sealed class HttpReplaceDebugWindow : GalvaRiaWindow
             else
             {
                 rowState.OverrideInput.Text = string.Empty;
-                SetStatus($"{rowState.DisplayName} 的未保存测试地址已清空。", "Brush.TextSecondary");
+                SetStatus($"{rowState.DisplayName} 的未保存测试地址已清空。", BrushKeys.TextSecondary);
             }
 
             UpdateRowVisual(rowState);
             RenderRows();
         }
-        catch (Exception exception)
+        catch (Exception ex)
         {
-            LogHelper.Quote.LogError($"[HttpReplaceDebugWindow] ClearOverride failed: {exception}");
+            LogHelper.Quote.LogError("[HttpReplaceDebugWindow] ClearOverride failed: " + ex);
             SetStatus("清除失败：未能更新本地覆盖配置，请检查文件权限或磁盘状态后重试。", "Brush.StatusError100");
         }
     }
 
     /// <summary>
-    /// A null or blank source never matches.
+    /// Null or blank fields never match. The keyword is matched as a substring, ignoring case.
     /// </summary>
-    private static bool Contains(string? source, string keyword) =>
-        !string.IsNullOrWhiteSpace(source) && source.Contains(keyword, StringComparison.OrdinalIgnoreCase);
+    private static bool Contains(string? source, string keyword)
+    {
+        return !string.IsNullOrWhiteSpace(source)
+               && source.Contains(keyword, StringComparison.OrdinalIgnoreCase);
+    }
 
-    private static bool IsValidOverrideUrl(string? overrideUrl) =>
-        string.IsNullOrWhiteSpace(overrideUrl)
-        || overrideUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-        || overrideUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+    private static bool IsValidOverrideUrl(string? overrideUrl)
+    {
+        return string.IsNullOrWhiteSpace(overrideUrl)
+               || overrideUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+               || overrideUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+    }
 
-    /// <summary>
-    /// Null becomes empty and surrounding whitespace is removed, so null, "" and "  " all compare
-    /// equal.
-    /// </summary>
-    private static string NormalizeOverrideUrl(string? text) => text?.Trim() ?? string.Empty;
+    private static string NormalizeOverrideUrl(string? text)
+    {
+        return text?.Trim() ?? string.Empty;
+    }
 
-    /// <summary>
-    /// UI and saved state for one HTTP endpoint card. The current value is read live from the
-    /// input.
-    /// </summary>
     private sealed class HttpEndpointRowState
     {
         public required int SortIndex { get; init; }
-
         public required UrlType UrlType { get; init; }
-
         public required string DisplayName { get; init; }
-
         public required string DefaultUrl { get; init; }
-
-        /// <summary>
-        /// The enum key as "UrlType.{name}", so the search box can match on it.
-        /// </summary>
-        public string UrlTypeKey => $"UrlType.{UrlType}";
-
-        public string CurrentOverrideUrl => NormalizeOverrideUrl(OverrideInput.Text);
-
-        public bool HasSavedOverride => !string.IsNullOrWhiteSpace(SavedOverrideUrl);
-
-        /// <summary>
-        /// Ordinal and case-sensitive, so changing only the letter case of a URL counts as an
-        /// unsaved change. Both sides are trimmed, so leading or trailing spaces never do.
-        /// </summary>
-        public bool IsDirty => !string.Equals(CurrentOverrideUrl, SavedOverrideUrl, StringComparison.Ordinal);
-
-        public string SavedOverrideUrl { get; set; } = string.Empty;
-
         public required FxBorder Card { get; init; }
-
         public required FxTextBox DefaultUrlTextBox { get; init; }
-
         public required FxTextBox OverrideInput { get; init; }
-
         public required FxButton ClearButton { get; init; }
-
         public required FxTextBlock SavedStateText { get; init; }
+        /// <summary>
+        /// The "UrlType." prefix lets a search for the full enum key, such as "UrlType.Foo", match
+        /// this row.
+        /// </summary>
+        public string UrlTypeKey => "UrlType." + UrlType;
+        /// <summary>
+        /// Derived from the text box on every read, so the value always reflects unsaved edits.
+        /// SavedOverrideUrl is the only stored copy of the persisted state.
+        /// </summary>
+        public string CurrentOverrideUrl => NormalizeOverrideUrl(OverrideInput.Text);
+        public bool HasSavedOverride => !string.IsNullOrWhiteSpace(SavedOverrideUrl);
+        public bool IsDirty => !string.Equals(CurrentOverrideUrl, SavedOverrideUrl, StringComparison.Ordinal);
+        public string SavedOverrideUrl { get; set; } = string.Empty;
     }
 
-    /// <summary>
-    /// UI and saved state for one embedded page's source override and dev-tools flag.
-    /// </summary>
     private sealed class WebPageSourceRowState
     {
         public required string PageKey { get; init; }
-
         public required string DisplayName { get; init; }
-
         public required string DefaultSource { get; init; }
-
-        public string SavedOverrideSource { get; set; } = string.Empty;
-
         public required FxBorder Card { get; init; }
-
         public required FxTextBox OverrideInput { get; init; }
-
         public required FxCheckBox DevToolsCheckBox { get; init; }
-
         public required FxButton ClearButton { get; init; }
-
         public required FxTextBlock SavedStateText { get; init; }
-
         public string CurrentOverrideSource => NormalizeOverrideUrl(OverrideInput.Text);
-
         public bool CurrentAutoOpenDevTools => DevToolsCheckBox.IsChecked == true;
-
         public bool HasSavedOverride => !string.IsNullOrWhiteSpace(SavedOverrideSource);
+        public bool SavedAutoOpenDevTools { get; set; }
 
         /// <summary>
-        /// The input holds the display form of a source while SavedOverrideSource holds the stored
-        /// form, so the saved value goes through ToDisplaySource before the comparison. A
-        /// difference in the dev-tools checkbox alone also makes the row dirty.
+        /// Dirty when the trimmed input differs from the display form of the saved source, ignoring
+        /// case, or when the devtools box differs from its saved value. Comparing against the
+        /// display form keeps a freshly loaded or saved row from counting as dirty, since the input
+        /// box is filled with that display form.
         /// </summary>
         public bool IsDirty =>
             !string.Equals(CurrentOverrideSource, GalvaRiaWebPageSourceSettings.ToDisplaySource(SavedOverrideSource), StringComparison.OrdinalIgnoreCase)
             || CurrentAutoOpenDevTools != SavedAutoOpenDevTools;
 
-        public bool SavedAutoOpenDevTools { get; set; }
+        public string SavedOverrideSource { get; set; } = string.Empty;
     }
 }

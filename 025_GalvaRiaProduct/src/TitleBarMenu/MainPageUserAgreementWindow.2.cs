@@ -1,17 +1,14 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
-using GalvaRia.Business.Paths;
-using GalvaRia.Logging;
-using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Layout;
+using System.Threading.Tasks;
 using Avalonia.Media;
+using GalvaRia.Business.Paths;
 using GalvaRia.UI;
+using GalvaRia.Logging;
 
 namespace GalvaRia.Product.TitleBarMenu;
 
-/// <summary>
-/// 用户协议弹窗。
-/// </summary>
 internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
 {
     private const double DialogWidth = 760;
@@ -19,30 +16,17 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
     private const string UserAgreementDirectoryName = "user-agreement";
     private const string UserAgreementFileName = "user-agreement.txt";
 
-    /// <summary>
-    /// 初始化用户协议弹窗。
-    /// </summary>
     public MainPageUserAgreementWindow(string agreementText)
-        : base(
-            "用户协议",
-            null,
-            DialogWidth,
-            DialogHeight,
-            false,
-            default,
-            true,
-            true,
-            null)
+        : base("用户协议", windowWidth: DialogWidth, windowHeight: DialogHeight)
     {
         SetWindowBackgroundKey("Brush.SurfaceTertiary");
-        TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
+        TitleAlignment = GalvaRiaWindowTitleAlignment.Left;
         ShowMaximizeButton = false;
         ShowMinimizeButton = false;
-        ShowInTaskbar = true;
-
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        // Setting the minimum and maximum equal to the dialog size keeps the window at a fixed
-        // 760x500.
+        ShowWindowInTaskbar = true;
+        AllowDragMove = true;
+        WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen;
+        // Equal min and max bounds fix the dialog at 760 x 500.
         MinWidth = DialogWidth;
         MinHeight = DialogHeight;
         MaxWidth = DialogWidth;
@@ -50,50 +34,49 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
         WindowContent = BuildContent(agreementText);
     }
 
-    private static Control BuildContent(string agreementText)
+    private static Avalonia.Controls.Control BuildContent(string agreementText)
     {
-        // The first line of the file becomes the centered title, and the rest becomes the
-        // selectable body.
-        var (title, content) = SplitAgreementText(agreementText);
-        var titleText = new FxTextBlock
+        var (title, body) = SplitAgreementText(agreementText);
+        var titleBlock = new FxTextBlock
         {
             Text = title,
-            TextAlignment = TextAlignment.Center,
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
             FontWeight = FontWeight.SemiBold,
-        };
-        titleText.SetForegroundKey("Brush.TextPrimary");
-        titleText.SetFontSizeKey(FontKeys.Bigger);
-
-        var bodyText = new FxSelectableTextBlock
-        {
-            Text = string.IsNullOrWhiteSpace(content) ? string.Empty : $"{Environment.NewLine}{Environment.NewLine}{content}",
-            TextWrapping = TextWrapping.Wrap,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
+            TextAlignment = TextAlignment.Center
         };
-        bodyText.SetForegroundKey("Brush.TextSecondary");
-        bodyText.SetFontSizeKey(FontKeys.Normal);
+        titleBlock.SetForegroundKey("Brush.TextPrimary");
+        titleBlock.SetFontSizeKey(FontKeys.Bigger);
 
-        var contentPanel = new FxStackPanel
+        var bodyBlock = new FxSelectableTextBlock
         {
-            Margin = new Thickness(32, 20, 32, 24),
+            Text = string.IsNullOrWhiteSpace(body) ? string.Empty : System.Environment.NewLine + System.Environment.NewLine + body,
+            TextWrapping = TextWrapping.Wrap,
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch
+        };
+        bodyBlock.SetForegroundKey("Brush.TextSecondary");
+        bodyBlock.SetFontSizeKey(FontKeys.Normal);
+
+        var content = new FxStackPanel
+        {
+            Margin = new Avalonia.Thickness(32, 20, 32, 24),
             Children =
             {
-                titleText,
-                bodyText,
-            },
+                titleBlock,
+                bodyBlock
+            }
         };
 
-        var scrollViewer = new FxScrollViewer
+        var scroller = new FxScrollViewer
         {
-            Content = contentPanel,
+            Content = content,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
         };
-        scrollViewer.SetBackgroundKey("Brush.SurfaceTertiary");
+        scroller.SetBackgroundKey("Brush.SurfaceTertiary");
+
         var border = new FxBorder
         {
-            Child = scrollViewer,
+            Child = scroller
         };
         border.SetBackgroundKey("Brush.SurfaceTertiary");
         return border;
@@ -101,75 +84,65 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
 
     private static string BuildMissingFileMessage()
     {
-        var expectedPath = AppPaths.GetUserAgreementPath();
-        return $"未找到用户协议文件：{expectedPath}";
+        // Only the first candidate path is named, even though the config-directory path was also
+        // tried.
+        string dataDir = AppPaths.GetUserAgreementPath();
+        return $"未找到用户协议文件：{dataDir}";
     }
 
-    /// <summary>
-    /// 尝试读取用户协议文本。
-    /// </summary>
     internal static async Task<string> LoadAgreementTextAsync()
     {
-        // Candidates are tried in order. A file that is missing or cannot be read falls through to
-        // the next one.
-        foreach (var agreementPath in GetCandidatePaths())
+        // Paths are tried in order. A missing or unreadable file falls through to the next
+        // candidate instead of failing the load.
+        foreach (string agreementPath in GetCandidatePaths())
         {
             if (!File.Exists(agreementPath))
-            {
                 continue;
-            }
 
             try
             {
-                // The first successful read wins. Its text is returned even if it is empty, in
-                // which case the dialog shows the default title.
                 return await File.ReadAllTextAsync(agreementPath);
             }
-            catch (IOException exception)
+            catch (IOException ex)
             {
-                LogHelper.Quote.LogError($"{nameof(MainPageUserAgreementWindow)}: 读取用户协议失败，path={agreementPath}, error={exception}");
+                LogHelper.Quote.LogError($"MainPageUserAgreementWindow: 读取用户协议失败，path={agreementPath}, error={ex}");
             }
-            catch (UnauthorizedAccessException exception)
+            catch (UnauthorizedAccessException ex)
             {
-                LogHelper.Quote.LogError($"{nameof(MainPageUserAgreementWindow)}: 读取用户协议权限不足，path={agreementPath}, error={exception}");
+                LogHelper.Quote.LogError($"MainPageUserAgreementWindow: 读取用户协议权限不足，path={agreementPath}, error={ex}");
             }
         }
 
-        // When no candidate could be read, the notice is returned as the agreement text. It is
-        // shown as a one-line title with the expected path.
-        var message = BuildMissingFileMessage();
-        LogHelper.Quote.LogError($"{nameof(MainPageUserAgreementWindow)}: {message}");
+        // No candidate was readable. The message is returned as the agreement text, and since it
+        // has no line break, SplitAgreementText shows it as the title with an empty body.
+        string message = BuildMissingFileMessage();
+        LogHelper.Quote.LogError($"MainPageUserAgreementWindow: {message}");
         return message;
     }
 
     private static IEnumerable<string> GetCandidatePaths()
     {
-        // The main path comes first. The copy under the config directory is the fallback.
         yield return AppPaths.GetUserAgreementPath();
         yield return Path.Combine(AppPaths.ConfigDir, UserAgreementDirectoryName, UserAgreementFileName);
     }
 
-    private static (string Title, string Content) SplitAgreementText(string agreementText)
+    private static (string Title, string Body) SplitAgreementText(string agreementText)
     {
-        // Empty or whitespace text gets the default title and no body.
         if (string.IsNullOrWhiteSpace(agreementText))
-        {
             return ("免责条款声明", string.Empty);
-        }
 
-        // CRLF is changed to LF first so that a "\r" is not left on the title when splitting.
-        var normalized = agreementText.Replace("\r\n", "\n");
-        var lineBreakIndex = normalized.IndexOf('\n');
-        if (lineBreakIndex < 0)
-        {
+        // Normalizing CRLF to LF lets one IndexOf('\n') find the title break and keeps a trailing
+        // '\r' out of the title. For example, "Terms\r\n\r\nBody" yields title "Terms" and body
+        // "Body".
+        string normalized = agreementText.Replace("\r\n", "\n");
+        int firstLineBreak = normalized.IndexOf('\n');
+        if (firstLineBreak < 0)
             return (normalized.Trim(), string.Empty);
-        }
 
-        var title = normalized[..lineBreakIndex].Trim();
-        // Leading blank lines between the title and the body are dropped. Indentation on the first
-        // body line is kept.
-        var content = normalized[(lineBreakIndex + 1)..].TrimStart('\n');
-        // A blank first line falls back to the default title while keeping the body.
-        return (string.IsNullOrWhiteSpace(title) ? "免责条款声明" : title, content);
+        string title = normalized[..firstLineBreak].Trim();
+        // Leading blank lines are dropped because BuildContent inserts its own two-line gap
+        // between title and body.
+        string body = normalized[(firstLineBreak + 1)..].TrimStart('\n');
+        return (string.IsNullOrWhiteSpace(title) ? "免责条款声明" : title, body);
     }
 }

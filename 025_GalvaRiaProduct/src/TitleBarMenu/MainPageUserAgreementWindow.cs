@@ -1,14 +1,17 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
-using Avalonia.Media;
 using GalvaRia.Business.Paths;
-using GalvaRia.UI;
 using GalvaRia.Logging;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using GalvaRia.UI;
 
 namespace GalvaRia.Product.TitleBarMenu;
 
+/// <summary>
+/// 用户协议弹窗。
+/// </summary>
 internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
 {
     private const double DialogWidth = 760;
@@ -16,17 +19,30 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
     private const string UserAgreementDirectoryName = "user-agreement";
     private const string UserAgreementFileName = "user-agreement.txt";
 
+    /// <summary>
+    /// 初始化用户协议弹窗。
+    /// </summary>
     public MainPageUserAgreementWindow(string agreementText)
-        : base("用户协议", windowWidth: DialogWidth, windowHeight: DialogHeight)
+        : base(
+            "用户协议",
+            null,
+            DialogWidth,
+            DialogHeight,
+            false,
+            default,
+            true,
+            true,
+            null)
     {
         SetWindowBackgroundKey("Brush.SurfaceTertiary");
-        TitleAlignment = GalvaRiaWindowTitleAlignment.Left;
+        TitleAlignment = GalvaRiaWindowTitleAlignment.Center;
         ShowMaximizeButton = false;
         ShowMinimizeButton = false;
-        ShowWindowInTaskbar = true;
-        AllowDragMove = true;
-        WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen;
-        // Equal min and max bounds fix the dialog at 760 x 500.
+        ShowInTaskbar = true;
+
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        // Setting the minimum and maximum equal to the dialog size keeps the window at a fixed
+        // 760x500.
         MinWidth = DialogWidth;
         MinHeight = DialogHeight;
         MaxWidth = DialogWidth;
@@ -34,49 +50,50 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
         WindowContent = BuildContent(agreementText);
     }
 
-    private static Avalonia.Controls.Control BuildContent(string agreementText)
+    private static Control BuildContent(string agreementText)
     {
-        var (title, body) = SplitAgreementText(agreementText);
-        var titleBlock = new FxTextBlock
+        // The first line of the file becomes the centered title, and the rest becomes the
+        // selectable body.
+        var (title, content) = SplitAgreementText(agreementText);
+        var titleText = new FxTextBlock
         {
             Text = title,
-            FontWeight = FontWeight.SemiBold,
+            TextAlignment = TextAlignment.Center,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
-            TextAlignment = TextAlignment.Center
+            FontWeight = FontWeight.SemiBold,
         };
-        titleBlock.SetForegroundKey("Brush.TextPrimary");
-        titleBlock.SetFontSizeKey(FontKeys.Bigger);
+        titleText.SetForegroundKey("Brush.TextPrimary");
+        titleText.SetFontSizeKey(FontKeys.Bigger);
 
-        var bodyBlock = new FxSelectableTextBlock
+        var bodyText = new FxSelectableTextBlock
         {
-            Text = string.IsNullOrWhiteSpace(body) ? string.Empty : System.Environment.NewLine + System.Environment.NewLine + body,
+            Text = string.IsNullOrWhiteSpace(content) ? string.Empty : $"{Environment.NewLine}{Environment.NewLine}{content}",
             TextWrapping = TextWrapping.Wrap,
-            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch
+            HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
         };
-        bodyBlock.SetForegroundKey("Brush.TextSecondary");
-        bodyBlock.SetFontSizeKey(FontKeys.Normal);
+        bodyText.SetForegroundKey("Brush.TextSecondary");
+        bodyText.SetFontSizeKey(FontKeys.Normal);
 
-        var content = new FxStackPanel
+        var contentPanel = new FxStackPanel
         {
-            Margin = new Avalonia.Thickness(32, 20, 32, 24),
+            Margin = new Thickness(32, 20, 32, 24),
             Children =
             {
-                titleBlock,
-                bodyBlock
-            }
+                titleText,
+                bodyText,
+            },
         };
 
-        var scroller = new FxScrollViewer
+        var scrollViewer = new FxScrollViewer
         {
-            Content = content,
+            Content = contentPanel,
             VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
+            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
         };
-        scroller.SetBackgroundKey("Brush.SurfaceTertiary");
-
+        scrollViewer.SetBackgroundKey("Brush.SurfaceTertiary");
         var border = new FxBorder
         {
-            Child = scroller
+            Child = scrollViewer,
         };
         border.SetBackgroundKey("Brush.SurfaceTertiary");
         return border;
@@ -84,65 +101,75 @@ internal sealed class MainPageUserAgreementWindow : GalvaRiaWindow
 
     private static string BuildMissingFileMessage()
     {
-        // Only the first candidate path is named, even though the config-directory path was also
-        // tried.
-        string dataDir = AppPaths.GetUserAgreementPath();
-        return $"未找到用户协议文件：{dataDir}";
+        var expectedPath = AppPaths.GetUserAgreementPath();
+        return $"未找到用户协议文件：{expectedPath}";
     }
 
+    /// <summary>
+    /// 尝试读取用户协议文本。
+    /// </summary>
     internal static async Task<string> LoadAgreementTextAsync()
     {
-        // Paths are tried in order. A missing or unreadable file falls through to the next
-        // candidate instead of failing the load.
-        foreach (string agreementPath in GetCandidatePaths())
+        // Candidates are tried in order. A file that is missing or cannot be read falls through to
+        // the next one.
+        foreach (var agreementPath in GetCandidatePaths())
         {
             if (!File.Exists(agreementPath))
+            {
                 continue;
+            }
 
             try
             {
+                // The first successful read wins. Its text is returned even if it is empty, in
+                // which case the dialog shows the default title.
                 return await File.ReadAllTextAsync(agreementPath);
             }
-            catch (IOException ex)
+            catch (IOException exception)
             {
-                LogHelper.Quote.LogError($"MainPageUserAgreementWindow: 读取用户协议失败，path={agreementPath}, error={ex}");
+                LogHelper.Quote.LogError($"{nameof(MainPageUserAgreementWindow)}: 读取用户协议失败，path={agreementPath}, error={exception}");
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException exception)
             {
-                LogHelper.Quote.LogError($"MainPageUserAgreementWindow: 读取用户协议权限不足，path={agreementPath}, error={ex}");
+                LogHelper.Quote.LogError($"{nameof(MainPageUserAgreementWindow)}: 读取用户协议权限不足，path={agreementPath}, error={exception}");
             }
         }
 
-        // No candidate was readable. The message is returned as the agreement text, and since it
-        // has no line break, SplitAgreementText shows it as the title with an empty body.
-        string message = BuildMissingFileMessage();
-        LogHelper.Quote.LogError($"MainPageUserAgreementWindow: {message}");
+        // When no candidate could be read, the notice is returned as the agreement text. It is
+        // shown as a one-line title with the expected path.
+        var message = BuildMissingFileMessage();
+        LogHelper.Quote.LogError($"{nameof(MainPageUserAgreementWindow)}: {message}");
         return message;
     }
 
     private static IEnumerable<string> GetCandidatePaths()
     {
+        // The main path comes first. The copy under the config directory is the fallback.
         yield return AppPaths.GetUserAgreementPath();
         yield return Path.Combine(AppPaths.ConfigDir, UserAgreementDirectoryName, UserAgreementFileName);
     }
 
-    private static (string Title, string Body) SplitAgreementText(string agreementText)
+    private static (string Title, string Content) SplitAgreementText(string agreementText)
     {
+        // Empty or whitespace text gets the default title and no body.
         if (string.IsNullOrWhiteSpace(agreementText))
+        {
             return ("免责条款声明", string.Empty);
+        }
 
-        // Normalizing CRLF to LF lets one IndexOf('\n') find the title break and keeps a trailing
-        // '\r' out of the title. For example, "Terms\r\n\r\nBody" yields title "Terms" and body
-        // "Body".
-        string normalized = agreementText.Replace("\r\n", "\n");
-        int firstLineBreak = normalized.IndexOf('\n');
-        if (firstLineBreak < 0)
+        // CRLF is changed to LF first so that a "\r" is not left on the title when splitting.
+        var normalized = agreementText.Replace("\r\n", "\n");
+        var lineBreakIndex = normalized.IndexOf('\n');
+        if (lineBreakIndex < 0)
+        {
             return (normalized.Trim(), string.Empty);
+        }
 
-        string title = normalized[..firstLineBreak].Trim();
-        // Leading blank lines are dropped because BuildContent inserts its own two-line gap
-        // between title and body.
-        string body = normalized[(firstLineBreak + 1)..].TrimStart('\n');
-        return (string.IsNullOrWhiteSpace(title) ? "免责条款声明" : title, body);
+        var title = normalized[..lineBreakIndex].Trim();
+        // Leading blank lines between the title and the body are dropped. Indentation on the first
+        // body line is kept.
+        var content = normalized[(lineBreakIndex + 1)..].TrimStart('\n');
+        // A blank first line falls back to the default title while keeping the body.
+        return (string.IsNullOrWhiteSpace(title) ? "免责条款声明" : title, content);
     }
 }
