@@ -125,7 +125,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             LineHeight = 20
         };
         TextBlockExtension.SetFontSizeKey(userName, FontKeys.Normal);
-        userName.BindForegroundBrush("Brush.AiShell.R168.AccountMenuPrimaryText");
+        userName.BindForegroundBrush("Brush.AiShell.AccountMenuPrimaryText");
         userName.FontWeight = FontWeight.Medium;
         Grid.SetColumn(userName, 1);
         header.Children.Add(userName);
@@ -139,7 +139,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
                 Text = levelBadge.Trim()
             };
             TextBlockExtension.SetFontSizeKey(badgeText, FontKeys.Smaller);
-            badgeText.BindForegroundBrush("Brush.AiShell.R168.AccountMenuForeground");
+            badgeText.BindForegroundBrush("Brush.AiShell.AccountMenuForeground");
             var badge = new FxBorder
             {
                 Padding = new(5, 1),
@@ -147,7 +147,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = badgeText
             };
-            BorderExtension.SetBackgroundKey(badge, "Brush.AiShell.R168.AccountMenuBadge");
+            BorderExtension.SetBackgroundKey(badge, "Brush.AiShell.AccountMenuBadge");
             Grid.SetColumn(badge, 2);
             header.Children.Add(badge);
         }
@@ -164,7 +164,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Center
         };
-        divider.BindBackgroundBrush("Brush.AiShell.R168.AccountMenuDivider");
+        divider.BindBackgroundBrush("Brush.AiShell.AccountMenuDivider");
         // StaysOpenOnClick keeps a click on the separator from dismissing the menu. The 9px item
         // centres the 1px line.
         return new FxMenuItem
@@ -222,7 +222,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             VerticalAlignment = VerticalAlignment.Center
         };
         TextBlockExtension.SetFontSizeKey(value, MenuFontSizeKey);
-        value.BindForegroundBrush("Brush.AiShell.R168.AccountMenuPrimaryText");
+        value.BindForegroundBrush("Brush.AiShell.AccountMenuPrimaryText");
         return value;
     }
 
@@ -240,7 +240,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             VerticalAlignment = VerticalAlignment.Center
         };
         TextBlockExtension.SetFontSizeKey(titleBlock, MenuFontSizeKey);
-        titleBlock.BindForegroundBrush("Brush.AiShell.R168.AccountMenuPrimaryText");
+        titleBlock.BindForegroundBrush("Brush.AiShell.AccountMenuPrimaryText");
         header.Children.Add(titleBlock);
 
         // This mutates the caller's control. The value block is passed in so its text can be
@@ -304,7 +304,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             VerticalAlignment = VerticalAlignment.Center,
             Child = CreateMenuGlyph([
                 "m12 4 2.5 6.5L21 13l-6.5 2.5L12 22l-2.5-6.5L3 13l6.5-2.5Z M4 2v4M2 4h4M20 2v4M18 4h4"
-            ], ActionMenuIconSize, 1.5, "Brush.AiShell.R168.AccountMenuQuotaIconForeground"),
+            ], ActionMenuIconSize, 1.5, "Brush.AiShell.AccountMenuQuotaIconForeground"),
             Background = CreateAccountQuotaIconGradient()
         };
         _accountQuotaIconHost = icon;
@@ -334,8 +334,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             {
                 GradientStops =
                 {
-                    new(AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaGlowBlue"), 0),
-                    new(TransparentVariant("Brush.AiShell.R168.AccountMenuQuotaGlowBlue"), 1)
+                    new(AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaGlowBlue"), 0),
+                    new(TransparentVariant("Brush.AiShell.AccountMenuQuotaGlowBlue"), 1)
                 }
             }
         };
@@ -351,8 +351,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             {
                 GradientStops =
                 {
-                    new(AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaGlowPurple"), 0),
-                    new(TransparentVariant("Brush.AiShell.R168.AccountMenuQuotaGlowPurple"), 1)
+                    new(AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaGlowPurple"), 0),
+                    new(TransparentVariant("Brush.AiShell.AccountMenuQuotaGlowPurple"), 1)
                 }
             }
         });
@@ -374,7 +374,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
                 RadiusY = 8
             };
         card.BoxShadow = CreateAccountQuotaShadow();
-        card.BindBorderBrush("Brush.AiShell.R168.AccountMenuQuotaBorder");
+        card.BindBorderBrush("Brush.AiShell.AccountMenuQuotaBorder");
         _accountQuotaCard = card;
         return BuildAccountMetricItem(session, "免费额度", "去查看", card,
             session.Access?.OpenQuotaSettingsAsync);
@@ -388,8 +388,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             EndPoint = new(1, 0.9, RelativeUnit.Relative),
             GradientStops =
             {
-                new(AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaStart"), 0),
-                new(AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaEnd"), 1)
+                new(AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaStart"), 0),
+                new(AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaEnd"), 1)
             }
         };
     }
@@ -402,8 +402,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             EndPoint = new(1, 1, RelativeUnit.Relative),
             GradientStops =
             {
-                new(AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaIconStart"), 0),
-                new(AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaIconEnd"), 1)
+                new(AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaIconStart"), 0),
+                new(AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaIconEnd"), 1)
             }
         };
     }
@@ -424,14 +424,14 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             new BoxShadow
             {
                 OffsetY = 1,
-                Color = AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaInsetShadow"),
+                Color = AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaInsetShadow"),
                 IsInset = true
             },
             [new BoxShadow
             {
                 OffsetY = 3,
                 Blur = 14,
-                Color = AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuQuotaShadow")
+                Color = AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuQuotaShadow")
             }]);
     }
 
@@ -492,7 +492,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
                 {
                     OffsetY = 8,
                     Blur = 24,
-                    Color = AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuOuterShadow")
+                    Color = AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuOuterShadow")
                 });
             }
         }

@@ -94,10 +94,10 @@ e.Handled = true; }
     private static readonly Thickness SubItemPadding = new(48, 0, 12, 0);
     private static readonly ITemplate<Control> V7DefaultFocusAdorner = new FuncTemplate<Control>(() => CreateFocusAdorner(
         new Thickness(1), new Thickness(1.5), new CornerRadius(4.5),
-        "Brush.AiShell.R117.FocusDefault"));
+        "Brush.AiShell.FocusDefault"));
     private static readonly ITemplate<Control> V7OffsetFocusAdorner = new FuncTemplate<Control>(() => CreateFocusAdorner(
         new Thickness(-4), new Thickness(2), new CornerRadius(10),
-        "Brush.AiShell.R117.FocusOffset"));
+        "Brush.AiShell.FocusOffset"));
     private static readonly double TabStripLeft = TitleBarButtonsLeft + 96;
 
     private void ShowSplitterCursorIfHovered()
@@ -161,10 +161,10 @@ e.Handled = true; }
         var backgroundKey = background switch
         {
             AiNavRailButtonBackground.Transparent => "Brush.Transparent",
-            AiNavRailButtonBackground.Hover => "Brush.AiShell.R117.RailHover",
-            AiNavRailButtonBackground.Selected => "Brush.AiShell.R117.RailSelected",
-            AiNavRailButtonBackground.SelectedHover => "Brush.AiShell.R117.RailSelectedHover",
-            AiNavRailButtonBackground.SubItemSelected => "Brush.AiShell.R117.RailSubItemSelected",
+            AiNavRailButtonBackground.Hover => "Brush.AiShell.RailHover",
+            AiNavRailButtonBackground.Selected => "Brush.AiShell.RailSelected",
+            AiNavRailButtonBackground.SelectedHover => "Brush.AiShell.RailSelectedHover",
+            AiNavRailButtonBackground.SubItemSelected => "Brush.AiShell.RailSubItemSelected",
             _ => throw new ArgumentOutOfRangeException(nameof(background), background, "未知的左栏按钮背景语义。"),
         };
         // A dynamic resource binding keeps the brush following theme resource changes instead of

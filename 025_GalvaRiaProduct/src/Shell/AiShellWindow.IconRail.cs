@@ -197,13 +197,13 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         if (_railState.IsExpanded) {
             var label = new FxTextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center, LineHeight = 20, FontWeight = FontWeight.Normal };
             label.SetFontSizeKey(FontKeys.Normal);
-            label.BindForegroundBrush("Brush.AiShell.R117.RailForeground");
+            label.BindForegroundBrush("Brush.AiShell.RailForeground");
             var stack = new FxStackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
             icon.VerticalAlignment = VerticalAlignment.Center; icon.Opacity = 1;
             stack.Children.Add(icon); stack.Children.Add(label); return stack;
         }
         var text = new FxTextBlock { Text = title, HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, FontSize = 12, MaxWidth = MinTabWidth, MaxLines = 1, TextTrimming = TextTrimming.CharacterEllipsis, FontWeight = FontWeight.Normal };
-        text.BindForegroundBrush("Brush.AiShell.R117.RailForeground"); icon.Opacity = 1;
+        text.BindForegroundBrush("Brush.AiShell.RailForeground"); icon.Opacity = 1;
         var panel = new FxStackPanel { Spacing = 2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         panel.Children.Add(new FxBorder { Width = 32, Height = 32, CornerRadius = new CornerRadius(8), Child = icon });
         panel.Children.Add(text); return panel;
@@ -223,8 +223,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         button.CornerRadius = new CornerRadius(cornerRadius);
         button.SurfaceInset = new Thickness(6); button.BorderThickness = new Thickness(0);
         BindRailButtonBackgrounds(button);
-        button.Bind(FxToggleButton.NormalForegroundProperty, new DynamicResourceExtension("Brush.AiShell.R117.RailForeground"));
-        button.Bind(FxToggleButton.ActiveForegroundProperty, new DynamicResourceExtension("Brush.AiShell.R117.RailSelectedForeground"));
+        button.Bind(FxToggleButton.NormalForegroundProperty, new DynamicResourceExtension("Brush.AiShell.RailForeground"));
+        button.Bind(FxToggleButton.ActiveForegroundProperty, new DynamicResourceExtension("Brush.AiShell.RailSelectedForeground"));
         button.Bind(FxToggleButton.NormalBorderBrushProperty, new DynamicResourceExtension("Brush.Transparent"));
         button.Bind(FxToggleButton.ActiveBorderBrushProperty, new DynamicResourceExtension("Brush.Transparent"));
         button.FocusAdorner = V7DefaultFocusAdorner;
@@ -266,8 +266,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         string Bg(bool active, bool hover) => marketMore
             ? hover || focusVisible ? "Brush.StandardChip.Hover" : "Brush.StandardChip"
             : hover || focusVisible
-                ? (active ? "Brush.AiShell.R117.RailSelected.Hover" : "Brush.AiShell.R117.RailHover")
-                : (active || subItem ? (active ? "Brush.AiShell.R117.RailSelected" : "Brush.Transparent") : "Brush.AiShell.R117.RailControl");
+                ? (active ? "Brush.AiShell.RailSelected.Hover" : "Brush.AiShell.RailHover")
+                : (active || subItem ? (active ? "Brush.AiShell.RailSelected" : "Brush.Transparent") : "Brush.AiShell.RailControl");
         button.Bind(FxToggleButton.NormalBackgroundProperty, new DynamicResourceExtension(Bg(false, false)));
         button.Bind(FxToggleButton.HoverBackgroundProperty, new DynamicResourceExtension(Bg(false, true)));
         button.Bind(FxToggleButton.ActiveBackgroundProperty, new DynamicResourceExtension(Bg(true, false)));
@@ -282,18 +282,18 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         bool focusVisible = button.IsPointerOver || button.Classes.Contains(RailFocusVisibleClass);
         if (firstChild is FxBorder border)
         {
-            border.SetBackgroundKey(selected ? "Brush.AiShell.R117.RailSelected" : "Brush.Transparent");
+            border.SetBackgroundKey(selected ? "Brush.AiShell.RailSelected" : "Brush.Transparent");
             // 隐藏或停用的按钮不点亮悬停跟随
             if (focusVisible && button.IsEnabled && button.IsVisible) FollowRailHover(button, border, selected);
         }
         SetRailIconFill(firstChild, selected, focusVisible);
         foreach (FxTextBlock label in visual.Children.OfType<FxTextBlock>())
-            label.BindForegroundBrush(selected || focusVisible ? "Brush.AiShell.R117.RailSelectedForeground" : "Brush.AiShell.R117.RailForeground");
+            label.BindForegroundBrush(selected || focusVisible ? "Brush.AiShell.RailSelectedForeground" : "Brush.AiShell.RailForeground");
     }
     private static FxBorder CreateRailHover()
     {
         var hover = new FxBorder { Width = 32, Height = 32, CornerRadius = new CornerRadius(8), IsHitTestVisible = false, Opacity = 0 };
-        hover.SetBackgroundKey("Brush.AiShell.R117.RailHover");
+        hover.SetBackgroundKey("Brush.AiShell.RailHover");
         return hover;
     }
     private static FxGrid WithRailHover(Control items, FxBorder hover)

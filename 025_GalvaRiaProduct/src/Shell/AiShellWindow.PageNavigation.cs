@@ -39,7 +39,7 @@ public sealed partial class AiShellWindow
     {
         var icon = iconVisual as GalvaRiaIcon ?? (iconVisual as FxBorder)?.Child as GalvaRiaIcon;
         // Selected takes priority over hovered.
-        var key = selected ? "Brush.AiShell.R117.RailSelectedIcon" : hovered ? "Brush.AiShell.R117.RailSelectedForeground" : "Brush.AiShell.R117.RailIcon";
+        var key = selected ? "Brush.AiShell.RailSelectedIcon" : hovered ? "Brush.AiShell.RailSelectedForeground" : "Brush.AiShell.RailIcon";
         if (iconVisual is Viewbox { Child: Canvas canvas } && canvas.Children.FirstOrDefault() is Avalonia.Controls.Shapes.Path path) path.Stroke = AiShellThemeResources.GetBrush(key);
         if (icon is null) return;
         // The hover fill is set to the same key so hovering does not override the chosen state.
@@ -188,7 +188,7 @@ public sealed partial class AiShellWindow
         };
         var text = new FxTextBlock { Text = "更多", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, FontWeight = FontWeight.Normal };
         text.SetFontSizeKey(FontKeys.Small);
-        text.BindForegroundBrush("Brush.AiShell.R117.RailForeground");
+        text.BindForegroundBrush("Brush.AiShell.RailForeground");
         grid.Children.Add(text);
         var chevron = new GalvaRiaIcon
         {
@@ -198,7 +198,7 @@ public sealed partial class AiShellWindow
             IsHitTestVisible = false,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            FillColorKey = "Brush.AiShell.R117.RailMoreChevron",
+            FillColorKey = "Brush.AiShell.RailMoreChevron",
         };
         Grid.SetColumn(chevron, 1);
         grid.Children.Add(chevron);

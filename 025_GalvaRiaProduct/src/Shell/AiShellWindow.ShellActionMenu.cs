@@ -85,8 +85,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             }
         };
         _accountMenu.SetBackgroundKey("Brush.Menu.Background");
-        _accountMenu.SetBorderBrushKey("Brush.AiShell.R168.AccountMenuBorder");
-        _accountMenu.SetForegroundKey("Brush.AiShell.R168.AccountMenuForeground");
+        _accountMenu.SetBorderBrushKey("Brush.AiShell.AccountMenuBorder");
+        _accountMenu.SetForegroundKey("Brush.AiShell.AccountMenuForeground");
         _accountMenu.TemplateApplied += OnShellMenuTemplateApplied;
         _accountMenu.Classes.Add("ai-account-menu-r168");
         _accountMenu.Styles.Add(new Style(selector => selector.OfType<MenuItem>().Template()
@@ -106,7 +106,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
                 {
                     OffsetY = 8,
                     Blur = TabCloseWidth,
-                    Color = AiShellThemeResources.GetColor("Brush.AiShell.R168.AccountMenuOuterShadow")
+                    Color = AiShellThemeResources.GetColor("Brush.AiShell.AccountMenuOuterShadow")
                 }))
             }
         });

@@ -329,8 +329,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     }
 
     public (Color Base, Color Outline) ContentCardColors =>
-        (AiShellThemeResources.GetColor("Brush.AiShell.R117.RailBackground"),
-            AiShellThemeResources.GetColor("Brush.AiShell.R150.ContentCardBorder"));
+        (AiShellThemeResources.GetColor("Brush.AiShell.RailBackground"),
+            AiShellThemeResources.GetColor("Brush.AiShell.ContentCardBorder"));
 
     /// <summary>
     /// The outline laid over a card: a rounded line in the content card's outline colour that the
@@ -339,7 +339,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
     private static FxBorder CreateCardOutline()
     {
         var outline = new FxBorder { BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), IsHitTestVisible = false };
-        outline.SetBorderBrushKey("Brush.AiShell.R150.ContentCardBorder");
+        outline.SetBorderBrushKey("Brush.AiShell.ContentCardBorder");
         return outline;
     }
 

@@ -309,14 +309,14 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         button.BorderThickness = new(1);
         button.Opacity = 1;
         button.IsIconHighlightEnabled = false;
-        button.IconFillColorKey = "Brush.AiShell.R117.RailIcon";
+        button.IconFillColorKey = "Brush.AiShell.RailIcon";
         if (railLayoutToggle)
             button.Classes.Add(TitleBarRailToggleClass);
         button.NormalBackground = Brushes.Transparent;
         button.HoverBackground = AiShellThemeResources.GetBrush(railLayoutToggle
-            ? "Brush.AiShell.R117.RailToggleHover"
-            : "Brush.AiShell.R117.TitleBarHover");
-        button.PressedBackground = AiShellThemeResources.GetBrush("Brush.AiShell.R117.TitleBarPressed");
+            ? "Brush.AiShell.RailToggleHover"
+            : "Brush.AiShell.TitleBarHover");
+        button.PressedBackground = AiShellThemeResources.GetBrush("Brush.AiShell.TitleBarPressed");
         button.NormalBorderBrush = Brushes.Transparent;
         button.HoverBorderBrush = Brushes.Transparent;
         button.PressedBorderBrush = Brushes.Transparent;
@@ -343,8 +343,8 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             Padding = new(6),
             CornerRadius = new(6),
             BorderThickness = new(0),
-            IconFillColorKey = "Brush.AiShell.R117.RailIcon",
-            ActiveIconFillColorKey = "Brush.AiShell.R117.RailSelectedIcon",
+            IconFillColorKey = "Brush.AiShell.RailIcon",
+            ActiveIconFillColorKey = "Brush.AiShell.RailSelectedIcon",
             NormalBackground = Brushes.Transparent,
             NormalBorderBrush = Brushes.Transparent,
             ActiveBorderBrush = Brushes.Transparent,
@@ -355,11 +355,11 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         ThemeMetricExtension.BindThemeTokens(button, () =>
         {
             button.HoverBackground = AiShellThemeResources.GetBrush(railLayoutToggle
-                ? "Brush.AiShell.R117.RailToggleHover"
-                : "Brush.AiShell.R117.TitleBarHover");
-            button.ActiveBackground = AiShellThemeResources.GetBrush("Brush.AiShell.R117.RailSelected");
-            button.ActiveHoverBackground = AiShellThemeResources.GetBrush("Brush.AiShell.R117.RailSelectedHover");
-        }, new[] { "Brush.AiShell.R117.RailToggleHover", "Brush.AiShell.R117.TitleBarHover", "Brush.AiShell.R117.RailSelected", "Brush.AiShell.R117.RailSelectedHover" });
+                ? "Brush.AiShell.RailToggleHover"
+                : "Brush.AiShell.TitleBarHover");
+            button.ActiveBackground = AiShellThemeResources.GetBrush("Brush.AiShell.RailSelected");
+            button.ActiveHoverBackground = AiShellThemeResources.GetBrush("Brush.AiShell.RailSelectedHover");
+        }, new[] { "Brush.AiShell.RailToggleHover", "Brush.AiShell.TitleBarHover", "Brush.AiShell.RailSelected", "Brush.AiShell.RailSelectedHover" });
         // The click action runs first, so the refresh sees the state it produced.
         button.Click += (_, _) => { click(); RefreshTitleBarButtons(); };
         return button;
@@ -370,15 +370,15 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
         // While the button is pressed, its hover brush is swapped for the pressed brush, because
         // the pointer is over it during the press.
         button.HoverBackground = button.IsPressed
-            ? AiShellThemeResources.GetBrush("Brush.AiShell.R117.TitleBarPressed")
+            ? AiShellThemeResources.GetBrush("Brush.AiShell.TitleBarPressed")
             : AiShellThemeResources.GetBrush(railLayoutToggle
-                ? "Brush.AiShell.R117.RailToggleHover"
-                : "Brush.AiShell.R117.TitleBarHover");
+                ? "Brush.AiShell.RailToggleHover"
+                : "Brush.AiShell.TitleBarHover");
         // A disabled button always shows the disabled icon. Rail toggles never take the hover icon
         // colour.
         button.IconFillColorKey = !button.IsEnabled
-            ? "Brush.AiShell.R117.TitleBarDisabledIcon"
-            : !railLayoutToggle && button.IsPointerOver ? "Brush.AiShell.R117.TitleBarHoverIcon" : "Brush.AiShell.R117.RailIcon";
+            ? "Brush.AiShell.TitleBarDisabledIcon"
+            : !railLayoutToggle && button.IsPointerOver ? "Brush.AiShell.TitleBarHoverIcon" : "Brush.AiShell.RailIcon";
     }
 
     /// <summary>

@@ -159,10 +159,10 @@ namespace GalvaRia.Product.Shell
         private string? _queuedStartupDraft;
         private bool _startupNativePageSelected;
         internal const double RailItemSize = 62;
-        private const string RailVisualStateClass = "r102-v7-rail-visuals";
-        private const string RailFocusVisibleClass = "r102-v7-rail-focus-visible";
-        private const string RailSubItemClass = "r102-v7-rail-subitem";
-        private const string RailMarketMoreClass = "r102-v7-rail-market-more";
+        private const string RailVisualStateClass = "rail-visuals";
+        private const string RailFocusVisibleClass = "rail-focus-visible";
+        private const string RailSubItemClass = "rail-subitem";
+        private const string RailMarketMoreClass = "rail-market-more";
         private Control? _activePlaceholderControl;
         private readonly AiWorkspaceTabs _workspaceTabs = new();
         private bool _tabNavigating;
@@ -190,7 +190,7 @@ namespace GalvaRia.Product.Shell
         private const double TitleBarEdgeInset = 12;
         private const double TitleSearchDefaultWidth = 160;
         private const double TitleSearchGap = 12;
-        private const string TitleBarRailToggleClass = "r102-v7-titlebar-rail-toggle";
+        private const string TitleBarRailToggleClass = "titlebar-rail-toggle";
         private FxBorder? _titleBarLeftHost;
         private FxToggleButton? _historyToggleButton;
         private FxToggleButton? _copilotButton;

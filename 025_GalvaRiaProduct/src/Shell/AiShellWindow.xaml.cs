@@ -669,7 +669,7 @@ public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISy
             ? AiProductPaths.GetShellNavigationPath(identity) : null;
         _navPrefs = AiNavPreferences.Load(path);
         _navPrefs.Changed += OnNavPreferencesChanged;
-        _iconRail.SetBackgroundKey("Brush.AiShell.R117.RailBackground");
+        _iconRail.SetBackgroundKey("Brush.AiShell.RailBackground");
         _iconRail.Child = _iconRailLayout;
 
         var topScroll = new FxScrollViewer
