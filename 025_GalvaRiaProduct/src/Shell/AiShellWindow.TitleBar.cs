@@ -19,7 +19,7 @@ using GalvaRia.UI;
 
 namespace GalvaRia.Product.Shell
 {
-/// <summary>AI-native V7 main window: background AI site, drawer cards, native workspace and floating assistant.</summary>
+/// <summary>AI-native main window: background AI site, drawer cards, native workspace and floating assistant.</summary>
 public sealed partial class AiShellWindow : Window, CalreVioShellDrawerHost, ISystemSettingsHost
 {
     /// <summary>

@@ -494,7 +494,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     /// <summary>
     /// 产品主页证券选择必须落在一个明确目标上。
     /// 行情个股 / 期货只打开 K 线图组件，当前行情 WebUI 现场无需新增窗口。
-    /// 期权 / 港股通 / 债券 / 外汇分别进入阶段六登记的 WebUI 现场，不过渡打开旧模块。
+    /// 期权 / 港股通 / 债券 / 外汇分别进入已登记的 WebUI 现场，不过渡打开旧模块。
     /// 选择只输入已登记图表；其他现场按能力登记选择输入；任一现场缺少目标时交由统一响应链只发布禁用反馈。
     /// </summary>
     public bool TryApplyMainPageSecuritySelection(SecuritySelectionRequest request)
@@ -536,7 +536,7 @@ public partial class MainWorkspaceView : UserControl, IMainPageSecuritySelection
     }
 
     /// <summary>
-    /// 旧入口保留给仍传 <see cref="Security"/> 的调用方；内部统一转换为阶段三请求。
+    /// 旧入口保留给仍传 <see cref="Security"/> 的调用方；内部统一转换为 <see cref="SecuritySelectionRequest"/>。
     /// </summary>
     public bool TryApplyMainPageSecuritySelection(Security security)
     {

@@ -25,7 +25,7 @@ public sealed class AiNavHistory
     public void Record(AiNavEntry entry)
     {
         ArgumentNullException.ThrowIfNull(entry);
-        // C18：连续重复目标只替换当前条目，不新增历史，也不截断 forward。
+        // 连续重复目标只替换当前条目，不新增历史，也不截断 forward。
         if (_position >= 0 && string.Equals(_entries[_position].RouteKey, entry.RouteKey, StringComparison.Ordinal))
         {
             _entries[_position] = entry;

@@ -106,7 +106,7 @@ public sealed record AiNavEntry(
     string? Context,
     string? SessionId = null)
 {
-    /// <summary>条目指向的页面与会话路由，用于 C18 连续重复判定。</summary>
+    /// <summary>条目指向的页面与会话路由，用于连续重复判定。</summary>
     public string RouteKey => string.Join("|", Page, NativePageKey ?? string.Empty,
         PortalModuleId ?? string.Empty, MarketItem ?? string.Empty, Context ?? string.Empty,
         SessionId ?? string.Empty, MarketPrimaryTab ?? string.Empty, MarketSecondaryTab ?? string.Empty);
