@@ -148,9 +148,9 @@ internal sealed class StockConnectFundChart : Control {
                 foreach(var values in _values) if(values.Value.GetValueOrDefault(cursor) is { } value) context.DrawEllipse(Brush(SeriesBrushes[(int)values.Key]), null, Position(cursor, value), 2, 2);
             }
         }
-        if(_cursor is { } value2) {
-            var text = Text(value2.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture));
-            var x = Math.Clamp(Position(value2, 0).X - text.Width / 2, 0, Math.Max(0, Bounds.Width - text.Width - 4));
+        if(_cursor is { } cursorTime) {
+            var text = Text(cursorTime.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture));
+            var x = Math.Clamp(Position(cursorTime, 0).X - text.Width / 2, 0, Math.Max(0, Bounds.Width - text.Width - 4));
             context.DrawRectangle(Brush("Brush.SurfaceTertiary"), null, new(x, Bounds.Height - height, text.Width + 4, height));
             context.DrawText(text, new(x + 2, Bounds.Height - height));
         }
