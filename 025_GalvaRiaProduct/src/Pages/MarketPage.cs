@@ -1915,8 +1915,7 @@ internal sealed partial class MarketPage : UserControl
             }
         }
 
-        var normalized = NormalizeMarketProductName(security.Code?.ToString() ?? string.Empty, block, isArbitrage);
-        return normalized;
+        return NormalizeMarketProductName(security.Code?.ToString() ?? string.Empty, block, isArbitrage);
     }
 
     /// <summary>
