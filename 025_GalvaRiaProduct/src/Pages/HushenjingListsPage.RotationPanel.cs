@@ -414,7 +414,7 @@ namespace GalvaRia.Product.Pages
                         QuoteFields.full_code,
                         SortOrder.Ascending,
                         begin),
-                    200);
+                    HushenjingListModel.CatalogPageSize);
                 catalogComplete = catalogFinished;
                 // An empty catalog gets a message based on the outcome. Loading still goes on and
                 // posts an empty result.

@@ -236,7 +236,7 @@ internal sealed partial class HushenjingListsPage : UserControl, IDisposable, IM
     }
     string FormatRotationValue(Security security, double? value)
     {
-        if (value is null || double.IsNaN(value.Value)) return "--";
+        if (value is null || double.IsNaN(value.Value)) return HushenjingListModel.Missing;
         // Only metric 2 shows positive infinity as a symbol. Every other value goes through
         // FieldTextConverter.
         if (_rotationMetricIndex == 2 && double.IsPositiveInfinity(value.Value)) return "∞";
