@@ -18,7 +18,7 @@ using GalvaRia.TradeCenter.StopOrders;
 namespace GalvaRia.TradeCenter.ConditionOrders
 {
     /// <summary>
-    /// 条件单业务聚合服务（条件单主流程 §一.2 A 层）。
+    /// 条件单业务聚合服务。
     /// 维护条件单状态；委托 IConditionRequestService 完成请求。
     /// </summary>
     public sealed class CondiOrderOp : ICondiOrderOpService, IDisposable
@@ -35,7 +35,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         private bool _disposed;
 
         /// <summary>
-        /// 列表刷新完成通知（主备.md§三.2）。
+        /// 列表刷新完成通知。
         /// </summary>
         private Action<BrokerAccount>? _ordersChanged;
 
@@ -45,7 +45,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         private Action<BrokerAccount, CondiOrderInfo>? _orderChanged;
 
         /// <summary>
-        /// 会话就绪通知（主.md§一.4：登录完成后主动查询触发条件数据）。
+        /// 会话就绪通知（登录完成后主动查询触发条件数据）。
         /// </summary>
         private Action<BrokerAccount>? _sessionReady;
 
@@ -98,7 +98,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 列表刷新完成通知（主备.md§三.2）。
+        /// 列表刷新完成通知。
         /// </summary>
         public event Action<BrokerAccount>? OrdersChanged
         {
@@ -135,7 +135,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 单笔条件单变更通知（主备.md§三.2）。
+        /// 单笔条件单变更通知。
         /// </summary>
         public event Action<BrokerAccount, CondiOrderInfo>? OrderChanged
         {
@@ -164,7 +164,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 会话就绪通知（主.md§一.4）。
+        /// 会话就绪通知。
         /// </summary>
         public event Action<BrokerAccount>? SessionReady
         {
@@ -193,7 +193,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 创建条件单（条件单主流程 §五.1）。
+        /// 创建条件单。
         /// </summary>
         /// <param name="command">条件单指令。</param>
         /// <param name="cancellationToken">取消令牌。</param>
@@ -264,7 +264,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 创建附加止盈止损的开仓条件单（附加止盈止损主设.md§5.3）。
+        /// 创建附加止盈止损的开仓条件单。
         /// </summary>
         /// <param name="command">主腿开仓指令。</param>
         /// <param name="stops">附加止盈止损指令。</param>
@@ -298,7 +298,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 嵌套下单：复合录入组装（主设.md§4.2）。
+        /// 嵌套下单：复合录入组装。
         /// </summary>
         private async Task<ResultInfo<string>> InsertWithStopsAsync(
             BrokerAccount account,
@@ -325,7 +325,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 逐个附加子单解析为嵌套参数（任一校验/转换失败整单失败，主设.md§5.3）。
+        /// 逐个附加子单解析为嵌套参数（任一校验/转换失败整单失败）。
         /// </summary>
         private List<ConditionInsertArg>? BuildStopItems(
             BrokerAccount account,
@@ -388,7 +388,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             };
 
         /// <summary>
-        /// 修改条件单（条件单主流程 §五.2）。
+        /// 修改条件单。
         /// </summary>
         /// <param name="orderNo">条件单号。</param>
         /// <param name="command">条件单指令。</param>
@@ -435,7 +435,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 修改附加止盈止损条件单（主设.md§5.4）。
+        /// 修改附加止盈止损条件单。
         /// </summary>
         public async Task<ResultInfo<string>> ModifyWithStopsAsync(
             CondiOrderInfo existing,
@@ -480,7 +480,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 挂起条件单（条件单主流程 §五.3）。
+        /// 挂起条件单。
         /// </summary>
         /// <param name="account">交易账户。</param>
         /// <param name="orderNo">条件单号。</param>
@@ -490,7 +490,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             => ChangeStatusAsync(account, orderNo, ConditionStatus.Suspended, _requestService.PauseAsync, cancellationToken);
 
         /// <summary>
-        /// 启动条件单（条件单主流程 §五.4）。
+        /// 启动条件单。
         /// </summary>
         /// <param name="account">交易账户。</param>
         /// <param name="orderNo">条件单号。</param>
@@ -500,7 +500,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             => ChangeStatusAsync(account, orderNo, ConditionStatus.Active, _requestService.StartAsync, cancellationToken);
 
         /// <summary>
-        /// 取消条件单（条件单主流程 §五.5）。
+        /// 取消条件单。
         /// </summary>
         /// <param name="account">交易账户。</param>
         /// <param name="orderNo">条件单号。</param>
@@ -545,7 +545,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             => _requestService.QueryAutoCancelAsync(account, cancellationToken);
 
         /// <summary>
-        /// 查询条件单列表（条件单主流程 §五.6）。查询后刷新快照缓存。
+        /// 查询条件单列表。查询后刷新快照缓存。
         /// </summary>
         /// <param name="account">交易账户。</param>
         /// <param name="category">列表类别。</param>
@@ -609,19 +609,19 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             };
 
         /// <summary>
-        /// 批量挂起条件单（条件单主流程 §五.7）。有限并发执行，单笔失败不影响其余。
+        /// 批量挂起条件单。有限并发执行，单笔失败不影响其余。
         /// </summary>
         public Task<BatchOperationResult> PauseBatchAsync(BrokerAccount account, IReadOnlyList<string> orderNos, CancellationToken cancellationToken = default)
             => ChangeStatusBatchAsync(account, orderNos, ConditionStatus.Suspended, PauseAsync, cancellationToken);
 
         /// <summary>
-        /// 批量启动条件单（条件单主流程 §五.7）。有限并发执行，单笔失败不影响其余。
+        /// 批量启动条件单。有限并发执行，单笔失败不影响其余。
         /// </summary>
         public Task<BatchOperationResult> StartBatchAsync(BrokerAccount account, IReadOnlyList<string> orderNos, CancellationToken cancellationToken = default)
             => ChangeStatusBatchAsync(account, orderNos, ConditionStatus.Active, StartAsync, cancellationToken);
 
         /// <summary>
-        /// 批量取消条件单（条件单主流程 §五.7）。有限并发执行，单笔失败不影响其余。
+        /// 批量取消条件单。有限并发执行，单笔失败不影响其余。
         /// </summary>
         public Task<BatchOperationResult> CancelBatchAsync(BrokerAccount account, IReadOnlyList<string> orderNos, CancellationToken cancellationToken = default)
             => ChangeStatusBatchAsync(account, orderNos, ConditionStatus.Cancelled, CancelAsync, cancellationToken);
@@ -796,7 +796,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             };
 
         /// <summary>
-        /// 解析复合快照中附加在主单上的子单，转为统一 API 类型（附加止盈止损主设.md§0.1/§1.1）。
+        /// 解析复合快照中附加在主单上的子单，转为统一 API 类型。
         /// </summary>
         private static IReadOnlyList<StopOrderInfo> ParseAttachedStops(BrokerAccount account, ConditionOrderSnapshot snapshot)
         {
@@ -819,7 +819,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 快照不带附加明细时，回填上一份缓存中的附加明细（附加止盈止损主设.md§1.5）。
+        /// 快照不带附加明细时，回填上一份缓存中的附加明细。
         /// </summary>
         private void RestoreAttachedStops(BrokerAccount account, CondiOrderInfo? info)
         {
@@ -921,7 +921,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 单笔条件单变更通知（主备.md§三.2）。
+        /// 单笔条件单变更通知。
         /// </summary>
         private void RaiseOrderChanged(BrokerAccount account, CondiOrderInfo info)
         {
@@ -979,7 +979,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 会话就绪/断开回调：断开时清理状态；就绪后通知 UI 刷新（主.md§一.4）。
+        /// 会话就绪/断开回调：断开时清理状态；就绪后通知 UI 刷新。
         /// </summary>
         private void OnInited(BrokerAccount account, bool isConnected)
         {
@@ -1005,7 +1005,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
         }
 
         /// <summary>
-        /// 列表刷新完成通知（主备.md§三.2）。
+        /// 列表刷新完成通知。
         /// </summary>
         private void RaiseOrdersChanged(BrokerAccount account)
         {
