@@ -686,11 +686,11 @@ public class FxDataGrid : DataGrid
         // "fx-alt-row" and index 4 loses it; a negative index is treated as even.
         if (e.Row.Index >= 0 && e.Row.Index % 2 == 1)
         {
-            ((AvaloniaList<string>)e.Row.Classes).Add("fx-alt-row");
+            e.Row.Classes.Add("fx-alt-row");
         }
         else
         {
-            ((AvaloniaList<string>)e.Row.Classes).Remove("fx-alt-row");
+            e.Row.Classes.Remove("fx-alt-row");
         }
     }
     /// <summary>

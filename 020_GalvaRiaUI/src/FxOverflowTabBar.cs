@@ -708,7 +708,7 @@ public class FxOverflowTabBar : Grid
             var text = ResolveText(item);
             var config = OverflowItemConfigProvider?.Invoke(item) ?? new FxItemConfig();
             var content = OverflowItemContentFactory?.Invoke(item)
-                ?? (Control)FxItemTemplateFactory.CreateContentView(
+                ?? FxItemTemplateFactory.CreateContentView(
                     FxComponentThemeTokens.PopupContextMenuTransparent,
                     FxItemTemplateFactory.ResolveConfig(FxItemVariant.TrailingCheck, config),
                     text);

@@ -1259,7 +1259,7 @@ namespace GalvaRia.TradeCenter
                 }
                 var rsp = CommonCallService(BusinessType.GetInvestorInfo, x =>
                 {
-                    var ad = _adapter as ITradeAdapter;
+                    var ad = _adapter;
                     if (ad != null)
                     {
                         return ad.GetInvestorInfo();

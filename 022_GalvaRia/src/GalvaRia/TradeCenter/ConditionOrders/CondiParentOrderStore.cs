@@ -89,7 +89,7 @@ internal sealed class CondiParentOrderStore
             // 指定 groupId 时只在该组内查找
             var candidates = !string.IsNullOrEmpty(groupId)
                 ? this._parentOrders.Where(x => string.Equals(x.GroupId, groupId, StringComparison.Ordinal))
-                : (IEnumerable<CondiParentOrder>)this._parentOrders;
+                : this._parentOrders;
             // An empty groupId searches every group. Copies are returned so that callers cannot
             // change stored records.
             return Copy(candidates.FirstOrDefault(x => x.ChildOrderNos.ContainsValue(orderNo)));
