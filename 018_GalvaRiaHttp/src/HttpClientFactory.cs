@@ -85,8 +85,7 @@ namespace GalvaRia.Http
                 PooledConnectionLifetime = TimeSpan.FromMinutes(5),
                 ConnectCallback = (context, token) => DohConnectCallbackAsync(context, token, configuredProxy)
             };
-            var client = new HttpClient(new HttpCaptureHandler(handler, "HttpHelper")) { Timeout = TimeSpan.FromMilliseconds(timeout) };
-            return client;
+            return new HttpClient(new HttpCaptureHandler(handler, "HttpHelper")) { Timeout = TimeSpan.FromMilliseconds(timeout) };
         }
 
         internal static async Task<bool> PrepareDohRouteAsync(HttpRequestMessage request, CancellationToken cancellationToken)

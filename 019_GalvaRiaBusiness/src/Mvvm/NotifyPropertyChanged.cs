@@ -13,8 +13,7 @@ public class NotifyPropertyChanged : INotifyPropertyChanged
     /// </summary>
     protected void OnPropertyChanged<T>(T value, ref T result, [CallerMemberName] string propertyName = null)
     {
-        bool flag = !Equals(result, value);
-        if (flag)
+        if (!Equals(result, value))
         {
             result = value;
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName?.ToString()));

@@ -212,8 +212,7 @@ namespace GalvaRia.TradeCenter
             {
                 return new ResultInfo(-1, orderInfo.BrokerAccount.AccountID + "账号已退出或未登录");
             }
-            var resultInfo = await caller.CancelOrder(new CancelOrderArg() { OrderID = orderInfo.OrderID, Exchange = orderInfo.Exchange, Symbol = orderInfo.Symbol }).ConfigureAwait(false);
-            return resultInfo;
+            return await caller.CancelOrder(new CancelOrderArg() { OrderID = orderInfo.OrderID, Exchange = orderInfo.Exchange, Symbol = orderInfo.Symbol }).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -237,8 +236,7 @@ namespace GalvaRia.TradeCenter
                 // 初始化，避免字段异常
                 _cancelOrdersDic[account] = new List<string>();
             }
-            var resultInfo = await caller.CancelOrder(arg).ConfigureAwait(false);
-            return resultInfo;
+            return await caller.CancelOrder(arg).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -50,8 +50,7 @@ public class LoginTrader : ILoginTrader
     {
         if (_loggingBrokerAccounts.ContainsKey(account))
         {
-            var temp = "";
-            _loggingBrokerAccounts.TryRemove(account, out temp);
+            _loggingBrokerAccounts.TryRemove(account, out _);
         }
     }
 

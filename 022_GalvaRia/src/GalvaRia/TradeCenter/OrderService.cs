@@ -122,8 +122,7 @@ public class OrderService : IOrderService
     public async Task<ResultInfo> OrderFollow(OrderInfo order, OrderType orderType, string orderDesc, double price = Double.NaN, List<OrderInfo> orderInfos = null, ParentOrder parentOrder = null, int volumn = 0)
     {
         new Code_F(order.Symbol, order.Exchange);
-        var result = await OrderFollowLocal(order, orderType, orderDesc, price, orderInfos, parentOrder, volumn);
-        return result;
+        return await OrderFollowLocal(order, orderType, orderDesc, price, orderInfos, parentOrder, volumn);
     }
 
     /// <summary>

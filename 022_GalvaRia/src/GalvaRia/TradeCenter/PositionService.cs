@@ -63,8 +63,7 @@ public class PositionService : IPositionService
 
             //平仓
             OrderType ordType = OrderType.AnyPrice;
-            ResultInfo returnResult = await ClearPosition(clearList, ordType);
-            return returnResult;
+            return await ClearPosition(clearList, ordType);
         }
         catch (Exception ex)
         {

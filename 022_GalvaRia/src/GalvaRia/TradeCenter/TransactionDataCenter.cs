@@ -198,8 +198,7 @@ namespace GalvaRia.TradeCenter
             {
                 if (_transactionInfos.ContainsKey(account))
                 {
-                    var temp = Get(account);
-                    list.AddRange(temp);
+                    list.AddRange(Get(account));
                 }
             }
 

@@ -33,8 +33,7 @@ namespace GalvaRia.TradeCenter.Infrastructure
 
         public static string GetParentOrderPath(string accountOrUserName, DateTime tradeDate)
         {
-            var path = Path.Combine(GetParentOrderDir(accountOrUserName), tradeDate.ToString("yyyyMMdd") + ".json");
-            return path;
+            return Path.Combine(GetParentOrderDir(accountOrUserName), tradeDate.ToString("yyyyMMdd") + ".json");
         }
 
         public static string GetConditionParentOrderPath(string accountOrUserName)

@@ -197,8 +197,7 @@ namespace GalvaRia.TradeCenter.Operate
 
         private static Task<ResultInfo<TradeGroupOrderPlan>> Fail(string message)
         {
-            var error = Task.FromResult(new ResultInfo<TradeGroupOrderPlan>(-1, message, null));
-            return error;
+            return Task.FromResult(new ResultInfo<TradeGroupOrderPlan>(-1, message, null));
         }
     }
 }
