@@ -54,14 +54,14 @@ public class SimulateTrade
 
             if (!string.IsNullOrEmpty(matchID))
             {
-                Match? m1 = result.data.Find(x => x.match_code == matchID);
-                return new ResultInfo<string>(0, "OK", m1 == null ? "" : m1.account);
+                Match? match = result.data.Find(x => x.match_code == matchID);
+                return new ResultInfo<string>(0, "OK", match == null ? "" : match.account);
             }
             else
             {
                 // With no matchID, the last match in the server's list is used.
-                Match? m2 = result.data.Last();
-                return new ResultInfo<string>(0, "OK", m2 == null ? "" : m2.account);
+                Match? match = result.data.Last();
+                return new ResultInfo<string>(0, "OK", match == null ? "" : match.account);
             }
 
 

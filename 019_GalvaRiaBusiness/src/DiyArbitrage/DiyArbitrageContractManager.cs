@@ -813,13 +813,13 @@ namespace GalvaRia.Business.DiyArbitrage
         {
             try
             {
-                var data0 = JsonHelper.ParseArray(data);
-                if (data0 == null)
+                var nodes = JsonHelper.ParseArray(data);
+                if (nodes == null)
                 {
                     return;
                 }
 
-                foreach (var node in data0)
+                foreach (var node in nodes)
                 {
                     if (node == null)
                     {
@@ -947,8 +947,8 @@ namespace GalvaRia.Business.DiyArbitrage
                 list.Add(contract);
             }
 
-            var list1 = list.OrderByDescending(r => r, new ArbitrageContractComparer());
-            return new ResultInfo<List<ArbitrageContract>>(0, "ok", list1.ToList());
+            var sorted = list.OrderByDescending(r => r, new ArbitrageContractComparer());
+            return new ResultInfo<List<ArbitrageContract>>(0, "ok", sorted.ToList());
         }
 
         private static ResultInfo<string> ParseAddRsp(string replyStr)

@@ -400,10 +400,10 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
             // Quantity is added onto the first matching instance taken from orderArgs, so that
             // object is changed in place. Two CloseToday orders at 3500 for 2 and 3 become one
             // order for 5.
-            var args2 = args.FirstOrDefault(r => r.Offset == sendOrderArg.Offset && r.Price == sendOrderArg.Price);
-            if (args2 != null)
+            var match = args.FirstOrDefault(r => r.Offset == sendOrderArg.Offset && r.Price == sendOrderArg.Price);
+            if (match != null)
             {
-                args2.Quantity += sendOrderArg.Quantity;
+                match.Quantity += sendOrderArg.Quantity;
             }
             else
             {
