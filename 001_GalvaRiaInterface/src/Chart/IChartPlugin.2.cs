@@ -1,57 +1,64 @@
-using System.Collections.Generic;
+using Avalonia;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 
 namespace GalvaRia.Interface.Chart;
 
 /// <summary>
-/// 插件契约。
-/// 通过 IChartDataProvider 获取数据，通过 IChartViewContext 获取坐标映射。
+/// 图表插件接口
 /// </summary>
 public interface IChartPlugin
 {
     /// <summary>
-    /// Identifies the kind of plugin to the host.
+    /// 插件唯一标识符
     /// </summary>
-    ChartPluginType PluginType { get; }
-
-    // ========== 节点 1：生命周期（挂载 + 卸载）==========
-
-    /// <summary>数据提供器。</summary>
-    IChartDataProvider? DataProvider { get; set; }
-
-    /// <summary>视图上下文。</summary>
-    IChartViewContext? ViewContext { get; set; }
+    ChartPluginType Type { get; }
 
     /// <summary>
-    /// Container for the plugin's overlay UI.
+    /// 是否激活
     /// </summary>
-    IOverlayUIContainer? OverlayUIContainer { get; set; }
+    bool IsActive { get; set; }
 
-    /// <summary>声明需要订阅的事件。</summary>
-    IReadOnlyList<ChartEventType> NeededEvents { get; }
+    /// <summary>
+    /// 渲染层级
+    /// <para>数值越大越靠上层</para>
+    /// <para>负责绘制的图表插件将按 ZOrder 顺序依次调度 ctx.DrawingContext.Custom 等底层绘图指令</para>
+    /// </summary>
+    int ZOrder { get; }
 
-    /// <summary>向宿主请求动作。</summary>
-    event ChartNotifyHostHandler NotifyHost;
+    /// <summary>
+    /// 声明该插件拥有的渲染层级
+    /// 具体执行绘制调度时，将视情境强制移除本声明的层级所属区间以外的 ZOrder 杂质
+    /// </summary>
+    ChartRenderLayer RenderLayer { get; }
 
-    /// <summary>挂载完成后调用。</summary>
-    void OnAttached();
+    /// <summary>
+    /// 声明负责绘制的图标容器区域
+    /// ViewModel 将根据该字段筛选执行底层绘制资源的绘图引擎（设计为 0，默认绘制所有）
+    /// </summary>
+    ChartRenderScope RenderOn { get; }
 
-    /// <summary>卸载时调用。</summary>
-    void OnDetached();
+    /// <summary>
+    /// 执行绘制
+    /// 提供指标物理画笔并根据预设执行绑定区域的绘制。
+    /// </summary>
+    void Render(ChartRenderContext context);
 
-    // ========== 节点 2：事件 ==========
+    /// <summary>
+    /// 接收全局主线路广播总线事件
+    /// <para>业务层或引擎派发时触发 (如逻辑区域视口整体偏移、缩放)。</para>
+    /// </summary>
+    void OnEvent(ChartEventType type, string? payload = null);
 
-    /// <summary>接收宿主事件。</summary>
-    void ReceiveHostEvent(ChartEventType type, ChartEventArgs args);
+    /// <summary>
+    /// 接收带完整参数和事件对象的广播
+    /// <para>诸如 DrawingVisibilityChanged 事件会在读取参数后按某单一画线类型进行隔离渲染</para>
+    /// </summary>
+    void OnEvent(ChartEventType type, ChartEventArgs args);
 
-    // ========== 节点 3：Render ==========
-
-    /// <summary>在指定 dc 上绘制插件内容。</summary>
-    void Render(DrawingContext dc, ChartRenderContext ctx);
-
-    /// <summary>Render layer of the plugin; defaults to annotation.</summary>
-    ChartRenderLayer RenderLayer => ChartRenderLayer.Annotation;
-
-    /// <summary>Render scope of the plugin; defaults to all panels.</summary>
-    ChartRenderScope RenderScope => ChartRenderScope.AllPanels;
+    /// <summary>
+    /// 接收数据宿主转发的图表事件
+    /// 由 ChartPluginHost 在发出广播事件的同时调用
+    /// </summary>
+    void DispatchEvent(ChartEventType type, ChartEventArgs args);
 }
