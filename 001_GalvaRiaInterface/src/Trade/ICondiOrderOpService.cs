@@ -102,7 +102,7 @@ public interface ICondiOrderOpService
 
     #endregion
 
-    #region 自动撤销 / 云监控页（Phase 4.A / 4.B）
+    #region 自动撤销 / 云监控页
 
     /// <summary>设置账户自动撤销开关，返回服务端确认后的最终值。</summary>
     Task<ResultInfo<bool>> SetAutoCancelAsync(BrokerAccount account, bool autoCancel, CancellationToken cancellationToken = default);

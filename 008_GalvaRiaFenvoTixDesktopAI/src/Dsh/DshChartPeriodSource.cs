@@ -18,7 +18,7 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
     public DshChartPeriodSource(Func<IAIWorkspaceHost?> resolveHost, Func<IDrawLineCloudSyncService?> resolveCloud, DshPendingDrawings pendingDrawings) { // 【作用】接收宿主探针Receives the host probe.
         _resolveHost = resolveHost; _resolveCloud = resolveCloud; _pendingDrawings = pendingDrawings ?? throw new ArgumentNullException(nameof(pendingDrawings));
     }
-    public async Task<DshChartPeriodResult> WaitDrawingAsync(string ticket, Func<bool> isCurrent, CancellationToken token) { // 【B1】D.S.H 独立等待发起本轮的确认票据。
+    public async Task<DshChartPeriodResult> WaitDrawingAsync(string ticket, Func<bool> isCurrent, CancellationToken token) { // D.S.H 独立等待发起本轮的确认票据。
         if (!isCurrent()) {
             return new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_unavailable", null, null);
         }
@@ -43,24 +43,24 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
         return new DshChartPeriodResult(null, Array.Empty<string>(), null, null, null, null, null, null, null, null,
             identity.CloudId.ToString(System.Globalization.CultureInfo.InvariantCulture), identity.Period);
     }
-    public async Task<DshChartPeriodResult> ExecuteAsync(string period, Func<bool> isCurrent, CancellationToken token) { // 【B1】先读后写；Unknown 不猜唯一，写后不回读。
+    public async Task<DshChartPeriodResult> ExecuteAsync(string period, Func<bool> isCurrent, CancellationToken token) { // 先读后写；Unknown 不猜唯一，写后不回读。
         return await Dispatcher.UIThread.InvokeAsync(() => Execute(period, null, null, null, isCurrent, token), DispatcherPriority.Normal, token);
     }
     public async Task<DshChartPeriodResult> SetAdjustAsync(string adjust, Func<bool> isCurrent, CancellationToken token) { // 【作用】切换复权。
         return await Dispatcher.UIThread.InvokeAsync(() => Execute(null, null, null, null, isCurrent, token, adjust), DispatcherPriority.Normal, token);
     }
-    public async Task<DshChartPeriodResult> ListIndicatorsAsync(Func<bool> isCurrent, CancellationToken token) { // 【B1】只读指标目录。
+    public async Task<DshChartPeriodResult> ListIndicatorsAsync(Func<bool> isCurrent, CancellationToken token) { // 只读指标目录。
         return await Dispatcher.UIThread.InvokeAsync(() => Execute(null, null, null, null, isCurrent, token, null, (true, null, true)), DispatcherPriority.Normal, token);
     }
-    public async Task<DshChartPeriodResult> SetIndicatorAsync(bool add, string indicator, Func<bool> isCurrent, CancellationToken token) { // 【B1】先按 id，再按内置别名；Pine 只接受 id。
+    public async Task<DshChartPeriodResult> SetIndicatorAsync(bool add, string indicator, Func<bool> isCurrent, CancellationToken token) { // 先按 id，再按内置别名；Pine 只接受 id。
         return await Dispatcher.UIThread.InvokeAsync(() => Execute(null, null, null, null, isCurrent, token, null, (add, indicator, false)), DispatcherPriority.Normal, token);
     }
-    public async Task<DshChartPeriodResult> RemoveDrawingAsync(string id, Func<bool> isCurrent, CancellationToken token) { // 【B1】只删未锁画线。
+    public async Task<DshChartPeriodResult> RemoveDrawingAsync(string id, Func<bool> isCurrent, CancellationToken token) { // 只删未锁画线。
         // The pending entry for the drawing is dropped only when removal succeeded, still on the
         // UI thread.
         return await Dispatcher.UIThread.InvokeAsync(() => { var result = Execute(null, id, null, null, isCurrent, token); if (result.Error is null) { _pendingDrawings.RemoveDrawing(id); } return result; }, DispatcherPriority.Normal, token);
     }
-    public async Task<DshChartPeriodResult> AddDrawingAsync(string market, string security, string? period, string drawing, Func<bool> isCurrent, CancellationToken token) { // 【B1】写前核验目标；默认值捕获属主链。
+    public async Task<DshChartPeriodResult> AddDrawingAsync(string market, string security, string? period, string drawing, Func<bool> isCurrent, CancellationToken token) { // 写前核验目标；默认值捕获属主链。
         // This captures the host, page key, page path and layout before the slower validation and
         // default loading. The UI callback below compares them again to catch a page or layout
         // switch in between.
@@ -138,7 +138,7 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
     private DshChartPeriodResult Execute(string? period, string? drawingId, string? drawing, (string Market, string Security, string Period)? expected, Func<bool> isCurrent, CancellationToken token, string? adjust = null, (bool Add, string? Indicator, bool List)? indicatorOperation = null) {
         token.ThrowIfCancellationRequested(); // 【边界】派发后已 cancel 则直接抛出，不读不写。
         IAIWorkspaceHost? host;
-        if (!isCurrent() || (host = _resolveHost()) is null || host.GetAvailablePageKeys().Count == 0) { // 【B1】UI 线程二次确认未变化未过期且存在可用页。
+        if (!isCurrent() || (host = _resolveHost()) is null || host.GetAvailablePageKeys().Count == 0) { // UI 线程二次确认未变化未过期且存在可用页。
             return new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_unavailable", null, null);
         }
         IAIChartWorkspaceHost? chartHost = host as IAIChartWorkspaceHost;
@@ -210,7 +210,7 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
         if (current is null || supportedPeriods.Length == 0) {
             return new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_unavailable", null, null);
         }
-        // 【B2】drawings 缺失或 items 非数组时视为未知；存在时必须严格校验并克隆。
+        // drawings 缺失或 items 非数组时视为未知；存在时必须严格校验并克隆。
         JsonElement? drawings;
         if (!chart.TryGetProperty("drawings", out var drawingsValue) || drawingsValue.ValueKind != JsonValueKind.Object || !drawingsValue.TryGetProperty("items", out var drawingItems) || drawingItems.ValueKind != JsonValueKind.Array) {
             drawings = null;
@@ -334,10 +334,10 @@ internal sealed class DshChartPeriodSource : IDshChartPeriodSource { // 【设�
             return new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_invalid_period", null, null);
         }
         token.ThrowIfCancellationRequested(); // 【边界】路由写入前最后一次检查取消；写入后不再响应取消。
-        if (!isCurrent()) { // 【B1】写入前再次确认未变化。
+        if (!isCurrent()) { // 写入前再次确认未变化。
             return new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_unavailable", null, null);
         }
-        // 【B1】透传请求中的活动图表身份，防探针与派发之间切图。
+        // 透传请求中的活动图表身份，防探针与派发之间切图。
         return (chartHost is not null ? chartHost.TryRouteActiveChartConfig(widgetType, "period", requested, current, out _) : host.TryRouteWidgetConfig(widgetType, "period", requested, null, out _, current))
             ? new DshChartPeriodResult(requested, supportedPeriods, null, market, security)
             : new DshChartPeriodResult(null, Array.Empty<string>(), "host_chart_failed", null, null);

@@ -18,7 +18,6 @@ namespace GalvaRia.FenvoTix.Desktop.AI.Dsh;
 /// <summary>
 /// 单个插件连接的会话。连接级只读流内部建租约；写操作经
 /// <c>actionConfirmation</c> 确认。会话关闭时撤租所有 stream 并停止推送。
-/// 契约见 docs/DSH主机端最小化实施手册.md §4、§15.2、§19。
 /// </summary>
 internal sealed partial class DshHostSession
 {
@@ -97,7 +96,7 @@ internal sealed partial class DshHostSession
                     || !knownIds.Contains(id) || next.Contains(id)) return null;
                 next.Add(id);
             }
-            // reorder 只转排已有字段（手册 §7.3）：增删必须经 addField/removeField 的稳定语义。
+            // reorder 只转排已有字段：增删必须经 addField/removeField 的稳定语义。
             return action == "reorder" && !current.ToHashSet().SetEquals(next) ? null : next;
         }
 
@@ -194,7 +193,7 @@ internal sealed partial class DshHostSession
         // Reusing a subscribe id first stops every stream registered under it before a new lease
         // is created.
         StopRealtime(subscribeId);
-        // 复用同一 requestId 同样撤销旧推送路径的租约，不能只撤旧 Pull 流（手册 §15.5.4）。
+        // 复用同一 requestId 同样撤销旧推送路径的租约，不能只撤旧 Pull 流。
         StopPushTopic(subscribeId);
         StopDrawLine(subscribeId);
         RealtimeLease? lease;
@@ -454,7 +453,7 @@ internal sealed partial class DshHostSession
     private static void LogOversizedPush(int length, string subscribeId)
         => LogHelper.Quote.LogWarn($"[Dsh] push too large: length={length}, subscribeId={subscribeId}");
 
-    // ── 运行上下文推送（Master 订阅，手册 §17 / §15.5）──
+    // ── 运行上下文推送（Master 订阅）──
 
     private void RegisterRuntimeSnapshotTopic()
     {
@@ -573,7 +572,7 @@ internal sealed partial class DshHostSession
         };
     }
 
-    // ── AI 工具能力（AI.Tool，手册 §16）──
+    // ── AI 工具能力（AI.Tool）──
 
     private static IToolInvoker? HostToolInvoker()
         => GalvaRia.ServiceBase.Infrastructure.ServiceLocator.TryGetServiceProvider()

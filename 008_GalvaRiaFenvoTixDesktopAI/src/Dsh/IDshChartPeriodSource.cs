@@ -15,7 +15,7 @@ internal sealed record DshChartRange(
     double HighPrice);
 
 /// <summary>
-/// Result of one period-query round trip (§9.3 steps 3-6). The second pass keeps Range/Drawings when
+/// Result of one period-query round trip. The second pass keeps Range/Drawings when
 /// the fresh read fails; a stale pass never keeps a range (see AiServices.RunSafely).
 /// </summary>
 internal sealed record DshChartPeriodResult(
@@ -37,7 +37,7 @@ internal sealed record DshChartPeriodResult(
     IReadOnlyList<DshIndicatorEntry>? IndicatorCatalog = null,
     string? IndicatorId = null);
 
-/// <summary>One installed indicator through the pack catalog (§02a C09g). Kind: builtin / lib / global.</summary>
+/// <summary>One installed indicator through the pack catalog. Kind: builtin / lib / global.</summary>
 internal sealed record DshIndicatorEntry(string Id, string Alias, string? Kind = "builtin");
 
 /// <summary>Host seam for the local chart dialect; production binds the main chart area, never a second chart.</summary>
@@ -57,24 +57,24 @@ internal interface IDshChartPeriodSource
     /// </summary>
     Task<DshChartPeriodResult> RemoveDrawingAsync(string id, Func<bool> isCurrent, CancellationToken token);
 
-    /// <summary>Draw on the main chart and mint a lookup ticket; no screenshot is taken (§02a B06/§28.3).</summary>
+    /// <summary>Draw on the main chart and mint a lookup ticket; no screenshot is taken.</summary>
     Task<DshChartPeriodResult> AddDrawingAsync(string market, string security, string period, string drawing, Func<bool> isCurrent, CancellationToken token);
 
-    /// <summary>Cross-pass resolve of a draw ticket (§02a C09d): either DrawingOk (Drawings merged into the
+    /// <summary>Cross-pass resolve of a draw ticket: either DrawingOk (Drawings merged into the
     /// snapshot) or AddDrawingPending with the original ticket retained.</summary>
     public Task<DshChartPeriodResult> WaitDrawingAsync(string ticket, Func<bool> isCurrent, CancellationToken token)
         => Task.FromResult(new DshChartPeriodResult(null, Array.Empty<string>(), "host_api_not_supported"));
 
-    /// <summary>Enumerate the installed indicator pack for the main chart window (§02a C09g).</summary>
+    /// <summary>Enumerate the installed indicator pack for the main chart window.</summary>
     public Task<DshChartPeriodResult> ListIndicatorsAsync(Func<bool> isCurrent, CancellationToken token)
         => Task.FromResult(new DshChartPeriodResult(null, Array.Empty<string>(), "host_api_not_supported"));
 
-    /// <summary>Add or remove an indicator overlay on the main chart, session-only (§02a C09g).
+    /// <summary>Add or remove an indicator overlay on the main chart, session-only.
     /// Returns the resulting active-indicator set so a follow-up chart pass can merge it into the snapshot.</summary>
     public Task<DshChartPeriodResult> SetIndicatorAsync(bool add, string indicator, Func<bool> isCurrent, CancellationToken token)
         => Task.FromResult(new DshChartPeriodResult(null, Array.Empty<string>(), "host_api_not_supported"));
 
-    /// <summary>Switch the chart reinstatement mode — never a historical-data mode (§02a C09g).
+    /// <summary>Switch the chart reinstatement mode — never a historical-data mode.
     /// Same merge contract as the read fields of <see cref="ExecuteAsync"/>.</summary>
     public Task<DshChartPeriodResult> SetAdjustAsync(string adjust, Func<bool> isCurrent, CancellationToken token)
         => Task.FromResult(new DshChartPeriodResult(null, Array.Empty<string>(), "host_api_not_supported"));

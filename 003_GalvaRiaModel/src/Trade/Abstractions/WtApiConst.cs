@@ -1,8 +1,8 @@
 namespace GalvaRia.Trade.Abstractions;
 
 /// <summary>
-/// Constants of the condition-order trade API, grouped by area. Interface/Trade/ConditionOrderModels.2.cs
-/// imports WTAPI_COND statically; no constant of it is read yet.
+/// Constants of the condition-order trade API, grouped by area. No constant of WTAPI_COND is read
+/// yet.
 /// </summary>
 public static class WtApiConst
 {
