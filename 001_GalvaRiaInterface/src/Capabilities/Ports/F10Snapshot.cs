@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// 已通过 LOC-005 值校验、保留关联和来源顺序的 F10 字段。
+/// 已通过值校验、保留关联和来源顺序的 F10 字段。
 /// </summary>
 public sealed record F10FieldSnapshot(
     [property: JsonPropertyName("key")] string Key,

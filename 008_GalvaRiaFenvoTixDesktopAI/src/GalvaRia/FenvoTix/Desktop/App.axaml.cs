@@ -276,7 +276,7 @@ public class App : Application
         TryAddStyle("avares://Avalonia.Controls.ColorPicker/Themes/Fluent/Fluent.xaml");
         TryAddStyle("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml");
 
-        // README 步骤2: Theme 安装在 Window 构造之前, 覆盖控件主题优先级 (Less.)
+        // Theme 安装在 Window 构造之前, 覆盖控件主题优先级 (Less.)
         GalvaRia.UI.GalvaRiaUiInstaller.Install(this, new GalvaRia.UI.GalvaRiaUiInstallOptions
         {
         });
@@ -602,7 +602,7 @@ public class App : Application
                         ?? Task.FromResult(false),
                     sp.GetRequiredService<IWebViewDohService>()));
 
-            // 跨窗口服务(通过接口注入,README #25)
+            // 跨窗口服务(通过接口注入)
             services.AddSingleton<GalvaRia.Interface.Notes.ISecurityNoteWindowService>(_ =>
                 CreateSecurityNoteWindowService());
             services.AddSingleton<GalvaRia.Interface.Chart.IIndicatorCatalogService>(_ =>
