@@ -1465,8 +1465,7 @@ namespace GalvaRia.Workspace.DiyPage
                 ? VerticalHeightBorrowDirection.TowardUpperNeighbor
                 : VerticalHeightBorrowDirection.TowardLowerNeighbor;
 
-            var result = TryAdjustPaneHeightWithDirections(targetNode, contentHeightDelta, preferredDirection);
-            return result;
+            return TryAdjustPaneHeightWithDirections(targetNode, contentHeightDelta, preferredDirection);
         }
 
         /// <summary>
