@@ -2835,7 +2835,7 @@ public sealed class MiniAssistWindow : GalvaRiaWindow
         // Set first so posted callbacks and activation retries that run after close do nothing.
         _isClosed = true;
         _searchController.Hide();
-        ((IDisposable)_searchController).Dispose();
+        _searchController.Dispose();
         _transparencySubscription?.Dispose();
         _transparencySubscription = null;
         // Rows go before the widget cache is disposed, so registrations release widgets while they

@@ -196,7 +196,7 @@ internal sealed class HostControlAuxiliaryWindows : IDisposable
                 }
             }
             var root = _rootProvider();
-            if (root is null || root.Epoch != epoch || !root.IsLive() || !((Avalonia.Visual)root.Owner).IsVisible)
+            if (root is null || root.Epoch != epoch || !root.IsLive() || !root.Owner.IsVisible)
             {
                 return new(null, HostControlErrorCode.Unsupported);
             }
