@@ -472,7 +472,7 @@ internal sealed partial class DshHostSession
             PrepareRuntimeSnapshotDelivery));
     }
 
-    /// <summary>把宿主快照改写为手册 17.9.2 的 <c>context</c> 请求；<c>_revision</c> 留在
+    /// <summary>把宿主快照改写为 <c>context</c> 请求；<c>_revision</c> 留在
     /// 帧校验侧、不进载荷。改写发生在写前检查里，<c>RefreshAsync</c> 异步间隙另行核验。</summary>
     private static PushDelivery PrepareRuntimeSnapshotDelivery(PushContext context)
     {
@@ -516,7 +516,7 @@ internal sealed partial class DshHostSession
 
     internal static object BuildRuntimeSnapshot(IDshRuntimeContextSource source)
     {
-        // 保守发布（手册 17.18.13）：水位确认只会把推送判陈旧，绝不把陈旧构造判新。
+        // 保守发布：水位确认只会把推送判陈旧，绝不把陈旧构造判新。
         var before = source.Read();
         // Rebuilds until the revision is the same before and after building, up to four tries. For
         // example, if it reads 5 before and 6 after, it rebuilds from 6. If every try sees a
