@@ -54,7 +54,7 @@ internal sealed partial class DshHostSession
     /// 16 random bytes give a 32-character hex string.
     /// </summary>
     internal readonly string Generation = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-    internal readonly Channel<object> Queue = Channel.CreateBounded<object>(new BoundedChannelOptions(256)
+    internal readonly Channel<object> Queue = Channel.CreateBounded<object>(new BoundedChannelOptions(RealtimeQueueCapacity)
     {
       FullMode = BoundedChannelFullMode.Wait,
       SingleReader = true,

@@ -521,7 +521,7 @@ internal sealed partial class DshHostSession
         // Rebuilds until the revision is the same before and after building, up to four tries. For
         // example, if it reads 5 before and 6 after, it rebuilds from 6. If every try sees a
         // change, it throws instead of publishing a mixed payload.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < RuntimeSnapshotMaxRereads; i++)
         {
             var payload = ToRuntimeSnapshotPayload(before);
             var after = source.Read();
@@ -590,7 +590,7 @@ internal sealed partial class DshHostSession
         // A missing or non-integer limit becomes 10. Others are clamped to 1..100, so 500 becomes
         // 100 and 0 becomes 1.
         var requested = parameters.TryGetProperty("limit", out var limitValue) && limitValue.TryGetInt32(out var number)
-            ? Math.Clamp(number, 1, 100) : 10;
+            ? Math.Clamp(number, 1, MaxSearchResults) : 10;
         var (error, matches) = await SearchHostSecurityMatchesAsync(keyword, requested, token).ConfigureAwait(false);
         return error is not null ? DshHostApi.Fail(error)
             : DshHostApi.Ok(matches.Select(m => new

@@ -64,7 +64,7 @@ internal sealed partial class DshHostSession
             values.ValueKind is not JsonValueKind.Array)
             return WatchlistFail("host_watchlist_invalid_request");
         // The limit is checked before emptiness, so an oversized array gets its own error code.
-        if (values.GetArrayLength() > 100)
+        if (values.GetArrayLength() > MaxWatchlistSecurities)
             return WatchlistFail("host_watchlist_limit_exceeded");
         if (values.GetArrayLength() == 0)
             return WatchlistFail("host_watchlist_invalid_request");
@@ -221,7 +221,7 @@ internal sealed partial class DshHostSession
             !IsExactObject(parameters, anchored ? ["securities", "position", "anchor"] : ["securities", "position"]) ||
             !parameters.TryGetProperty("securities", out var values) ||
             values.ValueKind != JsonValueKind.Array ||
-            values.GetArrayLength() is < 1 or > 100)
+            values.GetArrayLength() is < 1 or > MaxWatchlistSecurities)
             return WatchlistFail("host_watchlist_invalid_request");
 
         var requested = new List<DshRealtimeSecurity>();
@@ -373,7 +373,7 @@ internal sealed partial class DshHostSession
         using var phase = CancellationTokenSource.CreateLinkedTokenSource(token);
         phase.CancelAfter(WatchlistSearchPhaseTimeout);
         // At most four searches run at once, all sharing one phase deadline.
-        using var slots = new SemaphoreSlim(4);
+        using var slots = new SemaphoreSlim(WatchlistSearchParallelism);
         // A bounded partition preserves input order and write behavior while avoiding a blocking
         // external search for every item or serializing an otherwise independent candidate set.
         await Task.WhenAll(requested.Select(async (security, index) =>

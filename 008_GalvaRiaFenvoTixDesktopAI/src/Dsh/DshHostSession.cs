@@ -121,7 +121,7 @@ internal sealed partial class DshHostSession
         _pushLeases = new(StringComparer.Ordinal);
         _activePushTopics = new(StringComparer.Ordinal);
         _pushPumps = [];
-        _notifications = Channel.CreateBounded<JsonElement>(new BoundedChannelOptions(64)
+        _notifications = Channel.CreateBounded<JsonElement>(new BoundedChannelOptions(NotifyQueueCapacity)
         {
             FullMode = BoundedChannelFullMode.Wait,
             SingleReader = true,
