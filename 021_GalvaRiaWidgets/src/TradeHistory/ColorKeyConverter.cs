@@ -1,26 +1,36 @@
-using System;
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
-using System.Globalization;
-using GalvaRia.Business.Protocol;
 using GalvaRia.UI;
-using Avalonia.Data;
+using System;
+using System.Globalization;
 
 namespace GalvaRia.Widgets.TradeHistory;
 
 /// <summary>
-/// One-way binding converter from a brush key to a themed brush. Non-string input falls back to the
-/// primary text brush, and ConvertBack does nothing.
+/// 将颜色字符串转换为颜色画刷
 /// </summary>
 public class ColorKeyConverter : IValueConverter
 {
-    public static readonly ColorKeyConverter Instance = new();
+    public static readonly ColorKeyConverter Instance = new ColorKeyConverter();
 
-    public static IBrush GetBrush(string colorKey) => Themes.Brushes[colorKey];
+    /// <summary>
+    /// Themes.Brushes decides what happens when a key is missing; no fallback is applied here.
+    /// </summary>
+    public static IBrush GetBrush(string colorKey)
+    {
+        return Themes.Brushes[colorKey];
+    }
 
-    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value is string colorKey ? GetBrush(colorKey) : GetBrush("Brush.TextPrimary");
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        // A value that is not a string falls back to the primary text brush.
+        return value is string imageKey ? GetBrush(imageKey) : GetBrush("Brush.TextPrimary");
+    }
 
-    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        BindingOperations.DoNothing;
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        // One-way only, so ConvertBack never writes back to the source.
+        return BindingOperations.DoNothing;
+    }
 }
