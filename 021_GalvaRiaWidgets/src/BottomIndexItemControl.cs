@@ -239,7 +239,7 @@ internal sealed class BottomIndexItemControl : Border
 
     private void OnPointerEntered(object? sender, PointerEventArgs e)
     {
-        _hoverBackground.Background = (IBrush)Themes.Brushes["Brush.SurfaceSecondary"];
+        _hoverBackground.Background = Themes.Brushes["Brush.SurfaceSecondary"];
     }
 
     private void OnPointerExited(object? sender, PointerEventArgs e)

@@ -841,12 +841,12 @@ namespace GalvaRia.Widgets.ComboChart
         {
             button.BindThemeTokens(() =>
             {
-                var transparentBrush = (IBrush)Themes.Brushes["Brush.Transparent"];
+                var transparentBrush = Themes.Brushes["Brush.Transparent"];
                 var hoverBrush = enableHoverBackground
-                    ? (IBrush)Themes.Brushes["Brush.SurfaceHover"]
+                    ? Themes.Brushes["Brush.SurfaceHover"]
                     : transparentBrush;
                 var pressedBrush = enableHoverBackground
-                    ? (IBrush)Themes.Brushes["Brush.Interactive.PressedSurface"]
+                    ? Themes.Brushes["Brush.Interactive.PressedSurface"]
                     : transparentBrush;
 
                 button.NormalBackground = transparentBrush;
@@ -855,8 +855,8 @@ namespace GalvaRia.Widgets.ComboChart
                 button.NormalBorderBrush = transparentBrush;
                 button.HoverBorderBrush = transparentBrush;
                 button.PressedBorderBrush = transparentBrush;
-                button.NormalForeground = (IBrush)Themes.Brushes["Brush.IconSecondary"];
-                button.HoverForeground = (IBrush)Themes.Brushes["Brush.IconSecondary"];
+                button.NormalForeground = Themes.Brushes["Brush.IconSecondary"];
+                button.HoverForeground = Themes.Brushes["Brush.IconSecondary"];
             }, "Brush.Transparent", "Brush.SurfaceHover", "Brush.Interactive.PressedSurface", "Brush.IconSecondary");
 
             button.Focusable = false;

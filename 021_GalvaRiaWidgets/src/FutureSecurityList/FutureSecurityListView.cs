@@ -275,7 +275,7 @@ internal sealed class FutureSecurityListView : Grid
         // The bottom uses the item height without the trailing gap. Changes under half a pixel are
         // skipped.
         double rowTop = rowIndex * (double)ROW_HEIGHT;
-        double rowBottom = rowTop + (double)ROW_ITEM_HEIGHT;
+        double rowBottom = rowTop + ROW_ITEM_HEIGHT;
         var currentOffset = _scrollViewer.Offset.Y;
         var viewportBottom = currentOffset + viewport;
 

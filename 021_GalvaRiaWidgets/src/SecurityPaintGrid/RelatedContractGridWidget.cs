@@ -77,7 +77,7 @@ sealed internal class RelatedContractGridWidget : ContractRelationGridWidgetBase
 
             // A copy is changed and put into the slot, so the definition object that was in the
             // list is left as it was.
-            RelatedQuotationDefinition transformed = (RelatedQuotationDefinition)column.Copy();
+            RelatedQuotationDefinition transformed = column.Copy();
             transformed.width -= shrink;
             columns[i] = transformed;
             availableWidth -= shrink;
