@@ -151,12 +151,12 @@ public sealed partial class OptionTBoard : UserControl
         bool followCallRight =
             !_pendingInitialHorizontalSync &&
             previousMax >= 0 &&
-            Math.Abs(_callHScrollBar.Value - previousMax) <= 0.5;
+            Math.Abs(_callHScrollBar.Value - previousMax) <= HorizontalPinnedTolerance;
         // The put side follows when it sat at its left edge, which is the mirrored position of the
         // call side at its right edge.
         bool followPutRight =
             !_pendingInitialHorizontalSync &&
-            _putHScrollBar.Value <= 0.5;
+            _putHScrollBar.Value <= HorizontalPinnedTolerance;
         // When width, viewport and maximum are unchanged, only re-push the current offsets,
         // because a panel that just became visible still needs them.
         if (totalWidth == _lastHorizontalTotalWidth &&
@@ -490,7 +490,7 @@ public sealed partial class OptionTBoard : UserControl
             foreach (var candidate in _monthsHost.Children
                 .OfType<Control>()
                 .Where(control => control.IsVisible)
-                .Take(8)
+                .Take(TemporaryDeferredInitialFallbackCount)
                 .ToList())
             {
                 var panel = ResolveTemporaryPanelForViewportCandidate(candidate, reason, out bool createdPanel);
@@ -545,7 +545,7 @@ public sealed partial class OptionTBoard : UserControl
             // At most 8 new panels are built per flush from placeholders; panels that already
             // exist are still flushed.
             if (_temporaryPlaceholderGroups.ContainsKey(candidate) &&
-                createdCount >= 8)
+                createdCount >= TemporaryDeferredMaxHydratePerFlush)
             {
                 continue;
             }

@@ -226,7 +226,7 @@ public sealed partial class OptionTBoard : UserControl
         var replyTask = quoteCore.RequestMarketsSecurityListV2Async(
             GetTemporaryOptionMarkets(),
             0,
-            -1,
+            TemporarySourceFetchCap,
             QuoteFields.option_exercise_day,
             SortOrder.Ascending);
         // The kinds list and the security list are requested in parallel, and both must finish

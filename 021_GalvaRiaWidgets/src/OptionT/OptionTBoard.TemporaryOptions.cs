@@ -369,7 +369,7 @@ namespace GalvaRia.Widgets.OptionT
             var today = _temporaryTradeDate.Date;
             // The range includes both ends, so expiries from the trade date to ten days later
             // count, which is eleven calendar days.
-            return expiry >= today && expiry <= today.AddDays(10);
+            return expiry >= today && expiry <= today.AddDays(TemporaryOptionLeftDays);
         }
 
         /// <summary>
