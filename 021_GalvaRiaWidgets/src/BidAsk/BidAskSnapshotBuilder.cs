@@ -207,7 +207,7 @@ internal sealed class BidAskSnapshotBuilder
     {
         // Any value above five gives ten slots, otherwise five. Slots beyond visibleLevels are
         // still built and only flagged as hidden.
-        var levelCount = visibleLevels > LevelCount ? 10 : 5;
+        var levelCount = visibleLevels > LevelCount ? 10 : LevelCount;
         var levels = new BidAskLevelSnapshot[levelCount];
         for (var slotIndex = 0; slotIndex < levelCount; slotIndex++)
         {
