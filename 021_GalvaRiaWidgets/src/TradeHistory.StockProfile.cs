@@ -364,10 +364,10 @@ internal sealed class StockTradeHistoryProfile : TradeHistoryProfile
             }
             else
             {
-                var tmp = Math.Max(0, (width - fmtWidth - 15) / 2);
+                var halfWidth = Math.Max(0, (width - fmtWidth - 15) / 2);
                 widths[0] = fmtWidth + 15;
-                widths[1] = tmp;
-                widths[2] = tmp;
+                widths[1] = halfWidth;
+                widths[2] = halfWidth;
                 widths[3] = 0;
                 visibility[3] = false;
             }

@@ -465,7 +465,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
 
         if (field.Equals(QuoteFields.full_code))
         {
-            var cellValueTmp = repliedSecurity.Code.ToString();
+            var codeText = repliedSecurity.Code.ToString();
             // For option and arbitrage markets, original_code wins when non-empty. Otherwise
             // options use their display code, and arbitrage keeps the plain code if no display
             // code exists.
@@ -475,47 +475,47 @@ public partial class SecurityPaintGridBaseWidget : Widget,
                 var optionCode = original_code_value?.ValueAsString();
                 if (!string.IsNullOrEmpty(optionCode))
                 {
-                    cellValueTmp = optionCode;
+                    codeText = optionCode;
                 }
                 else if (repliedSecurity.Market.IsOption())
                 {
-                    cellValueTmp = CodeDBManager.GetOptionDisplayCode(repliedSecurity);
+                    codeText = CodeDBManager.GetOptionDisplayCode(repliedSecurity);
                 }
                 else
                 {
                     var arbitrageCode = CodeDBManager.GetArbitrageDisplayCode(repliedSecurity);
                     if (!string.IsNullOrEmpty(arbitrageCode))
                     {
-                        cellValueTmp = arbitrageCode;
+                        codeText = arbitrageCode;
                     }
                 }
             }
-            cellValue = cellValueTmp;
+            cellValue = codeText;
             cellFgBrushKey = ResolveSecurityCodeBrushKey(repliedSecurity);
             cellDataModel.CellFormat = CellValueFormat.Text;
         }
         else if (field.Equals(QuoteFields.security_name))
         {
-            var (gridBrushKey, indexForeportQuote, noteForeportQuote) = ResolveSecurityNameAppearance(repliedSecurity, def, fieldsDic);
+            var (gridBrushKey, numberBadgeIndex, noteBadgeText) = ResolveSecurityNameAppearance(repliedSecurity, def, fieldsDic);
             cellFgBrushKey = gridBrushKey;
             cellValue = FieldTextConverter.Convert(repliedSecurity, field, fieldsDic, def.m_format);
             cellDataModel.IsShowMainContractBorder = MainContractClass.Getinstance().IsMainContract(repliedSecurity) && CurrentSecurityGridConfig?.IsFromMainContractPage != true;
             // Badge changes force a redraw even when the name text and colours stay the same.
-            if (!needRefresh && cellDataModel.SecurityNameNumberBadgeIndex != indexForeportQuote) needRefresh = true;
-            if (!needRefresh && !string.Equals(cellDataModel.SecurityNameNoteBadgeText, noteForeportQuote, StringComparison.Ordinal)) needRefresh = true;
-            cellDataModel.SecurityNameNumberBadgeIndex = indexForeportQuote;
-            cellDataModel.SecurityNameNoteBadgeText = noteForeportQuote;
+            if (!needRefresh && cellDataModel.SecurityNameNumberBadgeIndex != numberBadgeIndex) needRefresh = true;
+            if (!needRefresh && !string.Equals(cellDataModel.SecurityNameNoteBadgeText, noteBadgeText, StringComparison.Ordinal)) needRefresh = true;
+            cellDataModel.SecurityNameNumberBadgeIndex = numberBadgeIndex;
+            cellDataModel.SecurityNameNoteBadgeText = noteBadgeText;
             cellDataModel.CellFormat = CellValueFormat.Text;
         }
         else if (field.Equals(QuoteFields.latest))
         {
-            var tmpValue = FieldTextConverter.Convert(repliedSecurity, field, fieldsDic, def.m_format);
-            cellFgBrushKey = FieldColorKeyConverter.Convert(repliedSecurity, field, fieldsDic, def.m_color, tmpValue, false);
+            var latestText = FieldTextConverter.Convert(repliedSecurity, field, fieldsDic, def.m_format);
+            cellFgBrushKey = FieldColorKeyConverter.Convert(repliedSecurity, field, fieldsDic, def.m_color, latestText, false);
             var oldValue = cellDataModel.DisplayText;
             // The direction background compares against the previously shown text, and only when
             // both parse as numbers. For example, 10.00 followed by 10.01 gives the rise brush.
             // Differences under 0.00001 clear the background.
-            if (double.TryParse(tmpValue, out var latest) && double.TryParse(oldValue, out var oldLatest))
+            if (double.TryParse(latestText, out var latest) && double.TryParse(oldValue, out var oldLatest))
             {
 
                 if (!_dataGridPanel.EnableLatestPriceDirectionBackground)
@@ -525,7 +525,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
             }
             cellDataModel.IsUnderLine = false;
             cellDataModel.ResetBackgroundTimer();
-            cellValue = tmpValue;
+            cellValue = latestText;
             cellDataModel.CellFormat = CellValueFormat.Number;
         }
         else if (field.Equals(QuoteFields.ArbitrageExp))
