@@ -583,8 +583,7 @@ public partial class SecurityPaintGridBaseWidget : Widget,
                 }
                 else
                 {
-                    var fieldValueTmp = fieldValue.ValueAsDouble();
-                    cellDataModel.SourceData = fieldValueTmp;
+                    cellDataModel.SourceData = fieldValue.ValueAsDouble();
                 }
             }
             else
