@@ -696,8 +696,7 @@ public sealed class FooterStatusWidget : Widget
         {
             cancellationToken.ThrowIfCancellationRequested();
             using var ping = new Ping();
-            var replyTask = ping.SendPingAsync(host, 1500);
-            var reply = await replyTask;
+            var reply = await ping.SendPingAsync(host, 1500);
             cancellationToken.ThrowIfCancellationRequested();
             return reply.Status == IPStatus.Success ? FormatPingStatus(reply.RoundtripTime) : "超时";
         }

@@ -708,8 +708,7 @@ public sealed class OptionTQuoteView : UserControl, ISecuritySelectionObservable
             // same delegate instance that was added, and repeated attach and detach never stack
             // duplicates.
             if (!_headerPresetProviderHandlers.TryGetValue(preset.Provider, out var handler)) {
-                var capturedPreset = preset;
-                handler = keys => OnHeaderPresetProviderKeysChanged(capturedPreset, keys);
+                handler = keys => OnHeaderPresetProviderKeysChanged(preset, keys);
                 _headerPresetProviderHandlers[preset.Provider] = handler;
             }
             preset.Provider.CurrentKeysChanged += handler;
