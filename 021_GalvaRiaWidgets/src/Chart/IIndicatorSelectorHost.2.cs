@@ -1,7 +1,12 @@
+using Avalonia.Controls;
+using GalvaRia.Widgets.Chart.IndicatorEditor;
+using GalvaRia.Widgets.IndicatorSelector;
+using GalvaRia.UI;
+
 namespace GalvaRia.Widgets.Chart;
 
 /// <summary>
-/// Exposes the library view so the selector can be shown by hosts that share it.
+/// Exposes the host's indicator library view to selector code.
 /// </summary>
 public interface IIndicatorSelectorHost
 {

@@ -1,12 +1,7 @@
-using Avalonia.Controls;
-using GalvaRia.Widgets.Chart.IndicatorEditor;
-using GalvaRia.Widgets.IndicatorSelector;
-using GalvaRia.UI;
-
 namespace GalvaRia.Widgets.Chart;
 
 /// <summary>
-/// Exposes the host's indicator library view to selector code.
+/// Exposes the library view so the selector can be shown by hosts that share it.
 /// </summary>
 public interface IIndicatorSelectorHost
 {
