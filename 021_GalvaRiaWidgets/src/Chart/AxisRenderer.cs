@@ -11,7 +11,7 @@ namespace GalvaRia.Widgets.Chart;
 
 /// <summary>
 /// 坐标轴渲染器
-/// P4-4: FormattedText 缓存机制
+/// FormattedText 缓存机制
 /// </summary>
 public class AxisRenderer
 {
@@ -32,7 +32,7 @@ public class AxisRenderer
     private const double AxisLabelMargin = 8;
     private const double AxisLabelPlotGap = 4;
 
-    // P4-4: FormattedText 缓存
+    // FormattedText 缓存
     private readonly Dictionary<(string text, double fontSize), FormattedText> _textCache = new(32);
     /// <summary>
     /// The cache is tied to one brush and typeface. FormattedText holds its brush, so a cached
@@ -265,7 +265,7 @@ public class AxisRenderer
         return false;
     }
 
-    /// <summary>P4-4: 从缓存获取或创建 FormattedText</summary>
+    /// <summary>从缓存获取或创建 FormattedText</summary>
     private FormattedText GetOrCreateFormattedText(string text, IBrush brush,
                                                     Typeface typeface, double fontSize)
     {
