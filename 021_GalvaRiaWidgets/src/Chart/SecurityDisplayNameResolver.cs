@@ -117,10 +117,10 @@ internal static class SecurityDisplayNameResolver
         }
 
         // 2. 证券库
-        var security2 = CodeDBManager.GetSecurityName(code, security.Market);
-        if (IsUsableDisplayName(security2, code))
+        var securityName = CodeDBManager.GetSecurityName(code, security.Market);
+        if (IsUsableDisplayName(securityName, code))
         {
-            return security2;
+            return securityName;
         }
 
         // 3. 代码库

@@ -63,39 +63,39 @@ namespace GalvaRia.Widgets.Chart
             // This must run before any accumulation so a multi-day chart starts each new day with
             // fresh running totals.
             TrendChartWidget.ResetAverageStateForMultipleTrendDay(security, item.date_time, state, isMultipleTrend);
-            double num = double.NaN;
+            double averagePrice = double.NaN;
             if (!TrendChartWidget.IsTrendAveragePriceSupported(security))
-                num = double.NaN;
+                averagePrice = double.NaN;
             else if (MarketTypeExtension.CanSupportLeadIndex(security.Market))
             {
-                double double1 = TrendChartWidget.GetDouble(item.field_values, QuoteFields.lead_index);
+                double leadIndex = TrendChartWidget.GetDouble(item.field_values, QuoteFields.lead_index);
                 // Lead index arrives scaled by 10000 as a relative offset from the baseline: 125
                 // with baseline 20.00 gives (0.0125 + 1) * 20.00 = 20.25.
-                num = TrendChartWidget.IsUsableNumber(double1) ? (double1 / 10000.0 + 1.0) * baseLineValue : double.NaN;
+                averagePrice = TrendChartWidget.IsUsableNumber(leadIndex) ? (leadIndex / 10000.0 + 1.0) * baseLineValue : double.NaN;
             }
             else if (security.Market == Markets.HongkongIndex)
-                num = TrendChartWidget.CalculateAmountWeightedAverage(latestPrice, transactionAmount, state, baseLineValue);
+                averagePrice = TrendChartWidget.CalculateAmountWeightedAverage(latestPrice, transactionAmount, state, baseLineValue);
             else if (TrendChartWidget.ShouldUseLegacyVolumeWeightedAverage(security))
-                num = TrendChartWidget.CalculateVolumeWeightedAverage(latestPrice, cumulativeVolume, state, baseLineValue, TrendChartWidget.AllowsNonPositivePrice(security));
+                averagePrice = TrendChartWidget.CalculateVolumeWeightedAverage(latestPrice, cumulativeVolume, state, baseLineValue, TrendChartWidget.AllowsNonPositivePrice(security));
             else if (TrendChartWidget.ShouldUseLegacyIndexAverageField(security))
             {
                 double weightedAveragePrice = TrendChartWidget.CalculateVolumeWeightedAverage(latestPrice, cumulativeVolume, state, baseLineValue, TrendChartWidget.AllowsNonPositivePrice(security));
                 double legacyServerAveragePrice = TrendChartWidget.GetLegacyServerAveragePrice(security, item.field_values);
                 if (TrendChartWidget.IsUsableNumber(legacyServerAveragePrice))
-                    num = legacyServerAveragePrice;
+                    averagePrice = legacyServerAveragePrice;
                 else if (TrendChartWidget.GetDouble(item.field_values, QuoteFields.index_futures_average) == double.MinValue && TrendChartWidget.IsUsableNumber(state.LastAveragePrice))
-                    num = state.LastAveragePrice;
+                    averagePrice = state.LastAveragePrice;
                 else
-                    num = weightedAveragePrice;
+                    averagePrice = weightedAveragePrice;
             }
             else
-                num = TrendChartWidget.IsUsableNumber(transactionAmount) && TrendChartWidget.IsUsableNumber(cumulativeVolume) && cumulativeVolume != 0.0 ? transactionAmount / cumulativeVolume : double.NaN;
+                averagePrice = TrendChartWidget.IsUsableNumber(transactionAmount) && TrendChartWidget.IsUsableNumber(cumulativeVolume) && cumulativeVolume != 0.0 ? transactionAmount / cumulativeVolume : double.NaN;
             // Only usable results are remembered, so a NaN point never overwrites the
             // carried-forward average.
-            if (TrendChartWidget.IsUsableNumber(num))
-                state.LastAveragePrice = num;
+            if (TrendChartWidget.IsUsableNumber(averagePrice))
+                state.LastAveragePrice = averagePrice;
             state.PreviousTime = item.date_time;
-            return num;
+            return averagePrice;
         }
 
         private static void ResetAverageStateForMultipleTrendDay(Security security, DateTime currentTime, TrendChartWidget.TrendAverageState state, bool isMultipleTrend)
@@ -117,10 +117,10 @@ namespace GalvaRia.Widgets.Chart
                 return double.NaN;
             // A non-positive latest price is replaced by the baseline so the weighted sum never
             // gains a zero or negative contribution.
-            double num = latestPrice > 0.0 ? latestPrice : baseLineValue;
+            double price = latestPrice > 0.0 ? latestPrice : baseLineValue;
             // Only the growth in cumulative amount since the previous point is weighted. Example:
             // amount going from 1000 to 1500 at price 10 adds 5000.
-            state.WeightedAmount += (transactionAmount - state.PreviousAmountOrVolume) * num;
+            state.WeightedAmount += (transactionAmount - state.PreviousAmountOrVolume) * price;
             state.PreviousAmountOrVolume = transactionAmount;
             // Until some positive weight has accumulated, the baseline is shown as the average.
             return state.WeightedAmount > 0.0 ? state.WeightedAmount / transactionAmount : baseLineValue;
@@ -139,24 +139,24 @@ namespace GalvaRia.Widgets.Chart
                 return double.NaN;
             // Arbitrage spreads can be zero or negative, so for them any usable price counts.
             // Other markets need a positive price or fall back to the baseline.
-            bool flag = allowNonPositivePrice ? TrendChartWidget.IsUsableNumber(latestPrice) : latestPrice > 0.0;
-            double num = flag ? latestPrice : baseLineValue;
+            bool hasUsablePrice = allowNonPositivePrice ? TrendChartWidget.IsUsableNumber(latestPrice) : latestPrice > 0.0;
+            double price = hasUsablePrice ? latestPrice : baseLineValue;
             double previousAmountOrVolume = state.PreviousAmountOrVolume;
-            double num1 = cumulativeVolume - state.PreviousAmountOrVolume;
+            double volumeDelta = cumulativeVolume - state.PreviousAmountOrVolume;
             // A flat or falling cumulative volume adds nothing, which keeps out negative weights
             // from resets or out-of-order data.
-            if (num1 > 0.0)
+            if (volumeDelta > 0.0)
             {
-                state.WeightedAmount += num1 * num;
+                state.WeightedAmount += volumeDelta * price;
                 state.HasAccumulated = true;
             }
             state.PreviousAmountOrVolume = cumulativeVolume;
             // For spread markets the weighted sum may legitimately be zero or negative, so a flag
             // records whether anything was accumulated instead.
-            bool flag1 = allowNonPositivePrice ? state.HasAccumulated : state.WeightedAmount > 0.0;
+            bool hasAverage = allowNonPositivePrice ? state.HasAccumulated : state.WeightedAmount > 0.0;
             // A volume that went backwards yields NaN for this point even though the stored
             // previous volume has already been moved to it.
-            if (!(cumulativeVolume >= previousAmountOrVolume & flag1))
+            if (!(cumulativeVolume >= previousAmountOrVolume & hasAverage))
                 return double.NaN;
             return state.WeightedAmount / cumulativeVolume;
         }
@@ -431,14 +431,14 @@ namespace GalvaRia.Widgets.Chart
             lowerLimit = double.NaN;
             if (fieldValues == null)
                 return;
-            object obj1;
-            double result1;
-            if (fieldValues.TryGetValue(QuoteFields.upperlim, out obj1) && TrendChartWidget.TryConvertToDouble(obj1, out result1) && double.IsFinite(result1))
-                upperLimit = result1;
-            object obj2;
-            double result2;
-            if (fieldValues.TryGetValue(QuoteFields.lowerlim, out obj2) && TrendChartWidget.TryConvertToDouble(obj2, out result2) && double.IsFinite(result2))
-                lowerLimit = result2;
+            object upperValue;
+            double upper;
+            if (fieldValues.TryGetValue(QuoteFields.upperlim, out upperValue) && TrendChartWidget.TryConvertToDouble(upperValue, out upper) && double.IsFinite(upper))
+                upperLimit = upper;
+            object lowerValue;
+            double lower;
+            if (fieldValues.TryGetValue(QuoteFields.lowerlim, out lowerValue) && TrendChartWidget.TryConvertToDouble(lowerValue, out lower) && double.IsFinite(lower))
+                lowerLimit = lower;
             // Both limits being exactly zero means no limit data, so neither line is drawn.
             if (upperLimit != 0.0 || lowerLimit != 0.0)
                 return;
@@ -582,10 +582,10 @@ namespace GalvaRia.Widgets.Chart
                 return double.NaN;
             if (MarketTypeExtension.CanSupportLeadIndex(security.Market))
             {
-                double double1 = TrendChartWidget.GetDouble(fieldValues, QuoteFields.lead_index);
+                double leadIndex = TrendChartWidget.GetDouble(fieldValues, QuoteFields.lead_index);
                 // A missing lead index or a non-positive baseline repeats the previous average
                 // instead of drawing a gap.
-                return TrendChartWidget.IsUsableNumber(double1) && TrendChartWidget.IsUsableNumber(baseLineValue) && baseLineValue > 0.0 ? (double1 / 10000.0 + 1.0) * baseLineValue : (TrendChartWidget.IsUsableNumber(previousAveragePrice) ? previousAveragePrice : double.NaN);
+                return TrendChartWidget.IsUsableNumber(leadIndex) && TrendChartWidget.IsUsableNumber(baseLineValue) && baseLineValue > 0.0 ? (leadIndex / 10000.0 + 1.0) * baseLineValue : (TrendChartWidget.IsUsableNumber(previousAveragePrice) ? previousAveragePrice : double.NaN);
             }
             double latestPrice = TrendChartWidget.GetDouble(fieldValues, QuoteFields.latest);
             if (TrendChartWidget.ShouldUseLegacyVolumeWeightedAverage(security))
@@ -593,9 +593,9 @@ namespace GalvaRia.Widgets.Chart
             double legacyServerAveragePrice = TrendChartWidget.GetLegacyServerAveragePrice(security, fieldValues);
             if (TrendChartWidget.IsUsableNumber(legacyServerAveragePrice))
                 return legacyServerAveragePrice;
-            double double2 = TrendChartWidget.GetDouble(fieldValues, QuoteFields.transaction_amount);
+            double transactionAmount = TrendChartWidget.GetDouble(fieldValues, QuoteFields.transaction_amount);
             // Amount divided by volume is only used when volume is positive.
-            return TrendChartWidget.IsUsableNumber(double2) && cumulativeVolume > 0.0 ? double2 / cumulativeVolume : double.NaN;
+            return TrendChartWidget.IsUsableNumber(transactionAmount) && cumulativeVolume > 0.0 ? transactionAmount / cumulativeVolume : double.NaN;
         }
 
         private static bool ShouldRequestLegacyIndexAverage(Security security)
