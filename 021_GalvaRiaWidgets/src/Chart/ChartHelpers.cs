@@ -293,7 +293,7 @@ public static class ChartHelpers
             {
                 // Example: [2, 1, 1] becomes [0, 0.5, 0.25, 0.25]. A zero total divides by zero
                 // and gives NaN.
-                actual_layout.Add((double)item / total_size);
+                actual_layout.Add(item / total_size);
             }
             user_layout = actual_layout;
             return actual_layout;
@@ -378,14 +378,12 @@ public static class ChartHelpers
 
         public static double fix_delta_value(double native)
         {
-            var result = (int)native + corrector;
-            return result;
+            return (int)native + corrector;
         }
 
         public static double fix_delta_x_value(double native)
         {
-            var result = fix_delta_value(native) - 1;
-            return result;
+            return fix_delta_value(native) - 1;
         }
 
         public static bool IsPlotAreaValid(IPlotArea plotArea)

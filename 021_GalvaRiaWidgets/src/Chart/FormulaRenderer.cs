@@ -446,8 +446,7 @@ public class FormulaRenderer
     private static int GetTailStart(IndicatorDrawType drawType, int visibleStart, int historyEndExclusive)
     {
         // 折线尾段从历史段最后一点开始，使两段相连。
-        var tailStart = drawType == IndicatorDrawType.Curve ? Math.Max(visibleStart, historyEndExclusive - 1) : historyEndExclusive;
-        return tailStart;
+        return drawType == IndicatorDrawType.Curve ? Math.Max(visibleStart, historyEndExclusive - 1) : historyEndExclusive;
     }
 
     private static double IndexToCenterX(int index, RenderMapping mapping, Rect plotArea)

@@ -272,8 +272,7 @@ namespace GalvaRia.Widgets.Chart
 
             // Opacity is only ever lowered, never raised. Brushes that are not solid pass through
             // unchanged.
-            IBrush dimmedBrush = new SolidColorBrush(solid.Color, Math.Min(solid.Opacity, 0.2));
-            return dimmedBrush;
+            return new SolidColorBrush(solid.Color, Math.Min(solid.Opacity, 0.2));
         }
 
         /// <summary>

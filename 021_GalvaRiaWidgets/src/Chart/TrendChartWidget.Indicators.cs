@@ -522,8 +522,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         {
             // Copy the items so the async refresh works on a fixed list while the data source
             // keeps changing.
-            IReadOnlyList<TrendItem> loadedItems = _chartControl.DataSource.Items.ToList();
-            return loadedItems;
+            return _chartControl.DataSource.Items.ToList();
         }
 
         return _chartControl.DataSource.GetCombinedMultiDayItems();
