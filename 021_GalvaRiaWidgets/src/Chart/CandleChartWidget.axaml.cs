@@ -3866,7 +3866,7 @@ namespace GalvaRia.Widgets.Chart
             service.OpenEditor(new IndicatorWorkspaceOpenRequest(
                 TopLevel.GetTopLevel(this) as Window,
                 indicatorId,
-                Source: "IndicatorSetting.EditSource",
+                Source: IndicatorSettingWindow.SourceEditEntryPoint,
                 Security: _security is { } security && Security.IsGood(security) ? security : null,
                 PeriodKey: _period.Id().ToString()));
         }

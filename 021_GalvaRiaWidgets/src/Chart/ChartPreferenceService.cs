@@ -810,7 +810,7 @@ public sealed class ChartPreferenceService : IDrawingFavoritePreferenceStore
     {
         // The "__all__" period key is treated like apply-to-all, so it never becomes a
         // period-specific entry.
-        if (applyToAllPeriods || periodKey == "__all__")
+        if (applyToAllPeriods || periodKey == IndicatorParamOverride.AllPeriodsKey)
         {
             return SaveIndicatorOverrideAllPeriods(
                 scopeId,
@@ -899,7 +899,7 @@ public sealed class ChartPreferenceService : IDrawingFavoritePreferenceStore
             var exactSuffix = ":" + indicatorId;
             // Keys are copied with ToList because the dictionary is modified inside the loop.
             foreach (var key in preference.IndicatorOverrides.Keys
-                         .Where(k => !k.StartsWith("__all__", StringComparison.Ordinal)
+                         .Where(k => !k.StartsWith(IndicatorParamOverride.AllPeriodsKey, StringComparison.Ordinal)
                                   && k.EndsWith(exactSuffix, StringComparison.Ordinal)
                                   && k.Length > exactSuffix.Length)
                          .ToList())

@@ -705,7 +705,7 @@ public partial class TrendChartWidget : Widget, ISecuritySettable, ISecuritySele
         workspaceService.OpenEditor(new IndicatorWorkspaceOpenRequest(
             TopLevel.GetTopLevel(this) as Window,
             indicatorId,
-            "IndicatorSetting.EditSource",
+            IndicatorSettingWindow.SourceEditEntryPoint,
             _security is null || Security.IsGood(_security) ? _security : null,
             false,
             null,

@@ -463,7 +463,7 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
             var overrideSnapshot = localCustom
                 ? null
                 : preferences.GetIndicatorOverride(
-                    ChartPreferenceKind.Candle, "__all__", model.IndicatorId);
+                    ChartPreferenceKind.Candle, IndicatorParamOverride.AllPeriodsKey, model.IndicatorId);
             if (overrideSnapshot != null)
             {
                 var paramsArray = GalvaRia.Util.JsonHelper.ParseArray(overrideSnapshot.ParamsJson);
