@@ -343,7 +343,7 @@ public sealed partial class IndicatorCatalogService : IIndicatorCatalogService, 
 		{
 			foreach (var item in items)
 			{
-				for (var attempt = 0; attempt < 3; attempt++)
+				for (var attempt = 0; attempt < CloudSyncRequestAttempts; attempt++)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 					if (attempt > 0)

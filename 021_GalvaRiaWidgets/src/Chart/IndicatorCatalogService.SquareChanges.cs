@@ -26,7 +26,7 @@ namespace GalvaRia.Widgets.Chart
                 pendingChanges = _pendingSquareChanges.ToArray();
             }
 
-            for (int attempt = 0; attempt < 3; attempt++)
+            for (int attempt = 0; attempt < CloudSyncRequestAttempts; attempt++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 EnsureCurrentAccount(accountVersion);
@@ -92,7 +92,7 @@ namespace GalvaRia.Widgets.Chart
                 }
             }
 
-            LogHelper.Quote.LogWarn($"[IndicatorCatalogService] 广场订阅状态尚未反映到可用目录，保留当前目录: attempts={3}, changes={pendingChanges.Length}");
+            LogHelper.Quote.LogWarn($"[IndicatorCatalogService] 广场订阅状态尚未反映到可用目录，保留当前目录: attempts={CloudSyncRequestAttempts}, changes={pendingChanges.Length}");
             return (result: CloudIndicatorCatalogQueryResult.Failed, snapshotVersion: snapshotVersion);
         }
     }

@@ -195,7 +195,7 @@ namespace GalvaRia.Widgets.Chart
 
             // The source row stays in the layout to hold its slot but becomes invisible; the ghost
             // stands in for it.
-            row.Opacity = 0d;
+            row.Opacity = FavoriteDragPlaceholderOpacity;
         }
 
         private void UpdateFavoriteDragGhost(Point pointerInSections)
@@ -459,7 +459,7 @@ namespace GalvaRia.Widgets.Chart
             var maxWidth = Math.Max(0, container.Bounds.Width
                 - leadingControl.Bounds.Width
                 - trailingWidth
-                - (6 * visibleTrailingCount));
+                - (IndicatorItemInnerGap * visibleTrailingCount));
             var normalNameWidth = MeasureIndicatorNameWidth(name, fullName, Themes.Fonts[FontKeys.Smaller]);
             var compactNameWidth = MeasureIndicatorNameWidth(name, fullName, Themes.Fonts[FontKeys.Smallest]);
             var (fontSizeKey, needsToolTip) = ResolveIndicatorNameLayoutDecision(
@@ -503,7 +503,7 @@ namespace GalvaRia.Widgets.Chart
         {
             // The 0.5 px tolerance stops rounding in text measurement from showing a tooltip for
             // names that just fit.
-            return fullNameWidth > availableWidth + 0.5;
+            return fullNameWidth > availableWidth + NameOverflowTolerance;
         }
 
         private Panel FindCustomReorderHost(Point pointerInSections)
@@ -711,8 +711,8 @@ namespace GalvaRia.Widgets.Chart
         {
             var host = new Border
             {
-                Width = 16,
-                Height = 16,
+                Width = IndicatorCheckboxHostSize,
+                Height = IndicatorCheckboxHostSize,
                 Background = Brushes.Transparent
             };
             UpdateIndicatorCheckboxHost(host, isChecked, isEnabled);

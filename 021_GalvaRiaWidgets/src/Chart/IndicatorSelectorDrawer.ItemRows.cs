@@ -168,8 +168,8 @@ public partial class IndicatorSelectorDrawer : Grid
             "Brush.IconSecondary",
             "Brush.IconActive")
         {
-            Width = 16,
-            Height = 16,
+            Width = SectionToggleIconSize,
+            Height = SectionToggleIconSize,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             IsHitTestVisible = false
@@ -182,14 +182,14 @@ public partial class IndicatorSelectorDrawer : Grid
     {
         var row = new FxBorder
         {
-            Height = 32,
+            Height = IndicatorItemHeight,
             Cursor = new Cursor(attachInteraction && item.IsSelectable
                 ? StandardCursorType.Hand
                 : StandardCursorType.Arrow),
-            Opacity = !item.IsSelectable && !item.IsDraft ? IndicatorUnavailableOpacity : 1d,
+            Opacity = !item.IsSelectable && !item.IsDraft ? IndicatorUnavailableOpacity : IndicatorSelectableOpacity,
             IsHitTestVisible = attachInteraction,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            Padding = new Thickness(8, 0)
+            Padding = new Thickness(IndicatorItemHorizontalPadding, 0)
         };
         ThemeMetricExtension.SetCornerRadiusMetric(row, ComponentMetricKeys.RadiusSm);
         // In editor picker mode the active row gets the button surface to mark the current choice.
@@ -206,7 +206,7 @@ public partial class IndicatorSelectorDrawer : Grid
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            Spacing = 6,
+            Spacing = IndicatorItemInnerGap,
             ClipToBounds = true
         };
 

@@ -416,8 +416,8 @@ public partial class IndicatorSelectorDrawer : Grid
     {
         var shell = new FxBorder
         {
-            Height = 32,
-            BorderThickness = new Thickness(0.5)
+            Height = SearchBoxHeight,
+            BorderThickness = new Thickness(SearchBorderThickness)
         };
         shell.SetBackgroundKey("Brush.SurfaceQuinary");
         shell.SetBorderBrushKey("Brush.Border12");

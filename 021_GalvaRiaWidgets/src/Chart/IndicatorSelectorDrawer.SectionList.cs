@@ -53,7 +53,7 @@ public partial class IndicatorSelectorDrawer : Avalonia.Controls.Grid
         title.SetForegroundKey("Brush.TextPrimary");
         titleGrid.Children.Add(new Avalonia.Controls.Border
         {
-            Padding = new Thickness(1, 2),
+            Padding = new Thickness(TitleInnerHorizontalPadding, TitleInnerVerticalPadding),
             Child = title
         });
 
@@ -63,7 +63,7 @@ public partial class IndicatorSelectorDrawer : Avalonia.Controls.Grid
 
         return new Avalonia.Controls.Border
         {
-            Padding = new Thickness(4, 4, 0, 4),
+            Padding = new Thickness(HeaderInset, HeaderInset, 0, HeaderInset),
             Child = titleGrid
         };
     }
@@ -115,7 +115,7 @@ public partial class IndicatorSelectorDrawer : Avalonia.Controls.Grid
         // The footer starts hidden. RefreshSectionsCore shows it only in K-line catalog mode.
         return new Avalonia.Controls.Border
         {
-            Padding = new Thickness(4),
+            Padding = new Thickness(FooterInset),
             Child = footerGrid,
             IsVisible = false
         };

@@ -34,7 +34,7 @@ private static Control CreateIndicatorCheckboxVisual(bool isChecked,bool isEnabl
 // A checked box is a filled square with a tick. Disabled items use the disabled brushes instead of
 // the brand colours.
 if(isChecked)return new FxBorder{Child=new GalvaRiaIcon(FigmaIconKeys.CommonChecked24,isEnabled?"Brush.TextActive":"Brush.IconDisable",isEnabled?"Brush.TextActive":"Brush.IconDisable"
-){Width=10,Height=10,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,
+){Width=IndicatorCheckboxGlyphSize,Height=IndicatorCheckboxGlyphSize,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,
 IsHitTestVisible=false},
 CornerRadius=new CornerRadius(2),}.WithBackgroundKey(isEnabled?"Brush.BrandBlue1":"Brush.SurfaceTertiary");
 // An unchecked box is only an outline on a transparent fill.
@@ -50,7 +50,7 @@ row.WithBackgroundKey(isHovered?"Brush.SurfaceHover":isSelected?"Brush.SurfaceBu
 if(actionHost!=null){actionHost.IsVisible=isHovered;}
 foreach(var button in actionButtons){button.Opacity=isHovered?1:0;button.IsHitTestVisible=isHovered;}}
 private FxButton CreateActionButton(IndicatorSelectorDrawer.IndicatorItemActionState action,Action onClick){
-var button=new FxButton{Variant=GalvaRiaButtonVariant.Icon,IconKey=action.IconKey,IconSize=16,IsIconHighlightEnabled=false};
+var button=new FxButton{Variant=GalvaRiaButtonVariant.Icon,IconKey=action.IconKey,IconSize=ActionIconSize,IsIconHighlightEnabled=false};
 button.Width=20;
 button.Height=20;
 button.MinWidth=20;
@@ -74,7 +74,7 @@ button.Click+=(_,e)=>{e.Handled=true;SuppressItemTapForCurrentGesture();onClick(
 return button;}
 private static FxBorder BuildIndicatorActionDivider()
 {
-return new FxBorder{Width=1,Height=10,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,IsHitTestVisible=false}
+return new FxBorder{Width=IndicatorActionDividerWidth,Height=IndicatorActionDividerHeight,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center,IsHitTestVisible=false}
 .WithBackgroundKey("Brush.Divider08");}
 
 internal static void SetIndicatorToolTip(Control owner,string text){

@@ -594,8 +594,8 @@ namespace GalvaRia.Widgets.Chart {
             IndicatorLineStyle style) {
             var thicknessBox = CreateSettingsStepper(
                 style.LineThick,
-                1,
-                9,
+                MinLineThickness,
+                MaxLineThickness,
                 1,
                 0,
                 NumericEditorWidth);
@@ -662,7 +662,7 @@ namespace GalvaRia.Widgets.Chart {
                     lineStylesJson = string.Empty;
                     return false;
                 }
-                thick = Math.Clamp(thick, 1, 9);
+                thick = Math.Clamp(thick, MinLineThickness, MaxLineThickness);
                 _currentLineStyles[i].LineThick = thick;
                 _lineThicknessSteppers[i].Value = thick;
             }

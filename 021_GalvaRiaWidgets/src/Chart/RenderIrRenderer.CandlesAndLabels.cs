@@ -321,9 +321,9 @@ internal sealed partial class RenderIrRenderer
                 var closeY = yAxis.PriceToY(candle.Close) + plotArea.Top;
                 var top = Math.Min(openY, closeY);
                 var bottom = Math.Max(openY, closeY);
-                if (bottom - top < 1)
+                if (bottom - top < DojiMinBodyHeight)
                 {
-                    bottom = top + 1;
+                    bottom = top + DojiMinBodyHeight;
                 }
 
                 // Close equal to open goes to the equal group, which has its own colour apart from
@@ -667,9 +667,9 @@ internal sealed partial class RenderIrRenderer
         var requested = double.IsFinite(protocolTextSize) && protocolTextSize > 0
             ? protocolTextSize
             : Themes.Fonts[FontKeys.IndicatorText];
-        // The size is kept between 8 and LabelTextSizeMax; a missing, zero or negative size uses
-        // the theme's indicator text size.
-        return System.Math.Clamp(requested, 8d, LabelTextSizeMax);
+        // The size is kept between LabelTextSizeMin and LabelTextSizeMax; a missing, zero or
+        // negative size uses the theme's indicator text size.
+        return System.Math.Clamp(requested, LabelTextSizeMin, LabelTextSizeMax);
     }
 
     internal static bool TryResolveLabelDrawPoint(

@@ -64,14 +64,14 @@ namespace GalvaRia.Widgets.Chart
                     lineContext.LineTo(new Point(centerX, lineEndY), true);
                     lineContext.EndFigure(false);
                     // A small dot marks the anchor; the arrow and its badge sit past the end of the dotted line.
-                    AppendCircle(arrowContext, new Point(centerX, anchorY + outwardDirection * 3), 3);
+                    AppendCircle(arrowContext, new Point(centerX, anchorY + outwardDirection * 3), TradeMarkerDotRadius);
                     // A negative direction means the marker extends up the screen. The arrow is
                     // flagged pointsDown in that case; see AppendTradeArrow for which end holds
                     // the head.
                     AppendTradeArrow(arrowContext, new Point(centerX, arrowCenterY), outwardDirection < 0);
                     AppendRoundedRectangle(
                         backgroundContext,
-                        new Rect(centerX - TradeMarkerBackgroundWidth / 2, arrowCenterY - 7.5, TradeMarkerBackgroundWidth, 15),
+                        new Rect(centerX - TradeMarkerBackgroundWidth / 2, arrowCenterY - 7.5, TradeMarkerBackgroundWidth, TradeMarkerBackgroundHeight),
                         2.5);
                 }
             }
@@ -155,8 +155,8 @@ namespace GalvaRia.Widgets.Chart
                 // side points outward. When the label sits above the badge, its height is also
                 // subtracted so its bottom edge lands at the gap.
                 double top = outwardDirection > 0
-                    ? arrowCenterY + 7.5 + 2
-                    : arrowCenterY - 7.5 - 2 - formatted.Height;
+                    ? arrowCenterY + 7.5 + TradeMarkerTextGap
+                    : arrowCenterY - 7.5 - TradeMarkerTextGap - formatted.Height;
                 dc.DrawText(formatted, new Point(left, top));
             }
         }
@@ -194,7 +194,7 @@ namespace GalvaRia.Widgets.Chart
             lineEndY = anchorY + outwardDirection * TradeMarkerLineLength;
             // The arrow centre sits 5 px past the end of the line. Example: anchor 100, line
             // length L and direction +1 put the arrow centre at 100 + L + 5.
-            arrowCenterY = lineEndY + outwardDirection * 5;
+            arrowCenterY = lineEndY + outwardDirection * TradeMarkerArrowOffset;
         }
 
         /// <summary>

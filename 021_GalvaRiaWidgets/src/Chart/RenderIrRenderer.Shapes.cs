@@ -782,6 +782,6 @@ internal sealed partial class RenderIrRenderer
 
     internal static bool ShouldUseBarRectangle(double width)
     {
-        return width > 1d;
+        return width > BarRectThreshold;
     }
 }

@@ -460,7 +460,7 @@ public partial class TrendDrawingControl : ChartDrawingControlBase
         var localX = point.X - mainPlot.Left;
         // At least 2 pixels or half a point step must lie beyond the last point, so a click right
         // on the final point does not count as trailing.
-        var snapTolerance = Math.Max(2.0, GetPointStepWidth() * 0.5);
+        var snapTolerance = Math.Max(CrosshairTrailingDataTolerance, GetPointStepWidth() * 0.5);
         return localX > lastDataLocalX + snapTolerance;
     }
 

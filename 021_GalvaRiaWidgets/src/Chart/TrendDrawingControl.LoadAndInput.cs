@@ -454,7 +454,7 @@ namespace GalvaRia.Widgets.Chart
 
             // A release within 4 pixels of the press on both axes counts as a click and toggles
             // the crosshair. A larger movement is treated as a drag and does nothing here.
-            if (Math.Abs(releasePoint.X - _pressedPoint.X) <= 4 && Math.Abs(releasePoint.Y - _pressedPoint.Y) <= 4) // 轻微移动作为点击
+            if (Math.Abs(releasePoint.X - _pressedPoint.X) <= CrosshairToggleMoveThreshold && Math.Abs(releasePoint.Y - _pressedPoint.Y) <= CrosshairToggleMoveThreshold) // 轻微移动作为点击
             {
                 ToggleCrosshair(releasePoint);
                 RequestRefresh(ChartInvalidationKind.Interaction);

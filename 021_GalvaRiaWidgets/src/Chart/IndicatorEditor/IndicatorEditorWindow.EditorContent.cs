@@ -537,7 +537,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
 
         // The length limit counts UTF-16 characters. A Chinese name of up to eight characters
         // fits.
-        if (normalized.Length > 8)
+        if (normalized.Length > ParameterNameMaxLength)
         {
             errorMessage = "最多输入8个字";
             return false;
@@ -564,7 +564,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
 
         // The length check comes before the empty check, so text over 20 characters is reported as
         // too long, not as non-numeric.
-        if (normalized.Length > 20)
+        if (normalized.Length > NumericInputMaxLength)
         {
             errorMessage = "超出20个字";
             return false;

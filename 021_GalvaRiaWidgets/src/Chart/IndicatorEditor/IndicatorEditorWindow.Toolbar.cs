@@ -757,7 +757,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                 // PreviewResultMaxAttempts budget.
                 if (imageStatus.IsLoading)
                 {
-                    await System.Threading.Tasks.Task.Delay(50).ConfigureAwait(false);
+                    await System.Threading.Tasks.Task.Delay(PreviewResultRetryDelayMs).ConfigureAwait(false);
                     continue;
                 }
 
@@ -771,7 +771,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             // A null result means the chart has not produced output yet. Waiting 50 ms per attempt
             // bounds the whole poll at roughly PreviewResultMaxAttempts × 50 ms; 40 attempts, for
             // example, gives about 2 s before the timeout message.
-            await System.Threading.Tasks.Task.Delay(50).ConfigureAwait(false);
+            await System.Threading.Tasks.Task.Delay(PreviewResultRetryDelayMs).ConfigureAwait(false);
         }
 
         return new IndicatorEditorPreviewRunResult(false, false, "效果图计算超时，请检查行情连接后重试。");
@@ -813,7 +813,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
                     return result.Started;
                 }
 
-                await System.Threading.Tasks.Task.Delay(50).ConfigureAwait(false);
+                await System.Threading.Tasks.Task.Delay(PreviewChartReadyStartRetryDelayMs).ConfigureAwait(false);
             }
 
             return false;
