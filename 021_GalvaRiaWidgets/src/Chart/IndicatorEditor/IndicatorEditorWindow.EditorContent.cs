@@ -124,7 +124,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
             Variant = GalvaRiaButtonVariant.TextSecondary,
             LeadingIconKey = actionIconKey,
             IconFillColorKey = DocumentTabActionIconBrushKey,
-            IconSize = 16,
+            IconSize = HomeActionIconSize,
             Size = GalvaRiaControlSize.Medium,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Center,

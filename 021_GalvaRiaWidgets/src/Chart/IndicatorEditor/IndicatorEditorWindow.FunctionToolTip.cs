@@ -21,7 +21,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
 {
     private static readonly string DocumentTabRadiusMetricKey = ComponentMetricKeys.RadiusMd;
     private static readonly TimeSpan IndicatorSavedPromptAutoCloseAfter = TimeSpan.FromSeconds(3);
-    private static readonly string[] DigitOptions = new[] { "按照品种适配", "0", "1", "2", "3", "4", "5", "6", "7", "8" };
+    private static readonly string[] DigitOptions = new[] { AutoDigitOption, "0", "1", "2", "3", "4", "5", "6", "7", "8" };
 
     private static readonly Regex ParameterNameRegex = new(
         @"^[\u4e00-\u9fa5a-zA-Z][\u4e00-\u9fa5a-zA-Z0-9]*$",
@@ -207,7 +207,7 @@ internal sealed partial class IndicatorEditorWindow : GalvaRiaWindow
         // detection.
         ToolTip.SetTip(_sourceEditor, _sourceFunctionToolTip);
         ToolTip.SetPlacement(_sourceEditor, PlacementMode.Pointer);
-        ToolTip.SetHorizontalOffset(_sourceEditor, 12);
+        ToolTip.SetHorizontalOffset(_sourceEditor, SourceFunctionToolTipOffset);
         ToolTip.SetVerticalOffset(_sourceEditor, 12);
         ToolTip.SetIsOpen(_sourceEditor, true);
     }

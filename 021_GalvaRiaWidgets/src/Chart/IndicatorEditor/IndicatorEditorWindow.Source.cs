@@ -287,7 +287,7 @@ partial class IndicatorEditorWindow
         IndicatorFunctionDefinition definition = candidate.Definition;
         FxGrid root = new()
         {
-            Height = 24,
+            Height = SourceCompletionItemHeight,
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Center
