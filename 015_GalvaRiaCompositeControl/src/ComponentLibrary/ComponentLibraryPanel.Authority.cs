@@ -242,9 +242,8 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
 
             panel.Children.Add(CreatePreviewSubsectionLabel("优先修复 Top 12"));
             // Findings are taken in the order the scan returns them, with no sorting here, so
-            // "Top" relies on that order. The heading says 12, but the count shown comes from the
-            // constant.
-            foreach (var item in debt.Findings.Take(ComboBoxScrollableDropDownPreviewItemCount))
+            // "Top" relies on that order.
+            foreach (var item in debt.Findings.Take(12))
             {
                 panel.Children.Add(CreateDebtPriorityRow(item));
             }
@@ -414,12 +413,12 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                 [
                     $"高风险 {highRiskCount}",
                     $"中风险 {mediumRiskCount}",
-                    $"展示 Top {Math.Min(heatmap.Count, ComboBoxScrollableDropDownPreviewItemCount)}"
+                    $"展示 Top {Math.Min(heatmap.Count, 12)}"
                 ],
                 "暂无影响数据"));
-            // Rows follow the order BuildTokenHeatmapItems returns, capped by the same constant as
-            // the label.
-            foreach (var item in heatmap.Take(ComboBoxScrollableDropDownPreviewItemCount))
+            // Rows follow the order BuildTokenHeatmapItems returns, capped at the same count as the
+            // label.
+            foreach (var item in heatmap.Take(12))
             {
                 panel.Children.Add(CreateGovernanceHeatmapRow(item));
             }

@@ -238,10 +238,8 @@ internal sealed partial class ComponentLibraryPanel : Border
                 var derivedCount = snapshot.DerivedBindings.Count;
                 // Any one strong signal is enough for a level. Nine direct bindings make a token 高
                 // whatever its other counts. Three derived bindings make it at least 中, unless it
-                // already reaches a 高 threshold. The high component threshold reuses
-                // ComboBoxScrollableDropDownPreviewItemCount, so changing that constant also moves
-                // the heatmap.
-                var risk = componentCount >= ComboBoxScrollableDropDownPreviewItemCount || directCount >= 8
+                // already reaches a 高 threshold.
+                var risk = componentCount >= 12 || directCount >= 8
                     ? "高"
                     : componentCount >= 5 || derivedCount >= 3
                         ? "中"

@@ -306,7 +306,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         if (isEditable)
         {
             editor = CreateColorValueTextBox(currentValueProvider(), readOnly: false);
-            editor.Width = PreviewStateTileStandardWidth;
+            editor.Width = 106;
             editor.Height = 26;
             editor.PlaceholderText = "#AARRGGBB";
             editor.LostFocus += (_, _) =>

@@ -207,7 +207,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         {
             FxButton btn = CreateActionButton(GetCategoryDisplayName(category));
             // 用最小宽度确保"通用填充""自定义组件"这类 4 个字的 tab 能整体渲染
-            btn.MinWidth = PreviewStateTileMinHeight;
+            btn.MinWidth = 64;
             // Each loop pass has its own category variable, so each button selects its own tab.
             btn.Click += (_, _) =>
             {

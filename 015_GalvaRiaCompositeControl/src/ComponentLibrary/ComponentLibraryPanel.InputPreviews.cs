@@ -117,7 +117,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         panel.Children.Add(new FxComboBox { Width = 280, ItemsSource = new[] { "选项 A", "选项 B", "选项 C" }, SelectedIndex = 1 });
         panel.Children.Add(new FxCalendarDatePicker { Width = 220, SelectedDate = selectedDate });
         panel.Children.Add(new FxDatePicker { Width = 220, SelectedDate = selectedDate });
-        panel.Children.Add(new FxTimePicker { Width = 140, SelectedTime = new TimeSpan(14, MaxHistoryEntries, 0) });
+        panel.Children.Add(new FxTimePicker { Width = 140, SelectedTime = new TimeSpan(14, 30, 0) });
         panel.Children.Add(new FxCalendar { Width = 320, DisplayDate = selectedDate, SelectedDate = selectedDate });
         return panel;
     }
@@ -152,7 +152,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             }),
             CreateFxVariantOption("FxTimePicker", "avalonia.datetime.time", disabled =>
             {
-                var picker = new FxTimePicker { Width = 160, SelectedTime = new TimeSpan(14, MaxHistoryEntries, 0) };
+                var picker = new FxTimePicker { Width = 160, SelectedTime = new TimeSpan(14, 30, 0) };
                 return ApplyPreviewState(picker, "avalonia.datetime.time", disabled);
             })
         ];

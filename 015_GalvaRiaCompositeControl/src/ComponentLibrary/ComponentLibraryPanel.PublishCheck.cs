@@ -483,8 +483,8 @@ internal sealed partial class ComponentLibraryPanel : Border
 
     private Control CreateChangedTokenList()
     {
-        // The list is capped at the same count as the scrollable combo-box preview.
-        IReadOnlyList<string> changedTokenKeys = CollectChangedTokenKeys().Take(ComboBoxScrollableDropDownPreviewItemCount).ToArray();
+        // The list is capped at 12 keys.
+        IReadOnlyList<string> changedTokenKeys = CollectChangedTokenKeys().Take(12).ToArray();
         if (changedTokenKeys.Count == 0)
         {
             FxTextBlock emptyText = new()

@@ -27,14 +27,14 @@ internal sealed partial class ComponentLibraryPanel : Border
             Width = 280.0,
             Minimum = 0.0,
             Maximum = 100.0,
-            Value = PreviewStateTileMinHeight
+            Value = 64.0
         });
         Value.Children.Add(new FxProgressBar
         {
             Width = 280.0,
             Minimum = 0.0,
             Maximum = 100.0,
-            Value = PreviewStateTileMinHeight
+            Value = 64.0
         });
         // An indeterminate bar ignores Minimum, Maximum and Value and shows continuous motion, so
         // no range is set.

@@ -2344,10 +2344,10 @@ public sealed class KeyboardElf : UserControl
     {
         var button = new FxButton
         {
-            Width = PopupShadowPadding,
-            Height = PopupShadowPadding,
-            MinWidth = PopupShadowPadding,
-            MinHeight = PopupShadowPadding,
+            Width = 20,
+            Height = 20,
+            MinWidth = 20,
+            MinHeight = 20,
             Padding = new Thickness(2),
             Variant = GalvaRiaButtonVariant.Icon,
             BorderThickness = new Thickness(0),
@@ -2627,7 +2627,7 @@ public sealed class KeyboardElf : UserControl
             if (Model.Security.IsNullOrBad(security))
             {
                 SetFavoriteVisualState(key, originalIsFavorite, sourceButton);
-                ToastService.ShowError("当前合约无效，无法更新自选。", FavoriteServiceRefreshIntervalMilliseconds);
+                ToastService.ShowError("当前合约无效，无法更新自选。", 3000);
                 return;
             }
 
@@ -2635,7 +2635,7 @@ public sealed class KeyboardElf : UserControl
             if (watchListService is null)
             {
                 SetFavoriteVisualState(key, originalIsFavorite, sourceButton);
-                ToastService.ShowError("自选服务不可用。", FavoriteServiceRefreshIntervalMilliseconds);
+                ToastService.ShowError("自选服务不可用。", 3000);
                 return;
             }
 
@@ -2650,7 +2650,7 @@ public sealed class KeyboardElf : UserControl
                 SetFavoriteVisualState(key, originalIsFavorite, sourceButton);
                 ToastService.ShowError(
                     originalIsFavorite ? "取消自选失败，请稍后重试。" : "加入自选失败，请稍后重试。",
-                    FavoriteServiceRefreshIntervalMilliseconds);
+                    3000);
                 FocusSearchBox();
                 return;
             }

@@ -258,7 +258,7 @@ public sealed class ReConnectWindow : GalvaRiaFloatingToastWindow
         {
             Variant = GalvaRiaButtonVariant.Ghost,
             IconKey = IconKeys.CommonClose,
-            IconSize = ContentColumnSpacing,
+            IconSize = 14,
             BorderThickness = new Avalonia.Thickness(0),
             Padding = new Avalonia.Thickness(0),
             Width = 18,

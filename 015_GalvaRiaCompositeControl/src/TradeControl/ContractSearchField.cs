@@ -654,7 +654,7 @@ namespace GalvaRia.CompositeControl.TradeControl
             card.SetBorderThicknessMetric(ComponentMetricKeys.BorderSm);
             card.SetCornerRadiusMetric(ComponentMetricKeys.RadiusSm);
             if (_useCompactHeaderStyle)
-                card.Padding = new Thickness(TrailingButtonIconSize, 0);
+                card.Padding = new Thickness(12, 0);
             else
                 card.SetPaddingMetrics(ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingNone, ComponentMetricKeys.PaddingMd, ComponentMetricKeys.PaddingNone);
 
