@@ -18,18 +18,18 @@ internal sealed partial class ComponentLibraryPanel : Border
     {
         // The spacing value is evaluated once and assigned directly here. BuildTextPreview instead
         // attaches the metric key through SetSpacingMetric.
-        FxStackPanel Value = new FxStackPanel
+        FxStackPanel panel = new FxStackPanel
         {
             Spacing = ThemeMetricExtension.EvaluateMetricExpression(ComponentMetricKeys.GapSm)
         };
-        Value.Children.Add(new FxSlider
+        panel.Children.Add(new FxSlider
         {
             Width = 280.0,
             Minimum = 0.0,
             Maximum = 100.0,
             Value = 64.0
         });
-        Value.Children.Add(new FxProgressBar
+        panel.Children.Add(new FxProgressBar
         {
             Width = 280.0,
             Minimum = 0.0,
@@ -38,19 +38,19 @@ internal sealed partial class ComponentLibraryPanel : Border
         });
         // An indeterminate bar ignores Minimum, Maximum and Value and shows continuous motion, so
         // no range is set.
-        Value.Children.Add(new FxProgressBar
+        panel.Children.Add(new FxProgressBar
         {
             Width = 280.0,
             IsIndeterminate = true
         });
-        Value.Children.Add(new FxSpinner
+        panel.Children.Add(new FxSpinner
         {
             Width = 36.0,
             Height = 36.0
         });
         // Ticks fall at the minimum, the maximum and every 10 units between, so 0 to 100 gives 11
         // ticks about 22 pixels apart across the 220-pixel width.
-        Value.Children.Add(new FxTickBar
+        panel.Children.Add(new FxTickBar
         {
             Width = 220.0,
             Height = 24.0,
@@ -62,13 +62,13 @@ internal sealed partial class ComponentLibraryPanel : Border
         });
         // Eight pages with the third selected (index 2, zero-based), but at most five pips are
         // visible at once, so the pager cannot show every page together.
-        Value.Children.Add(new FxPipsPager
+        panel.Children.Add(new FxPipsPager
         {
             NumberOfPages = 8,
             SelectedPageIndex = 2,
             MaxVisiblePips = 5
         });
-        return Value;
+        return panel;
     }
 
     /// <summary>
