@@ -135,7 +135,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             {
                 Width = ScenarioPreviewSurfaceWidth,
                 Height = 220,
-                Color = ((ISolidColorBrush)(object)GalvaRia.UI.Themes.Brushes["Brush.TextActive"]).Color
+                Color = ((ISolidColorBrush)GalvaRia.UI.Themes.Brushes["Brush.TextActive"]).Color
             }, "avalonia.color.picker", disabled))
         ];
     }
@@ -155,7 +155,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 {
                     Width = 420,
                     Height = 320,
-                    Color = ((ISolidColorBrush)(object)GalvaRia.UI.Themes.Brushes["Brush.TextActive"]).Color
+                    Color = ((ISolidColorBrush)GalvaRia.UI.Themes.Brushes["Brush.TextActive"]).Color
                 }
             }
         };
