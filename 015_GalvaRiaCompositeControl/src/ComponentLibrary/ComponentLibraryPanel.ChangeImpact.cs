@@ -236,7 +236,7 @@ internal sealed partial class ComponentLibraryPanel : Border
                 var componentCount = snapshot.AffectedTokens.Count;
                 var directCount = snapshot.DirectBindings.Count;
                 var derivedCount = snapshot.DerivedBindings.Count;
-                // Any one strong signal is enough for a level. Nine direct bindings make a token 高
+                // Any one strong signal is enough for a level. Eight direct bindings make a token 高
                 // whatever its other counts. Three derived bindings make it at least 中, unless it
                 // already reaches a 高 threshold.
                 var risk = componentCount >= 12 || directCount >= 8
