@@ -292,7 +292,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         _iconPanel.ItemHeight = cellSize;
         // The width is fixed at twenty slots, so rows wrap after twenty icons (20 × 48 = 960 for
         // 24px icons).
-        _iconPanel.Width = cellSize * 20;
+        _iconPanel.Width = cellSize * IconPreviewColumns;
         _iconPanel.HorizontalAlignment = HorizontalAlignment.Left;
         foreach (FigmaIconDefinition icon in icons)
         {

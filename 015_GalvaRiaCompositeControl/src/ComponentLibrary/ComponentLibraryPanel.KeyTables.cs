@@ -291,7 +291,7 @@ internal sealed partial class ComponentLibraryPanel : Border
         var dropped = _themeReleaseRecords
             .Where(item => string.Equals(item.ThemeId, themeId, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(item => item.CreatedAt)
-            .Skip(8)
+            .Skip(MaxThemeReleaseRecords)
             .ToArray();
         foreach (var record in dropped)
         {

@@ -226,7 +226,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             Value = value,
             Increment = increment,
             Minimum = 0,
-            Maximum = 999999,
+            Maximum = OrderNumericPreviewMaxValue,
             FormatString = formatString,
         };
     }

@@ -313,7 +313,7 @@ namespace GalvaRia.CompositeControl.ComponentLibrary
                 // Weights must lie between 1 and MaxFontWeightTokenValue inclusive. Anything
                 // outside that range, or unparseable, is ignored rather than clamped.
                 if (_isRefreshingEditor || !TryParseDouble(editor.Text, out var value)
-                    || value < 1 || value > MaxFontWeightTokenValue)
+                    || value < MinFontWeightTokenValue || value > MaxFontWeightTokenValue)
                 {
                     return;
                 }

@@ -167,7 +167,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             stack.Children.Add(CreateVariantStateCard("正常", ApplyComboBoxStatePreview(option.BuildPreview(false), ComboBoxPreviewState.Normal, option.ComponentKey)));
             stack.Children.Add(CreateVariantStateCard("Hover", ApplyComboBoxStatePreview(option.BuildPreview(false), ComboBoxPreviewState.Hover, option.ComponentKey)));
             stack.Children.Add(CreateVariantStateCard("展开", ApplyComboBoxStatePreview(option.BuildPreview(false), ComboBoxPreviewState.Open, option.ComponentKey)));
-            stack.Children.Add(CreateVariantStateCard("6项默认高度", CreateComboBoxDropDownPreview(option.BuildPreview(false), option.ComponentKey, 6)));
+            stack.Children.Add(CreateVariantStateCard("6项默认高度", CreateComboBoxDropDownPreview(option.BuildPreview(false), option.ComponentKey, ComboBoxDefaultDropDownPreviewItemCount)));
             stack.Children.Add(CreateVariantStateCard("12项最大高度", CreateComboBoxDropDownPreview(option.BuildPreview(false), option.ComponentKey, ComboBoxScrollableDropDownPreviewItemCount)));
             stack.Children.Add(CreateVariantStateCard("激活", ApplyComboBoxStatePreview(option.BuildPreview(false), ComboBoxPreviewState.Active, option.ComponentKey)));
             stack.Children.Add(CreateVariantStateCard("禁用", ApplyComboBoxStatePreview(option.BuildPreview(true), ComboBoxPreviewState.Disabled, option.ComponentKey)));
@@ -177,7 +177,7 @@ internal sealed partial class ComponentLibraryPanel : Border
             // The overflow tab bar's normal and disabled cards use the option's own builder. Only
             // the drop-down cards use the dedicated drop-down preview.
             stack.Children.Add(CreateVariantStateCard("正常", option.BuildPreview(false)));
-            stack.Children.Add(CreateVariantStateCard("6项下拉", CreateOverflowTabBarDropDownPreview(option.ComponentKey, 6, false)));
+            stack.Children.Add(CreateVariantStateCard("6项下拉", CreateOverflowTabBarDropDownPreview(option.ComponentKey, ComboBoxDefaultDropDownPreviewItemCount, false)));
             stack.Children.Add(CreateVariantStateCard("12项最大高度", CreateOverflowTabBarDropDownPreview(option.ComponentKey, ComboBoxScrollableDropDownPreviewItemCount, false)));
             stack.Children.Add(CreateVariantStateCard("禁用", option.BuildPreview(true)));
         }
