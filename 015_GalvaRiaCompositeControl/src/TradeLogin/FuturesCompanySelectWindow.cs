@@ -1035,8 +1035,8 @@ namespace GalvaRia.CompositeControl.TradeLogin
             {
                 ColumnDefinitions = new ColumnDefinitions(
                     $"{CounterPopupButtonWidth},{CounterPopupButtonWidth},{CounterPopupButtonWidth}"),
-                ColumnSpacing = 8,
-                RowSpacing = 8
+                ColumnSpacing = CounterPopupGap,
+                RowSpacing = CounterPopupGap
             };
 
             var rowCount = (int)Math.Ceiling(counters.Count / 3d);

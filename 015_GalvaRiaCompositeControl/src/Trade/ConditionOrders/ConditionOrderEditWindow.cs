@@ -602,7 +602,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
         };
         _orderPriceField.SetNormalBackgroundKey("Brush.SurfaceSecondary");
 
-        _volumeInput = TradeFormLayout.FormStepper(96, "1", 5);
+        _volumeInput = TradeFormLayout.FormStepper(96, "1", MaxVolumeInputDigits);
         _volumeInput.DecimalPlaces = 0;
         _volumeInput.Step = 1;
         _volumeInput.Minimum = 1;
@@ -630,7 +630,7 @@ public sealed class ConditionOrderEditWindow : GalvaRiaWindow
 
     private Control BuildPriceProtectionRow()
     {
-        _priceProtectionInput = TradeFormLayout.FormStepper(96, "1", 3);
+        _priceProtectionInput = TradeFormLayout.FormStepper(96, "1", MaxPriceProtectionInputDigits);
         _priceProtectionInput.DecimalPlaces = 0;
         _priceProtectionInput.Step = 1;
         _priceProtectionInput.Minimum = 1;
