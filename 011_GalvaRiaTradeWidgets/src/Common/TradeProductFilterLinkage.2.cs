@@ -8,63 +8,73 @@ namespace GalvaRia.Trade.Widgets.Common;
 
 internal static class TradeProductFilterLinkage
 {
+    /// <summary>
+    /// Switch to the target's class only when a filter is active and the target is visible for the
+    /// account. Otherwise keep the current filter.
+    /// </summary>
     internal static ProductClass ResolveLinkedFilter(
         ProductClass currentFilter,
         ProductClass targetProductClass,
-        BrokerAccount? account)
+        BrokerAccount account)
     {
-        // An "all" filter is kept as is, and a target class hidden for this account does not move
-        // the filter.
-        if (currentFilter == ProductClass.All ||
-            targetProductClass == ProductClass.All ||
-            !TradeProductFeatures.IsVisible(targetProductClass, account!))
-        {
-            return currentFilter;
-        }
-
-        return targetProductClass;
+        return currentFilter != ProductClass.None
+            && targetProductClass != ProductClass.None
+            && TradeProductFeatures.IsVisible(targetProductClass, account)
+                ? targetProductClass
+                : currentFilter;
     }
 
-    internal static ProductClass ResolveProductClass(Code_F? code, IEnumerable<ContractInfo>? contracts)
+    /// <summary>
+    /// An exact symbol-and-exchange match wins. Otherwise the first case-insensitive symbol match
+    /// is used, else the code's own class.
+    /// </summary>
+    internal static ProductClass ResolveProductClass(
+        Code_F code,
+        IEnumerable<ContractInfo> contracts)
     {
-        if (code == null || code.IsBad)
-            return ProductClass.All;
+        if (code is null || code.IsBad)
+            return ProductClass.None;
 
-        ContractInfo? symbolMatch = null;
+        ContractInfo firstSymbolMatch = null;
         if (contracts != null)
         {
-            foreach (var item in contracts)
+            foreach (var contract in contracts)
             {
-                // Symbols match case-insensitively; an exact exchange match wins, otherwise the
-                // first symbol-only match is used.
-                if (item == null || !string.Equals(item.Symbol, code.InstrumentId, StringComparison.OrdinalIgnoreCase))
+                if (contract is null)
                     continue;
 
-                symbolMatch ??= item;
-                if (item.Exchange == code.Exchange)
-                    return item.ProductClass;
+                if (!string.Equals(contract.Symbol, code.InstrumentId, StringComparison.OrdinalIgnoreCase))
+                    continue;
+
+                firstSymbolMatch ??= contract;
+                if (contract.Exchange == code.Exchange)
+                    return contract.ProductClass;
             }
         }
 
-        // With no contract match the class is taken from the code itself.
-        return symbolMatch?.ProductClass ?? code.ProductClass;
+        return firstSymbolMatch?.ProductClass ?? code.ProductClass;
     }
 
-    internal static Code_F? ResolveFirstContract(
+    /// <summary>
+    /// Picks the alphabetically first visible contract that passes the filter. Returns null when
+    /// nothing qualifies or contracts is null.
+    /// </summary>
+    internal static Code_F ResolveFirstContract(
         ProductClass productFilter,
-        IEnumerable<ContractInfo>? contracts,
-        BrokerAccount? account)
+        IEnumerable<ContractInfo> contracts,
+        BrokerAccount account)
     {
-        // Picks the alphabetically first visible contract with a non-blank symbol, so the choice
-        // is stable regardless of list order.
-        var selected = contracts?
-            .Where(item => item != null &&
-                (productFilter == ProductClass.All || item.ProductClass == productFilter) &&
-                TradeProductFeatures.IsVisible(item.ProductClass, account!) &&
+        var first = contracts?
+            .Where(item =>
+                item is not null &&
+                (productFilter == ProductClass.None || item.ProductClass == productFilter) &&
+                TradeProductFeatures.IsVisible(item.ProductClass, account) &&
                 !string.IsNullOrWhiteSpace(item.Symbol))
             .OrderBy(item => item.Symbol, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
 
-        return selected == null ? null : new Code_F(selected.Symbol, selected.Exchange);
+        return first != null
+            ? new Code_F(first.Symbol, first.Exchange)
+            : null;
     }
 }
