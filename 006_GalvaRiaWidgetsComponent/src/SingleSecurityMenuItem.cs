@@ -8,7 +8,7 @@ namespace GalvaRia.Widgets.Component;
 /// 单选合约场景下的右键菜单项基类（例如”下单”/”修改套利”）。
 /// 重要规则：
 /// - 菜单点击时不依赖于 SelectedSecurities，因为切换窗口时候之前非活动窗口的
-///   KeyDown事件会传递给新的窗口（Bug: #175516）
+///   KeyDown事件会传递给新的窗口
 /// - 菜单作用对象读取优先级：
 ///   1) 其它菜单项共用的 PaintGrid 窗口菜单事件构造阶段写入 _sec
 ///   2) 快捷键直接入口 InvokeContextMenu(...) 优先写入 _sec

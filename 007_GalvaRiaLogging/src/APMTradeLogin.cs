@@ -63,7 +63,7 @@ namespace GalvaRia.Logging
         }
 
         /// <summary>
-        /// 交易登录重试阶段埋点（XNO-5485：重做任意次上报，不依赖退出码）
+        /// 交易登录重试阶段埋点（重做任意次上报，不依赖退出码）
         /// </summary>
         /// <param name="userId">交易账号</param>
         /// <param name="errorCode">本次重试结果的退出码，"0" 表示成功、非 0 表示失败</param>

@@ -4,7 +4,7 @@ using GalvaRia.Util;
 namespace GalvaRia.Logging
 {
     /// <summary>
-    /// APM 自动更新埋点工具（XNO-5485 子任务二）
+    /// APM 自动更新埋点工具
     /// 模块头固定为 pc-bussiness；通过 LogMsgType + Method + SubMethod 维度区分：
     /// - update_result：结果型（CheckHasUpdate / PromptShown / DownloadFailed / UserChoice / InstallerLaunch / InstallResult）
     /// - update_timecost：耗时型（DownloadSuccess）
