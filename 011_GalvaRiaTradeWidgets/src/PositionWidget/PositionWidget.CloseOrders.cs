@@ -602,11 +602,11 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
             var orderType = forceOrderType
                 ?? ConfigAccessor.GetProperty<TradeSettingsConfig, OrderType>(settings => settings.DefaultPrice.ReverseOrderPriceType);
             TradeCbas.ReportPositionOperation("反手", orderType);
-            var result2 = await Trade.BackHandOperateService.SendBackHandOrder(
+            var sendResult = await Trade.BackHandOperateService.SendBackHandOrder(
                 CurrentAccount, pos, qty, orderType, double.NaN);
-            if (result2.IsError)
+            if (sendResult.IsError)
             {
-                TradeOperationHelper.ShowErrorToast("反手委托失败", $"原因：{result2.ErrorMsg}", acctTag);
+                TradeOperationHelper.ShowErrorToast("反手委托失败", $"原因：{sendResult.ErrorMsg}", acctTag);
                 return;
             }
 

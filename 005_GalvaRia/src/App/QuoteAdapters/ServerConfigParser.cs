@@ -25,49 +25,49 @@ internal static class ServerConfigParser
         LogHelper.Quote.LogInfo("ParseAuthServerGroupsV2: raw=" + rawValue);
         // Records are comma-separated, each "host:port:tags"; fields are colon-separated, so an
         // IPv6 host splits into extra fields and its port is read wrongly.
-        string[] array = rawValue.Split(',', StringSplitOptions.RemoveEmptyEntries);
-        foreach (string text in array)
+        string[] records = rawValue.Split(',', StringSplitOptions.RemoveEmptyEntries);
+        foreach (string rawRecord in records)
         {
-            string text2 = text.Trim();
-            if (text2.Length == 0)
+            string record = rawRecord.Trim();
+            if (record.Length == 0)
             {
                 continue;
             }
 
-            string[] array2 = SplitFields(text2);
-            if (array2.Length < 3)
+            string[] fields = SplitFields(record);
+            if (fields.Length < 3)
             {
-                LogHelper.Quote.LogWarn("Skip invalid V2 quote server record: " + text2);
+                LogHelper.Quote.LogWarn("Skip invalid V2 quote server record: " + record);
                 continue;
             }
 
-            string text3 = array2[0];
-            if (string.IsNullOrWhiteSpace(text3))
+            string host = fields[0];
+            if (string.IsNullOrWhiteSpace(host))
             {
-                LogHelper.Quote.LogWarn("Skip invalid V2 quote server host: " + text2);
+                LogHelper.Quote.LogWarn("Skip invalid V2 quote server host: " + record);
                 continue;
             }
 
             // A port that is not a number from 0 to 65535 fails to parse and the record is skipped.
-            if (!ushort.TryParse(array2[1], out ushort result))
+            if (!ushort.TryParse(fields[1], out ushort port))
             {
-                LogHelper.Quote.LogWarn("Skip invalid V2 quote server port: " + text2);
+                LogHelper.Quote.LogWarn("Skip invalid V2 quote server port: " + record);
                 continue;
             }
 
             // For example "a.b:8000:16;32" gives tags ["16","32"]; a comma in the tags would
             // already have split the record.
-            string[] array3 = SplitTags(array2[2]);
-            QuoteServer QuoteGroupData = new()
+            string[] tags = SplitTags(fields[2]);
+            QuoteServer server = new()
             {
-                HostOrIp = text3,
-                Port = result,
-                ServiceTags = array3,
+                HostOrIp = host,
+                Port = port,
+                ServiceTags = tags,
                 Priority = DataServerGroupPriority.Primary,
                 GroupType = DataServerGroupType.V2
             };
-            list.Add(QuoteGroupData);
-            LogHelper.Quote.LogInfo($"ParseAuthServerGroupsV2: index={list.Count - 1}, host={QuoteGroupData.HostOrIp}, port={QuoteGroupData.Port}, tags={JoinTags(array3)}, record={text2}");
+            list.Add(server);
+            LogHelper.Quote.LogInfo($"ParseAuthServerGroupsV2: index={list.Count - 1}, host={server.HostOrIp}, port={server.Port}, tags={JoinTags(tags)}, record={record}");
         }
 
         return list;
@@ -83,93 +83,93 @@ internal static class ServerConfigParser
 
         LogHelper.Quote.LogInfo("ParseAuthServerGroupsV3: raw=" + rawValue);
         // V3 records may add a fourth field of secondary endpoints, "ip-port" joined by '#'.
-        string[] array = rawValue.Split(',', StringSplitOptions.RemoveEmptyEntries);
-        foreach (string text in array)
+        string[] records = rawValue.Split(',', StringSplitOptions.RemoveEmptyEntries);
+        foreach (string rawRecord in records)
         {
-            string text2 = text.Trim();
-            if (text2.Length == 0)
+            string record = rawRecord.Trim();
+            if (record.Length == 0)
             {
                 continue;
             }
 
-            string[] array2 = SplitFields(text2);
-            if (array2.Length < 3)
+            string[] fields = SplitFields(record);
+            if (fields.Length < 3)
             {
-                LogHelper.Quote.LogWarn("Skip invalid V3 quote server record: " + text2);
+                LogHelper.Quote.LogWarn("Skip invalid V3 quote server record: " + record);
                 continue;
             }
 
-            string text3 = array2[0];
-            if (string.IsNullOrWhiteSpace(text3))
+            string host = fields[0];
+            if (string.IsNullOrWhiteSpace(host))
             {
-                LogHelper.Quote.LogWarn("Skip invalid V3 quote server host: " + text2);
+                LogHelper.Quote.LogWarn("Skip invalid V3 quote server host: " + record);
                 continue;
             }
 
-            if (!ushort.TryParse(array2[1], out ushort result))
+            if (!ushort.TryParse(fields[1], out ushort port))
             {
-                LogHelper.Quote.LogWarn("Skip invalid V3 quote server port: " + text2);
+                LogHelper.Quote.LogWarn("Skip invalid V3 quote server port: " + record);
                 continue;
             }
 
-            string[] array3 = SplitTags(array2[2]);
+            string[] tags = SplitTags(fields[2]);
             // Records whose tags match IsSkippedByPolicy are dropped before any endpoint is built.
-            if (IsSkippedByPolicy(array3))
+            if (IsSkippedByPolicy(tags))
             {
-                LogHelper.Quote.LogInfo("ParseAuthServerGroupsV3: skipByPolicy record=" + text2 + ", tags=" + JoinTags(array3));
+                LogHelper.Quote.LogInfo("ParseAuthServerGroupsV3: skipByPolicy record=" + record + ", tags=" + JoinTags(tags));
                 continue;
             }
 
-            QuoteServer QuoteGroupData = new()
+            QuoteServer server = new()
             {
-                HostOrIp = text3,
-                Port = result,
-                ServiceTags = array3,
+                HostOrIp = host,
+                Port = port,
+                ServiceTags = tags,
                 Priority = DataServerGroupPriority.Primary,
                 GroupType = DataServerGroupType.V3
             };
             // Only a literal IP is seeded here; a host name is left for DNS to add addresses
             // later.
-            if (IPAddress.TryParse(text3, out IPAddress? address))
+            if (IPAddress.TryParse(host, out IPAddress? address))
             {
-                QuoteGroupData.AddressList.Add(new IPEndPoint(address, result));
+                server.AddressList.Add(new IPEndPoint(address, port));
             }
             else
             {
-                LogHelper.Quote.LogWarn("V3 quote server primary endpoint is not IP, fallback to DNS append only: " + text2);
+                LogHelper.Quote.LogWarn("V3 quote server primary endpoint is not IP, fallback to DNS append only: " + record);
             }
 
-            if (array2.Length >= 4)
+            if (fields.Length >= 4)
             {
-                string[] array4 = array2[3].Split('#', StringSplitOptions.RemoveEmptyEntries);
-                foreach (string text4 in array4)
+                string[] secondaries = fields[3].Split('#', StringSplitOptions.RemoveEmptyEntries);
+                foreach (string rawSecondary in secondaries)
                 {
-                    string text5 = text4.Trim();
-                    if (text5.Length == 0)
+                    string secondary = rawSecondary.Trim();
+                    if (secondary.Length == 0)
                     {
                         continue;
                     }
 
-                    string[] array5 = SplitSecondaryEndpoint(text5);
+                    string[] endpointParts = SplitSecondaryEndpoint(secondary);
                     // Secondaries must be literal IPs with a numeric 16-bit port; one bad entry is
                     // skipped without dropping the record.
-                    if (array5.Length < 2 || !ushort.TryParse(array5[1], out ushort result2))
+                    if (endpointParts.Length < 2 || !ushort.TryParse(endpointParts[1], out ushort secondaryPort))
                     {
-                        LogHelper.Quote.LogWarn("Skip invalid V3 secondary quote server record: " + text5);
+                        LogHelper.Quote.LogWarn("Skip invalid V3 secondary quote server record: " + secondary);
                     }
-                    else if (!IPAddress.TryParse(array5[0], out IPAddress? address2))
+                    else if (!IPAddress.TryParse(endpointParts[0], out IPAddress? secondaryAddress))
                     {
-                        LogHelper.Quote.LogWarn("Skip invalid V3 secondary quote server ip: " + text5);
+                        LogHelper.Quote.LogWarn("Skip invalid V3 secondary quote server ip: " + secondary);
                     }
                     else
                     {
-                        QuoteGroupData.AddressList.Add(new IPEndPoint(address2, result2));
+                        server.AddressList.Add(new IPEndPoint(secondaryAddress, secondaryPort));
                     }
                 }
             }
 
-            list.Add(QuoteGroupData);
-            LogHelper.Quote.LogInfo($"ParseAuthServerGroupsV3: index={list.Count - 1}, host={QuoteGroupData.HostOrIp}, port={QuoteGroupData.Port}, tags={JoinTags(array3)}, initialEndpoints={FormatEndpoints(QuoteGroupData.AddressList)}, record={text2}");
+            list.Add(server);
+            LogHelper.Quote.LogInfo($"ParseAuthServerGroupsV3: index={list.Count - 1}, host={server.HostOrIp}, port={server.Port}, tags={JoinTags(tags)}, initialEndpoints={FormatEndpoints(server.AddressList)}, record={record}");
         }
 
         return list;
@@ -181,11 +181,11 @@ internal static class ServerConfigParser
         foreach (XElement item in items)
         {
             // Port and host are trimmed but tags are not, as SplitTags trims each tag itself.
-            string? value = item.Attribute("IpOrUrl")?.Value.Trim();
-            string? value2 = item.Attribute("Port")?.Value.Trim();
-            string? value3 = item.Attribute("Tags")?.Value;
-            if (string.IsNullOrWhiteSpace(value) || string.IsNullOrWhiteSpace(value2) ||
-                !short.TryParse(value2, out short result))
+            string? host = item.Attribute("IpOrUrl")?.Value.Trim();
+            string? portText = item.Attribute("Port")?.Value.Trim();
+            string? tagsText = item.Attribute("Tags")?.Value;
+            if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(portText) ||
+                !short.TryParse(portText, out short port))
             {
                 LogHelper.Quote.LogWarn($"Skip invalid configured quote endpoint: {item}");
                 continue;
@@ -195,9 +195,9 @@ internal static class ServerConfigParser
             // Primary.
             list.Add(new QuoteServer()
             {
-                HostOrIp = value,
-                Port = result,
-                ServiceTags = SplitTags(value3),
+                HostOrIp = host,
+                Port = port,
+                ServiceTags = SplitTags(tagsText),
                 GroupType = groupType
             });
         }

@@ -47,8 +47,8 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         // New markets send the first three characters of their own name as the parent; older
         // markets send their parent's numeric OldID, and the child id below follows the same
         // split.
-        string text = (MarketEx.IsNewMarket(market) ? market.ToString().Substring(0, 3) : MarketEx.Info(MarketEx.GetParentMarket(market)).OldID.ToString());
-        string text2 = (MarketEx.IsNewMarket(market) ? market.ToString() : MarketEx.Info(market).OldID.ToString());
+        string parentId = (MarketEx.IsNewMarket(market) ? market.ToString().Substring(0, 3) : MarketEx.Info(MarketEx.GetParentMarket(market)).OldID.ToString());
+        string childId = (MarketEx.IsNewMarket(market) ? market.ToString() : MarketEx.Info(market).OldID.ToString());
         var reqV3 = ProtocolV3RequestBuilders.OptionWatchAssist(QuoteProtocolAdapter.ToProtocolMarketRef(market), head, strike, side);
         DataResponseV3 dataResponseV = await RequestDataV3Async(reqV3);
         return new FutureWatchAssistDataV3(new DataResponseV3[1] { dataResponseV });

@@ -101,14 +101,14 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         // sequence is empty, no market job is created.
         foreach (var security in securities)
         {
-            market_list.TryGetValue(security.Market, out var list2);
-            if (list2 == null)
+            market_list.TryGetValue(security.Market, out var marketSecurities);
+            if (marketSecurities == null)
             {
-                list2 = new List<Security>();
-                market_list[security.Market] = list2;
+                marketSecurities = new List<Security>();
+                market_list[security.Market] = marketSecurities;
             }
 
-            list2.Add(security);
+            marketSecurities.Add(security);
         }
 
         List<IPushJob<IRealTimePushData>> jobs = [];

@@ -192,9 +192,9 @@ namespace GalvaRia.QuoteCenter.Data
                 List<DataPushJob> list = item.FindPushJobs(response);
                 if (list.Count > 0)
                 {
-                    foreach (DataPushJob item2 in list)
+                    foreach (DataPushJob pushJob in list)
                     {
-                        item2.RaisePushedEvent(response);
+                        pushJob.RaisePushedEvent(response);
                     }
                     MonitorPushed?.Invoke(response);
                     return;
@@ -210,9 +210,9 @@ namespace GalvaRia.QuoteCenter.Data
                 List<DataPushJob> list = item.FindPushJobs(response);
                 if (list.Count > 0)
                 {
-                    foreach (DataPushJob item2 in list)
+                    foreach (DataPushJob pushJob in list)
                     {
-                        item2.RaisePushedEvent(response);
+                        pushJob.RaisePushedEvent(response);
                     }
                     MonitorPushed?.Invoke(response);
                     return;
@@ -240,19 +240,19 @@ namespace GalvaRia.QuoteCenter.Data
             }
 
             List<DataSessionV2> list = new List<DataSessionV2>();
-            List<string> list2 = new List<string>();
+            List<string> sessionTags = new List<string>();
             foreach (DataSessionV2 item in SessionDispatcherV2.GetAllSessions())
             {
                 if (item.HasPushSharedKey(sharedKey))
                 {
                     list.Add(item);
-                    list2.Add(item.TagString);
+                    sessionTags.Add(item.TagString);
                 }
             }
 
             // An empty result is cached too, so a key with no holders skips the scan until the
             // version changes.
-            v2RouteIndex[sharedKey] = new PushRouteIndexEntry(subscriptionRoutingVersion, list2.ToArray());
+            v2RouteIndex[sharedKey] = new PushRouteIndexEntry(subscriptionRoutingVersion, sessionTags.ToArray());
             return list;
         }
 
@@ -271,17 +271,17 @@ namespace GalvaRia.QuoteCenter.Data
             }
 
             List<DataSessionV3> list = new List<DataSessionV3>();
-            List<string> list2 = new List<string>();
+            List<string> sessionTags = new List<string>();
             foreach (DataSessionV3 item in SessionDispatcherV3.GetAllSessions())
             {
                 if (item.HasPushSharedKey(sharedKey))
                 {
                     list.Add(item);
-                    list2.Add(item.TagString);
+                    sessionTags.Add(item.TagString);
                 }
             }
 
-            v3RouteIndex[sharedKey] = new PushRouteIndexEntry(subscriptionRoutingVersion, list2.ToArray());
+            v3RouteIndex[sharedKey] = new PushRouteIndexEntry(subscriptionRoutingVersion, sessionTags.ToArray());
             return list;
         }
 

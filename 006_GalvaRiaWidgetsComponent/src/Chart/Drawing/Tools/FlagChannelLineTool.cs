@@ -171,13 +171,13 @@ internal class FlagChannelLineTool : DrawingToolBase
 
     private static bool TryIntersectLines(Point a1, Point a2, Point b1, Point b2, out Point intersection)
     {
-        double slopeDif1 = a2.X - a1.X;
-        double slopeDif2 = a2.Y - a1.Y;
-        double slopeDif3 = b2.X - b1.X;
-        double slopeDif4 = b2.Y - b1.Y;
+        double aDx = a2.X - a1.X;
+        double aDy = a2.Y - a1.Y;
+        double bDx = b2.X - b1.X;
+        double bDy = b2.Y - b1.Y;
         // Cross product of the two direction vectors; near zero means the lines are parallel or
         // coincident.
-        double det = slopeDif1 * slopeDif4 - slopeDif2 * slopeDif3;
+        double det = aDx * bDy - aDy * bDx;
         if (Math.Abs(det) < 1e-8)
         {
             intersection = default;
@@ -186,8 +186,8 @@ internal class FlagChannelLineTool : DrawingToolBase
 
         // u is the parameter along line a, so u = 0 gives a1 and u = 1 gives a2. Both inputs are
         // treated as unbounded lines, so the result may lie outside either segment.
-        double u = ((b1.X - a1.X) * slopeDif4 - (b1.Y - a1.Y) * slopeDif3) / det;
-        intersection = new Point(a1.X + u * slopeDif1, a1.Y + u * slopeDif2);
+        double u = ((b1.X - a1.X) * bDy - (b1.Y - a1.Y) * bDx) / det;
+        intersection = new Point(a1.X + u * aDx, a1.Y + u * aDy);
         return true;
     }
 }
