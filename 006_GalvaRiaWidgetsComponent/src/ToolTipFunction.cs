@@ -298,7 +298,7 @@ internal class ToolTipFunction : PaintGridFunctionBase, IDisposable
     private Rect ToTopLevelPlacementRect(Rect sourceRect)
     {
         var target = SecurityGridWidget;
-        var sourceControl = (Containers?.GetRowsPanel() as Control) ??
+        var sourceControl = Containers?.GetRowsPanel() ??
                             (Containers?.GetMainGrid() as Control);
         var topLevel = target == null ? null : TopLevel.GetTopLevel(target);
         // Takes the horizontal center of the top edge; with the rect height kept, the popup's

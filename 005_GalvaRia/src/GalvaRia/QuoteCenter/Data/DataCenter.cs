@@ -680,8 +680,8 @@ namespace GalvaRia.QuoteCenter.Data
                 bool isCoreLoginGroup = IsSameServerGroup(serverGroup, coreLoginGroup);
                 string sessionTag = JoinServiceTags(serverGroup.ServiceTags);
                 string groupDisplayName = string.IsNullOrWhiteSpace(sessionTag) ? "默认站点" : sessionTag;
-                string groupKey = BuildIndexedTag(groupType, sessionTag, serverGroup.HostOrIp, (int)serverGroup.Port);
-                string groupDisplayText = FormatSiteName(groupDisplayName, serverGroup.HostOrIp, (int)serverGroup.Port);
+                string groupKey = BuildIndexedTag(groupType, sessionTag, serverGroup.HostOrIp, serverGroup.Port);
+                string groupDisplayText = FormatSiteName(groupDisplayName, serverGroup.HostOrIp, serverGroup.Port);
                 string sessionKey = BuildTag(groupType, sessionTag);
                 var session = this.ResolveSession(sessionKey);
 
@@ -722,7 +722,7 @@ namespace GalvaRia.QuoteCenter.Data
         {
             if (IPAddress.TryParse(serverGroup.HostOrIp, out IPAddress? ipAddress))
             {
-                endPoint = new IPEndPoint(ipAddress, (int)serverGroup.Port);
+                endPoint = new IPEndPoint(ipAddress, serverGroup.Port);
                 return true;
             }
 

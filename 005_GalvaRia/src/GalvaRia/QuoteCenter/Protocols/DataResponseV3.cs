@@ -239,11 +239,10 @@ namespace GalvaRia.QuoteCenter.Protocols
             {
                 foreach (DataTable table in current.Tables)
                 {
-                    var dataTable = table as DataTable;
                     // Tables are renamed DataTable_0, DataTable_1 and so on across all files, then
                     // copied, since a table cannot belong to two DataSets.
-                    dataTable.TableName = $"DataTable_{fileIndex++}";
-                    dualDataset.Tables.Add(dataTable.Copy());
+                    table.TableName = $"DataTable_{fileIndex++}";
+                    dualDataset.Tables.Add(table.Copy());
                 }
             }
             _originalDataset = dualDataset;
