@@ -46,8 +46,7 @@ await sessionWatcher.ReportCbasAsync2(report);
 
 public async Task<IDataResponseV2> RequestAHRelativeSecurityV2(Security security)
 {
-var dataResponse = await RequestDataV2Async(ProtocolV2RequestBuilders.AhRelativeSecurity(SecurityConverter.ToProtocolRef(security)));
-return dataResponse;
+return await RequestDataV2Async(ProtocolV2RequestBuilders.AhRelativeSecurity(SecurityConverter.ToProtocolRef(security)));
 }
 
 public async Task<IAuctionReplyData> RequestAuctionV2(Security security, string auctionType, string orderType,
@@ -79,14 +78,12 @@ return new AllRankOrderReplyDataV2(await RequestDataV2Async(json));
 
 public async Task<IDataResponseV2> RequestBlockContentV2(uint blockNumber)
 {
-var dataResponse = await RequestDataV2Async(ProtocolV2RequestBuilders.BlockContent(blockNumber));
-return dataResponse;
+return await RequestDataV2Async(ProtocolV2RequestBuilders.BlockContent(blockNumber));
 }
 
 public async Task<IDataResponseV2> RequestBlockIDV2(string blockId)
 {
-var dataResponse = await RequestDataV2Async(ProtocolV2RequestBuilders.BlockId(blockId));
-return dataResponse;
+return await RequestDataV2Async(ProtocolV2RequestBuilders.BlockId(blockId));
 }
 
 public async Task<ICandleReplyData> RequestCandleV2(Security security, Period period, long refYmd, string reqCount,

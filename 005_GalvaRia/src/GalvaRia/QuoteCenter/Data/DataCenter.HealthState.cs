@@ -468,8 +468,7 @@ namespace GalvaRia.QuoteCenter.Data
             {
                 securityList.Add(new Security(market, code));
             }
-            DataResponseV2 response = (await InternalRequestRealtimeV2(id, securityList, fields)).FirstOrDefault();
-            return response;
+            return (await InternalRequestRealtimeV2(id, securityList, fields)).FirstOrDefault();
         }
 
         private ProtocolRequest? BuildRealtimeRequest(int areaId, Market market, IEnumerable<Code> codes, IEnumerable<QuoteField> fields)

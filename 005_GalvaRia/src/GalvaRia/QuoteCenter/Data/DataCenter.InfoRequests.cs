@@ -37,14 +37,12 @@ public partial class DataCenter : IQuoteDataCore,
     /// </summary>
     public async Task<DataResponseV3> RequestDataV3Async(string v3Command, string tag)
     {
-        GalvaRia.QuoteCenter.Protocols.DataResponseV3 response = await subscriptionManager.RequestV3Tagged(v3Command, tag);
-        return response;
+        return await subscriptionManager.RequestV3Tagged(v3Command, tag);
     }
 
     public async Task<DataResponseV3> RequestDataV3Async(string v3Command)
     {
-        GalvaRia.QuoteCenter.Protocols.DataResponseV3 response = await subscriptionManager.RequestV32(v3Command);
-        return response;
+        return await subscriptionManager.RequestV32(v3Command);
     }
 
     public async Task<DataResponseV3> RequestDataV3Async(ProtocolRequest v3Command)
@@ -60,16 +58,14 @@ public partial class DataCenter : IQuoteDataCore,
         // The pass-through query goes through the untagged V3 request and returns only the reply
         // body as text.
         DataResponseV3 response = await RequestDataV3Async(request);
-        string body = response.AsBodyString();
-        return body;
+        return response.AsBodyString();
     }
 
     public async Task<IDataResponseV2> RequestFutureLinkedSecuritiesV2(IEnumerable<Security> tgts)
     {
         var v2Command = ProtocolV2RequestBuilders.FutureLinkedSecurities(SecurityConverter.ToCodeStrings(tgts));
 
-        DataResponseV2 response = await RequestDataV2Async(v2Command);
-        return response;
+        return await RequestDataV2Async(v2Command);
     }
 
     public async Task<IDataResponseV2> RequestFutureStockRelativeContentV2()
@@ -109,8 +105,7 @@ public partial class DataCenter : IQuoteDataCore,
     public async Task<IDataResponseV2> RequestIndustryNameV2(IEnumerable<Security> targets)
     {
         var v2Command = ProtocolV2RequestBuilders.IndustryName(SecurityConverter.ToCodeStrings(targets));
-        DataResponseV2 response = await RequestDataV2Async(v2Command);
-        return response;
+        return await RequestDataV2Async(v2Command);
     }
 
     public async Task<IInfoReplyData> RequestInfoMinesHistoryDetailV2(Security security, DateTime dateBegin, DateTime dateEnd)

@@ -173,8 +173,7 @@ namespace GalvaRia.QuoteCenter.Data
                 string periodArg = this.BuildPair("FuncPeriod", "28673");
                 request = this.BuildV2Request(new[] { idArg, blockArg, beginArg, countArg, sortIdArg, sortOrderArg, periodArg });
             }
-            GalvaRia.QuoteCenter.Protocols.DataResponseV2 replay = await this.RequestDataV2Async(request);
-            return replay;
+            return await this.RequestDataV2Async(request);
         }
 
         public async Task<GalvaRia.Interface.QuoteResponse.IRealTimeReplyData> RequestOptionArg(IEnumerable<GalvaRia.Model.Security> securities, IEnumerable<GalvaRia.Model.QuoteField> fields)

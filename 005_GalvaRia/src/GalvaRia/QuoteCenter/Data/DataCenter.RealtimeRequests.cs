@@ -52,8 +52,7 @@ public partial class DataCenter
             response.AddRange(requestResult);
         }
 
-        var reply = new RealtimeReplyData(response, fieldList);
-        return reply;
+        return new RealtimeReplyData(response, fieldList);
     }
 
     public async Task<IRealTimeReplyData> RequestRealtimeV2(IEnumerable<Security> securities, IEnumerable<QuoteField> fields)
@@ -80,8 +79,7 @@ public partial class DataCenter
             response.AddRange(requestResult);
         }
 
-        var reply = new RealtimeReplyData(response, fieldList);
-        return reply;
+        return new RealtimeReplyData(response, fieldList);
     }
 
     public async Task<ISortedCollectionData> RequestRelatedSecuritiesV2(Security security, int begin, int count, QuoteField field, SortOrder order)
@@ -107,14 +105,12 @@ public partial class DataCenter
         // The already built request is passed through BuildV2Request a second time before sending,
         // unlike the block variant, which sends its request as built.
         var res = await this.RequestDataV2Async(BuildV2Request(new[] { request }));
-        var data = new SortedCollectionReplyData(res);
-        return data;
+        return new SortedCollectionReplyData(res);
     }
 
     public async Task<IDataResponseV2> RequestSecurityBlockNamesV2(Security security)
     {
-        var response = await RequestDataV2Async(ProtocolV2RequestBuilders.SecurityBlockNames(SecurityConverter.ToProtocolRef(security)));
-        return response;
+        return await RequestDataV2Async(ProtocolV2RequestBuilders.SecurityBlockNames(SecurityConverter.ToProtocolRef(security)));
     }
 
     public async Task<IInfoReplyData> InternalRequestSecurityShortInfoV2(Security security, InfoType type)
@@ -125,8 +121,7 @@ public partial class DataCenter
         {
             await RequestInfoTreeV2();
         }
-        var res = await RequestSecurityInfoListV2(security, type, DateTime.MinValue, 0);
-        return res;
+        return await RequestSecurityInfoListV2(security, type, DateTime.MinValue, 0);
     }
 
     public async Task<IInfoReplyData> RequestSecurityInfoListV2(Security security, InfoType type, DateTime lastTextTime, int summaryMode = 0)
@@ -155,8 +150,7 @@ public partial class DataCenter
             $"summary={summaryOnly}",
         });
         var response = await RequestDataV2Async(request);
-        var reply = new InfoReplyData(response);
-        return reply;
+        return new InfoReplyData(response);
     }
 
     public async Task<IUnusualEventReplyData> RequestShortTermEventsV2(Market market, int endSeq)
@@ -164,8 +158,7 @@ public partial class DataCenter
         // Joins a single Market value, so the market list sent holds exactly one entry.
         var resp = await RequestDataV2Async(ProtocolV2RequestBuilders.ShortTermEvents([market.ToString()], endSeq));
         var replyData = new UnusualEventReplyData(resp);
-        IUnusualEventReplyData reply = replyData;
-        return reply;
+        return replyData;
     }
 
     public async Task<IDataResponseV2> RequestSortedBlockContentV2(int blockID, int begin, int count, QuoteField field, SortOrder order)
@@ -190,8 +183,7 @@ public partial class DataCenter
         {
             request = BuildV2Request(new[] { idItem, blockItem, flagItem, beginItem, countItem, sortIdItem, orderItem });
         }
-        var res = await this.RequestDataV2Async(request);
-        return res;
+        return await this.RequestDataV2Async(request);
     }
 
 }

@@ -797,8 +797,7 @@ namespace GalvaRia.QuoteCenter.Data
 
         public async Task<LoginResult> ManuSwitchSession(string tag_string, IPEndPoint point)
         {
-            LoginResult result = await this.connectionController.SwitchQuoteServerAsync(tag_string, point);
-            return result;
+            return await this.connectionController.SwitchQuoteServerAsync(tag_string, point);
         }
 
         public Task StartCheckConectionOnline()

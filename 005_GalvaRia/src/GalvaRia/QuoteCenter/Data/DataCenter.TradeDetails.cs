@@ -64,8 +64,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
             cmds[7] = (request);
         }
         DataResponseV2 response = await RequestDataV2Async(cmds[7]);
-        ISortedCollectionData result = new SortedCollectionReplyData(response, sort_args, false);
-        return result;
+        return new SortedCollectionReplyData(response, sort_args, false);
     }
 
     /// <summary>
@@ -111,8 +110,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
             cmds[6] = (request);
         }
         DataResponseV2 response = await RequestDataV2Async(cmds[6]);
-        ISortedCollectionData result = new SortedCollectionReplyData(response, sort_args, false);
-        return result;
+        return new SortedCollectionReplyData(response, sort_args, false);
     }
 
     /// <summary>
@@ -124,8 +122,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         string request = (("id=103&reqid=19&filename=stocklink.ini&downloadcrc=0"));
         cmds[0] = (request);
         DataResponseV2 response = await RequestDataV2Async(cmds[0]);
-        IInfoServerFileReplyData result = new InfoServerFileReplyData(response);
-        return result;
+        return new InfoServerFileReplyData(response);
     }
 
     /// <summary>
@@ -138,8 +135,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         string marketId = (market.Info().OldID.ToString());
         cmds[0] = (marketId);
         var request = (ProtocolV3RequestBuilders.SuperCash(QuoteProtocolAdapter.ToProtocolMarketRef(market), QuoteProtocolAdapter.ToCodeStrings(codes), period));
-        IDataResponseV3 result = await RequestDataV3Async(request);
-        return result;
+        return await RequestDataV3Async(request);
     }
 
     /// <summary>
@@ -169,16 +165,14 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         }
         // The long timestamp is narrowed to int, so seconds beyond Int32.MaxValue do not fit in
         // the request.
-        var qt = await RequestTradeHistoryV2(security, (int)timestamp, period, fields, market_id, onlyTradePrice, code);
-        return qt;
+        return await RequestTradeHistoryV2(security, (int)timestamp, period, fields, market_id, onlyTradePrice, code);
     }
 
     public async Task<IHistoryTradeReplyData> RequestTradeHistoryV2(Security security, int delta, int period = 60, ICollection<QuoteField> fields = null, string market_id = null, bool onlyTradePrice = true, string code = null)
     {
         var cmd0 = ProtocolV2RequestBuilders.TradeHistory(SecurityConverter.ToProtocolRef(security), delta, period, SecurityConverter.ToCodeStrings(fields), market_id, onlyTradePrice, code);
         var cmd_resp = await RequestDataV2Async(cmd0);
-        var data = new TradeHistoryReplyData(cmd_resp);
-        return data;
+        return new TradeHistoryReplyData(cmd_resp);
     }
 
     /// <summary>
@@ -215,8 +209,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
         cmds[6] = (request);
         DataResponseV2 response = await RequestDataV2Async(cmds[6]);
-        ITransactionDetailReplyData result = new TransactionDetailReplyData(response);
-        return result;
+        return new TransactionDetailReplyData(response);
     }
 
     /// <summary>
@@ -261,8 +254,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
         cmds[6] = (request);
         DataResponseV2 response = await RequestDataV2Async(cmds[6]);
-        ITransactionDetailReplyData result = new TransactionDetailReplyData(response);
-        return result;
+        return new TransactionDetailReplyData(response);
     }
 
     /// <summary>
@@ -291,8 +283,7 @@ public partial class DataCenter : IQuoteDataCore, IQuoteDiagnosticsSource, IQuot
         string request = (this.BuildV2Request(cmds[0], cmds[1], cmds[2], cmds[3], cmds[4], cmds[5]));
         cmds[6] = (request);
         DataResponseV2 response = await RequestDataV2Async(cmds[6]);
-        ITransactionDetailReplyData result = new TransactionDetailReplyData(response);
-        return result;
+        return new TransactionDetailReplyData(response);
     }
 
 }

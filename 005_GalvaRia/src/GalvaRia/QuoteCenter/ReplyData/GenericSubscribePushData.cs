@@ -143,8 +143,7 @@ namespace GalvaRia.QuoteCenter.ReplyData
                     return securityData[field];
                 }
 
-                var val = DataPool.GetValue(security, field);
-                return val;
+                return DataPool.GetValue(security, field);
             }
             catch (global::System.Exception)
             {
