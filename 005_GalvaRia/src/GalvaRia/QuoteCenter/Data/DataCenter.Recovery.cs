@@ -143,9 +143,9 @@ public partial class DataCenter :
     /// <summary>
     /// No request gives an empty list and sends nothing.
     /// </summary>
-    private async Task<IReadOnlyList<DataResponseV2>> RequestRealtimeBatchAsync(int num, Market market, IEnumerable<Code> codes, IEnumerable<QuoteField> fields)
+    private async Task<IReadOnlyList<DataResponseV2>> RequestRealtimeBatchAsync(int areaId, Market market, IEnumerable<Code> codes, IEnumerable<QuoteField> fields)
     {
-        var requestUrl = BuildRealtimeRequest(num, market, codes, fields);
+        var requestUrl = BuildRealtimeRequest(areaId, market, codes, fields);
         if (requestUrl is null) {
             return Array.Empty<DataResponseV2>();
         }
