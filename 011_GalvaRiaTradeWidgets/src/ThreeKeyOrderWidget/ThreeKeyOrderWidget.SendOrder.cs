@@ -503,7 +503,7 @@ public partial class ThreeKeyOrderWidget : TradeWidgetBase, IFuturesOrderPanel, 
         }
     }
 
-    private void OnPositionDataChanged(BrokerAccount account, List<PositionInfo> a)
+    private void OnPositionDataChanged(BrokerAccount account, List<PositionInfo> positions)
     {
         if (IsCurrentTradeAccount(account))
         {
