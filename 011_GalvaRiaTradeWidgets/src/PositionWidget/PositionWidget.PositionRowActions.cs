@@ -3,7 +3,7 @@ namespace GalvaRia.Trade.Widgets.PositionWidget;
 public partial class PositionWidget
 {
     /// <summary>
-    /// The owner and row that the row-level handlers in PositionWidget.2.axaml.cs act on.
+    /// The owner and row that the row-level handlers in PositionWidget.RowActionHandlers.cs act on.
     /// </summary>
     private sealed partial class PositionRowActions
     {
