@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// 使用 finite double 或 null 编码无效和预热值的 EXT-002 指标序列。
+/// 使用 finite double 或 null 编码无效和预热值的指标序列。
 /// </summary>
 public sealed record IndicatorSeriesSnapshot
 {

@@ -12,14 +12,14 @@ public sealed record ResearchCandleSnapshot
     /// <summary>
     /// 初始化研究 K 线数据并校验口径、条数和覆盖状态。
     /// </summary>
-    /// <param name="canonicalSecurityId">EXT-001 canonical 证券 ID。</param>
+    /// <param name="canonicalSecurityId">canonical 证券 ID。</param>
     /// <param name="marketSnapshotId">CollectionRun 市场 snapshot ID。</param>
     /// <param name="asOf">K 线最新交易日。</param>
     /// <param name="observedAt">采集确认时间。</param>
     /// <param name="adjustment">请求并经 Provider 确认的复权口径。</param>
     /// <param name="adjustmentVerification">复权校验来源，请求契约或 Provider 回显。</param>
     /// <param name="bars">按交易日升序排列、最多五百根的有效 OHLCV。</param>
-    /// <param name="invalidBarCount">被 EXT-001 拒绝的非法条数。</param>
+    /// <param name="invalidBarCount">被拒绝的非法条数。</param>
     /// <param name="calendarCoverage">交易日历覆盖状态，未知状态不产生日历证据。</param>
     /// <param name="volumeUnit">成交量单位。</param>
     /// <param name="amountUnit">成交额单位。</param>

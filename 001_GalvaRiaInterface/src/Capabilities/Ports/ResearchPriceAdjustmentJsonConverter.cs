@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// 将复权口径编码为 EXT-001 要求的稳定小写字符串。
+/// 将复权口径编码为稳定小写字符串。
 /// </summary>
 public sealed class ResearchPriceAdjustmentJsonConverter : JsonConverter<ResearchPriceAdjustment>
 {
