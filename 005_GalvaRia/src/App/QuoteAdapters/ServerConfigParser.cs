@@ -231,8 +231,8 @@ internal static class ServerConfigParser
 
     private static string FormatEndpoints(IReadOnlyCollection<IPEndPoint> endpoints)
     {
-        // Logging shows at most 8 endpoints; with 11, three are printed and then ",...(+3)"
-        // follows the first eight.
+        // Logging shows at most 8 endpoints; with 11, eight are printed and then ",...(+3)"
+        // follows them.
         string values = string.Join(",", endpoints.Take(8).Select(p => p.ToString()));
         string suffix = endpoints.Count > 8 ? $",...(+{endpoints.Count - 8})" : string.Empty;
         return values + suffix;
