@@ -16,7 +16,7 @@ public static class JalnoMex
 {
 	#region AcquireHostConfiguration
 	private const string SdkVersion = "1.0.0";
-	private const string ConfigureApiUrl = "http://config.example/dns/v1/interface";
+	private const string ConfigureApiUrl = "https://config.example/dns/v1/interface";
 	private const int ResponseBufferLength = 8192;
 	private static readonly object ConfigLock = new();
 	private static readonly Dictionary<IntPtr, byte> ReturnedBuffers = new();

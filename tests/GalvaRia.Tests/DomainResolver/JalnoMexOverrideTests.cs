@@ -74,4 +74,27 @@ public class JalnoMexOverrideTests
             GC.KeepAlive(invoker);
         }
     }
+
+    [Fact]
+    public void TheConfigRequestGoesOverHttps()
+    {
+        string? requestUrl = null;
+        HttpGetInvoker invoker = (url, urlLength, response, responseLength) =>
+        {
+            requestUrl = Marshal.PtrToStringAnsi(url, urlLength);
+            var bytes = Encoding.UTF8.GetBytes(Config);
+            Marshal.Copy(bytes, 0, response, bytes.Length);
+            return true;
+        };
+        JalnoMex.RegisterOverrideHttpSenderFunction(invoker);
+        try
+        {
+            Assert.NotEqual(AcquireHostConfigurationResult.Error, JalnoMex.AcquireHostConfiguration("app", "1.0", null));
+            Assert.StartsWith("https://", requestUrl);
+        }
+        finally
+        {
+            GC.KeepAlive(invoker);
+        }
+    }
 }
