@@ -16,20 +16,22 @@ class CalculatorFuturesSpotPrice : CalculatorBase, ICalculatorInterface
     private readonly Security HS300 = new("USHI1B0016");
     private readonly Security ZZ500 = new("USHI1B0905");
     private readonly Security CSI300_INDEX = new("USZI399300");
+    private readonly Security ZZ1000 = new("USHI1B0852");
+    private readonly Security SZ100 = new("USZI399330");
 
     public CalculatorFuturesSpotPrice() : base(QuoteFields.futures_spot_price, new List<QuoteField>())
     {
         // 依赖的现货指数
         CalculatorReleatedCodeInfo info = new CalculatorReleatedCodeInfo
         {
-            Securities = new[] { HS300, ZZ500 },
+            Securities = new[] { HS300, ZZ500, ZZ1000 },
             Fields = new[] { QuoteFields.latest }
         };
         RegestorReleatedCodeInfo(info);
 
         info = new CalculatorReleatedCodeInfo
         {
-            Securities = new[] { CSI300_INDEX },
+            Securities = new[] { CSI300_INDEX, SZ100 },
             Fields = new[] { QuoteFields.latest }
         };
         RegestorReleatedCodeInfo(info);
@@ -51,6 +53,14 @@ class CalculatorFuturesSpotPrice : CalculatorBase, ICalculatorInterface
                 else if (security.Code.ToString().Substring(0, 2) == "IC")
                 {
                     indexPrice = (double)DataPool.GetValue(new Security("USHI1B0905"), QuoteFields.latest);
+                }
+                else if (security.Code.ToString().Substring(0, 2) == "IM")
+                {
+                    indexPrice = (double)DataPool.GetValue(new Security("USHI1B0852"), QuoteFields.latest);
+                }
+                else if (security.Code.ToString().Substring(0, 2) == "IZ")
+                {
+                    indexPrice = (double)DataPool.GetValue(new Security("USZI399330"), QuoteFields.latest);
                 }
                 else if (security.Code.ToString().Substring(0, 1) == "T") //国债期货价格没有计算价差
                 {

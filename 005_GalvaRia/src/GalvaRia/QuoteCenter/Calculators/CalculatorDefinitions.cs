@@ -162,18 +162,20 @@ namespace GalvaRia.QuoteCenter.Calculators
         private Security IndexSecurity016 = new Security("USHI1B0016");
         private Security IndexSecurity905 = new Security("USHI1B0905");
         private Security IndexSecurity300 = new Security("USZI399300");
+        private Security IndexSecurityZZ1000 = new Security("USHI1B0852");
+        private Security IndexSecuritySZ100 = new Security("USZI399330");
 
         public calculator_futures_sport_price()
             : base(QuoteFields.futures_spot_price, new List<QuoteField>())
         {
             CalculatorReleatedCodeInfo subcalclatorReleatedCodeInfo = new CalculatorReleatedCodeInfo();
-            subcalclatorReleatedCodeInfo.Securities = new Model.Security[] { this.IndexSecurity016, this.IndexSecurity905 };
+            subcalclatorReleatedCodeInfo.Securities = new Model.Security[] { this.IndexSecurity016, this.IndexSecurity905, this.IndexSecurityZZ1000 };
             subcalclatorReleatedCodeInfo.Fields = new QuoteField[] { QuoteFields.latest };
             RegestorReleatedCodeInfo(subcalclatorReleatedCodeInfo);
 
             // The third index is registered as a separate related group from the first two.
             subcalclatorReleatedCodeInfo = new CalculatorReleatedCodeInfo();
-            subcalclatorReleatedCodeInfo.Securities = new Model.Security[] { this.IndexSecurity300 };
+            subcalclatorReleatedCodeInfo.Securities = new Model.Security[] { this.IndexSecurity300, this.IndexSecuritySZ100 };
             subcalclatorReleatedCodeInfo.Fields = new QuoteField[] { QuoteFields.latest };
             RegestorReleatedCodeInfo(subcalclatorReleatedCodeInfo);
         }
@@ -192,6 +194,14 @@ namespace GalvaRia.QuoteCenter.Calculators
                     else if (security.Code.ToString().Substring(0, 2) == "IC")
                     {
                         spotprice = (double)DataPool.GetValue(new Model.Security("USHI1B0905"), QuoteFields.latest);
+                    }
+                    else if (security.Code.ToString().Substring(0, 2) == "IM")
+                    {
+                        spotprice = (double)DataPool.GetValue(new Model.Security("USHI1B0852"), QuoteFields.latest);
+                    }
+                    else if (security.Code.ToString().Substring(0, 2) == "IZ")
+                    {
+                        spotprice = (double)DataPool.GetValue(new Model.Security("USZI399330"), QuoteFields.latest);
                     }
                     else if (security.Code.ToString().Substring(0, 1) == "T")
                     {
