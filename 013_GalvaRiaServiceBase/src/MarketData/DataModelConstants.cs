@@ -56,18 +56,21 @@ namespace GalvaRia.ServiceBase.MarketData
         /// </summary>
         public static QuoteField GetQuoteField(uint id, int tradeclass = 1)
         {
-            if (OtherQuoteFields[tradeclass].TryGetValue(id, out var quoteField))
+            lock (OtherQuoteFieldsLock)
             {
+                if (OtherQuoteFields[tradeclass].TryGetValue(id, out var quoteField))
+                {
+                    return quoteField;
+                }
+                else if (!KnownQuoteFields.TryGetValue(id, out quoteField) || quoteField.FieldTradeClass != tradeclass)
+                {
+                    // Display name falls back to the known field's name even when its trade class
+                    // differs, and to an empty string when the id is unknown.
+                    quoteField = new QuoteField(id, GetQuoteFieldDisplayName(id), FieldDataType.Text, tradeclass);
+                    OtherQuoteFields[tradeclass].Add(id, quoteField);
+                }
                 return quoteField;
             }
-            else if (!KnownQuoteFields.TryGetValue(id, out quoteField) || quoteField.FieldTradeClass != tradeclass)
-            {
-                // Display name falls back to the known field's name even when its trade class
-                // differs, and to an empty string when the id is unknown.
-                quoteField = new QuoteField(id, GetQuoteFieldDisplayName(id), FieldDataType.Text, tradeclass);
-                OtherQuoteFields[tradeclass].Add(id, quoteField);
-            }
-            return quoteField;
         }
         public static QuoteField GetField(int fieldType, uint id)
         {
@@ -156,6 +159,7 @@ namespace GalvaRia.ServiceBase.MarketData
 
         static Dictionary<int, Dictionary<uint, QuoteField>> _otherQuoteFields = null;
         static Dictionary<uint, QuoteField> _KnownQuoteFields = null;
+        static readonly object OtherQuoteFieldsLock = new object();
 
         /// <summary>
         /// These initializers run when the class is first touched, so reading any member parses
