@@ -51,9 +51,13 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     private static WidgetGroupType ParseAiGroupType(string value)
     {
         var text = value?.Trim().ToLowerInvariant() ?? string.Empty;
+        // Other group type names, such as the "Group" the layout export writes, are read back;
+        // anything unrecognized, including null, gives DefaultType.
         return text is "innergroup" or "inner" or "内部" or "内部分组"
             ? WidgetGroupType.InnerGroup
-            : WidgetGroupType.InnerGroup;
+            : Enum.TryParse<WidgetGroupType>(text, true, out var groupType) && Enum.IsDefined(groupType)
+                ? groupType
+                : WidgetGroupType.DefaultType;
     }
 
     /// <summary>

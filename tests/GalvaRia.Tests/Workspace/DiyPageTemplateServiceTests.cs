@@ -30,4 +30,14 @@ public class DiyPageTemplateServiceTests
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public void AnAiGroupTypeOtherThanInnerGroupIsKept()
+    {
+        var parse = typeof(DiyPage).GetMethod("ParseAiGroupType",
+            System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+
+        Assert.Equal(GalvaRia.Interface.DiyPage.WidgetGroupType.Group, parse.Invoke(null, ["Group"]));
+        Assert.Equal(GalvaRia.Interface.DiyPage.WidgetGroupType.DefaultType, parse.Invoke(null, ["DefaultType"]));
+    }
 }
