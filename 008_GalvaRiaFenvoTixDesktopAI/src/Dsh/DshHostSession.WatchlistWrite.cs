@@ -378,9 +378,15 @@ internal sealed partial class DshHostSession
         // external search for every item or serializing an otherwise independent candidate set.
         await Task.WhenAll(requested.Select(async (security, index) =>
         {
-            await slots.WaitAsync(phase.Token).ConfigureAwait(false);
-            try { resolutions[index] = await ResolveWatchlistTargetAsync(security, phase.Token).ConfigureAwait(false); }
-            finally { slots.Release(); }
+            // A security whose slot wait or search the phase deadline, not the caller, stops keeps
+            // its prefilled timeout.
+            try
+            {
+                await slots.WaitAsync(phase.Token).ConfigureAwait(false);
+                try { resolutions[index] = await ResolveWatchlistTargetAsync(security, phase.Token).ConfigureAwait(false); }
+                finally { slots.Release(); }
+            }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
         })).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
         return resolutions;

@@ -64,4 +64,38 @@ public class DshWatchlistReadSourceTests
         var throwing = new DshWatchlistReadSource(() => throw new InvalidOperationException());
         Assert.Equal(DshWatchlistReadStatus.Unavailable, (await throwing.ReadAsync(CancellationToken.None)).Status);
     }
+
+    private sealed class HangingSearch : GalvaRia.Interface.AI.IToolInvoker
+    {
+        public Task<GalvaRia.Interface.AI.AICommandResult> InvokeAsync(string toolName, string argumentsJson,
+            GalvaRia.Interface.AI.AIExecutionContext context, CancellationToken cancellationToken = default) =>
+            new TaskCompletionSource<GalvaRia.Interface.AI.AICommandResult>().Task;
+    }
+
+    [Fact]
+    public async Task SecuritiesTheSearchPhaseDeadlineCutsOffReadAsTimeouts()
+    {
+        var phase = DshHostSession.WatchlistSearchPhaseTimeout;
+        DshHostSession.WatchlistSearchPhaseTimeout = TimeSpan.FromMilliseconds(200);
+        try
+        {
+            var session = new DshHostSession("user", () => true, _ => Task.FromResult<string?>(null),
+                resolveCapabilities: () => new HangingSearch(), searchTimeout: TimeSpan.FromMinutes(1));
+            // One more security than there are search slots, so one also waits for a slot.
+            var requested = Enumerable.Range(0, DshHostSession.WatchlistSearchParallelism + 1)
+                .Select(index => new DshRealtimeSecurity("SH", "60000" + index)).ToList();
+            var resolve = (Task)typeof(DshHostSession).GetMethod("ResolveWatchlistTargetsAsync",
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(session, [requested, CancellationToken.None])!;
+            await resolve;
+
+            var resolutions = (Array)resolve.GetType().GetProperty("Result")!.GetValue(resolve)!;
+            Assert.All(resolutions.Cast<object>(), resolution =>
+                Assert.Equal("host_watchlist_timeout", resolution.GetType().GetProperty("Error")!.GetValue(resolution)));
+        }
+        finally
+        {
+            DshHostSession.WatchlistSearchPhaseTimeout = phase;
+        }
+    }
 }
