@@ -151,6 +151,13 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
                 win.Close();
             };
 
+            // Once the dialog has closed, a confirmed price is sent as a limit close order.
+            win.Closed += (_, _) =>
+            {
+                if (confirmed)
+                    _ = SendPositionCloseOrderWithToastAsync(pos, qty, (double)priceField.Value, OrderType.Limit, "指定价平仓");
+            };
+
             priceField.ValueChanged += newVal =>
             {
                 if (defaultPrice > 0)

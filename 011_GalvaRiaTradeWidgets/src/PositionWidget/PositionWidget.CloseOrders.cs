@@ -193,11 +193,11 @@ public partial class PositionWidget : TradeWidgetBase, ISecuritySettable, ISecur
         // 取消按钮
         btnCancel.Click += (_, _) => win.Hide();
 
-        // 确认按钮
+        // 确认按钮：Hide 不触发 Closed，须真正关闭窗口才会提交平仓
         btnConfirm.Click += (_, _) =>
         {
             confirmed = true;
-            win.Hide();
+            win.CloseAndDispose();
         };
 
         priceField.ValueChanged += _ => UpdateConfirmButtonState();

@@ -86,6 +86,61 @@ public class AccountOverviewQuickEntryTests
         });
     }
 
+    [Fact]
+    public void ConfirmingTheSpecifiedClosePriceDialogSendsTheCloseOrder()
+    {
+        var account = new BrokerAccount("9998", 1, "tests-position");
+        var sent = 0;
+        var callers = DefaultProxy.Create<ITradeCallerManager>(m =>
+            m.Name == "GetAccounts" ? new List<BrokerAccount> { account } : m.Name == "Exists" ? true : null);
+        var helper = DefaultProxy.Create<ITradeHelper>(m =>
+            m.Name == "CloseOrderArgs" ? new List<SendOrderArg> { new() { Quantity = 1 } } : null);
+        var trade = DefaultProxy.Create<ITrade>(m => m.Name switch
+        {
+            "get_AssetDataCenter" => DefaultProxy.Create<IAssetDataCenter>(),
+            "get_TradeCallerManagerService" => callers,
+            "get_TradeHelperService" => helper,
+            "get_PositionDataCenter" => DefaultProxy.Create<IPositionDataCenter>(),
+            _ => null
+        });
+        var services = new ServiceCollection()
+            .AddSingleton(trade)
+            .AddSingleton(DefaultProxy.Create<ITradeCallerService>(m =>
+                m.Name == "SendOrder" && ++sent > 0 ? Task.FromResult(new ResultInfo<string>(0, "OK")) : null))
+            .AddSingleton(DefaultProxy.Create<IAuthenticationService>(m => m.Name == "get_UserName" ? "tests-position" : null))
+            .AddSingleton<IPanelSecuritySearchControllerFactory, PanelSecuritySearchControllerFactory>();
+        HeadlessSession.Run(() =>
+        {
+            var previous = ServiceLocator.TryGetServiceProvider();
+            var own = services.BuildServiceProvider();
+            ServiceLocator.SetServiceProvider(previous == null ? own : new ChainedProvider(own, previous));
+            ThemeManager.Current.Initialize(Application.Current!);
+            var widget = new GalvaRia.Trade.Widgets.PositionWidget.PositionWidget(trade);
+            var host = new Window { Content = widget };
+            host.Show();
+            _ = widget.SwitchAccountAsync(account);
+            var position = new PositionInfo
+            {
+                BrokerAccount = account, Symbol = "rb2505", Exchange = Exchange_F.SHFE, ProductClass = ProductClass.Futures,
+                PosSide = PosSide.Long, Position = 2, HoldAvgPrice = 3500, HedgeFlag = HedgeFlag.Hedge
+            };
+            var type = widget.GetType();
+            type.GetMethod("Refresh", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(widget, [new List<PositionInfo> { position }]);
+
+            // The dialog opens over the host; confirming its reference price must send the close order.
+            _ = type.GetMethod("ShowSpecifiedClosePriceDialogAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(widget, [position, 1]);
+            var dialog = Assert.Single(host.OwnedWindows);
+            dialog.GetVisualDescendants().OfType<FxButton>().Single(b => Equals(b.Content, "确认平仓"))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(1, sent);
+            host.Close();
+        });
+    }
+
     private sealed class ChainedProvider(IServiceProvider first, IServiceProvider second) : IServiceProvider
     {
         public object? GetService(Type serviceType) => first.GetService(serviceType) ?? second.GetService(serviceType);
