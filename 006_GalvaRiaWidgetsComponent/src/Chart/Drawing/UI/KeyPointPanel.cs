@@ -416,10 +416,10 @@ internal sealed class KeyPointPanel : UserControl
         if (dataProvider is ICandleDataProvider candleProvider)
         {
             IReadOnlyList<CandleItem> candles = candleProvider.Candles;
-            // For candles the base is the second-to-last candle when there are at least two,
+            // For candles the base is the last (rightmost) candle when there are at least two,
             // otherwise the only candle or the first timeline entry.
             DateTime lastDisplayTime = candles.Count > 1
-                ? candles[^2].Time
+                ? candles[^1].Time
                 : candles.Count == 1
                     ? candles[0].Time
                     : timeline[0];
