@@ -135,7 +135,7 @@ public class CandleBasisPlugin : SpecialIndicatorPluginBase, ICandleBasisIndicat
             // With intraday candles several share one date; only the first candle of each day gets
             // a bar, while every candle adds a line point.
             bool crossed = previousDate is null || previousDate.Value != dateKey;
-            double x = ViewContext.IndexToX(i);
+            double x = IndexToPlotX(ctx, ViewContext, i);
             double y = converter.PriceToY(point.BasisValue) + plotTop;
             points.Add(new Avalonia.Point(x, y));
 

@@ -137,7 +137,7 @@ public class CandleCommodityPlugin : SpecialIndicatorPluginBase, IAsyncIndicator
         for (int i = visibleStart; i <= visibleEnd; i++)
         {
             DateTime dateKey = candles[i].Time.Date;
-            double x = ViewContext.IndexToX(i);
+            double x = IndexToPlotX(ctx, ViewContext, i);
             if (_priceByDate.TryGetValue(dateKey, out double price))
             {
                 double y = converter.PriceToY(price) + plotTop;
