@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Media;
 using GalvaRia.Interface.Chart;
@@ -84,5 +86,30 @@ public class CandleBasisPluginTests
             // The first candle's bar is 4 px wide around X 5 inside the plot, so it starts at 63.
             Assert.True(drawing.GetBounds().Left >= plot.Left, $"drawn from X {drawing.GetBounds().Left}");
         });
+    }
+
+    [Fact]
+    public async Task AFailedTrendRequestIsNotCachedForLaterCalls()
+    {
+        var security = new Security("UCFS", "zz2601");
+        var manager = BasisTrendDataManager.Instance;
+        // Spot info is held already, so only the trend request is sent; its host (*.example)
+        // never resolves, so that request fails.
+        var spotInfoType = typeof(BasisTrendDataManager).GetNestedType("BasisQuoteInfoItemData", BindingFlags.NonPublic)!;
+        var spotInfoCache = (IDictionary)typeof(BasisTrendDataManager)
+            .GetField("_spotInfoCache", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(manager)!;
+        spotInfoCache[security.Code.ToString()] = Activator.CreateInstance(spotInfoType, nonPublic: true);
+        try
+        {
+            var first = await manager.GetBasisTrendAsync(security);
+            var second = await manager.GetBasisTrendAsync(security);
+
+            Assert.NotNull(first);
+            Assert.NotSame(first, second);
+        }
+        finally
+        {
+            manager.Invalidate(security);
+        }
     }
 }

@@ -61,12 +61,16 @@ public sealed class BasisTrendDataManager
         // is cached for this call.
         cancellationToken.ThrowIfCancellationRequested();
 
-        var snapshot = await LoadTrendSnapshotAsync(contract, spotInfo, cancellationToken);
-        lock (_syncRoot)
+        var (snapshot, loaded) = await LoadTrendSnapshotAsync(contract, spotInfo, cancellationToken);
+        // Only a load the server answered with data is cached, so it stays until Invalidate is
+        // called; the empty snapshot built after a failed or rejected trend request is returned
+        // but not cached, and the next call asks again.
+        if (loaded)
         {
-            // Every completed load is cached, including an empty snapshot built after a failed or
-            // rejected trend request, so it stays until Invalidate is called.
-            _snapshotCache[contract] = snapshot;
+            lock (_syncRoot)
+            {
+                _snapshotCache[contract] = snapshot;
+            }
         }
 
         return snapshot;
@@ -145,7 +149,7 @@ public sealed class BasisTrendDataManager
         return selected;
     }
 
-    private static async Task<BasisTrendSnapshot> LoadTrendSnapshotAsync(
+    private static async Task<(BasisTrendSnapshot Snapshot, bool Loaded)> LoadTrendSnapshotAsync(
         string contract,
         BasisQuoteInfoItemData spotInfo,
         CancellationToken cancellationToken)
@@ -161,17 +165,18 @@ public sealed class BasisTrendDataManager
             cancellationToken.ThrowIfCancellationRequested();
 
             BasisTrendResponse? response = JsonHelper.DeserializeObjectByString<BasisTrendResponse>(jsonContent);
+            bool loaded = response?.code == 0 && response.data is not null;
             List<BasisTrendItemData> data =
-                response?.code == 0 && response.data is not null
-                    ? response.data
+                loaded
+                    ? response!.data!
                     : [];
 
-            return BuildSnapshot(spotInfo, data);
+            return (BuildSnapshot(spotInfo, data), loaded);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             LogHelper.Quote.LogError($"[BasisTrendDataManager] LoadTrendSnapshot failed: {ex}");
-            return BuildSnapshot(spotInfo, []);
+            return (BuildSnapshot(spotInfo, []), false);
         }
     }
 
