@@ -7,8 +7,8 @@ namespace GalvaRia.TradeAdapter.Helpers {
             // its own and concatenated. Only the time of day counts; the date is ignored.
             List<TransactionInfo> afterHours = infos.FindAll(x => x.ExecutionTime.TimeOfDay >= new TimeSpan(20, 00, 00)).OrderByDescending(x => x.ExecutionTime.TimeOfDay).ToList();
             List<TransactionInfo> group = infos.FindAll(x => x.ExecutionTime.TimeOfDay < new TimeSpan(20, 00, 00)).OrderByDescending(x => x.ExecutionTime.TimeOfDay).ToList();
-            // The evening group is appended last even in this descending variant. Each group is
-            // descending, but 21:00 still follows 09:30.
+            // The evening group is appended last in this descending variant, the reverse of the
+            // ascending ones. Each group is descending, so 21:00 follows 09:30.
             group.AddRange(afterHours);
             return group;
         }
@@ -16,8 +16,8 @@ namespace GalvaRia.TradeAdapter.Helpers {
         public static List<TransactionInfo> OrderByTime(this List<TransactionInfo> infos) {
             List<TransactionInfo> afterHours = infos.FindAll(x => x.ExecutionTime.TimeOfDay >= new TimeSpan(20, 00, 00)).OrderBy(x => x.ExecutionTime.TimeOfDay).ToList();
             List<TransactionInfo> group = infos.FindAll(x => x.ExecutionTime.TimeOfDay < new TimeSpan(20, 00, 00)).OrderBy(x => x.ExecutionTime.TimeOfDay).ToList();
-            group.AddRange(afterHours);
-            return group;
+            afterHours.AddRange(group);
+            return afterHours;
         }
 
         /// <summary>
@@ -26,8 +26,8 @@ namespace GalvaRia.TradeAdapter.Helpers {
         public static List<TransactionInfo> OrderByTimeThenID(this List<TransactionInfo> infos) {
             List<TransactionInfo> afterHours = infos.FindAll(x => x.ExecutionTime.TimeOfDay >= new TimeSpan(20, 00, 00)).OrderBy(x => x.ExecutionTime.TimeOfDay).ThenBy(x => x.ExecutionID).ToList();
             List<TransactionInfo> group = infos.FindAll(x => x.ExecutionTime.TimeOfDay < new TimeSpan(20, 00, 00)).OrderBy(x => x.ExecutionTime.TimeOfDay).ThenBy(x => x.ExecutionID).ToList();
-            group.AddRange(afterHours);
-            return group;
+            afterHours.AddRange(group);
+            return afterHours;
         }
 
         /// <summary>
@@ -38,8 +38,8 @@ namespace GalvaRia.TradeAdapter.Helpers {
             try {
                 List<TransactionInfo> afterHours = infos.FindAll(x => x.ExecutionTime.TimeOfDay >= new TimeSpan(20, 00, 00)).OrderBy(x => x.ExecutionTime.TimeOfDay).ThenBy(x => Int64.Parse(x.ExecutionID)).ToList();
                 List<TransactionInfo> group = infos.FindAll(x => x.ExecutionTime.TimeOfDay < new TimeSpan(20, 00, 00)).OrderBy(x => x.ExecutionTime.TimeOfDay).ThenBy(x => Int64.Parse(x.ExecutionID)).ToList();
-                group.AddRange(afterHours);
-                return group;
+                afterHours.AddRange(group);
+                return afterHours;
             }
             catch (Exception) {
                 // This fallback re-sorts the whole list with string IDs, so one bad ID changes the
@@ -58,8 +58,8 @@ namespace GalvaRia.TradeAdapter.Helpers {
         public static List<OrderInfo> OrderByTime(this List<OrderInfo> infos) {
             List<OrderInfo> afterHours = infos.FindAll(x => x.OrderTime.TimeOfDay >= new TimeSpan(20, 00, 00)).OrderBy(x => x.OrderTime.TimeOfDay).ToList();
             List<OrderInfo> group = infos.FindAll(x => x.OrderTime.TimeOfDay < new TimeSpan(20, 00, 00)).OrderBy(x => x.OrderTime.TimeOfDay).ToList();
-            group.AddRange(afterHours);
-            return group;
+            afterHours.AddRange(group);
+            return afterHours;
         }
 
         public static PositionDetail ConvertToPositionDetail(this TransactionInfo trade) {

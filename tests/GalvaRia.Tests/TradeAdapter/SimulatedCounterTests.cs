@@ -1,4 +1,5 @@
 using GalvaRia.Model;
+using GalvaRia.TradeAdapter.Helpers;
 using GalvaRia.TradeAdapter.Simulation;
 using Xunit;
 
@@ -38,5 +39,16 @@ public class SimulatedCounterTests
         // Opening beyond the available funds is refused and books nothing.
         Assert.NotNull(account.Insert(rb, isBuy: true, "0", 3500, 100_000, now, out _, out _));
         Assert.Equal(2, account.Trades.Count);
+    }
+
+    [Fact]
+    public void AscendingTradeOrderPutsTheEveningSessionFirst()
+    {
+        var day = new TransactionInfo { ExecutionID = "2", ExecutionTime = new DateTime(2026, 12, 14, 9, 30, 0) };
+        var evening = new TransactionInfo { ExecutionID = "1", ExecutionTime = new DateTime(2026, 12, 14, 21, 0, 0) };
+
+        var ordered = new List<TransactionInfo> { day, evening }.OrderByTime();
+
+        Assert.Equal([evening, day], ordered);
     }
 }
