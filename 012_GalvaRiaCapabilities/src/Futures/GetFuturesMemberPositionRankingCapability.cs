@@ -136,7 +136,7 @@ public sealed class GetFuturesMemberPositionRankingCapability : ClientCapability
             ObservedAtMs = envelope.AsOf.ToUnixTimeMilliseconds(),
             Source = "origin_query",
             Freshness = "unknown",
-            Coverage = "complete",
+            Coverage = envelope.Status == "complete" ? "complete" : "partial",
             SourceUri = FuturesMarketStructureMetadata.ToEvidenceSourceUri(
                 envelope.Summary.SourceUrl),
             SourceRevision = envelope.Summary.TradeDate,
