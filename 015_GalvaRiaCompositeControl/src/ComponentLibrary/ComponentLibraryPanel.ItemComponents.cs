@@ -617,7 +617,6 @@ internal sealed partial class ComponentLibraryPanel
             Variant    = FxComboBoxVariant.PrimaryMedium,
             ItemConfig = config
         };
-        combo.SelectedIndex    = 1;
         combo.IsEnabled        = !disabled;
         combo.HorizontalAlignment = HorizontalAlignment.Left;
         combo.MinWidth         = 200;
@@ -625,6 +624,7 @@ internal sealed partial class ComponentLibraryPanel
         combo.Items.Add("卖开  IF2506");
         combo.Items.Add("买平  IH2506");
         combo.Items.Add("卖平  AU2506");
+        combo.SelectedIndex    = 1;
         // Every time the combo is attached to the visual tree it opens its dropdown, so the item
         // styling shows without a click. A disabled preview stays closed because IsEnabled is set
         // above, before attach.

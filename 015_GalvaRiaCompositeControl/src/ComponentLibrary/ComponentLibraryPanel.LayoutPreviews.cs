@@ -33,13 +33,11 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
         /// </summary>
         private static FxListBox BuildItemConfigListBoxPreview(FxItemConfig config, bool disabled)
         {
-            // Index 1 refers to the second of the four items added below.
             var control = new FxListBox
             {
                 Width = 200,
                 Height = 144,
                 ItemConfig = config,
-                SelectedIndex = 1,
                 IsEnabled = !disabled
             };
 
@@ -47,6 +45,8 @@ namespace GalvaRia.CompositeControl.ComponentLibrary;
             control.Items.Add("卖开  IF2506");
             control.Items.Add("买平  IH2506");
             control.Items.Add("卖平  AU2506");
+            // Index 1 refers to the second of the four items added above.
+            control.SelectedIndex = 1;
             return control;
         }
 
