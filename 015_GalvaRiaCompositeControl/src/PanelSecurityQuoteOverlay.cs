@@ -129,6 +129,9 @@ namespace GalvaRia.CompositeControl
 
             // Also bumps the version, so a request still awaiting after detach is discarded.
             StopSubscription();
+            // Cleared so the next attach sees a change and subscribes again, even for the same
+            // security.
+            _security = Security.BadSecurity;
         }
 
         private void OnSecurityPollTick(object? sender, EventArgs e)
