@@ -37,6 +37,9 @@ internal sealed class CloseTodaySettingsPanel : UserControl
     public void Save()
     {
         _settings.Enabled = true;
+        // With no toggles built nothing was edited, so the saved list is kept.
+        if (_toggleButtons.Count == 0)
+            return;
         _settings.PriorityVarieties.Clear();
         foreach (var button in _toggleButtons)
         {
@@ -63,7 +66,7 @@ internal sealed class CloseTodaySettingsPanel : UserControl
             .ToList();
 
         // With no products loaded, only the empty-state text is shown and no toggles exist, so
-        // Save will store an empty list.
+        // Save keeps the saved list.
         if (varieties.Count == 0)
             return CreateScrollHost(new GalvaRiaEmptyStatePanel("暂无品种数据，请先登录行情"));
 
