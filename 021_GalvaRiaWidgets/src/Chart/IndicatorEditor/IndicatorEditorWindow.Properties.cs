@@ -400,17 +400,15 @@ namespace GalvaRia.Widgets.Chart.IndicatorEditor
                 VerticalAlignment = VerticalAlignment.Stretch
             };
 
-            // Any change to size, offset or extent re-applies the scroll to the selected entry, so
-            // it stays in place while the list resizes or reflows.
+            // Any change to size or extent re-applies the scroll to the selected entry, so it
+            // stays in place while the list resizes or reflows; offset changes are the user's own
+            // scrolling and are left alone.
             scroll.PropertyChanged += (sender, e) =>
             {
-                // 监听 Bounds（布局矩形）或 Offset/Extent 的任何变更
+                // 监听 Bounds（布局矩形）或 Extent 的任何变更
                 if (e.Property == Visual.BoundsProperty
-                    || e.Property == ScrollViewer.OffsetProperty
                     || e.Property == ScrollViewer.ExtentProperty)
                 {
-                    // Setting Offset inside CenterSelectedButton raises this event again; the
-                    // value is the same, so the loop stops after one extra pass.
                     if (selectedButton is Control ctrl && ctrl.IsArrangeValid)
                     {
                         CenterSelectedButton();
