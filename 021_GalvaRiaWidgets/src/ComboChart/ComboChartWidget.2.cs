@@ -863,7 +863,7 @@ namespace GalvaRia.Widgets.ComboChart
             {
                 SourceControl = this,
                 Security = _security,
-                PreferredScope = SecuritySelectionScopeKind.Default,
+                PreferredScope = SecuritySelectionScopeKind.MainPage,
                 SelectionSource = SecuritySelectionSource.DoubleClick,
                 PreferredContractPageWidgetKey = WidgetKeys.ComboChart,
                 PreferredContractPagePeriodKey = _selectedPeriodKey

@@ -237,7 +237,7 @@ public sealed partial class ComboChartWidget
             {
                 SourceControl = this,
                 Security = _security,
-                PreferredScope = SecuritySelectionScopeKind.Auto,
+                PreferredScope = SecuritySelectionScopeKind.MainPage,
                 SelectionSource = SecuritySelectionSource.UserInteraction,
                 PreferredContractPageWidgetKey = WidgetKeys.ComboChart,
                 PreferredContractPagePeriodKey = _selectedPeriodKey
