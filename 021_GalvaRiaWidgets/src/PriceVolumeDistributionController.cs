@@ -41,7 +41,7 @@ internal sealed class PriceVolumeDistributionController : IDisposable
         _quoteCore = ServiceLocator.GetService<IQuoteDataCore>();
         _distributionFields =
         [
-            QuoteFields.date_time,
+            QuoteFields.latest,
             QuoteFields.transaction_volume,
             QuoteFields.transaction_count,
             QuoteFields.out_volume,
