@@ -85,10 +85,10 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
             if (value != null && _localMarkets != null && _localMarkets.SequenceEqual(value)) return;
 
             _localMarkets = value;
-            ResetSecuritiesSource();
             _cachedFullSecurityList = null;
             ResetSnapshotPrefetchState();
             _dataProvider.ClearPreviewIdentityCache();
+            ResetSecuritiesSource();
         }
 
         public List<Security> CachedFullSecurityList
