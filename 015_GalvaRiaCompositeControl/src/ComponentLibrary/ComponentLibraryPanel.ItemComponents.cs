@@ -526,7 +526,6 @@ internal sealed partial class ComponentLibraryPanel
             Width                    = 420,
             MinWidth                 = 420,
             Variant                  = FxComboBoxVariant.SecondaryMedium,
-            DisplayMemberPath        = nameof(BasicMetricChoiceDefinition.DisplayName),
             HorizontalAlignment      = HorizontalAlignment.Left,
             ItemsSource              = choices,
             SelectedItem             = ResolveMetricSelection(),

@@ -518,7 +518,6 @@ internal sealed partial class ComponentLibraryPanel : Border
             Width = 420,
             MinWidth = 420,
             Variant = FxComboBoxVariant.FilledMedium,
-            DisplayMemberPath = nameof(BasicMetricChoiceDefinition.DisplayName),
             HorizontalAlignment = HorizontalAlignment.Left,
             ItemsSource = choices,
             SelectedItem = FindMetricChoiceByResourceKey(choices, GetResourceReferenceKey(editor.ResourceKey) ?? defaultChoice),

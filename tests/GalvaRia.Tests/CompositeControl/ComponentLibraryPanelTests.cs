@@ -23,4 +23,18 @@ public class ComponentLibraryPanelTests
             Assert.Equal("卖开  IF2506", combo.SelectedItem);
         });
     }
+
+    /// <summary>Choosing 通用组件 in the workspace list builds its previews.</summary>
+    [Fact]
+    public void SelectingTheCommonComponentsWorkspace_buildsItsPreviews()
+    {
+        HeadlessSession.Run(() =>
+        {
+            ThemeManager.Current.Initialize(Application.Current!);
+            var panel = new ComponentLibraryPanel();
+            typeof(ComponentLibraryPanel)
+                .GetMethod("SelectWorkspace", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(panel, [8]);
+        });
+    }
 }
