@@ -25,9 +25,12 @@ public class AccountOverviewQuickEntryTests
     /// <summary>Answers every call with its type's default; the trade service hands out its asset centre.</summary>
     public class DefaultProxy : DispatchProxy
     {
-        private Func<MethodInfo, object?> _answer = _ => null;
+        private Func<MethodInfo, object?[], object?> _answer = (_, _) => null;
 
-        public static T Create<T>(Func<MethodInfo, object?>? answer = null) where T : class
+        public static T Create<T>(Func<MethodInfo, object?>? answer = null) where T : class =>
+            Create<T>(answer == null ? null : (method, _) => answer(method));
+
+        public static T Create<T>(Func<MethodInfo, object?[], object?>? answer) where T : class
         {
             var proxy = Create<T, DefaultProxy>();
             if (answer != null) ((DefaultProxy)(object)proxy)._answer = answer;
@@ -35,7 +38,7 @@ public class AccountOverviewQuickEntryTests
         }
 
         protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            _answer(method!) ?? (method!.ReturnType.IsValueType && method.ReturnType != typeof(void)
+            _answer(method!, args ?? []) ?? (method!.ReturnType.IsValueType && method.ReturnType != typeof(void)
                 ? Activator.CreateInstance(method.ReturnType)
                 : null);
     }

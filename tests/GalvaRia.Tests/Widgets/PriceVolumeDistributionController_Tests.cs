@@ -7,30 +7,13 @@ using GalvaRia.ServiceBase.MarketData;
 using GalvaRia.Widgets;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using DefaultProxy = GalvaRia.Tests.TradeWidgets.AccountOverviewQuickEntryTests.DefaultProxy;
 
 namespace GalvaRia.Tests.Widgets;
 
 [Collection("CurrentUser")] // sets the process-wide ServiceLocator
 public class PriceVolumeDistributionController_Tests
 {
-    /// <summary>Answers every call with its type's default unless the answer gives a value.</summary>
-    public class DefaultProxy : DispatchProxy
-    {
-        private Func<MethodInfo, object?[], object?> _answer = (_, _) => null;
-
-        public static T Create<T>(Func<MethodInfo, object?[], object?>? answer = null) where T : class
-        {
-            var proxy = Create<T, DefaultProxy>();
-            if (answer != null) ((DefaultProxy)(object)proxy)._answer = answer;
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            _answer(method!, args ?? []) ?? (method!.ReturnType.IsValueType && method.ReturnType != typeof(void)
-                ? Activator.CreateInstance(method.ReturnType)
-                : null);
-    }
-
     /// <summary>
     /// The server answers a distribution request with the requested fields only; a level traded at
     /// 10.5 (100 hands, 60 of them out) then shows as one row at that price.

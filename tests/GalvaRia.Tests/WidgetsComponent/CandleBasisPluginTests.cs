@@ -12,7 +12,7 @@ namespace GalvaRia.Tests.WidgetsComponent;
 
 public class CandleBasisPluginTests
 {
-    private sealed class CandleSource(IReadOnlyList<CandleItem> candles) : ICandleDataProvider
+    internal sealed class CandleSource(IReadOnlyList<CandleItem> candles) : ICandleDataProvider
     {
         public IReadOnlyList<CandleItem> Candles => candles;
         public CandleItem? GetCandleAtIndex(int index) => index >= 0 && index < candles.Count ? candles[index] : null;

@@ -11,26 +11,13 @@ namespace GalvaRia.Tests.WidgetsComponent;
 
 public class KeyPointPanelTests
 {
-    private sealed class CandleSource(IReadOnlyList<CandleItem> candles) : ICandleDataProvider
-    {
-        public IReadOnlyList<CandleItem> Candles => candles;
-        public CandleItem? GetCandleAtIndex(int index) => index >= 0 && index < candles.Count ? candles[index] : null;
-        public CandleItem? HoveredCandle => null;
-        public CandleDisplayType DisplayType => default;
-        public double PreClose => 0;
-        public Security CurrentSecurity => Security.BadSecurity;
-        public Period CurrentPeriod => null!;
-        public int ItemCount => candles.Count;
-        public int? HoveredIndex => null;
-    }
-
     [Fact]
     public void MovingAnAnchorOntoTheRightmostCandleGivesDistanceZero()
     {
         HeadlessSession.Run(() =>
         {
             var days = new[] { new DateTime(2026, 1, 5), new DateTime(2026, 1, 6), new DateTime(2026, 1, 7) };
-            var provider = new CandleSource(days.Select(day => new CandleItem(day, 10, 10, 10, 10, 1)).ToArray());
+            var provider = new CandleBasisPluginTests.CandleSource(days.Select(day => new CandleItem(day, 10, 10, 10, 10, 1)).ToArray());
             var item = new DrawingItem { ToolType = DrawingToolType.Line };
             item.KeyPoints.Add(new DrawingAnchor(0, days[0], 10));
 
