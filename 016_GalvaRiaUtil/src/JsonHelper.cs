@@ -353,8 +353,8 @@ namespace GalvaRia.Util
         }
         /// <summary>
         /// A null value is written as the JSON literal "null" so the saved file stays valid JSON.
-        /// Non-null values go through SerializeObjectByModel, which gives an empty string on
-        /// failure, so a failed serialization saves an empty file.
+        /// Non-null values go through SerializeObjectByModelOrThrow, so a failed serialization
+        /// throws to the caller and the saved file is left as it was.
         /// </summary>
         private static string SerializeContentForSave(
             object? value,
@@ -362,7 +362,7 @@ namespace GalvaRia.Util
         {
             return value is null
                 ? JsonSerializer.Serialize(value, options ?? DefaultSerializerOptions)
-                : SerializeObjectByModel(value, options);
+                : SerializeObjectByModelOrThrow(value, options);
         }
         private static void SaveTextAtomically(
             string filePath,
