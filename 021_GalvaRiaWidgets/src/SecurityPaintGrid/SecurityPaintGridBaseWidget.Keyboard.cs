@@ -411,13 +411,13 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     }
                 case HotkeyEnum.MoveRight:
                     {
-                        HandleKeyLeftRightEvent(true);
+                        HandleKeyLeftRightEvent(false);
                         e.Handled = true;
                         break;
                     }
                 case HotkeyEnum.MoveLeft:
                     {
-                        HandleKeyLeftRightEvent(false);
+                        HandleKeyLeftRightEvent(true);
                         e.Handled = true;
                         break;
                     }

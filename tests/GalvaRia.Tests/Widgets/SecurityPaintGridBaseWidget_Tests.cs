@@ -1,5 +1,8 @@
+using System.Reflection;
+using Avalonia.Input;
 using GalvaRia.Business.Paths;
 using GalvaRia.Model;
+using GalvaRia.Model.Models;
 using GalvaRia.QuoteCenter;
 using GalvaRia.QuoteCenter.Auth;
 using GalvaRia.ServiceBase.Infrastructure;
@@ -39,6 +42,38 @@ public class SecurityPaintGridBaseWidget_Tests
                 grid.LocalMarkets = [Markets.SHENFOption];
 
                 Assert.Null(announcedFullList);
+            }
+            finally
+            {
+                grid.Dispose();
+                ServiceLocator.SetServiceProvider(new ServiceCollection().BuildServiceProvider());
+            }
+        });
+    }
+
+    /// <summary>The move-right hotkey scrolls the columns one viewport to the right, as the Right key does.</summary>
+    [Fact]
+    public void MoveRightHotkey_scrollsTheColumnsRight()
+    {
+        HeadlessSession.Run(() =>
+        {
+            GalvaRia.UI.ThemeManager.Current.Initialize(Avalonia.Application.Current!);
+            GalvaRia.Desktop.Startup.RuntimeConfigSynchronizer.SyncRuntimeConfig(AppContext.BaseDirectory, AppPaths.ConfigDir);
+            using var provider = GalvaRia.Desktop.App.CreateServices().BuildServiceProvider();
+            ServiceLocator.SetServiceProvider(provider);
+            QuoteCenterRuntimeBootstrapper.ConfigureProtocolHostServices(provider.GetRequiredService<IQuoteAuthRuntime>());
+            var grid = new SecurityPaintGridBaseWidget();
+            try
+            {
+                var bar = (Avalonia.Controls.Primitives.ScrollBar)typeof(SecurityPaintGridBaseWidget)
+                    .GetField("_horizontalScrollBar", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(grid)!;
+                bar.Maximum = 400;
+                bar.ViewportSize = 100;
+                bar.Value = 200;
+
+                grid.PreviewKeyDownHandler(HotkeyEnum.MoveRight, grid, new KeyEventArgs());
+
+                Assert.Equal(300, bar.Value);
             }
             finally
             {
