@@ -627,11 +627,11 @@ namespace GalvaRia.Widgets.SecurityPaintGrid
                     SecurityNoteHotKey(obj, e);
                     break;
                 case HotkeyEnum.MoveRight:
-                    HandleKeyLeftRightEvent(true);
+                    HandleKeyLeftRightEvent(false);
                     e.Handled = true;
                     break;
                 case HotkeyEnum.MoveLeft:
-                    HandleKeyLeftRightEvent(false);
+                    HandleKeyLeftRightEvent(true);
                     e.Handled = true;
                     break;
                 case HotkeyEnum.MoveTopDown:
