@@ -298,7 +298,10 @@ public partial class DiyPage : UserControl, IDiyPage, IPanelGroupSecuritySelecti
     private void ReplaceCustomTabLayout(DiyPageTabData tabData, DiyLayoutNode root, string tabName, DiyPageTemplateDefinition? template)
     {
         ReleaseTabRuntime(tabData);
-        root.ApplyDefaultGroupSettingsToUngroupedContainers();
+        if (template == null || !template.PreserveUngroupedContainers)
+        {
+            root.ApplyDefaultGroupSettingsToUngroupedContainers();
+        }
         tabData.Kind = DiyPageTabKind.Workspace;
         tabData.Root = root;
         tabData.Root.ApplyRuntimeLayoutScope(tabData.LayoutScopeHashCode);
