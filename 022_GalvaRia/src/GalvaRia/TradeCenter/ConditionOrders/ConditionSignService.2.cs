@@ -183,10 +183,6 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                     if (bind == null || bind.IsError) {
                         return bind ?? new ResultInfo(-1, "请求用户签约接口失败");
                     }
-                    // Both flags are set before the contract step, so a failed contract call still
-                    // leaves this user permitted in memory.
-                    cachedSign = true;
-                    cachedSignCondition = true;
 
                     // The contract is signed again only when the queried status is unbound or
                     // bound to a different user id than this session.
@@ -196,6 +192,8 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                             return signContract ?? new ResultInfo(-1, "请求用户绑定接口失败");
                         }
                     }
+                    cachedSign = true;
+                    cachedSignCondition = true;
 
                     return new ResultInfo();
             }

@@ -187,8 +187,6 @@ namespace GalvaRia.TradeCenter.ConditionOrders
             var signed = await _gateway.SignAsync(user, answer.Answer, answer.IntervalTime).ConfigureAwait(false);
             if (signed == null || signed.IsError)
                 return signed ?? new ResultInfo(-1, "请求用户签约接口失败");
-            _signed = true;
-            _signedCondition = true;
             // 状态接口返回的 userid 为签约当次绑定的登录会话用户号；与当前会话一致且已绑定时无需再绑定。
             if (!status.Bind || !string.Equals(status.UserId, user.UserId, StringComparison.Ordinal))
             {
@@ -196,6 +194,8 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                 if (bound == null || bound.IsError)
                     return bound ?? new ResultInfo(-1, "请求用户绑定接口失败");
             }
+            _signed = true;
+            _signedCondition = true;
             return new ResultInfo();
         }
 
