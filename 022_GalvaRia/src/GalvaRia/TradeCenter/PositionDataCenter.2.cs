@@ -1080,7 +1080,6 @@ namespace GalvaRia.TradeCenter
             if (item.PosSide == PosSide._Short)
             {
                 floatProfit *= -1;
-                floatProfit *= -1;
             }
             item.PositionInfoEx.ProfitRatio = (price - item.OpenAvgPrice).Divide(item.OpenAvgPrice);
             item.DropIncomeFloat = Math.Round(floatProfit, 3);

@@ -1310,7 +1310,6 @@ namespace GalvaRia.TradeCenter
             if (position.PosSide == PosSide.Short)
             {
                 floatPrice *= -1;//Short时是 股票的平仓盈亏 需要为负
-                floatPrice *= -1;
             }
             position.PositionInfoEx.ProfitRatio = BaseTypeExtensions.Divide(lastPrice - position.OpenAvgPrice, position.OpenAvgPrice); ;
             position.DropIncomeFloat = Math.Round(floatPrice, 3);
