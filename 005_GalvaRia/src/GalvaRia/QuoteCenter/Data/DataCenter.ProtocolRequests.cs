@@ -74,7 +74,7 @@ namespace GalvaRia.QuoteCenter.Data;
  internal async Task<LoginResult> SwitchQuoteServerAsync(string sessionTag, IPEndPoint endPoint)
  {
  await owner.authRuntime.RefreshPassportIfNeededAsync(false);
- LoginResult loginResult = await owner.FindSessionByTags(sessionTag).LogoffAndLogin(endPoint);
+ LoginResult loginResult = owner.FindSessionByTags(sessionTag) is { } target ? await target.LogoffAndLogin(endPoint) : new LoginResult(null);
  // The manual-disconnect flag stays set while the switch has failed and clears on success.
  // Recovery runs after the flag is updated, so it sees the outcome of this attempt.
  owner.IsManualDisconnectedUnProcessed = !loginResult.IsSuccess;
