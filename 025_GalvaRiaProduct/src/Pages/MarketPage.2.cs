@@ -2597,9 +2597,9 @@ internal sealed partial class MarketPage : UserControl
         var codeModel = CodeDBManager.GetCodeModel(security.Code.ToString(), security.Market);
         if (codeModel != null)
         {
-            return codeModel.OptionSide == OptionSide.UNKNOW
-                ? "C"
-                : "P";
+            return codeModel.OptionSide == OptionSide.Put
+                ? "P"
+                : "C";
         }
 
         var code = new Code_F(security.Code.ToString(), security.Market);
@@ -2610,9 +2610,9 @@ internal sealed partial class MarketPage : UserControl
             return OptionRankUnknownKind;
         }
 
-        return code.OptionSide == OptionSide.UNKNOW
-            ? "C"
-            : "P";
+        return code.OptionSide == OptionSide.Put
+            ? "P"
+            : "C";
     }
 
     private Control CreateOptionWatchPanel()

@@ -3289,7 +3289,7 @@ internal sealed partial class MarketPage : UserControl
         var codeModel = CodeDBManager.GetCodeModel(security.Code.ToString()!, security.Market);
         if (codeModel is not null)
         {
-            return codeModel.OptionSide != OptionSide.None ? "P" : "C";
+            return codeModel.OptionSide == OptionSide.Put ? "P" : "C";
         }
 
         var raw = new ServiceBase.Instruments.Code_F(security.Code.ToString()!, security.Market);
@@ -3298,7 +3298,7 @@ internal sealed partial class MarketPage : UserControl
             return OptionRankUnknownKind;
         }
 
-        return raw.OptionSide != OptionSide.None ? "P" : "C";
+        return raw.OptionSide == OptionSide.Put ? "P" : "C";
     }
 
     private Control CreateOptionWatchPanel()
