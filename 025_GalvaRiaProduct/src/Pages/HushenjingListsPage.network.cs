@@ -208,11 +208,11 @@ internal sealed partial class HushenjingListsPage
                     {
                         QuoteDiag.Why("轮动矩阵·" + QuoteDiag.Brief(ex));
                     }
-                    // Supplements collected before an exception are still merged.
-                    if (cssAdd.Count > 0)
-                    {
-                        si.MergeSupplements(cssAdd);
-                    }
+                }
+                // Supplements collected before an exception are still merged.
+                if (cssAdd.Count > 0)
+                {
+                    si.MergeSupplements(cssAdd);
                 }
             }
         }, sink: null, v, incremental: false);
