@@ -175,7 +175,7 @@ sealed class HushenjingFilterDropdown : FxGrid
             button.Click+=(_,_)=>ApplySelection(item);
             tags.Children.Add(button);
         }
-        Add("",parent);
+        Add(parent.Name,parent);
         foreach(var child in children)Add(child.Name,child);
         root.Children.Add(tags);
         var back=new FxButton{Content="收起",Size=GalvaRiaControlSize.Small,Variant=GalvaRiaButtonVariant.Ghost};
