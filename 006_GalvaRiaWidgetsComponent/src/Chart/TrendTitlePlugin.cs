@@ -23,10 +23,17 @@ namespace GalvaRia.Widgets.Component.Chart
         public IOverlayUIContainer? OverlayUIContainer { get; set; }
         public ChartRenderScope RenderScope => ChartRenderScope.None;
         /// <summary>
-        /// The list is empty, so this plugin subscribes to no event types by name; every event the
-        /// host still delivers goes through ReceiveHostEvent.
+        /// The host delivers only these types to ReceiveHostEvent: security and data changes (the
+        /// tick chart's data arrives as a viewport change), the hovered point, the trend average
+        /// indicator, the tick chart's reference price and the theme brushes.
         /// </summary>
-        public IReadOnlyList<ChartEventType>? NeededEvents { get; } = [];
+        public IReadOnlyList<ChartEventType>? NeededEvents { get; } =
+        [
+            ChartEventType.SecurityChanged, ChartEventType.DataLoaded, ChartEventType.CandlePushed,
+            ChartEventType.ViewPortChanged, ChartEventType.CrosshairMoved, ChartEventType.CrosshairVisibilityChanged,
+            ChartEventType.IndicatorActivated, ChartEventType.IndicatorDeactivated,
+            ChartEventType.IndicatorValuesUpdated, ChartEventType.ThemeChanged
+        ];
         public event ChartNotifyHostHandler? NotifyHost
         {
             add => _notifyHost += value;
