@@ -315,15 +315,15 @@ internal sealed partial class DshHostSession
                     code = item.Code.ToString()
                 }).ToArray();
                 var present = result.Securities.ToHashSet();
-                // When the result has changes, candidates found in the returned list go to
-                // unchanged and the rest to absent. Without changes, every candidate goes to
-                // absent. Membership follows Security's equality.
+                // Candidates missing from the returned list go to absent. Without changes, the
+                // candidates found in it go to unchanged; with changes they were moved and go to
+                // neither. Membership follows Security's equality.
                 var unchanged = candidates
-                    .Where(item => result.HasChanges && present.Contains(new Security(Market.Parse(item.Market), item.Code)))
+                    .Where(item => !result.HasChanges && present.Contains(new Security(Market.Parse(item.Market), item.Code)))
                     .Select(item => new { item.Market, item.Code })
                     .ToArray();
                 var absent = candidates
-                    .Where(item => !result.HasChanges || !present.Contains(new Security(Market.Parse(item.Market), item.Code)))
+                    .Where(item => !present.Contains(new Security(Market.Parse(item.Market), item.Code)))
                     .Select(item => new { item.Market, item.Code })
                     .ToArray();
                 return DshHostApi.Ok(new { securities, unchanged, absent });

@@ -72,6 +72,57 @@ public class DshWatchlistReadSourceTests
             new TaskCompletionSource<GalvaRia.Interface.AI.AICommandResult>().Task;
     }
 
+    private sealed class Search : GalvaRia.Interface.AI.IToolInvoker
+    {
+        public Task<GalvaRia.Interface.AI.AICommandResult> InvokeAsync(string toolName, string argumentsJson,
+            GalvaRia.Interface.AI.AIExecutionContext context, CancellationToken cancellationToken = default) =>
+            Task.FromResult(new GalvaRia.Interface.AI.AICommandResult
+            {
+                Success = true,
+                Data = new GalvaRia.Capabilities.Market.SearchSecurityCapabilityResult(new[] { "600000", "600001" }
+                    .Select(code => new GalvaRia.Capabilities.Market.SearchSecurityMatch(code, "证券" + code, "USHA", "", "")).ToList())
+            });
+    }
+
+    private sealed class Reorder(WatchListMutationResult result) : IDshWatchlistWriteSource, IDshWatchlistConfirmation
+    {
+        public bool IsAvailable => true;
+        public IDisposable ObserveAvailability(Action changed) => new EmptyWatchlistSubscription();
+        public bool CanReorder => true;
+        public bool CanConfirmReorder => true;
+        public Task<DshWatchlistAddOutcome> AddAsync(DshWatchlistCandidate candidate, bool confirmed, CancellationToken token) => throw new NotSupportedException();
+        public Task<DshWatchlistConfirmResult> ConfirmAsync(IReadOnlyList<DshWatchlistCandidate> items, Func<bool> isSessionCurrent, CancellationToken token, bool removing = false) => throw new NotSupportedException();
+        public Task<DshWatchlistConfirmResult> ConfirmReorderAsync(IReadOnlyList<DshWatchlistCandidate> items, WatchListPlacement placement,
+            DshWatchlistCandidate anchor, Func<bool> isSessionCurrent, CancellationToken token) => Task.FromResult(DshWatchlistConfirmResult.Confirmed);
+        public Task<WatchListMutationResult> ReorderAsync(IReadOnlyList<DshWatchlistCandidate> items, WatchListPlacement placement,
+            DshWatchlistCandidate anchor, Func<bool> isCurrent, CancellationToken token) => Task.FromResult(result);
+    }
+
+    [Fact]
+    public async Task AReorderReportsMovedSecuritiesAsNeitherAndPresentOnesAsUnchangedWhenNothingChanged()
+    {
+        async Task<(string Unchanged, string Absent)> ReorderFirst(WatchListMutationResult result)
+        {
+            var source = new Reorder(result);
+            var session = new DshHostSession("user", () => true, _ => Task.FromResult<string?>(null),
+                sources: new DshHostSources { WatchlistWrite = source, WatchlistConfirmation = source },
+                resolveCapabilities: () => new Search());
+            using var request = System.Text.Json.JsonDocument.Parse(
+                """{"securities":[{"market":"USHA","code":"600000"},{"market":"USHA","code":"600001"}],"position":"first"}""");
+            var reorder = (Task<object>)typeof(DshHostSession).GetMethod("ReorderWatchlistAsync",
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(session, [request.RootElement, CancellationToken.None])!;
+            var data = System.Text.Json.JsonSerializer.SerializeToElement(await reorder).GetProperty("data");
+            return (data.GetProperty("unchanged").GetRawText(), data.GetProperty("absent").GetRawText());
+        }
+
+        // 600000 is in the list and 600001 is not.
+        Security[] list = [new("USHA", "600000"), new("USHA", "600002")];
+        var absent = """[{"Market":"USHA","Code":"600001"}]""";
+        Assert.Equal(("[]", absent), await ReorderFirst(WatchListMutationResult.Success(list, [], [])));
+        Assert.Equal(("""[{"Market":"USHA","Code":"600000"}]""", absent), await ReorderFirst(WatchListMutationResult.NoChange(list)));
+    }
+
     [Fact]
     public async Task SecuritiesTheSearchPhaseDeadlineCutsOffReadAsTimeouts()
     {
