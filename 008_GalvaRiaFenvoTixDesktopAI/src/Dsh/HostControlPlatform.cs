@@ -161,6 +161,8 @@ internal sealed class HostControlPlatform : IHostControlPlatform, IDisposable
             return AuxiliaryWindows.Execute(type, p, epoch, commit, token);
         if (type == "shell.panel")
             return _shellPanel is null ? new(null, HostControlErrorCode.Denied) : commit(() => _shellPanel(p));
+        if (type == "article.open")
+            return await _articles.OpenAsync(p.GetProperty("url").GetString()!, p.GetProperty("title").GetString(), epoch, commit, token);
         var owner = _window();
         var view = _webView();
         // Only the main surface of a visible window is served. Every type below this point depends
