@@ -345,9 +345,18 @@ namespace GalvaRia.TradeAdapter.Ctp
                 }
 
                 // The API instance is created and started only once. Later calls skip straight to
-                // waiting for the login result.
-                if (_traderHandle == IntPtr.Zero)
+                // waiting for the login result. An instance that Connect started only connects: it
+                // has no login callbacks or topics and its Init has run, so it is released and
+                // made again here.
+                if (_traderHandle == IntPtr.Zero || _onlyConnect)
                 {
+                    if (_traderHandle != IntPtr.Zero)
+                    {
+                        CtpWrapper.TraderApi_Release(_traderHandle);
+                        _traderHandle = IntPtr.Zero;
+                    }
+
+                    _onlyConnect = false;
                     var path = CreatePath();
                     _traderHandle = CtpWrapper.TraderApi_Create(path);
                     if (_traderHandle == IntPtr.Zero)
