@@ -552,6 +552,7 @@ namespace GalvaRia.TradeCenter
                         // entry is cached for it.
                         if (baseResult.IsError || baseResult.Data == null || !baseResult.Data.Any())
                         {
+                            Owner.orderSequence--;
                             return baseResult;
                         }
 

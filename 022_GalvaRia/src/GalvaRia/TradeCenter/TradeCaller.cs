@@ -671,6 +671,7 @@ namespace GalvaRia.TradeCenter
                         var rsp = CommonCallService<ResultInfo<List<ContractMargin>>, GetContractMarginArg>(BusinessType.GetContractMargin, GetContractMarginByCounterSymbol, arg);
                         if (rsp.IsError || rsp.Data == null || rsp.Data.Count == 0)
                         {
+                            _qryMarginCount--;
                             return rsp;
                         }
 
