@@ -549,8 +549,8 @@ namespace GalvaRia.TradeCenter
             {
                 var orderId = info.OrderID;
                 var price = info.Price;
-                // OrderInfo.Quantity is taken as the volume to re-place for this order.
-                var leavePendingOrderNum = info.Quantity;
+                // The unfilled part (Quantity - Filled) is the volume to re-place for this order.
+                var leavePendingOrderNum = info.Quantity - info.Filled;
                 var offset = info.Offset;
                 var orderTime = info.OrderTime;
                 var hedgeFlag = info.HedgeFlag;

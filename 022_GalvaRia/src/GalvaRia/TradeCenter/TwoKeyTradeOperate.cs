@@ -659,7 +659,7 @@ double price,
         {
             string orderID = orderInfo.OrderID;
             double price = orderInfo.Price;
-            int volume = orderInfo.Quantity;
+            int volume = orderInfo.Quantity - orderInfo.Filled;
             Offset offset = orderInfo.Offset;
             DateTime orderTime = orderInfo.OrderTime;
             HedgeFlag hedgeFlag = orderInfo.HedgeFlag;
