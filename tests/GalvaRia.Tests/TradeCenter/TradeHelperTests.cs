@@ -1,4 +1,5 @@
 using GalvaRia.Model;
+using GalvaRia.ServiceBase.Instruments;
 using GalvaRia.TradeCenter;
 using Xunit;
 
@@ -20,5 +21,16 @@ public class TradeHelperTests
         Assert.Equal(3, closeLong.Quantity);
         Assert.Equal(OrderSide.Buy, closeShort.OrderSide);
         Assert.Empty(TradeHelper.Instance.CloseOrderArgs(longPosition, 0, 3500));
+    }
+
+    [Fact]
+    public void AnOptionPastItsStrikeTheWrongWayIsOutOfTheMoney()
+    {
+        var call = new Code_F("m2605-C-3000", Exchange_F.DCE);
+        var put = new Code_F("m2605-P-3000", Exchange_F.DCE);
+
+        Assert.Equal(OptionMoneyType.Out, TradeHelper.Instance.GetOptionMoneyType(call, 2900));
+        Assert.Equal(OptionMoneyType.Out, TradeHelper.Instance.GetOptionMoneyType(put, 3100));
+        Assert.Equal(OptionMoneyType.In, TradeHelper.Instance.GetOptionMoneyType(call, 3100));
     }
 }

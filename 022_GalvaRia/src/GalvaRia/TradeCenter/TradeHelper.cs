@@ -603,9 +603,9 @@ namespace GalvaRia.TradeCenter
             if (code.ExecutePrice == price)
                 return OptionMoneyType.Flat;
             if (code.OptionSide == OptionSide.Call)
-                return price > code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Unknown;
+                return price > code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Out;
             if (code.OptionSide == OptionSide.Put)
-                return price < code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Unknown;
+                return price < code.ExecutePrice ? OptionMoneyType.In : OptionMoneyType.Out;
             return OptionMoneyType.Unknown;
         }
 
