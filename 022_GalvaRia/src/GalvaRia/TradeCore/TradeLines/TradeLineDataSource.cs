@@ -357,8 +357,8 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 direction,
                 position.DropIncomeFloat,
                 InstanceKey: instanceKey,
-                CreatedAt: modifiedAt,
-                ModifiedAt: createdAt,
+                CreatedAt: createdAt,
+                ModifiedAt: modifiedAt,
                 IsSimulatedAccount: isSimulatedAccount));
         }
 
@@ -414,8 +414,8 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 ConditionDirectionText(order),
                 null,
                 InstanceKey: instanceKey,
-                CreatedAt: modifiedAt,
-                ModifiedAt: createdAt,
+                CreatedAt: createdAt,
+                ModifiedAt: modifiedAt,
                 IsSimulatedAccount: isSimulatedAccount,
                 TriggerRising: order.Condition.IsGreaterOrEqual,
                 ExecutionStyleText: order.OrderType.GetEnumDescription(),
@@ -468,8 +468,8 @@ public sealed class TradeLineDataSource : ITradeLineDataSource, IDisposable {
                 StopDirectionText(stop.Kind),
                 null,
                 InstanceKey: instanceKey,
-                CreatedAt: stop.ModifiedAt,
-                ModifiedAt: stop.CreatedAt,
+                CreatedAt: stop.CreatedAt,
+                ModifiedAt: stop.ModifiedAt,
                 IsSimulatedAccount: isSimulatedAccount,
                 TriggerRising: !useLongDir,
                 ExecutionStyleText: stop.OrderType.GetEnumDescription(),
