@@ -177,10 +177,8 @@ namespace GalvaRia.TradeAdapter
                     {
                         if (!responseDict.ContainsKey(id))
                         {
-                            // The sleep happens while the upgradeable lock is held, so other
-                            // waiters and all writers are held back for the whole 20 ms.
-                            Thread.Sleep(waitMillisecond);
-                            continue;
+                            // Not here yet: the sleep comes below, once the lock is released, so
+                            // other waiters and the writers are not held back for the 20 ms.
                         }
                         else
                         {
@@ -204,6 +202,7 @@ namespace GalvaRia.TradeAdapter
                     {
                         responseLocker.ExitUpgradeableReadLock();
                     }
+                    Thread.Sleep(waitMillisecond);
                 }
                 else
                 {
