@@ -309,13 +309,15 @@ namespace GalvaRia.TradeAdapter.Ctp
                     CtpWrapper.TraderApi_SetOnFrontConnected(_traderHandle, _connectedCallback, IntPtr.Zero);
                     CtpWrapper.TraderApi_SetOnFrontDisconnected(_traderHandle, _disconnectedCallback, IntPtr.Zero);
                     CtpWrapper.TraderApi_RegisterFront(_traderHandle, AdapterCfg.Address);
-                }
 
-                // Set before TraderApi_Init because the connected callback can fire on a native
-                // thread as soon as Init runs, and it must already see connect-only mode.
-                _onlyConnect = true;
-                CtpWrapper.TraderApi_Init(_traderHandle);
-                LogInfo($"Starting to connect to trade front (only connect): {AdapterCfg.Address}");
+                    // Set before TraderApi_Init because the connected callback can fire on a native
+                    // thread as soon as Init runs, and it must already see connect-only mode. A
+                    // handle made earlier has been started already, by Connect or Init, and is left
+                    // as it is.
+                    _onlyConnect = true;
+                    CtpWrapper.TraderApi_Init(_traderHandle);
+                    LogInfo($"Starting to connect to trade front (only connect): {AdapterCfg.Address}");
+                }
             }
             catch (Exception ex)
             {
