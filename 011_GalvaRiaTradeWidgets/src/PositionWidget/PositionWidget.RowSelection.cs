@@ -32,7 +32,8 @@ namespace GalvaRia.Trade.Widgets.PositionWidget
         private bool IsReportOrderHoldRowMatch(ReportOrder reportOrder,PositionInfo positionInfo)
         {
             // 账户字符串保留为次级兼容约束，避免旧数据依赖单一返回格式
-            return positionInfo?.Account == reportOrder?.Account;
+            return positionInfo?.ContractNoIndex == reportOrder?.ContractNoIndex
+                   && positionInfo?.Account == reportOrder?.Account;
         }
 
         /// <summary>
