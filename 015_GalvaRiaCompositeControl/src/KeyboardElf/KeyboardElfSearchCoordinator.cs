@@ -98,6 +98,12 @@ namespace GalvaRia.CompositeControl.KeyboardElf
 
             try
             {
+                // Results held for another keyword are dropped, so they are never reused for this one.
+                if (!string.Equals(CurrentKeyword, normalizedKeyword, StringComparison.OrdinalIgnoreCase))
+                {
+                    _searchItems.Clear();
+                }
+
                 CurrentKeyword = normalizedKeyword;
                 if (string.IsNullOrWhiteSpace(normalizedKeyword))
                 {

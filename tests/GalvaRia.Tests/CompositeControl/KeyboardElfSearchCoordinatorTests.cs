@@ -17,6 +17,32 @@ public class KeyboardElfSearchCoordinatorTests
             });
     }
 
+    private sealed class KeywordServer : IServerKeyboardElfDataProvider
+    {
+        public readonly TaskCompletionSource<List<KeyboardElfItem>> Pending = new();
+
+        public Task<List<KeyboardElfItem>> SearchFromServerAsync(string keyword, int maxCount = 20) =>
+            keyword == "rb"
+                ? Task.FromResult(new List<KeyboardElfItem> { new() { Kind = KeyboardElfCandidateKind.Function, ActionId = "rb" } })
+                : Pending.Task;
+    }
+
+    [Fact]
+    public void ResultsOfAnOlderKeywordAreNotReusableWhileANewKeywordIsSearched()
+    {
+        var coordinator = new KeyboardElfSearchCoordinator();
+        var server = new KeywordServer();
+        coordinator.SetServerDataProvider(server);
+        Assert.True(coordinator.QueueSearchAsync("rb", _ => { }).IsCompleted);
+        Assert.True(coordinator.HasReusableResults("rb"));
+
+        _ = coordinator.QueueSearchAsync("cu", _ => { });
+
+        Assert.False(coordinator.HasReusableResults("cu"));
+        coordinator.CancelPendingSearch();
+        server.Pending.SetResult(new List<KeyboardElfItem>());
+    }
+
     [Fact]
     public void ASearchThatEndsOnAPoolThreadAppliesItsUpdateOnTheCallersThread()
     {
