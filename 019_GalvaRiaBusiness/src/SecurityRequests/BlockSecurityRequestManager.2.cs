@@ -340,9 +340,8 @@ namespace GalvaRia.Business.SecurityRequests
                 // 40, count 20 gives 10.
                 List<Security> paginated = securities.GetRange(sortArgs.begin, System.Math.Min(resultCount, System.Math.Min(sortArgs.count, securities.Count)));
                 sortedSecurities.securities = paginated;
-                // Here total is the page length, unlike OrderBy, where total is the full list
-                // count.
-                sortedSecurities.total = paginated.Count;
+                // As in OrderBy, total is the full list count, not the page length.
+                sortedSecurities.total = securities.Count;
             }
             if (sortedSecurities.securities == null)
             {

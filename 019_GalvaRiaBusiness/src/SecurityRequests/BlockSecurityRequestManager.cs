@@ -417,7 +417,7 @@ public class BlockSecurityRequestManager
     }
 
     /// <summary>
-    /// Keeps the input order and only pages. Here total is the size of the page, not of the list.
+    /// Keeps the input order and only pages. total is the size of the whole list, not of the page.
     /// </summary>
     private static ISortedCollectionData HandleForbidenSort(List<Security> securities, SortArgs sortArgs)
     {
@@ -433,8 +433,8 @@ public class BlockSecurityRequestManager
         var count = securities.Count - sortArgs.begin;
         if (count > 0)
         {
-            var result = reply.securities = securities.GetRange(sortArgs.begin, Math.Min(count, Math.Min(sortArgs.count, securities.Count)));
-            reply.total = result.Count;
+            reply.securities = securities.GetRange(sortArgs.begin, Math.Min(count, Math.Min(sortArgs.count, securities.Count)));
+            reply.total = securities.Count;
         }
         reply.securities ??= new List<Security>();
 
