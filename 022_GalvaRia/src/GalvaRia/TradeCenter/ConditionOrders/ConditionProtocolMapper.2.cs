@@ -223,6 +223,7 @@ namespace GalvaRia.TradeCenter.ConditionOrders
                 OrderType.FAK => side == OrderSide.Buy ? 8 : 12,
                 OrderType.FOK => side == OrderSide.Sell ? 8 : 12,
                 OrderType.OptimalMatch => 17,
+                OrderType.Optimal => 18,
                 _ => side == OrderSide.Buy ? 8 : 12
             };
         }

@@ -208,6 +208,7 @@ public sealed class ConditionProtocolMapper
             OrderType.Best => side == OrderSide.Buy ? 8 : 12,   // 最优(买方/卖方)
             OrderType.Simple => side == OrderSide.Sell ? 8 : 12, // 简易(卖方/买方)
             OrderType.LineUp => 17, // 排队价
+            OrderType.CounterParty => 18, // 对手价
             _ => side == OrderSide.Buy ? 8 : 12 // 其他(买方/卖方)
         };
     }
