@@ -672,8 +672,7 @@ namespace GalvaRia.TradeCenter
         }
 
         /// <summary>
-        /// Same merge as CombPositionBackup, but every fetched detail is appended regardless of
-        /// class.
+        /// Same merge as CombPositionBackup.
         /// </summary>
         private List<PositionDetail> PositionDetailBackup(BrokerAccount account, bool needArbitrage, ResultInfo<List<PositionDetail>> ret)
         {
@@ -686,7 +685,7 @@ namespace GalvaRia.TradeCenter
                 if (PositionDetailsDic.TryGetValue(account, out var detailLst))
                 {
                     detailLst.RemoveAll(a => needArbitrage ? a.ProductClass == ProductClass.Combination : a.ProductClass != ProductClass.Combination);
-                    detailLst.AddRange(reqDetails);
+                    detailLst.AddRange(reqDetails.FindAll(a => needArbitrage ? a.ProductClass == ProductClass.Combination : a.ProductClass != ProductClass.Combination));
                 }
                 else
                 {

@@ -754,10 +754,8 @@ namespace GalvaRia.TradeCenter
             {
                 if (_positionDetails.TryGetValue(account, out var lay1Positions))
                 {
-                    // Unlike UpdatePositionInfos, the whole batch is appended, not only the class
-                    // that was removed.
                     lay1Positions.RemoveAll(x => requestArbitrage ? x.ProductClass == ProductClass.Arbitrage : x.ProductClass != ProductClass.Arbitrage);
-                    lay1Positions.AddRange(positions);
+                    lay1Positions.AddRange(positions.FindAll(x => requestArbitrage ? x.ProductClass == ProductClass.Arbitrage : x.ProductClass != ProductClass.Arbitrage));
                 }
                 else
                 {
