@@ -54,4 +54,38 @@ public class PositionDataCenterTests
             ServiceLocator.SetServiceProvider(previous ?? new ServiceCollection().BuildServiceProvider());
         }
     }
+
+    [Fact]
+    public void AQuoteHandsTheAssetUpdateAListThatALaterReloadLeavesAsItWas()
+    {
+        var previous = ServiceLocator.TryGetServiceProvider();
+        // The constructor reaches the data centres, which are made with the quote service.
+        ServiceLocator.SetServiceProvider(new ServiceCollection()
+            .AddSingleton(DefaultProxy.Create<ITradeQuoteService>()).BuildServiceProvider());
+        try
+        {
+            var center = new PositionDataCenter(DefaultProxy.Create<ITradeQuoteService>());
+            var account = new BrokerAccount("9999", 1, "tests-position-quote");
+            var reload = typeof(PositionDataCenter).GetMethod("UpdatePositionInfos", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var onQuote = typeof(PositionDataCenter).GetMethod("UpdateProfitByQuote", BindingFlags.NonPublic | BindingFlags.Instance,
+                [typeof(string), typeof(QuoteInfo), typeof(VarietyInfo), typeof(List<PositionInfo>)])!;
+            reload.Invoke(center, [account, "test", false, new ResultInfo<List<PositionInfo>>(0, "ok",
+                [new PositionInfo { Symbol = "a2601", ProductClass = ProductClass.Futures, Position = 1 }])]);
+
+            var forAssets = (List<KeyValuePair<BrokerAccount, List<PositionInfo>>>)onQuote.Invoke(center,
+                ["a2601", new QuoteInfo { LastPrice = 10 }, null, new List<PositionInfo>()])!;
+            // A reload that merges while the asset update still reads what the quote handed it.
+            reload.Invoke(center, [account, "test", false, new ResultInfo<List<PositionInfo>>(0, "ok",
+            [
+                new PositionInfo { Symbol = "a2601", ProductClass = ProductClass.Futures, Position = 1 },
+                new PositionInfo { Symbol = "a2605", ProductClass = ProductClass.Futures, Position = 1 }
+            ])]);
+
+            Assert.Single(Assert.Single(forAssets).Value);
+        }
+        finally
+        {
+            ServiceLocator.SetServiceProvider(previous ?? new ServiceCollection().BuildServiceProvider());
+        }
+    }
 }

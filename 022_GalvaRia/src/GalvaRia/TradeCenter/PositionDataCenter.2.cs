@@ -772,13 +772,16 @@ namespace GalvaRia.TradeCenter
             PositionProfitUpdated?.Invoke(symbol, updatePositions);
 
             Dictionary<BrokerAccount, List<PositionInfo>> quoteAffectPositions = new Dictionary<BrokerAccount, List<PositionInfo>>();
-            // m_CombPositionDic lists are searched here outside _LockObj.
-            foreach (var item in m_CombPositionDic)
+            // m_CombPositionDic lists are searched and copied under _LockObj.
+            lock (_LockObj)
             {
-                var temp = item.Value.Find(p => p.Symbol == symbol)?.Symbol;
-                if (temp != null)
+                foreach (var item in m_CombPositionDic)
                 {
-                    quoteAffectPositions.Add(item.Key, item.Value);
+                    var temp = item.Value.Find(p => p.Symbol == symbol)?.Symbol;
+                    if (temp != null)
+                    {
+                        quoteAffectPositions.Add(item.Key, item.Value.ToList());
+                    }
                 }
             }
 

@@ -981,7 +981,7 @@ namespace GalvaRia.TradeCenter
                     }
                     if (isOpenTrading)
                     {
-                        result.Add(kv);
+                        result.Add(new KeyValuePair<BrokerAccount, List<PositionInfo>>(kv.Key, kv.Value.ToList()));
                     }
                 }              
                 return result;
