@@ -1043,7 +1043,7 @@ namespace GalvaRia.TradeCenter
             //构成组合的两个合约乘积单位及报价单位相等
             if ((firstVariety.TradeUnit * firstVariety.BidUnit) == (secondVariety.TradeUnit * secondVariety.BidUnit))
             {
-                floatProfit += GetCombProfit(item.PosSide, item.Position, item.PosArbiInfo.PriceDiff, quote, varietyInfo);
+                floatProfit += GetCombProfit(item.PosSide, item.Position, item.PosArbiInfo.PriceDiff, quote, firstVariety);
             }
             else
             {
