@@ -263,6 +263,11 @@ namespace GalvaRia.TradeCenter
                                                 sendOrderAgrs.Add(CopySendOrderArg(closeArg, Offset.CloseToday, closeArg.Quantity));
                                                 otherEnableVolume -= closeArg.Quantity;
                                             }
+                                            // Neither counter covers it: the close goes as it is.
+                                            else
+                                            {
+                                                sendOrderAgrs.Add(closeArg);
+                                            }
                                         }
                                         else if (!shouldCloseToday && closeArg.Offset == Offset.CloseToday)
                                         {
@@ -285,6 +290,11 @@ namespace GalvaRia.TradeCenter
                                             {
                                                 sendOrderAgrs.Add(CopySendOrderArg(closeArg, Offset.CloseYesterday, closeArg.Quantity));
                                                 todayEnableVolume -= closeArg.Quantity;
+                                            }
+                                            // Neither counter covers it: the close goes as it is.
+                                            else
+                                            {
+                                                sendOrderAgrs.Add(closeArg);
                                             }
                                         }
                                         else

@@ -318,6 +318,11 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
                                             orderArgs.Add(yesterdayCloseOrder);
                                             remainingOtherPosition -= closeOrder.Quantity;
                                         }
+                                        // Neither holding covers it: the close goes as it is.
+                                        else
+                                        {
+                                            orderArgs.Add(closeOrder);
+                                        }
                                     }
                                     // 场景2：优先平昨仓
                                     else if (!shouldPreferCloseToday && closeOrder.Offset == Offset.Close)
@@ -347,6 +352,11 @@ public class TwoKeyTradeOperate : ITwoKeyTradeService
                                             var todayCloseOrder = GetNewSendOrderArg(closeOrder, Offset.CloseToday, closeOrder.Quantity);
                                             orderArgs.Add(todayCloseOrder);
                                             remainingPriorityPosition -= closeOrder.Quantity;
+                                        }
+                                        // Neither holding covers it: the close goes as it is.
+                                        else
+                                        {
+                                            orderArgs.Add(closeOrder);
                                         }
                                     }
                                     // 平仓订单类型和优先顺序不匹配时，直接添加订单
