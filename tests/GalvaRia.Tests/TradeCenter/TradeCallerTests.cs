@@ -1,4 +1,6 @@
+using System.Reflection;
 using GalvaRia.Model;
+using GalvaRia.TradeAdapter;
 using GalvaRia.TradeCenter;
 using Xunit;
 
@@ -21,5 +23,34 @@ public class TradeCallerTests
             Assert.NotEqual("exist order querying...", result.ErrorMsg);
         }
         caller.Dispose();
+    }
+
+    [Fact]
+    public async Task PositionDetailReplyWithoutRowsGivesAnEmptyList()
+    {
+        var caller = new TradeCaller();
+        caller.LoadWith(FakeAdapter.Create(new ResultInfo<List<PositionDetail>>()), CounterType.CTP, new BrokerAccount("ctp", 1, "detail"));
+
+        var result = await caller.GetPositionDetail(false);
+
+        Assert.False(result.IsError);
+        Assert.Empty(result.Data);
+        caller.Dispose();
+    }
+
+    // Answers every adapter call whose return type matches the given reply with that reply.
+    public class FakeAdapter : DispatchProxy
+    {
+        private object _reply = null!;
+
+        public static ITradeAdapter Create(object reply)
+        {
+            var adapter = Create<ITradeAdapter, FakeAdapter>();
+            ((FakeAdapter)(object)adapter)._reply = reply;
+            return adapter;
+        }
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            targetMethod!.ReturnType.IsInstanceOfType(_reply) ? _reply : null;
     }
 }

@@ -1095,8 +1095,8 @@ namespace GalvaRia.TradeCenter
             var noRsp = await GetPositionDetail(useTrafficControl, false);
             if (!noRsp.IsError)
             {
-                // Rows with zero volume are dropped.
-                noRsp.Data = noRsp.Data.FindAll(o => o.Volume > 0)?.ToList()??new List<PositionDetail>();
+                // Rows with zero volume are dropped; a reply without rows gives an empty list.
+                noRsp.Data = noRsp.Data?.FindAll(o => o.Volume > 0)?.ToList()??new List<PositionDetail>();
                 noRsp.Data.ForEach(x => { x.ProductClass = new Code_F(x.Symbol, x.Exchange).ProductClass; });
             }
 
