@@ -38,6 +38,23 @@ public class TradeCallerTests
         caller.Dispose();
     }
 
+    [Fact]
+    public async Task ReloadWithAnotherAccountServesThatAccountsCommission()
+    {
+        var caller = new TradeCaller();
+        var arg = () => new GetContractCommisionArg { Symbol = "rb2605", Exchange = Exchange_F.SHFE };
+        caller.LoadWith(FakeAdapter.Create(Commission(1)), CounterType.CTP, new BrokerAccount("ctp", 1, "first"));
+        Assert.Equal(1, (await caller.GetContractCommision(arg())).Data[0].OpenRatioByVolume);
+
+        caller.LoadWith(FakeAdapter.Create(Commission(2)), CounterType.CTP, new BrokerAccount("ctp", 1, "second"));
+
+        Assert.Equal(2, (await caller.GetContractCommision(arg())).Data[0].OpenRatioByVolume);
+        caller.Dispose();
+    }
+
+    private static ResultInfo<List<ContractCommision>> Commission(double rate) =>
+        new() { Data = [new ContractCommision { Symbol = "rb2605", Exchange = Exchange_F.SHFE, OpenRatioByVolume = rate }] };
+
     // Answers every adapter call whose return type matches the given reply with that reply.
     public class FakeAdapter : DispatchProxy
     {

@@ -120,8 +120,8 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
 
     public void Load(CounterType counterType, BrokerAccount? account)
     {
-        // Any adapter left from an earlier load is disposed first, which also clears the status
-        // and margin caches before new events arrive.
+        // Any adapter left from an earlier load is disposed first, which also clears the status,
+        // margin, commission and option cost caches before new events arrive.
         ResetState();
         CreateAdapter(counterType);
         BindAdapterEvents(counterType, account);
@@ -323,6 +323,8 @@ public partial class TradeCaller : ITradeCaller, ITradeAccountMetadataProvider, 
     {
         contractStatuses.Clear();
         contractMarginCache.Clear();
+        contractCommissionCache.Clear();
+        optionTradeCostCache.Clear();
         if (tradeAdapter != null)
         {
             tradeAdapter.Dispose();

@@ -195,8 +195,8 @@ namespace GalvaRia.TradeCenter
         }
 
         /// <summary>
-        /// Disposing clears the status and margin caches and releases the old adapter. Clearing the
-        /// stop flag lets the reused caller accept calls again.
+        /// Disposing clears the status, margin, commission and option margin caches and releases the
+        /// old adapter. Clearing the stop flag lets the reused caller accept calls again.
         /// </summary>
         private void ResetForNewAdapter()
         {
@@ -428,6 +428,8 @@ namespace GalvaRia.TradeCenter
             // empty caches.
             _contractStatusDict.Clear();
             _marginDict.Clear();
+            _commisionDict.Clear();
+            _dicOptionMargin.Clear();
             
             if (_adapter != null)
             {
