@@ -161,8 +161,7 @@ public partial class DataCenter
                 success = await task1;
                 if (success == true)
                 {
-                    // Every path past the connection check returns "0", whether or not a server
-                    // confirmed the delete.
+                    // "0" is returned only once a server confirms the delete.
                     return "{\"contract_code\":\"0\"}";
                 }
                 task1 = null; // 标记已失败
@@ -179,7 +178,7 @@ public partial class DataCenter
         }
 
         // 如果两个任务都失败了
-        return "{\"contract_code\":\"0\"}";
+        return "夹?";
     }
 
 
