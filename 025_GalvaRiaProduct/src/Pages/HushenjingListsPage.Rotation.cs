@@ -197,8 +197,8 @@ internal sealed partial class HushenjingListsPage
             return token;
         }
         // The page-wide load source is shared with other loads, so it is never cancelled from
-        // here.
-        if (!ReferenceEquals(_rotationTokenSource, _loadTokenSource))
+        // here. A non-zero metric kind is started by the rotation load itself, whose source stays.
+        if (metricKind == 0 && !ReferenceEquals(_rotationTokenSource, _loadTokenSource))
         {
             _rotationTokenSource?.Cancel();
         }
@@ -213,12 +213,8 @@ internal sealed partial class HushenjingListsPage
         // 涨速轮询复用加载令牌；排序系指标共用一次性事务。
         if (metricKind != 0)
         {
-            if (!ReferenceEquals(_rotationTokenSource, _loadTokenSource))
-            {
-                _rotationTokenSource?.Cancel();
-            }
-            // The new source becomes both the metric token holder and the current rotation source.
-            _rotationTokenSource = token = HushenjingRotationSource.ReplaceToken(ref _rotationMetricToken);
+            // The new source is the metric token holder only; the rotation source is left as is.
+            token = HushenjingRotationSource.ReplaceToken(ref _rotationMetricToken);
         }
         var version = _rotationLoadVersion;
         // With no quotes yet, a retry is scheduled. The metric load below still starts with the
