@@ -1,4 +1,3 @@
-using System.Reflection;
 using GalvaRia.Model;
 using GalvaRia.TradeAdapter;
 using GalvaRia.TradeCenter;
@@ -29,7 +28,7 @@ public class TradeCallerTests
     public async Task PositionDetailReplyWithoutRowsGivesAnEmptyList()
     {
         var caller = new TradeCaller();
-        caller.LoadWith(FakeAdapter.Create(new ResultInfo<List<PositionDetail>>()), CounterType.CTP, new BrokerAccount("ctp", 1, "detail"));
+        caller.LoadWith(FakeAdapter(new ResultInfo<List<PositionDetail>>()), CounterType.CTP, new BrokerAccount("ctp", 1, "detail"));
 
         var result = await caller.GetPositionDetail(false);
 
@@ -43,10 +42,10 @@ public class TradeCallerTests
     {
         var caller = new TradeCaller();
         var arg = () => new GetContractCommisionArg { Symbol = "rb2605", Exchange = Exchange_F.SHFE };
-        caller.LoadWith(FakeAdapter.Create(Commission(1)), CounterType.CTP, new BrokerAccount("ctp", 1, "first"));
+        caller.LoadWith(FakeAdapter(Commission(1)), CounterType.CTP, new BrokerAccount("ctp", 1, "first"));
         Assert.Equal(1, (await caller.GetContractCommision(arg())).Data[0].OpenRatioByVolume);
 
-        caller.LoadWith(FakeAdapter.Create(Commission(2)), CounterType.CTP, new BrokerAccount("ctp", 1, "second"));
+        caller.LoadWith(FakeAdapter(Commission(2)), CounterType.CTP, new BrokerAccount("ctp", 1, "second"));
 
         Assert.Equal(2, (await caller.GetContractCommision(arg())).Data[0].OpenRatioByVolume);
         caller.Dispose();
@@ -56,18 +55,7 @@ public class TradeCallerTests
         new() { Data = [new ContractCommision { Symbol = "rb2605", Exchange = Exchange_F.SHFE, OpenRatioByVolume = rate }] };
 
     // Answers every adapter call whose return type matches the given reply with that reply.
-    public class FakeAdapter : DispatchProxy
-    {
-        private object _reply = null!;
-
-        public static ITradeAdapter Create(object reply)
-        {
-            var adapter = Create<ITradeAdapter, FakeAdapter>();
-            ((FakeAdapter)(object)adapter)._reply = reply;
-            return adapter;
-        }
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod!.ReturnType.IsInstanceOfType(_reply) ? _reply : null;
-    }
+    private static ITradeAdapter FakeAdapter(object reply) =>
+        GalvaRia.Tests.TradeWidgets.AccountOverviewQuickEntryTests.DefaultProxy.Create<ITradeAdapter>(
+            method => method.ReturnType.IsInstanceOfType(reply) ? reply : null);
 }
